@@ -1,0 +1,25 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using ZaldeTec.Database.Attributes;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.Identity;
+
+namespace ZaldeTec.Database.Configurations
+{
+    [EntityConfiguration<SharedResource>]
+    internal sealed class SharedResourceConfiguration : IEntityTypeConfiguration<SharedResource>
+    {
+        public void Configure(EntityTypeBuilder<SharedResource> builder)
+        {
+            // The database does not cascade a deleted owner, so deleting a user fails while shared
+            // resources still reference it. OwnerId may be null.
+            builder.HasOne<ZaldeTecUser>(e => e.Owner)
+                .WithMany()
+                .HasForeignKey(e => e.OwnerId)
+                .OnDelete(DeleteBehavior.NoAction);
+
+            builder.Property(e => e.OwnerId)
+                .IsRequired(false);
+        }
+    }
+}

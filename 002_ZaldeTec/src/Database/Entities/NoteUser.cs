@@ -1,0 +1,6 @@
+namespace ZaldeTec.Database.Entities;
+
+/// <summary>
+/// Positional record, so two instances are equal when Id and Name match.
+/// </summary>
+public sealed record NoteUser(string Id, string Name);

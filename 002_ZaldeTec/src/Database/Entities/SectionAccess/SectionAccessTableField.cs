@@ -1,0 +1,13 @@
+using System.ComponentModel.DataAnnotations.Schema;
+using ZaldeTec.Database.Entities.ETL;
+
+namespace ZaldeTec.Database.Entities.SectionAccess;
+
+public sealed class SectionAccessTableField : EtlTableField
+{
+    /// <summary>
+    /// Reuses the inherited EtlTableId as the foreign key to the owning SectionAccessTable.
+    /// </summary>
+    [ForeignKey(nameof(EtlTableId))]
+    public SectionAccessTable? SectionAccessTable { get; set; }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    public partial class AddOrderIndex : Migration
+    {
+    }
+}

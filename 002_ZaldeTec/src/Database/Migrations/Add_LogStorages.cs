@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using ZaldeTec.Database.DbContext;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    /// <inheritdoc />
+    public partial class Add_LogStorages : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace ZaldeTec.Database.Migrations
+{
+    /// <inheritdoc />
+    public partial class Add_NavigateFields : Migration
+    {
+       
+        }
+}

@@ -1,0 +1,52 @@
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using ZaldeTec.Core.Entity.Models.Base;
+using QLicenseCore.Encodings;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    /// <inheritdoc />
+    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(ZaldeTec.Database.DbContext.ZaldeTecDatabaseContext))]
+    [Migration("20250401134127_AllowRemoveSubDatasetsParentDataset")]
+    public partial class AllowRemoveSubDatasetsParentDataset : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The delete rule can't be changed in place, so the constraint is dropped and re-added
+            // under the same name; dropping first avoids a name clash.
+            migrationBuilder.DropForeignKey(
+                name: "FK_SubDatasets_Datasets_ParentDatasetId",
+                table: "SubDatasets");
+
+            // Restrict makes deleting a Datasets row that SubDatasets rows still reference fail,
+            // rather than deleting those rows with it.
+            migrationBuilder.AddForeignKey(
+                name: "FK_SubDatasets_Datasets_ParentDatasetId",
+                table: "SubDatasets",
+                column: "ParentDatasetId",
+                principalTable: "Datasets",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Restrict);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropForeignKey(
+                name: "FK_SubDatasets_Datasets_ParentDatasetId",
+                table: "SubDatasets");
+
+            // Cascade again deletes sub-datasets along with their parent.
+            migrationBuilder.AddForeignKey(
+                name: "FK_SubDatasets_Datasets_ParentDatasetId",
+                table: "SubDatasets",
+                column: "ParentDatasetId",
+                principalTable: "Datasets",
+                principalColumn: "Id",
+                onDelete: ReferentialAction.Cascade);
+        }
+    }
+}

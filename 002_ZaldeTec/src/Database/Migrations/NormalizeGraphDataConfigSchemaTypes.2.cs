@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    /// <inheritdoc />
+    public partial class NormalizeGraphDataConfigSchemaTypes : Migration
+    {
+    }
+}

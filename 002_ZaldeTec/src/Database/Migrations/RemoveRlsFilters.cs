@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+using ZaldeTec.Database.DbContext;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    /// <inheritdoc />
+    public partial class RemoveRlsFilters : Migration
+    {
+       
+    }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using ZaldeTec.Database.DbContext;
+
+#nullable disable
+
+namespace ZaldeTec.Database.Migrations
+{
+    [DbContext(typeof(ZaldeTecDatabaseContext))]
+    [Migration("20250113121918_Remove_Obsolete_X_Y_Height_Width")]
+    public partial class Remove_Obsolete_X_Y_Height_Width : Migration
+    { }
+}

@@ -1,0 +1,14 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using ZaldeTec.Database.DbContext;
+
+#nullable disable
+
+namespace ZaldeTec.Migrations
+{
+    [DbContext(typeof(ZaldeTecDatabaseContext))]
+    [Migration("20251203142510_Change_Key_Total_Enabled_In_Flat_Graph_Config")]
+    public partial class Change_Key_Total_Enabled_In_Flat_Graph_Config : Migration
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZaldeTec.Migrations
+{
+    partial class SetCascadeDeleteForDashboardItemConditionalFromat
+    {
+    }
+}

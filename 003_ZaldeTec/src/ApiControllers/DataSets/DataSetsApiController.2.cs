@@ -1,0 +1,475 @@
+using AutoMapper;
+using Hangfire;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Enums.DataMarts;
+using ZaldeTec.Core.Enums.Function;
+using ZaldeTec.Core.Extensions;
+using ZaldeTec.Core.JsonConverters.ViewOptions;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Core.QueryLogs;
+using ZaldeTec.Core.Responses;
+using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.UserAuth;
+using ZaldeTec.Core.Validation.Extensions;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.DTOs.DataSetDTOs;
+using ZaldeTec.DTOs.DataSetFieldDataSourceItemDTOs;
+using ZaldeTec.DTOs.DataSetFieldDTOs;
+using ZaldeTec.DTOs.ResourcesDTOs;
+using ZaldeTec.DTOs.UserDTOs;
+using ZaldeTec.Exceptions.Concrete;
+using ZaldeTec.Exceptions.Concrete.DataSet;
+using ZaldeTec.Exceptions.Concrete.Formulas;
+using ZaldeTec.Exceptions.Interfaces;
+using ZaldeTec.Formulas.External.Models.OMIT;
+using ZaldeTec.Formulas.External.Models.RLS;
+using ZaldeTec.Formulas.External.Parser.Components;
+using ZaldeTec.Formulas.GardeBex.Exceptions;
+using ZaldeTec.FormulaSAL.Resolver;
+using ZaldeTec.Infrastructure.Extensions;
+using ZaldeTec.Packager.Models;
+using ZaldeTec.QueryHandlerService;
+using ZaldeTec.ResourcesAuth;
+using ZaldeTec.Services.Interfaces;
+using ZaldeTec.Swagger.Attributes.Accesses;
+using ZaldeTec.Swagger.Attributes.ApiType;
+using ZaldeTec.UserAuth;
+using ZaldeTec.Validation;
+using ZaldeTec.ViewModels.DataMart.Entities;
+using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.SerializationTypes.Widgets;
+using ZaldeTec.ViewModels.Widgets;
+using System.Threading;
+using ZaldeTec.ViewModels.Auth;
+using ZaldeTec.SerializationTypes;
+using ZaldeTec.SerializationTypes.Enums;
+using ZaldeTec.Infrastructure.DTOs;
+using System.Text.Json.Serialization;
+using System.Text.Json;
+using ZaldeTec.Database.Models.Graph;
+using ZaldeTec.Database.Models;
+using ZaldeTec.SerializationTypes.GraphResults;
+using static ZaldeTec.Core.Templates;
+using ClickHouse.Client;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Infrastructure.Helpers;
+using Microsoft.Extensions.Logging;
+using ZaldeTec.Exceptions.Base;
+using ZaldeTec.Audit.TraceAndLogs.Services;
+using ZaldeTec.Audit.TraceAndLogs;
+using ZaldeTec.Services.RepositoryService;
+using ZaldeTec.ViewModels.Search;
+using ZaldeTec.Core.SerializationTypes;
+using System.Security.Claims;
+using ZaldeTec.Core.SerializationTypes.DataConfigs;
+using ZaldeTec.ViewModels.Dashboard;
+using System.Linq.Expressions;
+using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.Middlewares;
+using ZaldeTec.Swagger.Attributes.DataSetHeaders;
+using ZaldeTec.ViewModels.DataSet.Details;
+using ZaldeTec.DTOs.DynamicFilterItemListParameterValuesDTOs;
+using ZaldeTec.Core;
+using ZaldeTec.Core.QueryBuilder.QueryHandle;
+using ZaldeTec.DTOs.ClusterModelValues;
+using ZaldeTec.Core.QueryBuilder.Models;
+using ZaldeTec.Core.DTOs.DataSetFields;
+using ZaldeTec.QueryHandlerService.Helpers;
+
+namespace ZaldeTec.ApiControllers.DataSets;
+
+public sealed partial class DataSetsApiController : DataSetsApiControllerBase
+{
+    /// <summary>
+    /// Returns data for one dashboard widget. The steps run in a fixed order: mapping, app and
+    /// dashboard access, the licence, validation, restrictions, data set access, the calendar
+    /// refresh, then the query. Each check returns its error response and stops the request.
+    /// </summary>
+    [HttpPost("dashboard-item-data-load")]
+    [TicketUser]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
+    [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(BaseGraphResult), StatusCodes.Status200OK)]
+    [TraceEventsCollecting]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
+    [ApiTypeDescription(ApiAccessType.Private)]
+    public async Task<IActionResult> GetDataConfigsQueryResultAsync([FromBody] DashboardItemInputViewModelTyped dashboardItemTyped, int authStep, CancellationToken cToken)
+    {
+        DashboardItemInputViewModelOld dashboardItem;
+
+        using (ned.DeriveTraceEventsLogScope("Data mapping"))
+        {
+            // Маппинг типизированных конфигов на старые
+            dashboardItem = Mapper.Map<DashboardItemInputViewModelOld>(dashboardItemTyped);
+            // FlatDataConfigs is replaced by the cleaned version built from the typed config and
+            // its additional parts. A missing TypedDataConfigAdditional passes nulls for all of
+            // them.
+            dashboardItem.FlatDataConfigs = Mapper.Map<Dictionary<string, DataConfigItem>>(DashboardItemRepositoryService.ClearFlatDataConfig(dashboardItemTyped.FlatDataConfigs, dashboardItemTyped.TypedDataConfig,
+                                                                                                                   dashboardItemTyped.TypedDataConfigAdditional?.ConditionalFormatViewModels,
+                                                                                                                   dashboardItemTyped.TypedDataConfigAdditional?.ConditionalDisplayViewModel,
+                                                                                                                   dashboardItemTyped.TypedDataConfigAdditional?.ReferenceLineViewModels,
+                                                                                                                   dashboardItemTyped.TypedDataConfigAdditional?.TypedExtraHints,
+                                                                                                                   dashboardItemTyped.TypedDataConfigAdditional?.AppliedDrill));   
+        }
+
+        // This stays empty on the ticket path and is passed as is to ApplyRestrictionsAsync.
+        string userId = string.Empty;
+
+        // ресурс дашборда, обязательный для получения флага IsAuthNeeded
+        SharedResource dashboardItemResource = null;
+
+        Dashboard dashboard;
+        IOperationResult<bool> isTicketUser;
+
+        using(var bcLog = ned.DeriveTraceEventsLogScope("Business checks"))
+        {
+            // Поиск дашборда по id
+            dashboard = await Db.Dashboards.Include(d => d.Application).AsNoTracking().FirstOrDefaultAsync(d => d.Id == dashboardItem.DashboardId, cToken);
+
+        
+            // A missing dashboard answers 404 before any access check, so an unknown id never
+            // reaches the access checks.
+            if (dashboard == null)
+                return ResponseHelper.ErrorResponse(LocalizerShared["DashboardIsNotFound"].ToString(), StatusCodes.Status404NotFound);
+
+            isTicketUser = neg.TryGetUserTicket(out var ticket);
+            if (isTicketUser.Status == StatusOperation.Fail)
+            {
+                // A failed ticket lookup is only logged and the request goes on. Result then sends
+                // it down the login path.
+                ndy.LogError(isTicketUser.Exception.Message);
+            }
+            else if (isTicketUser.Status == StatusOperation.Ok)
+            {
+                dashboardItemResource = (await User.GetSharedResource(Request, Db, LocalizerShared, cToken)).Result;
+            }
+            
+            bool appIsAccessible;
+            bool dashIsAccessible;
+            // The right operand is read only when Result is true, and the resource is loaded only
+            // on an Ok status, so this relies on a true Result coming with Ok. A failed or absent
+            // ticket takes the login path, as does a ticket whose resource demands authentication.
+            if (!isTicketUser.Result || dashboardItemResource.IsAuthNeeded)
+            {
+                string userToken = Request.Headers.GetUserToken();
+                ClaimsPrincipal claims = nee.GetUserClaimsFromToken(userToken);
+                string reportValue = claims.Claims.FirstOrDefault(claim => claim.Type == "Report")?.Value;
+
+                // bool.Parse ignores case but throws on any value other than true or false. A true
+                // Report claim resolves the user by name instead of by token.
+                if (reportValue != null && bool.Parse(reportValue))
+                {
+                    var userName = claims.Claims.FirstOrDefault(claim => claim.Type == ClaimsIdentity.DefaultNameClaimType)?.Value;
+
+                    userId = await UsersService.GetUserIdByName(userName);
+
+                    if (string.IsNullOrEmpty(userId))
+                    {
+                        return ResponseHelper.ErrorResponse(
+                            LocalizerShared["UserIsNotFound"].ToString(),
+                            StatusCodes.Status403Forbidden);
+                    }
+                }
+                else
+                    userId = await UsersService.GetCurrentUserIdAsync(userToken);
+
+                // These checks take CancellationToken.None, so they run to completion even if the
+                // client aborts.
+                appIsAccessible = await AccessCheckerFacade.WithUser(userId)
+                 .CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read, CancellationToken.None);
+
+                dashIsAccessible = await AccessCheckerFacade.WithUser(userId)
+                 .CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.Read, CancellationToken.None);
+
+
+                if (!appIsAccessible || !dashIsAccessible)
+                {
+                    return ResponseHelper.ErrorResponse(
+                        LocalizerShared["AccessDenied"].ToString(),
+                        StatusCodes.Status403Forbidden);
+                }
+            }
+            else
+            {
+                // The ticket path checks access with the ticket alone and resolves no user id.
+                appIsAccessible = await nef.CheckByTicketAsync<int>(ResourceType.Application, dashboard.ApplicationId, ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
+                dashIsAccessible = await nef.CheckByTicketAsync<int>(ResourceType.Dashboard, dashboard.Id
+                    , ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
+                if (!appIsAccessible || !dashIsAccessible)
+                {
+                    return ResponseHelper.ErrorResponse(
+                        LocalizerShared["AccessDenied"].ToString(),
+                        StatusCodes.Status403Forbidden);
+                }
+            }
+
+            // Проверка лицензий
+            IGraph graphType = GraphRecordActivator.CreateIGraphInstanceFromGraphType(dashboardItem.GraphType);
+
+            bool isSpecialGraph = graphType is ISpecialGraph;
+
+            // Only graph types implementing ISpecialGraph need the licence. All others pass
+            // without a licence check.
+            if (isSpecialGraph)
+            {
+                bool isLicensed = await ndx.IsSpecialGraphsEnabledByLicense();
+
+                if (isLicensed == false)
+                {
+                    // A schema's own licence message is preferred over the generic text. Both
+                    // answer 402.
+                    GraphTypeSchema graphTypeSchema = _graphTypeSchemas.FirstOrDefault(g => g.Type.Graph == graphType.Graph);
+
+                    if (graphTypeSchema != null)
+                        return ResponseHelper.ErrorResponse(graphTypeSchema.LicenseMessage, StatusCodes.Status402PaymentRequired);
+
+                    return ResponseHelper.ErrorResponse("Отсутствует лицензия на данный тип визуализации", StatusCodes.Status402PaymentRequired);
+                }
+            }
+        }
+
+
+        // This must run before neh.DataSetFields and neh.DataSource are read below, because both
+        // come from the application loaded here.
+        await neh.InitializeAsync(dashboard.ApplicationId, cToken);
+
+        List<string> warnings = new();
+
+        using (var bcLog = ned.DeriveTraceEventsLogScope("Validating and preparing input data"))
+        {
+            try
+            {
+                warnings.AddRange(await ValidateAndPrepareInputDataAsync(dashboardItem, dashboard));
+            }
+            catch (Exception ex)
+            {
+                // Validation exceptions are mapped here, so the query stage handler never sees
+                // them.
+                return HandleValidateAndPrepareInputDataException(ex);
+            }
+        }
+
+        List<DataSetFieldDTO> fields;
+        
+        using (ned.DeriveTraceEventsLogScope("Extract fields from configs"))
+        {
+            // Field ids are collected from the conditional config and the additional config as
+            // well as the main configs. This way restrictions and access checks cover every field
+            // the widget reads.
+            var fieldIds = dashboardItem.DataConfigs.
+                GetAllFieldIds(dashboardItem.DataConfigAdditional.ConditionalDataConfigItem, dashboardItem.DataConfigAdditional);
+                
+            fields = neh.DataSetFields
+                .Where(w => fieldIds.Contains(w.Id)).ToList();
+        }
+        
+        using (var bcLog = ned.DeriveTraceEventsLogScope("Checking RLS/OMIT restrictions"))
+        {
+            // Row and field restrictions are applied before the data set access check. Any other
+            // status than the three handled falls through without adding warnings.
+            var insertResult = await ApplyRestrictionsAsync(fields, dashboardItem, dashboard.Application, userId, cToken);
+            switch (insertResult.Status)
+            {
+                case StatusOperation.Fail:
+                {
+                    // A failure to connect the fields is the caller's configuration problem, so it
+                    // gets 422. Every other failure gets 500.
+                    int errorCode = insertResult.Exception is SpecifiedFieldsCouldNotBeConnected ? 
+                        StatusCodes.Status422UnprocessableEntity : StatusCodes.Status500InternalServerError;
+                    return ResponseHelper.ErrorResponse(insertResult.Message, errorCode);
+                }
+                case StatusOperation.NoPermission:
+                    return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
+                case StatusOperation.Ok:
+                    warnings.AddRange(insertResult.Result);
+                    break;
+            }
+        }
+        using (var bcLog = ned.DeriveTraceEventsLogScope("Checking access to data sets"))
+        {
+            // This repeats the branch condition used for the app and dashboard checks. Ticket
+            // callers who need no authentication skip the data set check, since userId stays empty
+            // for them and CheckAccessToDataSetsAsync would answer 404.
+            if (!isTicketUser.Result || dashboardItemResource.IsAuthNeeded)
+            {
+                IActionResult datasetCheckResult = await CheckAccessToDataSetsAsync(userId, fields, cToken);
+                if (datasetCheckResult != null)
+                    return datasetCheckResult;
+            }
+        }
+
+        using (ned.DeriveTraceEventsLogScope("Prepare Dashboard Item Result"))
+        {
+            try
+            {
+                // Calendars of the hybrid data sets used by the widget are refreshed before the
+                // query is built, so the query reads current calendar rows.
+                List<int> dataSetIdWithCalDate = fields.Where(f => f.EtlTableType == EtlTableType.Hybrid)
+                   .Select(f => f.DataSetId).Distinct().ToList();
+
+                using (ned.DeriveTraceEventsLogScope("Refresh calendars"))
+                {
+                    await nek.RefreshCalendarsAsync(dataSetIdWithCalDate, false, false, cToken);
+                }
+
+                BaseGraphResult dashboardItemResult = await QueryDataService.PrepareDashboardItemResultAsync(
+                    dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboardItem.ViewOptions, dashboard.ApplicationId,
+                    neh.DataSource, dashboardItem.GraphType, dashboardItem.FlatDataConfigs, false, cToken);
+
+                // Warnings are assigned only when there are some. Otherwise the property keeps
+                // whatever the query service set.
+                if (warnings.Any())
+                {
+                    dashboardItemResult.Warnings = warnings;
+                }
+
+                return Ok(dashboardItemResult);
+            }
+            catch (Exception ex)
+            {
+                return HandleGetDataResultException(ex);
+            }
+        }
+    }
+    /// <summary>
+    /// Turns query-stage exceptions into responses. Every case except the default stores the
+    /// exception on ned, so the trace log records it.
+    /// </summary>
+    private IActionResult HandleGetDataResultException(Exception exception)
+    {
+        switch (exception)
+        {
+            // Обработка случая, когда сервис внешнего источника вернул 401 или 403 код ответа.
+            // В этом случае бэк получает тикет для исходного пользователя и перенаправляет запрос
+            // обратно на себя.
+            case TokenMissingException tex when tex.Action is ActionReceiveToken.Redirect:
+                ndy.LogTrace($"Redirect to get TGS for external service.");
+
+                // RedirectPreserveMethod keeps the POST method, so the client resends the same
+                // body. The token endpoint then calls back to this action, using memoryKey to find
+                // the stored request.
+                return RedirectPreserveMethod("/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dashboard-item-data-load&memoryKey=" + tex.MemoryKey);
+
+            case FormulaMeasureException e:
+                ned.Exception = e;
+                ndy.LogError(e, "FormulaMeasureException");
+                return ResponseHelper.ErrorResponse(
+                    message: LocalizerShared["FormulaMeasureException", e.Formula, e.Measure].ToString(),
+                    statusCode: StatusCodes.Status400BadRequest,
+                    query: null);
+            case UnsupportedNestingGardeBexException e:
+                ned.Exception = e;
+                ndy.LogError(e, "UnsupportedNestingGardeBexException");
+                return ResponseHelper.ErrorResponse(
+                    message: LocalizerShared["UnsupportedNestingGardeBexException", Enum.GetName(e.ParentFunctionType),
+                            e.ChildrenFunctionType.Select(Enum.GetName).Aggregate((a, b) => $"{a}, {b}")].ToString(),
+                    statusCode: StatusCodes.Status400BadRequest,
+                    query: null);
+            case QueryHandleException e:
+                ned.Exception = e;
+                ndy.LogError(e, "QueryHandlerError");
+                return ResponseHelper.ErrorResponse(
+                    message: Localizer["QueryHandlerError", $"Request ID: {nec.Value}"].ToString(),
+                    statusCode: StatusCodes.Status400BadRequest,
+                    query: e.Query);
+            case QueryConstructionException e:
+                ned.Exception = e;
+                ndy.LogError(e, "QueryConstructionError");
+                return ResponseHelper.ErrorResponse(
+                    message: Localizer["QueryConstructionError", e.Message].ToString(),
+                    statusCode: StatusCodes.Status400BadRequest,
+                    query: null);
+            case FieldDoesntExistException e:
+                ned.Exception = e;
+                ndy.LogError(e, "FieldDoesntExistError");
+
+                return BadRequest(new ErrorResponse(
+                    Localizer["FieldDoesntExistException", e.Formula, e.FieldAlias].ToString()));
+            case SpecifiedFieldsCouldNotBeConnected e:
+                ned.Exception = e;
+                ndy.LogError(e, "SpecifiedFieldsCouldNotBeConnected");
+                return ResponseHelper.ErrorResponse(LocalizerShared["SpecifiedFieldsCouldNotBeConnected"].ToString(),
+                    StatusCodes.Status422UnprocessableEntity);
+            case FormulaNotFoundDatasetException e:
+                ned.Exception = e;
+                ndy.LogError(e, "FormulaNotFoundDatasetException");
+                return ResponseHelper.ErrorResponse(
+                    LocalizerShared["DashboardItemDatasetNotInModel", e.EntitySource].ToString(),
+                    StatusCodes.Status422UnprocessableEntity);
+            case ClickHouseServerException e:
+                ned.Exception = e;
+                ndy.LogError(e, "ClickHouseServerException");
+
+                // Error code 241 passes the server's own message through as 502. Any other code
+                // gets a generic message with the request ID, and the query is attached to the
+                // 500.
+                return e.ErrorCode switch
+                {
+                    241 =>
+                        ResponseHelper.ErrorResponse(
+                            message: e.Message,
+                            statusCode: StatusCodes.Status502BadGateway,
+                            query: null),
+                    _ =>
+                        ResponseHelper.ErrorResponse(
+                            message: Localizer["QueryHandlerError", $"Request ID: {nec.Value}"].ToString(),
+                            statusCode: StatusCodes.Status500InternalServerError,
+                            query: e.Query)
+                };
+            case HttpRequestException e:
+                ned.Exception = e;
+                ndy.LogError(e, "HttpRequestException");
+
+                return ResponseHelper.ErrorResponse(
+                    message: e.Message,
+                    statusCode: StatusCodes.Status500InternalServerError,
+                    query: null);
+            case DataSetIsNotLoadedException e:
+                ned.Exception = e;
+                ndy.LogError(e, "DataSetIsNotLoadedException");
+                return ResponseHelper.ErrorResponse(
+                    message: e.Message,
+                    statusCode: StatusCodes.Status500InternalServerError,
+                    query: null);
+            default:
+                // Unmatched exceptions answer 400 with their raw message and are not stored on
+                // ned.
+                ndy.LogError(exception, "Необработанное исключение при выполнении dashboard-item-data-load");
+                return ResponseHelper.ErrorResponse(message: exception.Message, statusCode: StatusCodes.Status400BadRequest);
+        }
+    }
+
+    /// <summary>
+    /// Returns null when access is granted and an error response otherwise. An empty userId answers
+    /// 404, and no data sets to check counts as granted.
+    /// </summary>
+    private async Task<IActionResult> CheckAccessToDataSetsAsync(string userId, List<DataSetFieldDTO> fields, CancellationToken cToken = default)
+    {
+        if (string.IsNullOrEmpty(userId))
+            return ResponseHelper.ErrorResponse(LocalizerShared["UserIsNotFound"].ToString(), StatusCodes.Status404NotFound);
+
+        // Hybrid data sets are left out of the access check. They are the same data sets whose
+        // calendars are refreshed before the query runs.
+        List<int> dataSetIds = fields.Where(f => f.EtlTableType != EtlTableType.Hybrid).Select(f => f.DataSetId).Distinct().ToList();
+
+        if (dataSetIds.Count > 0)
+        {            
+            // Recursion is decided for the whole list by IsDirect on the first matching data set,
+            // and only when the setting enables it.
+            bool calcRecursive = _accessSettings.CheckRecursiveDatasetAccess && (await Db.DataSets.FirstAsync(set => dataSetIds.Contains(set.Id), cToken)).IsDirect;
+            ResourceAccessibilityCheckResult result = await DataSetsService.CheckDataSetAccessibilityAsync(dataSetIds,
+                AllowOperationType.Read, userId, calcRecursive, cToken);
+
+            if (!result.Accessible)
+                return ResponseHelper.ErrorResponse(result.Message, StatusCodes.Status403Forbidden);
+        }
+
+        return null;
+    }
+}

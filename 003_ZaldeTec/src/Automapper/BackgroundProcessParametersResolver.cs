@@ -1,0 +1,89 @@
+using AutoMapper;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
+using ZaldeTec.Database.Models.BackgroundProcesses;
+using ZaldeTec.Database.Models.Enums.BackgroundProcess;
+using ZaldeTec.DTOs.BackgroundProcessDTOs;
+using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs;
+using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
+using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
+using System;
+using System.Linq;
+
+namespace ZaldeTec.Automapper
+{
+    /// <summary>
+    /// Maps the web form back to the stored parameters.
+    /// </summary>
+    public class BackgroundProcessParametersResolver : IValueResolver<BackgroundProcessDto<IBackgroundProcessParametersDto>, BackgroundProcess, BackgroundProcessParameters>
+    {
+        public BackgroundProcessParameters Resolve(BackgroundProcessDto<IBackgroundProcessParametersDto> dto, BackgroundProcess backgroundProcess, BackgroundProcessParameters destMember, ResolutionContext context)
+        {
+            // Switches on the destination entity's Type, not on the DTO, so Type must already be
+            // set on backgroundProcess when this runs.
+            switch (backgroundProcess.Type)
+            {
+                case BackgroundProcessType.ExportReport:
+                    // The DTO's Parameters must be of the class matching Type; otherwise the cast
+                    // yields null and the next line throws NullReferenceException.
+                    var backgroundProcessParametersDtoForExportPdfApplication = dto.Parameters as ExportPdfApplicationBackgroundProcessParametersDto;
+                    // A fresh parameters object is always built and destMember is ignored, so
+                    // existing stored parameters are replaced, not merged, and every other section
+                    // stays at its default.
+                    return new()
+                    {
+                        Application = new()
+                        {
+                            Id = backgroundProcessParametersDtoForExportPdfApplication.ApplicationId,
+                            Name = backgroundProcessParametersDtoForExportPdfApplication.ApplicationName
+                        }
+                    };
+
+                case BackgroundProcessType.ExportDashboard:
+                    var backgroundProcessParametersDtoForExportPdfDasboard = dto.Parameters as ExportPdfDashboardBackgroundProcessParametersDto;
+                    return new()
+                    {
+                        Dashboard = new()
+                        {
+                            Id = backgroundProcessParametersDtoForExportPdfDasboard.DashboardId,
+                            Name = backgroundProcessParametersDtoForExportPdfDasboard.DashboardName
+                        }
+                    };
+
+                case BackgroundProcessType.ExportDashboardItem:
+                    var backgroundProcessParametersDtoForExportPdfDashboardItem = dto.Parameters as ExportPdfDashboardItemBackgroundProcessParametersDto;
+                    return new()
+                    {
+                        DashboardItem = new()
+                        {
+                            Id = backgroundProcessParametersDtoForExportPdfDashboardItem.DashboardItemId,
+                            Name = backgroundProcessParametersDtoForExportPdfDashboardItem.DashboardItemName
+                        }
+                    };
+
+                case BackgroundProcessType.ExportData:
+                    var backgroundProcessParametersDtoForExportDataApplications = dto.Parameters as ExportDataApplicationsBackgroundProcessParametersDto;
+                    // ToList copies the projection, so the stored list does not depend on the
+                    // DTO's collection after mapping.
+                    return new()
+                    {
+                        Applications = new()
+                        {
+                            ApplicationParameters = backgroundProcessParametersDtoForExportDataApplications.Applications
+                                .Select(x =>
+                                    new ApplicationParameter()
+                                    {
+                                        Id = x.ApplicationId,
+                                        Name = x.ApplicationName
+                                    }
+                                )
+                                .ToList()
+                        }
+                    };
+
+                // Unsupported job kinds are rejected by throwing.
+                default:
+                    throw new NotImplementedException();
+            }
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using AutoMapper;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ZaldeTec.ViewModels.Application.AppExportModels;
+
+namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional.Filters
+{
+    public class ApplicationFilterProfile : Profile
+    {
+        public ApplicationFilterProfile()
+        {
+            CreateMap<ApplicationFilter, ApplicationFilterExportView>();
+            // Import ignores Id, so the filter does not take the exporting database's key.
+            CreateMap<ApplicationFilterExportView, ApplicationFilter>()
+                .ForMember(dest => dest.Id, opt => opt.Ignore());
+        }
+    }
+}

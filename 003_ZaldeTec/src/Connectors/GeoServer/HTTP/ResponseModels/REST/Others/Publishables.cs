@@ -1,0 +1,13 @@
+using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.JsonConverters;
+using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Links;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Others;
+
+public class Publishables
+{
+    [JsonPropertyName("published")]
+    [JsonConverter(typeof(PublicationsPropertyJsonConverter))]
+    public List<TypedLink> Publications { get; set; }
+}

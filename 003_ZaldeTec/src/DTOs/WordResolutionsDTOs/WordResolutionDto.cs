@@ -1,0 +1,7 @@
+namespace ZaldeTec.DTOs.WordResolutionsDTOs
+{
+    /// <summary>
+    /// Record equality compares Suggestions by array reference, not by its elements.
+    /// </summary>
+    public record WordResolutionDto(bool IsTaken, string[] Suggestions);
+}

@@ -1,0 +1,115 @@
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Infrastructure.Extensions;
+using System.Globalization;
+
+namespace ZaldeTec.DataHandlers.ExpressionBuilder;
+
+/// <summary>
+/// Being a record, two Expr values are equal when their text is equal. ToString returns the raw
+/// text so interpolation embeds it directly.
+/// </summary>
+public sealed record Expr(string Expression)
+{
+    public override string ToString() => Expression;
+
+    /// <summary>
+    /// A null Expr converts to a null string.
+    /// </summary>
+    public static implicit operator string?(Expr? expr) => expr?.ToString();
+}
+
+public static class FilterTypeExtension
+{
+    /// <summary>
+    /// The backslash must be replaced before '%' and '_'. Otherwise the escapes added for them
+    /// would be doubled, turning "\%" into "\\%".
+    /// </summary>
+    private static readonly Dictionary<string, string> _specialSymbols = new()
+    {
+        { "\\", "\\\\" },
+        { "%", "\\%" },
+        { "_", "\\_" },
+    };
+
+    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.FullMatch or FilterType.FullMatchNot or FilterType.StartFrom or FilterType.StartFromNot or FilterType.EndAt or FilterType.EndAtNot;
+
+    public static bool IsCompareFilter(this FilterType filter) => filter is FilterType.Greater or FilterType.GreaterOrEqual or FilterType.Less or FilterType.LessOrEqual or FilterType.Between;
+
+    private static string ReplaceSpecialSymbolsForPatternFilter(string filterPattern) => _specialSymbols.Aggregate(filterPattern, (s, kvp) => s.Replace(kvp.Key, kvp.Value));
+
+    /// <summary>
+    /// Only pattern filters are handled. Any other type throws SwitchExpressionException, so
+    /// callers should check IsPatternFilter first. StartFrom "a_b" gives "a\_b%".
+    /// </summary>
+    public static string BuildSqlLikePattern(this FilterType filterType, string value)
+    {
+        value = ReplaceSpecialSymbolsForPatternFilter(value);
+        return filterType switch
+        {
+            FilterType.FullMatch or FilterType.FullMatchNot => "%" + value + "%",
+            FilterType.StartFrom or FilterType.StartFromNot => value + "%",
+            FilterType.EndAt or FilterType.EndAtNot => "%" + value,
+        };
+    }
+
+    /// <summary>
+    /// A Boolean accepts an integer, where any non-zero value is true, or else the text true/false.
+    /// Int and Double both parse as double with ',' read as the decimal point. Date values have
+    /// single quotes stripped before parsing.
+    /// </summary>
+    public static Expr Literal(this IBasicDataTypesExpressionBuilder provider, DataSetFieldDataType fieldType, string value)
+    {
+        try
+        {
+            return fieldType switch
+            {
+                DataSetFieldDataType.Boolean => provider.Boolean(int.TryParse(value, out int intValue) ? intValue != 0 : bool.Parse(value)),
+                DataSetFieldDataType.Int => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
+                DataSetFieldDataType.Double => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
+                DataSetFieldDataType.Time => provider.Time(DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, out var timeValue) ? TimeOnly.FromDateTime(timeValue.DateTime) : TimeOnly.Parse(value)),
+                DataSetFieldDataType.DateTime => provider.DateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}")),
+                DataSetFieldDataType.Date => provider.Date(DateOnly.FromDateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}"))),
+                DataSetFieldDataType.String => provider.String(value),
+                _ => throw new NotSupportedException($"Can't create literal for type '{fieldType}'")
+            };
+        }
+        catch (Exception e)
+        {
+            // Any failure, including an unsupported type, is reported as an ArgumentException.
+            throw new ArgumentException($"Value '{value}' must be valid {fieldType}", e.InnerException);
+        }
+    }
+
+    /// <summary>
+    /// Reports whether the filter takes the given number of arguments. Unlisted filter types throw
+    /// SwitchExpressionException.
+    /// </summary>
+    public static bool ArgumentsCount(this FilterType filter, FilterArguments condition)
+    {
+        var actual = filter switch
+        {
+            FilterType.FullMatch => FilterArguments.One,
+            FilterType.FullMatchNot => FilterArguments.One,
+            FilterType.StartFrom => FilterArguments.One,
+            FilterType.StartFromNot => FilterArguments.One,
+            FilterType.EndAt => FilterArguments.One,
+            FilterType.EndAtNot => FilterArguments.One,
+            FilterType.Item => FilterArguments.Many,
+            FilterType.ItemNot => FilterArguments.Many,
+            FilterType.IsNull => FilterArguments.Zero,
+            FilterType.IsNotNull => FilterArguments.Zero,
+            FilterType.Equal => FilterArguments.One,
+            FilterType.NotEqual => FilterArguments.One,
+            FilterType.Greater => FilterArguments.One,
+            FilterType.Less => FilterArguments.One,
+            FilterType.GreaterOrEqual => FilterArguments.One,
+            FilterType.LessOrEqual => FilterArguments.One,
+            FilterType.Between => FilterArguments.Two,
+            FilterType.True => FilterArguments.Zero,
+            FilterType.False => FilterArguments.Zero,
+            FilterType.Feasible => FilterArguments.Zero,
+        };
+
+        return actual == condition;
+    }
+}

@@ -1,0 +1,16 @@
+using ZaldeTec.Core.Enums;
+using System.Data;
+using System.Linq;
+namespace ZaldeTec.DataHandlers.QueryParameters.Mappers {
+    public abstract class QueryParameterMapper<TSqlParameter> {
+        public abstract TSqlParameter CreateMap(QueryParameter queryParameter);
+
+        protected static object GetDefaultMappedParameterValue(QueryParameter queryParameter) => queryParameter.DataType switch {
+            DataSetFieldDataType.Int => Convert.ToInt64(queryParameter.Value),
+            DataSetFieldDataType.Double => Convert.ToDouble(queryParameter.Value),
+            _ => queryParameter.Value
+        };
+
+        public TSqlParameter[] CreateMap(params QueryParameter[] queryParameters) => queryParameters.Select(CreateMap).ToArray();
+    }
+}

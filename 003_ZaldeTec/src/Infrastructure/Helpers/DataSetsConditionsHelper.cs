@@ -1,0 +1,49 @@
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using ZaldeTec.Constants;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.DataHandlers;
+using ZaldeTec.DataHandlers.Implementation;
+using ZaldeTec.Database.Entities;
+using Microsoft.Extensions.Configuration;
+using ZaldeTec.Core.Infrastructure.Extensions;
+using ZaldeTec.Services.Interfaces;
+
+namespace ZaldeTec.Infrastructure.Helpers;
+
+public static class DataSetsConditionsHelper
+{
+    /// <summary>
+    /// Kept as an expression so EF Core can translate it, with Contains becoming an SQL IN over the
+    /// given ids. Shared datasets never qualify.
+    /// </summary>
+    public static Expression<Func<DataSet, bool>> IsDatasetForReplaced(IEnumerable<int> existingDataSetsInModel)
+    {
+        return dataSet => !existingDataSetsInModel.Contains(dataSet.Id) && dataSet.Type != DataSetType.Shared;
+    }
+
+    /// <summary>
+    /// Net effect: any non-direct dataset, or any direct dataset whose source category is System,
+    /// whatever its access type.
+    /// </summary>
+    public static readonly Expression<Func<DataSet, bool>> IsDataSetFromDwhExpression =
+         dataSet => !dataSet.IsDirect ||
+                        (dataSet.DataSource.Category == DataSourceCategory.System && dataSet.DataSource.AccessDataType == DataSourceAccessDataType.ReadOnly) ||
+                        (dataSet.IsDirect && dataSet.DataSource.Category == DataSourceCategory.System);
+
+    /// <summary>
+    /// Narrower than the DWH check, because a direct System source counts only when it is
+    /// read-only.
+    /// </summary>
+    public static readonly Expression<Func<DataSet, bool>> IsDsValidForCreationShadowRelationshipExpression =
+         dataSet => !dataSet.IsDirect ||
+                            (dataSet.DataSource.Category == DataSourceCategory.System && dataSet.DataSource.AccessDataType == DataSourceAccessDataType.ReadOnly);
+
+    /// <summary>
+    /// Compiled once for in-memory use. DataSource must be loaded for direct datasets, since it is
+    /// read only when IsDirect is true.
+    /// </summary>
+    public static readonly Func<DataSet, bool> IsDsValidForCreationShadowRelationshipFunc = IsDsValidForCreationShadowRelationshipExpression.Compile();
+}

@@ -1,0 +1,19 @@
+using ZaldeTec.Core.Enums;
+
+namespace ZaldeTec.Infrastructure.Helpers.DirectModeValidation;
+
+public static class DirectModeValidationConstants
+{
+    /// <summary>
+    /// Source types listed here cannot be used in direct mode; any type not listed is allowed.
+    /// </summary>
+    private static readonly DataSourceType[] NonDirectDataSourceTypes =
+        [DataSourceType.SQLSite,
+         DataSourceType.CSV,
+         DataSourceType.Excel,
+         DataSourceType.Json,
+         DataSourceType.LimeSurvey];
+
+    public static bool IsDirectModeForbidden(DataSourceType dataSourceType) =>
+        NonDirectDataSourceTypes.Contains(dataSourceType);
+}

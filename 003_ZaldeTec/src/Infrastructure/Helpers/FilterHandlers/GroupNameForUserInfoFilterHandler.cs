@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using Microsoft.IdentityModel.Tokens;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using ZaldeTec.Core.Query.Filters;
+using ZaldeTec.Core.Query.Interfaces;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
+
+namespace ZaldeTec.Infrastructure.Helpers.FilterHandlers;
+
+public sealed class GroupNameForUserInfoFilterHandler : ResourceFilterHandlerBase<UserInfo>, ISecurityFilterHandler<UserInfo>
+{
+    public bool CanHandle(SecurityFilter filter) => filter.Attribute == "UserGroup.Name";
+
+    protected override void Handle(EntityFilterContext<UserInfo> filterContext,
+        SecurityFilter filter)
+    {
+        filterContext.Add(GetCollectionFilterForGroupNames(filter), e => e.User.UserGroups.Select(ugr => ugr.Name));
+    }
+
+    /// <summary>
+    /// Maps a group-name condition onto a filter over all names of the user's groups. Any filter
+    /// type not listed throws NotSupportedException instead of leaving the list unfiltered.
+    /// </summary>
+    private static CollectionFilterString GetCollectionFilterForGroupNames(SecurityFilter securityFilter)
+    {
+        // Null and empty entries are dropped first, so a list of only blanks acts like no values.
+        // A null list becomes an empty array.
+        var filterValues = securityFilter.Values?.Where(e => !e.IsNullOrEmpty()).ToArray() ?? Array.Empty<string>();
+        // Single-value operators use only the first non-empty entry and ignore the rest. Example:
+        // values ["", "Sales", "HR"] give "Sales". The list operators get ["Sales", "HR"].
+        var filterValue = filterValues.Length == 0 ? null : filterValues[0];
+
+        return securityFilter.FilterType switch
+        {
+            FilterType.Contains => new CollectionFilterString { ContainsAnyLikeSubstring = filterValue },
+            FilterType.NotContains => new CollectionFilterString { NotContainsAnyLikeSubstring = filterValue },
+            FilterType.StartsWith => new CollectionFilterString { StartsWith = filterValue },
+            FilterType.NotStartsWith => new CollectionFilterString { NotStartsWith = filterValue },
+            FilterType.EndsWith => new CollectionFilterString { EndsWith = filterValue },
+            FilterType.NotEndsWith => new CollectionFilterString { NotEndsWith = filterValue },
+            FilterType.ContainsIn => new CollectionFilterString { ContainsAny = filterValues },
+            FilterType.NotContainsIn => new CollectionFilterString { NotContainsAny = filterValues },
+            FilterType.IsEmpty => new CollectionFilterString { IsNullOrEmpty = true },
+            FilterType.IsNotEmpty => new CollectionFilterString { IsNullOrEmpty = false },
+            FilterType.Equal => new CollectionFilterString { Equal = filterValues },
+            FilterType.NotEqual => new CollectionFilterString { NotEqual = filterValues },
+            _ => throw new NotSupportedException(
+                $"Фильтр типа '{securityFilter.FilterType}' не поддерживается для UserGroupName.")
+        };
+    }
+}

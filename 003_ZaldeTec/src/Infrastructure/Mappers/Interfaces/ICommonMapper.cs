@@ -1,0 +1,34 @@
+using ZaldeTec.Models;
+using ZaldeTec.Models.Reports.Mail;
+using ZaldeTec.Repositories.RepositoryModel;
+using ZaldeTec.ViewModels.Dashboard;
+using ZaldeTec.ViewModels.EmailReport;
+using ZaldeTec.ViewModels.SharedResource;
+
+
+namespace ZaldeTec.Infrastructure.Mappers.Interfaces;
+
+/// <summary>
+/// Интерфейс общего маппинга
+/// </summary>
+public interface ICommonMapper
+{
+    Task<Dashboard> MapToDashboardAsync(CreateOrChangeDashboardViewModel source, CancellationToken cToken = default);
+    Task<DashboardViewModel> MapToDashboardViewModelAsync(DashboardRepositoryModel source, CancellationToken cToken = default);
+    /// <summary>
+    /// Written as Models.SharedResource because the imported ZaldeTec.ViewModels.SharedResource
+    /// namespace would make the bare name ambiguous.
+    /// </summary>
+    Task<Models.SharedResource> MapToSharedResourceAsync(ModifySharedResourceRequestViewModel source, CancellationToken cToken = default);
+    /// <summary>
+    /// Maps onto the passed destination instead of creating a new object, and returns it.
+    /// </summary>
+    Task<Models.SharedResource> MapAsync(ModifySharedResourceRequestViewModel source, Models.SharedResource destination, CancellationToken cToken = default);
+    Task<SharedResourceViewModel> MapToSharedResourceViewModelAsync(Models.SharedResource source, CancellationToken cToken = default);
+    Task<EmailReport> MapToEmailReportAsync(EmailReportRequest source, CancellationToken cToken = default);
+    Task<EmailReportResponse> MapToEmailReportResponseAsync(EmailReport source, CancellationToken cToken = default);
+    /// <summary>
+    /// Maps the whole collection in one call and returns an array.
+    /// </summary>
+    Task<EmailReportResponse[]> MapToEmailReportResponseArrayAsync(IReadOnlyCollection<EmailReport> reports, CancellationToken cToken = default);
+}

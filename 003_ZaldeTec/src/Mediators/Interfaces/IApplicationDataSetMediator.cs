@@ -1,0 +1,13 @@
+using ZaldeTec.Models;
+using ZaldeTec.Core.Enums;
+using System.Threading.Tasks;
+
+namespace ZaldeTec.Mediators.Interfaces;
+
+public interface IApplicationDataSetMediator
+{
+    /// <summary>
+    /// Reports a change to an application data set. It takes no cancellation token.
+    /// </summary>
+    Task Notify(ApplicationDataSet applicationDataSet, ChangeType changeType);
+}

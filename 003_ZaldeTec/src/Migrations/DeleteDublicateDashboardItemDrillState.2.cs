@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace ZaldeTec.Migrations
+{
+    /// <inheritdoc />
+    public partial class DeleteDublicateDashboardItemDrillState : Migration
+    {
+
+    }
+}

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+#pragma warning disable CA1814 // Prefer jagged arrays over multidimensional
+
+namespace ZaldeTec.Migrations
+{
+    /// <inheritdoc />
+    public partial class Fix_flat_key_ExtraHints : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace ZaldeTec.Migrations
+{
+    /// <inheritdoc />
+    public partial class UpdateConditionalSequences : Migration
+    {
+    }
+}

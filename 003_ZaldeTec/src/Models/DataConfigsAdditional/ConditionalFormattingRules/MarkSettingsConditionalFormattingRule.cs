@@ -1,0 +1,24 @@
+using ZaldeTec.Core.Interfaces.Common;
+using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules.Abstract;
+using ZaldeTec.ViewModels.Application;
+namespace ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
+
+/// <summary>
+/// A formatting rule inside a mark settings conditional format. It adds only the link to its parent
+/// format.
+/// </summary>
+public sealed class MarkSettingsConditionalFormattingRule : ConditionalFormattingRule, IExportable<MarkSettingsConditionalFormattingRuleExportView>
+{
+	public int MarkSettingsConditionalFormatId { get; set; }
+	public MarkSettingsConditionalFormat MarkSettingsConditionalFormat { get; set; }
+	
+	/// <summary>
+	/// Uses the AutoMapper profile only. The parent format id is carried as far as the profile maps
+	/// it.
+	/// </summary>
+	public MarkSettingsConditionalFormattingRuleExportView Export(AutoMapper.IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+	{
+		return mapper.Map<MarkSettingsConditionalFormattingRuleExportView>(this);
+	}
+}

@@ -1,0 +1,20 @@
+using System.Text.Json.Serialization;
+
+namespace ZaldeTec.Models.Enums;
+
+/// <summary>
+/// Тип данных, к которым открыт доступ. Данные - могут быть как таблицы, так и ресурсы, которые в
+/// последующем будут создавать графы.
+/// </summary>
+public enum AccessDataType
+{
+    /// <summary>
+    /// Чтение.
+    /// </summary>
+    Read = 1,
+
+    /// <summary>
+    /// Чтение и запись.
+    /// </summary>
+    ReadAndWrite = 2
+}

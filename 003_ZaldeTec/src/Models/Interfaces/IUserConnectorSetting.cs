@@ -1,0 +1,12 @@
+using ZaldeTec.Models.IdentityModel;
+
+namespace ZaldeTec.Models.Interfaces;
+
+/// <summary>
+/// Settings tied to one user connector, with their own Id.
+/// </summary>
+public interface IUserConnectorSetting
+{
+    int Id { get; set; }
+    UserConnector Connector { get; set; }
+}

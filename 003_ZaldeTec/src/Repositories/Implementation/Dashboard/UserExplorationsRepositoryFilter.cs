@@ -1,0 +1,42 @@
+using ZaldeTec.Core.Extensions;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Core.Query.Filters;
+using ZaldeTec.Core.Query.Interfaces;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.Analytics;
+using ZaldeTec.Database.Entities.Databases;
+using ZaldeTec.Database.Entities.ReportTabs;
+using ZaldeTec.Database.Search;
+using ZaldeTec.Database.SQL.Filter;
+using ZaldeTec.Repositories.Base;
+using ZaldeTec.Repositories.Implementation.Dashboard;
+using ZaldeTec.Repositories.Implementation.Filters.Dashboards;
+using ZaldeTec.Repositories.Interfaces.Dashboards;
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Text.Json;
+
+namespace ZaldeTec.Repositories.Implementation.Dashboard;
+
+/// <summary>
+/// Query filter that selects saved explorations by dashboard item and by owner.
+/// </summary>
+public sealed record UserExplorationsRepositoryFilter : IQueryFilter<UserExploration>
+{
+    public PropertyFilter<int> DashboardItemId { get; init; }
+
+    public PropertyFilter<string> OwnerId { get; init; }
+
+    public IEnumerable<Expression<Func<UserExploration, bool>>> GetFilters()
+    {
+        // Each binding pairs a filter property with the UserExploration member it is matched
+        // against, so the returned expressions follow the bindings added here.
+        return this.Bind<UserExploration>(bindings =>
+        {
+            bindings.Add(DashboardItemId, x => x.DashboardItemId);
+            bindings.Add(OwnerId, x => x.OwnerId);
+        });
+    }
+}

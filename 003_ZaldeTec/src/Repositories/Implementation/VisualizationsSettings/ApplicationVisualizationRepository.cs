@@ -1,0 +1,109 @@
+using ZaldeTec.Core.Extensions;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Core.Query.Filters;
+using ZaldeTec.Core.Query.Interfaces;
+using ZaldeTec.Models;
+using ZaldeTec.DatabaseContext;
+using ZaldeTec.Repositories.Interfaces.VisualizationsSettings;
+using Microsoft.EntityFrameworkCore;
+
+namespace ZaldeTec.Repositories.Implementation.VisualizationsSettings;
+
+/// <summary>
+/// Stores links between applications, users and visualizations. Failures come back as an Error
+/// result instead of being thrown.
+/// </summary>
+public sealed class ApplicationVisualizationRepository : IApplicationVisualizationRepository
+{
+    private readonly ZaldeTecDatabaseContext _db;
+
+    public ApplicationVisualizationRepository(ZaldeTecDatabaseContext db)
+    {
+        _db = db;
+    }
+
+    #region Create/Delete
+    public async Task<OperationResult<ApplicationVisualization>> CreateAsync(ApplicationVisualization entity, CancellationToken cToken = default)
+    {
+        try
+        {
+            // If SaveChangesAsync throws, the entity stays tracked as Added, so a later save on
+            // the same context will try to insert it again.
+            _db.ApplicationVisualization.Add(entity);
+            await _db.SaveChangesAsync(cToken);
+
+            return OperationResult.Success(entity);
+        }
+        catch (Exception ex)
+        {
+            return OperationResult.Error<ApplicationVisualization>(ex);
+        }
+    }
+
+    public async Task<OperationResult<ApplicationVisualization>> DeleteByEntityAsync(ApplicationVisualization entity, CancellationToken cToken = default)
+    {
+        try
+        {
+            // The row is reloaded by Id, so the argument can be detached or stale. Only its Id is
+            // used.
+            var result = await _db.ApplicationVisualization.FirstOrDefaultAsync(f => f.Id == entity.Id, cToken);
+
+            if (result == null)
+            {
+                return OperationResult.NotFound<ApplicationVisualization>();
+            }
+
+            _db.ApplicationVisualization.Remove(result);
+            await _db.SaveChangesAsync(cToken);
+
+            // The caller's instance is returned, not the row that was removed.
+            return OperationResult.Success(entity);
+        }
+        catch (Exception ex)
+        {
+            return OperationResult.Error<ApplicationVisualization>(ex);
+        }
+    }
+    #endregion
+
+    public async Task<OperationResult<List<ApplicationVisualization>>> GetAllWhereAsync(ApplicationVisualizationRepositoryFilter filter, CancellationToken cToken = default)
+    {
+        try
+        {
+            // Rows are not tracked, so changing them and saving this context writes nothing.
+            var result = await _db.ApplicationVisualization
+                .AsNoTracking()
+                .ApplyFilter(filter).ToListAsync(cToken);
+
+            // An empty match is reported as NotFound, not as Success with an empty list.
+            return result is not null && result.Count == 0 ?
+                OperationResult.NotFound<List<ApplicationVisualization>>() :
+                OperationResult.Success(result);
+        }
+        catch (Exception ex)
+        {
+            return OperationResult.Error<List<ApplicationVisualization>>(ex);
+        }
+    }
+}
+
+/// <summary>
+/// Each non-null PropertyFilter adds one condition. ApplicationId binds to the ApplicationsId
+/// column.
+/// </summary>
+public sealed record ApplicationVisualizationRepositoryFilter : IQueryFilter<ApplicationVisualization>
+{
+    public PropertyFilter<string>? UserId { get; set; } = null;
+    public PropertyFilter<int>? ApplicationId { get; set; } = null;
+    public PropertyFilter<int>? VisualizationsId { get; set; } = null;
+
+    public IEnumerable<System.Linq.Expressions.Expression<Func<ApplicationVisualization, bool>>>  GetFilters() 
+    {
+        return this.Bind(bindings =>
+        {
+            bindings.Add(UserId, x => x.UserId);
+            bindings.Add(ApplicationId, x => x.ApplicationsId);
+            bindings.Add(VisualizationsId, x => x.VisualizationsId);
+        });
+    }
+}

@@ -1,0 +1,18 @@
+using ZaldeTec.Database.Models.Enums;
+
+namespace ZaldeTec.Repositories.RepositoryModel
+{
+    public abstract record CreateBookmark : CreateSettingAction
+    {
+        /// <summary>
+        /// Every bookmark action gets type ApplyBookmark here; derived records only add their
+        /// target id.
+        /// </summary>
+        protected CreateBookmark(int filterBookmarkId)
+        {
+            FilterBookmarkId = filterBookmarkId;
+            DashboardItemActionType = DashboardItemActionType.ApplyBookmark;
+        }
+        public int FilterBookmarkId { get; set; }
+    }
+}

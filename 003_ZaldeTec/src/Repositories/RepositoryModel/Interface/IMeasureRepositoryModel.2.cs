@@ -1,0 +1,17 @@
+using ZaldeTec.Core.Enums.DataConfigs;
+
+namespace ZaldeTec.Repositories.RepositoryModel.Interface;
+
+public interface IMeasureRepositoryModel : IFieldRepositoryModel
+{
+    /// <summary>
+    /// This is nullable, so a measure may have no linked expression.
+    /// </summary>
+    int? ExpressionId { get; set; }
+
+    string Formula { get; set; }
+
+    bool IsSqlMode { get; set; }
+
+    MeasureType MeasureType { get; set; }
+}

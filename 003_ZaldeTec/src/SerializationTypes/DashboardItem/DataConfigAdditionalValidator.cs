@@ -1,0 +1,12 @@
+using FluentValidation;
+using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+
+namespace ZaldeTec.SerializationTypes.DashboardItem;
+public sealed class DataConfigAdditionalValidator : AbstractValidator<DataConfigAdditional>
+{
+    public DataConfigAdditionalValidator()
+    {
+        // Each geo layer is checked by the layer validator.
+        RuleForEach(r => r.GeoLayers).SetValidator(new GeoMapVisualizationStructureItemValidator());
+    }
+}

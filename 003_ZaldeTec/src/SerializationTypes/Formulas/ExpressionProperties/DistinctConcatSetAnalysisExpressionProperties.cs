@@ -1,0 +1,91 @@
+using ZaldeTec.Core.DTOs.DataSetFields;
+using ZaldeTec.Core.DTOs.ExpressionProperties;
+using ZaldeTec.Core.Enums.Function;
+using ZaldeTec.Core.Interfaces.Formulas.Expression;
+using ZaldeTec.Core.Interfaces.Formulas.Extension;
+using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using System.Linq;
+using System.Text;
+using System.Collections.Generic;
+
+namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
+
+/// <summary>
+/// Equality compares the filter lists by reference, so a successful DeepCopy never compares equal
+/// to its source.
+/// </summary>
+public sealed record DistinctConcatSetAnalysisExpressionProperties : ConcatSimpleExpressionPropertiesBase, IDistinctExpression, ISetAnalysisExpression
+{
+    public DistinctConcatSetAnalysisExpressionProperties(
+        int level,
+        string aliasExpression,
+        AggregateExpression aggregateExpression,
+        ulong uId,
+        List<int> blockedFilters,
+        Identifiers identifier,
+        List<List<DataConfigItem>> expressionFilters,
+        IEnumerable<DataSetFieldDTO> entityFields,
+        string delimiter)
+        : base(
+            level,
+            aliasExpression,
+            aggregateExpression,
+            uId,
+            entityFields,
+            delimiter)
+    {
+        BlockedFilters = blockedFilters;
+        Identifier = identifier;
+        ExpressionFilters = expressionFilters;
+    }
+
+    public List<List<DataConfigItem>> ExpressionFilters { get; set; }
+
+    public List<int> BlockedFilters { get; set; }
+
+    public Identifiers Identifier { get; set; }
+
+    public override IBaseExpressionProperties DeepCopy()
+    {
+        // Fresh outer, inner and BlockedFilters lists keep list edits on the copy from reaching
+        // the source. DataConfigItem objects, AggregateExpression and EntityFields are passed
+        // as-is. A null filter list throws here.
+        return new DistinctConcatSetAnalysisExpressionProperties(
+            Level,
+            AliasExpression,
+            AggregateExpression,
+            UId,
+            new List<int>(BlockedFilters),
+            Identifier,
+            new List<List<DataConfigItem>>(
+                ExpressionFilters.Select(inner => new List<DataConfigItem>(inner))),
+            EntityFields,
+            Delimiter);
+    }
+
+    public override string ToString()
+    {
+        var builder = new StringBuilder();
+        builder.Append($"{nameof(DistinctConcatSetAnalysisExpressionProperties)}");
+        builder.Append(" { ");
+        // PrintMembers here always returns true, so the text always ends with " }".
+        if (PrintMembers(builder))
+            builder.Append(" ");
+        builder.Append('}');
+        return builder.ToString();
+    }
+
+    protected override bool PrintMembers(StringBuilder builder)
+    {
+        // Base members print first, with a comma only when the base printed something.
+        if (base.PrintMembers(builder))
+            builder.Append(", ");
+        builder.Append("ExpressionFilters = ");
+        builder.Append(ExpressionFilters);
+        builder.Append(", BlockedFilters = ");
+        builder.Append(BlockedFilters);
+        builder.Append(", Identifier = ");
+        builder.Append(Identifier.ToString());
+        return true;
+    }
+}

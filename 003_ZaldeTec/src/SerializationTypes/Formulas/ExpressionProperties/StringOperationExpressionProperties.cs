@@ -1,0 +1,18 @@
+using ZaldeTec.Core.Interfaces.Formulas.Expression;
+
+namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
+
+public record struct StringOperationExpressionProperties(
+    int Level,
+    string? Expression = default
+) : IStringOperationExpressionProperties
+{
+    public int Level { get; } = Level;
+
+    public string? Expression { get; set; } = Expression;
+
+    /// <summary>
+    /// The struct copy is independent, and strings are immutable, so sharing Expression suffices.
+    /// </summary>
+    public IBaseExpressionProperties DeepCopy() => this with { Expression = Expression };
+}

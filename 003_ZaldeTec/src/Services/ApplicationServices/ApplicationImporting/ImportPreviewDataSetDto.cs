@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using ZaldeTec.DatabaseContext;
+using ZaldeTec.ExtensionMethods;
+using ZaldeTec.ViewModels.Application;
+using System.Linq.Expressions;
+
+namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
+
+/// <summary>
+/// ExistDataSet is null when no data set with a matching name exists in the database.
+/// </summary>
+internal record ImportPreviewDataSetDto(Models.DataSet? ExistDataSet,
+    DataSourceExportView? DataSourceExportView,
+    DataSetExportView DataSetExportView)
+{
+    /// <summary>
+    /// Set after construction and false until then.
+    /// </summary>
+    public bool IsValidExistingDataSet { get; set; }
+}

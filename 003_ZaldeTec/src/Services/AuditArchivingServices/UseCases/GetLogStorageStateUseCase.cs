@@ -1,0 +1,72 @@
+using Microsoft.Extensions.Logging;
+
+using ZaldeTec.Core.Collections;
+using ZaldeTec.Core.Constants;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Parser;
+using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Storage;
+using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Writer;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Database;
+using ZaldeTec.Database.Entities.ApplicationConfigurations;
+using ZaldeTec.Database.Entities.Logs;
+using ZaldeTec.Services.AuditArchivingServices.Interfaces;
+using ZaldeTec.Services.AuditArchivingServices.Services;
+using ZaldeTec.Services.Exceptions.SeedData;
+using ZaldeTec.Services.Extensions;
+using ZaldeTec.Services.Interfaces;
+using ZaldeTec.Services.Interfaces.AppSettings;
+using ZaldeTec.Services.Interfaces.Loggers;
+using ZaldeTec.Services.Loggers;
+using ZaldeTec.Services.Models.SeedData;
+
+namespace ZaldeTec.Services.AuditArchivingServices.UseCases;
+
+public class GetLogStorageStateUseCase : ILogStorageUseCase
+{
+    private readonly ILogStoragesService _logStoragesService;
+    private readonly IHistoryLogStorageSizesService _historyLogStorageSizesService;
+    private readonly ILogger<GetLogStorageStateUseCase> _logger;
+
+    public GetLogStorageStateUseCase(
+        ILogStoragesService logStoragesService,
+        IHistoryLogStorageSizesService historyLogStorageSizesService,
+        ILogger<GetLogStorageStateUseCase> logger
+        )
+    {
+        _logStoragesService = logStoragesService;
+        _historyLogStorageSizesService = historyLogStorageSizesService;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Records one size point for the storage of the given type; the size is read only after the
+    /// storage lookup succeeds.
+    /// </summary>
+    public async Task ExecuteAsync(LogStorageType logStorageType, CancellationToken cToken = default)
+    {
+        // ищем необходимые таблицы в БД
+        var getStorageResult = await _logStoragesService.GetAsync(logStorageType, cToken);
+
+        // Cancellation is rethrown rather than logged, so the caller sees the run as cancelled,
+        // not failed.
+        if (getStorageResult?.Status == StatusOperation.OperationCanceled
+            && getStorageResult.Exception is OperationCanceledException)
+        {
+            throw getStorageResult.Exception;
+        }
+        else if (getStorageResult.Status != StatusOperation.Successful)
+        {
+            // Any other unsuccessful lookup is logged and the run ends without writing a history
+            // point.
+            _logger.LogError(getStorageResult.Exception, "An error occurred while getting log storage by type.");
+
+            return;
+        }
+
+        var currentHistoryPointLessThanFive = await _logStoragesService.GetCurrentLogStorageSizeAsync(logStorageType);
+        // The point is tied to the storage entity found above; if Result is not a LogStorage, `as`
+        // passes null.
+        await _historyLogStorageSizesService.CreateCurrentHistoryPointAsync(getStorageResult.Result as LogStorage, currentHistoryPointLessThanFive, cToken);
+    }
+}

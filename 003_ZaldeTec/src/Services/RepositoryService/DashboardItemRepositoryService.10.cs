@@ -1,0 +1,613 @@
+using AutoMapper;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Audit.Interfaces;
+using ZaldeTec.Repositories;
+using ZaldeTec.Core.Infrastructure.Helpers;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Localize.Resources;
+using ZaldeTec.Repositories.Interfaces;
+using ZaldeTec.Repositories.Repositories;
+using ZaldeTec.Repositories.RepositoryModel;
+using ZaldeTec.Services.Helpers;
+using ZaldeTec.Services.Interfaces.RepositoryService;
+using ZaldeTec.ViewModels.Dashboard;
+using ZaldeTec.ViewModels.Dashboard.FlatDataConfig;
+using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.ViewModels.Extension;
+using ZaldeTec.ViewModels.QueryModelsDto;
+using ZaldeTec.ViewModels.ViewModelsDto;
+using System.Collections.Concurrent;
+using System.Threading;
+using ZaldeTec.Core.Infrastructure;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Extra;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItemDataConfig;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DrillState;
+using ZaldeTec.Repositories.Extension;
+using ZaldeTec.Services.Constains;
+using ZaldeTec.Services.Interfaces.Base;
+using ZaldeTec.ViewModels.FlatDataConfig;
+using Newtonsoft.Json.Linq;
+using NLog;
+using System.Text.Json;
+using System.Transactions;
+using ZaldeTec.Core.Constains;
+using ZaldeTec.Core.Infrastructure.Extensions;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.MapConfigs;
+using ZaldeTec.Database.Models;
+using ZaldeTec.ViewModels.Dashboard.Item.Values;
+using ZaldeTec.ViewModels.DataConfig;
+using ZaldeTec.ViewModels.EDispatcher;
+using ConditionalDisplayViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ConditionalDisplayViewModel;
+using ConditionalFormatViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ConditionalFormatViewModel;
+using UserProperties = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Extra.UserProperties;
+using ReferenceLine = ZaldeTec.ViewModels.Dashboard.Item.ReferenceLine;
+using ReferenceLineViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ReferenceLineViewModel;
+
+namespace ZaldeTec.Services.RepositoryService
+{
+    public sealed partial class DashboardItemRepositoryService
+    {
+        /// <summary>
+        /// Deletes and rewrites the dashboard's items in one transaction, item by item in list
+        /// order, and stops at the first error.
+        /// </summary>
+        public async Task<OperationResult> SaveNewDashboardItemRelatedAsync(
+            List<DashboardItemViewModelTyped> dashboardItemsViewModel,
+            int dashboardId,
+            int applicationId,
+            CancellationToken cToken)
+        {
+            // This is checked before the transaction opens, so a zero id writes nothing.
+            if (dashboardId == 0)
+            {
+                return OperationResult.Error(new ArgumentException("Dashboard Id cannot be zero."));
+            }
+
+            #region Delete first old dashboard item
+
+            // The scope flows across awaits only because async flow is enabled. Every early return
+            // and every thrown exception disposes it without Complete, which rolls back the delete
+            // and all saves made for earlier items.
+            using var ts = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
+
+            // The ids of the mapped incoming items are handed over together with the dashboard id.
+            // Items not yet stored contribute Id 0.
+            var res = await DeleteDashboardItemsAsync(
+                    ((IMapperBase)_localMapper).Map<List<DashboardItemModelRepository>>(dashboardItemsViewModel).Select(x => x.Id).ToList(),
+                    dashboardId, cToken)
+                .ConfigureAwait(false);
+
+            if (res.Status == StatusOperation.Error)
+            {
+                return OperationResult.Error(res.Exception);
+            }
+
+            #endregion Delete first old dashboard item
+
+            // Container key to saved container row. Children read their ParentId from here, so it
+            // always points at the stored container.
+            var parentKeyIds = new Dictionary<string, DashboardItemModelRepository?>();
+
+            foreach (var dashboardItemsViewModelTyped in dashboardItemsViewModel)
+            {
+                if (!String.IsNullOrEmpty(dashboardItemsViewModelTyped.ParentKey))
+                {
+                    // A child must come after its container in the list. A ParentKey with no
+                    // registered container throws KeyNotFoundException, and the scope then rolls
+                    // back.
+                    dashboardItemsViewModelTyped.ParentId = parentKeyIds[dashboardItemsViewModelTyped.ParentKey].Id;
+                }
+
+                // `with` yields a copy whose DashboardId is always the argument, whatever the view
+                // model carried.
+                var dashboardItemModelRepository = ((IMapperBase)_localMapper).Map<DashboardItemModelRepository>(dashboardItemsViewModelTyped) with
+                {
+                    DashboardId = dashboardId
+                };
+
+                var dashboardItemModelRepositoryResult = await UpdateDashboardItemAsync(dashboardItemModelRepository, cToken)
+                    .ConfigureAwait(false);
+
+                // Only Success continues and only Error returns a result. Any other status throws
+                // ArgumentOutOfRangeException, which leaves the method and rolls back the scope.
+                switch (dashboardItemModelRepositoryResult.Status)
+                {
+                    case StatusOperation.Error:
+                        return OperationResult.Error(dashboardItemModelRepositoryResult.Exception);
+
+                    case StatusOperation.Success:
+                        break;
+
+                    case StatusOperation.Unknown:
+                    case StatusOperation.ItemNotFound:
+                    case StatusOperation.ItemAlreadySet:
+                    default:
+                        {
+                            throw new ArgumentOutOfRangeException(nameof(dashboardItemModelRepositoryResult.Status));
+                        }
+                }
+
+                var option = dashboardItemModelRepositoryResult.Result;
+
+                // New items arrive with Id 0. Copying the stored id back lets the extra hints save
+                // further down use the real id, since it reads the view-model Id rather than
+                // option.Id. The caller's list also ends up holding the stored ids.
+                if (dashboardItemsViewModelTyped.Id == 0)
+                {
+                    dashboardItemsViewModelTyped.Id = option.Id;
+                }
+
+                // Only containers with a non-null Key are registered for their children. A second
+                // container with the same Key makes Add throw ArgumentException.
+                if (dashboardItemsViewModelTyped is
+                    { GraphTypeId: (int)GraphType.Container, Key: not null })
+                {
+                    parentKeyIds.Add(dashboardItemsViewModelTyped.Key, option);
+                }
+                
+                // The graph type comes from the saved row, not from the view model, so every
+                // branch below follows what was stored.
+                var graphType = option.GraphType;
+
+                OperationResult<BaseViewSettingsRepositoryModel> itemViewSettingsResult;
+
+                // Each graph type maps to its own view-settings model, keeping
+                // option.ViewSettingsId as the Id. Only Pivot and Table also set Exploration.
+                // Table is otherwise handled like the default branch.
+                switch (graphType)
+                {
+                    case GraphType.Pivot:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<PivotViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            // For Pivot and Table items, TypedDataConfigAdditional is dereferenced
+                            // without a null check, so it must be set for these graph types. The
+                            // exploration configs are stored as a JsonDocument parsed from the
+                            // serializer output.
+                            itemViewSettingsViewModel.Exploration = JsonDocument.Parse(
+                                Serializer.Serialize(dashboardItemsViewModelTyped.TypedDataConfigAdditional.TypedExplorationConfigs, true));
+
+                            // A ViewSettingsId of 0 means the item has no view settings yet, so
+                            // they are created. Otherwise the existing row with that id is
+                            // updated.
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.Table:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<BaseViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            itemViewSettingsViewModel.Exploration = JsonDocument.Parse(
+                                Serializer.Serialize(dashboardItemsViewModelTyped.TypedDataConfigAdditional.TypedExplorationConfigs, true));
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.Geo:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<GeoViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.Image:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<ImageViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.VariableControl:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<VariableControlViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.Button:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<ButtonViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    case GraphType.Container:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<ContainerViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                    default:
+                        {
+                            var itemViewSettingsViewModel =
+                                ((IMapperBase)_localMapper).Map<BaseViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
+                                {
+                                    Id = option.ViewSettingsId
+                                };
+
+                            if (option.ViewSettingsId == 0)
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .CreateAsync(itemViewSettingsViewModel, cToken).ConfigureAwait(false);
+                            }
+                            else
+                            {
+                                itemViewSettingsResult = await _dashboardItemViewSettingsRepository
+                                    .UpdateAsync(option.ViewSettingsId, itemViewSettingsViewModel, cToken)
+                                    .ConfigureAwait(false);
+                            }
+
+                            break;
+                        }
+                }
+
+                // Only Error aborts here. Any other status lets the item's remaining parts be
+                // saved.
+                if (itemViewSettingsResult.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(itemViewSettingsResult.Exception);
+                }
+
+                // The measure types keyed by flat-data key that are prepared here are needed when
+                // the flat configs are mapped to fields below.
+                var extraDataConfig = PrepareFlatDataConfig(
+                    dashboardItemsViewModelTyped.FlatDataConfigs,
+                    dashboardItemsViewModelTyped.TypedDataConfig,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalFormatViewModels,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalDisplayViewModel,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ReferenceLineViewModels,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TypedExtraHints,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.AppliedDrill
+                    );
+
+                var dashboardItemDataConfig = MapToRepositoryModel.MapFlatDataConfigToFields(
+                    dashboardItemsViewModelTyped.TypedDataConfig,
+                    option.Id, extraDataConfig.FlatDataConfigs,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.AppliedDrill,
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TypedExtraHints,
+                    extraDataConfig.MeasureTypesByFlatDataKey);
+
+                // Fields are saved before drill state because the drilled dimensions passed to the
+                // drill-state save are taken from this call's result.
+                var saveFieldsRes = await _dashboardItemFieldService.SaveAppliedDashboardItemFieldAsync(
+                    new DashboardItemFieldService.DashboardItemFieldServiceModel
+                    {
+                        DashboardItemId = option.Id,
+                        ApplicationId = applicationId,
+                        Fields = dashboardItemDataConfig
+                    }, cToken).ConfigureAwait(false);
+
+                if (saveFieldsRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveFieldsRes.Exception);
+                }
+
+                var saveTopRes = await _dashboardItemTopService.SaveAppliedDashboardItemTopAsync(
+                    dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataTop?.Properties, option.Id,
+                    applicationId, cToken).ConfigureAwait(false);
+
+                if (saveTopRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveTopRes.Exception);
+                }
+
+                // A null conditional-format list skips the call entirely, while an empty list is
+                // still passed on. Conditional display below is always saved, even when null.
+                if (dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalFormatViewModels != null)
+                {
+                    var conditionalFormatRes = await _conditionalFormatService.CreateOrUpdateAsync(option.Id,
+                            dashboardItemsViewModelTyped.TypedDataConfigAdditional.ConditionalFormatViewModels,
+                            cToken)
+                        .ConfigureAwait(false);
+
+                    if (conditionalFormatRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(conditionalFormatRes.Exception);
+                    }
+                }
+
+                var conditionalDisplayRes = await _conditionalDisplayService
+                    .SaveAppliedDashboardItemConditionalDisplayAsync(
+                        dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalDisplayViewModel,
+                        option.Id, cToken).ConfigureAwait(false);
+
+                if (conditionalDisplayRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(conditionalDisplayRes.Exception);
+                }
+
+                // If the field save returns no result, null is passed on as the drilled fields.
+                var drilledFields = saveFieldsRes.Result?.OfType<DrilledDimensionRepositoryModel>();
+
+                var saveDrilledFieldRes = await _dashboardItemDrillStateService
+                    .SaveAppliedDashboardItemDrillStateAsync(drilledFields, applicationId, option.Id, cToken)
+                    .ConfigureAwait(false);
+
+                if (saveDrilledFieldRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveDrilledFieldRes.Exception);
+                }
+
+                // Entries whose Properties are null are dropped. A missing list becomes empty, so
+                // the sort save still runs.
+                var sort = dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataSortList?.Where(x=>x.Properties is not null).Select(x => x.Properties).ToList() ??
+                           new List<ISortProperties>();
+
+                // Map items save two sorts: the regular list with the flag false, then at most one
+                // card sort (the first entry) with the flag true. Other types save a single list.
+                // Pivot sort settings take precedence over heat map ones when both are present,
+                // and only the matching subset is saved, with the flag true. The remaining case
+                // saves the whole list with the flag false.
+                if (option.GraphType == GraphType.Map)
+                {
+                    var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
+                        sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
+
+                    if (saveSortRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(saveSortRes.Exception);
+                    }
+
+                    var cardSort = dashboardItemsViewModelTyped.TypedDataConfigAdditional?.CardSort?.FirstOrDefault()?.Properties;
+
+                    var saveCardSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
+                        cardSort is not null ? new[] { cardSort } : Array.Empty<ISortProperties>(),
+                        option.Id, applicationId, true, option.GraphType, cToken);
+
+                    if (saveCardSortRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(saveCardSortRes.Exception);
+                    }
+                }
+                else if (sort.OfType<IPivotSortSettings>().Any())
+                {
+                    var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
+                        sort.OfType<IPivotSortSettings>(), option.Id, applicationId, true, option.GraphType,
+                        cToken);
+
+                    if (saveSortRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(saveSortRes.Exception);
+                    }
+                }
+                else if (sort.OfType<IHeatMapSortSettings>().Any())
+                {
+                    var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
+                        sort.OfType<IHeatMapSortSettings>(), option.Id, applicationId, true, option.GraphType,
+                        cToken);
+
+                    if (saveSortRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(saveSortRes.Exception);
+                    }
+                }
+                else
+                {
+                    var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
+                        sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
+
+                    if (saveSortRes.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(saveSortRes.Exception);
+                    }
+                }
+
+                // The flat sort is saved for every graph type, after the regular sort.
+                var saveFlatSortRes = await _dashboardItemSortService
+                    .SaveAppliedFlatSortAsync(dashboardItemsViewModelTyped.TypedDataConfigAdditional?.FlatDataSort,
+                        option.Id, applicationId, cToken)
+                    .ConfigureAwait(false);
+
+                if (saveFlatSortRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveFlatSortRes.Exception);
+                }
+
+                // When no custom values are configured, null is passed rather than an empty list.
+                var saveCustomTimeKeyResult = await _customValueConfigService.SaveAppliedCustomValueAsync(
+                        dashboardItemsViewModelTyped.TypedDataConfigAdditional?.CustomValuesConfig?.Select(x => new CustomValuesConfigsRepositoryModel(x)).ToList(),
+                        applicationId,
+                        option.Id, cToken)
+                    .ConfigureAwait(false);
+
+                if (saveCustomTimeKeyResult.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveCustomTimeKeyResult.Exception);
+                }
+
+                // Filters are copied field by field into DataFilterProperties, keeping the
+                // nesting: one inner list per filter group. A missing list becomes empty, so the
+                // filter save still runs.
+                var dataFilters = (dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataFilters)?.Select(x =>
+                        x.Select(y => new DataFilterProperties()
+                        {
+                            GroupId = y.GroupId,
+                            FilterOperator = y.FilterOperator,
+                            FilterValue = y.FilterValue,
+                            FilterType = y.FilterType,
+                            FieldType = y.FieldType,
+                            IsDynamicDateRange = y.IsDynamicDateRange,
+                            IsParameterized = y.IsParameterized,
+                            Name = y.Name,
+                            ParameterId = y.ParameterId,
+                        }).ToList())
+                    .ToList() ?? new List<List<DataFilterProperties>>();
+
+                var saveFiltersRes = await _dashboardItemFilterService
+                    .SaveAppliedDashboardItemFiltersAsync(dataFilters.MapToFilterGroupServiceModels(), option.Id, cToken) 
+                    .ConfigureAwait(false);
+
+                if (saveFiltersRes.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(saveFiltersRes.Exception);
+                }
+
+                var graphtype = option.GraphType;
+                // Actions are saved only for Image and Button items. A missing action list is
+                // saved as an empty one.
+                if (graphtype == GraphType.Image || graphtype == GraphType.Button)
+                {
+                    var actionResult = await _actionRepository
+                        .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.SettingActions?.Action ?? new(), option.Id, cToken)
+                        .ConfigureAwait(false);
+
+                    if (actionResult.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(actionResult.Exception);
+                    }
+                }
+
+                // A missing totals mode is replaced by a default instance, so the data settings
+                // are always written.
+                var dataSettingsResult = await _dashboardItemDataSettings
+                    .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TotalsMode ?? new(), option.Id, cToken)
+                    .ConfigureAwait(false);
+
+                if (dataSettingsResult.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(dataSettingsResult.Exception);
+                }
+
+                // Reference lines are written only when the list is non-null. An empty list is
+                // still passed on.
+                if (dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ReferenceLineViewModels != null)
+                {
+                    var refrenceLineResult =
+                        await _referenceLineService.CreateOrUpdateAsync(option.Id,
+                            dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ReferenceLineViewModels, cToken);
+
+                    if (refrenceLineResult.Status == StatusOperation.Error)
+                    {
+                        return OperationResult.Error(refrenceLineResult.Exception);
+                    }
+                }
+
+                var extraHintResult =
+                    await _dashboardItemExtraHintService.SaveAppliedDashboardItemExtraHintsAsync(dashboardItemsViewModelTyped.Id,
+                        dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TypedExtraHints, cToken);
+                
+                if (extraHintResult.Status == StatusOperation.Error)
+                {
+                    return OperationResult.Error(extraHintResult.Exception);
+                }
+                
+            }
+
+            // This is reached only when every item and all of its parts were saved without an
+            // Error status. Only then are the delete and the writes committed.
+            ts.Complete();
+            return OperationResult.Success();
+        }
+
+    }
+}

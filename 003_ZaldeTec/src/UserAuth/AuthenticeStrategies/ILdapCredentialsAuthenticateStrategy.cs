@@ -1,0 +1,10 @@
+namespace ZaldeTec.UserAuth.AuthenticeStrategies;
+
+public interface ILdapCredentialsAuthenticateStrategy : IAuthenticateStrategy
+{
+    /// <summary>
+    /// Init-only credentials bind each strategy instance to one login.
+    /// </summary>
+    public string Login { init; }
+    public string Password { init; }
+}

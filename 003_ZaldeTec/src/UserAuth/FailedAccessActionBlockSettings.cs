@@ -1,0 +1,7 @@
+namespace ZaldeTec.UserAuth
+{
+    public sealed class FailedAccessActionBlockSettings : IFailedAccessActionSettings
+    {
+        public int BlockOnMinutes { get; set; }
+    }
+}

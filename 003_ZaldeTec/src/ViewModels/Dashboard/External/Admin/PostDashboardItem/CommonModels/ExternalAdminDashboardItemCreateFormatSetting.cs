@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace ZaldeTec.ViewModels.Dashboard.External.Admin.PostDashboardItem.CommonModels;
+
+public sealed record ExternalAdminDashboardItemCreateFormatSetting
+{
+    /// <summary>
+    /// A request without "rules" yields an empty list rather than null.
+    /// </summary>
+    [JsonPropertyName("rules")]
+    public List<ExternalAdminDashboardItemCreateSettingRule> Rules { get; init; } = new List<ExternalAdminDashboardItemCreateSettingRule>();
+
+    [JsonPropertyName("type")]
+    public string Type { get; init; } = null!;
+
+    [JsonPropertyName("id")]
+    public int Id { get; init; } = default;
+
+    [JsonPropertyName("relationSourceField")]
+    public ExternalAdminDashboardItemCreateRelationSourceField RelationSourceField { get; init; } = null!;
+
+    /// <summary>
+    /// Func and Target are dropped from written JSON when null, unlike the other properties here.
+    /// </summary>
+    [JsonPropertyName("func")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public int? Func { get; init; } = default;
+
+    [JsonPropertyName("target")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public int? Target { get; init; } = default;
+}

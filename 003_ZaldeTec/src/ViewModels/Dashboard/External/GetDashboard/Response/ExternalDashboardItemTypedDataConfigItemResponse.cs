@@ -1,0 +1,26 @@
+using System;
+using ZaldeTec.Core.Enums.External;
+using ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Converters;
+using System.Text.Json.Serialization;
+
+
+namespace ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Response
+{
+    /// <summary>
+    /// Same shape as ExternalDashboardItemTypePropertiesResponse; both must change together to stay
+    /// in step.
+    /// </summary>
+    public sealed record ExternalDashboardItemTypedDataConfigItemResponse
+    {
+        [JsonPropertyName("type")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
+        public required ExternalTypePropertiesValue Type { get; init; }
+
+        /// <summary>
+        /// The declared type is the base record, so subclass fields depend on the converter.
+        /// </summary>
+        [JsonPropertyName("properties")]
+        [JsonConverter(typeof(ExternalDashboardItemFieldPropertiesResponseConverter))]
+        public required ExternalDashboardItemFieldPropertiesResponse Properties { get; init; }
+    }
+}

@@ -1,0 +1,64 @@
+using System.Diagnostics.CodeAnalysis;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Formulas.AST.ASTNodes.Enums;
+using ZaldeTec.Formulas.AST.ASTNodes.Primitives;
+using ZaldeTec.Formulas.AST.BaseASTNode;
+
+namespace ZaldeTec.Formulas.AST.ASTNodes.Expressions.MathExpression;
+
+/// <summary>
+/// Round function node. A missing step defaults to 1 and a missing offset to 0, so Step and Offset
+/// are never null after construction.
+/// </summary>
+public sealed class MathRoundExpressionAstNode : ExpressionASTNode
+{
+    public MathRoundExpressionAstNode(IASTNode value, IASTNode? step, IASTNode? offset, int startPositionSymbol)
+        : base(ExpressionASTNodeEnum.RoundFunction, startPositionSymbol)
+    {
+        Value = value;
+        // Each default literal gets a position one or two past the function start, so that it has
+        // a position distinct from the node's own.
+        Step = step ?? new NumberASTNode(1, startPositionSymbol + 1);
+        Offset = offset ?? new NumberASTNode(0, startPositionSymbol + 2);
+
+        AddChild(Value);
+        AddChild(Step);
+        AddChild(Offset);
+    }
+
+    public IASTNode Value { get; set; }
+    public IASTNode Step { get; set; }
+    public IASTNode Offset { get; set; }
+
+    public override ASTNodeType GetASTNodeType()
+    {
+        return ASTNodeType.Number;
+    }
+
+    public override void Access([NotNull] IASTTreeVisitor visitor)
+    {
+        visitor.Visit(this);
+        Value.Access(visitor);
+        Step.Access(visitor);
+        Offset.Access(visitor);
+    }
+
+    /// <summary>
+    /// Matching needs value, step and offset all to match, including any defaults filled in by the
+    /// constructor.
+    /// </summary>
+    public override int CompareTo(IASTNode other)
+    {
+        var other1 = other as MathRoundExpressionAstNode;
+        if (other1 is not null)
+        {
+            if (other1.Children.Count != Children.Count) return 0;
+            return Value.CompareTo(other1.Value) == 1 && Step.CompareTo(other1.Step) == 1 && Offset.CompareTo(
+                other1.Offset) == 1
+                ? 1
+                : 0;
+        }
+
+        return 0;
+    }
+}

@@ -1,0 +1,36 @@
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Hashing;
+using System.Text;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Formulas.AST.ASTNodes.Enums;
+using ZaldeTec.Formulas.AST.BaseASTNode;
+
+namespace ZaldeTec.Formulas.AST.ASTNodes.Primitives.Entities;
+
+/// <summary>
+/// Entity leaf of the distinct kind, identified by its code and alias.
+/// </summary>
+public sealed class DistinctEntityASTNode(
+    (string Code, string Alias) value,
+    int startPositionSymbol)
+    : EntityASTNode(PrimitiveASTNodeEnum.DistinctEntity, value,
+        startPositionSymbol)
+{
+    public override void Access([NotNull] IASTTreeVisitor visitor)
+    {
+        visitor.Visit(this);
+    }
+
+    #region IHashASTNode
+
+    public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
+    
+    /// <summary>
+    /// Code and alias are hashed separately and mixed in order, so swapping them changes the hash.
+    /// </summary>
+    protected override ulong HashFields() => MixHash(MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.Code))), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.Alias)));
+    
+    public override int CompareTo(IASTNode? other) => other is DistinctEntityASTNode compareDistinct && (Value.Alias == compareDistinct.Value.Alias && Value.Code == compareDistinct.Value.Code) ? 1 : 0;
+    
+    #endregion
+}

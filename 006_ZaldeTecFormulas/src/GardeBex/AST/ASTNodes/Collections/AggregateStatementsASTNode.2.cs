@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements;
+using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
+
+namespace ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Collections
+{
+    /// <summary>
+    /// Collection of aggregate parts; Access visits the node first, then each part in item order.
+    /// </summary>
+    public sealed class AggregateStatementsASTNode : CollectionASTNode<PartAggregateStatementASTNode>
+    {
+        public AggregateStatementsASTNode(IReadOnlyCollection<PartAggregateStatementASTNode> items, int startPositionSymbol)
+            : base(CollectionASTNodeEnum.AggregateStatements, startPositionSymbol, items)
+        { }
+
+        public override void Access([NotNull] IASTTreeVisitor visitor)
+        {
+            visitor.Visit(this);
+            foreach (PartAggregateStatementASTNode statement in Items)
+            {
+                statement.Access(visitor);
+            }
+        }
+        /// <summary>
+        /// Type resolution is delegated to TypeVisitor rather than derived from the items here.
+        /// </summary>
+        public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
+    }
+}

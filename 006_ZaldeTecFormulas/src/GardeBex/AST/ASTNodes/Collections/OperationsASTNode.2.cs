@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;
+using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
+
+namespace ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Collections
+{
+    public sealed class OperationsASTNode : CollectionASTNode<OperationASTNode>
+    {
+        public OperationsASTNode(IReadOnlyCollection<OperationASTNode> items, int startPositionSymbol)
+            : base(CollectionASTNodeEnum.Operations, startPositionSymbol, items)
+        { }
+
+        public override void Access([NotNull] IASTTreeVisitor visitor)
+        {
+            visitor.Visit(this);
+            foreach (OperationASTNode node in Items)
+            {
+                node.Access(visitor);
+            }
+        }
+        public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
+    }
+}

@@ -1,0 +1,5 @@
+using ZaldeTec.Core.Interfaces.Messages;
+
+namespace ZaldeTec.Mails.Messages;
+
+public sealed record MailCorrespondent(String Name, String Address) : ICorrespondent;

@@ -1,0 +1,23 @@
+using System.ComponentModel;
+
+namespace ZaldeTec.Core.Enums;
+
+/// <summary>
+/// Only DB and File carry a Description; DWH is 3, API 4 and Folder 5.
+/// </summary>
+public enum DataSourceCategory
+{
+    Unspecified = 0,
+    
+    [Description("Databases")]
+    DB = 1,
+
+    [Description("Files")]
+    File,
+
+    DWH,
+    
+    API,
+
+    Folder
+}

@@ -1,0 +1,12 @@
+namespace ZaldeTec.Core.Enums;
+
+/// <summary>
+/// The explicit values 0 to 3 match ExternalEtlTableType.
+/// </summary>
+public enum EtlTableType
+{
+    Dataset = 0,
+    Calendar = 1,
+    SubDataset = 2,
+    SubDatasetsRoot = 3
+}

@@ -1,0 +1,28 @@
+namespace ZaldeTec.Core.Enums;
+
+/// <summary>
+/// The @ only escapes C# keywords; values run from like at 0 to notnullstrict at 19.
+/// </summary>
+public enum FilterType
+{
+    like,
+    notlike,
+    starts,
+    notstarts,
+    ends,
+    notends,
+    @in,
+    notin,
+    isnull,
+    @notnull,
+    eq,
+    gt,
+    gteq,
+    lt,
+    lteq,
+    neq,
+    between,
+    isowner,
+    hasprivileges,
+    notnullstrict
+}

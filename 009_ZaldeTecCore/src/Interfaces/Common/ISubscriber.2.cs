@@ -1,0 +1,5 @@
+namespace ZaldeTec.Core.Interfaces.Common;
+public interface ISubscriber
+{
+    Task HandleAsync(IMessage message, CancellationToken cToken = default);
+}

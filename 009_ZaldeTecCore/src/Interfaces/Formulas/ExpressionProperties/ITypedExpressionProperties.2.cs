@@ -1,0 +1,6 @@
+namespace ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
+
+public interface ITypedExpressionProperties
+{ 
+    Type Type { get; }
+}

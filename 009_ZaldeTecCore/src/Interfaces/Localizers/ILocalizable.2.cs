@@ -1,0 +1,6 @@
+namespace ZaldeTec.Core.Interfaces.Localizers;
+
+public interface ILocalizable
+{
+    string LocalizationKey { get; }
+}

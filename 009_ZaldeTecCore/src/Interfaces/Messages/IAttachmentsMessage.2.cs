@@ -1,0 +1,7 @@
+namespace ZaldeTec.Core.Interfaces.Messages
+{
+    public interface IAttachmentsMessage<T>
+    {
+        ICollection<IAttachment<T>> Attachments { get; }
+    }
+}

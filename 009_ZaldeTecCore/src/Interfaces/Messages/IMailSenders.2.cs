@@ -1,0 +1,7 @@
+namespace ZaldeTec.Core.Interfaces.Messages
+{
+    public interface IMailSenders
+    {
+        ICollection<ICorrespondent> Senders { get; }
+    }
+}

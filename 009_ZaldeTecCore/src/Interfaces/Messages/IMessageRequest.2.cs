@@ -1,0 +1,7 @@
+namespace ZaldeTec.Core.Interfaces.Messages
+{
+    public interface IMessageRequest
+    {
+        string Message { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZaldeTec.Core.SerializationTypes.DashboardItem;
+
+/// <summary>
+/// Lower-case member names; IHeatMapSortSettings.ApplyForAxis uses this type.
+/// </summary>
+public enum SortAxis
+{
+    x = 0,
+    y = 1
+}

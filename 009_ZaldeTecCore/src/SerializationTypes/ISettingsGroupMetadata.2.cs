@@ -1,0 +1,7 @@
+namespace ZaldeTec.Core.SerializationTypes;
+
+public interface ISettingsGroupMetadata
+{
+    string Title();
+    IEnumerable<SettingMetadata> GetMetadatas();
+}

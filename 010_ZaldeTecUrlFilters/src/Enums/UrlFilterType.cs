@@ -1,0 +1,6 @@
+namespace ZaldeTec.UrlFilters.Enums;
+
+public enum UrlFilterType
+{
+    Equal
+}
