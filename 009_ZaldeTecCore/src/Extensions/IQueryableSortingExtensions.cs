@@ -165,7 +165,7 @@ public static class IQueryableSortingExtensions
         };
     }
 
-    internal static bool TryGetStringKeySelector<T>(Expression<Func<T, object>> expression,
+    internal static bool TryGetStringKeySelector<T>(this Expression<Func<T, object>> expression,
         out Expression<Func<T, string>>? keySelector)
     {
         Expression body = expression.Body;

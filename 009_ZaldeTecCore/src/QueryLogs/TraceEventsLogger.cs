@@ -99,6 +99,13 @@ public sealed class TraceEventsLogger : IHttpRequestLogger<TraceEventsLog>, ITra
         TraceLogsAlgorithms.GetTraceLogItemsStructure(_logs, _loggingStartTimestamp);
 
     public void EnableCollectingTraceEvents() => _isEnableLogging = true;
+
+    /// <summary>
+    /// Writes the "Started" entry of the request with its request information and no trace steps.
+    /// </summary>
+    public void LogStartedRequest() =>
+        _logger?.Log(LogLevel.Information, LOG_MESSAGE_TEMPLATE, _requestId, _totalDurationStopWatch.ElapsedMilliseconds,
+            new HttpRequestDetailsLogItem { Status = HttpRequestDetailsLogItem.STARTED_STATUS, RequestInfo = RequestInfo });
     
     public sealed class TraceEventsLoggerOptions
     {

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Constants.Localization;
 using ZaldeTec.Core.Interfaces.Common;
 
 namespace ZaldeTec.Core.SerializationTypes;

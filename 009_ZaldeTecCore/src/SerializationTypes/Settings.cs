@@ -1,24 +1,5 @@
 using System.Text.Json.Serialization;
-using ZaldeTec.Core.ControllersHelpers.Settings;
 namespace ZaldeTec.Core.SerializationTypes;
-
-/// <summary>
-/// Интерфейс группы настроек
-/// </summary>
-public interface ISettingsGroupMetadata
-{
-    /// <summary>
-    /// Получить список настроек внутри группы
-    /// </summary>
-    /// <returns>IEnumerable настроек</returns>
-    public IEnumerable<SettingMetadata> GetMetadatas();
-
-    /// <summary>
-    /// Заголовок настройки
-    /// </summary>
-    /// <returns>Строка с заголовом</returns>
-    public string Title();
-}
 
 /// <summary>
 /// Настройки времени жизни токена

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Models.DashboardItemFields;
 
 namespace ZaldeTec.Core.DTOs.DashboardItemFields;
 

@@ -33,7 +33,7 @@ namespace ZaldeTec.Core.Enums.LoggableActions
                 SecurityLoggableAction.FailedLoginRestrictionSettingsSet,
                 SecurityLoggableAction.TokenSettingsSet,
                 SecurityLoggableAction.SmtpSettingsSet,
-                SecurityLoggableAction.InternalStoragePixSet,
+                SecurityLoggableAction.InternalStorageEvvivioSet,
                 SecurityLoggableAction.LoginPageSettingsSet,
                 SecurityLoggableAction.LicenseRuleEdited,
                 SecurityLoggableAction.DataSetEdited,

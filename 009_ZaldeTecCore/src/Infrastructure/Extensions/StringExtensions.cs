@@ -20,7 +20,7 @@ public static class StringExtensions
 
         // Cultures are tried in configured order and the first successful parse wins, so this
         // order decides how ambiguous day/month input is read.
-        foreach (var supportedCulture in Constants.SUPPORTED_CULTURES)
+        foreach (var supportedCulture in Configuration.Constants.SUPPORTED_CULTURES)
         {
             if (DateTime.TryParse(dateTime, supportedCulture, DateTimeStyles.AdjustToUniversal, out DateTime result))
             {

@@ -29,6 +29,6 @@ public sealed class Function
     {
         FunctionType = functionType;
         FunctionTypeString = functionType.ToString().ToUpper();
-        DataBaseSupport = [DataBaseSupport.All];
+        DataBaseSupport = [Enums.Function.DataBaseSupport.All];
     }
 }

@@ -20,7 +20,7 @@ public static class GlobalizationHelper
     /// </summary>
     public static bool TryGetDateTimeCultureInfo(this string input, out CultureInfo result)
     {
-        foreach (var culture in Constants.SUPPORTED_CULTURES)
+        foreach (var culture in Configuration.Constants.SUPPORTED_CULTURES)
         {
             // проверяем что строку можно преобразовать в дату с соответствующей локализацией
             if (DateTime.TryParse(input, culture, DateTimeStyles.None, out _))
@@ -50,7 +50,7 @@ public static class GlobalizationHelper
     public static bool TryParseExtract(this string @this, out DateTime result)
     {
         result = default;
-        foreach(var culture in Constants.SUPPORTED_CULTURES)
+        foreach(var culture in Configuration.Constants.SUPPORTED_CULTURES)
         {
             if(DateTime.TryParseExact(@this, GetFormats((culture.DateTimeFormat)), culture, DateTimeStyles.None, out result))
             {
@@ -80,7 +80,7 @@ public static class GlobalizationHelper
     /// </summary>
     public static bool TryGetDoubleCultureInfo(this string input, out CultureInfo result)
     {
-        foreach (var culture in Constants.SUPPORTED_CULTURES)
+        foreach (var culture in Configuration.Constants.SUPPORTED_CULTURES)
         {
             // проверяем что строку можно преобразовать в число с соответствующей локализацией
             if (double.TryParse(input, NumberStyles.Any, culture, out _))
@@ -108,7 +108,7 @@ public static class GlobalizationHelper
     /// </summary>
     public static bool TryGetDecimalCultureInfo(this string input, out CultureInfo result)
     {
-        foreach (var culture in Constants.SUPPORTED_CULTURES)
+        foreach (var culture in Configuration.Constants.SUPPORTED_CULTURES)
         {
             // проверяем что строку можно преобразовать в число с соответствующей локализацией
             if (decimal.TryParse(input, NumberStyles.Any, culture, out _))

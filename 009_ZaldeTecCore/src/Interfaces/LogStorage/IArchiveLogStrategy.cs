@@ -1,4 +1,3 @@
-using ZaldeTec.LogStorages;
 
 namespace ZaldeTec.Core.Interfaces.LogStorage;
 

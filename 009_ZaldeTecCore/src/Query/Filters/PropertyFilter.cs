@@ -54,11 +54,11 @@ public record PropertyFilter<TProp> : IQueryFilter<TProp>
         // A set but null array adds no predicate rather than matching nothing.
         if (ContainsIn.TryGetValue(out var containsIn) && containsIn is not null)
         {
-            yield return x => containsIn.Contains(x);
+            yield return x => Enumerable.Contains(containsIn, x);
         }
         if (NotContainsIn.TryGetValue(out var notContainsIn) && notContainsIn is not null)
         {
-            yield return x => !notContainsIn.Contains(x);
+            yield return x => !Enumerable.Contains(notContainsIn, x);
         }
         // A null bound adds no predicate, unlike Equal and NotEqual, where null matches null.
         if (Greater.TryGetValue(out var greater) && greater is not null)

@@ -6,7 +6,7 @@ namespace ZaldeTec.Core.Query.Interfaces;
 /// <summary>
 /// Serialized by member name through JsonStringEnumConverter, so renaming a member changes the
 /// JSON. The sign of the value gives the direction (ASC 1, DESC -1), and a magnitude of 2 marks the
-/// nulls-last variants.
+/// nulls-last variants, 3 the nulls-first ones.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum SortDirection
@@ -35,5 +35,15 @@ public enum SortDirection
     /// По убыванию, null значения в конце
     /// </summary>
     [Description("По убыванию, null значения в конце")]
-    DESC_NULLS_LAST = -2
+    DESC_NULLS_LAST = -2,
+    /// <summary>
+    /// По возрастанию, null значения в начале
+    /// </summary>
+    [Description("По возрастанию, null значения в начале")]
+    ASC_NULLS_FIRST = 3,
+    /// <summary>
+    /// По убыванию, null значения в начале
+    /// </summary>
+    [Description("По убыванию, null значения в начале")]
+    DESC_NULLS_FIRST = -3
 }

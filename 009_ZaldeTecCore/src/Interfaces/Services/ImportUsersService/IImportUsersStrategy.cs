@@ -18,11 +18,4 @@ namespace ZaldeTec.Core.Interfaces.Services.ImportUsersService
         Task<T> DoImportReferencesConnectorAsync();
         Task<T> DoImportActivateUserAsync();
     }
-
-    public interface IResultStepUsersStrategy
-    {
-        ImportUserOperationEnum Step { get; }
-
-        bool IsComplete { get; }
-    }
 }

@@ -45,24 +45,6 @@ public interface ISortProperties : ITypeProperties, IBaseDataConfigItemPropertie
 {
     ConfigSortType SortType { get; set; }
 }
-/// <summary>
-/// Count and MergeOther are non-nullable here, whereas IDataConfigItemProperties holds them as
-/// nullable.
-/// </summary>
-public interface ITopNDataConfigItemProperties
-{
-    /// <summary>
-    /// считать остальное
-    /// </summary>
-    bool MergeOther { get; set; }
-
-    /// <summary>
-    /// Значение считать остальное
-    /// </summary>
-    string OtherAlias { get; set; }
-
-    int Count { get; set; }
-}
 
 /// <summary>
 /// Redeclares MergeOther, OtherAlias and Count instead of extending ITopNDataConfigItemProperties,
@@ -94,24 +76,6 @@ public interface IIdProperty
 public interface ITitle
 {
     string Title { get; set; }
-}
-
-/// <summary>
-/// IsSqlMode is a non-nullable bool here, unlike the nullable flag in IDataConfigItemProperties.
-/// </summary>
-public interface IFormulaDataConfigItemProperties : IIdProperty, ITitle
-{
-    /// <summary>
-    /// формула
-    /// </summary>
-    [JsonPropertyName("formula")]
-    string Formula { get; set; }
-
-    /// <summary>
-    /// режим ввода формулы
-    /// </summary>
-    [JsonPropertyName("isSqlMode")]
-    bool IsSqlMode { get; set; }
 }
 
 /// <summary>

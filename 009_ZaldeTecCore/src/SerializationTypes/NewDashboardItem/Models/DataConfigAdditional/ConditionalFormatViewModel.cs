@@ -22,19 +22,3 @@ public sealed class TargetFieldRelatedConditionalFormatViewModel
 
     public List<DataRelatedConditionalFormatViewModel> DataRelated { get; set; }
 }
-
-public sealed class DataRelatedConditionalFormatViewModel 
-{
-    [JsonIgnore]
-    public string Data { get; set; }
-    
-    [JsonConverter(typeof(ConditionalFormatRuleViewModelConverter))]
-    public List<ConditionalFormatRuleViewModel> Rules { get; set; }
-    
-    /// <summary>
-    /// Left out of written JSON when null, so readers must allow it to be missing.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    [JsonConverter(typeof(ConditionalFormatTargetsConverter))]
-    public ConditionalFormatTargets? Target { get; set; }
-}

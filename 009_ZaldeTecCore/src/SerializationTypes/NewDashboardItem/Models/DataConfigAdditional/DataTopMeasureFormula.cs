@@ -32,19 +32,3 @@ public sealed record DataTopNMeasureFormula : MeasureFormulaDataConfigItemProper
     [JsonPropertyName("count")]
     public int Count { get; set; }
 }
-
-public sealed class DataTopMeasureFormulaValidator : AbstractValidator<DataTopNMeasureFormula>
-{
-    public DataTopMeasureFormulaValidator()
-    {
-        // The base measure-formula rules run on this same object, alongside the top-N rules below.
-        RuleFor(x => x).SetValidator(new MeasureFormulaDataConfigItemPropertiesValidator());
-        RuleFor(x => x.Type).NotNull();
-        RuleFor(x => x.SortType).IsInEnum();
-        // OtherAlias is checked only when MergeOther is true, so a null or empty alias passes when
-        // merging is off.
-        RuleFor(x => x.OtherAlias).NotEmpty().When(x => x.MergeOther).WithMessage("OtherAlias is required when MergeOther is true");
-        // Zero or negative counts are rejected; the smallest accepted top-N is 1.
-        RuleFor(x => x.Count).GreaterThan(0);
-    }
-}

@@ -25,16 +25,3 @@ public sealed record DataTopProperties : ITypeDataConfigItem
     [JsonPropertyName("properties")]
     public IDataTopN Properties { get; set; }
 }
-
-public sealed class DataTopPropertiesValidator : AbstractValidator<DataTopProperties>
-{
-    public DataTopPropertiesValidator()
-    {
-        // Type must be top, so a filter or sort payload placed here is rejected.
-        RuleFor(dtp => dtp.Type)
-            .IsInEnum()
-            .Equal(TypeDataConfigItemValue.top);
-        RuleFor(dtp => dtp.Properties)
-            .NotNull();
-    }
-}

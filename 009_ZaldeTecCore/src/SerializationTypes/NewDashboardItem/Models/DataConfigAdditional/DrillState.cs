@@ -15,21 +15,3 @@ public sealed record DrillStateProperties : ITypeProperties
     [JsonPropertyName("properties")]
     public DimensionDataConfigItemProperties Properties { get; set; }
 }
-
-public sealed class DrillStateValidator : AbstractValidator<DrillStateProperties>
-{
-    public DrillStateValidator()
-    {
-        // Only field is accepted as the drill-state type.
-        RuleFor(ad => ad.Type)
-            .Equal(TypePropertiesValue.field);
-
-        RuleFor(ad => ad.Properties)
-            .NotNull();
-        // A null Properties is reported once by the rule above, and the dimension rules run only
-        // when an object is present.
-        RuleFor(ad => ad.Properties)
-            .SetValidator(new DimensionDataConfigItemPropertiesValidator())
-            .When(ad => ad.Properties is not null);
-    }
-}

@@ -68,48 +68,4 @@ namespace ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdd
         public SortAxis ApplyForAxis { get; set; }
     }
 
-    public sealed class SortMeasureFormulaDataConfigItemPropertiesValidator : AbstractValidator<SortMeasureFormulaProperties>
-    {
-        public SortMeasureFormulaDataConfigItemPropertiesValidator()
-        {
-            // Runs the inherited measure/formula rules on the same object first, so one validator
-            // covers both the base fields and the sort fields.
-            RuleFor(r => r).SetValidator(new MeasureFormulaDataConfigItemPropertiesValidator());
-            RuleFor(r => r.SortType)
-                .IsInEnum().NotNull();
-            // A measure or formula sort entry passes only when its "type" is formula; any other
-            // value fails.
-            RuleFor(r => r.Type)
-                .NotNull()
-                .Equal(TypePropertiesValue.formula);
-        }
-    }
-    public sealed class SortDimensionFormulaDataConfigItemPropertiesValidator : AbstractValidator<SortDimensionProperties>
-    {
-        public SortDimensionFormulaDataConfigItemPropertiesValidator()
-        {
-            RuleFor(r => r).SetValidator(new DimensionDataConfigItemPropertiesValidator());
-            RuleFor(r => r.SortType)
-                .IsInEnum().NotNull();
-            // A dimension sort entry passes only when its "type" is field.
-            RuleFor(r => r.Type)
-                .Equal(TypePropertiesValue.field);
-        }
-    }
-
-    public sealed class SortPropertiesValidator : AbstractValidator<SortProperties>
-    {
-        public SortPropertiesValidator()
-        {
-            // Only checks that the wrapper is tagged sort and carries non-null Properties; what
-            // Properties holds is not validated by this validator.
-            RuleFor(dtp => dtp.Type)
-                .IsInEnum()
-                .Equal(TypeDataConfigItemValue.sort);
-
-            RuleFor(dtp => dtp.Properties)
-                .NotNull();
-        }
-    }
-
 }

@@ -9,9 +9,12 @@ namespace ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdd
     /// The type is written to JSON as the enum member's name rather than its number.
     /// </summary>
     public sealed record CustomTypeProperties(
-        [property: JsonPropertyName("type")]
-        [property: JsonConverter(typeof(JsonStringEnumConverter))]
         TypePropertiesValue Type,
         [property: JsonPropertyName("properties")]
-        CustomValueMeasureFormulaDataConfigItemProperties Properties) : ITypeProperties;
+        CustomValueMeasureFormulaDataConfigItemProperties Properties) : ITypeProperties
+    {
+        [JsonPropertyName("type")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
+        public TypePropertiesValue Type { get; set; } = Type;
+    }
 }

@@ -43,20 +43,3 @@ public sealed record RelationEnabledConditionField : IRelationEnabledCondition
 	[JsonPropertyName("data_type")]
 	public int? DataType { get; set; }
 }
-
-/// <inheritdoc />
-public sealed class RelationEnabledConditionFieldValidator : AbstractValidator<RelationEnabledConditionField>
-{
-	/// <inheritdoc />
-	public RelationEnabledConditionFieldValidator()
-	{
-		// Only null fails here, so a field_id of 0 is accepted.
-		RuleFor(x => x.FieldId)
-			.NotNull();
-
-		// NotEmpty rejects null, "" and whitespace-only aliases. FieldType, Column and DataType
-		// have no rules and may stay null, in which case they are left out of written JSON.
-		RuleFor(x => x.Alias)
-			.NotEmpty();
-	}
-}

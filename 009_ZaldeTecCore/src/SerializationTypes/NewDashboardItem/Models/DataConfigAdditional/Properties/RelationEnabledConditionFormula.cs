@@ -32,23 +32,3 @@ public record RelationEnabledConditionFormula : IRelationEnabledCondition
 	[JsonPropertyName("title")]
 	public string? Title { get; set; }
 }
-
-/// <inheritdoc />
-public sealed class RelationEnabledConditionFormulaValidator : AbstractValidator<RelationEnabledConditionFormula>
-{
-	/// <inheritdoc />
-	public RelationEnabledConditionFormulaValidator()
-	{
-		// Only a missing id fails, so 0 is accepted.
-		RuleFor(x => x.Id)
-			.NotNull();
-
-		// Null, "" and whitespace-only formulas fail.
-		RuleFor(x => x.Formula)
-			.NotEmpty();
-
-		// NotNull lets false through and rejects only an absent flag. Title has no rule.
-		RuleFor(x => x.IsSqlMode)
-			.NotNull();
-	}
-}

@@ -1,7 +1,6 @@
 using FluentValidation;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Series;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 
 namespace ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;

@@ -1,0 +1,76 @@
+namespace ZaldeTec.Core.Operations;
+
+/// <summary>
+/// Outcome of an operation carrying a value: a status, the value (Result), and on failure a
+/// message and/or the exception. A class, unlike the non-generic struct, so that ResultMessage can
+/// be changed after the result is built.
+/// </summary>
+public sealed class OperationResult<T> : IOperationResult<T>
+{
+    public StatusOperation Status { get; }
+    public string Message { get; }
+    public Exception Exception { get; }
+    public T Result { get; }
+
+    /// <summary>
+    /// Starts as the message the result was built with; callers may replace it.
+    /// </summary>
+    public string ResultMessage { get; set; }
+
+    public bool IsSuccess => Status == StatusOperation.Success;
+
+    public T Value => Result;
+
+    /// <summary>
+    /// An empty success without a value.
+    /// </summary>
+    public OperationResult() : this(StatusOperation.Success, null, default, null)
+    {
+    }
+
+    public OperationResult(T result) : this(StatusOperation.Success, null, result, null)
+    {
+    }
+
+    public OperationResult(T result, string resultMessage) : this(StatusOperation.Success, null, result, resultMessage)
+    {
+    }
+
+    public OperationResult(StatusOperation status, string message) : this(status, null, default, message)
+    {
+    }
+
+    public OperationResult(StatusOperation status, T result) : this(status, null, result, null)
+    {
+    }
+
+    public OperationResult(StatusOperation status, Exception exception, T result = default)
+        : this(status, exception, result, null)
+    {
+    }
+
+    public OperationResult(StatusOperation status, Exception exception, string message)
+        : this(status, exception, default, message)
+    {
+    }
+
+    /// <summary>
+    /// An exception always means Exception status, as in the non-generic result.
+    /// </summary>
+    public OperationResult(Exception exception) : this(StatusOperation.Exception, exception, default, null)
+    {
+    }
+
+    public OperationResult(string message, Exception exception) : this(StatusOperation.Exception, exception, default, message)
+    {
+    }
+
+    private OperationResult(StatusOperation status, Exception exception, T result, string message)
+    {
+        Status = status;
+        Exception = exception;
+        Result = result;
+        Message = message;
+        ResultMessage = message;
+    }
+}

@@ -1,0 +1,31 @@
+namespace ZaldeTec.Core.Query;
+
+/// <summary>
+/// One page of a result: the page's items and the total number of items before paging.
+/// </summary>
+public sealed class PagedList<T>
+{
+    public PagedList()
+    {
+    }
+
+    /// <param name="data">The items of this page.</param>
+    /// <param name="totalCount">All matching items, before paging.</param>
+    /// <param name="pageNumber">One-based page number.</param>
+    /// <param name="pageSize">Items per page.</param>
+    public PagedList(IEnumerable<T> data, int totalCount, int pageNumber, int pageSize)
+    {
+        Data = data?.ToList() ?? [];
+        TotalCount = totalCount;
+        PageNumber = pageNumber;
+        PageSize = pageSize;
+    }
+
+    public List<T> Data { get; set; } = [];
+
+    public int TotalCount { get; set; }
+
+    public int PageNumber { get; init; }
+
+    public int PageSize { get; init; }
+}

@@ -1,0 +1,10 @@
+namespace ZaldeTec.Core.QueryLogs;
+
+/// <summary>
+/// A timed metrics step.
+/// </summary>
+public interface IMetricsLog
+{
+    void StartLog();
+    void StopLog();
+}
