@@ -7,13 +7,13 @@ public class UrlFilterErrorListener :
     IAntlrErrorListener<int>,
     IAntlrErrorListener<IToken>
 {
-    public void SyntaxError(IRecognizer recognizer, int offendingSymbol, int line, int charPositionInLine, string msg,
+    public void SyntaxError(TextWriter output, IRecognizer recognizer, int offendingSymbol, int line, int charPositionInLine, string msg,
         RecognitionException e)
     {
         throw new TokenizerException(e.ToString());
     }
 
-    public void SyntaxError(IRecognizer recognizer, IToken offendingSymbol, int line, int charPositionInLine, string msg,
+    public void SyntaxError(TextWriter output, IRecognizer recognizer, IToken offendingSymbol, int line, int charPositionInLine, string msg,
         RecognitionException e)
     {
         throw new ParserException(e.ToString());
