@@ -8,7 +8,7 @@ namespace ZaldeTec.ExportPDF.Options
     /// default(PdfGenerateOptions) skips these parameter defaults.
     /// </summary>
     public record struct PdfGenerateOptions(
-        PdfPaperFormat Format = PdfPaperFormat.Default, 
+        PdfPaperFormat Format = PdfPaperFormat.A4, 
         PdfOrientation Orientation = PdfOrientation.Landscape,
         CultureInfo? CultureInfo = null,
         int? Width = null, int? Height = null) : IPdfGenerateOptions
@@ -16,7 +16,7 @@ namespace ZaldeTec.ExportPDF.Options
         /// <summary>
         /// Width and Height count only for Custom; every other format gives 1190 by 1683.
         /// </summary>
-        public (int width, int height) CustomSize => Format == PdfPaperFormat.Custom
+        public (int Width, int Height) CustomSize => Format == PdfPaperFormat.Custom
                 ? (Height ?? 1080, Width ?? 1920)
                 : (1190, 1683);
     }
