@@ -11,5 +11,5 @@ public record EventAuditRecordDto(
     LoggableAction Action,
     string OperationObject,
     OperationInformationDto OperationInformation,
-    ProcessType ProcessType = ProcessType.Interface,
+    ProcessType ProcessType = ProcessType.Ordinary,
     string? UserToken = null);

@@ -26,7 +26,7 @@ internal sealed class CEFField
 	{
 		get
 		{
-			return field.FieldName;
+			return this.field.FieldName;
 		}
 	}
 
@@ -37,9 +37,9 @@ internal sealed class CEFField
 	{
 		get
 		{
-			if (field.FieldValue != null)
+			if (this.field.FieldValue != null)
 			{
-				return GetNormalizeCEFMessage(field.FieldValue);
+				return GetNormalizeCEFMessage(this.field.FieldValue);
 			}
 
 			// A null value is written as an empty string.

@@ -100,13 +100,13 @@ internal sealed class CEFParser
 				message += $" cs{counter}Label={pair.Item1} cs{counter}={EscapeExtensionValue(pair.Item2)}";
 				counter++;
 			}
-			foreach (CEFField field in Fields)
+			foreach (CEFField @field in Fields)
 			{
 				// Value is never null (it returns empty), so every field is written, an empty one
 				// as "key=".
-				if (field.Value != null)
+				if (@field.Value != null)
 				{
-					message += " " + field.Key + "=" + field.Value;
+					message += " " + @field.Key + "=" + @field.Value;
 				}
 			}
 			// The trailing newline ends each CEF line.

@@ -197,7 +197,7 @@ internal sealed class AuditService : IAuditService
             // Any level other than Warning or Error is logged as Information.
             LogLevel logLevel = importanceLevel switch
             {
-                ImportanceLevel.Warning => LogLevel.Warning,
+                ImportanceLevel.Warn => LogLevel.Warning,
                 ImportanceLevel.Error => LogLevel.Error,
                 _ => LogLevel.Information,
             };
@@ -271,7 +271,7 @@ internal sealed class AuditService : IAuditService
             string? userName = null;
             bool isBrowser = false;
 
-            if (eventRecordDto.ProcessType == ProcessType.EvvivioMachine && !string.IsNullOrEmpty(eventRecordDto.UserToken))
+            if (eventRecordDto.ProcessType == ProcessType.Background && !string.IsNullOrEmpty(eventRecordDto.UserToken))
             {
                 var userToken = await _db.EvvivioUserTokens
                .AsNoTracking()
@@ -284,7 +284,7 @@ internal sealed class AuditService : IAuditService
 					userName = user?.UserName;
 				}
 			}
-            else if (eventRecordDto.ProcessType == ProcessType.Interface && _httpContextAccessor.HttpContext is not null)
+            else if (eventRecordDto.ProcessType == ProcessType.Ordinary && _httpContextAccessor.HttpContext is not null)
             {
                 userId = await GetUserIdByNameAsync(_httpContextAccessor.HttpContext!.User.Identity!.Name!);
                 userName = _httpContextAccessor.HttpContext.User.Identity!.Name;
@@ -292,7 +292,7 @@ internal sealed class AuditService : IAuditService
             }
 
             // Everything other than a machine process or a browser request is dropped.
-            if (eventRecordDto.ProcessType != ProcessType.EvvivioMachine && !isBrowser)
+            if (eventRecordDto.ProcessType != ProcessType.Background && !isBrowser)
             {
                 return;
             }
@@ -423,16 +423,16 @@ internal sealed class AuditService : IAuditService
                 {
                     switch (changeType)
                     {
-                        case ChangeType.Add:
+                        case ChangeType.Added:
                             changesString.Append(string.Format("Name [{0}] Current [{1}] ",
                                 property.Metadata.Name, property.CurrentValue));
                             changes++;
                             break;
-                        case ChangeType.Delete:
+                        case ChangeType.Deleted:
                             changesString.Append(string.Format("Name [{0}] Origin [{1}] ", property.Metadata.Name, property.OriginalValue));
                             changes++;
                             break;
-                        case ChangeType.Modify:
+                        case ChangeType.Modified:
                             // A property whose original value is null is never counted as changed,
                             // so a change from null to a value is not recorded.
                             if (property.OriginalValue != null && !property.OriginalValue.Equals(property.CurrentValue))
