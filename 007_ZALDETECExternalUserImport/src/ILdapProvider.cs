@@ -14,6 +14,6 @@ using System.Threading.Tasks;
 public interface ILdapProvider
 {
     Dto.PaginationSearchResult ExecutePaginationSearchRequest(Dto.PaginationSearchRequest paginationSearchRequest, CancellationToken cToken);
-    Task<DirectoryConnection> ConnectAndBindAsync(LdapUserConnector connector, CancellationToken cToken);
+    Task<LdapConnection> ConnectAndBindAsync(LdapUserConnector connector, CancellationToken cToken);
     Task DisconnectAsync(DirectoryConnection connection, LdapUserConnector connector);
 }

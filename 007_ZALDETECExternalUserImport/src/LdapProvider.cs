@@ -79,7 +79,7 @@ namespace ZALDETEC.ExternalUserImport
             return new PaginationSearchResult { Entries = results.AsReadOnly() };
         }
 
-        public async Task<DirectoryConnection> ConnectAndBindAsync(LdapUserConnector connector, CancellationToken cToken)
+        public async Task<LdapConnection> ConnectAndBindAsync(LdapUserConnector connector, CancellationToken cToken)
         {
             LdapConnection connection = CreateConnection(connector, cToken);
 
@@ -96,7 +96,7 @@ namespace ZALDETEC.ExternalUserImport
                     throw new ArgumentOutOfRangeException(nameof(connector.BindType));
             }
             // The bind is synchronous, so the returned task is already complete.
-            return await Task.FromResult<DirectoryConnection>(connection);
+            return await Task.FromResult(connection);
 
             // Note: StartTransportLayerSecurity cannot be called after the first Bind()/Search() operation
         }

@@ -17,7 +17,6 @@ using ZALDETEC.ExternalUserImport.Extensions;
 using ZALDETEC.ExternalUserImport.Helpers;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using ZaldeTec.Core.Configuration;
-using ZaldeTec.Core.Entities.DataSources;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 
@@ -80,7 +79,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
                 connector.Connector.Id, connector.Connector.Name, connector.Server, connector.Domain,
                 connector.Query, connector.UserGroupQuery);
 
-            Result<DirectoryConnection> resultConnection;
+            Result<LdapConnection> resultConnection;
             using (_traceEventsLogger.DeriveTraceEventsLogScope("Connecting to LDAP-server"))
             {
                 resultConnection =
@@ -212,7 +211,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
                 connector.Connector.Id, connector.Connector.Name, connector.Server, connector.Domain,
                 connector.Query, connector.UserGroupQuery);
 
-            Result<DirectoryConnection> resultConnection;
+            Result<LdapConnection> resultConnection;
             using (_traceEventsLogger.DeriveTraceEventsLogScope("Connecting to LDAP-server"))
             {
                 resultConnection =
@@ -365,7 +364,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
             if (userEntry == null)
             {
                 // пользователь не найден
-                return OperationResult.NotFound<LdapAuth>(null);
+                return OperationResult.NotFound<LdapAuth>();
             }
 
             // Active Directory binds with the name as typed. Other directories bind with the DN
@@ -381,7 +380,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
             if (resultAuthenticateUser.IsFailure || resultAuthenticateUser.Value == false)
             {
                 _logger.LogError(resultAuthenticateUser.Exception, "LDAP authentication failed for user: {UserName}", userName);
-                return OperationResult.NotFound<LdapAuth>(null);
+                return OperationResult.NotFound<LdapAuth>();
             }
 
             // SID and user data are read outside ExecuteSafelyAsync. A missing attribute throws to
@@ -414,7 +413,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
         if (!connectorsList.Any())
         {
             _logger.LogWarning("No connectors provided for lazy authentication");
-            return OperationResult.NotFound<LdapAuth>(null);
+            return OperationResult.NotFound<LdapAuth>();
         }
 
         _logger.LogInformation("Lazy authentication: User={UserName}, Connectors={Count}", userName, connectorsList.Count);
@@ -471,7 +470,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
         }
 
         _logger.LogInformation("User {UserName} not found in any of the provided connectors", userName);
-        return OperationResult.NotFound<LdapAuth>(null);
+        return OperationResult.NotFound<LdapAuth>();
     }
 
     public async Task<IOperationResult<LdapAuth>> LazyAuthenticateKerberosUserAsync(IEnumerable<LdapUserConnector> connectors, string userName, CancellationToken cToken = default)
@@ -480,7 +479,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
         if (!connectorsList.Any())
         {
             _logger.LogWarning("No connectors provided for Kerberos authentication");
-            return OperationResult.NotFound<LdapAuth>(null);
+            return OperationResult.NotFound<LdapAuth>();
         }
 
         _logger.LogInformation("Kerberos auth: userName='{userName}''", userName);
@@ -512,7 +511,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
                 continue;
             }
 
-            if (authResult.Status == StatusOperation.Error)
+            if (authResult.Status == StatusOperation.Exception)
             {
                 _logger.LogInformation("Exception when trying to find {UserName} in Kerberos connector {ConnectorName}, trying next connector... Exception: {Exception}",
                     userName, connector.Connector.Name, authResult.Exception.Message);
@@ -523,7 +522,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
         }
 
         _logger.LogInformation("User {UserName} not found in any of the provided Kerberos connectors", userName);
-        return OperationResult.NotFound<LdapAuth>(null);
+        return OperationResult.NotFound<LdapAuth>();
     }
 
     private async Task<(List<ActiveDirectoryUserData>, HashSet<string> userGroupDns)> LoadUsersWithGroups(
@@ -1075,7 +1074,7 @@ public sealed class LdapUserCatalog : ILdapUserCatalog
                 _logger.LogInformation(
                     "Authentication failed for user {UserName} in connector {ConnectorName}",
                     userName, connector.Connector.Name);
-                return OperationResult.NotFound<LdapAuth>(null);
+                return OperationResult.NotFound<LdapAuth>();
             }
 
             // Получаем SID пользователя

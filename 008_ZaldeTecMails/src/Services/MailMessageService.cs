@@ -130,11 +130,11 @@ public sealed class MailMessageService(ISettingsService settingsService,
 
             cToken.ThrowIfCancellationRequested();
 
-            return OperationResult.Success(await smtpClient.SendAsync(CreateMimeMessage(request)).ConfigureAwait(false));
+            return OperationResult.Success<String>(await smtpClient.SendAsync(CreateMimeMessage(request)).ConfigureAwait(false));
         }
         catch (OperationCanceledException oc)
         {
-            return new OperationResult<String>(StatusOperation.Canceled, oc, String.Empty);
+            return new OperationResult<String>(StatusOperation.Aborted, oc, String.Empty);
         }
         catch (Exception ex)
         {
