@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using ZaldeTec.Database.Model;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
 
 namespace ZaldeTec.Migrations
 {

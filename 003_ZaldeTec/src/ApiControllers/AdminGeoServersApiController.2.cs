@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using AutoMapper;
 using System.Collections.Generic;
 using System.Threading;

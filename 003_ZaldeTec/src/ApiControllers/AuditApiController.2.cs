@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using AutoMapper;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;

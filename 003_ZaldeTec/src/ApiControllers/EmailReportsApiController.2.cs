@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Api_v0;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Infrastructure.Helpers;

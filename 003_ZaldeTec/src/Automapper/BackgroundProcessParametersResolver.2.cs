@@ -4,7 +4,7 @@ using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 
 namespace ZaldeTec.Automapper

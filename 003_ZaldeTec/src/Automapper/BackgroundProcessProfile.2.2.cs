@@ -3,10 +3,10 @@ using ZaldeTec.DataContext;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using ZaldeTec.ViewModels.BackgroundProcesses;
-using BackgroundProcess = ZaldeTec.Models.BackgroundProcesses.BackgroundProcess;
+using BackgroundProcess = ZaldeTec.Database.Entities.BackgroundProcesses.BackgroundProcess;
 
 namespace ZaldeTec.Automapper;
 

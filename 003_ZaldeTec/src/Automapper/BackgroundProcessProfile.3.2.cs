@@ -2,7 +2,7 @@ using AutoMapper;
 using ZaldeTec.DTOs.AudiencesDTOs.Queries.Get;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using System.Linq.Expressions;
 
 namespace ZaldeTec.Automapper;

@@ -2,7 +2,7 @@ using AutoMapper;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using BackgroundProcessStatusPascalCase = (ZaldeTec.Models.Enums.BackgroundProcess.BackgroundProcessStatus, string);
 

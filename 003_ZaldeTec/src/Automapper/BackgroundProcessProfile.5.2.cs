@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using AutoMapper;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs;
-using ZaldeTec.Models.BackgroundProcesses.Parameters;
+using ZaldeTec.Database.Entities.BackgroundProcesses.Parameters;
 using static ZaldeTec.Models.Enums.BackgroundProcess.BackgroundProcessStatusFilter;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;

@@ -1,7 +1,7 @@
 using AutoMapper;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 
 namespace ZaldeTec.Automapper;
 

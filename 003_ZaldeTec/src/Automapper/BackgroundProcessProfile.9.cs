@@ -3,7 +3,7 @@ namespace ZaldeTec.Automapper;
 using System.Collections.Generic;
 using AutoMapper;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using System.Linq;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs;

@@ -1,9 +1,10 @@
 using AutoMapper;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay;
 using ZaldeTec.ViewModels.Application;
-using DashboardItemField = ZaldeTec.Models.DataConfigs.DashboardItemField;
+using DashboardItemField = ZaldeTec.Database.Entities.DataConfigs.DashboardItemField;
 
 namespace ZaldeTec.Automapper
 {

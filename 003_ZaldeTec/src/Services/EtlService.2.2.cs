@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Text;
 using System.Transactions;
 using DuckDB.NET.Data;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Text;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Entities.GeoAnalytics;
     using AutoMapper;
     using Microsoft.EntityFrameworkCore;
     using Microsoft.Extensions.Localization;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;

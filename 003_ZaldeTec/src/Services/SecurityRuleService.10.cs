@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.DirectoryServices.AccountManagement;
 using Hangfire;
 using Microsoft.AspNetCore.Http.Features;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.HelperClasses;

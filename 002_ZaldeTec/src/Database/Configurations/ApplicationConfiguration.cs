@@ -49,6 +49,6 @@ internal sealed class ApplicationConfiguration : IEntityTypeConfiguration<Applic
 
         builder
             .Property(app => app.ModelState)
-            .HasDefaultValue(ModelState.New);
+            .HasDefaultValue(ModelState.NotReady);
     }
 }

@@ -10,9 +10,9 @@ internal sealed class DataSourceConfiguration : IEntityTypeConfiguration<DataSou
     public void Configure(EntityTypeBuilder<DataSource> builder)
     {
         // The sentinel makes EF leave the enum's default value out of inserts, so the database
-        // stores PowerBi instead.
+        // stores DB instead.
         builder.Property(s => s.Category)
-            .HasDefaultValue(DataSourceCategory.PowerBi)
+            .HasDefaultValue(DataSourceCategory.DB)
             .HasSentinel(default(DataSourceCategory));
 
         // An insert that leaves IsDirect null gets true from the column default.
@@ -25,13 +25,13 @@ internal sealed class DataSourceConfiguration : IEntityTypeConfiguration<DataSou
             .Property(d => d.CreateDate)
             .HasDefaultValueSql("now()");
         
-        // External data sources may use any AccessDataType. Every other category must use
-        // DirectAccess.
+        // DWH data sources may use any AccessDataType. Every other category must use
+        // Read.
         builder.ToTable(x => x.HasCheckConstraint(
             "PK_AccessDataType", 
-            $"(\"{nameof(DataSource.Category)}\" = {(int) DataSourceCategory.External}) OR " + 
-            $"(NOT \"{nameof(DataSource.Category)}\" = {(int) DataSourceCategory.External} AND " +
-            $"\"{nameof(DataSource.AccessDataType)}\" = { (int)AccessDataType.DirectAccess})"));
+            $"(\"{nameof(DataSource.Category)}\" = {(int) DataSourceCategory.DWH}) OR " + 
+            $"(NOT \"{nameof(DataSource.Category)}\" = {(int) DataSourceCategory.DWH} AND " +
+            $"\"{nameof(DataSource.AccessDataType)}\" = { (int)AccessDataType.Read})"));
 
         builder.HasIndex(x => x.Name).IsUnique();
         

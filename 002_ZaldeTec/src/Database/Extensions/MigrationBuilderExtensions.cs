@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace ZaldeTec.Database.Extensions;

@@ -8,7 +8,7 @@ namespace ZaldeTec.Database.Migrations
 {
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(ZaldeTecDatabaseContext))]
     [Migration("20260424124852_AddNewGraphConfigKeysForMarginInKpi")]
-    public class AddNewGraphConfigKeysForMarginInKpi : Migration
+    public partial class AddNewGraphConfigKeysForMarginInKpi : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)
         {

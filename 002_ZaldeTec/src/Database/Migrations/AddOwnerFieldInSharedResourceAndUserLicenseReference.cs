@@ -8,7 +8,7 @@ namespace ZaldeTec.Database.Migrations
     /// <inheritdoc />
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(ZaldeTecDatabaseContext))]
     [Migration("20260226091734_AddOwnerFieldInSharedResourceAndUserLicenseReference")]
-    public class AddOwnerFieldInSharedResourceAndUserLicenseReference : Migration
+    public partial class AddOwnerFieldInSharedResourceAndUserLicenseReference : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -10,7 +10,7 @@ namespace ZaldeTec.Database.Migrations
 
     /// <inheritdoc />
     [DbContext(typeof(DbContext))] [Migration("20250127173215_Add_ConditionalDisplay")]
-    public class Add_ConditionalDisplay : Migration {
+    public partial class Add_ConditionalDisplay : Migration {
         /// <summary>
         /// Builds the seed script by reading the CSV mapping and the SQL template from the build
         /// output under AppContext.BaseDirectory, so both files must be copied there. The CSV is

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Database.DbContext.Converters;
 
 #nullable disable
 

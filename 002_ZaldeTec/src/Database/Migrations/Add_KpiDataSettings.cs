@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using ZaldeTec.Database.DbContext;
 using System;
@@ -7,7 +8,7 @@ namespace ZaldeTec.Database.Migrations
 {
     /// <inheritdoc />
     [Migration("20240923135748_Add_KpiDataSettings"), DbContext(typeof(ZaldeTecDatabaseContext))]
-    public class Add_KpiDataSettings : Migration
+    public partial class Add_KpiDataSettings : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder) {

@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
-using ZaldeTec.Core.Entity.Models.Base;
-using QLicenseCore.Encodings;
 
 #nullable disable
 

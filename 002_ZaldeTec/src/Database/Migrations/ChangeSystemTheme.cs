@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,8 +6,27 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace ZaldeTec.Database.Migrations;
 
+[DbContext(typeof(ZaldeTec.Database.DbContext.ZaldeTecDatabaseContext))]
+[Migration("20250715222956_ChangeSystemTheme")]
 public partial class ChangeSystemTheme : Migration
 {
+    /// <summary>
+    /// The theme names are Cyrillic text held in string literals, and one visualization value
+    /// further down is as well. The file must stay in an encoding that preserves these characters,
+    /// or the names will no longer match stored values byte for byte.
+    /// </summary>
+    private const string OLD_SYSTEM_THEME_NAME = "Тема по умолчанию";
+
+    /// <summary>
+    /// Flat theme settings as they stood before this change, written as one escaped line. The keys
+    /// are opaque identifiers and must match the existing ones exactly, character for character.
+    /// Any edit has to keep the value valid JSON with the same key set, because it records the
+    /// earlier state of the theme and is not a new design. The whitespace and quoting here differ
+    /// from the layout of NEW_FLAT_CONFIG, so the two cannot be compared as text, only as parsed
+    /// JSON.
+    /// </summary>
+    private const string OLD_FLAT_CONFIG = "{\"048c9391a6cc8065a9ad85e5\": \"center\", \"06886a00c1f6dd0ae522699a\": \"center\", \"0faf0ca264cd4dc5b7277fef\": \"#000\", \"146bd7bc6b480d08c0d05430\": \"#a9a9a9\", \"17b17f7229200c086238b10d\": 1, \"226e51f3c41dee04313e721d\": \"#666666\", \"2379de554bb17a7b701d4c5a\": 14, \"2ab127fddccaa45038de78ee\": \"left\", \"2dc53a70cc7ac9166156784f\": \"rgba(240, 240, 240, 0.47)\", \"2e7966809761baa0e40486be\": \"#d2d2d2\", \"2e97b40e76029863cb7a377f\": \"#000\", \"34fd7f8d04bf7df18ba4faf1\": \"#FFF\", \"4e4b564dc10eaeaa75783d19\": 11, \"51b24bcd16fae21beadc71f2\": \"Arial, Helvetica, sans-serif\", \"588f5b2be3a9aa1c1cd0415f\": \"#FFF\", \"5b06959982f7f58b29153e58\": \"rgba(0, 0, 0,.2)\", \"5cdf9331c2f35d55f28c4b27\": \"#000\", \"66f0fc23f4aaaf66640d7f14\": true, \"6cb9b8e75bc09fe79975308b\": \"#FFF\", \"77e9c29fb79b0234c3e125f7\": \"#FFF\", \"7e1dc6d7915eb99003fc82b1\": \"Arial, Helvetica, sans-serif\", \"7efb8abe1c3c41880332e01d\": false, \"88a2abdb5cdde3eb8462f21b\": \"#000\", \"a1d4b9ca753a83059432396e\": 0, \"a3a50ef06b7ce68852cd0839\": \"\", \"a5c7b3f7e70cc96e364fd942\": \"left\", \"b0b50335065d458436e865ee\": \"Arial, Helvetica, sans-serif\", \"b34bf096ca31373522423c22\": \"#666666\", \"b587480a83c13da4deaac708\": false, \"b5d182882456df62194aefab\": \"#009844\", \"b828ef0225ee3434044de592\": \"#000\", \"c53a67abe7c803854eb36939\": \"#000\", \"cbd8ebf41cb47b41b6bbe49d\": \"#000\", \"ce4c47a320d3a0b18a86f111\": false, \"cec68abca34f3380c4bc7823\": \"#000\", \"d516fa73af21bc017c003103\": [\"#7cb5ec\", \"#434348\", \"#90ed7d\", \"#f7a35c\", \"#8085e9\", \"#f15c80\", \"#e4d354\", \"#2b908f\", \"#f45b5b\", \"#91e8e1\"], \"e0f5d9a7820646a10d63854d\": false, \"e1910d9069d0d27d372be6e6\": false, \"e1ba264f660424fd63898af8\": 11, \"e801a01ae0b6ef0fc903aeee\": \"Arial, Helvetica, sans-serif\", \"ec44413d4248db101dee9fd9\": false, \"edf566e86cadbb5f914beed2\": \"#FFF\", \"ef4351912bd563734f6793f2\": false, \"f2cefb9c864908d4a03ee0e6\": 14, \"f30f94cd23617f0dbc6426e3\": \"#FFF\", \"f3d815149f8aed8cfa069805\": false, \"f43bb0c911dc3ea0f50ffce9\": 16, \"f49bd094feac5b1527e6efa7\": false, \"feb5ecff45c92af0d2049ff9\": 16}";
+
     /// <summary>
     /// Replaces the whole FlatConfigs value of the system theme. Nothing is merged, so any keys
     /// already in the row that are not listed here are gone after Up. The text is a verbatim

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using ZALDETEC.Core;
 using ZaldeTec.Database.Migrations;
 using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 

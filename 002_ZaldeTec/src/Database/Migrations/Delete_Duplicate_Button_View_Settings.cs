@@ -12,7 +12,7 @@ namespace ZaldeTec.Database.Migrations
 {
 	[DbContext(typeof(ZaldeTecDatabaseContext))]
 	[Migration("20250806150301_Delete_Duplicate_Button_View_Settings")]
-	public class Delete_Duplicate_Button_View_Settings : Migration
+	public partial class Delete_Duplicate_Button_View_Settings : Migration
 	{
 		protected override void Up(MigrationBuilder migrationBuilder)
 		{

@@ -9,7 +9,7 @@ namespace ZaldeTec.Database.Migrations
     /// <inheritdoc />
     [DbContext(typeof(ZaldeTecDatabaseContext))]
     [Migration("20250721135145_Make_DashboardItemField_Order_Nullable")]
-    public class Make_DashboardItemField_Order_Nullable : Migration
+    public partial class Make_DashboardItemField_Order_Nullable : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

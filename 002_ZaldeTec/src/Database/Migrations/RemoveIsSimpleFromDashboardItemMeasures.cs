@@ -14,6 +14,17 @@ namespace ZaldeTec.Database.Migrations
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            // Clears titles only on fields joined to a measure whose IsSimple is true. Fields with
+            // no measure, and measures whose flag is false, keep their titles. Reverting does not
+            // restore the cleared titles.
+            migrationBuilder.Sql(
+                """
+                    update "DashboardItemFields"
+                    set "Title" = NULL
+                    from "DashboardItemMeasures"
+                    where "DashboardItemFields"."DashboardItemMeasureId" = "DashboardItemMeasures"."Id"
+                      and "DashboardItemMeasures"."IsSimple" = true;
+                """);
             // On change la colonne en nullable au lieu de la supprimer
             migrationBuilder.Sql("ALTER TABLE \"DashboardItemMeasures\" ALTER COLUMN \"IsSimple\" DROP NOT NULL;");
         }

@@ -11,7 +11,7 @@ namespace ZaldeTec.Database.Migrations
     /// <inheritdoc />
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(DbContext.ZaldeTecDatabaseContext))]
     [Migration("20250723131554_SectionAccessTable_RelatedField")]
-    public class SectionAccessTable_RelatedField : Migration
+    public partial class SectionAccessTable_RelatedField : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System;
 using System.Threading.Tasks;
 using AutoMapper;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Diagnostics;
 using System.DirectoryServices.Protocols;
 using Microsoft.AspNetCore.Authorization;

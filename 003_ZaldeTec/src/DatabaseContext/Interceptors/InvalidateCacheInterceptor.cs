@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.ModelRelationships;
 using ZiggyCreatures.Caching.Fusion;
 

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Entities;
 using System;
 

@@ -1,5 +1,6 @@
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.ViewModels.Application;
@@ -12,9 +13,9 @@ using Dashboard = ZaldeTec.Models.Dashboard;
 using ApplicationFilter = ZaldeTec.Models.DataConfigsAdditional.Filters.ApplicationFilter;
 using SharedResource = ZaldeTec.Models.SharedResource;
 using ExpressionFieldReferenceExportView = ZaldeTec.ViewModels.Application.ExpressionFieldReferenceExportView;
-using ExpressionFieldReference = ZaldeTec.Models.DataConfigs.ExpressionFieldReference;
+using ExpressionFieldReference = ZaldeTec.Database.Entities.DataConfigs.ExpressionFieldReference;
 using ExpressionExportView = ZaldeTec.ViewModels.Application.ExpressionExportView;
-using Expression = ZaldeTec.Models.DataConfigs.Expression;
+using Expression = ZaldeTec.Database.Entities.DataConfigs.Expression;
 using ZaldeTec.ViewModels.UserConnectors;
 using EmailReport = ZaldeTec.Models.Reports.Mail.EmailReport;
 using EmailReportLog = ZaldeTec.Models.Reports.Mail.EmailReportLog;

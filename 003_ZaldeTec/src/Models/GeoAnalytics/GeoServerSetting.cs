@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Entities.GeoAnalytics;
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Models.Enums.GeoServer;

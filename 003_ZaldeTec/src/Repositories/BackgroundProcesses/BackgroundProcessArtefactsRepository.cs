@@ -4,7 +4,7 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Repositories.Interfaces;
 
 namespace ZaldeTec.Repositories.BackgroundProcesses;

@@ -2,7 +2,7 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 using ZaldeTec.Core.Operations;

@@ -2,7 +2,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Exceptions.BackgroundProcesses;
 using AutoMapper;

@@ -1,7 +1,7 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
 
 namespace ZaldeTec.Repositories.Filters;
 

@@ -1,5 +1,5 @@
 using FluentValidation;
-using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem.Geo;
 
 namespace ZaldeTec.SerializationTypes.DashboardItem;
 public sealed class DataConfigAdditionalValidator : AbstractValidator<DataConfigAdditional>

@@ -14,6 +14,7 @@ using ZaldeTec.Core.Interfaces.ApplicationServices;
 using ZaldeTec.ExternalUserImport.Common;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigs.ActionProps;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.Identity;

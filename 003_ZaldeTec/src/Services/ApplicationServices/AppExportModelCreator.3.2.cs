@@ -17,6 +17,7 @@ using ZaldeTec.Localization;
 using ZaldeTec.Localization.Resources;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ApplicationConditionals;
 using ZaldeTec.Models.DataConfigsAdditional.Containers;

@@ -8,6 +8,7 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

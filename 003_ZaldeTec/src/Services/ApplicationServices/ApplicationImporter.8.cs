@@ -26,6 +26,7 @@ using ZaldeTec.Infrastructure.Mappers.Interfaces;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Nodis.DataImport;
@@ -36,7 +37,7 @@ using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.Expressions;
 using ZaldeTec.ViewModels.Calculations;
-using ExpressionEntity = ZaldeTec.Models.DataConfigs.Expression;
+using ExpressionEntity = ZaldeTec.Database.Entities.DataConfigs.Expression;
 using ZaldeTec.Repositories.Interfaces.Applications;
 
 namespace ZaldeTec.Services.ApplicationServices;

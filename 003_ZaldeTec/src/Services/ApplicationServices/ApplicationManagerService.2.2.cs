@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Text.Json;
 using System.Transactions;
 

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Security.Claims;
 using AutoMapper;
 using Microsoft.AspNetCore.Http;

@@ -1,5 +1,6 @@
 #region
 
+using ZaldeTec.Database.Models.Enums;
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using Microsoft.AspNetCore.Http;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System;
 using System.Linq;
 using System.Linq.Expressions;

@@ -27,6 +27,7 @@ using ZaldeTec.ExternalAccess.Models;
 using ZaldeTec.Models;
 using ZaldeTec.Models.BlobStorage;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.ETL;

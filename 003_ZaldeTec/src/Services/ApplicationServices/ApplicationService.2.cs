@@ -16,6 +16,7 @@ using ZaldeTec.Infrastructure.SQLHelpers;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.Enums;

@@ -34,6 +34,7 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Calendars;
 using ZaldeTec.Models.Configuration;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigs.ColumnConfigs;
 using ZaldeTec.Models.DataConfigs.NestedDataConfigs;
 using ZaldeTec.Models.DataModelRelationshipModels;

@@ -7,7 +7,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs;
 using ZaldeTec.Exceptions.BackgroundProcess;
 using ZaldeTec.Exceptions.Concrete.OperationExceptions;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 using ZaldeTec.Services.Interfaces.BackgroundProcesses;

@@ -18,7 +18,7 @@ using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.FilesDTOs;
 using ZaldeTec.Exceptions.BackgroundProcesses;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;

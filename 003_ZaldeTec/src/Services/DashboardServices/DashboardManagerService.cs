@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;

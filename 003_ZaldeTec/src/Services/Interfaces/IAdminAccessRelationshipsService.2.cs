@@ -1,4 +1,5 @@
 #nullable enable
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Models.Admin;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Entities.GeoAnalytics;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.GeoServers;
 using ZaldeTec.DTOs.GeoServersDTOs.PresentedLayer;

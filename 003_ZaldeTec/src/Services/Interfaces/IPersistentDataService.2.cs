@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Admin;

@@ -26,7 +26,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Dashboard.Conditions;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.DashboardItem.AxisForCategory;
-using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.SerializationTypes.DashboardItem.Kpi;
 using ZaldeTec.SerializationTypes.DashboardItem.Pivot;
 using ZaldeTec.ViewModels.Dashboard;

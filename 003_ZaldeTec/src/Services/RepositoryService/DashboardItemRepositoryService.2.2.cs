@@ -25,7 +25,7 @@ using ZaldeTec.Repositories.RepositoryModel.Directory;
 using ZaldeTec.Repositories.RepositoryModel.VariableSettings;
 using ZaldeTec.Repositories.RepositoryModel.Visualizations;
 using ZaldeTec.SerializationTypes.DashboardItem;
-using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.SerializationTypes.UrlFilter;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.RepositoryService;

@@ -33,6 +33,7 @@ using ZaldeTec.ViewModels.UserFilters;
 using ZaldeTec.ViewModels.Users;
 
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Models.OtherComponents.Import;
 using ZaldeTec.Core.Interfaces.Common;

@@ -23,6 +23,7 @@ using ZaldeTec.Filters;
 using ZaldeTec.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.Enums;

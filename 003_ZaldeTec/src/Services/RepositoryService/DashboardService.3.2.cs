@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using AutoMapper;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
@@ -18,6 +19,7 @@ using ZaldeTec.Infrastructure.Localization;
 using ZaldeTec.Infrastructure.Logger;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

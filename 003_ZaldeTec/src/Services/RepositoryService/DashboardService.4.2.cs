@@ -9,6 +9,7 @@ using ZaldeTec.Helpers;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

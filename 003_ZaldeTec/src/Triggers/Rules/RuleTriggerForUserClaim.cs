@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using EntityFrameworkCore.Triggered;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;

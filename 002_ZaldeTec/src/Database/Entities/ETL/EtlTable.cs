@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Database.Entities.ETL;
 
@@ -16,6 +17,17 @@ public abstract class EtlTable
     /// Навигационные свойства, указывает на источник данных
     /// </summary>
     public DataSource DataSource { get; set; } = null!;
+
+    /// <summary>
+    /// Идентификатор источника данных
+    /// </summary>
+    public int DataSourceId { get; set; }
+
+    /// <summary>
+    /// Where the table's dataset creation restriction comes from: inherited from the data source or
+    /// chosen by the user (AddDatasetCreationRestrictionToDataSource fills it from the source).
+    /// </summary>
+    public DatasetCreationRestrictionOrigin DatasetCreationRestrictionOrigin { get; set; }
 
     /// <summary>
     /// Тип таблицы

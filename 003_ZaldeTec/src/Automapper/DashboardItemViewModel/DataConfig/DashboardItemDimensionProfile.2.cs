@@ -1,5 +1,6 @@
 using AutoMapper;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfig

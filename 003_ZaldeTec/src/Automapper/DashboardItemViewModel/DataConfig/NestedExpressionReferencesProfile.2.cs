@@ -1,7 +1,8 @@
 using AutoMapper;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
-using NestedExpressionReference = ZaldeTec.Models.DataConfigs.NestedExpressionReference;
+using NestedExpressionReference = ZaldeTec.Database.Entities.DataConfigs.NestedExpressionReference;
 
 namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfig;
 

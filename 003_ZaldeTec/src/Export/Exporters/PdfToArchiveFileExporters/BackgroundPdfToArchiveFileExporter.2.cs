@@ -13,7 +13,7 @@ using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.Exceptions.Concrete.InvalidArgumentsException;
 using ZaldeTec.Exceptions.Concrete.OperationExceptions;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Enums.BackgroundProcess;
 using ZaldeTec.Repositories.Interfaces;
@@ -49,7 +49,7 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
 
     private readonly ILogger<BackgroundPdfToArchiveFileExporter> _logger;
 
-    private readonly IStringLocalizer<ZaldeTec.Models.BackgroundProcesses.BackgroundProcess> _localizer;
+    private readonly IStringLocalizer<ZaldeTec.Database.Entities.BackgroundProcesses.BackgroundProcess> _localizer;
     private readonly IStringLocalizer<GraphType> _graphTypeLocalizer;
 
     public BackgroundPdfToArchiveFileExporter(
@@ -64,7 +64,7 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
         IPersistentDataService persistentDataService,
         IFusionCacheProvider fusionCacheProvider,
         ILogger<BackgroundPdfToArchiveFileExporter> logger,
-        IStringLocalizer<ZaldeTec.Models.BackgroundProcesses.BackgroundProcess> localizer,
+        IStringLocalizer<ZaldeTec.Database.Entities.BackgroundProcesses.BackgroundProcess> localizer,
         IStringLocalizer<GraphType> graphTypeLocalizer) : base(
         fileArchiver,
         exportPdfService,

@@ -1,7 +1,8 @@
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Models.DataConfigs;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules.Abstract;
+using ZaldeTec.Database.Entities.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules.Abstract;
 using ZaldeTec.ViewModels.Application;
 namespace ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 

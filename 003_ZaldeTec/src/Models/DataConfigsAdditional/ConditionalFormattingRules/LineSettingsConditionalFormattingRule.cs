@@ -1,6 +1,6 @@
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules.Abstract;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules.Abstract;
 using ZaldeTec.ViewModels.Application;
 namespace ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 

@@ -1,7 +1,8 @@
 using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Models.DataConfigs;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormats;
+using ZaldeTec.Database.Entities.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 
 namespace ZaldeTec.Repositories.Implementation.BackgroundProcesses;

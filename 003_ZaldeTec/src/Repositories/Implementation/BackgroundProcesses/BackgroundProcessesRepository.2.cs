@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Exceptions.BackgroundProcesses;
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 

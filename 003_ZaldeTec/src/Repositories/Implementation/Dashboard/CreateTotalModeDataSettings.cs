@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces;

@@ -7,6 +7,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.Dashboard;

@@ -2,6 +2,7 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 using System.Linq.Expressions;
 
 namespace ZaldeTec.Repositories.Implementation.Dashboard

@@ -8,7 +8,7 @@ using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using System.Text.Json;
 

@@ -5,7 +5,8 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models.DataConfigs;
-using Expression = ZaldeTec.Models.DataConfigs.Expression;
+using ZaldeTec.Database.Entities.DataConfigs;
+using Expression = ZaldeTec.Database.Entities.DataConfigs.Expression;
 
 namespace ZaldeTec.Repositories.Implementation.Exppression
 {

@@ -1,4 +1,4 @@
-using ZaldeTec.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

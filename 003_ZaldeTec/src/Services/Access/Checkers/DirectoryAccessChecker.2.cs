@@ -1,5 +1,6 @@
 #nullable enable
 
+using ZaldeTec.Database.Models.Enums;
 using System;
 using System.Linq;
 using System.Threading;

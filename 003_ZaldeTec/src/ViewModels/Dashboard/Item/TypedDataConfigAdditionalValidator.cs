@@ -1,6 +1,6 @@
 using FluentValidation;
 
-using ZaldeTec.SerializationTypes.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem.Geo;
 
 namespace ZaldeTec.ViewModels.Dashboard.Item;
 

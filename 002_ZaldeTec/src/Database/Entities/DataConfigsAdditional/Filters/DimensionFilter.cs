@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 
@@ -24,7 +25,7 @@ public sealed class DimensionFilter
     /// Тип фильтра (диапазонный - NumericNotNull, DateTimeNotNull, по условию - NumericCondition, DateTimeCondition, StringCondition, UserValue, Value)
     /// </summary>
     [Required]
-    public FilterType Type { get; set; }
+    public DimensionFilterType Type { get; set; }
 
     /// <summary>
     /// Значения фильтра- формат: Jsonb - массив строк
@@ -36,5 +37,5 @@ public sealed class DimensionFilter
     /// Флаг набран ли фильтр
     /// </summary>
     [NotMapped]
-    public bool IsDeleted => Values is null or {Count: 0} && Type == FilterType.UserValue;
+    public bool IsDeleted => Values is null or {Count: 0} && Type == DimensionFilterType.UserValue;
 }

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Api.Dto.Etl.External.GetTransformations;
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.Etl.External.GetTransformations.Operators;

@@ -1,5 +1,6 @@
 using AutoMapper;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional.ConditionalFormatting

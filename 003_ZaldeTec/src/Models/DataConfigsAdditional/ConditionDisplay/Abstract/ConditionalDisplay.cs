@@ -1,4 +1,5 @@
 using ZaldeTec.Models.DataConfigs;
+using ZaldeTec.Database.Entities.DataConfigs;
 namespace ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay.Abstract;
 
 /// <summary>

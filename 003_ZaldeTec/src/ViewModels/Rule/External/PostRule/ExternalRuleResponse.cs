@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.ViewModels.Common.External;
 

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Enums;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using ZaldeTec.Core.Enums.External;

@@ -1,0 +1,21 @@
+using ZaldeTec.Database.Models.Enums;
+
+namespace ZaldeTec.Database.Entities.Admin;
+
+/// <summary>
+/// One row of an admin security rule's matrix: an admin page and the operations allowed on it.
+/// </summary>
+public sealed class AdminPage
+{
+    public AdminPageType Key { get; set; }
+
+    public List<AdminPageModifier> Modifiers { get; set; } = [];
+}
+
+/// <summary>
+/// An operation allowed on an admin page.
+/// </summary>
+public sealed class AdminPageModifier
+{
+    public AllowOperationType Modifier { get; set; }
+}

@@ -1,9 +1,0 @@
-namespace ZaldeTec.Models.BackgroundProcesses;
-
-/// <summary>
-/// Adds no members. It carries only the base Id and Name.
-/// </summary>
-public class ApplicationParameter : BackgroundProcessParameter
-{
-	
-}
