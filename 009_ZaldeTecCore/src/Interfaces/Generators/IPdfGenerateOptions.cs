@@ -4,12 +4,12 @@ using ZaldeTec.Core.Enums;
 namespace ZaldeTec.Core.Interfaces.Generators;
 
 /// <summary>
-/// CustomSize is an unnamed (int, int) tuple, so callers must agree on the order of its elements.
+/// CustomSize is a (Width, Height) tuple; implementers must use the same element names.
 /// </summary>
 public interface IPdfGenerateOptions
 {
     PdfPaperFormat Format { get; }
-    (int, int) CustomSize { get; }
+    (int Width, int Height) CustomSize { get; }
     CultureInfo CultureInfo { get; }
     PdfOrientation Orientation { get; }
 }
