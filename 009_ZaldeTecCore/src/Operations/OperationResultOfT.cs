@@ -65,6 +65,13 @@ public sealed class OperationResult<T> : IOperationResult<T>
     {
     }
 
+    /// <summary>
+    /// A result without a value (typically a failure) becomes a typed result with the same status,
+    /// message and exception and no value.
+    /// </summary>
+    public static implicit operator OperationResult<T>(OperationResult result) =>
+        new(result.Status, result.Exception, default, result.Message);
+
     private OperationResult(StatusOperation status, Exception exception, T result, string message)
     {
         Status = status;

@@ -22,6 +22,11 @@ public sealed class TraceEventsLogScope<TLog> : IDisposable where TLog : ITraceE
     /// </summary>
     public void Log(string info) => TraceEventsLog.AddLogInfo(info);
 
+    /// <summary>
+    /// Ends the step now rather than at Dispose; a later Dispose does nothing.
+    /// </summary>
+    public void Complete() => Dispose();
+
     public void Dispose()
     {
         if (_disposed)

@@ -7,7 +7,7 @@ public static class TraceEventsLoggerExtensions
     /// then collected by the logger.
     /// </summary>
     public static TraceEventsLogScope<TLog> DeriveTraceEventsLogScope<TLog>(this ITraceEventsLogger<TLog> logger,
-        string reason, string? additionalInfo = null)
+        string title, string? additionalInfo = null)
         where TLog : ITraceEventsLog =>
-        logger.CreateTraceEventsLogScope(reason, additionalInfo);
+        logger.CreateTraceEventsLogScope(title, additionalInfo);
 }

@@ -28,7 +28,23 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public ConfigValueType? Type { get; set; }
     public RowOrColumnType? ApplyFor { get; set; }
     public bool? IsPlusMinus { get; set; }
+
+    /// <summary>
+    /// For a heat-map sort: the axis it applies to.
+    /// </summary>
+    public SortAxis? Axis { get; set; }
+
     public string Key { get; set; }
+
+    /// <summary>
+    /// For a pivot sort: the path of column values the sort applies to.
+    /// </summary>
+    public List<string> SortingColumnStack { get; set; }
+
+    /// <summary>
+    /// The title given by the user, kept for formatting when Title is rewritten.
+    /// </summary>
+    public string FormatName { get; set; }
     public int? Count { get; set; }
     public bool? MergeOther { get; set; }
     public string OtherAlias { get; set; }
@@ -49,6 +65,16 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public FilterCategory? FilterCategory { get; set; }
 
     /// <summary>
+    /// True when Title was generated from the formula's hash rather than given.
+    /// </summary>
+    public bool IsHashCodeTitle { get; set; }
+
+    /// <summary>
+    /// Keeps a pivot-table row or column field from being cast to string in the query.
+    /// </summary>
+    public bool SkipPivotTableCategoryStringCast { get; set; }
+
+    /// <summary>
     /// A copy whose arrays and lists are new; the expression parts are deep-copied too.
     /// </summary>
     public DataConfigItemProperties DeepCopy()
@@ -56,6 +82,7 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
         var copy = (DataConfigItemProperties)MemberwiseClone();
         copy.FieldIds = FieldIds?.ToArray();
         copy.Values = Values?.ToList();
+        copy.SortingColumnStack = SortingColumnStack?.ToList();
         copy.FormulaExpressionPropertiesList = FormulaExpressionPropertiesList?.Select(p => p?.DeepCopy()).ToList();
         return copy;
     }
