@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Interfaces.DataConfig;
@@ -19,7 +20,14 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public bool? IsSqlMode { get; set; }
     public string OriginalFormula { get; set; }
     public int[] FieldIds { get; set; }
+
+    /// <summary>
+    /// The parsed parts of Formula, for the back end only: rebuilt from the formula, never
+    /// stored or sent (its items are interfaces JSON cannot read back).
+    /// </summary>
+    [JsonIgnore]
     public List<IBaseExpressionProperties> FormulaExpressionPropertiesList { get; set; }
+
     public List<string> Values { get; set; }
     public FilterType? FilterType { get; set; }
     public JoinType? Join { get; set; }
