@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Interfaces.DataConfig;
@@ -19,7 +20,14 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public bool? IsSqlMode { get; set; }
     public string OriginalFormula { get; set; }
     public int[] FieldIds { get; set; }
+
+    /// <summary>
+    /// The parsed parts of Formula, for the back end only: rebuilt from the formula, never
+    /// stored or sent (its items are interfaces JSON cannot read back).
+    /// </summary>
+    [JsonIgnore]
     public List<IBaseExpressionProperties> FormulaExpressionPropertiesList { get; set; }
+
     public List<string> Values { get; set; }
     public FilterType? FilterType { get; set; }
     public JoinType? Join { get; set; }
@@ -28,7 +36,23 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public ConfigValueType? Type { get; set; }
     public RowOrColumnType? ApplyFor { get; set; }
     public bool? IsPlusMinus { get; set; }
+
+    /// <summary>
+    /// For a heat-map sort: the axis it applies to.
+    /// </summary>
+    public SortAxis? Axis { get; set; }
+
     public string Key { get; set; }
+
+    /// <summary>
+    /// For a pivot sort: the path of column values the sort applies to.
+    /// </summary>
+    public List<string> SortingColumnStack { get; set; }
+
+    /// <summary>
+    /// The title given by the user, kept for formatting when Title is rewritten.
+    /// </summary>
+    public string FormatName { get; set; }
     public int? Count { get; set; }
     public bool? MergeOther { get; set; }
     public string OtherAlias { get; set; }
@@ -49,6 +73,16 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
     public FilterCategory? FilterCategory { get; set; }
 
     /// <summary>
+    /// True when Title was generated from the formula's hash rather than given.
+    /// </summary>
+    public bool IsHashCodeTitle { get; set; }
+
+    /// <summary>
+    /// Keeps a pivot-table row or column field from being cast to string in the query.
+    /// </summary>
+    public bool SkipPivotTableCategoryStringCast { get; set; }
+
+    /// <summary>
     /// A copy whose arrays and lists are new; the expression parts are deep-copied too.
     /// </summary>
     public DataConfigItemProperties DeepCopy()
@@ -56,6 +90,7 @@ public sealed class DataConfigItemProperties : IDataConfigItemProperties, IClone
         var copy = (DataConfigItemProperties)MemberwiseClone();
         copy.FieldIds = FieldIds?.ToArray();
         copy.Values = Values?.ToList();
+        copy.SortingColumnStack = SortingColumnStack?.ToList();
         copy.FormulaExpressionPropertiesList = FormulaExpressionPropertiesList?.Select(p => p?.DeepCopy()).ToList();
         return copy;
     }
