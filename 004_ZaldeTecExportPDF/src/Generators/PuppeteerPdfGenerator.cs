@@ -93,7 +93,7 @@ namespace ZaldeTec.ExportPDF.Generators
 			CancellationToken ctx)
 		{
 			await using var page = await browser.NewPageAsync();
-			if (options.CultureInfo is not null)
+			if (!string.IsNullOrEmpty(options.CultureInfo?.Name))
 				await page.SetExtraHttpHeadersAsync(new Dictionary<string, string> { ["Accept-Language"] = options.CultureInfo.Name });
 
 			var (width, customHeight) = options.CustomSize;
