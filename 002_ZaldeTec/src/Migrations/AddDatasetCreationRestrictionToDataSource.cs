@@ -66,7 +66,7 @@ namespace ZaldeTec.Migrations
         ELSE 1
     END
     FROM public.""DataSources"" AS dsource
-    WHERE dset.""{nameof(EtlTable.DataSourceId)}"" = dsource.""Id""
+    WHERE dset.""{nameof(DataSet.DataSourceId)}"" = dsource.""Id""
         AND (dset.""{nameof(EtlTable.DatasetCreationRestrictionOrigin)}"" IS NULL
             OR dset.""{nameof(EtlTable.DatasetCreationRestrictionOrigin)}"" = 0); -- Обновляем только неинициализированные");
         }

@@ -17,7 +17,7 @@ public class DashboardItem
     [Key]
     public int Id { get; set; }
 
-    public string Title { get; set; }
+    public string? Title { get; set; }
 
     public GraphType GraphType { get; set; }
 
@@ -42,7 +42,7 @@ public class DashboardItem
     public JsonDocument? FlatDataConfigs { get; set; }
 
     [Column(TypeName = "jsonb")]
-    public Dictionary<string, DataConfig> DataConfigsTyped { get; set; }
+    public Dictionary<string, DataConfig>? DataConfigsTyped { get; set; }
 
     [Column(TypeName = "jsonb")]
     public DataConfigAdditional? DataConfigsAdditionalTyped { get; set; }

@@ -10,11 +10,16 @@ namespace ZaldeTec.Database.Entities;
 /// </summary>
 public class DataSet : EtlTable
 {
-    public string Name { get; set; }
+    /// <summary>
+    /// Идентификатор источника данных
+    /// </summary>
+    public int DataSourceId { get; set; }
 
-    public string Description { get; set; }
+    public string? Name { get; set; }
 
-    public string Query { get; set; }
+    public string? Description { get; set; }
+
+    public string? Query { get; set; }
 
     /// <summary>
     /// True when queries run against the source; false when the data is loaded into the warehouse.

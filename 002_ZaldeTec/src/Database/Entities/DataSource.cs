@@ -17,7 +17,7 @@ public class DataSource
     [Required]
     public string Name { get; set; }
 
-    public string Description { get; set; }
+    public string? Description { get; set; }
 
     public DataSourceCategory Category { get; set; }
 
@@ -30,7 +30,7 @@ public class DataSource
     /// </summary>
     public DatasetCreationRestriction DatasetCreationRestrictionType { get; set; }
 
-    public string LinkedServiceName { get; set; }
+    public string? LinkedServiceName { get; set; }
 
     public DateTime CreateDate { get; set; }
 
@@ -38,7 +38,7 @@ public class DataSource
 
     public DateTime? LastUsedDate { get; set; }
 
-    public string ModifiedBy { get; set; }
+    public string? ModifiedBy { get; set; }
 
     public string? OwnerId { get; set; }
     public ZaldeTecUser? Owner { get; set; }

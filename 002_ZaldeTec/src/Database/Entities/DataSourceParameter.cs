@@ -15,5 +15,5 @@ public class DataSourceParameter
 
     public string Name { get; set; }
 
-    public string Value { get; set; }
+    public string? Value { get; set; }
 }

@@ -16,9 +16,9 @@ public class DataTransferJobInfo
     public int EtlTableId { get; set; }
     public EtlTable EtlTable { get; set; }
 
-    public string UserId { get; set; }
+    public string? UserId { get; set; }
 
-    public string UserName { get; set; }
+    public string? UserName { get; set; }
 
     public DateTime DateStart { get; set; }
 
@@ -29,11 +29,11 @@ public class DataTransferJobInfo
     /// <summary>
     /// NUL characters are stripped on save (DataTransferJobInfoConfiguration).
     /// </summary>
-    public string Comment { get; set; }
+    public string? Comment { get; set; }
 
-    public string Transformations { get; set; }
+    public string? Transformations { get; set; }
 
-    public string DatasetQuery { get; set; }
+    public string? DatasetQuery { get; set; }
 
     public List<DataTransferLog> DataTransferLogs { get; set; } = [];
 }

@@ -10,20 +10,20 @@ public class DataTransferLog
     [Key]
     public int Id { get; set; }
 
-    public string TransferId { get; set; }
+    public string? TransferId { get; set; }
 
     public int EtlTableId { get; set; }
 
     public DateTime TimeStamp { get; set; }
 
-    public string ActionType { get; set; }
+    public string? ActionType { get; set; }
 
-    public string User { get; set; }
+    public string? User { get; set; }
 
     /// <summary>
     /// NUL characters are stripped on save (DataTransferLogConfiguration).
     /// </summary>
-    public string Log { get; set; }
+    public string? Log { get; set; }
 
     public int? DataTransferJobInfoId { get; set; }
     public DataTransferJobInfo? DataTransferJobInfo { get; set; }

@@ -15,7 +15,7 @@ public class Directory
     [Required]
     public string Name { get; set; }
 
-    public string Description { get; set; }
+    public string? Description { get; set; }
 
     public DirectoryType DirectoryType { get; set; }
 
@@ -28,7 +28,7 @@ public class Directory
 
     public DateTime? DateModified { get; set; }
 
-    public string ModifiedBy { get; set; }
+    public string? ModifiedBy { get; set; }
 
     public List<Application> Applications { get; set; } = [];
 }

@@ -15,19 +15,19 @@ public sealed class EventAuditRecord
 
     public string UserId { get; set; }
 
-    public string UserName { get; set; }
+    public string? UserName { get; set; }
 
     public DateTime ActionTime { get; set; }
 
     public LoggableAction Action { get; set; }
 
-    public string OperationObject { get; set; }
+    public string? OperationObject { get; set; }
 
-    public string OperationObjectId { get; set; }
+    public string? OperationObjectId { get; set; }
 
-    public string OperationObjectName { get; set; }
+    public string? OperationObjectName { get; set; }
 
     public StatusOperation OperationResult { get; set; }
 
-    public string Message { get; set; }
+    public string? Message { get; set; }
 }

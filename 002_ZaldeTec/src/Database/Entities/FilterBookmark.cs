@@ -13,7 +13,7 @@ public class FilterBookmark
     [Key]
     public int Id { get; set; }
 
-    public string Name { get; set; }
+    public string? Name { get; set; }
 
     public int DashboardId { get; set; }
     public Dashboard Dashboard { get; set; }
@@ -21,7 +21,7 @@ public class FilterBookmark
     public int ApplicationId { get; set; }
     public Application Application { get; set; }
 
-    public string OwnerId { get; set; }
+    public string? OwnerId { get; set; }
 
     public bool IsAnalyticalNote { get; set; }
 

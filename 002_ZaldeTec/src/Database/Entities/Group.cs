@@ -15,7 +15,7 @@ public class Group
     [Required]
     public string Name { get; set; }
 
-    public string Description { get; set; }
+    public string? Description { get; set; }
 
     /// <summary>
     /// SID of the Active Directory group this group mirrors, if any.

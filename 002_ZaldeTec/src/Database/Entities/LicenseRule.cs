@@ -15,22 +15,22 @@ public sealed class LicenseRule
 
     public string Name { get; set; }
 
-    public string Description { get; set; }
+    public string? Description { get; set; }
 
     public BILicenseTypes LicenseType { get; set; }
 
     [Column(TypeName = "jsonb")]
-    public List<SecurityFilter> UserFilter { get; set; }
+    public List<SecurityFilter>? UserFilter { get; set; }
 
     public bool ApplyToNewUserOnly { get; set; }
 
     public bool Enable { get; set; }
 
-    public string OwnerId { get; set; }
+    public string? OwnerId { get; set; }
 
     public DateTime DateCreated { get; set; }
 
     public DateTime? DateModified { get; set; }
 
-    public string ModifiedBy { get; set; }
+    public string? ModifiedBy { get; set; }
 }

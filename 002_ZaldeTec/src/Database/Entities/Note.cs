@@ -17,17 +17,17 @@ public class Note
 
     public int? ParentId { get; set; }
 
-    public string Message { get; set; }
+    public string? Message { get; set; }
 
     [Column(TypeName = "jsonb")]
-    public List<string> Images { get; set; }
+    public List<string>? Images { get; set; }
 
     public string OwnerId { get; set; }
 
-    public string OwnerName { get; set; }
+    public string? OwnerName { get; set; }
 
     [Column(TypeName = "jsonb")]
-    public List<NoteUser> Users { get; set; }
+    public List<NoteUser>? Users { get; set; }
 
     public DateTime DateCreated { get; set; }
 

@@ -15,24 +15,24 @@ public sealed class AdminSecurityRule
 
     public string Name { get; set; }
 
-    public string Description { get; set; }
+    public string? Description { get; set; }
 
     /// <summary>
     /// Selects the users the rule applies to, as in SecurityRule.UserFilter.
     /// </summary>
     [Column(TypeName = "jsonb")]
-    public List<SecurityFilter> UserFilter { get; set; }
+    public List<SecurityFilter>? UserFilter { get; set; }
 
     [Column(TypeName = "jsonb")]
-    public List<AdminPage> Matrix { get; set; }
+    public List<AdminPage>? Matrix { get; set; }
 
     public bool Enable { get; set; }
 
     public DateTime DateCreated { get; set; }
 
-    public string CreatedBy { get; set; }
+    public string? CreatedBy { get; set; }
 
     public DateTime? DateModified { get; set; }
 
-    public string ModifiedBy { get; set; }
+    public string? ModifiedBy { get; set; }
 }

@@ -43,4 +43,23 @@ public class BackgroundProcess : IEntity<int>
 	public List<BackgroundProcessSubscription> Subscriptions { get; set; } = null!;
 	
 	public List<BackgroundProcessArtefact> Artefacts { get; set; } = null!;
+
+	/// <summary>
+	/// Identifies the request that started the process, so a repeated request finds it again.
+	/// </summary>
+	public string? Identifier { get; set; }
+
+	/// <summary>
+	/// Culture of the requesting user, used for texts and formats in the produced files.
+	/// </summary>
+	public string? Culture { get; set; }
+
+	public string? RequestUrl { get; set; }
+
+	public DateTime DateCreated { get; set; }
+
+	/// <summary>
+	/// Null until the request has been completed.
+	/// </summary>
+	public DateTime? DateRequestCompleted { get; set; }
 }

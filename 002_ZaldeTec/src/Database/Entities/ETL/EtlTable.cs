@@ -19,11 +19,6 @@ public abstract class EtlTable
     public DataSource DataSource { get; set; } = null!;
 
     /// <summary>
-    /// Идентификатор источника данных
-    /// </summary>
-    public int DataSourceId { get; set; }
-
-    /// <summary>
     /// Where the table's dataset creation restriction comes from: inherited from the data source or
     /// chosen by the user (AddDatasetCreationRestrictionToDataSource fills it from the source).
     /// </summary>

@@ -10,7 +10,7 @@ namespace ZaldeTec.Database.Entities.SectionAccess;
 /// </summary>
 public class SectionAccessTable : EtlTable
 {
-    /// <inheritdoc cref="EtlTable.DataSourceId"/>
+    /// <inheritdoc cref="DataSet.DataSourceId"/>
     [Display(Name = "DataSource")]
     public new int? DataSourceId { get; set; }
 
