@@ -1,5 +1,6 @@
 using Antlr4.Runtime;
 using ZaldeTec.Formulas.BaseParser;
+using ZaldeTec.Formulas.GardeBex.Listeners;
 using ZaldeTec.Formulas.Listeners;
 
 namespace ZaldeTec.Formulas.Generators

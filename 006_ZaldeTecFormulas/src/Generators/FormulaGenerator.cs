@@ -5,6 +5,7 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Formulas.AST.BaseASTNode;
 using ZaldeTec.Formulas.Exceptions;
+using ErrorFormulaListener = ZaldeTec.Formulas.GardeBex.Listeners.ErrorFormulaListener;
 using ZaldeTec.Formulas.Listeners;
 using ZaldeTec.Formulas.Visitors;
 using ZaldeTec.Formulas.BaseParser;

@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Extensions.Localization;
+using ZaldeTec.Formulas.GardeBex.Listeners;
 
 namespace ZaldeTec.Formulas.Listeners
 {

@@ -359,7 +359,7 @@ internal sealed class GenerateASTVisitor : FormulaParserBaseVisitor<IASTNode>
         var argsIf = new List<IASTNode> { VisitIf(context.@if()) };
         // Any context without an OR token, including one with NOT, is tagged as And. The wrapped
         // node from VisitIf still carries the real operation.
-        return new EmbeddedIfASTNode(ifContext.OR() != null ? LogicOperationsASTEnum.Or : LogicOperationsASTEnum.And,
+        return new EmbeddedIfASTNode(ifContext.OR() != null ? LogicOperationsASTEnum.LogicOr : LogicOperationsASTEnum.LogicAnd,
             new ArgumentsASTNode(argsIf.AsReadOnly(), context.Start.StartIndex), context.Start.StartIndex);
     }
 

@@ -19,7 +19,7 @@ public abstract class ASTNode : IASTNode, IMetaInfo, IComparable<IASTNode>
     {
         // Walk up to the root so that a call on any node reaches the whole tree, not only the
         // subtree below this node.
-        var node = this;
+        IASTNode node = this;
         while (node.Parent != null)
         {
             node = node.Parent;

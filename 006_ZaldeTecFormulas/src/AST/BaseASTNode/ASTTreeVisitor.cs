@@ -10,6 +10,8 @@ using ZaldeTec.Formulas.AST.ASTNodes.Statements;
 using ZaldeTec.Formulas.AST.ASTNodes.Statements.PartAggregateStatements;
 using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Core.QueryLogs;
+using MathExpression = ZaldeTec.Formulas.AST.ASTNodes.Expressions.MathExpression;
+using StringExpressions = ZaldeTec.Formulas.AST.ASTNodes.Expressions.StringExpressions;
 
 namespace ZaldeTec.Formulas.AST.BaseASTNode;
 

@@ -11,6 +11,11 @@ namespace ZaldeTec.Formulas.AST.BaseASTNode;
 /// </summary>
 public interface IASTNode : IMetaInfo, IComparable<IASTNode>
 {
+    /// <summary>
+    /// What CompareTo returns when two nodes match (0 when they do not).
+    /// </summary>
+    const int MatchNode = 1;
+
     TypeASTNodeEnum Type { get; }
     IASTNode? Parent { get; }
     IReadOnlyCollection<IASTNode> Children { get; }

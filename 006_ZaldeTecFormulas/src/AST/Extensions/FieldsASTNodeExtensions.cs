@@ -1,7 +1,7 @@
 namespace ZaldeTec.Formulas.AST.Extensions;
 
 using ZaldeTec.Formulas.AST.BaseASTNode;
-using ZaldeTec.Formulas.Models;
+using ZaldeTec.Formulas.GardeBex.Models;
 
 /// <summary>
 /// <see cref="IASTNode"/> extension.

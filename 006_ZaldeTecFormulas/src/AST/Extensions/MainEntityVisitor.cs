@@ -10,7 +10,7 @@ using ZaldeTec.Formulas.AST.ASTNodes.Primitives.Entities;
 using ZaldeTec.Formulas.AST.ASTNodes.Statements;
 using ZaldeTec.Formulas.AST.ASTNodes.Statements.PartAggregateStatements;
 using ZaldeTec.Formulas.AST.BaseASTNode;
-using ZaldeTec.Formulas.Models;
+using ZaldeTec.Formulas.GardeBex.Models;
 
 namespace ZaldeTec.Formulas.AST.Extensions;
 

@@ -1332,7 +1332,7 @@ public partial class FormulaParser : Parser {
 			State = 266;
 			Match(LPAREN);
 			State = 267;
-			@if();
+			@if(0);
 			State = 268;
 			Match(COMMA);
 			State = 269;
@@ -1366,38 +1366,26 @@ public partial class FormulaParser : Parser {
 
 	public partial class IfContext : ParserRuleContext {
 		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode NOT() { return GetToken(FormulaParser.NOT, 0); }
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprWithEntityContext[] ifConditionExprWithEntity() {
-			return GetRuleContexts<IfConditionExprWithEntityContext>();
+		[System.Diagnostics.DebuggerNonUserCode] public IfContext[] @if() {
+			return GetRuleContexts<IfContext>();
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprWithEntityContext ifConditionExprWithEntity(int i) {
-			return GetRuleContext<IfConditionExprWithEntityContext>(i);
+		[System.Diagnostics.DebuggerNonUserCode] public IfContext @if(int i) {
+			return GetRuleContext<IfContext>(i);
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprContext[] ifConditionExpr() {
-			return GetRuleContexts<IfConditionExprContext>();
+		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprWithEntityContext ifConditionExprWithEntity() {
+			return GetRuleContext<IfConditionExprWithEntityContext>(0);
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprContext ifConditionExpr(int i) {
-			return GetRuleContext<IfConditionExprContext>(i);
+		[System.Diagnostics.DebuggerNonUserCode] public IfConditionExprContext ifConditionExpr() {
+			return GetRuleContext<IfConditionExprContext>(0);
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionBoolFuncContext[] ifConditionBoolFunc() {
-			return GetRuleContexts<IfConditionBoolFuncContext>();
+		[System.Diagnostics.DebuggerNonUserCode] public IfConditionBoolFuncContext ifConditionBoolFunc() {
+			return GetRuleContext<IfConditionBoolFuncContext>(0);
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public IfConditionBoolFuncContext ifConditionBoolFunc(int i) {
-			return GetRuleContext<IfConditionBoolFuncContext>(i);
+		[System.Diagnostics.DebuggerNonUserCode] public EmbeddedIfContext embeddedIf() {
+			return GetRuleContext<EmbeddedIfContext>(0);
 		}
-		[System.Diagnostics.DebuggerNonUserCode] public EmbeddedIfContext[] embeddedIf() {
-			return GetRuleContexts<EmbeddedIfContext>();
-		}
-		[System.Diagnostics.DebuggerNonUserCode] public EmbeddedIfContext embeddedIf(int i) {
-			return GetRuleContext<EmbeddedIfContext>(i);
-		}
-		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode[] AND() { return GetTokens(FormulaParser.AND); }
-		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode AND(int i) {
-			return GetToken(FormulaParser.AND, i);
-		}
-		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode[] OR() { return GetTokens(FormulaParser.OR); }
-		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode OR(int i) {
-			return GetToken(FormulaParser.OR, i);
-		}
+		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode AND() { return GetToken(FormulaParser.AND, 0); }
+		[System.Diagnostics.DebuggerNonUserCode] public ITerminalNode OR() { return GetToken(FormulaParser.OR, 0); }
 		public IfContext(ParserRuleContext parent, int invokingState)
 			: base(parent, invokingState)
 		{
@@ -1423,198 +1411,153 @@ public partial class FormulaParser : Parser {
 
 	[RuleVersion(0)]
 	public IfContext @if() {
-		IfContext _localctx = new IfContext(Context, State);
-		EnterRule(_localctx, 24, RULE_if);
-		int _la;
+		return @if(0);
+	}
+
+	private IfContext @if(int _p) {
+		ParserRuleContext _parentctx = Context;
+		int _parentState = State;
+		IfContext _localctx = new IfContext(Context, _parentState);
+		IfContext _prevctx = _localctx;
+		int _startState = 24;
+		EnterRecursionRule(_localctx, 24, RULE_if, _p);
 		try {
-			State = 318;
+			int _alt;
+			EnterOuterAlt(_localctx, 1);
+			{
+			State = 285;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,14,Context) ) {
-			case 1:
-				EnterOuterAlt(_localctx, 1);
+			switch (TokenStream.LA(1)) {
+			case NOT:
 				{
-				State = 276;
+				State = 277;
 				Match(NOT);
-				State = 281;
+				State = 278;
+				@if(4);
+				}
+				break;
+			case AGGR_FUNC:
+			case CONCAT:
+			case IF:
+			case CONSTANTS:
+			case ISNULL:
+			case GET_SELECTED_COUNT:
+			case GET_FIELD_SELECTIONS:
+			case FLOOR:
+			case ROUND:
+			case CEIL:
+			case MOD:
+			case FABS:
+			case LEFT:
+			case RIGHT:
+			case MID:
+			case LTRIM:
+			case RTRIM:
+			case TRIM:
+			case UPPER:
+			case LOWER:
+			case CAPITALIZE:
+			case LEN:
+			case REPLACE:
+			case SUBFIELD:
+			case DATE:
+			case TODAY:
+			case NOW:
+			case ADD_MONTHS:
+			case ADD_YEARS:
+			case QUARTER_START:
+			case QUARTER_END:
+			case YEAR_START:
+			case YEAR_END:
+			case MONTH_START:
+			case MONTH_END:
+			case MAKE_DATE:
+			case VARIABLE_CONSTANT:
+			case VARIABLE_TEXT:
+			case DEC:
+			case LPAREN:
+			case MINUS:
+			case QUOTE:
+			case DOUBLE_QUOTE:
+			case FIELD_START:
+				{
+				State = 283;
 				ErrorHandler.Sync(this);
 				switch ( Interpreter.AdaptivePredict(TokenStream,7,Context) ) {
 				case 1:
 					{
-					State = 277;
+					State = 279;
 					ifConditionExprWithEntity();
 					}
 					break;
 				case 2:
 					{
-					State = 278;
+					State = 280;
 					ifConditionExpr();
 					}
 					break;
 				case 3:
 					{
-					State = 279;
+					State = 281;
 					ifConditionBoolFunc();
 					}
 					break;
 				case 4:
 					{
-					State = 280;
+					State = 282;
 					embeddedIf();
 					}
 					break;
 				}
 				}
 				break;
-			case 2:
-				EnterOuterAlt(_localctx, 2);
-				{
-				State = 287;
-				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,8,Context) ) {
-				case 1:
+			default:
+				throw new NoViableAltException(this);
+			}
+			Context.Stop = TokenStream.LT(-1);
+			State = 295;
+			ErrorHandler.Sync(this);
+			_alt = Interpreter.AdaptivePredict(TokenStream,10,Context);
+			while ( _alt!=2 && _alt!=global::Antlr4.Runtime.Atn.ATN.INVALID_ALT_NUMBER ) {
+				if ( _alt==1 ) {
+					if ( ParseListeners!=null )
+						TriggerExitRuleEvent();
+					_prevctx = _localctx;
 					{
-					State = 283;
-					ifConditionExprWithEntity();
-					}
-					break;
-				case 2:
-					{
-					State = 284;
-					ifConditionExpr();
-					}
-					break;
-				case 3:
-					{
-					State = 285;
-					ifConditionBoolFunc();
-					}
-					break;
-				case 4:
-					{
-					State = 286;
-					embeddedIf();
-					}
-					break;
-				}
-				State = 298;
-				ErrorHandler.Sync(this);
-				_la = TokenStream.LA(1);
-				while (_la==AND) {
-					{
-					{
-					State = 289;
-					Match(AND);
-					State = 294;
+					State = 293;
 					ErrorHandler.Sync(this);
 					switch ( Interpreter.AdaptivePredict(TokenStream,9,Context) ) {
 					case 1:
 						{
+						_localctx = new IfContext(_parentctx, _parentState);
+						PushNewRecursionContext(_localctx, _startState, RULE_if);
+						State = 287;
+						if (!(Precpred(Context, 3))) throw new FailedPredicateException(this, "Precpred(Context, 3)");
+						State = 288;
+						Match(AND);
+						State = 289;
+						@if(4);
+						}
+						break;
+					case 2:
+						{
+						_localctx = new IfContext(_parentctx, _parentState);
+						PushNewRecursionContext(_localctx, _startState, RULE_if);
 						State = 290;
-						ifConditionExprWithEntity();
-						}
-						break;
-					case 2:
-						{
+						if (!(Precpred(Context, 2))) throw new FailedPredicateException(this, "Precpred(Context, 2)");
 						State = 291;
-						ifConditionExpr();
-						}
-						break;
-					case 3:
-						{
+						Match(OR);
 						State = 292;
-						ifConditionBoolFunc();
-						}
-						break;
-					case 4:
-						{
-						State = 293;
-						embeddedIf();
+						@if(3);
 						}
 						break;
 					}
-					}
-					}
-					State = 300;
-					ErrorHandler.Sync(this);
-					_la = TokenStream.LA(1);
+					} 
 				}
-				}
-				break;
-			case 3:
-				EnterOuterAlt(_localctx, 3);
-				{
-				State = 305;
+				State = 297;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,11,Context) ) {
-				case 1:
-					{
-					State = 301;
-					ifConditionExprWithEntity();
-					}
-					break;
-				case 2:
-					{
-					State = 302;
-					ifConditionExpr();
-					}
-					break;
-				case 3:
-					{
-					State = 303;
-					ifConditionBoolFunc();
-					}
-					break;
-				case 4:
-					{
-					State = 304;
-					embeddedIf();
-					}
-					break;
-				}
-				State = 314;
-				ErrorHandler.Sync(this);
-				_la = TokenStream.LA(1);
-				do {
-					{
-					{
-					State = 307;
-					Match(OR);
-					State = 312;
-					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,12,Context) ) {
-					case 1:
-						{
-						State = 308;
-						ifConditionExprWithEntity();
-						}
-						break;
-					case 2:
-						{
-						State = 309;
-						ifConditionExpr();
-						}
-						break;
-					case 3:
-						{
-						State = 310;
-						ifConditionBoolFunc();
-						}
-						break;
-					case 4:
-						{
-						State = 311;
-						embeddedIf();
-						}
-						break;
-					}
-					}
-					}
-					State = 316;
-					ErrorHandler.Sync(this);
-					_la = TokenStream.LA(1);
-				} while ( _la==OR );
-				}
-				break;
+				_alt = Interpreter.AdaptivePredict(TokenStream,10,Context);
+			}
 			}
 		}
 		catch (RecognitionException re) {
@@ -1623,7 +1566,7 @@ public partial class FormulaParser : Parser {
 			ErrorHandler.Recover(this, re);
 		}
 		finally {
-			ExitRule();
+			UnrollRecursionContexts(_parentctx);
 		}
 		return _localctx;
 	}
@@ -1664,11 +1607,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 320;
+			State = 298;
 			Match(LPAREN);
-			State = 321;
-			@if();
-			State = 322;
+			State = 299;
+			@if(0);
+			State = 300;
 			Match(RPAREN);
 			}
 		}
@@ -1726,11 +1669,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 324;
+			State = 302;
 			_localctx.l = exprStatement(0);
-			State = 325;
+			State = 303;
 			_localctx.op = ifOperation();
-			State = 326;
+			State = 304;
 			_localctx.r = exprStatement(0);
 			}
 		}
@@ -1788,11 +1731,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 328;
+			State = 306;
 			_localctx.l = mainEntity();
-			State = 329;
+			State = 307;
 			_localctx.op = ifOperation();
-			State = 330;
+			State = 308;
 			_localctx.r = mainEntity();
 			}
 		}
@@ -1841,7 +1784,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 332;
+			State = 310;
 			gardeBexFunction();
 			}
 		}
@@ -1890,7 +1833,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 334;
+			State = 312;
 			exprStatement(0);
 			}
 		}
@@ -1939,7 +1882,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 336;
+			State = 314;
 			exprStatement(0);
 			}
 		}
@@ -1987,9 +1930,9 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 338;
+			State = 316;
 			Match(AGGR_FUNC);
-			State = 339;
+			State = 317;
 			Match(LPAREN);
 			}
 		}
@@ -2042,11 +1985,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 341;
+			State = 319;
 			aggregateBegin();
-			State = 342;
+			State = 320;
 			aggregateStat();
-			State = 343;
+			State = 321;
 			Match(RPAREN);
 			}
 		}
@@ -2155,24 +2098,24 @@ public partial class FormulaParser : Parser {
 		EnterRule(_localctx, 42, RULE_aggregateStat);
 		int _la;
 		try {
-			State = 357;
+			State = 335;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,18,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,14,Context) ) {
 			case 1:
 				_localctx = new AggrStatContext(_localctx);
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 346;
+				State = 324;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 246290604622080L) != 0)) {
 					{
-					State = 345;
+					State = 323;
 					aggrArgs();
 					}
 				}
 
-				State = 348;
+				State = 326;
 				entity();
 				}
 				break;
@@ -2180,17 +2123,17 @@ public partial class FormulaParser : Parser {
 				_localctx = new AggrOpContext(_localctx);
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 350;
+				State = 328;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 246290604622080L) != 0)) {
 					{
-					State = 349;
+					State = 327;
 					aggrArgs();
 					}
 				}
 
-				State = 352;
+				State = 330;
 				aggrOperation();
 				}
 				break;
@@ -2198,17 +2141,17 @@ public partial class FormulaParser : Parser {
 				_localctx = new AggrGardeBexFuncStatContext(_localctx);
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 354;
+				State = 332;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 246290604622080L) != 0)) {
 					{
-					State = 353;
+					State = 331;
 					aggrArgs();
 					}
 				}
 
-				State = 356;
+				State = 334;
 				aggrGardeBexFunc();
 				}
 				break;
@@ -2275,39 +2218,39 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 359;
+			State = 337;
 			aggrElement();
-			State = 366;
+			State = 344;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			do {
 				{
 				{
-				State = 362;
+				State = 340;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case PLUS:
 				case MINUS:
 					{
-					State = 360;
+					State = 338;
 					plus_or_minus();
 					}
 					break;
 				case MULT:
 				case DIV:
 					{
-					State = 361;
+					State = 339;
 					multiply_or_division();
 					}
 					break;
 				default:
 					throw new NoViableAltException(this);
 				}
-				State = 364;
+				State = 342;
 				aggrElement();
 				}
 				}
-				State = 368;
+				State = 346;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			} while ( (((_la) & ~0x3f) == 0 && ((1L << _la) & 2161727821137838080L) != 0) );
@@ -2444,7 +2387,7 @@ public partial class FormulaParser : Parser {
 		AggrElementContext _localctx = new AggrElementContext(Context, State);
 		EnterRule(_localctx, 46, RULE_aggrElement);
 		try {
-			State = 383;
+			State = 361;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case DISTINCT:
@@ -2452,7 +2395,7 @@ public partial class FormulaParser : Parser {
 				_localctx = new EntityAggrElementContext(_localctx);
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 370;
+				State = 348;
 				entity();
 				}
 				break;
@@ -2460,11 +2403,11 @@ public partial class FormulaParser : Parser {
 				_localctx = new EmbeddedAggrElementContext(_localctx);
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 371;
+				State = 349;
 				Match(LPAREN);
-				State = 372;
+				State = 350;
 				aggrOperation();
-				State = 373;
+				State = 351;
 				Match(RPAREN);
 				}
 				break;
@@ -2473,7 +2416,7 @@ public partial class FormulaParser : Parser {
 				_localctx = new NumberAggrElementContext(_localctx);
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 375;
+				State = 353;
 				number();
 				}
 				break;
@@ -2485,36 +2428,36 @@ public partial class FormulaParser : Parser {
 				_localctx = new MathFunctionAggrElementContext(_localctx);
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 381;
+				State = 359;
 				ErrorHandler.Sync(this);
 				switch (TokenStream.LA(1)) {
 				case FLOOR:
 					{
-					State = 376;
+					State = 354;
 					mathFloor();
 					}
 					break;
 				case ROUND:
 					{
-					State = 377;
+					State = 355;
 					mathRound();
 					}
 					break;
 				case CEIL:
 					{
-					State = 378;
+					State = 356;
 					mathCeil();
 					}
 					break;
 				case MOD:
 					{
-					State = 379;
+					State = 357;
 					mathMod();
 					}
 					break;
 				case FABS:
 					{
-					State = 380;
+					State = 358;
 					mathFabs();
 					}
 					break;
@@ -2586,29 +2529,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 385;
+			State = 363;
 			Match(AGGR);
-			State = 386;
+			State = 364;
 			Match(LPAREN);
-			State = 387;
+			State = 365;
 			exprSecondary();
-			State = 390;
+			State = 368;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			do {
 				{
 				{
-				State = 388;
+				State = 366;
 				Match(COMMA);
-				State = 389;
+				State = 367;
 				simpleEntity();
 				}
 				}
-				State = 392;
+				State = 370;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			} while ( _la==COMMA );
-			State = 394;
+			State = 372;
 			Match(RPAREN);
 			}
 		}
@@ -2658,9 +2601,9 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 396;
+			State = 374;
 			Match(DISTINCT);
-			State = 397;
+			State = 375;
 			mainEntity();
 			}
 		}
@@ -2737,14 +2680,14 @@ public partial class FormulaParser : Parser {
 		EntityContext _localctx = new EntityContext(Context, State);
 		EnterRule(_localctx, 52, RULE_entity);
 		try {
-			State = 401;
+			State = 379;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case DISTINCT:
 				_localctx = new EntityWithDistinctContext(_localctx);
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 399;
+				State = 377;
 				distinctEntity();
 				}
 				break;
@@ -2752,7 +2695,7 @@ public partial class FormulaParser : Parser {
 				_localctx = new EntityFieldContext(_localctx);
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 400;
+				State = 378;
 				mainEntity();
 				}
 				break;
@@ -2807,7 +2750,7 @@ public partial class FormulaParser : Parser {
 		EnterRule(_localctx, 54, RULE_aggrArgs);
 		int _la;
 		try {
-			State = 408;
+			State = 386;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case ONLY_SET_IDENTIFIERS:
@@ -2815,14 +2758,14 @@ public partial class FormulaParser : Parser {
 			case SET_START:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 403;
+				State = 381;
 				filters();
-				State = 405;
+				State = 383;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==TOTAL) {
 					{
-					State = 404;
+					State = 382;
 					groupFunc();
 					}
 				}
@@ -2832,7 +2775,7 @@ public partial class FormulaParser : Parser {
 			case TOTAL:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 407;
+				State = 385;
 				groupFunc();
 				}
 				break;
@@ -2976,74 +2919,74 @@ public partial class FormulaParser : Parser {
 		EnterRule(_localctx, 56, RULE_filters);
 		int _la;
 		try {
-			State = 449;
+			State = 427;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case SET_START:
 				_localctx = new FiltersWithEntityContext(_localctx);
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 410;
+				State = 388;
 				Match(SET_START);
-				State = 414;
+				State = 392;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,27,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,23,Context) ) {
 				case 1:
 					{
-					State = 411;
+					State = 389;
 					filterWithIncludeValues();
 					}
 					break;
 				case 2:
 					{
-					State = 412;
+					State = 390;
 					filterWithExcludeValues();
 					}
 					break;
 				case 3:
 					{
-					State = 413;
+					State = 391;
 					filterWithoutValues();
 					}
 					break;
 				}
-				State = 424;
+				State = 402;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 416;
+					State = 394;
 					Match(COMMA);
-					State = 420;
+					State = 398;
 					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,28,Context) ) {
+					switch ( Interpreter.AdaptivePredict(TokenStream,24,Context) ) {
 					case 1:
 						{
-						State = 417;
+						State = 395;
 						filterWithIncludeValues();
 						}
 						break;
 					case 2:
 						{
-						State = 418;
+						State = 396;
 						filterWithExcludeValues();
 						}
 						break;
 					case 3:
 						{
-						State = 419;
+						State = 397;
 						filterWithoutValues();
 						}
 						break;
 					}
 					}
 					}
-					State = 426;
+					State = 404;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 427;
+				State = 405;
 				Match(SET_END);
 				}
 				break;
@@ -3051,67 +2994,67 @@ public partial class FormulaParser : Parser {
 				_localctx = new FiltersWithEntityAndIdentifiersContext(_localctx);
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 429;
+				State = 407;
 				Match(ENTITY_WITH_SET_IDENTIFIERS);
-				State = 433;
+				State = 411;
 				ErrorHandler.Sync(this);
-				switch ( Interpreter.AdaptivePredict(TokenStream,30,Context) ) {
+				switch ( Interpreter.AdaptivePredict(TokenStream,26,Context) ) {
 				case 1:
 					{
-					State = 430;
+					State = 408;
 					filterWithIncludeValues();
 					}
 					break;
 				case 2:
 					{
-					State = 431;
+					State = 409;
 					filterWithExcludeValues();
 					}
 					break;
 				case 3:
 					{
-					State = 432;
+					State = 410;
 					filterWithoutValues();
 					}
 					break;
 				}
-				State = 443;
+				State = 421;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				while (_la==COMMA) {
 					{
 					{
-					State = 435;
+					State = 413;
 					Match(COMMA);
-					State = 439;
+					State = 417;
 					ErrorHandler.Sync(this);
-					switch ( Interpreter.AdaptivePredict(TokenStream,31,Context) ) {
+					switch ( Interpreter.AdaptivePredict(TokenStream,27,Context) ) {
 					case 1:
 						{
-						State = 436;
+						State = 414;
 						filterWithIncludeValues();
 						}
 						break;
 					case 2:
 						{
-						State = 437;
+						State = 415;
 						filterWithExcludeValues();
 						}
 						break;
 					case 3:
 						{
-						State = 438;
+						State = 416;
 						filterWithoutValues();
 						}
 						break;
 					}
 					}
 					}
-					State = 445;
+					State = 423;
 					ErrorHandler.Sync(this);
 					_la = TokenStream.LA(1);
 				}
-				State = 446;
+				State = 424;
 				Match(SET_END);
 				}
 				break;
@@ -3119,7 +3062,7 @@ public partial class FormulaParser : Parser {
 				_localctx = new FiltersOnlyIdentifiersContext(_localctx);
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 448;
+				State = 426;
 				Match(ONLY_SET_IDENTIFIERS);
 				}
 				break;
@@ -3176,11 +3119,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 451;
+			State = 429;
 			setEntity();
-			State = 452;
+			State = 430;
 			Match(EQ);
-			State = 453;
+			State = 431;
 			arrayValues();
 			}
 		}
@@ -3233,11 +3176,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 455;
+			State = 433;
 			setEntity();
-			State = 456;
+			State = 434;
 			Match(EXCLUDE_EQ);
-			State = 457;
+			State = 435;
 			arrayValues();
 			}
 		}
@@ -3287,9 +3230,9 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 459;
+			State = 437;
 			setEntity();
-			State = 460;
+			State = 438;
 			Match(EQ);
 			}
 		}
@@ -3342,14 +3285,14 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 462;
+			State = 440;
 			total_group();
-			State = 464;
+			State = 442;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==LT) {
 				{
-				State = 463;
+				State = 441;
 				groupBy();
 				}
 			}
@@ -3399,7 +3342,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 466;
+			State = 444;
 			Match(TOTAL);
 			}
 		}
@@ -3458,27 +3401,27 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 468;
+			State = 446;
 			Match(LT);
-			State = 469;
+			State = 447;
 			setEntity();
-			State = 474;
+			State = 452;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 470;
+				State = 448;
 				Match(COMMA);
-				State = 471;
+				State = 449;
 				setEntity();
 				}
 				}
-				State = 476;
+				State = 454;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
-			State = 477;
+			State = 455;
 			Match(GT);
 			}
 		}
@@ -3537,27 +3480,27 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 479;
+			State = 457;
 			Match(LBRACE);
-			State = 480;
+			State = 458;
 			value();
-			State = 485;
+			State = 463;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			while (_la==COMMA) {
 				{
 				{
-				State = 481;
+				State = 459;
 				Match(COMMA);
-				State = 482;
+				State = 460;
 				value();
 				}
 				}
-				State = 487;
+				State = 465;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 			}
-			State = 488;
+			State = 466;
 			Match(RBRACE);
 			}
 		}
@@ -3617,32 +3560,32 @@ public partial class FormulaParser : Parser {
 		ValueContext _localctx = new ValueContext(Context, State);
 		EnterRule(_localctx, 72, RULE_value);
 		try {
-			State = 497;
+			State = 475;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case DEC:
 			case MINUS:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 490;
+				State = 468;
 				number();
 				}
 				break;
 			case QUOTE:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 491;
+				State = 469;
 				Match(QUOTE);
-				State = 492;
+				State = 470;
 				@string();
-				State = 493;
+				State = 471;
 				Match(QUOTE);
 				}
 				break;
 			case DOUBLE_QUOTE:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 495;
+				State = 473;
 				@char();
 				}
 				break;
@@ -3650,7 +3593,7 @@ public partial class FormulaParser : Parser {
 			case VARIABLE_TEXT:
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 496;
+				State = 474;
 				variable();
 				}
 				break;
@@ -3705,11 +3648,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 499;
+			State = 477;
 			Match(FIELD_START);
-			State = 500;
+			State = 478;
 			@string();
-			State = 501;
+			State = 479;
 			Match(FIELD_END);
 			}
 		}
@@ -3758,7 +3701,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 503;
+			State = 481;
 			simpleEntity();
 			}
 		}
@@ -3807,7 +3750,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 505;
+			State = 483;
 			simpleEntity();
 			}
 		}
@@ -3857,20 +3800,20 @@ public partial class FormulaParser : Parser {
 		VariableContext _localctx = new VariableContext(Context, State);
 		EnterRule(_localctx, 80, RULE_variable);
 		try {
-			State = 509;
+			State = 487;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case VARIABLE_CONSTANT:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 507;
+				State = 485;
 				variableConstant();
 				}
 				break;
 			case VARIABLE_TEXT:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 508;
+				State = 486;
 				variableText();
 				}
 				break;
@@ -3921,7 +3864,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 511;
+			State = 489;
 			Match(VARIABLE_CONSTANT);
 			}
 		}
@@ -3968,7 +3911,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 513;
+			State = 491;
 			Match(VARIABLE_TEXT);
 			}
 		}
@@ -4021,11 +3964,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 515;
+			State = 493;
 			Match(DOUBLE_QUOTE);
-			State = 516;
+			State = 494;
 			@string();
-			State = 517;
+			State = 495;
 			Match(DOUBLE_QUOTE);
 			}
 		}
@@ -4077,13 +4020,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 519;
+			State = 497;
 			Match(GET_SELECTED_COUNT);
-			State = 520;
+			State = 498;
 			Match(LPAREN);
-			State = 521;
+			State = 499;
 			simpleEntity();
-			State = 522;
+			State = 500;
 			Match(RPAREN);
 			}
 		}
@@ -4148,33 +4091,33 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 524;
+			State = 502;
 			Match(GET_FIELD_SELECTIONS);
-			State = 525;
+			State = 503;
 			Match(LPAREN);
-			State = 526;
+			State = 504;
 			simpleEntity();
-			State = 535;
+			State = 513;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 527;
+				State = 505;
 				Match(COMMA);
-				State = 528;
+				State = 506;
 				Match(QUOTE);
-				State = 529;
+				State = 507;
 				@string();
-				State = 530;
+				State = 508;
 				Match(QUOTE);
-				State = 533;
+				State = 511;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 531;
+					State = 509;
 					Match(COMMA);
-					State = 532;
+					State = 510;
 					Match(DEC);
 					}
 				}
@@ -4182,7 +4125,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 537;
+			State = 515;
 			Match(RPAREN);
 			}
 		}
@@ -4241,41 +4184,41 @@ public partial class FormulaParser : Parser {
 		GardeBexFunctionContext _localctx = new GardeBexFunctionContext(Context, State);
 		EnterRule(_localctx, 92, RULE_gardeBexFunction);
 		try {
-			State = 544;
+			State = 522;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,41,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,37,Context) ) {
 			case 1:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 539;
+				State = 517;
 				getSelectedCount();
 				}
 				break;
 			case 2:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 540;
+				State = 518;
 				getFieldSelection();
 				}
 				break;
 			case 3:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 541;
+				State = 519;
 				simpleFunctionMainEntity();
 				}
 				break;
 			case 4:
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 542;
+				State = 520;
 				simpleFunctionStatement();
 				}
 				break;
 			case 5:
 				EnterOuterAlt(_localctx, 5);
 				{
-				State = 543;
+				State = 521;
 				constantsBoolFunctions();
 				}
 				break;
@@ -4329,13 +4272,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 546;
+			State = 524;
 			Match(ISNULL);
-			State = 547;
+			State = 525;
 			Match(LPAREN);
-			State = 548;
+			State = 526;
 			mainEntity();
-			State = 549;
+			State = 527;
 			Match(RPAREN);
 			}
 		}
@@ -4387,13 +4330,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 551;
+			State = 529;
 			Match(ISNULL);
-			State = 552;
+			State = 530;
 			Match(LPAREN);
-			State = 553;
+			State = 531;
 			exprSecondary();
-			State = 554;
+			State = 532;
 			Match(RPAREN);
 			}
 		}
@@ -4444,11 +4387,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 556;
+			State = 534;
 			constants();
-			State = 557;
+			State = 535;
 			Match(LPAREN);
-			State = 558;
+			State = 536;
 			Match(RPAREN);
 			}
 		}
@@ -4508,29 +4451,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 560;
+			State = 538;
 			Match(FLOOR);
-			State = 561;
+			State = 539;
 			Match(LPAREN);
-			State = 562;
+			State = 540;
 			exprStatement(0);
-			State = 569;
+			State = 547;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 563;
+				State = 541;
 				Match(COMMA);
-				State = 564;
+				State = 542;
 				exprStatement(0);
-				State = 567;
+				State = 545;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 565;
+					State = 543;
 					Match(COMMA);
-					State = 566;
+					State = 544;
 					exprStatement(0);
 					}
 				}
@@ -4538,7 +4481,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 571;
+			State = 549;
 			Match(RPAREN);
 			}
 		}
@@ -4598,29 +4541,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 573;
+			State = 551;
 			Match(ROUND);
-			State = 574;
+			State = 552;
 			Match(LPAREN);
-			State = 575;
+			State = 553;
 			exprStatement(0);
-			State = 582;
+			State = 560;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 576;
+				State = 554;
 				Match(COMMA);
-				State = 577;
+				State = 555;
 				exprStatement(0);
-				State = 580;
+				State = 558;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 578;
+					State = 556;
 					Match(COMMA);
-					State = 579;
+					State = 557;
 					exprStatement(0);
 					}
 				}
@@ -4628,7 +4571,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 584;
+			State = 562;
 			Match(RPAREN);
 			}
 		}
@@ -4688,29 +4631,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 586;
+			State = 564;
 			Match(CEIL);
-			State = 587;
+			State = 565;
 			Match(LPAREN);
-			State = 588;
+			State = 566;
 			exprStatement(0);
-			State = 595;
+			State = 573;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 589;
+				State = 567;
 				Match(COMMA);
-				State = 590;
+				State = 568;
 				exprStatement(0);
-				State = 593;
+				State = 571;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 591;
+					State = 569;
 					Match(COMMA);
-					State = 592;
+					State = 570;
 					exprStatement(0);
 					}
 				}
@@ -4718,7 +4661,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 597;
+			State = 575;
 			Match(RPAREN);
 			}
 		}
@@ -4774,17 +4717,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 599;
+			State = 577;
 			Match(MOD);
-			State = 600;
+			State = 578;
 			Match(LPAREN);
-			State = 601;
+			State = 579;
 			exprStatement(0);
-			State = 602;
+			State = 580;
 			Match(COMMA);
-			State = 603;
+			State = 581;
 			exprStatement(0);
-			State = 604;
+			State = 582;
 			Match(RPAREN);
 			}
 		}
@@ -4836,13 +4779,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 606;
+			State = 584;
 			Match(FABS);
-			State = 607;
+			State = 585;
 			Match(LPAREN);
-			State = 608;
+			State = 586;
 			exprStatement(0);
-			State = 609;
+			State = 587;
 			Match(RPAREN);
 			}
 		}
@@ -4891,7 +4834,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 611;
+			State = 589;
 			exprStatement(0);
 			}
 		}
@@ -4947,17 +4890,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 613;
+			State = 591;
 			Match(LEFT);
-			State = 614;
+			State = 592;
 			Match(LPAREN);
-			State = 615;
+			State = 593;
 			stringInput();
-			State = 616;
+			State = 594;
 			Match(COMMA);
-			State = 617;
+			State = 595;
 			stringInput();
-			State = 618;
+			State = 596;
 			Match(RPAREN);
 			}
 		}
@@ -5013,17 +4956,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 620;
+			State = 598;
 			Match(RIGHT);
-			State = 621;
+			State = 599;
 			Match(LPAREN);
-			State = 622;
+			State = 600;
 			stringInput();
-			State = 623;
+			State = 601;
 			Match(COMMA);
-			State = 624;
+			State = 602;
 			stringInput();
-			State = 625;
+			State = 603;
 			Match(RPAREN);
 			}
 		}
@@ -5083,29 +5026,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 627;
+			State = 605;
 			Match(MID);
-			State = 628;
+			State = 606;
 			Match(LPAREN);
-			State = 629;
+			State = 607;
 			stringInput();
-			State = 630;
+			State = 608;
 			Match(COMMA);
-			State = 631;
+			State = 609;
 			stringInput();
-			State = 634;
+			State = 612;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 632;
+				State = 610;
 				Match(COMMA);
-				State = 633;
+				State = 611;
 				stringInput();
 				}
 			}
 
-			State = 636;
+			State = 614;
 			Match(RPAREN);
 			}
 		}
@@ -5157,13 +5100,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 638;
+			State = 616;
 			Match(LTRIM);
-			State = 639;
+			State = 617;
 			Match(LPAREN);
-			State = 640;
+			State = 618;
 			stringInput();
-			State = 641;
+			State = 619;
 			Match(RPAREN);
 			}
 		}
@@ -5215,13 +5158,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 643;
+			State = 621;
 			Match(RTRIM);
-			State = 644;
+			State = 622;
 			Match(LPAREN);
-			State = 645;
+			State = 623;
 			stringInput();
-			State = 646;
+			State = 624;
 			Match(RPAREN);
 			}
 		}
@@ -5273,13 +5216,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 648;
+			State = 626;
 			Match(TRIM);
-			State = 649;
+			State = 627;
 			Match(LPAREN);
-			State = 650;
+			State = 628;
 			stringInput();
-			State = 651;
+			State = 629;
 			Match(RPAREN);
 			}
 		}
@@ -5331,13 +5274,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 653;
+			State = 631;
 			Match(UPPER);
-			State = 654;
+			State = 632;
 			Match(LPAREN);
-			State = 655;
+			State = 633;
 			stringInput();
-			State = 656;
+			State = 634;
 			Match(RPAREN);
 			}
 		}
@@ -5389,13 +5332,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 658;
+			State = 636;
 			Match(LOWER);
-			State = 659;
+			State = 637;
 			Match(LPAREN);
-			State = 660;
+			State = 638;
 			stringInput();
-			State = 661;
+			State = 639;
 			Match(RPAREN);
 			}
 		}
@@ -5447,13 +5390,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 663;
+			State = 641;
 			Match(CAPITALIZE);
-			State = 664;
+			State = 642;
 			Match(LPAREN);
-			State = 665;
+			State = 643;
 			stringInput();
-			State = 666;
+			State = 644;
 			Match(RPAREN);
 			}
 		}
@@ -5505,13 +5448,13 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 668;
+			State = 646;
 			Match(LEN);
-			State = 669;
+			State = 647;
 			Match(LPAREN);
-			State = 670;
+			State = 648;
 			stringInput();
-			State = 671;
+			State = 649;
 			Match(RPAREN);
 			}
 		}
@@ -5570,21 +5513,21 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 673;
+			State = 651;
 			Match(REPLACE);
-			State = 674;
+			State = 652;
 			Match(LPAREN);
-			State = 675;
+			State = 653;
 			stringInput();
-			State = 676;
+			State = 654;
 			Match(COMMA);
-			State = 677;
+			State = 655;
 			stringInput();
-			State = 678;
+			State = 656;
 			Match(COMMA);
-			State = 679;
+			State = 657;
 			stringInput();
-			State = 680;
+			State = 658;
 			Match(RPAREN);
 			}
 		}
@@ -5644,29 +5587,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 682;
+			State = 660;
 			Match(SUBFIELD);
-			State = 683;
+			State = 661;
 			Match(LPAREN);
-			State = 684;
+			State = 662;
 			stringInput();
-			State = 685;
+			State = 663;
 			Match(COMMA);
-			State = 686;
+			State = 664;
 			stringInput();
-			State = 689;
+			State = 667;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 687;
+				State = 665;
 				Match(COMMA);
-				State = 688;
+				State = 666;
 				stringInput();
 				}
 			}
 
-			State = 691;
+			State = 669;
 			Match(RPAREN);
 			}
 		}
@@ -5744,49 +5687,49 @@ public partial class FormulaParser : Parser {
 			_localctx = new ConcatAggregationFunctionContext(_localctx);
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 693;
+			State = 671;
 			Match(CONCAT);
-			State = 694;
+			State = 672;
 			Match(LPAREN);
-			State = 696;
+			State = 674;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 246290604621824L) != 0)) {
 				{
-				State = 695;
+				State = 673;
 				filters();
 				}
 			}
 
-			State = 699;
+			State = 677;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==TOTAL) {
 				{
-				State = 698;
+				State = 676;
 				groupFunc();
 				}
 			}
 
-			State = 701;
+			State = 679;
 			entity();
-			State = 708;
+			State = 686;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 702;
+				State = 680;
 				Match(COMMA);
-				State = 703;
+				State = 681;
 				delimeter();
-				State = 706;
+				State = 684;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 704;
+					State = 682;
 					Match(COMMA);
-					State = 705;
+					State = 683;
 					sortWeight();
 					}
 				}
@@ -5794,7 +5737,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 710;
+			State = 688;
 			Match(RPAREN);
 			}
 		}
@@ -5847,11 +5790,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 712;
+			State = 690;
 			Match(QUOTE);
-			State = 713;
+			State = 691;
 			@string();
-			State = 714;
+			State = 692;
 			Match(QUOTE);
 			}
 		}
@@ -5902,17 +5845,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 717;
+			State = 695;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==MINUS) {
 				{
-				State = 716;
+				State = 694;
 				Match(MINUS);
 				}
 			}
 
-			State = 719;
+			State = 697;
 			mainEntity();
 			}
 		}
@@ -5959,7 +5902,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 721;
+			State = 699;
 			Match(CONSTANTS);
 			}
 		}
@@ -6009,20 +5952,20 @@ public partial class FormulaParser : Parser {
 		DateInputContext _localctx = new DateInputContext(Context, State);
 		EnterRule(_localctx, 144, RULE_dateInput);
 		try {
-			State = 725;
+			State = 703;
 			ErrorHandler.Sync(this);
-			switch ( Interpreter.AdaptivePredict(TokenStream,55,Context) ) {
+			switch ( Interpreter.AdaptivePredict(TokenStream,51,Context) ) {
 			case 1:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 723;
+				State = 701;
 				interval();
 				}
 				break;
 			case 2:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 724;
+				State = 702;
 				exprStatement(0);
 				}
 				break;
@@ -6073,7 +6016,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 727;
+			State = 705;
 			exprStatement(0);
 			}
 		}
@@ -6153,90 +6096,90 @@ public partial class FormulaParser : Parser {
 		DateFunctionContext _localctx = new DateFunctionContext(Context, State);
 		EnterRule(_localctx, 148, RULE_dateFunction);
 		try {
-			State = 741;
+			State = 719;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case DATE:
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 729;
+				State = 707;
 				date();
 				}
 				break;
 			case TODAY:
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 730;
+				State = 708;
 				today();
 				}
 				break;
 			case ADD_MONTHS:
 				EnterOuterAlt(_localctx, 3);
 				{
-				State = 731;
+				State = 709;
 				addMonth();
 				}
 				break;
 			case ADD_YEARS:
 				EnterOuterAlt(_localctx, 4);
 				{
-				State = 732;
+				State = 710;
 				addYears();
 				}
 				break;
 			case QUARTER_START:
 				EnterOuterAlt(_localctx, 5);
 				{
-				State = 733;
+				State = 711;
 				quarterStart();
 				}
 				break;
 			case QUARTER_END:
 				EnterOuterAlt(_localctx, 6);
 				{
-				State = 734;
+				State = 712;
 				quarterEnd();
 				}
 				break;
 			case YEAR_START:
 				EnterOuterAlt(_localctx, 7);
 				{
-				State = 735;
+				State = 713;
 				yearStart();
 				}
 				break;
 			case YEAR_END:
 				EnterOuterAlt(_localctx, 8);
 				{
-				State = 736;
+				State = 714;
 				yearEnd();
 				}
 				break;
 			case MONTH_START:
 				EnterOuterAlt(_localctx, 9);
 				{
-				State = 737;
+				State = 715;
 				monthStart();
 				}
 				break;
 			case MONTH_END:
 				EnterOuterAlt(_localctx, 10);
 				{
-				State = 738;
+				State = 716;
 				monthEnd();
 				}
 				break;
 			case NOW:
 				EnterOuterAlt(_localctx, 11);
 				{
-				State = 739;
+				State = 717;
 				now();
 				}
 				break;
 			case MAKE_DATE:
 				EnterOuterAlt(_localctx, 12);
 				{
-				State = 740;
+				State = 718;
 				makeDate();
 				}
 				break;
@@ -6297,25 +6240,25 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 743;
+			State = 721;
 			Match(DATE);
-			State = 744;
+			State = 722;
 			Match(LPAREN);
-			State = 745;
+			State = 723;
 			dateInput();
-			State = 748;
+			State = 726;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 746;
+				State = 724;
 				Match(COMMA);
-				State = 747;
+				State = 725;
 				formatInput();
 				}
 			}
 
-			State = 750;
+			State = 728;
 			Match(RPAREN);
 			}
 		}
@@ -6364,11 +6307,11 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 752;
+			State = 730;
 			Match(TODAY);
-			State = 753;
+			State = 731;
 			Match(LPAREN);
-			State = 754;
+			State = 732;
 			Match(RPAREN);
 			}
 		}
@@ -6424,17 +6367,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 756;
+			State = 734;
 			Match(ADD_MONTHS);
-			State = 757;
+			State = 735;
 			Match(LPAREN);
-			State = 758;
+			State = 736;
 			dateInput();
-			State = 759;
+			State = 737;
 			Match(COMMA);
-			State = 760;
+			State = 738;
 			exprStatement(0);
-			State = 761;
+			State = 739;
 			Match(RPAREN);
 			}
 		}
@@ -6490,17 +6433,17 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 763;
+			State = 741;
 			Match(ADD_YEARS);
-			State = 764;
+			State = 742;
 			Match(LPAREN);
-			State = 765;
+			State = 743;
 			dateInput();
-			State = 766;
+			State = 744;
 			Match(COMMA);
-			State = 767;
+			State = 745;
 			exprStatement(0);
-			State = 768;
+			State = 746;
 			Match(RPAREN);
 			}
 		}
@@ -6587,18 +6530,18 @@ public partial class FormulaParser : Parser {
 		IntervalContext _localctx = new IntervalContext(Context, State);
 		EnterRule(_localctx, 158, RULE_interval);
 		try {
-			State = 778;
+			State = 756;
 			ErrorHandler.Sync(this);
 			switch (TokenStream.LA(1)) {
 			case INTERVAL:
 				_localctx = new IntervalLabelContext(_localctx);
 				EnterOuterAlt(_localctx, 1);
 				{
-				State = 770;
+				State = 748;
 				Match(INTERVAL);
-				State = 771;
+				State = 749;
 				exprStatement(0);
-				State = 772;
+				State = 750;
 				typeInterval();
 				}
 				break;
@@ -6606,11 +6549,11 @@ public partial class FormulaParser : Parser {
 				_localctx = new IntervalPlusMinusContext(_localctx);
 				EnterOuterAlt(_localctx, 2);
 				{
-				State = 774;
+				State = 752;
 				mainEntity();
-				State = 775;
+				State = 753;
 				plus_or_minus();
-				State = 776;
+				State = 754;
 				interval();
 				}
 				break;
@@ -6661,7 +6604,7 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 780;
+			State = 758;
 			Match(INTERVAL_TYPE);
 			}
 		}
@@ -6726,29 +6669,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 782;
+			State = 760;
 			Match(QUARTER_START);
-			State = 783;
+			State = 761;
 			Match(LPAREN);
-			State = 784;
+			State = 762;
 			dateInput();
-			State = 791;
+			State = 769;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 785;
+				State = 763;
 				Match(COMMA);
-				State = 786;
+				State = 764;
 				_localctx.period = exprStatement(0);
-				State = 789;
+				State = 767;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 787;
+					State = 765;
 					Match(COMMA);
-					State = 788;
+					State = 766;
 					_localctx.month = exprStatement(0);
 					}
 				}
@@ -6756,7 +6699,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 793;
+			State = 771;
 			Match(RPAREN);
 			}
 		}
@@ -6821,29 +6764,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 795;
+			State = 773;
 			Match(QUARTER_END);
-			State = 796;
+			State = 774;
 			Match(LPAREN);
-			State = 797;
+			State = 775;
 			dateInput();
-			State = 804;
+			State = 782;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 798;
+				State = 776;
 				Match(COMMA);
-				State = 799;
+				State = 777;
 				_localctx.period = exprStatement(0);
-				State = 802;
+				State = 780;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 800;
+					State = 778;
 					Match(COMMA);
-					State = 801;
+					State = 779;
 					_localctx.month = exprStatement(0);
 					}
 				}
@@ -6851,7 +6794,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 806;
+			State = 784;
 			Match(RPAREN);
 			}
 		}
@@ -6916,29 +6859,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 808;
+			State = 786;
 			Match(YEAR_START);
-			State = 809;
+			State = 787;
 			Match(LPAREN);
-			State = 810;
+			State = 788;
 			dateInput();
-			State = 817;
+			State = 795;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 811;
+				State = 789;
 				Match(COMMA);
-				State = 812;
+				State = 790;
 				_localctx.period = exprStatement(0);
-				State = 815;
+				State = 793;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 813;
+					State = 791;
 					Match(COMMA);
-					State = 814;
+					State = 792;
 					_localctx.month = exprStatement(0);
 					}
 				}
@@ -6946,7 +6889,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 819;
+			State = 797;
 			Match(RPAREN);
 			}
 		}
@@ -7011,29 +6954,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 821;
+			State = 799;
 			Match(YEAR_END);
-			State = 822;
+			State = 800;
 			Match(LPAREN);
-			State = 823;
+			State = 801;
 			dateInput();
-			State = 830;
+			State = 808;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 824;
+				State = 802;
 				Match(COMMA);
-				State = 825;
+				State = 803;
 				_localctx.period = exprStatement(0);
-				State = 828;
+				State = 806;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 826;
+					State = 804;
 					Match(COMMA);
-					State = 827;
+					State = 805;
 					_localctx.month = exprStatement(0);
 					}
 				}
@@ -7041,7 +6984,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 832;
+			State = 810;
 			Match(RPAREN);
 			}
 		}
@@ -7099,25 +7042,25 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 834;
+			State = 812;
 			Match(MONTH_START);
-			State = 835;
+			State = 813;
 			Match(LPAREN);
-			State = 836;
+			State = 814;
 			dateInput();
-			State = 839;
+			State = 817;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 837;
+				State = 815;
 				Match(COMMA);
-				State = 838;
+				State = 816;
 				_localctx.period = exprStatement(0);
 				}
 			}
 
-			State = 841;
+			State = 819;
 			Match(RPAREN);
 			}
 		}
@@ -7175,25 +7118,25 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 843;
+			State = 821;
 			Match(MONTH_END);
-			State = 844;
+			State = 822;
 			Match(LPAREN);
-			State = 845;
+			State = 823;
 			dateInput();
-			State = 848;
+			State = 826;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 846;
+				State = 824;
 				Match(COMMA);
-				State = 847;
+				State = 825;
 				_localctx.period = exprStatement(0);
 				}
 			}
 
-			State = 850;
+			State = 828;
 			Match(RPAREN);
 			}
 		}
@@ -7246,21 +7189,21 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 852;
+			State = 830;
 			Match(NOW);
-			State = 853;
+			State = 831;
 			Match(LPAREN);
-			State = 855;
+			State = 833;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if ((((_la) & ~0x3f) == 0 && ((1L << _la) & 292487479016029210L) != 0) || ((((_la - 68)) & ~0x3f) == 0 && ((1L << (_la - 68)) & 7L) != 0)) {
 				{
-				State = 854;
+				State = 832;
 				exprStatement(0);
 				}
 			}
 
-			State = 857;
+			State = 835;
 			Match(RPAREN);
 			}
 		}
@@ -7323,29 +7266,29 @@ public partial class FormulaParser : Parser {
 		try {
 			EnterOuterAlt(_localctx, 1);
 			{
-			State = 859;
+			State = 837;
 			Match(MAKE_DATE);
-			State = 860;
+			State = 838;
 			Match(LPAREN);
-			State = 861;
+			State = 839;
 			_localctx.year = dateInput();
-			State = 868;
+			State = 846;
 			ErrorHandler.Sync(this);
 			_la = TokenStream.LA(1);
 			if (_la==COMMA) {
 				{
-				State = 862;
+				State = 840;
 				Match(COMMA);
-				State = 863;
+				State = 841;
 				_localctx.month = dateInput();
-				State = 866;
+				State = 844;
 				ErrorHandler.Sync(this);
 				_la = TokenStream.LA(1);
 				if (_la==COMMA) {
 					{
-					State = 864;
+					State = 842;
 					Match(COMMA);
-					State = 865;
+					State = 843;
 					_localctx.day = dateInput();
 					}
 				}
@@ -7353,7 +7296,7 @@ public partial class FormulaParser : Parser {
 				}
 			}
 
-			State = 870;
+			State = 848;
 			Match(RPAREN);
 			}
 		}
@@ -7371,6 +7314,7 @@ public partial class FormulaParser : Parser {
 	public override bool Sempred(RuleContext _localctx, int ruleIndex, int predIndex) {
 		switch (ruleIndex) {
 		case 2: return exprStatement_sempred((ExprStatementContext)_localctx, predIndex);
+		case 12: return if_sempred((IfContext)_localctx, predIndex);
 		}
 		return true;
 	}
@@ -7382,9 +7326,16 @@ public partial class FormulaParser : Parser {
 		}
 		return true;
 	}
+	private bool if_sempred(IfContext _localctx, int predIndex) {
+		switch (predIndex) {
+		case 3: return Precpred(Context, 3);
+		case 4: return Precpred(Context, 2);
+		}
+		return true;
+	}
 
 	private static int[] _serializedATN = {
-		4,1,77,873,2,0,7,0,2,1,7,1,2,2,7,2,2,3,7,3,2,4,7,4,2,5,7,5,2,6,7,6,2,7,
+		4,1,77,851,2,0,7,0,2,1,7,1,2,2,7,2,2,3,7,3,2,4,7,4,2,5,7,5,2,6,7,6,2,7,
 		7,7,2,8,7,8,2,9,7,9,2,10,7,10,2,11,7,11,2,12,7,12,2,13,7,13,2,14,7,14,
 		2,15,7,15,2,16,7,16,2,17,7,17,2,18,7,18,2,19,7,19,2,20,7,20,2,21,7,21,
 		2,22,7,22,2,23,7,23,2,24,7,24,2,25,7,25,2,26,7,26,2,27,7,27,2,28,7,28,
@@ -7403,277 +7354,267 @@ public partial class FormulaParser : Parser {
 		3,1,3,1,3,1,3,3,3,239,8,3,1,4,1,4,1,4,1,4,1,5,1,5,1,6,1,6,1,7,1,7,1,8,
 		3,8,252,8,8,1,8,1,8,1,9,3,9,257,8,9,1,10,1,10,1,10,1,10,1,10,1,10,1,10,
 		1,11,1,11,1,11,1,11,1,11,1,11,1,11,3,11,273,8,11,1,11,1,11,1,12,1,12,1,
-		12,1,12,1,12,3,12,282,8,12,1,12,1,12,1,12,1,12,3,12,288,8,12,1,12,1,12,
-		1,12,1,12,1,12,3,12,295,8,12,5,12,297,8,12,10,12,12,12,300,9,12,1,12,1,
-		12,1,12,1,12,3,12,306,8,12,1,12,1,12,1,12,1,12,1,12,3,12,313,8,12,4,12,
-		315,8,12,11,12,12,12,316,3,12,319,8,12,1,13,1,13,1,13,1,13,1,14,1,14,1,
-		14,1,14,1,15,1,15,1,15,1,15,1,16,1,16,1,17,1,17,1,18,1,18,1,19,1,19,1,
-		19,1,20,1,20,1,20,1,20,1,21,3,21,347,8,21,1,21,1,21,3,21,351,8,21,1,21,
-		1,21,3,21,355,8,21,1,21,3,21,358,8,21,1,22,1,22,1,22,3,22,363,8,22,1,22,
-		1,22,4,22,367,8,22,11,22,12,22,368,1,23,1,23,1,23,1,23,1,23,1,23,1,23,
-		1,23,1,23,1,23,1,23,3,23,382,8,23,3,23,384,8,23,1,24,1,24,1,24,1,24,1,
-		24,4,24,391,8,24,11,24,12,24,392,1,24,1,24,1,25,1,25,1,25,1,26,1,26,3,
-		26,402,8,26,1,27,1,27,3,27,406,8,27,1,27,3,27,409,8,27,1,28,1,28,1,28,
-		1,28,3,28,415,8,28,1,28,1,28,1,28,1,28,3,28,421,8,28,5,28,423,8,28,10,
-		28,12,28,426,9,28,1,28,1,28,1,28,1,28,1,28,1,28,3,28,434,8,28,1,28,1,28,
-		1,28,1,28,3,28,440,8,28,5,28,442,8,28,10,28,12,28,445,9,28,1,28,1,28,1,
-		28,3,28,450,8,28,1,29,1,29,1,29,1,29,1,30,1,30,1,30,1,30,1,31,1,31,1,31,
-		1,32,1,32,3,32,465,8,32,1,33,1,33,1,34,1,34,1,34,1,34,5,34,473,8,34,10,
-		34,12,34,476,9,34,1,34,1,34,1,35,1,35,1,35,1,35,5,35,484,8,35,10,35,12,
-		35,487,9,35,1,35,1,35,1,36,1,36,1,36,1,36,1,36,1,36,1,36,3,36,498,8,36,
-		1,37,1,37,1,37,1,37,1,38,1,38,1,39,1,39,1,40,1,40,3,40,510,8,40,1,41,1,
-		41,1,42,1,42,1,43,1,43,1,43,1,43,1,44,1,44,1,44,1,44,1,44,1,45,1,45,1,
-		45,1,45,1,45,1,45,1,45,1,45,1,45,3,45,534,8,45,3,45,536,8,45,1,45,1,45,
-		1,46,1,46,1,46,1,46,1,46,3,46,545,8,46,1,47,1,47,1,47,1,47,1,47,1,48,1,
-		48,1,48,1,48,1,48,1,49,1,49,1,49,1,49,1,50,1,50,1,50,1,50,1,50,1,50,1,
-		50,3,50,568,8,50,3,50,570,8,50,1,50,1,50,1,51,1,51,1,51,1,51,1,51,1,51,
-		1,51,3,51,581,8,51,3,51,583,8,51,1,51,1,51,1,52,1,52,1,52,1,52,1,52,1,
-		52,1,52,3,52,594,8,52,3,52,596,8,52,1,52,1,52,1,53,1,53,1,53,1,53,1,53,
-		1,53,1,53,1,54,1,54,1,54,1,54,1,54,1,55,1,55,1,56,1,56,1,56,1,56,1,56,
-		1,56,1,56,1,57,1,57,1,57,1,57,1,57,1,57,1,57,1,58,1,58,1,58,1,58,1,58,
-		1,58,1,58,3,58,635,8,58,1,58,1,58,1,59,1,59,1,59,1,59,1,59,1,60,1,60,1,
-		60,1,60,1,60,1,61,1,61,1,61,1,61,1,61,1,62,1,62,1,62,1,62,1,62,1,63,1,
-		63,1,63,1,63,1,63,1,64,1,64,1,64,1,64,1,64,1,65,1,65,1,65,1,65,1,65,1,
-		66,1,66,1,66,1,66,1,66,1,66,1,66,1,66,1,66,1,67,1,67,1,67,1,67,1,67,1,
-		67,1,67,3,67,690,8,67,1,67,1,67,1,68,1,68,1,68,3,68,697,8,68,1,68,3,68,
-		700,8,68,1,68,1,68,1,68,1,68,1,68,3,68,707,8,68,3,68,709,8,68,1,68,1,68,
-		1,69,1,69,1,69,1,69,1,70,3,70,718,8,70,1,70,1,70,1,71,1,71,1,72,1,72,3,
-		72,726,8,72,1,73,1,73,1,74,1,74,1,74,1,74,1,74,1,74,1,74,1,74,1,74,1,74,
-		1,74,1,74,3,74,742,8,74,1,75,1,75,1,75,1,75,1,75,3,75,749,8,75,1,75,1,
-		75,1,76,1,76,1,76,1,76,1,77,1,77,1,77,1,77,1,77,1,77,1,77,1,78,1,78,1,
-		78,1,78,1,78,1,78,1,78,1,79,1,79,1,79,1,79,1,79,1,79,1,79,1,79,3,79,779,
-		8,79,1,80,1,80,1,81,1,81,1,81,1,81,1,81,1,81,1,81,3,81,790,8,81,3,81,792,
-		8,81,1,81,1,81,1,82,1,82,1,82,1,82,1,82,1,82,1,82,3,82,803,8,82,3,82,805,
-		8,82,1,82,1,82,1,83,1,83,1,83,1,83,1,83,1,83,1,83,3,83,816,8,83,3,83,818,
-		8,83,1,83,1,83,1,84,1,84,1,84,1,84,1,84,1,84,1,84,3,84,829,8,84,3,84,831,
-		8,84,1,84,1,84,1,85,1,85,1,85,1,85,1,85,3,85,840,8,85,1,85,1,85,1,86,1,
-		86,1,86,1,86,1,86,3,86,849,8,86,1,86,1,86,1,87,1,87,1,87,3,87,856,8,87,
-		1,87,1,87,1,88,1,88,1,88,1,88,1,88,1,88,1,88,3,88,867,8,88,3,88,869,8,
-		88,1,88,1,88,1,88,0,1,4,89,0,2,4,6,8,10,12,14,16,18,20,22,24,26,28,30,
-		32,34,36,38,40,42,44,46,48,50,52,54,56,58,60,62,64,66,68,70,72,74,76,78,
-		80,82,84,86,88,90,92,94,96,98,100,102,104,106,108,110,112,114,116,118,
-		120,122,124,126,128,130,132,134,136,138,140,142,144,146,148,150,152,154,
-		156,158,160,162,164,166,168,170,172,174,176,0,4,1,0,62,67,1,0,57,58,1,
-		0,59,60,1,0,74,76,921,0,178,1,0,0,0,2,181,1,0,0,0,4,187,1,0,0,0,6,238,
-		1,0,0,0,8,240,1,0,0,0,10,244,1,0,0,0,12,246,1,0,0,0,14,248,1,0,0,0,16,
-		251,1,0,0,0,18,256,1,0,0,0,20,258,1,0,0,0,22,265,1,0,0,0,24,318,1,0,0,
-		0,26,320,1,0,0,0,28,324,1,0,0,0,30,328,1,0,0,0,32,332,1,0,0,0,34,334,1,
-		0,0,0,36,336,1,0,0,0,38,338,1,0,0,0,40,341,1,0,0,0,42,357,1,0,0,0,44,359,
-		1,0,0,0,46,383,1,0,0,0,48,385,1,0,0,0,50,396,1,0,0,0,52,401,1,0,0,0,54,
-		408,1,0,0,0,56,449,1,0,0,0,58,451,1,0,0,0,60,455,1,0,0,0,62,459,1,0,0,
-		0,64,462,1,0,0,0,66,466,1,0,0,0,68,468,1,0,0,0,70,479,1,0,0,0,72,497,1,
-		0,0,0,74,499,1,0,0,0,76,503,1,0,0,0,78,505,1,0,0,0,80,509,1,0,0,0,82,511,
-		1,0,0,0,84,513,1,0,0,0,86,515,1,0,0,0,88,519,1,0,0,0,90,524,1,0,0,0,92,
-		544,1,0,0,0,94,546,1,0,0,0,96,551,1,0,0,0,98,556,1,0,0,0,100,560,1,0,0,
-		0,102,573,1,0,0,0,104,586,1,0,0,0,106,599,1,0,0,0,108,606,1,0,0,0,110,
-		611,1,0,0,0,112,613,1,0,0,0,114,620,1,0,0,0,116,627,1,0,0,0,118,638,1,
-		0,0,0,120,643,1,0,0,0,122,648,1,0,0,0,124,653,1,0,0,0,126,658,1,0,0,0,
-		128,663,1,0,0,0,130,668,1,0,0,0,132,673,1,0,0,0,134,682,1,0,0,0,136,693,
-		1,0,0,0,138,712,1,0,0,0,140,717,1,0,0,0,142,721,1,0,0,0,144,725,1,0,0,
-		0,146,727,1,0,0,0,148,741,1,0,0,0,150,743,1,0,0,0,152,752,1,0,0,0,154,
-		756,1,0,0,0,156,763,1,0,0,0,158,778,1,0,0,0,160,780,1,0,0,0,162,782,1,
-		0,0,0,164,795,1,0,0,0,166,808,1,0,0,0,168,821,1,0,0,0,170,834,1,0,0,0,
-		172,843,1,0,0,0,174,852,1,0,0,0,176,859,1,0,0,0,178,179,3,2,1,0,179,180,
-		5,0,0,1,180,1,1,0,0,0,181,182,3,4,2,0,182,3,1,0,0,0,183,184,6,2,-1,0,184,
-		185,5,58,0,0,185,188,3,4,2,5,186,188,3,6,3,0,187,183,1,0,0,0,187,186,1,
-		0,0,0,188,202,1,0,0,0,189,190,10,4,0,0,190,191,3,14,7,0,191,192,3,4,2,
-		5,192,201,1,0,0,0,193,194,10,3,0,0,194,195,3,12,6,0,195,196,3,4,2,4,196,
-		201,1,0,0,0,197,198,10,2,0,0,198,199,5,56,0,0,199,201,3,4,2,3,200,189,
-		1,0,0,0,200,193,1,0,0,0,200,197,1,0,0,0,201,204,1,0,0,0,202,200,1,0,0,
-		0,202,203,1,0,0,0,203,5,1,0,0,0,204,202,1,0,0,0,205,239,3,16,8,0,206,207,
-		5,68,0,0,207,208,3,18,9,0,208,209,5,68,0,0,209,239,1,0,0,0,210,239,3,86,
-		43,0,211,239,3,142,71,0,212,239,3,80,40,0,213,239,3,74,37,0,214,239,3,
-		78,39,0,215,239,3,40,20,0,216,239,3,136,68,0,217,239,3,22,11,0,218,239,
-		3,92,46,0,219,239,3,148,74,0,220,239,3,100,50,0,221,239,3,102,51,0,222,
-		239,3,104,52,0,223,239,3,106,53,0,224,239,3,108,54,0,225,239,3,112,56,
-		0,226,239,3,114,57,0,227,239,3,116,58,0,228,239,3,118,59,0,229,239,3,120,
-		60,0,230,239,3,122,61,0,231,239,3,124,62,0,232,239,3,126,63,0,233,239,
-		3,128,64,0,234,239,3,130,65,0,235,239,3,132,66,0,236,239,3,134,67,0,237,
-		239,3,8,4,0,238,205,1,0,0,0,238,206,1,0,0,0,238,210,1,0,0,0,238,211,1,
-		0,0,0,238,212,1,0,0,0,238,213,1,0,0,0,238,214,1,0,0,0,238,215,1,0,0,0,
-		238,216,1,0,0,0,238,217,1,0,0,0,238,218,1,0,0,0,238,219,1,0,0,0,238,220,
-		1,0,0,0,238,221,1,0,0,0,238,222,1,0,0,0,238,223,1,0,0,0,238,224,1,0,0,
-		0,238,225,1,0,0,0,238,226,1,0,0,0,238,227,1,0,0,0,238,228,1,0,0,0,238,
-		229,1,0,0,0,238,230,1,0,0,0,238,231,1,0,0,0,238,232,1,0,0,0,238,233,1,
-		0,0,0,238,234,1,0,0,0,238,235,1,0,0,0,238,236,1,0,0,0,238,237,1,0,0,0,
-		239,7,1,0,0,0,240,241,5,51,0,0,241,242,3,4,2,0,242,243,5,52,0,0,243,9,
-		1,0,0,0,244,245,7,0,0,0,245,11,1,0,0,0,246,247,7,1,0,0,247,13,1,0,0,0,
-		248,249,7,2,0,0,249,15,1,0,0,0,250,252,5,58,0,0,251,250,1,0,0,0,251,252,
-		1,0,0,0,252,253,1,0,0,0,253,254,5,50,0,0,254,17,1,0,0,0,255,257,7,3,0,
-		0,256,255,1,0,0,0,256,257,1,0,0,0,257,19,1,0,0,0,258,259,5,68,0,0,259,
-		260,3,18,9,0,260,261,5,68,0,0,261,262,5,70,0,0,262,263,3,18,9,0,263,264,
-		5,77,0,0,264,21,1,0,0,0,265,266,5,4,0,0,266,267,5,51,0,0,267,268,3,24,
-		12,0,268,269,5,55,0,0,269,272,3,34,17,0,270,271,5,55,0,0,271,273,3,36,
-		18,0,272,270,1,0,0,0,272,273,1,0,0,0,273,274,1,0,0,0,274,275,5,52,0,0,
-		275,23,1,0,0,0,276,281,5,7,0,0,277,282,3,30,15,0,278,282,3,28,14,0,279,
-		282,3,32,16,0,280,282,3,26,13,0,281,277,1,0,0,0,281,278,1,0,0,0,281,279,
-		1,0,0,0,281,280,1,0,0,0,282,319,1,0,0,0,283,288,3,30,15,0,284,288,3,28,
-		14,0,285,288,3,32,16,0,286,288,3,26,13,0,287,283,1,0,0,0,287,284,1,0,0,
-		0,287,285,1,0,0,0,287,286,1,0,0,0,288,298,1,0,0,0,289,294,5,5,0,0,290,
-		295,3,30,15,0,291,295,3,28,14,0,292,295,3,32,16,0,293,295,3,26,13,0,294,
-		290,1,0,0,0,294,291,1,0,0,0,294,292,1,0,0,0,294,293,1,0,0,0,295,297,1,
-		0,0,0,296,289,1,0,0,0,297,300,1,0,0,0,298,296,1,0,0,0,298,299,1,0,0,0,
-		299,319,1,0,0,0,300,298,1,0,0,0,301,306,3,30,15,0,302,306,3,28,14,0,303,
-		306,3,32,16,0,304,306,3,26,13,0,305,301,1,0,0,0,305,302,1,0,0,0,305,303,
-		1,0,0,0,305,304,1,0,0,0,306,314,1,0,0,0,307,312,5,6,0,0,308,313,3,30,15,
-		0,309,313,3,28,14,0,310,313,3,32,16,0,311,313,3,26,13,0,312,308,1,0,0,
-		0,312,309,1,0,0,0,312,310,1,0,0,0,312,311,1,0,0,0,313,315,1,0,0,0,314,
-		307,1,0,0,0,315,316,1,0,0,0,316,314,1,0,0,0,316,317,1,0,0,0,317,319,1,
-		0,0,0,318,276,1,0,0,0,318,287,1,0,0,0,318,305,1,0,0,0,319,25,1,0,0,0,320,
-		321,5,51,0,0,321,322,3,24,12,0,322,323,5,52,0,0,323,27,1,0,0,0,324,325,
-		3,4,2,0,325,326,3,10,5,0,326,327,3,4,2,0,327,29,1,0,0,0,328,329,3,78,39,
-		0,329,330,3,10,5,0,330,331,3,78,39,0,331,31,1,0,0,0,332,333,3,92,46,0,
-		333,33,1,0,0,0,334,335,3,4,2,0,335,35,1,0,0,0,336,337,3,4,2,0,337,37,1,
-		0,0,0,338,339,5,1,0,0,339,340,5,51,0,0,340,39,1,0,0,0,341,342,3,38,19,
-		0,342,343,3,42,21,0,343,344,5,52,0,0,344,41,1,0,0,0,345,347,3,54,27,0,
-		346,345,1,0,0,0,346,347,1,0,0,0,347,348,1,0,0,0,348,358,3,52,26,0,349,
-		351,3,54,27,0,350,349,1,0,0,0,350,351,1,0,0,0,351,352,1,0,0,0,352,358,
-		3,44,22,0,353,355,3,54,27,0,354,353,1,0,0,0,354,355,1,0,0,0,355,356,1,
-		0,0,0,356,358,3,48,24,0,357,346,1,0,0,0,357,350,1,0,0,0,357,354,1,0,0,
-		0,358,43,1,0,0,0,359,366,3,46,23,0,360,363,3,12,6,0,361,363,3,14,7,0,362,
-		360,1,0,0,0,362,361,1,0,0,0,363,364,1,0,0,0,364,365,3,46,23,0,365,367,
-		1,0,0,0,366,362,1,0,0,0,367,368,1,0,0,0,368,366,1,0,0,0,368,369,1,0,0,
-		0,369,45,1,0,0,0,370,384,3,52,26,0,371,372,5,51,0,0,372,373,3,44,22,0,
-		373,374,5,52,0,0,374,384,1,0,0,0,375,384,3,16,8,0,376,382,3,100,50,0,377,
-		382,3,102,51,0,378,382,3,104,52,0,379,382,3,106,53,0,380,382,3,108,54,
-		0,381,376,1,0,0,0,381,377,1,0,0,0,381,378,1,0,0,0,381,379,1,0,0,0,381,
-		380,1,0,0,0,382,384,1,0,0,0,383,370,1,0,0,0,383,371,1,0,0,0,383,375,1,
-		0,0,0,383,381,1,0,0,0,384,47,1,0,0,0,385,386,5,2,0,0,386,387,5,51,0,0,
-		387,390,3,2,1,0,388,389,5,55,0,0,389,391,3,20,10,0,390,388,1,0,0,0,391,
-		392,1,0,0,0,392,390,1,0,0,0,392,393,1,0,0,0,393,394,1,0,0,0,394,395,5,
-		52,0,0,395,49,1,0,0,0,396,397,5,9,0,0,397,398,3,78,39,0,398,51,1,0,0,0,
-		399,402,3,50,25,0,400,402,3,78,39,0,401,399,1,0,0,0,401,400,1,0,0,0,402,
-		53,1,0,0,0,403,405,3,56,28,0,404,406,3,64,32,0,405,404,1,0,0,0,405,406,
-		1,0,0,0,406,409,1,0,0,0,407,409,3,64,32,0,408,403,1,0,0,0,408,407,1,0,
-		0,0,409,55,1,0,0,0,410,414,5,47,0,0,411,415,3,58,29,0,412,415,3,60,30,
-		0,413,415,3,62,31,0,414,411,1,0,0,0,414,412,1,0,0,0,414,413,1,0,0,0,415,
-		424,1,0,0,0,416,420,5,55,0,0,417,421,3,58,29,0,418,421,3,60,30,0,419,421,
-		3,62,31,0,420,417,1,0,0,0,420,418,1,0,0,0,420,419,1,0,0,0,421,423,1,0,
-		0,0,422,416,1,0,0,0,423,426,1,0,0,0,424,422,1,0,0,0,424,425,1,0,0,0,425,
-		427,1,0,0,0,426,424,1,0,0,0,427,428,5,72,0,0,428,450,1,0,0,0,429,433,5,
-		46,0,0,430,434,3,58,29,0,431,434,3,60,30,0,432,434,3,62,31,0,433,430,1,
-		0,0,0,433,431,1,0,0,0,433,432,1,0,0,0,434,443,1,0,0,0,435,439,5,55,0,0,
-		436,440,3,58,29,0,437,440,3,60,30,0,438,440,3,62,31,0,439,436,1,0,0,0,
-		439,437,1,0,0,0,439,438,1,0,0,0,440,442,1,0,0,0,441,435,1,0,0,0,442,445,
-		1,0,0,0,443,441,1,0,0,0,443,444,1,0,0,0,444,446,1,0,0,0,445,443,1,0,0,
-		0,446,447,5,72,0,0,447,450,1,0,0,0,448,450,5,45,0,0,449,410,1,0,0,0,449,
-		429,1,0,0,0,449,448,1,0,0,0,450,57,1,0,0,0,451,452,3,76,38,0,452,453,5,
-		62,0,0,453,454,3,70,35,0,454,59,1,0,0,0,455,456,3,76,38,0,456,457,5,61,
-		0,0,457,458,3,70,35,0,458,61,1,0,0,0,459,460,3,76,38,0,460,461,5,62,0,
-		0,461,63,1,0,0,0,462,464,3,66,33,0,463,465,3,68,34,0,464,463,1,0,0,0,464,
-		465,1,0,0,0,465,65,1,0,0,0,466,467,5,8,0,0,467,67,1,0,0,0,468,469,5,67,
-		0,0,469,474,3,76,38,0,470,471,5,55,0,0,471,473,3,76,38,0,472,470,1,0,0,
-		0,473,476,1,0,0,0,474,472,1,0,0,0,474,475,1,0,0,0,475,477,1,0,0,0,476,
-		474,1,0,0,0,477,478,5,66,0,0,478,69,1,0,0,0,479,480,5,53,0,0,480,485,3,
-		72,36,0,481,482,5,55,0,0,482,484,3,72,36,0,483,481,1,0,0,0,484,487,1,0,
-		0,0,485,483,1,0,0,0,485,486,1,0,0,0,486,488,1,0,0,0,487,485,1,0,0,0,488,
-		489,5,54,0,0,489,71,1,0,0,0,490,498,3,16,8,0,491,492,5,68,0,0,492,493,
-		3,18,9,0,493,494,5,68,0,0,494,498,1,0,0,0,495,498,3,86,43,0,496,498,3,
-		80,40,0,497,490,1,0,0,0,497,491,1,0,0,0,497,495,1,0,0,0,497,496,1,0,0,
-		0,498,73,1,0,0,0,499,500,5,70,0,0,500,501,3,18,9,0,501,502,5,77,0,0,502,
-		75,1,0,0,0,503,504,3,20,10,0,504,77,1,0,0,0,505,506,3,20,10,0,506,79,1,
-		0,0,0,507,510,3,82,41,0,508,510,3,84,42,0,509,507,1,0,0,0,509,508,1,0,
-		0,0,510,81,1,0,0,0,511,512,5,48,0,0,512,83,1,0,0,0,513,514,5,49,0,0,514,
-		85,1,0,0,0,515,516,5,69,0,0,516,517,3,18,9,0,517,518,5,69,0,0,518,87,1,
-		0,0,0,519,520,5,12,0,0,520,521,5,51,0,0,521,522,3,20,10,0,522,523,5,52,
-		0,0,523,89,1,0,0,0,524,525,5,13,0,0,525,526,5,51,0,0,526,535,3,20,10,0,
-		527,528,5,55,0,0,528,529,5,68,0,0,529,530,3,18,9,0,530,533,5,68,0,0,531,
-		532,5,55,0,0,532,534,5,50,0,0,533,531,1,0,0,0,533,534,1,0,0,0,534,536,
-		1,0,0,0,535,527,1,0,0,0,535,536,1,0,0,0,536,537,1,0,0,0,537,538,5,52,0,
-		0,538,91,1,0,0,0,539,545,3,88,44,0,540,545,3,90,45,0,541,545,3,94,47,0,
-		542,545,3,96,48,0,543,545,3,98,49,0,544,539,1,0,0,0,544,540,1,0,0,0,544,
-		541,1,0,0,0,544,542,1,0,0,0,544,543,1,0,0,0,545,93,1,0,0,0,546,547,5,11,
-		0,0,547,548,5,51,0,0,548,549,3,78,39,0,549,550,5,52,0,0,550,95,1,0,0,0,
-		551,552,5,11,0,0,552,553,5,51,0,0,553,554,3,2,1,0,554,555,5,52,0,0,555,
-		97,1,0,0,0,556,557,3,142,71,0,557,558,5,51,0,0,558,559,5,52,0,0,559,99,
-		1,0,0,0,560,561,5,14,0,0,561,562,5,51,0,0,562,569,3,4,2,0,563,564,5,55,
-		0,0,564,567,3,4,2,0,565,566,5,55,0,0,566,568,3,4,2,0,567,565,1,0,0,0,567,
-		568,1,0,0,0,568,570,1,0,0,0,569,563,1,0,0,0,569,570,1,0,0,0,570,571,1,
-		0,0,0,571,572,5,52,0,0,572,101,1,0,0,0,573,574,5,15,0,0,574,575,5,51,0,
-		0,575,582,3,4,2,0,576,577,5,55,0,0,577,580,3,4,2,0,578,579,5,55,0,0,579,
-		581,3,4,2,0,580,578,1,0,0,0,580,581,1,0,0,0,581,583,1,0,0,0,582,576,1,
-		0,0,0,582,583,1,0,0,0,583,584,1,0,0,0,584,585,5,52,0,0,585,103,1,0,0,0,
-		586,587,5,16,0,0,587,588,5,51,0,0,588,595,3,4,2,0,589,590,5,55,0,0,590,
-		593,3,4,2,0,591,592,5,55,0,0,592,594,3,4,2,0,593,591,1,0,0,0,593,594,1,
-		0,0,0,594,596,1,0,0,0,595,589,1,0,0,0,595,596,1,0,0,0,596,597,1,0,0,0,
-		597,598,5,52,0,0,598,105,1,0,0,0,599,600,5,17,0,0,600,601,5,51,0,0,601,
-		602,3,4,2,0,602,603,5,55,0,0,603,604,3,4,2,0,604,605,5,52,0,0,605,107,
-		1,0,0,0,606,607,5,18,0,0,607,608,5,51,0,0,608,609,3,4,2,0,609,610,5,52,
-		0,0,610,109,1,0,0,0,611,612,3,4,2,0,612,111,1,0,0,0,613,614,5,19,0,0,614,
-		615,5,51,0,0,615,616,3,110,55,0,616,617,5,55,0,0,617,618,3,110,55,0,618,
-		619,5,52,0,0,619,113,1,0,0,0,620,621,5,20,0,0,621,622,5,51,0,0,622,623,
-		3,110,55,0,623,624,5,55,0,0,624,625,3,110,55,0,625,626,5,52,0,0,626,115,
-		1,0,0,0,627,628,5,21,0,0,628,629,5,51,0,0,629,630,3,110,55,0,630,631,5,
-		55,0,0,631,634,3,110,55,0,632,633,5,55,0,0,633,635,3,110,55,0,634,632,
-		1,0,0,0,634,635,1,0,0,0,635,636,1,0,0,0,636,637,5,52,0,0,637,117,1,0,0,
-		0,638,639,5,22,0,0,639,640,5,51,0,0,640,641,3,110,55,0,641,642,5,52,0,
-		0,642,119,1,0,0,0,643,644,5,23,0,0,644,645,5,51,0,0,645,646,3,110,55,0,
-		646,647,5,52,0,0,647,121,1,0,0,0,648,649,5,24,0,0,649,650,5,51,0,0,650,
-		651,3,110,55,0,651,652,5,52,0,0,652,123,1,0,0,0,653,654,5,25,0,0,654,655,
-		5,51,0,0,655,656,3,110,55,0,656,657,5,52,0,0,657,125,1,0,0,0,658,659,5,
-		26,0,0,659,660,5,51,0,0,660,661,3,110,55,0,661,662,5,52,0,0,662,127,1,
-		0,0,0,663,664,5,27,0,0,664,665,5,51,0,0,665,666,3,110,55,0,666,667,5,52,
-		0,0,667,129,1,0,0,0,668,669,5,28,0,0,669,670,5,51,0,0,670,671,3,110,55,
-		0,671,672,5,52,0,0,672,131,1,0,0,0,673,674,5,29,0,0,674,675,5,51,0,0,675,
-		676,3,110,55,0,676,677,5,55,0,0,677,678,3,110,55,0,678,679,5,55,0,0,679,
-		680,3,110,55,0,680,681,5,52,0,0,681,133,1,0,0,0,682,683,5,30,0,0,683,684,
-		5,51,0,0,684,685,3,110,55,0,685,686,5,55,0,0,686,689,3,110,55,0,687,688,
-		5,55,0,0,688,690,3,110,55,0,689,687,1,0,0,0,689,690,1,0,0,0,690,691,1,
-		0,0,0,691,692,5,52,0,0,692,135,1,0,0,0,693,694,5,3,0,0,694,696,5,51,0,
-		0,695,697,3,56,28,0,696,695,1,0,0,0,696,697,1,0,0,0,697,699,1,0,0,0,698,
-		700,3,64,32,0,699,698,1,0,0,0,699,700,1,0,0,0,700,701,1,0,0,0,701,708,
-		3,52,26,0,702,703,5,55,0,0,703,706,3,138,69,0,704,705,5,55,0,0,705,707,
-		3,140,70,0,706,704,1,0,0,0,706,707,1,0,0,0,707,709,1,0,0,0,708,702,1,0,
-		0,0,708,709,1,0,0,0,709,710,1,0,0,0,710,711,5,52,0,0,711,137,1,0,0,0,712,
-		713,5,68,0,0,713,714,3,18,9,0,714,715,5,68,0,0,715,139,1,0,0,0,716,718,
-		5,58,0,0,717,716,1,0,0,0,717,718,1,0,0,0,718,719,1,0,0,0,719,720,3,78,
-		39,0,720,141,1,0,0,0,721,722,5,10,0,0,722,143,1,0,0,0,723,726,3,158,79,
-		0,724,726,3,4,2,0,725,723,1,0,0,0,725,724,1,0,0,0,726,145,1,0,0,0,727,
-		728,3,4,2,0,728,147,1,0,0,0,729,742,3,150,75,0,730,742,3,152,76,0,731,
-		742,3,154,77,0,732,742,3,156,78,0,733,742,3,162,81,0,734,742,3,164,82,
-		0,735,742,3,166,83,0,736,742,3,168,84,0,737,742,3,170,85,0,738,742,3,172,
-		86,0,739,742,3,174,87,0,740,742,3,176,88,0,741,729,1,0,0,0,741,730,1,0,
-		0,0,741,731,1,0,0,0,741,732,1,0,0,0,741,733,1,0,0,0,741,734,1,0,0,0,741,
-		735,1,0,0,0,741,736,1,0,0,0,741,737,1,0,0,0,741,738,1,0,0,0,741,739,1,
-		0,0,0,741,740,1,0,0,0,742,149,1,0,0,0,743,744,5,31,0,0,744,745,5,51,0,
-		0,745,748,3,144,72,0,746,747,5,55,0,0,747,749,3,146,73,0,748,746,1,0,0,
-		0,748,749,1,0,0,0,749,750,1,0,0,0,750,751,5,52,0,0,751,151,1,0,0,0,752,
-		753,5,32,0,0,753,754,5,51,0,0,754,755,5,52,0,0,755,153,1,0,0,0,756,757,
-		5,34,0,0,757,758,5,51,0,0,758,759,3,144,72,0,759,760,5,55,0,0,760,761,
-		3,4,2,0,761,762,5,52,0,0,762,155,1,0,0,0,763,764,5,35,0,0,764,765,5,51,
-		0,0,765,766,3,144,72,0,766,767,5,55,0,0,767,768,3,4,2,0,768,769,5,52,0,
-		0,769,157,1,0,0,0,770,771,5,36,0,0,771,772,3,4,2,0,772,773,3,160,80,0,
-		773,779,1,0,0,0,774,775,3,78,39,0,775,776,3,12,6,0,776,777,3,158,79,0,
-		777,779,1,0,0,0,778,770,1,0,0,0,778,774,1,0,0,0,779,159,1,0,0,0,780,781,
-		5,37,0,0,781,161,1,0,0,0,782,783,5,38,0,0,783,784,5,51,0,0,784,791,3,144,
-		72,0,785,786,5,55,0,0,786,789,3,4,2,0,787,788,5,55,0,0,788,790,3,4,2,0,
-		789,787,1,0,0,0,789,790,1,0,0,0,790,792,1,0,0,0,791,785,1,0,0,0,791,792,
-		1,0,0,0,792,793,1,0,0,0,793,794,5,52,0,0,794,163,1,0,0,0,795,796,5,39,
-		0,0,796,797,5,51,0,0,797,804,3,144,72,0,798,799,5,55,0,0,799,802,3,4,2,
-		0,800,801,5,55,0,0,801,803,3,4,2,0,802,800,1,0,0,0,802,803,1,0,0,0,803,
-		805,1,0,0,0,804,798,1,0,0,0,804,805,1,0,0,0,805,806,1,0,0,0,806,807,5,
-		52,0,0,807,165,1,0,0,0,808,809,5,40,0,0,809,810,5,51,0,0,810,817,3,144,
-		72,0,811,812,5,55,0,0,812,815,3,4,2,0,813,814,5,55,0,0,814,816,3,4,2,0,
-		815,813,1,0,0,0,815,816,1,0,0,0,816,818,1,0,0,0,817,811,1,0,0,0,817,818,
-		1,0,0,0,818,819,1,0,0,0,819,820,5,52,0,0,820,167,1,0,0,0,821,822,5,41,
-		0,0,822,823,5,51,0,0,823,830,3,144,72,0,824,825,5,55,0,0,825,828,3,4,2,
-		0,826,827,5,55,0,0,827,829,3,4,2,0,828,826,1,0,0,0,828,829,1,0,0,0,829,
-		831,1,0,0,0,830,824,1,0,0,0,830,831,1,0,0,0,831,832,1,0,0,0,832,833,5,
-		52,0,0,833,169,1,0,0,0,834,835,5,42,0,0,835,836,5,51,0,0,836,839,3,144,
-		72,0,837,838,5,55,0,0,838,840,3,4,2,0,839,837,1,0,0,0,839,840,1,0,0,0,
-		840,841,1,0,0,0,841,842,5,52,0,0,842,171,1,0,0,0,843,844,5,43,0,0,844,
-		845,5,51,0,0,845,848,3,144,72,0,846,847,5,55,0,0,847,849,3,4,2,0,848,846,
-		1,0,0,0,848,849,1,0,0,0,849,850,1,0,0,0,850,851,5,52,0,0,851,173,1,0,0,
-		0,852,853,5,33,0,0,853,855,5,51,0,0,854,856,3,4,2,0,855,854,1,0,0,0,855,
-		856,1,0,0,0,856,857,1,0,0,0,857,858,5,52,0,0,858,175,1,0,0,0,859,860,5,
-		44,0,0,860,861,5,51,0,0,861,868,3,144,72,0,862,863,5,55,0,0,863,866,3,
-		144,72,0,864,865,5,55,0,0,865,867,3,144,72,0,866,864,1,0,0,0,866,867,1,
-		0,0,0,867,869,1,0,0,0,868,862,1,0,0,0,868,869,1,0,0,0,869,870,1,0,0,0,
-		870,871,5,52,0,0,871,177,1,0,0,0,72,187,200,202,238,251,256,272,281,287,
-		294,298,305,312,316,318,346,350,354,357,362,368,381,383,392,401,405,408,
-		414,420,424,433,439,443,449,464,474,485,497,509,533,535,544,567,569,580,
-		582,593,595,634,689,696,699,706,708,717,725,741,748,778,789,791,802,804,
-		815,817,828,830,839,848,855,866,868
+		12,1,12,1,12,1,12,1,12,3,12,284,8,12,3,12,286,8,12,1,12,1,12,1,12,1,12,
+		1,12,1,12,5,12,294,8,12,10,12,12,12,297,9,12,1,13,1,13,1,13,1,13,1,14,
+		1,14,1,14,1,14,1,15,1,15,1,15,1,15,1,16,1,16,1,17,1,17,1,18,1,18,1,19,
+		1,19,1,19,1,20,1,20,1,20,1,20,1,21,3,21,325,8,21,1,21,1,21,3,21,329,8,
+		21,1,21,1,21,3,21,333,8,21,1,21,3,21,336,8,21,1,22,1,22,1,22,3,22,341,
+		8,22,1,22,1,22,4,22,345,8,22,11,22,12,22,346,1,23,1,23,1,23,1,23,1,23,
+		1,23,1,23,1,23,1,23,1,23,1,23,3,23,360,8,23,3,23,362,8,23,1,24,1,24,1,
+		24,1,24,1,24,4,24,369,8,24,11,24,12,24,370,1,24,1,24,1,25,1,25,1,25,1,
+		26,1,26,3,26,380,8,26,1,27,1,27,3,27,384,8,27,1,27,3,27,387,8,27,1,28,
+		1,28,1,28,1,28,3,28,393,8,28,1,28,1,28,1,28,1,28,3,28,399,8,28,5,28,401,
+		8,28,10,28,12,28,404,9,28,1,28,1,28,1,28,1,28,1,28,1,28,3,28,412,8,28,
+		1,28,1,28,1,28,1,28,3,28,418,8,28,5,28,420,8,28,10,28,12,28,423,9,28,1,
+		28,1,28,1,28,3,28,428,8,28,1,29,1,29,1,29,1,29,1,30,1,30,1,30,1,30,1,31,
+		1,31,1,31,1,32,1,32,3,32,443,8,32,1,33,1,33,1,34,1,34,1,34,1,34,5,34,451,
+		8,34,10,34,12,34,454,9,34,1,34,1,34,1,35,1,35,1,35,1,35,5,35,462,8,35,
+		10,35,12,35,465,9,35,1,35,1,35,1,36,1,36,1,36,1,36,1,36,1,36,1,36,3,36,
+		476,8,36,1,37,1,37,1,37,1,37,1,38,1,38,1,39,1,39,1,40,1,40,3,40,488,8,
+		40,1,41,1,41,1,42,1,42,1,43,1,43,1,43,1,43,1,44,1,44,1,44,1,44,1,44,1,
+		45,1,45,1,45,1,45,1,45,1,45,1,45,1,45,1,45,3,45,512,8,45,3,45,514,8,45,
+		1,45,1,45,1,46,1,46,1,46,1,46,1,46,3,46,523,8,46,1,47,1,47,1,47,1,47,1,
+		47,1,48,1,48,1,48,1,48,1,48,1,49,1,49,1,49,1,49,1,50,1,50,1,50,1,50,1,
+		50,1,50,1,50,3,50,546,8,50,3,50,548,8,50,1,50,1,50,1,51,1,51,1,51,1,51,
+		1,51,1,51,1,51,3,51,559,8,51,3,51,561,8,51,1,51,1,51,1,52,1,52,1,52,1,
+		52,1,52,1,52,1,52,3,52,572,8,52,3,52,574,8,52,1,52,1,52,1,53,1,53,1,53,
+		1,53,1,53,1,53,1,53,1,54,1,54,1,54,1,54,1,54,1,55,1,55,1,56,1,56,1,56,
+		1,56,1,56,1,56,1,56,1,57,1,57,1,57,1,57,1,57,1,57,1,57,1,58,1,58,1,58,
+		1,58,1,58,1,58,1,58,3,58,613,8,58,1,58,1,58,1,59,1,59,1,59,1,59,1,59,1,
+		60,1,60,1,60,1,60,1,60,1,61,1,61,1,61,1,61,1,61,1,62,1,62,1,62,1,62,1,
+		62,1,63,1,63,1,63,1,63,1,63,1,64,1,64,1,64,1,64,1,64,1,65,1,65,1,65,1,
+		65,1,65,1,66,1,66,1,66,1,66,1,66,1,66,1,66,1,66,1,66,1,67,1,67,1,67,1,
+		67,1,67,1,67,1,67,3,67,668,8,67,1,67,1,67,1,68,1,68,1,68,3,68,675,8,68,
+		1,68,3,68,678,8,68,1,68,1,68,1,68,1,68,1,68,3,68,685,8,68,3,68,687,8,68,
+		1,68,1,68,1,69,1,69,1,69,1,69,1,70,3,70,696,8,70,1,70,1,70,1,71,1,71,1,
+		72,1,72,3,72,704,8,72,1,73,1,73,1,74,1,74,1,74,1,74,1,74,1,74,1,74,1,74,
+		1,74,1,74,1,74,1,74,3,74,720,8,74,1,75,1,75,1,75,1,75,1,75,3,75,727,8,
+		75,1,75,1,75,1,76,1,76,1,76,1,76,1,77,1,77,1,77,1,77,1,77,1,77,1,77,1,
+		78,1,78,1,78,1,78,1,78,1,78,1,78,1,79,1,79,1,79,1,79,1,79,1,79,1,79,1,
+		79,3,79,757,8,79,1,80,1,80,1,81,1,81,1,81,1,81,1,81,1,81,1,81,3,81,768,
+		8,81,3,81,770,8,81,1,81,1,81,1,82,1,82,1,82,1,82,1,82,1,82,1,82,3,82,781,
+		8,82,3,82,783,8,82,1,82,1,82,1,83,1,83,1,83,1,83,1,83,1,83,1,83,3,83,794,
+		8,83,3,83,796,8,83,1,83,1,83,1,84,1,84,1,84,1,84,1,84,1,84,1,84,3,84,807,
+		8,84,3,84,809,8,84,1,84,1,84,1,85,1,85,1,85,1,85,1,85,3,85,818,8,85,1,
+		85,1,85,1,86,1,86,1,86,1,86,1,86,3,86,827,8,86,1,86,1,86,1,87,1,87,1,87,
+		3,87,834,8,87,1,87,1,87,1,88,1,88,1,88,1,88,1,88,1,88,1,88,3,88,845,8,
+		88,3,88,847,8,88,1,88,1,88,1,88,0,2,4,24,89,0,2,4,6,8,10,12,14,16,18,20,
+		22,24,26,28,30,32,34,36,38,40,42,44,46,48,50,52,54,56,58,60,62,64,66,68,
+		70,72,74,76,78,80,82,84,86,88,90,92,94,96,98,100,102,104,106,108,110,112,
+		114,116,118,120,122,124,126,128,130,132,134,136,138,140,142,144,146,148,
+		150,152,154,156,158,160,162,164,166,168,170,172,174,176,0,4,1,0,62,67,
+		1,0,57,58,1,0,59,60,1,0,74,76,886,0,178,1,0,0,0,2,181,1,0,0,0,4,187,1,
+		0,0,0,6,238,1,0,0,0,8,240,1,0,0,0,10,244,1,0,0,0,12,246,1,0,0,0,14,248,
+		1,0,0,0,16,251,1,0,0,0,18,256,1,0,0,0,20,258,1,0,0,0,22,265,1,0,0,0,24,
+		285,1,0,0,0,26,298,1,0,0,0,28,302,1,0,0,0,30,306,1,0,0,0,32,310,1,0,0,
+		0,34,312,1,0,0,0,36,314,1,0,0,0,38,316,1,0,0,0,40,319,1,0,0,0,42,335,1,
+		0,0,0,44,337,1,0,0,0,46,361,1,0,0,0,48,363,1,0,0,0,50,374,1,0,0,0,52,379,
+		1,0,0,0,54,386,1,0,0,0,56,427,1,0,0,0,58,429,1,0,0,0,60,433,1,0,0,0,62,
+		437,1,0,0,0,64,440,1,0,0,0,66,444,1,0,0,0,68,446,1,0,0,0,70,457,1,0,0,
+		0,72,475,1,0,0,0,74,477,1,0,0,0,76,481,1,0,0,0,78,483,1,0,0,0,80,487,1,
+		0,0,0,82,489,1,0,0,0,84,491,1,0,0,0,86,493,1,0,0,0,88,497,1,0,0,0,90,502,
+		1,0,0,0,92,522,1,0,0,0,94,524,1,0,0,0,96,529,1,0,0,0,98,534,1,0,0,0,100,
+		538,1,0,0,0,102,551,1,0,0,0,104,564,1,0,0,0,106,577,1,0,0,0,108,584,1,
+		0,0,0,110,589,1,0,0,0,112,591,1,0,0,0,114,598,1,0,0,0,116,605,1,0,0,0,
+		118,616,1,0,0,0,120,621,1,0,0,0,122,626,1,0,0,0,124,631,1,0,0,0,126,636,
+		1,0,0,0,128,641,1,0,0,0,130,646,1,0,0,0,132,651,1,0,0,0,134,660,1,0,0,
+		0,136,671,1,0,0,0,138,690,1,0,0,0,140,695,1,0,0,0,142,699,1,0,0,0,144,
+		703,1,0,0,0,146,705,1,0,0,0,148,719,1,0,0,0,150,721,1,0,0,0,152,730,1,
+		0,0,0,154,734,1,0,0,0,156,741,1,0,0,0,158,756,1,0,0,0,160,758,1,0,0,0,
+		162,760,1,0,0,0,164,773,1,0,0,0,166,786,1,0,0,0,168,799,1,0,0,0,170,812,
+		1,0,0,0,172,821,1,0,0,0,174,830,1,0,0,0,176,837,1,0,0,0,178,179,3,2,1,
+		0,179,180,5,0,0,1,180,1,1,0,0,0,181,182,3,4,2,0,182,3,1,0,0,0,183,184,
+		6,2,-1,0,184,185,5,58,0,0,185,188,3,4,2,5,186,188,3,6,3,0,187,183,1,0,
+		0,0,187,186,1,0,0,0,188,202,1,0,0,0,189,190,10,4,0,0,190,191,3,14,7,0,
+		191,192,3,4,2,5,192,201,1,0,0,0,193,194,10,3,0,0,194,195,3,12,6,0,195,
+		196,3,4,2,4,196,201,1,0,0,0,197,198,10,2,0,0,198,199,5,56,0,0,199,201,
+		3,4,2,3,200,189,1,0,0,0,200,193,1,0,0,0,200,197,1,0,0,0,201,204,1,0,0,
+		0,202,200,1,0,0,0,202,203,1,0,0,0,203,5,1,0,0,0,204,202,1,0,0,0,205,239,
+		3,16,8,0,206,207,5,68,0,0,207,208,3,18,9,0,208,209,5,68,0,0,209,239,1,
+		0,0,0,210,239,3,86,43,0,211,239,3,142,71,0,212,239,3,80,40,0,213,239,3,
+		74,37,0,214,239,3,78,39,0,215,239,3,40,20,0,216,239,3,136,68,0,217,239,
+		3,22,11,0,218,239,3,92,46,0,219,239,3,148,74,0,220,239,3,100,50,0,221,
+		239,3,102,51,0,222,239,3,104,52,0,223,239,3,106,53,0,224,239,3,108,54,
+		0,225,239,3,112,56,0,226,239,3,114,57,0,227,239,3,116,58,0,228,239,3,118,
+		59,0,229,239,3,120,60,0,230,239,3,122,61,0,231,239,3,124,62,0,232,239,
+		3,126,63,0,233,239,3,128,64,0,234,239,3,130,65,0,235,239,3,132,66,0,236,
+		239,3,134,67,0,237,239,3,8,4,0,238,205,1,0,0,0,238,206,1,0,0,0,238,210,
+		1,0,0,0,238,211,1,0,0,0,238,212,1,0,0,0,238,213,1,0,0,0,238,214,1,0,0,
+		0,238,215,1,0,0,0,238,216,1,0,0,0,238,217,1,0,0,0,238,218,1,0,0,0,238,
+		219,1,0,0,0,238,220,1,0,0,0,238,221,1,0,0,0,238,222,1,0,0,0,238,223,1,
+		0,0,0,238,224,1,0,0,0,238,225,1,0,0,0,238,226,1,0,0,0,238,227,1,0,0,0,
+		238,228,1,0,0,0,238,229,1,0,0,0,238,230,1,0,0,0,238,231,1,0,0,0,238,232,
+		1,0,0,0,238,233,1,0,0,0,238,234,1,0,0,0,238,235,1,0,0,0,238,236,1,0,0,
+		0,238,237,1,0,0,0,239,7,1,0,0,0,240,241,5,51,0,0,241,242,3,4,2,0,242,243,
+		5,52,0,0,243,9,1,0,0,0,244,245,7,0,0,0,245,11,1,0,0,0,246,247,7,1,0,0,
+		247,13,1,0,0,0,248,249,7,2,0,0,249,15,1,0,0,0,250,252,5,58,0,0,251,250,
+		1,0,0,0,251,252,1,0,0,0,252,253,1,0,0,0,253,254,5,50,0,0,254,17,1,0,0,
+		0,255,257,7,3,0,0,256,255,1,0,0,0,256,257,1,0,0,0,257,19,1,0,0,0,258,259,
+		5,68,0,0,259,260,3,18,9,0,260,261,5,68,0,0,261,262,5,70,0,0,262,263,3,
+		18,9,0,263,264,5,77,0,0,264,21,1,0,0,0,265,266,5,4,0,0,266,267,5,51,0,
+		0,267,268,3,24,12,0,268,269,5,55,0,0,269,272,3,34,17,0,270,271,5,55,0,
+		0,271,273,3,36,18,0,272,270,1,0,0,0,272,273,1,0,0,0,273,274,1,0,0,0,274,
+		275,5,52,0,0,275,23,1,0,0,0,276,277,6,12,-1,0,277,278,5,7,0,0,278,286,
+		3,24,12,4,279,284,3,30,15,0,280,284,3,28,14,0,281,284,3,32,16,0,282,284,
+		3,26,13,0,283,279,1,0,0,0,283,280,1,0,0,0,283,281,1,0,0,0,283,282,1,0,
+		0,0,284,286,1,0,0,0,285,276,1,0,0,0,285,283,1,0,0,0,286,295,1,0,0,0,287,
+		288,10,3,0,0,288,289,5,5,0,0,289,294,3,24,12,4,290,291,10,2,0,0,291,292,
+		5,6,0,0,292,294,3,24,12,3,293,287,1,0,0,0,293,290,1,0,0,0,294,297,1,0,
+		0,0,295,293,1,0,0,0,295,296,1,0,0,0,296,25,1,0,0,0,297,295,1,0,0,0,298,
+		299,5,51,0,0,299,300,3,24,12,0,300,301,5,52,0,0,301,27,1,0,0,0,302,303,
+		3,4,2,0,303,304,3,10,5,0,304,305,3,4,2,0,305,29,1,0,0,0,306,307,3,78,39,
+		0,307,308,3,10,5,0,308,309,3,78,39,0,309,31,1,0,0,0,310,311,3,92,46,0,
+		311,33,1,0,0,0,312,313,3,4,2,0,313,35,1,0,0,0,314,315,3,4,2,0,315,37,1,
+		0,0,0,316,317,5,1,0,0,317,318,5,51,0,0,318,39,1,0,0,0,319,320,3,38,19,
+		0,320,321,3,42,21,0,321,322,5,52,0,0,322,41,1,0,0,0,323,325,3,54,27,0,
+		324,323,1,0,0,0,324,325,1,0,0,0,325,326,1,0,0,0,326,336,3,52,26,0,327,
+		329,3,54,27,0,328,327,1,0,0,0,328,329,1,0,0,0,329,330,1,0,0,0,330,336,
+		3,44,22,0,331,333,3,54,27,0,332,331,1,0,0,0,332,333,1,0,0,0,333,334,1,
+		0,0,0,334,336,3,48,24,0,335,324,1,0,0,0,335,328,1,0,0,0,335,332,1,0,0,
+		0,336,43,1,0,0,0,337,344,3,46,23,0,338,341,3,12,6,0,339,341,3,14,7,0,340,
+		338,1,0,0,0,340,339,1,0,0,0,341,342,1,0,0,0,342,343,3,46,23,0,343,345,
+		1,0,0,0,344,340,1,0,0,0,345,346,1,0,0,0,346,344,1,0,0,0,346,347,1,0,0,
+		0,347,45,1,0,0,0,348,362,3,52,26,0,349,350,5,51,0,0,350,351,3,44,22,0,
+		351,352,5,52,0,0,352,362,1,0,0,0,353,362,3,16,8,0,354,360,3,100,50,0,355,
+		360,3,102,51,0,356,360,3,104,52,0,357,360,3,106,53,0,358,360,3,108,54,
+		0,359,354,1,0,0,0,359,355,1,0,0,0,359,356,1,0,0,0,359,357,1,0,0,0,359,
+		358,1,0,0,0,360,362,1,0,0,0,361,348,1,0,0,0,361,349,1,0,0,0,361,353,1,
+		0,0,0,361,359,1,0,0,0,362,47,1,0,0,0,363,364,5,2,0,0,364,365,5,51,0,0,
+		365,368,3,2,1,0,366,367,5,55,0,0,367,369,3,20,10,0,368,366,1,0,0,0,369,
+		370,1,0,0,0,370,368,1,0,0,0,370,371,1,0,0,0,371,372,1,0,0,0,372,373,5,
+		52,0,0,373,49,1,0,0,0,374,375,5,9,0,0,375,376,3,78,39,0,376,51,1,0,0,0,
+		377,380,3,50,25,0,378,380,3,78,39,0,379,377,1,0,0,0,379,378,1,0,0,0,380,
+		53,1,0,0,0,381,383,3,56,28,0,382,384,3,64,32,0,383,382,1,0,0,0,383,384,
+		1,0,0,0,384,387,1,0,0,0,385,387,3,64,32,0,386,381,1,0,0,0,386,385,1,0,
+		0,0,387,55,1,0,0,0,388,392,5,47,0,0,389,393,3,58,29,0,390,393,3,60,30,
+		0,391,393,3,62,31,0,392,389,1,0,0,0,392,390,1,0,0,0,392,391,1,0,0,0,393,
+		402,1,0,0,0,394,398,5,55,0,0,395,399,3,58,29,0,396,399,3,60,30,0,397,399,
+		3,62,31,0,398,395,1,0,0,0,398,396,1,0,0,0,398,397,1,0,0,0,399,401,1,0,
+		0,0,400,394,1,0,0,0,401,404,1,0,0,0,402,400,1,0,0,0,402,403,1,0,0,0,403,
+		405,1,0,0,0,404,402,1,0,0,0,405,406,5,72,0,0,406,428,1,0,0,0,407,411,5,
+		46,0,0,408,412,3,58,29,0,409,412,3,60,30,0,410,412,3,62,31,0,411,408,1,
+		0,0,0,411,409,1,0,0,0,411,410,1,0,0,0,412,421,1,0,0,0,413,417,5,55,0,0,
+		414,418,3,58,29,0,415,418,3,60,30,0,416,418,3,62,31,0,417,414,1,0,0,0,
+		417,415,1,0,0,0,417,416,1,0,0,0,418,420,1,0,0,0,419,413,1,0,0,0,420,423,
+		1,0,0,0,421,419,1,0,0,0,421,422,1,0,0,0,422,424,1,0,0,0,423,421,1,0,0,
+		0,424,425,5,72,0,0,425,428,1,0,0,0,426,428,5,45,0,0,427,388,1,0,0,0,427,
+		407,1,0,0,0,427,426,1,0,0,0,428,57,1,0,0,0,429,430,3,76,38,0,430,431,5,
+		62,0,0,431,432,3,70,35,0,432,59,1,0,0,0,433,434,3,76,38,0,434,435,5,61,
+		0,0,435,436,3,70,35,0,436,61,1,0,0,0,437,438,3,76,38,0,438,439,5,62,0,
+		0,439,63,1,0,0,0,440,442,3,66,33,0,441,443,3,68,34,0,442,441,1,0,0,0,442,
+		443,1,0,0,0,443,65,1,0,0,0,444,445,5,8,0,0,445,67,1,0,0,0,446,447,5,67,
+		0,0,447,452,3,76,38,0,448,449,5,55,0,0,449,451,3,76,38,0,450,448,1,0,0,
+		0,451,454,1,0,0,0,452,450,1,0,0,0,452,453,1,0,0,0,453,455,1,0,0,0,454,
+		452,1,0,0,0,455,456,5,66,0,0,456,69,1,0,0,0,457,458,5,53,0,0,458,463,3,
+		72,36,0,459,460,5,55,0,0,460,462,3,72,36,0,461,459,1,0,0,0,462,465,1,0,
+		0,0,463,461,1,0,0,0,463,464,1,0,0,0,464,466,1,0,0,0,465,463,1,0,0,0,466,
+		467,5,54,0,0,467,71,1,0,0,0,468,476,3,16,8,0,469,470,5,68,0,0,470,471,
+		3,18,9,0,471,472,5,68,0,0,472,476,1,0,0,0,473,476,3,86,43,0,474,476,3,
+		80,40,0,475,468,1,0,0,0,475,469,1,0,0,0,475,473,1,0,0,0,475,474,1,0,0,
+		0,476,73,1,0,0,0,477,478,5,70,0,0,478,479,3,18,9,0,479,480,5,77,0,0,480,
+		75,1,0,0,0,481,482,3,20,10,0,482,77,1,0,0,0,483,484,3,20,10,0,484,79,1,
+		0,0,0,485,488,3,82,41,0,486,488,3,84,42,0,487,485,1,0,0,0,487,486,1,0,
+		0,0,488,81,1,0,0,0,489,490,5,48,0,0,490,83,1,0,0,0,491,492,5,49,0,0,492,
+		85,1,0,0,0,493,494,5,69,0,0,494,495,3,18,9,0,495,496,5,69,0,0,496,87,1,
+		0,0,0,497,498,5,12,0,0,498,499,5,51,0,0,499,500,3,20,10,0,500,501,5,52,
+		0,0,501,89,1,0,0,0,502,503,5,13,0,0,503,504,5,51,0,0,504,513,3,20,10,0,
+		505,506,5,55,0,0,506,507,5,68,0,0,507,508,3,18,9,0,508,511,5,68,0,0,509,
+		510,5,55,0,0,510,512,5,50,0,0,511,509,1,0,0,0,511,512,1,0,0,0,512,514,
+		1,0,0,0,513,505,1,0,0,0,513,514,1,0,0,0,514,515,1,0,0,0,515,516,5,52,0,
+		0,516,91,1,0,0,0,517,523,3,88,44,0,518,523,3,90,45,0,519,523,3,94,47,0,
+		520,523,3,96,48,0,521,523,3,98,49,0,522,517,1,0,0,0,522,518,1,0,0,0,522,
+		519,1,0,0,0,522,520,1,0,0,0,522,521,1,0,0,0,523,93,1,0,0,0,524,525,5,11,
+		0,0,525,526,5,51,0,0,526,527,3,78,39,0,527,528,5,52,0,0,528,95,1,0,0,0,
+		529,530,5,11,0,0,530,531,5,51,0,0,531,532,3,2,1,0,532,533,5,52,0,0,533,
+		97,1,0,0,0,534,535,3,142,71,0,535,536,5,51,0,0,536,537,5,52,0,0,537,99,
+		1,0,0,0,538,539,5,14,0,0,539,540,5,51,0,0,540,547,3,4,2,0,541,542,5,55,
+		0,0,542,545,3,4,2,0,543,544,5,55,0,0,544,546,3,4,2,0,545,543,1,0,0,0,545,
+		546,1,0,0,0,546,548,1,0,0,0,547,541,1,0,0,0,547,548,1,0,0,0,548,549,1,
+		0,0,0,549,550,5,52,0,0,550,101,1,0,0,0,551,552,5,15,0,0,552,553,5,51,0,
+		0,553,560,3,4,2,0,554,555,5,55,0,0,555,558,3,4,2,0,556,557,5,55,0,0,557,
+		559,3,4,2,0,558,556,1,0,0,0,558,559,1,0,0,0,559,561,1,0,0,0,560,554,1,
+		0,0,0,560,561,1,0,0,0,561,562,1,0,0,0,562,563,5,52,0,0,563,103,1,0,0,0,
+		564,565,5,16,0,0,565,566,5,51,0,0,566,573,3,4,2,0,567,568,5,55,0,0,568,
+		571,3,4,2,0,569,570,5,55,0,0,570,572,3,4,2,0,571,569,1,0,0,0,571,572,1,
+		0,0,0,572,574,1,0,0,0,573,567,1,0,0,0,573,574,1,0,0,0,574,575,1,0,0,0,
+		575,576,5,52,0,0,576,105,1,0,0,0,577,578,5,17,0,0,578,579,5,51,0,0,579,
+		580,3,4,2,0,580,581,5,55,0,0,581,582,3,4,2,0,582,583,5,52,0,0,583,107,
+		1,0,0,0,584,585,5,18,0,0,585,586,5,51,0,0,586,587,3,4,2,0,587,588,5,52,
+		0,0,588,109,1,0,0,0,589,590,3,4,2,0,590,111,1,0,0,0,591,592,5,19,0,0,592,
+		593,5,51,0,0,593,594,3,110,55,0,594,595,5,55,0,0,595,596,3,110,55,0,596,
+		597,5,52,0,0,597,113,1,0,0,0,598,599,5,20,0,0,599,600,5,51,0,0,600,601,
+		3,110,55,0,601,602,5,55,0,0,602,603,3,110,55,0,603,604,5,52,0,0,604,115,
+		1,0,0,0,605,606,5,21,0,0,606,607,5,51,0,0,607,608,3,110,55,0,608,609,5,
+		55,0,0,609,612,3,110,55,0,610,611,5,55,0,0,611,613,3,110,55,0,612,610,
+		1,0,0,0,612,613,1,0,0,0,613,614,1,0,0,0,614,615,5,52,0,0,615,117,1,0,0,
+		0,616,617,5,22,0,0,617,618,5,51,0,0,618,619,3,110,55,0,619,620,5,52,0,
+		0,620,119,1,0,0,0,621,622,5,23,0,0,622,623,5,51,0,0,623,624,3,110,55,0,
+		624,625,5,52,0,0,625,121,1,0,0,0,626,627,5,24,0,0,627,628,5,51,0,0,628,
+		629,3,110,55,0,629,630,5,52,0,0,630,123,1,0,0,0,631,632,5,25,0,0,632,633,
+		5,51,0,0,633,634,3,110,55,0,634,635,5,52,0,0,635,125,1,0,0,0,636,637,5,
+		26,0,0,637,638,5,51,0,0,638,639,3,110,55,0,639,640,5,52,0,0,640,127,1,
+		0,0,0,641,642,5,27,0,0,642,643,5,51,0,0,643,644,3,110,55,0,644,645,5,52,
+		0,0,645,129,1,0,0,0,646,647,5,28,0,0,647,648,5,51,0,0,648,649,3,110,55,
+		0,649,650,5,52,0,0,650,131,1,0,0,0,651,652,5,29,0,0,652,653,5,51,0,0,653,
+		654,3,110,55,0,654,655,5,55,0,0,655,656,3,110,55,0,656,657,5,55,0,0,657,
+		658,3,110,55,0,658,659,5,52,0,0,659,133,1,0,0,0,660,661,5,30,0,0,661,662,
+		5,51,0,0,662,663,3,110,55,0,663,664,5,55,0,0,664,667,3,110,55,0,665,666,
+		5,55,0,0,666,668,3,110,55,0,667,665,1,0,0,0,667,668,1,0,0,0,668,669,1,
+		0,0,0,669,670,5,52,0,0,670,135,1,0,0,0,671,672,5,3,0,0,672,674,5,51,0,
+		0,673,675,3,56,28,0,674,673,1,0,0,0,674,675,1,0,0,0,675,677,1,0,0,0,676,
+		678,3,64,32,0,677,676,1,0,0,0,677,678,1,0,0,0,678,679,1,0,0,0,679,686,
+		3,52,26,0,680,681,5,55,0,0,681,684,3,138,69,0,682,683,5,55,0,0,683,685,
+		3,140,70,0,684,682,1,0,0,0,684,685,1,0,0,0,685,687,1,0,0,0,686,680,1,0,
+		0,0,686,687,1,0,0,0,687,688,1,0,0,0,688,689,5,52,0,0,689,137,1,0,0,0,690,
+		691,5,68,0,0,691,692,3,18,9,0,692,693,5,68,0,0,693,139,1,0,0,0,694,696,
+		5,58,0,0,695,694,1,0,0,0,695,696,1,0,0,0,696,697,1,0,0,0,697,698,3,78,
+		39,0,698,141,1,0,0,0,699,700,5,10,0,0,700,143,1,0,0,0,701,704,3,158,79,
+		0,702,704,3,4,2,0,703,701,1,0,0,0,703,702,1,0,0,0,704,145,1,0,0,0,705,
+		706,3,4,2,0,706,147,1,0,0,0,707,720,3,150,75,0,708,720,3,152,76,0,709,
+		720,3,154,77,0,710,720,3,156,78,0,711,720,3,162,81,0,712,720,3,164,82,
+		0,713,720,3,166,83,0,714,720,3,168,84,0,715,720,3,170,85,0,716,720,3,172,
+		86,0,717,720,3,174,87,0,718,720,3,176,88,0,719,707,1,0,0,0,719,708,1,0,
+		0,0,719,709,1,0,0,0,719,710,1,0,0,0,719,711,1,0,0,0,719,712,1,0,0,0,719,
+		713,1,0,0,0,719,714,1,0,0,0,719,715,1,0,0,0,719,716,1,0,0,0,719,717,1,
+		0,0,0,719,718,1,0,0,0,720,149,1,0,0,0,721,722,5,31,0,0,722,723,5,51,0,
+		0,723,726,3,144,72,0,724,725,5,55,0,0,725,727,3,146,73,0,726,724,1,0,0,
+		0,726,727,1,0,0,0,727,728,1,0,0,0,728,729,5,52,0,0,729,151,1,0,0,0,730,
+		731,5,32,0,0,731,732,5,51,0,0,732,733,5,52,0,0,733,153,1,0,0,0,734,735,
+		5,34,0,0,735,736,5,51,0,0,736,737,3,144,72,0,737,738,5,55,0,0,738,739,
+		3,4,2,0,739,740,5,52,0,0,740,155,1,0,0,0,741,742,5,35,0,0,742,743,5,51,
+		0,0,743,744,3,144,72,0,744,745,5,55,0,0,745,746,3,4,2,0,746,747,5,52,0,
+		0,747,157,1,0,0,0,748,749,5,36,0,0,749,750,3,4,2,0,750,751,3,160,80,0,
+		751,757,1,0,0,0,752,753,3,78,39,0,753,754,3,12,6,0,754,755,3,158,79,0,
+		755,757,1,0,0,0,756,748,1,0,0,0,756,752,1,0,0,0,757,159,1,0,0,0,758,759,
+		5,37,0,0,759,161,1,0,0,0,760,761,5,38,0,0,761,762,5,51,0,0,762,769,3,144,
+		72,0,763,764,5,55,0,0,764,767,3,4,2,0,765,766,5,55,0,0,766,768,3,4,2,0,
+		767,765,1,0,0,0,767,768,1,0,0,0,768,770,1,0,0,0,769,763,1,0,0,0,769,770,
+		1,0,0,0,770,771,1,0,0,0,771,772,5,52,0,0,772,163,1,0,0,0,773,774,5,39,
+		0,0,774,775,5,51,0,0,775,782,3,144,72,0,776,777,5,55,0,0,777,780,3,4,2,
+		0,778,779,5,55,0,0,779,781,3,4,2,0,780,778,1,0,0,0,780,781,1,0,0,0,781,
+		783,1,0,0,0,782,776,1,0,0,0,782,783,1,0,0,0,783,784,1,0,0,0,784,785,5,
+		52,0,0,785,165,1,0,0,0,786,787,5,40,0,0,787,788,5,51,0,0,788,795,3,144,
+		72,0,789,790,5,55,0,0,790,793,3,4,2,0,791,792,5,55,0,0,792,794,3,4,2,0,
+		793,791,1,0,0,0,793,794,1,0,0,0,794,796,1,0,0,0,795,789,1,0,0,0,795,796,
+		1,0,0,0,796,797,1,0,0,0,797,798,5,52,0,0,798,167,1,0,0,0,799,800,5,41,
+		0,0,800,801,5,51,0,0,801,808,3,144,72,0,802,803,5,55,0,0,803,806,3,4,2,
+		0,804,805,5,55,0,0,805,807,3,4,2,0,806,804,1,0,0,0,806,807,1,0,0,0,807,
+		809,1,0,0,0,808,802,1,0,0,0,808,809,1,0,0,0,809,810,1,0,0,0,810,811,5,
+		52,0,0,811,169,1,0,0,0,812,813,5,42,0,0,813,814,5,51,0,0,814,817,3,144,
+		72,0,815,816,5,55,0,0,816,818,3,4,2,0,817,815,1,0,0,0,817,818,1,0,0,0,
+		818,819,1,0,0,0,819,820,5,52,0,0,820,171,1,0,0,0,821,822,5,43,0,0,822,
+		823,5,51,0,0,823,826,3,144,72,0,824,825,5,55,0,0,825,827,3,4,2,0,826,824,
+		1,0,0,0,826,827,1,0,0,0,827,828,1,0,0,0,828,829,5,52,0,0,829,173,1,0,0,
+		0,830,831,5,33,0,0,831,833,5,51,0,0,832,834,3,4,2,0,833,832,1,0,0,0,833,
+		834,1,0,0,0,834,835,1,0,0,0,835,836,5,52,0,0,836,175,1,0,0,0,837,838,5,
+		44,0,0,838,839,5,51,0,0,839,846,3,144,72,0,840,841,5,55,0,0,841,844,3,
+		144,72,0,842,843,5,55,0,0,843,845,3,144,72,0,844,842,1,0,0,0,844,845,1,
+		0,0,0,845,847,1,0,0,0,846,840,1,0,0,0,846,847,1,0,0,0,847,848,1,0,0,0,
+		848,849,5,52,0,0,849,177,1,0,0,0,68,187,200,202,238,251,256,272,283,285,
+		293,295,324,328,332,335,340,346,359,361,370,379,383,386,392,398,402,411,
+		417,421,427,442,452,463,475,487,511,513,522,545,547,558,560,571,573,612,
+		667,674,677,684,686,695,703,719,726,756,767,769,780,782,793,795,806,808,
+		817,826,833,844,846
 	};
 
 	public static readonly ATN _ATN =

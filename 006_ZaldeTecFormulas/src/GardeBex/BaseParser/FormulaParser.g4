@@ -92,13 +92,13 @@ ifFunc
     : IF LPAREN if COMMA ifTrue (COMMA ifFalse)? RPAREN
     ;
 
-// One condition, or conditions joined all by AND or all by OR; a mix needs parentheses (embeddedIf).
+// A condition, or conditions joined by AND / OR (AND binds tighter), or NOT before one. Each alternative holds at
+// most one AND, OR or NOT token: GenerateASTVisitor.VisitIf tests AND(), OR() and NOT() for null.
 if
-    : NOT (ifConditionExprWithEntity | ifConditionExpr | ifConditionBoolFunc | embeddedIf)
+    : NOT if
+    | if AND if
+    | if OR if
     | (ifConditionExprWithEntity | ifConditionExpr | ifConditionBoolFunc | embeddedIf)
-      (AND (ifConditionExprWithEntity | ifConditionExpr | ifConditionBoolFunc | embeddedIf))*
-    | (ifConditionExprWithEntity | ifConditionExpr | ifConditionBoolFunc | embeddedIf)
-      (OR (ifConditionExprWithEntity | ifConditionExpr | ifConditionBoolFunc | embeddedIf))+
     ;
 
 embeddedIf
@@ -172,11 +172,11 @@ aggrArgs
 filters
     : SET_START
       (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues)
-          (COMMA (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues))*
+      (COMMA (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues))*
       SET_END                                               # filtersWithEntity
     | ENTITY_WITH_SET_IDENTIFIERS
       (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues)
-          (COMMA (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues))*
+      (COMMA (filterWithIncludeValues | filterWithExcludeValues | filterWithoutValues))*
       SET_END                                               # filtersWithEntityAndIdentifiers
     | ONLY_SET_IDENTIFIERS                                  # filtersOnlyIdentifiers
     ;

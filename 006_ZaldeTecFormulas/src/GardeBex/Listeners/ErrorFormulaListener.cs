@@ -1,6 +1,7 @@
 using Antlr4.Runtime;
 
 using System.Text.RegularExpressions;
+using ZaldeTec.Formulas.Listeners;
 
 namespace ZaldeTec.Formulas.GardeBex.Listeners;
 

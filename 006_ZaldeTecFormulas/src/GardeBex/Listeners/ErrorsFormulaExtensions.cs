@@ -1,5 +1,6 @@
 using System.Text;
 using Microsoft.Extensions.Localization;
+using ZaldeTec.Formulas.Listeners;
 
 namespace ZaldeTec.Formulas.GardeBex.Listeners;
 

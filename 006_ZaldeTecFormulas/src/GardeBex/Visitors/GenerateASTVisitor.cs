@@ -20,7 +20,7 @@ using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Primitives.Entities;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements.PartAggregateStatements;
 using ZaldeTec.Formulas.GardeBex.BaseParser;
-using ZaldeTec.Formulas.GardeBex.Visitors.Exceptions;
+using BaseASTNode = ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 using static ZaldeTec.Formulas.GardeBex.BaseParser.FormulaParser;
 
 namespace ZaldeTec.Formulas.GardeBex.Visitors;
@@ -292,7 +292,7 @@ internal sealed class GenerateASTVisitor : FormulaParserBaseVisitor<BaseASTNode.
         List<BaseASTNode.IASTNode> arguments = [VisitIf(context.@if())];
 
         return new EmbeddedIfASTNode(
-            ifContext.OR() != null ? LogicOperationsASTEnum.OR : LogicOperationsASTEnum.AND,
+            ifContext.OR() != null ? LogicOperationsASTEnum.LogicOr : LogicOperationsASTEnum.LogicAnd,
             new ArgumentsASTNode(arguments.AsReadOnly(),
                 context.Start.StartIndex), context.Start.StartIndex);
     }
@@ -859,7 +859,7 @@ internal sealed class GenerateASTVisitor : FormulaParserBaseVisitor<BaseASTNode.
         if (isEntityWithDistinct)
         {
             var distinctNode = Visit(context.entity()) as DistinctEntityASTNode;
-            entity = new SimpleEntityASTNode((distinctNode!.Value.value, distinctNode!.Value.field),
+            entity = new SimpleEntityASTNode((distinctNode!.Value.Database, distinctNode!.Value.Object),
                 distinctNode.StartPositionSymbol);
         }
         else

@@ -83,6 +83,8 @@ public abstract class ASTTreeVisitor : IASTTreeVisitor
 
     public virtual void Visit(CompareIntValueAstNode node) => VisitedNode(node);
 
+    public virtual void Visit(CompareDoubleValueAstNode node) => VisitedNode(node);
+
     public virtual void Visit(CompareVariableValueAstNode node) => VisitedNode(node);
 
     public virtual void Visit(CompareUnknownValueAstNode node) => VisitedNode(node);

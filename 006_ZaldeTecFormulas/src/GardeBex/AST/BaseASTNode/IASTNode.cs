@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using ASTNodes.Enums;
-using IVisitor;
 
 /// <summary>
 /// Nodes form a tree: Parent is null only at the root, and the tree is changed through the

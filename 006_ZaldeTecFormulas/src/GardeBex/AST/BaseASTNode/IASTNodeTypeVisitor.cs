@@ -32,6 +32,7 @@ public interface IASTNodeTypeVisitor
     public ASTNodeType GetASTNodeType(StringASTNode node);
     public ASTNodeType GetASTNodeType(CompareDateTimeValueAstNode node);
     public ASTNodeType GetASTNodeType(CompareIntValueAstNode node);
+    public ASTNodeType GetASTNodeType(CompareDoubleValueAstNode node);
     public ASTNodeType GetASTNodeType(CompareVariableValueAstNode node);
     public ASTNodeType GetASTNodeType(CompareUnknownValueAstNode node);
     public ASTNodeType GetASTNodeType(CompareOperatorAstNode node);

@@ -34,6 +34,7 @@ public interface IASTTreeVisitor
     void Visit(StringASTNode node);
     void Visit(CompareDateTimeValueAstNode node);
     void Visit(CompareIntValueAstNode node);
+    void Visit(CompareDoubleValueAstNode node);
     void Visit(CompareVariableValueAstNode node);
     void Visit(CompareUnknownValueAstNode node);
     void Visit(CompareOperatorAstNode node);

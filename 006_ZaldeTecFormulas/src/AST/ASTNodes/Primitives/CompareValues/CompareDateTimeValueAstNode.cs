@@ -27,11 +27,11 @@ public sealed class CompareDateTimeValueAstNode(
     /// Unlike the other comparison nodes, this hash does not include the base hash, only the
     /// operator and the ticks.
     /// </summary>
-    protected override ulong HashFields() => MixHash(XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.CompareOperator)), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.Value.Ticks)));
+    protected override ulong HashFields() => MixHash(XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.comparator)), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.value.Ticks)));
     
     public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
 
-    public override string GetValue() => Value.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public override string GetValue() => Value.value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Compares only the invariant-culture text of the date, so the operator does not affect

@@ -23,7 +23,7 @@ public sealed class CompareDoubleValueAstNode(
     
     #region IHashASTNode
     
-    protected override ulong HashFields() => MixHash(MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.CompareOperator))), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.Value)));
+    protected override ulong HashFields() => MixHash(MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.comparator))), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.value)));
     
     public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
 
@@ -31,7 +31,7 @@ public sealed class CompareDoubleValueAstNode(
     /// Text uses the current culture, so the same value can format differently on different
     /// machines.
     /// </summary>
-    public override string GetValue() => Value.Value.ToString();
+    public override string GetValue() => Value.value.ToString();
 
     /// <summary>
     /// Only the formatted value is compared; "&lt;1.5" and "&gt;1.5" count as equal.

@@ -23,11 +23,11 @@ public sealed class CompareIntValueAstNode(
     
     #region IHashASTNode
 
-    protected override ulong HashFields() => MixHash(MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.CompareOperator))), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.Value)));
+    protected override ulong HashFields() => MixHash(MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.comparator))), XxHash3.HashToUInt64(BitConverter.GetBytes(Value.value)));
 
     public override ASTNodeType GetASTNodeType() => TypeVisitor.GetASTNodeType(this);
 
-    public override string GetValue() => Value.Value.ToString();
+    public override string GetValue() => Value.value.ToString();
 
     /// <summary>
     /// Only the formatted value is compared; "&lt;5" and "&gt;=5" count as equal.

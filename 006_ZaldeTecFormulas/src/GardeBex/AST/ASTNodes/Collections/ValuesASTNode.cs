@@ -4,6 +4,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Primitives;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements;
 
 namespace ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Collections;

@@ -6,6 +6,7 @@ public enum CompareValueTypeEnum {
     Unknown,
     Int,
     DateTime,
-    Variable
+    Variable,
+    Double
 }
 }

@@ -91,4 +91,13 @@ public sealed class ConcatAggregationFunctionASTNode : ExpressionASTNode
 
         return hash;
     }
+
+    /// <summary>
+    /// Coincides with another Concat whose own fields (Distinct, SortType) and children hash the same.
+    /// </summary>
+    public override int CompareTo(IASTNode? other) =>
+        other is ConcatAggregationFunctionASTNode otherClass &&
+        otherClass.GetHashNodeWithChildren() == GetHashNodeWithChildren()
+            ? CoincidenceResult.Equals
+            : CoincidenceResult.NotEquals;
 }

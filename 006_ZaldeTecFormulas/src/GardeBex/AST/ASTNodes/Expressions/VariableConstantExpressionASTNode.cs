@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Formulas.Domain.Visitors;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 

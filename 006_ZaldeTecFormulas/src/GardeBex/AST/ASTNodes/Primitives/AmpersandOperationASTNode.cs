@@ -1,3 +1,4 @@
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Helpers.Formulas;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;

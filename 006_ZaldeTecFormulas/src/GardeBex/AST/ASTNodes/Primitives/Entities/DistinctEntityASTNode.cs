@@ -29,7 +29,7 @@ public sealed class DistinctEntityASTNode : EntityASTNode
     /// Mixes the kind, then the entity type, then the entity name.
     /// </summary>
     protected override ulong HashFields()
-        => ASTNode.MixHash(ASTNode.MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.typeEntity))), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.entityName)));
+        => ASTNode.MixHash(ASTNode.MixHash(base.HashFields(), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.Database))), XxHash3.HashToUInt64(Encoding.UTF8.GetBytes(Value.Object)));
 
 
     /// <summary>
@@ -37,8 +37,8 @@ public sealed class DistinctEntityASTNode : EntityASTNode
     /// </summary>
     public override int CompareTo(IASTNode? other)
         => other is DistinctEntityASTNode otherValue
-            ? Value.entityName == otherValue.Value.entityName
-              && Value.typeEntity == otherValue.Value.typeEntity
+            ? Value.Object == otherValue.Value.Object
+              && Value.Database == otherValue.Value.Database
                 ? CoincidenceResult.Equals
                 : CoincidenceResult.NotEquals
             : CoincidenceResult.NotEquals;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using ZaldeTec.Core.Abstractions.Services;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
