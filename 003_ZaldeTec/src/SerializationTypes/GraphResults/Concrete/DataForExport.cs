@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-using ZaldeTec.Models.Enums;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.SerializationTypes.GraphResults.Concrete;
 
