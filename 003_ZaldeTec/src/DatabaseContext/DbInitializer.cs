@@ -149,10 +149,10 @@ namespace ZaldeTec.DatabaseContext
             return _ldapSettings.IsNotConcurrent
                 ? _ldapCronSettingsService.AddOrUpdateCronJob(jobId, () =>
                         _importUserService.ImportLdapUserConcurrentDisabledAsync(connectorId, CancellationToken.None),
-                    expression: expression, timeZone: timeZone)
+                    expression: expression, timeZone: timeZone, isEnabled: true)
                 : _ldapCronSettingsService.AddOrUpdateCronJob(jobId, () =>
                         _importUserService.ImportLdapUserAsync(connectorId, CancellationToken.None),
-                    expression: expression, timeZone: timeZone);
+                    expression: expression, timeZone: timeZone, isEnabled: true);
         }
 
 

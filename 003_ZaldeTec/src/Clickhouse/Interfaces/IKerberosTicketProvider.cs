@@ -1,0 +1,12 @@
+namespace ZaldeTec.Clickhouse.Interfaces;
+
+/// <summary>
+/// Gives the Kerberos service ticket delegated for connections to the data warehouse.
+/// </summary>
+public interface IKerberosTicketProvider
+{
+    /// <summary>
+    /// The delegated ticket stored for the data source service of the current user.
+    /// </summary>
+    Task<string> GetTicketAsync(CancellationToken cToken = default);
+}

@@ -1,0 +1,13 @@
+using ZaldeTec.Core.Operations;
+
+namespace ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
+
+/// <summary>
+/// Data access for background process artefacts.
+/// </summary>
+public interface IBackgroundProcessArtefactsRepository
+{
+    Task<OperationResult<BackgroundProcessArtefact>> CreateAsync(BackgroundProcessArtefact entity, CancellationToken cToken = default);
+
+    Task<OperationResult<BackgroundProcessArtefact>> UpdateAsync(int id, BackgroundProcessArtefact entity, CancellationToken cToken = default);
+}

@@ -1,0 +1,8 @@
+namespace ZaldeTec.Repositories.Interfaces.Dashboard;
+
+/// <summary>
+/// Data access for favourite dashboards.
+/// </summary>
+public interface IFavouriteDashboardsRepository
+{
+}
