@@ -34,6 +34,7 @@ using ZaldeTec.Services.Models.Requests.Cron;
 using ZaldeTec.UserAuth;
 using QLicenseCore;
 using Group = ZaldeTec.Database.Entities.Group;
+using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.DatabaseContext
 {
@@ -436,7 +437,7 @@ namespace ZaldeTec.DatabaseContext
                     var result = _userManager.CreateAsync(defaultUser, password).Result;
 
                     _auditService.AddUserAuditLogs(defaultUser, ChangeType.Added);
-                    _userMediator.Notify(defaultUser, ChangeType.Added, isRollback: false, CancellationToken.None).GetSynchronousResult();
+                    _userMediator.Notify(defaultUser, ChangeType.Added, isNeedAllRules: false, CancellationToken.None).GetSynchronousResult();
 
                     if (result.Succeeded)
                     {

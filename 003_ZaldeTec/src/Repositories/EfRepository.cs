@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.DatabaseContext;
+using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Repositories
 {

@@ -1,4 +1,4 @@
-using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Core.Enums;
 using System.Threading.Tasks;
 

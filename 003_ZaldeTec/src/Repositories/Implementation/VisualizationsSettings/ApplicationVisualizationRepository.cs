@@ -2,8 +2,10 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Models;
-using ZaldeTec.DatabaseContext;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Infrastructure.Mappers;
+using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.Interfaces.VisualizationsSettings;
 using Microsoft.EntityFrameworkCore;
 
@@ -23,10 +25,11 @@ public sealed class ApplicationVisualizationRepository : IApplicationVisualizati
     }
 
     #region Create/Delete
-    public async Task<OperationResult<ApplicationVisualization>> CreateAsync(ApplicationVisualization entity, CancellationToken cToken = default)
+    public async Task<OperationResult<ApplicationVisualization>> CreateAsync(ApplicationVisualizationRepositoryModel model, CancellationToken cToken = default)
     {
         try
         {
+            var entity = model.MapToApplicationVisualization();
             // If SaveChangesAsync throws, the entity stays tracked as Added, so a later save on
             // the same context will try to insert it again.
             _db.ApplicationVisualization.Add(entity);
@@ -40,13 +43,11 @@ public sealed class ApplicationVisualizationRepository : IApplicationVisualizati
         }
     }
 
-    public async Task<OperationResult<ApplicationVisualization>> DeleteByEntityAsync(ApplicationVisualization entity, CancellationToken cToken = default)
+    public async Task<OperationResult<ApplicationVisualization>> DeleteByIdAsync(int id, CancellationToken cToken = default)
     {
         try
         {
-            // The row is reloaded by Id, so the argument can be detached or stale. Only its Id is
-            // used.
-            var result = await _db.ApplicationVisualization.FirstOrDefaultAsync(f => f.Id == entity.Id, cToken);
+            var result = await _db.ApplicationVisualization.FirstOrDefaultAsync(f => f.Id == id, cToken);
 
             if (result == null)
             {
@@ -56,8 +57,7 @@ public sealed class ApplicationVisualizationRepository : IApplicationVisualizati
             _db.ApplicationVisualization.Remove(result);
             await _db.SaveChangesAsync(cToken);
 
-            // The caller's instance is returned, not the row that was removed.
-            return OperationResult.Success(entity);
+            return OperationResult.Success(result);
         }
         catch (Exception ex)
         {
@@ -66,24 +66,19 @@ public sealed class ApplicationVisualizationRepository : IApplicationVisualizati
     }
     #endregion
 
-    public async Task<OperationResult<List<ApplicationVisualization>>> GetAllWhereAsync(ApplicationVisualizationRepositoryFilter filter, CancellationToken cToken = default)
+    /// <summary>
+    /// Takes the filter the services build (ZaldeTec.Repositories.Filters). No match gives an empty
+    /// list; errors are thrown to the caller.
+    /// </summary>
+    public async Task<List<ApplicationVisualizationRepositoryModel>> GetAllWhereAsync(
+        Repositories.Filters.ApplicationVisualizationRepositoryFilter filter, CancellationToken cToken = default)
     {
-        try
-        {
-            // Rows are not tracked, so changing them and saving this context writes nothing.
-            var result = await _db.ApplicationVisualization
-                .AsNoTracking()
-                .ApplyFilter(filter).ToListAsync(cToken);
+        // Rows are not tracked, so changing them and saving this context writes nothing.
+        var result = await _db.ApplicationVisualization
+            .AsNoTracking()
+            .ApplyFilter(filter).ToListAsync(cToken);
 
-            // An empty match is reported as NotFound, not as Success with an empty list.
-            return result is not null && result.Count == 0 ?
-                OperationResult.NotFound<List<ApplicationVisualization>>() :
-                OperationResult.Success(result);
-        }
-        catch (Exception ex)
-        {
-            return OperationResult.Error<List<ApplicationVisualization>>(ex);
-        }
+        return result.Select(x => x.MapToApplicationVisualizationRepositoryModel()).ToList();
     }
 }
 

@@ -1,9 +1,9 @@
-using ZaldeTec.DatabaseContext;
+using ZaldeTec.Database.DbContext;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Models.GeoAnalytics;
+using ZaldeTec.Database.Entities.GeoAnalytics;
 using ZaldeTec.Repositories.Interfaces.VisualizationsSettings;
 using Microsoft.EntityFrameworkCore;
 
