@@ -57,7 +57,7 @@ using FormulaExpressionsService = ZaldeTec.Services.FormulaExpressionsService;
 
 namespace ZaldeTec.DataHandlers
 {
-    public abstract class AbstractDatabaseHandler : AbstractDataHandler, IDatabaseSource
+    public abstract partial class AbstractDatabaseHandler : AbstractDataHandler, IDatabaseSource
     {
         public virtual SqlExpressionBuilder ExpressionBuilder { get; } = new SqlExpressionBuilder();
 

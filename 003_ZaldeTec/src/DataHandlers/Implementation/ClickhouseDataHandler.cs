@@ -265,7 +265,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     {
         CancellationTokenSource linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cToken);
         string dwhConnectionString = GetDataWarehouseConnectionString();
-        await using var connection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, ct: cToken);
+        await using var connection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
         await connection.OpenAsync(cToken);
         var schemeParam = dataSource.Parameters.FirstOrDefault(f => f.Name == "DWHSchemeName");
         if (dataSource.Category == DataSourceCategory.Dataset && schemeParam != null)
@@ -355,7 +355,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cToken);
 
         string dwhConnectionString = GetDataWarehouseConnectionString();
-        await using var dwhConnection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, ct: cToken);
+        await using var dwhConnection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
         await dwhConnection.OpenAsync();
 
         // Stays null when the failure happens before the drop, so the wrapped exception then
@@ -418,7 +418,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         try
         {
             var connectionMod = kerberosFlow ? ClickhouseConnectionMod.Kerberos : ClickhouseConnectionMod.Default;
-            await using ClickHouseConnection connection = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString, connectionMod, ct: cToken);
+            await using ClickHouseConnection connection = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString, connectionMod, cToken: cToken);
             await connection.OpenAsync(cToken);
             // Set after opening, so the logged database is the one the connection actually uses.
             queryLogger.DatabaseName = connection.Database;

@@ -26,7 +26,6 @@ namespace ZaldeTec.DataHandlers.Implementation
         private const string CONNECTION_STRING_PATTERN = @"User ID=(.*);Password=(.*);Host=(.+);Port=(.+);Database=(.+?);(.*)";
         private const string CONNECTION_STRING_FORMAT = @"User ID={0};Password={1};Host={2};Port={3};Database={4};{5}";
 
-        public override PostgresExpressionBuilder ExpressionBuilder => nav;
         /// <summary>
         /// PostgreSQL allows at most 1600 columns per table.
         /// </summary>

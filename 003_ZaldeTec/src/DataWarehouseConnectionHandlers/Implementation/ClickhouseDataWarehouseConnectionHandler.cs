@@ -46,7 +46,7 @@ namespace ZaldeTec.DataWarehouseConnectionHandlers.Implementation
         protected override async Task<bool> CheckAndDeleteEmptyStorageSchemaAsync(string databaseSchema, CancellationToken cToken = default)
         {
             var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cToken);
-            await using var dwhConnection = await ClickhouseConnectionFactory.GetConnectionAsync(GetDataWarehouseConnectionString(), ClickhouseConnectionMod.ReadWrite, cancellationToken: cToken);
+            await using var dwhConnection = await ClickhouseConnectionFactory.GetConnectionAsync(GetDataWarehouseConnectionString(), ClickhouseConnectionMod.ReadWrite, cToken: cToken);
 
             try
             {

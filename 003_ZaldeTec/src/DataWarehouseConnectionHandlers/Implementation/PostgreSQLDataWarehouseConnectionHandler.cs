@@ -18,7 +18,7 @@ namespace ZaldeTec.DataWarehouseConnectionHandlers.Implementation
         {
         }
 
-        public override DataSourceType Type => DataSourceType.PGSQL;
+        public override DataSourceType Type => DataSourceType.PostgreSQL;
 
         protected override SqlExpressionBuilder ExpressionBuilder => new PostgresExpressionBuilder();
 

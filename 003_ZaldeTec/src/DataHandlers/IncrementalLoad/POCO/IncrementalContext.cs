@@ -10,7 +10,7 @@ public readonly record struct IncrementalContext : IIncrementalContext
     /// <summary>
     /// Fixed per type rather than stored, so Mode always matches the context type.
     /// </summary>
-    public IncrementalTransferMode Mode => IncrementalTransferMode.All;
+    public IncrementalTransferMode Mode => IncrementalTransferMode.Simple;
 
     public required int SourceDataSetId { get; init; }
 }
