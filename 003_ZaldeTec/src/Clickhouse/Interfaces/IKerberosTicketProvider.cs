@@ -7,6 +7,8 @@ public interface IKerberosTicketProvider
 {
     /// <summary>
     /// The delegated ticket stored for the data source service of the current user.
+    /// The current user's delegated Kerberos service ticket for the data source, base64 encoded as
+    /// the Negotiate header carries it.
     /// </summary>
     Task<string> GetTicketAsync(CancellationToken cToken = default);
 }
