@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace ZaldeTec.Core.Query;
 
 /// <summary>
@@ -25,7 +27,12 @@ public sealed class PagedList<T>
 
     public int TotalCount { get; set; }
 
+    /// <summary>
+    /// Set only by the constructor that describes the page; otherwise 0 and not written.
+    /// </summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int PageNumber { get; init; }
 
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int PageSize { get; init; }
 }
