@@ -65,6 +65,14 @@ public sealed class OperationResult<T> : IOperationResult<T>
     {
     }
 
+    public static OperationResult<T> Success(T result) => new(result);
+
+    public static OperationResult<T> Error(string message) => new(StatusOperation.Exception, message);
+
+    public static OperationResult<T> Error(Exception exception) => new(exception);
+
+    public static OperationResult<T> Error(string message, Exception exception) => new(message, exception);
+
     /// <summary>
     /// A result without a value (typically a failure) becomes a typed result with the same status,
     /// message and exception and no value.
