@@ -30,10 +30,10 @@ namespace ZALDETEC.ExternalUserImport
                 paginationSearchRequest.SearchBase,
                 paginationSearchRequest.Filter,
                 SearchScope.Subtree,
-                [])
-            {
-                SizeLimit = paginationSearchRequest.PageSize
-            };
+                []);
+            // No server size limit: RFC 2696 servers (OpenLDAP) ignore paging when the size limit
+            // is not above the page size, and fail with "size limit exceeded" past it. The entry
+            // limit is SearchSizeLimit, checked below.
             baseRequest.Controls.Add(pageControl);
             baseRequest.Controls.Add(searchControl);
 
@@ -73,6 +73,11 @@ namespace ZALDETEC.ExternalUserImport
                     // With PageSize 500 and SearchSizeLimit 1200, three pages are read and 1500
                     // entries returned. A SearchSizeLimit of zero or less means no entry limit.
                     if (hardLimit > 0 && total >= hardLimit) break;
+                }
+                else
+                {
+                    // A response without the paging control holds the whole result.
+                    break;
                 }
             }
 
