@@ -11,6 +11,7 @@ using ZALDETEC.ExternalUserImport;
 using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.Dto;
 using ZALDETEC.ExternalUserImport.Enums;
+using UserConnectorType = ZaldeTec.Database.Models.Enums.UserConnectorType;
 
 namespace ZaldeTec.Tests.ExternalUserImport;
 
@@ -64,7 +65,7 @@ public sealed class LdapUserCatalogTests(SlapdFixture slapd) : IClassFixture<Sla
     private const string Groups = "ou=groups," + SlapdFixture.BaseDn;
 
     private LdapUserConnector Connector(string password = "admin-pass") =>
-        new(1, new UserConnector(7, "test directory", null, true, Database.Models.Enums.UserConnectorType.Ldap), false, false,
+        new(1, new UserConnector(7, "test directory", null, true, UserConnectorType.Ldap), false, false,
             "127.0.0.1", slapd.Port, "cn=admin," + SlapdFixture.BaseDn, password, "zaldetec.test", false, false, 3,
             LdapAuthType.Simple, SlapdFixture.BaseDn, null, null, 10, null);
 
