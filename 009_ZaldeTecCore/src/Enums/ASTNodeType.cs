@@ -22,5 +22,19 @@ public enum ASTNodeType
 
     Decimal = 6,
 
-    Bool = 7
+    Bool = 7,
+    Int = 8,
+    Double = 9,
+    Floating = 10,
+    Money = 11,
+    Void = 12,
+    Unknown = 13,
+    Invalid = 14,
+    Object = 15,
+    Function = 16,
+    Day = 17,
+    DayInterval = 18,
+    BusinessDayInterval = 19,
+    Type = 20,
+    StringLen = 21
 }

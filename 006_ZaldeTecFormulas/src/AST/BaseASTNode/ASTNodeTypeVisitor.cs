@@ -133,15 +133,15 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
         return node.TypeConstants switch
         {
             ConstantsStatementASTNode.TypeConstantsASTNode.Null => ASTNodeType.Unknown,
-            ConstantsStatementASTNode.TypeConstantsASTNode.True => ASTNodeType.Boolean,
-            ConstantsStatementASTNode.TypeConstantsASTNode.False => ASTNodeType.Boolean,
+            ConstantsStatementASTNode.TypeConstantsASTNode.True => ASTNodeType.Bool,
+            ConstantsStatementASTNode.TypeConstantsASTNode.False => ASTNodeType.Bool,
             _ => throw new ArgumentOutOfRangeException()
         };
     }
 
     public virtual ASTNodeType GetASTNodeType(BoolFunctionASTNode node)
     {
-        return ASTNodeType.Boolean;
+        return ASTNodeType.Bool;
     }
 
     public virtual ASTNodeType GetASTNodeType(OperationsASTNode node)
@@ -183,9 +183,9 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
     {
         // Unknown counts as boolean here, so an argument typed Unknown, such as a null constant,
         // still leaves the expression Boolean.
-        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Boolean || x.GetASTNodeType() == ASTNodeType.Unknown)) 
+        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Bool || x.GetASTNodeType() == ASTNodeType.Unknown)) 
         {
-            return ASTNodeType.Boolean;
+            return ASTNodeType.Bool;
         }
 
         return ASTNodeType.Object;
@@ -193,9 +193,9 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
 
     public virtual ASTNodeType GetASTNodeType(LogicOrExpressionASTNode node)
     {
-        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Boolean || x.GetASTNodeType() == ASTNodeType.Unknown)) 
+        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Bool || x.GetASTNodeType() == ASTNodeType.Unknown)) 
         {
-            return ASTNodeType.Boolean;
+            return ASTNodeType.Bool;
         }
 
         return ASTNodeType.Object;
@@ -203,9 +203,9 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
 
     public virtual ASTNodeType GetASTNodeType(EmbeddedIfASTNode node)
     {
-        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Boolean || x.GetASTNodeType() == ASTNodeType.Unknown)) 
+        if (node.Arguments.Children.All(x => x.GetASTNodeType() == ASTNodeType.Bool || x.GetASTNodeType() == ASTNodeType.Unknown)) 
         {
-            return ASTNodeType.Boolean;
+            return ASTNodeType.Bool;
         }
 
         return ASTNodeType.Object;
@@ -213,7 +213,7 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
 
     public virtual ASTNodeType GetASTNodeType(NotIfASTNode node)
     {
-        return ASTNodeType.Boolean;
+        return ASTNodeType.Bool;
     }
 
     public virtual ASTNodeType GetASTNodeType(AggregationFunctionASTNode node)
@@ -389,9 +389,9 @@ public class ASTNodeTypeVisitor : IASTNodeTypeVisitor
             return ASTNodeType.Int;
         }
 
-        if (types.Any(a => a == ASTNodeType.Boolean))
+        if (types.Any(a => a == ASTNodeType.Bool))
         {
-            return ASTNodeType.Boolean;
+            return ASTNodeType.Bool;
         }
 
         if (types.Any(a => a == ASTNodeType.Unknown))

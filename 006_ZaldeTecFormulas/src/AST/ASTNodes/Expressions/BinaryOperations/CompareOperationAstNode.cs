@@ -27,7 +27,7 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
     public override ASTNodeType GetASTNodeType()
     {
         return CanCompare(Left.GetASTNodeType(), Right.GetASTNodeType(), CompareOperator.Value)
-            ? ASTNodeType.Logic
+            ? ASTNodeType.Bool
             : ASTNodeType.Void;
     }
 
@@ -64,9 +64,9 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
         if (operation is "<" or ">" or "<=" or ">=")
             return leftType switch
             {
-                ASTNodeType.Number or ASTNodeType.Money => rightType switch
+                ASTNodeType.Numeric or ASTNodeType.Money => rightType switch
                 {
-                    ASTNodeType.Number => true,
+                    ASTNodeType.Numeric => true,
                     ASTNodeType.Money => true,
                     _ => false
                 },
@@ -85,23 +85,23 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
             // String passes but String = Date fails.
             return leftType switch
             {
-                ASTNodeType.Number => rightType switch
+                ASTNodeType.Numeric => rightType switch
                 {
-                    ASTNodeType.Number => true,
+                    ASTNodeType.Numeric => true,
                     ASTNodeType.Money => true,
-                    ASTNodeType.Logic => true,
+                    ASTNodeType.Bool => true,
                     _ => false
                 },
                 ASTNodeType.Money => rightType switch
                 {
-                    ASTNodeType.Number => true,
+                    ASTNodeType.Numeric => true,
                     ASTNodeType.Money => true,
                     _ => false
                 },
                 ASTNodeType.Date or ASTNodeType.DateTime => rightType is ASTNodeType.String or ASTNodeType.Date
                     or ASTNodeType.DateTime,
                 ASTNodeType.String => rightType is ASTNodeType.String,
-                ASTNodeType.Logic => rightType is ASTNodeType.Number or ASTNodeType.Logic,
+                ASTNodeType.Bool => rightType is ASTNodeType.Numeric or ASTNodeType.Bool,
                 _ => false
             };
         }

@@ -35,7 +35,7 @@ public sealed class MathCeilExpressionAstNode : ExpressionASTNode
 
     public override ASTNodeType GetASTNodeType()
     {
-        return ASTNodeType.Number;
+        return ASTNodeType.Numeric;
     }
 
     public override void Access([NotNull] IASTTreeVisitor visitor)

@@ -32,7 +32,7 @@ public sealed class MathFloorExpressionAstNode : ExpressionASTNode
 
     public override ASTNodeType GetASTNodeType()
     {
-        return ASTNodeType.Number;
+        return ASTNodeType.Numeric;
     }
 
     public override void Access([NotNull] IASTTreeVisitor visitor)

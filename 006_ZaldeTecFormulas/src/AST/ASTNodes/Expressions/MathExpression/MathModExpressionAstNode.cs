@@ -25,7 +25,7 @@ public sealed class MathModExpressionAstNode : ExpressionASTNode
 
     public override ASTNodeType GetASTNodeType()
     {
-        return ASTNodeType.Number;
+        return ASTNodeType.Numeric;
     }
 
     public override void Access([NotNull] IASTTreeVisitor visitor)

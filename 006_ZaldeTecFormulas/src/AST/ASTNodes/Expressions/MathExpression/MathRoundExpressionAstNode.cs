@@ -32,7 +32,7 @@ public sealed class MathRoundExpressionAstNode : ExpressionASTNode
 
     public override ASTNodeType GetASTNodeType()
     {
-        return ASTNodeType.Number;
+        return ASTNodeType.Numeric;
     }
 
     public override void Access([NotNull] IASTTreeVisitor visitor)

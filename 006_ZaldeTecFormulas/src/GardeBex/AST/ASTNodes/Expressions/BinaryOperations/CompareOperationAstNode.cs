@@ -33,7 +33,7 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
         string @operator = CompareOperator.Value;
         
         return CanCompare(leftType, rightType, @operator)
-            ? ASTNodeType.Boolean
+            ? ASTNodeType.Bool
             : ASTNodeType.Invalid;
     }
 
@@ -75,9 +75,9 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
         {
             return (leftType, rightType) switch
             {
-                (ASTNodeType.Integer, ASTNodeType.Integer)  => true,
-                (ASTNodeType.Integer, ASTNodeType.Decimal)  => true,
-                (ASTNodeType.Decimal, ASTNodeType.Integer)  => true,
+                (ASTNodeType.Int,     ASTNodeType.Int)      => true,
+                (ASTNodeType.Int,     ASTNodeType.Decimal)  => true,
+                (ASTNodeType.Decimal, ASTNodeType.Int)      => true,
                 (ASTNodeType.Decimal, ASTNodeType.Decimal)  => true,
                 (ASTNodeType.Day, ASTNodeType.Day)          => true,
                 (ASTNodeType.Day, ASTNodeType.Date)         => true,
@@ -100,12 +100,12 @@ public sealed class CompareOperationAstNode : BinaryOperationAstNode
             // every pairing allowed for ordering.
             return (leftType, rightType) switch
             {
-                (ASTNodeType.Boolean,  ASTNodeType.Boolean)  => true,
-                (ASTNodeType.Boolean,  ASTNodeType.Integer)  => true,
-                (ASTNodeType.Integer,  ASTNodeType.Boolean)  => true,
-                (ASTNodeType.Integer,  ASTNodeType.Integer)  => true,
-                (ASTNodeType.Integer,  ASTNodeType.Decimal)  => true,
-                (ASTNodeType.Decimal,  ASTNodeType.Integer)  => true,
+                (ASTNodeType.Bool,     ASTNodeType.Bool)     => true,
+                (ASTNodeType.Bool,     ASTNodeType.Int)      => true,
+                (ASTNodeType.Int,      ASTNodeType.Bool)     => true,
+                (ASTNodeType.Int,      ASTNodeType.Int)      => true,
+                (ASTNodeType.Int,      ASTNodeType.Decimal)  => true,
+                (ASTNodeType.Decimal,  ASTNodeType.Int)      => true,
                 (ASTNodeType.Decimal,  ASTNodeType.Decimal)  => true,
                 (ASTNodeType.String,   ASTNodeType.String)   => true,
                 (ASTNodeType.String,   ASTNodeType.Day)      => true,

@@ -23,7 +23,7 @@ namespace ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.MathExpression
 
         public override ASTNodeType GetASTNodeType()
         {
-            return ASTNodeType.Number;
+            return ASTNodeType.Numeric;
         }
 
         /// <summary>
