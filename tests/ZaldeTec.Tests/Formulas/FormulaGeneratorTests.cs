@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.BinaryOperations;
@@ -86,6 +87,12 @@ public class FormulaGeneratorTests
         Assert.Equal("+", sum.MathOperation);
         Assert.Equal("*", Assert.IsType<MathOperationExpressionASTNode>(Inner(sum.RightAstNode)).MathOperation);
     }
+
+    [Theory]
+    [InlineData("If(1 < 2, 'a', 'b')", ASTNodeType.Bool)]
+    [InlineData("If('x' < 2, 'a', 'b')", ASTNodeType.Invalid)]
+    public void CompareType_NumbersOrderButStringAndNumberDoNot(string formula, ASTNodeType expected)
+        => Assert.Equal(expected, Nodes(Tree(formula)).OfType<CompareOperationAstNode>().Single().GetASTNodeType());
 
     [Fact]
     public void GetTree_SyntaxErrorThrowsFormulaSyntaxException()
