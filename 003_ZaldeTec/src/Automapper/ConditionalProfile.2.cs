@@ -1,6 +1,5 @@
 using AutoMapper;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay;
 using ZaldeTec.ViewModels.Application;

@@ -1,5 +1,4 @@
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay;
 using ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.ModelRelationships;
 using ZiggyCreatures.Caching.Fusion;

@@ -1,7 +1,6 @@
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Models.GraphConfigs;

@@ -1,5 +1,4 @@
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Repositories.RepositoryModel;

@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Enums.DataConfigsAdditional;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
 

@@ -1,7 +1,6 @@
 using AutoMapper;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
 

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Interfaces.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 
 namespace ZaldeTec.Repositories.RepositoryModel;

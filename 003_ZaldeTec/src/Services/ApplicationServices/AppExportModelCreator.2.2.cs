@@ -13,7 +13,6 @@ using ZaldeTec.Core.DbContexts.Services.Contracts;
 using ZaldeTec.Core.Interfaces.ApplicationServices;
 using ZaldeTec.ExternalUserImport.Common;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigs.ActionProps;
 using ZaldeTec.Models.DataConfigsAdditional;

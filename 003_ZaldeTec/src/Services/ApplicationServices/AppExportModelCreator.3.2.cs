@@ -16,7 +16,6 @@ using ZaldeTec.GlobalResources;
 using ZaldeTec.Localization;
 using ZaldeTec.Localization.Resources;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ApplicationConditionals;

@@ -24,7 +24,6 @@ using ZaldeTec.HttpContext;
 using ZaldeTec.Models;
 using ZaldeTec.Models.AppPermission.DashboardPermissions;
 using ZaldeTec.Models.AppPermission.ModelPermissions;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
 using ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;

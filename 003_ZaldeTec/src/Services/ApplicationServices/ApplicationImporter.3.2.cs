@@ -7,7 +7,6 @@ using ZaldeTec.Formulas.Helpers.NameReplacers.Interfaces;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;

@@ -18,7 +18,6 @@ using ZaldeTec.Formulas.Helpers.EtlTables;
 using ZaldeTec.Formulas.Helpers.NameReplacers;
 using ZaldeTec.Formulas.Helpers.NameReplacers.Interfaces;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.EtlTables;

@@ -25,7 +25,6 @@ using ZaldeTec.Infrastructure.Localization;
 using ZaldeTec.Infrastructure.Mappers.Interfaces;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.Enums;

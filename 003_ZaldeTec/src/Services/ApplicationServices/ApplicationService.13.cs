@@ -26,7 +26,6 @@ using ZaldeTec.ExternalAccess;
 using ZaldeTec.ExternalAccess.Models;
 using ZaldeTec.Models;
 using ZaldeTec.Models.BlobStorage;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

@@ -15,7 +15,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.SQLHelpers;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

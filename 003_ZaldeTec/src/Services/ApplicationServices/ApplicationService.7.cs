@@ -33,7 +33,6 @@ using ZaldeTec.Mediators.Validators;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Calendars;
 using ZaldeTec.Models.Configuration;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigs.ColumnConfigs;
 using ZaldeTec.Models.DataConfigs.NestedDataConfigs;

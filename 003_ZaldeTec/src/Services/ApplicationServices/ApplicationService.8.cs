@@ -24,7 +24,6 @@ using ZaldeTec.Core.Validators.Properties.TypeValues;
 using ZaldeTec.Core.Validators.Properties.ValueRanges;
 using ZaldeTec.Core.Validators.Properties.Whitelists;
 using ZaldeTec.FilterOperators.Helpers;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSettings;

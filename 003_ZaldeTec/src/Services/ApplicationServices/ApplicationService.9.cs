@@ -4,7 +4,6 @@ using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Exceptions.Concrete.SectionAccessTable;
 using ZaldeTec.Helpers;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;
@@ -27,7 +26,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Helpers.ConditionalFormatting;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormatDefault;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
 using ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;

@@ -32,7 +32,6 @@ using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.UserFilters;
 using ZaldeTec.ViewModels.Users;
 
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Models.OtherComponents.Import;

@@ -22,7 +22,6 @@ using ZaldeTec.Core.ViewModels.FilterItems;
 using ZaldeTec.Filters;
 using ZaldeTec.Helpers;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;

@@ -18,7 +18,6 @@ using ZaldeTec.Infrastructure.Interfaces;
 using ZaldeTec.Infrastructure.Localization;
 using ZaldeTec.Infrastructure.Logger;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;

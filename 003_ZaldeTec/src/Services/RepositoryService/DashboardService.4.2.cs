@@ -8,7 +8,6 @@ using ZaldeTec.Enums;
 using ZaldeTec.Helpers;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;

@@ -33,5 +33,4 @@ public sealed class DashboardItemField
 	/// Null means no explicit position.
 	/// </summary>
 	public int? Order { get; set; }
-
 }

@@ -1,4 +1,3 @@
-using AutoMapper;
 using ZaldeTec.Core.Enums.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 namespace ZaldeTec.Database.Entities.DataConfigs;
@@ -14,5 +13,4 @@ public sealed class DashboardItemMeasure
 	public Expression? Expression { get; set; }
 	
 	public MeasureType MeasureType { get; set; }
-
 }

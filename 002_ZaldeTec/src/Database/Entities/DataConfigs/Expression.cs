@@ -36,5 +36,4 @@ public sealed class Expression
 		newExpression.FieldReferences = mapper.Map<IEnumerable<ExpressionFieldReference>>(FieldReferences);
 		return newExpression;
 	}
-
 }

@@ -1,4 +1,3 @@
-using AutoMapper;
 namespace ZaldeTec.Database.Entities.DataConfigs;
 
 /// <summary>
@@ -15,5 +14,4 @@ public class ExpressionApplicationReference
 	public Expression Expression { get; set; }
 	
 	public bool IsVariable { get; set; }
-
 }

@@ -1,4 +1,3 @@
-using AutoMapper;
 namespace ZaldeTec.Database.Entities.DataConfigs;
 
 /// <summary>
@@ -13,5 +12,4 @@ public class ExpressionFieldReference
 	
 	public int DataSetFieldId { get; set; }
 	public DataSetField DataSetField { get; set; }
-
 }

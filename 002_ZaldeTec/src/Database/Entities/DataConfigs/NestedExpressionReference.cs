@@ -12,5 +12,4 @@ public class NestedExpressionReference
 	
 	public int ChildId { get; set; }
 	public Expression Child { get; set; }
-
 }

@@ -1,5 +1,4 @@
 using AutoMapper;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
 

@@ -1,7 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.ViewModels.Application;

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Application;
 namespace ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;

@@ -1,6 +1,5 @@
 using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
 using ZaldeTec.ViewModels.Application;

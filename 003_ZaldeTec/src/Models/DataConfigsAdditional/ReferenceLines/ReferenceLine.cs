@@ -1,6 +1,5 @@
 using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay;
 using ZaldeTec.ViewModels.Application;

@@ -8,7 +8,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Repositories.Filters;
 using ZaldeTec.Repositories.Interfaces.Dashboard;

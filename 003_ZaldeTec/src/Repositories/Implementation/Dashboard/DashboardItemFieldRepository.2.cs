@@ -6,7 +6,6 @@ using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces;

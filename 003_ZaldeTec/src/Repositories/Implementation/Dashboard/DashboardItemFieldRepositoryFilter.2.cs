@@ -1,7 +1,6 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using System.Linq.Expressions;
 

@@ -2,7 +2,6 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Repositories.Interfaces.Dashboard;

@@ -4,7 +4,6 @@ using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Repositories.Interfaces.Exppression;
 using ZaldeTec.Repositories.RepositoryModel;

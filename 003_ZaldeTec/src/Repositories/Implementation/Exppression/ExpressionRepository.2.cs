@@ -9,7 +9,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Repositories.Interfaces.Exppression;
 using ZaldeTec.Repositories.RepositoryModel;

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using Expression = ZaldeTec.Database.Entities.DataConfigs.Expression;
 

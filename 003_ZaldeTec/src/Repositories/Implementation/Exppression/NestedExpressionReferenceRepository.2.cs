@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Repositories.Implementation.EmailReports;
 using ZaldeTec.Repositories.Interfaces.Exppression;

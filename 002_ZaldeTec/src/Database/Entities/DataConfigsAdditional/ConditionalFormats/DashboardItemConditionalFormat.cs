@@ -1,4 +1,3 @@
-using System.ComponentModel.DataAnnotations.Schema;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats.Abstract;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 namespace ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
@@ -9,5 +8,4 @@ public sealed class DashboardItemConditionalFormat : TargetRelatedConditionalFor
 	public int DashboardItemId { get; set; }
 
 	public ICollection<DashboardItemConditionalFormattingRule> Rules { get; set; }
-
 }

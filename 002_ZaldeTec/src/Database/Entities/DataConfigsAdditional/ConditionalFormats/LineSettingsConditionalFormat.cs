@@ -13,5 +13,4 @@ public sealed class LineSettingsConditionalFormat : ConditionalFormat
 	public int LineSettingsId { get; set; }
 	
 	public ICollection<LineSettingsConditionalFormattingRule> Rules { get; set; }
-
 }

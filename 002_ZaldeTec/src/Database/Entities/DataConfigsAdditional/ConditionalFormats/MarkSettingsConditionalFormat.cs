@@ -13,5 +13,4 @@ public sealed class MarkSettingsConditionalFormat : ConditionalFormat
 	public int MarkSettingsId { get; set; }
 	
 	public ICollection<MarkSettingsConditionalFormattingRule> Rules { get; set; }
-
 }

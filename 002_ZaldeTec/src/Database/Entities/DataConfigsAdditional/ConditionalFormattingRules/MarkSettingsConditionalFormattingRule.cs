@@ -10,5 +10,4 @@ public sealed class MarkSettingsConditionalFormattingRule : ConditionalFormattin
 {
 	public int MarkSettingsConditionalFormatId { get; set; }
 	public MarkSettingsConditionalFormat MarkSettingsConditionalFormat { get; set; }
-
 }

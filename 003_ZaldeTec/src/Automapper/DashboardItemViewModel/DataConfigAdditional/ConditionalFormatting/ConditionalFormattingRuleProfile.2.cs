@@ -1,5 +1,4 @@
 using AutoMapper;
-using ZaldeTec.Models.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.ViewModels.Application;
 

@@ -1,4 +1,3 @@
-using ZaldeTec.Models.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigs;
 namespace ZaldeTec.Models.DataConfigsAdditional.ConditionDisplay.Abstract;
 
