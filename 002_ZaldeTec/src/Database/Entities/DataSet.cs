@@ -26,11 +26,6 @@ public class DataSet : EtlTable
     /// </summary>
     public bool IsDirect { get; set; }
 
-    public int X { get; set; }
-    public int Y { get; set; }
-    public int Width { get; set; }
-    public int Height { get; set; }
-
     public ZaldeTecUser? Owner { get; set; }
 
     public List<DataSetField> Fields { get; set; } = [];
