@@ -1,4 +1,5 @@
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Database.Entities.Admin;
 
 namespace ZaldeTec.Repositories.Interfaces.Admin;
 

@@ -1,4 +1,5 @@
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Repositories.Implementation.Applications;
 
 namespace ZaldeTec.Repositories.Interfaces.Applications;

@@ -1,4 +1,5 @@
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 
 namespace ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 

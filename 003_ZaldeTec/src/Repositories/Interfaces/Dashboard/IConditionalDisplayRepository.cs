@@ -1,4 +1,5 @@
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Repositories.RepositoryModel.ConditionalFormatting.ConditionalDisplay;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 
 namespace ZaldeTec.Repositories.Interfaces.Dashboard;

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Database.Entities;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 

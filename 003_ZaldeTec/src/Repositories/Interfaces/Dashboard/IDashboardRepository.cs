@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Interfaces.Repositories;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;

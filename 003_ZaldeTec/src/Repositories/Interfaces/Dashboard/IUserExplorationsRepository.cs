@@ -1,4 +1,3 @@
-using ZaldeTec.Database.Entities;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 

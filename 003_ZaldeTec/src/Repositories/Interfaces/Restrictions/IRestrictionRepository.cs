@@ -1,3 +1,4 @@
+using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.Implementation.Restrictions;
 
 namespace ZaldeTec.Repositories.Interfaces.Restrictions;

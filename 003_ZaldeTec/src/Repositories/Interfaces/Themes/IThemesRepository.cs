@@ -1,5 +1,3 @@
-using ZaldeTec.ApiControllers;
-using ZaldeTec.ApiControllers.Themes;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.ThemeDTOs;

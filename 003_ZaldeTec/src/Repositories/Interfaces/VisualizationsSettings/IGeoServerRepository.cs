@@ -1,5 +1,5 @@
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Models.GeoAnalytics;
+using ZaldeTec.Database.Entities.GeoAnalytics;
 
 namespace ZaldeTec.Repositories.Interfaces.VisualizationsSettings;
 
