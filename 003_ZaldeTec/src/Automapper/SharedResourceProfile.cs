@@ -6,6 +6,9 @@ using ZaldeTec.ViewModels.SharedResource;
 
 namespace ZaldeTec.Automapper
 {
+    // The key class ZaldeTec.SharedResource (localisation) would hide the entity here.
+    using SharedResource = ZaldeTec.Database.Entities.SharedResource;
+
     /// <summary>
     /// Mapping for the shared resource
     /// </summary>

@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Text.Json;
 using NLog;
+using NLog.Config;
 using NLog.LayoutRenderers;
 using ZaldeTec.Core.QueryLogs.LogItems;
 

@@ -13,6 +13,9 @@ using ZaldeTec.ViewModels.SharedResource;
 
 namespace ZaldeTec.Infrastructure.Converters
 {
+    // The key class ZaldeTec.SharedResource (localisation) would hide the entity here.
+    using SharedResource = ZaldeTec.Database.Entities.SharedResource;
+
     /// <summary>
     /// Converts dashboards, shared resources and e-mail reports, swapping public application Guids
     /// for internal int ids and back.

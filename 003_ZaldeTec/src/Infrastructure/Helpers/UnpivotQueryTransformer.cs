@@ -1,4 +1,3 @@
-using Pix.Infrastructure.Helpers;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.QueryBuilders;

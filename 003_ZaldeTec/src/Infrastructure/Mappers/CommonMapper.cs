@@ -17,6 +17,9 @@ using LogLevel = NLog.LogLevel;
 
 namespace ZaldeTec.Infrastructure.Mappers;
 
+// The key class ZaldeTec.SharedResource (localisation) would hide the entity here.
+using SharedResource = ZaldeTec.Database.Entities.SharedResource;
+
 public static class CommonMapper
 {
     /// <summary>

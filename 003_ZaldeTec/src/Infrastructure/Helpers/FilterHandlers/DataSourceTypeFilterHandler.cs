@@ -1,5 +1,5 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.Entities;
 

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Database.Entities;

@@ -1,4 +1,4 @@
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Infrastructure.Helpers.FilterHandlers;

@@ -1,6 +1,6 @@
 using System.Linq.Expressions;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.Entities;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Database.Entities;

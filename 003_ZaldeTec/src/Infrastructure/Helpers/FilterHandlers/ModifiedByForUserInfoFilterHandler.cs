@@ -1,6 +1,6 @@
 using System;
 using System.Linq.Expressions;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
 

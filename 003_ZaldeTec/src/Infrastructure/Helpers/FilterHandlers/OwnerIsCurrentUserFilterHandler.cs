@@ -1,5 +1,5 @@
 using System.Linq.Expressions;
-using ZaldeTec.Core.Extensions.QueryFilterExtension;
+using static ZaldeTec.Core.Extensions.QueryFilterExtension;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.Entities;
