@@ -19,7 +19,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Export;
-using ServiceStack.Text;
 
 namespace ZaldeTec.Infrastructure.Helpers
 {
