@@ -10,4 +10,8 @@ namespace ZaldeTec.Repositories.Interfaces.Dashboard;
 public interface IDashboardItemViewSettingsRepository
 {
     Task<OperationResult<List<BaseViewSettingsRepositoryModel>>> GetAllWhereAsync(DashboardItemViewSettingsRepositoryFilter filter, CancellationToken cToken = default);
+
+    Task<OperationResult<BaseViewSettingsRepositoryModel>> CreateAsync(BaseViewSettingsRepositoryModel entity, CancellationToken cToken = default);
+
+    Task<OperationResult<BaseViewSettingsRepositoryModel>> UpdateAsync(int id, BaseViewSettingsRepositoryModel entity, CancellationToken cToken = default);
 }

@@ -1,3 +1,7 @@
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Repositories.RepositoryModel;
+using ZaldeTec.Repositories.Implementation.Dashboard;
+
 namespace ZaldeTec.Repositories.Interfaces.Dashboard;
 
 /// <summary>
@@ -5,4 +9,5 @@ namespace ZaldeTec.Repositories.Interfaces.Dashboard;
 /// </summary>
 public interface IFavouriteDashboardsRepository
 {
+    Task<OperationResult<List<FavouriteDashboardsRepositoryModel>>> GetAllWhereAsync(FavouriteDashboardsRepositoryFilter filter, CancellationToken cToken = default);
 }
