@@ -1,5 +1,5 @@
 using AutoMapper;
-using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Dashboard.Item;
 

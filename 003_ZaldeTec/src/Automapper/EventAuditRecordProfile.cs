@@ -1,7 +1,7 @@
 using System;
 using AutoMapper;
 using ZaldeTec.DTOs.AuditDTOs;
-using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Automapper;
 
