@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Database.Entities;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 
@@ -11,4 +10,8 @@ namespace ZaldeTec.Repositories.Interfaces.Dashboard;
 public interface IDashboardItemViewSettingsRepository
 {
     Task<OperationResult<List<BaseViewSettingsRepositoryModel>>> GetAllWhereAsync(DashboardItemViewSettingsRepositoryFilter filter, CancellationToken cToken = default);
+
+    Task<OperationResult<BaseViewSettingsRepositoryModel>> CreateAsync(BaseViewSettingsRepositoryModel entity, CancellationToken cToken = default);
+
+    Task<OperationResult<BaseViewSettingsRepositoryModel>> UpdateAsync(int id, BaseViewSettingsRepositoryModel entity, CancellationToken cToken = default);
 }
