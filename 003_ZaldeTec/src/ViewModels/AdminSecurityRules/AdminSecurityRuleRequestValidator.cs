@@ -6,7 +6,7 @@ namespace ZaldeTec.ViewModels.AdminSecurityRules;
 
 public sealed class AdminSecurityRuleRequestValidator : AbstractValidator<AdminSecurityRuleRequest>
 {
-    public AdminSecurityRuleRequestValidator(IStringLocalizer<SharedResource> localizer)
+    public AdminSecurityRuleRequestValidator(IStringLocalizer<ZaldeTec.SharedResource> localizer)
     {
         // WithMessage covers only the licence-type check; an empty UserFilter gets
         // FluentValidation's default NotEmpty message.

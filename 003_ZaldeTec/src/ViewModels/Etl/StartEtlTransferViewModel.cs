@@ -15,7 +15,7 @@ public sealed class StartEtlTransferViewModel
 
 public sealed class StartEtlTransferViewModelValidator : AbstractValidator<StartEtlTransferViewModel>
 {
-    public StartEtlTransferViewModelValidator(IStringLocalizer<SharedResource> localizer)
+    public StartEtlTransferViewModelValidator(IStringLocalizer<ZaldeTec.SharedResource> localizer)
     {
         // Rejects 0, the value when "dataset_id" is missing. The error names the field by its JSON
         // key.

@@ -5,7 +5,7 @@ namespace ZaldeTec.ViewModels.Filters
 {
     public sealed class FilterInputModelValidator : AbstractValidator<FilterInputViewModel>
     {
-        public FilterInputModelValidator(IStringLocalizer<SharedResource> localizer)
+        public FilterInputModelValidator(IStringLocalizer<ZaldeTec.SharedResource> localizer)
         {
             // NotEmpty on an int rejects only 0, so a missing dashboard_id fails. Negative values
             // pass.

@@ -6,7 +6,7 @@ namespace ZaldeTec.ViewModels.Users
 {
     public sealed class EditUserViewModelValidator : AbstractValidator<EditUserViewModel>
     {
-        public EditUserViewModelValidator(IStringLocalizer<SharedResource> localizer)
+        public EditUserViewModelValidator(IStringLocalizer<ZaldeTec.SharedResource> localizer)
         {
             RuleFor(x => x.Id).NotEmpty();
             RuleFor(x => x.Name).NotEmpty().MinimumLength(1);

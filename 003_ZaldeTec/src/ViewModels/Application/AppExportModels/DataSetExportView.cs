@@ -9,7 +9,7 @@ namespace ZaldeTec.ViewModels.Application.AppExportModels;
 /// <summary>
 /// The exported lists sit here, but Import reads only Description, Type and IsDirect.
 /// </summary>
-public sealed class DataSetExportView : IImportable<DataSet>
+public sealed class DataSetExportView : IImportable<Database.Entities.DataSet>
 {
     [System.ComponentModel.DataAnnotations.Required]
     [JsonPropertyName("id")]
@@ -42,9 +42,9 @@ public sealed class DataSetExportView : IImportable<DataSet>
     /// CreateDate is the UTC time of import, not of export. Name, parameters, fields and
     /// transformations from this view are not read here. The three collections start empty.
     /// </summary>
-    public DataSet Import(IMapper mapper)
+    public Database.Entities.DataSet Import(IMapper mapper)
     {
-        return new DataSet
+        return new Database.Entities.DataSet
         {
             CreateDate = DateTime.UtcNow,
             Description = Description,

@@ -10,7 +10,7 @@ namespace ZaldeTec.ViewModels.Application.AppExportModels;
 /// <summary>
 /// Root of an exported data source, with its data sets nested under "dataSet".
 /// </summary>
-public sealed class DataSourceExportView : IImportable<DataSource>
+public sealed class DataSourceExportView : IImportable<Database.Entities.DataSource>
 {
     [System.ComponentModel.DataAnnotations.Required]
 
@@ -57,9 +57,9 @@ public sealed class DataSourceExportView : IImportable<DataSource>
     [JsonPropertyName("dataSet")]
     public List<DataSetExportView> DataSetViews { get; set; }
 
-    public DataSource Import(IMapper mapper)
+    public Database.Entities.DataSource Import(IMapper mapper)
     {
-        var model = mapper.Map<DataSource>(this);
+        var model = mapper.Map<Database.Entities.DataSource>(this);
         // Set after mapping, so any CreateDate from the mapper is overwritten with the import time
         // in UTC.
         model.CreateDate = DateTime.UtcNow;

@@ -5,7 +5,7 @@ namespace ZaldeTec.ViewModels.DataSource.External.PutDataSource;
 
 public sealed class ExternalDataSourceChangeRequestValidator : AbstractValidator<ExternalDataSourceChangeRequest>
 {
-    public ExternalDataSourceChangeRequestValidator(IStringLocalizer<SharedResource> localizer)
+    public ExternalDataSourceChangeRequestValidator(IStringLocalizer<ZaldeTec.SharedResource> localizer)
     {
         // WithName uses the JSON name so errors point at the field the caller sent. NotEmpty fails
         // on null and on a dictionary with no entries.

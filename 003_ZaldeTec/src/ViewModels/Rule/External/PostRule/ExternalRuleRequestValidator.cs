@@ -16,7 +16,7 @@ public sealed class ExternalRuleRequestValidator : AbstractValidator<ExternalRul
 {
     private readonly ResourceService _resourceService;
 
-    public ExternalRuleRequestValidator(ResourceService resourceService, IStringLocalizer<SharedResource> localizer)
+    public ExternalRuleRequestValidator(ResourceService resourceService, IStringLocalizer<ZaldeTec.SharedResource> localizer)
     {
         _resourceService = resourceService;
 
