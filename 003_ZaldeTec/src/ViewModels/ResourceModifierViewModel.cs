@@ -1,17 +1,14 @@
-using System.Text.Json.Serialization;
-
 namespace ZaldeTec.ViewModels;
 
-public sealed class ResourceModifierViewModel
+/// <summary>
+/// Access modifiers of a resource: of the resource itself, of its children by kind, and of its
+/// parent.
+/// </summary>
+public class ResourceModifierViewModel
 {
-    public string Self { get; set; }
+    public string? Self { get; set; }
 
-    /// <summary>
-    /// Children and Parent are left out of the JSON when null.
-    /// </summary>
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Dictionary<string, string> Children { get; set; }
+    public Dictionary<string, string?>? Children { get; set; }
 
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string Parent { get; set; }
+    public string? Parent { get; set; }
 }
