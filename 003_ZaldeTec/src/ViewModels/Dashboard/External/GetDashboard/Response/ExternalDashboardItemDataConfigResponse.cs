@@ -64,7 +64,7 @@ public sealed record ExternalDashboardItemDataFilterResponse
     public ExternalTypeDataConfigItemValue Type { get; init; }
 
     [JsonPropertyName("properties")]
-    public ExternalDashboardItemDataFilterPropertiesResponse? Properties { get; init; }
+    public ExternalDashboardItemDataFilterPropertiesResponse? Properties { get; set; }
 }
 
 /// <summary>

@@ -14,5 +14,5 @@ public sealed record ExternalDashboardItemExtraHintsResponse
     /// FlatDataConfigs value
     /// </summary>
     [JsonPropertyName("flat_data_configs")]
-    public Dictionary<string, ExternalDashboardItemTypePropertiesResponse> ExtraHintsValue { get; init; } = [];
+    public Dictionary<string, ExternalDashboardItemTypePropertiesResponse> ExtraHintsValue { get; set; } = [];
 }

@@ -13,11 +13,11 @@ public sealed record ExternalAdminDashboardItemCreateDataRelatedConditionalForma
     [JsonIgnore] public string? Data { get; init; }
     
     [JsonConverter(typeof(ExternalAdminDashboardItemCreateConditionalFormatRuleConverter))]
-    public List<ExternalAdminDashboardItemCreateConditionalFormatRule>? Rules { get; init; }
+    public List<ExternalAdminDashboardItemCreateConditionalFormatRule>? Rules { get; set; }
     
     /// <summary>
     /// Omitted from output when null, so the converter only sees set targets.
     /// </summary>
     [JsonConverter(typeof(ExternalAdminDashboardItemCreateConditionalFormatTargetsConverter))]
-    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public ExternalConditionalFormatTargets? Target { get; init; }
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public ExternalConditionalFormatTargets? Target { get; set; }
 }

@@ -9,13 +9,13 @@ public sealed record ExternalAdminDashboardItemCreateFormatSetting
     /// A request without "rules" yields an empty list rather than null.
     /// </summary>
     [JsonPropertyName("rules")]
-    public List<ExternalAdminDashboardItemCreateSettingRule> Rules { get; init; } = new List<ExternalAdminDashboardItemCreateSettingRule>();
+    public List<ExternalAdminDashboardItemCreateSettingRule> Rules { get; set; } = new List<ExternalAdminDashboardItemCreateSettingRule>();
 
     [JsonPropertyName("type")]
-    public string Type { get; init; } = null!;
+    public string Type { get; set; } = null!;
 
     [JsonPropertyName("id")]
-    public int Id { get; init; } = default;
+    public int Id { get; set; } = default;
 
     [JsonPropertyName("relationSourceField")]
     public ExternalAdminDashboardItemCreateRelationSourceField RelationSourceField { get; init; } = null!;
@@ -25,9 +25,9 @@ public sealed record ExternalAdminDashboardItemCreateFormatSetting
     /// </summary>
     [JsonPropertyName("func")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public int? Func { get; init; } = default;
+    public int? Func { get; set; } = default;
 
     [JsonPropertyName("target")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public int? Target { get; init; } = default;
+    public int? Target { get; set; } = default;
 }

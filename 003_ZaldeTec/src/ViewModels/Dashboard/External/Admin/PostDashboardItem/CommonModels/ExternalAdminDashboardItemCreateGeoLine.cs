@@ -11,10 +11,10 @@ public sealed record ExternalAdminDashboardItemCreateGeoLine
     /// Null when absent; otherwise the symbol is read and written as its member name.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ExternalEdgeShape? StartSymbol { get; init; }
+    public ExternalEdgeShape? StartSymbol { get; set; }
 
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ExternalEdgeShape? EndSymbol { get; init; }
+    public ExternalEdgeShape? EndSymbol { get; set; }
 
-    public string Color { get; init; } = null!;
+    public string Color { get; set; } = null!;
 }

@@ -38,11 +38,11 @@ public sealed record ExternalAdminDashboardItemCreateGeoParameters
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public ExternalGenerationSourceType? Type { get; init; }
+    public ExternalGenerationSourceType? Type { get; set; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public List<string>? Layers { get; init; }
+    public List<string>? Layers { get; set; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string? Url { get; init; }
+    public string? Url { get; set; }
 }

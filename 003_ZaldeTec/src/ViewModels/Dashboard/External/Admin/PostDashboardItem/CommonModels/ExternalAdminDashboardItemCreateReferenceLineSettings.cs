@@ -32,6 +32,6 @@ namespace ZaldeTec.ViewModels.Dashboard.External.Admin.PostDashboardItem.CommonM
         /// </summary>
         [JsonPropertyName("conditionalFormating")]
         [JsonConverter(typeof(ExternalAdminDashboardItemCreateReferenceLineConditionalFormatConverter))]
-        public List<ExternalAdminDashboardItemCreateConditionalFormatViewModel> ConditionalFormatting { get; init; }
+        public List<ExternalAdminDashboardItemCreateConditionalFormatViewModel> ConditionalFormatting { get; set; }
     }
 }
