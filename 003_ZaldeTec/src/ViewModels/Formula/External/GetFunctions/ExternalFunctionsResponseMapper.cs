@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ZALDETEC.ViewModels.Formula.CustomFunctions;
 using ZaldeTec.SerializationTypes.Responses.Common;
 
 namespace ZaldeTec.ViewModels.Formula.External.GetFunctions;
