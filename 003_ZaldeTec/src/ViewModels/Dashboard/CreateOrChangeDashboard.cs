@@ -1,3 +1,4 @@
+using ZaldeTec.ViewModels.Dashboard.Element;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using System.Text.Json;
 using System.Text.Json.Serialization;
