@@ -3,7 +3,7 @@ namespace ZaldeTec.Core.Enums.Attributes.Formulas.Functions;
 /// <summary>
 /// Marks the group an expression-properties type of the formula model belongs to.
 /// </summary>
-[AttributeUsage(AttributeTargets.Class, Inherited = false)]
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface, Inherited = false)]
 public sealed class PixGroupAttribute(PixGroupPropertyEnum group) : Attribute
 {
     public PixGroupPropertyEnum Group { get; } = group;
