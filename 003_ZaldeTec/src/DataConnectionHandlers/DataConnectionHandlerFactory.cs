@@ -96,8 +96,8 @@ public class DataConnectionHandlerFactory : IDataConnectionHandlerFactory
         {
             DataSourceType.PostgreSQL => new PostgreSQLDataConnectionHandler(handlerConfig),
             DataSourceType.Clickhouse => new ClickhouseDataConnectionHandler(handlerConfig),
-            DataSourceType.SqlServer => new MSSQLDataConnectionHandler(handlerConfig),
-            DataSourceType.Oracle or DataSourceType.Snowflake => new OracleDataConnectionHandler(handlerConfig),
+            DataSourceType.MSSQL => new MSSQLDataConnectionHandler(handlerConfig),
+            DataSourceType.Oracle or DataSourceType.OracleLegacy => new OracleDataConnectionHandler(handlerConfig),
             _ => throw new NotImplementedException()
         };
     }
@@ -108,8 +108,8 @@ public class DataConnectionHandlerFactory : IDataConnectionHandlerFactory
         {
             DataSourceType.PostgreSQL => new PostgreSQLDataConnectionHandler(handlerConfig),
             DataSourceType.Clickhouse => new ClickhouseDataConnectionHandler(handlerConfig),
-            DataSourceType.SqlServer => new MSSQLDataConnectionHandler(handlerConfig),
-            DataSourceType.Oracle or DataSourceType.Snowflake => new OracleDataConnectionHandler(handlerConfig),
+            DataSourceType.MSSQL => new MSSQLDataConnectionHandler(handlerConfig),
+            DataSourceType.Oracle or DataSourceType.OracleLegacy => new OracleDataConnectionHandler(handlerConfig),
             _ => throw new NotImplementedException($"There is no Connection Handler for {dataSourceType}")
         };
     }

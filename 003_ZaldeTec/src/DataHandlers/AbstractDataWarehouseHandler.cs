@@ -7,7 +7,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.Core.DTOs.DataSources;
-using ZaldeTec.DataHandlers.DatabaseCommands.Implementation;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Infrastructure.Services.Application.Abstract;
 using ZaldeTec.Infrastructure.Services.Dashboard.Abstract;
@@ -22,24 +21,20 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.QueryComposers.Abstract;
 using ZaldeTec.Configurations;
 using ZaldeTec.Core.SerializationTypes.Database;
 using ZaldeTec.DatabaseFormulaHandlers;
 using ZaldeTec.DatabaseSchemasProviders.Abstract;
-using ZaldeTec.DataHandlers.QueryParameters.Mappers.Abstract;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Factories.Abstract;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.LocalizationResources;
 using ZaldeTec.Database;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Infrastructure.Services.ApplicationUsers.Abstract;
 using ZaldeTec.Infrastructure.Services.DataSets.Abstract;
 using ZaldeTec.QueryComposers.Implementation;
-using ZaldeTec.DataHandlers.DatabaseCommands;
 using ZaldeTec.DataHandlers.POCO;
 using ZaldeTec.DataHandlers.POCO.ShadowTable;
 using ZaldeTec.Database.Extensions;
@@ -56,11 +51,7 @@ using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Infrastructure.Services.LocalizationSettings.Abstract;
 using ZaldeTec.Audit;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.DatabaseSchemasProvider.Implementation;
-using ZaldeTec.DataHandlers.POCO.Concrete.Identity;
-using ZaldeTec.DataHandlers.Tvp;
 using ZaldeTec.Infrastructure.Extensions.Data;
-using ZaldeTec.DataHandlers.Databases;
 using ZaldeTec.Infrastructure.Extensions.QueryLogs;
 
 namespace ZaldeTec.DataHandlers
@@ -585,13 +576,13 @@ namespace ZaldeTec.DataHandlers
                 {
                     switch (Type)
                     {
-                        case DataSourceType.DwhPostgreSql:
+                        case DataSourceType.PostgreSQL:
                             var postgreMapper = new PostgreQueryParameterMapper();
                             (cmd as NpgsqlCommand)?.Parameters.AddRange(postgreMapper.CreateMap(queryParameters));
                             break;
-                        case DataSourceType.DwhClickhouse:
+                        case DataSourceType.Clickhouse:
                             var clickhouseMapper = new ClickhouseSqlQueryParameterMapper();
-                            (cmd as Clickhouse.ClickHouseCommand)?.Parameters.AddRange(clickhouseMapper.CreateMap(queryParameters));
+                            (cmd as ClickHouse.Client.ADO.ClickHouseCommand)?.Parameters.AddRange(clickhouseMapper.CreateMap(queryParameters));
                             break;
                         default: throw new InvalidOperationException("Unsupported DWH type.");
                     }
@@ -1029,8 +1020,8 @@ namespace ZaldeTec.DataHandlers
                 // such form and renames it into the other database instead.
                 dwhCmd.CommandText = Type switch
                 {
-                    DataSourceType.DwhPostgreSql => $"{SqlPartsConstants.ALTER_TABLE} {currentTableLocation} {SqlPartsConstants.SET_SCHEMA} {destinationSchema}",
-                    DataSourceType.DwhClickhouse => $"{SqlPartsConstants.RENAME_TABLE} {currentTableLocation} {SqlPartsConstants.TO} {destinationSchema}.{tableName}",
+                    DataSourceType.PostgreSQL => $"{SqlPartsConstants.ALTER_TABLE} {currentTableLocation} {SqlPartsConstants.SET_SCHEMA} {destinationSchema}",
+                    DataSourceType.Clickhouse => $"{SqlPartsConstants.RENAME_TABLE} {currentTableLocation} {SqlPartsConstants.TO} {destinationSchema}.{tableName}",
                     _ => throw new InvalidOperationException("Unsupported DWH type got."),
                 };
                 await dwhCmd.ExecuteNonQueryAsync(cToken);

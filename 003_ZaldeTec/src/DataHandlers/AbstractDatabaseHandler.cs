@@ -13,17 +13,11 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.SerializationTypes.Etl;
-using ZaldeTec.Data.Base;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DataHandlers.POCO;
 using ZaldeTec.DataHandlers.QueryParameters;
-using ZaldeTec.DataHandlers.Transformations;
-using ZaldeTec.DataHandlers.Transformations.Base;
-using ZaldeTec.DataHandlers.Transformations.Factory;
-using ZaldeTec.DataHandlers.Transformations.PacksImplementation;
 using ZaldeTec.DatabaseFormulaHandlers;
 using ZaldeTec.DatabaseQueryHandlers;
-using ZaldeTec.DatabaseQueryHandlers.Base;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
@@ -32,16 +26,13 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ExternalServicesDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
-using ZaldeTec.ETL.Constants;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Base;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Etl;
-using ZaldeTec.Formulas.Builders;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryComposers.Base;
 using ZaldeTec.QueryComposers.Implementation;
 using ZaldeTec.QueryConstructors.Implementation;
 using ZaldeTec.Resources.Localization;
@@ -701,7 +692,7 @@ namespace ZaldeTec.DataHandlers
             }
 
             // ODBC sources and Galaxy are not required to carry a user ID or password.
-            if (dataSource.DataSourceType is DataSourceType.ODBC_MSSQL or DataSourceType.ODBC_PostgreSQL or DataSourceType.ODBC_Oracle or DataSourceType.Galaxy)
+            if (dataSource.DataSourceType is DataSourceType.OdbcMsSqlServer or DataSourceType.OdbcPostgres or DataSourceType.OdbcOracle or DataSourceType.OdbcTrino)
             {
                 requiredParameters = requiredParameters.Where(p => p != ParameterName.UserId && p != ParameterName.Password).ToArray();
             }

@@ -6,7 +6,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Exceptions.Concrete.Files;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.Files;
-using ZaldeTec.JsonConverters;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.ViewModels.Application.AppExportModels;

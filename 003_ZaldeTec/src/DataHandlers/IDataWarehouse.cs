@@ -7,7 +7,6 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Interfaces.DashboardItems;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.QueryParts;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem.Data;
 using ZaldeTec.ViewModels.DataSet;

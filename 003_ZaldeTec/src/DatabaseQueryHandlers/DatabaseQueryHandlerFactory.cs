@@ -49,18 +49,18 @@ namespace ZaldeTec.DatabaseQueryHandlers {
             AbstractDatabaseQueryHandler queryHandler;
             DataHandlerSettings settings = GetDataHandlerSettings();
             switch (dataSourceType) {
-                case DataSourceType.PostgreSql:
+                case DataSourceType.PostgreSQL:
                     queryHandler = new PostgreSQLDatabaseQueryHandler(_cultureService, settings);
                     break;
-                case DataSourceType.ClickHouse:
+                case DataSourceType.Clickhouse:
                     queryHandler = new ClickhouseDatabaseQueryHandler(_cultureService, settings);
                     break;
-                case DataSourceType.MSSQLDatabase:
+                case DataSourceType.MSSQL:
                     queryHandler = new MSSQLDatabaseQueryHandler(_cultureService, settings);
                     break;
                 // Both Oracle types share one query handler.
                 case DataSourceType.Oracle:
-                case DataSourceType.TestOracle:
+                case DataSourceType.OracleLegacy:
                     queryHandler = new OracleDatabaseQueryHandler(_cultureService, settings);
                     break;
                 default:
@@ -77,13 +77,13 @@ namespace ZaldeTec.DatabaseQueryHandlers {
         public IDatabaseFormulaHandler CreateDatabaseFormulaHandler(DataSourceType dataSourceType) {
             IDatabaseFormulaHandler formulaHandler = null;
             switch (dataSourceType) {
-                case DataSourceType.PostgreSql:
+                case DataSourceType.PostgreSQL:
                     formulaHandler = new PostgreSQLDatabaseFormulaHandler(_databaseSettings);
                     break;
-                case DataSourceType.ClickHouse:
+                case DataSourceType.Clickhouse:
                     formulaHandler = new ClickhouseDatabaseFormulaHandler(_databaseSettings);
                     break;
-                case DataSourceType.MSSQLDatabase:
+                case DataSourceType.MSSQL:
                     formulaHandler = new MSSQLDatabaseFormulaHandler(_databaseSettings);
                     break;
                 default:

@@ -88,7 +88,7 @@ public class FileClusterConfigsWatcher : IFileClusterConfigsWatcher
                     // This blocks the event thread while the lock is held, so later file events
                     // wait until the action finishes.
                     var isSuccessStart = scope.ServiceProvider.GetService<IBackgroundServerManagerService>()
-                        .SendActionToServerAsync(action)
+                        .SendActionToServerAsync(action, CancellationToken.None)
                         .GetSynchronousResult();
 
                     LogResultOfAnAttemptSendActionToServer(isSuccessStart, action);
@@ -144,7 +144,7 @@ public class FileClusterConfigsWatcher : IFileClusterConfigsWatcher
                 _logger.LogInformation("{SuccessActionInfo}",
                     $"Operation {actionToServer} for server on instance {result.Result} was successful");
                 break;
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
             {
                 // Stopping when no background server runs on the instance is treated as already
                 // done.

@@ -12,7 +12,6 @@ using ZaldeTec.Database.Models.Enums.DataFilters;
 using ZaldeTec.Database.Models.Enums.ExtendedTimeRanges;
 using ZaldeTec.Database.Models.Enums.GranularityLevels;
 using ZaldeTec.Database.Models.Extensions;
-using ZaldeTec.Formulas.Types;
 using ZaldeTec.Formulas;
 using ZaldeTec.Resources;
 using ZaldeTec.SerializationTypes;

@@ -11,7 +11,6 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Services.DashboardItem;
 using ZaldeTec.Infrastructure.Services.DashboardItem.FormulaParsing;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryComposers.Grouping;
 
 #nullable enable
 namespace ZaldeTec.QueryComposers;

@@ -23,17 +23,14 @@ using ZaldeTec.Infrastructure.Constants.Resources;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Queries;
-using ZaldeTec.QueryBuilders.QueryPartBuilders;
 using ZaldeTec.QueryHandlers.Interfaces;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.Core.Helpers.DataFilters;
 using ZaldeTec.Infrastructure.Helpers.DateTimeHelpers.GetSqlFunctionLogic;
-using ZaldeTec.DataHandlers.Clickhouse;
 using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Infrastructure.Helpers.Functions.Formulas;
-using ZaldeTec.QueryBuilders.Models;
 using ZaldeTec.Infrastructure.Formulas;
 using ZaldeTec.Infrastructure.Helpers.DataConfigs;
 

@@ -30,7 +30,7 @@ namespace ZaldeTec.SelectionStrategies
             // or null when none is registered.
             return processType switch
             {
-                ProcessType.Normal => _exporters.FirstOrDefault(s => s is PdfToArchiveFileExporter),
+                ProcessType.Ordinary => _exporters.FirstOrDefault(s => s is PdfToArchiveFileExporter),
                 ProcessType.Background => _exporters.FirstOrDefault(s => s is BackgroundPdfToArchiveFileExporter),
                 _=> throw new UnknownProcessTypeException(),
             };

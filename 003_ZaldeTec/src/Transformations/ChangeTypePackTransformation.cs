@@ -4,8 +4,6 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Formulas;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
-using ZaldeTec.Transformations.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;

@@ -1,6 +1,5 @@
 using ZaldeTec.DataHandlers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;

@@ -1,5 +1,4 @@
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 
 namespace ZaldeTec.Transformations;
 

@@ -1,6 +1,5 @@
 using ZaldeTec.Exceptions.Concrete.Etl;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 
 namespace ZaldeTec.Transformations;
 

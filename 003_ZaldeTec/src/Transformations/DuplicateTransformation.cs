@@ -1,5 +1,4 @@
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;

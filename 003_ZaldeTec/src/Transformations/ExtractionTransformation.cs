@@ -2,7 +2,6 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;

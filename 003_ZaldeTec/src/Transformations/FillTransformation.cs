@@ -1,7 +1,6 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 
 namespace ZaldeTec.Transformations;
 

@@ -51,7 +51,7 @@ namespace ZaldeTec.Transformations
                 // Any other engine throws NotSupportedException.
                 string jsonPropExpression = databaseHandler.Type switch
                 {
-                    DataSourceType.Postgres => Postgres(geoJsonField, jsonPropNewName, jsonProp),
+                    DataSourceType.PostgreSQL => Postgres(geoJsonField, jsonPropNewName, jsonProp),
                     DataSourceType.Clickhouse => ClickHouse(geoJsonField, jsonPropNewName, jsonProp),
                     _ => throw new NotSupportedException("'GeoJson' transformation available only in PostgreSQL and Clickhouse context")
                 };

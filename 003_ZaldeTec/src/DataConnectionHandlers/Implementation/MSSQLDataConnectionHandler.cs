@@ -10,7 +10,6 @@ using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Helpers;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
@@ -58,7 +57,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                 "TrustServerCertificate",
             };
 
-        public override DataSourceType Type => DataSourceType.MSSQLServer;
+        public override DataSourceType Type => DataSourceType.MSSQL;
 
         public override List<ParameterWithLocalization> GetDataSourceParameters()
             => new List<ParameterWithLocalization>

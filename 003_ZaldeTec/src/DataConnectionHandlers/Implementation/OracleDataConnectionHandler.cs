@@ -1,4 +1,3 @@
-using ExpressionBuilder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -24,7 +23,6 @@ using System.Transactions;
 using System.Threading;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using QueryBuilders;
 using System.Collections.ObjectModel;
 
 namespace ZaldeTec.DataConnectionHandlers.Implementation

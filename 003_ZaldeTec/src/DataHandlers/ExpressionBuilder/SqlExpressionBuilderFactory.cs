@@ -26,11 +26,11 @@ public static class SqlExpressionBuilderFactory
         // the base builder.
         return dataSourceType switch
         {
-            DataSourceType.Clickhouse or DataSourceType.OdbcClickhouse => new ClickHouseExpressionBuilder(),
-            DataSourceType.MssqlDatabase or DataSourceType.OdbcMssql => new MsSqlExpressionBuilder(),
-            DataSourceType.PostgreSqlDatabase or DataSourceType.OdbcPostgresql => new PostgresExpressionBuilder(),
-            DataSourceType.Apache or DataSourceType.OdbcApache => new ApacheExpressionBuilder(),
-            DataSourceType.OracleDatabase or DataSourceType.OdbcOracle => new OracleExpressionBuilder(),
+            DataSourceType.Clickhouse or DataSourceType.OdbcClickHouse => new ClickHouseExpressionBuilder(),
+            DataSourceType.MSSQL or DataSourceType.OdbcMsSqlServer => new MsSqlExpressionBuilder(),
+            DataSourceType.PostgreSQL or DataSourceType.OdbcPostgres => new PostgresExpressionBuilder(),
+            DataSourceType.ApacheHive or DataSourceType.OdbcHive => new ApacheExpressionBuilder(),
+            DataSourceType.Oracle or DataSourceType.OdbcOracle => new OracleExpressionBuilder(),
             _ => new SqlExpressionBuilder(),
         };
     }

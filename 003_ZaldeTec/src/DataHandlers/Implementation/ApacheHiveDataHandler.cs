@@ -20,7 +20,6 @@ using ZaldeTec.SerializationTypes;
 using System.Data.Odbc;
 using Microsoft.AspNetCore.Http;
 using ZaldeTec.Exceptions.Concrete.OdbcExceptions;
-using ZaldeTec.QueryBuilders.QueryExpressions;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 
@@ -41,7 +40,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
     /// <summary>
     /// Type of data source handled by the handler.
     /// </summary>
-    public override DataSourceType Type => DataSourceType.Hive;
+    public override DataSourceType Type => DataSourceType.ApacheHive;
 
     /// <summary>
     /// Maximum number of columns in Apache Hive table.
@@ -1236,7 +1235,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
         private ApacheHiveDataHandler DbHandler { get; } = new();
         
         /// <inheritdoc />
-        public override DataSourceType Type => DataSourceType.HiveOdbc;
+        public override DataSourceType Type => DataSourceType.OdbcHive;
 
         /// <inheritdoc />
         public override string DbmsName => GetOdbcDbmsName(DbHandler.DbmsName);

@@ -5,7 +5,6 @@ using NLog;
 using Newtonsoft.Json;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Clickhouse;
-using ZaldeTec.Clickhouse.Extensions;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
@@ -13,16 +12,12 @@ using ZaldeTec.Core.Exceptions;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DTOs.ExternalServicesDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
-using ZaldeTec.Formulas.Implementation;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.QBL;
 using ZaldeTec.Infrastructure.Abstractions.ExternalServices.Config;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.ExternalServices;
-using ZaldeTec.ExternalServices.Org;
-using ZaldeTec.ExternalServices.HTTP;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.QueryConstructors.Implementation;
 using ZaldeTec.Services.Etl;
@@ -35,8 +30,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.Infrastructure.Extensions.Clickhouse;
 using ZaldeTec.ExternalUserImport.Exceptions;
-using ZALDETEC.ExternalServices;
-using ZaldeTec.ExternalServices.HttpHandlers.Org;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

@@ -10,7 +10,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.DataHandlers.ModelsData;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete.Field;
 using ZaldeTec.QueryBuilders;
@@ -19,7 +18,6 @@ using ZaldeTec.SerializationTypes.Enums;
 using System.Data.Common;
 using System.Text.Json;
 using ZaldeTec.Clickhouse;
-using ZaldeTec.DataHandlers.Common.Api;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.Files;
 using ZaldeTec.Services.Etl;
@@ -301,7 +299,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         {
             // Folder sources return early: they write no start log, and the SaveChangesAsync at
             // the end is not reached.
-            if (dataSource.DataSourceType == DataSourceType.folder)
+            if (dataSource.DataSourceType == DataSourceType.Folder)
             {
                 await LoadFolderDataIntoTempTableAsync(etlTable, cToken);
                 return;
@@ -348,7 +346,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
                         var hasHashedParameter = isHashedTitlesParameter is not null;
 
-                        if (dataSource.DataSourceType == DataSourceType.csv && !containsHashHeadersTransformation && !hasHashedParameter)
+                        if (dataSource.DataSourceType == DataSourceType.CSV && !containsHashHeadersTransformation && !hasHashedParameter)
                         {
                             await HashAndAddColumnNamesToFirstRowAsync(etlTable, cToken);
                             DataSetHelper.TryAddHashedTitlesParameter(dataSet.Parameters);

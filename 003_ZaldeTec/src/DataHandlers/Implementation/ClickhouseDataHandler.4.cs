@@ -6,14 +6,12 @@ using ZaldeTec.DataHandlers.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using SqlKata;
 using System.Data.Common;
 using ZaldeTec.Core.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.DataHandlers.ExpressionBuilder.Type.Abstract;
 using ZaldeTec.Constants;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.DataHandlers.Implementation;
@@ -22,7 +20,6 @@ using QSectionAccessTable = ZaldeTec.Database.Entities.SectionAccess.SectionAcce
 using TSqlTable = ZaldeTec.Database.Entities.SectionAccess.SectionAccessTable;
 using DataSet = ZaldeTec.Database.Entities.DataSet;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.QueryBuilders.Helpers;
 using ZaldeTec.DTOs.ExternalServicesDTOs;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Infrastructure.Extensions;
@@ -92,7 +89,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
                 // Для QVD создаём хэшированные имена колонок
                 var isQvd = null != fileTypeParameter &&
-                            Enum.Parse<DataSourceType>(fileTypeParameter.Value) == DataSourceType.Qvd;
+                            Enum.Parse<DataSourceType>(fileTypeParameter.Value) == DataSourceType.QVD;
 
                 var hasHeaderTransformation = await DatabaseContext.DataSetTransformations.AnyAsync(
                     trans => trans.EtlTableId == etlTable.Id && trans.TransformType == DataSetTransformationType.header.ToString(),

@@ -9,7 +9,6 @@ using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.DataHandlers.ExpressionBuilder.QueryParts;
 using ZaldeTec.DataHandlers.QueryParameters;
 using ZaldeTec.DataHandlers.QueryParameters.Mappers.Implementation;
 using ZaldeTec.ETL.Helpers;

@@ -8,7 +8,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.DataHandlers.Types;
-using ZaldeTec.DataHandlers.Helpers.ClickHouse;
 using ZaldeTec.DataHandlers.Types.Helpers.ClickHouse;
 using ZaldeTec.Logging;
 using ZaldeTec.DataHandlers.ExpressionBuilder;

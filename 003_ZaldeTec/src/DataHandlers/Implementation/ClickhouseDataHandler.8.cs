@@ -7,9 +7,7 @@ using ZaldeTec.Clickhouse;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.DataHandlers.Helpers.Debug;
 using ZaldeTec.DataHandlers.Implementation.ODBC;
-using ZaldeTec.DataHandlers.Interfaces;
 using ZaldeTec.DataHandlers.POCO.ShadowTable;
 using ZaldeTec.DataHandlers.Types.Helpers.ClickHouse;
 using ZaldeTec.Database.Entities;
@@ -536,7 +534,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     public sealed class OdbcHandler : OdbcDataHandler
     {
         #region Fields&Properties
-        public override DataSourceType Type => DataSourceType.Clickhouse_Driver;
+        public override DataSourceType Type => DataSourceType.OdbcClickHouse;
 
         public override string DbmsName => GetOdbcDbmsName(DbHandler.DbmsName);
 

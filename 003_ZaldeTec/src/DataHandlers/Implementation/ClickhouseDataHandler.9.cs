@@ -3,24 +3,16 @@ using ClickHouse.Client.Copy;
 using ClickHouse.Client.Types;
 using FluentValidation.Results;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.AppSettingsExtension;
-using ZaldeTec.AppSettingsExtension.Data;
 using ZaldeTec.Constants;
 using ZaldeTec.Constants.Query;
 using ZaldeTec.Constants.SourceType;
 using ZaldeTec.Constants.SqlTypes;
 using ZaldeTec.Core.Interfaces.ExpressionBuilders;
-using ZaldeTec.DataHandler.ExpressionBuilders;
-using ZaldeTec.DataHandlers.Exceptions;
 using ZaldeTec.Database;
 using ZaldeTec.Database.DataModels.ETL;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.DataHandlers.Constants;
-using ZaldeTec.DataHandlers.Model;
-using ZaldeTec.DataHandlers.QueryBuilders;
 using ZaldeTec.Exceptions.Concrete.Field;
-using ZaldeTec.LocalizationExtension;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services.Etl;
@@ -28,7 +20,6 @@ using ZaldeTec.Services.Etl.Dtos;
 using ZaldeTec.ViewModels.DataSet;
 using System.Data.Common;
 using CT = ZaldeTec.DataHandler.Constants.CustomQueryTokens;
-using ZaldeTec.DataHandlers.ExpressionBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

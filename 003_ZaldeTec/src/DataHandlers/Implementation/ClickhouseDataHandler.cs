@@ -22,7 +22,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Optimizers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.QueryBuilders.Interfaces;
-using ZaldeTec.ResourcesLibrary;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services;
 using ZaldeTec.ViewModels.Application.AppExportModels;
@@ -300,7 +299,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 throw;
             }
         }
-        else if (dataSource.DataSourceType == DataSourceType.FolderStorage)
+        else if (dataSource.DataSourceType == DataSourceType.Folder)
         {
             await DeleteDataWarehouseFolderDataSourceStorageAsync(connection, dataSource, cToken);
         }

@@ -29,7 +29,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
 
   public override string[] FileExtensions => ["csv"];
 
-  public override DataSourceType Type => DataSourceType.Csv;
+  public override DataSourceType Type => DataSourceType.CSV;
 
   public override List<ParameterWithLocalization> GetDataSourceParameters()
     => new List<ParameterWithLocalization>()

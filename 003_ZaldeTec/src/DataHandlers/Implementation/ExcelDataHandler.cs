@@ -6,12 +6,10 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.DataHandlers.Interfaces;
 using ZaldeTec.Exceptions.Concrete.Files;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.Files;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Common;
 using ZaldeTec.SerializationTypes;
 
 using ExcelDataReader;

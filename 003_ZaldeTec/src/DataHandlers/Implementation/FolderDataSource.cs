@@ -5,7 +5,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 {
     public sealed class FolderDataSource : AbstractFileHandler
     {
-        public override Core.Enums.DataSourceType Type => Core.Enums.DataSourceType.Folders;
+        public override Core.Enums.DataSourceType Type => Core.Enums.DataSourceType.Folder;
 
         public override Core.Enums.DataSourceCategory DataSourceCategory => Core.Enums.DataSourceCategory.DataWarehouse;
 

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DataHandlers.POCO;
-using ZaldeTec.DataHandlers.POCO.Extensions;
 using ZaldeTec.DataHandlers.POCO.ShadowTable;
 using ZaldeTec.DataHandlers.QueryModifiers.Implementation;
 using ZaldeTec.DataHandlers.QueryParameters;
@@ -119,7 +118,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
     /// <summary>
     /// Gets type of a db handler.
     /// </summary>
-    public override DataSourceType Type => DataSourceType.MsSqlConnection;
+    public override DataSourceType Type => DataSourceType.MSSQL;
 
     #region IDatabaseConnection Interface
 
@@ -1203,7 +1202,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         /// <summary>
         /// Gets type of a db handler.
         /// </summary>
-        public override DataSourceType Type => DataSourceType.MsSqlOdbcConnection;
+        public override DataSourceType Type => DataSourceType.OdbcMsSqlServer;
 
         public override string DbmsName => GetOdbcDbmsName(DbHandler.DbmsName);
 

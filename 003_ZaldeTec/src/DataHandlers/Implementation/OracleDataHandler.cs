@@ -34,7 +34,7 @@ namespace ZaldeTec.DataHandlers.Implementation
         /// </summary>
         public class OdbcHandler : OdbcDataHandler, IOracleHandler
         {
-            public override DataSourceType Type => DataSourceType.ODBCForOracle;
+            public override DataSourceType Type => DataSourceType.OdbcOracle;
 
             public override string DbmsName => GetOdbcDbmsName(DbHandler.DbmsName);
             public override int MaxNumberOfColumns => DbHandler.MaxNumberOfColumns;
@@ -76,7 +76,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 string connectionString = await GetConnectionStringFromDataSourceAsync(dataSource, cToken);
                 int oracleVersion = await DataHandlerHelper.GetOracleVersionAsync(this, connectionString, cToken);
                 // Same version rule as the native handler: 12 and later use the modern dialect.
-                return oracleVersion >= 12 ? DataSourceType.ODBCForOracle : DataSourceType.ODBCForOracle4_12;
+                return oracleVersion >= 12 ? DataSourceType.OdbcOracle : DataSourceType.OdbcOracleLegacy;
             }
         }
 
@@ -910,7 +910,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             int oracleVersion = await DataHandlerHelper.GetOracleVersionAsync(this, connectionString, cToken);
             // Versions 12 and later get the Oracle type. Earlier ones get Oracle4_12, since
             // OFFSET/FETCH and OUTER APPLY are 12c features.
-            return oracleVersion >= 12 ? DataSourceType.Oracle : DataSourceType.Oracle4_12;
+            return oracleVersion >= 12 ? DataSourceType.Oracle : DataSourceType.OracleLegacy;
         }
 
         /// <summary>

@@ -1,8 +1,6 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.Extensions.System.Collections;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Building;
 using System;
 using System.Buffers;
 using System.Data.Common;
@@ -23,7 +21,7 @@ namespace ZaldeTec.DataHandlers.Implementation
       protected override OracleLegacyDataHandler DbHandler { get => _handler; }
 
       /// <inheritdoc />
-      public override DataSourceType Type => DataSourceType.OracleLegacyOdbc;
+      public override DataSourceType Type => DataSourceType.OdbcOracleLegacy;
 
       /// <inheritdoc />
       public override bool AlwaysWrapQueriesWhenLimitPartIsAdded => DbHandler.AlwaysWrapQueriesWhenLimitPartIsAdded;

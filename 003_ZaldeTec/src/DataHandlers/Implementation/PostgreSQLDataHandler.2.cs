@@ -2,7 +2,6 @@ using Npgsql;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Formulas.Enums;
 using ZaldeTec.Formulas.Exceptions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes;

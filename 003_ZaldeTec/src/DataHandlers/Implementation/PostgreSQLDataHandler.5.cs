@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using Npgsql;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.DataHandlers.BaseHandlers;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DataHandlers.Implementation.ODBC;
 using ZaldeTec.Database.Entities;
@@ -22,7 +21,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             /// </summary>
             private PostgreSQLDataHandler DbHandler { get; } = new();
 
-            public override DataSourceType Type => DataSourceType.PostgreSQLOdbc;
+            public override DataSourceType Type => DataSourceType.OdbcPostgres;
 
             public override string DbmsName => GetOdbcDbmsName(DbHandler.DbmsName);
 

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
-using ZaldeTec.Backup.Interfaces;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.DataHandlers.Helpers;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Users;
@@ -24,13 +22,9 @@ using ZaldeTec.Services.Etl;
 using Npgsql.Internal;
 using ZaldeTec.Constants;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.DataHandlers.Implementation.RestAPIDataSourceHandler;
-using ZaldeTec.DataHandlers.Implementation.RestAPIDataSourceHandler.DockerData;
-using ZaldeTec.DataHandlers.Implementation.RestAPIDataSourceHandler.JiraData;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Schemas;
 using ZaldeTec.Exceptions.Concrete.Tables;
-using ZaldeTec.Formulas.Utilities;
 using ZaldeTec.Models.Objects;
 using ZaldeTec.Models.Objects.ImportOptions;
 using ZaldeTec.Models.ViewModels;
@@ -45,7 +39,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             {
                 var startTypeFrom = startFromCrone ? "cron" : "user";
                 
-                if (dataSource.DataSourceType == DataSourceType.Data_folder)
+                if (dataSource.DataSourceType == DataSourceType.Folder)
                 {
                     await LoadFolderDataIntoTempTableAsync(etlTable : etlTable, cToken : cToken);
                 }
@@ -85,7 +79,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         transferLogger?.AddLog(ActionTypeDataTransfer.ReloadingFromDB_StartUploadingInTempTable_TypeFile, $"Uploading to {DataWarehouseTypeName} temp table from file");
 
-                        if (dataSource.DataSourceType == DataSourceType.REST_API)
+                        if (dataSource.DataSourceType == DataSourceType.RestAPI)
                             queryData = await DataHandlersService.GetRestAPIDataSourceHandler(dataSource.DataSourceType)
                                 .ExtractDataBulk(dataSource, 0, etlPackageSizeConfig);
                         else

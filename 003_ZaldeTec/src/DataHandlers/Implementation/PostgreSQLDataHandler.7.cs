@@ -2,7 +2,6 @@ using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.DataHandlers.Interfaces;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete.Files;

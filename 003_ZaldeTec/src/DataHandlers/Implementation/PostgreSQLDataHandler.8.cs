@@ -3,8 +3,6 @@
 using System.Runtime.CompilerServices;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.DataHandlers.Data;
-using ZaldeTec.DataHandlers.Helpers;
 using ZaldeTec.ETL;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.SerializationTypes;

@@ -4,10 +4,7 @@ using System.Runtime.CompilerServices;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.DataHandlers.Data;
-using ZaldeTec.DataHandlers.Helpers;
 using ZaldeTec.ETL.Helpers;
-using ZaldeTec.QVD;
 using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.DataHandlers.Implementation;
@@ -22,7 +19,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
 
     public override string[] FileExtensions => ["qvd"];
 
-    public override DataSourceType Type { get; } = DataSourceType.Qvd;
+    public override DataSourceType Type { get; } = DataSourceType.QVD;
 
     public override Task<QueryResult> GetDataSourceQueryResult(Database.Entities.DataSource dataSource, bool isDirect,
         QueryBuilders.QueryBuilder query, int? maxRows,

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Web;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.DataHandlers.IDataHandlers;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers;
@@ -29,7 +28,7 @@ public sealed class RestApiDataHandler : AbstractDataHandler, IRestAPIDataSource
     private const string TABLENAME_PARAMETER_NAME = "TableName";
     private const string REQUEST_BODY_PARAMETR_NAME = "RequestBody";
 
-    public override DataSourceType Type => DataSourceType.RestApi;
+    public override DataSourceType Type => DataSourceType.RestAPI;
     public override DataSourceCategory DataSourceCategory => DataSourceCategory.API;
 
     public override List<ParameterWithLocalization> GetDataSourceParameters()

@@ -1,6 +1,5 @@
 using System.Data;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.DataHandlers.Interfaces;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Operations;

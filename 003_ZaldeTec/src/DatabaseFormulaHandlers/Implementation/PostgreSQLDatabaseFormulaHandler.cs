@@ -181,6 +181,6 @@ public class PostgreSQLDatabaseFormulaHandler : AbstractDatabaseFormulaHandler, 
 
     private string GetDataWarehouseConnectionString()
     {
-        return DatabaseSettings.GetDataWarehouseConnectionString(DataSourceType.PostgreSql);
+        return DatabaseSettings.GetDataWarehouseConnectionString(DataSourceType.PostgreSQL);
     }
 }

@@ -29,7 +29,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
         private readonly ClickHouseExpressionBuilder _expressionBuilder = new();
         public ClickhouseDatabaseQueryHandler(ICultureService cultureService, DataHandlerSettings settings) : base(cultureService, settings) { }
         
-        public override DataSourceType Type { get => DataSourceType.ClickHouse; }
+        public override DataSourceType Type { get => DataSourceType.Clickhouse; }
         public override string DbmsName => "ClickHouse";
         public override ClickHouseExpressionBuilder ExpressionBuilder { get => _expressionBuilder; }
 
@@ -106,7 +106,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 },
                 (FilterType.Contains, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
                 (FilterType.Contains, DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time) =>
-                    builder.ILike(builder.DateToStringFormated(field, dataPatternMapping[dataType](DataSourceType.ClickHouse)), firstValue),
+                    builder.ILike(builder.DateToStringFormated(field, dataPatternMapping[dataType](DataSourceType.Clickhouse)), firstValue),
                 (FilterType.StartsWith, DataSetFieldDataType.Int or DataSetFieldDataType.Guid) => builder.ILike(builder.ToString(field), firstValue),
                 (FilterType.StartsWith or FilterType.EndsWith, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
                 (FilterType.DoesNotContain or FilterType.DoesNotStartWith or FilterType.DoesNotEndWith, DataSetFieldDataType.String) => builder.NotILike(field, firstValue),

@@ -6,7 +6,6 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Formulas.FormulaModels;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Enums;
@@ -25,7 +24,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
     {
     }
 
-    public override DataSourceType Type => DataSourceType.SqlServer;
+    public override DataSourceType Type => DataSourceType.MSSQL;
     public override string DbmsName => "MS SQL Server";
 
     /// <summary>

@@ -11,7 +11,6 @@ using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Primitives.Entities;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements;
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 using ZaldeTec.Formulas.GardeBex.Helpers;
-using ZaldeTec.Formulas.Extensions;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.Services.Interfaces;
 

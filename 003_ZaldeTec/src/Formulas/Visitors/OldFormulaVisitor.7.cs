@@ -12,21 +12,12 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.EntityMetadatas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 
-using ZaldeTec.Formulas.Extensions;
-using ZaldeTec.Formulas.Visitors.ImageVisitors;
-using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Options;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.DateExpression;
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
-using ZaldeTec.Formulas.Extensions.Formulas;
-using ZaldeTec.Formulas.Visitors.RelationOptionSets;
 using ZaldeTec.Formulas.GardeBex.Helpers;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Primitives;
-using ZaldeTec.Formulas.Model;
-using ZaldeTec.Formulas.DateTimeManipulations;
 using ZaldeTec.Formulas.DateFormat.Generator;
-using ZaldeTec.Formulas.GardeBex.Common.Operator;
-using ZaldeTec.Formulas.GardeBex.Helpers.PublicExpressions;
 using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Formulas.Visitors

@@ -20,7 +20,6 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Formulas.Utils;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.QueryConstructors.Implementation;

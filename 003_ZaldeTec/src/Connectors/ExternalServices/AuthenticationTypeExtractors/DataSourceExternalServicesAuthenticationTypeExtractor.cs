@@ -75,7 +75,7 @@ public class DataSourceExternalServicesAuthenticationTypeExtractor : IExternalSe
     {
         // Only ClickHouse sources qualify. A "UseKerberos" value that is missing, unparseable or
         // false leaves Kerberos off, and bool.TryParse accepts "True" in any letter case.
-        var isContainsDataSourceUsingKerberos = dataSource.DataSourceType == DataSourceType.ClickHouse
+        var isContainsDataSourceUsingKerberos = dataSource.DataSourceType == DataSourceType.Clickhouse
                                                 && dataSource.Parameters.Any(
                                                     p => p.Name == "UseKerberos"
                                                          && bool.TryParse(p.Value, out var result)

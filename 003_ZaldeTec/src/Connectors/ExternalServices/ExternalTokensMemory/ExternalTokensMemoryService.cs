@@ -523,7 +523,7 @@ public sealed class ExternalTokensMemoryService : IExternalTokensMemoryService
     /// </summary>
     /// <returns>The task result contains the DWH source ID.</returns>
     private async Task<int> GetDwhSourceIdAsync() =>
-        (await _dbContext.DataSources.FirstOrDefaultAsync(p => p.Category == DataSourceType.Dwh)).Id;
+        (await _dbContext.DataSources.FirstOrDefaultAsync(p => p.Category == DataSourceCategory.DWH)).Id;
 
     private async Task<T> DeserializeRequestBodyAsync<T>()
     {

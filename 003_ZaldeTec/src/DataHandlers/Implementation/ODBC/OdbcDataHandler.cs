@@ -1304,41 +1304,41 @@ public class OdbcDataHandler : AbstractDatabaseHandler
         var driver = connectionBuilder.Driver.ToLower();
         if (driver.Contains("postgresql")) 
         {
-            return DataSourceType.POSTGRESQL;
+            return DataSourceType.OdbcPostgres;
         }
         else if (driver.Contains("sql server"))
         {
-            return DataSourceType.MICROSOFT_SQL_SERVER;
+            return DataSourceType.OdbcMsSqlServer;
         }
         else if (driver.Contains("clickhouse"))
         {
-            return DataSourceType.CLICKHOUSE;
+            return DataSourceType.OdbcClickHouse;
         }
         else if (driver.Contains("mysql") || driver.Contains("mariadb"))
         {
-            return DataSourceType.MySQL;
+            return DataSourceType.OdbcMySql;
         }
         else if (driver.Contains("hive"))
         {
-            return DataSourceType.HIVE;
+            return DataSourceType.OdbcHive;
         }
         else if (driver.Contains("trino"))
         {
-            return DataSourceType.TRINO;
+            return DataSourceType.OdbcTrino;
         }
         else if (driver.Contains("firebird"))
         {
-            return DataSourceType.FIREBIRD;
+            return DataSourceType.OdbcFirebird;
         }
         else if (driver.Contains("hana") || driver.Contains("hdbodbc") || driver.Contains("sap hana"))
         {
-            return DataSourceType.SAP_HANA;
+            return DataSourceType.OdbcSapHana;
         }
         else if (driver.Contains("oracle"))
         {
             // Oracle drivers are resolved by the Oracle handler, which receives the same data
             // source.
-            var oracleDataHandler = DataHandlersService.GetDataHandler(DataSourceType.ORACLE);
+            var oracleDataHandler = DataHandlersService.GetDataHandler(DataSourceType.OdbcOracle);
             return await oracleDataHandler.GetConcreteDataSourceTypeAsync(dataSource, cToken);
         }
 

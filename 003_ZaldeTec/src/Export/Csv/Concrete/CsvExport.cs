@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Localization;
 using OfficeOpenXml;
 using OfficeOpenXml.Table;
-using ZaldeTec.Export.Export;
 using ZaldeTec.Helpers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Localization;
 using OfficeOpenXml;
 using OfficeOpenXml.Table;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.DataHandlers.DashboardItem.DashboardGraphTypes.Base.Measures;
 using ZaldeTec.Helpers;
 using ZaldeTec.Models.Common;
 using ZaldeTec.Models.Enums;

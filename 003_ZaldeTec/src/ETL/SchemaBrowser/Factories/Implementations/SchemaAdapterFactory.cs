@@ -31,21 +31,19 @@ public sealed class SchemaAdapterFactory(ILogger<SchemaBrowserService> logger, I
 
         // The adapter is chosen by the handler's Type, not by a field of the data source.
         var dataHandler = _dataHandlersService.GetDataHandler(dataSource);
-        // A new adapter bound to this handler is built on every call, sharing the logger. Internal
-        // and External variants map to the same adapter, and Hana uses the Oracle adapter. MySQL,
-        // Firebird and ODBCTrino list no External variant, so such types fall through to
-        // NotSupportedException. ODBCTrino gets its own adapter rather than the generic ODBC one.
+        // A new adapter bound to this handler is built on every call, sharing the logger. SAP HANA
+        // uses the Oracle adapter. Trino gets its own adapter rather than the generic ODBC one.
         ISchemaAdapter schemaAdapter = dataHandler.Type switch
         {
-            DataSourceType.PostgreSQL or DataSourceType.ExternalPostgreSQL => new PostgresSchemaAdapter(_logger, dataHandler),
-            DataSourceType.SQLServer or DataSourceType.ExternalSQLServer => new SqlServerSchemaAdapter(_logger, dataHandler),
-            DataSourceType.Clickhouse or DataSourceType.ExternalClickhouse => new ClickhouseSchemaAdapter(_logger, dataHandler),
-            DataSourceType.Oracle or DataSourceType.ExternalOracle or  DataSourceType.Hana or DataSourceType.ExternalHana => new OracleSchemaAdapter(_logger, dataHandler),
-            DataSourceType.ApacheHive or DataSourceType.ExternalApacheHive => new ApacheHiveSchemaAdapter(_logger, dataHandler),
-            DataSourceType.MySQL => new MysqlSchemaAdapter(_logger, dataHandler),
-            DataSourceType.Firebird => new FirebirdSchemaAdapter(_logger, dataHandler),
-            DataSourceType.ODBC or DataSourceType.ExternalODBC => new OdbcSchemaAdapter(_logger, dataHandler),
-            DataSourceType.ODBCTrino => new OdbcTrinoSchemaAdapter(_logger, dataHandler),
+            DataSourceType.PostgreSQL => new PostgresSchemaAdapter(_logger, dataHandler),
+            DataSourceType.MSSQL => new SqlServerSchemaAdapter(_logger, dataHandler),
+            DataSourceType.Clickhouse => new ClickhouseSchemaAdapter(_logger, dataHandler),
+            DataSourceType.Oracle or DataSourceType.OdbcSapHana => new OracleSchemaAdapter(_logger, dataHandler),
+            DataSourceType.ApacheHive => new ApacheHiveSchemaAdapter(_logger, dataHandler),
+            DataSourceType.OdbcMySql => new MysqlSchemaAdapter(_logger, dataHandler),
+            DataSourceType.OdbcFirebird => new FirebirdSchemaAdapter(_logger, dataHandler),
+            DataSourceType.ODBC => new OdbcSchemaAdapter(_logger, dataHandler),
+            DataSourceType.OdbcTrino => new OdbcTrinoSchemaAdapter(_logger, dataHandler),
             _ => throw new NotSupportedException("Database schema adapter is not implemented for the specified data source type"),
         };
 

@@ -88,7 +88,7 @@ public sealed class SchemaBrowserService : ISchemaBrowserService, IDwhSchemaBrow
     {
         ArgumentNullException.ThrowIfNull(dataSource);
         
-        if (dataSource.DataSourceType is not (DataSourceType.Postgres or DataSourceType.Clickhouse))
+        if (dataSource.DataSourceType is not (DataSourceType.PostgreSQL or DataSourceType.Clickhouse))
             throw new InvalidOperationException("DWH table pagination is only available for PostgreSQL and Clickhouse");
         
         if (dataSource.Category is not (DataSourceCategory.Database or DataSourceCategory.Dwh))

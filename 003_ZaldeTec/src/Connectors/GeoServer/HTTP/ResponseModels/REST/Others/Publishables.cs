@@ -1,4 +1,3 @@
-using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.JsonConverters;
 using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Links;
 using System.Text.Json;
 using System.Text.Json.Serialization;
