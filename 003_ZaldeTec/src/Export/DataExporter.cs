@@ -68,9 +68,6 @@ public sealed class DataExporter
         {
             case ExportFormat.Xlsx:
             {
-                // EPPlus refuses to create a package until a license context is set, so this must
-                // precede the constructor.
-                ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
                 using var package = new ExcelPackage();
                 package.Workbook.Worksheets.Add("Table");
                 return package.GetAsByteArray();

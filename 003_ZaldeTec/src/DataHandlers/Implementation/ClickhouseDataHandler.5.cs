@@ -24,7 +24,6 @@ using System.Collections.Immutable;
 using System.Data.Common;
 using CancellableClickHouseCommandExtensions = ZaldeTec.Infrastructure.Extensions.CancellableClickHouseCommandExecuteExtensions;
 using DataSetQueryChecker = ZaldeTec.Infrastructure.Checkers.DataSetLoadChecker;
-using ExprType = ZaldeTec.DataHandlers.ExpressionBuilder.QueryParts.Expression;
 using Settings = ZaldeTec.Infrastructure.Settings;
 using TaskExtensions = ZaldeTec.Core.Infrastructure.Extensions.TaskExtensions;
 using ZaldeTec.Core;

@@ -30,7 +30,6 @@ namespace ZaldeTec.Export.Csv.Concrete
 
         public byte[] GetExportFileByteArray(BaseGraphResult data)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 var worksheet = package.Workbook.Worksheets.Add("Table");

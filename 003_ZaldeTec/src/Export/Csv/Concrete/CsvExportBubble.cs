@@ -35,7 +35,6 @@ public class CsvExportBubble : IExport
 
     public byte[] GetExportFileByteArray(BaseGraphResult data)
     {
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
         using (var excelPackage = new ExcelPackage())
         {

@@ -34,7 +34,6 @@ public class CsvExportWaterfall : IExport
 
     public byte[] GetExportFileByteArray(BaseGraphResult data)
     {
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
         using (var excelPackage = new ExcelPackage())
         {

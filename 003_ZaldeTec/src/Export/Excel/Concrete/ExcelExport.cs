@@ -17,7 +17,6 @@ public class ExcelExport(ExportDataConfigViewModel? exportConfig,
 
     public byte[] GetExportFileByteArray(BaseGraphResult data)
     {
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using ExcelPackage package = new();
         ExcelWorksheet worksheet = package.Workbook.Worksheets.Add("Table");
 

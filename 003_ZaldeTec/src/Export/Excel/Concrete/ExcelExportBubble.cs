@@ -18,7 +18,6 @@ public class ExcelExportBubble(ExportDataConfigViewModel? exportConfig,
 
     public byte[] GetExportFileByteArray(BaseGraphResult data)
     {
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using ExcelPackage package = new();
         ExcelWorksheet worksheet = package.Workbook.Worksheets.Add("Table");
 

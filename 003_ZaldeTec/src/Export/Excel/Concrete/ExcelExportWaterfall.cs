@@ -25,7 +25,6 @@ public class ExcelExportWaterfall : IExport
 
     public byte[] GetExportFileByteArray(BaseGraphResult data)
     {
-        ExcelPackage.LicenseContext = LicenseContext.NonCommercial;
         using ExcelPackage package = new();
         ExcelWorksheet worksheet = package.Workbook.Worksheets.Add("Table");
 

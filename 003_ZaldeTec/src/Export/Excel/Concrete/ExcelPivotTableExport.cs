@@ -38,7 +38,6 @@ namespace ZaldeTec.Export.Excel.Concrete
 
         public byte[] GetExportFileByteArray(BaseGraphResult input)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 var table = package.Workbook.Worksheets.Add("Table");

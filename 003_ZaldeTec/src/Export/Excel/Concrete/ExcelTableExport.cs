@@ -31,7 +31,6 @@ namespace ZaldeTec.Export.Excel.Concrete
 
         public byte[] GetExportFileByteArray(BaseGraphResult data)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 var worksheet = package.Workbook.Worksheets.Add("Table");
