@@ -5,6 +5,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.ETL.Helpers;
+using ZaldeTec.QVD;
 using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.DataHandlers.Implementation;

@@ -11,7 +11,7 @@ public readonly record struct IncrementalContextWithField : IIncrementalCombineC
 {
     public IncrementalContextWithField() { }
 
-    public IncrementalTransferMode Mode => IncrementalTransferMode.IncrementalField;
+    public IncrementalTransferMode Mode => IncrementalTransferMode.ByField;
 
     public required int SourceDataSetId { get; init; }
 

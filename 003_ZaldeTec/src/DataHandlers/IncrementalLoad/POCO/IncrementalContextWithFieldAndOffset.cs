@@ -7,7 +7,7 @@ public readonly record struct IncrementalContextWithFieldAndOffset : IIncrementa
 {
     public IncrementalContextWithFieldAndOffset() { }
 
-    public IncrementalTransferMode Mode => IncrementalTransferMode.OffsetWithIncrementalField;
+    public IncrementalTransferMode Mode => IncrementalTransferMode.ByFieldAndOffset;
 
     public required int SourceDataSetId { get; init; }
 

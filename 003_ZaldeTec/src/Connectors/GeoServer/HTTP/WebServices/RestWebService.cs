@@ -1,5 +1,6 @@
 namespace ZaldeTec.Connectors.GeoServer.HTTP.WebServices;
 
+using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Groups;
 using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Layers;
 using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Links;
 using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Resources;
