@@ -1,9 +1,8 @@
 namespace ZaldeTec.Core.Interfaces.FileWatchers;
 
 /// <summary>
-/// Watches the file that says whether this instance belongs to the cluster, and starts or stops
-/// the instance's background servers when it changes. The watching starts when the instance is
-/// created and ends when it is disposed.
+/// Watches the node's cluster status file and starts or stops its background servers when the
+/// file changes. Resolving it starts the watching; disposing it stops.
 /// </summary>
 public interface IFileClusterConfigsWatcher : IDisposable
 {

@@ -2,7 +2,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.Models;
 
 namespace ZaldeTec.Transformations;
 

@@ -4,23 +4,21 @@ using ZaldeTec.DataWarehouseConnectionHandlers;
 namespace ZaldeTec.DataConnectionHandlers.Interfaces;
 
 /// <summary>
-/// Creates connection handlers for data sources and for the data warehouse.
+/// Builds connection handlers; every call builds a new handler on the current request's services.
 /// </summary>
 public interface IDataConnectionHandlerFactory
 {
-    /// <summary>
-    /// A handler for the warehouse whose type is read from the read/write warehouse definition on
-    /// every call.
-    /// </summary>
-    Task<IDataWarehouseConnectionHandler> CreateDataWarehouseConnectionHandlerAsync();
+    IDataConnectionHandler CreateDataConnectionHandler(DataSourceType dataSourceType);
 
-    /// <summary>
-    /// A database connection handler for a data source of the given type.
-    /// </summary>
     IDatabaseConnectionHandler CreateDatabaseConnectionHandler(DataSourceType dataSourceType);
 
     /// <summary>
-    /// A data connection handler for a data source of the given type.
+    /// Only PostgreSQL and ClickHouse can be the warehouse; other types throw.
     /// </summary>
-    IDataConnectionHandler CreateDataConnectionHandler(DataSourceType dataSourceType);
+    IDataWarehouseConnectionHandler CreateDataWarehouseConnectionHandler(DataSourceType dataSourceType);
+
+    /// <summary>
+    /// The handler of the configured read-and-write warehouse.
+    /// </summary>
+    Task<IDataWarehouseConnectionHandler> CreateDataWarehouseConnectionHandlerAsync();
 }

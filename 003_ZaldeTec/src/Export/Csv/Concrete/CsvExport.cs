@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Localization;
 using OfficeOpenXml;
 using OfficeOpenXml.Table;
-using ZaldeTec.Export.Export;
 using ZaldeTec.Helpers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
@@ -31,7 +30,6 @@ namespace ZaldeTec.Export.Csv.Concrete
 
         public byte[] GetExportFileByteArray(BaseGraphResult data)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 var worksheet = package.Workbook.Worksheets.Add("Table");
