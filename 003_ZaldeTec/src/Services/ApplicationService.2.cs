@@ -11,6 +11,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using System.Text.Json;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.Database.Models.DashboardItem;
 using AutoMapper;
 using ZaldeTec.Helpers;
 using System.Text.Json.Nodes;

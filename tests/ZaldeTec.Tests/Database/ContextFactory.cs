@@ -3,6 +3,7 @@ using ZaldeTec.Core.Caching;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Tests.Database;
 

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Database.Configurations;
 

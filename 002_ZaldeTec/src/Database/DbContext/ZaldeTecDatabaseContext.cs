@@ -37,6 +37,7 @@ using ZaldeTec.Database.Models;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Database.DbContext
 {

@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Database.Entities;
 

@@ -8,6 +8,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Database.Models.DashboardItem
 {

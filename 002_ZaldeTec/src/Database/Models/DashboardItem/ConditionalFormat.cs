@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-namespace ZaldeTec.Core.SerializationTypes.DashboardItem;
+namespace ZaldeTec.Database.Models.DashboardItem;
 
 /// <summary>
 /// Conditional formatting for one element, matched by Path; Formats starts empty rather than null.
