@@ -27,7 +27,7 @@ public sealed class EventAuditRecord
 
     public string? OperationObjectName { get; set; }
 
-    public StatusOperation OperationResult { get; set; }
+    public string? OperationResult { get; set; }
 
     public string? Message { get; set; }
 }

@@ -384,5 +384,10 @@ public enum SecurityLoggableAction
     /// User temporarily blocked
     /// </summary>
     [Description("User temporarily blocked")]
-    UserTemporarilyBlocked = 65
+    UserTemporarilyBlocked = 65,
+    /// <summary>
+    /// Archive BI model executed (its CEF message also carries the object name as duser)
+    /// </summary>
+    [Description("Archive BI model executed")]
+    ArchiveBIModelExecute = 66
 }
