@@ -3,6 +3,8 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using System.Linq.Expressions;
+using ZaldeTec.Core.Interfaces.Models;
+using ZaldeTec.Database.DbContext;
 
 /// <summary>
 /// Generic create, read, update, delete and list access for one entity type whose key is compared

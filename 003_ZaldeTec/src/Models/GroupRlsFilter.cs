@@ -5,6 +5,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using AutoMapper;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Models.Interfaces;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Models;
 

@@ -6,6 +6,7 @@ using QLicenseCore.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ZaldeTec.Database.DbContext;
 
 public static class IGroupedModelExtension
 {

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.AspNetCore.Identity;
+using ZaldeTec.Database.Entities.Licenses;
 
 namespace ZaldeTec.Models;
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using ZaldeTec.Helpers;
 using ZaldeTec.SerializationTypes.DashboardItem;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes;
 

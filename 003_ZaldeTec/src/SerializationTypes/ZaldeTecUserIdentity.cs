@@ -1,5 +1,7 @@
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.IdentityModel;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.SerializationTypes;
 

@@ -8,6 +8,7 @@ using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.Core.Interfaces.Common;
 
 namespace ZaldeTec.DTOs.QueryComposersDTOs;
 

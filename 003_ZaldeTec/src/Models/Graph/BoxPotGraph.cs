@@ -1,4 +1,6 @@
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Models.Graph;
 
 namespace ZaldeTec.Models.Graph;
 

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Entities;
 namespace ZaldeTec.Models.Interfaces;
 
 /// <summary>

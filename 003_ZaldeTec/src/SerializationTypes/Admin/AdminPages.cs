@@ -1,4 +1,5 @@
 using ZaldeTec.Database.Models.Admin;
+using ZaldeTec.Database.Entities.Admin;
 namespace ZaldeTec.SerializationTypes.Admin;
 
 public sealed class AdminPages

@@ -1,5 +1,6 @@
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.SerializationTypes.Variables;
 

@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.Application;
 

@@ -10,6 +10,7 @@ using ZaldeTec.Core.JsonConverters;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.DataConfigsAdditional.Filters;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 
 namespace ZaldeTec.ViewModels.Application;
 

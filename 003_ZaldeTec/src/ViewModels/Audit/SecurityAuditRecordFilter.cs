@@ -5,6 +5,7 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.Audit;
 

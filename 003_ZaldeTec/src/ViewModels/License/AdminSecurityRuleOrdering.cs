@@ -1,6 +1,7 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models.Admin;
+using ZaldeTec.Database.Entities.Admin;
 namespace ZaldeTec.ViewModels.License;
 
 public record AdminSecurityRuleOrdering : IQueryOrdering<AdminSecurityRule>

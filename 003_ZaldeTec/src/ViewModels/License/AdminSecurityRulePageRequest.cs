@@ -3,6 +3,7 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models.Admin;
 using ZaldeTec.Models.LicenseModels;
+using ZaldeTec.Database.Entities.Admin;
 namespace ZaldeTec.ViewModels.License;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using ZaldeTec.Models;
 using ZaldeTec.ViewModels.Paginator;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.License;
 

@@ -1,6 +1,7 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.License;
 

@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.License
 {

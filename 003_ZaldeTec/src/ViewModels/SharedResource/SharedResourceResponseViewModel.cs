@@ -1,4 +1,5 @@
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.ViewModels.SharedResource;
 

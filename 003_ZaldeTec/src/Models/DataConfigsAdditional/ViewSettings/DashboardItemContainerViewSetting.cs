@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
 
 namespace ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 

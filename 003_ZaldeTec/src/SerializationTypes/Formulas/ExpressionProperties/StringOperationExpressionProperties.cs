@@ -1,4 +1,5 @@
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
+using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
 
 namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 

@@ -1,5 +1,7 @@
 using ZaldeTec.DataHandlers.Enums;
 using ZaldeTec.Models.ETL.LoadScheduler;
+using ZaldeTec.Database.Entities.ETL.LoadScheduler;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Models.ETL.Factories.Abstract;
 

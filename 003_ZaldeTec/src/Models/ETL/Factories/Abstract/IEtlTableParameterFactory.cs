@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Entities.ETL;
 namespace ZaldeTec.Models.ETL.Factories.Abstract;
 
 /// <summary>

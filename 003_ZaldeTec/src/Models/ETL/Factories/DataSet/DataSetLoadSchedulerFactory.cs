@@ -1,6 +1,8 @@
 using ZaldeTec.DataHandlers.Enums;
 using ZaldeTec.Models.ETL.Factories.Abstract;
 using ZaldeTec.Models.ETL.LoadScheduler;
+using ZaldeTec.Database.Entities.ETL.LoadScheduler;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Models.ETL.Factories.DataSet;
 

@@ -1,4 +1,6 @@
 using ZaldeTec.Models.ETL.Factories.Abstract;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
 
 namespace ZaldeTec.Models.ETL.Factories.DataSet;
 

@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Convertor;
 
 namespace ZaldeTec.ViewModels.Dashboard.External.Admin.PostDashboardItem.CommonModels;
 
