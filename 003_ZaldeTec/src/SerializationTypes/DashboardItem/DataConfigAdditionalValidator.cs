@@ -1,6 +1,5 @@
 using FluentValidation;
 using ZaldeTec.SerializationTypes.DashboardItem.Geo;
-using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.DashboardItem;
 public sealed class DataConfigAdditionalValidator : AbstractValidator<DataConfigAdditional>
