@@ -1,4 +1,4 @@
-using ZaldeTec.Models.Enums.GeoServer;
+using ZaldeTec.SerializationTypes.Enums.GeoServer;
 using System.Text.Json.Serialization;
 
 namespace ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Links;
