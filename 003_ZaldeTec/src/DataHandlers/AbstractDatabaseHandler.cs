@@ -745,10 +745,10 @@ namespace ZaldeTec.DataHandlers
             {
                 // Text uses Contains when LIKE applies and Eq otherwise. Numbers and booleans are
                 // matched by prefix instead.
-                var filterType = FilterBuilder.UseLikeOperator(field.DataType) ? FilterType.Contains : FilterType.Eq;
+                var filterType = FilterBuilder.UseLikeOperator(field.DataType) ? FilterType.like : FilterType.Eq;
                 if (field.DataType is DataSetFieldDataType.numericType or DataSetFieldDataType.booleanType)
                 {
-                    filterType = FilterType.StartsWith;
+                    filterType = FilterType.starts;
                 }
 
                 mainQuery.WherePart = GetFilterExpression(0, filterType, new List<string>

@@ -336,7 +336,7 @@ public abstract partial class AbstractDatabaseHandler
                         //without this exception for NotNull and IsNull filters they stops working
                         if (exFilter.Properties.Id == item.Properties.Id
                             && item.Properties.NotNullSwitch != true
-                            && exFilter.Properties.FilterType != FilterType.IsNull)
+                            && exFilter.Properties.FilterType != FilterType.isnull)
                         {
                             item.Properties.IsDeleted = true;
                         }

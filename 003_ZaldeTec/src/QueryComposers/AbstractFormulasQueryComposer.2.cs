@@ -116,7 +116,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     exp = DatabaseQueryHandler
                         .GetFilterExpression(
                             index: 0,
-                            filterType: FilterType.In,
+                            filterType: FilterType.@in,
                             filterValues: ["0"],
                             fieldName: item.Properties.Title,
                             fieldType: item.Properties.DataType.Value,

@@ -31,9 +31,9 @@ public static class FilterTypeExtension
         { "_", "\\_" },
     };
 
-    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.FullMatch or FilterType.FullMatchNot or FilterType.StartFrom or FilterType.StartFromNot or FilterType.EndAt or FilterType.EndAtNot;
+    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.FullMatch or FilterType.FullMatchNot or FilterType.starts or FilterType.notstarts or FilterType.EndAt or FilterType.EndAtNot;
 
-    public static bool IsCompareFilter(this FilterType filter) => filter is FilterType.Greater or FilterType.GreaterOrEqual or FilterType.Less or FilterType.LessOrEqual or FilterType.Between;
+    public static bool IsCompareFilter(this FilterType filter) => filter is FilterType.gt or FilterType.gteq or FilterType.lt or FilterType.lteq or FilterType.between;
 
     private static string ReplaceSpecialSymbolsForPatternFilter(string filterPattern) => _specialSymbols.Aggregate(filterPattern, (s, kvp) => s.Replace(kvp.Key, kvp.Value));
 
@@ -47,7 +47,7 @@ public static class FilterTypeExtension
         return filterType switch
         {
             FilterType.FullMatch or FilterType.FullMatchNot => "%" + value + "%",
-            FilterType.StartFrom or FilterType.StartFromNot => value + "%",
+            FilterType.starts or FilterType.notstarts => value + "%",
             FilterType.EndAt or FilterType.EndAtNot => "%" + value,
         };
     }
@@ -90,21 +90,21 @@ public static class FilterTypeExtension
         {
             FilterType.FullMatch => FilterArguments.One,
             FilterType.FullMatchNot => FilterArguments.One,
-            FilterType.StartFrom => FilterArguments.One,
-            FilterType.StartFromNot => FilterArguments.One,
+            FilterType.starts => FilterArguments.One,
+            FilterType.notstarts => FilterArguments.One,
             FilterType.EndAt => FilterArguments.One,
             FilterType.EndAtNot => FilterArguments.One,
             FilterType.Item => FilterArguments.Many,
             FilterType.ItemNot => FilterArguments.Many,
-            FilterType.IsNull => FilterArguments.Zero,
-            FilterType.IsNotNull => FilterArguments.Zero,
-            FilterType.Equal => FilterArguments.One,
-            FilterType.NotEqual => FilterArguments.One,
-            FilterType.Greater => FilterArguments.One,
-            FilterType.Less => FilterArguments.One,
-            FilterType.GreaterOrEqual => FilterArguments.One,
-            FilterType.LessOrEqual => FilterArguments.One,
-            FilterType.Between => FilterArguments.Two,
+            FilterType.isnull => FilterArguments.Zero,
+            FilterType.@notnull => FilterArguments.Zero,
+            FilterType.eq => FilterArguments.One,
+            FilterType.neq => FilterArguments.One,
+            FilterType.gt => FilterArguments.One,
+            FilterType.lt => FilterArguments.One,
+            FilterType.gteq => FilterArguments.One,
+            FilterType.lteq => FilterArguments.One,
+            FilterType.between => FilterArguments.Two,
             FilterType.True => FilterArguments.Zero,
             FilterType.False => FilterArguments.Zero,
             FilterType.Feasible => FilterArguments.Zero,

@@ -533,23 +533,23 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
             {
                 FilterType.InRange => ms.Between(field, firstValue, secondValue),
                 FilterType.Lower => ms.LessThen(field, firstValue),
-                FilterType.Greater => ms.GreaterThen(field, firstValue),
+                FilterType.gt => ms.GreaterThen(field, firstValue),
                 FilterType.LowerOrEqual => ms.LessEqualThen(field, firstValue),
-                FilterType.GreaterOrEqual => ms.GreaterEqualThen(field, firstValue),
+                FilterType.gteq => ms.GreaterEqualThen(field, firstValue),
             },
-            (FilterType.Contains, _) or
-            (FilterType.StartsWith, _) or
-            (FilterType.EndsWith, _) when dataType == DataSetFieldDataType.String => ms.Like(
+            (FilterType.like, _) or
+            (FilterType.starts, _) or
+            (FilterType.ends, _) when dataType == DataSetFieldDataType.String => ms.Like(
                 ms.Lowercase(field),
                 firstValue),
-            (FilterType.NotContains, _) or
-            (FilterType.NotStartsWith, _) or
-            (FilterType.NotEndsWith, _) when dataType == DataSetFieldDataType.String => ms.NotLike(
+            (FilterType.notlike, _) or
+            (FilterType.notstarts, _) or
+            (FilterType.notends, _) when dataType == DataSetFieldDataType.String => ms.NotLike(
                 ms.Lowercase(field),
                 firstValue),
             (FilterType.NonNull, _) => ms.And(ms.IsNotNull(field), ms.NotEqual(ms.ToString(field), ms.String(""))),
-            (FilterType.IsNull, _) => ms.Or(ms.IsNull(field), ms.Equal(ms.ToString(field), ms.String(""))),
-            (FilterType.NotNull, _) => ms.IsNotNull(field),
+            (FilterType.isnull, _) => ms.Or(ms.IsNull(field), ms.Equal(ms.ToString(field), ms.String(""))),
+            (FilterType.@notnull, _) => ms.IsNotNull(field),
             _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported"),
         };
 

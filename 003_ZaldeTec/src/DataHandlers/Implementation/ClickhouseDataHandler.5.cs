@@ -136,13 +136,13 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             _ when filterType.IsCompareFilter() && IsReduceCastDataType(dataType) => filterType switch
             {
-                FilterType.Between => builder.Between(columnExpression, firstValueExpression, secondValueExpression),
+                FilterType.between => builder.Between(columnExpression, firstValueExpression, secondValueExpression),
 
                 FilterType.Le => builder.LessThen(columnExpression, firstValueExpression),
 
                 FilterType.Ge => builder.GreaterThen(columnExpression, firstValueExpression),
 
-                FilterType.LessOrEqual => builder.LessEqualThen(columnExpression, firstValueExpression),
+                FilterType.lteq => builder.LessEqualThen(columnExpression, firstValueExpression),
 
                 FilterType.GreatOrEqual => builder.GreaterEqualThen(columnExpression, firstValueExpression)
             },
@@ -171,21 +171,21 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 builder.NotILike(columnExpression, firstValueExpression),
 
             // "ends with" condition for string types
-            FilterType.EndsWith when dataType is DataSetFieldDataType.String =>
+            FilterType.ends when dataType is DataSetFieldDataType.String =>
                 builder.ILike(columnExpression, firstValueExpression),
 
             // "does not end with" condition for string types
-            FilterType.NotEndsWith when dataType is DataSetFieldDataType.String =>
+            FilterType.notends when dataType is DataSetFieldDataType.String =>
                 builder.NotILike(columnExpression, firstValueExpression),
 
             // null check
-            FilterType.IsNull =>
+            FilterType.isnull =>
                 builder.Or(
                     builder.IsNull(columnExpression),
                     builder.Equal(builder.ToString(columnExpression), builder.String(""))),
 
             // not null check
-            FilterType.IsNotNull =>
+            FilterType.@notnull =>
                 builder.And(
                     builder.IsNotNull(columnExpression),
                     builder.NotEqual(builder.ToString(columnExpression), builder.String(""))),

@@ -368,12 +368,12 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         // types other than Boolean and String; everything else falls through to the second switch.
         if ((expr = filterType switch
             {
-                FilterType.Equal => msSql.Equal(fieldFilter, filter),
-                FilterType.NotEqual => msSql.NotEqual(fieldFilter, filter),
-                FilterType.In => !(values.Contains("") || values.Contains("null") || values.Contains(null))
+                FilterType.eq => msSql.Equal(fieldFilter, filter),
+                FilterType.neq => msSql.NotEqual(fieldFilter, filter),
+                FilterType.@in => !(values.Contains("") || values.Contains("null") || values.Contains(null))
                     ? msSql.In(fieldFilter, msSql.Tuple(valuesExpr))
                     : msSql.Or(msSql.In(fieldFilter, msSql.Tuple(valuesExpr)), msSql.IsNull(fieldFilter)),
-                FilterType.NotIn => !(values.Contains("")
+                FilterType.notin => !(values.Contains("")
                                       || values.Contains("null")
                                       || values.Contains(null))
                     ? msSql.NotIn(fieldFilter, msSql.Tuple(valuesExpr))
@@ -381,10 +381,10 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
                 _ when filterType.IsCompareFilter() && isShouldPatternFilter(dataType) => filterType switch
                 {
                     FilterType.InRange => msSql.Between(fieldFilter, filter, filter2),
-                    FilterType.LessThan => msSql.LessThen(fieldFilter, filter),
-                    FilterType.GreaterThan => msSql.GreaterThen(fieldFilter, filter),
-                    FilterType.LessOrEqual => msSql.LessEqualThen(fieldFilter, filter),
-                    FilterType.GreaterOrEqual => msSql.GreaterEqualThen(fieldFilter, filter)
+                    FilterType.lt => msSql.LessThen(fieldFilter, filter),
+                    FilterType.gt => msSql.GreaterThen(fieldFilter, filter),
+                    FilterType.lteq => msSql.LessEqualThen(fieldFilter, filter),
+                    FilterType.gteq => msSql.GreaterEqualThen(fieldFilter, filter)
                 },
                 _ => null
             }) is not null)
@@ -397,16 +397,16 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         // any other combination throws NotSupportedException.
         expr = (filterType, dataType) switch
         {
-            (FilterType.IsNull, _) => msSql.Or(msSql.IsNull(fieldFilter), msSql.Equal(msSql.ToString(fieldFilter), msSql.String(""))),
-            (FilterType.IsNotNull, _) => msSql.And(msSql.IsNotNull(fieldFilter), msSql.NotEqual(msSql.ToString(fieldFilter), msSql.String(""))),
+            (FilterType.isnull, _) => msSql.Or(msSql.IsNull(fieldFilter), msSql.Equal(msSql.ToString(fieldFilter), msSql.String(""))),
+            (FilterType.@notnull, _) => msSql.And(msSql.IsNotNull(fieldFilter), msSql.NotEqual(msSql.ToString(fieldFilter), msSql.String(""))),
             (FilterType.IncorrectValue, _) => msSql.IsNotNull(fieldFilter),
             (
-            FilterType.Contains or FilterType.StartWith or FilterType.EndWith, 
+            FilterType.like or FilterType.StartWith or FilterType.EndWith, 
             DataSetFieldDataType.String
             ) 
             => msSql.Like(msSql.Lower(fieldFilter), filter),
             (
-            FilterType.NotContains or FilterType.NotStartWith or FilterType.NotEndWith, 
+            FilterType.notlike or FilterType.NotStartWith or FilterType.NotEndWith, 
             DataSetFieldDataType.String 
             ) 
             => msSql.NotLike(msSql.Lower(fieldFilter), filter),

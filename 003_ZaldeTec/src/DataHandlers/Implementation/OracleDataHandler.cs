@@ -341,7 +341,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 
 
                 // Contains, Starts with, Ends with:
-                case FilterType.Contains or FilterType.StartsWith or FilterType.EndsWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.like or FilterType.starts or FilterType.ends when dataType == DataSetFieldDataType.Text:
                     expr = sb.ILike(field, left);
                     break;
 
@@ -361,7 +361,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     break;
 
                 // Not Null:
-                case FilterType.IsNotNull:
+                case FilterType.@notnull:
                     expr = sb.IsNotNull(field);
                     break;
 

@@ -315,15 +315,15 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             Expr expr = filterType switch
             {
-                FilterType.Equal => navigator.Equal(col, v1),
-                FilterType.NotEqual => navigator.NotEqual(col, v1),
+                FilterType.eq => navigator.Equal(col, v1),
+                FilterType.neq => navigator.NotEqual(col, v1),
 
-                FilterType.In =>
+                FilterType.@in =>
                     values.Contains("") || values.Contains("null") || values.Contains(null)
                         ? navigator.Or(navigator.In(col, navigator.Tuple(valuesExpr)), navigator.IsNull(col))
                         : navigator.In(col, navigator.Tuple(valuesExpr)),
 
-                FilterType.NotIn =>
+                FilterType.notin =>
                     values.Contains("") || values.Contains("null") || values.Contains(null)
                         ? navigator.And(navigator.NotIn(col, navigator.Tuple(valuesExpr)), navigator.IsNotNull(col))
                         : navigator.NotIn(col, navigator.Tuple(valuesExpr)),
@@ -331,14 +331,14 @@ namespace ZaldeTec.DataHandlers.Implementation
                 _ when FilterTypeExtension.IsCompareFilter(filterType) && isNonDateComparable(dataType) =>
                     filterType switch
                     {
-                        FilterType.Between => navigator.Between(col, v1, v2),
-                        FilterType.LessThan => navigator.LessThen(col, v1),
-                        FilterType.GreaterThan => navigator.GreaterThen(col, v1),
-                        FilterType.LessOrEqual => navigator.LessEqualThen(col, v1),
-                        FilterType.GreaterOrEqual => navigator.GreaterEqualThen(col, v1),
+                        FilterType.between => navigator.Between(col, v1, v2),
+                        FilterType.lt => navigator.LessThen(col, v1),
+                        FilterType.gt => navigator.GreaterThen(col, v1),
+                        FilterType.lteq => navigator.LessEqualThen(col, v1),
+                        FilterType.gteq => navigator.GreaterEqualThen(col, v1),
                     },
 
-                FilterType.Contains =>
+                FilterType.like =>
                     dataType switch
                     {
                         DataSetFieldDataType.String => navigator.ILike(col, v1),
@@ -349,7 +349,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
                     },
 
-                FilterType.StartsWith =>
+                FilterType.starts =>
                     dataType switch
                     {
                         DataSetFieldDataType.String => navigator.ILike(col, v1),
@@ -358,10 +358,10 @@ namespace ZaldeTec.DataHandlers.Implementation
                         _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
                     },
 
-                FilterType.EndsWith when dataType == DataSetFieldDataType.String =>
+                FilterType.ends when dataType == DataSetFieldDataType.String =>
                     navigator.ILike(col, v1),
 
-                FilterType.NotContains or FilterType.NotStartsWith or FilterType.NotEndsWith when dataType == DataSetFieldDataType.String =>
+                FilterType.notlike or FilterType.notstarts or FilterType.notends when dataType == DataSetFieldDataType.String =>
                     navigator.NotILike(col, v1),
 
                 FilterType.Empty =>
@@ -370,7 +370,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 FilterType.NotEmpty =>
                     navigator.And(navigator.IsNotNull(col), navigator.NotEqual(navigator.ToString(col), navigator.String(""))),
 
-                FilterType.NotNull =>
+                FilterType.@notnull =>
                     navigator.IsNotNull(col),
 
                 _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported"),

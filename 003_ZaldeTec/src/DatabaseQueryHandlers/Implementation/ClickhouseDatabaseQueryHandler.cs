@@ -87,9 +87,9 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             // types formats the field with the culture pattern before ILIKE. Empty and NotEmpty
             // treat NULL and '' alike.
             Expr result = (filterType, dataType) switch {
-                (FilterType.Equal, _) => builder.Equal(field, firstValue),
-                (FilterType.NotEqual, _) => builder.NotEqual(field, firstValue),
-                (FilterType.In, _) => 
+                (FilterType.eq, _) => builder.Equal(field, firstValue),
+                (FilterType.neq, _) => builder.NotEqual(field, firstValue),
+                (FilterType.@in, _) => 
                     values.Contains("") ? builder.Or(builder.In(field, builder.Tuple(expressions)), builder.Equal(builder.Coalesce(field, builder.String($"\"{columnAlias}\"__NULL")), builder.String($"\"{columnAlias}\"__NULL"))) :
                     (values.Contains("null") || values.Contains(null) ? builder.Or(builder.In(field, builder.Tuple(expressions)), builder.IsNull(field)) :
                     builder.In(field, builder.Tuple(expressions))),
@@ -98,21 +98,21 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     (values.Contains("null") || values.Contains(null) ? builder.And(builder.NotIn(field, builder.Tuple(expressions)), builder.IsNotNull(field)) :
                     builder.NotIn(field, builder.Tuple(expressions))),
                 _ when filterType.IsCompareFilter() && isNotStringAndNotSpatial(dataType) => filterType switch {
-                    FilterType.Between => builder.Between(field, firstValue, secondValue),
+                    FilterType.between => builder.Between(field, firstValue, secondValue),
                     FilterType.It => builder.LessThen(field, firstValue),
                     FilterType.GreaterThen => builder.GreaterThen(field, firstValue),
                     FilterType.ItOrEt => builder.LessEqualThen(field, firstValue),
                     FilterType.GreaterThenOrEt => builder.GreaterEqualThen(field, firstValue),
                 },
-                (FilterType.Contains, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
-                (FilterType.Contains, DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time) =>
+                (FilterType.like, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
+                (FilterType.like, DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time) =>
                     builder.ILike(builder.DateToStringFormated(field, dataPatternMapping[dataType](DataSourceType.Clickhouse)), firstValue),
-                (FilterType.StartsWith, DataSetFieldDataType.Int or DataSetFieldDataType.Guid) => builder.ILike(builder.ToString(field), firstValue),
-                (FilterType.StartsWith or FilterType.EndsWith, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
+                (FilterType.starts, DataSetFieldDataType.Int or DataSetFieldDataType.Guid) => builder.ILike(builder.ToString(field), firstValue),
+                (FilterType.starts or FilterType.ends, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
                 (FilterType.DoesNotContain or FilterType.DoesNotStartWith or FilterType.DoesNotEndWith, DataSetFieldDataType.String) => builder.NotILike(field, firstValue),
                 (FilterType.NotEmpty, _) => builder.And(builder.IsNotNull(field), builder.NotEqual(builder.ToString(field), builder.String(""))),
                 (FilterType.Empty, _) => builder.Or(builder.IsNull(field), builder.Equal(builder.ToString(field), builder.String(""))),
-                (FilterType.NotNull, _) => builder.IsNotNull(field),
+                (FilterType.@notnull, _) => builder.IsNotNull(field),
                 _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
             };
             // Parentheses let callers join conditions with AND/OR without precedence surprises.

@@ -448,11 +448,11 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
 
         Expr result = filterType switch
         {
-            FilterType.Equal =>
+            FilterType.eq =>
                 exprBuilder.Equal(columnExpression, item)!,
             FilterType.Not_Equal =>
                 exprBuilder.NotEqual(columnExpression, item)!,
-            FilterType.In =>
+            FilterType.@in =>
                 values.Contains("") || values.Contains("null") || values.Contains(null)! ?
                 exprBuilder.Or(exprBuilder.In(columnExpression, exprBuilder.Tuple(columnValues)),
                 exprBuilder.IsNull(columnExpression))!
@@ -465,7 +465,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
             _ when filterType.IsCompareFilter() && isValidTypeForLanguageFilter(dataType) =>
                 filterType switch
                 {
-                    FilterType.Between =>
+                    FilterType.between =>
                         exprBuilder.Between(columnExpression, item, item2),
 
                     FilterType.Less_Then =>

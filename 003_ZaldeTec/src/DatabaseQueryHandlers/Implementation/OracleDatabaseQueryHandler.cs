@@ -62,10 +62,10 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 case FilterType.Equals:
                     expr = e.Equal(field, param0);
                     break;
-                case FilterType.NotEquals:
+                case FilterType.neq:
                     expr = e.NotEqual(field, param0);
                     break;
-                case FilterType.In:
+                case FilterType.@in:
                     if (values.Contains("") || values.Contains("null") || values.Contains(null))
                     {
                         expr = e.Or(e.In(field, e.Tuple(vals)), e.IsNull(field));
@@ -75,7 +75,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                         expr = e.In(field, e.Tuple(vals));
                     }
                     break;
-                case FilterType.NotIn:
+                case FilterType.notin:
                     if (values.Contains("") || values.Contains("null") || values.Contains(null))
                     {
                         expr = e.And(e.NotIn(field, e.Tuple(vals)), e.IsNotNull(field));
@@ -89,16 +89,16 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     expr = filterType switch
                     {
                         FilterType.BetweenIncluding => e.Between(field, param0, param1),
-                        FilterType.LessThan => e.LessThen(field, param0),
-                        FilterType.GreaterThan => e.GreaterThen(field, param0),
+                        FilterType.lt => e.LessThen(field, param0),
+                        FilterType.gt => e.GreaterThen(field, param0),
                         FilterType.LessThanOrEquals => e.LessEqualThen(field, param0),
                         FilterType.GreaterThanOrEquals => e.GreaterEqualThen(field, param0)
                     };
                     break;
-                case FilterType.Contains or FilterType.StartsWith or FilterType.EndsWith when dataType == DataSetFieldDataType.String:
+                case FilterType.like or FilterType.starts or FilterType.ends when dataType == DataSetFieldDataType.String:
                         expr = e.ILike(field,param0);
                     break;
-                case FilterType.NotContains or FilterType.NotStartsWith or FilterType.NotEndsWith when dataType == DataSetFieldDataType.String:
+                case FilterType.notlike or FilterType.notstarts or FilterType.notends when dataType == DataSetFieldDataType.String:
                         expr = e.NotILike(field,param0);
                     break;
                 case FilterType.IsEmpty:
@@ -113,7 +113,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                         e.NotEqual(e.ToString(field), e.String(""))
                     );
                     break;
-                case FilterType.NotNull:
+                case FilterType.@notnull:
                     expr = e.IsNotNull(field);
                     break;
                 default:

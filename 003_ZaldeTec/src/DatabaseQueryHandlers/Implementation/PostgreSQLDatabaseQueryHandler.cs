@@ -94,34 +94,34 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             var canCompare = (DataSetFieldDataType type) => type != DataSetFieldDataType.Bool && type != DataSetFieldDataType.Text;
             switch (filterType)
             {
-                case FilterType.Equal:
+                case FilterType.eq:
                     expression = builder.Equal(column, from);
                     break;
-                case FilterType.NotEqual:
+                case FilterType.neq:
                     expression = builder.NotEqual(column, from);
                     break;
                 // Date and time columns are formatted with the culture pattern first, so a
                 // "contains" filter matches the text the user sees rather than the stored value.
-                case FilterType.IsContaining when dataType == DataSetFieldDataType.DateTime:
+                case FilterType.like when dataType == DataSetFieldDataType.DateTime:
                     expression = builder.ILike(builder.ToStringFormated(column, CultureService.GetDateTimePattern(DataSourceType.PostgreSQL)), from);
                     break;
-                case FilterType.IsContaining when dataType == DataSetFieldDataType.Date:
+                case FilterType.like when dataType == DataSetFieldDataType.Date:
                     expression = builder.ILike(builder.ToStringFormated(column, CultureService.GetDatePattern(DataSourceType.PostgreSQL)), from);
                     break;
-                case FilterType.IsContaining when dataType == DataSetFieldDataType.Time:
+                case FilterType.like when dataType == DataSetFieldDataType.Time:
                     expression = builder.ILike(builder.ToStringFormated(column, CultureService.GetTimePattern(DataSourceType.PostgreSQL)), from);
                     break;
                 // Numbers are cast to text so a prefix filter such as "12%" matches 120 and 1250.
-                case FilterType.StartsWith when dataType == DataSetFieldDataType.Integer || dataType == DataSetFieldDataType.Decimal:
+                case FilterType.starts when dataType == DataSetFieldDataType.Integer || dataType == DataSetFieldDataType.Decimal:
                     expression = builder.ILike(builder.CastToString(column), from);
                     break;
-                case FilterType.IsContaining when dataType == DataSetFieldDataType.Text:
-                case FilterType.StartsWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.like when dataType == DataSetFieldDataType.Text:
+                case FilterType.starts when dataType == DataSetFieldDataType.Text:
                 case FilterType.EndWith when dataType == DataSetFieldDataType.Text:
                     expression = builder.ILike(column, from);
                     break;
                 case FilterType.IsNotContaining when dataType == DataSetFieldDataType.Text:
-                case FilterType.NotStartsWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.notstarts when dataType == DataSetFieldDataType.Text:
                 case FilterType.NotEndWith when dataType == DataSetFieldDataType.Text:
                     expression = builder.NotILike(column, from);
                     break;
@@ -133,7 +133,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 case FilterType.IsNotEmpty:
                     expression = builder.And(builder.IsNotNull(column), builder.NotEqual(builder.ToString(column), builder.String("")));
                     break;
-                case FilterType.IsNotNull:
+                case FilterType.@notnull:
                     expression = builder.IsNotNull(column);
                     break;
                 case FilterType.IsInList:
@@ -166,7 +166,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 case var _ when filterType.IsCompareFilter() && canCompare(dataType):
                     expression = filterType switch
                     {
-                        FilterType.Between => builder.Between(column, from, to),
+                        FilterType.between => builder.Between(column, from, to),
                         FilterType.LessThen => builder.LessThen(column, from),
                         FilterType.GreaterThen => builder.GreaterThen(column, from),
                         FilterType.LessEqualThen => builder.LessEqualThen(column, from),

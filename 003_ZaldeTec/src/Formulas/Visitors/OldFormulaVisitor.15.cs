@@ -108,7 +108,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                             {
                                 analysisItem.Properties.FilterType = filter.FilterValues.IsInclude
                                     ? FilterType.Equals
-                                    : FilterType.NotEquals;
+                                    : FilterType.neq;
 
                                 foreach (var filterValue in filter.FilterValues?.Values?.Items)
                                     switch (filterValue)
@@ -325,10 +325,10 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
     {
         return oper switch
         {
-            ">" => FilterType.Greater,
-            "<" => FilterType.Less,
+            ">" => FilterType.gt,
+            "<" => FilterType.lt,
             "=" => FilterType.Equals,
-            "-=" => FilterType.NotEquals,
+            "-=" => FilterType.neq,
             ">=" => FilterType.GreaterAndEqual,
             "<=" => FilterType.LessAndEqual,
             _ => throw new ArgumentOutOfRangeException(nameof(oper), oper, null)
@@ -343,10 +343,10 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
     {
         return oper switch
         {
-            Core.Enums.FilterType.Greater => ">",
-            Core.Enums.FilterType.Less => "<",
+            Core.Enums.FilterType.gt => ">",
+            Core.Enums.FilterType.lt => "<",
             Core.Enums.FilterType.Equals => "=",
-            Core.Enums.FilterType.NotEquals => "-=",
+            Core.Enums.FilterType.neq => "-=",
             Core.Enums.FilterType.GreaterAndEqual => ">=",
             Core.Enums.FilterType.LessAndEqual => "<=",
             _ => string.Empty

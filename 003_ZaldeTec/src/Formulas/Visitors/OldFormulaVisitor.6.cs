@@ -66,7 +66,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
 							if (filterAstNode.FilterValues != null)
 							{
-								dataConfigItem.Properties.FilterType = filterAstNode.FilterValues.IsInclude ? FilterType.In : FilterType.NotIn;
+								dataConfigItem.Properties.FilterType = filterAstNode.FilterValues.IsInclude ? FilterType.@in : FilterType.notin;
 
 								var needProcessAdditionally = false;
 
