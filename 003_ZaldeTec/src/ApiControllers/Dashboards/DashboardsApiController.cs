@@ -56,6 +56,46 @@ public sealed class DashboardsApiController : DashboardsApiControllerBase
     private IAuditService _auditService;
     private readonly ITransactionManager<ZaldeTecDatabaseContext> _transactionManager;
 
+    public DashboardsApiController(ZaldeTecDatabaseContext db,
+        ILicensesService licensesService,
+        IPersistentDataService persistentDataService,
+        ZaldeTec.Services.UsersService usersService,
+        ZaldeTec.Services.Access.Checkers.Base.Interfaces.IAccessCheckerFacade accessCheckerFacade,
+        Microsoft.Extensions.Localization.IStringLocalizer<SharedResource> localizerShared,
+        ZaldeTec.Services.RepositoryService.DashboardItemRepositoryService dashboardItemRepositoryService,
+        Microsoft.Extensions.Localization.IStringLocalizer<DashboardsApiController> localizer,
+        ZaldeTec.Services.RepositoryService.DashboardService dashboardService,
+        AutoMapper.IMapper mapper,
+        ZaldeTec.Services.Interfaces.ApplicationServices.IApplicationViewSettingsService applicationViewSettingsService,
+        IApplicationDataContainer applicationDataContainer,
+        ZaldeTec.Repositories.Interfaces.Applications.IApplicationRepository appRepo,
+        ZaldeTec.Infrastructure.Converters.Interfaces.ICommonConverter commonConverter,
+        ZaldeTec.Services.Interfaces.ApplicationServices.IApplicationModifiedInfoService appModifiedInfoService,
+        ITraceEventsLogger<TraceEventsLog> traceLogger,
+        IAuditService auditService,
+        ITransactionManager<ZaldeTecDatabaseContext> transactionManager) : base(
+        db,
+        licensesService,
+        persistentDataService,
+        usersService,
+        accessCheckerFacade,
+        localizerShared,
+        dashboardItemRepositoryService,
+        localizer,
+        dashboardService,
+        mapper,
+        applicationViewSettingsService,
+        applicationDataContainer,
+        appRepo,
+        commonConverter,
+        appModifiedInfoService,
+        traceLogger)
+    {
+        _dashboardService = dashboardService;
+        _auditService = auditService;
+        _transactionManager = transactionManager;
+    }
+
     #region Dashboard
     /// <summary>
     /// Gets all dashboards to show in the panel.

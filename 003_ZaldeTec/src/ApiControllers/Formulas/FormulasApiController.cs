@@ -128,6 +128,44 @@ namespace ZaldeTec.ApiControllers.Formulas
         private readonly ICacheService _handledFormulaConfigCache;
         private readonly IAccessCheckerFacade _accessCheckerFacade;
 
+        public FormulasApiController(ZaldeTecDatabaseContext db,
+            IStringLocalizer<FormulasApiController> localizer,
+            IStringLocalizer<SharedResource> localizerShared,
+            IMapper mapper,
+            ZaldeTec.Repositories.Interfaces.IReadOnlyFunctionsRepository functionsRepository,
+            IFormulasService formulasService,
+            UsersService usersService,
+            IApplicationDataContainer applicationDataContainer,
+            IModifyExpressionService modifyExpressionService,
+            IGetExpressionService getExpressionService,
+            ILogger<FormulasApiController> logger,
+            IApplicationRepository appRepo,
+            IApplicationModifiedInfoService appModifiedInfoService,
+            ITransactionManager<ZaldeTecDatabaseContext> transactionManager,
+            IFormulaFieldsService formulaFieldService,
+            IOptions<MemoryCacheSettings> memoryCacheSettings,
+            ICacheProvider cacheProvider,
+            IAccessCheckerFacade accessCheckerFacade) :
+            base(localizer, localizerShared, mapper, functionsRepository)
+        {
+            _pixDbContext = db;
+            _localizerV1 = localizer;
+            _external_formulasService = formulasService;
+            _external_userService = usersService;
+            _applicationDataContainer = applicationDataContainer;
+            _modifyExpressionService = modifyExpressionService;
+            _getExpressionService = getExpressionService;
+            _logger = logger;
+            _applicationRepository = appRepo;
+            _applicationModifiedInfoService = appModifiedInfoService;
+            _transactionManager = transactionManager;
+            _formulaFieldService = formulaFieldService;
+            _memoryCacheSettings = memoryCacheSettings.Value;
+            _handledExpressionListCache = cacheProvider.GetCache("HandledExpressionListConfigs");
+            _handledFormulaConfigCache = cacheProvider.GetCache("HandledFormulaConfigs");
+            _accessCheckerFacade = accessCheckerFacade;
+        }
+
         /// <summary>
         /// Получает список агрегационных функций.
         /// </summary>

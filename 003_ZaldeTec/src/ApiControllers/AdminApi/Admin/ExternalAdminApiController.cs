@@ -3,8 +3,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Responses;
-using ZaldeTec.Models;
-using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
@@ -45,7 +44,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.Admin
         /// this list must follow the base parameter order.
         /// </summary>
         public ExternalAdminApiController(
-            DatabaseContext.ZaldeTecDatabaseContext db,
+            ZaldeTec.Database.DbContext.ZaldeTecDatabaseContext db,
             IStringLocalizer<ZaldeTec.ApiControllers.Applications.ApplicationsApiController> localizer,
             IStringLocalizer<ZaldeTec.ApiControllers.Directories.DirectoriesApiController> directoriesLocalizer,
             IStringLocalizer<AdminApiController> adminLocalizer,
@@ -63,8 +62,11 @@ namespace ZaldeTec.ApiControllers.AdminApi.Admin
             IHistoryLogStorageSizesService historyLogStorageSizesService,
             AutoMapper.IMapper mapper,
             ZaldeTec.Services.RepositoryService.DashboardService dashboardService,
+            IDataSetsService dataSetsService,
             Microsoft.Extensions.Logging.ILogger<AdminApiControllerBase> logger,
-            Services.AppModels.Proxy.ModelRelationshipsAdminServiceProxy modelRelationshipsService)
+            Services.AppModels.Proxy.ModelRelationshipsAdminServiceProxy modelRelationshipsService,
+            IAccessAuditor accessAuditor,
+            ZaldeTec.Core.QueryLogs.ITraceEventsLogger<ZaldeTec.Core.QueryLogs.TraceEventsLog> traceEventsLogger = null)
             : base(
                   db,
                   localizer,
@@ -84,8 +86,11 @@ namespace ZaldeTec.ApiControllers.AdminApi.Admin
                   historyLogStorageSizesService,
                   mapper,
                   dashboardService,
+                  dataSetsService,
                   logger, 
-                  modelRelationshipsService)
+                  modelRelationshipsService,
+                  accessAuditor,
+                  traceEventsLogger)
         {
         }
 
