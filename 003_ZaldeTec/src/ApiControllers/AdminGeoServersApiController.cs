@@ -72,7 +72,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         // write. The exception only carries the localized AccessDenied message into the result.
         if (!await _accessService.IsMethodAccessible(
                                   AdminPageType.ServerSettings,
-                                  AllowOperationType.Get)
+                                  AllowOperationType.Read)
                                 .ConfigureAwait(false))
         {
             response = ResponseHelper.CreateNotSuccessResponse(
@@ -138,7 +138,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
 
         if (!await _accessService.IsMethodAccessible(
                                      AdminPageType.ServerSettings,
-                                     AllowOperationType.Get)
+                                     AllowOperationType.Read)
                                  .ConfigureAwait(false))
         {
             response = ResponseHelper.CreateNotSuccessResponse(
@@ -204,7 +204,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         // read actions.
         if (!await _accessService.IsMethodAccessible(
                                     AdminPageType.ServerSettings,
-                                    AllowOperationType.Add)
+                                    AllowOperationType.Create)
                                  .ConfigureAwait(false))
         {
             response = ResponseHelper.CreateNotSuccessResponse(

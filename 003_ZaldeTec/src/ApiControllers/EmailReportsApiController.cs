@@ -167,7 +167,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.View, cancellationToken: default);
+                AllowOperationType.Read, cancellationToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -203,7 +203,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.View, cancellationToken: default);
+                AllowOperationType.Read, cancellationToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -249,7 +249,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.View, cancellationToken: default);
+                AllowOperationType.Read, cancellationToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -292,7 +292,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.View, cancellationToken: default);
+                AllowOperationType.Read, cancellationToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 

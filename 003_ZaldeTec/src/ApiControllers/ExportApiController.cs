@@ -100,7 +100,7 @@ public sealed class ExportApiController : ControllerBase
     [HttpPost]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Write, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Update, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> ExportData([FromBody] ExportDataConfigViewModelNew exportConfigNew, CancellationToken ctx)
     {
@@ -131,7 +131,7 @@ public sealed class ExportApiController : ControllerBase
                 // On success the audit uses the name and id from the export result, not the title
                 // and DashboardId taken from the request.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Export,
+                    LoggableAction.ExportData,
                     "dashboardItem",
                     operation.Result.Info.Name,
                     operation.Result.Info.Id,
@@ -149,7 +149,7 @@ public sealed class ExportApiController : ControllerBase
                 {
                     case AccessDeniedWithExportException accessDeniedWithExportException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -161,7 +161,7 @@ public sealed class ExportApiController : ControllerBase
                         return new JsonResult(new AccessExceptionResponse<string>(_localizerShared["AccessDenied"].ToString())) { StatusCode = 403 };
                     case FormulaNotFoundException formulaNotFoundException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -170,7 +170,7 @@ public sealed class ExportApiController : ControllerBase
                         return BadRequest(new ErrorResponse(_localizer["FormulaNotFound", formulaNotFoundException.FormulaName].ToString()));
                     case FormulaCycleReferenceDetectException formulaCycleReferenceDetectException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -179,7 +179,7 @@ public sealed class ExportApiController : ControllerBase
                         return BadRequest(new ErrorResponse(_localizerShared["FormulaHaveCycleReference", formulaCycleReferenceDetectException.Formula, formulaCycleReferenceDetectException.Formula].ToString()));
                     case FieldNotFoundException fieldNotFoundException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -188,7 +188,7 @@ public sealed class ExportApiController : ControllerBase
                         return BadRequest(new ErrorResponse("Field " + fieldNotFoundException.NotFoundField + " not found"));
                     case SpecifiedFieldsCouldNotBeConnectedException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -198,7 +198,7 @@ public sealed class ExportApiController : ControllerBase
                         return new JsonResult(new ErrorResponse(_localizerShared["SpecifiedFieldsCouldNotBeConnected"].ToString())) { StatusCode = StatusCodes.Status422UnprocessableEntity };
                     case AllAliasesShouldBeUniqueException:
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Export,
+                            LoggableAction.ExportData,
                             "dashboardItem",
                             itemName,
                             dashboardId,
@@ -235,18 +235,18 @@ public sealed class ExportApiController : ControllerBase
                 }
 
             // The not-found audit record carries no item name, only the requested dashboard id.
-            case StatusOperation.NoFound:
+            case StatusOperation.NotFound:
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Export,
+                    LoggableAction.ExportData,
                     "dashboardItem",
                     null,
                     exportConfig.DashboardId,
                     "Failed",
                     $"Dashboard {dashboardId} is not found");
                 return BadRequest(new ErrorResponse(_localizerShared["DashboardIsNotFound"].ToString()));
-            case StatusOperation.NoAccess:
+            case StatusOperation.AccessDenied:
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Export,
+                    LoggableAction.ExportData,
                     "dashboardItem",
                     itemName,
                     dashboardId,
@@ -273,7 +273,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("application/{applicationId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Write)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportApplicationPdf(Guid applicationId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -304,7 +304,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("dashboard/{dashboardId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Write)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardPdf(int dashboardId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -325,7 +325,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("item/{itemId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Write)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardItemPdf(int itemId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -341,7 +341,7 @@ public sealed class ExportApiController : ControllerBase
     /// registered under StartBackground.
     /// </summary>
     private IPdfToArchiveFileExporter PdfToArchiveFileExporter =>
-        _selectionStrategyPdfToArchiveFileExporter.Get(ProcessType.StartBackground);
+        _selectionStrategyPdfToArchiveFileExporter.Get(ProcessType.Background);
 
 
     private PdfToArchiveFileExportDto PrepareDto(int resourceId, ResourceType resourceType, PdfOrientation? orientation, PdfPaperFormat? format, 

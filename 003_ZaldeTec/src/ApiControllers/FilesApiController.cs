@@ -294,7 +294,7 @@ public sealed class FilesApiController : ControllerBase
     public async Task<IActionResult> GetApplicationsImportPreview()
     {
         var accessRelationshipCheck =
-            await _accessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Change);
+            await _accessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update);
 
         if (!accessRelationshipCheck)
         {

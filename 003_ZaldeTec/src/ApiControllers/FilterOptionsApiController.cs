@@ -485,7 +485,7 @@ namespace ZaldeTec.ApiControllers
                         }
 
                         return new JsonResult(paginator);
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         _traceEventsLogger.Exception = result.Exception;
                         // ClickHouse server error code 241 is reported as 502 and any other
                         // ClickHouse server error as 500; HTTP errors are 500; every other
@@ -515,7 +515,7 @@ namespace ZaldeTec.ApiControllers
                         };
                     // Cancellation shares the default branch and is answered with 404 and a
                     // localized NotFound message.
-                    case StatusOperation.Canceled:
+                    case StatusOperation.Aborted:
                     default:
                         return new JsonResult(new { Error = _localizerShared["NotFound"].ToString() })
                         {

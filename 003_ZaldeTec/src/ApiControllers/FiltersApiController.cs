@@ -106,7 +106,7 @@ namespace ZaldeTec.ApiControllers
                         Description = item.Description,
                         DashboardId = item.DashboardId,
                         DashboardName = item.DashboardName,
-                        IsPublic = item.Type == DirectoryType.Public,
+                        IsPublic = item.Type == DirectoryType.Shared,
                         Owner = await _usersService.GetUserName(item.OwnerId),
                         DateCreated = item.DateCreated,
                         DateModified = item.DateModified,
@@ -151,7 +151,7 @@ namespace ZaldeTec.ApiControllers
             string currentUserId = await _usersService.GetCurrentUserIdAsync();
             
             FilterBookmarksRepositoryModel bookmark = operationGetBookmark.Result[0];
-            if (bookmark.Type == DirectoryType.Private && !string.Equals(bookmark.OwnerId, currentUserId, StringComparison.Ordinal))
+            if (bookmark.Type == DirectoryType.Personal && !string.Equals(bookmark.OwnerId, currentUserId, StringComparison.Ordinal))
                 return ResponseHelper.ErrorResponse(_localizer["AccessDenied"], 403);
 
             var bookmarkModel = new FilterBookmarksViewModel
@@ -160,7 +160,7 @@ namespace ZaldeTec.ApiControllers
                 Description = bookmark.Description,
                 DashboardId = bookmark.DashboardId,
                 DashboardName = bookmark.DashboardName,
-                IsPublic = bookmark.Type == DirectoryType.Public,
+                IsPublic = bookmark.Type == DirectoryType.Shared,
                 Filters = (await _dimensionFilterService.GetFilterAsync(bookmark.FilterIdList.ToArray())).MapToDataFilterDataConfigItem(),
                 DateCreated = bookmark.DateCreated,
                 DateModified = bookmark.DateModified,
@@ -267,7 +267,7 @@ namespace ZaldeTec.ApiControllers
             {
                 existBookmark.Name = bookmarkEdit.Name;
                 existBookmark.Description = bookmarkEdit.Description;
-                existBookmark.Type = bookmarkEdit.IsPublic ? DirectoryType.Public : DirectoryType.Private;
+                existBookmark.Type = bookmarkEdit.IsPublic ? DirectoryType.Shared : DirectoryType.Personal;
                 existBookmark.IsHidden = bookmarkEdit.IsHidden;
 
                 OperationResult<FilterBookmarksRepositoryModel> updateOperation = await _bookmarkServices.UpdateFilterBookmarkAsync(existBookmark);
@@ -279,7 +279,7 @@ namespace ZaldeTec.ApiControllers
                     Description = updateOperation.Result.Description,
                     DashboardId = updateOperation.Result.DashboardId,
                     DashboardName = updateOperation.Result.DashboardName,
-                    IsPublic = updateOperation.Result.Type == DirectoryType.Public,
+                    IsPublic = updateOperation.Result.Type == DirectoryType.Shared,
                     DateCreated = updateOperation.Result.DateCreated,
                     DateModified = updateOperation.Result.DateModified,
                     ModifiedBy = updateOperation.Result.ModifiedBy
@@ -328,9 +328,9 @@ namespace ZaldeTec.ApiControllers
         //---------------------------------------------------------------------------------------------------------
 
         private async Task<bool> CheckPermissionsAsync(FilterBookmarksRepositoryModel bookmark, string ownerId) =>
-            bookmark.Type == DirectoryType.Private && string.Equals(bookmark.OwnerId, ownerId, StringComparison.Ordinal)
-            || bookmark.Type == DirectoryType.Public && await _accessCheckerFacade.CheckAsync<Application, int>(
-                bookmark.ApplicationId, AllowOperationType.Edit);
+            bookmark.Type == DirectoryType.Personal && string.Equals(bookmark.OwnerId, ownerId, StringComparison.Ordinal)
+            || bookmark.Type == DirectoryType.Shared && await _accessCheckerFacade.CheckAsync<Application, int>(
+                bookmark.ApplicationId, AllowOperationType.Update);
         //---------------------------------------------------------------------------------------------------------
     }
 }

@@ -68,11 +68,11 @@ public sealed class GeoServersApiController : ControllerBase
         {
             // Only Geo servers are listed here. Because the type is a constant, the switch below
             // always takes the Geo arm.
-            const GeoServerType tempType = GeoServerType.Geo;
+            const GeoServerType tempType = GeoServerType.GeoServer;
             var result = await _geoServersService.GetAllAsync(tempType);
             return ResponseHelper.CreateResponse(result, () => tempType switch 
                 {
-                    GeoServerType.Geo => _mapper.Map<List<GeoServerViewModel<GeoServerSettingViewModel>>>(result.Result!),
+                    GeoServerType.GeoServer => _mapper.Map<List<GeoServerViewModel<GeoServerSettingViewModel>>>(result.Result!),
                     _ => throw new UnknownGeoServerTypeException(_localizer["GeoServer.UnknownGeoServerType"])
                 }
             );
@@ -100,7 +100,7 @@ public sealed class GeoServersApiController : ControllerBase
             // type throws UnknownGeoServerTypeException with a localized message.
             return ResponseHelper.CreateResponse(result, () => result.Result!.Type switch
                 {
-                    GeoServerType.Geo => _mapper.Map<GeoServerViewModel<GeoServerSettingViewModel>>(result.Result),
+                    GeoServerType.GeoServer => _mapper.Map<GeoServerViewModel<GeoServerSettingViewModel>>(result.Result),
                     _ => throw new UnknownGeoServerTypeException(_localizer["GeoServer.UnknownGeoServerType"])
                 }
             );

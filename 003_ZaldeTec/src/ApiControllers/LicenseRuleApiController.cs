@@ -137,7 +137,7 @@ public sealed class LicenseRuleApiController : ControllerBase
                         // and the "not enough licenses" text, not as a 404.
                         return WarningResponse(_localizerUserLicense["LicNotEnough"].ToString(), 0);
                 }
-            case StatusOperation.NotAccess:
+            case StatusOperation.AccessDenied:
                 return ErrorResponse(operation.Exception?.Message, (int)HttpStatusCode.Forbidden);
             default:
                 return ErrorResponse(operation.Exception?.Message, (int)HttpStatusCode.BadRequest);
@@ -166,13 +166,13 @@ public sealed class LicenseRuleApiController : ControllerBase
             new() { ParameterName = "UserFilter", Value = input.UserFilter.SecurityFiltersAsString() },
             new() { ParameterName = "ApplyToNewUserOnly", Value = input.ApplyToNewUserOnly.ToString() }
         };
-        var action = SecurityLoggableAction.LicenseRuleCreate;
+        var action = SecurityLoggableAction.LicenseRuleCreated;
 
         // The permission check runs before mapping or any service call. A denied request still
         // writes a "Failed" audit record at Normal importance before returning 403.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LicenseRule, AllowOperationType.Create))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Create))
         {
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", null, null, changed, "Failed", "AccessDenied");
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", null, null, changed, "Failed", "AccessDenied");
 
             return ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
         }
@@ -193,13 +193,13 @@ public sealed class LicenseRuleApiController : ControllerBase
 
             // Importance is Low on success and Normal otherwise. The message text is the same
             // whatever the status.
-            await _auditService.AddSecurityAuditRecordAsync(action, res.Status == StatusOperation.Success ? ImportanceLevel.Low : ImportanceLevel.Normal, "LicenseRule", entityName, entityId,
+            await _auditService.AddSecurityAuditRecordAsync(action, res.Status == StatusOperation.Success ? ImportanceLevel.Info : ImportanceLevel.Info, "LicenseRule", entityName, entityId,
                 changed, res.Status == StatusOperation.Success ? "Success" : "Failed", "New license rule was created");
             return CreateResponse(TypeResponseOperation.Create, res, _localizerShared["LicenseRule.Created"]);
         }
         catch (LicenseNotFoundException lex)
         {
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", entityName, entityId, changed, "Failed", "LicenseRule is not found");
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", entityName, entityId, changed, "Failed", "LicenseRule is not found");
             return BadRequest(new ErrorResponse(_localizerUserLicense["LicNotFound"].ToString()));
         }
         catch (Exception ex)
@@ -232,11 +232,11 @@ public sealed class LicenseRuleApiController : ControllerBase
         // requested name.
         var name = input.Name;
         var idStr = id.ToString();
-        var action = SecurityLoggableAction.LicenseRuleUpdate;
+        var action = SecurityLoggableAction.LicenseRuleEdited;
 
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LicenseRule, AllowOperationType.Update))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Update))
         {
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", name, idStr, null, "Failed", "AccessDenied");
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", name, idStr, null, "Failed", "AccessDenied");
 
             return ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
         }
@@ -251,7 +251,7 @@ public sealed class LicenseRuleApiController : ControllerBase
         }
         catch (LicenseNotFoundException ex)
         {
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", name, idStr, null, "Failed", "LicenseRule is not found");
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", name, idStr, null, "Failed", "LicenseRule is not found");
             return BadRequest(new ErrorResponse(_localizerUserLicense["LicNotFound"].ToString()));
         }
         catch (Exception ex)
@@ -277,11 +277,11 @@ public sealed class LicenseRuleApiController : ControllerBase
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> Delete([FromRoute] int id, CancellationToken cancellationToken = default)
     {
-        var action = SecurityLoggableAction.LicenseRuleDelete;
+        var action = SecurityLoggableAction.LicenseRuleDeleted;
 
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LicenseRule, AllowOperationType.Delete))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Delete))
         {
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", null, null, null, "Failed", "AccessDenied");
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", null, null, null, "Failed", "AccessDenied");
 
             return ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
         }
@@ -297,7 +297,7 @@ public sealed class LicenseRuleApiController : ControllerBase
             entityName = entity.Name;
             entityId = entity.Id.ToString();
 
-            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Normal, "LicenseRule", entityName, entityId,
+            await _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Info, "LicenseRule", entityName, entityId,
                 ChangedParameterRecordHelper.GetOneChangeParameter("Name", entity.Name),
                 "Success", "Deleted");
             // Delete is the only operation for which NotFound becomes a 404 reply.

@@ -46,7 +46,7 @@ namespace ZaldeTec.ApiControllers
 		[HttpPost("{dashboardId}/notes")]
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
-		[AccessesDescription(ResourceType.App, AllowOperationType.Read)]
+		[AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> Create([FromRoute] int dashboardId, NoteRequest input)
@@ -106,7 +106,7 @@ namespace ZaldeTec.ApiControllers
 		[HttpGet("{dashboardId}/notes/{noteId}")]
 		[ProducesResponseType(typeof(NoteResponse), 200)]
 		[ProducesResponseType(typeof(ErrorResponse), 400)]
-		[AccessesDescription(ResourceType.App, AllowOperationType.Read)]
+		[AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
 		[ApiTypeDescription(ApiAccessType.Private)]
 		public async Task<IActionResult> Get([FromRoute] int dashboardId, [FromRoute] int noteId)
         {
@@ -128,7 +128,7 @@ namespace ZaldeTec.ApiControllers
 		[HttpGet("{dashboardId}/notes")]
 		[ProducesResponseType(typeof(IEnumerable<NoteResponse>), 200)]
 		[ProducesResponseType(typeof(ErrorResponse), 400)]
-		[AccessesDescription(ResourceType.App, AllowOperationType.Read)]
+		[AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
 		[ApiTypeDescription(ApiAccessType.Private)]
 		[TraceEventsCollecting]
 		public async Task<IActionResult> GetAll([FromRoute] int dashboardId)

@@ -130,7 +130,7 @@ namespace ZaldeTec.ApiControllers
 				};
 				await _auditService.AddSecurityAuditRecordAsync(
 	                securityAction: SecurityLoggableAction.Login,
-	                importance: ImportanceLevel.Low,
+	                importance: ImportanceLevel.Info,
 	                affectedObject: "User",
 	                affectedObjectName: user.UserName,
 	                affectedObjectId: user.Id,

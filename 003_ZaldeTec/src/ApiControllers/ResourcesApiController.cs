@@ -106,7 +106,7 @@ namespace ZaldeTec.ApiControllers
 
             // Every non-Ok service status becomes a 500 with the shared localized message, so the
             // service's own error detail is never sent to the caller.
-            if (operationResult.Status != Core.Operations.StatusOperation.Ok)
+            if (operationResult.Status != Core.Operations.StatusOperation.Success)
             {
                 return ResponseHelper
                     .ErrorResponse(_localizerShared["UnexpectedExceptionHasOccurred"], 500);
@@ -134,7 +134,7 @@ namespace ZaldeTec.ApiControllers
 
             var operationResult = _resourceService.GetResourcesAttributes(type);
 
-            if (operationResult.Status == Core.Operations.StatusOperation.Ok)
+            if (operationResult.Status == Core.Operations.StatusOperation.Success)
             {
                 return new JsonResult(operationResult.Result);
             }
@@ -160,7 +160,7 @@ namespace ZaldeTec.ApiControllers
 
             switch (operationResult.Status)
             {
-                case Core.Operations.StatusOperation.Ok:
+                case Core.Operations.StatusOperation.Success:
                     return new JsonResult(operationResult.Result);
                 case Core.Operations.StatusOperation.BadRequest:
                     // The message of the exception the service returned is sent to the caller
@@ -192,7 +192,7 @@ namespace ZaldeTec.ApiControllers
 
                 switch (operationResult.Status)
                 {
-                    case Core.Operations.StatusOperation.Ok:
+                    case Core.Operations.StatusOperation.Success:
                         // Each dictionary entry becomes one view model, with the key as the
                         // resource type and the value as the modifiers string.
                         return new JsonResult(operationResult.Result.Select(item => new ModifiersViewModel() { ResourseType = item.Key, ModifiersString = item.Value }).ToList()) { StatusCode = 200 };

@@ -84,7 +84,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.CREATE)]
+        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Create)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>>
             CreateAsync([FromBody] RestrictionRequestViewModel inputData, CancellationToken cToken)
@@ -100,7 +100,7 @@ namespace ZaldeTec.ApiControllers
 
                 // A missing application is reported as 404 before access is checked. The access
                 // check uses the application's stored Id.
-                if (!await _restrictionsService.IsApplicationAccessibleAsync(application.Id, AllowOperationType.CREATE))
+                if (!await _restrictionsService.IsApplicationAccessibleAsync(application.Id, AllowOperationType.Create))
                 {
                     // Setting the status code and returning a JsonResult sends a 403 with an
                     // ErrorResponse body. Forbid() would go through the authentication scheme
@@ -144,7 +144,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.UPDATE)]
+        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>> UpdateAsync(
             [FromBody] RestrictionRequestViewModel inputData, [FromRoute] int id)
@@ -160,7 +160,7 @@ namespace ZaldeTec.ApiControllers
 
                 // Access is checked against the stored restriction before the request values are
                 // copied onto it.
-                if (!await _restrictionsService.IsRestrictionUpdateOrDeleteAccessibleAsync(entity, AllowOperationType.UPDATE))
+                if (!await _restrictionsService.IsRestrictionUpdateOrDeleteAccessibleAsync(entity, AllowOperationType.Update))
                 {
                     Response.StatusCode = 403;
                     return new JsonResult(new ErrorResponse(_sharedLocalizer["AccessDenied"]));
@@ -201,7 +201,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.UPDATE)]
+        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>> DeleteAsync(
             [FromRoute] int id, CancellationToken cToken = default)
@@ -214,7 +214,7 @@ namespace ZaldeTec.ApiControllers
                     return NotFound(new ErrorResponse(_localizer["NotFound", id]));
                 }
 
-                if (!await _restrictionsService.IsRestrictionUpdateOrDeleteAccessibleAsync(entity, AllowOperationType.DELETE))
+                if (!await _restrictionsService.IsRestrictionUpdateOrDeleteAccessibleAsync(entity, AllowOperationType.Delete))
                 {
                     Response.StatusCode = 403;
                     return new JsonResult(new ErrorResponse(_sharedLocalizer["AccessDenied"]));
@@ -244,7 +244,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(PagedList<RestrictionExtendedResponseViewModel>), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.UPDATE)]
+        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<PagedList<RestrictionExtendedResponseViewModel>>> GetRestrictionPageAsync(
             [FromBody] RestrictionPageRequest request)
@@ -285,7 +285,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(RestrictionExtendedResponseViewModel), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.VIEW)]
+        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionExtendedResponseViewModel>> GetAsync(
             [FromRoute] int id, CancellationToken cToken = default)
@@ -301,7 +301,7 @@ namespace ZaldeTec.ApiControllers
 
                 // Any admin can view the restriction even when the application itself is not
                 // viewable for this user.
-                var platformWideAccess = await _restrictionsService.IsApplicationAccessibleAsync(entity.ApplicationId, AllowOperationType.VIEW);
+                var platformWideAccess = await _restrictionsService.IsApplicationAccessibleAsync(entity.ApplicationId, AllowOperationType.Read);
                 if (!platformWideAccess && !_usersService.IsUserAdmin())
                 {
                     Response.StatusCode = 403;

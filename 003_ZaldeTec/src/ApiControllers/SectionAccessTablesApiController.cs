@@ -63,8 +63,8 @@ public class SectionAccessTablesApiController : ControllerBase
                 string str => Ok(new SuccessResponse(str)),
                 _ => Ok(result)
             },
-            StatusOperation.Fail => BadRequest(new ErrorResponse(operation.Exception.Message)),
-            StatusOperation.Forbidden => new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()))
+            StatusOperation.Exception => BadRequest(new ErrorResponse(operation.Exception.Message)),
+            StatusOperation.AccessDenied => new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()))
             {
                 // JsonResult is used so the 403 carries an ErrorResponse body and not an empty
                 // status reply.

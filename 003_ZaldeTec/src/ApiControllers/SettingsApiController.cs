@@ -193,7 +193,7 @@ public sealed class SettingsApiController : ControllerBase
     public async Task<IActionResult> GetLdapUserConnectorsPage([FromBody] LdapConnectorPageRequest request,
         CancellationToken cToken = default)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Read))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Read))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403);
         }
@@ -205,11 +205,11 @@ public sealed class SettingsApiController : ControllerBase
         {
             case StatusOperation.Success:
                 return Ok(op.Result.Map(_mapper));
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return ResponseHelper.ErrorResponse(op.Exception.Message, 500);
             case StatusOperation.NotFound:
             case StatusOperation.AccessDenied:
-            case StatusOperation.Cancelled:
+            case StatusOperation.Aborted:
             default:
                 throw new NotSupportedException("Данные ответ сервиса не поддерживается");
         }
@@ -228,7 +228,7 @@ public sealed class SettingsApiController : ControllerBase
     {
         // OpenID connectors are guarded by the same LDAP connector page permission as LDAP
         // connectors.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Read))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Read))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403);
         }
@@ -240,11 +240,11 @@ public sealed class SettingsApiController : ControllerBase
         {
             case StatusOperation.Success:
                 return new JsonResult(op.Result.Map(_mapper));
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return ResponseHelper.ErrorResponse(op.Exception.Message, 500);
             case StatusOperation.NotFound:
             case StatusOperation.AccessDenied:
-            case StatusOperation.Cancelled:
+            case StatusOperation.Aborted:
             default:
                 throw new NotSupportedException("Данные ответ сервиса не поддерживается");
         }
@@ -257,7 +257,7 @@ public sealed class SettingsApiController : ControllerBase
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetUserConnectorById([FromRoute] int id, CancellationToken cToken = default)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Read))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Read))
         {
             return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString())) { StatusCode = 403 };
         }
@@ -266,7 +266,7 @@ public sealed class SettingsApiController : ControllerBase
         JsonResult result;
         switch (op.Status)
         {
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 result = new JsonResult(new ErrorResponse(op.Exception.Message));
                 break;
             case StatusOperation.NotFound:
@@ -281,7 +281,7 @@ public sealed class SettingsApiController : ControllerBase
                 break;
             // A cancelled lookup is rethrown as cancellation instead of being turned into a
             // response.
-            case StatusOperation.Cancelled:
+            case StatusOperation.Aborted:
                 throw new OperationCanceledException();
             default:
                 throw new ArgumentOutOfRangeException();
@@ -347,7 +347,7 @@ public sealed class SettingsApiController : ControllerBase
                         new OperationResponse<string>(
                             _localizerShared["UserConnectorTypeIsNotRecognized"].ToString()))
                 { StatusCode = 404 };
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 switch (operation.Exception)
                 {
                     // The specific exception types must come before the default case, or their
@@ -389,7 +389,7 @@ public sealed class SettingsApiController : ControllerBase
                 return new JsonResult(new OperationResponse<string>(
                         _localizerShared["AccessDenied"].ToString()))
                     { StatusCode = 403 };
-            case StatusOperation.Cancelled:
+            case StatusOperation.Aborted:
                 throw new OperationCanceledException();
             default:
                 throw new ArgumentOutOfRangeException();
@@ -407,7 +407,7 @@ public sealed class SettingsApiController : ControllerBase
     public async Task<IActionResult> CreateUserConnector([FromBody] InputUserConnectorViewModel input,
         CancellationToken cToken = default)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Create))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Create))
         {
             return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()))
                 { StatusCode = 403 };
@@ -430,7 +430,7 @@ public sealed class SettingsApiController : ControllerBase
         // The failed check is wrapped as an LDAP-typed error so that GetAnswerByOperation can turn
         // the exception into a message. Its error branch never reads Result, so the type argument
         // does not matter there.
-        if (checkConnectionOp.Status == StatusOperation.Error)
+        if (checkConnectionOp.Status == StatusOperation.Exception)
             return GetAnswerByOperation(TypeResponseOperation.Create,
                 OperationResult.Error<LdapUserConnector>(checkConnectionOp.Exception), input);
 
@@ -450,7 +450,7 @@ public sealed class SettingsApiController : ControllerBase
             // The id comes from the connector the service returned, not from the input. If
             // scheduling fails the response is 400, but the connector saved above stays in place.
             var jobCreationOperation = ScheduleLdapUserImportJob(response.Connector.Id, response.CronSettings, isJobActivated);
-            if (jobCreationOperation.Status == StatusOperation.Error)
+            if (jobCreationOperation.Status == StatusOperation.Exception)
                 return ResponseHelper.ErrorResponse(jobCreationOperation.Exception.Message, 400);
         }
         else if (input.Type == UserConnectorType.OpenId.ToString())
@@ -476,7 +476,7 @@ public sealed class SettingsApiController : ControllerBase
     public async Task<IActionResult> UpdateUserConnector([FromRoute] int id,
         [FromBody] InputUserConnectorViewModel input, CancellationToken cToken = default)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Update))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Update))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -502,7 +502,7 @@ public sealed class SettingsApiController : ControllerBase
             }
         }
 
-        if (checkConnectionOp.Status == StatusOperation.Error)
+        if (checkConnectionOp.Status == StatusOperation.Exception)
             return GetAnswerByOperation(TypeResponseOperation.Update,
                 OperationResult.Error<LdapUserConnector>(checkConnectionOp.Exception), input);
 
@@ -518,7 +518,7 @@ public sealed class SettingsApiController : ControllerBase
                 var isJobActivated = comingDto.CronSettings.IsEnabled && comingDto.Connector.IsEnabled;
                 // The job id here comes from the incoming data, not from the route id.
                 var jobCreationOperation = ScheduleLdapUserImportJob(comingDto.Id, comingDto.CronSettings, isJobActivated);
-                if (jobCreationOperation.Status == StatusOperation.Error)
+                if (jobCreationOperation.Status == StatusOperation.Exception)
                     return ResponseHelper.ErrorResponse(jobCreationOperation.Exception.Message, 400);
             }
         }
@@ -570,10 +570,10 @@ public sealed class SettingsApiController : ControllerBase
         // The string form is needed only for the audit record. Only this endpoint writes a
         // security audit entry when access is denied.
         var strId = id.ToString();
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Delete))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminActionAccessDenied,
-                ImportanceLevel.Medium, "UserConnector", entityId: strId, status: nameof(OperationResult.Failed),
+                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: nameof(OperationResult.Failed),
                 auditMessage: nameof(OperationResult.AccessDenied));
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -588,7 +588,7 @@ public sealed class SettingsApiController : ControllerBase
         // after the connector was deleted, and removing a job that does not exist is not an error.
         var ldapJobId = $"job_connector_id_{id}";
         var operation = _ldapCronSettingsService.RemoveIfExistCronJob(ldapJobId);
-        return operation.Status != StatusOperation.Error
+        return operation.Status != StatusOperation.Exception
             ? Ok(new SuccessResponse(_localizerShared["UserConnectorWasDeletedSuccessfully"].ToString()))
             : ResponseHelper.ErrorResponse(operation.Exception.Message, 400);
     }
@@ -602,7 +602,7 @@ public sealed class SettingsApiController : ControllerBase
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAllEntryAttributes(string connectorType)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.LdapUserConnector, AllowOperationType.Read))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Read))
         {
             return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()))
                 { StatusCode = 403 };
@@ -710,14 +710,14 @@ public sealed class SettingsApiController : ControllerBase
         // of the page settings. Any other status throws.
         var openIdConnectorsSettings = openIdSettingsOp.Status switch
         {
-            StatusOperation.Error => new(),
+            StatusOperation.Exception => new(),
             StatusOperation.NotFound => new List<OpenIdConnectorSettingViewModel>(),
             StatusOperation.Success => _mapper.Map<List<OpenIdConnectorSettingViewModel>>(
                 openIdSettingsOp.Result),
             _ => throw new ArgumentOutOfRangeException()
         };
 
-        if (openIdSettingsOp.Status == StatusOperation.Error)
+        if (openIdSettingsOp.Status == StatusOperation.Exception)
             return new JsonResult(new ErrorResponse(openIdSettingsOp.Exception.Message));
 
         // These defaults are used when reading settings fails: AD login off, slider shown, empty

@@ -85,7 +85,7 @@ namespace ZaldeTec.ApiControllers
             try
             {
                 // Проверяем доступ
-                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.SharedResources, AllowOperationType.Create);
+                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.Shared, AllowOperationType.Create);
                 if (!hasAccess)
                 {
                     Response.StatusCode = 403;
@@ -125,7 +125,7 @@ namespace ZaldeTec.ApiControllers
             try
             {
                 // Проверяем доступ
-                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.SharedResources, AllowOperationType.Update);
+                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.Shared, AllowOperationType.Update);
                 if (!hasAccess)
                 {
                     Response.StatusCode = 403;
@@ -176,7 +176,7 @@ namespace ZaldeTec.ApiControllers
             try
             {
                 // Проверяем доступ
-                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.SharedResources, AllowOperationType.Delete);
+                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.Shared, AllowOperationType.Delete);
                 if (!hasAccess)
                 {
                     Response.StatusCode = 403;
@@ -223,7 +223,7 @@ namespace ZaldeTec.ApiControllers
             try
             {
                 // Проверяем доступ
-                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.SharedResources, AllowOperationType.Read);
+                var hasAccess = await _accessService.IsMethodAccessible(AdminPageType.Shared, AllowOperationType.Read);
                 if (!hasAccess)
                 {
                     Response.StatusCode = 403;

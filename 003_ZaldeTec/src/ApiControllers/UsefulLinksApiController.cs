@@ -68,7 +68,7 @@ public sealed class UsefulLinksApiController : ControllerBase
         {
             // Create needs Write. Update, Read and Delete each check their own operation, so one
             // permission does not grant the others.
-            var isAccessible = await _accessService.IsMethodAccessible(AdminPageType.UsefulLinks, AllowOperationType.Write);
+            var isAccessible = await _accessService.IsMethodAccessible(AdminPageType.UsefulLinks, AllowOperationType.Update);
 
             if (!isAccessible)
             {

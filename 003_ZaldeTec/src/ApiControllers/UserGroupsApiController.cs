@@ -80,11 +80,11 @@ public sealed class UserGroupsApiController : ControllerBase
         // View rights on the Groups page. The second check runs only when the first denies.
         bool access = await _accessService
             .WithTrace("Check admin permissions")
-            .IsMethodAccessible(AdminPageType.Users, new[] { AllowOperationType.Create, AllowOperationType.Edit });
+            .IsMethodAccessible(AdminPageType.Users, new[] { AllowOperationType.Create, AllowOperationType.Update });
 
         if (access is false)
         {
-            access = await _accessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Groups, AllowOperationType.View);
+            access = await _accessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Groups, AllowOperationType.Read);
         }
 
         Core.Operations.IOperationResult<IEnumerable<UserGroupDto>> operation;
@@ -129,11 +129,11 @@ public sealed class UserGroupsApiController : ControllerBase
         // rights first, then Groups-page View rights as the fallback.
         bool access = await _accessService
             .WithTrace("Check admin permissions")
-            .IsMethodAccessible(AdminPageType.Users, new[] { AllowOperationType.Create, AllowOperationType.Edit });
+            .IsMethodAccessible(AdminPageType.Users, new[] { AllowOperationType.Create, AllowOperationType.Update });
 
         if (access is false)
         {
-            access = await _accessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Groups, AllowOperationType.View);
+            access = await _accessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Groups, AllowOperationType.Read);
         }
 
         Core.Operations.IOperationResult<PagedList<UserGroupDto>> operation;
@@ -172,7 +172,7 @@ public sealed class UserGroupsApiController : ControllerBase
     {
         // Unlike the list endpoints, a single group needs Groups-page View rights, with no
         // fallback to Users-page rights.
-        bool access = await _accessService.IsMethodAccessible(AdminPageType.Groups, AllowOperationType.View);
+        bool access = await _accessService.IsMethodAccessible(AdminPageType.Groups, AllowOperationType.Read);
 
         Core.Operations.IOperationResult<UserGroupDto> operation;
 
@@ -226,7 +226,7 @@ public sealed class UserGroupsApiController : ControllerBase
                 // No group exists on denial, so the audit takes the name from the request and has
                 // no object id.
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.GroupAdding, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, null,
+                    SecurityLoggableAction.GroupCreated, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, null,
                     null, "Failed", "AccessDenied", null);
 
                 return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"]))
@@ -242,14 +242,14 @@ public sealed class UserGroupsApiController : ControllerBase
                     .Where(x => x.ParameterName != nameof(UserGroupViewModel.Id)).ToList().Cast<ChangedParameterRecord>().ToList();
 
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.GroupAdding, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name,
+                    SecurityLoggableAction.GroupCreated, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name,
                     operation.Result.Id.ToString(),
                     shortInfo, "Success", "User group was created", null);
 
                 return new JsonResult(new SuccessWithDataResponse<UserGroupViewModel>(_localizer["GroupWasCreatedSuccessfully"], "UserGroup",
                     _mapper.Map<UserGroupViewModel>(operation.Result)));
 
-            case Core.Operations.StatusOperation.Error:
+            case Core.Operations.StatusOperation.Exception:
 
                 // Only a duplicate name is turned into an error response; any other failure
                 // throws.
@@ -288,7 +288,7 @@ public sealed class UserGroupsApiController : ControllerBase
             return await GroupNotFoundResult(id, group);
         }
 
-        bool access = await _accessService.IsMethodAccessible(AdminPageType.Groups, AllowOperationType.Edit);
+        bool access = await _accessService.IsMethodAccessible(AdminPageType.Groups, AllowOperationType.Update);
 
         Core.Operations.IOperationResult<UserGroupDto> operation;
 
@@ -324,7 +324,7 @@ public sealed class UserGroupsApiController : ControllerBase
 
                 // On denial the name comes from the stored group, not from the request.
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.GroupEditing, Core.Enums.ImportanceLevel.Info, "UserGroup", operation?.Result?.Name, id.ToString(),
+                    SecurityLoggableAction.GroupEdited, Core.Enums.ImportanceLevel.Info, "UserGroup", operation?.Result?.Name, id.ToString(),
                     null, "Failed", "AccessDenied", null);
 
                 return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"]))
@@ -340,13 +340,13 @@ public sealed class UserGroupsApiController : ControllerBase
                 // On success the audit records the requested name together with the filtered
                 // changes computed before the update.
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.GroupEditing, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, id.ToString(),
+                    SecurityLoggableAction.GroupEdited, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, id.ToString(),
                     changedParameters, "Success", "User group was updated", null);
 
                 return new JsonResult(new SuccessWithDataResponse<UserGroupViewModel>(_localizer["GroupWasEditedSuccessfully"], "UserGroup",
                     _mapper.Map<UserGroupViewModel>(operation.Result)));
 
-            case Core.Operations.StatusOperation.Error:
+            case Core.Operations.StatusOperation.Exception:
 
                 // Only a duplicate name is turned into an error response; any other failure
                 // throws.
@@ -367,7 +367,7 @@ public sealed class UserGroupsApiController : ControllerBase
     private async Task<IActionResult> GroupNotFoundResult(int id, InputUserGroupRequest group)
     {
         await _auditService.AddSecurityAuditRecordAsync(
-            SecurityLoggableAction.GroupEditing, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, id.ToString(),
+            SecurityLoggableAction.GroupEdited, Core.Enums.ImportanceLevel.Info, "UserGroup", group.Name, id.ToString(),
             null, "Failed", "Group is not found", null);
 
         return new JsonResult(ResponseHelper.ErrorResponse(_localizer["GroupIsNotFound"])) { StatusCode = 404 };
@@ -435,7 +435,7 @@ public sealed class UserGroupsApiController : ControllerBase
         // Every outcome that reaches this point writes exactly one GroupDeleting audit record
         // before responding.
         await _auditService.AddSecurityAuditRecordAsync(
-            SecurityLoggableAction.GroupDeleting, Core.Enums.ImportanceLevel.Info, "UserGroup", operation.Result?.Name, id.ToString(),
+            SecurityLoggableAction.GroupDeleted, Core.Enums.ImportanceLevel.Info, "UserGroup", operation.Result?.Name, id.ToString(),
             changedParameters, loggingValues.Status, loggingValues.Message, null);
 
         return loggingValues.Response;

@@ -95,8 +95,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		if (!canOverride)
 		{
 			await _auditService.AddSecurityAuditRecordAsync(
-				SecurityLoggableAction.UserLicenseUpload,
-				ImportanceLevel.High,
+				SecurityLoggableAction.LicenceUploaded,
+				ImportanceLevel.Error,
 				nameof(UserLicense),
 				status: "Failed",
 				description: "AccessDenied"
@@ -108,8 +108,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		if (licenseFile == null)
 		{
 			await _auditService.AddSecurityAuditRecordAsync(
-				SecurityLoggableAction.UserLicenseUpload,
-				ImportanceLevel.High,
+				SecurityLoggableAction.LicenceUploaded,
+				ImportanceLevel.Error,
 				nameof(UserLicense),
 				status: "Failed",
 				description: "File is not found"
@@ -120,7 +120,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		// This route passes false as the second argument, while the first-time route passes true.
 		var operationUpload = await _licensesService.UploadLicenseAsync(licenseFile, false, cToken);
 		var uploadResult = operationUpload.Result;
-		var isUploadFailed = operationUpload.Status == StatusOperation.Error;
+		var isUploadFailed = operationUpload.Status == StatusOperation.Exception;
 		// Falls back to 0 so that a failed upload with no result still reports a total.
 		var total = uploadResult?.Total ?? 0;
 
@@ -130,8 +130,8 @@ public sealed class UserLicensesApiController: ControllerBase
 			// and returned.
 			var errMsg = operationUpload.Exception.Message;
 			await _auditService.AddSecurityAuditRecordAsync(
-				SecurityLoggableAction.UserLicenseUpload,
-				ImportanceLevel.High,
+				SecurityLoggableAction.LicenceUploaded,
+				ImportanceLevel.Error,
 				nameof(UserLicense),
 				status: "Failed",
 				description: errMsg
@@ -148,7 +148,7 @@ public sealed class UserLicensesApiController: ControllerBase
 			errorStrBuilder.Append(operationUpload.Exception.Message);
 		}
 
-		if (operationSave.Status == StatusOperation.Error)
+		if (operationSave.Status == StatusOperation.Exception)
 		{
 			errorStrBuilder.Append(" ");
 			errorStrBuilder.Append(operationSave.Exception.Message);
@@ -192,8 +192,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		// and an error response is sent. Licences that succeeded were already saved above.
 		var errorStr = GetErrorString(res, errorStrBuilder);
 		await _auditService.AddSecurityAuditRecordAsync(
-			SecurityLoggableAction.UserLicenseUpload,
-			ImportanceLevel.High,
+			SecurityLoggableAction.LicenceUploaded,
+			ImportanceLevel.Error,
 			nameof(UserLicense),
 			null,
 			licenseFile.Name,
@@ -226,8 +226,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		if (adminWasCreated)
 		{
 			await _auditService.AddSecurityAuditRecordAsync(
-				SecurityLoggableAction.UserLicenseUpload,
-				ImportanceLevel.High,
+				SecurityLoggableAction.LicenceUploaded,
+				ImportanceLevel.Error,
 				nameof(UserLicense),
 				status: "Failed",
 				description: "Not a first-time upload, should upload via admin"
@@ -239,8 +239,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		if (licenseFile == null)
 		{
 			await _auditService.AddSecurityAuditRecordAsync(
-				SecurityLoggableAction.UserLicenseUpload,
-				ImportanceLevel.High,
+				SecurityLoggableAction.LicenceUploaded,
+				ImportanceLevel.Error,
 				nameof(UserLicense),
 				status: "Failed",
 				description: "File is not found"
@@ -248,7 +248,7 @@ public sealed class UserLicensesApiController: ControllerBase
 			return BadRequest(new LicenseUploadResponse(0, _localizer["LicenseFileIsNotFound"]));
 		}
 		var operationUpload = await _licensesService.UploadLicenseAsync(licenseFile, true, cToken);
-		if (operationUpload.Status == StatusOperation.Error || operationUpload.Result == null)
+		if (operationUpload.Status == StatusOperation.Exception || operationUpload.Result == null)
 		{
 			return BadRequest(new LicenseUploadResponse(0, operationUpload.Exception.Message));
 		}
@@ -260,7 +260,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		// raw upload result, is what gets saved and used for error reporting.
 		var operationValidate = _licensesService.ValidateLicenseFileHasProLicense(operationUpload.Result);
 
-		if (operationValidate.Status == StatusOperation.Error)
+		if (operationValidate.Status == StatusOperation.Exception)
 		{
 			return BadRequest(new LicenseUploadResponse(total, _localizer["SufficientLicenseFileForAdministratorIsNotFound"]));
 		}
@@ -302,7 +302,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		// A failure here does not stop the request. Its message only turns the audit status to
 		// Failed and the response into an error.
 		var adminLicense = await _licensesService.SetAdminLicense();
-		if (adminLicense.Status == StatusOperation.Error)
+		if (adminLicense.Status == StatusOperation.Exception)
 		{
 			errorStrBuilder.Append(adminLicense.Exception.Message);
 		}
@@ -313,8 +313,8 @@ public sealed class UserLicensesApiController: ControllerBase
 		var errorStr = GetErrorString(res, errorStrBuilder);
 
 		await _auditService.AddSecurityAuditRecordAsync(
-			SecurityLoggableAction.UserLicenseUpload,
-			ImportanceLevel.High,
+			SecurityLoggableAction.LicenceUploaded,
+			ImportanceLevel.Error,
 			nameof(UserLicense) + " upload first-time",
 			null,
 			licenseFile.Name,
@@ -410,7 +410,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		[FromBody] LicenseUsageRequest request)
 	{
 		// Read access is checked against all three licence pages in one call.
-		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensePro, AdminPageType.LicenseAnalyst };
+		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -427,7 +427,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> GetLicenseStat()
 	{
-		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensePro, AdminPageType.LicenseAnalyst };
+		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -444,7 +444,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	public async Task<IActionResult> GetLicenseDetails([FromBody] LicenseDetailsPageRequest request)
 	{
 		var pageTypes = new List<AdminPageType>
-			{ AdminPageType.PlugInLicenses, AdminPageType.LicensePro, AdminPageType.LicenseAnalyst };
+			{ AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -475,7 +475,7 @@ public sealed class UserLicensesApiController: ControllerBase
 			// the only exception mapped to LicNotFound.
 			var licenseType = NamingHelper.GetEnumByDescription<BILicenseTypes>(licenseAllocation.LicenseType);
 			// Every type other than ZALDETECPro is checked against the analyst licence page.
-			var accessPageType = licenseType == BILicenseTypes.ZALDETECPro ? AdminPageType.LicensePro : AdminPageType.LicenseAnalyst;
+			var accessPageType = licenseType == BILicenseTypes.ZALDETECPro ? AdminPageType.LicensesPro : AdminPageType.LicenseAnalyst;
 			if (!await _accessService.IsMethodAccessible(accessPageType, AllowOperationType.CreateAndUpdate))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
@@ -507,7 +507,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	public async Task<IActionResult> LicenseCollectorAsync([FromBody] List<string> usersId)
 	{
 		var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.LicenseAnalyst, AllowOperationType.Delete);
-		var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensePro, AllowOperationType.Delete);
+		var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensesPro, AllowOperationType.Delete);
 		// Delete permission on either the analyst page or the Pro page lets the request revoke
 		// licences for every id in the list.
 		if (!licenseBaseAccess && !licenseProAccess)
@@ -523,11 +523,11 @@ public sealed class UserLicensesApiController: ControllerBase
 					// groups are skipped in AddSecurityAuditRecord.
 					var userNamesByIdsDictionary = await _usersService.GetUserNamesByIdsDictionary();
 					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Analyst, SecurityLoggableAction.LicenseAnalystCollected);
-					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Professional, SecurityLoggableAction.LicenseProCollected);
-					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Nfr, SecurityLoggableAction.LicenseNFRCollected);
+					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Professional, SecurityLoggableAction.ProLicencesAllocated);
+					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Nfr, SecurityLoggableAction.NfrLicencesAllocated);
 					return Ok(new SuccessResponse(_localizer["LicSuccessUnlinked"]));
 				}
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				// Exception may be null here, in which case the error response carries a null
 				// message.
 				return BadRequest(new ErrorResponse(operation.Exception?.Message));
@@ -556,7 +556,7 @@ public sealed class UserLicensesApiController: ControllerBase
 			};
 			await _auditService.AddSecurityAuditRecordAsync(
 				securityLoggableAction,
-				ImportanceLevel.High,
+				ImportanceLevel.Error,
 				"User",
 				usernamesJoined,
 				string.Join(", ", resultList),

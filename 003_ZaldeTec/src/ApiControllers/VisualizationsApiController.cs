@@ -85,7 +85,7 @@ public sealed class VisualizationsApiController : ControllerBase
                 IOperationResult<PagedList<VisualizationResponse>> listResult => new JsonResult(listResult.Result) { StatusCode = StatusCodes.Status200OK },
                 _ => SuccessResponse(message)
             },
-            StatusOperation.Denied => ErrorResponse(operation.Exception?.Message, StatusCodes.Status404NotFound),
+            StatusOperation.NotFound => ErrorResponse(operation.Exception?.Message, StatusCodes.Status404NotFound),
             StatusOperation.AccessDenied => ErrorResponse(operation.Exception?.Message, StatusCodes.Status403Forbidden),
             _ => ErrorResponse(operation.Exception?.Message, StatusCodes.Status400BadRequest)
         };

@@ -73,7 +73,7 @@ public sealed class UserFailedAccessHandler : IUserFailedAccessHandler
                     user.LockoutEnd = lockoutEnd; 
                     
                     await _auditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.AccountLockout, 
+                        SecurityLoggableAction.UserTemporarilyBlocked, 
                         persistentObjectType:"User",
                         persistentObjectName:user.UserName,
                         persistentObjectId:user.Id,

@@ -109,7 +109,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(PagedList<AdminPageApplicationViewModel>), (int)HttpStatusCode.OK)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.BadRequest)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.View])]
+	[AccessesDescription(ResourceType.Application, [AllowOperationType.Read])]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> GetPagedAllApplicationsAsync([FromBody] ApplicationPageRequest request, CancellationToken cancellationToken = default)
 	{
@@ -124,7 +124,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 				Data = ApplicationMapper.MapToAdminPageApplicationViewModels(applicationsResult.Result.Data).ToList()
 			}),
 			StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString()),
-			StatusOperation.Error => BadRequest(new ErrorResponse(applicationsResult.Exception.Message)),
+			StatusOperation.Exception => BadRequest(new ErrorResponse(applicationsResult.Exception.Message)),
 			_ => throw new ArgumentOutOfRangeException()
 		};
 	}
@@ -150,7 +150,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			// Both a thrown ApplicationNotFoundException and a NotFound status end in the same 404
 			// response.
 			result = await _applicationManagerService
-				.GetApplicationsExportDataOldAsync(userId, exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isFromAdminPanel: true, adminPageType: AdminPageType.ApplicationsRegistry, operationType: AllowOperationType.Edit);
+				.GetApplicationsExportDataOldAsync(userId, exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isFromAdminPanel: true, adminPageType: AdminPageType.Applications, operationType: AllowOperationType.Update);
 		}
 		catch (ApplicationNotFoundException)
 		{
@@ -192,7 +192,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 
 		// Access to the applications registry with Edit rights is checked before any application
 		// is loaded. A denied caller never reaches the repository or the exporter.
-		if (!await _adminAccessService.IsMethodAccessible(AdminPageType.ApplicationsRegistry, AllowOperationType.Edit, userId))
+		if (!await _adminAccessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update, userId))
 		{
 			return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString());
 		}
@@ -215,8 +215,8 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			needDataSource: exportModel.NeedDataSourceExport,
 			exportSecurityRules: exportModel.ExportSecurityRules,
 			isAdmin: true,
-			adminPageType: AdminPageType.ApplicationsRegistry,
-			operationType: AllowOperationType.Edit
+			adminPageType: AdminPageType.Applications,
+			operationType: AllowOperationType.Update
 			);
 		// This records the server's host name and the caller's remote address. The address is null
 		// when the connection has none, and null is passed on as is.
@@ -241,7 +241,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.NotFound)]
 	[CommunityAccess]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.Edit])]
+	[AccessesDescription(ResourceType.Application, [AllowOperationType.Update])]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> UpdateApplicationMetadataAsync([FromBody] ApplicationViewModel applicationViewModel, [FromRoute] Guid id)
 	{
@@ -324,7 +324,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 
 			// Only this exception type turns an Error status into a 422 response. An Error with
 			// any other exception leaves the switch and reaches the throw below.
-			case StatusOperation.Error
+			case StatusOperation.Exception
 				when publishResult.Exception is InvalidOperationForApplicationUsedNewQbException exception:
 				
 				return ResponseHelper.ErrorResponse(exception.GetMessageOrDefault(_localizer),
@@ -388,7 +388,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			case StatusOperation.NotFound:
 				return ResponseHelper.ErrorResponse($"{_localizerShared["NotFound"]} {result.Exception}", 
 					StatusCodes.Status404NotFound);
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				// Error maps to 500, and the message is the exception's full string form rather
 				// than its message alone.
 				return ResponseHelper.ErrorResponse($"{result.Exception}", 
@@ -476,7 +476,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 		var importResult = await _applicationManagerService
 			.ImportApplicationsAsync(importModel.Applications,
 				getApplicationsExportViewModelResult.Result, importModel.NeedDataSourceExport,
-				importModel.ExportSecurityRules, importModel.FileName, AdminPageType.ApplicationsRegistry,AllowOperationType.Edit, cToken);
+				importModel.ExportSecurityRules, importModel.FileName, AdminPageType.Applications,AllowOperationType.Update, cToken);
 		
 		switch (importResult.Status)
 		{
@@ -484,7 +484,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 				return ResponseHelper.SuccessResponse(_localizer["ImportCompletedSuccessfully"].ToString());
 			case StatusOperation.AccessDenied:
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString());
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				return ResponseHelper.ErrorResponse(importResult.Exception.Message, (int)HttpStatusCode.BadRequest);
 			default:
 				throw new ArgumentOutOfRangeException();
@@ -525,7 +525,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 				return ResponseHelper.AccessDeniedResponse(_localizerShared);
 			case StatusOperation.NotFound:
 				return ResponseHelper.NotFoundResponse(result.Message);
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				return ResponseHelper.ServerErrorResponse(result.Message);
 			default:
 				// An unexpected status is logged with the method name and answered with a generic
@@ -570,7 +570,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			StatusOperation.NotFound => ResponseHelper.ErrorResponse(
 				_localizerShared["ApplicationIsNotFound"].ToString(),
 				StatusCodes.Status404NotFound),
-			StatusOperation.Error => ResponseHelper.ErrorResponse(result.Exception!.Message,
+			StatusOperation.Exception => ResponseHelper.ErrorResponse(result.Exception!.Message,
 				(int)HttpStatusCode.BadRequest),
 			_ => ResponseHelper.ErrorResponse(new ArgumentOutOfRangeException(nameof(result.Status)).Message,
 				(int)HttpStatusCode.BadRequest)
@@ -657,7 +657,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 				return ResponseHelper.ErrorResponse(
 					_localizerShared["AccessDenied"].ToString(),
 					StatusCodes.Status403Forbidden);
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				return ResponseHelper.ErrorResponse(
 					previewResult.Exception!.Message, (int)HttpStatusCode.BadRequest);
 			default:
@@ -691,7 +691,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 				return ResponseHelper.SuccessResponse(_localizer["ImportCompletedSuccessfully"].ToString());
 			case StatusOperation.AccessDenied:
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString());
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				// The list of exceptions, when present and non-empty, takes priority over the
 				// single Exception.
 				var exceptions = importResult.Exceptions;

@@ -72,10 +72,10 @@ public class AdminDataSourceApiController : ControllerBase
         // new StatusOperation value must be added here.
         return result.Status switch 
         {
-            StatusOperation.Successful => Ok(_mapper.Map<AdminDataSourceRelatedViewModel>(result.Result)),
+            StatusOperation.Success => Ok(_mapper.Map<AdminDataSourceRelatedViewModel>(result.Result)),
             StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], StatusCodes.Status403Forbidden),
             StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizerShared["DataSourceIsNotFound"], StatusCodes.Status404NotFound),
-            StatusOperation.Failed => BadRequest(new ErrorResponse(result.Exception.Message, null)),
+            StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message, null)),
             _ => throw new ArgumentOutOfRangeException(),
         };
     }

@@ -84,10 +84,10 @@ public sealed class AdminDirectoryPageApiController : Controller
 
         return result.Status switch
         {
-            StatusOperation.Successful => Ok(_mapper.Map<AdminDirectoryRelatedViewModel>(result.Result)),
+            StatusOperation.Success => Ok(_mapper.Map<AdminDirectoryRelatedViewModel>(result.Result)),
             StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], StatusCodes.Status403Forbidden),
             StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizer["DirectoryIsNotFound"], StatusCodes.Status404NotFound),
-            StatusOperation.Failed => BadRequest(new ErrorResponse(result.Exception.Message, null)),
+            StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message, null)),
             _ => throw new ArgumentOutOfRangeException(),
         };
     }
@@ -109,10 +109,10 @@ public sealed class AdminDirectoryPageApiController : Controller
 
         return result.Status switch
         {
-            StatusOperation.Successful => Ok(_mapper.Map<PagedList<AdminPageDirectoryViewModel>>(result.Result)),
+            StatusOperation.Success => Ok(_mapper.Map<PagedList<AdminPageDirectoryViewModel>>(result.Result)),
             StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(),
                 StatusCodes.Status403Forbidden),
-            StatusOperation.Failed => BadRequest(new ErrorResponse(result.Exception.Message, null)),
+            StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message, null)),
             _ => throw new ArgumentOutOfRangeException(),
         };
     }
@@ -146,10 +146,10 @@ public sealed class AdminDirectoryPageApiController : Controller
 
         return result.Status switch
         {
-            StatusOperation.Successful => Ok(_mapper.Map<PagedList<AdminPageDirectoryViewModel>>(result.Result)),
+            StatusOperation.Success => Ok(_mapper.Map<PagedList<AdminPageDirectoryViewModel>>(result.Result)),
             StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(),
                 StatusCodes.Status403Forbidden),
-            StatusOperation.Failed => BadRequest(new ErrorResponse(result.Exception.Message, null)),
+            StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message, null)),
             _ => throw new ArgumentOutOfRangeException(),
         };
     }
@@ -169,7 +169,7 @@ public sealed class AdminDirectoryPageApiController : Controller
         
         switch (result.Status)
         {
-            case StatusOperation.Successful:
+            case StatusOperation.Success:
                 // Only the name is recorded as a changed parameter; the description is not
                 // audited.
                 var changedParameterRecords = new List<ChangedParameterRecord>()
@@ -181,8 +181,8 @@ public sealed class AdminDirectoryPageApiController : Controller
                 // audit entry. Both are awaited before the response is built, so 200 is returned
                 // only after both calls complete.
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.DirectoryWasCreated,
-                    ImportanceLevel.Informational,
+                    SecurityLoggableAction.DirectoryCreated,
+                    ImportanceLevel.Info,
                     "Directory",
                     directory.Name,
                     result.Result.Id.ToString(),
@@ -192,7 +192,7 @@ public sealed class AdminDirectoryPageApiController : Controller
                     );
 
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Created, 
+                    LoggableAction.Create, 
                     "directory", 
                     directory.Name, 
                     result.Result.Id,
@@ -201,14 +201,14 @@ public sealed class AdminDirectoryPageApiController : Controller
 
                 return Ok(new SuccessWithDataResponse<DirectoryExportViewModel>(_localizer["DirectoryWasCreatedSuccessfully"].ToString(),"Directory", _mapper.Map<DirectoryExportViewModel>(result.Result)));
             
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 switch (result.Exception)
                 {
                     case DirectoryWithNameAlreadyExistsException:
                         // No directory exists after a failed create, so the event is logged with
                         // id 0 and the requested name.
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Created, 
+                            LoggableAction.Create, 
                             "directory", directory.Name, 
                             0, 
                             "Failed",
@@ -228,7 +228,7 @@ public sealed class AdminDirectoryPageApiController : Controller
             case StatusOperation.AccessDenied:
                 // Denied creates are logged with id 0 because nothing was created.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Created, 
+                    LoggableAction.Create, 
                     "directory", 
                     directory.Name, 
                     0,
@@ -267,7 +267,7 @@ public sealed class AdminDirectoryPageApiController : Controller
             // the route id.
             case StatusOperation.NotFound:
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Updated, 
+                    LoggableAction.Update, 
                     "directory", 
                     directoryViewModel.Name, 
                     id,
@@ -281,7 +281,7 @@ public sealed class AdminDirectoryPageApiController : Controller
                 // Name and id come from result.Result, so the service must still return the loaded
                 // directory alongside AccessDenied.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Updated, 
+                    LoggableAction.Update, 
                     "directory", 
                     result.Result.Name, 
                     result.Result.Id, 
@@ -291,14 +291,14 @@ public sealed class AdminDirectoryPageApiController : Controller
 
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 switch (result.Exception)
                 {
                     case PersonalDirectoriesAreForbiddenForModificationException personalDirectoriesAreForbiddenForModification:
                         // The exception carries the stored directory, so the audit names the
                         // existing folder rather than the name sent in the body.
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Updated, 
+                            LoggableAction.Update, 
                             "directory", 
                             personalDirectoriesAreForbiddenForModification.Directory.Name, 
                             personalDirectoriesAreForbiddenForModification.Directory.Id,
@@ -313,11 +313,11 @@ public sealed class AdminDirectoryPageApiController : Controller
                         throw new NotImplementedException("Not all possible errors in the answer of the operation are described in the condition.");
                 }
             
-            case StatusOperation.Successful:
+            case StatusOperation.Success:
                 // The success record uses the name and id returned after the update, not the
                 // request values.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Updated, 
+                    LoggableAction.Update, 
                     "directory", 
                     result.Result.Name, 
                     result.Result.Id, 
@@ -347,9 +347,9 @@ public sealed class AdminDirectoryPageApiController : Controller
         var result = await _directoriesService.DeleteDirectoryAsync(User, id, true);
         switch (result.Status)
         {
-            case StatusOperation.Successful:
+            case StatusOperation.Success:
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Deleted, 
+                    LoggableAction.Delete, 
                     "directory", 
                     result.Result.Name, 
                     result.Result.Id,
@@ -361,7 +361,7 @@ public sealed class AdminDirectoryPageApiController : Controller
             case StatusOperation.NotFound:
                 // No directory was loaded, so the name is logged as null with the requested id.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Deleted, 
+                    LoggableAction.Delete, 
                     "directory", 
                     null, 
                     id,
@@ -375,7 +375,7 @@ public sealed class AdminDirectoryPageApiController : Controller
                 // Like update, this needs result.Result to hold the directory even though access
                 // was denied.
                 await _auditService.AddEventAuditRecordAsync(
-                    LoggableAction.Deleted, 
+                    LoggableAction.Delete, 
                     "directory", 
                     result.Result.Name,
                     result.Result.Id,
@@ -384,14 +384,14 @@ public sealed class AdminDirectoryPageApiController : Controller
 
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 switch (result.Exception)
                 {
                     case PersonalDirectoriesAreForbiddenForModificationException personalDirectoriesAreForbiddenForModification:
                         // Deleting a personal folder is refused with 403 and audited under the
                         // stored folder's name and id.
                         await _auditService.AddEventAuditRecordAsync(
-                            LoggableAction.Deleted, 
+                            LoggableAction.Delete, 
                             "directory", 
                             personalDirectoriesAreForbiddenForModification.Directory.Name, 
                             personalDirectoriesAreForbiddenForModification.Directory.Id,
@@ -426,10 +426,10 @@ public sealed class AdminDirectoryPageApiController : Controller
         var result = await _directoriesService.BulkDeleteDirectoriesAsync(request.DirectoriesIds);
         return result.Status switch
         {
-            StatusOperation.Successful => ResponseHelper.SuccessResponse(_localizer["AllDirectoriesWasDeletedSuccessfully"].ToString()),
+            StatusOperation.Success => ResponseHelper.SuccessResponse(_localizer["AllDirectoriesWasDeletedSuccessfully"].ToString()),
             StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden),
             StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizer["DirectoryIsNotFound"].ToString(), StatusCodes.Status404NotFound),
-            StatusOperation.Failed => result.Exception switch
+            StatusOperation.Exception => result.Exception switch
             {
                 PersonalDirectoriesAreForbiddenForModificationException => ResponseHelper.ErrorResponse(_localizer["PersonalDirectoriesAreForbiddenForModification"].ToString(), StatusCodes.Status403Forbidden),
                 _ => BadRequest(new ErrorResponse(result.Exception.Message, null))

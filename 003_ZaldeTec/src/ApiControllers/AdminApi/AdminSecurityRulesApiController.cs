@@ -86,7 +86,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Add))
+                AllowOperationType.Create))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
         }
@@ -130,10 +130,10 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         // Prepare data for audit ends
 
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 nameAddressRuleTypeName,
                 dbInstanceId,
@@ -182,7 +182,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
         }
@@ -289,10 +289,10 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         // Prepare data for audit ends
 
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Remove))
+                AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 null,
                 dbInstanceId,
@@ -309,7 +309,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
             if (entity.Result == null)
             {
                 await _auditService.AddSecurityAuditRecordAsync(operationType,
-                    ImportanceLevel.Medium,
+                    ImportanceLevel.Warn,
                     "AdminSecurityRule",
                     null,
                     dbInstanceId,
@@ -323,7 +323,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
             var operation = await _adminSecurityRulesRepository.DeleteByIdAsync(id, cancellationToken);
             var operationResult = operation;
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 entityName,
                 dbInstanceId,

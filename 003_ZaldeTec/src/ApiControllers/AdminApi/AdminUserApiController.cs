@@ -108,7 +108,7 @@ namespace ZaldeTec.ApiControllers.AdminApi
             // Listing requires Update rights on the AllUsers page, not a read right. The bulk
             // endpoints below check the Users page instead, so the two grants are separate.
             if (!await _accessService.WithTrace("Check admin permissions")
-                    .IsMethodAccessible(AdminPageType.AllUsers, AllowOperationType.Update))
+                    .IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
             }
@@ -168,7 +168,7 @@ namespace ZaldeTec.ApiControllers.AdminApi
             }
             // Only Successfully gets the localized message. Every other status, including access
             // or not-found results from the service, is shaped by CreateNotSuccessResponse.
-            return oResult.Status == Core.Operations.StatusOperation.Successfully
+            return oResult.Status == Core.Operations.StatusOperation.Success
                 ? ResponseHelper.CreateResponse(oResult, _localizer["AllUsersWasUpdatedSuccessfully"])
                 : ResponseHelper.CreateNotSuccessResponse(oResult);
         }
@@ -215,14 +215,14 @@ namespace ZaldeTec.ApiControllers.AdminApi
             // as a 404.
             return oResult.Status switch
             {
-                Core.Operations.StatusOperation.Successfully => Ok(
+                Core.Operations.StatusOperation.Success => Ok(
                     new SuccessResponse(_localizer["AllUsersWasDeletedSuccessfully"].ToString())),
-                Core.Operations.StatusOperation.AccessError => ResponseHelper.ErrorResponse(
+                Core.Operations.StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(
                         _localizerShared["AccessDenied"].ToString(), 403),
                 Core.Operations.StatusOperation.NotFound =>
                     ResponseHelper.ErrorResponse(!string.IsNullOrWhiteSpace(oResult.Message) ? oResult.Message :
                         _localizerShared["ResourceNotFound", "User"].ToString(), 404),
-                Core.Operations.StatusOperation.OperationError => BadRequest(new ErrorResponse(oResult.Exception.Message)),
+                Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(oResult.Exception.Message)),
                 _ => new JsonResult(new ErrorResponse(_localizer["NotFound"].ToString())) {StatusCode = 404}
             };
         }

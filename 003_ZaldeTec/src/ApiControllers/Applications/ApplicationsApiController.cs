@@ -186,7 +186,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(ApplicationInfoExportViewModel), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Application, AllowOperationType.Write)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> CreateApplication(
             [FromBody] ApplicationViewModel applicationModel)
@@ -197,11 +197,11 @@ namespace ZaldeTec.ApiControllers.Applications
 
             switch (operation.Status)
             {
-                case StatusOperation.ErrorApplicationDoesntExist:
+                case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(
                         LocalizerShared["ApplicationIsNotFound"].ToString(), 404);
 
-                case StatusOperation.ErrorAccess:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(
                         LocalizerShared["AccessDenied"].ToString(), 403);
 
@@ -304,14 +304,14 @@ namespace ZaldeTec.ApiControllers.Applications
                         Localizer["ApplicationDuplicateSuccessfully"],
                         result.Value.ExternalId);
 
-                case StatusOperation.ErrorAccess:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.AccessDeniedResponse(LocalizerShared);
 
-                case StatusOperation.ErrorApplicationDoesntExist:
+                case StatusOperation.NotFound:
                     return ResponseHelper.NotFoundResponse(LocalizerShared["ApplicationIsNotFound"]);
 
                 // An Error status is answered as a server error using the result's message.
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return ResponseHelper.ServerErrorResponse(result.Message);
 
                 default:
@@ -377,13 +377,13 @@ namespace ZaldeTec.ApiControllers.Applications
 
             switch (operationResult.Status)
             {
-                case StatusOperation.ErrorAccess:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
 
                 case StatusOperation.Success:
                     return Ok(new SuccessResponse(Localizer["RelatedDataSourcesAndSetsWereSavedSuccessfully"].ToString()));
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     // An Error status is expected to carry an Exception; its message becomes the
                     // 400 body.
                     return ResponseHelper.ErrorResponse(operationResult.Exception.Message, 400);
@@ -483,7 +483,7 @@ namespace ZaldeTec.ApiControllers.Applications
             }
 
             // Any status other than Error, not only Success, is reported as a successful save.
-            return operation.Status == StatusOperation.Error
+            return operation.Status == StatusOperation.Exception
                 ? ResponseHelper.ErrorResponse(operation.Exception.Message, 400)
                 : ResponseHelper.SuccessResponse(Localizer["AppliedFiltersWereSavedSuccessfully"].ToString());
         }
@@ -584,11 +584,11 @@ namespace ZaldeTec.ApiControllers.Applications
             {
                 switch (operation.Status)
                 {
-                    case StatusOperation.ErrorApplicationDoesntExist:
+                    case StatusOperation.NotFound:
                         // Only not-found and access-denied outcomes write an audit record in this
                         // method. Success and other errors are not audited here.
                         await AuditService.AddEventAuditRecordAsync(
-                            LoggableAction.PublishApplication,
+                            LoggableAction.Publish,
                             "application",
                             null,
                             applicationPublishInput.ApplicationId,
@@ -600,9 +600,9 @@ namespace ZaldeTec.ApiControllers.Applications
                         Response.StatusCode = 404;
                         return new JsonResult(new { Message = LocalizerShared["ApplicationIsNotFound"].ToString() });
 
-                    case StatusOperation.ErrorAccess:
+                    case StatusOperation.AccessDenied:
                         await AuditService.AddEventAuditRecordAsync(
-                            LoggableAction.PublishApplication,
+                            LoggableAction.Publish,
                             "application",
                             null,
                             applicationPublishInput.ApplicationId,
@@ -621,7 +621,7 @@ namespace ZaldeTec.ApiControllers.Applications
                     // InvalidOperationForApplicationUsedNewQbException maps to 422. Any other
                     // Error, and any unlisted status, falls to the default and returns an empty
                     // 400.
-                    case StatusOperation.Error when operation.Exception is InvalidOperationForApplicationUsedNewQbException exc:
+                    case StatusOperation.Exception when operation.Exception is InvalidOperationForApplicationUsedNewQbException exc:
                         Response.StatusCode = 422;
                         return new JsonResult(new ErrorResponse(exc.GetMessageOrDefault(Localizer)));
 
@@ -708,13 +708,13 @@ namespace ZaldeTec.ApiControllers.Applications
                     StatusOperation.Success =>
                         ResponseHelper.CreateResponse(OperationResult.Success(new DuplicateApplicationOptionsResponse(operation.Result.DuplicateDatasets))),
 
-                    StatusOperation.ErrorAccess =>
+                    StatusOperation.AccessDenied =>
                         ResponseHelper.ErrorResponse(Localizer["AccessDenied"].ToString(), 403),
 
-                    StatusOperation.ErrorApplicationDoesntExist =>
+                    StatusOperation.NotFound =>
                         ResponseHelper.ErrorResponse(LocalizerShared["ApplicationIsNotFound"].ToString(), 404),
 
-                    StatusOperation.Error =>
+                    StatusOperation.Exception =>
                         ResponseHelper.ErrorResponse(operation.Exception.Message, 400),
 
                     _ =>
@@ -742,10 +742,10 @@ namespace ZaldeTec.ApiControllers.Applications
                         return new JsonResult(result.Result) { StatusCode = 200 };
                     }
                     throw new NotImplementedException();
-                case StatusOperation.ErrorApplicationDoesntExist:
+                case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(operation.Exception?.Message, 404);
 
-                case StatusOperation.ErrorAccess:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(operation.Exception?.Message, 403);
 
                 default:

@@ -99,7 +99,7 @@ namespace ZaldeTec.ApiControllers.Applications
                 case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(DirectoriesLocalizer["DirectoryIsNotFound"].ToString(),
                         StatusCodes.Status404NotFound);
-                case StatusOperation.NotPermitted:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                         StatusCodes.Status403Forbidden);
                 case StatusOperation.Success:
@@ -141,7 +141,7 @@ namespace ZaldeTec.ApiControllers.Applications
 
                     return Ok(result);
                 }
-                case StatusOperation.Failed:
+                case StatusOperation.Exception:
                     return ResponseHelper.ErrorResponse(applicationsResult.Message, StatusCodes.Status500InternalServerError);
                 default:
                     throw new NotSupportedException(
@@ -168,7 +168,7 @@ namespace ZaldeTec.ApiControllers.Applications
                 case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(DirectoriesLocalizer["DirectoryIsNotFound"].ToString(),
                         StatusCodes.Status404NotFound);
-                case StatusOperation.NotPermitted:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                         StatusCodes.Status403Forbidden);
                 case StatusOperation.Success:
@@ -193,7 +193,7 @@ namespace ZaldeTec.ApiControllers.Applications
                     }
 
                     return Ok(result);
-                case StatusOperation.Failed:
+                case StatusOperation.Exception:
                     return ResponseHelper.ErrorResponse(applicationsResult.Message,
                         StatusCodes.Status500InternalServerError);
                 default:
@@ -226,9 +226,9 @@ namespace ZaldeTec.ApiControllers.Applications
             {
                 StatusOperation.NotFound => ResponseHelper.ErrorResponse(LocalizerShared["ApplicationIsNotFound"].ToString(),
                     StatusCodes.Status404NotFound),
-                StatusOperation.NotPermitted => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
+                StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                     StatusCodes.Status403Forbidden),
-                StatusOperation.Failed => ResponseHelper.ErrorResponse(applicationResult.Message, StatusCodes.Status500InternalServerError),
+                StatusOperation.Exception => ResponseHelper.ErrorResponse(applicationResult.Message, StatusCodes.Status500InternalServerError),
                 StatusOperation.Success => Ok(applicationResult.Result),
                 _ => throw new NotSupportedException($"Operation result with status {applicationResult.Status} cannot be handled.")
             };
@@ -245,7 +245,7 @@ namespace ZaldeTec.ApiControllers.Applications
             if (applicationId == Guid.Empty)
             {
                 await AuditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Normal,
+                    SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
                     nameof(ApplicationDataSet), result: "Failed", additionalInformation: "Id is not specified");
                 return BadRequest(new { message = Localizer["IdIsNotSpecifiedError"].ToString() });
             }
@@ -260,7 +260,7 @@ namespace ZaldeTec.ApiControllers.Applications
                 if (application is null)
                 {
                     await AuditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Normal,
+                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
                         nameof(ApplicationDataSet),
                         result: "Failed", additionalInformation: "Application is not found");
                     // JsonResult with no StatusCode of its own leaves the status already set on
@@ -283,7 +283,7 @@ namespace ZaldeTec.ApiControllers.Applications
                 if ((!accessCheck || !isAppInPersonalDirectory) && !userIdAndAdmin.IsAdmin)
                 {
                     await AuditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Normal,
+                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
                         nameof(ApplicationDataSet),
                         result: "Failed", additionalInformation: "AccessDenied");
                     Response.StatusCode = StatusCodes.Status403Forbidden;
@@ -432,7 +432,7 @@ namespace ZaldeTec.ApiControllers.Applications
                 // Written only on success, at Low importance. Every earlier failure path in this
                 // method that writes an entry uses Normal.
                 await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ReceiveApplicationDataSetForUser,
-                    ImportanceLevel.Low, nameof(ApplicationDataSet), string.Join(", ", datasets.Select(set => set.name)),
+                    ImportanceLevel.Info, nameof(ApplicationDataSet), string.Join(", ", datasets.Select(set => set.name)),
                     string.Join(", ", datasets.Select(set => set.id)), result: "Success",
                     additionalInformation: "Application related data received");
             }
@@ -468,7 +468,7 @@ namespace ZaldeTec.ApiControllers.Applications
                     case StatusOperation.NotFound:
                         return ResponseHelper.ErrorResponse(LocalizerShared["ApplicationIsNotFound"].ToString(),
                             StatusCodes.Status404NotFound);
-                    case StatusOperation.NotPermitted:
+                    case StatusOperation.AccessDenied:
                         return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                             StatusCodes.Status403Forbidden);
                     case StatusOperation.Success:
@@ -486,7 +486,7 @@ namespace ZaldeTec.ApiControllers.Applications
                             nameof(Application),
                             applicationResult));
                     }
-                    case StatusOperation.Failed:
+                    case StatusOperation.Exception:
                         return ResponseHelper.ErrorResponse(updatedApplication.Message,
                             StatusCodes.Status500InternalServerError);
                     default:
@@ -515,11 +515,11 @@ namespace ZaldeTec.ApiControllers.Applications
                 {
                     StatusOperation.NotFound => ResponseHelper.ErrorResponse(
                         LocalizerShared["ApplicationIsNotFound"].ToString(), StatusCodes.Status404NotFound),
-                    StatusOperation.NotPermitted => ResponseHelper.ErrorResponse(
+                    StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(
                         LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden),
                     StatusOperation.Success => Ok(new SuccessResponse(
                         Localizer["ApplicationWasDeletedSuccessfully"].ToString())),
-                    StatusOperation.Failed => ResponseHelper.ErrorResponse(deleteResult.Message,
+                    StatusOperation.Exception => ResponseHelper.ErrorResponse(deleteResult.Message,
                         StatusCodes.Status500InternalServerError),
                     _ => throw new NotSupportedException(
                         $"Operation result with status {deleteResult.Status} cannot be handled.")

@@ -78,7 +78,7 @@ namespace ZaldeTec.ApiControllers.Auxiliary
         public async Task<JsonResult> GetCurrentIsSettingsAsync()
         {
             var isUserSecuritySettingsAvailable =
-                await accessService.IsMethodAccessible(AdminPageType.UserSecuritySettings, AllowOperationType.View);
+                await accessService.IsMethodAccessible(AdminPageType.UserSecuritySettings, AllowOperationType.Read);
             if (!isUserSecuritySettingsAvailable)
             {
                 // The JsonResult below sets no status of its own, so the 403 set here is what the

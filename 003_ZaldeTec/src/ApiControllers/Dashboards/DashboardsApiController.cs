@@ -351,7 +351,7 @@ public sealed class DashboardsApiController : DashboardsApiControllerBase
         await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete, "dashboard", sourceDashboard.Name, sourceDashboard.Id, "Success", "Dashboard was deleted");
 
         var result = await _dashboardService.DeleteDashboardAsync(sourceDashboard, cToken);
-        if (result.Status == StatusOperation.Fail)
+        if (result.Status == StatusOperation.Exception)
             return new JsonResult(result.Exception);
         
         // The application's modified info is touched only after the delete did not report failure.

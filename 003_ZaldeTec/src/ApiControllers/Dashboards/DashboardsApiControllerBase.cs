@@ -349,10 +349,10 @@ public abstract class DashboardsApiControllerBase : ControllerBase
         // the message of the stored exception.
         return result.Status switch
         {
-            Core.Operations.StatusOperation.Successful => Ok(result.Result),
+            Core.Operations.StatusOperation.Success => Ok(result.Result),
             Core.Operations.StatusOperation.NotFound =>  ResponseHelper.ErrorResponse(Localizer["DashboardIsNotFound"].ToString(), 404),
             Core.Operations.StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(Localizer["AccessDenied"].ToString(), 403),
-            Core.Operations.StatusOperation.Error => BadRequest(new ErrorResponse(result.Exception!.Message)),
+            Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception!.Message)),
             _ => throw new ArgumentOutOfRangeException()
         };
     }

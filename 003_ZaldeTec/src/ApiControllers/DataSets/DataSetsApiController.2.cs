@@ -139,13 +139,13 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 return ResponseHelper.ErrorResponse(LocalizerShared["DashboardIsNotFound"].ToString(), StatusCodes.Status404NotFound);
 
             isTicketUser = neg.TryGetUserTicket(out var ticket);
-            if (isTicketUser.Status == StatusOperation.Fail)
+            if (isTicketUser.Status == StatusOperation.Exception)
             {
                 // A failed ticket lookup is only logged and the request goes on. Result then sends
                 // it down the login path.
                 ndy.LogError(isTicketUser.Exception.Message);
             }
-            else if (isTicketUser.Status == StatusOperation.Ok)
+            else if (isTicketUser.Status == StatusOperation.Success)
             {
                 dashboardItemResource = (await User.GetSharedResource(Request, Db, LocalizerShared, cToken)).Result;
             }
@@ -276,7 +276,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             var insertResult = await ApplyRestrictionsAsync(fields, dashboardItem, dashboard.Application, userId, cToken);
             switch (insertResult.Status)
             {
-                case StatusOperation.Fail:
+                case StatusOperation.Exception:
                 {
                     // A failure to connect the fields is the caller's configuration problem, so it
                     // gets 422. Every other failure gets 500.
@@ -284,9 +284,9 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                         StatusCodes.Status422UnprocessableEntity : StatusCodes.Status500InternalServerError;
                     return ResponseHelper.ErrorResponse(insertResult.Message, errorCode);
                 }
-                case StatusOperation.NoPermission:
+                case StatusOperation.AccessDenied:
                     return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
-                case StatusOperation.Ok:
+                case StatusOperation.Success:
                     warnings.AddRange(insertResult.Result);
                     break;
             }

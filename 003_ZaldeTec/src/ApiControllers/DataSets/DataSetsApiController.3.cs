@@ -91,7 +91,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             }
 
             var extraHintsValidationResult = ValidateExtraHint(dashboardItem.DataConfigAdditional?.ExtraHints);
-            if (extraHintsValidationResult?.Status == Core.Operations.StatusOperation.Error)
+            if (extraHintsValidationResult?.Status == Core.Operations.StatusOperation.Exception)
             {
                 switch (extraHintsValidationResult!.Exception)
                 {

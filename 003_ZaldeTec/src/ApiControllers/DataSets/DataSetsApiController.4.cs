@@ -39,7 +39,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.Dataset, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [HttpPost("datasets/joinable/{dataSetId:int}/preview")]
         public async Task<IActionResult> GetJoinablePreview([FromRoute] int dataSetId, [FromBody] TransformationCheckViewModel model, CancellationToken cToken = default)
@@ -143,7 +143,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         /// <response code="404">JobNotFound</response>
         /// <response code="403">AccessDenied</response>
         [HttpGet("dataset/transfers/{id}")]
-        [AccessesDescription(ResourceType.Dataset, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> GetDataTransferLog([FromRoute] int id)
         {

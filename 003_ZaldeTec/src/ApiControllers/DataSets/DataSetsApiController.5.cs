@@ -148,7 +148,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
 
         #region Get query for direct Data Sets (with QueryString)
 
-        if (dataSourceHandler.DataSourceCategory == DataSourceCategory.DatabaseSource)
+        if (dataSourceHandler.DataSourceCategory == DataSourceCategory.DB)
         {
             string? baseQueryString;
 
@@ -194,7 +194,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             var dataWarehouse = DataHandlersService.GetDefaultDataWarehouseHandler();
 
             // Get first Joined/Union Data Set requiring DataWarehouse, else null
-            var joinUnionTransformations = transformations.Where(w => w.TransformationType is DataSetTransformationType.Joined or DataSetTransformationType.Union);
+            var joinUnionTransformations = transformations.Where(w => w.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
             // Value throws if a Joined or Union transformation has no TargetDataSetId.
             // joinUnionTransformations is lazy, so it is enumerated here and again by the helper
             // below.
@@ -219,7 +219,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 // in the source database, and 2, 3 and 4 run in the warehouse on the loaded
                 // result.
                 var joinUnionTransform = transformations.First(f =>
-                    f.TransformationType is DataSetTransformationType.Joined or DataSetTransformationType.Union &&
+                    f.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union &&
                     f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSet.Id);
                 var joinUnionIndex = transformations.IndexOf(joinUnionTransform);
 
@@ -318,7 +318,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         try
         {
             // Get base query for current DataSet
-            if (dataSourceHandler.DataSourceCategory == DataSourceCategory.FileSource)
+            if (dataSourceHandler.DataSourceCategory == DataSourceCategory.File)
             {
                 // File sources keep a temp table per data set, so the data set id is passed. Other
                 // sources pass null and use the data source's table.
@@ -369,7 +369,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         {
             // This repeats the try block step by step. Keep both copies in step when changing
             // either one.
-            if (dataSourceHandler.DataSourceCategory == DataSourceCategory.FileSource)
+            if (dataSourceHandler.DataSourceCategory == DataSourceCategory.File)
             {
                 builder = await database
                     .GetTempTableQuery(dataSet.DataSource.Id, (int?)dataSet.Id, true, false, cToken: cToken) as QueryBuilder;
@@ -424,7 +424,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
     [ProducesResponseType(typeof(ErrorResponse), 400)]
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
-    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Edit)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Private)]
     [TraceEventsCollecting]
     public async Task<IActionResult> CreateCalendarAsync([FromBody]CalendarViewModel calendarInput)
@@ -442,7 +442,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             {
                 case StatusOperation.Success:
                     return Ok(new SuccessResponse(Localizer["DataSetWasCreatedSuccessfully"], operationResult.Result));
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return BadRequest(new ErrorResponse(operationResult.Exception.Message));
                 case StatusOperation.AccessDenied:
                     return new JsonResult(new ErrorResponse(
@@ -450,7 +450,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     {
                         StatusCode = StatusCodes.Status403Forbidden
                     };
-                case StatusOperation.Busy:
+                case StatusOperation.Conflict:
                     return new JsonResult(new ErrorResponse(
                         LocalizerShared["DataIsLoading"]))
                     {

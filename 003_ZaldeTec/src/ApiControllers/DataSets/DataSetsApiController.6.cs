@@ -90,7 +90,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Rename)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> ChangeCalendarAsync(
@@ -106,13 +106,13 @@ namespace ZaldeTec.ApiControllers.DataSets
                 // through to 404.
                 switch (op.Status)
                 {
-                    case StatusOperation.Ok:
+                    case StatusOperation.Success:
                         return Ok(new SuccessResponse(Localizer["DataSetWasEditedSuccessfully"]));
                     case StatusOperation.Exception:
                         return BadRequest(new ErrorResponse(op.Exception.Message));
-                    case StatusOperation.Forbidden:
+                    case StatusOperation.AccessDenied:
                         return new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"])){ StatusCode = StatusCodes.Status403Forbidden };
-                    case StatusOperation.InProgress:
+                    case StatusOperation.Conflict:
                         return new JsonResult(new ErrorResponse(LocalizerShared["DataIsLoading"])){ StatusCode = StatusCodes.Status409Conflict};
                     default:
                         return new JsonResult(new ErrorResponse(Localizer["NotFound"])){ StatusCode = StatusCodes.Status404NotFound };
@@ -142,7 +142,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [HttpDelete("dataset/calendar/{id}")]
         [ProducesResponseType(StatusCodes.Status307TemporaryRedirect)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Deletion)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> DeleteCalendarAsync([FromRoute] int id)
         {
@@ -152,7 +152,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             // are written to the audit log before the 400.
             if (dataset != null && dataset.Type is not EtlTableType.Calendar)
             {
-                await AuditService.AddEventAuditRecordAsync(LoggableAction.DeleteDataSet, "dataSet", dataset.Name, id, "Failed", "The specified DataSet is not a calendar");
+                await AuditService.AddEventAuditRecordAsync(LoggableAction.Delete, "dataSet", dataset.Name, id, "Failed", "The specified DataSet is not a calendar");
                 return new JsonResult(new ErrorResponse(Localizer["DataSetIsNotCalendar"].ToString())) { StatusCode = StatusCodes.Status400BadRequest };
             }
 
@@ -191,7 +191,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             if (originalDataSet == null)
             {
                 // No name is recorded because no dataset was loaded.
-                await AuditService.AddEventAuditRecordAsync(LoggableAction.DuplicateDataSet, "dataSet", null, id, "Failed", "DataSet is not found");
+                await AuditService.AddEventAuditRecordAsync(LoggableAction.Duplicate, "dataSet", null, id, "Failed", "DataSet is not found");
                 return new JsonResult(new ErrorResponse(LocalizerShared["DataSetIsNotFound"].ToString())) { StatusCode = StatusCodes.Status404NotFound };
             }
 
@@ -246,7 +246,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.WatchingContent)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> GetDateLimitsForFieldAsync(int fieldId, CancellationToken cToken)
         {
@@ -269,7 +269,7 @@ namespace ZaldeTec.ApiControllers.DataSets
 
             // Access is checked on the field's parent dataset, not on the field itself. DataSet is
             // available because it was included in the query above.
-            if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(dataSetField.DataSet.Id, AllowOperationType.WatchingContent, cToken))
+            if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(dataSetField.DataSet.Id, AllowOperationType.Read, cToken))
             {
                 return new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString())) { StatusCode = StatusCodes.Status403Forbidden };
             }
@@ -295,14 +295,14 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Deletion)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> BulkDeleteDataSetsAsync([FromBody] BulkDeleteDataSetsRequest deleteModel, CancellationToken cToken = default)
         {
             await UsersService.GetCurrentUserIdAsync();
             // Deletion access is required on every id in the list. One denied id makes the whole
             // request return 403 before anything is deleted.
-            if (!await AccessCheckerFacade.CheckAllAccessResourcesAsync<DataSet, int>(deleteModel.DataSetIds, AllowOperationType.Deletion, cToken))
+            if (!await AccessCheckerFacade.CheckAllAccessResourcesAsync<DataSet, int>(deleteModel.DataSetIds, AllowOperationType.Delete, cToken))
             {
                 return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             }
@@ -329,7 +329,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [HttpPost("dataset/{id:int}/modifiable-sources")]
         [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
-        [AccessesDescription(ResourceType.DataSource, AllowOperationType.WatchingContent)]
+        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> GetModifiableDataSourcesPaginator([FromRoute] int id, [FromBody] DataSourcePageRequest input)
         {
@@ -347,7 +347,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.WatchingContent)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetDataSetMetaInformationAsync([FromRoute] int datasetId, [FromQuery] Guid applicationId, CancellationToken cToken = default)
@@ -379,7 +379,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
-        [AccessesDescription(ResourceType.Application, AllowOperationType.WatchingContent)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetApplicationDataSetsMetaInformation([FromQuery] Guid applicationId,

@@ -51,7 +51,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         if (dataSet == null)
             return ResponseHelper.ErrorResponse(LocalizerShared["DataSetIsNotFound"].ToString(), 404);
 
-        var accessDataSet = await AccessCheckerFacade.CheckAsync<DataSet, int>(dataSetId, AllowOperationType.View, cToken);
+        var accessDataSet = await AccessCheckerFacade.CheckAsync<DataSet, int>(dataSetId, AllowOperationType.Read, cToken);
 
         if (!accessDataSet)
             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
@@ -113,7 +113,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
 
         // Narrows the candidate ids to those the user can view.
         var disableDataSetsBuilder = await AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(existTrasformations,
-            AllowOperationType.View, cToken);
+            AllowOperationType.Read, cToken);
 
         // Newest sets come first, each with its fields.
         var joinableDataSets = await disableDataSetsBuilder.AsNoTracking().OrderByDescending(o => o.CreateDate)

@@ -167,7 +167,7 @@ public sealed partial class DataSetsApiController
 
                 var accessResult = await SectionAccessService.GetAsync(application.Id, cToken);
 
-                if (accessResult.Status == StatusOperation.SUCCESS)
+                if (accessResult.Status == StatusOperation.Success)
                 {
                     sectionAccessDataSetExists = true;
 
@@ -258,7 +258,7 @@ public sealed partial class DataSetsApiController
                         var omitsResponse = await SectionAccessService.RemoveOmitFieldsForUserAsync(currentUserId,
                             application.Id, fieldIds, cToken);
 
-                        if (omitsResponse.Status != StatusOperation.SUCCESS)
+                        if (omitsResponse.Status != StatusOperation.Success)
                         {
                             return ResponseHelper.ErrorResponse(omitsResponse.Message);
                         }
@@ -300,7 +300,7 @@ public sealed partial class DataSetsApiController
                                 StatusCodes.Status403Forbidden);
                         }
 
-                        if (rlsResponse.Status != StatusOperation.SUCCESS)
+                        if (rlsResponse.Status != StatusOperation.Success)
                         {
                             return ResponseHelper.ErrorResponse(rlsResponse.Message);
                         }
@@ -342,7 +342,7 @@ public sealed partial class DataSetsApiController
 
             // Master calendar tables are refreshed before querying so the preview reflects the
             // current calendar.
-            if (dataSet.Type == EtlTableType.MasterCalendar)
+            if (dataSet.Type == EtlTableType.Calendar)
             {
                 await MasterCalendarService.RefreshCalendarAsync(dataSet.Id, cToken: cToken);
             }

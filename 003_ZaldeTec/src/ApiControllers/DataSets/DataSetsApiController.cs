@@ -237,7 +237,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                     typeof(CreateDataSetResponse).ToString(),
                     result.Result)),
 
-                StatusOperation.Error => BadRequest(new ErrorResponse(result.Exception.Message)),
+                StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message)),
 
                 StatusOperation.AccessDenied => new JsonResult(
                     new ErrorResponse(LocalizerShared["AccessDenied"].ToString()))
@@ -266,7 +266,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [HttpPut("dataset/{id}")]
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Edit)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public Task<IActionResult> ChangeDataSet([FromBody] DataSetViewModel dataSetInput, [FromRoute] int id,
             CancellationToken cancellationToken)
@@ -283,7 +283,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Remove)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<JsonResult> DeleteDataSet(int dataset_id)
         {

@@ -139,7 +139,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         if (targetDataSet is null)
         {
             await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
-                                                           ImportanceLevel.Alert,
+                                                           ImportanceLevel.Error,
                                                            "DataSet",
                                                            null,
                                                            null,
@@ -151,10 +151,10 @@ public abstract class DataSetsApiControllerBase : ControllerBase
 
         // Access is checked before any details are built; a denial is audited with the dataset's
         // name and id.
-        if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.ViewConfiguration, targetDataSet, cToken))
+        if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Read, targetDataSet, cToken))
         {
             await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
-                                                           ImportanceLevel.Alert,
+                                                           ImportanceLevel.Error,
                                                            "DataSet",
                                                            targetDataSet.Name,
                                                            targetDataSet.Id.ToString(),
@@ -199,7 +199,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         dataSetData.Errors = errors;
         dataSetData.ParentDatasetId = await SubDatasetsService.GetParentDatasetIdOrDefaultAsync(targetDataSet.Id, cToken);
         // IsChild is true only for the CommonDataset type.
-        dataSetData.IsChild = targetDataSet.Type == EtlTableType.CommonDataset;
+        dataSetData.IsChild = targetDataSet.Type == EtlTableType.Dataset;
         dataSetData.HasChildren = await Db.SubDatasetTreeNodes.CheckHasDatasetChildrenAsync(targetDataSet.Id, cToken);
         // Takes the latest end date among successful transfers, or the default when there is none
         // or the collection is null.
@@ -214,7 +214,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         
         // The success record is written only after the whole view has been built.
         await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
-                                                       ImportanceLevel.Informational,
+                                                       ImportanceLevel.Info,
                                                        "DataSet",
                                                        dataSetData.Name,
                                                        dataSetData.Id.ToString(),
@@ -281,7 +281,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
     {
         // Starts from the datasets the user may view the configuration of; Model-type tables are
         // then excluded.
-        var query = await AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.ViewConfiguration, cToken);
+        var query = await AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Read, cToken);
 
         query = query. Include(d => d.DataSource)
                       .Include(d => d.DataTransferJobInfos)
@@ -334,7 +334,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
             // expected to be present.
             var dataSetView = pagedData.Data.First(d => d.Id == dataSetId);
             string parentAccessModifiers;
-            if (dataSetView.Type == EtlTableType.CommonDataset)
+            if (dataSetView.Type == EtlTableType.Dataset)
             {
                 var parent = await SubDatasetsService.GetParentAsync(dataSetView.Id, cToken);
                 // A child dataset takes its parent rights from its parent dataset. If it has no
@@ -369,9 +369,9 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         return response.Status switch
         {
             StatusOperation.Success => Ok(new SuccessResponse(Localizer["DataSetWasEditedSuccessfully"].ToString(), null, null)),
-            StatusOperation.Failed  => BadRequest(new ErrorResponse(response.Exception.Message, null, null, null)),
-            StatusOperation.Denied  => new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString(), null, null, null)) { StatusCode = 403 },
-            StatusOperation.InProgress => new JsonResult(new ErrorResponse(LocalizerShared["DataIsLoading"].ToString(), null, null, null)) { StatusCode = 409 },
+            StatusOperation.Exception  => BadRequest(new ErrorResponse(response.Exception.Message, null, null, null)),
+            StatusOperation.AccessDenied  => new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString(), null, null, null)) { StatusCode = 403 },
+            StatusOperation.Conflict => new JsonResult(new ErrorResponse(LocalizerShared["DataIsLoading"].ToString(), null, null, null)) { StatusCode = 409 },
             StatusOperation.NotFound => NotFound(new ErrorResponse(Localizer["NotFound"], null, null, null)),
             var _ => StatusCode(500, new ErrorResponse($"Unexpected operation status: {response.Status}", null, null, null)),
         };

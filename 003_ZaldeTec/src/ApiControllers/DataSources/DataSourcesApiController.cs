@@ -119,7 +119,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [HttpGet]
     [ActionName("appdata-datasources")]
     [ProducesResponseType(typeof(IEnumerable<DataSourceViewModel>), StatusCodes.Status200OK)]
-    [AccessesDescription(ResourceType.Source, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAppDataSources(CancellationToken cToken)
     {
@@ -131,12 +131,12 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
         var dataSources = await this.Db.DataSources
             .Include(x => x.DataSets)
             .AsNoTracking()
-            .Where(x => dataSourceIds.Contains(x.Id) && x.Category != DataSourceCategory.DataWarehouse)
+            .Where(x => dataSourceIds.Contains(x.Id) && x.Category != DataSourceCategory.DWH)
             .ToListAsync(cToken);
 
         if (dataSources != null && dataSources.Count > 0)
         {
-            if (!dataSources.Select(s => s.Category).Contains(DataSourceCategory.DataWarehouse))
+            if (!dataSources.Select(s => s.Category).Contains(DataSourceCategory.DWH))
             {
                 var dwhSource = await this.dataWarehouseService.GetDwhReadAndWriteAsync(cToken);
                 dataSources.Add(dwhSource);
@@ -157,7 +157,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
                 HasLoadableDataSets = s.DataSets?.Any(ds => !ds.IsDirect) ?? false,
                 Category = (int)s.Category,
             })
-            .OrderByDescending(x => x.Category == (int)DataSourceCategory.DataWarehouse)
+            .OrderByDescending(x => x.Category == (int)DataSourceCategory.DWH)
             .ThenBy(x => x.Name)
             .ToList();
 
@@ -235,8 +235,8 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
 
         return result.Status switch
         {
-            StatusOperation.Ok => this.Ok(result.Result),
-            StatusOperation.Error => this.BadRequest(new ErrorResponse(result.Exception.Message)),
+            StatusOperation.Success => this.Ok(result.Result),
+            StatusOperation.Exception => this.BadRequest(new ErrorResponse(result.Exception.Message)),
             StatusOperation.AccessDenied => new JsonResult(
                 new ErrorResponse(this.LocalizerShared["AccessDenied"].ToString())) { StatusCode = 403 },
             _ => new JsonResult(new ErrorResponse(this.Localizer["NotFound"].ToString())) { StatusCode = 404 },
@@ -588,7 +588,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ActionName("get-access-modifiers")]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
-    [AccessesDescription(ResourceType.Source, AllowOperationType.Create)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAccessModifiers(string[] model)
     {
@@ -682,7 +682,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
 
         var path = dataSources.Result.FirstOrDefault().Value;
         var dwhFilesInfo = this.DataHandlersService
-            .GetFileDataSourceHandler(DataSourceType.Xlsx)
+            .GetFileDataSourceHandler(DataSourceType.Excel)
             .GetFilesInfoInPath(path)
             .Select(x => x.Key);
 

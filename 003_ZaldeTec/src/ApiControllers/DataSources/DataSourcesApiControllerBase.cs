@@ -74,9 +74,9 @@ public abstract class DataSourcesApiControllerBase(
         // OrderByDescending on a bool puts Excel-file connections first, then each group is
         // ordered by name.
         var dataSources = (await (await AccessCheckerFacade.AddAccessFilterAsync<DataSource, int>(
-                    Db.DataSources.AsNoTracking(), AllowOperationType.View, cToken))
+                    Db.DataSources.AsNoTracking(), AllowOperationType.Read, cToken))
                 .ToListAsync(cToken))
-            .OrderByDescending(x => x.Category == DataSourceCategory.ExcelFile)
+            .OrderByDescending(x => x.Category == DataSourceCategory.File)
             .ThenBy(x => x.Name)
             .ToList();
 
@@ -133,7 +133,7 @@ public abstract class DataSourcesApiControllerBase(
 
         // Excel-file connections are refused after the access check, so a caller without Delete
         // rights gets 403 rather than 405.
-        if (targetDataSource.Category == DataSourceCategory.ExcelFile)
+        if (targetDataSource.Category == DataSourceCategory.File)
         {
             await AuditService.AddEventAuditRecordAsync(LoggableAction.Delete, "dataSource",
                 targetDataSource.Name, targetDataSource.Id, "Failed", "Data connection cannot be edited or deleted");
@@ -146,7 +146,7 @@ public abstract class DataSourcesApiControllerBase(
         eventsPublisher.AddSubscriber(new ShadowTablesCleanerSubscriber(Db, DataHandlersService.GetDefaultStorableHandler(), Logger));
 
         await eventsPublisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.DataSource,
-            datasource_id, EventStage.Start));
+            datasource_id, EventStage.Started));
 
         // set data source in apps to 0 because application DS is not linked with data sets but with specific table
         foreach (var application in await Db.Applications
@@ -208,7 +208,7 @@ public abstract class DataSourcesApiControllerBase(
 
         // End is only published after a completed save; a failure rethrows before reaching it.
         await eventsPublisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.DataSource,
-            datasource_id, EventStage.End));
+            datasource_id, EventStage.Completed));
 
         return new JsonResult(new SuccessResponse
         (
@@ -236,7 +236,7 @@ public abstract class DataSourcesApiControllerBase(
         }
 
         // Unlike the edit and delete paths, a denied view is not audited.
-        if (!await AccessCheckerFacade.CheckAsync(AllowOperationType.View, targetDataSource, cToken))
+        if (!await AccessCheckerFacade.CheckAsync(AllowOperationType.Read, targetDataSource, cToken))
         {
             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
         }
@@ -314,14 +314,14 @@ public abstract class DataSourcesApiControllerBase(
         // the connection would have after the edit. The stored type is put back right after, so
         // the tracked entity keeps its current type until the edit block assigns it.
         sourceDataSource.DataSourceType = dataSourceType;
-        var checkAccess = await AccessCheckerFacade.CheckAsync(AllowOperationType.Edit, sourceDataSource, cancellationToken);
+        var checkAccess = await AccessCheckerFacade.CheckAsync(AllowOperationType.Update, sourceDataSource, cancellationToken);
         sourceDataSource.DataSourceType = sourceDataSourceType;
 
         if (!checkAccess)
         {
             // In this method the Excel-file category only changes a denied check into a 405 reply;
             // otherwise a denial is a 403.
-            if (sourceDataSource.Category == DataSourceCategory.ExcelFile)
+            if (sourceDataSource.Category == DataSourceCategory.File)
             {
                 await AuditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSource",
                     sourceDataSourceName, sourceDataSource.Id, "Failed", "Data connection cannot be edited or deleted");

@@ -65,7 +65,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="403">Access denied</response>  
         [HttpGet, ActionName("directories")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Reading)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]        
         public new Task<IActionResult> GetDirectories()
         {
@@ -88,7 +88,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="403">Access denied</response>  
         [HttpGet, ActionName("directory/{id}")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Reading)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]        
         public new Task<IActionResult> GetDirectoryData([FromRoute] int id)
         {
@@ -154,7 +154,7 @@ namespace ZaldeTec.ApiControllers.Directories
         [HttpPut, ActionName("directory/{id}")]
         [TraceEventsCollecting]
         [ProducesResponseType(typeof(SuccessWithDataResponse<DirectoryExportViewModel>), StatusCodes.Status200OK)]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Modifying)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public new Task<IActionResult> ChangeDirectory([FromBody] DirectoryViewModel directory, [FromRoute] int id)
         {
@@ -176,7 +176,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="401">User is not authenticated</response>  
         /// <response code="403">Access denied</response>  
         [HttpDelete, ActionName("directory/{id}")]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Removing)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]   
         [TraceEventsCollecting]
         public new Task<JsonResult> DeleteDirectory([FromRoute] int id)

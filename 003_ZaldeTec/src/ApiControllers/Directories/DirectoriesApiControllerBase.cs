@@ -97,7 +97,7 @@ namespace ZaldeTec.ApiControllers.Directories
             {
 				case StatusOperation.Success:
 					await auditService.AddEventAuditRecordAsync(
-						LoggableAction.Edit,
+						LoggableAction.Update,
 						"directory",
 						packet.Result.Name,
 						packet.Result.Id,
@@ -110,11 +110,11 @@ namespace ZaldeTec.ApiControllers.Directories
 						"Directory",
 						Mapper.Map<DirectoryExportViewModel>(packet.Result)
 					));
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					if (packet.Exception is PersonalDirectoriesAreForbiddenForModificationException personalDirectoriesAreForbiddenForModificationException)
 					{
 						await auditService.AddEventAuditRecordAsync(
-							LoggableAction.Edit,
+							LoggableAction.Update,
 							"directory",
 							personalDirectoriesAreForbiddenForModificationException.Directory.Name,
 							personalDirectoriesAreForbiddenForModificationException.Directory.Id,
@@ -130,7 +130,7 @@ namespace ZaldeTec.ApiControllers.Directories
 					throw new NotImplementedException("Not all possible errors in the answer of the operation are described in the condition.");
                 case StatusOperation.NotFound:
                     await auditService.AddEventAuditRecordAsync(
-                        LoggableAction.Edit,
+                        LoggableAction.Update,
                         "directory",
                         directory.Name,
                         id,
@@ -143,7 +143,7 @@ namespace ZaldeTec.ApiControllers.Directories
                     };
                 case StatusOperation.AccessDenied:
                     await auditService.AddEventAuditRecordAsync(
-                        LoggableAction.Edit,
+                        LoggableAction.Update,
                         "directory",
                         packet.Result.Name,
                         packet.Result.Id,
@@ -181,7 +181,7 @@ namespace ZaldeTec.ApiControllers.Directories
 					{
 						StatusCode = 200
 					};
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					if (packet.Exception is PersonalDirectoriesAreForbiddenForModificationException personalDirectoriesAreForbiddenForModificationException)
 					{
 						await auditService.AddEventAuditRecordAsync(

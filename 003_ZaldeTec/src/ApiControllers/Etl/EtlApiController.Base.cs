@@ -93,7 +93,7 @@ namespace ZaldeTec.ApiControllers.Etl
             // Listing transformations needs Modifying rights on the data set, not Reading. Access
             // is checked before the data set is loaded, so only callers who pass the check can get
             // the not-found response below.
-            var accessResult = await AccessCheckerFacade.CheckAsync<DataSet, int>(datasetId, AllowOperationType.Modifying, cToken);
+            var accessResult = await AccessCheckerFacade.CheckAsync<DataSet, int>(datasetId, AllowOperationType.Update, cToken);
             if (!accessResult)
                 return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
 
@@ -127,7 +127,7 @@ namespace ZaldeTec.ApiControllers.Etl
                     result.Exception != null ? ResponseHelper.ErrorResponse(result.Exception.Message, StatusCodes.Status404NotFound)
                                              : ResponseHelper.ErrorResponse(LocalizerShared["DataSetIsNotFound"].ToString(), StatusCodes.Status400BadRequest),
                 StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"], StatusCodes.Status403Forbidden),
-                StatusOperation.Fail => BadRequest(result.Exception),
+                StatusOperation.Exception => BadRequest(result.Exception),
                 StatusOperation.Success => Ok(result.Result as DataSetSchedulerViewModel)
             };
         }
@@ -165,7 +165,7 @@ namespace ZaldeTec.ApiControllers.Etl
                     result.Exception != null ? ResponseHelper.ErrorResponse(result.Exception.Message, StatusCodes.Status404NotFound)
                                              : ResponseHelper.ErrorResponse(LocalizerShared["DataSetIsNotFound"].ToString(), StatusCodes.Status400BadRequest),
                 StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden),
-                StatusOperation.Fail => BadRequest(result.Exception),
+                StatusOperation.Exception => BadRequest(result.Exception),
                 StatusOperation.Success => Ok(new SuccessResponse(Localizer["DataSetSchedulerWasSavedSuccessfully"].ToString(), inputModel.EtlTableId))
             };
         }

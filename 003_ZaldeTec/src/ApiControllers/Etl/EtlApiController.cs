@@ -77,7 +77,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// Получение трансформаций. /// v0/etl-set-transformations
 	/// </summary>
 	[HttpGet("etl-set-transformations")]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSet)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(IEnumerable<DataSetTransformationViewModel>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -179,7 +179,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		var values = queryResult.Result[0].Values.ToList();
 		var transformationParams = model?.Transformations
 			?.Where(t => t.TransformationType == DataSetTransformationType.change_type &&
-			             t.TransformationParams.NewType is DataSetFieldDataType.datetime or DataSetFieldDataType.date or DataSetFieldDataType.timestamp)
+			             t.TransformationParams.NewType is DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.timestamp)
 			.Select(t => t.TransformationParams)
 			.ToList();
 		if (transformationParams == null)
@@ -215,7 +215,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// </summary>
 	[Obsolete("Перегрузка запускается в методах POST и PUT dataset/{id}")]
 	[HttpPost("etl-transfer-start")]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSet)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(SuccessResponse), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -223,7 +223,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		[FromBody] StartEtlTransferViewModel input, CancellationToken cToken)
 	{
 		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSet, int>(input.DatasetId, 
-			AllowOperationType.ViewDataSet, cToken);
+			AllowOperationType.Read, cToken);
 		if(!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
 			
@@ -263,7 +263,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// <response code="200">return a list values</response>
 	/// <response code="403">returns the custom json with message</response>
 	[HttpPost("filter-options-etl")]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSet)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(FilterOptionsEtlViewModelPaginator), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -272,7 +272,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	public async Task<IActionResult> GetFilterOptions([FromBody] FilterOptionsEtlPaginator filterOptionsEtlPaginator, CancellationToken cToken)
 	{
 		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSet, int>(filterOptionsEtlPaginator.FilterOptionsEtlInput.DataSetId, 
-			AllowOperationType.ViewDataSet, cToken);
+			AllowOperationType.Read, cToken);
 		if(!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
 			
@@ -314,7 +314,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 					SearchText = filterOptionsEtlPaginator.SearchText,
 					EtlFilterViewModel = EtlFilterViewModel
 				});
-			case StatusOperation.Failed:
+			case StatusOperation.Exception:
 				switch (filterResult.Exception)
 				{
 					case ClickHouseServerException exception:
@@ -357,8 +357,8 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// GET Scheduler by DataSetId. v0/etl-set-cron
 	/// </summary>
 	[HttpGet("etl-set-cron")]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSource, AllowOperationType.ViewDataSet)]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read, AllowOperationType.Read)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(DataSetSchedulerViewModel), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -373,8 +373,8 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// </summary>
 	[HttpPost("etl-set-cron")]
 	[CommunityAccess]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSource, AllowOperationType.ViewDataSet)]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read, AllowOperationType.Read)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(SuccessResponse), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 400)]
@@ -391,8 +391,8 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// Получение истории загрузки данных сета. /// v0/etl-load-history
 	/// </summary>
 	[HttpGet("etl-load-history")]
-	[AccessesDescription(ResourceType.DataSet, AllowOperationType.ViewDataSource, AllowOperationType.ViewDataSet)]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSet, AllowOperationType.Read, AllowOperationType.Read)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(List<DataSetEtlLoadHistoryViewModel>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 400)]
@@ -407,9 +407,9 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		var currentUserId = await UsersService.GetCurrentUserIdAsync(cToken);
 		// Three checks must all pass: ViewDataSource and ViewDataSet on the dataset, and
 		// ViewDataSource on the dataset's own data source. && stops at the first failed check.
-		var resultDataSetCheck = await AccessCheckerFacade.CheckAsync<DataSet,int>(dataSet.Id, AllowOperationType.ViewDataSource, cToken);
-		resultDataSetCheck = resultDataSetCheck && await AccessCheckerFacade.CheckAsync<DataSet,int>(dataSet.Id, AllowOperationType.ViewDataSet, cToken);
-		if (!resultDataSetCheck || !await AccessCheckerFacade.CheckAsync<DataSource,int>(dataSet.DataSourceId, AllowOperationType.ViewDataSource, cToken))
+		var resultDataSetCheck = await AccessCheckerFacade.CheckAsync<DataSet,int>(dataSet.Id, AllowOperationType.Read, cToken);
+		resultDataSetCheck = resultDataSetCheck && await AccessCheckerFacade.CheckAsync<DataSet,int>(dataSet.Id, AllowOperationType.Read, cToken);
+		if (!resultDataSetCheck || !await AccessCheckerFacade.CheckAsync<DataSource,int>(dataSet.DataSourceId, AllowOperationType.Read, cToken))
 		{
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
 		}
@@ -500,7 +500,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// <response code="403">Возвращает сообщение об ошибке</response>
 	/// <response code="404">Возвращает сообщение об ошибке</response>
 	[HttpGet("dataset-schemas")]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(IEnumerable<DataSourceSchemaTreeDto>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -518,7 +518,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		if (dataSource == null)
 			return ResponseHelper.ErrorResponse(LocalizerShared["DataSourceIsNotFound"].ToString(), 404);
 
-		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.ViewDataSource, cToken);
+		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.Read, cToken);
 			
 		if (!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
@@ -559,7 +559,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// <response code="403">Возвращает сообщение об ошибке</response>
 	/// <response code="404">Возвращает сообщение об ошибке</response>
 	[HttpGet("datasource/{datasourceId}/schemas")]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(IEnumerable<DataSourceSchemaDto>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -575,7 +575,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		if (dataSource == null)
 			return ResponseHelper.ErrorResponse(LocalizerShared["DataSourceIsNotFound"].ToString(), 404);
 
-		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.ViewDataSource, cToken);
+		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.Read, cToken);
 			
 		if (!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
@@ -616,7 +616,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// <response code="403">Возвращает сообщение об ошибке</response>
 	/// <response code="404">Возвращает сообщение об ошибке</response>
 	[HttpGet("datasource/{datasourceId}/schemas/{schemaName}/tables")]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(IEnumerable<DataSourceSchemaDto>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -634,7 +634,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		if (dataSource == null)
 			return ResponseHelper.ErrorResponse(LocalizerShared["DataSourceIsNotFound"].ToString(), 404);
 			
-		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.ViewDataSource, cToken);
+		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.Read, cToken);
 			
 		if (!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
@@ -679,7 +679,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	/// <response code="403">Возвращает сообщение об ошибке</response>
 	/// <response code="404">Возвращает сообщение об ошибке</response>
 	[HttpGet("datasource/dwh/schemas/{schemaName}/tables")]
-	[AccessesDescription(ResourceType.DataSource, AllowOperationType.ViewDataSource)]
+	[AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[ProducesResponseType(typeof(IEnumerable<DataSourceTableDto>), 200)]
 	[ProducesResponseType(typeof(ErrorResponse), 403)]
@@ -692,12 +692,12 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		var dataSource = await Db.DataSources
 			.Include(x => x.Parameters)
 			.AsNoTracking()
-			.FirstOrDefaultAsync(ds => ds.Category == DataSourceCategory.Dwh, cToken);
+			.FirstOrDefaultAsync(ds => ds.Category == DataSourceCategory.DWH, cToken);
 		
 		if (dataSource == null)
 			return ResponseHelper.ErrorResponse(LocalizerShared["DataSourceIsNotFound"].ToString(), 404);
 			
-		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.ViewDataSource, cToken);
+		var accessCheckResult = await AccessCheckerFacade.CheckAsync<DataSource, int>(dataSource.Id, AllowOperationType.Read, cToken);
 			
 		if (!accessCheckResult)
 			return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);

@@ -216,7 +216,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                     dataBaseSupport = currentDataSource.DataSourceType switch
                     {
                         DataSourceType.Excel => DataBaseSupport.Excel,
-                        DataSourceType.Mssql => DataBaseSupport.Mssql,
+                        DataSourceType.MSSQL => DataBaseSupport.Mssql,
                         _ => DataBaseSupport.None
                     };
                 }
@@ -230,20 +230,20 @@ namespace ZaldeTec.ApiControllers.Formulas
                     // Special period functions are removed from the aggregation group before
                     // mapping.
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.Aggregation, dataBaseSupport)
+                        .GetGroupFunctions(FunctionsGroup.Aggregate, dataBaseSupport)
                         .Where(f => f.FunctionType != FunctionType.SpecialPeriodFunction)),
                     GroupTitle = Localizer["AggregationFunctionsTitle"]
                 },
                 new()
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralMath, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralMathFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralMathFunctionsTitle"]
                 },
                 new()
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralString, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralStringFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralStringFunctionsTitle"]
                 },
                 new()
@@ -255,7 +255,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 new() 
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralDate, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralDateFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralDateFunctionsTitle"]
                 }
             };
@@ -332,7 +332,7 @@ namespace ZaldeTec.ApiControllers.Formulas
 
                     // The response is sorted by title.
                     return Ok(formulas.OrderBy(x => x.Title));
-                case StatusOperation.FormulaNotFound:
+                case StatusOperation.NotFound:
                     // An application without formulas yields an empty list, not a 404.
                     return Ok(new List<FormulaResponse>());
                 case StatusOperation.Exception:
@@ -543,7 +543,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                     case StatusOperation.Success:
                         sourceFormula = getSourceFormulaResult.Result.First();
                         break;
-                    case StatusOperation.FormulaNotFound:
+                    case StatusOperation.NotFound:
                         return ResponseHelper.ErrorResponse(Localizer["FormulaNotFound", formulaModel.Title].ToString(), 404);
                     case StatusOperation.Exception:
                         return BadRequest(new ZaldeTec.Core.Responses.ErrorResponse($"{getSourceFormulaResult.Exception.Message}"));
@@ -669,7 +669,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 case StatusOperation.Success:
                     sourceFormula = getSourceFormulaResult.Result.First();
                     break;
-                case StatusOperation.FormulaNotFound:
+                case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(Localizer["FormulaNotFound", id].ToString(), 404);
                 case StatusOperation.Exception:
                     return BadRequest(new ZaldeTec.Core.Responses.ErrorResponse($"{getSourceFormulaResult.Exception.Message}"));

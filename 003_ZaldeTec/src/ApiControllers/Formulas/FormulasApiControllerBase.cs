@@ -39,7 +39,7 @@ public abstract class FormulasApiControllerBase : ControllerBase
         if (dataType == null)
         {
             var aggregationFunctionsComplete = FunctionsRepository
-                .GetGroupFunctions(FunctionsGroup.Aggregation);
+                .GetGroupFunctions(FunctionsGroup.Aggregate);
 
             return Ok(
                 DataBodyResponse.Create(
@@ -50,7 +50,7 @@ public abstract class FormulasApiControllerBase : ControllerBase
 
         // Materialized once so the emptiness check and the mapping read the same results.
         var aggregationFunctions = FunctionsRepository
-            .GetGroupFunctions(FunctionsGroup.Aggregation, dataType.Value)
+            .GetGroupFunctions(FunctionsGroup.Aggregate, dataType.Value)
             .ToArray();
 
         // Only a filtered request is rejected with 400 when nothing matches; the unfiltered list

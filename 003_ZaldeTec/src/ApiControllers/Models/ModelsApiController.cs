@@ -173,7 +173,7 @@ namespace ZaldeTec.ApiControllers.Models
             // short-circuit in that order.
             var accessGranted = application.Directory.IsAccessibleAsPersonal(userId) ||
                                 await _usersService.IsUserAdmin(userId) ||
-                                await _adminAccessRelationshipsService.IsMethodAccessible(AdminPageType.Settings, AllowOperationType.Modification);
+                                await _adminAccessRelationshipsService.IsMethodAccessible(AdminPageType.Settings, AllowOperationType.Update);
 
             // The internal id is returned on access denied too. Both callers in this class read it
             // only after IsSuccess is true.
@@ -183,9 +183,9 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpGet("model")]
-        [AccessesDescription(ResourceType.Application_v5, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read, AllowOperationType.Modification)]
-        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read, AllowOperationType.Modification, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Update)]
         [AccessesDescription(ResourceType.Modeler, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
@@ -219,7 +219,7 @@ namespace ZaldeTec.ApiControllers.Models
                     case StatusOperation.Success:
                         return Ok(operation.Result);
 
-                    case StatusOperation.Failure:
+                    case StatusOperation.Exception:
                         return BadRequest(new ErrorResponse(operation.Exception.Message));
 
                     case StatusOperation.AccessDenied:
@@ -241,7 +241,7 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpPost("model")]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Modification)]
+        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<JsonResult> SaveApplicationDataSets([FromBody] ApplicationDataSetsViewModel applicationDataSets, CancellationToken cToken = default)
@@ -276,7 +276,7 @@ namespace ZaldeTec.ApiControllers.Models
                 // Check access rights
                 userId = await _usersService.GetCurrentUserIdAsync(cToken);
                 bool isModelAccessible =
-                    await _accessCheckerFacade.CheckAsync<ModelApplication, int>(application.Id, AllowOperationType.Modification, cToken);
+                    await _accessCheckerFacade.CheckAsync<ModelApplication, int>(application.Id, AllowOperationType.Update, cToken);
                 // Either a personal directory or modification access on the model is enough. The
                 // model check runs first, even when the directory check alone would pass.
                 if (!await _accessCheckerFacade.WithUser(userId).IsDirectoryAccessibleAsPersonal(application.Directory) && !isModelAccessible)
@@ -388,10 +388,10 @@ namespace ZaldeTec.ApiControllers.Models
                 // they stage in the first two stages is persisted by the same SaveChangesAsync
                 // call.
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Create, EventStage.BeforeChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.BeforeChanged),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Remove,
+                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed,
                         EventStage.BeforeChanged), cToken);
                 // Field ids are collected before the rows are removed. They come from the DataSet
                 // and Fields navigations loaded by the Include chain, and they pick the filters to
@@ -418,10 +418,10 @@ namespace ZaldeTec.ApiControllers.Models
                 Db.Applications.Update(application);
                 await _filterService.RemoveFiltersAsync(application.Id, removedAppDataSetIds);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Create, EventStage.Changed),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.Changed),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Remove, EventStage.Changed),
+                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.Changed),
                     cToken);
             }
 
@@ -437,10 +437,10 @@ namespace ZaldeTec.ApiControllers.Models
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Finalize model dataset update"))
             {
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Create, EventStage.AfterChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.AfterChanged),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Remove, EventStage.AfterChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.AfterChanged),
                     cToken);
                 // Runs only after the save, so a save that throws leaves the modified info
                 // untouched.
@@ -498,7 +498,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPost("model-relationship")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Modification)]
+        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> SaveModelRelationships([FromBody] RelationshipViewModel request, CancellationToken cToken)
         {
@@ -527,7 +527,7 @@ namespace ZaldeTec.ApiControllers.Models
                 {
                     case StatusOperation.Success:
                         return ResponseHelper.SuccessResponse(Localizer["ModelRelationshipWasCreatedSuccessfully"], createResult.Result.Id);
-                    case StatusOperation.Failure:
+                    case StatusOperation.Exception:
                         // TokenMissingException is rethrown so the catch filter below can turn it
                         // into a redirect. If its Action is not Redirect, the filter does not
                         // match and the exception leaves the action.
@@ -555,7 +555,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPut("model-relationship/{id:int}")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Modification)]
+        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> UpdateModelRelationships(
             [FromRoute] int id,
@@ -575,7 +575,7 @@ namespace ZaldeTec.ApiControllers.Models
                 {
                     case StatusOperation.Success:
                         return ResponseHelper.SuccessResponse(Localizer["ModelRelationshipWasEditedSuccessfully"], changeResult.Result.Id);
-                    case StatusOperation.Failure:
+                    case StatusOperation.Exception:
                         if (changeResult.Exception is TokenMissingException tokenMissingException)
                         {
                             throw tokenMissingException;
@@ -598,7 +598,7 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpGet("model-relationships")]
-        [AccessesDescription(ResourceType.Application_v5, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
@@ -620,7 +620,7 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpGet("model-relationship-compatibility")]
-        [AccessesDescription(ResourceType.Application_v5, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
@@ -648,7 +648,7 @@ namespace ZaldeTec.ApiControllers.Models
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Modification)]
+        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> ReplaceDataSetAsync(
             [FromBody] ReplaceDataSetInputViewModel input,
@@ -671,7 +671,7 @@ namespace ZaldeTec.ApiControllers.Models
             // Admins skip the model check; everyone else needs modification rights on the
             // ModelApplication resource.
             bool accessIsGranted = currentUserIsAdmin ||
-                await _accessCheckerFacade.CheckAsync(applicationId, ResourceType.ModelApplication, AllowOperationType.Modification, cToken);
+                await _accessCheckerFacade.CheckAsync(applicationId, ResourceType.ModelApplication, AllowOperationType.Update, cToken);
 
             if (!accessIsGranted)
             {
@@ -772,7 +772,7 @@ namespace ZaldeTec.ApiControllers.Models
                     case StatusOperation.Success:
                         // Only the ids of the invalid relationships are returned.
                         return Ok(DataResponse.Create(getInvalidRelationsOperation.Result.Select(x => x.Id)));
-                    case StatusOperation.Failure:
+                    case StatusOperation.Exception:
                         if (getInvalidRelationsOperation.Exception is TokenMissingException tokenMissingException)
                         {
                             throw tokenMissingException;

@@ -151,9 +151,9 @@ namespace ZaldeTec.ApiControllers.Models
 
             return operation.Status switch
             {
-                StatusOperation.Forbidden => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"], 403),
+                StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"], 403),
                 StatusOperation.NotFound => ResponseHelper.ErrorResponse(message ?? Localizer["NotFound"], 404),
-                StatusOperation.Error => ResponseHelper.ErrorResponse(message ?? operation.Exception.Message,
+                StatusOperation.Exception => ResponseHelper.ErrorResponse(message ?? operation.Exception.Message,
                     operation.Exception is Core.Exceptions.BusinessException ? 400 : 500),
                 _ => throw new NotSupportedException($"Operation result with status {operation.Status} cannot be handled."),
             };

@@ -132,16 +132,16 @@ public abstract class RulesApiControllerBase : ControllerBase
                 Description = rule.Description,
                 IsEnabled = rule.Enable,
                 ResourceType = rule.ResourceType,
-                UserFilter = rule.SecurityRuleType == SecurityRuleType.System
+                UserFilter = rule.SecurityRuleType == SecurityRuleType.Default
                     ? new() : await SecurityFilterHelper.GetUpdatedUserFiltersAsync(_usersService, rule.UserFilter),
-                ResourceFilter = rule.SecurityRuleType == SecurityRuleType.System
+                ResourceFilter = rule.SecurityRuleType == SecurityRuleType.Default
                 ? new()
                 : await _securityRuleService.GetShortResourceFiltersNameAsync(new RuleFiltersDTO(rule.ResourceType, rule.ResourceFilter)),
                 Modifiers = rule.AllowOperations,
                 DateCreated = rule.DateCreated,
                 DateModified = rule.DateModified,
                 ModifiedBy = rule.ModifiedBy,
-                IsSystem = rule.SecurityRuleType == SecurityRuleType.System
+                IsSystem = rule.SecurityRuleType == SecurityRuleType.Default
             });
         }
 
@@ -170,7 +170,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
         // Only User rules have their id filters pruned. System rules are returned exactly as
         // stored.
-        if (rule.SecurityRuleType == SecurityRuleType.User)
+        if (rule.SecurityRuleType == SecurityRuleType.Custom)
         {
             await CheckValueForUserFilters(rule.UserFilter);
             await CheckValueForResourceIdFilters(rule.ResourceFilter);
@@ -189,7 +189,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             DateCreated = rule.DateCreated,
             DateModified = rule.DateModified,
             ModifiedBy = rule.ModifiedBy,
-            IsSystem = rule.SecurityRuleType == SecurityRuleType.System,
+            IsSystem = rule.SecurityRuleType == SecurityRuleType.Default,
         });
 
         // Keeps only user ids that still exist. Intersect also drops duplicates and keeps the
@@ -202,7 +202,7 @@ public abstract class RulesApiControllerBase : ControllerBase
                 {
                     // Only the set and equality filter types carry entity ids; filters of any
                     // other type are returned unchanged.
-                    if (filter.FilterType is FilterType.In or FilterType.NotIn or FilterType.Equal or FilterType.NotEqual)
+                    if (filter.FilterType is FilterType.@in or FilterType.notin or FilterType.eq or FilterType.neq)
                     {
                         var ids = await _db.Users.Where(e => filter.Values.Contains(e.Id))
                             .Select(e => e.Id)
@@ -221,7 +221,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             {
                 if (filter.Attribute == "Resource.Id")
                 {
-                    if (filter.FilterType is FilterType.In or FilterType.NotIn or FilterType.Equal or FilterType.NotEqual)
+                    if (filter.FilterType is FilterType.@in or FilterType.notin or FilterType.eq or FilterType.neq)
                     {
                         IQueryable<IEntity<int>> queryable;
 
@@ -239,7 +239,7 @@ public abstract class RulesApiControllerBase : ControllerBase
                                 queryable = _db.Applications.Include(a => a.Directory)
                                     .Where(a => a.Directory.DirectoryType == DirectoryType.Business);
                                 break;
-                            case ResourceType.UserDashboard:
+                            case ResourceType.Dashboard:
                                 queryable = _db.Dashboards
                                     .Include(d => d.Application)
                                     .ThenInclude(ap => ap.Directory)
@@ -285,7 +285,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             AllowOperations = securityRule.Modifiers,
             UserFilter = securityRule.UserFilter,
             Enable = securityRule.IsEnabled,
-            SecurityRuleType = SecurityRuleType.User
+            SecurityRuleType = SecurityRuleType.Custom
         }, cToken);
 
     protected async Task<IActionResult> AddSecurityRuleAsync(SecurityRule securityRule, CancellationToken cToken = default)
@@ -320,7 +320,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
         // Cleared after the save so the next cache load includes the new rule. Only the User rule
         // cache is cleared.
-        await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.User, cToken);
+        await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.Custom, cToken);
 
         // Computed after saving. The audit records only the value count of the first entry, or an
         // empty string when the list is empty.
@@ -460,7 +460,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
         // System rules can never be deleted here. The refusal is reported as 403, the same as a
         // permission failure.
-        if (currentRule.SecurityRuleType == SecurityRuleType.System)
+        if (currentRule.SecurityRuleType == SecurityRuleType.Default)
         {
             await _auditService.AddSecurityAuditRecordAsync(
                 LoggableActions.Security.DeleteSecurityRule,
@@ -486,7 +486,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
         // This method has no token, so the cache clear cannot be cancelled by the caller. It runs
         // only after the row is gone.
-        await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.User, CancellationToken.None);
+        await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.Custom, CancellationToken.None);
 
         await _auditService.AddSecurityAuditRecordAsync(
             LoggableActions.Security.DeleteSecurityRule,

@@ -94,7 +94,7 @@ public sealed class UserThemesApiController(
 
         // Only an Ok load goes on to the access lookup and mapping. Any other status skips both
         // and ends below.
-        if (operation.Status == ZaldeTec.Core.Operations.StatusOperation.Ok)
+        if (operation.Status == ZaldeTec.Core.Operations.StatusOperation.Success)
         {
             // The null-forgiving operator relies on an Ok status always carrying a theme.
             Theme theme = operation.Result!;
@@ -154,7 +154,7 @@ public sealed class UserThemesApiController(
     [ProducesResponseType(typeof(ZaldeTec.Core.Responses.ErrorResponse), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(typeof(ZaldeTec.Core.Responses.ErrorResponse), StatusCodes.Status403Forbidden)]
     [ProducesResponseType(typeof(ZaldeTec.Core.Responses.ErrorResponse), StatusCodes.Status404NotFound)]
-    [AccessesDescription(ResourceType.Theme, AllowOperationType.Edit)]
+    [AccessesDescription(ResourceType.Theme, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Private)]
     [TraceEventsCollecting]
     public async Task<IActionResult> UpdateThemeAsync(int id, UserThemeRequest theme, CancellationToken cToken = default)

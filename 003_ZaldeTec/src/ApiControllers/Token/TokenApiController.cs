@@ -75,7 +75,7 @@ public sealed class TokenApiController(
 
         switch (operation.Status)
         {
-            case StatusOperation.Fine:
+            case StatusOperation.Success:
                 using (TraceEventsLogger?.DeriveTraceEventsLogScope("Map refresh token response"))
                 {
                     var response = Mapper.Map<UserLoginResponse>(operation.Result);
@@ -86,7 +86,7 @@ public sealed class TokenApiController(
                 }
             case StatusOperation.InvalidCredentials:
                 return ResponseHelper.ErrorResponse(Localizer["InvalidCredentials"].ToString(), 401);
-            case StatusOperation.Fail:
+            case StatusOperation.Exception:
                 // An inactive user gets 460 and a missing license gets 423. Every other exception
                 // falls back to the generic invalid-credentials 401.
                 return operation.Exception switch

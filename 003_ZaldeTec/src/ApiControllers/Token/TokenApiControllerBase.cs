@@ -63,7 +63,7 @@ public abstract class TokenApiControllerBase(
 
         switch (operation.Status)
         {
-            case StatusOperation.Fine:
+            case StatusOperation.Success:
                 {
                     using (TraceEventsLogger?.DeriveTraceEventsLogScope("Map token response"))
                     {
@@ -73,7 +73,7 @@ public abstract class TokenApiControllerBase(
                         return Ok(operation.Result);
                     }
                 }
-            case StatusOperation.Fail:
+            case StatusOperation.Exception:
                 {
                     switch (operation.Exception)
                     {
@@ -115,7 +115,7 @@ public abstract class TokenApiControllerBase(
             case StatusOperation.NotFound:
                 return ResponseHelper.ErrorResponse(Localizer["InvalidCredentials"].ToString(), 403);
 
-            case StatusOperation.Abort:
+            case StatusOperation.Aborted:
                 return ResponseHelper.ErrorResponse("The operation was aborted", 403);
             default:
                 throw new ArgumentOutOfRangeException();

@@ -197,7 +197,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserDeleted,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user?.UserName,
                     operationSubjectAddress: userId,
@@ -213,7 +213,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserDeleted,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectAddress: userId,
                     operationResult: "Failed",
@@ -233,7 +233,7 @@ namespace ZaldeTec.ApiControllers.Users
                 StatusOperation.Success => Ok(new SuccessResponse(_localizer["UserWasDeletedSuccessfully"].ToString())),
                 StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403),
                 StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizer["UserIsNotFound"].ToString(), 404),
-                StatusOperation.Error => BadRequest(new ErrorResponse(result.Exception.Message)),
+                StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message)),
                 _ => ResponseHelper.ErrorResponse(_localizer["UserIsNotFound"].ToString(), 404)
             };
         }
@@ -257,7 +257,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -275,7 +275,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -302,7 +302,7 @@ namespace ZaldeTec.ApiControllers.Users
                 var errorMessage = string.Join(" ", passwordErrors);
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -328,7 +328,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: newUser.UserName,
                     operationSubjectAddress: newUser.Id,
@@ -344,7 +344,7 @@ namespace ZaldeTec.ApiControllers.Users
                 var errorMessage = string.Join(", ", result.Errors.Select(s => s.Description));
 				await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -366,7 +366,7 @@ namespace ZaldeTec.ApiControllers.Users
             };
 
             Db.Add(directory);
-            _auditService.AddUserAuditLogs(newUser, ChangeType.Create);
+            _auditService.AddUserAuditLogs(newUser, ChangeType.Added);
             await Db.SaveChangesAsync();
 
             var claimsHelper = new UserClaimsHelper(UserManager, newUser);
@@ -377,7 +377,7 @@ namespace ZaldeTec.ApiControllers.Users
                 var errorMessage = string.Join(", ", addForceChangeClaimResult.Errors.Select(s => s.Description));
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -397,7 +397,7 @@ namespace ZaldeTec.ApiControllers.Users
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
                         loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Information,
+                        importance: ImportanceLevel.Info,
                         operationSubject: "User",
                         operationSubjectName: user.Name,
                         changedParameters: changedParameters,
@@ -422,7 +422,7 @@ namespace ZaldeTec.ApiControllers.Users
                     var errorMessage = string.Join(", ", addLoginResult.Errors.Select(s => s.Description));
                     await _auditService.AddSecurityAuditRecordAsync(
                         loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Information,
+                        importance: ImportanceLevel.Info,
                         operationSubject: "User",
                         operationSubjectName: user.Name,
                         changedParameters: changedParameters,
@@ -440,7 +440,7 @@ namespace ZaldeTec.ApiControllers.Users
                     var errorMessage = string.Join(", ", addActiveDirectoryAuthClaimResult.Errors.Select(s => s.Description));
                     await _auditService.AddSecurityAuditRecordAsync(
                         loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Information,
+                        importance: ImportanceLevel.Info,
                         operationSubject: "User",
                         operationSubjectName: user.Name,
                         changedParameters: changedParameters,
@@ -460,7 +460,7 @@ namespace ZaldeTec.ApiControllers.Users
             await Db.SaveChangesAsync();
 
             // Subscribers are notified only after everything has been saved.
-            await _userMediator.Notify(newUser, ChangeType.Create);
+            await _userMediator.Notify(newUser, ChangeType.Added);
 
             // The response is rebuilt from the database instead of from the request model.
             var operation = await GetUserViewModelById(newUser.Id);
@@ -468,7 +468,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.Name,
                     changedParameters: changedParameters,
@@ -506,11 +506,11 @@ namespace ZaldeTec.ApiControllers.Users
                 new ChangedParameterRecord { ParameterName = "isActive", Value = changeUserModel.IsActive.ToString() }
             };
 			
-            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Edit))
+            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user?.UserName,
                     operationSubjectAddress: user?.Id,
@@ -527,7 +527,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user?.UserName,
                     operationSubjectAddress: changeUserModel.Id,
@@ -551,7 +551,7 @@ namespace ZaldeTec.ApiControllers.Users
                 Response.StatusCode = 400;
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.UserName,
                     operationSubjectAddress: user.Id,
@@ -573,7 +573,7 @@ namespace ZaldeTec.ApiControllers.Users
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Commit transaction"))
                 await transaction.CommitAsync();
 			
-            _auditService.AddUserAuditLogs(user, ChangeType.Edit);
+            _auditService.AddUserAuditLogs(user, ChangeType.Modified);
 			
             // currentGroups is returned by the claims update. The participants job is queued only
             // when the requested groups differ from it.
@@ -606,7 +606,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Information,
+                    importance: ImportanceLevel.Info,
                     operationSubject: "User",
                     operationSubjectName: user.UserName,
                     operationSubjectAddress: user.Id,
@@ -628,7 +628,7 @@ namespace ZaldeTec.ApiControllers.Users
 
             await _auditService.AddSecurityAuditRecordAsync(
                 loggableAction: SecurityLoggableAction.UserEdited,
-                importance: ImportanceLevel.Information,
+                importance: ImportanceLevel.Info,
                 operationSubject: "User",
                 operationSubjectName: user.UserName,
                 operationSubjectAddress: user.Id,
@@ -656,14 +656,14 @@ namespace ZaldeTec.ApiControllers.Users
             var editedUserIsCurrent = User.Identity!.Name! == user?.UserName;
 
             var loggableAction = editedUserIsCurrent
-                ? SecurityLoggableAction.UserSelfChangePassword
-                : SecurityLoggableAction.UserChangePassword;
+                ? SecurityLoggableAction.UserChangedPassword
+                : SecurityLoggableAction.UserPasswordChangedByAdministrator;
             
             if (user == null)
             {                
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warning,
+                    importance: ImportanceLevel.Warn,
                     operationSubject: "User",
                     operationSubjectAddress: changeUserPassModel.Id,
                     operationResult: "Failed",
@@ -676,11 +676,11 @@ namespace ZaldeTec.ApiControllers.Users
 
             // Denies only when the caller lacks Edit rights and is also not the account owner, so
             // any user may change their own password.
-            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Edit) && !editedUserIsCurrent)
+            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update) && !editedUserIsCurrent)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warning,
+                    importance: ImportanceLevel.Warn,
                     operationSubject: "User",
                     operationSubjectName: user.UserName,
                     operationSubjectAddress: user.Id,
@@ -697,7 +697,7 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warning,
+                    importance: ImportanceLevel.Warn,
                     operationSubject: "User",
                     operationSubjectName: user.UserName,
                     operationSubjectAddress: user.Id,
@@ -714,7 +714,7 @@ namespace ZaldeTec.ApiControllers.Users
             // editing someone else gets a reset token, so no current password is needed. Everyone
             // editing their own account, admins included, goes through ChangePasswordAsync and
             // must supply the current password.
-            if (await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Edit) && !editedUserIsCurrent)
+            if (await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update) && !editedUserIsCurrent)
             {
                 var resetPasswordToken = await UserManager.GeneratePasswordResetTokenAsync(user);
                 result = await UserManager.ResetPasswordAsync(user, resetPasswordToken, changeUserPassModel.Password!);
@@ -735,7 +735,7 @@ namespace ZaldeTec.ApiControllers.Users
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
                         loggableAction: loggableAction,
-                        importance: ImportanceLevel.Warning,
+                        importance: ImportanceLevel.Warn,
                         operationSubject: "User",
                         operationSubjectName: user.UserName,
                         operationSubjectAddress: user.Id,
@@ -758,7 +758,7 @@ namespace ZaldeTec.ApiControllers.Users
                 
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warning,
+                    importance: ImportanceLevel.Warn,
                     operationSubject: "User",
                     operationSubjectName: user.UserName,
                     operationSubjectAddress: user.Id,
@@ -773,7 +773,7 @@ namespace ZaldeTec.ApiControllers.Users
             var errorMessage = string.Join(", ", result.Errors.Select(s => s.Description));
             await _auditService.AddSecurityAuditRecordAsync(
                 loggableAction: loggableAction,
-                importance: ImportanceLevel.Warning,
+                importance: ImportanceLevel.Warn,
                 operationSubject: "User",
                 operationSubjectName: user.UserName,
                 operationSubjectAddress: user.Id,
@@ -796,7 +796,7 @@ namespace ZaldeTec.ApiControllers.Users
             // management.
             if (!await AccessService
                     .WithTrace("Check admin permissions")
-                    .IsMethodAccessible(AdminPageType.UserConnectorSettings, AllowOperationType.Read))
+                    .IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Read))
             {
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString()));
@@ -818,12 +818,12 @@ namespace ZaldeTec.ApiControllers.Users
 
                 // The guarded Error cases must stay above the bare Error case. A case placed after
                 // a case that already covers it is a compile error.
-                case StatusOperation.Error
+                case StatusOperation.Exception
                     when result.Exception is EmptyDataImportLdapException:
                     _logger.LogInformation(eventId, "Manual import completed earlier. Users not found when importing from the connector.");
                     return new JsonResult(new ErrorResponse(_localizer["ImportUsersNotFound"].ToString())) { StatusCode = StatusCodes.Status503ServiceUnavailable };
 
-                case StatusOperation.Error
+                case StatusOperation.Exception
                     when result.Exception is LdapException ldapException:
                     _logger.LogError(eventId, ldapException, "Manual import failed. An internal LDAP error occurred.");
                     // The format string takes the LDAP error code as {0} and the localized message
@@ -834,7 +834,7 @@ namespace ZaldeTec.ApiControllers.Users
                         ldapException.ErrorCode,
                         _localizer[ldapException.Message]))) { StatusCode = StatusCodes.Status400BadRequest};
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     _logger.LogError(eventId, result.Exception,  "Manual import failed. Error when import AD users.");
                     return new JsonResult(new ErrorResponse(_localizer[result.Exception.Message].ToString())) { StatusCode = StatusCodes.Status503ServiceUnavailable };
 
@@ -848,7 +848,7 @@ namespace ZaldeTec.ApiControllers.Users
 
                 // Cancelled is rethrown as an exception, and any unknown status throws, instead of
                 // returning a JSON error.
-                case StatusOperation.Cancelled:
+                case StatusOperation.Aborted:
                     _logger.LogError(eventId, "Manual import failed. Operation cancelled.");
                     throw new OperationCanceledException();
 
@@ -910,8 +910,8 @@ namespace ZaldeTec.ApiControllers.Users
             // Unlike the other audit writes in this class, this one is cancelled together with the
             // request.
             await _auditService.AddSecurityAuditRecordAsync(
-                loggableAction: SecurityLoggableAction.UserLogout,
-                importance: ImportanceLevel.Information,
+                loggableAction: SecurityLoggableAction.Logout,
+                importance: ImportanceLevel.Info,
                 operationSubject: "User",
                 operationSubjectName: userName,
                 operationSubjectAddress: userId,

@@ -43,7 +43,7 @@ namespace ZaldeTec.ApiControllers.Users
             var access = await AccessService
                 .WithTrace("Check admin permissions")
                 .IsMethodAccessible(
-                    new List<AdminPageType> { AdminPageType.Users, AdminPageType.UserGroups, AdminPageType.Licenses },
+                    new List<AdminPageType> { AdminPageType.Users, AdminPageType.Groups, AdminPageType.Licenses },
                     AllowOperationType.Read);
 
             if (!access)

@@ -106,7 +106,7 @@ public sealed class AdminApiController(
     [HttpPost("create-application")]
     [ProducesResponseType(typeof(SuccessResponse), 200)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Add)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
     [ApiSupportedUntil("1.34")]
     [ApiTypeDescription(ApiAccessType.Public)]
     public Task<IActionResult> CreateApplication([FromBody] AdminCreateApplicationViewModel applicationModel)
@@ -131,7 +131,7 @@ public sealed class AdminApiController(
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Copy)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Duplicate)]
     [ApiSupportedUntil("1.34")]
     [ApiTypeDescription(ApiAccessType.Public)]
     public Task<IActionResult> DuplicateApplicationAsync([FromBody] DuplicatingApplicationViewModel model, CancellationToken cancellationToken = default)
@@ -225,7 +225,7 @@ public sealed class AdminApiController(
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Move)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
     [ApiSupportedUntil("1.34")]
     [ApiTypeDescription(ApiAccessType.Public)]
     public Task<IActionResult> ExportApplicationsSpecialAsync([FromBody] AdminApplicationExportToServerRequest exportModel)
@@ -282,7 +282,7 @@ public sealed class AdminApiController(
     [ProducesResponseType(typeof(SuccessResponse), 200)]
     [ProducesResponseType(typeof(ErrorResponse), 400)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Edit)]
+    [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Update)]
     [ApiTypeDescription(ApiAccessType.Public)]
     [ApiSupportedUntil("1.34")]
     public Task<IActionResult> CreateDashboardItemSpecialAsync([FromBody] DashboardItemCreateRequest dashboardItemCreateRequest)

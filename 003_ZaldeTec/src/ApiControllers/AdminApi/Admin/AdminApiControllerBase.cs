@@ -157,7 +157,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     protected async Task<IActionResult> CreateApplication([FromBody] AdminCreateApplicationViewModel adminModel)
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -178,7 +178,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 case StatusOperation.Success:
                     adminModel.IconFileArray = iconResult.Result; 
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     await auditService.AddEventAuditRecordAsync(LoggableAction.Create, "application", adminModel.Name, 0, "Failed", "Wrong base64 format");
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(
@@ -233,7 +233,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 {
                     message = localizerShared["AccessDenied"].ToString()
                 });
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 if (operation.Exception is ArgumentException)
                 {
                     await auditService.AddEventAuditRecordAsync(LoggableAction.Create, "application", applicationModel.Name, 0, "Failed", "Directory is not found");
@@ -269,7 +269,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     protected async Task<IActionResult> DuplicateApplicationAsync([FromBody] DuplicatingApplicationViewModel model, CancellationToken cToken = default)
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.AccessDeniedResponse(localizerShared);
@@ -289,7 +289,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 return ResponseHelper.AccessDeniedResponse(localizerShared);
             case StatusOperation.NotFound:
                 return ResponseHelper.NotFoundResponse(operation.Message);
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return ResponseHelper.ServerErrorResponse(operation.Message);
             default:
                 string methodName = nameof(DuplicateApplicationAsync);
@@ -311,7 +311,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     protected async Task<IActionResult> SaveApplicationRelatedData([FromBody] ApplicationRelatedDataViewModel applicationParameters)
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -338,7 +338,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                     {
                         message = localizerShared["ApplicationIsNotFound"].ToString()
                     });
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return BadRequest(new ErrorResponse(operation.Exception.Message));
             default:
                 Response.StatusCode = 404;
@@ -368,7 +368,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     protected async Task<IActionResult> SaveModelRelationshipsAsync([FromBody] IList<RelationshipViewModel> relationships)
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -422,7 +422,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                             {
                                 message = localizerShared["AccessDenied"].ToString()
                             });
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         string message = null;
                         if (operation.Exception is ILocalizable localizable)
                         {
@@ -471,7 +471,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     public async Task<IActionResult> GetSpecialApiList()
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -609,7 +609,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         };
         bool permissionToApi = await accessService
             .WithTrace("Check admin notifications permissions")
-            .IsMethodAccessible(checkPermissionsForActions, AllowOperationType.Allow);
+            .IsMethodAccessible(checkPermissionsForActions, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -635,17 +635,17 @@ public abstract class AdminApiControllerBase : ControllerBase
         // add notification if overflow
         using (var checkTableLogsOverflowScope = TraceEventsLogger.DeriveTraceEventsLogScope("Check table logs overflow"))
         {
-            if (await logStoragesService.IsComingLogOverflowAsync(LogStorageType.Table))
+            if (await logStoragesService.IsComingLogOverflowAsync(LogStorageType.Tables))
             {
                 var dateOverflowResult = await historyLogStorageSizesService.GetPredictedOverflowStorageLogTimeAsync(
-                    LogStorageType.Table,
-                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.Table)
+                    LogStorageType.Tables,
+                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.Tables)
                 );
 
                 DateTime? dateOverflow = dateOverflowResult.Status != StatusOperation.Success
                     ? null
                     : dateOverflowResult.Result;
-                var tableStorageSize = await logStoragesService.GetCurrentLogStorageSizeAsync(LogStorageType.Table);
+                var tableStorageSize = await logStoragesService.GetCurrentLogStorageSizeAsync(LogStorageType.Tables);
                 long? tableStorageSizeLong = tableStorageSize; // implicit additional cast for null-value
                 notificationResponse.Notifications.Add(new AdminNotification
                 {
@@ -656,7 +656,7 @@ public abstract class AdminApiControllerBase : ControllerBase
 
                 // audit api call for calculating table logs table overflow in MBs
                 await auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.CheckLogsOverflow,
+                    loggableAction: SecurityLoggableAction.TableLogIsCloseToOverflowNotificated,
                     importance: ImportanceLevel.Info,
                     secondaryMessage: $"An API for checking logs overflow was called." +
                                       $" The user who called the API: {usersService.GetCurrentUserName()}." +
@@ -670,17 +670,17 @@ public abstract class AdminApiControllerBase : ControllerBase
 
         using (var checkCefLogsOverflowScope = TraceEventsLogger.DeriveTraceEventsLogScope("Check CEF logs overflow"))
         {
-            if (await logStoragesService.IsComingLogOverflowAsync(LogStorageType.Cef))
+            if (await logStoragesService.IsComingLogOverflowAsync(LogStorageType.CefFile))
             {
                 var dateOverflowResult = await historyLogStorageSizesService.GetPredictedOverflowStorageLogTimeAsync(
-                    LogStorageType.Cef,
-                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.Cef)
+                    LogStorageType.CefFile,
+                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.CefFile)
                 );
 
                 DateTime? dateOverflow = dateOverflowResult.Status != StatusOperation.Success
                     ? null
                     : dateOverflowResult.Result;
-                var cefStorageSize = await logStoragesService.GetCurrentLogStorageSizeAsync(LogStorageType.Cef);
+                var cefStorageSize = await logStoragesService.GetCurrentLogStorageSizeAsync(LogStorageType.CefFile);
                 long? cefStorageSizeLong = cefStorageSize; // implicit additional cast for null-value
                 notificationResponse.Notifications.Add(new AdminNotification
                 {
@@ -691,7 +691,7 @@ public abstract class AdminApiControllerBase : ControllerBase
 
                 // audit api call for calculating cef logs table overflow in MBs
                 await this.auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.CheckCefLogsOverflow,
+                    loggableAction: SecurityLoggableAction.CefFileLogIsCloseToOverflowNotificated,
                     importance: ImportanceLevel.Info,
                     secondaryMessage: $"An API for checking logs overflow was called." +
                                       $" The user who called the API: {usersService.GetCurrentUserName()}." +
@@ -720,7 +720,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         [FromBody] DashboardItemCreateRequest dashboardItemCreateRequest    
     )
     {
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             await auditService.AddEventAuditRecordAsync(
@@ -768,7 +768,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                     info: "Dashboard item is not found"
                 );
                 return ResponseHelper.ErrorResponse(dashboardItemViewModelTypedResult.Exception.ToString(), 400);
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
@@ -800,7 +800,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         CancellationToken cToken = default
     )
     {
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow, token: cToken);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, token: cToken);
         if(!permissionToApi)
         {
             return ResponseHelper.ErrorResponse("Access denied. User has no access to SpecialAPI Create or has no Pro license.", 403);
@@ -853,7 +853,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     )
     {
         // check permission
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.AdminApiMethodAccess, AllowOperationType.Allow);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
         if (!permissionToApi)
         {
             return ResponseHelper.ErrorResponse(localizerShared["AccessDenied"].ToString(), 403);
@@ -870,7 +870,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 Status = localizerShared["DataLoadingStarted"].ToString(),
                 Id = operation.Result.ToString()
             }),
-            StatusOperation.Error => BadRequest(new ErrorResponse(operation.Exception.Message)),
+            StatusOperation.Exception => BadRequest(new ErrorResponse(operation.Exception.Message)),
             StatusOperation.AccessDenied => StatusCode(403, new ErrorResponse(localizerShared["AccessDenied"])),
             StatusOperation.Conflict => Conflict(new LoadDataSetConflictResponseDto
             {

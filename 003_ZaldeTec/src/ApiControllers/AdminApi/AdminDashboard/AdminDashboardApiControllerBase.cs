@@ -52,7 +52,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         {
             // Permission is checked before the body is read, so a caller without Edit access on
             // the Dashboards page gets 403 even when the input is malformed.
-            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Edit,
+            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Update,
                     cancellationToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
@@ -69,7 +69,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
             if (!string.IsNullOrEmpty(input.Element?.Icon))
             {
                 var iconValidate = _filesService.CheckFileIcon(input.Element.Icon);
-                if (iconValidate.Status == StatusOperation.Fail)
+                if (iconValidate.Status == StatusOperation.Exception)
                 {
                     return BadRequest(new ErrorResponse(_localizer["WrongBase64Format", "icon"].ToString()));
                 }
@@ -89,10 +89,10 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
             return operationResult.Status switch
             {
                 StatusOperation.Success => ResponseHelper.CreateResponse(operationResult, _localizer["DashboardWasCreatedSuccessfully"]),
-                StatusOperation.PermissionError => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(),
+                StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(),
                     StatusCodes.Status403Forbidden),
                 StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizerShared["ResourceNotFound", "User", id].ToString(), StatusCodes.Status404NotFound),
-                StatusOperation.Fail => BadRequest(new ErrorResponse(operationResult.Exception.Message)),
+                StatusOperation.Exception => BadRequest(new ErrorResponse(operationResult.Exception.Message)),
                 _ => throw new ArgumentOutOfRangeException()
             };
         }
@@ -120,7 +120,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         public async Task<IActionResult> GetDashboardAsync([FromRoute] int id)
         {
             // Reading needs the same Edit permission on the Dashboards page as creating.
-            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Edit,
+            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Update,
                     cancellationToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
@@ -131,9 +131,9 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
             return operationResult.Status switch
             {
                 StatusOperation.Success => Ok(_mapper.Map<AdminDashboardRelatedViewModel>(operationResult.Result)),
-                StatusOperation.PermissionError => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], StatusCodes.Status403Forbidden),
+                StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], StatusCodes.Status403Forbidden),
                 StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizerShared["DashboardIsNotFound"], StatusCodes.Status404NotFound),
-                StatusOperation.Fail => BadRequest(new ErrorResponse(operationResult.Exception.Message)),
+                StatusOperation.Exception => BadRequest(new ErrorResponse(operationResult.Exception.Message)),
                 _ => throw new ArgumentOutOfRangeException()
             };
         }

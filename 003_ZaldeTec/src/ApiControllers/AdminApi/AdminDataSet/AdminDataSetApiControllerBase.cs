@@ -61,7 +61,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // as the acting user passed to the service, while the route id names the user the dataset
         // belongs to.
         var userId = await _usersService.GetCurrentUserIdAsync();
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Write, userId))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update, userId))
         {
             // No status code is passed here, unlike the 403 used for AccessError below, so the
             // status comes from ResponseHelper's default.
@@ -76,15 +76,15 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // the route id. An unlisted status becomes 404.
         return result.Status switch
         {
-            Core.Operations.StatusOperation.Successfully => Ok(
+            Core.Operations.StatusOperation.Success => Ok(
                 new SuccessResponse(_localizer["DataSetWasCreatedSuccessfully"].ToString(), result.Result.Id)),
-            Core.Operations.StatusOperation.AccessError => ResponseHelper.ErrorResponse(
+            Core.Operations.StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(
                 _localizerShared["AccessDenied"].ToString(), 403),
             Core.Operations.StatusOperation.NotFound => 
                 ResponseHelper.ErrorResponse(_localizerShared["ResourceNotFound", "DataSet", id].ToString(), 404),
-            Core.Operations.StatusOperation.DataIsLoading=>
+            Core.Operations.StatusOperation.Conflict=>
                 ResponseHelper.ErrorResponse(_localizerShared["DataIsLoading"].ToString(), 409),
-            Core.Operations.StatusOperation.OperationError => BadRequest(new ErrorResponse(result.Exception.Message)),
+            Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message)),
             _ => new JsonResult(new ErrorResponse(_localizer["NotFound"].ToString())) { StatusCode = 404 }
         };
     }
@@ -145,7 +145,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         var userId = await _usersService.GetCurrentUserIdAsync();
         // Computing transformations requires Write on the DataSets page, not a read grant, and it
         // is checked against the caller's id.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Write, userId))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update, userId))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"]);
         }
@@ -158,12 +158,12 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // GetDataSetAsync.
         return result.Status switch
         {
-            Core.Operations.StatusOperation.Successfully => Ok(result.Result),
-            Core.Operations.StatusOperation.AccessError => 
+            Core.Operations.StatusOperation.Success => Ok(result.Result),
+            Core.Operations.StatusOperation.AccessDenied => 
                 ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403),
             Core.Operations.StatusOperation.NotFound => 
                 ResponseHelper.ErrorResponse(_localizerShared["ResourceNotFound", "DataSet"].ToString(), 404),
-            Core.Operations.StatusOperation.OperationError => BadRequest(new ErrorResponse(result.Exception.Message)),
+            Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message)),
             _ => new JsonResult(new ErrorResponse(_localizer["NotFound"].ToString())) { StatusCode = 404 }
         };
     }
@@ -177,7 +177,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
     {
         // Uses the overload without an explicit user id, unlike the create and transformation
         // actions.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Write))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -188,10 +188,10 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // An unlisted status becomes 400 with the NotSupportedException message.
         return oResult.Status switch
         {
-            Core.Operations.StatusOperation.Successfully => Ok(new DataSetPreviewResponseDataModel(oResult.Result)),
+            Core.Operations.StatusOperation.Success => Ok(new DataSetPreviewResponseDataModel(oResult.Result)),
             Core.Operations.StatusOperation.NotFound => NotFound(_localizerShared["ResourceNotFound", "DataSet"].ToString()),
-            Core.Operations.StatusOperation.OperationError => BadRequest(new ErrorResponse(oResult.Exception.Message)),
-            Core.Operations.StatusOperation.AccessError => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403),
+            Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(oResult.Exception.Message)),
+            Core.Operations.StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403),
             _ => BadRequest(new ErrorResponse(new NotSupportedException().Message))
         };
     }
@@ -202,7 +202,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
     /// <param name="id"></param>
     public async Task<IActionResult> GetDataSetAsync([FromRoute]int id)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Write))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -212,10 +212,10 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // so a new status from GetAdminDataSetRelatedAsync needs its own branch here.
         return oResult.Status switch
         {
-            Core.Operations.StatusOperation.Successfully => Ok(_mapper.Map<AdminDataSetRelatedViewModel>(oResult.Result)),
-            Core.Operations.StatusOperation.AccessError => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403),
+            Core.Operations.StatusOperation.Success => Ok(_mapper.Map<AdminDataSetRelatedViewModel>(oResult.Result)),
+            Core.Operations.StatusOperation.AccessDenied => ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403),
             Core.Operations.StatusOperation.NotFound => ResponseHelper.ErrorResponse(_localizerShared["DataSetIsNotFound"], 404),
-            Core.Operations.StatusOperation.OperationError => BadRequest(new ErrorResponse(oResult.Exception.Message)),
+            Core.Operations.StatusOperation.Exception => BadRequest(new ErrorResponse(oResult.Exception.Message)),
             _ => throw new ArgumentOutOfRangeException()
         };
     }

@@ -47,7 +47,7 @@ public sealed class LdapCredentialsAuthenticateStrategy : ILdapCredentialsAuthen
 
     public string Password { private get; init; }
 
-    public AuthenticationType AuthenticationType { get; init; } = AuthenticationType.Ldap;
+    public AuthenticationType AuthenticationType { get; init; } = AuthenticationType.LdapCredentials;
 
     /// <inheritdoc />
     public async Task<IOperationResult<ZaldeTecUserIdentityDto>> GetAuthenticatedUserAsync(CancellationToken cToken = default)
@@ -77,7 +77,7 @@ public sealed class LdapCredentialsAuthenticateStrategy : ILdapCredentialsAuthen
                 case StatusOperation.Success:
                     ldapUserProvider = authenticateResult.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<ZaldeTecUserIdentityDto>(authenticateResult.Exception);
                 // The directory did not find a known user, so the lazy connectors get a second
                 // try. On success the user is imported again from the connector that accepted
@@ -96,15 +96,15 @@ public sealed class LdapCredentialsAuthenticateStrategy : ILdapCredentialsAuthen
                             //Даже если после успешного входа в аккаунт импорт полтерпел неудачу, ему все равно нельзя войти, поскольку данные есть, но юзер не существует.
                             await new ImportAuditHelper(_auditService).AuditImportUsersResultAsync(importUsersResult);
                             break;
-                        case StatusOperation.Error:
+                        case StatusOperation.Exception:
                             return OperationResult.Error<ZaldeTecUserIdentityDto>(lazyAuthenticateResult.Exception);
-                        case StatusOperation.Restricted:
+                        case StatusOperation.AccessDenied:
                         case StatusOperation.NotFound:
                             ldapUserProvider = new LdapAuth { Authenticated = false };
                             break;
                         // An aborted lazy check throws OperationCanceledException, while an
                         // aborted direct check returns an Abort result. Callers must handle both.
-                        case StatusOperation.Abort:
+                        case StatusOperation.Aborted:
                             throw new OperationCanceledException();
                         default:
                             throw new ArgumentOutOfRangeException();
@@ -114,10 +114,10 @@ public sealed class LdapCredentialsAuthenticateStrategy : ILdapCredentialsAuthen
                 }
                 // Restricted is treated like a failed check, so it ends as NotFound, the same as
                 // wrong credentials.
-                case StatusOperation.Restricted:
+                case StatusOperation.AccessDenied:
                     ldapUserProvider = new LdapAuth { Authenticated = false };
                     break;
-                case StatusOperation.Abort:
+                case StatusOperation.Aborted:
                     return OperationResult.Abort<ZaldeTecUserIdentityDto>();
                 default:
                     throw new ArgumentOutOfRangeException();
@@ -139,13 +139,13 @@ public sealed class LdapCredentialsAuthenticateStrategy : ILdapCredentialsAuthen
                     //Даже если после успешного входа в аккаунт импорт полтерпел неудачу, ему все равно нельзя войти, поскольку данные есть, но юзер не существует.
                     await new ImportAuditHelper(_auditService).AuditImportUsersResultAsync(importUsersResult);
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<ZaldeTecUserIdentityDto>(lazyAuthenticateResult.Exception);
-                case StatusOperation.Restricted:
+                case StatusOperation.AccessDenied:
                 case StatusOperation.NotFound:
                     ldapUserProvider = new LdapAuth { Authenticated = false };
                     break;
-                case StatusOperation.Abort:
+                case StatusOperation.Aborted:
                     throw new OperationCanceledException();
                 default:
                     throw new ArgumentOutOfRangeException();

@@ -30,7 +30,7 @@ public sealed class NegotiateAuthenticateStrategy : INegotiateAuthenticateStrate
     private readonly IImportGroupAndUsersService _importGroupAndUsersService;
     public string Ticket { private get; init; }
 
-    public AuthenticationType AuthenticationType { get; init; } = AuthenticationType.KerberosNegotiate;
+    public AuthenticationType AuthenticationType { get; init; } = AuthenticationType.Negotiate;
 
 
     #region Constructor
@@ -136,7 +136,7 @@ public sealed class NegotiateAuthenticateStrategy : INegotiateAuthenticateStrate
                     kerberosUserLogin, cToken);
                 break;
             }
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<ZaldeTecUserIdentityDto>(
                     activeDirectoryConnectorsResult.Exception);
             
@@ -163,14 +163,14 @@ public sealed class NegotiateAuthenticateStrategy : INegotiateAuthenticateStrate
                         useLazyLoad: true, cToken);
                 await new ImportAuditHelper(_auditService).AuditImportUsersResultAsync(importLdapUserResult);
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<ZaldeTecUserIdentityDto>(ldapUser.Exception);
             case StatusOperation.NotFound:
                 // A user the directory does not know is treated as unauthenticated and ends in
                 // NotFound.
                 ldapAuthResult = new LdapAuth { Authenticated = false };
                 break;
-            case StatusOperation.Abort:
+            case StatusOperation.Aborted:
                 return OperationResult.Abort<ZaldeTecUserIdentityDto>();
             default:
                 throw new ArgumentOutOfRangeException();
