@@ -11,21 +11,18 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.AdminSecurityRules;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.Collections.SerializationTypes;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities.Admin;
 using ZaldeTec.Repositories.Interfaces.Admin;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.ViewModels.StringResources;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Admin;
 using ZaldeTec.Services;
-using ZaldeTec.UserAuth.LogsHelpers;
 
 namespace ZaldeTec.ApiControllers.AdminApi;
 

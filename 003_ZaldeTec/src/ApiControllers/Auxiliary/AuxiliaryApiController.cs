@@ -13,7 +13,6 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Resources.AccessPluginResources;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;

@@ -1,4 +1,3 @@
-using ZaldeTec.ApiControllers.Base;
 using ZaldeTec.UserAuth;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

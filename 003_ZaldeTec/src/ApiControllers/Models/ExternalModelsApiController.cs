@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.ApiResponses;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Services;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.Audit.Constants;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.Responses;

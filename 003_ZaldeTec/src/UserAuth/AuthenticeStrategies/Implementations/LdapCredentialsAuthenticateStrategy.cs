@@ -1,8 +1,5 @@
 using Microsoft.AspNetCore.Identity;
-using ZALDETEC.DTOs.Identity;
-using ZALDETEC.DTOs.Identity.Extensions;
 using ZaldeTec.Exceptions.UserConnector;
-using ZaldeTec.Audit.Constants;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
