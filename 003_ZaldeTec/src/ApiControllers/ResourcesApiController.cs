@@ -162,7 +162,7 @@ namespace ZaldeTec.ApiControllers
             {
                 case Core.Operations.StatusOperation.Success:
                     return new JsonResult(operationResult.Result);
-                case Core.Operations.StatusOperation.BadRequest:
+                case Core.Operations.StatusOperation.Exception:
                     // The message of the exception the service returned is sent to the caller
                     // unchanged.
                     return BadRequest(new ErrorResponse(operationResult.Exception.Message));

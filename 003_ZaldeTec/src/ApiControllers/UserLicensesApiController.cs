@@ -481,8 +481,8 @@ public sealed class UserLicensesApiController: ControllerBase
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
 			}
 			var result = await _licensesService.LicenseAllocation(licenseAllocation, licenseType);
-			// A Warning result gets the same LicNotFound response as LicenseNotFoundException.
-			if (result.Status == StatusOperation.Warning)
+			// A NotFound result gets the same LicNotFound response as LicenseNotFoundException.
+			if (result.Status == StatusOperation.NotFound)
 			{
 				return LicenseBadRequestResponse();
 			}

@@ -292,9 +292,9 @@ public sealed partial class DataSetsApiController
                         var rlsResponse = await SectionAccessService.GetApplicationRlsForUserAsync(currentUserId,
                             application.Id, dataSetFields.Select(x => x.Id), cToken);
 
-                        // NOTHING means no row-level rule lets the user see any rows, so it is
+                        // AccessDenied means no row-level rule lets the user see any rows, so it is
                         // treated as access denied rather than as no filtering.
-                        if (rlsResponse.Status == StatusOperation.NOTHING)
+                        if (rlsResponse.Status == StatusOperation.AccessDenied)
                         {
                             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                                 StatusCodes.Status403Forbidden);

@@ -227,12 +227,12 @@ namespace ZaldeTec.ApiControllers.DataSets
             // comes back as a status, not as an exception.
             var result = await DataSetsService.CreateDataSetAsync(dataSetInput,
                 User, cancellationToken);
-            // Default maps to 200, Error to 400, AccessDenied to 403 and Conflict to 409. Every
-            // other status maps to 404. Error reads result.Exception and Conflict reads
+            // Success maps to 200, Exception to 400, AccessDenied to 403 and Conflict to 409. Every
+            // other status maps to 404. Exception reads result.Exception and Conflict reads
             // result.Result.Message, so the service must fill those members for those statuses.
             return result.Status switch
             {
-                StatusOperation.Default => Ok(new SuccessWithDataResponse<CreateDataSetResponse>(
+                StatusOperation.Success => Ok(new SuccessWithDataResponse<CreateDataSetResponse>(
                     Localizer["DataSetWasCreatedSuccessfully"].ToString(),
                     typeof(CreateDataSetResponse).ToString(),
                     result.Result)),
@@ -290,11 +290,11 @@ namespace ZaldeTec.ApiControllers.DataSets
             // dataset_id is a simple parameter with no route template, so it is bound from the
             // query string.
             var operationResult = await DataSetsService.DeleteDataSetAsync(dataset_id, true);
-            // Only Default and AccessDenied are mapped explicitly. Any other status, including a
+            // Only Success and AccessDenied are mapped explicitly. Any other status, including a
             // failure that is not a missing data set, is reported as 404 with DataSetIsNotFound.
             return operationResult.Status switch
             {
-                StatusOperation.Default => new JsonResult(new
+                StatusOperation.Success => new JsonResult(new
                 {
                     message = Localizer["DataSetWasDeletedSuccessfully"]
                 }),

@@ -84,7 +84,7 @@ public sealed class TokenApiController(
                     ResponseHelper.WriteRefreshTokenCookie(HttpContextAccessor, operation.Result.RefreshToken);
                     return Ok(response);
                 }
-            case StatusOperation.InvalidCredentials:
+            case StatusOperation.AccessDenied:
                 return ResponseHelper.ErrorResponse(Localizer["InvalidCredentials"].ToString(), 401);
             case StatusOperation.Exception:
                 // An inactive user gets 460 and a missing license gets 423. Every other exception

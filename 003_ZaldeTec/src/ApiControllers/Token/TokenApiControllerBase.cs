@@ -111,7 +111,7 @@ public abstract class TokenApiControllerBase(
                 }
             // Unknown user and wrong credentials get the same message and 403, so the response
             // does not tell them apart.
-            case StatusOperation.InvalidCredentials:
+            case StatusOperation.AccessDenied:
             case StatusOperation.NotFound:
                 return ResponseHelper.ErrorResponse(Localizer["InvalidCredentials"].ToString(), 403);
 
