@@ -11,21 +11,18 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.AdminSecurityRules;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.Collections.SerializationTypes;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities.Admin;
 using ZaldeTec.Repositories.Interfaces.Admin;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.ViewModels.StringResources;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Admin;
 using ZaldeTec.Services;
-using ZaldeTec.UserAuth.LogsHelpers;
 
 namespace ZaldeTec.ApiControllers.AdminApi;
 
@@ -86,7 +83,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Add))
+                AllowOperationType.Create))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
         }
@@ -130,10 +127,10 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         // Prepare data for audit ends
 
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 nameAddressRuleTypeName,
                 dbInstanceId,
@@ -182,7 +179,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
         }
@@ -289,10 +286,10 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         // Prepare data for audit ends
 
         if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
-                AllowOperationType.Remove))
+                AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 null,
                 dbInstanceId,
@@ -309,7 +306,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
             if (entity.Result == null)
             {
                 await _auditService.AddSecurityAuditRecordAsync(operationType,
-                    ImportanceLevel.Medium,
+                    ImportanceLevel.Warn,
                     "AdminSecurityRule",
                     null,
                     dbInstanceId,
@@ -323,7 +320,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
             var operation = await _adminSecurityRulesRepository.DeleteByIdAsync(id, cancellationToken);
             var operationResult = operation;
             await _auditService.AddSecurityAuditRecordAsync(operationType,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "AdminSecurityRule",
                 entityName,
                 dbInstanceId,

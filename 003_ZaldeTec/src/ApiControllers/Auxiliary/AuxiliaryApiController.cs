@@ -13,7 +13,6 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Resources.AccessPluginResources;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
@@ -78,7 +77,7 @@ namespace ZaldeTec.ApiControllers.Auxiliary
         public async Task<JsonResult> GetCurrentIsSettingsAsync()
         {
             var isUserSecuritySettingsAvailable =
-                await accessService.IsMethodAccessible(AdminPageType.UserSecuritySettings, AllowOperationType.View);
+                await accessService.IsMethodAccessible(AdminPageType.UserSecuritySettings, AllowOperationType.Read);
             if (!isUserSecuritySettingsAvailable)
             {
                 // The JsonResult below sets no status of its own, so the 403 set here is what the

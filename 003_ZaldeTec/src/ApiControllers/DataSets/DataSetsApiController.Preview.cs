@@ -167,7 +167,7 @@ public sealed partial class DataSetsApiController
 
                 var accessResult = await SectionAccessService.GetAsync(application.Id, cToken);
 
-                if (accessResult.Status == StatusOperation.SUCCESS)
+                if (accessResult.Status == StatusOperation.Success)
                 {
                     sectionAccessDataSetExists = true;
 
@@ -258,7 +258,7 @@ public sealed partial class DataSetsApiController
                         var omitsResponse = await SectionAccessService.RemoveOmitFieldsForUserAsync(currentUserId,
                             application.Id, fieldIds, cToken);
 
-                        if (omitsResponse.Status != StatusOperation.SUCCESS)
+                        if (omitsResponse.Status != StatusOperation.Success)
                         {
                             return ResponseHelper.ErrorResponse(omitsResponse.Message);
                         }
@@ -292,15 +292,15 @@ public sealed partial class DataSetsApiController
                         var rlsResponse = await SectionAccessService.GetApplicationRlsForUserAsync(currentUserId,
                             application.Id, dataSetFields.Select(x => x.Id), cToken);
 
-                        // NOTHING means no row-level rule lets the user see any rows, so it is
+                        // AccessDenied means no row-level rule lets the user see any rows, so it is
                         // treated as access denied rather than as no filtering.
-                        if (rlsResponse.Status == StatusOperation.NOTHING)
+                        if (rlsResponse.Status == StatusOperation.AccessDenied)
                         {
                             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                                 StatusCodes.Status403Forbidden);
                         }
 
-                        if (rlsResponse.Status != StatusOperation.SUCCESS)
+                        if (rlsResponse.Status != StatusOperation.Success)
                         {
                             return ResponseHelper.ErrorResponse(rlsResponse.Message);
                         }
@@ -342,7 +342,7 @@ public sealed partial class DataSetsApiController
 
             // Master calendar tables are refreshed before querying so the preview reflects the
             // current calendar.
-            if (dataSet.Type == EtlTableType.MasterCalendar)
+            if (dataSet.Type == EtlTableType.Calendar)
             {
                 await MasterCalendarService.RefreshCalendarAsync(dataSet.Id, cToken: cToken);
             }

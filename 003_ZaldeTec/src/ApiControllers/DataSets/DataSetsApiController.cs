@@ -227,17 +227,17 @@ namespace ZaldeTec.ApiControllers.DataSets
             // comes back as a status, not as an exception.
             var result = await DataSetsService.CreateDataSetAsync(dataSetInput,
                 User, cancellationToken);
-            // Default maps to 200, Error to 400, AccessDenied to 403 and Conflict to 409. Every
-            // other status maps to 404. Error reads result.Exception and Conflict reads
+            // Success maps to 200, Exception to 400, AccessDenied to 403 and Conflict to 409. Every
+            // other status maps to 404. Exception reads result.Exception and Conflict reads
             // result.Result.Message, so the service must fill those members for those statuses.
             return result.Status switch
             {
-                StatusOperation.Default => Ok(new SuccessWithDataResponse<CreateDataSetResponse>(
+                StatusOperation.Success => Ok(new SuccessWithDataResponse<CreateDataSetResponse>(
                     Localizer["DataSetWasCreatedSuccessfully"].ToString(),
                     typeof(CreateDataSetResponse).ToString(),
                     result.Result)),
 
-                StatusOperation.Error => BadRequest(new ErrorResponse(result.Exception.Message)),
+                StatusOperation.Exception => BadRequest(new ErrorResponse(result.Exception.Message)),
 
                 StatusOperation.AccessDenied => new JsonResult(
                     new ErrorResponse(LocalizerShared["AccessDenied"].ToString()))
@@ -266,7 +266,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         [HttpPut("dataset/{id}")]
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Edit)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public Task<IActionResult> ChangeDataSet([FromBody] DataSetViewModel dataSetInput, [FromRoute] int id,
             CancellationToken cancellationToken)
@@ -283,18 +283,18 @@ namespace ZaldeTec.ApiControllers.DataSets
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Remove)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<JsonResult> DeleteDataSet(int dataset_id)
         {
             // dataset_id is a simple parameter with no route template, so it is bound from the
             // query string.
             var operationResult = await DataSetsService.DeleteDataSetAsync(dataset_id, true);
-            // Only Default and AccessDenied are mapped explicitly. Any other status, including a
+            // Only Success and AccessDenied are mapped explicitly. Any other status, including a
             // failure that is not a missing data set, is reported as 404 with DataSetIsNotFound.
             return operationResult.Status switch
             {
-                StatusOperation.Default => new JsonResult(new
+                StatusOperation.Success => new JsonResult(new
                 {
                     message = Localizer["DataSetWasDeletedSuccessfully"]
                 }),

@@ -2,7 +2,6 @@ using AutoMapper;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Database.LINQ2SQL.Predicates;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services;
 using ZaldeTec.Swagger.Attributes.Accesses;
@@ -10,12 +9,9 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.Exceptions;
 using ZaldeTec.ViewModels.Directory;
-using ZaldeTec.Infrastructure.Types.Directory;
 using Microsoft.AspNetCore.Http;
 using ZaldeTec.Database;
-using ZaldeTec.Database.Common;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.UserActivity;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Middlewares;
@@ -65,7 +61,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="403">Access denied</response>  
         [HttpGet, ActionName("directories")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Reading)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]        
         public new Task<IActionResult> GetDirectories()
         {
@@ -88,7 +84,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="403">Access denied</response>  
         [HttpGet, ActionName("directory/{id}")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Reading)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]        
         public new Task<IActionResult> GetDirectoryData([FromRoute] int id)
         {
@@ -154,7 +150,7 @@ namespace ZaldeTec.ApiControllers.Directories
         [HttpPut, ActionName("directory/{id}")]
         [TraceEventsCollecting]
         [ProducesResponseType(typeof(SuccessWithDataResponse<DirectoryExportViewModel>), StatusCodes.Status200OK)]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Modifying)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public new Task<IActionResult> ChangeDirectory([FromBody] DirectoryViewModel directory, [FromRoute] int id)
         {
@@ -176,7 +172,7 @@ namespace ZaldeTec.ApiControllers.Directories
         /// <response code="401">User is not authenticated</response>  
         /// <response code="403">Access denied</response>  
         [HttpDelete, ActionName("directory/{id}")]
-        [AccessesDescription(ResourceType.Directory, AllowOperationType.Removing)]
+        [AccessesDescription(ResourceType.Directory, AllowOperationType.Delete)]
         [ApiTypeDescription(ApiAccessType.Private)]   
         [TraceEventsCollecting]
         public new Task<JsonResult> DeleteDirectory([FromRoute] int id)

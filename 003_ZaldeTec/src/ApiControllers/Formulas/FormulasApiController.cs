@@ -128,6 +128,44 @@ namespace ZaldeTec.ApiControllers.Formulas
         private readonly ICacheService _handledFormulaConfigCache;
         private readonly IAccessCheckerFacade _accessCheckerFacade;
 
+        public FormulasApiController(ZaldeTecDatabaseContext db,
+            IStringLocalizer<FormulasApiController> localizer,
+            IStringLocalizer<SharedResource> localizerShared,
+            IMapper mapper,
+            ZaldeTec.Repositories.Interfaces.IReadOnlyFunctionsRepository functionsRepository,
+            IFormulasService formulasService,
+            UsersService usersService,
+            IApplicationDataContainer applicationDataContainer,
+            IModifyExpressionService modifyExpressionService,
+            IGetExpressionService getExpressionService,
+            ILogger<FormulasApiController> logger,
+            IApplicationRepository appRepo,
+            IApplicationModifiedInfoService appModifiedInfoService,
+            ITransactionManager<ZaldeTecDatabaseContext> transactionManager,
+            IFormulaFieldsService formulaFieldService,
+            IOptions<MemoryCacheSettings> memoryCacheSettings,
+            ICacheProvider cacheProvider,
+            IAccessCheckerFacade accessCheckerFacade) :
+            base(localizer, localizerShared, mapper, functionsRepository)
+        {
+            _pixDbContext = db;
+            _localizerV1 = localizer;
+            _external_formulasService = formulasService;
+            _external_userService = usersService;
+            _applicationDataContainer = applicationDataContainer;
+            _modifyExpressionService = modifyExpressionService;
+            _getExpressionService = getExpressionService;
+            _logger = logger;
+            _applicationRepository = appRepo;
+            _applicationModifiedInfoService = appModifiedInfoService;
+            _transactionManager = transactionManager;
+            _formulaFieldService = formulaFieldService;
+            _memoryCacheSettings = memoryCacheSettings.Value;
+            _handledExpressionListCache = cacheProvider.GetCache("HandledExpressionListConfigs");
+            _handledFormulaConfigCache = cacheProvider.GetCache("HandledFormulaConfigs");
+            _accessCheckerFacade = accessCheckerFacade;
+        }
+
         /// <summary>
         /// Получает список агрегационных функций.
         /// </summary>
@@ -178,7 +216,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                     dataBaseSupport = currentDataSource.DataSourceType switch
                     {
                         DataSourceType.Excel => DataBaseSupport.Excel,
-                        DataSourceType.Mssql => DataBaseSupport.Mssql,
+                        DataSourceType.MSSQL => DataBaseSupport.Mssql,
                         _ => DataBaseSupport.None
                     };
                 }
@@ -192,20 +230,20 @@ namespace ZaldeTec.ApiControllers.Formulas
                     // Special period functions are removed from the aggregation group before
                     // mapping.
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.Aggregation, dataBaseSupport)
+                        .GetGroupFunctions(FunctionsGroup.Aggregate, dataBaseSupport)
                         .Where(f => f.FunctionType != FunctionType.SpecialPeriodFunction)),
                     GroupTitle = Localizer["AggregationFunctionsTitle"]
                 },
                 new()
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralMath, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralMathFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralMathFunctionsTitle"]
                 },
                 new()
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralString, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralStringFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralStringFunctionsTitle"]
                 },
                 new()
@@ -217,7 +255,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 new() 
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.GeneralDate, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.GeneralDateFunctions, dataBaseSupport)),
                     GroupTitle = Localizer["GeneralDateFunctionsTitle"]
                 }
             };
@@ -294,7 +332,7 @@ namespace ZaldeTec.ApiControllers.Formulas
 
                     // The response is sorted by title.
                     return Ok(formulas.OrderBy(x => x.Title));
-                case StatusOperation.FormulaNotFound:
+                case StatusOperation.NotFound:
                     // An application without formulas yields an empty list, not a 404.
                     return Ok(new List<FormulaResponse>());
                 case StatusOperation.Exception:
@@ -505,7 +543,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                     case StatusOperation.Success:
                         sourceFormula = getSourceFormulaResult.Result.First();
                         break;
-                    case StatusOperation.FormulaNotFound:
+                    case StatusOperation.NotFound:
                         return ResponseHelper.ErrorResponse(Localizer["FormulaNotFound", formulaModel.Title].ToString(), 404);
                     case StatusOperation.Exception:
                         return BadRequest(new ZaldeTec.Core.Responses.ErrorResponse($"{getSourceFormulaResult.Exception.Message}"));
@@ -631,7 +669,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 case StatusOperation.Success:
                     sourceFormula = getSourceFormulaResult.Result.First();
                     break;
-                case StatusOperation.FormulaNotFound:
+                case StatusOperation.NotFound:
                     return ResponseHelper.ErrorResponse(Localizer["FormulaNotFound", id].ToString(), 404);
                 case StatusOperation.Exception:
                     return BadRequest(new ZaldeTec.Core.Responses.ErrorResponse($"{getSourceFormulaResult.Exception.Message}"));
