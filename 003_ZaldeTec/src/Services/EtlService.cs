@@ -65,7 +65,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace ZaldeTec.Services;
 
-public sealed class EtlService : IEtlService
+public sealed partial class EtlService : IEtlService
 {
 	private readonly IDataHandlersService _dataHandlersService;
 	private readonly IQueryDataService _queryDataService;

@@ -23,7 +23,7 @@ using ZaldeTec.ViewModels.DataSource;
 
 namespace ZaldeTec.Services;
 
-public class ResourceService : IResourceService
+public partial class ResourceService : IResourceService
 {
     #region Members
 

@@ -18,7 +18,7 @@ using AllowOperationType = ZaldeTec.Database.Models.Enums.AllowOperationType;
 
 namespace ZaldeTec.Services;
 
-public class SecurityRuleService : ISecurityRuleService
+public partial class SecurityRuleService : ISecurityRuleService
 {
     /// <summary>
     /// Resource types accepted by GetNamesResourceAsync. A type missing here makes the lookup there

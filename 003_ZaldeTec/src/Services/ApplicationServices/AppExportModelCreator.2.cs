@@ -12,7 +12,7 @@ namespace ZaldeTec.Services.ApplicationServices
         /// Each key holds a list of pivot settings; SortIds is a set, so repeated sort ids
         /// collapse.
         /// </summary>
-        private sealed record PivotSettingsForExportResult(
+        private sealed partial record PivotSettingsForExportResult(
             Dictionary<int, List<DashboardItemPivotDataSettingsExportView>> ExportModelsDictionary,
             HashSet<int> SortIds);
 

@@ -413,7 +413,7 @@ namespace ZaldeTec.Services.ApplicationServices
             return new KpiSettingsForExportResult(exportModelsDictionary, sortIds);
         }
 
-        private sealed partial record PivotSettingsForExportResult(Dictionary<int, List<DashboardItemPivotDataSettingsExportView>> ExportModelsDictionary, HashSet<int> SortIds);
+        private sealed partial record PivotSettingsForExportResult;
         /// <summary>
         /// Each inner-join row yields one data setting plus its aggregation types. They are matched
         /// to fields by scanning the arrays per field. SortIds here are fields with a non-blank
