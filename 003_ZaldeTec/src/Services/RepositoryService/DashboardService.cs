@@ -56,11 +56,11 @@ public sealed partial class DashboardService
     private readonly DashboardItemRepositoryService _dashboardItemRepositoryService;
 
     /// <summary>
-    /// Map layer graph types that RemoveJsItemsIfDisable strips from a dashboard tree when JS
+    /// JS graph types (js, jsTable) that RemoveJsItemsIfDisable strips from a dashboard tree when JS
     /// visualisation is switched off in AppSettings.
     /// </summary>
     public static readonly GraphType[] REMOVE_JS_ITEMS =
-        [GraphType.JsMapTileLayer, GraphType.JsMapLatitudeLongitudeLayer, GraphType.JsMapGeoPolygonLayer, GraphType.JsMapGeoPointLayer, GraphType.JsMapGeoWMSLayer];
+        [GraphType.js, GraphType.jsTable];
 
     private readonly IDataConfigService _dataConfigService;
     private readonly IFilesService _filesService;
