@@ -7,7 +7,7 @@ namespace ZaldeTec.SelectionStrategies
 {
     /// <summary>
     /// Picks the exporter of applications to an archive file for the process type: the direct one for
-    /// Normal, the background-process one for Background.
+    /// Ordinary, the background-process one for Background.
     /// </summary>
     public class ApplicationsDataToArchiveFileExporterSelectionStrategy : ISelectionStrategy<IApplicationsDataToArchiveFileExporter, ProcessType>
     {
@@ -20,13 +20,13 @@ namespace ZaldeTec.SelectionStrategies
 
         /// <summary>
         /// BackgroundApplicationsDataToArchiveFileExporter derives from ApplicationsDataToArchiveFileExporter,
-        /// so Normal matches the exact type. Any other process type throws UnknownProcessTypeException.
+        /// so Ordinary matches the exact type. Any other process type throws UnknownProcessTypeException.
         /// </summary>
         public IApplicationsDataToArchiveFileExporter Get(ProcessType processType)
         {
             return processType switch
             {
-                ProcessType.Normal => _exporters.FirstOrDefault(s => s.GetType() == typeof(ApplicationsDataToArchiveFileExporter)),
+                ProcessType.Ordinary => _exporters.FirstOrDefault(s => s.GetType() == typeof(ApplicationsDataToArchiveFileExporter)),
                 ProcessType.Background => _exporters.FirstOrDefault(s => s is BackgroundApplicationsDataToArchiveFileExporter),
                 _ => throw new UnknownProcessTypeException(),
             };

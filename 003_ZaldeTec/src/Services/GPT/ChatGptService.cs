@@ -1,13 +1,13 @@
 using Microsoft.Extensions.Localization;
 using Microsoft.AspNetCore.Mvc;
-using OpenAI.Managers;
+using Betalgo.Ranul.OpenAI.Managers;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.ViewModels.GPT;
-using OpenAI.ObjectModels.RequestModels;
+using Betalgo.Ranul.OpenAI.ObjectModels.RequestModels;
 using static ZaldeTec.Core.SerializationTypes.ChipInfo;
 using ZaldeTec.Resources.FileResources;
 using System.Text.Json;
@@ -77,7 +77,7 @@ namespace ZaldeTec.Services.GPT
 
                 var summary = FileResources.prompt;
 
-                var service = new OpenAIService(new OpenAI.OpenAiOptions() { ApiKey = apiKey });
+                var service = new OpenAIService(new Betalgo.Ranul.OpenAI.OpenAIOptions() { ApiKey = apiKey });
 
                 // Order is the stored prompt, then the user's question, then the JSON-format
                 // instruction.

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Localization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using OpenAI.ObjectModels.RequestModels;
+using Betalgo.Ranul.OpenAI.ObjectModels.RequestModels;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Operations;
