@@ -747,11 +747,11 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
 
     public async Task<IList<string>> UsersWithProLicense()
     {
-        // NFR counts as Professional, and only Activated licenses count.
+        // NFR counts as Professional, and only licences in force (Valid) count.
         return await _dbContext.UserLicenseReferences
             .Include(i => i.UserLicense)
             .Where(f => (f.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.Professional || f.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.NFR)
-                        && f.UserLicense.LicenseStatus == QLicenseCore.BILicenseStatuses.Activated)
+                        && f.UserLicense.LicenseStatus == QLicenseCore.LicenseStatus.Valid)
             .Select(f => f.UserId)
             .ToListAsync();
     }
@@ -761,17 +761,17 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
         return _dbContext.UserLicenseReferences
             .Include(i => i.UserLicense)
             .AnyAsync(f => f.UserId == userId && (f.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.Professional || f.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.NFR)
-                                              && f.UserLicense.LicenseStatus == QLicenseCore.BILicenseStatuses.Activated);
+                                              && f.UserLicense.LicenseStatus == QLicenseCore.LicenseStatus.Valid);
     }
 
     public Task<bool> UserHasActiveBaseLicense(string userId)
     {
-        // Only an Activated Free license counts as the base license.
+        // Only a Free licence in force (Valid) counts as the base license.
         return _dbContext.UserLicenseReferences
             .Include(i => i.UserLicense)
             .AnyAsync(f => f.UserId == userId
                            && f.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.Free
-                           && f.UserLicense.LicenseStatus == QLicenseCore.BILicenseStatuses.Activated);
+                           && f.UserLicense.LicenseStatus == QLicenseCore.LicenseStatus.Valid);
     }
 
     public async Task<IOperationResult> BulkUpdateInactiveFieldForUsersAsync(string[] usersIds, bool isActive, CancellationToken cancellationToken = default)
