@@ -18,7 +18,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using static ZaldeTec.Services.Access.AccessRuleService;
 using static ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers;
-using ZaldeTec.Services.Resources;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.Query.Enums;
 

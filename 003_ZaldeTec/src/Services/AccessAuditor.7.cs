@@ -6,11 +6,6 @@ using ZaldeTec.DataBaseContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
-using ZaldeTec.Services.Access.Extensions;
-using ZaldeTec.Services.Base.Extensions;
-using ZaldeTec.Services.Base.Services;
-using ZaldeTec.Services.ExternalUserSource;
-using ZaldeTec.Services.Extensions;
 using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Services;

@@ -13,7 +13,6 @@ using ZaldeTec.Services.DashboardServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Ql2;
-using ZaldeTec.Services.Exceptions;
 
 
 namespace ZaldeTec.Services;

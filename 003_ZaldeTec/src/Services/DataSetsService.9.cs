@@ -16,14 +16,11 @@ using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.SerializationTypes.Requests.DataSet;
 using ZaldeTec.SerializationTypes.Responses.Common;
-using ZaldeTec.Services.AccessRight;
-using ZaldeTec.Services.Extensions;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Services.SearchModels;
 
 namespace ZaldeTec.Services;
 

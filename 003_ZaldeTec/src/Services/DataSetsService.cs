@@ -33,7 +33,6 @@ using ZaldeTec.Repositories.Interfaces.DataSet;
 using ZaldeTec.Repositories.Interfaces.DataSource;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Etl;
-using ZaldeTec.Services.Filters;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.MetaInformation.Implementation;
@@ -50,7 +49,6 @@ using System.Threading.Tasks;
 using ZaldeTec.Core;
 using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.Webhooks;
-using ZaldeTec.Services.Webhooks;
 
 namespace ZaldeTec.Services
 {

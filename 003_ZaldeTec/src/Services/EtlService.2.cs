@@ -9,12 +9,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.JsonModels;
 using ZaldeTec.Database.Models;
-using ZaldeTec.Services.Cache;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Models.Etl;
-using ZaldeTec.Services.Utilities;
-using ZaldeTec.Services.Utilities.DatabaseConnectors;
-using ZaldeTec.Services.Utilities.DataTransformations;
 using static ZaldeTec.Services.Utilities.DatabaseConnectors.DbColumnInfoTypes;
 
 namespace ZaldeTec.Services

@@ -50,7 +50,6 @@ using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
-using ZaldeTec.Services.Access.Checkers.Base.Abstractions;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Users;

@@ -21,7 +21,6 @@ using ZaldeTec.DTOs.UserPropertyDto;
 using ZaldeTec.Infrastructure.Auth;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Mailing.Interfaces;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using ZALDETEC.Audit.SerializationTypes.SettingTypes;

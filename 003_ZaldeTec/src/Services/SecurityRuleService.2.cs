@@ -11,7 +11,6 @@ using ZaldeTec.Sqlite.Interfaces.Repos;
 using ZaldeTec.Core.Interfaces.Repos;
 using ZaldeTec.Clickhouse.Models;
 using ZiggyCreatures.Caching.Fusion;
-using ZaldeTec.Services.Extensions;
 using System.Net.Security;
 
 using LegacySecurityProviderType = ZaldeTec.Core.Interfaces.Repos.ISecurityRuleRepository.SecurityProviderType;

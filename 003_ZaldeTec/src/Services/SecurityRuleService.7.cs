@@ -14,8 +14,6 @@ using ZaldeTec.Models.HelperModels;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.DataRepository;
-using ZaldeTec.Services.Results;
-using ZaldeTec.Services.UserBroker.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -45,7 +45,6 @@ using ZaldeTec.Exceptions.UserAuth;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.SerializationTypes.Admin;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
-using ZaldeTec.Services.Access.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
 using ZaldeTec.UserAuth.AuthenticeStrategies;

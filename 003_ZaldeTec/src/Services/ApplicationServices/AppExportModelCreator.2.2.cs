@@ -19,10 +19,6 @@ using ZaldeTec.Models.DataConfigs.ActionProps;
 using ZaldeTec.Models.DataConfigsAdditional;
 using ZaldeTec.Models.Identity;
 using ZaldeTec.Models.Services;
-using ZaldeTec.Services.CommonServices.MailService;
-using ZaldeTec.Services.HistoryServices;
-using ZaldeTec.Services.IdentityServices;
-using ZaldeTec.Services.IdentityServices.Contracts;
 using ZaldeTec.Startup.Options;
 using ZaldeTec.ViewModels.Application.UsersAndGroups;
 using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
@@ -33,7 +29,6 @@ using Microsoft.Extensions.Options;
 using ZaldeTec.Models.DataConfigsAdditional.ActionPropSets;
 using ZaldeTec.Models.Entities.ActionPropSets;
 using ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;
-using ZaldeTec.Services.DataSetServices;
 using Microsoft.Extensions.Caching.Memory;
 using ZaldeTec.Core.Extensions;
 

@@ -40,7 +40,6 @@ using ZaldeTec.ExportExtensions.Dictionaries.FolderDictionaries;
 using ZaldeTec.ExportExtensions.Dictionaries.ParamDictionaries;
 using ZaldeTec.ExportExtensions.Objects;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
-using ZaldeTec.Services.Resources.Localization.Resources;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZALDETEC.Services.Helpers.StreamOperationHelper.Import;
 using EvvivioModels.ApiRequestResponseModels;

@@ -60,8 +60,6 @@ using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Repositories.Interfaces.Restrictions;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Interfaces.Applications;
-using ZaldeTec.Services.Interfaces.Transaction;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,7 +72,6 @@ using Microsoft.Extensions.Options;
 using ZaldeTec.Core.Enums.Applications;
 using ZaldeTec.DTOs.Formula;
 using ZaldeTec.Database.Models.ApplicationSchedule;
-using ZaldeTec.Services.Interfaces.ApplicationPermissions;
 using ZaldeTec.Database.Models.Applications;
 using ZaldeTec.Services.Interfaces.AppModels;
 

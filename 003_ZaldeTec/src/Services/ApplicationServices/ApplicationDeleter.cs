@@ -30,16 +30,11 @@ using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Implementation.Filters;
 using ZaldeTec.Repositories.Implementation.Filters.Assets;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Services.Exceptions;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
-using ZaldeTec.Services.Interfaces.MessageBrokerService;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
-using ZaldeTec.Services.LoggableActions;
-using ZaldeTec.Services.LoggableActions.Dashboard;
 using ZaldeTec.Services.RepositoryService;
-using ZaldeTec.Services.RepositoryService.Common;
 using AccessTokenService = ZaldeTec.Services.RepositoryService.Implementation.Common.AccessTokenService;
 
 namespace ZaldeTec.Services.ApplicationServices;

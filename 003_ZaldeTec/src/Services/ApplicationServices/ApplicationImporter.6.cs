@@ -13,7 +13,6 @@ using ZaldeTec.Database.Entities.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.Services.ApplicationServices.Models;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 
 namespace ZaldeTec.Services.ApplicationServices;

@@ -26,16 +26,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Massactions;
 using ZaldeTec.Resources.Localization;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Interfaces.ApplicationLibrary;
-using ZaldeTec.Services.Interfaces.Edfas;
-using ZaldeTec.Services.Interfaces.Extensions;
 using ZaldeTec.Services.Interfaces.Files;
-using ZaldeTec.Services.Interfaces.Repositories;
 using ZaldeTec.Services.Interfaces.Users;
-using ZaldeTec.Services.Mapping;
-using ZaldeTec.Services.Services.ApplicationLibrary.Validator;
-using ZaldeTec.Services.Services.DirectoryService.DataImporters;
-using ZaldeTec.Services.Tools;
 using ZaldeTec.ViewModels.Application;
 
 using Tag = ZaldeTec.Models.Tag;

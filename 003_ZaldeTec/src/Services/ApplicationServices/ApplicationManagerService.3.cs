@@ -9,28 +9,11 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Repositories;
 using ZaldeTec.Repositories.RepositoryModel.Application;
-using ZaldeTec.Services.Audit;
-using ZaldeTec.Services.Interfaces.Applications;
-using ZaldeTec.Services.Interfaces.DataSets;
-using ZaldeTec.Services.Interfaces.Dialogs;
-using ZaldeTec.Services.Interfaces.Identity;
-using ZaldeTec.Services.Interfaces.Formulas;
-using ZaldeTec.Services.Interfaces.SharingAccess;
-using ZaldeTec.Services.Interfaces.UserActivities;
 using ZaldeTec.Services.Interfaces.Users;
-using ZaldeTec.Services.Interfaces.Validation;
-using ZaldeTec.Services.QueryLogs;
-using ZaldeTec.Services.Source.ApplicationServices;
-using ZaldeTec.Services.Utils;
 using ZaldeTec.ViewModels.Application;
-using ZaldeTec.Services.Interfaces.ETL;
-using ZaldeTec.Services.Interfaces.ETL.Imports;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Services.RestrictionRuleManage;
-using ZaldeTec.Services.Interfaces.Amendment;
 using ZaldeTec.Core.Enums.DataSourceType;
 using ZaldeTec.Core.Enums.TableActionType;
-using ZaldeTec.Services.Interfaces.Group;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -18,7 +18,6 @@ using ZaldeTec.Core.Resources;
 using ZaldeTec.Database.Entities.BackgroundJob;
 using ZaldeTec.Exceptions.BackgroundServers;
 using ZaldeTec.Services.Interfaces.BackgroundProcesses.Keepers;
-using ZaldeTec.Services.Models.Operations;
 
 using System;
 using System.Linq;

@@ -28,7 +28,6 @@ using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.Mediators.Subscribers.ModelRelationships;
-using ZaldeTec.Services.Common;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.MetaInformation.Implementation;
 

@@ -8,7 +8,6 @@ using ZaldeTec.Localize.Resources;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Repositories;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Services.Helpers;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.FlatDataConfig;
@@ -25,8 +24,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItemDataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DrillState;
 using ZaldeTec.Repositories.Extension;
-using ZaldeTec.Services.Constains;
-using ZaldeTec.Services.Interfaces.Base;
 using ZaldeTec.ViewModels.FlatDataConfig;
 using Newtonsoft.Json.Linq;
 using NLog;

@@ -20,7 +20,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem.Ima
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Drill;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Sort;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.ServiceModel.DashboardItemDrill;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.CustomValue;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.DataFilter;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;

@@ -47,8 +47,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.RepositoryService.Filters;
-using ZaldeTec.Services.Utils;
-using ZaldeTec.Services.Utils.ContextCalc;
 using ZaldeTec.ViewModels.Dashboard.DataDrill;
 using ZaldeTec.ViewModels.Dashboard.DataFilter;
 using ZaldeTec.ViewModels.Dashboard.DataSort;

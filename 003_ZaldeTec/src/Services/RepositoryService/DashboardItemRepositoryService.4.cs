@@ -37,9 +37,6 @@ using ZaldeTec.Core.ViewModels.Security.Member;
 using ZaldeTec.Database.Context;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.ExternalAPI.Services;
-using ZaldeTec.Services.AuthenticationService;
-using ZaldeTec.Services.FormulaService;
-using ZaldeTec.Services.SecurityService;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.Services.RepositoryService;

@@ -21,7 +21,6 @@ using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Repositories.RepositoryModel.Landing.Types;
 using ZaldeTec.Resources;
-using ZaldeTec.Services.ServiceModel.Dashboard.Item;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using System;
 using System.Collections.Generic;

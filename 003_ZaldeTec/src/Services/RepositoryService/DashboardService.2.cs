@@ -5,7 +5,6 @@ using ZaldeTec.CloneExtensions;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
-using ZaldeTec.Services.Mapper;
 
 namespace ZaldeTec.Services.RepositoryService;
 

@@ -30,7 +30,6 @@ using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Filters;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
-using ZaldeTec.Services.ApplicationModifiedInfoUtils;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;

@@ -48,19 +48,13 @@ using ZaldeTec.Repositories.RepositoryModel.DataSet;
 using ZaldeTec.Repositories.RepositoryModel.Etl;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Services.AppModels;
-using ZaldeTec.Services.Applications;
-using ZaldeTec.Services.Mapping;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Exceptions;
-using ZaldeTec.Services.Results;
 using ZaldeTec.ViewModels.Relations;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.DTOs.AccessTableDTOs;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Exceptions.Concrete.Applications;
 using ZaldeTec.Services.Access;
-using ZaldeTec.Services.Caches;
-using ZaldeTec.Services.Sources;
 using ApplicationEntity = ZaldeTec.Database.Entities.Application.Application;
 
 namespace ZaldeTec.Services.SectionAccess

@@ -20,10 +20,7 @@ using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel.DataSet;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Services.AppModels;
-using ZaldeTec.Services.Criteria;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.MenuUserAccessStatisticsUserFrameworkServices;
-using ZaldeTec.Services.Transformations.DataWarehouse.DTOsToDwRequest;
 using System.Data.Common;
 
 namespace ZaldeTec.Services.SectionAccess

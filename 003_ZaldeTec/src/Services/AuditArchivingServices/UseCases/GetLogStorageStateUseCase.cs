@@ -11,14 +11,7 @@ using ZaldeTec.Database;
 using ZaldeTec.Database.Entities.ApplicationConfigurations;
 using ZaldeTec.Database.Entities.Logs;
 using ZaldeTec.Services.AuditArchivingServices.Interfaces;
-using ZaldeTec.Services.AuditArchivingServices.Services;
-using ZaldeTec.Services.Exceptions.SeedData;
-using ZaldeTec.Services.Extensions;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Interfaces.AppSettings;
-using ZaldeTec.Services.Interfaces.Loggers;
-using ZaldeTec.Services.Loggers;
-using ZaldeTec.Services.Models.SeedData;
 
 namespace ZaldeTec.Services.AuditArchivingServices.UseCases;
 

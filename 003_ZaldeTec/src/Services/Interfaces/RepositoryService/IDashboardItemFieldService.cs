@@ -1,7 +1,6 @@
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
-using ZaldeTec.Services.RepositoryService.DashboardItemFieldService;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

@@ -18,7 +18,6 @@ using ZaldeTec.Formulas.Parser.FormulaWalkers.ExpressionWalker;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Services.Extensions;
 using ZaldeTec.Services.ServiceModel;
 using ZaldeTec.UserManagers;
 

@@ -10,8 +10,6 @@ using ZaldeTec.Repositories.Implementation.DataSet;
 using ZaldeTec.Repositories.Implementation.Filters;
 using ZaldeTec.Repositories.Interfaces.DataSet;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
-using ZaldeTec.Services.EntityResourceTypeConverter;
-using ZaldeTec.Services.Interfaces.QueryCache;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
 using ZaldeTec.Services.ServiceModel;
