@@ -16,12 +16,8 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.POCO;
 using ZaldeTec.Models.Helpers.TableScheme.Base2.PersistedTransformator.Models;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
-using ZaldeTec.Services.Access.Checkers.Exceptions;
-using ZaldeTec.Services.Access.Models;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ExceptionsApp;
-using ZaldeTec.Services.Options.Common;
-using ZaldeTec.Services.Options.DynamicConfiguration.Interfaces;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Models.Helpers.Query.Storage;
@@ -52,7 +48,6 @@ using ZaldeTec.ViewModels.Paginator;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using StreamingCsvParser;
-using ZaldeTec.Services.Access.Checkers.Base.Models;
 using ZaldeTec.Database.Models.BindingModels.POCO;
 using ZaldeTec.DataHandlers.IncrementalLoad;
 using ZaldeTec.DataHandlers.IncrementalLoad.Interfaces;
@@ -65,7 +60,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace ZaldeTec.Services;
 
-public sealed class EtlService : IEtlService
+public sealed partial class EtlService : IEtlService
 {
 	private readonly IDataHandlersService _dataHandlersService;
 	private readonly IQueryDataService _queryDataService;

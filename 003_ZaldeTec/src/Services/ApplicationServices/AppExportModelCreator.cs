@@ -19,14 +19,10 @@ using ZaldeTec.ExportExtensions.DataConfigs;
 using ZaldeTec.ExportExtensions.DataConfigsAdditional.Filters;
 using ZaldeTec.ExportExtensions.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Repositories.Interfaces.Applications;
-using ZaldeTec.Services.Constants;
-using ZaldeTec.Services.Constants.Dwh;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.AppModels;
-using ZaldeTec.Services.Models.Dwh.GetLastUploadsCallbackReason;
 using ZaldeTec.Services.RepositoryService;
-using ZaldeTec.Services.Utilities;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Application.WidgetViews.DashboardItemBaseModelView;
 using DataSourceEntity = ZaldeTec.Database.Entities.DataSource;
@@ -413,7 +409,7 @@ namespace ZaldeTec.Services.ApplicationServices
             return new KpiSettingsForExportResult(exportModelsDictionary, sortIds);
         }
 
-        private sealed partial record PivotSettingsForExportResult(Dictionary<int, List<DashboardItemPivotDataSettingsExportView>> ExportModelsDictionary, HashSet<int> SortIds);
+        private sealed partial record PivotSettingsForExportResult;
         /// <summary>
         /// Each inner-join row yields one data setting plus its aggregation types. They are matched
         /// to fields by scanning the arrays per field. SortIds here are fields with a non-blank
