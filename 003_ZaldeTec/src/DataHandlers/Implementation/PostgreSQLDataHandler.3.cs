@@ -22,9 +22,8 @@ using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
-public sealed class PostgreSQLDataHandler : AbstractDataWarehouseHandler, IStorable
+public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler, IStorable
 {
-    public override PostgresExpressionBuilder ExpressionBuilder { get; }
 
     /// <summary>
     /// Builds the dataset in a temp table, then renames it into its destination schema. Along the
