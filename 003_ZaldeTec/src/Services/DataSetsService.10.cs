@@ -215,7 +215,7 @@ namespace ZaldeTec.Services
 
             // TableInDatabase must be unique among all data sets other than this one.
             if (await _db.EtlTables.AnyAsync(i => i.TableInDatabase == dataSetInput.TableInDatabase && i.Id != dataSetInput.Id, cancellationToken))
-                return OperationResult.Error(new Exception(_errorsLocalizer["DataSetTableInDatabaseAlreadyExists"]));
+                return OperationResult.Error(new Exception(_dataSetLocalizer["DataSetTableInDatabaseAlreadyExists"]));
             return OperationResult.Success;
         }
     }

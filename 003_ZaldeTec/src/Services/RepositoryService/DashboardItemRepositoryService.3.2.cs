@@ -40,7 +40,7 @@ public sealed partial class DashboardItemRepositoryService
                     DashboardItem dashboardItem = new()
                     {
                         Id = s.Id,
-                        Title = s.Title ?? _visualizationLocalizer[s.GraphType.ToString()],
+                        Title = s.Title ?? _sharedLocalizer[s.GraphType.ToString()],
                         GraphType = s.GraphType
                     };
 
