@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
 using ZaldeTec.Core.Configuration;
@@ -8,7 +9,8 @@ using ZaldeTec.Database.Extensions;
 namespace ZaldeTec.Services.Etl.ShadowTables;
 
 /// <summary>
-/// Holds the application database context and the settings read at construction.
+/// Keeps the schema name stored with each shadow table (ShadowTablesInfo.DatabaseName) equal to the
+/// shadow-tables schema of the settings; run once at start by ShadowTablesSchemaNameHostedService.
 /// </summary>
 public sealed class ShadowTablesSchemaNameActualizer
 {
@@ -22,5 +24,21 @@ public sealed class ShadowTablesSchemaNameActualizer
         // Options are read once here, so later changes to the settings are not seen by this
         // instance.
         _databaseSettings = databaseSettings.Value;
+    }
+
+    /// <summary>
+    /// Points every shadow table row at DataWarehouse.ShadowTablesSchemaName (derived at start from
+    /// Sources.All.SchemaName), so that rows written under an earlier schema name follow the current
+    /// one. Without a schema name in the settings nothing changes.
+    /// </summary>
+    public async Task ActualizeSchemaNameAsync(CancellationToken cancellationToken)
+    {
+        var schemaName = _databaseSettings.DataWarehouse?.ShadowTablesSchemaName;
+        if (string.IsNullOrWhiteSpace(schemaName))
+            return;
+
+        await _db.ShadowTablesInfo
+            .Where(x => x.DatabaseName != schemaName)
+            .ExecuteUpdateAsync(s => s.SetProperty(x => x.DatabaseName, schemaName), cancellationToken);
     }
 }
