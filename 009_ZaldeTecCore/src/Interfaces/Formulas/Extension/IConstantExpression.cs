@@ -1,0 +1,8 @@
+namespace ZaldeTec.Core.Interfaces.Formulas.Extension;
+
+/// <summary>
+/// Marks a constant of a formula (True, False, Null).
+/// </summary>
+public interface IConstantExpression
+{
+}
