@@ -1,6 +1,6 @@
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Database.Entities;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.Variables;
 

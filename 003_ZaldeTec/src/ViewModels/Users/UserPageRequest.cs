@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 
 namespace ZaldeTec.ViewModels.Users;
 

@@ -6,7 +6,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.Dashboard.Item
 {

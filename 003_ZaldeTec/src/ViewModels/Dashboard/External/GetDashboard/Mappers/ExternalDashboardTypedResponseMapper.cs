@@ -8,7 +8,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Response;
-using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Mappers;
 

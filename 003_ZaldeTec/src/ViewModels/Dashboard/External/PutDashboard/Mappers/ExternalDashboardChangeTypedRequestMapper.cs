@@ -11,7 +11,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.ViewModels.Dashboard.External.PutDashboard.RequestModels;
-using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ViewModels.Dashboard.External.PutDashboard.Mappers
 {

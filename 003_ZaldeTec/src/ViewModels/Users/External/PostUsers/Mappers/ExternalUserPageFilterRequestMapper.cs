@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.ViewModels.Users.External.PostUsers.RequestModels;
-using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 
 namespace ZaldeTec.ViewModels.Users.External.PostUsers.Mappers;
 
