@@ -103,7 +103,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
     {
         DashboardItemInputViewModelOld dashboardItem;
 
-        using (ned.DeriveTraceEventsLogScope("Data mapping"))
+        using (_traceEventsLogger.DeriveTraceEventsLogScope("Data mapping"))
         {
             // Маппинг типизированных конфигов на старые
             dashboardItem = Mapper.Map<DashboardItemInputViewModelOld>(dashboardItemTyped);
@@ -127,7 +127,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         Dashboard dashboard;
         IOperationResult<bool> isTicketUser;
 
-        using(var bcLog = ned.DeriveTraceEventsLogScope("Business checks"))
+        using(var bcLog = _traceEventsLogger.DeriveTraceEventsLogScope("Business checks"))
         {
             // Поиск дашборда по id
             dashboard = await Db.Dashboards.Include(d => d.Application).AsNoTracking().FirstOrDefaultAsync(d => d.Id == dashboardItem.DashboardId, cToken);
@@ -143,7 +143,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             {
                 // A failed ticket lookup is only logged and the request goes on. Result then sends
                 // it down the login path.
-                ndy.LogError(isTicketUser.Exception.Message);
+                _logger.LogError(isTicketUser.Exception.Message);
             }
             else if (isTicketUser.Status == StatusOperation.Success)
             {
@@ -198,8 +198,8 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             else
             {
                 // The ticket path checks access with the ticket alone and resolves no user id.
-                appIsAccessible = await nef.CheckByTicketAsync<int>(ResourceType.Application, dashboard.ApplicationId, ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
-                dashIsAccessible = await nef.CheckByTicketAsync<int>(ResourceType.Dashboard, dashboard.Id
+                appIsAccessible = await _ticketUserAccessChecker.CheckByTicketAsync<int>(ResourceType.Application, dashboard.ApplicationId, ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
+                dashIsAccessible = await _ticketUserAccessChecker.CheckByTicketAsync<int>(ResourceType.Dashboard, dashboard.Id
                     , ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
                 if (!appIsAccessible || !dashIsAccessible)
                 {
@@ -235,13 +235,13 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         }
 
 
-        // This must run before neh.DataSetFields and neh.DataSource are read below, because both
+        // This must run before _applicationDataContainer.DataSetFields and _applicationDataContainer.DataSource are read below, because both
         // come from the application loaded here.
-        await neh.InitializeAsync(dashboard.ApplicationId, cToken);
+        await _applicationDataContainer.InitializeAsync(dashboard.ApplicationId, cToken);
 
         List<string> warnings = new();
 
-        using (var bcLog = ned.DeriveTraceEventsLogScope("Validating and preparing input data"))
+        using (var bcLog = _traceEventsLogger.DeriveTraceEventsLogScope("Validating and preparing input data"))
         {
             try
             {
@@ -257,7 +257,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
 
         List<DataSetFieldDTO> fields;
         
-        using (ned.DeriveTraceEventsLogScope("Extract fields from configs"))
+        using (_traceEventsLogger.DeriveTraceEventsLogScope("Extract fields from configs"))
         {
             // Field ids are collected from the conditional config and the additional config as
             // well as the main configs. This way restrictions and access checks cover every field
@@ -265,11 +265,11 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             var fieldIds = dashboardItem.DataConfigs.
                 GetAllFieldIds(dashboardItem.DataConfigAdditional.ConditionalDataConfigItem, dashboardItem.DataConfigAdditional);
                 
-            fields = neh.DataSetFields
+            fields = _applicationDataContainer.DataSetFields
                 .Where(w => fieldIds.Contains(w.Id)).ToList();
         }
         
-        using (var bcLog = ned.DeriveTraceEventsLogScope("Checking RLS/OMIT restrictions"))
+        using (var bcLog = _traceEventsLogger.DeriveTraceEventsLogScope("Checking RLS/OMIT restrictions"))
         {
             // Row and field restrictions are applied before the data set access check. Any other
             // status than the three handled falls through without adding warnings.
@@ -291,7 +291,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     break;
             }
         }
-        using (var bcLog = ned.DeriveTraceEventsLogScope("Checking access to data sets"))
+        using (var bcLog = _traceEventsLogger.DeriveTraceEventsLogScope("Checking access to data sets"))
         {
             // This repeats the branch condition used for the app and dashboard checks. Ticket
             // callers who need no authentication skip the data set check, since userId stays empty
@@ -304,7 +304,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             }
         }
 
-        using (ned.DeriveTraceEventsLogScope("Prepare Dashboard Item Result"))
+        using (_traceEventsLogger.DeriveTraceEventsLogScope("Prepare Dashboard Item Result"))
         {
             try
             {
@@ -313,14 +313,14 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 List<int> dataSetIdWithCalDate = fields.Where(f => f.EtlTableType == EtlTableType.Hybrid)
                    .Select(f => f.DataSetId).Distinct().ToList();
 
-                using (ned.DeriveTraceEventsLogScope("Refresh calendars"))
+                using (_traceEventsLogger.DeriveTraceEventsLogScope("Refresh calendars"))
                 {
-                    await nek.RefreshCalendarsAsync(dataSetIdWithCalDate, false, false, cToken);
+                    await _calendarDataSetsService.RefreshCalendarsAsync(dataSetIdWithCalDate, false, false, cToken);
                 }
 
                 BaseGraphResult dashboardItemResult = await QueryDataService.PrepareDashboardItemResultAsync(
                     dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboardItem.ViewOptions, dashboard.ApplicationId,
-                    neh.DataSource, dashboardItem.GraphType, dashboardItem.FlatDataConfigs, false, cToken);
+                    _applicationDataContainer.DataSource, dashboardItem.GraphType, dashboardItem.FlatDataConfigs, false, cToken);
 
                 // Warnings are assigned only when there are some. Otherwise the property keeps
                 // whatever the query service set.
@@ -339,7 +339,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
     }
     /// <summary>
     /// Turns query-stage exceptions into responses. Every case except the default stores the
-    /// exception on ned, so the trace log records it.
+    /// exception on _traceEventsLogger, so the trace log records it.
     /// </summary>
     private IActionResult HandleGetDataResultException(Exception exception)
     {
@@ -349,7 +349,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             // В этом случае бэк получает тикет для исходного пользователя и перенаправляет запрос
             // обратно на себя.
             case TokenMissingException tex when tex.Action is ActionReceiveToken.Redirect:
-                ndy.LogTrace($"Redirect to get TGS for external service.");
+                _logger.LogTrace($"Redirect to get TGS for external service.");
 
                 // RedirectPreserveMethod keeps the POST method, so the client resends the same
                 // body. The token endpoint then calls back to this action, using memoryKey to find
@@ -357,54 +357,54 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 return RedirectPreserveMethod("/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dashboard-item-data-load&memoryKey=" + tex.MemoryKey);
 
             case FormulaMeasureException e:
-                ned.Exception = e;
-                ndy.LogError(e, "FormulaMeasureException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "FormulaMeasureException");
                 return ResponseHelper.ErrorResponse(
                     message: LocalizerShared["FormulaMeasureException", e.Formula, e.Measure].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
                     query: null);
             case UnsupportedNestingGardeBexException e:
-                ned.Exception = e;
-                ndy.LogError(e, "UnsupportedNestingGardeBexException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "UnsupportedNestingGardeBexException");
                 return ResponseHelper.ErrorResponse(
                     message: LocalizerShared["UnsupportedNestingGardeBexException", Enum.GetName(e.ParentFunctionType),
                             e.ChildrenFunctionType.Select(Enum.GetName).Aggregate((a, b) => $"{a}, {b}")].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
                     query: null);
             case QueryHandleException e:
-                ned.Exception = e;
-                ndy.LogError(e, "QueryHandlerError");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "QueryHandlerError");
                 return ResponseHelper.ErrorResponse(
-                    message: Localizer["QueryHandlerError", $"Request ID: {nec.Value}"].ToString(),
+                    message: Localizer["QueryHandlerError", $"Request ID: {_requestId.Value}"].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
                     query: e.Query);
             case QueryConstructionException e:
-                ned.Exception = e;
-                ndy.LogError(e, "QueryConstructionError");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "QueryConstructionError");
                 return ResponseHelper.ErrorResponse(
                     message: Localizer["QueryConstructionError", e.Message].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
                     query: null);
             case FieldDoesntExistException e:
-                ned.Exception = e;
-                ndy.LogError(e, "FieldDoesntExistError");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "FieldDoesntExistError");
 
                 return BadRequest(new ErrorResponse(
                     Localizer["FieldDoesntExistException", e.Formula, e.FieldAlias].ToString()));
             case SpecifiedFieldsCouldNotBeConnected e:
-                ned.Exception = e;
-                ndy.LogError(e, "SpecifiedFieldsCouldNotBeConnected");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "SpecifiedFieldsCouldNotBeConnected");
                 return ResponseHelper.ErrorResponse(LocalizerShared["SpecifiedFieldsCouldNotBeConnected"].ToString(),
                     StatusCodes.Status422UnprocessableEntity);
             case FormulaNotFoundDatasetException e:
-                ned.Exception = e;
-                ndy.LogError(e, "FormulaNotFoundDatasetException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "FormulaNotFoundDatasetException");
                 return ResponseHelper.ErrorResponse(
                     LocalizerShared["DashboardItemDatasetNotInModel", e.EntitySource].ToString(),
                     StatusCodes.Status422UnprocessableEntity);
             case ClickHouseServerException e:
-                ned.Exception = e;
-                ndy.LogError(e, "ClickHouseServerException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "ClickHouseServerException");
 
                 // Error code 241 passes the server's own message through as 502. Any other code
                 // gets a generic message with the request ID, and the query is attached to the
@@ -418,29 +418,29 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                             query: null),
                     _ =>
                         ResponseHelper.ErrorResponse(
-                            message: Localizer["QueryHandlerError", $"Request ID: {nec.Value}"].ToString(),
+                            message: Localizer["QueryHandlerError", $"Request ID: {_requestId.Value}"].ToString(),
                             statusCode: StatusCodes.Status500InternalServerError,
                             query: e.Query)
                 };
             case HttpRequestException e:
-                ned.Exception = e;
-                ndy.LogError(e, "HttpRequestException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "HttpRequestException");
 
                 return ResponseHelper.ErrorResponse(
                     message: e.Message,
                     statusCode: StatusCodes.Status500InternalServerError,
                     query: null);
             case DataSetIsNotLoadedException e:
-                ned.Exception = e;
-                ndy.LogError(e, "DataSetIsNotLoadedException");
+                _traceEventsLogger.Exception = e;
+                _logger.LogError(e, "DataSetIsNotLoadedException");
                 return ResponseHelper.ErrorResponse(
                     message: e.Message,
                     statusCode: StatusCodes.Status500InternalServerError,
                     query: null);
             default:
                 // Unmatched exceptions answer 400 with their raw message and are not stored on
-                // ned.
-                ndy.LogError(exception, "Необработанное исключение при выполнении dashboard-item-data-load");
+                // _traceEventsLogger.
+                _logger.LogError(exception, "Необработанное исключение при выполнении dashboard-item-data-load");
                 return ResponseHelper.ErrorResponse(message: exception.Message, statusCode: StatusCodes.Status400BadRequest);
         }
     }

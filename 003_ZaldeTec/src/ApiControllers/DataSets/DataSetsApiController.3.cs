@@ -39,15 +39,15 @@ namespace ZaldeTec.ApiControllers.DataSets
             // from here on.
             dashboardItem.DataConfigAdditional ??= new DataConfigAdditional();
 
-            dashboardItem.FlatDataConfigs = ndz.PrepareFlatDataConfigs(dashboardItem.FlatDataConfigs!);
+            dashboardItem.FlatDataConfigs = _dataConfigService.PrepareFlatDataConfigs(dashboardItem.FlatDataConfigs!);
             if (dashboardItem.DataConfigAdditional.TotalsMode is not null)
-                dashboardItem.DataConfigAdditional.TotalsMode = ndz.PrepareFlatDataConfigs(dashboardItem.DataConfigAdditional.TotalsMode!);
+                dashboardItem.DataConfigAdditional.TotalsMode = _dataConfigService.PrepareFlatDataConfigs(dashboardItem.DataConfigAdditional.TotalsMode!);
             
             // Runs after the flat configs are prepared, because conditional formatting reads the
             // prepared flat configs.
-            ndz.PrepareConditionalFormat(dashboardItem.DataConfigAdditional, dashboardItem.FlatDataConfigs!);
+            _dataConfigService.PrepareConditionalFormat(dashboardItem.DataConfigAdditional, dashboardItem.FlatDataConfigs!);
 
-            var validationResult = ndz.ValidateFormulas(dashboardItem);
+            var validationResult = _dataConfigService.ValidateFormulas(dashboardItem);
             if (validationResult.Status != Core.Operations.StatusOperation.Success)
                 throw new Exception(string.Join('\n', validationResult.Result!));
 
@@ -72,13 +72,13 @@ namespace ZaldeTec.ApiControllers.DataSets
                 }
             }
 
-            ndz.CheckDataConfigFieldsExistence(dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional);
+            _dataConfigService.CheckDataConfigFieldsExistence(dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional);
             
-            nem!.PrepareDataConfigAdditional(dashboardItem.DataConfigs!, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, dashboardItem!.GraphType);
+            _formulasService!.PrepareDataConfigAdditional(dashboardItem.DataConfigs!, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, dashboardItem!.GraphType);
             
-            nem!.PrepareFormulasInDataConfig(dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, true, false);
+            _formulasService!.PrepareFormulasInDataConfig(dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, true, false);
             
-            nem.PrepareDataFlatDataConfig(dashboardItem.FlatDataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, true);
+            _formulasService.PrepareDataFlatDataConfig(dashboardItem.FlatDataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, true);
 
             // Excel export and correlation analysis skip the row-limit check. For the other types
             // a handler without a QueryLimit yields 0 through GetValueOrDefault.
@@ -112,7 +112,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             
             // Inapplicable filters are removed rather than rejected, and the user only gets a
             // warning.
-            if (await ndz!.RemoveInapplicableFiltersAsync(dashboardItem.DataConfigAdditional.DataFilterGroups, dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId))
+            if (await _dataConfigService!.RemoveInapplicableFiltersAsync(dashboardItem.DataConfigAdditional.DataFilterGroups, dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId))
                 warnings.Add(LocalizerShared["SpecifiedFieldsCouldNotBeConnected"].ToString());
 
             #region Check all Aliases uniqueness
@@ -132,7 +132,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                 // the HTTP method and body, so the data-load request can be replayed after the
                 // callback.
                 case TokenMissingException ex when ex.Action == SerializationTypes.Enums.ActionReceiveToken.Redirect:
-                    ndy.LogTrace("Redirect to get TGS for external service.");
+                    _logger.LogTrace("Redirect to get TGS for external service.");
                     return RedirectPreserveMethod($"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dashboard-item-data-load&memoryKey={ex.MemoryKey}");
                 case FormulaSyntaxException ex:
                     return ResponseHelper.ErrorResponse(ex.SourceFormula != null
@@ -161,7 +161,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                 // Unmatched exceptions are logged, and their raw message is still returned to the
                 // client.
                 default:
-                    ndy.LogError(exception, "Необработанное исключение при обработке конфигов");
+                    _logger.LogError(exception, "Необработанное исключение при обработке конфигов");
                     break;
             }
 

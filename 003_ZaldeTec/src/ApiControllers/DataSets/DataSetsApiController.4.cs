@@ -68,11 +68,11 @@ namespace ZaldeTec.ApiControllers.DataSets
             try
             {
                 data = await GetJoinablePreviewData(dataSet, model, cToken);
-                data.TrimStringValuesByMaxLength(ned);
+                data.TrimStringValuesByMaxLength(_traceEventsLogger);
             }
             catch (TokenMissingException exception) when (exception.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogTrace("Redirect to get TGS for external service.");
+                _logger.LogTrace("Redirect to get TGS for external service.");
                 // RedirectPreserveMethod keeps the POST method and body, so once the token is
                 // created the callback replays this same preview request. memoryKey passes on the
                 // exception's key.
@@ -81,8 +81,8 @@ namespace ZaldeTec.ApiControllers.DataSets
             }
             catch (Exception exception)
             {
-                ndy.LogError(exception, "Error occurred while getting preview dataset {DataSetId} data for join/union", dataSetId);
-                ned.Exception = exception;
+                _logger.LogError(exception, "Error occurred while getting preview dataset {DataSetId} data for join/union", dataSetId);
+                _traceEventsLogger.Exception = exception;
                 string text;
                 // Any other exception, including token actions other than Redirect, gets the
                 // generic dataset error and a 400.

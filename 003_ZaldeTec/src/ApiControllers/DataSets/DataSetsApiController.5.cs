@@ -144,7 +144,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         }
 
         // Derive scope for query construction logging
-        var mScopeQueryConstruction = ned.DeriveTraceEventsLogScope("Construct get joinable preview data query");
+        var mScopeQueryConstruction = _traceEventsLogger.DeriveTraceEventsLogScope("Construct get joinable preview data query");
 
         #region Get query for direct Data Sets (with QueryString)
 
@@ -259,7 +259,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 mScopeQueryConstruction.Complete();
                 
                 // Derive scope for query execution logging
-                using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+                using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
                 {
                     mScopeExecute.Log("Limit: 100 rows");
                     // Previews on the database-source path are capped at 100 rows. The
@@ -281,7 +281,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 mScopeQueryConstruction.Complete();
                 
                 // Derive scope for query execution logging
-                using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+                using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
                 {
                     queryResult = await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 100, cToken: cToken);
                 }
@@ -350,7 +350,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             mScopeQueryConstruction.Complete();
             
             // Derive scope for query execution logging
-            using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+            using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
                 // The warehouse-only preview returns at most 20 rows.
                 var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
@@ -395,7 +395,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             mScopeQueryConstruction.Complete();
             
             // Derive scope for query execution logging
-            using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+            using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
                 var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
                 queryResult.FieldData = fields.Select(s => new QueryFieldData()
@@ -434,7 +434,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         try
         {
             // The default token means an aborted request does not cancel calendar creation.
-            var operationResult = await nek.CreateCalendarAsync(calendarInput, User, default);
+            var operationResult = await _calendarDataSetsService.CreateCalendarAsync(calendarInput, User, default);
 
             // Busy maps to 409 while data is loading. Any status without its own case, not only a
             // missing item, yields 404.
@@ -468,7 +468,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         {
             // The token flow calls back to this route. The memory key lets the pending request be
             // resumed after a token is obtained.
-            ndy.LogInformation("Redirect to get TGS for external service.");
+            _logger.LogInformation("Redirect to get TGS for external service.");
             // RedirectPreserveMethod keeps the POST method on the redirect, so the callback
             // reaches this POST endpoint again.
             return RedirectPreserveMethod($"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dataset/calendar&memoryKey={e.MemoryKey}");

@@ -101,7 +101,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             // Every other exception propagates out of this action.
             try
             {
-                IOperationResult op = await nek.ChangeCalendarAsync(calendarInput, User, id);
+                IOperationResult op = await _calendarDataSetsService.ChangeCalendarAsync(calendarInput, User, id);
                 // InProgress maps to 409. Every status not listed, including not found, falls
                 // through to 404.
                 switch (op.Status)
@@ -121,7 +121,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // RedirectPreserveMethod answers with 308, so the client repeats the PUT with the
                 // same body against the token endpoint. The callback link rebuilds this route with
                 // the same id, so the edit can be replayed once the token exists. The memory key
@@ -276,7 +276,7 @@ namespace ZaldeTec.ApiControllers.DataSets
 
             // The result can be null when no min/max values are saved. With the default ASP.NET
             // Core output formatters, a null value passed to Ok is written as 204 No Content.
-            DateLimitsViewModel result = await nek.GetDateLimitsForFieldAsync(fieldId, cToken);
+            DateLimitsViewModel result = await _calendarDataSetsService.GetDateLimitsForFieldAsync(fieldId, cToken);
             return Ok(result);
         }
 
@@ -356,14 +356,14 @@ namespace ZaldeTec.ApiControllers.DataSets
             {
                 // Initialization for the application runs before the metadata is read. A missing
                 // token from either call is caught below and turned into a redirect.
-                await neh.InitializeAsync(applicationId, cToken);
+                await _applicationDataContainer.InitializeAsync(applicationId, cToken);
 
-                return ResponseHelper.CreateResponse(await nel.GetDataSetMetaInformationAsync(datasetId, applicationId, cToken));
+                return ResponseHelper.CreateResponse(await _metaInfoService.GetDataSetMetaInformationAsync(datasetId, applicationId, cToken));
             }
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // The callback link repeats both the dataset id and the application id, so the
                 // redirected request can be rebuilt in full.
                 string url = $"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dataset/{datasetId}/metadata?applicationId={applicationId}&memoryKey={e.MemoryKey}";
@@ -389,14 +389,14 @@ namespace ZaldeTec.ApiControllers.DataSets
             {
                 // As in the single-dataset metadata action, initialization runs first. A missing
                 // token from either call leads to the redirect below.
-                await neh.InitializeAsync(applicationId, cToken);
+                await _applicationDataContainer.InitializeAsync(applicationId, cToken);
                 return ResponseHelper.CreateResponse(
-                    await nel.GetApplicationDataSetsMetaInformation(applicationId));
+                    await _metaInfoService.GetApplicationDataSetsMetaInformation(applicationId));
             }
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // The callback link carries the application id, so the list is read again for the
                 // same application after the token is obtained.
                 string url = $"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/datasets/metadata?applicationId={applicationId}&memoryKey={e.MemoryKey}";
