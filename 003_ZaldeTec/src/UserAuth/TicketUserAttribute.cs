@@ -49,7 +49,7 @@ namespace ZaldeTec.UserAuth
                 }
 
                 //blocked token
-                if (await databaseContext.PixUserTokens
+                if (await databaseContext.EvvivioUserTokens
                         .AsNoTracking()
                         .AnyAsync(a => a.AccessToken == bearerToken && a.IsBlocked, context.HttpContext.RequestAborted))
                 {
