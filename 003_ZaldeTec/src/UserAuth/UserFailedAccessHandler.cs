@@ -55,7 +55,7 @@ public sealed class UserFailedAccessHandler : IUserFailedAccessHandler
                 case UserFailedAccessAction.MakeInactive:
                     user.IsActive = false;
                     await _auditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.Update, 
+                        SecurityLoggableAction.UserEdited, 
                         persistentObjectType:"User",
                         persistentObjectName:user.UserName,
                         persistentObjectId:user.Id,

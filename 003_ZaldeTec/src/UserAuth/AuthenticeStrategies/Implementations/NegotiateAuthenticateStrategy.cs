@@ -160,7 +160,7 @@ public sealed class NegotiateAuthenticateStrategy : INegotiateAuthenticateStrate
                 var importLdapUserResult =
                     await _importGroupAndUsersService.ImportUsersAsync(
                         ldapAuthResult.UserData.ToArraySingleElement(), ldapAuthResult.ConnectorId,
-                        useLazyLoad: true, cToken);
+                        isAuth: true, cToken);
                 await new ImportAuditHelper(_auditService).AuditImportUsersResultAsync(importLdapUserResult);
                 break;
             case StatusOperation.Exception:
