@@ -56,14 +56,15 @@ public sealed class UserFailedAccessHandler : IUserFailedAccessHandler
                     user.IsActive = false;
                     await _auditService.AddSecurityAuditRecordAsync(
                         SecurityLoggableAction.UserEdited, 
-                        persistentObjectType:"User",
-                        persistentObjectName:user.UserName,
-                        persistentObjectId:user.Id,
-                        parameters:
+                        Core.Enums.ImportanceLevel.Warn,
+                        "User",
+                        user.UserName,
+                        user.Id,
                         [
                             new ChangedParameterRecord("IsActive", true.ToString(), false.ToString())
                         ],
-                        message:"User deactivated. Reason: exceeded failed login attempts.");
+                        "Success",
+                        "User deactivated. Reason: exceeded failed login attempts.");
                     break;
                 
                 case UserFailedAccessAction.Block:
@@ -74,11 +75,13 @@ public sealed class UserFailedAccessHandler : IUserFailedAccessHandler
                     
                     await _auditService.AddSecurityAuditRecordAsync(
                         SecurityLoggableAction.UserTemporarilyBlocked, 
-                        persistentObjectType:"User",
-                        persistentObjectName:user.UserName,
-                        persistentObjectId:user.Id,
-                        parameters: [],
-                        message: $"User blocked on {blockOnMinutes} min. Reason: exceeded failed login attempts.");
+                        Core.Enums.ImportanceLevel.Warn,
+                        "User",
+                        user.UserName,
+                        user.Id,
+                        [],
+                        "Success",
+                        $"User blocked on {blockOnMinutes} min. Reason: exceeded failed login attempts.");
                     break;
                 
                 default:
