@@ -75,7 +75,7 @@ public sealed class EmailReportsApiController : ControllerBase
             // body is converted or the database is touched.
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Create, cancellationToken: default);
+                AllowOperationType.Create, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -108,7 +108,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Update, cancellationToken: default);
+                AllowOperationType.Update, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -140,7 +140,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Delete, cancellationToken: default);
+                AllowOperationType.Delete, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -167,7 +167,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Read, cancellationToken: default);
+                AllowOperationType.Read, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -203,7 +203,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Read, cancellationToken: default);
+                AllowOperationType.Read, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -249,7 +249,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Read, cancellationToken: default);
+                AllowOperationType.Read, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
@@ -292,7 +292,7 @@ public sealed class EmailReportsApiController : ControllerBase
         {
             bool methodAccessible = await _accessService.IsMethodAccessible(
                 AdminPageType.EmailReports,
-                AllowOperationType.Read, cancellationToken: default);
+                AllowOperationType.Read, cToken: default);
             if (!methodAccessible)
                 return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 

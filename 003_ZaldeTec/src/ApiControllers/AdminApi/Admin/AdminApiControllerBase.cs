@@ -182,7 +182,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                     await auditService.AddEventAuditRecordAsync(LoggableAction.Create, "application", adminModel.Name, 0, "Failed", "Wrong base64 format");
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(
-                        message: localizer["WrongBase64Format", "icon"].ToString())
+                        error: localizer["WrongBase64Format", "icon"].ToString())
                     );
                 default:
                     Response.StatusCode = 404;
@@ -800,7 +800,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         CancellationToken cToken = default
     )
     {
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, token: cToken);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, cToken: cToken);
         if(!permissionToApi)
         {
             return ResponseHelper.ErrorResponse("Access denied. User has no access to SpecialAPI Create or has no Pro license.", 403);
