@@ -93,7 +93,7 @@ public sealed class UserGroupsApiController : ControllerBase
         {
             // The denied result carries no data. Any response built from it relies on the status
             // alone.
-            operation = Core.Operations.OperationResult.AccessDenied<IEnumerable<UserGroupDto>>(null);
+            operation = Core.Operations.OperationResult.AccessDenied<IEnumerable<UserGroupDto>>();
         }
         else
         {
@@ -140,7 +140,7 @@ public sealed class UserGroupsApiController : ControllerBase
 
         if (access is false)
         {
-            operation = Core.Operations.OperationResult.AccessDenied<PagedList<UserGroupDto>>(null);
+            operation = Core.Operations.OperationResult.AccessDenied<PagedList<UserGroupDto>>();
         }
         else
         {
@@ -178,7 +178,7 @@ public sealed class UserGroupsApiController : ControllerBase
 
         if (access is false)
         {
-            operation = Core.Operations.OperationResult.AccessDenied<UserGroupDto>(null);
+            operation = Core.Operations.OperationResult.AccessDenied<UserGroupDto>();
         }
         else
         {
@@ -212,7 +212,7 @@ public sealed class UserGroupsApiController : ControllerBase
 
         if (access is false)
         {
-            operation = Core.Operations.OperationResult.AccessDenied<UserGroupDto>(null);
+            operation = Core.Operations.OperationResult.AccessDenied<UserGroupDto>();
         }
         else
         {
