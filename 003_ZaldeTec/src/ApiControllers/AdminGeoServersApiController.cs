@@ -71,7 +71,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         // The permission check runs before any service call, so a denied caller causes no read or
         // write. The exception only carries the localized AccessDenied message into the result.
         if (!await _accessService.IsMethodAccessible(
-                                  AdminPageType.ServerSettings,
+                                  AdminPageType.GeoServers,
                                   AllowOperationType.Read)
                                 .ConfigureAwait(false))
         {
@@ -137,7 +137,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         IActionResult response;
 
         if (!await _accessService.IsMethodAccessible(
-                                     AdminPageType.ServerSettings,
+                                     AdminPageType.GeoServers,
                                      AllowOperationType.Read)
                                  .ConfigureAwait(false))
         {
@@ -203,7 +203,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         // Creating needs the Add permission, which is separate from the Get permission used by the
         // read actions.
         if (!await _accessService.IsMethodAccessible(
-                                    AdminPageType.ServerSettings,
+                                    AdminPageType.GeoServers,
                                     AllowOperationType.Create)
                                  .ConfigureAwait(false))
         {
@@ -265,7 +265,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
         // Updating needs the Update permission. A caller allowed to Get or Add may still be
         // refused here.
         if (!await _accessService.IsMethodAccessible(
-                                      AdminPageType.ServerSettings,
+                                      AdminPageType.GeoServers,
                                       AllowOperationType.Update)
                                  .ConfigureAwait(false))
         {
@@ -321,7 +321,7 @@ public sealed class AdminGeoServersApiController : ControllerBase
 
         // Deleting needs the Delete permission, checked before the record is looked up.
         if (!await _accessService.IsMethodAccessible(
-                                      AdminPageType.ServerSettings,
+                                      AdminPageType.GeoServers,
                                       AllowOperationType.Delete)
                                  .ConfigureAwait(false))
         {

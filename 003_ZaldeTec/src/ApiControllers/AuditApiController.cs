@@ -68,7 +68,7 @@ namespace ZaldeTec.ApiControllers
 		{
 			// Checked before any query runs, so a caller without system read rights gets 403 and
 			// no data.
-			if (!(await _accessService.IsMethodAccessible(AdminPageType.System, AllowOperationType.Read)))
+			if (!(await _accessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read)))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
 			}
@@ -87,7 +87,7 @@ namespace ZaldeTec.ApiControllers
 		[ProducesResponseType(typeof(ErrorResponse), 403)]
 		public async Task<IActionResult> GetSecurityAuditRecords([FromBody] SecurityAuditRecordPageRequest request)
 		{
-			if (!(await _accessService.IsMethodAccessible(AdminPageType.System, AllowOperationType.Read)))
+			if (!(await _accessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read)))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
 			}
@@ -105,7 +105,7 @@ namespace ZaldeTec.ApiControllers
 		[ProducesResponseType(typeof(ErrorResponse), 403)]
 		public async Task<IActionResult> GetSecurityAuditRecordTypes()
 		{
-			if (!(await _accessService.IsMethodAccessible(AdminPageType.System, AllowOperationType.Read)))
+			if (!(await _accessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read)))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
 			}
@@ -200,7 +200,7 @@ namespace ZaldeTec.ApiControllers
 		[ProducesResponseType(typeof(ErrorResponse), 403)]
 		public async Task<IActionResult> GetEventAuditRecords([FromBody] EventAuditRecordPageRequest request)
 		{
-			if (!(await _accessService.IsMethodAccessible(AdminPageType.System, AllowOperationType.Read)))
+			if (!(await _accessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read)))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
 			}
@@ -217,7 +217,7 @@ namespace ZaldeTec.ApiControllers
 		[ProducesResponseType(typeof(ErrorResponse), 403)]
 		public async Task<IActionResult> GetApiAuditRecords([FromBody] ApiAuditRecordPageRequest request)
 		{
-			if (!(await _accessService.IsMethodAccessible(AdminPageType.System, AllowOperationType.Read)))
+			if (!(await _accessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read)))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
 			}

@@ -62,7 +62,7 @@ public class AdminDataSourceApiController : ControllerBase
         // The page-level read check runs before any lookup, so a caller without read rights on the
         // data source list gets 403 without touching the service. The service can still answer
         // AccessDenied for the specific source.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSourceList, AllowOperationType.Read))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], StatusCodes.Status403Forbidden);
         }

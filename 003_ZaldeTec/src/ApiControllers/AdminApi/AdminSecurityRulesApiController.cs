@@ -82,7 +82,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
     public async Task<IActionResult> Create(AdminSecurityRuleRequest input,
         CancellationToken cancellationToken)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
+        if (!await _accessService.IsMethodAccessible(AdminPageType.AdminSecurityRules,
                 AllowOperationType.Create))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
@@ -126,7 +126,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         var nameAddressRuleTypeName = input.Name;
         // Prepare data for audit ends
 
-        if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
+        if (!await _accessService.IsMethodAccessible(AdminPageType.AdminSecurityRules,
                 AllowOperationType.Update))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,
@@ -178,7 +178,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         [FromBody] AdminSecurityRulePatchRequest input,
         CancellationToken cancellationToken)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
+        if (!await _accessService.IsMethodAccessible(AdminPageType.AdminSecurityRules,
                 AllowOperationType.Update))
         {
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
@@ -285,7 +285,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         var dbInstanceId = id.ToString();
         // Prepare data for audit ends
 
-        if (!await _accessService.IsMethodAccessible(AdminPageType.IPSecurityRules,
+        if (!await _accessService.IsMethodAccessible(AdminPageType.AdminSecurityRules,
                 AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(operationType,

@@ -97,7 +97,7 @@ public abstract class RulesApiControllerBase : ControllerBase
     public async Task<IActionResult> GetRulePageAsync([FromBody] SecurityRulePageRequest request)
     {
         var isAccessAdminSecurity = await _accessService.IsMethodAccessible(
-            AdminPageType.Security,
+            AdminPageType.SecurityRules,
             AllowOperationType.Read);
 
         if (!isAccessAdminSecurity)
@@ -151,7 +151,7 @@ public abstract class RulesApiControllerBase : ControllerBase
     public async Task<IActionResult> GetRuleById([FromRoute] int id)
     {
         var isAccess = await _accessService.IsMethodAccessible(
-            AdminPageType.Security, AllowOperationType.Read);
+            AdminPageType.SecurityRules, AllowOperationType.Read);
 
         if (!isAccess)
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
@@ -291,7 +291,7 @@ public abstract class RulesApiControllerBase : ControllerBase
     protected async Task<IActionResult> AddSecurityRuleAsync(SecurityRule securityRule, CancellationToken cToken = default)
     {
         var isAccess = await _accessService.IsMethodAccessible(
-         AdminPageType.Security, AllowOperationType.Create);
+         AdminPageType.SecurityRules, AllowOperationType.Create);
 
         if (!isAccess)
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
@@ -382,7 +382,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         try
         {
             var isAccess = await _accessService.IsMethodAccessible(
-                AdminPageType.Security, AllowOperationType.Update);
+                AdminPageType.SecurityRules, AllowOperationType.Update);
 
             if (!isAccess)
             {
@@ -422,7 +422,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
         List<ChangedParameterRecord> auditParameters = ChangedParameterRecordHelper.GetOneChangeParameter("SecurityRuleName", currentRule?.Name ?? "");
 
-        var isAccess = await _accessService.IsMethodAccessible(AdminPageType.Security, AllowOperationType.Delete);
+        var isAccess = await _accessService.IsMethodAccessible(AdminPageType.SecurityRules, AllowOperationType.Delete);
 
         if (!isAccess)
         {
@@ -510,7 +510,7 @@ public abstract class RulesApiControllerBase : ControllerBase
     public async Task<IActionResult> GetAuditRules([FromBody] RulesAuditRequest request)
     {
         var isAccess = await _accessService.WithTrace($"Check admin permissions")
-            .IsMethodAccessible(AdminPageType.Audit, AllowOperationType.Read);
+            .IsMethodAccessible(AdminPageType.ModifiersAudit, AllowOperationType.Read);
 
         if (!isAccess)
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
@@ -555,7 +555,7 @@ public abstract class RulesApiControllerBase : ControllerBase
 
     public async Task<IActionResult> GetAssociatedRules([FromBody] RulesAssociatedRequest request)
     {
-        var isAccess = await _accessService.IsMethodAccessible(AdminPageType.Audit, AllowOperationType.Read);
+        var isAccess = await _accessService.IsMethodAccessible(AdminPageType.ModifiersAudit, AllowOperationType.Read);
         if (!isAccess) return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
         // Modifiers is read one character at a time, and each character must match the description
@@ -606,7 +606,7 @@ public abstract class RulesApiControllerBase : ControllerBase
     public async Task<IActionResult> GetTypesAuditSubjectsAsync()
     {
         var isAccess = await _accessService.WithTrace($"Check admin permissions")
-            .IsMethodAccessible(AdminPageType.Audit, AllowOperationType.Read);
+            .IsMethodAccessible(AdminPageType.ModifiersAudit, AllowOperationType.Read);
 
         if (!isAccess)
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());

@@ -158,7 +158,7 @@ namespace ZaldeTec.ApiControllers.Users
             if (!currentUser)
                 currentUser = await AccessService
                     .WithTrace("Check admin permissions")
-                    .IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Read);
+                    .IsMethodAccessible(AdminPageType.Users, AllowOperationType.Read);
 
             if (!currentUser)
             {
@@ -193,7 +193,7 @@ namespace ZaldeTec.ApiControllers.Users
 
             // Permission is checked before the null check, so a caller without Delete rights gets
             // 403 whether or not the id exists. Both refusals are still audited.
-            if (!await AccessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Delete))
+            if (!await AccessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Users, AllowOperationType.Delete))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserDeleted,
@@ -253,7 +253,7 @@ namespace ZaldeTec.ApiControllers.Users
                 new ChangedParameterRecord { ParameterName = "isActive", Value = user.IsActive.ToString() }
             };
 
-            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Create))
+            if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Create))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserCreated,
@@ -506,7 +506,7 @@ namespace ZaldeTec.ApiControllers.Users
                 new ChangedParameterRecord { ParameterName = "isActive", Value = changeUserModel.IsActive.ToString() }
             };
 			
-            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update))
+            if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: SecurityLoggableAction.UserEdited,
@@ -676,7 +676,7 @@ namespace ZaldeTec.ApiControllers.Users
 
             // Denies only when the caller lacks Edit rights and is also not the account owner, so
             // any user may change their own password.
-            if (!await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update) && !editedUserIsCurrent)
+            if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update) && !editedUserIsCurrent)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
                     loggableAction: loggableAction,
@@ -714,7 +714,7 @@ namespace ZaldeTec.ApiControllers.Users
             // editing someone else gets a reset token, so no current password is needed. Everyone
             // editing their own account, admins included, goes through ChangePasswordAsync and
             // must supply the current password.
-            if (await AccessService.IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Update) && !editedUserIsCurrent)
+            if (await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update) && !editedUserIsCurrent)
             {
                 var resetPasswordToken = await UserManager.GeneratePasswordResetTokenAsync(user);
                 result = await UserManager.ResetPasswordAsync(user, resetPasswordToken, changeUserPassModel.Password!);
@@ -866,7 +866,7 @@ namespace ZaldeTec.ApiControllers.Users
         {
             if (!await AccessService
                     .WithTrace("Check admin permissions")
-                    .IsMethodAccessible(AdminPageType.AccessManagement, AllowOperationType.Read))
+                    .IsMethodAccessible(AdminPageType.Users, AllowOperationType.Read))
             {
                 return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"], 403);
             }

@@ -52,7 +52,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         {
             // Permission is checked before the body is read, so a caller without Edit access on
             // the Dashboards page gets 403 even when the input is malformed.
-            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Update,
+            if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create,
                     cancellationToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
@@ -120,7 +120,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         public async Task<IActionResult> GetDashboardAsync([FromRoute] int id)
         {
             // Reading needs the same Edit permission on the Dashboards page as creating.
-            if (!await _accessService.IsMethodAccessible(AdminPageType.Dashboards, AllowOperationType.Update,
+            if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create,
                     cancellationToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);

@@ -61,7 +61,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         // as the acting user passed to the service, while the route id names the user the dataset
         // belongs to.
         var userId = await _usersService.GetCurrentUserIdAsync();
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update, userId))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, userId))
         {
             // No status code is passed here, unlike the 403 used for AccessError below, so the
             // status comes from ResponseHelper's default.
@@ -145,7 +145,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
         var userId = await _usersService.GetCurrentUserIdAsync();
         // Computing transformations requires Write on the DataSets page, not a read grant, and it
         // is checked against the caller's id.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update, userId))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, userId))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"]);
         }
@@ -177,7 +177,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
     {
         // Uses the overload without an explicit user id, unlike the create and transformation
         // actions.
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -202,7 +202,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
     /// <param name="id"></param>
     public async Task<IActionResult> GetDataSetAsync([FromRoute]int id)
     {
-        if (!await _accessService.IsMethodAccessible(AdminPageType.DataSets, AllowOperationType.Update))
+        if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create))
         {
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
