@@ -100,7 +100,7 @@ public sealed class ExportApiController : ControllerBase
     [HttpPost]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.ExportData, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> ExportData([FromBody] ExportDataConfigViewModelNew exportConfigNew, CancellationToken ctx)
     {
@@ -273,7 +273,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("application/{applicationId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportApplicationPdf(Guid applicationId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -304,7 +304,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("dashboard/{dashboardId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardPdf(int dashboardId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -325,7 +325,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("item/{itemId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardItemPdf(int itemId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)

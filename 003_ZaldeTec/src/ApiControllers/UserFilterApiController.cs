@@ -95,8 +95,8 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Dashboard, new[] { AllowOperationType.Read })]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> SaveAppliedApplicationUserFiltersAsync(
@@ -212,8 +212,8 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Dashboard, new[] { AllowOperationType.Read })]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> DeleteAppliedApplicationUserFiltersAsync(int dashboard_id)
@@ -253,7 +253,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 500)]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> DeleteAppliedUserFiltersAsync(
             [FromRoute] Guid appId,

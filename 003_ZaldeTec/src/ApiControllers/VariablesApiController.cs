@@ -132,7 +132,7 @@ public sealed class VariablesApiController : ControllerBase
     /// <response code="404">Not found with status code</response>
     [ApiTypeDescription(ApiAccessType.Private)]
     [HttpPut("variable/{id}")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
     [ProducesResponseType(typeof(Core.Responses.SuccessResponse), 200)]
     [ProducesResponseType(typeof(Core.Responses.ErrorResponse), 400)]
     [ProducesResponseType(typeof(Core.Responses.ErrorResponse), 404)]
@@ -176,7 +176,7 @@ public sealed class VariablesApiController : ControllerBase
     /// <response code="404">Not found with status code</response>
     [ApiTypeDescription(ApiAccessType.Private)]
     [HttpDelete("variable/{id}")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
     [ProducesResponseType(typeof(Core.Responses.SuccessResponse), 200)]
     [ProducesResponseType(typeof(Core.Responses.ErrorResponse), 400)]
     [ProducesResponseType(typeof(Core.Responses.ErrorResponse), 404)]
@@ -205,7 +205,7 @@ public sealed class VariablesApiController : ControllerBase
     /// </remarks>
     /// <response code="400">Errors with status code</response>
     [ApiTypeDescription(ApiAccessType.Private)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
     [TicketUser]
     [HttpGet("variables")]
     [ProducesResponseType(typeof(IEnumerable<VariableResponse>), 200)]
@@ -246,7 +246,7 @@ public sealed class VariablesApiController : ControllerBase
     }
 
     [ApiTypeDescription(ApiAccessType.Private)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
     [HttpPost("variable/{id:int}/override")]
     [ProducesResponseType(typeof(VariableOverrideResponse), 200)]
     [ProducesResponseType(typeof(Core.Responses.ErrorResponse), 400)]

@@ -109,7 +109,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(PagedList<AdminPageApplicationViewModel>), (int)HttpStatusCode.OK)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.BadRequest)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.Read])]
+	[AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> GetPagedAllApplicationsAsync([FromBody] ApplicationPageRequest request, CancellationToken cancellationToken = default)
 	{
@@ -241,7 +241,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.NotFound)]
 	[CommunityAccess]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.Update])]
+	[AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> UpdateApplicationMetadataAsync([FromBody] ApplicationViewModel applicationViewModel, [FromRoute] Guid id)
 	{
@@ -301,7 +301,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.NotFound)]
 	[CommunityAccess]
 	[AccessesDescription(ResourceType.Application, [AllowOperationType.Publish])]
-	[AccessesDescription(ResourceType.Structure, [AllowOperationType.Publish])]
+	[AccessesDescription(ResourceType.Directory, AllowOperationType.Publish)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> PublishApplicationsAsync(
 		[FromBody] BulkPublishApplicationsViewModel request)

@@ -186,7 +186,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(ApplicationInfoExportViewModel), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> CreateApplication(
             [FromBody] ApplicationViewModel applicationModel)
@@ -279,8 +279,8 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
-        [AccessesDescription(ResourceType.Semantics, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.DataSourcesSemantic, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSource,   AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet,      AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> DuplicateApplicationAsync(
             [FromBody] DuplicatingApplicationViewModel model,
@@ -361,7 +361,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.DataSourcesSemantic, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> SaveApplicationRelatedData(

@@ -424,7 +424,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
     [ProducesResponseType(typeof(ErrorResponse), 400)]
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
-    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Create)]
     [ApiTypeDescription(ApiAccessType.Private)]
     [TraceEventsCollecting]
     public async Task<IActionResult> CreateCalendarAsync([FromBody]CalendarViewModel calendarInput)

@@ -103,7 +103,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [HttpGet]
     [ActionName("datasources")]
     [ProducesResponseType(typeof(IEnumerable<DataSourceViewModel>), StatusCodes.Status200OK)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetAllDataSources(CancellationToken cToken)
     {
@@ -119,7 +119,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [HttpGet]
     [ActionName("appdata-datasources")]
     [ProducesResponseType(typeof(IEnumerable<DataSourceViewModel>), StatusCodes.Status200OK)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAppDataSources(CancellationToken cToken)
     {
@@ -194,7 +194,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ActionName("datasources")]
     [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetAllDataSourcesPaginator(
         [FromBody] DataSourcePageRequest input,
@@ -211,7 +211,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpGet]
     [ActionName("datasource/{id}")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetDataSourceByIdAsync([FromRoute] int id, CancellationToken cToken = default)
     {
@@ -492,7 +492,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpGet]
     [ActionName("datasource-check-existing")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<JsonResult> CheckConnectivity(int datasource_id)
     {
@@ -543,7 +543,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpPost]
     [ActionName("datasource-check-dwh")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> CheckDataWarehouseConnectivity()
     {
@@ -588,7 +588,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ActionName("get-access-modifiers")]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Create)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAccessModifiers(string[] model)
     {

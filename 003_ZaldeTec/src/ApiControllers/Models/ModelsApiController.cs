@@ -184,9 +184,9 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read, AllowOperationType.Update)]
-        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Update)]
-        [AccessesDescription(ResourceType.Modeler, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Duplicate)]
+        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetApplicationDataSets([FromQuery(Name = "application_id")] Guid applicationId, CancellationToken cToken = default)
@@ -241,7 +241,7 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpPost("model")]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<JsonResult> SaveApplicationDataSets([FromBody] ApplicationDataSetsViewModel applicationDataSets, CancellationToken cToken = default)
@@ -498,7 +498,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPost("model-relationship")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> SaveModelRelationships([FromBody] RelationshipViewModel request, CancellationToken cToken)
         {
@@ -555,7 +555,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPut("model-relationship/{id:int}")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> UpdateModelRelationships(
             [FromRoute] int id,
@@ -599,7 +599,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model-relationships")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public new Task<IActionResult> GetModelRelationships([FromQuery(Name = "application_id")] Guid applicationId, CancellationToken cToken = default)
@@ -621,7 +621,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model-relationship-compatibility")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetModelRelationshipCompatibilityIndex(
@@ -648,7 +648,7 @@ namespace ZaldeTec.ApiControllers.Models
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> ReplaceDataSetAsync(
             [FromBody] ReplaceDataSetInputViewModel input,

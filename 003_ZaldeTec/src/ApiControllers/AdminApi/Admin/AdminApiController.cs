@@ -153,7 +153,7 @@ public sealed class AdminApiController(
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Settings, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
     [ApiSupportedUntil("1.34")]
     [ApiTypeDescription(ApiAccessType.Public)]
     public Task<IActionResult> SaveApplicationRelatedData([FromBody] ApplicationRelatedDataViewModel applicationParameters)
@@ -225,7 +225,7 @@ public sealed class AdminApiController(
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
     [ApiExplorerSettings(GroupName = "Special API")]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Export)]
     [ApiSupportedUntil("1.34")]
     [ApiTypeDescription(ApiAccessType.Public)]
     public Task<IActionResult> ExportApplicationsSpecialAsync([FromBody] AdminApplicationExportToServerRequest exportModel)

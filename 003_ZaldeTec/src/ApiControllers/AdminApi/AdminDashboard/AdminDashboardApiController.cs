@@ -63,7 +63,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status403Forbidden)]
         [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status404NotFound)]
-        [AccessesDescription(ResourceType.AdminDashboard, new[] { AllowOperationType.Update })]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Create)]
         [ApiSupportedUntil("1.34")]
         [HttpPost("admin/users/{id}/dashboard")]
         [CommunityAccess]
