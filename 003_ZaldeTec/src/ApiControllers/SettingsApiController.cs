@@ -573,7 +573,7 @@ public sealed class SettingsApiController : ControllerBase
         if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminActionAccessDenied,
-                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: nameof(OperationResult.Failed),
+                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: "Failed",
                 auditMessage: nameof(OperationResult.AccessDenied));
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -581,7 +581,7 @@ public sealed class SettingsApiController : ControllerBase
         var op = await _userConnectorService.DeleteConnectorAsync(id, cToken);
         // The service reports failure with the exact string "Failed", compared ordinally. Any
         // other string counts as success.
-        if (op.Equals(nameof(OperationResult.Failed), StringComparison.Ordinal))
+        if (op.Equals("Failed", StringComparison.Ordinal))
             return ResponseHelper.ErrorResponse(_localizerShared["UserConnectorNotFound"].ToString(), 500);
 
         // This must match the id format in ScheduleLdapUserImportJob. The job is removed only

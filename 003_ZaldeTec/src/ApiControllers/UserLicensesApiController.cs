@@ -89,9 +89,9 @@ public sealed class UserLicensesApiController: ControllerBase
 	public async Task<IActionResult> UploadUserLicenseAsync(
 		CancellationToken cToken)
 	{
-		// Uploading requires CreateAndUpdate on the plug-in licences page, and a denial is written
+		// Uploading requires Create on the licences page, and a denial is written
 		// to the security audit log before the 403 is returned.
-		var canOverride = await _accessService.IsMethodAccessible(AdminPageType.PlugInLicenses, AllowOperationType.CreateAndUpdate);
+		var canOverride = await _accessService.IsMethodAccessible(AdminPageType.Licenses, AllowOperationType.Create);
 		if (!canOverride)
 		{
 			await _auditService.AddSecurityAuditRecordAsync(
@@ -410,7 +410,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		[FromBody] LicenseUsageRequest request)
 	{
 		// Read access is checked against all three licence pages in one call.
-		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
+		var pageTypes = new List<AdminPageType> { AdminPageType.Licenses, AdminPageType.LicensesPro, AdminPageType.LicensesBase };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -427,7 +427,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> GetLicenseStat()
 	{
-		var pageTypes = new List<AdminPageType> { AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
+		var pageTypes = new List<AdminPageType> { AdminPageType.Licenses, AdminPageType.LicensesPro, AdminPageType.LicensesBase };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -444,7 +444,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	public async Task<IActionResult> GetLicenseDetails([FromBody] LicenseDetailsPageRequest request)
 	{
 		var pageTypes = new List<AdminPageType>
-			{ AdminPageType.PlugInLicenses, AdminPageType.LicensesPro, AdminPageType.LicenseAnalyst };
+			{ AdminPageType.Licenses, AdminPageType.LicensesPro, AdminPageType.LicensesBase };
 		var hasPermission = await _accessService.IsMethodAccessible(pageTypes, AllowOperationType.Read);
 		if (!hasPermission)
 		{
@@ -475,8 +475,8 @@ public sealed class UserLicensesApiController: ControllerBase
 			// the only exception mapped to LicNotFound.
 			var licenseType = NamingHelper.GetEnumByDescription<BILicenseTypes>(licenseAllocation.LicenseType);
 			// Every type other than ZALDETECPro is checked against the analyst licence page.
-			var accessPageType = licenseType == BILicenseTypes.ZALDETECPro ? AdminPageType.LicensesPro : AdminPageType.LicenseAnalyst;
-			if (!await _accessService.IsMethodAccessible(accessPageType, AllowOperationType.CreateAndUpdate))
+			var accessPageType = licenseType == BILicenseTypes.ZALDETECPro ? AdminPageType.LicensesPro : AdminPageType.LicensesBase;
+			if (!await _accessService.IsMethodAccessible(accessPageType, AllowOperationType.Update))
 			{
 				return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
 			}
@@ -506,7 +506,7 @@ public sealed class UserLicensesApiController: ControllerBase
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> LicenseCollectorAsync([FromBody] List<string> usersId)
 	{
-		var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.LicenseAnalyst, AllowOperationType.Delete);
+		var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensesBase, AllowOperationType.Delete);
 		var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensesPro, AllowOperationType.Delete);
 		// Delete permission on either the analyst page or the Pro page lets the request revoke
 		// licences for every id in the list.

@@ -179,7 +179,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		var values = queryResult.Result[0].Values.ToList();
 		var transformationParams = model?.Transformations
 			?.Where(t => t.TransformationType == DataSetTransformationType.change_type &&
-			             t.TransformationParams.NewType is DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.timestamp)
+			             t.TransformationParams.NewType is DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time)
 			.Select(t => t.TransformationParams)
 			.ToList();
 		if (transformationParams == null)
