@@ -138,7 +138,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             if (dashboard == null)
                 return ResponseHelper.ErrorResponse(LocalizerShared["DashboardIsNotFound"].ToString(), StatusCodes.Status404NotFound);
 
-            isTicketUser = neg.TryGetUserTicket(out var ticket);
+            isTicketUser = _ticketUserProvider.TryGetUserTicket(out var ticket);
             if (isTicketUser.Status == StatusOperation.Exception)
             {
                 // A failed ticket lookup is only logged and the request goes on. Result then sends
@@ -158,7 +158,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             if (!isTicketUser.Result || dashboardItemResource.IsAuthNeeded)
             {
                 string userToken = Request.Headers.GetUserToken();
-                ClaimsPrincipal claims = nee.GetUserClaimsFromToken(userToken);
+                ClaimsPrincipal claims = _jwtSecurityTokenService.GetUserClaimsFromToken(userToken);
                 string reportValue = claims.Claims.FirstOrDefault(claim => claim.Type == "Report")?.Value;
 
                 // bool.Parse ignores case but throws on any value other than true or false. A true
@@ -218,7 +218,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             // without a licence check.
             if (isSpecialGraph)
             {
-                bool isLicensed = await ndx.IsSpecialGraphsEnabledByLicense();
+                bool isLicensed = await _licensesService.IsSpecialGraphsEnabledByLicense();
 
                 if (isLicensed == false)
                 {

@@ -1,26 +1,30 @@
 using System.Net;
 using FluentValidation.Results;
-using ZaldeTec.DataSources;
 using ZaldeTec.Formulas.GardeBex.Exceptions;
 using ZaldeTec.Exceptions.Concrete;
 using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.Logging.Abstractions;
 using ZaldeTec.Core.Constants;
-using ZaldeTec.Infrastructure.Extensions.Validator;
 using ZaldeTec.Middlewares;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
-using ZaldeTec.Swagger.Examples.Request;
-using ZaldeTec.Swagger.Examples.Response.FormulasApi;
-using ZaldeTec.ViewModels.DashboardItem;
 using static ZaldeTec.Core.Errors.Error;
 using ErrorResponse = ZaldeTec.Core.Responses.ErrorResponse;
 using JsonException = Newtonsoft.Json.JsonException;
-using ZaldeTec.DataSources.DataAccess;
-using ZaldeTec.DataSources.ConnectionConfigurations;
-using ZaldeTec.Swagger.Examples.Response.DashboardItemApi;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
-using ZaldeTec.Core.CharacterCodingPreptocessing;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Operations;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Exceptions.Concrete.Formulas;
+using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.SerializationTypes.DashboardItem;
+using ZaldeTec.Services;
+using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.ApiControllers.DataSets
 {
@@ -55,7 +59,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             {
                 var applicationId = dashboard.ApplicationId;
 
-                warnings.AddRange(await nea.CollectFormulaFiltersWarningsAsync(dashboardItem.DataConfigs, applicationId));
+                warnings.AddRange(await _warningsCollectingService.CollectFormulaFiltersWarningsAsync(dashboardItem.DataConfigs, applicationId));
 
                 foreach (var key in dashboardItem.DataConfigs.Keys)
                 {
@@ -65,8 +69,8 @@ namespace ZaldeTec.ApiControllers.DataSets
                     dashboardItem.DataConfigs[key].Data.ForEach(item =>
                         item.Properties.ApplyFor = key switch
                         {
-                            "columns" => RowOrColumnType.Column,
-                            "rows" => RowOrColumnType.Line,
+                            "columns" => RowOrColumnType.columns,
+                            "rows" => RowOrColumnType.rows,
                             _ => (RowOrColumnType?)null
                         });
                 }

@@ -224,7 +224,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                     duplicatedDataSet);
                 // The application's modified info is refreshed after the binding, so it reflects
                 // the newly attached dataset.
-                await nei.TryUpdateApplicationModifiedInfoAsync(input.ApplicationId.Value);
+                await _appModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(input.ApplicationId.Value);
             }
 
             return Ok(new SuccessResponse(Localizer["DataSetWasDuplicatedSuccessfully"].ToString(),
@@ -335,7 +335,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         {
             // The result can be an empty list when no data source would be touched by the
             // operation.
-            return ResponseHelper.CreateResponse((await neb.GetModifiableDataSourceAsync(input, id)));
+            return ResponseHelper.CreateResponse((await _dataSourceService.GetModifiableDataSourceAsync(input, id)));
         }
 
         /// <summary>
