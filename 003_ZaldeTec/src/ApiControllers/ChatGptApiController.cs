@@ -7,7 +7,6 @@ using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
-using ZaldeTec.ViewModels.GPT;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Infrastructure.Helpers;
 

@@ -18,7 +18,6 @@ using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.Function;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.ExceptionResponse.Access;
 using ZaldeTec.Core.Interfaces.FileContents;
 using ZaldeTec.Core.Interfaces.Services.Exports;
 using ZaldeTec.Core.Operations;

@@ -29,7 +29,6 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Helpers.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Middlewares;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.SectionAccess.Interfaces;
@@ -39,7 +38,6 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
-using ZaldeTec.ViewModels.FilterOptions;
 using ZaldeTec.ViewModels.Paginator;
 
 namespace ZaldeTec.ApiControllers
@@ -306,6 +304,7 @@ namespace ZaldeTec.ApiControllers
                 List<DataFilterGroup> origDataFilterGroups;
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Preparing data"))
+using ZaldeTec.SerializationTypes.DashboardItem;
                 {
                     List<List<DataConfigItem>>? origFiltersDataConfigItem;
                     // Empty groups are removed before the deep copy, so both the pruned and the

@@ -1,4 +1,3 @@
-using ZaldeTec.Audit.Attributes;
 using ZaldeTec.Core.Attributes;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;

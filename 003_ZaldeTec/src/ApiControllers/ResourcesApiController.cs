@@ -6,7 +6,6 @@ using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.ResourceService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Resources;

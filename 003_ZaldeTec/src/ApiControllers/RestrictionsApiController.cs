@@ -14,7 +14,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Resources;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;

@@ -17,7 +17,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Query;
 using ZaldeTec.ViewModels.SharedResource;
 using ZaldeTec.Swagger.Attributes.ApiType;
-using ZaldeTec.Database.Models.Base.Extensions;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;

@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.ViewModels.UserActiveTabs;
 using ZaldeTec.Core.Responses;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Swagger.Attributes.ApiType;
-using ZaldeTec.Swagger.Attributes.Examples;
 using ZaldeTec.Infrastructure.Helpers;
 
 namespace ZaldeTec.ApiControllers;

@@ -16,7 +16,6 @@ using ZaldeTec.Middlewares;
 using ZaldeTec.Repositories.Extension;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
-using ZaldeTec.ResourceFiles.Resources.ViewModels;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;

@@ -17,7 +17,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
-using ZaldeTec.ViewModels.BaseViewModels;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Caching.Memory;

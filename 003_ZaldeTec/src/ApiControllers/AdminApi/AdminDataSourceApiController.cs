@@ -8,7 +8,6 @@ using ZaldeTec.Core.Responses;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Swagger.Attributes.ApiType;
-using ZaldeTec.ViewModels.DataSource.AdminPageViewModels;
 using AutoMapper;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Services.Interfaces;

@@ -20,7 +20,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DirectoriesDTOs;
 using ZaldeTec.Exceptions.Concrete.Directory;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Validators.InnerApiValidators.DirectoriesHelpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.Accesses;

@@ -10,8 +10,6 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.ApplicationStatistics;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
@@ -42,7 +40,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.ViewModels.Visualization;
 using ZaldeTec.Infrastructure.Mappers;
-using ZaldeTec.Database.Entities.AccessTables;
 
 namespace ZaldeTec.ApiControllers.Applications
 {
@@ -581,6 +578,7 @@ namespace ZaldeTec.ApiControllers.Applications
             // The whole result handling, including the audit writes, is timed inside this trace
             // scope.
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Handle application publication result"))
+using ZaldeTec.ViewModels.Filters;
             {
                 switch (operation.Status)
                 {

@@ -429,6 +429,7 @@ public abstract class DashboardsApiControllerBase : ControllerBase
             }
 
             using (TraceLogger.DeriveTraceEventsLogScope("Update application modified info"))
+using ZaldeTec.Resources.FileResources;
             {
                 await AppModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(application.Id, cancellationToken: cancellationToken);
             }

@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Repositories.Interfaces.Applications;
-using ZaldeTec.Repositories.Interfaces.Dashboards;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;

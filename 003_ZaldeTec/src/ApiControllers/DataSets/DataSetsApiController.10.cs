@@ -9,8 +9,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.DataSetDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using static ZaldeTec.Resources.Messages.General;
-using ZaldeTec.Core.Search;
-using ZaldeTec.DTOs.Search;
 using System.Threading;
 using ZaldeTec.ViewModels.DataSet.NameSuggestions;
 using ZaldeTec.DTOs.WordResolutionsDTOs;

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Config;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
@@ -17,10 +16,10 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Services;
 using ZaldeTec.SerializationTypes.DataSets;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.UserAuth;
+using ZaldeTec.Core.Configuration;
 
 namespace ZaldeTec.ApiControllers.DataSets;
 

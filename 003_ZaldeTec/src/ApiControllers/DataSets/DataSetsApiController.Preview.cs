@@ -18,18 +18,13 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.ETL;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.ResourceServices;
-using ZaldeTec.Services.Utils;
 using ZaldeTec.Repositories;
 using static ZaldeTec.Core.Enums.EtlDataTransferJobConstants;
 using static ZaldeTec.Models.SysParameterConstants;
-using ZaldeTec.Core.Databases.ClickHouse;
-using ZaldeTec.Models.SectionAccess;
 using System;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
-using ZaldeTec.Repositories.SectionAccessServices.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using Microsoft.EntityFrameworkCore.Storage;
 
@@ -151,6 +146,12 @@ public sealed partial class DataSetsApiController
             bool isSectionAccessTable;
 
             using (TraceLog.DeriveTraceEventsLogScope("Business checks"))
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.Database.Entities.SectionAccess;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Services;
             {
                 var application = await Db.Applications.AsNoTracking()
                     .Include(a => a.ApplicationDataSets)

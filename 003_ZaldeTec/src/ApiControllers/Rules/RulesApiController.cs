@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.Audit.Constants;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core;
 using ZaldeTec.Core.QueryLogs;

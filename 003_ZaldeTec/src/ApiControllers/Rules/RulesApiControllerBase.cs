@@ -612,6 +612,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Create audit subject types response"))
+using ZaldeTec.Core.Infrastructure.Helpers;
             return ResponseHelper.CreateResponse(OperationResult.Success(_typesAuditSubjectsValues));
     }
 }

@@ -77,6 +77,7 @@ public sealed class TokenApiController(
         {
             case StatusOperation.Success:
                 using (TraceEventsLogger?.DeriveTraceEventsLogScope("Map refresh token response"))
+using ZaldeTec.ViewModels;
                 {
                     var response = Mapper.Map<UserLoginResponse>(operation.Result);
                     // The cookie is overwritten with the refresh token from this result, so the

@@ -8,14 +8,12 @@ using ZaldeTec.Core.Query;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.ExpBD;
-using ZaldeTec.Services.Enums;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.QueryStructures.CommonQ;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Users;
 using ZaldeTec.ViewModels.Users.External.PostUsers;
 using ZaldeTec.ViewModels.Users.External.PostUsers.Mappers;
+using ZaldeTec.ViewModels.Paginator;
 
 namespace ZaldeTec.ApiControllers.Users;
 

@@ -27,8 +27,6 @@ using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Application;
-using ZaldeTec.ViewModels.Application.ApplicationExportViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Relations;
 

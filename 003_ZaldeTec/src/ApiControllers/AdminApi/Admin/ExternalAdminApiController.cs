@@ -11,8 +11,6 @@ using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Application;
-using ZaldeTec.ViewModels.Application.ApplicationExportViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Relations;
 using System.Collections.Generic;
 using System.Threading;

@@ -13,7 +13,6 @@ using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.DataSet.AdminPageViewModels;
 
 namespace ZaldeTec.ApiControllers.AdminApi.AdminDataSet;
 
