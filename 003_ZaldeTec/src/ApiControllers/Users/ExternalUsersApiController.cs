@@ -13,7 +13,6 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Users;
 using ZaldeTec.ViewModels.Users.External.PostUsers;
 using ZaldeTec.ViewModels.Users.External.PostUsers.Mappers;
-using ZaldeTec.ViewModels.Paginator;
 
 namespace ZaldeTec.ApiControllers.Users;
 
