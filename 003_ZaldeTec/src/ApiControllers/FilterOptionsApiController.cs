@@ -39,6 +39,7 @@ using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Paginator;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.ApiControllers
 {
@@ -304,7 +305,6 @@ namespace ZaldeTec.ApiControllers
                 List<DataFilterGroup> origDataFilterGroups;
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Preparing data"))
-using ZaldeTec.SerializationTypes.DashboardItem;
                 {
                     List<List<DataConfigItem>>? origFiltersDataConfigItem;
                     // Empty groups are removed before the deep copy, so both the pruned and the

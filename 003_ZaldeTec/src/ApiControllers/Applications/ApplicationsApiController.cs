@@ -40,6 +40,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.ViewModels.Visualization;
 using ZaldeTec.Infrastructure.Mappers;
+using ZaldeTec.ViewModels.Filters;
 
 namespace ZaldeTec.ApiControllers.Applications
 {
@@ -578,7 +579,6 @@ namespace ZaldeTec.ApiControllers.Applications
             // The whole result handling, including the audit writes, is timed inside this trace
             // scope.
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Handle application publication result"))
-using ZaldeTec.ViewModels.Filters;
             {
                 switch (operation.Status)
                 {

@@ -26,6 +26,7 @@ using ZaldeTec.Core.QueryLogs;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using ZaldeTec.Resources.FileResources;
 
 namespace ZaldeTec.ApiControllers.Dashboards;
 
@@ -429,7 +430,6 @@ public abstract class DashboardsApiControllerBase : ControllerBase
             }
 
             using (TraceLogger.DeriveTraceEventsLogScope("Update application modified info"))
-using ZaldeTec.Resources.FileResources;
             {
                 await AppModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(application.Id, cancellationToken: cancellationToken);
             }

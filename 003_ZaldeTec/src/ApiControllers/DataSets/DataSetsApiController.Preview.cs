@@ -27,6 +27,12 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using Microsoft.EntityFrameworkCore.Storage;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Services;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Entities.SectionAccess;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.ApiControllers.DataSets;
 
@@ -146,12 +152,6 @@ public sealed partial class DataSetsApiController
             bool isSectionAccessTable;
 
             using (TraceLog.DeriveTraceEventsLogScope("Business checks"))
-using ZaldeTec.Core.Configuration;
-using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.SectionAccess;
-using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Services;
             {
                 var application = await Db.Applications.AsNoTracking()
                     .Include(a => a.ApplicationDataSets)

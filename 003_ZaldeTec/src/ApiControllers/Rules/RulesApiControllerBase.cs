@@ -32,6 +32,7 @@ using DirectoryType = ZaldeTec.Database.Models.Enums.DirectoryType;
 using AuditSubjectType = ZaldeTec.SerializationTypes.Enums.AuditSubjectType;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Services;
+using ZaldeTec.Core.Infrastructure.Helpers;
 
 namespace ZaldeTec.ApiControllers.Rules;
 
@@ -612,7 +613,6 @@ public abstract class RulesApiControllerBase : ControllerBase
             return ResponseHelper.CreateNotSuccessResponse(OperationResult.AccessDenied());
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Create audit subject types response"))
-using ZaldeTec.Core.Infrastructure.Helpers;
             return ResponseHelper.CreateResponse(OperationResult.Success(_typesAuditSubjectsValues));
     }
 }

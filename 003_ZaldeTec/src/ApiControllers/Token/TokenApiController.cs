@@ -18,6 +18,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth.ResponseAuthChanger.SelectionStrategy;
 using ZaldeTec.ViewModels.Users;
+using ZaldeTec.ViewModels;
 
 namespace ZaldeTec.ApiControllers.Token;
 
@@ -77,7 +78,6 @@ public sealed class TokenApiController(
         {
             case StatusOperation.Success:
                 using (TraceEventsLogger?.DeriveTraceEventsLogScope("Map refresh token response"))
-using ZaldeTec.ViewModels;
                 {
                     var response = Mapper.Map<UserLoginResponse>(operation.Result);
                     // The cookie is overwritten with the refresh token from this result, so the
