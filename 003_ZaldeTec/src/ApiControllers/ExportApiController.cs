@@ -18,7 +18,6 @@ using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.Function;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.ExceptionResponse.Access;
 using ZaldeTec.Core.Interfaces.FileContents;
 using ZaldeTec.Core.Interfaces.Services.Exports;
 using ZaldeTec.Core.Operations;
@@ -100,7 +99,7 @@ public sealed class ExportApiController : ControllerBase
     [HttpPost]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Update, AllowOperationType.Read)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.ExportData, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> ExportData([FromBody] ExportDataConfigViewModelNew exportConfigNew, CancellationToken ctx)
     {
@@ -273,7 +272,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("application/{applicationId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportApplicationPdf(Guid applicationId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -304,7 +303,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("dashboard/{dashboardId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardPdf(int dashboardId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)
@@ -325,7 +324,7 @@ public sealed class ExportApiController : ControllerBase
     /// <returns>An IActionResult indicating the response of the export operation.</returns>
     [HttpPost("item/{itemId}/start")]
     [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
-    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.Application, AllowOperationType.Read, AllowOperationType.ExportData)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> StartExportDashboardItemPdf(int itemId, [FromQuery] int? width,
         [FromQuery] int? height, [FromQuery] PdfOrientation? orientation, [FromQuery] PdfPaperFormat? format, CancellationToken cToken = default)

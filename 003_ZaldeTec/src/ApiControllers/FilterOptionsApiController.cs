@@ -29,7 +29,6 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Helpers.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Middlewares;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.SectionAccess.Interfaces;
@@ -39,8 +38,8 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
-using ZaldeTec.ViewModels.FilterOptions;
 using ZaldeTec.ViewModels.Paginator;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.ApiControllers
 {

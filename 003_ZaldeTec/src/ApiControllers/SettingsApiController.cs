@@ -19,35 +19,29 @@ using Microsoft.Extensions.Options;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Configuration;
-using ZaldeTec.Core.DTOs.Agent;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Plugins;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.Extensions;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Exceptions.UserConnector;
-using ZaldeTec.Infrastructure.Attributes;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.UserConnector;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Interfaces.ODataMeta;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Settings;
 using ZaldeTec.ViewModels.UserConnectors;
-using ZaldeTec.ViewModels.UsefulLink;
 
 using ZALDETEC.ExternalUserImport;
 using ZALDETEC.ExternalUserImport.DTO;
@@ -573,7 +567,7 @@ public sealed class SettingsApiController : ControllerBase
         if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminActionAccessDenied,
-                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: nameof(OperationResult.Failed),
+                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: "Failed",
                 auditMessage: nameof(OperationResult.AccessDenied));
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
@@ -581,7 +575,7 @@ public sealed class SettingsApiController : ControllerBase
         var op = await _userConnectorService.DeleteConnectorAsync(id, cToken);
         // The service reports failure with the exact string "Failed", compared ordinally. Any
         // other string counts as success.
-        if (op.Equals(nameof(OperationResult.Failed), StringComparison.Ordinal))
+        if (op.Equals("Failed", StringComparison.Ordinal))
             return ResponseHelper.ErrorResponse(_localizerShared["UserConnectorNotFound"].ToString(), 500);
 
         // This must match the id format in ScheduleLdapUserImportJob. The job is removed only

@@ -16,7 +16,6 @@ using ZaldeTec.Middlewares;
 using ZaldeTec.Repositories.Extension;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
-using ZaldeTec.ResourceFiles.Resources.ViewModels;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
@@ -95,8 +94,8 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Dashboard, new[] { AllowOperationType.Read })]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> SaveAppliedApplicationUserFiltersAsync(
@@ -212,8 +211,8 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Dashboard, new[] { AllowOperationType.Read })]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> DeleteAppliedApplicationUserFiltersAsync(int dashboard_id)
@@ -253,7 +252,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 500)]
-        [AccessesDescription(ResourceType.Application, new[] { AllowOperationType.Read })]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> DeleteAppliedUserFiltersAsync(
             [FromRoute] Guid appId,

@@ -10,10 +10,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DataExport.Interfaces.Export.Preview.Models.Response;
 using ZaldeTec.DTOs.ExportsDTOs;
-using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
-using ZaldeTec.ExternalUserImport.Extensions;
 using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.ApplicationServices;
@@ -27,9 +24,6 @@ using ZaldeTec.ApiControllers.Applications;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationExportViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
-using ZaldeTec.DataExport.Interfaces.Options;
 using ZaldeTec.Export.Exporters.Interfaces;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services;
@@ -109,7 +103,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(PagedList<AdminPageApplicationViewModel>), (int)HttpStatusCode.OK)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.BadRequest)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.Read])]
+	[AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> GetPagedAllApplicationsAsync([FromBody] ApplicationPageRequest request, CancellationToken cancellationToken = default)
 	{
@@ -241,7 +235,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.Forbidden)]
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.NotFound)]
 	[CommunityAccess]
-	[AccessesDescription(ResourceType.Application, [AllowOperationType.Update])]
+	[AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> UpdateApplicationMetadataAsync([FromBody] ApplicationViewModel applicationViewModel, [FromRoute] Guid id)
 	{
@@ -301,7 +295,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ProducesResponseType(typeof(ErrorResponse), (int)HttpStatusCode.NotFound)]
 	[CommunityAccess]
 	[AccessesDescription(ResourceType.Application, [AllowOperationType.Publish])]
-	[AccessesDescription(ResourceType.Structure, [AllowOperationType.Publish])]
+	[AccessesDescription(ResourceType.Directory, AllowOperationType.Publish)]
 	[ApiTypeDescription(ApiAccessType.Private)]
 	public async Task<IActionResult> PublishApplicationsAsync(
 		[FromBody] BulkPublishApplicationsViewModel request)

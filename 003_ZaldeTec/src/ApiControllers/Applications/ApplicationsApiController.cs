@@ -10,8 +10,6 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.ApplicationStatistics;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
@@ -42,7 +40,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.ViewModels.Visualization;
 using ZaldeTec.Infrastructure.Mappers;
-using ZaldeTec.Database.Entities.AccessTables;
+using ZaldeTec.ViewModels.Filters;
 
 namespace ZaldeTec.ApiControllers.Applications
 {
@@ -186,7 +184,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(ApplicationInfoExportViewModel), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> CreateApplication(
             [FromBody] ApplicationViewModel applicationModel)
@@ -279,8 +277,8 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
-        [AccessesDescription(ResourceType.Semantics, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.DataSourcesSemantic, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSource,   AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet,      AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> DuplicateApplicationAsync(
             [FromBody] DuplicatingApplicationViewModel model,
@@ -361,7 +359,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.DataSourcesSemantic, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> SaveApplicationRelatedData(

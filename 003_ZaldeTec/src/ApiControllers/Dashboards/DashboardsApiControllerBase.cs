@@ -26,6 +26,7 @@ using ZaldeTec.Core.QueryLogs;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using ZaldeTec.Resources.FileResources;
 
 namespace ZaldeTec.ApiControllers.Dashboards;
 

@@ -12,7 +12,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Core.Logging;
 using ZaldeTec.Core;
 using Microsoft.Extensions.Configuration;
 using ZaldeTec.Core.QueryLogs;
@@ -22,15 +21,10 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.ExternalUserImport;
 using ZaldeTec.Helpers;
-using ZaldeTec.Shared.Constants;
-using ZaldeTec.SpaceManagers;
-using ZaldeTec.Shared.Enums;
 using ZaldeTec.UserAuth;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models;
-using ZaldeTec.ExternalUserImport.UserConsts;
 using ZaldeTec.SerializationTypes;
 using Microsoft.AspNetCore.Http.Features;
 using ZaldeTec.Database;
@@ -38,61 +32,25 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.QueryBuilders;
 using System.Security.Claims;
 using ZaldeTec.Formulas;
-using ZaldeTec.Infrastructure.Exceptions;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Shared.Helpers;
-using ZaldeTec.SourcesHandlers.Database;
-using ZaldeTec.SerializationTypes.Dashboard.Exceptions;
 using ZaldeTec.SerializationTypes.Enums;
-using ZaldeTec.SerializationTypes.Exceptions;
 using ZaldeTec.Services;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.AddUsersType;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Etl;
-using ZaldeTec.ViewModels.FilesSharing;
-using ZaldeTec.ViewModels.Logging;
-using ZaldeTec.ViewModels.Logging.Transform;
-using ZaldeTec.ViewModels.Logging.Regress;
-using ZaldeTec.ViewModels.Queue;
-using ZaldeTec.ViewModels.Queue.Paging;
-using ZaldeTec.ViewModels.Regress;
-using ZaldeTec.ViewModels.RegressTable.BackupFiles;
-using ZaldeTec.ViewModels.UploadFiles;
-using ZaldeTec.DataHandlers.Exceptions;
-using ZaldeTec.Database.Helpers;
-using ZaldeTec.DataHandlers.MsSql;
-using ZaldeTec.EmailService.EmailWrapper;
-using ZaldeTec.QueueService.Types;
-using ZaldeTec.Regress;
-using ZaldeTec.ViewModels.Editor;
-using ZaldeTec.ViewModels.Editor.Deleting;
-using ZaldeTec.ViewModels.Logging.Regress.Forecasting;
 using Transform = ZaldeTec.ViewModels.Logging.Transform.Transform;
 using ProcessingFileFormatType = ZaldeTec.Shared.Enums.ProcessingFileFormatType;
-using ZaldeTec.ViewModels.Queue.Content;
-using ZaldeTec.Infrastructure.Helpers.Cache;
-using ZaldeTec.Config;
-using ZaldeTec.Infrastructure.Attributes;
 using NLog;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Extensions;
-using ZaldeTec.ExternalUserImport.ActiveDirectoryUserConsts;
-using ZaldeTec.ExternalUserImport.TgsUserConsts;
 using static ZaldeTec.ExternalUserImport.TgsUserConsts.TgsApiUrls;
-using ZaldeTec.ViewModels.Measures;
-using ZaldeTec.ViewModels.Queue.Paging.Measures;
-using ZaldeTec.ViewModels.Queue.Paging.Measures.Execute;
-using ZaldeTec.ViewModels.Queue.Paging.Measures.Logging;
-using ZaldeTec.ViewModels.Queue.Paging.Dashboards;
 using ZaldeTec.Middlewares;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
-using ZaldeTec.ViewModels.UserTags;
 
 namespace ZaldeTec.ApiControllers.DataSets;
 
@@ -144,7 +102,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         }
 
         // Derive scope for query construction logging
-        var mScopeQueryConstruction = ned.DeriveTraceEventsLogScope("Construct get joinable preview data query");
+        var mScopeQueryConstruction = _traceEventsLogger.DeriveTraceEventsLogScope("Construct get joinable preview data query");
 
         #region Get query for direct Data Sets (with QueryString)
 
@@ -259,7 +217,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 mScopeQueryConstruction.Complete();
                 
                 // Derive scope for query execution logging
-                using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+                using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
                 {
                     mScopeExecute.Log("Limit: 100 rows");
                     // Previews on the database-source path are capped at 100 rows. The
@@ -281,7 +239,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 mScopeQueryConstruction.Complete();
                 
                 // Derive scope for query execution logging
-                using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+                using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
                 {
                     queryResult = await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 100, cToken: cToken);
                 }
@@ -350,7 +308,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             mScopeQueryConstruction.Complete();
             
             // Derive scope for query execution logging
-            using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+            using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
                 // The warehouse-only preview returns at most 20 rows.
                 var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
@@ -395,7 +353,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             mScopeQueryConstruction.Complete();
             
             // Derive scope for query execution logging
-            using (var mScopeExecute = ned.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
+            using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
                 var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
                 queryResult.FieldData = fields.Select(s => new QueryFieldData()
@@ -424,7 +382,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
     [ProducesResponseType(typeof(ErrorResponse), 400)]
     [ProducesResponseType(typeof(ErrorResponse), 403)]
     [ProducesResponseType(typeof(ErrorResponse), 404)]
-    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Update)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Create)]
     [ApiTypeDescription(ApiAccessType.Private)]
     [TraceEventsCollecting]
     public async Task<IActionResult> CreateCalendarAsync([FromBody]CalendarViewModel calendarInput)
@@ -434,7 +392,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         try
         {
             // The default token means an aborted request does not cancel calendar creation.
-            var operationResult = await nek.CreateCalendarAsync(calendarInput, User, default);
+            var operationResult = await _calendarDataSetsService.CreateCalendarAsync(calendarInput, User, default);
 
             // Busy maps to 409 while data is loading. Any status without its own case, not only a
             // missing item, yields 404.
@@ -468,7 +426,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         {
             // The token flow calls back to this route. The memory key lets the pending request be
             // resumed after a token is obtained.
-            ndy.LogInformation("Redirect to get TGS for external service.");
+            _logger.LogInformation("Redirect to get TGS for external service.");
             // RedirectPreserveMethod keeps the POST method on the redirect, so the callback
             // reaches this POST endpoint again.
             return RedirectPreserveMethod($"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dataset/calendar&memoryKey={e.MemoryKey}");

@@ -9,70 +9,36 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.ApiControllers.Base;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.EtlNodeTransformationFormula;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Data;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.Security.External.Roles;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Structures;
 using ZaldeTec.Exceptions.Concrete.SubDataset;
-using ZaldeTec.Exceptions.Concrete.Transformations;
 using ZaldeTec.Exceptions.Concrete.Formulas;
-using ZaldeTec.Exceptions.Concrete.Formulas.Compile;
-using ZaldeTec.Exceptions.Concrete.Formulas.CompileTime;
-using ZaldeTec.Exceptions.Concrete.Formulas.Runtime;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Concrete.DataSetParameters;
-using ZaldeTec.Exceptions.Concrete.Servers;
 using ZaldeTec.Formulas.Models;
-using ZaldeTec.Formulas.Parsing;
-using ZaldeTec.Infrastructure.Cookie;
-using ZaldeTec.Infrastructure.Exceptions.ExternalRoles.AccessDenied;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Jwt.Token;
-using ZaldeTec.Infrastructure.Jwt.Token.External;
 using ZaldeTec.Middlewares;
-using ZaldeTec.Models.Settings.AppSettings.DataSourceSettings;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Interfaces.Account.TGS;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
-using ZaldeTec.Services.ServicesFacades;
 using ZaldeTec.ViewModels;
-using ZaldeTec.ViewModels.Account;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.DataSet.MetaInformation;
 using ZaldeTec.ViewModels.DataSet.NameSuggestions;
 using ZaldeTec.ViewModels.DataSource;
-using ZaldeTec.ViewModels.File;
 using ZaldeTec.ViewModels.Formula;
-using ZaldeTec.ViewModels.TraceEvent;
-using ZaldeTec.ViewModels.WeedoUser;
-using ZaldeTec.WebParameterMap;
-using ZaldeTec.Services.Interfaces.ApplicationServices.ParametersMapFormulaService;
-using ZaldeTec.Services.Interfaces.DataSets.Temp;
 using Microsoft.AspNetCore.Http;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 
-using ZaldeTec.Services.Interfaces.TraceEvents;
-using ZaldeTec.Services.TraceEvents;
-using ZaldeTec.Services.Settings.AppSettings;
-using ZaldeTec.Services.Interfaces.Settings;
-using ZaldeTec.Services.Utils.TraceEvents;
 
-using ZaldeTec.ViewModels.MetaInformation;
 using ZaldeTec.Services.Interfaces.Etl;
-using ZaldeTec.Services.Helpers.GetLink;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 
 namespace ZaldeTec.ApiControllers.DataSets
@@ -101,7 +67,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             // Every other exception propagates out of this action.
             try
             {
-                IOperationResult op = await nek.ChangeCalendarAsync(calendarInput, User, id);
+                IOperationResult op = await _calendarDataSetsService.ChangeCalendarAsync(calendarInput, User, id);
                 // InProgress maps to 409. Every status not listed, including not found, falls
                 // through to 404.
                 switch (op.Status)
@@ -121,7 +87,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // RedirectPreserveMethod answers with 308, so the client repeats the PUT with the
                 // same body against the token endpoint. The callback link rebuilds this route with
                 // the same id, so the edit can be replayed once the token exists. The memory key
@@ -224,7 +190,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                     duplicatedDataSet);
                 // The application's modified info is refreshed after the binding, so it reflects
                 // the newly attached dataset.
-                await nei.TryUpdateApplicationModifiedInfoAsync(input.ApplicationId.Value);
+                await _appModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(input.ApplicationId.Value);
             }
 
             return Ok(new SuccessResponse(Localizer["DataSetWasDuplicatedSuccessfully"].ToString(),
@@ -276,7 +242,7 @@ namespace ZaldeTec.ApiControllers.DataSets
 
             // The result can be null when no min/max values are saved. With the default ASP.NET
             // Core output formatters, a null value passed to Ok is written as 204 No Content.
-            DateLimitsViewModel result = await nek.GetDateLimitsForFieldAsync(fieldId, cToken);
+            DateLimitsViewModel result = await _calendarDataSetsService.GetDateLimitsForFieldAsync(fieldId, cToken);
             return Ok(result);
         }
 
@@ -335,7 +301,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         {
             // The result can be an empty list when no data source would be touched by the
             // operation.
-            return ResponseHelper.CreateResponse((await neb.GetModifiableDataSourceAsync(input, id)));
+            return ResponseHelper.CreateResponse((await _dataSourceService.GetModifiableDataSourceAsync(input, id)));
         }
 
         /// <summary>
@@ -356,14 +322,14 @@ namespace ZaldeTec.ApiControllers.DataSets
             {
                 // Initialization for the application runs before the metadata is read. A missing
                 // token from either call is caught below and turned into a redirect.
-                await neh.InitializeAsync(applicationId, cToken);
+                await _applicationDataContainer.InitializeAsync(applicationId, cToken);
 
-                return ResponseHelper.CreateResponse(await nel.GetDataSetMetaInformationAsync(datasetId, applicationId, cToken));
+                return ResponseHelper.CreateResponse(await _metaInfoService.GetDataSetMetaInformationAsync(datasetId, applicationId, cToken));
             }
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // The callback link repeats both the dataset id and the application id, so the
                 // redirected request can be rebuilt in full.
                 string url = $"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/dataset/{datasetId}/metadata?applicationId={applicationId}&memoryKey={e.MemoryKey}";
@@ -389,14 +355,14 @@ namespace ZaldeTec.ApiControllers.DataSets
             {
                 // As in the single-dataset metadata action, initialization runs first. A missing
                 // token from either call leads to the redirect below.
-                await neh.InitializeAsync(applicationId, cToken);
+                await _applicationDataContainer.InitializeAsync(applicationId, cToken);
                 return ResponseHelper.CreateResponse(
-                    await nel.GetApplicationDataSetsMetaInformation(applicationId));
+                    await _metaInfoService.GetApplicationDataSetsMetaInformation(applicationId));
             }
             catch (TokenMissingException e)
                 when (e.Action == ActionReceiveToken.Redirect)
             {
-                ndy.LogInformation("Redirect to get TGS for external service.");
+                _logger.LogInformation("Redirect to get TGS for external service.");
                 // The callback link carries the application id, so the list is read again for the
                 // same application after the token is obtained.
                 string url = $"/api/v0/create-token-to-external-resource?callbackLink=/api/v0/datasets/metadata?applicationId={applicationId}&memoryKey={e.MemoryKey}";

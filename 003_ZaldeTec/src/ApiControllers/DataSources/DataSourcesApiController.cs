@@ -31,9 +31,7 @@ using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.DataSource;
 using ZaldeTec.Repositories.RepositoryModel.DataSource;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.ParameterWithLocalization;
 using ZaldeTec.SerializationTypes.Responses.Common;
-using ZaldeTec.ApiControllers.Base;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Users;
@@ -103,7 +101,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [HttpGet]
     [ActionName("datasources")]
     [ProducesResponseType(typeof(IEnumerable<DataSourceViewModel>), StatusCodes.Status200OK)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetAllDataSources(CancellationToken cToken)
     {
@@ -119,7 +117,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [HttpGet]
     [ActionName("appdata-datasources")]
     [ProducesResponseType(typeof(IEnumerable<DataSourceViewModel>), StatusCodes.Status200OK)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAppDataSources(CancellationToken cToken)
     {
@@ -194,7 +192,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ActionName("datasources")]
     [ProducesResponseType(typeof(SuccessResponse), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(ErrorResponse), StatusCodes.Status400BadRequest)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetAllDataSourcesPaginator(
         [FromBody] DataSourcePageRequest input,
@@ -211,7 +209,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpGet]
     [ActionName("datasource/{id}")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public new Task<IActionResult> GetDataSourceByIdAsync([FromRoute] int id, CancellationToken cToken = default)
     {
@@ -492,7 +490,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpGet]
     [ActionName("datasource-check-existing")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<JsonResult> CheckConnectivity(int datasource_id)
     {
@@ -543,7 +541,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns></returns>
     [HttpPost]
     [ActionName("datasource-check-dwh")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> CheckDataWarehouseConnectivity()
     {
@@ -588,7 +586,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ActionName("get-access-modifiers")]
     [TraceEventsCollecting]
     [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Create)]
+    [AccessesDescription(ResourceType.DataSet, AllowOperationType.Create)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAccessModifiers(string[] model)
     {

@@ -1,5 +1,4 @@
 using DbContext = ZaldeTec.Database.DbContext.ZaldeTecDatabaseContext;
-using ZaldeTec.Infrastructure.Attributes;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http;
@@ -23,15 +22,11 @@ using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.FilterDTOs;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
-using ZaldeTec.DTOs.UserDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Loggers.Info;
-using ZaldeTec.Localization.Resources.Model;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
@@ -50,10 +45,8 @@ using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.LocationFilter;
 using ZaldeTec.ViewModels.Model;
 using ZaldeTec.ViewModels.Relations;
-using ZaldeTec.ViewModels.Request;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.Operations;
 
@@ -184,9 +177,9 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read, AllowOperationType.Update)]
-        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Update)]
-        [AccessesDescription(ResourceType.Modeler, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.DataSet, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Duplicate)]
+        [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetApplicationDataSets([FromQuery(Name = "application_id")] Guid applicationId, CancellationToken cToken = default)
@@ -241,7 +234,7 @@ namespace ZaldeTec.ApiControllers.Models
         }
 
         [HttpPost("model")]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<JsonResult> SaveApplicationDataSets([FromBody] ApplicationDataSetsViewModel applicationDataSets, CancellationToken cToken = default)
@@ -498,7 +491,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPost("model-relationship")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> SaveModelRelationships([FromBody] RelationshipViewModel request, CancellationToken cToken)
         {
@@ -555,7 +548,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpPut("model-relationship/{id:int}")]
         [TraceEventsCollecting]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> UpdateModelRelationships(
             [FromRoute] int id,
@@ -599,7 +592,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model-relationships")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public new Task<IActionResult> GetModelRelationships([FromQuery(Name = "application_id")] Guid applicationId, CancellationToken cToken = default)
@@ -621,7 +614,7 @@ namespace ZaldeTec.ApiControllers.Models
 
         [HttpGet("model-relationship-compatibility")]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
         public async Task<IActionResult> GetModelRelationshipCompatibilityIndex(
@@ -648,7 +641,7 @@ namespace ZaldeTec.ApiControllers.Models
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.ModelApplication, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Model, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<IActionResult> ReplaceDataSetAsync(
             [FromBody] ReplaceDataSetInputViewModel input,

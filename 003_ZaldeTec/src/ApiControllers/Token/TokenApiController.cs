@@ -18,6 +18,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth.ResponseAuthChanger.SelectionStrategy;
 using ZaldeTec.ViewModels.Users;
+using ZaldeTec.ViewModels;
 
 namespace ZaldeTec.ApiControllers.Token;
 

@@ -15,7 +15,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.Audit.Enums;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.ApiControllers;
 using ZaldeTec.ApiControllers.Applications;
@@ -35,7 +34,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DataSetDTOs;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
-using ZaldeTec.Infrastructure.ControllersBase;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.SerializationTypes.Swagger;
@@ -49,11 +47,8 @@ using ZaldeTec.Services.Users;
 using ZaldeTec.Swagger.Attributes;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationExportViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.Notifications;
 using ZaldeTec.ViewModels.Relations;
 
 namespace ZaldeTec.ApiControllers.AdminApi.Admin;
@@ -182,7 +177,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                     await auditService.AddEventAuditRecordAsync(LoggableAction.Create, "application", adminModel.Name, 0, "Failed", "Wrong base64 format");
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(
-                        message: localizer["WrongBase64Format", "icon"].ToString())
+                        error: localizer["WrongBase64Format", "icon"].ToString())
                     );
                 default:
                     Response.StatusCode = 404;
@@ -800,7 +795,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         CancellationToken cToken = default
     )
     {
-        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, token: cToken);
+        bool permissionToApi = await accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create, cToken: cToken);
         if(!permissionToApi)
         {
             return ResponseHelper.ErrorResponse("Access denied. User has no access to SpecialAPI Create or has no Pro license.", 403);
