@@ -1,5 +1,5 @@
 using AutoMapper;
-using ZaldeTec.Database.Models.Admin;
+using ZaldeTec.Database.Entities.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Admin;

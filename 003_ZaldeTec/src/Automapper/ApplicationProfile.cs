@@ -10,6 +10,7 @@ using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using Directory = ZaldeTec.Database.Entities.Directory;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Automapper;
 

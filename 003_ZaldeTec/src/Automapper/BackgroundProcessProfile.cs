@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
 using ZaldeTec.Database.Entities.BackgroundProcesses;
-using ZaldeTec.Database.Models.BackgroundProcesses;
 using ZaldeTec.Database.Models.Enums.BackgroundProcess;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs;

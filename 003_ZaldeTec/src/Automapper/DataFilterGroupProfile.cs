@@ -1,6 +1,7 @@
 using AutoMapper;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Automapper;
 

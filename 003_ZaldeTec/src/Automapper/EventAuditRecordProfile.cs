@@ -1,6 +1,6 @@
 using System;
 using AutoMapper;
-using ZaldeTec.DTOs.AuditDTOs;
+using ZaldeTec.Audit.DTOs;
 using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Automapper;

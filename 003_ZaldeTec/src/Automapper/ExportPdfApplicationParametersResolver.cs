@@ -1,5 +1,5 @@
 using AutoMapper;
-using ZaldeTec.Database.Models.BackgroundProcesses;
+using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
 
 namespace ZaldeTec.Automapper;

@@ -1,6 +1,5 @@
 using AutoMapper;
 using ZaldeTec.Database.Entities.BackgroundProcesses;
-using ZaldeTec.Database.Models.BackgroundProcesses;
 using ZaldeTec.Database.Models.Enums.BackgroundProcess;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;

@@ -20,7 +20,6 @@ using ZaldeTec.Database.DbContext.DataProtection;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Extensions;
-using ZaldeTec.Database.Helpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Integration.DataSource;
@@ -35,6 +34,7 @@ using ZaldeTec.UserAuth;
 using QLicenseCore;
 using Group = ZaldeTec.Database.Entities.Group;
 using Directory = ZaldeTec.Database.Entities.Directory;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DatabaseContext
 {

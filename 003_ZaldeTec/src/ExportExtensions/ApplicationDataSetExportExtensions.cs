@@ -3,6 +3,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using AutoMapper;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.ExportExtensions;
 

@@ -5,6 +5,7 @@ using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using AutoMapper;
 using ZaldeTec.ExportExtensions.DataConfigs;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.ExportExtensions;
 

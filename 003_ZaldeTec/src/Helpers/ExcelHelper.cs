@@ -10,6 +10,7 @@ using ZaldeTec.ViewModels.ViewServices;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
+using ZaldeTec.Core.Enums.Function;
 
 namespace ZaldeTec.Helpers
 {

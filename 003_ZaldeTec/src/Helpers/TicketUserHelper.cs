@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Helpers;
 

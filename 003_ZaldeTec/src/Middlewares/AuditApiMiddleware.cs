@@ -18,6 +18,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Services;
 using ZaldeTec.ViewModels.DataSource;
 using ZaldeTec.ViewModels.Users;
+using ZaldeTec.ViewModels;
 
 namespace ZaldeTec.Middlewares;
 

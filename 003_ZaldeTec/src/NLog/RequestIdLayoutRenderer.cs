@@ -5,6 +5,7 @@ using NLog;
 using NLog.LayoutRenderers;
 using NLog.Web.LayoutRenderers;
 using ZaldeTec.Database.Models;
+using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.NLog
 {

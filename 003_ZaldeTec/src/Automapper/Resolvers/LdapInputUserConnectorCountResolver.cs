@@ -2,6 +2,7 @@ using AutoMapper;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.ViewModels.UserConnectors;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Automapper.Resolvers;
 

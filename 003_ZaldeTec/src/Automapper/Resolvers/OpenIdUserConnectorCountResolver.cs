@@ -3,6 +3,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.ViewModels.UserConnectors;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Automapper.Resolvers;
 

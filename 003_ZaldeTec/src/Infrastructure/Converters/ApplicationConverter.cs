@@ -2,7 +2,6 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.GraphConfigs;
-using ZaldeTec.Database.Entities.ManyToMany;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.Repositories.Interfaces.Applications;

@@ -97,7 +97,7 @@ public static class ApplicationExtensions
 			List<NavigationAction> dashboardItemActions = default;
 			switch (item.GraphType)
 			{
-				case GraphType.Image:
+				case GraphType.image:
 					dashboardItemActions = dbContext.DashboardItemNavigationActions
 						.Include(navigationAction => navigationAction.DashboardItemImageViewSettings)
 						.ThenInclude(imageViewSettings => imageViewSettings!.DashboardItemBaseViewSettings)
@@ -106,7 +106,7 @@ public static class ApplicationExtensions
 							.DashboardItemBaseViewSettings!.DashboardItemId == item.Id)
 						.ToList();
 					break;
-				case GraphType.Button:
+				case GraphType.button:
 					dashboardItemActions = dbContext.DashboardItemNavigationActions
 						.Include(navigationAction => navigationAction.DashboardItemButtonViewSettings)
 						.ThenInclude(itemButtonViewSettings => itemButtonViewSettings!.DashboardItemBaseViewSettings)

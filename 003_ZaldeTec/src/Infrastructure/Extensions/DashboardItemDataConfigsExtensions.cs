@@ -13,6 +13,7 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Infrastructure.Extensions
 {
@@ -36,10 +37,10 @@ namespace ZaldeTec.Infrastructure.Extensions
         // Only Field and Formula are accepted for the conditional item; any other type throws.
         switch (isEnableConditional.Type)
         {
-          case ConfigValueType.Field:
+          case ConfigValueType.field:
             source.Add(isEnableConditional.Properties.Id);
             break;
-          case ConfigValueType.Formula:
+          case ConfigValueType.formula:
             source.TryAddRange<int>((IEnumerable<int>) isEnableConditional.Properties.FieldIds);
             break;
           default:
@@ -63,11 +64,11 @@ namespace ZaldeTec.Infrastructure.Extensions
         .SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (value => value.Data)))
         switch (dataConfigItem.Type)
         {
-          case ConfigValueType.Field:
+          case ConfigValueType.field:
           case ConfigValueType.Hint:
             source.Add(dataConfigItem.Properties.Id);
             break;
-          case ConfigValueType.Formula:
+          case ConfigValueType.formula:
             source.TryAddRange<int>((IEnumerable<int>) dataConfigItem.Properties.FieldIds);
             break;
         }
@@ -100,10 +101,10 @@ namespace ZaldeTec.Infrastructure.Extensions
           switch (dataConfigItem.Properties.Type)
           {
               case null:
-              case ConfigValueType.Field:
+              case ConfigValueType.field:
                   source.Add(dataConfigItem.Properties.Id);
                   break;
-              case ConfigValueType.Formula:
+              case ConfigValueType.formula:
                   source.TryAddRange<int>((IEnumerable<int>)dataConfigItem.Properties.FieldIds);
                   break;
             default:
@@ -120,10 +121,10 @@ namespace ZaldeTec.Infrastructure.Extensions
         {
           switch (dataConfigItem.Type)
           {
-              case ConfigValueType.Field:
+              case ConfigValueType.field:
                   source.Add(dataConfigItem.Properties.Id);
                   break;
-              case ConfigValueType.Formula:
+              case ConfigValueType.formula:
                   source.TryAddRange<int>((IEnumerable<int>)dataConfigItem.Properties.FieldIds);
                   break;
             default:
@@ -138,10 +139,10 @@ namespace ZaldeTec.Infrastructure.Extensions
         {
           switch (dataConfig.Type)
           {
-            case ConfigValueType.Field:
+            case ConfigValueType.field:
               source.Add(dataConfig.Properties.Id);
               break;
-            case ConfigValueType.Formula:
+            case ConfigValueType.formula:
               source.AddRange(dataConfig.Properties.FieldIds);
               break;
             default:
@@ -225,12 +226,12 @@ namespace ZaldeTec.Infrastructure.Extensions
       List<DataConfigItem> formulas = new List<DataConfigItem>();
       // Only SERIES sections supply formulas from the data. Data, conditional and hint items are
       // matched on the item's Type, while sort and top items are matched on Properties.Type.
-      formulas.TryAddRange<DataConfigItem>(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.SERIES)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.Formula)));
+      formulas.TryAddRange<DataConfigItem>(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.SERIES)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.formula)));
       if (dataConfigAdditional != null)
       {
         List<DataConfigItem> dataSort = dataConfigAdditional.DataSort;
         if (dataSort != null && dataSort.Count > 0)
-          formulas.TryAddRange<DataConfigItem>(dataConfigAdditional.DataSort.Where<DataConfigItem>((Func<DataConfigItem, bool>) (a => a.Properties.Type == ConfigValueType.Formula)));
+          formulas.TryAddRange<DataConfigItem>(dataConfigAdditional.DataSort.Where<DataConfigItem>((Func<DataConfigItem, bool>) (a => a.Properties.Type == ConfigValueType.formula)));
       }
       if (dataConfigAdditional != null)
       {
@@ -241,7 +242,7 @@ namespace ZaldeTec.Infrastructure.Extensions
           if (properties != null)
           {
             ConfigValueType? type = properties.Type;
-            ConfigValueType formula = ConfigValueType.Formula;
+            ConfigValueType formula = ConfigValueType.formula;
             // A null Properties.Type is treated as not a formula.
             if (type.GetValueOrDefault() == formula & type.HasValue)
               formulas.Add(dataConfigAdditional.DataTop);
@@ -252,7 +253,7 @@ namespace ZaldeTec.Infrastructure.Extensions
       {
         List<DataConfigItem> conditionalFormatSourceFields = dataConfigAdditional.ConditionalFormatSourceFields;
         if (conditionalFormatSourceFields != null && conditionalFormatSourceFields.Count > 0)
-          formulas.TryAddRange<DataConfigItem>(dataConfigAdditional.ConditionalFormatSourceFields.Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.Formula)));
+          formulas.TryAddRange<DataConfigItem>(dataConfigAdditional.ConditionalFormatSourceFields.Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.formula)));
       }
       if (dataConfigAdditional != null)
       {
@@ -261,7 +262,7 @@ namespace ZaldeTec.Infrastructure.Extensions
         {
           Dictionary<string, DataConfigItem> flatDataConfigs = extraHints.FlatDataConfigs;
           if (flatDataConfigs != null && flatDataConfigs.Count > 0)
-            formulas.AddRange(dataConfigAdditional.ExtraHints.FlatDataConfigs.Values.Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.Formula)));
+            formulas.AddRange(dataConfigAdditional.ExtraHints.FlatDataConfigs.Values.Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.formula)));
         }
       }
       return formulas;
@@ -372,7 +373,7 @@ namespace ZaldeTec.Infrastructure.Extensions
       if (dataConfigs == null)
         throw new ArgumentNullException(nameof (dataConfigs));
       Dictionary<string, T> dictionary = new Dictionary<string, T>();
-      foreach (DataConfigItem dataConfigItem in dataConfigs.Values.SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (value => value.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.Field)).ToList<DataConfigItem>())
+      foreach (DataConfigItem dataConfigItem in dataConfigs.Values.SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (value => value.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.field)).ToList<DataConfigItem>())
       {
         string title = dataConfigItem.Properties?.Title;
         int? nullable = dataConfigItem.Properties?.Id;

@@ -6,6 +6,7 @@ using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database;
 using AutoMapper;
 using ZaldeTec.Automapper;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Infrastructure.Extensions
 {
@@ -46,7 +47,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                                 var itemData = new List<DataConfigItem>(item);
                                 // The appended part's first item is set to And so it extends the
                                 // term it is added to.
-                                dataConfigItemGroup.First().Properties.Join = JoinType.And;
+                                dataConfigItemGroup.First().Properties.Join = JoinType.AND;
                                 itemData.AddRange(dataConfigItemGroup);
                                 newData.Add(itemData);
                             }
@@ -65,7 +66,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                         var calculatedFilerGroupPart = calculatedFilerGroupParts[i];
                         // Every term after the first starts with Or so the flat list reads as term
                         // OR term.
-                        calculatedFilerGroupPart.First().Properties.Join = JoinType.Or;
+                        calculatedFilerGroupPart.First().Properties.Join = JoinType.OR;
                         calculatedFilerGroup.AddRange(calculatedFilerGroupPart);
                     }
                 }
@@ -82,7 +83,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 for (int i = 1; i < result.Count; i++)
                 {
                     var resultPart1 = result[i];
-                    resultPart1.First().Properties.Join = JoinType.Or;
+                    resultPart1.First().Properties.Join = JoinType.OR;
                     resultFilterGroup.AddRange(resultPart1);
                 }
             }
@@ -113,11 +114,11 @@ namespace ZaldeTec.Infrastructure.Extensions
             // A missing join on any later group is read as OR.
             foreach (var group in filterGroup.Skip(1).Where(w => w.JoinType == null))
             {
-                group.JoinType = JoinType.Or;
+                group.JoinType = JoinType.OR;
             }
             foreach (var group in filterGroup)
             {
-                if (group.JoinType == JoinType.Or)
+                if (group.JoinType == JoinType.OR)
                 {
                     conjunctionGroups.Add(conjunctionGroup);
                     conjunctionGroup = new List<DataFilterGroup> { group };
@@ -148,7 +149,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 var conjuctionGroup = new List<DataConfigItem>();
                 foreach (var dataConfigItem in group.DataFilters)
                 {
-                    if (dataConfigItem.Properties.Join != JoinType.Or)
+                    if (dataConfigItem.Properties.Join != JoinType.OR)
                     {
                         conjuctionGroup.Add(dataConfigItemMapper.Map<DataConfigItem>(dataConfigItem));
                         continue;

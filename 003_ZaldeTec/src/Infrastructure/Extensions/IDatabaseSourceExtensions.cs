@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Services;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DataHandlers;
 

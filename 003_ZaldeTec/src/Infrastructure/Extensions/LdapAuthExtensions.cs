@@ -1,6 +1,7 @@
 using System.DirectoryServices.Protocols;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.UserAuth.Ldap;
+using ZALDETEC.ExternalUserImport.Dto;
 
 namespace ZaldeTec.Infrastructure.Extensions;
 

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Entities;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.AppModels;
 

@@ -31,7 +31,7 @@ public sealed class DBConnectionsFactory : IDbConnectionsFactory
             DMSType.PostgreSQL => new NpgsqlConnection(connectionString),
             DMSType.SQLServer => new SqlConnection(connectionString),
             DMSType.ODBC => new OdbcConnection(connectionString),
-            DMSType.Clickhouse =>_clickhouseConnectionFactory.GetConnectionAsync(connectionString).GetSynchronousResult(),
+            DMSType.ClickHouse =>_clickhouseConnectionFactory.GetConnectionAsync(connectionString).GetSynchronousResult(),
             DMSType.Oracle => new OracleConnection(connectionString),
             _ => throw new ArgumentOutOfRangeException(nameof(dMSType))
         };

@@ -2,6 +2,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using System.Linq.Expressions;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Infrastructure.Helpers
 {

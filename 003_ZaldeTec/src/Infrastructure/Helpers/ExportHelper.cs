@@ -2,15 +2,12 @@ using Microsoft.AspNetCore.Localization;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Database.Entities.DataSets;
 using ZaldeTec.Resources;
 using ZaldeTec.Resources.FileResources;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using ZaldeTec.DTOs.Filters;
-using ZaldeTec.Database.Entities.Dashboards;
-using ZaldeTec.Database.Entities.Applications;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 

@@ -13,6 +13,7 @@ using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.CloneExtensions;
 using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 
@@ -75,15 +76,15 @@ public sealed class FilterBuilder
             { FilterType.NotEqualTo, ConditionExpression.Make(Expression.NotEqual) },
             { FilterType.IsFalse, ConditionExpression.Make(Expression.Equal) },
             { FilterType.IsTrue, ConditionExpression.Make(Expression.NotEqual) },
-            { FilterType.In, ConditionExpression.Make(CreateIn()) },
-            { FilterType.NotIn, ConditionExpression.Make(CreateNotIn()) },
+            { FilterType.@in, ConditionExpression.Make(CreateIn()) },
+            { FilterType.notin, ConditionExpression.Make(CreateNotIn()) },
             { FilterType.StringContains, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo)) },
             { FilterType.StringNotContains, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo))) },
             { FilterType.StringStartsWith, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo)) },
             { FilterType.StringNotStartsWith, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo))) },
             { FilterType.StringEndsWith, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo)) },
             { FilterType.StringNotEndsWith, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo))) },
-            { FilterType.Between, ConditionExpression.Make(CreateBetween()) },
+            { FilterType.between, ConditionExpression.Make(CreateBetween()) },
             { FilterType.CustomValue, ConditionExpression.Make(Expression.NotEqual) },
         };
     }
@@ -182,7 +183,7 @@ public sealed class FilterBuilder
         {
             // Grid filters are retargeted: list filters match on Id, all other filters match on
             // ColumnAlias.
-            if (gridSecurityFilter.FilterType == FilterType.In || gridSecurityFilter.FilterType == FilterType.NotIn)
+            if (gridSecurityFilter.FilterType == FilterType.@in || gridSecurityFilter.FilterType == FilterType.notin)
             {
                 gridSecurityFilter.Attribute = "Id";
             }
@@ -288,11 +289,11 @@ public sealed class FilterBuilder
         object[] parameters = GetParameter(filterAtributeName, propertyOrField.Type, filter.Values);
         object parameter = null;
 
-        if (filter.FilterType == FilterType.Between)
+        if (filter.FilterType == FilterType.between)
         {
             parameter = parameters;
         }
-        else if (filter.FilterType is FilterType.In or FilterType.NotIn)
+        else if (filter.FilterType is FilterType.@in or FilterType.notin)
         {
             // A "*" entry means "any value" and replaces the list test. For ZaldeTecUser it
             // becomes "member != null"; for other types it becomes "member > 0". This changes
@@ -329,7 +330,7 @@ public sealed class FilterBuilder
 
         // For UserName both sides are lower-cased, so equality and list membership ignore case.
         // The check reads the raw Attribute, not the mapped member name.
-        if (filter.Attribute == nameof(ZaldeTecUser.UserName) && filter.FilterType is FilterType.StringContains or FilterType.StringNotContains or FilterType.StringEndsWith or FilterType.StringNotEndsWith or FilterType.StringStartsWith or FilterType.StringNotStartsWith or FilterType.In or FilterType.NotIn or FilterType.EqualTo or FilterType.NotEqualTo)
+        if (filter.Attribute == nameof(ZaldeTecUser.UserName) && filter.FilterType is FilterType.StringContains or FilterType.StringNotContains or FilterType.StringEndsWith or FilterType.StringNotEndsWith or FilterType.StringStartsWith or FilterType.StringNotStartsWith or FilterType.@in or FilterType.notin or FilterType.EqualTo or FilterType.NotEqualTo)
         {
             MethodInfo toLowerMethod = typeof(string).GetMethod(nameof(string.ToLower), Type.EmptyTypes);
             propertyOrField = Expression.Call(propertyOrField, toLowerMethod);
@@ -549,8 +550,8 @@ public sealed class FilterBuilder
 
     public static bool IsExactValueFilter(FilterType type)
     {
-        return type is FilterType.NotIn or FilterType.In or FilterType.LessThan or FilterType.LessThanOrEqual
-               or FilterType.GreaterThan or FilterType.GreaterThanOrEqual or FilterType.Between;
+        return type is FilterType.notin or FilterType.@in or FilterType.LessThan or FilterType.LessThanOrEqual
+               or FilterType.GreaterThan or FilterType.GreaterThanOrEqual or FilterType.between;
     }
     
     public static Expression<Func<T, bool>> CombineExpressionsOr<T>(params Expression<Func<T, bool>>[] expressions)

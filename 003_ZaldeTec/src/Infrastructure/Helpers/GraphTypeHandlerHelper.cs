@@ -58,7 +58,7 @@ namespace ZaldeTec.Infrastructure.Helpers
         /// </summary>
         public static bool NeedDummyField(GraphType? graphType, DataSourceType dataSourceType)
         {
-            return graphType.HasValue && graphType.Value == GraphType.BoxPlot && dataSourceType == DataSourceType.MsSql;
+            return graphType.HasValue && graphType.Value == GraphType.boxPlot && dataSourceType == DataSourceType.MSSQL;
         }
 
         public static bool IsGraphTypeBase(GraphType? graphType)

@@ -3,6 +3,7 @@ using ZaldeTec.DataHandlers.Enums;
 using ZaldeTec.DataHandlers.QueryParameters;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 

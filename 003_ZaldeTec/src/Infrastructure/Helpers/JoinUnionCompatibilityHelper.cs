@@ -3,6 +3,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 

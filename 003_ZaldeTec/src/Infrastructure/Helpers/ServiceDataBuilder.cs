@@ -1,10 +1,10 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using System.Text;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.Infrastructure.Helpers
 {

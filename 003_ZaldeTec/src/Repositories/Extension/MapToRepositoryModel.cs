@@ -5,7 +5,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
-using ZaldeTec.Core.SerializationTypes.Shared;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Services;
@@ -104,7 +103,7 @@ namespace ZaldeTec.Repositories.Extension
                             FilterType = s.Properties.FilterType!.Value,
                             DataSetFieldId = s.Properties.Id!,
                             IsDeleted = s.Properties.IsDeleted.GetValueOrDefault(),
-                        }, s.Properties.Join.GetValueOrDefault( JoinType.And ) ) ).ToList() ) );
+                        }, s.Properties.Join.GetValueOrDefault( JoinType.AND ) ) ).ToList() ) );
             }
 
             return groups;
@@ -127,7 +126,7 @@ namespace ZaldeTec.Repositories.Extension
                             Values = s.Properties.Values,
                             FilterType = s.Properties.FilterType!.Value,
                             DataSetFieldId = s.Properties.Id!.Value
-                        }, s.Properties.Join.GetValueOrDefault( JoinType.And ) ) ).ToList() ) );
+                        }, s.Properties.Join.GetValueOrDefault( JoinType.AND ) ) ).ToList() ) );
             }
 
             return groups;

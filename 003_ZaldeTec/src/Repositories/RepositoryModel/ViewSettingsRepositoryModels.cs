@@ -2,6 +2,7 @@ using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.SerializationTypes;
 using System.Text.Json;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Repositories.RepositoryModel;
 

@@ -32,7 +32,7 @@ namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional
             // supplies the DataConfigItemProperties-to-DataFilters conversion used here.
             CreateMap<DataConfigItem, DataFilterProperties>()
                 .ConstructUsing((src, ctx) => new DataFilterProperties(ctx.Mapper.Map<DataFilters>(src.Properties)))
-                .ForMember(dest => dest.Type, opt => opt.MapFrom(_ => TypeDataConfigItemValue.Filter))
+                .ForMember(dest => dest.Type, opt => opt.MapFrom(_ => TypeDataConfigItemValue.filter))
                 .ForMember(dest => dest.Properties, opt => opt.MapFrom(src => src.Properties));
 
             CreateMap<DimensionFilter, DimensionFilterExportView>();

@@ -3,6 +3,7 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional;
 

@@ -2,6 +2,7 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Infrastructure.Extensions.StartupExtensions;
 

@@ -1,6 +1,7 @@
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Infrastructure.Factories.DataSet;
 

@@ -11,7 +11,7 @@ public static class DirectModeValidationConstants
         [DataSourceType.SQLSite,
          DataSourceType.CSV,
          DataSourceType.Excel,
-         DataSourceType.Json,
+         DataSourceType.JSON,
          DataSourceType.LimeSurvey];
 
     public static bool IsDirectModeForbidden(DataSourceType dataSourceType) =>

@@ -1,7 +1,8 @@
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigsAdditional.Filters;
-using ZaldeTec.Models.GraphConfigs;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ZaldeTec.Database.Entities.GraphConfigs;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Infrastructure.Mappers.Interfaces;
 

@@ -1,9 +1,10 @@
 using ZaldeTec.Models;
-using ZaldeTec.Models.Reports.Mail;
+using ZaldeTec.Database.Entities.Reports.Mail;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.EmailReport;
 using ZaldeTec.ViewModels.SharedResource;
+using ZaldeTec.Database.Entities;
 
 
 namespace ZaldeTec.Infrastructure.Mappers.Interfaces;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ZaldeTec.Models;
 using ZaldeTec.ViewModels.Restrictions;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Infrastructure.Mappers.Interfaces;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZaldeTec.Core.Infrastructure.Operations;
+using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers.Abstractions;
 using ZaldeTec.DataHandlers.Implementation;
 using ZaldeTec.Database.Entities;

@@ -5,7 +5,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.BackgroundProcesses;
-using ZaldeTec.Database.Search;
 using ZaldeTec.Repositories.Interfaces.BackgroundProcesses;
 using System;
 using System.Linq;

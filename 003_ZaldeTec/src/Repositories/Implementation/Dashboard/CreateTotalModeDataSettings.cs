@@ -1,5 +1,5 @@
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.DashboardItemDataSettings;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces;
 

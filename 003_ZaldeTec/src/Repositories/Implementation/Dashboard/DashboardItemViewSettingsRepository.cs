@@ -13,6 +13,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
 using System.Text.Json;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Repositories.Implementation.Dashboard;
 
@@ -142,7 +143,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                 .ToListAsync(cToken);
 
             // Container View Settings (Type 18 - Container)
-            var containerSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.Container)
+            var containerSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.container)
                 .Select(s => s.Id);
             var containerSettings = await _db.DashboardItemContainerViewSettings.AsNoTracking()
                 .Where(w => containerSettingIds.Contains(w.DashboardItemBaseViewSettingsId))
@@ -156,21 +157,21 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                 .ToListAsync(cToken);
 
             // Image View Settings (Type 12 - Image)
-            var imageIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.Image)
+            var imageIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.image)
                 .Select(s => s.Id);
             var imageSettings = await _db.DashboardItemImageViewSettings.AsNoTracking()
                 .Where(w => imageIds.Contains(w.DashboardItemBaseViewSettingsId))
                 .ToListAsync(cToken);
 
             // Variable Control View Settings (Type 29 - VariableControl)
-            var variableIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.VariableControl)
+            var variableIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.variableControl)
                 .Select(s => s.Id);
             var variableSettings = await _db.DashboardItemVariableControlViewSettings.AsNoTracking()
                 .Where(w => variableIds.Contains(w.DashboardItemBaseViewSettingsId))
                 .ToListAsync(cToken);
 
             // Button View Settings (Type 17 - Button)
-            var buttonIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.Button)
+            var buttonIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.button)
                 .Select(s => s.Id);
             var buttonSettings = await _db.DashboardItemButtonViewSettings.AsTracking()
                 .Where(w => buttonIds.Contains(w.DashboardItemBaseViewSettingsId))
@@ -183,7 +184,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                 // base model. If several detail rows share one base Id, only the first is used.
                 switch (baseSettings.DashboardItem.GraphType)
                 {
-                    case GraphType.Container:
+                    case GraphType.container:
                         var containerSetting = containerSettings.FirstOrDefault(f =>
                             f.DashboardItemBaseViewSettingsId == baseSettings.Id);
                         if (containerSetting != null)
@@ -259,7 +260,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
 
                         break;
 
-                    case GraphType.Image:
+                    case GraphType.image:
                         var imageSetting =
                             imageSettings.FirstOrDefault(f => f.DashboardItemBaseViewSettingsId == baseSettings.Id);
                         if (imageSetting != null)
@@ -284,7 +285,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
 
                         break;
 
-                    case GraphType.VariableControl:
+                    case GraphType.variableControl:
                     {
                         var variableSetting = variableSettings.FirstOrDefault(f =>
                             f.DashboardItemBaseViewSettingsId == baseSettings.Id);
@@ -307,7 +308,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                         break;
                     }
 
-                    case GraphType.Button:
+                    case GraphType.button:
                     {
                         var buttonSetting = buttonSettings.FirstOrDefault(f =>
                             f.DashboardItemBaseViewSettingsId == baseSettings.Id);

@@ -131,7 +131,7 @@ namespace ZaldeTec.Repositories.Implementation.Dashboard
                 // values resolved by the database.
                 var dbResult = await GetAllWhereAsync(new ReferenceLineRepositoryFilter() { DashboardItemId = new() { Equal = dashboardItemId } }, cToken);
 
-                if (dbResult.Status != StatusOperation.SUCCESS)
+                if (dbResult.Status != StatusOperation.Success)
                     return (OperationResult<ReferenceLineOutputRepositoryModel>)OperationResult.Error(dbResult.Exception);
 
                 return OperationResult.Success(dbResult.Result.FirstOrDefault());

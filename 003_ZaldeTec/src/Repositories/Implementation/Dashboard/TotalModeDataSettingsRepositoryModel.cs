@@ -1,6 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Interfaces.Models;
-using ZaldeTec.Models.DataConfigsAdditional.DashboardItemDataSetting;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.DashboardItemDataSettings;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Interfaces;
 

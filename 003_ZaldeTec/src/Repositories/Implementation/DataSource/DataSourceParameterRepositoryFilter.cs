@@ -1,7 +1,6 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.Core.Expections;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;

@@ -4,6 +4,7 @@ using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using ZaldeTec.Repositories.Interfaces.Kerberos;
 using ZaldeTec.Repositories.RepositoryModel;
+using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Repositories.Implementation.Kerberos;
 

@@ -1,5 +1,6 @@
 using System;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Repositories.RepositoryModel.DataSet;
 

@@ -48,7 +48,7 @@ public class MetaInformationQueryComposerFactory : IMetaInformationQueryComposer
                     _databaseHandler,
                     _baseQuery,
                     _dataSetFields
-                        .Where(field => field.DataType == Core.Enums.DataSetFieldDataType.STRING)
+                        .Where(field => field.DataType == Core.Enums.DataSetFieldDataType.String)
                         .Select(field => field.ColumnAlias).ToList()),
             MetaInformationType.DataSetMetaInformation =>
                 new DataSetMetaInformationQueryComposer(_databaseHandler, _baseQuery, _dataSetFields),
