@@ -13,6 +13,7 @@ using ZaldeTec.ETL.Providers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DataHandlers;
 
 
 namespace ZaldeTec.DataConnectionHandlers;

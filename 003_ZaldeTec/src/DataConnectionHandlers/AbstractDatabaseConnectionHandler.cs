@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.Core.Extensions.Text;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Entities;

@@ -9,6 +9,7 @@ using ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DataConnectionHandlers;
 

@@ -18,6 +18,7 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DataConnectionHandlers;
 

@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core;
 using ZaldeTec.Exceptions.Concrete.DataSet;
-using ZaldeTec.Core.Queries;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Enums;
@@ -16,7 +15,6 @@ using ZaldeTec.Exceptions.Concrete.Etl;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Core.Utils;
 
 
 using ZaldeTec.DatabaseQueryHandlers;
@@ -24,7 +22,6 @@ using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Core.Enums.Charts;
 using ZaldeTec.Services;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.ViewModels.Application.AppExportModels;

@@ -6,13 +6,10 @@ using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Caching;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Infrastructure.Attributes;
-using ZaldeTec.Core.Infrastructure.EntityFramework;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.Etl;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DataHandlers.POCO;
 using ZaldeTec.DataHandlers.QueryParameters;
@@ -27,7 +24,6 @@ using ZaldeTec.DTOs.ExternalServicesDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.ETL.Helpers;
-using ZaldeTec.Exceptions.Base;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Etl;
 using ZaldeTec.Infrastructure.Extensions;
@@ -37,7 +33,6 @@ using ZaldeTec.QueryComposers.Implementation;
 using ZaldeTec.QueryConstructors.Implementation;
 using ZaldeTec.Resources.Localization;
 using ZaldeTec.Resources.Services;
-using ZaldeTec.Services.Interfaces.External;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
@@ -45,6 +40,8 @@ using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.DataSet;
 using FormulaExpressionsService = ZaldeTec.Services.FormulaExpressionsService;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DataHandlers
 {

@@ -14,6 +14,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.DataHandlers;
 

@@ -5,18 +5,16 @@ using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Database.Models.Interfaces.DashboardItems;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.DashboardItem.Data;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.Database.Models.Enums.DataSource;
 using ZaldeTec.Core.Enums;
 using System;
 using ZaldeTec.DataHandlers.POCO;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using System.Collections.Immutable;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DataHandlers;
 

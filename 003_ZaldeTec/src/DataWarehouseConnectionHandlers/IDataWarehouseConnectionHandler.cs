@@ -1,11 +1,9 @@
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Core.ConnectionTable;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.ETL.Services;
-using ZaldeTec.Models.ETL.EtlTableDatabase;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 

@@ -19,6 +19,7 @@ using ZaldeTec.QueryConstructors.Implementation;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DatabaseQueryHandlers;
 

@@ -7,6 +7,7 @@ using ZaldeTec.DatabaseFormulaHandlers.Implementation;
 using ZaldeTec.DatabaseQueryHandlers.Implementation;
 using ZaldeTec.Services.Interfaces;
 using System;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DatabaseQueryHandlers {
     /// <summary>

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.DataSet.Enums;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
@@ -14,6 +13,7 @@ using ZaldeTec.QueryConstructors;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DatabaseQueryHandlers;
 

@@ -6,6 +6,7 @@ using ZaldeTec.Export.Excel.Concrete;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export;
 

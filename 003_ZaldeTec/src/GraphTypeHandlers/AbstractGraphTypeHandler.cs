@@ -18,7 +18,6 @@ using ZaldeTec.DTOs.DashboardQueryDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Services.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;

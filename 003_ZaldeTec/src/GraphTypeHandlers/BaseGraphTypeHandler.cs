@@ -7,6 +7,8 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.Services;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Core.QueryLogs;
 
 namespace ZaldeTec.GraphTypeHandlers
 {

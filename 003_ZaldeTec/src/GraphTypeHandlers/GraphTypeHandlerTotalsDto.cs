@@ -1,33 +1,14 @@
 using ZaldeTec.Audit;
-using ZaldeTec.Audit.AuditLogs;
-using ZaldeTec.Audit.AuditLogs.NewSerializationTypes;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.Post;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Post;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Models.Enums.DataFilters;
-using ZaldeTec.Database.Models.Enums.ExtendedTimeRanges;
-using ZaldeTec.Database.Models.Enums.GranularityLevels;
-using ZaldeTec.Database.Models.Extensions;
 using ZaldeTec.Formulas;
 using ZaldeTec.Resources;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
-using ZaldeTec.SerializationTypes.Query.Post;
-using ZaldeTec.SerializationTypes.TraceDepth.Post;
-using ZaldeTec.Services.Audit;
-using ZaldeTec.Services.QueryLogs;
-using ZaldeTec.ViewModels.Constants;
-using ZaldeTec.ViewModels.Shared;
-using ZaldeTec.ViewModels.Utility.ConditionalDisplayHelpers;
-using ZaldeTec.Security.Policies.Context;
-using ZaldeTec.Security.Policies.Core;
 using System;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.Shared.SerializedFields.Concrete;
-using ZaldeTec.Database.Models.DashboardItem.ConditionalDisplaySystem;
 
 namespace ZaldeTec.GraphTypeHandlers;
 

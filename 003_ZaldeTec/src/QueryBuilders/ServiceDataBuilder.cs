@@ -3,7 +3,6 @@ using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.Sql;
 using System.Net.Security;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Models;
@@ -12,10 +11,7 @@ using System.Text;
 using System.Data.Common;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.Database.Models.Queries;
 using ZaldeTec.Core.Constants;
-using ZaldeTec.Database.Models.Storage;
-using ZaldeTec.Core.SerializationTypes.SQL;
 
 namespace ZaldeTec.QueryBuilders
 {

@@ -14,6 +14,9 @@ using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Infrastructure.Extensions;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers;
 

@@ -6,18 +6,11 @@ using System.Threading.Tasks;
 using ZaldeTec.Core;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models;
-using ZaldeTec.Models.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Utilities;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Formulas;
-using ZaldeTec.Models.Services;
-using ZaldeTec.Models.Interfaces.Repository;
 using ZaldeTec.Services;
-using ZaldeTec.Services.Interfaces.DataDiscovery;
 using Microsoft.AspNetCore.Http;
-using ZaldeTec.QueryBuilder.Enumerations;
-using ZaldeTec.QueryBuilder.Interfaces;
 
 using IncludeKey = System.Tuple<string, int>;
 using FilterField = System.Tuple<string, int>;
@@ -26,9 +19,12 @@ using ZaldeTec.Clickhouse;
 using System.Transactions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using FilterLiteralType = ZaldeTec.QueryBuilder.Enumerations.FilterLiteralType;
-using ZaldeTec.Core.Utilities;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.Infrastructure.Extensions;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers
 {

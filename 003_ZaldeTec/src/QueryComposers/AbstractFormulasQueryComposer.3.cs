@@ -1,6 +1,5 @@
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Exceptions.QueryBuilder;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
@@ -8,9 +7,8 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.Services.DashboardItem;
-using ZaldeTec.Infrastructure.Services.DashboardItem.FormulaParsing;
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 #nullable enable
 namespace ZaldeTec.QueryComposers;

@@ -19,6 +19,10 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers;
 

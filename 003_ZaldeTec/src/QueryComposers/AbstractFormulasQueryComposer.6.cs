@@ -9,8 +9,8 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
-using ZaldeTec.Database.Models.Query;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers {
     public partial class AbstractFormulasQueryComposer : AbstractQueryComposer {

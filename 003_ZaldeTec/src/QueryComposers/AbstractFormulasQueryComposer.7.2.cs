@@ -19,6 +19,9 @@ using DataConfigs = System.Collections.Generic.Dictionary<string, ZaldeTec.Seria
 using DataFilterGroups = System.Collections.Generic.List<ZaldeTec.SerializationTypes.DataFilters.DataFilterGroup>;
 using FieldIdName = System.Collections.Generic.Dictionary<int, string>;
 using Options = System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.OptionsItem>;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers;
 

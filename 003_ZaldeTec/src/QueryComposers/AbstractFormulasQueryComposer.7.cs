@@ -1,7 +1,6 @@
 using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.Core.HttpHandlers;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
@@ -9,12 +8,8 @@ using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.Formulas;
-using ZaldeTec.Infrastructure.Constants;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.ServicesHandlingTasks.ExpressionSerializer;
-using ZaldeTec.Mapping;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.ReadOnlyRepository;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.Services;
 using System;
@@ -25,7 +20,6 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using static ZaldeTec.QueryComposers.SortingConstants;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Infrastructure.MiddlewareSpecificMethods;
 
 namespace ZaldeTec.QueryComposers
 {

@@ -1,18 +1,12 @@
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
-using ZaldeTec.Core.Models.QueryStates;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.Utils;
-using ZaldeTec.Core.Utils;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.SerializationTypes.DashboardItem.Utils;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.ExpressionProperties.Formulas.Calculation;
-using ZaldeTec.Core.ExpressionProperties.Formulas.Expressions;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Infrastructure.Utils.Magic;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers
 {

@@ -1,27 +1,23 @@
-using ZaldeTec.Core.Collations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.DataServicesDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
-using ZaldeTec.EnumerableSchemas.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
-using ZaldeTec.SerializationTypes.Formulas.ExpressionsProperties;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using System.Collections;
 using System.Text.Encodings.Web;
 using static ZaldeTec.Database.Enums.FormulaExpressionParameterValueSQLType;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers;
 

@@ -16,6 +16,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using static ZaldeTec.DataHandlers.ExpressionBuilder.SqlExpressionBuilder;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers;
 

@@ -12,6 +12,7 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.DatabaseQueryHandlers.Implementation;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryConstructors
 {

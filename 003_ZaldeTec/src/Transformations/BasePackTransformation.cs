@@ -1,3 +1,4 @@
+using ZaldeTec.QueryBuilders;
 namespace ZaldeTec.Transformations;
 
 public abstract class BasePackTransformation : ITransformation

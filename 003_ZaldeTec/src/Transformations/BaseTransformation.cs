@@ -1,3 +1,5 @@
+using ZaldeTec.QueryBuilders;
+using ZaldeTec.ViewModels.DataSet;
 namespace ZaldeTec.Transformations;
 
 public abstract class BaseTransformation : ITransformation

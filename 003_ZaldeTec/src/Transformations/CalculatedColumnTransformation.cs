@@ -1,4 +1,7 @@
 using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.QueryBuilders;
+using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;
 

@@ -5,6 +5,7 @@ using ZaldeTec.DataHandlers;
 using ZaldeTec.Formulas;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

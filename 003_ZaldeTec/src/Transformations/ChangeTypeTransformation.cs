@@ -1,6 +1,7 @@
 using ZaldeTec.DataHandlers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

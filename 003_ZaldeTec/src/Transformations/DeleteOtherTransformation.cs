@@ -1,4 +1,5 @@
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

@@ -1,5 +1,6 @@
 using ZaldeTec.Exceptions.Concrete.Etl;
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

@@ -1,5 +1,6 @@
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

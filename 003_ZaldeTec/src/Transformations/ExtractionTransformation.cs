@@ -4,6 +4,7 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

@@ -2,6 +2,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models;
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Transformations;
 

@@ -1,3 +1,6 @@
+using ZaldeTec.DataHandlers;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.ViewModels.DataSet;
 namespace ZaldeTec.Transformations;
 
 public record TransformationContextWithUnionJoin(

@@ -1,3 +1,4 @@
+using ZaldeTec.ViewModels.DataSet;
 namespace ZaldeTec.Transformations;
 
 public static class TransformationExtensions

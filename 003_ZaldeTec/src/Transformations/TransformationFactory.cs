@@ -1,4 +1,12 @@
 using QueryConstructionSettings = ZaldeTec.Core.Configuration.QueryConstructionSettings;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.DTOs.ExternalServicesDTOs;
+using ZaldeTec.DataHandlers;
+using ZaldeTec.DataHandlers.Implementation;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.SerializationTypes.Enums;
+using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations
 {

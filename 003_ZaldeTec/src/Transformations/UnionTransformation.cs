@@ -13,7 +13,6 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.Etl;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.ExternalReports;
 using System.Linq.Expressions;
 using System.Threading;
 using TransformParameters = ZaldeTec.Database.Models.TransformParameters;

@@ -1,6 +1,4 @@
-using ZaldeTec.Common.Helpers.StringExtensions;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
 using System.Collections.Generic;

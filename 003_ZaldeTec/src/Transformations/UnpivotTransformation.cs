@@ -1,7 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.Implementation;
-using ZaldeTec.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;

@@ -1,11 +1,11 @@
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Transformations;
 

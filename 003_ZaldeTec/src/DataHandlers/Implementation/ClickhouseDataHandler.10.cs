@@ -4,10 +4,8 @@ using ClickHouse.Client.Types;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using ZaldeTec.Audit.Entities;
 using ZaldeTec.Clickhouse;
 using ZaldeTec.Clickhouse.Factories;
-using ZaldeTec.Core.Cache.DistributedCache;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
@@ -19,16 +17,13 @@ using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Concrete.DwhIntegration;
 using ZaldeTec.Exceptions.Concrete.SubDataset;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Helpers.DatabaseConnectors;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.Services.Common;
 using ZaldeTec.Services.Etl;
 using ZaldeTec.ViewModels.DataSet;
 using System;
@@ -41,8 +36,8 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.ViewModels.Query;
-using ZaldeTec.Database.Entities.Formulas;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

@@ -15,8 +15,6 @@ using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.QBL;
-using ZaldeTec.Infrastructure.Abstractions.ExternalServices.Config;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.QueryConstructors.Implementation;
@@ -28,8 +26,6 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Infrastructure.Extensions.Clickhouse;
-using ZaldeTec.ExternalUserImport.Exceptions;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

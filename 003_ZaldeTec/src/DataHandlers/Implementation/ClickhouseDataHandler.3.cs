@@ -1,7 +1,6 @@
 using ClickHouse.Client.ADO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using ZaldeTec.Constants;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
@@ -21,6 +20,7 @@ using ZaldeTec.Clickhouse;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.Files;
 using ZaldeTec.Services.Etl;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 

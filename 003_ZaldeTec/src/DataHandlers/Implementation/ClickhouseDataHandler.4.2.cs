@@ -10,7 +10,6 @@ using ZaldeTec.Clickhouse;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Interfaces.Handlers;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Exceptions.Concrete.Field;
@@ -25,7 +24,8 @@ using ZaldeTec.SerializationTypes;
 using FieldInfo = ZaldeTec.Core.SerializationTypes.FieldInfo;
 using FileInfo = ZaldeTec.Core.SerializationTypes.FileInfo;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Infrastructure.Helpers.PostgreSqlManager;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 

@@ -12,7 +12,6 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Constants;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.DataHandlers.Implementation;
 using QDataSource = ZaldeTec.Database.Entities.DataSource;

@@ -16,7 +16,6 @@ using ZaldeTec.ETL.Services;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Tasks;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;

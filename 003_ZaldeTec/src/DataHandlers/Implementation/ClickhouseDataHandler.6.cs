@@ -9,9 +9,7 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.DataHandlers.Types;
 using ZaldeTec.DataHandlers.Types.Helpers.ClickHouse;
-using ZaldeTec.Logging;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Configuration;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Extensions;
 

@@ -12,7 +12,6 @@ using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Database.Context;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Exceptions.Concrete;

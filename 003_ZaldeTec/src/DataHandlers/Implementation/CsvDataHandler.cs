@@ -13,7 +13,6 @@ using CsvHelper.Configuration.Attributes;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Core.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Infrastructure.Helpers;

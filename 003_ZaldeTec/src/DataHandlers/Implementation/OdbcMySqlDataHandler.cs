@@ -1,6 +1,9 @@
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Resources.FileResources;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.DataHandlers.Implementation.ODBC;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 

@@ -17,7 +17,6 @@ using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DataHandlers.Implementation.ODBC;
 using ZaldeTec.DataHandlers.QueryModifiers.Implementation;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Services.Intermediaries;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;

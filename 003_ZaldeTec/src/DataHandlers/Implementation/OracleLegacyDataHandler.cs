@@ -4,6 +4,7 @@ using ZaldeTec.QueryBuilders;
 using System;
 using System.Buffers;
 using System.Data.Common;
+using ZaldeTec.Core.Configuration;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

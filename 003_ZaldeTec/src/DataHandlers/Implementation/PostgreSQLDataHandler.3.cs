@@ -9,7 +9,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.ExternalUserImport.Interfaces;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
@@ -19,6 +18,7 @@ using ZaldeTec.Services.Etl;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 

@@ -24,7 +24,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;

@@ -6,7 +6,6 @@ using ZaldeTec.DataHandlers.Implementation.ODBC;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.Settings;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

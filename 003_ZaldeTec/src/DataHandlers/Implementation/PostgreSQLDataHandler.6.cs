@@ -4,30 +4,20 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Users;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Models.TransferData;
-using ZaldeTec.Database.Providers.DataWarehouse;
 using ZaldeTec.ExternalUserImport;
-using ZaldeTec.ExternalUserImport.InnerObjects;
 using ZaldeTec.SerializationTypes;
 using System.Data.Common;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using ZaldeTec.Core.Interfaces.BackgroundEngine;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete.Files;
 using ZaldeTec.Services.Etl;
 
 using Npgsql.Internal;
-using ZaldeTec.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Concrete.Schemas;
-using ZaldeTec.Exceptions.Concrete.Tables;
-using ZaldeTec.Models.Objects;
-using ZaldeTec.Models.Objects.ImportOptions;
-using ZaldeTec.Models.ViewModels;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

@@ -9,8 +9,6 @@ using ZaldeTec.SerializationTypes;
 using Dapper;
 using Npgsql;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Documents;
-using ZaldeTec.Database.Helpers;
 using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation;

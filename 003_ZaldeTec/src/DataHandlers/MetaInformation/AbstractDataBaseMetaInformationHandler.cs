@@ -12,6 +12,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.SerializationTypes.Enums;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.DataHandlers.MetaInformation
 {

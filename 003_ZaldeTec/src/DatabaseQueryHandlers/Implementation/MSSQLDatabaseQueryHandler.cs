@@ -11,6 +11,7 @@ using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DatabaseQueryHandlers.Implementation;
 

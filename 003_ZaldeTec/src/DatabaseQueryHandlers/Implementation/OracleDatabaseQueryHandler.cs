@@ -11,6 +11,7 @@ using ZaldeTec.SerializationTypes.Enums;
 using System.Globalization;
 using System.Text;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DatabaseQueryHandlers.Implementation
 {

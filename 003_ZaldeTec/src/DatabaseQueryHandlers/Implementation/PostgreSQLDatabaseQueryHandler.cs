@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Interfaces.SerializationTypes;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.DataHandlers.DataHandlerConfig;
@@ -12,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DatabaseQueryHandlers.Implementation
 {

@@ -7,6 +7,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.Export.DataExportPreparers
 {

@@ -3,6 +3,7 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.Export.DataExportPreparers
 {

@@ -5,6 +5,7 @@ using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.Export.DataExportPreparers
 {

@@ -2,7 +2,6 @@ using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.Infrastructure.SqlHelpers;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;

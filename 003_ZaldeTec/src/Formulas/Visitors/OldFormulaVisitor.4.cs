@@ -14,7 +14,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
-using ZaldeTec.Core.Interfaces.Formulas.Meta;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Formulas.GardeBex.Helpers;

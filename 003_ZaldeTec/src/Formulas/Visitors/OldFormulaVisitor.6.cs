@@ -12,7 +12,6 @@ using ZaldeTec.Core.Interfaces.Formulas;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.SerializationTypes.Dashboards;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Collections;

@@ -7,9 +7,7 @@ using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.GardeBex;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Types.GardeBex.Operators;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.EntityMetadatas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions;

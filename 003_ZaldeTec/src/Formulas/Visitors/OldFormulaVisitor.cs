@@ -29,6 +29,8 @@ using YearEndExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Express
 using MonthStartExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.DateExpression.MonthStartExpressionAstNode;
 using MonthEndExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.DateExpression.MonthEndExpressionAstNode;
 using System.Threading;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.MathExpression.Interface;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.StringExpressions.Interfaces;
 
 namespace ZaldeTec.Formulas.Visitors;
 

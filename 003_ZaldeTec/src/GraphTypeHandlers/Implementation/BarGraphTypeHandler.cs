@@ -2,6 +2,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Resources;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation {
     public sealed class BarGraphTypeHandler :  GraphWithReferenceLineHandler {

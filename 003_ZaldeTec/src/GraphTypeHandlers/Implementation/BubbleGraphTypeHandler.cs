@@ -1,3 +1,4 @@
+using ZaldeTec.SerializationTypes;
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
 using Core.Enums;

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.DashboardItem;
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
 using Database.Models.Enums;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
-using ZaldeTec.Core.Globalization;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database;
@@ -9,6 +8,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
+using ZaldeTec.Core.Configuration;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

@@ -1,9 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
-using ZaldeTec.Database.Filtering;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Database.Models.QueryVariables;
-using ZaldeTec.Database.Services.Interfaces.Dashboards;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 

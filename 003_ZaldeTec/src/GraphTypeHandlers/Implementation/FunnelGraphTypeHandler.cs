@@ -1,7 +1,5 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Database.Models.QueryVariables;
-using ZaldeTec.Database.Services.Interfaces.Dashboards;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.SerializationTypes;
 using System.Globalization;

@@ -4,7 +4,6 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Formulas;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.QueryBuilders;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
@@ -16,6 +15,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

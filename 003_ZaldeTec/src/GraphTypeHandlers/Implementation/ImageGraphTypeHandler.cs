@@ -1,10 +1,10 @@
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Infrastructure.Services;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using System.Threading.Tasks;
+using ZaldeTec.Services;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

@@ -5,6 +5,11 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using System.Threading.Tasks;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Core.QueryLogs;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services;
+using ZaldeTec.Services.ApplicationServices;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

@@ -11,6 +11,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.Services;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation
 {

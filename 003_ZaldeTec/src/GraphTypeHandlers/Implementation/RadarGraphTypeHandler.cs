@@ -4,6 +4,10 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Core.QueryLogs;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

@@ -8,6 +8,8 @@ using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 

@@ -1,4 +1,3 @@
-using ZaldeTec.DataSet.Services.DataSetFields.Exceptions;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes;
@@ -6,7 +5,6 @@ using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Services;
-using ZaldeTec.Services.DataSets;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
@@ -19,12 +17,9 @@ using System.Threading.Tasks;
 using ZaldeTec.Infrastructure.Helpers;
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.SaveDashboardItemViewModels.Config;
-using ZaldeTec.Database.Models.DashboardItem.DataConfigValues;
-using ZaldeTec.Database.Models.GraphItems;
-using ZaldeTec.Database.Models.LegendItems.LegendViewProperties;
-using ZaldeTec.Database.Models.LegendItems.LegendViewProperties.LegendViewDataProperties;
 using ZaldeTec.Infrastructure.Extensions;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services.ApplicationServices;
 
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation

@@ -9,6 +9,8 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.Services;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ZaldeTec.SerializationTypes.GraphResults;
+using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 
 namespace ZaldeTec.GraphTypeHandlers.Interfaces
 {

@@ -7,12 +7,8 @@ using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Infrastructure.Extensions.StartupExtensions;
 using ZaldeTec.DTOs.DashboardQueryDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
-using ZaldeTec.Localization;
 using ZaldeTec.ViewModels.Dashboard;
-using ZaldeTec.ViewModels.LegacyFilterLogic;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Infrastructure.Services;
-using ZaldeTec.Infrastructure.Extensions.EntityExtensions;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.QueryComposers.Implementation

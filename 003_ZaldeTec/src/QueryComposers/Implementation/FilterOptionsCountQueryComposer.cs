@@ -10,6 +10,8 @@ using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using System.Text;
+using ZaldeTec.DataHandlers;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers.Implementation
 {

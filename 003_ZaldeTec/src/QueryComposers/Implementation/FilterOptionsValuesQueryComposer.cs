@@ -11,6 +11,7 @@ using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.QueryBuilders;
 using DataConfigItem = ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 #nullable enable
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using ZaldeTec.CloneExtensions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.FormItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers.ExpressionBuilder;

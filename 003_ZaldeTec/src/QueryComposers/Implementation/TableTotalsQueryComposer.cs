@@ -1,7 +1,6 @@
 using ZaldeTec.CloneExtensions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.Function;
-using ZaldeTec.Core.Interfaces.DashboardItem;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;

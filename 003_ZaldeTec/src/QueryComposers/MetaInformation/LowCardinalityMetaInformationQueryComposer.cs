@@ -1,6 +1,7 @@
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers.MetaInformation;
 

@@ -14,7 +14,6 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
-using ZaldeTec.ViewModels.Dashboard.DataContainer;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.QueryConstructors.Implementation

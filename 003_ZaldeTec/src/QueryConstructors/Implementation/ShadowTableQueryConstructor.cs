@@ -3,14 +3,12 @@ using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Core.DTOs.ModelRelationships;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.Core.Enums.Formulas;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Services.ValidationAssistanceService;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.QueryConstructors.Implementation;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
@@ -18,12 +16,9 @@ using ZaldeTec.SerializationTypes.QueryConstruction;
 using System.Text;
 using System.Text.RegularExpressions;
 using ZaldeTec.Core.Infrastructure.Helpers.Collections;
-using ZaldeTec.Core.Infrastructure.Helpers.ModelRelationships;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Infrastructure.Constants;
-using ZaldeTec.Infrastructure.Services.SecurityService;
-using ZaldeTec.SerializationTypes.Formulas.Expression;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.QueryConstructors.Implementation;
 

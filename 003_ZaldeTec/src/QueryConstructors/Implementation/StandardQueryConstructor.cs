@@ -1,12 +1,10 @@
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.DTOs.DataSetFields;
-using ZaldeTec.Database.Constants;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.Models;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.QueryConstruction;
@@ -21,6 +19,7 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryConstructors.Implementation;
 

@@ -1,6 +1,7 @@
 using ZaldeTec.Core.Operations;
 using ZaldeTec.WebSocketControllers.AuditWebSocketController;
 using System.Threading.Tasks;
+using ZaldeTec.WebSocketControllers;
 
 namespace ZaldeTec.SessionHandlers.Interfaces;
 

@@ -9,6 +9,7 @@ using ZaldeTec.DataHandlers.IncrementalLoad.Implementation.Engines;
 using ZaldeTec.DataHandlers.IncrementalLoad.Interfaces;
 using ZaldeTec.DataHandlers.IncrementalLoad.POCO;
 using ZaldeTec.Services.Etl;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DataHandlers.IncrementalLoad.Implementation;
 

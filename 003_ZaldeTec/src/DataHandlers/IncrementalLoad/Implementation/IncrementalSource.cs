@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Interfaces.Queries;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;

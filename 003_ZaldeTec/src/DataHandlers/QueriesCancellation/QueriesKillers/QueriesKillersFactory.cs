@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.QueriesCancellation.ClickHouse;
+using ZaldeTec.DataHandlers.QueriesCancellation.Interfaces;
+using ZaldeTec.DataHandlers.QueriesCancellation.QueriesKillersCommon;
 
 namespace ZaldeTec.DataHandlers.QueriesCancellation.QueriesKillers;
 

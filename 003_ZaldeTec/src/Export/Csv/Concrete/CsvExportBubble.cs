@@ -5,7 +5,6 @@ using OfficeOpenXml;
 using OfficeOpenXml.Table;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Helpers;
-using ZaldeTec.Models.Common;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
@@ -13,6 +12,7 @@ using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
 using System.Data;
 using System.Text;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export.Csv.Concrete;
 

@@ -5,13 +5,13 @@ using OfficeOpenXml;
 using OfficeOpenXml.Table;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Helpers;
-using ZaldeTec.Models.Common;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
 using System.Text;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export.Csv.Concrete;
 

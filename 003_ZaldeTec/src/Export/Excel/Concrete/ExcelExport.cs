@@ -5,6 +5,7 @@ using ZaldeTec.Helpers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Core.Infrastructure.Helpers;
 
 namespace ZaldeTec.Export.Excel.Concrete;
 

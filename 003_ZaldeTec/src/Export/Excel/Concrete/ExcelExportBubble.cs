@@ -6,6 +6,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Core.Infrastructure.Helpers;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export.Excel.Concrete;
 

@@ -9,6 +9,7 @@ using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
 using ZaldeTec.Helpers;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.Infrastructure.Helpers;
 
 namespace ZaldeTec.Export.Excel.Concrete
 {

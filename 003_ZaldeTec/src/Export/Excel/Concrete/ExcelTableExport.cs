@@ -7,6 +7,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Core.Infrastructure.Helpers;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export.Excel.Concrete
 {

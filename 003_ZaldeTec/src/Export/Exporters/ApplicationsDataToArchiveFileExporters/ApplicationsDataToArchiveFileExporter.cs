@@ -9,7 +9,6 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Interfaces.FileContents;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.ExportsDTOs;
-using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
 using ZaldeTec.DTOs.FilesDTOs;
 using ZaldeTec.Export.Exporters.Interfaces;
 using ZaldeTec.ExportPDF.Contents;

@@ -10,7 +10,6 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportData;
 using ZaldeTec.DTOs.ExportsDTOs;
-using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
 using ZaldeTec.Exceptions.Concrete.OperationExceptions;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services.ApplicationServices;

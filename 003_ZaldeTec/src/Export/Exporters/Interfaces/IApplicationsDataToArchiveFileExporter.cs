@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.ExportsDTOs;
-using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
 
 namespace ZaldeTec.Export.Exporters.Interfaces;
 

@@ -15,7 +15,6 @@ using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.Exceptions.Concrete.OperationExceptions;
-using ZaldeTec.Exceptions.Concrete.Services;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Resources;

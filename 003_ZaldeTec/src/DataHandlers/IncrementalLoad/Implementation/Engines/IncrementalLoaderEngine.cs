@@ -14,6 +14,7 @@ using ZaldeTec.Exceptions.IncrementalLoading;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.Services.Etl;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.DataHandlers.IncrementalLoad.Implementation.Engines;
 

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.ETL.SchemaBrowser.DTOs;

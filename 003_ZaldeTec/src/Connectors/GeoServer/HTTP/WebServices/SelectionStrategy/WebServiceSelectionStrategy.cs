@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Exceptions.GeoServer;
 using ZaldeTec.Models.Enums.GeoServer;
+using ZaldeTec.Database.Models.Enums.GeoServer;
 
 namespace ZaldeTec.Connectors.GeoServer.HTTP.WebServices.SelectionStrategy
 {
