@@ -8,7 +8,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services;

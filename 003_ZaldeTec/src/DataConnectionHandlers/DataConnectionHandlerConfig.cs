@@ -5,7 +5,7 @@ using ZaldeTec.Core.Caching;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;

@@ -10,7 +10,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DataConnectionHandlers.Implementation;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.DatabaseQueryHandlers;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataWarehouseConnectionHandlers;
 using ZaldeTec.DataWarehouseConnectionHandlers.Implementation;
 using ZaldeTec.Database.DbContext;

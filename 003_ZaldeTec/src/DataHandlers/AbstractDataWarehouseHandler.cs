@@ -221,7 +221,7 @@ namespace ZaldeTec.DataHandlers
             var categoryConfig = new DataConfig(GraphDataConfigSchemaType.General, new List<DataConfigItem>()
             {
                 new(
-                    ConfigValueType.DataSetField,
+                    ConfigValueType.field,
                     new DataConfigItemProperties
                     {
                         Id = targetDataSetField.Id,
@@ -265,7 +265,7 @@ namespace ZaldeTec.DataHandlers
             // targetDataSetField.DataSet must be loaded for the direct check below.
             var dateFilterGroups = new List<DataFilterGroup>();
             var existingValuesFilter = new DataConfigItem(
-                ConfigValueType.DataFilter,
+                ConfigValueType.filter,
                 new DataConfigItemProperties
                 {
                     Id = targetDataSetField.Id,
@@ -280,7 +280,7 @@ namespace ZaldeTec.DataHandlers
                 {
                     existingValuesFilter,
                 },
-                JoinType = Core.Enums.JoinType.And,
+                JoinType = Core.Enums.JoinType.AND,
             });
 
             var query = await ConstructDistinctValuesByFieldIdQueryAsync(
@@ -1205,7 +1205,7 @@ namespace ZaldeTec.DataHandlers
             // как значений с плавающей запятой.
             if (cellValue is double rd)
             {
-                if (dataType == DataSetFieldDataType.Numeric && mapType == DataSetFieldDataType.Integer)
+                if (dataType == DataSetFieldDataType.Numeric && mapType == DataSetFieldDataType.Numeric)
                 {
                     // Truncates toward zero, so 3.9 becomes 3 and -3.9 becomes -3. Convert.ToInt64
                     // throws OverflowException for NaN or values outside the long range.

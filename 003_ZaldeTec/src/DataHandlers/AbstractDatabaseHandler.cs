@@ -296,12 +296,12 @@ namespace ZaldeTec.DataHandlers
             if (first.DataType != second.DataType)
             {
                 // Строки приводить не будем, только другие типы
-                if (first.DataType != DataSetFieldDataType.textType)
+                if (first.DataType != DataSetFieldDataType.String)
                 {
                     firstColumn = ExpressionBuilder.CastToString(firstColumn, needAlias);
                 }
 
-                if (second.DataType != DataSetFieldDataType.textType)
+                if (second.DataType != DataSetFieldDataType.String)
                 {
                     secondColumn = ExpressionBuilder.CastToString(secondColumn, needAlias);
                 }
@@ -454,7 +454,7 @@ namespace ZaldeTec.DataHandlers
 
             foreach (var field in fields)
             {
-                if (field.DataType != DataSetFieldDataType.numericType)
+                if (field.DataType != DataSetFieldDataType.Numeric)
                 {
                     continue;
                 }
@@ -742,8 +742,8 @@ namespace ZaldeTec.DataHandlers
             {
                 // Text uses Contains when LIKE applies and Eq otherwise. Numbers and booleans are
                 // matched by prefix instead.
-                var filterType = FilterBuilder.UseLikeOperator(field.DataType) ? FilterType.like : FilterType.Eq;
-                if (field.DataType is DataSetFieldDataType.numericType or DataSetFieldDataType.booleanType)
+                var filterType = FilterBuilder.UseLikeOperator(field.DataType) ? FilterType.like : FilterType.eq;
+                if (field.DataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Boolean)
                 {
                     filterType = FilterType.starts;
                 }
@@ -787,11 +787,11 @@ namespace ZaldeTec.DataHandlers
 
             foreach (var (id, title) in dimesions)
             {
-                var item = new DataConfigItem(ConfigValueType.Field, new DataConfigItemProperties
+                var item = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
                 {
                     Id = id,
                     Title = title,
-                    Type = ConfigValueType.Field
+                    Type = ConfigValueType.field
                 });
 
                 dataConfigs["categories"].Data.Add(item);
@@ -886,7 +886,7 @@ namespace ZaldeTec.DataHandlers
                 // The first filter keeps its own join. Every later one is joined with OR.
                 if (dataConfigItems.Any())
                 {
-                    filter.Properties.Join = JoinType.Or;
+                    filter.Properties.Join = JoinType.OR;
                 }
 
                 dataConfigItems.Add(filter);
@@ -895,7 +895,7 @@ namespace ZaldeTec.DataHandlers
             return new DataFilterGroup
             {
                 DataFilters = dataConfigItems,
-                JoinType = JoinType.Or
+                JoinType = JoinType.OR
             };
         }
 
@@ -1021,7 +1021,7 @@ namespace ZaldeTec.DataHandlers
 
             var dataSetFieldDataConfig = new DataConfig(GraphDataConfigSchemaType.Category, new List<DataConfigItem>
             {
-                new(ConfigValueType.Field, new DataConfigItemProperties
+                new(ConfigValueType.field, new DataConfigItemProperties
                 {
                     Id = targetDataSetField.Id,
                     Title = targetDataSetField.ColumnAlias
@@ -1505,18 +1505,18 @@ namespace ZaldeTec.DataHandlers
             // Text fields are dropped from the result unless their maximum length was requested.
             if (!includeStringsMaxLength)
             {
-                queryFieldsInfo = queryFieldsInfo.Where(qf => qf.DataType != DataSetFieldDataType.textType).ToArray();
+                queryFieldsInfo = queryFieldsInfo.Where(qf => qf.DataType != DataSetFieldDataType.String).ToArray();
             }
 
             foreach (var queryFieldData in queryFieldsInfo)
             {
                 var field = ExpressionBuilder.Field(queryFieldData.ColumnAlias);
-                if (queryFieldData.DataType == DataSetFieldDataType.numericType)
+                if (queryFieldData.DataType == DataSetFieldDataType.Numeric)
                 {
                     selectFields.Add($"MIN({field}) as {QuoteIdentifier("Min_" + queryFieldData.ColumnAlias)}");
                     selectFields.Add($"MAX({field}) as {QuoteIdentifier("Max_" + queryFieldData.ColumnAlias)}");
                 }
-                else if (includeStringsMaxLength && queryFieldData.DataType == DataSetFieldDataType.textType)
+                else if (includeStringsMaxLength && queryFieldData.DataType == DataSetFieldDataType.String)
                 {
                     // The maximum text length is stored in Max. Min stays unset for text fields.
                     selectFields.Add($"MAX(LENGTH({field})) as {QuoteIdentifier("MAXLENGTH_" + queryFieldData.ColumnAlias)}");

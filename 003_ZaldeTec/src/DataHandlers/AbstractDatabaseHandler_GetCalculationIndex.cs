@@ -51,7 +51,7 @@ public abstract partial class AbstractDatabaseHandler
             if (dataConfigAdditional != null && dataConfigAdditional.DataSort != null && dataConfigAdditional.DataSort.Count > 0)
             {
                 traceEventsLogScope.Log($"Data config additional data sort count: {dataConfigAdditional.DataSort.Count}");
-                foreach (var dataSort in dataConfigAdditional.DataSort.Where(dataSort => dataSort.Properties.Type == ConfigValueType.FormulaExpression))
+                foreach (var dataSort in dataConfigAdditional.DataSort.Where(dataSort => dataSort.Properties.Type == ConfigValueType.formula))
                 {
                     // Sort formulas get a new empty filter group list, so they are computed
                     // without the chart's filter groups.
@@ -283,7 +283,7 @@ public abstract partial class AbstractDatabaseHandler
         var dataFilters = dataFilterGroups?.Select(filterGroup => new DataFilterGroup()
         {
             DataFilters = filterGroup.DataFilters.Select(filter => new DataConfigItem(
-            ConfigValueType.GeneralFilter,
+            ConfigValueType.filter,
             new DataConfigItemProperties()
             {
                 Id = filter.Properties.Id,

@@ -16,7 +16,7 @@ using ZaldeTec.Database.Extensions;
 using ZaldeTec.DataConnectionHandlers;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.DTOs.DataConnectionHandlersDTOs;

@@ -399,17 +399,17 @@ public abstract class AbstractDatabaseFormulaHandler(DatabaseSettings databaseSe
         var culture = dataSource?.Parameters?.FirstOrDefault(p => p.Name == "culture")?.Value;
         var decimalSeparator = GetDbDecimalSeparatorAsync().GetSynchronousResult();
         if (oldDataType == DataSetFieldDataType.String &&
-            newDataType is DataSetFieldDataType.Decimal or DataSetFieldDataType.Decimal2 && (culture is "ru" or "es" || decimalSeparator != ","))
+            newDataType is DataSetFieldDataType.Decimal or DataSetFieldDataType.Decimal && (culture is "ru" or "es" || decimalSeparator != ","))
         {
             strArg = $"replaceOne({strArg}, ',' , '{decimalSeparator}')";
         }
             
         switch (newDataType)
         {
-            case DataSetFieldDataType.Number:
+            case DataSetFieldDataType.Numeric:
                 strArg = "toInt64(round(toFloat64(replaceAll(normalizeUTF8NFKC(" + strArg + "),' ',''))))";
                 break;
-            case DataSetFieldDataType.Decimal2:
+            case DataSetFieldDataType.Decimal:
                 strArg = "toFloat64(" + strArg + ")";
                 break;
             case DataSetFieldDataType.DateTime:
@@ -421,7 +421,7 @@ public abstract class AbstractDatabaseFormulaHandler(DatabaseSettings databaseSe
             case DataSetFieldDataType.Time:
                 strArg = "toDateTime(toTime(" + ParseDateTime64(strArg) + ",'UTC'),'UTC')";
                 break;
-            case DataSetFieldDataType.Bool:
+            case DataSetFieldDataType.Boolean:
                 strArg = $"IF(isNull({strArg}), {"CAST"}(NULL AS Nullable(Boolean)), IF(or(lowerUTF8({strArg})='true',lowerUTF8({strArg})='1'), true, false))";
                 break;
         }
@@ -434,7 +434,7 @@ public abstract class AbstractDatabaseFormulaHandler(DatabaseSettings databaseSe
     protected string GetCastedStatementRepresentation(string arg, DataSetFieldDataType newDataType,
         DataSetFieldDataType oldDataType, DataSource? dataSource = null, string? culture = null, string? pattern = null)
     {
-        if (oldDataType == DataSetFieldDataType.Bool && newDataType == DataSetFieldDataType.String)
+        if (oldDataType == DataSetFieldDataType.Boolean && newDataType == DataSetFieldDataType.String)
         {
             return $"IF(isNull({arg}), toString(null), IF({arg}=1,'true', 'false'))";
         }

@@ -9,7 +9,7 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Infrastructure.Helpers;
@@ -160,7 +160,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
                     : QuoteIdentifier("innerModelQuery") + "." +
                       QuoteIdentifier(relatedDataSetField.ColumnAlias);
 
-                if (graphType == GraphType.PivotTable && !item.Properties.SkipPivotTableCategoryStringCast)
+                if (graphType == GraphType.pivot_table && !item.Properties.SkipPivotTableCategoryStringCast)
                 {
                     argument = ExpressionBuilder.GetSelectElementForPivotTableCategory(argument);
                 }
@@ -168,7 +168,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
                 orderArguments.Add(argument + " " +
                                    GetSortOrderPart(item.Properties.SortType ?? ConfigSortType.Asc));
             }
-            else if (item.Properties.Type == ConfigValueType.Formula && item.Properties.FieldIds is { Length: > 0 })
+            else if (item.Properties.Type == ConfigValueType.formula && item.Properties.FieldIds is { Length: > 0 })
             {
                 var formula = item.Properties.Formula;
 
@@ -405,7 +405,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
                         continue;
                     }
 
-                    if (filter.Properties.FilterType is FilterType.IsEmpty or FilterType.IsNotEmpty &&
+                    if (filter.Properties.FilterType is FilterType.isnull or FilterType.@notnull &&
                         (filter.Properties.Values is null || filter.Properties.Values.Count == 0))
                     {
                         continue;

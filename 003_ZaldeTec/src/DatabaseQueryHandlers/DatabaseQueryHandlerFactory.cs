@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Options;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DatabaseFormulaHandlers;
 using ZaldeTec.DatabaseFormulaHandlers.Implementation;
 using ZaldeTec.DatabaseQueryHandlers.Implementation;

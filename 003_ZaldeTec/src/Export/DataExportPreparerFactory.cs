@@ -12,15 +12,15 @@ public class DataExportPreparerFactory : IDataExportPreparerFactory
         // generic DataExportPreparer, and a new preparer is built on every call.
         return graphType switch
                {
-                   GraphType.Bubble       => new BubbleDataExportPreparer(),
-                   GraphType.Waterfall    => new WaterfallDataExportPreparer(),
-                   GraphType.Table        => new TableDataExportPreparer(),
+                   GraphType.bubble       => new BubbleDataExportPreparer(),
+                   GraphType.waterfall    => new WaterfallDataExportPreparer(),
+                   GraphType.table        => new TableDataExportPreparer(),
                    GraphType.Attributes   => new TableDataExportPreparer(),
-                   GraphType.PivotTable   => new PivotTableDataExportPreparer(),
-                   GraphType.Gauge        => new GaugeDataExportPreparer(),
-                   GraphType.BoxPlot      => new BoxPlotDataExportPreparer(),
-                   GraphType.Combo        => new ComboDataExportPreparer(),
-                   GraphType.Heatmapchart => new HeatMapDataExportPreparer(),
+                   GraphType.pivot_table   => new PivotTableDataExportPreparer(),
+                   GraphType.gauge        => new GaugeDataExportPreparer(),
+                   GraphType.boxPlot      => new BoxPlotDataExportPreparer(),
+                   GraphType.combo        => new ComboDataExportPreparer(),
+                   GraphType.heatmap => new HeatMapDataExportPreparer(),
 
                    _ => new DataExportPreparer(),
                };

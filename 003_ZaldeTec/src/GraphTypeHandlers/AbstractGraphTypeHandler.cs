@@ -180,7 +180,7 @@ namespace ZaldeTec.GraphTypeHandlers
                     Id = x.Properties.Id,
                     Title = x.Properties.Title,
                     SortType = ConfigSortType.Desc,
-                    Type = ConfigValueType.Column
+                    Type = ConfigValueType.field
                 })).ToList();
 
             var dataSort = this.DataConfigAdditional;

@@ -74,7 +74,7 @@ namespace ZaldeTec.QueryBuilders
                         FieldType = DataSetFieldType.Result,
                         ColumnAlias = dataConfigItem.Properties.Title,
                         ColumnName = dataConfigItem.Properties.Title,
-                        DataType = isStringDataType ? DataSetFieldDataType.String : DataSetFieldDataType.Number
+                        DataType = isStringDataType ? DataSetFieldDataType.String : DataSetFieldDataType.Numeric
                     }
                 );
             }

@@ -8,9 +8,12 @@ public static class SQLKeyword
 {
     public const string AND = "AND";
     public const string AS = "AS";
+    public const string CAST = "CAST";
     public const string CREATE = "CREATE";
     public const string DATABASE = "DATABASE";
+    public const string DISTINCT = "DISTINCT";
     public const string ENGINE = "ENGINE";
+    public const string EXISTS = "EXISTS";
     public const string FROM = "FROM";
     public const string ORDER_BY = "ORDER BY";
     public const string RENAME = "RENAME";
@@ -37,6 +40,7 @@ public static class PsqlKeyword
     public const string Cast = "CAST";
     public const string Coalesce = "COALESCE";
     public const string CurrentRow = "CURRENT ROW";
+    public const string DropTableIfExists = "DROP TABLE IF EXISTS";
     public const string From = "FROM";
     public const string If = "IF";
     public const string Is = "IS";
@@ -54,6 +58,23 @@ public static class PsqlKeyword
 }
 
 /// <summary>Used by UniqueTransformation, UnpivotQueryTransformer, UnpivotTransformation, UnsplitTransformation.</summary>
+/// <summary>DDL words of the data-warehouse connection handlers (ClickHouse, PostgreSQL).</summary>
+public static class DwhKeyword
+{
+    public const string As = "AS";
+    public const string Create = "CREATE";
+    public const string Drop = "DROP";
+    public const string Engine = "ENGINE";
+    public const string Exists = "EXISTS";
+    public const string From = "FROM";
+    public const string If = "IF";
+    public const string Schema = "SCHEMA";
+    public const string Select = "SELECT";
+    public const string Table = "TABLE";
+    public const string Where = "WHERE";
+    public const string WithNoData = "WITH NO DATA";
+}
+
 public static class SqlKeyword
 {
     public const string AS = "AS";

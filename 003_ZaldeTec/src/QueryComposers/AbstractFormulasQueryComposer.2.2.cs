@@ -174,7 +174,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     {
         // The outer query reads the CTE's columns by name, so each select element becomes its
         // quoted alias.
-        Dictionary<string, string> originalSelectElements = query.SelectElements.ToDictionary(k => k.Key, v => DatabaseHandler.QuoteIdentifier(v.Key));
+        Dictionary<string, string> originalSelectElements = query.SelectElements.ToDictionary(k => k.Key, v => DatabaseQueryHandler.QuoteIdentifier(v.Key));
 
         QueryBuilder intermediateQuery = query;
         string intermediateQueryAlias = "intermediateQueryAlias";
@@ -193,7 +193,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         string orderByPart = await GetCteOrderPartAsync(isRoot: true, useMainQueryName: !withoutMainQuery, cteBuilders);
         query = new(DatabaseHandler)
         {
-            FromPart = " FROM " + DatabaseHandler.QuoteIdentifier(intermediateQueryAlias),
+            FromPart = " FROM " + DatabaseQueryHandler.QuoteIdentifier(intermediateQueryAlias),
             WherePart = resultWherePart,
             OrderByPart = orderByPart,
         };
@@ -222,7 +222,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             {
                 // First throws if a dimension field is missing from the data set fields.
                 DataSetFieldDTO dataSetField = dataSetFields.First(f => f.Id == item.Properties.Id);
-                string dimensionFilter = DatabaseHandler.GetFilterExpression(0, FilterType.not_empty, new(), item.Properties.Title, dataSetField.DataType, 0, QueryConstructionMode.ModelTablePreview);
+                string dimensionFilter = DatabaseQueryHandler.GetFilterExpression(0, FilterType.@notnull, new(), item.Properties.Title, dataSetField.DataType, 0, QueryConstructionMode.ModelTablePreview);
                 dimensionFilters.Add(dimensionFilter);
             }
         }
@@ -235,9 +235,9 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             foreach (DataConfigItem item in DataConfigs.Values
                 .Where(w => w.Type == GraphDataConfigSchemaType.measures)
                 .ToArray()
-                .SelectMany(s => s.Data).Where(w => w.Properties.DataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Currency))
+                .SelectMany(s => s.Data).Where(w => w.Properties.DataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal))
             {
-                string measureFilter = DatabaseHandler.GetFilterExpression(0, FilterType.not_equal, new() { "0" }, item.Properties.Title, item.Properties.DataType.Value, 0, QueryConstructionMode.ModelTablePreview);
+                string measureFilter = DatabaseQueryHandler.GetFilterExpression(0, FilterType.neq, new() { "0" }, item.Properties.Title, item.Properties.DataType.Value, 0, QueryConstructionMode.ModelTablePreview);
                 measureFilters.Add(measureFilter);
             }
         }
@@ -402,9 +402,9 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         // per field.
         selectedFieldsSelectedQuery = new(DatabaseHandler)
         {
-            FromPart = $" FROM {DatabaseHandler.QuoteIdentifier("Filters")}",
-            GroupByPart = $" GROUP BY {DatabaseHandler.QuoteIdentifier("FieldId")}",
-            SelectPart = $" {DatabaseHandler.QuoteIdentifier("FieldId")}, COUNT({DatabaseHandler.QuoteIdentifier("FieldId")}) AS {DatabaseHandler.QuoteIdentifier("SelectedCount_8F534C5801A44E3ABD09978EA567851C")}"
+            FromPart = $" FROM {DatabaseQueryHandler.QuoteIdentifier("Filters")}",
+            GroupByPart = $" GROUP BY {DatabaseQueryHandler.QuoteIdentifier("FieldId")}",
+            SelectPart = $" {DatabaseQueryHandler.QuoteIdentifier("FieldId")}, COUNT({DatabaseQueryHandler.QuoteIdentifier("FieldId")}) AS {DatabaseQueryHandler.QuoteIdentifier("SelectedCount_8F534C5801A44E3ABD09978EA567851C")}"
         };
 
         CTEBuilder cteBuilder = new(DatabaseHandler)

@@ -282,7 +282,7 @@ namespace ZaldeTec.QueryComposers
                 foreach (var grouping in groupByIdArray)
                 {
                     DataConfigItem dataItem = new(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = grouping.Key,
@@ -311,7 +311,7 @@ namespace ZaldeTec.QueryComposers
 
                 List<DataConfigItem> groupBy = groupByIdArray
                     .Select(pair => new DataConfigItem(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = pair.Key,
@@ -328,7 +328,7 @@ namespace ZaldeTec.QueryComposers
                     .SelectMany(gr => gr)
                     .Where(item => !groupByIdArray.Values.Contains(item.Properties.Title))
                     .Select(item => new DataConfigItem(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = item.Properties.Id,

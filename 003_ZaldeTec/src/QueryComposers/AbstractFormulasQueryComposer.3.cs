@@ -23,7 +23,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     // filters. Only the listed properties are carried over, and every copy is typed FilterDataSet.
     List<DataFilterGroup> source = dataFilterGroups == null ? (List<DataFilterGroup>) null : dataFilterGroups.Select<DataFilterGroup, DataFilterGroup>((Func<DataFilterGroup, DataFilterGroup>) (filterGroup => new DataFilterGroup()
     {
-      DataFilters = filterGroup.DataFilters.Select<DataConfigItem, DataConfigItem>((Func<DataConfigItem, DataConfigItem>) (filter => new DataConfigItem(ConfigValueType.FilterDataSet, new DataConfigItemProperties()
+      DataFilters = filterGroup.DataFilters.Select<DataConfigItem, DataConfigItem>((Func<DataConfigItem, DataConfigItem>) (filter => new DataConfigItem(ConfigValueType.filter, new DataConfigItemProperties()
       {
         Id = filter.Properties.Id,
         Title = filter.Properties.Title,

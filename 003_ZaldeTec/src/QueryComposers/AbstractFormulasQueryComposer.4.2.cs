@@ -183,7 +183,7 @@ public partial class AbstractFormulasQueryComposer
                     if (useDimensionsQuery)
                     {
                         var allDimensionsSubqueryString = await ConstructAllDimensionsQueryAsync(joinDataConfigs, DataConfigs, dataFilterGroups, dataRlsFilterGroups, aggrNestedCteBuilders, false);
-                        fromPartBuilder.AppendFormat("({0}) {1} {2}", allDimensionsSubqueryString, "AS", DatabaseHandler.QuoteIdentifier("Subquery_Aggr_AllDimensions"));
+                        fromPartBuilder.AppendFormat("({0}) {1} {2}", allDimensionsSubqueryString, "AS", DatabaseQueryHandler.QuoteIdentifier("Subquery_Aggr_AllDimensions"));
                         for (int j = 0; j < aggrNestedCteBuilders.Count; j++)
                         {
                             var nestedCteBuilder = aggrNestedCteBuilders[j];
@@ -193,13 +193,13 @@ public partial class AbstractFormulasQueryComposer
                             // row.
                             if (string.IsNullOrEmpty(condition))
                             {
-                                fromPartBuilder.AppendFormat(" CROSS JOIN({0}) {1} {2} ", nestedCteBuilder, "AS", DatabaseHandler.QuoteIdentifier(nestedCteBuilder.CteAlias));
+                                fromPartBuilder.AppendFormat(" CROSS JOIN({0}) {1} {2} ", nestedCteBuilder, "AS", DatabaseQueryHandler.QuoteIdentifier(nestedCteBuilder.CteAlias));
                             }
                             else
                             {
                                 // The LEFT JOIN keeps dimension values that have no rows in the
                                 // subquery.
-                                fromPartBuilder.AppendFormat(" LEFT JOIN  ({0}) {1} {2} ON {3}", nestedCteBuilder, "AS", DatabaseHandler.QuoteIdentifier(nestedCteBuilder.CteAlias), condition);
+                                fromPartBuilder.AppendFormat(" LEFT JOIN  ({0}) {1} {2} ON {3}", nestedCteBuilder, "AS", DatabaseQueryHandler.QuoteIdentifier(nestedCteBuilder.CteAlias), condition);
                             }
                         }
                     }
@@ -213,12 +213,12 @@ public partial class AbstractFormulasQueryComposer
                             // them.
                             if (j == 0)
                             {
-                                fromPartBuilder.AppendFormat("({0}) {1} {2}", nestedCteBuilder, "AS", DatabaseHandler.QuoteIdentifier(nestedCteBuilder.CteAlias));
+                                fromPartBuilder.AppendFormat("({0}) {1} {2}", nestedCteBuilder, "AS", DatabaseQueryHandler.QuoteIdentifier(nestedCteBuilder.CteAlias));
                             }
                             else
                             {
                                 var condition = GetCteJoins(nestedCteBuilder, joinDataConfigs, aggrNestedCteBuilders[0].CteAlias);
-                                fromPartBuilder.AppendFormat(" LEFT JOIN  ({0}) {1} {2} ON {3}", nestedCteBuilder, "AS", DatabaseHandler.QuoteIdentifier(nestedCteBuilder.CteAlias), condition);
+                                fromPartBuilder.AppendFormat(" LEFT JOIN  ({0}) {1} {2} ON {3}", nestedCteBuilder, "AS", DatabaseQueryHandler.QuoteIdentifier(nestedCteBuilder.CteAlias), condition);
                             }
                         }
                     }
@@ -238,8 +238,8 @@ public partial class AbstractFormulasQueryComposer
                     // null or duplicate keys. The column is the aggregate field's alias when the
                     // id is an aggregate field, otherwise the outer group-by value.
                     var groupByKeys = outerAggrGroupBy.ToDictionary(k => readOnlyDataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions).SelectMany(s => s.Data).FirstOrDefault(f => f.Properties.Id == k.Key)?.Properties.Title,
-                        v => DatabaseHandler.QuoteIdentifier(subQueryAlias) + "." +
-                             DatabaseHandler.QuoteIdentifier(aggrGroupByFields.FirstOrDefault(f => f.Id == v.Key)?.ColumnAlias ?? v.Value));
+                        v => DatabaseQueryHandler.QuoteIdentifier(subQueryAlias) + "." +
+                             DatabaseQueryHandler.QuoteIdentifier(aggrGroupByFields.FirstOrDefault(f => f.Id == v.Key)?.ColumnAlias ?? v.Value));
 
                     var outerQuery = new QueryBuilder(DatabaseHandler);
 
@@ -256,7 +256,7 @@ public partial class AbstractFormulasQueryComposer
                                 {
                                     if (outerDataConfig.TryGetValue(dc.Key, out var dataConfig))
                                     {
-                                        dataConfig.Data.Add(new DataConfigItem(ConfigValueType.Dimension, new DataConfigItemProperties
+                                        dataConfig.Data.Add(new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
                                         {
                                             Id = df.Properties.Id,
                                             Title = df.Properties.Title
@@ -266,7 +266,7 @@ public partial class AbstractFormulasQueryComposer
                                     {
                                         outerDataConfig.Add(dc.Key, new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>
                                         {
-                                            new DataConfigItem(ConfigValueType.Dimension, new DataConfigItemProperties
+                                            new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
                                             {
                                                 Id = df.Properties.Id,
                                                 Title = df.Properties.Title
@@ -280,7 +280,7 @@ public partial class AbstractFormulasQueryComposer
 
                     outerQuery.AddSelectElements(groupByKeys!);
                     // The graph type is not passed for pivot tables.
-                    outerQuery.GroupByPart = DatabaseHandler.GetQueryGroupPart(outerDataConfig, groupByKeys, UsedGraphType is not GraphType.pivot_table ? UsedGraphType : null);
+                    outerQuery.GroupByPart = DatabaseQueryHandler.GetQueryGroupPart(outerDataConfig, groupByKeys, UsedGraphType is not GraphType.pivot_table ? UsedGraphType : null);
 
                     List<int> fieldIds = outerAggrGroupBy.Select(s => s.Key).ToList();
                     fieldIds.AddRange(outerFilterGroups.SelectMany(s => s.DataFilters).Select(s => s.Properties.Id));
@@ -295,7 +295,7 @@ public partial class AbstractFormulasQueryComposer
 
                     outerQuery.FromPart = $"{fromPartBuilder}";
 
-                    var outerField = new DataConfigItem(ConfigValueType.Formula, new DataConfigItemProperties
+                    var outerField = new DataConfigItem(ConfigValueType.formula, new DataConfigItemProperties
                     {
                         FormulaExpressionPropertiesList = aggrExpressionProperties,
                         Title = configItemAlias
@@ -310,12 +310,12 @@ public partial class AbstractFormulasQueryComposer
                     //typeof(StartAggrGardeBexExpressionProperties), typeof(EndAggrGardeBexExpressionProperties) aggr functions has, do not apply in secondary query
                     //typeof(ExtensionTotalAggregateExpressionProperties) do not apply in secondary query
 
-                    var groupValue = await DatabaseHandler.ConvertExpressionPropertiesToSqlAsync(outerExpressionProperties, outerField, outerDataConfig, this.TotalPart, aggrNestedCteBuilders, subQueryAlias, CancellationToken);
+                    var groupValue = await DatabaseFormulaHandler.ConvertExpressionPropertiesToSqlAsync(outerExpressionProperties, outerField, outerDataConfig, this.TotalPart, aggrNestedCteBuilders, subQueryAlias, CancellationToken);
                     // This wraps the outer expression in the outer aggregate's function. For
                     // example, an aggregate value of SUM over expression x gives "SUM(x)".
                     var aggregate = $"{((IAggregateValueExpression)outerAggregateExpressionProperties).AggregateExpression.AggregateExpressionValue}({groupValue})";
                     // Coalescable aggregates return 0 instead of NULL when no rows match.
-                    outerQuery.AddSelectElement(((ICoalescableExpression)outerAggregateExpressionProperties).Coalescable ? $"COALESCE({aggregate}, 0)" : aggregate, DatabaseHandler.QuoteIdentifier(outerField.Properties.Title) ?? "");
+                    outerQuery.AddSelectElement(((ICoalescableExpression)outerAggregateExpressionProperties).Coalescable ? $"COALESCE({aggregate}, 0)" : aggregate, DatabaseQueryHandler.QuoteIdentifier(outerField.Properties.Title) ?? "");
 
                     if (filterSelectInWhere.Count > 0)
                     {
@@ -332,7 +332,7 @@ public partial class AbstractFormulasQueryComposer
                                 var rlsQueryDataDTO = new CommonQueryDataDTO
                                 {
                                     ApplicationId = ApplicationId,
-                                    DataConfigs = new Dictionary<string, DataConfig> { { "categories", new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem> { new DataConfigItem(ConfigValueType.Dimension, new DataConfigItemProperties { Title = dimension.Properties.Title, Id = dimension.Properties.Id }) }) } },
+                                    DataConfigs = new Dictionary<string, DataConfig> { { "categories", new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem> { new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Title = dimension.Properties.Title, Id = dimension.Properties.Id }) }) } },
                                     DataConfigAdditional = new DataConfigAdditional { DataFilterGroups = filterSelectInWhere },
                                     Options = Options,
                                     Limit = null,
@@ -341,7 +341,7 @@ public partial class AbstractFormulasQueryComposer
                                 };
 
                                 var rlsQueryBuilder = await DatabaseHandler.ConstructCommonQuery(rlsQueryDataDTO);
-                                wherePart.Add($"{DatabaseHandler.QuoteIdentifier(dimension.Properties.Title)} IN ({rlsQueryBuilder})");
+                                wherePart.Add($"{DatabaseQueryHandler.QuoteIdentifier(dimension.Properties.Title)} IN ({rlsQueryBuilder})");
                             }
                         }
                         else
@@ -352,7 +352,7 @@ public partial class AbstractFormulasQueryComposer
                                 var rlsQueryDataDTO = new CommonQueryDataDTO
                                 {
                                     ApplicationId = ApplicationId,
-                                    DataConfigs = new Dictionary<string, DataConfig> { { "categories", new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem> { new DataConfigItem(ConfigValueType.Dimension, new DataConfigItemProperties { Title = item.ColumnAlias, Id = item.Id }) }) } },
+                                    DataConfigs = new Dictionary<string, DataConfig> { { "categories", new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem> { new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Title = item.ColumnAlias, Id = item.Id }) }) } },
                                     DataConfigAdditional = new DataConfigAdditional { DataFilterGroups = filterSelectInWhere },
                                     Options = Options,
                                     Limit = null,
@@ -361,7 +361,7 @@ public partial class AbstractFormulasQueryComposer
                                 };
 
                                 var rlsQueryBuilder = await DatabaseHandler.ConstructCommonQuery(rlsQueryDataDTO);
-                                wherePart.Add($"{DatabaseHandler.QuoteIdentifier(subQueryAlias)}.{DatabaseHandler.QuoteIdentifier(item.ColumnAlias)} IN ({rlsQueryBuilder})");
+                                wherePart.Add($"{DatabaseQueryHandler.QuoteIdentifier(subQueryAlias)}.{DatabaseQueryHandler.QuoteIdentifier(item.ColumnAlias)} IN ({rlsQueryBuilder})");
                             }
                         }
 
@@ -436,7 +436,7 @@ public partial class AbstractFormulasQueryComposer
                 {
                     // Pivot tables also group the inner query by the aggregate fields under their
                     // original column names.
-                    pivotTableGroupBys = aggrGroupByFields.Select(s => new DataConfigItem(ConfigValueType.Dimension,
+                    pivotTableGroupBys = aggrGroupByFields.Select(s => new DataConfigItem(ConfigValueType.field,
                         new DataConfigItemProperties
                         {
                             Id = s.Id,

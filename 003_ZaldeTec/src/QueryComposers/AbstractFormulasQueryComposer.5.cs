@@ -189,7 +189,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 
                     // totalCounter counts total-type inner aggregates seen in this block. It is
                     // reset after each end marker.
-                    var isPivot = totalCounter > 0 && UsedGraphType != GraphType.Table;
+                    var isPivot = totalCounter > 0 && UsedGraphType != GraphType.table;
 
                     // When this is true, the FROM starts from an all-dimensions subquery and every
                     // inner subquery is joined onto it. When there are no inner subqueries, this
@@ -303,7 +303,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                     if (newDataConfigs.TryGetValue(dataConfigKey, out var last))
                                     {
                                         last.Data.Add(new DataConfigItem(
-                                            ConfigValueType.COLUMN_NAME,
+                                            ConfigValueType.field,
                                             new()
                                             {
                                                 Id = dcItem.Properties.Id,
@@ -317,7 +317,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                             GraphDataConfigSchemaType.Categories,
                                             [
                                                 new(
-                                                    ConfigValueType.COLUMN_NAME,
+                                                    ConfigValueType.field,
                                                     new()
                                                     {
                                                         Id = dcItem.Properties.Id,
@@ -345,7 +345,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     fieldIds.AddRange(dataConfigs.GetAllFieldIds());
 
                     // Not pivot filter constructing
-                    if (UsedGraphType == GraphType.Table)
+                    if (UsedGraphType == GraphType.table)
                     {
                         var dimensionsIds = endAggrGardeBex.AggrGroupByFields
                             .Where(x => SqlAggregates.IsNotAggregate(x.AggregateExpression))
@@ -357,7 +357,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 
                     // Formula column
                     var formulaConfigItem = new DataConfigItem(
-                        ConfigValueType.FORMULA,
+                        ConfigValueType.formula,
                         new DataConfigItemProperties()
                         {
                             FormulaExpressionPropertiesList = innerExp,
@@ -430,7 +430,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                                     "categories",
                                                     new DataConfig(GraphDataConfigSchemaType.Categories, [
                                                         new(
-                                                            ConfigValueType.COLUMN_NAME,
+                                                            ConfigValueType.field,
                                                             new()
                                                             {
                                                                 Title = dimensionConfig.Properties.Title,
@@ -469,7 +469,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                             // In table mode, a column is filtered only if the inner query it
                             // belongs to actually selects it. Otherwise the qualified reference
                             // would not resolve.
-                            if (UsedGraphType == GraphType.Table && parentCte is not null && !parentCte.OuterQuery.Contains(aggrGroupByColumn.ColumnAlias, StringComparison.OrdinalIgnoreCase))
+                            if (UsedGraphType == GraphType.table && parentCte is not null && !parentCte.OuterQuery.Contains(aggrGroupByColumn.ColumnAlias, StringComparison.OrdinalIgnoreCase))
                             {
                                 continue;
                             }
@@ -485,7 +485,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                                 "categories",
                                                 new DataConfig(GraphDataConfigSchemaType.Categories, [
                                                     new(
-                                                        ConfigValueType.COLUMN_NAME,
+                                                        ConfigValueType.field,
                                                         new()
                                                         {
                                                             Title = aggrGroupByColumn.ColumnAlias,
@@ -571,10 +571,10 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 
                     // Only tables pass the aggregation fields as explicit columns. Other graph
                     // types pass null.
-                    var pivotDataConfigItems = UsedGraphType == GraphType.Table
+                    var pivotDataConfigItems = UsedGraphType == GraphType.table
                         ? aggrGroupByFields
                             .Select(field => new DataConfigItem(
-                                ConfigValueType.COLUMN_NAME,
+                                ConfigValueType.field,
                                 new DataConfigItemProperties()
                                 {
                                     Id = field.Id,
@@ -601,7 +601,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                         new CommonQueryDataDTO()
                         {
                             ApplicationId = ApplicationId,
-                            GraphType = UsedGraphType != GraphType.Table ? UsedGraphType : null,
+                            GraphType = UsedGraphType != GraphType.table ? UsedGraphType : null,
                             DataConfigs = innerDataConfigs,
                             DataConfigAdditional = new DataConfigAdditional()
                             {
@@ -627,7 +627,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     // For tables outside many-to-many models, the group-by is rebuilt from the
                     // category columns the inner query actually has. When an id repeats, its first
                     // title is used.
-                    if (UsedGraphType == GraphType.Table && ApplicationDataContainer.UsedRelationshipType != RelationshipTypeUsedInModel.ManyToMany)
+                    if (UsedGraphType == GraphType.table && ApplicationDataContainer.UsedRelationshipType != RelationshipTypeUsedInModel.ManyToMany)
                     {
                         innerGroupByIdArray = innerDataConfigs.Values
                             .Where(config => config.Type == GraphDataConfigSchemaType.Categories)

@@ -114,7 +114,7 @@ namespace ZaldeTec.QueryComposers {
                             DataFilterGroups = cte.GetDataFilterGroups(),
                             RlsFilters = cte.GetRlsDataFilterGroups()
                         },
-                        Options = UsedGraphType == GraphType.Matrix ? this.Options : null,
+                        Options = UsedGraphType == GraphType.pivot_table ? this.Options : null,
                         Limit = null,
                         QueryConstructorOptions = new QueryConstructorOptionsDTO {
                             FilterBySqlCode = FilterBySqlCode,
@@ -159,7 +159,7 @@ namespace ZaldeTec.QueryComposers {
                     // Sorting is passed through only for Matrix, and only when every sort item has
                     // an Id and all of those ids are among this group's group-by ids. Otherwise
                     // the subquery is built without a sort.
-                    if (UsedGraphType == GraphType.Matrix) {
+                    if (UsedGraphType == GraphType.pivot_table) {
                         if (this.DataConfigAdditional.DataSort?.Count > 0) {
                             if (this.DataConfigAdditional.DataSort.TrueForAll(x => x.Properties.Id != null)) {
                                 List<int>? allFieldInDataConfig = cte.GetGroupByIdArray().Select(x => x.Key).ToList();
@@ -188,7 +188,7 @@ namespace ZaldeTec.QueryComposers {
                             RlsFilters = cte.GetRlsDataFilterGroups(),
                             DataSort = dataSort
                         },
-                        Options = UsedGraphType == GraphType.Matrix ? this.Options : null,
+                        Options = UsedGraphType == GraphType.pivot_table ? this.Options : null,
                         Limit = null,
                         QueryConstructorOptions = new QueryConstructorOptionsDTO {
                             FilterBySqlCode = FilterBySqlCode,

@@ -102,7 +102,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 					DataConfigs = cte,
 					DataConfigAdditional = new DataConfigAdditional {
 						DataSort = new List<DataConfigItem> {
-							new DataConfigItem(ConfigValueType.Column, new DataConfigItemProperties {
+							new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties {
 								Id = kv.Value.SortWeight.DataSortWeightField.Id,
 								Title = kv.Value.SortWeight.DataSortWeightField.ColumnAlias,
 								SortType = kv.Value.SortWeight.SortType
@@ -136,9 +136,9 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 					var aliasableExpression = valueExpression as IAliasableExpression;
 					// Only the first matching field's id placeholder is replaced by its quoted
 					// system name. First() throws if no field matches.
-					readOnlyQuery.AddSelectElement(valueExpression.Expression.Replace(NamingHelper.GetFieldIdInFormulaPattern(columnName.Keys.First()) ?? "", DatabaseHandler.QuoteIdentifier(columnName.Values.First() ?? "")), aliasableExpression!.AliasExpression);
+					readOnlyQuery.AddSelectElement(valueExpression.Expression.Replace(NamingHelper.GetFieldIdInFormulaPattern(columnName.Keys.First()) ?? "", DatabaseQueryHandler.QuoteIdentifier(columnName.Values.First() ?? "")), aliasableExpression!.AliasExpression);
 				}
-				readOnlyQuery.GroupByPart = DatabaseHandler.GetQueryGroupPart(GetGroupByDataConfig(DataConfigs, kv.Value.GetGroupByIdArray()), readOnlyQuery.SelectElements.ToDictionary(k => k.Key, GetSelectElementExpression), UsedGraphType);
+				readOnlyQuery.GroupByPart = DatabaseQueryHandler.GetQueryGroupPart(GetGroupByDataConfig(DataConfigs, kv.Value.GetGroupByIdArray()), readOnlyQuery.SelectElements.ToDictionary(k => k.Key, GetSelectElementExpression), UsedGraphType);
 				// The inner query becomes a derived table, so the outer formulas read its quoted
 				// column names.
 				readOnlyQuery.FromPart = $"({query})";

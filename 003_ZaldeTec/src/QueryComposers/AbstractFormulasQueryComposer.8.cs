@@ -40,7 +40,7 @@ namespace ZaldeTec.QueryComposers
                 var dataConfigItem = DataConfigAdditional?.OriginalDataFilterGroups?
                     .SelectMany(s => s.DataFilters).FirstOrDefault(w => w.Properties.Id == entityField.Id && w.Properties.FilterCategory == FilterCategory.Standard);
 
-                string dataFieldAlias = DatabaseHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetFieldSelection());
+                string dataFieldAlias = DatabaseQueryHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetFieldSelection());
                 QueryBuilder queryBuilder;
 
                 if (dataConfigItem == null)
@@ -60,12 +60,12 @@ namespace ZaldeTec.QueryComposers
                     // field, under the item's RLS filter groups, supplies the figure instead.
                     if (countValues > expressionProperties.MaxValues)
                     {
-                        var cteCountDistinctColumnAlias = DatabaseHandler.QuoteIdentifier(FormulaHelper.GetFieldSelectionCountAlias(expressionProperties.AliasExpression));
+                        var cteCountDistinctColumnAlias = DatabaseQueryHandler.QuoteIdentifier(FormulaHelper.GetFieldSelectionCountAlias(expressionProperties.AliasExpression));
                         var countDistinctQueryBuilder = await GetCountDistinctQueryAsync(cteCountDistinctColumnAlias, entityField.Id, formulaItem.RlsDataFilterGroups);
 
                         string query = GetFieldSelectionFormattedSqlQuery(cteCountDistinctColumnAlias, countValues, dataFieldAlias, countDistinctQueryBuilder, dataConfigItem.Properties.FilterType == FilterType.MultiSelect);
 
-                        queryBuilder = new(DatabaseHandler, $" {"SELECT"} {dataFieldAlias} {"FROM"} ({query}) {"AS"} {DatabaseHandler.QuoteIdentifier("getFieldAlias2")} ");
+                        queryBuilder = new(DatabaseHandler, $" {"SELECT"} {dataFieldAlias} {"FROM"} ({query}) {"AS"} {DatabaseQueryHandler.QuoteIdentifier("getFieldAlias2")} ");
                     }
                     else
                     {
@@ -130,7 +130,7 @@ namespace ZaldeTec.QueryComposers
                 var dataConfigItem = DataConfigAdditional?.OriginalDataFilterGroups?
                     .SelectMany(s => s.DataFilters).FirstOrDefault(w => w.Properties.Id == entityField.Id);
 
-                string dataFieldAlias = DatabaseHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetSelectedCount());
+                string dataFieldAlias = DatabaseQueryHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetSelectedCount());
                 QueryBuilder queryBuilder;
 
                 if (dataConfigItem == null)
@@ -143,14 +143,14 @@ namespace ZaldeTec.QueryComposers
                     // An empty exclusion list selects every value, so the count is the field's
                     // distinct-value count.
                     var countDistinctQueryBuilder = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
-                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseHandler.QuoteIdentifier("count")} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
+                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
                 }
                 else if (dataConfigItem.Properties.FilterType == FilterType.MultiSelect)
                 {
                     var countDistinctQueryBuilder = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
                     // The count is the distinct total minus the excluded values. For example, 10
                     // distinct values with 3 excluded gives 7.
-                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseHandler.QuoteIdentifier("count")} - {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
+                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} - {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
                 }
                 else
                 {

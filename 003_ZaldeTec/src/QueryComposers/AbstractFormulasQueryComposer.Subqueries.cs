@@ -142,7 +142,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 // appended to it. This keeps all of them in a single values config.
                 if (resultDataConfigs.TryGetValue("values", out var valuesDataConfigForSqlMode))
                 {
-                    resultDataConfigs["values"].Data.Add(new DataConfigItem(ConfigValueType.Formula, new DataConfigItemProperties()
+                    resultDataConfigs["values"].Data.Add(new DataConfigItem(ConfigValueType.formula, new DataConfigItemProperties()
                     {
                         Title = sqlModeFormulaValueItem.Properties.Title,
                         Formula = sqlModeFormulaValueItem.Properties.Formula,
@@ -154,7 +154,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 {
                     resultDataConfigs.Add("values", new DataConfig(GraphDataConfigSchemaType.ValuesDataConfig, new List<DataConfigItem>()
                     {
-                        new(ConfigValueType.Formula, new DataConfigItemProperties()
+                        new(ConfigValueType.formula, new DataConfigItemProperties()
                         {
                             Title = sqlModeFormulaValueItem.Properties.Title,
                             Formula = sqlModeFormulaValueItem.Properties.Formula,
@@ -254,7 +254,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                                             IEnumerable<AggrGroupByField> aggrGroupByFields)
     {
         // Extra aggr groupings apply only to pivot charts; every other graph type gets null.
-        if (UsedGraphType != GraphType.Pivot)
+        if (UsedGraphType != GraphType.pivot_table)
             return null;
 
         var aggrDataConfigs = dataConfigs.TryGetValue("aggr_pivot_groupings", out var dataConfig)

@@ -105,7 +105,7 @@ namespace ZaldeTec.QueryComposers
             // missing dimension.
             HashSet<int> mainFieldIds = mainDataConfigs.Values
                 .SelectMany(config => config.Data)
-                .Where(item => item.Type == ConfigValueType.Field)
+                .Where(item => item.Type == ConfigValueType.field)
                 .Select(item => item.Properties.Id)
                 .ToHashSet();
 
@@ -136,7 +136,7 @@ namespace ZaldeTec.QueryComposers
             var existingCategoryFieldIds = queryDataConfigs.Values
                 .Where(config => config.Type == GraphDataConfigSchemaType.Dimensions)
                 .SelectMany(config => config.Data)
-                .Where(item => item.Type == ConfigValueType.Field)
+                .Where(item => item.Type == ConfigValueType.field)
                 .Select(item => item.Properties.Id)
                 .ToHashSet();
 
@@ -147,7 +147,7 @@ namespace ZaldeTec.QueryComposers
                     continue;
                 }
 
-                var categoryItem = new DataConfigItem(ConfigValueType.Field, new DataConfigItemProperties
+                var categoryItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
                 {
                     Id = dimension.Id,
                     Title = dimension.Title,
@@ -268,7 +268,7 @@ namespace ZaldeTec.QueryComposers
 
                             // This changes the subquery's own group object, so the first group of
                             // each subquery joins the previous one with OR.
-                            predicates.First().JoinType = JoinType.Or;
+                            predicates.First().JoinType = JoinType.OR;
                             foreach (DataFilterGroup v in predicates)
                             {
                                 // The very first group added gets a null join type, and later

@@ -151,7 +151,7 @@ public abstract class AbstractQueryComposer
             // With a main query, a dimension is found by Id across all data configs, and that
             // item's title replaces the sort title, including any table suffix. A sort on an
             // unknown dimension is skipped.
-            if (item.Properties.Type == ConfigValueType.Dimension && mainQueryExists)
+            if (item.Properties.Type == ConfigValueType.field && mainQueryExists)
             {
                 var dataItem = DataConfigs.Values
                         .SelectMany(x => x.Data)
@@ -175,7 +175,7 @@ public abstract class AbstractQueryComposer
 
             // A dimension is qualified by MainQuery or by the single CTE. With no CTE or several
             // CTEs it is left out of the ordering.
-            if (item.Properties.Type == ConfigValueType.Dimension)
+            if (item.Properties.Type == ConfigValueType.field)
             {
                 if (mainQueryExists)
                 {
@@ -209,7 +209,7 @@ public abstract class AbstractQueryComposer
 
             // A formula field is ordered by its own SQL expression. If conversion yields nothing,
             // the item is dropped. Items of other types that reach this point are never added.
-            if (item.Properties.Type == ConfigValueType.FormulaField)
+            if (item.Properties.Type == ConfigValueType.formula)
             {
                 string formulaSql = await DatabaseFormulaHandler.ConvertExpressionPropertiesToSqlAsync(item.Properties.FormulaExpressionPropertiesList, item, DataConfigs, false, cteBuilders, dimensionSubQueryAlias, CancellationToken);
 

@@ -146,7 +146,7 @@ namespace ZaldeTec.QueryConstructors
                         .ToList();
 
                     dataConfigItems.AddRange(requestDataConfigs
-                        .Where(w => w.Type == ConfigValueType.Column)
+                        .Where(w => w.Type == ConfigValueType.field)
                         .Where(w => w.Properties.FieldIds.Contains(field.Id))
                         .ToList());
 
@@ -164,7 +164,7 @@ namespace ZaldeTec.QueryConstructors
                         {
                             fieldType |= FieldType.Order;
                         }
-                        else if (relatedDataConfig.Type == ConfigValueType.Filter)
+                        else if (relatedDataConfig.Type == ConfigValueType.filter)
                         {
                             fieldType |= FieldType.Filter;
                         }
@@ -314,12 +314,12 @@ namespace ZaldeTec.QueryConstructors
             if (rlsFilters is not null)
             {
                 if ((rlsFilters.Count == 1)
-                    && rlsFilters.First().DataFilters.All(a => a.Properties.Join != JoinType.Or))
+                    && rlsFilters.First().DataFilters.All(a => a.Properties.Join != JoinType.OR))
                 {
                     var rlsDataFilterGroup = rlsFilters.First();
                     if (dataFilters.Any())
                     {
-                        rlsDataFilterGroup.JoinType = JoinType.And;
+                        rlsDataFilterGroup.JoinType = JoinType.AND;
                     }
 
                     dataFilters.Add(rlsDataFilterGroup);
@@ -351,29 +351,29 @@ namespace ZaldeTec.QueryConstructors
         private List<DataFilterGroup> CombineDataFilters(List<DataFilterGroup> dataFilters)
         {
             if (dataFilters is null || dataFilters.Count == 0
-                || dataFilters.Any(a => a.JoinType == JoinType.Or))
+                || dataFilters.Any(a => a.JoinType == JoinType.OR))
             {
                 return dataFilters;
             }
 
-            var andSplitFilters = dataFilters.Where(w => w.DataFilters.All(a => a.Properties.Join != JoinType.Or));
+            var andSplitFilters = dataFilters.Where(w => w.DataFilters.All(a => a.Properties.Join != JoinType.OR));
             if (andSplitFilters.Count() < 2)
             {
                 return dataFilters;
             }
 
             var allAndFilters = andSplitFilters.SelectMany(s => s.DataFilters).ToList();
-            foreach (var andFilter in allAndFilters.Skip(1).Where(w => w.Properties.Join != JoinType.And))
+            foreach (var andFilter in allAndFilters.Skip(1).Where(w => w.Properties.Join != JoinType.AND))
             {
-                andFilter.Properties.Join = JoinType.And;
+                andFilter.Properties.Join = JoinType.AND;
             }
 
-            var mergedFilters = dataFilters.Where(w => w.DataFilters.Any(a => a.Properties.Join == JoinType.Or)).ToList();
+            var mergedFilters = dataFilters.Where(w => w.DataFilters.Any(a => a.Properties.Join == JoinType.OR)).ToList();
 
             mergedFilters.Add(new DataFilterGroup
             {
                 DataFilters = allAndFilters,
-                JoinType = JoinType.And
+                JoinType = JoinType.AND
             });
 
             return mergedFilters;
@@ -417,7 +417,7 @@ namespace ZaldeTec.QueryConstructors
 
             return new QueryFilterGroup
             {
-                JoinType = JoinType.And,
+                JoinType = JoinType.AND,
                 QueryFilters = queryFilterGroup
             };
         }
@@ -433,7 +433,7 @@ namespace ZaldeTec.QueryConstructors
 
                 List<string> filterGroupParts;
                 if (filterGroup.QueryFilters.Count > 1
-                    && filterGroup.QueryFilters.All(a => a.Join != JoinType.Or))
+                    && filterGroup.QueryFilters.All(a => a.Join != JoinType.OR))
                 {
                     filterGroupParts = await GetCompositeFilterElementsAsync(filterGroup.QueryFilters, firstNodeDataSetId, pathsBetweenNodes);
                 }

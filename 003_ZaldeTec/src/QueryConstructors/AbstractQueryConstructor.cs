@@ -349,7 +349,7 @@ namespace ZaldeTec.QueryConstructors
                                 _ = selectArgs.TryAdd(item.Properties.Title, resultFormula);
                                 break;
                             // Calculations select nothing in Model mode.
-                            case ConfigValueType.Calculation:
+                            case ConfigValueType.formula:
                                 break;
                             default:
                                 throw new Exception($"Realization for {item.Type} is not present");
@@ -560,7 +560,7 @@ namespace ZaldeTec.QueryConstructors
                         }
 
                         break;
-                    case ConfigValueType.Calculation:
+                    case ConfigValueType.formula:
                         // A non-zero Id selects the column stored for the calculation.
                         if (data.Properties.Id != 0)
                         {

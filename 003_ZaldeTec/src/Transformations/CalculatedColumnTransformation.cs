@@ -25,7 +25,7 @@ public sealed class CalculatedColumnTransformation : BaseTransformation
         {
             ColumnName = context.Transformation.TransformationParams.ColumnName,
             ColumnAlias = context.Transformation.TransformationParams.ColumnName,
-            DataType = DataSetFieldDataType.Text,
+            DataType = DataSetFieldDataType.String,
             FieldType = DataSetFieldType.Measure,
             Nullable = true
         };

@@ -43,7 +43,7 @@ namespace ZaldeTec.Transformations
                     ColumnAlias = field.ColumnAlias + "_" + jsonProp,
                     DataType = DataSetFieldDataType.String,
                     Nullable = true,
-                    FieldType = DataSetFieldType.Dimension
+                    FieldType = DataSetFieldType.Column
                 };
 
                 var jsonPropNewName = Context.DatabaseHandler.ExpressionBuilder.Field(newField.ColumnName);

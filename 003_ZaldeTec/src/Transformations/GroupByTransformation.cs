@@ -73,8 +73,8 @@ namespace ZaldeTec.Transformations
             {
                 ColumnName = column.NewName,
                 ColumnAlias = column.NewName,
-                DataType = Core.Enums.DataSetFieldDataType.Number,
-                FieldType = Core.Enums.DataSetFieldType.Dimension
+                DataType = Core.Enums.DataSetFieldDataType.Numeric,
+                FieldType = Core.Enums.DataSetFieldType.Column
             }));
 
             QueryBuilder transformationQuery = new QueryBuilder(Context.DatabaseHandler);

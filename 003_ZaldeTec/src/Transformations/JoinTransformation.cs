@@ -171,15 +171,15 @@ namespace ZaldeTec.Transformations
 
             // A boolean on only one side casts just the other side to text. Two differing
             // non-boolean types cast both sides, so both are compared as text.
-            if (currentColumn.DataType != DataSetFieldDataType.boolean && joinColumn.DataType == DataSetFieldDataType.boolean)
+            if (currentColumn.DataType != DataSetFieldDataType.Boolean && joinColumn.DataType == DataSetFieldDataType.Boolean)
             {
                 joinFromColumn = Context.DatabaseHandler.ExpressionBuilder.CastToString(joinFromColumn);
             }
-            else if (currentColumn.DataType == DataSetFieldDataType.boolean && joinColumn.DataType != DataSetFieldDataType.boolean)
+            else if (currentColumn.DataType == DataSetFieldDataType.Boolean && joinColumn.DataType != DataSetFieldDataType.Boolean)
             {
                 joinJoinColumn = Context.DatabaseHandler.ExpressionBuilder.CastToString(joinJoinColumn);
             }
-            else if (currentColumn.DataType != DataSetFieldDataType.boolean && joinColumn.DataType != DataSetFieldDataType.boolean && currentColumn.DataType != joinColumn.DataType)
+            else if (currentColumn.DataType != DataSetFieldDataType.Boolean && joinColumn.DataType != DataSetFieldDataType.Boolean && currentColumn.DataType != joinColumn.DataType)
             {
                 joinFromColumn = Context.DatabaseHandler.ExpressionBuilder.CastToString(joinFromColumn);
                 joinJoinColumn = Context.DatabaseHandler.ExpressionBuilder.CastToString(joinJoinColumn);

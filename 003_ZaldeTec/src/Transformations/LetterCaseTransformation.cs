@@ -22,7 +22,7 @@ public sealed class LetterCaseTransformation : BaseTransformation
         TransformParameters parameters = transformation.TransformationParams;
 
         List<DataSetFieldViewModel> targetFields = fields
-            .Where(f => parameters.ColumnNames.Contains(f.ColumnName) && f.DataType == DataSetFieldDataType.VARCHAR)
+            .Where(f => parameters.ColumnNames.Contains(f.ColumnName) && f.DataType == DataSetFieldDataType.String)
             .ToList();
         
         // When no listed column is text, the input query is returned without being wrapped in a

@@ -29,13 +29,13 @@ public sealed class ReplaceTransformation : BaseTransformation
         if (parameters.ColumnAliases != null && parameters.ColumnAliases.Length > 0)
         {
             targetFields = fields
-                .Where(f => parameters.ColumnAliases.Contains(f.ColumnAlias) && f.DataType == DataSetFieldDataType.VARCHAR)
+                .Where(f => parameters.ColumnAliases.Contains(f.ColumnAlias) && f.DataType == DataSetFieldDataType.String)
                 .ToList();
         }
         else
         {
             targetFields = fields
-                .Where(f => parameters.ColumnNames.Contains(f.ColumnName) && f.DataType == DataSetFieldDataType.VARCHAR)
+                .Where(f => parameters.ColumnNames.Contains(f.ColumnName) && f.DataType == DataSetFieldDataType.String)
                 .ToList();
         }
         

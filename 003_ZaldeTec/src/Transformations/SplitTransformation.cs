@@ -35,8 +35,8 @@ public sealed class SplitTransformation : BaseTransformation
             {
                     ColumnName = $"{fieldToSplit.ColumnName} ({i})",
                     ColumnAlias = $"{fieldToSplit.ColumnAlias} ({i})",
-                    DataType = DataSetFieldDataType.VARCHAR,
-                    FieldType = DataSetFieldType.DIMENSION
+                    DataType = DataSetFieldDataType.String,
+                    FieldType = DataSetFieldType.Column
             };
 
             string sqlInstruction = Context.DatabaseHandler.SplitNewColumn(transformation.TransformationParams.Delimiter, fieldToSplit.ColumnAlias, newField.ColumnAlias, i);

@@ -69,7 +69,7 @@ public sealed class TransposeTransformation(QueryConstructionSettings queryConst
 
             // Every value is turned into a string because one C column gathers values from
             // different source columns across the UNION ALL branches.
-            if (type is DataSetFieldDataType.Date or DataSetFieldDataType.Time or DataSetFieldDataType.Datetime)
+            if (type is DataSetFieldDataType.Date or DataSetFieldDataType.Time or DataSetFieldDataType.DateTime)
             {
                 transposedResult.AddSelectElement(customContext.DatabaseHandler.GetDateTimeToStringRepresentation(type, columns[i]), columns[i]);
             }

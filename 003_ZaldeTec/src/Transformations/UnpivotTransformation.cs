@@ -73,7 +73,7 @@ public sealed class UnpivotTransformation : BaseTransformation
             ColumnName = newColumnAttributeName,
             ColumnAlias = newColumnAttributeName,
             DataType = DataSetFieldDataType.String,
-            FieldType = DataSetFieldType.Dimension
+            FieldType = DataSetFieldType.Column
         });
 
         // Nullable because a source cell being unpivoted may be NULL.
@@ -82,7 +82,7 @@ public sealed class UnpivotTransformation : BaseTransformation
             ColumnName = newColumnValueName,
             ColumnAlias = newColumnValueName,
             DataType = baseDataType,
-            FieldType = DataSetFieldType.Dimension,
+            FieldType = DataSetFieldType.Column,
             Nullable = true
         });
 

@@ -83,7 +83,7 @@ public sealed class UnsplitTransformation : BaseTransformation
 
         // Registered as String Dimension to match the concat result.
         fields.Add(new DataSetFieldViewModel(){ColumnName = transformation.TransformationParams.NewName, ColumnAlias = transformation.TransformationParams.NewName, DataType = DataSetFieldDataType.String,
-            FieldType = DataSetFieldType.Dimension});
+            FieldType = DataSetFieldType.Column});
 
         var selectQueryPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(selectArgs, false);
 

@@ -362,7 +362,7 @@ public sealed class ClickhouseDataConnectionHandler: AbstractDatabaseConnectionH
                         {
                             case DataSetFieldDataType.Date:
                             case DataSetFieldDataType.DateTime:
-                            case DataSetFieldDataType.TimeOnly:
+                            case DataSetFieldDataType.Time:
                                 rowValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[i].DataType);
                                 break;
                             // && binds tighter than ||, so this matches either an enumerable whose
@@ -441,7 +441,7 @@ public sealed class ClickhouseDataConnectionHandler: AbstractDatabaseConnectionH
                 DataType = (DataSetFieldDataType) dataType,
                 ColumnName = fieldName,
                 ColumnAlias = fieldName,
-                FieldType = DataSetFieldType.Dimension,
+                FieldType = DataSetFieldType.Column,
                 Nullable = reader.IsDBNull(i)
             });
         }
@@ -494,15 +494,15 @@ public sealed class ClickhouseDataConnectionHandler: AbstractDatabaseConnectionH
         }
         else if (columnData == typeof(TimeOnly) || columnData == typeof(TimeOnly?))
         {
-            fieldType = DataSetFieldDataType.TimeOnly;
+            fieldType = DataSetFieldDataType.Time;
         }
         else if (valueTypes.Contains(columnData) || nullableValueTypes.Contains(columnData))
         {
-            fieldType = DataSetFieldDataType.NumeralInteger;
+            fieldType = DataSetFieldDataType.Numeric;
         }
         else if (floatTypes.Contains(columnData) || float_nullableTypes.Contains(columnData))
         {
-            fieldType = DataSetFieldDataType.NumeralDecimal;
+            fieldType = DataSetFieldDataType.Decimal;
         }
         else if (columnData == typeof(DateTime) || columnData == typeof(DateTimeOffset))
         {
@@ -514,7 +514,7 @@ public sealed class ClickhouseDataConnectionHandler: AbstractDatabaseConnectionH
         }
         else if (columnData == typeof(string))
         {
-            fieldType = DataSetFieldDataType.Text;
+            fieldType = DataSetFieldDataType.String;
         }
         else if (columnData == typeof(bool))
         {
@@ -523,7 +523,7 @@ public sealed class ClickhouseDataConnectionHandler: AbstractDatabaseConnectionH
         else
         {
             // Any unrecognised CLR type, such as Guid or arrays, is shown as text.
-            fieldType = DataSetFieldDataType.Text;
+            fieldType = DataSetFieldDataType.String;
         }
         
         return fieldType;

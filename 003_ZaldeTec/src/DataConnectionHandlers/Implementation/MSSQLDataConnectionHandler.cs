@@ -278,7 +278,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                                             {
                                                 valueString = null;
                                             }
-                                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.DenseDateTime)
+                                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.DateTime)
                                             {
                                                 valueString = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[j].DataType);
                                             }
@@ -345,7 +345,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             }
             else if (dataType == typeof(int) || dataType == typeof(long) || dataType == typeof(short))
             {
-                result = DataSetFieldDataType.Integer;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (dataType == typeof(float) || dataType == typeof(double) || dataType == typeof(decimal))
             {
@@ -353,11 +353,11 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             }
             else if (dataType == typeof(string))
             {
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             }
             else if (dataType == typeof(DateTime) || dataType == typeof(DateTimeOffset))
             {
-                result = DataSetFieldDataType.DenseDateTime;
+                result = DataSetFieldDataType.DateTime;
             }
             else if (dataType == typeof(byte[]) || dataType == typeof(byte))
             {
@@ -365,11 +365,11 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                 // columns (binary, varbinary) become Text and are shown as hex.
                 if (columnData.DataTypeName == TINYINT_MSSQL_TYPE_NAME)
                 {
-                    result = DataSetFieldDataType.Integer;
+                    result = DataSetFieldDataType.Numeric;
                 }
                 else
                 {
-                    result = DataSetFieldDataType.Text;
+                    result = DataSetFieldDataType.String;
                 }
             }
             else if (dataType == typeof(bool))
@@ -378,11 +378,11 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             }
             else if (dataType == typeof(Guid))
             {
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             }
             else
             {
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             }
 
             return result;
@@ -414,8 +414,8 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                         ColumnName = columnData.ColumnName,
                         ColumnAlias = columnData.ColumnName,
                         FieldType = columnData.IsExpression ?? false
-                            ? DataSetFieldType.Calculated
-                            : DataSetFieldType.Database,
+                            ? DataSetFieldType.Function
+                            : DataSetFieldType.Column,
                         Nullable = columnData.AllowDBNull ?? true
                     });
                 }

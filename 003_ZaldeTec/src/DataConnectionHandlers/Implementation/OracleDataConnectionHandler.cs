@@ -382,17 +382,17 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             else if (type == typeof(TimeOnly) || type == typeof(TimeOnly?))
                 result = DataSetFieldDataType.Time;
             else if (type == typeof(short) || type == typeof(int) || type == typeof(long))
-                result = DataSetFieldDataType.Int;
+                result = DataSetFieldDataType.Numeric;
             else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             else if (type == typeof(string))
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             else if (type == typeof(DateTime))
                 result = DataSetFieldDataType.DateTime;
             else if (type == typeof(bool))
-                result = DataSetFieldDataType.Bool;
+                result = DataSetFieldDataType.Boolean;
             else
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             return result;
         }
 
@@ -426,8 +426,8 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                         ColumnName = dataRow.ColumnName,
                         ColumnAlias = dataRow.ColumnName,
                         FieldType = dataRow.IsExpression.HasValue && dataRow.IsExpression.Value
-                            ? DataSetFieldType.Calculated
-                            : DataSetFieldType.Default,
+                            ? DataSetFieldType.Function
+                            : DataSetFieldType.Column,
                         Nullable = dataRow.AllowDBNull == null || dataRow.AllowDBNull.Value
                     });
                 }

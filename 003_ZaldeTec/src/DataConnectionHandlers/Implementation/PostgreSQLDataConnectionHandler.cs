@@ -331,11 +331,11 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             }
             else if (dataType == typeof(int) || dataType == typeof(long))
             {
-                result = DataSetFieldDataType.Integer;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (dataType == typeof(float) || dataType == typeof(double) || dataType == typeof(decimal))
             {
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (dataType == typeof(string))
             {
@@ -388,7 +388,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                         DataType = dataType.Value,
                         ColumnName = columnData.ColumnName,
                         ColumnAlias = columnData.ColumnName,
-                        FieldType = columnData.IsExpression != null && columnData.IsExpression == true ? DataSetFieldType.Calculation : DataSetFieldType.Column,
+                        FieldType = columnData.IsExpression != null && columnData.IsExpression == true ? DataSetFieldType.Function : DataSetFieldType.Column,
                         Nullable = columnData.AllowDBNull ?? true
                     });
                 }

@@ -112,10 +112,10 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
                 {
                     DataSetFieldDataType.String =>
                         $"'{values[j].Replace("'", "''").Replace("\\", "\\\\")}'",
-                    DataSetFieldDataType.Int =>
+                    DataSetFieldDataType.Numeric =>
                         long.TryParse(values[j].Replace(" ", ""), values[j].GetDoubleCultureInfo(), out long intValue)
                         ? intValue.ToString(CultureInfo.InvariantCulture) : "null",
-                    DataSetFieldDataType.Double =>
+                    DataSetFieldDataType.Numeric =>
                         decimal.TryParse(values[j], values[j].GetDoubleCultureInfo(), out decimal decimalValue) ?
                         values[j].Replace(",", ".") : "null",
                     DataSetFieldDataType.DateTime =>

@@ -31,7 +31,7 @@ public static class FilterTypeExtension
         { "_", "\\_" },
     };
 
-    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.FullMatch or FilterType.FullMatchNot or FilterType.starts or FilterType.notstarts or FilterType.EndAt or FilterType.EndAtNot;
+    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.eq or FilterType.neq or FilterType.starts or FilterType.notstarts or FilterType.ends or FilterType.notends;
 
     public static bool IsCompareFilter(this FilterType filter) => filter is FilterType.gt or FilterType.gteq or FilterType.lt or FilterType.lteq or FilterType.between;
 
@@ -46,9 +46,9 @@ public static class FilterTypeExtension
         value = ReplaceSpecialSymbolsForPatternFilter(value);
         return filterType switch
         {
-            FilterType.FullMatch or FilterType.FullMatchNot => "%" + value + "%",
+            FilterType.eq or FilterType.neq => "%" + value + "%",
             FilterType.starts or FilterType.notstarts => value + "%",
-            FilterType.EndAt or FilterType.EndAtNot => "%" + value,
+            FilterType.ends or FilterType.notends => "%" + value,
         };
     }
 
@@ -64,8 +64,8 @@ public static class FilterTypeExtension
             return fieldType switch
             {
                 DataSetFieldDataType.Boolean => provider.Boolean(int.TryParse(value, out int intValue) ? intValue != 0 : bool.Parse(value)),
-                DataSetFieldDataType.Int => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
-                DataSetFieldDataType.Double => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
+                DataSetFieldDataType.Numeric => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
+                DataSetFieldDataType.Numeric => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
                 DataSetFieldDataType.Time => provider.Time(DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, out var timeValue) ? TimeOnly.FromDateTime(timeValue.DateTime) : TimeOnly.Parse(value)),
                 DataSetFieldDataType.DateTime => provider.DateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}")),
                 DataSetFieldDataType.Date => provider.Date(DateOnly.FromDateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}"))),
@@ -88,12 +88,12 @@ public static class FilterTypeExtension
     {
         var actual = filter switch
         {
-            FilterType.FullMatch => FilterArguments.One,
-            FilterType.FullMatchNot => FilterArguments.One,
+            FilterType.eq => FilterArguments.One,
+            FilterType.neq => FilterArguments.One,
             FilterType.starts => FilterArguments.One,
             FilterType.notstarts => FilterArguments.One,
-            FilterType.EndAt => FilterArguments.One,
-            FilterType.EndAtNot => FilterArguments.One,
+            FilterType.ends => FilterArguments.One,
+            FilterType.notends => FilterArguments.One,
             FilterType.Item => FilterArguments.Many,
             FilterType.ItemNot => FilterArguments.Many,
             FilterType.isnull => FilterArguments.Zero,

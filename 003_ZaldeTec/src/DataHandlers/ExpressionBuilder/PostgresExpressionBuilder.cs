@@ -77,8 +77,8 @@ public sealed class PostgresExpressionBuilder : SqlExpressionBuilder, ICaseInsen
 
                 // Decimal commas become dots, so "3,14" is written as 3.14. Text that is neither a
                 // number nor a boolean throws FormatException instead of being inlined.
-                case DataSetFieldDataType.Number:
-                case DataSetFieldDataType.Bool:
+                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.Boolean:
                     values[i] = string.IsNullOrEmpty(values[i])
                         ? "null"
                         : ToPlainLiteral(values[i].Replace(",", "."));

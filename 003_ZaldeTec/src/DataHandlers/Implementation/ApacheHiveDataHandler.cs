@@ -510,14 +510,14 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
         // NonNull and IsNull treat an empty string like NULL, while NotNull tests only for NULL.
         result = (filterType, dataType) switch
         {
-            (FilterType.IsEqual, _) => ms.Equal(field, firstValue),
-            (FilterType.IsNotEqual, _) => ms.NotEqual(field, firstValue),
-            (FilterType.InList, _) => values.Contains("")
+            (FilterType.eq, _) => ms.Equal(field, firstValue),
+            (FilterType.neq, _) => ms.NotEqual(field, firstValue),
+            (FilterType.@in, _) => values.Contains("")
                 ? ms.Or(ms.In(field, ms.Tuple(exprValues)), ms.Equal(ms.Coalesce(ms.ToString(field), ms.String($"{field}__NULL")), ms.String($"{field}__NULL")))
                 : values.Contains("null") || values.Contains(null)
                     ? ms.Or(ms.In(field, ms.Tuple(exprValues)), ms.IsNull(field))
                     : ms.In(field, ms.Tuple(exprValues)),
-            (FilterType.NotInList, _) => values.Contains("")
+            (FilterType.notin, _) => values.Contains("")
                 ? ms.And(ms.NotIn(field, ms.Tuple(exprValues)), ms.NotEqual(ms.Coalesce(ms.ToString(field), ms.String($"{field}__NULL")), ms.String($"{field}__NULL")))
                 : values.Contains("null") || values.Contains(null)
                     ? ms.And(ms.NotIn(field, ms.Tuple(exprValues)), ms.IsNotNull(field))
@@ -526,10 +526,10 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
                 FilterTypeExtension.IsCompareFilter(filterType)
                 && noConversionTypes.Invoke(dataType) => filterType switch
             {
-                FilterType.InRange => ms.Between(field, firstValue, secondValue),
-                FilterType.Lower => ms.LessThen(field, firstValue),
+                FilterType.between => ms.Between(field, firstValue, secondValue),
+                FilterType.lt => ms.LessThen(field, firstValue),
                 FilterType.gt => ms.GreaterThen(field, firstValue),
-                FilterType.LowerOrEqual => ms.LessEqualThen(field, firstValue),
+                FilterType.lteq => ms.LessEqualThen(field, firstValue),
                 FilterType.gteq => ms.GreaterEqualThen(field, firstValue),
             },
             (FilterType.like, _) or
@@ -542,7 +542,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
             (FilterType.notends, _) when dataType == DataSetFieldDataType.String => ms.NotLike(
                 ms.Lowercase(field),
                 firstValue),
-            (FilterType.NonNull, _) => ms.And(ms.IsNotNull(field), ms.NotEqual(ms.ToString(field), ms.String(""))),
+            (FilterType.@notnull, _) => ms.And(ms.IsNotNull(field), ms.NotEqual(ms.ToString(field), ms.String(""))),
             (FilterType.isnull, _) => ms.Or(ms.IsNull(field), ms.Equal(ms.ToString(field), ms.String(""))),
             (FilterType.@notnull, _) => ms.IsNotNull(field),
             _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported"),
@@ -803,8 +803,8 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
                     ColumnName = fieldName,
                     ColumnAlias = fieldName,
                     FieldType = column.IsExpression is true
-                        ? DataSetFieldType.CustomExpression
-                        : DataSetFieldType.Field,
+                        ? DataSetFieldType.Function
+                        : DataSetFieldType.Column,
                     Nullable = column.AllowDBNull is null or true
                 });
             }
@@ -931,7 +931,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
         } else if (numberTypes.Contains(type) ||
             numberNullableTypes.Contains(type))
         {
-            dataType = DataSetFieldDataType.Number;
+            dataType = DataSetFieldDataType.Numeric;
         } else if (floatNumberTypes.Contains(type) ||
                    floatNumberNullableTypes.Contains(type))
         {
@@ -1047,8 +1047,8 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
                     ColumnName = column.ColumnName,
                     ColumnAlias = column.ColumnName,
                     FieldType = column.IsExpression == true
-                        ? DataSetFieldType.CustomExpression
-                        : DataSetFieldType.Field
+                        ? DataSetFieldType.Function
+                        : DataSetFieldType.Column
                 });
             }
         }
@@ -1204,7 +1204,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
         var dataType = newDataType switch
         {
             DataSetFieldDataType.String => "STRING",
-            DataSetFieldDataType.Number => "INT",
+            DataSetFieldDataType.Numeric => "INT",
             DataSetFieldDataType.DateTime => "TIMESTAMP",
             DataSetFieldDataType.Date => "DATE",
             DataSetFieldDataType.Time => "TIMESTAMP",

@@ -48,7 +48,7 @@ namespace ZaldeTec.DataHandlers.Implementation
         /// optimises it, and records location parameters. Cancellation is rethrown as is. Any other
         /// failure inside the load surfaces as SqlLoadException.
         /// </summary>
-        public async Task Load(EtlTable etlTable, bool startFromCrone = false, string userId = null, CancellationToken cToken = default)
+        public async Task LoadDataAsync(EtlTable etlTable, string userId, IEtlReloadingLogger transferLogger, bool startFromCrone = false, IPublisher? eventsPublisher = null, CancellationToken cToken = default)
         {
             string userName = null;
 

@@ -81,13 +81,13 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
                             }
-                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.DateOnly)
+                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Date)
                             {
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
 
                             }
-                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.TimeOnly)
+                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Time)
                             {
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
@@ -209,7 +209,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 case "Nullable(Date)":
                 case "LowCardinality(Nullable(Date))":
                 case "LowCardinality(Date)":
-                    return DataSetFieldDataType.DateOnly;
+                    return DataSetFieldDataType.Date;
 
                 case "Nullable(DateTime)":
                 case "LowCardinality(Nullable(DateTime))":
@@ -221,19 +221,19 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             if (columnData == typeof(DateOnly) || columnData == typeof(DateOnly?))
             {
-                result = DataSetFieldDataType.DateOnly;
+                result = DataSetFieldDataType.Date;
             }
             else if (columnData == typeof(TimeOnly) || columnData == typeof(TimeOnly?))
             {
-                result = DataSetFieldDataType.TimeOnly;
+                result = DataSetFieldDataType.Time;
             }
             else if (intTypesNonNullable.Contains(columnData) || intTypes.Contains(columnData))
             {
-                result = DataSetFieldDataType.Integer;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (floatTypes.Contains(columnData) || floatTypesNullable.Contains(columnData))
             {
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (columnData == typeof(DateTime) || columnData == typeof(DateTimeOffset))
             {
@@ -317,7 +317,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                 DataType = dataSetFieldDataType.Value,
                                 ColumnName = name,
                                 ColumnAlias = name,
-                                FieldType = DataSetFieldType.Dimension
+                                FieldType = DataSetFieldType.Column
 
                             });
 
@@ -528,7 +528,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         return "Nullable(String)";
                     }
-                case DataSetFieldDataType.Integer:
+                case DataSetFieldDataType.Numeric:
                     if (min != null && min >= 0)
                     {
                         // Non-negative ranges pick the smallest unsigned type that holds max. For
@@ -555,7 +555,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         return nullable ? "Nullable(Int64)" : "Int64";
                     }
 
-                case DataSetFieldDataType.Float:
+                case DataSetFieldDataType.Numeric:
 
                     return nullable ? "Nullable(Double)" : "Double";
 
@@ -563,13 +563,13 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(DateTime)" : "DateTime";
 
-                case DataSetFieldDataType.DateOnly:
+                case DataSetFieldDataType.Date:
 
                     // DateOnly is written as Date32, which the type-name mapping above reads back
                     // as DateOnly.
                     return nullable ? "Nullable(Date32)" : "Date32";
 
-                case DataSetFieldDataType.TimeOnly:
+                case DataSetFieldDataType.Time:
 
                     // TimeOnly has no column type of its own here and is stored as DateTime.
                     return nullable ? "Nullable(DateTime)" : "DateTime";
@@ -578,7 +578,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(Boolean)" : "Boolean";
 
-                case DataSetFieldDataType.UInt64:
+                case DataSetFieldDataType.Numeric:
                     return "Int64";
                 default:
                     // Any enum value without a case throws, so new DataSetFieldDataType members

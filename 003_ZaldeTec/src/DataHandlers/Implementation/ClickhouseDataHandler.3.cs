@@ -70,8 +70,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Max = null,
                 ColumnName = "RowIndex",
                 ColumnAlias = "RowIndex",
-                FieldType = DataSetFieldType.Detail,
-                DataType = DataSetFieldDataType.Integer,
+                FieldType = DataSetFieldType.Column,
+                DataType = DataSetFieldDataType.Numeric,
             });
 
 

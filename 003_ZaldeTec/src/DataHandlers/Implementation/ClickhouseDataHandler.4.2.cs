@@ -84,8 +84,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             {
                 ColumnName = EtlTableFieldConstants.RowIndexFieldName,
                 ColumnAlias = EtlTableFieldConstants.RowIndexFieldName,
-                FieldType = DataSetFieldType.Dimension,
-                DataType = DataSetFieldDataType.integer
+                FieldType = DataSetFieldType.Column,
+                DataType = DataSetFieldDataType.Numeric
             });
 
             // 3600 seconds is a one-hour limit per command. The widened string is also reused by

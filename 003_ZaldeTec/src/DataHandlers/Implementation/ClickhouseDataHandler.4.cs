@@ -336,7 +336,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             ColumnName = "RowIndex",
             ColumnAlias = "RowIndex",
             FieldType = DataSetFieldType.MeasureDiscrete,
-            DataType = DataSetFieldDataType.IntegerNumber
+            DataType = DataSetFieldDataType.Numeric
         };
     }
 

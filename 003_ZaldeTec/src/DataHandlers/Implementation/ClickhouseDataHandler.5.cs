@@ -26,6 +26,7 @@ using DataSetQueryChecker = ZaldeTec.Infrastructure.Checkers.DataSetLoadChecker;
 using Settings = ZaldeTec.Infrastructure.Settings;
 using TaskExtensions = ZaldeTec.Core.Infrastructure.Extensions.TaskExtensions;
 using ZaldeTec.Core;
+using static ZaldeTec.QueryBuilders.SQLKeyword;
 
 
 namespace ZaldeTec.DataHandlers.Implementation;
@@ -101,72 +102,72 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         // same alias-based text.
         Expr resultExpression = filterType switch
         {
-            FilterType.Eq => builder.Equal(columnExpression, firstValueExpression),
-            FilterType.NotEq => builder.NotEqual(columnExpression, firstValueExpression),
+            FilterType.eq => builder.Equal(columnExpression, firstValueExpression),
+            FilterType.neq => builder.NotEqual(columnExpression, firstValueExpression),
 
-            FilterType.Include when values.Contains("") =>
+            FilterType.@in when values.Contains("") =>
                 builder.Or(
                     builder.In(columnExpression, builder.Tuple(valueExpressions)),
                     builder.Equal(
                         builder.Coalesce(columnExpression, builder.String("\"" + columnAlias + "\"__NULL")),
                         builder.String("\"" + columnAlias + "\"__NULL"))),
 
-            FilterType.Include when values.Contains("null") || values.Contains(null) =>
+            FilterType.@in when values.Contains("null") || values.Contains(null) =>
                 builder.Or(
                     builder.In(columnExpression, builder.Tuple(valueExpressions)),
                     builder.IsNull(columnExpression)),
 
-            FilterType.Include => builder.In(columnExpression, builder.Tuple(valueExpressions)),
+            FilterType.@in => builder.In(columnExpression, builder.Tuple(valueExpressions)),
 
 
-            FilterType.Exclude when values.Contains("") =>
+            FilterType.notin when values.Contains("") =>
                 builder.And(
                     builder.NotIn(columnExpression, builder.Tuple(valueExpressions)),
                     builder.NotEqual(
                         builder.Coalesce(columnExpression, builder.String("\"" + columnAlias + "\"__NULL")),
                         builder.String("\"" + columnAlias + "\"__NULL"))),
 
-            FilterType.Exclude when values.Contains("null") || values.Contains(null) =>
+            FilterType.notin when values.Contains("null") || values.Contains(null) =>
                 builder.And(
                     builder.NotIn(columnExpression, builder.Tuple(valueExpressions)),
                     builder.IsNotNull(columnExpression)),
 
-            FilterType.Exclude => builder.NotIn(columnExpression, builder.Tuple(valueExpressions)),
+            FilterType.notin => builder.NotIn(columnExpression, builder.Tuple(valueExpressions)),
 
             _ when filterType.IsCompareFilter() && IsReduceCastDataType(dataType) => filterType switch
             {
                 FilterType.between => builder.Between(columnExpression, firstValueExpression, secondValueExpression),
 
-                FilterType.Le => builder.LessThen(columnExpression, firstValueExpression),
+                FilterType.lteq => builder.LessThen(columnExpression, firstValueExpression),
 
-                FilterType.Ge => builder.GreaterThen(columnExpression, firstValueExpression),
+                FilterType.gteq => builder.GreaterThen(columnExpression, firstValueExpression),
 
                 FilterType.lteq => builder.LessEqualThen(columnExpression, firstValueExpression),
 
-                FilterType.GreatOrEqual => builder.GreaterEqualThen(columnExpression, firstValueExpression)
+                FilterType.gteq => builder.GreaterEqualThen(columnExpression, firstValueExpression)
             },
 
             // "contain filter" condition for string and date types
-            FilterType.Contain when dataType is DataSetFieldDataType.String
+            FilterType.like when dataType is DataSetFieldDataType.String
                 && dataType is not DataSetFieldDataType.Boolean =>
                 builder.ILike(columnExpression, firstValueExpression),
-            FilterType.Contain when typePatternConverter.ContainsKey(dataType) => builder.ILike(
+            FilterType.like when typePatternConverter.ContainsKey(dataType) => builder.ILike(
                 builder.DateToStringFormated(columnExpression, typePatternConverter[dataType](DataSourceType.Clickhouse)),
                 firstValueExpression),
 
             // "not contain filter" condition for string types
-            FilterType.NotContain when dataType is DataSetFieldDataType.String
+            FilterType.notlike when dataType is DataSetFieldDataType.String
                 && dataType is not DataSetFieldDataType.Boolean =>
                 builder.NotILike(columnExpression, firstValueExpression),
 
             // "begins with" condition for string and numeric types
-            FilterType.BeginsWith when dataType is DataSetFieldDataType.Integer or DataSetFieldDataType.Numeric =>
+            FilterType.starts when dataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric =>
                 builder.ILike(builder.ToString(columnExpression), firstValueExpression),
-            FilterType.BeginsWith when dataType is DataSetFieldDataType.String =>
+            FilterType.starts when dataType is DataSetFieldDataType.String =>
                 builder.ILike(columnExpression, firstValueExpression),
 
             // "does not begin with" condition for string types
-            FilterType.NotBeginsWith when dataType is DataSetFieldDataType.String =>
+            FilterType.notstarts when dataType is DataSetFieldDataType.String =>
                 builder.NotILike(columnExpression, firstValueExpression),
 
             // "ends with" condition for string types
@@ -306,7 +307,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     {
         // For numeric targets all whitespace is removed after NFKC normalisation, which also turns
         // non-breaking spaces into plain spaces, e.g. "1 234" becomes "1234".
-        bool timeStringCleanUp = oldDataType == DataSetFieldDataType.String && newDataType is DataSetFieldDataType.Integer or DataSetFieldDataType.Numeric;
+        bool timeStringCleanUp = oldDataType == DataSetFieldDataType.String && newDataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric;
         // Other non-Boolean, non-String targets only lose leading and trailing whitespace. For
         // numeric targets the branch above wins because this is an else-if.
         bool trimmString = oldDataType == DataSetFieldDataType.String && newDataType is not DataSetFieldDataType.Boolean and not DataSetFieldDataType.String;
@@ -337,7 +338,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         // '1' in any case.
         strArg = newDataType switch
         {
-            DataSetFieldDataType.Integer => $"toInt64(round(toFloat64({strArg})))",
+            DataSetFieldDataType.Numeric => $"toInt64(round(toFloat64({strArg})))",
             DataSetFieldDataType.Numeric => $"toFloat64({strArg})",
             DataSetFieldDataType.DateTime => $"parseDateTime64BestEffortOrNull({ReplaceExcelBaseDate(strArg)})",
             DataSetFieldDataType.Date => $"toDate32(parseDateTime64BestEffortOrNull({ReplaceExcelBaseDate(strArg)}))",

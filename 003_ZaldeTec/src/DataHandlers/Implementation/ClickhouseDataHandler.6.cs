@@ -209,7 +209,7 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
                     currentField.Max = long.Parse(matched.Groups[1].ToString());
                 }
             }
-            else if (currentField.DataType == Core.Enums.DataSetFieldDataType.Number)
+            else if (currentField.DataType == Core.Enums.DataSetFieldDataType.Numeric)
             {
                 var (min, max) = ClickHouseTypeBoundsMapper.GetIntegerBounds(fieldType);
                 currentField.Min = min;

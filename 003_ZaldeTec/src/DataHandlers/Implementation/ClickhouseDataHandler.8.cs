@@ -247,7 +247,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                         currentField.Max = Int64.Parse(matchMaxLength.Groups[1].ToString());
                 }
                 // Определяем максимально и минимальное значение для типов числового поля
-                else if (currentField.DataType == DataSetFieldDataType.Integer)
+                else if (currentField.DataType == DataSetFieldDataType.Numeric)
                 {
                     var (lowerLimit, upperLimit) = ClickHouseTypeBoundsMapper.GetIntegerBounds(nativeColumnType);
 
@@ -495,12 +495,12 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             case DateOnly dateOnly when dataType == DataSetFieldDataType.DateTime:
                 result = dateOnly.ToDateTime(TimeOnly.MinValue);
                 return true;
-            case TimeOnly timeOnly when dataType == DataSetFieldDataType.TimeSpan:
+            case TimeOnly timeOnly when dataType == DataSetFieldDataType.Time:
                 // A time of day is placed on the Unix epoch day. For example, 13:45 becomes 13:45
                 // on that day.
                 result = DateTime.UnixEpoch.Add(timeOnly.ToTimeSpan());
                 return true;
-            case TimeSpan timeSpan when dataType == DataSetFieldDataType.TimeSpan:
+            case TimeSpan timeSpan when dataType == DataSetFieldDataType.Time:
             {
                 // Exactly 24 hours is still accepted and lands at midnight of the following day.
                 // Only longer spans throw.

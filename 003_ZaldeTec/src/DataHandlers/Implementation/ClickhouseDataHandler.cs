@@ -330,7 +330,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
     public override string GetCastedStatementRepresentation(string arg, DataSetFieldDataType newDataType, DataSetFieldDataType oldDataType, DataSource dataSource = null, string culture = null, string pattern = null)
     {
-        if (oldDataType == DataSetFieldDataType.Logical && newDataType == DataSetFieldDataType.Text)
+        if (oldDataType == DataSetFieldDataType.Boolean && newDataType == DataSetFieldDataType.String)
         {
             // Logical to Text: 1 becomes 'true', any other non-null value becomes 'false', and
             // NULL stays NULL.
@@ -466,7 +466,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                     DataType = dataSetFieldDataType.Value,
                     ColumnName = columnName,
                     ColumnAlias = columnName,
-                    FieldType = DataSetFieldType.Field,
+                    FieldType = DataSetFieldType.Column,
                     Nullable = reader.IsDBNull(i)
                 });
             }

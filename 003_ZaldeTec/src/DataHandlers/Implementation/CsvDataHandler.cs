@@ -102,7 +102,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = columnName,
           ColumnAlias = columnName,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         });
       var val = GetNormalizedValue(csv.GetField(i) ?? string.Empty);
@@ -201,7 +201,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = columnName,
           ColumnAlias = columnName,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         });
       var val = GetNormalizedValue(csv.GetField(i) ?? string.Empty);
@@ -274,7 +274,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
       {
         ColumnName = columnName,
         ColumnAlias = columnName,
-        FieldType = DataSetFieldType.Dimension,
+        FieldType = DataSetFieldType.Column,
         DataType = DataSetFieldDataType.String
       };
 
@@ -305,7 +305,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = FILE_COLUMN_NAME,
           ColumnAlias = FILE_COLUMN_NAME,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         }
       }
@@ -341,7 +341,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
       {
         ColumnName = columnName,
         ColumnAlias = columnName,
-        FieldType = DataSetFieldType.Dimension,
+        FieldType = DataSetFieldType.Column,
         DataType = DataSetFieldDataType.String
       };
       columns[i] = columnFieldData;

@@ -85,7 +85,7 @@ public sealed class JSONDataHandler : AbstractFileHandler
         switch (type.ToString())
         {
             case "System.String":
-                return DataSetFieldDataType.Text;
+                return DataSetFieldDataType.String;
             case "System.Int16":
             case "System.Int32":
             case "System.Int64":
@@ -98,9 +98,9 @@ public sealed class JSONDataHandler : AbstractFileHandler
                 return DataSetFieldDataType.Boolean;
             case "System.Double":
             case "System.Decimal":
-                return DataSetFieldDataType.Real;
+                return DataSetFieldDataType.Numeric;
             default:
-                return DataSetFieldDataType.Text;
+                return DataSetFieldDataType.String;
         }
     }
 

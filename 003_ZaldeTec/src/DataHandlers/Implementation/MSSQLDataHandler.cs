@@ -380,7 +380,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
                     : msSql.And(msSql.NotIn(fieldFilter, msSql.Tuple(valuesExpr)), msSql.IsNotNull(fieldFilter)),
                 _ when filterType.IsCompareFilter() && isShouldPatternFilter(dataType) => filterType switch
                 {
-                    FilterType.InRange => msSql.Between(fieldFilter, filter, filter2),
+                    FilterType.between => msSql.Between(fieldFilter, filter, filter2),
                     FilterType.lt => msSql.LessThen(fieldFilter, filter),
                     FilterType.gt => msSql.GreaterThen(fieldFilter, filter),
                     FilterType.lteq => msSql.LessEqualThen(fieldFilter, filter),
@@ -401,12 +401,12 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
             (FilterType.@notnull, _) => msSql.And(msSql.IsNotNull(fieldFilter), msSql.NotEqual(msSql.ToString(fieldFilter), msSql.String(""))),
             (FilterType.IncorrectValue, _) => msSql.IsNotNull(fieldFilter),
             (
-            FilterType.like or FilterType.StartWith or FilterType.EndWith, 
+            FilterType.like or FilterType.starts or FilterType.ends, 
             DataSetFieldDataType.String
             ) 
             => msSql.Like(msSql.Lower(fieldFilter), filter),
             (
-            FilterType.notlike or FilterType.NotStartWith or FilterType.NotEndWith, 
+            FilterType.notlike or FilterType.notstarts or FilterType.notends, 
             DataSetFieldDataType.String 
             ) 
             => msSql.NotLike(msSql.Lower(fieldFilter), filter),
@@ -570,8 +570,8 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
                     ColumnName = column.ColumnName,
                     ColumnAlias = column.ColumnName,
                     FieldType = column.IsExpression is not null && column.IsExpression.Value
-                        ? DataSetFieldType.Calculated
-                        : DataSetFieldType.Dimension,
+                        ? DataSetFieldType.Function
+                        : DataSetFieldType.Column,
                     Nullable = !column.AllowDBNull.HasValue || column.AllowDBNull.Value
                 });
             }
@@ -769,7 +769,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         }
         else if (typeName == typeof(int) || typeName == typeof(long) || typeName == typeof(short))
         {
-            type = DataSetFieldDataType.Integer;
+            type = DataSetFieldDataType.Numeric;
         }
         else if (typeName == typeof(float) || typeName == typeof(double) || typeName == typeof(decimal))
         {
@@ -788,7 +788,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
             // tinyint reports byte as its CLR type and is treated as a number; binary columns
             // (byte[]) are treated as strings.
             type = columnData.DataTypeName == TINYINT_MSSQL_TYPE_NAME 
-                ? DataSetFieldDataType.Integer
+                ? DataSetFieldDataType.Numeric
                 : DataSetFieldDataType.String;
         }
         else if (typeName == typeof(bool))
@@ -847,8 +847,8 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
                                     ColumnName = column.ColumnName,
                                     ColumnAlias = column.ColumnName,
                                     FieldType = column.IsExpression ?? false
-                                        ? DataSetFieldType.Calculated
-                                        : DataSetFieldType.Dimension
+                                        ? DataSetFieldType.Function
+                                        : DataSetFieldType.Column
                                 });
                             }
                         }
@@ -1012,7 +1012,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         return newDataType switch
         {
             DataSetFieldDataType.String => "nvarchar(max)",
-            DataSetFieldDataType.Integer => "int",
+            DataSetFieldDataType.Numeric => "int",
             DataSetFieldDataType.DateTime => "datetime2",
             DataSetFieldDataType.Date => "date",
             DataSetFieldDataType.Time => "time(0)",

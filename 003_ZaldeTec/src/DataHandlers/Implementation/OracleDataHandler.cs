@@ -292,7 +292,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             // Anything other than Bool and Text counts as ordered, so dates and times also accept
             // range comparisons.
-            Func<DataSetFieldDataType, bool> isNumber = type => type != DataSetFieldDataType.Bool && type != DataSetFieldDataType.Text;
+            Func<DataSetFieldDataType, bool> isNumber = type => type != DataSetFieldDataType.Boolean && type != DataSetFieldDataType.String;
 
             Expr expr;
             switch (filterType)
@@ -303,13 +303,13 @@ namespace ZaldeTec.DataHandlers.Implementation
                     break;
 
                 // Does Not Equal:
-                case FilterType.DoesNotEqual:
+                case FilterType.neq:
                     expr = sb.NotEqual(field, left);
                     break;
 
 
                 // Is Any Of:
-                case FilterType.IsAnyOf:
+                case FilterType.@in:
                     // IN never matches NULL in SQL, so an explicit IS NULL is ORed in when the
                     // list carries an empty or null marker.
                     expr = values.Contains("") || values.Contains("null") || values.Contains(null)
@@ -318,7 +318,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     break;
 
                 // Is Not Any Of:
-                case FilterType.IsNotAnyOf:
+                case FilterType.notin:
                     expr = values.Contains("") || values.Contains("null") || values.Contains(null)
                         ? sb.And(sb.NotIn(field, sb.Tuple(valuesAsExpr)), sb.IsNotNull(field))
                         : sb.NotIn(field, sb.Tuple(valuesAsExpr));
@@ -329,33 +329,33 @@ namespace ZaldeTec.DataHandlers.Implementation
                     // This switch expression has no default arm. Any other filter type reaching it
                     // throws SwitchExpressionException.
                     expr = filterType switch {
-                        FilterType.IsBetween        => sb.Between(field, left, right),
-                        FilterType.IsLess           => sb.LessThen(field, left),
-                        FilterType.IsGreater        => sb.GreaterThen(field, left),
-                        FilterType.IsLessOrEqual    => sb.LessEqualThen(field, left),
-                        FilterType.IsGreaterOrEqual => sb.GreaterEqualThen(field, left)
+                        FilterType.between        => sb.Between(field, left, right),
+                        FilterType.lt           => sb.LessThen(field, left),
+                        FilterType.gt        => sb.GreaterThen(field, left),
+                        FilterType.lteq    => sb.LessEqualThen(field, left),
+                        FilterType.gteq => sb.GreaterEqualThen(field, left)
                     };
                     break;
 
                 
 
                 // Contains, Starts with, Ends with:
-                case FilterType.like or FilterType.starts or FilterType.ends when dataType == DataSetFieldDataType.Text:
+                case FilterType.like or FilterType.starts or FilterType.ends when dataType == DataSetFieldDataType.String:
                     expr = sb.ILike(field, left);
                     break;
 
                 // Does Not Contains, Does Not Start with, Does Not End with:
-                case FilterType.DoesNotContains or FilterType.DoesNotStartWith or FilterType.DoesNotEndWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.notlike or FilterType.notstarts or FilterType.notends when dataType == DataSetFieldDataType.String:
                     expr = sb.NotILike(field, left);
                     break;
 
                 // Is Not Empty:
-                case FilterType.IsNotEmpty:
+                case FilterType.@notnull:
                     expr = sb.And(sb.IsNotNull(field), sb.NotEqual(sb.ToString(field), sb.String("")));
                     break;
 
                 // Is Empty:
-                case FilterType.IsEmpty:
+                case FilterType.isnull:
                     expr = sb.Or(sb.IsNull(field), sb.Equal(sb.ToString(field), sb.String("")));
                     break;
 
@@ -543,10 +543,10 @@ namespace ZaldeTec.DataHandlers.Implementation
                         ColumnName = columnData.ColumnName,
                         ColumnAlias = columnData.ColumnName,
                         FieldType = columnData.IsExpression == null
-                                        ? DataSetFieldType.Dimension
+                                        ? DataSetFieldType.Column
                                         : columnData.IsExpression == true
                                         ? DataSetFieldType.Metric
-                                        : DataSetFieldType.Dimension,
+                                        : DataSetFieldType.Column,
                         Nullable = columnData.AllowDBNull ?? true
                     });
                 }
@@ -631,15 +631,15 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             else if (dataType == typeof(short) || dataType == typeof(int) || dataType == typeof(long))
             {
-                type = DataSetFieldDataType.Integer;
+                type = DataSetFieldDataType.Numeric;
             }
             else if (dataType == typeof(float) || dataType == typeof(double) || dataType == typeof(decimal))
             {
-                type = DataSetFieldDataType.Floating;
+                type = DataSetFieldDataType.Numeric;
             }
             else if (dataType == typeof(string))
             {
-                type = DataSetFieldDataType.Text;
+                type = DataSetFieldDataType.String;
             }
             else if (dataType == typeof(DateTime))
             {
@@ -647,11 +647,11 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             else if (dataType == typeof(bool))
             {
-                type = DataSetFieldDataType.Bool;
+                type = DataSetFieldDataType.Boolean;
             }
             else
             {
-                type = DataSetFieldDataType.Text;
+                type = DataSetFieldDataType.String;
             }
 
             return type;
@@ -691,10 +691,10 @@ namespace ZaldeTec.DataHandlers.Implementation
                             ColumnName = columnData.ColumnName,
                             ColumnAlias = columnData.ColumnName,
                             FieldType = columnData.IsExpression == null
-                                            ? DataSetFieldType.Dimension
+                                            ? DataSetFieldType.Column
                                             : columnData.IsExpression == true
                                             ? DataSetFieldType.Metric
-                                            : DataSetFieldType.Dimension
+                                            : DataSetFieldType.Column
                         });
                     }
                 }
@@ -735,8 +735,8 @@ namespace ZaldeTec.DataHandlers.Implementation
                         ColumnName = columnInfo.ColumnName,
                         ColumnAlias = columnInfo.ColumnName,
                         FieldType = columnInfo.IsExpression == null
-                                  ? DataSetFieldType.Dimension
-                                  : columnInfo.IsExpression == true ? DataSetFieldType.Metric : DataSetFieldType.Dimension
+                                  ? DataSetFieldType.Column
+                                  : columnInfo.IsExpression == true ? DataSetFieldType.Metric : DataSetFieldType.Column
                     });
                 }
             }
@@ -751,7 +751,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             // if present.
             culture ??= dataSource?.Parameters?.FirstOrDefault(p => p.Name == "culture")?.Value;
 
-            if (oldDataType == DataSetFieldDataType.Text && (newDataType == DataSetFieldDataType.Floating || newDataType == DataSetFieldDataType.Integer)
+            if (oldDataType == DataSetFieldDataType.String && (newDataType == DataSetFieldDataType.Numeric || newDataType == DataSetFieldDataType.Numeric)
                 && (culture == "ru" || culture == "es"))
             {
                 // For ru and es, text numbers use a decimal comma, which is turned into a dot
@@ -763,17 +763,17 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             // Integer returns early. TRUNC drops the fraction toward zero, so '7.9' gives 7 and
             // '-7.9' gives -7.
-            if (newDataType == DataSetFieldDataType.Integer)
+            if (newDataType == DataSetFieldDataType.Numeric)
             {
                 return "TRUNC(TO_NUMBER(" + arg + "), 0)";
             }
 
             switch (newDataType)
             {
-                case DataSetFieldDataType.Text:
+                case DataSetFieldDataType.String:
                     castFunction = "TO_NCHAR";
                     break;
-                case DataSetFieldDataType.Floating:
+                case DataSetFieldDataType.Numeric:
                     castFunction = "TO_NUMBER";
                     break;
                 case DataSetFieldDataType.DateTime:
@@ -785,7 +785,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 case DataSetFieldDataType.Time:
                     castFunction = "TO_TIMESTAMP";
                     break;
-                case DataSetFieldDataType.Bool:
+                case DataSetFieldDataType.Boolean:
                     castFunction = "TO_BOOLEAN";
                     break;
                 default:

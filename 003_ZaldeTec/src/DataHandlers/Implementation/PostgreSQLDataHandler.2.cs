@@ -48,7 +48,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                 DataType = dataType.Value,
                 ColumnName = column.ColumnName,
                 ColumnAlias = column.ColumnName,
-                FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Dimension,
+                FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Column,
                 Nullable = column.AllowDBNull ?? true
             });
         }
@@ -190,11 +190,11 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         {
             if (type == typeof(int) || type == typeof(long))
             {
-                result = DataSetFieldDataType.Integer;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
             {
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (type == typeof(string))
             {
@@ -273,7 +273,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     DataType = dataType.Value,
                     ColumnName = column.ColumnName,
                     ColumnAlias = column.ColumnName,
-                    FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Dimension
+                    FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Column
                 });
             }
         }

@@ -216,8 +216,8 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         long? max) => dataType switch
     {
         DataSetFieldDataType.String => "text" + (nullable ? " NULL" : ""),
-        DataSetFieldDataType.Integer => "integer" + (nullable ? " NULL" : ""),
-        DataSetFieldDataType.Double => "double precision" + (nullable ? " NULL" : ""),
+        DataSetFieldDataType.Numeric => "integer" + (nullable ? " NULL" : ""),
+        DataSetFieldDataType.Numeric => "double precision" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.DateTime => "timestamp" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.Date => "date" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.Time => "time" + (nullable ? " NULL" : ""),
@@ -289,7 +289,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             // cast error.
             arg = $"nullif({arg}::text, '')";
 
-            if (newDataType is DataSetFieldDataType.Integer or DataSetFieldDataType.Double)
+            if (newDataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric)
             {
                 // Удаление пробелов из строки
                 arg = $"REPLACE({arg}, ' ' , '')";
@@ -321,7 +321,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         #endregion Обработка строковых полей
 
         //Перое округление, чтобы не упереться в целочисленное переполнение, затем приведение типа к integer
-        if (newDataType == DataSetFieldDataType.Integer)
+        if (newDataType == DataSetFieldDataType.Numeric)
             arg = $"ROUND({arg}::decimal)";
 
         // A pattern only returns early for Date, Time and DateTime. Other target types fall
@@ -347,8 +347,8 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             case DataSetFieldDataType.String: castToT = DataSetDataType.DataTypeStringName; break;
             // Double is cast to decimal here, while GetSqlDataType declares Double columns as
             // double precision.
-            case DataSetFieldDataType.Double: castToT = "decimal"; break;
-            case DataSetFieldDataType.Integer: castToT = DataSetDataType.DataTypeIntegerName; break;
+            case DataSetFieldDataType.Numeric: castToT = "decimal"; break;
+            case DataSetFieldDataType.Numeric: castToT = DataSetDataType.DataTypeIntegerName; break;
             case DataSetFieldDataType.DateTime: castToT = DataSetDataType.DataTypeDateTimeName; break;
             case DataSetFieldDataType.Date: castToT = DataSetDataType.DataTypeDateName; break;
             case DataSetFieldDataType.Time: castToT = DataSetDataType.DataTypeTimeName; break;

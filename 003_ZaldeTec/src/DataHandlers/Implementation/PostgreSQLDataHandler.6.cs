@@ -4,6 +4,7 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ExternalUserImport;
 using ZaldeTec.SerializationTypes;
@@ -23,7 +24,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 {
     public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler, IStorable
     {
-        public override async Task UploadToRepository(DataSource dataSource, DataSourceETLProcess? etlTable = null, CancellationToken cToken = default, bool startFromCrone = false)
+        public async Task LoadDataIntoTempTableAsync(DataSource dataSource, IEtlReloadingLogger? transferLogger = null, EtlTable etlTable = null, bool startFromCrone = false, CancellationToken cToken = default)
         {
             try
             {

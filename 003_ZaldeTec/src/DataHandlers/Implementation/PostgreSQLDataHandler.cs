@@ -13,6 +13,7 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.Infrastructure.Helpers;
+using static ZaldeTec.QueryBuilders.PsqlKeyword;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {
@@ -353,7 +354,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     dataType switch
                     {
                         DataSetFieldDataType.String => navigator.ILike(col, v1),
-                        DataSetFieldDataType.Integer or DataSetFieldDataType.Decimal => navigator.ILike(navigator.CastToString(col), v1),
+                        DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal => navigator.ILike(navigator.CastToString(col), v1),
 
                         _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
                     },
@@ -364,10 +365,10 @@ namespace ZaldeTec.DataHandlers.Implementation
                 FilterType.notlike or FilterType.notstarts or FilterType.notends when dataType == DataSetFieldDataType.String =>
                     navigator.NotILike(col, v1),
 
-                FilterType.Empty =>
+                FilterType.isnull =>
                     navigator.Or(navigator.IsNull(col), navigator.Equal(navigator.ToString(col), navigator.String(""))),
 
-                FilterType.NotEmpty =>
+                FilterType.@notnull =>
                     navigator.And(navigator.IsNotNull(col), navigator.NotEqual(navigator.ToString(col), navigator.String(""))),
 
                 FilterType.@notnull =>

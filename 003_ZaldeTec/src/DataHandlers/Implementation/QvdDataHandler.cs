@@ -129,7 +129,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
                 {
                     ColumnName = ColumnNameHasher.HashColumnNameToMd5(column.Name),
                     ColumnAlias = ColumnNameHasher.HashColumnNameToMd5(column.Name),
-                    FieldType = DataSetFieldType.Dimension,
+                    FieldType = DataSetFieldType.Column,
                     DataType = DataSetFieldDataType.String
                 }));
             }
@@ -150,7 +150,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
                 {
                     ColumnName = FILE_COLUMN_NAME,
                     ColumnAlias = FILE_COLUMN_NAME,
-                    FieldType = DataSetFieldType.Dimension,
+                    FieldType = DataSetFieldType.Column,
                     DataType = DataSetFieldDataType.String
                 }
             }
@@ -244,7 +244,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
             {
                 ColumnName = columnName,
                 ColumnAlias = columnName,
-                FieldType = DataSetFieldType.Dimension,
+                FieldType = DataSetFieldType.Column,
                 DataType = DataSetFieldDataType.String
             };
         }

@@ -478,7 +478,7 @@ public sealed class RestApiDataHandler : AbstractDataHandler, IRestAPIDataSource
             {
                 ColumnName = column.ColumnName,
                 ColumnAlias = column.ColumnName,
-                FieldType = DataSetFieldType.Dimension,
+                FieldType = DataSetFieldType.Column,
                 DataType = ConvertTypeToDataSetFieldDataType(column.DataType)
             };
 
@@ -530,7 +530,7 @@ public sealed class RestApiDataHandler : AbstractDataHandler, IRestAPIDataSource
             case "System.Int16":
             case "System.Int32":
             case "System.Int64":
-                return DataSetFieldDataType.Integer;
+                return DataSetFieldDataType.Numeric;
             case "System.DateTime":
                 return DataSetFieldDataType.DateTime;
             case "System.DateOnly":
@@ -539,7 +539,7 @@ public sealed class RestApiDataHandler : AbstractDataHandler, IRestAPIDataSource
                 return DataSetFieldDataType.Boolean;
             case "System.Double":
             case "System.Decimal":
-                return DataSetFieldDataType.Double;
+                return DataSetFieldDataType.Numeric;
             default:
                 return DataSetFieldDataType.String;
         }

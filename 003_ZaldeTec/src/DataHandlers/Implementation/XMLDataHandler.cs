@@ -34,7 +34,7 @@ public sealed class XMLDataHandler : AbstractFileHandler
             {
                 ColumnName = column.ColumnName,
                 ColumnAlias = column.ColumnName,
-                FieldType = DataSetFieldType.Dimension,
+                FieldType = DataSetFieldType.Column,
                 DataType = ConvertTypeToDataSetFieldDataType(column.DataType),
             };
             
@@ -69,14 +69,14 @@ public sealed class XMLDataHandler : AbstractFileHandler
         return type.ToString() switch
         {
             "System.String"   => DataSetFieldDataType.String,
-            "System.Int16"    => DataSetFieldDataType.Integer,
-            "System.Int32"    => DataSetFieldDataType.Integer,
-            "System.Int64"    => DataSetFieldDataType.Integer,
+            "System.Int16"    => DataSetFieldDataType.Numeric,
+            "System.Int32"    => DataSetFieldDataType.Numeric,
+            "System.Int64"    => DataSetFieldDataType.Numeric,
             "System.DateTime" => DataSetFieldDataType.DateTime,
             "System.DateOnly" => DataSetFieldDataType.Date,
             "System.Boolean"  => DataSetFieldDataType.Boolean,
-            "System.Double"   => DataSetFieldDataType.Double,
-            "System.Decimal"  => DataSetFieldDataType.Double,
+            "System.Double"   => DataSetFieldDataType.Numeric,
+            "System.Decimal"  => DataSetFieldDataType.Numeric,
             _ => DataSetFieldDataType.String
         };
     }

@@ -11,6 +11,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ETL.Helpers;
 using System.Data.Common;
+using static ZaldeTec.QueryBuilders.DwhKeyword;
 
 namespace ZaldeTec.DataWarehouseConnectionHandlers.Implementation
 {

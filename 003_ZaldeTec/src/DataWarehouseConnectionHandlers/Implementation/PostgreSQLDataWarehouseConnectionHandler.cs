@@ -5,6 +5,7 @@ using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.QueryBuilders;
+using static ZaldeTec.QueryBuilders.DwhKeyword;
 
 namespace ZaldeTec.DataWarehouseConnectionHandlers.Implementation
 {

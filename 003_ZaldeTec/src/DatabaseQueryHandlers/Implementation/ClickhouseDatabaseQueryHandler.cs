@@ -2,7 +2,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
@@ -93,25 +93,25 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     values.Contains("") ? builder.Or(builder.In(field, builder.Tuple(expressions)), builder.Equal(builder.Coalesce(field, builder.String($"\"{columnAlias}\"__NULL")), builder.String($"\"{columnAlias}\"__NULL"))) :
                     (values.Contains("null") || values.Contains(null) ? builder.Or(builder.In(field, builder.Tuple(expressions)), builder.IsNull(field)) :
                     builder.In(field, builder.Tuple(expressions))),
-                (FilterType.Notin, _) =>
+                (FilterType.notin, _) =>
                     values.Contains("") ? builder.And(builder.NotIn(field, builder.Tuple(expressions)), builder.NotEqual(builder.Coalesce(field, builder.String($"\"{columnAlias}\"__NULL")), builder.String($"\"{columnAlias}\"__NULL"))) :
                     (values.Contains("null") || values.Contains(null) ? builder.And(builder.NotIn(field, builder.Tuple(expressions)), builder.IsNotNull(field)) :
                     builder.NotIn(field, builder.Tuple(expressions))),
                 _ when filterType.IsCompareFilter() && isNotStringAndNotSpatial(dataType) => filterType switch {
                     FilterType.between => builder.Between(field, firstValue, secondValue),
-                    FilterType.It => builder.LessThen(field, firstValue),
-                    FilterType.GreaterThen => builder.GreaterThen(field, firstValue),
-                    FilterType.ItOrEt => builder.LessEqualThen(field, firstValue),
-                    FilterType.GreaterThenOrEt => builder.GreaterEqualThen(field, firstValue),
+                    FilterType.lt => builder.LessThen(field, firstValue),
+                    FilterType.gt => builder.GreaterThen(field, firstValue),
+                    FilterType.lteq => builder.LessEqualThen(field, firstValue),
+                    FilterType.gteq => builder.GreaterEqualThen(field, firstValue),
                 },
                 (FilterType.like, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
                 (FilterType.like, DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time) =>
                     builder.ILike(builder.DateToStringFormated(field, dataPatternMapping[dataType](DataSourceType.Clickhouse)), firstValue),
-                (FilterType.starts, DataSetFieldDataType.Int or DataSetFieldDataType.Guid) => builder.ILike(builder.ToString(field), firstValue),
+                (FilterType.starts, DataSetFieldDataType.Numeric or DataSetFieldDataType.String) => builder.ILike(builder.ToString(field), firstValue),
                 (FilterType.starts or FilterType.ends, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
-                (FilterType.DoesNotContain or FilterType.DoesNotStartWith or FilterType.DoesNotEndWith, DataSetFieldDataType.String) => builder.NotILike(field, firstValue),
-                (FilterType.NotEmpty, _) => builder.And(builder.IsNotNull(field), builder.NotEqual(builder.ToString(field), builder.String(""))),
-                (FilterType.Empty, _) => builder.Or(builder.IsNull(field), builder.Equal(builder.ToString(field), builder.String(""))),
+                (FilterType.notlike or FilterType.notstarts or FilterType.notends, DataSetFieldDataType.String) => builder.NotILike(field, firstValue),
+                (FilterType.@notnull, _) => builder.And(builder.IsNotNull(field), builder.NotEqual(builder.ToString(field), builder.String(""))),
+                (FilterType.isnull, _) => builder.Or(builder.IsNull(field), builder.Equal(builder.ToString(field), builder.String(""))),
                 (FilterType.@notnull, _) => builder.IsNotNull(field),
                 _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
             };

@@ -4,7 +4,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
@@ -108,7 +108,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
         var sortConfigs = new List<string>();
         foreach (var item in s)
         {
-            if (item.Properties.Type == ConfigValueType.Field || item.Type == ConfigValueType.Field)
+            if (item.Properties.Type == ConfigValueType.field || item.Type == ConfigValueType.field)
             {
                 var field = relatedDataSetFields.First(f => f.Id == item.Properties.Id);
                 var name = queryConstructionMode switch
@@ -121,8 +121,8 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
                 sortConfigs.Add($"{QuoteIdentifier(name)} {item.Properties.SortType}");
             }
 
-            if (item.Properties.Type == ConfigValueType.Formula ||
-                item.Type == ConfigValueType.Formula)
+            if (item.Properties.Type == ConfigValueType.formula ||
+                item.Type == ConfigValueType.formula)
             {
                 if (item.Properties.FieldIds != null && item.Properties.FieldIds.Length > 0)
                 {
@@ -445,20 +445,20 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
         Expr item = columnValues.FirstOrDefault();
         Expr item2 = columnValues.Skip(1).FirstOrDefault();
 
-        Func<DataSetFieldDataType, bool> isValidTypeForLanguageFilter = (DataSetFieldDataType type) => type != DataSetFieldDataType.JSON && type != DataSetFieldDataType.String;
+        Func<DataSetFieldDataType, bool> isValidTypeForLanguageFilter = (DataSetFieldDataType type) => type != DataSetFieldDataType.String && type != DataSetFieldDataType.String;
 
         Expr result = filterType switch
         {
             FilterType.eq =>
                 exprBuilder.Equal(columnExpression, item)!,
-            FilterType.Not_Equal =>
+            FilterType.neq =>
                 exprBuilder.NotEqual(columnExpression, item)!,
             FilterType.@in =>
                 values.Contains("") || values.Contains("null") || values.Contains(null)! ?
                 exprBuilder.Or(exprBuilder.In(columnExpression, exprBuilder.Tuple(columnValues)),
                 exprBuilder.IsNull(columnExpression))!
                 : exprBuilder.In(columnExpression, exprBuilder.Tuple(columnValues))!,
-            FilterType.Not_In =>
+            FilterType.notin =>
                 values.Contains("") || values.Contains("null") || values.Contains(null)! ?
                 exprBuilder.And(exprBuilder.NotIn(columnExpression, exprBuilder.Tuple(columnValues)),
                 exprBuilder.IsNotNull(columnExpression))!
@@ -469,37 +469,37 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
                     FilterType.between =>
                         exprBuilder.Between(columnExpression, item, item2),
 
-                    FilterType.Less_Then =>
+                    FilterType.lt =>
                         exprBuilder.LessThen(columnExpression, item!),
 
-                    FilterType.Greater_Then =>
+                    FilterType.gt =>
                         exprBuilder.GreaterThen(columnExpression, item!),
 
-                    FilterType.Less_Or_Equal =>
+                    FilterType.lteq =>
                         exprBuilder.LessEqualThen(columnExpression, item!),
 
-                    FilterType.Greater_Or_Equal =>
+                    FilterType.gteq =>
                         exprBuilder.GreaterEqualThen(columnExpression, item!)
                 },
             _ => filterType switch
             {
-                FilterType.Like or FilterType.Starts_With or FilterType.Ends_With
+                FilterType.like or FilterType.starts or FilterType.ends
                     when dataType == DataSetFieldDataType.String =>
                     exprBuilder.Like(exprBuilder.Lower(columnExpression), item!),
 
-                FilterType.Not_Like or FilterType.Not_Starts_With or FilterType.Not_Ends_With
+                FilterType.notlike or FilterType.notstarts or FilterType.notends
                     when dataType == DataSetFieldDataType.String =>
                     exprBuilder.NotLike(exprBuilder.Lower(columnExpression), item!),
 
-                FilterType.Not_Empty =>
+                FilterType.@notnull =>
                     exprBuilder.And(exprBuilder.IsNotNull(columnExpression),
                     exprBuilder.NotEqual(exprBuilder.ToString(columnExpression), exprBuilder.String(""))),
 
-                FilterType.Empty =>
+                FilterType.isnull =>
                     exprBuilder.Or(exprBuilder.IsNull(columnExpression),
                         exprBuilder.Equal(exprBuilder.ToString(columnExpression), exprBuilder.String(""))),
 
-                FilterType.Is_Not_Null =>
+                FilterType.@notnull =>
                     exprBuilder.IsNotNull(columnExpression),
 
                 _ =>

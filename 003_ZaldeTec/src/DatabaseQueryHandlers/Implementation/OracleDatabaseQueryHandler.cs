@@ -2,7 +2,7 @@ using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.QueryBuilders;
@@ -57,7 +57,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             });
             var param0 = vals.FirstOrDefault();
             var param1 = vals.Skip(1).FirstOrDefault();
-            var isComparable = (DataSetFieldDataType type) => type != DataSetFieldDataType.Bool && type != DataSetFieldDataType.String;
+            var isComparable = (DataSetFieldDataType type) => type != DataSetFieldDataType.Boolean && type != DataSetFieldDataType.String;
             switch (filterType)
             {
                 case FilterType.Equals:
@@ -89,11 +89,11 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 case { } when filterType.IsCompareFilter() && isComparable(dataType):
                     expr = filterType switch
                     {
-                        FilterType.BetweenIncluding => e.Between(field, param0, param1),
+                        FilterType.between => e.Between(field, param0, param1),
                         FilterType.lt => e.LessThen(field, param0),
                         FilterType.gt => e.GreaterThen(field, param0),
-                        FilterType.LessThanOrEquals => e.LessEqualThen(field, param0),
-                        FilterType.GreaterThanOrEquals => e.GreaterEqualThen(field, param0)
+                        FilterType.lteq => e.LessEqualThen(field, param0),
+                        FilterType.gteq => e.GreaterEqualThen(field, param0)
                     };
                     break;
                 case FilterType.like or FilterType.starts or FilterType.ends when dataType == DataSetFieldDataType.String:
@@ -102,13 +102,13 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 case FilterType.notlike or FilterType.notstarts or FilterType.notends when dataType == DataSetFieldDataType.String:
                         expr = e.NotILike(field,param0);
                     break;
-                case FilterType.IsEmpty:
+                case FilterType.isnull:
                     expr =  e.Or(
                         e.IsNull(field),
                         e.Equal(e.ToString(field), e.String(""))
                     );
                     break;
-                case FilterType.IsNotEmpty:
+                case FilterType.@notnull:
                     expr = e.And(
                         e.IsNotNull(field),
                         e.NotEqual(e.ToString(field), e.String(""))
@@ -279,7 +279,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             var orderParts = new List<string>();
             foreach (var item in orderedDrillables)
             {
-                if (item.Properties.Type is null or ConfigValueType.Dimension)
+                if (item.Properties.Type is null or ConfigValueType.field)
                 {
                     var dsField = relatedDataSetFields.First(f => f.Id == item.Properties.Id);
                     string field = queryConstructionMode switch

@@ -1,7 +1,7 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DatabaseQueryHandlers.Implementation;
 using ZaldeTec.QueryBuilders;
@@ -82,7 +82,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             // given. Only Between reads to.
             var from = literals.FirstOrDefault();
             var to = literals.Skip(1).FirstOrDefault();
-            if (dataType == DataSetFieldDataType.Text)
+            if (dataType == DataSetFieldDataType.String)
             {
                 // Text columns are cast to string, so equality, ILIKE and list checks all compare
                 // as text.
@@ -91,7 +91,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
 
             // Ordering comparisons are offered for every type except Bool and Text. Those two fall
             // through to the default branch and throw.
-            var canCompare = (DataSetFieldDataType type) => type != DataSetFieldDataType.Bool && type != DataSetFieldDataType.Text;
+            var canCompare = (DataSetFieldDataType type) => type != DataSetFieldDataType.Boolean && type != DataSetFieldDataType.String;
             switch (filterType)
             {
                 case FilterType.eq:
@@ -112,31 +112,31 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     expression = builder.ILike(builder.ToStringFormated(column, CultureService.GetTimePattern(DataSourceType.PostgreSQL)), from);
                     break;
                 // Numbers are cast to text so a prefix filter such as "12%" matches 120 and 1250.
-                case FilterType.starts when dataType == DataSetFieldDataType.Integer || dataType == DataSetFieldDataType.Decimal:
+                case FilterType.starts when dataType == DataSetFieldDataType.Numeric || dataType == DataSetFieldDataType.Decimal:
                     expression = builder.ILike(builder.CastToString(column), from);
                     break;
-                case FilterType.like when dataType == DataSetFieldDataType.Text:
-                case FilterType.starts when dataType == DataSetFieldDataType.Text:
-                case FilterType.EndWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.like when dataType == DataSetFieldDataType.String:
+                case FilterType.starts when dataType == DataSetFieldDataType.String:
+                case FilterType.ends when dataType == DataSetFieldDataType.String:
                     expression = builder.ILike(column, from);
                     break;
-                case FilterType.IsNotContaining when dataType == DataSetFieldDataType.Text:
-                case FilterType.notstarts when dataType == DataSetFieldDataType.Text:
-                case FilterType.NotEndWith when dataType == DataSetFieldDataType.Text:
+                case FilterType.notlike when dataType == DataSetFieldDataType.String:
+                case FilterType.notstarts when dataType == DataSetFieldDataType.String:
+                case FilterType.notends when dataType == DataSetFieldDataType.String:
                     expression = builder.NotILike(column, from);
                     break;
-                case FilterType.IsEmpty:
+                case FilterType.isnull:
                     // Empty means NULL or a value whose text form is "", so both kinds of blank
                     // rows are selected.
                     expression = builder.Or( builder.IsNull(column), builder.Equal(builder.ToString(column), builder.String("")));
                     break;
-                case FilterType.IsNotEmpty:
+                case FilterType.@notnull:
                     expression = builder.And(builder.IsNotNull(column), builder.NotEqual(builder.ToString(column), builder.String("")));
                     break;
                 case FilterType.@notnull:
                     expression = builder.IsNotNull(column);
                     break;
-                case FilterType.IsInList:
+                case FilterType.@in:
                     // SQL IN never matches NULL, so when the list asks for "", "null" or null,
                     // NULL rows are added explicitly with IS NULL.
                     if (values.Contains("") || values.Contains("null") || values.Contains(null))
@@ -149,7 +149,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     }
 
                     break;
-                case FilterType.IsNotInList:
+                case FilterType.notin:
                     // In the same case, NULL rows are excluded explicitly from the "not in list"
                     // result.
                     if (values.Contains("") || values.Contains("null") || values.Contains(null))
@@ -167,10 +167,10 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     expression = filterType switch
                     {
                         FilterType.between => builder.Between(column, from, to),
-                        FilterType.LessThen => builder.LessThen(column, from),
-                        FilterType.GreaterThen => builder.GreaterThen(column, from),
-                        FilterType.LessEqualThen => builder.LessEqualThen(column, from),
-                        FilterType.GreaterEqualThen => builder.GreaterEqualThen(column, from)
+                        FilterType.lt => builder.LessThen(column, from),
+                        FilterType.gt => builder.GreaterThen(column, from),
+                        FilterType.lteq => builder.LessEqualThen(column, from),
+                        FilterType.gteq => builder.GreaterEqualThen(column, from)
                     };
                     break;
                 default:

@@ -76,7 +76,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                                 }
                                 catch (Exception)
                                 {
-                                    formattedValue = Parser.Parse(valueTotal.Value.Value ?? string.Empty, DataSetFieldDataType.Double);
+                                    formattedValue = Parser.Parse(valueTotal.Value.Value ?? string.Empty, DataSetFieldDataType.Numeric);
                                 }
 
                                 totals[key] = formattedValue;

@@ -21,7 +21,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         // Only arguments already typed as text go in bare. Anything else, including numbers and
         // dates, is wrapped so the function receives text.
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             // The end token must follow the argument's own tokens, or the conversion would close
@@ -44,7 +44,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartRtrimExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -62,7 +62,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartTrimExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -80,7 +80,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartUpperExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -98,7 +98,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartLowerExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -116,7 +116,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartCapitalizeExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -134,7 +134,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartLenExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -156,7 +156,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         
         _propertiesList.Add(new StartReplaceExpressionProperties());
         
-        if(node.Text.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.Text.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -168,7 +168,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
         // order of the output.
         _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, ","));
         
-        if(node.FromStringNode.GetASTNodeType() != ASTNodeType.StringType) {
+        if(node.FromStringNode.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.FromStringNode.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));
@@ -182,7 +182,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
 
         // A null replacement value is not visited; it is written as an empty quoted string token,
         // so the output always has three arguments.
-        if (node.ToStringNode.GetASTNodeType() == ASTNodeType.NullValue) {
+        if (node.ToStringNode.GetASTNodeType() == ASTNodeType.Null) {
             _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, "''"));
 
             // Notice: For those cases we need mark eazy like visited children
@@ -190,7 +190,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor {
             // The null node's children were never accessed, so their hashes are marked too.
             // Otherwise a later pass over the tree would emit tokens for them outside this call.
             MarkNodeAsVisited(ASTNodeTreeHelper.GetChildrenNodeHash(node.ToStringNode));
-        } else if(node.ToStringNode.GetASTNodeType() != ASTNodeType.StringType) {
+        } else if(node.ToStringNode.GetASTNodeType() != ASTNodeType.String) {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.ToStringNode.Access(this);
             _propertiesList.Add(new EndToStringFunctionExpressionProperties(node.Level));

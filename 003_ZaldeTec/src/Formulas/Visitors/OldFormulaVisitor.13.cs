@@ -34,7 +34,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         DataSetFieldDTO field = _formulasService.GetField(filter.Entity.Value.Item2, filter.Entity.Value.Item1, _appId);
 
         DataConfigItem dataSetFieldFilter = new(
-            ConfigValueType.DataSetField, new DataConfigItemProperties
+            ConfigValueType.field, new DataConfigItemProperties
             {
                 Id     = field.Id,
                 Title  = filter.Entity.Value.Item2,
@@ -47,8 +47,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         if (filter.FilterValues is not null)
         {
             dataSetFieldFilter.Properties.FilterType = filter.FilterValues.IsInclude
-                ? FilterType.IncludeOnly
-                : FilterType.Exclude;
+                ? FilterType.@in
+                : FilterType.notin;
 
             foreach (IASTNode item in filter.FilterValues?.Values?.Items!)
             {
@@ -119,11 +119,11 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                         variableExpressionAstNode.Access(this);
 
                         currentExpressionConfigurations.Add(new DataConfigItem(
-                            ConfigValueType.DataSetField, new DataConfigItemProperties
+                            ConfigValueType.field, new DataConfigItemProperties
                             {
                                 FilterType = GetFilterType(compareVariable.GetOperator()),
                                 Id = field.Id,
-                                Join       = offset != 0 ? JoinType.And : null,
+                                Join       = offset != 0 ? JoinType.AND : null,
                                 Values = [_variableConstValue[variableExpressionAstNode.GetHashNodeWithChildren()]]
                             }
                         ));
@@ -131,11 +131,11 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                     else if (complexNode is ICompareValueAstNode compareValue)
                     {
                         currentExpressionConfigurations.Add(new DataConfigItem(
-                            ConfigValueType.DataSetField, new DataConfigItemProperties
+                            ConfigValueType.field, new DataConfigItemProperties
                             {
                                 FilterType = GetFilterType(compareValue.GetOperator()),
                                 Id = field.Id,
-                                Join       = offset != 0 ? JoinType.And : null,
+                                Join       = offset != 0 ? JoinType.AND : null,
                                 Values     = [compareValue.GetValue()]
                             }
                         ));
@@ -150,10 +150,10 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                 variableExpressionAstNode.Access(this);
 
                                 currentExpressionConfigurations.Add(new DataConfigItem(
-                                    ConfigValueType.DataSetField, new DataConfigItemProperties
+                                    ConfigValueType.field, new DataConfigItemProperties
                                     {
                                         FilterType = GetFilterType(orExpression.GetOperator()),
-                                        Join       = offset != 0 ? JoinType.Or : null,
+                                        Join       = offset != 0 ? JoinType.OR : null,
                                         Id         = field.Id,
                                         Values     = [_variableConstValue[variableExpressionAstNode.GetHashNodeWithChildren()]]
                                     }
@@ -162,10 +162,10 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                             else
                             {
                                 currentExpressionConfigurations.Add(new DataConfigItem(
-                                    ConfigValueType.DataSetField, new DataConfigItemProperties
+                                    ConfigValueType.field, new DataConfigItemProperties
                                     {
                                         FilterType = GetFilterType(orExpression.GetOperator()),
-                                        Join       = offset != 0 ? JoinType.Or : null,
+                                        Join       = offset != 0 ? JoinType.OR : null,
                                         Id         = field.Id,
                                         Values     = [orExpression.GetValue()]
                                     }
@@ -236,8 +236,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         return
             type switch
             {
-                DataSetFieldDataType.Int      => DataSetFieldDataType.Double,
-                DataSetFieldDataType.Decimal  => DataSetFieldDataType.Double,
+                DataSetFieldDataType.Numeric      => DataSetFieldDataType.Numeric,
+                DataSetFieldDataType.Decimal  => DataSetFieldDataType.Numeric,
                 DataSetFieldDataType.Date     => DataSetFieldDataType.DateTime,
                 _                             => type
             };

@@ -152,7 +152,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                 // The include/exclude type applies only when the plain values are
                                 // kept; the comparison path takes its filter types from each
                                 // operator instead.
-                                dataConfigItem.Properties.FilterType = statement.FilterValues.IsInclude ? FilterType.Equally : FilterType.Exclude;
+                                dataConfigItem.Properties.FilterType = statement.FilterValues.IsInclude ? FilterType.eq : FilterType.notin;
 
                                 foreach (var value in statement.FilterValues?.Values?.Items!)
                                 {

@@ -97,7 +97,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                         if (filter.Entity != null)
                         {
                             var analysisEntity = service.GetField(filter.Entity.Value.columnName, filter.Entity.Value.entityName!, id);
-                            var analysisItem = new DataConfigItem(ConfigValueType.DataSetField,
+                            var analysisItem = new DataConfigItem(ConfigValueType.field,
                                 new DataConfigItemProperties
                                 {
                                     Id = analysisEntity.Id,
@@ -190,23 +190,23 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                             case CompareVariableValueAstNode compareVariableValue:
                                                 var variableNode = compareVariableValue.GetNode();
                                                 variableNode.Access(this);
-                                                dataConfigItems.Add(new DataConfigItem(ConfigValueType.DataSetField,
+                                                dataConfigItems.Add(new DataConfigItem(ConfigValueType.field,
                                                     new DataConfigItemProperties
                                                     {
                                                         FilterType = GetFilterType(((CompareValueAstNode<VariableExpressionASTNode>)compareVariableValue).GetOperator()),
                                                         Id = analysisEntity.Id,
-                                                        Join = i != 0 ? JoinType.And : null,
+                                                        Join = i != 0 ? JoinType.AND : null,
                                                         Values = new List<string> { _variableConstValue[variableNode.GetHashNodeWithChildren()] }
                                                     }));
 
                                                 break;
                                             case ICompareValueAstNode unaryAst:
-                                                dataConfigItems.Add(new DataConfigItem(ConfigValueType.DataSetField,
+                                                dataConfigItems.Add(new DataConfigItem(ConfigValueType.field,
                                                     new DataConfigItemProperties
                                                     {
                                                         FilterType = GetFilterType(unaryAst.GetOperator()),
                                                         Id = analysisEntity.Id,
-                                                        Join = i != 0 ? JoinType.And : null,
+                                                        Join = i != 0 ? JoinType.AND : null,
                                                         Values = new List<string> { unaryAst.GetValue() }
                                                     }));
                                                 break;
@@ -218,24 +218,24 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                         var itemVariableNode = compareVariableValue.GetNode();
                                                         itemVariableNode.Access(this);
 
-                                                        dataConfigItems.Add(new DataConfigItem(ConfigValueType.DataSetField,
+                                                        dataConfigItems.Add(new DataConfigItem(ConfigValueType.field,
                                                             new DataConfigItemProperties
                                                             {
                                                                 FilterType = GetFilterType(item.GetOperator()),
                                                                 Id = analysisEntity.Id,
-                                                                Join = i != 0 ? JoinType.Or : null,
+                                                                Join = i != 0 ? JoinType.OR : null,
                                                                 Values = new List<string> { _variableConstValue[itemVariableNode.GetHashNodeWithChildren()] }
                                                             }));
                                                         i++;
                                                         continue;
                                                     }
 
-                                                    dataConfigItems.Add(new DataConfigItem(ConfigValueType.DataSetField,
+                                                    dataConfigItems.Add(new DataConfigItem(ConfigValueType.field,
                                                         new DataConfigItemProperties
                                                         {
                                                             FilterType = GetFilterType(item.GetOperator()),
                                                             Id = analysisEntity.Id,
-                                                            Join = i != 0 ? JoinType.Or : null,
+                                                            Join = i != 0 ? JoinType.OR : null,
                                                             Values = new List<string> { item.GetValue() }
                                                         }));
                                                     i++;
@@ -329,8 +329,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
             "<" => FilterType.lt,
             "=" => FilterType.Equals,
             "-=" => FilterType.neq,
-            ">=" => FilterType.GreaterAndEqual,
-            "<=" => FilterType.LessAndEqual,
+            ">=" => FilterType.gteq,
+            "<=" => FilterType.lteq,
             _ => throw new ArgumentOutOfRangeException(nameof(oper), oper, null)
         };
     }
@@ -347,8 +347,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
             Core.Enums.FilterType.lt => "<",
             Core.Enums.FilterType.Equals => "=",
             Core.Enums.FilterType.neq => "-=",
-            Core.Enums.FilterType.GreaterAndEqual => ">=",
-            Core.Enums.FilterType.LessAndEqual => "<=",
+            Core.Enums.FilterType.gteq => ">=",
+            Core.Enums.FilterType.lteq => "<=",
             _ => string.Empty
         };
     }

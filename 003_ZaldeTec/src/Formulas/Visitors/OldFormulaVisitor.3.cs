@@ -112,7 +112,7 @@ namespace ZaldeTec.Formulas.Visitors
             _propertiesList.Add(new StartCoalesceFunctionExpressionProperties(node.Level));
             // String constants are already text and skip the to-string wrapper. Any other node
             // type is converted first.
-            if (node.LeftAstNode.GetASTNodeType() != ASTNodeType.StringConstants)
+            if (node.LeftAstNode.GetASTNodeType() != ASTNodeType.String)
             {
                 _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
                 node.LeftAstNode.Access(this);
@@ -125,7 +125,7 @@ namespace ZaldeTec.Formulas.Visitors
             _propertiesList.Add(new EndCoalesceFunctionExpressionProperties(node.Level, null));
             _propertiesList.Add(new ConcatExpressionProperties(node.Level));
             _propertiesList.Add(new StartCoalesceFunctionExpressionProperties(node.Level));
-            if (node.RightAstNode.GetASTNodeType() != ASTNodeType.StringConstants)
+            if (node.RightAstNode.GetASTNodeType() != ASTNodeType.String)
             {
                 _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
                 node.RightAstNode.Access(this);

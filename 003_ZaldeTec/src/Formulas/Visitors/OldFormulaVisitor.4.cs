@@ -93,7 +93,7 @@ namespace ZaldeTec.Formulas.Visitors
                 {
                     // A Number aggregate is cast to decimal when the tree is Decimal or the
                     // nearest enclosing if is Decimal. Otherwise it is added as is.
-                    if (nodeType == ASTNodeType.Number && (parentExpressionNodeType == ASTNodeType.Decimal || ifNode?.GetASTNodeType() == ASTNodeType.Decimal))
+                    if (nodeType == ASTNodeType.Numeric && (parentExpressionNodeType == ASTNodeType.Decimal || ifNode?.GetASTNodeType() == ASTNodeType.Decimal))
                     {
                         _propertiesList.Add(new StartToDecimalFunctionExpressionProperties(node.Level));
                         _propertiesList.Add(GetExpression(_formulasService, _appId, node));
@@ -129,7 +129,7 @@ namespace ZaldeTec.Formulas.Visitors
                 {
                     _propertiesList.Add(GetExpression(_formulasService, _appId, node));
                 }
-                else if (parentExpressionNodeType == ASTNodeType.Decimal && nodeType == ASTNodeType.Number) // casteo el nodo numérico a decimal
+                else if (parentExpressionNodeType == ASTNodeType.Decimal && nodeType == ASTNodeType.Numeric) // casteo el nodo numérico a decimal
                 {
                     _propertiesList.Add(new StartToDecimalFunctionExpressionProperties(node.Level));
                     _propertiesList.Add(GetExpression(_formulasService, _appId, node));
@@ -290,7 +290,7 @@ namespace ZaldeTec.Formulas.Visitors
                     // Both branches must share a type. A non-text then branch is wrapped in a
                     // string conversion when the else branch is text. A numeric then branch is
                     // wrapped in a date or datetime conversion matching a temporal else branch.
-                    isElseCastToString = ifElseType == ASTNodeType.Text && ifThenType != ASTNodeType.Text;
+                    isElseCastToString = ifElseType == ASTNodeType.String && ifThenType != ASTNodeType.String;
                     isElseCastToDateOrDateTime = IsDateTimeASTNodeType(ifElseType.Value) && IsNumericASTNodeType(ifThenType);
 
                     if (isElseCastToString)
@@ -312,7 +312,7 @@ namespace ZaldeTec.Formulas.Visitors
 
                 // The long cast applies only when the if node and both branches are Number. With
                 // no else branch, ifElseType stays null and this is false.
-                var isElseLongExpression = node.GetASTNodeType() == ASTNodeType.Number && ifThenType == ASTNodeType.Number && ifElseType == ASTNodeType.Number;
+                var isElseLongExpression = node.GetASTNodeType() == ASTNodeType.Numeric && ifThenType == ASTNodeType.Numeric && ifElseType == ASTNodeType.Numeric;
 
                 if (node.IfThen == null)
                 {
@@ -356,7 +356,7 @@ namespace ZaldeTec.Formulas.Visitors
 
                     // Mirror of the then-side rule. The else branch is converted to match a text
                     // or temporal then branch.
-                    isElseCastToString = ifElseType != ASTNodeType.Text && ifThenType == ASTNodeType.Text;
+                    isElseCastToString = ifElseType != ASTNodeType.String && ifThenType == ASTNodeType.String;
                     isElseCastToDateOrDateTime = IsDateTimeASTNodeType(ifThenType) && IsNumericASTNodeType(ifElseType.Value);
 
                     if (isElseCastToString)
@@ -435,7 +435,7 @@ namespace ZaldeTec.Formulas.Visitors
         {
             return nodeType switch
             {
-                ASTNodeType.Number or ASTNodeType.Decimal or ASTNodeType.PercentageNumber => true,
+                ASTNodeType.Numeric or ASTNodeType.Decimal or ASTNodeType.PercentageNumber => true,
                 _ => false
             };
         }
@@ -468,7 +468,7 @@ namespace ZaldeTec.Formulas.Visitors
             // When text is compared with a temporal value, the text operand goes through
             // AddStringCastForTemporalComparison with the other side's temporal type instead of
             // its plain visit. The order left, operator, right is kept.
-            if (hasRightTemporalASTType && leftASTType == ASTNodeType.Text)
+            if (hasRightTemporalASTType && leftASTType == ASTNodeType.String)
             {
                 if (leftHasSimpleEntity)
                 {
@@ -482,7 +482,7 @@ namespace ZaldeTec.Formulas.Visitors
                     _propertiesList.Add(new EndConditionWithDimension());
                 }            
             }
-            else if (rightASTType== ASTNodeType.Text && 
+            else if (rightASTType== ASTNodeType.String && 
                 (leftASTType == ASTNodeType.Date
                     || leftASTType == ASTNodeType.DateTime
                     || leftASTType == ASTNodeType.Time))

@@ -61,7 +61,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 						{
 							var field = service.GetField(filterAstNode.Entity.Value.fieldName, filterAstNode.Entity.Value.schemaName, id);
 
-							var dataConfigItem = new DataConfigItem(ConfigValueType.DataSetField, new DataConfigItemProperties { Id = field.Id, Title = filterAstNode.Entity.Value.fieldName, Values = new List<string>() });
+							var dataConfigItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Id = field.Id, Title = filterAstNode.Entity.Value.fieldName, Values = new List<string>() });
 
 							if (filterAstNode.FilterValues != null)
 							{
@@ -123,21 +123,21 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 										{
 											var node1 = compareVariableValueAstNode.GetNode();
 											node1.Access(this);
-											dataConfigItemList.Add(new DataConfigItem(ConfigValueType.DataSetField, new DataConfigItemProperties
+											dataConfigItemList.Add(new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
 											{
 												FilterType = GetFilterType(compareVariableValueAstNode.GetOperator()),
 												Id = field.Id,
-												Join = counter != 0 ? JoinType.And : null,
+												Join = counter != 0 ? JoinType.AND : null,
 												Values = new List<string>() { _variableConstValue[node1.GetHashNodeWithChildren()] }
 											}));
 										}
 										else if (item is ICompareValueAstNode compareValue)
 										{
-											dataConfigItemList.Add(new DataConfigItem(ConfigValueType.DataSetField, new DataConfigItemProperties
+											dataConfigItemList.Add(new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
 											{
 												FilterType = GetFilterType(compareValue.GetOperator()),
 												Id = field.Id,
-												Join = counter != 0 ? JoinType.And : null,
+												Join = counter != 0 ? JoinType.AND : null,
 												Values = new List<string>() { compareValue.GetValue() }
 											}));
 										}
@@ -149,23 +149,23 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 												{
 													var node1 = comboVariable.GetNode();
 													node1.Access(this);
-													dataConfigItemList.Add(new DataConfigItem(ConfigValueType.DataSetField,
+													dataConfigItemList.Add(new DataConfigItem(ConfigValueType.field,
 														new DataConfigItemProperties
 														{
 															FilterType = GetFilterType(compare.GetOperator()),
 															Id = field.Id,
-															Join = counter != 0 ? JoinType.Or : null,
+															Join = counter != 0 ? JoinType.OR : null,
 															Values = new List<string>() { _variableConstValue[node1.GetHashNodeWithChildren()] }
 														}));
 												}
 												else
 												{
-													dataConfigItemList.Add(new DataConfigItem(ConfigValueType.DataSetField,
+													dataConfigItemList.Add(new DataConfigItem(ConfigValueType.field,
 														new DataConfigItemProperties
 														{
 															FilterType = GetFilterType(compare.GetOperator()),
 															Id = field.Id,
-															Join = counter != 0 ? JoinType.Or : null,
+															Join = counter != 0 ? JoinType.OR : null,
 															Values = new List<string>() { compare.GetValue() }
 														}));
 												}

@@ -190,7 +190,7 @@ public sealed partial class OldFormulaVisitor(IStringLocalizer localizer,
             // quoted through QuoteLiteral.
             switch (queryData.FieldData[0].DataType)
             {
-                case DataSetFieldDataType.Int or DataSetFieldDataType.Double:
+                case DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric:
                     _propertiesList.Add(new NumberExpressionProperties(node.Level, queryData.QueryResult[0][0]));
                     break;
                 case DataSetFieldDataType.String:

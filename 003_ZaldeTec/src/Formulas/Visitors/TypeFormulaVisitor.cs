@@ -86,8 +86,8 @@ namespace ZaldeTec.Formulas.Visitors
             // its statement's type.
             ASTNodeType fieldType = node.Statement switch
             {
-                _ when node.AggregateFunction.ToUpper() == "AVG" => ASTNodeType.Number,
-                _ when node.AggregateFunction.ToUpper() == "COUNT" => ASTNodeType.Integer,
+                _ when node.AggregateFunction.ToUpper() == "AVG" => ASTNodeType.Numeric,
+                _ when node.AggregateFunction.ToUpper() == "COUNT" => ASTNodeType.Int,
                 _ => node.Statement.GetASTNodeType(),
             };
 
@@ -107,11 +107,11 @@ namespace ZaldeTec.Formulas.Visitors
             switch ((node.Parent != null ? (node.Parent as AggregationFunctionASTNode).AggregateFunction : string.Empty).ToUpper())
             {
                 case "AVG":
-                    functionType = ASTNodeType.Number;
+                    functionType = ASTNodeType.Numeric;
                     break;
 
                 case "COUNT":
-                    functionType = ASTNodeType.Integer;
+                    functionType = ASTNodeType.Int;
                     break;
 
                 case "MAX":
@@ -127,7 +127,7 @@ namespace ZaldeTec.Formulas.Visitors
                     break;
 
                 case "GETSELECTEDCOUNT":
-                    functionType = ASTNodeType.Number;
+                    functionType = ASTNodeType.Numeric;
                     break;
 
                 case "GETFIELDSELECTION":

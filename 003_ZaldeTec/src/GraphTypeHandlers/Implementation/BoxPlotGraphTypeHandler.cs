@@ -45,7 +45,7 @@ public class BoxPlotGraphTypeHandler : GraphWithReferenceLineHandler
             // The first value field alone decides whether all five statistics are read as dates or
             // as numbers.
             DataConfigItemProperties valueProperties = configFormat.Data[0].Properties;
-            DataSetFieldDataType dataType = valueProperties.IsDate() ? DataSetFieldDataType.Datetime : DataSetFieldDataType.Number;
+            DataSetFieldDataType dataType = valueProperties.IsDate() ? DataSetFieldDataType.DateTime : DataSetFieldDataType.Numeric;
             // The fixed en-US culture keeps '.' as the decimal separator whatever the server
             // culture. Dates are Unix seconds with any fraction dropped, so "1700000000.75"
             // becomes 1700000000.

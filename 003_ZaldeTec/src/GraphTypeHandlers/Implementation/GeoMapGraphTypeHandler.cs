@@ -106,7 +106,7 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
                         List<DataConfig> layerDataConfigsList = layerDataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.dimensions).ToList();
                         DataConfigAdditional layerDataConfigAdditional = DataConfigAdditional with
                         {
-                            DataSort = layerDataConfigsList.SelectMany(x => x.Data).Select(x => new DataConfigItem(ConfigValueType.sorting, new DataConfigItemProperties()
+                            DataSort = layerDataConfigsList.SelectMany(x => x.Data).Select(x => new DataConfigItem(ConfigValueType.sort, new DataConfigItemProperties()
                             {
                                 Id = x.Properties.Id,
                                 Title = x.Properties.Title,

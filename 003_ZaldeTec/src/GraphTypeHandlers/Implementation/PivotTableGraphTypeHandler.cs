@@ -187,7 +187,7 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
             }
 
             var item = dataConfig.Data[0];
-            dataConfigs.dimensionItems.Add(new DataConfigItem(ConfigValueType.Sort, new DataConfigItemProperties
+            dataConfigs.dimensionItems.Add(new DataConfigItem(ConfigValueType.sort, new DataConfigItemProperties
             {
                 Id = item.Properties.Id,
                 Title = item.Properties.Title,

@@ -155,17 +155,17 @@ public sealed class ProcessGraphTypeHandler : AbstractGraphTypeHandler
             var durationDataSetField = ApplicationDataContainer.DataSetFields.First(dsf => dsf.Id == durationDataConfig.Data[0].Properties.Id);
 
             // creating default values
-            var countValue = new DataConfigItem(Core.Enums.ConfigValueType.Formula, new DataConfigItemProperties()
+            var countValue = new DataConfigItem(Core.Enums.ConfigValueType.formula, new DataConfigItemProperties()
             {
                 Formula = $"COUNT('{fromDataSetField.DataSetName}'[{fromDataSetField.ColumnName}])",
                 Title = "count"
             });
-            var averageValue = new DataConfigItem(Core.Enums.ConfigValueType.Formula, new DataConfigItemProperties()
+            var averageValue = new DataConfigItem(Core.Enums.ConfigValueType.formula, new DataConfigItemProperties()
             {
                 Formula = $"AVG('{durationDataSetField.DataSetName}'[{durationDataSetField.ColumnName}])",
                 Title = "average"
             });
-            var medianValue = new DataConfigItem(Core.Enums.ConfigValueType.Formula, new DataConfigItemProperties()
+            var medianValue = new DataConfigItem(Core.Enums.ConfigValueType.formula, new DataConfigItemProperties()
             {
                 Formula = $"Median('{durationDataSetField.DataSetName}'[{durationDataSetField.ColumnName}])",
                 Title = "median"

@@ -300,7 +300,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
         }
 
         private static Core.SerializationTypes.DashboardItem.DataConfigItem TotalCountDataConfigItem =>
-            new(ConfigValueType.Formula,
+            new(ConfigValueType.formula,
                 new()
                 {
                     Title = TOTAL_COUNT_TITLE,
@@ -469,7 +469,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
                     var conditionalFormatProperties = dataConfigItemProperties.DeepCopy();
                     conditionalFormatProperties.Title = fieldKey;
                     conditionalFormatProperties.Id = 0;
-                    var conditionalFormatConfigItem = new Core.SerializationTypes.DashboardItem.DataConfigItem(ConfigValueType.Formula, conditionalFormatProperties);
+                    var conditionalFormatConfigItem = new Core.SerializationTypes.DashboardItem.DataConfigItem(ConfigValueType.formula, conditionalFormatProperties);
                     string conditionalFormatTitle = ConditionalService.GetFlatDataKeyWithoutPrefix(fieldKey);
 
                     // Add to lookup and config

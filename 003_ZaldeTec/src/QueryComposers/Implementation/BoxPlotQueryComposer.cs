@@ -38,7 +38,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     HideEmptyDimensions = Options.HideEmptyDimensions,
                 },
                 ColumnNames = ColumnNames,
-                GraphType = GraphType.BoxPlot,
+                GraphType = GraphType.boxPlot,
                 AddToSelectArguments = AddToSelectArguments,
                 CancellationToken = CancellationToken,
             };
@@ -95,7 +95,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 // A sort by measures cannot be answered from BoxQuery, which holds only
                 // statistics. A separate per-category query supplies the sort columns instead.
                 var dataSortHasMeasures = DataConfigAdditional.DataSort is not null &&
-                                          DataConfigAdditional.DataSort.Exists(a => a.Properties.Type != ConfigValueType.Dimension);
+                                          DataConfigAdditional.DataSort.Exists(a => a.Properties.Type != ConfigValueType.field);
 
                 var configValues = new Dictionary<string, DataConfig>();
 
@@ -108,7 +108,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                         dimensionDataConfigItem
                     });
 
-                    List<DataConfigItem> sortingDataConfigItems = DataConfigAdditional.DataSort!.Where(w => w.Properties.Type != ConfigValueType.Dimension)
+                    List<DataConfigItem> sortingDataConfigItems = DataConfigAdditional.DataSort!.Where(w => w.Properties.Type != ConfigValueType.field)
                         .Select(s => new DataConfigItem(s.Properties.Type.GetValueOrDefault(), s.Properties)).ToList();
 
                     configValues["values"] = new DataConfig(GraphDataConfigSchemaType.Measures, sortingDataConfigItems);
@@ -159,10 +159,10 @@ namespace ZaldeTec.QueryComposers.Implementation
                     {
                         var realName = item.Properties.Title;
 
-                        if (item.Properties.Type == ConfigValueType.Dimension)
+                        if (item.Properties.Type == ConfigValueType.field)
                         {
                             if (!configValues.Values.SelectMany(dataConfig => dataConfig.Data)
-                                    .Where(w => w.Type == ConfigValueType.Dimension).Select(dataConfigItem => dataConfigItem.Properties.Id).Contains(item.Properties.Id))
+                                    .Where(w => w.Type == ConfigValueType.field).Select(dataConfigItem => dataConfigItem.Properties.Id).Contains(item.Properties.Id))
                             {
                                 continue;
                             }

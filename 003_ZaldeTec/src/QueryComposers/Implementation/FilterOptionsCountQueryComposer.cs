@@ -4,7 +4,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Infrastructure.Helpers;
@@ -106,7 +106,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     DataFilters =
                     [
                         new DataConfigItem(
-                            ConfigValueType.FilterItem,
+                            ConfigValueType.filter,
                             new DataConfigItemProperties
                             {
                                 Id = categoryId,
@@ -115,7 +115,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                                 Values = SelectedFilterValues
                             })
                     ],
-                    JoinType = JoinType.And
+                    JoinType = JoinType.AND
                 };
 
                 List<DataFilterGroup> filtersForValueOptionAggregation = [];
@@ -273,7 +273,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             // GetFormulaWithIds then rewrites it into id form for execution.
             string formula = $"COUNT(DISTINCT('{NamingHelper.GetDataSetDisplayName(categoryField.DataSetName, categoryField.EtlTableType)}'[{categoryField.ColumnAlias}]))";
 
-            var enumType = ConfigValueType.Formula;
+            var enumType = ConfigValueType.formula;
             var properties = new DataConfigItemProperties
             {
                 OriginalFormula = formula,

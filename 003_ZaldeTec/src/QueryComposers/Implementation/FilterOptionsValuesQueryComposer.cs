@@ -197,7 +197,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     var fieldNotNullDataFilterGroup = new DataFilterGroup
                     {
                         DataFilters = new(1) { fieldNotNullFilter },
-                        JoinType = JoinType.And
+                        JoinType = JoinType.AND
                     };
                     // The same group instance goes into both lists, so the total set and the
                     // applied set hide empty values alike.

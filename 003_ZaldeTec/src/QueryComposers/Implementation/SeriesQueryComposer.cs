@@ -137,7 +137,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
       
       if (DataConfigAdditional.DataSort != null)
       {
-         var fromMainQuery = DataConfigAdditional.DataSort.Where(w => w.Properties.Type != ConfigValueType.Formula)
+         var fromMainQuery = DataConfigAdditional.DataSort.Where(w => w.Properties.Type != ConfigValueType.formula)
                                                  .Select(s => new DataConfigItem(s.Properties.Type.GetValueOrDefault(), s.Properties)).ToList();
 
          foreach (var dataConfigItem in fromMainQuery)
@@ -191,7 +191,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
    {
       // A separate sorting query is needed only when some sort item is not a formula. Formula sort
       // values are read from the categories query itself.
-      bool withSortingQuery = DataConfigAdditional.DataSort != null && DataConfigAdditional.DataSort.Exists(a => a.Properties.Type != ConfigValueType.Formula);
+      bool withSortingQuery = DataConfigAdditional.DataSort != null && DataConfigAdditional.DataSort.Exists(a => a.Properties.Type != ConfigValueType.formula);
       
       var mainDataConfigAdditional = GetMainDataConfigAdditional();
 
@@ -219,7 +219,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
          var sortingQueryDataConfig = new Dictionary<string, DataConfig>();
             
          sortingQueryDataConfig["categories"] = DataConfigs["categories"];
-         var fromMainQuery = DataConfigAdditional.DataSort.Where(w => w.Properties.Type != ConfigValueType.Formula)
+         var fromMainQuery = DataConfigAdditional.DataSort.Where(w => w.Properties.Type != ConfigValueType.formula)
                                                  .Select(s => new DataConfigItem(s.Properties.Type.GetValueOrDefault(), s.Properties)).ToList();
          
          sortingQueryDataConfig["values"] = new DataConfig(GraphDataConfigSchemaType.Measure, fromMainQuery);
@@ -269,11 +269,11 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
             var itemTitle = item.Properties.Title;
             var queryAlias = $"{SORTING_QUERY_ALIAS}";
             
-            if (item.Properties.Type == ConfigValueType.Formula)
+            if (item.Properties.Type == ConfigValueType.formula)
             {
                // A formula sort item is used only if that formula is among the selected non-series
                // columns. Otherwise it is skipped.
-               var selectedFormulaId = resultDataConfigs.Values.SelectMany(dataConfig => dataConfig.Data).Where(w => w.Type == ConfigValueType.Formula)
+               var selectedFormulaId = resultDataConfigs.Values.SelectMany(dataConfig => dataConfig.Data).Where(w => w.Type == ConfigValueType.formula)
                                                         .Select(dataConfigItem => dataConfigItem.Properties.Id).Contains(item.Properties.Id);
 
                if (!selectedFormulaId)
@@ -366,11 +366,11 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
       foreach (var item in DataConfigAdditional.DataSort)
       {
          // Only Formula and Field sort items are used here. Any other type is ignored.
-         if (item.Properties.Type is ConfigValueType.Formula or ConfigValueType.Field)
+         if (item.Properties.Type is ConfigValueType.formula or ConfigValueType.field)
          {
             var itemTitle = item.Properties.Title;
             
-            if (item.Properties.Type == ConfigValueType.Formula)
+            if (item.Properties.Type == ConfigValueType.formula)
             {
                // First throws if no config item carries this formula id.
                itemTitle = DataConfigs.Values.SelectMany(x => x.Data).First(x => x.Properties.Id == item.Properties.Id)

@@ -176,18 +176,18 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                     // Scatter-plot field sorts become extra columns with a row or column suffix,
                     // e.g. "Sales" becomes "Sales__sorting_rows". The ORDER BY can then refer to
                     // them by bare name.
-                    if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null && item.Properties.Type == ConfigValueType.Field)
+                    if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null && item.Properties.Type == ConfigValueType.field)
                     {
                         var selectElementName = item.Properties.ApplyFor == RowOrColumnType.Row ? "__sorting_rows" : "__sorting_cols";
                         selectArguments.TryAdd(item.Properties.Title + selectElementName, DatabaseQueryHandler.QuoteIdentifier(finalQueryDimensionAlias) + "." + DatabaseQueryHandler.QuoteIdentifier(item.Properties.Title));
                         continue;
                     }
 
-                    if (item.Properties.Type == ConfigValueType.Formula)
+                    if (item.Properties.Type == ConfigValueType.formula)
                     {
                         convertExpressionsToQueryPart = await DatabaseFormulaHandler.ConvertExpressionPropertiesToSqlAsync(item.Properties.FormulaExpressionPropertiesList, item, DataConfigs, TotalPart, cteBuilders, finalQueryDimensionAlias, CancellationToken);
                     }
-                    else if (item.Properties.Type == ConfigValueType.Field)
+                    else if (item.Properties.Type == ConfigValueType.field)
                     {
                         // Other field sorts add no column. Ordering reads them from the dimension
                         // alias directly.
@@ -339,7 +339,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
 
             // Field type is checked before SQL mode, so a field flagged as SQL mode still sorts
             // through the dimension alias.
-            if (item.Properties.Type == ConfigValueType.Field)
+            if (item.Properties.Type == ConfigValueType.field)
             {
                 if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot)
                 {
@@ -360,7 +360,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
 
                 listOrderBy.Add(convertExpressionsToQueryPart);
             }
-            else if (item.Properties.Type == ConfigValueType.Formula)
+            else if (item.Properties.Type == ConfigValueType.formula)
             {
                 // Unlike the select step, the totals flag is always false here.
                 convertExpressionsToQueryPart = await DatabaseFormulaHandler.ConvertExpressionPropertiesToSqlAsync(item.Properties.FormulaExpressionPropertiesList, item, DataConfigs, false, cteBuilders, dimensionSubQueryAlias, CancellationToken);

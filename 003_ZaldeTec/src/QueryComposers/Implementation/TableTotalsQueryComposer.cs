@@ -90,7 +90,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     DataConfigs = dataConfigForAuto,
                     DataConfigAdditional = visualizationCompleteData,
                     ColumnNames = ColumnNames,
-                    GraphType = GraphType.Table,
+                    GraphType = GraphType.table,
                     AddToSelectArguments = AddToSelectArguments,
                     TotalPart = true,
                     SubQueriesPostfix = "AutoMeasuresQuery",
@@ -143,7 +143,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     DataConfigAdditional = DataConfigAdditional with { DataFilterGroups = dataFilterGroups },
                     Options = GetHideOptionsForNonAutoInnerQuery(),
                     ColumnNames = ColumnNames,
-                    GraphType = GraphType.Table,
+                    GraphType = GraphType.table,
                     AddToSelectArguments = AddToSelectArguments,
                     TotalPart = false,
                     SubQueriesPostfix = "NonAutoMeasuresInnerQuery",
@@ -175,7 +175,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     // title.
                     if (functionTypeForItem is FunctionType.Min or FunctionType.Max
                         && pair.Key.Properties.DataType is null or not DataSetFieldDataType.Date
-                           and not DataSetFieldDataType.Datetime)
+                           and not DataSetFieldDataType.DateTime)
                     {
                         nonAutoMeasuresQuery.AddSelectElement("SUM(0)", pair.Key.Properties.Title);
                     }

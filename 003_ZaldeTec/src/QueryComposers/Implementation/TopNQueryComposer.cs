@@ -82,7 +82,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                             new DataConfig(GraphDataConfigSchemaType.Fields,
                                 new List<DataConfigItem>
                                 {
-                                    new(ConfigValueType.Field,
+                                    new(ConfigValueType.field,
                                         new DataConfigItemProperties {Id = leafCategoryProperties.Id, Title = leafCategoryProperties.Title})
                                 })
                         },

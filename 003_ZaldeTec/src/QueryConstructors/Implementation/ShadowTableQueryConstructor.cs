@@ -206,7 +206,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
                     .ToArray();
                 foreach (var measureQueryGroupField in fieldsFromMeasureQuery)
                 {
-                    foreach (var dashboardItemConfigItem in measureQueryGroupField.DataConfigItems.Where(w=>w.Type == ConfigValueType.Field))
+                    foreach (var dashboardItemConfigItem in measureQueryGroupField.DataConfigItems.Where(w=>w.Type == ConfigValueType.field))
                     {
                         // The output name is the config item title, and the value is the field's
                         // column alias in the measure CTE.
@@ -228,7 +228,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
         finalQuery.FromPart = finalQueryFromPartStringBuilder.ToString();
 
         // grouping part
-        if (UsedGraphType == GraphType.PivotTable)
+        if (UsedGraphType == GraphType.pivot_table)
         {
             var listOfGroupingSets = GetPivotTableGroupingSets();
             // For example, sets ("a") and ("a", "b") give GROUP BY GROUPING SETS (("a"), ("a",
@@ -242,7 +242,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
             // items. The string is empty when there are no dimension nodes.
             string groupByPart = string.Join(", ",
                 DimensionNodes.SelectMany(s => s.Fields).Where(w => (w.FieldType & FieldType.Dimension) == FieldType.Dimension)
-                    .SelectMany(s => s.DataConfigItems).Where(w => w.Type == ConfigValueType.Field)
+                    .SelectMany(s => s.DataConfigItems).Where(w => w.Type == ConfigValueType.field)
                     .Select(s => DatabaseQueryHandler.QuoteIdentifier(s.Properties.Title)));
             finalQuery.GroupByPart = groupByPart;
         }
@@ -327,7 +327,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
 
         foreach (var f in dimensionFields)
         {
-            foreach (var dataConfigItem in f.DataConfigItems.Where(w => w.Type == ConfigValueType.Field))
+            foreach (var dataConfigItem in f.DataConfigItems.Where(w => w.Type == ConfigValueType.field))
             {
                 selectArguments.TryAdd(
                     f.ColumnAlias,
@@ -421,12 +421,12 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
 
             foreach (var fieldFromDimensionQuery in fieldsFromDimensionQuery)
             {
-                foreach (var dashboardItemConfigItem in fieldFromDimensionQuery.DataConfigItems.Where(w=>w.Type == ConfigValueType.Field))
+                foreach (var dashboardItemConfigItem in fieldFromDimensionQuery.DataConfigItems.Where(w=>w.Type == ConfigValueType.field))
                 {
                     string selectElement = DatabaseHandler.QuoteIdentifier(joinedDimensionsQueryAlias) + "." + DatabaseHandler.QuoteIdentifier(dashboardItemConfigItem.Properties.Title);
                     // Pivot categories are cast for display unless the item sets
                     // SkipPivotTableCategoryStringCast.
-                    if (UsedGraphType == GraphType.PivotTable && !dashboardItemConfigItem.Properties.SkipPivotTableCategoryStringCast)
+                    if (UsedGraphType == GraphType.pivot_table && !dashboardItemConfigItem.Properties.SkipPivotTableCategoryStringCast)
                     {
                         selectElement = ExpressionBuilder.GetSelectElementForPivotTableCategory(selectElement);
                     }
@@ -552,7 +552,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
         // Single throws unless the field has exactly one Sort item. RelatedDataSetFields must
         // contain every id in FieldIds, and each is replaced by its quoted column alias.
         DataConfigItemProperties orderItemProperties =
-            orderField.DataConfigItems.Single(i => i.Type == ConfigValueType.Sort).Properties;
+            orderField.DataConfigItems.Single(i => i.Type == ConfigValueType.sort).Properties;
         string orderFormula = orderItemProperties.Formula;
         int[] fieldIds = orderItemProperties.FieldIds;
 
@@ -1137,7 +1137,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
             // For COUNT on an Integer field the operand becomes ifNULL(field, 0). If all fields
             // are date or time types it uses today(), and any mix or other type uses ''.
             string defaultValue =
-                dataTypes.TrueForAll(a => a is DataSetFieldDataType.Boolean or DataSetFieldDataType.Integer or DataSetFieldDataType.Decimal) ? "0"
+                dataTypes.TrueForAll(a => a is DataSetFieldDataType.Boolean or DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal) ? "0"
                 : dataTypes.TrueForAll(a => a is DataSetFieldDataType.Date or DataSetFieldDataType.DateTime or DataSetFieldDataType.Time) ? "today()"
                 : "''";
 

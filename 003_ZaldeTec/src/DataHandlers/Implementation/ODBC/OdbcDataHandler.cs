@@ -420,7 +420,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                     DataType = dataType.Value,
                     ColumnName = column.ColumnName,
                     ColumnAlias = column.ColumnName,
-                    FieldType = column.IsExpression == null || !column.IsExpression.Value ? DataSetFieldType.COLUMN : DataSetFieldType.CALCULATED,
+                    FieldType = column.IsExpression == null || !column.IsExpression.Value ? DataSetFieldType.Column : DataSetFieldType.Function,
                     Nullable = column.AllowDBNull == null || column.AllowDBNull.Value
                 });
             }
@@ -461,15 +461,15 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                     {
                         printValue = null;
                     }
-                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.DATETIME)
+                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.DateTime)
                     {
                         printValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[i].DataType);
                     }
-                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.DATE)
+                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.Date)
                     {
                         printValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[i].DataType);
                     }
-                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.TIME)
+                    else if (queryData.FieldData[i].DataType == DataSetFieldDataType.Time)
                     {
                         printValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[i].DataType);
                     }
@@ -509,51 +509,51 @@ public class OdbcDataHandler : AbstractDatabaseHandler
         
         if (type == typeof(DateOnly) || type == typeof(DateOnly?))
         {
-            result = DataSetFieldDataType.DATE;
+            result = DataSetFieldDataType.Date;
         }
         else if (type == typeof(TimeOnly) || type == typeof(TimeOnly?))
         {
-            result = DataSetFieldDataType.TIME;
+            result = DataSetFieldDataType.Time;
         }
         else if (integerTypes.Contains(type) || nullableIntegerTypes.Contains(type))
         {
-            result = DataSetFieldDataType.INTEGER;
+            result = DataSetFieldDataType.Numeric;
         }
         else if (floatingPointTypes.Contains(type) || nullableFloatingPointTypes.Contains(type))
         {
-            result = DataSetFieldDataType.FLOATINGPOINT;
+            result = DataSetFieldDataType.Numeric;
         }
         else if (type == typeof(DateTime) || type == typeof(DateTimeOffset))
         {
-            result = DataSetFieldDataType.DATETIME;
+            result = DataSetFieldDataType.DateTime;
         }
         else if (type == typeof(DateTime?) || type == typeof(DateTimeOffset?))
         {
-            result = DataSetFieldDataType.DATETIME;
+            result = DataSetFieldDataType.DateTime;
         }
         else if (type == typeof(string))
         {
-            result = DataSetFieldDataType.STRING;
+            result = DataSetFieldDataType.String;
         }
         else if (type == typeof(TimeSpan))
         {
-            result = DataSetFieldDataType.TIME;
+            result = DataSetFieldDataType.Time;
         }
         else if (type == typeof(byte[]) || type == typeof(byte))
         {
-            result = DataSetFieldDataType.STRING;
+            result = DataSetFieldDataType.String;
         }
         else if (type == typeof(bool))
         {
-            result = DataSetFieldDataType.BOOLEAN;
+            result = DataSetFieldDataType.Boolean;
         }
         else if (type == typeof(Guid))
         {
-            result = DataSetFieldDataType.STRING;
+            result = DataSetFieldDataType.String;
         }
         else
         {
-            result = DataSetFieldDataType.STRING;
+            result = DataSetFieldDataType.String;
         }
 
         return result;
@@ -691,7 +691,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                     DataType = datatype.Value,
                     ColumnName = col.ColumnName,
                     ColumnAlias = col.ColumnName,
-                    FieldType = col.IsExpression.HasValue && col.IsExpression.Value ? DataSetFieldType.CALCULATED : DataSetFieldType.COLUMN
+                    FieldType = col.IsExpression.HasValue && col.IsExpression.Value ? DataSetFieldType.Function : DataSetFieldType.Column
                 });
             }
         }
@@ -883,31 +883,31 @@ public class OdbcDataHandler : AbstractDatabaseHandler
 
         switch (newDataType)
         {
-            case DataSetFieldDataType.STRING:
+            case DataSetFieldDataType.String:
                 odbcType = "SQL_WLONGVARCHAR";
                 break;
 
-            case DataSetFieldDataType.INTEGER:
+            case DataSetFieldDataType.Numeric:
                 odbcType = "SQL_INTEGER";
                 break;
 
-            case DataSetFieldDataType.DATETIME:
+            case DataSetFieldDataType.DateTime:
                 odbcType = "SQL_TYPE_TIMESTAMP";
                 break;
 
-            case DataSetFieldDataType.DATE:
+            case DataSetFieldDataType.Date:
                 odbcType = "SQL_TYPE_DATE";
                 break;
 
-            case DataSetFieldDataType.TIME:
+            case DataSetFieldDataType.Time:
                 odbcType = "SQL_TYPE_TIME";
                 break;
 
-            case DataSetFieldDataType.FLOATINGPOINT:
+            case DataSetFieldDataType.Numeric:
                 odbcType = "SQL_FLOAT";
                 break;
 
-            case DataSetFieldDataType.BOOLEAN:
+            case DataSetFieldDataType.Boolean:
                 odbcType = "SQL_BIT";
                 break;
 
@@ -944,12 +944,12 @@ public class OdbcDataHandler : AbstractDatabaseHandler
     public List<string> GetPreparedFilterExpressionValues(DataSetFieldDataType fieldDataType, FilterType filterType,
         List<string> filterValues)
     {
-        if (fieldDataType == DataSetFieldDataType.STRING)
+        if (fieldDataType == DataSetFieldDataType.String)
         {
             // This depends on the declaration order of FilterType. Types after ENDS get each value
             // wrapped in single quotes, while those up to ENDS are only escaped and left unquoted.
             // In both cases quotes are doubled, so O'Neil becomes O''Neil.
-            if (filterType > FilterType.ENDS)
+            if (filterType > FilterType.ends)
             {
                 filterValues = filterValues.Select(s => "'" + s.Replace("'", "''") + "'").ToList();
             }
@@ -958,7 +958,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                 filterValues = filterValues.Select(s => s.Replace("'", "''")).ToList();
             }
         }
-        else if (fieldDataType == DataSetFieldDataType.INTEGER || fieldDataType == DataSetFieldDataType.FLOATINGPOINT)
+        else if (fieldDataType == DataSetFieldDataType.Numeric || fieldDataType == DataSetFieldDataType.Numeric)
         {
             // Decimal commas become dots, and anything that is not an invariant-culture number
             // becomes the literal null. So "1,5" gives 1.5 and "abc" gives null. Empty strings
@@ -972,21 +972,21 @@ public class OdbcDataHandler : AbstractDatabaseHandler
             // Date, time and timestamp literals are converted only for the default FilterType
             // value. Other filter types keep date values as given, apart from the empty-to-null
             // step.
-            if (fieldDataType == DataSetFieldDataType.DATETIME)
+            if (fieldDataType == DataSetFieldDataType.DateTime)
             {
                 filterValues = filterValues.Select(s => "{fn CONVERT('" + s.Replace("'", "''") + "', SQL_TYPE_TIMESTAMP)}").ToList();
             }
-            else if (fieldDataType == DataSetFieldDataType.DATE)
+            else if (fieldDataType == DataSetFieldDataType.Date)
             {
                 filterValues = filterValues.Select(s => "{fn CONVERT('" + s.Replace("'", "''") + "', SQL_TYPE_DATE)}").ToList();
             }
-            else if (fieldDataType == DataSetFieldDataType.TIME)
+            else if (fieldDataType == DataSetFieldDataType.Time)
             {
                 filterValues = filterValues.Select(s => "{fn CONVERT('" + s.Replace("'", "''") + "', SQL_TYPE_TIME)}").ToList();
             }
         }
 
-        if (fieldDataType != DataSetFieldDataType.STRING)
+        if (fieldDataType != DataSetFieldDataType.String)
         {
             // For every non-string type an empty value becomes SQL null. String values keep empty
             // strings, which GetFilterExpression matches against NULL for REGULARCLAUSES.

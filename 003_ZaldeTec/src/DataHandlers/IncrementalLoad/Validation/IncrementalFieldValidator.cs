@@ -12,11 +12,11 @@ namespace ZaldeTec.DataHandlers.IncrementalLoad.Validation
                 .WithMessage(FluentValidation.DefaultValidatorExtensions
                                             .Must(RuleFor(dsf => dsf.DataType), ft => ft switch
                                             {
-                                                Core.Enums.DataSetFieldDataType.Number
+                                                Core.Enums.DataSetFieldDataType.Numeric
                                                     or Core.Enums.DataSetFieldDataType.Decimal
                                                     or Core.Enums.DataSetFieldDataType.Date
-                                                    or Core.Enums.DataSetFieldDataType.Datetime
-                                                    or Core.Enums.DataSetFieldDataType.CustomDateTime => true,
+                                                    or Core.Enums.DataSetFieldDataType.DateTime
+                                                    or Core.Enums.DataSetFieldDataType.DateTime => true,
                                                 _ => false
                                             }),
                              dsf => $"The incremental field {dsf.ColumnName} ({dsf.ColumnAlias}) is not one of the following types: numeric, decimal, date, or date with time.");

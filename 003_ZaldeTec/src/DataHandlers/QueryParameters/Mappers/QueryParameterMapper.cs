@@ -6,8 +6,8 @@ namespace ZaldeTec.DataHandlers.QueryParameters.Mappers {
         public abstract TSqlParameter CreateMap(QueryParameter queryParameter);
 
         protected static object GetDefaultMappedParameterValue(QueryParameter queryParameter) => queryParameter.DataType switch {
-            DataSetFieldDataType.Int => Convert.ToInt64(queryParameter.Value),
-            DataSetFieldDataType.Double => Convert.ToDouble(queryParameter.Value),
+            DataSetFieldDataType.Numeric => Convert.ToInt64(queryParameter.Value),
+            DataSetFieldDataType.Numeric => Convert.ToDouble(queryParameter.Value),
             _ => queryParameter.Value
         };
 

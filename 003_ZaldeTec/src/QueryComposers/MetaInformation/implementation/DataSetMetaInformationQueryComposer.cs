@@ -72,7 +72,7 @@ public class DataSetMetaInformationQueryComposer : IMetaInformationQueryComposer
 
             // Booleans go through the builder's Field and MinBool/MaxBool instead of a plain
             // quoted column.
-            if (field.DataType == DataSetFieldDataType.dataset_field_type_boolean)
+            if (field.DataType == DataSetFieldDataType.Boolean)
             {
                 // для некоторый СУБД агрегация над boolean-типом не возможна и
                 // приходится приводить тип
@@ -89,9 +89,9 @@ public class DataSetMetaInformationQueryComposer : IMetaInformationQueryComposer
             // Text and date fields get no min or max columns, so consumers must not expect those
             // keys for them. Booleans are excluded here because the block above already added
             // their pair.
-            if (field.DataType != DataSetFieldDataType.dataset_field_type_boolean
-                && field.DataType != DataSetFieldDataType.dataset_field_type_text
-                && field.DataType != DataSetFieldDataType.dataset_field_type_date
+            if (field.DataType != DataSetFieldDataType.Boolean
+                && field.DataType != DataSetFieldDataType.String
+                && field.DataType != DataSetFieldDataType.Date
                 )
             {
                 queryBuilder.AddSelectElement(
