@@ -5,10 +5,11 @@ using ZaldeTec.Core.Caching;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.DataHandlers.DataHandlerConfig;
+using static ZaldeTec.DataHandlers.DataHandlerConfig;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DataHandlers;
 
 namespace ZaldeTec.DataConnectionHandlers;
 

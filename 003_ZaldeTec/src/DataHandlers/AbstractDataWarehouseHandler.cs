@@ -2,17 +2,11 @@ using System.Collections.Immutable;
 using System.Data.Common;
 using Clickhouse = ClickHouse.Client.ADO;
 using Npgsql;
-using ZaldeTec.Audit.Database.Entities.ApplicationUser;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.Core.DTOs.DataSources;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Infrastructure.Services.Application.Abstract;
-using ZaldeTec.Infrastructure.Services.Dashboard.Abstract;
-using ZaldeTec.Infrastructure.Services.FormulaExpressions.Abstract;
-using ZaldeTec.Infrastructure.Services.FormulaFields.Abstract;
-using ZaldeTec.Infrastructure.Services.PivotFormulaFields.Abstract;
 using ZaldeTec.DataHandlers.QueryParameters;
 using ZaldeTec.DataHandlers.QueryParameters.Mappers.Implementation;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
@@ -21,10 +15,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Configurations;
-using ZaldeTec.Core.SerializationTypes.Database;
 using ZaldeTec.DatabaseFormulaHandlers;
-using ZaldeTec.DatabaseSchemasProviders.Abstract;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
@@ -32,27 +23,21 @@ using ZaldeTec.Infrastructure.Factories.Abstract;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Database;
 using ZaldeTec.ETL.Helpers;
-using ZaldeTec.Infrastructure.Services.ApplicationUsers.Abstract;
-using ZaldeTec.Infrastructure.Services.DataSets.Abstract;
 using ZaldeTec.QueryComposers.Implementation;
 using ZaldeTec.DataHandlers.POCO;
 using ZaldeTec.DataHandlers.POCO.ShadowTable;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.ApplicationData;
 using ZaldeTec.Core.DTOs.DataSetFields;
-using ZaldeTec.Core.Enums.DataHandler;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.Extensions;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.Infrastructure.Services.LocalizationSettings.Abstract;
 using ZaldeTec.Audit;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Infrastructure.Extensions.Data;
-using ZaldeTec.Infrastructure.Extensions.QueryLogs;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DataHandlers
 {
@@ -236,7 +221,7 @@ namespace ZaldeTec.DataHandlers
             var categoryConfig = new DataConfig(GraphDataConfigSchemaType.General, new List<DataConfigItem>()
             {
                 new(
-                    ConfigValueType.DataSetField,
+                    ConfigValueType.field,
                     new DataConfigItemProperties
                     {
                         Id = targetDataSetField.Id,
@@ -280,7 +265,7 @@ namespace ZaldeTec.DataHandlers
             // targetDataSetField.DataSet must be loaded for the direct check below.
             var dateFilterGroups = new List<DataFilterGroup>();
             var existingValuesFilter = new DataConfigItem(
-                ConfigValueType.DataFilter,
+                ConfigValueType.filter,
                 new DataConfigItemProperties
                 {
                     Id = targetDataSetField.Id,
@@ -295,7 +280,7 @@ namespace ZaldeTec.DataHandlers
                 {
                     existingValuesFilter,
                 },
-                JoinType = Core.Enums.JoinType.And,
+                JoinType = Core.Enums.JoinType.AND,
             });
 
             var query = await ConstructDistinctValuesByFieldIdQueryAsync(
@@ -1220,7 +1205,7 @@ namespace ZaldeTec.DataHandlers
             // как значений с плавающей запятой.
             if (cellValue is double rd)
             {
-                if (dataType == DataSetFieldDataType.Numeric && mapType == DataSetFieldDataType.Integer)
+                if (dataType == DataSetFieldDataType.Numeric && mapType == DataSetFieldDataType.Numeric)
                 {
                     // Truncates toward zero, so 3.9 becomes 3 and -3.9 becomes -3. Convert.ToInt64
                     // throws OverflowException for NaN or values outside the long range.

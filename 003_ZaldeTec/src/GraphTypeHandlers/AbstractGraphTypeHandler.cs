@@ -18,7 +18,6 @@ using ZaldeTec.DTOs.DashboardQueryDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Services.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.GraphResults;
@@ -181,7 +180,7 @@ namespace ZaldeTec.GraphTypeHandlers
                     Id = x.Properties.Id,
                     Title = x.Properties.Title,
                     SortType = ConfigSortType.Desc,
-                    Type = ConfigValueType.Column
+                    Type = ConfigValueType.field
                 })).ToList();
 
             var dataSort = this.DataConfigAdditional;

@@ -6,18 +6,11 @@ using System.Threading.Tasks;
 using ZaldeTec.Core;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models;
-using ZaldeTec.Models.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Utilities;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Formulas;
-using ZaldeTec.Models.Services;
-using ZaldeTec.Models.Interfaces.Repository;
 using ZaldeTec.Services;
-using ZaldeTec.Services.Interfaces.DataDiscovery;
 using Microsoft.AspNetCore.Http;
-using ZaldeTec.QueryBuilder.Enumerations;
-using ZaldeTec.QueryBuilder.Interfaces;
 
 using IncludeKey = System.Tuple<string, int>;
 using FilterField = System.Tuple<string, int>;
@@ -26,9 +19,12 @@ using ZaldeTec.Clickhouse;
 using System.Transactions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using FilterLiteralType = ZaldeTec.QueryBuilder.Enumerations.FilterLiteralType;
-using ZaldeTec.Core.Utilities;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.Infrastructure.Extensions;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.QueryComposers
 {
@@ -286,7 +282,7 @@ namespace ZaldeTec.QueryComposers
                 foreach (var grouping in groupByIdArray)
                 {
                     DataConfigItem dataItem = new(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = grouping.Key,
@@ -315,7 +311,7 @@ namespace ZaldeTec.QueryComposers
 
                 List<DataConfigItem> groupBy = groupByIdArray
                     .Select(pair => new DataConfigItem(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = pair.Key,
@@ -332,7 +328,7 @@ namespace ZaldeTec.QueryComposers
                     .SelectMany(gr => gr)
                     .Where(item => !groupByIdArray.Values.Contains(item.Properties.Title))
                     .Select(item => new DataConfigItem(
-                        valueType: ConfigValueType.column,
+                        valueType: ConfigValueType.field,
                         properties: new()
                         {
                             Id = item.Properties.Id,

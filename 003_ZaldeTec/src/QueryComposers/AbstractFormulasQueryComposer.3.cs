@@ -1,6 +1,5 @@
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Exceptions.QueryBuilder;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
@@ -8,9 +7,8 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.Services.DashboardItem;
-using ZaldeTec.Infrastructure.Services.DashboardItem.FormulaParsing;
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 #nullable enable
 namespace ZaldeTec.QueryComposers;
@@ -25,7 +23,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     // filters. Only the listed properties are carried over, and every copy is typed FilterDataSet.
     List<DataFilterGroup> source = dataFilterGroups == null ? (List<DataFilterGroup>) null : dataFilterGroups.Select<DataFilterGroup, DataFilterGroup>((Func<DataFilterGroup, DataFilterGroup>) (filterGroup => new DataFilterGroup()
     {
-      DataFilters = filterGroup.DataFilters.Select<DataConfigItem, DataConfigItem>((Func<DataConfigItem, DataConfigItem>) (filter => new DataConfigItem(ConfigValueType.FilterDataSet, new DataConfigItemProperties()
+      DataFilters = filterGroup.DataFilters.Select<DataConfigItem, DataConfigItem>((Func<DataConfigItem, DataConfigItem>) (filter => new DataConfigItem(ConfigValueType.filter, new DataConfigItemProperties()
       {
         Id = filter.Properties.Id,
         Title = filter.Properties.Title,

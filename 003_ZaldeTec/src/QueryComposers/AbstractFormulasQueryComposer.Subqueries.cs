@@ -1,27 +1,23 @@
-using ZaldeTec.Core.Collations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.DataServicesDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
-using ZaldeTec.EnumerableSchemas.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
-using ZaldeTec.SerializationTypes.Formulas.ExpressionsProperties;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using System.Collections;
 using System.Text.Encodings.Web;
 using static ZaldeTec.Database.Enums.FormulaExpressionParameterValueSQLType;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers;
 
@@ -146,7 +142,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 // appended to it. This keeps all of them in a single values config.
                 if (resultDataConfigs.TryGetValue("values", out var valuesDataConfigForSqlMode))
                 {
-                    resultDataConfigs["values"].Data.Add(new DataConfigItem(ConfigValueType.Formula, new DataConfigItemProperties()
+                    resultDataConfigs["values"].Data.Add(new DataConfigItem(ConfigValueType.formula, new DataConfigItemProperties()
                     {
                         Title = sqlModeFormulaValueItem.Properties.Title,
                         Formula = sqlModeFormulaValueItem.Properties.Formula,
@@ -158,7 +154,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 {
                     resultDataConfigs.Add("values", new DataConfig(GraphDataConfigSchemaType.ValuesDataConfig, new List<DataConfigItem>()
                     {
-                        new(ConfigValueType.Formula, new DataConfigItemProperties()
+                        new(ConfigValueType.formula, new DataConfigItemProperties()
                         {
                             Title = sqlModeFormulaValueItem.Properties.Title,
                             Formula = sqlModeFormulaValueItem.Properties.Formula,
@@ -258,7 +254,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                                             IEnumerable<AggrGroupByField> aggrGroupByFields)
     {
         // Extra aggr groupings apply only to pivot charts; every other graph type gets null.
-        if (UsedGraphType != GraphType.Pivot)
+        if (UsedGraphType != GraphType.pivot_table)
             return null;
 
         var aggrDataConfigs = dataConfigs.TryGetValue("aggr_pivot_groupings", out var dataConfig)

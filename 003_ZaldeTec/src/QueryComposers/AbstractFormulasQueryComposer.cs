@@ -1,38 +1,18 @@
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.FilterPanel;
-using ZaldeTec.Core.SerializationTypes.FilterPanel.Options;
-using ZaldeTec.Core.SerializationTypes.LocalizeString;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.Dashboard.Analysis;
-using ZaldeTec.DTOs.DashboardQueryService;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Formulas.Models;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.LocalizationResources;
-using ZaldeTec.Infrastructure.Periods;
-using ZaldeTec.Infrastructure.RequestHandlers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Services.Cache;
-using ZaldeTec.Services.Cache.Keys.Service;
-using ZaldeTec.DataConfigs.Interfaces;
 using System.Security.Cryptography;
-using ZaldeTec.Database.Models.DimensionValues;
-using ZaldeTec.DTOs.FilterPanel;
-using ZaldeTec.Dashboards.Services.DashboardService.DTOs;
-using ZaldeTec.Database.Services;
-using ZaldeTec.Services.Cache.Keys;
-using ZaldeTec.Infrastructure.Utils.Math.BigMath;
-using ZaldeTec.DataConfigs;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.Color;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.CloneExtensions;
-using ZaldeTec.DataFilters;
 using System.Diagnostics.CodeAnalysis;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers
 {
@@ -125,7 +105,7 @@ namespace ZaldeTec.QueryComposers
             // missing dimension.
             HashSet<int> mainFieldIds = mainDataConfigs.Values
                 .SelectMany(config => config.Data)
-                .Where(item => item.Type == ConfigValueType.Field)
+                .Where(item => item.Type == ConfigValueType.field)
                 .Select(item => item.Properties.Id)
                 .ToHashSet();
 
@@ -156,7 +136,7 @@ namespace ZaldeTec.QueryComposers
             var existingCategoryFieldIds = queryDataConfigs.Values
                 .Where(config => config.Type == GraphDataConfigSchemaType.Dimensions)
                 .SelectMany(config => config.Data)
-                .Where(item => item.Type == ConfigValueType.Field)
+                .Where(item => item.Type == ConfigValueType.field)
                 .Select(item => item.Properties.Id)
                 .ToHashSet();
 
@@ -167,7 +147,7 @@ namespace ZaldeTec.QueryComposers
                     continue;
                 }
 
-                var categoryItem = new DataConfigItem(ConfigValueType.Field, new DataConfigItemProperties
+                var categoryItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
                 {
                     Id = dimension.Id,
                     Title = dimension.Title,
@@ -288,7 +268,7 @@ namespace ZaldeTec.QueryComposers
 
                             // This changes the subquery's own group object, so the first group of
                             // each subquery joins the previous one with OR.
-                            predicates.First().JoinType = JoinType.Or;
+                            predicates.First().JoinType = JoinType.OR;
                             foreach (DataFilterGroup v in predicates)
                             {
                                 // The very first group added gets a null join type, and later

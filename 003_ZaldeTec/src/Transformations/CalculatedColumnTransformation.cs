@@ -1,4 +1,7 @@
 using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.QueryBuilders;
+using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Transformations;
 
@@ -22,7 +25,7 @@ public sealed class CalculatedColumnTransformation : BaseTransformation
         {
             ColumnName = context.Transformation.TransformationParams.ColumnName,
             ColumnAlias = context.Transformation.TransformationParams.ColumnName,
-            DataType = DataSetFieldDataType.Text,
+            DataType = DataSetFieldDataType.String,
             FieldType = DataSetFieldType.Measure,
             Nullable = true
         };

@@ -1,7 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DataHandlers.Implementation;
-using ZaldeTec.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSet;
@@ -74,7 +73,7 @@ public sealed class UnpivotTransformation : BaseTransformation
             ColumnName = newColumnAttributeName,
             ColumnAlias = newColumnAttributeName,
             DataType = DataSetFieldDataType.String,
-            FieldType = DataSetFieldType.Dimension
+            FieldType = DataSetFieldType.Column
         });
 
         // Nullable because a source cell being unpivoted may be NULL.
@@ -83,7 +82,7 @@ public sealed class UnpivotTransformation : BaseTransformation
             ColumnName = newColumnValueName,
             ColumnAlias = newColumnValueName,
             DataType = baseDataType,
-            FieldType = DataSetFieldType.Dimension,
+            FieldType = DataSetFieldType.Column,
             Nullable = true
         });
 

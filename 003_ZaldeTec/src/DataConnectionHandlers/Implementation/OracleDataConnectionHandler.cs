@@ -2,15 +2,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Oracle.ManagedDataAccess.Client;
-using ZaldeTec.Auth;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Loggers;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Resources.DataSource;
 using ZaldeTec.SerializationTypes;
 using System;
 using System.Collections.Generic;
@@ -385,17 +382,17 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             else if (type == typeof(TimeOnly) || type == typeof(TimeOnly?))
                 result = DataSetFieldDataType.Time;
             else if (type == typeof(short) || type == typeof(int) || type == typeof(long))
-                result = DataSetFieldDataType.Int;
+                result = DataSetFieldDataType.Numeric;
             else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             else if (type == typeof(string))
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             else if (type == typeof(DateTime))
                 result = DataSetFieldDataType.DateTime;
             else if (type == typeof(bool))
-                result = DataSetFieldDataType.Bool;
+                result = DataSetFieldDataType.Boolean;
             else
-                result = DataSetFieldDataType.Text;
+                result = DataSetFieldDataType.String;
             return result;
         }
 
@@ -429,8 +426,8 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
                         ColumnName = dataRow.ColumnName,
                         ColumnAlias = dataRow.ColumnName,
                         FieldType = dataRow.IsExpression.HasValue && dataRow.IsExpression.Value
-                            ? DataSetFieldType.Calculated
-                            : DataSetFieldType.Default,
+                            ? DataSetFieldType.Function
+                            : DataSetFieldType.Column,
                         Nullable = dataRow.AllowDBNull == null || dataRow.AllowDBNull.Value
                     });
                 }

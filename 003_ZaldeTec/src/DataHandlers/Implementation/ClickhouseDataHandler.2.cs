@@ -15,8 +15,6 @@ using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.QBL;
-using ZaldeTec.Infrastructure.Abstractions.ExternalServices.Config;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.QueryConstructors.Implementation;
@@ -28,8 +26,6 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Infrastructure.Extensions.Clickhouse;
-using ZaldeTec.ExternalUserImport.Exceptions;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {
@@ -85,13 +81,13 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
                             }
-                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.DateOnly)
+                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Date)
                             {
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
 
                             }
-                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.TimeOnly)
+                            else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Time)
                             {
 
                                 stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
@@ -213,7 +209,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 case "Nullable(Date)":
                 case "LowCardinality(Nullable(Date))":
                 case "LowCardinality(Date)":
-                    return DataSetFieldDataType.DateOnly;
+                    return DataSetFieldDataType.Date;
 
                 case "Nullable(DateTime)":
                 case "LowCardinality(Nullable(DateTime))":
@@ -225,19 +221,19 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             if (columnData == typeof(DateOnly) || columnData == typeof(DateOnly?))
             {
-                result = DataSetFieldDataType.DateOnly;
+                result = DataSetFieldDataType.Date;
             }
             else if (columnData == typeof(TimeOnly) || columnData == typeof(TimeOnly?))
             {
-                result = DataSetFieldDataType.TimeOnly;
+                result = DataSetFieldDataType.Time;
             }
             else if (intTypesNonNullable.Contains(columnData) || intTypes.Contains(columnData))
             {
-                result = DataSetFieldDataType.Integer;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (floatTypes.Contains(columnData) || floatTypesNullable.Contains(columnData))
             {
-                result = DataSetFieldDataType.Float;
+                result = DataSetFieldDataType.Numeric;
             }
             else if (columnData == typeof(DateTime) || columnData == typeof(DateTimeOffset))
             {
@@ -321,7 +317,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                 DataType = dataSetFieldDataType.Value,
                                 ColumnName = name,
                                 ColumnAlias = name,
-                                FieldType = DataSetFieldType.Dimension
+                                FieldType = DataSetFieldType.Column
 
                             });
 
@@ -532,7 +528,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         return "Nullable(String)";
                     }
-                case DataSetFieldDataType.Integer:
+                case DataSetFieldDataType.Numeric:
                     if (min != null && min >= 0)
                     {
                         // Non-negative ranges pick the smallest unsigned type that holds max. For
@@ -559,7 +555,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         return nullable ? "Nullable(Int64)" : "Int64";
                     }
 
-                case DataSetFieldDataType.Float:
+                case DataSetFieldDataType.Numeric:
 
                     return nullable ? "Nullable(Double)" : "Double";
 
@@ -567,13 +563,13 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(DateTime)" : "DateTime";
 
-                case DataSetFieldDataType.DateOnly:
+                case DataSetFieldDataType.Date:
 
                     // DateOnly is written as Date32, which the type-name mapping above reads back
                     // as DateOnly.
                     return nullable ? "Nullable(Date32)" : "Date32";
 
-                case DataSetFieldDataType.TimeOnly:
+                case DataSetFieldDataType.Time:
 
                     // TimeOnly has no column type of its own here and is stored as DateTime.
                     return nullable ? "Nullable(DateTime)" : "DateTime";
@@ -582,7 +578,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(Boolean)" : "Boolean";
 
-                case DataSetFieldDataType.UInt64:
+                case DataSetFieldDataType.Numeric:
                     return "Int64";
                 default:
                     // Any enum value without a case throws, so new DataSetFieldDataType members

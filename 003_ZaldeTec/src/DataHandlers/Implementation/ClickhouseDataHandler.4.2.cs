@@ -10,7 +10,6 @@ using ZaldeTec.Clickhouse;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Interfaces.Handlers;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.Exceptions.Concrete.Field;
@@ -25,7 +24,8 @@ using ZaldeTec.SerializationTypes;
 using FieldInfo = ZaldeTec.Core.SerializationTypes.FieldInfo;
 using FileInfo = ZaldeTec.Core.SerializationTypes.FileInfo;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Infrastructure.Helpers.PostgreSqlManager;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
@@ -84,8 +84,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             {
                 ColumnName = EtlTableFieldConstants.RowIndexFieldName,
                 ColumnAlias = EtlTableFieldConstants.RowIndexFieldName,
-                FieldType = DataSetFieldType.Dimension,
-                DataType = DataSetFieldDataType.integer
+                FieldType = DataSetFieldType.Column,
+                DataType = DataSetFieldDataType.Numeric
             });
 
             // 3600 seconds is a one-hour limit per command. The widened string is also reused by

@@ -9,9 +9,7 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.DataHandlers.Types;
 using ZaldeTec.DataHandlers.Types.Helpers.ClickHouse;
-using ZaldeTec.Logging;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.Configuration;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Extensions;
 
@@ -211,7 +209,7 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
                     currentField.Max = long.Parse(matched.Groups[1].ToString());
                 }
             }
-            else if (currentField.DataType == Core.Enums.DataSetFieldDataType.Number)
+            else if (currentField.DataType == Core.Enums.DataSetFieldDataType.Numeric)
             {
                 var (min, max) = ClickHouseTypeBoundsMapper.GetIntegerBounds(fieldType);
                 currentField.Min = min;

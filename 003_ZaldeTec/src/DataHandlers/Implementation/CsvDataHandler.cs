@@ -13,7 +13,6 @@ using CsvHelper.Configuration.Attributes;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Core.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Infrastructure.Helpers;
@@ -103,7 +102,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = columnName,
           ColumnAlias = columnName,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         });
       var val = GetNormalizedValue(csv.GetField(i) ?? string.Empty);
@@ -202,7 +201,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = columnName,
           ColumnAlias = columnName,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         });
       var val = GetNormalizedValue(csv.GetField(i) ?? string.Empty);
@@ -275,7 +274,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
       {
         ColumnName = columnName,
         ColumnAlias = columnName,
-        FieldType = DataSetFieldType.Dimension,
+        FieldType = DataSetFieldType.Column,
         DataType = DataSetFieldDataType.String
       };
 
@@ -306,7 +305,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
         {
           ColumnName = FILE_COLUMN_NAME,
           ColumnAlias = FILE_COLUMN_NAME,
-          FieldType = DataSetFieldType.Dimension,
+          FieldType = DataSetFieldType.Column,
           DataType = DataSetFieldDataType.String
         }
       }
@@ -342,7 +341,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
       {
         ColumnName = columnName,
         ColumnAlias = columnName,
-        FieldType = DataSetFieldType.Dimension,
+        FieldType = DataSetFieldType.Column,
         DataType = DataSetFieldDataType.String
       };
       columns[i] = columnFieldData;

@@ -3,19 +3,14 @@ using System.Linq.Expressions;
 using ZaldeTec.Core.DTOs;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.ExpressionProperties;
-using ZaldeTec.Core.DTOs.NodeExpressions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.GardeBex;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.Core.Exceptions.Formulas;
-using ZaldeTec.Core.Exceptions.Formulas.Interfaces;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.Core.SerializationTypes.FormulasRuntime;
-using ZaldeTec.EntityFramework.Entities.Stored.DataSetFields;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Collections;
 using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Enums;
@@ -28,9 +23,6 @@ using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements.PartAggregateStatements
 using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
-using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties.ExpressionStack;
-using ZaldeTec.Services.Exceptions;
-using ZaldeTec.Services.Exceptions.Formulas;
 using ZaldeTec.Services.Interfaces;
 using DTOs = ZaldeTec.EntityFramework.DTOs;
 
@@ -160,7 +152,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                 // The include/exclude type applies only when the plain values are
                                 // kept; the comparison path takes its filter types from each
                                 // operator instead.
-                                dataConfigItem.Properties.FilterType = statement.FilterValues.IsInclude ? FilterType.Equally : FilterType.Exclude;
+                                dataConfigItem.Properties.FilterType = statement.FilterValues.IsInclude ? FilterType.eq : FilterType.notin;
 
                                 foreach (var value in statement.FilterValues?.Values?.Items!)
                                 {

@@ -29,6 +29,8 @@ using YearEndExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Express
 using MonthStartExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.DateExpression.MonthStartExpressionAstNode;
 using MonthEndExpressionAstNode = ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.DateExpression.MonthEndExpressionAstNode;
 using System.Threading;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.MathExpression.Interface;
+using ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Expressions.StringExpressions.Interfaces;
 
 namespace ZaldeTec.Formulas.Visitors;
 
@@ -188,7 +190,7 @@ public sealed partial class OldFormulaVisitor(IStringLocalizer localizer,
             // quoted through QuoteLiteral.
             switch (queryData.FieldData[0].DataType)
             {
-                case DataSetFieldDataType.Int or DataSetFieldDataType.Double:
+                case DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric:
                     _propertiesList.Add(new NumberExpressionProperties(node.Level, queryData.QueryResult[0][0]));
                     break;
                 case DataSetFieldDataType.String:

@@ -4,7 +4,6 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Formulas;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.QueryBuilders;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
@@ -16,6 +15,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
@@ -104,7 +106,7 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
                         List<DataConfig> layerDataConfigsList = layerDataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.dimensions).ToList();
                         DataConfigAdditional layerDataConfigAdditional = DataConfigAdditional with
                         {
-                            DataSort = layerDataConfigsList.SelectMany(x => x.Data).Select(x => new DataConfigItem(ConfigValueType.sorting, new DataConfigItemProperties()
+                            DataSort = layerDataConfigsList.SelectMany(x => x.Data).Select(x => new DataConfigItem(ConfigValueType.sort, new DataConfigItemProperties()
                             {
                                 Id = x.Properties.Id,
                                 Title = x.Properties.Title,
