@@ -1,5 +1,5 @@
 -- RepairLostFormulaConditionalFormats: conditional formats saved under a path-form key instead of
--- its flat key ({CSV_VALUES} = the mapping, tuples ('path', 'flat key')) get the flat key back; the
+-- its flat key (the mapping, written into the VALUES list below as tuples ('path', 'flat key')) get the flat key back; the
 -- rows changed are logged in migrationlogs."RepairLostFormulaConditionalFormats" (Down drops it).
 CREATE SCHEMA IF NOT EXISTS migrationlogs;
 CREATE TABLE IF NOT EXISTS migrationlogs."RepairLostFormulaConditionalFormats" (

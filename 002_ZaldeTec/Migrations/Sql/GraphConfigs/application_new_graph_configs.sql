@@ -1,5 +1,5 @@
 -- Update_GraphConfigs: an application's flat graph configs take, under each flat key of the
--- mapping, the value its typed graph configs hold at the mapped path ({CSV_VALUES} = tuples
+-- mapping, the value its typed graph configs hold at the mapped path (the mapping, in the VALUES list below as tuples
 -- ('{path}', 'flat key')). Keys already present are kept.
 UPDATE "Applications" a
 SET "FlatGraphConfigs" = m.configs || COALESCE(a."FlatGraphConfigs", '{}'::jsonb)

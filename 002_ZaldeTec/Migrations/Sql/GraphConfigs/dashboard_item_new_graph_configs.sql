@@ -1,5 +1,5 @@
 -- Update_GraphConfigs: a dashboard item's flat graph configs take, under each flat key of the
--- mapping, the value its typed data settings hold at the mapped path ({CSV_VALUES} = the mapping,
+-- mapping, the value its typed data settings hold at the mapped path (the mapping, written into the VALUES list below as
 -- tuples ('{path}', 'flat key')). Keys already present are kept.
 UPDATE "DashboardItems" di
 SET "FlatGraphConfigs" = m.configs || COALESCE(di."FlatGraphConfigs", '{}'::jsonb)

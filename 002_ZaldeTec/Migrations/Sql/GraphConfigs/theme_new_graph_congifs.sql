@@ -1,5 +1,5 @@
 -- Update_GraphConfigs: a theme's flat configs take, under each flat key of the mapping, the value
--- its typed config holds at the mapped path ({CSV_VALUES} = tuples ('{path}', 'flat key')). Keys
+-- its typed config holds at the mapped path (the mapping, in the VALUES list below as tuples ('{path}', 'flat key')). Keys
 -- already present are kept.
 UPDATE "Themes" t
 SET "FlatConfigs" = m.configs || COALESCE(t."FlatConfigs", '{}'::jsonb)
