@@ -64,7 +64,7 @@ public sealed class ApplicationProfile : Profile
         // IsPersonal is true only for PersonalDirectory.
         CreateMap<Directory, ApplicationTreeViewModel>()
             .ForMember(dest => dest.DirectoryId, opt => opt.MapFrom(src => src.Id))
-            .ForMember(dest => dest.IsPersonal, opt => opt.MapFrom(src => src.DirectoryType == DirectoryType.PersonalDirectory));
+            .ForMember(dest => dest.IsPersonal, opt => opt.MapFrom(src => src.DirectoryType == DirectoryType.Personal));
 
         // The truncated view exposes ExternalId as its Id, not the database key.
         CreateMap<Application, ApplicationTrunc>()
@@ -72,21 +72,21 @@ public sealed class ApplicationProfile : Profile
 
         // The directory fields read the Directory navigation, so it must be loaded before mapping.
         CreateMap<Application, AdminPageApplicationViewModel>()
-            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Directory.DirectoryType == DirectoryType.PersonalDirectory))
+            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Directory.DirectoryType == DirectoryType.Personal))
             .ForMember(dest => dest.DirectoryName, opt => opt.MapFrom(src => src.Directory.Name))
             .ForMember(dest => dest.DirectoryOwnerId, opt => opt.MapFrom(src => src.Directory.OwnerId));
 
         // OwnerName comes from the paired user's UserName. DirectoryOwnerId is not set by this
         // map.
         CreateMap<(Application Application, ZaldeTecUser Owner), AdminPageApplicationViewModel>()
-            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Application.Directory.DirectoryType == DirectoryType.PersonalDirectory))
+            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Application.Directory.DirectoryType == DirectoryType.Personal))
             .ForMember(dest => dest.DirectoryName, opt => opt.MapFrom(src => src.Application.Directory.Name))
             .ForMember(dest => dest.OwnerName, opt => opt.MapFrom(src => src.Owner.UserName));
 
         // A projection only works with ProjectTo, not Map. The Directory lookups become part of
         // the database query, so Directory need not be loaded.
         CreateProjection<Application, AdminPageApplicationDto>()
-            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Directory.DirectoryType == DirectoryType.PersonalDirectory))
+            .ForMember(dest => dest.IsDirectoryPersonal, opt => opt.MapFrom(src => src.Directory.DirectoryType == DirectoryType.Personal))
             .ForMember(dest => dest.DirectoryName, opt => opt.MapFrom(src => src.Directory.Name))
             .ForMember(dest => dest.DirectoryOwnerId, opt => opt.MapFrom(src => src.Directory.OwnerId));
 

@@ -22,13 +22,13 @@ namespace ZaldeTec.Automapper
             // section must be filled for the job's kind.
             switch (backgroundProcess.Type)
             {
-                case BackgroundProcessType.ExportReport:
+                case BackgroundProcessType.ExportApplicationPdf:
                     return new ExportPdfApplicationBackgroundProcessParametersDto(backgroundProcess.Parameters.Application.Id, backgroundProcess.Parameters.Application.Name);
-                case BackgroundProcessType.ExportDashboard:
+                case BackgroundProcessType.ExportDashboardPdf:
                     return new ExportPdfDashboardBackgroundProcessParametersDto(backgroundProcess.Parameters.Dashboard.Id, backgroundProcess.Parameters.Dashboard.Name);
-                case BackgroundProcessType.ExportDashboardItem:
+                case BackgroundProcessType.ExportGraphPdf:
                     return new ExportPdfDashboardItemBackgroundProcessParametersDto(backgroundProcess.Parameters.DashboardItem.Id, backgroundProcess.Parameters.DashboardItem.Name);
-                case BackgroundProcessType.ExportData:
+                case BackgroundProcessType.ExportApplicationData:
                     // One entry is produced per stored application parameter, in the same order;
                     // an empty list gives an empty list.
                     return new ExportDataApplicationsBackgroundProcessParametersDto(

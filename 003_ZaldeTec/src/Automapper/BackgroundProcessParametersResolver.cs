@@ -21,7 +21,7 @@ namespace ZaldeTec.Automapper
             // set on backgroundProcess when this runs.
             switch (backgroundProcess.Type)
             {
-                case BackgroundProcessType.ExportReport:
+                case BackgroundProcessType.ExportApplicationPdf:
                     // The DTO's Parameters must be of the class matching Type; otherwise the cast
                     // yields null and the next line throws NullReferenceException.
                     var backgroundProcessParametersDtoForExportPdfApplication = dto.Parameters as ExportPdfApplicationBackgroundProcessParametersDto;
@@ -37,7 +37,7 @@ namespace ZaldeTec.Automapper
                         }
                     };
 
-                case BackgroundProcessType.ExportDashboard:
+                case BackgroundProcessType.ExportDashboardPdf:
                     var backgroundProcessParametersDtoForExportPdfDasboard = dto.Parameters as ExportPdfDashboardBackgroundProcessParametersDto;
                     return new()
                     {
@@ -48,7 +48,7 @@ namespace ZaldeTec.Automapper
                         }
                     };
 
-                case BackgroundProcessType.ExportDashboardItem:
+                case BackgroundProcessType.ExportGraphPdf:
                     var backgroundProcessParametersDtoForExportPdfDashboardItem = dto.Parameters as ExportPdfDashboardItemBackgroundProcessParametersDto;
                     return new()
                     {
@@ -59,7 +59,7 @@ namespace ZaldeTec.Automapper
                         }
                     };
 
-                case BackgroundProcessType.ExportData:
+                case BackgroundProcessType.ExportApplicationData:
                     var backgroundProcessParametersDtoForExportDataApplications = dto.Parameters as ExportDataApplicationsBackgroundProcessParametersDto;
                     // ToList copies the projection, so the stored list does not depend on the
                     // DTO's collection after mapping.

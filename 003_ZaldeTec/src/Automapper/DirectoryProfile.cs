@@ -5,6 +5,7 @@ using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Directory;
 using ZaldeTec.ViewModels.Directory.AdminPageViewModels;
 using Directory = ZaldeTec.Database.Entities.Directory;
+using EnumDirectoryType = ZaldeTec.Database.Models.Enums.DirectoryType;
 
 namespace ZaldeTec.Automapper;
 

@@ -3,6 +3,7 @@ using ZaldeTec.Database.Entities.BackgroundProcesses;
 using ZaldeTec.Database.Models.Enums.BackgroundProcess;
 using ZaldeTec.DTOs.BackgroundProcessDTOs;
 using ZaldeTec.DTOs.BackgroundProcessesDTOs.ParametersDTOs.ExportPdf;
+using ZaldeTec.SerializationTypes.Enums.BackgroundProcess;
 
 namespace ZaldeTec.Automapper;
 

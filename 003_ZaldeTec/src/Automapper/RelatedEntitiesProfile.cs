@@ -3,6 +3,7 @@ using AutoMapper;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.SerializationTypes.Admin.Related;
+using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.Automapper;
 

@@ -24,7 +24,7 @@ namespace ZaldeTec.Automapper
                     if (src.DashboardId.HasValue)
                         return ResourceType.Dashboard;
 
-                    return ResourceType.AppDashboardItem;
+                    return ResourceType.DashboardItem;
                 }))
                 .ForMember(dest => dest.DateLimit, opt => opt.MapFrom(src => src.DateLimit == null ? (DateTime?)null : ((DateTime)src.DateLimit).ToUniversalTime()));
 

@@ -15,7 +15,7 @@ public static class ApplicationDataSetExportExtensions
     /// <summary>
     /// Преобразовать Набор Данных Приложения в объект-экспорт.
     /// </summary>
-    public static ApplicationDataSetExportView Export(this ApplicationDataSet applicationDataSet, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+    public static ApplicationDataSetExportView Export(this ApplicationDataSet applicationDataSet, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.Default)
     {
         return applicationDataSet.MapToApplicationDataSetExportView();
     }

@@ -13,7 +13,7 @@ public static class DashboardExportExtensions
     /// <summary>
     /// Преобразовать Дашборд в объект-экспорт.
     /// </summary>
-    public static DashboardExportView Export(this Dashboard dashboard, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+    public static DashboardExportView Export(this Dashboard dashboard, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.Default)
     {
         var dashboardExportView = mapper.Map<DashboardExportView>(dashboard);
 

@@ -15,7 +15,7 @@ public static class DashboardItemActionExportExtensions
     /// <summary>
     /// Преобразует Действие элемента дашборда с закладками в экспорт
     /// </summary>
-    public static DashboardItemBookmarkActionExportView Export(this DashboardItemBookmarkAction bookmarkAction, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+    public static DashboardItemBookmarkActionExportView Export(this DashboardItemBookmarkAction bookmarkAction, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.Default)
     {
         // Both action exports are a plain AutoMapper mapping. The overload that runs is chosen by
         // the static type of the action the caller holds.
@@ -29,7 +29,7 @@ public static class DashboardItemActionExportExtensions
     /// <summary>
     /// Преобразует Действие навигации в экспорт
     /// </summary>
-    public static DashboardItemNavigationActionExportView Export(this NavigationAction navigationAction, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+    public static DashboardItemNavigationActionExportView Export(this NavigationAction navigationAction, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.Default)
     {
         return mapper.Map<DashboardItemNavigationActionExportView>(navigationAction);
     }

@@ -14,7 +14,7 @@ public static class DashboardItemExportExtensions
     /// <summary>
     /// Преобразует Элемент Дашборда в экспорт
     /// </summary>
-    public static DashboardItemExportView Export(this DashboardItem dashboardItem, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.None)
+    public static DashboardItemExportView Export(this DashboardItem dashboardItem, IMapper mapper, ExportSettingsEnum settings = ExportSettingsEnum.Default)
     {
         var view = mapper.Map<DashboardItemExportView>(dashboardItem);
         // Fields sort by type, then by order with system and unordered fields last, then by id.

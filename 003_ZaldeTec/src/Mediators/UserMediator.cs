@@ -80,7 +80,7 @@ public sealed class UserMediator : IUserMediator
         }
     }
 
-    public async Task Notify(UserNotifyDto dto, ProcessType processType = ProcessType.Asynchronous, CancellationToken cToken = default)
+    public async Task Notify(UserNotifyDto dto, ProcessType processType = ProcessType.Background, CancellationToken cToken = default)
     {
         // Background queues a Hangfire job and returns at once. Asynchronous awaits the work
         // inline. Any other value throws.
@@ -91,7 +91,7 @@ public sealed class UserMediator : IUserMediator
                 // Hangfire with its own shutdown token when the job runs.
                 _backgroundJobClient.Enqueue(() => NotifyInIllegalBackground(dto, CancellationToken.None));
                 break;
-            case ProcessType.Asynchronous:
+            case ProcessType.Background:
                 await Notify(dto.ZaldeTecUser, dto.ChangeType, cancellationToken: cToken);
                 break;
             default:

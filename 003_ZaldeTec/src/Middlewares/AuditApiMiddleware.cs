@@ -143,7 +143,7 @@ public sealed class AuditApiMiddleware
                     case "POST":
                         apiAuditRecord.Action = _getUrl.Any(a => httpContext.Request.Path.Value.Contains(a.Path))
                             ? LoggableAction.RequestRead
-                            : LoggableAction.RequestCreate;
+                            : LoggableAction.Create;
                         break;
                 }
 
@@ -225,7 +225,7 @@ public sealed class AuditApiMiddleware
                 switch (httpContext.Request.Method)
                 {
                     case "PUT":
-                        apiAuditRecord.Action = LoggableAction.RequestUpdate;
+                        apiAuditRecord.Action = LoggableAction.Update;
 
                         if (httpContext.Request.Path.ToString().Contains("api/v0/datasource"))
                         {
@@ -243,7 +243,7 @@ public sealed class AuditApiMiddleware
 
                         break;
                     case "DELETE":
-                        apiAuditRecord.Action = LoggableAction.RequestDelete;
+                        apiAuditRecord.Action = LoggableAction.Delete;
                         break;
                 }
 

@@ -17,11 +17,11 @@ public sealed class DataSetEtlLoadedDateTimeResolver: IValueResolver<DataSet, Ad
             // by Id supplies DateEnd. This check keeps MaxBy from receiving an empty sequence.
             if (source.DataTransferJobInfos.Exists(p => 
                     p.Status != DataTransferJobStatus.None &&
-                    p.Status != DataTransferJobStatus.Completed))
+                    p.Status != DataTransferJobStatus.Finished))
             {
                 result = source.DataTransferJobInfos
                     .Where(p => p.Status != DataTransferJobStatus.None && 
-                                p.Status != DataTransferJobStatus.Completed)
+                                p.Status != DataTransferJobStatus.Finished)
                     .MaxBy(p => p.Id)!.DateEnd;
             }
         }

@@ -8,6 +8,7 @@ using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
 namespace ZaldeTec.Infrastructure.Converters
 {

@@ -1,6 +1,7 @@
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.RepositoryModel;
+using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.Infrastructure.Extensions;
 

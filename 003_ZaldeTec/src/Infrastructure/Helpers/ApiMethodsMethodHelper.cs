@@ -27,7 +27,7 @@ namespace ZaldeTec.Infrastructure.Helpers
         /// </summary>
         public static IOperationResult<ApiMethod> DefineMethod(string path)
         {
-            var apiMethod = ApiMethod.Unknown;
+            var apiMethod = ApiMethod.UnSupported;
 
             try
             {
@@ -70,19 +70,19 @@ namespace ZaldeTec.Infrastructure.Helpers
                     // is null, Contains throws, which the catch turns into an error result.
                     if (path.Contains(dataConfigsRoute))
                     {
-                        apiMethod = ApiMethod.GetDataConfigs;
+                        apiMethod = ApiMethod.GetDataConfigsQueryResult;
                     }
                     else if (path.PathContainsRoute(etlQFOptionsRoute))
                     {
-                        apiMethod = ApiMethod.GetEtlFilterOptions;
+                        apiMethod = ApiMethod.GetFilterOptionsEtl;
                     }
                     else if (path.PathContainsRoute(filterOptionMetaRoute))
                     {
-                        apiMethod = ApiMethod.GetFilterOptionsMetaInformation;
+                        apiMethod = ApiMethod.GetFilterOptions;
                     }
                     else if (path.PathContainsRoute(tablePreviewRoute))
                     {
-                        apiMethod = ApiMethod.GetTablePreview;
+                        apiMethod = ApiMethod.GetModelTablePreview;
                     }
                     else if (path.PathContainsRoute(joinablePreviewRoute))
                     {
@@ -90,7 +90,7 @@ namespace ZaldeTec.Infrastructure.Helpers
                     }
                     else if (path.PathContainsRoute(dataSourceDetailsRoute))
                     {
-                        apiMethod = ApiMethod.GetDwhDataSourceTablesDetails;
+                        apiMethod = ApiMethod.GetDwhDataSourceTables;
                     }
                     else if (path.PathContainsRoute(dataSourceTablesRoute))
                     {
@@ -102,27 +102,27 @@ namespace ZaldeTec.Infrastructure.Helpers
                     }
                     else if (path.PathContainsRoute(dataSetSchemasRoute))
                     {
-                        apiMethod = ApiMethod.GetSchemas;
+                        apiMethod = ApiMethod.GetDataSetSchemas;
                     }
                     else if (path.PathContainsRoute(checkTransformationsRoute))
                     {
-                        apiMethod = ApiMethod.GetCheckTransformations;
+                        apiMethod = ApiMethod.CheckTransformations;
                     }
                     else if (path.PathContainsRoute(relationshipsIndexRoute))
                     {
-                        apiMethod = ApiMethod.GetRelationshipIndex;
+                        apiMethod = ApiMethod.GetModelRelationshipCompatibility;
                     }
                     else if (path.PathContainsRoute(updateRelationshipsRoute))
                     {
-                        apiMethod = ApiMethod.UpdateRelationships;
+                        apiMethod = ApiMethod.PutModelRelationship;
                     }
                     else if (path.PathContainsRoute(saveRelationshipsRoute))
                     {
-                        apiMethod = ApiMethod.CreateRelationshipModify;
+                        apiMethod = ApiMethod.PostModelRelationship;
                     }
                     else if (path.PathContainsRoute(invalidRelationshipsRoute))
                     {
-                        apiMethod = ApiMethod.GetInvalidRelationships;
+                        apiMethod = ApiMethod.GetModelInvalidRelationships;
                     }
                     else if (path.PathContainsRoute(modelInfoRoute))
                     {
@@ -130,39 +130,39 @@ namespace ZaldeTec.Infrastructure.Helpers
                     }
                     else if (path.PathContainsRoute(calendarChangeRoute))
                     {
-                        apiMethod = ApiMethod.ModifyCalendar;
+                        apiMethod = ApiMethod.PutCalendar;
                     }
                     else if (path.PathContainsRoute(calendarCreateRoute))
                     {
-                        apiMethod = ApiMethod.CreateCalendar;
+                        apiMethod = ApiMethod.PostCalendar;
                     }
                     else if (path.PathContainsRoute(exportRoute))
                     {
-                        apiMethod = ApiMethod.ExportData;
+                        apiMethod = ApiMethod.PostExport;
                     }
                     else if (path.PathContainsRoute(variableUpdateRoute))
                     {
-                        apiMethod = ApiMethod.UpdateVariable;
+                        apiMethod = ApiMethod.PutVariable;
                     }
                     else if (path.PathContainsRoute(variableCreateRoute))
                     {
-                        apiMethod = ApiMethod.CreateVariable;
+                        apiMethod = ApiMethod.PostVariable;
                     }
                     else if (path.PathContainsRoute(formulaUpdateRoute))
                     {
-                        apiMethod = ApiMethod.UpdateFormula;
+                        apiMethod = ApiMethod.PutFormula;
                     }
                     else if (path.PathContainsRoute(formulaCreateRoute))
                     {
-                        apiMethod = ApiMethod.CreateFormula;
+                        apiMethod = ApiMethod.PostFormula;
                     }
                     else if (path.PathContainsRoute(dataSetMetaRoute))
                     {
-                        apiMethod = ApiMethod.GetDataSetMetaInformation;
+                        apiMethod = ApiMethod.GetDataSetMetaData;
                     }
                     else if (path.PathContainsRoute(appDataSetsMetaRoute))
                     {
-                        apiMethod = ApiMethod.GetAppDataSetsMetaInformation;
+                        apiMethod = ApiMethod.GetApplicationDataSetsMetaData;
                     }
                 }
             }

@@ -13,12 +13,12 @@ namespace ZaldeTec.Infrastructure.Helpers
         /// Each must stay in step with its in-memory twin below.
         /// </summary>
         private static readonly Expression<Func<DataSource, bool>> _isWritableDwhExpression
-            = dataSource => dataSource.Category == DataSourceCategory.DataWarehouse
-                         && dataSource.AccessDataType == AccessDataType.ConnectionString;
+            = dataSource => dataSource.Category == DataSourceCategory.DWH
+                         && dataSource.AccessDataType == AccessDataType.ReadAndWrite;
 
         private static readonly Expression<Func<DataSource, bool>> _isReadOnlyDwhExpression
-            = dataSource => dataSource.Category == DataSourceCategory.DataWarehouse
-                         && dataSource.AccessDataType == AccessDataType.ConnectionStringRoOnly;
+            = dataSource => dataSource.Category == DataSourceCategory.DWH
+                         && dataSource.AccessDataType == AccessDataType.Read;
 
         /// <summary>
         /// Waits for deferred evaluation.
@@ -36,12 +36,12 @@ namespace ZaldeTec.Infrastructure.Helpers
         /// made to the matching expression above.
         /// </summary>
         public static bool IsWritableDwh(this DataSource dataSource)
-            => dataSource.Category == DataSourceCategory.DataWarehouse
-                && dataSource.AccessDataType == AccessDataType.ConnectionString;
+            => dataSource.Category == DataSourceCategory.DWH
+                && dataSource.AccessDataType == AccessDataType.ReadAndWrite;
 
         public static bool IsReadOnlyDwh(this DataSource dataSource)
-            => dataSource.Category == DataSourceCategory.DataWarehouse
-                && dataSource.AccessDataType == AccessDataType.ConnectionStringRoOnly;
+            => dataSource.Category == DataSourceCategory.DWH
+                && dataSource.AccessDataType == AccessDataType.Read;
 
 
         /// <summary>

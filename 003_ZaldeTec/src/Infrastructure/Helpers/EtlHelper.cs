@@ -111,7 +111,7 @@ public static class EtlHelper
     {
         // Non-direct data sets and all section access tables count as DWH. Anything else counts
         // only if its DataSource category is DataWarehouse, and a null DataSource gives false.
-        bool isFromDwh = (etlTable is DataSet { IsDirect: false } or SectionAccessTable) || etlTable.DataSource?.Category == Core.Enums.DataSourceCategory.DataWarehouse;
+        bool isFromDwh = (etlTable is DataSet { IsDirect: false } or SectionAccessTable) || etlTable.DataSource?.Category == Core.Enums.DataSourceCategory.DWH;
 
         return isFromDwh;
     }

@@ -56,9 +56,9 @@ public static class ExportHelper
     {
         return dataType switch
         {
-            DataSetFieldDataType.Text => "@", // Text
-            DataSetFieldDataType.Integer => "#,##0", // Integer
-            DataSetFieldDataType.Float => "#,##0.00", // Float
+            DataSetFieldDataType.String => "@", // Text
+            DataSetFieldDataType.Numeric => "#,##0", // Integer
+            DataSetFieldDataType.Decimal => "#,##0.00", // Float
             DataSetFieldDataType.Date => "yyyy-MM-dd", // Date
             DataSetFieldDataType.Time => "HH:mm:ss", // Time
             DataSetFieldDataType.DateTime => "yyyy-MM-dd HH:mm:ss", // DateTime
@@ -75,9 +75,9 @@ public static class ExportHelper
     {
         return dataType switch
         {
-            DataSetFieldDataType.Text => GetNumberFormat(dataType), // Text
-            DataSetFieldDataType.Integer => GetNumberFormat(dataType), // Integer
-            DataSetFieldDataType.Float => GetNumberFormat(dataType), // Float
+            DataSetFieldDataType.String => GetNumberFormat(dataType), // Text
+            DataSetFieldDataType.Numeric => GetNumberFormat(dataType), // Integer
+            DataSetFieldDataType.Decimal => GetNumberFormat(dataType), // Float
             DataSetFieldDataType.Date => culture.DateTimeFormat.ShortDatePattern,
             DataSetFieldDataType.Time => culture.DateTimeFormat.LongTimePattern,
             DataSetFieldDataType.DateTime => culture.DateTimeFormat.ShortDatePattern + " " + culture.DateTimeFormat.LongTimePattern, // DateTime

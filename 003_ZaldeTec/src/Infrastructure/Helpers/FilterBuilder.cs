@@ -14,6 +14,7 @@ using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.CloneExtensions;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
+using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 

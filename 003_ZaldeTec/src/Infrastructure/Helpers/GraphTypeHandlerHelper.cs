@@ -10,7 +10,7 @@ namespace ZaldeTec.Infrastructure.Helpers
 {
     public static class GraphTypeHandlerHelper
     {
-        private const GraphType DEFAULT_GRAPH_TYPE = GraphType.Pivot;
+        private const GraphType DEFAULT_GRAPH_TYPE = GraphType.pivot_table;
         
         /// <summary>
         /// The static constructor fills this once, with one instance of every concrete handler

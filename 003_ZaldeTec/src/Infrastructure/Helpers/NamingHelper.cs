@@ -211,7 +211,7 @@ public static partial class NamingHelper
 
     public static string GetDataSetDisplayName(string name, EtlTableType type)
     {
-        if (type != EtlTableType.DataSetCalendar)
+        if (type != EtlTableType.Calendar)
         {
             return name;
         }

@@ -16,12 +16,12 @@ public static class QueryConstructionHelper
         // A null or unlisted function type returns the column with no aggregation.
         return functionType switch
         {
-            FunctionType.Max => provider.Max(columnName),
-            FunctionType.Min => provider.Min(columnName),
-            FunctionType.Average => provider.Avg(columnName),
-            FunctionType.Summary => provider.Sum(columnName),
-            FunctionType.Count => provider.Count(columnName),
-            FunctionType.CountD => provider.CountD(columnName),
+            FunctionType.MAX => provider.Max(columnName),
+            FunctionType.MIN => provider.Min(columnName),
+            FunctionType.AVG => provider.Avg(columnName),
+            FunctionType.SUM => provider.Sum(columnName),
+            FunctionType.COUNT => provider.Count(columnName),
+            FunctionType.COUNTD => provider.CountD(columnName),
             _ => columnName,
         };
     }

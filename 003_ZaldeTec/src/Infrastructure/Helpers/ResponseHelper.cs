@@ -463,7 +463,7 @@ public static class ResponseHelper
             case StatusOperation.NotFound:
             case StatusOperation.AccessDenied:
             case StatusOperation.Aborted:
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 break;
 
             default:
@@ -498,7 +498,7 @@ public static class ResponseHelper
             StatusOperation.Success => SuccessResponse(result.Message),
             StatusOperation.NotFound => NotFoundResponse(result.Message),
             StatusOperation.AccessDenied => AccessDeniedResponse(result.Message ?? localizer["AccessDenied"]),
-            StatusOperation.Exception or StatusOperation.Error => ServerErrorResponse(result.Message ?? localizer["UnexpectedExceptionHasOccurred"]),
+            StatusOperation.Exception or StatusOperation.Exception => ServerErrorResponse(result.Message ?? localizer["UnexpectedExceptionHasOccurred"]),
             StatusOperation.Aborted => ErrorResponse(result.Message ?? localizer["OperationWasCanceled"]),
             _ => UnexpectedExceptionResponse(localizer),
         };

@@ -13,6 +13,7 @@ using ZaldeTec.ViewModels.Application.AppExportModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
 namespace ZaldeTec.Infrastructure.Mappers
 {

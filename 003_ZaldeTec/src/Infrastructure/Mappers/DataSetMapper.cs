@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DataSetDTOs;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.Infrastructure.Helpers;
@@ -89,28 +90,28 @@ public static class DataSetMapper
                 : null,
             EtlLoadedDateTime =
                 source.DataTransferJobInfos.Count > 0 &&
-                source.DataTransferJobInfos.Any(dt => dt.Status != TransferJobStatus.Planned && dt.Status != TransferJobStatus.InProgress)
-                    ? source.DataTransferJobInfos.Where(dt => dt.Status != TransferJobStatus.Planned && dt.Status != TransferJobStatus.InProgress)
+                source.DataTransferJobInfos.Any(dt => dt.Status != DataTransferJobStatus.Scheduled && dt.Status != DataTransferJobStatus.InProgress)
+                    ? source.DataTransferJobInfos.Where(dt => dt.Status != DataTransferJobStatus.Scheduled && dt.Status != DataTransferJobStatus.InProgress)
                         .OrderByDescending(x => x.Id).First().DateEnd
                     : null,
             EtlPlanedDateTime = source.DataTransferJobInfos.Count > 0 &&
                                 source.DataTransferJobInfos.OrderByDescending(x => x.Id).First().Status ==
-                                TransferJobStatus.Planned
+                                DataTransferJobStatus.Scheduled
                 ? source.DataTransferJobInfos.OrderByDescending(x => x.Id).First().DateStart
                 : null,
             EtlLoadStatusPrev = source.DataTransferJobInfos.Count > 1
                 ? (int?)source.DataTransferJobInfos.OrderByDescending(x => x.Id).Skip(1)
-                    .First(s => s.Status != TransferJobStatus.Planned).Status
+                    .First(s => s.Status != DataTransferJobStatus.Scheduled).Status
                 : null,
             EtlLoadComment = source.DataTransferJobInfos.Count > 1 && source.DataTransferJobInfos
                                  .OrderByDescending(x => x.Id).FirstOrDefault(x =>
-                                     x.Status == TransferJobStatus.InProgress || x.Status == TransferJobStatus.Planned) !=
+                                     x.Status == DataTransferJobStatus.InProgress || x.Status == DataTransferJobStatus.Scheduled) !=
                              null
                 ? source.DataTransferJobInfos
                     .OrderByDescending(x => x.Id).Skip(1).First().Comment
                 : source.DataTransferJobInfos.Count > 0 && source.DataTransferJobInfos
                     .OrderByDescending(x => x.Id).FirstOrDefault(x =>
-                        x.Status == TransferJobStatus.Error || x.Status == TransferJobStatus.OK) != null
+                        x.Status == DataTransferJobStatus.Failed || x.Status == DataTransferJobStatus.Finished) != null
                     ? source.DataTransferJobInfos
                         .OrderByDescending(x => x.Id).First().Comment
                     : null,

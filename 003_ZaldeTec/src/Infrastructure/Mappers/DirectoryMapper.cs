@@ -1,5 +1,6 @@
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.DirectoriesDTOs;
+using Directory = ZaldeTec.Database.Entities.Directory;
 namespace ZaldeTec.Infrastructure.Mappers;
 
 public static class DirectoryMapper

@@ -243,7 +243,7 @@ namespace ZaldeTec.Repositories.Extension
             var comparer = new DimensionDataConfigItemPropertiesComparer();
             foreach ( var pair in dataConfig )
             {
-                if ( pair.Value.Type == GraphDataConfigSchemaType.Dimensions )
+                if ( pair.Value.Type == GraphDataConfigSchemaType.dimensions )
                 {
                     foreach ( var item in pair.Value.Data )
                     {
@@ -287,7 +287,7 @@ namespace ZaldeTec.Repositories.Extension
             var comparer = new MeasureFormulaDataConfigItemPropertiesComparer();
             foreach ( var pair in dataConfig )
             {
-                if ( pair.Value.Type == GraphDataConfigSchemaType.Measures )
+                if ( pair.Value.Type == GraphDataConfigSchemaType.measures )
                 {
                     foreach ( var item in pair.Value.Data.Select( s => s.Properties ).OfType<MeasureFormulaDataConfigItemProperties>() )
                     {

@@ -3,6 +3,7 @@ using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.GraphConfigs;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
 namespace ZaldeTec.Infrastructure.Converters.Interfaces;
 

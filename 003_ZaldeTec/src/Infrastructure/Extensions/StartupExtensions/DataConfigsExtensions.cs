@@ -61,18 +61,18 @@ public static class DataConfigsExtensions
                 {
                     // A per-measure entry wins over "common", and an entry of None drops the
                     // measure.
-                    if (value != TotalsMode.None) gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(item, value));
+                    if (value != TotalsMode.OFF) gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(item, value));
                 }
                 else
                 {
-                    if (totalsMode != TotalsMode.None) gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(item, totalsMode));
+                    if (totalsMode != TotalsMode.OFF) gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(item, totalsMode));
                 }
             }
         else
         {
             // Without per-measure modes or flat configs, every measure takes the common mode, or
             // none when that is None.
-            gg.AddRange(multipleSelect.Where(_ => totalsMode != TotalsMode.None)
+            gg.AddRange(multipleSelect.Where(_ => totalsMode != TotalsMode.OFF)
                 .Select(item => new KeyValuePair<DataConfigItem, TotalsMode>(item, totalsMode)));
         }
 

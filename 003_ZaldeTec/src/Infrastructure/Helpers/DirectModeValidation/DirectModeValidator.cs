@@ -35,8 +35,8 @@ public sealed class DirectModeValidator : IDirectModeValidator
         restriction switch
         {
             DatasetCreationRestriction.DirectAndTable => true,
-            DatasetCreationRestriction.DirectOnly => isDirect,
-            DatasetCreationRestriction.TableOnly => !isDirect,
+            DatasetCreationRestriction.OnlyDirect => isDirect,
+            DatasetCreationRestriction.OnlyDataTransfer => !isDirect,
             _ => false,
         };
 }

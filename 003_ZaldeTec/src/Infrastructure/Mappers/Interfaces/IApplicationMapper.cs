@@ -3,6 +3,7 @@ using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.GraphConfigs;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.Database.Entities;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
 namespace ZaldeTec.Infrastructure.Mappers.Interfaces;
 

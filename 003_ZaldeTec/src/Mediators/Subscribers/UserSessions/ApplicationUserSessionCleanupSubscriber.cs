@@ -25,8 +25,8 @@ namespace ZaldeTec.Mediators.Subscribers.UserSessions
             // one-item array so both shapes share the loop. Any other message yields none.
             IEnumerable<int> userIds = message switch
             {
-                ResourceRemovingMessage { ResourceType: ResourceType.Users, DeletingStage: EventStage.Completed } msgResRem => new[] { msgResRem.ResourceId },
-                BulkResourcesRemovingMessage { ResourceType: ResourceType.Users, DeletingStage: EventStage.Completed } msgResRem => msgResRem.ResourceIds,
+                ResourceRemovingMessage { ResourceType: ResourceType.User, DeletingStage: EventStage.Completed } msgResRem => new[] { msgResRem.ResourceId },
+                BulkResourcesRemovingMessage { ResourceType: ResourceType.User, DeletingStage: EventStage.Completed } msgResRem => msgResRem.ResourceIds,
                 _ => Array.Empty<int>()
             };
 

@@ -66,7 +66,7 @@ namespace ZaldeTec.Repositories.Implementation.Action
 						.AsNoTracking()
 						.Include(j => j.DashboardItemImageViewSettings)
 							.ThenInclude(t => t.DashboardItemBaseViewSettings)
-						.Where(w => w.DashboardItemActionType == DashboardItemActionType.NavigateExternal)
+						.Where(w => w.DashboardItemActionType == DashboardItemActionType.ExternalNavigate)
 						.Include(j => j.DashboardItemButtonViewSettings)
 							.ThenInclude(t => t.DashboardItemBaseViewSettings)
 						.Where(w => filter.DashboardItemIds.Contains(w.DashboardItemButtonViewSettings.DashboardItemBaseViewSettings.DashboardItemId)
@@ -207,7 +207,7 @@ namespace ZaldeTec.Repositories.Implementation.Action
 							// no DashboardId. Their result holds only the action type.
 							var dbNavigateExternalButtonAction = new NavigationAction()
 							{
-								DashboardItemActionType = DashboardItemActionType.NavigateExternal,
+								DashboardItemActionType = DashboardItemActionType.ExternalNavigate,
 								DashboardItemButtonViewSettingsId = cne.DashboardItemButtonViewSettingsId,
 							};
 
@@ -221,7 +221,7 @@ namespace ZaldeTec.Repositories.Implementation.Action
 						case CreateNavigateExternalImage cnei:
 							var dbNavigateExternalImageAction = new NavigationAction()
 							{
-								DashboardItemActionType = DashboardItemActionType.NavigateExternal,
+								DashboardItemActionType = DashboardItemActionType.ExternalNavigate,
 								DashboardItemImageViewSettingsId = cnei.DashboardItemImageViewSettingsId
 							};
 
@@ -302,7 +302,7 @@ namespace ZaldeTec.Repositories.Implementation.Action
 							});
 						}
 						break;
-					case DashboardItemActionType.NavigateExternal:
+					case DashboardItemActionType.ExternalNavigate:
 						// For external links only the attachment ids are updated. There is no
 						// target to change.
 						var dbAction = await _db.DashboardItemAction.FirstOrDefaultAsync(f => f.Id == model.Id, cToken);

@@ -54,7 +54,7 @@ public class BackgroundProcessArtefactsRepository : IBackgroundProcessArtefactsR
         {
             // Cancellation is reported as Cancel and not logged; this catch has to stay ahead of
             // the general Exception catch.
-            return new OperationResult<BackgroundProcessArtefact>(StatusOperation.Cancel, e);
+            return new OperationResult<BackgroundProcessArtefact>(StatusOperation.Aborted, e);
         }
         catch (Exception e)
         {

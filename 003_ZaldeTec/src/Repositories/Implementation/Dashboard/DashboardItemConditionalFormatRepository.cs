@@ -238,7 +238,7 @@ namespace ZaldeTec.Repositories.Implementation.Dashboard
                 }, cToken);
 
                 // A failed re-read is reported with its exception even though the save succeeded.
-                if (result.Status != StatusOperation.Successful)
+                if (result.Status != StatusOperation.Success)
                     return OperationResult.Error(result.Exception);
 
                 return OperationResult.Success((IEnumerable<ConditionalFormatOutputRepositoryModel>)result.Result);

@@ -31,7 +31,7 @@ namespace ZaldeTec.Repositories.Implementation.Dashboard
             // The dimension is set through the navigation rather than a key, so Entity Framework
             // inserts it first and fills the key when changes are saved.
             var dashboardItemField = mer(dimensionRepositoryModel);
-            dashboardItemField.Type = GraphDataConfigSchemaType.Dimension;
+            dashboardItemField.Type = GraphDataConfigSchemaType.dimensions;
             dashboardItemField.DashboardItemDimension = dimension;
             return dashboardItemField;
         }
@@ -46,7 +46,7 @@ namespace ZaldeTec.Repositories.Implementation.Dashboard
             // The measure is set through the navigation, so its key is filled when changes are
             // saved together with the field.
             var dashboardItemField = mer(model);
-            dashboardItemField.Type = GraphDataConfigSchemaType.Measure;
+            dashboardItemField.Type = GraphDataConfigSchemaType.measures;
             dashboardItemField.DashboardItemMeasure = measure;
             return dashboardItemField;
         }

@@ -134,7 +134,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                 .ToListAsync(cToken);
             
             // Pivot View Settings (Type 7 - Pivot)
-            var pivotSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.Pivot)
+            var pivotSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.pivot_table)
                 .Select(s => s.Id);
             // One query runs per kind, whether or not any item of that kind exists. The in-memory
             // id sequence is sent as a list of keys.
@@ -205,7 +205,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
 
                         break;
 
-                    case GraphType.Pivot:
+                    case GraphType.pivot_table:
                         var pivotSetting = pivotSettings.FirstOrDefault(f =>
                             f.DashboardItemBaseViewSettingsId == baseSettings.Id);
                         if (pivotSetting != null)

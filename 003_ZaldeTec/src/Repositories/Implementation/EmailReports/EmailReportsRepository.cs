@@ -141,7 +141,7 @@ namespace ZaldeTec.Repositories.Implementation.EmailReports
             }
             catch (OperationCanceledException oc)
             {
-                return new OperationResult<EmailReport>(StatusOperation.Cancelled, oc);
+                return new OperationResult<EmailReport>(StatusOperation.Aborted, oc);
             }
             catch (Exception e)
             {

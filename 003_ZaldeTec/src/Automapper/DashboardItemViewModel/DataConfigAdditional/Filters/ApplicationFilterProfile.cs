@@ -2,6 +2,7 @@ using AutoMapper;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Application;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
 namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional.Filters
 {

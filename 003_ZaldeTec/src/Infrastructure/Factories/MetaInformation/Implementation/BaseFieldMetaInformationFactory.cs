@@ -20,7 +20,7 @@ public static class BaseFieldMetaInformationFactory
         // Any field type not listed here yields the base metadata, which has no min or max at all.
         return fieldDataType switch
         {
-            DataSetFieldDataType.Integer => new NumericFieldMetaInformation
+            DataSetFieldDataType.Numeric => new NumericFieldMetaInformation
             {
                 MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToInt64() : null,
                 MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToInt64() : null
