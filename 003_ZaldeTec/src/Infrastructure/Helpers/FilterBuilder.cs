@@ -69,22 +69,22 @@ public sealed class FilterBuilder
 
         conditionOperators = new Dictionary<FilterType, ConditionExpression>
         {
-            { FilterType.LessThan, ConditionExpression.Make(Expression.LessThan) },
-            { FilterType.LessThanOrEqual, ConditionExpression.Make(Expression.LessThanOrEqual) },
-            { FilterType.GreaterThan, ConditionExpression.Make(Expression.GreaterThan) },
-            { FilterType.GreaterThanOrEqual, ConditionExpression.Make(Expression.GreaterThanOrEqual) },
-            { FilterType.EqualTo, ConditionExpression.Make(Expression.Equal) },
-            { FilterType.NotEqualTo, ConditionExpression.Make(Expression.NotEqual) },
+            { FilterType.lt, ConditionExpression.Make(Expression.LessThan) },
+            { FilterType.lteq, ConditionExpression.Make(Expression.LessThanOrEqual) },
+            { FilterType.gt, ConditionExpression.Make(Expression.GreaterThan) },
+            { FilterType.gteq, ConditionExpression.Make(Expression.GreaterThanOrEqual) },
+            { FilterType.eq, ConditionExpression.Make(Expression.Equal) },
+            { FilterType.neq, ConditionExpression.Make(Expression.NotEqual) },
             { FilterType.IsFalse, ConditionExpression.Make(Expression.Equal) },
             { FilterType.IsTrue, ConditionExpression.Make(Expression.NotEqual) },
             { FilterType.@in, ConditionExpression.Make(CreateIn()) },
             { FilterType.notin, ConditionExpression.Make(CreateNotIn()) },
-            { FilterType.StringContains, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo)) },
-            { FilterType.StringNotContains, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo))) },
-            { FilterType.StringStartsWith, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo)) },
-            { FilterType.StringNotStartsWith, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo))) },
-            { FilterType.StringEndsWith, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo)) },
-            { FilterType.StringNotEndsWith, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo))) },
+            { FilterType.like, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo)) },
+            { FilterType.notlike, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo))) },
+            { FilterType.starts, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo)) },
+            { FilterType.notstarts, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringStartsWithMethodInfo))) },
+            { FilterType.ends, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo)) },
+            { FilterType.notends, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo))) },
             { FilterType.between, ConditionExpression.Make(CreateBetween()) },
             { FilterType.CustomValue, ConditionExpression.Make(Expression.NotEqual) },
         };
@@ -125,10 +125,10 @@ public sealed class FilterBuilder
             SecurityFilter securityFilter = securityFilters[i];
             // Only these four string operators get the null guard. Every other filter type is
             // copied through unchanged.
-            if (securityFilter.FilterType == FilterType.StringContains ||
-                securityFilter.FilterType == FilterType.StringNotContains ||
-                securityFilter.FilterType == FilterType.StringStartsWith ||
-                securityFilter.FilterType == FilterType.StringEndsWith)
+            if (securityFilter.FilterType == FilterType.like ||
+                securityFilter.FilterType == FilterType.notlike ||
+                securityFilter.FilterType == FilterType.starts ||
+                securityFilter.FilterType == FilterType.ends)
             {
                 string filterAtributeName = GetFilterAtributeName(securityFilter);
                 string propertyAtributeName = GetPropertyOrField(param, filterAtributeName).Type.Name;
@@ -148,7 +148,7 @@ public sealed class FilterBuilder
                     };
                     
                     SecurityFilter stringChecker = securityFilter.Clone();
-                    stringChecker.Join = FilterJoinType.AND;
+                    stringChecker.Join = FilterJoinType.And;
 
                     result.Add(nullChecker);
                     result.Add(stringChecker);
@@ -308,7 +308,7 @@ public sealed class FilterBuilder
                 }
                 else
                 {
-                    filter.FilterType = FilterType.GreaterThan;
+                    filter.FilterType = FilterType.gt;
                     parameter = 0;
                 }
             }
@@ -331,7 +331,7 @@ public sealed class FilterBuilder
 
         // For UserName both sides are lower-cased, so equality and list membership ignore case.
         // The check reads the raw Attribute, not the mapped member name.
-        if (filter.Attribute == nameof(ZaldeTecUser.UserName) && filter.FilterType is FilterType.StringContains or FilterType.StringNotContains or FilterType.StringEndsWith or FilterType.StringNotEndsWith or FilterType.StringStartsWith or FilterType.StringNotStartsWith or FilterType.@in or FilterType.notin or FilterType.EqualTo or FilterType.NotEqualTo)
+        if (filter.Attribute == nameof(ZaldeTecUser.UserName) && filter.FilterType is FilterType.like or FilterType.notlike or FilterType.ends or FilterType.notends or FilterType.starts or FilterType.notstarts or FilterType.@in or FilterType.notin or FilterType.eq or FilterType.neq)
         {
             MethodInfo toLowerMethod = typeof(string).GetMethod(nameof(string.ToLower), Type.EmptyTypes);
             propertyOrField = Expression.Call(propertyOrField, toLowerMethod);
@@ -421,11 +421,11 @@ public sealed class FilterBuilder
             // one, and the chain nests to the right. For example, [A, B with OR, C with AND] gives
             // A OR (B AND C). The first filter's Join is never read, and a Join other than AND or
             // OR throws.
-            if (filter[index + 1].Join == FilterJoinType.AND)
+            if (filter[index + 1].Join == FilterJoinType.And)
             {
                 return Expression.MakeBinary(ExpressionType.AndAlso, leftExpression, rightExpression);
             }
-            else if (filter[index + 1].Join == FilterJoinType.OR)
+            else if (filter[index + 1].Join == FilterJoinType.Or)
             {
                 return Expression.MakeBinary(ExpressionType.OrElse, leftExpression, rightExpression);
             }
@@ -544,15 +544,15 @@ public sealed class FilterBuilder
     public static bool UseLikeOperator(DataSetFieldDataType type)
     {
         return type == DataSetFieldDataType.COMPOSITE ||
-               type == DataSetFieldDataType.TEXT ||
+               type == DataSetFieldDataType.String ||
                type == DataSetFieldDataType.TEXT_LONG ||
                type == DataSetFieldDataType.TEXT_RICH;
     }
 
     public static bool IsExactValueFilter(FilterType type)
     {
-        return type is FilterType.notin or FilterType.@in or FilterType.LessThan or FilterType.LessThanOrEqual
-               or FilterType.GreaterThan or FilterType.GreaterThanOrEqual or FilterType.between;
+        return type is FilterType.notin or FilterType.@in or FilterType.lt or FilterType.lteq
+               or FilterType.gt or FilterType.gteq or FilterType.between;
     }
     
     public static Expression<Func<T, bool>> CombineExpressionsOr<T>(params Expression<Func<T, bool>>[] expressions)

@@ -49,7 +49,7 @@ internal static class JoinUnionCompatibilityHelper
                 return targetDataSet;
             }
 
-            if (targetDataSet.DataSource?.Category == DataSourceCategory.Dw &&
+            if (targetDataSet.DataSource?.Category == DataSourceCategory.DWH &&
                 targetDataSet.DataSource.AccessDataType == AccessDataType.Olap)
             {
                 return targetDataSet;

@@ -64,8 +64,8 @@ public static class SecurityFilterHelper
             // AND and OR start a new line; any other join adds no prefix.
             sb.Append(securityFilter.Join switch
             {
-                FilterJoinType.AND => "\nAND ",
-                FilterJoinType.OR => "\nOR ",
+                FilterJoinType.And => "\nAND ",
+                FilterJoinType.Or => "\nOR ",
                 _ => string.Empty
             });
 

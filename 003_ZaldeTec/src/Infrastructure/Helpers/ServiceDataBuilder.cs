@@ -70,7 +70,7 @@ namespace ZaldeTec.Infrastructure.Helpers
                     FieldType = DataSetFieldType.MetricSalesQtyTotal, 
                     ColumnAlias = expression.Properties.Title,
                     ColumnName = expression.Properties.Title,
-                    DataType = isString ? DataSetFieldDataType.StringValue : DataSetFieldDataType.NumericValue
+                    DataType = isString ? DataSetFieldDataType.String : DataSetFieldDataType.Numeric
                 });
             }
 

@@ -36,10 +36,10 @@ public abstract class CollectionFilterHandlerBase<T> : ResourceFilterHandlerBase
         // Every filter type receives the full id list, Equal and NotEqual included.
         return securityFilter.FilterType switch
         {
-            FilterType.ContainsIn => new CollectionFilter<int> { ContainsAny = ids }, // Для ContainsIn используем ContainsAny
-            FilterType.NotContainsIn => new CollectionFilter<int> { NotContainsAny = ids }, // Для NotContainsIn используем NotContainsAny
-            FilterType.Equal => new CollectionFilter<int> { Equal = ids },
-            FilterType.NotEqual => new CollectionFilter<int> { NotEqual = ids },
+            FilterType.@in => new CollectionFilter<int> { ContainsAny = ids }, // Для ContainsIn используем ContainsAny
+            FilterType.notin => new CollectionFilter<int> { NotContainsAny = ids }, // Для NotContainsIn используем NotContainsAny
+            FilterType.eq => new CollectionFilter<int> { Equal = ids },
+            FilterType.neq => new CollectionFilter<int> { NotEqual = ids },
             _ => throw new NotSupportedException($"Фильтр типа '{securityFilter.FilterType}' не поддерживается для коллекции ID.")
         };
     }

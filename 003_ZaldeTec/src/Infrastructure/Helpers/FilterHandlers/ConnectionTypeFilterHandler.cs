@@ -44,10 +44,10 @@ public class ConnectionTypeFilterHandler : ISecurityFilterHandler<DataSet>
         // Equal and NotEqual use only the first value, and later values are ignored.
         return filter.FilterType switch
         {
-            FilterType.Equal => new PropertyFilter<bool?> { Equal = values[0] },
-            FilterType.NotEqual => new PropertyFilter<bool?> { NotEqual = values[0] },
-            FilterType.ContainsIn => new PropertyFilter<bool?> { ContainsIn = values.ToArray() },
-            FilterType.NotContainsIn => new PropertyFilter<bool?> { NotContainsIn = values.ToArray() },
+            FilterType.eq => new PropertyFilter<bool?> { Equal = values[0] },
+            FilterType.neq => new PropertyFilter<bool?> { NotEqual = values[0] },
+            FilterType.@in => new PropertyFilter<bool?> { ContainsIn = values.ToArray() },
+            FilterType.notin => new PropertyFilter<bool?> { NotContainsIn = values.ToArray() },
             _ => throw new NotSupportedException($"Фильтр типа '{filter.FilterType}' не поддерживается для ConnectionType.")
         };
     }

@@ -41,10 +41,10 @@ public class DataSourceTypeFilterHandler : ResourceFilterHandlerBase<DataSource>
         // Equal and NotEqual use only the first parsed value.
         return filter.FilterType switch
         {
-            FilterType.Equal => new PropertyFilter<DataSourceType> { Equal = values[0] },
-            FilterType.NotEqual => new PropertyFilter<DataSourceType> { NotEqual = values[0] },
-            FilterType.ContainsIn => new PropertyFilter<DataSourceType> { ContainsIn = values.ToArray() },
-            FilterType.NotContainsIn => new PropertyFilter<DataSourceType> { NotContainsIn = values.ToArray() },
+            FilterType.eq => new PropertyFilter<DataSourceType> { Equal = values[0] },
+            FilterType.neq => new PropertyFilter<DataSourceType> { NotEqual = values[0] },
+            FilterType.@in => new PropertyFilter<DataSourceType> { ContainsIn = values.ToArray() },
+            FilterType.notin => new PropertyFilter<DataSourceType> { NotContainsIn = values.ToArray() },
             _ => throw new NotSupportedException($"Фильтр типа '{filter.FilterType}' не поддерживается для DATASOURCE_TYPE.")
         };
     }

@@ -36,18 +36,18 @@ public sealed class GroupNameForUserInfoFilterHandler : ResourceFilterHandlerBas
 
         return securityFilter.FilterType switch
         {
-            FilterType.Contains => new CollectionFilterString { ContainsAnyLikeSubstring = filterValue },
-            FilterType.NotContains => new CollectionFilterString { NotContainsAnyLikeSubstring = filterValue },
-            FilterType.StartsWith => new CollectionFilterString { StartsWith = filterValue },
-            FilterType.NotStartsWith => new CollectionFilterString { NotStartsWith = filterValue },
-            FilterType.EndsWith => new CollectionFilterString { EndsWith = filterValue },
-            FilterType.NotEndsWith => new CollectionFilterString { NotEndsWith = filterValue },
-            FilterType.ContainsIn => new CollectionFilterString { ContainsAny = filterValues },
-            FilterType.NotContainsIn => new CollectionFilterString { NotContainsAny = filterValues },
-            FilterType.IsEmpty => new CollectionFilterString { IsNullOrEmpty = true },
-            FilterType.IsNotEmpty => new CollectionFilterString { IsNullOrEmpty = false },
-            FilterType.Equal => new CollectionFilterString { Equal = filterValues },
-            FilterType.NotEqual => new CollectionFilterString { NotEqual = filterValues },
+            FilterType.like => new CollectionFilterString { ContainsAnyLikeSubstring = filterValue },
+            FilterType.notlike => new CollectionFilterString { NotContainsAnyLikeSubstring = filterValue },
+            FilterType.starts => new CollectionFilterString { StartsWith = filterValue },
+            FilterType.notstarts => new CollectionFilterString { NotStartsWith = filterValue },
+            FilterType.ends => new CollectionFilterString { EndsWith = filterValue },
+            FilterType.notends => new CollectionFilterString { NotEndsWith = filterValue },
+            FilterType.@in => new CollectionFilterString { ContainsAny = filterValues },
+            FilterType.notin => new CollectionFilterString { NotContainsAny = filterValues },
+            FilterType.isnull => new CollectionFilterString { IsNullOrEmpty = true },
+            FilterType.@notnull => new CollectionFilterString { IsNullOrEmpty = false },
+            FilterType.eq => new CollectionFilterString { Equal = filterValues },
+            FilterType.neq => new CollectionFilterString { NotEqual = filterValues },
             _ => throw new NotSupportedException(
                 $"Фильтр типа '{securityFilter.FilterType}' не поддерживается для UserGroupName.")
         };

@@ -36,11 +36,11 @@ public abstract class IdFilterHandlerBase<T> : ResourceFilterHandlerBase<T>
         // take all of them.
         return securityFilter.FilterType switch
         {
-            FilterType.Greater => new PropertyFilter<int> { Greater = values[0] },
-            FilterType.Equal => new PropertyFilter<int> { Equal = values[0] },
-            FilterType.NotEqual => new PropertyFilter<int> { NotEqual = values[0] },
-            FilterType.ContainsIn => new PropertyFilter<int> { ContainsIn = values.ToArray() },
-            FilterType.NotContainsIn => new PropertyFilter<int> { NotContainsIn = values.ToArray() },
+            FilterType.gt => new PropertyFilter<int> { Greater = values[0] },
+            FilterType.eq => new PropertyFilter<int> { Equal = values[0] },
+            FilterType.neq => new PropertyFilter<int> { NotEqual = values[0] },
+            FilterType.@in => new PropertyFilter<int> { ContainsIn = values.ToArray() },
+            FilterType.notin => new PropertyFilter<int> { NotContainsIn = values.ToArray() },
             _ => throw new NotSupportedException($"Фильтр типа '{securityFilter.FilterType}' не поддерживается для ID.")
         };
     }

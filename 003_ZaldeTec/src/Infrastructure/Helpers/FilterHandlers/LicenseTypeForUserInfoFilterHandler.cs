@@ -49,7 +49,7 @@ public class LicenseTypeForUserInfoFilterHandler : CollectionFilterHandlerBase<U
         }
         return filter.FilterType switch
         {
-            FilterType.ContainsIn => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
+            FilterType.@in => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
             _ => throw new NotSupportedException(
                 $"Фильтр типа '{filter.FilterType}' не поддерживается для LicenseType.")
         };

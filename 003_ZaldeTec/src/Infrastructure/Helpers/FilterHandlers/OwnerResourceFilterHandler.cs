@@ -24,10 +24,10 @@ public class OwnerResourceFilterHandler<T> : NameResourceFilterHandler<T> where 
     {
         // Only these four types match the stored owner id. Any other type falls through to name
         // matching below.
-        if (filter.FilterType == FilterType.ContainsIn ||
-            filter.FilterType == FilterType.NotContainsIn ||
-            filter.FilterType == FilterType.Equal ||
-            filter.FilterType == FilterType.NotEqual)
+        if (filter.FilterType == FilterType.@in ||
+            filter.FilterType == FilterType.notin ||
+            filter.FilterType == FilterType.eq ||
+            filter.FilterType == FilterType.neq)
         {
             filterContext.Add(GetOwnerIdFilter(filter), e => e.OwnerId);
             return;
@@ -45,10 +45,10 @@ public class OwnerResourceFilterHandler<T> : NameResourceFilterHandler<T> where 
         var filterValues = securityFilter.Values?.ToArray() ?? [];
         var filter = securityFilter.FilterType switch
         {
-            FilterType.ContainsIn => new StringFilter { ContainsIn = filterValues },
-            FilterType.NotContainsIn => new StringFilter { NotContainsIn = filterValues },
-            FilterType.Equal => new StringFilter { Equal = filterValues[0] },
-            FilterType.NotEqual => new StringFilter { NotEqual = filterValues[0] },
+            FilterType.@in => new StringFilter { ContainsIn = filterValues },
+            FilterType.notin => new StringFilter { NotContainsIn = filterValues },
+            FilterType.eq => new StringFilter { Equal = filterValues[0] },
+            FilterType.neq => new StringFilter { NotEqual = filterValues[0] },
             _ => throw new NotSupportedException($"Фильтр типа '{securityFilter.FilterType}' не поддерживается для OwnerId.")
         };
         return filter;

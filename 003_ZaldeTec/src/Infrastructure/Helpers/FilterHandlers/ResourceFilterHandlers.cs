@@ -42,51 +42,51 @@ public abstract class StringFilterHandlerBase<T> : ResourceFilterHandlerBase<T>
         // NotSupportedException.
         var filter = securityFilter.FilterType switch
         {
-            FilterType.Equal => new StringFilter
+            FilterType.eq => new StringFilter
             {
                 Equal = filterValue
             },
-            FilterType.NotEqual => new StringFilter
+            FilterType.neq => new StringFilter
             {
                 NotEqual = filterValue
             },
-            FilterType.ContainsIn => new StringFilter
+            FilterType.@in => new StringFilter
             {
                 ContainsIn = filterValues
             },
-            FilterType.NotContainsIn => new StringFilter
+            FilterType.notin => new StringFilter
             {
                 NotContainsIn = filterValues
             },
-            FilterType.Contains => new StringFilter
+            FilterType.like => new StringFilter
             {
                 Contains = filterValue
             },
-            FilterType.NotContains => new StringFilter
+            FilterType.notlike => new StringFilter
             {
                 NotContains = filterValue
             },
-            FilterType.StartsWith => new StringFilter
+            FilterType.starts => new StringFilter
             {
                 StartsWith = filterValue
             },
-            FilterType.NotStartsWith => new StringFilter
+            FilterType.notstarts => new StringFilter
             {
                 NotStartsWith = filterValue
             },
-            FilterType.EndsWith => new StringFilter
+            FilterType.ends => new StringFilter
             {
                 EndsWith = filterValue
             },
-            FilterType.NotEndsWith => new StringFilter
+            FilterType.notends => new StringFilter
             {
                 NotEndsWith = filterValue
             },
-            FilterType.IsNullOrEmpty => new StringFilter
+            FilterType.isnull => new StringFilter
             {
                 Equal = null
             },
-            FilterType.IsNotNullOrEmpty => new StringFilter
+            FilterType.@notnull => new StringFilter
             {
                 NotEqual = null
             },

@@ -58,51 +58,51 @@ public sealed class UserGroupNameForZaldeTecUserFilterHandler : ResourceFilterHa
         // NotSupportedException.
         var filter = securityFilter.FilterType switch
         {
-            FilterType.Contains => new CollectionFilterString
+            FilterType.like => new CollectionFilterString
             {
                 ContainsAnyLikeSubstring = filterValue
             },
-            FilterType.NotContains => new CollectionFilterString
+            FilterType.notlike => new CollectionFilterString
             {
                 NotContainsAnyLikeSubstring = filterValue
             },
-            FilterType.StartsWith => new CollectionFilterString
+            FilterType.starts => new CollectionFilterString
             {
                 StartsWith = filterValue
             },
-            FilterType.NotStartsWith => new CollectionFilterString
+            FilterType.notstarts => new CollectionFilterString
             {
                 NotStartsWith = filterValue
             },
-            FilterType.EndsWith => new CollectionFilterString
+            FilterType.ends => new CollectionFilterString
             {
                 EndsWith = filterValue
             },
-            FilterType.NotEndsWith => new CollectionFilterString
+            FilterType.notends => new CollectionFilterString
             {
                 NotEndsWith = filterValue
             },
-            FilterType.ContainsIn => new CollectionFilterString
+            FilterType.@in => new CollectionFilterString
             {
                 ContainsAny = filterValues
             },
-            FilterType.NotContainsIn => new CollectionFilterString
+            FilterType.notin => new CollectionFilterString
             {
                 NotContainsAny = filterValues
             },
-            FilterType.IsNullOrEmpty => new CollectionFilterString
+            FilterType.isnull => new CollectionFilterString
             {
                 IsNullOrEmpty = true
             },
-            FilterType.IsNotNullOrEmpty => new CollectionFilterString
+            FilterType.@notnull => new CollectionFilterString
             {
                 IsNullOrEmpty = false
             },
-            FilterType.Equal => new CollectionFilterString
+            FilterType.eq => new CollectionFilterString
             {
                 Equal = filterValues
             },
-            FilterType.NotEqual => new CollectionFilterString
+            FilterType.neq => new CollectionFilterString
             {
                 NotEqual = filterValues
             },

@@ -36,51 +36,51 @@ internal class UserIdFilterHandler : StringFilterHandlerBase<ZaldeTecUser>, ISec
         var filterValue = filterValues.Length > 0 ? filterValues[0] : null;
         var filter = securityFilter.FilterType switch
         {
-            ZaldeTec.Core.Enums.FilterType.Equal => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.eq => new StringFilter
             {
                 Equal = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.NotEqual => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.neq => new StringFilter
             {
                 NotEqual = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.ContainsIn => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.@in => new StringFilter
             {
                 ContainsIn = filterValues
             },
-            ZaldeTec.Core.Enums.FilterType.NotContainsIn => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.notin => new StringFilter
             {
                 NotContainsIn = filterValues
             },
-            ZaldeTec.Core.Enums.FilterType.Contains => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.like => new StringFilter
             {
                 Contains = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.NotContains => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.notlike => new StringFilter
             {
                 NotContains = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.StartsWith => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.starts => new StringFilter
             {
                 StartsWith = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.NotStartsWith => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.notstarts => new StringFilter
             {
                 NotStartsWith = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.EndsWith => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.ends => new StringFilter
             {
                 EndsWith = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.NotEndsWith => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.notends => new StringFilter
             {
                 NotEndsWith = filterValue
             },
-            ZaldeTec.Core.Enums.FilterType.IsNullOrEmpty => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.isnull => new StringFilter
             {
                 Equal = null
             },
-            ZaldeTec.Core.Enums.FilterType.IsNotNullOrEmpty => new StringFilter
+            ZaldeTec.Core.Enums.FilterType.@notnull => new StringFilter
             {
                 NotEqual = null
             },

@@ -34,18 +34,18 @@ internal class UserIdForUserInfoFilterHandler : StringFilterHandlerBase<UserInfo
         // separate flag. Unmapped types throw NotSupportedException.
         return securityFilter.FilterType switch
         {
-            FilterType.Equal => new StringFilter { Equal = filterValue },
-            FilterType.NotEqual => new StringFilter { NotEqual = filterValue },
-            FilterType.ContainsIn => new StringFilter { ContainsIn = filterValues },
-            FilterType.NotContainsIn => new StringFilter { NotContainsIn = filterValues },
-            FilterType.Contains => new StringFilter { Contains = filterValue },
-            FilterType.NotContains => new StringFilter { NotContains = filterValue },
-            FilterType.StartsWith => new StringFilter { StartsWith = filterValue },
-            FilterType.NotStartsWith => new StringFilter { NotStartsWith = filterValue },
-            FilterType.EndsWith => new StringFilter { EndsWith = filterValue },
-            FilterType.NotEndsWith => new StringFilter { NotEndsWith = filterValue },
-            FilterType.IsEmpty => new StringFilter { Equal = null },
-            FilterType.IsNotEmpty => new StringFilter { NotEqual = null },
+            FilterType.eq => new StringFilter { Equal = filterValue },
+            FilterType.neq => new StringFilter { NotEqual = filterValue },
+            FilterType.@in => new StringFilter { ContainsIn = filterValues },
+            FilterType.notin => new StringFilter { NotContainsIn = filterValues },
+            FilterType.like => new StringFilter { Contains = filterValue },
+            FilterType.notlike => new StringFilter { NotContains = filterValue },
+            FilterType.starts => new StringFilter { StartsWith = filterValue },
+            FilterType.notstarts => new StringFilter { NotStartsWith = filterValue },
+            FilterType.ends => new StringFilter { EndsWith = filterValue },
+            FilterType.notends => new StringFilter { NotEndsWith = filterValue },
+            FilterType.isnull => new StringFilter { Equal = null },
+            FilterType.@notnull => new StringFilter { NotEqual = null },
             _ => throw new NotSupportedException($"Фильтр типа '{securityFilter.FilterType}' не поддерживается для Id.")
         };
     }

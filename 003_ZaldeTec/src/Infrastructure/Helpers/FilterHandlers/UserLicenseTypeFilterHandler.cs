@@ -46,8 +46,8 @@ internal class UserLicenseTypeFilterHandler : ResourceFilterHandlerBase<UserLice
         }
         return filter.FilterType switch
         {
-            FilterType.ContainsIn => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
-            FilterType.NotContainsIn => new PropertyFilter<BILicenseTypes> { NotContainsIn = licenseTypes.ToArray() },
+            FilterType.@in => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
+            FilterType.notin => new PropertyFilter<BILicenseTypes> { NotContainsIn = licenseTypes.ToArray() },
             _ => throw new NotSupportedException(
                 $"Фильтр типа '{filter.FilterType}' не поддерживается для License.")
         };

@@ -46,7 +46,7 @@ public class UserLicenseTypeForZaldeTecUserFilterHandler : CollectionFilterHandl
         // Only ContainsIn is accepted.
         return filter.FilterType switch
         {
-            FilterType.ContainsIn => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
+            FilterType.@in => new PropertyFilter<BILicenseTypes> { ContainsIn = licenseTypes.ToArray() },
             _ => throw new NotSupportedException(
                 $"Фильтр типа '{filter.FilterType}' не поддерживается для LicenseType.")
         };
