@@ -266,7 +266,7 @@ namespace ZaldeTec.DataHandlers
         /// <summary>
         /// Результат метода IDataSource.DataSourceCategory
         /// </summary>
-        public override DataSourceCategory DataSourceCategory => DataSourceCategory.ExternalDatabase;
+        public override DataSourceCategory DataSourceCategory => DataSourceCategory.DB;
 
         /// <summary>
         /// Получить представления исходного и нового типов в виде строк
@@ -579,7 +579,7 @@ namespace ZaldeTec.DataHandlers
             string connectionString;
             // External databases use their own connection only for direct or ETL reads. Every
             // other case reads from the warehouse.
-            if (dataSource.Category == DataSourceCategory.ExternalDatabase && (etl || isDirect))
+            if (dataSource.Category == DataSourceCategory.DB && (etl || isDirect))
             {
                 parameters = dataSource.Parameters ?? await DatabaseContext.DataSourceParameters
                                                                            .Where(p => p.DataSourceId == dataSource.Id)
@@ -605,7 +605,7 @@ namespace ZaldeTec.DataHandlers
             var useDatasourceParams = dataSource.Category == DataSourceCategory.FolderQuery ||
                                       dataSource.Category == DataSourceCategory.ModelQuery ||
                                       dataSource.Category == DataSourceCategory.ClusterQuery ||
-                                      dataSource.Category == DataSourceCategory.ExternalDatabase && !isDirect;
+                                      dataSource.Category == DataSourceCategory.DB && !isDirect;
 
             var connectionStringParameters = useDatasourceParams
                 ? dataSource.Parameters!
@@ -783,7 +783,7 @@ namespace ZaldeTec.DataHandlers
 
             // Any existing categories are replaced by the dimensions found in the first value
             // formula.
-            dataConfigs["categories"] = new DataConfig(GraphDataConfigSchemaType.Category, new List<DataConfigItem>());
+            dataConfigs["categories"] = new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>());
 
             foreach (var (id, title) in dimesions)
             {
@@ -874,7 +874,7 @@ namespace ZaldeTec.DataHandlers
             var dimensions = dataConfigs.Where(w =>
                     w.Key is not "aggr_pivot_groupings")
                 .Select(s => s.Value)
-                .Where(w => w.Type == GraphDataConfigSchemaType.Category)
+                .Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                 .ToArray()
                 .SelectMany(s => s.Data);
 
@@ -1019,7 +1019,7 @@ namespace ZaldeTec.DataHandlers
                 dataConfigAdditional.DataSort = sortConfigData.ToList();
             }
 
-            var dataSetFieldDataConfig = new DataConfig(GraphDataConfigSchemaType.Category, new List<DataConfigItem>
+            var dataSetFieldDataConfig = new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>
             {
                 new(ConfigValueType.field, new DataConfigItemProperties
                 {

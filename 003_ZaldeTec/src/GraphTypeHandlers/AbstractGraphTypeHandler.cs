@@ -166,7 +166,7 @@ namespace ZaldeTec.GraphTypeHandlers
 
         protected virtual void GetDefaultSorting()
         {
-            var measureDataConfigs = this.DataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.Measure).ToList();
+            var measureDataConfigs = this.DataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.measures).ToList();
             var additionalConfigs = this.DataConfigAdditional.DataSort;
             // A null or empty DataSort counts as no existing sorts. Blank titles are dropped so
             // they never block a measure.

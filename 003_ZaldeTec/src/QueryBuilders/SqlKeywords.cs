@@ -77,14 +77,20 @@ public static class DwhKeyword
 
 public static class SqlKeyword
 {
+    public const string And = "AND";
     public const string AS = "AS";
     public const string As = "AS";
+    public const string Coalesce = "COALESCE";
     public const string FROM = "FROM";
     public const string From = "FROM";
+    public const string IsNotNull = "IS NOT NULL";
+    public const string IsNull = "IS NULL";
+    public const string NullIf = "NULLIF";
     public const string OrderBy = "ORDER BY";
     public const string RowNumberOver = "ROW_NUMBER() OVER";
     public const string SELECT = "SELECT";
     public const string Select = "SELECT";
+    public const string Trim = "TRIM";
     public const string Where = "WHERE";
 }
 

@@ -364,7 +364,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         {
             {
                 "values",
-                new DataConfig(GraphDataConfigSchemaType.values,
+                new DataConfig(GraphDataConfigSchemaType.measures,
                 new()
                 {
                     new(ConfigValueType.Formula, new()

@@ -137,7 +137,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 
   private bool HasOnlyFullTotalFormulas(Dictionary<string, DataConfig> originalDataConfigs)
   {
-    List<DataConfigItem> list = originalDataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (w => w.Type == GraphDataConfigSchemaType.Values)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (s => s.Data)).ToList<DataConfigItem>();
+    List<DataConfigItem> list = originalDataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (w => w.Type == GraphDataConfigSchemaType.measures)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (s => s.Data)).ToList<DataConfigItem>();
     // With no value items, the config is not treated as totals-only.
     if (list.Count == 0)
       return false;
@@ -288,7 +288,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     if (inputDataConfig.TryGetValue("values", out dataConfig))
       inputDataConfig["values"].Data.Add(dataConfigItem);
     else
-      inputDataConfig.Add("values", new DataConfig(GraphDataConfigSchemaType.Values, new List<DataConfigItem>()
+      inputDataConfig.Add("values", new DataConfig(GraphDataConfigSchemaType.measures, new List<DataConfigItem>()
       {
         dataConfigItem
       }));

@@ -195,7 +195,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     // inner subquery is joined onto it. When there are no inner subqueries, this
                     // still gives the outer aggregate a row source whenever the item has category
                     // dimensions.
-                    var isClickhouseTimeSeriesGraphAndAggrGardeBexHasOuterTotalAggr = isPivot || ((innerCTEBuilders is null || innerCTEBuilders.Count == 0) && readOnlyDataConfigs.Values.Any(a => a.Type == GraphDataConfigSchemaType.Categories));
+                    var isClickhouseTimeSeriesGraphAndAggrGardeBexHasOuterTotalAggr = isPivot || ((innerCTEBuilders is null || innerCTEBuilders.Count == 0) && readOnlyDataConfigs.Values.Any(a => a.Type == GraphDataConfigSchemaType.dimensions));
 
                     if (isClickhouseTimeSeriesGraphAndAggrGardeBexHasOuterTotalAggr)
                     {
@@ -294,7 +294,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     // groupByIdArray.
                     foreach (var (dataConfigKey, pivotAggrDataConfigItem) in readOnlyDataConfigs)
                     {
-                        if (pivotAggrDataConfigItem.Type == GraphDataConfigSchemaType.Categories)
+                        if (pivotAggrDataConfigItem.Type == GraphDataConfigSchemaType.dimensions)
                         {
                             foreach (var dcItem in pivotAggrDataConfigItem.Data)
                             {
@@ -314,7 +314,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                     else
                                     {
                                         newDataConfigs.Add(dataConfigKey, new(
-                                            GraphDataConfigSchemaType.Categories,
+                                            GraphDataConfigSchemaType.dimensions,
                                             [
                                                 new(
                                                     ConfigValueType.field,
@@ -405,7 +405,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                         var categories = newDataConfigs
                             .Where(
                                 w =>
-                                    w.Value.Type == GraphDataConfigSchemaType.Categories
+                                    w.Value.Type == GraphDataConfigSchemaType.dimensions
                             ).Select(s => s.Value);
 
                         var dimensionsConfig = categories
@@ -428,7 +428,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                             {
                                                 {
                                                     "categories",
-                                                    new DataConfig(GraphDataConfigSchemaType.Categories, [
+                                                    new DataConfig(GraphDataConfigSchemaType.dimensions, [
                                                         new(
                                                             ConfigValueType.field,
                                                             new()
@@ -483,7 +483,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                         {
                                             {
                                                 "categories",
-                                                new DataConfig(GraphDataConfigSchemaType.Categories, [
+                                                new DataConfig(GraphDataConfigSchemaType.dimensions, [
                                                     new(
                                                         ConfigValueType.field,
                                                         new()
@@ -630,7 +630,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                     if (UsedGraphType == GraphType.table && ApplicationDataContainer.UsedRelationshipType != RelationshipTypeUsedInModel.ManyToMany)
                     {
                         innerGroupByIdArray = innerDataConfigs.Values
-                            .Where(config => config.Type == GraphDataConfigSchemaType.Categories)
+                            .Where(config => config.Type == GraphDataConfigSchemaType.dimensions)
                             .SelectMany(config => config.Data)
                             .GroupBy(item => item.Properties.Id)
                             .ToDictionary(group => group.Key, group => group.First().Properties.Title);

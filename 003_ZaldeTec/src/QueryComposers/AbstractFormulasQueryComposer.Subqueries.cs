@@ -129,7 +129,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             {
                 // Only dimension configs are carried over. The values config is rebuilt below from
                 // the SQL-mode formulas alone.
-                if (dataConfig.Type == GraphDataConfigSchemaType.DimensionDataConfig)
+                if (dataConfig.Type == GraphDataConfigSchemaType.dimensions)
                 {
                     var dataConfigForSqlMode = new DataConfig(dataConfig.Type, dataConfig.Data);
                     resultDataConfigs.Add(key, dataConfigForSqlMode);
@@ -152,7 +152,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 }
                 else
                 {
-                    resultDataConfigs.Add("values", new DataConfig(GraphDataConfigSchemaType.ValuesDataConfig, new List<DataConfigItem>()
+                    resultDataConfigs.Add("values", new DataConfig(GraphDataConfigSchemaType.measures, new List<DataConfigItem>()
                     {
                         new(ConfigValueType.formula, new DataConfigItemProperties()
                         {
@@ -197,7 +197,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                   .ContainsSetAnalysis(cteBuilders.Select(s => s.FormulaItemList.First())
                                                                   .Where(w => w.FormulaItemValue is not null)
                                                                   .SelectMany(s => s.FormulaItemValue!));
-        var existsDimensions = mainDataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.DimensionDataConfig)
+        var existsDimensions = mainDataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                                               .SelectMany(s => s.Data)
                                               .Any();
         // True only when a set analysis is present and at least one dimension item exists.
@@ -211,7 +211,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         // Dimensions
         // example: FIRST_VALUE(TRIM(table_0_0.Report_Year)) OVER (ORDER BY (CASE WHEN TRIM(table_0_0.Report_Year) = TRIM(base_data.Report_Year) THEN 1 ELSE 0 END))
         var dimensionArray = dataConfigs
-                            .Where(x => x.Value.Type == GraphDataConfigSchemaType.DimensionDataConfig && x.Key != "aggr_pivot_groupings")
+                            .Where(x => x.Value.Type == GraphDataConfigSchemaType.dimensions && x.Key != "aggr_pivot_groupings")
                             .SelectMany(x => x.Value.Data)
                             .ToArray();
         var pivotGroupings = dataConfigs.TryGetValue("aggr_pivot_groupings", out var aggrGroupings)
@@ -262,7 +262,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                   : new List<DataConfigItem>();
 
         var existIdsInMain = dataConfigs
-                             .Where(x => x.Value.Type == GraphDataConfigSchemaType.DimensionDataConfig && x.Key != "aggr_pivot_groupings")
+                             .Where(x => x.Value.Type == GraphDataConfigSchemaType.dimensions && x.Key != "aggr_pivot_groupings")
                              .SelectMany(x => x.Value.Data)
                              .Select(x => x.Properties.Id)
                              .ToHashSet();
@@ -340,7 +340,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                 {
                                     // ToDictionary throws if the same dimension Id appears in more
                                     // than one dimension config.
-                                    GroupByIdArray = sqlModeDataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.DimensionDataConfig)
+                                    GroupByIdArray = sqlModeDataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                                                                        .SelectMany(s => s.Data)
                                                                        .ToDictionary(k => k.Properties.Id, v => v.Properties.Title)
                                 }

@@ -130,11 +130,11 @@ namespace ZaldeTec.QueryComposers
             // The "categories" entry is preferred when it holds dimensions. Otherwise the first
             // dimensions config of any key is used.
             var categoriesConfig = queryDataConfigs
-                .TryGetValue("categories", out var existing) && existing.Type == GraphDataConfigSchemaType.Dimensions ? existing : queryDataConfigs.Values
-                .FirstOrDefault(config => config.Type == GraphDataConfigSchemaType.Dimensions);
+                .TryGetValue("categories", out var existing) && existing.Type == GraphDataConfigSchemaType.dimensions ? existing : queryDataConfigs.Values
+                .FirstOrDefault(config => config.Type == GraphDataConfigSchemaType.dimensions);
 
             var existingCategoryFieldIds = queryDataConfigs.Values
-                .Where(config => config.Type == GraphDataConfigSchemaType.Dimensions)
+                .Where(config => config.Type == GraphDataConfigSchemaType.dimensions)
                 .SelectMany(config => config.Data)
                 .Where(item => item.Type == ConfigValueType.field)
                 .Select(item => item.Properties.Id)
@@ -156,7 +156,7 @@ namespace ZaldeTec.QueryComposers
                 });
                 if (queryDataConfigs?.Count == 0)
                 {
-                    categoriesConfig = new DataConfig(GraphDataConfigSchemaType.Dimensions, [categoryItem]);
+                    categoriesConfig = new DataConfig(GraphDataConfigSchemaType.dimensions, [categoryItem]);
                     queryDataConfigs.Add("categories", categoriesConfig);
                 }
                 else
@@ -231,7 +231,7 @@ namespace ZaldeTec.QueryComposers
             else
             {
                 var isAnyApplicationFilter = originalDataConfigs.Values
-                    .Where(w => w.Type == GraphDataConfigSchemaType.Values)
+                    .Where(w => w.Type == GraphDataConfigSchemaType.measures)
                     .SelectMany(s => s.Data)
                     .Any(a => a.Properties.FormulaExpressionPropertiesList.Exists(expression => expression.IsApplyApplicationFilter()));
 

@@ -140,7 +140,7 @@ public abstract class AbstractQueryComposer
             {
                 if (item.Properties.ApplyFor != null)
                 {
-                    string extension = item.Properties.ApplyFor == RowOrColumnType.Row
+                    string extension = item.Properties.ApplyFor == RowOrColumnType.rows
                                             ? "__sorting_rows"
                                             : "__sorting_cols";
 

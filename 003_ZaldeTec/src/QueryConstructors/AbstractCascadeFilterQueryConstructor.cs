@@ -71,7 +71,7 @@ namespace ZaldeTec.QueryConstructors
             var conditionalFormatSourceFields = DataConfigAdditional.ConditionalFormatSourceFields;
             if (conditionalFormatSourceFields is { Count: > 0 })
             {
-                dataConfigs.Add(new DataConfig(GraphDataConfigSchemaType.Values, DataConfigAdditional.ConditionalFormatSourceFields));
+                dataConfigs.Add(new DataConfig(GraphDataConfigSchemaType.measures, DataConfigAdditional.ConditionalFormatSourceFields));
             }
             var extraHint = DataConfigAdditional.ExtraHints;
             if (extraHint is not null)
@@ -79,7 +79,7 @@ namespace ZaldeTec.QueryConstructors
                 var extraHintValueConfigs = extraHint.FlatDataConfigs;
                 if (extraHintValueConfigs is { Count: > 0 })
                 {
-                    dataConfigs.Add(new DataConfig(GraphDataConfigSchemaType.Values, DataConfigAdditional.ExtraHints.FlatDataConfigs.Values.ToList()));
+                    dataConfigs.Add(new DataConfig(GraphDataConfigSchemaType.measures, DataConfigAdditional.ExtraHints.FlatDataConfigs.Values.ToList()));
                 }
             }
             return dataConfigs;

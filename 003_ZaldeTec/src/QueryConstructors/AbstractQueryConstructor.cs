@@ -500,7 +500,7 @@ namespace ZaldeTec.QueryConstructors
                 // "Region__sorting_rows".
                 if (item.Properties.ApplyFor != null)
                 {
-                    sortingKeyPostfix = item.Properties.ApplyFor == RowOrColumnType.Rows ? "__sorting_rows" : "__sorting_cols";
+                    sortingKeyPostfix = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                 }
 
                 selectArgs.Add(item.Properties.Title + sortingKeyPostfix, value);

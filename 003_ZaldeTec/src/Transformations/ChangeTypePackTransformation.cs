@@ -94,7 +94,7 @@ public sealed class ChangeTypePackTransformation : BasePackTransformation
         var newQuery = queryBuilder.Clone();
         // Every field is listed in its current order, and the previous query becomes an aliased
         // subquery.
-        newQuery.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
+        newQuery.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
 
         return Task.FromResult(newQuery);
     }

@@ -74,7 +74,7 @@ public sealed class ChangeTypeTransformation : BaseTransformation
         var orderAlias = GetTransformInnerQueryAlias(transformation);
 
         // The previous query is wrapped as an aliased subquery under the new select list.
-        outputQuery.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(outputQuery.OuterQuery, orderAlias)}";
+        outputQuery.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(outputQuery.OuterQuery, orderAlias)}";
 
         return Task.FromResult(outputQuery);
     }

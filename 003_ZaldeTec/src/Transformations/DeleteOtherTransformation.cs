@@ -48,7 +48,7 @@ public sealed class DeleteOtherTransformation : BaseTransformation
         var fromPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(selectArgs);
         var orderAlias = GetTransformInnerQueryAlias(transformation);
 
-        queryBuilder.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
+        queryBuilder.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
 
         return Task.FromResult(queryBuilder);
     }

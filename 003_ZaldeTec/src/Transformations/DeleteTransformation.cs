@@ -58,7 +58,7 @@ public sealed class DeleteTransformation : BaseTransformation
         var fromPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(selectArgs);
         var orderAlias = GetTransformInnerQueryAlias(transformation);
 
-        queryBuilder.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
+        queryBuilder.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, orderAlias)}";
 
         return Task.FromResult(queryBuilder);
     }

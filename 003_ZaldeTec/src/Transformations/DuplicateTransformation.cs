@@ -72,7 +72,7 @@ public sealed class DuplicateTransformation : BaseTransformation
         var fromPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(selectArgs);
         var innerQueryAlias = GetTransformInnerQueryAlias(transformation);
 
-        queryBuilder.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, innerQueryAlias)}";
+        queryBuilder.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(queryBuilder.OuterQuery, innerQueryAlias)}";
 
         return Task.FromResult(queryBuilder);
     }

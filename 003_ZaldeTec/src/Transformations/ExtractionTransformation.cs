@@ -114,7 +114,7 @@ public sealed class ExtractionTransformation : BaseTransformation
 
                 // The result is aliased back to the same column, so the field list needs no
                 // change.
-                selectArgs.Add($"{expression} {ExpressionType.As} {fieldRepresentation}");
+                selectArgs.Add($"{expression} {SqlKeyword.As} {fieldRepresentation}");
                 continue;
             }
             
@@ -124,7 +124,7 @@ public sealed class ExtractionTransformation : BaseTransformation
         var fromPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(selectArgs);
         var orderAlias = GetTransformInnerQueryAlias(context.Transformation);
 
-        outputQuery.OuterQuery = $"{fromPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(outputQuery.OuterQuery, orderAlias)}";
+        outputQuery.OuterQuery = $"{fromPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(outputQuery.OuterQuery, orderAlias)}";
 
         return outputQuery;
     }

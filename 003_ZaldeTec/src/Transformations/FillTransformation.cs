@@ -56,33 +56,33 @@ public sealed class FillTransformation : BaseTransformation
         
         // ROW_NUMBER gives every row a position (vId) in the chosen order, and neighbours are
         // found by it.
-        var innerRankSelectPart = $"{ExpressionType.RowNumberOver}({ExpressionType.OrderBy} {columnWithItemOrder} {sortOtder}) {ExpressionType.As} {sortingItemIdAlias}";
+        var innerRankSelectPart = $"{SqlKeyword.RowNumberOver}({SqlKeyword.OrderBy} {columnWithItemOrder} {sortOtder}) {SqlKeyword.As} {sortingItemIdAlias}";
 
         // Values are cast to text and trimmed, and blanks become NULL. So "  " counts as missing,
         // and filled columns come out as text.
         var innerFillSelectPart = string.Join(", ",
             fields
                 .Where(x => x.Item1)
-                .Select(x => $"{ExpressionType.NullIf}({ExpressionType.Trim}({Context.DatabaseHandler.ExpressionBuilder.CastToString(Context.DatabaseHandler.ExpressionBuilder.Field(x.Item2))}), '') {ExpressionType.As} {Context.DatabaseHandler.ExpressionBuilder.Field(x.Item3)}"));
+                .Select(x => $"{SqlKeyword.NullIf}({SqlKeyword.Trim}({Context.DatabaseHandler.ExpressionBuilder.CastToString(Context.DatabaseHandler.ExpressionBuilder.Field(x.Item2))}), '') {SqlKeyword.As} {Context.DatabaseHandler.ExpressionBuilder.Field(x.Item3)}"));
 
         // Input CTEs come first, then the input query as a CTE, then the base CTE that selects
         // from it. This order is required.
         queryBuilder.AddCtesFrom(inputQuery);
         queryBuilder.AddCte(innerBaseCteName, inputQuery.OuterQuery);
         // SELECT * keeps the original columns alongside vId and the fill_ columns.
-        queryBuilder.AddCte($"{baseQueryName}", $"{ExpressionType.Select} *, {innerRankSelectPart}, {innerFillSelectPart} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.Field(innerBaseCteName)}");
+        queryBuilder.AddCte($"{baseQueryName}", $"{SqlKeyword.Select} *, {innerRankSelectPart}, {innerFillSelectPart} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.Field(innerBaseCteName)}");
         
         // Coalesce keeps a row's own non-blank value and takes the looked-up value only when it is
         // NULL.
         var outerFields = string.Join(", ", 
             fields
-                .Select(x => x.Item1 ? $"{ExpressionType.Coalesce}({Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}." +
+                .Select(x => x.Item1 ? $"{SqlKeyword.Coalesce}({Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}." +
                               $"{Context.DatabaseHandler.ExpressionBuilder.Field(x.Item3)}, {Context.DatabaseHandler.ExpressionBuilder.Field(x.Item4)}." +
-                              $"{Context.DatabaseHandler.ExpressionBuilder.Field(x.Item3)}) {ExpressionType.As} {Context.DatabaseHandler.ExpressionBuilder.Field(x.Item2)}" : 
+                              $"{Context.DatabaseHandler.ExpressionBuilder.Field(x.Item3)}) {SqlKeyword.As} {Context.DatabaseHandler.ExpressionBuilder.Field(x.Item2)}" : 
                               $"{Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}." +
                               $"{Context.DatabaseHandler.ExpressionBuilder.Field(x.Item2)}"));
         
-        var baseQuery = $"{ExpressionType.Select} {outerFields} {ExpressionType.From} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}";
+        var baseQuery = $"{SqlKeyword.Select} {outerFields} {SqlKeyword.From} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}";
 
         char compareMark;
         string operationType;
@@ -103,17 +103,17 @@ public sealed class FillTransformation : BaseTransformation
             .Where(x => x.Item1)
             .ToList();
         
-        var fillQuery = $"{ExpressionType.And} {sortingItemIdAlias} {compareMark} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}.{sortingItemIdAlias} " +
-                        $"{ExpressionType.OrderBy} {sortingItemIdAlias} {operationType}";
+        var fillQuery = $"{SqlKeyword.And} {sortingItemIdAlias} {compareMark} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}.{sortingItemIdAlias} " +
+                        $"{SqlKeyword.OrderBy} {sortingItemIdAlias} {operationType}";
         
         var selectPart = new List<string>(filteredFields.Count);
         foreach (var field in filteredFields)
         {
             // A lookup applies only when the current row's value is NULL and the candidate row's
             // value is not.
-            var innerQuery = $"{ExpressionType.Where} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}." +
-                             $"{Context.DatabaseHandler.ExpressionBuilder.Field(field.Item3)} {ExpressionType.IsNull} {ExpressionType.And} " +
-                             $"{Context.DatabaseHandler.ExpressionBuilder.Field(field.Item3)} {ExpressionType.IsNotNull} {fillQuery}";
+            var innerQuery = $"{SqlKeyword.Where} {Context.DatabaseHandler.ExpressionBuilder.Field(baseQueryName)}." +
+                             $"{Context.DatabaseHandler.ExpressionBuilder.Field(field.Item3)} {SqlKeyword.IsNull} {SqlKeyword.And} " +
+                             $"{Context.DatabaseHandler.ExpressionBuilder.Field(field.Item3)} {SqlKeyword.IsNotNull} {fillQuery}";
 
             var selectSubQuery = Context.DatabaseHandler.GetSubQueryForTransformationFill(innerQuery, baseQueryName, outerFormTemplateFieldName, field);
             

@@ -71,7 +71,7 @@ namespace ZaldeTec.Transformations
                         // For MySQL, PostgreSQL and MariaDB, only a match on the target alias
                         // moves the join key to the new name. Other categories also match on the
                         // target column name.
-                        if (context.DataSource.Category is Core.Enums.DataSourceCategory.MySql or Core.Enums.DataSourceCategory.PostgreSql or Core.Enums.DataSourceCategory.MariaDb)
+                        if (context.DataSource.Category is Core.Enums.DataSourceCategory.DB or Core.Enums.DataSourceCategory.DB or Core.Enums.DataSourceCategory.DB)
                         {
                             if (context.Transformation.TransformationParams.TargetDataColumnAlias == field.ColumnAlias)
                                 joinedColumnAlias = newName;
@@ -93,7 +93,7 @@ namespace ZaldeTec.Transformations
 
             // A direct data set of any other category enters neither branch, leaving joinQuery
             // empty and joinedFields empty.
-            if (joinDataSet.IsDirect && (joinDataSet.DataSource.Category is Core.Enums.DataSourceCategory.MSSql or Core.Enums.DataSourceCategory.Oracle))
+            if (joinDataSet.IsDirect && (joinDataSet.DataSource.Category is Core.Enums.DataSourceCategory.DB or Core.Enums.DataSourceCategory.DB))
             {
                 // FirstAsync throws when the data set has no QueryString parameter.
                 var loadingQuery = (await context.DatabaseHandler.DatabaseContext.DataSetParameters.FirstAsync(f => f.Name == "QueryString" && f.EtlTableId == joinDataSet.Id, cToken)).Value;

@@ -57,7 +57,7 @@ namespace ZaldeTec.Transformations
             ArgumentNullException.ThrowIfNull(fields, nameof(fields));
             ArgumentNullException.ThrowIfNull(transformationViewModel, nameof(transformationViewModel));
 
-            if (dataSource?.Category != DataSourceCategory.Api && dbHandler is AbstractDataWarehouseHandler dwHandler)
+            if (dataSource?.Category != DataSourceCategory.API && dbHandler is AbstractDataWarehouseHandler dwHandler)
             {
                 ConnectionString = dwHandler.GetDataWarehouseConnectionString();
 

@@ -38,7 +38,7 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
         // Stored datasets are read through the warehouse, and direct Excel or script datasets are
         // read from their source. For any other combination, unionFields stays empty and
         // unionQueryBuilder is a fresh builder.
-        if (!unionDataSet.IsDirect && unionDataSet.DataSource.Category is DataSourceCategory.DataBase or DataSourceCategory.FlashAll or DataSourceCategory.WebService or DataSourceCategory.AdHoc or DataSourceCategory.ODataService)
+        if (!unionDataSet.IsDirect && unionDataSet.DataSource.Category is DataSourceCategory.DB or DataSourceCategory.FlashAll or DataSourceCategory.API or DataSourceCategory.AdHoc or DataSourceCategory.API)
         {
             var warehouseHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDefaultDataWarehouse();
             unionQueryBuilder = await transformationContext.DatabaseHandler.ConstructDataWarehouseBaseQueryAsync(unionDataSet, cToken);
@@ -56,7 +56,7 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
                 unionQueryBuilder = await transformationContext.DatabaseHandler.ConstructQueryByTransformations(unionQueryBuilder, unionDataSet.DataSource, unionFields, this.CreateExternalRenameTransformations(unionFields), transformationContext.ConnectionString, false, cToken);
             }
         }
-        else if (unionDataSet.IsDirect && (unionDataSet.DataSource.Category is DataSourceCategory.Excel or DataSourceCategory.ScriptEditor))
+        else if (unionDataSet.IsDirect && (unionDataSet.DataSource.Category is DataSourceCategory.File or DataSourceCategory.ScriptEditor))
         {
             var field = await transformationContext.DatabaseHandler.DatabaseContext.DataSetParameters.FirstOrDefaultAsync(f => f.Name == nameof(ExcelReadModel.QueryString) && f.EtlTableId == unionDataSet.Id, cToken);
             var queryString = field?.Value;

@@ -66,7 +66,7 @@ public sealed class AuditWebSocketController : ControllerBase
                 {
                     // Failures other than Error end the loop with no close reason; the finally
                     // then sends a normal closure.
-                    if (resultOperation.Status != Core.Operations.StatusOperation.Error)
+                    if (resultOperation.Status != Core.Operations.StatusOperation.Exception)
                     {
                         break;
                     }

@@ -384,7 +384,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             else if (type == typeof(short) || type == typeof(int) || type == typeof(long))
                 result = DataSetFieldDataType.Numeric;
             else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
-                result = DataSetFieldDataType.Numeric;
+                result = DataSetFieldDataType.Decimal;
             else if (type == typeof(string))
                 result = DataSetFieldDataType.String;
             else if (type == typeof(DateTime))

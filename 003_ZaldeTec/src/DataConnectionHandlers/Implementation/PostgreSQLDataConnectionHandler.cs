@@ -335,7 +335,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             }
             else if (dataType == typeof(float) || dataType == typeof(double) || dataType == typeof(decimal))
             {
-                result = DataSetFieldDataType.Numeric;
+                result = DataSetFieldDataType.Decimal;
             }
             else if (dataType == typeof(string))
             {

@@ -115,7 +115,7 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
                     DataSetFieldDataType.Numeric =>
                         long.TryParse(values[j].Replace(" ", ""), values[j].GetDoubleCultureInfo(), out long intValue)
                         ? intValue.ToString(CultureInfo.InvariantCulture) : "null",
-                    DataSetFieldDataType.Numeric =>
+                    DataSetFieldDataType.Decimal =>
                         decimal.TryParse(values[j], values[j].GetDoubleCultureInfo(), out decimal decimalValue) ?
                         values[j].Replace(",", ".") : "null",
                     DataSetFieldDataType.DateTime =>

@@ -65,7 +65,7 @@ public static class FilterTypeExtension
             {
                 DataSetFieldDataType.Boolean => provider.Boolean(int.TryParse(value, out int intValue) ? intValue != 0 : bool.Parse(value)),
                 DataSetFieldDataType.Numeric => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
-                DataSetFieldDataType.Numeric => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
+                DataSetFieldDataType.Decimal => provider.Number(double.Parse(value.Replace(",", "."), CultureInfo.InvariantCulture)),
                 DataSetFieldDataType.Time => provider.Time(DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, out var timeValue) ? TimeOnly.FromDateTime(timeValue.DateTime) : TimeOnly.Parse(value)),
                 DataSetFieldDataType.DateTime => provider.DateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}")),
                 DataSetFieldDataType.Date => provider.Date(DateOnly.FromDateTime(value.Replace("'", "").ToDateTime() ?? throw new ArgumentException($"Value '{value}' must be valid {fieldType}"))),

@@ -74,8 +74,8 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
 
             transferLogger.AddLog(!startFromCrone
-                ? ActionTypeDataTransfer.UploadingToDatabaseStartedByUser
-                : ActionTypeDataTransfer.UploadingToDatabaseStartedByScheduledTask,
+                ? ActionTypeDataTransfer.StartManual
+                : ActionTypeDataTransfer.StartAutomatic,
                 $"Started uploading to Clickhouse by {(startFromCrone ? "cron" : "user")}");
             // The start entry is saved before any warehouse work, so it is kept even when the load
             // fails later.
@@ -101,11 +101,11 @@ namespace ZaldeTec.DataHandlers.Implementation
             // section sources it comes from the estimated row count.
             int reloadingCommandsTimeoutSeconds = 300;
 
-            if (dataSource.Category == DataSourceCategory.GoogleSheets)
+            if (dataSource.Category == DataSourceCategory.API)
             {
                 reloadingCommandsTimeoutSeconds = 3600;
             }
-            else if (dataSource.Category == DataSourceCategory.Database || etlTable.Type == EtlTableType.Section_Table)
+            else if (dataSource.Category == DataSourceCategory.DB || etlTable.Type == EtlTableType.Section_Table)
             {
                 var databaseHandler = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource) as AbstractDatabaseHandler;
                 string queryString = etlTableParameters.FirstOrDefault(f => f.Name == "QueryString")?.Value;
@@ -125,7 +125,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                 reloadingCommandsTimeoutSeconds = GetReloadingCommandsTimeoutSeconds(countOfRecords);
 
-                transferLogger.AddLog(ActionTypeDataTransfer.RowsCountForReloadingAsEstimation, $"Number of records {countOfRecords}");
+                transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {countOfRecords}");
             }
 
             reloadingCommandsTimeoutSeconds = GetDwhReloadingTimeoutSeconds(dwhConnectionStringWithoutPooling, reloadingCommandsTimeoutSeconds);
@@ -143,7 +143,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 await using var connection1 = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString, cToken: cToken);
 
                 // Username and password are blanked before the connection string is logged.
-                transferLogger.AddLog(ActionTypeDataTransfer.ConnectionToDatabase,
+                transferLogger.AddLog(ActionTypeDataTransfer.ConnectionToSource,
                     $"Connection to Clickhouse. Connection string : {new ClickHouseConnectionStringBuilder(connectionString) { Password = string.Empty, Username = string.Empty }}");
 
                 var transformations = await GetTransformations(etlTable.Id, cToken);
@@ -157,7 +157,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 // read through this handler. Section common access tables pass their own id to
                 // select their temp table.
                 if (dataSource.Category == DataSourceCategory.File ||
-                    dataSource.Category == DataSourceCategory.GoogleSheets ||
+                    dataSource.Category == DataSourceCategory.API ||
                     dataSource.Category == DataSourceCategory.Section_Common_Access)
                 {
                     if (dataSource.Category == DataSourceCategory.Section_Common_Access)
@@ -376,10 +376,10 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                 await InitAndExecuteCancellableCommandAsync(cancellationTokenSource, connection1, createTableQuery);
 
-                transferLogger.AddLog(ActionTypeDataTransfer.UploadingToDatabaseStarted,
+                transferLogger.AddLog(ActionTypeDataTransfer.StartUploadToDWH,
                     $"Started uploading to Clickhouse. Connection string : {new ClickHouseConnectionStringBuilder(connectionString) { Password = string.Empty, Username = string.Empty }}");
 
-                if (dataSource.Category == DataSourceCategory.Database)
+                if (dataSource.Category == DataSourceCategory.DB)
                 {
                     var databaseSource = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource);
                     QueryResultStreaming loadingTableWithData;
@@ -514,7 +514,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     var loadedRowsCountQueryData = await GetQueryData(connection1, countQuery, cToken: cToken);
 
                     long countOfLoadedRecords = loadedRowsCountQueryData is null ? 0 : Convert.ToInt64(loadedRowsCountQueryData!.QueryResult[0][0]);
-                    transferLogger.AddLog(ActionTypeDataTransfer.RowsCountForReloadingAsEstimation, $"Number of records {countOfLoadedRecords}");
+                    transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {countOfLoadedRecords}");
                 }
 
                 // Move table to default schema
@@ -544,7 +544,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 }
 
                 await SetEtlTableLocationSchemaParameterAsync(etlTable, loadingDestinationSchema, cToken);
-                transferLogger.AddLog(ActionTypeDataTransfer.UploadingToDatabaseEndedWithSuccess,
+                transferLogger.AddLog(ActionTypeDataTransfer.EndSuccess,
                     $"Uploading ended success to Clickhouse. Connection string : {new ClickHouseConnectionStringBuilder(connectionString) { Password = string.Empty, Username = string.Empty }}");
 
                 // The flag is stored as "False". The parameter is added when missing and updated

@@ -233,7 +233,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             else if (floatTypes.Contains(columnData) || floatTypesNullable.Contains(columnData))
             {
-                result = DataSetFieldDataType.Numeric;
+                result = DataSetFieldDataType.Decimal;
             }
             else if (columnData == typeof(DateTime) || columnData == typeof(DateTimeOffset))
             {
@@ -555,7 +555,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         return nullable ? "Nullable(Int64)" : "Int64";
                     }
 
-                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.Decimal:
 
                     return nullable ? "Nullable(Double)" : "Double";
 

@@ -33,7 +33,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         try
         {
             transferLogger?.AddLog(
-                startFromCrone ? ActionTypeDataTransfer.LoadToDWHStartedFromCron : ActionTypeDataTransfer.LoadToDWHStartedFromUser,
+                startFromCrone ? ActionTypeDataTransfer.StartAutomatic : ActionTypeDataTransfer.StartManual,
                 $"Started uploading to Clickhouse temp table by {user}"
             );
 
@@ -42,7 +42,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             string connectionString = GetDataWarehouseConnectionString();
 
-            transferLogger?.AddLog(ActionTypeDataTransfer.UploadingToTempTableClickhouseFromFile, $"Uploading to Clickhouse temp table from file");
+            transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Uploading to Clickhouse temp table from file");
 
             var restApiHandler = DataHandlersService.GetRestAPIDataSourceHandler(dataSource.DataSourceType);
 
@@ -99,7 +99,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             // Username and password are blanked on a copy of the builder before the connection
             // string is logged.
-            transferLogger?.AddLog(ActionTypeDataTransfer.ClickhouseConnected,
+            transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSource,
                 $"Connection to {TargetDataWareHouseType.Clickhouse}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
@@ -117,7 +117,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             string insertQueryBeginning = $"INSERT INTO \"{tableName}\" VALUES ";
 
-            transferLogger?.AddLog(ActionTypeDataTransfer.UploadingToTempTableClickhouseStared,
+            transferLogger?.AddLog(ActionTypeDataTransfer.StartUploadToTempDWH,
                 $"Started uploading to {TargetDataWareHouseType.Clickhouse}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
@@ -175,7 +175,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             await connection.CloseAsync();
 
-            transferLogger?.AddLog(ActionTypeDataTransfer.UploadingToTempTableClickhouseEnded,
+            transferLogger?.AddLog(ActionTypeDataTransfer.EndSuccessTemp,
                 $"Uploading ended success to {TargetDataWareHouseType.Clickhouse}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
@@ -183,7 +183,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         }
         catch (Exception ex)
         {
-            transferLogger?.AddLog(ActionTypeDataTransfer.UploadingToTempTableClickhouseWithError,
+            transferLogger?.AddLog(ActionTypeDataTransfer.EndError,
                 $"Uploading ended with error to {TargetDataWareHouseType.Clickhouse}. " +
                 $"Error {ex}"
             );
@@ -306,7 +306,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             }
 
             transferLogger?.AddLog(
-                startFromCrone ? ActionTypeDataTransfer.LoadToDWHStartedFromCron : ActionTypeDataTransfer.LoadToDWHStartedFromUser,
+                startFromCrone ? ActionTypeDataTransfer.StartAutomatic : ActionTypeDataTransfer.StartManual,
                 $"Started uploading to Clickhouse temp table by {user}"
             );
 
@@ -366,7 +366,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                         modifyFilesList.FirstLoad)
                     {
                         transferLogger?.AddLog(
-                            ActionTypeDataTransfer.UploadingToTempTableClickhouseByMask,
+                            ActionTypeDataTransfer.DownloadByMask,
                             $"Uploading to {TargetDataWareHouseType.Clickhouse} temp table by mask. " +
                             $"Files count: {pathFilesInfo.Keys.Count}"
                         );
@@ -398,14 +398,14 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                     else
                     {
                         transferLogger?.AddLog(
-                            ActionTypeDataTransfer.UploadingToTempTableClickhouseByMask,
+                            ActionTypeDataTransfer.DownloadByMask,
                             "Uploading to Clickhouse temp table by mask not need. Files not modify."
                         );
                     }
                 }
                 else
                 {
-                    transferLogger?.AddLog(ActionTypeDataTransfer.UploadingToTempTableClickhouseFromFile, "Uploading to Clickhouse temp table from file");
+                    transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, "Uploading to Clickhouse temp table from file");
                     await SingleLoadFileAsync(dataSource, transferLogger, startFromCrone, cToken);
                 }
             }
@@ -423,7 +423,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         {
             Logger.LogError(ex, ex.Message, []);
             transferLogger?.AddLog(
-                ActionTypeDataTransfer.UploadingToTempTableClickhouseWithError,
+                ActionTypeDataTransfer.EndError,
                 string.Format(
                     "New columns with names not present in other files have been detected in uploaded server files, leading to the creation of new dataset fields.\n{0}\nThe current implementation does not allow adding columns that create new fields in the dataset.\nPlease edit the files or create a separate dataset for files with new fields.",
                     ex.FileNameFields)
@@ -443,7 +443,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             }
 
             transferLogger?.AddLog(
-                ActionTypeDataTransfer.UploadingToTempTableClickhouseWithError,
+                ActionTypeDataTransfer.EndError,
                 $"Uploading ended with error to {TargetDataWareHouseType.Clickhouse}. " +
                 $"Error {ex}"
             );

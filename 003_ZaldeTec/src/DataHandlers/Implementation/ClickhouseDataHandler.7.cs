@@ -51,11 +51,11 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         List<QueryFieldData> minMaxFields;
 
         if (dataSource.Category is DataSourceCategory.File or DataSourceCategory.Access
-            or DataSourceCategory.SqlServer)
+            or DataSourceCategory.DB)
         {
             // Only SqlServer sources scope the temp-table query to this data set's id. File and
             // Access pass null.
-            if (dataSource.Category == DataSourceCategory.SqlServer)
+            if (dataSource.Category == DataSourceCategory.DB)
             {
                 query = await GetTempTableQuery(
                     dataSet.DataSourceId,
@@ -548,8 +548,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     {
         // ClickHouse and MySql sources are read with their own connection string. Every other
         // category is read from the warehouse. Values are not mapped to storable types.
-        var connectionString = dataSource.Category is DataSourceCategory.ClickHouse
-            or DataSourceCategory.MySql
+        var connectionString = dataSource.Category is DataSourceCategory.DWH
+            or DataSourceCategory.DB
             ? GetConnectionStringFromParameters(dataSource.Parameters)
             : GetDataWarehouseConnectionString();
 

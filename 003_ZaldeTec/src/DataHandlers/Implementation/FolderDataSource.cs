@@ -7,7 +7,7 @@ namespace ZaldeTec.DataHandlers.Implementation
     {
         public override Core.Enums.DataSourceType Type => Core.Enums.DataSourceType.Folder;
 
-        public override Core.Enums.DataSourceCategory DataSourceCategory => Core.Enums.DataSourceCategory.DataWarehouse;
+        public override Core.Enums.DataSourceCategory DataSourceCategory => Core.Enums.DataSourceCategory.DWH;
 
         public override List<ParameterWithLocalization> GetDataSourceParameters()
         {

@@ -98,7 +98,7 @@ public sealed class JSONDataHandler : AbstractFileHandler
                 return DataSetFieldDataType.Boolean;
             case "System.Double":
             case "System.Decimal":
-                return DataSetFieldDataType.Numeric;
+                return DataSetFieldDataType.Decimal;
             default:
                 return DataSetFieldDataType.String;
         }

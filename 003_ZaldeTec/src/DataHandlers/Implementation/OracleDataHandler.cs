@@ -350,7 +350,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     break;
 
                 // Is Not Empty:
-                case FilterType.@notnull:
+                case FilterType.notnullstrict:
                     expr = sb.And(sb.IsNotNull(field), sb.NotEqual(sb.ToString(field), sb.String("")));
                     break;
 
@@ -635,7 +635,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             else if (dataType == typeof(float) || dataType == typeof(double) || dataType == typeof(decimal))
             {
-                type = DataSetFieldDataType.Numeric;
+                type = DataSetFieldDataType.Decimal;
             }
             else if (dataType == typeof(string))
             {
@@ -751,7 +751,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             // if present.
             culture ??= dataSource?.Parameters?.FirstOrDefault(p => p.Name == "culture")?.Value;
 
-            if (oldDataType == DataSetFieldDataType.String && (newDataType == DataSetFieldDataType.Numeric || newDataType == DataSetFieldDataType.Numeric)
+            if (oldDataType == DataSetFieldDataType.String && (newDataType == DataSetFieldDataType.Decimal || newDataType == DataSetFieldDataType.Numeric)
                 && (culture == "ru" || culture == "es"))
             {
                 // For ru and es, text numbers use a decimal comma, which is turned into a dot
@@ -773,7 +773,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 case DataSetFieldDataType.String:
                     castFunction = "TO_NCHAR";
                     break;
-                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.Decimal:
                     castFunction = "TO_NUMBER";
                     break;
                 case DataSetFieldDataType.DateTime:

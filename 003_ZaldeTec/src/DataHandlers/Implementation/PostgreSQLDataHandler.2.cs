@@ -194,7 +194,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             }
             else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
             {
-                result = DataSetFieldDataType.Numeric;
+                result = DataSetFieldDataType.Decimal;
             }
             else if (type == typeof(string))
             {

@@ -33,7 +33,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
     {
         var dataSourceId = EtlHelper.GetDataSourceId(etlTable);
         var dataSource = etlTable.DataSource ?? await this.DatabaseContext.DataSources.SingleAsync(s => s.Id == dataSourceId, cToken);
-        transferLogger.AddLog(startFromCrone ? ActionTypeDataTransfer.DatasetTransferingLogCrone : ActionTypeDataTransfer.DatasetTransferingLogUser, $"Started uploading to Postgres {$"by {(startFromCrone ? "cron" : "user")}"}");
+        transferLogger.AddLog(startFromCrone ? ActionTypeDataTransfer.StartAutomatic : ActionTypeDataTransfer.StartManual, $"Started uploading to Postgres {$"by {(startFromCrone ? "cron" : "user")}"}");
 
         var loadWindowSizeSettings = SettingsService.GetSettingsByGroup<LoadWindowSizeSettings>();
         int takenRecordsCount = loadWindowSizeSettings.LoadWindowSize.GetValue<int>();
@@ -48,7 +48,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         // File loads get 3600 seconds. Database sources may get a larger value below.
         var commandTimeoutSeconds = 300;
 
-        if (dataSource.Category == DataSourceCategory.FILE)
+        if (dataSource.Category == DataSourceCategory.File)
         {
             commandTimeoutSeconds = 3600;
             // A '*' or '#' in file_name marks several files. Their count is only logged.
@@ -82,7 +82,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             {
                 commandTimeoutSeconds = GetReloadingCommandsTimeoutSeconds(count);
             }
-            transferLogger.AddLog(ActionTypeDataTransfer.GetNumberOfRecords, $"Number of records {count}");
+            transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {count}");
         }
 
         // The timeout goes into the connection string, so it covers every command on this
@@ -95,7 +95,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         {
             await connection.OpenAsync(cToken);
             // The username and password are blanked before the connection string is logged.
-            transferLogger.AddLog(ActionTypeDataTransfer.DatasetTransferConnectionOpeningLog,
+            transferLogger.AddLog(ActionTypeDataTransfer.ConnectionToSource,
                 $"Connection to Postgres. Connection string : {new NpgsqlConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
             string? currentDatasetLocationSchemaName = null;
@@ -114,7 +114,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                 SerializationTypes.QueryData transformedQuerySampleResult;
                 // URI and TEMP_TABLE sources are handled like files: their data already sits in a
                 // warehouse temp table.
-                var isTempTableSource = dataSource.Category == DataSourceCategory.FILE ||
+                var isTempTableSource = dataSource.Category == DataSourceCategory.File ||
                                         dataSource.Category is DataSourceCategory.URI or DataSourceCategory.TEMP_TABLE;
 
                 if (isTempTableSource)
@@ -209,7 +209,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     .ExecuteNonQueryAsync(cToken);
 
                 var insertQueryBeginning = $"INSERT INTO {schemaName}.{tempTableName} VALUES ";
-                transferLogger.AddLog(ActionTypeDataTransfer.StartedUploadingDataToWarehouse,
+                transferLogger.AddLog(ActionTypeDataTransfer.StartUploadToDWH,
                     $"Started uploading to Postgres. Connection string : {new NpgsqlConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
                 if (dataSource.Category == DataSourceCategory.DB)
@@ -288,7 +288,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     var countTestResult = await this.GetQueryData(connection, transaction, recordCountQuery, null, cToken);
                     var count = countTestResult != null ? Convert.ToInt64(countTestResult.QueryResult[0][0]) : 0;
 
-                    transferLogger.AddLog(ActionTypeDataTransfer.GetNumberOfRecords, $"Number of records {count}");
+                    transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {count}");
                 }
 
                 var tableName = QuoteIdentifier(DwhTableNameHelper.GetEtlTableName(etlTable));
@@ -323,7 +323,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
             await this.SetEtlTableLocationSchemaParameterAsync(etlTable, schemaName!, cToken);
 
-            transferLogger.AddLog(ActionTypeDataTransfer.ETLLogFinishedSuccess,
+            transferLogger.AddLog(ActionTypeDataTransfer.EndSuccess,
                 $"Uploading ended success to Postgres. Connection string : {new NpgsqlConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
             await this.DatabaseContext.SaveChangesAsync(cToken);
         }

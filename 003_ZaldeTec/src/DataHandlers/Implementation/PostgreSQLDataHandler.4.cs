@@ -217,7 +217,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
     {
         DataSetFieldDataType.String => "text" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.Numeric => "integer" + (nullable ? " NULL" : ""),
-        DataSetFieldDataType.Numeric => "double precision" + (nullable ? " NULL" : ""),
+        DataSetFieldDataType.Decimal => "double precision" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.DateTime => "timestamp" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.Date => "date" + (nullable ? " NULL" : ""),
         DataSetFieldDataType.Time => "time" + (nullable ? " NULL" : ""),
@@ -289,7 +289,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             // cast error.
             arg = $"nullif({arg}::text, '')";
 
-            if (newDataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric)
+            if (newDataType is DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal)
             {
                 // Удаление пробелов из строки
                 arg = $"REPLACE({arg}, ' ' , '')";
@@ -347,7 +347,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             case DataSetFieldDataType.String: castToT = DataSetDataType.DataTypeStringName; break;
             // Double is cast to decimal here, while GetSqlDataType declares Double columns as
             // double precision.
-            case DataSetFieldDataType.Numeric: castToT = "decimal"; break;
+            case DataSetFieldDataType.Decimal: castToT = "decimal"; break;
             case DataSetFieldDataType.Numeric: castToT = DataSetDataType.DataTypeIntegerName; break;
             case DataSetFieldDataType.DateTime: castToT = DataSetDataType.DataTypeDateTimeName; break;
             case DataSetFieldDataType.Date: castToT = DataSetDataType.DataTypeDateName; break;

@@ -36,7 +36,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 }
                 else
                 {
-                    transferLogger?.AddLog(startFromCrone ? ActionTypeDataTransfer.UploadToDb_StartedCronStartType : ActionTypeDataTransfer.UploadToDb_StartedUserStartType, $"Started uploading to Postgres temp table by {startTypeFrom}");
+                    transferLogger?.AddLog(startFromCrone ? ActionTypeDataTransfer.StartAutomatic : ActionTypeDataTransfer.StartManual, $"Started uploading to Postgres temp table by {startTypeFrom}");
                     var connectionString = GetDataWarehouseConnectionString();
                     await CheckExistDataBaseAndHandleByStrategyAsync(connectionString, cToken);
                     bool isMaskedCsv = false;
@@ -64,11 +64,11 @@ namespace ZaldeTec.DataHandlers.Implementation
                         
                         int countFiles=  fileHandler.GetFilesInfoInPath(dataSource.Parameters.FirstOrDefault(x => x.Name == "file_name")?.Value)
                             .Keys.Count;
-                        transferLogger?.AddLog(ActionTypeDataTransfer.ReloadingFromDB_StartUploadingInTempTable_TypeMaskedCsv, $"Uploading to {DataWarehouseTypeName} temp table by mask. Files Count : {countFiles} ");
+                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadByMask, $"Uploading to {DataWarehouseTypeName} temp table by mask. Files Count : {countFiles} ");
                     }
                     else
                     {
-                        transferLogger?.AddLog(ActionTypeDataTransfer.ReloadingFromDB_StartUploadingInTempTable_TypeFile, $"Uploading to {DataWarehouseTypeName} temp table from file");
+                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Uploading to {DataWarehouseTypeName} temp table from file");
 
                         if (dataSource.DataSourceType == DataSourceType.RestAPI)
                             queryData = await DataHandlersService.GetRestAPIDataSourceHandler(dataSource.DataSourceType)
@@ -98,7 +98,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     try
                     {
                         await conn.OpenAsync(cToken);
-                        transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionStarted, $"Connection to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                        transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSource, $"Connection to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                         {
                             Password = string.Empty,
                             Username = string.Empty
@@ -142,7 +142,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
 
                             }
-                            transferLogger?.AddLog(ActionTypeDataTransfer.UploadToDb_TypeFile, $"Started uploading to {DataWarehouseTypeName}.  Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                            transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Started uploading to {DataWarehouseTypeName}.  Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                             {
                                 Password = string.Empty,
                                 Username = string.Empty
@@ -211,7 +211,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                     }
                                 }
                             }
-                            else if (dataSource.Category == DataSourceCategory.REST_API)
+                            else if (dataSource.Category == DataSourceCategory.API)
                             {
                                 var pageNumber = 0;
 
@@ -271,7 +271,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         await conn.CloseAsync();
                     }
-                    transferLogger?.AddLog(ActionTypeDataTransfer.UploadToDb_Success, $"Uploading ended success to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                    transferLogger?.AddLog(ActionTypeDataTransfer.EndSuccess, $"Uploading ended success to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                     {
                         Password = string.Empty,
                         Username = string.Empty
@@ -280,7 +280,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             catch (Exception er)
             {
-                transferLogger?.AddLog(ActionTypeDataTransfer.UploadToDb_Error, $"Uploading ended with error to {DataWarehouseTypeName}. Error {er}");
+                transferLogger?.AddLog(ActionTypeDataTransfer.EndError, $"Uploading ended with error to {DataWarehouseTypeName}. Error {er}");
                 throw;
             }
 

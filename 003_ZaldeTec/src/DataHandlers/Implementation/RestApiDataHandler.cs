@@ -539,7 +539,7 @@ public sealed class RestApiDataHandler : AbstractDataHandler, IRestAPIDataSource
                 return DataSetFieldDataType.Boolean;
             case "System.Double":
             case "System.Decimal":
-                return DataSetFieldDataType.Numeric;
+                return DataSetFieldDataType.Decimal;
             default:
                 return DataSetFieldDataType.String;
         }

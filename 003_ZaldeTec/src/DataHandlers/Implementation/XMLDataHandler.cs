@@ -75,8 +75,8 @@ public sealed class XMLDataHandler : AbstractFileHandler
             "System.DateTime" => DataSetFieldDataType.DateTime,
             "System.DateOnly" => DataSetFieldDataType.Date,
             "System.Boolean"  => DataSetFieldDataType.Boolean,
-            "System.Double"   => DataSetFieldDataType.Numeric,
-            "System.Decimal"  => DataSetFieldDataType.Numeric,
+            "System.Double"   => DataSetFieldDataType.Decimal,
+            "System.Decimal"  => DataSetFieldDataType.Decimal,
             _ => DataSetFieldDataType.String
         };
     }

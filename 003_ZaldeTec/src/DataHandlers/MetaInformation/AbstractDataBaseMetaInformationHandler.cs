@@ -164,7 +164,7 @@ namespace ZaldeTec.DataHandlers.MetaInformation
             var allBased = await _dbContext.DataSets
               .Where(ds => targetIds.Contains(ds.Id))
               .AnyAsync(
-                 ds => ds.DataSource.Category == DataSourceCategory.PostgreSQL_DataWarehouse
+                 ds => ds.DataSource.Category == DataSourceCategory.DWH
                     || ds.DataSource.Category == DataSourceCategory.PlanFact_Dwh_Sql
                     || ds.DataSource.Category == DataSourceCategory.PlanFact_Odbc_Sql
                     || ds.DataSource.Category == DataSourceCategory.Mszp

@@ -108,7 +108,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                         e.Equal(e.ToString(field), e.String(""))
                     );
                     break;
-                case FilterType.@notnull:
+                case FilterType.notnullstrict:
                     expr = e.And(
                         e.IsNotNull(field),
                         e.NotEqual(e.ToString(field), e.String(""))

@@ -130,7 +130,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     // rows are selected.
                     expression = builder.Or( builder.IsNull(column), builder.Equal(builder.ToString(column), builder.String("")));
                     break;
-                case FilterType.@notnull:
+                case FilterType.notnullstrict:
                     expression = builder.And(builder.IsNotNull(column), builder.NotEqual(builder.ToString(column), builder.String("")));
                     break;
                 case FilterType.@notnull:

@@ -39,7 +39,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                 return GetDataForExport(exportConfig, graphResult, data, hiddenColumnsNames);
 
             // Totals are exported only when the config holds at least one measure field.
-            if (exportConfig.DataConfig.Values.Where(x => x.Type == GraphDataConfigSchemaType.Measure).SelectMany(s => s.Data).Any())
+            if (exportConfig.DataConfig.Values.Where(x => x.Type == GraphDataConfigSchemaType.measures).SelectMany(s => s.Data).Any())
             {
                 if (tableGraphResult.Totals?.Count > 0)
                 {
@@ -76,7 +76,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                                 }
                                 catch (Exception)
                                 {
-                                    formattedValue = Parser.Parse(valueTotal.Value.Value ?? string.Empty, DataSetFieldDataType.Numeric);
+                                    formattedValue = Parser.Parse(valueTotal.Value.Value ?? string.Empty, DataSetFieldDataType.Decimal);
                                 }
 
                                 totals[key] = formattedValue;

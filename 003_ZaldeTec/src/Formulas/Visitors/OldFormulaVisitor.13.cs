@@ -236,8 +236,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         return
             type switch
             {
-                DataSetFieldDataType.Numeric      => DataSetFieldDataType.Numeric,
-                DataSetFieldDataType.Decimal  => DataSetFieldDataType.Numeric,
+                DataSetFieldDataType.Numeric      => DataSetFieldDataType.Decimal,
+                DataSetFieldDataType.Decimal  => DataSetFieldDataType.Decimal,
                 DataSetFieldDataType.Date     => DataSetFieldDataType.DateTime,
                 _                             => type
             };

@@ -190,7 +190,7 @@ public sealed partial class OldFormulaVisitor(IStringLocalizer localizer,
             // quoted through QuoteLiteral.
             switch (queryData.FieldData[0].DataType)
             {
-                case DataSetFieldDataType.Numeric or DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal:
                     _propertiesList.Add(new NumberExpressionProperties(node.Level, queryData.QueryResult[0][0]));
                     break;
                 case DataSetFieldDataType.String:

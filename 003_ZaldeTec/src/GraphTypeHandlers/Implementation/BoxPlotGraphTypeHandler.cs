@@ -29,7 +29,7 @@ public class BoxPlotGraphTypeHandler : GraphWithReferenceLineHandler
     {
     }
 
-    public override GraphType GraphType => GraphType.BoxPlot;
+    public override GraphType GraphType => GraphType.boxPlot;
 
     public override async Task<BaseGraphResult> GetResultAsync()
     {

@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 /// </summary>
 public sealed class BubbleGraphTypeHandler : GraphWithReferenceLineHandler
 {
-    public override GraphType GraphType => GraphType.Bubble;
+    public override GraphType GraphType => GraphType.bubble;
 
     public override int? QueryLimit => 1000;
 

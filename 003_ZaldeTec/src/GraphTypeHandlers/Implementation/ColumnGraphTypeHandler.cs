@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 /// </summary>
 public sealed class ColumnGraphTypeHandler : GraphWithReferenceLineHandler
 {
-    public override GraphType GraphType => GraphType.Column;
+    public override GraphType GraphType => GraphType.column;
 
     public override IBaseGraphData GetEmptyGraphData()
     {

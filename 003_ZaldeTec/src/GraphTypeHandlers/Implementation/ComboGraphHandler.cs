@@ -32,7 +32,7 @@ public sealed class ComboGraphHandler : GraphWithReferenceLineHandler
 
     public override GraphType GraphType
     {
-        get => GraphType.Combo;
+        get => GraphType.combo;
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed class FilterGraphTypeHandler : AbstractGraphTypeHandler
 {
     public override GraphType GraphType
     {
-        get { return GraphType.Filter; }
+        get { return GraphType.filter; }
     }
 
     public override async Task<BaseGraphResult> GetResultAsync()

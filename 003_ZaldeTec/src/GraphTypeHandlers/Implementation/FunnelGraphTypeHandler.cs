@@ -14,7 +14,7 @@ public sealed class FunnelGraphTypeHandler : PieGraphTypeHandler
 {
     public override GraphType GraphType
     {
-        get => GraphType.Funnel;
+        get => GraphType.funnel;
     }
 
     public FunnelGraphTypeHandler(

@@ -20,7 +20,7 @@ public sealed class HeatmapGraphTypeHandler : AbstractExtraHintedGraphTypeHandle
     {
     }
 
-    public override GraphType GraphType => GraphType.Heatmap;
+    public override GraphType GraphType => GraphType.heatmap;
 
     public HeatmapGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional,
         QueryResult queryResult)
@@ -69,7 +69,7 @@ public sealed class HeatmapGraphTypeHandler : AbstractExtraHintedGraphTypeHandle
         // A sort entry on the Category axis reorders these Y series names. Values are compared
         // after parsing with the column's data type, not as raw strings.
         var sortedByXAxis = DataConfigAdditional?.DataSort?.Find(x => 
-            x.Properties.Axis == SortAxis.Category);
+            x.Properties.Axis == SortAxis.x);
         if (sortedByXAxis != null)
         {
             var dataType = QueryResult.QueryData.FieldData[indexOfCategory2].DataType;
@@ -123,12 +123,12 @@ public sealed class HeatmapGraphTypeHandler : AbstractExtraHintedGraphTypeHandle
     {
         base.PrepareDataConfigs(exportMode);
         var list = new List<DataConfigItem>();
-        var itemX = DataConfigAdditional.DataSort?.Find((x) => x.Properties.Axis == SortAxis.Series);
+        var itemX = DataConfigAdditional.DataSort?.Find((x) => x.Properties.Axis == SortAxis.y);
         if (itemX != null)
         {
             list.Add(itemX);
         }
-        var itemY = DataConfigAdditional.DataSort?.Find((x) => x.Properties.Axis == SortAxis.Category);
+        var itemY = DataConfigAdditional.DataSort?.Find((x) => x.Properties.Axis == SortAxis.x);
         if (itemY != null)
         {
             list.Add(itemY);

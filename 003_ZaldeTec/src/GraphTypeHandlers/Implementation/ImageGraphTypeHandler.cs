@@ -13,7 +13,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 /// </summary>
 public sealed class ImageGraphTypeHandler : AbstractExtraHintedGraphTypeHandler
 {
-    public override GraphType GraphType => GraphType.Image;
+    public override GraphType GraphType => GraphType.image;
 
     public ImageGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional,
         QueryResult queryResult)

@@ -18,13 +18,13 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 /// </summary>
 public sealed class JsTableGraphTypeHandler : BaseTableGraphTypeHandler
 {
-    public override GraphType GraphType => GraphType.JsTable;
+    public override GraphType GraphType => GraphType.jsTable;
 
     public override Task<BaseGraphResult> GetResultAsync()
     {
         // The table handler receives this handler's configs and services, so its result is
         // returned unchanged.
-        var tableGraphTypeHandler = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(GraphType.Table) as TableGraphTypeHandler;
+        var tableGraphTypeHandler = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(GraphType.table) as TableGraphTypeHandler;
         tableGraphTypeHandler.InitializeDataConfigs(DataConfigs, DataConfigAdditional, ViewOptions, GraphSchema, 
                                                        FlatDataConfigs, ExportMode, ApplicationDataContainer);
         tableGraphTypeHandler.InitializeHandler(DatabaseContext, QueryDataService, DashboardQueryService, 

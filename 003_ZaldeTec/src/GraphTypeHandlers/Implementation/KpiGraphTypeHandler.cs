@@ -16,7 +16,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
 public sealed class KpiGraphTypeHandler : AbstractExtraHintedGraphTypeHandler, IConditionalFormatGraph
 {
-    public override GraphType GraphType => GraphType.Kpi;
+    public override GraphType GraphType => GraphType.kpi;
 
     #region Ctor
 

@@ -12,7 +12,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
     /// </summary>
     public sealed class LineGraphTypeHandler : GraphWithReferenceLineHandler
     {
-        public override GraphType GraphType => GraphType.Line;
+        public override GraphType GraphType => GraphType.line;
 
         public LineGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional, QueryResult queryResult, Dictionary<string, Core.SerializationTypes.DashboardItem.DataConfigItem>? flatDataConfigs = null) : base(dataConfigs, dataConfigAdditional, queryResult)
         {

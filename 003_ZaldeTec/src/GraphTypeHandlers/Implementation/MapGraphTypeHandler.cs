@@ -12,7 +12,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
     /// </summary>
     public sealed class MapGraphTypeHandler : AbstractGraphTypeHandler
     {
-        public override GraphType GraphType => GraphType.Map;
+        public override GraphType GraphType => GraphType.map;
 
         public override Task<BaseGraphResult> GetResultAsync()
         {

@@ -21,7 +21,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
     /// </summary>
     public class PieGraphTypeHandler : BaseGraphTypeHandler
     {
-        public override GraphType GraphType => GraphType.Pie;
+        public override GraphType GraphType => GraphType.pie;
 
         public PieGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional, QueryResult queryResult, Dictionary<string, DataConfigItem>? flatDataConfig = null)
             : base(dataConfigs, dataConfigAdditional, queryResult)

@@ -76,7 +76,7 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
 
     #endregion
 
-    public override GraphType GraphType => GraphType.PivotTable;
+    public override GraphType GraphType => GraphType.pivot_table;
 
     public override int? QueryLimit => null;
 
@@ -197,8 +197,8 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
             }));
         }
 
-        ProcessDataConfig(rowConfig, RowOrColumnType.Row);
-        ProcessDataConfig(colConfig, RowOrColumnType.Column);
+        ProcessDataConfig(rowConfig, RowOrColumnType.rows);
+        ProcessDataConfig(colConfig, RowOrColumnType.columns);
 
         DataConfigAdditional.DataSort = dataConfigs.dimensionItems;
     }
@@ -351,11 +351,11 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
         if (sortingCategoryName is null)
         {
             sortingCategoryName = DataConfigAdditional.DataSort?.
-                        SingleOrDefault(item => item.Properties.ApplyFor == RowOrColumnType.Column)?.
+                        SingleOrDefault(item => item.Properties.ApplyFor == RowOrColumnType.columns)?.
                         Properties.Title;
         }
         var rowSortingFieldTitle = DataConfigAdditional.DataSort?.
-                    SingleOrDefault(item => item.Properties.ApplyFor == RowOrColumnType.Row && item.Properties.Key == null)?.
+                    SingleOrDefault(item => item.Properties.ApplyFor == RowOrColumnType.rows && item.Properties.Key == null)?.
                     Properties.Title;
         var rowSortingFieldName = rowSortingFieldTitle is not null ?
             queryResult.First().Keys.
@@ -1778,7 +1778,7 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
         {
             var rowOrColumn = elementType == ElementType.column ? "__sorting_cols" : "__sorting_rows";
             var title = sortingFieldName.Split(rowOrColumn)[0];
-            var type = elementType == ElementType.column ? RowOrColumnType.Column : RowOrColumnType.Row;
+            var type = elementType == ElementType.column ? RowOrColumnType.columns : RowOrColumnType.rows;
             // Single requires exactly one matching sort entry for this title and axis. The
             // column-value sort item is excluded so it cannot match twice.
             var realSortType = DataConfigAdditional.DataSort!.Single(item =>

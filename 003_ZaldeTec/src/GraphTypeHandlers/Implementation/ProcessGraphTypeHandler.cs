@@ -8,7 +8,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
 public sealed class ProcessGraphTypeHandler : AbstractGraphTypeHandler
 {
-    public override GraphType GraphType => GraphType.Process;
+    public override GraphType GraphType => GraphType.process_graph;
 
     /// <summary>
     /// Each query row is one transition from the "from" column to the "to" column, with optional
@@ -171,7 +171,7 @@ public sealed class ProcessGraphTypeHandler : AbstractGraphTypeHandler
                 Title = "median"
             });
             // Add throws if "values" is already configured.
-            DataConfigs.Add("values", new DataConfig(Database.Models.Enums.GraphDataConfigSchemaType.Measure,
+            DataConfigs.Add("values", new DataConfig(Database.Models.Enums.GraphDataConfigSchemaType.measures,
                 [countValue, averageValue, medianValue]));
             DataConfigs.Remove("duration");
             DataConfigAdditional.DataSort = null;

@@ -17,7 +17,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 /// </summary>
 public sealed class RadarGraphTypeHandler : BaseGraphTypeHandler
 {
-    public override GraphType GraphType => GraphType.Radar;
+    public override GraphType GraphType => GraphType.radar;
 
     public RadarGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional, QueryResult queryResult, List<GraphTypeSchemaDataConfig> graphTypeSchema)
     {

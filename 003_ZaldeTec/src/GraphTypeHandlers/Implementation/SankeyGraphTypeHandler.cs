@@ -28,7 +28,7 @@ public sealed class SankeyGraphTypeHandler : TableGraphTypeHandler
 
     }
 
-    public override GraphType GraphType => GraphType.Sankey;
+    public override GraphType GraphType => GraphType.sankey;
 
     public override int? QueryLimit => 500;
 
@@ -36,7 +36,7 @@ public sealed class SankeyGraphTypeHandler : TableGraphTypeHandler
     {
         // Totals are queried only when at least one category item is not in SQL mode; otherwise
         // this returns null.
-        if (DataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Category)
+        if (DataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
             .SelectMany(s => s.Data).Where(w => w.Properties.IsSqlMode is false).Any())
         {
             foreach (var item in DataConfigs.Values.SelectMany(v => v.Data).Where(w => w.Properties.IsHashCodeTitle))

@@ -35,7 +35,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
 
         private IGraphTypeHandlerTotalsHelper? _graphTypeHandlerTotalsHelper;
 
-        public override GraphType GraphType => GraphType.Table;
+        public override GraphType GraphType => GraphType.table;
 
         public override int? QueryLimit => 500;
 
@@ -74,8 +74,8 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
             int limit = ViewOptions?.Pager?.Size ?? QueryLimit.Value;
             int page = ViewOptions?.Pager?.Page ?? 1;
 
-            DataConfig categories = GetDataConfig("categories", GraphDataConfigSchemaType.Category);
-            DataConfig values = GetDataConfig("values", GraphDataConfigSchemaType.Value);
+            DataConfig categories = GetDataConfig("categories", GraphDataConfigSchemaType.dimensions);
+            DataConfig values = GetDataConfig("values", GraphDataConfigSchemaType.measures);
 
             List<string> categoryNames = categories.Data.Select(d => d.Properties.Title).ToList();
             List<string> valueNames = values

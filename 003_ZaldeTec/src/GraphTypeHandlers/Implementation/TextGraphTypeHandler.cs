@@ -8,7 +8,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation;
 
 public sealed class TextGraphTypeHandler : BaseTableGraphTypeHandler
 {
-    public override GraphType GraphType => GraphType.Text;
+    public override GraphType GraphType => GraphType.text;
 
     public TextGraphTypeHandler(Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional, QueryResult queryResult) : base(dataConfigs, dataConfigAdditional, queryResult)
     {

@@ -20,7 +20,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
 
         public override GraphType GraphType
         {
-            get { return GraphType.Waterfall; }
+            get { return GraphType.waterfall; }
         }
 
         public override async Task<BaseGraphResult> GetResultAsync()

@@ -103,7 +103,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 {
                     var dimensionDataConfigItem = DataConfigs["categories"].Data[1];
 
-                    configValues["categories"] = new DataConfig(GraphDataConfigSchemaType.OneDimension, new List<DataConfigItem>
+                    configValues["categories"] = new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>
                     {
                         dimensionDataConfigItem
                     });
@@ -111,7 +111,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     List<DataConfigItem> sortingDataConfigItems = DataConfigAdditional.DataSort!.Where(w => w.Properties.Type != ConfigValueType.field)
                         .Select(s => new DataConfigItem(s.Properties.Type.GetValueOrDefault(), s.Properties)).ToList();
 
-                    configValues["values"] = new DataConfig(GraphDataConfigSchemaType.Measures, sortingDataConfigItems);
+                    configValues["values"] = new DataConfig(GraphDataConfigSchemaType.measures, sortingDataConfigItems);
 
                     var dashboardDataConfigAdditional = GetMainDataConfigAdditional();
 

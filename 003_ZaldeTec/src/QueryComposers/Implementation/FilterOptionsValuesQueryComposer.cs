@@ -82,7 +82,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 var dataConfigs = new Dictionary<string, DataConfig>
                 {
                     ["categories"] = DataConfigs["categories"],
-                    ["values"] = new(GraphDataConfigSchemaType.SingleMetric,
+                    ["values"] = new(GraphDataConfigSchemaType.measures,
                         DataConfigAdditional.DataSort.Where(w =>
                                 w.Properties.Type is not ConfigValueType.String)
                             .Select(s => new DataConfigItem(s.Properties.Type ?? ConfigValueType.String, s.Properties))
@@ -219,7 +219,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             var dataConfigAdditional = new DataConfigAdditional { DataFilterGroups = dataFilters, RlsFilters = RlsFilters };
             var dataConfigItem = new DataConfigItem(ConfigValueType.String,
                 new DataConfigItemProperties { Id = TargetDataSetFieldData.Key, Title = TargetDataSetFieldData.Value });
-            var dataConfig = new DataConfig(GraphDataConfigSchemaType.Dimension,
+            var dataConfig = new DataConfig(GraphDataConfigSchemaType.dimensions,
                 new List<DataConfigItem> { dataConfigItem });
             var configs = new Dictionary<string, DataConfig> { { "categories", dataConfig } };
             var queryData = new CommonQueryDataDTO

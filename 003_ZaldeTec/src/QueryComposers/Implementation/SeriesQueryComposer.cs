@@ -72,7 +72,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
       var mainDataConfigs = new Dictionary<string, DataConfig>(DataConfigs.Count);
       foreach (var (key, value) in DataConfigs)
       {
-         if (value.Type == GraphDataConfigSchemaType.Dimension)
+         if (value.Type == GraphDataConfigSchemaType.dimensions)
          {
             var dataConfig = new DataConfig(value.Type, value.Data);
             mainDataConfigs.Add(key, dataConfig);
@@ -96,7 +96,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
       
       var selectArguments = new Dictionary<string, string>();
 
-      foreach (var dimensions in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.Dimension))
+      foreach (var dimensions in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.dimensions))
       {
          foreach (var dimensionL1 in dimensions.Value.Data)
          {
@@ -116,7 +116,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
          await GetFormulaSelectArgumentsAsync(selectArguments, allSubQueries, DataConfigAdditional.ExtraHints.FlatDataConfigs.Values.ToList());
       }
       
-      foreach (var measures in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.Measure))
+      foreach (var measures in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.measures))
       {
          await GetFormulaSelectArgumentsAsync(selectArguments, allSubQueries, measures.Value.Data);
       }
@@ -222,7 +222,7 @@ public class SeriesQueryComposer : AbstractFormulasQueryComposer
          var fromMainQuery = DataConfigAdditional.DataSort.Where(w => w.Properties.Type != ConfigValueType.formula)
                                                  .Select(s => new DataConfigItem(s.Properties.Type.GetValueOrDefault(), s.Properties)).ToList();
          
-         sortingQueryDataConfig["values"] = new DataConfig(GraphDataConfigSchemaType.Measure, fromMainQuery);
+         sortingQueryDataConfig["values"] = new DataConfig(GraphDataConfigSchemaType.measures, fromMainQuery);
          // Sort values are computed per category by a standard composer. It has no totals and no
          // SQL-code filter, and a postfix keeps its subquery names apart from the series ones.
          var sortQuery = await new StandardQueryComposer(InputData with

@@ -178,7 +178,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                     // them by bare name.
                     if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null && item.Properties.Type == ConfigValueType.field)
                     {
-                        var selectElementName = item.Properties.ApplyFor == RowOrColumnType.Row ? "__sorting_rows" : "__sorting_cols";
+                        var selectElementName = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                         selectArguments.TryAdd(item.Properties.Title + selectElementName, DatabaseQueryHandler.QuoteIdentifier(finalQueryDimensionAlias) + "." + DatabaseQueryHandler.QuoteIdentifier(item.Properties.Title));
                         continue;
                     }
@@ -196,7 +196,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
 
                     if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null)
                     {
-                        var selectElementName = item.Properties.ApplyFor == RowOrColumnType.Row ? "__sorting_rows" : "__sorting_cols";
+                        var selectElementName = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                         selectArguments.TryAdd(item.Properties.Title + selectElementName, convertExpressionsToQueryPart);
                         continue;
                     }
@@ -214,7 +214,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                 await GetFormulaSelectArgumentsAsync(selectArguments, cteBuilders, DataConfigAdditional.ExtraHints.FlatDataConfigs.Values.ToList(), finalQueryDimensionAlias);
             }
 
-            foreach (var dc in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.M))
+            foreach (var dc in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.measures))
             {
                 await GetFormulaSelectArgumentsAsync(selectArguments, cteBuilders, dc.Value.Data, finalQueryDimensionAlias);
             }
@@ -328,7 +328,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
             {
                 if (item.Properties.ApplyFor != null)
                 {
-                    var propName = item.Properties.ApplyFor == RowOrColumnType.Row ? "__sorting_rows" : "__sorting_cols";
+                    var propName = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                     sortingName += propName;
                 }
             }

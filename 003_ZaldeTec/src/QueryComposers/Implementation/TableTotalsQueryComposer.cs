@@ -51,7 +51,7 @@ namespace ZaldeTec.QueryComposers.Implementation
 
                 // Metric configs are skipped, so the auto query has no row grouping. It evaluates
                 // the auto measures over the whole filtered data.
-                foreach (var dataConfig in DataConfigs.Where(dataConfig => dataConfig.Value.Type is not GraphDataConfigSchemaType.Metric))
+                foreach (var dataConfig in DataConfigs.Where(dataConfig => dataConfig.Value.Type is not GraphDataConfigSchemaType.measures))
                 {
                     var dataConfigItems = dataConfig.Value.Data.Where(w => w.Properties.IsSqlMode is false && 
                                                                            autoMeasureItems.Any(a => a.Key == w))
@@ -108,7 +108,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 // for the outer aggregates to work on.
                 foreach (var dataConfig in DataConfigs)
                 {
-                    if (dataConfig.Value.Type == GraphDataConfigSchemaType.Metric)
+                    if (dataConfig.Value.Type == GraphDataConfigSchemaType.measures)
                     {
                         dataConfigForTotal.Add(dataConfig.Key, dataConfig.Value);
                     }

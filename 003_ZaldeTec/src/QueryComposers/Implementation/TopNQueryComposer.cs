@@ -88,7 +88,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                         },
                         {
                             "values",
-                            new DataConfig(GraphDataConfigSchemaType.Values, dataConfigItemsForSelect)
+                            new DataConfig(GraphDataConfigSchemaType.measures, dataConfigItemsForSelect)
                         }
                     },
                     DataConfigAdditional = new DataConfigAdditional

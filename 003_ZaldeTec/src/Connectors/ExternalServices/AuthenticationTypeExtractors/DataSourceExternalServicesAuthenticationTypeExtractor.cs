@@ -110,7 +110,7 @@ public class DataSourceExternalServicesAuthenticationTypeExtractor : IExternalSe
 
         // A path counts as supported only when it resolves to a defined ApiMethod. An Ok status
         // that returns Undefined still leaves this false.
-        if (operationResultDefineMethod.Status == Core.Operations.StatusOperation.Ok
+        if (operationResultDefineMethod.Status == Core.Operations.StatusOperation.Success
             && operationResultDefineMethod.Result != ApiMethod.Undefined)
         {
             logInformationBuilder.Append($"ApiMethod: {operationResultDefineMethod.Result}. ");

@@ -494,7 +494,7 @@ public sealed class ExternalTokensMemoryService : IExternalTokensMemoryService
         {
             // Without an HttpContext the helper receives a null path.
             var definingOperationMethod = ApiMethodsMethodHelper.DefineMethod(_httpContextAccessor.HttpContext?.Request.Path.ToString());
-            if (definingOperationMethod.Status != StatusOperation.Ok)
+            if (definingOperationMethod.Status != StatusOperation.Success)
             {
                 if (definingOperationMethod.Exception != null)
                 {

@@ -521,7 +521,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
         }
         else if (floatingPointTypes.Contains(type) || nullableFloatingPointTypes.Contains(type))
         {
-            result = DataSetFieldDataType.Numeric;
+            result = DataSetFieldDataType.Decimal;
         }
         else if (type == typeof(DateTime) || type == typeof(DateTimeOffset))
         {
@@ -903,7 +903,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                 odbcType = "SQL_TYPE_TIME";
                 break;
 
-            case DataSetFieldDataType.Numeric:
+            case DataSetFieldDataType.Decimal:
                 odbcType = "SQL_FLOAT";
                 break;
 
@@ -958,7 +958,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
                 filterValues = filterValues.Select(s => s.Replace("'", "''")).ToList();
             }
         }
-        else if (fieldDataType == DataSetFieldDataType.Numeric || fieldDataType == DataSetFieldDataType.Numeric)
+        else if (fieldDataType == DataSetFieldDataType.Numeric || fieldDataType == DataSetFieldDataType.Decimal)
         {
             // Decimal commas become dots, and anything that is not an invariant-culture number
             // becomes the literal null. So "1,5" gives 1.5 and "abc" gives null. Empty strings

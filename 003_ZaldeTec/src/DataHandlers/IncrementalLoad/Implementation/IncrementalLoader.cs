@@ -49,7 +49,7 @@ public sealed class IncrementalLoader : IIncrementalLoader
         // Logged before dispatch, so the start entry exists even when the engine fails or the
         // context cannot be cast.
         _reloadingLogger.AddLog(
-            ActionTypeDataTransfer.StartIncremental,
+            ActionTypeDataTransfer.IncrementalTransferStart,
             $"Incremental transfer started (mode: {context.Mode})");
 
         // Arms are tried in order, so a context matching both typed patterns goes to the field

@@ -78,7 +78,7 @@ public class IncrementalSource : IIncrementalSource
 
         var dataSource = dataSet.DataSource;
 
-        if (dataSource.Category != DataSourceCategory.Db)
+        if (dataSource.Category != DataSourceCategory.DB)
         {
             throw new NotImplementedException("Incremental load for non DB data sources is not implemented.");
         }
@@ -129,7 +129,7 @@ public class IncrementalSource : IIncrementalSource
         var dataSet = dataSetField.DataSet;
         var dataSource = dataSet.DataSource;
 
-        if (dataSource.Category != DataSourceCategory.Db)
+        if (dataSource.Category != DataSourceCategory.DB)
         {
             throw new NotImplementedException("Incremental load for non DB data sources is not implemented.");
         }

@@ -158,7 +158,7 @@ public sealed class IncrementalTarget : IIncrementalTarget
         
         DataSet dataSet = dataSetField.DataSet;
         // Only database sources are supported. Others throw before any warehouse query runs.
-        if (dataSet.DataSource.Category != DataSourceCategory.Database)
+        if (dataSet.DataSource.Category != DataSourceCategory.DB)
         {
             throw new NotImplementedException("Incremental load for non DB data sources is not implemented");
         }

@@ -38,7 +38,7 @@ public class DwhTempTableMetaInformationHandler(Database.DbContext.ZaldeTecDatab
 
                 // FILE data sources get a temp table scoped to this ETL table's id. Other
                 // categories pass null, so the temp table is resolved by data source alone.
-                var baseQuery = dataSource.Category == DataSourceCategory.FILE
+                var baseQuery = dataSource.Category == DataSourceCategory.File
                         ? await databaseHandler.GetTempTableQuery(dataSource.Id, etlTable.Id, true, false, cToken)
                         : await databaseHandler.GetTempTableQuery(dataSource.Id, null, true, false, cToken);
 

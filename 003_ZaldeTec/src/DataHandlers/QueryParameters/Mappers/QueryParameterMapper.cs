@@ -7,7 +7,7 @@ namespace ZaldeTec.DataHandlers.QueryParameters.Mappers {
 
         protected static object GetDefaultMappedParameterValue(QueryParameter queryParameter) => queryParameter.DataType switch {
             DataSetFieldDataType.Numeric => Convert.ToInt64(queryParameter.Value),
-            DataSetFieldDataType.Numeric => Convert.ToDouble(queryParameter.Value),
+            DataSetFieldDataType.Decimal => Convert.ToDouble(queryParameter.Value),
             _ => queryParameter.Value
         };
 

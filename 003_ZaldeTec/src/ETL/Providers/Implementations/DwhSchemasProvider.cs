@@ -77,9 +77,9 @@ public sealed class DwhSchemasProvider : IDwhSchemasProvider
 
         // Only folder datasets carry "FolderDatasetTempTableSchema", so other categories are
         // rejected.
-        if (etlTable.DataSource.Category != DataSourceCategory.DataSetFolder)
+        if (etlTable.DataSource.Category != DataSourceCategory.Folder)
         {
-            throw new InvalidOperationException($"Method {nameof(GetFolderTempTableSchemaNameAsync)} applicable only to {DataSourceCategory.DataSetFolder} dataset's datasource category.");
+            throw new InvalidOperationException($"Method {nameof(GetFolderTempTableSchemaNameAsync)} applicable only to {DataSourceCategory.Folder} dataset's datasource category.");
         }
         
         var parameters = await _databaseContext

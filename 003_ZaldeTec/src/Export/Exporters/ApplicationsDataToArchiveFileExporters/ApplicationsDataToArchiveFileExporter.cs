@@ -72,7 +72,7 @@ namespace ZaldeTec.Export.Exporters.ApplicationsDataToArchiveFileExporters
             }
             catch (OperationCanceledException ex)
             {
-                return new OperationResult<IEnumerable<string>>(StatusOperation.Cancelled, ex, default);
+                return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex, default);
             }
         }
 

@@ -115,7 +115,7 @@ public class BackgroundApplicationsDataToArchiveFileExporter : ApplicationsDataT
                 // Only a cancellation carrying an OperationCanceledException is rethrown as
                 // cancellation. Any other non-success status falls through to
                 // NotSuccessfulOperationException.
-                case StatusOperation.Cancelled:
+                case StatusOperation.Aborted:
                     if (operationResult.Exception is OperationCanceledException)
                     {
                         throw operationResult.Exception;

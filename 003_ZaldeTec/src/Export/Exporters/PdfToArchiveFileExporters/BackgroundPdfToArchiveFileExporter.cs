@@ -226,7 +226,7 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
             {
                 case StatusOperation.Success:
                     return result.Result!;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     throw result.Exception!;
                 // An Undefined status carrying a cancellation is rethrown as is, so it is logged
                 // as a cancellation. Any other Undefined result falls through to

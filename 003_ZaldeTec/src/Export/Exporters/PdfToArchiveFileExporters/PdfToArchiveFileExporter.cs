@@ -59,7 +59,7 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
                 // the export result carries IExportContent with the resource name and id.
                 return await SuccessOperationAsync(exportOperationResult, archiveOperationResult, dto.ResourceType, dto.ResourceId, dto.Context.UserToken);
             } catch (OperationCanceledException ex) {
-                return new OperationResult<string>(StatusOperation.Canceled, ex, string.Empty);
+                return new OperationResult<string>(StatusOperation.Aborted, ex, string.Empty);
             } catch (Exception ex) {
                 await AuditAsync(ex, dto.ResourceType, dto.ResourceId, dto.Context.UserToken);
                 throw;
@@ -83,7 +83,7 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
         private async Task<IOperationResult<string>> NotSuccessOperationAsync<T>(IOperationResult<T> operationResult, ResourceType resourceType, int resourceId, string userToken) {
             // Cancellation is skipped whether it shows as the status or as the exception, so an
             // aborted export leaves no failure record.
-            if(operationResult?.Status != StatusOperation.Canceled && operationResult?.Exception is not OperationCanceledException) {
+            if(operationResult?.Status != StatusOperation.Aborted && operationResult?.Exception is not OperationCanceledException) {
                 await AuditAsync(operationResult, resourceType, resourceId, userToken);
             }
 
@@ -101,7 +101,7 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
         }
         private Task AuditAsync(Exception ex, ResourceType resourceType, int resourceId, string? userToken = null) {
             string message = $"Unhandled exception. Type: {ex.GetType()}";
-            var operationInformation = new OperationInformationDto(string.Empty, resourceId.ToString(), nameof(StatusOperation.Failed), message);
+            var operationInformation = new OperationInformationDto(string.Empty, resourceId.ToString(), nameof(StatusOperation.Exception), message);
 
             var record = new EventAuditRecordDto(LoggableActions.LoggableAction.Export, GetOperationObjectName(resourceType), operationInformation, _processType, userToken);
             return _auditService.AddEventAuditRecordAsync(record);
@@ -137,37 +137,37 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
                     if (operationResult.Result is IExportContent exportContentWithDenied) {
                         string itemName = exportContentWithDenied.Info.Name;
                         itemId = await GetResourceIdForAuditAsync(resourceType, exportContentWithDenied.Info);
-                        operationInformation = new OperationInformationDto(itemName, itemId, nameof(StatusOperation.Failed), $"{nameof(StatusOperation.AccessDenied)}");
+                        operationInformation = new OperationInformationDto(itemName, itemId, nameof(StatusOperation.Exception), $"{nameof(StatusOperation.AccessDenied)}");
                         break;
                     }
                     // Without content, the requested resource id is kept so the denied request can
                     // still be traced.
-                    operationInformation = new OperationInformationDto(null, itemId, nameof(StatusOperation.Failed), $"{nameof(StatusOperation.AccessDenied)}");
+                    operationInformation = new OperationInformationDto(null, itemId, nameof(StatusOperation.Exception), $"{nameof(StatusOperation.AccessDenied)}");
                     break;
 
 
-                case StatusOperation.Failed:
+                case StatusOperation.Exception:
                     // Access denial may also arrive as a Failed status carrying this exception. It
                     // is recorded the same way as AccessDenied, using the name and id from the
                     // exception.
                     if (operationResult.Exception is AccessDeniedWithExportException e1) {
-                        operationInformation = new OperationInformationDto(e1.Name, e1.Id.ToString(), nameof(StatusOperation.Failed), $"{nameof(StatusOperation.AccessDenied)}");
+                        operationInformation = new OperationInformationDto(e1.Name, e1.Id.ToString(), nameof(StatusOperation.Exception), $"{nameof(StatusOperation.AccessDenied)}");
                         break;
                     }
                     if (operationResult.Exception is BrowserNotInstalledWithInfoException e2) {
-                        operationInformation = new OperationInformationDto(e2.Name, e2.Id.ToString(), nameof(StatusOperation.Failed), "Browser is not installed");
+                        operationInformation = new OperationInformationDto(e2.Name, e2.Id.ToString(), nameof(StatusOperation.Exception), "Browser is not installed");
                         break;
                     }
                     goto default;
 
                 case StatusOperation.NotFound:
-                    operationInformation = new OperationInformationDto(null, itemId, nameof(StatusOperation.Failed), GetNotFoundMessage(resourceType));
+                    operationInformation = new OperationInformationDto(null, itemId, nameof(StatusOperation.Exception), GetNotFoundMessage(resourceType));
                     break;
 
                 // Unrecognised statuses record neither name nor id, even though the requested id
                 // is known.
                 default:
-                    operationInformation = new OperationInformationDto(null, null, nameof(StatusOperation.Failed), $"Status: {operationResult.Status}");
+                    operationInformation = new OperationInformationDto(null, null, nameof(StatusOperation.Exception), $"Status: {operationResult.Status}");
                     break;
             }
             return operationInformation;

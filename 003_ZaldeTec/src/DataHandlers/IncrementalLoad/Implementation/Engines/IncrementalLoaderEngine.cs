@@ -226,7 +226,7 @@ internal sealed class IncrementalLoaderByOffsetEngine : ExtendedIncrementalLoade
                 DataSetFieldDataType.DateTime   => ((DateTime)maxIncrementalValue).AddDays(-offset.Value),
                 DataSetFieldDataType.Date       => DateOnly.FromDateTime(((DateTime)maxIncrementalValue).AddDays(-offset.Value)),
                 DataSetFieldDataType.Numeric      => Convert.ToInt64(maxIncrementalValue) - offset.Value,
-                DataSetFieldDataType.Numeric     => Convert.ToDouble(maxIncrementalValue) - offset.Value,
+                DataSetFieldDataType.Decimal     => Convert.ToDouble(maxIncrementalValue) - offset.Value,
                 _ => maxIncrementalValue
             }
             : maxIncrementalValue;

@@ -91,7 +91,7 @@ public sealed class SchemaBrowserService : ISchemaBrowserService, IDwhSchemaBrow
         if (dataSource.DataSourceType is not (DataSourceType.PostgreSQL or DataSourceType.Clickhouse))
             throw new InvalidOperationException("DWH table pagination is only available for PostgreSQL and Clickhouse");
         
-        if (dataSource.Category is not (DataSourceCategory.Database or DataSourceCategory.Dwh))
+        if (dataSource.Category is not (DataSourceCategory.DB or DataSourceCategory.DWH))
             throw new InvalidOperationException("For the specified pagination type, the data source category must be a database or DWH");
 
         if (string.IsNullOrEmpty(schemaName))
