@@ -689,7 +689,7 @@ namespace ZaldeTec.DataHandlers
         /// </summary>
         public virtual async Task DeleteDataWarehouseEtlTableStorageAsync(EtlTable etlTable, CancellationToken cToken = default)
         {
-            int dataSourceId = etlTable.GetDataSourceId();
+            int dataSourceId = EtlHelper.GetDataSourceId(etlTable);
 
             var isDatasourceTableFolderCategory =
                 await DatabaseContext.DataSources.AnyAsync(dSource => dSource.Id == dataSourceId &&
@@ -751,7 +751,7 @@ namespace ZaldeTec.DataHandlers
                 // The second group of tables is in the folder temp schema, which can differ from
                 // the storage schema used above.
                 schemaName = await DwhSchemasProvider.GetFolderTempTableSchemaNameAsync(etlTable, cToken);
-                var folderType = etlTable.GetDataSourceId();
+                var folderType = EtlHelper.GetDataSourceId(etlTable);
 
                 var folderTempTableNames = new[]
                 {
@@ -839,7 +839,7 @@ namespace ZaldeTec.DataHandlers
 
             await SetNewLocationParameterValueAsync(etlTable, "DwhSchema", destinationDatabaseName, cToken);
 
-            var datasourceId = etlTable.GetDataSourceId();
+            var datasourceId = EtlHelper.GetDataSourceId(etlTable);
             // Loads the data source when the navigation is not populated. FirstAsync throws if the
             // id has no row.
             etlTable.DataSource ??= await DatabaseContext.DataSources.FirstAsync(x => x.Id == datasourceId, cToken);
@@ -864,7 +864,7 @@ namespace ZaldeTec.DataHandlers
             var dataSetLocationSchemaParameter = await DatabaseContext.EtlTableParameters.FirstOrDefaultAsync(
                 dsp => dsp.EtlTableId == etlTable.Id && dsp.Name == locationParameterName, cToken);
             bool isSchemaParameterExists = dataSetLocationSchemaParameter != null;
-            var datasourceId = etlTable.GetDataSourceId();
+            var datasourceId = EtlHelper.GetDataSourceId(etlTable);
 
             var isNewLocationMatchDefaultSchemaLocation = ExpressionBuilder.Field(newSchemaLocation) == ExpressionBuilder.Field(await DwhSchemasProvider.GetDefaultEtlTableStorageSchemaNameAsync(datasourceId, cToken));
 
@@ -926,7 +926,7 @@ namespace ZaldeTec.DataHandlers
             ArgumentNullException.ThrowIfNull(etlTable, nameof(etlTable));
             ArgumentException.ThrowIfNullOrEmpty(destinationSchema, nameof(destinationSchema));
 
-            int dataSourceId = etlTable.GetDataSourceId();
+            int dataSourceId = EtlHelper.GetDataSourceId(etlTable);
             // FirstOrDefaultAsync can leave DataSource null when the row is missing; the next call
             // then throws ArgumentNullException.
             etlTable.DataSource ??= await DatabaseContext.DataSources.FirstOrDefaultAsync(x => x.Id == dataSourceId, cToken);
@@ -961,7 +961,7 @@ namespace ZaldeTec.DataHandlers
             ArgumentNullException.ThrowIfNull(etlTable, nameof(etlTable));
             ArgumentException.ThrowIfNullOrEmpty(destinationSchema, nameof(destinationSchema));
 
-            int dataSourceId = etlTable.GetDataSourceId();
+            int dataSourceId = EtlHelper.GetDataSourceId(etlTable);
             etlTable.DataSource ??= await DatabaseContext.DataSources.FirstOrDefaultAsync(x => x.Id == dataSourceId, cToken);
 
             if (etlTable.DataSource.Category != DataSourceCategory.Folder)
@@ -1111,7 +1111,7 @@ namespace ZaldeTec.DataHandlers
                 .Where(x => x.EtlTableId == etlTable.Id)
                 .ToListAsync(cToken);
             var fileName = parameters.GetValue(DataSetParametersConstants.FILE_NAME);
-            int dataSourceId = etlTable.GetDataSourceId();
+            int dataSourceId = EtlHelper.GetDataSourceId(etlTable);
 
             var sourceFolderPath = await DatabaseContext.DataSourceParameters.Where(p => p.Name == DataSourceParametersConstants.FILE_NAME && p.DataSourceId == dataSourceId)
                 .Select(p => p.Value).FirstAsync(cToken);

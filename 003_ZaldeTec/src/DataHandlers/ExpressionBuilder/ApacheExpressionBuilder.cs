@@ -1,5 +1,6 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.ExpressionBuilder;
 
@@ -10,7 +11,7 @@ public sealed class ApacheExpressionBuilder : SqlExpressionBuilder, IConvertable
 {
     public override char QuoteSymbol => '`';
 
-    public Expr ToString(Expr expr) => this.Expr($"{QueryConstructionHelper.CAST}({expr} {QueryConstructionHelper.AS} STRING)");
+    public Expr ToString(Expr expr) => this.Expr($"{SQLKeyword.CAST}({expr} {SQLKeyword.AS} STRING)");
 
     public Expr Coalesce(Expr expr, Expr other) => this.Expr($"COALESCE({expr}, {other})");
 
@@ -32,7 +33,7 @@ public sealed class ApacheExpressionBuilder : SqlExpressionBuilder, IConvertable
     {
         // The alias repeats the argument text, so it is a valid alias only when the argument is a
         // plain column reference.
-        string alias = needAlias ? QueryConstructionHelper.AS.AddWhiteSpaces() + argument : string.Empty;
-        return this.Expr($"{QueryConstructionHelper.CAST}({argument} {QueryConstructionHelper.AS} STRING){alias}");
+        string alias = needAlias ? SQLKeyword.AS.AddWhiteSpaces() + argument : string.Empty;
+        return this.Expr($"{SQLKeyword.CAST}({argument} {SQLKeyword.AS} STRING){alias}");
     }
 }

@@ -8,6 +8,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes;
 using System.Globalization;
 using System.Text;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.ExpressionBuilder;
 
@@ -35,9 +36,9 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
 
     public override Expr CastToString(string argument, bool needAlias = false)
     {
-        string alias = needAlias ? QueryConstructionHelper.AS.AddWhiteSpaces() + argument : string.Empty;
+        string alias = needAlias ? SQLKeyword.AS.AddWhiteSpaces() + argument : string.Empty;
         // Casting to Nullable(String) lets NULL inputs survive the cast.
-        return this.Expr($"{QueryConstructionHelper.CAST}({argument}, 'Nullable(String)'){alias}");
+        return this.Expr($"{SQLKeyword.CAST}({argument}, 'Nullable(String)'){alias}");
     }
 
     /// <summary>
@@ -228,7 +229,7 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
         // COALESCE swaps NULL for the sentinel text, for example 'name__NULL', which makes the
         // comparison false for NULL rows.
         string nullString = "'" + input + "__NULL'";
-        return $"{QueryConstructionHelper.COALESCE}({input}, {nullString}) <> {nullString}";
+        return $"{SQLKeyword.COALESCE}({input}, {nullString}) <> {nullString}";
     }
 
     protected override string OrIsNull() => " Or ";

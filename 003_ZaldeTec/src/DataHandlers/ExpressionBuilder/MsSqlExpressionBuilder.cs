@@ -1,6 +1,7 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.ExpressionBuilder;
 
@@ -20,7 +21,7 @@ public sealed class MsSqlExpressionBuilder : SqlExpressionBuilder, ISqlBasicOper
 
     public override Expr Time(TimeOnly value) => ToTime($"{value:HH:mm:ss}");
 
-    public Expr ToString(Expr expr) => this.Expr($"{QueryConstructionHelper.CAST}({expr} as nvarchar(max))");
+    public Expr ToString(Expr expr) => this.Expr($"{SQLKeyword.CAST}({expr} as nvarchar(max))");
 
     public Expr Lower(Expr expr) => this.Expr($"LOWER({expr})");
 
@@ -37,8 +38,8 @@ public sealed class MsSqlExpressionBuilder : SqlExpressionBuilder, ISqlBasicOper
 
     public override Expr CastToString(string argument, bool needAlias = false)
     {
-        string alias = needAlias ? QueryConstructionHelper.AS.AddWhiteSpaces() + argument : string.Empty;
-        return this.Expr($"{QueryConstructionHelper.CAST}({argument} {QueryConstructionHelper.AS} nvarchar(max)){alias}");
+        string alias = needAlias ? SQLKeyword.AS.AddWhiteSpaces() + argument : string.Empty;
+        return this.Expr($"{SQLKeyword.CAST}({argument} {SQLKeyword.AS} nvarchar(max)){alias}");
     }
 
     public override string GetUnicodeRepresentation(string input) => 'N' + input;
@@ -47,15 +48,15 @@ public sealed class MsSqlExpressionBuilder : SqlExpressionBuilder, ISqlBasicOper
     /// CHARINDEX takes the substring first, so the arguments are swapped here. The result is
     /// 1-based, with 0 meaning not found.
     /// </summary>
-    public override Expr Position(string str, string substr) => this.Expr($"{QueryConstructionHelper.CHARINDEX}({substr}, {str})");
+    public override Expr Position(string str, string substr) => this.Expr($"{SQLKeyword.CHARINDEX}({substr}, {str})");
 
     public override string GetSubstringFunctionRepresentation(string input, string start, string? length = null)
     {
         // T-SQL SUBSTRING requires a length, so when none is given LEN(input) is passed to take
         // the rest of the string, as in SUBSTRING(x, 3, LEN(x)).
         string lengthPartQuery = length != null ? length.ToString() : GetLengthFunctionRepresentation(input);
-        return QueryConstructionHelper.SUBSTRING + '(' + input + ", " + start + ", " + lengthPartQuery + ')';
+        return SQLKeyword.SUBSTRING + '(' + input + ", " + start + ", " + lengthPartQuery + ')';
     }
 
-    protected override string GetLengthFunctionRepresentation(string input) => QueryConstructionHelper.LEN + '(' + input + ')';
+    protected override string GetLengthFunctionRepresentation(string input) => SQLKeyword.LEN + '(' + input + ')';
 }

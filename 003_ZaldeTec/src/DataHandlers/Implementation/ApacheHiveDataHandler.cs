@@ -542,7 +542,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
             (FilterType.notends, _) when dataType == DataSetFieldDataType.String => ms.NotLike(
                 ms.Lowercase(field),
                 firstValue),
-            (FilterType.@notnull, _) => ms.And(ms.IsNotNull(field), ms.NotEqual(ms.ToString(field), ms.String(""))),
+            (FilterType.notnullstrict, _) => ms.And(ms.IsNotNull(field), ms.NotEqual(ms.ToString(field), ms.String(""))),
             (FilterType.isnull, _) => ms.Or(ms.IsNull(field), ms.Equal(ms.ToString(field), ms.String(""))),
             (FilterType.@notnull, _) => ms.IsNotNull(field),
             _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported"),

@@ -57,7 +57,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             if (!startFromCrone && !string.IsNullOrEmpty(userId))
                 userName = await UsersService.GetUserName(userId);
 
-            int dataSourceId = etlTable.GetDataSourceId(true);
+            int dataSourceId = EtlHelper.GetDataSourceId(etlTable, true);
 
             DataSource dataSource = etlTable.DataSource ?? await DatabaseContext.DataSources.SingleAsync(s => s.Id == dataSourceId, cToken);
 

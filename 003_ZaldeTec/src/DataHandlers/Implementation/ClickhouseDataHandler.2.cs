@@ -578,7 +578,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(Boolean)" : "Boolean";
 
-                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.UInt64:
                     return "Int64";
                 default:
                     // Any enum value without a case throws, so new DataSetFieldDataType members

@@ -100,7 +100,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             // Username and password are blanked on a copy of the builder before the connection
             // string is logged.
             transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSource,
-                $"Connection to {TargetDataWareHouseType.Clickhouse}. " +
+                $"Connection to {DbmsName}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
             // The temp table is dropped first, so rows left by an earlier failed run never mix
@@ -118,7 +118,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             string insertQueryBeginning = $"INSERT INTO \"{tableName}\" VALUES ";
 
             transferLogger?.AddLog(ActionTypeDataTransfer.StartUploadToTempDWH,
-                $"Started uploading to {TargetDataWareHouseType.Clickhouse}. " +
+                $"Started uploading to {DbmsName}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
             int bulkRecordsCount = 0;
@@ -176,7 +176,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             await connection.CloseAsync();
 
             transferLogger?.AddLog(ActionTypeDataTransfer.EndSuccessTemp,
-                $"Uploading ended success to {TargetDataWareHouseType.Clickhouse}. " +
+                $"Uploading ended success to {DbmsName}. " +
                 $"Connection string : {new ClickHouseConnectionStringBuilder(databaseConnectionString) { Password = string.Empty, Username = string.Empty }}");
 
             await connection.CloseAsync();
@@ -184,7 +184,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         catch (Exception ex)
         {
             transferLogger?.AddLog(ActionTypeDataTransfer.EndError,
-                $"Uploading ended with error to {TargetDataWareHouseType.Clickhouse}. " +
+                $"Uploading ended with error to {DbmsName}. " +
                 $"Error {ex}"
             );
             // The exception is rethrown after logging, so SaveChangesAsync below runs only after a
@@ -367,7 +367,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                     {
                         transferLogger?.AddLog(
                             ActionTypeDataTransfer.DownloadByMask,
-                            $"Uploading to {TargetDataWareHouseType.Clickhouse} temp table by mask. " +
+                            $"Uploading to {DbmsName} temp table by mask. " +
                             $"Files count: {pathFilesInfo.Keys.Count}"
                         );
 
@@ -444,7 +444,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             transferLogger?.AddLog(
                 ActionTypeDataTransfer.EndError,
-                $"Uploading ended with error to {TargetDataWareHouseType.Clickhouse}. " +
+                $"Uploading ended with error to {DbmsName}. " +
                 $"Error {ex}"
             );
             throw;

@@ -138,9 +138,9 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             {
                 FilterType.between => builder.Between(columnExpression, firstValueExpression, secondValueExpression),
 
-                FilterType.lteq => builder.LessThen(columnExpression, firstValueExpression),
+                FilterType.lt => builder.LessThen(columnExpression, firstValueExpression),
 
-                FilterType.gteq => builder.GreaterThen(columnExpression, firstValueExpression),
+                FilterType.gt => builder.GreaterThen(columnExpression, firstValueExpression),
 
                 FilterType.lteq => builder.LessEqualThen(columnExpression, firstValueExpression),
 
@@ -339,7 +339,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         strArg = newDataType switch
         {
             DataSetFieldDataType.Numeric => $"toInt64(round(toFloat64({strArg})))",
-            DataSetFieldDataType.Numeric => $"toFloat64({strArg})",
+            DataSetFieldDataType.Decimal => $"toFloat64({strArg})",
             DataSetFieldDataType.DateTime => $"parseDateTime64BestEffortOrNull({ReplaceExcelBaseDate(strArg)})",
             DataSetFieldDataType.Date => $"toDate32(parseDateTime64BestEffortOrNull({ReplaceExcelBaseDate(strArg)}))",
             DataSetFieldDataType.Time => $"toDateTime(toTime(parseDateTime64BestEffortOrNull({ReplaceExcelBaseDate(strArg)})))",

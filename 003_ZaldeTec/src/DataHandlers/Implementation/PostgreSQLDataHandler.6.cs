@@ -64,11 +64,11 @@ namespace ZaldeTec.DataHandlers.Implementation
                         
                         int countFiles=  fileHandler.GetFilesInfoInPath(dataSource.Parameters.FirstOrDefault(x => x.Name == "file_name")?.Value)
                             .Keys.Count;
-                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadByMask, $"Uploading to {DataWarehouseTypeName} temp table by mask. Files Count : {countFiles} ");
+                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadByMask, $"Uploading to {DbmsName} temp table by mask. Files Count : {countFiles} ");
                     }
                     else
                     {
-                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Uploading to {DataWarehouseTypeName} temp table from file");
+                        transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Uploading to {DbmsName} temp table from file");
 
                         if (dataSource.DataSourceType == DataSourceType.RestAPI)
                             queryData = await DataHandlersService.GetRestAPIDataSourceHandler(dataSource.DataSourceType)
@@ -98,7 +98,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     try
                     {
                         await conn.OpenAsync(cToken);
-                        transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSource, $"Connection to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                        transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSource, $"Connection to {DbmsName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                         {
                             Password = string.Empty,
                             Username = string.Empty
@@ -142,7 +142,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
 
                             }
-                            transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Started uploading to {DataWarehouseTypeName}.  Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                            transferLogger?.AddLog(ActionTypeDataTransfer.DownloadFromFile, $"Started uploading to {DbmsName}.  Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                             {
                                 Password = string.Empty,
                                 Username = string.Empty
@@ -271,7 +271,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         await conn.CloseAsync();
                     }
-                    transferLogger?.AddLog(ActionTypeDataTransfer.EndSuccess, $"Uploading ended success to {DataWarehouseTypeName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
+                    transferLogger?.AddLog(ActionTypeDataTransfer.EndSuccess, $"Uploading ended success to {DbmsName}. Connection string : {new NpgsqlConnectionStringBuilder(connectionString)
                     {
                         Password = string.Empty,
                         Username = string.Empty
@@ -280,7 +280,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             catch (Exception er)
             {
-                transferLogger?.AddLog(ActionTypeDataTransfer.EndError, $"Uploading ended with error to {DataWarehouseTypeName}. Error {er}");
+                transferLogger?.AddLog(ActionTypeDataTransfer.EndError, $"Uploading ended with error to {DbmsName}. Error {er}");
                 throw;
             }
 

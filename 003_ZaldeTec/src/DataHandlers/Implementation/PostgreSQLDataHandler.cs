@@ -368,7 +368,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 FilterType.isnull =>
                     navigator.Or(navigator.IsNull(col), navigator.Equal(navigator.ToString(col), navigator.String(""))),
 
-                FilterType.@notnull =>
+                FilterType.notnullstrict =>
                     navigator.And(navigator.IsNotNull(col), navigator.NotEqual(navigator.ToString(col), navigator.String(""))),
 
                 FilterType.@notnull =>

@@ -1,4 +1,5 @@
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 using System;
 
 namespace ZaldeTec.Services.Etl;

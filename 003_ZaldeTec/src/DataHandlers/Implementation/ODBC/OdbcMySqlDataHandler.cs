@@ -33,7 +33,7 @@ public sealed class OdbcMySqlDataHandler : OdbcDataHandler
         int offsetValue = offset ?? 0;
         const int DEFAULT_LIMIT = 5000;
         int limitValue = limit ?? DEFAULT_LIMIT;
-        return $"{QueryConstructionHelper.LIMIT} {offsetValue}, {limitValue}";
+        return $"{SQLKeyword.LIMIT} {offsetValue}, {limitValue}";
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public sealed class OdbcMySqlDataHandler : OdbcDataHandler
         string splitFieldAlias,
         string newFieldAlias,
         int position
-    ) => $"SUBSTRING_INDEX(SUBSTRING_INDEX({QuoteIdentifier(splitFieldAlias)}, '{EscapeStringLiteral(delimiter)}', {position}), '{EscapeStringLiteral(delimiter)}', -1) {QueryConstructionHelper.AS} {QuoteIdentifier(newFieldAlias)}";
+    ) => $"SUBSTRING_INDEX(SUBSTRING_INDEX({QuoteIdentifier(splitFieldAlias)}, '{EscapeStringLiteral(delimiter)}', {position}), '{EscapeStringLiteral(delimiter)}', -1) {SQLKeyword.AS} {QuoteIdentifier(newFieldAlias)}";
 
     /// <summary>
     /// Turns double-quoted identifiers into MySQL backticks. The replacement is textual, so every

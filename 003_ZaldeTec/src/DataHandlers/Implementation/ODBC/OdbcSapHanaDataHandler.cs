@@ -22,8 +22,8 @@ public sealed class OdbcSapHanaDataHandler : OdbcDataHandler
     {
         int limitValue = limit ?? 5000;
         int offsetValue = offset ?? 0;
-        const string Limit = QueryConstructionHelper.LIMIT;
-        const string Offset = QueryConstructionHelper.OFFSET;
+        const string Limit = SQLKeyword.LIMIT;
+        const string Offset = SQLKeyword.OFFSET;
 
         if (offsetValue <= 0)
             return Limit + ' ' + limitValue;
@@ -50,6 +50,6 @@ public sealed class OdbcSapHanaDataHandler : OdbcDataHandler
         string regexp = "'[^" + escaped + "]+'";
 
         // Here position is the 1-based match number, and the search starts at character 1.
-        return $"REGEXP_SUBSTR({QuoteIdentifier(splitFieldAlias)}, {regexp}, 1, {position}) {QueryConstructionHelper.AS} {QuoteIdentifier(newFieldAlias)}";
+        return $"REGEXP_SUBSTR({QuoteIdentifier(splitFieldAlias)}, {regexp}, 1, {position}) {SQLKeyword.AS} {QuoteIdentifier(newFieldAlias)}";
     }
 }

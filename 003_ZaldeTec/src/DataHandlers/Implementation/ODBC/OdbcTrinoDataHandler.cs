@@ -18,9 +18,9 @@ public sealed class OdbcTrinoDataHandler : OdbcDataHandler
     {
         string limitOffsetPart = string.Empty;
         if (offset is > 0)
-            limitOffsetPart += $" {QueryConstructionHelper.OFFSET} {offset}";
+            limitOffsetPart += $" {SQLKeyword.OFFSET} {offset}";
         if (limit is > 0)
-            limitOffsetPart += $" {QueryConstructionHelper.LIMIT} {limit}";
+            limitOffsetPart += $" {SQLKeyword.LIMIT} {limit}";
         return limitOffsetPart;
     }
 }
