@@ -20,7 +20,7 @@ public sealed class DataExporter
     private readonly BaseGraphResult _data;
 
     public DataExporter(GraphType graphType, ExportFormat format, BaseGraphResult data,
-        ExportDataConfigViewModel? exportConfig, IStringLocalizer<SharedResource> localizerShared,
+        ExportDataConfigViewModelOld? exportConfig, IStringLocalizer<SharedResource> localizerShared,
         string[] origMeasureNames)
     {
         _data = data;

@@ -45,7 +45,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         };
         QueryBuilder sqlQuery = await DatabaseHandler.ConstructCommonQuery(commonQueryData);
 
-        CTEBuilder sqlModeCteBuilder = new(DatabaseHandler)
+        CTEBuilder sqlModeCteBuilder = new(DatabaseQueryHandler)
         {
             CteAlias = cteAlias,
             FormulaItemList = new List<FormulaItem>
@@ -156,7 +156,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             CancellationToken = CancellationToken,
         };
 
-        CTEBuilder mainCteBuilder = new(await DatabaseHandler.ConstructCommonQuery(commonQueryData), DatabaseHandler)
+        CTEBuilder mainCteBuilder = new(await DatabaseHandler.ConstructCommonQuery(commonQueryData), DatabaseQueryHandler)
         {
             DataFilterGroupsCTE = dataFilterGroups,
             RlsDataFilterGroupsCTE = dataRlsFilterGroups,
@@ -191,7 +191,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         }
         // The order part refers to the main query only when one is present.
         string orderByPart = await GetCteOrderPartAsync(isRoot: true, useMainQueryName: !withoutMainQuery, cteBuilders);
-        query = new(DatabaseHandler)
+        query = new(DatabaseQueryHandler)
         {
             FromPart = " FROM " + DatabaseQueryHandler.QuoteIdentifier(intermediateQueryAlias),
             WherePart = resultWherePart,
@@ -333,7 +333,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             string cteAlias = $"{formulaItem.Alias}_NONE_SELECTED_ddd_{index}";
 
             aliasMapping[cteAlias] = $"{formulaItem.GetAlias()}|{ColumnNames.TotalCountSelected}";
-            CTEBuilder cteBuilder = new(DatabaseHandler)
+            CTEBuilder cteBuilder = new(DatabaseQueryHandler)
             {
                 EntityFieldId = entityFieldId,
                 FieldIdSelectedCounter = formulaItem.SelectedCounterFieldId,
@@ -400,14 +400,14 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         aliasMapping[cteAlias] = "";
         // This counts the rows per FieldId in "Filters", which gives the number of selected values
         // per field.
-        selectedFieldsSelectedQuery = new(DatabaseHandler)
+        selectedFieldsSelectedQuery = new(DatabaseQueryHandler)
         {
             FromPart = $" FROM {DatabaseQueryHandler.QuoteIdentifier("Filters")}",
             GroupByPart = $" GROUP BY {DatabaseQueryHandler.QuoteIdentifier("FieldId")}",
             SelectPart = $" {DatabaseQueryHandler.QuoteIdentifier("FieldId")}, COUNT({DatabaseQueryHandler.QuoteIdentifier("FieldId")}) AS {DatabaseQueryHandler.QuoteIdentifier("SelectedCount_8F534C5801A44E3ABD09978EA567851C")}"
         };
 
-        CTEBuilder cteBuilder = new(DatabaseHandler)
+        CTEBuilder cteBuilder = new(DatabaseQueryHandler)
         {
             CalculationMethod = CalculationType.COUNT,
             CteAlias = "FieldSelectedFinal",

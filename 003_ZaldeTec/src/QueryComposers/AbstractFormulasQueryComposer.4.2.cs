@@ -241,7 +241,7 @@ public partial class AbstractFormulasQueryComposer
                         v => DatabaseQueryHandler.QuoteIdentifier(subQueryAlias) + "." +
                              DatabaseQueryHandler.QuoteIdentifier(aggrGroupByFields.FirstOrDefault(f => f.Id == v.Key)?.ColumnAlias ?? v.Value));
 
-                    var outerQuery = new QueryBuilder(DatabaseHandler);
+                    var outerQuery = new QueryBuilder(DatabaseQueryHandler);
 
                     // Only dimensions that are in the outer group-by go into the outer data
                     // config, under the same config key as in readOnlyDataConfigs.
@@ -371,7 +371,7 @@ public partial class AbstractFormulasQueryComposer
                     //#21770
                     formulaItem.DataFilterGroups = outerFilterGroups;
                     formulaItem.GroupByIdArray = outerAggrGroupBy;
-                    var cteOuterBuilder = new CTEBuilder(this.DatabaseHandler)
+                    var cteOuterBuilder = new CTEBuilder(this.DatabaseQueryHandler)
                     {
                         UidSelectArguments = new Dictionary<ulong, string> { { ((IUIdExpression)outerAggregateExpressionProperties).UId, ((IAliasableExpression)outerAggregateExpressionProperties).AliasExpression } },
                         FormulaItemList = new List<FormulaItem>
@@ -493,7 +493,7 @@ public partial class AbstractFormulasQueryComposer
                                 expressionProperties
                             },
                 };
-                var cteAggrBuilder = new CTEBuilder(this.DatabaseHandler)
+                var cteAggrBuilder = new CTEBuilder(this.DatabaseQueryHandler)
                 {
                     UidSelectArguments = new Dictionary<ulong, string> { { ((IUIdExpression)expressionProperties).UId, ((IAliasableExpression)expressionProperties).AliasExpression } },
                     FormulaItemList = new List<FormulaItem>

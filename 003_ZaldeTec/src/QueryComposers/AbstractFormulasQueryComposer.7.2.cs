@@ -60,7 +60,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 			}
 			else
 			{
-				var cte = new CTEBuilder(DatabaseHandler) {
+				var cte = new CTEBuilder(DatabaseQueryHandler) {
 					UidSelectArguments = new Dictionary<ulong, string> { { formulaItem.UIds, ((IAliasableExpression)formulaItem.FormulaItemValue.First()).AliasExpression! } },
 					FormulaItemList = new(1) { formulaItem },
 					SortWeight = formulaItem.SortWeight,
@@ -123,7 +123,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
 				});
 				// Grouping is cleared so the inner query yields rows, not aggregates.
 				query.GroupByPart = string.Empty;
-				var readOnlyQuery = new QueryBuilder(DatabaseHandler);
+				var readOnlyQuery = new QueryBuilder(DatabaseQueryHandler);
 				readOnlyQuery.AddSelectElements(kv.Value.GetGroupByIdArray().ToDictionary(k => k.Key.ToString(), GetGroupBySelectExpression));
 				foreach (var formulaItem in kv.Value.FormulaItemList)
 				{

@@ -46,11 +46,11 @@ namespace ZaldeTec.QueryComposers
                 if (dataConfigItem == null)
                 {
                     // The field has no filter, so the result is the literal '-'.
-                    queryBuilder = new(DatabaseHandler, $" {"SELECT"} '{"-"}' {"AS"} {dataFieldAlias}");
+                    queryBuilder = new(DatabaseQueryHandler, $" {"SELECT"} '{"-"}' {"AS"} {dataFieldAlias}");
                 }
                 else if (dataConfigItem.Properties.FilterType == FilterType.MultiSelect && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
                 {
-                    queryBuilder = new(DatabaseHandler, $" {"SELECT"} 'ALL' {"AS"} {dataFieldAlias}");
+                    queryBuilder = new(DatabaseQueryHandler, $" {"SELECT"} 'ALL' {"AS"} {dataFieldAlias}");
                 }
                 else
                 {
@@ -65,7 +65,7 @@ namespace ZaldeTec.QueryComposers
 
                         string query = GetFieldSelectionFormattedSqlQuery(cteCountDistinctColumnAlias, countValues, dataFieldAlias, countDistinctQueryBuilder, dataConfigItem.Properties.FilterType == FilterType.MultiSelect);
 
-                        queryBuilder = new(DatabaseHandler, $" {"SELECT"} {dataFieldAlias} {"FROM"} ({query}) {"AS"} {DatabaseQueryHandler.QuoteIdentifier("getFieldAlias2")} ");
+                        queryBuilder = new(DatabaseQueryHandler, $" {"SELECT"} {dataFieldAlias} {"FROM"} ({query}) {"AS"} {DatabaseQueryHandler.QuoteIdentifier("getFieldAlias2")} ");
                     }
                     else
                     {
@@ -76,11 +76,11 @@ namespace ZaldeTec.QueryComposers
                         if (dataConfigItem.Properties.FilterType == FilterType.MultiSelect)
                         {
                             // For an exclusion list the text is prefixed, e.g. NOT A, B.
-                            queryBuilder = new(DatabaseHandler, $"{"SELECT"} '{"NOT"} ' || '{valuesString}' {"AS"} {dataFieldAlias}");
+                            queryBuilder = new(DatabaseQueryHandler, $"{"SELECT"} '{"NOT"} ' || '{valuesString}' {"AS"} {dataFieldAlias}");
                         }
                         else
                         {
-                            queryBuilder = new(DatabaseHandler, $"{"SELECT"} '{valuesString}' {"AS"} {dataFieldAlias}");
+                            queryBuilder = new(DatabaseQueryHandler, $"{"SELECT"} '{valuesString}' {"AS"} {dataFieldAlias}");
                         }
                     }
                 }
@@ -88,7 +88,7 @@ namespace ZaldeTec.QueryComposers
                 var formulaCteColumnAlias = FormulaHelper.CteAliasForGetFieldSelection(expressionProperties.AliasExpression);
                 // Each formula item gets its own CTE builder, and its UId maps to the quoted
                 // column alias read from that CTE.
-                var sqm = new CTEBuilder(DatabaseHandler)
+                var sqm = new CTEBuilder(DatabaseQueryHandler)
                 {
                     UidSelectArguments = new()
                     {
@@ -136,31 +136,31 @@ namespace ZaldeTec.QueryComposers
                 if (dataConfigItem == null)
                 {
                     // With no filter on the field, the count is 0.
-                    queryBuilder = new(DatabaseHandler, $" {"SELECT"} 0 {"AS"} {dataFieldAlias}");
+                    queryBuilder = new(DatabaseQueryHandler, $" {"SELECT"} 0 {"AS"} {dataFieldAlias}");
                 }
                 else if (dataConfigItem.Properties.FilterType == FilterType.MultiSelect && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
                 {
                     // An empty exclusion list selects every value, so the count is the field's
                     // distinct-value count.
                     var countDistinctQueryBuilder = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
-                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
+                    queryBuilder = new(DatabaseQueryHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
                 }
                 else if (dataConfigItem.Properties.FilterType == FilterType.MultiSelect)
                 {
                     var countDistinctQueryBuilder = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
                     // The count is the distinct total minus the excluded values. For example, 10
                     // distinct values with 3 excluded gives 7.
-                    queryBuilder = new(DatabaseHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} - {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
+                    queryBuilder = new(DatabaseQueryHandler, $"{"SELECT"} {DatabaseQueryHandler.QuoteIdentifier("count")} - {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias} {"FROM"} ({countDistinctQueryBuilder.OuterQuery}) as \"outerQueryTitle\" ");
                 }
                 else
                 {
                     // For other filter types the count is the number of listed values, with no
                     // database lookup.
-                    queryBuilder = new(DatabaseHandler, $" {"SELECT"} {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias}");
+                    queryBuilder = new(DatabaseQueryHandler, $" {"SELECT"} {dataConfigItem.Properties.Values.Count} {"AS"} {dataFieldAlias}");
                 }
 
                 var formulaCteColumnAlias = FormulaHelper.CteAliasForGetSelectedCount(expressionProperties.AliasExpression);
-                var sqm = new CTEBuilder(DatabaseHandler)
+                var sqm = new CTEBuilder(DatabaseQueryHandler)
                 {
                     UidSelectArguments = new()
                     {

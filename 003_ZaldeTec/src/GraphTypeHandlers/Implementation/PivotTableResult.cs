@@ -1,10 +1,10 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.GraphTypeHandlers.Implementation;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.SerializationTypes.GraphResults.Concrete;
 
-// These two graph-result types name ElementType of the pivot table handler, so they live beside
-// it (they come into the build together with GraphTypeHandlers).
+// These two graph-result types of the pivot table handler live beside it (they come into the
+// build together with GraphTypeHandlers).
 
 /// <summary>
 /// A column or row header of a pivot table.

@@ -15,11 +15,11 @@ namespace ZaldeTec.Export.Csv.Concrete
     /// </summary>
     public class CsvExport : IExport
     {
-        private readonly ExportDataConfigViewModel _exportConfig;
+        private readonly ExportDataConfigViewModelOld _exportConfig;
         private readonly IStringLocalizer<SharedResource> _stringLocalizer;
         private readonly string[] _origMeasureNames;
 
-        public CsvExport(ExportDataConfigViewModel exportConfig,
+        public CsvExport(ExportDataConfigViewModelOld exportConfig,
             IStringLocalizer<SharedResource> stringLocalizer,
             string[] origMeasureNames)
         {

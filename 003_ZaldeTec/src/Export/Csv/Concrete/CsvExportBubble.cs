@@ -22,11 +22,11 @@ namespace ZaldeTec.Export.Csv.Concrete;
 /// </summary>
 public class CsvExportBubble : IExport
 {
-    private readonly ExportDataConfigViewModel _exportConfig;
+    private readonly ExportDataConfigViewModelOld _exportConfig;
     private readonly IStringLocalizer<SharedResource> _stringLocalizer;
     private readonly string[] _origMeasureNames;
 
-    public CsvExportBubble(ExportDataConfigViewModel exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames)
+    public CsvExportBubble(ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames)
     {
         _exportConfig = exportConfig;
         _stringLocalizer = stringLocalizer;

@@ -21,11 +21,11 @@ namespace ZaldeTec.Export.Csv.Concrete;
 /// </summary>
 public class CsvExportWaterfall : IExport
 {
-    private readonly ExportDataConfigViewModel _exportConfig;
+    private readonly ExportDataConfigViewModelOld _exportConfig;
     private readonly IStringLocalizer<SharedResource> _stringLocalizer;
     private readonly string[] _origMeasureNames;
 
-    public CsvExportWaterfall(ExportDataConfigViewModel exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames)
+    public CsvExportWaterfall(ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames)
     {
         _exportConfig = exportConfig;
         _stringLocalizer = stringLocalizer;

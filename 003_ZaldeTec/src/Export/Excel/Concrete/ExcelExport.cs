@@ -9,10 +9,10 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 
 namespace ZaldeTec.Export.Excel.Concrete;
 
-public class ExcelExport(ExportDataConfigViewModel? exportConfig,
+public class ExcelExport(ExportDataConfigViewModelOld? exportConfig,
     IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames) : IExport
 {
-    private readonly ExportDataConfigViewModel? _exportConfig = exportConfig;
+    private readonly ExportDataConfigViewModelOld? _exportConfig = exportConfig;
     private readonly IStringLocalizer<SharedResource> _stringLocalizer = stringLocalizer;
     private readonly string[] _origMeasureNames = origMeasureNames;
 

@@ -11,10 +11,10 @@ using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Export.Excel.Concrete;
 
-public class ExcelExportBubble(ExportDataConfigViewModel? exportConfig,
+public class ExcelExportBubble(ExportDataConfigViewModelOld? exportConfig,
     IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames) : IExport
 {
-    private readonly ExportDataConfigViewModel? _exportConfig = exportConfig;
+    private readonly ExportDataConfigViewModelOld? _exportConfig = exportConfig;
     private readonly IStringLocalizer<SharedResource> _stringLocalizer = stringLocalizer;
     private readonly string[] _origMeasureNames = origMeasureNames;
 

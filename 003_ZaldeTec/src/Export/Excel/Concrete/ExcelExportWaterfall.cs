@@ -13,11 +13,11 @@ namespace ZaldeTec.Export.Excel.Concrete;
 
 public class ExcelExportWaterfall : IExport
 {
-    private readonly ExportDataConfigViewModel? _exportConfig;
+    private readonly ExportDataConfigViewModelOld? _exportConfig;
     private readonly IStringLocalizer<SharedResource> _stringLocalizer;
     private readonly string[] _origMeasureNames;
 
-    public ExcelExportWaterfall(ExportDataConfigViewModel? exportConfig,
+    public ExcelExportWaterfall(ExportDataConfigViewModelOld? exportConfig,
         IStringLocalizer<SharedResource> stringLocalizer, string[] origMeasureNames)
     {
         _stringLocalizer = stringLocalizer;

@@ -24,11 +24,11 @@ namespace ZaldeTec.Export.Excel.Concrete
             Column,
             Row,
         }
-        private readonly ExportDataConfigViewModel _exportConfig;
+        private readonly ExportDataConfigViewModelOld _exportConfig;
         private readonly IStringLocalizer<SharedResource> _stringLocalizer;
         private readonly string[] _origMeasureNames;
 
-        public ExcelPivotTableExport(ExportDataConfigViewModel exportConfig,
+        public ExcelPivotTableExport(ExportDataConfigViewModelOld exportConfig,
             IStringLocalizer<SharedResource> stringLocalizer,
             string[] origMeasureNames)
         {

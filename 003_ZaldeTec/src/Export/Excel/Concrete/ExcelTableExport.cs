@@ -18,11 +18,11 @@ namespace ZaldeTec.Export.Excel.Concrete
     /// </summary>
     public sealed class ExcelTableExport : IExport
     {
-        private readonly ExportDataConfigViewModel _exportConfig;
+        private readonly ExportDataConfigViewModelOld _exportConfig;
         private readonly IStringLocalizer<SharedResource> _stringLocalizer;
         private readonly string[] _origMeasureNames;
 
-        public ExcelTableExport(ExportDataConfigViewModel exportConfig,
+        public ExcelTableExport(ExportDataConfigViewModelOld exportConfig,
             IStringLocalizer<SharedResource> stringLocalizer,
             string[] origMeasureNames)
         {
