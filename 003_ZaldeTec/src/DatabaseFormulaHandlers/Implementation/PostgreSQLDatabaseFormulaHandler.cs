@@ -75,6 +75,66 @@ public class PostgreSQLDatabaseFormulaHandler : AbstractDatabaseFormulaHandler, 
         return ")";
     }
 
+    /// <summary>
+    /// PostgreSQL has no OrNull parser: bad text raises an error instead of giving NULL.
+    /// </summary>
+    protected override string StartTryToDateTime()
+    {
+        return $"to_timestamp(";
+    }
+
+    /// <summary>
+    /// Formats a date with a pattern, to_char(date, pattern); EndToDateTime closes it.
+    /// </summary>
+    protected override string StartDateFunction()
+    {
+        return $" to_char(";
+    }
+
+    protected override string TodayFunction()
+    {
+        return $"current_date";
+    }
+
+    /// <summary>
+    /// Followed by the amount and the unit (EndInterval), as in INTERVAL '3' day.
+    /// </summary>
+    protected override string IntervalFunction()
+    {
+        return $" INTERVAL ";
+    }
+
+    /// <summary>
+    /// PostgreSQL has no OrNull cast: text that is not a number raises an error.
+    /// </summary>
+    protected override string StartToInt32OrNull()
+    {
+        return $"CAST(";
+    }
+
+    protected override string StartToInt64()
+    {
+        return $"CAST(";
+    }
+
+    /// <summary>
+    /// Both integer conversions end as bigint, so 32-bit results are widened.
+    /// </summary>
+    protected override string EndToInt()
+    {
+        return " AS bigint)";
+    }
+
+    protected override string StartNow()
+    {
+        return $"now(";
+    }
+
+    protected override string EndNow()
+    {
+        return ")";
+    }
+
     protected override string CastToDateRepresentation(string date)
     {
         return $"";
