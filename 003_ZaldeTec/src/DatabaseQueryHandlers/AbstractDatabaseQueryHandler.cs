@@ -152,7 +152,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
 
         foreach (var item in sortedConfigs)
         {
-            if (item.Properties.Type is null or ConfigValueType.Value)
+            if (item.Properties.Type is null or ConfigValueType.field)
             {
                 var relatedDataSetField = relatedDataSetFields.First(f => f.Id == item.Properties.Id);
                 var argument = queryConstructionMode == QueryConstructionMode.Model

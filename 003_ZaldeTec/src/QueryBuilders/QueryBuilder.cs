@@ -175,7 +175,7 @@ public class QueryBuilder : IReadOnlyQuery
 	/// (see <see cref="OuterQuery" />) which will later be appended after this limit part. E.g. see <c>ClickHouse</c> limit construction logic.
 	/// </summary>
 	/// <exception cref="QueryConstructionException"></exception>
-	public QueryBuilder AddLimitOffset(int? limit, int? offset, bool wrapQuery = false, bool doNotUseCte = false)
+	public QueryBuilder AddLimitOffset(int? limit, int? offset = null, bool wrapQuery = false, bool doNotUseCte = false)
 	{
 		// No-op when both values are null or non-positive, e.g. limit 0 with offset null.
 		if ((limit == null || limit <= 0) && (offset == null || offset <= 0))

@@ -109,7 +109,7 @@ namespace ZaldeTec.QueryComposers {
                         DataConfigs = dataConfigsWithAllNedeedFields,
                         DataConfigAdditional = new DataConfigAdditional() {
                             DataSort = [
-                            new(ConfigValueType.Value, new DataConfigItemProperties() { Id = cte.SortWeight.DataSortWeightField.Id, Title = cte.SortWeight.DataSortWeightField.ColumnAlias, SortType = cte.SortWeight.SortType })
+                            new(ConfigValueType.field, new DataConfigItemProperties() { Id = cte.SortWeight.DataSortWeightField.Id, Title = cte.SortWeight.DataSortWeightField.ColumnAlias, SortType = cte.SortWeight.SortType })
                             ],
                             DataFilterGroups = cte.GetDataFilterGroups(),
                             RlsFilters = cte.GetRlsDataFilterGroups()

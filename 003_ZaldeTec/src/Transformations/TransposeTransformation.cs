@@ -121,7 +121,7 @@ public sealed class TransposeTransformation(QueryConstructionSettings queryConst
 
         tempResult.FromPart = Context.DatabaseHandler.ExpressionBuilder.Field(sparceResultCteAlias);
         tempResult.GroupByPart = Context.DatabaseHandler.ExpressionBuilder.Field(columnIndexColumnAlias);
-        tempResult.OrderByPart = $"{Context.DatabaseHandler.ExpressionBuilder.Field(columnIndexColumnAlias)} {customContext.DatabaseHandler.ExpressionBuilder.GetSortOrderPart(ConfigSortType.Ascending)}";
+        tempResult.OrderByPart = $"{Context.DatabaseHandler.ExpressionBuilder.Field(columnIndexColumnAlias)} {customContext.DatabaseHandler.ExpressionBuilder.GetSortOrderPart(ConfigSortType.Asc)}";
         return tempResult;
     }
 }

@@ -103,8 +103,8 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
     public override string GetQueryOrderPart(List<DataConfigItem> sortConfigData,
         IEnumerable<DataSetFieldDTO> relatedDataSetFields, QueryConstructionMode queryConstructionMode, GraphType? graphType)
     {
-        var s = sortConfigData.Where(w => w.Properties.SortType == ConfigSortType.SortedFirstAsc ||
-                                          w.Properties.SortType == ConfigSortType.SortedFirstDesc);
+        var s = sortConfigData.Where(w => w.Properties.SortType == ConfigSortType.Asc ||
+                                          w.Properties.SortType == ConfigSortType.Desc);
         var sortConfigs = new List<string>();
         foreach (var item in s)
         {

@@ -275,7 +275,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
         /// <inheritdoc />
         public override string GetQueryOrderPart(List<DataConfigItem> sortConfigData, IEnumerable<DataSetFieldDTO> relatedDataSetFields, QueryConstructionMode queryConstructionMode, GraphType? graphType)
         {
-            var orderedDrillables = sortConfigData.Where(w => w.Properties.SortType is ConfigSortType.Ascending or ConfigSortType.Descending);
+            var orderedDrillables = sortConfigData.Where(w => w.Properties.SortType is ConfigSortType.Asc or ConfigSortType.Desc);
             var orderParts = new List<string>();
             foreach (var item in orderedDrillables)
             {

@@ -140,7 +140,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
                             // The title is the field name as written in the formula, while Id is
                             // the resolved dataset field id.
-                            var dataConfigItem = new DataConfigItem(ConfigValueType.Value, new ()
+                            var dataConfigItem = new DataConfigItem(ConfigValueType.field, new ()
                             {
                                 Id = field.Id,
                                 Title = statement.Entity.Value.Field,
@@ -256,7 +256,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                 
                                             variableNode.Access(this);
                                                 
-                                            valueOfDataConfigAnalysis.Add(new(ConfigValueType.Value,new ()
+                                            valueOfDataConfigAnalysis.Add(new(ConfigValueType.field,new ()
                                             {
                                                 FilterType = GetFilterType(((CompareValueAstNode<VariableExpressionASTNode>)compareVariableValueAstNode).GetOperator()),
                                                 Id = field.Id,
@@ -266,7 +266,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                         }
                                         else if (item is ICompareValueAstNode compareValue)
                                         {
-                                            valueOfDataConfigAnalysis.Add(new(ConfigValueType.Value,new ()
+                                            valueOfDataConfigAnalysis.Add(new(ConfigValueType.field,new ()
                                             {
                                                 FilterType = GetFilterType(compareValue.GetOperator()),
                                                 Id = field.Id,
@@ -286,7 +286,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                     VariableExpressionASTNode variableNode = variableValueAstNode.GetNode();
                                                     variableNode.Access(this);
                                                         
-                                                    valueOfDataConfigAnalysis.Add(new(ConfigValueType.Value,new ()
+                                                    valueOfDataConfigAnalysis.Add(new(ConfigValueType.field,new ()
                                                     {
                                                         FilterType = GetFilterType(complexCompareItem.GetOperator()),
                                                         Id = field.Id,
@@ -295,7 +295,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                     }));
                                                 } else
                                                 {
-                                                    valueOfDataConfigAnalysis.Add(new(ConfigValueType.Value,new ()
+                                                    valueOfDataConfigAnalysis.Add(new(ConfigValueType.field,new ()
                                                     {
                                                         FilterType = GetFilterType(complexCompareItem.GetOperator()),
                                                         Id = field.Id,

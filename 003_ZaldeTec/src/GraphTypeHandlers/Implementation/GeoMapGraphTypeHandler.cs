@@ -39,10 +39,10 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
         BaseGraphResult result = new();
         // Re-points each flat value entry at its item in DataConfigs, matched by Title when the
         // flat Id is 0 and by Id otherwise. Entries with no match keep their current item.
-        foreach (var flatItem in FlatDataConfigs.Where(x => x.Value?.Type == ConfigValueType.value))
+        foreach (var flatItem in FlatDataConfigs.Where(x => x.Value?.Type == ConfigValueType.field))
         {
             DataConfigItem configItem = DataConfigs.SelectMany(x => x.Value.Data)
-                                                   .FirstOrDefault(x => x.Type == ConfigValueType.value && ((flatItem.Value?.Properties?.Id == 0 && x.Properties.Title == flatItem.Value?.Properties?.Title) || (flatItem.Value?.Properties?.Id != 0 && x.Properties.Id == flatItem.Value?.Properties?.Id)));
+                                                   .FirstOrDefault(x => x.Type == ConfigValueType.field && ((flatItem.Value?.Properties?.Id == 0 && x.Properties.Title == flatItem.Value?.Properties?.Title) || (flatItem.Value?.Properties?.Id != 0 && x.Properties.Id == flatItem.Value?.Properties?.Id)));
             if (configItem is not null)
             {
                 FlatDataConfigs[flatItem.Key] = configItem;
@@ -110,7 +110,7 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
                             {
                                 Id = x.Properties.Id,
                                 Title = x.Properties.Title,
-                                SortType = ConfigSortType.asc,
+                                SortType = ConfigSortType.Asc,
                                 Type = default(ConfigValueType)
                             })).ToList()
                         };

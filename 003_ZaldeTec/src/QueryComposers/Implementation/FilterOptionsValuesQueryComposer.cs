@@ -152,7 +152,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 if (SortConfigData!.TrueForAll(s => s.Properties.Id != TargetDataSetFieldData.Key))
                 {
                     orderByPart.Add($"{DatabaseQueryHandler.QuoteIdentifier(ALL_VALUES_CTE_ALIAS)}.{fieldDbName} " +
-                                    $"{GetSortOrderPart(ConfigSortType.Ascending)}");
+                                    $"{GetSortOrderPart(ConfigSortType.Asc)}");
                 }
             }
             else if (SortConfigData != null && SortConfigData.Count > 0)
@@ -165,7 +165,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             }
             else
             {
-                orderByPart.Add($"{fieldDbName} {GetSortOrderPart(ConfigSortType.Ascending )}");
+                orderByPart.Add($"{fieldDbName} {GetSortOrderPart(ConfigSortType.Asc )}");
             }
 
             filterQueryBuilder.OrderByPart = string.Join(", ", orderByPart);
@@ -182,7 +182,7 @@ namespace ZaldeTec.QueryComposers.Implementation
         }
 
         private string GetSortOrderPart(ConfigSortType? sortType)
-            => DatabaseQueryHandler.ExpressionBuilder.GetSortOrderPart(sortType ?? ConfigSortType.Ascending);
+            => DatabaseQueryHandler.ExpressionBuilder.GetSortOrderPart(sortType ?? ConfigSortType.Asc);
 
         /// <summary>
         /// Must run before the CTEs are built, since it adds to the lists they read.

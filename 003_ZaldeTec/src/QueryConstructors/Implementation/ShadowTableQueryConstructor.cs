@@ -294,7 +294,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
                 .DataSort.First(f => f.Properties.Id == orderNode.DataSetFieldId);
             // Ascending sorts put NULLs last, and every other sort type puts them first.
             var nullsAreExpectedFirst =
-                sorting.Properties.SortType == ConfigSortType.Ascending ? "LAST" : "FIRST";
+                sorting.Properties.SortType == ConfigSortType.Asc ? "LAST" : "FIRST";
 
             if (!string.IsNullOrEmpty(sorting.Properties.Formula))
             {
