@@ -4,6 +4,7 @@ using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.GardeBex;
 using ZaldeTec.Core.DTOs.DataSetFields;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.Formulas;
 

@@ -1,5 +1,5 @@
 using ZaldeTec.Core.Operations;
-using ZaldeTec.WebSocketControllers.AuditWebSocketController;
+using static ZaldeTec.WebSocketControllers.AuditWebSocketController;
 using System.Threading.Tasks;
 using ZaldeTec.WebSocketControllers;
 
