@@ -9,15 +9,21 @@ public static class SQLKeyword
     public const string AND = "AND";
     public const string AS = "AS";
     public const string CAST = "CAST";
+    public const string CHARINDEX = "CHARINDEX";
+    public const string COALESCE = "COALESCE";
     public const string CREATE = "CREATE";
     public const string DATABASE = "DATABASE";
     public const string DISTINCT = "DISTINCT";
     public const string ENGINE = "ENGINE";
     public const string EXISTS = "EXISTS";
     public const string FROM = "FROM";
+    public const string LEN = "LEN";
+    public const string LIMIT = "LIMIT";
+    public const string OFFSET = "OFFSET";
     public const string ORDER_BY = "ORDER BY";
     public const string RENAME = "RENAME";
     public const string SELECT = "SELECT";
+    public const string SUBSTRING = "SUBSTRING";
     public const string TABLE = "TABLE";
     public const string TO = "TO";
     public const string WHERE = "WHERE";
@@ -77,14 +83,20 @@ public static class DwhKeyword
 
 public static class SqlKeyword
 {
+    public const string And = "AND";
     public const string AS = "AS";
     public const string As = "AS";
+    public const string Coalesce = "COALESCE";
     public const string FROM = "FROM";
     public const string From = "FROM";
+    public const string IsNotNull = "IS NOT NULL";
+    public const string IsNull = "IS NULL";
+    public const string NullIf = "NULLIF";
     public const string OrderBy = "ORDER BY";
     public const string RowNumberOver = "ROW_NUMBER() OVER";
     public const string SELECT = "SELECT";
     public const string Select = "SELECT";
+    public const string Trim = "TRIM";
     public const string Where = "WHERE";
 }
 

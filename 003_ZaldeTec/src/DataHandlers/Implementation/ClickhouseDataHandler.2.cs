@@ -233,7 +233,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
             else if (floatTypes.Contains(columnData) || floatTypesNullable.Contains(columnData))
             {
-                result = DataSetFieldDataType.Numeric;
+                result = DataSetFieldDataType.Decimal;
             }
             else if (columnData == typeof(DateTime) || columnData == typeof(DateTimeOffset))
             {
@@ -555,7 +555,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         return nullable ? "Nullable(Int64)" : "Int64";
                     }
 
-                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.Decimal:
 
                     return nullable ? "Nullable(Double)" : "Double";
 
@@ -578,7 +578,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(Boolean)" : "Boolean";
 
-                case DataSetFieldDataType.Numeric:
+                case DataSetFieldDataType.UInt64:
                     return "Int64";
                 default:
                     // Any enum value without a case throws, so new DataSetFieldDataType members
