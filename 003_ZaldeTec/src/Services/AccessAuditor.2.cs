@@ -7,6 +7,7 @@ using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Services.Access.Checkers.Base;

@@ -7,6 +7,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DTOs.RulesDTOs;
 
 namespace ZaldeTec.Services;
 

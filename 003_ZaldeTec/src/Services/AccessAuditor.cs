@@ -27,6 +27,8 @@ using ZaldeTec.Core.QueryLogs;
 using System.Linq.Expressions;
 using ZaldeTec.DTOs;
 using ZaldeTec.Database.Interfaces.Models;
+using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
+using ZaldeTec.ViewModels.Etl;
 
 namespace ZaldeTec.Services;
 public sealed partial class AccessAuditor : IAccessAuditor

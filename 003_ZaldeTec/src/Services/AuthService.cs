@@ -27,6 +27,12 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.UserAuth.Kerberos;
 using ZaldeTec.UserAuth.Ldap;
 using SerializationSettings = ZaldeTec.Core.SerializationTypes.Settings;
+using ZALDETEC.ExternalUserImport;
+using ZALDETEC.ExternalUserImport.Dto;
+using ZALDETEC.ExternalUserImport.SerializationTypes;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Services;
 
@@ -106,36 +112,36 @@ public class AuthService
 
                 switch (operation.Status)
                 {
-                    case StatusOperation.StatusOperationSuccess:
+                    case StatusOperation.Success:
                         ldapAuth = operation.Result;
                         break;
-                    case StatusOperation.StatusOperationFailed:
+                    case StatusOperation.Exception:
                         throw operation.Exception!;
-                    case StatusOperation.StatusOperationNotFound:
+                    case StatusOperation.NotFound:
                         var activeDirectoryOperation =
                             await _ldapProvider.LazyAuthenticateAsync(username, password, CancellationToken.None);
                         switch (activeDirectoryOperation.Status)
                         {
-                            case StatusOperation.StatusOperationSuccess:
+                            case StatusOperation.Success:
                                 ldapAuth = activeDirectoryOperation.Result;
                                 break;
-                            case StatusOperation.StatusOperationFailed:
+                            case StatusOperation.Exception:
                                 throw operation.Exception!;
-                            case StatusOperation.StatusOperationNotFound:
-                            case StatusOperation.StatusOperationInterrupted:
+                            case StatusOperation.NotFound:
+                            case StatusOperation.Aborted:
                                 ldapAuth = new LdapAuth { Authenticated = false };
                                 break;
-                            case StatusOperation.StatusOperationCanceled:
+                            case StatusOperation.Aborted:
                                 throw new OperationCanceledException();
                             default:
                                 throw new ArgumentOutOfRangeException();
                         }
 
                         break;
-                    case StatusOperation.StatusOperationInterrupted:
+                    case StatusOperation.Aborted:
                         ldapAuth = new LdapAuth { Authenticated = false };
                         break;
-                    case StatusOperation.StatusOperationCanceled:
+                    case StatusOperation.Aborted:
                         throw new OperationCanceledException();
                     default:
                         throw new ArgumentOutOfRangeException();
@@ -287,10 +293,10 @@ public class AuthService
                 var operation = await _ldapProvider.LazyAuthenticateKerberosUserAsync(userName, cToken);
                 var ldapAuth = operation.Status switch
                 {
-                    StatusOperation.StatusOperationSuccess => operation.Result,
-                    StatusOperation.StatusOperationFailed => throw operation.Exception!,
-                    StatusOperation.StatusOperationNotFound => new LdapAuth { Authenticated = false },
-                    StatusOperation.StatusOperationCanceled => throw new OperationCanceledException(),
+                    StatusOperation.Success => operation.Result,
+                    StatusOperation.Exception => throw operation.Exception!,
+                    StatusOperation.NotFound => new LdapAuth { Authenticated = false },
+                    StatusOperation.Aborted => throw new OperationCanceledException(),
                     _ => throw new ArgumentOutOfRangeException()
                 };
 

@@ -473,7 +473,7 @@ namespace ZaldeTec.Services
                 var result = await CopyLastSuccessDataTransferInfoAsync(calendarInput, dataSet.Id, cToken);
                 // A failed copy of transfer info is only logged and does not undo the calendar.
                 // Manual calendars come back as Abort and are not logged.
-                if (result.Status == StatusOperation.Failed)
+                if (result.Status == StatusOperation.Exception)
                 {
                     _logger.LogError(result.Exception, result.Exception.Message);
                 }

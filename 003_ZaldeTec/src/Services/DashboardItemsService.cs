@@ -13,6 +13,9 @@ using ZaldeTec.Services.DashboardServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Ql2;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services.RepositoryService;
 
 
 namespace ZaldeTec.Services;

@@ -67,7 +67,7 @@ namespace ZaldeTec.Services
 				{
 					// Formula checks on the data configs still decide the status when there are no
 					// additional settings.
-					return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Ok : StatusOperation.Fail, errors);
+					return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Success : StatusOperation.Exception, errors);
 				}
 
 				if (additional.ConditionalFormatSourceFields != null)
@@ -110,7 +110,7 @@ namespace ZaldeTec.Services
 					errors.Add(_localizer["DataConfigItemContainsEmptyFormula", dashboardItem.Title, string.Empty, _localizer["IsEnabledCondition"].ToString()]);
 				}
 
-				return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Ok : StatusOperation.Fail, errors);
+				return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Success : StatusOperation.Exception, errors);
 			}
 
 		}

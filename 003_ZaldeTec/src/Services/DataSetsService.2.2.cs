@@ -42,6 +42,11 @@ using ExternalDataType = ZaldeTec.External.Contracts.DataType;
 using DataSetParameter = ZaldeTec.Models.DataSetParameter;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Responses.Common;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.Database.Models;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {

@@ -12,6 +12,7 @@ using ZaldeTec.Infrastructure.Configurations;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Interfaces.Facade;
+using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Stores.Interfaces;
 using ZaldeTec.ViewModels.DataHandling;
@@ -25,6 +26,12 @@ using Microsoft.AspNetCore.Http;
 using ZaldeTec.Infrastructure.Jobs;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Core.Caching;
+using ZaldeTec.Core.Interfaces.Services;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Mediators.Interfaces;
+using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 
 namespace ZaldeTec.Services
 {
@@ -383,7 +390,7 @@ namespace ZaldeTec.Services
             }
 
             var resultUpdateFields = await UpdateDataSetFieldsAsync(sourceDataSet, dataSetInput, isChangedDataSourceId, oldName, cancellationToken);
-            if (resultUpdateFields.Status == StatusOperation.Error)
+            if (resultUpdateFields.Status == StatusOperation.Exception)
             {
                 return resultUpdateFields;
             }

@@ -17,6 +17,7 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.ETL;
 using Microsoft.Extensions.Localization;
 using Constants = ZALDETEC.Constants.Constants;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services
 {
@@ -328,7 +329,7 @@ namespace ZaldeTec.Services
             var fieldsUpdateOperationResult = await UpdateDataSetFieldsAsync(dataSet, dataSetInput, dataSourceChanged,
                 originalDataSetName, cancellationToken);
 
-            if (fieldsUpdateOperationResult.Status == StatusOperation.Error)
+            if (fieldsUpdateOperationResult.Status == StatusOperation.Exception)
             {
                 return fieldsUpdateOperationResult;
             }

@@ -9,6 +9,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;
@@ -571,7 +572,7 @@ namespace ZaldeTec.Services
                     // failed result stops the method here, and nothing from this method has been
                     // saved at that point.
                     var appDeletingResult = await _applicationService.BulkDeleteApplicationsAsync(new[] { directory.Id });
-                    if (appDeletingResult.Status != StatusOperation.Ok)
+                    if (appDeletingResult.Status != StatusOperation.Success)
                     {
                         // This translates the application service status into a directory result.
                         // The Error arm relies on the exception being set. Any other non-Ok status
@@ -580,7 +581,7 @@ namespace ZaldeTec.Services
                         {
                             StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(null),
                             StatusOperation.NotFound => OperationResult.NotFound<DirectoryDTO>(),
-                            StatusOperation.Error => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
+                            StatusOperation.Exception => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
                             _ => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception ?? new NotSupportedException())
                         };
                     }
@@ -772,7 +773,7 @@ namespace ZaldeTec.Services
                 // Applications of all requested directories go in a single call. A non-Ok result
                 // is passed back unchanged, before any directory is marked for removal.
                 var appDeletingResult = await _applicationService.BulkDeleteApplicationsAsync(directoryIds);
-                if (appDeletingResult.Status != StatusOperation.Ok)
+                if (appDeletingResult.Status != StatusOperation.Success)
                 {
                     return appDeletingResult;
                 }

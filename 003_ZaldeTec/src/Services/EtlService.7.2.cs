@@ -21,6 +21,7 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Etl;
 using ZaldeTec.Models.Constants;
 using NLog;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services;
 

@@ -61,7 +61,7 @@ public sealed partial class EtlService : IEtlService
             
                 // Only an Error status from the field check refuses. Any other status returns the
                 // built context.
-                returnModel =  validateResult.Status == StatusOperation.Error
+                returnModel =  validateResult.Status == StatusOperation.Exception
                                 ? OperationResult.Error<IIncrementalContext>(validateResult.Exception)
                                 : OperationResult.Success<IIncrementalContext>(context);                                          
             break;
@@ -82,7 +82,7 @@ public sealed partial class EtlService : IEtlService
                 incrementalContext = context as IIncrementalCombineContext;
                 validateResult = await ValidateFieldAsync(etlTableId, incrementalContext, _localizer, cToken);   
             
-                returnModel =  validateResult.Status == StatusOperation.Error
+                returnModel =  validateResult.Status == StatusOperation.Exception
                                 ? OperationResult.Error<IIncrementalContext>(validateResult.Exception)
                                 : OperationResult.Success<IIncrementalContext>(context);
             break;

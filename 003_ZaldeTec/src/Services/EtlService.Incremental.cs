@@ -68,7 +68,7 @@ public sealed partial class EtlService
                 var validateFieldTypeResult =
                     await ValidateFieldAsync(etlTableId, incContext as IIncrementalCombineContext, _localizer, cToken);
 
-                return validateFieldTypeResult.Status == StatusOperation.Error
+                return validateFieldTypeResult.Status == StatusOperation.Exception
                     ? OperationResult.Error<IIncrementalContext?>(validateFieldTypeResult.Exception)
                     : OperationResult.Success<IIncrementalContext?>(incContext);
             }
@@ -88,7 +88,7 @@ public sealed partial class EtlService
                 var validateFieldTypeResult =
                     await ValidateFieldAsync(etlTableId, incContext as IIncrementalCombineContext, _localizer, cToken);
 
-                return validateFieldTypeResult.Status == StatusOperation.Error
+                return validateFieldTypeResult.Status == StatusOperation.Exception
                     ? OperationResult.Error<IIncrementalContext?>(validateFieldTypeResult.Exception)
                     : OperationResult.Success<IIncrementalContext?>(incContext);
             }

@@ -81,7 +81,7 @@ public sealed partial class EtlService
                 incrementalContext = increaseContextResult.Result;
                 break;
 
-            case StatusOperation.Failed:
+            case StatusOperation.Exception:
                 return OperationResult.Error(increaseContextResult.Exception);
 
             default:

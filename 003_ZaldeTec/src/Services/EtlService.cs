@@ -57,6 +57,7 @@ using ZaldeTec.DataHandlers.PanOptico;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services.Etl;
 using Task = System.Threading.Tasks.Task;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -60,6 +60,7 @@ using ZaldeTec.Services.SectionAccess.Snapshots;
 using ZaldeTec.Sessions.Interfaces;
 using ZaldeTec.ViewModels.Export;
 using static ZaldeTec.Core.Interfaces.Generators.IPdfGenerateOptions;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services;
 
@@ -863,10 +864,10 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 				new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
 			StatusOperation.AccessDenied => OperationResult.AccessDenied<IExportContent>(
 				new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
-			StatusOperation.Error when operation.Exception is OperationCanceledException =>
-				new OperationResult<IExportContent>(StatusOperation.Error, operation.Exception,
+			StatusOperation.Exception when operation.Exception is OperationCanceledException =>
+				new OperationResult<IExportContent>(StatusOperation.Exception, operation.Exception,
 					new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
-			StatusOperation.Error => operation.Exception is BrowserNotInstalledException
+			StatusOperation.Exception => operation.Exception is BrowserNotInstalledException
 				? OperationResult.Error<IExportContent>(
 					new BrowserNotInstalledWithInfoException(
 						(entity.Id, entity.Name),

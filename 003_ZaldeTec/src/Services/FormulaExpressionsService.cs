@@ -11,6 +11,7 @@ using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services;
 

@@ -59,7 +59,7 @@ public sealed class GeoServerSettingsService
 			var result = await _geoServerRepository.GetByIdAsync(geoServerId, cToken);
 			switch (result.Status)
 			{
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(result.Exception);
 				case StatusOperation.NotFound:
 					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
@@ -70,7 +70,7 @@ public sealed class GeoServerSettingsService
 			var geoServerSetting = await _geoServerSettingsRepository.GetByIdAsync(geoServerId, cToken);
 			switch (geoServerSetting.Status)
 			{
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(geoServerSetting.Exception);
 				case StatusOperation.NotFound:
 					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
@@ -118,7 +118,7 @@ public sealed class GeoServerSettingsService
 			// succeed, returning without Complete also discards this row.
 			var serverResult = await _geoServerRepository.CreateAsync(entity.Server, cToken);
 
-			if (serverResult.Status == StatusOperation.Error)
+			if (serverResult.Status == StatusOperation.Exception)
 			{
 				return OperationResult.Error<GeoServerSetting>(serverResult.Exception);
 			}
@@ -183,7 +183,7 @@ public sealed class GeoServerSettingsService
 
 			switch (serverResult.Status)
 			{
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(serverResult.Exception);
 				case StatusOperation.NotFound:
 					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
@@ -216,7 +216,7 @@ public sealed class GeoServerSettingsService
 
 		switch (settingsResult.Status)
 		{
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				return OperationResult.Error<GeoServerSetting>(settingsResult.Exception);
 			case StatusOperation.NotFound:
 				return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
@@ -227,7 +227,7 @@ public sealed class GeoServerSettingsService
 		var serverResult = await _geoServerRepository.DeleteByIdAsync(geoServerId, cToken);
 		switch (serverResult.Status)
 		{
-			case StatusOperation.Error:
+			case StatusOperation.Exception:
 				return OperationResult.Error<GeoServerSetting>(serverResult.Exception);
 			case StatusOperation.NotFound:
 				return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));

@@ -98,7 +98,7 @@ public sealed partial class ImportUserService : IImportUserService
             IOperationResult<bool> userConnectorReferenceResult = await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(user.Id, connectorId, false);
 
             // Если создание ссылки на коннектор не сработало, то пробрасываем ошибку и откатываем транзакцию
-            if (userConnectorReferenceResult.Status == StatusOperation.Error && userConnectorReferenceResult.Exception is UserConnectorReferenceNotFoundConnectorException)
+            if (userConnectorReferenceResult.Status == StatusOperation.Exception && userConnectorReferenceResult.Exception is UserConnectorReferenceNotFoundConnectorException)
             {
                 throw userConnectorReferenceResult.Exception;
             }

@@ -135,7 +135,7 @@ namespace ZaldeTec.Services
             // connector collides with the earlier key, and DuplicateKeyBehavior.Ignore decides
             // that case.
             importResultData.UserImportErrors.AddRange(
-                importGroups.Where(x => x.Value.operation.Status == StatusOperation.Error)
+                importGroups.Where(x => x.Value.operation.Status == StatusOperation.Exception)
                     .GroupBy(x => x.Key.Name)
                     .Select(x => new
                     {
@@ -147,7 +147,7 @@ namespace ZaldeTec.Services
                 );
 
             importResultData.UserImportErrors.AddRange(
-                importUsers.Where(x => x.Value.operation.Status == StatusOperation.Error)
+                importUsers.Where(x => x.Value.operation.Status == StatusOperation.Exception)
                     .GroupBy(x => x.Key.Name)
                     .Select(x => new
                     {

@@ -54,7 +54,7 @@ namespace ZaldeTec.Services
 
             // Only groups written in this run supply references, so a user's membership in a group
             // that failed or was not written is dropped from that user below.
-            var importedGroupRefs = importGroups.Where(x => x.Value.Item2.Result != null && x.Value.Item2.Status == StatusOperation.Writed)
+            var importedGroupRefs = importGroups.Where(x => x.Value.Item2.Result != null && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (x.Value.Item2.Result.ActiveDirectorySid, x.Key.DistinguishedName)).ToList();
 
             // Groups are imported first because each user's group list is rewritten from those
@@ -89,12 +89,12 @@ namespace ZaldeTec.Services
         private async Task<HashSet<string>> GetImportedUsersIdsAsync(Dictionary<IActiveDirectoryData, (TypeOperationResult, IOperationResult<ZaldeTecUser>)> importedUsers)
         {
             var userIds = importedUsers
-                .Where(x => x.Value.Item2.Status == StatusOperation.Writed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => x.Value.Item2.Result.Id)
                 .ToHashSet();
 
             var updatedUsers = importedUsers
-              .Where(x => x.Value.Item2.Status != StatusOperation.Writed)
+              .Where(x => x.Value.Item2.Status != StatusOperation.Success)
               .Select(x => x.Key.Name);
 
             foreach (var updateUserName in updatedUsers)

@@ -14,6 +14,7 @@ using SharpGrip.FluentValidation.AutoValidation.Mvc.Results;
 using ZaldeTec.Settings;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using Pager = ZaldeTec.ViewModels.Paginator.Pager;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -37,9 +37,9 @@ namespace ZaldeTec.Services
                 case StatusOperation.Success:
                     connector = result.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<ActiveDirectoryImportResultData>(result.Exception);
-                case StatusOperation.Abort:
+                case StatusOperation.Aborted:
                     // Only a cancellation is rethrown as is, so the caller still sees a cancelled
                     // run. Any other abort is treated as an unexpected status.
                     if (result.Exception is OperationCanceledException canceledException)
@@ -68,10 +68,10 @@ namespace ZaldeTec.Services
                     case StatusOperation.Success:
                         _logger.LogInformation("Scheduled import was completed for the connector ID = \"{connectorId}\".", connectorId);
                         return OperationResult.Success<ActiveDirectoryImportResultData>(resultImport.Result);
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         _logger.LogError(resultImport.Exception, "Scheduled import for the connector ID \"{connectorId}\" failed.", connectorId);
                         return OperationResult.Error<ActiveDirectoryImportResultData>(resultImport.Exception);
-                    case StatusOperation.Abort:
+                    case StatusOperation.Aborted:
                         if (resultImport.Exception is OperationCanceledException exception)
                         {
                             _logger.LogError("Scheduled import for the connector ID \"{connectorId}\" failed. Import aborted.", connectorId);
@@ -92,12 +92,12 @@ namespace ZaldeTec.Services
                     case StatusOperation.Success:
                         collectionActiveDirectoryImportData = resultGetEmulatedLdapUsers.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         _logger.LogError(resultGetEmulatedLdapUsers.Exception, "Scheduled import for the connector ID \"{connectorId}\" failed.", connectorId);
                         return OperationResult.Error<ActiveDirectoryImportResultData>(resultGetEmulatedLdapUsers.Exception);
                     // The when clause sends an Abort without an OperationCanceledException to the
                     // default branch, so it is logged and thrown rather than silently ignored.
-                    case StatusOperation.Abort when resultGetEmulatedLdapUsers.Exception is OperationCanceledException exception:
+                    case StatusOperation.Aborted when resultGetEmulatedLdapUsers.Exception is OperationCanceledException exception:
                         _logger.LogError("Scheduled import for the connector ID \"{connectorId}\" failed. Import aborted.", connectorId);
                         throw exception;
                     default:
@@ -160,9 +160,9 @@ namespace ZaldeTec.Services
                     case StatusOperation.Success:
                         collectionActiveDirectoryImportData = resultGetEmulatedLDAPUsers.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<ActiveDirectoryImportResultData>(resultGetEmulatedLDAPUsers.Exception);
-                    case StatusOperation.Abort:
+                    case StatusOperation.Aborted:
                         return OperationResult.Abort<ActiveDirectoryImportResultData>();
                     default:
                         throw new ArgumentOutOfRangeException();

@@ -200,7 +200,7 @@ public sealed partial class ImportUserService : IImportUserService
 
 			// collect users for post-import connector sync
 			imported.AddRange(importedUser
-				.Where(u => u.Value.Item2.Status == StatusOperation.Ok)
+				.Where(u => u.Value.Item2.Status == StatusOperation.Success)
 				.Select(u => new UpdatedUserInfo(null, u.Value.Item2.Result.UserName, connId, null)));
 
 			GetResultImport(importedGroup, importedUser, result, _logger);
@@ -277,7 +277,7 @@ public sealed partial class ImportUserService : IImportUserService
 
 				var addResult = await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(userId, info.ConnectorId, useLazyLoad, cToken);
 
-				if (addResult.Status == StatusOperation.Ok)
+				if (addResult.Status == StatusOperation.Success)
 				{
 					_logger.LogInformation(
 						"Reference has been created to link the user \"{name}\" and the connector ID \"{connectorId}\" during manual import.",
@@ -408,7 +408,7 @@ public sealed partial class ImportUserService : IImportUserService
 			{
 				var connectorResult = await _userConnectorService.GetConnectorByIdAsync(info.ConnectorId, cToken);
 				// Connector stays null when the lookup does not return Ok.
-				if (connectorResult.Status == StatusOperation.Ok) info = info with { Connector = connectorResult.Result };
+				if (connectorResult.Status == StatusOperation.Success) info = info with { Connector = connectorResult.Result };
 			}
 
 			// `with` yields a new value, so it must be written back into the list.

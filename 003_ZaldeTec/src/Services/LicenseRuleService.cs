@@ -227,7 +227,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
             {
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound<LicenseRule>(null);
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<LicenseRule>(new LicenseNotAllocateToUser(result.Exception?.Message ?? "UserRolesDoNotAllowToAllocateThisLicense"));
             }
         }

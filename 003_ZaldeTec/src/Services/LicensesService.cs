@@ -1640,7 +1640,7 @@ public class LicensesService : ILicensesService
                 }
 
                 var savingResult = await SaveUserLicensesAsync(licenses, cToken);
-                if (savingResult.Status == StatusOperation.Error)
+                if (savingResult.Status == StatusOperation.Exception)
                 {
                     throw savingResult.Exception;
                 }

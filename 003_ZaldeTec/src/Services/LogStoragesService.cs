@@ -78,11 +78,11 @@ public sealed class LogStoragesService : ILogStoragesService
     /// The result of the operation: <br/>
     /// <see cref="OperationResult{TData}.Success"/>. <br/>
     /// The <see cref="LogStorage"/> was got successfully;<br/>
-    /// <see cref="OperationResult{TData}.StatusOperation"/> equal <see cref="ZaldeTec.Core.Operations.StatusOperation.Canceled"/>. <br/>
+    /// <see cref="OperationResult{TData}.StatusOperation"/> equal <see cref="ZaldeTec.Core.Operations.StatusOperation.Aborted"/>. <br/>
     /// The operation was canceled because of the parameter <paramref name="cToken"/>;<br/>
     /// <see cref="OperationResult{TData}.StatusOperation"/> equal <see cref="ZaldeTec.Core.Operations.StatusOperation.NotFound"/>. <br/>
     /// The log storage was not found;<br/>
-    /// <see cref="OperationResult{TData}.StatusOperation"/> equal <see cref="ZaldeTec.Core.Operations.StatusOperation.Error"/>. <br/>
+    /// <see cref="OperationResult{TData}.StatusOperation"/> equal <see cref="ZaldeTec.Core.Operations.StatusOperation.Exception"/>. <br/>
     /// An error occurred when receiving the log storage.
     /// </returns>
     public async Task<IOperationResult<ILogStorage>> GetAsync(LogStorageType storageLogType, CancellationToken cToken = default)
@@ -98,7 +98,7 @@ public sealed class LogStoragesService : ILogStoragesService
         catch (OperationCanceledException ex)
         {
             // Cancellation is reported as a Canceled status instead of being thrown.
-            return new OperationResult<ILogStorage>(StatusOperation.Canceled, ex);
+            return new OperationResult<ILogStorage>(StatusOperation.Aborted, ex);
         }
         catch (Exception ex)
         {

@@ -42,6 +42,7 @@ using ZaldeTec.Database.Entities.Base;
 using ZaldeTec.Reports.Calculation.Models.Helpers;
 using ZaldeTec.ViewModels.Relations;
 using ZaldeTec.Database.Extensions;
+using ZaldeTec.Core.DTOs.ModelRelationships;
 
 namespace ZaldeTec.Services
 {

@@ -31,6 +31,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.Compatibility;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ExternalUserImport;
@@ -368,9 +369,9 @@ namespace ZaldeTec.Services {
         if (getSectionAccessTableOperation.IsSuccess) {
           var fields = res.DataSet.Fields.Select(s => s.ToDTO()).ToList();
           var fieldsWithoutOmits = await _sectionAccessTablesService.RemoveOmitFieldsForUserAsync(userId, application.Id, fields, cToken);
-          // Any status other than ResultReturned aborts the whole model with a localized error
+          // Any status other than Success aborts the whole model with a localized error
           // instead of skipping this table.
-          if (fieldsWithoutOmits.Status != StatusOperation.ResultReturned) {
+          if (fieldsWithoutOmits.Status != StatusOperation.Success) {
             throw new Exception(_localizer["ErrorGettingOmits"].ToString());
           }
 
@@ -493,11 +494,11 @@ namespace ZaldeTec.Services {
           isSchedulePossible = await res.DataSet.CheckSchedulePossibleAsync(_db, cToken);
         }
 
-        // IsToSacPossible is true only when CheckDataSetAsync returns ResultReturned; any other
+        // IsToSacPossible is true only when CheckDataSetAsync returns Success; any other
         // status leaves it false.
         if (toSacCheck) {
           var toSacCheckResult = await _sectionAccessTablesService.CheckDataSetAsync(res.DataSetId, application.Id, cToken);
-          isToSacPossible = toSacCheckResult.Status == StatusOperation.ResultReturned;
+          isToSacPossible = toSacCheckResult.Status == StatusOperation.Success;
         }
       }
 

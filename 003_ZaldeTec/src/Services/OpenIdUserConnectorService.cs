@@ -33,6 +33,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

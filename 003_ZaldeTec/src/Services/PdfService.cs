@@ -59,7 +59,7 @@ namespace ZaldeTec.Services
 
             // Cancellation is rethrown whether it arrives as a Canceled status or as an Error that
             // wraps OperationCanceledException. Other errors fall through.
-            if (operation?.Status is StatusOperation.Canceled || (operation?.Status is StatusOperation.Error && operation.Exception is OperationCanceledException))
+            if (operation?.Status is StatusOperation.Aborted || (operation?.Status is StatusOperation.Exception && operation.Exception is OperationCanceledException))
             {
                 throw operation.Exception;
             }

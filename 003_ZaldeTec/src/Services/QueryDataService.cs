@@ -47,6 +47,8 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Paginator;
 using System.Collections.Immutable;
 using TransformationData = ZaldeTec.ViewModels.DataSet.DataSetTransformationViewModel;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 
 namespace ZaldeTec.Services;

@@ -81,7 +81,7 @@ public class ReferenceLineService : IReferenceLineService
             return repositoryResult.Status switch
             {
                 StatusOperation.Success => OperationResult.Success<IEnumerable<ReferenceLineViewModel>>(MapToViewModel(repositoryResult.Result)!),
-                StatusOperation.Error => OperationResult.Error(repositoryResult.Exception!),
+                StatusOperation.Exception => OperationResult.Error(repositoryResult.Exception!),
                 StatusOperation.NotFound => OperationResult.NotFound(),
                 _ => OperationResult.Error(repositoryResult.Exception!)
             };
@@ -162,7 +162,7 @@ public class ReferenceLineService : IReferenceLineService
                 case StatusOperation.Success:
                     linesToRemove = oldRefLinesResult.Result!.Select(x => x.Key).ToArray();
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(oldRefLinesResult.Exception!);
                 default:
                     break;
@@ -185,7 +185,7 @@ public class ReferenceLineService : IReferenceLineService
             // not kept on their own.
             var linesRemoveResult = await _referenceLineRepository.RemoveAsync(linesToRemove, cToken);
 
-            if (linesRemoveResult.Status == StatusOperation.Error)
+            if (linesRemoveResult.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(linesRemoveResult.Exception!);
             }
@@ -201,7 +201,7 @@ public class ReferenceLineService : IReferenceLineService
                     case StatusOperation.Success:
                         result.Add(upsertResult.Result!);
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(upsertResult.Exception!);
                 }
             }

@@ -12,6 +12,8 @@ using ZaldeTec.Resources;
 using ZaldeTec.SerializationTypes.Admin.Related;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.SubDatasets;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

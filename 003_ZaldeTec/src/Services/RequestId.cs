@@ -1,4 +1,5 @@
 using ZaldeTec.Database.Models;
+using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Services;
 

@@ -17,6 +17,8 @@ using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.WebApp.Helpers;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -15,6 +15,8 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {

@@ -6,6 +6,7 @@ using ZaldeTec.Services.Interfaces;
 using QLicenseCore;
 using System.Linq.Expressions;
 using System.Security.Claims;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

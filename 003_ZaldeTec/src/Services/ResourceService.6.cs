@@ -10,6 +10,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using System.Dynamic;
 using System.Linq;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.Services
 {

@@ -10,6 +10,9 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.WebApp.Extensions;
 using System.Linq.Expressions;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.Services;
 

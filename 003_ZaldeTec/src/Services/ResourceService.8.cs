@@ -11,6 +11,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Views;
 using ZaldeTec.Services.Interfaces;
 using System.Linq.Expressions;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.Services
 {

@@ -9,6 +9,7 @@ using ZaldeTec.Resources;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
 using System.Security.Claims;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -28,6 +28,7 @@ using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Users;
 using AutoMapper;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services;
 

@@ -19,6 +19,7 @@ using ZaldeTec.Models.Extensions;
 using ZaldeTec.Sqlite.Repos;
 using ZaldeTec.Sqlite.Extensions;
 using ZaldeTec.Usecases.Identity;
+using ZALDETEC.ExternalUserImport.DTO;
 
 namespace ZaldeTec.Services;
 

@@ -5,6 +5,8 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

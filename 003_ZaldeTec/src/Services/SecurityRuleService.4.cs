@@ -6,6 +6,7 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using System.Linq.Expressions;
 using ZaldeTec.Models.Data;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

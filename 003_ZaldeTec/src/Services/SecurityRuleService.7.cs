@@ -18,6 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AccessRelationship = ZaldeTec.Models.AccessRelationship;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services
 {

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services
 {

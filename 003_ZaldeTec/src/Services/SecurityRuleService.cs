@@ -9,12 +9,15 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using AllowOperationType = ZaldeTec.Database.Models.Enums.AllowOperationType;
+using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Resources;
 
 namespace ZaldeTec.Services;
 

@@ -180,7 +180,7 @@ public sealed class UserAuthService : IUserAuthService
                             case StatusOperation.Success:
                                 break;
 
-                            case StatusOperation.Error:
+                            case StatusOperation.Exception:
                                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Invalid credentials");
                                 return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
 
@@ -188,7 +188,7 @@ public sealed class UserAuthService : IUserAuthService
                                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "User is not found");
                                 return OperationResult.NotFound<AuthenticatedUserDto>();
 
-                            case StatusOperation.Abort:
+                            case StatusOperation.Aborted:
                                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Operation aborted");
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 
@@ -223,7 +223,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                 break;
 
-                            case StatusOperation.Error:
+                            case StatusOperation.Exception:
                                 // A wrong local password moves to LDAP only when the user is bound
                                 // to an LDAP connector and at least one connector is enabled.
                                 // Otherwise it goes straight to the failed-access handling at the
@@ -254,7 +254,7 @@ public sealed class UserAuthService : IUserAuthService
                                         // ignored, and the local failure handling below runs as if
                                         // LDAP had not been tried. Any other LDAP outcome replaces
                                         // the local result.
-                                        if (ldapResult is not { Status: StatusOperation.Error, Exception: UserConnectorNotFoundEnabledException })
+                                        if (ldapResult is not { Status: StatusOperation.Exception, Exception: UserConnectorNotFoundEnabledException })
                                         {
                                             authenticateCredentialsResult = ldapResult;
 
@@ -263,7 +263,7 @@ public sealed class UserAuthService : IUserAuthService
                                                 case StatusOperation.Success:
                                                     break;
 
-                                                case StatusOperation.Error:
+                                                case StatusOperation.Exception:
                                                     // The failed attempt is counted against the user id
                                                     // from the local password failure, so a directory
                                                     // rejection and a local rejection add to the same
@@ -294,7 +294,7 @@ public sealed class UserAuthService : IUserAuthService
                                                 case StatusOperation.AccessDenied:
                                                     return OperationResult.AccessDenied<AuthenticatedUserDto>();
 
-                                                case StatusOperation.Abort:
+                                                case StatusOperation.Aborted:
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
                                                                                                     ImportanceLevel.Informational,
                                                                                                     "User",
@@ -371,7 +371,7 @@ public sealed class UserAuthService : IUserAuthService
                                     case StatusOperation.Success:
                                         break;
 
-                                    case StatusOperation.Error:
+                                    case StatusOperation.Exception:
                                     // Error and NotFound from the directory are both audited and
                                     // returned as NotFound, with High importance. The caller
                                     // cannot tell a wrong directory password from an unknown name.
@@ -387,7 +387,7 @@ public sealed class UserAuthService : IUserAuthService
                                     case StatusOperation.AccessDenied:
                                         return OperationResult.AccessDenied<AuthenticatedUserDto>();
 
-                                    case StatusOperation.Abort:
+                                    case StatusOperation.Aborted:
                                         return OperationResult.Abort<AuthenticatedUserDto>();
 
                                     default:
@@ -396,7 +396,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                 break;
 
-                            case StatusOperation.Abort:
+                            case StatusOperation.Aborted:
                                 // An aborted local check returns without an audit record.
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 

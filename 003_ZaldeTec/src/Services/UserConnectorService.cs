@@ -14,6 +14,7 @@ using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Interfaces;
 using ZaldeTec.ViewModels.UserConnectors;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services;
 

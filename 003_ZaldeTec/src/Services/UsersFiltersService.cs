@@ -9,6 +9,9 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Resources;
 using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -153,7 +153,7 @@ public sealed class VariablesService(
         {
           case StatusOperation.Success:
             throw new Exception(_localizer["VariableAlreadyExist", entity.Title]);
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             throw getVariablesResult.Exception;
         }
 
@@ -170,7 +170,7 @@ public sealed class VariablesService(
           },
           cToken);
 
-        if (createResult.Status == StatusOperation.Error)
+        if (createResult.Status == StatusOperation.Exception)
         {
           throw createResult.Exception;
         }
@@ -216,7 +216,7 @@ public sealed class VariablesService(
             ApplicationId = new PropertyFilter<int> { Equal = application.Id }
           });
 
-      return getExpressionResult.Status == StatusOperation.Error
+      return getExpressionResult.Status == StatusOperation.Exception
         ? OperationResult.Error<List<ExpressionApplicationReferenceRepositoryModel>>(getExpressionResult.Exception)
         : OperationResult.Success<List<ExpressionApplicationReferenceRepositoryModel>>(getExpressionResult.Result);
     }
@@ -260,7 +260,7 @@ public sealed class VariablesService(
           case StatusOperation.Success:
             currentVariableInfo = getExpreesionResult.Result.FirstOrDefault();
             break;
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             return OperationResult.Error(getExpreesionResult.Exception);
           case StatusOperation.NotFound:
             return OperationResult.NotFound(updatedVariable);
@@ -280,7 +280,7 @@ public sealed class VariablesService(
           {
             case StatusOperation.Success:
               throw new Exception(_localizer["VariableAlreadyExist", updatedVariable.Title]);
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
               return OperationResult.Error(getVariablesResult.Exception);
           }
         }
@@ -315,7 +315,7 @@ public sealed class VariablesService(
             },
             cToken);
 
-        if (updateResult.Status == StatusOperation.Error)
+        if (updateResult.Status == StatusOperation.Exception)
         {
           return OperationResult.Error(updateResult.Exception);
         }
@@ -349,7 +349,7 @@ public sealed class VariablesService(
 
         switch (variablesResult.Status)
         {
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             return OperationResult.Error(variablesResult.Exception);
           case StatusOperation.NotFound:
             return OperationResult.NotFound();
@@ -366,7 +366,7 @@ public sealed class VariablesService(
       using (_traceLogger.DeriveTraceEventsLogScope("Delete variable"))
       {
         var result = await _modifyExpressionService.DeletePublicExpressionAsync(id);
-        if (result.Status == StatusOperation.Error)
+        if (result.Status == StatusOperation.Exception)
         {
           return OperationResult.Error(result.Exception);
         }

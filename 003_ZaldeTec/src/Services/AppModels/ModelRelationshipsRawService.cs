@@ -7,6 +7,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;

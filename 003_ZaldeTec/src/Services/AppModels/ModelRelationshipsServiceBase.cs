@@ -6,6 +6,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
 using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.AppModels;

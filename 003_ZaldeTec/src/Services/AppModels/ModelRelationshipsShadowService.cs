@@ -6,6 +6,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Infrastructure.Extensions;

@@ -30,6 +30,8 @@ using ZaldeTec.Models.Entities.ActionPropSets;
 using ZaldeTec.Models.DataConfigsAdditional.ReferenceLines;
 using Microsoft.Extensions.Caching.Memory;
 using ZaldeTec.Core.Extensions;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.DashboardItemDataSettings;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.Services.ApplicationServices;
 #nullable enable

@@ -54,7 +54,7 @@ public sealed class ApplicationCreater : IApplicationCreater
 		// Applications with at least one non-direct dataset export the warehouse read/write
 		// source. Otherwise, or if the dataset query fails, the application's own data source is
 		// used.
-		if (applicationDataSetOperationResult.Status == StatusOperation.Ok && applicationDataSetOperationResult.Result.Count > 0) 
+		if (applicationDataSetOperationResult.Status == StatusOperation.Success && applicationDataSetOperationResult.Result.Count > 0) 
 		{
 			dataSource = await _dwhService.GetDwhReadAndWriteAsync(cToken);
 		}
@@ -130,7 +130,7 @@ public sealed class ApplicationCreater : IApplicationCreater
 
 		// Only success is audited after the store call. A failed store result is returned without
 		// an audit entry.
-		if (op.Status == StatusOperation.Ok) 
+		if (op.Status == StatusOperation.Success) 
 		{
 			// Records the ExternalId of the stored entity, unlike the failure records, which use
 			// 0.

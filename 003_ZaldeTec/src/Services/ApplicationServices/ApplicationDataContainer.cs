@@ -418,7 +418,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                         IsSqlMode = x.IsSqlMode,
                     }).ToList();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 
@@ -449,7 +449,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                         FormulaText = x.FormulaText,
                     }).ToList();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 
@@ -628,7 +628,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
             case StatusOperation.Success:
                 result = MapToDto(res.Result);
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 

@@ -305,7 +305,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
             new ExpressionRepositoryFilter { ApplicationId = applicationId },
             cToken);
         // Only an Error status stops the deletion here; any other status carries on.
-        if (modificationExpressions.Status == StatusOperation.Error)
+        if (modificationExpressions.Status == StatusOperation.Exception)
         {
             return modificationExpressions;
         }
@@ -325,7 +325,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 {
                     var deleteResult =
                         await _dashboardItemRepositoryService.DeleteDashboardItemAsync(grid.Id, cToken);
-                    if (deleteResult.Status == StatusOperation.Error)
+                    if (deleteResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(deleteResult.Exception);
                     }
@@ -333,7 +333,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 break;
             }
             // A status other than Success or Error falls through and counts as success.
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(dashboardTreeMaps.Exception);
         }
 

@@ -13,6 +13,7 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Database.Entities.ETL;
@@ -137,7 +138,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
             await LoadRelatedDataAsync(sourceApplication, isAdminApi);
 
             var opDuplicateApp = await CreateBaseDuplicateAsync(sourceApplication, model, userId);
-            if (opDuplicateApp.Status != StatusOperation.Successful)
+            if (opDuplicateApp.Status != StatusOperation.Success)
                 return opDuplicateApp;
 
 
@@ -367,12 +368,12 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
         var opDupSecAccessTable = await _sectionAccessTablesService.DuplicateAsync(
             sourceApplication.Id, duplicatedApplication.Id, origFieldIdToNewFieldIdMap, cToken);
 
-        if (opDupSecAccessTable.Status == StatusOperation.Failed)
+        if (opDupSecAccessTable.Status == StatusOperation.Exception)
         {
             throw new DuplicateSectionAccessTableException(opDupSecAccessTable?.Exception?.Message);
         }
 
-        if (opDupSecAccessTable.Status == StatusOperation.Successful)
+        if (opDupSecAccessTable.Status == StatusOperation.Success)
         {
             SectionAccessTableRepositoryModel duplicatedTableForSectionAccess = opDupSecAccessTable.Result!;
             if (duplicatedTableForSectionAccess.LoadScheduler != null)
@@ -385,7 +386,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
                         Enabled = duplicatedTableForSectionAccess.LoadScheduler.IsEnabled,
                         TimeZone = duplicatedTableForSectionAccess.LoadScheduler.TimeZone
                     }, cToken);
-                if (opCreateSchedule.Status != StatusOperation.Successful)
+                if (opCreateSchedule.Status != StatusOperation.Success)
                 {
                     _logger.LogError(opCreateSchedule?.Exception?.Message);
                 }

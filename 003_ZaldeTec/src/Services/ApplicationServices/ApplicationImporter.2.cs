@@ -31,6 +31,8 @@ using ZaldeTec.Services.MetaInformation;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using System.ComponentModel.DataAnnotations;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.ViewModels.Application;
 namespace ZaldeTec.Services.ApplicationServices;
 
 public sealed partial class ApplicationImporter : IApplicationImporter

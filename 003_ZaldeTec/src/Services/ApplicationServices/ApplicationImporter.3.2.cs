@@ -25,6 +25,11 @@ using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Security.Claims;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.DataConfigsAdditional;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.FieldDataSettings;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -25,6 +25,7 @@ using ZaldeTec.ViewModels.Application.AppGUIEditor;
 using ZaldeTec.ViewModels.Application.JsonConverterModels;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using System.Text.Json.Nodes;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -27,6 +27,7 @@ using ZaldeTec.ViewModels.SqlQuery;
 using FilterBookmark = ZaldeTec.Database.Entities.FilterBookmark;
 using ZaldeTec.Database.Models.Enums.DataOutput;
 using ZaldeTec.Database.Models.Enums.DataConfig;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices {
     public sealed partial class ApplicationImporter : IApplicationImporter {

@@ -6,6 +6,7 @@ using ZaldeTec.Models;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -38,7 +39,7 @@ public sealed partial class ApplicationImporter
 
 			switch (dataSetsResult.Status)
 			{
-				case StatusOperation.Successful:
+				case StatusOperation.Success:
 					var importDataSets = new List<ImportPreviewDataSetDto>();
 					foreach (var dataSetDto in dataSetViews)
 					{
@@ -77,7 +78,7 @@ public sealed partial class ApplicationImporter
 					// This exception is caught below, logged and returned as an error result.
 					throw new NotSupportedException(
 						$"Unexpected status {dataSetsResult.Status} for dataSets: {string.Join(", ", dataSetViews.Select(s => s.dataSet.Name))}");
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					return OperationResult.Error<ApplicationImportPreviewResponseModel>(dataSetsResult.Exception);
 				case StatusOperation.Aborted:
 					return OperationResult.Abort<ApplicationImportPreviewResponseModel>(null);

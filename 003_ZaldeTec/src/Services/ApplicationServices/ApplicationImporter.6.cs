@@ -14,6 +14,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -52,9 +52,9 @@ namespace ZaldeTec.Services.ApplicationServices
                 {
                     case StatusOperation.OperationAborted:
                         return OperationResult.Abort<ApplicationImportPreviewResponseModel>();
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<ApplicationImportPreviewResponseModel>(operationResult.Exception);
-                    case StatusOperation.Ok:
+                    case StatusOperation.Success:
                         foreach (var datasource in dataSets)
                         {
                             var dataSet = datasource.dataSet;

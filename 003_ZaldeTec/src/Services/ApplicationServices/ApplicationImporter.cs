@@ -45,6 +45,7 @@ using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.Report;
 using ZaldeTec.ETL.SchemaBrowser.Services;
 using ZaldeTec.ETL.DataSources;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -468,7 +469,7 @@ namespace ZaldeTec.Services.ApplicationServices
                         // Colons in the timestamp are replaced because they are not allowed in
                         // Windows file names.
                         var localJsonPath = Path.Combine(
-                            Directory.GetCurrentDirectory(),
+                            System.IO.Directory.GetCurrentDirectory(),
                             "Logs",
                             "ApplicationImportJson",
                             $"ApplicationImport {DateTime.UtcNow.ToString().Replace(":", "-")}.json");

@@ -31,6 +31,7 @@ using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 
 using Tag = ZaldeTec.Models.Tag;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -12,6 +12,7 @@ using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -11,6 +11,7 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

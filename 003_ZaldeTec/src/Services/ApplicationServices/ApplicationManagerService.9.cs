@@ -12,6 +12,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Managers;
 using ZaldeTec.Services.Access;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Services.Access.Checkers.Base;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -13,6 +13,7 @@ using ZaldeTec.Core.Query.Pagination.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.ApplicationDTOs;
@@ -43,6 +44,7 @@ using System.Threading.Tasks;
 using ZaldeTec.DTOs.ExportsDTOs.ModelExportDTOs.RolesModelExportDto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using ZaldeTec.ViewModels.Dashboard;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -9,6 +9,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.SectionAccessTable;
@@ -490,7 +491,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
             // Only an Error status stops the replace; its exception is rethrown as it is.
             var deleteOperation = await _modifyExpressionService.DeletePublicExpressionAsync(expr.ExpressionId, cToken);
 
-            if (deleteOperation.Status == StatusOperation.Error)
+            if (deleteOperation.Status == StatusOperation.Exception)
                 throw deleteOperation.Exception;
         }
     }

@@ -14,6 +14,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.Applications;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Managers.Filters;

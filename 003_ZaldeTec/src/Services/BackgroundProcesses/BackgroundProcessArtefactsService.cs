@@ -78,13 +78,13 @@ namespace ZaldeTec.Services.BackgroundProcesses
 
                     if (result.Status != StatusOperation.Success)
                     {
-                        if (result.Status == StatusOperation.Failed)
+                        if (result.Status == StatusOperation.Exception)
                             throw result.Exception;
 
                         // A cancellation is rethrown as it is so that the
                         // OperationCanceledException handler logs it. Any other canceled result is
                         // wrapped.
-                        if (result.Status == StatusOperation.Canceled && result.Exception is OperationCanceledException)
+                        if (result.Status == StatusOperation.Aborted && result.Exception is OperationCanceledException)
                             throw result.Exception;
 
                         if (result.Exception is not null)

@@ -4,6 +4,7 @@ using ZaldeTec.Core.Infrastructure.Helpers.Sql;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services.Etl;
 

@@ -30,6 +30,8 @@ using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.Mediators.Subscribers.ModelRelationships;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.MetaInformation.Implementation;
+using ZaldeTec.Core.SerializationTypes;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services.Etl;
 

@@ -8,6 +8,7 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 
 
 namespace ZaldeTec.Services.Etl

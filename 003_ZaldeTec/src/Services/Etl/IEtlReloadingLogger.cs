@@ -1,5 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using System;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services.Etl;
 

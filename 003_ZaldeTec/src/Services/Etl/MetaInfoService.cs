@@ -76,7 +76,7 @@ namespace ZaldeTec.Services.Etl
                     var hasAccess = await _sectionAccessTablesService.CurrentUserHasAccessToMetaInformationAsync(appId, null, cToken);
                     switch (hasAccess.Status) 
                     {
-                        case StatusOperation.Error:
+                        case StatusOperation.Exception:
                             return OperationResult.Error<DataSetMetaInformationDTO>(hasAccess.Exception);
                         case StatusOperation.AccessDenied:
                             return OperationResult.AccessDenied<DataSetMetaInformationDTO>(null);
@@ -156,7 +156,7 @@ namespace ZaldeTec.Services.Etl
 
                 switch (hasAccessToSctMi.Status)
                 {
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                     case StatusOperation.AccessDenied:
 
                         return OperationResult.Success(viewModel);

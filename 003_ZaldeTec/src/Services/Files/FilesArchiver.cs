@@ -42,7 +42,7 @@ public class FilesArchiver : IFilesArchiver
         {
             Rollback(createdZip);
 
-            return new OperationResult<string>(StatusOperation.Canceled, ex, string.Empty);
+            return new OperationResult<string>(StatusOperation.Aborted, ex, string.Empty);
         }
         catch (Exception ex)
         {
@@ -81,7 +81,7 @@ public class FilesArchiver : IFilesArchiver
                 Rollback(zip);
             }
 
-            return new OperationResult<IEnumerable<string>>(StatusOperation.Canceled, ex, null);
+            return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex, null);
         }
         catch (Exception ex)
         {

@@ -58,7 +58,7 @@ namespace ZaldeTec.Services.GPT
                         apiKeyEncrypted = apiKeyResult.Result!;
                         break;
 
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<GptResponse>(apiKeyResult.Exception!);
 
                     case StatusOperation.NotFound:

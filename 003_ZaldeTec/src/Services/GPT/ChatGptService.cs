@@ -46,9 +46,9 @@ namespace ZaldeTec.Services.GPT
                 // status is reported as unexpected rather than ignored.
                 switch (apiKeyResult.Status)
                 {
-                    case StatusOperation.OK:
+                    case StatusOperation.Success:
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<GptResponse>(apiKeyResult.Message, apiKeyResult.Exception);
                     case StatusOperation.NotFound:
                         return OperationResult.NotFound<GptResponse>(apiKeyResult.Message ?? _localizer["SettingNotFound", ("'gpt.apiKey'")]);

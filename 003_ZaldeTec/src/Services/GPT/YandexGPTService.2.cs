@@ -57,7 +57,7 @@ public sealed partial class YandexGPTService : BaseGPTService
                     apiKeyEncrypted = apiKeyResult.Result!;
                     break;
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<GptResponse>(apiKeyResult.Exception!);
 
                 case StatusOperation.NotFound:

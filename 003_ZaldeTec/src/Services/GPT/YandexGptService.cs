@@ -45,9 +45,9 @@ namespace ZaldeTec.Services.GPT
 
                 switch (apiKeyResult.Status)
                 {
-                    case StatusOperation.OK:
+                    case StatusOperation.Success:
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<GptResponse>(apiKeyResult.Message, apiKeyResult.Exception);
                     case StatusOperation.NotFound:
                         return OperationResult.NotFound<GptResponse>(apiKeyResult.Message ?? _localizer["SettingNotFound", ("'gpt.apiKey'")]);

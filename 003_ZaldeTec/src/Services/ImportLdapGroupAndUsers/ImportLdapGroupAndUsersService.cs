@@ -89,7 +89,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             case StatusOperation.Success:
                 tmpExistGroup = tmpResultCheck.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 // The lookup error is returned as a New result.
                 return (group, (TypeOperationResult.New, tmpResultCheck));
         }
@@ -126,14 +126,14 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         var groupsExistResult = await _userGroupService.GetAllUserGroupsAsync(cToken);
         switch (groupsExistResult.Status)
         {
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 {
                     // Only the first group gets an entry. The others are missing from the result.
                     tmpResult.Add(groups.FirstOrDefault()!,
                         (TypeOperationResult.New, OperationResult.Error<UserGroupDto>(groupsExistResult.Exception)));
                     return tmpResult;
                 }
-            case StatusOperation.Cancel: cToken.ThrowIfCancellationRequested(); break;
+            case StatusOperation.Aborted: cToken.ThrowIfCancellationRequested(); break;
         }
         var groupsExist = groupsExistResult.Result!;
 
@@ -164,7 +164,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
                 var result = await _userGroupService.CreateUserGroupAsync(tmpNewGroup, cToken);
                 // Check successfull result 
                 tmpResult.Add(importedGroup, (TypeOperationResult.New, result));
-                if (result.Status == StatusOperation.Cancel) cToken.ThrowIfCancellationRequested();
+                if (result.Status == StatusOperation.Aborted) cToken.ThrowIfCancellationRequested();
 
                 // A failed create reserves no name, so later groups may still use it.
                 if (result.Status == StatusOperation.Success)
@@ -215,7 +215,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             IOperationResult<UserGroupDto> tmpResultUpdate =
                 await _userGroupService.UpdateUserGroupAsync(tmpExistGroup.Id, tmpUpdateGroup, cToken);
             tmpResult.Add(importedGroup, (TypeOperationResult.Update, tmpResultUpdate));
-            if (tmpResultUpdate.Status == StatusOperation.Cancel) cToken.ThrowIfCancellationRequested();
+            if (tmpResultUpdate.Status == StatusOperation.Aborted) cToken.ThrowIfCancellationRequested();
 
             if (tmpResultUpdate.Status == StatusOperation.Success)
             {

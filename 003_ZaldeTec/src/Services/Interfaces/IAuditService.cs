@@ -4,6 +4,8 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.DTOs.AuditDTOs;
 using ZaldeTec.Models.IdentityModel;
+using ZaldeTec.Audit.DTOs;
+using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Services.Interfaces
 {

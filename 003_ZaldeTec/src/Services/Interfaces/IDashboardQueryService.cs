@@ -6,6 +6,7 @@ using ZaldeTec.DTOs.DashboardQueryDTOs;
 using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
 using ZaldeTec.QueryBuilders;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.Interfaces;
 /// <summary>

@@ -2,6 +2,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.Interfaces;
 

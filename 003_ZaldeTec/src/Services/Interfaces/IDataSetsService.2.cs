@@ -5,6 +5,8 @@ using ZaldeTec.Models.ETL;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.ViewModels.DataSet;
 using System.Security.Claims;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.ETL;
 
 namespace ZaldeTec.Services.Interfaces;
 

@@ -69,7 +69,7 @@ namespace ZaldeTec.Services.RepositoryService
 			if (operationGetExistConditionalDisplay.Status == StatusOperation.NotFound)
 			{
 				OperationResult<DashboardItemConditionalDisplayRepositoryModel> result = await _conditionalDisplayRepository.CreateAsync(conditionalDisplayRepositoryModel, cToken);
-				if (result.Status == StatusOperation.Error)
+				if (result.Status == StatusOperation.Exception)
 				{
 					return OperationResult.Error(result.Exception);
 				}
@@ -83,10 +83,10 @@ namespace ZaldeTec.Services.RepositoryService
 			DashboardItemConditionalDisplayRepositoryModel conditionalDisplayRepositoryModelExist = operationGetExistConditionalDisplay.Result[0];
 
 			// Delete
-			if (operationGetExistConditionalDisplay.Status == StatusOperation.Ok && conditionalDisplayViewModel == null)
+			if (operationGetExistConditionalDisplay.Status == StatusOperation.Success && conditionalDisplayViewModel == null)
 			{
 				OperationResult operationResultDelete = await _conditionalDisplayRepository.DeleteByIdAsync(conditionalDisplayRepositoryModelExist.Id, cToken);
-				if (operationResultDelete.Status == StatusOperation.Error)
+				if (operationResultDelete.Status == StatusOperation.Exception)
 				{
 					return OperationResult.Error(operationResultDelete.Exception);
 				}
@@ -105,7 +105,7 @@ namespace ZaldeTec.Services.RepositoryService
 			};
 
 			OperationResult<DashboardItemConditionalDisplayRepositoryModel> operationResultUpdate = await _conditionalDisplayRepository.UpdateAsync(conditionalDisplayRepositoryModelExist.Id, conditionalDisplay, cToken);
-			if (operationResultUpdate.Status == StatusOperation.Error)
+			if (operationResultUpdate.Status == StatusOperation.Exception)
 			{
 				return OperationResult.Error(operationResultUpdate.Exception);
 			}
@@ -132,7 +132,7 @@ namespace ZaldeTec.Services.RepositoryService
 
 			switch (operationResult.Status)
 			{
-				case StatusOperation.Error:
+				case StatusOperation.Exception:
 					return OperationResult.Error(operationResult.Exception);
 				case StatusOperation.NotFound:
 					// A missing rule yields an empty view model with a null Source rather than a
@@ -176,7 +176,7 @@ namespace ZaldeTec.Services.RepositoryService
 
 				switch (operationResult.Status)
 				{
-					case StatusOperation.Ok:
+					case StatusOperation.Success:
 						DashboardItemConditionalDisplayRepositoryModel conditionalDisplayRepositoryModel = operationResult.Result.FirstOrDefault()!;
 						// The copy points at the field with the same flat key on the new item. If
 						// the new item has no such field, no copy is created and nothing is
@@ -185,7 +185,7 @@ namespace ZaldeTec.Services.RepositoryService
 						if (newConditionalDisplayRepositoryModel != null)
 						{
 							OperationResult<DashboardItemConditionalDisplayRepositoryModel> createResult = await _conditionalDisplayRepository.CreateAsync(newConditionalDisplayRepositoryModel, cToken);
-							if (createResult.Status != StatusOperation.Ok)
+							if (createResult.Status != StatusOperation.Success)
 							{
 								throw createResult.Exception;
 							}

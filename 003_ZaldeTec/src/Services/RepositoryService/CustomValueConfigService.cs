@@ -95,7 +95,7 @@ public sealed class CustomValueConfigService : ICustomValueConfigService
 
                 // The first failure stops the loop and rolls back everything, including the
                 // deletions already made above.
-                if (operationRes.Status == StatusOperation.Error)
+                if (operationRes.Status == StatusOperation.Exception)
                 {
                     if (transaction is not null)
                     {
@@ -148,7 +148,7 @@ public sealed class CustomValueConfigService : ICustomValueConfigService
                 cToken
             );
 
-            if (expressionOperation.Status == StatusOperation.Error)
+            if (expressionOperation.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(expressionOperation.Exception);
             }

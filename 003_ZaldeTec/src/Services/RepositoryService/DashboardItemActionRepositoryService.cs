@@ -70,7 +70,7 @@ public sealed class DashboardItemActionRepositoryService
                         _ => Database.Models.Enums.GraphType.Button
                     }
                 ),
-            { Status: StatusOperation.Error, Exception: var exc } => throw exc,
+            { Status: StatusOperation.Exception, Exception: var exc } => throw exc,
             _ => (0, default(Database.Models.Enums.GraphType))
         };
         
@@ -145,7 +145,7 @@ public sealed class DashboardItemActionRepositoryService
                 // one of them or the action is dropped here.
                 var createActions = MapToCreateActions(MapToSettingActions(createdModels), idViewSettings, type);
                 var operationCreateActions = await _actionRepository.CreateRangeAsync(createActions, cToken);
-                if (operationCreateActions.Status == StatusOperation.Error)
+                if (operationCreateActions.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationCreateActions.Exception);
                 await _actionRepository.UpdateRangeAsync(updateModels, cToken);
                 break;
@@ -153,10 +153,10 @@ public sealed class DashboardItemActionRepositoryService
             case StatusOperation.Empty:
                 var createActions1 = MapToCreateActions(actions, idViewSettings, type);
                 var operationCreateActions1 = await _actionRepository.CreateRangeAsync(createActions1, cToken);
-                if (operationCreateActions1.Status == StatusOperation.Error)
+                if (operationCreateActions1.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationCreateActions1.Exception);
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(operationGetActions.Exception);
         }
 

@@ -7,6 +7,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Services.Interfaces.RepositoryService;
+using ZaldeTec.Repositories.Interfaces;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -54,7 +55,7 @@ public class DashboardItemDataSettingsService
         // Mapping runs before the read status is checked, so an unknown column key is reported
         // even when the read itself failed. It also stops the save before any row is written.
         var mapResult = await MapToCreateRepositoryModelAsync(totalsModesForSave, dashboardItemId, cToken);
-        if (mapResult.Status == StatusOperation.Error)
+        if (mapResult.Status == StatusOperation.Exception)
             return OperationResult.Error(mapResult.Exception);
 
         // A status other than these three falls through to success without writing anything.
@@ -94,7 +95,7 @@ public class DashboardItemDataSettingsService
 
                 // Rows are created first. A create error returns before any update or delete.
                 var addingResult = await _dashboardItemDataSettingsRepository.CreateRangeAsync(removedModels, cToken);
-                if (addingResult.Status == StatusOperation.Error)
+                if (addingResult.Status == StatusOperation.Exception)
                     return OperationResult.Error(addingResult.Exception);
 
                 await _dashboardItemDataSettingsRepository.UpdateRangeAsync(updateModels, cToken);
@@ -104,18 +105,18 @@ public class DashboardItemDataSettingsService
                 }, cToken);
 
                 break;
-            case StatusOperation.NoContent:
+            case StatusOperation.NotFound:
 
                 // With nothing stored and nothing requested there is nothing to write.
                 if (totalsModesForSave.Count > 0)
                 {
                     var result = await _dashboardItemDataSettingsRepository.CreateRangeAsync(mapResult.Result, cToken);
-                    if (result.Status == StatusOperation.Error)
+                    if (result.Status == StatusOperation.Exception)
                         return OperationResult.Error(result.Exception);
                 }
 
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
             {
                 return OperationResult.Error(operationGetTotalMode.Exception);
             }

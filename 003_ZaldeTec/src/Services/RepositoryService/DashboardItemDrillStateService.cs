@@ -46,14 +46,14 @@ public sealed class DashboardItemDrillStateService : IDashboardItemDrillStateSer
             DashboardItemId = new PropertyFilter<int> { Equal = dashboardItemId }
         }, cToken);
 
-        if (operationGetDbDrillState.Status == StatusOperation.Error)
+        if (operationGetDbDrillState.Status == StatusOperation.Exception)
             return OperationResult.Error(operationGetDbDrillState.Exception);
 
         // Nothing requested and nothing stored returns without opening a transaction. Nothing
         // requested with rows stored falls through and deletes them all.
         if (drilledFields == null || !drilledFields.Any())
         {
-            if (operationGetDbDrillState.Status == StatusOperation.NoContent)
+            if (operationGetDbDrillState.Status == StatusOperation.NotFound)
                 return OperationResult.Success();
         }
 
@@ -64,7 +64,7 @@ public sealed class DashboardItemDrillStateService : IDashboardItemDrillStateSer
         // Complete rolls back the writes that enlisted in it.
         using var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
 
-        if (operationGetDbDrillState.Status == StatusOperation.NoContent)
+        if (operationGetDbDrillState.Status == StatusOperation.NotFound)
         {
             foreach (var drilledField in drilledFields)
             {
@@ -81,7 +81,7 @@ public sealed class DashboardItemDrillStateService : IDashboardItemDrillStateSer
                 );
                 // Returning here leaves the scope incomplete, so rows created earlier in this call
                 // are discarded.
-                if (addingDrillStateResult.Status == StatusOperation.Error)
+                if (addingDrillStateResult.Status == StatusOperation.Exception)
                     return addingDrillStateResult.Exception;
             }
         }
@@ -105,7 +105,7 @@ public sealed class DashboardItemDrillStateService : IDashboardItemDrillStateSer
                         },
                         cToken
                     );
-                    if (addingDrillStateResult.Status == StatusOperation.Error)
+                    if (addingDrillStateResult.Status == StatusOperation.Exception)
                         return addingDrillStateResult.Exception;
                 }
             }
@@ -120,7 +120,7 @@ public sealed class DashboardItemDrillStateService : IDashboardItemDrillStateSer
                     //Remove not actual drill state
                     var removingDrillStateResult =
                         await _dashboardItemDrillStateRepository.DeleteByIdAsync(dbDrillState.Id, cToken);
-                    if (removingDrillStateResult.Status == StatusOperation.Error)
+                    if (removingDrillStateResult.Status == StatusOperation.Exception)
                         return OperationResult.Error(removingDrillStateResult.Exception);
                 }
             }

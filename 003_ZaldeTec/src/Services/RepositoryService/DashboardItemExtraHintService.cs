@@ -11,6 +11,7 @@ using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Services.Interfaces.RepositoryService;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -71,7 +72,7 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
         foreach (var extraHintForDelete in extraHintsForDelete)
         {
             var operationResultForDelete = await _repository.DeleteAsync(extraHintForDelete.Id, cToken);
-            if (operationResultForDelete.Status == StatusOperation.Error)
+            if (operationResultForDelete.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(operationResultForDelete.Exception);
             }
@@ -99,7 +100,7 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
                 existingExtraHint.Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(f.GetFlatDataKeyWithoutPrefix(), extraHintValue.GetFlatDataKeyWithoutPrefix(), StringComparison.Ordinal));
 
                 var existingExtraHintUpdateResult = await _repository.UpdateAsync(existingExtraHint.Id, existingExtraHint, cToken);
-                if (existingExtraHintUpdateResult.Status != StatusOperation.Error)
+                if (existingExtraHintUpdateResult.Status != StatusOperation.Exception)
                 {
                     continue;
                 }
@@ -113,7 +114,7 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
                 Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(f.GetFlatDataKeyWithoutPrefix(), extraHintValue.GetFlatDataKeyWithoutPrefix(), StringComparison.Ordinal))
             };
             var createResult = await _repository.CreateAsync(extraHint, cToken);
-            if (createResult.Status == StatusOperation.Error)
+            if (createResult.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(createResult.Exception);
             }

@@ -86,7 +86,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
             foreach (var field in model.Fields ?? [])
             {
                 var createResult = await CreateDashboardItemFieldAsync(new DashboardItemSingleFieldServiceModel(field, model.ApplicationId), cToken);
-                if (createResult.Status == StatusOperation.Error)
+                if (createResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<List<IFieldRepositoryModel>>(createResult.Exception);
                 }
@@ -110,7 +110,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
             {
                 // A NotFound result is not treated as a failure, so the sync carries on.
                 var deleteResult = await DeleteFieldAsync(fieldId, cToken);
-                if (deleteResult.Status == StatusOperation.Error)
+                if (deleteResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<List<IFieldRepositoryModel>>(deleteResult.Exception);
                 }
@@ -123,7 +123,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                 .ToArray();
 
             var updateItemFieldRangeResult = await UpdateItemFieldsAsync(fieldsToUpdate, cToken);
-            if (updateItemFieldRangeResult.Status == StatusOperation.Error)
+            if (updateItemFieldRangeResult.Status == StatusOperation.Exception)
             {
                 // If updating fails, return the error
                 return OperationResult.Error<List<IFieldRepositoryModel>>(updateItemFieldRangeResult.Exception);
@@ -136,7 +136,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
             foreach (var field in model.Fields.Where(field => field.Id == 0))
             {
                 var singleResult = await CreateDashboardItemFieldAsync(new DashboardItemSingleFieldServiceModel(field, model.ApplicationId), cToken);
-                if (singleResult.Status == StatusOperation.Error)
+                if (singleResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<List<IFieldRepositoryModel>>(singleResult.Exception);
                 }
@@ -160,7 +160,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
         var order = fieldServiceModel.Field.Order.HasValue
             ? OperationResult.Success<int?>(fieldServiceModel.Field.Order.Value)
             : await GetMaxOrderAsync(fieldServiceModel.Field, cToken);
-        if (order.Status == StatusOperation.Error)
+        if (order.Status == StatusOperation.Exception)
         {
             return OperationResult.Error<IFieldRepositoryModel>(order.Exception);
         }
@@ -181,7 +181,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                     }
                 }, cToken);
 
-                if (expressionApplicationReference.Status == StatusOperation.Error)
+                if (expressionApplicationReference.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<IFieldRepositoryModel>(expressionApplicationReference.Exception);
                 }
@@ -210,7 +210,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                         SaveWithErrors = true
                     }, fieldServiceModel.ApplicationId, cToken);
 
-                    if (createExpressionResult.Status == StatusOperation.Error)
+                    if (createExpressionResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<IFieldRepositoryModel>(createExpressionResult.Exception);
                     }
@@ -318,7 +318,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                         Id = fieldMeasure.ExpressionId.Value
                     }, field.ApplicationId, cToken);
 
-                    if (updateExpression.Status == StatusOperation.Error)
+                    if (updateExpression.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<IFieldRepositoryModel>(updateExpression.Exception);
                     }
@@ -326,7 +326,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                     // The order is recomputed from the stored fields of the same kind, which
                     // include this field, rather than taken from the input.
                     var order = await GetMaxOrderAsync(fieldMeasure, cToken);
-                    if (order.Status == StatusOperation.Error)
+                    if (order.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<IFieldRepositoryModel>(order.Exception);
                     }
@@ -346,7 +346,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
             case DimensionRepositoryModel:
                 {
                     var order = await GetMaxOrderAsync(field.Field, cToken);
-                    if (order.Status == StatusOperation.Error)
+                    if (order.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<IFieldRepositoryModel>(order.Exception);
                     }
@@ -407,7 +407,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
                     SaveWithErrors = true
                 }, field.ApplicationId, cToken);
 
-                if (updateExpression.Status == StatusOperation.Error)
+                if (updateExpression.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<IEnumerable<IFieldRepositoryModel>>(updateExpression.Exception);
                 }
@@ -472,7 +472,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
             foreach (var field in fields)
             {
                 var deleteResult = await DeleteFieldAsync(field, cToken);
-                if (deleteResult.Status == StatusOperation.Error)
+                if (deleteResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(deleteResult.Exception);
                 }
@@ -502,7 +502,7 @@ public sealed class DashboardItemFieldService : IDashboardItemFieldService
 
                 var deleteExpressionResult =
                     await _modifyExpressionService.DeleteExpressionAsync(fieldMeasureModel.ExpressionId.GetValueOrDefault(), cToken);
-                return deleteExpressionResult.Status == StatusOperation.Error
+                return deleteExpressionResult.Status == StatusOperation.Exception
                     ? OperationResult.Error(deleteExpressionResult.Exception)
                     : OperationResult.Success();
             }

@@ -78,7 +78,7 @@ namespace ZaldeTec.Services.RepositoryService
                     dashboardId, cToken)
                 .ConfigureAwait(false);
 
-            if (res.Status == StatusOperation.Error)
+            if (res.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(res.Exception);
             }
@@ -113,7 +113,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // ArgumentOutOfRangeException, which leaves the method and rolls back the scope.
                 switch (dashboardItemModelRepositoryResult.Status)
                 {
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(dashboardItemModelRepositoryResult.Exception);
 
                     case StatusOperation.Success:
@@ -350,7 +350,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                 // Only Error aborts here. Any other status lets the item's remaining parts be
                 // saved.
-                if (itemViewSettingsResult.Status == StatusOperation.Error)
+                if (itemViewSettingsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(itemViewSettingsResult.Exception);
                 }
@@ -384,7 +384,7 @@ namespace ZaldeTec.Services.RepositoryService
                         Fields = dashboardItemDataConfig
                     }, cToken).ConfigureAwait(false);
 
-                if (saveFieldsRes.Status == StatusOperation.Error)
+                if (saveFieldsRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFieldsRes.Exception);
                 }
@@ -393,7 +393,7 @@ namespace ZaldeTec.Services.RepositoryService
                     dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataTop?.Properties, option.Id,
                     applicationId, cToken).ConfigureAwait(false);
 
-                if (saveTopRes.Status == StatusOperation.Error)
+                if (saveTopRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveTopRes.Exception);
                 }
@@ -407,7 +407,7 @@ namespace ZaldeTec.Services.RepositoryService
                             cToken)
                         .ConfigureAwait(false);
 
-                    if (conditionalFormatRes.Status == StatusOperation.Error)
+                    if (conditionalFormatRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(conditionalFormatRes.Exception);
                     }
@@ -418,7 +418,7 @@ namespace ZaldeTec.Services.RepositoryService
                         dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalDisplayViewModel,
                         option.Id, cToken).ConfigureAwait(false);
 
-                if (conditionalDisplayRes.Status == StatusOperation.Error)
+                if (conditionalDisplayRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(conditionalDisplayRes.Exception);
                 }
@@ -430,7 +430,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedDashboardItemDrillStateAsync(drilledFields, applicationId, option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (saveDrilledFieldRes.Status == StatusOperation.Error)
+                if (saveDrilledFieldRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveDrilledFieldRes.Exception);
                 }
@@ -450,7 +450,7 @@ namespace ZaldeTec.Services.RepositoryService
                     var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
                         sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -461,7 +461,7 @@ namespace ZaldeTec.Services.RepositoryService
                         cardSort is not null ? new[] { cardSort } : Array.Empty<ISortProperties>(),
                         option.Id, applicationId, true, option.GraphType, cToken);
 
-                    if (saveCardSortRes.Status == StatusOperation.Error)
+                    if (saveCardSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveCardSortRes.Exception);
                     }
@@ -472,7 +472,7 @@ namespace ZaldeTec.Services.RepositoryService
                         sort.OfType<IPivotSortSettings>(), option.Id, applicationId, true, option.GraphType,
                         cToken);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -483,7 +483,7 @@ namespace ZaldeTec.Services.RepositoryService
                         sort.OfType<IHeatMapSortSettings>(), option.Id, applicationId, true, option.GraphType,
                         cToken);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -493,7 +493,7 @@ namespace ZaldeTec.Services.RepositoryService
                     var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
                         sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -505,7 +505,7 @@ namespace ZaldeTec.Services.RepositoryService
                         option.Id, applicationId, cToken)
                     .ConfigureAwait(false);
 
-                if (saveFlatSortRes.Status == StatusOperation.Error)
+                if (saveFlatSortRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFlatSortRes.Exception);
                 }
@@ -517,7 +517,7 @@ namespace ZaldeTec.Services.RepositoryService
                         option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (saveCustomTimeKeyResult.Status == StatusOperation.Error)
+                if (saveCustomTimeKeyResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveCustomTimeKeyResult.Exception);
                 }
@@ -544,7 +544,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedDashboardItemFiltersAsync(dataFilters.MapToFilterGroupServiceModels(), option.Id, cToken) 
                     .ConfigureAwait(false);
 
-                if (saveFiltersRes.Status == StatusOperation.Error)
+                if (saveFiltersRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFiltersRes.Exception);
                 }
@@ -558,7 +558,7 @@ namespace ZaldeTec.Services.RepositoryService
                         .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.SettingActions?.Action ?? new(), option.Id, cToken)
                         .ConfigureAwait(false);
 
-                    if (actionResult.Status == StatusOperation.Error)
+                    if (actionResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(actionResult.Exception);
                     }
@@ -570,7 +570,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TotalsMode ?? new(), option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (dataSettingsResult.Status == StatusOperation.Error)
+                if (dataSettingsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(dataSettingsResult.Exception);
                 }
@@ -583,7 +583,7 @@ namespace ZaldeTec.Services.RepositoryService
                         await _referenceLineService.CreateOrUpdateAsync(option.Id,
                             dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ReferenceLineViewModels, cToken);
 
-                    if (refrenceLineResult.Status == StatusOperation.Error)
+                    if (refrenceLineResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(refrenceLineResult.Exception);
                     }
@@ -593,7 +593,7 @@ namespace ZaldeTec.Services.RepositoryService
                     await _dashboardItemExtraHintService.SaveAppliedDashboardItemExtraHintsAsync(dashboardItemsViewModelTyped.Id,
                         dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TypedExtraHints, cToken);
                 
-                if (extraHintResult.Status == StatusOperation.Error)
+                if (extraHintResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(extraHintResult.Exception);
                 }

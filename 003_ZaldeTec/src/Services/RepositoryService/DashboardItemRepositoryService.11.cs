@@ -26,6 +26,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using ZaldeTec.Repositories.Repositories.Repository;
 using static ZaldeTec.Repositories.RepositoryModel.DashboardItemModelRepository;
 using static ZaldeTec.Services.Interfaces.IDataFilterService;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -53,7 +54,7 @@ public sealed partial class DashboardItemRepositoryService
         // at this point.
         var deleteOperationResult = await DeleteDashboardItemsAsync([.. _localMapper.Map<List<DashboardItemModelRepository>>(dashboardItemsViewModel).Select(x => x.Id)], dashboardId, cToken);
 
-        if (deleteOperationResult.Status == StatusOperation.Error)
+        if (deleteOperationResult.Status == StatusOperation.Exception)
             return OperationResult.Error(deleteOperationResult.Exception);
 
         // Maps the Key of each already saved parent item to its stored model, so later items can
@@ -76,7 +77,7 @@ public sealed partial class DashboardItemRepositoryService
                 DashboardId = dashboardId
             }, cToken);
 
-            if (operationResult.Status == StatusOperation.Error)
+            if (operationResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(operationResult.Exception);
 
             // The generated id is written back to the view model. The extra-hints step reads
@@ -220,7 +221,7 @@ public sealed partial class DashboardItemRepositoryService
                 }
             }
 
-            if (viewSettingsOperationResult.Status == StatusOperation.Error)
+            if (viewSettingsOperationResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(viewSettingsOperationResult.Exception);
 
 
@@ -245,14 +246,14 @@ public sealed partial class DashboardItemRepositoryService
                     DashboardItemId = operationResult.Result.Id, ApplicationId = applicationId, Fields = mapping
                 }, cToken);
 
-            if (fieldResult.Status == StatusOperation.Error)
+            if (fieldResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(fieldResult.Exception);
 
             // When no top-N is configured, null properties are passed on to the service.
             var dashboardItemTopResult = await _dashboardItemTopService.SaveAppliedDashboardItemTopAsync(dashboardItem.TypedDataConfigAdditional?.DataTop?.Properties,
                 operationResult.Result.Id, applicationId, cToken);
 
-            if (dashboardItemTopResult.Status == StatusOperation.Error)
+            if (dashboardItemTopResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(dashboardItemTopResult.Exception);
 
             // Conditional formats are skipped entirely when absent. Top-N and display conditions,
@@ -262,7 +263,7 @@ public sealed partial class DashboardItemRepositoryService
                 var conditionalFormats = await _conditionalFormatService.CreateOrUpdateAsync(operationResult.Result.Id,
                     dashboardItem.TypedDataConfigAdditional.ConditionalFormatViewModels, cToken);
 
-                if (conditionalFormats.Status == StatusOperation.Error)
+                if (conditionalFormats.Status == StatusOperation.Exception)
                     return OperationResult.Error(conditionalFormats.Exception);
             }
 
@@ -270,7 +271,7 @@ public sealed partial class DashboardItemRepositoryService
                     .TypedDataConfigAdditional?.ConditionalDisplayViewModel, operationResult.Result.Id,
                 cToken);
 
-            if (displayResult.Status == StatusOperation.Error)
+            if (displayResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(displayResult.Exception);
 
             // Drill state is taken from the drilled dimensions in the field mapping, not from
@@ -280,7 +281,7 @@ public sealed partial class DashboardItemRepositoryService
             var drillStateResult = await _dashboardItemDrillStateService.SaveAppliedDashboardItemDrillStateAsync(drills, applicationId,
                 operationResult.Result.Id, cToken);
 
-            if (drillStateResult.Status == StatusOperation.Error)
+            if (drillStateResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(drillStateResult.Exception);
 
             // Only SortProperties entries are kept. A missing sort list becomes an empty list.
@@ -300,13 +301,13 @@ public sealed partial class DashboardItemRepositoryService
                 var operationResultCardSort = await _dashboardItemSortService.SaveAppliedSortAsync(cardSort is null ? [] : [cardSort],
                     operationResult.Result.Id, applicationId, true, operationResult.Result.GraphType, cToken);
 
-                if (operationResultCardSort.Status == StatusOperation.Error)
+                if (operationResultCardSort.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationResultCardSort.Exception);
 
                 var operationResultDataSortList = await _dashboardItemSortService.SaveAppliedSortAsync(dataSortList, operationResult.Result.Id,
                     applicationId, false, operationResult.Result.GraphType, cToken);
 
-                if (operationResultDataSortList.Status == StatusOperation.Error)
+                if (operationResultDataSortList.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationResultDataSortList.Exception);
             }
             else if (dataSortList.OfType<IPivotSortSettings>().Any())
@@ -316,7 +317,7 @@ public sealed partial class DashboardItemRepositoryService
                 var operationResultCardSort = await _dashboardItemSortService.SaveAppliedSortAsync(dataSortList.OfType<IPivotSortSettings>(),
                     operationResult.Result.Id, applicationId, true, operationResult.Result.GraphType, cToken);
 
-                if (operationResultCardSort.Status == StatusOperation.Error)
+                if (operationResultCardSort.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationResultCardSort.Exception);
             }
             else
@@ -324,14 +325,14 @@ public sealed partial class DashboardItemRepositoryService
                 var operationResultDataSortList = await _dashboardItemSortService.SaveAppliedSortAsync(dataSortList, operationResult.Result.Id,
                     applicationId, false, operationResult.Result.GraphType, cToken);
 
-                if (operationResultDataSortList.Status == StatusOperation.Error)
+                if (operationResultDataSortList.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationResultDataSortList.Exception);
             }
 
             // The flat sort is saved for every graph type, independent of the branches above.
             var flatOperationResultDataSortDictionary = await _dashboardItemSortService.SaveAppliedFlatSortAsync(dashboardItem.TypedDataConfigAdditional?.FlatDataSort, operationResult.Result.Id, applicationId, cToken);
 
-            if (flatOperationResultDataSortDictionary.Status == StatusOperation.Error)
+            if (flatOperationResultDataSortDictionary.Status == StatusOperation.Exception)
                 return OperationResult.Error(flatOperationResultDataSortDictionary.Exception);
 
             // Each custom-value dictionary entry becomes one row named by its key. When
@@ -350,7 +351,7 @@ public sealed partial class DashboardItemRepositoryService
                     IsFormula = c.Value.IsFormula
                 }).ToList()!, applicationId, operationResult.Result.Id, cToken);
 
-            if (customValueOperationResult.Status == StatusOperation.Error)
+            if (customValueOperationResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(customValueOperationResult.Exception);
 
             // Each filter group is turned into a list. Missing filters become an empty list of
@@ -361,7 +362,7 @@ public sealed partial class DashboardItemRepositoryService
 
             var dashboardItemFilterResult = await _dashboardItemFilterService.SaveAppliedDashboardItemFiltersAsync(filterServiceModels.MapToFilterGroupServiceModels(), operationResult.Result.Id, cToken);
 
-            if (dashboardItemFilterResult.Status == StatusOperation.Error)
+            if (dashboardItemFilterResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(dashboardItemFilterResult.Exception);
 
             // Save Action to table
@@ -370,13 +371,13 @@ public sealed partial class DashboardItemRepositoryService
                 // Missing actions are saved as an empty list.
                 var actionResult = await _actionRepository.SaveAppliedActionsAsync(dashboardItem.SettingActions?.Action ?? [], operationResult.Result.Id, cToken);
 
-                if (actionResult.Status == StatusOperation.Error)
+                if (actionResult.Status == StatusOperation.Exception)
                     return OperationResult.Error(actionResult.Exception);
             }
 
             // Save totalsmode to table
             var resultTotalsModeSetting = await _dashboardItemDataSettings.SaveAppliedActionsAsync(dashboardItem.TypedDataConfigAdditional?.TotalsMode ?? [], operationResult.Result.Id, cToken);
-            if (resultTotalsModeSetting.Status == StatusOperation.Error)
+            if (resultTotalsModeSetting.Status == StatusOperation.Exception)
                 return OperationResult.Error(resultTotalsModeSetting.Exception);
 
             // Reference lines are skipped entirely when absent.
@@ -386,7 +387,7 @@ public sealed partial class DashboardItemRepositoryService
                     operationResult.Result.Id,
                     dashboardItem.TypedDataConfigAdditional?.ReferenceLineViewModels, cToken);
 
-                if (referenceLineResult.Status == StatusOperation.Error)
+                if (referenceLineResult.Status == StatusOperation.Exception)
                     return OperationResult.Error(referenceLineResult.Exception);
             }
 
@@ -394,7 +395,7 @@ public sealed partial class DashboardItemRepositoryService
             // item above.
             var dashboardItemExtraHintServiceResult = await _dashboardItemExtraHintService.SaveAppliedDashboardItemExtraHintsAsync(dashboardItem.Id, dashboardItem.TypedDataConfigAdditional?.TypedExtraHints, cToken);
 
-            if (dashboardItemExtraHintServiceResult.Status == StatusOperation.Error)
+            if (dashboardItemExtraHintServiceResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(dashboardItemExtraHintServiceResult.Exception);
         }
 

@@ -12,6 +12,8 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -46,7 +48,7 @@ public sealed partial class DashboardItemRepositoryService
 
                     return dashboardItem;
                 }).ToList(),
-            StatusOperation.Error => throw operationResult.Exception!,
+            StatusOperation.Exception => throw operationResult.Exception!,
             _ => new(),
         };
     }

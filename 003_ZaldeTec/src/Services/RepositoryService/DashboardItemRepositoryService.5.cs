@@ -208,7 +208,7 @@ public sealed partial class DashboardItemRepositoryService
     private async Task<OperationResult> DeleteSingleDashboardItemAsync(int dashboardItemId, CancellationToken cToken)
     {
         OperationResult deleteFiltersResult = await _dashboardItemFilterService.DeleteRangeWhereAsync(dashboardItemId, cToken);
-        if (deleteFiltersResult.Status == StatusOperation.Error)
+        if (deleteFiltersResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteFiltersResult.Exception);
         }
@@ -218,7 +218,7 @@ public sealed partial class DashboardItemRepositoryService
         await DeleteDashboardItemSortsAsync(dashboardItemId, cToken);
 
         OperationResult deleteFieldsResult = await _dashboardItemFieldService.DeleteRangeWhereAsync(dashboardItemId, cToken);
-        if (deleteFieldsResult.Status == StatusOperation.Error)
+        if (deleteFieldsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteFieldsResult.Exception);
         }
@@ -236,7 +236,7 @@ public sealed partial class DashboardItemRepositoryService
 
         // The item row goes last, after everything that was found through its id.
         OperationResult deleteResult = await _dashboardItemRepository.DeleteByIdAsync(dashboardItemId, cToken);
-        if (deleteResult.Status == StatusOperation.Error)
+        if (deleteResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteResult.Exception);
         }
@@ -369,7 +369,7 @@ public sealed partial class DashboardItemRepositoryService
             },
             cToken);
 
-        if (itemsResult.Status == StatusOperation.Error)
+        if (itemsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(itemsResult.Exception);
         }
@@ -380,7 +380,7 @@ public sealed partial class DashboardItemRepositoryService
         {
             IOperationResult destroyDashboardItemResult = await DeleteDashboardItemAsync(itemToDestroyId, cToken);
 
-            if (destroyDashboardItemResult.Status == StatusOperation.Error)
+            if (destroyDashboardItemResult.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(destroyDashboardItemResult.Exception);
             }
@@ -433,7 +433,7 @@ public sealed partial class DashboardItemRepositoryService
                 break;
             case StatusOperation.NotFound:
                 return OperationResult.NotFound();
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDashboardResult.Exception!);
         }
 
@@ -465,7 +465,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardItems = getAllDashboardItemsResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getAllDashboardItemsResult.Exception!);
         }
 
@@ -477,7 +477,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 application = getApplicationResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getApplicationResult.Exception!);
         }
 
@@ -495,7 +495,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 directory = getDirectoryResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDirectoryResult.Exception!);
         }
 
@@ -549,7 +549,7 @@ public sealed partial class DashboardItemRepositoryService
                 case StatusOperation.Success:
                     appliedFilters = getAppliedFiltersResult.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(getAppliedFiltersResult.Exception!);
             }
         }
@@ -591,7 +591,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardItemsOutputViews = getDashboardItemResponsesResult.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDashboardItemResponsesResult.Exception!);
         }
         var applicationViewSettings = await _applicationViewSettingsService.GetByApplicationIdAsync(
@@ -631,7 +631,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardResponse.Dashboard.IsFavorite = getFavouriteDashboardsResult.Result!.Any();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getFavouriteDashboardsResult.Exception!);
         }
 

@@ -108,11 +108,11 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         dItemViewSettings = totalDItemView.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(totalDItemView.Exception);
                     // NotAuthorized falls through to default: the list stays empty and building
                     // continues without this data.
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -133,9 +133,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     drillStates = dItemDrillState.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(dItemDrillState.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -155,9 +155,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     sorts = dItemSort.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(dItemSort.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -176,9 +176,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     viewSettings = viewSettingsOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(viewSettingsOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -198,9 +198,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     topNItems = topNOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(topNOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -229,9 +229,9 @@ namespace ZaldeTec.Services.RepositoryService
                         dataConfig.IsExpressionReference = true; // Mark as reference if it was null
                     }
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(customValuesConfigOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -247,9 +247,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     actions = deInOut.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(deInOut.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -270,9 +270,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     totalsMode = totalsModeOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(totalsModeOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -388,9 +388,9 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         itemOutput.TypedDataConfigAdditional.DataFilters = filterOutput.Result.MapToDashboardItemDataFilterProperties();
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(filterOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -472,9 +472,9 @@ namespace ZaldeTec.Services.RepositoryService
                         // An empty result is stored as null rather than as an empty list.
                         itemOutput.TypedDataConfigAdditional.ConditionalFormatViewModels = conditionalFormatOutput.Result.Count > 0 ? conditionalFormatOutput.Result : null;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(conditionalFormatOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -488,9 +488,9 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         itemOutput.TypedDataConfigAdditional.ConditionalDisplayViewModel = conditionalDisplayOutput.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(conditionalDisplayOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
                         // NotAuthorized leaves ConditionalDisplayViewModel at its mapped value,
                         // the same as the default case.
                         break;
@@ -509,9 +509,9 @@ namespace ZaldeTec.Services.RepositoryService
                         // collection type.
                         itemOutput.TypedDataConfigAdditional.ReferenceLineViewModels = [.. referenceLineOutput.Result];
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(referenceLineOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;

@@ -29,6 +29,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.TypedModels;
 using Exception = System.Exception;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.RepositoryService
 {

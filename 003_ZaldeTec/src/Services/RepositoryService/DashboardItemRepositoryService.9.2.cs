@@ -10,6 +10,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services.RepositoryService;
 

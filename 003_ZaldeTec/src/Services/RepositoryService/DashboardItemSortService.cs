@@ -119,7 +119,7 @@ namespace ZaldeTec.Services.RepositoryService
                         rmField.Id = default;
                         var fieldCreateResult = await _dashboardItemFieldService.CreateDashboardItemFieldAsync(
                             new DashboardItemFieldService.DashboardItemSingleFieldServiceModel(rmField, applicationId), cToken);
-                        if (fieldCreateResult.Status == StatusOperation.Error)
+                        if (fieldCreateResult.Status == StatusOperation.Exception)
                             return OperationResult.Error(fieldCreateResult.Exception);
                         dashboardItemFieldId = fieldCreateResult.Result!.Id;
                     }
@@ -162,7 +162,7 @@ namespace ZaldeTec.Services.RepositoryService
                         rmField.Id = default;
                         var fieldCreateResult = await _dashboardItemFieldService.CreateDashboardItemFieldAsync(
                             new DashboardItemFieldService.DashboardItemSingleFieldServiceModel(rmField, applicationId), cToken);
-                        if (fieldCreateResult.Status == StatusOperation.Error)
+                        if (fieldCreateResult.Status == StatusOperation.Exception)
                             return OperationResult.Error(fieldCreateResult.Exception);
                         dashboardItemFieldId = fieldCreateResult.Result!.Id;
                     }
@@ -235,7 +235,7 @@ namespace ZaldeTec.Services.RepositoryService
                         {
                             DashboardIFieldId = new PropertyFilter<int> { ContainsIn = fieldIdsToDelete }
                         }, cToken);
-                    if (settingsResult.Status == StatusOperation.Error)
+                    if (settingsResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(settingsResult.Exception);
                     }
@@ -254,7 +254,7 @@ namespace ZaldeTec.Services.RepositoryService
                     var fieldCreateResult = await _dashboardItemFieldService.CreateDashboardItemFieldAsync(
                         new DashboardItemFieldService.DashboardItemSingleFieldServiceModel(rmField, applicationId),
                         cToken);
-                    if (fieldCreateResult.Status == StatusOperation.Error)
+                    if (fieldCreateResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(fieldCreateResult.Exception);
                     }
@@ -272,7 +272,7 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     // The sort is created first because the data settings row refers to its id.
                     var dataSettingsResult = await CreateDashboardItemDataSettingsAsync(createSortResult.Id, dashboardItemFieldId, sort, graphType, cToken);
-                    if (dataSettingsResult.Status == StatusOperation.Error)
+                    if (dataSettingsResult.Status == StatusOperation.Exception)
                         return OperationResult.Error(dataSettingsResult.Exception);
                 }
             }
@@ -571,7 +571,7 @@ namespace ZaldeTec.Services.RepositoryService
             
             var createResult = await _dashboardItemBaseDataSettingsRepository.CreateAsync(baseDataSettings, cToken);
         
-            return createResult.Status == StatusOperation.Error 
+            return createResult.Status == StatusOperation.Exception 
                 ? OperationResult.Error(createResult.Exception) 
                 : OperationResult.Success();
         }

@@ -113,21 +113,21 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     //create
                     var createResult = await CreateTopAsync(property, dashboardItemId, applicationId, cToken);
-                    if (createResult.Status == StatusOperation.Error)
+                    if (createResult.Status == StatusOperation.Exception)
                         return OperationResult.Error(createResult.Exception);
                 }
                 else if (property is null)
                 {
                     //delete
                     var deleteResult = await DeleteTopAsync(list[0].DashboardItemFieldId, cToken);
-                    if (deleteResult.Status == StatusOperation.Error)
+                    if (deleteResult.Status == StatusOperation.Exception)
                         return OperationResult.Error(deleteResult.Exception);
                 }
                 else
                 {
                     //update
                     var updateResult = await UpdateTopAsync(property, dashboardItemId, applicationId, cToken);
-                    if (updateResult.Status == StatusOperation.Error)
+                    if (updateResult.Status == StatusOperation.Exception)
                         return OperationResult.Error(updateResult.Exception);
                 }
 
@@ -186,7 +186,7 @@ namespace ZaldeTec.Services.RepositoryService
             var fieldResult = await _dashboardItemFieldService.CreateDashboardItemFieldAsync(
                 new(field, applicationId), cToken);
 
-            if (fieldResult.Status == StatusOperation.Error)
+            if (fieldResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(fieldResult.Exception);
 
             topN.DashboardItemFieldId = fieldResult.Result.Id;
@@ -213,7 +213,7 @@ namespace ZaldeTec.Services.RepositoryService
             var fieldResult = await _dashboardItemFieldService.UpdateItemFieldAsync(
                 new(field, applicationId), cToken);
 
-            if (fieldResult.Status == StatusOperation.Error)
+            if (fieldResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(fieldResult.Exception);
 
             //update topN

@@ -56,7 +56,7 @@ public sealed class DashboardManagerService
         var applicationResultOperation = await _applicationService.GetApplicationByIdAsync(applicationId, cancellationToken);
         if (applicationResultOperation.Status == StatusOperation.NotFound)
             return OperationResult.NotFound<Dashboard>(null);
-        if (applicationResultOperation.Status == StatusOperation.Fail)
+        if (applicationResultOperation.Status == StatusOperation.Exception)
             return OperationResult.Error<Dashboard>(applicationResultOperation.Exception);
 
         var application = applicationResultOperation.Result;

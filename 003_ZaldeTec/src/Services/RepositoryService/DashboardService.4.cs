@@ -129,7 +129,7 @@ namespace ZaldeTec.Services.RepositoryService
                         dashboardItems.ToList(), entity.Id, entity.ApplicationId, cToken);
 
                     // Ошибку возвращаем, если она произошла при создании одного из новых виджетов
-                    if (updatedWidgets.Status == StatusOperation.Error)
+                    if (updatedWidgets.Status == StatusOperation.Exception)
                     {
                        return OperationResult.Error<Database.Entities.Dashboard>(updatedWidgets.Exception);
                     }

@@ -187,7 +187,7 @@ public sealed partial class DashboardService
             {
                 var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId,
                     entity.Id);
-                if (preparedSafeItems.Status == StatusOperation.Error)
+                if (preparedSafeItems.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(preparedSafeItems.Exception);
                 }
@@ -197,7 +197,7 @@ public sealed partial class DashboardService
                 dashboardItems = preparedSafeItems.Result.ToArray();
 
                 var createItemsResult = await _dashboardItemRepositoryService.CreateItemsAsync(entity, dashboardItems, cToken);
-                if (createItemsResult.Status == StatusOperation.Error)
+                if (createItemsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(createItemsResult.Exception);
                 }
@@ -236,7 +236,7 @@ public sealed partial class DashboardService
                     // The same preparation as on create: image uploads are moved and data configs
                     // prepared before saving.
                     var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId, entity.Id);
-                    if (preparedSafeItems.Status == StatusOperation.Error)
+                    if (preparedSafeItems.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<Dashboard>(preparedSafeItems.Exception);
                     }
@@ -250,7 +250,7 @@ public sealed partial class DashboardService
                         allowUpdateItemsFromOtherDashboards: hasAdminAccess,
                         cToken);
 
-                    if (updateResult.Status == StatusOperation.Error)
+                    if (updateResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<Dashboard>(updateResult.Exception);
                     }
@@ -296,7 +296,7 @@ public sealed partial class DashboardService
         var itemsResult = await _dashboardItemRepository.GetAllWhereAsync(
             new DashboardItemRepositoryFilter { DashboardId = new PropertyFilter<int> { Equal = dashboard.Id } }, cToken);
 
-        if (itemsResult.Status == StatusOperation.Error)
+        if (itemsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(itemsResult.Exception);
         }
@@ -315,7 +315,7 @@ public sealed partial class DashboardService
             foreach (var item in topLevelItems)
             {
                 var result = await _dashboardItemRepositoryService.DeleteDashboardItemAsync(item.Id, cToken);
-                if (result.Status == StatusOperation.Error)
+                if (result.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(result.Exception);
                 }
@@ -426,7 +426,7 @@ public sealed partial class DashboardService
 
             // Preparation runs on an empty list here, so the passed item itself is not prepared.
             var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, dashboardItem.DashboardId);
-            if (preparedSafeItems.Status == StatusOperation.Error)
+            if (preparedSafeItems.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<DashboardItemViewModelTyped>(preparedSafeItems.Exception);
             }
@@ -566,7 +566,7 @@ public sealed partial class DashboardService
             var duplicatedItems = await _dashboardItemRepository.GetAllWhereAsync(
                 new DashboardItemRepositoryFilter { DashboardId = new PropertyFilter<int> { Equal = dashboardToCopy.Id } });
 
-            if (duplicatedItems.Status == StatusOperation.Error)
+            if (duplicatedItems.Status == StatusOperation.Exception)
             {
                 return dashboardToCreate;
             }

@@ -68,7 +68,7 @@ public sealed class GetExpressionService : IGetExpressionService
 
         // True only when the lookup neither failed nor was empty, so variables with this
         // expression id never count.
-        return result.Status is not (StatusOperation.NotFound or StatusOperation.Error)
+        return result.Status is not (StatusOperation.NotFound or StatusOperation.Exception)
                && !result.Result.IsNullOrEmpty();
     }
 }

@@ -158,7 +158,7 @@ public class ModifyExpressionService : IModifyExpressionService
 
             var createNestedOperationResult = await nestedExpressionReferenceRepository.CreateRangeAsync(references.Select(x => new NestedExpressionReferenceRepositoryModel { ParentId = parentId, ChildId = x.ExpressionId }), cToken);
 
-            if(createNestedOperationResult.Status == StatusOperation.Error)
+            if(createNestedOperationResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(createNestedOperationResult.Exception);
         }
 
@@ -218,13 +218,13 @@ public class ModifyExpressionService : IModifyExpressionService
             // Dependent formulas are rewritten in the same transaction as the rename. When this
             // method owns it, a failure in either step undoes both.
             var updateExpressionReferenceOperation = await UpdatePublicLinkExpressionNameAsync(oldPublicExpression, publicExpression.Title, cToken);
-            if (updateExpressionReferenceOperation.Status == StatusOperation.Error)
+            if (updateExpressionReferenceOperation.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(updateExpressionReferenceOperation.Exception);
             }
 
             var updateExpressionOperation = await UpdateExpressionAsync(new ExpressionRepositoryModel { Id = publicExpression.ExpressionId, FormulaText = publicExpression.FormulaText, IsSqlMode = publicExpression.IsSqlMode, Title = publicExpression.Title }, publicExpression.ApplicationId, cToken);
-            if (updateExpressionOperation.Status == StatusOperation.Error)
+            if (updateExpressionOperation.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(updateExpressionOperation.Exception);
             }
@@ -264,7 +264,7 @@ public class ModifyExpressionService : IModifyExpressionService
             var newExpressionModel = new ExpressionRepositoryModel { Title = model.Title, Id = model.Id, FormulaText = model.FormulaText, IsSqlMode = model.IsSqlMode };
 
             var updateExpressionOperation = await _expressionRepository.UpdateAsync(model.Id, newExpressionModel, cToken);
-            if (updateExpressionOperation.Status == StatusOperation.Error)
+            if (updateExpressionOperation.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(updateExpressionOperation.Exception);
             }
@@ -275,7 +275,7 @@ public class ModifyExpressionService : IModifyExpressionService
             if (applicationId != null)
             {
                 var operationProcessDataSetFields = await ProcessDataSetFieldsAsync((int)applicationId, newExpressionModel.FormulaText, updateExpressionOperation.Result.Id, updateExpressionOperation.Result.IsSqlMode, cToken);
-                if (operationProcessDataSetFields.Status == StatusOperation.Error)
+                if (operationProcessDataSetFields.Status == StatusOperation.Exception)
                 {
                     // With SaveWithErrors the update is committed even though field references
                     // failed to refresh, nested links are left as they were, and the caller sees
@@ -315,10 +315,10 @@ public class ModifyExpressionService : IModifyExpressionService
         try
         {
             var operationCreateExpression = await _expressionRepository.CreateAsync(model, cToken);
-            if (operationCreateExpression.Status == StatusOperation.Error) return OperationResult.Error(operationCreateExpression.Exception);
+            if (operationCreateExpression.Status == StatusOperation.Exception) return OperationResult.Error(operationCreateExpression.Exception);
 
             var operationProcessDataSetFields = await ProcessDataSetFieldsAsync(applicationId, model.FormulaText, operationCreateExpression.Result.Id, model.IsSqlMode, cToken);
-            if (operationProcessDataSetFields.Status == StatusOperation.Error)
+            if (operationProcessDataSetFields.Status == StatusOperation.Exception)
             {
                 if (await SaveWithErrorsAsync(transaction, model, cToken)) return OperationResult.Success(operationCreateExpression.Result);
                 else return OperationResult.Error(operationProcessDataSetFields.Exception);
@@ -375,7 +375,7 @@ public class ModifyExpressionService : IModifyExpressionService
         if (references == null)
         {
             var result = await _expressionRepository.DeleteByIdAsync(expressionId, cToken);
-            return result.Status == StatusOperation.Error ? OperationResult.Error(result.Exception) : OperationResult.Success();
+            return result.Status == StatusOperation.Exception ? OperationResult.Error(result.Exception) : OperationResult.Success();
         }
 
         return OperationResult.Abort();
@@ -403,7 +403,7 @@ public class ModifyExpressionService : IModifyExpressionService
 
             var result = await _expressionRepository.DeleteByIdAsync(reference.ExpressionId, cToken);
 
-            if (result.Status == StatusOperation.Error)
+            if (result.Status == StatusOperation.Exception)
             {
                 return result.Exception;
             }
@@ -430,7 +430,7 @@ public class ModifyExpressionService : IModifyExpressionService
         bool isSqlMode, CancellationToken cToken)
     {
         var existDataSetFieldsOperation = await _expressionFieldReferenceRepository.GetAllWhereAsync(new ExpressionFieldReferenceRepositoryFilter { ExpressionId = new PropertyFilter<int> { Equal = expressionId } }, cToken);
-        if (existDataSetFieldsOperation.Status == StatusOperation.Error) return OperationResult.Error(existDataSetFieldsOperation.Exception);
+        if (existDataSetFieldsOperation.Status == StatusOperation.Exception) return OperationResult.Error(existDataSetFieldsOperation.Exception);
         var existDataSetFieldsIds = existDataSetFieldsOperation.Result.Select(s => s.DataSetFieldId).ToList();
 
         var currentDataSetFieldsIds = new List<int>();
@@ -457,13 +457,13 @@ public class ModifyExpressionService : IModifyExpressionService
         foreach (var fieldId in toAdd)
         {
             var createOperationResult = await _expressionFieldReferenceRepository.CreateAsync(new ExpressionFieldReferenceRepositoryModel { DataSetFieldId = fieldId, ExpressionId = expressionId }, cToken);
-            if (createOperationResult.Status == StatusOperation.Error) return OperationResult.Error(createOperationResult.Exception);
+            if (createOperationResult.Status == StatusOperation.Exception) return OperationResult.Error(createOperationResult.Exception);
         }
 
         foreach (var id in toDelete)
         {
             var deleteOperationResult = await _expressionFieldReferenceRepository.DeleteByIdAsync(id, cToken);
-            if (deleteOperationResult.Status == StatusOperation.Error) return OperationResult.Error(deleteOperationResult.Exception);
+            if (deleteOperationResult.Status == StatusOperation.Exception) return OperationResult.Error(deleteOperationResult.Exception);
         }
 
         return OperationResult.Success();

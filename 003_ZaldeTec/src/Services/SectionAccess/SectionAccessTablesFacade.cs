@@ -11,6 +11,7 @@ using ZaldeTec.Services.SectionAccess.OperationResults;
 using ZaldeTec.Services.SectionAccess.Interfaces;
 using ZaldeTec.Services.SectionAccess.Snapshots;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess;
 

@@ -24,7 +24,7 @@ namespace ZaldeTec.Services.SectionAccess
                     // An existing table is reported as an error naming the application id.
                     return OperationResult.Error(new Exception(_localizer["AlreadyExists", applicationId]));
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(result.Exception);
             }
 

@@ -25,23 +25,23 @@ namespace ZaldeTec.Services.SectionAccess
             // Any status not listed, including Ok, falls through and the conversion continues.
             switch (checkAccessResult.Status)
             {
-                case StatusOperation.Error: return OperationResult.Error(checkAccessResult.Exception);
+                case StatusOperation.Exception: return OperationResult.Error(checkAccessResult.Exception);
                 case StatusOperation.NotFound: return OperationResult.NotFound(checkAccessResult.Exception);
                 case StatusOperation.AccessDenied: return OperationResult.AccessDenied();
             }
             var relatedDataResponse = await GetDataSetRelatedDataAsync(applicationId, datasetId, cToken);
-            if (relatedDataResponse.Status != StatusOperation.Ok) return relatedDataResponse;
+            if (relatedDataResponse.Status != StatusOperation.Success) return relatedDataResponse;
             var relatedDataDto = relatedDataResponse.Result;
             var parametersResult = await _dataSetParameterRepository
                 .GetAllWhereAsync(new DataSetParameterRepositoryFilter()
                 {
                     DataSetId = new() { Equal = datasetId }
                 }, cToken);
-            if (parametersResult.Status == StatusOperation.Error) return parametersResult;
+            if (parametersResult.Status == StatusOperation.Exception) return parametersResult;
             var schemaName = _databaseSettings.DataWarehouse.SectionAccessTablesSchemaName;
             // Only Error aborts. Any other non-Ok status leaves Parameters null rather than an
             // empty list.
-            var parameters = parametersResult.Status == StatusOperation.Ok
+            var parameters = parametersResult.Status == StatusOperation.Success
                 ? parametersResult.Result
                     .Select(x => new SectionAccessTableParameterRepositoryModel()
                     {
@@ -59,10 +59,10 @@ namespace ZaldeTec.Services.SectionAccess
                 {
                     DataSetId = new() { Equal = datasetId }
                 }, cToken);
-            if(transformationsResult.Status == StatusOperation.Error) return transformationsResult;
+            if(transformationsResult.Status == StatusOperation.Exception) return transformationsResult;
             // Same rule as for parameters: Transformations is null when none are returned without
             // an error.
-            var transformations = transformationsResult.Status == StatusOperation.Ok
+            var transformations = transformationsResult.Status == StatusOperation.Success
                 ? transformationsResult.Result
                     .Select(x => new SectionAccessTableTransformationRepositoryModel()
                     {
@@ -99,7 +99,7 @@ namespace ZaldeTec.Services.SectionAccess
                 }
             };
             var sectionAccessTableCreateResult = await _sectionAccessTableRepository.CreateAsync(repoModel, cToken);
-            if (sectionAccessTableCreateResult.Status != StatusOperation.Ok) return sectionAccessTableCreateResult;
+            if (sectionAccessTableCreateResult.Status != StatusOperation.Success) return sectionAccessTableCreateResult;
             var createdModel = sectionAccessTableCreateResult.Result!;
             if (relatedDataDto.Relationship != null)
             {
@@ -127,16 +127,16 @@ namespace ZaldeTec.Services.SectionAccess
                         : ReductionFieldPosition.Left
                 };
                 var resultRelationship = await _relationshipRepository.CreateAsync(sectionAccessTableRelationship, cToken);
-                if (resultRelationship.Status != StatusOperation.Ok)
+                if (resultRelationship.Status != StatusOperation.Success)
                     return resultRelationship;
 
                 var previousRelationshipDeletingResult = await _modelRelationshipRepository
                     .DeleteByIdAsync(relationship.Id, cToken);
-                if (previousRelationshipDeletingResult.Status != StatusOperation.Ok)
+                if (previousRelationshipDeletingResult.Status != StatusOperation.Success)
                     return previousRelationshipDeletingResult;
             }
             var deleteResult = await _applicationDataSetRepository.DeleteByIdAsync(relatedDataDto.ApplicationDataSet.Id, cToken);
-            if (deleteResult.Status != StatusOperation.Ok)
+            if (deleteResult.Status != StatusOperation.Success)
                 return deleteResult;
             var copyMetaInformationResult = await _dataSetMetaInformationService.CopyMetaInformationAsync(datasetId,
                 createdModel.Id,
@@ -144,10 +144,10 @@ namespace ZaldeTec.Services.SectionAccess
                 cToken);
             // Only Error aborts here and at the transfer-info copy. Other non-Ok statuses are
             // tolerated.
-            if (copyMetaInformationResult.Status == StatusOperation.Error) return copyMetaInformationResult;
+            if (copyMetaInformationResult.Status == StatusOperation.Exception) return copyMetaInformationResult;
             var copyTransferInfoResult = await _dataTransferJobsInfosService
                 .CopyLastSuccessDataTransferInfoAsync(datasetId, createdModel.Id, cToken);
-            if (copyTransferInfoResult.Status == StatusOperation.Error)
+            if (copyTransferInfoResult.Status == StatusOperation.Exception)
                 return copyTransferInfoResult;
 
             // The warehouse copy runs last, so a failure here still returns before commit and the

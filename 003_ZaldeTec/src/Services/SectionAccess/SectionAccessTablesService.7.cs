@@ -22,6 +22,7 @@ using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Services.AppModels;
 using ZaldeTec.Services.Interfaces;
 using System.Data.Common;
+using ZaldeTec.Core.Query.Filters;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -39,7 +40,7 @@ namespace ZaldeTec.Services.SectionAccess
             // lookup.
             switch (getTableResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(getTableResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound();
@@ -62,7 +63,7 @@ namespace ZaldeTec.Services.SectionAccess
 
             switch (deleteResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(deleteResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound();
@@ -93,7 +94,7 @@ namespace ZaldeTec.Services.SectionAccess
                     // On Success only the first matching table is returned.
                     return OperationResult.Success(elementsResult.Result[0]);
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<SectionAccessTableRepositoryModel>(elementsResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound<SectionAccessTableRepositoryModel>(null);
@@ -111,7 +112,7 @@ namespace ZaldeTec.Services.SectionAccess
             var getDataSetResult = await _dataSetRepository.GetByIdAsync(dataSetId, cToken);
             switch (getDataSetResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getDataSetResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound<DataSetRelatedDataDto>(null);
@@ -143,7 +144,7 @@ namespace ZaldeTec.Services.SectionAccess
             // to the transform below.
             switch (getApplicationDataSetsPermissionsResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getApplicationDataSetsPermissionsResult.Exception);
             }
 
@@ -160,7 +161,7 @@ namespace ZaldeTec.Services.SectionAccess
             // As above, only Error aborts; any other status continues.
             switch (getDataSetFieldsResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getDataSetFieldsResult.Exception);
 
             }
@@ -179,7 +180,7 @@ namespace ZaldeTec.Services.SectionAccess
 
             switch (getRelationshipsFieldResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getRelationshipsFieldResult.Exception);
             }
 

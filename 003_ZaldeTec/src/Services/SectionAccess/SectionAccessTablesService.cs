@@ -45,6 +45,7 @@ using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Database.SpecificClasses;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -177,17 +178,17 @@ namespace ZaldeTec.Services.SectionAccess
                         return OperationResult.NotFound(checkingTablesResult.Message);
                     // The exception is rebuilt from its deconstructed parts instead of being
                     // passed through.
-                    case StatusOperation.Error when checkingTablesResult.Exception is TableIsMissingColumnsException exception:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is TableIsMissingColumnsException exception:
                         {
                             var (missingColumns, dataSetAlias) = exception;
                             return OperationResult.Error(new TableIsMissingColumnsException(missingColumns, dataSetAlias));
                         }
-                    case StatusOperation.Error when checkingTablesResult.Exception is CompositeColumnValuesException compositeColumnValuesException:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is CompositeColumnValuesException compositeColumnValuesException:
                         return OperationResult.Error(compositeColumnValuesException);
-                    case StatusOperation.Error when checkingTablesResult.Exception is MissingValueColumnsException missingValueColumnsException:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is MissingValueColumnsException missingValueColumnsException:
                         return OperationResult.Error(missingValueColumnsException.DataSetAlias, messageKeyword: nameof(MissingValueColumnsException),
                             missingValueColumnsException.Columns);
-                    case StatusOperation.Error when checkingTablesResult.Exception is IsNotValidApplicationForSectionAccessException exception:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is IsNotValidApplicationForSectionAccessException exception:
                         {
                             var (missingColumns, dataSetAlias) = exception;
                             return OperationResult.Error(new IsNotValidApplicationForSectionAccessException(missingColumns, dataSetAlias));

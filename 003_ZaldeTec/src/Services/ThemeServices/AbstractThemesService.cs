@@ -16,6 +16,8 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Repositories;
 using ZaldeTec.Core.Enums;
 using System.Text.Json;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ThemeServices
 {

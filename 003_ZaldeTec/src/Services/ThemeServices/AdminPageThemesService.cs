@@ -93,7 +93,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         if (operationReсreate.Status == StatusOperation.Success && operationReсreate.Result.IsDefault)
         {
             var operationUnset = await UnsetOtherDefaultThemesAsync(operationReсreate.Result.Id, cToken);
-            if (operationUnset.Status == StatusOperation.Error)
+            if (operationUnset.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationUnset.Exception);
             }
@@ -157,7 +157,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
             case StatusOperation.Success:
                 Theme = operationGetById.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(operationGetById.Exception);
             case StatusOperation.NotFound:
                 return OperationResult.NotFound<Theme>(new ThemeNotFoundException(
@@ -186,7 +186,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         if (Theme.IsDefault)
         {
             var operationUnset = await UnsetOtherDefaultThemesAsync(id, cToken);
-            if (operationUnset.Status == StatusOperation.Error)
+            if (operationUnset.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationUnset.Exception);
             }
@@ -196,7 +196,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
             // An Error result from this check aborts the update before the theme itself is
             // written.
             var operationCheckOneDefault = await _themesService.CheckingOneThemeDefault(id, cToken);
-            if (operationCheckOneDefault.Status == StatusOperation.Error)
+            if (operationCheckOneDefault.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationCheckOneDefault.Exception);
             }
@@ -221,7 +221,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
 
         // An Error result here stops the delete before the repository is called.
         var operationCheckOneDefault = await _themesService.CheckingOneThemeDefault(id, cToken);
-        if (operationCheckOneDefault.Status == StatusOperation.Error)
+        if (operationCheckOneDefault.Status == StatusOperation.Exception)
         {
             return OperationResult.Error<Theme>(operationCheckOneDefault.Exception);
         }
@@ -270,7 +270,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
                     NotEqual = id
                 }
             }, cToken);
-        if (operationGetOtherDefaultThemes.Status == StatusOperation.Error)
+        if (operationGetOtherDefaultThemes.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(operationGetOtherDefaultThemes.Exception);
         }
@@ -281,7 +281,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         {
             item.IsDefault = false;
             var operationCangeFlag = await _themesRepository.UpdateAsync(item.Id, item, cToken);
-            if (operationCangeFlag.Status == StatusOperation.Error)
+            if (operationCangeFlag.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(operationCangeFlag.Exception);
             }

@@ -15,6 +15,9 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Linq;
 using ZaldeTec.ApiControllers.Themes;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Services.ThemeServices
 {
@@ -96,7 +99,7 @@ namespace ZaldeTec.Services.ThemeServices
                 }
             }, cToken);
 
-            if (modelBI.Status == StatusOperation.Error)
+            if (modelBI.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(modelBI.Exception);
             }

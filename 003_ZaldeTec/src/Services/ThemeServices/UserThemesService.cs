@@ -187,7 +187,7 @@ public sealed class UserThemesService : IUserThemesService
         {
             case StatusOperation.Success:
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(result.Exception);
             case StatusOperation.NotFound:
             default:
@@ -240,7 +240,7 @@ public sealed class UserThemesService : IUserThemesService
             case StatusOperation.Success:
                 theme = result.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(result.Exception);
             case StatusOperation.NotFound:
                 return OperationResult.NotFound<Theme>(
@@ -251,7 +251,7 @@ public sealed class UserThemesService : IUserThemesService
         // Only an Error status from the default-theme check blocks deletion. It runs before the
         // access check.
         var status = await _themesService.CheckingOneThemeDefault(id, cToken);
-        if (status.Status == StatusOperation.Error)
+        if (status.Status == StatusOperation.Exception)
         {
             return OperationResult.Error<Theme>(status.Exception);
         }

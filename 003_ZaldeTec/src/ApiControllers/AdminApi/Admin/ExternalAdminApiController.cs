@@ -6,6 +6,7 @@ using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
+using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;

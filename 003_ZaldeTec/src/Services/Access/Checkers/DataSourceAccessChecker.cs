@@ -10,6 +10,7 @@ using ZaldeTec.Services.Access.Checkers.Base;
 using ZaldeTec.Services.Access.Checkers.Base.FilterNodes;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using QLicenseCore;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services.Access.Checkers;
 

@@ -5,6 +5,7 @@ using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services.Access.Filters;
 

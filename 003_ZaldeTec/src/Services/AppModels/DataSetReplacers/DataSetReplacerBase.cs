@@ -378,13 +378,13 @@ public abstract class DataSetReplacerBase : IDataSetReplaceable
 
                 // An error status is rethrown using the operation's own exception when one is
                 // present.
-                if (updateFormulaTextInExpressions.Status == StatusOperation.Error)
+                if (updateFormulaTextInExpressions.Status == StatusOperation.Exception)
                 {
                     throw updateFormulaTextInExpressions.Exception ?? new Exception("An error occurred when update formula text in expressions.");
                 }
 
                 var updateDataSetFieldId = await _dashboardItemFieldService.UpdateDataSetFieldIdAsync(oldField.Id, newField.Id, _application.Id, cToken);
-                if (updateDataSetFieldId.Status == StatusOperation.Error)
+                if (updateDataSetFieldId.Status == StatusOperation.Exception)
                 {
                     throw updateDataSetFieldId.Exception ?? new Exception("An error occurred when update formula text in expressions.");
                 }

@@ -39,7 +39,7 @@ public sealed class DuplicatedDataSetReplacer : DataSetReplacerBase
                     targetDataset.Name, newField.Id, cToken: cToken);
 
                 // Any error stops the loop, so the remaining fields are left unchanged.
-                if (opResult.Status == Core.Operations.StatusOperation.Error)
+                if (opResult.Status == Core.Operations.StatusOperation.Exception)
                 {
                     throw opResult.Exception ?? 
                           new Exception("An error occurred, when update formula text in expressions.");

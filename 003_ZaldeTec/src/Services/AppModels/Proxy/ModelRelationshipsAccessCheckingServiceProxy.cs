@@ -6,6 +6,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;

@@ -4,6 +4,7 @@ using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 

@@ -3,6 +3,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.ExtensionMethods;
+using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 

@@ -3,6 +3,7 @@ using ZaldeTec.DatabaseContext;
 using ZaldeTec.ExtensionMethods;
 using ZaldeTec.ViewModels.Application;
 using System.Linq.Expressions;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 

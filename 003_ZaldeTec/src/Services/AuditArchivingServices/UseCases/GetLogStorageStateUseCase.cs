@@ -48,7 +48,7 @@ public class GetLogStorageStateUseCase : ILogStorageUseCase
         {
             throw getStorageResult.Exception;
         }
-        else if (getStorageResult.Status != StatusOperation.Successful)
+        else if (getStorageResult.Status != StatusOperation.Success)
         {
             // Any other unsuccessful lookup is logged and the run ends without writing a history
             // point.

@@ -63,7 +63,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             // A failed operation may have no Result, so the id can be null while the name comes
             // from the directory entry. Failures of any type get one Major record each.
             var failedImportGroups = importGroups
-                .Where(x => x.Value.Item2.Status == StatusOperation.Failed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .Select(x => (x.Value.Item2.Result?.Id.ToString(), x.Key.Name, x.Value.Item1, x.Value.Item2.Exception?.Message))
                 .ToList();
             foreach (var (id, name, type, message) in failedImportGroups)
@@ -93,7 +93,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             // Failed users are identified by the directory Sid, not by the stored user Id used for
             // successes.
             var failedUsers = importUsers
-                .Where(x => x.Value.Item2.Status == StatusOperation.Failed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .Select(x => (Id: x.Key.Sid, Name: x.Key.Name, Type: x.Value.Item1, x.Value.Item2.Exception.Message))
                 .ToList();
             // Each record is awaited before the next is sent, so records are written in list

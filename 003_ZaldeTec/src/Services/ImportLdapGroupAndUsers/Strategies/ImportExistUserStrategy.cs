@@ -171,7 +171,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
     {
         var allGroupsResult = await _userGroupService.GetAllUserGroupsAsync(CToken);
         // Converts a Cancelled result into OperationCanceledException when the token is cancelled.
-        if (allGroupsResult.Status == StatusOperation.Cancelled)
+        if (allGroupsResult.Status == StatusOperation.Aborted)
         {
             CToken.ThrowIfCancellationRequested();
         }
@@ -195,7 +195,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
             {
                 var groupsBySidNamesResult =
                     await _userGroupService.GetUserGroupsBySidNamesAsync(_importUser.Groups, CToken);
-                if (groupsBySidNamesResult.Status == StatusOperation.Cancelled)
+                if (groupsBySidNamesResult.Status == StatusOperation.Aborted)
                 {
                     CToken.ThrowIfCancellationRequested();
                 }

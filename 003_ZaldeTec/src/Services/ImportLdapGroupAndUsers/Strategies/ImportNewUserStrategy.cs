@@ -322,7 +322,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
             await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(_newUser.Id, _userConnectorId,
                 isActiveUser: true, CToken);
 
-        if (operationResult.Status == StatusOperation.Error)
+        if (operationResult.Status == StatusOperation.Exception)
         {
             // A reference created between the existence check and the add ends here as a failed
             // step.

@@ -4,6 +4,7 @@ using ZaldeTec.Repositories.RepositoryModel.Interface;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Services.RepositoryService;
 
 namespace ZaldeTec.Services.Interfaces.RepositoryService;
 

@@ -70,7 +70,7 @@ public sealed class ApplicationFilterService : IApplicationFilterService
             {
                 var result = await CreateApplicationFiltersAsync(appliedFilters, applicationId, cToken);
 
-                if (result.Status == StatusOperation.Error)
+                if (result.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(result.Exception);
                 }
@@ -105,7 +105,7 @@ public sealed class ApplicationFilterService : IApplicationFilterService
                             {
                                 var result = await CreateApplicationFiltersAsync(filter, applicationId, cToken);
 
-                                if (result.Status == StatusOperation.Error)
+                                if (result.Status == StatusOperation.Exception)
                                 {
                                     return OperationResult.Error(result.Exception);
                                 }
@@ -117,7 +117,7 @@ public sealed class ApplicationFilterService : IApplicationFilterService
                             // NotFound from the update, lets the loop go on and still removes the
                             // id.
                             var updateResult = await UpdateUserFilterAsync(filter, applicationId, cToken);
-                            if (updateResult.Status == StatusOperation.Error)
+                            if (updateResult.Status == StatusOperation.Exception)
                             {
                                 return OperationResult.Error(updateResult.Exception);
                             }

@@ -64,7 +64,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
                 case StatusOperation.Success:
                     allExistingFilterIds.AddRange(existingFiltersResult.Result.Select(s => s.FilterId));
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(existingFiltersResult.Exception);
                 case StatusOperation.NotFound:
                     // No existing filters — handled below, not an error
@@ -107,7 +107,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
                 if (appliedFilters is { Count: > 0 })
                 {
                     var createResult = await CreateDashboardItemFilterAsync(appliedFilters, dashboardItemId, cToken);
-                    if (createResult.Status == StatusOperation.Error)
+                    if (createResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(createResult.Exception);
                     }
@@ -139,7 +139,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
                         {
                             // No match — INSERT as a new filter
                             var createResult = await CreateDashboardItemFilterAsync(filter, dashboardItemId, cToken);
-                            if (createResult.Status == StatusOperation.Error)
+                            if (createResult.Status == StatusOperation.Exception)
                             {
                                 return OperationResult.Error(createResult.Exception);
                             }
@@ -210,7 +210,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
 
             switch (existingFilterResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(existingFilterResult.Exception);
 
                 case StatusOperation.NotFound:
@@ -268,7 +268,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
 
                 // Stops at the first failed link row. Rows created before it are not removed here;
                 // they stay inside the caller's transaction.
-                if (result.Status == StatusOperation.Error)
+                if (result.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(result.Exception);
                 }
@@ -309,7 +309,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
 
                     return OperationResult.Success();
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(getFiltersResult.Exception);
 
                 // NotFound and any other status both map to NotFound.
@@ -360,7 +360,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
                 var saveResult = await SaveAppliedDashboardItemFiltersAsync(
                     newFilters.ToList(), newDashboardItem.Id, cToken);
 
-                if (saveResult.Status == StatusOperation.Error)
+                if (saveResult.Status == StatusOperation.Exception)
                 {
                     throw saveResult.Exception;
                 }

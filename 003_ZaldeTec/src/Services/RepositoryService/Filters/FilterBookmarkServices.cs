@@ -78,7 +78,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
 
             // Returning before Complete lets the scope roll back its enlisted work, including the
             // filters created above. An exception thrown earlier has the same effect.
-            if (requestUseCase.Status == StatusOperation.Error)
+            if (requestUseCase.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(requestUseCase.Exception);
             }
@@ -120,7 +120,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
 
                 var request = await _filterBookmarksRepository.DeleteByIdAsync(bookmark.Id, cToken);
                 scope.Complete();
-                return request.Status == StatusOperation.Error
+                return request.Status == StatusOperation.Exception
                     ? OperationResult.Error(request.Exception)
                     : OperationResult.Success();
             }
@@ -169,7 +169,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
             // the bookmark.
             switch (filterBookmark.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(filterBookmark.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound(filterBookmark.Exception);

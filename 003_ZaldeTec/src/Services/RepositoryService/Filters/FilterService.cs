@@ -57,7 +57,7 @@ public sealed class FilterService : IFilterService
 
         switch (operationGetFilterForUser.Status)
         {
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(operationGetFilterForUser.Exception);
 
             case StatusOperation.NotFound:
@@ -83,7 +83,7 @@ public sealed class FilterService : IFilterService
 
                         switch (operationGetDataFields.Status)
                         {
-                            case StatusOperation.Error:
+                            case StatusOperation.Exception:
                                 return OperationResult.Error(operationGetDataFields.Exception);
 
                             // NotFound on the field lookup returns an empty filter list rather
@@ -204,7 +204,7 @@ public sealed class FilterService : IFilterService
             {
                 case StatusOperation.Success:
                     return operationBookmark;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(operationBookmark.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound();
@@ -219,7 +219,7 @@ public sealed class FilterService : IFilterService
         {
             case StatusOperation.Success:
                 return operation;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(operation.Exception);
             case StatusOperation.NotFound:
                 // The application defaults' result, including its Error or NotFound, is returned

@@ -163,7 +163,7 @@ public sealed class UserFilterService : IUserFilterService
 
                         // Only Error stops the loop. A NotFound result from the update lets the
                         // loop go on.
-                        if (result.Status is StatusOperation.Error)
+                        if (result.Status is StatusOperation.Exception)
                         {
                             // This returns before CommitAsync, so the commit is skipped for every
                             // change made so far in this block.

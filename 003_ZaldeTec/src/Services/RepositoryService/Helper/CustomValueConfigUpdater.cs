@@ -64,7 +64,7 @@ public class CustomValueConfigUpdater : ICustomValueConfigUpdater
 			applicationId,
 			cToken);
 		// Only Error status counts as a failure. Any other status is reported as success.
-		return operationResult.Status == StatusOperation.Error
+		return operationResult.Status == StatusOperation.Exception
 			? OperationResult.Error(operationResult.Exception)
 			: OperationResult.Success();
 	}
@@ -80,7 +80,7 @@ public class CustomValueConfigUpdater : ICustomValueConfigUpdater
 			applicationId,
 			cToken);
 
-		if (expressionResult.Status == StatusOperation.Error)
+		if (expressionResult.Status == StatusOperation.Exception)
 			return OperationResult.Error(expressionResult.Exception);
 
 		// Only ExpressionId changes. The other stored fields are saved as they were in

@@ -1,4 +1,5 @@
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess.Snapshots;
 

@@ -1,5 +1,6 @@
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess.Snapshots;
 

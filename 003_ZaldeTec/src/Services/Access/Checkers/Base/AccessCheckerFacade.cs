@@ -5,6 +5,7 @@ using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.Interfaces;
 using ZaldeTec.Infrastructure.Extensions;

@@ -2,6 +2,7 @@ using ZaldeTec.Core.BaseTypes.Models;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 
