@@ -34,11 +34,11 @@ public sealed partial class AccessAuditor : IAccessAuditor
         ResourceType.Model,
         ResourceType.Application,
         ResourceType.Directory,
-        ResourceType.Dataset,
+        ResourceType.DataSet,
         ResourceType.Visualization,
         ResourceType.Theme,
         ResourceType.Dashboard,
-        ResourceType.Datasource,
+        ResourceType.DataSource,
     ];
 
     private Task<IEnumerable<Modifiers<ResourceValue>>> GetModifiersAsync(
@@ -55,8 +55,8 @@ public sealed partial class AccessAuditor : IAccessAuditor
             ResourceType.Directory => GetModifiersAsync(resources.Cast<Directory>().AsQueryable(), localChecker, cToken),
             ResourceType.Application => GetModifiersAsync(resources.Cast<Application>().AsQueryable(), localChecker, cToken),
             ResourceType.Model => GetModelModifiersAsync(resources.Cast<Application>().AsQueryable(), localChecker, cToken),
-            ResourceType.Dataset => GetModifiersAsync(resources.Cast<DataSet>().AsQueryable(), localChecker, cToken),
-            ResourceType.Datasource => GetModifiersAsync(resources.Cast<DataSource>().AsQueryable(), localChecker, cToken),
+            ResourceType.DataSet => GetModifiersAsync(resources.Cast<DataSet>().AsQueryable(), localChecker, cToken),
+            ResourceType.DataSource => GetModifiersAsync(resources.Cast<DataSource>().AsQueryable(), localChecker, cToken),
             ResourceType.Visualization => GetModifiersAsync(resources.Cast<Visualization>().AsQueryable(), localChecker, cToken),
             ResourceType.Theme => GetModifiersAsync(resources.Cast<Theme>().AsQueryable(), localChecker, cToken),
             ResourceType.Dashboard => GetModifiersAsync(resources.Cast<Dashboard>().AsQueryable(), localChecker, cToken),
@@ -146,11 +146,11 @@ public sealed partial class AccessAuditor : IAccessAuditor
             ResourceModifiersForUserGroupsAsync(ResourceType.Model, auditParams.Filters?.Model, localChecker.GetChecker<ModelApplication>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Application, auditParams.Filters?.Application, localChecker.GetChecker<Application>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Directory, auditParams.Filters?.Directory, localChecker.GetChecker<Directory>()),
-            ResourceModifiersForUserGroupsAsync(ResourceType.Dataset, auditParams.Filters?.Dataset, localChecker.GetChecker<DataSet>()),
+            ResourceModifiersForUserGroupsAsync(ResourceType.DataSet, auditParams.Filters?.Dataset, localChecker.GetChecker<DataSet>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Visualization, auditParams.Filters?.Visualization, localChecker.GetChecker<Visualization>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Theme, auditParams.Filters?.Theme, localChecker.GetChecker<Theme>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Dashboard, auditParams.Filters?.Dashboard, localChecker.GetChecker<Dashboard>()),
-            ResourceModifiersForUserGroupsAsync(ResourceType.Datasource, auditParams.Filters?.Datasource, localChecker.GetChecker<DataSource>())
+            ResourceModifiersForUserGroupsAsync(ResourceType.DataSource, auditParams.Filters?.Datasource, localChecker.GetChecker<DataSource>())
         ));
         RulesAuditDto auditData = new();
 
@@ -255,7 +255,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                 .ThenBy(d => d.Id)
                 .Where(a => a.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Organizational)
                 ), nameFilter, checker as IAccessChecker<Directory, int>),
-            ResourceType.Dataset => GetResourceModifiersForUserGroupAsync((_dbContext.DataSets
+            ResourceType.DataSet => GetResourceModifiersForUserGroupAsync((_dbContext.DataSets
                 .OrderBy(ds => ds.Name)
                 .ThenBy(d => d.Id)
                 .Where(ds => ds.Type != DataSetType.Default)
@@ -273,7 +273,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                 .ThenBy(d => d.Id)
                 .Where(d => d.IsPublic)
                 ), nameFilter, checker as IAccessChecker<Dashboard, int>),
-            ResourceType.Datasource => GetResourceModifiersForUserGroupAsync((_dbContext.DataSources
+            ResourceType.DataSource => GetResourceModifiersForUserGroupAsync((_dbContext.DataSources
                 .OrderBy(ds => ds.Name)
                 .ThenBy(d => d.Id)
                 ), nameFilter, checker as IAccessChecker<DataSource, int>),

@@ -103,7 +103,7 @@ namespace ZaldeTec.Services
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.Dataset:
+                        case ResourceType.DataSet:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.DataSet, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);

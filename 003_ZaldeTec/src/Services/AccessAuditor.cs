@@ -252,7 +252,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                     paramsSearching.ResourceId,
                     userRules,
                     cToken),
-            ResourceType.Field =>
+            ResourceType.DataSetField =>
                 await FindAssociatedRulesForResourceByIdAsync<Field, int>(
                     paramsSearching.ResourceType,
                     paramsSearching.ResourceId,
@@ -391,7 +391,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                         x.AllowOperationsDefault.ToHashSet<AllowOperationType>()))
                     .ToListAsync(cToken),
 
-            ResourceType.Field =>
+            ResourceType.DataSetField =>
                 await _dbContext.Fields
                     .Where(x => x.Id == resourceId)
                     .SelectMany(x => x.FieldAllowedRulesByDefault)

@@ -501,8 +501,8 @@ namespace ZaldeTec.Services
             // every row for the user, whatever rule created it.
             switch (changeType)
             {
-                case ChangeType.Create:
-                case ChangeType.Update:
+                case ChangeType.Added:
+                case ChangeType.Modified:
                     await AddOrRemoveAsync(userId, cancellationToken);
                     break;
                 default:
@@ -515,8 +515,8 @@ namespace ZaldeTec.Services
         {
             switch (changeType)
             {
-                case ChangeType.Create:
-                case ChangeType.Update:
+                case ChangeType.Added:
+                case ChangeType.Modified:
                     await AddOrRemoveAsync(userIds, cancellationToken);
                     break;
                 default:

@@ -100,7 +100,7 @@ public sealed class AdminSecurityRulesService
             // relationship result replaces it.
             rule = operationResultAccessChange ?? rule;
 
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminSecurityRuleCreate, Core.Enums.ImportanceLevel.Normal,
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminSecurityRuleCreate, Core.Enums.ImportanceLevel.Info,
                 "AdminSecurityRule", entity.Name, entity.Id.ToString(), auditRecordParameters, "Success",
                 "Admin panel rule was created");
 
@@ -134,7 +134,7 @@ public sealed class AdminSecurityRulesService
             {
                 // The update path logs the rejected attempt at High importance and without
                 // parameters before returning.
-                await _auditService.AddSecurityAuditRecordAsync(actionName, Core.Enums.ImportanceLevel.High, 
+                await _auditService.AddSecurityAuditRecordAsync(actionName, Core.Enums.ImportanceLevel.Error, 
                     "AdminSecurityRule", itemName, itemId, null,
                     "Failed", "Admin panel access rule contains unavailable modifiers!");
 
@@ -166,7 +166,7 @@ public sealed class AdminSecurityRulesService
             // when the update left none.
             operationResultUpdate.ResultMessage ??= operationResult?.ResultMessage;
 
-            await _auditService.AddSecurityAuditRecordAsync(actionName, Core.Enums.ImportanceLevel.Normal,
+            await _auditService.AddSecurityAuditRecordAsync(actionName, Core.Enums.ImportanceLevel.Info,
                 "AdminSecurityRule", itemName, itemId, auditRecordParameters, "Success",
                 "Admin panel rule was updated");
 

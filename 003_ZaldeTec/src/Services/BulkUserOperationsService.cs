@@ -82,7 +82,7 @@ public sealed class BulkUserOperationsService
         {
             await _auditService.AddSecurityAuditRecordAsync(
                 SecurityLoggableAction.DeleteRecord,
-                ImportanceLevel.Normal, 
+                ImportanceLevel.Info, 
                 "User", 
                 "admin",
                 null,
@@ -141,14 +141,14 @@ public sealed class BulkUserOperationsService
             
             await _userGroupService.BulkDeleteGroupsForUsersAsync(userIds, cancellationToken);
             
-            await _userMediator.Notify(usersToDelete, ChangeType.Delete, cancellationToken);
+            await _userMediator.Notify(usersToDelete, ChangeType.Deleted, cancellationToken);
 
             foreach (var user in usersToDelete)
             {
                 await _userManager.DeleteAsync(user);
                 await _auditService.AddSecurityAuditRecordAsync(
                     SecurityLoggableAction.DeleteRecord,
-                    ImportanceLevel.Normal, 
+                    ImportanceLevel.Info, 
                     "User", 
                     user.UserName,
                     user.Id,

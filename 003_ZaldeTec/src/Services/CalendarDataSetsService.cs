@@ -167,7 +167,7 @@ namespace ZaldeTec.Services
             {
                 queryStringSource = dataSource.DataSourceType switch
                 {
-                    DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                    DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                     DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
                     DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
                     _ => throw new NotImplementedException($"Calendar creation request cannot be received for the direct data source type {dataSource.DataSourceType}")
@@ -179,9 +179,9 @@ namespace ZaldeTec.Services
                 var dwh = await _dwhService.GetDwhReadAndWriteAsync();
                 queryStringSource = dwh.DataSourceType switch
                 {
-                    DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                    DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                     DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                    _ => throw new NotImplementedException($"Calendar creation request cannot be received for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.Postgres}")
+                    _ => throw new NotImplementedException($"Calendar creation request cannot be received for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.PostgreSQL}")
                 };
                 queryString = queryStringSource;
             }
@@ -371,9 +371,9 @@ namespace ZaldeTec.Services
                         var dwh = await _dwhService.GetDwhReadAndWriteAsync(cToken);
                         queryStringSource = dwh.DataSourceType switch
                         {
-                            DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                            DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                             DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                            _ => throw new NotImplementedException($"Calendar refresh is not supported for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.Postgres}")
+                            _ => throw new NotImplementedException($"Calendar refresh is not supported for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.PostgreSQL}")
                         };
 
                         // In the warehouse the template follows the warehouse type, not the data
@@ -387,7 +387,7 @@ namespace ZaldeTec.Services
                     {
                         queryStringSource = dataSource.DataSourceType switch
                         {
-                            DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                            DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                             DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
                             DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
                             _ => throw new NotImplementedException($"Calendar refresh is not supported for the direct data source type {dataSource.DataSourceType}")
@@ -641,7 +641,7 @@ namespace ZaldeTec.Services
 
             if (app == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", null, calendarId, "Failed", "Application is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", null, calendarId, "Failed", "Application is not found");
 
                 return OperationResult.Error(new Exception(_localizer["ApplicationIsNotFound"]));
             }
@@ -650,7 +650,7 @@ namespace ZaldeTec.Services
 
             if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(calendarId, AllowOperationType.Update, cToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", "AccessDenied");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", "AccessDenied");
 
                 return OperationResult.AccessDenied();
             }
@@ -661,7 +661,7 @@ namespace ZaldeTec.Services
 
             if (dataSet == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", "DataSet is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", "DataSet is not found");
 
                 return OperationResult.Error(new Exception(_localizer["DataSetIsNotFound"]));
             }
@@ -671,7 +671,7 @@ namespace ZaldeTec.Services
             if ((dataSet.Name != newCalendarName) &&
                 await _db.DataSets.AnyAsync(s => s.Name == newCalendarName, cToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, dataSet.Id, "Failed", "DataSet with same name already exists");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, dataSet.Id, "Failed", "DataSet with same name already exists");
 
                 return OperationResult.Error(new Exception(_dataSetLocalizer["DataSetWithSameNameAlreadyExist"]));
             }
@@ -688,7 +688,7 @@ namespace ZaldeTec.Services
             }
             catch (ArgumentNullException argumentNullException)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet",
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet",
                                                              newCalendarName, calendarId, "Failed",
                                                              $"Parameter '{argumentNullException.ParamName}' is required");
 
@@ -700,7 +700,7 @@ namespace ZaldeTec.Services
             }
             catch (Exception exception)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", exception.Message);
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", exception.Message);
 
                 return OperationResult.Error(exception);
             }
@@ -761,13 +761,13 @@ namespace ZaldeTec.Services
             // parameter edits are not persisted by this call.
             if (dataSetFields.Count != fieldAliases.Distinct().Count())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", dataSet.Name,
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name,
                                                              dataSet.Id, "Failed", "Fields alias must be unique");
 
                 return OperationResult.Error(new Exception(_localizer["FieldsAliasMustBeUnique"]));
             }
 
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", dataSet.Name, dataSet.Id, "Success", "Calendar was updated");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, dataSet.Id, "Success", "Calendar was updated");
             await _db.SaveChangesAsync(cToken);
 
             return OperationResult.Success();

@@ -14,8 +14,8 @@ namespace ZaldeTec.Services
         private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly Dictionary<DataSourceType, Dictionary<string, string>> _dateTimePatternTokens = new()
         {
-            { DataSourceType.PostgreSql, _dateTimePatternTokensForPostgres },
-            { DataSourceType.ClickHouse, _dateTimePatternTokensForClickhouse },
+            { DataSourceType.PostgreSQL, _dateTimePatternTokensForPostgres },
+            { DataSourceType.Clickhouse, _dateTimePatternTokensForClickhouse },
         };
         private readonly Dictionary<string, int> _sqlDateFormatCodes = new()
         {

@@ -83,7 +83,7 @@ public class DashboardQueryService : IDashboardQueryService
             return new ServiceDataBuilder(dataConfigs);
         }
 
-        if (dashboardQueryData.GraphType is GraphType.Table or GraphType.EvvivioTable)
+        if (dashboardQueryData.GraphType is GraphType.table or GraphType.EvvivioTable)
         {
             return await ConstructTableQueryAsync(dashboardQueryData);
         }
@@ -93,7 +93,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         // Box plots go straight to their composer. They skip the formula checks and the TopN step
         // in ConstructDashboardQueryAsync.
-        if (dashboardQueryData.GraphType == GraphType.BoxPlot)
+        if (dashboardQueryData.GraphType == GraphType.boxPlot)
         {
             var compData = new QueryComposerDataDTO
             {
@@ -108,7 +108,7 @@ public class DashboardQueryService : IDashboardQueryService
                 DataConfigAdditional = dataConfigAdditional,
                 Options = dashboardQueryData.Options,
                 ColumnNames = dashboardQueryData.ColumnNames ?? Array.Empty<string>(),
-                GraphType = GraphType.BoxPlot,
+                GraphType = GraphType.boxPlot,
                 AddToSelectArguments = dashboardQueryData.AddToSelectArguments,
                 TraceEventsLogger = _traceEventsLogger,
                 CancellationToken = dashboardQueryData.CancellationToken,
@@ -175,7 +175,7 @@ public class DashboardQueryService : IDashboardQueryService
             DataConfigAdditional = tableTotalsDataConfigAdditional,
             Options = queryData.Options,
             ColumnNames = queryData.ColumnNames ?? Array.Empty<string>(),
-            GraphType = GraphType.Table,
+            GraphType = GraphType.table,
             AddToSelectArguments = queryData.AddToSelectArguments,
             TraceEventsLogger = _traceEventsLogger,
             ApplicationDataContainer = _applicationDataContainer,
@@ -240,7 +240,7 @@ public class DashboardQueryService : IDashboardQueryService
             // The first filter keeps its default Join; each later one joins the previous with And.
             if (hideEmptyChartValuesFg.Count > 0)
             {
-                filterDataConfigItem.Properties.Join = JoinType.And;
+                filterDataConfigItem.Properties.Join = JoinType.AND;
             }
 
             hideEmptyChartValuesFg.Add(filterDataConfigItem);
@@ -249,7 +249,7 @@ public class DashboardQueryService : IDashboardQueryService
         var subsequentFilterGroup = new Group
         {
             DataFilters = hideEmptyChartValuesFg,
-            JoinType = JoinType.And
+            JoinType = JoinType.AND
         };
         return subsequentFilterGroup;
     }

@@ -363,7 +363,7 @@ namespace ZaldeTec.Services
 			// Dimension fields are checked before filter fields, and the first missing field
 			// throws.
 			IEnumerable<DataConfigItem> fieldItems = from w in dataConfigs.Values.Where((Database.Models.DashboardItem.DataConfig config) => config.Type == GraphDataConfigSchemaType.DataProperty).SelectMany((Database.Models.DashboardItem.DataConfig s) => s.Data)
-				where w.Type == ConfigValueType.Field && w.Properties.Id > 0
+				where w.Type == ConfigValueType.field && w.Properties.Id > 0
 				select w;
 			foreach (DataConfigItem item in fieldItems)
 			{

@@ -512,6 +512,6 @@ public sealed class DataHandlersService : IDataHandlersService
     /// </summary>
     private static bool RequiresConcreteTypeResolution(DataSourceType dataSourceType)
     {
-        return dataSourceType is DataSourceType.Odbc or DataSourceType.Jdbc or DataSourceType.GenericDatabase;
+        return dataSourceType is DataSourceType.ODBC or DataSourceType.Jdbc or DataSourceType.GenericDatabase;
     }
 }

@@ -40,7 +40,7 @@ namespace ZaldeTec.Services
             }
 
             // A load needs Write on the data set but only Read on its data source.
-            if (!await _accessCheckerFacade.CheckAsync(AllowOperationType.Write, dataSet, cToken))
+            if (!await _accessCheckerFacade.CheckAsync(AllowOperationType.Update, dataSet, cToken))
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.LOAD, "dataSet", dataSet.Name, dataSetId, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied<int>();

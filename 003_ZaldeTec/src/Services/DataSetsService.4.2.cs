@@ -75,7 +75,7 @@ namespace ZaldeTec.Services
             // database query.
             if (dataSetInput.Fields is null || dataSetInput.Fields.Length == 0)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "DataSet fields are empty").ConfigureAwait(false);
                 return OperationResult.Error<int>(new Exception(localizer["DataSetFieldsAreEmpty"].ToString()));
             }
@@ -84,7 +84,7 @@ namespace ZaldeTec.Services
 
             if (targetDataSource == null)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "Data connection is not found").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(localizer["DataSourceIsNotFound"].ToString()));
             }
@@ -96,7 +96,7 @@ namespace ZaldeTec.Services
             var sourceDataSet = await db.DataSets.Include(i => i.DataSource).FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
             if (sourceDataSet == null)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "DataSet is not found").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(localizer["DataSetIsNotFound"].ToString()));
             }
@@ -108,7 +108,7 @@ namespace ZaldeTec.Services
 
             if (!checkSourceDataSet)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "AccessDenied").ConfigureAwait(false);
                 return OperationResult.AccessDenied();
             }
@@ -120,7 +120,7 @@ namespace ZaldeTec.Services
                 var checkDataSet = await db.DataSets.AnyAsync(x => x.Name == dataSetInput.Name, cancellationToken);
                 if (checkDataSet)
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                      sourceDataSet.Name, id, "Failed", "DataSet with same name already exists").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(dataSetLocalizer["DataSetWithSameNameAlreadyExist"].ToString()));
                 }
@@ -140,7 +140,7 @@ namespace ZaldeTec.Services
             {
                 // This audit record uses 0 instead of the dataset id, unlike the other failures in
                 // this method.
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type").ConfigureAwait(false);
                 return directModeValidator.GetExeptionOperationResult(targetDataSource.DataSourceType);
             }
@@ -151,7 +151,7 @@ namespace ZaldeTec.Services
             // rejected.
             if (dataSetInput.Fields.Length != fieldsAlias.Distinct().Count())
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     sourceDataSet.Name, id, "Failed", "Fields alias must be unique").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(dataSetLocalizer["FieldsAliasMustBeUnique"].ToString()));
             }
@@ -162,7 +162,7 @@ namespace ZaldeTec.Services
                 var application = await db.Applications.FirstOrDefaultAsync(x => x.ExternalId == dataSetInput.ApplicationId.Value);
                 if (application is null)
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                         sourceDataSet.Name, id, "Failed", "Application is not found").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(localizer["ApplicationIsNotFound"].ToString()));
                 }
@@ -334,7 +334,7 @@ namespace ZaldeTec.Services
             db.Update(sourceDataSet);
             // Listeners are notified before SaveChangesAsync, so they see the tracked changes but
             // not committed data.
-            await resourceMediator.Notify(sourceDataSet, ChangeType.Updated, cancellationToken);
+            await resourceMediator.Notify(sourceDataSet, ChangeType.Modified, cancellationToken);
 
             var dataHandler = dataHandlersService.GetDataHandler(targetDataSource);
             var dataSetParameterTypes = dataHandler.GetDataSetParameters();
@@ -349,7 +349,7 @@ namespace ZaldeTec.Services
                 if (parameterType is null) continue;
                 if (parameterType.Required && string.IsNullOrEmpty(parameter.Value))
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                         sourceDataSet.Name, id, "Failed", "DataSet parameter is required").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(localizer["DataSetParameterIsRequired", parameter.Key].ToString()));
                 }
@@ -409,7 +409,7 @@ namespace ZaldeTec.Services
 
             // The success audit record is written before the save, so a failing save still leaves
             // a "Success" entry.
-            await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+            await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                 sourceDataSet.Name, id, "Success", "Dataset was updated").ConfigureAwait(false);
 
             await db.SaveChangesAsync(cancellationToken);

@@ -49,7 +49,7 @@ namespace ZaldeTec.Services
             }
 
             // Access is checked against the stored dataset, before any of the input is applied.
-            if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Edit, dataSet, cancellationToken))
+            if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Update, dataSet, cancellationToken))
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied();
@@ -315,7 +315,7 @@ namespace ZaldeTec.Services
                     {
                         // A sub dataset's query cannot change. The comparison uses the value after
                         // encryption, the same form that is stored.
-                        if (dataSet.Type == EtlTableType.SubDataSet && dbParameter.Name == "QueryString" && dbParameter.Value != value) // Prohibit SQL code changes
+                        if (dataSet.Type == EtlTableType.SubDataset && dbParameter.Name == "QueryString" && dbParameter.Value != value) // Prohibit SQL code changes
                             return OperationResult.Error(new InvalidOperationException("Changing the sub dataset SQL query is prohibited."));
 
                         dbParameter.Value = value;

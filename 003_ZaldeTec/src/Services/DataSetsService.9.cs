@@ -39,7 +39,7 @@ public sealed partial class DataSetsService : IDataSetsService
 				.FirstOrDefaultAsync((ApplicationDataSet f) => f.ApplicationId == application.Id, cancellationToken))?.DataSet;
 			if (fda == null)
 			{
-				await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Medium, "DataSet", null, null, null, ResultMessage.Failed.ToString(), "DataSet is not found");
+				await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Warn, "DataSet", null, null, null, ResultMessage.Failed.ToString(), "DataSet is not found");
 				return global::ZaldeTec.Core.Operations.OperationResult.NotFound(new Exception($"{_dataSetLocalizer["DataSetNotFound"]}:"), (DataBodyResponse<List<ReplaceDataSetResponse>>)null);
 			}
 			var response = DataBodyResponse.Create(new List<ReplaceDataSetResponse>());
@@ -62,7 +62,7 @@ public sealed partial class DataSetsService : IDataSetsService
 				response.Data = _mapper.Map<List<ReplaceDataSetResponse>>(accessible);
 			}
 			// The audit names the application's own data set, not the data sets returned.
-			await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Low, "DataSet", fda.Name, fda.Id.ToString(), null, ResultMessage.Success.ToString(), $"Received all datasets for application (appId: {application.ExternalId})");
+			await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Info, "DataSet", fda.Name, fda.Id.ToString(), null, ResultMessage.Success.ToString(), $"Received all datasets for application (appId: {application.ExternalId})");
 			result = global::ZaldeTec.Core.Operations.OperationResult.Success(response);
 		}
 		catch (Exception exception)

@@ -105,7 +105,7 @@ public sealed class DataSourceService : IDataSourceService
             IQueryable<DataSet> dataSetsQuery = _db.DataSets;
 
             dataSetsQuery = await _accessCheckerFacade.WithTrace("Apply data set access filter")
-                .AddAccessFilterAsync<DataSet, int>(dataSetsQuery, AllowOperationType.Find, cToken);
+                .AddAccessFilterAsync<DataSet, int>(dataSetsQuery, AllowOperationType.Read, cToken);
 
             IQueryable<DataSourceViewModel> pageQuery;
             using (TraceEventsLogScope<TraceEventsLog> _ = _traceEventsLogger.DeriveTraceEventsLogScope("Build paginated data sources query"))
@@ -207,7 +207,7 @@ public sealed class DataSourceService : IDataSourceService
             dataSourceQueryable = dataSourceQueryable.Where(filter);
         }
 
-        dataSourceQueryable = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSourceQueryable, AllowOperationType.Find, cToken);
+        dataSourceQueryable = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSourceQueryable, AllowOperationType.Read, cToken);
 
         // Newest sources come first by default. The request's ordering is applied on top of that.
         PagedList<DataSourceViewModel> sourcesPageList = dataSourceQueryable.Include(d => d.Owner).Select(d => new DataSourceViewModel()
@@ -414,9 +414,9 @@ public sealed class DataSourceService : IDataSourceService
     {
         var currentUserId = await _usersService.GetCurrentUserIdAsync(cToken);
 
-        IQueryable<DataSource> dataSourceQueryable = await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSource, int>(AllowOperationType.Find, cToken);
+        IQueryable<DataSource> dataSourceQueryable = await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSource, int>(AllowOperationType.Read, cToken);
         // Data sets with the Data role and direct data sets are never offered as sourceables.
-        IQueryable<DataSet> queryDataSets = (await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Find, cToken))
+        IQueryable<DataSet> queryDataSets = (await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Read, cToken))
             .Where(ds => ds.Type != ElasticServerRole.Data);
         queryDataSets = queryDataSets.Where(ds => !ds.IsDirect);
 

@@ -278,7 +278,7 @@ namespace ZaldeTec.Services
 
             // Creating a directory is gated by the admin Drill write right, not by the
             // per-directory access checker.
-            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Write);
+            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Update);
             if (!hasAdminPermissions)
             {
                 return OperationResult.AccessDenied<DirectoryDTO>(null);

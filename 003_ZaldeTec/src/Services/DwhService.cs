@@ -68,12 +68,12 @@ namespace ZaldeTec.Services
 
             if (dataset.DataSource is not null)
             {
-                return dataset.DataSource.Category == DataSourceCategory.Dwh;
+                return dataset.DataSource.Category == DataSourceCategory.DWH;
             }
 
             // The navigation is not loaded, so the category is checked in the database; an unknown
             // DataSourceId counts as not using the warehouse.
-            return _db.DataSources.Any(x => x.Id == dataset.DataSourceId && x.Category == DataSourceCategory.Dwh);
+            return _db.DataSources.Any(x => x.Id == dataset.DataSourceId && x.Category == DataSourceCategory.DWH);
         }
 
         /// <summary>

@@ -130,7 +130,7 @@ namespace ZaldeTec.Services
                             var directionStr = t.TransformationTyped?.TransformationDirection.ToString();
 
                             // Any mode other than Delete is described as keeping rows.
-                            var rowsStr = t.TransformationTyped?.TransformationMode == TransformationMode.Delete
+                            var rowsStr = t.TransformationTyped?.TransformationMode == TransformationMode.delete
                                 ? _dataSetLocalizer.GetString("TextualTransformationGroupRowsDelete", countStr, directionStr)
                                 : _dataSetLocalizer.GetString("TextualTransformationGroupRowsSave", countStr, directionStr);
 
@@ -165,9 +165,9 @@ namespace ZaldeTec.Services
                             // is not localized.
                             var transformationModeStr = t.TransformationTyped!.TransformationMode switch
                             {
-                                TransformationMode.Between => (string?)_dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Between"),
-                                TransformationMode.Left => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Left"),
-                                TransformationMode.Right => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Right"),
+                                TransformationMode.between => (string?)_dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Between"),
+                                TransformationMode.left => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Left"),
+                                TransformationMode.right => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Right"),
                                 TransformationMode.BeforeDelimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_BeforeDelimiter"),
                                 TransformationMode.AfterDelimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_AfterDelimiter"),
                                 _ => t.TransformationTyped.TransformationMode.ToString()

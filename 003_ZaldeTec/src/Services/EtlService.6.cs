@@ -97,7 +97,7 @@ namespace ZaldeTec.Services
 			else
 			{
         dataSource = _dataHandlersService.GetEtlDatabaseSourceHandler(etlDataSource);
-        var dwhJoinUnionTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.Where(w => w.TransformationType is DataSetTransformationType.Join or DataSetTransformationType.Union).ToArray();
+        var dwhJoinUnionTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.Where(w => w.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union).ToArray();
         var joinUnionDataSetIds = dwhJoinUnionTransformations.Select(s => s.TransformationParams.TargetDataSetId.Value)
           .ToArray();
         var allMentionedDataSets = await _db.DataSets.Where(w => joinUnionDataSetIds.Contains(w.Id)).Include(i => i.DataSource).ToArrayAsync(cToken);
@@ -139,7 +139,7 @@ namespace ZaldeTec.Services
       {
         foreach (var transformation in filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations)
         {
-          if (transformation.TransformationType is DataSetTransformationType.Rename or DataSetTransformationType.TextRename && transformation.TransformationParams.ColumnName == columnName)
+          if (transformation.TransformationType is DataSetTransformationType.rename or DataSetTransformationType.TextRename && transformation.TransformationParams.ColumnName == columnName)
           {
             columnName = transformation.TransformationParams.NewName;
           }

@@ -101,7 +101,7 @@ public sealed partial class EtlService : IEtlService
                 databaseSource = _dataHandlersService.GetEtlDatabaseSourceHandler(startDataSource);
 
                 var joinUnionTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations
-                    .Where(w => w.TransformationType is DataSetTransformationType.Join or DataSetTransformationType.Union);
+                    .Where(w => w.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
 
                 var joinUnionTransformationsOrder = joinUnionTransformations
                     .GroupBy(g => g.TransformationParams.TargetDataSetId)
@@ -186,7 +186,7 @@ public sealed partial class EtlService : IEtlService
             {
                 foreach (DataSetTransformationViewModel transformation in filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations)
                 {
-                    if (transformation.TransformationType is DataSetTransformationType.Rename or DataSetTransformationType.Unity)
+                    if (transformation.TransformationType is DataSetTransformationType.rename or DataSetTransformationType.Unity)
                     {
                         if (transformation.TransformationParams.ColumnName == columnAlias)
                         {

@@ -1262,9 +1262,9 @@ public sealed partial class EtlService : IEtlService
 
 		return joinType switch
 		{
-			DataSetJoinType.Right     => "RIGHT JOIN",
-			DataSetJoinType.Left      => "LEFT JOIN",
-			DataSetJoinType.Inner     => "INNER JOIN",
+			DataSetJoinType.right     => "RIGHT JOIN",
+			DataSetJoinType.left      => "LEFT JOIN",
+			DataSetJoinType.inner     => "INNER JOIN",
 			DataSetJoinType.FullOuter => "FULL JOIN",
 			_                         => "JOIN"
 		};

@@ -166,8 +166,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// All three checks must pass, and they stop at the first failure. The export right is
 		// checked on the application only, not on the dashboard.
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Export, cToken);
 		if (!hasAccessToDashboard)
 		{
@@ -225,7 +225,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			{
 				// Table-like graph types drop conditional formatting before formulas and fields
 				// are prepared, so its source fields are not resolved or queried.
-				if (type is GraphType.Table or GraphType.PivotTable or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
+				if (type is GraphType.table or GraphType.PivotTable or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
 				{
 					exportConfig.DataConfigAdditional.ConditionalFormatViewModels = null;
 					exportConfig.DataConfigAdditional.ConditionalFormatSourceFields = null;
@@ -299,7 +299,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// aborts the export, and the error names that dataset.
 		foreach (var dataSet in dataSets)
 		{
-			if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(dataSet.Id, AllowOperationType.View, cToken))
+			if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(dataSet.Id, AllowOperationType.Read, cToken))
 			{
 				return OperationResult.Error<ITableFormatExportContent>(new AccessDeniedWithExportException((dataSet.Id, dataSet.Name), $"Access denied for DataSet: {dataSet.Name} (ID: {dataSet.Id})"));
 			}
@@ -541,7 +541,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			f.ExternalId == appId, ctx);
 
 		var dashboardsPublic = application.Dashboards.Where(x => x.IsPublic);
-		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync(dashboardsPublic, AllowOperationType.View, ctx);
+		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync(dashboardsPublic, AllowOperationType.Read, ctx);
 		var publicBySortOrder = publicAccessForDashboard.OrderBy(x => x.SortOrder).ToList();
 
 		var dashboardsByUserOwner = application.Dashboards.Where(x => !x.IsPublic && x.OwnerId == ownerId);
@@ -712,8 +712,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		string title = item.Title ?? _localizerShared[$"GraphType.{item.GraphType}"];
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(item.DashboardId, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(item.DashboardId, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -723,7 +723,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 
 		// Item pages get no custom height and no skipFilters parameter.
-		PdfPageDto page = new(CreatePdfUrl(ResourceType.Item, context, options, item.DashboardId, item.Id), null);
+		PdfPageDto page = new(CreatePdfUrl(ResourceType.DashboardItem, context, options, item.DashboardId, item.Id), null);
 		var operation = await _pdfGenerator.GetPdfByUrlAsync(page, options, processType, cToken);
 		return CreatePdfExportResult(operation, new(item.DashboardId, title));
 	}
@@ -748,8 +748,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		}
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -790,7 +790,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		var userId = await _usersService.GetUserIdByName(_user.Identity?.Name);
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -845,7 +845,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 				processType,
 				cToken),
 			ResourceType.Dashboard => await ExportDashboardPdf(resourceId, context, options, processType, cToken),
-			ResourceType.Item => await ExportDashboardItemPdf(resourceId, context, options, processType, cToken),
+			ResourceType.DashboardItem => await ExportDashboardItemPdf(resourceId, context, options, processType, cToken),
 			_ => throw new UnsupportedResourceTypeForPdfExport((ResourceType)resourceType),
 		};
 		return exportOperation;
@@ -889,7 +889,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		var path = type switch
 		{
 			ResourceType.Dashboard => $"/export-pdf/dashboard/{dashboardId}/",
-			ResourceType.Item =>
+			ResourceType.DashboardItem =>
 				$"/export-pdf/dashboard/{dashboardId}/item/{dashboardItemId ?? throw new ArgumentNullException(nameof(dashboardItemId))}",
 			_ => throw new ArgumentOutOfRangeException(nameof(type))
 		};

@@ -77,7 +77,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
                 foreach (var additionaldata in dataConfigAdditional.DataSort)
                 {
                     //обрабатывать только формулы этого типа, все остальное обработается в итоговых полях
-                    if (additionaldata.Properties.Type == ConfigValueType.Formula)
+                    if (additionaldata.Properties.Type == ConfigValueType.formula)
                     {
                         resuls.AddRange(GetFormulaItemsFromOneFormula(
                             additionaldata.Properties.FormulaExpressionPropertiesList,
@@ -324,7 +324,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
         var newFilterGroups = dataFilterGroups?.Select(filterGroup => new DataFilterGroup
         {
             DataFilters = filterGroup.DataFilters.Select(filter => new DataConfigItem(
-                ConfigValueType.Filter,
+                ConfigValueType.filter,
                 new DataConfigItemProperties
                 {
                     Id = filter.Properties.Id,
@@ -375,7 +375,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
                     newFilterGroups.Add(new DataFilterGroup
                     {
                         DataFilters = addFilters,
-                        JoinType = newFilterGroups.Count == 0 || newFilterGroups.SelectMany(x => x.DataFilters).All(x => x.Properties?.IsDeleted is true) ? null : JoinType.And
+                        JoinType = newFilterGroups.Count == 0 || newFilterGroups.SelectMany(x => x.DataFilters).All(x => x.Properties?.IsDeleted is true) ? null : JoinType.AND
                     });
                 }
             }
@@ -403,7 +403,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
                 {
                     DataFilters = addFilters,
                     JoinType = newFilterGroups.Count == 0 ||
-                        newFilterGroups.SelectMany(x => x.DataFilters).All(x => x.Properties?.IsDeleted is true) ? null : JoinType.And
+                        newFilterGroups.SelectMany(x => x.DataFilters).All(x => x.Properties?.IsDeleted is true) ? null : JoinType.AND
                 });
             }
         }

@@ -721,7 +721,7 @@ public sealed partial class FormulasService : IFormulasService
                     "values", new DataConfig(GraphDataConfigSchemaType.MultiSelect,
                         [
                             new DataConfigItem(
-                                ConfigValueType.Formula,
+                                ConfigValueType.formula,
                                 new DataConfigItemProperties
                                 {
                                     FormulaExpressionPropertiesList = expressionPropertiesList,
@@ -885,7 +885,7 @@ public sealed partial class FormulasService : IFormulasService
         foreach (var itemConfig in flatDataConfigs.Select(s => s.Value))
         {
             // Only formula items are prepared, and this path always runs with saveMode false.
-            if (itemConfig.Type == ConfigValueType.Formula)
+            if (itemConfig.Type == ConfigValueType.formula)
                 PrepareFormulaDataConfigItem(itemConfig, dataConfigAdditional, applicationId, throwException);
         }
     }
@@ -909,10 +909,10 @@ public sealed partial class FormulasService : IFormulasService
         {
             switch (itemConfig.Type)
             {
-                case ConfigValueType.Formula:
+                case ConfigValueType.formula:
                     PrepareFormulaDataConfigItem(itemConfig, dataConfigAdditional, applicationId, throwException);
                     break;
-                case ConfigValueType.Field:
+                case ConfigValueType.field:
                     DataSetFieldDTO itemField = _applicationDataContainer.DataSetFields
                         .FirstOrDefault(x =>
                             x.Id == itemConfig.Properties.Id);
@@ -952,7 +952,7 @@ public sealed partial class FormulasService : IFormulasService
                 List<int> includedFieldIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Casements)
                     .Select(s => s.Data).SelectMany(s => s).Select(s => s.Properties.Id).ToList();
                 // A field sort item is kept only if the same id appears in a Casements config.
-                if (dataSortItem.Properties.Type == ConfigValueType.Field &&
+                if (dataSortItem.Properties.Type == ConfigValueType.field &&
                     !includedFieldIds.Contains(dataSortItem.Properties.Id))
                 {
                     itemsForRemove.Add(dataSortItem);
@@ -976,7 +976,7 @@ public sealed partial class FormulasService : IFormulasService
             // 0) and fields stay.
             RemoveNonExistentFormulasFromSort(dataConfigAdditional.DataSort);
 
-            if (graphType != GraphType.Table)
+            if (graphType != GraphType.table)
                 //Добавляем к поля сортировки постфикс "_sort", чтобы не дублировались варианты сортировки с иным порядком
                 dataConfigAdditional.DataSort = dataConfigAdditional.DataSort.Select(s =>
                 {
@@ -1001,9 +1001,9 @@ public sealed partial class FormulasService : IFormulasService
                 // is allowed.
                 bool existsInFields = itemConfig.Type switch
                 {
-                    ConfigValueType.Field => _applicationDataContainer.DataSetFields
+                    ConfigValueType.field => _applicationDataContainer.DataSetFields
                         .Any(f => f.Id == itemConfig.Properties.Id),
-                    ConfigValueType.Formula => itemConfig.Properties.Id == 0 ||
+                    ConfigValueType.formula => itemConfig.Properties.Id == 0 ||
                                                _applicationDataContainer.Formulas.Any(f =>
                                                    f.Id == itemConfig.Properties.Id),
                     _ => false
@@ -1071,7 +1071,7 @@ public sealed partial class FormulasService : IFormulasService
         // A non-SQL top-N formula made only of numbers, strings and arithmetic is replaced by
         // TRUE() and prepared again. An empty expression list also qualifies, since TrueForAll is
         // true on it.
-        if (dataConfigAdditional.DataTop?.Properties?.Type == ConfigValueType.Formula
+        if (dataConfigAdditional.DataTop?.Properties?.Type == ConfigValueType.formula
             && dataConfigAdditional.DataTop.Properties.IsSqlMode == false
             && dataConfigAdditional.DataTop.Properties.FormulaExpressionPropertiesList.TrueForAll(a =>
                 a is INumberExpressionProperties or IStringExpressionProperties or IMathOperationExpressionProperties)
@@ -1096,7 +1096,7 @@ public sealed partial class FormulasService : IFormulasService
     private void RemoveNonExistentFormulasFromSort(List<DataConfigItem> sortItems)
     {
         var formulasIds = sortItems
-            .Where(x => x.Properties.Type == ConfigValueType.Formula && x.Properties.Id != 0)
+            .Where(x => x.Properties.Type == ConfigValueType.formula && x.Properties.Id != 0)
             .Select(x => x.Properties.Id);
 
         var existingFormulasIds = _applicationDataContainer.Formulas
@@ -1104,7 +1104,7 @@ public sealed partial class FormulasService : IFormulasService
             .Select(x => x.Id);
 
         sortItems.RemoveAll(x =>
-            x.Properties.Type == ConfigValueType.Formula
+            x.Properties.Type == ConfigValueType.formula
             && x.Properties.Id != 0
             && !existingFormulasIds.Contains(x.Properties.Id)
         );

@@ -118,7 +118,7 @@ public sealed partial class ImportUserService : IImportUserService
             existingUserFromOpenIdProvider.DisplayName = displayName;
             // The audit entry is added before UpdateAsync, so a failed update still has its entry
             // added.
-            _auditService.AddUserAuditLogs(existingUserFromOpenIdProvider, ChangeType.Updated);
+            _auditService.AddUserAuditLogs(existingUserFromOpenIdProvider, ChangeType.Modified);
             IdentityResult result = await _userManager.UpdateAsync(existingUserFromOpenIdProvider);
 
             if (!result.Succeeded)
@@ -128,7 +128,7 @@ public sealed partial class ImportUserService : IImportUserService
 
             // This runs on every sign-in of an already linked user, not only the first one.
             await _directoriesService.CreatePersonalDirectoryAsync(existingUserFromOpenIdProvider);
-            await _userMediator.Notify(existingUserFromOpenIdProvider, ChangeType.Updated, true);
+            await _userMediator.Notify(existingUserFromOpenIdProvider, ChangeType.Modified, true);
 
             return existingUserFromOpenIdProvider;
         }

@@ -351,7 +351,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             : _mapper.Map<LdapUserConnector>(oldValue)
                 .ShowDifferenceWithDto(newValue).ToList();
         
-        return _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.High, "UserConnector", newValue.Connector.Name, newValue.Connector.Id.ToString(), parameters,
+        return _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Error, "UserConnector", newValue.Connector.Name, newValue.Connector.Id.ToString(), parameters,
             "Success", logMessage);
     }
 
@@ -393,8 +393,8 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                 {
                     // Audit and notification happen before DeleteAsync, while the user record
                     // still exists.
-                    _auditService.AddUserAuditLogs(evvivioUser, ChangeType.Delete);
-                    await _userMediator.Notify(evvivioUser, ChangeType.Delete, cToken: cToken);
+                    _auditService.AddUserAuditLogs(evvivioUser, ChangeType.Deleted);
+                    await _userMediator.Notify(evvivioUser, ChangeType.Deleted, cToken: cToken);
                     await _userManager.DeleteAsync(evvivioUser);
                     deletedUsersNames.Add(evvivioUser.UserName);
                 }

@@ -261,7 +261,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
     public async Task<OperationResult<PagedList<LicenseRule>>> GetPageAsync(LicenseRulePageRequest request)
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.View);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<PagedList<LicenseRule>>(new Exception(_localizer["AccessDenied"].ToString()), null);
 
@@ -280,7 +280,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
     public async Task<OperationResult<LicenseRule>> GetAsync(int id, CancellationToken token = default)
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.View);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<LicenseRule>(new Exception(_localizer["AccessDenied"].ToString()), null);
 
@@ -344,7 +344,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
         SecurityLoggableAction saveAction = SecurityLoggableAction.UserLicenseRuleEdit;
         if (existing == null)
         {
-            await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Low, nameof(LicenseRule), null, null, null
+            await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), null, null, null
                 , "Failed", "LicenseRule is not found");
 
             return OperationResult.NotFound<LicenseRule>(null);
@@ -392,19 +392,19 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
             if (result.Status == StatusOperation.NotFound)
             {
-                await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Low, nameof(LicenseRule), existing.Name, existing.Id.ToString()
+                await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), existing.Name, existing.Id.ToString()
                     , changeParams, "Failed", $"LicenseRule is not found");
                 return OperationResult.NotFound<LicenseRule>(null);
             }
             else if (result.Result.Count > 0)
             {
-                await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Low, nameof(LicenseRule), existing.Name, existing.Id.ToString()
+                await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), existing.Name, existing.Id.ToString()
                     , changeParams, "Failed", $"User roles do not allow to allocate this license");
                 return OperationResult.Error<LicenseRule>(new LicenseNotAllocateToUser("UserRolesDoNotAllowToAllocateThisLicense"));
             }
         }
 
-        await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Normal, nameof(LicenseRule), existing.Name, existing.Id.ToString()
+        await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), existing.Name, existing.Id.ToString()
             , changeParams, "Success", "License rule was edited");
         return OperationResult.Success(existing);
     }
@@ -440,8 +440,8 @@ public sealed class LicenseRuleService : ILicenseRuleService
     /// </summary>
     public async Task<OperationResult<PagedList<LicenseTypeViewRecord>>> GetLicensesTypes()
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.ActionLog, AllowOperationType.View);
-        isAccessible = isAccessible && await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.View);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.ActionLog, AllowOperationType.Read);
+        isAccessible = isAccessible && await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<PagedList<LicenseTypeViewRecord>>(new Exception(_localizer["AccessDenied"].ToString()), null);
 
@@ -459,13 +459,13 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
         switch (changeType)
         {
-            case ChangeType.Create:
+            case ChangeType.Added:
             {
                 await AllocateLicenseToUserAsync(user, isNeedAllRules, cToken);
 
                 break;
             }
-            case ChangeType.Update:
+            case ChangeType.Modified:
             {
                 // On Update only users without a rule-issued license are handled; users holding
                 // one are left as they are.
@@ -484,7 +484,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
                 break;
             }
-            case ChangeType.Delete:
+            case ChangeType.Deleted:
             {
                 await _licensesService.LicenseCollector(new List<string> {user.Id}, false, cToken);
 
@@ -517,7 +517,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
         var userIds = users.Select(u => u.Id);
         switch (changeType)
         {
-            case ChangeType.Create:
+            case ChangeType.Added:
             {                
                 foreach (var user in users)
                 {
@@ -526,7 +526,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
                 break;
             }
-            case ChangeType.Delete:
+            case ChangeType.Deleted:
             {
                 await _licensesService.LicenseCollector(userIds.ToList(), false);
 
@@ -540,7 +540,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
         // Only new memberships are handled; removed memberships do not withdraw licenses here.
         switch (changeType)
         {
-            case ChangeType.Create:
+            case ChangeType.Added:
             {
                 // Keeps only rules whose filter array holds an element with a UserGroup.Name or
                 // UserGroup.Id attribute, using PostgreSQL JSON containment, so only group-based
@@ -578,7 +578,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
         var result = await AddLicenseToUser(userId, rules);
 
         if (result)
-            await _adminAccessService.ManageAccessesAsync(userId, ChangeType.Create);
+            await _adminAccessService.ManageAccessesAsync(userId, ChangeType.Added);
 
         return result;
     }

@@ -477,9 +477,9 @@ public class LicensesService : ILicensesService
         var sort = request?.Sort.Length == 0
             ? new[]
             {
-                new LicenseUsageViewModelOrdering() { StartDate = SortDirection.Desc },
-                new LicenseUsageViewModelOrdering() { EndDate = SortDirection.Asc },
-                new LicenseUsageViewModelOrdering() { Type = SortDirection.Asc }
+                new LicenseUsageViewModelOrdering() { StartDate = SortDirection.DESC },
+                new LicenseUsageViewModelOrdering() { EndDate = SortDirection.ASC },
+                new LicenseUsageViewModelOrdering() { Type = SortDirection.ASC }
             }
             : request?.Sort;
         var filter = new LicenseUsageFilter()
@@ -1188,8 +1188,8 @@ public class LicensesService : ILicensesService
     {
         // Only licenses whose type the caller may edit are withdrawn: the Base page covers Base,
         // and the Pro page covers Analyst and ProAnalyst. Other users are skipped silently.
-        var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesBase, AllowOperationType.Edit, null, cToken);
-        var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesPro, AllowOperationType.Edit, null, cToken);
+        var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesBase, AllowOperationType.Update, null, cToken);
+        var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesPro, AllowOperationType.Update, null, cToken);
 
         List<BILicenseTypes> accessibleLicenses = [];
         if (licenseBaseAccess)

@@ -774,7 +774,7 @@ namespace ZaldeTec.Services
                 // own source.
                 application.DatasourceId = _dwhService.UseDwh(duplicatedDataSet)
                     ? (await _db.DataSources
-                                                             .FirstAsync(x => x.Category == DataSourceCategory.Dwh)).Id
+                                                             .FirstAsync(x => x.Category == DataSourceCategory.DWH)).Id
                     : targetDataSource.Id;
                 _db.Applications.Update(application);
             }
@@ -786,7 +786,7 @@ namespace ZaldeTec.Services
                 // data sets already bound to it.
                 if (_dwhService.UseDwh(duplicatedDataSet))
                 {
-                    application.DatasourceId = (await _db.DataSources.FirstAsync(x => x.Category == DataSourceCategory.Dwh)).Id;
+                    application.DatasourceId = (await _db.DataSources.FirstAsync(x => x.Category == DataSourceCategory.DWH)).Id;
                 }
                 else
                 {

@@ -107,7 +107,7 @@ namespace ZaldeTec.Services
             _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs;
             if (appSettings.IsJsVisualizationDisabled)
             {
-                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.JSGraph && x.Type.Graph != GraphType.Map).ToList();
+                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.JSGraph && x.Type.Graph != GraphType.map).ToList();
             }
         }
 

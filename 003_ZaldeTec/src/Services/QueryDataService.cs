@@ -292,7 +292,7 @@ public sealed class QueryDataService : IQueryDataService
             parameterNames = parameterNames.ToList().Where(p => p != "Database").ToArray();
         }
 
-        if (dataSource.DataSourceType is DataSourceType.Oracle or DataSourceType.Postgres
+        if (dataSource.DataSourceType is DataSourceType.Oracle or DataSourceType.PostgreSQL
             or DataSourceType.WebJson or DataSourceType.FirebirdLocal)
         {
             // не требуют ввода логина и пароля
@@ -370,7 +370,7 @@ public sealed class QueryDataService : IQueryDataService
             // For DataSet tables the message is replaced with the localized
             // ParentDatasetWasDeleted text. The original exception's inner exception is carried
             // over, not the exception itself.
-            if (etlTable.Type == EtlTableType.DataSet)
+            if (etlTable.Type == EtlTableType.Dataset)
             {
                 throw new DataSetIsNotLoadedException(_localizer.GetString("ParentDatasetWasDeleted"), ex.InnerException);
             }
@@ -443,7 +443,7 @@ public sealed class QueryDataService : IQueryDataService
             bool isDirect = etlTable is DataSet dataSet && dataSet.IsDirect;
             // These source types bypass the data handlers service and use this class's own
             // connection path.
-            if (ds.DataSourceType is DataSourceType.Oracle or DataSourceType.Postgres
+            if (ds.DataSourceType is DataSourceType.Oracle or DataSourceType.PostgreSQL
                 or DataSourceType.WebJson or DataSourceType.FirebirdLocal or DataSourceType.SuperSet)
             {
                 // место для project dependent дата-провайдеров
@@ -454,7 +454,7 @@ public sealed class QueryDataService : IQueryDataService
         }
         catch (DataSetIsNotLoadedException ex)
         {
-            if (etlTable.Type == EtlTableType.DataSet)
+            if (etlTable.Type == EtlTableType.Dataset)
             {
                 throw new DataSetIsNotLoadedException(_localizer.GetString("ParentDatasetWasDeleted"), ex.InnerException);
             }
@@ -507,7 +507,7 @@ public sealed class QueryDataService : IQueryDataService
             // Tree, heat map and series graphs run without a row limit, even when a pager size is
             // set. The conditional-display check below also uses this adjusted limit.
             if (graphType is GraphType.Tree or GraphType.TreeLeaf or GraphType.TreeNode or GraphType.TreeLeafNode
-                or GraphType.HeatMap ||
+                or GraphType.heatmap ||
                 dataConfigs.IsBaseGraphTypeWithSeries(graphType))
             {
                 queryLimit = null;
@@ -941,7 +941,7 @@ public sealed class QueryDataService : IQueryDataService
                           null,
                           applicationId,
                           _applicationDataContainer.DataSource,
-                          GraphType.Filter,
+                          GraphType.filter,
                           null,
                           filterField: field,
                           filterType: filterType,
@@ -1599,7 +1599,7 @@ public sealed class QueryDataService : IQueryDataService
         {
             DataSetFieldDataType.DateTime or DataSetFieldDataType.Date => FilterType.Period,
             DataSetFieldDataType.Numeric or DataSetFieldDataType.Integer or DataSetFieldDataType.Currency or
-                DataSetFieldDataType.Rate => FilterType.Equal,
+                DataSetFieldDataType.Rate => FilterType.eq,
             _ => FilterType.MultiSelect
         };
 }

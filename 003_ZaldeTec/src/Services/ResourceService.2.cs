@@ -182,7 +182,7 @@ public partial class ResourceService : IResourceService
                     // FirstAsync throws when no dataset has this id.
                     var getRelatedScriptIds = await _db.DataSets.FirstAsync(f => f.Id == resource.Id.ToString(), cToken);
                     operationsList.AddRange([.. fetchDataSets
-                        .Where(w => w.UserId == userId && (int?)w.Resource == (int)ResourceType.Dataset && getRelatedScriptIds.Id == w.ResourceId)
+                        .Where(w => w.UserId == userId && (int?)w.Resource == (int)ResourceType.DataSet && getRelatedScriptIds.Id == w.ResourceId)
                         .Select(s => ((AllowOperationType)s.AllowOperation).GetEnumDescriptionOrName())]);
                 }
 
@@ -208,7 +208,7 @@ public partial class ResourceService : IResourceService
                         {
                             var operationsByScripts = fetchDataSets
                                 .Where(w => w.UserId == userId
-                                && w.Resource == ResourceType.Dataset && dataModel.Id == w.ResourceId)
+                                && w.Resource == ResourceType.DataSet && dataModel.Id == w.ResourceId)
                                 .Select(s => ((AllowOperationType)s.AllowOperation).GetEnumDescriptionOrName())
                                 .ToList();
 

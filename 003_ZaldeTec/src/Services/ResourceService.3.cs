@@ -59,7 +59,7 @@ namespace ZaldeTec.Services
                     .Where(w => w.Resource == ResourceType.DataSet &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.DataSet &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.DataSet &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.DataSet &&
@@ -69,7 +69,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.ReportTemplate &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.ReportTemplate &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.ReportTemplate &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.ReportTemplate &&
@@ -79,7 +79,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.DataSource &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.DataSource &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.DataSource &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.DataSource &&
@@ -89,7 +89,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.Operation &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.Operation &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.Operation &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.Operation &&
@@ -99,7 +99,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.SubDataset &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.SubDataset &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.SubDataset &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.SubDataset &&

@@ -44,56 +44,56 @@ public partial class ResourceService : IResourceService
             {
                 { ResourceType.Directory,
                     new List<AllowOperationType>
-                        { AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify, AllowOperationType.Delete } },
+                        { AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete } },
                 { ResourceType.Application,
                     new List<AllowOperationType>
                     {
-                        AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify, AllowOperationType.Delete,
+                        AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
                         AllowOperationType.ImportModel, AllowOperationType.ImportPlugin
                     } },
                 { ResourceType.Dashboard,
                     new List<AllowOperationType>
                     {
-                        AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify,
+                        AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
                         AllowOperationType.ImportModel
                     } },
                 { ResourceType.DataSource, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify
+                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
                 } },
                 { ResourceType.DataSet, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify,
+                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
                     AllowOperationType.ImportModel
                 } },
                 { ResourceType.User, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify
+                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
                 } },
                 { ResourceType.System,new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify
+                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
                 } },
                 { ResourceType.ApplicationHealthCheck,new List<AllowOperationType>
                 {
-                    AllowOperationType.View, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Create
                 } },
                 { ResourceType.Node, new List<AllowOperationType>
                 {
-                    AllowOperationType.View, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Create
                 } },
                 { ResourceType.Plugin, new List<AllowOperationType>
                 {
-                    AllowOperationType.View, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Create
                 } },
                 { ResourceType.Theme, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.View, AllowOperationType.Create, AllowOperationType.Modify,
+                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
                     AllowOperationType.ImportModel
                 } },
                 { ResourceType.Visualization, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Create, AllowOperationType.Modify
+                    AllowOperationType.Manage, AllowOperationType.Create, AllowOperationType.Update
                 } }
             };
     #endregion

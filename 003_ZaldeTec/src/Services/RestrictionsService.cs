@@ -345,7 +345,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
         var applicationsIds = await allRestrictions.Select(x => x.Application.Id).Distinct().ToListAsync(cToken);
         // An application counts only if the user can edit it and it sits in the user's own
         // unlocked personal directory. Both conditions must hold.
-        var accessibleApplicationsIds = await (await _accessCheckerFacade.GetAccessibleResourcesAsync<Application, int>(AllowOperationType.Edit, cToken))
+        var accessibleApplicationsIds = await (await _accessCheckerFacade.GetAccessibleResourcesAsync<Application, int>(AllowOperationType.Update, cToken))
             .Where(app => applicationsIds.Contains(app.Id))
             .Where(app => app.Directory.DirectoryType == DirectoryTypeEnum.Personal && app.Directory.OwnerId == userId && app.Directory.Locked == false)
             .Select(x => x.Id)
@@ -392,7 +392,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
                 // combined with Or; an explicit And stays as it is.
                 if (filter.Properties.Join == JoinType.None)
                 {
-                    filter.Properties.Join = JoinType.Or;
+                    filter.Properties.Join = JoinType.OR;
                 }
             }
 
@@ -482,7 +482,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
 
         // Edit access to the application is enough by itself. The personal directory check runs
         // only when that fails.
-        if (await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(appId, AllowOperationType.Edit, cToken))
+        if (await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(appId, AllowOperationType.Update, cToken))
         {
             return true;
         }
@@ -616,7 +616,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
                 // Contains and DoesNotContain filters are matched against the field Id, and every
                 // other filter type against ColumnAlias. So a Contains filter lists field ids,
                 // while an Equal filter names a column alias.
-                filter.Attribute = filter.FilterType is FilterType.Contains or FilterType.DoesNotContain ? nameof(DataSetField.Id) : nameof(DataSetField.ColumnAlias);
+                filter.Attribute = filter.FilterType is FilterType.like or FilterType.DoesNotContain ? nameof(DataSetField.Id) : nameof(DataSetField.ColumnAlias);
             }
             var filterExpression = _filterBuilder.GetExpression<DataSetField>(supportOmitFilter).Compile();
             var filteringFields = dataSet.Fields
@@ -882,7 +882,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
     {
         // Null filters pass. Only a filter joined with Or fails, so None and And joins are
         // accepted.
-        if (filters != null && filters.Any(filter => filter.Properties.Join == JoinType.Or))
+        if (filters != null && filters.Any(filter => filter.Properties.Join == JoinType.OR))
         {
             throw new EntityException(message);
         }

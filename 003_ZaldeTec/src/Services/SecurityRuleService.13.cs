@@ -430,7 +430,7 @@ namespace ZaldeTec.Services
         {
             return access.Resource switch
             {
-                ResourceType.Dataset or ResourceType.ClickhouseDataset => true,
+                ResourceType.DataSet or ResourceType.ClickhouseDataset => true,
                 _ => false
             };
         }

@@ -44,7 +44,7 @@ namespace ZaldeTec.Services
             switch (changeType)
             {
                 // Grant accesses for newly created resources.
-                case ChangeType.Create:
+                case ChangeType.Added:
                     {
                         var accessRelationships = await AddAccessesByCreateEntitiesAsync(resources, resourceType, cToken);
 
@@ -57,7 +57,7 @@ namespace ZaldeTec.Services
                     }
 
                 // Refresh accesses for updated resources.
-                case ChangeType.Update:
+                case ChangeType.Modified:
                     // Iterate through each resource, and find and the matching security rules.
                     foreach (var resource in resources)
                     {
@@ -113,7 +113,7 @@ namespace ZaldeTec.Services
                     break;
 
                 // Remove accesses of deleted resources.
-                case ChangeType.Delete:
+                case ChangeType.Deleted:
 
                     var resourceIds = resources.Select(r => r.Id.ToString());
 

@@ -19,7 +19,7 @@ namespace ZaldeTec.Services
         public async Task ApplyChangesUserGroupRelationshipAsync(ChangeType changeType, UserGroupRelationship userGroupRelationship, CancellationToken cancellationToken = default)
         {
             var accesses = new List<AccessRelationship>();
-            if (changeType == ChangeType.Create)
+            if (changeType == ChangeType.Added)
             {
                 // Jsonb containment matches any enabled user-specified rule whose filter array has
                 // at least one condition on UserGroup.Name or UserGroup.Id, whatever its other
@@ -28,7 +28,7 @@ namespace ZaldeTec.Services
                 accesses = await AddAccessesByCreateUserAsync(userGroupRelationship.UserId, allUserRule, SaveOption.NotSave);
                 accesses.AddRange(await ApplyDefaultRulesByCreateAccessAsync(accesses, SaveOption.Save, false));
             }
-            if (changeType == ChangeType.Update || changeType == ChangeType.Delete)
+            if (changeType == ChangeType.Modified || changeType == ChangeType.Deleted)
             {
                 var rules = await _dbContext.SecurityRules.Where(x => x.Enable == true && x.SecurityRuleType == SecurityRuleType.UserSpecified && (EF.Functions.JsonContains(x.UserFilter, "[{\"Attribute\": \"UserGroup.Name\"}]") || EF.Functions.JsonContains(x.UserFilter, "[{\"Attribute\": \"UserGroup.Id\"}]"))).ToListAsync(cancellationToken);
                 // Distinct rule ids through which the user currently holds access.

@@ -127,7 +127,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                         // "Id". nameof(Directory.Id) and nameof(Application.Id) give the same
                         // string.
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -165,7 +165,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -204,7 +204,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     {
                         // This stores the attribute "Resource".
                         Attribute = nameof(Dashboard.Resource),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -214,7 +214,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = "AllowOperation",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -253,7 +253,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Dashboard.Resource),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -263,7 +263,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = "AllowOperation",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -276,7 +276,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Database.Entities.Identity.ZaldeTecUser.Id),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -312,7 +312,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                         // The interpolation builds the dotted path "Directory.DirectoryType",
                         // which nameof alone would shorten to "DirectoryType".
                         Attribute = $"{nameof(Application.Directory)}.{nameof(Application.Directory.DirectoryType)}",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -325,7 +325,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -350,7 +350,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -388,7 +388,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -426,7 +426,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -464,7 +464,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -502,7 +502,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -569,7 +569,7 @@ public partial class SecurityRuleService : ISecurityRuleService
             if (rule == null)
             {
                 // A failed lookup is still written to the audit log before NotFound is returned.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Medium, nameof(SecurityRule), entity.Name, id.ToString(),
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                     resultString: "Failed", resultNote: "SecurityRule is not found");
 
                 return OperationResult.NotFound<SecurityRule>(new Exception(_localizerShared["NotFound"].ToString()), entity);
@@ -617,7 +617,7 @@ public partial class SecurityRuleService : ISecurityRuleService
 
             // The audit record and the cache clearing run after the save. If either throws, the
             // change is already stored but the catch still reports an error.
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Medium, nameof(SecurityRule), entity.Name, id.ToString(),
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                 changedParameters, "Success", "Security rule was edited");
 
             // The cache for this rule type is cleared only after a successful save, so cached

@@ -194,18 +194,18 @@ public sealed class SettingsService:ISettingsService
         AllSettings allSettings = InitSettings();
         return settingsGroup switch
         {
-            SettingsGroup.PasswordPolicy => allSettings.PasswordPolicy.Settings,
-            SettingsGroup.SecurityLogs => allSettings.SecurityLogs.Settings,
-            SettingsGroup.AdLogin => allSettings.AdLogin.Settings,
-            SettingsGroup.Cartography => allSettings.Cartography.Settings,
-            SettingsGroup.FailedAccess => allSettings.FailedAccess.Settings,
-            SettingsGroup.TokenLifetime => allSettings.TokenLifetime.Settings,
-            SettingsGroup.GPT => allSettings.GPT.Settings,
-            SettingsGroup.SMTP => allSettings.SMTP.Settings,
-            SettingsGroup.LoadWindowSize => allSettings.LoadWindowSize.Settings,
-            SettingsGroup.LoginPage => allSettings.LoginPage.Settings,
-            SettingsGroup.BackgroundProcess => allSettings.BackgroundProcess.Settings,
-            SettingsGroup.Useful => allSettings.Useful.Settings,
+            SettingsGroup.passwordpolicy => allSettings.PasswordPolicy.Settings,
+            SettingsGroup.securitylogs => allSettings.SecurityLogs.Settings,
+            SettingsGroup.adlogin => allSettings.AdLogin.Settings,
+            SettingsGroup.cartography => allSettings.Cartography.Settings,
+            SettingsGroup.failedaccess => allSettings.FailedAccess.Settings,
+            SettingsGroup.tokenlifetime => allSettings.TokenLifetime.Settings,
+            SettingsGroup.gpt => allSettings.GPT.Settings,
+            SettingsGroup.smtp => allSettings.SMTP.Settings,
+            SettingsGroup.loadwindowsize => allSettings.LoadWindowSize.Settings,
+            SettingsGroup.loginpage => allSettings.LoginPage.Settings,
+            SettingsGroup.backgroundprocess => allSettings.BackgroundProcess.Settings,
+            SettingsGroup.useful => allSettings.Useful.Settings,
             _ => throw new Exception("Unknown settings group: settingsGroup"),
         };
     }
@@ -353,16 +353,16 @@ public sealed class SettingsService:ISettingsService
                 // follows the first changed parameter's new value.
                 SecurityLoggableAction loggableAction = Enum.Parse<SettingsGroup>(changedParameter.Key) switch
                 {
-                    SettingsGroup.PasswordPolicy => SecurityLoggableAction.ChangePasswordPolicy,
-                    SettingsGroup.SecurityLogs => SecurityLoggableAction.ChangeSecurityLogSettings,
-                    SettingsGroup.AdLogin => changedParameter.First().NewValue == "true" ? SecurityLoggableAction.EnableADLogin : SecurityLoggableAction.DisableADLogin,
-                    SettingsGroup.Cartography => SecurityLoggableAction.ChangeCartographySettings,
-                    SettingsGroup.FailedAccess => SecurityLoggableAction.ChangeFailedAccessEvaluationSettings,
-                    SettingsGroup.TokenLifetime => SecurityLoggableAction.ChangeTokenLifetimeSettings,
-                    SettingsGroup.GPT => SecurityLoggableAction.ChangeGPTSettings,
-                    SettingsGroup.SMTP => SecurityLoggableAction.ChangeSmtpSettings,
-                    SettingsGroup.LoadWindowSize => SecurityLoggableAction.ChangeLoadWindowSizeSettings,
-                    SettingsGroup.LoginPage => SecurityLoggableAction.ChangeLoginPageSettings,
+                    SettingsGroup.passwordpolicy => SecurityLoggableAction.ChangePasswordPolicy,
+                    SettingsGroup.securitylogs => SecurityLoggableAction.ChangeSecurityLogSettings,
+                    SettingsGroup.adlogin => changedParameter.First().NewValue == "true" ? SecurityLoggableAction.EnableADLogin : SecurityLoggableAction.DisableADLogin,
+                    SettingsGroup.cartography => SecurityLoggableAction.ChangeCartographySettings,
+                    SettingsGroup.failedaccess => SecurityLoggableAction.ChangeFailedAccessEvaluationSettings,
+                    SettingsGroup.tokenlifetime => SecurityLoggableAction.ChangeTokenLifetimeSettings,
+                    SettingsGroup.gpt => SecurityLoggableAction.ChangeGPTSettings,
+                    SettingsGroup.smtp => SecurityLoggableAction.ChangeSmtpSettings,
+                    SettingsGroup.loadwindowsize => SecurityLoggableAction.ChangeLoadWindowSizeSettings,
+                    SettingsGroup.loginpage => SecurityLoggableAction.ChangeLoginPageSettings,
                     _ => throw new Exception($"Logging for settings key '{changedParameter.Key}' is not implemented")
                 };
 
@@ -370,8 +370,8 @@ public sealed class SettingsService:ISettingsService
                 
                 var importance = group switch
                 {
-                    SettingsGroup.AdLogin or SettingsGroup.Cartography => ImportanceLevel.Critical,
-                    _ => ImportanceLevel.Medium
+                    SettingsGroup.adlogin or SettingsGroup.cartography => ImportanceLevel.Error,
+                    _ => ImportanceLevel.Warn
                 };
 
                 // Clears the group name on the records in place; it is passed separately as
@@ -396,7 +396,7 @@ public sealed class SettingsService:ISettingsService
         SMTPSettings smtpSettings = GetSettingsByGroup<SMTPSettings>();
         // The password comes from the database because the cached password fields are nulled.
         // "password" must match the SMTP metadata key.
-        string? encPassword = _db.Settings.FirstOrDefault(p=> p.Group == SettingsGroup.SMTP && p.Key == "password")?.Value;
+        string? encPassword = _db.Settings.FirstOrDefault(p=> p.Group == SettingsGroup.smtp && p.Key == "password")?.Value;
         try
         {
             // If decryption throws, Password keeps the value as read. With no row it is null.

@@ -78,7 +78,7 @@ public class UrlFiltersService : IUrlFilterService
         // where the second has no match, the result holds two lists, joined null and And.
         foreach (var (condition, index) in andNode.Conditions.Select((c, i) => (c, i)))
         {
-            var item = CreateConfigItem(condition, dataSets, index > 0 ? JoinType.And : null);
+            var item = CreateConfigItem(condition, dataSets, index > 0 ? JoinType.AND : null);
             if (item != null)
                 result.Add(new() { item });
         }
@@ -111,7 +111,7 @@ public class UrlFiltersService : IUrlFilterService
             return null;
 
         return new DataConfigItem(
-            ConfigValueType.Filter,
+            ConfigValueType.filter,
             new DataConfigItemProperties
             {
                 Id = field.Id,
@@ -128,7 +128,7 @@ public class UrlFiltersService : IUrlFilterService
     {
         if(urlFilterType == UrlFilterType.In)
         {
-            return FilterType.Contains;
+            return FilterType.like;
         }
 
         // Only In is mapped. Any other filter type throws here, and GetAppliedFilters does not

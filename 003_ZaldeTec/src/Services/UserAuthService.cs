@@ -181,15 +181,15 @@ public sealed class UserAuthService : IUserAuthService
                                 break;
 
                             case StatusOperation.Exception:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Invalid credentials");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Invalid credentials");
                                 return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
 
                             case StatusOperation.NotFound:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "User is not found");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "User is not found");
                                 return OperationResult.NotFound<AuthenticatedUserDto>();
 
                             case StatusOperation.Aborted:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Operation aborted");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Operation aborted");
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 
                             default:
@@ -271,7 +271,7 @@ public sealed class UserAuthService : IUserAuthService
                                                     await _failedAccessHandler.DoFailedAccessAsync(ipe.UserId, cToken);
 
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -281,7 +281,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                                 case StatusOperation.NotFound:
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -296,7 +296,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                                 case StatusOperation.Aborted:
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -323,7 +323,7 @@ public sealed class UserAuthService : IUserAuthService
                                     await _failedAccessHandler.DoFailedAccessAsync(ipe.UserId, cToken);
 
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     existingUser.Id,
@@ -336,7 +336,7 @@ public sealed class UserAuthService : IUserAuthService
                                 if (authenticateCredentialsResult.Exception is UserBlockedException ube)
                                 {
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     ube.UserId,
@@ -348,7 +348,7 @@ public sealed class UserAuthService : IUserAuthService
                                 if (authenticateCredentialsResult.Exception is UserInactiveException uie)
                                 {
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     uie.UserId,
@@ -377,7 +377,7 @@ public sealed class UserAuthService : IUserAuthService
                                     // cannot tell a wrong directory password from an unknown name.
                                     case StatusOperation.NotFound:
                                         await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                        ImportanceLevel.High,
+                                                                                        ImportanceLevel.Error,
                                                                                         "User",
                                                                                         login,
                                                                                         exception: "User is not found");
@@ -426,7 +426,7 @@ public sealed class UserAuthService : IUserAuthService
              && !await _licenseRuleService.AllocateToNewUser(user.Id))
             {
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                ImportanceLevel.Informational,
+                                                                ImportanceLevel.Info,
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
@@ -441,7 +441,7 @@ public sealed class UserAuthService : IUserAuthService
             if (!await _licensesService.CheckUserLicenseAsync(user.Id))
             {
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                ImportanceLevel.Informational,
+                                                                ImportanceLevel.Info,
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
@@ -533,7 +533,7 @@ public sealed class UserAuthService : IUserAuthService
         // such directory.
         var directories = await _db.Directories.AnyAsync(p => p.DirectoryType == DirectoryType.Directory && p.OwnerId == userId && !p.Locked, cToken)
                        || (await (await _accessCheckerFacade.WithUser(userId)
-                                                            .GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.View, cToken))
+                                                            .GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.Read, cToken))
                                                            .AnyAsync());
 
 
@@ -688,7 +688,7 @@ public sealed class UserAuthService : IUserAuthService
             await _userManager.UpdateAsync(user);
 
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                            ImportanceLevel.Informational,
+                                                            ImportanceLevel.Info,
                                                             "User",
                                                             user.UserName,
                                                             user.Id,

@@ -50,7 +50,7 @@ public sealed class UserConnectorService
         if (connector == null)
             return OperationResult.NotFound<IUserConnectorViewModel>(null);
 
-        if (connector.Type == UserConnectorType.LDAP)
+        if (connector.Type == UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
@@ -59,7 +59,7 @@ public sealed class UserConnectorService
                 return OperationResult.Success(_mapper.Map<LdapUserConnectorViewModel>(result.Result));
         }
 
-        if (connector.Type == UserConnectorType.OPENID)
+        if (connector.Type == UserConnectorType.OpenId)
         {
             var result = await _openIdConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
@@ -96,7 +96,7 @@ public sealed class UserConnectorService
 
         string name = connector.Name;
 
-        if (connector.Type == UserConnectorType.LDAP)
+        if (connector.Type == UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.DeleteConnectorAsync(id, cToken);
             // Only NotFound counts as failure. Every other status returned by the LDAP service is
@@ -116,7 +116,7 @@ public sealed class UserConnectorService
                 return "Success";
             }
         }
-        else if (connector.Type == UserConnectorType.OPENID)
+        else if (connector.Type == UserConnectorType.OpenId)
         {
             var result = await _openIdConnectorService.DeleteConnectorAsync(id, cToken);
             if (result.Status == StatusOperation.NotFound)

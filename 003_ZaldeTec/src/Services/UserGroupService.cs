@@ -443,7 +443,7 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 			await _db.SaveChangesAsync(cToken);
 			// Runs after the save so notified users see the stored state. It carries no
 			// cancellation token.
-			await NotifiUserMediatorAsync(existing, ChangeType.Update);
+			await NotifiUserMediatorAsync(existing, ChangeType.Modified);
 			var other = _mapper.Map<UserGroupDto>(existing);
 			other.Connectors.AddRange(await existingConnectors
 				.Select(x => new ConnectorDto
@@ -485,7 +485,7 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 			// Users are gathered and notified while the group and its memberships are still
 			// stored. The filter rewrites below are only tracked, and the single SaveChangesAsync
 			// after Remove commits them together with the removal.
-			await NotifiUserMediatorAsync(existing, ChangeType.Update);
+			await NotifiUserMediatorAsync(existing, ChangeType.Modified);
 			await DeleteFromReferencesTableAsync(existing.Name, cToken);
 			
 			var deleted = _db.Groups.Remove(existing);

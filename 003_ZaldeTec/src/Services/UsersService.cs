@@ -357,7 +357,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
             new SecurityFilter
             {
                 Attribute = nameof(AppUser.BlockedUntil),
-                FilterType = FilterType.IsNull,
+                FilterType = FilterType.isnull,
                 Join = FilterJoinType.Or,
                 Values = ["null"]
             }
@@ -550,7 +550,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                         // The flipped filter is built on a clone, so the caller's filter keeps its
                         // NotContains type for later filters or retries.
                         var notContainsFilter = filter.Clone();
-                        notContainsFilter.FilterType = FilterType.Contains;
+                        notContainsFilter.FilterType = FilterType.like;
                         var notContainsExpression = filterBuilder.GetExpression<UserGroupRelationship>(new List<SecurityFilter> { notContainsFilter }, new UserGroupRelationship());
 
                         var excludedUserIds = await _dbContext.UserGroupRelationships.Where(notContainsExpression).Select(x => x.UserId).Distinct()
@@ -639,7 +639,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
             // Contains is treated here like Equal: each value is resolved as a whole user name,
             // case-insensitively, not as a substring.
             Attribute: nameof(AppUser.UserName),
-            FilterType: FilterType.Contains or FilterType.Equal,
+            FilterType: FilterType.like or FilterType.eq,
             Values.Count: > 0
         } && !filter.Values.Contains("*");
 
@@ -654,7 +654,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
         // Equal looks up only the first value, while Contains looks up every value. Empty names
         // are skipped, and unknown names add nothing. For Equal with ["bob", "ann"], only "bob" is
         // resolved.
-        var names = (filter.FilterType != FilterType.Equal ? filter.Values : filter.Values.Take(1))
+        var names = (filter.FilterType != FilterType.eq ? filter.Values : filter.Values.Take(1))
             .Where(name => !string.IsNullOrEmpty(name))
             .ToList();
         using var tScope = _traceLogger.DeriveTraceEventsLogScope("Resolving user ids by names using cache",
@@ -788,7 +788,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 {
                     // Each missing id gets its own failed audit record. NotFound is returned only
                     // when none of the ids exist; otherwise the found users are still processed.
-                    await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.High, "User",
+                    await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.Error, "User",
                         contextEntityName: null, contextEntityRecordId: id, changedParameters: null, action: "Failed",
                         actionMessage: "User is not found");
                 }
@@ -816,7 +816,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 // Users already in the requested state are still saved and audited, with an empty
                 // change list.
                 _ = await _userManager.UpdateAsync(user);
-                await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.Low, "User",
+                await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.Info, "User",
                     contextEntityName: user.UserName, contextEntityRecordId: user.Id, changedParameters, action: "Success",
                     actionMessage: "User was edited");
             }

@@ -46,7 +46,7 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
         var formulaConfigs = dataConfigs.Values
                                         .Where(x => x.Type == GraphDataConfigSchemaType.Default)
                                         .SelectMany(x => x.Data
-                                                          .Where(y => y.Type == ConfigValueType.Formula))
+                                                          .Where(y => y.Type == ConfigValueType.formula))
                                         .ToList();
 
         mScope.Log($"Formula configs count: {formulaConfigs.Count}");

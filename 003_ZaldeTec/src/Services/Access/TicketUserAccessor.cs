@@ -125,7 +125,7 @@ public class TicketUserAccessor: ITicketUserProvider, ITicketUserValidator, ITic
             ResourceType.Dashboard => await CheckDashboardAccess(sharedResource!, (int)Convert.ChangeType(resourceId, typeof(int))!),
             ResourceType.DashboardItem => (int)Convert.ChangeType(resourceId, typeof(int))! == sharedResource!.DashboardItemId,
             ResourceType.Directory => (int)Convert.ChangeType(resourceId, typeof(int))! == sharedResource!.DirectoryId,
-            ResourceType.Dataset => await CheckDatasetAccessAsync(sharedResource!.ApplicationId, (int)Convert.ChangeType(resourceId, typeof(int))!),
+            ResourceType.DataSet => await CheckDatasetAccessAsync(sharedResource!.ApplicationId, (int)Convert.ChangeType(resourceId, typeof(int))!),
             ResourceType.Theme => await CheckThemeAccessAsync(sharedResource!.ApplicationId, (int)Convert.ChangeType(resourceId, typeof(int))!),
             _ => false
         };

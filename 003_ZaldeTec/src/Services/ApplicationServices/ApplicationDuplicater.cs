@@ -229,7 +229,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
         if (!isAdminApi)
         {
             sourceApplication.Dashboards = (await _accessCheckerFacade
-                    .AddAccessFilterAsync<Dashboard, int>(sourceApplication.Dashboards, AllowOperationType.Viewing))
+                    .AddAccessFilterAsync<Dashboard, int>(sourceApplication.Dashboards, AllowOperationType.Read))
                 .ToList();
         }
     }

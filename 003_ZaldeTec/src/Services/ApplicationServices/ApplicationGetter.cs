@@ -57,7 +57,7 @@ public class ApplicationGetter : IApplicationGetter
         if (!directoryDto.IsPersonal || !await _usersService.IsUserAdmin(userId))
         {
             // Only ids are passed, and the returned query replaces the original one.
-            applicationsQuery = await _accessCheckerFacade.GetAccessibleResourcesAsync<Application, int>(applicationsQuery.Select(a => a.Id), AllowOperationType.View);
+            applicationsQuery = await _accessCheckerFacade.GetAccessibleResourcesAsync<Application, int>(applicationsQuery.Select(a => a.Id), AllowOperationType.Read);
         }
         
         var applications = await applicationsQuery.AsNoTracking().ToListAsync();

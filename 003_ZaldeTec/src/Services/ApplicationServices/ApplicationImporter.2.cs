@@ -48,7 +48,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             return null;
         }
         DataSource newDataSource;
-        if (dataSourceView.Category == DataSourceCategory.Dwh &&
+        if (dataSourceView.Category == DataSourceCategory.DWH &&
             dataSourceView.AccessDataType == AccessDataType.ReadOnly)
         {
             // For a read-only DWH source nothing is saved. The view is rebuilt in memory only to
@@ -73,7 +73,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             newDataSource = await GetEqualsViewAsync(importDataSource, importDataSets);
             newDataSource.DataSets = [];
         }
-        else if (dataSourceView.Category == DataSourceCategory.Dwh &&
+        else if (dataSourceView.Category == DataSourceCategory.DWH &&
             dataSourceView.AccessDataType == AccessDataType.ReadAndWrite)
         {
             // There is no check for the uniqueness of the name for Dwh

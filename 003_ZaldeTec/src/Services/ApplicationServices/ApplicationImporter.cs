@@ -519,7 +519,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // With no collected errors, it is an empty string.
             await _auditService.AddSecurityAuditRecordAsync(
                 LoggableActions.SecurityLoggableAction.ImportApplication,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "Application",
                 null,
                 null,

@@ -22,7 +22,7 @@ public sealed partial class ApplicationManagerService
     public async Task<IOperationResult> MoveApplicationsByIdAsync(IEnumerable<Guid> applicationIds, int destDirectoryId)
     {
         var adminPageType = AdminPageType.Admin;
-        var allowOperationType = AllowOperationType.Write;
+        var allowOperationType = AllowOperationType.Update;
         var currentUserId = await _usersService.GetCurrentUserIdAsync();
 
         var hasPermission = await _adminAccessService.IsMethodAccessible(adminPageType, allowOperationType, currentUserId);

@@ -113,7 +113,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
                     SecurityLoggableAction.Get,
-                    ImportanceLevel.Critical,
+                    ImportanceLevel.Error,
                     "application",
                     dtoIdString,
                     string.Join(", ", appIds),
@@ -185,7 +185,7 @@ namespace ZaldeTec.Services.ApplicationServices
                     // This record carries no user, server or client address.
                     await _auditService.AddSecurityAuditRecordAsync(
                     SecurityLoggableAction.Get,
-                    ImportanceLevel.Critical,
+                    ImportanceLevel.Error,
                     "application",
                     dtoIdString,
                     string.Join(", ", appIds),

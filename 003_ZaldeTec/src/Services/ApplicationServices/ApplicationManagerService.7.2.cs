@@ -88,7 +88,7 @@ public sealed partial class ApplicationManagerService
         }
 
         // An admin with editing rights skips the per-application Edit check.
-        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.CheckAccessResourceAsync(application, AllowOperationType.Edit, userId, cToken)))
+        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.CheckAccessResourceAsync(application, AllowOperationType.Update, userId, cToken)))
             return OperationResult.AccessDenied();
 
         (application.Title, application.Description) = (

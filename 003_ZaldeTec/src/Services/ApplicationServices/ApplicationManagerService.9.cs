@@ -56,7 +56,7 @@ public sealed partial class ApplicationManagerService(
 					// after the caller cancels.
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Emptying,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						null!,
 						null!,
@@ -77,7 +77,7 @@ public sealed partial class ApplicationManagerService(
 				{
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Emptying,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						name: application.Name,
 						resourceId: application.Id.ToString(),
@@ -107,7 +107,7 @@ public sealed partial class ApplicationManagerService(
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Emptying,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: application.Name,
 							resourceId: application.Id.ToString(),
@@ -131,11 +131,11 @@ public sealed partial class ApplicationManagerService(
 
 					// All or nothing: one data set without View permission refuses the whole
 					// request.
-					if (!await _accessCheckerFacade.CheckAllAccessResourcesAsync<Database.Entities.DataSet, int>(esList, Database.Models.Enums.AllowOperationType.View))
+					if (!await _accessCheckerFacade.CheckAllAccessResourcesAsync<Database.Entities.DataSet, int>(esList, Database.Models.Enums.AllowOperationType.Read))
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Emptying,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: application.Name,
 							resourceId: application.Id.ToString(),
@@ -201,7 +201,7 @@ public sealed partial class ApplicationManagerService(
 				{
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Saving,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						name: applicationViewModel.Name ?? "",
 						resourceId: applicationId.ToString(),
@@ -231,7 +231,7 @@ public sealed partial class ApplicationManagerService(
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Saving,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: applicationViewModel.Name ?? "",
 							resourceId: applicationId.ToString(),

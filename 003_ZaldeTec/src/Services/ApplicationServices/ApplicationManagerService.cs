@@ -636,7 +636,7 @@ namespace ZaldeTec.Services.ApplicationServices
                                 ? "CRU"
                                 : await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                                     application.Id,
-                                    AllowOperationType.Write, cToken)
+                                    AllowOperationType.Update, cToken)
                                     ? "RU"
                                     : "R"
                             : string.Empty

@@ -46,7 +46,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
             _db.Applications.Update(application);
             await _db.SaveChangesAsync();
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Modify, "application", application.Name,
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "application", application.Name,
                 applicationId, "Success", "Application was edited");
             return OperationResult.Success(application);
         }
@@ -71,7 +71,7 @@ namespace ZaldeTec.Services.ApplicationServices
             _db.Applications.Update(application);
             await _db.SaveChangesAsync();
 
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Modify, "application", application.Name,
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "application", application.Name,
                 application.ExternalId,
                 "Success", "Application was edited");
 

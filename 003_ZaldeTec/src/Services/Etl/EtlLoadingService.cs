@@ -323,7 +323,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             ? DEFAULT_DWH_NAME
             : dataWarehouse.Type switch
             {
-                DataSourceType.Postgres => "Postgres",
+                DataSourceType.PostgreSQL => "Postgres",
                 DataSourceType.Clickhouse => "Clickhouse",
                 _ => DEFAULT_DWH_NAME
             };

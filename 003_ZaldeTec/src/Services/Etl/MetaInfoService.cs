@@ -102,7 +102,7 @@ namespace ZaldeTec.Services.Etl
                     if (appSct.Status != StatusOperation.Success || appSct.Result.Id != dataSetId)
                         return OperationResult.NotFound<DataSetMetaInformationDTO>(null);
 
-                    var hasAccessSct = await _accessCheckerFacade.CheckAsync<Application, int>(internalAppId, AllowOperationType.View, cToken);
+                    var hasAccessSct = await _accessCheckerFacade.CheckAsync<Application, int>(internalAppId, AllowOperationType.Read, cToken);
   
                     if (!hasAccessSct)
                         return OperationResult.AccessDenied<DataSetMetaInformationDTO>(null);
@@ -130,7 +130,7 @@ namespace ZaldeTec.Services.Etl
             {
                 var sct = sctAccess.Result;
 
-                var hasAccess = await _accessCheckerFacade.CheckAsync<Application, int>(internalAppId, AllowOperationType.View, cToken);
+                var hasAccess = await _accessCheckerFacade.CheckAsync<Application, int>(internalAppId, AllowOperationType.Read, cToken);
 
                 if (hasAccess)
                 {

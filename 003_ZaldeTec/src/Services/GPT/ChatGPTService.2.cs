@@ -49,7 +49,7 @@ namespace ZaldeTec.Services.GPT
 
                 // The key is read in its raw, encrypted form rather than through gptSettings, and
                 // is decrypted below.
-                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.GPT, "apiKey");
+                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.gpt, "apiKey");
                 string apiKeyEncrypted;
                 // Any status other than Success ends the call before a request is sent.
                 switch (apiKeyResult.Status)

@@ -40,7 +40,7 @@ namespace ZaldeTec.Services.GPT
             {
                 var gptSetting = _settingsService.GetSettingsByGroup<GPTSettings>();
 
-                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.GPT, "apiKey", cToken);
+                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.gpt, "apiKey", cToken);
 
                 // Only OK falls through. Each other status ends the call here, and an unknown
                 // status is reported as unexpected rather than ignored.

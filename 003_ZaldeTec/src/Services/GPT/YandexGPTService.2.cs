@@ -49,7 +49,7 @@ public sealed partial class YandexGPTService : BaseGPTService
         {
             var gptSettings = _settingsService.GetSettingsByGroup<GPTSettings>();
 
-            var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.GPT, "apiKey");
+            var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.gpt, "apiKey");
             string apiKeyEncrypted;
             switch (apiKeyResult.Status)
             {

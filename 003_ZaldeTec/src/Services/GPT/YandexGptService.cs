@@ -41,7 +41,7 @@ namespace ZaldeTec.Services.GPT
             {
                 var gptSetting = _settingsService.GetSettingsByGroup<GPTSettings>();
 
-                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.GPT, "apiKey", cToken);
+                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.gpt, "apiKey", cToken);
 
                 switch (apiKeyResult.Status)
                 {

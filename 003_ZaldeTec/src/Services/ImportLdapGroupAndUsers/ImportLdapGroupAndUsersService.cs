@@ -145,7 +145,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         {
             // Matched by Sid against the snapshot fetched once before the loop.
             var tmpExistGroup = groupsExist.FirstOrDefault(f => f.ActiveDirectorySid == importedGroup.Sid);
-            var changeType = tmpExistGroup is null ? ChangeType.Create : ChangeType.Update;
+            var changeType = tmpExistGroup is null ? ChangeType.Added : ChangeType.Modified;
             // groups is enumerated several times and its items are mutated, so it must be a
             // materialized collection that returns the same instances each time.
             var logInfo = $"Number: {++index} from {groups.Count()}. Connector ID: \"{userConnectorId}\". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";
@@ -244,7 +244,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         // duplicated.
         var tmpGetUser = await _userManager.FindByLoginAsync("Active Directory", user.Sid);
         tmpGetUser ??= await _userManager.FindByNameAsync(user.Name);
-        var changeType = tmpGetUser is not null ? ChangeType.Update : ChangeType.Create;
+        var changeType = tmpGetUser is not null ? ChangeType.Modified : ChangeType.Added;
 
         logInfo ??= $"Number: 1 from 1. Connector ID: \"{userConnectorId}\"";
         logInfo += $". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";
@@ -346,7 +346,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
 
                             await _auditService.AddSecurityAuditRecordAsync(
                                 LoggableActions.SecurityLoggableAction.UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException,
-                                ImportanceLevel.High,
+                                ImportanceLevel.Error,
                                 "UserConnector",
                                 null,
                                 userConnectorId.ToString(),
@@ -362,7 +362,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
                             break;
                         }
 
-                        var changeType = _userStrategy is ImportExistUserStrategy ? ChangeType.Update : ChangeType.Create;
+                        var changeType = _userStrategy is ImportExistUserStrategy ? ChangeType.Modified : ChangeType.Added;
                         // ImportOneUserAsync appended the change type to its own copy of the
                         // string, so this local still lacks it.
                         logInfo += $". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";

@@ -66,8 +66,8 @@ public sealed class DashboardItemActionRepositoryService
                         ButtonViewSettingsRepositoryModel button => button.ButtonViewSettingsId
                     },
                     viewSettingsList[0] switch {
-                        ImageViewSettingsRepositoryModel => Database.Models.Enums.GraphType.Image,
-                        _ => Database.Models.Enums.GraphType.Button
+                        ImageViewSettingsRepositoryModel => Database.Models.Enums.GraphType.image,
+                        _ => Database.Models.Enums.GraphType.button
                     }
                 ),
             { Status: StatusOperation.Exception, Exception: var exc } => throw exc,
@@ -215,24 +215,24 @@ public sealed class DashboardItemActionRepositoryService
                 {
                     // Only Button and Image produce a command. Any other type adds nothing for
                     // this action.
-                    if (type == Database.Models.Enums.GraphType.Button)
+                    if (type == Database.Models.Enums.GraphType.button)
                     {
                         response.Add(new CreateNavigateExternalButton(viewSettingsId));
                     }
-                    else if (type == Database.Models.Enums.GraphType.Image)
+                    else if (type == Database.Models.Enums.GraphType.image)
                     {
                         response.Add(new CreateNavigateExternalImage(viewSettingsId));
                     }
                 }
                 else
                 {
-                    if (type == Database.Models.Enums.GraphType.Button)
+                    if (type == Database.Models.Enums.GraphType.button)
                     {
                         // Convert.ToInt32 throws FormatException for a non-numeric Id and returns
                         // 0 for a null Id.
                         response.Add(new CreateNavigateButton(viewSettingsId, Convert.ToInt32(action.Id)));
                     }
-                    else if (type == Database.Models.Enums.GraphType.Image)
+                    else if (type == Database.Models.Enums.GraphType.image)
                     {
                         response.Add(new CreateNavigateImage(viewSettingsId, Convert.ToInt32(action.Id)));
                     }
@@ -240,11 +240,11 @@ public sealed class DashboardItemActionRepositoryService
             }
             else if (isBookmark)
             {
-                if (type == Database.Models.Enums.GraphType.Button)
+                if (type == Database.Models.Enums.GraphType.button)
                 {
                     response.Add(new CreateBookmarkButton(viewSettingsId, Convert.ToInt32(action.Id)));
                 }
-                else if (type == Database.Models.Enums.GraphType.Image)
+                else if (type == Database.Models.Enums.GraphType.image)
                 {
                     response.Add(new CreateBookmarkImage(viewSettingsId, Convert.ToInt32(action.Id)));
                 }
@@ -278,9 +278,9 @@ public sealed class DashboardItemActionRepositoryService
                     _ => false
                 };
                 
-                if (type == Database.Models.Enums.GraphType.Button && isValidTypeAction)
+                if (type == Database.Models.Enums.GraphType.button && isValidTypeAction)
                     repoUpdModel.DashboardItemButtonViewSettingsId = viewSettingsId;
-                else if (type == Database.Models.Enums.GraphType.Image && isValidTypeAction)
+                else if (type == Database.Models.Enums.GraphType.image && isValidTypeAction)
                     repoUpdModel.DashboardItemImageViewSettingsId = viewSettingsId;
                 
                 // Only private-page navigation stores a DashboardId. External navigation leaves it
@@ -293,9 +293,9 @@ public sealed class DashboardItemActionRepositoryService
             else if (string.Equals(settingAction.Type, BOOKMARK, StringComparison.OrdinalIgnoreCase))
             {
                 repoUpdModel.DashboardItemActionType = Database.Models.Enums.DashboardItemActionType.Bookmark;
-                if (type == Database.Models.Enums.GraphType.Button)
+                if (type == Database.Models.Enums.GraphType.button)
                     repoUpdModel.DashboardItemButtonViewSettingsId = viewSettingsId;
-                else if (type == Database.Models.Enums.GraphType.Image)
+                else if (type == Database.Models.Enums.GraphType.image)
                     repoUpdModel.DashboardItemImageViewSettingsId = viewSettingsId;
 
                 // A bookmark action keeps its bookmark id in FilterBookmarkId, which

@@ -141,7 +141,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Only containers with a non-null Key are registered for their children. A second
                 // container with the same Key makes Add throw ArgumentException.
                 if (dashboardItemsViewModelTyped is
-                    { GraphTypeId: (int)GraphType.Container, Key: not null })
+                    { GraphTypeId: (int)GraphType.container, Key: not null })
                 {
                     parentKeyIds.Add(dashboardItemsViewModelTyped.Key, option);
                 }
@@ -189,7 +189,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Table:
+                    case GraphType.table:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<BaseViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -236,7 +236,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Image:
+                    case GraphType.image:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ImageViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -258,7 +258,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.VariableControl:
+                    case GraphType.variableControl:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<VariableControlViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -280,7 +280,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Button:
+                    case GraphType.button:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ButtonViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -302,7 +302,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Container:
+                    case GraphType.container:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ContainerViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -445,7 +445,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Pivot sort settings take precedence over heat map ones when both are present,
                 // and only the matching subset is saved, with the flag true. The remaining case
                 // saves the whole list with the flag false.
-                if (option.GraphType == GraphType.Map)
+                if (option.GraphType == GraphType.map)
                 {
                     var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
                         sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
@@ -552,7 +552,7 @@ namespace ZaldeTec.Services.RepositoryService
                 var graphtype = option.GraphType;
                 // Actions are saved only for Image and Button items. A missing action list is
                 // saved as an empty one.
-                if (graphtype == GraphType.Image || graphtype == GraphType.Button)
+                if (graphtype == GraphType.image || graphtype == GraphType.button)
                 {
                     var actionResult = await _actionRepository
                         .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.SettingActions?.Action ?? new(), option.Id, cToken)

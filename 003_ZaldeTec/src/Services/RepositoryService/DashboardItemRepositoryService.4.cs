@@ -160,12 +160,12 @@ public sealed partial class DashboardItemRepositoryService
 
         bool IsField(TypeProperties flatDataConfigValue)
         {
-            return flatDataConfigValue.Type == TypePropertiesValue.Field;
+            return flatDataConfigValue.Type == TypePropertiesValue.field;
         }
 
         bool IsFormula(TypeProperties flatDataConfigValue)
         {
-            return flatDataConfigValue.Type == TypePropertiesValue.Formula;
+            return flatDataConfigValue.Type == TypePropertiesValue.formula;
         }
 
         // 1. Явное указание из source

@@ -510,14 +510,14 @@ public sealed partial class DashboardItemRepositoryService
         bool dashboardAccessible = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Dashboard, int>
             (
                 entityId: dashboard.Id,
-                operationType: AllowOperationType.View,
+                operationType: AllowOperationType.Read,
                 cToken: cToken
             );
 
         bool applicationParentAccessibles = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Application, int>
             (
                 entityId: application.Id,
-                operationType: AllowOperationType.View,
+                operationType: AllowOperationType.Read,
                 cToken: cToken
             );
 

@@ -359,7 +359,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                 // Variable controls are produced only for VariableControl items. Every other type
                 // gets null.
-                itemOutput.TypedDataConfigAdditional.VariableControls = item.GraphType != GraphType.VariableControl ? null : GetVariableControl(currentSettings);
+                itemOutput.TypedDataConfigAdditional.VariableControls = item.GraphType != GraphType.variableControl ? null : GetVariableControl(currentSettings);
 
                 var editableTableSettings = GetContainerSettings(currentSettings);
                 if (editableTableSettings != null)
@@ -409,7 +409,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Sorts whose Id matches a CardSortId go to CardSort, and the rest go to
                 // DataSortList. With CardSortIds {5} and sorts {5, 7}, CardSort gets 5 and
                 // DataSortList gets 7.
-                if (cardSort.Count > 0 && item.GraphType == GraphType.Kpi)
+                if (cardSort.Count > 0 && item.GraphType == GraphType.kpi)
                 {
                     itemOutput.TypedDataConfigAdditional.CardSort = _dashboardItemSortService.GetSortProperties(currentFields,
                         sorts.Where(w => cardSort.Select(s => s.CardSortId).Contains(w.Id)).ToList()
@@ -422,7 +422,7 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     itemOutput.TypedDataConfigAdditional.DataSortList = _dashboardItemSortService.GetSortProperties(currentFields, sorts, pivotSorts);
                 }
-                else if (heatMapSorts.Count > 0 && item.GraphType == GraphType.HeatMap)
+                else if (heatMapSorts.Count > 0 && item.GraphType == GraphType.heatmap)
                 {
                     itemOutput.TypedDataConfigAdditional.DataSortList = _dashboardItemSortService.GetSortProperties(currentFields, sorts, null, heatMapSorts);
                 }

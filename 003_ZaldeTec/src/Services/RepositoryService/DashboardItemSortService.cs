@@ -213,7 +213,7 @@ namespace ZaldeTec.Services.RepositoryService
             // only sorts whose field has KPI settings count. Every other case counts only sorts
             // whose field has none.
             var filteredExistsSorts = graphType == GraphType.TabularView ? existingSort : await GetFilteredExistsSortsAsync(existingSort, 
-                graphType == GraphType.KPI && isOperationsRequiredWithDashboardItemDataSettings, cToken);
+                graphType == GraphType.kpi && isOperationsRequiredWithDashboardItemDataSettings, cToken);
 
             // Async flow lets the awaited calls join the transaction. An error return, or the
             // NotSupportedException from CreateDashboardItemDataSettingsAsync, leaves without
@@ -551,14 +551,14 @@ namespace ZaldeTec.Services.RepositoryService
                         DashboardItemFieldId = dashboardItemFieldId
                     },
 
-                GraphType.KPI =>
+                GraphType.kpi =>
                     new KpiDataSettingsRepositoryModel()
                     {
                         CardSortId = sortId,
                         DashboardItemFieldId = dashboardItemFieldId
                     },
 
-                GraphType.HeatMap when sortProperties is IHeatMapSortSettings heatMap =>
+                GraphType.heatmap when sortProperties is IHeatMapSortSettings heatMap =>
                     new HeatMapDataSettingsRepositoryModel()
                     {
                         SortId = sortId,

@@ -497,9 +497,9 @@ public sealed partial class DashboardService
         // Filter items are moved to the front before the others are prepared. OrderByDescending is
         // stable, so the order within each group is kept. The check skips the copy when no filter
         // is present.
-        if (items.Exists(x => x.GraphTypeId == (int)GraphType.Filter))
+        if (items.Exists(x => x.GraphTypeId == (int)GraphType.filter))
         {
-            items = items.OrderByDescending(x => x.GraphTypeId == (int)GraphType.Filter).ToList();
+            items = items.OrderByDescending(x => x.GraphTypeId == (int)GraphType.filter).ToList();
         }
 
         foreach (var item in items)

@@ -230,11 +230,11 @@ public partial class SectionAccessTablesFacade : ISectionAccessTablesFacade
                 DataFilters = new List<DataConfigItem>
                 {
                     new(
-                        ConfigValueType.Filter,
+                        ConfigValueType.filter,
                         new DataConfigItemProperties
                         {
                             Values = accessSnapshot.RlsValues.Distinct().ToList(),
-                            FilterType = FilterType.IN,
+                            FilterType = FilterType.@in,
                             Id = relatedFieldId.Value,
                             Title = relatedField.ColumnAlias
                         })

@@ -705,7 +705,7 @@ namespace ZaldeTec.Services.SectionAccess
                 {
                     DataFilters = new List<DataConfigItem>
                     {
-                        new DataConfigItem(ConfigValueType.Filter, new()
+                        new DataConfigItem(ConfigValueType.filter, new()
                         {
                             Values = rlsValues.Distinct().ToList(),
                             FilterType = FilterType.ListValues,

@@ -85,7 +85,7 @@ namespace ZaldeTec.Services.ThemeServices
             data.DateCreated = DateTime.UtcNow;
             await base.CreateAsync(data, cToken);
 
-            await ResourceMediator.Notify(data, ChangeType.Create);
+            await ResourceMediator.Notify(data, ChangeType.Added);
 
             return OperationResult.Success(data);
         }
@@ -106,7 +106,7 @@ namespace ZaldeTec.Services.ThemeServices
 
             // Subscribers are notified before the update is saved, so they hear about it even if
             // the save then fails.
-            await ResourceMediator.Notify(theme, ChangeType.Update);
+            await ResourceMediator.Notify(theme, ChangeType.Modified);
             return await base.UpdateAsync(id, theme, cToken);
         }
 
@@ -152,7 +152,7 @@ namespace ZaldeTec.Services.ThemeServices
                 await ChangeCurrentThemeOnDefaultInAutoSaves(id, defaultTheme.Id);
             }
 
-            await ResourceMediator.Notify(theme, ChangeType.Delete);
+            await ResourceMediator.Notify(theme, ChangeType.Deleted);
             return await base.DeleteAsync(theme, cToken);
         }
 

@@ -64,7 +64,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.View))
+                AllowOperationType.Read))
         {
             return OperationResult.AccessDenied<Theme>(new AccessDeniedException(
                 _localizerShared["AccessDenied"]));
@@ -108,7 +108,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.View))
+                AllowOperationType.Read))
         {
             return OperationResult.AccessDenied<PagedList<ThemeAdminResponse>>(
                 new AccessDeniedException(_localizerShared["AccessDenied"]));
@@ -144,7 +144,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             return OperationResult.AccessDenied<Theme>(new AccessDeniedException(
                 _localizerShared["AccessDenied"]));

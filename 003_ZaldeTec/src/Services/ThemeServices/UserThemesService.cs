@@ -132,8 +132,8 @@ public sealed class UserThemesService : IUserThemesService
             // uses only the theme Id.
             isAvailableThemeForAccess = _ticketUserProvider.TryGetUserTicket(out var ticketCode)
                 ? await _ticketAccessChecker.CheckByTicketAsync<int>(
-                    ResourceType.Theme, getResult.Result.Id, AllowOperationType.Viewing, ticketCode, cToken)
-                : await _accessCheckerFacade.CheckAsync<Theme, int>(getResult.Result, AllowOperationType.Viewing, cToken);
+                    ResourceType.Theme, getResult.Result.Id, AllowOperationType.Read, ticketCode, cToken)
+                : await _accessCheckerFacade.CheckAsync<Theme, int>(getResult.Result, AllowOperationType.Read, cToken);
         }
 
         return isAvailableThemeForAccess
@@ -333,7 +333,7 @@ public sealed class UserThemesService : IUserThemesService
                 .WithTrace("Filter themes by access")
                 .AddAccessFilterAsync<Theme, int>(
                     allThemesResult.Result!,
-                    AllowOperationType.Viewing,
+                    AllowOperationType.Read,
                     cToken);
             // Materialized once so the Any check and the Add below work on the same list.
             var allowedThemesList = allowedThemes.ToList();

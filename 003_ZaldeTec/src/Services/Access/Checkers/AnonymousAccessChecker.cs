@@ -24,7 +24,7 @@ public class AnonymousAccessChecker<T, TId> : IAccessChecker<T, TId> where T : I
     public async Task<FilterNode<T>> GetFilterAsync(AllowOperationType accessOperation)
     {
         // Anonymous visitors get READ only; every other operation matches nothing.
-        if (accessOperation != AllowOperationType.READ)
+        if (accessOperation != AllowOperationType.Read)
             return CreateTicketAccessNode(x => false);
 
         // Types with no shared-id list in _resourceAccessors match nothing.

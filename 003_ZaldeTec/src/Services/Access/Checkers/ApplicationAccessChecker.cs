@@ -49,7 +49,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
         var user = await CurrentScopeUserInfo.GetInfoAsync();
 
         var isPersonalDirectory = Leaf(AccessChecker.PersonalDirectory,
-            x => x.Directory.DirectoryType == DirectoryType.PERSONAL);
+            x => x.Directory.DirectoryType == DirectoryType.Personal);
 
         var isOwnerDirectory = Leaf(AccessChecker.DirectoryOwner, x => x.Directory.OwnerId == user.UserId);
 
@@ -68,17 +68,17 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
 
         switch (accessOperation)
         {
-            case AllowOperationType.CREATE:
+            case AllowOperationType.Create:
                 // Applied on top of the admin branch, so even admins may create only in a personal
                 // directory they own.
                 filter &= isPersonalDirectory & isOwnerDirectory;
                 break;
-            case AllowOperationType.UPDATE:
-            case AllowOperationType.DELETE:
-            case AllowOperationType.READ:
+            case AllowOperationType.Update:
+            case AllowOperationType.Delete:
+            case AllowOperationType.Read:
 
                 var isSharedDirectory = Leaf(AccessChecker.SharedDirectory,
-                    x => x.Directory.DirectoryType == DirectoryType.SHARED);
+                    x => x.Directory.DirectoryType == DirectoryType.Shared);
                 
                 var isUnlockedDirectory = Leaf(AccessChecker.UnlockedDirectory,
                     x => !x.Directory.Locked);
@@ -89,9 +89,9 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
                 filter &= isSharedDirectory | isPersonalDirectory & isOwnerDirectory & isUnlockedDirectory;
                 break;
             
-            case AllowOperationType.PUBLISH:
-            case AllowOperationType.EXPORT:
-                var isReadAccessAllowedFilter = await GetFilterByRulesAsync(AllowOperationType.READ);
+            case AllowOperationType.Publish:
+            case AllowOperationType.Export:
+                var isReadAccessAllowedFilter = await GetFilterByRulesAsync(AllowOperationType.Read);
                 // Replaces the filter rather than narrowing it. Publish and export therefore have
                 // no directory condition but must also pass the read rules.
                 filter = isAdmin | hasLicense & byRules & isReadAccessAllowedFilter;
@@ -142,25 +142,25 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
 
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.OwnerPublishDuplicate:
-                    if (accessOperation is AllowOperationType.DUPLICATE or AllowOperationType.PUBLISH)
+                    if (accessOperation is AllowOperationType.Duplicate or AllowOperationType.Publish)
                     {
                         rulesFilters.Add(Leaf(defaultRule, accessOperation, x => x.OwnerId == user.UserId));
                     }
 
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.CreateApp:
-                    if (accessOperation == AllowOperationType.CREATE)
+                    if (accessOperation == AllowOperationType.Create)
                     {
                         rulesFilters.Add(Leaf(defaultRule, accessOperation,
                             x => x.Directory.OwnerId == user.UserId &&
-                                 x.Directory.DirectoryType == DirectoryType.PERSONAL));
+                                 x.Directory.DirectoryType == DirectoryType.Personal));
                     }
 
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.AllRightsToAppInPersonalDirectory:
                     // Added for every operation, not only CREATE.
                     rulesFilters.Add(Leaf(defaultRule, accessOperation,
-                        x => x.Directory.OwnerId == user.UserId && x.Directory.DirectoryType == DirectoryType.PERSONAL));
+                        x => x.Directory.OwnerId == user.UserId && x.Directory.DirectoryType == DirectoryType.Personal));
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.Directory:
                     if (accessOperation is AllowOperationType.READ)
@@ -168,7 +168,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
                         // Reuses the directory checker's read filter, rebased onto
                         // Application.Directory. Reading an app then follows read access on its
                         // folder.
-                        var directoryFilter = await _directoryChecker.GetFilterAsync(AllowOperationType.READ);
+                        var directoryFilter = await _directoryChecker.GetFilterAsync(AllowOperationType.Read);
 
                         var directoryReadAccessExpression = ExpressionsCombinerHelper
                             .TransformTo(directoryFilter.GetExpression(), (Application x) => x.Directory);
@@ -179,12 +179,12 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
 
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.ExportData:
-                    if (accessOperation == AllowOperationType.EXPORT)
+                    if (accessOperation == AllowOperationType.Export)
                     {
                         // Export is granted wherever the full application read filter passes. This
                         // does not recurse, because the READ pass never enters this branch.
                         rulesFilters.Add(Leaf(defaultRule, accessOperation,
-                            (await GetFilterAsync(AllowOperationType.READ)).GetExpression()));
+                            (await GetFilterAsync(AllowOperationType.Read)).GetExpression()));
                     }
                     
                     break;
@@ -210,15 +210,15 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
             BILicenseTypes.Pro,
             new HashSet<AllowOperationType>()
             {
-                AllowOperationType.CREATE, AllowOperationType.READ, AllowOperationType.UPDATE, AllowOperationType.DELETE,
-                AllowOperationType.DUPLICATE, AllowOperationType.PUBLISH, AllowOperationType.EXPORT
+                AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete,
+                AllowOperationType.Duplicate, AllowOperationType.Publish, AllowOperationType.Export
             }
         },
         {
             BILicenseTypes.Base,
             new HashSet<AllowOperationType>()
             {
-                AllowOperationType.READ, AllowOperationType.EXPORT
+                AllowOperationType.Read, AllowOperationType.Export
             }
         }
     };

@@ -69,7 +69,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
         {
             case AllowOperationType.Update:
             case AllowOperationType.Delete:
-                var isNonDwhDataSource = Leaf(AccessChecker.NonDwhDataSource, expression: x => x.Category != DataSourceCategory.Dwh);
+                var isNonDwhDataSource = Leaf(AccessChecker.NonDwhDataSource, expression: x => x.Category != DataSourceCategory.DWH);
                 combinedNode &= isNonDwhDataSource;
                 break;
         }

@@ -31,10 +31,10 @@ namespace ZaldeTec.Services.Access.Checkers
                     BILicenseTypes.BIPro,
                     new HashSet<AllowOperationType>
                     {
-						AllowOperationType.C,
-                        AllowOperationType.R,
-                        AllowOperationType.U,
-                        AllowOperationType.D,
+						AllowOperationType.Create,
+                        AllowOperationType.Read,
+                        AllowOperationType.Update,
+                        AllowOperationType.Delete,
 						AllowOperationType.L
                     }
                 },
@@ -42,7 +42,7 @@ namespace ZaldeTec.Services.Access.Checkers
                     BILicenseTypes.Viewer,
                     new HashSet<AllowOperationType>
                     {
-                        AllowOperationType.R
+                        AllowOperationType.Read
                     }
                 }
             };
@@ -93,11 +93,11 @@ namespace ZaldeTec.Services.Access.Checkers
             switch (accessOperation)
             {
                 // This is applied after the admin branch, so no one can update a system theme.
-                case AllowOperationType.U:
+                case AllowOperationType.Update:
                     filter &= nonSystemThemes;
                     break;
                 // Delete excludes system themes and the default theme, even for admins.
-                case AllowOperationType.D:
+                case AllowOperationType.Delete:
                     filter &= nonSystemThemes & notDefaultTheme;
                     break;
             }
@@ -129,12 +129,12 @@ namespace ZaldeTec.Services.Access.Checkers
                         // stops after one level.
                         if (accessOperation == AllowOperationType.L)
                         {
-                            var viewThemesFilter = await GetFilterAsync(AllowOperationType.R);
+                            var viewThemesFilter = await GetFilterAsync(AllowOperationType.Read);
                             rulesFilters.Add(Or(defaultRule, accessOperation, new[] { viewThemesFilter }));
                         }
                         break;
                     case SecurityRuleExtensions.DefaultSecurityRuleType.ReadAllThemes:
-                        if (accessOperation == AllowOperationType.R)
+                        if (accessOperation == AllowOperationType.Read)
                         {
                             // Grants read on every theme. The caller still requires a license
                             // unless the user is an admin.
@@ -142,7 +142,7 @@ namespace ZaldeTec.Services.Access.Checkers
                         }
                         break;
                     case SecurityRuleExtensions.DefaultSecurityRuleType.CreateTheme:
-                        if (accessOperation == AllowOperationType.C)
+                        if (accessOperation == AllowOperationType.Create)
                         {
                             rulesFilters.Add(Leaf(defaultRule, accessOperation, x => true));
                         }

@@ -32,9 +32,9 @@ namespace ZaldeTec.Services.Access.Checkers
                     BILicenseTypes.BIPro,
                     new HashSet<AllowOperationType>
                     {
-						AllowOperationType.C,
-                        AllowOperationType.U,
-                        AllowOperationType.D
+						AllowOperationType.Create,
+                        AllowOperationType.Update,
+                        AllowOperationType.Delete
                     }
                 },
                 {

@@ -203,11 +203,11 @@ namespace ZaldeTec.Services.AppModels.Proxy
                     // the same id are enough; the second check runs only when the first fails.
                     var hasAccess = await _accessCheckerFacade.CheckAsync<Database.Entities.Application, int>(
                             applicationId,
-                            AllowOperationType.View,
+                            AllowOperationType.Read,
                             cToken)
                                     || await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                                      applicationId,
-                                     AllowOperationType.View,
+                                     AllowOperationType.Read,
                                      cToken);
                     if (!hasAccess)
                     {
@@ -238,11 +238,11 @@ namespace ZaldeTec.Services.AppModels.Proxy
         {
             return await _accessCheckerFacade.CheckAsync<Database.Entities.Application, int>(
                        applicationId,
-                       AllowOperationType.View,
+                       AllowOperationType.Read,
                        cToken)
                    || await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                        applicationId,
-                       AllowOperationType.View,
+                       AllowOperationType.Read,
                        cToken);
         }
 

@@ -52,13 +52,13 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Normal, "UserGroup", "Success", "AD groups were imported");
+            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were imported");
 
             var successUpdateGroups = importGroups
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupUpdate, ImportanceLevel.Normal, "UserGroup", "Success", "AD groups were updated");
+            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupUpdate, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were updated");
 
             // A failed operation may have no Result, so the id can be null while the name comes
             // from the directory entry. Failures of any type get one Major record each.
@@ -72,7 +72,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 await SendAudit(new List<(string, string)> { (id, name) },
                     "GroupNames",
                     type == TypeOperationResult.Insert ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
-                    ImportanceLevel.Major, "UserGroup", "Failed", message);
+                    ImportanceLevel.Error, "UserGroup", "Failed", message);
             }
         }
 
@@ -82,13 +82,13 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Normal, "User", "Success", "AD users were imported");
+            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Info, "User", "Success", "AD users were imported");
 
             var successUpdateUsers = importUsers
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.ImportAdUserUpdate, ImportanceLevel.Normal, "User", "Success", "AD users were updated");
+            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.ImportAdUserUpdate, ImportanceLevel.Info, "User", "Success", "AD users were updated");
 
             // Failed users are identified by the directory Sid, not by the stored user Id used for
             // successes.
@@ -103,7 +103,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 await SendAudit(new List<(string, string)> { (failedUser.Id, failedUser.Name) },
                     "UserNames",
                     failedUser.Type == TypeOperationResult.Insert ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
-                    ImportanceLevel.Major, "User", "Failed", failedUser.Message);
+                    ImportanceLevel.Error, "User", "Failed", failedUser.Message);
             }
         }
     }

@@ -75,7 +75,7 @@ namespace ZaldeTec.Services.Access.Checkers.Base
 
             // A create request has no existing entity to test, so each enabled create rule grants
             // unconditionally.
-            if (accessOperation == AllowOperationType.C)
+            if (accessOperation == AllowOperationType.Create)
             {
                 foreach (var rule in securityRules)
                 {
