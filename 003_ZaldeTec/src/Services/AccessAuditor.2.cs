@@ -20,7 +20,6 @@ using static ZaldeTec.Services.Access.AccessRuleService;
 using static ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Query.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Core.Database;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Models;
-using ZaldeTec.Core.Localization;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.QueryLogs;

@@ -2,7 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Models;
-using ZaldeTec.DataBaseContext;
+using ZaldeTec.DatabaseContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;

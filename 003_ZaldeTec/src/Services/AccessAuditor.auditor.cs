@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Identity;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using ZaldeTec.Core.Logging;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.DbContexts;
 using ZaldeTec.Services.Access.Checkers.Base;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;

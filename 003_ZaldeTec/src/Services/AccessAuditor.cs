@@ -26,7 +26,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.QueryLogs;
 using System.Linq.Expressions;
 using ZaldeTec.DTOs;
-using ZaldeTec.Database.Interfaces.Models;
 using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
 using ZaldeTec.ViewModels.Etl;
 

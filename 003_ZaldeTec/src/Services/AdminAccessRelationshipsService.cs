@@ -9,7 +9,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Admin;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes.Admin;

@@ -7,7 +7,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.Admin;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Repositories.Interfaces.Admin;

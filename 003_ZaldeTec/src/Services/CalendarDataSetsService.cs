@@ -22,7 +22,6 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Field;
 using ZaldeTec.Exceptions.Concrete.DataSet;
 using ZaldeTec.Exceptions.Concrete.DataSource;
-using ZaldeTec.ExternalUserImport.Providers.Abstract;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;

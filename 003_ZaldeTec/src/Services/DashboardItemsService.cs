@@ -12,7 +12,6 @@ using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Services.DashboardServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Core.Ql2;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.RepositoryService;

@@ -9,7 +9,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
-using ZaldeTec.Formulas.Services;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;

@@ -26,11 +26,8 @@ using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ApiControllers.Formulas;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.DataHandlers.Helpers;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Connectors.ExternalServices.AuthenticationTypeExtractors;
-using ZaldeTec.Core.EntitlementChecker.Models;
-using ZaldeTec.Core.EntitlementChecker.Validation;
 using ZaldeTec.Services.SubDatasets;
 using ZaldeTec.Core.Infrastructure.Extensions;
 

@@ -1,14 +1,11 @@
 using System.Security.Principal;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Audit.Interfaces;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DbConnections;
-using ZaldeTec.DbConnections.Common.Constants;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Etl;

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Localization;
 using AutoMapper;
 
 using ZaldeTec.Audit;
-using ZaldeTec.CommonFunctions.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;

@@ -12,19 +12,14 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Pagination;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Database.Context.Base;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Database.DbContext.Base;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.ETL.Providers;
-using ZaldeTec.ExceptionHandling.Exceptions;
-using ZaldeTec.ETLDependencies;
 using ZaldeTec.Formulas.Helpers;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.DirectModeValidation;
@@ -47,8 +42,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.Core;
-using ZaldeTec.Database.Enums;
-using ZaldeTec.Database.Models.Webhooks;
 
 namespace ZaldeTec.Services
 {

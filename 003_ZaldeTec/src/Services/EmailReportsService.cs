@@ -9,7 +9,6 @@ using Microsoft.Extensions.Primitives;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.Enums.Tasks;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Messages;
 using ZaldeTec.Core.Interfaces.Services;

@@ -7,7 +7,6 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.JsonModels;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Services.Interfaces;
 using static ZaldeTec.Services.Utilities.DatabaseConnectors.DbColumnInfoTypes;

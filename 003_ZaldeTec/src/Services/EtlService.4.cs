@@ -1,8 +1,5 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Core.Logic.Query;
-using ZaldeTec.Database.Entities.ETL.TransferData;
-using ZaldeTec.Database.Entities.ETL.TransferData.SourceConnection;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Etl;
 using ZaldeTec.Services.Interfaces;

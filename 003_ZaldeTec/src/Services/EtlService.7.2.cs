@@ -13,7 +13,6 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.Resources;
-using ZaldeTec.Infrastructure.EventBus.EventBusTypes;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Services.Interfaces;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvivio.Langs.Abstractions;
-using ZaldeTec.Controllers;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers;

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities.GeoAnalytics;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Database.Infrastructure.Repositories;
 using ZaldeTec.Database.Models.Enums.GeoServer;
 using ZaldeTec.DTOs.GeoServers;
 using ZaldeTec.DTOs.GeoServersDTOs;

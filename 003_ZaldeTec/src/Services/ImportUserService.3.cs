@@ -1,38 +1,24 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using ZALDETEC.Audit.SerializationTypes;
-using ZALDETEC.ExternalUserImport.ADUserImport;
+using ZaldeTec.Audit.SerializationTypes;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Infrastructure.Constants;
 using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Entities.Notifications;
-using ZaldeTec.Database.Entities.Recipients;
 using ZaldeTec.Database.Entities.Settings;
-using ZaldeTec.Database.Entities.Userconnector;
 using ZaldeTec.DTOs.UserDTOs;
 using ZaldeTec.DTOs.UserGroupDTOs;
 using ZaldeTec.DTOs.UserPropertyDto;
-using ZaldeTec.Infrastructure.Auth;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Interfaces;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
-using ZALDETEC.Audit.SerializationTypes.SettingTypes;
-using ZALDETEC.Database.Enums;
-using ZaldeTec.Settings;
-using ZALDETEC.ExternalUserImport.SerializationTypes.TribeSerializationTypes;
-using ZaldeTec.Infrastructure.Helpers.User;
 using ZaldeTec.SerializationTypes;
 using PropertyType = ZaldeTec.Database.Enums.PropertyType;
-using ZALDETEC.Database.Entities.Updater;
-using ZALDETEC.Database.Enums.Updater;
-using ZALDETEC.Audit;
 
 namespace ZaldeTec.Services
 {

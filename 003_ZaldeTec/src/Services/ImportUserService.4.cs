@@ -7,12 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Core.EnumLib;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.SchedulerExractors;
-using ZaldeTec.Core.SchedulerExractors.Soaps;
-using ZaldeTec.Core.SchedulerExractors.SupportClasses;
 
 using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
@@ -21,16 +17,12 @@ using ZaldeTec.DTOs.ConnectorDTOs.Processing.ProcessorImplementations;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.DTOs.UserGroupDTOs;
 
-using ZaldeTec.Common.AppSettings.Interfaces;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers;
 
-using ZALDETEC.ExternalUserImport.SerializationTypes.Enums;
-using ZALDETEC.ExternalUserImport.SerializationTypes.Interfaces;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Audit.DbContext;
 
 
 

@@ -11,7 +11,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.ViewModels.Paginator;
 using SharpGrip.FluentValidation.AutoValidation.Mvc.Results;
-using ZaldeTec.Settings;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using Pager = ZaldeTec.ViewModels.Paginator.Pager;
 using ZaldeTec.Database.Models.Enums;

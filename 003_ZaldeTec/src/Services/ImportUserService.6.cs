@@ -1,3 +1,4 @@
+using ZALDETEC.ExternalUserImport.SerializationTypes;
 using System;
 using System.Linq;
 using System.Threading;
@@ -14,9 +15,6 @@ using ZaldeTec.DTOs.GroupUsersMetadataDTOs;
 using ZaldeTec.DTOs.SMTPDTOs;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.ExternalUserImport.Managers.Interfaces;
-using ZaldeTec.ExternalUserImport.SerializationTypes;
-using ZaldeTec.Helpers.EmailSenderHelpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes;
 using ZALDETEC.ExternalUserImport.DTO;

@@ -24,7 +24,6 @@ using ZaldeTec.Database.Entities.UserConnectors;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.Mediators.Interfaces;
-using ZaldeTec.ModelBinding.Extensions;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Paginator;

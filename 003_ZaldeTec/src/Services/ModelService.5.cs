@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using AutoMapper;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.ViewModels.Model;
@@ -18,7 +17,6 @@ using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.AccessCheckerServices.ObjectSecurity;
 using ZaldeTec.ViewModels.FilterModel;
 
 namespace ZaldeTec.Services

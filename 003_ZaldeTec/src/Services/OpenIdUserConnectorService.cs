@@ -10,7 +10,6 @@ using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZALDETEC.ExternalUserImport.Dto;
-using ZALDETEC.ExternalUserImport.UnitOfWork;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;

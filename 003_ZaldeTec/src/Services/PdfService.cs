@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.Core.Interfaces.Generators;
 using ZaldeTec.Core.Interfaces.Services.Exports;
 using ZaldeTec.Core.Operations;

@@ -1,5 +1,4 @@
 using AutoMapper;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.Graph;
 using ZaldeTec.SerializationTypes;

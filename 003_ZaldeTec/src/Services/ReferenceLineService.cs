@@ -8,7 +8,6 @@ using ZaldeTec.Repositories;
 using ZaldeTec.Repositories.Filters;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
-using ZaldeTec.Repositories.Interfaces.Dashboard.Base;
 using ZaldeTec.Repositories.RepositoryModel.ConditionalFormatting.ConditionalDisplay;
 using ZaldeTec.Repositories.RepositoryModel.ReferenceLines;
 using ZaldeTec.Services.Interfaces;

@@ -5,7 +5,6 @@ using QLicenseCore;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
 using System;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
 using QLicenseCore;
 using System.Linq.Expressions;

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Background.Jobs.Data;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Data;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;

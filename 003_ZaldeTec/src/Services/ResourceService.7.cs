@@ -1,14 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core;
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Providers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Entities;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.WebApp.Extensions;
 using System.Linq.Expressions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Models.Enums;

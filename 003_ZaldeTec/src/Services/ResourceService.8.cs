@@ -1,11 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Clickhouse;
-using ZaldeTec.Clickhouse.Models;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Exceptions;
-using ZaldeTec.Extensions.String;
-using ZaldeTec.Logging;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Views;

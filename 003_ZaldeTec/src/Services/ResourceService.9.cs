@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Data;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Options;
 using ZaldeTec.Resources;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;

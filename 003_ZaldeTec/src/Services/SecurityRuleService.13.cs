@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Core.Models;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Usecases;
 using ZaldeTec.Usecases.Helpers.SecureTokenHelper;
 using System.Collections.Concurrent;
 using ZaldeTec.Core.Constants;
-using ZaldeTec.Sqlite.Interfaces.Repos;
-using ZaldeTec.Core.Interfaces.Repos;
 using ZaldeTec.Clickhouse.Models;
 using ZiggyCreatures.Caching.Fusion;
 using System.Net.Security;
@@ -16,8 +13,6 @@ using System.Net.Security;
 using LegacySecurityProviderType = ZaldeTec.Core.Interfaces.Repos.ISecurityRuleRepository.SecurityProviderType;
 using SecurityProviderType = ZaldeTec.Sqlite.Interfaces.Repos.ISecurityRuleRepository.SecurityProviderType;
 using ZaldeTec.Models.Extensions;
-using ZaldeTec.Sqlite.Repos;
-using ZaldeTec.Sqlite.Extensions;
 using ZaldeTec.Usecases.Identity;
 using ZALDETEC.ExternalUserImport.DTO;
 

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.DB;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;

@@ -4,7 +4,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using System.Linq.Expressions;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Models.Data;
 using ZaldeTec.Database.Models.Enums;
 

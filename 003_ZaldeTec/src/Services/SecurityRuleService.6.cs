@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using NLog;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Services

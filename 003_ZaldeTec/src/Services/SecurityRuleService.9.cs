@@ -1,7 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.HelperClasses;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;

@@ -3,8 +3,6 @@ using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Options;
-using ZaldeTec.Common.Extensions;
-using ZaldeTec.Core.Interfaces.Factories;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Query;

@@ -6,7 +6,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Ui.Shared;
 using ZaldeTec.ViewModels.UserActiveTabs;
 
 namespace ZaldeTec.Services;

@@ -2,7 +2,6 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZALDETEC.ExternalUserImport.DTO;
-using ZALDETEC.ExternalUserImport.Services;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;

@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.Logs;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Services.Interfaces;

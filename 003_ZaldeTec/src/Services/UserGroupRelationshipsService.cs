@@ -6,7 +6,6 @@ using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Queries;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;

@@ -7,7 +7,6 @@ using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Resources;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;

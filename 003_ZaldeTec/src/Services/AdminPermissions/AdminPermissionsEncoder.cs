@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes.Admin;
 

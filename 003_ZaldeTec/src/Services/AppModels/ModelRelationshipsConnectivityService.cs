@@ -3,7 +3,6 @@ using ZaldeTec.Core.DTOs.ModelRelationships;
 using ZaldeTec.Core.DTOs.SectionAccessTables;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Database.ExtensionsModels.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Repositories.RepositoryModel.Interface;

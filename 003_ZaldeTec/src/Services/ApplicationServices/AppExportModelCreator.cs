@@ -1,9 +1,6 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Audit.Services.Interfaces.Models;
-using ZaldeTec.Augments.ExceptionAugments;
-using ZaldeTec.Common;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.Operations;
@@ -14,7 +11,6 @@ using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
-using ZaldeTec.ExportExtensions.AppModels;
 using ZaldeTec.ExportExtensions.DataConfigs;
 using ZaldeTec.ExportExtensions.DataConfigsAdditional.Filters;
 using ZaldeTec.ExportExtensions.DataConfigsAdditional.ViewSettings;

@@ -19,7 +19,6 @@ using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Repositories.Dashboards.Extensions;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Exceptions.Concrete.SectionAccessTable;
 using ZaldeTec.Infrastructure.Extensions;

@@ -1,8 +1,6 @@
 using ZaldeTec.Core;
 using ZaldeTec.Core.Interfaces;
 using ZaldeTec.Core.Responses;
-using ZaldeTec.Data.Context;
-using ZaldeTec.Data.Interfaces;
 using ZaldeTec.Formulas.Helpers.NameReplacers.Interfaces;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;

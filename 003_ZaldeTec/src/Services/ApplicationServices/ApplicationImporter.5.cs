@@ -7,14 +7,11 @@ using ZaldeTec.Core.Responses;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
-using ZaldeTec.Database.Entities.DataConfigs.Actions;
-using ZaldeTec.Database.Entities.DataConfigs.QueryView;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Formulas.Helpers.NameReplacers;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.ViewModels.SecurityOptions;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Subscribers.ModelRelationships;
 using ZaldeTec.Resources.Localization;
@@ -25,8 +22,6 @@ using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Configs;
 using ZaldeTec.ViewModels.SqlQuery;
 using FilterBookmark = ZaldeTec.Database.Entities.FilterBookmark;
-using ZaldeTec.Database.Models.Enums.DataOutput;
-using ZaldeTec.Database.Models.Enums.DataConfig;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices {

@@ -15,17 +15,12 @@ using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.DataConfigs.ChartsConfig;
-using ZaldeTec.Database.Entities.DataConfigs.FilterConfig;
-using ZaldeTec.Database.Types;
-using ZaldeTec.Dashboards.Models.Filters;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 using ZaldeTec.Exceptions.Concrete.User;
 using ZaldeTec.Exceptions.Concrete.View;
@@ -44,7 +39,6 @@ using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.Report;
 using ZaldeTec.ETL.SchemaBrowser.Services;
-using ZaldeTec.ETL.DataSources;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices

@@ -14,13 +14,11 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
-using ZaldeTec.Configuration.Options;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Extensions.DirectoryService.UserImporters;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Massactions;

@@ -1,19 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.Enums.UserActions;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Options;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Repositories.Repositories;
-using ZaldeTec.Repositories.RepositoryModel.Application;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.DataSourceType;
-using ZaldeTec.Core.Enums.TableActionType;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -1,15 +1,10 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Core.DatabaseServicesConfigurations;
-using ZaldeTec.Core.DiMarkers;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.SimpleRegistry;
-using ZaldeTec.Database.DatabaseRepositoryServices.Interfaces;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Managers;
 using ZaldeTec.Services.Access;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.Services.Access.Checkers.Base;

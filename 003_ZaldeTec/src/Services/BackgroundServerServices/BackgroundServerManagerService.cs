@@ -5,17 +5,12 @@ using Hangfire.Storage;
 using Microsoft.Extensions.Hosting;
 
 using ZaldeTec.Core.Constants;
-using ZaldeTec.Core.Entities;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.Hangfire;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Interfaces.Services.BackgroundServerServices;
 using ZaldeTec.Core.Interfaces.Services.BackgroundServerServices.Keepers;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Resources;
-using ZaldeTec.Database.Entities.BackgroundJob;
 using ZaldeTec.Exceptions.BackgroundServers;
 using ZaldeTec.Services.Interfaces.BackgroundProcesses.Keepers;
 

@@ -2,16 +2,12 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.DTOs.LicenceRuleDTOs;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Core.Interfaces.DataEngines.Constructors;
-using ZaldeTec.Core.Interfaces.DataEngines.Readers;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
-using ZaldeTec.Formulas.GardeBex.ElementBase;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.Core.Interfaces.Formulas.Expression.SubTypes;
 using ZaldeTec.Formulas.GardeBex.Models;
 
 namespace ZaldeTec.Services.Interfaces;

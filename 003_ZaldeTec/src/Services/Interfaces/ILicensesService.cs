@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Http;
-using ZaldeTec.Core.Enums.Licenses;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.DTOs.LicenseDTOs;
 using ZaldeTec.ViewModels.License;

@@ -11,7 +11,6 @@ using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Repositories.Implementation.Exppression;
-using ZaldeTec.Repositories.RepositoryModel.Exppression;
 using ZaldeTec.Core.Query.Filters;
 
 namespace ZaldeTec.Services.RepositoryService;

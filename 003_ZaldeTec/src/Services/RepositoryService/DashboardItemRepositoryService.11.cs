@@ -1,10 +1,8 @@
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Managers.Interfaces;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Repositories.Exstension;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
@@ -23,7 +21,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.CustomValue;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.DataFilter;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
-using ZaldeTec.Repositories.Repositories.Repository;
 using static ZaldeTec.Repositories.RepositoryModel.DashboardItemModelRepository;
 using static ZaldeTec.Services.Interfaces.IDataFilterService;
 using ZaldeTec.Database.Models.Enums;

@@ -13,8 +13,6 @@ using ZaldeTec.Audit;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.DataConfigs;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.Formulas.DataConfig;
-using ZaldeTec.Core.Infrastructure.Exceptions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.SerializationTypes.DataConfig;
@@ -27,16 +25,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Core.SerializationTypes.SerializableAttribute;
-using ZaldeTec.Core.Static;
-using ZaldeTec.Core.ViewModels.Dashboard.Content;
-using ZaldeTec.Core.ViewModels.Dashboard.Item;
-using ZaldeTec.Core.ViewModels.DataSettings.Dataset;
-using ZaldeTec.Core.ViewModels.DataSettings.Datasource;
-using ZaldeTec.Core.ViewModels.Formula;
-using ZaldeTec.Core.ViewModels.Security.Member;
-using ZaldeTec.Database.Context;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.ExternalAPI.Services;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.Services.RepositoryService;

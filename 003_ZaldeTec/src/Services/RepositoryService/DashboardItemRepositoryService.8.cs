@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Options;
-using ZaldeTec.Core.DashboardItem;
 using ZaldeTec.Core.Enums.DataConfigs;
-using ZaldeTec.Core.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models;
@@ -12,17 +10,12 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Extensions.DbContext;
-using ZaldeTec.Database.Extensions.Functions;
 using ZaldeTec.Database.Models;
-using ZaldeTec.Database.Models.Conditional;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Models.Filters;
 using ZaldeTec.Formulas;
 using ZaldeTec.Repositories;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Repositories.RepositoryModel.Expressions;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 
 namespace ZaldeTec.Services.RepositoryService

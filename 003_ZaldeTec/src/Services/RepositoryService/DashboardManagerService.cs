@@ -2,14 +2,12 @@ using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using Microsoft.EntityFrameworkCore;
 
-using ZaldeTec.Core.Expressions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DashboardDTOs;
 using ZaldeTec.DTOs.DirectoryDTOs;
-using ZaldeTec.Options.Models;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.ViewModels.Dashboard.Item;

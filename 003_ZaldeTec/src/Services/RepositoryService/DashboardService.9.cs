@@ -5,11 +5,7 @@ using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.DataQuery;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Enums;
-using ZaldeTec.Drawing.Dashboard;
-using ZaldeTec.Drawing.Dashboard.Item;
 using ZaldeTec.Formulas;
-using ZaldeTec.Formulas.FunctionEvaluation;
 using ZaldeTec.Models.DataSourceExceptions;
 using ZaldeTec.Models.Dashboard;
 using ZaldeTec.Models.Dashboard.Item;
@@ -43,9 +39,6 @@ using LocalPocoContainer = ZaldeTec.Drawing.LocalPocoContainer;
 using PeriodDashboardDataModel = ZaldeTec.Models.Dtos.Dashboards.DataModel.Item.PeriodDashboardDataModel;
 using PropertyDashboardDataModel = ZaldeTec.Models.Dtos.Dashboards.DataModel.Item.PropertyDashboardDataModel;
 using StructureDashboardDataModel = ZaldeTec.Models.Dtos.Dashboards.DataModel.Item.StructureDashboardDataModel;
-using ZaldeTec.Formulas.Parsing.Hierarchies;
-using ZaldeTec.Core.Dashboard.Page;
-using ZaldeTec.Core.Dashboard.RowPermissions;
 
 namespace ZaldeTec.Services.RepositoryService;
 

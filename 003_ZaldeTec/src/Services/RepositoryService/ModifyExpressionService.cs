@@ -1,11 +1,8 @@
 using ZaldeTec.ApiControllers.Formulas;
-using ZaldeTec.Core.CancellationTokens;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.DataSets;
-using ZaldeTec.Core.DTOs.Expressions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
-using ZaldeTec.Core.Query.Sort;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Exceptions.Concrete.Formulas;

@@ -18,7 +18,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Paginator;
 using System.Transactions;
 using ZaldeTec.ViewModels.Theme.AdminPage;
-using ZaldeTec.Infrastructure.Converters.Implementation.Theme;
 
 namespace ZaldeTec.Services.ThemeServices;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.DatabaseContext;
-using ZaldeTec.ExtensionMethods;
 using ZaldeTec.ViewModels.Application;
 using System.Linq.Expressions;
 using ZaldeTec.ViewModels.Application.AppExportModels;

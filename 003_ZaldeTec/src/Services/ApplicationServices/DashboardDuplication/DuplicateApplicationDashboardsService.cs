@@ -8,7 +8,6 @@ using ZaldeTec.CloneExtensions;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
-using ZaldeTec.Database.Entities.DataConfigs.Abstract;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormats;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;

@@ -1,14 +1,9 @@
 using Microsoft.Extensions.Logging;
 
-using ZaldeTec.Core.Collections;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Parser;
-using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Storage;
-using ZaldeTec.Core.Exceptions.SQLiteApplicationConfigurator.Writer;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database;
-using ZaldeTec.Database.Entities.ApplicationConfigurations;
 using ZaldeTec.Database.Entities.Logs;
 using ZaldeTec.Services.AuditArchivingServices.Interfaces;
 using ZaldeTec.Services.Interfaces;

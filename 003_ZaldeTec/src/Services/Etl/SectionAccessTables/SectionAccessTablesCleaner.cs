@@ -8,7 +8,6 @@ using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
 using ZaldeTec.DataWarehouseConnectionHandlers;
-using ZaldeTec.ETL.Extensions;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Services.Interfaces;
 

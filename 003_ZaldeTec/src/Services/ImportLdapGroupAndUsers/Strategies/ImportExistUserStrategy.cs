@@ -8,7 +8,6 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Entities.Identity.UserConnector;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Services.Interfaces;

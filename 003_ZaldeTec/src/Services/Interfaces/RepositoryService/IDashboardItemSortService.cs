@@ -2,7 +2,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Implementation.Dashboard;
-using ZaldeTec.Repositories.Implementation.HeatMap;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using System.Collections.Generic;

@@ -12,14 +12,10 @@ using ZaldeTec.Audit.DTOs;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Database.Entities.Permissions;
-using ZaldeTec.Database.Entities.Users;
-using ZaldeTec.Formulas.Parser.FormulaWalkers.ExpressionWalker;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.ServiceModel;
-using ZaldeTec.UserManagers;
 
 namespace ZaldeTec.Services.Interfaces.RepositoryService;
 

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Repositories.Entity.Dashboard;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Interfaces;

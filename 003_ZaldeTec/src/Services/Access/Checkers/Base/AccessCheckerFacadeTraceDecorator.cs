@@ -1,4 +1,3 @@
-using ZaldeTec.Core.BaseTypes.Models;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Entities;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.CloneExtensions;
-using ZaldeTec.ConnectDatabase.DbContext;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;

@@ -4,7 +4,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.FilterHandlers;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using ZaldeTec.DatabaseRepository.Services.Contract;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 

@@ -2,7 +2,6 @@ using ZaldeTec.Services.Access.Checkers.Base.FilterNodes;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Core.BaseTypes.Models;
 
 namespace ZaldeTec.Services.Access.Checkers.Base
 {
