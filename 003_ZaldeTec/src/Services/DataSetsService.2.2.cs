@@ -40,6 +40,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
+using DataSet = ZaldeTec.Database.Entities.DataSet;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;

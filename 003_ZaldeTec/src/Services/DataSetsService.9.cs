@@ -13,6 +13,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Database.Entities;
+using DataSet = ZaldeTec.Database.Entities.DataSet;
 using ZaldeTec.SerializationTypes.Requests.DataSet;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.Services.Interfaces;

@@ -994,9 +994,9 @@ public sealed partial class EtlService : IEtlService
 	/// The table must exist and be published. Paging is applied in memory to the full list built
 	/// below.
 	/// </summary>
-	public async Task<IOperationResult<PagedList<TextualDataSetTransformationsViewModel>>> GetTextualDatasetsTransformationsAsync(TextualDatasetsTransformationsRequest? request, CancellationToken cToken = default)
+	public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>>> GetTextualDatasetsTransformationsAsync(TextualDatasetsTransformationsRequest? request, CancellationToken cToken = default)
 	{
-		var operationResult = new OperationResult<PagedList<TextualDataSetTransformationsViewModel>>();
+		var operationResult = new OperationResult<ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>>();
 
 		if (request?.EtlTableId is null)
 		{
@@ -1039,7 +1039,7 @@ public sealed partial class EtlService : IEtlService
 
 		return operationResult
 			.AppendResultModel(
-				result: PagedList<TextualDataSetTransformationsViewModel>.Create(
+				result: ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>.Create(
 					items: transformedDatasets,
 					pageSize: request.PageSize,
 					pageIndex: request.PageIndex));

@@ -520,7 +520,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
     }
     
     /// <inheritdoc />
-    public async Task<IOperationResult<PagedList<LdapUserConnector>>> GetConnectorsPageAsync(
+    public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>> GetConnectorsPageAsync(
         IQueryPaging? paging = null,
         IQueryFilter? filter = null,
         IEnumerable<IQueryOrdering>? sort = null,
@@ -547,11 +547,11 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (OperationCanceledException)
         {
-            return OperationResult.Abort<PagedList<LdapUserConnector>>(null);
+            return OperationResult.Abort<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>(null);
         }
         catch(Exception exception)
         {
-            return OperationResult.Error<PagedList<LdapUserConnector>>(exception);
+            return OperationResult.Error<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>(exception);
         }
     }
 

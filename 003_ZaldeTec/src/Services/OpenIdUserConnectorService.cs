@@ -375,7 +375,7 @@ public sealed class OpenIdUserConnectorService : IUserConnectorService<OpenIdUse
         return OperationResult.Success(true);
     }
    
-    public async Task<IOperationResult<PagedList<OpenIdUserConnectorDTO>>> GetConnectorsPageAsync(IQueryPaging paging = null, IQueryFilter filter = null,
+    public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<OpenIdUserConnectorDTO>>> GetConnectorsPageAsync(IQueryPaging paging = null, IQueryFilter filter = null,
         IEnumerable<IQueryOrdering> sort = null, IQuerySearchFilter search = null, CancellationToken cToken = default)
     {
         try
@@ -396,11 +396,11 @@ public sealed class OpenIdUserConnectorService : IUserConnectorService<OpenIdUse
         }
         catch (OperationCanceledException)
         {
-            return OperationResult.Abort<PagedList<OpenIdUserConnectorDTO>>();
+            return OperationResult.Abort<ZaldeTec.Core.Query.PagedList<OpenIdUserConnectorDTO>>();
         }
         catch (Exception ex)
         {
-            return OperationResult.Error<PagedList<OpenIdUserConnectorDTO>>(ex);
+            return OperationResult.Error<ZaldeTec.Core.Query.PagedList<OpenIdUserConnectorDTO>>(ex);
         }
     }
     

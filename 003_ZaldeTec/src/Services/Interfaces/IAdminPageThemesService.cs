@@ -14,7 +14,7 @@ public interface IAdminPageThemesService
     /// <summary>
     /// Returns the concrete OperationResult, while the other members here return IOperationResult.
     /// </summary>
-    Task<OperationResult<PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default);
+    Task<OperationResult<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default);
     Task<IOperationResult<Theme>> UpdateAsync(int id, ThemeDTO theme, CancellationToken cToken = default);
     /// <summary>
     /// Delete also yields a Theme in its result, the same shape as Get, Create and Update.

@@ -103,13 +103,13 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         return operationReсreate;
     }
 
-    public async Task<OperationResult<PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default)
+    public async Task<OperationResult<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default)
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
                 AllowOperationType.Read))
         {
-            return OperationResult.AccessDenied<PagedList<ThemeAdminResponse>>(
+            return OperationResult.AccessDenied<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>(
                 new AccessDeniedException(_localizerShared["AccessDenied"]));
         }
         try
@@ -135,7 +135,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         }
         catch (Exception e)
         {
-            return OperationResult.Error<PagedList<ThemeAdminResponse>>(e);
+            return OperationResult.Error<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>(e);
         }
     }
 
@@ -228,7 +228,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         return await _themesRepository.DeleteByIdAsync(id, cToken);
     }
     
-    private async Task ReplaceModifiedByUserIdWithNameAsync(PagedList<ThemeAdminResponse> collection, CancellationToken cToken = default)
+    private async Task ReplaceModifiedByUserIdWithNameAsync(ZaldeTec.Core.Query.PagedList<ThemeAdminResponse> collection, CancellationToken cToken = default)
     {
         // Null and empty ids are skipped, and Distinct queries each user once even when they
         // modified several themes.
