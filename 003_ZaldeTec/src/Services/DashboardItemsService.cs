@@ -82,7 +82,7 @@ public sealed class DashboardItemsService
             var isAccessible = await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
             if (!isAccessible)
             {
-                return OperationResult.AccessDenied<DashboardItem>(null);
+                return OperationResult.AccessDenied<DashboardItem>();
             }
 
             // A zero width or height is rejected before any database access.

@@ -29,7 +29,7 @@ public sealed partial class DataSetsService : IDataSetsService
             // Nothing was created, so the audit record uses object id 0.
             await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, nameof(dataSet), dataSetInput.Name,
                 oId: 0, status: "Failed", details: "AccessDenied");
-            return OperationResult.AccessDenied<CreateDataSetResponse>(null);
+            return OperationResult.AccessDenied<CreateDataSetResponse>();
         }
         
         // A null restriction means none could be found for this input, and creation stops with an

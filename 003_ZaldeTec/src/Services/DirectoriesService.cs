@@ -281,7 +281,7 @@ namespace ZaldeTec.Services
             var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Update);
             if (!hasAdminPermissions)
             {
-                return OperationResult.AccessDenied<DirectoryDTO>(null);
+                return OperationResult.AccessDenied<DirectoryDTO>();
             }
 
             // The name check is an exact match across every directory, personal ones included.
@@ -579,7 +579,7 @@ namespace ZaldeTec.Services
                         // falls back to NotSupportedException when no exception is attached.
                         return appDeletingResult.Status switch
                         {
-                            StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(null),
+                            StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(),
                             StatusOperation.NotFound => OperationResult.NotFound<DirectoryDTO>(),
                             StatusOperation.Exception => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
                             _ => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception ?? new NotSupportedException())
@@ -635,7 +635,7 @@ namespace ZaldeTec.Services
 
             if (!hasPermissions)
             {
-                return OperationResult.AccessDenied<AdminDirectoryRelatedDto>(null);
+                return OperationResult.AccessDenied<AdminDirectoryRelatedDto>();
             }
 
             // Unlike the other methods, an invalid id here comes back as an Error result instead
@@ -669,7 +669,7 @@ namespace ZaldeTec.Services
 
             if (!hasPermissions)
             {
-                return OperationResult.AccessDenied<PagedList<AdminPageDirectoryDto>>(null);
+                return OperationResult.AccessDenied<PagedList<AdminPageDirectoryDto>>();
             }
 
             try

@@ -28,7 +28,7 @@ public sealed partial class EtlService : IEtlService
         // No increment settings means no incremental context, and this is reported before any
         // warehouse or first-load check.
         if(inputModel.IncrementSettings is null)
-            return OperationResult.NotFound<IIncrementalContext>(null);
+            return OperationResult.NotFound<IIncrementalContext>();
         
         // Only the default warehouse's type is checked, and MonetDB is refused for every kind of
         // incremental load.

@@ -29,7 +29,7 @@ public sealed partial class EtlService
 
         // Missing settings give NotFound rather than an error, and no further checks run.
         if (inputModel.IncrementSettings == null)
-            return OperationResult.NotFound<IIncrementalContext?>(null);
+            return OperationResult.NotFound<IIncrementalContext?>();
 
         if (_dataHandlersService.GetDefaultDataWarehouseHandler().Type == DataSourceType.SSAS)
             return OperationResult.Error<IIncrementalContext?>(

@@ -473,7 +473,7 @@ public sealed class FilesService : IFilesService
 			}
 		}
 
-		return NotFound<DetailsDownloadableArchiveDto>(null);
+		return NotFound<DetailsDownloadableArchiveDto>();
 	}
 
 	public IOperationResult DeleteBackgroundProcessArtifact(string fileName)

@@ -125,7 +125,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             // matches.
             return ldapUserConnectorSettings is not {Count: 0}
                 ? OperationResult.Success(_mapper.Map<IEnumerable<LdapUserConnector>>(ldapUserConnectorSettings))
-                : OperationResult.NotFound<IEnumerable<LdapUserConnector>>(null);
+                : OperationResult.NotFound<IEnumerable<LdapUserConnector>>();
         }
         catch (OperationCanceledException)
         {
@@ -149,7 +149,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 
             var resModel = _mapper.Map<LdapUserConnectorSetting, LdapUserConnector>(res);
             return res is null
-                ? OperationResult.NotFound<LdapUserConnector>(null)
+                ? OperationResult.NotFound<LdapUserConnector>()
                 : OperationResult.Success(resModel);
         }
         catch (OperationCanceledException ex)
@@ -200,14 +200,14 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 
             // FirstOrDefaultAsync over an int gives 0 when no row matches, so 0 means the user has
             // no enabled LDAP connector. When there are several, only the first one found is used.
-            if (findId <= 0) return OperationResult.NotFound<LdapUserConnector>(null);
+            if (findId <= 0) return OperationResult.NotFound<LdapUserConnector>();
 
             var connector = await _dbContext.LdapUserConnectorSettings
                 .Include(x => x.Connector)
                 .FirstOrDefaultAsync(x => x.Connector.Id == findId, cToken);
 			
             return connector is null 
-                ? OperationResult.NotFound<LdapUserConnector>(null) 
+                ? OperationResult.NotFound<LdapUserConnector>() 
                 : OperationResult.Success<LdapUserConnector>(_mapper.Map<LdapUserConnector>(connector));
         }
         catch (OperationCanceledException ex)
@@ -293,7 +293,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                 var uc = connectorSettings.Connector;
                 if (uc is null)
                 {
-                    return OperationResult.NotFound<LdapUserConnector>(null);
+                    return OperationResult.NotFound<LdapUserConnector>();
                 }
                 
                 if (uc.Type != UserConnectorType.Ldap)
@@ -506,7 +506,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 			
             // Only enabled connectors are returned. None enabled gives NotFound.
             return res is {Count: 0}
-                ? OperationResult.NotFound<IEnumerable<LdapUserConnector>>(null)
+                ? OperationResult.NotFound<IEnumerable<LdapUserConnector>>()
                 : OperationResult.Success(_mapper.Map<IEnumerable<LdapUserConnectorSetting>, IEnumerable<LdapUserConnector>>(res));
         }
         catch (OperationCanceledException)

@@ -218,7 +218,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
             switch (result.Status)
             {
                 case StatusOperation.NotFound:
-                    return OperationResult.NotFound<LicenseRule>(null);
+                    return OperationResult.NotFound<LicenseRule>();
                 case StatusOperation.Exception:
                     return OperationResult.Error<LicenseRule>(new LicenseNotAllocateToUser(result.Exception?.Message ?? "UserRolesDoNotAllowToAllocateThisLicense"));
             }
@@ -339,7 +339,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
             await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), null, null, null
                 , "Failed", "LicenseRule is not found");
 
-            return OperationResult.NotFound<LicenseRule>(null);
+            return OperationResult.NotFound<LicenseRule>();
         }
 
         // Must run before the mapping below, which overwrites the old values this diff reads.
@@ -386,7 +386,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
             {
                 await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), existing.Name, existing.Id.ToString()
                     , changeParams, "Failed", $"LicenseRule is not found");
-                return OperationResult.NotFound<LicenseRule>(null);
+                return OperationResult.NotFound<LicenseRule>();
             }
             else if (result.Result.Count > 0)
             {

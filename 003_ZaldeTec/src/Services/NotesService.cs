@@ -127,7 +127,7 @@ public sealed partial class NotesService
         {
             if (!await CheckDashboardPermissionsAsync(dashboardId))
             {
-                return OperationResult.AccessDenied<List<Note>>(null);
+                return OperationResult.AccessDenied<List<Note>>();
             }
         }
 
@@ -182,7 +182,7 @@ public sealed partial class NotesService
     {
         if (!await CheckDashboardPermissionsAsync(dashboardId))
         {
-            return OperationResult.AccessDenied<Note>(null);
+            return OperationResult.AccessDenied<Note>();
         }
 
         Note note = await _db.Notes.FindAsync(id);
@@ -208,12 +208,12 @@ public sealed partial class NotesService
 
         if (dashboard == null)
         {
-            return OperationResult.NotFound<List<NoteUser>>(null);
+            return OperationResult.NotFound<List<NoteUser>>();
         }
 
         if (!await _accessChecker.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read))
         {
-            return OperationResult.AccessDenied<List<NoteUser>>(null);
+            return OperationResult.AccessDenied<List<NoteUser>>();
         }
 
         List<string> users = await _usersService.GetAllUsers.Select(u => u.Id).ToListAsync();

@@ -47,13 +47,13 @@ public sealed class UserConnectorService
         var connector = await _dbContext.UserConnectors
             .FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
         if (connector == null)
-            return OperationResult.NotFound<IUserConnectorViewModel>(null);
+            return OperationResult.NotFound<IUserConnectorViewModel>();
 
         if (connector.Type == UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
-                return OperationResult.NotFound<IUserConnectorViewModel>(null);
+                return OperationResult.NotFound<IUserConnectorViewModel>();
             else
                 return OperationResult.Success(_mapper.Map<LdapUserConnectorViewModel>(result.Result));
         }
@@ -62,14 +62,14 @@ public sealed class UserConnectorService
         {
             var result = await _openIdConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
-                return OperationResult.NotFound<IUserConnectorViewModel>(null);
+                return OperationResult.NotFound<IUserConnectorViewModel>();
             else
                 return OperationResult.Success(_mapper.Map<OpenIdUserConnectorViewModel>(result.Result));
         }
 
         // A connector whose type is neither LDAP nor OPENID is reported as not found, even though
         // the row exists.
-        return OperationResult.NotFound<IUserConnectorViewModel>(null);
+        return OperationResult.NotFound<IUserConnectorViewModel>();
     }
 
     /// <summary>

@@ -117,6 +117,6 @@ public sealed partial class UserTokenService : IUserTokenService {
         var userToken = await _dbContext.PixUserTokens.AsNoTracking()
                                         .FirstOrDefaultAsync(x => x.RefreshToken == refreshToken, cancellationToken);
         // A missing token returns NotFound rather than throwing.
-        return userToken is null ? OperationResult.NotFound<UserToken>(null) : OperationResult.Success(userToken);
+        return userToken is null ? OperationResult.NotFound<UserToken>() : OperationResult.Success(userToken);
     }
 }

@@ -200,7 +200,7 @@ public sealed class VariablesService(
           application.Id,
           AllowOperationType.Read))
       {
-        return OperationResult.AccessDenied<List<ExpressionApplicationReferenceRepositoryModel>>(null);
+        return OperationResult.AccessDenied<List<ExpressionApplicationReferenceRepositoryModel>>();
       }
 
       var getExpressionResult = await _getExpressionService.GetVariablesAsync(
@@ -388,7 +388,7 @@ public sealed class VariablesService(
         var user = await _usersService.GetUserByIdAsync(userId);
         if (user == null)
         {
-          return OperationResult.AccessDenied<VariableOverrideDTO>(null);
+          return OperationResult.AccessDenied<VariableOverrideDTO>();
         }
 
         variableResult = await _getExpressionService.GetVariablesAsync(
@@ -407,7 +407,7 @@ public sealed class VariablesService(
           switch (variableResult.Status)
           {
             case StatusOperation.NotFound:
-              return OperationResult.NotFound<VariableOverrideDTO>(null);
+              return OperationResult.NotFound<VariableOverrideDTO>();
             default:
               return OperationResult.Error<VariableOverrideDTO>(variableResult.Exception);
           }
@@ -416,14 +416,14 @@ public sealed class VariablesService(
         expressionApplicationReference = variableResult.Result.FirstOrDefault();
         if (expressionApplicationReference == null)
         {
-          return OperationResult.NotFound<VariableOverrideDTO>(null);
+          return OperationResult.NotFound<VariableOverrideDTO>();
         }
 
         if (!await _accessCheckerFacade.WithUser(userId)
             .CheckAsync<Application, int>(expressionApplicationReference.ApplicationId,
               AllowOperationType.Read, cToken))
         {
-          return OperationResult.AccessDenied<VariableOverrideDTO>(null);
+          return OperationResult.AccessDenied<VariableOverrideDTO>();
         }
       }
 

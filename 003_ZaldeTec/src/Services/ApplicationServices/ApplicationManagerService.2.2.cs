@@ -82,7 +82,7 @@ namespace ZaldeTec.Services.ApplicationServices
             if (application == null)
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
-                return OperationResult.NotFound<Application>(null);
+                return OperationResult.NotFound<Application>();
             }
             // Admins skip the duplicate-permission check and only need the application to exist.
             if (!isAdmin)
@@ -109,7 +109,7 @@ namespace ZaldeTec.Services.ApplicationServices
             if (application == null)
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
-                return OperationResult.NotFound<Application>(null);
+                return OperationResult.NotFound<Application>();
             }
 
             // Access is checked for the user named in the model, not for the current request's

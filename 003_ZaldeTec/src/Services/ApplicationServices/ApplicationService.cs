@@ -336,7 +336,7 @@ public sealed class ApplicationService : IApplicationService
                     await _auditService.AddEventAuditRecordAsync(LoggableAction.Read, "application", application: null,
                         applicationParameters.ApplicationId, "Failed", "Application is not found");
 
-                    return OperationResult.NotFound<Application>(null);
+                    return OperationResult.NotFound<Application>();
                 }
 
                 if (!await ValidateRelatedDataSetsAsync(

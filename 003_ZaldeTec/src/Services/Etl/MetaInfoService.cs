@@ -61,7 +61,7 @@ namespace ZaldeTec.Services.Etl
             switch (dataset) 
             {
                 case null:
-                    return OperationResult.NotFound<DataSetMetaInformationDTO>(null);
+                    return OperationResult.NotFound<DataSetMetaInformationDTO>();
                 case DataSet:
                     var dataSetAppId = await _appRepo.GetAppInternalIdAsync(appId, cToken);
 
@@ -71,7 +71,7 @@ namespace ZaldeTec.Services.Etl
                     // This is reported as not found rather than denied, so a data set of another
                     // app looks the same as a missing one.
                     if (!belongsToApp)
-                        return OperationResult.NotFound<DataSetMetaInformationDTO>(null);
+                        return OperationResult.NotFound<DataSetMetaInformationDTO>();
 
                     var hasAccess = await _sectionAccessTablesService.CurrentUserHasAccessToMetaInformationAsync(appId, null, cToken);
                     switch (hasAccess.Status) 
@@ -79,7 +79,7 @@ namespace ZaldeTec.Services.Etl
                         case StatusOperation.Exception:
                             return OperationResult.Error<DataSetMetaInformationDTO>(hasAccess.Exception);
                         case StatusOperation.AccessDenied:
-                            return OperationResult.AccessDenied<DataSetMetaInformationDTO>(null);
+                            return OperationResult.AccessDenied<DataSetMetaInformationDTO>();
                         case StatusOperation.NotFound:
                             
                         
@@ -87,7 +87,7 @@ namespace ZaldeTec.Services.Etl
                             // denies its details. A success status skips every check in this
                             // switch.
                             if(await _restrictionsService.ExistRLsOmitOnDataSetAsync(dataSetId, appId, cToken)) 
-                                return  OperationResult.AccessDenied<DataSetMetaInformationDTO>(null);
+                                return  OperationResult.AccessDenied<DataSetMetaInformationDTO>();
 
                             break;
                     }
@@ -100,12 +100,12 @@ namespace ZaldeTec.Services.Etl
                     // Only this app's own section access table can be read here. Any other id, or
                     // a failed lookup, reads as not found.
                     if (appSct.Status != StatusOperation.Success || appSct.Result.Id != dataSetId)
-                        return OperationResult.NotFound<DataSetMetaInformationDTO>(null);
+                        return OperationResult.NotFound<DataSetMetaInformationDTO>();
 
                     var hasAccessSct = await _accessCheckerFacade.CheckAsync<Application, int>(internalAppId, AllowOperationType.Read, cToken);
   
                     if (!hasAccessSct)
-                        return OperationResult.AccessDenied<DataSetMetaInformationDTO>(null);
+                        return OperationResult.AccessDenied<DataSetMetaInformationDTO>();
                     
                     break;
             }

@@ -50,10 +50,10 @@ public sealed class DashboardManagerService
     public async Task<IOperationResult<Dashboard>> CreateDashboardByAdminAsync(string ownerId, Guid applicationId, Dashboard dashboard, CancellationToken cancellationToken = default)
     {
         var owner = await _usersService.GetUserByIdAsync(ownerId);
-        if (owner == null) return OperationResult.NotFound<Dashboard>(null);
+        if (owner == null) return OperationResult.NotFound<Dashboard>();
         var applicationResultOperation = await _applicationService.GetApplicationByIdAsync(applicationId, cancellationToken);
         if (applicationResultOperation.Status == StatusOperation.NotFound)
-            return OperationResult.NotFound<Dashboard>(null);
+            return OperationResult.NotFound<Dashboard>();
         if (applicationResultOperation.Status == StatusOperation.Exception)
             return OperationResult.Error<Dashboard>(applicationResultOperation.Exception);
 
@@ -62,7 +62,7 @@ public sealed class DashboardManagerService
         // Only application folders may hold dashboards. Any other folder type gives AccessDenied,
         // not NotFound.
         if (application.Directory.DirectoryType != DirectoryType.Application)
-            return OperationResult.AccessDenied<Dashboard>(null);
+            return OperationResult.AccessDenied<Dashboard>();
 
         // These overwrite whatever the caller set, so the dashboard is tied to the owner and
         // application checked above.
@@ -95,7 +95,7 @@ public sealed class DashboardManagerService
                 .ProjectTo<AdminDashboardRelatedDto>(_mapper.ConfigurationProvider)
                 .FirstOrDefaultAsync(f => f.Id == dashboardId);
 
-            if (dashboard == null) return OperationResult.NotFound<AdminDashboardRelatedDto>(null);
+            if (dashboard == null) return OperationResult.NotFound<AdminDashboardRelatedDto>();
 
             var owner = await _usersService.GetUserByIdAsync(dashboard.OwnerId);
 

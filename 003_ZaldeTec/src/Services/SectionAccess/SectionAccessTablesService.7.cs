@@ -89,7 +89,7 @@ namespace ZaldeTec.Services.SectionAccess
                 case StatusOperation.Exception:
                     return OperationResult.Error<SectionAccessTableRepositoryModel>(elementsResult.Exception);
                 case StatusOperation.NotFound:
-                    return OperationResult.NotFound<SectionAccessTableRepositoryModel>(null);
+                    return OperationResult.NotFound<SectionAccessTableRepositoryModel>();
             }
 
             return OperationResult.Error<SectionAccessTableRepositoryModel>(new NotSupportedException());
@@ -107,7 +107,7 @@ namespace ZaldeTec.Services.SectionAccess
                 case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getDataSetResult.Exception);
                 case StatusOperation.NotFound:
-                    return OperationResult.NotFound<DataSetRelatedDataDto>(null);
+                    return OperationResult.NotFound<DataSetRelatedDataDto>();
             }
             var dataSet = getDataSetResult.Result;
 

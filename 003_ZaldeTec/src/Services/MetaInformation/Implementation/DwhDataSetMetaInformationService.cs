@@ -36,7 +36,7 @@ public class DwhDataSetMetaInformationService:AbstractDataSetMetaInformationServ
             bool exist = await ExistMetaInformationAsync(datasetId, cancellationToken);
 
             if (!exist)
-                return OperationResult.NotFound<DataSetMetaInformationDTO?>(null);
+                return OperationResult.NotFound<DataSetMetaInformationDTO?>();
 
             var metaInformation = await _dbContext.DataSetMetaInformations
                 .Include(info => info.DataSetTableMetaInformation)
@@ -76,7 +76,7 @@ public class DwhDataSetMetaInformationService:AbstractDataSetMetaInformationServ
 
             if (metaInformation is null)
             {
-                return OperationResult.NotFound<DataSetMetaInformationDTO?>(null);
+                return OperationResult.NotFound<DataSetMetaInformationDTO?>();
             }
             try
             {

@@ -39,7 +39,7 @@ namespace ZaldeTec.Services.MetaInformation.Implementation
             if (table == null)
             {
                 // An unknown dataset id yields NotFound rather than an empty list.
-                return OperationResult.NotFound<List<LowCardinalityMetaInformationDTO>?>(null);
+                return OperationResult.NotFound<List<LowCardinalityMetaInformationDTO>?>();
             }
 
             var fields = await _dbContext.EtlTableFields.Where(field => field.EtlTableId == dataSetId).ToListAsync(cToken);
@@ -54,7 +54,7 @@ namespace ZaldeTec.Services.MetaInformation.Implementation
             // NotFound.
             if (resultStreaming == null)
             {
-                return OperationResult.NotFound<List<LowCardinalityMetaInformationDTO>?>(null);
+                return OperationResult.NotFound<List<LowCardinalityMetaInformationDTO>?>();
             }
 
             return OperationResult.Success(GetDataSetMetaInformationResult(resultStreaming, fields));

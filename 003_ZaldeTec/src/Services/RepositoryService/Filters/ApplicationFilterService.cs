@@ -269,7 +269,7 @@ public sealed class ApplicationFilterService : IApplicationFilterService
         if (applicationFilters.Count == 0)
         {
             // No relations yields NotFound with null data, not an empty list.
-            return OperationResult.NotFound<List<FilterGroupServiceModel>>(null);
+            return OperationResult.NotFound<List<FilterGroupServiceModel>>();
         }
 
         return OperationResult.Success(await _dimensionFilterService.GetFilterAsync(applicationFilters.Select(s => s.FilterId)

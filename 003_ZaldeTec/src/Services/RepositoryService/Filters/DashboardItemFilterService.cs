@@ -224,7 +224,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
             // Here NotFound carries a null result, so callers must check Result as well as Status.
             if (filters.Count == 0)
             {
-                return OperationResult.NotFound<List<FilterGroupServiceModel>>(null);
+                return OperationResult.NotFound<List<FilterGroupServiceModel>>();
             }
 
             return OperationResult.Success(filters);

@@ -182,7 +182,7 @@ namespace ZaldeTec.Services.RepositoryService.Filters
             // A bookmark with no ids, or whose filters are all gone, is reported as NotFound with
             // a null result rather than as an empty success.
             return groupFilters.Count == 0
-                ? OperationResult.NotFound<List<FilterGroupServiceModel>>(null)
+                ? OperationResult.NotFound<List<FilterGroupServiceModel>>()
                 : OperationResult.Success(groupFilters);
         }
     }

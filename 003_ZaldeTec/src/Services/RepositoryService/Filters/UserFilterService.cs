@@ -332,7 +332,7 @@ public sealed class UserFilterService : IUserFilterService
 
         if (filters.Count is 0)
         {
-            return OperationResult.NotFound<List<FilterGroupServiceModel>?>(null);
+            return OperationResult.NotFound<List<FilterGroupServiceModel>?>();
         }
 
         return OperationResult.Success(filters);
