@@ -119,7 +119,7 @@ public class DashboardQueryService : IDashboardQueryService
         }
         var result = await ConstructDashboardQueryAsync(dashboardQueryData);
 
-        if (dashboardQueryData.GraphType == GraphType.PivotTable)
+        if (dashboardQueryData.GraphType == GraphType.pivot_table)
         {
             // Pivot tables must have both "rows" and "columns" configs; a missing key throws
             // KeyNotFoundException.
@@ -219,7 +219,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         var dimensionsDataConfigs = dataConfigs
             .Where(w => w.Key != "aggr_pivot_groupings" &&
-                        w.Value.Type == GraphDataConfigSchemaType.Dimension)
+                        w.Value.Type == GraphDataConfigSchemaType.dimensions)
             .Select(w => w.Value)
             .ToArray()
             .SelectMany(s => s.Data);
@@ -295,7 +295,7 @@ public class DashboardQueryService : IDashboardQueryService
             //проверка на то, что в формулах не используется work dimension
             var nestingLevel = 0;
             var possibleIds = new List<int>();
-            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Dimension).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
+            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
 
 
             foreach (var item in allFormulas)
@@ -379,7 +379,7 @@ public class DashboardQueryService : IDashboardQueryService
         // field. Total parts skip this check.
         if (isNullExpressionProperties.Count > 0 && !dashboardQueryData.TotalPart)
         {
-            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Dimension).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
+            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
 
             foreach (var expressionProperty in isNullExpressionProperties)
             {
@@ -494,7 +494,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         // The single field becomes the only dimension, under "categories", titled by its column
         // alias.
-        DataConfig dataConfig = new(GraphDataConfigSchemaType.Dimension, new List<DataConfigItem>()
+        DataConfig dataConfig = new(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>()
         {
             new(ConfigValueType.Id,
                 new DataConfigItemProperties
@@ -618,7 +618,7 @@ public class DashboardQueryService : IDashboardQueryService
             await _dataConfigService.RemoveAllInapplicableFiltersAsync(dataConfigs, dataConfigAdditional, applicationId);
         }
 
-        if (graphType == GraphType.PivotTable && options?.HideEmptyDimensions == true)
+        if (graphType == GraphType.pivot_table && options?.HideEmptyDimensions == true)
         {
             // Unlike the totals path, this replaces the filter groups on the caller's object in
             // place. Groups with null or empty DataFilters are dropped before the DNF conversion.

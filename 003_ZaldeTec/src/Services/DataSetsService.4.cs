@@ -1,6 +1,7 @@
 using System.Security.Principal;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
@@ -24,7 +25,7 @@ namespace ZaldeTec.Services
         {
             if (dataSetInput.Fields == null || !dataSetInput.Fields.Any())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "DataSet fields are empty");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "DataSet fields are empty");
                 return OperationResult.Error<int>(new Exception(_localizer["DataSetFieldsAreEmpty"].ToString()));
             }
             // The source is taken from the input and may differ from the dataset's current source.
@@ -32,7 +33,7 @@ namespace ZaldeTec.Services
 
             if (dataSource == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "Data connection is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "Data connection is not found");
                 return OperationResult.Error(new Exception(_localizer["DataSourceIsNotFound"].ToString()));
             }
 
@@ -41,14 +42,14 @@ namespace ZaldeTec.Services
             var dataSet = await _db.DataSets.Include(i => i.DataSource).FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
             if (dataSet == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "DataSet is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "DataSet is not found");
                 return OperationResult.Error(new Exception(_localizer["DataSetIsNotFound"].ToString()));
             }
 
             // Access is checked against the stored dataset, before any of the input is applied.
             if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Update, dataSet, cancellationToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "AccessDenied");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied();
             }
 
@@ -56,7 +57,7 @@ namespace ZaldeTec.Services
             // clash.
             if (dataSet.Name != dataSetInput.Name && await _db.DataSets.AnyAsync(x => x.Name == dataSetInput.Name, cancellationToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "DataSet with same name already exists");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "DataSet with same name already exists");
                 return OperationResult.Error(new Exception(_dataSetLocalizer["DataSetWithSameNameAlreadyExist"].ToString()));
             }
 
@@ -70,7 +71,7 @@ namespace ZaldeTec.Services
 
             if (dataSetInput.IsDirect && _directModeValidator.IsDirectModeForbidden(dataSource.DataSourceType))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type");
                 return _directModeValidator.GetExeptionOperationResult(dataSource.DataSourceType);
             }
 
@@ -85,7 +86,7 @@ namespace ZaldeTec.Services
             // rejected.
             if (dataSetInput.Fields.Length != fieldsNames.Distinct().Count())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "Fields alias must be unique");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "Fields alias must be unique");
                 return OperationResult.Error(new Exception(_dataSetLocalizer["FieldsAliasMustBeUnique"].ToString()));
             }
 
@@ -103,7 +104,7 @@ namespace ZaldeTec.Services
                     .FirstOrDefaultAsync(cancellationToken);
                 if (existingApplicationInputWithDataConnections == null)
                 {
-                    await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "Application is not found");
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "Application is not found");
                     return OperationResult.Error(new Exception(_localizer["ApplicationIsNotFound"].ToString()));
                 }
                 var application = existingApplicationInputWithDataConnections.Application;
@@ -287,7 +288,7 @@ namespace ZaldeTec.Services
                 {
                     if (parameterInDataHandler.Required && string.IsNullOrEmpty(parameter.Value))
                     {
-                        await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "DataSet parameter is required");
+                        await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "DataSet parameter is required");
                         return OperationResult.Error(new Exception(_localizer["DataSetParameterIsRequired", parameter.Key].ToString()));
                     }
 
@@ -355,7 +356,7 @@ namespace ZaldeTec.Services
             }
 
             // The success record is written before the save.
-            await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Success", "Dataset was updated");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Success", "Dataset was updated");
             await _db.SaveChangesAsync(cancellationToken);
             // The transfer starts only after everything is saved. An InvalidOperationException
             // from it is reported as a conflict.

@@ -42,6 +42,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.Core;
+using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
 
 namespace ZaldeTec.Services
 {

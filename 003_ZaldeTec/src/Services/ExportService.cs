@@ -218,7 +218,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			{
 				// Table-like graph types drop conditional formatting before formulas and fields
 				// are prepared, so its source fields are not resolved or queried.
-				if (type is GraphType.table or GraphType.PivotTable or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
+				if (type is GraphType.table or GraphType.pivot_table or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
 				{
 					exportConfig.DataConfigAdditional.ConditionalFormatViewModels = null;
 					exportConfig.DataConfigAdditional.ConditionalFormatSourceFields = null;
@@ -362,7 +362,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// that other types use.
 		exportConfig.ViewOptions.Pager = new ViewModels.Dashboard.Item.DataItemViewPager
 		{
-			Size = type == GraphType.PivotTable ? 0 : _visualizationsExportSettings.MaxRows,
+			Size = type == GraphType.pivot_table ? 0 : _visualizationsExportSettings.MaxRows,
 			Page = 1
 		};
 
@@ -382,7 +382,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 		// Only pivot tables exported as RawXlsx use the pivot-specific package. The cast expects
 		// the query to have returned a PivotTableResult for that type.
-		if (exportFileType == ExportFormat.RawXlsx && type == GraphType.PivotTable)
+		if (exportFileType == ExportFormat.RawXlsx && type == GraphType.pivot_table)
 		{
 			package = _excelPackageCreator.CreatePackageForPivotTable(exportConfig, _localizerShared, (PivotTableResult)result.Data);
 		}
@@ -478,7 +478,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		{
 			if (exportConfig.DataConfigAdditional.DataSort is not null)
 			{
-				if (type != GraphType.PivotTable)
+				if (type != GraphType.pivot_table)
 				{
 					foreach (var item in exportConfig.DataConfigAdditional.DataSort)
 					{

@@ -550,7 +550,7 @@ public sealed class QueryDataService : IQueryDataService
                 graphType != GraphType.Pictogram
                 && graphType != GraphType.ImageNext
                 && graphType != GraphType.Gradient
-                && graphType != GraphType.Pivot
+                && graphType != GraphType.pivot_table
                 && containsMetaFieldForDirectQueryResult
             )
         {
@@ -681,7 +681,7 @@ public sealed class QueryDataService : IQueryDataService
             // These four graph types keep whatever FromCache their handler set.
             if (graphType != GraphType.Matrix &&
                 graphType != GraphType.Gradient &&
-                graphType != GraphType.Pivot &&
+                graphType != GraphType.pivot_table &&
                 graphType != GraphType.ImageNext)
             {
                 result.FromCache = queryResult == null ? string.Empty : Enum.GetName(queryResult.FromCache);

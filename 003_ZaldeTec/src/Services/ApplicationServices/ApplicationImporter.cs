@@ -40,6 +40,7 @@ using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.Report;
 using ZaldeTec.ETL.SchemaBrowser.Services;
 using ZaldeTec.ViewModels.Application;
+using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -186,11 +186,11 @@ public class BackgroundProcessesService : IBackgroundProcessesService
 
                     var includedFileExtension = getResult.Result.Type switch
                     {
-                        BackgroundProcessType.ExportApplicationsListToPdf or
-                        BackgroundProcessType.ExportDashboardModelToPdf or
-                        BackgroundProcessType.ExportDashboardItemModelToPdf => ".pdf",
+                        BackgroundProcessType.ExportApplicationPdf or
+                        BackgroundProcessType.ExportDashboardPdf or
+                        BackgroundProcessType.ExportGraphPdf => ".pdf",
 
-                        BackgroundProcessType.ExportApplicationsDataToCsv => "_ExportData.txt",
+                        BackgroundProcessType.ExportApplicationData => "_ExportData.txt",
 
                         _ => throw new NotImplementedException()
                     };
@@ -203,7 +203,7 @@ public class BackgroundProcessesService : IBackgroundProcessesService
 
                     var fileOfArtifactPath = $"uploaded_artefacts/{artifact.Name}";
                     var fileNameOfArtifact = fileDataOfArtifact.Result.IncludedFileName!.Replace(includedFileExtension, string.Empty);
-                    if (getResult.Result.Type == BackgroundProcessType.ExportApplicationsDataToCsv)
+                    if (getResult.Result.Type == BackgroundProcessType.ExportApplicationData)
                     {
                         fileNameOfArtifact = $"app_{fileNameOfArtifact}";
                     }
@@ -736,13 +736,13 @@ public class BackgroundProcessesService : IBackgroundProcessesService
 
         return backgroundProcess.Type switch
         {
-            BackgroundProcessType.ExportApplicationsListToPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfApplicationBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
+            BackgroundProcessType.ExportApplicationPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfApplicationBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
 
-            BackgroundProcessType.ExportDashboardModelToPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfDashboardBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
+            BackgroundProcessType.ExportDashboardPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfDashboardBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
 
-            BackgroundProcessType.ExportDashboardItemModelToPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfDashboardItemBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
+            BackgroundProcessType.ExportGraphPdf => this._mapper.Map<BackgroundProcessDto<ExportPdfDashboardItemBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
 
-            BackgroundProcessType.ExportApplicationsDataToCsv => this._mapper.Map<BackgroundProcessDto<ExportDataApplicationsBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
+            BackgroundProcessType.ExportApplicationData => this._mapper.Map<BackgroundProcessDto<ExportDataApplicationsBackgroundProcessParametersDto>>((backgroundProcess, (backgroundProcessStatus, message))),
 
             _ => throw new NotImplementedException(),
         };
@@ -757,22 +757,22 @@ public class BackgroundProcessesService : IBackgroundProcessesService
     {
         var exportPdfApplicationBackgroundProcessParametersDtos = this._mapper.Map<IEnumerable<BackgroundProcessDto<ExportPdfApplicationBackgroundProcessParametersDto>>>(
             backgroundProcesses
-                .Where(x => x.Type == BackgroundProcessType.ExportApplicationsListToPdf)
+                .Where(x => x.Type == BackgroundProcessType.ExportApplicationPdf)
                 .Select(x => (x, this.GetStatusAndMessage(x))));
 
         var exportPdfDashboardBackgroundProcessParametersDtos = this._mapper.Map<IEnumerable<BackgroundProcessDto<ExportPdfDashboardBackgroundProcessParametersDto>>>(
             backgroundProcesses
-                .Where(x => x.Type == BackgroundProcessType.ExportDashboardModelToPdf)
+                .Where(x => x.Type == BackgroundProcessType.ExportDashboardPdf)
                 .Select(x => (x, this.GetStatusAndMessage(x))));
 
         var exportPdfDashboardItemBackgroundProcessParametersDtos = this._mapper.Map<IEnumerable<BackgroundProcessDto<ExportPdfDashboardItemBackgroundProcessParametersDto>>>(
             backgroundProcesses
-                .Where(x => x.Type == BackgroundProcessType.ExportDashboardItemModelToPdf)
+                .Where(x => x.Type == BackgroundProcessType.ExportGraphPdf)
                 .Select(x => (x, this.GetStatusAndMessage(x))));
 
         var exportDataApplicationsBackgroundProcessParametersDtos = this._mapper.Map<IEnumerable<BackgroundProcessDto<ExportDataApplicationsBackgroundProcessParametersDto>>>(
             backgroundProcesses
-                .Where(x => x.Type == BackgroundProcessType.ExportApplicationsDataToCsv)
+                .Where(x => x.Type == BackgroundProcessType.ExportApplicationData)
                 .Select(x => (x, this.GetStatusAndMessage(x))));
 
         var result = new List<IBackgroundProcessDto>();
@@ -811,11 +811,11 @@ public class BackgroundProcessesService : IBackgroundProcessesService
     {
         var result = type switch
         {
-            BackgroundProcessType.ExportApplicationsListToPdf or
+            BackgroundProcessType.ExportApplicationPdf or
             BackgroundProcessType.ExportApplicationsListToPdf_MaximumDetailing or
-            BackgroundProcessType.ExportDashboardModelToPdf or
-            BackgroundProcessType.ExportDashboardItemModelToPdf or
-            BackgroundProcessType.ExportApplicationsDataToCsv or
+            BackgroundProcessType.ExportDashboardPdf or
+            BackgroundProcessType.ExportGraphPdf or
+            BackgroundProcessType.ExportApplicationData or
             BackgroundProcessType.ImportApplicationsByXlsxFile => true,
 
             _ => false,

@@ -26,6 +26,7 @@ using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using System.Diagnostics.CodeAnalysis;
 using Npgsql;
+using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
 
 namespace ZaldeTec.Services.ImportLdapGroupAndUsers;
 

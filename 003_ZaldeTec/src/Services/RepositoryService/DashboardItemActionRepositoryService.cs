@@ -95,14 +95,14 @@ public sealed class DashboardItemActionRepositoryService
                     // most one requested action per type.
                     var updateModel = model.DashboardItemActionType switch
                     {
-                        Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage =>
+                        Database.Models.Enums.DashboardItemActionType.Navigate =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType ==
-                                Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage),
-                        Database.Models.Enums.DashboardItemActionType.NavigateExternalPage =>
+                                Database.Models.Enums.DashboardItemActionType.Navigate),
+                        Database.Models.Enums.DashboardItemActionType.ExternalNavigate =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType ==
-                                Database.Models.Enums.DashboardItemActionType.NavigateExternalPage),
+                                Database.Models.Enums.DashboardItemActionType.ExternalNavigate),
                         Database.Models.Enums.DashboardItemActionType.Bookmark =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.Bookmark),
@@ -268,13 +268,13 @@ public sealed class DashboardItemActionRepositoryService
             {
                 repoUpdModel.DashboardItemActionType =
                     string.Equals(settingAction.Id, EXTERNAL_NAVIGATE, StringComparison.OrdinalIgnoreCase)
-                        ? Database.Models.Enums.DashboardItemActionType.NavigateExternalPage
-                        : Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage;
+                        ? Database.Models.Enums.DashboardItemActionType.ExternalNavigate
+                        : Database.Models.Enums.DashboardItemActionType.Navigate;
                 
                 bool isValidTypeAction = repoUpdModel.DashboardItemActionType switch
                 {
-                    Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage or
-                        Database.Models.Enums.DashboardItemActionType.NavigateExternalPage => true,
+                    Database.Models.Enums.DashboardItemActionType.Navigate or
+                        Database.Models.Enums.DashboardItemActionType.ExternalNavigate => true,
                     _ => false
                 };
                 
@@ -285,7 +285,7 @@ public sealed class DashboardItemActionRepositoryService
                 
                 // Only private-page navigation stores a DashboardId. External navigation leaves it
                 // null, which MapToSettingActions reads back as the external marker.
-                if (repoUpdModel.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage)
+                if (repoUpdModel.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.Navigate)
                 {
                     repoUpdModel.DashboardId = Convert.ToInt32(settingAction.Id);
                 }

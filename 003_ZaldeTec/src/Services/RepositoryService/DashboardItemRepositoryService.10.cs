@@ -153,7 +153,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Table is otherwise handled like the default branch.
                 switch (graphType)
                 {
-                    case GraphType.Pivot:
+                    case GraphType.pivot_table:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<PivotViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with

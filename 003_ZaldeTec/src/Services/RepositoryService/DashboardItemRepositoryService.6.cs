@@ -414,7 +414,7 @@ namespace ZaldeTec.Services.RepositoryService
                         sorts.Where(w => !cardSort.Select(s => s.CardSortId).Contains(w.Id)).ToList()
                         );
                 }
-                else if (pivotSorts.Count > 0 && item.GraphType == GraphType.Pivot)
+                else if (pivotSorts.Count > 0 && item.GraphType == GraphType.pivot_table)
                 {
                     itemOutput.TypedDataConfigAdditional.DataSortList = _dashboardItemSortService.GetSortProperties(currentFields, sorts, pivotSorts);
                 }
@@ -433,7 +433,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // The user's own saved exploration takes precedence over the item's stored
                 // default. If neither exists, the mapped value is kept and still passed through
                 // normalization.
-                if (item.GraphType == GraphType.Grid || item.GraphType == GraphType.Pivot)
+                if (item.GraphType == GraphType.Grid || item.GraphType == GraphType.pivot_table)
                 {
                     var explore = userExplorations.Find(f => f.DashboardItemId == item.Id);
                     if (explore != null)

@@ -340,7 +340,7 @@ namespace ZaldeTec.Services.RepositoryService
                         // Dimensions and measures whose types share a description would land in
                         // the same group, under the schema type of whichever came first.
                         dataConfigType = dimension.DimensionType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Dimension;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.dimensions;
                         
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.Dimension,
                             new DimensionDataConfigItemProperties
@@ -353,7 +353,7 @@ namespace ZaldeTec.Services.RepositoryService
                     case MeasureFormulaRepositoryModel measureFormula:
 
                         dataConfigType = measureFormula.MeasureType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Measure;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
                             new MeasureFormulaDataConfigItemProperties()
                             {
@@ -366,7 +366,7 @@ namespace ZaldeTec.Services.RepositoryService
                     case PublicMeasureRepositoryModel measure:
 
                         dataConfigType = measure.MeasureType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Measure;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
                             new MeasureFormulaDataConfigItemProperties()
                             {

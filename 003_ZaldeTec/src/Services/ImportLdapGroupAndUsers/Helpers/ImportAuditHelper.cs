@@ -49,7 +49,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             // Only successful inserts are collected here, and all of them share one combined
             // record. Any other operation type never reaches either success record.
             var successImportGroups = importGroups
-                .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
+                .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
             await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were imported");
@@ -71,7 +71,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 // Every type other than Insert is logged under the update action.
                 await SendAudit(new List<(string, string)> { (id, name) },
                     "GroupNames",
-                    type == TypeOperationResult.Insert ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
+                    type == TypeOperationResult.New ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
                     ImportanceLevel.Error, "UserGroup", "Failed", message);
             }
         }
@@ -79,7 +79,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
         public async Task AuditImportUsersResultAsync(Dictionary<IActiveDirectoryData, (TypeOperationResult, IOperationResult<Database.Entities.Identity.ZaldeTecUser>)> importUsers)
         {
             var successImportUsers = importUsers
-                .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
+                .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
             await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Info, "User", "Success", "AD users were imported");
@@ -102,7 +102,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             {
                 await SendAudit(new List<(string, string)> { (failedUser.Id, failedUser.Name) },
                     "UserNames",
-                    failedUser.Type == TypeOperationResult.Insert ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
+                    failedUser.Type == TypeOperationResult.New ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
                     ImportanceLevel.Error, "User", "Failed", failedUser.Message);
             }
         }
