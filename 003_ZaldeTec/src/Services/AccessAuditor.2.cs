@@ -7,6 +7,7 @@ using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Services.Access.Checkers.Base;
@@ -19,7 +20,6 @@ using static ZaldeTec.Services.Access.AccessRuleService;
 using static ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Query.Enums;
 
 namespace ZaldeTec.Services;
 
@@ -33,11 +33,11 @@ public sealed partial class AccessAuditor : IAccessAuditor
         ResourceType.Model,
         ResourceType.Application,
         ResourceType.Directory,
-        ResourceType.Dataset,
+        ResourceType.DataSet,
         ResourceType.Visualization,
         ResourceType.Theme,
         ResourceType.Dashboard,
-        ResourceType.Datasource,
+        ResourceType.DataSource,
     ];
 
     private Task<IEnumerable<Modifiers<ResourceValue>>> GetModifiersAsync(
@@ -54,8 +54,8 @@ public sealed partial class AccessAuditor : IAccessAuditor
             ResourceType.Directory => GetModifiersAsync(resources.Cast<Directory>().AsQueryable(), localChecker, cToken),
             ResourceType.Application => GetModifiersAsync(resources.Cast<Application>().AsQueryable(), localChecker, cToken),
             ResourceType.Model => GetModelModifiersAsync(resources.Cast<Application>().AsQueryable(), localChecker, cToken),
-            ResourceType.Dataset => GetModifiersAsync(resources.Cast<DataSet>().AsQueryable(), localChecker, cToken),
-            ResourceType.Datasource => GetModifiersAsync(resources.Cast<DataSource>().AsQueryable(), localChecker, cToken),
+            ResourceType.DataSet => GetModifiersAsync(resources.Cast<DataSet>().AsQueryable(), localChecker, cToken),
+            ResourceType.DataSource => GetModifiersAsync(resources.Cast<DataSource>().AsQueryable(), localChecker, cToken),
             ResourceType.Visualization => GetModifiersAsync(resources.Cast<Visualization>().AsQueryable(), localChecker, cToken),
             ResourceType.Theme => GetModifiersAsync(resources.Cast<Theme>().AsQueryable(), localChecker, cToken),
             ResourceType.Dashboard => GetModifiersAsync(resources.Cast<Dashboard>().AsQueryable(), localChecker, cToken),
@@ -145,11 +145,11 @@ public sealed partial class AccessAuditor : IAccessAuditor
             ResourceModifiersForUserGroupsAsync(ResourceType.Model, auditParams.Filters?.Model, localChecker.GetChecker<ModelApplication>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Application, auditParams.Filters?.Application, localChecker.GetChecker<Application>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Directory, auditParams.Filters?.Directory, localChecker.GetChecker<Directory>()),
-            ResourceModifiersForUserGroupsAsync(ResourceType.Dataset, auditParams.Filters?.Dataset, localChecker.GetChecker<DataSet>()),
+            ResourceModifiersForUserGroupsAsync(ResourceType.DataSet, auditParams.Filters?.Dataset, localChecker.GetChecker<DataSet>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Visualization, auditParams.Filters?.Visualization, localChecker.GetChecker<Visualization>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Theme, auditParams.Filters?.Theme, localChecker.GetChecker<Theme>()),
             ResourceModifiersForUserGroupsAsync(ResourceType.Dashboard, auditParams.Filters?.Dashboard, localChecker.GetChecker<Dashboard>()),
-            ResourceModifiersForUserGroupsAsync(ResourceType.Datasource, auditParams.Filters?.Datasource, localChecker.GetChecker<DataSource>())
+            ResourceModifiersForUserGroupsAsync(ResourceType.DataSource, auditParams.Filters?.Datasource, localChecker.GetChecker<DataSource>())
         ));
         RulesAuditDto auditData = new();
 
@@ -254,7 +254,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                 .ThenBy(d => d.Id)
                 .Where(a => a.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Organizational)
                 ), nameFilter, checker as IAccessChecker<Directory, int>),
-            ResourceType.Dataset => GetResourceModifiersForUserGroupAsync((_dbContext.DataSets
+            ResourceType.DataSet => GetResourceModifiersForUserGroupAsync((_dbContext.DataSets
                 .OrderBy(ds => ds.Name)
                 .ThenBy(d => d.Id)
                 .Where(ds => ds.Type != DataSetType.Default)
@@ -272,7 +272,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                 .ThenBy(d => d.Id)
                 .Where(d => d.IsPublic)
                 ), nameFilter, checker as IAccessChecker<Dashboard, int>),
-            ResourceType.Datasource => GetResourceModifiersForUserGroupAsync((_dbContext.DataSources
+            ResourceType.DataSource => GetResourceModifiersForUserGroupAsync((_dbContext.DataSources
                 .OrderBy(ds => ds.Name)
                 .ThenBy(d => d.Id)
                 ), nameFilter, checker as IAccessChecker<DataSource, int>),

@@ -2,11 +2,12 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Models;
-using ZaldeTec.DataBaseContext;
+using ZaldeTec.DatabaseContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.DTOs.RulesDTOs;
 
 namespace ZaldeTec.Services;
 

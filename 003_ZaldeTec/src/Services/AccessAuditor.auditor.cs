@@ -1,10 +1,8 @@
 using Microsoft.AspNetCore.Identity;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using ZaldeTec.Core.Logging;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.DbContexts;
 using ZaldeTec.Services.Access.Checkers.Base;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
@@ -103,7 +101,7 @@ namespace ZaldeTec.Services
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.Dataset:
+                        case ResourceType.DataSet:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.DataSet, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);

@@ -26,7 +26,8 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.QueryLogs;
 using System.Linq.Expressions;
 using ZaldeTec.DTOs;
-using ZaldeTec.Database.Interfaces.Models;
+using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
+using ZaldeTec.ViewModels.Etl;
 
 namespace ZaldeTec.Services;
 public sealed partial class AccessAuditor : IAccessAuditor
@@ -250,7 +251,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                     paramsSearching.ResourceId,
                     userRules,
                     cToken),
-            ResourceType.Field =>
+            ResourceType.DataSetField =>
                 await FindAssociatedRulesForResourceByIdAsync<Field, int>(
                     paramsSearching.ResourceType,
                     paramsSearching.ResourceId,
@@ -389,7 +390,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
                         x.AllowOperationsDefault.ToHashSet<AllowOperationType>()))
                     .ToListAsync(cToken),
 
-            ResourceType.Field =>
+            ResourceType.DataSetField =>
                 await _dbContext.Fields
                     .Where(x => x.Id == resourceId)
                     .SelectMany(x => x.FieldAllowedRulesByDefault)

@@ -9,7 +9,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Admin;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes.Admin;
@@ -501,8 +500,8 @@ namespace ZaldeTec.Services
             // every row for the user, whatever rule created it.
             switch (changeType)
             {
-                case ChangeType.Create:
-                case ChangeType.Update:
+                case ChangeType.Added:
+                case ChangeType.Modified:
                     await AddOrRemoveAsync(userId, cancellationToken);
                     break;
                 default:
@@ -515,8 +514,8 @@ namespace ZaldeTec.Services
         {
             switch (changeType)
             {
-                case ChangeType.Create:
-                case ChangeType.Update:
+                case ChangeType.Added:
+                case ChangeType.Modified:
                     await AddOrRemoveAsync(userIds, cancellationToken);
                     break;
                 default:

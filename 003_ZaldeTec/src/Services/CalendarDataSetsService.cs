@@ -22,7 +22,6 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Field;
 using ZaldeTec.Exceptions.Concrete.DataSet;
 using ZaldeTec.Exceptions.Concrete.DataSource;
-using ZaldeTec.ExternalUserImport.Providers.Abstract;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
@@ -167,7 +166,7 @@ namespace ZaldeTec.Services
             {
                 queryStringSource = dataSource.DataSourceType switch
                 {
-                    DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                    DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                     DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
                     DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
                     _ => throw new NotImplementedException($"Calendar creation request cannot be received for the direct data source type {dataSource.DataSourceType}")
@@ -179,9 +178,9 @@ namespace ZaldeTec.Services
                 var dwh = await _dwhService.GetDwhReadAndWriteAsync();
                 queryStringSource = dwh.DataSourceType switch
                 {
-                    DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                    DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                     DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                    _ => throw new NotImplementedException($"Calendar creation request cannot be received for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.Postgres}")
+                    _ => throw new NotImplementedException($"Calendar creation request cannot be received for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.PostgreSQL}")
                 };
                 queryString = queryStringSource;
             }
@@ -371,9 +370,9 @@ namespace ZaldeTec.Services
                         var dwh = await _dwhService.GetDwhReadAndWriteAsync(cToken);
                         queryStringSource = dwh.DataSourceType switch
                         {
-                            DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                            DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                             DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                            _ => throw new NotImplementedException($"Calendar refresh is not supported for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.Postgres}")
+                            _ => throw new NotImplementedException($"Calendar refresh is not supported for data warehouse with type not {DataSourceType.Clickhouse} or {DataSourceType.PostgreSQL}")
                         };
 
                         // In the warehouse the template follows the warehouse type, not the data
@@ -387,7 +386,7 @@ namespace ZaldeTec.Services
                     {
                         queryStringSource = dataSource.DataSourceType switch
                         {
-                            DataSourceType.Postgres => FileResources.postgresGenerateCalendarQuery,
+                            DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                             DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
                             DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
                             _ => throw new NotImplementedException($"Calendar refresh is not supported for the direct data source type {dataSource.DataSourceType}")
@@ -473,7 +472,7 @@ namespace ZaldeTec.Services
                 var result = await CopyLastSuccessDataTransferInfoAsync(calendarInput, dataSet.Id, cToken);
                 // A failed copy of transfer info is only logged and does not undo the calendar.
                 // Manual calendars come back as Abort and are not logged.
-                if (result.Status == StatusOperation.Failed)
+                if (result.Status == StatusOperation.Exception)
                 {
                     _logger.LogError(result.Exception, result.Exception.Message);
                 }
@@ -641,7 +640,7 @@ namespace ZaldeTec.Services
 
             if (app == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", null, calendarId, "Failed", "Application is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", null, calendarId, "Failed", "Application is not found");
 
                 return OperationResult.Error(new Exception(_localizer["ApplicationIsNotFound"]));
             }
@@ -650,7 +649,7 @@ namespace ZaldeTec.Services
 
             if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(calendarId, AllowOperationType.Update, cToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", "AccessDenied");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", "AccessDenied");
 
                 return OperationResult.AccessDenied();
             }
@@ -661,7 +660,7 @@ namespace ZaldeTec.Services
 
             if (dataSet == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", "DataSet is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", "DataSet is not found");
 
                 return OperationResult.Error(new Exception(_localizer["DataSetIsNotFound"]));
             }
@@ -671,7 +670,7 @@ namespace ZaldeTec.Services
             if ((dataSet.Name != newCalendarName) &&
                 await _db.DataSets.AnyAsync(s => s.Name == newCalendarName, cToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, dataSet.Id, "Failed", "DataSet with same name already exists");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, dataSet.Id, "Failed", "DataSet with same name already exists");
 
                 return OperationResult.Error(new Exception(_dataSetLocalizer["DataSetWithSameNameAlreadyExist"]));
             }
@@ -688,7 +687,7 @@ namespace ZaldeTec.Services
             }
             catch (ArgumentNullException argumentNullException)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet",
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet",
                                                              newCalendarName, calendarId, "Failed",
                                                              $"Parameter '{argumentNullException.ParamName}' is required");
 
@@ -700,7 +699,7 @@ namespace ZaldeTec.Services
             }
             catch (Exception exception)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", newCalendarName, calendarId, "Failed", exception.Message);
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", newCalendarName, calendarId, "Failed", exception.Message);
 
                 return OperationResult.Error(exception);
             }
@@ -761,13 +760,13 @@ namespace ZaldeTec.Services
             // parameter edits are not persisted by this call.
             if (dataSetFields.Count != fieldAliases.Distinct().Count())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", dataSet.Name,
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name,
                                                              dataSet.Id, "Failed", "Fields alias must be unique");
 
                 return OperationResult.Error(new Exception(_localizer["FieldsAliasMustBeUnique"]));
             }
 
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Change, "dataSet", dataSet.Name, dataSet.Id, "Success", "Calendar was updated");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, dataSet.Id, "Success", "Calendar was updated");
             await _db.SaveChangesAsync(cToken);
 
             return OperationResult.Success();

@@ -12,7 +12,9 @@ using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Services.DashboardServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Common;
-using ZaldeTec.Core.Ql2;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Services.RepositoryService;
 
 
 namespace ZaldeTec.Services;
@@ -80,7 +82,7 @@ public sealed class DashboardItemsService
             var isAccessible = await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create);
             if (!isAccessible)
             {
-                return OperationResult.AccessDenied<DashboardItem>(null);
+                return OperationResult.AccessDenied<DashboardItem>();
             }
 
             // A zero width or height is rejected before any database access.

@@ -83,7 +83,7 @@ public class DashboardQueryService : IDashboardQueryService
             return new ServiceDataBuilder(dataConfigs);
         }
 
-        if (dashboardQueryData.GraphType is GraphType.Table or GraphType.EvvivioTable)
+        if (dashboardQueryData.GraphType is GraphType.table or GraphType.EvvivioTable)
         {
             return await ConstructTableQueryAsync(dashboardQueryData);
         }
@@ -93,7 +93,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         // Box plots go straight to their composer. They skip the formula checks and the TopN step
         // in ConstructDashboardQueryAsync.
-        if (dashboardQueryData.GraphType == GraphType.BoxPlot)
+        if (dashboardQueryData.GraphType == GraphType.boxPlot)
         {
             var compData = new QueryComposerDataDTO
             {
@@ -108,7 +108,7 @@ public class DashboardQueryService : IDashboardQueryService
                 DataConfigAdditional = dataConfigAdditional,
                 Options = dashboardQueryData.Options,
                 ColumnNames = dashboardQueryData.ColumnNames ?? Array.Empty<string>(),
-                GraphType = GraphType.BoxPlot,
+                GraphType = GraphType.boxPlot,
                 AddToSelectArguments = dashboardQueryData.AddToSelectArguments,
                 TraceEventsLogger = _traceEventsLogger,
                 CancellationToken = dashboardQueryData.CancellationToken,
@@ -119,7 +119,7 @@ public class DashboardQueryService : IDashboardQueryService
         }
         var result = await ConstructDashboardQueryAsync(dashboardQueryData);
 
-        if (dashboardQueryData.GraphType == GraphType.PivotTable)
+        if (dashboardQueryData.GraphType == GraphType.pivot_table)
         {
             // Pivot tables must have both "rows" and "columns" configs; a missing key throws
             // KeyNotFoundException.
@@ -175,7 +175,7 @@ public class DashboardQueryService : IDashboardQueryService
             DataConfigAdditional = tableTotalsDataConfigAdditional,
             Options = queryData.Options,
             ColumnNames = queryData.ColumnNames ?? Array.Empty<string>(),
-            GraphType = GraphType.Table,
+            GraphType = GraphType.table,
             AddToSelectArguments = queryData.AddToSelectArguments,
             TraceEventsLogger = _traceEventsLogger,
             ApplicationDataContainer = _applicationDataContainer,
@@ -219,7 +219,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         var dimensionsDataConfigs = dataConfigs
             .Where(w => w.Key != "aggr_pivot_groupings" &&
-                        w.Value.Type == GraphDataConfigSchemaType.Dimension)
+                        w.Value.Type == GraphDataConfigSchemaType.dimensions)
             .Select(w => w.Value)
             .ToArray()
             .SelectMany(s => s.Data);
@@ -240,7 +240,7 @@ public class DashboardQueryService : IDashboardQueryService
             // The first filter keeps its default Join; each later one joins the previous with And.
             if (hideEmptyChartValuesFg.Count > 0)
             {
-                filterDataConfigItem.Properties.Join = JoinType.And;
+                filterDataConfigItem.Properties.Join = JoinType.AND;
             }
 
             hideEmptyChartValuesFg.Add(filterDataConfigItem);
@@ -249,7 +249,7 @@ public class DashboardQueryService : IDashboardQueryService
         var subsequentFilterGroup = new Group
         {
             DataFilters = hideEmptyChartValuesFg,
-            JoinType = JoinType.And
+            JoinType = JoinType.AND
         };
         return subsequentFilterGroup;
     }
@@ -295,7 +295,7 @@ public class DashboardQueryService : IDashboardQueryService
             //проверка на то, что в формулах не используется work dimension
             var nestingLevel = 0;
             var possibleIds = new List<int>();
-            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Dimension).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
+            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
 
 
             foreach (var item in allFormulas)
@@ -379,7 +379,7 @@ public class DashboardQueryService : IDashboardQueryService
         // field. Total parts skip this check.
         if (isNullExpressionProperties.Count > 0 && !dashboardQueryData.TotalPart)
         {
-            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Dimension).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
+            var dimensionIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions).SelectMany(s => s.Data).Select(s => s.Properties.Id).ToList();
 
             foreach (var expressionProperty in isNullExpressionProperties)
             {
@@ -494,7 +494,7 @@ public class DashboardQueryService : IDashboardQueryService
 
         // The single field becomes the only dimension, under "categories", titled by its column
         // alias.
-        DataConfig dataConfig = new(GraphDataConfigSchemaType.Dimension, new List<DataConfigItem>()
+        DataConfig dataConfig = new(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>()
         {
             new(ConfigValueType.Id,
                 new DataConfigItemProperties
@@ -618,7 +618,7 @@ public class DashboardQueryService : IDashboardQueryService
             await _dataConfigService.RemoveAllInapplicableFiltersAsync(dataConfigs, dataConfigAdditional, applicationId);
         }
 
-        if (graphType == GraphType.PivotTable && options?.HideEmptyDimensions == true)
+        if (graphType == GraphType.pivot_table && options?.HideEmptyDimensions == true)
         {
             // Unlike the totals path, this replaces the filter groups on the caller's object in
             // place. Groups with null or empty DataFilters are dropped before the DNF conversion.

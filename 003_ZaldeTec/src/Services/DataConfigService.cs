@@ -9,7 +9,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
-using ZaldeTec.Formulas.Services;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
@@ -67,7 +66,7 @@ namespace ZaldeTec.Services
 				{
 					// Formula checks on the data configs still decide the status when there are no
 					// additional settings.
-					return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Ok : StatusOperation.Fail, errors);
+					return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Success : StatusOperation.Exception, errors);
 				}
 
 				if (additional.ConditionalFormatSourceFields != null)
@@ -110,7 +109,7 @@ namespace ZaldeTec.Services
 					errors.Add(_localizer["DataConfigItemContainsEmptyFormula", dashboardItem.Title, string.Empty, _localizer["IsEnabledCondition"].ToString()]);
 				}
 
-				return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Ok : StatusOperation.Fail, errors);
+				return new OperationResult<IEnumerable<string>>((errors.Count == 0) ? StatusOperation.Success : StatusOperation.Exception, errors);
 			}
 
 		}
@@ -363,7 +362,7 @@ namespace ZaldeTec.Services
 			// Dimension fields are checked before filter fields, and the first missing field
 			// throws.
 			IEnumerable<DataConfigItem> fieldItems = from w in dataConfigs.Values.Where((Database.Models.DashboardItem.DataConfig config) => config.Type == GraphDataConfigSchemaType.DataProperty).SelectMany((Database.Models.DashboardItem.DataConfig s) => s.Data)
-				where w.Type == ConfigValueType.Field && w.Properties.Id > 0
+				where w.Type == ConfigValueType.field && w.Properties.Id > 0
 				select w;
 			foreach (DataConfigItem item in fieldItems)
 			{

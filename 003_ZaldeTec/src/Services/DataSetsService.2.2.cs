@@ -13,15 +13,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Npgsql;
 using ClickHouse.Client.ADO;
-using ZALDETEC.Clickhouse;
+using ZaldeTec.Clickhouse;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.DataSetDTOs;
 using ZaldeTec.DTOs.DictionariesDTOs;
-using ZaldeTec.External.Contracts;
-using ZaldeTec.External.Core;
-using ZaldeTec.HelperMethods;
 using ZaldeTec.Models;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.Models.Enums;
@@ -29,7 +26,6 @@ using ZaldeTec.Models.Serialization;
 using ZaldeTec.Models.Serialization.DataSources;
 using ZaldeTec.Models.View;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Validators;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.DataSource;
@@ -42,6 +38,12 @@ using ExternalDataType = ZaldeTec.External.Contracts.DataType;
 using DataSetParameter = ZaldeTec.Models.DataSetParameter;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Responses.Common;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Entities;
+using DataSet = ZaldeTec.Database.Entities.DataSet;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.Database.Models;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {

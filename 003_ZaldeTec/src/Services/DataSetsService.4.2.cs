@@ -4,27 +4,27 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.Interfaces.Mediators;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.Hangfire.Jobs;
-using ZaldeTec.Infrastructure.Configurations;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Interfaces.Facade;
+using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Stores.Interfaces;
 using ZaldeTec.ViewModels.DataHandling;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.PivotExport;
 using System.Security.Claims;
-using ZaldeTec.Infrastructure.Jobs.Filters;
 using Hangfire.Storage;
 using ZaldeTec.Models;
 using Microsoft.AspNetCore.Http;
-using ZaldeTec.Infrastructure.Jobs;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Core.Caching;
+using ZaldeTec.Core.Interfaces.Services;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Mediators.Interfaces;
+using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 
 namespace ZaldeTec.Services
 {
@@ -68,7 +68,7 @@ namespace ZaldeTec.Services
             // database query.
             if (dataSetInput.Fields is null || dataSetInput.Fields.Length == 0)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "DataSet fields are empty").ConfigureAwait(false);
                 return OperationResult.Error<int>(new Exception(localizer["DataSetFieldsAreEmpty"].ToString()));
             }
@@ -77,7 +77,7 @@ namespace ZaldeTec.Services
 
             if (targetDataSource == null)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "Data connection is not found").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(localizer["DataSourceIsNotFound"].ToString()));
             }
@@ -89,7 +89,7 @@ namespace ZaldeTec.Services
             var sourceDataSet = await db.DataSets.Include(i => i.DataSource).FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
             if (sourceDataSet == null)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "DataSet is not found").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(localizer["DataSetIsNotFound"].ToString()));
             }
@@ -101,7 +101,7 @@ namespace ZaldeTec.Services
 
             if (!checkSourceDataSet)
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, id, "Failed", "AccessDenied").ConfigureAwait(false);
                 return OperationResult.AccessDenied();
             }
@@ -113,7 +113,7 @@ namespace ZaldeTec.Services
                 var checkDataSet = await db.DataSets.AnyAsync(x => x.Name == dataSetInput.Name, cancellationToken);
                 if (checkDataSet)
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                      sourceDataSet.Name, id, "Failed", "DataSet with same name already exists").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(dataSetLocalizer["DataSetWithSameNameAlreadyExist"].ToString()));
                 }
@@ -133,7 +133,7 @@ namespace ZaldeTec.Services
             {
                 // This audit record uses 0 instead of the dataset id, unlike the other failures in
                 // this method.
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type").ConfigureAwait(false);
                 return directModeValidator.GetExeptionOperationResult(targetDataSource.DataSourceType);
             }
@@ -144,7 +144,7 @@ namespace ZaldeTec.Services
             // rejected.
             if (dataSetInput.Fields.Length != fieldsAlias.Distinct().Count())
             {
-                await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                     sourceDataSet.Name, id, "Failed", "Fields alias must be unique").ConfigureAwait(false);
                 return OperationResult.Error(new Exception(dataSetLocalizer["FieldsAliasMustBeUnique"].ToString()));
             }
@@ -155,7 +155,7 @@ namespace ZaldeTec.Services
                 var application = await db.Applications.FirstOrDefaultAsync(x => x.ExternalId == dataSetInput.ApplicationId.Value);
                 if (application is null)
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                         sourceDataSet.Name, id, "Failed", "Application is not found").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(localizer["ApplicationIsNotFound"].ToString()));
                 }
@@ -327,7 +327,7 @@ namespace ZaldeTec.Services
             db.Update(sourceDataSet);
             // Listeners are notified before SaveChangesAsync, so they see the tracked changes but
             // not committed data.
-            await resourceMediator.Notify(sourceDataSet, ChangeType.Updated, cancellationToken);
+            await resourceMediator.Notify(sourceDataSet, ChangeType.Modified, cancellationToken);
 
             var dataHandler = dataHandlersService.GetDataHandler(targetDataSource);
             var dataSetParameterTypes = dataHandler.GetDataSetParameters();
@@ -342,7 +342,7 @@ namespace ZaldeTec.Services
                 if (parameterType is null) continue;
                 if (parameterType.Required && string.IsNullOrEmpty(parameter.Value))
                 {
-                    await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+                    await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                         sourceDataSet.Name, id, "Failed", "DataSet parameter is required").ConfigureAwait(false);
                     return OperationResult.Error(new Exception(localizer["DataSetParameterIsRequired", parameter.Key].ToString()));
                 }
@@ -383,7 +383,7 @@ namespace ZaldeTec.Services
             }
 
             var resultUpdateFields = await UpdateDataSetFieldsAsync(sourceDataSet, dataSetInput, isChangedDataSourceId, oldName, cancellationToken);
-            if (resultUpdateFields.Status == StatusOperation.Error)
+            if (resultUpdateFields.Status == StatusOperation.Exception)
             {
                 return resultUpdateFields;
             }
@@ -402,7 +402,7 @@ namespace ZaldeTec.Services
 
             // The success audit record is written before the save, so a failing save still leaves
             // a "Success" entry.
-            await auditService.AddEventAuditRecordAsync(LoggableAction.DataSetUpdate, LoggableObject.DataSet,
+            await auditService.AddEventAuditRecordAsync(LoggableAction.Update, LoggableObject.DataSet,
                 sourceDataSet.Name, id, "Success", "Dataset was updated").ConfigureAwait(false);
 
             await db.SaveChangesAsync(cancellationToken);

@@ -1,14 +1,12 @@
 using System.Security.Principal;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Audit.Interfaces;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DbConnections;
-using ZaldeTec.DbConnections.Common.Constants;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Etl;
@@ -17,6 +15,7 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.ETL;
 using Microsoft.Extensions.Localization;
 using Constants = ZALDETEC.Constants.Constants;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services
 {
@@ -26,7 +25,7 @@ namespace ZaldeTec.Services
         {
             if (dataSetInput.Fields == null || !dataSetInput.Fields.Any())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "DataSet fields are empty");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "DataSet fields are empty");
                 return OperationResult.Error<int>(new Exception(_localizer["DataSetFieldsAreEmpty"].ToString()));
             }
             // The source is taken from the input and may differ from the dataset's current source.
@@ -34,7 +33,7 @@ namespace ZaldeTec.Services
 
             if (dataSource == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "Data connection is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "Data connection is not found");
                 return OperationResult.Error(new Exception(_localizer["DataSourceIsNotFound"].ToString()));
             }
 
@@ -43,14 +42,14 @@ namespace ZaldeTec.Services
             var dataSet = await _db.DataSets.Include(i => i.DataSource).FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
             if (dataSet == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "DataSet is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "DataSet is not found");
                 return OperationResult.Error(new Exception(_localizer["DataSetIsNotFound"].ToString()));
             }
 
             // Access is checked against the stored dataset, before any of the input is applied.
-            if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Edit, dataSet, cancellationToken))
+            if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Update, dataSet, cancellationToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, id, "Failed", "AccessDenied");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, id, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied();
             }
 
@@ -58,7 +57,7 @@ namespace ZaldeTec.Services
             // clash.
             if (dataSet.Name != dataSetInput.Name && await _db.DataSets.AnyAsync(x => x.Name == dataSetInput.Name, cancellationToken))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "DataSet with same name already exists");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "DataSet with same name already exists");
                 return OperationResult.Error(new Exception(_dataSetLocalizer["DataSetWithSameNameAlreadyExist"].ToString()));
             }
 
@@ -72,7 +71,7 @@ namespace ZaldeTec.Services
 
             if (dataSetInput.IsDirect && _directModeValidator.IsDirectModeForbidden(dataSource.DataSourceType))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSetInput.Name, 0, "Failed", "Direct mode is not supported for this data source type");
                 return _directModeValidator.GetExeptionOperationResult(dataSource.DataSourceType);
             }
 
@@ -87,7 +86,7 @@ namespace ZaldeTec.Services
             // rejected.
             if (dataSetInput.Fields.Length != fieldsNames.Distinct().Count())
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "Fields alias must be unique");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "Fields alias must be unique");
                 return OperationResult.Error(new Exception(_dataSetLocalizer["FieldsAliasMustBeUnique"].ToString()));
             }
 
@@ -105,7 +104,7 @@ namespace ZaldeTec.Services
                     .FirstOrDefaultAsync(cancellationToken);
                 if (existingApplicationInputWithDataConnections == null)
                 {
-                    await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "Application is not found");
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "Application is not found");
                     return OperationResult.Error(new Exception(_localizer["ApplicationIsNotFound"].ToString()));
                 }
                 var application = existingApplicationInputWithDataConnections.Application;
@@ -289,7 +288,7 @@ namespace ZaldeTec.Services
                 {
                     if (parameterInDataHandler.Required && string.IsNullOrEmpty(parameter.Value))
                     {
-                        await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Failed", "DataSet parameter is required");
+                        await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Failed", "DataSet parameter is required");
                         return OperationResult.Error(new Exception(_localizer["DataSetParameterIsRequired", parameter.Key].ToString()));
                     }
 
@@ -314,7 +313,7 @@ namespace ZaldeTec.Services
                     {
                         // A sub dataset's query cannot change. The comparison uses the value after
                         // encryption, the same form that is stored.
-                        if (dataSet.Type == EtlTableType.SubDataSet && dbParameter.Name == "QueryString" && dbParameter.Value != value) // Prohibit SQL code changes
+                        if (dataSet.Type == EtlTableType.SubDataset && dbParameter.Name == "QueryString" && dbParameter.Value != value) // Prohibit SQL code changes
                             return OperationResult.Error(new InvalidOperationException("Changing the sub dataset SQL query is prohibited."));
 
                         dbParameter.Value = value;
@@ -328,7 +327,7 @@ namespace ZaldeTec.Services
             var fieldsUpdateOperationResult = await UpdateDataSetFieldsAsync(dataSet, dataSetInput, dataSourceChanged,
                 originalDataSetName, cancellationToken);
 
-            if (fieldsUpdateOperationResult.Status == StatusOperation.Error)
+            if (fieldsUpdateOperationResult.Status == StatusOperation.Exception)
             {
                 return fieldsUpdateOperationResult;
             }
@@ -357,7 +356,7 @@ namespace ZaldeTec.Services
             }
 
             // The success record is written before the save.
-            await _auditService.AddEventAuditRecordAsync(LoggableActions.DataSetUpdate, "dataSet", dataSet.Name, id, "Success", "Dataset was updated");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "dataSet", dataSet.Name, id, "Success", "Dataset was updated");
             await _db.SaveChangesAsync(cancellationToken);
             // The transfer starts only after everything is saved. An InvalidOperationException
             // from it is reported as a conflict.

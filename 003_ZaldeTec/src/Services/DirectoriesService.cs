@@ -9,6 +9,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;
@@ -277,10 +278,10 @@ namespace ZaldeTec.Services
 
             // Creating a directory is gated by the admin Drill write right, not by the
             // per-directory access checker.
-            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Write);
+            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Update);
             if (!hasAdminPermissions)
             {
-                return OperationResult.AccessDenied<DirectoryDTO>(null);
+                return OperationResult.AccessDenied<DirectoryDTO>();
             }
 
             // The name check is an exact match across every directory, personal ones included.
@@ -571,16 +572,16 @@ namespace ZaldeTec.Services
                     // failed result stops the method here, and nothing from this method has been
                     // saved at that point.
                     var appDeletingResult = await _applicationService.BulkDeleteApplicationsAsync(new[] { directory.Id });
-                    if (appDeletingResult.Status != StatusOperation.Ok)
+                    if (appDeletingResult.Status != StatusOperation.Success)
                     {
                         // This translates the application service status into a directory result.
                         // The Error arm relies on the exception being set. Any other non-Ok status
                         // falls back to NotSupportedException when no exception is attached.
                         return appDeletingResult.Status switch
                         {
-                            StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(null),
+                            StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(),
                             StatusOperation.NotFound => OperationResult.NotFound<DirectoryDTO>(),
-                            StatusOperation.Error => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
+                            StatusOperation.Exception => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
                             _ => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception ?? new NotSupportedException())
                         };
                     }
@@ -634,7 +635,7 @@ namespace ZaldeTec.Services
 
             if (!hasPermissions)
             {
-                return OperationResult.AccessDenied<AdminDirectoryRelatedDto>(null);
+                return OperationResult.AccessDenied<AdminDirectoryRelatedDto>();
             }
 
             // Unlike the other methods, an invalid id here comes back as an Error result instead
@@ -668,7 +669,7 @@ namespace ZaldeTec.Services
 
             if (!hasPermissions)
             {
-                return OperationResult.AccessDenied<PagedList<AdminPageDirectoryDto>>(null);
+                return OperationResult.AccessDenied<PagedList<AdminPageDirectoryDto>>();
             }
 
             try
@@ -772,7 +773,7 @@ namespace ZaldeTec.Services
                 // Applications of all requested directories go in a single call. A non-Ok result
                 // is passed back unchanged, before any directory is marked for removal.
                 var appDeletingResult = await _applicationService.BulkDeleteApplicationsAsync(directoryIds);
-                if (appDeletingResult.Status != StatusOperation.Ok)
+                if (appDeletingResult.Status != StatusOperation.Success)
                 {
                     return appDeletingResult;
                 }

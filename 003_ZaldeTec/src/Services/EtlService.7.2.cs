@@ -13,7 +13,6 @@ using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.Resources;
-using ZaldeTec.Infrastructure.EventBus.EventBusTypes;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Services.Interfaces;
@@ -21,6 +20,7 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Etl;
 using ZaldeTec.Models.Constants;
 using NLog;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services;
 
@@ -100,7 +100,7 @@ public sealed partial class EtlService : IEtlService
                 databaseSource = _dataHandlersService.GetEtlDatabaseSourceHandler(startDataSource);
 
                 var joinUnionTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations
-                    .Where(w => w.TransformationType is DataSetTransformationType.Join or DataSetTransformationType.Union);
+                    .Where(w => w.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
 
                 var joinUnionTransformationsOrder = joinUnionTransformations
                     .GroupBy(g => g.TransformationParams.TargetDataSetId)
@@ -185,7 +185,7 @@ public sealed partial class EtlService : IEtlService
             {
                 foreach (DataSetTransformationViewModel transformation in filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations)
                 {
-                    if (transformation.TransformationType is DataSetTransformationType.Rename or DataSetTransformationType.Unity)
+                    if (transformation.TransformationType is DataSetTransformationType.rename or DataSetTransformationType.Unity)
                     {
                         if (transformation.TransformationParams.ColumnName == columnAlias)
                         {

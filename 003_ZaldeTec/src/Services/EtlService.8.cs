@@ -28,7 +28,7 @@ public sealed partial class EtlService : IEtlService
         // No increment settings means no incremental context, and this is reported before any
         // warehouse or first-load check.
         if(inputModel.IncrementSettings is null)
-            return OperationResult.NotFound<IIncrementalContext>(null);
+            return OperationResult.NotFound<IIncrementalContext>();
         
         // Only the default warehouse's type is checked, and MonetDB is refused for every kind of
         // incremental load.
@@ -61,7 +61,7 @@ public sealed partial class EtlService : IEtlService
             
                 // Only an Error status from the field check refuses. Any other status returns the
                 // built context.
-                returnModel =  validateResult.Status == StatusOperation.Error
+                returnModel =  validateResult.Status == StatusOperation.Exception
                                 ? OperationResult.Error<IIncrementalContext>(validateResult.Exception)
                                 : OperationResult.Success<IIncrementalContext>(context);                                          
             break;
@@ -82,7 +82,7 @@ public sealed partial class EtlService : IEtlService
                 incrementalContext = context as IIncrementalCombineContext;
                 validateResult = await ValidateFieldAsync(etlTableId, incrementalContext, _localizer, cToken);   
             
-                returnModel =  validateResult.Status == StatusOperation.Error
+                returnModel =  validateResult.Status == StatusOperation.Exception
                                 ? OperationResult.Error<IIncrementalContext>(validateResult.Exception)
                                 : OperationResult.Success<IIncrementalContext>(context);
             break;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Evvivio.Langs.Abstractions;
-using ZaldeTec.Controllers;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers;
@@ -30,7 +29,7 @@ public sealed partial class EtlService
 
         // Missing settings give NotFound rather than an error, and no further checks run.
         if (inputModel.IncrementSettings == null)
-            return OperationResult.NotFound<IIncrementalContext?>(null);
+            return OperationResult.NotFound<IIncrementalContext?>();
 
         if (_dataHandlersService.GetDefaultDataWarehouseHandler().Type == DataSourceType.SSAS)
             return OperationResult.Error<IIncrementalContext?>(
@@ -68,7 +67,7 @@ public sealed partial class EtlService
                 var validateFieldTypeResult =
                     await ValidateFieldAsync(etlTableId, incContext as IIncrementalCombineContext, _localizer, cToken);
 
-                return validateFieldTypeResult.Status == StatusOperation.Error
+                return validateFieldTypeResult.Status == StatusOperation.Exception
                     ? OperationResult.Error<IIncrementalContext?>(validateFieldTypeResult.Exception)
                     : OperationResult.Success<IIncrementalContext?>(incContext);
             }
@@ -88,7 +87,7 @@ public sealed partial class EtlService
                 var validateFieldTypeResult =
                     await ValidateFieldAsync(etlTableId, incContext as IIncrementalCombineContext, _localizer, cToken);
 
-                return validateFieldTypeResult.Status == StatusOperation.Error
+                return validateFieldTypeResult.Status == StatusOperation.Exception
                     ? OperationResult.Error<IIncrementalContext?>(validateFieldTypeResult.Exception)
                     : OperationResult.Success<IIncrementalContext?>(incContext);
             }

@@ -8,12 +8,10 @@ using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using Microsoft.IdentityModel.Tokens;
-using ZaldeTec.BulkCopy.PostgreSQL;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Models.POCO;
 using ZaldeTec.Models.Helpers.TableScheme.Base2.PersistedTransformator.Models;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
@@ -23,7 +21,6 @@ using ZaldeTec.DataHandlers;
 using ZaldeTec.Models.Helpers.Query.Storage;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.SqlValidator;
-using ZaldeTec.DataHandlers.Storable;
 using ZaldeTec.ExceptionsApp.Exceptions;
 using Hangfire.Server;
 using Hangfire.Storage;
@@ -48,15 +45,13 @@ using ZaldeTec.ViewModels.Paginator;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes;
 using StreamingCsvParser;
-using ZaldeTec.Database.Models.BindingModels.POCO;
 using ZaldeTec.DataHandlers.IncrementalLoad;
 using ZaldeTec.DataHandlers.IncrementalLoad.Interfaces;
 using ZaldeTec.DataHandlers.IncrementalLoad.POCO;
-using ZaldeTec.DataHandlers.IncrementalLoad.Web;
-using ZaldeTec.DataHandlers.PanOptico;
 using ZaldeTec.ETL.Providers;
 using ZaldeTec.Services.Etl;
 using Task = System.Threading.Tasks.Task;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services;
 
@@ -999,9 +994,9 @@ public sealed partial class EtlService : IEtlService
 	/// The table must exist and be published. Paging is applied in memory to the full list built
 	/// below.
 	/// </summary>
-	public async Task<IOperationResult<PagedList<TextualDataSetTransformationsViewModel>>> GetTextualDatasetsTransformationsAsync(TextualDatasetsTransformationsRequest? request, CancellationToken cToken = default)
+	public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>>> GetTextualDatasetsTransformationsAsync(TextualDatasetsTransformationsRequest? request, CancellationToken cToken = default)
 	{
-		var operationResult = new OperationResult<PagedList<TextualDataSetTransformationsViewModel>>();
+		var operationResult = new OperationResult<ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>>();
 
 		if (request?.EtlTableId is null)
 		{
@@ -1044,7 +1039,7 @@ public sealed partial class EtlService : IEtlService
 
 		return operationResult
 			.AppendResultModel(
-				result: PagedList<TextualDataSetTransformationsViewModel>.Create(
+				result: ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>.Create(
 					items: transformedDatasets,
 					pageSize: request.PageSize,
 					pageIndex: request.PageIndex));
@@ -1261,9 +1256,9 @@ public sealed partial class EtlService : IEtlService
 
 		return joinType switch
 		{
-			DataSetJoinType.Right     => "RIGHT JOIN",
-			DataSetJoinType.Left      => "LEFT JOIN",
-			DataSetJoinType.Inner     => "INNER JOIN",
+			DataSetJoinType.right     => "RIGHT JOIN",
+			DataSetJoinType.left      => "LEFT JOIN",
+			DataSetJoinType.inner     => "INNER JOIN",
 			DataSetJoinType.FullOuter => "FULL JOIN",
 			_                         => "JOIN"
 		};

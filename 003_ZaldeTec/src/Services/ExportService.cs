@@ -15,7 +15,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using ZaldeTec.Core.Configuration;
-using ZaldeTec.Core.DTOs.DataSet;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
@@ -29,8 +28,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Database.Models.DashboardItem.Filters;
-using ZaldeTec.Database.Models.DashboardItem.Filters.Queries;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Export;
@@ -38,9 +35,6 @@ using ZaldeTec.Export;
 using ZaldeTec.Export.Interfaces;
 using ZaldeTec.Export.PackageCreators;
 using ZaldeTec.Export.Packages;
-using ZaldeTec.Export.Snapshot.Interfaces;
-using ZaldeTec.ExportableModels.DTOs.DashboardItem.DataQueries;
-using ZaldeTec.ExportableModels.Filters.Queries.DTO;
 using ZaldeTec.ExportPDF.Contents;
 using ZaldeTec.ExportPDF.Exceptions;
 using ZaldeTec.Infrastructure.Extensions;
@@ -57,9 +51,9 @@ using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.Services.SectionAccess.Interfaces;
 using ZaldeTec.Services.SectionAccess.OperationResults;
 using ZaldeTec.Services.SectionAccess.Snapshots;
-using ZaldeTec.Sessions.Interfaces;
 using ZaldeTec.ViewModels.Export;
 using static ZaldeTec.Core.Interfaces.Generators.IPdfGenerateOptions;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services;
 
@@ -165,8 +159,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// All three checks must pass, and they stop at the first failure. The export right is
 		// checked on the application only, not on the dashboard.
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Export, cToken);
 		if (!hasAccessToDashboard)
 		{
@@ -224,7 +218,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			{
 				// Table-like graph types drop conditional formatting before formulas and fields
 				// are prepared, so its source fields are not resolved or queried.
-				if (type is GraphType.Table or GraphType.PivotTable or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
+				if (type is GraphType.table or GraphType.pivot_table or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
 				{
 					exportConfig.DataConfigAdditional.ConditionalFormatViewModels = null;
 					exportConfig.DataConfigAdditional.ConditionalFormatSourceFields = null;
@@ -298,7 +292,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// aborts the export, and the error names that dataset.
 		foreach (var dataSet in dataSets)
 		{
-			if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(dataSet.Id, AllowOperationType.View, cToken))
+			if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(dataSet.Id, AllowOperationType.Read, cToken))
 			{
 				return OperationResult.Error<ITableFormatExportContent>(new AccessDeniedWithExportException((dataSet.Id, dataSet.Name), $"Access denied for DataSet: {dataSet.Name} (ID: {dataSet.Id})"));
 			}
@@ -368,7 +362,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		// that other types use.
 		exportConfig.ViewOptions.Pager = new ViewModels.Dashboard.Item.DataItemViewPager
 		{
-			Size = type == GraphType.PivotTable ? 0 : _visualizationsExportSettings.MaxRows,
+			Size = type == GraphType.pivot_table ? 0 : _visualizationsExportSettings.MaxRows,
 			Page = 1
 		};
 
@@ -388,7 +382,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 		// Only pivot tables exported as RawXlsx use the pivot-specific package. The cast expects
 		// the query to have returned a PivotTableResult for that type.
-		if (exportFileType == ExportFormat.RawXlsx && type == GraphType.PivotTable)
+		if (exportFileType == ExportFormat.RawXlsx && type == GraphType.pivot_table)
 		{
 			package = _excelPackageCreator.CreatePackageForPivotTable(exportConfig, _localizerShared, (PivotTableResult)result.Data);
 		}
@@ -484,7 +478,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		{
 			if (exportConfig.DataConfigAdditional.DataSort is not null)
 			{
-				if (type != GraphType.PivotTable)
+				if (type != GraphType.pivot_table)
 				{
 					foreach (var item in exportConfig.DataConfigAdditional.DataSort)
 					{
@@ -540,7 +534,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			f.ExternalId == appId, ctx);
 
 		var dashboardsPublic = application.Dashboards.Where(x => x.IsPublic);
-		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync(dashboardsPublic, AllowOperationType.View, ctx);
+		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync(dashboardsPublic, AllowOperationType.Read, ctx);
 		var publicBySortOrder = publicAccessForDashboard.OrderBy(x => x.SortOrder).ToList();
 
 		var dashboardsByUserOwner = application.Dashboards.Where(x => !x.IsPublic && x.OwnerId == ownerId);
@@ -711,8 +705,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		string title = item.Title ?? _localizerShared[$"GraphType.{item.GraphType}"];
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(item.DashboardId, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(item.DashboardId, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(item.Dashboard.ApplicationId, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -722,7 +716,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 
 		// Item pages get no custom height and no skipFilters parameter.
-		PdfPageDto page = new(CreatePdfUrl(ResourceType.Item, context, options, item.DashboardId, item.Id), null);
+		PdfPageDto page = new(CreatePdfUrl(ResourceType.DashboardItem, context, options, item.DashboardId, item.Id), null);
 		var operation = await _pdfGenerator.GetPdfByUrlAsync(page, options, processType, cToken);
 		return CreatePdfExportResult(operation, new(item.DashboardId, title));
 	}
@@ -747,8 +741,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		}
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.View, cToken)
-			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Dashboard, int>(dashboard.Id, AllowOperationType.Read, cToken)
+			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(dashboard.ApplicationId, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -789,7 +783,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		var userId = await _usersService.GetUserIdByName(_user.Identity?.Name);
 
 		var hasAccessToDashboard =
-			await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.View, cToken)
+			await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.Read, cToken)
 			&& await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application.Id, AllowOperationType.Export, cToken);
 
 		if (!hasAccessToDashboard)
@@ -844,7 +838,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 				processType,
 				cToken),
 			ResourceType.Dashboard => await ExportDashboardPdf(resourceId, context, options, processType, cToken),
-			ResourceType.Item => await ExportDashboardItemPdf(resourceId, context, options, processType, cToken),
+			ResourceType.DashboardItem => await ExportDashboardItemPdf(resourceId, context, options, processType, cToken),
 			_ => throw new UnsupportedResourceTypeForPdfExport((ResourceType)resourceType),
 		};
 		return exportOperation;
@@ -863,10 +857,10 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 				new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
 			StatusOperation.AccessDenied => OperationResult.AccessDenied<IExportContent>(
 				new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
-			StatusOperation.Error when operation.Exception is OperationCanceledException =>
-				new OperationResult<IExportContent>(StatusOperation.Error, operation.Exception,
+			StatusOperation.Exception when operation.Exception is OperationCanceledException =>
+				new OperationResult<IExportContent>(StatusOperation.Exception, operation.Exception,
 					new ExportContent(new ExportEntity(entity.Id, entity.Name), new EmptyFileContent())),
-			StatusOperation.Error => operation.Exception is BrowserNotInstalledException
+			StatusOperation.Exception => operation.Exception is BrowserNotInstalledException
 				? OperationResult.Error<IExportContent>(
 					new BrowserNotInstalledWithInfoException(
 						(entity.Id, entity.Name),
@@ -888,7 +882,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 		var path = type switch
 		{
 			ResourceType.Dashboard => $"/export-pdf/dashboard/{dashboardId}/",
-			ResourceType.Item =>
+			ResourceType.DashboardItem =>
 				$"/export-pdf/dashboard/{dashboardId}/item/{dashboardItemId ?? throw new ArgumentNullException(nameof(dashboardItemId))}",
 			_ => throw new ArgumentOutOfRangeException(nameof(type))
 		};

@@ -7,12 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Core.EnumLib;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.SchedulerExractors;
-using ZaldeTec.Core.SchedulerExractors.Soaps;
-using ZaldeTec.Core.SchedulerExractors.SupportClasses;
 
 using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
@@ -21,16 +17,12 @@ using ZaldeTec.DTOs.ConnectorDTOs.Processing.ProcessorImplementations;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.DTOs.UserGroupDTOs;
 
-using ZaldeTec.Common.AppSettings.Interfaces;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers;
 
-using ZALDETEC.ExternalUserImport.SerializationTypes.Enums;
-using ZALDETEC.ExternalUserImport.SerializationTypes.Interfaces;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Audit.DbContext;
 
 
 
@@ -54,7 +46,7 @@ namespace ZaldeTec.Services
 
             // Only groups written in this run supply references, so a user's membership in a group
             // that failed or was not written is dropped from that user below.
-            var importedGroupRefs = importGroups.Where(x => x.Value.Item2.Result != null && x.Value.Item2.Status == StatusOperation.Writed)
+            var importedGroupRefs = importGroups.Where(x => x.Value.Item2.Result != null && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (x.Value.Item2.Result.ActiveDirectorySid, x.Key.DistinguishedName)).ToList();
 
             // Groups are imported first because each user's group list is rewritten from those
@@ -89,12 +81,12 @@ namespace ZaldeTec.Services
         private async Task<HashSet<string>> GetImportedUsersIdsAsync(Dictionary<IActiveDirectoryData, (TypeOperationResult, IOperationResult<ZaldeTecUser>)> importedUsers)
         {
             var userIds = importedUsers
-                .Where(x => x.Value.Item2.Status == StatusOperation.Writed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => x.Value.Item2.Result.Id)
                 .ToHashSet();
 
             var updatedUsers = importedUsers
-              .Where(x => x.Value.Item2.Status != StatusOperation.Writed)
+              .Where(x => x.Value.Item2.Status != StatusOperation.Success)
               .Select(x => x.Key.Name);
 
             foreach (var updateUserName in updatedUsers)

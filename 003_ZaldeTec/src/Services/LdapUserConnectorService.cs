@@ -24,7 +24,6 @@ using ZaldeTec.Database.Entities.UserConnectors;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.Mediators.Interfaces;
-using ZaldeTec.ModelBinding.Extensions;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Paginator;
@@ -126,7 +125,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             // matches.
             return ldapUserConnectorSettings is not {Count: 0}
                 ? OperationResult.Success(_mapper.Map<IEnumerable<LdapUserConnector>>(ldapUserConnectorSettings))
-                : OperationResult.NotFound<IEnumerable<LdapUserConnector>>(null);
+                : OperationResult.NotFound<IEnumerable<LdapUserConnector>>();
         }
         catch (OperationCanceledException)
         {
@@ -150,7 +149,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 
             var resModel = _mapper.Map<LdapUserConnectorSetting, LdapUserConnector>(res);
             return res is null
-                ? OperationResult.NotFound<LdapUserConnector>(null)
+                ? OperationResult.NotFound<LdapUserConnector>()
                 : OperationResult.Success(resModel);
         }
         catch (OperationCanceledException ex)
@@ -201,14 +200,14 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 
             // FirstOrDefaultAsync over an int gives 0 when no row matches, so 0 means the user has
             // no enabled LDAP connector. When there are several, only the first one found is used.
-            if (findId <= 0) return OperationResult.NotFound<LdapUserConnector>(null);
+            if (findId <= 0) return OperationResult.NotFound<LdapUserConnector>();
 
             var connector = await _dbContext.LdapUserConnectorSettings
                 .Include(x => x.Connector)
                 .FirstOrDefaultAsync(x => x.Connector.Id == findId, cToken);
 			
             return connector is null 
-                ? OperationResult.NotFound<LdapUserConnector>(null) 
+                ? OperationResult.NotFound<LdapUserConnector>() 
                 : OperationResult.Success<LdapUserConnector>(_mapper.Map<LdapUserConnector>(connector));
         }
         catch (OperationCanceledException ex)
@@ -294,7 +293,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                 var uc = connectorSettings.Connector;
                 if (uc is null)
                 {
-                    return OperationResult.NotFound<LdapUserConnector>(null);
+                    return OperationResult.NotFound<LdapUserConnector>();
                 }
                 
                 if (uc.Type != UserConnectorType.Ldap)
@@ -351,7 +350,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             : _mapper.Map<LdapUserConnector>(oldValue)
                 .ShowDifferenceWithDto(newValue).ToList();
         
-        return _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.High, "UserConnector", newValue.Connector.Name, newValue.Connector.Id.ToString(), parameters,
+        return _auditService.AddSecurityAuditRecordAsync(action, ImportanceLevel.Error, "UserConnector", newValue.Connector.Name, newValue.Connector.Id.ToString(), parameters,
             "Success", logMessage);
     }
 
@@ -393,8 +392,8 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                 {
                     // Audit and notification happen before DeleteAsync, while the user record
                     // still exists.
-                    _auditService.AddUserAuditLogs(evvivioUser, ChangeType.Delete);
-                    await _userMediator.Notify(evvivioUser, ChangeType.Delete, cToken: cToken);
+                    _auditService.AddUserAuditLogs(evvivioUser, ChangeType.Deleted);
+                    await _userMediator.Notify(evvivioUser, ChangeType.Deleted, cToken: cToken);
                     await _userManager.DeleteAsync(evvivioUser);
                     deletedUsersNames.Add(evvivioUser.UserName);
                 }
@@ -507,7 +506,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
 			
             // Only enabled connectors are returned. None enabled gives NotFound.
             return res is {Count: 0}
-                ? OperationResult.NotFound<IEnumerable<LdapUserConnector>>(null)
+                ? OperationResult.NotFound<IEnumerable<LdapUserConnector>>()
                 : OperationResult.Success(_mapper.Map<IEnumerable<LdapUserConnectorSetting>, IEnumerable<LdapUserConnector>>(res));
         }
         catch (OperationCanceledException)
@@ -521,7 +520,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
     }
     
     /// <inheritdoc />
-    public async Task<IOperationResult<PagedList<LdapUserConnector>>> GetConnectorsPageAsync(
+    public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>> GetConnectorsPageAsync(
         IQueryPaging? paging = null,
         IQueryFilter? filter = null,
         IEnumerable<IQueryOrdering>? sort = null,
@@ -548,11 +547,11 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (OperationCanceledException)
         {
-            return OperationResult.Abort<PagedList<LdapUserConnector>>(null);
+            return OperationResult.Abort<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>(null);
         }
         catch(Exception exception)
         {
-            return OperationResult.Error<PagedList<LdapUserConnector>>(exception);
+            return OperationResult.Error<ZaldeTec.Core.Query.PagedList<LdapUserConnector>>(exception);
         }
     }
 

@@ -3,45 +3,34 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Core.DTOs.ModelDTOs.Relations;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.ExtensionMethods;
 using ZaldeTec.Exceptions.Concrete;
 using Microsoft.EntityFrameworkCore;
 using System.DirectoryServices.AccountManagement;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.ViewModels.Model;
-using ZaldeTec.Language.ApiResource;
-using ZaldeTec.Core.Exceptions.Helpers;
 using LoggableAction = ZaldeTec.Core.Enums.LoggableActions.LoggableAction;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Database.Entities.ModelRelationships.Ternary;
-using ZaldeTec.Database.Models.DTO;
 using ZaldeTec.Repositories;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Query;
-using ZaldeTec.Core.Query.Fields;
-using ZaldeTec.Database.Models.Context;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Core.DTOs.Models;
 using ZaldeTec.ApiControllers.DataSets;
-using ZaldeTec.Database.Entities.ModelRelationships.Binary;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.DTOs.SectionAccessDTOs;
 using NLog;
-using ZaldeTec.Database.Entities.Base;
-using ZaldeTec.Reports.Calculation.Models.Helpers;
 using ZaldeTec.ViewModels.Relations;
 using ZaldeTec.Database.Extensions;
+using ZaldeTec.Core.DTOs.ModelRelationships;
 
 namespace ZaldeTec.Services
 {
@@ -773,7 +762,7 @@ namespace ZaldeTec.Services
                 // own source.
                 application.DatasourceId = _dwhService.UseDwh(duplicatedDataSet)
                     ? (await _db.DataSources
-                                                             .FirstAsync(x => x.Category == DataSourceCategory.Dwh)).Id
+                                                             .FirstAsync(x => x.Category == DataSourceCategory.DWH)).Id
                     : targetDataSource.Id;
                 _db.Applications.Update(application);
             }
@@ -785,7 +774,7 @@ namespace ZaldeTec.Services
                 // data sets already bound to it.
                 if (_dwhService.UseDwh(duplicatedDataSet))
                 {
-                    application.DatasourceId = (await _db.DataSources.FirstAsync(x => x.Category == DataSourceCategory.Dwh)).Id;
+                    application.DatasourceId = (await _db.DataSources.FirstAsync(x => x.Category == DataSourceCategory.DWH)).Id;
                 }
                 else
                 {

@@ -16,14 +16,8 @@ using ZaldeTec.ApiControllers.DataSets;
 using ZaldeTec.ApiControllers.Models;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Configuration;
-using ZaldeTec.Core.DataQuerying;
 using ZaldeTec.Core.DTOs.DataSetFields;
-using ZaldeTec.Core.DTOs.Etl.Transformations;
-using ZaldeTec.Core.DTOs.KPI;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.Etl;
-using ZaldeTec.Core.Enums.Export;
-using ZaldeTec.Core.Enums.ModelRefresh;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
@@ -31,9 +25,8 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Compatibility;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.ExternalUserImport;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs;
@@ -41,17 +34,13 @@ using ZaldeTec.DTOs.ETL.Async;
 using ZaldeTec.DTOs.ETL.Batches;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.ExternalUserImport.DTOs;
-using ZaldeTec.ExternalUserImport.Interfaces.Services;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.Hubs;
 using ZaldeTec.Mediators;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.QueryBuilders.FilterParsers;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
@@ -63,9 +52,6 @@ using ZaldeTec.Services.Etl;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.AppModels;
 using ZaldeTec.Services.Interfaces.AppModels.DataSetReplacers;
-using ZaldeTec.SlowlyChangingDimension.Enums;
-using ZaldeTec.SlowlyChangingDimension.Interfaces.QueryGenerators;
-using ZaldeTec.Validation.Validators.DataSets;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Model;
@@ -368,9 +354,9 @@ namespace ZaldeTec.Services {
         if (getSectionAccessTableOperation.IsSuccess) {
           var fields = res.DataSet.Fields.Select(s => s.ToDTO()).ToList();
           var fieldsWithoutOmits = await _sectionAccessTablesService.RemoveOmitFieldsForUserAsync(userId, application.Id, fields, cToken);
-          // Any status other than ResultReturned aborts the whole model with a localized error
+          // Any status other than Success aborts the whole model with a localized error
           // instead of skipping this table.
-          if (fieldsWithoutOmits.Status != StatusOperation.ResultReturned) {
+          if (fieldsWithoutOmits.Status != StatusOperation.Success) {
             throw new Exception(_localizer["ErrorGettingOmits"].ToString());
           }
 
@@ -493,11 +479,11 @@ namespace ZaldeTec.Services {
           isSchedulePossible = await res.DataSet.CheckSchedulePossibleAsync(_db, cToken);
         }
 
-        // IsToSacPossible is true only when CheckDataSetAsync returns ResultReturned; any other
+        // IsToSacPossible is true only when CheckDataSetAsync returns Success; any other
         // status leaves it false.
         if (toSacCheck) {
           var toSacCheckResult = await _sectionAccessTablesService.CheckDataSetAsync(res.DataSetId, application.Id, cToken);
-          isToSacPossible = toSacCheckResult.Status == StatusOperation.ResultReturned;
+          isToSacPossible = toSacCheckResult.Status == StatusOperation.Success;
         }
       }
 

@@ -1,5 +1,4 @@
 using AutoMapper;
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.Graph;
 using ZaldeTec.SerializationTypes;
@@ -107,7 +106,7 @@ namespace ZaldeTec.Services
             _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs;
             if (appSettings.IsJsVisualizationDisabled)
             {
-                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.JSGraph && x.Type.Graph != GraphType.Map).ToList();
+                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.JSGraph && x.Type.Graph != GraphType.map).ToList();
             }
         }
 

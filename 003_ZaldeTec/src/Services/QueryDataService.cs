@@ -12,8 +12,6 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.DashboardHandlers;
-using ZaldeTec.DashboardHandlers.ConditionalDisplay;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
@@ -31,10 +29,8 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.DataSet;
 using ZaldeTec.Exceptions.Concrete.Formulas;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.Extensions.DBRelatedExtensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.RazorExpressions;
 using ZaldeTec.Repositories.Extension;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
@@ -47,6 +43,8 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Paginator;
 using System.Collections.Immutable;
 using TransformationData = ZaldeTec.ViewModels.DataSet.DataSetTransformationViewModel;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 
 namespace ZaldeTec.Services;
@@ -290,7 +288,7 @@ public sealed class QueryDataService : IQueryDataService
             parameterNames = parameterNames.ToList().Where(p => p != "Database").ToArray();
         }
 
-        if (dataSource.DataSourceType is DataSourceType.Oracle or DataSourceType.Postgres
+        if (dataSource.DataSourceType is DataSourceType.Oracle or DataSourceType.PostgreSQL
             or DataSourceType.WebJson or DataSourceType.FirebirdLocal)
         {
             // не требуют ввода логина и пароля
@@ -368,7 +366,7 @@ public sealed class QueryDataService : IQueryDataService
             // For DataSet tables the message is replaced with the localized
             // ParentDatasetWasDeleted text. The original exception's inner exception is carried
             // over, not the exception itself.
-            if (etlTable.Type == EtlTableType.DataSet)
+            if (etlTable.Type == EtlTableType.Dataset)
             {
                 throw new DataSetIsNotLoadedException(_localizer.GetString("ParentDatasetWasDeleted"), ex.InnerException);
             }
@@ -441,7 +439,7 @@ public sealed class QueryDataService : IQueryDataService
             bool isDirect = etlTable is DataSet dataSet && dataSet.IsDirect;
             // These source types bypass the data handlers service and use this class's own
             // connection path.
-            if (ds.DataSourceType is DataSourceType.Oracle or DataSourceType.Postgres
+            if (ds.DataSourceType is DataSourceType.Oracle or DataSourceType.PostgreSQL
                 or DataSourceType.WebJson or DataSourceType.FirebirdLocal or DataSourceType.SuperSet)
             {
                 // место для project dependent дата-провайдеров
@@ -452,7 +450,7 @@ public sealed class QueryDataService : IQueryDataService
         }
         catch (DataSetIsNotLoadedException ex)
         {
-            if (etlTable.Type == EtlTableType.DataSet)
+            if (etlTable.Type == EtlTableType.Dataset)
             {
                 throw new DataSetIsNotLoadedException(_localizer.GetString("ParentDatasetWasDeleted"), ex.InnerException);
             }
@@ -505,7 +503,7 @@ public sealed class QueryDataService : IQueryDataService
             // Tree, heat map and series graphs run without a row limit, even when a pager size is
             // set. The conditional-display check below also uses this adjusted limit.
             if (graphType is GraphType.Tree or GraphType.TreeLeaf or GraphType.TreeNode or GraphType.TreeLeafNode
-                or GraphType.HeatMap ||
+                or GraphType.heatmap ||
                 dataConfigs.IsBaseGraphTypeWithSeries(graphType))
             {
                 queryLimit = null;
@@ -552,7 +550,7 @@ public sealed class QueryDataService : IQueryDataService
                 graphType != GraphType.Pictogram
                 && graphType != GraphType.ImageNext
                 && graphType != GraphType.Gradient
-                && graphType != GraphType.Pivot
+                && graphType != GraphType.pivot_table
                 && containsMetaFieldForDirectQueryResult
             )
         {
@@ -683,7 +681,7 @@ public sealed class QueryDataService : IQueryDataService
             // These four graph types keep whatever FromCache their handler set.
             if (graphType != GraphType.Matrix &&
                 graphType != GraphType.Gradient &&
-                graphType != GraphType.Pivot &&
+                graphType != GraphType.pivot_table &&
                 graphType != GraphType.ImageNext)
             {
                 result.FromCache = queryResult == null ? string.Empty : Enum.GetName(queryResult.FromCache);
@@ -939,7 +937,7 @@ public sealed class QueryDataService : IQueryDataService
                           null,
                           applicationId,
                           _applicationDataContainer.DataSource,
-                          GraphType.Filter,
+                          GraphType.filter,
                           null,
                           filterField: field,
                           filterType: filterType,
@@ -1597,7 +1595,7 @@ public sealed class QueryDataService : IQueryDataService
         {
             DataSetFieldDataType.DateTime or DataSetFieldDataType.Date => FilterType.Period,
             DataSetFieldDataType.Numeric or DataSetFieldDataType.Integer or DataSetFieldDataType.Currency or
-                DataSetFieldDataType.Rate => FilterType.Equal,
+                DataSetFieldDataType.Rate => FilterType.eq,
             _ => FilterType.MultiSelect
         };
 }

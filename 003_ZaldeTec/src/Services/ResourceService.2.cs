@@ -2,12 +2,10 @@ using Hangfire.Annotations;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.DatabaseContexts;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
-using ZaldeTec.WebApp.Services.Interfaces;
 using QLicenseCore;
 using System;
 using System.Collections.Generic;
@@ -16,7 +14,8 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.WebApp.Helpers;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 
@@ -180,7 +179,7 @@ public partial class ResourceService : IResourceService
                     // FirstAsync throws when no dataset has this id.
                     var getRelatedScriptIds = await _db.DataSets.FirstAsync(f => f.Id == resource.Id.ToString(), cToken);
                     operationsList.AddRange([.. fetchDataSets
-                        .Where(w => w.UserId == userId && (int?)w.Resource == (int)ResourceType.Dataset && getRelatedScriptIds.Id == w.ResourceId)
+                        .Where(w => w.UserId == userId && (int?)w.Resource == (int)ResourceType.DataSet && getRelatedScriptIds.Id == w.ResourceId)
                         .Select(s => ((AllowOperationType)s.AllowOperation).GetEnumDescriptionOrName())]);
                 }
 
@@ -206,7 +205,7 @@ public partial class ResourceService : IResourceService
                         {
                             var operationsByScripts = fetchDataSets
                                 .Where(w => w.UserId == userId
-                                && w.Resource == ResourceType.Dataset && dataModel.Id == w.ResourceId)
+                                && w.Resource == ResourceType.DataSet && dataModel.Id == w.ResourceId)
                                 .Select(s => ((AllowOperationType)s.AllowOperation).GetEnumDescriptionOrName())
                                 .ToList();
 

@@ -5,7 +5,6 @@ using QLicenseCore;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
 using System;
@@ -15,6 +14,8 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {
@@ -57,7 +58,7 @@ namespace ZaldeTec.Services
                     .Where(w => w.Resource == ResourceType.DataSet &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.DataSet &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.DataSet &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.DataSet &&
@@ -67,7 +68,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.ReportTemplate &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.ReportTemplate &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.ReportTemplate &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.ReportTemplate &&
@@ -77,7 +78,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.DataSource &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.DataSource &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.DataSource &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.DataSource &&
@@ -87,7 +88,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.Operation &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.Operation &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.Operation &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.Operation &&
@@ -97,7 +98,7 @@ namespace ZaldeTec.Services
                         w.Resource == ResourceType.SubDataset &&
                         w.AllowOperation == AllowOperationType.Read ||
                         w.Resource == ResourceType.SubDataset &&
-                        w.AllowOperation == AllowOperationType.Write ||
+                        w.AllowOperation == AllowOperationType.Update ||
                         w.Resource == ResourceType.SubDataset &&
                         w.AllowOperation == AllowOperationType.SetRights ||
                         w.Resource == ResourceType.SubDataset &&

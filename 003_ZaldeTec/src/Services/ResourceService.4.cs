@@ -1,11 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.ResourcesAuth;
 using ZaldeTec.Services.Interfaces;
 using QLicenseCore;
 using System.Linq.Expressions;
 using System.Security.Claims;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -1,15 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Background.Jobs.Data;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Data;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using System.Dynamic;
 using System.Linq;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.Services
 {

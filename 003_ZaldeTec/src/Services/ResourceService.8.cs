@@ -1,16 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Clickhouse;
-using ZaldeTec.Clickhouse.Models;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Exceptions;
-using ZaldeTec.Extensions.String;
-using ZaldeTec.Logging;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Views;
 using ZaldeTec.Services.Interfaces;
 using System.Linq.Expressions;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes;
 
 namespace ZaldeTec.Services
 {

@@ -1,14 +1,13 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Data;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Options;
 using ZaldeTec.Resources;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
 using System.Security.Claims;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

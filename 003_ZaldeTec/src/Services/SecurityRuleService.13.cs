@@ -2,11 +2,13 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {
@@ -429,7 +431,7 @@ namespace ZaldeTec.Services
         {
             return access.Resource switch
             {
-                ResourceType.Dataset or ResourceType.ClickhouseDataset => true,
+                ResourceType.DataSet or ResourceType.ClickhouseDataset => true,
                 _ => false
             };
         }

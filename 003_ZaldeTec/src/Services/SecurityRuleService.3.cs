@@ -1,10 +1,11 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.DB;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

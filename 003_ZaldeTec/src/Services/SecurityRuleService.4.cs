@@ -4,8 +4,9 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using System.Linq.Expressions;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Models.Data;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services;
 

@@ -5,19 +5,16 @@ using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Filtering.Core;
-using ZaldeTec.HelpersLib;
-using ZaldeTec.Infrastructure.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.HelperModels;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Application;
-using ZaldeTec.DataRepository;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Services
 {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AccessRelationship = ZaldeTec.Models.AccessRelationship;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services
 {
@@ -43,7 +44,7 @@ namespace ZaldeTec.Services
             switch (changeType)
             {
                 // Grant accesses for newly created resources.
-                case ChangeType.Create:
+                case ChangeType.Added:
                     {
                         var accessRelationships = await AddAccessesByCreateEntitiesAsync(resources, resourceType, cToken);
 
@@ -56,7 +57,7 @@ namespace ZaldeTec.Services
                     }
 
                 // Refresh accesses for updated resources.
-                case ChangeType.Update:
+                case ChangeType.Modified:
                     // Iterate through each resource, and find and the matching security rules.
                     foreach (var resource in resources)
                     {
@@ -112,7 +113,7 @@ namespace ZaldeTec.Services
                     break;
 
                 // Remove accesses of deleted resources.
-                case ChangeType.Delete:
+                case ChangeType.Deleted:
 
                     var resourceIds = resources.Select(r => r.Id.ToString());
 

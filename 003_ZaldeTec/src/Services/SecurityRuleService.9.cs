@@ -1,7 +1,6 @@
 using ZaldeTec.Database.Models.Enums;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.HelperClasses;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
@@ -10,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services
 {
@@ -18,7 +18,7 @@ namespace ZaldeTec.Services
         public async Task ApplyChangesUserGroupRelationshipAsync(ChangeType changeType, UserGroupRelationship userGroupRelationship, CancellationToken cancellationToken = default)
         {
             var accesses = new List<AccessRelationship>();
-            if (changeType == ChangeType.Create)
+            if (changeType == ChangeType.Added)
             {
                 // Jsonb containment matches any enabled user-specified rule whose filter array has
                 // at least one condition on UserGroup.Name or UserGroup.Id, whatever its other
@@ -27,7 +27,7 @@ namespace ZaldeTec.Services
                 accesses = await AddAccessesByCreateUserAsync(userGroupRelationship.UserId, allUserRule, SaveOption.NotSave);
                 accesses.AddRange(await ApplyDefaultRulesByCreateAccessAsync(accesses, SaveOption.Save, false));
             }
-            if (changeType == ChangeType.Update || changeType == ChangeType.Delete)
+            if (changeType == ChangeType.Modified || changeType == ChangeType.Deleted)
             {
                 var rules = await _dbContext.SecurityRules.Where(x => x.Enable == true && x.SecurityRuleType == SecurityRuleType.UserSpecified && (EF.Functions.JsonContains(x.UserFilter, "[{\"Attribute\": \"UserGroup.Name\"}]") || EF.Functions.JsonContains(x.UserFilter, "[{\"Attribute\": \"UserGroup.Id\"}]"))).ToListAsync(cancellationToken);
                 // Distinct rule ids through which the user currently holds access.

@@ -9,12 +9,15 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using AllowOperationType = ZaldeTec.Database.Models.Enums.AllowOperationType;
+using ZaldeTec.Connectors.GeoServer.HTTP.ResponseModels.REST.Resources;
 
 namespace ZaldeTec.Services;
 
@@ -124,7 +127,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                         // "Id". nameof(Directory.Id) and nameof(Application.Id) give the same
                         // string.
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -162,7 +165,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -201,7 +204,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     {
                         // This stores the attribute "Resource".
                         Attribute = nameof(Dashboard.Resource),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -211,7 +214,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = "AllowOperation",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -250,7 +253,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Dashboard.Resource),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -260,7 +263,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = "AllowOperation",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
                         {
@@ -273,7 +276,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Database.Entities.Identity.ZaldeTecUser.Id),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -309,7 +312,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                         // The interpolation builds the dotted path "Directory.DirectoryType",
                         // which nameof alone would shorten to "DirectoryType".
                         Attribute = $"{nameof(Application.Directory)}.{nameof(Application.Directory.DirectoryType)}",
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -322,7 +325,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Contains,
+                        FilterType = FilterType.like,
                         Join = null,
                         Values = new List<string>
                         {
@@ -347,7 +350,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -385,7 +388,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -423,7 +426,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -461,7 +464,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -499,7 +502,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Equal,
+                        FilterType = FilterType.eq,
                         Join = null,
                         Values = new List<string>
                         {
@@ -566,7 +569,7 @@ public partial class SecurityRuleService : ISecurityRuleService
             if (rule == null)
             {
                 // A failed lookup is still written to the audit log before NotFound is returned.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Medium, nameof(SecurityRule), entity.Name, id.ToString(),
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                     resultString: "Failed", resultNote: "SecurityRule is not found");
 
                 return OperationResult.NotFound<SecurityRule>(new Exception(_localizerShared["NotFound"].ToString()), entity);
@@ -614,7 +617,7 @@ public partial class SecurityRuleService : ISecurityRuleService
 
             // The audit record and the cache clearing run after the save. If either throws, the
             // change is already stored but the catch still reports an error.
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Medium, nameof(SecurityRule), entity.Name, id.ToString(),
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                 changedParameters, "Success", "Security rule was edited");
 
             // The cache for this rule type is cleared only after a successful save, so cached

@@ -19,24 +19,17 @@ using ZALDETEC.ExternalUserImport.DTO;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.DataSources;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Core.SerializationTypes.Settings;
-using ZaldeTec.Core.Utils;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataSource;
-using ZaldeTec.Database.Entities.Directories;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Enums;
 using ZaldeTec.Database.Extensions;
-using ZaldeTec.Database.Models.Base;
-using ZaldeTec.Database.Models.DataSource.DataSetModel;
-using ZaldeTec.Database.Models.DataSource.DataSource;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.UsersDTOs;
 using ZaldeTec.Exceptions;
@@ -50,9 +43,6 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.UserAuth.AuthenticeStrategies;
 using ZaldeTec.UserAuth.AuthenticeStrategies.Implementations;
 using ZaldeTec.UserAuth.Kerberos.Interfaces;
-using ZaldeTec.UserAuth.UserPassValidate;
-using ZaldeTec.Utils.Linq;
-using ZaldeTec.Utils.Time;
 using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.Services;
@@ -180,16 +170,16 @@ public sealed class UserAuthService : IUserAuthService
                             case StatusOperation.Success:
                                 break;
 
-                            case StatusOperation.Error:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Invalid credentials");
+                            case StatusOperation.Exception:
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Invalid credentials");
                                 return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
 
                             case StatusOperation.NotFound:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "User is not found");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "User is not found");
                                 return OperationResult.NotFound<AuthenticatedUserDto>();
 
-                            case StatusOperation.Abort:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Informational, "User", login, exception: "Operation aborted");
+                            case StatusOperation.Aborted:
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Operation aborted");
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 
                             default:
@@ -223,7 +213,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                 break;
 
-                            case StatusOperation.Error:
+                            case StatusOperation.Exception:
                                 // A wrong local password moves to LDAP only when the user is bound
                                 // to an LDAP connector and at least one connector is enabled.
                                 // Otherwise it goes straight to the failed-access handling at the
@@ -254,7 +244,7 @@ public sealed class UserAuthService : IUserAuthService
                                         // ignored, and the local failure handling below runs as if
                                         // LDAP had not been tried. Any other LDAP outcome replaces
                                         // the local result.
-                                        if (ldapResult is not { Status: StatusOperation.Error, Exception: UserConnectorNotFoundEnabledException })
+                                        if (ldapResult is not { Status: StatusOperation.Exception, Exception: UserConnectorNotFoundEnabledException })
                                         {
                                             authenticateCredentialsResult = ldapResult;
 
@@ -263,7 +253,7 @@ public sealed class UserAuthService : IUserAuthService
                                                 case StatusOperation.Success:
                                                     break;
 
-                                                case StatusOperation.Error:
+                                                case StatusOperation.Exception:
                                                     // The failed attempt is counted against the user id
                                                     // from the local password failure, so a directory
                                                     // rejection and a local rejection add to the same
@@ -271,7 +261,7 @@ public sealed class UserAuthService : IUserAuthService
                                                     await _failedAccessHandler.DoFailedAccessAsync(ipe.UserId, cToken);
 
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -281,7 +271,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                                 case StatusOperation.NotFound:
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -294,9 +284,9 @@ public sealed class UserAuthService : IUserAuthService
                                                 case StatusOperation.AccessDenied:
                                                     return OperationResult.AccessDenied<AuthenticatedUserDto>();
 
-                                                case StatusOperation.Abort:
+                                                case StatusOperation.Aborted:
                                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                                    ImportanceLevel.Informational,
+                                                                                                    ImportanceLevel.Info,
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
@@ -323,7 +313,7 @@ public sealed class UserAuthService : IUserAuthService
                                     await _failedAccessHandler.DoFailedAccessAsync(ipe.UserId, cToken);
 
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     existingUser.Id,
@@ -336,7 +326,7 @@ public sealed class UserAuthService : IUserAuthService
                                 if (authenticateCredentialsResult.Exception is UserBlockedException ube)
                                 {
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     ube.UserId,
@@ -348,7 +338,7 @@ public sealed class UserAuthService : IUserAuthService
                                 if (authenticateCredentialsResult.Exception is UserInactiveException uie)
                                 {
                                     await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                    ImportanceLevel.Informational,
+                                                                                    ImportanceLevel.Info,
                                                                                     "User",
                                                                                     login,
                                                                                     uie.UserId,
@@ -371,13 +361,13 @@ public sealed class UserAuthService : IUserAuthService
                                     case StatusOperation.Success:
                                         break;
 
-                                    case StatusOperation.Error:
+                                    case StatusOperation.Exception:
                                     // Error and NotFound from the directory are both audited and
                                     // returned as NotFound, with High importance. The caller
                                     // cannot tell a wrong directory password from an unknown name.
                                     case StatusOperation.NotFound:
                                         await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                                        ImportanceLevel.High,
+                                                                                        ImportanceLevel.Error,
                                                                                         "User",
                                                                                         login,
                                                                                         exception: "User is not found");
@@ -387,7 +377,7 @@ public sealed class UserAuthService : IUserAuthService
                                     case StatusOperation.AccessDenied:
                                         return OperationResult.AccessDenied<AuthenticatedUserDto>();
 
-                                    case StatusOperation.Abort:
+                                    case StatusOperation.Aborted:
                                         return OperationResult.Abort<AuthenticatedUserDto>();
 
                                     default:
@@ -396,7 +386,7 @@ public sealed class UserAuthService : IUserAuthService
 
                                 break;
 
-                            case StatusOperation.Abort:
+                            case StatusOperation.Aborted:
                                 // An aborted local check returns without an audit record.
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 
@@ -426,7 +416,7 @@ public sealed class UserAuthService : IUserAuthService
              && !await _licenseRuleService.AllocateToNewUser(user.Id))
             {
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                ImportanceLevel.Informational,
+                                                                ImportanceLevel.Info,
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
@@ -441,7 +431,7 @@ public sealed class UserAuthService : IUserAuthService
             if (!await _licensesService.CheckUserLicenseAsync(user.Id))
             {
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                                ImportanceLevel.Informational,
+                                                                ImportanceLevel.Info,
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
@@ -533,7 +523,7 @@ public sealed class UserAuthService : IUserAuthService
         // such directory.
         var directories = await _db.Directories.AnyAsync(p => p.DirectoryType == DirectoryType.Directory && p.OwnerId == userId && !p.Locked, cToken)
                        || (await (await _accessCheckerFacade.WithUser(userId)
-                                                            .GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.View, cToken))
+                                                            .GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.Read, cToken))
                                                            .AnyAsync());
 
 
@@ -688,7 +678,7 @@ public sealed class UserAuthService : IUserAuthService
             await _userManager.UpdateAsync(user);
 
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login,
-                                                            ImportanceLevel.Informational,
+                                                            ImportanceLevel.Info,
                                                             "User",
                                                             user.UserName,
                                                             user.Id,

@@ -2,7 +2,6 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZALDETEC.ExternalUserImport.DTO;
-using ZALDETEC.ExternalUserImport.Services;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
@@ -14,6 +13,7 @@ using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Interfaces;
 using ZaldeTec.ViewModels.UserConnectors;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services;
 
@@ -47,29 +47,29 @@ public sealed class UserConnectorService
         var connector = await _dbContext.UserConnectors
             .FirstOrDefaultAsync(f => f.Id == id, cancellationToken);
         if (connector == null)
-            return OperationResult.NotFound<IUserConnectorViewModel>(null);
+            return OperationResult.NotFound<IUserConnectorViewModel>();
 
-        if (connector.Type == UserConnectorType.LDAP)
+        if (connector.Type == UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
-                return OperationResult.NotFound<IUserConnectorViewModel>(null);
+                return OperationResult.NotFound<IUserConnectorViewModel>();
             else
                 return OperationResult.Success(_mapper.Map<LdapUserConnectorViewModel>(result.Result));
         }
 
-        if (connector.Type == UserConnectorType.OPENID)
+        if (connector.Type == UserConnectorType.OpenId)
         {
             var result = await _openIdConnectorService.GetConnectorByIdAsync(id, cancellationToken);
             if (result == null)
-                return OperationResult.NotFound<IUserConnectorViewModel>(null);
+                return OperationResult.NotFound<IUserConnectorViewModel>();
             else
                 return OperationResult.Success(_mapper.Map<OpenIdUserConnectorViewModel>(result.Result));
         }
 
         // A connector whose type is neither LDAP nor OPENID is reported as not found, even though
         // the row exists.
-        return OperationResult.NotFound<IUserConnectorViewModel>(null);
+        return OperationResult.NotFound<IUserConnectorViewModel>();
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed class UserConnectorService
 
         string name = connector.Name;
 
-        if (connector.Type == UserConnectorType.LDAP)
+        if (connector.Type == UserConnectorType.Ldap)
         {
             var result = await _ldapConnectorService.DeleteConnectorAsync(id, cToken);
             // Only NotFound counts as failure. Every other status returned by the LDAP service is
@@ -115,7 +115,7 @@ public sealed class UserConnectorService
                 return "Success";
             }
         }
-        else if (connector.Type == UserConnectorType.OPENID)
+        else if (connector.Type == UserConnectorType.OpenId)
         {
             var result = await _openIdConnectorService.DeleteConnectorAsync(id, cToken);
             if (result.Status == StatusOperation.NotFound)

@@ -16,10 +16,7 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
-using ZaldeTec.Database.Entities.DataConfigs.Dashboard;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Enums.Application;
-using ZaldeTec.Database.Enums.DataSource;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DashboardQueryDTOs;
@@ -31,11 +28,7 @@ using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Services.ServiceModel;
 using ZaldeTec.Core.Query.Filters;
-using ZaldeTec.Core.Query.Filters.BaseFilters;
-using ZaldeTec.Database.Entities.DataConfigs.Dashboard.DataSources;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Infrastructure.Extensions.Collection;
-using ZaldeTec.Infrastructure.Extensions.Collection.DataConfigs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Interfaces.Applications;
@@ -153,7 +146,7 @@ public sealed class VariablesService(
         {
           case StatusOperation.Success:
             throw new Exception(_localizer["VariableAlreadyExist", entity.Title]);
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             throw getVariablesResult.Exception;
         }
 
@@ -170,7 +163,7 @@ public sealed class VariablesService(
           },
           cToken);
 
-        if (createResult.Status == StatusOperation.Error)
+        if (createResult.Status == StatusOperation.Exception)
         {
           throw createResult.Exception;
         }
@@ -207,7 +200,7 @@ public sealed class VariablesService(
           application.Id,
           AllowOperationType.Read))
       {
-        return OperationResult.AccessDenied<List<ExpressionApplicationReferenceRepositoryModel>>(null);
+        return OperationResult.AccessDenied<List<ExpressionApplicationReferenceRepositoryModel>>();
       }
 
       var getExpressionResult = await _getExpressionService.GetVariablesAsync(
@@ -216,7 +209,7 @@ public sealed class VariablesService(
             ApplicationId = new PropertyFilter<int> { Equal = application.Id }
           });
 
-      return getExpressionResult.Status == StatusOperation.Error
+      return getExpressionResult.Status == StatusOperation.Exception
         ? OperationResult.Error<List<ExpressionApplicationReferenceRepositoryModel>>(getExpressionResult.Exception)
         : OperationResult.Success<List<ExpressionApplicationReferenceRepositoryModel>>(getExpressionResult.Result);
     }
@@ -260,7 +253,7 @@ public sealed class VariablesService(
           case StatusOperation.Success:
             currentVariableInfo = getExpreesionResult.Result.FirstOrDefault();
             break;
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             return OperationResult.Error(getExpreesionResult.Exception);
           case StatusOperation.NotFound:
             return OperationResult.NotFound(updatedVariable);
@@ -280,7 +273,7 @@ public sealed class VariablesService(
           {
             case StatusOperation.Success:
               throw new Exception(_localizer["VariableAlreadyExist", updatedVariable.Title]);
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
               return OperationResult.Error(getVariablesResult.Exception);
           }
         }
@@ -315,7 +308,7 @@ public sealed class VariablesService(
             },
             cToken);
 
-        if (updateResult.Status == StatusOperation.Error)
+        if (updateResult.Status == StatusOperation.Exception)
         {
           return OperationResult.Error(updateResult.Exception);
         }
@@ -349,7 +342,7 @@ public sealed class VariablesService(
 
         switch (variablesResult.Status)
         {
-          case StatusOperation.Error:
+          case StatusOperation.Exception:
             return OperationResult.Error(variablesResult.Exception);
           case StatusOperation.NotFound:
             return OperationResult.NotFound();
@@ -366,7 +359,7 @@ public sealed class VariablesService(
       using (_traceLogger.DeriveTraceEventsLogScope("Delete variable"))
       {
         var result = await _modifyExpressionService.DeletePublicExpressionAsync(id);
-        if (result.Status == StatusOperation.Error)
+        if (result.Status == StatusOperation.Exception)
         {
           return OperationResult.Error(result.Exception);
         }
@@ -395,7 +388,7 @@ public sealed class VariablesService(
         var user = await _usersService.GetUserByIdAsync(userId);
         if (user == null)
         {
-          return OperationResult.AccessDenied<VariableOverrideDTO>(null);
+          return OperationResult.AccessDenied<VariableOverrideDTO>();
         }
 
         variableResult = await _getExpressionService.GetVariablesAsync(
@@ -414,7 +407,7 @@ public sealed class VariablesService(
           switch (variableResult.Status)
           {
             case StatusOperation.NotFound:
-              return OperationResult.NotFound<VariableOverrideDTO>(null);
+              return OperationResult.NotFound<VariableOverrideDTO>();
             default:
               return OperationResult.Error<VariableOverrideDTO>(variableResult.Exception);
           }
@@ -423,14 +416,14 @@ public sealed class VariablesService(
         expressionApplicationReference = variableResult.Result.FirstOrDefault();
         if (expressionApplicationReference == null)
         {
-          return OperationResult.NotFound<VariableOverrideDTO>(null);
+          return OperationResult.NotFound<VariableOverrideDTO>();
         }
 
         if (!await _accessCheckerFacade.WithUser(userId)
             .CheckAsync<Application, int>(expressionApplicationReference.ApplicationId,
               AllowOperationType.Read, cToken))
         {
-          return OperationResult.AccessDenied<VariableOverrideDTO>(null);
+          return OperationResult.AccessDenied<VariableOverrideDTO>();
         }
       }
 

@@ -6,29 +6,21 @@ using ZaldeTec.Core.Caching;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.DTOs;
 using ZaldeTec.Core.DTOs.Application;
-using ZaldeTec.Core.DTOs.Applications;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.DataSets;
 using ZaldeTec.Core.DTOs.Formulas;
 using ZaldeTec.Core.DTOs.ModelRelationships;
-using ZaldeTec.Core.DTOs.Reports;
 using ZaldeTec.Core.DTOs.Restrictions;
 using ZaldeTec.Core.DTOs.SectionAccessTables;
 using ZaldeTec.Core.DTOs.Variables;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.ExternalReferences;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Template.Directory;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Applications;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.Expressions;
 using ZaldeTec.Database.Entities.ModelRelationships;
-using ZaldeTec.Database.Models.Starter;
-using ZaldeTec.Database.Models.ViewModel;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.DTOs.DatasetDTOs;
 using ZaldeTec.DTOs.DashboardDTOs;
@@ -39,23 +31,13 @@ using ZaldeTec.DTOs.ModelRelationshipDTOs;
 using ZaldeTec.DTOs.RelatedFieldDataSourceDTOs;
 using ZaldeTec.DTOs.SectionAccessTableDTOs;
 using ZaldeTec.DTOs.VariableDTOs;
-using ZaldeTec.Formulas.Translator.DynamicFormulaRules.Groups;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Repositories.Implementation.Applications;
-using ZaldeTec.Repositories.Implementation.ApplicationTasks;
-using ZaldeTec.Repositories.Implementation.DataSets;
 using ZaldeTec.Repositories.Implementation.Dashboard;
-using ZaldeTec.Repositories.Implementation.DashboardItems;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Implementation.Restrictions;
-using ZaldeTec.Repositories.Implementation.Tag;
-using ZaldeTec.Repositories.Implementation.VisualElementFilters;
 using ZaldeTec.Repositories.Interfaces.Applications;
-using ZaldeTec.Repositories.Interfaces.ApplicationTasks;
-using ZaldeTec.Repositories.Interfaces.DashboardItems;
-using ZaldeTec.Repositories.Interfaces.VisualElementFilters;
-using ZaldeTec.Formulas.Translator.Factories;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Repositories.Interfaces.Restrictions;
@@ -69,10 +51,7 @@ using System.Threading.Tasks;
 using ZaldeTec.DTOs.CustomerDTOs;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Options;
-using ZaldeTec.Core.Enums.Applications;
 using ZaldeTec.DTOs.Formula;
-using ZaldeTec.Database.Models.ApplicationSchedule;
-using ZaldeTec.Database.Models.Applications;
 using ZaldeTec.Services.Interfaces.AppModels;
 
 namespace ZaldeTec.Services.ApplicationServices;
@@ -418,7 +397,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                         IsSqlMode = x.IsSqlMode,
                     }).ToList();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 
@@ -449,7 +428,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                         FormulaText = x.FormulaText,
                     }).ToList();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 
@@ -628,7 +607,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
             case StatusOperation.Success:
                 result = MapToDto(res.Result);
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 throw res.Exception;
         }
 

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Core.Entities.ApplicationDataSet;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Interfaces.Common;
@@ -11,24 +10,17 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.DataSetColumns;
 using ZaldeTec.Database.Entities.SectionAccess;
-using ZaldeTec.Database.Entities.UISetting;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Filters.Operation;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Mediators.Messages;
 using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.Mediators.Subscribers.ModelRelationships;
 using ZaldeTec.Mediators.Subscribers.UserSessions;
 using ZaldeTec.Repositories.Implementation.Dashboard;
-using ZaldeTec.Repositories.Implementation.Datahandlers;
-using ZaldeTec.Repositories.Implementation.DataSetColumns;
-using ZaldeTec.Repositories.Implementation.DataSets;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Implementation.Filters;
-using ZaldeTec.Repositories.Implementation.Filters.Assets;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
@@ -305,7 +297,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
             new ExpressionRepositoryFilter { ApplicationId = applicationId },
             cToken);
         // Only an Error status stops the deletion here; any other status carries on.
-        if (modificationExpressions.Status == StatusOperation.Error)
+        if (modificationExpressions.Status == StatusOperation.Exception)
         {
             return modificationExpressions;
         }
@@ -325,7 +317,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 {
                     var deleteResult =
                         await _dashboardItemRepositoryService.DeleteDashboardItemAsync(grid.Id, cToken);
-                    if (deleteResult.Status == StatusOperation.Error)
+                    if (deleteResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(deleteResult.Exception);
                     }
@@ -333,7 +325,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 break;
             }
             // A status other than Success or Error falls through and counts as success.
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(dashboardTreeMaps.Exception);
         }
 

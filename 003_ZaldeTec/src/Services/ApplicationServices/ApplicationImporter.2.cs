@@ -3,14 +3,11 @@ using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Services;
-using ZaldeTec.Core.Interfaces.Services.Security;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.ApplicationMetaInformation;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ModelRelationships;
-using ZaldeTec.Database.Models.Concreters;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DTOs.Auditable;
@@ -31,6 +28,8 @@ using ZaldeTec.Services.MetaInformation;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using System.ComponentModel.DataAnnotations;
+using ZaldeTec.Models.Enums;
+using ZaldeTec.ViewModels.Application;
 namespace ZaldeTec.Services.ApplicationServices;
 
 public sealed partial class ApplicationImporter : IApplicationImporter
@@ -46,7 +45,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             return null;
         }
         DataSource newDataSource;
-        if (dataSourceView.Category == DataSourceCategory.Dwh &&
+        if (dataSourceView.Category == DataSourceCategory.DWH &&
             dataSourceView.AccessDataType == AccessDataType.ReadOnly)
         {
             // For a read-only DWH source nothing is saved. The view is rebuilt in memory only to
@@ -71,7 +70,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             newDataSource = await GetEqualsViewAsync(importDataSource, importDataSets);
             newDataSource.DataSets = [];
         }
-        else if (dataSourceView.Category == DataSourceCategory.Dwh &&
+        else if (dataSourceView.Category == DataSourceCategory.DWH &&
             dataSourceView.AccessDataType == AccessDataType.ReadAndWrite)
         {
             // There is no check for the uniqueness of the name for Dwh

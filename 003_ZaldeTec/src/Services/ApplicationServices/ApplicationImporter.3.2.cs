@@ -1,8 +1,6 @@
 using ZaldeTec.Core;
 using ZaldeTec.Core.Interfaces;
 using ZaldeTec.Core.Responses;
-using ZaldeTec.Data.Context;
-using ZaldeTec.Data.Interfaces;
 using ZaldeTec.Formulas.Helpers.NameReplacers.Interfaces;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
@@ -25,6 +23,11 @@ using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Security.Claims;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Entities.DataConfigsAdditional;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.FieldDataSettings;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -3,16 +3,11 @@ using FluentValidation.Results;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
-using ZaldeTec.Core.Infrastructure.ApplicationSettings;
-using ZaldeTec.Core.Infrastructure.Constants;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Database.Context;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Analitic;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Entities.Localization;
 using ZaldeTec.Exceptions.Abstract;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Import;
@@ -25,6 +20,7 @@ using ZaldeTec.ViewModels.Application.AppGUIEditor;
 using ZaldeTec.ViewModels.Application.JsonConverterModels;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using System.Text.Json.Nodes;
+using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices
 {

@@ -15,17 +15,12 @@ using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.Helpers;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.DataConfigs.ChartsConfig;
-using ZaldeTec.Database.Entities.DataConfigs.FilterConfig;
-using ZaldeTec.Database.Types;
-using ZaldeTec.Dashboards.Models.Filters;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 using ZaldeTec.Exceptions.Concrete.User;
 using ZaldeTec.Exceptions.Concrete.View;
@@ -44,7 +39,8 @@ using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.Report;
 using ZaldeTec.ETL.SchemaBrowser.Services;
-using ZaldeTec.ETL.DataSources;
+using ZaldeTec.ViewModels.Application;
+using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -468,7 +464,7 @@ namespace ZaldeTec.Services.ApplicationServices
                         // Colons in the timestamp are replaced because they are not allowed in
                         // Windows file names.
                         var localJsonPath = Path.Combine(
-                            Directory.GetCurrentDirectory(),
+                            System.IO.Directory.GetCurrentDirectory(),
                             "Logs",
                             "ApplicationImportJson",
                             $"ApplicationImport {DateTime.UtcNow.ToString().Replace(":", "-")}.json");
@@ -518,7 +514,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // With no collected errors, it is an empty string.
             await _auditService.AddSecurityAuditRecordAsync(
                 LoggableActions.SecurityLoggableAction.ImportApplication,
-                ImportanceLevel.Medium,
+                ImportanceLevel.Warn,
                 "Application",
                 null,
                 null,

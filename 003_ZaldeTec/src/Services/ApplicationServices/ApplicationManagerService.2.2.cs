@@ -14,13 +14,11 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
-using ZaldeTec.Configuration.Options;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Extensions.DirectoryService.UserImporters;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.Massactions;
@@ -31,6 +29,7 @@ using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 
 using Tag = ZaldeTec.Models.Tag;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -83,7 +82,7 @@ namespace ZaldeTec.Services.ApplicationServices
             if (application == null)
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
-                return OperationResult.NotFound<Application>(null);
+                return OperationResult.NotFound<Application>();
             }
             // Admins skip the duplicate-permission check and only need the application to exist.
             if (!isAdmin)
@@ -110,7 +109,7 @@ namespace ZaldeTec.Services.ApplicationServices
             if (application == null)
             {
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
-                return OperationResult.NotFound<Application>(null);
+                return OperationResult.NotFound<Application>();
             }
 
             // Access is checked for the user named in the model, not for the current request's

@@ -5,11 +5,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using NLog;
-using ZaldeTec.Common;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Serializers;
 using ZaldeTec.Core.SerializationTypes.Enums;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.ExportsDTOs;
@@ -18,8 +16,6 @@ using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Models.ScopedServices.PathConfigurationModels;
-using ZaldeTec.ExternalUserImport.ExternalUsers;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Localizations;
@@ -34,8 +30,6 @@ using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
 using FilterInputParams = ZaldeTec.DTOs.FilterInputParams;
 using AbstractTableItemInfo = ZaldeTec.Database.Models.Administration.ControlModels.AbstractTableItemInfo;
 using UserApplication = ZaldeTec.Database.Entities.UserApplication;
-using ZaldeTec.Core.Models.AccessRightsCheckingModels;
-using ZaldeTec.Database.Models.Administration.MethodsInfo;
 using ZaldeTec.Database.Models;
 using ZaldeTec.ViewModels.Pagination;
 using ZaldeTec.ViewModels.DataSet;
@@ -49,11 +43,8 @@ using Microsoft.Extensions.Logging;
 using Swashbuckle.AspNetCore.Swagger;
 using ZaldeTec.ViewModels.AdministrationManagementViewModel.Application;
 using System.Security.Policy;
-using ZaldeTec.Database.Repositories;
-using ZaldeTec.Database.Repositories.Interfaces;
 using System.Net.Http;
 using ZaldeTec.DTOs.MultiUserMode.AppInstance;
-using ZaldeTec.ExternalUserImport.Common;
 using QLicenseCore;
 using ZaldeTec.Core.Exceptions;
 using ZaldeTec.ViewModels.Licensing;
@@ -113,7 +104,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
                     SecurityLoggableAction.Get,
-                    ImportanceLevel.Critical,
+                    ImportanceLevel.Error,
                     "application",
                     dtoIdString,
                     string.Join(", ", appIds),
@@ -185,7 +176,7 @@ namespace ZaldeTec.Services.ApplicationServices
                     // This record carries no user, server or client address.
                     await _auditService.AddSecurityAuditRecordAsync(
                     SecurityLoggableAction.Get,
-                    ImportanceLevel.Critical,
+                    ImportanceLevel.Error,
                     "application",
                     dtoIdString,
                     string.Join(", ", appIds),

@@ -12,6 +12,7 @@ using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -87,7 +88,7 @@ public sealed partial class ApplicationManagerService
         }
 
         // An admin with editing rights skips the per-application Edit check.
-        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.CheckAccessResourceAsync(application, AllowOperationType.Edit, userId, cToken)))
+        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.CheckAccessResourceAsync(application, AllowOperationType.Update, userId, cToken)))
             return OperationResult.AccessDenied();
 
         (application.Title, application.Description) = (

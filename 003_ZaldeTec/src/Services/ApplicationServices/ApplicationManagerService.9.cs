@@ -1,17 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Core.DatabaseServicesConfigurations;
-using ZaldeTec.Core.DiMarkers;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.SimpleRegistry;
-using ZaldeTec.Database.DatabaseRepositoryServices.Interfaces;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Managers;
 using ZaldeTec.Services.Access;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.Services.Access.Checkers.Base;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -55,7 +51,7 @@ public sealed partial class ApplicationManagerService(
 					// after the caller cancels.
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Emptying,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						null!,
 						null!,
@@ -76,7 +72,7 @@ public sealed partial class ApplicationManagerService(
 				{
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Emptying,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						name: application.Name,
 						resourceId: application.Id.ToString(),
@@ -106,7 +102,7 @@ public sealed partial class ApplicationManagerService(
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Emptying,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: application.Name,
 							resourceId: application.Id.ToString(),
@@ -130,11 +126,11 @@ public sealed partial class ApplicationManagerService(
 
 					// All or nothing: one data set without View permission refuses the whole
 					// request.
-					if (!await _accessCheckerFacade.CheckAllAccessResourcesAsync<Database.Entities.DataSet, int>(esList, Database.Models.Enums.AllowOperationType.View))
+					if (!await _accessCheckerFacade.CheckAllAccessResourcesAsync<Database.Entities.DataSet, int>(esList, Database.Models.Enums.AllowOperationType.Read))
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Emptying,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: application.Name,
 							resourceId: application.Id.ToString(),
@@ -200,7 +196,7 @@ public sealed partial class ApplicationManagerService(
 				{
 					await _auditService.AddSecurityAuditRecordAsync(
 						SecurityLoggableAction.Saving,
-						Core.Enums.ImportanceLevel.Warning,
+						Core.Enums.ImportanceLevel.Warn,
 						"application",
 						name: applicationViewModel.Name ?? "",
 						resourceId: applicationId.ToString(),
@@ -230,7 +226,7 @@ public sealed partial class ApplicationManagerService(
 					{
 						await _auditService.AddSecurityAuditRecordAsync(
 							SecurityLoggableAction.Saving,
-							Core.Enums.ImportanceLevel.Warning,
+							Core.Enums.ImportanceLevel.Warn,
 							"application",
 							name: applicationViewModel.Name ?? "",
 							resourceId: applicationId.ToString(),

@@ -2,26 +2,20 @@ using AutoMapper;
 using FluentValidation;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Constants;
-using ZaldeTec.Core.Constants.Exceptions;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
-using ZaldeTec.Core.Query.Constants;
-using ZaldeTec.Core.Query.Entities.SortCriterias;
-using ZaldeTec.Core.Query.Pagination.Entities;
-using ZaldeTec.Core.Query.Pagination.Models;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
 using ZaldeTec.DTOs.ExportsDTOs.ModelExportDTOs;
-using ZaldeTec.Infrastructure.Constants;
 using ZaldeTec.Infrastructure.Extensions;
-using ZaldeTec.Repositories.Entities.Applications;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
@@ -43,6 +37,7 @@ using System.Threading.Tasks;
 using ZaldeTec.DTOs.ExportsDTOs.ModelExportDTOs.RolesModelExportDto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using ZaldeTec.ViewModels.Dashboard;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -634,7 +629,7 @@ namespace ZaldeTec.Services.ApplicationServices
                                 ? "CRU"
                                 : await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                                     application.Id,
-                                    AllowOperationType.Write, cToken)
+                                    AllowOperationType.Update, cToken)
                                     ? "RU"
                                     : "R"
                             : string.Empty

@@ -2,7 +2,6 @@ using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Audit.Services.Interfaces;
-using ZaldeTec.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Exceptions;
@@ -14,9 +13,8 @@ using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Applications;
+using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Managers.Filters;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.DTOs.DirectoriesDTOs;
@@ -338,7 +336,7 @@ public sealed class ApplicationService : IApplicationService
                     await _auditService.AddEventAuditRecordAsync(LoggableAction.Read, "application", application: null,
                         applicationParameters.ApplicationId, "Failed", "Application is not found");
 
-                    return OperationResult.NotFound<Application>(null);
+                    return OperationResult.NotFound<Application>();
                 }
 
                 if (!await ValidateRelatedDataSetsAsync(

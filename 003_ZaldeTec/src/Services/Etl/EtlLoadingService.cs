@@ -30,6 +30,8 @@ using ZaldeTec.Mediators.Messages.Enums;
 using ZaldeTec.Mediators.Subscribers.ModelRelationships;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.MetaInformation.Implementation;
+using ZaldeTec.Core.SerializationTypes;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services.Etl;
 
@@ -321,7 +323,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             ? DEFAULT_DWH_NAME
             : dataWarehouse.Type switch
             {
-                DataSourceType.Postgres => "Postgres",
+                DataSourceType.PostgreSQL => "Postgres",
                 DataSourceType.Clickhouse => "Clickhouse",
                 _ => DEFAULT_DWH_NAME
             };

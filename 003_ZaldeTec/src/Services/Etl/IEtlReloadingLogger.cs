@@ -1,6 +1,7 @@
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Models.Enums;
 using System;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.Services.Etl;
 

@@ -49,7 +49,7 @@ public sealed partial class YandexGPTService : BaseGPTService
         {
             var gptSettings = _settingsService.GetSettingsByGroup<GPTSettings>();
 
-            var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.GPT, "apiKey");
+            var apiKeyResult = await _settingsService.GetRawSettingValueAsync(SettingsGroup.gpt, "apiKey");
             string apiKeyEncrypted;
             switch (apiKeyResult.Status)
             {
@@ -57,7 +57,7 @@ public sealed partial class YandexGPTService : BaseGPTService
                     apiKeyEncrypted = apiKeyResult.Result!;
                     break;
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<GptResponse>(apiKeyResult.Exception!);
 
                 case StatusOperation.NotFound:

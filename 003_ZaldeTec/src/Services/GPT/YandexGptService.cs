@@ -41,13 +41,13 @@ namespace ZaldeTec.Services.GPT
             {
                 var gptSetting = _settingsService.GetSettingsByGroup<GPTSettings>();
 
-                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.GPT, "apiKey", cToken);
+                var apiKeyResult = await _settingsService.GetRawSettingValueAsync(ZaldeTec.Core.Enums.SettingsGroup.gpt, "apiKey", cToken);
 
                 switch (apiKeyResult.Status)
                 {
-                    case StatusOperation.OK:
+                    case StatusOperation.Success:
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error<GptResponse>(apiKeyResult.Message, apiKeyResult.Exception);
                     case StatusOperation.NotFound:
                         return OperationResult.NotFound<GptResponse>(apiKeyResult.Message ?? _localizer["SettingNotFound", ("'gpt.apiKey'")]);

@@ -26,6 +26,7 @@ using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using System.Diagnostics.CodeAnalysis;
 using Npgsql;
+using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
 
 namespace ZaldeTec.Services.ImportLdapGroupAndUsers;
 
@@ -89,7 +90,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             case StatusOperation.Success:
                 tmpExistGroup = tmpResultCheck.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 // The lookup error is returned as a New result.
                 return (group, (TypeOperationResult.New, tmpResultCheck));
         }
@@ -126,14 +127,14 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         var groupsExistResult = await _userGroupService.GetAllUserGroupsAsync(cToken);
         switch (groupsExistResult.Status)
         {
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 {
                     // Only the first group gets an entry. The others are missing from the result.
                     tmpResult.Add(groups.FirstOrDefault()!,
                         (TypeOperationResult.New, OperationResult.Error<UserGroupDto>(groupsExistResult.Exception)));
                     return tmpResult;
                 }
-            case StatusOperation.Cancel: cToken.ThrowIfCancellationRequested(); break;
+            case StatusOperation.Aborted: cToken.ThrowIfCancellationRequested(); break;
         }
         var groupsExist = groupsExistResult.Result!;
 
@@ -145,7 +146,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         {
             // Matched by Sid against the snapshot fetched once before the loop.
             var tmpExistGroup = groupsExist.FirstOrDefault(f => f.ActiveDirectorySid == importedGroup.Sid);
-            var changeType = tmpExistGroup is null ? ChangeType.Create : ChangeType.Update;
+            var changeType = tmpExistGroup is null ? ChangeType.Added : ChangeType.Modified;
             // groups is enumerated several times and its items are mutated, so it must be a
             // materialized collection that returns the same instances each time.
             var logInfo = $"Number: {++index} from {groups.Count()}. Connector ID: \"{userConnectorId}\". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";
@@ -164,7 +165,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
                 var result = await _userGroupService.CreateUserGroupAsync(tmpNewGroup, cToken);
                 // Check successfull result 
                 tmpResult.Add(importedGroup, (TypeOperationResult.New, result));
-                if (result.Status == StatusOperation.Cancel) cToken.ThrowIfCancellationRequested();
+                if (result.Status == StatusOperation.Aborted) cToken.ThrowIfCancellationRequested();
 
                 // A failed create reserves no name, so later groups may still use it.
                 if (result.Status == StatusOperation.Success)
@@ -215,7 +216,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             IOperationResult<UserGroupDto> tmpResultUpdate =
                 await _userGroupService.UpdateUserGroupAsync(tmpExistGroup.Id, tmpUpdateGroup, cToken);
             tmpResult.Add(importedGroup, (TypeOperationResult.Update, tmpResultUpdate));
-            if (tmpResultUpdate.Status == StatusOperation.Cancel) cToken.ThrowIfCancellationRequested();
+            if (tmpResultUpdate.Status == StatusOperation.Aborted) cToken.ThrowIfCancellationRequested();
 
             if (tmpResultUpdate.Status == StatusOperation.Success)
             {
@@ -244,7 +245,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         // duplicated.
         var tmpGetUser = await _userManager.FindByLoginAsync("Active Directory", user.Sid);
         tmpGetUser ??= await _userManager.FindByNameAsync(user.Name);
-        var changeType = tmpGetUser is not null ? ChangeType.Update : ChangeType.Create;
+        var changeType = tmpGetUser is not null ? ChangeType.Modified : ChangeType.Added;
 
         logInfo ??= $"Number: 1 from 1. Connector ID: \"{userConnectorId}\"";
         logInfo += $". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";
@@ -346,7 +347,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
 
                             await _auditService.AddSecurityAuditRecordAsync(
                                 LoggableActions.SecurityLoggableAction.UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException,
-                                ImportanceLevel.High,
+                                ImportanceLevel.Error,
                                 "UserConnector",
                                 null,
                                 userConnectorId.ToString(),
@@ -362,7 +363,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
                             break;
                         }
 
-                        var changeType = _userStrategy is ImportExistUserStrategy ? ChangeType.Update : ChangeType.Create;
+                        var changeType = _userStrategy is ImportExistUserStrategy ? ChangeType.Modified : ChangeType.Added;
                         // ImportOneUserAsync appended the change type to its own copy of the
                         // string, so this local still lacks it.
                         logInfo += $". Change type: \"{NamingHelper.GetEnumDescriptionOrName(changeType)}\"";

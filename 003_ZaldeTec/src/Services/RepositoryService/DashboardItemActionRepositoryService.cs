@@ -66,11 +66,11 @@ public sealed class DashboardItemActionRepositoryService
                         ButtonViewSettingsRepositoryModel button => button.ButtonViewSettingsId
                     },
                     viewSettingsList[0] switch {
-                        ImageViewSettingsRepositoryModel => Database.Models.Enums.GraphType.Image,
-                        _ => Database.Models.Enums.GraphType.Button
+                        ImageViewSettingsRepositoryModel => Database.Models.Enums.GraphType.image,
+                        _ => Database.Models.Enums.GraphType.button
                     }
                 ),
-            { Status: StatusOperation.Error, Exception: var exc } => throw exc,
+            { Status: StatusOperation.Exception, Exception: var exc } => throw exc,
             _ => (0, default(Database.Models.Enums.GraphType))
         };
         
@@ -95,14 +95,14 @@ public sealed class DashboardItemActionRepositoryService
                     // most one requested action per type.
                     var updateModel = model.DashboardItemActionType switch
                     {
-                        Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage =>
+                        Database.Models.Enums.DashboardItemActionType.Navigate =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType ==
-                                Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage),
-                        Database.Models.Enums.DashboardItemActionType.NavigateExternalPage =>
+                                Database.Models.Enums.DashboardItemActionType.Navigate),
+                        Database.Models.Enums.DashboardItemActionType.ExternalNavigate =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType ==
-                                Database.Models.Enums.DashboardItemActionType.NavigateExternalPage),
+                                Database.Models.Enums.DashboardItemActionType.ExternalNavigate),
                         Database.Models.Enums.DashboardItemActionType.Bookmark =>
                             newActions.FirstOrDefault(f =>
                                 f.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.Bookmark),
@@ -145,7 +145,7 @@ public sealed class DashboardItemActionRepositoryService
                 // one of them or the action is dropped here.
                 var createActions = MapToCreateActions(MapToSettingActions(createdModels), idViewSettings, type);
                 var operationCreateActions = await _actionRepository.CreateRangeAsync(createActions, cToken);
-                if (operationCreateActions.Status == StatusOperation.Error)
+                if (operationCreateActions.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationCreateActions.Exception);
                 await _actionRepository.UpdateRangeAsync(updateModels, cToken);
                 break;
@@ -153,10 +153,10 @@ public sealed class DashboardItemActionRepositoryService
             case StatusOperation.Empty:
                 var createActions1 = MapToCreateActions(actions, idViewSettings, type);
                 var operationCreateActions1 = await _actionRepository.CreateRangeAsync(createActions1, cToken);
-                if (operationCreateActions1.Status == StatusOperation.Error)
+                if (operationCreateActions1.Status == StatusOperation.Exception)
                     return OperationResult.Error(operationCreateActions1.Exception);
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(operationGetActions.Exception);
         }
 
@@ -215,24 +215,24 @@ public sealed class DashboardItemActionRepositoryService
                 {
                     // Only Button and Image produce a command. Any other type adds nothing for
                     // this action.
-                    if (type == Database.Models.Enums.GraphType.Button)
+                    if (type == Database.Models.Enums.GraphType.button)
                     {
                         response.Add(new CreateNavigateExternalButton(viewSettingsId));
                     }
-                    else if (type == Database.Models.Enums.GraphType.Image)
+                    else if (type == Database.Models.Enums.GraphType.image)
                     {
                         response.Add(new CreateNavigateExternalImage(viewSettingsId));
                     }
                 }
                 else
                 {
-                    if (type == Database.Models.Enums.GraphType.Button)
+                    if (type == Database.Models.Enums.GraphType.button)
                     {
                         // Convert.ToInt32 throws FormatException for a non-numeric Id and returns
                         // 0 for a null Id.
                         response.Add(new CreateNavigateButton(viewSettingsId, Convert.ToInt32(action.Id)));
                     }
-                    else if (type == Database.Models.Enums.GraphType.Image)
+                    else if (type == Database.Models.Enums.GraphType.image)
                     {
                         response.Add(new CreateNavigateImage(viewSettingsId, Convert.ToInt32(action.Id)));
                     }
@@ -240,11 +240,11 @@ public sealed class DashboardItemActionRepositoryService
             }
             else if (isBookmark)
             {
-                if (type == Database.Models.Enums.GraphType.Button)
+                if (type == Database.Models.Enums.GraphType.button)
                 {
                     response.Add(new CreateBookmarkButton(viewSettingsId, Convert.ToInt32(action.Id)));
                 }
-                else if (type == Database.Models.Enums.GraphType.Image)
+                else if (type == Database.Models.Enums.GraphType.image)
                 {
                     response.Add(new CreateBookmarkImage(viewSettingsId, Convert.ToInt32(action.Id)));
                 }
@@ -268,24 +268,24 @@ public sealed class DashboardItemActionRepositoryService
             {
                 repoUpdModel.DashboardItemActionType =
                     string.Equals(settingAction.Id, EXTERNAL_NAVIGATE, StringComparison.OrdinalIgnoreCase)
-                        ? Database.Models.Enums.DashboardItemActionType.NavigateExternalPage
-                        : Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage;
+                        ? Database.Models.Enums.DashboardItemActionType.ExternalNavigate
+                        : Database.Models.Enums.DashboardItemActionType.Navigate;
                 
                 bool isValidTypeAction = repoUpdModel.DashboardItemActionType switch
                 {
-                    Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage or
-                        Database.Models.Enums.DashboardItemActionType.NavigateExternalPage => true,
+                    Database.Models.Enums.DashboardItemActionType.Navigate or
+                        Database.Models.Enums.DashboardItemActionType.ExternalNavigate => true,
                     _ => false
                 };
                 
-                if (type == Database.Models.Enums.GraphType.Button && isValidTypeAction)
+                if (type == Database.Models.Enums.GraphType.button && isValidTypeAction)
                     repoUpdModel.DashboardItemButtonViewSettingsId = viewSettingsId;
-                else if (type == Database.Models.Enums.GraphType.Image && isValidTypeAction)
+                else if (type == Database.Models.Enums.GraphType.image && isValidTypeAction)
                     repoUpdModel.DashboardItemImageViewSettingsId = viewSettingsId;
                 
                 // Only private-page navigation stores a DashboardId. External navigation leaves it
                 // null, which MapToSettingActions reads back as the external marker.
-                if (repoUpdModel.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.NavigatePrivatePage)
+                if (repoUpdModel.DashboardItemActionType == Database.Models.Enums.DashboardItemActionType.Navigate)
                 {
                     repoUpdModel.DashboardId = Convert.ToInt32(settingAction.Id);
                 }
@@ -293,9 +293,9 @@ public sealed class DashboardItemActionRepositoryService
             else if (string.Equals(settingAction.Type, BOOKMARK, StringComparison.OrdinalIgnoreCase))
             {
                 repoUpdModel.DashboardItemActionType = Database.Models.Enums.DashboardItemActionType.Bookmark;
-                if (type == Database.Models.Enums.GraphType.Button)
+                if (type == Database.Models.Enums.GraphType.button)
                     repoUpdModel.DashboardItemButtonViewSettingsId = viewSettingsId;
-                else if (type == Database.Models.Enums.GraphType.Image)
+                else if (type == Database.Models.Enums.GraphType.image)
                     repoUpdModel.DashboardItemImageViewSettingsId = viewSettingsId;
 
                 // A bookmark action keeps its bookmark id in FilterBookmarkId, which

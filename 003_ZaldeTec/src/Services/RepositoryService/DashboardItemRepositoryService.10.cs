@@ -1,12 +1,9 @@
 using AutoMapper;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Audit.Interfaces;
 using ZaldeTec.Repositories;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Localize.Resources;
 using ZaldeTec.Repositories.Interfaces;
-using ZaldeTec.Repositories.Repositories;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.ViewModels.Dashboard;
@@ -29,7 +26,6 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using System.Text.Json;
 using System.Transactions;
-using ZaldeTec.Core.Constains;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
@@ -78,7 +74,7 @@ namespace ZaldeTec.Services.RepositoryService
                     dashboardId, cToken)
                 .ConfigureAwait(false);
 
-            if (res.Status == StatusOperation.Error)
+            if (res.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(res.Exception);
             }
@@ -113,7 +109,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // ArgumentOutOfRangeException, which leaves the method and rolls back the scope.
                 switch (dashboardItemModelRepositoryResult.Status)
                 {
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(dashboardItemModelRepositoryResult.Exception);
 
                     case StatusOperation.Success:
@@ -141,7 +137,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Only containers with a non-null Key are registered for their children. A second
                 // container with the same Key makes Add throw ArgumentException.
                 if (dashboardItemsViewModelTyped is
-                    { GraphTypeId: (int)GraphType.Container, Key: not null })
+                    { GraphTypeId: (int)GraphType.container, Key: not null })
                 {
                     parentKeyIds.Add(dashboardItemsViewModelTyped.Key, option);
                 }
@@ -157,7 +153,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Table is otherwise handled like the default branch.
                 switch (graphType)
                 {
-                    case GraphType.Pivot:
+                    case GraphType.pivot_table:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<PivotViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -189,7 +185,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Table:
+                    case GraphType.table:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<BaseViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -236,7 +232,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Image:
+                    case GraphType.image:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ImageViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -258,7 +254,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.VariableControl:
+                    case GraphType.variableControl:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<VariableControlViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -280,7 +276,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Button:
+                    case GraphType.button:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ButtonViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -302,7 +298,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Container:
+                    case GraphType.container:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<ContainerViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with
@@ -350,7 +346,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                 // Only Error aborts here. Any other status lets the item's remaining parts be
                 // saved.
-                if (itemViewSettingsResult.Status == StatusOperation.Error)
+                if (itemViewSettingsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(itemViewSettingsResult.Exception);
                 }
@@ -384,7 +380,7 @@ namespace ZaldeTec.Services.RepositoryService
                         Fields = dashboardItemDataConfig
                     }, cToken).ConfigureAwait(false);
 
-                if (saveFieldsRes.Status == StatusOperation.Error)
+                if (saveFieldsRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFieldsRes.Exception);
                 }
@@ -393,7 +389,7 @@ namespace ZaldeTec.Services.RepositoryService
                     dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataTop?.Properties, option.Id,
                     applicationId, cToken).ConfigureAwait(false);
 
-                if (saveTopRes.Status == StatusOperation.Error)
+                if (saveTopRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveTopRes.Exception);
                 }
@@ -407,7 +403,7 @@ namespace ZaldeTec.Services.RepositoryService
                             cToken)
                         .ConfigureAwait(false);
 
-                    if (conditionalFormatRes.Status == StatusOperation.Error)
+                    if (conditionalFormatRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(conditionalFormatRes.Exception);
                     }
@@ -418,7 +414,7 @@ namespace ZaldeTec.Services.RepositoryService
                         dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ConditionalDisplayViewModel,
                         option.Id, cToken).ConfigureAwait(false);
 
-                if (conditionalDisplayRes.Status == StatusOperation.Error)
+                if (conditionalDisplayRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(conditionalDisplayRes.Exception);
                 }
@@ -430,7 +426,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedDashboardItemDrillStateAsync(drilledFields, applicationId, option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (saveDrilledFieldRes.Status == StatusOperation.Error)
+                if (saveDrilledFieldRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveDrilledFieldRes.Exception);
                 }
@@ -445,12 +441,12 @@ namespace ZaldeTec.Services.RepositoryService
                 // Pivot sort settings take precedence over heat map ones when both are present,
                 // and only the matching subset is saved, with the flag true. The remaining case
                 // saves the whole list with the flag false.
-                if (option.GraphType == GraphType.Map)
+                if (option.GraphType == GraphType.map)
                 {
                     var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
                         sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -461,7 +457,7 @@ namespace ZaldeTec.Services.RepositoryService
                         cardSort is not null ? new[] { cardSort } : Array.Empty<ISortProperties>(),
                         option.Id, applicationId, true, option.GraphType, cToken);
 
-                    if (saveCardSortRes.Status == StatusOperation.Error)
+                    if (saveCardSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveCardSortRes.Exception);
                     }
@@ -472,7 +468,7 @@ namespace ZaldeTec.Services.RepositoryService
                         sort.OfType<IPivotSortSettings>(), option.Id, applicationId, true, option.GraphType,
                         cToken);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -483,7 +479,7 @@ namespace ZaldeTec.Services.RepositoryService
                         sort.OfType<IHeatMapSortSettings>(), option.Id, applicationId, true, option.GraphType,
                         cToken);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -493,7 +489,7 @@ namespace ZaldeTec.Services.RepositoryService
                     var saveSortRes = await _dashboardItemSortService.SaveAppliedSortAsync(
                         sort, option.Id, applicationId, false, option.GraphType, cToken).ConfigureAwait(false);
 
-                    if (saveSortRes.Status == StatusOperation.Error)
+                    if (saveSortRes.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(saveSortRes.Exception);
                     }
@@ -505,7 +501,7 @@ namespace ZaldeTec.Services.RepositoryService
                         option.Id, applicationId, cToken)
                     .ConfigureAwait(false);
 
-                if (saveFlatSortRes.Status == StatusOperation.Error)
+                if (saveFlatSortRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFlatSortRes.Exception);
                 }
@@ -517,7 +513,7 @@ namespace ZaldeTec.Services.RepositoryService
                         option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (saveCustomTimeKeyResult.Status == StatusOperation.Error)
+                if (saveCustomTimeKeyResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveCustomTimeKeyResult.Exception);
                 }
@@ -544,7 +540,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedDashboardItemFiltersAsync(dataFilters.MapToFilterGroupServiceModels(), option.Id, cToken) 
                     .ConfigureAwait(false);
 
-                if (saveFiltersRes.Status == StatusOperation.Error)
+                if (saveFiltersRes.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(saveFiltersRes.Exception);
                 }
@@ -552,13 +548,13 @@ namespace ZaldeTec.Services.RepositoryService
                 var graphtype = option.GraphType;
                 // Actions are saved only for Image and Button items. A missing action list is
                 // saved as an empty one.
-                if (graphtype == GraphType.Image || graphtype == GraphType.Button)
+                if (graphtype == GraphType.image || graphtype == GraphType.button)
                 {
                     var actionResult = await _actionRepository
                         .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.SettingActions?.Action ?? new(), option.Id, cToken)
                         .ConfigureAwait(false);
 
-                    if (actionResult.Status == StatusOperation.Error)
+                    if (actionResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(actionResult.Exception);
                     }
@@ -570,7 +566,7 @@ namespace ZaldeTec.Services.RepositoryService
                     .SaveAppliedActionsAsync(dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TotalsMode ?? new(), option.Id, cToken)
                     .ConfigureAwait(false);
 
-                if (dataSettingsResult.Status == StatusOperation.Error)
+                if (dataSettingsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(dataSettingsResult.Exception);
                 }
@@ -583,7 +579,7 @@ namespace ZaldeTec.Services.RepositoryService
                         await _referenceLineService.CreateOrUpdateAsync(option.Id,
                             dashboardItemsViewModelTyped.TypedDataConfigAdditional?.ReferenceLineViewModels, cToken);
 
-                    if (refrenceLineResult.Status == StatusOperation.Error)
+                    if (refrenceLineResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error(refrenceLineResult.Exception);
                     }
@@ -593,7 +589,7 @@ namespace ZaldeTec.Services.RepositoryService
                     await _dashboardItemExtraHintService.SaveAppliedDashboardItemExtraHintsAsync(dashboardItemsViewModelTyped.Id,
                         dashboardItemsViewModelTyped.TypedDataConfigAdditional?.TypedExtraHints, cToken);
                 
-                if (extraHintResult.Status == StatusOperation.Error)
+                if (extraHintResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(extraHintResult.Exception);
                 }

@@ -6,11 +6,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using ZaldeTec.Core;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Audit.Enum;
-using ZaldeTec.Audit.Interfaces;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.Core.Exceptions.Druid;
-using ZaldeTec.Core.Formats;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.Operations;
@@ -19,8 +15,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
-using ZaldeTec.Core.Constants.Consts.Process;
-using ZaldeTec.Core.Formulas;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Query.Filters;
@@ -30,32 +24,22 @@ using ZaldeTec.Core.SerializationTypes.DashboardQueryOptions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.TabularSourceOptions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Structs;
-using ZaldeTec.Core.TraceLogs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
-using ZaldeTec.Database.Entities.DashboardConfigs;
-using ZaldeTec.Database.Entities.Labels;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.RepositoriesDTOs.Dashboard;
 using ZaldeTec.DTOs.VariablesDTOs;
-using ZaldeTec.ExternalUserImport.Interfaces;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
-using ZaldeTec.Infrastructure.Localization.Interfaces;
 using ZaldeTec.Repositories.Implementation.Applications;
 using ZaldeTec.Repositories.Implementation.Dashboard;
-using ZaldeTec.Repositories.Implementation.Datasources;
 using ZaldeTec.Repositories.Implementation.Exppression;
 using ZaldeTec.Repositories.Implementation.Filters;
-using ZaldeTec.Repositories.Implementation.Labels.LabelMappers;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.Interfaces.Directory;
-using ZaldeTec.Repositories.Interfaces.Labels;
-using ZaldeTec.Repositories.Interfaces.Labels.LabelMappers;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Repositories.RepositoryModel.MetadataImport;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
@@ -88,37 +72,19 @@ using System.Security.Claims;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Core.Constants.Consts.GraphConfigStructs.Tableau;
-using ZaldeTec.Core.Constants.Consts.Metadata;
 using ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigAdditional.TabularSourceOptions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.ColorSchema;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Global;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Limits;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Core.SerializationTypes.Tableau.Report;
-using ZaldeTec.Database.Models.Relations;
-using ZaldeTec.Druid.Interfaces;
-using ZaldeTec.ExternalUserImport.Interfaces;
-using ZaldeTec.ExternalUserImport.Schedulers.Jobs;
 using ZaldeTec.Formulas;
-using ZaldeTec.Formulas.Factories;
-using ZaldeTec.Formulas.FormulaParser;
-using ZaldeTec.Formulas.Types.Variables;
 using ZaldeTec.Repositories.Implementation.Applications;
-using ZaldeTec.Repositories.Implementation.ConfigDashboards;
-using ZaldeTec.Repositories.Implementation.ConfigGraphs;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.Implementation.Exppression;
-using ZaldeTec.Repositories.Implementation.FilterDetail;
 using ZaldeTec.Repositories.Implementation.Filters;
-using ZaldeTec.Repositories.Implementation.Labels;
 using ZaldeTec.Repositories.Interfaces.Applications;
-using ZaldeTec.Repositories.Interfaces.Filter;
-using ZaldeTec.Repositories.Interfaces.Labels;
-using ZaldeTec.Repositories.Interfaces.Metadata;
-using ZaldeTec.Repositories.RepositoryModel.GraphConfigs.RelationalTables;
 using ZaldeTec.Services.RepositoryService;
-using ZaldeTec.Synchronization.Interfaces;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Datasource.Tableau;
@@ -127,13 +93,6 @@ using ZaldeTec.ViewModels.Tableau;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.GeoOptions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display;
-using ZaldeTec.Core.Exceptions.Locks;
-using ZaldeTec.Core.Constants.Consts;
-using ZaldeTec.Core.Constants.Consts.DashboardItemContants;
-using ZaldeTec.Core.Constants.Consts.Operations;
-using ZaldeTec.Core.Constants.Consts.Schedule;
-using ZaldeTec.Core.Constants.Consts.Variables;
-using ZaldeTec.Core.RefreshDatasourceStrategyItems;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Components;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display.Axis;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display.Axis.Increment;
@@ -154,11 +113,8 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization; 
-using ZaldeTec.Core.Constants.Consts.Metadata.NamespaceConstants;
-using ZaldeTec.Core.Interfaces.SerializationTypes;
 using ZaldeTec.Core.SerializationTypes.Tableau;
 using ZaldeTec.DTOs.RepositoriesDTOs.Applications;
-using ZaldeTec.Repositories.Interfaces.Security;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -208,7 +164,7 @@ public sealed partial class DashboardItemRepositoryService
     private async Task<OperationResult> DeleteSingleDashboardItemAsync(int dashboardItemId, CancellationToken cToken)
     {
         OperationResult deleteFiltersResult = await _dashboardItemFilterService.DeleteRangeWhereAsync(dashboardItemId, cToken);
-        if (deleteFiltersResult.Status == StatusOperation.Error)
+        if (deleteFiltersResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteFiltersResult.Exception);
         }
@@ -218,7 +174,7 @@ public sealed partial class DashboardItemRepositoryService
         await DeleteDashboardItemSortsAsync(dashboardItemId, cToken);
 
         OperationResult deleteFieldsResult = await _dashboardItemFieldService.DeleteRangeWhereAsync(dashboardItemId, cToken);
-        if (deleteFieldsResult.Status == StatusOperation.Error)
+        if (deleteFieldsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteFieldsResult.Exception);
         }
@@ -236,7 +192,7 @@ public sealed partial class DashboardItemRepositoryService
 
         // The item row goes last, after everything that was found through its id.
         OperationResult deleteResult = await _dashboardItemRepository.DeleteByIdAsync(dashboardItemId, cToken);
-        if (deleteResult.Status == StatusOperation.Error)
+        if (deleteResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(deleteResult.Exception);
         }
@@ -369,7 +325,7 @@ public sealed partial class DashboardItemRepositoryService
             },
             cToken);
 
-        if (itemsResult.Status == StatusOperation.Error)
+        if (itemsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(itemsResult.Exception);
         }
@@ -380,7 +336,7 @@ public sealed partial class DashboardItemRepositoryService
         {
             IOperationResult destroyDashboardItemResult = await DeleteDashboardItemAsync(itemToDestroyId, cToken);
 
-            if (destroyDashboardItemResult.Status == StatusOperation.Error)
+            if (destroyDashboardItemResult.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(destroyDashboardItemResult.Exception);
             }
@@ -433,7 +389,7 @@ public sealed partial class DashboardItemRepositoryService
                 break;
             case StatusOperation.NotFound:
                 return OperationResult.NotFound();
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDashboardResult.Exception!);
         }
 
@@ -465,7 +421,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardItems = getAllDashboardItemsResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getAllDashboardItemsResult.Exception!);
         }
 
@@ -477,7 +433,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 application = getApplicationResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getApplicationResult.Exception!);
         }
 
@@ -495,7 +451,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 directory = getDirectoryResult.Result!;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDirectoryResult.Exception!);
         }
 
@@ -510,14 +466,14 @@ public sealed partial class DashboardItemRepositoryService
         bool dashboardAccessible = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Dashboard, int>
             (
                 entityId: dashboard.Id,
-                operationType: AllowOperationType.View,
+                operationType: AllowOperationType.Read,
                 cToken: cToken
             );
 
         bool applicationParentAccessibles = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Application, int>
             (
                 entityId: application.Id,
-                operationType: AllowOperationType.View,
+                operationType: AllowOperationType.Read,
                 cToken: cToken
             );
 
@@ -549,7 +505,7 @@ public sealed partial class DashboardItemRepositoryService
                 case StatusOperation.Success:
                     appliedFilters = getAppliedFiltersResult.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(getAppliedFiltersResult.Exception!);
             }
         }
@@ -591,7 +547,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardItemsOutputViews = getDashboardItemResponsesResult.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getDashboardItemResponsesResult.Exception!);
         }
         var applicationViewSettings = await _applicationViewSettingsService.GetByApplicationIdAsync(
@@ -631,7 +587,7 @@ public sealed partial class DashboardItemRepositoryService
             case StatusOperation.Success:
                 dashboardResponse.Dashboard.IsFavorite = getFavouriteDashboardsResult.Result!.Any();
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error(getFavouriteDashboardsResult.Exception!);
         }
 

@@ -2,8 +2,6 @@ using AutoMapper;
 using Cronos;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.Core.FeatureManagement;
-using ZaldeTec.Core.MicrosoftExtension;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
@@ -11,7 +9,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Interfaces.Models;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Extension;
 using ZaldeTec.Repositories.Implementation.Action;
@@ -19,7 +16,6 @@ using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
-using ZaldeTec.Repositories.RepositoryModel.Landing.Types;
 using ZaldeTec.Resources;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using System;
@@ -108,11 +104,11 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         dItemViewSettings = totalDItemView.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(totalDItemView.Exception);
                     // NotAuthorized falls through to default: the list stays empty and building
                     // continues without this data.
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -133,9 +129,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     drillStates = dItemDrillState.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(dItemDrillState.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -155,9 +151,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     sorts = dItemSort.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(dItemSort.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -176,9 +172,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     viewSettings = viewSettingsOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(viewSettingsOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -198,9 +194,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     topNItems = topNOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(topNOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -229,9 +225,9 @@ namespace ZaldeTec.Services.RepositoryService
                         dataConfig.IsExpressionReference = true; // Mark as reference if it was null
                     }
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(customValuesConfigOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -247,9 +243,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     actions = deInOut.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(deInOut.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -270,9 +266,9 @@ namespace ZaldeTec.Services.RepositoryService
                 case StatusOperation.Success:
                     totalsMode = totalsModeOutput.Result;
                     break;
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(totalsModeOutput.Exception);
-                case StatusOperation.NotAuthorized:
+                case StatusOperation.AccessDenied:
 
                 default:
                     break;
@@ -359,7 +355,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                 // Variable controls are produced only for VariableControl items. Every other type
                 // gets null.
-                itemOutput.TypedDataConfigAdditional.VariableControls = item.GraphType != GraphType.VariableControl ? null : GetVariableControl(currentSettings);
+                itemOutput.TypedDataConfigAdditional.VariableControls = item.GraphType != GraphType.variableControl ? null : GetVariableControl(currentSettings);
 
                 var editableTableSettings = GetContainerSettings(currentSettings);
                 if (editableTableSettings != null)
@@ -388,9 +384,9 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         itemOutput.TypedDataConfigAdditional.DataFilters = filterOutput.Result.MapToDashboardItemDataFilterProperties();
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(filterOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -409,7 +405,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // Sorts whose Id matches a CardSortId go to CardSort, and the rest go to
                 // DataSortList. With CardSortIds {5} and sorts {5, 7}, CardSort gets 5 and
                 // DataSortList gets 7.
-                if (cardSort.Count > 0 && item.GraphType == GraphType.Kpi)
+                if (cardSort.Count > 0 && item.GraphType == GraphType.kpi)
                 {
                     itemOutput.TypedDataConfigAdditional.CardSort = _dashboardItemSortService.GetSortProperties(currentFields,
                         sorts.Where(w => cardSort.Select(s => s.CardSortId).Contains(w.Id)).ToList()
@@ -418,11 +414,11 @@ namespace ZaldeTec.Services.RepositoryService
                         sorts.Where(w => !cardSort.Select(s => s.CardSortId).Contains(w.Id)).ToList()
                         );
                 }
-                else if (pivotSorts.Count > 0 && item.GraphType == GraphType.Pivot)
+                else if (pivotSorts.Count > 0 && item.GraphType == GraphType.pivot_table)
                 {
                     itemOutput.TypedDataConfigAdditional.DataSortList = _dashboardItemSortService.GetSortProperties(currentFields, sorts, pivotSorts);
                 }
-                else if (heatMapSorts.Count > 0 && item.GraphType == GraphType.HeatMap)
+                else if (heatMapSorts.Count > 0 && item.GraphType == GraphType.heatmap)
                 {
                     itemOutput.TypedDataConfigAdditional.DataSortList = _dashboardItemSortService.GetSortProperties(currentFields, sorts, null, heatMapSorts);
                 }
@@ -437,7 +433,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // The user's own saved exploration takes precedence over the item's stored
                 // default. If neither exists, the mapped value is kept and still passed through
                 // normalization.
-                if (item.GraphType == GraphType.Grid || item.GraphType == GraphType.Pivot)
+                if (item.GraphType == GraphType.Grid || item.GraphType == GraphType.pivot_table)
                 {
                     var explore = userExplorations.Find(f => f.DashboardItemId == item.Id);
                     if (explore != null)
@@ -472,9 +468,9 @@ namespace ZaldeTec.Services.RepositoryService
                         // An empty result is stored as null rather than as an empty list.
                         itemOutput.TypedDataConfigAdditional.ConditionalFormatViewModels = conditionalFormatOutput.Result.Count > 0 ? conditionalFormatOutput.Result : null;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(conditionalFormatOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;
@@ -488,9 +484,9 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         itemOutput.TypedDataConfigAdditional.ConditionalDisplayViewModel = conditionalDisplayOutput.Result;
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(conditionalDisplayOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
                         // NotAuthorized leaves ConditionalDisplayViewModel at its mapped value,
                         // the same as the default case.
                         break;
@@ -509,9 +505,9 @@ namespace ZaldeTec.Services.RepositoryService
                         // collection type.
                         itemOutput.TypedDataConfigAdditional.ReferenceLineViewModels = [.. referenceLineOutput.Result];
                         break;
-                    case StatusOperation.Error:
+                    case StatusOperation.Exception:
                         return OperationResult.Error(referenceLineOutput.Exception);
-                    case StatusOperation.NotAuthorized:
+                    case StatusOperation.AccessDenied:
 
                     default:
                         break;

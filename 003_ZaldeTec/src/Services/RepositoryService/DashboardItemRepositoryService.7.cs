@@ -2,17 +2,10 @@ using System.Text.Json;
 using AutoMapper;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using ZaldeTec.Audit;
-using ZaldeTec.Audit.Models;
 using ZaldeTec.Core;
-using ZaldeTec.Core.Infrastructure.Abstract.Services;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Operations.Core;
 using ZaldeTec.Database;
-using ZaldeTec.Database.Common;
-using ZaldeTec.Database.Models.Dashboard;
-using ZaldeTec.Database.Models.Dashboard.AdvancedFilter;
-using ZaldeTec.Database.Models.Datasets;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Formulas;
 using ZaldeTec.Repositories.RepositoryModel;
@@ -29,6 +22,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.TypedModels;
 using Exception = System.Exception;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.RepositoryService
 {
@@ -346,7 +340,7 @@ namespace ZaldeTec.Services.RepositoryService
                         // Dimensions and measures whose types share a description would land in
                         // the same group, under the schema type of whichever came first.
                         dataConfigType = dimension.DimensionType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Dimension;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.dimensions;
                         
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.Dimension,
                             new DimensionDataConfigItemProperties
@@ -359,7 +353,7 @@ namespace ZaldeTec.Services.RepositoryService
                     case MeasureFormulaRepositoryModel measureFormula:
 
                         dataConfigType = measureFormula.MeasureType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Measure;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
                             new MeasureFormulaDataConfigItemProperties()
                             {
@@ -372,7 +366,7 @@ namespace ZaldeTec.Services.RepositoryService
                     case PublicMeasureRepositoryModel measure:
 
                         dataConfigType = measure.MeasureType.GetDescription().ToLower();
-                        graphDataConfigSchemaType = GraphDataConfigSchemaType.Measure;
+                        graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
                         typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
                             new MeasureFormulaDataConfigItemProperties()
                             {

@@ -6,8 +6,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
-using ZaldeTec.Audit.Constants;
-using ZaldeTec.Audit.Contracts.Requests;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
@@ -15,20 +13,17 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.RepositoryUtils;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.DashboardItemDataSettings;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
-using ZaldeTec.Database.Interfaces.Services;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Repositories.RepositoryModel.Filters;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
@@ -187,7 +182,7 @@ public sealed partial class DashboardService
             {
                 var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId,
                     entity.Id);
-                if (preparedSafeItems.Status == StatusOperation.Error)
+                if (preparedSafeItems.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(preparedSafeItems.Exception);
                 }
@@ -197,7 +192,7 @@ public sealed partial class DashboardService
                 dashboardItems = preparedSafeItems.Result.ToArray();
 
                 var createItemsResult = await _dashboardItemRepositoryService.CreateItemsAsync(entity, dashboardItems, cToken);
-                if (createItemsResult.Status == StatusOperation.Error)
+                if (createItemsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(createItemsResult.Exception);
                 }
@@ -236,7 +231,7 @@ public sealed partial class DashboardService
                     // The same preparation as on create: image uploads are moved and data configs
                     // prepared before saving.
                     var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId, entity.Id);
-                    if (preparedSafeItems.Status == StatusOperation.Error)
+                    if (preparedSafeItems.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<Dashboard>(preparedSafeItems.Exception);
                     }
@@ -250,7 +245,7 @@ public sealed partial class DashboardService
                         allowUpdateItemsFromOtherDashboards: hasAdminAccess,
                         cToken);
 
-                    if (updateResult.Status == StatusOperation.Error)
+                    if (updateResult.Status == StatusOperation.Exception)
                     {
                         return OperationResult.Error<Dashboard>(updateResult.Exception);
                     }
@@ -296,7 +291,7 @@ public sealed partial class DashboardService
         var itemsResult = await _dashboardItemRepository.GetAllWhereAsync(
             new DashboardItemRepositoryFilter { DashboardId = new PropertyFilter<int> { Equal = dashboard.Id } }, cToken);
 
-        if (itemsResult.Status == StatusOperation.Error)
+        if (itemsResult.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(itemsResult.Exception);
         }
@@ -315,7 +310,7 @@ public sealed partial class DashboardService
             foreach (var item in topLevelItems)
             {
                 var result = await _dashboardItemRepositoryService.DeleteDashboardItemAsync(item.Id, cToken);
-                if (result.Status == StatusOperation.Error)
+                if (result.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error(result.Exception);
                 }
@@ -426,7 +421,7 @@ public sealed partial class DashboardService
 
             // Preparation runs on an empty list here, so the passed item itself is not prepared.
             var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, dashboardItem.DashboardId);
-            if (preparedSafeItems.Status == StatusOperation.Error)
+            if (preparedSafeItems.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<DashboardItemViewModelTyped>(preparedSafeItems.Exception);
             }
@@ -497,9 +492,9 @@ public sealed partial class DashboardService
         // Filter items are moved to the front before the others are prepared. OrderByDescending is
         // stable, so the order within each group is kept. The check skips the copy when no filter
         // is present.
-        if (items.Exists(x => x.GraphTypeId == (int)GraphType.Filter))
+        if (items.Exists(x => x.GraphTypeId == (int)GraphType.filter))
         {
-            items = items.OrderByDescending(x => x.GraphTypeId == (int)GraphType.Filter).ToList();
+            items = items.OrderByDescending(x => x.GraphTypeId == (int)GraphType.filter).ToList();
         }
 
         foreach (var item in items)
@@ -566,7 +561,7 @@ public sealed partial class DashboardService
             var duplicatedItems = await _dashboardItemRepository.GetAllWhereAsync(
                 new DashboardItemRepositoryFilter { DashboardId = new PropertyFilter<int> { Equal = dashboardToCopy.Id } });
 
-            if (duplicatedItems.Status == StatusOperation.Error)
+            if (duplicatedItems.Status == StatusOperation.Exception)
             {
                 return dashboardToCreate;
             }

@@ -11,6 +11,7 @@ using ZaldeTec.Services.SectionAccess.OperationResults;
 using ZaldeTec.Services.SectionAccess.Interfaces;
 using ZaldeTec.Services.SectionAccess.Snapshots;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess;
 
@@ -229,11 +230,11 @@ public partial class SectionAccessTablesFacade : ISectionAccessTablesFacade
                 DataFilters = new List<DataConfigItem>
                 {
                     new(
-                        ConfigValueType.Filter,
+                        ConfigValueType.filter,
                         new DataConfigItemProperties
                         {
                             Values = accessSnapshot.RlsValues.Distinct().ToList(),
-                            FilterType = FilterType.IN,
+                            FilterType = FilterType.@in,
                             Id = relatedFieldId.Value,
                             Title = relatedField.ColumnAlias
                         })

@@ -1,27 +1,20 @@
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Core.BaseTypes.DataSourceDefinition;
-using ZaldeTec.Core.DataWarehouse;
-using ZaldeTec.Core.Modelization;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.DataWarehouseConnectionHandlers;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.DataWarehouse;
-using ZaldeTec.Filters.Options;
-using ZaldeTec.Filters.Specifications;
 using ZaldeTec.Models.Mapping.ApplicationModel;
 using ZaldeTec.Models.Options.Applications;
 using ZaldeTec.Models.Options.Models.DataSets;
 using ZaldeTec.Repositories.Implementation.Applications;
-using ZaldeTec.Repositories.Implementation.ApplicationSecurity;
-using ZaldeTec.Repositories.Implementation.Models.DataSets;
-using ZaldeTec.Repositories.Implementation.Models.Inheritances;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel.DataSet;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using ZaldeTec.Services.AppModels;
 using ZaldeTec.Services.Interfaces;
 using System.Data.Common;
+using ZaldeTec.Core.Query.Filters;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -39,7 +32,7 @@ namespace ZaldeTec.Services.SectionAccess
             // lookup.
             switch (getTableResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(getTableResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound();
@@ -62,7 +55,7 @@ namespace ZaldeTec.Services.SectionAccess
 
             switch (deleteResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error(deleteResult.Exception);
                 case StatusOperation.NotFound:
                     return OperationResult.NotFound();
@@ -93,10 +86,10 @@ namespace ZaldeTec.Services.SectionAccess
                     // On Success only the first matching table is returned.
                     return OperationResult.Success(elementsResult.Result[0]);
 
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<SectionAccessTableRepositoryModel>(elementsResult.Exception);
                 case StatusOperation.NotFound:
-                    return OperationResult.NotFound<SectionAccessTableRepositoryModel>(null);
+                    return OperationResult.NotFound<SectionAccessTableRepositoryModel>();
             }
 
             return OperationResult.Error<SectionAccessTableRepositoryModel>(new NotSupportedException());
@@ -111,10 +104,10 @@ namespace ZaldeTec.Services.SectionAccess
             var getDataSetResult = await _dataSetRepository.GetByIdAsync(dataSetId, cToken);
             switch (getDataSetResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getDataSetResult.Exception);
                 case StatusOperation.NotFound:
-                    return OperationResult.NotFound<DataSetRelatedDataDto>(null);
+                    return OperationResult.NotFound<DataSetRelatedDataDto>();
             }
             var dataSet = getDataSetResult.Result;
 
@@ -143,7 +136,7 @@ namespace ZaldeTec.Services.SectionAccess
             // to the transform below.
             switch (getApplicationDataSetsPermissionsResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getApplicationDataSetsPermissionsResult.Exception);
             }
 
@@ -160,7 +153,7 @@ namespace ZaldeTec.Services.SectionAccess
             // As above, only Error aborts; any other status continues.
             switch (getDataSetFieldsResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getDataSetFieldsResult.Exception);
 
             }
@@ -179,7 +172,7 @@ namespace ZaldeTec.Services.SectionAccess
 
             switch (getRelationshipsFieldResult.Status)
             {
-                case StatusOperation.Error:
+                case StatusOperation.Exception:
                     return OperationResult.Error<DataSetRelatedDataDto>(getRelationshipsFieldResult.Exception);
             }
 

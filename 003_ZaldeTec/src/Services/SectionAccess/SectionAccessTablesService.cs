@@ -35,16 +35,15 @@ using ZaldeTec.Core.SerializationTypes.EtlJobs;
 using ZaldeTec.Core.SerializationTypes.Formulas;
 using ZaldeTec.Core.SerializationTypes.Queries;
 using ZaldeTec.DataConnectionHandlers.Interfaces;
-using ZaldeTec.Formulas.Interfaces;
 using ZaldeTec.Services.Etl;
 using ZaldeTec.Services.MetaInformation.Implementation;
 using ZaldeTec.Services.SectionAccess.OperationResults;
 using ZaldeTec.Services.SectionAccess.Snapshots;
 using ZaldeTec.QueryBuilders.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.Database.SpecificClasses;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -177,17 +176,17 @@ namespace ZaldeTec.Services.SectionAccess
                         return OperationResult.NotFound(checkingTablesResult.Message);
                     // The exception is rebuilt from its deconstructed parts instead of being
                     // passed through.
-                    case StatusOperation.Error when checkingTablesResult.Exception is TableIsMissingColumnsException exception:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is TableIsMissingColumnsException exception:
                         {
                             var (missingColumns, dataSetAlias) = exception;
                             return OperationResult.Error(new TableIsMissingColumnsException(missingColumns, dataSetAlias));
                         }
-                    case StatusOperation.Error when checkingTablesResult.Exception is CompositeColumnValuesException compositeColumnValuesException:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is CompositeColumnValuesException compositeColumnValuesException:
                         return OperationResult.Error(compositeColumnValuesException);
-                    case StatusOperation.Error when checkingTablesResult.Exception is MissingValueColumnsException missingValueColumnsException:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is MissingValueColumnsException missingValueColumnsException:
                         return OperationResult.Error(missingValueColumnsException.DataSetAlias, messageKeyword: nameof(MissingValueColumnsException),
                             missingValueColumnsException.Columns);
-                    case StatusOperation.Error when checkingTablesResult.Exception is IsNotValidApplicationForSectionAccessException exception:
+                    case StatusOperation.Exception when checkingTablesResult.Exception is IsNotValidApplicationForSectionAccessException exception:
                         {
                             var (missingColumns, dataSetAlias) = exception;
                             return OperationResult.Error(new IsNotValidApplicationForSectionAccessException(missingColumns, dataSetAlias));
@@ -704,7 +703,7 @@ namespace ZaldeTec.Services.SectionAccess
                 {
                     DataFilters = new List<DataConfigItem>
                     {
-                        new DataConfigItem(ConfigValueType.Filter, new()
+                        new DataConfigItem(ConfigValueType.filter, new()
                         {
                             Values = rlsValues.Distinct().ToList(),
                             FilterType = FilterType.ListValues,

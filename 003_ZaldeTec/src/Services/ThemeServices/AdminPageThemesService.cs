@@ -18,7 +18,6 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Paginator;
 using System.Transactions;
 using ZaldeTec.ViewModels.Theme.AdminPage;
-using ZaldeTec.Infrastructure.Converters.Implementation.Theme;
 
 namespace ZaldeTec.Services.ThemeServices;
 
@@ -64,7 +63,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.View))
+                AllowOperationType.Read))
         {
             return OperationResult.AccessDenied<Theme>(new AccessDeniedException(
                 _localizerShared["AccessDenied"]));
@@ -93,7 +92,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         if (operationReсreate.Status == StatusOperation.Success && operationReсreate.Result.IsDefault)
         {
             var operationUnset = await UnsetOtherDefaultThemesAsync(operationReсreate.Result.Id, cToken);
-            if (operationUnset.Status == StatusOperation.Error)
+            if (operationUnset.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationUnset.Exception);
             }
@@ -104,13 +103,13 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         return operationReсreate;
     }
 
-    public async Task<OperationResult<PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default)
+    public async Task<OperationResult<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>> GetAllThemesWithPaginationAsync(BasePaginator basePaginator, CancellationToken cToken = default)
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.View))
+                AllowOperationType.Read))
         {
-            return OperationResult.AccessDenied<PagedList<ThemeAdminResponse>>(
+            return OperationResult.AccessDenied<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>(
                 new AccessDeniedException(_localizerShared["AccessDenied"]));
         }
         try
@@ -136,7 +135,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         }
         catch (Exception e)
         {
-            return OperationResult.Error<PagedList<ThemeAdminResponse>>(e);
+            return OperationResult.Error<ZaldeTec.Core.Query.PagedList<ThemeAdminResponse>>(e);
         }
     }
 
@@ -144,7 +143,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.Edit))
+                AllowOperationType.Update))
         {
             return OperationResult.AccessDenied<Theme>(new AccessDeniedException(
                 _localizerShared["AccessDenied"]));
@@ -157,7 +156,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
             case StatusOperation.Success:
                 Theme = operationGetById.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(operationGetById.Exception);
             case StatusOperation.NotFound:
                 return OperationResult.NotFound<Theme>(new ThemeNotFoundException(
@@ -186,7 +185,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         if (Theme.IsDefault)
         {
             var operationUnset = await UnsetOtherDefaultThemesAsync(id, cToken);
-            if (operationUnset.Status == StatusOperation.Error)
+            if (operationUnset.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationUnset.Exception);
             }
@@ -196,7 +195,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
             // An Error result from this check aborts the update before the theme itself is
             // written.
             var operationCheckOneDefault = await _themesService.CheckingOneThemeDefault(id, cToken);
-            if (operationCheckOneDefault.Status == StatusOperation.Error)
+            if (operationCheckOneDefault.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<Theme>(operationCheckOneDefault.Exception);
             }
@@ -221,7 +220,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
 
         // An Error result here stops the delete before the repository is called.
         var operationCheckOneDefault = await _themesService.CheckingOneThemeDefault(id, cToken);
-        if (operationCheckOneDefault.Status == StatusOperation.Error)
+        if (operationCheckOneDefault.Status == StatusOperation.Exception)
         {
             return OperationResult.Error<Theme>(operationCheckOneDefault.Exception);
         }
@@ -229,7 +228,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         return await _themesRepository.DeleteByIdAsync(id, cToken);
     }
     
-    private async Task ReplaceModifiedByUserIdWithNameAsync(PagedList<ThemeAdminResponse> collection, CancellationToken cToken = default)
+    private async Task ReplaceModifiedByUserIdWithNameAsync(ZaldeTec.Core.Query.PagedList<ThemeAdminResponse> collection, CancellationToken cToken = default)
     {
         // Null and empty ids are skipped, and Distinct queries each user once even when they
         // modified several themes.
@@ -270,7 +269,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
                     NotEqual = id
                 }
             }, cToken);
-        if (operationGetOtherDefaultThemes.Status == StatusOperation.Error)
+        if (operationGetOtherDefaultThemes.Status == StatusOperation.Exception)
         {
             return OperationResult.Error(operationGetOtherDefaultThemes.Exception);
         }
@@ -281,7 +280,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
         {
             item.IsDefault = false;
             var operationCangeFlag = await _themesRepository.UpdateAsync(item.Id, item, cToken);
-            if (operationCangeFlag.Status == StatusOperation.Error)
+            if (operationCangeFlag.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error(operationCangeFlag.Exception);
             }

@@ -132,8 +132,8 @@ public sealed class UserThemesService : IUserThemesService
             // uses only the theme Id.
             isAvailableThemeForAccess = _ticketUserProvider.TryGetUserTicket(out var ticketCode)
                 ? await _ticketAccessChecker.CheckByTicketAsync<int>(
-                    ResourceType.Theme, getResult.Result.Id, AllowOperationType.Viewing, ticketCode, cToken)
-                : await _accessCheckerFacade.CheckAsync<Theme, int>(getResult.Result, AllowOperationType.Viewing, cToken);
+                    ResourceType.Theme, getResult.Result.Id, AllowOperationType.Read, ticketCode, cToken)
+                : await _accessCheckerFacade.CheckAsync<Theme, int>(getResult.Result, AllowOperationType.Read, cToken);
         }
 
         return isAvailableThemeForAccess
@@ -187,7 +187,7 @@ public sealed class UserThemesService : IUserThemesService
         {
             case StatusOperation.Success:
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(result.Exception);
             case StatusOperation.NotFound:
             default:
@@ -240,7 +240,7 @@ public sealed class UserThemesService : IUserThemesService
             case StatusOperation.Success:
                 theme = result.Result;
                 break;
-            case StatusOperation.Error:
+            case StatusOperation.Exception:
                 return OperationResult.Error<Theme>(result.Exception);
             case StatusOperation.NotFound:
                 return OperationResult.NotFound<Theme>(
@@ -251,7 +251,7 @@ public sealed class UserThemesService : IUserThemesService
         // Only an Error status from the default-theme check blocks deletion. It runs before the
         // access check.
         var status = await _themesService.CheckingOneThemeDefault(id, cToken);
-        if (status.Status == StatusOperation.Error)
+        if (status.Status == StatusOperation.Exception)
         {
             return OperationResult.Error<Theme>(status.Exception);
         }
@@ -333,7 +333,7 @@ public sealed class UserThemesService : IUserThemesService
                 .WithTrace("Filter themes by access")
                 .AddAccessFilterAsync<Theme, int>(
                     allThemesResult.Result!,
-                    AllowOperationType.Viewing,
+                    AllowOperationType.Read,
                     cToken);
             // Materialized once so the Any check and the Add below work on the same list.
             var allowedThemesList = allowedThemes.ToList();

@@ -10,6 +10,7 @@ using ZaldeTec.Services.Access.Checkers.Base;
 using ZaldeTec.Services.Access.Checkers.Base.FilterNodes;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using QLicenseCore;
+using ZaldeTec.Core.Enums;
 
 namespace ZaldeTec.Services.Access.Checkers;
 
@@ -68,7 +69,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
         {
             case AllowOperationType.Update:
             case AllowOperationType.Delete:
-                var isNonDwhDataSource = Leaf(AccessChecker.NonDwhDataSource, expression: x => x.Category != DataSourceCategory.Dwh);
+                var isNonDwhDataSource = Leaf(AccessChecker.NonDwhDataSource, expression: x => x.Category != DataSourceCategory.DWH);
                 combinedNode &= isNonDwhDataSource;
                 break;
         }

@@ -6,6 +6,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
@@ -202,11 +203,11 @@ namespace ZaldeTec.Services.AppModels.Proxy
                     // the same id are enough; the second check runs only when the first fails.
                     var hasAccess = await _accessCheckerFacade.CheckAsync<Database.Entities.Application, int>(
                             applicationId,
-                            AllowOperationType.View,
+                            AllowOperationType.Read,
                             cToken)
                                     || await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                                      applicationId,
-                                     AllowOperationType.View,
+                                     AllowOperationType.Read,
                                      cToken);
                     if (!hasAccess)
                     {
@@ -237,11 +238,11 @@ namespace ZaldeTec.Services.AppModels.Proxy
         {
             return await _accessCheckerFacade.CheckAsync<Database.Entities.Application, int>(
                        applicationId,
-                       AllowOperationType.View,
+                       AllowOperationType.Read,
                        cToken)
                    || await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                        applicationId,
-                       AllowOperationType.View,
+                       AllowOperationType.Read,
                        cToken);
         }
 

@@ -49,21 +49,21 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             // Only successful inserts are collected here, and all of them share one combined
             // record. Any other operation type never reaches either success record.
             var successImportGroups = importGroups
-                .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
+                .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Normal, "UserGroup", "Success", "AD groups were imported");
+            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were imported");
 
             var successUpdateGroups = importGroups
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupUpdate, ImportanceLevel.Normal, "UserGroup", "Success", "AD groups were updated");
+            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupUpdate, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were updated");
 
             // A failed operation may have no Result, so the id can be null while the name comes
             // from the directory entry. Failures of any type get one Major record each.
             var failedImportGroups = importGroups
-                .Where(x => x.Value.Item2.Status == StatusOperation.Failed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .Select(x => (x.Value.Item2.Result?.Id.ToString(), x.Key.Name, x.Value.Item1, x.Value.Item2.Exception?.Message))
                 .ToList();
             foreach (var (id, name, type, message) in failedImportGroups)
@@ -71,29 +71,29 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 // Every type other than Insert is logged under the update action.
                 await SendAudit(new List<(string, string)> { (id, name) },
                     "GroupNames",
-                    type == TypeOperationResult.Insert ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
-                    ImportanceLevel.Major, "UserGroup", "Failed", message);
+                    type == TypeOperationResult.New ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
+                    ImportanceLevel.Error, "UserGroup", "Failed", message);
             }
         }
 
         public async Task AuditImportUsersResultAsync(Dictionary<IActiveDirectoryData, (TypeOperationResult, IOperationResult<Database.Entities.Identity.ZaldeTecUser>)> importUsers)
         {
             var successImportUsers = importUsers
-                .Where(x => x.Value.Item1 == TypeOperationResult.Insert && x.Value.Item2.Status == StatusOperation.Success)
+                .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Normal, "User", "Success", "AD users were imported");
+            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Info, "User", "Success", "AD users were imported");
 
             var successUpdateUsers = importUsers
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.ImportAdUserUpdate, ImportanceLevel.Normal, "User", "Success", "AD users were updated");
+            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.ImportAdUserUpdate, ImportanceLevel.Info, "User", "Success", "AD users were updated");
 
             // Failed users are identified by the directory Sid, not by the stored user Id used for
             // successes.
             var failedUsers = importUsers
-                .Where(x => x.Value.Item2.Status == StatusOperation.Failed)
+                .Where(x => x.Value.Item2.Status == StatusOperation.Exception)
                 .Select(x => (Id: x.Key.Sid, Name: x.Key.Name, Type: x.Value.Item1, x.Value.Item2.Exception.Message))
                 .ToList();
             // Each record is awaited before the next is sent, so records are written in list
@@ -102,8 +102,8 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             {
                 await SendAudit(new List<(string, string)> { (failedUser.Id, failedUser.Name) },
                     "UserNames",
-                    failedUser.Type == TypeOperationResult.Insert ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
-                    ImportanceLevel.Major, "User", "Failed", failedUser.Message);
+                    failedUser.Type == TypeOperationResult.New ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
+                    ImportanceLevel.Error, "User", "Failed", failedUser.Message);
             }
         }
     }

@@ -8,7 +8,6 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Entities.Identity.UserConnector;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Services.Interfaces;
@@ -171,7 +170,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
     {
         var allGroupsResult = await _userGroupService.GetAllUserGroupsAsync(CToken);
         // Converts a Cancelled result into OperationCanceledException when the token is cancelled.
-        if (allGroupsResult.Status == StatusOperation.Cancelled)
+        if (allGroupsResult.Status == StatusOperation.Aborted)
         {
             CToken.ThrowIfCancellationRequested();
         }
@@ -195,7 +194,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
             {
                 var groupsBySidNamesResult =
                     await _userGroupService.GetUserGroupsBySidNamesAsync(_importUser.Groups, CToken);
-                if (groupsBySidNamesResult.Status == StatusOperation.Cancelled)
+                if (groupsBySidNamesResult.Status == StatusOperation.Aborted)
                 {
                     CToken.ThrowIfCancellationRequested();
                 }

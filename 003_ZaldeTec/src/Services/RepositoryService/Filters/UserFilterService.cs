@@ -163,7 +163,7 @@ public sealed class UserFilterService : IUserFilterService
 
                         // Only Error stops the loop. A NotFound result from the update lets the
                         // loop go on.
-                        if (result.Status is StatusOperation.Error)
+                        if (result.Status is StatusOperation.Exception)
                         {
                             // This returns before CommitAsync, so the commit is skipped for every
                             // change made so far in this block.
@@ -332,7 +332,7 @@ public sealed class UserFilterService : IUserFilterService
 
         if (filters.Count is 0)
         {
-            return OperationResult.NotFound<List<FilterGroupServiceModel>?>(null);
+            return OperationResult.NotFound<List<FilterGroupServiceModel>?>();
         }
 
         return OperationResult.Success(filters);
