@@ -28,6 +28,7 @@ using Betalgo.Ranul.OpenAI.Extensions;
 using PuppeteerSharp;
 using PuppeteerSharp.BrowserData;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.AuditArchivingServices.Interfaces;
 using ZaldeTec.Services.Interfaces.BackgroundProcesses;
 using ZaldeTec.Database.DbContext;

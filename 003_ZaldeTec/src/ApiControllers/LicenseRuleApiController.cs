@@ -23,6 +23,7 @@ using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Exceptions.Licenses;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.License;

@@ -10,6 +10,7 @@ using ZaldeTec.Database.Entities.UserConnectors;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using Microsoft.AspNetCore.Identity;

@@ -68,7 +68,7 @@ namespace ZaldeTec.ApiControllers
                   AdminPageType.ResourceAttribute, AdminPageType.ResourceAttributeModifiers
             };
 
-            if (!(await _accessService.IsMethodAccessible(methodType, AllowOperationType.ReadData)))
+            if (!(await _accessService.IsMethodAccessible(methodType, AllowOperationType.Read)))
             {
                 // JsonResult has no StatusCode of its own here, so the 403 set on Response is kept
                 // when the result is written.
@@ -96,7 +96,7 @@ namespace ZaldeTec.ApiControllers
         public async Task<IActionResult> GetApplicationsAttributesAsync(CancellationToken cToken = default)
         {
             if (!(await _accessService
-                .IsMethodAccessible(AdminPageType.AvailableModuleLinks, AllowOperationType.ReadData)))
+                .IsMethodAccessible(AdminPageType.AvailableModuleLinks, AllowOperationType.Read)))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"], 403);
             }
@@ -125,7 +125,7 @@ namespace ZaldeTec.ApiControllers
         public async Task<IActionResult> GetAttributesByType(string type)
         {
             // Only the operation type is checked here, with no admin page given.
-            if (!(await _accessService.IsMethodAccessible(AllowOperationType.ReadData)))
+            if (!(await _accessService.IsMethodAccessible(AllowOperationType.Read)))
             {
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()));
@@ -149,7 +149,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         public async Task<ActionResult> Options(Option option)
         {
-            if (!(await _accessService.IsMethodAccessible(AllowOperationType.ReadData)))
+            if (!(await _accessService.IsMethodAccessible(AllowOperationType.Read)))
             {
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].ToString()));
@@ -178,11 +178,11 @@ namespace ZaldeTec.ApiControllers
         {
             // Read access to either the modifiers page or the attributes page is enough; the
             // attributes page is checked only when the modifiers page check fails.
-            var resourceModifiersAccess = await _accessService.IsMethodAccessible(AdminPageType.ResourceAttributeModifiers, AllowOperationType.ReadData);
+            var resourceModifiersAccess = await _accessService.IsMethodAccessible(AdminPageType.ResourceAttributeModifiers, AllowOperationType.Read);
 
             if (!resourceModifiersAccess)
             {
-                resourceModifiersAccess = await _accessService.IsMethodAccessible(AdminPageType.ResourceAttribute, AllowOperationType.ReadData);
+                resourceModifiersAccess = await _accessService.IsMethodAccessible(AdminPageType.ResourceAttribute, AllowOperationType.Read);
             }
 
             if (resourceModifiersAccess)

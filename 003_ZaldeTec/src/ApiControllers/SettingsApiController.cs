@@ -37,6 +37,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.UserConnector;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels;

@@ -18,6 +18,7 @@ using ZaldeTec.DTOs.UserGroupDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Middlewares;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.UserGroup;

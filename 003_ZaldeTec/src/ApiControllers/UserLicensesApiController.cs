@@ -16,6 +16,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.UserAuth;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using Microsoft.Extensions.Localization;

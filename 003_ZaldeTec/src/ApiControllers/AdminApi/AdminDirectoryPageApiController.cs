@@ -22,6 +22,7 @@ using ZaldeTec.Exceptions.Concrete.Directory;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;

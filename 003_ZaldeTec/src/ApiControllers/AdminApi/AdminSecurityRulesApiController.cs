@@ -17,6 +17,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities.Admin;
 using ZaldeTec.Repositories.Interfaces.Admin;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;

@@ -20,6 +20,7 @@ using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
 using ZaldeTec.Services.ServiceModel;
 using ZaldeTec.Swagger.Attributes.Accesses;

@@ -15,6 +15,7 @@ using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.GetApplicationData;

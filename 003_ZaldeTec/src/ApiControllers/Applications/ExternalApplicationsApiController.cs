@@ -18,6 +18,7 @@ using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Application;

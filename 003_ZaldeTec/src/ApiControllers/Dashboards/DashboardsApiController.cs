@@ -21,6 +21,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Middlewares;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;

@@ -26,6 +26,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Mappers;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.SubDatasets;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.ViewModels;

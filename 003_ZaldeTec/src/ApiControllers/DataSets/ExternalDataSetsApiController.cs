@@ -12,6 +12,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.DataSet.External.GetDataFieldDataTypes;

@@ -34,6 +34,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
@@ -121,7 +122,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetAppDataSources(CancellationToken cToken)
     {
-        var dataSourceIds = await (await this.AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Root, cToken))
+        var dataSourceIds = await (await this.AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Read, cToken))
             .Select(x => x.DataSourceId)
             .Distinct()
             .ToListAsync();
@@ -506,7 +507,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
             return new JsonResult(new ErrorResponse<string>(this.LocalizerShared["DataSourceIsNotFound"].ToString()));
         }
 
-        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(targetDataSource.Id, AllowOperationType.Root))
+        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(targetDataSource.Id, AllowOperationType.Read))
         {
             this.Response.StatusCode = 403;
             return new JsonResult(new ErrorResponse<string>(this.LocalizerShared["AccessDenied"].ToString()));
@@ -549,7 +550,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
             .Include(x => x.Parameters)
             .SingleAsync(DatasourceConditionsHelper.IsWritableDwhExpression);
 
-        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(dataWarehouseSource.Id, AllowOperationType.Root))
+        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(dataWarehouseSource.Id, AllowOperationType.Read))
         {
             this.Response.StatusCode = 403;
             return new JsonResult(new ErrorResponse<string>(this.LocalizerShared["AccessDenied"].ToString()));
@@ -644,7 +645,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
     /// <returns>Название файлов</returns>
     [HttpGet]
     [ActionName("datasource/{id}/files")]
-    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Root)]
+    [AccessesDescription(ResourceType.DataSource, AllowOperationType.Read)]
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> GetFiles([FromRoute] int id, DataSourceType datasourceType)
     {
@@ -655,7 +656,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
             return new JsonResult(new ErrorResponse<string>(this.LocalizerShared["WrongDataSourceType"].ToString()));
         }
 
-        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(id, AllowOperationType.Root))
+        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(id, AllowOperationType.Read))
         {
             this.Response.StatusCode = 403;
             return new JsonResult(new ErrorResponse<string>(this.LocalizerShared["AccessDenied"].ToString()));

@@ -22,6 +22,7 @@ using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Mediators.Interfaces;

@@ -10,6 +10,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.DataSource;
 using ZaldeTec.ViewModels.DataSource.External.GetDataSources;

@@ -11,6 +11,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Middlewares;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Common.External;

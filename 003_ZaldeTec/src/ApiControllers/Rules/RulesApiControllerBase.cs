@@ -18,6 +18,7 @@ using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Rule;
 using System;

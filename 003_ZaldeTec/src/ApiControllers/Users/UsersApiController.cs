@@ -41,6 +41,7 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.DTOs.UsersDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.ViewModels.Users;
 using CookieOptions = Microsoft.AspNetCore.Http.CookieOptions;
 

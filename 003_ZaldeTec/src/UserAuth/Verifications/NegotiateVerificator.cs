@@ -2,7 +2,6 @@ using System;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Authentication.Negotiate;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
@@ -16,6 +15,10 @@ namespace ZaldeTec.UserAuth.Verifications;
 
 public sealed class NegotiateVerificator : IAuthenticationHeaderVerificator
 {
+    // the scheme name of Microsoft.AspNetCore.Authentication.Negotiate (NegotiateDefaults.AuthenticationScheme); that package is served
+    // only at 10.x, which needs System.DirectoryServices.Protocols 10.x against the central 9.0.23
+    private static class NegotiateDefaults { public const string AuthenticationScheme = "Negotiate"; }
+
     private readonly IKerberosTicketAuthenticator _authenticator;
     private readonly IStringLocalizer<NegotiateVerificator> _localizer;
     private readonly ILogger<NegotiateVerificator> _logger;

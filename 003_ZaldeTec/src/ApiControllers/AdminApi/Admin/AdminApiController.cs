@@ -21,6 +21,7 @@ using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.AppModels.Proxy;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.Swagger.Attributes;
 using ZaldeTec.Swagger.Attributes.Accesses;

@@ -8,6 +8,7 @@ using ZaldeTec.DTOs.UsersDTOs;
 using ZaldeTec.Services;
 using ZALDETEC.ExternalUserImport;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using OperationResult = ZaldeTec.Core.Operations.OperationResult;
 using ZALDETEC.ExternalUserImport.Dto;
 using ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers;

@@ -12,6 +12,7 @@ using ZALDETEC.ExternalUserImport;
 using ZALDETEC.ExternalUserImport.Dto;
 using ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.UserAuth.Kerberos.Interfaces;
 
 namespace ZaldeTec.UserAuth.AuthenticeStrategies.Implementations;
