@@ -261,7 +261,7 @@ namespace ZaldeTec.ApiControllers
                         if (!await _ticketUserAccessChecker.CheckByTicketAsync(
                                 ResourceType.Application,
                                 application.Value.Id,
-                                ZaldeTecOperations.Read.AllowOperationType,
+                                AllowOperationType.Read,
                                 ticket,
                                 cToken))
                         {
@@ -872,7 +872,7 @@ namespace ZaldeTec.ApiControllers
                     if (!await _ticketUserAccessChecker.CheckByTicketAsync(
                             ResourceType.Application,
                             application.Id,
-                            ZaldeTecOperations.Read.AllowOperationType,
+                            AllowOperationType.Read,
                             ticket,
                             cToken))
                     {

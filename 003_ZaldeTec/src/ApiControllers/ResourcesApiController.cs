@@ -9,6 +9,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Resources;
+using static ZaldeTec.Services.ResourceService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

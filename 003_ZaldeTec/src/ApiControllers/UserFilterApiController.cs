@@ -22,6 +22,7 @@ using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.UserFilters;
+using ZaldeTec.ViewModels.Filters;
 using ZaldeTec.ViewModels.Users;
 using ZaldeTec.ApiControllers.Applications;
 using Microsoft.AspNetCore.Authorization;

@@ -24,6 +24,8 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.GetApplicationData;
 using ZaldeTec.ViewModels.Application.External.GetApplications;
+using ZaldeTec.ViewModels.Application.External.GetApplication;
+using ZaldeTec.ViewModels.Application.External.DeleteApplication;
 using ZaldeTec.ViewModels.Application.External.GetApplicationData;
 using ZaldeTec.ViewModels.Application.External.PutApplication;
 using ZaldeTec.ViewModels.Common.External;

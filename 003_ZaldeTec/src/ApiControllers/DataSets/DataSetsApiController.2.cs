@@ -165,9 +165,9 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             else
             {
                 // The ticket path checks access with the ticket alone and resolves no user id.
-                appIsAccessible = await _ticketUserAccessChecker.CheckByTicketAsync<int>(ResourceType.Application, dashboard.ApplicationId, ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
+                appIsAccessible = await _ticketUserAccessChecker.CheckByTicketAsync<int>(ResourceType.Application, dashboard.ApplicationId, AllowOperationType.Read, ticket, cToken);
                 dashIsAccessible = await _ticketUserAccessChecker.CheckByTicketAsync<int>(ResourceType.Dashboard, dashboard.Id
-                    , ZaldeTecOperations.Read.AllowOperationType, ticket, cToken);
+                    , AllowOperationType.Read, ticket, cToken);
                 if (!appIsAccessible || !dashIsAccessible)
                 {
                     return ResponseHelper.ErrorResponse(

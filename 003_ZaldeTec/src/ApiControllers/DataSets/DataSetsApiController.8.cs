@@ -79,7 +79,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                                         !dset.IsDirect &&
                                         Db.DataTransferJobInfos.Any(jobInfo =>
                                             jobInfo.EtlTableId == dset.Id &&
-                                            jobInfo.Status == EtlStatus.Complete));
+                                            jobInfo.Status == DataTransferJobStatus.Finished));
         }
         else
         {
@@ -90,7 +90,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                                         !dset.IsDirect &&
                                         Db.DataTransferJobInfos.Any(jobInfo =>
                                             jobInfo.EtlTableId == dset.Id &&
-                                            jobInfo.Status == EtlStatus.Complete));
+                                            jobInfo.Status == DataTransferJobStatus.Finished));
         }
 
         // Transform types are stored as strings, so they are converted here for EF Core to compare

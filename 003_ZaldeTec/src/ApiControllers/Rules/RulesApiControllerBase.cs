@@ -362,7 +362,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         // The audit entry is written only after a successful save, so rule.Id holds the
         // database-assigned key.
         await _auditService.AddSecurityAuditRecordAsync(
-            LoggableActions.Security.AddSecurityRule,
+            SecurityLoggableAction.SecurityRuleCreated,
             ImportanceLevel.Info,
             nameof(SecurityRule),
             securityRule.Name,
@@ -389,7 +389,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             if (!isAccess)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    LoggableActions.Security.UpdateSecurityRule,
+                    SecurityLoggableAction.SecurityRuleEdited,
                     ImportanceLevel.Info,
                     nameof(SecurityRule),
                     input?.Name,
@@ -429,7 +429,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (!isAccess)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 currentRule?.Name,
@@ -447,7 +447,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (currentRule == null)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 null,
@@ -465,7 +465,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (currentRule.SecurityRuleType == SecurityRuleType.Default)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 currentRule.Name,
@@ -491,7 +491,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.Custom, CancellationToken.None);
 
         await _auditService.AddSecurityAuditRecordAsync(
-            LoggableActions.Security.DeleteSecurityRule,
+            SecurityLoggableAction.SecurityRuleDeleted,
             ImportanceLevel.Info,
             nameof(SecurityRule),
             currentRule.Name,

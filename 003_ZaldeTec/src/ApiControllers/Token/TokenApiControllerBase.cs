@@ -11,6 +11,7 @@ using ZaldeTec.Exceptions.UserAuth;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.SerializationTypes.Responses;
+using ZaldeTec.ViewModels;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Users;
 

@@ -75,6 +75,7 @@ namespace ZaldeTec.ApiControllers.Users
         private readonly IAuditService _auditService;
         private readonly ITraceEventsLogger<TraceEventsLog>? _traceEventsLogger;
         private readonly IUserSessionManager _userSessionManager;
+        private readonly IBackgroundJobClient _backgroundJobClient;
 
         /// <summary>
         /// The trace events logger is optional and defaults to null when it is not registered.
@@ -98,6 +99,7 @@ namespace ZaldeTec.ApiControllers.Users
             BulkUserOperationsService bulkUserOperationsService,
             UserConnectorService userConnectorService,
             IUserSessionManager userSessionManager,
+            IBackgroundJobClient backgroundJobClient,
             ITraceEventsLogger<TraceEventsLog>? traceEventsLogger = null) : base(db, accessService, localizerShared, userManager, traceEventsLogger)
         {
             _usersService = usersService;
@@ -115,6 +117,7 @@ namespace ZaldeTec.ApiControllers.Users
             _auditService = auditService;
             _traceEventsLogger = traceEventsLogger;
             _userSessionManager = userSessionManager;
+            _backgroundJobClient = backgroundJobClient;
         }
 
         /// <summary>

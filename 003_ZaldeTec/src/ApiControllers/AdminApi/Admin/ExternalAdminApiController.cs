@@ -7,6 +7,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
