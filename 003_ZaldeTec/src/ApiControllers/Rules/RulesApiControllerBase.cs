@@ -18,6 +18,7 @@ using ZaldeTec.DTOs.RulesDTOs;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Rule;
 using System;
@@ -361,7 +362,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         // The audit entry is written only after a successful save, so rule.Id holds the
         // database-assigned key.
         await _auditService.AddSecurityAuditRecordAsync(
-            LoggableActions.Security.AddSecurityRule,
+            SecurityLoggableAction.SecurityRuleCreated,
             ImportanceLevel.Info,
             nameof(SecurityRule),
             securityRule.Name,
@@ -388,7 +389,7 @@ public abstract class RulesApiControllerBase : ControllerBase
             if (!isAccess)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    LoggableActions.Security.UpdateSecurityRule,
+                    SecurityLoggableAction.SecurityRuleEdited,
                     ImportanceLevel.Info,
                     nameof(SecurityRule),
                     input?.Name,
@@ -428,7 +429,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (!isAccess)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 currentRule?.Name,
@@ -446,7 +447,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (currentRule == null)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 null,
@@ -464,7 +465,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         if (currentRule.SecurityRuleType == SecurityRuleType.Default)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.Security.DeleteSecurityRule,
+                SecurityLoggableAction.SecurityRuleDeleted,
                 ImportanceLevel.Info,
                 nameof(SecurityRule),
                 currentRule.Name,
@@ -490,7 +491,7 @@ public abstract class RulesApiControllerBase : ControllerBase
         await _securityRuleCacheService.ClearCacheByTypeAsync(SecurityRuleType.Custom, CancellationToken.None);
 
         await _auditService.AddSecurityAuditRecordAsync(
-            LoggableActions.Security.DeleteSecurityRule,
+            SecurityLoggableAction.SecurityRuleDeleted,
             ImportanceLevel.Info,
             nameof(SecurityRule),
             currentRule.Name,

@@ -8,6 +8,7 @@ using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
