@@ -16,7 +16,6 @@ namespace ZaldeTec.Database.Migrations
             // populated table, and all existing items start with equal order.
             migrationBuilder.AddColumn<decimal>(
                 name: "order",
-                schema: "zaldetec",
                 table: "DashboardItems",
                 type: "numeric",
                 nullable: false,
@@ -30,7 +29,6 @@ namespace ZaldeTec.Database.Migrations
             // 0.
             migrationBuilder.DropColumn(
                 name: "order",
-                schema: "zaldetec",
                 table: "DashboardItems");
         }
     }

@@ -15,6 +15,9 @@ namespace ZaldeTec.Database.Migrations
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropTable(
+                name: "DashboardItemButtonViewSettings");
+
+            migrationBuilder.DropTable(
                 name: "DashboardItemContainerViewSettings");
 
             migrationBuilder.DropTable(
