@@ -281,7 +281,7 @@ public class SessionHandler(
 
         return new
         (
-            await auditService.AddAuditRecordAsync(userName, LoggableAction.View, resourceType, resourceId, resourceName, null, statusOperation),
+            await auditService.AddAuditRecordAsync(userName, LoggableAction.Entry, resourceType, resourceId, resourceName, null, statusOperation),
             resourceType,
             resourceId
         );
@@ -338,7 +338,7 @@ public class SessionHandler(
         var previousUserEntryAuditRecord = await db.AuditRecords
             .Where(w => w.UserId == userId
                         && w.Section == "System"
-                        && w.Action == LoggableAction.View
+                        && w.Action == LoggableAction.Entry
                         && w.ExitTime != null
                         && w.ExitTime > DateTime.UtcNow.AddSeconds(-30))
             .OrderByDescending(o => o.ExitTime).FirstOrDefaultAsync();
@@ -347,7 +347,7 @@ public class SessionHandler(
         foreach (var auditRecord in await db.AuditRecords
                      .Where(w => w.UserId == userId
                                  && w.Section == "System"
-                                 && w.Action == LoggableAction.View
+                                 && w.Action == LoggableAction.Entry
                                  && w.ExitTime == null)
                      .OrderByDescending(o => o.ActionTime).ToArrayAsync())
         {
@@ -364,7 +364,7 @@ public class SessionHandler(
 
         // Добавляем информацию о входе.
         else
-            await auditService.AddAuditRecordAsync(userName, LoggableAction.View, "System", "session-start", "Начало сессии", null, StatusOperation.Success);
+            await auditService.AddAuditRecordAsync(userName, LoggableAction.Entry, "System", "session-start", "Начало сессии", null, StatusOperation.Success);
 
         await db.SaveChangesAsync();
     }

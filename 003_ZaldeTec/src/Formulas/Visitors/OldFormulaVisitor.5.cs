@@ -20,8 +20,8 @@ namespace ZaldeTec.Formulas.Visitors
     {
         private void AddStringCastForTemporalComparison(IASTNode stringNode, ASTNodeType temporalType)
         {
-            var isDate = temporalType == ASTNodeType.DateASTNodeType;
-            if (temporalType == ASTNodeType.DateASTNodeType) 
+            var isDate = temporalType == ASTNodeType.Date;
+            if (temporalType == ASTNodeType.Date) 
                 _propertiesList.Add(new StartToDateExpressionProperties());
             // End markers are added in reverse order of the start markers, so a date value is
             // emitted as ToDate(TryToDateTime(value)) and a datetime value as

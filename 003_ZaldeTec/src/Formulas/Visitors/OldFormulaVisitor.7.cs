@@ -305,7 +305,7 @@ namespace ZaldeTec.Formulas.Visitors
             // Only integer or negative number literals are emitted as the interval amount.
             // Anything else becomes a null amount, and its node and children are marked visited so
             // a later traversal does not emit them.
-            if (node.Add.GetASTNodeType() == ASTNodeType.Int || node.Add.GetASTNodeType() == ASTNodeType.NegativeNumber)
+            if (node.Add.GetASTNodeType() == ASTNodeType.Int || node.Add.GetASTNodeType() == ASTNodeType.Int)
             {
                 node.Add.Access(this);
             }
@@ -381,7 +381,7 @@ namespace ZaldeTec.Formulas.Visitors
             _propertiesList
                 .Add(new StartIntervalExpressionProperties());
 
-            if (node.Add.GetASTNodeType() == ASTNodeType.Int || node.Add.GetASTNodeType() == ASTNodeType.NegativeNumber)
+            if (node.Add.GetASTNodeType() == ASTNodeType.Int || node.Add.GetASTNodeType() == ASTNodeType.Int)
             {
                 node.Add.Access(this);
             }
@@ -417,7 +417,7 @@ namespace ZaldeTec.Formulas.Visitors
             var addType = node.Add.GetASTNodeType();
 
             // Same rule as AddMonths: a non-numeric amount is replaced by null and skipped.
-            if (addType == ASTNodeType.Int || addType == ASTNodeType.NegativeNumber)
+            if (addType == ASTNodeType.Int || addType == ASTNodeType.Int)
             {
                 node.Add.Access(this);
             }

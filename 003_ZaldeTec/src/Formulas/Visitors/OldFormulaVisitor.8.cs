@@ -46,7 +46,7 @@ namespace ZaldeTec.Formulas.Visitors
             {
                 // A literal integer is wrapped in toInt64OrNull text. Any other expression gets a
                 // long cast through the cast markers.
-                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.LiteralIntegerExpressionAstNode)
+                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.Int)
                 {
                     _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, "toInt64OrNull("));
                     node.PeriodNumber.Access(this);
@@ -111,7 +111,7 @@ namespace ZaldeTec.Formulas.Visitors
             skipCount = _propertiesList.Count;
             if (node.PeriodNumber != null)
             {
-                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.LiteralIntegerExpressionAstNode)
+                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.Int)
                 {
                     _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, "toInt64OrNull("));
                     node.PeriodNumber.Access(this);
