@@ -159,7 +159,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
             var tempTableSchemaName = await GetTempTableSchemaName(cToken);
             var tempTableName = DwhTableNameHelper.GetDwhTableName(
                 dataSourceId,
-                isPreliminaryLoad: true);
+                isPreliminary: true);
             await DeleteDataWarehouseTableAsync(
                 tempTableSchemaName,
                 tempTableName,
@@ -621,7 +621,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
         // warehouse table name of the data source.
         return licenseUid + "_" + DwhTableNameHelper.GetDwhTableName(
             dataSourceId,
-            isPreliminaryLoad: false);
+            isPreliminary: false);
     }
 
     public async Task<string> GetEtlTableStorageSchemaNameOrDefaultAsync(
