@@ -155,7 +155,7 @@ public sealed class ApplicationRepository :
         var dir = await _db.Directories.SingleOrDefaultAsync(a => a.Id == entity.DirectoryId);
         if (dir is null)
         {
-            return OperationResult.NotFound<Application>(null);
+            return OperationResult.NotFound<Application>();
         }
         // The theme is set before Add so the same SaveChanges stores it with the new application.
         await SetDefaultThemeInNewApplicationAsync(entity);

@@ -110,7 +110,7 @@ public sealed class GeoServerRepository : IGeoServerRepository
             var entity = await _db.GeoServers.FirstOrDefaultAsync(gs => gs.Id == id, cToken);
             if (entity == null)
             {
-                return OperationResult.NotFound<GeoServer>(null);
+                return OperationResult.NotFound<GeoServer>();
             }
 
             _db.Remove(entity);

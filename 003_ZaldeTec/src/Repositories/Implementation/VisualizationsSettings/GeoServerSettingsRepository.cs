@@ -99,7 +99,7 @@ public sealed class GeoServerSettingsRepository : IGeoServerSettingsRepository
             {
                 // NotFound is given an explicit type argument because null alone carries no type
                 // to infer.
-                return OperationResult.NotFound<GeoServerSetting>(null);
+                return OperationResult.NotFound<GeoServerSetting>();
             }
 
             _db.Remove(entity);
