@@ -15,6 +15,7 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.RepositoryService;
+using ZaldeTec.CloneExtensions;
 
 
 namespace ZaldeTec.Services;

@@ -25,7 +25,7 @@ using ZaldeTec.QueryComposers.Implementation;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using Group = ZaldeTec.Database.Models.DashboardItem.DataFilterGroup;
+using Group = ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup;
 using DataConfig = ZaldeTec.Database.Models.DashboardItem.DataConfig;
 using DataConfigItem = ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItem;
 using DataConfigItemProperties = ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItemProperties;

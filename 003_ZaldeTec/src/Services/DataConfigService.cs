@@ -177,7 +177,7 @@ namespace ZaldeTec.Services
 		}
 
 		public async Task<bool> RemoveInapplicableFiltersAsync(
-			List<Database.Models.DashboardItem.DataFilterGroup> filtersToCheck,
+			List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> filtersToCheck,
 			Dictionary<string, Database.Models.DashboardItem.DataConfig> dataConfigs,
 			Database.Models.DashboardItem.DataConfigAdditional dataConfigAdditional,
 			int applicationId,
@@ -219,11 +219,11 @@ namespace ZaldeTec.Services
 			}
 
 			// Iterating a copy keeps the loop independent of the property reassignments below.
-			List<Database.Models.DashboardItem.DataFilterGroup> allFiltersGroups = filtersToCheck == null
+			List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> allFiltersGroups = filtersToCheck == null
 				? []
 				: [.. filtersToCheck];
 
-			List<Database.Models.DashboardItem.DataFilterGroup> approvedFilters = [];
+			List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> approvedFilters = [];
 			List<List<DataConfigItem>> approvedTotalFilters = [];
 
 			var fieldIds = dataConfigs.GetAllFieldIds(dataConfigAdditional);
@@ -237,11 +237,11 @@ namespace ZaldeTec.Services
 
                 var fieldIdToDataSetIdDict = _applicationDataContainer.DataSetFields.Where(f => allFieldIds.Contains(f.Id)).ToDictionary(f => f.Id, f => f.DataSetId);
 
-				foreach (Database.Models.DashboardItem.DataFilterGroup fg in allFiltersGroups)
+				foreach (ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup fg in allFiltersGroups)
 				{
 					List<DataConfigItem> approvedDataConfigItems = [];
 
-					Database.Models.DashboardItem.DataFilterGroup approvedFilterGroup = new Database.Models.DashboardItem.DataFilterGroup
+					ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup approvedFilterGroup = new ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup
 					{
 						DataFilters = [],
 						JoinType = fg.JoinType
@@ -308,7 +308,7 @@ namespace ZaldeTec.Services
 
             if (dataConfigAdditional.DataFilterGroups == null)
             {
-                dataConfigAdditional.DataFilterGroups = new List<Database.Models.DashboardItem.DataFilterGroup>(dataConfigAdditional.DataFilters.Count);
+                dataConfigAdditional.DataFilterGroups = new List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup>(dataConfigAdditional.DataFilters.Count);
             }
 
             foreach (var filter in dataConfigAdditional.DataFilters)
@@ -318,7 +318,7 @@ namespace ZaldeTec.Services
                 var filterExists = dataConfigAdditional.DataFilterGroups.Any(dfg => dfg.DataFilters.SequenceEqual(filter));
                 if (!filterExists)
                 {
-                    dataConfigAdditional.DataFilterGroups.Add(new Database.Models.DashboardItem.DataFilterGroup
+                    dataConfigAdditional.DataFilterGroups.Add(new ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup
                     {
                         DataFilters = filter,
                         JoinType = JoinTypeHelper.FromFiltersCountAnd(dataConfigAdditional.DataFilterGroups.Count)

@@ -21,6 +21,7 @@ using ZaldeTec.ViewModels.Etl;
 using ZaldeTec.Models.Constants;
 using NLog;
 using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Extensions;
 
 namespace ZaldeTec.Services;
 

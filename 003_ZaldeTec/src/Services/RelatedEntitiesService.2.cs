@@ -14,6 +14,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.SubDatasets;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Infrastructure.Extensions;
 
 namespace ZaldeTec.Services;
 

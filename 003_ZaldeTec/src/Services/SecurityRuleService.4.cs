@@ -7,6 +7,7 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Models.Data;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.CloneExtensions;
 
 namespace ZaldeTec.Services;
 

@@ -15,6 +15,7 @@ using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.SharedResource;
+using ZaldeTec.Core.Extensions;
 
 namespace ZaldeTec.Services;
 

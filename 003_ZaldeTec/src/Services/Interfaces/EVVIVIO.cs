@@ -35,7 +35,7 @@ public interface IQueryDataService
 	/// limit and offset are required, so there is no default page. trimStringValues defaults to
 	/// false, and sortConfig to null.
 	/// </summary>
-	System.Threading.Tasks.Task<string[]> GetDistinctTableValuesByFieldIdAsync(int fieldId, int applicationId, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> rlsFilters, int limit, int offset, System.Collections.Generic.IEnumerable<ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItem> sortConfig = null, bool trimStringValues = false, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
+	System.Threading.Tasks.Task<string[]> GetDistinctTableValuesByFieldIdAsync(int fieldId, int applicationId, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> rlsFilters, int limit, int offset, System.Collections.Generic.IEnumerable<ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItem> sortConfig = null, bool trimStringValues = false, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	/// <summary>
 	/// A call with only a field id, and optionally a token, binds to this overload. The overload
 	/// above also needs applicationId, rlsFilters, limit and offset. The one below needs a
@@ -46,12 +46,12 @@ public interface IQueryDataService
 	/// dataFilters, origDataFilters and rlsFilters share one type, so passing them in the wrong
 	/// order compiles without complaint.
 	/// </summary>
-	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult<ZaldeTec.SerializationTypes.FilterResultWithCount>> GetDistinctTableValuesByFieldId(int applicationId, ZaldeTec.ViewModels.Paginator.FilterOptionsInputPaginator filterOptionsInputPaginator, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> dataFilters, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> origDataFilters, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> rlsFilters, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
-	System.Threading.Tasks.Task<System.Collections.Generic.List<string>> GetPossibleFilterValuesAsync(int applicationId, int fieldId, System.Collections.Generic.List<string> checkedValues, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> rlsFilters, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
+	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult<ZaldeTec.SerializationTypes.FilterResultWithCount>> GetDistinctTableValuesByFieldId(int applicationId, ZaldeTec.ViewModels.Paginator.FilterOptionsInputPaginator filterOptionsInputPaginator, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> dataFilters, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> origDataFilters, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> rlsFilters, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
+	System.Threading.Tasks.Task<System.Collections.Generic.List<string>> GetPossibleFilterValuesAsync(int applicationId, int fieldId, System.Collections.Generic.List<string> checkedValues, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> rlsFilters, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	/// <summary>
 	/// omitColumnNames is required; an empty sequence is the way to omit nothing.
 	/// </summary>
-	System.Threading.Tasks.Task<ZaldeTec.SerializationTypes.QueryData> GetModelTablePreviewQueryDataAsync(ZaldeTec.Database.Entities.ETL.EtlTable etlTable, System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> rlsFilters, System.Collections.Generic.IEnumerable<string> omitColumnNames, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
+	System.Threading.Tasks.Task<ZaldeTec.SerializationTypes.QueryData> GetModelTablePreviewQueryDataAsync(ZaldeTec.Database.Entities.ETL.EtlTable etlTable, System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> rlsFilters, System.Collections.Generic.IEnumerable<string> omitColumnNames, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	System.Threading.Tasks.Task<ZaldeTec.SerializationTypes.QueryData> GetTransformedFileSourceQueryData(ZaldeTec.Database.Entities.DataSet dataset, System.Collections.Generic.List<ZaldeTec.ViewModels.DataSet.DataSetTransformationViewModel> transformations, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 }
 
@@ -109,7 +109,7 @@ public interface IRestrictionsService
 	/// RemoveOmitFieldRelationshipsForUserAsync and GetRestrictionsByAppIdAsync, so callers need
 	/// the matching id form. The token has no default here and must be passed.
 	/// </summary>
-	System.Threading.Tasks.Task<System.Collections.Generic.List<ZaldeTec.Database.Models.DashboardItem.DataFilterGroup> > GetApplicationRlsForCurrentUserAsync(System.Guid applicationId, System.Threading.CancellationToken cToken);
+	System.Threading.Tasks.Task<System.Collections.Generic.List<ZaldeTec.SerializationTypes.DashboardItem.DataFilterGroup> > GetApplicationRlsForCurrentUserAsync(System.Guid applicationId, System.Threading.CancellationToken cToken);
 	System.Threading.Tasks.Task<bool> UserHasOmitsOnFieldsAsync(System.Collections.Generic.IEnumerable<ZaldeTec.Core.DTOs.DataSetFields.DataSetFieldDTO> fields, System.Guid applicationId, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken));
 	System.Threading.Tasks.Task<System.Collections.Generic.List<int> > GetOmitFieldsIdsAsync(int datasetId, System.Guid applicationId, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	System.Threading.Tasks.Task<bool> ExistRLsOmitOnDataSetAsync(int datasetId, System.Guid applicationId, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken));

@@ -24,6 +24,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using static ZaldeTec.Repositories.RepositoryModel.DashboardItemModelRepository;
 using static ZaldeTec.Services.Interfaces.IDataFilterService;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Core.Infrastructure.Extensions;
 
 namespace ZaldeTec.Services.RepositoryService;
 

@@ -11,6 +11,7 @@ using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
 using QLicenseCore;
 using static ZaldeTec.Services.Access.Checkers.Base.FilterNodes.FilterNodeExtensions;
+using ZaldeTec.Core.QueryLogs;
 
 namespace ZaldeTec.Services.Access.Checkers;
 

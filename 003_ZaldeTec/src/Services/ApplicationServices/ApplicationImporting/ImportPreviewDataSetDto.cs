@@ -9,7 +9,7 @@ namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 /// <summary>
 /// ExistDataSet is null when no data set with a matching name exists in the database.
 /// </summary>
-internal record ImportPreviewDataSetDto(Models.DataSet? ExistDataSet,
+internal record ImportPreviewDataSetDto(ZaldeTec.Database.Entities.DataSet? ExistDataSet,
     DataSourceExportView? DataSourceExportView,
     DataSetExportView DataSetExportView)
 {
