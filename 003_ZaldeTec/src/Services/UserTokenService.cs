@@ -65,14 +65,23 @@ public sealed partial class UserTokenService : IUserTokenService {
         var dateThreshold = DateTime.UtcNow.AddDays(-30);
         // ExecuteDeleteAsync deletes directly in the database and does not update entities already
         // tracked by the context.
-        var removed = await _dbContext.PixUserTokens
+        var removed = await _dbContext.EvvivioUserTokens
                                       .Where(w => w.EntryDate < dateThreshold|| w.IsBlocked)
                                       .ExecuteDeleteAsync(cancellationToken);
         _logger.LogInformation("UsersService.ClearUserTokensAsync job: Removed {I} old and blocked tokens", removed);
     }
 
+    /// <summary>
+    /// Marks every unblocked token of the user as blocked, so none of them is active afterwards.
+    /// </summary>
+    public async Task BlockActiveTokensAsync (string userId, CancellationToken cancellationToken = default) {
+        await _dbContext.EvvivioUserTokens
+                        .Where(w => w.UserId == userId && !w.IsBlocked)
+                        .ExecuteUpdateAsync(s => s.SetProperty(w => w.IsBlocked, true), cancellationToken);
+    }
+
     public Task<bool> HasActiveTokensAsync (string userId, CancellationToken cancellationToken = default) =>
-        _dbContext.PixUserTokens.AnyAsync(w => w.UserId == userId && !w.IsBlocked, cancellationToken);
+        _dbContext.EvvivioUserTokens.AnyAsync(w => w.UserId == userId && !w.IsBlocked, cancellationToken);
 
     public async Task ClearScheduledJobsWithExpiredTokensAsync (CancellationToken cancellationToken = default) {
         // Reads from 0 to int.MaxValue, so every scheduled job is fetched in one call.
@@ -90,7 +99,7 @@ public sealed partial class UserTokenService : IUserTokenService {
     }
 
     public async Task<bool> IsRefreshTokenBlockedAsync (string refreshToken, CancellationToken cancellationToken = default) {
-        var item = await _dbContext.PixUserTokens.AsNoTracking()
+        var item = await _dbContext.EvvivioUserTokens.AsNoTracking()
                                    .FirstOrDefaultAsync(x => x.RefreshToken == refreshToken, cancellationToken);
         // An unknown refresh token counts as blocked.
         return item is null || item.IsBlocked;
@@ -98,23 +107,23 @@ public sealed partial class UserTokenService : IUserTokenService {
 
     public Task<bool> HasActiveTokensAsync (string userId, AuthenticationType authenticationType,
                                             CancellationToken cancellationToken) =>
-        _dbContext.PixUserTokens
+        _dbContext.EvvivioUserTokens
                   .AnyAsync(ut => !ut.IsBlocked && ut.AuthenticationType == authenticationType
                                && userId == ut.UserId, cancellationToken);
 
     public Task<bool> HasActiveTokensByAccessTokenAsync (string accessToken, CancellationToken cancellationToken) =>
-        _dbContext.PixUserTokens.AnyAsync(ut => ut.AccessToken == accessToken && !ut.IsBlocked, cancellationToken);
+        _dbContext.EvvivioUserTokens.AnyAsync(ut => ut.AccessToken == accessToken && !ut.IsBlocked, cancellationToken);
 
     public Task<bool> HasActiveTokensByAccessTokenAsync (string accessToken, AuthenticationType authenticationType,
                                                          CancellationToken cancellationToken) =>
-        _dbContext.PixUserTokens
+        _dbContext.EvvivioUserTokens
                   .AnyAsync(ut => ut.AccessToken == accessToken
                                && !ut.IsBlocked
                                && ut.AuthenticationType == authenticationType, cancellationToken);
 
     public async Task<IOperationResult<UserToken>> GetUserTokenByRefreshToken (string refreshToken,
                                                                                CancellationToken cancellationToken = default) {
-        var userToken = await _dbContext.PixUserTokens.AsNoTracking()
+        var userToken = await _dbContext.EvvivioUserTokens.AsNoTracking()
                                         .FirstOrDefaultAsync(x => x.RefreshToken == refreshToken, cancellationToken);
         // A missing token returns NotFound rather than throwing.
         return userToken is null ? OperationResult.NotFound<UserToken>() : OperationResult.Success(userToken);

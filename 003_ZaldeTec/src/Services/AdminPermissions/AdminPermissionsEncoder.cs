@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using ZaldeTec.Database.Entities.Admin;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes.Admin;
 
@@ -152,7 +153,7 @@ namespace ZaldeTec.Services.AdminPermissions
         /// <summary>
         /// Enables the flags passed by index; throws if a requested flag index is null
         /// </summary>
-        private void EnableModifierFlags(IEnumerable<ModifierModel> modifiers, int? createFlagIndex, int? readFlagIndex,
+        private void EnableModifierFlags(IEnumerable<AdminPageModifier> modifiers, int? createFlagIndex, int? readFlagIndex,
             int? updateFlagIndex, int? deleteFlagIndex)
         {
             // A null index means the page has no such operation, so a request for it is rejected
