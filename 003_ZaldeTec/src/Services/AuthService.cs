@@ -125,7 +125,7 @@ public class AuthService
                             case StatusOperation.Exception:
                                 throw operation.Exception!;
                             case StatusOperation.NotFound:
-                            case StatusOperation.Aborted:
+                            case StatusOperation.AccessDenied:
                                 ldapAuth = new LdapAuth { Authenticated = false };
                                 break;
                             case StatusOperation.Aborted:
@@ -135,7 +135,7 @@ public class AuthService
                         }
 
                         break;
-                    case StatusOperation.Aborted:
+                    case StatusOperation.AccessDenied:
                         ldapAuth = new LdapAuth { Authenticated = false };
                         break;
                     case StatusOperation.Aborted:

@@ -102,9 +102,9 @@ public class ConditionalFormatService : IConditionalFormatService
 
             if (repositoryResponse.Status != StatusOperation.Success)
             {
-                // A Removed status skips this item with nothing copied; any other failure stops
+                // A NotFound status skips this item with nothing copied; any other failure stops
                 // the remaining items.
-                if (repositoryResponse.Status != StatusOperation.Removed) throw repositoryResponse.Exception!;
+                if (repositoryResponse.Status != StatusOperation.NotFound) throw repositoryResponse.Exception!;
                 continue;
             }
             

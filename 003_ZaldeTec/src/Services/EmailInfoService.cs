@@ -97,13 +97,13 @@ public sealed class EmailInfoService : IEmailInfoService
                 false);
 
             IOperationResult<string> result = await _messageService.SendMailAsync(messageRequest, cToken);
-            if (result.Status == StatusOperation.SUCCEEDED)
+            if (result.Status == StatusOperation.Success)
             {
                 _logger.LogInformation("{LogInfo}", $"An email about full of {storageLogType} was sent to the following addresses: {securityAuditSettings.Emails.Value}. Current storage size: {BytesToMBString(currentLogSize, 1)} bytes. Text email message: {messageBody}");
             }
             else
             {
-                if (result is not null && result.Status == StatusOperation.CANCELLED)
+                if (result is not null && result.Status == StatusOperation.Aborted)
                 {
                     if (result.Exception is not null and OperationCanceledException)
                     {

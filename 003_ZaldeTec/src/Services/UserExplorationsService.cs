@@ -18,7 +18,7 @@ public sealed class UserExplorationsService(IDashboardItemRepository dashboardIt
         var dashboardItemFromDatabase = await _dashboardItemRepository.GetByIdAsync(exploration.DashboardItemId, cToken);
         // Not-found is checked first so a missing item is reported as not-found rather than as a
         // general error.
-        if(dashboardItemFromDatabase.Status == StatusOperation.NotFoundError) {
+        if(dashboardItemFromDatabase.Status == StatusOperation.NotFound) {
             return OperationResult.NotFound<UserExplorationsRepositoryModel>();
         } else if(dashboardItemFromDatabase.Status != StatusOperation.Success) {
             return OperationResult.Error<UserExplorationsRepositoryModel>(dashboardItemFromDatabase.Exception!);

@@ -150,7 +150,7 @@ public sealed class DashboardItemActionRepositoryService
                 await _actionRepository.UpdateRangeAsync(updateModels, cToken);
                 break;
             // Nothing is stored yet, so every requested action is created directly.
-            case StatusOperation.Empty:
+            case StatusOperation.NotFound:
                 var createActions1 = MapToCreateActions(actions, idViewSettings, type);
                 var operationCreateActions1 = await _actionRepository.CreateRangeAsync(createActions1, cToken);
                 if (operationCreateActions1.Status == StatusOperation.Exception)

@@ -76,7 +76,7 @@ public sealed class AdminPageThemesService : IAdminPageThemesService
     {
         if (!await _adminAccessService.IsMethodAccessible(
                 AdminPageType.Themes,
-                AllowOperationType.Add))
+                AllowOperationType.Create))
         {
             return OperationResult.AccessDenied<Theme>(new AccessDeniedException(
                 _localizerShared["AccessDenied"]));

@@ -38,7 +38,7 @@ public class GetLogStorageStateUseCase : ILogStorageUseCase
 
         // Cancellation is rethrown rather than logged, so the caller sees the run as cancelled,
         // not failed.
-        if (getStorageResult?.Status == StatusOperation.OperationCanceled
+        if (getStorageResult?.Status == StatusOperation.Aborted
             && getStorageResult.Exception is OperationCanceledException)
         {
             throw getStorageResult.Exception;

@@ -69,8 +69,8 @@ namespace ZaldeTec.Services.RepositoryService.Filters
                 Description = bookmarkCreateViewModel.Description,
                 IsHidden = bookmarkCreateViewModel.IsHidden,
                 Type = bookmarkCreateViewModel.IsPublic
-                    ? Database.Models.Enums.DirectoryType.Public
-                    : Database.Models.Enums.DirectoryType.Private,
+                    ? Database.Models.Enums.DirectoryType.Shared
+                    : Database.Models.Enums.DirectoryType.Personal,
                 OwnerId = ownerId,
                 DashboardId = bookmarkCreateViewModel.DashboardId,
                 FilterIdList = filters.SelectMany(s => s.FilterList).Select(s => s.DimensionFilter.Id).ToList(),
