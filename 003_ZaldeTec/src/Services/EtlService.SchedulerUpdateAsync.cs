@@ -192,7 +192,7 @@ public sealed partial class EtlService
             {
                 if (startedJob != null)
                 {
-                    startedJob.Status = DataTransferJobStatus.Error;
+                    startedJob.Status = DataTransferJobStatus.Failed;
                     startedJob.DateEnd = DateTime.UtcNow;
                     startedJob.Comment = argExc.Message;
                     _db.Update(startedJob);

@@ -44,7 +44,7 @@ public sealed partial class ImportUserService : IImportUserService
                 .Where(u => candidates.Contains(u.UserName) && !activeNames.Contains(u.UserName) &&
                             u.IsActive &&
                             _dbContext.UserConnectorReferences.Any(r =>
-                                r.UserId == u.Id && r.Connector.Type == UserConnectorType.ActiveDirectory))
+                                r.UserId == u.Id && r.Connector.Type == UserConnectorType.Ldap))
                 .Select(u => new UserDto(u.Id, u.UserName))
                 .ToArrayAsync(cToken);
         }

@@ -210,7 +210,7 @@ namespace ZaldeTec.Services
               , Items = items.ToArray()
             };
 
-            return OperationResult.Ok(foundDataSets);
+            return OperationResult.Success(foundDataSets);
         }
         /// <summary>
         /// Skips recalculation, and still returns Ok, when any DWH data set of the application has
@@ -234,7 +234,7 @@ namespace ZaldeTec.Services
                            .Where(p => p.DataSet != null && _dwhService.UseDwh(p.DataSet))
                            .Any(x => x.Width == 0 || x.Height == 0))
             {
-                return OperationResult.Ok();
+                return OperationResult.Success();
             }
 
             return await RecalculateModelTablesFieldsPlacementAsync(application, cToken);
@@ -680,7 +680,7 @@ namespace ZaldeTec.Services
 
             // Persists what the context tracks. The raw SQL batches were committed separately.
             await _db.SaveChangesAsync(cToken);
-            return OperationResult.Ok();
+            return OperationResult.Success();
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace ZaldeTec.Services.Etl
 			DataTransferJobInfo? currentJob = await _databaseContext
 				.DataTransferJobInfos
 				.Where(dt => dt.EtlTableId == etlTable.Id)
-				.Where(dt => dt.Status == DataTransferJobStatus.NotPerform || dt.Status == DataTransferJobStatus.InProcess)
+				.Where(dt => dt.Status == DataTransferJobStatus.NotPerform || dt.Status == DataTransferJobStatus.InProgress)
 				.OrderByDescending(dt => dt.DateStart)
 				.FirstOrDefaultAsync(cToken);
 			if (currentJob is null)
@@ -81,14 +81,14 @@ namespace ZaldeTec.Services.Etl
 				return await CreateDataSetTransferStatusAsync(
 					etlTable,
 					userId,
-					DataTransferJobStatus.InProcess,
+					DataTransferJobStatus.InProgress,
 					now,
 					null,
 					cToken: cToken
 				);
 			}
 
-			currentJob.Status    = DataTransferJobStatus.InProcess;
+			currentJob.Status    = DataTransferJobStatus.InProgress;
 			currentJob.DateStart = now; 
 			currentJob.UserId    = userId; 
 			currentJob.UserName  = await _usersService.GetUserName(userId); 
@@ -108,7 +108,7 @@ namespace ZaldeTec.Services.Etl
 			var successDataTransfers = await _dataTransferJobInfoRepository.GetAllWhereAsync(new DataTransferJobInfoRepositoryFilter
 			{
 				EtlTableId = new() { Equal = sourceTableId },
-				Status = new() { Equal = DataTransferJobStatus.Success }
+				Status = new() { Equal = DataTransferJobStatus.Finished }
 			}, cToken);
 
 			if (successDataTransfers is null || successDataTransfers.Count == 0)

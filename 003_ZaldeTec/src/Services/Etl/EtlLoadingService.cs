@@ -396,7 +396,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             cToken.ThrowIfCancellationRequested();
             // Success and DateEnd are set only after the whole transfer completes.
             await transferFunc();
-            currentDataTransferJobInfo.Status = DataTransferJobStatus.Success;
+            currentDataTransferJobInfo.Status = DataTransferJobStatus.Finished;
             currentDataTransferJobInfo.DateEnd = DateTime.UtcNow;
 
             if (updateMetaInformation)
@@ -415,7 +415,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             // The specific exception types must stay above the general catch, because each maps to
             // its own status. Missing databases and parent datasets become Error, SQL load
             // failures become Exception, and anything else becomes Warning.
-            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Error, e,
+            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Failed, e,
                 etlLogger, eventsPublisher, dwhName, null, cToken);
             _logger.LogError(e, "Error while Load Data (Database not exists)");
         }
@@ -427,7 +427,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         }
         catch (SubDatasetParentNotExistsException e)
         {
-            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Error, e,
+            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Failed, e,
                 etlLogger, eventsPublisher, dwhName, "The parent dataset does not exist.", cToken);
             _logger.LogError(e, "Error while Load Data");
         }

@@ -100,7 +100,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             //Creating a new group
             var tmpNewGroup = _mapper.Map<ActiveDirectoryGroupData, UserGroupDto>(group);
             //Add upper Connector criteria
-            tmpNewGroup.Connectors.Add(new ConnectorDto { Id = userConnectorId, Name = "", Type = UserConnectorType.LdapUserConnector });
+            tmpNewGroup.Connectors.Add(new ConnectorDto { Id = userConnectorId, Name = "", Type = UserConnectorType.Ldap });
             var resultCreate = await _userGroupService.CreateUserGroupAsync(tmpNewGroup, cToken);
             return (group, (TypeOperationResult.New,resultCreate));
         }
@@ -108,7 +108,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
         //Updating an existing group
         var tmpUpdateGroup = tmpExistGroup with { Name = group.Name };
         //Add upper Connector criteria
-        tmpUpdateGroup.Connectors.Add(new ConnectorDto { Id = userConnectorId, Name = "", Type = UserConnectorType.LdapUserConnector });
+        tmpUpdateGroup.Connectors.Add(new ConnectorDto { Id = userConnectorId, Name = "", Type = UserConnectorType.Ldap });
         var resultUpdate = await _userGroupService.UpdateUserGroupAsync(tmpExistGroup.Id, tmpUpdateGroup, cToken);
         return (group, (TypeOperationResult.Update,resultUpdate));
     }

@@ -61,7 +61,7 @@ public class DwhDataSetMetaInformationService:AbstractDataSetMetaInformationServ
                 .OrderBy(o => o.DateEnd)
                .LastOrDefaultAsync(cToken))?.Status;
 
-        return jobStatus.HasValue && jobStatus.Value == DataTransferJobStatus.Success;
+        return jobStatus.HasValue && jobStatus.Value == DataTransferJobStatus.Finished;
     }
 
     public async Task<IOperationResult<DataSetMetaInformationDTO?>> SaveMetaInformationAsync(int dataSetId, CancellationToken cToken)
