@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.Services.RepositoryService;
+using static ZaldeTec.Services.RepositoryService.DashboardItemFieldService;
 
 namespace ZaldeTec.Services.Interfaces.RepositoryService;
 
