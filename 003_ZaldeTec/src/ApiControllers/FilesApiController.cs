@@ -107,7 +107,7 @@ public sealed class FilesApiController : ControllerBase
         });
         if (!allowed)
         {
-            return StatusCode(403, new ErrorResponse(_localizerShared[nameof(SharedResource.AccessDenied)].ToString()));
+            return StatusCode(403, new ErrorResponse(_localizerShared["AccessDenied"].ToString()));
         }
 
         var file = Request.Form.Files.FirstOrDefault();
@@ -169,7 +169,7 @@ public sealed class FilesApiController : ControllerBase
                 Response.StatusCode = 403;
                 return new JsonResult(new
                 {
-                    Message = _localizerShared[nameof(SharedResource.AccessDenied)].ToString(),
+                    Message = _localizerShared["AccessDenied"].ToString(),
                 });
             }
         }
@@ -184,7 +184,7 @@ public sealed class FilesApiController : ControllerBase
                 Response.StatusCode = 403;
                 return new JsonResult(new
                 {
-                    Message = _localizerShared[nameof(SharedResource.AccessDenied)].ToString(),
+                    Message = _localizerShared["AccessDenied"].ToString(),
                 });
             }
         }
@@ -205,7 +205,7 @@ public sealed class FilesApiController : ControllerBase
             {
                 return new JsonResult(new
                 {
-                    Message = _localizerShared[nameof(SharedResource.DataSourceIsNotFound)].ToString(),
+                    Message = _localizerShared["DataSourceIsNotFound"].ToString(),
                 });
             }
             var dataSourcePath = dataSourcePathParameterResult.Result.FirstOrDefault().Value;
@@ -300,7 +300,7 @@ public sealed class FilesApiController : ControllerBase
         {
             Response.StatusCode = StatusCodes.Status403Forbidden;
 
-            return new JsonResult(new ErrorResponse(_localizerShared[nameof(SharedResource.AccessDenied)].Value));
+            return new JsonResult(new ErrorResponse(_localizerShared["AccessDenied"].Value));
         }
 
         if (Request.Form.Files.Count == 0)

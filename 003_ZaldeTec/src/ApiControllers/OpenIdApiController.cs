@@ -130,15 +130,15 @@ namespace ZaldeTec.ApiControllers
 					},
 				};
 				await _auditService.AddSecurityAuditRecordAsync(
-	                securityAction: SecurityLoggableAction.Login,
-	                importance: ImportanceLevel.Info,
-	                affectedObject: "User",
-	                affectedObjectName: user.UserName,
-	                affectedObjectId: user.Id,
-	                changedParameters: changeRecords,
-	                result: "Success",
-	                description: "Login by user",
-	                changedBy: user);
+	                action: SecurityLoggableAction.Login,
+	                importanceLevel: ImportanceLevel.Info,
+	                operationObject: "User",
+	                operationObjectName: user.UserName,
+	                operationObjectAddress: user.Id,
+	                changedParametersData: changeRecords,
+	                operationResult: "Success",
+	                message: "Login by user",
+	                user: user);
 
 				return Redirect($"~/login?openid=success");
             }

@@ -98,8 +98,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				SecurityLoggableAction.LicenceUploaded,
 				ImportanceLevel.Error,
 				nameof(UserLicense),
-				status: "Failed",
-				description: "AccessDenied"
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Failed",
+				message: "AccessDenied"
 			);
 			return StatusCode(StatusCodes.Status403Forbidden, new LicenseUploadResponse(0, _localizerShared["AccessDenied"]));
 		}
@@ -111,8 +114,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				SecurityLoggableAction.LicenceUploaded,
 				ImportanceLevel.Error,
 				nameof(UserLicense),
-				status: "Failed",
-				description: "File is not found"
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Failed",
+				message: "File is not found"
 			);
 			return BadRequest(new LicenseUploadResponse(0, _localizer["LicenseFileIsNotFound"]));
 		}
@@ -133,8 +139,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				SecurityLoggableAction.LicenceUploaded,
 				ImportanceLevel.Error,
 				nameof(UserLicense),
-				status: "Failed",
-				description: errMsg
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Failed",
+				message: errMsg
 			);
 			return BadRequest(new LicenseUploadResponse(total, errMsg));
 		}
@@ -198,8 +207,11 @@ public sealed class UserLicensesApiController: ControllerBase
 			null,
 			licenseFile.Name,
 			changedParameters,
-			status: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
-			description: string.IsNullOrEmpty(errorStr) ? "License was added successfully" : "An error occurred while processing the license",
+			operationObjectName: null,
+			operationObjectAddress: null,
+			changedParametersData: null,
+			operationResult: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
+			message: string.IsNullOrEmpty(errorStr) ? "License was added successfully" : "An error occurred while processing the license",
 			null,
 			null,
 			null,
@@ -229,8 +241,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				SecurityLoggableAction.LicenceUploaded,
 				ImportanceLevel.Error,
 				nameof(UserLicense),
-				status: "Failed",
-				description: "Not a first-time upload, should upload via admin"
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Failed",
+				message: "Not a first-time upload, should upload via admin"
 			);
 			return BadRequest(new LicenseUploadResponse(0, _localizer["MethodIsUnavailable"]));
 		}
@@ -242,8 +257,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				SecurityLoggableAction.LicenceUploaded,
 				ImportanceLevel.Error,
 				nameof(UserLicense),
-				status: "Failed",
-				description: "File is not found"
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Failed",
+				message: "File is not found"
 			);
 			return BadRequest(new LicenseUploadResponse(0, _localizer["LicenseFileIsNotFound"]));
 		}
@@ -319,8 +337,11 @@ public sealed class UserLicensesApiController: ControllerBase
 			null,
 			licenseFile.Name,
 			changedParameters,
-			status: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
-			description: string.IsNullOrEmpty(errorStr) ? null : "An error occurred while processing the license",
+			operationObjectName: null,
+			operationObjectAddress: null,
+			changedParametersData: null,
+			operationResult: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
+			message: string.IsNullOrEmpty(errorStr) ? null : "An error occurred while processing the license",
 			null,
 			null,
 			null,
@@ -561,8 +582,11 @@ public sealed class UserLicensesApiController: ControllerBase
 				usernamesJoined,
 				string.Join(", ", resultList),
 				changedParameters,
-				status: "Success",
-				description: "License was revoked"
+				operationObjectName: null,
+				operationObjectAddress: null,
+				changedParametersData: null,
+				operationResult: "Success",
+				message: "License was revoked"
 			);
 		}
 	}

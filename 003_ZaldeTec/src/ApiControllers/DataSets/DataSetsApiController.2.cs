@@ -89,7 +89,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         string userId = string.Empty;
 
         // ресурс дашборда, обязательный для получения флага IsAuthNeeded
-        SharedResource dashboardItemResource = null;
+        Database.Entities.SharedResource dashboardItemResource = null;
 
         Dashboard dashboard;
         IOperationResult<bool> isTicketUser;

@@ -141,7 +141,7 @@ public sealed partial class DataSetsApiController
         // Only succeeded jobs count, newest DateEnd first. With no succeeded job this stays at its
         // default and is reported as the last reload time without further checks.
         var lastSuccessfulDateEnd = await Db.DataTransferJobInfos.AsNoTracking()
-            .Where(d => d.EtlTable.Id == datasetId && d.Status == DataTransferJobStatus.Succeeded)
+            .Where(d => d.EtlTable.Id == datasetId && d.Status == DataTransferJobStatus.Finished)
             .OrderByDescending(d => d.DateEnd)
             .Select(d => d.DateEnd)
             .FirstOrDefaultAsync(cToken);

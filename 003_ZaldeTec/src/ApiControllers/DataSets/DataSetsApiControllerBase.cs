@@ -198,7 +198,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         dataSetData.HasChildren = await Db.SubDatasetTreeNodes.CheckHasDatasetChildrenAsync(targetDataSet.Id, cToken);
         // Takes the latest end date among successful transfers, or the default when there is none
         // or the collection is null.
-        dataSetData.LastSuccessDataTransfer = targetDataSet.DataTransferJobInfos?.Where(dt => dt.Status == DataTransferJobStatus.Success).OrderByDescending(dt => dt.DateEnd).Select(dt => dt.DateEnd).FirstOrDefault();
+        dataSetData.LastSuccessDataTransfer = targetDataSet.DataTransferJobInfos?.Where(dt => dt.Status == DataTransferJobStatus.Finished).OrderByDescending(dt => dt.DateEnd).Select(dt => dt.DateEnd).FirstOrDefault();
 
         // Only datasets with IsDirect equal to false get the warehouse source type; otherwise
         // DwhSourceTypeId keeps its mapped value.

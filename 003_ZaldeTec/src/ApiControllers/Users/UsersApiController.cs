@@ -193,15 +193,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (!await AccessService.WithTrace("Check admin permissions").IsMethodAccessible(AdminPageType.Users, AllowOperationType.Delete))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserDeleted,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user?.UserName,
-                    operationSubjectAddress: userId,
-                    changedParameters: auditParameters,
+                    action: SecurityLoggableAction.UserDeleted,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user?.UserName,
+                    operationObjectAddress: userId,
+                    changedParametersData: auditParameters,
                     operationResult: "Failed",
-                    operationResultInfo: "AccessDenied",
-                    cancellationToken: default);
+                    message: "AccessDenied",
+                    cToken: default);
 
                 return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
             }
@@ -209,13 +209,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (user == null)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserDeleted,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectAddress: userId,
+                    action: SecurityLoggableAction.UserDeleted,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectAddress: userId,
+                    operationObjectName: null,
+                    changedParametersData: null,
                     operationResult: "Failed",
-                    operationResultInfo: "User is not found",
-                    cancellationToken: default);
+                    message: "User is not found",
+                    cToken: default);
 
                 return ResponseHelper.ErrorResponse(_localizer["UserIsNotFound"].ToString(), 404);
             }
@@ -253,14 +255,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Create))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: "AccessDenied",
-                    cancellationToken: default);
+                    message: "AccessDenied",
+                    cToken: default);
 
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(_localizer["AccessDenied"].ToString()));
@@ -271,14 +274,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (user.Password != user.PasswordConfirm)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: "Password confirmation failed",
-                    cancellationToken: default);
+                    message: "Password confirmation failed",
+                    cToken: default);
 
                 Response.StatusCode = 400;
                 return new JsonResult(new ErrorResponse(_localizer["ConfirmPasswordErrorMessage"].ToString()));
@@ -298,14 +302,15 @@ namespace ZaldeTec.ApiControllers.Users
                 Response.StatusCode = 400;
                 var errorMessage = string.Join(" ", passwordErrors);
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: errorMessage,
-                    cancellationToken: default);
+                    message: errorMessage,
+                    cToken: default);
                 
                 return new JsonResult(new ErrorResponse(errorMessage));
             }
@@ -324,15 +329,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (result.Succeeded)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: newUser.UserName,
-                    operationSubjectAddress: newUser.Id,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: newUser.UserName,
+                    operationObjectAddress: newUser.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Success",
-                    operationResultInfo: "User was created",
-                    cancellationToken: default);
+                    message: "User was created",
+                    cToken: default);
             }
             
             if (!result.Succeeded)
@@ -340,14 +345,15 @@ namespace ZaldeTec.ApiControllers.Users
                 Response.StatusCode = 400;
                 var errorMessage = string.Join(", ", result.Errors.Select(s => s.Description));
 				await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: errorMessage,
-                    cancellationToken: default);
+                    message: errorMessage,
+                    cToken: default);
 				
                 return new JsonResult(new ErrorResponse(errorMessage));
             }
@@ -373,14 +379,15 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 var errorMessage = string.Join(", ", addForceChangeClaimResult.Errors.Select(s => s.Description));
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: errorMessage,
-                    cancellationToken: default);
+                    message: errorMessage,
+                    cToken: default);
                 
                 Response.StatusCode = 400;
                 return new JsonResult(new ErrorResponse(errorMessage));
@@ -393,14 +400,15 @@ namespace ZaldeTec.ApiControllers.Users
                 if (addGroupsClaimResult.Status != StatusOperation.Success)
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
-                        loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Info,
-                        operationSubject: "User",
-                        operationSubjectName: user.Name,
-                        changedParameters: changedParameters,
+                        action: SecurityLoggableAction.UserCreated,
+                        importanceLevel: ImportanceLevel.Info,
+                        operationObject: "User",
+                        operationObjectName: user.Name,
+                        changedParametersData: changedParameters,
+                        operationObjectAddress: null,
                         operationResult: "Failed",
-                        operationResultInfo: addGroupsClaimResult.Exception.Message,
-                        cancellationToken: default);
+                        message: addGroupsClaimResult.Exception.Message,
+                        cToken: default);
                     
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(addGroupsClaimResult.Exception.Message));
@@ -418,14 +426,15 @@ namespace ZaldeTec.ApiControllers.Users
                 {
                     var errorMessage = string.Join(", ", addLoginResult.Errors.Select(s => s.Description));
                     await _auditService.AddSecurityAuditRecordAsync(
-                        loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Info,
-                        operationSubject: "User",
-                        operationSubjectName: user.Name,
-                        changedParameters: changedParameters,
+                        action: SecurityLoggableAction.UserCreated,
+                        importanceLevel: ImportanceLevel.Info,
+                        operationObject: "User",
+                        operationObjectName: user.Name,
+                        changedParametersData: changedParameters,
+                        operationObjectAddress: null,
                         operationResult: "Failed",
-                        operationResultInfo: errorMessage,
-                        cancellationToken: default);
+                        message: errorMessage,
+                        cToken: default);
                     
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(errorMessage));
@@ -436,14 +445,15 @@ namespace ZaldeTec.ApiControllers.Users
                 {
                     var errorMessage = string.Join(", ", addActiveDirectoryAuthClaimResult.Errors.Select(s => s.Description));
                     await _auditService.AddSecurityAuditRecordAsync(
-                        loggableAction: SecurityLoggableAction.UserCreated,
-                        importance: ImportanceLevel.Info,
-                        operationSubject: "User",
-                        operationSubjectName: user.Name,
-                        changedParameters: changedParameters,
+                        action: SecurityLoggableAction.UserCreated,
+                        importanceLevel: ImportanceLevel.Info,
+                        operationObject: "User",
+                        operationObjectName: user.Name,
+                        changedParametersData: changedParameters,
+                        operationObjectAddress: null,
                         operationResult: "Failed",
-                        operationResultInfo: errorMessage,
-                        cancellationToken: default);
+                        message: errorMessage,
+                        cToken: default);
                     
                     Response.StatusCode = 400;
                     return new JsonResult(new ErrorResponse(errorMessage));
@@ -464,14 +474,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (operation.Status == StatusOperation.NotFound)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserCreated,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.Name,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserCreated,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.Name,
+                    changedParametersData: changedParameters,
+                    operationObjectAddress: null,
                     operationResult: "Failed",
-                    operationResultInfo: "User not created for unknown reason",
-                    cancellationToken: default);
+                    message: "User not created for unknown reason",
+                    cToken: default);
                 
                 Response.StatusCode = 404;
                 return new JsonResult(new ErrorResponse(_localizer["UserIsNotFound"].ToString()));
@@ -506,15 +517,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update))
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user?.UserName,
-                    operationSubjectAddress: user?.Id,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserEdited,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user?.UserName,
+                    operationObjectAddress: user?.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Failed",
-                    operationResultInfo: "AccessDenied",
-                    cancellationToken: default);
+                    message: "AccessDenied",
+                    cToken: default);
                 
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString()));
@@ -523,15 +534,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (user == null)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user?.UserName,
-                    operationSubjectAddress: changeUserModel.Id,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserEdited,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user?.UserName,
+                    operationObjectAddress: changeUserModel.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Failed",
-                    operationResultInfo: "User is not found",
-                    cancellationToken: default);
+                    message: "User is not found",
+                    cToken: default);
                 return ResponseHelper.ErrorResponse(_localizer["UserIsNotFound"].ToString(), 404);
             }
 
@@ -547,15 +558,15 @@ namespace ZaldeTec.ApiControllers.Users
             {
                 Response.StatusCode = 400;
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.UserName,
-                    operationSubjectAddress: user.Id,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserEdited,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.UserName,
+                    operationObjectAddress: user.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Failed",
-                    operationResultInfo: validationResult.AuditMessage,
-                    cancellationToken: default);
+                    message: validationResult.AuditMessage,
+                    cToken: default);
                 
                 return new JsonResult(new ErrorResponse(validationResult.ErrorMessage));
             }
@@ -602,15 +613,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (operation.Status == StatusOperation.NotFound)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.UserEdited,
-                    importance: ImportanceLevel.Info,
-                    operationSubject: "User",
-                    operationSubjectName: user.UserName,
-                    operationSubjectAddress: user.Id,
-                    changedParameters: changedParameters,
+                    action: SecurityLoggableAction.UserEdited,
+                    importanceLevel: ImportanceLevel.Info,
+                    operationObject: "User",
+                    operationObjectName: user.UserName,
+                    operationObjectAddress: user.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Failed",
-                    operationResultInfo: "User is not found",
-                    cancellationToken: default);
+                    message: "User is not found",
+                    cToken: default);
                 
                 Response.StatusCode = 404;
                 return new JsonResult(new ErrorResponse(_localizer["UserIsNotFound"].ToString()));
@@ -624,15 +635,15 @@ namespace ZaldeTec.ApiControllers.Users
             );
 
             await _auditService.AddSecurityAuditRecordAsync(
-                loggableAction: SecurityLoggableAction.UserEdited,
-                importance: ImportanceLevel.Info,
-                operationSubject: "User",
-                operationSubjectName: user.UserName,
-                operationSubjectAddress: user.Id,
-                changedParameters: changedParameters,
+                action: SecurityLoggableAction.UserEdited,
+                importanceLevel: ImportanceLevel.Info,
+                operationObject: "User",
+                operationObjectName: user.UserName,
+                operationObjectAddress: user.Id,
+                changedParametersData: changedParameters,
                 operationResult: "Success",
-                operationResultInfo: "User was edited",
-                cancellationToken: default);
+                message: "User was edited",
+                cToken: default);
 
             return new JsonResult(sucsessResponse);
         }
@@ -659,13 +670,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (user == null)
             {                
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warn,
-                    operationSubject: "User",
-                    operationSubjectAddress: changeUserPassModel.Id,
+                    action: loggableAction,
+                    importanceLevel: ImportanceLevel.Warn,
+                    operationObject: "User",
+                    operationObjectAddress: changeUserPassModel.Id,
+                    operationObjectName: null,
+                    changedParametersData: null,
                     operationResult: "Failed",
-                    operationResultInfo: "User is not found",
-                    cancellationToken: default);
+                    message: "User is not found",
+                    cToken: default);
                 
                 Response.StatusCode = 404;
                 return new JsonResult(new ErrorResponse(_localizer["UserIsNotFound"].ToString()));
@@ -676,14 +689,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (!await AccessService.IsMethodAccessible(AdminPageType.Users, AllowOperationType.Update) && !editedUserIsCurrent)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warn,
-                    operationSubject: "User",
-                    operationSubjectName: user.UserName,
-                    operationSubjectAddress: user.Id,
+                    action: loggableAction,
+                    importanceLevel: ImportanceLevel.Warn,
+                    operationObject: "User",
+                    operationObjectName: user.UserName,
+                    operationObjectAddress: user.Id,
+                    changedParametersData: null,
                     operationResult: "Failed",
-                    operationResultInfo: "AccessDenied",
-                    cancellationToken: default);
+                    message: "AccessDenied",
+                    cToken: default);
                 
                 Response.StatusCode = 403;
                 return new JsonResult(new ErrorResponse(LocalizerShared["AccessDenied"].ToString()));
@@ -693,14 +707,15 @@ namespace ZaldeTec.ApiControllers.Users
             if (!passwordValidationResult.Valid)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warn,
-                    operationSubject: "User",
-                    operationSubjectName: user.UserName,
-                    operationSubjectAddress: user.Id,
+                    action: loggableAction,
+                    importanceLevel: ImportanceLevel.Warn,
+                    operationObject: "User",
+                    operationObjectName: user.UserName,
+                    operationObjectAddress: user.Id,
+                    changedParametersData: null,
                     operationResult: "Failed",
-                    operationResultInfo: passwordValidationResult.AuditMessage,
-                    cancellationToken: default);
+                    message: passwordValidationResult.AuditMessage,
+                    cToken: default);
                 
                 Response.StatusCode = 400;
                 return new JsonResult(new ErrorResponse(passwordValidationResult.ErrorMessage));
@@ -731,14 +746,15 @@ namespace ZaldeTec.ApiControllers.Users
                 if (operation.Status == StatusOperation.NotFound)
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
-                        loggableAction: loggableAction,
-                        importance: ImportanceLevel.Warn,
-                        operationSubject: "User",
-                        operationSubjectName: user.UserName,
-                        operationSubjectAddress: user.Id,
+                        action: loggableAction,
+                        importanceLevel: ImportanceLevel.Warn,
+                        operationObject: "User",
+                        operationObjectName: user.UserName,
+                        operationObjectAddress: user.Id,
+                        changedParametersData: null,
                         operationResult: "Failed",
-                        operationResultInfo: "User is not found",
-                        cancellationToken: default);
+                        message: "User is not found",
+                        cToken: default);
                     
                     Response.StatusCode = 404;
                     return new JsonResult(new ErrorResponse(_localizer["UserIsNotFound"].ToString()));
@@ -754,29 +770,30 @@ namespace ZaldeTec.ApiControllers.Users
                 };
                 
                 await _auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: loggableAction,
-                    importance: ImportanceLevel.Warn,
-                    operationSubject: "User",
-                    operationSubjectName: user.UserName,
-                    operationSubjectAddress: user.Id,
-                    changedParameters: changedParameters,
+                    action: loggableAction,
+                    importanceLevel: ImportanceLevel.Warn,
+                    operationObject: "User",
+                    operationObjectName: user.UserName,
+                    operationObjectAddress: user.Id,
+                    changedParametersData: changedParameters,
                     operationResult: "Success",
-                    operationResultInfo: "User password was changed",
-                    cancellationToken: default);
+                    message: "User password was changed",
+                    cToken: default);
 
                 return new JsonResult(new SuccessWithDataResponse<UserViewModel>(_localizer["PasswordWasChangedSuccessfully"].ToString(), "User", operation.Result));
             }
 
             var errorMessage = string.Join(", ", result.Errors.Select(s => s.Description));
             await _auditService.AddSecurityAuditRecordAsync(
-                loggableAction: loggableAction,
-                importance: ImportanceLevel.Warn,
-                operationSubject: "User",
-                operationSubjectName: user.UserName,
-                operationSubjectAddress: user.Id,
+                action: loggableAction,
+                importanceLevel: ImportanceLevel.Warn,
+                operationObject: "User",
+                operationObjectName: user.UserName,
+                operationObjectAddress: user.Id,
+                changedParametersData: null,
                 operationResult: "Failed",
-                operationResultInfo: errorMessage,
-                cancellationToken: default);
+                message: errorMessage,
+                cToken: default);
             
             Response.StatusCode = 400;
             return new JsonResult(new ErrorResponse(errorMessage));
@@ -907,16 +924,16 @@ namespace ZaldeTec.ApiControllers.Users
             // Unlike the other audit writes in this class, this one is cancelled together with the
             // request.
             await _auditService.AddSecurityAuditRecordAsync(
-                loggableAction: SecurityLoggableAction.Logout,
-                importance: ImportanceLevel.Info,
-                operationSubject: "User",
-                operationSubjectName: userName,
-                operationSubjectAddress: userId,
-                changedParameters: parameters,
+                action: SecurityLoggableAction.Logout,
+                importanceLevel: ImportanceLevel.Info,
+                operationObject: "User",
+                operationObjectName: userName,
+                operationObjectAddress: userId,
+                changedParametersData: parameters,
                 operationResult: "Success",
-                operationResultInfo: "Logout by user",
+                message: "Logout by user",
                 user: user,
-                cancellationToken: cToken);
+                cToken: cToken);
 
             // Per-user cleanup needs an id. It runs in this order: block tokens, close the entry
             // audit record, drop the last action time, clear the session.

@@ -722,8 +722,10 @@ public abstract class AdminApiControllerBase : ControllerBase
             await auditService.AddEventAuditRecordAsync(
                 LoggableAction.Create,
                 "dashboardItem",
-                result: "Failed",
-                info: "AccessDenied"
+                operationObjectName: null,
+                operationObjectId: null,
+                operationResult: "Failed",
+                message: "AccessDenied"
             );
             return ResponseHelper.AccessDeniedResponse(localizerShared);
         }
@@ -740,10 +742,10 @@ public abstract class AdminApiControllerBase : ControllerBase
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
-                    name: dashboardItemViewModelTypedResult.Result.Title,
-                    externalId: dashboardItemViewModelTypedResult.Result.Id,
-                    result: "Success",
-                    info: "Visualization was created successfully"
+                    operationObjectName: dashboardItemViewModelTypedResult.Result.Title,
+                    operationObjectId: dashboardItemViewModelTypedResult.Result.Id,
+                    operationResult: "Success",
+                    message: "Visualization was created successfully"
                 );
                 return ResponseHelper.CreateResponse(
                     new OperationResult<DashboardItemViewModelOld>(mapper.Map<DashboardItemViewModelOld>(dashboardItemViewModelTypedResult.Result))
@@ -752,32 +754,40 @@ public abstract class AdminApiControllerBase : ControllerBase
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
-                    result: "Failed",
-                    info: "AccessDenied"
+                    operationObjectName: null,
+                    operationObjectId: null,
+                    operationResult: "Failed",
+                    message: "AccessDenied"
                 );
                 return ResponseHelper.ErrorResponse(dashboardItemViewModelTypedResult.Exception.ToString(), 400);
             case StatusOperation.NotFound:
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
-                    result: "Failed",
-                    info: "Dashboard item is not found"
+                    operationObjectName: null,
+                    operationObjectId: null,
+                    operationResult: "Failed",
+                    message: "Dashboard item is not found"
                 );
                 return ResponseHelper.ErrorResponse(dashboardItemViewModelTypedResult.Exception.ToString(), 400);
             case StatusOperation.Exception:
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
-                    result: "Failed",
-                    info: "An error occurred while creating the visuzalization"
+                    operationObjectName: null,
+                    operationObjectId: null,
+                    operationResult: "Failed",
+                    message: "An error occurred while creating the visuzalization"
                 );
                 return ResponseHelper.ErrorResponse(dashboardItemViewModelTypedResult.Exception.ToString(), 400);
             default:
                 await auditService.AddEventAuditRecordAsync(
                     LoggableAction.Create,
                     "dashboardItem",
-                    result: "Unexpected behaviour",
-                    info: "An error occurred while creating the visuzalization"
+                    operationObjectName: null,
+                    operationObjectId: null,
+                    operationResult: "Unexpected behaviour",
+                    message: "An error occurred while creating the visuzalization"
                 );
                 return ResponseHelper.ErrorResponse(localizerShared["UnexpectedBehaviour"], 400);
         }
