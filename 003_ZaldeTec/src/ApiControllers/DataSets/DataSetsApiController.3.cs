@@ -11,6 +11,7 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using static ZaldeTec.Core.Errors.Error;
 using ErrorResponse = ZaldeTec.Core.Responses.ErrorResponse;
 using JsonException = Newtonsoft.Json.JsonException;
+using DuplicateNameException = System.Data.DuplicateNameException;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -243,7 +244,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             // successfully.
             var loadedDataSetsIds = Db.DataTransferJobInfos
                 .Where(d => allDataSetsIds.Contains(d.EtlTableId)
-                            && d.Status == ProcessingStatusTransfer.CompletedSuccessfully)
+                            && d.Status == DataTransferJobStatus.Finished)
                 .Select(i => i.EtlTableId)
                 .ToHashSet();
 
