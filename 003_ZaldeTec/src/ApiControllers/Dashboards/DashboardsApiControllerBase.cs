@@ -431,7 +431,7 @@ public abstract class DashboardsApiControllerBase : ControllerBase
 
             using (TraceLogger.DeriveTraceEventsLogScope("Update application modified info"))
             {
-                await AppModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(application.Id, cancellationToken: cancellationToken);
+                await AppModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(application.Id, cToken: cancellationToken);
             }
 
             // The response is built from the update's operation result, not from the theme or

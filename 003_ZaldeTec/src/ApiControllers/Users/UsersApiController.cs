@@ -601,7 +601,7 @@ namespace ZaldeTec.ApiControllers.Users
                     // cancelled if the client disconnects.
                     await _userTokenService.BlockActiveTokensAsync(user.Id, cancellationToken: default);
                     _tokenLifetimeService.DropLastActionTime(user.Id);
-                    await _userSessionManager.ClearSessionAsync(user.Id, cancellationToken: default);
+                    await _userSessionManager.ClearSessionAsync(user.Id, cToken: default);
                 }
                 catch (Exception ex)
                 {

@@ -53,7 +53,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
             // Permission is checked before the body is read, so a caller without Edit access on
             // the Dashboards page gets 403 even when the input is malformed.
             if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create,
-                    cancellationToken: default))
+                    cToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             }
@@ -121,7 +121,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
         {
             // Reading needs the same Edit permission on the Dashboards page as creating.
             if (!await _accessService.IsMethodAccessible(AdminPageType.SpecialAPI, AllowOperationType.Create,
-                    cancellationToken: default))
+                    cToken: default))
             {
                 return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             }
