@@ -329,7 +329,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 return ResponseHelper.ErrorResponse(
                     message: LocalizerShared["FormulaMeasureException", e.Formula, e.Measure].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
-                    query: null);
+                    additionalInfo: null);
             case UnsupportedNestingGardeBexException e:
                 _traceEventsLogger.Exception = e;
                 _logger.LogError(e, "UnsupportedNestingGardeBexException");
@@ -337,21 +337,21 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     message: LocalizerShared["UnsupportedNestingGardeBexException", Enum.GetName(e.ParentFunctionType),
                             e.ChildrenFunctionType.Select(Enum.GetName).Aggregate((a, b) => $"{a}, {b}")].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
-                    query: null);
+                    additionalInfo: null);
             case QueryHandleException e:
                 _traceEventsLogger.Exception = e;
                 _logger.LogError(e, "QueryHandlerError");
                 return ResponseHelper.ErrorResponse(
                     message: Localizer["QueryHandlerError", $"Request ID: {_requestId.Value}"].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
-                    query: e.Query);
+                    additionalInfo: e.Query);
             case QueryConstructionException e:
                 _traceEventsLogger.Exception = e;
                 _logger.LogError(e, "QueryConstructionError");
                 return ResponseHelper.ErrorResponse(
                     message: Localizer["QueryConstructionError", e.Message].ToString(),
                     statusCode: StatusCodes.Status400BadRequest,
-                    query: null);
+                    additionalInfo: null);
             case FieldDoesntExistException e:
                 _traceEventsLogger.Exception = e;
                 _logger.LogError(e, "FieldDoesntExistError");
@@ -382,12 +382,12 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                         ResponseHelper.ErrorResponse(
                             message: e.Message,
                             statusCode: StatusCodes.Status502BadGateway,
-                            query: null),
+                            additionalInfo: null),
                     _ =>
                         ResponseHelper.ErrorResponse(
                             message: Localizer["QueryHandlerError", $"Request ID: {_requestId.Value}"].ToString(),
                             statusCode: StatusCodes.Status500InternalServerError,
-                            query: e.Query)
+                            additionalInfo: e.Query)
                 };
             case HttpRequestException e:
                 _traceEventsLogger.Exception = e;
@@ -396,14 +396,14 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 return ResponseHelper.ErrorResponse(
                     message: e.Message,
                     statusCode: StatusCodes.Status500InternalServerError,
-                    query: null);
+                    additionalInfo: null);
             case DataSetIsNotLoadedException e:
                 _traceEventsLogger.Exception = e;
                 _logger.LogError(e, "DataSetIsNotLoadedException");
                 return ResponseHelper.ErrorResponse(
                     message: e.Message,
                     statusCode: StatusCodes.Status500InternalServerError,
-                    query: null);
+                    additionalInfo: null);
             default:
                 // Unmatched exceptions answer 400 with their raw message and are not stored on
                 // _traceEventsLogger.
