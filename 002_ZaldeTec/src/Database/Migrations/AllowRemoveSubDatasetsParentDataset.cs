@@ -16,16 +16,16 @@ namespace ZaldeTec.Database.Migrations
             // The delete rule can't be changed in place, so the constraint is dropped and re-added
             // under the same name; dropping first avoids a name clash.
             migrationBuilder.DropForeignKey(
-                name: "FK_SubDatasets_Datasets_ParentDatasetId",
-                table: "SubDatasets");
+                name: "FK_SubDatasetTreeNodes_DataSets_DatasetId",
+                table: "SubDatasetTreeNodes");
 
             // Restrict makes deleting a Datasets row that SubDatasets rows still reference fail,
             // rather than deleting those rows with it.
             migrationBuilder.AddForeignKey(
-                name: "FK_SubDatasets_Datasets_ParentDatasetId",
-                table: "SubDatasets",
-                column: "ParentDatasetId",
-                principalTable: "Datasets",
+                name: "FK_SubDatasetTreeNodes_DataSets_DatasetId",
+                table: "SubDatasetTreeNodes",
+                column: "DatasetId",
+                principalTable: "DataSets",
                 principalColumn: "Id",
                 onDelete: ReferentialAction.Restrict);
         }
@@ -34,15 +34,15 @@ namespace ZaldeTec.Database.Migrations
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             migrationBuilder.DropForeignKey(
-                name: "FK_SubDatasets_Datasets_ParentDatasetId",
-                table: "SubDatasets");
+                name: "FK_SubDatasetTreeNodes_DataSets_DatasetId",
+                table: "SubDatasetTreeNodes");
 
             // Cascade again deletes sub-datasets along with their parent.
             migrationBuilder.AddForeignKey(
-                name: "FK_SubDatasets_Datasets_ParentDatasetId",
-                table: "SubDatasets",
-                column: "ParentDatasetId",
-                principalTable: "Datasets",
+                name: "FK_SubDatasetTreeNodes_DataSets_DatasetId",
+                table: "SubDatasetTreeNodes",
+                column: "DatasetId",
+                principalTable: "DataSets",
                 principalColumn: "Id",
                 onDelete: ReferentialAction.Cascade);
         }
