@@ -99,7 +99,7 @@ public sealed class AdminSecurityRulesService
             // relationship result replaces it.
             rule = operationResultAccessChange ?? rule;
 
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminSecurityRuleCreate, Core.Enums.ImportanceLevel.Info,
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminSecurityRuleCreated, Core.Enums.ImportanceLevel.Info,
                 "AdminSecurityRule", entity.Name, entity.Id.ToString(), auditRecordParameters, "Success",
                 "Admin panel rule was created");
 
@@ -108,7 +108,7 @@ public sealed class AdminSecurityRulesService
         catch (Exception exception)
         {
             // No item id is passed because the rule may not have been stored yet.
-            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.AdminSecurityRuleCreate,
+            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.AdminSecurityRuleCreated,
                 "AdminSecurityRule", entity.Name, null,
                 auditRecordParameters,
                 "An error occurred while creating AdminSecurityRule");

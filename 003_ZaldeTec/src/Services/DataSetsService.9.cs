@@ -39,7 +39,7 @@ public sealed partial class DataSetsService : IDataSetsService
 				.FirstOrDefaultAsync((ApplicationDataSet f) => f.ApplicationId == application.Id, cancellationToken))?.DataSet;
 			if (fda == null)
 			{
-				await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Warn, "DataSet", null, null, null, ResultMessage.Failed.ToString(), "DataSet is not found");
+				await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived, ImportanceLevel.Warn, "DataSet", null, null, null, ResultMessage.Failed.ToString(), "DataSet is not found");
 				return global::ZaldeTec.Core.Operations.OperationResult.NotFound(new Exception($"{_dataSetLocalizer["DataSetNotFound"]}:"), (DataBodyResponse<List<ReplaceDataSetResponse>>)null);
 			}
 			var response = DataBodyResponse.Create(new List<ReplaceDataSetResponse>());
@@ -62,14 +62,14 @@ public sealed partial class DataSetsService : IDataSetsService
 				response.Data = _mapper.Map<List<ReplaceDataSetResponse>>(accessible);
 			}
 			// The audit names the application's own data set, not the data sets returned.
-			await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetsGets, ImportanceLevel.Info, "DataSet", fda.Name, fda.Id.ToString(), null, ResultMessage.Success.ToString(), $"Received all datasets for application (appId: {application.ExternalId})");
+			await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived, ImportanceLevel.Info, "DataSet", fda.Name, fda.Id.ToString(), null, ResultMessage.Success.ToString(), $"Received all datasets for application (appId: {application.ExternalId})");
 			result = global::ZaldeTec.Core.Operations.OperationResult.Success(response);
 		}
 		catch (Exception exception)
 		{
 			// Cancellation also lands here, so it is audited and returned as an error result
 			// rather than thrown.
-			await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.DataSetsGets, "DataSet", null, null, null, exception.Message);
+			await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.DataSetReceived, "DataSet", null, null, null, exception.Message);
 			result = global::ZaldeTec.Core.Operations.OperationResult.Error<DataBodyResponse<List<ReplaceDataSetResponse>>>(exception);
 		}
 		return result;

@@ -250,7 +250,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             var resModel = _mapper.Map<LdapUserConnector>(uc);
             // The audit runs after the save, so the record carries the generated Id. If the audit
             // throws, Error is returned even though the connector is already stored.
-            await LogAuditEvent(null, resModel, SecurityLoggableAction.UserConnectorCreated, "LDAP users connector was created");
+            await LogAuditEvent(null, resModel, SecurityLoggableAction.LdapConnectionCreated, "LDAP users connector was created");
 
             return OperationResult.Success(resModel);
         }
@@ -327,7 +327,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             // This runs outside the inner try, after the save is committed. An audit failure
             // therefore reaches the outer catch as Error while the update stays stored. The diff
             // compares against the incoming value, not the reloaded entity.
-            await LogAuditEvent(oldCopy, value, SecurityLoggableAction.UserConnectorUpdated, "LDAP users connector was updated");
+            await LogAuditEvent(oldCopy, value, SecurityLoggableAction.LdapConnectionEdited, "LDAP users connector was updated");
 
             return OperationResult.Success<LdapUserConnector>(_mapper.Map<LdapUserConnector>(connectorSettings));
         }

@@ -333,7 +333,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
     public async Task<IOperationResult<LicenseRule>> UpdateAsync(int id, LicenseRuleRequest entity, CancellationToken token = default)
     {
         var existing = await _db.LicenseRules.FindAsync(new object[] { id }, token);
-        SecurityLoggableAction saveAction = SecurityLoggableAction.UserLicenseRuleEdit;
+        SecurityLoggableAction saveAction = SecurityLoggableAction.LicenseRuleEdited;
         if (existing == null)
         {
             await _auditService.AddSecurityAuditRecordAsync(saveAction, ImportanceLevel.Info, nameof(LicenseRule), null, null, null

@@ -981,8 +981,8 @@ public class LicensesService : ILicensesService
             .ToArray();
         
         await LogLicenseChange(analystLicenses, SecurityLoggableAction.RevokeAnalystLicenses);
-        await LogLicenseChange(proAnalystLicenses, SecurityLoggableAction.RevokeProAnalystLicenses);
-        await LogLicenseChange(baseLicenses, SecurityLoggableAction.RevokeBaseLicenses);
+        await LogLicenseChange(proAnalystLicenses, SecurityLoggableAction.ProLicencesRevoked);
+        await LogLicenseChange(baseLicenses, SecurityLoggableAction.BaseLicencesRevoked);
         
         var userNames = string.Join(", ", users.Select(x => x.name));
         var changedParameterRecords = new List<ChangedParameterRecord>
@@ -1696,7 +1696,7 @@ public class LicensesService : ILicensesService
                     });
                 }
 
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UploadLicenses, ImportanceLevel.Info,
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.LicenceUploaded, ImportanceLevel.Info,
                     "BackgroundLicenseUpload",
                     null,
                     null,

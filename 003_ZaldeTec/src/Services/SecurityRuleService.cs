@@ -569,7 +569,7 @@ public partial class SecurityRuleService : ISecurityRuleService
             if (rule == null)
             {
                 // A failed lookup is still written to the audit log before NotFound is returned.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.SecurityRuleEdited, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                     resultString: "Failed", resultNote: "SecurityRule is not found");
 
                 return OperationResult.NotFound<SecurityRule>(new Exception(_localizerShared["NotFound"].ToString()), entity);
@@ -617,7 +617,7 @@ public partial class SecurityRuleService : ISecurityRuleService
 
             // The audit record and the cache clearing run after the save. If either throws, the
             // change is already stored but the catch still reports an error.
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.UpdateSecurityRule, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.SecurityRuleEdited, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
                 changedParameters, "Success", "Security rule was edited");
 
             // The cache for this rule type is cleared only after a successful save, so cached

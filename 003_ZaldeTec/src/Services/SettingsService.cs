@@ -353,16 +353,16 @@ public sealed class SettingsService:ISettingsService
                 // follows the first changed parameter's new value.
                 SecurityLoggableAction loggableAction = Enum.Parse<SettingsGroup>(changedParameter.Key) switch
                 {
-                    SettingsGroup.passwordpolicy => SecurityLoggableAction.ChangePasswordPolicy,
-                    SettingsGroup.securitylogs => SecurityLoggableAction.ChangeSecurityLogSettings,
-                    SettingsGroup.adlogin => changedParameter.First().NewValue == "true" ? SecurityLoggableAction.EnableADLogin : SecurityLoggableAction.DisableADLogin,
+                    SettingsGroup.passwordpolicy => SecurityLoggableAction.PasswordPolicySet,
+                    SettingsGroup.securitylogs => SecurityLoggableAction.LogsLifetimeSet,
+                    SettingsGroup.adlogin => changedParameter.First().NewValue == "true" ? SecurityLoggableAction.SSOEnabled : SecurityLoggableAction.SSODisabled,
                     SettingsGroup.cartography => SecurityLoggableAction.ChangeCartographySettings,
-                    SettingsGroup.failedaccess => SecurityLoggableAction.ChangeFailedAccessEvaluationSettings,
-                    SettingsGroup.tokenlifetime => SecurityLoggableAction.ChangeTokenLifetimeSettings,
-                    SettingsGroup.gpt => SecurityLoggableAction.ChangeGPTSettings,
-                    SettingsGroup.smtp => SecurityLoggableAction.ChangeSmtpSettings,
+                    SettingsGroup.failedaccess => SecurityLoggableAction.FailedLoginRestrictionSettingsSet,
+                    SettingsGroup.tokenlifetime => SecurityLoggableAction.TokenSettingsSet,
+                    SettingsGroup.gpt => SecurityLoggableAction.ChatGptSettingsSet,
+                    SettingsGroup.smtp => SecurityLoggableAction.SmtpSettingsSet,
                     SettingsGroup.loadwindowsize => SecurityLoggableAction.ChangeLoadWindowSizeSettings,
-                    SettingsGroup.loginpage => SecurityLoggableAction.ChangeLoginPageSettings,
+                    SettingsGroup.loginpage => SecurityLoggableAction.LoginPageSettingsSet,
                     _ => throw new Exception($"Logging for settings key '{changedParameter.Key}' is not implemented")
                 };
 

@@ -79,7 +79,7 @@ public sealed class UserConnectorService
     public async Task<string> DeleteConnectorAsync(int id, CancellationToken cToken = default)
     {
         var connector = await _dbContext.UserConnectors.FirstOrDefaultAsync(f => f.Id == id, cToken);
-        var auditAction = SecurityLoggableAction.IdentityUserConnectorDelete;
+        var auditAction = SecurityLoggableAction.LdapConnectionDeleted;
         string identifiedBy = id.ToString();
         // The parameter list is built before the null check so the not-found audit record still
         // carries a "Name" entry. In that case its value is the empty string.

@@ -355,7 +355,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             };
 
             await _auditService.AddSecurityAuditRecordAsync(
-                action: SecurityLoggableAction.DataSourceImport,
+                action: SecurityLoggableAction.DataSourcesImported,
                 level: ImportanceLevel.Info,
                 entityName: "DataSource",
                 targetEntityTitle: string.Join(", ", dataCollection.NewDataSourceNames),
@@ -373,7 +373,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             };
 
             await _auditService.AddSecurityAuditRecordAsync(
-                action: SecurityLoggableAction.DataSetImport,
+                action: SecurityLoggableAction.DataSetsImported,
                 level: ImportanceLevel.Info,
                 entityName: "DataSet",
                 targetEntityTitle: string.Join(", ", dataCollection.NewDataSetNames),

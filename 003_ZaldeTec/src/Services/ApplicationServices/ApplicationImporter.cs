@@ -513,7 +513,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // The audit detail joins the errors collected during data source import with ";; ".
             // With no collected errors, it is an empty string.
             await _auditService.AddSecurityAuditRecordAsync(
-                LoggableActions.SecurityLoggableAction.ImportApplication,
+                LoggableActions.SecurityLoggableAction.ApplicationsImported,
                 ImportanceLevel.Warn,
                 "Application",
                 null,

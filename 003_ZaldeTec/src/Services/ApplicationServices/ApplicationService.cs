@@ -522,7 +522,7 @@ public sealed class ApplicationService : IApplicationService
                 // The success audit and the modified-info update run after the Complete
                 // notifications. A failure in any of these three still reaches the catch and logs
                 // an error audit even though the data is already saved.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.EditApplicationData,
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ApplicationRelatedDataEdited,
                     ImportanceLevel.Default,
                     "Application",
                     sourceApplication.Name,
@@ -540,7 +540,7 @@ public sealed class ApplicationService : IApplicationService
         catch (Exception e)
         {
             // Changes already staged on _db are not detached or reverted here.
-            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.EditApplicationData,
+            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.ApplicationRelatedDataEdited,
                 "Application",
                 sourceApplication.Name,
                 sourceApplication.ExternalId.ToString(),

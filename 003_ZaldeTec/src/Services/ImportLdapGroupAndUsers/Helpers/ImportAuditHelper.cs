@@ -52,13 +52,13 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupAdd, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were imported");
+            await SendAudit(successImportGroups, "GroupNames", SecurityLoggableAction.GroupCreatedAD, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were imported");
 
             var successUpdateGroups = importGroups
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id.ToString(), Name: x.Value.Item2.Result.Name))
                 .ToList();
-            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.ImportAdGroupUpdate, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were updated");
+            await SendAudit(successUpdateGroups, "GroupNames", SecurityLoggableAction.GroupEditedAD, ImportanceLevel.Info, "UserGroup", "Success", "AD groups were updated");
 
             // A failed operation may have no Result, so the id can be null while the name comes
             // from the directory entry. Failures of any type get one Major record each.
@@ -71,7 +71,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 // Every type other than Insert is logged under the update action.
                 await SendAudit(new List<(string, string)> { (id, name) },
                     "GroupNames",
-                    type == TypeOperationResult.New ? SecurityLoggableAction.ImportAdGroupAdd : SecurityLoggableAction.ImportAdGroupUpdate,
+                    type == TypeOperationResult.New ? SecurityLoggableAction.GroupCreatedAD : SecurityLoggableAction.GroupEditedAD,
                     ImportanceLevel.Error, "UserGroup", "Failed", message);
             }
         }
@@ -82,13 +82,13 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
                 .Where(x => x.Value.Item1 == TypeOperationResult.New && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.ImportAdUserAdd, ImportanceLevel.Info, "User", "Success", "AD users were imported");
+            await SendAudit(successImportUsers, "UserNames", SecurityLoggableAction.NewUsersImportedFromAD, ImportanceLevel.Info, "User", "Success", "AD users were imported");
 
             var successUpdateUsers = importUsers
                 .Where(x => x.Value.Item1 == TypeOperationResult.Update && x.Value.Item2.Status == StatusOperation.Success)
                 .Select(x => (Id: x.Value.Item2.Result.Id, Name: x.Value.Item2.Result.UserName))
                 .ToList();
-            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.ImportAdUserUpdate, ImportanceLevel.Info, "User", "Success", "AD users were updated");
+            await SendAudit(successUpdateUsers, "UserNames", SecurityLoggableAction.UsersUpdatedFromAD, ImportanceLevel.Info, "User", "Success", "AD users were updated");
 
             // Failed users are identified by the directory Sid, not by the stored user Id used for
             // successes.
@@ -102,7 +102,7 @@ namespace ZaldeTec.Services.ImportLdapGroupAndUsers.Helpers
             {
                 await SendAudit(new List<(string, string)> { (failedUser.Id, failedUser.Name) },
                     "UserNames",
-                    failedUser.Type == TypeOperationResult.New ? SecurityLoggableAction.UserAdd : SecurityLoggableAction.UserUpdate,
+                    failedUser.Type == TypeOperationResult.New ? SecurityLoggableAction.UserCreated : SecurityLoggableAction.UserEdited,
                     ImportanceLevel.Error, "User", "Failed", failedUser.Message);
             }
         }

@@ -19,47 +19,47 @@ public abstract class BaseImportUsersStrategy : IImportUsersStrategy<ResultImpor
 
     public virtual Task<ResultImportUserStrategy> DoImportEvvivioUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.EvvivioUserAddingOrUpdating, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportGroupsUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.GroupsUserChanging, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportGroupUser, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportLoginAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.LoginAddingOrUpdating, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportLogin, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportAuthClaimAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.AuthClaimAddingOrUpdating, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportAuthClaim, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportExternalHierarchyAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ExternalHierarchyAddingOrUpdating, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalHierarchy, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportExternalNameAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ExternalNameAddingOrUpdating, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalName, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportUserPersonalDirectoryAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.UserPersonalDirectory, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportUserPersonalDirectory, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportReferencesConnectorAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ReferencingConnector, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportReferencesConnector, true, null));
     }
 
     public virtual Task<ResultImportUserStrategy> DoImportActivateUserAsync()
     {
-        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.ActivateUser, true, null));
+        return Task.FromResult(new ResultImportUserStrategy(ImportUserOperationEnum.DoImportActivateUser, true, null));
     }
 
     /// <summary>

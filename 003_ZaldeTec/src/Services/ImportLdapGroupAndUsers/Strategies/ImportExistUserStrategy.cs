@@ -95,7 +95,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
                 _importUser.Name, _logInfo, string.Join(";\n", resultLoginCreate.Errors.Select(s => s.Description)));
 
             return new ResultImportUserStrategy(
-                ImportUserOperationEnum.LoginAddingOrUpdating, 
+                ImportUserOperationEnum.DoImportLogin, 
                 string.Join(" ", resultLoginCreate.Errors.Select(s => s.Description)));
         }
 
@@ -124,7 +124,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
         {
             _logger.LogError("Error when creating user \"{userName}\". Other user with email \"{email}\" already exists. {logInfo}.",
                 _importUser.Name, _importUser.Email, _logInfo);
-            return new ResultImportUserStrategy(ImportUserOperationEnum.EvvivioUserAddingOrUpdating,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser,
                 $"Пользователь с email {_importUser.Email} уже существует");
         }
 
@@ -162,7 +162,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
         {
             _logger.LogError("Error when trying to update the user \"{userName}\". {logInfo}.\nErrors: {errors}.",
                 _importUser.Name, _logInfo, e.Message);
-            return new ResultImportUserStrategy(ImportUserOperationEnum.EvvivioUserAddingOrUpdating, e.Message);
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser, e.Message);
         }
     }
         
@@ -216,7 +216,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
                         _logger.LogError("Error when trying to get AD groups for user \"{userName}\". {logInfo}.\nGroups: {groups}.\nError: {error}",
                             _importUser.Name, _logInfo, string.Join(',', _importUser.Groups), 
                             groupsBySidNamesResult.Exception?.Message);
-                        return new ResultImportUserStrategy(ImportUserOperationEnum.GroupsUserChanging, 
+                        return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportGroupUser, 
                             $"Ошибка при получении групп из системы: {groupsBySidNamesResult.Exception?.Message}");
                 }
             }
@@ -233,7 +233,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
                 _logger.LogError("Error when trying to update a connection for groups and a user \"{userName}\". {logInfo}.\nError: {error}.",
                     _importUser.Name, _logInfo, resultUserGroupProcess.Exception!.Message);
 
-                return new ResultImportUserStrategy(ImportUserOperationEnum.GroupsUserChanging, 
+                return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportGroupUser, 
                     resultUserGroupProcess.Exception.Message);
             }
 
@@ -300,7 +300,7 @@ public sealed class ImportExistUserStrategy : BaseImportUsersStrategy
                 case UserConnectorReferenceExistsException:
                     _logger.LogError("Error when referencing the connector of the user \"{userName}\". The user already has a reference. {logInfo}.",
                         _importUser.Name, _logInfo);
-                    return new ResultImportUserStrategy(ImportUserOperationEnum.ReferencingConnector,
+                    return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportReferencesConnector,
                         "The user already has a reference for the source present");
 
                 // A missing connector is rethrown and aborts the import, instead of being reported

@@ -102,7 +102,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                 _logger.LogError(
                     "Error when creating user \"{userName}\". Other user with email \"{email}\" already exists. {logInfo}.",
                     _importUser.Name, _importUser.Email, _logInfo);
-                return new ResultImportUserStrategy(ImportUserOperationEnum.ImportEvvivioUser,
+                return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser,
                     $"Пользователь с email {_importUser.Email} уже существует");
             }
         }
@@ -119,7 +119,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                 _importUser.Name, _logInfo,
                 string.Join(";\n", createUserResult.Errors.Select(s => s.Description)));
 
-            return new ResultImportUserStrategy(ImportUserOperationEnum.ImportEvvivioUser,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportEvvivioUser,
                 string.Join(" ", createUserResult.Errors.Select(s => s.Description)));
         }
 
@@ -159,7 +159,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                     _logInfo,
                     addOrUpdateGroupToUser.Exception.Message);
 
-                return ProcessNotSuccessOperation(addOrUpdateGroupToUser, ImportUserOperationEnum.ImportGroupsUser);
+                return ProcessNotSuccessOperation(addOrUpdateGroupToUser, ImportUserOperationEnum.DoImportGroupUser);
             }
 
             // Guarded so the joined list of group names is only built when Information logging is
@@ -179,7 +179,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                 "Groups: {groups}.",
                 _importUser.Name, _logInfo, string.Join(',', _importUser.Groups));
 
-            return new ResultImportUserStrategy(ImportUserOperationEnum.ImportGroupsUser,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportGroupUser,
                 $@"Не найдены группы в системе: {string.Join(',', _importUser.Groups)}");
         }
         
@@ -206,7 +206,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                 _importUser.Name, _logInfo,
                 string.Join(";\n", loginUserResult.Errors.Select(s => s.Description)));
 
-            return new ResultImportUserStrategy(ImportUserOperationEnum.ImportLogin,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportLogin,
                 string.Join(" ", loginUserResult.Errors.Select(s => s.Description)));
         }
 
@@ -230,7 +230,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
 
         if (!addAdActiveDirectoryAuthClaimResult.Succeeded)
         {
-            return new ResultImportUserStrategy(ImportUserOperationEnum.ImportAuthClaim,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportAuthClaim,
                 string.Join(" ", addAdActiveDirectoryAuthClaimResult.Errors.Select(s => s.Description)));
         }
 
@@ -255,7 +255,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
 
         if (!addExternalHierarchyResult.Succeeded)
         {
-            return new ResultImportUserStrategy(ImportUserOperationEnum.ImportExternalHierarchy,
+            return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalHierarchy,
                 string.Join(" ", addExternalHierarchyResult.Errors.Select(s => s.Description)));
         }
 
@@ -286,7 +286,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
             addAdSAmAccountNameClaimResult.Errors.Select(s => s.Description)
         };
 
-        return new ResultImportUserStrategy(ImportUserOperationEnum.ImportExternalName,
+        return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportExternalName,
             string.Join(" ", allErrors.SelectMany(x => x)));
     }
 
@@ -332,7 +332,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
                     "Error when referencing the connector of the user \"{userName}\". The user already has a reference. {logInfo}.",
                     _importUser.Name, _logInfo);
 
-                return new ResultImportUserStrategy(ImportUserOperationEnum.ImportReferencesConnector,
+                return new ResultImportUserStrategy(ImportUserOperationEnum.DoImportReferencesConnector,
                     "The user already has a reference for the source present");
             }
 
