@@ -1,5 +1,5 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.QueryConstruction;
 
