@@ -31,9 +31,10 @@ namespace ZaldeTec.Migrations
                                 and all_appds.""Id"" <> dublicates.id_for_save)
                ", suppressTransaction: false);
 
-            // IF NOT EXISTS lets this succeed when an index with this name already exists.
+            // IF NOT EXISTS lets this succeed when an index with this name already exists; the
+            // delete above leaves no pair twice, so the index can be unique.
             migrationBuilder.Sql(@"
-            CREATE INDEX IF NOT EXISTS ""IX_ApplicationDataSources_ApplicationId_DataSourceId"" 
+            CREATE UNIQUE INDEX IF NOT EXISTS ""IX_ApplicationDataSources_ApplicationId_DataSourceId"" 
             ON ""ApplicationDataSources"" (""ApplicationId"", ""DataSourceId"");
             ", suppressTransaction: false);
         }
