@@ -45,6 +45,7 @@ public sealed class NegotiateVerificatorTests
         var result = await verificator.Verify("Negotiate YIIGdgYGKwYBBQUC");
 
         Assert.Equal(StatusOperation.AccessDenied, result.Status);
+        Assert.Equal(VerificationExceptionType.FailKerberosGettingDataUser, Assert.IsType<VerificationException>(result.Exception).Type);
     }
 
     private sealed class Authenticator(ClaimsIdentity? identity) : IKerberosTicketAuthenticator

@@ -83,7 +83,7 @@ public sealed class BearerVerificator : IAuthenticationHeaderVerificator
                     _logger.LogInformation("Shared resource is no longer accessible");
 
                     return OperationResult.AccessDenied(
-                        new VerificationException(
+                        (Exception)new VerificationException(
                             VerificationExceptionType.NotHasAccessibleSharedResourceForThisTicket,
                             _localizer["NotHasAccessibleSharedResourceForThisTicket"]));
                 }
@@ -97,7 +97,7 @@ public sealed class BearerVerificator : IAuthenticationHeaderVerificator
                 _logger.LogInformation("The token is not active or does not exist");
 
                 return OperationResult.AccessDenied(
-                    new VerificationException(
+                    (Exception)new VerificationException(
                         VerificationExceptionType.NotActiveJwtToken,
                         _localizer["NotActiveJwtToken"]));
             }

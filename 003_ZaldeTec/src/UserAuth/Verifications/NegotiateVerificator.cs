@@ -64,7 +64,7 @@ public sealed class NegotiateVerificator : IAuthenticationHeaderVerificator
 
                 // тикет перевірку не пройшов. Нема доступу
                 return OperationResult.AccessDenied(
-                    new VerificationException(
+                    (Exception)new VerificationException(
                         VerificationExceptionType.KerberosTicketNotValid,
                         _localizer["TicketNotValid"]
                     ));
@@ -82,7 +82,7 @@ public sealed class NegotiateVerificator : IAuthenticationHeaderVerificator
                     principal.Identity?.Name ?? string.Empty);
 
                 return OperationResult.AccessDenied(
-                    new VerificationException(
+                    (Exception)new VerificationException(
                         VerificationExceptionType.FailKerberosGettingDataUser,
                         _localizer["FailKerberosGettingDataUser"]
                     ));
