@@ -329,13 +329,13 @@ public sealed class LicenseRuleApiController : ControllerBase
             // The read endpoints use the operation result's own reply helpers instead of
             // CreateResponse. They rely on the class-level JWT authorization and token-block
             // filter, with no access-service check and no audit record.
-            return res.CreateResponse();
+            return ResponseHelper.CreateResponse(res);
         }
         catch (Exception ex)
         {
             // Any exception is wrapped as a failed operation result so that error replies keep the
             // same shape.
-            return ZaldeTec.Core.Operations.OperationResult.Error(ex).CreateNotSuccessResponse();
+            return ResponseHelper.CreateNotSuccessResponse(ZaldeTec.Core.Operations.OperationResult.Error(ex));
         }
     }
 
@@ -352,11 +352,11 @@ public sealed class LicenseRuleApiController : ControllerBase
         {
             // Unlike Get, this call is not given the cancellation token.
             ZaldeTec.Core.Operations.OperationResult<ZaldeTec.Core.Query.PagedList<LicenseRule>> licenses = await _licenseRuleService.GetPageAsync(request);
-            return licenses.CreateResponse();
+            return ResponseHelper.CreateResponse(licenses);
         }
         catch (Exception ex)
         {
-            return ZaldeTec.Core.Operations.OperationResult.Error(ex).CreateNotSuccessResponse();
+            return ResponseHelper.CreateNotSuccessResponse(ZaldeTec.Core.Operations.OperationResult.Error(ex));
         }
     }
 
@@ -370,11 +370,11 @@ public sealed class LicenseRuleApiController : ControllerBase
         try
         {
             var licenses = await _licenseRuleService.GetLicensesTypes();
-            return licenses.CreateResponse();
+            return ResponseHelper.CreateResponse(licenses);
         }
         catch (Exception ex)
         {
-            return ZaldeTec.Core.Operations.OperationResult.Error(ex).CreateNotSuccessResponse();
+            return ResponseHelper.CreateNotSuccessResponse(ZaldeTec.Core.Operations.OperationResult.Error(ex));
         }
     }
 

@@ -56,7 +56,7 @@ namespace ZaldeTec.ApiControllers
 				note.DashboardId = dashboardId;
 				var operation = await _notesService.CreateAsync(note);
 
-                return operation.CreateResponse(_localizer["Created"]);
+                return ResponseHelper.CreateResponse(operation, _localizer["Created"]);
             }
             catch (Exception e)
             {
@@ -75,7 +75,7 @@ namespace ZaldeTec.ApiControllers
             {
                 var operation = await _notesService.UpdateAsync(noteId, input);
 
-				return operation.CreateResponse(_localizer["Updated"]);
+				return ResponseHelper.CreateResponse(operation, _localizer["Updated"]);
 			}
             catch (Exception e)
             {
@@ -94,7 +94,7 @@ namespace ZaldeTec.ApiControllers
 			{
 				var operation = await _notesService.DeleteAsync(noteId);
 
-				return operation.CreateResponse(_localizer["Deleted"]);
+				return ResponseHelper.CreateResponse(operation, _localizer["Deleted"]);
 			}
 			catch (Exception e)
 			{
@@ -113,7 +113,7 @@ namespace ZaldeTec.ApiControllers
             {
 				var operation = await _notesService.GetAsync(dashboardId, noteId);
 
-				return operation.CreateResponse(() =>
+				return ResponseHelper.CreateResponse(operation, () =>
 				{
 					return _mapper.Map<NoteResponse>(operation.Result);
 				});
@@ -136,7 +136,7 @@ namespace ZaldeTec.ApiControllers
 			{
 				var operation = await _notesService.GetAllAsync(dashboardId);
 
-				return operation.CreateResponse(() =>
+				return ResponseHelper.CreateResponse(operation, () =>
 				{
 					return _mapper.Map<List<NoteResponse>>(operation.Result);
 				});
@@ -157,7 +157,7 @@ namespace ZaldeTec.ApiControllers
 			{
 				var operation = await _notesService.ReadNotes(dashboardId, readIds);
 
-				return operation.CreateResponse(_localizer["Success"]);
+				return ResponseHelper.CreateResponse(operation, _localizer["Success"]);
 			}
 			catch (Exception e)
 			{
@@ -175,7 +175,7 @@ namespace ZaldeTec.ApiControllers
             {
 				var operation = await _notesService.GetUsersHaveReadToAppAsync(dashboardId);
 
-				return operation.CreateResponse(() =>
+				return ResponseHelper.CreateResponse(operation, () =>
 				{
 					var result = operation.Result.AsQueryable()
 						.ApplySearchFilter(new ZaldeTec.Core.Query.Filters.SearchTextStruct<NoteUser>
