@@ -29,8 +29,9 @@ public class MigrationsTests
             var actual = Schema(migrated);
 
             // "missing" = in the model's schema only, "extra" = built by the migrations only.
-            Assert.Empty(expected.Except(actual).Select(line => "missing: " + line)
-                .Concat(actual.Except(expected).Select(line => "extra: " + line)).Order());
+            var differences = expected.Except(actual).Select(line => "missing: " + line)
+                .Concat(actual.Except(expected).Select(line => "extra: " + line)).Order().ToList();
+            Assert.True(differences.Count == 0, string.Join("\n", differences));
         }
         finally
         {
@@ -60,16 +61,18 @@ public class MigrationsTests
 
     /// <summary>
     /// One line per table, column (type, nullability), primary key, foreign key and unique
-    /// constraint or index of the public schema, read from the catalog.
+    /// constraint or index of the public schema, read from the catalog. Views (the SQL files'
+    /// views) and indexes that SQL creates under other names than EF's IX_ are not the model's.
     /// </summary>
     private static HashSet<string> Schema(string database)
     {
         const string sql = """
             SELECT 'table ' || table_name FROM information_schema.tables
-            WHERE table_schema = 'public' AND table_name <> '__EFMigrationsHistory'
+            WHERE table_schema = 'public' AND table_type = 'BASE TABLE' AND table_name <> '__EFMigrationsHistory'
             UNION ALL
             SELECT format('column %s.%s %s %s', c.table_name, c.column_name, c.udt_name, c.is_nullable)
             FROM information_schema.columns c
+            JOIN information_schema.tables t ON t.table_schema = c.table_schema AND t.table_name = c.table_name AND t.table_type = 'BASE TABLE'
             WHERE c.table_schema = 'public' AND c.table_name <> '__EFMigrationsHistory'
             UNION ALL
             SELECT format('%s %s(%s)%s', CASE con.contype WHEN 'p' THEN 'primary key' WHEN 'u' THEN 'unique' ELSE 'foreign key' END,
@@ -89,6 +92,7 @@ public class MigrationsTests
             FROM pg_index ix
             JOIN pg_class t ON t.oid = ix.indrelid
             WHERE t.relnamespace = 'public'::regnamespace AND ix.indisunique AND NOT ix.indisprimary
+              AND ix.indexrelid::regclass::text LIKE '"IX\_%'
             """;
         using var connection = new NpgsqlConnection($"{Server};Database={database}");
         connection.Open();

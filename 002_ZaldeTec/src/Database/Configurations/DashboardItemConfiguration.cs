@@ -19,5 +19,10 @@ internal sealed class DashboardItemConfiguration : IEntityTypeConfiguration<Dash
         builder.HasOne<DashboardItem>()
             .WithMany(x => x.ChildItems) 
             .HasForeignKey(x => x.ParentItemId);
+
+        // The typed graph configs the flat ones replaced: no property reads them, but the column
+        // stays, since data migrations (Migrate_Action_Settings, UpdateAxisTitleSetClear) read it.
+        builder.Property<System.Text.Json.JsonDocument>("GraphConfigsTyped")
+            .HasColumnType("jsonb");
     }
 }
