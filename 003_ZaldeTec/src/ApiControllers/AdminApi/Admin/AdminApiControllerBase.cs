@@ -635,7 +635,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             {
                 var dateOverflowResult = await historyLogStorageSizesService.GetPredictedOverflowStorageLogTimeAsync(
                     LogStorageType.Tables,
-                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.Tables)
+                    maxStorageSizeMb: logStoragesService.GetMaxSize(LogStorageType.Tables)
                 );
 
                 DateTime? dateOverflow = dateOverflowResult.Status != StatusOperation.Success
@@ -652,9 +652,14 @@ public abstract class AdminApiControllerBase : ControllerBase
 
                 // audit api call for calculating table logs table overflow in MBs
                 await auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.TableLogIsCloseToOverflowNotificated,
-                    importance: ImportanceLevel.Info,
-                    secondaryMessage: $"An API for checking logs overflow was called." +
+                    SecurityLoggableAction.TableLogIsCloseToOverflowNotificated,
+                    ImportanceLevel.Info,
+                    nameof(LogStorageType.Tables),
+                    operationObjectName: null,
+                    operationObjectAddress: null,
+                    changedParametersData: null,
+                    operationResult: "Success",
+                    message: $"An API for checking logs overflow was called." +
                                       $" The user who called the API: {usersService.GetCurrentUserName()}." +
                                       $" Сurrent table storage size: {tableStorageSizeLong / 1024d / 1024d:f1} MB." +
                                       (dateOverflow?.ToString() is not { } ?
@@ -670,7 +675,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             {
                 var dateOverflowResult = await historyLogStorageSizesService.GetPredictedOverflowStorageLogTimeAsync(
                     LogStorageType.CefFile,
-                    overflowSizeInBytes: logStoragesService.GetMaxSize(LogStorageType.CefFile)
+                    maxStorageSizeMb: logStoragesService.GetMaxSize(LogStorageType.CefFile)
                 );
 
                 DateTime? dateOverflow = dateOverflowResult.Status != StatusOperation.Success
@@ -687,9 +692,14 @@ public abstract class AdminApiControllerBase : ControllerBase
 
                 // audit api call for calculating cef logs table overflow in MBs
                 await this.auditService.AddSecurityAuditRecordAsync(
-                    loggableAction: SecurityLoggableAction.CefFileLogIsCloseToOverflowNotificated,
-                    importance: ImportanceLevel.Info,
-                    secondaryMessage: $"An API for checking logs overflow was called." +
+                    SecurityLoggableAction.CefFileLogIsCloseToOverflowNotificated,
+                    ImportanceLevel.Info,
+                    nameof(LogStorageType.CefFile),
+                    operationObjectName: null,
+                    operationObjectAddress: null,
+                    changedParametersData: null,
+                    operationResult: "Success",
+                    message: $"An API for checking logs overflow was called." +
                                       $" The user who called the API: {usersService.GetCurrentUserName()}." +
                                       $" Сurrent .cef storage size: {cefStorageSizeLong / 1024d / 1024d:f1} MB." +
                                       (dateOverflow?.ToString() is not { } ?
