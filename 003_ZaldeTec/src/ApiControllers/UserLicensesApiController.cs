@@ -207,15 +207,12 @@ public sealed class UserLicensesApiController: ControllerBase
 			null,
 			licenseFile.Name,
 			changedParameters,
-			operationObjectName: null,
-			operationObjectAddress: null,
-			changedParametersData: null,
 			operationResult: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
 			message: string.IsNullOrEmpty(errorStr) ? "License was added successfully" : "An error occurred while processing the license",
-			null,
-			null,
-			null,
-			default
+			user: null,
+			serverName: null,
+			clientAddress: null,
+			cToken: default
 		);
 		// On failure the response message is picked from FailedLicenses by PrepareErrorResponse.
 		// The error text only decides between success and failure.
@@ -337,15 +334,12 @@ public sealed class UserLicensesApiController: ControllerBase
 			null,
 			licenseFile.Name,
 			changedParameters,
-			operationObjectName: null,
-			operationObjectAddress: null,
-			changedParametersData: null,
 			operationResult: string.IsNullOrEmpty(errorStr) ? "Success" : "Failed",
 			message: string.IsNullOrEmpty(errorStr) ? null : "An error occurred while processing the license",
-			null,
-			null,
-			null,
-			default
+			user: null,
+			serverName: null,
+			clientAddress: null,
+			cToken: default
 		);
 		return string.IsNullOrEmpty(errorStr)
 			? ResponseHelper.SuccessResponse(successStrBuilder.ToString())
@@ -582,9 +576,6 @@ public sealed class UserLicensesApiController: ControllerBase
 				usernamesJoined,
 				string.Join(", ", resultList),
 				changedParameters,
-				operationObjectName: null,
-				operationObjectAddress: null,
-				changedParametersData: null,
 				operationResult: "Success",
 				message: "License was revoked"
 			);

@@ -35,4 +35,12 @@ public sealed class PagedList<T>
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public int PageSize { get; init; }
+
+    /// <summary>The same page with its rows made by <paramref name="map"/> from these rows.</summary>
+    public PagedList<TResult> Map<TResult>(Func<IEnumerable<T>, IEnumerable<TResult>> map)
+        => Map(map(Data));
+
+    /// <summary>The same page (count, number, size) holding <paramref name="data"/>.</summary>
+    public PagedList<TResult> Map<TResult>(IEnumerable<TResult> data)
+        => new(data, TotalCount, PageNumber, PageSize);
 }

@@ -256,7 +256,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
             await ReplaceUserIdWithNameAsync(list.Data);
             await ReplaceUserFilterIdWithNameAsync(list.Data);
 
-            list.Map(SortInPageOrder);
+            list = list.Map(SortInPageOrder);
             return Ok(list);
         }
         catch (Exception ex)
@@ -411,7 +411,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
 
         foreach (var rule in collection)
         {
-            rule.Matrix = rule.Matrix.OrderBy(m => Array.IndexOf(pageKeys, m.Key));
+            rule.Matrix = rule.Matrix.OrderBy(m => Array.IndexOf(pageKeys, m.Key)).ToList();
             yield return rule;
         }
     }

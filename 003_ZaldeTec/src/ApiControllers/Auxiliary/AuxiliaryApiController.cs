@@ -129,7 +129,7 @@ namespace ZaldeTec.ApiControllers.Auxiliary
         {
             // The path is relative to the process working directory; a missing file makes
             // ReadAllText throw rather than yield 503.
-            var activeString = File.ReadAllText("clusteredStatus.config");
+            var activeString = System.IO.File.ReadAllText("clusteredStatus.config");
             // && binds tighter than ||: the node is active when the file holds true in any letter
             // case, or the integer 1, whitespace around either allowed. Anything else, including
             // "false" or "0", gives 503.
