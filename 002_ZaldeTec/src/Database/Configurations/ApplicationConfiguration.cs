@@ -18,7 +18,7 @@ internal sealed class ApplicationConfiguration : IEntityTypeConfiguration<Applic
         builder.Property(a => a.ExternalId).HasDefaultValueSql("gen_random_uuid()");
         
         // Sharing records and e-mail reports are deleted together with their application.
-        builder.HasMany<SharedResource>()
+        builder.HasMany<Entities.SharedResource>()
             .WithOne()
             .HasForeignKey(x => x.ApplicationId)
             .OnDelete(DeleteBehavior.Cascade);

@@ -10,7 +10,7 @@ internal sealed class DashboardConfiguration : IEntityTypeConfiguration<Dashboar
     public void Configure(EntityTypeBuilder<Dashboard> builder)
     {
         // Note do not add / update index b/o Cascade delete (example scenario is to delete dashboard item from dashboard)
-        builder.HasMany<SharedResource>()
+        builder.HasMany<Entities.SharedResource>()
             .WithOne()
             .HasForeignKey(x => x.DashboardId)
             .OnDelete(DeleteBehavior.Cascade);

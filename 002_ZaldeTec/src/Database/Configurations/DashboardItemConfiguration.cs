@@ -9,7 +9,7 @@ internal sealed class DashboardItemConfiguration : IEntityTypeConfiguration<Dash
     public void Configure(EntityTypeBuilder<DashboardItem> builder)
     {
         // Note do not add / update index b/o Cascade delete (example scenario is to delete dashboard item from dashboard)
-        builder.HasMany<SharedResource>()
+        builder.HasMany<Entities.SharedResource>()
             .WithOne(x => x.DashboardItem)
             .HasForeignKey(x => x.DashboardItemId)
             .OnDelete(DeleteBehavior.Cascade);

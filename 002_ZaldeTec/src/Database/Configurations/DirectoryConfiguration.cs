@@ -14,7 +14,7 @@ namespace ZaldeTec.Database.Configurations
         {
             // Deleting a directory also deletes its shared resources and e-mail reports in the
             // database.
-            builder.HasMany<SharedResource>()
+            builder.HasMany<Entities.SharedResource>()
                 .WithOne()
                 .HasForeignKey(x => x.DirectoryId)
                 .OnDelete(DeleteBehavior.Cascade);

@@ -6,10 +6,10 @@ using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Database.Configurations
 {
-    [EntityConfiguration<SharedResource>]
-    internal sealed class SharedResourceConfiguration : IEntityTypeConfiguration<SharedResource>
+    [EntityConfiguration<Entities.SharedResource>]
+    internal sealed class SharedResourceConfiguration : IEntityTypeConfiguration<Entities.SharedResource>
     {
-        public void Configure(EntityTypeBuilder<SharedResource> builder)
+        public void Configure(EntityTypeBuilder<Entities.SharedResource> builder)
         {
             // The database does not cascade a deleted owner, so deleting a user fails while shared
             // resources still reference it. OwnerId may be null.

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.ETL;
 
 namespace ZaldeTec.Database.Entities;
@@ -10,4 +11,6 @@ public class DataSetField : EtlTableField
 {
     [ForeignKey(nameof(EtlTableId))]
     public DataSet DataSet { get; set; }
+
+    public DataSetFieldType FieldType { get; set; }
 }

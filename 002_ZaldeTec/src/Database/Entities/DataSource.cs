@@ -3,6 +3,7 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.Interfaces;
 
 namespace ZaldeTec.Database.Entities;
 
@@ -10,7 +11,7 @@ namespace ZaldeTec.Database.Entities;
 /// A connection to a source database, folder, file store or the data warehouse. Parameters hold
 /// the connection settings as name/value pairs; DataSets are the datasets read from it.
 /// </summary>
-public class DataSource
+public class DataSource : IResourceWithOwner<int>
 {
     [Key]
     public int Id { get; set; }

@@ -1,13 +1,14 @@
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Models.Interfaces;
 
 namespace ZaldeTec.Database.Entities;
 
 /// <summary>
 /// A folder of applications (and of shared resources and e-mail reports, which are deleted with it).
 /// </summary>
-public class Directory
+public class Directory : IResourceWithOwner<int>
 {
     [Key]
     public int Id { get; set; }

@@ -26,7 +26,7 @@ public static class ISectionAccessTablesServiceExtensions
     {
         ArgumentNullException.ThrowIfNull(sectionAccessTablesService, nameof(sectionAccessTablesService));
         ArgumentException.ThrowIfNullOrWhiteSpace(userId, nameof(userId));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Token, nameof(applicationId), nameof(RemoveOmitFieldsForUserAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined, nameof(applicationId), nameof(RemoveOmitFieldsForUserAsync));
         ArgumentNullException.ThrowIfNull(fieldsFromRepository, nameof(fieldsFromRepository));
 
         // Empty input skips the service call and is returned unchanged as a success.
@@ -60,7 +60,7 @@ public static class ISectionAccessTablesServiceExtensions
                                                                  CancellationToken cToken = default)
     {
         ArgumentNullException.ThrowIfNull(sectionAccessTablesService, nameof(sectionAccessTablesService));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Token, nameof(applicationId), nameof(CheckExistsInApplicationAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined, nameof(applicationId), nameof(CheckExistsInApplicationAsync));
 
         var sectionAccessTableOperationResult = await sectionAccessTablesService.GetAsync(applicationId, cToken);
         return sectionAccessTableOperationResult.Status switch

@@ -32,10 +32,10 @@ public static class IStorableExtensions
 
         // A field's EtlTableId serves as its dataset id, both here and in the shadow table id
         // below.
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(leftField.EtlTableId, IdentifierType.Token, nameof(leftField) + "." + nameof(EtlTableField.EtlTableId), nameof(CreateModelRelationshipShadowTableInfoAsync));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(rightField.EtlTableId, IdentifierType.Token, nameof(rightField) + "." + nameof(EtlTableField.EtlTableId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(leftField.EtlTableId, IdentifierType.Undefined, nameof(leftField) + "." + nameof(EtlTableField.EtlTableId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(rightField.EtlTableId, IdentifierType.Undefined, nameof(rightField) + "." + nameof(EtlTableField.EtlTableId), nameof(CreateModelRelationshipShadowTableInfoAsync));
 
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Token, nameof(applicationId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined, nameof(applicationId), nameof(CreateModelRelationshipShadowTableInfoAsync));
 
         // The left column is resolved before the right one. Both are passed on in left, right
         // order.
@@ -106,10 +106,10 @@ public static class IStorableExtensions
         ArgumentNullException.ThrowIfNull(leftColumn, nameof(leftColumn));
         ArgumentNullException.ThrowIfNull(rightColumn, nameof(rightColumn));
 
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(leftDataSetId, IdentifierType.Token, nameof(leftDataSetId), nameof(CreateModelRelationshipShadowTableInfoAsync));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(rightDataSetId, IdentifierType.Token, nameof(rightDataSetId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(leftDataSetId, IdentifierType.Undefined, nameof(leftDataSetId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(rightDataSetId, IdentifierType.Undefined, nameof(rightDataSetId), nameof(CreateModelRelationshipShadowTableInfoAsync));
 
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Token, nameof(applicationId), nameof(CreateModelRelationshipShadowTableInfoAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined, nameof(applicationId), nameof(CreateModelRelationshipShadowTableInfoAsync));
 
         // This is the same id computation as the field-based overload. Passing the fields'
         // EtlTableId values here gives the same shadow table id.

@@ -17,15 +17,15 @@ public interface ICommonMapper
     Task<Dashboard> MapToDashboardAsync(CreateOrChangeDashboardViewModel source, CancellationToken cToken = default);
     Task<DashboardViewModel> MapToDashboardViewModelAsync(DashboardRepositoryModel source, CancellationToken cToken = default);
     /// <summary>
-    /// Written as Models.SharedResource because the imported ZaldeTec.ViewModels.SharedResource
+    /// Written as Database.Entities.SharedResource because the imported ZaldeTec.ViewModels.SharedResource
     /// namespace would make the bare name ambiguous.
     /// </summary>
-    Task<Models.SharedResource> MapToSharedResourceAsync(ModifySharedResourceRequestViewModel source, CancellationToken cToken = default);
+    Task<Database.Entities.SharedResource> MapToSharedResourceAsync(ModifySharedResourceRequestViewModel source, CancellationToken cToken = default);
     /// <summary>
     /// Maps onto the passed destination instead of creating a new object, and returns it.
     /// </summary>
-    Task<Models.SharedResource> MapAsync(ModifySharedResourceRequestViewModel source, Models.SharedResource destination, CancellationToken cToken = default);
-    Task<SharedResourceViewModel> MapToSharedResourceViewModelAsync(Models.SharedResource source, CancellationToken cToken = default);
+    Task<Database.Entities.SharedResource> MapAsync(ModifySharedResourceRequestViewModel source, Database.Entities.SharedResource destination, CancellationToken cToken = default);
+    Task<SharedResourceViewModel> MapToSharedResourceViewModelAsync(Database.Entities.SharedResource source, CancellationToken cToken = default);
     Task<EmailReport> MapToEmailReportAsync(EmailReportRequest source, CancellationToken cToken = default);
     Task<EmailReportResponse> MapToEmailReportResponseAsync(EmailReport source, CancellationToken cToken = default);
     /// <summary>

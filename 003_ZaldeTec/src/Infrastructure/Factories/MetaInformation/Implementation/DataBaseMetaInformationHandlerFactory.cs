@@ -45,12 +45,12 @@ public class DataBaseMetaInformationHandlerFactory : IDataBaseMetaInformationHan
             MetaInformationType.DataSetMetaInformation =>
                 etlTable switch
                 {
-                     DataSet
+                     Database.Entities.DataSet
                      {
                          // Non-direct datasets go to the DWH handler.
                          IsDirect: false
                      } => _provider.GetRequiredService<DwhMetaInformationHandler>(),
-                     DataSet
+                     Database.Entities.DataSet
                      {
                          // Direct datasets go to the source database handler.
                          IsDirect: true

@@ -28,12 +28,12 @@ public class DataSetMetaInformationServiceFactory : IDataSetMetaInformationServi
 
         return etlTable switch
         {
-            DataSet
+            Database.Entities.DataSet
             {
                 // Direct datasets get the direct service.
                 IsDirect: true
             } => _provider.GetRequiredService<DirectDataSetMetaInformationService>(),
-            DataSet
+            Database.Entities.DataSet
             {
                 // Non-direct datasets share the DWH service with section access tables.
                 IsDirect: false
