@@ -22,14 +22,12 @@ using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.Services;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Services.Integration.DataSource;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Database.Entities.Licenses;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Mediators.Interfaces;
-using ZaldeTec.Services.Models.Requests.Cron;
 using ZaldeTec.UserAuth;
 using QLicenseCore;
 using Group = ZaldeTec.Database.Entities.Group;
@@ -204,7 +202,7 @@ namespace ZaldeTec.DatabaseContext
                 var dataSourceType = _databaseSettings.GetDataWarehouseSourceType();
                 var useKerberos = dwh.UseKerberos.ToString();
                 var spn = dwh.SPN;
-                var dwhDataSources = _zaldeTecDbContext.DataSources.Include(s => s.Parameters).Where(s => s.Category == DataSourceCategory.SystemDataWarehouse).ToList();
+                var dwhDataSources = _zaldeTecDbContext.DataSources.Include(s => s.Parameters).Where(s => s.Category == DataSourceCategory.DWH).ToList();
 
                 // Only the encrypted connection string is ever stored in the source parameters.
                 connectionString = _credentialsService.EncryptCredential(connectionString);
@@ -234,7 +232,7 @@ namespace ZaldeTec.DatabaseContext
                         // Parameters are replaced as a whole list, not merged. Any parameter not
                         // rebuilt here is dropped.
                         dwhDataSource.Parameters = parameters;
-                        dwhDataSource.AccessDataType = AccessDataType.Original;
+                        dwhDataSource.AccessDataType = AccessDataType.ReadAndWrite;
                         dwhDataSource.DataSourceType = dataSourceType;
                         SetSystemDwhDatasetCreationRestriction(dwhDataSource);
 
@@ -255,7 +253,7 @@ namespace ZaldeTec.DatabaseContext
                             // Declared inside the loop so the exclusion parameter of one source
                             // never leaks into the next.
                             DataSourceParameter? newParameter = null;
-                            if (source.AccessDataType == AccessDataType.View)
+                            if (source.AccessDataType == AccessDataType.Read)
                             {
                                 if (_databaseSettings.DataWarehouse.Sources.Views != null)
                                 {
@@ -340,8 +338,8 @@ namespace ZaldeTec.DatabaseContext
             {
                 Name = _databaseSettings.DataWarehouse.Sources.All.Alias,
                 DataSourceType = dataSourceType,
-                Category = DataSourceCategory.SystemDataWarehouse,
-                AccessDataType = AccessDataType.Original,
+                Category = DataSourceCategory.DWH,
+                AccessDataType = AccessDataType.ReadAndWrite,
                 Parameters = parameters,
                 DatasetCreationRestrictionType = DatasetCreationRestriction.Prohibited,
             };
@@ -379,8 +377,8 @@ namespace ZaldeTec.DatabaseContext
             {
                 Name = _databaseSettings.DataWarehouse.Sources.Views.Alias,
                 DataSourceType = dataSourceType,
-                Category = DataSourceCategory.SystemDataWarehouse,
-                AccessDataType = AccessDataType.View,
+                Category = DataSourceCategory.DWH,
+                AccessDataType = AccessDataType.Read,
                 Parameters = parameters,
                 DatasetCreationRestrictionType = DatasetCreationRestriction.Prohibited
             };
@@ -401,15 +399,15 @@ namespace ZaldeTec.DatabaseContext
         {
             // Returns for null and for any source outside the system warehouse category, so the
             // null-forgiving access below cannot see null.
-            if (dataSource?.Category != DataSourceCategory.SystemDataWarehouse)
+            if (dataSource?.Category != DataSourceCategory.DWH)
                 return;
 
             // Original sources always become Prohibited. View sources follow the configured
             // connection mode. Any other access type keeps its current value.
             dataSource!.DatasetCreationRestrictionType = dataSource.AccessDataType switch
             {
-                AccessDataType.View => GetViewDatasetCreationRestriction(),
-                AccessDataType.Original => DatasetCreationRestriction.Prohibited,
+                AccessDataType.Read => GetViewDatasetCreationRestriction(),
+                AccessDataType.ReadAndWrite => DatasetCreationRestriction.Prohibited,
                 _ => dataSource.DatasetCreationRestrictionType
             };
         }
@@ -464,7 +462,7 @@ namespace ZaldeTec.DatabaseContext
                     var systemDirectory = new Directory
                     {
                         Name = _localizer["DefaultDirectoryName"].ToString(),
-                        DirectoryType = DirectoryType.System
+                        DirectoryType = DirectoryType.Shared
                     };
 
                     // The Guid suffix keeps the personal folder name unique. The folder is tied to
@@ -585,7 +583,7 @@ namespace ZaldeTec.DatabaseContext
                     // matches the table.
                     if (changedParameters.Count > 0)
                     {
-                        _auditService.AddSecurityAuditRecordAsync(Core.Enums.LoggableActions.SecurityLoggableAction.UpdateConfigSetting, Core.Enums.ImportanceLevel.High,
+                        _auditService.AddSecurityAuditRecordAsync(Core.Enums.LoggableActions.SecurityLoggableAction.AppsettingsJsonFileEdited, Core.Enums.ImportanceLevel.Warn,
                             "appsettings.json", null, null, changedParameters, "Success", $"appsettings.json file was edited").GetSynchronousResult();
                     }
                 }

@@ -50,7 +50,7 @@ public sealed class UserMediator : IUserMediator
 
         await _adminAccessRelationshipsService.ManageAccessesAsync(zaldeTecUser.Id, changeType, cancellationToken); //access
 
-        _securityRuleCacheService.ClearCacheByUsersIds(zaldeTecUser.Id);
+        _securityRuleCacheService.ClearCacheByUsersIds([zaldeTecUser.Id]);
 
         await _currentScopeUserInfo.InvalidateUserInfoByUserIdAsync(zaldeTecUser.Id);
     }
@@ -82,7 +82,7 @@ public sealed class UserMediator : IUserMediator
 
     public async Task Notify(UserNotifyDto dto, ProcessType processType = ProcessType.Background, CancellationToken cToken = default)
     {
-        // Background queues a Hangfire job and returns at once. Asynchronous awaits the work
+        // Background queues a Hangfire job and returns at once. Ordinary awaits the work
         // inline. Any other value throws.
         switch (processType)
         {
@@ -91,7 +91,7 @@ public sealed class UserMediator : IUserMediator
                 // Hangfire with its own shutdown token when the job runs.
                 _backgroundJobClient.Enqueue(() => NotifyInIllegalBackground(dto, CancellationToken.None));
                 break;
-            case ProcessType.Background:
+            case ProcessType.Ordinary:
                 await Notify(dto.ZaldeTecUser, dto.ChangeType, cancellationToken: cToken);
                 break;
             default:

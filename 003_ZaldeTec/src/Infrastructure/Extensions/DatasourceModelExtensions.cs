@@ -42,6 +42,6 @@ public static class DatasourceModelExtensions
                            x.Name == "is_shared" &&
                            x.Value == "True", cToken);
 
-        return isShared || dataSource.Category != DataSourceCategory.Sql;
+        return isShared || dataSource.Category != DataSourceCategory.DB;
     }
 }

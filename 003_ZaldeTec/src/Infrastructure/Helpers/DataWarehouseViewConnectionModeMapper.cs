@@ -7,12 +7,12 @@ namespace ZaldeTec.Infrastructure.Helpers
     {
         public static DatasetCreationRestriction ToDatasetCreationRestriction(DataWarehouseViewConnectionMode connectionMode)
         {
-            // Any unlisted mode, including an undefined enum value, maps to None rather than
-            // throwing.
+            // Any other mode (All, or an undefined enum value) maps to None, no restriction, rather
+            // than throwing.
             return connectionMode switch
             {
-                DataWarehouseViewConnectionMode.ReadOnly => DatasetCreationRestriction.OnlyRO,
-                DataWarehouseViewConnectionMode.All => DatasetCreationRestriction.All,
+                DataWarehouseViewConnectionMode.Dwh => DatasetCreationRestriction.OnlyDataTransfer,
+                DataWarehouseViewConnectionMode.Direct => DatasetCreationRestriction.OnlyDirect,
                 _ => DatasetCreationRestriction.None
             };
         }

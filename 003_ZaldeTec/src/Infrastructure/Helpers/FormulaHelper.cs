@@ -64,9 +64,9 @@ namespace ZaldeTec.Infrastructure.Helpers
             return inputInLowerCase switch
             {
                 "SUM" => AggregateFunctionType.Sum,
-                "MIN" => AggregateFunctionType.Minimum,
-                "MAX" => AggregateFunctionType.Maximum,
-                "AVG" => AggregateFunctionType.Average,
+                "MIN" => AggregateFunctionType.Min,
+                "MAX" => AggregateFunctionType.Max,
+                "AVG" => AggregateFunctionType.Avg,
                 "COUNT" => AggregateFunctionType.Count,
                 "MEDIAN" => AggregateFunctionType.Median
             };

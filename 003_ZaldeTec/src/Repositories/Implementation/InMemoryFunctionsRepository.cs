@@ -24,7 +24,7 @@ public sealed class InMemoryFunctionsRepository : IReadOnlyFunctionsRepository
         // objects and edits to a returned Function are not kept.
         _functionGroups = funcWithAttributes.GroupBy(x => x.Item2.FunctionsGroup)
             .ToDictionary(k => k.Key, v =>
-                v.Key != FunctionsGroup.Undefined ?
+                v.Key != FunctionsGroup.No ?
                     v.Select(x => new Function(x.Item1)
                     {
                         ApplicableTo = x.Item2.ApplicableTo,
@@ -50,8 +50,8 @@ public sealed class InMemoryFunctionsRepository : IReadOnlyFunctionsRepository
 
     public IEnumerable<Function> GetGroupFunctions(FunctionsGroup functionsGroup, DataBaseSupport dataBaseSupport)
     {
-        // A function that lists DataBaseSupport.None matches every database.
-        return _functionGroups[functionsGroup].Where(w => w.DataBaseSupport.Contains(DataBaseSupport.None) || w.DataBaseSupport.Contains(dataBaseSupport));
+        // A function that lists DataBaseSupport.All matches every database.
+        return _functionGroups[functionsGroup].Where(w => w.DataBaseSupport.Contains(DataBaseSupport.All) || w.DataBaseSupport.Contains(dataBaseSupport));
     }
 
     public IEnumerable<Function> GetGroupFunctions(FunctionsGroup functionsGroup, DataSetFieldDataType functionDataType)

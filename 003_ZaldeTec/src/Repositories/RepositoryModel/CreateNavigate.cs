@@ -3,8 +3,8 @@ using ZaldeTec.Database.Models.Enums;
 namespace ZaldeTec.Repositories.RepositoryModel
 {
     /// <summary>
-    /// Empty base grouping navigation actions; each concrete record sets NavigateDashboard or
-    /// NavigateExternal itself.
+    /// Empty base grouping navigation actions; each concrete record sets Navigate or
+    /// ExternalNavigate itself.
     /// </summary>
     public abstract record CreateNavigate : CreateSettingAction
     {
@@ -13,17 +13,17 @@ namespace ZaldeTec.Repositories.RepositoryModel
     public abstract record CreateNavigateExternal : CreateNavigate
     {
         /// <summary>
-        /// Both external subclasses inherit NavigateExternal from this constructor, so they set
+        /// Both external subclasses inherit ExternalNavigate from this constructor, so they set
         /// only their view settings id.
         /// </summary>
         public CreateNavigateExternal()
         {
-            DashboardItemActionType = DashboardItemActionType.NavigateExternal;
+            DashboardItemActionType = DashboardItemActionType.ExternalNavigate;
         }
     }
 
     /// <summary>
-    /// Button and image navigation both use NavigateDashboard; they differ only in which view
+    /// Button and image navigation both use Navigate; they differ only in which view
     /// settings id they carry.
     /// </summary>
     public record CreateNavigateButton : CreateNavigate
@@ -31,7 +31,7 @@ namespace ZaldeTec.Repositories.RepositoryModel
         public CreateNavigateButton(int dashboardItemButtonViewSettingsId, int dashboardId)
         {
             DashboardItemButtonViewSettingsId = dashboardItemButtonViewSettingsId;
-            DashboardItemActionType = DashboardItemActionType.NavigateDashboard;
+            DashboardItemActionType = DashboardItemActionType.Navigate;
             DashboardId = dashboardId;
         }
         public int DashboardItemButtonViewSettingsId { get; set; }
@@ -45,7 +45,7 @@ namespace ZaldeTec.Repositories.RepositoryModel
         {
             DashboardItemImageViewSettingsId = dashboardItemImageViewSettingsId;
             DashboardId = dashboardId;
-            DashboardItemActionType = DashboardItemActionType.NavigateDashboard;
+            DashboardItemActionType = DashboardItemActionType.Navigate;
 
         }
         public int DashboardItemImageViewSettingsId { get; set; }

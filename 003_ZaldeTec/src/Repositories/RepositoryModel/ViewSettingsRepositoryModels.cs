@@ -43,8 +43,8 @@ public sealed record ContainerViewSettingsRepositoryModel : BaseViewSettingsRepo
 
 public sealed record PivotViewSettingsRepositoryModel : BaseViewSettingsRepositoryModel
 {
-    public DashboardItem.DrillState DataDrill { get; set; }
-    public DashboardItem.MeasuresPosition MeasuresPosition { get; set; }
+    public SerializationTypes.DashboardItem.DrillState DataDrill { get; set; }
+    public SerializationTypes.DashboardItem.MeasuresPosition MeasuresPosition { get; set; }
 }
 
 public sealed record GeoViewSettingsRepositoryModel : BaseViewSettingsRepositoryModel
@@ -53,7 +53,7 @@ public sealed record GeoViewSettingsRepositoryModel : BaseViewSettingsRepository
     /// Record equality compares this list by reference, so matching layer contents don't make two
     /// records equal.
     /// </summary>
-    public List<DashboardItem.Geo.GeoMapVisualizationStructureItem> GeoLayers { get; set; }
+    public List<Database.Models.DashboardItem.Geo.GeoMapVisualizationStructureItem> GeoLayers { get; set; }
 }
 
 /// <summary>

@@ -43,5 +43,11 @@ public enum LoggableAction
     /// <summary>
     /// Made a duplicate
     /// </summary>
-    Duplicate
+    Duplicate,
+
+    /// <summary>
+    /// An API request that only reads (a GET, or a POST to a reading route), as the API audit
+    /// records it
+    /// </summary>
+    RequestRead
 }

@@ -20,4 +20,8 @@ public enum DatasetCreationRestriction
     /// can be created only by establishing a direct connection to the database.
     /// </summary>
     OnlyDirect,
+    /// <summary>
+    /// No dataset may be created from the connection (the system data warehouse's own source).
+    /// </summary>
+    Prohibited,
 }

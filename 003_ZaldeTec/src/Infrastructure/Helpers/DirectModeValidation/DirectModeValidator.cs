@@ -29,12 +29,12 @@ public sealed class DirectModeValidator : IDirectModeValidator
 
     /// <summary>
     /// Any restriction value outside the three named ones counts as incompatible. For example,
-    /// TableOnly with isDirect true gives false, and DirectAndTable accepts both modes.
+    /// OnlyDataTransfer with isDirect true gives false, and None accepts both modes.
     /// </summary>
     public bool IsDataSetModeCompatible(DatasetCreationRestriction restriction, bool isDirect) =>
         restriction switch
         {
-            DatasetCreationRestriction.DirectAndTable => true,
+            DatasetCreationRestriction.None => true,
             DatasetCreationRestriction.OnlyDirect => isDirect,
             DatasetCreationRestriction.OnlyDataTransfer => !isDirect,
             _ => false,

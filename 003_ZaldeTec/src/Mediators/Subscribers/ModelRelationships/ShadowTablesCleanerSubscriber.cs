@@ -214,7 +214,7 @@ public sealed class ShadowTablesCleanerSubscriber(
 
             foreach (var shadowTable in shadowTablesToDelete) {
                 await _storable.DeleteShadowTableAsync(
-                    shadowTable, throwIfNotExists: true, cToken);
+                    shadowTable, cToken: cToken);
 
                 _logger.LogTrace(
                     "Deleted shadow table {table} from {database} data base, " +
@@ -327,7 +327,7 @@ public sealed class ShadowTablesCleanerSubscriber(
 
             foreach (var shadowTable in shadowTablesToDelete) {
                 await _storable.DeleteShadowTableAsync(
-                    shadowTable, throwIfNotExists: true, cToken);
+                    shadowTable, cToken: cToken);
 
                 _logger.LogTrace(
                     "Deleted shadow table {table} from {database} database " +

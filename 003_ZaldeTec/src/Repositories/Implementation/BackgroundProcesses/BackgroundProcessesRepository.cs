@@ -131,7 +131,7 @@ namespace ZaldeTec.Repositories.Implementation.BackgroundProcesses
             {
                 // Cancellation is handed to the result without being logged, unlike the subscriber
                 // queries.
-                result = OperationResult.Abort<IEnumerable<BackgroundProcess>, OperationCanceledException>(ex);
+                result = new OperationResult<IEnumerable<BackgroundProcess>>(StatusOperation.Aborted, ex);
             }
             catch (Exception ex)
             {
@@ -226,7 +226,7 @@ namespace ZaldeTec.Repositories.Implementation.BackgroundProcesses
 
             catch (OperationCanceledException ex)
             {
-                result = OperationResult.Abort<IEnumerable<BackgroundProcess>, OperationCanceledException>(ex);
+                result = new OperationResult<IEnumerable<BackgroundProcess>>(StatusOperation.Aborted, ex);
             }
             catch (Exception ex)
             {

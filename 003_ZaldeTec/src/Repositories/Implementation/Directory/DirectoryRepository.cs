@@ -42,7 +42,7 @@ namespace ZaldeTec.Repositories.Implementation.Directory
                     .FirstOrDefaultAsync(f => f.Id == id, cToken);
 
                 return resp == null
-                    ? OperationResult<DirectoryRepositoryModel>.NotFound()
+                    ? OperationResult.NotFound<DirectoryRepositoryModel>()
                     : OperationResult.Success(_localMapper.Map<DirectoryRepositoryModel>(resp));
             }
             catch (Exception e)

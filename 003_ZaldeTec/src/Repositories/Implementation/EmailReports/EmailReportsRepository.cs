@@ -113,7 +113,7 @@ namespace ZaldeTec.Repositories.Implementation.EmailReports
 
                 if (entity == null)
                 {
-                    return OperationResult<EmailReport>.NotFound();
+                    return OperationResult.NotFound<EmailReport>();
                 }
 
                 _db.EmailReports.Remove(entity);
@@ -136,7 +136,7 @@ namespace ZaldeTec.Repositories.Implementation.EmailReports
                     .FirstOrDefaultAsync(f => f.Id == id, cToken);
 
                 return resp == null
-                    ? OperationResult<EmailReport>.NotFound()
+                    ? OperationResult.NotFound<EmailReport>()
                     : OperationResult.Success(resp);
             }
             catch (OperationCanceledException oc)
@@ -155,8 +155,7 @@ namespace ZaldeTec.Repositories.Implementation.EmailReports
             try
             {
                 var queryable = _db.EmailReports.AsNoTracking().ApplyFilter(filter);
-                // The list converts implicitly into the OperationResult return type.
-                return await queryable.ToListAsync(cToken);
+                return OperationResult.Success(await queryable.ToListAsync(cToken));
             }
             catch (Exception e)
             {

@@ -2,7 +2,7 @@ using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Database.Entities;
 using System.Linq.Expressions;
-using static ZaldeTec.Core.Extensions.QueryFilterExtension;
+using ZaldeTec.Core.Extensions;
 
 namespace ZaldeTec.Repositories.Implementation.Themes;
 
@@ -14,10 +14,9 @@ public sealed record ThemesRepositoryFilter : IQueryFilter<Theme>
 	/// <summary>
 	/// Binds IsDefault to Theme.IsDefault and ThemeId to Theme.Id.
 	/// </summary>
-	public IEnumerable<Expression<Func<Theme, bool>>> GetFilters() => Bind<Theme>(this, bindings =>
+	public IEnumerable<Expression<Func<Theme, bool>>> GetFilters() => this.Bind<Theme>(bindings =>
 	{
-		bindings
-			.Add(IsDefault, x => x.IsDefault)
-			.Add(ThemeId, x => x.Id);
+		bindings.Add(IsDefault, x => x.IsDefault);
+		bindings.Add(ThemeId, x => x.Id);
 	});
 }

@@ -41,7 +41,7 @@ public sealed class GeoServerRepository : IGeoServerRepository
         {
             // All servers are returned, sorted on DateCreated, with no tracking.
             return OperationResult.Success(await _db.GeoServers
-                .OrderByDescending(x => x.DateCreated, OrderMode.Descending)
+                .OrderByDescending(x => x.DateCreated, OrderMode.Default)
                 .AsNoTracking()
                 .ToListAsync(cToken));
         }

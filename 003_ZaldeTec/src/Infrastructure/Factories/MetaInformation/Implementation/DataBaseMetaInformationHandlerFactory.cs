@@ -38,7 +38,7 @@ public class DataBaseMetaInformationHandlerFactory : IDataBaseMetaInformationHan
             MetaInformationType.LowCardinalityMetaInformation =>
                 etlTable.DataSource.Category switch
                 {
-                    Core.Enums.DataSourceCategory.SQL => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
+                    Core.Enums.DataSourceCategory.DB => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
                     Core.Enums.DataSourceCategory.DWH => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
                     _ => _provider.GetRequiredService<DwhTempTableMetaInformationHandler>()
                 },
