@@ -38,19 +38,19 @@ public class DataBaseMetaInformationHandlerFactory : IDataBaseMetaInformationHan
             MetaInformationType.LowCardinalityMetaInformation =>
                 etlTable.DataSource.Category switch
                 {
-                    Core.Enums.DataSourceCategory.SQL => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
+                    Core.Enums.DataSourceCategory.DB => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
                     Core.Enums.DataSourceCategory.DWH => _provider.GetRequiredService<DataBaseMetaInformationHandler>(),
                     _ => _provider.GetRequiredService<DwhTempTableMetaInformationHandler>()
                 },
             MetaInformationType.DataSetMetaInformation =>
                 etlTable switch
                 {
-                     DataSet
+                     Database.Entities.DataSet
                      {
                          // Non-direct datasets go to the DWH handler.
                          IsDirect: false
                      } => _provider.GetRequiredService<DwhMetaInformationHandler>(),
-                     DataSet
+                     Database.Entities.DataSet
                      {
                          // Direct datasets go to the source database handler.
                          IsDirect: true
