@@ -38,9 +38,9 @@ public record SecurityRuleFilter : IQueryFilter<SecurityRule>
             // silences the compiler's null warning.
             b.Add(this.DateModified, x => x.DateModified!.Value);
             b.Add(this.ModifiedBy, x => x.ModifiedBy);
-            // Built-in status comes from the rule type, so every type other than System counts as
+            // Built-in status comes from the rule type, so every type other than Default counts as
             // not built in.
-            b.Add(this.IsSystem, x => x.SecurityRuleType == SecurityRuleType.System);
+            b.Add(this.IsSystem, x => x.SecurityRuleType == SecurityRuleType.Default);
         });
     }
 }

@@ -31,7 +31,7 @@ public record SecurityRuleOrdering : IQueryOrdering<SecurityRule>
             bindings.Add(ModifiedBy, x => string.IsNullOrWhiteSpace(x.ModifiedBy) ? null : x.ModifiedBy.Trim().ToLower());
             // Sorts on a true/false flag for system rules, so every non-system rule type falls
             // into one group.
-            bindings.Add(IsSystem, x => x.SecurityRuleType == SecurityRuleType.System);
+            bindings.Add(IsSystem, x => x.SecurityRuleType == SecurityRuleType.Default);
         });
     }
 }

@@ -41,7 +41,7 @@ internal static class ExternalRuleRequestMapper
                 .ConvertAll(modifier => modifier.ToEnum<AllowOperationType>()),
             UserFilter = request.UserFilter.ConvertAll(ToSecurityFilter),
             Enable = request.IsEnabled,
-            SecurityRuleType = SecurityRuleType.User
+            SecurityRuleType = SecurityRuleType.Custom
         };
     }
 

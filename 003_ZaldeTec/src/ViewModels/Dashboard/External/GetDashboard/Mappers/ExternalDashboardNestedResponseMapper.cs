@@ -1,5 +1,6 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.Database.Models.DashboardItem.Geo.Enums;
 using ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Response;

@@ -7,6 +7,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Response;
 
 namespace ZaldeTec.ViewModels.Dashboard.External.GetDashboard.Mappers;
@@ -257,17 +258,16 @@ internal static class ExternalDashboardTypedResponseMapper
             return null;
         }
 
+        // Sorting and graph configs are passed through as stored, with no conversion to external
+        // types.
         var response = new ExternalDashboardItemTypedExplorationResponse
         {
             Schemes = source.Schemes?.ToDictionary(
                 pair => pair.Key,
-                pair => pair.Value.ToExternalExplorationConfig())
+                pair => pair.Value.ToExternalExplorationConfig()),
+            PlainExplorationSorting = source.PlainExplorationSorting,
+            GraphConfigs = source.GraphConfigs
         };
-
-        // Sorting and graph configs are passed through as stored, with no conversion to external
-        // types.
-        response.PlainExplorationSorting = source.PlainExplorationSorting;
-        response.GraphConfigs = source.GraphConfigs;
 
         return response;
     }

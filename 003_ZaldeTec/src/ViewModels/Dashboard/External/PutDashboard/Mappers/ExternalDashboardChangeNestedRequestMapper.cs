@@ -1,6 +1,7 @@
 using ZaldeTec.ViewModels.Dashboard.External.PutDashboard.RequestModels;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.Database.Models.DashboardItem.Geo.Enums;
 using GeoParameters = ZaldeTec.Database.Models.DashboardItem.Geo.Parameters;

@@ -8,7 +8,7 @@ internal static class ExternalAdminTextualDataSetsMapper
     /// Paging and filter values are copied unchanged, so a null page number, size or id list
     /// reaches the receiver as null.
     /// </summary>
-    internal static Ver3.Views.Utilities.TextualDatasetsTransformationsRequest 
+    internal static TextualDatasetsTransformationsRequest 
         ToTextualDatasetsTransformationsRequest(this ExternalAdminTextualDataSetsRequest request) =>
         new()
         {
@@ -22,7 +22,7 @@ internal static class ExternalAdminTextualDataSetsMapper
     /// from the length of Data. The transformations list reference is shared, not copied.
     /// </summary>
     internal static ExternalAdminTextualDataSetsResponse ToExternalAdminTextualDataSetsResponse(
-        this Core.Query.PagedList<Ver3.Views.Utilities.TextualDataSetTransformationsViewModel> page) =>
+        this Core.Query.PagedList<TextualDataSetTransformationsViewModel> page) =>
         new(
             TotalCount: page.TotalCount, 
             Data: page.Data.ConvertAll<ExternalAdminTextualDataSetResponse>(dataSet => new ExternalAdminTextualDataSetResponse

@@ -23,6 +23,6 @@ internal static class ExternalAdminRuleResponseMapper
 {
     internal static ExternalAdminAssociatedRuleResponse ToExternalAdminAssociatedRuleResponse(
         this RuleAssociatedShortDto rule)
-        => new(rule.Id,
+        => new(rule.RuleId,
             rule.Name);
 }

@@ -36,13 +36,13 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
     {
         if (source is null)
             return null;
+        // As on the way in, absent Formats come out as an empty list and never as null. Null
+        // elements stay null entries.
         var result = new ExternalAdminDashboardItemCreateConditionalFormat {
             Path = source.Path,
             FormatName = source.FormatName,
+            Formats = source.Formats?.Select(ToExternalFormat).ToList() ?? [],
         };
-        // As on the way in, absent Formats come out as an empty list and never as null. Null
-        // elements stay null entries.
-        result.Formats = source.Formats?.Select(ToExternalFormat).ToList() ?? [];
 
         return result;
     }
@@ -206,8 +206,8 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
             return null;
         var result = new ExternalAdminDashboardItemCreateConditionalFormatViewModel {
             GraphConfigPropertyKey = source.GraphConfigPropertyKey,
+            TargetRelated = source.TargetRelated?.Select(ToExternalTargetFieldRelatedConditionalFormat).ToList(),
         };
-        result.TargetRelated = source.TargetRelated?.Select(ToExternalTargetFieldRelatedConditionalFormat).ToList();
 
         return result;
     }
@@ -330,11 +330,11 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
     /// Pivot table state. DrillState and MeasuresPosition map independently, so either may be null
     /// while the other is set.
     /// </summary>
-    internal static Database.Models.DashboardItem.PivotTableConfigs? ToPivotTableConfigs(this ExternalAdminDashboardItemCreatePivotTableConfigs? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.PivotTableConfigs? ToPivotTableConfigs(this ExternalAdminDashboardItemCreatePivotTableConfigs? source)
     {
         if (source is null)
             return null;
-        var result = new Database.Models.DashboardItem.PivotTableConfigs {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.PivotTableConfigs {
             DrillState = source.DrillState.ToDrillState(),
             MeasuresPosition = source.MeasuresPosition.ToMeasuresPosition(),
         };
@@ -342,7 +342,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreatePivotTableConfigs? ToExternalPivotTableConfigs(this Database.Models.DashboardItem.PivotTableConfigs? source)
+    internal static ExternalAdminDashboardItemCreatePivotTableConfigs? ToExternalPivotTableConfigs(this global::ZaldeTec.SerializationTypes.DashboardItem.PivotTableConfigs? source)
     {
         if (source is null)
             return null;
@@ -354,13 +354,13 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static Database.Models.DashboardItem.DrillState? ToDrillState(this ExternalAdminDashboardItemCreateDrillState? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.DrillState? ToDrillState(this ExternalAdminDashboardItemCreateDrillState? source)
     {
         if (source is null)
             return null;
         // The visible column and row keys are assigned as they are. Only the nested drill level
         // goes through a mapper.
-        var result = new Database.Models.DashboardItem.DrillState {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.DrillState {
             VisibleColumns = source.VisibleColumns,
             VisibleRowKeys = source.VisibleRowKeys,
             CurrentMaxDrillLevel = source.CurrentMaxDrillLevel.ToDrillLevel(),
@@ -369,7 +369,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreateDrillState? ToExternalDrillState(this Database.Models.DashboardItem.DrillState? source)
+    internal static ExternalAdminDashboardItemCreateDrillState? ToExternalDrillState(this global::ZaldeTec.SerializationTypes.DashboardItem.DrillState? source)
     {
         if (source is null)
             return null;
@@ -382,11 +382,11 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static Database.Models.DashboardItem.DrillLevel? ToDrillLevel(this ExternalAdminDashboardItemCreateDrillLevel? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.DrillLevel? ToDrillLevel(this ExternalAdminDashboardItemCreateDrillLevel? source)
     {
         if (source is null)
             return null;
-        var result = new Database.Models.DashboardItem.DrillLevel {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.DrillLevel {
             Columns = source.Columns,
             Rows = source.Rows,
         };
@@ -394,7 +394,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreateDrillLevel? ToExternalDrillLevel(this Database.Models.DashboardItem.DrillLevel? source)
+    internal static ExternalAdminDashboardItemCreateDrillLevel? ToExternalDrillLevel(this global::ZaldeTec.SerializationTypes.DashboardItem.DrillLevel? source)
     {
         if (source is null)
             return null;
@@ -406,11 +406,11 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static Database.Models.DashboardItem.MeasuresPosition? ToMeasuresPosition(this ExternalAdminDashboardItemCreateMeasuresPosition? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.MeasuresPosition? ToMeasuresPosition(this ExternalAdminDashboardItemCreateMeasuresPosition? source)
     {
         if (source is null)
             return null;
-        var result = new Database.Models.DashboardItem.MeasuresPosition {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.MeasuresPosition {
             MeasuresInRows = source.MeasuresInRows,
             Index = source.Index,
         };
@@ -418,7 +418,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreateMeasuresPosition? ToExternalMeasuresPosition(this Database.Models.DashboardItem.MeasuresPosition? source)
+    internal static ExternalAdminDashboardItemCreateMeasuresPosition? ToExternalMeasuresPosition(this global::ZaldeTec.SerializationTypes.DashboardItem.MeasuresPosition? source)
     {
         if (source is null)
             return null;
@@ -430,13 +430,13 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static Database.Models.DashboardItem.ExtraHint? ToExtraHint(this ExternalAdminDashboardItemCreateExtraHint? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.ExtraHint? ToExtraHint(this ExternalAdminDashboardItemCreateExtraHint? source)
     {
         if (source is null)
             return null;
         // The flat data configs go through their own mapper, while CurrentKeys is assigned as it
         // is.
-        var result = new Database.Models.DashboardItem.ExtraHint {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.ExtraHint {
             FlatDataConfigs = source.FlatDataConfigs.ToFlatDataConfigs(),
             CurrentKeys = source.CurrentKeys,
         };
@@ -444,7 +444,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreateExtraHint? ToExternalExtraHint(this Database.Models.DashboardItem.ExtraHint? source)
+    internal static ExternalAdminDashboardItemCreateExtraHint? ToExternalExtraHint(this global::ZaldeTec.SerializationTypes.DashboardItem.ExtraHint? source)
     {
         if (source is null)
             return null;
@@ -456,11 +456,11 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static Database.Models.DashboardItem.VariableOverride? ToVariableOverride(this ExternalAdminDashboardItemCreateVariableOverride? source)
+    internal static global::ZaldeTec.SerializationTypes.DashboardItem.VariableOverride? ToVariableOverride(this ExternalAdminDashboardItemCreateVariableOverride? source)
     {
         if (source is null)
             return null;
-        var result = new Database.Models.DashboardItem.VariableOverride {
+        var result = new global::ZaldeTec.SerializationTypes.DashboardItem.VariableOverride {
             ExpressionId = source.ExpressionId,
             Title = source.Title,
             Value = source.Value,
@@ -469,7 +469,7 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
         return result;
     }
 
-    internal static ExternalAdminDashboardItemCreateVariableOverride? ToExternalVariableOverride(this Database.Models.DashboardItem.VariableOverride? source)
+    internal static ExternalAdminDashboardItemCreateVariableOverride? ToExternalVariableOverride(this global::ZaldeTec.SerializationTypes.DashboardItem.VariableOverride? source)
     {
         if (source is null)
             return null;

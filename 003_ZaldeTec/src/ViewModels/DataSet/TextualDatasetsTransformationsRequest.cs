@@ -1,0 +1,16 @@
+namespace ZaldeTec.ViewModels.DataSet;
+
+/// <summary>
+/// Request for a page of data sets with their textual transformations.
+/// </summary>
+public class TextualDatasetsTransformationsRequest
+{
+    public int? PageNumber { get; set; }
+
+    public int? PageSize { get; set; }
+
+    /// <summary>
+    /// Data sets to take; all when null.
+    /// </summary>
+    public int[]? DataSetIds { get; set; }
+}
