@@ -1,8 +1,5 @@
-using ZaldeTec.Core.Enums.Config;
 using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.DTOs.DataSetDTOs;
-using ZaldeTec.DTOs.Shared;
-using ZaldeTec.ViewModels.Application.DataSource;
 using ZaldeTec.Core.Enums.AppModels;
 using ZaldeTec.ViewModels.Model;
 

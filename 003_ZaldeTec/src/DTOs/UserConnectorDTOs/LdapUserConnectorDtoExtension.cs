@@ -1,10 +1,11 @@
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.UserAuth.Ldap;
+using ZALDETEC.ExternalUserImport.DTO;
+using ZALDETEC.ExternalUserImport.Dto;
 
 namespace ZaldeTec.DTOs.UserConnectorDTOs;
 
 /// <summary>
-/// Extensions methods for <see cref="LdapUserConnectorDTO"/>
+/// Extensions methods for <see cref="LdapUserConnector"/>
 /// </summary>
 public static class LdapUserConnectorDtoExtension
 {
@@ -13,8 +14,8 @@ public static class LdapUserConnectorDtoExtension
     /// </summary>
     /// <param name="oldDto"></param>
     /// <param name="newDto"></param>
-    public static IEnumerable<ChangedParameterRecord> ShowDifferenceWithDto(this LdapUserConnectorDTO oldDto,
-        LdapUserConnectorDTO newDto)
+    public static IEnumerable<ChangedParameterRecord> ShowDifferenceWithDto(this LdapUserConnector oldDto,
+        LdapUserConnector newDto)
     {
         // Entries are added in the order of the checks below. The result is empty when nothing
         // differs.
@@ -197,8 +198,8 @@ public static class LdapUserConnectorDtoExtension
             );
         }
 
-        CronSettingsDTO oldCronSettingsDto = oldDto.CronSettings;
-        CronSettingsDTO newCronSettingsDto = newDto.CronSettings;
+        CronSettings oldCronSettingsDto = oldDto.CronSettings;
+        CronSettings newCronSettingsDto = newDto.CronSettings;
         // Either side may be null, for example when a schedule is added or removed. The ?. reads
         // below turn a missing side into null, so each field still yields an entry. Removing a
         // schedule that had Expression "0 0 * * *" records that value as old and null as new.
@@ -210,21 +211,21 @@ public static class LdapUserConnectorDtoExtension
             bool? newIsEnabled = newCronSettingsDto?.IsEnabled;
             if (oldIsEnabled != newIsEnabled)
             {
-                AddChangedCronSettingsRecord(oldIsEnabled, newIsEnabled, nameof(CronSettingsDTO.IsEnabled));
+                AddChangedCronSettingsRecord(oldIsEnabled, newIsEnabled, nameof(CronSettings.IsEnabled));
             }
 
             string? oldTimeZone = oldCronSettingsDto?.TimeZone;
             string? newTimeZone = newCronSettingsDto?.TimeZone;
             if (oldTimeZone != newTimeZone)
             {
-                AddChangedCronSettingsRecord(oldTimeZone, newTimeZone, nameof(CronSettingsDTO.TimeZone));
+                AddChangedCronSettingsRecord(oldTimeZone, newTimeZone, nameof(CronSettings.TimeZone));
             }
 
             string? oldExpression = oldCronSettingsDto?.Expression;
             string? newExpression = newCronSettingsDto?.Expression;
             if (oldExpression != newExpression)
             {
-                AddChangedCronSettingsRecord(oldExpression, newExpression, nameof(CronSettingsDTO.Expression));
+                AddChangedCronSettingsRecord(oldExpression, newExpression, nameof(CronSettings.Expression));
             }
         }
 
@@ -252,7 +253,7 @@ public static class LdapUserConnectorDtoExtension
     /// Builds a complete set of parameters for the connector <paramref name="newDto"/>.
     /// </summary>
     /// <param name="newDto"></param>
-    public static IEnumerable<ChangedParameterRecord> BuildInitialParameters(this LdapUserConnectorDTO newDto)
+    public static IEnumerable<ChangedParameterRecord> BuildInitialParameters(this LdapUserConnector newDto)
     {
         // All sixteen settings are listed unconditionally, so the result never has fewer than
         // sixteen entries. The order differs slightly from ShowDifferenceWithDto, where

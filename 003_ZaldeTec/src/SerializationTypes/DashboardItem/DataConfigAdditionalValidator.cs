@@ -1,5 +1,6 @@
 using FluentValidation;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.DashboardItem;
 public sealed class DataConfigAdditionalValidator : AbstractValidator<DataConfigAdditional>

@@ -1,5 +1,6 @@
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
+using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.DashboardItem;
 

@@ -1,10 +1,7 @@
 using System.Text.Json.Serialization;
-using ZaldeTec.Core.ApplicationServices.Serialization;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Core.Validation.Helpers;
-using ZaldeTec.Validation.Attributes;
 
 namespace ZaldeTec.ViewModels.DataSource;
 

@@ -23,11 +23,12 @@ public record EmailReportFilter : IQueryFilter<ZaldeTec.Database.Entities.Report
     /// cron reports count through their end date.
     /// </summary>
     public IEnumerable<System.Linq.Expressions.Expression<System.Func<ZaldeTec.Database.Entities.Reports.Mail.EmailReport, bool>>> GetFilters()
-        => this.Bind(bindings => bindings
-                .Add(Name, x => x.Name)
-                .Add(Description, x => x.Description)
-                .Add(EndDate, x => x.EndDate.HasValue ? x.EndDate.Value.ToDateTime(new TimeOnly(0L)) : (DateTime?)null)
-                .Add(DateCreated, x => x.DateCreated)
-                .Add(IsActive, x => !x.IsCron || x.EndDate == null || x.EndDate >= DateOnly.FromDateTime(DateTime.Now))
-            );
+        => this.Bind(bindings =>
+            {
+                bindings.Add(Name, x => x.Name);
+                bindings.Add(Description, x => x.Description);
+                bindings.Add(EndDate, x => x.EndDate.HasValue ? x.EndDate.Value.ToDateTime(new TimeOnly(0L)) : (DateTime?)null);
+                bindings.Add(DateCreated, x => x.DateCreated);
+                bindings.Add(IsActive, x => !x.IsCron || x.EndDate == null || x.EndDate >= DateOnly.FromDateTime(DateTime.Now));
+            });
 }

@@ -90,7 +90,7 @@ public class EmailReportRequest
         }
 
         private bool BeAvailableResourceType(ResourceType resourceType)
-            => resourceType is ResourceType.APPLICATION or ResourceType.DASHBOARD;
+            => resourceType is ResourceType.Application or ResourceType.Dashboard;
 
         private bool BeAValidCronExpression(string cronExpression)
             => _cronRegex.IsMatch(cronExpression);

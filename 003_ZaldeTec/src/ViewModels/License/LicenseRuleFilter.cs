@@ -34,6 +34,5 @@ public record LicenseRuleFilter : IQueryFilter<LicenseRule>
                bindings.Add(LicenseType, x => x.LicenseType);
                bindings.Add(ModifiedBy, x => x.ModifiedBy);
                bindings.Add(ApplyToNewUserOnly, x => x.ApplyToNewUserOnly);
-           })
-           .GetFilters();
+           });
 }

@@ -30,6 +30,5 @@ public record LicenseRuleOrdering : IQueryOrdering<LicenseRule>
                bindings.Add(DateModified, x => x.DateModified);
                bindings.Add(ModifiedBy, x => string.IsNullOrWhiteSpace(x.ModifiedBy) ? null : x.ModifiedBy.Trim().ToLower());
                bindings.Add(ApplyToNewUserOnly, x => x.ApplyToNewUserOnly);
-           })
-           .GetOrdering();
+           });
 }

@@ -1,4 +1,3 @@
-using ZaldeTec.Core.Entities;
 
 namespace ZaldeTec.ViewModels.Model {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using ZaldeTec.Core.Entities;
 using ZaldeTec.Core.Enums.AppModels;
 
 namespace ZaldeTec.ViewModels.Model;

@@ -11,7 +11,7 @@ public sealed record ThemeOrdering : IQueryOrdering<UserThemeResponse>
     /// IsDefault is fixed to Disabled and hidden from JSON, so clients can never ask to sort by it.
     /// </summary>
     [JsonIgnore]
-    public SortDirection IsDefault => SortDirection.Disabled;
+    public SortDirection IsDefault => SortDirection.None;
 
     public SortDirection Id { get ; set ; }
     public SortDirection Name { get ; set ; }

@@ -19,7 +19,7 @@ public static class ThemePageRequestExtensions
                               {
                                   new ThemeOrdering()
                                   {
-                                      Name = SortDirection.Ascending
+                                      Name = SortDirection.ASC
                                   }
                               }
                    };

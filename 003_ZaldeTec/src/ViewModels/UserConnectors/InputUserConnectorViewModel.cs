@@ -69,7 +69,7 @@ namespace ZaldeTec.ViewModels.UserConnectors
         {
             // Cron rules run only when CronSettings is present and Type is exactly the enum member
             // name, compared case-sensitively; every other type skips all of them.
-            When(x => x.CronSettings != null && x.Type == nameof(UserConnectorType.EXTERNAL), () =>
+            When(x => x.CronSettings != null && x.Type == nameof(UserConnectorType.Ldap), () =>
             {
                 // Required even when the connector is disabled. Only the syntax check below
                 // depends on IsEnabled.

@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Database.QueryModels;
 
 namespace ZaldeTec.ViewModels.UserConnectors;
 

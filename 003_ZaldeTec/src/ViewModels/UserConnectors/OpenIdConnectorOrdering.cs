@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Database.QueryModels;
 
 namespace ZaldeTec.ViewModels.UserConnectors;
 

@@ -70,9 +70,9 @@ public record UserGroupDtoFilter : IQueryFilter<UserGroupDto>
         // Filter by connector type
         bindings.Add(ConnectorType, x =>
 
-        x.Connectors.Any(ct => ct.Type == Database.Entities.Connectors.ConnectorType.Ldap)
+        x.Connectors.Any(ct => ct.Type == Database.Models.Enums.UserConnectorType.Ldap)
 
-        ? SerializationTypes.Enums.ConnectorType.Ldap : x.Connectors.Any(ct => ct.Type == Database.Entities.Connectors.ConnectorType.OpenId)
+        ? SerializationTypes.Enums.ConnectorType.Ldap : x.Connectors.Any(ct => ct.Type == Database.Models.Enums.UserConnectorType.OpenId)
         ? SerializationTypes.Enums.ConnectorType.OpenId : SerializationTypes.Enums.ConnectorType.LocalGroup);
 
         bindings.Add(DateCreated, x => x.DateCreated);

@@ -28,7 +28,7 @@ public record UserGroupDtoOrdering : IQueryOrdering<UserGroupDto>
             bindings.Add(this.Connectors, x => !x.Connectors.Any() ? null : x.Connectors.Select(p => p.Name).FirstOrDefault());
             // Ldap outranks OpenId when a group has both. A group with neither counts as
             // LocalGroup.
-            bindings.Add(this.ConnectorType, x => x.Connectors.Any(ct => ct.Type == UserGroupConnectorDtoType.Ldap) ? SerializationTypes.Enums.ConnectorType.Ldap : x.Connectors.Any(ct => ct.Type == UserGroupConnectorDtoType.OpenId) ? SerializationTypes.Enums.ConnectorType.OpenId : SerializationTypes.Enums.ConnectorType.LocalGroup);
+            bindings.Add(this.ConnectorType, x => x.Connectors.Any(ct => ct.Type == Database.Models.Enums.UserConnectorType.Ldap) ? SerializationTypes.Enums.ConnectorType.Ldap : x.Connectors.Any(ct => ct.Type == Database.Models.Enums.UserConnectorType.OpenId) ? SerializationTypes.Enums.ConnectorType.OpenId : SerializationTypes.Enums.ConnectorType.LocalGroup);
             bindings.Add(this.DateCreated, x => x.DateCreated);
         });
 }

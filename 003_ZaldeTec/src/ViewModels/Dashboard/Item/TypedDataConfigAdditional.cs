@@ -6,6 +6,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem.Geo;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.ViewModels.Dashboard.Item
 {

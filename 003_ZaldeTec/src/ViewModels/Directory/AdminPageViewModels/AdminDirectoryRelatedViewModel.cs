@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using ZaldeTec.SerializationTypes.Admin.Related;
-using ZaldeTec.SerializationTypes.DataDirectory;
 
 namespace ZaldeTec.ViewModels.Directory.AdminPageViewModels;
 

@@ -29,15 +29,15 @@ public sealed class IncrementSettingConverter : JsonConverter<IIncrementSettings
 
         switch (value.Type)
         {
-            case IncrementalTransferMode.ByChangeDate:
+            case IncrementalTransferMode.Simple:
                 // Serializing as the concrete class keeps all its fields and does not re-enter
                 // this converter, which handles only the interface type.
                 JsonSerializer.Serialize(writer, value as SimpleIncrementSettingsViewModel, options);
                 break;
-            case IncrementalTransferMode.ByInternalId:
+            case IncrementalTransferMode.ByField:
                 JsonSerializer.Serialize(writer, value as IncrementSettingsWithFieldViewModel, options);
                 break;
-            case IncrementalTransferMode.ByInternalIdWithHistory:
+            case IncrementalTransferMode.ByFieldAndOffset:
                 JsonSerializer.Serialize(writer, value as IncrementSettingsWithFieldAndOffsetViewModel, options);
                 break;
             default:
@@ -62,17 +62,17 @@ public sealed class IncrementSettingConverter : JsonConverter<IIncrementSettings
         var type = JsonSerializer.Deserialize<SimpleIncrementSettingsViewModel>(root, options)!;
         switch (type.Type)
         {
-            case IncrementalTransferMode.ByChangeDate:
+            case IncrementalTransferMode.Simple:
                 new SimpleIncrementSettingsValidator().ValidateAndThrow(type);
                 return type;
-            case IncrementalTransferMode.ByInternalId:
+            case IncrementalTransferMode.ByField:
             {
                 var validator = new IncrementalSettingsWithFieldValidator();
                 var model = JsonSerializer.Deserialize<IncrementSettingsWithFieldViewModel>(root, options)!;
                 validator.ValidateAndThrow(model);
                 return model;
             }
-            case IncrementalTransferMode.ByInternalIdWithHistory:
+            case IncrementalTransferMode.ByFieldAndOffset:
             {
                 var validator = new IncrementalSettingsWithFieldAndOffsetValidator();
                 var model = JsonSerializer.Deserialize<IncrementSettingsWithFieldAndOffsetViewModel>(root, options)!;

@@ -7,7 +7,7 @@ using ZaldeTec.ViewModels.Etl.IncrementSettings.Interfaces;
 namespace ZaldeTec.ViewModels.Etl.IncrementSettings;
 
 /// <summary>
-/// ByInternalIdWithHistory kind: the ID field plus an offset that must be above 0.
+/// ByFieldAndOffset kind: the ID field plus an offset that must be above 0.
 /// </summary>
 public sealed class IncrementSettingsWithFieldAndOffsetViewModel : IncrementSettingsWithFieldViewModel,
     IIncrementSettingsViewModelWithOffset

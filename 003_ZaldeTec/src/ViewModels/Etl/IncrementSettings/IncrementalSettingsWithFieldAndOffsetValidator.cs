@@ -10,7 +10,7 @@ public sealed class
     {
         // NotEmpty rejects 0, the value a missing field gets. GreaterThan also rejects negatives.
         // Each WithMessage replaces only the message of the rule just before it.
-        RuleFor(x => x.Type).IsInEnum().Equal(IncrementalTransferMode.ByInternalIdWithHistory).WithMessage(
+        RuleFor(x => x.Type).IsInEnum().Equal(IncrementalTransferMode.ByFieldAndOffset).WithMessage(
             "Incorrect type of incremental update settings");
         RuleFor(x => x.FieldId).NotEmpty().GreaterThan(0).WithMessage(
             "The value of the FieldId field in the API request must be greater than 0");

@@ -8,8 +8,8 @@ public sealed class SimpleIncrementSettingsValidator : AbstractValidator<SimpleI
 {
     public SimpleIncrementSettingsValidator()
     {
-        // Only ByChangeDate passes. This kind has no other fields to check.
-        RuleFor(x => x.Type).IsInEnum().Equal(IncrementalTransferMode.ByChangeDate)
+        // Only Simple passes. This kind has no other fields to check.
+        RuleFor(x => x.Type).IsInEnum().Equal(IncrementalTransferMode.Simple)
             .WithMessage("Incorrect type of incremental update settings");
     }
 }

@@ -1,7 +1,6 @@
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.ViewModels.DataSource.External.GetDataSources;
-using ZaldeTec.ViewModels.Client.Roles;
 
 namespace ZaldeTec.ViewModels.DataSource.External.GetDataSource;
 

@@ -1,6 +1,5 @@
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.ViewModels.Client.Roles;
 
 namespace ZaldeTec.ViewModels.DataSource.External.GetDataSources;
 

@@ -29,13 +29,13 @@ internal static class ExternalEtlSchedulerChangeRequestMapper
         // so the result is null. Any other type value yields SimpleIncrementSettingsViewModel.
         return settings?.Type switch
         {
-            ExternalIncrementalTransferMode.Field
+            ExternalIncrementalTransferMode.ByField
                 => new IncrementSettingsWithFieldViewModel
                 {
                     Type = settings.Type.ToEnum<IncrementalTransferMode>(),
                     FieldId = settings.FieldId ?? 0
                 },
-            ExternalIncrementalTransferMode.FieldAndOffset
+            ExternalIncrementalTransferMode.ByFieldAndOffset
                 => new IncrementSettingsWithFieldAndOffsetViewModel
                 {
                     Type = settings.Type.ToEnum<IncrementalTransferMode>(),

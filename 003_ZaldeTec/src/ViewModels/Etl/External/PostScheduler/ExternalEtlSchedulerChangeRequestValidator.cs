@@ -31,14 +31,14 @@ public sealed class ExternalEtlSchedulerChangeRequestValidator : AbstractValidat
                 RuleFor(scheduler => scheduler.IncrementSettings!.FieldId)
                     .NotNull()
                     .GreaterThan(0)
-                    .When(scheduler => scheduler.IncrementSettings!.Type is ExternalIncrementalTransferMode.Field
-                                    or ExternalIncrementalTransferMode.FieldAndOffset);
+                    .When(scheduler => scheduler.IncrementSettings!.Type is ExternalIncrementalTransferMode.ByField
+                                    or ExternalIncrementalTransferMode.ByFieldAndOffset);
 
                 RuleFor(scheduler => scheduler.IncrementSettings!.FieldOffset)
                     .NotNull()
                     .GreaterThan(0)
                     .When(scheduler => scheduler.IncrementSettings!.Type is ExternalIncrementalTransferMode
-                        .FieldAndOffset);
+                        .ByFieldAndOffset);
             });
     }
 }

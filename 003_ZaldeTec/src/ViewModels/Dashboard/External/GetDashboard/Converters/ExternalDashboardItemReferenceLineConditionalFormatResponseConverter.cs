@@ -26,6 +26,9 @@ public sealed class ExternalDashboardItemReferenceLineConditionalFormatResponseC
                 GraphConfigPropertyKey = formatConfig.Name,
                 TargetRelated = [new ExternalDashboardItemTargetFieldRelatedConditionalFormatResponse
                 {
+                    // A reference-line format belongs to no field.
+                    FieldKey = string.Empty,
+                    ColumnAlias = string.Empty,
                     // A null value gives an empty DataRelated rather than a null one.
                     DataRelated = dataPropertyViewModel is not null ? [dataPropertyViewModel] : [],
                 }]

@@ -16,6 +16,6 @@ public sealed record ExternalDashboardItemPivotTableConfigsResponse
     {
         // Set here, so pivot_measures_position is written unless an initializer sets it to null;
         // data_drill is omitted until assigned.
-        MeasuresPosition = new ExternalDashboardItemMeasuresPositionResponse();
+        MeasuresPosition = new ExternalDashboardItemMeasuresPositionResponse { MeasuresInRows = false, Index = -1 };
     }
 }

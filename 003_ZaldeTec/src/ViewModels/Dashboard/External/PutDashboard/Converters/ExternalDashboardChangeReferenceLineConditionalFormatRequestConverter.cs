@@ -28,6 +28,9 @@ public sealed class ExternalDashboardChangeReferenceLineConditionalFormatRequest
                 [
                     new()
                     {
+                        // A reference-line format belongs to no field.
+                        FieldKey = string.Empty,
+                        ColumnAlias = string.Empty,
                         // A null value gives an empty DataRelated instead of a null entry.
                         DataRelated = payloadRequest == null ? [] : [payloadRequest],
                     },

@@ -39,6 +39,8 @@ public sealed class ExternalDashboardChangeTargetFieldConditionalFormatRequestCo
                 new ExternalDashboardChangeTargetFieldRelatedConditionalFormatRequest
                 {
                     FieldKey = targetProperty.Name,
+                    // The JSON carries only the field key; the alias is not part of it.
+                    ColumnAlias = string.Empty,
                     DataRelated = conditionalFormatForData
                 });
         }

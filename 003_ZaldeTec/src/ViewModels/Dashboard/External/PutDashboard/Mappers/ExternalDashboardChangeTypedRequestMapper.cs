@@ -313,12 +313,12 @@ namespace ZaldeTec.ViewModels.Dashboard.External.PutDashboard.Mappers
                     }).ToList()
                 };
 
-        internal static VariableControl? ToInternalVariableControl(
+        internal static global::ZaldeTec.SerializationTypes.DashboardItem.VariableControl? ToInternalVariableControl(
             this ExternalDashboardChangeVariableControlRequest? source
         ) =>
             source is null
                 ? null
-                : new VariableControl
+                : new global::ZaldeTec.SerializationTypes.DashboardItem.VariableControl
                 {
                     Id = source.Id,
                     Name = source.Name
@@ -327,12 +327,12 @@ namespace ZaldeTec.ViewModels.Dashboard.External.PutDashboard.Mappers
         /// <summary>
         /// ExpressionId, Value and Title are copied one to one, with no conversion.
         /// </summary>
-        internal static VariableOverride? ToInternalVariableOverride(
+        internal static global::ZaldeTec.SerializationTypes.DashboardItem.VariableOverride? ToInternalVariableOverride(
             this ExternalDashboardChangeVariableOverrideRequest? source
         ) =>
             source is null
                 ? null
-                : new VariableOverride
+                : new global::ZaldeTec.SerializationTypes.DashboardItem.VariableOverride
                 {
                     ExpressionId = source.ExpressionId,
                     Value = source.Value,

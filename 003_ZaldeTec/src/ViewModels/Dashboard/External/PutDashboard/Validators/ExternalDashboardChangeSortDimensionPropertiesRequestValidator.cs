@@ -26,6 +26,6 @@ public sealed class ExternalDashboardChangeSortDimensionPropertiesRequestValidat
 
         // Requests typed as a measure fail here.
         RuleFor(request => request.Type)
-            .Equal(ExternalTypePropertiesValue.Dimension);
+            .Equal(ExternalTypePropertiesValue.field);
     }
 }

@@ -21,6 +21,6 @@ public sealed class ExternalDashboardChangeSortMeasureFormulaPropertiesRequestVa
 
         // This validator accepts only measure properties; a dimension type fails.
         RuleFor(request => request.Type)
-            .Equal(ExternalTypePropertiesValue.Measure);
+            .Equal(ExternalTypePropertiesValue.formula);
     }
 }

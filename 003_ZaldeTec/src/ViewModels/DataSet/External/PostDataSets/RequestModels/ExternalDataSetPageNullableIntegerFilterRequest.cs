@@ -11,35 +11,35 @@ public sealed record ExternalDataSetPageNullableIntegerFilterRequest
     /// Equal settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?>? Equal { get; init; }
+    public ExternalDataSetPageFilterOption<int?> Equal { get; init; }
 
     /// <summary>
     /// Not equal settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?>? NotEqual { get; init; }
+    public ExternalDataSetPageFilterOption<int?> NotEqual { get; init; }
 
     /// <summary>
     /// Greater settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?>? Greater { get; init; }
+    public ExternalDataSetPageFilterOption<int?> Greater { get; init; }
 
     /// <summary>
     /// Less settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?>? Less { get; init; }
+    public ExternalDataSetPageFilterOption<int?> Less { get; init; }
 
     /// <summary>
     /// ContainsIn settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?[]>? ContainsIn { get; init; }
+    public ExternalDataSetPageFilterOption<int?[]> ContainsIn { get; init; }
 
     /// <summary>
     /// NotContainsIn settings
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSetPageFilterOption<int?[]>? NotContainsIn { get; init; }
+    public ExternalDataSetPageFilterOption<int?[]> NotContainsIn { get; init; }
 }

@@ -9,42 +9,42 @@ namespace ZaldeTec.ViewModels.DataSource.External.PostDataSources.RequestModels;
 public sealed record ExternalDataSourceNullableDateFilterRequest
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?>? Equal { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?> Equal { get; init; }
     
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?>? NotEqual { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?> NotEqual { get; init; }
     
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?>? Greater { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?> Greater { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?>? Less { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?> Less { get; init; }
     
     /// <summary>
     /// The array's element is DateOnly?, so a set may list null beside real dates.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?[]>? ContainsIn { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?[]> ContainsIn { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly?[]>? NotContainsIn { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly?[]> NotContainsIn { get; init; }
 
     /// <summary>
     /// From here on the value is non-nullable DateOnly, so these comparisons cannot carry a null
     /// date, unlike the five above.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly>? LessThen { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly> LessThen { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly>? LessThenOrEqual { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly> LessThenOrEqual { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly>? GreaterThen { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly> GreaterThen { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<DateOnly>? GreaterThenOrEqual { get; init; }
+    public ExternalDataSourceFilterOptionRequest<DateOnly> GreaterThenOrEqual { get; init; }
     
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
-    public ExternalDataSourceFilterOptionRequest<ExternalDataSourceDateRangeRequest>? Between { get; init; }
+    public ExternalDataSourceFilterOptionRequest<ExternalDataSourceDateRangeRequest> Between { get; init; }
 }

@@ -1,3 +1,4 @@
+using JetBrains.Annotations;
 using System.Text.Json.Serialization;
 using ZaldeTec.Core.Enums.External;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
