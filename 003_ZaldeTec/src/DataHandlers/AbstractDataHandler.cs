@@ -167,7 +167,7 @@ public abstract class AbstractDataHandler : IDataSource, IBusinessExceptionHandl
     }
 
     /// <summary>
-    /// Only when isDwh is true do connection, database and external-service errors become a
+    /// Only when isDwh is true do unknown database, schema and table errors become a
     /// DataSetIsNotLoadedException, with a localized message and the original error kept as the
     /// inner exception. Every other case returns the original exception.
     /// </summary>
@@ -175,8 +175,8 @@ public abstract class AbstractDataHandler : IDataSource, IBusinessExceptionHandl
     {
         var exceptionType = GetExceptionType(ex);
 
-        if (exceptionType is SerializationTypes.Enums.ExceptionType.ConnectionException or SerializationTypes.Enums.ExceptionType.DbException 
-            or SerializationTypes.Enums.ExceptionType.ExternalServicesBaseException)
+        if (exceptionType is SerializationTypes.Enums.ExceptionType.UnknownDatabase or SerializationTypes.Enums.ExceptionType.UnknownSchema 
+            or SerializationTypes.Enums.ExceptionType.UnknownTable)
         {
             if (isDwh)
             {
@@ -190,14 +190,14 @@ public abstract class AbstractDataHandler : IDataSource, IBusinessExceptionHandl
     }
 
     /// <summary>
-    /// Database-communication and cast errors become an IncompatibleColumnTypesException that keeps
+    /// No-common-type and type-mismatch errors become an IncompatibleColumnTypesException that keeps
     /// the original message and inner exception. Any other type is returned as it is.
     /// </summary>
     protected Exception GetBusinessException(Exception ex)
     {
         var exceptionType = GetExceptionType(ex);
 
-        if (exceptionType is SerializationTypes.Enums.ExceptionType.DbCommunicationException or SerializationTypes.Enums.ExceptionType.CastException)
+        if (exceptionType is SerializationTypes.Enums.ExceptionType.NoCommonType or SerializationTypes.Enums.ExceptionType.TypeMismatch)
         {
             return new IncompatibleColumnTypesException(ex.Message, ex);
         }

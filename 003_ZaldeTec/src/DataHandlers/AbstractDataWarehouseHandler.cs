@@ -146,10 +146,11 @@ namespace ZaldeTec.DataHandlers
                         dataSource,
                         true,
                         cteQuery,
-                        cancellationToken: cToken);
+                        maxRows: null,
+                        cToken: cToken);
                 }
 
-                return await GetDataWarehouseQueryResult(cteQuery, cancellationToken: cToken);
+                return await GetDataWarehouseQueryResult(cteQuery, maxRows: null, cToken: cToken);
             }
         }
 
@@ -209,7 +210,7 @@ namespace ZaldeTec.DataHandlers
             var isDirectDataset = ApplicationDataContainer.DataSets
                 .First(x => x.DataSetId == targetDataSetField.DataSetId).IsDirect;
 
-            return await GetDataSourceQueryResult(dataSource, isDirectDataset, cteQuery, cancellationToken: cToken);
+            return await GetDataSourceQueryResult(dataSource, isDirectDataset, cteQuery, maxRows: null, cToken: cToken);
         }
 
         /// <summary>
@@ -218,7 +219,7 @@ namespace ZaldeTec.DataHandlers
         /// </summary>
         private Dictionary<string, DataConfig> GetFilterOptionsDataConfigs(DataSetFieldDTO targetDataSetField)
         {
-            var categoryConfig = new DataConfig(GraphDataConfigSchemaType.General, new List<DataConfigItem>()
+            var categoryConfig = new DataConfig(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>()
             {
                 new(
                     ConfigValueType.field,
@@ -261,7 +262,7 @@ namespace ZaldeTec.DataHandlers
             List<string> values,
             CancellationToken cToken = default)
         {
-            // The requested values become one ExistingValues filter in a single AND group.
+            // The requested values become one "in" filter in a single AND group.
             // targetDataSetField.DataSet must be loaded for the direct check below.
             var dateFilterGroups = new List<DataFilterGroup>();
             var existingValuesFilter = new DataConfigItem(
@@ -269,7 +270,7 @@ namespace ZaldeTec.DataHandlers
                 new DataConfigItemProperties
                 {
                     Id = targetDataSetField.Id,
-                    FilterType = FilterType.ExistingValues,
+                    FilterType = FilterType.@in,
                     Title = targetDataSetField.ColumnAlias,
                     Values = values,
                 }
@@ -288,7 +289,9 @@ namespace ZaldeTec.DataHandlers
                 applicationId,
                 dateFilterGroups,
                 rlsFilters,
-                cancellationToken: cToken);
+                limit: 0,
+                offset: 0,
+                cToken: cToken);
 
             using (var traceEventsScope = TraceEventsLogger.DeriveTraceEventsLogScope<TraceEventsLog>(
                        "Execute GetDistinctValuesByFieldIdAsync query"))
@@ -297,7 +300,8 @@ namespace ZaldeTec.DataHandlers
                     dataSource,
                     targetDataSetField.DataSet.IsDirect,
                     query,
-                    cancellationToken: cToken);
+                    maxRows: null,
+                    cToken: cToken);
             }
         }
 
@@ -424,7 +428,7 @@ namespace ZaldeTec.DataHandlers
                 // the count query to return exactly one row with one value.
                 var recordsAmountQuery = $"{SqlPartsConstants.SELECT} {SqlPartsConstants.COUNT}(*) {SqlPartsConstants.FROM} {source}";
                 var recordsAmount = long.Parse(
-                    (await GetDataWarehouseQueryResult(new QueryBuilder(this, recordsAmountQuery), cancellationToken: cToken))
+                    (await GetDataWarehouseQueryResult(new QueryBuilder(this, recordsAmountQuery), maxRows: null, cToken: cToken))
                     .QueryData.QueryResult.Single().Value.Single());
                 var timeoutSeconds = GetReloadingCommandsTimeoutSeconds(recordsAmount);
                 var connectionString = GetUpdatedConnectionString(GetDataWarehouseConnectionString(), sourceSchemaName,
@@ -717,7 +721,7 @@ namespace ZaldeTec.DataHandlers
                 var tempTableScheme = await DwhSchemasProvider.GetTempTableSchemaName(cToken);
                 // This temp table name is keyed by the data source id alone, so it belongs to the
                 // whole data source rather than to this ETL table.
-                var tempDatasourceTableName = DwhTableNameHelper.GetDwhTableName(dataSourceId, isTempTable: true);
+                var tempDatasourceTableName = DwhTableNameHelper.GetDwhTableName(dataSourceId, isPreliminary: true);
                 await DeleteDataWarehouseTableAsync(tempTableScheme, tempDatasourceTableName, needDeleteEmptyDatabaseSchema: true, cToken);
             }
         }
@@ -756,9 +760,9 @@ namespace ZaldeTec.DataHandlers
                 var folderTempTableNames = new[]
                 {
                     DwhTableNameHelper.GetDwhTableName(folderType, (etlTable).Id),
-                    DwhTableNameHelper.GetDwhTableName(folderType, etlTable.Id, isTempTable: true),
-                    DwhTableNameHelper.GetTempTableName(etlTable, isMergeTable: false),
-                    DwhTableNameHelper.GetTempTableName(etlTable, isMergeTable: true)
+                    DwhTableNameHelper.GetDwhTableName(folderType, etlTable.Id, isPreliminary: true),
+                    DwhTableNameHelper.GetTempTableName(etlTable, isPreliminaryLoad: false),
+                    DwhTableNameHelper.GetTempTableName(etlTable, isPreliminaryLoad: true)
                 };
                 foreach (var folderTempTableName in folderTempTableNames)
                 {
@@ -876,7 +880,7 @@ namespace ZaldeTec.DataHandlers
             }
             else if (!isSchemaParameterExists && !isNewLocationMatchDefaultSchemaLocation)
             {
-                var factory = etlTable.GetEtlTableParameterFactory();
+                var factory = EtlHelper.GetEtlTableParameterFactory(etlTable);
                 await DatabaseContext.EtlTableParameters.AddAsync(factory.Create(etlTable.Id, locationParameterName, newSchemaLocation), cToken);
             }
         }
@@ -1031,7 +1035,7 @@ namespace ZaldeTec.DataHandlers
         {
             var checkDbQueryStatement = GetSelectDatabaseQuery(databaseName);
             var queryBuilder = new QueryBuilder(this, checkDbQueryStatement);
-            return (await GetDataWarehouseQueryResult(queryBuilder)).QueryData.QueryResult.Count > 0;
+            return (await GetDataWarehouseQueryResult(queryBuilder, null)).QueryData.QueryResult.Count > 0;
         }
 
         protected virtual string GetCreateTableQuery(string tableName, List<QueryFieldData> fieldData,
@@ -1301,7 +1305,7 @@ namespace ZaldeTec.DataHandlers
                 ColumnName = columnName,
                 FieldType = DataSetFieldType.Column,
                 DataType = leftColumnInfo.ColumnDataType == rightColumnInfo.ColumnDataType ?
-                    leftColumnInfo.ColumnDataType : DataSetFieldDataType.Raw,
+                    leftColumnInfo.ColumnDataType : DataSetFieldDataType.String,
                 Nullable = true
             };
             var schemaName = DwhSchemasProvider.GetShadowTablesSchemaName();

@@ -1,39 +1,26 @@
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using ZaldeTec.DataHandlers.ExpressionBuilder;
-using ZaldeTec.DataHandlers.ExpressionBuilder.Processors;
-using ZaldeTec.DataHandlers.Interfaces;
 using ZaldeTec.Helpers;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Infrastructure.UoW;
 using ZaldeTec.Models;
-using ZaldeTec.Models.DataHandler;
-using ZaldeTec.Models.DataSource;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.Models.Enums;
+using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Database.Models.Enums;
+using GraphDataConfigSchemaType = ZaldeTec.Database.Models.Enums.GraphDataConfigSchemaType;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 using ZaldeTec.ViewModels.DataSet;
-using QBI.Core.QDateTime;
-using ZaldeTec.ServiceInterfaces.CurrentUser;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
-using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties.SubProperties;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Formulas;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.Extension;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
-using ZaldeTec.ServiceInterfaces.EntityServices;
-using ZaldeTec.ServiceInterfaces.ExternalLink;
-using ZaldeTec.ServiceInterfaces.FormService;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.ServiceInterfaces;
 using Microsoft.Extensions.DependencyInjection;
-using ZaldeTec.Models.SubQueryModels;
-using ZaldeTec.ServiceInterfaces.CommonServices;
-using ZaldeTec.Helpers.CacheKeyHelper;
 using NLog;
-using QBICommon.Services.LocalizeService;
-using QBI.Core.QHttpClient;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -42,7 +29,7 @@ namespace ZaldeTec.DataHandlers;
 
 public abstract partial class AbstractDatabaseHandler : AbstractDataHandler, IDatabaseSource
 {
-	public virtual SqlExpressionBuilder ExpressionBuilder { get; } = new();
+	// ExpressionBuilder is declared in AbstractDatabaseHandler.cs (the same property)
 
 	/// <summary>
 	/// Side effect: entries in TotalGrouping whose key is not in groupBy are removed from the
@@ -79,10 +66,10 @@ public abstract partial class AbstractDatabaseHandler : AbstractDataHandler, IDa
 		}
 		else
 		{
-			fieldIds = string.IsNullOrEmpty(expression) ? [] : [.. FormulasService.GetAggregationFieldIdsFromFormula(FormulasService.GetFormulaWithAlias(expression, applicationId), applicationId)];
+			fieldIds = string.IsNullOrEmpty(expression) ? [] : [.. FormulaFieldsService.GetAggregationFieldIdsFromFormula(FormulaFieldsService.GetFormulaWithAlias(expression, applicationId), applicationId)];
 		}
 
-		var measureDataConfigItem = new DataConfigItem(ConfigValueType.Formula, new DataConfigItemProperties
+		var measureDataConfigItem = new DataConfigItem(ConfigValueType.formula, new DataConfigItemProperties
 		{
 			Title = aliasExpression,
 			Formula = expression,

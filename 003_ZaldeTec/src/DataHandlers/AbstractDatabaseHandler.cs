@@ -41,6 +41,8 @@ using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.DataSet;
 using FormulaExpressionsService = ZaldeTec.Services.FormulaExpressionsService;
 using ZaldeTec.Models.Enums;
+using QueryConstructionMode = ZaldeTec.SerializationTypes.Enums.QueryConstructionMode;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.DataHandlers
@@ -154,7 +156,7 @@ namespace ZaldeTec.DataHandlers
 
                 fromCacheState = FromCacheState.PrimaryCache;
                 return await CalculateQueryResultAsync(connectionString, query, maxRows, kerberosFlow, userName, cToken);
-            }, cancellationToken: cToken);
+            }, token: cToken);
 
             if (fromCacheState == FromCacheState.PrimaryCache)
             {
@@ -277,7 +279,7 @@ namespace ZaldeTec.DataHandlers
         /// <param name="needAlias">Нужен ли алиас</param>
         /// <returns>Кортеж из двух строк, значения которых уже представлены в конкретной СУБД</returns>
         protected (string FirstColumn, string SecondColumn) GetCastToCommonTypeRepresentations(
-            ShadowTable.ColumnInfoForShadowTable firstColumnInfo, ShadowTable.ColumnInfoForShadowTable secondColumnInfo, bool needAlias = true)
+            POCO.ShadowTable.ColumnInfoForShadowTable firstColumnInfo, POCO.ShadowTable.ColumnInfoForShadowTable secondColumnInfo, bool needAlias = true)
         {
             return GetCastToCommonTypeRepresentations(
                 (firstColumnInfo.ColumnName, firstColumnInfo.ColumnDataType),
@@ -589,9 +591,9 @@ namespace ZaldeTec.DataHandlers
             }
             else
             {
-                // A transformation result that already has its parameters is used as the warehouse
+                // A warehouse (DWH) source that already has its parameters is used as the warehouse
                 // source itself. Otherwise the read-and-write warehouse is loaded.
-                dwh = dataSource.Category == DataSourceCategory.TransformationResult && dataSource.Parameters is not null ? dataSource : await DwhService.GetDwhReadAndWriteAsync(cToken);
+                dwh = dataSource.Category == DataSourceCategory.DWH && dataSource.Parameters is not null ? dataSource : await DwhService.GetDwhReadAndWriteAsync(cToken);
                 mScope.Log($"Datasource type: {dwh.DataSourceType}");
                 parameters = dwh.Parameters;
 
@@ -602,9 +604,9 @@ namespace ZaldeTec.DataHandlers
             // For these categories the required-field check runs against the data source's own
             // parameters, even though the query may go to the warehouse. Parameters must be loaded
             // for them.
-            var useDatasourceParams = dataSource.Category == DataSourceCategory.FolderQuery ||
-                                      dataSource.Category == DataSourceCategory.ModelQuery ||
-                                      dataSource.Category == DataSourceCategory.ClusterQuery ||
+            var useDatasourceParams = dataSource.Category == DataSourceCategory.File ||
+                                      dataSource.Category == DataSourceCategory.API ||
+                                      dataSource.Category == DataSourceCategory.DWH ||
                                       dataSource.Category == DataSourceCategory.DB && !isDirect;
 
             var connectionStringParameters = useDatasourceParams
@@ -617,7 +619,7 @@ namespace ZaldeTec.DataHandlers
             try
             {
                 var externalServicesOptions = new DataSourceExternalServicesOptionsDto(dwh ?? dataSource,
-                    ProcessType.DataHandling);
+                    ProcessType.Ordinary);
 
                 var kerberosFlow = await DataSourceAuthenticationTypeExtractor.GetAuthenticationType(
                                            externalServicesOptions, cToken) == ExternalServiceAuthenticationType.Kerberos;
@@ -654,7 +656,7 @@ namespace ZaldeTec.DataHandlers
                     dataSource.Id, serverName, databaseName, query);
 
                 // dwh is null on the external direct or ETL path, so the flag is false there.
-                bool isOnlyDirectQueryAccessAllowed = dwh?.AccessDataType == AccessDataType.Direct;
+                bool isOnlyDirectQueryAccessAllowed = dwh?.AccessDataType == AccessDataType.Read;
                 throw GetBusinessException(ex, isOnlyDirectQueryAccessAllowed);
             }
         }
@@ -682,9 +684,9 @@ namespace ZaldeTec.DataHandlers
                                     .Select(s => s.Name)
                                     .ToArray();
 
-            if (dataSource.Category is DataSourceCategory.TransformationResult)
+            if (dataSource.Category is DataSourceCategory.DWH)
             {
-                // A transformation result does not have to name a database.
+                // A warehouse (DWH) source does not have to name a database.
                 requiredParameters = requiredParameters.ToList().Where(p => p != ParameterName.Database).ToArray();
             }
 
@@ -849,7 +851,7 @@ namespace ZaldeTec.DataHandlers
             // For a pivot chart that hides empty dimensions, the filter groups become exactly two.
             // The first is the non-empty user groups reduced to disjunctive normal form. The
             // second keeps rows where at least one dimension is not null.
-            if (graphType is GraphType.PivotChart)
+            if (graphType is GraphType.pivot_table)
             {
                 if (options is {
                     HideEmptyDimensions: true
@@ -1083,7 +1085,7 @@ namespace ZaldeTec.DataHandlers
             connectionString ??= GetConnectionStringFromParameters(dataSource.Parameters);
 
             var kerberosFlow = false;
-            var dataSourceExternalServicesOptionsDto = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.DataHandling);
+            var dataSourceExternalServicesOptionsDto = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.Ordinary);
             // The authentication type is resolved once here. The same Kerberos flag is then reused
             // for every check query below.
             var authenticationType = await DataSourceAuthenticationTypeExtractor.GetAuthenticationType(dataSourceExternalServicesOptionsDto, cToken);

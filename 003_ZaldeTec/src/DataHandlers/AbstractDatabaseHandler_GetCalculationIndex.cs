@@ -311,7 +311,7 @@ public abstract partial class AbstractDatabaseHandler
         var result = dataFilters;
 
         //set analysis filters with exclude semantics
-        if (setAnalysisExpressionProperties.Identifier == Identifiers.SetAnalysisExclude)
+        if (setAnalysisExpressionProperties.Identifier == Identifiers.Dollar)
         {
             if (setAnalysisExpressionProperties.BlockedFilters.Count > 0)
             {
@@ -363,7 +363,7 @@ public abstract partial class AbstractDatabaseHandler
             }
         }
         //set analysis filters with include semantics
-        else if (setAnalysisExpressionProperties.Identifier == Identifiers.SetAnalysisInclude)
+        else if (setAnalysisExpressionProperties.Identifier == Identifiers._1)
         {
             //setting for filters to have "IsDeleted" flag in the upper level group
             foreach (var item in dataFilters.SelectMany(filterGroup => filterGroup.DataFilters))

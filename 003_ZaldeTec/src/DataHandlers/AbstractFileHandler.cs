@@ -51,7 +51,7 @@ namespace ZaldeTec.DataHandlers {
                 folderName = Path.DirectorySeparatorChar.ToString();
             }
             var filePattern = Path.GetFileName(path);
-            var regExFiles = Directory.GetFiles(folderName, filePattern);
+            var regExFiles = System.IO.Directory.GetFiles(folderName, filePattern);
             foreach (var filePath in regExFiles) {
                 var file = new FileInfo(filePath);
                 files.Add(filePath, file.LastWriteTimeUtc.ToString(CultureInfo.InvariantCulture));
@@ -156,7 +156,7 @@ namespace ZaldeTec.DataHandlers {
 
             var directory = Path.GetDirectoryName(path);
             var fileName = Path.GetFileName(path);
-            var any = Directory.EnumerateFiles(directory, fileName).Any();
+            var any = System.IO.Directory.EnumerateFiles(directory, fileName).Any();
             return Task.FromResult(any ? new KeyValuePair<bool, Exception>(true, null) : new KeyValuePair<bool, Exception>(false, new FileNotFoundException("", fileName)));
         }
 

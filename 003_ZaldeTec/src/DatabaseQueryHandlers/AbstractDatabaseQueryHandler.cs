@@ -241,7 +241,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
     public string GetQueryGroupPart(Dictionary<string, DataConfig> dataConfigs,
         Dictionary<string, string> selectArguments, GraphType? graphType = null)
     {
-        if (graphType is GraphType.PivotTable)
+        if (graphType is GraphType.pivot_table)
         {
             var columns = dataConfigs.ContainsKey("columns")
                 ? GetGroupByElements(dataConfigs["columns"], selectArguments)

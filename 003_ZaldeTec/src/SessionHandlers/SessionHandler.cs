@@ -246,7 +246,7 @@ public class SessionHandler(
         // The three accepted names must match ResourceType members, because Enum.Parse throws on
         // any other name.
         if (resourceInnerId != null
-            && resourceType is "Application" or nameof(Dashboard) or nameof(Directory))
+            && resourceType is "Application" or nameof(Dashboard) or nameof(Database.Entities.Directory))
         {
             var resourceTypeEnum = Enum.Parse<ResourceType>(resourceType);
 
@@ -311,16 +311,16 @@ public class SessionHandler(
 
             if (dashboard != null)
             {
-                hasAccess = await accessCheckerFacade.WithUser(userId).CheckAsync<Application, Int32>(dashboard.ApplicationId, AllowOperationType.Open)
+                hasAccess = await accessCheckerFacade.WithUser(userId).CheckAsync<Application, Int32>(dashboard.ApplicationId, AllowOperationType.Read)
                     // Только благодаря этой проверке отдельному пользователю назначенная директория будет доступна.
                     // Иначе будет использоваться проверка в базе директории у владельца.
-                    && await accessCheckerFacade.WithUser(userId).CheckAsync<Directory, Int32>(dashboard.Application.DirectoryId, AllowOperationType.Open);
+                    && await accessCheckerFacade.WithUser(userId).CheckAsync<Database.Entities.Directory, Int32>(dashboard.Application.DirectoryId, AllowOperationType.Read);
             }
         }
 
         // int.Parse only runs after CheckResourceExistenceAsync matched Id.ToString() to this
         // value, so the id is an integer string here.
-        hasAccess &= await accessCheckerFacade.WithUser(userId).CheckAsync(int.Parse(resourceId), resourceType, AllowOperationType.Open);
+        hasAccess &= await accessCheckerFacade.WithUser(userId).CheckAsync(int.Parse(resourceId), resourceType, AllowOperationType.Read);
 
         return hasAccess
             ? StatusOperation.Success
@@ -427,7 +427,7 @@ public class SessionHandler(
             return resourceType switch
             {
                 nameof(Application) => (await db.Applications.FindAsync(intResourceId))?.Name,
-                nameof(Directory) => (await db.Directories.FindAsync(intResourceId)) switch
+                nameof(Database.Entities.Directory) => (await db.Directories.FindAsync(intResourceId)) switch
                 {
                     { DirectoryType: DirectoryType.Personal } d => $"Персональная({(await usersService.GetUserByIdAsync(d.OwnerId))?.DisplayName})",
                     { } d => (string?)d.Name,

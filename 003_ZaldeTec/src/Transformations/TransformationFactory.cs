@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Options;
+using ZaldeTec.Connectors.ExternalServices.AuthenticationTypeExtractors;
 using QueryConstructionSettings = ZaldeTec.Core.Configuration.QueryConstructionSettings;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.DTOs.ExternalServicesDTOs;
@@ -41,7 +43,7 @@ namespace ZaldeTec.Transformations
             DataSource dataSource, CancellationToken cToken = default)
         {
             var optionsDto = new DataSourceExternalServicesOptionsDto(
-                dataSource, ProcessType.Analysis);
+                dataSource, ProcessType.Ordinary);
 
             var authType = await DataSourceAuthenticationTypeExtractor
                 .GetAuthenticationType(optionsDto, cToken);

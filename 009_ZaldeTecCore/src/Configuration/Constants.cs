@@ -48,4 +48,9 @@ public static class Constants
     /// Folder for the JSON files written when an application import fails.
     /// </summary>
     public static readonly string AppImportErrorFullPath = Path.Combine(AppContext.BaseDirectory, "Logs", "AppImportErrors");
+
+    /// <summary>
+    /// The ClickHouse table engine of the warehouse's working tables.
+    /// </summary>
+    public const string MERGE_TREE = "MergeTree";
 }

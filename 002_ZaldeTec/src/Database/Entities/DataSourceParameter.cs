@@ -5,7 +5,7 @@ namespace ZaldeTec.Database.Entities;
 /// <summary>
 /// One connection setting of a data source (server, port, database, user, ...).
 /// </summary>
-public class DataSourceParameter
+public class DataSourceParameter : ZaldeTec.Core.Interfaces.Common.IParameter
 {
     [Key]
     public int Id { get; set; }

@@ -6,5 +6,5 @@ namespace ZaldeTec.DTOs.ExternalServicesDTOs
     /// <summary>
     /// Omitting ProcessType selects the download process type.
     /// </summary>
-    public record DataSourceExternalServicesOptionsDto(DataSource DataSource, ProcessType ProcessType = ProcessType.Donwload) : IExternalServicesOptionsDto;
+    public record DataSourceExternalServicesOptionsDto(DataSource DataSource, ProcessType ProcessType = ProcessType.Background) : IExternalServicesOptionsDto;
 }

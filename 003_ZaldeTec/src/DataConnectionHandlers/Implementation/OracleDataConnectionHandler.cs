@@ -201,7 +201,7 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             // skipped, and groups 1–6 (host, port, service name, user id, password, remainder) go
             // to the six entries of GetDataSourceParameters in list order. Reordering either the
             // pattern groups or that list shifts values into the wrong fields.
-            foreach (Group match in GetConnectionStringRegexMatch(dataSourceParameters).Groups.Values.Skip(1))
+            foreach (System.Text.RegularExpressions.Group match in GetConnectionStringRegexMatch(dataSourceParameters).Groups.Values.Skip(1))
             {
                 var fieldValue = match.Value;
 

@@ -38,6 +38,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.SerializationTypes.Enums;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 
 namespace ZaldeTec.DataHandlers.Implementation
 {

@@ -79,18 +79,18 @@ namespace ZaldeTec.DataHandlers.Implementation
                             if (queryData.FieldData[j].DataType == DataSetFieldDataType.DateTime)
                             {
 
-                                stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
+                                stringValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[j].DataType);
                             }
                             else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Date)
                             {
 
-                                stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
+                                stringValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[j].DataType);
 
                             }
                             else if (queryData.FieldData[j].DataType == DataSetFieldDataType.Time)
                             {
 
-                                stringValue = value.FormatDateTimeValue(queryData.FieldData[j].DataType);
+                                stringValue = QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[j].DataType);
 
                             }
                             else if (value is byte[])
@@ -99,7 +99,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                 // This branch must stay ahead of the array test below, because
                                 // byte[] also prints as "System.Byte[]" and is IEnumerable, so it
                                 // would otherwise be joined element by element.
-                                stringValue = ((byte[])value).FormatBinaryValue();
+                                stringValue = QueryDataValueFormatter.FormatBinaryValue((byte[])value);
 
                             }
                             else
@@ -432,11 +432,11 @@ namespace ZaldeTec.DataHandlers.Implementation
                 FeatureFlagsSettings = Settings.FeatureFlags
             };
 
-            // For Wide and DHTree models the constructors are tried in a fixed order: root
+            // For Raw and Shadow relationship models the constructors are tried in a fixed order: root
             // measure, then left-join priority, then the base implementation. The first one that
             // reports itself applicable builds the query.
-            if (ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Wide
-                || ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.DHTree)
+            if (ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Raw
+                || ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Shadow)
             {
 
                 var rootMeasureQueryConstructor = new RootMeasureQueryConstructor(queryConstructorData);
@@ -493,13 +493,13 @@ namespace ZaldeTec.DataHandlers.Implementation
             // was passed in.
             var queryWithLimit = query.Clone().AddLimitOffset(limit, offset);
 
-            var authTypeOption = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.QueryData);
+            var authTypeOption = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.Ordinary);
 
-            // The authentication type is resolved on every call, and only OAuth2 sets the flag
+            // The authentication type is resolved on every call, and only Kerberos sets the flag
             // passed to the query.
-            var isOauth = (await DataSourceAuthenticationTypeExtractor.GetAuthenticationType(authTypeOption, cToken) == ExternalServiceAuthenticationType.OAuth2);
+            var kerberosFlow = (await DataSourceAuthenticationTypeExtractor.GetAuthenticationType(authTypeOption, cToken) == ExternalServiceAuthenticationType.Kerberos);
 
-            var result = await GetQueryResult(connectionString, queryWithLimit, null, analyzeQueryStringForInjectionUrl: true, isOAuth: isOauth, preloadFields: true, cToken: cToken);
+            var result = await GetQueryResult(connectionString, queryWithLimit, null, etl: false, kerberosFlow: kerberosFlow, cToken: cToken);
 
             return result.QueryData;
         }
@@ -578,7 +578,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     return nullable ? "Nullable(Boolean)" : "Boolean";
 
-                case DataSetFieldDataType.UInt64:
+                case DataSetFieldDataType.IndexColumn:
                     return "Int64";
                 default:
                     // Any enum value without a case throws, so new DataSetFieldDataType members

@@ -21,6 +21,7 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Infrastructure.Helpers.Files;
 using ZaldeTec.Services.Etl;
 using ZaldeTec.Models.Enums;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
@@ -310,7 +311,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 $"Started uploading to Clickhouse temp table by {user}"
             );
 
-            if (dataSource.Category == DataSourceCategory.FileStorage)
+            if (dataSource.Category == DataSourceCategory.File)
             {
                 bool containsMask = FileDataSourceHelper.ContainsMask(dataSource.Parameters);
                 var fileHandler = DataHandlersService.GetFileDataSourceHandler(dataSource);

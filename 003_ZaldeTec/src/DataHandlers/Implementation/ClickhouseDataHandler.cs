@@ -266,14 +266,14 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         await using var connection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
         await connection.OpenAsync(cToken);
         var schemeParam = dataSource.Parameters.FirstOrDefault(f => f.Name == "DWHSchemeName");
-        if (dataSource.Category == DataSourceCategory.Dataset && schemeParam != null)
+        if (dataSource.Category == DataSourceCategory.File && schemeParam != null)
         {
             var schemeName = schemeParam.Value;
             string tableName = "";
             string dropTableQuery = "";
             try
             {
-                foreach (DataSet dataSet in dataSource.DataSets)
+                foreach (Database.Entities.DataSet dataSet in dataSource.DataSets)
                 {
                     // Each dataset table is named dataset_{Id} inside the scheme from the
                     // DWHSchemeName parameter.

@@ -1183,11 +1183,11 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
     }
 
     public override string GetSubQueryForTransformationFill(string subqueryWherePart, string baseQueryName,
-        string subQueryName, (bool newColumn, string dataSetName, string fillFieldName, string lookupResultAlias) arg)
+        string subQueryName, (bool IsReplaceEmpty, string TableToFillSelectArgs, string FillColumnName, string FillFieldName) arg)
     {
         // OUTER APPLY keeps base rows that find no match, with NULL in the lookup column; TOP(1)
         // keeps at most one match per row.
-        return $"OUTER APPLY (SELECT TOP(1) {QuoteIdentifier(arg.fillFieldName)} FROM {baseQueryName} AS {subQueryName} {subqueryWherePart}) AS {QuoteIdentifier(arg.lookupResultAlias)}";
+        return $"OUTER APPLY (SELECT TOP(1) {QuoteIdentifier(arg.FillColumnName)} FROM {baseQueryName} AS {subQueryName} {subqueryWherePart}) AS {QuoteIdentifier(arg.FillFieldName)}";
     }
 
     #endregion
@@ -1233,7 +1233,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         }
         
         public override string GetSubQueryForTransformationFill(string subqueryWherePart, string baseQueryName,
-            string subQueryName, (bool newColumn, string dataSetName, string fillFieldName, string lookupResultAlias) arg)
+            string subQueryName, (bool IsReplaceEmpty, string TableToFillSelectArgs, string FillColumnName, string FillFieldName) arg)
         {
             return DbHandler.GetSubQueryForTransformationFill(subqueryWherePart, baseQueryName, subQueryName, arg);
         }

@@ -61,7 +61,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 string subqueryWherePart,
                 string baseQueryName,
                 string subQueryName,
-                (bool useCaseInsensitivity, string allWhereParts, string columnToTransfer, string valueInSubquery) arg) =>
+                (bool IsReplaceEmpty, string TableToFillSelectArgs, string FillColumnName, string FillFieldName) arg) =>
                 DbHandler.GetSubQueryForTransformationFill(subqueryWherePart, baseQueryName, subQueryName, arg);
 
             public override string ConstructLimitOffsetPart(int? limit, int? offset, ReadOnlyQuery query) => DbHandler.ConstructLimitOffsetPart(limit, offset, query);
@@ -409,7 +409,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             var i = 0;
             // Skip(1) drops group 0, the whole match, so group n pairs with parameter n - 1 (group
             // 1 is Host, group 5 is Password).
-            foreach (Group group in csPatternMatch.Groups.Values.Skip(1))
+            foreach (System.Text.RegularExpressions.Group group in csPatternMatch.Groups.Values.Skip(1))
             {
                 string tokenValue = group.Value;
                 // Encrypted values, here only Password, come back empty unless the caller asks for
@@ -889,18 +889,18 @@ namespace ZaldeTec.DataHandlers.Implementation
             string subqueryWherePart,
             string baseQueryName,
             string subQueryName,
-            (bool useCaseInsensitivity, string allWhereParts, string columnToTransfer, string valueInSubquery) arg)
+            (bool IsReplaceEmpty, string TableToFillSelectArgs, string FillColumnName, string FillFieldName) arg)
         {
             // The subquery is limited to one row and attached with OUTER APPLY. Outer rows are
             // kept even when it finds nothing, and OUTER APPLY needs Oracle 12c or later.
             var subquery = new QueryBuilder(this)
             {
-                SelectPart = QuoteIdentifier(arg.columnToTransfer),
+                SelectPart = QuoteIdentifier(arg.FillColumnName),
                 FromPart = $"{QuoteIdentifier(baseQueryName)} " + GetTableAliasPart(subQueryName),
                 WherePart = subqueryWherePart
             };
             subquery.AddLimitOffset(1, null, false, true);
-            return $"{QueryPartWords.OUTER_APPLY} {ExpressionBuilder.SubQuery(subquery.ToString(), arg.valueInSubquery)}";
+            return $"{QueryPartWords.OUTER_APPLY} {ExpressionBuilder.SubQuery(subquery.ToString(), arg.FillFieldName)}";
         }
 
         public override async Task<DataSourceType> GetConcreteDataSourceTypeAsync(DataSource dataSource, CancellationToken cToken = default)

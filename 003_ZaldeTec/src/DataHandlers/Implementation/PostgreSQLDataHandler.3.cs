@@ -19,6 +19,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.Models.Enums;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
@@ -112,22 +113,22 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
                 QueryBuilder query;
                 SerializationTypes.QueryData transformedQuerySampleResult;
-                // URI and TEMP_TABLE sources are handled like files: their data already sits in a
+                // API and warehouse (DWH) sources are handled like files: their data already sits in a
                 // warehouse temp table.
                 var isTempTableSource = dataSource.Category == DataSourceCategory.File ||
-                                        dataSource.Category is DataSourceCategory.URI or DataSourceCategory.TEMP_TABLE;
+                                        dataSource.Category is DataSourceCategory.API or DataSourceCategory.DWH;
 
                 if (isTempTableSource)
                 {
-                    query = dataSource.Category == DataSourceCategory.TEMP_TABLE ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, cToken: cToken);
+                    query = dataSource.Category == DataSourceCategory.DWH ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, cToken: cToken);
                     // One row is enough to read the column names and types.
-                    var sourceQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                    var sourceQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     var sourceQuerySampleResultFields = sourceQuerySampleResult.FieldData.Select(s => new DataSetFieldViewModel { FieldType = s.FieldType, ColumnName = s.ColumnName, ColumnAlias = s.ColumnAlias, DataType = s.DataType }).ToList();
                     transformedQuerySampleResult = sourceQuerySampleResult;
                     if (transformations.Count > 0)
                     {
                         query = await this.ConstructQueryByTransformations(query, etlTable.DataSource, sourceQuerySampleResultFields, transformations, databaseConnectionString, false, cToken);
-                        transformedQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                        transformedQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     }
                 }
                 else
@@ -167,7 +168,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                         transformations = transformations.Skip(joinUnionIndex).ToList();
 
                         query = await this.ConstructQueryByTransformations(query, etlTable.DataSource, dbSampleQueryResultFields, transformations, connection.ConnectionString, false, cToken);
-                        transformedQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                        transformedQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     }
                     else
                     {
@@ -285,7 +286,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     await new NpgsqlCommand($"DROP TABLE IF EXISTS {QuoteIdentifier(exportedTempTableSchemaName)}.{QuoteIdentifier(tempTable)}", connection, transaction).ExecuteNonQueryAsync(cToken);
 
                     var recordCountQuery = $"SELECT COUNT(*) FROM {schemaName}.{tempTableName}";
-                    var countTestResult = await this.GetQueryData(connection, transaction, recordCountQuery, null, cToken);
+                    var countTestResult = await GetQueryData(connection, transaction, recordCountQuery, null, cToken);
                     var count = countTestResult != null ? Convert.ToInt64(countTestResult.QueryResult[0][0]) : 0;
 
                     transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {count}");

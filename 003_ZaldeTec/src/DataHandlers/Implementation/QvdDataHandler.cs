@@ -100,7 +100,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
         return baseData;
     }
 
-    public override async Task<Dictionary<string, (string fileName, QueryFieldData queryFieldData)>>
+    public override async Task<Dictionary<string, (string, QueryFieldData)>>
         GetPackageQueryFieldData(IEnumerable<IParameter> parameters /* parameters not used */,
             List<string>? files, int columnIndex /* columnIndex not used */,
             Dictionary<string, QueryFieldData>? queryFieldDataDict = null)

@@ -288,7 +288,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                         _ => QuoteIdentifier("innerModelQuery") + '.' + QuoteIdentifier(dsField.ColumnAlias)
                     };
 
-                    if (graphType is GraphType.PivotTable)
+                    if (graphType is GraphType.pivot_table)
                         field = ExpressionBuilder.GetSelectElementForPivotTableCategory(field);
 
                     orderParts.Add(field + ' ' + GetSortOrderPart(item.Properties.SortType ?? default));

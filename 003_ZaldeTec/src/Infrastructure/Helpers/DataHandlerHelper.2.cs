@@ -7,12 +7,7 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DataHandlers.Implementation;
-using ZaldeTec.DataHandlers.Implementation.ApacheHiveDataHandler;
-using ZaldeTec.DataHandlers.Implementation.ClickhouseDataHandler;
-using ZaldeTec.DataHandlers.Implementation.MSSQLDataHandler;
 using ZaldeTec.DataHandlers.Implementation.ODBC;
-using ZaldeTec.DataHandlers.Implementation.OracleDataHandler;
-using ZaldeTec.DataHandlers.Implementation.PostgreSQLDataHandler;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.DataSource;
 using System.Data.Odbc;
@@ -132,7 +127,7 @@ public static partial class DataHandlerHelper
     {
         var queryBuilder = new QueryBuilder((IQueryPartsHandler)dbHandler, "SELECT version FROM PRODUCT_COMPONENT_VERSION WHERE product LIKE 'Oracle Database%'");
 
-        var response = await ((IDatabaseSource)dbHandler).GetQueryResult(connectionString, queryBuilder, cancellationToken: cancellationToken);
+        var response = await ((IDatabaseSource)dbHandler).GetQueryResult(connectionString, queryBuilder, null, false, cToken: cancellationToken);
 
         // Expects exactly one result entry holding exactly one value. Single throws otherwise.
         var res = response.QueryData.QueryResult.Single().Value.Single();

@@ -38,30 +38,30 @@ public class DataSourceExternalServicesAuthenticationTypeExtractor : IExternalSe
     {
         var logInformationBuilder = new System.Text.StringBuilder();
 
-        // An interactive request without an HTTP request is treated as Analytic, because the
+        // An interactive request without an HTTP request is treated as Background, because the
         // Kerberos checks read the request path and headers without null checks.
-        var processType = options.ProcessType == ProcessType.Interactive
+        var processType = options.ProcessType == ProcessType.Ordinary
                           && _httpContextAccessor?.HttpContext?.Request is null
-            ? ProcessType.Analytic
+            ? ProcessType.Background
             : options.ProcessType;
 
         logInformationBuilder.Append($"ExternalServices GetAuthenticationType. ProcessType: {processType}. ");
 
         // The guards run left to right and stop at the first false one, so the async user lookup
         // runs only after the cheaper checks pass. If any guard fails, an interactive request
-        // falls through to the default arm and gets a private token.
+        // falls through to the default arm and gets Basic authentication.
         var authType = processType switch
         {
-            ProcessType.Interactive
+            ProcessType.Ordinary
                 when IsContainsDataSourceUsingKerberos(options.DataSource, logInformationBuilder)
                      && IsActiveDirectoryLoginEnableAsync(logInformationBuilder)
                      && IsApiMethodSupportsKerberos(logInformationBuilder)
                      && await IsUserLoggedEvvivioInViaNegotiate(logInformationBuilder, cancellationToken)
-                => ExternalServiceAuthenticationType.NetworkCredentials,
+                => ExternalServiceAuthenticationType.Kerberos,
 
-            ProcessType.Analytic or ProcessType.ExportImport => ExternalServiceAuthenticationType.PrivateToken,
+            ProcessType.Background or ProcessType.IllegalBackground => ExternalServiceAuthenticationType.Basic,
 
-            _ => ExternalServiceAuthenticationType.PrivateToken
+            _ => ExternalServiceAuthenticationType.Basic
         };
 
         // Writes one log line per call, and it lists only the checks that actually ran.
@@ -109,9 +109,9 @@ public class DataSourceExternalServicesAuthenticationTypeExtractor : IExternalSe
         logInformationBuilder.Append($"OperationResultDefineMethod: {operationResultDefineMethod.Status}. ");
 
         // A path counts as supported only when it resolves to a defined ApiMethod. An Ok status
-        // that returns Undefined still leaves this false.
+        // that returns UnSupported still leaves this false.
         if (operationResultDefineMethod.Status == Core.Operations.StatusOperation.Success
-            && operationResultDefineMethod.Result != ApiMethod.Undefined)
+            && operationResultDefineMethod.Result != ApiMethod.UnSupported)
         {
             logInformationBuilder.Append($"ApiMethod: {operationResultDefineMethod.Result}. ");
 
@@ -138,10 +138,10 @@ public class DataSourceExternalServicesAuthenticationTypeExtractor : IExternalSe
 
             logInformationBuilder.Append($"UserId: {userId}. ");
 
-            // The user counts as a Negotiate login only while an active NetworkCredentials token
+            // The user counts as a Negotiate login only while an active Negotiate token
             // exists for them.
             isUserNegotiateToken =
-                await _userTokenService.HasActiveTokensAsync(userId, AuthenticationType.NetworkCredentials, cToken);
+                await _userTokenService.HasActiveTokensAsync(userId, AuthenticationType.Negotiate, cToken);
         }
         else
         {

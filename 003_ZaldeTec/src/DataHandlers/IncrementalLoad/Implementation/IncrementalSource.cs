@@ -31,7 +31,7 @@ public class IncrementalSource : IIncrementalSource
         _dataHandlersService = dataHandlersService;
     }
 
-    public async Task<(QueryResultStreaming streamedData, QueryBuilder queryBuilder)>
+    public async Task<(QueryResultStreaming queryResultStreaming, QueryBuilder resultQuery)>
         GetIncrementalStreamedDataAsync(
             int dataSetId,
             int fieldId,
@@ -68,7 +68,7 @@ public class IncrementalSource : IIncrementalSource
     /// <summary>
     /// Full read: every row of the transformation query, with no filter and no bound parameters.
     /// </summary>
-    public async Task<(QueryResultStreaming streamedData, QueryBuilder queryBuilder)>
+    public async Task<(QueryResultStreaming queryResultStreaming, QueryBuilder resultQuery)>
         GetIncrementalStreamedDataAsync(
             DataSet dataSet,
             CancellationToken cToken = default)
@@ -116,7 +116,7 @@ public class IncrementalSource : IIncrementalSource
         return (result, queryBuilder.Clone());
     }
 
-    public async Task<(QueryResultStreaming streamedData, QueryBuilder queryBuilder)>
+    public async Task<(QueryResultStreaming queryResultStreaming, QueryBuilder resultQuery)>
         GetIncrementalStreamedDataAsync(
             DataSetField dataSetField,
             object maxIncrementalFieldValue,

@@ -94,7 +94,7 @@ namespace ZaldeTec.ETL.Services.Implementations
 
 			var dataSourceTypeAuthenticationDto = new DataSourceExternalServicesOptionsDto(
 				etlTable.DataSource,
-				ProcessType.DataSet
+				ProcessType.Ordinary
 			);
 			var authenticationType = await _dataSourceAuthenticationTypeExtractor.GetAuthenticationType(
 				dataSourceTypeAuthenticationDto,
@@ -109,8 +109,8 @@ namespace ZaldeTec.ETL.Services.Implementations
 
 			// For these categories the query runs against the default warehouse, not against the
 			// source's own connection.
-			if (etlTable.DataSource.Category is DataSourceCategory.XMLA or DataSourceCategory.SNOWFLAKE_SIMBA
-			    or DataSourceCategory.BIGQUERY_SIMBA)
+			if (etlTable.DataSource.Category is DataSourceCategory.File or DataSourceCategory.DWH
+			    or DataSourceCategory.API)
 			{
 				var dataWarehouse = _dataHandlersService.GetDefaultDataWarehouseHandler();
 				connectionString = dataWarehouse.GetDataWarehouseConnectionString();
@@ -119,13 +119,13 @@ namespace ZaldeTec.ETL.Services.Implementations
 				// The category test repeats the outer one, so this branch depends only on the
 				// query text being null or empty. A non-empty query runs unchanged against the
 				// warehouse at the end.
-				if (etlTable.DataSource.Category is DataSourceCategory.XMLA or DataSourceCategory.SNOWFLAKE_SIMBA
-				    or DataSourceCategory.BIGQUERY_SIMBA &&
+				if (etlTable.DataSource.Category is DataSourceCategory.File or DataSourceCategory.DWH
+				    or DataSourceCategory.API &&
 				    string.IsNullOrEmpty(query.ToString()))
 				{
-					// Only Snowflake passes the table id to the temp table lookup; the other
+					// Only warehouse (DWH) sources pass the table id to the temp table lookup; the other
 					// categories pass null.
-					int? etlTableId = etlTable.DataSource.Category == DataSourceCategory.SNOWFLAKE_SIMBA
+					int? etlTableId = etlTable.DataSource.Category == DataSourceCategory.DWH
 						? etlTable.Id
 						: null;
 					// Any exception from building or running the first query falls through to a
