@@ -26,7 +26,7 @@ public sealed class CalculatedColumnTransformation : BaseTransformation
             ColumnName = context.Transformation.TransformationParams.ColumnName,
             ColumnAlias = context.Transformation.TransformationParams.ColumnName,
             DataType = DataSetFieldDataType.String,
-            FieldType = DataSetFieldType.Measure,
+            FieldType = DataSetFieldType.Function,
             Nullable = true
         };
         

@@ -53,10 +53,10 @@ public sealed class ExtractionTransformation : BaseTransformation
         var collate = await context.DatabaseHandler.GetEnforceCaseSensitivityPartAsync(context.ConnectionString, cToken);
         // The range is inclusive, so StartIndex 3 and EndIndex 5 give 3 characters. Only Substring
         // mode requires both indices.
-        var count = mode is TransformationMode.Substring ? parameters.EndIndex!.Value - parameters.StartIndex!.Value + 1 : 0;
+        var count = mode is TransformationMode.between ? parameters.EndIndex!.Value - parameters.StartIndex!.Value + 1 : 0;
         
         string? delimiter = null;
-        if (mode is TransformationMode.PositionSplitLeft or TransformationMode.PositionSplitRight)
+        if (mode is TransformationMode.before_delimiter or TransformationMode.after_delimiter)
         {
             // Single quotes are doubled so the delimiter stays one string literal: a'b becomes
             // 'a''b'.
@@ -72,22 +72,22 @@ public sealed class ExtractionTransformation : BaseTransformation
                 string expression;
                 switch (mode)
                 {
-                    case TransformationMode.Left:
+                    case TransformationMode.left:
                         expression = context.DatabaseHandler.ExpressionBuilder.Left(
                             fieldRepresentation, parameters.Count.ToString()!);
                         break;
 
-                    case TransformationMode.Right:
+                    case TransformationMode.right:
                         expression = context.DatabaseHandler.ExpressionBuilder.Right(
                             fieldRepresentation, parameters.Count.ToString()!);
                         break;
                     
-                    case TransformationMode.Substring:
+                    case TransformationMode.between:
                         expression = context.DatabaseHandler.ExpressionBuilder.Substring(
                             fieldRepresentation, parameters.StartIndex.ToString()!, count.ToString());
                         break;
                     
-                    case TransformationMode.PositionSplitLeft:
+                    case TransformationMode.before_delimiter:
                         // The delimiter is appended before the search, so a value without it is
                         // kept whole. With 1-based positions, "abc" becomes "abc-", position 4,
                         // Left 3 gives "abc". "ab-cd" gives position 3, Left 2 gives "ab".
@@ -97,7 +97,7 @@ public sealed class ExtractionTransformation : BaseTransformation
                         expression = context.DatabaseHandler.ExpressionBuilder.Left(fieldRepresentation, expression);
                         break;
 
-                    case TransformationMode.PositionSplitRight:
+                    case TransformationMode.after_delimiter:
                         // Reversing both value and delimiter finds the last occurrence. For
                         // example, "a-b-c" becomes "c-b-a-", the first "-" is at 2, and Right 1
                         // gives "c".

@@ -102,7 +102,7 @@ namespace ZaldeTec.Transformations
                 var joinDataSource = context.DatabaseHandler.DataHandlersService.GetDataSourceHandler(joinDataSet, true);
 
                 var joinDatasetQuery = new QueryBuilder(joinDatabase, loadingQuery);
-                var loadJoinDatasetQueryOutput = await context.DatabaseHandler.QueryDataService.GetQueryResultAsync(joinDataSet, joinDatasetQuery, fetchType: 1, cToken: cToken);
+                var loadJoinDatasetQueryOutput = await context.DatabaseHandler.QueryDataService.GetQueryResultAsync(joinDataSet, joinDatasetQuery, maxRows: 1, cToken: cToken);
 
                 var outputEntities = loadJoinDatasetQueryOutput.QueryData.ToEtlQueryResult().Fields.ToList();
 
@@ -114,7 +114,7 @@ namespace ZaldeTec.Transformations
                     TransformationParams = s.TransformationTyped
                 }).ToList();
 
-                joinQuery = await joinDataSource.ConstructQueryByTransformations(joinDatasetQuery.Clone(), joinDataSet.DataSource, outputEntities, joinTransformations, connectionString: null, forPreview : true, cToken: cToken);
+                joinQuery = await joinDataSource.ConstructQueryByTransformations(joinDatasetQuery.Clone(), joinDataSet.DataSource, outputEntities, joinTransformations, connectionString: null, needCheck: true, cToken: cToken);
                 joinedFields = outputEntities;
 
                 joinQuery = await context.DatabaseHandler.ConstructQueryByTransformations(joinQuery, joinDataSet.DataSource, joinedFields, GetCopyTransformations(), context.ConnectionString, false, cToken: cToken);
@@ -127,13 +127,13 @@ namespace ZaldeTec.Transformations
 
                 var joinDatasetQuery = await joinDataWarehouse.ConstructDataWarehouseBaseQueryAsync(joinDataSet, cToken);
 
-                var loadJoinDatasetQueryOutput = await joinDataWarehouse.GetDataWarehouseQueryResult(joinDatasetQuery, fetchType: 1, cToken: cToken);
+                var loadJoinDatasetQueryOutput = await joinDataWarehouse.GetDataWarehouseQueryResult(joinDatasetQuery, maxRows: 1, cToken: cToken);
 
                 // Keeps only the result columns that still exist in the stored field list of the
                 // target data set.
                 joinedFields = loadJoinDatasetQueryOutput.QueryData.ToEtlQueryResult().Fields.Where(w => joinDataSet.Fields.Any(a => a.ColumnAlias == w.ColumnAlias)).ToList();
 
-                joinQuery = await ((IDataSource)joinDataWarehouse).ConstructQueryByTransformations(joinDatasetQuery, joinDataSet.DataSource, joinedFields, GetCopyTransformations(), connectionString, forPreview: false, cToken);
+                joinQuery = await ((IDataSource)joinDataWarehouse).ConstructQueryByTransformations(joinDatasetQuery, joinDataSet.DataSource, joinedFields, GetCopyTransformations(), connectionString, needCheck: false, cToken);
             }
 
             foreach (var joinedField in joinedFields)
@@ -157,7 +157,7 @@ namespace ZaldeTec.Transformations
                     joinFields.Add($"{Context.DatabaseHandler.ExpressionBuilder.Field(field.ColumnAlias)}");
             }
 
-            var selectPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(joinFields, forCount: false);
+            var selectPart = Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(joinFields, useDistinct: false);
 
             string colAlias = context.Transformation.TransformationParams.ColumnName;
 

@@ -34,9 +34,9 @@ public sealed class RowsTransformation : BaseTransformation
 
         countQuery.OuterQuery = "SELECT COUNT(*) FROM (" + countQuery.OuterQuery + ") AS \"countQuery\"";
             
-        if (context.Transformation.TransformationParams.TransformationMode == TransformationMode.REMOVE)
+        if (context.Transformation.TransformationParams.TransformationMode == TransformationMode.delete)
         {
-            if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.Up)
+            if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.top)
             {
                 // Removing from the top skips Count rows. For example, with 100 rows and Count 10,
                 // offset is 10 and limit is 90.
@@ -57,13 +57,13 @@ public sealed class RowsTransformation : BaseTransformation
                 throw new TransformationDeleteAllRowsException();
             }
         }
-        else if (context.Transformation.TransformationParams.TransformationMode == TransformationMode.KEEP)
+        else if (context.Transformation.TransformationParams.TransformationMode == TransformationMode.save)
         {
-            if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.Up)
+            if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.top)
             {
                 limit = context.Transformation.TransformationParams.Count;
             }
-            else if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.Down)
+            else if (context.Transformation.TransformationParams.TransformationDirection == TransformationDirection.bottom)
             {
                 int countResult = int.Parse((await context.DatabaseHandler.GetQueryResult(context.ConnectionString, countQuery, 1,
                     true, context.KerberosFlow, true, null, cToken)).QueryData.QueryResult[0][0]);

@@ -38,7 +38,7 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
         // Stored datasets are read through the warehouse, and direct Excel or script datasets are
         // read from their source. For any other combination, unionFields stays empty and
         // unionQueryBuilder is a fresh builder.
-        if (!unionDataSet.IsDirect && unionDataSet.DataSource.Category is DataSourceCategory.DB or DataSourceCategory.FlashAll or DataSourceCategory.API or DataSourceCategory.AdHoc or DataSourceCategory.API)
+        if (!unionDataSet.IsDirect && unionDataSet.DataSource.Category is DataSourceCategory.DB or DataSourceCategory.File or DataSourceCategory.API or DataSourceCategory.DWH)
         {
             var warehouseHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDefaultDataWarehouse();
             unionQueryBuilder = await transformationContext.DatabaseHandler.ConstructDataWarehouseBaseQueryAsync(unionDataSet, cToken);
@@ -49,19 +49,19 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
             {
                 unionFields = unionFields.SkipLast(1).ToList();
             }
-            if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.FormInnerResult)
+            if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.all)
             {
                 // Union fields that clash with a current field of another type are renamed, so
                 // they don't line up with it.
                 unionQueryBuilder = await transformationContext.DatabaseHandler.ConstructQueryByTransformations(unionQueryBuilder, unionDataSet.DataSource, unionFields, this.CreateExternalRenameTransformations(unionFields), transformationContext.ConnectionString, false, cToken);
             }
         }
-        else if (unionDataSet.IsDirect && (unionDataSet.DataSource.Category is DataSourceCategory.File or DataSourceCategory.ScriptEditor))
+        else if (unionDataSet.IsDirect && (unionDataSet.DataSource.Category is DataSourceCategory.File or DataSourceCategory.DB))
         {
-            var field = await transformationContext.DatabaseHandler.DatabaseContext.DataSetParameters.FirstOrDefaultAsync(f => f.Name == nameof(ExcelReadModel.QueryString) && f.EtlTableId == unionDataSet.Id, cToken);
+            var field = await transformationContext.DatabaseHandler.DatabaseContext.DataSetParameters.FirstOrDefaultAsync(f => f.Name == "QueryString" && f.EtlTableId == unionDataSet.Id, cToken);
             var queryString = field?.Value;
-            var databaseHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDatabaseHandler(unionDataSet, forceExternalHandler: true);
-            var dataSourceHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDataSourceHandler(unionDataSet, forceExternalHandler: true);
+            var databaseHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDatabaseHandler(unionDataSet, etl: true);
+            var dataSourceHandler = transformationContext.DatabaseHandler.DataHandlersService.GetDataSourceHandler(unionDataSet, etl: true);
             if (queryString is not null)
             {
                 var queryBuilder = new QueryBuilder(databaseHandler, queryString);
@@ -71,9 +71,9 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
                 var transformations = unionDataSet.DataSetTransformations.Select(s => new DataSetTransformationViewModel() { SortOrder = s.SortOrder, HasError = s.HasError, TransformationType = Enum.Parse<DataSetTransformationType>(s.TransformType), TransformationParams = s.TransformationTyped }).ToList();
                 // The union dataset's own saved transformations run on a clone, which leaves
                 // queryBuilder untouched.
-                unionQueryBuilder = await dataSourceHandler.ConstructQueryByTransformations(queryBuilder.Clone(), unionDataSet.DataSource, fields, transformations, includeFullDataSourceExpression: true, cToken: cToken);
+                unionQueryBuilder = await dataSourceHandler.ConstructQueryByTransformations(queryBuilder.Clone(), unionDataSet.DataSource, fields, transformations, cToken: cToken);
                 unionFields = fields;
-                if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.FormInnerResult)
+                if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.all)
                 {
                     unionQueryBuilder = await transformationContext.DatabaseHandler.ConstructQueryByTransformations(unionQueryBuilder, unionDataSet.DataSource, fields, this.CreateExternalRenameTransformations(unionFields), transformationContext.ConnectionString, true, cToken);
                 }
@@ -92,7 +92,7 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
         // original ColumnName. Only ColumnName gets the suffix, e.g. "price" with counter 2
         // becomes "price_union_field_2". ColumnAlias is unchanged, and all matching below uses it.
         foreach (var field in unionFields) field.ColumnName = $"{field.ColumnName}_union_field_{transformationContext.UnionJoinCounter}"; // Наим. колонок могут совпадать в union запросе и основном, что создает путаницу, поэтому переименовываем их
-        if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.FormInnerResult)
+        if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.all)
         {
             // Both select lists and the outer projection follow this order, union fields first.
             // UNION pairs columns by position, so the lists must stay in step.
@@ -118,7 +118,7 @@ public sealed class UnionTransformation(BaseTransformationContext context) : Bas
             // alias.
             inpQueryBuilder.OuterQuery = $"{Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(unitedFields.Select(s => Context.DatabaseHandler.ExpressionBuilder.Field(s.ColumnAlias).ToString()).ToList(), false)} {"FROM"} {Context.DatabaseHandler.ExpressionBuilder.SubQuery($"{Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(unionColsExpr, false)} {"FROM"} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(inpQueryBuilder.OuterQuery, Guid.NewGuid().ToString())} {unionTypeExpr} {Context.DatabaseHandler.ExpressionBuilder.GetSelectPart(currentColsExpr, false)} {"FROM"} {Context.DatabaseHandler.ExpressionBuilder.SubQuery(unionQueryBuilder.OuterQuery, Guid.NewGuid().ToString())}", Guid.NewGuid().ToString())}";
         }
-        else if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.FormOuterResult)
+        else if (transformationContext.Transformation.TransformationParams.UnionMode == UnionMode.coincidence)
         {
             var intersectedFields = unionFields.Intersect(transformationContext.Fields).ToList();
             foreach (var field in transformationContext.Fields)

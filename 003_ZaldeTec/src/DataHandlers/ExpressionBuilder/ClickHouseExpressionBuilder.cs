@@ -120,10 +120,10 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
                         decimal.TryParse(values[j], values[j].GetDoubleCultureInfo(), out decimal decimalValue) ?
                         values[j].Replace(",", ".") : "null",
                     DataSetFieldDataType.DateTime =>
-                        DateTime.TryParse(values[j], null, DateTimeStyles.AdjustToUniversal, out DateTime dtimeValue)
+                        System.DateTime.TryParse(values[j], null, DateTimeStyles.AdjustToUniversal, out System.DateTime dtimeValue)
                             ? $"toDateTime('{dtimeValue:s}')" : "null",
                     DataSetFieldDataType.Date =>
-                        DateTime.TryParse(values[j], null, DateTimeStyles.AdjustToUniversal, out DateTime dateValue)
+                        System.DateTime.TryParse(values[j], null, DateTimeStyles.AdjustToUniversal, out System.DateTime dateValue)
                             ? $"toDate('{dateValue:s}')" : "null",
                     DataSetFieldDataType.Time => ParseTimeValue(values[j]),
                     _ => values[j],
@@ -153,7 +153,7 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
 
         string[] exactFormats = { "H:mm", "HH:mm", "H:mm:ss", "HH:mm:ss", "h:mm tt", "hh:mm tt" };
 
-        if (DateTime.TryParseExact("1970-01-02 " + timeValue, exactFormats.Select(timeFormat => "yyyy-MM-dd " + timeFormat).ToArray(), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dtimeValue))
+        if (System.DateTime.TryParseExact("1970-01-02 " + timeValue, exactFormats.Select(timeFormat => "yyyy-MM-dd " + timeFormat).ToArray(), CultureInfo.InvariantCulture, DateTimeStyles.None, out System.DateTime dtimeValue))
             return $"toDateTime(toTime(toDateTime('{dtimeValue:yyyy-MM-dd HH:mm:ss}')))";
 
         return "null";
@@ -210,7 +210,7 @@ public sealed class ClickHouseExpressionBuilder : SqlExpressionBuilder, ICaseIns
     /// <summary>
     /// Any value other than Distinct, including null, gives UNION ALL.
     /// </summary>
-    public override string GetUnionTransformation(UnionType? unionType) => unionType is UnionType.Distinct ? "UNION DISTINCT" : "UNION ALL";
+    public override string GetUnionTransformation(UnionType? unionType) => unionType is UnionType.distinct ? "UNION DISTINCT" : "UNION ALL";
 
     /// <summary>
     /// ClickHouse's if(cond, then, else) function stands in for CASE, so the separators IfThen and

@@ -31,7 +31,7 @@ public static class FilterTypeExtension
         { "_", "\\_" },
     };
 
-    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.eq or FilterType.neq or FilterType.starts or FilterType.notstarts or FilterType.ends or FilterType.notends;
+    public static bool IsPatternFilter(this FilterType filter) => filter is FilterType.like or FilterType.notlike or FilterType.starts or FilterType.notstarts or FilterType.ends or FilterType.notends;
 
     public static bool IsCompareFilter(this FilterType filter) => filter is FilterType.gt or FilterType.gteq or FilterType.lt or FilterType.lteq or FilterType.between;
 
@@ -46,7 +46,7 @@ public static class FilterTypeExtension
         value = ReplaceSpecialSymbolsForPatternFilter(value);
         return filterType switch
         {
-            FilterType.eq or FilterType.neq => "%" + value + "%",
+            FilterType.like or FilterType.notlike => "%" + value + "%",
             FilterType.starts or FilterType.notstarts => value + "%",
             FilterType.ends or FilterType.notends => "%" + value,
         };
@@ -88,14 +88,14 @@ public static class FilterTypeExtension
     {
         var actual = filter switch
         {
-            FilterType.eq => FilterArguments.One,
-            FilterType.neq => FilterArguments.One,
+            FilterType.like => FilterArguments.One,
+            FilterType.notlike => FilterArguments.One,
             FilterType.starts => FilterArguments.One,
             FilterType.notstarts => FilterArguments.One,
             FilterType.ends => FilterArguments.One,
             FilterType.notends => FilterArguments.One,
-            FilterType.Item => FilterArguments.Many,
-            FilterType.ItemNot => FilterArguments.Many,
+            FilterType.@in => FilterArguments.Many,
+            FilterType.notin => FilterArguments.Many,
             FilterType.isnull => FilterArguments.Zero,
             FilterType.@notnull => FilterArguments.Zero,
             FilterType.eq => FilterArguments.One,
@@ -105,9 +105,9 @@ public static class FilterTypeExtension
             FilterType.gteq => FilterArguments.One,
             FilterType.lteq => FilterArguments.One,
             FilterType.between => FilterArguments.Two,
-            FilterType.True => FilterArguments.Zero,
-            FilterType.False => FilterArguments.Zero,
-            FilterType.Feasible => FilterArguments.Zero,
+            FilterType.notnullstrict => FilterArguments.Zero,
+            FilterType.isowner => FilterArguments.Zero,
+            FilterType.hasprivileges => FilterArguments.Zero,
         };
 
         return actual == condition;

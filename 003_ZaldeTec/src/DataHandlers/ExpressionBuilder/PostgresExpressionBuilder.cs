@@ -104,8 +104,8 @@ public sealed class PostgresExpressionBuilder : SqlExpressionBuilder, ICaseInsen
                     values[i] = string.IsNullOrEmpty(values[i]) ? "null" : "'" + values[i].Replace("'", "''") + "'::time";
                     break;
 
-                // Unknown values are inlined without quoting.
-                case DataSetFieldDataType.Unknown:
+                // Index column values are inlined without quoting.
+                case DataSetFieldDataType.IndexColumn:
                     values[i] = string.IsNullOrEmpty(values[i]) ? "null" : values[i];
                     break;
             }

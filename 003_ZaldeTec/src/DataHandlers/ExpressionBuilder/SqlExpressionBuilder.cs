@@ -325,7 +325,7 @@ public class SqlExpressionBuilder :
     {
         string query = "UNION";
 
-        if (unionType == UnionType.UnionAll)
+        if (unionType == UnionType.all)
         {
             query += " ALL";
         }

@@ -66,7 +66,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             // For section tables, a parent dataset id that points at a deleted dataset stops the
             // load before anything is logged. A table with no parent skips this check.
-            if (etlTable.Type == EtlTableType.Section_Table)
+            if (etlTable.Type == EtlTableType.SubDataset)
             {
                 int? parentDatasetId = await SubDatasetsService.GetParentDatasetIdOrDefaultAsync(etlTable.Id, cToken);
 
@@ -106,7 +106,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             {
                 reloadingCommandsTimeoutSeconds = 3600;
             }
-            else if (dataSource.Category == DataSourceCategory.DB || etlTable.Type == EtlTableType.Section_Table)
+            else if (dataSource.Category == DataSourceCategory.DB || etlTable.Type == EtlTableType.SubDataset)
             {
                 var databaseHandler = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource) as AbstractDatabaseHandler;
                 string queryString = etlTableParameters.FirstOrDefault(f => f.Name == "QueryString")?.Value;
@@ -159,9 +159,9 @@ namespace ZaldeTec.DataHandlers.Implementation
                 // select their temp table.
                 if (dataSource.Category == DataSourceCategory.File ||
                     dataSource.Category == DataSourceCategory.API ||
-                    dataSource.Category == DataSourceCategory.Section_Common_Access)
+                    dataSource.Category == DataSourceCategory.DWH)
                 {
-                    if (dataSource.Category == DataSourceCategory.Section_Common_Access)
+                    if (dataSource.Category == DataSourceCategory.DWH)
                         queryBuilder = await GetTempTableQuery(dataSourceId, etlTable.Id, cToken: cToken);
                     else
                         queryBuilder = await GetTempTableQuery(dataSourceId, cToken: cToken);
@@ -183,7 +183,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                             connectionString, cToken: cToken);
 
                         bool transformationsHasUnion = transformations.Any(
-                            a => a.TransformationType is DataSetTransformationType.CustomDataSetUnion or DataSetTransformationType.IdenticalDataSetUnion);
+                            a => a.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
                         // Only field metadata is needed, so one row is enough.
                         var queryResult = await GetQueryData(connection1, queryBuilder.ToString(), rowsLimit: 1, cToken: cToken);
                         List<DataSetFieldViewModel> transformedFields = queryResult.FieldData.Select(s => new DataSetFieldViewModel
@@ -214,7 +214,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     var databaseHandler = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource);
 
                     var joinUnionTransformations = transformations
-                        .Where(w => w.TransformationType == DataSetTransformationType.CustomDataSetUnion || w.TransformationType == DataSetTransformationType.IdenticalDataSetUnion);
+                        .Where(w => w.TransformationType == DataSetTransformationType.join || w.TransformationType == DataSetTransformationType.union);
                     var joinUnionDataSetIds = joinUnionTransformations.Select(s => s.TransformationParams.TargetDataSetId.Value).ToArray();
                     var joinUnionDataSets = await DatabaseContext.DataSets.Where(ds => joinUnionDataSetIds.Contains(ds.Id)).Include(ds => ds.DataSource).ToArrayAsync(cToken);
 
@@ -459,7 +459,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                             if (eventsPublisher is not null)
                             {
                                 await eventsPublisher.NotifySubscribersAsync(
-                                    new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInDWH), cToken);
+                                    new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.Completed), cToken);
 
                                 await eventsPublisher.NotifySubscribersAsync(
                                     new DataSetLoadedInTempMessage(etlTable.Id, loadingDestinationSchema, tempTableName), cToken);
@@ -493,7 +493,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     if (eventsPublisher is not null)
                     {
                         await eventsPublisher.NotifySubscribersAsync(
-                            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInDWH), cToken);
+                            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.Completed), cToken);
 
                         await eventsPublisher.NotifySubscribersAsync(
                             new DataSetLoadedInTempMessage(etlTable.Id, loadingDestinationSchema, tempTableName), cToken);

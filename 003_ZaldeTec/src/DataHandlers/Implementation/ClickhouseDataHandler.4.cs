@@ -335,7 +335,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         {
             ColumnName = "RowIndex",
             ColumnAlias = "RowIndex",
-            FieldType = DataSetFieldType.MeasureDiscrete,
+            FieldType = DataSetFieldType.Function,
             DataType = DataSetFieldDataType.Numeric
         };
     }

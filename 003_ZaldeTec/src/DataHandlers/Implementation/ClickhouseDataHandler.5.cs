@@ -22,7 +22,6 @@ using ZaldeTec.SerializationTypes.Enums;
 using System.Collections.Immutable;
 using System.Data.Common;
 using CancellableClickHouseCommandExtensions = ZaldeTec.Infrastructure.Extensions.CancellableClickHouseCommandExecuteExtensions;
-using DataSetQueryChecker = ZaldeTec.Infrastructure.Checkers.DataSetLoadChecker;
 using Settings = ZaldeTec.Infrastructure.Settings;
 using TaskExtensions = ZaldeTec.Core.Infrastructure.Extensions.TaskExtensions;
 using ZaldeTec.Core;
@@ -504,6 +503,6 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
         // The row-presence result is passed on so the further checks can combine it with their
         // own.
-        return await DataSetQueryChecker.CheckDataSetLoadedAsync(etlTable, checkTableContainsRowsOperation, checkTransformations, checkDataSetQueryChanged, cToken);
+        return await DataSetLoadChecker.CheckDataSetLoadedAsync(etlTable, checkTableContainsRowsOperation, checkTransformations, checkDataSetQueryChanged, cToken);
     }
 }

@@ -50,17 +50,17 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         List<DataSetFieldViewModel> fields;
         List<QueryFieldData> minMaxFields;
 
-        if (dataSource.Category is DataSourceCategory.File or DataSourceCategory.Access
-            or DataSourceCategory.DB)
+        if (dataSource.Category is DataSourceCategory.File or DataSourceCategory.API
+            or DataSourceCategory.DWH)
         {
-            // Only SqlServer sources scope the temp-table query to this data set's id. File and
-            // Access pass null.
-            if (dataSource.Category == DataSourceCategory.DB)
+            // Only warehouse (DWH) sources scope the temp-table query to this data set's id. File
+            // and API pass null.
+            if (dataSource.Category == DataSourceCategory.DWH)
             {
                 query = await GetTempTableQuery(
                     dataSet.DataSourceId,
                     dataSet.Id,
-                    checkColumnNamesForDuplicates: true,
+                    true,
                     false,
                     cToken);
             }
@@ -69,7 +69,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 query = await GetTempTableQuery(
                     dataSet.DataSourceId,
                     null,
-                    checkColumnNamesForDuplicates: true,
+                    true,
                     false,
                     cToken);
             }
@@ -109,8 +109,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 // True when any join or union transformation is present, whatever its position in
                 // the list.
                 var sqlContainsErrorJoin = transformations.Any(a =>
-                    a.TransformationType is DataSetTransformationType.Join
-                        or DataSetTransformationType.Union);
+                    a.TransformationType is DataSetTransformationType.join
+                        or DataSetTransformationType.union);
                 minMaxFields = await GetMinMaxForNumericFields(
                     databaseConnectionString,
                     query.ToString(),
@@ -129,7 +129,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             // Check transformations for DWH of dataset
             var joinUnionTransformations =
                 transformations.Where(
-                    w => w.TransformationType is DataSetTransformationType.Join or DataSetTransformationType.Union);
+                    w => w.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
             // Every join or union transformation must carry a target data set id. Value throws
             // InvalidOperationException when it is null.
             var joinUnionDataSetIds = joinUnionTransformations
@@ -187,7 +187,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 // transformations target the same data set, the first one in list order is the
                 // split point.
                 var joinUnionTransform = transformations.First(f =>
-                    f.TransformationType is DataSetTransformationType.Join or DataSetTransformationType.Union
+                    f.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union
                     && f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSetId);
                 // Transformations are split at the staged join or union. Take keeps only the ones
                 // before it, while Skip below keeps the join or union itself plus everything
@@ -218,7 +218,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 query = await GetTempTableQuery(
                     dataSet.DataSourceId,
                     null,
-                    checkColumnNamesForDuplicates: true,
+                    true,
                     false,
                     cToken);
 

@@ -45,7 +45,7 @@ public sealed class JSONDataHandler : AbstractFileHandler
             {
                 ColumnName = column.ColumnName,
                 ColumnAlias = column.ColumnName,
-                FieldType = DataSetFieldType.Parameter,
+                FieldType = DataSetFieldType.Function,
                 DataType = ConvertTypeToDataSetFieldDataType(column.DataType)
             };
 

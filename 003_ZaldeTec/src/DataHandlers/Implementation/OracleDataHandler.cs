@@ -545,7 +545,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         FieldType = columnData.IsExpression == null
                                         ? DataSetFieldType.Column
                                         : columnData.IsExpression == true
-                                        ? DataSetFieldType.Metric
+                                        ? DataSetFieldType.Function
                                         : DataSetFieldType.Column,
                         Nullable = columnData.AllowDBNull ?? true
                     });
@@ -693,7 +693,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                             FieldType = columnData.IsExpression == null
                                             ? DataSetFieldType.Column
                                             : columnData.IsExpression == true
-                                            ? DataSetFieldType.Metric
+                                            ? DataSetFieldType.Function
                                             : DataSetFieldType.Column
                         });
                     }
@@ -736,7 +736,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         ColumnAlias = columnInfo.ColumnName,
                         FieldType = columnInfo.IsExpression == null
                                   ? DataSetFieldType.Column
-                                  : columnInfo.IsExpression == true ? DataSetFieldType.Metric : DataSetFieldType.Column
+                                  : columnInfo.IsExpression == true ? DataSetFieldType.Function : DataSetFieldType.Column
                     });
                 }
             }

@@ -48,7 +48,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                 DataType = dataType.Value,
                 ColumnName = column.ColumnName,
                 ColumnAlias = column.ColumnName,
-                FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Column,
+                FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Function : DataSetFieldType.Column,
                 Nullable = column.AllowDBNull ?? true
             });
         }
@@ -273,7 +273,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     DataType = dataType.Value,
                     ColumnName = column.ColumnName,
                     ColumnAlias = column.ColumnName,
-                    FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Measure : DataSetFieldType.Column
+                    FieldType = column.IsExpression.HasValue && column.IsExpression.Value ? DataSetFieldType.Function : DataSetFieldType.Column
                 });
             }
         }

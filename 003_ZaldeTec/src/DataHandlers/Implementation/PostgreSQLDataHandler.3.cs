@@ -60,7 +60,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             {
                 var providerFileDataSourceHandler = DataHandlersService.GetFileDataSourceHandler(dataSource);
                 countOfFiles = providerFileDataSourceHandler.GetFilesInfoInPath(etlTable.DataSource.Parameters.FirstOrDefault(x => x.Name == "file_name")?.Value).Keys.Count;
-                transferLogger.AddLog(ActionTypeDataTransfer.CheckFileExist, $"Found: {countOfFiles} files");
+                transferLogger.AddLog(ActionTypeDataTransfer.AmountOfFiles, $"Found: {countOfFiles} files");
             }
         }
         else if (dataSource.Category == DataSourceCategory.DB)
@@ -136,7 +136,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     var databaseSourceHandler = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource);
                     // Join and union transformations are expected to always carry a
                     // TargetDataSetId.
-                    var joinUnionDataSetIds = transformations.Where(w => w.TransformationType is DataSetTransformationType.UnionDataSet or DataSetTransformationType.JoinDataSet).Select(s => s.TransformationParams.TargetDataSetId!.Value).ToArray();
+                    var joinUnionDataSetIds = transformations.Where(w => w.TransformationType is DataSetTransformationType.union or DataSetTransformationType.join).Select(s => s.TransformationParams.TargetDataSetId!.Value).ToArray();
                     // Only the first such dataset counts: one from another data source that is not
                     // direct.
                     firstDwhJoinUnionDataSet = await this.DatabaseContext.DataSets.FirstOrDefaultAsync(f => joinUnionDataSetIds.Contains(f.Id) && f.DataSourceId != dataSourceId && f.IsDirect == false, cToken);
@@ -153,7 +153,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     if (firstDwhJoinUnionDataSet != null)
                     {
                         // Ensure all joins on the same /not- Direct stream are done before transferring to DWH
-                        var transformation = transformations.First(f => f.TransformationType is DataSetTransformationType.UnionDataSet or DataSetTransformationType.JoinDataSet && f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSet.Id);
+                        var transformation = transformations.First(f => f.TransformationType is DataSetTransformationType.union or DataSetTransformationType.join && f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSet.Id);
                         var joinUnionIndex = transformations.IndexOf(transformation);
                         var transformationsUntilDwhJoin = transformations.Take(joinUnionIndex).ToList();
 
@@ -261,7 +261,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     // Subscribers are told only after every page is in the temp table.
                     if (eventsPublisher != null)
                     {
-                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.FileOrDbLoadFinished), cToken);
+                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInTemp), cToken);
                         await eventsPublisher.NotifySubscribersAsync(new DataSetLoadedInTempMessage(etlTable.Id, schemaName, tempTableName), cToken);
                     }
                 }
@@ -275,7 +275,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
                     if (eventsPublisher != null)
                     {
-                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.FileOrDbLoadFinished), cToken);
+                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInTemp), cToken);
                         await eventsPublisher.NotifySubscribersAsync(new DataSetLoadedInTempMessage(etlTable.Id, schemaName, tempTableName), cToken);
                     }
                     //Drop temp table.

@@ -42,11 +42,11 @@ namespace ZaldeTec.DataHandlers.Implementation
         public override Task<QueryResultStreaming> GetDataSourceQueryResultStreamedAsync(DataSource dataSource, string readingQuery,
             TimeSpan? timeOut = null, string userName = null, CancellationToken cToken = default)
         {
-            // Export and Source data sources connect with their own parameters. Every other
+            // Warehouse (DWH) and database (DB) data sources connect with their own parameters. Every other
             // category reads from the warehouse.
             var cnnString = dataSource.Category is 
-                DataSourceCategory.Export or 
-                DataSourceCategory.Source
+                DataSourceCategory.DWH or 
+                DataSourceCategory.DB
                 ? GetConnectionStringFromParameters(dataSource.Parameters)
                 : GetDataWarehouseConnectionString();
 
@@ -81,7 +81,7 @@ namespace ZaldeTec.DataHandlers.Implementation
         }
 
     #region abstract methods
-        public async Task<IImmutableList<string>> GetPrimaryKeyColumnNamesAsync(string schemaName, string tableName, CancellationToken cToken)
+        public override async Task<IImmutableList<string>> GetListNamePrimaryKeysOfTableAsync(string schemaName, string tableName, CancellationToken cToken = default)
         {
             var cnnString = GetDataWarehouseConnectionString();
 
@@ -101,7 +101,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 queryResult.RowsDataStreaming
                     .Select(x => x.FirstOrDefault()?.ToString())
                     .Where(x => !string.IsNullOrEmpty(x))
-                    .Select(QuoteColumnName)
+                    .Select(QuoteIdentifier)
                     .ToList();
 
             var result = resultColumnNames.Any() ? resultColumnNames.ToImmutableList() : ImmutableList<string>.Empty;

@@ -6,7 +6,6 @@ using ZaldeTec.Database;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.ExternalUserImport;
 using ZaldeTec.SerializationTypes;
 using System.Data.Common;
 using System.Runtime.ExceptionServices;

@@ -51,7 +51,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         }
         else
         {
-            var queryResult = await ((IFileDataSource)DataHandlersService.GetDataSourceHandler(fileType)!).GetQueryResult(etlTableParameters!, cToken: cToken);
+            var queryResult = await ((IFileDataSource)DataHandlersService.GetDataSourceHandler(fileType)!).GetQueryResult(etlTableParameters!, null, null, cToken: cToken);
             if (queryResult.QueryData != null)
             {
                 packageFieldData = queryResult.QueryData.FieldData;

@@ -401,12 +401,12 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             try
             {
-                // Import and Source categories keep one table per dataset, named dataset_{Id}, in
+                // File and API categories keep one table per dataset, named dataset_{Id}, in
                 // the schema stored as DWHSchemeName. Each is dropped, then the three working
                 // tables in the temp schema: the base name, the base name plus "_new", and the
                 // variant from GetDwhTableName(id, true).
-                if ((dataSource.Category == DataSourceCategory.Import ||
-                     dataSource.Category == DataSourceCategory.Source) &&
+                if ((dataSource.Category == DataSourceCategory.File ||
+                     dataSource.Category == DataSourceCategory.API) &&
                     dwhSchemaNameParameter is not null)
                 {
                     deletedEntity = "table";
@@ -540,7 +540,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
             if (maxRows.HasValue && maxRows > 0)
             {
-                query.AddLimitOffset(maxRows: maxRows);
+                query.AddLimitOffset(maxRows);
             }
             string queryString = query.ToString();
 

@@ -137,8 +137,8 @@ namespace ZaldeTec.DataHandlers.MetaInformation
             // gives 2; none gives -1.
             var firstDWHTransform = transformations.FindIndex(t =>
                 t.TransformationType is
-                DataSetTransformationType.MERGE_DATASET or
-                DataSetTransformationType.UNION_DATASET);
+                DataSetTransformationType.join or
+                DataSetTransformationType.union);
 
             // нет трансформаций объединения — всё выполняется на источнике
             if (firstDWHTransform < 0)
@@ -148,8 +148,8 @@ namespace ZaldeTec.DataHandlers.MetaInformation
             // target id are dropped, and duplicates are removed.
             var targetIds = transformations
                 .Where(t => t.TransformationType is
-                    DataSetTransformationType.MERGE_DATASET or
-                    DataSetTransformationType.UNION_DATASET)
+                    DataSetTransformationType.join or
+                    DataSetTransformationType.union)
                 .Select(t => t.TransformationParams?.TargetDataSetId)
                 .Where(id => id.HasValue)
                 .Select(id => id.Value)
@@ -165,9 +165,8 @@ namespace ZaldeTec.DataHandlers.MetaInformation
               .Where(ds => targetIds.Contains(ds.Id))
               .AnyAsync(
                  ds => ds.DataSource.Category == DataSourceCategory.DWH
-                    || ds.DataSource.Category == DataSourceCategory.PlanFact_Dwh_Sql
-                    || ds.DataSource.Category == DataSourceCategory.PlanFact_Odbc_Sql
-                    || ds.DataSource.Category == DataSourceCategory.Mszp
+                    || ds.DataSource.Category == DataSourceCategory.File
+                    || ds.DataSource.Category == DataSourceCategory.API
                     || !ds.IsDirect
                 , ct);
 

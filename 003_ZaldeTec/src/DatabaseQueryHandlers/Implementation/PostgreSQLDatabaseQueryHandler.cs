@@ -74,7 +74,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                             ? builder.String(filterType.BuildSqlLikePattern(v))
                             : v?.ToLower() == "null" || v == null
                                 ? builder.Null()
-                                : filterType.Literal(builder, dataType, v);
+                                : builder.Literal(dataType, v);
 
                     return literal;
                 });

@@ -28,8 +28,8 @@ public sealed class DBConnectionsFactory : IDbConnectionsFactory
         // injected factory. Unsupported types throw ArgumentOutOfRangeException.
         return dMSType switch
         {
-            DMSType.PostgreSQL => new NpgsqlConnection(connectionString),
-            DMSType.SQLServer => new SqlConnection(connectionString),
+            DMSType.PGSQL => new NpgsqlConnection(connectionString),
+            DMSType.MSSQL => new SqlConnection(connectionString),
             DMSType.ODBC => new OdbcConnection(connectionString),
             DMSType.ClickHouse =>_clickhouseConnectionFactory.GetConnectionAsync(connectionString).GetSynchronousResult(),
             DMSType.Oracle => new OracleConnection(connectionString),

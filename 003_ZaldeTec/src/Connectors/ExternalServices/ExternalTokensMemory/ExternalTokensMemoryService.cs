@@ -475,7 +475,7 @@ public sealed class ExternalTokensMemoryService : IExternalTokensMemoryService
                 ApiMethod.PutFormula => GetDataSourceIdForPutFormulaAsync(),
                 ApiMethod.GetDataSetMetaData => GetDataSourceIdForGetDataSetMetaDataAsync(),
                 ApiMethod.GetApplicationDataSetsMetaData => GetDataSourceIdForGetApplicationDataSetsMetaDataAsync(),
-                ApiMethod.None => throw new InvalidOperationException("API method is not supported for Kerberos authentication"),
+                ApiMethod.UnSupported => throw new InvalidOperationException("API method is not supported for Kerberos authentication"),
                 _ => throw new NotImplementedException($"API method {method} handler not implemented")
             };
         }
@@ -488,7 +488,7 @@ public sealed class ExternalTokensMemoryService : IExternalTokensMemoryService
 
     private ApiMethod DefineMethod()
     {
-        var method = ApiMethod.None;
+        var method = ApiMethod.UnSupported;
 
         try
         {

@@ -44,7 +44,7 @@ public sealed class IncrementalLoader : IIncrementalLoader
         CancellationToken cToken = default)
     {
         // A default dataset id is rejected before anything is logged.
-        IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(context.SourceDataSetId, IdentifierType.DataSet);
+        IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(context.SourceDataSetId, IdentifierType.Dataset);
 
         // Logged before dispatch, so the start entry exists even when the engine fails or the
         // context cannot be cast.

@@ -83,7 +83,7 @@ public class IncrementalSource : IIncrementalSource
             throw new NotImplementedException("Incremental load for non DB data sources is not implemented.");
         }
 
-        var databaseHandler = _dataHandlersService.GetDatabaseHandler(dataSet, putDefaultSchemaName: true);
+        var databaseHandler = _dataHandlersService.GetDatabaseHandler(dataSet, etl: true);
 
         // Building the transformation query is given a 300-second timeout.
         var transformationsData =
@@ -134,7 +134,7 @@ public class IncrementalSource : IIncrementalSource
             throw new NotImplementedException("Incremental load for non DB data sources is not implemented.");
         }
 
-        var databaseHandler = _dataHandlersService.GetDatabaseHandler(dataSet, putDefaultSchemaName: true);
+        var databaseHandler = _dataHandlersService.GetDatabaseHandler(dataSet, etl: true);
 
         var transformationsData =
             await _dataHandlersService.GetDefaultDataWarehouseHandler()

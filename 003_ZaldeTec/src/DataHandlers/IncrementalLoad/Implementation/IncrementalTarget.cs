@@ -55,7 +55,7 @@ public sealed class IncrementalTarget : IIncrementalTarget
         var    countAfterIncLoading    = await dwhStore.GetRecordsQtyInTableAsync(datasetTableName, null, cToken);
 
         await dwhStore.PerformStorageOptimizationsAsync(_context.DatasetDestinationSchemaName, dataSet,
-            cancellationToken: cToken);
+            cToken: cToken);
 
         return new IncrementalDataAppendResult
         {
@@ -108,7 +108,7 @@ public sealed class IncrementalTarget : IIncrementalTarget
         await dwhStore.InsertQueryToTableAsync(_context.DatasetDestinationSchemaName, newTableName, combinedQuery.StringRepresentation,
             combinedQuery.QueryParameters, cToken);
         // уведомляем других подписчиков, что данные готовы к дальнейшей загрузке (в соответствии с настройками таблицы)
-        await _eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(dataSet.Id, DataSetLoadingEventStage.AfterDataStorageLoading), cToken);
+        await _eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(dataSet.Id, DataSetLoadingEventStage.Completed), cToken);
         // Subscribers get the "_New" table by name, so this must run before the rename below while
         // that name still exists.
         await _eventsPublisher.NotifySubscribersAsync(new DataSetLoadedInTempMessage(dataSet.Id, _context.DatasetDestinationSchemaName, newTableName), cToken);
@@ -124,7 +124,7 @@ public sealed class IncrementalTarget : IIncrementalTarget
         var    countAfterIncLoading    = await dwhStore.GetRecordsQtyInTableAsync(datasetTableName, null, cToken);
 
         await dwhStore.PerformStorageOptimizationsAsync(_context.DatasetDestinationSchemaName, dataSet,
-            cancellationToken: cToken);
+            cToken: cToken);
 
         return new IncrementalDataAppendResult
         {

@@ -96,7 +96,7 @@ namespace ZaldeTec.DataHandlers.MetaInformation.Implemenation
                 //  1) Заливаем результат временную таблицу предварительно полученного запроса в DWH (только с PRE-трансформациями)
                 var dwhHandler = _dataHandlersService.GetDefaultDataWarehouseHandler();
                 // The temp table must be filled before its query is requested on the next line.
-                await dwhHandler.LoadDatabaseDataIntoTempTable(etlTable, queryBuilderPre, cToken: cToken);
+                await dwhHandler.LoadDatabaseDataIntoTempTable(etlTable, queryBuilderPre, false, cToken: cToken);
                 //  2) Получаем запрос в этой временной таблице для базы DWH
                 var dwhBaseQuery = await dwhHandler.GetTempTableQuery(dataSource.Id, cToken: cToken);
 

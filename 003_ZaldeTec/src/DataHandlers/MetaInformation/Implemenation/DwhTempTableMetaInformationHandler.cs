@@ -16,13 +16,13 @@ public class DwhTempTableMetaInformationHandler(Database.DbContext.ZaldeTecDatab
         #region Get base query or default
 
         /// <summary>
-        /// Only SOURCE and TARGET ETL tables have a staging table to describe; any other type is
+        /// Only data set and sub-data-set ETL tables have a staging table to describe; any other type is
         /// rejected by the caller with ArgumentException.
         /// </summary>
         private static bool CheckCanHandleEtlTable(EtlTable etlTable)
         {
                 ArgumentNullException.ThrowIfNull(etlTable);
-                return etlTable.Type is EtlTableType.SOURCE or EtlTableType.TARGET;
+                return etlTable.Type is EtlTableType.Dataset or EtlTableType.SubDataset;
         }
 
         protected override async Task<QueryBuilder> GetBaseQueryOrDefaultAsync(AbstractDatabaseHandler databaseHandler, EtlTable etlTable, DataSource dataSource, CancellationToken cToken = default)

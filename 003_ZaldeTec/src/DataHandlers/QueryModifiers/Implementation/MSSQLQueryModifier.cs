@@ -7,7 +7,7 @@ namespace ZaldeTec.DataHandlers.QueryModifiers.Implementation
     public sealed class MSSQLQueryModifier : QueryModifier
     {
         public MSSQLQueryModifier(AbstractDatabaseHandler databaseHandler, string connectionString, IDbConnectionsFactory connectionsFactory)
-            : base(databaseHandler, connectionString, DMSType.MSSQL_Server, connectionsFactory)
+            : base(databaseHandler, connectionString, DMSType.MSSQL, connectionsFactory)
         {
         }
 

@@ -1,6 +1,7 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Infrastructure.Helpers;
 using System.Data.Common;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.QueryModifiers.Implementation
 {
@@ -14,7 +15,7 @@ namespace ZaldeTec.DataHandlers.QueryModifiers.Implementation
         public override string GetCastedStorableDoubleColumnName(string columnName)
         {
             // BINARY_DOUBLE is an 8-byte IEEE double.
-            return $"{QueryLiterals.CAST}({columnName} {QueryLiterals.AS} BINARY_DOUBLE)";
+            return $"{SQLKeyword.CAST}({columnName} {SQLKeyword.AS} BINARY_DOUBLE)";
         }
 
         public override string GetCastedStorableBinaryColumnName(string columnName)

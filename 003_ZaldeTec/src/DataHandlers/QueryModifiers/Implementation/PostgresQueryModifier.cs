@@ -7,7 +7,7 @@ namespace ZaldeTec.DataHandlers.QueryModifiers.Implementation
     public sealed class PostgresQueryModifier : QueryModifier
     {
         public PostgresQueryModifier(AbstractDatabaseHandler databaseHandler, string connectionString, IDbConnectionsFactory connectionsFactory)
-            : base(databaseHandler, connectionString, DMSType.PostgreSQL, connectionsFactory)
+            : base(databaseHandler, connectionString, DMSType.PGSQL, connectionsFactory)
         {
         }
 

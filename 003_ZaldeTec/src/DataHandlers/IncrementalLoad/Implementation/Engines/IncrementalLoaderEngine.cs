@@ -98,7 +98,7 @@ internal abstract class ExtendedIncrementalLoaderEngine<T> : BaseIncrementalLoad
                 "Incremental field",
                 $"Cannot find incremental field ({incrementalContext.IncrementalFieldId}) for dataset \"{dataSet.Name}\" ({dataSet.Id})")
             {
-                ErrorContext = ActionTypeDataTransfer.CheckAfterLoading
+                ErrorContext = ActionTypeDataTransfer.IncrementalFieldDeleted
             };
         }
 
@@ -112,7 +112,7 @@ internal abstract class ExtendedIncrementalLoaderEngine<T> : BaseIncrementalLoad
             throw new IncrementalLoadingParametersException(
                 "Incremental field", string.Join("\n", verification.Errors))
             {
-                ErrorContext = ActionTypeDataTransfer.ValidationBeforeLoading
+                ErrorContext = ActionTypeDataTransfer.InvalidIncrementalFieldType
             };
         }
 
@@ -140,7 +140,7 @@ internal abstract class ExtendedIncrementalLoaderEngine<T> : BaseIncrementalLoad
         // rebuilt.
         maxIncrementalValue = PostProcessingMaxIncrementalValue(incrementalContext, dataSetField.DataType, maxIncrementalValue);
         // Null and DBNull are both logged as [NULL].
-        ReloadingLogger.AddLog(ActionTypeDataTransfer.PreparationBeforeLoading,
+        ReloadingLogger.AddLog(ActionTypeDataTransfer.GetMaxIncrementalValue,
             "Max incremental value: " + (maxIncrementalValue != null && maxIncrementalValue is not DBNull
                 ? maxIncrementalValue.ToString()
                 : "[NULL]"));
@@ -149,7 +149,7 @@ internal abstract class ExtendedIncrementalLoaderEngine<T> : BaseIncrementalLoad
         //open stream from source
         var (stream, sourceQuery) =
             await IncrementalSource.GetIncrementalStreamedDataAsync(dataSetField, maxIncrementalValue, cToken);
-        ReloadingLogger.AddLog(ActionTypeDataTransfer.TaktStart,
+        ReloadingLogger.AddLog(ActionTypeDataTransfer.OpenedIncrementalSourceStream,
             "Opened incremental source stream from datasource \"" + dataSet?.DataSource?.Name + "\"");
 
         IncrementalDataAppendResult result;
@@ -176,8 +176,8 @@ internal abstract class ExtendedIncrementalLoaderEngine<T> : BaseIncrementalLoad
                     }
                 },
                 cToken);
-            ReloadingLogger.AddLog(ActionTypeDataTransfer.TaktFinish, result.GetIncrementalResultString());
-            ReloadingLogger.AddLog(ActionTypeDataTransfer.ValidationAfterLoading, "Incremental data added successfully");
+            ReloadingLogger.AddLog(ActionTypeDataTransfer.IncrementalResultInfo, result.GetIncrementalResultString());
+            ReloadingLogger.AddLog(ActionTypeDataTransfer.EndSuccess, "Incremental data added successfully");
         }
         finally
         {
@@ -267,7 +267,7 @@ internal sealed class IncrementalLoaderSimpleEngine : BaseIncrementalLoaderEngin
         //open stream from source
         var (stream, sourceQuery) = 
             await IncrementalSource.GetIncrementalStreamedDataAsync(dataSet, cToken);
-        ReloadingLogger.AddLog(ActionTypeDataTransfer.TaktStart, "Opened incremental source stream from datasource \"" + dataSet.DataSource.Name + "\"");
+        ReloadingLogger.AddLog(ActionTypeDataTransfer.OpenedIncrementalSourceStream, "Opened incremental source stream from datasource \"" + dataSet.DataSource.Name + "\"");
         
         IncrementalDataAppendResult result;
         var orderedIncrementalData = stream.CreateOrdered(orderColumnName, maxOrderIndex + 1);
@@ -281,6 +281,7 @@ internal sealed class IncrementalLoaderSimpleEngine : BaseIncrementalLoaderEngin
                 {
                     DataSet = dataSet,
                     ColumnName = string.Empty,
+                    ColumnType = default,
                     MaxValue = string.Empty,
                 },
                 IncrementalStream = new IncrementalStreamingData()
@@ -289,8 +290,8 @@ internal sealed class IncrementalLoaderSimpleEngine : BaseIncrementalLoaderEngin
                     StreamingQuery = sourceQuery
                 },
             }, cToken);
-            ReloadingLogger.AddLog(ActionTypeDataTransfer.TaktFinish, result.GetIncrementalResultString());
-            ReloadingLogger.AddLog(ActionTypeDataTransfer.ValidationAfterLoading, "Incremental data added successfully");
+            ReloadingLogger.AddLog(ActionTypeDataTransfer.IncrementalResultInfo, result.GetIncrementalResultString());
+            ReloadingLogger.AddLog(ActionTypeDataTransfer.EndSuccess, "Incremental data added successfully");
         }
         finally
         {
