@@ -19,6 +19,7 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.Models.Enums;
+using DataSetTransformationType = ZaldeTec.SerializationTypes.Enums.DataSetTransformationType;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
@@ -59,7 +60,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
             {
                 var providerFileDataSourceHandler = DataHandlersService.GetFileDataSourceHandler(dataSource);
                 countOfFiles = providerFileDataSourceHandler.GetFilesInfoInPath(etlTable.DataSource.Parameters.FirstOrDefault(x => x.Name == "file_name")?.Value).Keys.Count;
-                transferLogger.AddLog(ActionTypeDataTransfer.CheckFileExist, $"Found: {countOfFiles} files");
+                transferLogger.AddLog(ActionTypeDataTransfer.AmountOfFiles, $"Found: {countOfFiles} files");
             }
         }
         else if (dataSource.Category == DataSourceCategory.DB)
@@ -112,22 +113,22 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
                 QueryBuilder query;
                 SerializationTypes.QueryData transformedQuerySampleResult;
-                // URI and TEMP_TABLE sources are handled like files: their data already sits in a
+                // API and warehouse (DWH) sources are handled like files: their data already sits in a
                 // warehouse temp table.
                 var isTempTableSource = dataSource.Category == DataSourceCategory.File ||
-                                        dataSource.Category is DataSourceCategory.URI or DataSourceCategory.TEMP_TABLE;
+                                        dataSource.Category is DataSourceCategory.API or DataSourceCategory.DWH;
 
                 if (isTempTableSource)
                 {
-                    query = dataSource.Category == DataSourceCategory.TEMP_TABLE ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, cToken: cToken);
+                    query = dataSource.Category == DataSourceCategory.DWH ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, cToken: cToken);
                     // One row is enough to read the column names and types.
-                    var sourceQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                    var sourceQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     var sourceQuerySampleResultFields = sourceQuerySampleResult.FieldData.Select(s => new DataSetFieldViewModel { FieldType = s.FieldType, ColumnName = s.ColumnName, ColumnAlias = s.ColumnAlias, DataType = s.DataType }).ToList();
                     transformedQuerySampleResult = sourceQuerySampleResult;
                     if (transformations.Count > 0)
                     {
                         query = await this.ConstructQueryByTransformations(query, etlTable.DataSource, sourceQuerySampleResultFields, transformations, databaseConnectionString, false, cToken);
-                        transformedQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                        transformedQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     }
                 }
                 else
@@ -135,7 +136,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     var databaseSourceHandler = DataHandlersService.GetEtlDatabaseSourceHandler(dataSource);
                     // Join and union transformations are expected to always carry a
                     // TargetDataSetId.
-                    var joinUnionDataSetIds = transformations.Where(w => w.TransformationType is DataSetTransformationType.UnionDataSet or DataSetTransformationType.JoinDataSet).Select(s => s.TransformationParams.TargetDataSetId!.Value).ToArray();
+                    var joinUnionDataSetIds = transformations.Where(w => w.TransformationType is DataSetTransformationType.union or DataSetTransformationType.join).Select(s => s.TransformationParams.TargetDataSetId!.Value).ToArray();
                     // Only the first such dataset counts: one from another data source that is not
                     // direct.
                     firstDwhJoinUnionDataSet = await this.DatabaseContext.DataSets.FirstOrDefaultAsync(f => joinUnionDataSetIds.Contains(f.Id) && f.DataSourceId != dataSourceId && f.IsDirect == false, cToken);
@@ -152,7 +153,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     if (firstDwhJoinUnionDataSet != null)
                     {
                         // Ensure all joins on the same /not- Direct stream are done before transferring to DWH
-                        var transformation = transformations.First(f => f.TransformationType is DataSetTransformationType.UnionDataSet or DataSetTransformationType.JoinDataSet && f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSet.Id);
+                        var transformation = transformations.First(f => f.TransformationType is DataSetTransformationType.union or DataSetTransformationType.join && f.TransformationParams.TargetDataSetId == firstDwhJoinUnionDataSet.Id);
                         var joinUnionIndex = transformations.IndexOf(transformation);
                         var transformationsUntilDwhJoin = transformations.Take(joinUnionIndex).ToList();
 
@@ -167,7 +168,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                         transformations = transformations.Skip(joinUnionIndex).ToList();
 
                         query = await this.ConstructQueryByTransformations(query, etlTable.DataSource, dbSampleQueryResultFields, transformations, connection.ConnectionString, false, cToken);
-                        transformedQuerySampleResult = await this.GetQueryData(connection, transaction, query.ToString(), 1, cToken);
+                        transformedQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     }
                     else
                     {
@@ -260,7 +261,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     // Subscribers are told only after every page is in the temp table.
                     if (eventsPublisher != null)
                     {
-                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.FileOrDbLoadFinished), cToken);
+                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInTemp), cToken);
                         await eventsPublisher.NotifySubscribersAsync(new DataSetLoadedInTempMessage(etlTable.Id, schemaName, tempTableName), cToken);
                     }
                 }
@@ -274,7 +275,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
                     if (eventsPublisher != null)
                     {
-                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.FileOrDbLoadFinished), cToken);
+                        await eventsPublisher.NotifySubscribersAsync(new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.LoadedInTemp), cToken);
                         await eventsPublisher.NotifySubscribersAsync(new DataSetLoadedInTempMessage(etlTable.Id, schemaName, tempTableName), cToken);
                     }
                     //Drop temp table.
@@ -285,7 +286,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
                     await new NpgsqlCommand($"DROP TABLE IF EXISTS {QuoteIdentifier(exportedTempTableSchemaName)}.{QuoteIdentifier(tempTable)}", connection, transaction).ExecuteNonQueryAsync(cToken);
 
                     var recordCountQuery = $"SELECT COUNT(*) FROM {schemaName}.{tempTableName}";
-                    var countTestResult = await this.GetQueryData(connection, transaction, recordCountQuery, null, cToken);
+                    var countTestResult = await GetQueryData(connection, transaction, recordCountQuery, null, cToken);
                     var count = countTestResult != null ? Convert.ToInt64(countTestResult.QueryResult[0][0]) : 0;
 
                     transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {count}");
