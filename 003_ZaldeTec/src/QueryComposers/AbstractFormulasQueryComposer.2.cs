@@ -2,11 +2,7 @@ using System.Linq.Expressions;
 using System.Text;
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.DTOs.DataSetFields;
-using ZaldeTec.Core.DTOs.Dictionary;
-using ZaldeTec.Core.DTOs.Relationships;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.QueryResults;
-using ZaldeTec.Core.QueryResults.Items;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
@@ -14,17 +10,13 @@ using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.DataHandlers;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.QueryConstructorsDTOs;
-using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.Resources.Localization.Concrete;
 using ZaldeTec.SerializationTypes.Constants;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.SerializationTypes.Formulas;
-using ZaldeTec.SerializationTypes.Json;
-using ZaldeTec.Services.CommonDashnode;
-using ZaldeTec.Utilities.DataHandlers;
+using ZaldeTec.SerializationTypes.DashboardItem;
 namespace ZaldeTec.QueryComposers;
 
 public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
@@ -51,7 +43,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         {
             intermediateQueryAlias += "_" + SubQueriesPostfix;
         }
-        var orderByPart = await GetCteOrderPartAsync(isIntermediateQueryAlias: true, hasMainQueryCte: !withoutMainQuery, cteBuilders);
+        var orderByPart = await GetCteOrderPartAsync(selectWithOnlyAlias: true, mainQueryExists: !withoutMainQuery, cteBuilders);
         query = new QueryBuilder(DatabaseQueryHandler)
         {
             FromPart = " FROM " + DatabaseQueryHandler.QuoteIdentifier(intermediateQueryAlias),
@@ -71,10 +63,10 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     protected string GetHideOptionsWherePart()
     {
         var resultExpressions = new List<string>();
-        if (Options.HideEmptyDimensions == true && UsedGraphType != GraphType.Matrix)
+        if (Options.HideEmptyDimensions == true && UsedGraphType != GraphType.pivot_table)
         {
             var valueDimensions = DataConfigs.Values
-                .Where(w => w.Type == GraphDataConfigSchemaType.Horizontal)
+                .Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                 .ToArray()
                 .SelectMany(s => s.Data);
 
@@ -88,21 +80,21 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 var field = dimensionFields.First(f => f.Id == item.Properties.Id);
                 var exp = DatabaseQueryHandler
                     .GetFilterExpression(
-                        index: 0,
-                        filterType: FilterType.NonBlank,
-                        filterValues: [],
-                        fieldName: item.Properties.Title,
-                        fieldType: field.DataType,
-                        currentFilterCount: 0,
-                        queryConstructionMode: QueryConstructionMode.ModelTablePreview);
+                        fieldId: 0,
+                        filterType: FilterType.@notnull,
+                        values: [],
+                        columnAlias: item.Properties.Title,
+                        dataType: field.DataType,
+                        dsId: 0,
+                        filterMode: QueryConstructionMode.ModelTablePreview);
                 resultExpressions.Add(exp);
             }
         }
         var measureExpressions = new List<string>();
-        if (Options.HideZeroMeasures == true && UsedGraphType != GraphType.Matrix)
+        if (Options.HideZeroMeasures == true && UsedGraphType != GraphType.pivot_table)
         {
             var aggregationItems = DataConfigs.Values
-                .Where(w => w.Type == GraphDataConfigSchemaType.Aggregation)
+                .Where(w => w.Type == GraphDataConfigSchemaType.measures)
                 .ToArray()
                 .SelectMany(s => s.Data);
             foreach (var item in aggregationItems)
@@ -111,29 +103,29 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 // The pattern match proves DataType is non-null in this branch, so `.Value` cannot
                 // throw. The other branch has no such guarantee, which is why it falls back to
                 // None.
-                if (item.Properties.DataType is DataSetFieldDataType.String or DataSetFieldDataType.Bool)
+                if (item.Properties.DataType is DataSetFieldDataType.String or DataSetFieldDataType.Boolean)
                 {
                     exp = DatabaseQueryHandler
                         .GetFilterExpression(
-                            index: 0,
+                            fieldId: 0,
                             filterType: FilterType.@in,
-                            filterValues: ["0"],
-                            fieldName: item.Properties.Title,
-                            fieldType: item.Properties.DataType.Value,
-                            currentFilterCount: 0,
-                            queryConstructionMode: QueryConstructionMode.ModelTablePreview);
+                            values: ["0"],
+                            columnAlias: item.Properties.Title,
+                            dataType: item.Properties.DataType.Value,
+                            dsId: 0,
+                            filterMode: QueryConstructionMode.ModelTablePreview);
                 }
                 else
                 {
                     exp = DatabaseQueryHandler
                         .GetFilterExpression(
-                            index: 0,
-                            filterType: FilterType.NonBlank,
-                            filterValues: [],
-                            fieldName: item.Properties.Title,
-                            fieldType: item.Properties.DataType ?? DataSetFieldDataType.None,
-                            currentFilterCount: 0,
-                            queryConstructionMode: QueryConstructionMode.ModelTablePreview);
+                            fieldId: 0,
+                            filterType: FilterType.@notnull,
+                            values: [],
+                            columnAlias: item.Properties.Title,
+                            dataType: item.Properties.DataType ?? default,
+                            dsId: 0,
+                            filterMode: QueryConstructionMode.ModelTablePreview);
                 }
                 measureExpressions.Add(exp);
             }
@@ -161,7 +153,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             {
                 // A Table keeps a row only if every measure passes. Other graphs keep it if any
                 // measure passes.
-                if (UsedGraphType == GraphType.Table)
+                if (UsedGraphType == GraphType.table)
                 {
                     sb.Append($" {SqlConstants.AND} {item}");
                 }
@@ -212,10 +204,10 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         {
             {
                 "values", new DataConfig(
-                    GraphDataConfigSchemaType.Aggregation,
+                    GraphDataConfigSchemaType.measures,
                     new List<DataConfigItem>(1)
                     {
-                        new(ConfigValueType.Formula, new DataConfigItemProperties
+                        new(ConfigValueType.formula, new DataConfigItemProperties
                         {
                             Title = title,
                             Formula = "COUNT(DISTINCT " + NamingHelper.GetFieldIdInFormulaPattern(entityFieldId) + " )",
@@ -244,14 +236,14 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         string> groupByIdArray, List<DataConfigItem>? pivotAggrDataConfigItems = null)
     {
         var groupByDataConfigs = new Dictionary<string, DataConfig>();
-        if (UsedGraphType == GraphType.Matrix)
+        if (UsedGraphType == GraphType.pivot_table)
         {
             var columnsDataConfigItems = new List<DataConfigItem>();
             var rowsDataConfigItems = new List<DataConfigItem>();
 
             foreach (var grouping in groupByIdArray)
             {
-                var dataConfigItem = new DataConfigItem(ConfigValueType.Value, new DataConfigItemProperties { Id = grouping.Key, Title = grouping.Value });
+                var dataConfigItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Id = grouping.Key, Title = grouping.Value });
                 if (dataConfigs[DataConfigConstants.COLUMNS].Data.Exists(d => d.Properties.Id == grouping.Key))
                 {
                     columnsDataConfigItems.Add(dataConfigItem);
@@ -262,12 +254,12 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                 }
             }
 
-            groupByDataConfigs.Add(DataConfigConstants.COLUMNS, new DataConfig(GraphDataConfigSchemaType.Horizontal, columnsDataConfigItems));
-            groupByDataConfigs.Add(DataConfigConstants.ROWS, new DataConfig(GraphDataConfigSchemaType.Horizontal, rowsDataConfigItems));
+            groupByDataConfigs.Add(DataConfigConstants.COLUMNS, new DataConfig(GraphDataConfigSchemaType.dimensions, columnsDataConfigItems));
+            groupByDataConfigs.Add(DataConfigConstants.ROWS, new DataConfig(GraphDataConfigSchemaType.dimensions, rowsDataConfigItems));
 
             // вызывается только для матричного конфигуратора при запросе не по конкретному графику, а ко всему дашборду 
             // в этом случае необходимо добавить в таблицу измерения, которые используются в графиках (отсутствуют в начальной таблице)
-            if (pivotAggrDataConfigItems != null && ApplicationDataContainer.UsedRelationshipType != RelationshipTypeUsedInModel.Off)
+            if (pivotAggrDataConfigItems != null && ApplicationDataContainer.UsedRelationshipType != RelationshipTypeUsedInModel.None)
             {
                 var existingDimensionIds = columnsDataConfigItems.Concat(rowsDataConfigItems).Select(item => item.Properties.Id).ToHashSet();
 
@@ -297,27 +289,27 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     {
         var groupByDataConfigs = new Dictionary<string, DataConfig>();
         List<DataConfigItem> categoriesItems = [.. groupByIdArray
-            .Select(pair => new DataConfigItem(ConfigValueType.Value, new DataConfigItemProperties
+            .Select(pair => new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
             {
                 Id = pair.Key,
                 Title = pair.Value
             }))];
         DataConfigItem[] items = DataConfigs.Values
-            .Where(conf => conf.Type == GraphDataConfigSchemaType.Horizontal)
+            .Where(conf => conf.Type == GraphDataConfigSchemaType.dimensions)
             .SelectMany(conf => conf.Data)
             .Where(item => groupByIdArray.ContainsKey(item.Properties.Id))
             .GroupBy(gr => gr.Properties.Id)
             .Where(gr => gr.Count() > 1)
             .SelectMany(gr => gr)
             .Where(item => !groupByIdArray.Values.Contains(item.Properties.Title))
-            .Select(item => new DataConfigItem(ConfigValueType.Value, new DataConfigItemProperties
+            .Select(item => new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties
             {
                 Id = item.Properties.Id,
                 Title = item.Properties.Title
             }))
             .ToArray();
         categoriesItems.AddRange(items);
-        groupByDataConfigs.Add(DataConfigConstants.CATEGORIES, new DataConfig(GraphDataConfigSchemaType.Horizontal, categoriesItems));
+        groupByDataConfigs.Add(DataConfigConstants.CATEGORIES, new DataConfig(GraphDataConfigSchemaType.dimensions, categoriesItems));
         return groupByDataConfigs;
     }
 }

@@ -41,7 +41,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
     JoinType? joinType;
     // For DataSet, the dashboard filters stay active except blocked ones. An expression filter
     // replaces any dashboard filter with the same Id.
-    if (setAnalysisExpressionProperties.Identifier == Identifiers.DataSet)
+    if (setAnalysisExpressionProperties.Identifier == Identifiers.Dollar)
     {
       if (setAnalysisExpressionProperties.BlockedFilters.Count > 0)
       {
@@ -88,7 +88,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
         }
       }
     }
-    else if (setAnalysisExpressionProperties.Identifier == Identifiers.Global)
+    else if (setAnalysisExpressionProperties.Identifier == Identifiers._1)
     {
       // For Global, every dashboard filter is dropped first. The blocked filters below are then
       // restored, so here BlockedFilters lists the filters that are kept.
@@ -273,7 +273,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
       composerResult = list;
     }
     string title = alias;
-    DataConfigItem dataConfigItem = new DataConfigItem(ConfigValueType.ValueString, new DataConfigItemProperties()
+    DataConfigItem dataConfigItem = new DataConfigItem(ConfigValueType.formula, new DataConfigItemProperties()
     {
       Title = title,
       Formula = str1,

@@ -140,7 +140,7 @@ public partial class AbstractFormulasQueryComposer
                         {
                             if (!listContainsField.Contains(df.Properties.Id))
                             {
-                                dataFiltersInWhere.Add(new DataConfigItem(ConfigValueType.Custom,
+                                dataFiltersInWhere.Add(new DataConfigItem(ConfigValueType.filter,
                                     new DataConfigItemProperties
                                     {
                                         Id = df.Properties.Id,
@@ -182,7 +182,7 @@ public partial class AbstractFormulasQueryComposer
 
                     if (useDimensionsQuery)
                     {
-                        var allDimensionsSubqueryString = await ConstructAllDimensionsQueryAsync(joinDataConfigs, DataConfigs, dataFilterGroups, dataRlsFilterGroups, aggrNestedCteBuilders, false);
+                        var allDimensionsSubqueryString = await ConstructAllDimensionsQueryAsync(joinDataConfigs, DataConfigs, dataFilterGroups, dataRlsFilterGroups, aggrNestedCteBuilders, false, UsedGraphType);
                         fromPartBuilder.AppendFormat("({0}) {1} {2}", allDimensionsSubqueryString, "AS", DatabaseQueryHandler.QuoteIdentifier("Subquery_Aggr_AllDimensions"));
                         for (int j = 0; j < aggrNestedCteBuilders.Count; j++)
                         {
@@ -225,7 +225,7 @@ public partial class AbstractFormulasQueryComposer
 
                     //outer query
                     var outerDataConfig = new Dictionary<string, DataConfig>();
-                    DatabaseHandler.AddFormulaInDataConfig(outerDataConfig, outerAggregateExpressionProperties, this.ApplicationId);
+                    AddFormulaInDataConfig(outerDataConfig, outerAggregateExpressionProperties, this.ApplicationId, null);
 
                     //Subquery_Default or Subquery_Aggr_AllDimensions
 
@@ -340,7 +340,7 @@ public partial class AbstractFormulasQueryComposer
                                     CancellationToken = CancellationToken
                                 };
 
-                                var rlsQueryBuilder = await DatabaseHandler.ConstructCommonQuery(rlsQueryDataDTO);
+                                var rlsQueryBuilder = await DashboardQueryService.ConstructCommonQueryAsync(rlsQueryDataDTO);
                                 wherePart.Add($"{DatabaseQueryHandler.QuoteIdentifier(dimension.Properties.Title)} IN ({rlsQueryBuilder})");
                             }
                         }
@@ -360,7 +360,7 @@ public partial class AbstractFormulasQueryComposer
                                     CancellationToken = CancellationToken
                                 };
 
-                                var rlsQueryBuilder = await DatabaseHandler.ConstructCommonQuery(rlsQueryDataDTO);
+                                var rlsQueryBuilder = await DashboardQueryService.ConstructCommonQueryAsync(rlsQueryDataDTO);
                                 wherePart.Add($"{DatabaseQueryHandler.QuoteIdentifier(subQueryAlias)}.{DatabaseQueryHandler.QuoteIdentifier(item.ColumnAlias)} IN ({rlsQueryBuilder})");
                             }
                         }
@@ -446,7 +446,7 @@ public partial class AbstractFormulasQueryComposer
 
                 var dataConfigsNested = GetGroupByDataConfig(readOnlyDataConfigs, groupBy, pivotTableGroupBys);
 
-                DatabaseHandler.AddFormulaInDataConfig(dataConfigsNested, expressionProperties, ApplicationId);
+                AddFormulaInDataConfig(dataConfigsNested, expressionProperties, ApplicationId, null);
 
                 //#4396, You would need to add all GroupBy and the formula (in this example, it is the FormulaAggregates attribute) to the aggregate subquery
                 //WorkingView = [Dimension touched by Set Analysis¹1]
@@ -476,7 +476,7 @@ public partial class AbstractFormulasQueryComposer
                     CancellationToken = CancellationToken
                 };
 
-                var queryBuilder = await DatabaseHandler.ConstructCommonQuery(commonQueryDataDTO)!;
+                var queryBuilder = await DashboardQueryService.ConstructCommonQueryAsync(commonQueryDataDTO)!;
                 // Subquery aliases restart at Subquery_Aggr_0 for every formula item. They are
                 // unique only among the subqueries of one formula item.
                 var cteAlias = $"Subquery_Aggr_{subqueryAggrCounterAlias++}";

@@ -36,7 +36,7 @@ namespace ZaldeTec.QueryComposers {
                 var dataSetIds = calculationItem.FieldUsedInGardeBex.DataSetIds.ToList();
                 var groupByIds = calculationItem.GroupByIdArray.Select(x => x.Key).ToList();
                 // Null filter groups are keyed as an empty list.
-                var filterGroups = calculationItem.DataFilterGroups?.Select(group => group.CloneSelf()).ToList() ?? new List<DataFilterGroup>();
+                var filterGroups = calculationItem.DataFilterGroups?.Select(group => group.DeepCopy()).ToList() ?? new List<DataFilterGroup>();
                 // Groups with a sort weight are keyed by sort type and field id, and "null"
                 // otherwise. For field id 42 this gives "<sort type>_42". Items that match on
                 // these two values share a group, and the group keeps the SortWeight of whichever
@@ -131,7 +131,7 @@ namespace ZaldeTec.QueryComposers {
                     query1.GroupByPart = string.Empty;
 
                     var query2 = new QueryBuilder(this.DatabaseQueryHandler);
-                    query2.AddSelectElements(cte.GetGroupByIdArray().ToDictionary(kvp => kvp.Value, mhr));
+                    query2.AddSelectElements(cte.GetGroupByIdArray().ToDictionary(kvp => kvp.Value, QuoteGroupByAlias));
                     foreach (var fieldUsedInGardeBex in cte.FormulaItemList) {
                         var dataSetFieldsIdToAlias =
                             ApplicationDataContainer.DataSetFields
@@ -146,7 +146,7 @@ namespace ZaldeTec.QueryComposers {
                         // throws if none of the formula's field ids matches a data set field.
                         query2.AddSelectElement(formulaItem.Expression.Replace(NamingHelper.GetFieldIdInFormulaPattern(dataSetFieldsIdToAlias.Keys.First()) ?? "", DatabaseQueryHandler.QuoteIdentifier(dataSetFieldsIdToAlias.Values.First() ?? "")), extensionExpression.AliasExpression);
                     }
-                    query2.GroupByPart = DatabaseQueryHandler.GetQueryGroupPart(GetGroupByDataConfig(DataConfigs, cte.GetGroupByIdArray()), query2.SelectElements.ToDictionary(kvp => kvp.Key, mhs), this.UsedGraphType);
+                    query2.GroupByPart = DatabaseQueryHandler.GetQueryGroupPart(GetGroupByDataConfig(DataConfigs, cte.GetGroupByIdArray()), query2.SelectElements.ToDictionary(kvp => kvp.Key, QuoteAlias), this.UsedGraphType);
                     // The inner query becomes the derived table that the outer query aggregates
                     // over.
                     query2.FromPart = $"({query1})";
@@ -165,7 +165,7 @@ namespace ZaldeTec.QueryComposers {
                                 List<int>? allFieldInDataConfig = cte.GetGroupByIdArray().Select(x => x.Key).ToList();
 
                                 if (allFieldInDataConfig?.Count > 0) {
-                                    if (this.DataConfigAdditional.DataSort.Select(x => x.Properties.Id!.Value).All(x => allFieldInDataConfig.Contains(x))) {
+                                    if (this.DataConfigAdditional.DataSort.Select(x => x.Properties.Id).All(x => allFieldInDataConfig.Contains(x))) {
                                         dataSort = this.DataConfigAdditional.DataSort;
                                     }
                                 }

@@ -18,7 +18,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using static ZaldeTec.QueryComposers.SortingConstants;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers
@@ -39,7 +38,7 @@ namespace ZaldeTec.QueryComposers
 
                 var entityField = GetField(getFieldSelectionProperties.Field, getFieldSelectionProperties.DataSet);
                 DataConfigItem dataConfigItem = DataConfigAdditional?.OriginalDataFilterGroups?.SelectMany(s => s.DataFilters)
-                    .FirstOrDefault(w => w.Properties.Id == entityField.Id && w.Properties.FilterCategory == FilterCategory.FilterPanel)!;
+                    .FirstOrDefault(w => w.Properties.Id == entityField.Id && w.Properties.FilterCategory == FilterCategory.Application)!;
 
                 var aliasColumn = DatabaseQueryHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetFieldSelection());
 
@@ -49,7 +48,7 @@ namespace ZaldeTec.QueryComposers
                 {
                     subquery = new QueryBuilder(DatabaseQueryHandler, $" {SQLConstants.SELECT} '-' {SQLConstants.AS} {aliasColumn}");
                 }
-                else if (dataConfigItem.Properties.FilterType == FilterType.Not && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
+                else if (dataConfigItem.Properties.FilterType == FilterType.notin && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
                 {
                     subquery = new QueryBuilder(DatabaseQueryHandler, $" {SQLConstants.SELECT} 'ALL' {SQLConstants.AS} {aliasColumn}");
                 }
@@ -59,9 +58,9 @@ namespace ZaldeTec.QueryComposers
 
                     var innerQueryCount = await GetCountDistinctQueryAsync(outerCountColumn, entityField.Id, formulaItem.RlsDataFilterGroups);
 
-                    bool isNotFilterTrigger = dataConfigItem.Properties.FilterType == FilterType.Not;
+                    bool isNotFilterTrigger = dataConfigItem.Properties.FilterType == FilterType.notin;
 
-                    string query = mhq(outerCountColumn,
+                    string query = BuildFilterCountQuery(outerCountColumn,
                                               dataConfigItem.Properties.Values.Count,
                                               aliasColumn,
                                               innerQueryCount,
@@ -73,7 +72,7 @@ namespace ZaldeTec.QueryComposers
                 {
                     string externalQuery = String.Join(getFieldSelectionProperties.Separator, dataConfigItem.Properties.Values).Replace("'", "''");
 
-                    if (dataConfigItem.Properties.FilterType == FilterType.Not)
+                    if (dataConfigItem.Properties.FilterType == FilterType.notin)
                     {
                         subquery = new QueryBuilder(DatabaseQueryHandler,
                             $"{SQLConstants.SELECT} 'NOT ' ||" +
@@ -120,7 +119,7 @@ namespace ZaldeTec.QueryComposers
                 var entityField = GetField(properties.Field, properties.DataSet);
 
                 DataConfigItem dataConfigItem = DataConfigAdditional?.OriginalDataFilterGroups?.SelectMany(s => s.DataFilters)
-                    .FirstOrDefault(w => w.Properties.Id == entityField.Id && w.Properties.FilterCategory == FilterCategory.FilterPanel)!;
+                    .FirstOrDefault(w => w.Properties.Id == entityField.Id && w.Properties.FilterCategory == FilterCategory.Application)!;
 
                 var outerCountColumn = DatabaseQueryHandler.QuoteIdentifier(FormulaHelper.AliasNameForGetSelectedCount());
 
@@ -130,13 +129,13 @@ namespace ZaldeTec.QueryComposers
                 {
                     subquery = new QueryBuilder(DatabaseQueryHandler, $" {SQLConstants.SELECT} 0 {SQLConstants.AS} {outerCountColumn}");
                 }
-                else if (dataConfigItem.Properties.FilterType == FilterType.Not && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
+                else if (dataConfigItem.Properties.FilterType == FilterType.notin && (dataConfigItem.Properties.Values == null || dataConfigItem.Properties.Values.Count == 0))
                 {
                     var innerQuery = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
 
                     subquery = new QueryBuilder(DatabaseQueryHandler, $"{SQLConstants.SELECT} {DatabaseQueryHandler.QuoteIdentifier("count")} {SQLConstants.AS} {outerCountColumn} {SQLConstants.FROM} ({innerQuery.ToString()}) as \"outerQueryTitle\" ");
                 }
-                else if (dataConfigItem.Properties.FilterType == FilterType.Not)
+                else if (dataConfigItem.Properties.FilterType == FilterType.notin)
                 {
                     var innerQuery = await GetCountDistinctQueryAsync("count", entityField.Id, formulaItem.RlsDataFilterGroups);
 

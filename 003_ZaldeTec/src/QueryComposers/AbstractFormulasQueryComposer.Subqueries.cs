@@ -16,7 +16,6 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using System.Collections;
 using System.Text.Encodings.Web;
-using static ZaldeTec.Database.Enums.FormulaExpressionParameterValueSQLType;
 using ZaldeTec.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.QueryComposers;
@@ -79,17 +78,17 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             // aggregations, then nested aggrs. prevLen marks the list size before each group so
             // each log line reports only that group's count.
             int prevLen = 0;
-            cteBuilders.AddRange(await ConstructGetSelectedCount(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.GetCountSelected).ToList()));
+            cteBuilders.AddRange(await BuildGetSelectedCountIfNecessaryAsync(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.GetCountSelected).ToList()));
 
             prevLen = cteBuilders.Count;
             tScopeSubqueries.Log($"GetCountSelected count: {prevLen}");
 
-            cteBuilders.AddRange(await ConstructGetFieldSelectionAsync(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.GetFieldSelection).ToList()));
+            cteBuilders.AddRange(await BuildGetFieldSelectionIfNecessaryAsync(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.GetFieldSelection).ToList()));
 
             tScopeSubqueries.Log($"GetFieldSelection count: {cteBuilders.Count - prevLen}");
 
             prevLen = cteBuilders.Count;
-            cteBuilders.AddRange(await ConstructAggregationAsync(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.Aggregation).ToList(), cteAliasPrefix));
+            cteBuilders.AddRange(await ConstructCTEForMeasuresWithAggregationAsync(formulaItemList.Where(w => w.TypeFormula == TypeFormulas.Aggregation).ToList(), cteAliasPrefix));
 
             tScopeSubqueries.Log($"Aggregation count: {cteBuilders.Count - prevLen}");
 
@@ -240,7 +239,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
                                               ? new KeyValuePair<int, string>(dataConfigsMetadataKeyValue.Key, dimensions.Properties.Title)
                                               : dataConfigsMetadataKeyValue;
 
-                    _ = DatabaseQueryHandler.CoalesceCast(cte, cteTitleMapping, dimensions, whereList, UsedGraphType, queryName);
+                    DatabaseQueryHandler.CoalesceCast(cte, cteTitleMapping, dimensions, whereList, UsedGraphType, queryName);
                 }
             }
         }
@@ -275,7 +274,7 @@ public partial class AbstractFormulasQueryComposer : AbstractQueryComposer
             // once. Ids already present as main dimensions are skipped.
             if (!existIdsInMain.Contains(grouping.Id) && existIdsInAggr.Add(grouping.Id))
             {
-                aggrDataConfigs.Add(new DataConfigItem(ConfigValueType.GroupByItem, new DataConfigItemProperties { Id = grouping.Id, Title = grouping.ColumnAlias }));
+                aggrDataConfigs.Add(new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Id = grouping.Id, Title = grouping.ColumnAlias }));
             }
         }
 

@@ -72,14 +72,16 @@ namespace ZaldeTec.Formulas.Visitors
                     dataSetFields.Select(s => new AggrGroupByField
                     {
                         Id = s.Id,
-                        ColumnAlias = s.ColumnAlias + "_AGGR_CATEGORY"
+                        ColumnAlias = s.ColumnAlias + "_AGGR_CATEGORY",
+                        OrigColumnAlias = s.ColumnAlias
                     }).ToList()));
                 node.EmbeddedFunction.Access(this);
                 _propertiesList.Add(new EndAggrGardeBexExpressionProperties(node.Level,
                     dataSetFields.Select(s => new AggrGroupByField
                     {
                         Id = s.Id,
-                        ColumnAlias = s.ColumnAlias + "_AGGR_CATEGORY"
+                        ColumnAlias = s.ColumnAlias + "_AGGR_CATEGORY",
+                        OrigColumnAlias = s.ColumnAlias
                     }).ToList()));
 
                 MarkNodeAsVisited(node.GetHashNode());

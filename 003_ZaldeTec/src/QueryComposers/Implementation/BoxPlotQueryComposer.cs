@@ -10,6 +10,7 @@ using ZaldeTec.DTOs.QueryComposersDTOs;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.ViewModels.Dashboard.Item;
+using ZaldeTec.SerializationTypes.Constants;
 
 namespace ZaldeTec.QueryComposers.Implementation
 {
@@ -63,7 +64,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             // With two or more category items, the first title feeds the emissions query and the
             // last one is the category the boxes are grouped by. With one item, dimensionAlias
             // stays null and a single box is built over all rows.
-            if (DataConfigs.TryGetValue(DashboardItemDataConfigItemNames.Categories, out var categoriesDataConfig) && categoriesDataConfig.Data.Count > 1)
+            if (DataConfigs.TryGetValue(DataConfigConstants.CATEGORIES, out var categoriesDataConfig) && categoriesDataConfig.Data.Count > 1)
             {
                 dimensionTitleForEmissionsQuery = categoriesDataConfig.Data[0].Properties.Title;
                 dimensionAlias = categoriesDataConfig.Data[^1].Properties.Title;
@@ -245,13 +246,13 @@ namespace ZaldeTec.QueryComposers.Implementation
         {
             var configValuesForExtraHintsQuery = new Dictionary<string, DataConfig>();
 
-            if (DataConfigs.TryGetValue(DashboardItemDataConfigItemNames.Categories, out var categoriesDataConfigValue))
+            if (DataConfigs.TryGetValue(DataConfigConstants.CATEGORIES, out var categoriesDataConfigValue))
             {
                 if (categoriesDataConfigValue.Data is { Count: > 1 })
                 {
                     var dimensionDataConfigItem = categoriesDataConfigValue.Data[^1];
 
-                    configValuesForExtraHintsQuery[DashboardItemDataConfigItemNames.Categories] = new DataConfig(categoriesDataConfigValue.Type, new List<DataConfigItem>
+                    configValuesForExtraHintsQuery[DataConfigConstants.CATEGORIES] = new DataConfig(categoriesDataConfigValue.Type, new List<DataConfigItem>
                     {
                         dimensionDataConfigItem
                     });

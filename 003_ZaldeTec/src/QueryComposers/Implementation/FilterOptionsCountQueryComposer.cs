@@ -77,9 +77,9 @@ namespace ZaldeTec.QueryComposers.Implementation
             var allValuesCteQueryBuilder = await ConstructDistinctValuesByFieldIdQueryAsync(TotalSetFilters, categoryField, categoryAlias, ALL_VALUES_CTE_ALIAS);
             finalQueryBuilder.AddCte(ALL_VALUES_CTE_ALIAS, allValuesCteQueryBuilder);
 
-            // Only filters with FilterCategory.None count as active application filters. If there
+            // Only filters with FilterCategory.Application count as active application filters. If there
             // are none, no active_values CTE is added.
-            bool areApplicationFiltersPresent = ApplicationFilters.Any(a => a.DataFilters.Any(x => x.Properties.FilterCategory == FilterCategory.None));
+            bool areApplicationFiltersPresent = ApplicationFilters.Any(a => a.DataFilters.Any(x => x.Properties.FilterCategory == FilterCategory.Application));
             // A null list and an empty list both mean nothing is selected.
             bool areSelectedValuesPresent = SelectedFilterValues is { Count: > 0 };
             string activeValuesArgumentCteAlias;
@@ -248,7 +248,7 @@ namespace ZaldeTec.QueryComposers.Implementation
 
             Dictionary<string, DataConfig> dataConfigs = new()
             {
-                ["values"] = new DataConfig(GraphDataConfigSchemaType.List, [countDistinct])
+                ["values"] = new DataConfig(GraphDataConfigSchemaType.measures, [countDistinct])
             };
 
             var commonQueryData = new CommonQueryDataDTO
@@ -277,7 +277,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             var properties = new DataConfigItemProperties
             {
                 OriginalFormula = formula,
-                Formula = FormulaFieldsService.GetFormulaWithIds(formula, ApplicationId, replaceCalcFieldsWithColumns: false, withAlias: false),
+                Formula = FormulaFieldsService.GetFormulaWithIds(formula, ApplicationId),
                 FieldIds = [categoryField.Id],
                 Title = valueTitle
             };

@@ -68,7 +68,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             var filterValuesQueryBuilder = ApplicationFilters
                 .Exists(group =>
                     group.DataFilters != null &&
-                    group.DataFilters.Exists(x => x.Properties.FilterCategory == FilterCategory.Filter));
+                    group.DataFilters.Exists(x => x.Properties.FilterCategory == FilterCategory.Application));
             if (filterValuesQueryBuilder)
             {
                 var filteredValuesQueryBuilder =
@@ -84,8 +84,8 @@ namespace ZaldeTec.QueryComposers.Implementation
                     ["categories"] = DataConfigs["categories"],
                     ["values"] = new(GraphDataConfigSchemaType.measures,
                         DataConfigAdditional.DataSort.Where(w =>
-                                w.Properties.Type is not ConfigValueType.String)
-                            .Select(s => new DataConfigItem(s.Properties.Type ?? ConfigValueType.String, s.Properties))
+                                w.Properties.Type is not ConfigValueType.field)
+                            .Select(s => new DataConfigItem(s.Properties.Type ?? ConfigValueType.field, s.Properties))
                             .ToList())
                 };
 
@@ -217,7 +217,7 @@ namespace ZaldeTec.QueryComposers.Implementation
             // Row-level security applies to both the total and the filtered set, so values outside
             // it are never listed.
             var dataConfigAdditional = new DataConfigAdditional { DataFilterGroups = dataFilters, RlsFilters = RlsFilters };
-            var dataConfigItem = new DataConfigItem(ConfigValueType.String,
+            var dataConfigItem = new DataConfigItem(ConfigValueType.field,
                 new DataConfigItemProperties { Id = TargetDataSetFieldData.Key, Title = TargetDataSetFieldData.Value });
             var dataConfig = new DataConfig(GraphDataConfigSchemaType.dimensions,
                 new List<DataConfigItem> { dataConfigItem });

@@ -17,7 +17,7 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.QueryConstruction;
-using FilterOperation = ZaldeTec.Core.SerializationTypes.DashboardItem.FilterOperation;
+using ZaldeTec.Core.QueryLogs;
 
 namespace ZaldeTec.QueryComposers.Implementation;
 

@@ -50,7 +50,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
             var dataConfigsDu = new Dictionary<string, DataConfig>(DataConfigs.Count);
             foreach (var item in DataConfigs)
             {
-                if (item.Value.Type == GraphDataConfigSchemaType.DU)
+                if (item.Value.Type == GraphDataConfigSchemaType.dimensions)
                 {
                     var dataConfig = new DataConfig(item.Value.Type, item.Value.Data);
                     dataConfigsDu.Add(item.Key, dataConfig);
@@ -72,7 +72,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
             // The dimensions query is built only when there are dimension items or formula
             // dimensions to fill in. Otherwise mainQuery stays the empty builder created above.
             if (dataConfigsDu
-                    .Values.Where(w => w.Type == GraphDataConfigSchemaType.DU)
+                    .Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                     .SelectMany(s => s.Data).Any()
                 || missingFormulaDimensions.Count > 0)
             {
@@ -131,7 +131,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
         var selectArguments = new Dictionary<string, string>();
         using (var mScopeMainQuery = TraceEventsLogger.DeriveTraceEventsLogScope("Collecting select arguments"))
         {
-            foreach (var dataConfig in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.DU))
+            foreach (var dataConfig in DataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.dimensions))
             {
                 var dataConfigItemsGroupById = dataConfig.Value.Data.GroupBy(g => g.Properties.Id).ToDictionary(k => k.Key, v => v.ToArray());
 
@@ -156,7 +156,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
             {
                 selectArguments.TryAdd(field.Properties.Title, DatabaseQueryHandler.QuoteIdentifier(sqlModeAlias) + "." + DatabaseQueryHandler.QuoteIdentifier(field.Properties.Title));
             }
-            if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot)
+            if (UsedGraphType == GraphType.pivot_table)
             {
                 string dummyField = DatabaseQueryHandler.QuoteIdentifier("dummy_field__6c7e9265");
 
@@ -176,7 +176,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                     // Scatter-plot field sorts become extra columns with a row or column suffix,
                     // e.g. "Sales" becomes "Sales__sorting_rows". The ORDER BY can then refer to
                     // them by bare name.
-                    if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null && item.Properties.Type == ConfigValueType.field)
+                    if (UsedGraphType == GraphType.pivot_table && item.Properties.ApplyFor != null && item.Properties.Type == ConfigValueType.field)
                     {
                         var selectElementName = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                         selectArguments.TryAdd(item.Properties.Title + selectElementName, DatabaseQueryHandler.QuoteIdentifier(finalQueryDimensionAlias) + "." + DatabaseQueryHandler.QuoteIdentifier(item.Properties.Title));
@@ -194,7 +194,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                         continue;
                     }
 
-                    if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot && item.Properties.ApplyFor != null)
+                    if (UsedGraphType == GraphType.pivot_table && item.Properties.ApplyFor != null)
                     {
                         var selectElementName = item.Properties.ApplyFor == RowOrColumnType.rows ? "__sorting_rows" : "__sorting_cols";
                         selectArguments.TryAdd(item.Properties.Title + selectElementName, convertExpressionsToQueryPart);
@@ -324,7 +324,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
         foreach (var item in DataConfigAdditional.DataSort.DistinctBy(d => d.Properties.Id))
         {
             var sortingName = item.Properties.Title;
-            if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot)
+            if (UsedGraphType == GraphType.pivot_table)
             {
                 if (item.Properties.ApplyFor != null)
                 {
@@ -341,7 +341,7 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
             // through the dimension alias.
             if (item.Properties.Type == ConfigValueType.field)
             {
-                if (UsedGraphType == GraphType.IndicatorIndicatorDynamicScatterPlot)
+                if (UsedGraphType == GraphType.pivot_table)
                 {
                     if (item.Properties.ApplyFor != null)
                     {

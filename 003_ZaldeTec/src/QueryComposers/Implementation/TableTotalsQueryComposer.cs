@@ -37,9 +37,9 @@ namespace ZaldeTec.QueryComposers.Implementation
                 DataConfigAdditional.ConditionalFormatSourceFields, DataConfigAdditional.ExtraHints);
 
             // SQL-mode items are left out of both groups, so they never get a total column.
-            var autoMeasureItems = withTotalMode.Where(w => w.Value is TotalsMode.Auto &&
+            var autoMeasureItems = withTotalMode.Where(w => w.Value is TotalsMode.AUTO &&
                                                             w.Key.Properties.IsSqlMode is false).ToArray();
-            var nonAutoMeasureItems = withTotalMode.Where(w => w.Value is not TotalsMode.Auto &&
+            var nonAutoMeasureItems = withTotalMode.Where(w => w.Value is not TotalsMode.AUTO &&
                                                                w.Key.Properties.IsSqlMode is false).ToArray();
 
             QueryBuilder autoMeasuresQuery = null;
@@ -79,7 +79,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 }
                     
 
-                var conditionalFormatDataConfig = new DataConfig(GraphDataConfigSchemaType.Attribute, DataConfigAdditional.ConditionalFormatSourceFields);
+                var conditionalFormatDataConfig = new DataConfig(GraphDataConfigSchemaType.measures, DataConfigAdditional.ConditionalFormatSourceFields);
                 // Dictionary.Add throws if DataConfigs already has a key with this exact name.
                 dataConfigForAuto.Add("conditionalForma", conditionalFormatDataConfig);
 
@@ -165,7 +165,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     // other than the five listed throws.
                     var functionTypeForItem = GetItemFunctionType(pair);
                     // The total-count item counts inner rows, not values of a column.
-                    if (pair.Key.Properties.Title == "TotalCount_b3f2e9c8" && functionTypeForItem == FunctionType.Count)
+                    if (pair.Key.Properties.Title == "TotalCount_b3f2e9c8" && functionTypeForItem == FunctionType.COUNT)
                     {
                         nonAutoMeasuresQuery.AddSelectElement("COUNT(*)", pair.Key.Properties.Title);
                         continue;
@@ -173,7 +173,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     // Min and Max totals are only aggregated for Date and Datetime columns. Any
                     // other data type, including an unset one, yields SUM(0) under the item's
                     // title.
-                    if (functionTypeForItem is FunctionType.Min or FunctionType.Max
+                    if (functionTypeForItem is FunctionType.MIN or FunctionType.MAX
                         && pair.Key.Properties.DataType is null or not DataSetFieldDataType.Date
                            and not DataSetFieldDataType.DateTime)
                     {
@@ -242,11 +242,11 @@ namespace ZaldeTec.QueryComposers.Implementation
         {
             return pair.Value switch
             {
-                TotalsMode.Sum => FunctionType.Sum,
-                TotalsMode.Max => FunctionType.Max,
-                TotalsMode.Min => FunctionType.Min,
-                TotalsMode.Avg => FunctionType.Avg,
-                TotalsMode.Count => FunctionType.Count,
+                TotalsMode.SUM => FunctionType.SUM,
+                TotalsMode.MAX => FunctionType.MAX,
+                TotalsMode.MIN => FunctionType.MIN,
+                TotalsMode.AVG => FunctionType.AVG,
+                TotalsMode.COUNT => FunctionType.COUNT,
                 _ => throw new ArgumentOutOfRangeException($"TotalsMode value '{pair.Value}' is not applicable in this context")
             };
         }

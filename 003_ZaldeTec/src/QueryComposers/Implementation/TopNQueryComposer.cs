@@ -79,7 +79,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                     {
                         {
                             "categories",
-                            new DataConfig(GraphDataConfigSchemaType.Fields,
+                            new DataConfig(GraphDataConfigSchemaType.dimensions,
                                 new List<DataConfigItem>
                                 {
                                     new(ConfigValueType.field,
@@ -191,7 +191,7 @@ namespace ZaldeTec.QueryComposers.Implementation
                 dashboardItemOuterQuery.AddCtesFrom(this.BaseQuery);
 
                 var dataConfigItems =
-                    this.DataConfigs.Values.Where(w => w.Type is GraphDataConfigSchemaType.Fields)
+                    this.DataConfigs.Values.Where(w => w.Type is GraphDataConfigSchemaType.dimensions)
                         .SelectMany(s => s.Data).ToList();
 
                 var filterBySqlCode = new FilterBySqlCode
@@ -206,14 +206,14 @@ namespace ZaldeTec.QueryComposers.Implementation
                 };
 
                 var restDataConfigs =
-                    this.DataConfigs.Where(w => w.Value.Type is not GraphDataConfigSchemaType.Fields)
+                    this.DataConfigs.Where(w => w.Value.Type is not GraphDataConfigSchemaType.dimensions)
                         .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
                 // With series, the remainder query groups by the series fields, so each series
                 // gets its own remainder row.
                 if (areSeriesPresent)
                 {
-                    restDataConfigs["categories"] = new DataConfig(GraphDataConfigSchemaType.Fields,
+                    restDataConfigs["categories"] = new DataConfig(GraphDataConfigSchemaType.dimensions,
                         seriesConfig!.Data);
                 }
 

@@ -41,7 +41,7 @@ public class LowCardinalityMetaInformationQueryComposer
 
         var queryBuilder = new QueryBuilder(DatabaseHandler);
         // The base query becomes a named CTE, so each field alias can be selected by name from it.
-        queryBuilder.AddCte(DatabaseQueryHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS), BaseQuery);
+        queryBuilder.AddCte(DatabaseHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS), BaseQuery);
 
         var expressionBuilder = SqlExpressionBuilderFactory.GetSqlExpressionBuilder(DatabaseHandler);
 
@@ -61,7 +61,7 @@ public class LowCardinalityMetaInformationQueryComposer
             queryBuilder.AddSelectElement($"COALESCE({MAX_FUNCTION_NAME}({expressionBuilder.Length(fieldExpr)}), 0)", $"{ALIAS_MAX_WIDTH_PREFIX}{field}");
         }
 
-        queryBuilder.FromPart = $"FROM {DatabaseQueryHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS)}";
+        queryBuilder.FromPart = $"FROM {DatabaseHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS)}";
 
         return queryBuilder;
     }

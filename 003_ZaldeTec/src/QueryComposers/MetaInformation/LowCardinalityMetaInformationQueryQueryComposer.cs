@@ -43,7 +43,7 @@ public class LowCardinalityMetaInformationQueryQueryComposer : IMetaInformationQ
 
         QueryBuilder queryBuilder = new(DatabaseHandler);
 
-        queryBuilder.AddCte(DatabaseQueryHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS),
+        queryBuilder.AddCte(DatabaseHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS),
                             BaseQuery);
 
         var expressionBuilder = SqlExpressionBuilderFactory.GetSqlExpressionBuilder(DatabaseHandler);
@@ -71,7 +71,7 @@ public class LowCardinalityMetaInformationQueryQueryComposer : IMetaInformationQ
             );
         }
 
-        queryBuilder.FromPart = "FROM " + DatabaseQueryHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS);
+        queryBuilder.FromPart = "FROM " + DatabaseHandler.QuoteIdentifier(TRANSFORMATION_QUERY_ALIAS);
 
         return queryBuilder;
     }

@@ -6,13 +6,16 @@ public sealed class AggrGroupByField : ICloneable<AggrGroupByField>
 {
     public int Id { get; set; }
     public string ColumnAlias { get; set; }
+    /// <summary>The field's own column alias, before the aggr suffix that ColumnAlias carries.</summary>
+    public string OrigColumnAlias { get; set; }
 
     /// <summary>
-    /// Copies both values; strings are immutable, so sharing ColumnAlias needs no deeper copy.
+    /// Copies the values; strings are immutable, so sharing the aliases needs no deeper copy.
     /// </summary>
     public AggrGroupByField DeepCopy() => new ()
     {
         Id = Id,
         ColumnAlias = ColumnAlias,
+        OrigColumnAlias = OrigColumnAlias,
     };
 }
