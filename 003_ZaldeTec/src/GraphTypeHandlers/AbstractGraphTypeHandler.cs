@@ -58,6 +58,10 @@ namespace ZaldeTec.GraphTypeHandlers
         protected IApplicationDataContainer ApplicationDataContainer { get; set; }
         protected IOptions<VisualizationSettings> VisualizationSettings { get; set; }
         protected bool ExportMode { get; set; }
+        /// <summary>
+        /// The handler's current state as the totals helper takes it; built anew on every read.
+        /// </summary>
+        protected GraphTypeHandlerTotalsDto TotalsDto => new(QueryLimit, TraceEventsLogger, DataConfigs, DataConfigAdditional, ViewOptions, FlatDataConfigs, ApplicationId, DataSource.Id, ExportMode);
 
         public AbstractGraphTypeHandler(ZaldeTecDatabaseContext db, Dictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional, DashboardItemViewOptionsViewModel viewOptions, SerializationTypes.QueryResult queryResult, bool exportMode)
         {
@@ -175,7 +179,7 @@ namespace ZaldeTec.GraphTypeHandlers
             // Matches by Title, not Id. Only the titles already in DataSort are checked, so two
             // new measures sharing a title each get an entry.
             var newConfigItems = measureDataConfigs.SelectMany(x => x.Data).Where(x => !sortTitles.Contains(x.Properties.Title)).Select(x =>
-                new DataConfigItem(ConfigValueType.Literal, new DataConfigItemProperties()
+                new DataConfigItem(ConfigValueType.sort, new DataConfigItemProperties()
                 {
                     Id = x.Properties.Id,
                     Title = x.Properties.Title,

@@ -149,7 +149,7 @@ public abstract class GraphWithReferenceLineHandler : BaseGraphTypeHandler {
         await DataConfigService.RemoveAllInapplicableFiltersAsync(DataConfigs, DataConfigAdditional, ApplicationId);
 
         var qResult = await ExecuteQueryAsync(new() {
-            { "values", new DataConfig(GraphDataConfigSchemaType.MultiRowValues, new() {
+            { "values", new DataConfig(GraphDataConfigSchemaType.measures, new() {
                 config
             })}
         }, DataConfigAdditional);

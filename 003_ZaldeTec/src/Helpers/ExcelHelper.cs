@@ -54,7 +54,7 @@ namespace ZaldeTec.Helpers
             return res;
         }
 
-        public static FunctionType? GetFunctionType(string aliasName, ExportDataConfigViewModel exportConfig)
+        public static FunctionType? GetFunctionType(string aliasName, ExportDataConfigViewModelOld exportConfig)
         {
             return exportConfig.DataConfig.Values.Where(w => w.Type == GraphDataConfigSchemaType.measures)
                 .SelectMany(s => s.Data)
@@ -65,7 +65,7 @@ namespace ZaldeTec.Helpers
         /// Only original measure names get the aggregate prefix, e.g. "Sum (Revenue)"; other
         /// aliases, and measures without a function, come back unchanged.
         /// </summary>
-        public static string GetFunctionName(this string aliasName, ExportDataConfigViewModel exportConfig, IEnumerable<string> origMeasureNames)
+        public static string GetFunctionName(this string aliasName, ExportDataConfigViewModelOld exportConfig, IEnumerable<string> origMeasureNames)
         {
             if (origMeasureNames.FirstOrDefault(w => w == aliasName) == null)
             {

@@ -71,7 +71,7 @@ namespace ZaldeTec.QueryBuilders
                 queryData.FieldData.Add(
                     new QueryFieldData
                     {
-                        FieldType = DataSetFieldType.Result,
+                        FieldType = DataSetFieldType.Function,
                         ColumnAlias = dataConfigItem.Properties.Title,
                         ColumnName = dataConfigItem.Properties.Title,
                         DataType = isStringDataType ? DataSetFieldDataType.String : DataSetFieldDataType.Numeric
@@ -90,7 +90,7 @@ namespace ZaldeTec.QueryBuilders
         public static bool CanBeCalculatedInService(IReadOnlyDictionary<string, DataConfig> dataConfigs, DataConfigAdditional dataConfigAdditional)
         {
             // Any item under a Base config needs real data, so it forces a database query.
-            if (dataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.Base).SelectMany(x => x.Value.Data).Any())
+            if (dataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.dimensions).SelectMany(x => x.Value.Data).Any())
                 return false;
 
             if (dataConfigAdditional?.ExtraHints != null && dataConfigAdditional.ExtraHints.FlatDataConfigs?.Count > 0
@@ -99,7 +99,7 @@ namespace ZaldeTec.QueryBuilders
 
             // Each Dynamic item must be a single constant, or a constant between two
             // special-character parts. No Dynamic items means true.
-            return dataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.Dynamic).SelectMany(x => x.Value.Data)
+            return dataConfigs.Where(x => x.Value.Type == GraphDataConfigSchemaType.measures).SelectMany(x => x.Value.Data)
                 .Select(x => x.Properties)
                 .Select(x => x.FormulaExpressionPropertiesList)
                 .All(x =>

@@ -390,7 +390,7 @@ namespace ZaldeTec.QueryConstructors
                     var queryFilterItem = new QueryFilterItem
                     {
                         FilterBehaviour = FilterBehaviour.SubQuery,
-                        FilterType = FilterType.SqlDimensionFilter,
+                        FilterType = FilterType.notin,
                         FieldId = sqlFilter.Id,
                         SubQueryAlias = sqlFilter.Alias,
                         SubQueryFromPart = FilterBySqlCode.FromPart
@@ -406,7 +406,7 @@ namespace ZaldeTec.QueryConstructors
                     var queryFilterItem = new QueryFilterItem
                     {
                         FilterBehaviour = FilterBehaviour.SubQuery,
-                        FilterType = FilterType.SqlMainDimensionFilter,
+                        FilterType = FilterType.@in,
                         FieldId = sqlFilter.Id,
                         SubQueryAlias = sqlFilter.Alias,
                         SubQueryFromPart = FilterBySqlCode.MainDimensionFromPart
@@ -585,7 +585,7 @@ namespace ZaldeTec.QueryConstructors
                 var dataSetField = UsedDataSetFields.First(f => f.Id == filter.FieldId);
                 string filterPart;
 
-                if (filter.FilterBehaviour == FilterBehaviour.Standard)
+                if (filter.FilterBehaviour == FilterBehaviour.Expression)
                 {
                     filterPart = DatabaseQueryHandler.GetFilterExpression(0, filter.FilterType.Value, filter.Values, dataSetField.ColumnAlias, dataSetField.DataType, 0, QueryConstructionMode.Table);
                 }
@@ -625,7 +625,7 @@ namespace ZaldeTec.QueryConstructors
                 if (relatedDataSetField.DataSetId == firstNodeDataSetId)
                 {
                     string filterPart;
-                    if (filter.FilterBehaviour == FilterBehaviour.Standard)
+                    if (filter.FilterBehaviour == FilterBehaviour.Expression)
                     {
                         filterPart = DatabaseQueryHandler.GetFilterExpression(0, filter.FilterType.Value, filter.Values, relatedDataSetField.ColumnAlias, relatedDataSetField.DataType, 0, QueryConstructionMode.Table);
                     }
@@ -653,7 +653,7 @@ namespace ZaldeTec.QueryConstructors
                         var (currentDataSetField, previousDataSetField) = GetEdgeFields(currentDataSetId, previousDataSetId);
                         var currentDataSet = UsedDataSets.First(f => f.Id == currentDataSetId);
 
-                        var subQueryWhereCondition = filter.FilterBehaviour == FilterBehaviour.Standard
+                        var subQueryWhereCondition = filter.FilterBehaviour == FilterBehaviour.Expression
                             ? DatabaseQueryHandler.GetFilterExpression(0, filter.FilterType.Value, filter.Values, relatedDataSetField.ColumnAlias, relatedDataSetField.DataType, 0, QueryConstructionMode.Table)
                             : GetSqlFilterSubQueryCondition(filter);
 
@@ -767,7 +767,7 @@ namespace ZaldeTec.QueryConstructors
             var dataSetFieldAliasQuoted = DatabaseQueryHandler.QuoteIdentifier(dataSetFieldAlias);
             var sqlFilterAliasQuoted = DatabaseQueryHandler.QuoteIdentifier(filter.SubQueryAlias);
             var sqlFilterSubQuery = $"SELECT {sqlFilterAliasQuoted} {filter.SubQueryFromPart}";
-            return $"{dataSetFieldAliasQuoted} {(filter.FilterType == FilterType.SqlMainDimensionFilter ? "IN" : "NOT IN")} ({sqlFilterSubQuery})";
+            return $"{dataSetFieldAliasQuoted} {(filter.FilterType == FilterType.@in ? "IN" : "NOT IN")} ({sqlFilterSubQuery})";
         }
 
         #endregion

@@ -298,15 +298,14 @@ namespace ZaldeTec.QueryConstructors
                     {
                         switch (item.Type)
                         {
-                            case ConfigValueType.Data:
-                            case ConfigValueType.DataGroup:
+                            case ConfigValueType.field:
                                 DataSetFieldDTO dataSetField = usedDataSetFields.First(w => w.Id == item.Properties.Id);
                                 string nameSelect = $"ds{dataSetField.DataSetId}_{dataSetField.Id}";
                                 string quotedNameSelect = DatabaseQueryHandler.QuoteIdentifier(nameSelect);
                                 // Pivot-table row and column fields go through the pivot category
                                 // wrapper unless the item opts out through
                                 // SkipPivotTableCategoryStringCast.
-                                if (UsedGraphType is GraphType.PivotTable && IsColumnOrRow(dataSetField) && !item.Properties.SkipPivotTableCategoryStringCast)
+                                if (UsedGraphType is GraphType.pivot_table && IsColumnOrRow(dataSetField) && !item.Properties.SkipPivotTableCategoryStringCast)
                                 {
                                     quotedNameSelect = ExpressionBuilder.GetSelectElementForPivotTableCategory(quotedNameSelect);
                                 }
@@ -314,7 +313,7 @@ namespace ZaldeTec.QueryConstructors
                                 // the bare column. Later requests of the same field are wrapped in
                                 // COALESCE(x, NULL), which gives the same value under a separate
                                 // expression instead of repeating the first one.
-                                if (item.Properties.Type == ConfigValueType.Data && useGroupingSets)
+                                if (item.Properties.Type == ConfigValueType.field && useGroupingSets)
                                 {
                                     if (addedPivotGroupFields.Contains(item.Properties.Id))
                                     {
@@ -333,7 +332,7 @@ namespace ZaldeTec.QueryConstructors
                                 }
 
                                 break;
-                            case ConfigValueType.Constant:
+                            case ConfigValueType.formula:
                                 string resultFormula = item.Properties.Formula;
 
                                 foreach (int fieldId in item.Properties.FieldIds)
@@ -349,7 +348,7 @@ namespace ZaldeTec.QueryConstructors
                                 _ = selectArgs.TryAdd(item.Properties.Title, resultFormula);
                                 break;
                             // Calculations select nothing in Model mode.
-                            case ConfigValueType.formula:
+                            case ConfigValueType.calculation:
                                 break;
                             default:
                                 throw new Exception($"Realization for {item.Type} is not present");
@@ -362,7 +361,7 @@ namespace ZaldeTec.QueryConstructors
             }
 
             // Pivot-table sort expressions are appended last, after all displayed fields.
-            if (UsedGraphType is GraphType.PivotTable && (DataConfigAdditional?.DataSort?.Count ?? 0) > 0)
+            if (UsedGraphType is GraphType.pivot_table && (DataConfigAdditional?.DataSort?.Count ?? 0) > 0)
             {
                 selectArgs.AddRange(GetSortingSelectElements(relatedDataSetFields, DataConfigAdditional.DataSort, usedDataSetFields, queryConstructionMode));
             }
@@ -448,7 +447,7 @@ namespace ZaldeTec.QueryConstructors
                 switch (queryConstructionMode)
                 {
                     case QueryConstructionMode.Table:
-                        if (item.Properties.Type == ConfigValueType.Constant)
+                        if (item.Properties.Type == ConfigValueType.formula)
                         {
                             value = item.Properties.Formula;
                             foreach (int fieldId in item.Properties.FieldIds)
@@ -468,7 +467,7 @@ namespace ZaldeTec.QueryConstructors
 
                         break;
                     case QueryConstructionMode.Model:
-                        if (item.Properties.Type == ConfigValueType.Constant)
+                        if (item.Properties.Type == ConfigValueType.formula)
                         {
                             value = item.Properties.Formula;
                             foreach (int fieldId in item.Properties.FieldIds)
@@ -526,8 +525,7 @@ namespace ZaldeTec.QueryConstructors
             {
                 switch (data.Type)
                 {
-                    case ConfigValueType.Data:
-                    case ConfigValueType.DataGroup:
+                    case ConfigValueType.field:
                         DataSetFieldDTO dataSetField = relatedDataSetFields.First(f => f.Id == data.Properties.Id);
 
                         string nameSelect = DatabaseQueryHandler.QuoteIdentifier($"innerModelQuery") + "." + DatabaseQueryHandler.QuoteIdentifier(dataSetField.ColumnAlias);
@@ -535,7 +533,7 @@ namespace ZaldeTec.QueryConstructors
                         selectArgs.Add(data.Properties.Title, nameSelect);
 
                         break;
-                    case ConfigValueType.Constant:
+                    case ConfigValueType.formula:
                         string resultFormula = data.Properties.Formula;
                         // A constant with no field ids is skipped unless it is an SQL-mode
                         // formula. An SQL-mode formula passes through unchanged.
@@ -560,7 +558,7 @@ namespace ZaldeTec.QueryConstructors
                         }
 
                         break;
-                    case ConfigValueType.formula:
+                    case ConfigValueType.calculation:
                         // A non-zero Id selects the column stored for the calculation.
                         if (data.Properties.Id != 0)
                         {
@@ -662,7 +660,7 @@ namespace ZaldeTec.QueryConstructors
             // Keep only candidate trees that reach every related data set, and prefer the one with
             // the fewest RIGHT JOIN edges. First throws when no candidate covers them all, so the
             // relationships must connect every requested data set.
-            return result.Where(w => relatedDataSetIds.All(a => w.Select(s => s.DataSetId).Contains(a))).OrderBy(o => o.SelectMany(s => s.AdjacentEdges).Count(c => c.ModelRelationshipType == ModelRelationshipType.RightJoin)).First();
+            return result.Where(w => relatedDataSetIds.All(a => w.Select(s => s.DataSetId).Contains(a))).OrderBy(o => o.SelectMany(s => s.AdjacentEdges).Count(c => c.ModelRelationshipType == ModelRelationshipType.ManyToOne)).First();
         }
 
         private ZaldeTec.SerializationTypes.QueryConstruction.DataSetTreeEdge GetGraphEdge(IEnumerable<ZaldeTec.Core.DTOs.ModelRelationships.ModelRelationshipDTO> modelRelationships, int leftDataSetId, int rightDataSetId)
@@ -690,13 +688,13 @@ namespace ZaldeTec.QueryConstructors
                 // Reading the relationship backwards mirrors the outer join: stored "B LEFT JOIN
                 // A" walked as A→B becomes RIGHT JOIN, which keeps the same rows. Inner and any
                 // other types read the same in both directions.
-                if (rel.ModelRelationshipType == ModelRelationshipType.LeftJoin)
+                if (rel.ModelRelationshipType == ModelRelationshipType.OneToMany)
                 {
-                    modelRelationshipType = ModelRelationshipType.RightJoin;
+                    modelRelationshipType = ModelRelationshipType.ManyToOne;
                 }
-                else if (rel.ModelRelationshipType == ModelRelationshipType.RightJoin)
+                else if (rel.ModelRelationshipType == ModelRelationshipType.ManyToOne)
                 {
-                    modelRelationshipType = ModelRelationshipType.LeftJoin;
+                    modelRelationshipType = ModelRelationshipType.OneToMany;
                 }
                 else
                 {
@@ -806,8 +804,8 @@ namespace ZaldeTec.QueryConstructors
         {
             return modelRelationshipType switch
             {
-                ModelRelationshipType.Inner => "INNER JOIN",
-                ModelRelationshipType.LeftJoin => "LEFT JOIN",
+                ModelRelationshipType.OneToOne => "INNER JOIN",
+                ModelRelationshipType.OneToMany => "LEFT JOIN",
                 _ => "RIGHT JOIN"
             };
         }

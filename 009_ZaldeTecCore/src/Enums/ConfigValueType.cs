@@ -14,4 +14,9 @@ public enum ConfigValueType
 	sort = 3,
 	
 	top = 4,
+	
+	/// <summary>
+	/// A calculated field of the data set: its stored column when it has one (Id), else its formula.
+	/// </summary>
+	calculation = 5,
 }

@@ -6,7 +6,7 @@ using ZaldeTec.Database.Models.DashboardItem;
 
 namespace ZaldeTec.GraphTypeHandlers.Implementation {
     public sealed class BarGraphTypeHandler :  GraphWithReferenceLineHandler {
-        public override GraphType GraphType => GraphType.BarGraph;
+        public override GraphType GraphType => GraphType.bar;
 
         public override IBaseGraphData GetEmptyGraphData() {
             return new CommonGraphResult();

@@ -123,7 +123,7 @@ public sealed class BubbleGraphTypeHandler : GraphWithReferenceLineHandler
         // copying its id, type and formula details.
         List<DataConfigItem> dataSortConfigItems = [
             new DataConfigItem(
-                ConfigValueType.Measure, new DataConfigItemProperties
+                ConfigValueType.sort, new DataConfigItemProperties
                 {
                     Id = valuesConfig.Data[0].Properties.Id,
                     Title = valuesConfig.Data[0].Properties.Title,

@@ -1,3 +1,4 @@
+using ZaldeTec.DTOs.DashboardQueryDTOs;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
@@ -61,7 +62,7 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
         foreach (GeoMapVisualizationStructureItem layer in DataConfigAdditional.GeoLayers)
         {
             // Other layer types produce no entry in the result.
-            if (layer.StructureType is GeoMapVisualizationStructureItemType.Infrastructure ||
+            if (layer.StructureType is GeoMapVisualizationStructureItemType.Line ||
                 layer.StructureType is GeoMapVisualizationStructureItemType.Point)
             {
                 if (layer.Params?.Fields is not null)
@@ -209,7 +210,16 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
     {
         try
         {
-            return await DataWarehouseHandler.ConstructDashboardItemQueryAsync(applicationId: ApplicationId, dataConfigs: dataConfigs, dataConfigAdditional: dataConfigAdditional, viewOptions: ViewOptions, queryLimit: QueryLimit, graphType: GraphType.geomap);
+            return await DashboardQueryService.ConstructDashboardItemQueryAsync(new DashboardQueryDTO
+            {
+                ApplicationId = ApplicationId,
+                DataSourceType = DataSource.DataSourceType,
+                DataConfigs = dataConfigs,
+                DataConfigAdditional = dataConfigAdditional,
+                Options = ViewOptions,
+                Limit = QueryLimit,
+                GraphType = GraphType.geomap
+            });
         }
         catch (Exception exc) when (
                exc is TokenMissingException
@@ -232,7 +242,7 @@ public sealed class GeoMapGraphTypeHandler : AbstractGraphTypeHandler
     {
         try
         {
-            return await QueryDataService.GetDataSourceQueryResultAsync(DataSource, queryBuilder, QueryLimit, useCache: true);
+            return await QueryDataService.GetDataSourceQueryResultAsync(DataSource, queryBuilder, QueryLimit);
         }
         catch (Exception exc) when (
                    exc is TokenMissingException

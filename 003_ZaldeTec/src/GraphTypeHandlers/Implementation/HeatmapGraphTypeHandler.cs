@@ -34,7 +34,7 @@ public sealed class HeatmapGraphTypeHandler : AbstractExtraHintedGraphTypeHandle
     /// </summary>
     public override Task<BaseGraphResult> GetResultAsync()
     {
-        var graphResult = new BaseGraphResult { QueryStrings = new() { QueryString } };
+        var graphResult = new BaseGraphResult { QueryStrings = new List<string?> { QueryString } };
         if (!DataConfigs.TryGetValue("categories_x", out var categoryX))
         {
             return Task.FromResult(graphResult);
@@ -107,7 +107,7 @@ public sealed class HeatmapGraphTypeHandler : AbstractExtraHintedGraphTypeHandle
             }),
             Categories = categories
         };
-        return Task.FromResult(new BaseGraphResult { QueryStrings = new() { QueryString }, Data = resultPayload, FromCache = Enum.GetName(QueryResult.FromCache) });
+        return Task.FromResult(new BaseGraphResult { QueryStrings = new List<string?> { QueryString }, Data = resultPayload, FromCache = Enum.GetName(QueryResult.FromCache) });
     }
 
     public override IBaseGraphData GetEmptyGraphData()

@@ -317,9 +317,9 @@ public sealed class KpiGraphTypeHandler : AbstractExtraHintedGraphTypeHandler, I
         // `with` gives a copy with DataSort cleared. The shared DataConfigAdditional keeps its
         // sort.
         var queryDataAdditional = DataConfigAdditional with { DataSort = null };
-        // hasToApplyHint is set, but the custom hints returned come from the first row of the main
-        // QueryResult, not from this query.
-        var queryResult = await ExecuteQueryAsync(queryConfigs, queryDataAdditional, null, null, false, hasToApplyHint: true);
+        // The custom hints returned come from the first row of the main QueryResult, not from this
+        // query.
+        var queryResult = await ExecuteQueryAsync(queryConfigs, queryDataAdditional, null, null, false);
         var queryData = queryResult.QueryData;
         //Sorgu sonuçları grafiğe göre gruplanır
         var valueColumn = queryData.FieldData.First(x => x.ColumnAlias == DataConfigs["values"].Data[0].Properties.Title);
@@ -386,7 +386,7 @@ public sealed class KpiGraphTypeHandler : AbstractExtraHintedGraphTypeHandler, I
         };
         var queryDataAdditional = DataConfigAdditional with { DataSort = null };
 
-        var queryResult = await ExecuteQueryAsync(queryConfigs, queryDataAdditional, hasToApplyHint: true);
+        var queryResult = await ExecuteQueryAsync(queryConfigs, queryDataAdditional);
         var queryData = queryResult.QueryData;
         var valueColumn = queryData.FieldData.First(x => string.Equals(x.ColumnAlias, DataConfigs["values"].Data[1].Properties.Title, StringComparison.Ordinal));
         var result = GetGraphResultValue(valueColumn, queryData);
@@ -461,7 +461,7 @@ public sealed class KpiGraphTypeHandler : AbstractExtraHintedGraphTypeHandler, I
             //formülde kullanılan alan seçiliyor
             var valueColumn = DataConfigAdditional.ConditionalFormatSourceFields.First(x => string.Equals(x.Properties.Title, rule.FormulaFieldKey, StringComparison.Ordinal));
             //Seçili olan alan için query çekiliyor
-            var dataConfig = new DataConfig(GraphDataConfigSchemaType.Unknown, new List<DataConfigItem> { valueColumn });
+            var dataConfig = new DataConfig(GraphDataConfigSchemaType.measures, new List<DataConfigItem> { valueColumn });
             var queryConfigs = new Dictionary<string, DataConfig>
             {
                 { "values", dataConfig }

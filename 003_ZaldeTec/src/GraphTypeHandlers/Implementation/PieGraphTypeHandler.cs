@@ -70,7 +70,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
                     return result;
 
                 var totalDataConfigs = DataConfigAdditional?.ExtraHints?.FlatDataConfigs?.Values ?? Enumerable.Empty<DataConfigItem>();
-                var measures = totalDataConfigs.Where(x => x != null && x.Type == ConfigValueType.Measure);
+                var measures = totalDataConfigs.Where(x => x != null && x.Type == ConfigValueType.formula);
                 foreach (var measure in measures)
                 {
                     // A measure with no title, or with an already hashed title, gets the first 15

@@ -115,10 +115,10 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
             RemoveExtraElements("rows", formulaDimensionFieldIds);
 
             // String sorts that no Sort config references by id are dropped.
-            DataConfigAdditional.DataSort?.RemoveAll(sort => Equals(sort.Properties.Type, ConfigValueType.String) &&
+            DataConfigAdditional.DataSort?.RemoveAll(sort => Equals(sort.Properties.Type, ConfigValueType.field) &&
                                                              DataConfigs.Values
                                                                  .Where(config =>
-                                                                     config.Type == GraphDataConfigSchemaType.Sort)
+                                                                     config.Type == GraphDataConfigSchemaType.dimensions)
                                                                  .SelectMany(config => config.Data).All(item =>
                                                                      item.Properties.Id != sort.Properties.Id));
             // Defaults are added only when no sort is configured at all.
@@ -192,7 +192,7 @@ public sealed class PivotTableGraphTypeHandler : BaseTableGraphTypeHandler
                 Id = item.Properties.Id,
                 Title = item.Properties.Title,
                 SortType = ConfigSortType.Asc,
-                Type = ConfigValueType.String,
+                Type = ConfigValueType.field,
                 ApplyFor = rowOrColumnType
             }));
         }

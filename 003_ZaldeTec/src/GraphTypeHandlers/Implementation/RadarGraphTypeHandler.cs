@@ -38,10 +38,10 @@ public sealed class RadarGraphTypeHandler : BaseGraphTypeHandler
     {
         // A new line handler is made on every call and given this handler's configs, services and
         // query, so it queries and shapes the data as a line chart would.
-        var graphTypeHandler = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(Database.Models.Enums.GraphType.ApexLine);
+        var graphTypeHandler = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(Database.Models.Enums.GraphType.line);
         graphTypeHandler.InitializeDataConfigs(DataConfigs, DataConfigAdditional, ViewOptions, GraphSchema, FlatDataConfigs, ExportMode);
         graphTypeHandler.InitializeHandler(DatabaseContext, QueryDataService, DashboardQueryService, DataConfigService, FilesService, VisualizationSettings, QueryResult, ApplicationId,
-            DataSource, QueryString, TraceEventsLogger, isExpression: false);
+            DataSource, QueryString, TraceEventsLogger);
 
         return graphTypeHandler.GetResultAsync();
     }

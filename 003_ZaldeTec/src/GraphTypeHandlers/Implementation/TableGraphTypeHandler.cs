@@ -129,7 +129,7 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
                 // TotalCountDataConfigItem builds a new instance on every read. Reading it once
                 // here lets the same instance be added and later removed from values.Data.
                 var totalCountDataConfigItem = TotalCountDataConfigItem;
-                // Adds a temporary formula column "1" with TotalsMode.TotalCount, so the totals
+                // Adds a temporary formula column "1" with TotalsMode.COUNT, so the totals
                 // query also returns the overall row count. It is removed at the
                 // RemoveTemporaryTotalCountConfiguration call before totals are returned.
                 AddTemporaryTotalCountConfiguration(values, totalCountDataConfigItem);
@@ -315,13 +315,13 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
         {
             ArgumentNullException.ThrowIfNull(values, nameof(values));
             values.Data.Add(totalCountItem);
-            // When no totals modes exist, a "common" entry with TotalsMode.Value is created first,
+            // When no totals modes exist, a "common" entry with TotalsMode.AUTO is created first,
             // so the count entry is never the only mode.
-            DataConfigAdditional.TotalsMode ??= new() { { "common", TotalsMode.Value } };
+            DataConfigAdditional.TotalsMode ??= new() { { "common", TotalsMode.AUTO } };
             // Dictionary.Add throws if TOTAL_COUNT_TITLE is already present. Each add must
             // therefore be matched by RemoveTemporaryTotalCountConfiguration on the same
             // dictionaries.
-            DataConfigAdditional.TotalsMode.Add(TOTAL_COUNT_TITLE, TotalsMode.TotalCount);
+            DataConfigAdditional.TotalsMode.Add(TOTAL_COUNT_TITLE, TotalsMode.COUNT);
             FlatDataConfigs.Add(TOTAL_COUNT_TITLE, totalCountItem);
         }
 
@@ -486,8 +486,8 @@ namespace ZaldeTec.GraphTypeHandlers.Implementation
                     flatDataConfig.Properties.Title = conditionalFormatConfigItem.Properties.Title;
                 }
 
-                ProcessField(histFormatViewModel.MaxFieldKey, TotalsMode.MaxLookup);
-                ProcessField(histFormatViewModel.MinFieldKey, TotalsMode.MinLookup);
+                ProcessField(histFormatViewModel.MaxFieldKey, TotalsMode.MAX);
+                ProcessField(histFormatViewModel.MinFieldKey, TotalsMode.MIN);
             }
         }
 

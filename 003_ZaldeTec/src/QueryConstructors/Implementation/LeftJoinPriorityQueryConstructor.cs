@@ -28,7 +28,7 @@ namespace ZaldeTec.QueryConstructors.Implementation
 
         /// <summary>
         /// Конструктор запроса для выборки полей из нескольких таблиц модели данных,
-        /// связанных между собой без связей типа <see cref="ModelRelationshipType.InnerJoin"/>.
+        /// связанных между собой без связей типа <see cref="ModelRelationshipType.OneToOne"/>.
         /// </summary>
         public LeftJoinPriorityQueryConstructor(QueryConstructorDataDTO queryConstructorData) :
             base(queryConstructorData)
@@ -44,7 +44,7 @@ namespace ZaldeTec.QueryConstructors.Implementation
         /// - в фильтре по sql-выражению больше одного поля,
         /// - все поля выборки относятся к одной таблице модели,
         /// - количество значений, указанных во вкладке "Поля", не равно одному,
-        /// - в дереве связей таблиц выборки есть связь типа <see cref="ModelRelationshipType.InnerJoin"/>.
+        /// - в дереве связей таблиц выборки есть связь типа <see cref="ModelRelationshipType.OneToOne"/>.
         /// </summary>
         /// <returns>Удовлетворяет ли конструктор заранее выставленным условиям применимости.</returns>
         public override async Task<bool> PrepareDataAndCheckApplicabilityAsync()
@@ -134,7 +134,7 @@ namespace ZaldeTec.QueryConstructors.Implementation
 
             var edges2      = ConnectionTree.SelectMany(x => x.AdjacentEdges);
             // One InnerJoin edge anywhere in the connection tree rules this constructor out.
-            bool isOneWeak2 = edges2.Any(x => x.ModelRelationshipType == ModelRelationshipType.InnerJoin);
+            bool isOneWeak2 = edges2.Any(x => x.ModelRelationshipType == ModelRelationshipType.OneToOne);
 
             if (isOneWeak2)
                 return false;
@@ -178,7 +178,7 @@ namespace ZaldeTec.QueryConstructors.Implementation
         public override async Task<QueryBuilder> ConstructCommonQueryAsync()
         {
             // A leaderboard needs the name column in its select list.
-            bool nameIsRequired         = UsedGraphType is GraphType.Leaderboard;
+            bool nameIsRequired         = UsedGraphType is GraphType.table;
             var  selectArgumentsForGrid = GetSelectArguments(RelatedDataSetFields, QueryConstructionMode.Model, nameIsRequired);
 
             // The whole joined model query becomes the FROM source of the outer select.

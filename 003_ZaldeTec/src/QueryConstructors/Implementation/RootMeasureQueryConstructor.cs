@@ -86,8 +86,8 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
                                 .Select(s => s.DataSetId)
                                 .Distinct()
                                 .Count() > 1
-                                    ? QueryConstructionMode.Cte
-                                    : QueryConstructionMode.Base;
+                                    ? QueryConstructionMode.Model
+                                    : QueryConstructionMode.Table;
 
         var getValueConfigs = GetValueConfigKeys();
         GetValueConfigs();
@@ -106,7 +106,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
             .Any(a => a.Properties.IsSqlMode == true);
 
         if (
-            QueryConstructionMode == QueryConstructionMode.Base 
+            QueryConstructionMode == QueryConstructionMode.Table 
             || DataConfigs.Any(a => a.Value.Data.Count > 0 && !allowedDataTypes.Contains(a.Key))
             || DataConfigAdditional?.DataTop?.Properties?.MergeOther == true
             || isAnyItemSqlMode
@@ -230,7 +230,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
         // non-inner join. A table reached only through inner joins can therefore still be a root.
         var rootNodeTableIntersectionList = relatedTableIds
             .Where(x => AllEdges.Any(a => a.LeftDataSetId == x) 
-                        && !AllEdges.Any(a => a.RightDataSetId == x && a.ModelRelationshipType is not ModelRelationshipType.InnerJoin))
+                        && !AllEdges.Any(a => a.RightDataSetId == x && a.ModelRelationshipType is not ModelRelationshipType.OneToOne))
             .ToArray();
 
         int rootDataSetId;
@@ -421,7 +421,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
         {
             foreach (
                 var configItem in dimensionField.DataConfigItems
-                .Where(w => w.Type is ConfigValueType.Data)
+                .Where(w => w.Type is ConfigValueType.field)
                 )
             {
                 // Dimensions from a joined category table are read through that join's alias. Root
@@ -431,7 +431,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
                                                   : $"\"{measureQueryName}\".\"{dimensionField.ColumnAlias}\"";
 
                 string selectElementForDimension =
-                    UsedGraphType is GraphType.HierarchyPivotTable &&
+                    UsedGraphType is GraphType.pivot_table &&
                     !configItem.Properties.SkipPivotTableCategoryStringCast
                     ? ExpressionBuilder.GetSelectElementForPivotTableCategory(dimensionQueryString)
                     : dimensionQueryString;
@@ -460,7 +460,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
         {
             string groupByElement;
 
-            if (UsedGraphType is GraphType.HierarchyPivotTable)
+            if (UsedGraphType is GraphType.pivot_table)
             {
                 // A pivot table must have both "columns" and "rows" configs, because indexing a
                 // missing key throws. "aggr_pivot_groupings" is optional and defaults to empty.
@@ -572,7 +572,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
 
         foreach (var rootMeasureFieldRecord in RootMeasureFieldDataRecords)
         {
-            foreach (var configItem in rootMeasureFieldRecord.DataConfigItems.Where(x => x.Type is ConfigValueType.Formula))
+            foreach (var configItem in rootMeasureFieldRecord.DataConfigItems.Where(x => x.Type is ConfigValueType.formula))
             {
                 string rightPart = configItem.Properties.Formula;
                 
@@ -942,7 +942,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
         string rightQueryName,
         string rightPartQuery)
     {
-        string joinType = (edge.ModelRelationshipType is ModelRelationshipType.InnerJoin)
+        string joinType = (edge.ModelRelationshipType is ModelRelationshipType.OneToOne)
             ? "INNER JOIN"
             : "LEFT JOIN";
 
@@ -1098,7 +1098,7 @@ public sealed class RootMeasureQueryConstructor : AbstractCascadeFilterQueryCons
         foreach (var rootMeasureFieldRecord in RootMeasureFieldDataRecords)
         {
             foreach (var configItem in rootMeasureFieldRecord.DataConfigItems
-                         .Where(w => w.Type is ConfigValueType.Formula))
+                         .Where(w => w.Type is ConfigValueType.formula))
             {
                 if (configItem.Properties.FieldIds.Length > 1)
                 {

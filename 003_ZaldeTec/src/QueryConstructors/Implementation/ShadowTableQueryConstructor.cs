@@ -19,6 +19,7 @@ using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models.Enums;
+using Microsoft.EntityFrameworkCore;
 
 namespace ZaldeTec.QueryConstructors.Implementation;
 
@@ -104,7 +105,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
             LeftFieldId = s.LeftFieldId,
             RightFieldDataSetId = s.RightFieldDataSetId,
             RightFieldId = s.RightFieldId,
-            ModelRelationshipType = ModelRelationshipType.Shadow
+            ModelRelationshipType = ModelRelationshipType.OneToMany
         }).ToArray();
 
         QueryStructure = GetModelQueryStructure(modelRelationships);
@@ -129,7 +130,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
         // first hop.
         foreach (var dataSetId in dataSetIds)
             PathsFromAllNodes[dataSetId] = usedDataSetIds.Where(id => id != dataSetId).Select(id =>
-                    GetShortestPath(adjacencyDictionary, startingDataSetId: dataSetId, endingDataSetId: id))
+                    GetShortestPath(adjacencyDictionary, startNode: dataSetId, endNode: id))
                 .Where(path => path.Any()).OrderBy(path => path.Count).ToList();
 
         var pathNodes = PathsFromAllNodes.Values.SelectMany(x => x).SelectMany(x => x).Distinct().ToList();
@@ -277,7 +278,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
             var measureFields = node.Fields.Where(w => (w.FieldType & FieldType.Measure) == FieldType.Measure).ToArray();
             AppendMeasureAliasesToMeasureQuery(measureQueryAliasArguments, measureFields);
             // add to global list
-            finalQuerySelectArguments.AddRange(measureQueryAliasArguments, DuplicateKeyBehavior.IgnoreNew);
+            finalQuerySelectArguments.AddRange(measureQueryAliasArguments, DuplicateKeyBehavior.Skip);
             measureQueryNumber++;
         }
     }
@@ -573,7 +574,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
 
         var measureDataSet = UsedDataSets.First(f => f.Id == measureNode.DataSetId);
 
-        int[] measureOrderFieldIds = OrderFields.Where(w => w.DataConfigItems.Any(a => a.Properties.Type == ConfigValueType.Metric))
+        int[] measureOrderFieldIds = OrderFields.Where(w => w.DataConfigItems.Any(a => a.Properties.Type == ConfigValueType.formula))
             .Select(s => s.ParentNode.DataSetId).Distinct().ToArray();
         var measureFields = measureNode.Fields.Where(w =>
                 (w.FieldType & FieldType.Measure) == FieldType.Measure ||
@@ -581,7 +582,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
             .ToArray();
         foreach (DataSetFieldGraphData field in measureFields)
         {
-            foreach (DataConfigItem dataConfigItem in field.DataConfigItems.Where(w => w.Type == ConfigValueType.Metric))
+            foreach (DataConfigItem dataConfigItem in field.DataConfigItems.Where(w => w.Type == ConfigValueType.formula))
             {
                 var formula = FixCountNullBehavior(dataConfigItem.Properties.Formula,
                     dataConfigItem.Properties.FormulaExpressionPropertiesList);
@@ -962,7 +963,7 @@ public sealed class ShadowTableQueryConstructor : AbstractCascadeFilterQueryCons
     {
         foreach (var measureFieldDataRecord in measureFieldDataRecords)
         foreach (var dashboardItemConfigItem in measureFieldDataRecord.DataConfigItems.Where(w =>
-                     w.Type == ConfigValueType.Metric))
+                     w.Type == ConfigValueType.formula))
             if (dashboardItemConfigItem.Properties.FormulaExpressionPropertiesList
                 .OfType<SimpleExpressionProperties>().Any(a => a.OperandCount > 1))
             {

@@ -79,7 +79,7 @@ public sealed class StandardQueryConstructor : AbstractQueryConstructor
             ? QueryConstructionMode.Model
             : QueryConstructionMode.Table;
         // Grouping sets are used only for bubble charts.
-        UseGroupingSets = UsedGraphType is GraphType.Bubble;
+        UseGroupingSets = UsedGraphType is GraphType.bubble;
         return Task.FromResult(true);
     }
 
@@ -94,7 +94,7 @@ public sealed class StandardQueryConstructor : AbstractQueryConstructor
         {
             FromPart = QueryConstructionMode is QueryConstructionMode.Model
                 ? innerModelQuery
-                : DatabaseQueryHandler.ExpressionBuilder.SubQuery(innerModelQuery)!
+                : DatabaseQueryHandler.ExpressionBuilder.SubQuery(innerModelQuery, "innerModelQuery")!
         };
         builder.AddSelectElements(selectArguments);
         if (DataConfigAdditional.DataFilterGroups is { Count: > 0 } ||
@@ -163,8 +163,8 @@ public sealed class StandardQueryConstructor : AbstractQueryConstructor
                 // Deleted filters, and value-list filters with null or empty values, are left out.
                 foreach (var properties in filter.DataFilters.Where(properties
                              => properties.Properties.IsDeleted is not true &&
-                                !(properties.Properties.FilterType is FilterType.ValuesInConfiguration
-                                    or FilterType.ValuesFromGeneratedTable &&
+                                !(properties.Properties.FilterType is FilterType.@in
+                                    or FilterType.notin &&
                                   properties.Properties.Values is null or { Count: 0 })))
                 {
                     var mainField = RelatedDataSetFields
