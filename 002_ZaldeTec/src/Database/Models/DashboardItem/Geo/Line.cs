@@ -2,9 +2,7 @@ using ZaldeTec.Database.Models.DashboardItem.Geo.Enums;
 
 namespace ZaldeTec.Database.Models.DashboardItem.Geo;
 
-/// <summary>
-/// Look of the lines of a line layer; the end symbols are optional.
-/// </summary>
+/// <summary>The stroke of a line layer and the shapes drawn at its ends.</summary>
 public sealed class Line
 {
     public int Thickness { get; set; }
@@ -13,5 +11,5 @@ public sealed class Line
 
     public EdgeShape? EndSymbol { get; set; }
 
-    public string Color { get; set; }
+    public string? Color { get; set; }
 }

@@ -4,10 +4,10 @@ using System.Text.Json.Serialization;
 namespace ZaldeTec.Database.Models.DashboardItem.Geo;
 
 /// <summary>
-/// The "params" object of a geo map layer. Which members are set depends on the layer type
-/// (size and point for point layers, line for line layers, the GeoServer, its layers or a URL for
-/// map layers); members the typed ones do not cover are kept as they come and written back
-/// unchanged.
+/// The "params" object of a geo map layer. Which sections are set depends on the layer type: point
+/// and line styling, the flat-config keys of the fields a layer reads (Fields), its legend, and for
+/// GeoServer layers the server, source type, layer names and URL. Members not declared here are
+/// kept as they come and written back unchanged.
 /// </summary>
 public sealed class Parameters
 {

@@ -1,8 +1,8 @@
 namespace ZaldeTec.Database.Models.DashboardItem.Geo;
 
 /// <summary>
-/// Size of the points of a point layer: one exact value, or a range from Min to Max when
-/// IsEnabledRange is set.
+/// Marker size of a point layer: one exact value, or a Min..Max range scaled by the size field
+/// when IsEnabledRange is set.
 /// </summary>
 public sealed class Size
 {
