@@ -8,13 +8,13 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.JsonConverters;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.ViewModels.Application;
 
-public sealed class ApplicationExportView : IImportable<Models.Application>
+public sealed class ApplicationExportView : IImportable<Database.Entities.Application>
 {
     [Required]
     [JsonPropertyName("id")]
@@ -82,7 +82,7 @@ public sealed class ApplicationExportView : IImportable<Models.Application>
     /// dashboards, references and view settings are not copied here. Bookmarks and dashboards start
     /// empty. The creation date is the import time in UTC.
     /// </summary>
-    public Models.Application Import(IMapper mapper) => new()
+    public Database.Entities.Application Import(IMapper mapper) => new()
     {
         Name = Name,
         Description = Description,
