@@ -16,5 +16,10 @@ public enum AccessDataType
     /// <summary>
     /// Чтение и запись.
     /// </summary>
-    ReadAndWrite = 2
+    ReadAndWrite = 2,
+
+    /// <summary>
+    /// Выгрузка для Power BI (значение по умолчанию данных, импортированных из файла экспорта приложения без этого ключа).
+    /// </summary>
+    PowerBIExport = 3
 }

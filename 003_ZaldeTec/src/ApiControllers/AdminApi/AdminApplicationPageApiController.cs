@@ -433,7 +433,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	[ApiTypeDescription(ApiAccessType.Private)]
 	[Obsolete("Новый api для импорта ImportApplicationAsync")]
 	public async Task<IActionResult> ImportApplicationsAsync(
-		[FromBody] ApplicationsImportViewModel importModel, CancellationToken cToken = default)
+		[FromBody] ApplicationImportViewModel importModel, CancellationToken cToken = default)
 	{
 		OperationResult<ApplicationsExportViewModel> getApplicationsExportViewModelResult;
 		try

@@ -29,8 +29,7 @@ public sealed class ModelRelationshipTypeService : IDeterminableRelationshipType
         CancellationToken cToken = default)
     {
         // Zero and negative ids are rejected before any database round trip.
-        applicationId.ThrowIfDefaultOrNegativeIdentifier(
-            argumentName: nameof(applicationId));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId);
 
         // SingleOrDefaultAsync yields null when no application has this id, which is reported as
         // not found below.
@@ -44,8 +43,9 @@ public sealed class ModelRelationshipTypeService : IDeterminableRelationshipType
             throw new ApplicationNotFoundException(applicationId);
         }
 
-        // DWH stays the answer unless the application uses the new query builder.
-        var type = RelationshipTypeUsedInModel.DWH;
+        // Raw (DWH) relationships stay the answer unless the application uses the new query builder,
+        // whose relationships are shadow tables in ClickHouse.
+        var type = RelationshipTypeUsedInModel.Raw;
 
         if (isExist.UsedNewQueryBuilder)
         {
@@ -56,7 +56,7 @@ public sealed class ModelRelationshipTypeService : IDeterminableRelationshipType
                 throw new InvalidOperationException("New QueryBuilder is not supported in selected DWH type.");
             }
 
-            type = RelationshipTypeUsedInModel.ClickHouse;
+            type = RelationshipTypeUsedInModel.Shadow;
         }
 
         return type;

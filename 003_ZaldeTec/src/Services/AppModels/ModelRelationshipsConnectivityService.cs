@@ -66,7 +66,7 @@ namespace ZaldeTec.Services.AppModels
             if (dataSetIds.Length == 1)
                 return dataSetIds.ToDictionary(id => id, _ => true); // All fields are in the same dataset
             List<ModelRelationshipDTO> usedRelationships;
-            if (_applicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.OriginalRelationship)
+            if (_applicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Raw)
             {
                 usedRelationships = _applicationDataContainer.ModelRelationships.ToList();
             }

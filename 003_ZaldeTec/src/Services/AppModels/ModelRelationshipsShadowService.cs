@@ -81,7 +81,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
 
             // No id check is done here, so a zero or negative id ends as NotFound.
             return OperationResult
-                .NotFound(new ModelRelationshipNotFoundException(relationshipId));
+                .NotFound<ModelRelationship>(new ModelRelationshipNotFoundException(relationshipId));
         }
         catch (Exception ex)
         {
@@ -90,7 +90,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
                 "An error occurred when changing model relationship shadow by id {relationshipId}.",
                 relationshipId);
 
-            return OperationResult.Error(ex);
+            return OperationResult.Error<ModelRelationship>(ex);
         }
     }
 
@@ -154,11 +154,11 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
         // error carries the field's EtlTableId.
         if (!IsValidDataSet(newLeftField.DataSet))
         {
-            return OperationResult.Error(new DatasetIsNotInDwhException(newLeftField.EtlTableId));
+            return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(newLeftField.EtlTableId));
         }
         if (!IsValidDataSet(newRightField.DataSet))
         {
-            return OperationResult.Error(new DatasetIsNotInDwhException(newRightField.EtlTableId));
+            return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(newRightField.EtlTableId));
         }
 
         var oldShadowTable = relationshipShadow.ShadowTable;
@@ -217,7 +217,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
         // public method's catch and is returned as an error, although the relationship change is
         // already saved.
         await _storable
-            .DeleteShadowTableAsync(oldShadowTable, dropEmptyShadowRelationshipsView: true, cToken)
+            .DeleteShadowTableAsync(oldShadowTable, needDeleteEmptyDatabaseSchema: true, cToken)
             .ConfigureAwait(false);
 
         AddLogForDeleteShadowTable(
@@ -279,11 +279,11 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
 
         if (!IsValidDataSet(newLeftField.DataSet))
         {
-            return OperationResult.Error(new DatasetIsNotInDwhException(newLeftField.EtlTableId));
+            return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(newLeftField.EtlTableId));
         }
         if (!IsValidDataSet(newRightField.DataSet))
         {
-            return OperationResult.Error(new DatasetIsNotInDwhException(newRightField.EtlTableId));
+            return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(newRightField.EtlTableId));
         }
 
         var completedMigration = await _storable.CheckPossibilityCreationRelationshipShadowTableAsync(
@@ -356,7 +356,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
 
             if (isExistRelationship)
             {
-                return OperationResult.Error(new ModelRelationshipIsExistException(leftFieldId,
+                return OperationResult.Error<ModelRelationship>(new ModelRelationshipIsExistException(leftFieldId,
                                                                                    rightFieldId,
                                                                                    applicationId));
             }
@@ -400,11 +400,11 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
 
             if (!IsValidDataSet(leftField.DataSet))
             {
-                return OperationResult.Error(new DatasetIsNotInDwhException(leftField.EtlTableId));
+                return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(leftField.EtlTableId));
             }
             if (!IsValidDataSet(rightField.DataSet))
             {
-                return OperationResult.Error(new DatasetIsNotInDwhException(rightField.EtlTableId));
+                return OperationResult.Error<ModelRelationship>(new DatasetIsNotInDwhException(rightField.EtlTableId));
             }
 
             var canCreateShadowTable = await _storable
@@ -460,7 +460,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
                 ex,
                 "An error occurred when creating model relationship shadow.");
 
-            return OperationResult.Error(ex);
+            return OperationResult.Error<ModelRelationship>(ex);
         }
     }
 
@@ -558,7 +558,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
             // A zero or negative id throws inside the try and is returned as an error result, not
             // as NotFound.
             IdentifierArgumentCheckHelper
-                .ThrowIfDefaultOrNegativeIdentifier(relationshipId, argName: nameof(relationshipId));
+                .ThrowIfDefaultOrNegativeIdentifier(relationshipId, paramName: nameof(relationshipId));
 
             // The shadow set is searched before the preview set. Because conversions keep the same
             // Id, a link is found in one set or the other.
@@ -601,7 +601,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
         try
         {
             IdentifierArgumentCheckHelper
-                .ThrowIfDefaultOrNegativeIdentifier(relationshipId, argName: nameof(relationshipId));
+                .ThrowIfDefaultOrNegativeIdentifier(relationshipId, paramName: nameof(relationshipId));
 
             ModelRelationshipBase? relationshipToRemove = null;
             ShadowTableInfo? shadowTableInfoToRemove = null;
@@ -650,7 +650,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
             if (shadowTableInfoToRemove is not null)
             {
                 await _storable
-                    .DeleteShadowTableAsync(shadowTableInfoToRemove, dropEmptyShadowRelationshipsView: true, cToken)
+                    .DeleteShadowTableAsync(shadowTableInfoToRemove, needDeleteEmptyDatabaseSchema: true, cToken)
                     .ConfigureAwait(false);
 
                 AddLogForDeleteShadowTable(
@@ -685,7 +685,7 @@ public sealed class ModelRelationshipsShadowService : ModelRelationshipsServiceB
     {
         // This runs outside any try block, so a zero or negative id throws to the caller instead
         // of becoming an error result.
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, argName: nameof(applicationId));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, paramName: nameof(applicationId));
 
         // An application is valid when it has no pending preview links. An application with no
         // links at all, or an unknown id, also yields true.

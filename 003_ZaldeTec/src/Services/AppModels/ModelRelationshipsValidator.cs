@@ -11,6 +11,7 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Database.DbContext;
+using FieldNotFoundException = ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions.FieldNotFoundException;
 
 namespace ZaldeTec.Services.AppModels;
 
@@ -70,12 +71,12 @@ public abstract class ModelRelationshipsValidator
             .Select(x => x.DataSetId)
             .ToListAsync(cToken);
 
-        // When one side is a section access field, only the other side must be Text. Two section
-        // access fields must therefore both be Text.
-        if (leftField is SectionAccessTableField && rightField.DataType != DataSetFieldDataType.Text)
+        // When one side is a section access field, only the other side must be String. Two section
+        // access fields must therefore both be String.
+        if (leftField is SectionAccessTableField && rightField.DataType != DataSetFieldDataType.String)
             return OperationResult.Error(new ModelRelationshipFieldTypeValidationException());
 
-        if (rightField is SectionAccessTableField && leftField.DataType != DataSetFieldDataType.Text)
+        if (rightField is SectionAccessTableField && leftField.DataType != DataSetFieldDataType.String)
             return OperationResult.Error(new ModelRelationshipFieldTypeValidationException());
 
         // null - because section access table is not linked

@@ -114,7 +114,7 @@ public sealed class ApplicationCreater : IApplicationCreater
 
 		// The entity is built before this check so the checker can see its DirectoryId and
 		// OwnerId. It is not yet stored at this point.
-		if (!await _accessCheckerFacade.WithUser(userId).CheckCreateAsync(app))
+		if (!await _accessCheckerFacade.WithUser(userId).CheckCreateAsync<Application, int>(app))
         {
 			await this._auditService.AddEventAuditRecordAsync(
 			LoggableAction.Create,

@@ -34,7 +34,6 @@ using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application;
 
 namespace ZaldeTec.Services.ApplicationServices;

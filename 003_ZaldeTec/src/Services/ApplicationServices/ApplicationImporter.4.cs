@@ -14,7 +14,6 @@ using ZaldeTec.Exceptions.Concrete.Import;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.Users;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Application.AppGUIEditor;
 using ZaldeTec.ViewModels.Application.JsonConverterModels;

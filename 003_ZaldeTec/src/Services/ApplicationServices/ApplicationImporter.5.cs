@@ -18,7 +18,6 @@ using ZaldeTec.Resources.Localization;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.Configs;
 using ZaldeTec.ViewModels.SqlQuery;
 using FilterBookmark = ZaldeTec.Database.Entities.FilterBookmark;

@@ -24,7 +24,6 @@ using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 using ZaldeTec.ViewModels.DataSet;
 using System;
 using System.Collections.Generic;

@@ -32,9 +32,6 @@ using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
-using ZaldeTec.ViewModels.Application.DataExportModels;
-using ZaldeTec.ViewModels.Application.ExportModels;
 using System.Security.Claims;
 using ModelDirectoryType = ZaldeTec.Constants.DirectoryType;
 

@@ -9,7 +9,6 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.JsonConverters;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
-using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.ViewModels.Application;
@@ -114,7 +113,7 @@ public sealed class ApplicationFilterExportView
     [JsonPropertyName("filter")]
     public DimensionFilterExportView Filter { get; set; }
 
-    public ApplicationFilter Import(IMapper mapper)
+    public Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter Import(IMapper mapper)
     {
         // A null mapper fails before anything is built.
         if (mapper is null)
@@ -122,7 +121,7 @@ public sealed class ApplicationFilterExportView
 
         // Only FilterId and the mapped filter are carried over. The exported Id and ApplicationId
         // are not.
-        return new ApplicationFilter
+        return new Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter
         {
             FilterId = FilterId,
             Filter = mapper.Map<DimensionFilter>(Filter)

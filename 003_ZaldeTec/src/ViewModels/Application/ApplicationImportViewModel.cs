@@ -15,6 +15,9 @@ public sealed class ApplicationImportViewModel
 
     [JsonPropertyName("file_name")]
     public string FileName { get; set; }
+
+    [JsonPropertyName("export_security_rules")]
+    public bool ExportSecurityRules { get; set; }
 }
 
 /// <summary>

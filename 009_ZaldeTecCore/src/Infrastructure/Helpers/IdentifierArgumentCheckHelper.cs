@@ -42,7 +42,7 @@ public static class IdentifierArgumentCheckHelper
     /// [ru]Выбрасывает исключение если argument отрицательный или равен значению по умолчанию[/ru]
     /// </summary>
     /// <exception cref="ArgumentOutOfRangeException"></exception>
-    public static void ThrowIfDefaultOrNegativeIdentifier(int argument, IdentifierType identifierType = IdentifierType.Undefined,
+    public static void ThrowIfDefaultOrNegativeIdentifier(this int argument, IdentifierType identifierType = IdentifierType.Undefined,
         [CallerArgumentExpression(nameof(argument))] string paramName = null!, [CallerMemberName] string? callerName = null)
     {
         // Passes its own caller name on, so the message names the original caller, not this

@@ -2,7 +2,7 @@ using AutoMapper;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Infrastructure.Mappers;
 using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
-using ApplicationFilterExportView = ZaldeTec.ViewModels.Application.AppExportModels.ApplicationFilterExportView;
+using ApplicationFilterExportView = ZaldeTec.ViewModels.Application.ApplicationFilterExportView;
 
 namespace ZaldeTec.ExportExtensions.DataConfigsAdditional.Filters;
 

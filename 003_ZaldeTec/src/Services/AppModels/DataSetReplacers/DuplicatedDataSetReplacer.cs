@@ -36,7 +36,7 @@ public sealed class DuplicatedDataSetReplacer : DataSetReplacerBase
                 // Id change in the formula text.
                 var opResult =  await _modifyExpressionService.UpdateFormulaTextInExpressionsAsync(
                     fieldToReplaceIn.ColumnAlias, newField.ColumnAlias, currentDataset.Name,
-                    targetDataset.Name, newField.Id, cToken: cToken);
+                    targetDataset.Name, newField.Id, cancellationToken: cToken);
 
                 // Any error stops the loop, so the remaining fields are left unchanged.
                 if (opResult.Status == Core.Operations.StatusOperation.Exception)

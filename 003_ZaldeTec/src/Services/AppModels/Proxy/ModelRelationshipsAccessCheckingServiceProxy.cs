@@ -89,15 +89,15 @@ namespace ZaldeTec.Services.AppModels.Proxy
                 else
                 {
                     var isPersonalApp = await _accessCheckerFacade.IsDirectoryAccessibleAsPersonal(app.Directory);
-                    // The directory-type test comes first, so for a UserDefault directory
+                    // The directory-type test comes first, so for a Personal directory
                     // CheckAsync is never called and only personal ownership can allow the change.
-                    var hasAccess = app.Directory.DirectoryType != DirectoryType.UserDefault
+                    var hasAccess = app.Directory.DirectoryType != DirectoryType.Personal
                                     && await _accessCheckerFacade.CheckAsync<ModelApplication, int>(
                                         app.Id,
-                                        AllowOperationType.Change,
+                                        AllowOperationType.Update,
                                         cToken);
-                    // Either condition is enough: personal ownership of the directory, or Change
-                    // rights on the application outside a UserDefault directory.
+                    // Either condition is enough: personal ownership of the directory, or Update
+                    // rights on the application outside a Personal directory.
                     if (!isPersonalApp && !hasAccess)
                     {
                         operRes = OperationResult.AccessDenied<ModelRelationship>();
@@ -153,7 +153,7 @@ namespace ZaldeTec.Services.AppModels.Proxy
                     // ModelApplication in the application's directory. The new instance carries
                     // only DirectoryId, since that is the only value the create check receives.
                     var hasAccess =
-                        app.Directory.DirectoryType != DirectoryType.UserDefault
+                        app.Directory.DirectoryType != DirectoryType.Personal
                         && await _accessCheckerFacade
                             .WithUser(curUserId)
                             .CheckCreateAsync<ModelApplication,int>(

@@ -429,7 +429,7 @@ public sealed class ModelRelationshipsOmitServiceProxy
 
 			return existingRelationship.IsSuccess
 				? await _originalService.RemoveModelRelationshipByIdAsync(relationshipId, cToken)
-				: existingRelationship.ToResult();
+				: existingRelationship;
 		} catch (Exception e)
 		{
 			_logger.LogError(

@@ -39,9 +39,9 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
     #region Private methods
 
     /// <summary>
-    /// Existence is checked first so that an unknown app gives NotFound. NotDefined from the type
+    /// Existence is checked first so that an unknown app gives NotFound. None from the type
     /// service, for an app that does exist, gives an Error result with
-    /// ApplicationIsNotLinkedDataSetsException. On failure the result carries NotDefined or no
+    /// ApplicationIsNotLinkedDataSetsException. On failure the result carries None or no
     /// value, so callers must check IsSuccess before reading Result.
     /// </summary>
     private async Task<IOperationResult<RelationshipTypeUsedInModel>>
@@ -54,7 +54,7 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
       // error result.
       IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(
         applicationId,
-        IdentifierType.Model,
+        IdentifierType.Undefined,
         nameof(applicationId),
         nameof(DetermineRelationshipTypeUsedInModelByAppIdAsync)
       );
@@ -64,11 +64,11 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
 
       if (!isAppExist)
         return OperationResult.NotFound(new ApplicationNotFoundException(applicationId),
-          RelationshipTypeUsedInModel.NotDefined);
+          RelationshipTypeUsedInModel.None);
 
       var result = await _modelTypeService.DetermineRelationshipTypeUsedInModelAsync(applicationId, cToken);
 
-      return result is RelationshipTypeUsedInModel.NotDefined
+      return result is RelationshipTypeUsedInModel.None
         ? OperationResult.Error<RelationshipTypeUsedInModel>(
             new ApplicationIsNotLinkedDataSetsException(applicationId))
         : OperationResult.Success(result);
@@ -84,7 +84,7 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
     {
       IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(
         relationshipId,
-        IdentifierType.Model,
+        IdentifierType.Undefined,
         nameof(relationshipId),
         nameof(DefineRelationshipTypeUsedInModelByIdAsync)
       );
@@ -96,11 +96,11 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
 
       if (appId is null)
         return OperationResult.NotFound(new ModelRelationshipNotFoundException(relationshipId),
-          RelationshipTypeUsedInModel.NotDefined);
+          RelationshipTypeUsedInModel.None);
 
       var result = await _modelTypeService.DetermineRelationshipTypeUsedInModelAsync(appId.Value, cToken);
 
-      return result is RelationshipTypeUsedInModel.NotDefined
+      return result is RelationshipTypeUsedInModel.None
         ? OperationResult.Error<RelationshipTypeUsedInModel>(
             new ApplicationIsNotLinkedDataSetsException(appId.Value))
         : OperationResult.Success(result);
@@ -120,7 +120,7 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
         var result = await DefineRelationshipTypeUsedInModelByIdAsync(relationshipId, cToken);
 
         // Only the failure's status and exception are carried into the new result type. The
-        // NotDefined value is dropped.
+        // None value is dropped.
         if (!result.IsSuccess)
           return new OperationResult<ModelRelationship>(result.Status, result.Exception);
 
@@ -257,9 +257,9 @@ public sealed class ModelRelationshipsSelectionServiceProxy(
       {
         var result = await DefineRelationshipTypeUsedInModelByIdAsync(relationshipId, cToken);
 
-        // Failure converts to the non-generic result through ToResult rather than a constructor.
+        // A failure is passed on as it is, through the non-generic interface.
         if (!result.IsSuccess)
-          return result.ToResult();
+          return result;
 
         var type = result.Result;
 

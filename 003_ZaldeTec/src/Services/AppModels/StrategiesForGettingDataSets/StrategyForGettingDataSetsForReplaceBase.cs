@@ -41,7 +41,7 @@ public abstract class StrategyForGettingDataSetsForReplaceBase(
 
         // The read-access filter is applied before paging, so page contents and totals cover only
         // data sets the caller can read.
-        queryable = await _accessCheckerFacade.AddAccessFilterAsync(queryable,
+        queryable = await _accessCheckerFacade.AddAccessFilterAsync<DataSet, int>(queryable,
             AllowOperationType.Read,
             cToken);
 

@@ -4,6 +4,7 @@ using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;
@@ -117,7 +118,7 @@ public sealed class AppFiltersImporter
         }
     }
 
-    private Models.DataConfigsAdditional.Filters.UserFilter[] GetUserFilters(
+    private Database.Entities.DataConfigsAdditional.Filters.UserFilter[] GetUserFilters(
         ApplicationsExportViewModel appsModel,
         Dictionary<Guid, int> externalToInternalAppIdMap
     ) =>

@@ -2,7 +2,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 
 namespace ZaldeTec.Services.Interfaces.ApplicationServices;
 

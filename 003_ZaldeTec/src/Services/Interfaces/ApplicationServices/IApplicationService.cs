@@ -11,7 +11,6 @@ using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 
 namespace ZaldeTec.Services.Interfaces.ApplicationServices;
 

@@ -4,6 +4,7 @@ using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Database.Entities;
 using System.Text.Json.Serialization;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Models.Enums;
 
 namespace ZaldeTec.ViewModels.Application.AppExportModels;
 

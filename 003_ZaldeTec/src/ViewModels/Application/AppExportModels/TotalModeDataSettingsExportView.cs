@@ -28,6 +28,7 @@ public sealed class TotalModeDataSettingsExportView : IImportable<TotalModeDataS
     {
         return new TotalModeDataSettings
         {
+            DashboardItemDataSettings = new DashboardItemDataSettings { DashboardItemId = DashboardItemId },
             DashboardItemFieldId = DashboardItemFieldId,
             ModeType = ModeType,
             TotalMode = TotalMode

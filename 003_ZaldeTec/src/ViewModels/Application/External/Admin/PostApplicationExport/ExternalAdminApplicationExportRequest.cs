@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using FluentValidation;
-using ZaldeTec.ViewModels.Application.ApplicationExportViewModels;
 
 namespace ZaldeTec.ViewModels.Application.External.Admin.PostApplicationExport;
 
