@@ -8,13 +8,12 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Core.JsonConverters;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.Models;
-using ZaldeTec.Models.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 
 namespace ZaldeTec.ViewModels.Application;
 
-public sealed class ApplicationExportView : IImportable<Models.Application>
+public sealed class ApplicationExportView : IImportable<Database.Entities.Application>
 {
     [Required]
     [JsonPropertyName("id")]
@@ -82,7 +81,7 @@ public sealed class ApplicationExportView : IImportable<Models.Application>
     /// dashboards, references and view settings are not copied here. Bookmarks and dashboards start
     /// empty. The creation date is the import time in UTC.
     /// </summary>
-    public Models.Application Import(IMapper mapper) => new()
+    public Database.Entities.Application Import(IMapper mapper) => new()
     {
         Name = Name,
         Description = Description,
@@ -114,7 +113,7 @@ public sealed class ApplicationFilterExportView
     [JsonPropertyName("filter")]
     public DimensionFilterExportView Filter { get; set; }
 
-    public ApplicationFilter Import(IMapper mapper)
+    public Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter Import(IMapper mapper)
     {
         // A null mapper fails before anything is built.
         if (mapper is null)
@@ -122,7 +121,7 @@ public sealed class ApplicationFilterExportView
 
         // Only FilterId and the mapped filter are carried over. The exported Id and ApplicationId
         // are not.
-        return new ApplicationFilter
+        return new Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter
         {
             FilterId = FilterId,
             Filter = mapper.Map<DimensionFilter>(Filter)
