@@ -103,13 +103,13 @@ namespace ZaldeTec.Services
             HashSet<string> userIds,
             CancellationToken cancellationToken)
         {
-            // Pro and ProComplimentary both count as a Pro licence here.
+            // Professional and NFR (the complimentary Pro) both count as a Pro licence here, as in UsersService.UsersWithProLicense.
             var usersWithLicense = 
                 await _db.UserLicenseReferences
                     .Where(
                         x =>
                             userIds.Contains(x.UserId)
-                            && (x.UserLicense.LicenseType == LicenseTypeEnum.Pro || x.UserLicense.LicenseType == LicenseTypeEnum.ProComplimentary) )
+                            && (x.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.Professional || x.UserLicense.LicenseType == QLicenseCore.BILicenseTypes.NFR) )
                     .Select(x => x.UserId)
                     .ToListAsync(cancellationToken);
 

@@ -120,7 +120,7 @@ public sealed class AdminSecurityRulesService
     public async Task<IOperationResult<AdminSecurityRule>> UpdateAsync(int id, AdminSecurityRule entity,
         CancellationToken cancellationToken = default)
     {
-        var actionName = SecurityLoggableAction.AdminSecurityRuleEdit;
+        var actionName = SecurityLoggableAction.AdminSecurityRuleEdited;
         // The audit name is taken from the incoming rule, so a rename is logged under the new
         // name.
         var itemName = entity.Name;

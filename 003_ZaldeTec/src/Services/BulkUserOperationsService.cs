@@ -81,7 +81,7 @@ public sealed class BulkUserOperationsService
         if (usersToDelete.Any(u => u.UserName == "admin"))
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                SecurityLoggableAction.DeleteRecord,
+                SecurityLoggableAction.UserDeleted,
                 ImportanceLevel.Info, 
                 "User", 
                 "admin",
@@ -147,7 +147,7 @@ public sealed class BulkUserOperationsService
             {
                 await _userManager.DeleteAsync(user);
                 await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.DeleteRecord,
+                    SecurityLoggableAction.UserDeleted,
                     ImportanceLevel.Info, 
                     "User", 
                     user.UserName,
@@ -183,10 +183,10 @@ public sealed class BulkUserOperationsService
     private async Task ClearAllUsersFilterValuesAsync(string[] userIds, CancellationToken cancellationToken = default)
     {
         var securityRules = await _dbContext.SecurityRules
-            .Where(x => x.SecurityRuleType == SecurityRuleType.ResourceAccess
+            .Where(x => x.SecurityRuleType == SecurityRuleType.Custom
                         && x.ResourceType
                         == ResourceType
-                            .Connector)
+                            .User)
             .ToListAsync(cancellationToken);
 
         foreach (var securityRule in securityRules)

@@ -33,6 +33,7 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Etl;
 using ZaldeTec.Services.Interfaces;
+using IApplicationDataContainer = ZaldeTec.Services.Interfaces.IApplicationDataContainer;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.MetaInformation;
 using ZaldeTec.ViewModels.DataSet;
@@ -162,13 +163,13 @@ namespace ZaldeTec.Services
             // The direct path is taken only for a database source whose dataset is direct. In
             // every other case the warehouse type picks the template, and SQL Server is not
             // accepted as a warehouse.
-            if (dataSource.Category == DataSourceCategory.Database && dataset.IsDirect)
+            if (dataSource.Category == DataSourceCategory.DB && dataset.IsDirect)
             {
                 queryStringSource = dataSource.DataSourceType switch
                 {
                     DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                     DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                    DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
+                    DataSourceType.MSSQL => FileResources.msSqlServerGenerateCalendarQuery,
                     _ => throw new NotImplementedException($"Calendar creation request cannot be received for the direct data source type {dataSource.DataSourceType}")
                 };
                 queryString = queryStringSource;
@@ -388,7 +389,7 @@ namespace ZaldeTec.Services
                         {
                             DataSourceType.PostgreSQL => FileResources.postgresGenerateCalendarQuery,
                             DataSourceType.Clickhouse => FileResources.clickhouseGenerateCalendarQuery,
-                            DataSourceType.SqlServer => FileResources.msSqlServerGenerateCalendarQuery,
+                            DataSourceType.MSSQL => FileResources.msSqlServerGenerateCalendarQuery,
                             _ => throw new NotImplementedException($"Calendar refresh is not supported for the direct data source type {dataSource.DataSourceType}")
                         };
                         queryString = queryStringSource;
@@ -797,7 +798,7 @@ namespace ZaldeTec.Services
                 {
                     // Formulas are rewritten from the old alias and old dataset name to the new
                     // ones. Both old values must still be the stored ones at this point.
-                    var result = await _modifyExpressionService.UpdateFormulaTextInExpressionsAsync(existingField.ColumnAlias, newField.ColumnAlias, oldDataSetName, newDataSetName, existingField.Id, cToken: cToken);
+                    var result = await _modifyExpressionService.UpdateFormulaTextInExpressionsAsync(existingField.ColumnAlias, newField.ColumnAlias, oldDataSetName, newDataSetName, existingField.Id, cancellationToken: cToken);
                     if (result.Status != StatusOperation.Success)
                     {
                         return result;

@@ -122,7 +122,7 @@ public sealed class ConditionalService : IConditionalService {
                         TargetFieldId = !string.Equals(targeRelated.FieldKey, "global", StringComparison.Ordinal) && !string.IsNullOrEmpty(targeRelated.FieldKey)
                             ? flatKeyToIdMap[GetFlatDataKeyWithoutPrefix(targeRelated.FieldKey)!]
                             : null,
-                        Target = dataRelated.Target ?? ConditionalFormatTargets.Value,
+                        Target = dataRelated.Target ?? ConditionalFormatTargets.Values,
                         Rules = new List<ConditionalFormattingRuleInputRepositoryModel>(),
                     };
         
@@ -195,7 +195,7 @@ public sealed class ConditionalService : IConditionalService {
                     ? flatKeyToId[format.TargetFieldKey]
                     : null,
                 Target = format.Target,
-                Rules = new(),
+                Rules = new List<ConditionalFormattingRuleInputRepositoryModel>(),
             };
 
             foreach (var rule in format.Rules) {
@@ -279,7 +279,7 @@ public sealed class ConditionalService : IConditionalService {
     public static bool IsConditionalFormatFormulaEmpty(string fieldKey, List<DataConfigItem> conditionalFormatSourceFields) {
         return conditionalFormatSourceFields is null ||
                conditionalFormatSourceFields.Any(x => 
-                   x.Type == Core.Enums.ConfigValueType.Value && 
+                   x.Type == Core.Enums.ConfigValueType.formula && 
                    x.Properties.Id == 0 &&
                    string.IsNullOrEmpty(x.Properties.Formula) && 
                    x.Properties.Title.Equals(fieldKey, StringComparison.Ordinal));

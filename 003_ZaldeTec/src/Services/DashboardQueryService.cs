@@ -83,7 +83,7 @@ public class DashboardQueryService : IDashboardQueryService
             return new ServiceDataBuilder(dataConfigs);
         }
 
-        if (dashboardQueryData.GraphType is GraphType.table or GraphType.EvvivioTable)
+        if (dashboardQueryData.GraphType is GraphType.table or GraphType.jsTable)
         {
             return await ConstructTableQueryAsync(dashboardQueryData);
         }
@@ -228,10 +228,10 @@ public class DashboardQueryService : IDashboardQueryService
         {
             // Each filter reuses the dimension's Id and Title so it targets the same field, and it
             // carries an empty Values list.
-            var filterDataConfigItem = new DataConfigItem(ConfigValueType.Values,
+            var filterDataConfigItem = new DataConfigItem(ConfigValueType.filter,
                 new DataConfigItemProperties
                 {
-                    FilterType = FilterType.Values,
+                    FilterType = FilterType.@in,
                     Title = dataConfigItem.Properties.Title,
                     Id = dataConfigItem.Properties.Id,
                     Values = new List<string>()
@@ -289,8 +289,8 @@ public class DashboardQueryService : IDashboardQueryService
             .SelectMany(s => s.Properties.FormulaExpressionPropertiesList).OfType<DimensionExpressionProperties>().ToList();
 
         // Dimension checks run only when some formula references a dimension, and are skipped for
-        // total parts and for MongoDb sources.
-        if (aggrGardeBexSelectedList.Count > 0 && !dashboardQueryData.TotalPart && dashboardQueryData.DataSourceType != DataSourceType.MongoDb)
+        // total parts.
+        if (aggrGardeBexSelectedList.Count > 0 && !dashboardQueryData.TotalPart)
         {
             //проверка на то, что в формулах не используется work dimension
             var nestingLevel = 0;
@@ -319,8 +319,8 @@ public class DashboardQueryService : IDashboardQueryService
                     {
                         throw new UnsupportedNestingGardeBexException(
                             FunctionType.IsNull,
-                            new[] {FunctionType.GetFieldSelected, FunctionType.GetSelectedCount},
-                            $"Unsupported nesting of functions {nameof(FunctionType.GetFieldSelected)}, {nameof(FunctionType.GetSelectedCount)} inside {nameof(FunctionType.IsNull)} function"
+                            new[] {FunctionType.GetFieldSelection, FunctionType.GetSelectedCount},
+                            $"Unsupported nesting of functions {nameof(FunctionType.GetFieldSelection)}, {nameof(FunctionType.GetSelectedCount)} inside {nameof(FunctionType.IsNull)} function"
                         );
                     }
 
@@ -364,8 +364,8 @@ public class DashboardQueryService : IDashboardQueryService
                 {
                     throw new UnsupportedNestingGardeBexException(
                         FunctionType.IsNull,
-                        new[] { FunctionType.GetFieldSelected, FunctionType.GetSelectedCount },
-                        $"Unsupported nesting of functions {nameof(FunctionType.GetFieldSelected)}, {nameof(FunctionType.GetSelectedCount)} inside {nameof(FunctionType.IsNull)} function"
+                        new[] { FunctionType.GetFieldSelection, FunctionType.GetSelectedCount },
+                        $"Unsupported nesting of functions {nameof(FunctionType.GetFieldSelection)}, {nameof(FunctionType.GetSelectedCount)} inside {nameof(FunctionType.IsNull)} function"
                     );
                 }
             }
@@ -496,7 +496,7 @@ public class DashboardQueryService : IDashboardQueryService
         // alias.
         DataConfig dataConfig = new(GraphDataConfigSchemaType.dimensions, new List<DataConfigItem>()
         {
-            new(ConfigValueType.Id,
+            new(ConfigValueType.field,
                 new DataConfigItemProperties
                 {
                     Id = targetDataSetField.Id,

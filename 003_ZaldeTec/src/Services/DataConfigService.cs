@@ -13,7 +13,7 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using QSNext.Services.Extensions;
+using FieldNotFoundException = ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions.FieldNotFoundException;
 
 namespace ZaldeTec.Services
 {
@@ -49,12 +49,12 @@ namespace ZaldeTec.Services
 
 				if (dashboardItem.DataConfigs != null)
 				{
-					// A Property item with Id 0 must carry a formula; each one lacking it is
+					// A formula item with Id 0 must carry a formula; each one lacking it is
 					// reported under its data config key.
 					var emptyFormulas = dashboardItem.DataConfigs
 						.SelectMany(kvp => kvp.Value.Data.Select(value => new KeyValuePair<string, DataConfigItem>(kvp.Key, value)))
 						.Where(x =>
-							x.Value.Type == ConfigValueType.Property &&
+							x.Value.Type == ConfigValueType.formula &&
 							x.Value.Properties.Id == 0 &&
 							string.IsNullOrEmpty(x.Value.Properties.Formula));
 
@@ -80,7 +80,7 @@ namespace ZaldeTec.Services
 
                     var emptyFormulas = additional.ConditionalFormatSourceFields
 						.Where(x =>
-							x.Type == ConfigValueType.Property &&
+							x.Type == ConfigValueType.formula &&
 							x.Properties.Id == 0 &&
 							string.IsNullOrEmpty(x.Properties.Formula) &&
                             !histogramFormatKeys.Contains(x.Properties.Title));
@@ -91,13 +91,13 @@ namespace ZaldeTec.Services
 				{
 					var emptyFormulas = additional.ExtraHints.FlatDataConfigs.Values
 						.Where(x =>
-							x.Type == ConfigValueType.Property &&
+							x.Type == ConfigValueType.formula &&
 							x.Properties.Id == 0 &&
 							string.IsNullOrEmpty(x.Properties.Formula));
 					errors.AddRange(emptyFormulas.Select(item => _localizer["DataConfigItemContainsEmptyFormula", dashboardItem.Title, item.Properties.Title, _localizer["ExtraHints"]].ToString()));
 				}
 
-				if (additional.DataTop?.Properties?.Type == ConfigValueType.Property && string.IsNullOrEmpty(additional.DataTop.Properties.Formula) && additional.DataTop.Properties.Id == 0)
+				if (additional.DataTop?.Properties?.Type == ConfigValueType.formula && string.IsNullOrEmpty(additional.DataTop.Properties.Formula) && additional.DataTop.Properties.Id == 0)
 				{
 					errors.Add(_localizer["DataConfigItemContainsEmptyFormula", dashboardItem.Title, additional.DataTop.Properties.Title, _localizer["DataTop"]]);
 				}
@@ -358,10 +358,10 @@ namespace ZaldeTec.Services
 
 		public void CheckDataConfigFieldsExistence(Dictionary<string, Database.Models.DashboardItem.DataConfig> dataConfigs, Database.Models.DashboardItem.DataConfigAdditional dataConfigAdditional)
 		{
-			// Only Field items with a positive id inside DataProperty configs are checked.
+			// Only Field items with a positive id inside dimension configs are checked.
 			// Dimension fields are checked before filter fields, and the first missing field
 			// throws.
-			IEnumerable<DataConfigItem> fieldItems = from w in dataConfigs.Values.Where((Database.Models.DashboardItem.DataConfig config) => config.Type == GraphDataConfigSchemaType.DataProperty).SelectMany((Database.Models.DashboardItem.DataConfig s) => s.Data)
+			IEnumerable<DataConfigItem> fieldItems = from w in dataConfigs.Values.Where((Database.Models.DashboardItem.DataConfig config) => config.Type == GraphDataConfigSchemaType.dimensions).SelectMany((Database.Models.DashboardItem.DataConfig s) => s.Data)
 				where w.Type == ConfigValueType.field && w.Properties.Id > 0
 				select w;
 			foreach (DataConfigItem item in fieldItems)

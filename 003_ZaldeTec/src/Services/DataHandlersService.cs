@@ -374,11 +374,11 @@ public sealed class DataHandlersService : IDataHandlersService
     {
         ArgumentNullException.ThrowIfNull(datasource);
 
-        if (datasource.DataSourceType is not (DataSourceType.Clickhouse or DataSourceType.Ydb or DataSourceType.Spark))
+        if (datasource.DataSourceType is not (DataSourceType.Clickhouse or DataSourceType.PostgreSQL))
             throw new ArgumentOutOfRangeException(
                 nameof(datasource),
                 $"Datasource must be " +
-                $"'{DataSourceType.Clickhouse}', '{DataSourceType.Ydb}', '{DataSourceType.Spark}' " +
+                $"'{DataSourceType.Clickhouse}', '{DataSourceType.PostgreSQL}' " +
                 $"but got '{datasource.DataSourceType}'");
 
         return GetDataHandler(datasource).ToIDataWarehouse();
@@ -509,6 +509,6 @@ public sealed class DataHandlersService : IDataHandlersService
     /// </summary>
     private static bool RequiresConcreteTypeResolution(DataSourceType dataSourceType)
     {
-        return dataSourceType is DataSourceType.ODBC or DataSourceType.Jdbc or DataSourceType.GenericDatabase;
+        return dataSourceType is DataSourceType.ODBC;
     }
 }

@@ -19,7 +19,6 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSet;
-using static ZaldeTec.Core.ErrorConstants;
 
 namespace ZaldeTec.Services;
 
@@ -43,7 +42,7 @@ public sealed partial class DataSetsService : IDataSetsService
 
             // Access is checked for all found data sets before any is deleted, so one denied set
             // stops the whole batch.
-            var hasAccess = await _accessCheckerFacade.CheckAllAccessResourcesAsync(dataSets, AllowOperationType.Delete, cToken);
+            var hasAccess = await _accessCheckerFacade.CheckAllAccessResourcesAsync<DataSet, int>(dataSets, AllowOperationType.Delete, cToken);
 
             if (!hasAccess)
                 return OperationResult.AccessDenied();

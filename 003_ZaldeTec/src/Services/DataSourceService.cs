@@ -36,6 +36,7 @@ using ZaldeTec.SerializationTypes.Admin.Related;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSource;
 using ZaldeTec.ViewModels.Etl.Sourceable;
+using DataSetNotFoundException = ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions.DataSetNotFoundException;
 
 namespace ZaldeTec.Services;
 
@@ -174,15 +175,15 @@ public sealed class DataSourceService : IDataSourceService
                 new DataSetNotFoundException(_dataSetLocalizer["DataSetNotFound"].ToString()));
         }
 
-        // A direct data set may only move to sources that allow file sources, and a loaded data
-        // set only to sources that allow API and file sources. Sources marked All accept either
-        // kind.
+        // A direct data set may only move to sources that allow direct data sets (OnlyDirect), and a
+        // loaded data set only to sources that allow data transfer (OnlyDataTransfer). Sources
+        // restricted to None accept either kind.
         List<DatasetCreationRestriction> allowedTypes = !selectedDataSet.IsDirect
-            ? [DatasetCreationRestriction.All, DatasetCreationRestriction.ApiAndFileSources]
-            : [DatasetCreationRestriction.All, DatasetCreationRestriction.OnlyFileSource];
+            ? [DatasetCreationRestriction.None, DatasetCreationRestriction.OnlyDataTransfer]
+            : [DatasetCreationRestriction.None, DatasetCreationRestriction.OnlyDirect];
 
         Expression<Func<DataSource, bool>> filter = ds =>
-            ds.Category != DataSourceCategory.Document
+            ds.Category != DataSourceCategory.File
             && ds.Id != input.CurrentDataSourceId
             && allowedTypes.Contains(ds.DatasetCreationRestrictionType);
 
@@ -250,8 +251,8 @@ public sealed class DataSourceService : IDataSourceService
     public async Task<IOperationResult<int>> CreateDataSourceAsync(
         CreateDataSourceRequest dataSourceParameters, ClaimsPrincipal user)
     {
-        // A missing restriction means All.
-        var datasetRestrictionType = dataSourceParameters.DatasetCreationRestriction ?? DatasetCreationRestriction.All;
+        // A missing restriction means None.
+        var datasetRestrictionType = dataSourceParameters.DatasetCreationRestriction ?? DatasetCreationRestriction.None;
 
         if (!IsCreationRestrictionValidForDataSource(datasetRestrictionType, (DataSourceType)dataSourceParameters.TypeId))
         {
@@ -271,7 +272,7 @@ public sealed class DataSourceService : IDataSourceService
         // nothing has been saved yet.
         if (!await _accessCheckerFacade.CheckCreateAsync<DataSource, int>(db))
         {
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.DataSource, "dataSource",
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSource",
                 dataSourceParameters.Name, 0, "Failed", "AccessDenied");
             return OperationResult.AccessDenied<int>();
         }
@@ -279,7 +280,7 @@ public sealed class DataSourceService : IDataSourceService
         if (!_dataHandlersService.TryGetDataSourceCategory((DataSourceType)dataSourceParameters.TypeId,
                 out DataSourceCategory dataSourceCategory))
         {
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.DataSource, "dataSource",
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSource",
                 dataSourceParameters.Name, 0, "Failed", "Unknown Data connection type");
             return OperationResult.Error<int>(
                 new Exception($"{_localizer["UnknownDataSourceType"]}"));
@@ -289,7 +290,7 @@ public sealed class DataSourceService : IDataSourceService
         // query.
         if (await _db.DataSources.AnyAsync(x => x.Name == dataSourceParameters.Name))
         {
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.DataSource, "dataSource",
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSource",
                 dataSourceParameters.Name, 0, "Failed", "Data connection with the same name already exists");
             return OperationResult.Error<int>(
                 new Exception($"{_localizer["DataSourceWithSameNameAlreadyExists"]}"));
@@ -307,7 +308,7 @@ public sealed class DataSourceService : IDataSourceService
             string[] requiredParams = (from w in dataSource.GetDataSourceParameters() where w.Required where !w.IsEncrypted select w.Name).ToArray();
             if (requiredParams.Any(a => !fieldParameters.ContainsKey(a) || string.IsNullOrEmpty(fieldParameters[a])))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.DataSource, "dataSource",
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSource",
                     dataSourceParameters.Name, 0, "Failed", "Required fields are not specified");
                 return OperationResult.Error<int>(
                     new Exception($"{_localizer["RequiredFieldsAreNotSpecified"]}"));
@@ -342,10 +343,10 @@ public sealed class DataSourceService : IDataSourceService
                 DataSourceCategory[] dataLoadCategories =
                 [
                     DataSourceCategory.File,
-                    DataSourceCategory.Directory
+                    DataSourceCategory.Folder
                 ];
 
-                // Only File and Directory categories load data at creation. Other categories are
+                // Only File and Folder categories load data at creation. Other categories are
                 // committed right after the insert.
                 if (dataLoadCategories.Contains(dataSourceCategory))
                 {
@@ -398,7 +399,7 @@ public sealed class DataSourceService : IDataSourceService
 
             // The success record is written only after commit. If it throws, the outer catch
             // returns an error even though the source already exists.
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.DataSource, "dataSource",
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSource",
                 db.Name, db.Id, "Success", "Data connection was created");
 
             return OperationResult.Success(db.Id);
@@ -428,8 +429,8 @@ public sealed class DataSourceService : IDataSourceService
             if (request.ModelRestrictions.IsDwh == true)
             {
                 dataSourceQueryable = dataSourceQueryable.Where(ds =>
-                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.All ||
-                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.ApiAndFileSources
+                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.None ||
+                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.OnlyDataTransfer
                 );
             }
             else if (request.ModelRestrictions.IsDwh == false)
@@ -445,8 +446,8 @@ public sealed class DataSourceService : IDataSourceService
                 }
 
                 dataSourceQueryable = dataSourceQueryable.Where(ds =>
-                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.All ||
-                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.OnlyFileSource
+                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.None ||
+                    ds.DatasetCreationRestrictionType == DatasetCreationRestriction.OnlyDirect
                 );
             }
         }
@@ -471,7 +472,7 @@ public sealed class DataSourceService : IDataSourceService
     {
         // SingleAsync throws when there is no matching warehouse source or more than one.
         return _db.DataSources.Include(s => s.Parameters).SingleAsync(s => s.Category == DataSourceCategory.DWH &&
-                                                                           s.AccessDataType == DataSourceAccessDataType.DataLoadsAndRowGetsAndRead, cToken);
+                                                                           s.AccessDataType == ZaldeTec.Models.Enums.AccessDataType.ReadAndWrite, cToken);
     }
 
     public async Task<IOperationResult<IEnumerable<DataSourceTypeViewModel>>> GetDataSourceTypesByAccessAsync()
@@ -488,7 +489,7 @@ public sealed class DataSourceService : IDataSourceService
             }).ToArray();
 
             // UpdateStructure rights, not Find rights, decide which types are offered.
-            var allowedDataSources = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSources, AllowOperationType.UpdateStructure);
+            var allowedDataSources = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSources, AllowOperationType.Update);
             var result = allowedDataSources
                 .Select(s => new DataSourceTypeViewModel()
                 {
@@ -589,16 +590,16 @@ public sealed class DataSourceService : IDataSourceService
         DataSourceType dataSourceType)
     {
         // Sources of the API, file and folder types listed here must be created with
-        // ApiAndFileSources, and every other type accepts any restriction. For example, an Excel
-        // source sent with no restriction defaults to All and is rejected, while the same source
-        // sent with ApiAndFileSources passes.
-        return dataSourceType is not (DataSourceType.WebsiteOverTls
-            or DataSourceType.WebsiteOverTlsWithOAuth
-            or DataSourceType.CustomApi
+        // OnlyDataTransfer, and every other type accepts any restriction. For example, an Excel
+        // source sent with no restriction defaults to None and is rejected, while the same source
+        // sent with OnlyDataTransfer passes.
+        return dataSourceType is not (DataSourceType.RestAPI
             or DataSourceType.Folder
-            or DataSourceType.File
             or DataSourceType.Excel
-            or DataSourceType.CsvUrl)
-            || datasetRestrictionType == DatasetCreationRestriction.ApiAndFileSources;
+            or DataSourceType.CSV
+            or DataSourceType.QVD
+            or DataSourceType.XML
+            or DataSourceType.JSON)
+            || datasetRestrictionType == DatasetCreationRestriction.OnlyDataTransfer;
     }
 }

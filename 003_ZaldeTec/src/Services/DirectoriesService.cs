@@ -158,7 +158,7 @@ namespace ZaldeTec.Services
 
             var directories = await _accessCheckerFacade
                     .WithTrace("Calculate directory access modifiers")
-                    .GetAccessOperationsStringAsync(dirs);
+                    .GetAccessOperationsStringAsync<Directory, int>(dirs);
 
             // OrderByDescending on a bool puts personal directories (true) first, then everything
             // is sorted by ascending Id. IsPersonal here depends only on the type, not on who owns
@@ -168,7 +168,7 @@ namespace ZaldeTec.Services
                 d.Key.Name,
                 d.Key.Description,
                 d.Key.DirectoryType == DirectoryType.Personal,
-                new ResourceModifierDTO(d.Value)))
+                new ResourceModifierDTO(d.Value, null)))
                 .OrderByDescending(d => d.IsPersonal)
                 .ThenBy(x => x.Id));
 
@@ -196,7 +196,7 @@ namespace ZaldeTec.Services
 
             var hasPermissions = await _accessCheckerFacade
                 .WithTrace("Check directory permissions")
-                .CheckAsync(AllowOperationType.Read, directory);
+                .CheckAsync<Directory, int>(AllowOperationType.Read, directory);
 
             if (!hasPermissions)
             {
@@ -210,11 +210,11 @@ namespace ZaldeTec.Services
                         null));
             }
 
-            var accessOperations = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").GetAccessOperationsStringAsync(directory);
+            var accessOperations = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").GetAccessOperationsStringAsync<Directory, int>(directory);
 
             // The "application" modifier is "C" when the caller may create an application in this
             // directory, and an empty string otherwise.
-            var hasPermission = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").CheckCreateAsync(new Application
+            var hasPermission = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").CheckCreateAsync<Application, int>(new Application
             {
                 DirectoryId = directory.Id
             });
@@ -234,7 +234,7 @@ namespace ZaldeTec.Services
         }
 
         /// <summary>
-        /// Only regular directories that pass the Execute filter are returned, each with the
+        /// Only shared directories that pass the Publish filter are returned, each with the
         /// external ids of its applications.
         /// </summary>
         public async Task<IOperationResult<IEnumerable<PublishableDirectoryViewModel>>> GetPublishableDirectoriesAsync(ClaimsPrincipal user)
@@ -248,11 +248,11 @@ namespace ZaldeTec.Services
                                                            _dbContext.Directories
                                                                          .AsNoTracking()
                                                                          .Include(x => x.Applications),
-                                                           AllowOperationType.Execute);
+                                                           AllowOperationType.Publish);
             var dirs = await accessTree.ToListAsync();
 
             return OperationResult.Success(
-                dirs.Where(d => d.DirectoryType == DirectoryType.Regular)
+                dirs.Where(d => d.DirectoryType == DirectoryType.Shared)
                        .Select(d => new PublishableDirectoryViewModel
                        {
                            Id = d.Id,
@@ -276,9 +276,9 @@ namespace ZaldeTec.Services
                 throw new ArgumentNullException(nameof(directoryName));
             }
 
-            // Creating a directory is gated by the admin Drill write right, not by the
+            // Creating a directory is gated by the admin DirectoryManagement write right, not by the
             // per-directory access checker.
-            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Update);
+            var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Update);
             if (!hasAdminPermissions)
             {
                 return OperationResult.AccessDenied<DirectoryDTO>();
@@ -300,7 +300,7 @@ namespace ZaldeTec.Services
                 Name = directoryName,
                 Description = directoryDescription ?? string.Empty,
                 OwnerId = userId,
-                DirectoryType = DirectoryType.Regular,
+                DirectoryType = DirectoryType.Shared,
                 DateCreated = DateTime.UtcNow,
                 ModifiedBy = userId,
             };
@@ -315,9 +315,9 @@ namespace ZaldeTec.Services
             var name = directory.Name;
             var description = directory.Description;
 
-            var accessOperations = await _accessCheckerFacade.GetAccessOperationsStringAsync(directory);
+            var accessOperations = await _accessCheckerFacade.GetAccessOperationsStringAsync<Directory, int>(directory);
 
-            var applicationPermission = await _accessCheckerFacade.CheckCreateAsync(new Application { Directory = directory, DirectoryId = directory.Id, OwnerId = directory.OwnerId });
+            var applicationPermission = await _accessCheckerFacade.CheckCreateAsync<Application, int>(new Application { Directory = directory, DirectoryId = directory.Id, OwnerId = directory.OwnerId });
 
             // Create rights are shown only when both the general create check and
             // IsDirectoryAccessibleAsPersonal pass for the new directory.
@@ -414,14 +414,14 @@ namespace ZaldeTec.Services
                     return OperationResult.NotFound<DirectoryDTO>();
                 }
 
-                // The admin path checks only the Drill Update right. It does not consult
+                // The admin path checks only the DirectoryManagement Update right. It does not consult
                 // per-directory access and does not reject personal directories.
                 if (isAdminApi)
                 {
                     // A "using var" is disposed at the end of the enclosing if block, so this
                     // trace scope covers only the permission check.
                     using var permissionScope = _traceEventsLogger.DeriveTraceEventsLogScope("Check directory update access");
-                    var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Update);
+                    var hasAdminPermissions = await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Update);
                     if (!hasAdminPermissions)
                     {
                         return OperationResult.AccessDenied(new DirectoryDTO(directory.Id,
@@ -434,7 +434,7 @@ namespace ZaldeTec.Services
                 else
                 {
                     using var permissionScope = _traceEventsLogger.DeriveTraceEventsLogScope("Check directory update access");
-                    var hasPermissions = await _accessCheckerFacade.CheckAsync(AllowOperationType.Update, directory);
+                    var hasPermissions = await _accessCheckerFacade.CheckAsync<Directory, int>(AllowOperationType.Update, directory);
                     if (!hasPermissions)
                     {
                         // Denied updates to personal directories return a specific error instead
@@ -466,8 +466,8 @@ namespace ZaldeTec.Services
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Build updated directory response")) {
                     // Modifiers are calculated after the save, so they reflect the renamed,
                     // persisted directory.
-                    var accessOperations = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").GetAccessOperationsStringAsync(directory.Id);
-                    var hasPermission = await _accessCheckerFacade.WithTrace("Check create application in directory").CheckCreateAsync(new Application
+                    var accessOperations = await _accessCheckerFacade.WithTrace("Calculate directory access modifiers").GetAccessOperationsStringAsync<Directory, int>(directory.Id);
+                    var hasPermission = await _accessCheckerFacade.WithTrace("Check create application in directory").CheckCreateAsync<Application, int>(new Application
                     {
                         Directory = directory,
                         DirectoryId = directory.Id
@@ -523,12 +523,12 @@ namespace ZaldeTec.Services
                                                                     directory.Description,
                                                                     directory.DirectoryType == DirectoryType.Personal,
                                                                     null);
-                // As in UpdateDirectoryAsync, the admin API relies only on the Drill right. The
+                // As in UpdateDirectoryAsync, the admin API relies only on the DirectoryManagement right. The
                 // user path checks rights on this specific directory.
                 if (isAdminApi)
                 {
                     using var permissionScope = _traceEventsLogger.DeriveTraceEventsLogScope("Check admin directory delete access");
-                    var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Delete);
+                    var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Delete);
                     if (!hasPermissions)
                     {
                         return OperationResult.AccessDenied(deleteDTO);
@@ -537,7 +537,7 @@ namespace ZaldeTec.Services
                 else
                 {
                     using var permissionScope = _traceEventsLogger.DeriveTraceEventsLogScope("Check user directory delete access");
-                    var hasPermissions = await _accessCheckerFacade.CheckAsync(AllowOperationType.Delete, directory);
+                    var hasPermissions = await _accessCheckerFacade.CheckAsync<Directory, int>(AllowOperationType.Delete, directory);
 
                     if (!hasPermissions)
                     {
@@ -557,13 +557,13 @@ namespace ZaldeTec.Services
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Notify directory removal started"))
                 {
-                    // AfterAccessCheck is published only after both permission branches have
+                    // Started is published only after both permission branches have
                     // passed. It is still sent when application deletion below fails and the
                     // method returns early with the directory kept.
                     await publisher.NotifySubscribersAsync(
                         new ResourceRemovingMessage(ResourceType.Directory,
                                                     id,
-                                                    EventStage.AfterAccessCheck));
+                                                    EventStage.Started));
                 }
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Delete directory applications"))
@@ -579,7 +579,7 @@ namespace ZaldeTec.Services
                         // falls back to NotSupportedException when no exception is attached.
                         return appDeletingResult.Status switch
                         {
-                            StatusOperation.Forbidden => OperationResult.AccessDenied<DirectoryDTO>(),
+                            StatusOperation.AccessDenied => OperationResult.AccessDenied<DirectoryDTO>(),
                             StatusOperation.NotFound => OperationResult.NotFound<DirectoryDTO>(),
                             StatusOperation.Exception => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception!),
                             _ => OperationResult.Error<DirectoryDTO>(appDeletingResult.Exception ?? new NotSupportedException())
@@ -596,14 +596,14 @@ namespace ZaldeTec.Services
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Notify directory removal fixed"))
                 {
-                    // FixingChanged is published after the directory is marked for removal but
+                    // Fixed is published after the directory is marked for removal but
                     // before SaveChangesAsync. The cleaner subscriber was given this same context,
                     // so whatever it stages here is committed by the one save below. Moving this
                     // after the save would leave those changes unsaved.
                     await publisher.NotifySubscribersAsync(
                         new ResourceRemovingMessage(ResourceType.Directory,
                                                     id,
-                                                    EventStage.FixingChanged));
+                                                    EventStage.Fixed));
                 }
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Persist directory deletion"))
@@ -613,13 +613,13 @@ namespace ZaldeTec.Services
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Notify directory removal completed"))
                 {
-                    // AfterChangesCommitted is sent only after the save has succeeded. If
+                    // Completed is sent only after the save has succeeded. If
                     // SaveChangesAsync throws, subscribers have seen the first two stages but
                     // never this one.
                     await publisher.NotifySubscribersAsync(
                         new ResourceRemovingMessage(ResourceType.Directory,
                                                     id,
-                                                    EventStage.AfterChangesCommitted));
+                                                    EventStage.Completed));
                 }
 
                 return OperationResult.Success(deleteDTO);
@@ -629,9 +629,9 @@ namespace ZaldeTec.Services
 
         public async Task<IOperationResult<AdminDirectoryRelatedDto>> GetAdminDirectoryRelatedAsync(int directoryId)
         {
-            // Rights are checked before the id is validated, so callers without Drill read get
+            // Rights are checked before the id is validated, so callers without DirectoryManagement read get
             // AccessDenied even for an invalid id.
-            var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Read);
+            var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Read);
 
             if (!hasPermissions)
             {
@@ -665,7 +665,7 @@ namespace ZaldeTec.Services
             var userId = await _usersService.GetCurrentUserIdAsync();
 
             // The admin read right is checked for the current user id, passed explicitly.
-            var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Read, userId);
+            var hasPermissions = await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Read, userId);
 
             if (!hasPermissions)
             {
@@ -696,7 +696,7 @@ namespace ZaldeTec.Services
                     })
                     .ApplySearchFilter(request, true)
                     .ApplyFilter(request)
-                    .OrderByDescending(x => x.DateCreated, OrderMode.Descending)
+                    .OrderByDescending(x => x.DateCreated, OrderMode.Default)
                     .ApplyOrdering(request)
                     .ToPagedListAsync(request, cancellationToken));
             }
@@ -715,7 +715,7 @@ namespace ZaldeTec.Services
         {
             try
             {
-                if (!await _accessService.IsMethodAccessible(AdminPageType.Drill, AllowOperationType.Delete))
+                if (!await _accessService.IsMethodAccessible(AdminPageType.DirectoryManagement, AllowOperationType.Delete))
                 {
                     return OperationResult.AccessDenied();
                 }
@@ -735,7 +735,7 @@ namespace ZaldeTec.Services
                 await publisher.NotifySubscribersAsync(
                     new BulkResourcesRemovingMessage(ResourceType.Directory,
                                                      directoryIds,
-                                                     EventStage.AfterAccessCheck));
+                                                     EventStage.Started));
 
                 // An empty id list counts as success with nothing removed.
                 if (!directoryIds.Any())
@@ -757,7 +757,7 @@ namespace ZaldeTec.Services
                 {
                     foreach (var d in personal)
                     {
-                        await _auditService.AddEventAuditRecordAsync(LoggableAction.Drill,
+                        await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete,
                             "directory",
                             d.Name,
                             d.Id,
@@ -782,7 +782,7 @@ namespace ZaldeTec.Services
 
                 foreach (var n in directories)
                 {
-                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Drill,
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete,
                         "directory",
                         n.Name,
                         n.Id,
@@ -795,14 +795,14 @@ namespace ZaldeTec.Services
                 await publisher.NotifySubscribersAsync(
                     new BulkResourcesRemovingMessage(ResourceType.Directory,
                                                      directoryIds,
-                                                     EventStage.FixingChanged));
+                                                     EventStage.Fixed));
 
                 await _dbContext.SaveChangesAsync();
 
                 await publisher.NotifySubscribersAsync(
                     new BulkResourcesRemovingMessage(ResourceType.Directory,
                                                      directoryIds,
-                                                     EventStage.AfterChangesCommitted));
+                                                     EventStage.Completed));
 
                 return OperationResult.Success();
             }

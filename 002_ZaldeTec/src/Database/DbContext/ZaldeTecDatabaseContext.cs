@@ -139,7 +139,7 @@ namespace ZaldeTec.Database.DbContext
         public virtual DbSet<UserConnector> UserConnectors => Set<UserConnector>();
         public virtual DbSet<LdapUserConnectorSetting> LdapUserConnectorSettings => Set<LdapUserConnectorSetting>();
         public virtual DbSet<UserConnectorReference> UserConnectorReferences => Set<UserConnectorReference>();
-        public virtual DbSet<SharedResource> SharedResources => Set<SharedResource>();
+        public virtual DbSet<Entities.SharedResource> SharedResources => Set<Entities.SharedResource>();
         public virtual DbSet<AutoSavedDashboardData> AutoSavedDashboardData => Set<AutoSavedDashboardData>();
         public virtual DbSet<Restriction> Restrictions => Set<Restriction>();
         [Obsolete("Разбито на Expression и ExpressionApplicationReference. Удалить в 1.34")]

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Interfaces;
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.Identity;
@@ -10,7 +11,7 @@ namespace ZaldeTec.Database.Entities;
 /// A connection to a source database, folder, file store or the data warehouse. Parameters hold
 /// the connection settings as name/value pairs; DataSets are the datasets read from it.
 /// </summary>
-public class DataSource
+public class DataSource : IResourceWithOwner<int>
 {
     [Key]
     public int Id { get; set; }

@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Interfaces;
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
@@ -7,7 +8,7 @@ namespace ZaldeTec.Database.Entities;
 /// <summary>
 /// A folder of applications (and of shared resources and e-mail reports, which are deleted with it).
 /// </summary>
-public class Directory
+public class Directory : IResourceWithOwner<int>
 {
     [Key]
     public int Id { get; set; }

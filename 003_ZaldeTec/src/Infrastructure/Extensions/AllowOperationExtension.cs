@@ -5,10 +5,10 @@ namespace ZaldeTec.Infrastructure.Extensions;
 public static class AllowOperationExtension
 {
     /// <summary>
-    /// Returns true only for All, Rud and Ud; every other operation type returns false.
+    /// Returns true only for Read, Update and Delete; every other operation type returns false.
     /// </summary>
     public static bool IsRUD(this AllowOperationType operationType) => 
-        operationType == AllowOperationType.All || 
-        operationType == AllowOperationType.Rud || 
-        operationType == AllowOperationType.Ud;
+        operationType == AllowOperationType.Read || 
+        operationType == AllowOperationType.Update || 
+        operationType == AllowOperationType.Delete;
 }

@@ -13,6 +13,8 @@ using ReadAllowedSharedResourcesInfo = ZaldeTec.Services.Access.Checkers.Base.Sc
 
 namespace ZaldeTec.Services.Access;
 
+using SharedResource = ZaldeTec.Database.Entities.SharedResource;
+
 /// <summary>
 /// Grants anonymous link-ticket visitors read-only access to one shared resource and the
 /// application it belongs to.

@@ -134,7 +134,7 @@ namespace ZaldeTec.Services.BackgroundProcesses
             // "reports/a.csv" becomes reports/a.csv.
             var parsedBody = body.Trim('"');
 
-            if (type == BackgroundProcessType.FormsDataColumnCreation)
+            if (type == BackgroundProcessType.ExportApplicationData)
             {
                 // This type returns an array: ["a.csv","b.csv"] gives a.csv and b.csv. Items are
                 // split on every comma, and "[]" gives one empty entry.

@@ -209,7 +209,7 @@ public class BackgroundProcessesService : IBackgroundProcessesService
                     }
 
                     details.Add(new DetailsDownloadableArchiveDto(
-                        IncludedPath: fileOfArtifactPath,
+                        Path: fileOfArtifactPath,
                         IncludedFileName: fileNameOfArtifact));
                 }
             }
@@ -405,7 +405,7 @@ public class BackgroundProcessesService : IBackgroundProcessesService
                         var headerAuthorization = this._context.HttpContext!.Request.Headers["Authorization"];
                         var token = headerAuthorization.ToString().Split()[1];
                         var key = $"NewTokenForRestartedBackgroundProcess_{jobId}";
-                        await this._cache.SetAsync(key, token, cancellationToken: cToken);
+                        await this._cache.SetAsync(key, token, token: cToken);
 
                         var successStart = this._backgroundJobClient.Requeue(jobId!);
                         if (!successStart) throw new RejectOperationException(this._localizer["BackgroundProcess.RejectOperation", BackgroundProcessOperation.Restart.ToString()].ToString());
@@ -487,9 +487,9 @@ public class BackgroundProcessesService : IBackgroundProcessesService
                             if (artefactPath != null && artefactPath.Status == StatusOperation.Success && artefactPath.Result != null)
                             {
                                 Transaction.Current!.EnlistVolatile(new FileDeletionEnlistment<BackgroundProcessesService>(
-                                        fullFileName: artefactPath.Result,
+                                        filePath: artefactPath.Result,
                                         logger: this._logger,
-                                        operationCToken: cToken),
+                                        cToken: cToken),
                                     EnlistmentOptions.EnlistDuringPrepareRequired);
                             }
                         }
@@ -812,11 +812,9 @@ public class BackgroundProcessesService : IBackgroundProcessesService
         var result = type switch
         {
             BackgroundProcessType.ExportApplicationPdf or
-            BackgroundProcessType.ExportApplicationsListToPdf_MaximumDetailing or
             BackgroundProcessType.ExportDashboardPdf or
             BackgroundProcessType.ExportGraphPdf or
-            BackgroundProcessType.ExportApplicationData or
-            BackgroundProcessType.ImportApplicationsByXlsxFile => true,
+            BackgroundProcessType.ExportApplicationData => true,
 
             _ => false,
         };

@@ -68,7 +68,7 @@ public class BackgroundServerManagerService : IBackgroundServerManagerService
             return OperationResult.Error<string>(new ActionToInstanceBackgroundServerFailedException(
                 BackgroundServerErrors.ActionToInstanceBackgroundServerFailedException, ex, serverInstanceIdentifier));
         }
-        return OperationResult.Success(serverInstanceIdentifier);
+        return OperationResult.Success<string>(serverInstanceIdentifier);
     }
 
     private void CheckAllowedSendActionToServer(string instancePrefix, ActionToServer actionToServer)

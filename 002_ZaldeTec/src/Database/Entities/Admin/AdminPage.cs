@@ -10,6 +10,13 @@ public sealed class AdminPage
     public AdminPageType Key { get; set; }
 
     public List<AdminPageModifier> Modifiers { get; set; } = [];
+
+    /// <summary>
+    /// The menu group of the page (adminPages.json); a divider separates pages of different groups.
+    /// </summary>
+    public string? Group { get; set; }
+
+    public bool RequireDivider { get; set; }
 }
 
 /// <summary>

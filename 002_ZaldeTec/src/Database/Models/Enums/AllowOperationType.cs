@@ -54,4 +54,9 @@ public enum AllowOperationType
     /// Unloading data
     /// </summary>
     [Description("A")] ExportData = 9,
+
+    /// <summary>
+    /// Moving (of applications between folders: the folder checker allows it in shared folders only)
+    /// </summary>
+    [Description("M")] Move = 10,
 }

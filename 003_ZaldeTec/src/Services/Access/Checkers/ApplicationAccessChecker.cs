@@ -24,7 +24,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
     protected override Dictionary<BILicenseTypes, HashSet<AllowOperationType>> AllowedOperations { get; } =
         allowedOperations;
 
-    protected override ResourceType ResourceType { get; } = ResourceType.APPLICATIONS;
+    protected override ResourceType ResourceType { get; } = ResourceType.Application;
 
     public ApplicationAccessChecker(
         ICachedCurrentScopeUserInfo currentScopeUserInfo,
@@ -164,7 +164,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
                         x => x.Directory.OwnerId == user.UserId && x.Directory.DirectoryType == DirectoryType.Personal));
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.Directory:
-                    if (accessOperation is AllowOperationType.READ)
+                    if (accessOperation is AllowOperationType.Read)
                     {
                         // Reuses the directory checker's read filter, rebased onto
                         // Application.Directory. Reading an app then follows read access on its

@@ -39,7 +39,7 @@ public class DashboardAccessChecker : AccessCheckerBase<Dashboard, int>
     };
 
     protected override Dictionary<BILicenseTypes, HashSet<AllowOperationType>> AllowedOperations { get; } = allowedOperations;
-    protected override ResourceType ResourceType { get; } = ResourceType.DashBoard;
+    protected override ResourceType ResourceType { get; } = ResourceType.Dashboard;
 
     public DashboardAccessChecker(
         ICachedCurrentScopeUserInfo currentScopeUserInfo,

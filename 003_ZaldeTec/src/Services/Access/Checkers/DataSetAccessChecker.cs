@@ -20,7 +20,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
             [BILicenseTypes.Pro] =
             [
                 AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete,
-                AllowOperationType.DuplicateExportData
+                AllowOperationType.Duplicate
             ],
             [BILicenseTypes.MicroBase] = [AllowOperationType.Read]
         };
@@ -49,7 +49,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
 
         if (!IsAllowedOperation(accessOperation))
         {
-            return Leaf(resources: AccessChecker.OperationNotAllowed, expression: x => false);
+            return Leaf(AccessChecker.OperationNotAllowed, expression: x => false);
         }
 
         var user = await CurrentScopeUserInfo.GetInfoAsync();
@@ -66,7 +66,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
 
         var combinedNode = isAdmin | allowByLicenceAndRulesNode;
 
-        return Or(resources: string.Format(AccessChecker.AccessForOperation, accessOperation), combinedNode).Cached();
+        return Or(string.Format(AccessChecker.AccessForOperation, accessOperation), combinedNode).Cached();
     }
 
     private async Task<FilterNode<DataSet>> GetFilterByRulesAsync(AllowOperationType accessOperation)
@@ -102,7 +102,8 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
 
                         var isAllowedApplicationNode = Leaf(AccessChecker.ReadApplicationAccess,
                             expression: ExpressionsCombinerHelper.TransformToCollection<Application, DataSet>(applicationsLinqExpression,
-                                dataSetFromDashboard => dataSetFromDashboard.ApplicationDataSets.Select(ads => ads.Application)));
+                                dataSetFromDashboard => dataSetFromDashboard.ApplicationDataSets.Select(ads => ads.Application),
+                                ExpressionsCombinerHelper.CollectionOperationType.Any));
 
                         rulesFilters.Add(Or(defaultRule, accessOperation, isAllowedApplicationNode));
                     }
@@ -116,7 +117,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
 
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.OwnerPublishDuplicate:
-                    if (accessOperation == AllowOperationType.DuplicateExportData)
+                    if (accessOperation == AllowOperationType.Duplicate)
                     {
                         rulesFilters.Add(Leaf(defaultRule, accessOperation, expression: x => x.OwnerId == user.UserId));
                     }
@@ -140,7 +141,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
             }
         }
 
-        return Or(resources: string.Format(AccessChecker.AccessRulesForOperation, accessOperation),
+        return Or(string.Format(AccessChecker.AccessRulesForOperation, accessOperation),
             rulesFilters.ToArray());
     }
 }

@@ -48,7 +48,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
 
         if (!IsAllowedOperation(accessOperation))
         {
-            return Leaf(resources: AccessChecker.OperationNotAllowed, expression: x => false);
+            return Leaf(AccessChecker.OperationNotAllowed, expression: x => false);
         }
 
         var user = await CurrentScopeUserInfo.GetInfoAsync();
@@ -74,7 +74,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
                 break;
         }
 
-        return Or(resources: string.Format(AccessChecker.AccessForOperation, accessOperation), combinedNode).Cached();
+        return Or(string.Format(AccessChecker.AccessForOperation, accessOperation), combinedNode).Cached();
     }
 
     private async Task<FilterNode<DataSource>> GetFilterByRulesAsync(AllowOperationType accessOperation)
@@ -154,7 +154,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
             }
         }
 
-        return Or(resources: string.Format(AccessChecker.AccessRulesForOperation, accessOperation),
+        return Or(string.Format(AccessChecker.AccessRulesForOperation, accessOperation),
             rulesFilters.ToArray());
     }
 }

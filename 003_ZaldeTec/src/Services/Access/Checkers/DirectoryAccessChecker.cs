@@ -55,7 +55,7 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
         // need PIXBIPRO or PIXBIPRORENEWER.
         var hasLicense = allowedOperations[BILicenseTypes.Basic].Contains(accessOperation) 
             ? Leaf(AccessChecker.MinimumBaseLicense, x => user.LicenseType != BILicenseTypes.FreeVersion) 
-            : Leaf(AccessChecker.MinimumProLicense, x => user.LicenseType is BILicenseTypes.PIXBIPRO or BILicenseTypes.PIXBIPRORENEWER);
+            : Leaf(AccessChecker.MinimumProLicense, x => user.LicenseType == BILicenseTypes.PIXBIPRO || user.LicenseType == BILicenseTypes.PIXBIPRORENEWER);
         
         var filterByRules = await GetFilterByRulesAsync(accessOperation);
         var sharedDirectory = Leaf(AccessChecker.SharedDirectory, x => x.DirectoryType == DirectoryType.Shared);
@@ -81,7 +81,7 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
                 // Duplicate and Move stay limited to shared directories, even for admins.
                 adminAndUser &= sharedDirectory;
                 break;
-            case AllowOperationType.PublishThemes:
+            case AllowOperationType.Publish:
                 var inActiveLicense = Leaf(AccessChecker.InactiveLicense, x => !user.HasActiveBaseLicense);
                 // Reads as shared OR (personal AND owned AND HasActiveBaseLicense is false). The
                 // condition also narrows the admin path.
@@ -113,7 +113,7 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
                         rulesFilters.Add(Leaf(defaultRule, accessOperation, x => x.OwnerId == user.UserId));
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.OwnerPublishDuplicate:
-                    if (accessOperation is AllowOperationType.Publish or AllowOperationType.PublishThemes)
+                    if (accessOperation is AllowOperationType.Publish)
                         rulesFilters.Add(Leaf(defaultRule, accessOperation, x => x.OwnerId == user.UserId));
                     break;
                 case SecurityRuleExtensions.DefaultSecurityRuleType.DublicateThemes:
@@ -144,7 +144,7 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
         [BILicenseTypes.PIXBIPRORENEWER] = new HashSet<AllowOperationType>
-            { AllowOperationType.Create, AllowOperationType.Duplicate, AllowOperationType.Move, AllowOperationType.PublishThemes },
+            { AllowOperationType.Create, AllowOperationType.Duplicate, AllowOperationType.Move, AllowOperationType.Publish },
         [BILicenseTypes.Basic] = new() { AllowOperationType.Create },
     };
 }

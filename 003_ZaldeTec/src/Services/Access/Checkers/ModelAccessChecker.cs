@@ -62,7 +62,7 @@ public sealed class ModelAccessChecker : AccessCheckerBase<ModelApplication, int
         // if user have base license then he can perform certain operations for models
         var hasLicense = allowedOperations[BILicenseTypes.Basic].Contains(accessOperation) 
             ? Leaf(AccessChecker.MinimumBaseLicense, x => user.LicenseType != BILicenseTypes.FreeVersion) 
-            : Leaf(AccessChecker.MinimumProLicense, x => user.LicenseType is BILicenseTypes.PIXBIPRO or BILicenseTypes.PIXBIPRORENEWER);
+            : Leaf(AccessChecker.MinimumProLicense, x => user.LicenseType == BILicenseTypes.PIXBIPRO || user.LicenseType == BILicenseTypes.PIXBIPRORENEWER);
 
         var filterByRules = await GetFilterByRulesAsync(accessOperation);
         

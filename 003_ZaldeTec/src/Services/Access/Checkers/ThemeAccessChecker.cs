@@ -35,7 +35,7 @@ namespace ZaldeTec.Services.Access.Checkers
                         AllowOperationType.Read,
                         AllowOperationType.Update,
                         AllowOperationType.Delete,
-						AllowOperationType.L
+						AllowOperationType.Duplicate
                     }
                 },
                 {
@@ -127,7 +127,7 @@ namespace ZaldeTec.Services.Access.Checkers
                         // Duplicating is granted on exactly the themes the user may read. The
                         // nested call asks for R, which never enters this branch, so the recursion
                         // stops after one level.
-                        if (accessOperation == AllowOperationType.L)
+                        if (accessOperation == AllowOperationType.Duplicate)
                         {
                             var viewThemesFilter = await GetFilterAsync(AllowOperationType.Read);
                             rulesFilters.Add(Or(defaultRule, accessOperation, new[] { viewThemesFilter }));
@@ -157,7 +157,7 @@ namespace ZaldeTec.Services.Access.Checkers
                     case SecurityRuleExtensions.DefaultSecurityRuleType.OwnerPublishDuplicate:
                         // Owners may duplicate their own themes, independent of the
                         // DublicateThemes rule.
-                        if (accessOperation == AllowOperationType.L)
+                        if (accessOperation == AllowOperationType.Duplicate)
                         {
                             rulesFilters.Add(Leaf(defaultRule, accessOperation, x => x.OwnerId == user.UserId));
                         }

@@ -6,6 +6,7 @@ using ZaldeTec.Core.Query.Interfaces;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.Access.Filters;
 

@@ -71,8 +71,8 @@ namespace ZaldeTec.Services.AuditArchivingServices.UseCases
                 // after the email is already sent, and that ends the whole orchestrated run.
                 var securityLoggableAction = emailMessageInfo.LogStorageType switch
                 {
-                    LogStorageType.AuditRecord => SecurityLoggableAction.EmailSentAboutAuditLogStorageClose,
-                    LogStorageType.Notification => SecurityLoggableAction.EmailSentAboutNotificationLogStorageClose,
+                    LogStorageType.Tables => SecurityLoggableAction.TableLogIsCloseToOverflowNotificated,
+                    LogStorageType.CefFile => SecurityLoggableAction.CefFileLogIsCloseToOverflowNotificated,
                     _ => throw new NotImplementedException("Does not set log storage type for logging Email."),
                 };
                 await _auditService.AddSecurityAuditRecordAsync(securityLoggableAction,

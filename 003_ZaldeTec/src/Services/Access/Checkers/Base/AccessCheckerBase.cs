@@ -59,12 +59,12 @@ namespace ZaldeTec.Services.Access.Checkers.Base
             return new LeafFilterNode<T>(rule, operationType, expression);
         }
 
-        public static FilterNode<T> Or(SecurityRule rule, AllowOperationType operationType, FilterNode<T>[] children)
+        public static FilterNode<T> Or(SecurityRule rule, AllowOperationType operationType, params FilterNode<T>[] children)
         {
             return new OrFilterNode<T>(rule, operationType, children);
         }
 
-        public static FilterNode<T> Or(string text, FilterNode<T>[] children)
+        public static FilterNode<T> Or(string text, params FilterNode<T>[] children)
         {
             return new OrFilterNode<T>(text, children);
         }

@@ -133,7 +133,7 @@ namespace ZaldeTec.Services.Access.Checkers.Base
             => resourceType switch
             {
                 ResourceType.Application => CheckAsync<Application, int>(resourceId, accessOperation, cToken),
-                ResourceType.ModelApplication => CheckAsync<ModelApplication, int>(resourceId, accessOperation, cToken),
+                ResourceType.Model => CheckAsync<ModelApplication, int>(resourceId, accessOperation, cToken),
                 ResourceType.Directory => CheckAsync<Directory, int>(resourceId, accessOperation, cToken),
                 ResourceType.Dashboard => CheckAsync<Dashboard, int>(resourceId, accessOperation, cToken),
                 ResourceType.DataSource => CheckAsync<DataSource, int>(resourceId, accessOperation, cToken),
