@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Interfaces;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ETL.LoadScheduler;
 using ZaldeTec.Database.Entities.Identity;

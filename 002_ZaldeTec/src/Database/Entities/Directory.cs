@@ -1,3 +1,4 @@
+using ZaldeTec.Database.Models.Interfaces;
 using System.ComponentModel.DataAnnotations;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
