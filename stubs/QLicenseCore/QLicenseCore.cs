@@ -90,7 +90,7 @@ namespace QLicenseCore
     {
         public LicenseStatus Status { get; set; }
 
-        public object Entity { get; set; }
+        public Entities.LicenseEntity Entity { get; set; }
 
         public string ValidationMsg { get; set; }
     }
@@ -118,14 +118,24 @@ namespace QLicenseCore
     }
 }
 
+namespace QLicenseCore.Entities
+{
+    /// <summary>
+    /// A licence as a licence file describes it; ID is its UID.
+    /// </summary>
+    public abstract class LicenseEntity
+    {
+        public string ID { get; set; }
+    }
+}
+
 namespace QLicenseCore.Entities.Impl
 {
     /// <summary>
     /// A user licence as a licence file describes it.
     /// </summary>
-    public class BIUserLicense
+    public class BIUserLicense : LicenseEntity
     {
-        public string ID { get; set; }
 
         public BILicenseTypes BILicenseType { get; set; }
 

@@ -21,7 +21,6 @@ using ZaldeTec.Exceptions.Licenses;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.License;
-using ZaldeTec.ViewModels.Shared;
 using QLicenseCore;
 using System.Data.Common;
 using System.Linq.Expressions;
@@ -191,7 +190,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
     /// </summary>
     public async Task<IOperationResult<LicenseRule>> CreateAsync(LicenseRule entity, CancellationToken token = default)
     {
-        var existingEntity = await _db.LicenseRules.AnyAsync(a => a.Name == entity.Name, token: token);
+        var existingEntity = await _db.LicenseRules.AnyAsync(a => a.Name == entity.Name, cancellationToken: token);
 
         if (existingEntity)
             return OperationResult.Error<LicenseRule>(new ArgumentException(_localizer["RuleNameAlreadyExist", entity.Name]));
@@ -253,7 +252,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
     public async Task<OperationResult<PagedList<LicenseRule>>> GetPageAsync(LicenseRulePageRequest request)
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<PagedList<LicenseRule>>(new Exception(_localizer["AccessDenied"].ToString()), null);
 
@@ -272,7 +271,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
     public async Task<OperationResult<LicenseRule>> GetAsync(int id, CancellationToken token = default)
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<LicenseRule>(new Exception(_localizer["AccessDenied"].ToString()), null);
 
@@ -318,7 +317,7 @@ public sealed class LicenseRuleService : ILicenseRuleService
 
             (nameof(licenseRuleRequest.Enable), licenseRule.Enable.ToString(), licenseRuleRequest.Enable.ToString()),
             (nameof(licenseRuleRequest.LicenseType), licenseRule.LicenseType.GetEnumDescriptionOrName(), licenseRuleRequest.LicenseType.GetEnumDescriptionOrName()),
-            (nameof(licenseRuleRequest.UserFilter), licenseRule.UserFilter.SecurityFiltersAsString(), licenseRuleRequest.UserFilter.SecurityFiltersAsString()),
+            (nameof(licenseRuleRequest.UserFilter), SecurityFilterHelper.SecurityFiltersAsString(licenseRule.UserFilter), SecurityFilterHelper.SecurityFiltersAsString(licenseRuleRequest.UserFilter)),
             (nameof(licenseRuleRequest.ApplyToNewUserOnly), licenseRule.ApplyToNewUserOnly.ToString(), licenseRuleRequest.ApplyToNewUserOnly.ToString())
         ];
         List<ChangedParameterRecord> parameters = [];
@@ -432,8 +431,8 @@ public sealed class LicenseRuleService : ILicenseRuleService
     /// </summary>
     public async Task<OperationResult<PagedList<LicenseTypeViewRecord>>> GetLicensesTypes()
     {
-        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.ActionLog, AllowOperationType.Read);
-        isAccessible = isAccessible && await _adminAccessService.IsMethodAccessible(AdminPageType.LicenseRules, AllowOperationType.Read);
+        var isAccessible = await _adminAccessService.IsMethodAccessible(AdminPageType.Logs, AllowOperationType.Read);
+        isAccessible = isAccessible && await _adminAccessService.IsMethodAccessible(AdminPageType.LicensesRules, AllowOperationType.Read);
         if (!isAccessible)
             return OperationResult.AccessDenied<PagedList<LicenseTypeViewRecord>>(new Exception(_localizer["AccessDenied"].ToString()), null);
 

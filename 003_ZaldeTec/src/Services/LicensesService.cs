@@ -51,7 +51,7 @@ using LicenseStatus = QLicenseCore.LicenseStatus;
 using LicenseInfo = QLicenseCore.LicenseInfo;
 using UserLicense = ZaldeTec.Database.Entities.Licenses.UserLicense;
 using PluginLicense = ZaldeTec.Database.Entities.Licenses.PluginLicense;
-using ILicense = ZaldeTec.Database.Entities.Licenses.ILicense;
+using ILicense = QLicenseCore.ILicense;
 
 namespace ZaldeTec.Services;
 
@@ -609,8 +609,8 @@ public class LicensesService : ILicensesService
         // Expired is distinguished from other failures only by the case-sensitive substring
         // "expired" in the validator message.
         var errorType = licenseResult.ValidationMsg?.Contains("expired") is true
-            ? ErrorLicenseType.Expired
-            : ErrorLicenseType.Other;
+            ? ErrorLicenseType.ExpiredLicense
+            : ErrorLicenseType.InvalidLicense;
 
         var errorLicense = new ErrorLicense
         {
@@ -951,7 +951,7 @@ public class LicensesService : ILicensesService
         var allocationResult = await LicenseAllocationToUsersList(usersToAllocate, licenseType,
             licenseRuleId, usersRuleIds, cToken);
 
-        if (allocationResult.Status != StatusOperation.Succeed)
+        if (allocationResult.Status != StatusOperation.Success)
         {
             return new OperationResult<ISet<string>>(allocationResult.Status, new HashSet<string>());
         }
@@ -980,7 +980,7 @@ public class LicensesService : ILicensesService
             .Select(s => new { id = s.Key, name = s.Value })
             .ToArray();
         
-        await LogLicenseChange(analystLicenses, SecurityLoggableAction.RevokeAnalystLicenses);
+        await LogLicenseChange(analystLicenses, SecurityLoggableAction.AnalystLicencesRevoked);
         await LogLicenseChange(proAnalystLicenses, SecurityLoggableAction.ProLicencesRevoked);
         await LogLicenseChange(baseLicenses, SecurityLoggableAction.BaseLicencesRevoked);
         
@@ -994,9 +994,9 @@ public class LicensesService : ILicensesService
         {
             var actionType = licenseTypeUsers.Key switch
             {
-                BILicenseTypes.Base => SecurityLoggableAction.AllocateBaseLicenses,
-                BILicenseTypes.Analyst => SecurityLoggableAction.AllocateAnalystLicenses,
-                BILicenseTypes.ProAnalyst => SecurityLoggableAction.AllocateProAnalystLicenses,
+                BILicenseTypes.Base => SecurityLoggableAction.BaseLicencesAllocated,
+                BILicenseTypes.Analyst => SecurityLoggableAction.AnalystLicencesAllocated,
+                BILicenseTypes.ProAnalyst => SecurityLoggableAction.ProLicencesAllocated,
                 _ => throw new ArgumentOutOfRangeException(nameof(licenseType), licenseType, null)
             };
             await _auditService.AddSecurityAuditRecordAsync(actionType, ImportanceLevel.Info,
@@ -1133,7 +1133,7 @@ public class LicensesService : ILicensesService
                     if (licType is BILicenseTypes.Analyst or BILicenseTypes.ProAnalyst)
                     {
                         var normalDir = await _db.Directories.FirstOrDefaultAsync(d =>
-                            d.DirectoryType == DirectoryType.User && d.OwnerId == userId, cToken);
+                            d.DirectoryType == DirectoryType.Personal && d.OwnerId == userId, cToken);
                         if (normalDir?.Locked == true)
                         {
                             normalDir.Locked = false;
@@ -1143,7 +1143,7 @@ public class LicensesService : ILicensesService
                     else if (licType == BILicenseTypes.Base)
                     {
                         var myDir = await _db.Directories.FirstOrDefaultAsync(d =>
-                            d.DirectoryType == DirectoryType.User && d.OwnerId == userId, cToken);
+                            d.DirectoryType == DirectoryType.Personal && d.OwnerId == userId, cToken);
                         if (myDir != null)
                         {
                             myDir.Locked = true;
@@ -1188,8 +1188,8 @@ public class LicensesService : ILicensesService
     {
         // Only licenses whose type the caller may edit are withdrawn: the Base page covers Base,
         // and the Pro page covers Analyst and ProAnalyst. Other users are skipped silently.
-        var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesBase, AllowOperationType.Update, null, cToken);
-        var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.UserLicensesPro, AllowOperationType.Update, null, cToken);
+        var licenseBaseAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensesBase, AllowOperationType.Update, null, cToken);
+        var licenseProAccess = await _accessService.IsMethodAccessible(AdminPageType.LicensesPro, AllowOperationType.Update, null, cToken);
 
         List<BILicenseTypes> accessibleLicenses = [];
         if (licenseBaseAccess)
@@ -1308,7 +1308,7 @@ public class LicensesService : ILicensesService
                     var allocationResult = await LicenseAllocationToUsersList([userId], rule.LicenseType, rule.Id, cToken: cToken);
                     if (allocationResult.Status == StatusOperation.NotFound)
                     {
-                        _logger.LogError(new LicenseNotFoundException("licNotFound").ToString());
+                        _logger.LogError(new ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions.LicenseNotFoundException("licNotFound").ToString());
                     }
                     // Returns true once a rule matched, even when no license was free; that case
                     // is only logged. Returns false when no rule matches or a non-cancellation
@@ -1514,7 +1514,7 @@ public class LicensesService : ILicensesService
                     InitialEstimatedCompletionTime = estimatedCompletionTime,
                     ProcessedLicenses = new ConcurrentBag<ILicense?>(),
                     FailedLicenses = new ConcurrentBag<ErrorLicense>(),
-                    JobStatus = JobStatus.Processing
+                    JobStatus = JobStatus.InProgress
                 };
 
                 // When nothing is left after this chunk, no background job is started and the job
@@ -1645,7 +1645,7 @@ public class LicensesService : ILicensesService
                     throw savingResult.Exception;
                 }
 
-                jobInfo.JobStatus = JobStatus.Completed;
+                jobInfo.JobStatus = JobStatus.Finished;
 
                 int proLicenseCount = 0;
                 int baseLicenseCount = 0;

@@ -8,7 +8,6 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.ViewModels.GPT;
 using Betalgo.Ranul.OpenAI.ObjectModels.RequestModels;
-using static ZaldeTec.Core.SerializationTypes.ChipInfo;
 using ZaldeTec.Resources.FileResources;
 using System.Text.Json;
 

@@ -8,7 +8,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.ViewModels.GPT;
-using static ZaldeTec.Core.SerializationTypes.ChipInfo;
 using ZaldeTec.Resources.FileResources;
 using System.Net.Http.Headers;
 using System.Text;

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
-using ZaldeTec.DTOs.LicenceRuleDTOs;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.DTOs.DataSetFields;

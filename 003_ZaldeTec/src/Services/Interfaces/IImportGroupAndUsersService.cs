@@ -1,6 +1,5 @@
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.DTOs.Pagination;
 using ZaldeTec.DTOs.UserGroupDTOs;
 using ZaldeTec.ViewModels.UserGroup;
 using ZaldeTec.Core.Operations;

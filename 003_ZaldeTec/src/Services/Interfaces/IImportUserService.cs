@@ -1,6 +1,5 @@
 using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
-using ZaldeTec.DTOs.Pagination;
 using ZaldeTec.DTOs.UsersDTOs;
 using ZaldeTec.ViewModels.User;
 using ZaldeTec.Core.Operations;

@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.DTOs.Pagination;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.ViewModels.License;

@@ -3,14 +3,11 @@ using Microsoft.AspNetCore.Http;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.DTOs.LicenseDTOs;
 using ZaldeTec.ViewModels.License;
-using ZaldeTec.ViewModels.Access.OtherOrigins;
-using ZaldeTec.ViewModels.MainMapModeling;
 using QLicenseCore;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities.Licenses;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.Licenses;
 using LicenseUsageViewModel = ZaldeTec.ViewModels.License.LicenseUsageViewModel;
 
 namespace ZaldeTec.Services.Interfaces;

@@ -389,5 +389,15 @@ public enum SecurityLoggableAction
     /// Archive BI model executed (its CEF message also carries the object name as duser)
     /// </summary>
     [Description("Archive BI model executed")]
-    ArchiveBIModelExecute = 66
+    ArchiveBIModelExecute = 66,
+    /// <summary>
+    /// Analyst licence(s) allocated
+    /// </summary>
+    [Description("Analyst licence(s) allocated")]
+    AnalystLicencesAllocated = 67,
+    /// <summary>
+    /// Analyst licence(s) revoked
+    /// </summary>
+    [Description("Analyst licence(s) revoked")]
+    AnalystLicencesRevoked = 68
 }
