@@ -114,7 +114,7 @@ public sealed class EmailReportsService : IEmailReportsService
             // are applied on top of it before the query runs.
             var pagedList = await result.Result
                 .OrderByDescending(x => x.DateCreated)
-                .ApplySearchFilter(request, applySearchIdFilter: true)
+                .ApplySearchFilter(request)
                 .ApplyOrdering(request)
                 .ApplyFilter(request)
                 .ToPagedListAsync(request, cToken);
@@ -255,7 +255,7 @@ public sealed class EmailReportsService : IEmailReportsService
             await _auditService.AddEventAuditRecordAsync(
                 LoggableAction.Delete,
                 "emailReport",
-                resourceName: null,
+                operationObjectName: null,
                 id,
                 "Failed",
                 ex.Message);
@@ -366,7 +366,7 @@ public sealed class EmailReportsService : IEmailReportsService
                                 resource,
                                 baseUrl,
                                 userId,
-                                new PdfExportOptionsDto(Orientation: emailReport.Orientation, Format: emailReport.Format, Culture: culture)
+                                new PdfExportOptionsDto(Orientation: emailReport.Orientation, Format: emailReport.Format, CultureInfo: culture)
                             ),
                             cToken);
 
@@ -387,11 +387,11 @@ public sealed class EmailReportsService : IEmailReportsService
                         var mailMessageData = new MailMessageRequest(
                             emailReport.MessageSubject,
                             emailReport.MessageBody,
-                            destinationHead: to,
-                            destinationCc: cc,
-                            source: null,
-                            attachments: attachments,
-                            isMessageBodyHtml: true);
+                            Senders: new List<ICorrespondent>(),
+                            Recipients: to,
+                            CopyRecipients: cc,
+                            Attachments: attachments,
+                            IsMessageBodyHtml: true);
 
                         var sendingResult = await _messageService.SendMailAsync(mailMessageData, cToken);
 

@@ -71,7 +71,7 @@ public sealed class FilesService : IFilesService
 					await stream.CopyToAsync(fileStream);
 			}
 
-			return Success(fileName);
+			return Success<string>(fileName);
 		}
 		catch (Exception e)
 		{
@@ -454,7 +454,7 @@ public sealed class FilesService : IFilesService
 	{
 		var path = Path.Combine(GetBackgroundProcessArtifactsFolderPath(), fileName);
 
-		return File.Exists(path) ? Success(path) : NotFound(path);
+		return File.Exists(path) ? Success<string>(path) : NotFound<string>(message: path);
 	}
 
 	public IOperationResult<DetailsDownloadableArchiveDto> GetDetailsDownloadableArchive(string fileName, string searchedPostfix)
@@ -482,7 +482,7 @@ public sealed class FilesService : IFilesService
 		{
 			var getResult = GetPhysicalPathOfBackgroundProcessArtifact(fileName);
 			if (getResult.Status != StatusOperation.Success)
-				return getResult.Exception != null ? Error(getResult.Exception) : getResult.ToResult();
+				return getResult.Exception != null ? Error(getResult.Exception) : (IOperationResult)getResult;
 
 			File.Delete(getResult.Result);
 			return Success();

@@ -169,7 +169,7 @@ public class FormulaFieldsService : IFormulaFieldsService
             // Replace rewrites every occurrence of this placeholder at once, so a repeated id just
             // repeats a no-op replace.
             result = result.Replace(NamingHelper.GetFieldIdInFormulaPattern(fieldId),
-                $"'{currentField.DataSetName}'[{currentField.ColumnAlias}]");
+                $"'{currentField.Value.DataSetName}'[{currentField.Value.ColumnAlias}]");
         }
 
         var formulasMatch = GetMatches(inputFormula, FormulaIdPattern);
@@ -179,7 +179,7 @@ public class FormulaFieldsService : IFormulaFieldsService
             var formulaId = int.Parse(formulaMatch.Value.Remove(formulaMatch.Value.Length - 1, 1).Remove(0, 1)
                 .Split('_')[1]);
             var currentFormula = _applicationDataContainer!.Formulas.FirstOrDefault(x => x.Id == formulaId);
-            if (currentFormula is null)
+            if (currentFormula == default)
                 throw new FormulaNotFoundException($"Formula with id {formulaId} not found in formulas {inputFormula}");
             result = result.Replace(NamingHelper.GetFormulaIdPattern(formulaId), $"[{currentFormula.Title}]");
         }
@@ -247,7 +247,7 @@ public class FormulaFieldsService : IFormulaFieldsService
         }
 
         var nameReplacerFactory =
-            new ReplacerInFormulaLightweightFactory(
+            new ZaldeTec.Formulas.Helpers.NameReplacers.Decorators.Lightweight.ReplacerInFormulaLightweightFactory(
                 new FullNameReplacerInFormulaByRegexFactory());
         foreach (var field in GetGardeBexFields(gardeBexFields, appId))
         {

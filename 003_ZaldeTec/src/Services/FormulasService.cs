@@ -33,6 +33,7 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.SerializationTypes.Formulas.Cache;
 using ZaldeTec.SerializationTypes.Variables;
@@ -98,7 +99,7 @@ public sealed partial class FormulasService : IFormulasService
     /// Returns null when the config has neither a shared id nor formula text. An unknown id makes
     /// First throw.
     /// </summary>
-    public (string FormulaId, string Title)? GetFormulaStringWithTitleOrDefaultAsync(DataConfigItem config)
+    public (string formula, string title)? GetFormulaStringWithTitleOrDefaultAsync(DataConfigItem config)
     {
         if (config.Properties.Id != 0)
         {
@@ -413,13 +414,13 @@ public sealed partial class FormulasService : IFormulasService
             // dataset. Type checking therefore stops at the first unresolved reference.
             var generator = new FormulaGenerator(_localizer, variables, GetPublicFormula());
             tree = generator.GetTree(formulaOriginal, new TypeFormulaVisitor(
-                (fieldAlias, dsName) => GetField(fieldAlias, dsName, appId).DataType,
+                (fieldAlias, dsName) => (ASTNodeType)GetField(fieldAlias, dsName, appId).DataType,
                 variables,
                 GetPublicFormula(),
                 _localizer));
 
             // The result type is taken from the tree before the visitor runs.
-            expressionList.DataType = tree.GetASTTreeType();
+            expressionList.DataType = (DataSetFieldDataType)tree.GetASTTreeType();
             oTracingScope.Log($"{expressionList.DataType} expression list datatype got.");
         }
         catch (FormulaNotFoundEntityException)
@@ -631,7 +632,7 @@ public sealed partial class FormulasService : IFormulasService
                                 fromCache = false;
                                 return await RemoveFilters(expressionPropertiesList, appId, variable, configAdditional);
                             },
-                            cancellationToken: cToken)
+                            token: cToken)
                         .GetSynchronousResult();
                     if (fromCache)
                         tracingScope.Log("Got from cache");
@@ -661,7 +662,7 @@ public sealed partial class FormulasService : IFormulasService
             return _variableCache.GetOrSetAsync(
                     key.GetHashCode().ToString(),
                     async _ => await GetVariableValue(appId, variable, filters.Main, filters.Additional!, cToken),
-                    cancellationToken: cToken)
+                    token: cToken)
                 .GetSynchronousResult();
         }
 
@@ -679,7 +680,7 @@ public sealed partial class FormulasService : IFormulasService
         using var tracingScope = _traceEventsLogger.DeriveTraceEventsLogScope($"Variable calculation: {variable}");
         var dataWarehouseHandler = _dataHandlersService.GetDataWarehouseHandler(_applicationDataContainer.DataSource.DataSourceType);
         QueryBuilder queryBuilder = await dataWarehouseHandler.ConstructVariableQuery(appId, dataConfigValue, configAdditional, cToken);
-        var queryResult = await dataWarehouseHandler.GetDataSourceQueryResult(_applicationDataContainer.DataSource, true, queryBuilder, cToken: cToken);
+        var queryResult = await dataWarehouseHandler.GetDataSourceQueryResult(_applicationDataContainer.DataSource, true, queryBuilder, maxRows: null, cToken: cToken);
         // The variable is read from the last column of the query. If every row holds the same
         // value there, that value is returned. Rows [A, 5] and [B, 5] give 5. Rows [A, 5] and [B,
         // 6] give "null". An empty result has zero distinct values and also gives "null".

@@ -62,7 +62,7 @@ public sealed class GeoServerSettingsService
 				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(result.Exception);
 				case StatusOperation.NotFound:
-					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+					return OperationResult.NotFound<GeoServerSetting>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 				default:
 					break;
 			}
@@ -73,7 +73,7 @@ public sealed class GeoServerSettingsService
 				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(geoServerSetting.Exception);
 				case StatusOperation.NotFound:
-					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+					return OperationResult.NotFound<GeoServerSetting>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 				default:
 					break;
 			}
@@ -186,7 +186,7 @@ public sealed class GeoServerSettingsService
 				case StatusOperation.Exception:
 					return OperationResult.Error<GeoServerSetting>(serverResult.Exception);
 				case StatusOperation.NotFound:
-					return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+					return OperationResult.NotFound<GeoServerSetting>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 				default:
 					break;
 			}
@@ -219,7 +219,7 @@ public sealed class GeoServerSettingsService
 			case StatusOperation.Exception:
 				return OperationResult.Error<GeoServerSetting>(settingsResult.Exception);
 			case StatusOperation.NotFound:
-				return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+				return OperationResult.NotFound<GeoServerSetting>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 			default:
 				break;
 		}
@@ -230,7 +230,7 @@ public sealed class GeoServerSettingsService
 			case StatusOperation.Exception:
 				return OperationResult.Error<GeoServerSetting>(serverResult.Exception);
 			case StatusOperation.NotFound:
-				return OperationResult.NotFound<GeoServerSetting>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+				return OperationResult.NotFound<GeoServerSetting>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 			default:
 				break;
 		}
@@ -249,7 +249,7 @@ public sealed class GeoServerSettingsService
 
 		if (result.Status == StatusOperation.NotFound)
 		{
-			return OperationResult.NotFound<IEnumerable<LayersGraphNode>>(new(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
+			return OperationResult.NotFound<IEnumerable<LayersGraphNode>>(new Exception(_localizer["GeoServer.GeoServerSettingNotFound"].ToString()));
 		}
 
 		var layersGraph = await _geoServerHttpConnector.GetLayersGraphAsync(result.Result);

@@ -53,12 +53,12 @@ public sealed class GeoServersService : IGeoServersService
         {
             switch (geoServerType)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                 {
 
                     // The kind comes from the caller rather than from stored rows, so the database
                     // is not read to pick the handler.
-                    var result = await _settingsRepository.GetAllWhereAsync();
+                    var result = await _settingsRepository.GetAllWhereAsync(filter: null);
 
                     var list = result.Result;
                     
@@ -94,7 +94,7 @@ public sealed class GeoServersService : IGeoServersService
 
             switch (geoServer.Type)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                     {
                         var result = await _geoServerSettingsService.GetAsync(id, cToken);
 
@@ -129,7 +129,7 @@ public sealed class GeoServersService : IGeoServersService
         {
             switch (input.Type)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                 {
                     // The request is mapped to the entity before the handler runs, so mapping
                     // failures are logged and returned as error results.
@@ -173,7 +173,7 @@ public sealed class GeoServersService : IGeoServersService
             
             switch (input.Type)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                 {
                     var geoServerSetting = _mapper.Map<GeoServerSetting>(input);
                     
@@ -211,7 +211,7 @@ public sealed class GeoServersService : IGeoServersService
             
             switch (geoServer.Type)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                 {
                     var result = await _geoServerSettingsService.DeleteAsync(id, cToken);
                     return result;
@@ -233,7 +233,7 @@ public sealed class GeoServersService : IGeoServersService
     {
         try
         {
-            var geoServer = await _db.GeoServers.FirstOrDefaultAsync(gs => gs.Id == id, cToken: cToken);
+            var geoServer = await _db.GeoServers.FirstOrDefaultAsync(gs => gs.Id == id, cancellationToken: cToken);
 
             // A missing id returns NotFound directly, without logging.
             if (geoServer == null) 
@@ -241,7 +241,7 @@ public sealed class GeoServersService : IGeoServersService
 
             switch (geoServer.Type)
             {
-                case GeoServerType.SETTING:
+                case GeoServerType.GeoServer:
                 {
                     var result = await _geoServerSettingsService.GetLayersGraphAsync(id, cToken);
 

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using Hangfire;
+using Hangfire.Storage;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Interfaces;
 

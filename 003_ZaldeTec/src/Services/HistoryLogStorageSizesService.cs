@@ -64,7 +64,7 @@ public sealed class HistoryLogStorageSizesService : IHistoryLogStorageSizesServi
         catch (OperationCanceledException e)
         {
             // Cancellation is returned as a Cancelled result, not thrown.
-            return new OperationResult<DateTime>(StatusOperation.Aborted, e, default);
+            return new OperationResult<DateTime>(StatusOperation.Aborted, e);
         }
         catch (Exception e)
         {

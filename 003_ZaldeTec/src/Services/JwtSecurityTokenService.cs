@@ -90,10 +90,8 @@ public sealed class JwtSecurityTokenService : IJwtSecurityTokenService
     );
 
     var token = new JwtSecurityToken(
-        claims: claims,
-        issuedAt: DateTime.UtcNow,
-        expires: expires,
-        signingCredentials: credentials
+        new JwtHeader(credentials),
+        new JwtPayload(issuer: null, audience: null, claims: claims, notBefore: null, expires: expires, issuedAt: DateTime.UtcNow)
     );
 
     return new JwtSecurityTokenHandler().WriteToken(token);
@@ -119,10 +117,8 @@ public sealed class JwtSecurityTokenService : IJwtSecurityTokenService
     var nowTime = DateTime.UtcNow;
 
     var token = new JwtSecurityToken(
-        claims: claimsJwt,
-        issuedAt: nowTime,
-        expires: nowTime.AddMinutes(lifeTime + inactivityTime),
-        signingCredentials: GetSigningCredentials());
+        new JwtHeader(GetSigningCredentials()),
+        new JwtPayload(issuer: null, audience: null, claims: claimsJwt, notBefore: null, expires: nowTime.AddMinutes(lifeTime + inactivityTime), issuedAt: nowTime));
 
     // There is one cache key per user, so issuing a new refresh token deletes the previously
     // scheduled expiry job. The audit then fires only for the latest token.
@@ -164,14 +160,15 @@ public sealed class JwtSecurityTokenService : IJwtSecurityTokenService
 
       await _auditService.AddSecurityAuditRecordAsync(
       action: SecurityLoggableAction.TokenHasExpired,
-      importance: ImportanceLevel.None,
-      oldData: null,
-      newData: null,
-      changedFields: fields,
-      interactionResultType: "Success",
-      comment: "Token has expired",
-      authorizedUser: user,
-      ct: cToken);
+      importanceLevel: ImportanceLevel.Info,
+      operationObject: null,
+      operationObjectName: null,
+      operationObjectAddress: null,
+      changedParametersData: fields,
+      operationResult: "Success",
+      message: "Token has expired",
+      user: user,
+      cToken: cToken);
 
       _tokenLifetimeService.DropLastActionTime(user.Id);
       await _userTokenService.BlockActiveTokensAsync(user.Id);
@@ -262,10 +259,8 @@ public sealed class JwtSecurityTokenService : IJwtSecurityTokenService
     var nowTime = DateTime.UtcNow;
 
     var token = new JwtSecurityToken(
-        claims: claims,
-        issuedAt: nowTime,
-        expires: nowTime.AddMinutes(lifetimeInMinutes),
-        signingCredentials: GetSigningCredentials());
+        new JwtHeader(GetSigningCredentials()),
+        new JwtPayload(issuer: null, audience: null, claims: claims, notBefore: null, expires: nowTime.AddMinutes(lifetimeInMinutes), issuedAt: nowTime));
 
     return new JwtSecurityTokenHandler().WriteToken(token);
   }

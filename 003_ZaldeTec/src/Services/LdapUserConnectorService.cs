@@ -72,7 +72,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (Exception exc)
         {
-            return OperationResult.Error(exc);
+            return OperationResult.Error<int>(exc);
         }
     }
     
@@ -154,7 +154,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (OperationCanceledException ex)
         {
-            return OperationResult.Abort<LdapUserConnector>(ex, null);
+            return new OperationResult<LdapUserConnector>(StatusOperation.Aborted, ex);
         }
         catch (Exception exc)
         {
@@ -212,7 +212,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (OperationCanceledException ex)
         {
-            return OperationResult.Abort<LdapUserConnector>(ex, null);
+            return new OperationResult<LdapUserConnector>(StatusOperation.Aborted, ex);
         }
         catch (Exception exc)
         {
@@ -276,7 +276,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
             var connectorSettings = await _dbContext.LdapUserConnectorSettings
                 .Include(x => x.Connector)
                 .ThenInclude(x => x.LoadScheduler)
-                .FirstAsync(f => f.ConnectorId == id,  cToken: cToken);
+                .FirstAsync(f => f.ConnectorId == id,  cancellationToken: cToken);
             
             // The duplicate check runs only when the name actually changes (ordinal comparison),
             // and it excludes this connector itself.
@@ -333,7 +333,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
         catch (OperationCanceledException ex)
         {
-            return OperationResult.Abort<LdapUserConnector>(ex, null);
+            return new OperationResult<LdapUserConnector>(StatusOperation.Aborted, ex);
         }
         catch (Exception exc)
         {
@@ -393,7 +393,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                     // Audit and notification happen before DeleteAsync, while the user record
                     // still exists.
                     _auditService.AddUserAuditLogs(evvivioUser, ChangeType.Deleted);
-                    await _userMediator.Notify(evvivioUser, ChangeType.Deleted, cToken: cToken);
+                    await _userMediator.Notify(evvivioUser, ChangeType.Deleted, cancellationToken: cToken);
                     await _userManager.DeleteAsync(evvivioUser);
                     deletedUsersNames.Add(evvivioUser.UserName);
                 }
@@ -533,7 +533,7 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
                 _dbContext.LdapUserConnectorSettings
                     .Include(x => x.Connector)
                     .ThenInclude(x => x.LoadScheduler)
-                    .OrderByDescending(x => x.Connector.DateCreated, OrderMode.Descending)
+                    .OrderByDescending(x => x.Connector.DateCreated, OrderMode.Default)
 #pragma warning disable CA1416
                     .ProjectTo<LdapConnectorQueryModel>(_mapper.ConfigurationProvider)
                     .ApplyFilter(filter as IQueryFilter<LdapConnectorQueryModel>)

@@ -89,9 +89,8 @@ public sealed class LogStoragesService : ILogStoragesService
     {
         try
         {
-            // The type is stored as an int column, so the enum is cast for the query. Only the
-            // first matching row is returned.
-            var logStorage = await _db.LogStorages.FirstOrDefaultAsync(x => x.Type == (int)storageLogType, cToken);
+            // Only the first matching row is returned.
+            var logStorage = await _db.LogStorages.FirstOrDefaultAsync(x => x.Type == storageLogType, cToken);
 
             return logStorage != null ? OperationResult.Success<ILogStorage>(logStorage) : OperationResult.NotFound<ILogStorage>();
         }
@@ -114,7 +113,7 @@ public sealed class LogStoragesService : ILogStoragesService
     /// <returns>Returns the current size of the log storage (bytes).</returns>
     public Task<long> GetCurrentLogStorageSizeAsync(LogStorageType storageLogType)
     {
-        // Types other than Database and CefFile throw LogStorageTypeUndefinedException before any
+        // Types other than Tables and CefFile throw LogStorageTypeUndefinedException before any
         // measuring.
         var logSizeMeasurer = GetLogStorageSizeMeasurer(storageLogType);
 
@@ -155,7 +154,7 @@ public sealed class LogStoragesService : ILogStoragesService
         // Only Database and CefFile have a configured limit in megabytes. Any other type throws.
         var maxSize = storageLogType switch
         {
-            LogStorageType.Database => securityAuditSettings.MaxTableSize.GetValue<int>(),
+            LogStorageType.Tables => securityAuditSettings.MaxTableSize.GetValue<int>(),
             LogStorageType.CefFile => securityAuditSettings.MaxFileCefSize.GetValue<int>(),
             _ => throw new LogStorageTypeUndefinedException(_localizer["LogStorage.LogStorageTypeUndefined"])
         };
@@ -177,7 +176,7 @@ public sealed class LogStoragesService : ILogStoragesService
 
         switch (logStorageType)
         {
-            case LogStorageType.Database:
+            case LogStorageType.Tables:
                 archiveLogStrategy = new ArchiveTablesStrategy(_db, _localizer, _logger, _auditService);
                 break;
             case LogStorageType.CefFile:
@@ -229,7 +228,7 @@ public sealed class LogStoragesService : ILogStoragesService
         // order decides which one is used if several are registered. Other types throw.
         var measurer = storageLogType switch
         {
-            LogStorageType.Database => _logStorageSizeMeasurers.FirstOrDefault(m => m is LogStorageTablesMeasurer),
+            LogStorageType.Tables => _logStorageSizeMeasurers.FirstOrDefault(m => m is LogStorageTablesMeasurer),
             LogStorageType.CefFile => _logStorageSizeMeasurers.FirstOrDefault(m => m is LogStorageCefFileMeasurer),
             _ => throw new LogStorageTypeUndefinedException(_localizer["LogStorageTypeUndefined"])
         };

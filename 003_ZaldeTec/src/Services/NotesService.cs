@@ -296,8 +296,8 @@ public sealed partial class NotesService
         }
 
         note.Message = input.Message;
-        // ToHashSet drops images that compare equal.
-        note.Images = input.Images.ToHashSet();
+        // Distinct drops images that compare equal.
+        note.Images = input.Images.Distinct().ToList();
         // The modification time is taken from the request, not set here.
         note.DateModified = input.DateModified;
 
@@ -326,6 +326,6 @@ public sealed partial class NotesService
         var users = await _usersService.GetNoteUsersByListIds(matches.Select(x => x.Groups[1].Value));
         // Replaces the whole mention set, so on update a user whose brace token was removed from
         // the message is no longer linked.
-        entity.Users = users.ToHashSet();
+        entity.Users = users.Distinct().ToList();
     }
 }

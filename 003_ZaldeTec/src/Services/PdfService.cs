@@ -54,7 +54,7 @@ namespace ZaldeTec.Services
 
             // The base URL pair and the token travel together in the response context used to
             // render the resource.
-            operation = await _exportPdfService.ExportResourcePdfAsync((int)pdfRequest.ResourceType, pdfRequest.ResourceId, new ResponseContextDto(pdfRequest.BaseUrl.Item1, pdfRequest.BaseUrl.Item2, accessToken), pdfGenerateOptions, ZaldeTec.Core.Enums.ProcessType.PdfExport, cToken);
+            operation = await _exportPdfService.ExportResourcePdfAsync((int)pdfRequest.ResourceType, pdfRequest.ResourceId, new ResponseContextDto(pdfRequest.BaseUrl.Item1, pdfRequest.BaseUrl.Item2, accessToken), pdfGenerateOptions, ZaldeTec.Core.Enums.ProcessType.Background, cToken);
 
             // Cancellation is rethrown whether it arrives as a Canceled status or as an Error that
             // wraps OperationCanceledException. Other errors fall through.

@@ -106,7 +106,7 @@ namespace ZaldeTec.Services
             _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs;
             if (appSettings.IsJsVisualizationDisabled)
             {
-                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.JSGraph && x.Type.Graph != GraphType.map).ToList();
+                _allowedGraphTypeSchemas = GraphTypeSchemaOptions.Graphs.Where(x => x.Type.Graph != GraphType.js && x.Type.Graph != GraphType.map).ToList();
             }
         }
 

@@ -7,4 +7,5 @@ public sealed record MailMessageRequest(String Subject, String Message,
                                         ICollection<ICorrespondent> Recipients,
                                         ICollection<ICorrespondent> CopyRecipients,
                                         ICollection<IAttachment<MemoryStream>> Attachments,
-                                        Boolean SendPrivately = false) : IMailMessageRequest<MemoryStream>;
+                                        Boolean SendPrivately = false,
+                                        Boolean IsMessageBodyHtml = false) : IMailMessageRequest<MemoryStream>;

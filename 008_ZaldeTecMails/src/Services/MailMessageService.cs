@@ -57,7 +57,7 @@ public sealed class MailMessageService(ISettingsService settingsService,
 
         if (!String.IsNullOrEmpty(request.Message))
         {
-            multipart.Add(new TextPart(MimeKit.Text.TextFormat.Plain)
+            multipart.Add(new TextPart(request is Requests.MailMessageRequest { IsMessageBodyHtml: true } ? MimeKit.Text.TextFormat.Html : MimeKit.Text.TextFormat.Plain)
             {
                 Text = request.Message,
             });

@@ -1,3 +1,4 @@
+using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ETL.LoadScheduler;
 using ZaldeTec.Database.Entities.Identity;
@@ -8,7 +9,7 @@ namespace ZaldeTec.Database.Entities;
 /// A dataset: a table read from a data source (directly or loaded into the data warehouse), with
 /// its fields, parameters and transformations. Stored in EtlTables beside SectionAccessTable (TPH).
 /// </summary>
-public class DataSet : EtlTable
+public class DataSet : EtlTable, IResource<int>
 {
     /// <summary>
     /// Идентификатор источника данных

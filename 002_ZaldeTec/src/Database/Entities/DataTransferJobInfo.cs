@@ -31,7 +31,10 @@ public class DataTransferJobInfo
     /// </summary>
     public string? Comment { get; set; }
 
-    public string? Transformations { get; set; }
+    /// <summary>
+    /// Ids of the data set's transformations at the run, in their SortOrder.
+    /// </summary>
+    public List<int>? Transformations { get; set; }
 
     public string? DatasetQuery { get; set; }
 

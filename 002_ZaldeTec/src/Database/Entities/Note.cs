@@ -34,4 +34,16 @@ public class Note
     public DateTime? DateModified { get; set; }
 
     public List<IsReadNote> IsReadNotes { get; set; } = [];
+
+    /// <summary>
+    /// Whether the current user wrote the note; set when notes are listed, not stored.
+    /// </summary>
+    [NotMapped]
+    public bool IsOwner { get; set; }
+
+    /// <summary>
+    /// Whether the current user has read the note; set when notes are listed, not stored.
+    /// </summary>
+    [NotMapped]
+    public bool IsRead { get; set; }
 }

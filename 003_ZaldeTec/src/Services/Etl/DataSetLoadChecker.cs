@@ -25,14 +25,12 @@ public class DataSetLoadChecker :
         bool checkDataSetQueryChanged = false,
         CancellationToken cToken = default)
     {
-        // The highest Id among runs with any success status counts as the latest load. The cast to
-        // int? makes MaxAsync return null instead of throwing when no row matches.
+        // The highest Id among finished runs counts as the latest load. The cast to int? makes
+        // MaxAsync return null instead of throwing when no row matches.
         var dataTransferJobInfosId = await _db.DataTransferJobInfos
             .Where(
                 ji => ji.EtlTableId == etlTable.Id
-                      && (ji.Status == JobStatus.Succeeded ||
-                          ji.Status == JobStatus.SucceededWithWarning ||
-                          ji.Status == JobStatus.SucceededWithErrors))
+                      && ji.Status == DataTransferJobStatus.Finished)
             .MaxAsync(ji => (int?)ji.Id, cToken);
 
         if (dataTransferJobInfosId == null)
@@ -70,7 +68,7 @@ public class DataSetLoadChecker :
             // A missing QueryString parameter throws rather than returning false.
             if (datasetQuery == null)
                 throw new InvalidOperationException(
-                    $"Query parameter must exist at {DataSourceCategory.SQL} type datasource.");
+                    $"Query parameter must exist at {DataSourceCategory.DB} type datasource.");
 
             optionalChecksResult = optionalChecksResult &&
                                    jobInfo?.DatasetQuery ==

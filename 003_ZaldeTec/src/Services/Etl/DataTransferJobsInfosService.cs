@@ -67,13 +67,13 @@ namespace ZaldeTec.Services.Etl
 
 			DateTime now = DateTime.UtcNow;
 
-			// A pending (NotPerform) or running job is reused and switched to InProcess, so
+			// A pending (Scheduled) or running job is reused and switched to InProcess, so
 			// starting a scheduled load does not add a second record. When several match, the one
 			// with the latest DateStart is taken.
 			DataTransferJobInfo? currentJob = await _databaseContext
 				.DataTransferJobInfos
 				.Where(dt => dt.EtlTableId == etlTable.Id)
-				.Where(dt => dt.Status == DataTransferJobStatus.NotPerform || dt.Status == DataTransferJobStatus.InProgress)
+				.Where(dt => dt.Status == DataTransferJobStatus.Scheduled || dt.Status == DataTransferJobStatus.InProgress)
 				.OrderByDescending(dt => dt.DateStart)
 				.FirstOrDefaultAsync(cToken);
 			if (currentJob is null)
@@ -194,7 +194,7 @@ namespace ZaldeTec.Services.Etl
 			DataTransferJobInfo? nextJobInfo = await _databaseContext
 				.DataTransferJobInfos
 				.Where(job => job.EtlTableId == etlTable.Id)
-				.Where(job => job.Status == DataTransferJobStatus.NotPerform)
+				.Where(job => job.Status == DataTransferJobStatus.Scheduled)
 				.OrderByDescending(job => job.Id)
 				.FirstOrDefaultAsync(cToken);
 			if (nextJobInfo is not null)
@@ -205,7 +205,7 @@ namespace ZaldeTec.Services.Etl
 			await CreateDataSetTransferStatusAsync(
 				etlTable,
 				userId,
-				DataTransferJobStatus.NotPerform,
+				DataTransferJobStatus.Scheduled,
 				nextStartDate.Value,
 				null,
 				cToken: cToken

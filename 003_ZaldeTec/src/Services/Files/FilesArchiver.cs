@@ -36,7 +36,7 @@ public class FilesArchiver : IFilesArchiver
 
             await BuildArchiveAsync(archiveOption, fileName, path, cToken);
 
-            return OperationResult.Success(fileHash);
+            return OperationResult.Success<string>(fileHash);
         }
         catch (OperationCanceledException ex)
         {
@@ -81,7 +81,7 @@ public class FilesArchiver : IFilesArchiver
                 Rollback(zip);
             }
 
-            return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex, null);
+            return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex);
         }
         catch (Exception ex)
         {

@@ -278,8 +278,8 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
 
         // "Auth" refers to users loging in through a connector
         ProcessType tmpProcessType = isAuth && _ldapSettings.LazyImportDelayedAccess
-            ? ProcessType.ImportAuth
-            : ProcessType.Import;
+            ? ProcessType.Background
+            : ProcessType.Ordinary;
 
         // Default batch size configuration
         const int DefaultBatchSize = 50;
@@ -567,7 +567,7 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
             // incomplete step stops the chain and later steps are skipped. Its message is wrapped
             // in a plain Exception with no inner exception, so IsDatabaseException returns false
             // for it and only the user is skipped, not the batch.
-            var tmp = await userStrategy.DoImportPixUserAsync();
+            var tmp = await userStrategy.DoImportEvvivioUserAsync();
             if (!tmp.IsComplete)
             {
                 return OperationResult.Error<ZaldeTecUser>(

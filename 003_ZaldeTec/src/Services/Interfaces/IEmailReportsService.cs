@@ -24,12 +24,12 @@ public interface IEmailReportsService
 			EmailReportPageRequest request, CancellationToken cToken = default);
 
 	/// <summary>
-	/// baseUrl is passed as separate start and end parts; culture is supplied per call.
+	/// baseUrl is passed as its scheme and host; culture is supplied per call.
 	/// </summary>
 	Task SendMessageAsync(
 			int emailReportId,
 			string userId,
-			(string start, string end) baseUrl,
+			(string Scheme, string Host) baseUrl,
 			CultureInfo culture,
 			CancellationToken cToken = default);
 

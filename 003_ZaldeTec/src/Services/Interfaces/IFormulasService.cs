@@ -4,6 +4,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.SerializationTypes;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.Formulas;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -20,7 +21,7 @@ public interface IFormulasService
     /// Получить название и html формулы
     /// </summary>
     /// <param name="config"></param>
-    public (string Title, string Formula)? GetFormulaStringWithTitleOrDefaultAsync(DataConfigItem config);
+    public (string formula, string title)? GetFormulaStringWithTitleOrDefaultAsync(DataConfigItem config);
 
     /// <summary>
     /// Обработать формулы

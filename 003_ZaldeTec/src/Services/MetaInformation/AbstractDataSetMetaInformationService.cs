@@ -3,7 +3,6 @@ using Microsoft.Extensions.Logging;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.MetaInformation;
-using ZaldeTec.DTOs.MetaInformationDTOs.BaseMetaInformationDTOs;
 using ZaldeTec.Infrastructure.Factories.MetaInformation;
 using ZaldeTec.Infrastructure.Factories.MetaInformation.Implementation;
 using ZaldeTec.SerializationTypes;

@@ -399,5 +399,15 @@ public enum SecurityLoggableAction
     /// Analyst licence(s) revoked
     /// </summary>
     [Description("Analyst licence(s) revoked")]
-    AnalystLicencesRevoked = 68
+    AnalystLicencesRevoked = 68,
+    /// <summary>
+    /// A user's refresh token expired
+    /// </summary>
+    [Description("Token has expired")]
+    TokenHasExpired = 69,
+    /// <summary>
+    /// A user import from Active Directory failed because its connector was deleted meanwhile
+    /// </summary>
+    [Description("User import failed: the user connector no longer exists")]
+    UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException = 70
 }

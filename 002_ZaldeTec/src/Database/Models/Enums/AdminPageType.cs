@@ -51,5 +51,10 @@ public enum AdminPageType
     GeoServers = 20,
     SpecialAPI = 21,
     Themes = 22,
-    ExperimentalFeatures = 23
+    ExperimentalFeatures = 23,
+
+    /// <summary>
+    /// The API documentation page; every admin may read it, whatever the rules.
+    /// </summary>
+    View_Documentation = 24
 }

@@ -74,9 +74,9 @@ public sealed class SectionAccessTablesCleaner : ISectionAccessTablesCleanable
             }
             foreach (var orphanTableName in orphanTableNames)
             {
-                // ifExists keeps a table already gone from failing the whole run.
+                // The drop is IF EXISTS, so a table already gone does not fail the whole run.
                 await dwhHandler.DeleteDataWarehouseTableAsync(schemaName, orphanTableName,
-                    ifExists: true, cToken: cToken);
+                    cToken: cToken);
                 _logger.LogTrace("Deleted section access table {table} from {schema} schema.",
                     orphanTableName, schemaName);
             }
@@ -117,7 +117,7 @@ public sealed class SectionAccessTablesCleaner : ISectionAccessTablesCleanable
             WHERE database = '{escapedSchemaName}'
               AND startsWith(name, '{escapedPrefix}')
             """;
-        var queryResult = await dwhHandler.GetDataWarehouseQueryResultAsync(sql, cToken: cToken);
+        var queryResult = await dwhHandler.GetDataWarehouseQueryResultAsync(sql, maxRows: null, cToken: cToken);
         // Each row's first column is the table name; rows failing the name check are left out and
         // never deleted.
         return queryResult.QueryData.QueryResult.Values

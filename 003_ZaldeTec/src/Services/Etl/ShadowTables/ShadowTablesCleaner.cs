@@ -69,7 +69,7 @@ namespace ZaldeTec.Services.Etl.ShadowTables
             foreach (var shadowTableInfo in shadowTablesInfo)
             {
                 // A table that is already gone does not stop the loop.
-                await storable.DeleteShadowTableAsync(shadowTableInfo, ignoreNotExistingEx: true, cToken);
+                await storable.DeleteShadowTableAsync(shadowTableInfo, cToken: cToken);
 
                 AddLogForDeletedShadowTable(shadowTableInfo.DatabaseName, shadowTableInfo.TableName);
             }
@@ -101,7 +101,7 @@ namespace ZaldeTec.Services.Etl.ShadowTables
 
             foreach (var shadowTableDescriptor in shadowTableDescriptors)
             {
-                await storable.DeleteShadowTableAsync(shadowTableDescriptor, ignoreNotExistingEx: true, cToken);
+                await storable.DeleteShadowTableAsync(shadowTableDescriptor, cToken: cToken);
 
                 AddLogForDeletedShadowTable(shadowTableDescriptor.DatabaseName, shadowTableDescriptor.TableName);
             }

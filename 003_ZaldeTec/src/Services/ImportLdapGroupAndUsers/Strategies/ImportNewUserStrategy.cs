@@ -320,7 +320,7 @@ public sealed class ImportNewUserStrategy : BaseImportUsersStrategy
 
         var operationResult =
             await _userConnectorService.AddUserConnectorReferenceByUserIdAsync(_newUser.Id, _userConnectorId,
-                isActiveUser: true, CToken);
+                afterSaveChanges: true, CToken);
 
         if (operationResult.Status == StatusOperation.Exception)
         {
