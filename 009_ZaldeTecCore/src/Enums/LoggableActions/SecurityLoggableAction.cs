@@ -389,5 +389,25 @@ public enum SecurityLoggableAction
     /// Archive BI model executed (its CEF message also carries the object name as duser)
     /// </summary>
     [Description("Archive BI model executed")]
-    ArchiveBIModelExecute = 66
+    ArchiveBIModelExecute = 66,
+    /// <summary>
+    /// Analyst licence(s) allocated
+    /// </summary>
+    [Description("Analyst licence(s) allocated")]
+    AnalystLicencesAllocated = 67,
+    /// <summary>
+    /// Analyst licence(s) revoked
+    /// </summary>
+    [Description("Analyst licence(s) revoked")]
+    AnalystLicencesRevoked = 68,
+    /// <summary>
+    /// A user's refresh token expired
+    /// </summary>
+    [Description("Token has expired")]
+    TokenHasExpired = 69,
+    /// <summary>
+    /// A user import from Active Directory failed because its connector was deleted meanwhile
+    /// </summary>
+    [Description("User import failed: the user connector no longer exists")]
+    UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException = 70
 }

@@ -17,6 +17,11 @@ public sealed class AdminPage
     public string? Group { get; set; }
 
     public bool RequireDivider { get; set; }
+
+    /// <summary>
+    /// Place of the page within its group (adminPages.json).
+    /// </summary>
+    public int SortOrder { get; set; }
 }
 
 /// <summary>
