@@ -91,7 +91,7 @@ public sealed class RelatedEntitiesService : IRelatedEntitiesService
                 // Both sides are checked because the mapped directory and the loaded entity are
                 // null-checked separately. Personal folders show their owner instead of their
                 // stored name, for example "jdoe (Personal)" with the localized word.
-                if (connectedResources.Directory != null && application.Directory != null && application.Directory.IsPersonal)
+                if (connectedResources.Directory != null && application.Directory != null && application.Directory.IsPersonal())
                 {
                     string userName = await _usersService.GetUserName(application.Directory.OwnerId);
                     // Trim strips whitespace at either end, such as the leading space left when
@@ -182,11 +182,11 @@ public sealed class RelatedEntitiesService : IRelatedEntitiesService
     {
         var connectedRules = new ConnectedRules
         {
-            Rules = await GetRulesEntityReferencesAsync(resourceId, resourceType)
+            Rules = (await GetRulesEntityReferencesAsync(resourceId, resourceType))?.ToList()
         };
         
         connectedRules.ModelRules = resourceType == ResourceType.Application 
-            ? await GetRulesEntityReferencesAsync(resourceId, ResourceType.Model) 
+            ? (await GetRulesEntityReferencesAsync(resourceId, ResourceType.Model))?.ToList()
             : null;
 
         return connectedRules;
@@ -212,7 +212,7 @@ public sealed class RelatedEntitiesService : IRelatedEntitiesService
             case StatusOperation.NotFound:
                 rulesEntityReferences = null;
                 break;
-            case StatusOperation.Failure:
+            case StatusOperation.Exception:
                 throw rulesAssociatedResult.Exception;
             default:
                 throw new ArgumentOutOfRangeException();

@@ -333,7 +333,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
 
         // Users with the page-level Read right get every restriction, without the per-application
         // narrowing below.
-        var userHasReadingRestrictionsRights = await _accessService.IsMethodAccessible(AdminPageType.Restrictions, AllowOperationType.Read, null, cToken);
+        var userHasReadingRestrictionsRights = await _accessService.IsMethodAccessible(AdminPageType.RlsOmit, AllowOperationType.Read, null, cToken);
         if (userHasReadingRestrictionsRights == true)
         {
             return allRestrictions;
@@ -347,7 +347,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
         // unlocked personal directory. Both conditions must hold.
         var accessibleApplicationsIds = await (await _accessCheckerFacade.GetAccessibleResourcesAsync<Application, int>(AllowOperationType.Update, cToken))
             .Where(app => applicationsIds.Contains(app.Id))
-            .Where(app => app.Directory.DirectoryType == DirectoryTypeEnum.Personal && app.Directory.OwnerId == userId && app.Directory.Locked == false)
+            .Where(app => app.Directory.DirectoryType == DirectoryType.Personal && app.Directory.OwnerId == userId && app.Directory.Locked == false)
             .Select(x => x.Id)
             .ToListAsync(cancellationToken: cToken);
 
@@ -390,7 +390,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
             {
                 // Only a missing join is turned into Or, so the restriction's omit filters are
                 // combined with Or; an explicit And stays as it is.
-                if (filter.Properties.Join == JoinType.None)
+                if (filter.Properties.Join == null)
                 {
                     filter.Properties.Join = JoinType.OR;
                 }
@@ -421,7 +421,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
         string userId = await _usersService.GetCurrentUserIdAsync(cToken);
         // The page-level right is checked for the requested operationType, not only for Read.
         // Holding it skips the per-application check.
-        var userHasRestrictionsReadingRights = await _accessService.IsMethodAccessible(AdminPageType.Restrictions, operationType, null, cToken);
+        var userHasRestrictionsReadingRights = await _accessService.IsMethodAccessible(AdminPageType.RlsOmit, operationType, null, cToken);
         if (userHasRestrictionsReadingRights)
         {
             return true;
@@ -443,7 +443,7 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
         string userId = await _usersService.GetCurrentUserIdAsync(cToken);
         // The page-level right is checked for the requested operationType. Holding it skips the
         // check against the restriction's application.
-        var userHasRestrictionsReadingRights = await _accessService.IsMethodAccessible(AdminPageType.Restrictions, operationType, null, cToken);
+        var userHasRestrictionsReadingRights = await _accessService.IsMethodAccessible(AdminPageType.RlsOmit, operationType, null, cToken);
         if (userHasRestrictionsReadingRights)
         {
             return true;
@@ -613,10 +613,10 @@ public sealed class RestrictionsService : ZaldeTec.Services.Interfaces.IRestrict
             var supportOmitFilter = _mapper.Map<IEnumerable<SecurityFilter>>(restriction.OmitFilter.Select(x => x.Properties)).ToList();
             foreach (var filter in supportOmitFilter)
             {
-                // Contains and DoesNotContain filters are matched against the field Id, and every
-                // other filter type against ColumnAlias. So a Contains filter lists field ids,
-                // while an Equal filter names a column alias.
-                filter.Attribute = filter.FilterType is FilterType.like or FilterType.DoesNotContain ? nameof(DataSetField.Id) : nameof(DataSetField.ColumnAlias);
+                // like and notlike filters are matched against the field Id, and every
+                // other filter type against ColumnAlias. So a like filter lists field ids,
+                // while any other filter names a column alias.
+                filter.Attribute = filter.FilterType is FilterType.like or FilterType.notlike ? nameof(DataSetField.Id) : nameof(DataSetField.ColumnAlias);
             }
             var filterExpression = _filterBuilder.GetExpression<DataSetField>(supportOmitFilter).Compile();
             var filteringFields = dataSet.Fields

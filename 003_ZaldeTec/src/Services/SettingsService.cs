@@ -356,12 +356,12 @@ public sealed class SettingsService:ISettingsService
                     SettingsGroup.passwordpolicy => SecurityLoggableAction.PasswordPolicySet,
                     SettingsGroup.securitylogs => SecurityLoggableAction.LogsLifetimeSet,
                     SettingsGroup.adlogin => changedParameter.First().NewValue == "true" ? SecurityLoggableAction.SSOEnabled : SecurityLoggableAction.SSODisabled,
-                    SettingsGroup.cartography => SecurityLoggableAction.ChangeCartographySettings,
+                    SettingsGroup.cartography => SecurityLoggableAction.MapsURLSet,
                     SettingsGroup.failedaccess => SecurityLoggableAction.FailedLoginRestrictionSettingsSet,
                     SettingsGroup.tokenlifetime => SecurityLoggableAction.TokenSettingsSet,
                     SettingsGroup.gpt => SecurityLoggableAction.ChatGptSettingsSet,
                     SettingsGroup.smtp => SecurityLoggableAction.SmtpSettingsSet,
-                    SettingsGroup.loadwindowsize => SecurityLoggableAction.ChangeLoadWindowSizeSettings,
+                    SettingsGroup.loadwindowsize => SecurityLoggableAction.LoadWindowSizeSettingsSet,
                     SettingsGroup.loginpage => SecurityLoggableAction.LoginPageSettingsSet,
                     _ => throw new Exception($"Logging for settings key '{changedParameter.Key}' is not implemented")
                 };
@@ -374,15 +374,15 @@ public sealed class SettingsService:ISettingsService
                     _ => ImportanceLevel.Warn
                 };
 
-                // Clears the group name on the records in place; it is passed separately as
-                // source.
+                // Clears the group name on the records in place; it is passed separately as the
+                // operation object's name.
                 var changedParametersWithoutValues =
                     changedParameter.ToList()
                     .Select(data => { data.Value = null;return data;}).ToList();
 
                 _auditService.AddSecurityAuditRecordAsync(loggableAction, importance, nameof(Settings),
-                    source: changedParameter.Key,
-                    changedParameters: changedParametersWithoutValues).GetSynchronousResult();
+                    operationObjectName: changedParameter.Key, operationObjectAddress: null,
+                    changedParametersData: changedParametersWithoutValues, operationResult: "Success", message: null).GetSynchronousResult();
             }
             catch
             {

@@ -19,6 +19,9 @@ using ZaldeTec.Core.Extensions;
 
 namespace ZaldeTec.Services;
 
+// ZaldeTec.SharedResource (the localizer's key class) would hide the entity of the same name.
+using SharedResource = ZaldeTec.Database.Entities.SharedResource;
+
 /// <summary>
 /// Предоставляет методы для работы с ресурсами
 /// </summary>

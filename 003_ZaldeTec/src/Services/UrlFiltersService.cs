@@ -126,12 +126,12 @@ public class UrlFiltersService : IUrlFilterService
 
     private FilterType MapFilter(UrlFilterType urlFilterType)
     {
-        if(urlFilterType == UrlFilterType.In)
+        if(urlFilterType == UrlFilterType.Equal)
         {
             return FilterType.like;
         }
 
-        // Only In is mapped. Any other filter type throws here, and GetAppliedFilters does not
+        // Only Equal is mapped. Any other filter type throws here, and GetAppliedFilters does not
         // catch it, so the caller gets an exception rather than an empty list.
         throw new InvalidFilterOperationException();
     }

@@ -88,8 +88,8 @@ public sealed class UserConnectorService
         if (connector is null)
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                auditAction, ImportanceLevel.Detailed, "UserConnector", identifiedBy: identifiedBy, parameters: parameters,
-                status: "Failed", message: "UserConnector is not found");
+                auditAction, ImportanceLevel.Warn, "UserConnector", null, operationObjectAddress: identifiedBy, changedParametersData: parameters,
+                operationResult: "Failed", message: "UserConnector is not found");
             return "Failed";
         }
 
@@ -103,15 +103,15 @@ public sealed class UserConnectorService
             if (result.Status == StatusOperation.NotFound)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    auditAction, ImportanceLevel.Detailed, "UserConnector", name, identifiedBy: identifiedBy,
-                    parameters: parameters, status: "Failed", message: "UserConnector is not found");
+                    auditAction, ImportanceLevel.Warn, "UserConnector", name, operationObjectAddress: identifiedBy,
+                    changedParametersData: parameters, operationResult: "Failed", message: "UserConnector is not found");
                 return "Failed";
             }
             else
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    auditAction, ImportanceLevel.Detailed, "UserConnector", name, identifiedBy: identifiedBy,
-                    parameters: parameters, status: "Success", message: "LDAP users connector was deleted");
+                    auditAction, ImportanceLevel.Warn, "UserConnector", name, operationObjectAddress: identifiedBy,
+                    changedParametersData: parameters, operationResult: "Success", message: "LDAP users connector was deleted");
                 return "Success";
             }
         }
@@ -121,8 +121,8 @@ public sealed class UserConnectorService
             if (result.Status == StatusOperation.NotFound)
             {
                 await _auditService.AddSecurityAuditRecordAsync(
-                    auditAction, ImportanceLevel.Detailed, "UserConnector", name, identifiedBy: identifiedBy,
-                    parameters: parameters, status: "Failed", message: "UserConnector is not found");
+                    auditAction, ImportanceLevel.Warn, "UserConnector", name, operationObjectAddress: identifiedBy,
+                    changedParametersData: parameters, operationResult: "Failed", message: "UserConnector is not found");
                 return "Failed";
             }
             return "Success";
@@ -130,8 +130,8 @@ public sealed class UserConnectorService
         else
         {
             await _auditService.AddSecurityAuditRecordAsync(
-                auditAction, ImportanceLevel.Detailed, "UserConnector", name, identifiedBy: identifiedBy,
-                parameters: parameters, status: "Failed", message: "UserConnector is not found");
+                auditAction, ImportanceLevel.Warn, "UserConnector", name, operationObjectAddress: identifiedBy,
+                changedParametersData: parameters, operationResult: "Failed", message: "UserConnector is not found");
             return "Failed";
         }
     }

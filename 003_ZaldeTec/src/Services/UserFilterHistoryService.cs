@@ -32,7 +32,7 @@ public class UserFilterHistoryService : IUserFilterHistoryService
         // The history is created once per session and stored on it, so later calls reuse it. When
         // a history already exists, initialState is ignored.
         return userSession.UserFilterHistory ??=
-            new History<List<List<DataConfigItem>>>(HistoryLength: 50,
+            new History<List<List<DataConfigItem>>>(capacity: 50,
                 initialState);
     }
 
@@ -66,7 +66,7 @@ public class UserFilterHistoryService : IUserFilterHistoryService
 
     public async Task<UserFiltersViewModel>
         GetUserFiltersFromHistoryAsync(string userId, int appId,
-            UserAction userAction = UserAction.Default, CancellationToken cToken = default)
+            UserAction userAction = UserAction.None, CancellationToken cToken = default)
     {
         ArgumentNullException.ThrowIfNull(userId);
 
@@ -74,7 +74,7 @@ public class UserFilterHistoryService : IUserFilterHistoryService
 
         switch (userAction)
         {
-            case UserAction.Default:
+            case UserAction.None:
                 break;
             case UserAction.Undo:
                 historyRecord.Undo();
@@ -106,7 +106,7 @@ public class UserFilterHistoryService : IUserFilterHistoryService
         // attached to any session, so changes made to it are not kept.
         var currentSession = await _userSessionManager.GetSessionOrDefaultAsync(userId, appId, cToken: cToken);
         return currentSession?.UserFilterHistory
-               ?? new History<List<List<DataConfigItem>>>(HistoryLength: 50,
+               ?? new History<List<List<DataConfigItem>>>(capacity: 50,
                    initialState ?? []);
     }
 }

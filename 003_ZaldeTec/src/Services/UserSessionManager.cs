@@ -61,7 +61,7 @@ namespace ZaldeTec.Services {
             // ClearSessionAsync overloads, so both tags must be attached.
             await _cache.SetAsync(GetSessionKey(userId, appId), session,
 
-                expiry: TimeSpan.MaxValue,
+                duration: TimeSpan.MaxValue,
 
                 tags: new[] {
 

@@ -41,10 +41,10 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
 
         if (dataConfigs is null) throw new ArgumentNullException(nameof(dataConfigs));
 
-        // Only formula values inside default-schema configs are checked; other config types and
-        // value types are ignored.
+        // Only formula values inside the measures configs (where formulas sit) are checked; other
+        // config types and value types are ignored.
         var formulaConfigs = dataConfigs.Values
-                                        .Where(x => x.Type == GraphDataConfigSchemaType.Default)
+                                        .Where(x => x.Type == GraphDataConfigSchemaType.measures)
                                         .SelectMany(x => x.Data
                                                           .Where(y => y.Type == ConfigValueType.formula))
                                         .ToList();
@@ -69,7 +69,7 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
             // skipped.
             if (formulaInfo is null) throw new FormulaNotFoundException("Cannot find formula at data config with type 'formula'");
 
-            var entities = await GetUnboundSetAnalyticFilterEntitiesAsync(formulaInfo.Value.formula,
+            var entities = await GetUnboundSetAnalyticFilterEntitiesAsync(formulaInfo.Value.Formula,
                                                                           applicationId);
 
             formulaScope.Log($"Unbound entities count: {entities.Count}");
@@ -80,7 +80,7 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
             {
                 // Format arguments are {0} formula title, {1} unreachable filter field, {2}
                 // filtered entity; the localized resource must keep this order.
-                warnings.Add(string.Format(_localLocalizer["FoundUnboundFormulaSetAnalyticEntities"].Value, formulaInfo.Value.title,
+                warnings.Add(string.Format(_localLocalizer["FoundUnboundFormulaSetAnalyticEntities"].Value, formulaInfo.Value.Title,
                                            boundField, entity));
             }
         }

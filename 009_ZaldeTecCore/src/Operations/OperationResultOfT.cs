@@ -80,6 +80,16 @@ public sealed class OperationResult<T> : IOperationResult<T>
     public static implicit operator OperationResult<T>(OperationResult result) =>
         new(result.Status, result.Exception, default, result.Message);
 
+    /// <summary>
+    /// A plain value returned where a result is expected is a success carrying it.
+    /// </summary>
+    public static implicit operator OperationResult<T>(T result) => new(result);
+
+    /// <summary>
+    /// The same status, exception and message without the value (to hand a failure on).
+    /// </summary>
+    public OperationResult ToResult() => new(Status, Exception, Message);
+
     private OperationResult(StatusOperation status, Exception exception, T result, string message)
     {
         Status = status;

@@ -134,7 +134,7 @@ public class DashboardItemDataSettingsService
         var dict = new Dictionary<string, TotalsMode>();
         foreach (var tm in totalModes)
         {
-            var key = tm.ModeType == TotalsModeType.Common
+            var key = tm.ModeType == TotalsModeType.All
                 ? AllMode
                 : ConditionalService.GetFlatDataKeyWithPrefix(tm.FlatDataKey);
             dict.TryAdd(key, tm.TotalMode);
@@ -172,11 +172,11 @@ public class DashboardItemDataSettingsService
         {
             // Any key other than "common" (in any letter case) is taken as a column key.
             var modeType = tm.Key.Equals(AllMode, StringComparison.OrdinalIgnoreCase)
-                ? TotalsModeType.Common
-                : TotalsModeType.ByColumn;
+                ? TotalsModeType.All
+                : TotalsModeType.Field;
 
             var model = new CreateTotalModeDataSettings(dashboardItemId, modeType, tm.Value);
-            if (modeType == TotalsModeType.ByColumn)
+            if (modeType == TotalsModeType.Field)
             {
                 var itemKey = ConditionalService.GetFlatDataKeyWithoutPrefix(tm.Key);
                 var itemField = fields.Find(x => x.FlatDataKey == itemKey);

@@ -66,7 +66,7 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
         // it, which rolls back every delete already made.
         using var scope = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
 
-        var extraHintKeys = extraHintsValue.ExtraHintsValue.Select(e => e.Key.GetFlatDataKeyWithoutPrefix()).ToArray();
+        var extraHintKeys = extraHintsValue.ExtraHintsValue.Select(e => ConditionalService.GetFlatDataKeyWithoutPrefix(e.Key)).ToArray();
         // Keys are matched exactly, so a stored key differing only in case is deleted.
         var extraHintsForDelete = existingExtraHints.Where(e => !extraHintKeys.Contains(e.Key)).ToList();
         foreach (var extraHintForDelete in extraHintsForDelete)
@@ -83,21 +83,21 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
         var dashboardFieldsByKeys = dashboardItemFields!.Where(f => !f.FlatDataKey.IsNullOrEmpty()).ToDictionary(f => f.FlatDataKey!, f => f);
         foreach (var extraHintValue in extraHintKeys)
         {
-            var existingExtraHint = existingExtraHints.FirstOrDefault(e => e.Key == extraHintValue.GetFlatDataKeyWithoutPrefix());
+            var existingExtraHint = existingExtraHints.FirstOrDefault(e => e.Key == ConditionalService.GetFlatDataKeyWithoutPrefix(extraHintValue));
             if (!dashboardFieldsByKeys.TryGetValue(extraHintValue, out var dashboardFieldValue))
             {
-                throw new DashboardItemFieldIsNotFoundException($"Field for {nameof(ExtraHint)} with {nameof(ExtraHint.Key)}: [{extraHintValue}] is not found");
+                throw new DashboardItemFieldIsNotFoundException($"Field for {nameof(ExtraHint)} with {nameof(ExtraHintRepositoryModel.Key)}: [{extraHintValue}] is not found");
             }
             var fieldId = dashboardFieldValue.Id;
 
             if (existingExtraHint != null)
             {
                 existingExtraHint.FieldId = fieldId;
-                existingExtraHint.Key = extraHintValue.GetFlatDataKeyWithoutPrefix();
+                existingExtraHint.Key = ConditionalService.GetFlatDataKeyWithoutPrefix(extraHintValue);
                 // Order is the key's position in CurrentKeys, compared by ordinal after removing
                 // the prefix. For example, with CurrentKeys [a, b, c] the key b gets 1. It becomes
                 // -1 when the key is absent.
-                existingExtraHint.Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(f.GetFlatDataKeyWithoutPrefix(), extraHintValue.GetFlatDataKeyWithoutPrefix(), StringComparison.Ordinal));
+                existingExtraHint.Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(ConditionalService.GetFlatDataKeyWithoutPrefix(f), ConditionalService.GetFlatDataKeyWithoutPrefix(extraHintValue), StringComparison.Ordinal));
 
                 var existingExtraHintUpdateResult = await _repository.UpdateAsync(existingExtraHint.Id, existingExtraHint, cToken);
                 if (existingExtraHintUpdateResult.Status != StatusOperation.Exception)
@@ -109,9 +109,9 @@ public class DashboardItemExtraHintService : IDashboardItemExtraHintService
             }
             var extraHint = new ExtraHintRepositoryModel()
             {
-                Key = extraHintValue.GetFlatDataKeyWithoutPrefix(),
+                Key = ConditionalService.GetFlatDataKeyWithoutPrefix(extraHintValue),
                 FieldId = fieldId,
-                Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(f.GetFlatDataKeyWithoutPrefix(), extraHintValue.GetFlatDataKeyWithoutPrefix(), StringComparison.Ordinal))
+                Order = extraHintsValue.CurrentKeys.FindIndex(f => string.Equals(ConditionalService.GetFlatDataKeyWithoutPrefix(f), ConditionalService.GetFlatDataKeyWithoutPrefix(extraHintValue), StringComparison.Ordinal))
             };
             var createResult = await _repository.CreateAsync(extraHint, cToken);
             if (createResult.Status == StatusOperation.Exception)

@@ -35,7 +35,7 @@ namespace ZaldeTec.Services.RepositoryService
         {
             // The trace scope is disposed when the method exits, so it spans every query below,
             // including early error returns.
-            using var tScope = _traceLogger.DeriveTraceEventsLogScope();
+            using var tScope = _traceLogger.DeriveTraceEventsLogScope(nameof(GetDashboardItemViewsAsync));
 
             // Returns before any query runs, so a null or empty input costs no database round
             // trip.
@@ -82,7 +82,7 @@ namespace ZaldeTec.Services.RepositoryService
             {
                 Id = new Core.Query.Filters.PropertyFilter<int>
                 {
-                    ContainsIn = dashboardItems.Where(w => w.VisualizationId != null && w.GraphType == GraphType.Visualization).Select(s => s.VisualizationId!.Value).ToArray()
+                    ContainsIn = dashboardItems.Where(w => w.VisualizationId != null && w.GraphType == GraphType.js).Select(s => s.VisualizationId!.Value).ToArray()
                 },
             }, cToken);
 
@@ -313,7 +313,7 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     Action = DashboardItemActionRepositoryService.MapToSettingActions(actions.Where(w => w.ActionDashboardItemId == item.Id)),
                 };
-                if (item.GraphType == GraphType.Visualization)
+                if (item.GraphType == GraphType.js)
                 {
                     if (item.VisualizationId.HasValue)
                     {
@@ -349,9 +349,9 @@ namespace ZaldeTec.Services.RepositoryService
                 //Data Config Additional
                 itemOutput.TypedDataConfigAdditional.DataTop = GetTopN(currentFields, topNItems);
 
-                // Upload settings are produced only for FileUpload items. Every other type gets
+                // Upload settings are produced only for image items. Every other type gets
                 // null.
-                itemOutput.TypedDataConfigAdditional.Uploads = item.GraphType != GraphType.FileUpload ? null : GetUploads(currentSettings);
+                itemOutput.TypedDataConfigAdditional.Uploads = item.GraphType != GraphType.image ? null : GetUploads(currentSettings);
 
                 // Variable controls are produced only for VariableControl items. Every other type
                 // gets null.
@@ -363,9 +363,9 @@ namespace ZaldeTec.Services.RepositoryService
                     itemOutput.SelectedTabIndex = editableTableSettings.SelectedTabIndex;
                     itemOutput.SortOrder = editableTableSettings.SortOrder;
                     // The user's stored tab overrides the saved SelectedTabIndex only for
-                    // ContainerEditable items. When GetContainerSettings returns null, neither the
+                    // container items. When GetContainerSettings returns null, neither the
                     // saved nor the stored tab is applied.
-                    if (item.GraphType == GraphType.ContainerEditable && userActiveTabsDict.TryGetValue(item.Id, out int activeTabIndex))
+                    if (item.GraphType == GraphType.container && userActiveTabsDict.TryGetValue(item.Id, out int activeTabIndex))
                     {
                         itemOutput.SelectedTabIndex = activeTabIndex;
                     }
@@ -433,7 +433,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // The user's own saved exploration takes precedence over the item's stored
                 // default. If neither exists, the mapped value is kept and still passed through
                 // normalization.
-                if (item.GraphType == GraphType.Grid || item.GraphType == GraphType.pivot_table)
+                if (item.GraphType == GraphType.table || item.GraphType == GraphType.pivot_table)
                 {
                     var explore = userExplorations.Find(f => f.DashboardItemId == item.Id);
                     if (explore != null)

@@ -34,7 +34,7 @@ namespace ZaldeTec.Services.RepositoryService
 
             foreach (var dimension in queryableFields.OfType<DimensionRepositoryModel>())
             {
-                flatDataConfig.Add(dimension.FlatDataKey.GetFlatDataKeyWithPrefix(), new TypeProperties(TypePropertiesValue.Dimension, new DimensionDataConfigItemProperties
+                flatDataConfig.Add(ConditionalService.GetFlatDataKeyWithPrefix(dimension.FlatDataKey), new TypeProperties(TypePropertiesValue.field, new DimensionDataConfigItemProperties
                 {
                     DashboardItemFieldId = dimension.Id,
                     Id = dimension.DataSetFieldId,
@@ -44,7 +44,7 @@ namespace ZaldeTec.Services.RepositoryService
 
             foreach (var measureFormula in queryableFields.OfType<MeasureFormulaRepositoryModel>())
             {
-                flatDataConfig.Add(measureFormula.FlatDataKey.GetFlatDataKeyWithPrefix(), new TypeProperties(TypePropertiesValue.Measure, new MeasureFormulaDataConfigItemProperties
+                flatDataConfig.Add(ConditionalService.GetFlatDataKeyWithPrefix(measureFormula.FlatDataKey), new TypeProperties(TypePropertiesValue.formula, new MeasureFormulaDataConfigItemProperties
                 {
                     DashboardItemFieldId = measureFormula.Id,
                     Formula = measureFormula.Formula,
@@ -55,9 +55,9 @@ namespace ZaldeTec.Services.RepositoryService
 
             foreach (var publicMeasure in queryableFields.OfType<PublicMeasureRepositoryModel>())
             {
-                // Public measures go in as the Measure kind with formula properties, but also
+                // Public measures go in as the formula kind with formula properties, but also
                 // carry ExpressionId as Id, which formula measures leave unset.
-                flatDataConfig.Add(publicMeasure.FlatDataKey.GetFlatDataKeyWithPrefix(), new TypeProperties(TypePropertiesValue.Measure, new MeasureFormulaDataConfigItemProperties
+                flatDataConfig.Add(ConditionalService.GetFlatDataKeyWithPrefix(publicMeasure.FlatDataKey), new TypeProperties(TypePropertiesValue.formula, new MeasureFormulaDataConfigItemProperties
                 {
                     DashboardItemFieldId = publicMeasure.Id,
                     Id = publicMeasure.ExpressionId,

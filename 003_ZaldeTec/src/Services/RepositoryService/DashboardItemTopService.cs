@@ -45,14 +45,14 @@ namespace ZaldeTec.Services.RepositoryService
         {
             // Titles compare case-sensitively, and only the first DataSetFieldIds entry is checked
             // against the sort Id. A sort without an Id never matches.
-            return property.Type == TypePropertiesValue.Dimension &&
+            return property.Type == TypePropertiesValue.field &&
                    string.Equals(property.Title, field.Title, StringComparison.Ordinal) &&
                       property.Id.HasValue && field.DataSetFieldIds[0] == property.Id.Value;
         }
 
         private static bool CompareMeasure(SortMeasureFormulaProperties property, IMeasureRepositoryModel field)
         {
-            if (property.Type != TypePropertiesValue.MeasureFormula)
+            if (property.Type != TypePropertiesValue.formula)
                 return false;
 
             // Public measures match only by a positive expression Id. Title and formula are
@@ -255,7 +255,7 @@ namespace ZaldeTec.Services.RepositoryService
             field.DashboardItemId = dashboardItemId;
             field.IsSystem = true;
 
-            field.MeasureType = Core.Enums.DataConfigs.MeasureType.TopMeasure;
+            field.MeasureType = Core.Enums.DataConfigs.MeasureType.System;
         }
     }
 }

@@ -7,7 +7,6 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.DashboardDTOs;
-using ZaldeTec.DTOs.DirectoryDTOs;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -59,9 +58,9 @@ public sealed class DashboardManagerService
 
         var application = applicationResultOperation.Result;
 
-        // Only application folders may hold dashboards. Any other folder type gives AccessDenied,
-        // not NotFound.
-        if (application.Directory.DirectoryType != DirectoryType.Application)
+        // Only applications in personal folders may get dashboards this way (as in the older
+        // DashboardServices copy). Any other folder type gives AccessDenied, not NotFound.
+        if (application.Directory.DirectoryType != DirectoryType.Personal)
             return OperationResult.AccessDenied<Dashboard>();
 
         // These overwrite whatever the caller set, so the dashboard is tied to the owner and

@@ -122,6 +122,41 @@ public partial class SectionAccessTablesFacade : ISectionAccessTablesFacade
     }
 
     /// <summary>
+    /// RLS is needed when a checked field belongs to the section access table itself, or when the
+    /// table is linked to the model (relatedFieldId) and a checked field's data set is reachable
+    /// from the related field's data set through the model relationships the user may use. Without
+    /// checked fields nothing is filtered.
+    /// </summary>
+    private async Task<bool> ShouldApplyRlsAsync(
+        IEnumerable<int> sectionTableFieldsIds,
+        int? relatedFieldId,
+        List<int> fieldIds,
+        CancellationToken cToken = default)
+    {
+        if (fieldIds.Count == 0)
+            return false;
+
+        if (fieldIds.Intersect(sectionTableFieldsIds).Any())
+            return true;
+
+        if (relatedFieldId is null)
+            return false;
+
+        var checkedDataSetIds = await _db.DataSetFields
+            .Where(x => fieldIds.Contains(x.Id))
+            .Select(x => x.EtlTableId)
+            .Distinct()
+            .ToListAsync(cToken);
+
+        var connectivity = await _modelRelationshipsConnectivityService.GetDataSetConnectivityForUserAsync(
+            fieldIds.Append(relatedFieldId.Value).ToList(),
+            relatedFieldId.Value,
+            cToken);
+
+        return checkedDataSetIds.Exists(id => connectivity.TryGetValue(id, out var connected) && connected);
+    }
+
+    /// <summary>
     /// Checks run in order: snapshot status, full access, omits, RLS need, RLS values, related
     /// field.
     /// </summary>
@@ -138,9 +173,9 @@ public partial class SectionAccessTablesFacade : ISectionAccessTablesFacade
             applicationId,
             cToken);
 
-        // Any status other than Ok is returned as an error carrying the snapshot's exception and
+        // Any status other than Success is returned as an error carrying the snapshot's exception and
         // message.
-        if (sectionAccessSnapshotResult.Status != SectionAccessResultStatus.Ok)
+        if (sectionAccessSnapshotResult.Status != SectionAccessResultStatus.Success)
         {
             return SectionAccessResult<ModelPreviewRestrictionsSnapshot>.Error(
                 sectionAccessSnapshotResult.Exception,

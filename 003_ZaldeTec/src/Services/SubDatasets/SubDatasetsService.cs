@@ -52,17 +52,17 @@ public sealed class SubDatasetsService : ISubDatasetsService
             throw new SubDatasetParentIsDirectException(parentDataset, "Parent dataset must be non direct");
         }
 
-        // A parent that is not itself a sub dataset is marked SwitchedToSubSourceDataSet. A parent
+        // A parent that is not itself a sub dataset is marked SubDatasetsRoot. A parent
         // that is already a sub dataset keeps its type, so chains of sub datasets stay SubDataSet
         // all the way down.
         if (parentDataset.Type != Core.Enums.EtlTableType.SubDataset)
         {
-            parentDataset.Type = Core.Enums.EtlTableType.SwitchedToSubSourceDataSet;
+            parentDataset.Type = Core.Enums.EtlTableType.SubDatasetsRoot;
             _db.DataSets.Update(parentDataset);
         }
 
         // Locate dataset added new subdataset.
-        DataSource subDatasetSource = await _subDatasetLocator.GetDatasourceAsync(datasetId: createArgs.ParentId, cToken: cToken);
+        DataSource subDatasetSource = await _subDatasetLocator.GetDatasourceAsync(parentDatasetId: createArgs.ParentId, cToken: cToken);
 
         var parentFields = await _db.DataSetFields
             .Where(dsf => dsf.EtlTableId == createArgs.ParentId)
@@ -102,7 +102,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
 
     public async Task<IOperationResult> RemoveSubDatasetAsync(int datasetId, CancellationToken cToken = default)
     {
-        IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Dataset, paramName: nameof(datasetId), context: nameof(RemoveSubDatasetAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Dataset, paramName: nameof(datasetId), callerName: nameof(RemoveSubDatasetAsync));
 
         var removingDataset = await _db.DataSets.FindAsync([datasetId], cToken);
         if (removingDataset is null) return OperationResult.NotFound();
@@ -129,7 +129,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
 
     public Task<bool> CheckHasDatasetChildrenAsync(int parentDatasetId, CancellationToken cToken = default)
         {
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), context: nameof(CheckHasDatasetChildrenAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), callerName: nameof(CheckHasDatasetChildrenAsync));
             return _db.SubDatasetTreeNodes.CheckHasDatasetChildrenAsync(parentDatasetId, cToken);
         }
 
@@ -175,7 +175,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
         private async Task ResolveSubDatasetsTreeOnAddAsync(DataSet createdSubDataset, int parentDatasetId, CancellationToken cToken = default)
         {
             ArgumentNullException.ThrowIfNull(createdSubDataset);
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), context: nameof(ResolveSubDatasetsTreeOnAddAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), callerName: nameof(ResolveSubDatasetsTreeOnAddAsync));
 
             var parentNode = await _db.SubDatasetTreeNodes.FirstOrDefaultAsync(node => node.DatasetId == parentDatasetId, cToken);
             // The first child of a dataset starts a new tree whose root node points at the parent
@@ -210,10 +210,10 @@ public sealed class SubDatasetsService : ISubDatasetsService
         private async Task CreateSubDatasetsTreeAsync(DataSet createdSubDataset, int parentDatasetId, CancellationToken cToken = default)
         {
             ArgumentNullException.ThrowIfNull(createdSubDataset);
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), context: nameof(CreateSubDatasetsTreeAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(parentDatasetId, IdentifierType.Dataset, paramName: nameof(parentDatasetId), callerName: nameof(CreateSubDatasetsTreeAsync));
 
             // create parent node with group
-            var subDatasetTreeId = await _sequenceService.GetNexSequenceValueAsync(ZaldeTecDatabaseContext.ContextSequences.SubDatasetsTreeIds, cToken);
+            var subDatasetTreeId = await _sequenceService.GetNexSequenceValueAsync(ZaldeTecDatabaseContext.ContextSequences.SubDatasetTreeId, cToken);
             var newParentNode = new SubDatasetTreeNode
             {
                 DatasetId = parentDatasetId,
@@ -230,7 +230,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
 
         public Task<DataSet> GetParentAsync(int childDatasetId, CancellationToken cToken = default)
         {
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(childDatasetId, IdentifierType.Dataset, paramName: nameof(childDatasetId), context: nameof(GetParentAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(childDatasetId, IdentifierType.Dataset, paramName: nameof(childDatasetId), callerName: nameof(GetParentAsync));
             // Returns null when the dataset has no node or its node is a root. It throws if the
             // dataset has more than one node.
             return _db.SubDatasetTreeNodes.Where(node => node.DatasetId == childDatasetId).Select(node => node.Parent.Dataset).SingleOrDefaultAsync(cToken);
@@ -238,7 +238,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
 
         public Task<int?> GetParentDatasetIdOrDefaultAsync(int childDatasetId, CancellationToken cToken = default)
         {
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(childDatasetId, IdentifierType.Dataset, paramName: nameof(childDatasetId), context: nameof(GetParentDatasetIdOrDefaultAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(childDatasetId, IdentifierType.Dataset, paramName: nameof(childDatasetId), callerName: nameof(GetParentDatasetIdOrDefaultAsync));
             // Root nodes have no parent, so the result is null for them, as it is for datasets
             // with no node.
             return _db.SubDatasetTreeNodes.Where(node => node.DatasetId == childDatasetId).Select(node => node.ParentId == null ? null : node.Parent.DatasetId).SingleOrDefaultAsync(cToken);
@@ -279,7 +279,7 @@ public sealed class SubDatasetsService : ISubDatasetsService
 
         public async Task RemoveTreeNodesAssociatedDataSourceAsync(int dataSourceId, CancellationToken cToken = default)
         {
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(dataSourceId, IdentifierType.Datasource, paramName: nameof(dataSourceId), context: nameof(RemoveTreeNodesAssociatedDataSourceAsync));
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(dataSourceId, IdentifierType.Datasource, paramName: nameof(dataSourceId), callerName: nameof(RemoveTreeNodesAssociatedDataSourceAsync));
 
             // A node without a dataset compares as -1 instead of reading a null navigation.
             var treeNodesDeletable = await _db.SubDatasetTreeNodes.Where(s => (s.Dataset == null ? -1 : s.Dataset.DataSourceId) == dataSourceId).ToArrayAsync();

@@ -51,7 +51,7 @@ namespace ZaldeTec.Services.SubDatasets
             this DbSet<SubDatasetTreeNode> dbNodes, int datasetId, CancellationToken cToken = default)
         {
             ArgumentNullException.ThrowIfNull(dbNodes);
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Database,
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Dataset,
                 nameof(datasetId), nameof(GetSubDatasetsTreeOrDefaultAsync));
 
             // The tree id comes from any node of this dataset; the whole tree sharing it is then
@@ -81,7 +81,7 @@ namespace ZaldeTec.Services.SubDatasets
             int datasetId, CancellationToken cToken = default)
         {
             ArgumentNullException.ThrowIfNull(dbNodes);
-            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Database,
+            IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(datasetId, IdentifierType.Dataset,
                 nameof(datasetId), nameof(CheckHasDatasetChildrenAsync));
 
             // Only the direct parent is checked, and nodes without a dataset never count as

@@ -10,8 +10,6 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Models;
-using ZaldeTec.Models.IdentityModel;
-using ZaldeTec.Models.QueryResultModels;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Repositories;
 using ZaldeTec.Core.Enums;
@@ -59,7 +57,7 @@ namespace ZaldeTec.Services.ThemeServices
             if (themeOperation.Status == Core.Operations.StatusOperation.Success)
             {
                 var user = await Db.Users.FindAsync(themeOperation.Result.OwnerId);
-                themeOperation.Result.User = user;
+                themeOperation.Result.Owner = user;
             }
             return themeOperation;
         }
@@ -162,7 +160,6 @@ namespace ZaldeTec.Services.ThemeServices
                 .Include(x => x.ViewSettings)
                 .Where(x =>
                     x.ViewSettings != null &&
-                    x.ViewSettings.SelectedThemeId.HasValue &&
                     x.ViewSettings.SelectedThemeId == selectedThemeId)
                 .ToListAsync(cToken);
             foreach (var item in appViewSettings)
@@ -274,7 +271,7 @@ namespace ZaldeTec.Services.ThemeServices
                 // Each theme gets the user whose id matches its owner id.
                 foreach (var user in users.Where(user => theme.OwnerId == user.Id))
                 {
-                    theme.User = user;
+                    theme.Owner = user;
                 }
             }
             return themes;

@@ -9,7 +9,6 @@ using ZaldeTec.DatabaseContext;
 using ZaldeTec.Repositories.Interfaces.Themes;
 using ZaldeTec.DTOs.ThemeDTOs;
 using ZaldeTec.Models;
-using ZaldeTec.Models.IdentityModel;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
@@ -76,7 +75,7 @@ namespace ZaldeTec.Services.ThemeServices
             {
                 foreach (var user in users.Where(user => theme.OwnerId == user.Id))
                 {
-                    theme.User = user;
+                    theme.Owner = user;
                 }
             }
 

@@ -209,7 +209,7 @@ public sealed class UserThemesService : IUserThemesService
         {
             // Access is checked against the stored theme before the DTO is mapped onto it, so the
             // check sees the current values, not the requested ones.
-            access = await _accessCheckerFacade.CheckAsync<Theme, int>(updatingTheme, AllowOperationType.Editing, cToken);
+            access = await _accessCheckerFacade.CheckAsync<Theme, int>(updatingTheme, AllowOperationType.Update, cToken);
         }
 
         if (!access)
@@ -256,7 +256,7 @@ public sealed class UserThemesService : IUserThemesService
             return OperationResult.Error<Theme>(status.Exception);
         }
 
-        var access = await _accessCheckerFacade.CheckAsync<Theme, int>(theme, AllowOperationType.Deleting, cToken);
+        var access = await _accessCheckerFacade.CheckAsync<Theme, int>(theme, AllowOperationType.Delete, cToken);
 
         if (!access)
         {

@@ -389,5 +389,10 @@ public enum SecurityLoggableAction
     /// Archive BI model executed (its CEF message also carries the object name as duser)
     /// </summary>
     [Description("Archive BI model executed")]
-    ArchiveBIModelExecute = 66
+    ArchiveBIModelExecute = 66,
+    /// <summary>
+    /// The load window size settings group was changed (SettingsService).
+    /// </summary>
+    [Description("Load window size settings set")]
+    LoadWindowSizeSettingsSet = 67
 }

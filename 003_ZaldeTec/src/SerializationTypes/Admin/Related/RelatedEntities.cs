@@ -50,6 +50,11 @@ public sealed class ConnectedResources
 public sealed class ConnectedRules
 {
     public List<EntityReference>? Rules { get; set; }
+
+    /// <summary>
+    /// Rules on the application's model (applications only).
+    /// </summary>
+    public List<EntityReference>? ModelRules { get; set; }
 }
 
 /// <summary>
