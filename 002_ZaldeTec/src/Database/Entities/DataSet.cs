@@ -1,4 +1,3 @@
-using ZaldeTec.Database.Models.Interfaces;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ETL.LoadScheduler;
 using ZaldeTec.Database.Entities.Identity;

@@ -409,5 +409,10 @@ public enum SecurityLoggableAction
     /// A user import from Active Directory failed because its connector was deleted meanwhile
     /// </summary>
     [Description("User import failed: the user connector no longer exists")]
-    UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException = 70
+    UserConnectorImportFromActiveDirectoryUserNotFoundExistConnectorException = 70,
+    /// <summary>
+    /// The load window size settings group was changed (SettingsService).
+    /// </summary>
+    [Description("Load window size settings set")]
+    LoadWindowSizeSettingsSet = 71
 }
