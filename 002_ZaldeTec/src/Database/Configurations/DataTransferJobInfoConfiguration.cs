@@ -23,5 +23,16 @@ internal sealed class DataTransferJobInfoConfiguration : IEntityTypeConfiguratio
         .HasConversion(
             v => v.Replace("\0", ""),
             v => v);
+
+        // The transformation ids stay in the text column the migrations made, as a JSON array.
+        builder.Property(jobInfo => jobInfo.Transformations)
+            .HasColumnType("text")
+            .HasConversion(
+                v => System.Text.Json.JsonSerializer.Serialize(v, (System.Text.Json.JsonSerializerOptions?)null),
+                v => System.Text.Json.JsonSerializer.Deserialize<List<int>>(v, (System.Text.Json.JsonSerializerOptions?)null),
+                new Microsoft.EntityFrameworkCore.ChangeTracking.ValueComparer<List<int>?>(
+                    (a, b) => a == null ? b == null : b != null && a.SequenceEqual(b),
+                    v => v == null ? 0 : v.Aggregate(0, (hash, id) => HashCode.Combine(hash, id)),
+                    v => v == null ? null : v.ToList()));
     }
 }
