@@ -26,7 +26,6 @@ public partial class SecurityRuleService : ISecurityRuleService
     /// <summary>
     /// Resource types accepted by GetNamesResourceAsync. A type missing here makes the lookup there
     /// throw, and the unresolved filters are returned. Keep this in step with CreateQueryBuilder.
-    /// PackageApplication maps to Application in both.
     /// </summary>
     private static readonly Dictionary<ResourceType, Type> ResourceTypes = new()
     {
@@ -35,9 +34,8 @@ public partial class SecurityRuleService : ISecurityRuleService
         { ResourceType.Dashboard, typeof(Dashboard) },
         { ResourceType.DataSource, typeof(DataSource) },
         { ResourceType.DataSet, typeof(DataSet) },
-        { ResourceType.PlatformUser, typeof(Database.Entities.Identity.ZaldeTecUser) },
-        { ResourceType.PlatformLicense, typeof(Database.Entities.Licenses.UserLicense) },
-        { ResourceType.PackageApplication, typeof(Application) },
+        { ResourceType.User, typeof(Database.Entities.Identity.ZaldeTecUser) },
+        { ResourceType.License, typeof(Database.Entities.Licenses.UserLicense) },
         { ResourceType.DataSetField, typeof(DataSetField) },
         { ResourceType.Theme, typeof(Theme) },
         { ResourceType.Visualization, typeof(Visualization) }
@@ -69,9 +67,8 @@ public partial class SecurityRuleService : ISecurityRuleService
             ResourceType.Dashboard => new ResourceQueryBuilderProxy<Dashboard>(queryBuilderContext, _resourceQueryFilterFactory),
             ResourceType.DataSource => new ResourceQueryBuilderProxy<DataSource>(queryBuilderContext, _resourceQueryFilterFactory),
             ResourceType.DataSet => new ResourceQueryBuilderProxy<DataSet>(queryBuilderContext, _resourceQueryFilterFactory),
-            ResourceType.PlatformUser => new ResourceQueryBuilderProxy<Database.Entities.Identity.ZaldeTecUser>(queryBuilderContext, _resourceQueryFilterFactory),
-            ResourceType.PlatformLicense => new ResourceQueryBuilderProxy<Database.Entities.Licenses.UserLicense>(queryBuilderContext, _resourceQueryFilterFactory),
-            ResourceType.PackageApplication => new ResourceQueryBuilderProxy<Application>(queryBuilderContext, _resourceQueryFilterFactory),
+            ResourceType.User => new ResourceQueryBuilderProxy<Database.Entities.Identity.ZaldeTecUser>(queryBuilderContext, _resourceQueryFilterFactory),
+            ResourceType.License => new ResourceQueryBuilderProxy<Database.Entities.Licenses.UserLicense>(queryBuilderContext, _resourceQueryFilterFactory),
             ResourceType.DataSetField => new ResourceQueryBuilderProxy<DataSetField>(queryBuilderContext, _resourceQueryFilterFactory),
             ResourceType.Theme => new ResourceQueryBuilderProxy<Theme>(queryBuilderContext, _resourceQueryFilterFactory),
             ResourceType.Visualization => new ResourceQueryBuilderProxy<Visualization>(queryBuilderContext, _resourceQueryFilterFactory),
@@ -140,7 +137,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Any,
+                        FilterType = FilterType.@in,
                         Join = null,
                         Values = new List<string>
                         {
@@ -178,7 +175,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Any,
+                        FilterType = FilterType.@in,
                         Join = null,
                         Values = new List<string>
                         {
@@ -203,7 +200,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         // This stores the attribute "Resource".
-                        Attribute = nameof(Dashboard.Resource),
+                        Attribute = "Resource",
                         FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
@@ -227,7 +224,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Database.Entities.Identity.ZaldeTecUser.Id),
-                        FilterType = FilterType.Any,
+                        FilterType = FilterType.@in,
                         Join = null,
                         Values = new List<string>
                         {
@@ -252,7 +249,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                 {
                     new SecurityFilter
                     {
-                        Attribute = nameof(Dashboard.Resource),
+                        Attribute = "Resource",
                         FilterType = FilterType.like,
                         Join = FilterJoinType.And,
                         Values = new List<string>
@@ -363,7 +360,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.Any,
+                        FilterType = FilterType.@in,
                         Join = null,
                         Values = new List<string>
                         {
@@ -401,7 +398,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.Any,
+                        FilterType = FilterType.@in,
                         Join = null,
                         Values = new List<string>
                         {
@@ -439,7 +436,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.CurrentUserId,
+                        FilterType = FilterType.isowner,
                         Join = null,
                         Values = new List<string>
                         {
@@ -477,7 +474,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Application.Id),
-                        FilterType = FilterType.CurrentUserId,
+                        FilterType = FilterType.isowner,
                         Join = null,
                         Values = new List<string>
                         {
@@ -515,7 +512,7 @@ public partial class SecurityRuleService : ISecurityRuleService
                     new SecurityFilter
                     {
                         Attribute = nameof(Directory.Id),
-                        FilterType = FilterType.CurrentUserId,
+                        FilterType = FilterType.isowner,
                         Join = null,
                         Values = new List<string>
                         {
@@ -570,7 +567,7 @@ public partial class SecurityRuleService : ISecurityRuleService
             {
                 // A failed lookup is still written to the audit log before NotFound is returned.
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.SecurityRuleEdited, ImportanceLevel.Warn, nameof(SecurityRule), entity.Name, id.ToString(),
-                    resultString: "Failed", resultNote: "SecurityRule is not found");
+                    null, "Failed", "SecurityRule is not found");
 
                 return OperationResult.NotFound<SecurityRule>(new Exception(_localizerShared["NotFound"].ToString()), entity);
             }
@@ -782,9 +779,9 @@ public partial class SecurityRuleService : ISecurityRuleService
                 switch (clone.Attribute)
                 {
                     case "Owner":
-                        // Owner ids become user names only for ContainsInEntity filters. Ids
+                        // Owner ids become user names only for in filters. Ids
                         // without a matching user are kept as they are.
-                        if (clone.FilterType == FilterType.ContainsInEntity)
+                        if (clone.FilterType == FilterType.@in)
                         {
                             Dictionary<string, string>? resultUsers = await _usersService.GetUserNamesByIdsDictionary(clone.Values);
                             for (int i = 0; i < clone.Values.Count; i++)
@@ -793,9 +790,9 @@ public partial class SecurityRuleService : ISecurityRuleService
                             break;
                         }
                         break;
-                    // This constant pattern is "Resource.Id". The whole value list is replaced by
-                    // the names the resource service returns.
-                    case $"{nameof(Resource)}.{nameof(Resource.Id)}":
+                    // The whole value list of "Resource.Id" filters is replaced by the names the
+                    // resource service returns.
+                    case "Resource.Id":
                         clone.Values = await _resourceService.GetResourceNamesByListIdsAsync(securityRule.ResourceType, clone.Values);
                         break;
                 }

@@ -24,10 +24,8 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.SerializationTypes.Settings;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.DataSource;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.Database.Models.Enums;
@@ -135,9 +133,9 @@ public sealed class UserAuthService : IUserAuthService
         // Kerberos is chosen only when AD login is enabled and both login and password are null or
         // empty. Any non-empty value, even with AD login enabled, takes the local/LDAP path.
         if (settings.EnableAdLogin.GetValue<bool>() && string.IsNullOrEmpty(login) && string.IsNullOrEmpty(password))
-            return AuthenticationType.Kerberos;
+            return AuthenticationType.Negotiate;
 
-        return AuthenticationType.Default;
+        return AuthenticationType.LocalCredentials;
     }
 
     public async Task<IOperationResult<AuthenticatedUserDto>> AuthenticateAsync(string login, string password, CancellationToken cToken = default)
@@ -150,7 +148,7 @@ public sealed class UserAuthService : IUserAuthService
 
             switch (authenticationType)
             {
-                case AuthenticationType.Kerberos:
+                case AuthenticationType.Negotiate:
                     {
                         // The ticket comes from the current request's Authorization header. With
                         // no HttpContext the header is null and the helper returns an error, so no
@@ -171,15 +169,15 @@ public sealed class UserAuthService : IUserAuthService
                                 break;
 
                             case StatusOperation.Exception:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Invalid credentials");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, null, null, "Failed", message: "Invalid credentials");
                                 return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
 
                             case StatusOperation.NotFound:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "User is not found");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, null, null, "Failed", message: "User is not found");
                                 return OperationResult.NotFound<AuthenticatedUserDto>();
 
                             case StatusOperation.Aborted:
-                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, exception: "Operation aborted");
+                                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.Login, ImportanceLevel.Info, "User", login, null, null, "Failed", message: "Operation aborted");
                                 return OperationResult.Abort<AuthenticatedUserDto>();
 
                             default:
@@ -191,7 +189,7 @@ public sealed class UserAuthService : IUserAuthService
                         break;
                     }
 
-                case AuthenticationType.Default:
+                case AuthenticationType.LocalCredentials:
                     {
                         // Local credentials are tried first. A local NotFound or InvalidPassword
                         // can still end in a directory login further down.
@@ -265,7 +263,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
-                                                                                                    exception: "Invalid credentials");
+                                                                                                    null, "Failed", message: "Invalid credentials");
 
                                                     return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
 
@@ -275,7 +273,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
-                                                                                                    exception: "User is not found");
+                                                                                                    null, "Failed", message: "User is not found");
 
                                                     return OperationResult.NotFound<AuthenticatedUserDto>();
 
@@ -290,7 +288,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                                     "User",
                                                                                                     login,
                                                                                                     existingUser.Id,
-                                                                                                    exception: "Operation aborted");
+                                                                                                    null, "Failed", message: "Operation aborted");
 
                                                     return OperationResult.Abort<AuthenticatedUserDto>();
 
@@ -317,7 +315,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                     "User",
                                                                                     login,
                                                                                     existingUser.Id,
-                                                                                    exception: "Invalid credentials");
+                                                                                    null, "Failed", message: "Invalid credentials");
                                     return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
                                 }
 
@@ -330,7 +328,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                     "User",
                                                                                     login,
                                                                                     ube.UserId,
-                                                                                    exception: $"User blocked on {ube.BlockExpiredMinutes} min.");
+                                                                                    null, "Failed", message: $"User blocked on {ube.BlockExpiredMinutes} min.");
 
                                     return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
                                 }
@@ -342,7 +340,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                     "User",
                                                                                     login,
                                                                                     uie.UserId,
-                                                                                    exception: "User is marked as inactive");
+                                                                                    null, "Failed", message: "User is marked as inactive");
 
                                     return OperationResult.Error<AuthenticatedUserDto>(authenticateCredentialsResult.Exception);
                                 }
@@ -370,7 +368,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                                         ImportanceLevel.Error,
                                                                                         "User",
                                                                                         login,
-                                                                                        exception: "User is not found");
+                                                                                        null, null, "Failed", message: "User is not found");
 
                                         return OperationResult.NotFound<AuthenticatedUserDto>();
 
@@ -420,7 +418,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
-                                                                exception: "User's license is invalid",
+                                                                null, "Failed", message: "User's license is invalid",
                                                                 user: user);
 
                 return OperationResult.Error<AuthenticatedUserDto>(new UserNotHaveLicenseException(user.UserName));
@@ -435,7 +433,7 @@ public sealed class UserAuthService : IUserAuthService
                                                                 "User",
                                                                 user.UserName,
                                                                 user.Id,
-                                                                exception: "User's license is invalid",
+                                                                null, "Failed", message: "User's license is invalid",
                                                                 user: user);
 
                 return OperationResult.Error<AuthenticatedUserDto>(new UserNotHaveLicenseException(user.UserName));
@@ -445,9 +443,9 @@ public sealed class UserAuthService : IUserAuthService
         string? newAccessToken;
         string? newRefreshToken;
 
-        // refreshToken: false requests a fresh pair, not a renewal of an existing refresh token.
+        // report: false requests an ordinary access token (not a report one) with a fresh refresh token.
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Generate tokens"))
-            (newAccessToken, newRefreshToken) = await _jwtSecurityTokenService.GetNewAccessAndRefreshTokensAsync(user, cToken, refreshToken: false);
+            (newAccessToken, newRefreshToken) = await _jwtSecurityTokenService.GetNewAccessAndRefreshTokensAsync(user, cToken, report: false);
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Save token result"))
         {
@@ -465,15 +463,15 @@ public sealed class UserAuthService : IUserAuthService
             accessibleSections = await GetAccessibleSectionsAsync(user.Id, cToken);
         }
 
-        // cmpUrl is set only when the Cpm section is open (1). Otherwise the client gets null.
+        // cpmFrontendUrl is set only when the Cpm section is open (1). Otherwise the client gets null.
         var result = new AuthenticatedUserDto(userName: user.UserName,
-                                              userDisplayName: user.DisplayName,
+                                              displayName: user.DisplayName,
                                               accessToken: newAccessToken,
                                               refreshToken: newRefreshToken,
                                               authenticationType: authenticateCredentialsResult.Result.AuthenticationType,
                                               accessibleSections: accessibleSections,
-                                              passwordExpired: await claimHelper.GetPassChangeRequiredClaim(),
-                                              cmpUrl: accessibleSections.Cpm == 1 ? _cpmSettings.FrontendUrl : null);
+                                              passwordChangeRequired: await claimHelper.GetPassChangeRequiredClaim(),
+                                              cpmFrontendUrl: accessibleSections.Cpm == 1 ? _cpmSettings.FrontendUrl : null);
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Update startup data sources"))
         {
@@ -518,10 +516,10 @@ public sealed class UserAuthService : IUserAuthService
                 Cpm         = accessToCpm ? 1 : 0
             };
 
-        // Directories is open when the user owns an unlocked item of type Directory, or has View
-        // access to any directory. Because of ||, the access query runs only when the user owns no
+        // Directories is open when the user owns an unlocked shared directory (everyone owns a
+        // personal one), or has View access to any directory. Because of ||, the access query runs only when the user owns no
         // such directory.
-        var directories = await _db.Directories.AnyAsync(p => p.DirectoryType == DirectoryType.Directory && p.OwnerId == userId && !p.Locked, cToken)
+        var directories = await _db.Directories.AnyAsync(p => p.DirectoryType == DirectoryType.Shared && p.OwnerId == userId && !p.Locked, cToken)
                        || (await (await _accessCheckerFacade.WithUser(userId)
                                                             .GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.Read, cToken))
                                                            .AnyAsync());
@@ -604,7 +602,7 @@ public sealed class UserAuthService : IUserAuthService
         string newRefreshToken;
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Generate tokens"))
-            (newAccessToken, newRefreshToken) = await _jwtSecurityTokenService.GetNewAccessAndRefreshTokensAsync(user, cancellationToken, refreshToken: false);
+            (newAccessToken, newRefreshToken) = await _jwtSecurityTokenService.GetNewAccessAndRefreshTokensAsync(user, cancellationToken, report: false);
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Save token result"))
         {
@@ -623,13 +621,13 @@ public sealed class UserAuthService : IUserAuthService
         }
 
         var result = new AuthenticatedUserDto(userName: user.UserName,
-                                              userDisplayName: user.DisplayName,
+                                              displayName: user.DisplayName,
                                               accessToken: newAccessToken,
                                               refreshToken: newRefreshToken,
                                               authenticationType: previousUserToken.AuthenticationType,
                                               accessibleSections: accessibleSections,
-                                              passwordExpired: await claimHelper.GetPassChangeRequiredClaim(),
-                                              cmpUrl: accessibleSections.Cpm == 1 ? _cpmSettings.FrontendUrl : null);
+                                              passwordChangeRequired: await claimHelper.GetPassChangeRequiredClaim(),
+                                              cpmFrontendUrl: accessibleSections.Cpm == 1 ? _cpmSettings.FrontendUrl : null);
 
         using (_traceEventsLogger.DeriveTraceEventsLogScope("Finalize login"))
         {
@@ -764,6 +762,6 @@ public sealed class UserAuthService : IUserAuthService
         if (String.IsNullOrEmpty(ticket))
             return OperationResult.Error<string>(new AuthorizationHeaderNotFoundException("Authorization ticket is empty"));
 
-        return OperationResult.Success(ticket);
+        return OperationResult.Success<string>(ticket);
     }
 }

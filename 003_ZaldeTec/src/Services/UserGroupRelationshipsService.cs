@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
@@ -205,8 +206,10 @@ namespace ZaldeTec.Services
                         string.Join(", ", groupsIds))), _traceEventsLogger);
                 qt.Dispose();
                 await _dbContext.SaveChangesAsync(cancellationToken);
-                // Users are notified only after the group changes are saved.
-                await _userMediator.NotifyAsync(users, ChangeType.Modified, true, cancellationToken);
+                // Users are notified only after the group changes are saved, one by one, since only
+                // the single-user notification can ask for all rules.
+                foreach (var changedUser in users)
+                    await _userMediator.Notify(changedUser, ChangeType.Modified, true, cancellationToken);
                 return OperationResult.Success();
             }
             catch (OperationCanceledException)

@@ -586,13 +586,13 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 	}
 
 	/// <summary>
-	/// Only LIST and NOT_IN_LIST filters are touched. Only the first exact, case-sensitive match is
+	/// Only in and notin filters are touched. Only the first exact, case-sensitive match is
 	/// overwritten with DELETED_GROUP rather than removed, so the list keeps its length; a name
 	/// that appears twice keeps its later copy.
 	/// </summary>
 	private static void RemoveGroup(string name, SecurityFilter filter)
 	{
-		if (filter.FilterType is FilterType.LIST or FilterType.NOT_IN_LIST)
+		if (filter.FilterType is FilterType.@in or FilterType.notin)
 		{
 			if (filter.Values.Contains(name))
 			{

@@ -139,7 +139,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
             {
                 pagedList = all
                     .AsQueryable()
-                    .ApplySearchFilter(new SearchTextStruct<AdminPageUserDto>(searchText, x => x.Name), ignoreCase: true)
+                    .ApplySearchFilter(new SearchTextStruct<AdminPageUserDto>(searchText, x => x.Name))
                     .ToPagedList(page, countOnPage);
             }
 
@@ -348,7 +348,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 // The two Or filters select users whose block has expired, compared against the
                 // current UTC time, or was never set.
                 Attribute = nameof(AppUser.BlockedUntil),
-                FilterType = FilterType.LessThanOrEqualTo,
+                FilterType = FilterType.lteq,
                 Join = FilterJoinType.Or,
                 Values = [DateTime.UtcNow.ToISODateTime()]
             },
@@ -472,10 +472,10 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
         if (!errors.Key)
             return new PasswordValidationResult(false, "Wrong password", string.Join(' ', errors.Value));
         if (string.Equals(model.Password, model.CurrentPassword, StringComparison.Ordinal))
-            return new PasswordValidationResult(false, "Same password", _localizer[nameof(SharedResource.NewPasswordMustBeDifferent)]);
+            return new PasswordValidationResult(false, "Same password", _localizer["NewPasswordMustBeDifferent"]);
 
         if (!string.Equals(model.Password, model.PasswordConfirm, StringComparison.Ordinal))
-            return new PasswordValidationResult(false, "Password confirmation failed", _localizer[nameof(SharedResource.ConfirmPasswordErrorMessage)]);
+            return new PasswordValidationResult(false, "Password confirmation failed", _localizer["ConfirmPasswordErrorMessage"]);
 
         return new PasswordValidationResult(true, null, null);
     }
@@ -540,13 +540,13 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 case "UserGroup":
                 case "UserGroup.Name":
                 case "UserGroup.Id":
-                    // NotContains is computed as all users minus the members the positive Contains
+                    // notlike is computed as all users minus the members the positive like
                     // filter selects. Users with no group relationship at all are therefore
                     // included.
-                    if (filter.FilterType == FilterType.NotContains)
+                    if (filter.FilterType == FilterType.notlike)
                     {
                         // The flipped filter is built on a clone, so the caller's filter keeps its
-                        // NotContains type for later filters or retries.
+                        // notlike type for later filters or retries.
                         var notContainsFilter = filter.Clone();
                         notContainsFilter.FilterType = FilterType.like;
                         var notContainsExpression = filterBuilder.GetExpression<UserGroupRelationship>(new List<SecurityFilter> { notContainsFilter }, new UserGroupRelationship());
@@ -681,7 +681,7 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
         var normalizedUserName = NormalizeUserNameForCache(userName);
         var cacheKey = GetUserIdByNameCacheKey(normalizedUserName);
         var factoryExecuted = false;
-        var userId = await _userIdByNameCache.GetOrSetAsync(
+        var userId = await _userIdByNameCache.GetOrSetAsync<string>(
             cacheKey,
             async (_, token) =>
             {
@@ -689,8 +689,8 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 factoryExecuted = true;
                 return await GetUserIdByNormalizedUserNameAsync(normalizedUserName, token);
             },
-            UserIdByNameCacheOptions,
-            cancellationToken);
+            options: UserIdByNameCacheOptions,
+            token: cancellationToken);
 
         // A miss is evicted right away, so only found ids stay cached for the ten minutes. A user
         // created under that name is then found on the next lookup. A renamed user's old name can
@@ -786,9 +786,9 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 {
                     // Each missing id gets its own failed audit record. NotFound is returned only
                     // when none of the ids exist; otherwise the found users are still processed.
-                    await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.Error, "User",
-                        contextEntityName: null, contextEntityRecordId: id, changedParameters: null, action: "Failed",
-                        actionMessage: "User is not found");
+                    await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UserEdited, ImportanceLevel.Error, "User",
+                        operationObjectName: null, operationObjectAddress: id, changedParametersData: null, operationResult: "Failed",
+                        message: "User is not found");
                 }
 
                 if (!users.Any())
@@ -814,9 +814,9 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
                 // Users already in the requested state are still saved and audited, with an empty
                 // change list.
                 _ = await _userManager.UpdateAsync(user);
-                await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UpdateUser, ImportanceLevel.Info, "User",
-                    contextEntityName: user.UserName, contextEntityRecordId: user.Id, changedParameters, action: "Success",
-                    actionMessage: "User was edited");
+                await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UserEdited, ImportanceLevel.Info, "User",
+                    operationObjectName: user.UserName, operationObjectAddress: user.Id, changedParameters, operationResult: "Success",
+                    message: "User was edited");
             }
 
             return ZaldeTec.Core.Operations.OperationResult.Success();

@@ -227,7 +227,7 @@ public sealed class VariablesService(
           return OperationResult.AccessDenied(updatedVariable);
         }
 
-        await _applicationDataContainer.InitializeAsync(application.Id);
+        await _applicationDataContainer.InitializeAsync(application.Id, cToken);
       }
 
       ExpressionApplicationReferenceRepositoryModel currentVariableInfo;
@@ -502,7 +502,7 @@ public sealed class VariablesService(
       CancellationToken cToken = default)
     {
       var dataConfig = new DataConfigItem(
-        ConfigValueType.Calculated,
+        ConfigValueType.formula,
         new DataConfigItemProperties
         {
           Title = variable.Title,
@@ -515,7 +515,7 @@ public sealed class VariablesService(
       {
         {
           "values",
-          new DataConfig(GraphDataConfigSchemaType.Object, new List<DataConfigItem>()
+          new DataConfig(GraphDataConfigSchemaType.measures, new List<DataConfigItem>()
           {
             handledDataConfig
           })
@@ -545,7 +545,7 @@ public sealed class VariablesService(
       {
         var result = await _queryDataService.GetDataSourceQueryResultAsync(
           dataSource,
-          query, null, isPreview: true, isCached: false, cToken);
+          query, null, noCache: true, cToken: cToken);
 
         queryResult = result.QueryData;
       }

@@ -30,15 +30,8 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.RepositoryService.Filters;
-using ZaldeTec.ViewModels.Dashboard.DataDrill;
-using ZaldeTec.ViewModels.Dashboard.DataFilter;
-using ZaldeTec.ViewModels.Dashboard.DataSort;
-using ZaldeTec.ViewModels.Dashboard.Dimension;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.Dashboard.Item.UserExploration;
-using ZaldeTec.ViewModels.Loaders.DataSource;
 using ZaldeTec.ViewModels.User;
-using ZaldeTec.ViewModels.VariablesControl;
 
 namespace ZaldeTec.Services.RepositoryService;
 

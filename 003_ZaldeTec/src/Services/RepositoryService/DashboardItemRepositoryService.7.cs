@@ -12,15 +12,12 @@ using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Repositories.RepositoryModel.Interface;
 using ZaldeTec.Services.RepositoryService.Filters;
 using ZaldeTec.Services.ServiceModel;
-using ZaldeTec.ViewModels.Dashboard.Filter;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.Datasets.Dataset;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.TypedModels;
 using Exception = System.Exception;
 using ZaldeTec.SerializationTypes.DashboardItem;
 
@@ -72,7 +69,7 @@ namespace ZaldeTec.Services.RepositoryService
                 // TryAdd keeps the first config for each type description. Later configs with the
                 // same type are silently skipped.
                 customConfigs.TryAdd(config.Type.GetDescription(),
-                    new CustomTypeProperties(TypePropertiesValue.MeasureFormula,
+                    new CustomTypeProperties(TypePropertiesValue.formula,
                         new CustomValueMeasureFormulaDataConfigItemProperties()
                         {
                             ExpressionId = config.ExpressionId,
@@ -97,7 +94,7 @@ namespace ZaldeTec.Services.RepositoryService
 
             var appliedDrill = drillStates.Select(s => new DrillStateProperties()
             {
-                Type = TypePropertiesValue.Dimension,
+                Type = TypePropertiesValue.field,
                 Properties = new DimensionDataConfigItemProperties()
                 {
                     Id = s.DataSetFieldId,
@@ -149,10 +146,10 @@ namespace ZaldeTec.Services.RepositoryService
         {
             if (settings is VariableControlViewSettingsRepositoryModel variableControl)
             {
-                // Variable-control settings without a VariableId produce no control at all.
-                if (variableControl.VariableId.HasValue)
+                // Variable-control settings without a VariableId (0) produce no control at all.
+                if (variableControl.VariableId != default)
                 {
-                    return new VariableControl() { Id =  variableControl.VariableId.Value  };
+                    return new VariableControl() { Id =  variableControl.VariableId  };
                 }
             }
 
@@ -194,12 +191,12 @@ namespace ZaldeTec.Services.RepositoryService
             DataTopProperties result = null;
             if (currentField is MeasureFormulaRepositoryModel measureFormula)
             {
-                result = new DataTopProperties(TypeDataConfigItemValue.MeasureFormula)
+                result = new DataTopProperties(TypeDataConfigItemValue.top)
                 {
                     Properties = new DataTopNMeasureFormula()
                     {
                         DashboardItemFieldId = measureFormula.Id,
-                        Type = TypePropertiesValue.MeasureFormula,
+                        Type = TypePropertiesValue.formula,
                         Count = currentTopN.Count,
                         Formula = measureFormula.Formula,
                         Title = measureFormula.Title,
@@ -218,7 +215,7 @@ namespace ZaldeTec.Services.RepositoryService
                 if (measure is { IsSystem: true, ExpressionId: -1 })
                 {
 
-                    result = new DataTopProperties(TypeDataConfigItemValue.MeasureFormula)
+                    result = new DataTopProperties(TypeDataConfigItemValue.top)
                     {
                         Properties = new DataTopNMeasureFormula()
                         {
@@ -234,12 +231,12 @@ namespace ZaldeTec.Services.RepositoryService
                 else
                 {
 
-                    result = new DataTopProperties(TypeDataConfigItemValue.MeasureFormula)
+                    result = new DataTopProperties(TypeDataConfigItemValue.top)
                     {
                         Properties = new DataTopNMeasureFormula()
                         {
                             DashboardItemFieldId = measure.Id,
-                            Type = TypePropertiesValue.MeasureFormula,
+                            Type = TypePropertiesValue.formula,
                             Count = currentTopN.Count,
                             Id = measure.ExpressionId,
                             Formula = measure.Formula,
@@ -280,7 +277,7 @@ namespace ZaldeTec.Services.RepositoryService
                                 Formula = measureFormula.Formula
                             };
                             AddExtraHint(extraHint,
-                                new TypeProperties(TypePropertiesValue.MeasureFormula, measureFormulaExtraHint));
+                                new TypeProperties(TypePropertiesValue.formula, measureFormulaExtraHint));
                             break;
                         }
                     case PublicMeasureRepositoryModel measure:
@@ -294,7 +291,7 @@ namespace ZaldeTec.Services.RepositoryService
                                 Id = measure.ExpressionId
                             };
                             AddExtraHint(extraHint,
-                                new TypeProperties(TypePropertiesValue.MeasureFormula, measureExtraHint));
+                                new TypeProperties(TypePropertiesValue.formula, measureExtraHint));
                             break;
                         }
                 }
@@ -317,9 +314,9 @@ namespace ZaldeTec.Services.RepositoryService
         {
             var dataConfigDictionary = new Dictionary<string, TypedDataConfig>();
             // Only fields of this dashboard item are used. OrderBy is stable, so items within each
-            // group follow section order, and fields sharing a section keep their input order.
+            // group follow the fields' Order, and fields sharing an Order keep their input order.
             foreach (var field in fields.Where(f => f.DashboardItemId == dashboardItemId)
-                .OrderBy(o => o.DashboardItemSectionId).ToList())
+                .OrderBy(o => o.Order).ToList())
             {
                 string dataConfigType;
                 GraphDataConfigSchemaType graphDataConfigSchemaType;
@@ -342,7 +339,7 @@ namespace ZaldeTec.Services.RepositoryService
                         dataConfigType = dimension.DimensionType.GetDescription().ToLower();
                         graphDataConfigSchemaType = GraphDataConfigSchemaType.dimensions;
                         
-                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.Dimension,
+                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.field,
                             new DimensionDataConfigItemProperties
                             {
                                 DashboardItemFieldId = dimension.Id,
@@ -354,7 +351,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                         dataConfigType = measureFormula.MeasureType.GetDescription().ToLower();
                         graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
-                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
+                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.formula,
                             new MeasureFormulaDataConfigItemProperties()
                             {
                                 DashboardItemFieldId = measureFormula.Id,
@@ -367,7 +364,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                         dataConfigType = measure.MeasureType.GetDescription().ToLower();
                         graphDataConfigSchemaType = GraphDataConfigSchemaType.measures;
-                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.MeasureFormula,
+                        typedDataConfigItem = new TypedDataConfigItem(TypePropertiesValue.formula,
                             new MeasureFormulaDataConfigItemProperties()
                             {
                                 DashboardItemFieldId = measure.Id,

@@ -209,10 +209,10 @@ namespace ZaldeTec.Services.RepositoryService
             // Fields created in the loop are not added here, so two equal sorts in one call each
             // create their own helper field.
             var sortFields = fields.ToList();
-            // Tabular views consider every existing sort. For a KPI with data-settings operations,
+            // Pivot tables consider every existing sort. For a KPI with data-settings operations,
             // only sorts whose field has KPI settings count. Every other case counts only sorts
             // whose field has none.
-            var filteredExistsSorts = graphType == GraphType.TabularView ? existingSort : await GetFilteredExistsSortsAsync(existingSort, 
+            var filteredExistsSorts = graphType == GraphType.pivot_table ? existingSort : await GetFilteredExistsSortsAsync(existingSort, 
                 graphType == GraphType.kpi && isOperationsRequiredWithDashboardItemDataSettings, cToken);
 
             // Async flow lets the awaited calls join the transaction. An error return, or the
@@ -325,7 +325,7 @@ namespace ZaldeTec.Services.RepositoryService
             {
                 DashboardItemFieldId = measure.Id,
                 SortType = sort.SortType,
-                Type = TypePropertiesValue.Measure,
+                Type = TypePropertiesValue.formula,
                 IsSqlMode = measure.IsSqlMode,
                 Formula = measure.Formula,
                 Title = measure.Title,
@@ -338,7 +338,7 @@ namespace ZaldeTec.Services.RepositoryService
             {
                 DashboardItemFieldId = measure.Id,
                 SortType = sort.SortType,
-                Type = TypePropertiesValue.Measure,
+                Type = TypePropertiesValue.formula,
                 IsSqlMode = measure.IsSqlMode,
                 Formula = measure.Formula,
                 Title = measure.Title,
@@ -348,7 +348,7 @@ namespace ZaldeTec.Services.RepositoryService
                 SortingColumnStack = pivotSort.SortingColumnStack
             };
 
-            return new SortProperties(TypeDataConfigItemValue.Measure) { Properties = properties };
+            return new SortProperties(TypeDataConfigItemValue.sort) { Properties = properties };
         }
 
         private static SortProperties BuildDimensionSort(
@@ -366,7 +366,7 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     DashboardItemFieldId = dimension.Id,
                     SortType = sort.SortType,
-                    Type = TypePropertiesValue.BaseData,
+                    Type = TypePropertiesValue.field,
                     Id = dimension.DataSetFieldId,
                     Title = dimension.Title,
                     ApplyFor = (RowOrColumnType)pivotSort.ApplyFor,
@@ -380,7 +380,7 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     DashboardItemFieldId = dimension.Id,
                     SortType = sort.SortType,
-                    Type = TypePropertiesValue.BaseData,
+                    Type = TypePropertiesValue.field,
                     Id = dimension.DataSetFieldId,
                     Title = dimension.Title,
                     ApplyForAxis = heatMapSort.ApplyForAxis
@@ -392,15 +392,15 @@ namespace ZaldeTec.Services.RepositoryService
                 {
                     DashboardItemFieldId = dimension.Id,
                     SortType = sort.SortType,
-                    Type = TypePropertiesValue.BaseData,
+                    Type = TypePropertiesValue.field,
                     Id = dimension.DataSetFieldId,
                     Title = dimension.Title,
                 };
             }
 
-            // Dimension sorts are wrapped with the same Measure config value that measure sorts
+            // Dimension sorts are wrapped with the same sort config value that measure sorts
             // use.
-            return new SortProperties(TypeDataConfigItemValue.Measure) { Properties = properties };
+            return new SortProperties(TypeDataConfigItemValue.sort) { Properties = properties };
         }
 
         private static List<SortProperties>? ApplyPivotOrdering(
@@ -487,13 +487,13 @@ namespace ZaldeTec.Services.RepositoryService
                         // Dictionary.Add throws ArgumentException when two remaining sorts resolve
                         // to the same flat key, for example the same target with different sort
                         // types.
-                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.Measure)
+                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.sort)
                         {
                             Properties = new SortMeasureFormulaProperties
                             {
                                 DashboardItemFieldId = configMeasure.Id,
                                 SortType = sort.SortType,
-                                Type = TypePropertiesValue.Measure,
+                                Type = TypePropertiesValue.formula,
                                 IsSqlMode = configMeasure.IsSqlMode,
                                 Formula = configMeasure.Formula,
                                 Title = configMeasure.Title,
@@ -501,13 +501,13 @@ namespace ZaldeTec.Services.RepositoryService
                         });
                         break;
                     case PublicMeasureRepositoryModel publicMeasure:
-                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.Measure)
+                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.sort)
                         {
                             Properties = new SortMeasureFormulaProperties
                             {
                                 DashboardItemFieldId = publicMeasure.Id,
                                 SortType = sort.SortType,
-                                Type = TypePropertiesValue.Measure,
+                                Type = TypePropertiesValue.formula,
                                 IsSqlMode = publicMeasure.IsSqlMode,
                                 Formula = publicMeasure.Formula,
                                 Title = publicMeasure.Title,
@@ -516,13 +516,13 @@ namespace ZaldeTec.Services.RepositoryService
                         });
                         break;
                     case DimensionRepositoryModel configDimension:
-                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.Measure)
+                        result.Add(flatKey, new SortProperties(TypeDataConfigItemValue.sort)
                         {
                             Properties = new SortDimensionProperties
                             {
                                 DashboardItemFieldId = configDimension.Id,
                                 SortType = sort.SortType,
-                                Type = TypePropertiesValue.BaseData,
+                                Type = TypePropertiesValue.field,
                                 Id = configDimension.DataSetFieldId,
                                 Title = configDimension.Title,
                             }
@@ -541,7 +541,7 @@ namespace ZaldeTec.Services.RepositoryService
             // Any other combination, and any other graph type, throws here.
             IDataSettingsRepositoryModel baseDataSettings = graphType switch
             {
-                GraphType.TabularView when sortProperties is IPivotSortSettings pivot =>
+                GraphType.pivot_table when sortProperties is IPivotSortSettings pivot =>
                     new PivotDataSettingsRepositoryModel()
                     {
                         SortId = sortId,
@@ -607,7 +607,7 @@ namespace ZaldeTec.Services.RepositoryService
         private async Task<IFieldRepositoryModel> MapToRepositoryModelAsync(ISortProperties sortProperties,
             int dashboardItemId, CancellationToken cToken = default)
         {
-            var fieldRepositoryModel =
+            IFieldRepositoryModel fieldRepositoryModel =
                 sortProperties as SortMeasureFormulaProperties is { } measureSortFormulaProperties
                     ? measureSortFormulaProperties.MapToIFieldRepositoryModel()
                     : (sortProperties as SortDimensionProperties)!.MapToDimensionRepositoryModel();
@@ -624,7 +624,7 @@ namespace ZaldeTec.Services.RepositoryService
             // without hyphens.
             @field.FlatDataKey = Guid.NewGuid().ToString().Replace("-", string.Empty, StringComparison.Ordinal).ToLower();
             if (@field is IMeasureRepositoryModel measureData)
-                measureData.MeasureType = MeasureType.Custom;
+                measureData.MeasureType = MeasureType.System;
         }
 
         private async Task<IEnumerable<DashboardItemSortRepositoryModel>> GetFilteredExistsSortsAsync(

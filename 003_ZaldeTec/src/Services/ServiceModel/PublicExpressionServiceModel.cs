@@ -2,9 +2,12 @@ namespace ZaldeTec.Services.ServiceModel;
 
 public sealed record PublicExpressionServiceModel
 {
-    public required int ExpressionPublicReferenceId { get; set; }
+    /// <summary>
+    /// Not required: a new public expression gets both ids when it is stored.
+    /// </summary>
+    public int ExpressionPublicReferenceId { get; set; }
 
-    public required int ExpressionId { get; set; }
+    public int ExpressionId { get; set; }
 
     public required int ApplicationId { get; set; }
 
