@@ -131,8 +131,7 @@ namespace ZaldeTec.Services
             {
                 var users = new List<ZaldeTecUser>();
                 
-                var usersForCheckUserGroups = await _dbContext.Users.Include(x => x.UserGroupRelationships)
-                    .ThenInclude(x => x.UserGroup)
+                var usersForCheckUserGroups = await _dbContext.Users.Include(x => x.UserGroups)
                     .Where(x => usersIds.Contains(x.Id)).ToListAsync(cancellationToken);
                 var addedIds = usersIds.Where(id => !usersForCheckUserGroups.Select(u => u.Id).Contains(id));
                 
@@ -142,10 +141,10 @@ namespace ZaldeTec.Services
                 // Saved here so the rows just added are included in the grouping query below.
                 await _dbContext.SaveChangesAsync(cancellationToken);
                 // ExecuteUpdateAsync runs at once as its own statement, outside the change
-                // tracker. The inactive flag is therefore already written whether or not the later
-                // save succeeds.
+                // tracker. The active flag (the inverse of inactive) is therefore already written
+                // whether or not the later save succeeds.
                 await _dbContext.Users.Where(x => usersIds.Contains(x.Id)).AsTracking()
-                    .ExecuteUpdateAsync(u => u.SetProperty(us => us.Inactive, inactive), cancellationToken);
+                    .ExecuteUpdateAsync(u => u.SetProperty(us => us.IsActive, !inactive), cancellationToken);
                 
                 // Users without any relationship rows get no entry here and fall to the branch
                 // that adds every requested group.

@@ -412,7 +412,7 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 			// The name check runs before the existence check, so a taken name returns an error
 			// even for an unknown id.
 			if (await _db.Groups.AnyAsync(t => t.Name == group.Name && t.Id != id, cToken))
-				return OperationResult.Error<UserGroupDto>(new GroupWithNameAlreadyExistsException(), group);
+				return new OperationResult<UserGroupDto>(StatusOperation.Exception, new GroupWithNameAlreadyExistsException(), group);
 			
 			if (existing is null)
 				return OperationResult.NotFound<UserGroupDto>();
@@ -456,7 +456,7 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 			return OperationResult.Success(other);
 		}
 		catch (OperationCanceledException) { return OperationResult.Abort<UserGroupDto>(); }
-		catch (Exception e) { return OperationResult.Error(e, group); }
+		catch (Exception e) { return new OperationResult<UserGroupDto>(StatusOperation.Exception, e, group); }
 	}
 
 	private async Task NotifiUserMediatorAsync(Group existing, ChangeType changeType)
