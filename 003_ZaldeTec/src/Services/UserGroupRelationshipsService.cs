@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Localization;
@@ -130,8 +131,7 @@ namespace ZaldeTec.Services
             {
                 var users = new List<ZaldeTecUser>();
                 
-                var usersForCheckUserGroups = await _dbContext.Users.Include(x => x.UserGroupRelationships)
-                    .ThenInclude(x => x.UserGroup)
+                var usersForCheckUserGroups = await _dbContext.Users.Include(x => x.UserGroups)
                     .Where(x => usersIds.Contains(x.Id)).ToListAsync(cancellationToken);
                 var addedIds = usersIds.Where(id => !usersForCheckUserGroups.Select(u => u.Id).Contains(id));
                 
@@ -141,10 +141,10 @@ namespace ZaldeTec.Services
                 // Saved here so the rows just added are included in the grouping query below.
                 await _dbContext.SaveChangesAsync(cancellationToken);
                 // ExecuteUpdateAsync runs at once as its own statement, outside the change
-                // tracker. The inactive flag is therefore already written whether or not the later
-                // save succeeds.
+                // tracker. The active flag (the inverse of inactive) is therefore already written
+                // whether or not the later save succeeds.
                 await _dbContext.Users.Where(x => usersIds.Contains(x.Id)).AsTracking()
-                    .ExecuteUpdateAsync(u => u.SetProperty(us => us.Inactive, inactive), cancellationToken);
+                    .ExecuteUpdateAsync(u => u.SetProperty(us => us.IsActive, !inactive), cancellationToken);
                 
                 // Users without any relationship rows get no entry here and fall to the branch
                 // that adds every requested group.
@@ -205,8 +205,10 @@ namespace ZaldeTec.Services
                         string.Join(", ", groupsIds))), _traceEventsLogger);
                 qt.Dispose();
                 await _dbContext.SaveChangesAsync(cancellationToken);
-                // Users are notified only after the group changes are saved.
-                await _userMediator.NotifyAsync(users, ChangeType.Modified, true, cancellationToken);
+                // Users are notified only after the group changes are saved, one by one, since only
+                // the single-user notification can ask for all rules.
+                foreach (var changedUser in users)
+                    await _userMediator.Notify(changedUser, ChangeType.Modified, true, cancellationToken);
                 return OperationResult.Success();
             }
             catch (OperationCanceledException)
