@@ -1,5 +1,4 @@
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Models.IdentityModel;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.Identity;
 

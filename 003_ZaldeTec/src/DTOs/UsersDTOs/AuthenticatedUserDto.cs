@@ -1,5 +1,4 @@
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Database.Internal.Converters.JsonInternalConverters;
 using System.Text.Json.Serialization;
 
 

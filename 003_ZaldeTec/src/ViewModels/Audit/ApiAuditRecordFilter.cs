@@ -36,16 +36,14 @@ public record ApiAuditRecordFilter
     {
       // Unlike the ordering, string filters get the raw column with no trimming or blank-to-null
       // mapping, so surrounding whitespace in stored values still affects matching.
-      bindings
-        .Add(Action, x => x.Action)
-        .Add(ActionTime, x => x.ActionTime)
-        .Add(Message, x => x.Message)
-        .Add(OperationObject, x => x.OperationObject)
-        .Add(UserName, x => x.UserName)
-        .Add(OperationResult, x => x.OperationResult)
-        .Add(UserId, x => x.UserId)
-        .Add(HostAddress, x => x.HostAddress)
-      ;
+      bindings.Add(Action, x => x.Action);
+      bindings.Add(ActionTime, x => x.ActionTime);
+      bindings.Add(Message, x => x.Message);
+      bindings.Add(OperationObject, x => x.OperationObject);
+      bindings.Add(UserName, x => x.UserName);
+      bindings.Add(OperationResult, x => x.OperationResult);
+      bindings.Add(UserId, x => x.UserId);
+      bindings.Add(HostAddress, x => x.HostAddress);
     });
   }
 }

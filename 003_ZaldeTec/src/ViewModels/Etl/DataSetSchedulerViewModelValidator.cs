@@ -1,7 +1,7 @@
 using Cronos;
 using FluentValidation;
 using Microsoft.Extensions.Localization;
-using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.Etl;
 
 namespace ZaldeTec.ViewModels.Etl;
 

@@ -11,7 +11,7 @@ public sealed class DataTransferLogViewModel
     /// Written as the enum member name, not its number.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ActionTypeDataTransfer ActionType { get; set; }
+    public ZaldeTec.Models.Enums.ActionTypeDataTransfer ActionType { get; set; }
 
     [JsonPropertyName("user")]
     public string User { get; set; }

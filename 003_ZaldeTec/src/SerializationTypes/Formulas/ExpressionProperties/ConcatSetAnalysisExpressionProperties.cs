@@ -1,7 +1,6 @@
 using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
-using ZaldeTec.Core.Interfaces.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 

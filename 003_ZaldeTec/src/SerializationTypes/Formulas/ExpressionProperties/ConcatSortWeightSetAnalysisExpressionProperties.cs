@@ -3,7 +3,6 @@ using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
-using ZaldeTec.Core.Interfaces.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 

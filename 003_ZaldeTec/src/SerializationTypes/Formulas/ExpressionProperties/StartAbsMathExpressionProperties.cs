@@ -14,7 +14,7 @@ public record struct StartAbsMathExpressionProperties(int Level) : IStartMathExp
     /// Abs is fixed by the type, so an abs start never equals a ceil or round start, even at the
     /// same Level.
     /// </summary>
-    public FunctionType FunctionType => FunctionType.Abs;
+    public FunctionType FunctionType => FunctionType.Fabs;
 
     public IBaseExpressionProperties DeepCopy() => new StartAbsMathExpressionProperties(Level);
 }

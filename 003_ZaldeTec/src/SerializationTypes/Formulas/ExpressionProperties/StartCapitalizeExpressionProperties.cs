@@ -14,7 +14,7 @@ public record struct StartCapitalizeExpressionProperties(int Level) : IStringOpe
     [JsonPropertyName(nameof(Level))]
     public int Level { get; set; } = Level;
 
-    public FunctionType FunctionType => FunctionType.StartCapitalize;
+    public FunctionType FunctionType => FunctionType.Capitalize;
     
     /// <summary>
     /// The struct has no reference members, so a fresh value with the same Level is already a full

@@ -17,7 +17,7 @@ public record struct StartFloorMathExpressionProperties : IStartMathExpressionPr
     /// Fixed and computed, so it takes no part in equality; instances with equal Level compare
     /// equal.
     /// </summary>
-    public FunctionType FunctionType => FunctionType.FLOOR;
+    public FunctionType FunctionType => FunctionType.Floor;
     
     /// <summary>
     /// Only Level needs carrying over; the result is a boxed copy.

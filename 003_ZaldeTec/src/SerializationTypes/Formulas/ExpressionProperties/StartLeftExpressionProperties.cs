@@ -17,7 +17,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
         /// <summary>
         /// Computed, so ToString prints it but Equals compares only Level.
         /// </summary>
-        public FunctionType FunctionType => FunctionType.LeftStringExpression;
+        public FunctionType FunctionType => FunctionType.Left;
 
         public IBaseExpressionProperties DeepCopy()
         {

@@ -17,7 +17,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
         /// <summary>
         /// Not stored, so it plays no part in equality or hashing, though ToString prints it.
         /// </summary>
-        public FunctionType FunctionType => FunctionType.LowerStringExpression;
+        public FunctionType FunctionType => FunctionType.Lower;
 
         public IBaseExpressionProperties DeepCopy()
         {

@@ -12,7 +12,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
     {
         public int Level { get; set; } = Level;
 
-        public FunctionType FunctionType => FunctionType.LtrimStringExpression;
+        public FunctionType FunctionType => FunctionType.LTrim;
 
         public IBaseExpressionProperties DeepCopy()
         {

@@ -11,7 +11,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
         /// <summary>
         /// Fixed per type and not stored; equality between two instances rests on Level alone.
         /// </summary>
-        public FunctionType FunctionType => FunctionType.MidStringExpression;
+        public FunctionType FunctionType => FunctionType.Mid;
 
         public IBaseExpressionProperties DeepCopy()
         {

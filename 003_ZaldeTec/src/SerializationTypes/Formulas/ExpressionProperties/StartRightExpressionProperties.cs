@@ -8,7 +8,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
     {
         public int Level { get; set; } = Level;
 
-        public FunctionType FunctionType => FunctionType.RightStringExpression;
+        public FunctionType FunctionType => FunctionType.Right;
 
         public IBaseExpressionProperties DeepCopy()
         {

@@ -8,7 +8,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
     {
         public int Level { get; set; } = Level;
 
-        public FunctionType FunctionType => FunctionType.RtrimStringExpression;
+        public FunctionType FunctionType => FunctionType.RTrim;
 
         public IBaseExpressionProperties DeepCopy()
         {

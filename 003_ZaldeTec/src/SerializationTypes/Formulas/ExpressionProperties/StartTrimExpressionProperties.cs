@@ -12,7 +12,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
         /// Only the type decides this value; ToString prints it as FunctionType =
         /// TrimStringExpression.
         /// </summary>
-        public FunctionType FunctionType => FunctionType.TrimStringExpression;
+        public FunctionType FunctionType => FunctionType.Trim;
 
         public IBaseExpressionProperties DeepCopy()
         {

@@ -12,7 +12,7 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties
     {
         public int Level { get; set; } = Level;
 
-        public FunctionType FunctionType => FunctionType.UpperStringExpression;
+        public FunctionType FunctionType => FunctionType.Upper;
 
         public IBaseExpressionProperties DeepCopy()
         {

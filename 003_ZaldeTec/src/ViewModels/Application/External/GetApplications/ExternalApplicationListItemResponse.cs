@@ -1,4 +1,3 @@
-using ZaldeTec.ViewModels.Application.Common.Response;
 using System;
 
 namespace ZaldeTec.ViewModels.Application.External.GetApplications;

@@ -25,7 +25,7 @@ public sealed class ExternalDashboardItemTargetFieldConditionalFormatResponseCon
         foreach (var prop in jdoc.RootElement.EnumerateObject())
         {
             var value = JsonSerializer.Deserialize<List<ExternalDashboardItemDataRelatedConditionalFormatResponse>>(prop.Value, innerOptions);
-            result.Add(new ExternalDashboardItemTargetFieldRelatedConditionalFormatResponse { FieldKey = prop.Name, DataRelated = value });
+            result.Add(new ExternalDashboardItemTargetFieldRelatedConditionalFormatResponse { FieldKey = prop.Name, ColumnAlias = string.Empty, DataRelated = value });
         }
 
         return result;

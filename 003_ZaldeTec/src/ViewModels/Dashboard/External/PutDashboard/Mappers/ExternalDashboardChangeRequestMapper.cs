@@ -50,7 +50,7 @@ internal static class ExternalDashboardChangeRequestMapper
                 {
                     // The schema type arrives as text and is converted to the internal enum
                     // separately for each key.
-                    var type = pair.Value.Type.ToEnum<GraphDataConfigSchemaType>();
+                    var type = pair.Value.Type.ToEnum<ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums.GraphDataConfigSchemaType>();
                     // Null Data stays null instead of becoming an empty list. Each data item gets
                     // its property type converted and its properties mapped to the internal form.
                     var configItems = pair.Value.Data is null

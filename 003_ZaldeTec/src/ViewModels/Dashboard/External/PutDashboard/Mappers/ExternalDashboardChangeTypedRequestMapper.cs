@@ -320,7 +320,8 @@ namespace ZaldeTec.ViewModels.Dashboard.External.PutDashboard.Mappers
                 ? null
                 : new global::ZaldeTec.SerializationTypes.DashboardItem.VariableControl
                 {
-                    Id = source.Id,
+                    // A request without an id leaves the stored control's id at 0.
+                    Id = source.Id ?? default,
                     Name = source.Name
                 };
 

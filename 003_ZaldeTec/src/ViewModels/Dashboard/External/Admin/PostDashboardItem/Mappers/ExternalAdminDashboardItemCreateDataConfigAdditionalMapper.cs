@@ -96,12 +96,14 @@ internal static class ExternalAdminDashboardItemCreateDataConfigAdditionalMapper
     {
         if (source is null)
             return null;
-        var result = new ExternalAdminDashboardItemCreateFormatSetting();
+        var result = new ExternalAdminDashboardItemCreateFormatSetting
+        {
+            RelationSourceField = source.RelationSourceField.ToExternalRelationSourceField(),
+        };
         // Mirrors the inbound mapping: absent Rules come back as an empty list.
         result.Rules = source.Rules?.Select(ToExternalSettingRule).ToList() ?? [];
         result.Type = source.Type;
         result.Id = source.Id;
-        result.RelationSourceField = source.RelationSourceField.ToExternalRelationSourceField();
         result.Func = source.Func;
         result.Target = source.Target;
 

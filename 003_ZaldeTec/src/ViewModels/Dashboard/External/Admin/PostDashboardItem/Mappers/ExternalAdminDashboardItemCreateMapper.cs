@@ -1,5 +1,4 @@
 using ZaldeTec.ViewModels.Dashboard.External.Admin.PostDashboardItem.CommonModels;
-using ZaldeTec.ViewModels.Dashboard.External.CommonModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.ViewModels.Dashboard.External.Admin.PostDashboardItem.Mappers;
