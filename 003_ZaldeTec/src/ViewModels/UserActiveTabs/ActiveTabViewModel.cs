@@ -5,7 +5,13 @@ namespace ZaldeTec.ViewModels.UserActiveTabs;
 /// </summary>
 public sealed class ActiveTabViewModel
 {
+    /// <summary>
+    /// Id of the dashboard item with tabs.
+    /// </summary>
     public int ItemId { get; set; }
 
+    /// <summary>
+    /// Index of the open tab.
+    /// </summary>
     public int ActiveTabIndex { get; set; }
 }
