@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.IdentityModel.Tokens;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Services;
-using ZaldeTec.Services.Implementations;
 using ZaldeTec.Services.Interfaces;
 
 namespace ZaldeTec.Infrastructure.Helpers
