@@ -104,7 +104,7 @@ public sealed class BulkUserOperationsService
             // Only the tracked edits (licenses, history records, filter values) wait for
             // SaveChangesAsync below.
             await _dbContext.Directories.Where(d =>
-                d.DirectoryType == 1 && userIds.Contains(d.OwnerId)).ExecuteDeleteAsync(cancellationToken);
+                d.DirectoryType == DirectoryType.Personal && userIds.Contains(d.OwnerId)).ExecuteDeleteAsync(cancellationToken);
 
             await _dbContext.UserConnectorReferences
                 .Where(x => userIds.Contains(x.UserId)).ExecuteDeleteAsync(cancellationToken);

@@ -273,7 +273,7 @@ public sealed class ConditionalService : IConditionalService {
     }
     
     /// <summary>
-    /// Returns true when the source list is null. It also returns true when a Value-type item with
+    /// Returns true when the source list is null. It also returns true when a formula-type item with
     /// Id 0 and no formula has a Title exactly equal to fieldKey.
     /// </summary>
     public static bool IsConditionalFormatFormulaEmpty(string fieldKey, List<DataConfigItem> conditionalFormatSourceFields) {

@@ -109,7 +109,7 @@ namespace ZaldeTec.Services
                                                    .ToListAsync();
 
             var accessibleDirs = (await _accessCheckerFacade
-                .AddAccessFilterAsync(permittedDirs, AllowOperationType.Read))
+                .AddAccessFilterAsync<Directory, int>(permittedDirs, AllowOperationType.Read))
                 .ToList();
 
             // Users with an active base license get only the filtered non-personal directories.
@@ -144,7 +144,7 @@ namespace ZaldeTec.Services
         {
             var accessTree = await _accessCheckerFacade
                 .WithTrace("Apply directory access filter")
-                .AddAccessFilterAsync(
+                .AddAccessFilterAsync<Directory, int>(
                     _dbContext.Directories
                         .AsNoTracking()
                         .Include(x => x.Applications),
@@ -244,7 +244,7 @@ namespace ZaldeTec.Services
                 throw new ArgumentNullException(nameof(user));
             }
 
-            var accessTree = await _accessCheckerFacade.AddAccessFilterAsync(
+            var accessTree = await _accessCheckerFacade.AddAccessFilterAsync<Directory, int>(
                                                            _dbContext.Directories
                                                                          .AsNoTracking()
                                                                          .Include(x => x.Applications),

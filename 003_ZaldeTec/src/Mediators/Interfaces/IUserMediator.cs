@@ -33,5 +33,5 @@ public interface IUserMediator
     /// <param name="processType"></param>
     /// <param name="cToken"></param>
     /// <returns></returns>
-    Task Notify(UserNotifyDto dto, ProcessType processType = ProcessType.Api, CancellationToken cToken = default);
+    Task Notify(UserNotifyDto dto, ProcessType processType = ProcessType.Background, CancellationToken cToken = default);
 }
