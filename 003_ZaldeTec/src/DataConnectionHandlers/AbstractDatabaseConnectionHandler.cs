@@ -75,7 +75,7 @@ public abstract class AbstractDatabaseConnectionHandler : AbstractDataConnection
     {
         var exceptionType = GetExceptionType(ex);
 
-        if (exceptionType is ExceptionType.IncompatibleColumnTypes or ExceptionType.EtlDatabaseError)
+        if (exceptionType is ExceptionType.NoCommonType or ExceptionType.TypeMismatch)
         {
             return new IncompatibleColumnTypesException(ex.Message, ex);
         }
@@ -92,7 +92,7 @@ public abstract class AbstractDatabaseConnectionHandler : AbstractDataConnection
     {
         var exceptionType = GetExceptionType(ex);
 
-        if (exceptionType is ExceptionType.ObjectNotFound or ExceptionType.TableNotFound or ExceptionType.SchemaNotFound)
+        if (exceptionType is ExceptionType.UnknownDatabase or ExceptionType.UnknownTable or ExceptionType.UnknownSchema)
         {
             if (isDwh)
             {

@@ -216,7 +216,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
 
             var dataSourceId = EtlHelper.GetDataSourceId(
                 etlTable,
-                isSithEtlTable: true);
+                throwException: true);
 
             // All four temp table variants (regular and preliminary, in both naming forms) are
             // dropped from the folder temp schema.
@@ -305,7 +305,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
     {
         var dataSourceId = EtlHelper.GetDataSourceId(
             etlTable,
-            isSithEtlTable: true);
+            throwException: true);
 
         // Data source 5 and ETL table 12 give "datasource_5_dataset_12_new". A preliminary load
         // gives "preview_datasource_5_dataset_12_new".
@@ -333,7 +333,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
 
         var dataSourceId = EtlHelper.GetDataSourceId(
             etlTable,
-            isSithEtlTable: true);
+            throwException: true);
 
         // Loads the data source only when the entity does not already carry it, and keeps it on
         // the entity for later use.
@@ -412,9 +412,9 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
         var exType = GetExceptionType(ex);
         if
         (
-            exType == ExceptionType.DatabaseIncompatibleDataTypesWithSourceFileException
+            exType == ExceptionType.NoCommonType
             ||
-            exType == ExceptionType.DatabaseIncompatibleDataTypesException
+            exType == ExceptionType.TypeMismatch
         )
         {
             return new IncompatibleColumnTypesException(ex.Message, ex);
@@ -487,7 +487,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
             // long.Parse throws on a non-numeric value. The outer catch wraps both cases as
             // SqlLoadException.
             var stringOfFilesCount = (await DatabaseConnectionHandler
-                .GetQueryResultAsync(connectionString, countOfRecordsQuery, cToken: cToken))
+                .GetQueryResultAsync(connectionString, countOfRecordsQuery, maxRows: null, cToken: cToken))
                 .QueryData
                 .QueryResult
                 .Single()
@@ -604,7 +604,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
             await DatabaseContext.EtlTables
                 .Where(ds => ds.Id == etlTableId)
                 .FirstAsync(cToken),
-            isSithEtlTable: true);
+            throwException: true);
 
         return await GetDefaultEtlTableStorageSchemaNameAsync(
             dataSourceId,
@@ -638,7 +638,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
             .Where(x => x.EtlTableId == etlTableId)
             .ToListAsync(cToken))
             .Where(x => x.Name == "DwhSchema"
-            || (etlTable.Type == EtlTableType.DwhFromSource &&
+            || (etlTable.Type == EtlTableType.SubDataset &&
                 x.Name == "SchemaName"))
             .Select(x => x.Value)
             .FirstOrDefault();
@@ -650,7 +650,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
 
         var dataSourceId = EtlHelper.GetDataSourceId(
             etlTable,
-            isSithEtlTable: true);
+            throwException: true);
 
         var datasourceData = await DatabaseContext.DataSources
             .FirstAsync(x => x.Id == dataSourceId, cToken);

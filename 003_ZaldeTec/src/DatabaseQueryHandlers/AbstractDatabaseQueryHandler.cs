@@ -172,7 +172,7 @@ public abstract class AbstractDatabaseQueryHandler : IDatabaseQueryHandler, IQue
             {
                 var formula = item.Properties.Formula;
 
-                if (queryConstructionMode == QueryConstructionMode.QueryValues)
+                if (queryConstructionMode == QueryConstructionMode.Table)
                 {
                     foreach (var fieldId in item.Properties.FieldIds)
                     {

@@ -57,7 +57,7 @@ public sealed class DuplicateTransformation : BaseTransformation
             {
                 // The original column is read by its alias and written out under NewName.
                 selectArgs.Add($"{Context.DatabaseHandler.ExpressionBuilder.Field(originalField.ColumnAlias)}" +
-                               $" {Context.DatabaseHandler.ExpressionBuilder.As()} {Context.DatabaseHandler.ExpressionBuilder.Field(field.ColumnAlias)}");
+                               $" AS {Context.DatabaseHandler.ExpressionBuilder.Field(field.ColumnAlias)}");
             }
             else if (field.ColumnName == field.ColumnAlias)
             {

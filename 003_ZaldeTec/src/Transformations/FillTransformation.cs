@@ -52,7 +52,7 @@ public sealed class FillTransformation : BaseTransformation
         var columnWithItemOrder = (string)Context.DatabaseHandler.ExpressionBuilder.Field(Context.Fields
             .First(x => x.ColumnName == parameters.OrderBy).ColumnAlias);
         
-        var sortOtder = parameters.SortType is ConfigSortType.DESC ? "Desc" : "Asc";
+        var sortOtder = parameters.SortType is ConfigSortType.Desc ? "Desc" : "Asc";
         
         // ROW_NUMBER gives every row a position (vId) in the chosen order, and neighbours are
         // found by it.
@@ -86,9 +86,9 @@ public sealed class FillTransformation : BaseTransformation
 
         char compareMark;
         string operationType;
-        // UseNext looks at rows with a smaller vId, nearest first. Otherwise it looks at rows with
+        // lag looks at rows with a smaller vId, nearest first. Otherwise it looks at rows with
         // a larger vId, ascending.
-        if (parameters.TransformationMode is TransformationMode.UseNext)
+        if (parameters.TransformationMode is TransformationMode.lag)
         {
             compareMark = '<';
             operationType = "Desc";

@@ -59,11 +59,11 @@ namespace ZaldeTec.Transformations
                     // Up takes the last non-NULL value up to the current row; Down takes the first
                     // one from the current row on. Values A, NULL, NULL, B give A, A, A, B for Up
                     // and A, B, B, B for Down. A NULL with no value on that side stays NULL.
-                    string direction = transformationMode == TransformationMode.Up
+                    string direction = transformationMode == TransformationMode.lag
                         ? "UNBOUNDED PRECEDING AND CURRENT ROW"
                         : "CURRENT ROW AND UNBOUNDED FOLLOWING";
 
-                    string function = transformationMode == TransformationMode.Up ? "LAST_VALUE" : "FIRST_VALUE";
+                    string function = transformationMode == TransformationMode.lag ? "LAST_VALUE" : "FIRST_VALUE";
 
                     // COALESCE keeps existing values, and TRUE makes the window function skip
                     // NULLs.

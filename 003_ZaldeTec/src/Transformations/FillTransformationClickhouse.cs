@@ -46,7 +46,7 @@ namespace ZaldeTec.Transformations
             var transformationMode = parameters.TransformationMode;
             // arrayFill replaces marked elements with the previous kept element; arrayReverseFill
             // uses the next one.
-            var fillFunction = transformationMode == TransformationMode.Up ? "arrayFill" : "arrayReverseFill";
+            var fillFunction = transformationMode == TransformationMode.lag ? "arrayFill" : "arrayReverseFill";
 
             var selectInQ1 = string.Join(", ", aliases.Select((x, index) =>
             {

@@ -62,7 +62,7 @@ namespace ZaldeTec.Transformations
                 string f = Context.DatabaseHandler.ExpressionBuilder.Field(field.ColumnAlias);
                 if (columnsToFill.Contains(field.ColumnAlias))
                 {
-                    var is_lastvalue = transformationMode == TransformationMode.Up;
+                    var is_lastvalue = transformationMode == TransformationMode.lag;
                     // Ordered values 5, NULL, NULL, 8 give 5, 5, 5, 8 for Up and 5, 8, 8, 8 for
                     // Down. Leading or trailing NULLs with no value on the searched side stay
                     // NULL.

@@ -56,12 +56,13 @@ namespace ZaldeTec.Transformations
                     if (field == null) continue;
 
                     var filterExpr = Context.DatabaseHandler.GetFilterExpression(
-                        filterColumnIndex: 0,
+                        fieldId: 0,
                         filterType: filter.FilterType,
-                        filterValues: filter.Values,
+                        values: filter.Values,
                         columnAlias: field.ColumnAlias,
                         dataType: field.DataType,
-                        tableType: QueryConstructionMode.Table);
+                        dsId: 0,
+                        filterMode: QueryConstructionMode.Table);
 
                     // The join of the first kept condition is ignored, and each later condition is
                     // prefixed by its own join. Conditions a, OR b, AND c give "(a OR b AND c)",

@@ -39,7 +39,7 @@ public sealed class LetterCaseTransformation : BaseTransformation
             string columnName = $"{Context.DatabaseHandler.ExpressionBuilder.Field(field.ColumnAlias)}";
             if (targetFields.Contains(field))
             {
-                string transform = parameters.TransformationDirection == TransformationDirection.Upper
+                string transform = parameters.TransformationDirection == TransformationDirection.uppercase
                     ? Context.DatabaseHandler.ExpressionBuilder.Uppercase(columnName)
                     : Context.DatabaseHandler.ExpressionBuilder.Lowercase(columnName);
                 // Aliasing the result back to the same header lets later steps keep referring to

@@ -21,8 +21,8 @@ public static class TransformationExtensions
                 $"Either {nameof(parameters.ColumnAlias)} or {nameof(parameters.ColumnName)} should be provided.");
 
         return fields.SingleOrDefault(f =>
-            f.ColumnAlias?.EqualsTrimmed(column, StringComparison.Ordinal) == true ||
-            f.ColumnName?.EqualsTrimmed(column, StringComparison.Ordinal) == true);
+            string.Equals(f.ColumnAlias?.Trim(), column.Trim(), StringComparison.Ordinal) ||
+            string.Equals(f.ColumnName?.Trim(), column.Trim(), StringComparison.Ordinal));
     }
 
     public static List<DataSetFieldViewModel> GetFieldsByTransformationColumns(

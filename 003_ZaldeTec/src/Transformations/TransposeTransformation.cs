@@ -36,7 +36,7 @@ public sealed class TransposeTransformation(QueryConstructionSettings queryConst
         // The preview result fixes the row and column counts, so the generated SQL has exactly one
         // C column per row seen here.
         var queryResult = await customContext.DatabaseHandler.GetQueryResult(customContext.ConnectionString, result,
-            flow: customContext.KerberosFlow, isPreviewQuery: true, ct: cToken);
+            null, false, kerberosFlow: customContext.KerberosFlow, cToken: cToken);
         var columns = queryResult.QueryData.FieldData.Select(data => data.ColumnAlias).ToArray();
         var maxRowIndex = queryResult.QueryData.QueryResult.Count;
         // Each source row becomes an output column, so the row count is checked against the column

@@ -40,13 +40,13 @@ public sealed class UnpivotTransformation : BaseTransformation
         // and any other mode takes every column not listed.
         if(columnAliases is { Length: > 0 })
         {
-            unpivotedFields = transformation.TransformationParams.TransformationMode == TransformationMode.Include
+            unpivotedFields = transformation.TransformationParams.TransformationMode == TransformationMode.@checked
                 ? fields.Where(w => columnAliases.Contains(w.ColumnAlias)).ToList()
                 : fields.Where(w => !columnAliases.Contains(w.ColumnAlias)).ToList();
         }
         else
         {
-            unpivotedFields = transformation.TransformationParams.TransformationMode == TransformationMode.Include
+            unpivotedFields = transformation.TransformationParams.TransformationMode == TransformationMode.@checked
                 ? fields.Where(w => columnNames.Contains(w.ColumnName)).ToList()
                 : fields.Where(w => !columnNames.Contains(w.ColumnName)).ToList();
         }               

@@ -7,7 +7,7 @@ namespace ZaldeTec.Database.Entities;
 /// <summary>
 /// A folder of applications (and of shared resources and e-mail reports, which are deleted with it).
 /// </summary>
-public class Directory
+public class Directory : ZaldeTec.Database.Models.Interfaces.IResourceWithOwner<int>
 {
     [Key]
     public int Id { get; set; }

@@ -704,7 +704,7 @@ public class ApacheHiveDataHandler : AbstractDatabaseHandler
         {
             // The limit is applied to a clone, so the caller's builder is untouched and the result
             // is labelled with the original query text.
-            executedQuery = query.Clone().AddLimitOffset(limit: maxRows, queryMustBePostProcessed: true);
+            executedQuery = query.Clone().AddLimitOffset(limit: maxRows, wrapQuery: true);
         }
 
         try

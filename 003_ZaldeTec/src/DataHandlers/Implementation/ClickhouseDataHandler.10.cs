@@ -118,8 +118,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     SelectPart = $"COUNT(*) AS {databaseHandler.ExpressionBuilder.Field("countTest")}",
                     FromPart = (string)databaseHandler.ExpressionBuilder.SubQuery(queryString, "innerQuery")
                 };
-                var queryResult = await databaseHandler.GetDataSourceQueryResult(dataSource, queryBuilder: queryBuilder,
-                    customSessionUserName: userName, cToken: cToken);
+                var queryResult = await databaseHandler.GetDataSourceQueryResult(dataSource, false, queryBuilder, null, etl: true, userName: userName, cToken: cToken);
 
                 // A null result counts as zero rows.
                 long countOfRecords = queryResult is null ? 0 : Convert.ToInt64(queryResult!.QueryData.QueryResult[0][0]);
@@ -164,7 +163,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     if (dataSource.Category == DataSourceCategory.DWH)
                         queryBuilder = await GetTempTableQuery(dataSourceId, etlTable.Id, cToken: cToken);
                     else
-                        queryBuilder = await GetTempTableQuery(dataSourceId, cToken: cToken);
+                        queryBuilder = await GetTempTableQuery(dataSourceId, null, cToken: cToken);
 
                     var queryFieldsData = await GetQueryFieldsDataAsync(connection1, queryBuilder, cToken);
 
@@ -172,9 +171,9 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                     tempTableQueryData = await GetMinMaxForNumericFields(
                         connectionString,
-                        templateQuery: queryBuilder.ToString(),
+                        queryString: queryBuilder.ToString(),
                         fields: datasetFields,
-                        customSessionUserName: userName,
+                        userName: userName,
                         cToken: cToken);
 
                     if (transformations.Count > 0)
@@ -185,7 +184,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         bool transformationsHasUnion = transformations.Any(
                             a => a.TransformationType is DataSetTransformationType.join or DataSetTransformationType.union);
                         // Only field metadata is needed, so one row is enough.
-                        var queryResult = await GetQueryData(connection1, queryBuilder.ToString(), rowsLimit: 1, cToken: cToken);
+                        var queryResult = await GetQueryData(connection1, queryBuilder.ToString(), maxRows: 1, cToken: cToken);
                         List<DataSetFieldViewModel> transformedFields = queryResult.FieldData.Select(s => new DataSetFieldViewModel
                         {
                             FieldType = s.FieldType,
@@ -199,13 +198,13 @@ namespace ZaldeTec.DataHandlers.Implementation
                         // the range query that the rows are combined.
                         tempTableQueryData = await GetMinMaxForNumericFields(
                             connectionString,
-                            templateQuery: queryBuilder.ToString(),
+                            queryString: queryBuilder.ToString(),
                             fields: transformedFields,
-                            dbHandler: null,
+                            dataSourceHandler: null,
                             dataSource: null,
-                            onlyForDwh: true,
-                            isQueryTransformed: transformationsHasUnion,
-                            customSessionUserName: userName,
+                            preferAlias: true,
+                            joinUnion: transformationsHasUnion,
+                            userName: userName,
                             cToken: cToken);
                     }
                 }
@@ -226,8 +225,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     {
                         queryBuilder = new(databaseHandler, etlTableParameters.FirstOrDefault(f => f.Name == "QueryString")?.Value);
 
-                        var queryResult = await databaseHandler.GetDataSourceQueryResult(etlTable.DataSource, queryBuilder: queryBuilder,
-                            rowsLimit: 1, customSessionUserName: userName, cToken: cToken);
+                        var queryResult = await databaseHandler.GetDataSourceQueryResult(etlTable.DataSource, false, queryBuilder, 1, etl: true, userName: userName, cToken: cToken);
 
                         var queryData = queryResult.QueryData;
 
@@ -253,29 +251,28 @@ namespace ZaldeTec.DataHandlers.Implementation
                             var privateTransformationList = transformations.Take(transformationIndex).ToList();
 
                             queryBuilder = await databaseHandler.ConstructQueryByTransformations(queryBuilder, etlTable.DataSource, queryFields,
-                                privateTransformationList, useReExpression: true, cToken: cToken);
+                                privateTransformationList, cToken: cToken);
 
                             // Rows up to the split are staged into the data source temp table, and
                             // the rest of the chain then reads them back through
                             // GetTempTableQuery.
-                            await LoadDatabaseDataIntoTempTable(etlTable, queryBuilder,
-                                customSessionUserName: userName, cToken: cToken);
+                            await LoadDatabaseDataIntoTempTable(etlTable, queryBuilder, false, userName, cToken);
 
                             //(continue) get task from database EtlTable and construct transformations from DataWarehouse
-                            queryBuilder = await GetTempTableQuery(dataSourceId, cToken: cToken);
+                            queryBuilder = await GetTempTableQuery(dataSourceId, null, cToken: cToken);
                             transformations = transformations.Skip(transformationIndex).ToList();
 
                             queryBuilder = await ConstructQueryByTransformations(queryBuilder, etlTable.DataSource, queryFields, transformations,
                                 connectionString, cToken: cToken);
                             tempTableQueryData = await GetMinMaxForNumericFields(
                                 connectionString,
-                                templateQuery: queryBuilder.ToString(),
+                                queryString: queryBuilder.ToString(),
                                 fields: queryFields,
-                                dbHandler: this,
+                                dataSourceHandler: this,
                                 dataSource: etlTable.DataSource,
-                                onlyForDwh: false,
-                                isQueryTransformed: true,
-                                customSessionUserName: userName,
+                                preferAlias: false,
+                                joinUnion: true,
+                                userName: userName,
                                 cToken: cToken);
                         }
                         else
@@ -294,8 +291,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                 queryBuilder = await databaseHandler.ConstructQueryByTransformations(queryBuilder, etlTable.DataSource,
                                     queryFields, transformations, cToken: cToken);
 
-                                var queryResultTr = await databaseHandler.GetDataSourceQueryResult(etlTable.DataSource, queryBuilder: queryBuilder,
-                                rowsLimit: 1, customSessionUserName: userName, cToken: cToken);
+                                var queryResultTr = await databaseHandler.GetDataSourceQueryResult(etlTable.DataSource, false, queryBuilder, 1, etl: true, userName: userName, cToken: cToken);
 
                                 var queryDataTr = queryResultTr.QueryData;
 
@@ -311,26 +307,26 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                                 tempTableQueryData = await databaseHandler.GetMinMaxForNumericFields(
                                     GetConnectionStringFromParameters(etlTable.DataSource.Parameters),
-                                    templateQuery: queryBuilder.ToString(),
+                                    queryString: queryBuilder.ToString(),
                                     fields: queryFieldsTr,
-                                    dbHandler: databaseHandler,
+                                    dataSourceHandler: databaseHandler,
                                     dataSource: etlTable.DataSource,
-                                    onlyForDwh: true,
-                                    isQueryTransformed: isQueryTransformed,
-                                    customSessionUserName: userName,
+                                    preferAlias: true,
+                                    joinUnion: isQueryTransformed,
+                                    userName: userName,
                                     cToken: cToken);
                             }
                             else
                             {
                                 tempTableQueryData = await databaseHandler.GetMinMaxForNumericFields(
                                     GetConnectionStringFromParameters(etlTable.DataSource.Parameters),
-                                    templateQuery: queryBuilder.ToString(),
+                                    queryString: queryBuilder.ToString(),
                                     fields: queryFields,
-                                    dbHandler: databaseHandler,
+                                    dataSourceHandler: databaseHandler,
                                     dataSource: etlTable.DataSource,
-                                    onlyForDwh: true,
-                                    isQueryTransformed: isQueryTransformed,
-                                    customSessionUserName: userName,
+                                    preferAlias: true,
+                                    joinUnion: isQueryTransformed,
+                                    userName: userName,
                                     cToken: cToken);
                             }
                         }
@@ -512,7 +508,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                     // estimate.
                     string countQuery = $@"SELECT COUNT(*) FROM {QuoteIdentifier(loadingDestinationSchema)}.{QuoteIdentifier(tempTableName)}";
 
-                    var loadedRowsCountQueryData = await GetQueryData(connection1, countQuery, cToken: cToken);
+                    var loadedRowsCountQueryData = await GetQueryData(connection1, countQuery, null, cToken: cToken);
 
                     long countOfLoadedRecords = loadedRowsCountQueryData is null ? 0 : Convert.ToInt64(loadedRowsCountQueryData!.QueryResult[0][0]);
                     transferLogger.AddLog(ActionTypeDataTransfer.AmountOfRecord, $"Number of records {countOfLoadedRecords}");

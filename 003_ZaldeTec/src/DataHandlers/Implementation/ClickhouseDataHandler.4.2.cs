@@ -1,7 +1,6 @@
 using ClickHouse.Client.ADO;
 using ClickHouse.Client.ADO.Readers;
 using Hangfire;
-using Microsoft.Data.Analysis;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using NLog;
@@ -21,8 +20,6 @@ using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.SerializationTypes;
-using FieldInfo = ZaldeTec.Core.SerializationTypes.FieldInfo;
-using FileInfo = ZaldeTec.Core.SerializationTypes.FileInfo;
 using ZaldeTec.Core.Interfaces.Common;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.QueryBuilders;
@@ -148,11 +145,11 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 var fileHandler = fileDataSourceHandler as AbstractFileHandler;
                 // Only these source types can be loaded. Any other type throws once the temp table
                 // already exists.
-                if (fileHandler.Type is DataSourceType.Csv
-                                      or DataSourceType.Xlsx
-                                      or DataSourceType.Json
-                                      or DataSourceType.ParquetHttp
-                                      or DataSourceType.ParquetLocal)
+                if (fileHandler.Type is DataSourceType.CSV
+                                      or DataSourceType.Excel
+                                      or DataSourceType.JSON
+                                      or DataSourceType.XML
+                                      or DataSourceType.QVD)
                 {
                     bool areAllFilesEmpty = true;
                     var dwhLoadSettings = SettingsService.GetSettingsByGroup<LoadWindowSizeSettings>();

@@ -1,3 +1,4 @@
+using ZaldeTec.Core.Infrastructure.Extensions;
 using ClickHouse.Client.ADO;
 using ZaldeTec.Clickhouse;
 using ZaldeTec.Core.Enums;
@@ -199,7 +200,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     {
         ArgumentException.ThrowIfNullOrEmpty(databaseName);
         IdentifierArgumentCheckHelper.ThrowIfDefaultIdentifier(
-            datasourceId, IdentifierType.DataSource, nameof(datasourceId), nameof(CheckFileTempTableExistsAsync));
+            datasourceId, IdentifierType.Datasource, nameof(datasourceId), nameof(CheckFileTempTableExistsAsync));
 
         var tableName = NamingHelper.GetFileDatasourceTempTableName(datasourceId);
         return CheckTableExistsAsync(databaseName, tableName, cToken);
@@ -584,7 +585,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         string? userName = null,
         CancellationToken cToken = new())
     {
-        var dataSourceServicesDto = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.Etl);
+        var dataSourceServicesDto = new DataSourceExternalServicesOptionsDto(dataSource, ProcessType.Background);
         // Kerberos is used only when the data source's ETL authentication type is Kerberos.
         bool kerberosFlow =
             await DataSourceAuthenticationTypeExtractor

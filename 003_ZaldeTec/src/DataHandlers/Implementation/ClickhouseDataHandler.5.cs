@@ -22,7 +22,6 @@ using ZaldeTec.SerializationTypes.Enums;
 using System.Collections.Immutable;
 using System.Data.Common;
 using CancellableClickHouseCommandExtensions = ZaldeTec.Infrastructure.Extensions.CancellableClickHouseCommandExecuteExtensions;
-using Settings = ZaldeTec.Infrastructure.Settings;
 using TaskExtensions = ZaldeTec.Core.Infrastructure.Extensions.TaskExtensions;
 using ZaldeTec.Core;
 using static ZaldeTec.QueryBuilders.SQLKeyword;
@@ -184,13 +183,13 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                     builder.Equal(builder.ToString(columnExpression), builder.String(""))),
 
             // not null check
-            FilterType.@notnull =>
+            FilterType.notnullstrict =>
                 builder.And(
                     builder.IsNotNull(columnExpression),
                     builder.NotEqual(builder.ToString(columnExpression), builder.String(""))),
 
             // exists check
-            FilterType.IsExists => builder.IsNotNull(columnExpression),
+            FilterType.@notnull => builder.IsNotNull(columnExpression),
             _ => throw new NotSupportedException(
                 $"Condition {filterType} on type {dataType} is not supported"),
         };

@@ -181,7 +181,7 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
         using var reader = await dwhCmd.ExecuteCancellableReaderAsync(mainCmdCts);
         while (await reader.ReadAsync(cToken))
         {
-            var fieldAlias = await reader.GetFieldValueAsync<string>("name", cToken);
+            var fieldAlias = await reader.GetFieldValueAsync<string>(reader.GetOrdinal("name"), cToken);
             var currentColumn = datasetFieldsInfo.FirstOrDefault(dsf =>
                 dsf.QueryFieldData.ColumnName == fieldAlias);
             // A storage column with no registered field stops the read with an exception instead
@@ -193,8 +193,8 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
             // is_nullable comes from ilike on the type text. It is 1 whenever "Nullable" appears
             // anywhere in the type, including inside a wrapper such as
             // LowCardinality(Nullable(String)).
-            currentField.Nullable = await reader.GetFieldValueAsync<byte>("is_nullable", cToken) == 1;
-            var fieldType = await reader.GetFieldValueAsync<string>("type", cToken);
+            currentField.Nullable = await reader.GetFieldValueAsync<byte>(reader.GetOrdinal("is_nullable"), cToken) == 1;
+            var fieldType = await reader.GetFieldValueAsync<string>(reader.GetOrdinal("type"), cToken);
             currentColumn.NativeColumnType = fieldType;
 
             if (currentField.DataType == Core.Enums.DataSetFieldDataType.String)
@@ -281,7 +281,7 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
         var modifyColsParts = new List<string>();
         while (await reader.ReadAsync(cToken))
         {
-            var fixedStringType = await reader.GetFieldValueAsync<string>("type", cToken);
+            var fixedStringType = await reader.GetFieldValueAsync<string>(reader.GetOrdinal("type"), cToken);
             const string fixedStringTypePattern = "(FixedString\\(\\d*\\))";
             var newType = System.Text.RegularExpressions.Regex
                 .Replace(fixedStringType, fixedStringTypePattern, "String");
@@ -289,7 +289,7 @@ public sealed partial class ClickhouseDataHandler: AbstractDataWarehouseHandler,
             // An unchanged type means the column holds no FixedString and needs no change.
             if (newType != fixedStringType)
             {
-                var colName = await reader.GetFieldValueAsync<string>("name", cToken);
+                var colName = await reader.GetFieldValueAsync<string>(reader.GetOrdinal("name"), cToken);
                 modifyColsParts.Add($"MODIFY COLUMN {ExpressionBuilder.Field(colName)} {newType}");
             }
         }

@@ -282,9 +282,9 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                             dataSet.DataSource.Parameters),
                         query.ToString(),
                         fields,
-                        databaseSource: databaseSourceHandler,
+                        dataSourceHandler: databaseSourceHandler,
                         dataSource: dataSet.DataSource,
-                        isOperationWithTransformations: true,
+                        preferAlias: true,
                         joinUnion,
                         cToken: cToken);
                 }
@@ -295,9 +295,9 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                             dataSet.DataSource.Parameters),
                         query.ToString(),
                         fields,
-                        databaseSource: databaseSourceHandler,
+                        dataSourceHandler: databaseSourceHandler,
                         dataSource: dataSet.DataSource,
-                        isOperationWithTransformations: true,
+                        preferAlias: true,
                         joinUnion,
                         cToken: cToken);
                 }
@@ -533,7 +533,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
         return string.Join(
             ", ",
-            fields.Select(f => f.DataType == DataSetFieldDataType.Nullable
+            fields.Select(f => f.DataType == DataSetFieldDataType.String
                 ? $"replaceAll(\"{f.ColumnAlias}\", '\\0', '') as \"{f.ColumnAlias}\""
                 : $"\"{f.ColumnAlias}\""));
     }
@@ -556,7 +556,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         return GetQueryResultStreamedInternalAsync(
             connectionString,
             readingQuery,
-            timeSpan: timeOut,
+            timeOut: timeOut,
             storableTypesMapping: false,
             userName,
             cToken);

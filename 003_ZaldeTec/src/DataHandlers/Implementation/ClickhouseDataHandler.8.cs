@@ -18,7 +18,6 @@ using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
 using System.Data;
 using System.Linq;
-using static ZaldeTec.QueryBuilders.ConstructHelpers;
 using DataSet = ZaldeTec.Database.Entities.DataSet;
 
 namespace ZaldeTec.DataHandlers.Implementation;
@@ -197,7 +196,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 // names and mapped types.
                 using var tableSchemaReader = await tableSchemaCmd.ExecuteReaderAsync(CommandBehavior.SchemaOnly);
 
-                QueryFieldData[] fieldsInfo = GetReaderFieldsData(tableSchemaReader);
+                QueryFieldData[] fieldsInfo = GetReaderFieldsData(tableSchemaReader).ToArray();
 
                 datasetFieldsInfo = fieldsInfo
                     .Select(f => new ColumnSchema()

@@ -167,7 +167,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
     // These are the delimiter choices offered for selection.
     fileParameters[DELIMITER_PARAMETER_NAME] = new List<string>() { ",", ";", "|" };
 
-    return Task.FromResult(OperationResult.Success(fileParameters));
+    return Task.FromResult<IOperationResult<Dictionary<string, List<string>>>>(OperationResult.Success(fileParameters));
   }
 
   public override Task<QueryData> ExtractDataBulk(IEnumerable<IParameter> parameters, int offset, int limit, string filename)
@@ -230,11 +230,10 @@ public sealed class CsvDataHandler : AbstractFileHandler
   }
 
   public override async Task<List<string>> GetNameColumnFromFile(IEnumerable<IParameter> parameters, string fileName)
-    => (await ExtractDataBulk(parameters, 0, 1, fileName))
+    => NamingHelper.ResolveFieldsNamesDuplicates((await ExtractDataBulk(parameters, 0, 1, fileName))
       .QueryResult
       .Values
-      .ToList()[0]
-      .ResolveFieldsNamesDuplicates()
+      .ToList()[0])
       .ToList();
 
   public override async Task<Dictionary<string, (string, QueryFieldData)>> GetPackageQueryFieldData(IEnumerable<IParameter> parameters,
@@ -258,7 +257,7 @@ public sealed class CsvDataHandler : AbstractFileHandler
 
     foreach (var file in files)
     {
-      foreach (var f in (await ExtractDataBulk(parameters, 0, 1, file)).QueryResult.Values.ToList()[0].ResolveFieldsNamesDuplicates())
+      foreach (var f in NamingHelper.ResolveFieldsNamesDuplicates((await ExtractDataBulk(parameters, 0, 1, file)).QueryResult.Values.ToList()[0]))
       {
         queryFieldDataList.Add((file, f));
       }

@@ -127,7 +127,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
         public override Task<IOperationResult<Dictionary<string, List<string>>>> GetFileParameters(string fileName, bool fromTempFolder = true)
         {
-            return Task.FromResult(OperationResult.Success(new Dictionary<string, List<string>>()
+            return Task.FromResult<IOperationResult<Dictionary<string, List<string>>>>(OperationResult.Success(new Dictionary<string, List<string>>()
             {
                 { SHEET_NAME_PARAMETER_NAME, this.GetSheetNamesFromFile(fileName, fromTempFolder) }
             }));
@@ -210,7 +210,7 @@ namespace ZaldeTec.DataHandlers.Implementation
         {
             // Get sheet name and its rows.
             var sheetName = parameters.First(f => f.Name == SHEET_NAME_PARAMETER_NAME).Value;
-            var data = reader.AsButchEnumerable().First(batch => ((IExcelDataReader)batch.reader).Name == sheetName).rows;
+            var data = reader.AsButchEnumerable().First(batch => ((IExcelDataReader)batch.reader).Name == sheetName).enumerable;
 
             // Transform to streamed result.
             return new QueryResultStreaming(this.CreateDefaultFieldsData(reader.FieldCount), data);
@@ -373,7 +373,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 }
 
                 var columnsNames = extractDataResult.QueryResult.Values.ToList()[0];
-                var distinctColumnsNames = columnsNames.ResolveFieldsNamesDuplicates();
+                var distinctColumnsNames = NamingHelper.ResolveFieldsNamesDuplicates(columnsNames);
 
                 foreach (var columnName in distinctColumnsNames)
                 {
@@ -416,7 +416,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             }
 
             var columnsNames = responseDataResult.QueryResult.Values.ToList()[0];
-            var distinctColumnsNames = columnsNames.ResolveFieldsNamesDuplicates();
+            var distinctColumnsNames = NamingHelper.ResolveFieldsNamesDuplicates(columnsNames);
 
             return [.. distinctColumnsNames];
         }

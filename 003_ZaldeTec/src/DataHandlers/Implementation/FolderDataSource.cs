@@ -23,7 +23,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
         public override Task<Core.Operations.IOperationResult<Dictionary<string, List<string>>>> GetFileParameters(string fileName, bool fromTempFolder = true)
         {
-            return Task.FromResult(Core.Operations.OperationResult.Success(new Dictionary<string, List<string>>()));
+            return Task.FromResult<Core.Operations.IOperationResult<Dictionary<string, List<string>>>>(Core.Operations.OperationResult.Success(new Dictionary<string, List<string>>()));
         }
 
         public override Dictionary<string, string> GetFilesInfoInPath(string path)

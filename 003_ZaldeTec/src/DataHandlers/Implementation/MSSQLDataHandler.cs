@@ -398,8 +398,8 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         expr = (filterType, dataType) switch
         {
             (FilterType.isnull, _) => msSql.Or(msSql.IsNull(fieldFilter), msSql.Equal(msSql.ToString(fieldFilter), msSql.String(""))),
-            (FilterType.@notnull, _) => msSql.And(msSql.IsNotNull(fieldFilter), msSql.NotEqual(msSql.ToString(fieldFilter), msSql.String(""))),
-            (FilterType.IncorrectValue, _) => msSql.IsNotNull(fieldFilter),
+            (FilterType.notnullstrict, _) => msSql.And(msSql.IsNotNull(fieldFilter), msSql.NotEqual(msSql.ToString(fieldFilter), msSql.String(""))),
+            (FilterType.@notnull, _) => msSql.IsNotNull(fieldFilter),
             (
             FilterType.like or FilterType.starts or FilterType.ends, 
             DataSetFieldDataType.String
@@ -909,11 +909,11 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
     /// <returns>Completed query part</returns>
     protected override string GetInnerQuerySelectPart(string selectPart, string fromPart, QueryConstructionMode constructionMode)
     {
-        // Only DataSourceLoad uses the base construction; every other mode gets a plain "select
+        // Only Table uses the base construction; every other mode gets a plain "select
         // FROM from" concatenation.
         return constructionMode switch
         {
-            QueryConstructionMode.DataSourceLoad => base.GetInnerQuerySelectPart(selectPart, fromPart,
+            QueryConstructionMode.Table => base.GetInnerQuerySelectPart(selectPart, fromPart,
                 constructionMode),
             _ => $"{selectPart} {Keywords.From} {fromPart}",
         };
@@ -984,7 +984,7 @@ public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
         var query = new QueryBuilder(this, queryText);
         // Expects exactly one row with one value; anything else throws, which the caller turns
         // into the default collation.
-        var collation = (await GetQueryResult(connectionString, query)).QueryData.QueryResult.Single().Value.Single();
+        var collation = (await GetQueryResult(connectionString, query, null, false)).QueryData.QueryResult.Single().Value.Single();
         return collation;
     }
 

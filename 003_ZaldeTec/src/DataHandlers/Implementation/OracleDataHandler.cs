@@ -298,7 +298,7 @@ namespace ZaldeTec.DataHandlers.Implementation
             switch (filterType)
             {
                 // Equals:
-                case FilterType.Equals:
+                case FilterType.eq:
                     expr = sb.Equal(field, left);
                     break;
 

@@ -43,7 +43,7 @@ namespace ZaldeTec.DataHandlers.Implementation
 
       // ROWNUM is numbered before ORDER BY applies, so this filter only limits sorted rows because
       // the query is always wrapped first. A limit of 10 yields "WHERE ROWNUM <= 10".
-      return $"{nameof(WhereClauseComplexValueType.WHERE)} {nameof(Constants.ROWNUM)} <= {limit}";
+      return $"WHERE {OracleKeyword.RowNum} <= {limit}";
     }
   }
 }

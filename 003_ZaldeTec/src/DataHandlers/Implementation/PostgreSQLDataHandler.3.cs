@@ -120,7 +120,7 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
 
                 if (isTempTableSource)
                 {
-                    query = dataSource.Category == DataSourceCategory.DWH ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, cToken: cToken);
+                    query = dataSource.Category == DataSourceCategory.DWH ? await this.GetTempTableQuery(dataSourceId, etlTable.Id, false, false, cToken) : await this.GetTempTableQuery(dataSourceId, null, cToken: cToken);
                     // One row is enough to read the column names and types.
                     var sourceQuerySampleResult = await GetQueryData(connection, transaction, query.ToString(), 1, cToken);
                     var sourceQuerySampleResultFields = sourceQuerySampleResult.FieldData.Select(s => new DataSetFieldViewModel { FieldType = s.FieldType, ColumnName = s.ColumnName, ColumnAlias = s.ColumnAlias, DataType = s.DataType }).ToList();

@@ -41,7 +41,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
             var schema = await QvdFile.ReadSchemaAsync(GetFilePath(parameters), cToken);
             var queryData = CreateSchemaOnlyQueryData(schema, true);
 
-            return new QueryResult(queryData, etlInfo: null, fromCacheState: FromCacheState.Raw);
+            return new QueryResult(queryData, executedQueryString: null, fromCacheState: FromCacheState.Raw);
         }
     }
 
@@ -78,12 +78,12 @@ public sealed class QvdDataHandler : AbstractFileHandler
 
         if (Path.GetExtension(filePath).ToLower() != ".qvd")
         {
-            return Task.FromResult(OperationResult
+            return Task.FromResult<IOperationResult<Dictionary<string, List<string>>>>(OperationResult
                 .Error<Dictionary<string, List<string>>>(new ArgumentException(Localizer["ExtensionRequired", "QVD"]
                     .ToString())));
         }
 
-        return Task.FromResult(OperationResult.Success(columns));
+        return Task.FromResult<IOperationResult<Dictionary<string, List<string>>>>(OperationResult.Success(columns));
     }
 
     public override async Task<QueryData> ExtractDataBulk(IEnumerable<IParameter> parameters, int offset, int limit,
@@ -158,7 +158,7 @@ public sealed class QvdDataHandler : AbstractFileHandler
 
         var fieldsInfo = await GetPackageQueryFieldData(parameters, filesInfo, default, queryFieldDataDict);
 
-        return fieldsInfo.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.queryFieldData);
+        return fieldsInfo.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Item2);
     }
 
     public override async Task<List<string>> GetNameColumnFromFile(IEnumerable<IParameter> parameters,

@@ -68,7 +68,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             var expressions = values.Select(v => {
                 if (filterType.IsPatternFilter()) return builder.String(filterType.BuildSqlLikePattern(v));
                 if (v == null || v.ToLower() == "null") return builder.Null();
-                return filterType.Literal(builder, dataType, v);
+                return builder.Literal(dataType, v);
             });
             // Null when fewer values are supplied. Only Between reads the second value.
             var firstValue = expressions.FirstOrDefault();
@@ -78,7 +78,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             }
             // Ordering comparisons apply only to types other than String and Spatial. Those types
             // fall through to the text arms below or to the throw.
-            Func<DataSetFieldDataType, bool> isNotStringAndNotSpatial = (DataSetFieldDataType type) => type != DataSetFieldDataType.Spatial && type != DataSetFieldDataType.String;
+            Func<DataSetFieldDataType, bool> isNotStringAndNotSpatial = (DataSetFieldDataType type) => type != DataSetFieldDataType.Boolean && type != DataSetFieldDataType.String;
             // Arm order matters: Equal, In and Notin match any data type before the comparison
             // arm. For In, an empty string in values is checked before null. The field is
             // coalesced to a marker string, e.g. alias Region gives "Region"__NULL, and compared
@@ -110,7 +110,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                 (FilterType.starts, DataSetFieldDataType.Numeric or DataSetFieldDataType.String) => builder.ILike(builder.ToString(field), firstValue),
                 (FilterType.starts or FilterType.ends, DataSetFieldDataType.String) => builder.ILike(field, firstValue),
                 (FilterType.notlike or FilterType.notstarts or FilterType.notends, DataSetFieldDataType.String) => builder.NotILike(field, firstValue),
-                (FilterType.@notnull, _) => builder.And(builder.IsNotNull(field), builder.NotEqual(builder.ToString(field), builder.String(""))),
+                (FilterType.notnullstrict, _) => builder.And(builder.IsNotNull(field), builder.NotEqual(builder.ToString(field), builder.String(""))),
                 (FilterType.isnull, _) => builder.Or(builder.IsNull(field), builder.Equal(builder.ToString(field), builder.String(""))),
                 (FilterType.@notnull, _) => builder.IsNotNull(field),
                 _ => throw new NotSupportedException($"Condition {filterType} on type {dataType} is not supported")
@@ -131,8 +131,8 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
         public override async Task<AbstractQueryConstructor> GetQueryConstructorAsync(QueryConstructorDataDTO queryConstructorData) {
             // Root measure is tried before left-join priority even when LeftJoinPriority is the
             // type in use. The base choice applies only when neither fits.
-            if (queryConstructorData.ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.RootMeasure ||
-                queryConstructorData.ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.LeftJoinPriority) {
+            if (queryConstructorData.ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Raw ||
+                queryConstructorData.ApplicationDataContainer.UsedRelationshipType == RelationshipTypeUsedInModel.Shadow) {
                 RootMeasureQueryConstructor queryConstructor = new(queryConstructorData);
                 if (await queryConstructor.PrepareDataAndCheckApplicabilityAsync()) return queryConstructor;
                 LeftJoinPriorityQueryConstructor leftJoinPriorityConstructor = new(queryConstructorData);

@@ -127,7 +127,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
                 if (item.Properties.FieldIds != null && item.Properties.FieldIds.Length > 0)
                 {
                     var formula = item.Properties.Formula;
-                    if (queryConstructionMode == QueryConstructionMode.Dataset)
+                    if (queryConstructionMode == QueryConstructionMode.Table)
                     {
                         foreach (var fieldId in item.Properties.FieldIds)
                         {
@@ -419,7 +419,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
             { DataSetFieldDataType.Date, CultureService.GetDatePattern },
         };
 
-        SqlExpressionBuilder exprBuilder = new MsSqlExpressionBuilder();
+        MsSqlExpressionBuilder exprBuilder = new MsSqlExpressionBuilder();
 
         Expr columnExpression = exprBuilder.Field(columnAlias);
 
@@ -491,7 +491,7 @@ public class MSSQLDatabaseQueryHandler : AbstractDatabaseQueryHandler
                     when dataType == DataSetFieldDataType.String =>
                     exprBuilder.NotLike(exprBuilder.Lower(columnExpression), item!),
 
-                FilterType.@notnull =>
+                FilterType.notnullstrict =>
                     exprBuilder.And(exprBuilder.IsNotNull(columnExpression),
                     exprBuilder.NotEqual(exprBuilder.ToString(columnExpression), exprBuilder.String(""))),
 

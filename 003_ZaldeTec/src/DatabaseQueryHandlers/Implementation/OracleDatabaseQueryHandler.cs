@@ -52,7 +52,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
                     return e.String(filterType.BuildSqlLikePattern(v));
                 if (v?.ToLower() is "null" or null)
                     return e.Null();
-                return filterType.Literal(e, dataType, v);
+                return e.Literal(dataType, v);
 
             });
             var param0 = vals.FirstOrDefault();
@@ -60,7 +60,7 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
             var isComparable = (DataSetFieldDataType type) => type != DataSetFieldDataType.Boolean && type != DataSetFieldDataType.String;
             switch (filterType)
             {
-                case FilterType.Equals:
+                case FilterType.eq:
                     expr = e.Equal(field, param0);
                     break;
                 case FilterType.neq:
@@ -295,13 +295,13 @@ namespace ZaldeTec.DatabaseQueryHandlers.Implementation
 
 
                 }
-                if (item.Properties.Type == ConfigValueType.Measure && item.Properties.FieldIds is not null && item.Properties.FieldIds.Length > 0)
+                if (item.Properties.Type == ConfigValueType.formula && item.Properties.FieldIds is not null && item.Properties.FieldIds.Length > 0)
                 {
                     string formula = item.Properties.Formula;
                     var mode = queryConstructionMode;
                     switch (mode)
                     {
-                        case QueryConstructionMode.Query:
+                        case QueryConstructionMode.Table:
                             foreach (var fieldId in item.Properties.FieldIds)
                             {
                                 var dsField = relatedDataSetFields.First(f => f.Id == fieldId);

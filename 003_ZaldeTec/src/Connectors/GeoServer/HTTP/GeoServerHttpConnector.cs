@@ -40,8 +40,8 @@ namespace ZaldeTec.Connectors.GeoServer.HTTP
         {
             try
             {
-                // An Unknown type skips the ping entirely and reports the server as reachable.
-                if (geoServerSetting.WebServiceType == Database.Models.Enums.GeoServer.WebServiceType.Unknown)
+                // An unset type skips the ping entirely and reports the server as reachable.
+                if (geoServerSetting.WebServiceType == default(Database.Models.Enums.GeoServer.WebServiceType))
                     return true;
 
                 var webService = _webServiceSelectionStrategy.GetWebService(geoServerSetting.WebServiceType);

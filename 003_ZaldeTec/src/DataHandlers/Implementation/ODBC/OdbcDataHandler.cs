@@ -24,6 +24,16 @@ namespace ZaldeTec.DataHandlers.Implementation.ODBC;
 
 public class OdbcDataHandler : AbstractDatabaseHandler
 {
+    /// <summary>
+    /// OR of the extra term that lets an empty list value match NULL rows as well.
+    /// </summary>
+    private const string _orOperator = "OR";
+
+    /// <summary>
+    /// Appended to the field text to make the IFNULL sentinel of that term, a value real data does not hold.
+    /// </summary>
+    private const string _emptyValueReplacement = "_zaldetec_empty_value_";
+
     private const string DRIVER_PARAM_NAME = "Driver";
     private const string DATABASE_PARAM_NAME = "Database";
     private const string UID_PARAM_NAME = "Uid";
@@ -245,7 +255,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
         // rows, so an OR term compares IFNULL(field as string, sentinel) with the same sentinel.
         // The sentinel is the field text followed by _emptyValueReplacement; NULLs fall back to it
         // and so compare equal.
-        if (filterType == FilterType.REGULARCLAUSES && values.Contains(string.Empty))
+        if (filterType == FilterType.@in && values.Contains(string.Empty))
         {
             var emptyValueReplacement = $"{fieldData}{_emptyValueReplacement}";
             valuesForNull =
@@ -1096,7 +1106,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
         {
             try
             {
-                return (await GetQueryResult(connectionString, queryWithLimit, kerberosFlow: true, cToken: cToken)).QueryData;
+                return (await GetQueryResult(connectionString, queryWithLimit, null, false, kerberosFlow: true, cToken: cToken)).QueryData;
             }
             catch (Exception e)
             {
@@ -1112,7 +1122,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
             {
                 try
                 {
-                    return (await GetQueryResult(connectionString, queryWithLimitVariant, kerberosFlow: true, cToken: cToken)).QueryData;
+                    return (await GetQueryResult(connectionString, queryWithLimitVariant, null, false, kerberosFlow: true, cToken: cToken)).QueryData;
                 }
                 catch (OdbcException)
                 {
@@ -1130,7 +1140,7 @@ public class OdbcDataHandler : AbstractDatabaseHandler
             {
                 // The last fallback runs without limit and offset, so the whole result comes back
                 // in one call.
-                return (await GetQueryResult(connectionString, query, kerberosFlow: true, useQueryHandler: true, cToken: cToken)).QueryData;
+                return (await GetQueryResult(connectionString, query, null, false, kerberosFlow: true, cToken: cToken)).QueryData;
             }
             catch (Exception e)
             {

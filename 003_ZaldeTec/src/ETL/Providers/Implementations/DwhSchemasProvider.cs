@@ -43,7 +43,7 @@ public sealed class DwhSchemasProvider : IDwhSchemasProvider
 
         // File and LocalApp sources always share the one schema from settings and ignore
         // per-source parameters.
-        if (datasource.Category is DataSourceCategory.File or DataSourceCategory.LocalApp)
+        if (datasource.Category is DataSourceCategory.File or DataSourceCategory.API)
         {
             return await GetTempTableSchemaName(cToken);
         }

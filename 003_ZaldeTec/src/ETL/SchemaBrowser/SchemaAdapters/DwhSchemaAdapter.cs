@@ -37,7 +37,7 @@ public abstract class DwhSchemaAdapter : SchemaAdapter, IDwhSchemaAdapter
             schemaName);
 
         var queryBuilder = new QueryBuilder(databaseSource, query);
-        var queryResult = await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, cToken: cToken);
+        var queryResult = await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, null, cToken: cToken);
         var queryResultJsonDocument = queryResult.QueryData.QueryResult
             .Select(s => s.Value).ToArray();
         

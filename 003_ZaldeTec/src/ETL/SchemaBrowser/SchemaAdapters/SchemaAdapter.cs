@@ -82,7 +82,7 @@ public abstract class SchemaAdapter : ISchemaAdapter
         QueryBuilder queryBuilder = new QueryBuilder(handler, query);
         
         // Grouping keeps the order in which each schema and table first appears in the result.
-        foreach (IGrouping<string, string[]> schemaGroup in (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, useCache: true, seeResultsAsSheet: true, cancellationToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray().GroupBy(g => g[0]))
+        foreach (IGrouping<string, string[]> schemaGroup in (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, null, cToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray().GroupBy(g => g[0]))
         {
             List<DataSourceTableDto> tables = GetTablesFromGroupingQueryRows(schemaGroup.GroupBy(g => g[1]));
             
@@ -106,7 +106,7 @@ public abstract class SchemaAdapter : ISchemaAdapter
         
         QueryBuilder queryBuilder = new QueryBuilder(handler, query);
         
-        string[][] groupingQueryRows = (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, useCache: true, seeResultsAsSheet: true, cancellationToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray();
+        string[][] groupingQueryRows = (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, null, cToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray();
         
         List<DataSourceSchemaDto> schemas = [];
         
@@ -137,7 +137,7 @@ public abstract class SchemaAdapter : ISchemaAdapter
         QueryBuilder queryBuilder = new QueryBuilder(handler, query);
         
         // Rows use the same layout as the schema tree, so tables are keyed by the second column.
-        IEnumerable<IGrouping<string, string[]>> groupingQueryRows = (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, useCache: true, seeResultsAsSheet: true, cancellationToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray().GroupBy(g => g[1]);
+        IEnumerable<IGrouping<string, string[]>> groupingQueryRows = (await DataHandler.GetDataSourceQueryResult(dataSource, true, queryBuilder, null, cToken: cToken)).QueryData.QueryResult.Select(s => s.Value).ToArray().GroupBy(g => g[1]);
         
         return GetTablesFromGroupingQueryRows(groupingQueryRows);
     }

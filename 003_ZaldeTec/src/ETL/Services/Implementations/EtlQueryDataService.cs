@@ -182,10 +182,8 @@ namespace ZaldeTec.ETL.Services.Implementations
 					connectionString,
 					query,
 					maxRows,
-					useReuseConnection: true,
-					useKerberosAuth: kerberosFlow,
-					useExceptionCatching: true,
-					etlExceptionType: null,
+					etl: true,
+					kerberosFlow: kerberosFlow,
 					cToken: cToken
 				);
 			}

@@ -54,11 +54,11 @@ public sealed class ClickhouseSchemaAdapter(
         AbstractDatabaseHandler databaseHandler = (AbstractDatabaseHandler)DataHandler;
         List<DataSourceSchemaTreeDto> result = await base.GetSchemaTreeAsync(dataSource, cToken);
 
-        // For non-source data sources with the schema series enabled, only the configured database
+        // For non-warehouse data sources whose schema series is limited to the connection settings, only the configured database
         // is kept, compared case-sensitively. The indexer throws if the prepared parameters lack
         // "Database".
-        if (dataSource.Category != DataSourceCategory.Source
-            && databaseHandler.GetEtlPaginationClickhouseSchemaSeries() != SchemasSeries.Disabled)
+        if (dataSource.Category != DataSourceCategory.DWH
+            && databaseHandler.GetEtlPaginationClickhouseSchemaSeries() != SchemasSeries.All)
         {
             var parameters = DataHandler.PrepareDataSourceFieldParameters(dataSource.Parameters);
             string database = parameters["Database"];
@@ -73,9 +73,9 @@ public sealed class ClickhouseSchemaAdapter(
             result = GetReadOnlyDwhFilteredSchemaTree(dataSource, result);
         }
 
-        // Shadow-table and section-access schemas are hidden only from source data sources, which
+        // Shadow-table and section-access schemas are hidden only from the warehouse (DWH) data source, which
         // never reach the database filter above.
-        if (DataSourceCategory.Source == dataSource.Category)
+        if (DataSourceCategory.DWH == dataSource.Category)
         {
             // Only for source datasources
             result.RemoveAll(x => DwhSchemaHelper.CheckSchemaNameForStoringShadowTables(x.Name) || DwhSchemaHelper.CheckSchemaNameForSectionAccessTables(x.Name));
@@ -93,8 +93,8 @@ public sealed class ClickhouseSchemaAdapter(
         AbstractDatabaseHandler databaseHandler = (AbstractDatabaseHandler)DataHandler;
         List<DataSourceSchemaDto> result = await base.GetSchemasAsync(dataSource, cToken);
 
-        if (dataSource.Category != DataSourceCategory.Source
-            && databaseHandler.GetEtlPaginationClickhouseSchemaSeries() != SchemasSeries.Disabled)
+        if (dataSource.Category != DataSourceCategory.DWH
+            && databaseHandler.GetEtlPaginationClickhouseSchemaSeries() != SchemasSeries.All)
         {
             var parameters = DataHandler.PrepareDataSourceFieldParameters(dataSource.Parameters);
             string database = parameters["Database"];
@@ -109,7 +109,7 @@ public sealed class ClickhouseSchemaAdapter(
             result = GetReadOnlyDwhFilteredSchemas(dataSource, result);
         }
 
-        if (DataSourceCategory.Source == dataSource.Category)
+        if (DataSourceCategory.DWH == dataSource.Category)
         {
             // Only for source datasources
             result.RemoveAll(x => DwhSchemaHelper.CheckSchemaNameForStoringShadowTables(x.Name) || DwhSchemaHelper.CheckSchemaNameForSectionAccessTables(x.Name));

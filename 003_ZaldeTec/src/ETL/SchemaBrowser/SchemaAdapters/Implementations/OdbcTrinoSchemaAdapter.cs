@@ -71,7 +71,7 @@ public sealed class OdbcTrinoSchemaAdapter(ILogger<SchemaBrowserService> logger,
             QueryBuilder? schemaQuery = new(databaseSource, $"SHOW SCHEMAS FROM {databaseHandler.QuoteIdentifier(databaseName)}");
             // The first column of each SHOW SCHEMAS row is the schema name.
             schemas = (await dataHandler.GetDataSourceQueryResult(dataSource, true, schemaQuery,
-                cToken: cToken)).QueryData.QueryResult.Values.Select(s => s[0]).ToArray();
+                null, cToken: cToken)).QueryData.QueryResult.Values.Select(s => s[0]).ToArray();
         }
 
         // Get first part of database name and extracts the database name
@@ -90,7 +90,7 @@ public sealed class OdbcTrinoSchemaAdapter(ILogger<SchemaBrowserService> logger,
             QueryBuilder? tableQuery =
                 new(databaseSource, $"SHOW TABLES FROM {databaseHandler.QuoteIdentifier(databaseName)}.{databaseHandler.QuoteIdentifier(schemaName)}");
             QueryResult tablesResult = await dataHandler.GetDataSourceQueryResult(dataSource, true, tableQuery,
-                cToken: cToken);
+                null, cToken: cToken);
             
             // The first column of each SHOW TABLES row is the table name.
             var tableNames = tablesResult.QueryData.QueryResult.Values.Select(s => s[0]);
@@ -105,7 +105,7 @@ public sealed class OdbcTrinoSchemaAdapter(ILogger<SchemaBrowserService> logger,
                 // Get the list of table fields
                 QueryBuilder fieldQuery = new(databaseSource, $"SHOW COLUMNS FROM {databaseHandler.QuoteIdentifier(databaseName)}.{databaseHandler.QuoteIdentifier(schemaName)}.{databaseHandler.QuoteIdentifier(tableName)}");
                 QueryResult fieldQueryResult = await dataHandler.GetDataSourceQueryResult(dataSource, true, fieldQuery,
-                    cToken: cToken);
+                    null, cToken: cToken);
                 
                 var fieldRows = fieldQueryResult.QueryData.QueryResult.Values;
                 foreach (var fieldRow in fieldRows)
@@ -158,7 +158,7 @@ public sealed class OdbcTrinoSchemaAdapter(ILogger<SchemaBrowserService> logger,
             // with a quoted identifier.
             var schemaNamesQuery = new QueryBuilder(databaseSource, GetSchemasQuery(databaseName));
             QueryResult schemaQueryResult =
-                await dataHandler.GetDataSourceQueryResult(dataSource, true, schemaNamesQuery, cToken: cToken);
+                await dataHandler.GetDataSourceQueryResult(dataSource, true, schemaNamesQuery, null, cToken: cToken);
             schemas = schemaQueryResult.QueryData.QueryResult.Values.Select(s => s[0]);
         }
 
@@ -183,7 +183,7 @@ public sealed class OdbcTrinoSchemaAdapter(ILogger<SchemaBrowserService> logger,
         var query = GetTablesQuery(databaseName, schemaName, cursor, limit, searchString);
         var tablesQuery = new QueryBuilder(databaseSource, query);
         QueryResult result =
-            await dataHandler.GetDataSourceQueryResult(dataSource, true, tablesQuery, cToken: cToken);
+            await dataHandler.GetDataSourceQueryResult(dataSource, true, tablesQuery, null, cToken: cToken);
         // Each row is (table, column, type), one row per column. Grouping by table name folds them
         // into one DTO per table, kept in order of first appearance: 5 rows over 2 tables give 2
         // DTOs.

@@ -34,7 +34,7 @@ public sealed class SchemaBrowserService : ISchemaBrowserService, IDwhSchemaBrow
         if (dataSource.IsWritableDwh())
         {
             await ResolveDwhSchemaTreeAliasesAsync(schemaTree, cToken);
-            return schemaTree.SortSchemaTreeByAliases();
+            return DwhSchemaHelper.SortSchemaTreeByAliases(schemaTree);
         }
         return schemaTree;
     }
@@ -48,7 +48,7 @@ public sealed class SchemaBrowserService : ISchemaBrowserService, IDwhSchemaBrow
         if (dataSource.IsWritableDwh())
         {
             await ResolveDwhSchemaAliasesAsync(schemaList, cToken);
-            return schemaList.SortSchemasByAliases();
+            return DwhSchemaHelper.SortSchemasByAliases(schemaList);
         }
         return schemaList;
     }
@@ -107,7 +107,7 @@ public sealed class SchemaBrowserService : ISchemaBrowserService, IDwhSchemaBrow
         // Aliases are resolved for any Postgres or Clickhouse source that passes the checks above,
         // not only the writable warehouse.
         tableList = await ResolveDwhTableAliasesAsync(tableList, cToken);
-        return tableList.SortDwhTablesByAliases();
+        return DwhSchemaHelper.SortDwhTablesByAliases(tableList);
     }
 
     #endregion

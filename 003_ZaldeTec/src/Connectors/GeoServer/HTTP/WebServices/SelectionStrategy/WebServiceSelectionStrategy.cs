@@ -8,10 +8,10 @@ namespace ZaldeTec.Connectors.GeoServer.HTTP.WebServices.SelectionStrategy
     public sealed class WebServiceSelectionStrategy : IWebServiceSelectionStrategy
     {
         private readonly IEnumerable<IWebService> _webServices;
-        private readonly IStringLocalizer<Models.GeoAnalytics.GeoServer> _localizer;
+        private readonly IStringLocalizer<Database.Entities.GeoAnalytics.GeoServer> _localizer;
 
         public WebServiceSelectionStrategy(IEnumerable<IWebService> webServices,
-            IStringLocalizer<Models.GeoAnalytics.GeoServer> localizer)
+            IStringLocalizer<Database.Entities.GeoAnalytics.GeoServer> localizer)
         {
             _webServices = webServices;
             _localizer = localizer;
