@@ -78,7 +78,7 @@ public sealed class TransposeTransformation(QueryConstructionSettings queryConst
                 transposedResult.AddSelectElement(
                     customContext.DatabaseHandler.ExpressionBuilder.CastToString(
                         Context.DatabaseHandler.ExpressionBuilder.Field(columns[i]),
-                        isNullable: false),
+                        needAlias: false),
                     columns[i]);
             }
         }

@@ -217,6 +217,36 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
         }
 
         /// <summary>
+        /// Runs the query text as it is: no limit is added to the SQL, and GetQueryData stops after
+        /// maxRows rows. Like CalculateQueryResultAsync it runs outside any ambient transaction.
+        /// </summary>
+        public override async Task<QueryResult> GetQueryResultAsync(string connectionString, string inputQueryString, int? maxRows,
+            bool kerberosFlow = false, string? userName = null, CancellationToken cToken = default)
+        {
+            var logger = LoggerFactory.CreateLogger<OracleDataConnectionHandler>();
+            using var queryLogger = new QueryLogger(logger, inputQueryString);
+            try
+            {
+                using var scope = new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled);
+                await using var connection = new OracleConnection(connectionString);
+                connection.UseHourOffsetForUnsupportedTimezone = true;
+                await connection.OpenAsync(cToken);
+                queryLogger.DatabaseName = connection.DatabaseName;
+                await using var transaction = (OracleTransaction)await connection.BeginTransactionAsync(cToken);
+
+                var result = await GetQueryData(connection, transaction, inputQueryString, maxRows, cToken);
+
+                scope.Complete();
+                return new QueryResult(result, inputQueryString, FromCacheState.Raw);
+            }
+            catch (Exception ex)
+            {
+                queryLogger.Exception = ex;
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Получение результата запроса с учетом значений из кэша.
         /// </summary>
         /// <param name="connectionString">Строка подключения к СУБД.</param>

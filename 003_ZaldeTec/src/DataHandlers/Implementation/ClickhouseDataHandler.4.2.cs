@@ -101,7 +101,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Timeout = TimeSpan.FromSeconds(3600)
             };
             var connString = cBuilder.ConnectionString;
-            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(connString, connectionMod: ClickhouseConnectionMod.TenSeconds, token: cToken);
+            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(connString, connectionMod: ClickhouseConnectionMod.Default, token: cToken);
 
             try
             {
@@ -288,7 +288,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Timeout = TimeSpan.FromSeconds(3600),
             };
 
-            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.TenSeconds, token: cToken);
+            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.Default, token: cToken);
 
             try
             {
@@ -334,7 +334,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Timeout = TimeSpan.FromSeconds(3600),
             };
 
-            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.TenSeconds, token: cToken);
+            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.Default, token: cToken);
             try
             {
                 await connection.OpenAsync(cToken);
@@ -470,7 +470,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Timeout = TimeSpan.FromSeconds(3600),
             };
 
-            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.TenSeconds, token: cToken);
+            var connection = await ClickhouseConnectionFactory.GetConnectionAsync(builder.ConnectionString, connectionMod: ClickhouseConnectionMod.Default, token: cToken);
 
             try
             {

@@ -1,3 +1,4 @@
+using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ClickHouse.Client.ADO;
 using ZaldeTec.Clickhouse;

@@ -1,3 +1,4 @@
+using ZaldeTec.Clickhouse.Factories;
 using System.Threading;
 using ClickHouse.Client.ADO;
 using Microsoft.EntityFrameworkCore;

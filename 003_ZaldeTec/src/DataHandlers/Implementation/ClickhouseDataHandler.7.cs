@@ -557,9 +557,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             connectionString,
             readingQuery,
             timeOut: timeOut,
-            storableTypesMapping: false,
-            userName,
-            cToken);
+            userName: userName,
+            cToken: cToken);
     }
 
     /// <inheritdoc/>
