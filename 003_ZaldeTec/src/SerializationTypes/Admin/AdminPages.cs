@@ -1,4 +1,3 @@
-using ZaldeTec.Database.Models.Admin;
 using ZaldeTec.Database.Entities.Admin;
 namespace ZaldeTec.SerializationTypes.Admin;
 

@@ -1,4 +1,3 @@
-using ZaldeTec.Authentication.AuthenticationProviders;
 
 namespace ZaldeTec.SerializationTypes.UserConnector;
 
