@@ -199,11 +199,11 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			switch (key)
 			{
 				case "columns":
-					exportConfig.DataConfig[key].Data.ForEach(item => item.Properties.ApplyFor = RowOrColumnType.Column);
+					exportConfig.DataConfig[key].Data.ForEach(item => item.Properties.ApplyFor = RowOrColumnType.columns);
 
 					break;
 				case "rows":
-					exportConfig.DataConfig[key].Data.ForEach(item => item.Properties.ApplyFor = RowOrColumnType.Row);
+					exportConfig.DataConfig[key].Data.ForEach(item => item.Properties.ApplyFor = RowOrColumnType.rows);
 
 					break;
 			}
@@ -534,7 +534,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			f.ExternalId == appId, ctx);
 
 		var dashboardsPublic = application.Dashboards.Where(x => x.IsPublic);
-		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync(dashboardsPublic, AllowOperationType.Read, ctx);
+		var publicAccessForDashboard = await _accessCheckerFacade.WithUser(ownerId).AddAccessFilterAsync<ZaldeTec.Database.Entities.Dashboard, int>(dashboardsPublic, AllowOperationType.Read, ctx);
 		var publicBySortOrder = publicAccessForDashboard.OrderBy(x => x.SortOrder).ToList();
 
 		var dashboardsByUserOwner = application.Dashboards.Where(x => !x.IsPublic && x.OwnerId == ownerId);
@@ -650,10 +650,10 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 	/// <returns>Кастомная высота для PDF или null</returns>
 	private static int? GetCustomHeightForPdf(IPdfGenerateOptions options, int? calculatedCustomHeight, System.Text.Json.JsonDocument flatGraphConfigs)
 	{
-		// Returns null for any format other than BasedOnPanelSize. Content is scaled by
+		// Returns null for any format other than Custom (sized by the panel). Content is scaled by
 		// CustomSize.Width divided by the display height, which defaults to 1920 when unset. For
 		// example, width 960 over 1920 gives a scale of 0.5.
-		if (options.Format != PdfPaperFormat.BasedOnPanelSize)
+		if (options.Format != PdfPaperFormat.Custom)
 		{
 			return null;
 		}
@@ -680,7 +680,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 	public async Task<IOperationResult<IExportContent>> ExportDashboardItemPdf(int itemId, IResponseContext context,
 		IPdfGenerateOptions options,
-		ProcessType processType = ProcessType.Sequential, CancellationToken cToken = default)
+		ProcessType processType = ProcessType.Ordinary, CancellationToken cToken = default)
 	{
 		var item = await _db.DashboardItems
 			.Include(di => di.Dashboard)
@@ -722,7 +722,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 	}
 
 	public async Task<IOperationResult<IExportContent>> ExportDashboardPdf(int dashboardId, IResponseContext context,
-		IPdfGenerateOptions options, ProcessType processType = ProcessType.Sequential,
+		IPdfGenerateOptions options, ProcessType processType = ProcessType.Ordinary,
 		CancellationToken cToken = default)
 	{
 		var dashboard = await _db.Dashboards
@@ -750,9 +750,9 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			return OperationResult.Error<IExportContent>(new AccessDeniedWithExportException((dashboard.Id, dashboard.Name), nameof(OperationResult.AccessDenied)));
 		}
 
-		// The dashboard height is computed only for BasedOnPanelSize. Other formats rely on the
+		// The dashboard height is computed only for Custom. Other formats rely on the
 		// paper format alone.
-		int? customHeight = options.Format == PdfPaperFormat.BasedOnPanelSize
+		int? customHeight = options.Format == PdfPaperFormat.Custom
 			? GetCustomHeightForPdf(options, await CalculateCustomHeightByDashboardAsync(dashboard.Id, cToken), dashboard.Application?.FlatGraphConfigs)
 			: null;
 
@@ -762,7 +762,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 	}
 
 	public async Task<IOperationResult<IExportContent>> ExportApplicationPdf(Guid applicationId,
-		IResponseContext context, IPdfGenerateOptions options, ProcessType processType = ProcessType.Sequential,
+		IResponseContext context, IPdfGenerateOptions options, ProcessType processType = ProcessType.Ordinary,
 		CancellationToken cToken = default)
 	{
 		var application = await _db.Applications
@@ -825,7 +825,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 	}
 
 	public async Task<IOperationResult<IExportContent>> ExportResourcePdfAsync(int resourceType, int resourceId,
-		IResponseContext context, IPdfGenerateOptions options, ProcessType processType = ProcessType.Sequential,
+		IResponseContext context, IPdfGenerateOptions options, ProcessType processType = ProcessType.Ordinary,
 		CancellationToken cToken = default)
 	{
 		var type = (ResourceType)resourceType;
@@ -906,7 +906,7 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 		// Panel-based output sends explicit width and height, preferring the computed height.
 		// Other formats send the enum name.
-		if (options.Format == PdfPaperFormat.BasedOnPanelSize)
+		if (options.Format == PdfPaperFormat.Custom)
 		{
 			var heightDisplay = customHeight ?? options.CustomSize.Height;
 			queryParams.Add("format=custom");
