@@ -33,7 +33,7 @@ using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using System.Security.Claims;
-using ModelDirectoryType = ZaldeTec.Constants.DirectoryType;
+using ModelDirectoryType = ZaldeTec.Database.Models.Enums.DirectoryType;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -328,9 +328,9 @@ public sealed class ApplicationService : IApplicationService
 
                 if (application is null)
                 {
-                    // A missing application is audited as a failed read and returned as NotFound
+                    // A missing application is audited as a failed update and returned as NotFound
                     // before anything is removed or notified.
-                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Read, "application", application: null,
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "application", application: null,
                         applicationParameters.ApplicationId, "Failed", "Application is not found");
 
                     return OperationResult.NotFound<Application>();
@@ -405,8 +405,8 @@ public sealed class ApplicationService : IApplicationService
                     new DataSetsUpdatingInModelMessage(
                         application.Id,
                         removedDataSetIds,
-                        EventChangeType.RemovedFromModel,
-                        EventStage.Before),
+                        EventChangeType.Removed,
+                        EventStage.Started),
                     cToken);
 
                 // Field ids are taken from the loaded Fields before the links are removed. Filters
@@ -454,15 +454,15 @@ public sealed class ApplicationService : IApplicationService
                         .Select(x => x.Id)
                         .ToArray();
 
-                // All four Before/After notifications go out before SaveChangesAsync. Subscribers
+                // All four Started/Fixed notifications go out before SaveChangesAsync. Subscribers
                 // work on staged, unsaved changes, and whatever they add to the context is
                 // committed with the link changes.
                 await publisher.NotifySubscribersAsync(
                     new DataSetsUpdatingInModelMessage(
                         application.Id,
                         addingDataSetIds,
-                        EventChangeType.AddedToModel,
-                        EventStage.Before),
+                        EventChangeType.Added,
+                        EventStage.Started),
                     cToken);
 
                 foreach (int dataSetId in addingDataSetIds)
@@ -477,15 +477,15 @@ public sealed class ApplicationService : IApplicationService
                 await publisher.NotifySubscribersAsync(new DataSetsUpdatingInModelMessage(
                         application.Id,
                         removedDataSetIds,
-                        EventChangeType.RemovedFromModel,
-                        EventStage.After),
+                        EventChangeType.Removed,
+                        EventStage.Fixed),
                     cToken);
 
                 await publisher.NotifySubscribersAsync(new DataSetsUpdatingInModelMessage(
                         application.Id,
                         addingDataSetIds,
-                        EventChangeType.AddedToModel,
-                        EventStage.After),
+                        EventChangeType.Added,
+                        EventStage.Fixed),
                     cToken);
             }
 
@@ -498,29 +498,29 @@ public sealed class ApplicationService : IApplicationService
             using (TraceEventsLogScope<TraceEventsLog>? scope =
                    _traceEventsLogger.DeriveTraceEventsLogScope("Finalize related data update"))
             {
-                // Complete is sent only after the save succeeds, so subscribers can rely on the
+                // Completed is sent only after the save succeeds, so subscribers can rely on the
                 // new links being stored.
                 await publisher.NotifySubscribersAsync(
                     new DataSetsUpdatingInModelMessage(
                         application.Id,
                         removedDataSetIds,
-                        EventChangeType.RemovedFromModel,
-                        EventStage.Complete),
+                        EventChangeType.Removed,
+                        EventStage.Completed),
                     cToken);
 
                 await publisher.NotifySubscribersAsync(
                     new DataSetsUpdatingInModelMessage(
                         application.Id,
                         addingDataSetIds,
-                        EventChangeType.AddedToModel,
-                        EventStage.Complete),
+                        EventChangeType.Added,
+                        EventStage.Completed),
                     cToken);
 
-                // The success audit and the modified-info update run after the Complete
+                // The success audit and the modified-info update run after the Completed
                 // notifications. A failure in any of these three still reaches the catch and logs
                 // an error audit even though the data is already saved.
                 await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ApplicationRelatedDataEdited,
-                    ImportanceLevel.Default,
+                    ImportanceLevel.Info,
                     "Application",
                     sourceApplication.Name,
                     sourceApplication.ExternalId.ToString(),
@@ -529,7 +529,7 @@ public sealed class ApplicationService : IApplicationService
                     "Application related data (models, FKeys for data connections and dataSets) was updated");
 
                 await _appModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(sourceApplication.ExternalId,
-                    cancellationToken: cToken);
+                    cToken: cToken);
             }
 
             return OperationResult.Success();
@@ -584,10 +584,10 @@ public sealed class ApplicationService : IApplicationService
     /// <inheritdoc />
     public async Task<IEnumerable<Directory>> GetApplicationsTreeAsync(ClaimsPrincipal user)
     {
-        // User-type directories are left out of the tree even when the caller could read them.
-        var query = await _accessCheckerFacade.GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.ReadAccess);
+        // Personal (user) directories are left out of the tree even when the caller could read them.
+        var query = await _accessCheckerFacade.GetAccessibleResourcesAsync<Directory, int>(AllowOperationType.Read);
         var directoriesQuery = query
-            .Where(d => d.DirectoryType != ModelDirectoryType.User);
+            .Where(d => d.DirectoryType != ModelDirectoryType.Personal);
 
         var directories = await directoriesQuery
             .AsNoTracking()
@@ -610,7 +610,7 @@ public sealed class ApplicationService : IApplicationService
         // The application-level filter runs on top of the directory filter. A directory can
         // therefore appear with fewer applications than it holds, or with none.
         applicationsQuery = (await _accessCheckerFacade
-            .AddAccessFilterAsync<Application, int>(applicationsQuery, AllowOperationType.ReadAccess))!;
+            .AddAccessFilterAsync<Application, int>(applicationsQuery, AllowOperationType.Read))!;
 
         var applications = await applicationsQuery
             .AsNoTracking()

@@ -10,7 +10,7 @@ namespace ZaldeTec.ViewModels.Application;
 /// Search matches only against Name.
 /// </summary>
 public sealed record DirectoryApplicationsRequest
-    : ISearchRequest<Database.Entities.Application>, IOrderingRequest<ApplicationDto, ApplicationOrdering> {
+    : IQuerySearchFilter<Database.Entities.Application>, IOrderingRequest<ApplicationDto, ApplicationOrdering> {
     /// <inheritdoc/>
     public string? SearchText { get; init; }
 

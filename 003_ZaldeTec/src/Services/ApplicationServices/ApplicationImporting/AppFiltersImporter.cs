@@ -1,7 +1,6 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
-using ZaldeTec.DatabaseContext;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Responses;
-using ZaldeTec.DatabaseContext;
 using ZaldeTec.Database.DbContext;
 
 namespace ZaldeTec.Services.ApplicationServices.ApplicationImporting;

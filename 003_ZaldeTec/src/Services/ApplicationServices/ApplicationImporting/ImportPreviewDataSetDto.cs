@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.DatabaseContext;
 using ZaldeTec.ViewModels.Application;
 using System.Linq.Expressions;
 using ZaldeTec.ViewModels.Application.AppExportModels;
