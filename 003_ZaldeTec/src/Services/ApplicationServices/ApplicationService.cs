@@ -330,7 +330,7 @@ public sealed class ApplicationService : IApplicationService
                 {
                     // A missing application is audited as a failed update and returned as NotFound
                     // before anything is removed or notified.
-                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "application", application: null,
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Update, "application", operationObjectName: null,
                         applicationParameters.ApplicationId, "Failed", "Application is not found");
 
                     return OperationResult.NotFound<Application>();
