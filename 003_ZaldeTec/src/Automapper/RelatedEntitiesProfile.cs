@@ -69,11 +69,11 @@ public sealed class RelatedEntitiesProfile : Profile
                 dest => dest.JoinedDataSets, 
                 opt => opt.MapFrom(src => 
                     src.DataSetTransformations.Where(p => 
-                        p.TransformType.ToLower() == nameof(TransformationType.JOIN).ToLower()).ToList()))
+                        p.TransformType.ToLower() == nameof(Services.EtlTransformType.JOIN).ToLower()).ToList()))
             .ForMember(
                 dest => dest.UnionedDataSets, 
                 opt => opt.MapFrom(src => 
                     src.DataSetTransformations.Where(p => 
-                        p.TransformType.ToLower() == nameof(TransformationType.UNION).ToLower()).ToList()));
+                        p.TransformType.ToLower() == nameof(Services.EtlTransformType.UNION).ToLower()).ToList()));
     }
 }

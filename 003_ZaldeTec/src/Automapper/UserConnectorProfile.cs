@@ -64,7 +64,7 @@ namespace ZaldeTec.Automapper
                         x.Name,
                         x.Description,
                         x.IsEnabled,
-                        UserConnectorType.EmailAndPassword
+                        UserConnectorType.Ldap
                     ),
                     x.Settings.IsActiveDirectory,
                     x.Settings.UseLazyLoad,
@@ -93,7 +93,7 @@ namespace ZaldeTec.Automapper
                         x.Name,
                         x.Description,
                         x.IsEnabled,
-                        UserConnectorType.EmailAndPassword
+                        UserConnectorType.Ldap
                     ),
                     x.Settings.IsActiveDirectory,
                     x.Settings.UseLazyLoad,
@@ -250,7 +250,7 @@ namespace ZaldeTec.Automapper
                         x.Name,
                         x.Description,
                         x.IsEnabled,
-                        UserConnectorType.ExternalProvider
+                        UserConnectorType.OpenId
                     ),
                     x.Settings.Url,
                     x.Settings.UseForceRedirect,
@@ -285,7 +285,7 @@ namespace ZaldeTec.Automapper
                         x.Name,
                         x.Description,
                         x.IsEnabled,
-                        UserConnectorType.ExternalProvider
+                        UserConnectorType.OpenId
                     ),
                     x.Settings.Url,
                     x.Settings.UseForceRedirect,

@@ -13,14 +13,14 @@ public sealed class DataSetEtlLoadedDateTimeResolver: IValueResolver<DataSet, Ad
             
         if (source.DataTransferJobInfos is { Count: > 0})
         {
-            // Only jobs whose status is neither None nor Completed count, and the latest of those
+            // Only jobs whose status is neither Scheduled nor Finished count, and the latest of those
             // by Id supplies DateEnd. This check keeps MaxBy from receiving an empty sequence.
             if (source.DataTransferJobInfos.Exists(p => 
-                    p.Status != DataTransferJobStatus.None &&
+                    p.Status != DataTransferJobStatus.Scheduled &&
                     p.Status != DataTransferJobStatus.Finished))
             {
                 result = source.DataTransferJobInfos
-                    .Where(p => p.Status != DataTransferJobStatus.None && 
+                    .Where(p => p.Status != DataTransferJobStatus.Scheduled && 
                                 p.Status != DataTransferJobStatus.Finished)
                     .MaxBy(p => p.Id)!.DateEnd;
             }

@@ -15,9 +15,9 @@ public sealed class DataSetEtlPlanedDateTimeResolver: IValueResolver<DataSet, Ad
         if (source.DataTransferJobInfos is { Count: > 0})
         {
             // Only the latest job by Id is checked. Its DateStart is returned only while its
-            // status is None.
+            // status is Scheduled.
             DataTransferJobInfo job = source.DataTransferJobInfos.MaxBy(p => p.Id)!;
-            result = job.Status != DataTransferJobStatus.None ? null : job.DateStart;
+            result = job.Status != DataTransferJobStatus.Scheduled ? null : job.DateStart;
         }
 
         return result;

@@ -40,7 +40,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 .FirstOrDefaultAsync(x => x.Ticket == resourceTicket.ToString(), cToken);
 
             if (_sharedResource == null)
-                return OperationResult.NotFound(new ResourceNotFoundException(_localizer["NotFound"]));
+                return OperationResult.NotFound<bool>(new ResourceNotFoundException(_localizer["NotFound"]));
 
             return OperationResult.Success(true);
         }
@@ -68,7 +68,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 .FirstOrDefaultAsync(x => x.Ticket == resourceTicket.ToString(), cToken);
 
             if (_sharedResource == null)
-                return OperationResult.NotFound(new ResourceNotFoundException(_localizer["NotFound"]));
+                return OperationResult.NotFound<ZaldeTec.Database.Entities.SharedResource>(new ResourceNotFoundException(_localizer["NotFound"]));
 
             return OperationResult.Success(_sharedResource);
         }

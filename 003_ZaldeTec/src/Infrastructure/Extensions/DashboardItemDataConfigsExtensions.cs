@@ -57,15 +57,14 @@ namespace ZaldeTec.Infrastructure.Extensions
       bool includeFilters = true)
     {
       var source = new List<int>();
-      // In the data sections, Field and Hint items add their own id and Formula items add the ids
-      // they reference. Other types are ignored here, whereas the additional sections below throw
+      // In the data sections, Field items add their own id and Formula items add the ids they
+      // reference. Other types are ignored here, whereas the additional sections below throw
       // on them.
       foreach (var dataConfigItem in dashboardItemDataConfigs.Values
         .SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (value => value.Data)))
         switch (dataConfigItem.Type)
         {
           case ConfigValueType.field:
-          case ConfigValueType.Hint:
             source.Add(dataConfigItem.Properties.Id);
             break;
           case ConfigValueType.formula:
@@ -224,9 +223,9 @@ namespace ZaldeTec.Infrastructure.Extensions
       DataConfigAdditional dataConfigAdditional = null)
     {
       List<DataConfigItem> formulas = new List<DataConfigItem>();
-      // Only SERIES sections supply formulas from the data. Data, conditional and hint items are
+      // Only measures sections supply formulas from the data. Data, conditional and hint items are
       // matched on the item's Type, while sort and top items are matched on Properties.Type.
-      formulas.TryAddRange<DataConfigItem>(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.SERIES)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.formula)));
+      formulas.TryAddRange<DataConfigItem>(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.measures)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x => x.Type == ConfigValueType.formula)));
       if (dataConfigAdditional != null)
       {
         List<DataConfigItem> dataSort = dataConfigAdditional.DataSort;
@@ -276,7 +275,7 @@ namespace ZaldeTec.Infrastructure.Extensions
       List<DataConfigItem> sqlModeFormulas = new List<DataConfigItem>();
       // Items are picked by IsSqlMode alone, whatever their Type. Only an explicit true counts,
       // and null is excluded.
-      sqlModeFormulas.AddRange(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.SERIES)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x =>
+      sqlModeFormulas.AddRange(dataConfigs.Values.Where<DataConfig>((Func<DataConfig, bool>) (x => x.Type == GraphDataConfigSchemaType.measures)).SelectMany<DataConfig, DataConfigItem>((Func<DataConfig, IEnumerable<DataConfigItem>>) (x => x.Data)).Where<DataConfigItem>((Func<DataConfigItem, bool>) (x =>
       {
         bool? isSqlMode = x.Properties.IsSqlMode;
         bool flag = true;

@@ -18,8 +18,8 @@ public static class IApplicationDataContainerExtensions
     {
         ArgumentNullException.ThrowIfNull(applicationDataContainer);
         // Zero or negative ids throw rather than return false.
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, argumentName: nameof(applicationId),
-            calleeName: nameof(CheckInitialization));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, paramName: nameof(applicationId),
+            callerName: nameof(CheckInitialization));
 
         // The type pattern fails on null, so this returns false when no application is loaded or
         // when another application's id is loaded.

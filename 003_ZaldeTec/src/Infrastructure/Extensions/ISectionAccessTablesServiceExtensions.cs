@@ -39,7 +39,7 @@ public static class ISectionAccessTablesServiceExtensions
             var availableFieldsResult = await sectionAccessTablesService.RemoveOmitFieldsForUserAsync(userId, applicationId, fieldsIds, cToken);
             if (availableFieldsResult.Status != StatusOperation.Success)
             {
-                return new OperationResult<IEnumerable<DataSetFieldRepositoryModel>>(availableFieldsResult.Status, availableFieldsResult.Exception, null);
+                return new OperationResult<IEnumerable<DataSetFieldRepositoryModel>>(availableFieldsResult.Status, availableFieldsResult.Exception);
             }
 
             var availableFields = availableFieldsResult.Result;
@@ -65,7 +65,7 @@ public static class ISectionAccessTablesServiceExtensions
         var sectionAccessTableOperationResult = await sectionAccessTablesService.GetAsync(applicationId, cToken);
         return sectionAccessTableOperationResult.Status switch
         {
-            StatusOperation.Success or StatusOperation.Partial => sectionAccessTableOperationResult.IsSuccess,
+            StatusOperation.Success => sectionAccessTableOperationResult.IsSuccess,
             _ => throw sectionAccessTableOperationResult.Exception ?? new Exception($"Unsuccessful status ({sectionAccessTableOperationResult.Status}), when getting section access table from repository."),
         };
     }

@@ -180,14 +180,14 @@ public static class IStorableExtensions
         ArgumentNullException.ThrowIfNull(rightField.DataSet, $"{nameof(rightField)}.{nameof(rightField.DataSet)}");
 
 #pragma warning disable CA1062 // Validate arguments of public methods
-        // Load state is checked with the data source app status and connection checks turned off.
-        var result = await storable.CheckDataSetLoadedAsync(leftField.DataSet, checkDataSourceAppStatus: false, checkDataSourceConnection: false, cToken: cToken).ConfigureAwait(false); 
+        // Load state is checked with the optional transformation and query checks left off.
+        var result = await storable.CheckDataSetLoadedAsync(leftField.DataSet, cToken: cToken).ConfigureAwait(false); 
 #pragma warning restore CA1062 // Validate arguments of public methods
         // The right dataset is checked only if the left one is loaded. A false result can come
         // from either side.
         if (result)
         {
-            result = await storable.CheckDataSetLoadedAsync(rightField.DataSet, checkDataSourceAppStatus: false, checkDataSourceConnection: false, cToken: cToken).ConfigureAwait(false);
+            result = await storable.CheckDataSetLoadedAsync(rightField.DataSet, cToken: cToken).ConfigureAwait(false);
         }
         return result;
     }

@@ -1,6 +1,5 @@
 using System.DirectoryServices.Protocols;
 using ZaldeTec.Infrastructure.Helpers;
-using ZaldeTec.UserAuth.Ldap;
 using ZALDETEC.ExternalUserImport.Dto;
 
 namespace ZaldeTec.Infrastructure.Extensions;
@@ -20,7 +19,7 @@ public static class LdapAuthExtensions
             {
                 if (val is { Length: > 0 })
                 {
-                    providerKey = LdapHelper.ConvertByteToStringSid(val);
+                    providerKey = ZALDETEC.ExternalUserImport.Helpers.LdapHelper.ConvertByteToStringSid(val);
                 }
             }
             else

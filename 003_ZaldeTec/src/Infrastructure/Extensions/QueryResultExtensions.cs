@@ -17,7 +17,7 @@ public static class QueryResultExtensions
         IReadOnlyDictionary<string, DataConfig> dataConfigs)
     {
         var dataConfigItems = dataConfigs.Values
-            .Where(x => x.Type == GraphDataConfigSchemaType.MultipleSelect)
+            .Where(x => x.Type == GraphDataConfigSchemaType.measures)
             .SelectMany(x => x.Data);
         queryResult.ReplaceHashCodeTitlesToFormulaOnMeasures(dataConfigItems);
     }

@@ -42,7 +42,7 @@ public static class SearchResultAttributeCollectionExtensions
         // Binary identifiers are converted to string form, and any other value is cast to string.
         return value switch
         {
-            byte[] bytes => LdapHelper.ConvertByteToStringSid(bytes),
+            byte[] bytes => ZALDETEC.ExternalUserImport.Helpers.LdapHelper.ConvertByteToStringSid(bytes),
             _ => (string)value
         };
     }

@@ -1,15 +1,9 @@
+using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.VizDTOs;
 using ZaldeTec.Repositories.RepositoryModel;
-using ZaldeTec.ViewModels.Condition;
-using ZaldeTec.ViewModels.FieldDataType;
-using ZaldeTec.ViewModels.Operation;
-using ZaldeTec.ViewModels.ParameterType;
-using ZaldeTec.ViewModels.VariableType;
 using ZaldeTec.ViewModels.Visualization;
-using ZaldeTec.ViewModels.VizFieldInfo;
 namespace ZaldeTec.Infrastructure.Mappers;
 
 public static class VisualizationMapper
@@ -60,7 +54,7 @@ public static class VisualizationMapper
     {
         ArgumentNullException.ThrowIfNull(list);
 
-        return list.Map(items => items.Select(x => x.MapToVisualizationResponse()));
+        return list.Map(x => x.MapToVisualizationResponse());
     }
 
     /// <summary>

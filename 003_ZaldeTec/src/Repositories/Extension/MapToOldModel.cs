@@ -22,7 +22,7 @@ public static class MapToOldModel
         // and 3 items.
         return filter.Select(group =>
                 group.FilterList.Select(filterServiceModel =>
-                        new DataConfigItem(ConfigValueType.DataFilter,
+                        new DataConfigItem(ConfigValueType.filter,
                             new DataConfigItemProperties()
                             {
                                 Id = filterServiceModel.DimensionFilter.DataSetFieldId,
@@ -49,7 +49,7 @@ public static class MapToOldModel
                             Values = filterServiceModel.DimensionFilter.Values,
                             FilterType = filterServiceModel.DimensionFilter.FilterType,
                             Title = filterServiceModel.DimensionFilter.FilterTitle,
-                            FilterCategory = FilterCategory.Formula,
+                            FilterCategory = FilterCategory.DashboardItem,
                             Join = filterServiceModel.JoinType
                         }))
                     .ToList())
@@ -70,7 +70,7 @@ public static class MapToOldModel
 
     public static DataConfigItem MapToDataConfigItem(this MeasureFormulaDataConfigItemProperties measureFormula)
     {
-        return new DataConfigItem(ConfigValueType.Measure,
+        return new DataConfigItem(ConfigValueType.formula,
             new DataConfigItemProperties()
             {
                 Id = measureFormula.Id.GetValueOrDefault(),
@@ -82,7 +82,7 @@ public static class MapToOldModel
     }
     public static DataConfigItem MapToDataConfigItem(this DimensionDataConfigItemProperties dimension)
     {
-        return new DataConfigItem(ConfigValueType.Dimension,
+        return new DataConfigItem(ConfigValueType.field,
             new DataConfigItemProperties()
             {
                 Id = dimension.Id!.Value,

@@ -164,7 +164,7 @@ namespace ZaldeTec.Repositories.Extension
                 {
                     // Entries whose Type and Properties disagree, or that are neither dimension
                     // nor measure formula, are skipped without error.
-                    if ( config.Value.Type == TypePropertiesValue.Dimension &&
+                    if ( config.Value.Type == TypePropertiesValue.field &&
                         config.Value.Properties is DimensionDataConfigItemProperties dimensionDataConfigProperties )
                     {
                         // Check  IsDrillField
@@ -176,14 +176,14 @@ namespace ZaldeTec.Repositories.Extension
                         dimensionRepositoryModel.IsSystem = false;
                         AddFieldRepositoryModel( dimensionRepositoryModel, config.Key, index++ );
                     }
-                    else if ( config.Value.Type == TypePropertiesValue.MeasureFormula &&
+                    else if ( config.Value.Type == TypePropertiesValue.formula &&
                         config.Value.Properties is MeasureFormulaDataConfigItemProperties measureFormulaDataConfigProperties )
                     {
                         var measureRepositoryModel = measureFormulaDataConfigProperties.MapToIFieldRepositoryModel();
                         measureRepositoryModel.MeasureType = GetMeasureFormulaType( measureFormulaDataConfigProperties, dataConfigs, config.Key, typedExtraHints, measureTypesByFlatDataKey );
                         // Any measure resolved as ExpressionConditional, including every measure
                         // with no known type, is flagged as a system field.
-                        measureRepositoryModel.IsSystem = measureRepositoryModel.MeasureType == MeasureType.ExpressionConditional;
+                        measureRepositoryModel.IsSystem = measureRepositoryModel.MeasureType == MeasureType.System;
                         // System measures get no order and do not consume an index, so visible
                         // measures stay contiguous: measures A, helper, B come out as 0, null, 1.
                         AddFieldRepositoryModel( measureRepositoryModel, config.Key, measureRepositoryModel.IsSystem ? null : index++ );
@@ -276,13 +276,13 @@ namespace ZaldeTec.Repositories.Extension
             {
                 return measureTypesByFlatDataKey.TryGetValue( currentFlatDataKey, out var measureType )
                     ? measureType
-                    : MeasureType.ExpressionConditional;
+                    : MeasureType.System;
             }
 
             // Hint keys are compared after their prefix is stripped, using ordinal comparison, so
             // case must match exactly.
             if ( typedExtraHints?.CurrentKeys is { Count: >= 1 } && IsExtraHints( typedExtraHints, currentFlatDataKey ) )
-                return MeasureType.ExpressionConditional;
+                return MeasureType.System;
 
             var comparer = new MeasureFormulaDataConfigItemPropertiesComparer();
             foreach ( var pair in dataConfig )
@@ -300,7 +300,7 @@ namespace ZaldeTec.Repositories.Extension
             }
             // A measure that matches no entry in any Measures group falls back to
             // ExpressionConditional.
-            return MeasureType.ExpressionConditional;
+            return MeasureType.System;
         }
 
         private static bool IsExtraHints ( TypedExtraHints typedExtraHints, string flatDataKey )

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using ZaldeTec.Repositories.Extensions;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Models;

@@ -75,7 +75,7 @@ public sealed record ImageViewSettingsRepositoryModel : BaseViewSettingsReposito
 /// </summary>
 public record VariableControlViewSettingsRepositoryModel : BaseViewSettingsRepositoryModel
 {
-    public int VariableId { get; set; }
+    public int? VariableId { get; set; }
 
     /// <summary>
     /// Выражение <see cref="Expression"/> - значения переменной

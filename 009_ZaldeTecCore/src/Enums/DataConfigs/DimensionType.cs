@@ -33,5 +33,10 @@ public enum DimensionType
 	CategoriesX = 10,
 	
 	[Description("categories_y")]
-	CategoriesY = 11
+	CategoriesY = 11,
+
+	/// <summary>
+	/// A dimension shown through a drill (the drilled field of an applied drill)
+	/// </summary>
+	Drill = 12
 }

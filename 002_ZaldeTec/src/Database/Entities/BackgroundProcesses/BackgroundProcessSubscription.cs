@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using ZaldeTec.Core.Interfaces.Models;
 
 namespace ZaldeTec.Database.Entities.BackgroundProcesses;
 
@@ -6,7 +7,7 @@ namespace ZaldeTec.Database.Entities.BackgroundProcesses;
 /// A user who waits for a background process; IsNotifiedOfCompletion records that the user was
 /// told it finished.
 /// </summary>
-public class BackgroundProcessSubscription
+public class BackgroundProcessSubscription : IEntity<int>
 {
     [Key]
     public int Id { get; set; }

@@ -17,7 +17,7 @@ public sealed class AppliedDrillProfile : Profile
             .ForMember(des => des.Properties,
                 opt => opt.MapFrom(src => src.Properties))
             .ForMember(des => des.Type,
-                opt => opt.MapFrom(src => ConfigValueType.Dimension))
+                opt => opt.MapFrom(src => ConfigValueType.field))
             .ReverseMap();
     }
 }

@@ -22,11 +22,11 @@ namespace ZaldeTec.Automapper.DashboardItemViewModel.DataConfigAdditional
                 .ForMember(dest => dest.Title, opt => opt.MapFrom(src => src.Title))
                 .ReverseMap();
 
-            // Type is always FilterProperties. Properties is filled after construction.
+            // Type is always filter. Properties is filled after construction.
             CreateMap<DataFilterProperties, DataConfigItem>()
-                .ForMember(des => des.Type, opt => opt.MapFrom(_ => ConfigValueType.FilterProperties))
+                .ForMember(des => des.Type, opt => opt.MapFrom(_ => ConfigValueType.filter))
                 .ForMember(des => des.Properties, opt => opt.MapFrom(src => src.Properties))
-                .ConstructUsing(src => new DataConfigItem(ConfigValueType.FilterProperties, new DataConfigItemProperties()));
+                .ConstructUsing(src => new DataConfigItem(ConfigValueType.filter, new DataConfigItemProperties()));
 
             // Type is always Filter, whatever the source item's Type. The reverse map below
             // supplies the DataConfigItemProperties-to-DataFilters conversion used here.

@@ -24,9 +24,9 @@ public sealed class DataTopProfile : Profile
     {
         //Mapping DataTopProperties to DataTopNConfig
         CreateMap<DataTopProperties, DataConfigItem>()
-            .ForMember(des => des.Type, opt => opt.MapFrom(src => Core.Enums.ConfigValueType.DataTopNConfig))
+            .ForMember(des => des.Type, opt => opt.MapFrom(src => Core.Enums.ConfigValueType.top))
             .ForMember(des => des.Properties, opt => opt.MapFrom(src => src.Properties))
-            .ConstructUsing(src => new(Core.Enums.ConfigValueType.DataTopNConfig, new()))
+            .ConstructUsing(src => new(Core.Enums.ConfigValueType.top, new()))
             .ReverseMap();
 
         //Mapping IDataTopN to DataConfigItemProperties and back

@@ -27,7 +27,7 @@ namespace ZaldeTec.Automapper.DashboardItemViewModel.Properties
                 .Include<RelationEnabledConditionFormula, RelationSourceField>();
 
             // An interface cannot be constructed, so the converter chooses the concrete type.
-            _ = CreateMap<RelationSourceField, IRelationEnabledCondition>()
+            CreateMap<RelationSourceField, IRelationEnabledCondition>()
                 .ConvertUsing<RelationEnabledConverter>();
 
             _ = CreateMap<RelationSourceField, RelationEnabledConditionField>();

@@ -20,7 +20,7 @@ public interface ICommonConverter
         DashboardRepositoryModel source,
         CancellationToken cToken = default);
 	
-	Task<SharedResource> ConvertToSharedResourceAsync(
+	Task<Database.Entities.SharedResource> ConvertToSharedResourceAsync(
         ModifySharedResourceRequestViewModel source,
         CancellationToken cToken = default);
     
@@ -28,13 +28,13 @@ public interface ICommonConverter
     /// Unlike ConvertToSharedResourceAsync, this overload also receives an existing shared resource
     /// as the destination.
     /// </summary>
-    Task<SharedResource> ConvertAsync(
+    Task<Database.Entities.SharedResource> ConvertAsync(
         ModifySharedResourceRequestViewModel source,
-        SharedResource destination,
+        Database.Entities.SharedResource destination,
         CancellationToken cToken = default);
     
     Task<SharedResourceViewModel> ConvertToSharedResourceViewModelAsync(
-        SharedResource source,
+        Database.Entities.SharedResource source,
         CancellationToken cToken = default);
     
     Task<EmailReport> ConvertToEmailReportAsync(

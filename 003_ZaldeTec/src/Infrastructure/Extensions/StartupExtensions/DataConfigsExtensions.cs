@@ -30,11 +30,11 @@ public static class DataConfigsExtensions
         var dataConfigsValues = dataConfigs.Values;
         var gg = new List<KeyValuePair<DataConfigItem, TotalsMode>>();
         var multipleSelect = dataConfigsValues
-            .Where(w => w.Type == GraphDataConfigSchemaType.MultipleSelect)
+            .Where(w => w.Type == GraphDataConfigSchemaType.measures)
             .SelectMany(s => s.Data).ToArray();
-        var totalsMode = TotalsMode.Totals;
+        var totalsMode = TotalsMode.AUTO;
         TotalsMode totalMode;
-        // The "common" entry replaces the Totals default for measures that have no entry of their
+        // The "common" entry replaces the AUTO default for measures that have no entry of their
         // own.
         if (totalsModes is { Count: > 0 } && totalsModes.TryGetValue("common", out totalMode)) totalsMode = totalMode;
 
@@ -78,14 +78,14 @@ public static class DataConfigsExtensions
 
         if (conditionalFormatSourceFields is { Count: > 0 })
             gg.AddRange(conditionalFormatSourceFields.Select(item =>
-                new KeyValuePair<DataConfigItem, TotalsMode>(item, TotalsMode.Totals)));
+                new KeyValuePair<DataConfigItem, TotalsMode>(item, TotalsMode.AUTO)));
         if (extraHints is not null)
         {
             foreach (var key in extraHints.CurrentKeys)
             {
                 // Keys missing from FlatDataConfigs are skipped.
                 if (extraHints.FlatDataConfigs.TryGetValue(key, out var value))
-                    gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(value, TotalsMode.Totals));
+                    gg.Add(new KeyValuePair<DataConfigItem, TotalsMode>(value, TotalsMode.AUTO));
             }
         }
         return gg;

@@ -169,7 +169,7 @@ namespace ZaldeTec.Repositories.Implementation.Dashboard
                         // and any Id on the model is ignored in favour of the id argument.
                         dbPivotEntity.DashboardItemFieldId = pivotDataSettingsRepositoryModel.DashboardItemFieldId;
                         dbPivotEntity.Key = pivotDataSettingsRepositoryModel.Key;
-                        dbPivotEntity.ApplyFor = pivotDataSettingsRepositoryModel.ApplyFor;
+                        dbPivotEntity.ApplyFor = (Core.Enums.RowOrColumnType)pivotDataSettingsRepositoryModel.ApplyFor;
                         dbPivotEntity.SortId = pivotDataSettingsRepositoryModel.SortId;
                         dbPivotEntity.SortingColumnStack = pivotDataSettingsRepositoryModel.SortingColumnStack;
                         

@@ -150,7 +150,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
                 .ToListAsync(cToken);
 
             // Geo View Settings (Type 21 - GeoAnalysis)
-            var geoSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.GeoAnalysis)
+            var geoSettingIds = allBaseSettings.Where(w => w.DashboardItem.GraphType == GraphType.geomap)
                 .Select(s => s.Id);
             var geoSettings = await _db.DashboardItemGeoAnalViewSettings.AsNoTracking()
                 .Where(w => geoSettingIds.Contains(w.DashboardItemBaseViewSettingsId))
@@ -239,7 +239,7 @@ public sealed class DashboardItemViewSettingsRepository : IDashboardItemViewSett
 
                         break;
 
-                    case GraphType.GeoAnalysis:
+                    case GraphType.geomap:
                         var geoSetting = geoSettings.FirstOrDefault(f =>
                             f.DashboardItemBaseViewSettingsId == baseSettings.Id);
                         if (geoSetting != null)

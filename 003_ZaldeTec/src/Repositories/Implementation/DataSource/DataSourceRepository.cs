@@ -16,8 +16,7 @@ public sealed class DataSourceRepository : IDataSourceRepository
 
 	public Task<DatasetCreationRestriction?> GetRestrictionByIdAsync(int id, CancellationToken cToken = default)
 	{
-		// Returns null both for an unknown id and for a data source with no restriction; callers
-		// cannot tell these apart.
-		return _db.DataSources.Where(s => s.Id == id).Select(s => s.DatasetCreationRestrictionType).FirstOrDefaultAsync(cancellationToken: cToken);
+		// Returns null for an unknown id.
+		return _db.DataSources.Where(s => s.Id == id).Select(s => (DatasetCreationRestriction?)s.DatasetCreationRestrictionType).FirstOrDefaultAsync(cancellationToken: cToken);
 	}
 }

@@ -22,33 +22,33 @@ public static class BaseFieldMetaInformationFactory
         {
             DataSetFieldDataType.Numeric => new NumericFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToInt64() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToInt64() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToInt64(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToInt64(result[indexMaxCountColumn]) : null
             },
             DataSetFieldDataType.Decimal => new DecimalFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToDecimal() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToDecimal() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToDecimal(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToDecimal(result[indexMaxCountColumn]) : null
             },
             DataSetFieldDataType.Boolean => new BooleanFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToBool() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToBool() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToBool(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToBool(result[indexMaxCountColumn]) : null
             },
             DataSetFieldDataType.DateTime => new DateTimeFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToDateTimeUtc() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToDateTimeUtc() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToDateTimeUtc(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToDateTimeUtc(result[indexMaxCountColumn]) : null
             },
             DataSetFieldDataType.Date => new DateFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToDateOnly() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToDateOnly() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToDateOnly(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToDateOnly(result[indexMaxCountColumn]) : null
             },
             DataSetFieldDataType.Time => new TimeFieldMetaInformation
             {
-                MinValue = indexMinCountColumn is not -1 ? result[indexMinCountColumn].ToTimeOnly() : null,
-                MaxValue = indexMaxCountColumn is not -1 ? result[indexMaxCountColumn].ToTimeOnly() : null
+                MinValue = indexMinCountColumn is not -1 ? DbValueHelper.ToTimeOnly(result[indexMinCountColumn]) : null,
+                MaxValue = indexMaxCountColumn is not -1 ? DbValueHelper.ToTimeOnly(result[indexMaxCountColumn]) : null
             },
             _ => new DataSetBaseFieldMetaInformation()
         };
