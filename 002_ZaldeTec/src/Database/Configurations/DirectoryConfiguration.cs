@@ -7,10 +7,10 @@ using ZaldeTec.Database.Entities.Reports.Mail;
 
 namespace ZaldeTec.Database.Configurations
 {
-    [EntityConfiguration<Directory>]
-    internal class DirectoryConfiguration : IEntityTypeConfiguration<Directory>
+    [EntityConfiguration<Entities.Directory>]
+    internal class DirectoryConfiguration : IEntityTypeConfiguration<Entities.Directory>
     {
-        public void Configure(EntityTypeBuilder<Directory> builder)
+        public void Configure(EntityTypeBuilder<Entities.Directory> builder)
         {
             // Deleting a directory also deletes its shared resources and e-mail reports in the
             // database.

@@ -65,7 +65,7 @@ namespace ZaldeTec.Database.DbContext
         /// </summary>
         public virtual DbSet<UsersAuditLog> UsersAuditLogs => Set<UsersAuditLog>();
         public virtual DbSet<Group> Groups => Set<Group>();
-        public virtual DbSet<Directory> Directories => Set<Directory>();
+        public virtual DbSet<Entities.Directory> Directories => Set<Entities.Directory>();
         public virtual DbSet<Application> Applications => Set<Application>();
         public virtual DbSet<DataSource> DataSources => Set<DataSource>();
         public virtual DbSet<DataSourceParameter> DataSourceParameters => Set<DataSourceParameter>();

@@ -57,5 +57,10 @@ public class DashboardItem
 
     public List<DashboardItemField> DashboardItemFields { get; set; } = [];
 
+    /// <summary>
+    /// The custom value display settings of the item (CustomValuesConfig.DashboardItem).
+    /// </summary>
+    public List<DataConfigsAdditional.CustomValuesConfig> CustomValuesConfigs { get; set; } = [];
+
     public DashboardItemBaseViewSettings DashboardItemBaseViewSettings { get; set; }
 }

@@ -92,7 +92,7 @@ public sealed class FusionCacheService : ICacheService, INativeCacheGetOrSetServ
 			Tags = tags as IReadOnlyCollection<string> ?? tags?.ToArray(),
 		};
 
-		return await _inner.GetOrSetAsync(key, factory: async (fusionContext, ct) =>
+		return await _inner.GetOrSetAsync<T>(key, factory: async (fusionContext, ct) =>
 		{
 			var value = await factory(context, ct).ConfigureAwait(false);
 

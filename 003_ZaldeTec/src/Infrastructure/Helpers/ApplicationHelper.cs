@@ -6,11 +6,11 @@ namespace ZaldeTec.Infrastructure.Helpers
     public static class ApplicationHelper
     {
         /// <summary>
-        /// Apps on the new query builder start Connected; all others start at DataSettings.
+        /// Apps on the new query builder start Ready; all others start NotReady.
         /// </summary>
         public static ModelState GetDefaultModelState(bool appUsedNewQueryBuilder)
         {
-            return appUsedNewQueryBuilder ? ModelState.Connected : ModelState.DataSettings;
+            return appUsedNewQueryBuilder ? ModelState.Ready : ModelState.NotReady;
         }
     }
 }

@@ -10,11 +10,7 @@ using ZaldeTec.Core;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Database.Models.DashboardItem;
-using ZaldeTec.Enums;
-using ZaldeTec.SerializationTypes.GraphResults.Common;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
-using ZaldeTec.SerializationTypes.GraphResults.Custom;
-using ZaldeTec.Services.Implementations;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -260,7 +256,7 @@ namespace ZaldeTec.Infrastructure.Helpers
 
             if (_exportConfig.ViewOptions.Subtotals.SubtotalColumnsPlacement != SubtotalsPlacement.disabled)
             {
-                var subtotalLabel = _stringLocalizer["Subtotal"];
+                var subtotalLabel = _stringLocalizer["Subtotal"].Value;
 
                 var subtotalCell = default(IXLCell);
 

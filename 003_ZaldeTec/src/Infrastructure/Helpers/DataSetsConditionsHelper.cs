@@ -17,29 +17,29 @@ public static class DataSetsConditionsHelper
 {
     /// <summary>
     /// Kept as an expression so EF Core can translate it, with Contains becoming an SQL IN over the
-    /// given ids. Shared datasets never qualify.
+    /// given ids. Sub-dataset roots, which hold no data of their own, never qualify.
     /// </summary>
     public static Expression<Func<DataSet, bool>> IsDatasetForReplaced(IEnumerable<int> existingDataSetsInModel)
     {
-        return dataSet => !existingDataSetsInModel.Contains(dataSet.Id) && dataSet.Type != DataSetType.Shared;
+        return dataSet => !existingDataSetsInModel.Contains(dataSet.Id) && dataSet.Type != EtlTableType.SubDatasetsRoot;
     }
 
     /// <summary>
-    /// Net effect: any non-direct dataset, or any direct dataset whose source category is System,
+    /// Net effect: any non-direct dataset, or any direct dataset whose source category is DWH,
     /// whatever its access type.
     /// </summary>
     public static readonly Expression<Func<DataSet, bool>> IsDataSetFromDwhExpression =
          dataSet => !dataSet.IsDirect ||
-                        (dataSet.DataSource.Category == DataSourceCategory.System && dataSet.DataSource.AccessDataType == DataSourceAccessDataType.ReadOnly) ||
-                        (dataSet.IsDirect && dataSet.DataSource.Category == DataSourceCategory.System);
+                        (dataSet.DataSource.Category == DataSourceCategory.DWH && dataSet.DataSource.AccessDataType == ZaldeTec.Models.Enums.AccessDataType.Read) ||
+                        (dataSet.IsDirect && dataSet.DataSource.Category == DataSourceCategory.DWH);
 
     /// <summary>
-    /// Narrower than the DWH check, because a direct System source counts only when it is
+    /// Narrower than the DWH check, because a direct DWH source counts only when it is
     /// read-only.
     /// </summary>
     public static readonly Expression<Func<DataSet, bool>> IsDsValidForCreationShadowRelationshipExpression =
          dataSet => !dataSet.IsDirect ||
-                            (dataSet.DataSource.Category == DataSourceCategory.System && dataSet.DataSource.AccessDataType == DataSourceAccessDataType.ReadOnly);
+                            (dataSet.DataSource.Category == DataSourceCategory.DWH && dataSet.DataSource.AccessDataType == ZaldeTec.Models.Enums.AccessDataType.Read);
 
     /// <summary>
     /// Compiled once for in-memory use. DataSource must be loaded for direct datasets, since it is

@@ -230,7 +230,7 @@ public static partial class NamingHelper
         ArgumentException.ThrowIfNullOrWhiteSpace(calendarFullName);
         IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(
             newApplicationId,
-            IdentifierType.Numeral,
+            IdentifierType.Undefined,
             nameof(newApplicationId),
             nameof(ReplaceAppIdInCalendarFullName)
         );

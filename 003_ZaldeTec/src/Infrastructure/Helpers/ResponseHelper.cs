@@ -463,7 +463,7 @@ public static class ResponseHelper
             case StatusOperation.NotFound:
             case StatusOperation.AccessDenied:
             case StatusOperation.Aborted:
-            case StatusOperation.Exception:
+            case StatusOperation.Conflict:
                 break;
 
             default:

@@ -122,8 +122,9 @@ public static class CommonMapper
         result.DateLimit = source.DateLimit?.ToUniversalTime();
         result.IsEnabled = source.IsEnabled;
         // The resource type is inferred rather than taken from the request: a null DashboardId
-        // makes it a Chart, any value makes it a Dashboard. DashboardItemId is copied either way.
-        result.ResourceType = source.DashboardId == null ? ResourceType.Chart : ResourceType.Dashboard;
+        // makes it a DashboardItem (a chart), any value makes it a Dashboard. DashboardItemId is
+        // copied either way.
+        result.ResourceType = source.DashboardId == null ? ResourceType.DashboardItem : ResourceType.Dashboard;
         result.DashboardId = source.DashboardId;
         result.DashboardItemId = source.DashboardItemId;
 
@@ -311,7 +312,7 @@ public static class CommonMapper
                 IsDeleted = filterModel.DimensionFilter.IsDeleted,
                 FilterTitle = filterModel.DimensionFilter.FilterTitle
             },
-            Core.Enums.JoinType.None)
+            Core.Enums.JoinType.FirstElement)
         {
             JoinType = filterModel.JoinType
         };

@@ -40,8 +40,7 @@ public class OwnerIsCurrentUserFilterHandler<T> : ISecurityFilterHandler<T> wher
     /// </summary>
     private StringFilter GetOwnerIsCurrentUserFilter(SecurityFilter securityFilter)
     {
-        var filter = new StringFilter();
-        filter.Equal = _filterContext.RequestingUserId;
+        var filter = new StringFilter { Equal = _filterContext.RequestingUserId };
         return filter;
     }
 }

@@ -8,7 +8,6 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Entities.SectionAccess;
 using ZaldeTec.Repositories.Interfaces.Applications;
-using ZaldeTec.Repositories.RepositoryModel.Applications;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
 using System.Linq.Expressions;
 

@@ -22,7 +22,7 @@ public sealed class ConditionalDisplayRepository(ZaldeTecDatabaseContext db) : I
             var dashboardItemConditionalDisplays = await db.DashboardItemConditionalDisplays
                 .AsNoTracking()
                 .ApplyFilter(filter)
-                .ProjectToDashboardItemConditionalDisplayRepositoryModel()
+                .Select(ConditionalDisplayMapper.ProjectToDashboardItemConditionalDisplayRepositoryModel())
                 .ToListAsync(cancellationToken: cToken);
 
             // An empty result is returned as NotFound, so callers must not expect Success with an

@@ -162,11 +162,11 @@ public sealed class ExpressionRepository : IExpressionRepository
         var dashboardItemIds = dashboards.SelectMany(s => s.Items)
             .Select(s => s.Id);
 
-        // Only Measure fields with an attached expression count. Other field types never
+        // Only measure fields with an attached expression count. Other field types never
         // contribute.
         var expressionsByMeasures = _db.DashboardItemFields.Include(i => i.DashboardItemMeasure)
             .ThenInclude<DashboardItemField, DashboardItemMeasure, Expression>(ti => ti.Expression)
-            .Where(w => dashboardItemIds.Contains(w.DashboardItemId) && w.Type == DashboardItemFieldType.Measure 
+            .Where(w => dashboardItemIds.Contains(w.DashboardItemId) && w.Type == Database.Models.Enums.GraphDataConfigSchemaType.measures 
                                                                      && w.DashboardItemMeasure.Expression != null)
             .Select(s => s.DashboardItemMeasure.Expression)!;
 
