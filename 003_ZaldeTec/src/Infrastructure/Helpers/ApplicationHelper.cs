@@ -6,7 +6,7 @@ namespace ZaldeTec.Infrastructure.Helpers
     public static class ApplicationHelper
     {
         /// <summary>
-        /// Apps on the new query builder start Ready (connected); all others start NotReady (their data settings are still to be made).
+        /// Apps on the new query builder start Ready; all others start NotReady.
         /// </summary>
         public static ModelState GetDefaultModelState(bool appUsedNewQueryBuilder)
         {
