@@ -15,4 +15,8 @@ public sealed class DataForExport
     /// </summary>
     public required Dictionary<string, DataSetFieldDataType> FieldsDataTypes { get; set; }
     public required string StartingCell { get; set; }
+    /// <summary>
+    /// The measures' original names, as the preparers received them (they rename headers with them).
+    /// </summary>
+    public string[]? OriginalMeasuresNames { get; set; }
 }

@@ -8,6 +8,7 @@ using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.ViewModels.Export;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Helpers;
 
 namespace ZaldeTec.Export.DataExportPreparers
 {
@@ -35,7 +36,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                         // TryAdd keeps the first value when two aliases map to the same display
                         // name. Every row adds keys in the same order, so rows stay aligned with
                         // Labels.
-                        parsedEntry.TryAdd(ExportHelper.GetFunctionName(fieldData.ColumnAlias, exportConfig, originalMeasuresNames), ParseIfNotNullOrEmpty(tableRow.Value[i], fieldData.DataType));
+                        parsedEntry.TryAdd(ExcelHelper.GetFunctionName(fieldData.ColumnAlias, exportConfig, originalMeasuresNames), ParseIfNotNullOrEmpty(tableRow.Value[i], fieldData.DataType));
                     }
                 }
 

@@ -6,6 +6,7 @@ using ZaldeTec.SerializationTypes.GraphResults;
 using ZaldeTec.SerializationTypes.GraphResults.Concrete;
 using ZaldeTec.ViewModels.Export;
 using ZaldeTec.Database.Models.DashboardItem;
+using ZaldeTec.Helpers;
 
 namespace ZaldeTec.Export.DataExportPreparers
 {
@@ -27,7 +28,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                 .Select(entry => entry
                     .Where(p => !hiddenColumnsNames.Contains(p.Key))
                 .ToDictionary(
-                    kvp => ExportHelper.GetFunctionName(kvp.Key, exportConfig, originalMeasuresNames),
+                    kvp => ExcelHelper.GetFunctionName(kvp.Key, exportConfig, originalMeasuresNames),
                     kvp => ParseIfNotNullOrEmpty(kvp.Value.Value, fieldsDataTypes[kvp.Key])
                 ))
                 .ToList();

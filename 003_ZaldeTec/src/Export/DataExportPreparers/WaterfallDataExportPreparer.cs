@@ -27,7 +27,7 @@ namespace ZaldeTec.Export.DataExportPreparers
             // Throws if no Base field is configured. The title of its first data item names the
             // column that is summed.
             KeyValuePair<string, DataConfig> valueField = exportConfig.DataConfig
-                .First(w => w.Value.Type == GraphDataConfigSchemaType.Base);
+                .First(w => w.Value.Type == GraphDataConfigSchemaType.dimensions);
             string titleAlias = valueField.Value.Data.First().Properties.Title;
 
             foreach (KeyValuePair<int, string[]> row in data.QueryResult)

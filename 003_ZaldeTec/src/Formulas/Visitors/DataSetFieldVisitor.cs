@@ -50,8 +50,8 @@ namespace ZaldeTec.Formulas.Visitors
 
         public override void Visit(BoolFunctionASTNode node)
         {
-            // Among bool functions, only InArray names an entity to collect.
-            if (node.StatementType == StatementASTNodeEnum.InArray)
+            // Among bool functions, only IsNullMainEntity names an entity to collect.
+            if (node.StatementType == StatementASTNodeEnum.IsNullMainEntity)
             {
                 Entities.Add(node.EntityASTNode.Value);
             }

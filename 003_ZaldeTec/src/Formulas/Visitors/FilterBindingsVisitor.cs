@@ -102,13 +102,13 @@ namespace ZaldeTec.Formulas.Visitors
             var type = node.Statement.StatementType;
             switch (type)
             {
-                case StatementASTNodeEnum.AggrStatement:
+                case StatementASTNodeEnum.AggregateWithFunc:
                     // The cast relies on StatementType agreeing with the runtime type of
                     // Statement; a mismatch throws InvalidCastException.
                     var withFuncs = (AggregateStatementWithFuncASTNode)node.Statement;
                     AddBindingsToResult(GetAggregateWithFuncStatementsBinding(withFuncs));
                     break;
-                case StatementASTNodeEnum.AggrGardeBex:
+                case StatementASTNodeEnum.AggregateWithAggr:
                     var withAggrGardeBexs = (AggregateStatementWithAggrGardeBexAstNode)node.Statement;
                     var outerAggregateStatementsEntities = GetStatementsEntities(withAggrGardeBexs.Statements);
                     var gardeBexAstNode = withAggrGardeBexs.AggrGardeBexEntity;

@@ -67,7 +67,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             // A literal offset goes through toInt64OrNull, so a non-numeric literal becomes NULL
             // rather than an error. Other expressions are cast to long.
-            if (node.PeriodNumber.GetASTNodeType() is Core.Enums.ASTNodeType.Literal)
+            if (node.PeriodNumber.GetASTNodeType() is Core.Enums.ASTNodeType.String)
             {
                 _propertiesList.Add(
                     new StringSpecialCharactersExpressionProperties(
@@ -219,7 +219,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
             // Literal parts are wrapped in toInt32OrNull, so non-numeric text becomes NULL instead
             // of failing.
-            if (month.GetASTNodeType() is Core.Enums.ASTNodeType.Literal)
+            if (month.GetASTNodeType() is Core.Enums.ASTNodeType.String)
             {
                 _propertiesList.Add(
                     new StartToInt32OrNullFunctionExpressionProperties(node.Level)
@@ -258,7 +258,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             var start = _propertiesList.Count;
 
-            if (day.GetASTNodeType() is Core.Enums.ASTNodeType.Literal)
+            if (day.GetASTNodeType() is Core.Enums.ASTNodeType.String)
             {
                 _propertiesList.Add(
                     new StartToInt32OrNullFunctionExpressionProperties(node.Level)
@@ -296,7 +296,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         // makeDate.
         var start2 = _propertiesList.Count;
 
-        if (year.GetASTNodeType() is Core.Enums.ASTNodeType.Literal)
+        if (year.GetASTNodeType() is Core.Enums.ASTNodeType.String)
         {
             _propertiesList.Add(
                 new StartToInt32OrNullFunctionExpressionProperties(node.Level)
@@ -378,7 +378,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
         // Non-literal text is wrapped in toString so that numeric or date values can be cut.
         // Literals are emitted unchanged.
-        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.Literal)
+        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.String)
         {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
@@ -407,7 +407,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
         _propertiesList.Add(new StartRightExpressionProperties());
 
-        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.Literal)
+        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.String)
         {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);
@@ -454,7 +454,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
         _propertiesList.Add(new StartMidExpressionProperties());
 
-        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.Literal)
+        if (node.Text.GetASTNodeType() is not Core.Enums.ASTNodeType.String)
         {
             _propertiesList.Add(new StartToStringFunctionExpressionProperties(node.Level));
             node.Text.Access(this);

@@ -263,7 +263,7 @@ namespace ZaldeTec.Formulas.Visitors
             // not count as filtering.
             bool existTotal = filters.Count > 0 ||
                               filtersByFields.Count > 0 ||
-                              flags == Identifiers.IdentifierKnowledgeLayer;
+                              flags == Identifiers._1;
 
             // Totals, filters, distinct and sort weight pick one of twelve property types. The
             // "SetAnalysis" and "Total" parts of the type names follow the branch flags as they

@@ -25,7 +25,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         // The identifier is only overwritten for single filters; otherwise the caller's value
         // stays.
         if (filter is OneFilterASTNode)
-            identifier = Identifiers.OneFilter;
+            identifier = Identifiers._1;
 
         // Without an entity the method returns before the node is marked as visited.
         if (filter.Entity is null)

@@ -24,7 +24,6 @@ using ZaldeTec.Formulas.GardeBex.AST.BaseASTNode;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 using ZaldeTec.Services.Interfaces;
-using DTOs = ZaldeTec.EntityFramework.DTOs;
 
 namespace ZaldeTec.Formulas.Visitors;
 
@@ -54,11 +53,11 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             if (operation is SimpleEntityASTNode entity)
             {
-                var field = service.GetField(entity.Value.Field, entity.Value.DataSetDataSchema, id);
+                var field = service.GetField(entity.Value.Item2, entity.Value.Item1, id);
 
-                var value = entity.PrimitiveType == PrimitiveASTNodeEnum.EntityDistinct && !isMedian ? $"DISTINCT ( {field.Id.GetFieldIdInFormulaPattern()} )" : field.Id.GetFieldIdInFormulaPattern() ?? "";
+                var value = entity.PrimitiveType == PrimitiveASTNodeEnum.DistinctEntity && !isMedian ? $"DISTINCT ( {NamingHelper.GetFieldIdInFormulaPattern(field.Id)} )" : NamingHelper.GetFieldIdInFormulaPattern(field.Id) ?? "";
                 values.Add(value);
-                if(!isDistinct)  isDistinct = entity.PrimitiveType == PrimitiveASTNodeEnum.EntityDistinct;
+                if(!isDistinct)  isDistinct = entity.PrimitiveType == PrimitiveASTNodeEnum.DistinctEntity;
                 fields.Add(field);
 
 
@@ -114,7 +113,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         List<int> dashboardItemIdAnalysis = [];
         List<List<DataConfigItem>> valuesDataConfigAnalysis = [];
             
-        Identifiers level = Identifiers.Empty;
+        Identifiers level = Identifiers.Dollar;
 
         if (node.Statements is not null)
         {
@@ -132,18 +131,18 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
                         // level is never reset, so a single OneFilterASTNode anywhere in the
                         // statements makes the whole expression level one.
-                        if (statement is OneFilterASTNode) level = Identifiers.LevelOne;
+                        if (statement is OneFilterASTNode) level = Identifiers._1;
 
                         if (statement.Entity is not null)
                         {
-                            var field = service.GetField(statement.Entity.Value.Field, statement.Entity.Value.DataSetDataSchema, id);
+                            var field = service.GetField(statement.Entity.Value.Item2, statement.Entity.Value.Item1, id);
 
                             // The title is the field name as written in the formula, while Id is
                             // the resolved dataset field id.
                             var dataConfigItem = new DataConfigItem(ConfigValueType.field, new ()
                             {
                                 Id = field.Id,
-                                Title = statement.Entity.Value.Field,
+                                Title = statement.Entity.Value.Item2,
                                 Values = [],
                             });
                                 
@@ -204,7 +203,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
                                         // Null/false maps to "null", True to "1" and False to "0".
                                         // Any other constant type adds an empty string.
-                                        if (constantsStatement.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.NullFalse)
+                                        if (constantsStatement.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.Null)
                                             valueConstant = "null";
                                         else if (constantsStatement.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.True)
                                             valueConstant = "1";
@@ -260,7 +259,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                             {
                                                 FilterType = GetFilterType(((CompareValueAstNode<VariableExpressionASTNode>)compareVariableValueAstNode).GetOperator()),
                                                 Id = field.Id,
-                                                Join = i != 0 ? JoinType.And : null,
+                                                Join = i != 0 ? JoinType.AND : null,
                                                 Values = [_variableConstValue[variableNode.GetHashNodeWithChildren()]]
                                             }));
                                         }
@@ -270,7 +269,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                             {
                                                 FilterType = GetFilterType(compareValue.GetOperator()),
                                                 Id = field.Id,
-                                                Join = i != 0 ? JoinType.And : null,
+                                                Join = i != 0 ? JoinType.AND : null,
                                                 Values = [compareValue.GetValue()]
                                             }));
                                             continue;
@@ -290,7 +289,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                     {
                                                         FilterType = GetFilterType(complexCompareItem.GetOperator()),
                                                         Id = field.Id,
-                                                        Join = i != 0 ? JoinType.Or : null,
+                                                        Join = i != 0 ? JoinType.OR : null,
                                                         Values = [_variableConstValue[variableNode.GetHashNodeWithChildren()]]
                                                     }));
                                                 } else
@@ -299,7 +298,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                                     {
                                                         FilterType = GetFilterType(complexCompareItem.GetOperator()),
                                                         Id = field.Id,
-                                                        Join = i != 0 ? JoinType.Or : null,
+                                                        Join = i != 0 ? JoinType.OR : null,
                                                         Values = [complexCompareItem.GetValue()]
                                                     }));
                                                 }
@@ -341,7 +340,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                         // totalFields null, not empty.
                         totalFields = entities?.Items?.Select(x =>
                                 new KeyValuePair<int, string>(
-                                    service.GetField(x.Value.Field, x.Value.DataSetDataSchema, id).Id, x.Value.Field))
+                                    service.GetField(x.Value.Item2, x.Value.Item1, id).Id, x.Value.Item2))
                             .ToDictionary(k => k.Key, e => e.Value)
                             .ToList();
                         break;
@@ -361,7 +360,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             if (analysisOnSelect)
             {
-                if (dashboardItemIdAnalysis.Count > 0 || valuesDataConfigAnalysis.Count > 0 || level == Identifiers.LevelOne)
+                if (dashboardItemIdAnalysis.Count > 0 || valuesDataConfigAnalysis.Count > 0 || level == Identifiers._1)
                 {
                     return isDistinct
                         ? new DistinctSetAnalysisAndTotalExpression(node.Level, expression, hashComponent,
@@ -383,7 +382,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
             }
 
 
-            if (dashboardItemIdAnalysis.Count > 0 || valuesDataConfigAnalysis.Count > 0 || level == Identifiers.LevelOne)
+            if (dashboardItemIdAnalysis.Count > 0 || valuesDataConfigAnalysis.Count > 0 || level == Identifiers._1)
             {
                 return isDistinct
                     ? new DistinctSetAnalysisExpressionProperties(node.Level, expression, hashComponent,

@@ -33,9 +33,9 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         using var _ = _traceLogger.DeriveTraceEventsLogScope("Getting node expression");
         _.Log($"Node type: '{node.Type}'");
             
-        var entity = service.GetField(node.Entity.Value.columnName, node.Entity.Value.entityName!, id);
+        var entity = service.GetField(node.Entity.Value.Item2, node.Entity.Value.Item1!, id);
 
-        var entityName = entity.Id.GetFieldIdInFormulaPattern();
+        var entityName = NamingHelper.GetFieldIdInFormulaPattern(entity.Id);
 
         var aggregateFuncNode = node.Parent as AggregationFunctionASTNode;
         var nodeHash = node.Parent.GetHashNodeWithChildren();
@@ -47,10 +47,10 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
         // Date fields are always aggregated over distinct values, and this flag also selects the
         // Distinct variant of every result type.
-        var isDistinct = node.Entity.PrimitiveType == PrimitiveASTNodeEnum.Date;
+        var isDistinct = node.Entity.PrimitiveType == PrimitiveASTNodeEnum.DistinctEntity;
 
         string formulaFormat;
-        if (function.IsMedian())
+        if (ClickHouseMedianSqlHelper.IsMedian(function))
         {
             // Median gets its own expression form from the helper rather than the FUNCTION (...)
             // pattern.
@@ -71,7 +71,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
         bool hasAnalysis = false;
         var isSumOrCount = function == "SUM" || function == "COUNT";
-        var variableType = Identifiers.Undefined;
+        var variableType = Identifiers.Dollar;
         var identifierFieldsItems = new List<KeyValuePair<int, string>>();
         var analysisIds = new List<int>();
         var analysisItems = new List<List<DataConfigItem>>();
@@ -92,22 +92,22 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                         // selects a set-analysis variant below, even if no filter items were
                         // collected.
                         if (filter is OneFilterASTNode)
-                            variableType = Identifiers.Simple;
+                            variableType = Identifiers._1;
 
                         if (filter.Entity != null)
                         {
-                            var analysisEntity = service.GetField(filter.Entity.Value.columnName, filter.Entity.Value.entityName!, id);
+                            var analysisEntity = service.GetField(filter.Entity.Value.Item2, filter.Entity.Value.Item1!, id);
                             var analysisItem = new DataConfigItem(ConfigValueType.field,
                                 new DataConfigItemProperties
                                 {
                                     Id = analysisEntity.Id,
-                                    Title = filter.Entity.Value.columnName,
+                                    Title = filter.Entity.Value.Item2,
                                     Values = new List<string>()
                                 });
                             if (filter.FilterValues != null)
                             {
                                 analysisItem.Properties.FilterType = filter.FilterValues.IsInclude
-                                    ? FilterType.Equals
+                                    ? FilterType.eq
                                     : FilterType.neq;
 
                                 foreach (var filterValue in filter.FilterValues?.Values?.Items)
@@ -148,11 +148,11 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                                         case ConstantsStatementASTNode constantsNode:
                                         {
                                             var constant = string.Empty;
-                                            if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.Empty)
+                                            if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.Null)
                                                 constant = "null";
-                                            else if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.AllDate)
+                                            else if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.True)
                                                 constant = "1";
-                                            else if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.NotIdentifier)
+                                            else if (constantsNode.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.False)
                                                 constant = "0";
 
                                             analysisItem.Properties.Values.Add(constant);
@@ -274,8 +274,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                         // the same id.
                         identifierFieldsItems = ((TotalASTNode)statement).Entities?.Items?.Select(x =>
                             {
-                                var entity = service.GetField(x.Value.columnName, x.Value.entityName!, id);
-                                return new { key = entity.Id, value = x.Value.columnName };
+                                var entity = service.GetField(x.Value.Item2, x.Value.Item1!, id);
+                                return new { key = entity.Id, value = x.Value.Item2 };
                             }).ToDictionary(k => k.key, e => e.value).ToList();
                         break;
                 }
@@ -289,7 +289,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
             // then filters alone. Anything else falls back to the simple form.
             if (hasAnalysis)
             {
-                if (analysisIds.Count > 0 || analysisItems.Count > 0 || variableType == Identifiers.Simple)
+                if (analysisIds.Count > 0 || analysisItems.Count > 0 || variableType == Identifiers._1)
                 {
                     return isDistinct 
                         ? new DistinctSetAnalysisAndTotalExpression(node.Level, expression, alias, analysisItems, analysisIds, identifierFieldsItems, isSumOrCount, variableType, nodeHash, aggregationFields, aggregateFunctionType)
@@ -303,7 +303,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                     : new TotalExpressionProperties(node.Level, expression, alias, identifierFieldsItems, isSumOrCount, nodeHash, aggregationFields, aggregateFunctionType);
             }
 
-            if (analysisIds.Count > 0 || analysisItems.Count > 0 || variableType == Identifiers.Simple)
+            if (analysisIds.Count > 0 || analysisItems.Count > 0 || variableType == Identifiers._1)
             {
                 return isDistinct
                     ? new DistinctSetAnalysisExpressionProperties(node.Level, expression, alias, analysisItems, analysisIds, isSumOrCount, variableType, nodeHash, aggregationFields, aggregateFunctionType)
@@ -327,7 +327,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             ">" => FilterType.gt,
             "<" => FilterType.lt,
-            "=" => FilterType.Equals,
+            "=" => FilterType.eq,
             "-=" => FilterType.neq,
             ">=" => FilterType.gteq,
             "<=" => FilterType.lteq,
@@ -345,7 +345,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
         {
             Core.Enums.FilterType.gt => ">",
             Core.Enums.FilterType.lt => "<",
-            Core.Enums.FilterType.Equals => "=",
+            Core.Enums.FilterType.eq => "=",
             Core.Enums.FilterType.neq => "-=",
             Core.Enums.FilterType.gteq => ">=",
             Core.Enums.FilterType.lteq => "<=",
@@ -356,8 +356,9 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
     /// <summary>
     /// Looks up the field's data type using the visitor's own service and app id.
     /// </summary>
-    private ASTNodeType mlm(string fieldAlias, string dsName)
+    private ASTNodeType ResolveFieldNodeType(string fieldAlias, string dsName)
     {
-        return _formulasService.GetField(fieldAlias, dsName, _appId).DataType;
+        // DataSetFieldDataType and ASTNodeType number String..Boolean/Bool alike (1..7).
+        return (ASTNodeType)_formulasService.GetField(fieldAlias, dsName, _appId).DataType;
     }
 }

@@ -5,9 +5,9 @@ namespace ZaldeTec.Formulas.Visitors;
 
 public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 {
-    private be<int, string> ToFieldKey(SetEntityASTNode x)
+    private KeyValuePair<int, string> ToFieldKey(SetEntityASTNode x)
     {
         // Id comes from the lookup scoped to _appId; the name comes from the node.
-        return new be<int, string>(_formulasService.GetField(x.Value.Item2, x.Value.Item1, _appId).Id, x.Value.Item2);
+        return new KeyValuePair<int, string>(_formulasService.GetField(x.Value.Item2, x.Value.Item1, _appId).Id, x.Value.Item2);
     }
 }

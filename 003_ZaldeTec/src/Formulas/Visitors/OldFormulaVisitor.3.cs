@@ -234,15 +234,15 @@ namespace ZaldeTec.Formulas.Visitors
             {
                 // Only the null, false and true kinds produce output. Any other kind emits
                 // nothing.
-                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.NullConstants)
+                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.Null)
                 {
                     _propertiesList.Add(new NullConstantsExpressionProperties(node.Level));
                 }
-                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.FalseConstants)
+                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.False)
                 {
                     _propertiesList.Add(new FalseConstantsExpressionProperties(node.Level));
                 }
-                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.TrueConstants)
+                if (node.TypeConstants == ConstantsStatementASTNode.TypeConstantsASTNode.True)
                 {
                     _propertiesList.Add(new TrueConstantsExpressionProperties(node.Level));
                 }

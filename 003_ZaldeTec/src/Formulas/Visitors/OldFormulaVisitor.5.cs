@@ -64,7 +64,7 @@ namespace ZaldeTec.Formulas.Visitors
 
                 var dataSetFields =
                     node.EntityASTNodes
-                        .Select(s => _formulasService.GetField(s.Value.Id, s.Value.TableName, _appId)).ToList();
+                        .Select(s => _formulasService.GetField(s.Value.Item2, s.Value.Item1, _appId)).ToList();
 
                 // The start and end markers carry the same group-by list. For example, the column
                 // alias Region becomes Region_AGGR_CATEGORY.

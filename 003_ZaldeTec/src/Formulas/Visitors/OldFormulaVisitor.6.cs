@@ -42,7 +42,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 		var entities = new List<KeyValuePair<int, string>>();
 		var filters = new List<int>();
 		var filtersValuesList = new List<List<DataConfigItem>>();
-		var supportChildrenOfFilterValues = Identifiers.NonPublic;
+		var supportChildrenOfFilterValues = Identifiers.Dollar;
 		if (node.Statements != null)
 		{
 			foreach (var statement in node.Statements.Items)
@@ -55,13 +55,13 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 						// field or values.
 						if (filterAstNode is OneFilterASTNode)
 						{
-							supportChildrenOfFilterValues = Identifiers.Exist;
+							supportChildrenOfFilterValues = Identifiers._1;
 						}
 						if (filterAstNode.Entity != null)
 						{
-							var field = service.GetField(filterAstNode.Entity.Value.fieldName, filterAstNode.Entity.Value.schemaName, id);
+							var field = service.GetField(filterAstNode.Entity.Value.Item2, filterAstNode.Entity.Value.Item1, id);
 
-							var dataConfigItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Id = field.Id, Title = filterAstNode.Entity.Value.fieldName, Values = new List<string>() });
+							var dataConfigItem = new DataConfigItem(ConfigValueType.field, new DataConfigItemProperties { Id = field.Id, Title = filterAstNode.Entity.Value.Item2, Values = new List<string>() });
 
 							if (filterAstNode.FilterValues != null)
 							{
@@ -202,7 +202,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 						total = true;
 						// ToDictionary is keyed by resolved field Id, so a total naming the same
 						// field twice throws ArgumentException.
-						entities = ((TotalASTNode)statement).Entities?.Items?.Select(x => new KeyValuePair<int, string>(service.GetField(x.Value.fieldName, x.Value.schemaName, id).Id, x.Value.fieldName))
+						entities = ((TotalASTNode)statement).Entities?.Items?.Select(x => new KeyValuePair<int, string>(service.GetField(x.Value.Item2, x.Value.Item1, id).Id, x.Value.Item2))
 							.ToDictionary(k => k.Key, e => e.Value).ToList();
 						break;
 				}
@@ -238,7 +238,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 		{
 			if (total)
 			{
-				if (filters.Count > 0 || filtersValuesList.Count > 0 || supportChildrenOfFilterValues == Identifiers.Exist)
+				if (filters.Count > 0 || filtersValuesList.Count > 0 || supportChildrenOfFilterValues == Identifiers._1)
 				{
 					return new SetAnalysisAndTotalExpression(node.Level, aggregateExpression, formula, filtersValuesList, filters, entities, isSupported, supportChildrenOfFilterValues, hashWithChildren, dataSetFields, functionType);
 				}
@@ -249,7 +249,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 				return new TotalExpressionProperties(node.Level, aggregateExpression, formula, entities, isSupported, hashWithChildren, dataSetFields, functionType);
 			}
 
-			if (filters.Count > 0 || filtersValuesList.Count > 0 || supportChildrenOfFilterValues == Identifiers.Exist)
+			if (filters.Count > 0 || filtersValuesList.Count > 0 || supportChildrenOfFilterValues == Identifiers._1)
 			{
 				return new SetAnalysisExpressionProperties(node.Level, aggregateExpression, formula, filtersValuesList, filters, isSupported, supportChildrenOfFilterValues, hashWithChildren, dataSetFields, functionType);
 			}
@@ -274,11 +274,11 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 		using var traceLogScope = _traceLogger.DeriveTraceEventsLogScope(title: "Visit GetFieldSelectionExpressionAstNode");
 		if (IsVisitedChildren(node.GetHashNode()))
 			return;
-		var field = _formulasService.GetField(node.SimpleEntityASTNode.Value.fieldName, node.SimpleEntityASTNode.Value.schemaName, _appId);
+		var field = _formulasService.GetField(node.SimpleEntityASTNode.Value.Item2, node.SimpleEntityASTNode.Value.Item1, _appId);
 		// The id is the first 10 characters of the formula's hash, so identical formula text
 		// yields the same id.
 		var id = CryptographyHelper.GetHash(node.Formula).Substring(0, 10);
-		_propertiesList.Add(new GetFieldSelectedExpressionProperties(node.Level, id, node.SimpleEntityASTNode.Value.fieldName, node.SimpleEntityASTNode.Value.schemaName, node.Separator, node.MaxValues, node.GetHashNodeWithChildren(), field));
+		_propertiesList.Add(new GetFieldSelectedExpressionProperties(node.Level, id, node.SimpleEntityASTNode.Value.Item2, node.SimpleEntityASTNode.Value.Item1, node.Separator, node.MaxValues, node.GetHashNodeWithChildren(), field));
 		MarkNodeAsVisited(node.GetHashNode());
 	}
 }

@@ -59,7 +59,7 @@ namespace ZaldeTec.Formulas.Visitors
             var beginInprossesing2 = _propertiesList.Count;
             if (node.PeriodNumber is not null)
             {
-                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.Literal)
+                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.String)
                 {
                     // A literal period is parsed as text with toInt64OrNull; any other expression
                     // is wrapped in long cast markers.
@@ -151,7 +151,7 @@ namespace ZaldeTec.Formulas.Visitors
             var beginInprossesing2 = _propertiesList.Count;
             if (node.PeriodNumber is not null)
             {
-                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.Literal)
+                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.String)
                 {
                     _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, "toInt64OrNull("));
                     node.PeriodNumber.Access(this);
@@ -224,7 +224,7 @@ namespace ZaldeTec.Formulas.Visitors
             var beginInprossesing2 = _propertiesList.Count;
             if (node.PeriodNumber is not null)
             {
-                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.Literal)
+                if (node.PeriodNumber.GetASTNodeType() == ASTNodeType.String)
                 {
                     _propertiesList.Add(new StringSpecialCharactersExpressionProperties(node.Level, "toInt64OrNull("));
                     node.PeriodNumber.Access(this);

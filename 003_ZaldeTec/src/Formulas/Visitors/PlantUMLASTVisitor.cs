@@ -408,14 +408,14 @@ public sealed class PlantUMLASTVisitor : IASTTreeVisitor
             // The label comes from the fixed enum member rather than from a node property. The
             // entity pair, Separator and MaxValues follow, separated by '|'.
             AppendNodeLine(node,
-                $"{new string('*', node.Level)} {Enum.GetName(ExpressionASTNodeEnum.GetFieldSelectionExpressionAstNode)}: {node.SimpleEntityASTNode.Value.Item1}|{node.SimpleEntityASTNode.Value.Item2}| {node.Separator} | {node.MaxValues} {node.GetASTNodeType()} ");
+                $"{new string('*', node.Level)} {Enum.GetName(ExpressionASTNodeEnum.GetFieldSelection)}: {node.SimpleEntityASTNode.Value.Item1}|{node.SimpleEntityASTNode.Value.Item2}| {node.Separator} | {node.MaxValues} {node.GetASTNodeType()} ");
         }
 
         public void Visit(GetSelectedCountExpressionAstNode node)
         {
             // The label comes from the fixed enum member; only the entity pair follows.
             AppendNodeLine(node,
-                $"{new string('*', node.Level)} {Enum.GetName(ExpressionASTNodeEnum.GetSelectedCountExpressionAstNode)}: {node.SimpleEntityASTNode.Value.Item1}|{node.SimpleEntityASTNode.Value.Item2} {node.GetASTNodeType()} ");
+                $"{new string('*', node.Level)} {Enum.GetName(ExpressionASTNodeEnum.GetSelectedCount)}: {node.SimpleEntityASTNode.Value.Item1}|{node.SimpleEntityASTNode.Value.Item2} {node.GetASTNodeType()} ");
         }
 
         public void Visit(CompareOperationAstNode node)

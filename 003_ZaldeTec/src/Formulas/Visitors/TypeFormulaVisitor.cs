@@ -118,10 +118,10 @@ namespace ZaldeTec.Formulas.Visitors
                 case "MIN":
                     // MIN and MAX end up with the field's own type. Types not listed here get None
                     // and then take the fallback below.
-                    if (fieldType == ASTNodeType.Label) functionType = fieldType;
+                    if (fieldType == ASTNodeType.String) functionType = fieldType;
                     else if (fieldType == ASTNodeType.Date) functionType = fieldType;
                     else if (fieldType == ASTNodeType.DateTime) functionType = fieldType;
-                    else if (fieldType == ASTNodeType.Image) functionType = fieldType;
+                    else if (fieldType == ASTNodeType.Time) functionType = fieldType;
                     else functionType = ASTNodeType.None;
 
                     break;
@@ -131,7 +131,7 @@ namespace ZaldeTec.Formulas.Visitors
                     break;
 
                 case "GETFIELDSELECTION":
-                    functionType = ASTNodeType.Label;
+                    functionType = ASTNodeType.String;
                     break;
 
                 default:

@@ -89,7 +89,7 @@ public class BackgroundApplicationsDataToArchiveFileExporter : ApplicationsDataT
         // fails, the job stays scheduled.
         var result = await _backgroundProcessesService.CreateAsync(
             jobId,
-            Database.Models.Enums.BackgroundProcess.BackgroundProcessType.ExportApplicationsData,
+            Database.Models.Enums.BackgroundProcess.BackgroundProcessType.ExportApplicationData,
             parameter,
             cToken);
         return result.Status == StatusOperation.Success ? (OperationResult<IEnumerable<string>>)OperationResult.Success() : (result.Exception == null ? new OperationResult<IEnumerable<string>>(result.Status, default) : new OperationResult<IEnumerable<string>>(result.Status, result.Exception, default));

@@ -172,7 +172,7 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
 
             case ResourceType.DashboardItem:
 
-                backgroundProcessType = BackgroundProcessType.ExportDashboardItemPdf;
+                backgroundProcessType = BackgroundProcessType.ExportGraphPdf;
 
                 var dashboardItemOperation = await _dashboardItemsRepository.GetByIdAsync(
                         resourceId,
@@ -228,10 +228,10 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
                     return result.Result!;
                 case StatusOperation.Exception:
                     throw result.Exception!;
-                // An Undefined status carrying a cancellation is rethrown as is, so it is logged
-                // as a cancellation. Any other Undefined result falls through to
+                // An Aborted status carrying a cancellation is rethrown as is, so it is logged
+                // as a cancellation. Any other Aborted result falls through to
                 // NotSuccessfulOperationException.
-                case StatusOperation.Undefined:
+                case StatusOperation.Aborted:
                     if (result.Exception is OperationCanceledException)
                     {
                         throw result.Exception;

@@ -29,7 +29,7 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
         private readonly IApplicationRepository _appRepo;
 
         public PdfToArchiveFileExporter(IFilesArchiver fileArchiver, IExportPdfService exportPdfService, IPdfService pdfService,
-            IAuditService auditService, IApplicationRepository appRepo, ProcessType processType = ProcessType.Service) {
+            IAuditService auditService, IApplicationRepository appRepo, ProcessType processType = ProcessType.Ordinary) {
             _exportPdfService = exportPdfService;
             _fileArchiver = fileArchiver;
             _auditService = auditService;
@@ -96,14 +96,14 @@ namespace ZaldeTec.Export.Exporters.PdfToArchiveFileExporters {
 
         private async Task AuditAsync<T>(IOperationResult<T> operationResult, ResourceType resourceType, int resourceId, string? userToken = null) {
             var operationInformation = await ExtractOperationInformation(operationResult, resourceType, resourceId.ToString());
-            var record = new EventAuditRecordDto(LoggableActions.LoggableAction.Export, GetOperationObjectName(resourceType), operationInformation, _processType, userToken);
+            var record = new EventAuditRecordDto(Core.Enums.LoggableActions.LoggableAction.ExportData, GetOperationObjectName(resourceType), operationInformation, _processType, userToken);
             await _auditService.AddEventAuditRecordAsync(record);
         }
         private Task AuditAsync(Exception ex, ResourceType resourceType, int resourceId, string? userToken = null) {
             string message = $"Unhandled exception. Type: {ex.GetType()}";
             var operationInformation = new OperationInformationDto(string.Empty, resourceId.ToString(), nameof(StatusOperation.Exception), message);
 
-            var record = new EventAuditRecordDto(LoggableActions.LoggableAction.Export, GetOperationObjectName(resourceType), operationInformation, _processType, userToken);
+            var record = new EventAuditRecordDto(Core.Enums.LoggableActions.LoggableAction.ExportData, GetOperationObjectName(resourceType), operationInformation, _processType, userToken);
             return _auditService.AddEventAuditRecordAsync(record);
         }
 
