@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using ZaldeTec.Helpers;
+using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
 
