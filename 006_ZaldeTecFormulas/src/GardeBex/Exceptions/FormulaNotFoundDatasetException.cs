@@ -1,19 +1,19 @@
+using System.Collections.Generic;
+
 namespace ZaldeTec.Formulas.GardeBex.Exceptions
 {
     /// <summary>
-    /// Raised when a formula names a data set that the application's model does not hold; it
-    /// carries that data set name.
+    /// Raised when a formula names a data set that does not exist (or is not in the model); it
+    /// carries the data set's name and leaves ErrorList empty.
     /// </summary>
     public sealed class FormulaNotFoundDatasetException : BaseFormulaException
     {
-        public FormulaNotFoundDatasetException(string message, string entitySource) : base(message)
+        public FormulaNotFoundDatasetException(string message, string entitySource) :
+            base(message, new List<string>())
         {
             EntitySource = entitySource;
         }
 
-        /// <summary>
-        /// Name of the data set that was not found.
-        /// </summary>
-        public string EntitySource { get; }
+        public string EntitySource { get; private set; }
     }
 }
