@@ -8,6 +8,7 @@ using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Audit.DTOs;
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Core.Interfaces.LogStorage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
@@ -111,6 +112,16 @@ internal sealed class AuditService : IAuditService
             return _db.SaveChangesAsync();
         }
 
+
+        public Task RegisterClearLogEventAsync(string operationObject, string operationObjectName,
+            LogsArchivedResultModel logsArchived, StatusOperation status, string message, CancellationToken cToken = default)
+        {
+            // A failed run is an error entry; the message carries the count and lifetime applied.
+            ImportanceLevel importanceLevel = status == StatusOperation.Success ? ImportanceLevel.Info : ImportanceLevel.Error;
+            return AddSecurityAuditRecordAsync(SecurityLoggableAction.LogsArchivedAndDeleted, importanceLevel, operationObject, operationObjectName, null,
+                null, status == StatusOperation.Success ? "Success" : "Failed",
+                $"{message} Records: {logsArchived.RecordsCount}, lifetime: {logsArchived.LogsLifetime}.", cToken: cToken);
+        }
 
         public Task AddSecurityAuditRecordErrorAsync(SecurityLoggableAction action,
             string operationObject, string operationObjectName, string operationObjectAddress,

@@ -49,7 +49,7 @@ public sealed class UserActiveTabsService : IUsersActiveTabsService
         }
 
         var userId = await _usersService.GetCurrentUserIdAsync();
-        var allowed = await _accessCheckerFacade.CheckAsync(item.Dashboard, AllowOperationType.Read);
+        var allowed = await _accessCheckerFacade.CheckAsync<Dashboard, int>(item.Dashboard, AllowOperationType.Read);
         if (!allowed)
         {
             return OperationResult.AccessDenied(new Exception(_sharedResourcelocalizer["AccessDenied"].ToString()));

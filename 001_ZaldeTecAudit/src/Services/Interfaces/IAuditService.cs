@@ -6,6 +6,7 @@ using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
+using ZaldeTec.Core.Interfaces.LogStorage;
 using ZaldeTec.Database.Entities.Identity;
 
 namespace ZaldeTec.Audit.Services.Interfaces
@@ -41,6 +42,11 @@ namespace ZaldeTec.Audit.Services.Interfaces
         /// <summary>
         /// Returns a Task despite lacking the Async suffix, so callers should still await it.
         /// </summary>
+        /// <summary>
+        /// Records a run that cleared (archived and deleted) log records, with its outcome.
+        /// </summary>
+        Task RegisterClearLogEventAsync(string operationObject, string operationObjectName, LogsArchivedResultModel logsArchived, StatusOperation status, string message, CancellationToken cToken = default);
+
         Task CloseUserEntryAuditRecord(string userId);
         Task SetExitTimeToAuditRecordAsync(int recordId);
 

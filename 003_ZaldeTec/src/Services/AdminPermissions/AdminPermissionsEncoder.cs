@@ -34,70 +34,70 @@ namespace ZaldeTec.Services.AdminPermissions
                 // Page types without a case here are skipped, and their flags stay off.
                 switch (page.Key)
                 {
-                    case AdminPageType.Admin:
+                    case AdminPageType.Users:
                         EnableModifierFlags(page.Modifiers, 0, 1, 2, 3); //C R U D
                         break;
-                    case AdminPageType.AdminUsersRoles:
+                    case AdminPageType.Groups:
                         EnableModifierFlags(page.Modifiers, 4, 5, 6, 7); //C R U D
                         break;
-                    case AdminPageType.AdminRecords:
+                    case AdminPageType.Licenses:
                         EnableModifierFlags(page.Modifiers, 8, 9, null, null); //C R
                         break;
-                    case AdminPageType.AdminCubes:
+                    case AdminPageType.LicensesPro:
                         EnableModifierFlags(page.Modifiers, 10, 11, 12, null); //C R U
                         break;
-                    case AdminPageType.AdminCubesRestriction:
+                    case AdminPageType.LicensesBase:
                         EnableModifierFlags(page.Modifiers, 13, 14, 15, null); //C R U
                         break;
-                    case AdminPageType.AdminViews:
+                    case AdminPageType.DirectoryManagement:
                         EnableModifierFlags(page.Modifiers, 16, 17, 18, 19); //C R U D
                         break;
-                    case AdminPageType.AdminCells:
+                    case AdminPageType.Shared:
                         EnableModifierFlags(page.Modifiers, 20, 21, 22, 23); //C R U D
                         break;
-                    case AdminPageType.AdminElements:
+                    case AdminPageType.Logs:
                         EnableModifierFlags(page.Modifiers, null, 24, null, null); //R
                         break;
-                    case AdminPageType.AdminFormulas:
+                    case AdminPageType.Settings:
                         EnableModifierFlags(page.Modifiers, null, 25, 26, null); //R U
                         break;
-                    case AdminPageType.AdminFilterTemplates:
+                    case AdminPageType.SecurityRules:
                         EnableModifierFlags(page.Modifiers, 27, 28, 29, 30); //C R U D
                         break;
-                    case AdminPageType.AdminDataBaseSegments:
+                    case AdminPageType.AdminSecurityRules:
                         EnableModifierFlags(page.Modifiers, 31, 32, 33, 34); //C R U D
                         break;
-                    case AdminPageType.AdminDataBaseTasks:
+                    case AdminPageType.ModifiersAudit:
                         EnableModifierFlags(page.Modifiers, null, 35, null, null); //R
                         break;
-                    case AdminPageType.AdminTasks:
+                    case AdminPageType.RlsOmit:
                         EnableModifierFlags(page.Modifiers, 36, 37, 38, 39); //C R U D
                         break;
-                    case AdminPageType.AdminReports:
+                    case AdminPageType.UserConnector:
                         EnableModifierFlags(page.Modifiers, 40, 41, 42, 43); //C R U D
                         break;
-                    case AdminPageType.AdminReportsSchedule:
+                    case AdminPageType.UsefulLinks:
                         EnableModifierFlags(page.Modifiers, 44, 45, 46, 47); //C R U D
                         break;
-                    case AdminPageType.AdminLogs:
+                    case AdminPageType.EmailReports:
                         EnableModifierFlags(page.Modifiers, 48, 49, 50, 51); //C R U D
                         break;
-                    case AdminPageType.AdminDistributionModel:
+                    case AdminPageType.LicensesRules:
                         EnableModifierFlags(page.Modifiers, 52, 53, 54, 55); //C R U D
                         break;
-                    case AdminPageType.AdminWorkflows:
+                    case AdminPageType.Applications:
                         EnableModifierFlags(page.Modifiers, null, 56, 57, 58); //R U D
                         break;
-                    case AdminPageType.AdminExportTemplates:
+                    case AdminPageType.GeoServers:
                         EnableModifierFlags(page.Modifiers, 59, 60, 61, 62); //C R U D
                         break;
-                    case AdminPageType.AdminAlerts:
+                    case AdminPageType.SpecialAPI:
                         EnableModifierFlags(page.Modifiers, 63, null, null, null); //C
                         break;
-                    case AdminPageType.AdminMetaModel:
+                    case AdminPageType.Themes:
                         EnableModifierFlags(page.Modifiers, 64, 65, 66, 67); //C R U D
                         break;
-                    case AdminPageType.AdminGenericResource:
+                    case AdminPageType.ExperimentalFeatures:
                         EnableModifierFlags(page.Modifiers, 68, null, null, null); //C
                         break;
                 }

@@ -16,6 +16,7 @@ using Microsoft.Extensions.Logging;
 
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Interfaces.LogStorage;
+using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.LogStorages;
@@ -171,7 +172,7 @@ public sealed class ArchiveTablesStrategy : IArchiveLogStrategy
             await _auditService.RegisterClearLogEventAsync(_localizer["Service.LogStorageService.ClearLogDatabaseTables", tableName],
                          _localizer["Service.LogStorageService.ClearLogDatabaseAction"],
                          logsArchived,
-                         OperationStatus.Failed,
+                         StatusOperation.Exception,
                          exception.Message);
 
             throw;

@@ -75,8 +75,8 @@ namespace ZaldeTec.Services.AuditArchivingServices.UseCases
                     LogStorageType.CefFile => SecurityLoggableAction.CefFileLogIsCloseToOverflowNotificated,
                     _ => throw new NotImplementedException("Does not set log storage type for logging Email."),
                 };
-                await _auditService.AddSecurityAuditRecordAsync(securityLoggableAction,
-                    additionalInfo: $" An email message informing about the overflow log table was sent to the following addresses: {emailMessageInfo.EmailSetting}. " +
+                await _auditService.AddSecurityAuditRecordAsync(securityLoggableAction, ImportanceLevel.Info, null, null, null, null, "Success",
+                    $" An email message informing about the overflow log table was sent to the following addresses: {emailMessageInfo.EmailSetting}. " +
                     $"Text email message: {emailMessageInfo.MessageBody}");
             }
         }
