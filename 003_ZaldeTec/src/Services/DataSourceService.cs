@@ -234,7 +234,7 @@ public sealed class DataSourceService : IDataSourceService
         // return an entry for each of those ids.
         dataSourceQueryable = dataSourceQueryable.Where(d => sourcesPageList.Data.Select(x => x.Id).Contains(d.Id));
         Dictionary<int, string> accessModifiersByEntity = (await _accessCheckerFacade.WithModifiers<DataSource, int>(dataSourceQueryable, cToken))
-            .SelectEntityId()
+            .SelectEntityId<DataSource, int>()
             .ToDictionary(x => x.Entity, b => b.GetAllowedOperationsString());
 
         foreach (var entity in sourcesPageList.Data)

@@ -69,7 +69,7 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
             // skipped.
             if (formulaInfo is null) throw new FormulaNotFoundException("Cannot find formula at data config with type 'formula'");
 
-            var entities = await GetUnboundSetAnalyticFilterEntitiesAsync(formulaInfo.Value.Formula,
+            var entities = await GetUnboundSetAnalyticFilterEntitiesAsync(formulaInfo.Value.formula,
                                                                           applicationId);
 
             formulaScope.Log($"Unbound entities count: {entities.Count}");
@@ -80,7 +80,7 @@ public sealed class WarningsCollectingService : IWarningsCollectingService
             {
                 // Format arguments are {0} formula title, {1} unreachable filter field, {2}
                 // filtered entity; the localized resource must keep this order.
-                warnings.Add(string.Format(_localLocalizer["FoundUnboundFormulaSetAnalyticEntities"].Value, formulaInfo.Value.Title,
+                warnings.Add(string.Format(_localLocalizer["FoundUnboundFormulaSetAnalyticEntities"].Value, formulaInfo.Value.title,
                                            boundField, entity));
             }
         }
