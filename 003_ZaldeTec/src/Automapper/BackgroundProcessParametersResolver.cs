@@ -11,11 +11,13 @@ using System.Linq;
 namespace ZaldeTec.Automapper
 {
     /// <summary>
-    /// Maps the web form back to the stored parameters.
+    /// Maps the web form back to the stored parameters. Generic over the DTO's parameters type,
+    /// since BackgroundProcessDto is invariant and each closed DTO type needs its own resolver.
     /// </summary>
-    public class BackgroundProcessParametersResolver : IValueResolver<BackgroundProcessDto<IBackgroundProcessParametersDto>, BackgroundProcess, BackgroundProcessParameters>
+    public class BackgroundProcessParametersResolver<TParams> : IValueResolver<BackgroundProcessDto<TParams>, BackgroundProcess, BackgroundProcessParameters>
+        where TParams : IBackgroundProcessParametersDto
     {
-        public BackgroundProcessParameters Resolve(BackgroundProcessDto<IBackgroundProcessParametersDto> dto, BackgroundProcess backgroundProcess, BackgroundProcessParameters destMember, ResolutionContext context)
+        public BackgroundProcessParameters Resolve(BackgroundProcessDto<TParams> dto, BackgroundProcess backgroundProcess, BackgroundProcessParameters destMember, ResolutionContext context)
         {
             // Switches on the destination entity's Type, not on the DTO, so Type must already be
             // set on backgroundProcess when this runs.

@@ -88,22 +88,22 @@ public class BackgroundProcessProfile : Profile
         CreateMap<IEnumerable<BackgroundProcessSubscription>, IEnumerable<BackgroundProcessSubscription>>();
 
         // C# generic classes are invariant, so this interface-typed map does not cover the
-        // concrete DTOs. Each closed type needs its own map below, all using the same parameters
-        // resolver.
+        // concrete DTOs. Each closed type needs its own map below, each with the parameters
+        // resolver closed over its DTO type.
         CreateMap<BackgroundProcessDto<IBackgroundProcessParametersDto>, BackgroundProcess>()
-            .ForMember(dest => dest.Parameters, ost => ost.MapFrom<BackgroundProcessParametersResolver>());
+            .ForMember(dest => dest.Parameters, ost => ost.MapFrom<BackgroundProcessParametersResolver<IBackgroundProcessParametersDto>>());
         
         CreateMap<BackgroundProcessDto<ExportPdfApplicationBackgroundProcessParametersDto>, BackgroundProcess>()
-            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver>());
+            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver<ExportPdfApplicationBackgroundProcessParametersDto>>());
         
         CreateMap<BackgroundProcessDto<ExportPdfDashboardBackgroundProcessParametersDto>, BackgroundProcess>()
-            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver>());
+            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver<ExportPdfDashboardBackgroundProcessParametersDto>>());
         
         CreateMap<BackgroundProcessDto<ExportPdfDashboardItemBackgroundProcessParametersDto>, BackgroundProcess>()
-            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver>());
+            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver<ExportPdfDashboardItemBackgroundProcessParametersDto>>());
         
         CreateMap<BackgroundProcessDto<ExportDataApplicationsBackgroundProcessParametersDto>, BackgroundProcess>()
-            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver>());
+            .ForMember(dest => dest.Parameters, opt => opt.MapFrom<BackgroundProcessParametersResolver<ExportDataApplicationsBackgroundProcessParametersDto>>());
 
         // MetaData takes whatever ToString on the parameters DTO returns. Without an override
         // there, this would be the type name. Title is the single application's name.

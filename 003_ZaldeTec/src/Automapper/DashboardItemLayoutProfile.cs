@@ -1,6 +1,7 @@
 using AutoMapper;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
 namespace ZaldeTec.Automapper;

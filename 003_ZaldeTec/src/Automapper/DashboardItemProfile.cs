@@ -65,10 +65,10 @@ public sealed class DashboardItemProfile : Profile
     {
         public int? Resolve(DashboardItemViewModelTyped source, DashboardItem destination, int? member, ResolutionContext context)
         {
-            // Only info cards and separators keep their visualization reference. For every other
+            // Only JS items (js, jsTable) keep their visualization reference. For every other
             // type the stored value becomes null, whatever the client sent. The check compares the
             // raw number, so GraphTypeId must use the enum's own values.
-            return source.GraphTypeId is (int)GraphType.InfoCard or (int)GraphType.Separator
+            return source.GraphTypeId is (int)GraphType.js or (int)GraphType.jsTable
                 ? source.VisualizationId
                 : null;
         }
@@ -80,7 +80,7 @@ public sealed class DashboardItemProfile : Profile
         {
             // This is the same rule as the current-model resolver, and the two must change
             // together.
-            return source.GraphTypeId is (int)GraphType.InfoCard or (int)GraphType.Separator
+            return source.GraphTypeId is (int)GraphType.js or (int)GraphType.jsTable
                 ? source.VisualizationId
                 : null;
         }

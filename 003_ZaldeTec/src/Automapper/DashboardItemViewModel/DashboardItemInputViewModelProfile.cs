@@ -10,7 +10,7 @@ public sealed class DashboardItemInputViewModelProfile : Profile
 {
     public DashboardItemInputViewModelProfile()
     {
-        CreateMap<OutPutDataConfigAdditional, DataConfigAdditional>()
+        CreateMap<OutPutDataConfigAdditional, ZaldeTec.Database.Models.DashboardItem.DataConfigAdditional>()
             .ForMember(dest => dest.Uploads, opt =>
             {
                 opt.Condition(src => src.Uploads != null && src.Uploads.Any());
@@ -67,7 +67,7 @@ public sealed class DashboardItemInputViewModelProfile : Profile
                  opt.MapFrom(src => src.ConditionalFormatViewModels);
              });
 
-        CreateMap<DataConfigAdditional, OutPutDataConfigAdditional>()
+        CreateMap<ZaldeTec.Database.Models.DashboardItem.DataConfigAdditional, OutPutDataConfigAdditional>()
             .ForMember(dest => dest.Uploads, opt =>
             {
                 opt.Condition(src => src.Uploads != null && src.Uploads.Any());
@@ -127,8 +127,8 @@ public sealed class DashboardItemInputViewModelProfile : Profile
 
         #region Live Version
         
-        CreateMap<TypedDataConfigAdditional, DataConfigAdditional>()
-            .Include<OutPutDataConfigAdditional, DataConfigAdditional>()
+        CreateMap<TypedDataConfigAdditional, ZaldeTec.Database.Models.DashboardItem.DataConfigAdditional>()
+            .Include<OutPutDataConfigAdditional, ZaldeTec.Database.Models.DashboardItem.DataConfigAdditional>()
             .ForMember(dest => dest.ConditionalFormatViewModels, opt =>
              {
                  opt.MapFrom(src => src.ConditionalFormatViewModels);

@@ -33,7 +33,7 @@ namespace ZaldeTec.Automapper.DashboardItemViewModel
                     // The pattern test is false for null, so Count is never read on a null
                     // dictionary. When DataConfigs is null or empty, the member is skipped and
                     // TypedDataConfig keeps whatever the destination already holds.
-                    opt.Condition(src => src.DataConfigs is Dictionary<string, DataConfig> && src.DataConfigs.Count > 0);
+                    opt.Condition(src => src.DataConfigs is Dictionary<string, ZaldeTec.Database.Models.DashboardItem.DataConfig> && src.DataConfigs.Count > 0);
                     opt.MapFrom(src => src.DataConfigs);
                 })
                 .ForMember(des => des.FlatDataConfigs, (IMemberConfigurationExpression<DashboardItemViewModelOld, DashboardItemViewModelTyped, Dictionary<string, ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties.TypeProperties>> opt) =>
@@ -45,9 +45,9 @@ namespace ZaldeTec.Automapper.DashboardItemViewModel
             // TypedDataConfig is still mapped back. FlatDataConfigs comes back as DataConfigItem
             // values, not TypeProperties.
             _ = CreateMap<DashboardItemViewModelTyped, DashboardItemViewModelOld>()
-                .ForMember(des => des.DataConfigAdditional, (IMemberConfigurationExpression<DashboardItemViewModelTyped, DashboardItemViewModelOld, DataConfigAdditional> opt) =>
+                .ForMember(des => des.DataConfigAdditional, (IMemberConfigurationExpression<DashboardItemViewModelTyped, DashboardItemViewModelOld, ZaldeTec.Database.Models.DashboardItem.DataConfigAdditional> opt) =>
                         opt.MapFrom(src => src.TypedDataConfigAdditional))
-                .ForMember(des => des.DataConfigs, (IMemberConfigurationExpression<DashboardItemViewModelTyped, DashboardItemViewModelOld, Dictionary<string, DataConfig>> opt) =>
+                .ForMember(des => des.DataConfigs, (IMemberConfigurationExpression<DashboardItemViewModelTyped, DashboardItemViewModelOld, Dictionary<string, ZaldeTec.Database.Models.DashboardItem.DataConfig>> opt) =>
                     opt.MapFrom(src => src.TypedDataConfig))
                 .ForMember(des => des.FlatDataConfigs, (IMemberConfigurationExpression<DashboardItemViewModelTyped, DashboardItemViewModelOld, Dictionary<string, ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigItem>> opt) =>
                     opt.MapFrom(src => src.FlatDataConfigs));

@@ -36,7 +36,7 @@ namespace ZaldeTec.Infrastructure.Extensions
         }
 
         /// <summary>
-        /// Only ParsedFiles sources get the schema parameter. Each call appends it without checking
+        /// Only Folder sources get the schema parameter. Each call appends it without checking
         /// for an existing entry.
         /// </summary>
         public static DataSet AddDwhParameters(this DataSet dataset, DatabaseSettings databaseSettings)
@@ -46,7 +46,7 @@ namespace ZaldeTec.Infrastructure.Extensions
             ArgumentNullException.ThrowIfNull(dataset.DataSource);
             ArgumentNullException.ThrowIfNull(databaseSettings);
 
-            if (dataset.DataSource.Category == DataSourceCategory.ParsedFiles)
+            if (dataset.DataSource.Category == DataSourceCategory.Folder)
             {
                 dataset.Parameters.Add(new DataSetParameter { Name = "FolderDatasetTempTableSchema", Value = databaseSettings.DataWarehouse.Sources.All.SchemaName });
             }
@@ -72,7 +72,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 parametersResult[parameter.Name] = (description != null && description.IsEncrypted) ? string.Empty : parameter.Value;
             }
 
-            if (tableSourceType == DataSourceType.File)
+            if (tableSourceType is DataSourceType.Excel or DataSourceType.CSV or DataSourceType.QVD or DataSourceType.XML or DataSourceType.JSON)
             {
                 if (!parametersResult.ContainsKey("is_mask"))
                 {
@@ -80,7 +80,7 @@ namespace ZaldeTec.Infrastructure.Extensions
                 }
             }
 
-            if (dataHandlersService.GetDefaultDataWarehouseHandler().Type != DataSourceType.ZaldeTecDataModel)
+            if (dataHandlersService.GetDefaultDataWarehouseHandler().Type != DataSourceType.PostgreSQL)
             {
                 if (!parametersResult.ContainsKey("isIncrementBlocked"))
                 {

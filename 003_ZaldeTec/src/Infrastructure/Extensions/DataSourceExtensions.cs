@@ -96,7 +96,7 @@ public static class DataSourceExtensions
 
     public static bool IsValidDataSourceForQueryResult(this DataSource dataSource)
     {
-        return dataSource.Category is DataSourceCategory.OData or DataSourceCategory.Zaldetec;
+        return dataSource.Category is DataSourceCategory.DB or DataSourceCategory.DWH;
     }
 
     public static IEnumerable<DataSource> FilterBySearchText(this IEnumerable<DataSource> dataSources, string searchText)
@@ -116,11 +116,11 @@ public static class DataSourceExtensions
 
     public static IOrderedQueryable<DataSource> ApplyDefaultDataSourceOrdering(this IQueryable<DataSource> query, IEnumerable<int> selectedDataSources)
     {
-        // Descending order on a boolean puts true first. The order is Zaldetec sources, then
-        // manual ones, then selected ids, then name.
+        // Descending order on a boolean puts true first. The order is data-warehouse sources, then
+        // writable (manually loaded) ones, then selected ids, then name.
         return query
-            .OrderByDescending(ds => ds.Category == DataSourceCategory.Zaldetec)
-            .ThenByDescending(ds => ds.AccessDataType == DataSourceAccessDataType.Manually)
+            .OrderByDescending(ds => ds.Category == DataSourceCategory.DWH)
+            .ThenByDescending(ds => ds.AccessDataType == ZaldeTec.Models.Enums.AccessDataType.ReadAndWrite)
             .ThenByDescending(ds => selectedDataSources.Contains(ds.Id))
             .ThenBy(ds => ds.Name);
     }

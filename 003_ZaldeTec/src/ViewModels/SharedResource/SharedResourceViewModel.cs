@@ -46,6 +46,11 @@ public class SharedResourceViewModel
 
     public string? DirectoryName { get; set; }
 
+    /// <summary>
+    /// External id of the application (CommonConverter fills it from the internal id).
+    /// </summary>
+    public Guid ApplicationId { get; set; }
+
     public string? ApplicationName { get; set; }
 
     public int? DashboardId { get; set; }

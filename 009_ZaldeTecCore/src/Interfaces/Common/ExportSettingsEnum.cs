@@ -25,4 +25,14 @@ public enum ExportSettingsEnum
     /// Represents the setting for determining whether the data source for the dataset is of type DWH. It is needed for Context. 
     /// </summary>
     IsDwhSource = 4,//EvvivioConnectionType.DWH
+
+    /// <summary>
+    /// Export an application with its data source id (ApplicationExportExtensions.Export).
+    /// </summary>
+    IncludeApplicationData = 8,
+
+    /// <summary>
+    /// With IncludeApplicationData, the exported data source id is reset to -1.
+    /// </summary>
+    ResetIds = 16,
 }

@@ -8,11 +8,9 @@ public static class DirectModeValidationConstants
     /// Source types listed here cannot be used in direct mode; any type not listed is allowed.
     /// </summary>
     private static readonly DataSourceType[] NonDirectDataSourceTypes =
-        [DataSourceType.SQLSite,
-         DataSourceType.CSV,
+        [DataSourceType.CSV,
          DataSourceType.Excel,
-         DataSourceType.JSON,
-         DataSourceType.LimeSurvey];
+         DataSourceType.JSON];
 
     public static bool IsDirectModeForbidden(DataSourceType dataSourceType) =>
         NonDirectDataSourceTypes.Contains(dataSourceType);

@@ -2,6 +2,7 @@ using ZaldeTec.Models;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
 using ZaldeTec.Database.Entities.GraphConfigs;
 using ZaldeTec.ViewModels.Application;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.Database.Entities;
 using ApplicationFilter = ZaldeTec.Database.Entities.DataConfigsAdditional.Filters.ApplicationFilter;
 
