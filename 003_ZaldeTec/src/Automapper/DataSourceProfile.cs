@@ -21,16 +21,13 @@ public sealed class DataSourceProfile : Profile
             .ForMember(x => x.DataSourceParameters, opt => opt.Ignore());
 
         // Import map. Id and OwnerId are ignored so a package never carries over keys or
-        // ownership. The legacy DatabaseSchema category becomes TableOrView. Parameters always
-        // start as an empty list.
+        // ownership. The category is taken as it is. Parameters always start as an empty list.
         CreateMap<DataSourceExportView, DataSource>()
             .ForMember(dest => dest.Id, opt => opt.Ignore())
             .ForMember(dest => dest.OwnerId, opt => opt.Ignore())
             .ForMember(dest => dest.DatasetCreationRestrictionType,
                 opt => opt.MapFrom(ds => ds.DatasetCreationRestriction))
-            .ForMember(dest => dest.Category,
-                opt => opt.MapFrom(ds =>
-                    ds.Category == DataSourceCategory.DatabaseSchema ? DataSourceCategory.TableOrView : ds.Category))
+            .ForMember(dest => dest.Category, opt => opt.MapFrom(ds => ds.Category))
             .ForMember(dest => dest.Parameters, opt => opt.MapFrom(ds => new List<DataSourceParameter>()))
             .ForMember(dest  => dest.DataSets, opt => opt.MapFrom(ds => new List<DataSourceParameter>()));
 

@@ -57,9 +57,9 @@ public static class EtlTableModelExtensions
     {
         ArgumentNullException.ThrowIfNull(etlTable);
 
-        // Direct data sets, DataSourceEtl data sets and section access tables with a data source
-        // id qualify.
-        if (etlTable is DataSet { IsDirect: true } or DataSet { Type: EtlTableType.DataSourceEtl } or SectionAccessTable { DataSourceId: not null })
+        // Direct data sets, plain (Dataset-type) data sets and section access tables with a data
+        // source id qualify.
+        if (etlTable is DataSet { IsDirect: true } or DataSet { Type: EtlTableType.Dataset } or SectionAccessTable { DataSourceId: not null })
         {
             return true;
         }

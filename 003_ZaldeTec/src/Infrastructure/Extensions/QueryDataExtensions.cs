@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Infrastructure.DatabaseWrappers.QueryCore;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Etl;
 using ZaldeTec.ViewModels.DataSet;

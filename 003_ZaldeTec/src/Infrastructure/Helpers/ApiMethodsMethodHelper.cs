@@ -36,7 +36,7 @@ namespace ZaldeTec.Infrastructure.Helpers
                     // Routes are resolved by reflection on every call; nothing here caches them.
                     var dataSetsApi = typeof(DataSetsApiController);
                     var dataConfigsRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.GetDataConfigsQueryResultAsync));
-                    var tablePreviewRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.GetModelTablePreviewAsync));
+                    var tablePreviewRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.GetModelTablePreview));
                     var joinablePreviewRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.GetJoinablePreview));
                     var calendarCreateRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.CreateCalendarAsync));
                     var calendarChangeRoute = GetRoute(dataSetsApi, nameof(DataSetsApiController.ChangeCalendarAsync));
@@ -47,7 +47,6 @@ namespace ZaldeTec.Infrastructure.Helpers
                     var dataSourceSchemasRoute = GetRoute(etlApi, nameof(EtlApiController.GetDataSourceSchemasAsync));
                     var dataSourceTablesRoute = GetRoute(etlApi, nameof(EtlApiController.GetDataSourceTablesAsync));
                     var dataSourceDetailsRoute = GetRoute(etlApi, nameof(EtlApiController.GetDwhDataSourceTablesAsync));
-                    var checkTransformationsRoute = GetRoute(etlApi, nameof(EtlApiController.CheckTransformationsAsync));
                     var etlQFOptionsRoute = GetRoute(etlApi, nameof(EtlApiController.GetFilterOptions));
                     var filterOptionMetaRoute = GetRoute(typeof(FilterOptionsApiController), nameof(FilterOptionsApiController.GetFilterOptions));
                     var model = typeof(ModelsApiController);
@@ -103,10 +102,6 @@ namespace ZaldeTec.Infrastructure.Helpers
                     else if (path.PathContainsRoute(dataSetSchemasRoute))
                     {
                         apiMethod = ApiMethod.GetDataSetSchemas;
-                    }
-                    else if (path.PathContainsRoute(checkTransformationsRoute))
-                    {
-                        apiMethod = ApiMethod.CheckTransformations;
                     }
                     else if (path.PathContainsRoute(relationshipsIndexRoute))
                     {

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Constants;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.ETL;

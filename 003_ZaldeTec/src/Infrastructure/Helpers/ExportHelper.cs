@@ -7,7 +7,6 @@ using ZaldeTec.Resources.FileResources;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using ZaldeTec.DTOs.Filters;
 
 namespace ZaldeTec.Infrastructure.Helpers;
 

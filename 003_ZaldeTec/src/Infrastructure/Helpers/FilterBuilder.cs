@@ -75,8 +75,8 @@ public sealed class FilterBuilder
             { FilterType.gteq, ConditionExpression.Make(Expression.GreaterThanOrEqual) },
             { FilterType.eq, ConditionExpression.Make(Expression.Equal) },
             { FilterType.neq, ConditionExpression.Make(Expression.NotEqual) },
-            { FilterType.IsFalse, ConditionExpression.Make(Expression.Equal) },
-            { FilterType.IsTrue, ConditionExpression.Make(Expression.NotEqual) },
+            { FilterType.isnull, ConditionExpression.Make(Expression.Equal) },
+            { FilterType.@notnull, ConditionExpression.Make(Expression.NotEqual) },
             { FilterType.@in, ConditionExpression.Make(CreateIn()) },
             { FilterType.notin, ConditionExpression.Make(CreateNotIn()) },
             { FilterType.like, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringContainsMethodInfo)) },
@@ -86,7 +86,7 @@ public sealed class FilterBuilder
             { FilterType.ends, ConditionExpression.Make((a, b) => MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo)) },
             { FilterType.notends, ConditionExpression.Make((a, b) => Expression.Not(MakeExpressionWithToLowerCall(a, b, stringEndsWithMethodInfo))) },
             { FilterType.between, ConditionExpression.Make(CreateBetween()) },
-            { FilterType.CustomValue, ConditionExpression.Make(Expression.NotEqual) },
+            { FilterType.notnullstrict, ConditionExpression.Make(Expression.NotEqual) },
         };
     }
 
@@ -142,7 +142,7 @@ public sealed class FilterBuilder
                     SecurityFilter nullChecker = new SecurityFilter
                     {
                         Attribute = securityFilter.Attribute,
-                        FilterType = FilterType.IsTrue,
+                        FilterType = FilterType.@notnull,
                         Join = securityFilter.Join,
                         Values = new List<string>{"null"}
                     };
@@ -303,7 +303,7 @@ public sealed class FilterBuilder
             {
                 if (@object.Type.Name == nameof(ZaldeTecUser))
                 {
-                    filter.FilterType = FilterType.IsTrue;
+                    filter.FilterType = FilterType.@notnull;
                     parameter = "*";
                 }
                 else
@@ -317,10 +317,10 @@ public sealed class FilterBuilder
                 parameter = parameters;
             }
         }
-        else if (filter.FilterType == FilterType.IsTrue || filter.FilterType == FilterType.IsFalse || filter.FilterType == FilterType.CustomValue)
+        else if (filter.FilterType == FilterType.@notnull || filter.FilterType == FilterType.isnull || filter.FilterType == FilterType.notnullstrict)
         {
-            // With a null parameter, IsTrue and CustomValue compile to "member != null" and
-            // IsFalse to "member == null". Any Values on the filter are ignored here.
+            // With a null parameter, notnull and notnullstrict compile to "member != null" and
+            // isnull to "member == null". Any Values on the filter are ignored here.
             parameter = null;
         }
         else
@@ -543,10 +543,7 @@ public sealed class FilterBuilder
 
     public static bool UseLikeOperator(DataSetFieldDataType type)
     {
-        return type == DataSetFieldDataType.COMPOSITE ||
-               type == DataSetFieldDataType.String ||
-               type == DataSetFieldDataType.TEXT_LONG ||
-               type == DataSetFieldDataType.TEXT_RICH;
+        return type == DataSetFieldDataType.String;
     }
 
     public static bool IsExactValueFilter(FilterType type)

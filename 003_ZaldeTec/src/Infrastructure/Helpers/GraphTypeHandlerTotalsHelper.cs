@@ -89,7 +89,7 @@ namespace ZaldeTec.Infrastructure.Helpers
                 // An empty builder skips the data source call and keeps the empty result.
                 queryResult = queryBuilder.IsEmpty()
                     ? queryResult
-                    : await _queryDataService.GetDataSourceQueryResultAsync(dataSource, queryBuilder, _dto.QueryLimit, useCache: true, isExportMode: _dto.IsExportMode);
+                    : await _queryDataService.GetDataSourceQueryResultAsync(dataSource, queryBuilder, _dto.QueryLimit, noCache: false);
 
                 queryResult.ReplaceHashCodeTitlesToFormulaOnMeasures(_dto.DataConfigs);
                 // Trimming runs after the titles are restored.

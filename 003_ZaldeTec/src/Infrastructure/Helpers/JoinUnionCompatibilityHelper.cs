@@ -50,7 +50,7 @@ internal static class JoinUnionCompatibilityHelper
             }
 
             if (targetDataSet.DataSource?.Category == DataSourceCategory.DWH &&
-                targetDataSet.DataSource.AccessDataType == AccessDataType.Olap)
+                targetDataSet.DataSource.AccessDataType == AccessDataType.ReadAndWrite)
             {
                 return targetDataSet;
             }

@@ -223,9 +223,9 @@ namespace ZaldeTec.Infrastructure.Mappers
                 ExternalId = source.ExternalId,
                 Name = source.Name,
                 Description = source.Description,
-                IsDirectoryPersonal = source.Directory!.DirectoryType == Core.Enums.DirectoryType.Personal,
+                IsDirectoryPersonal = source.Directory!.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Personal,
                 DirectoryId = source.DirectoryId,
-                DirectoryName = (source.Directory.DirectoryType == Core.Enums.DirectoryType.Personal ?
+                DirectoryName = (source.Directory.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Personal ?
                                 (source.Directory.Owner != null ? source.Directory.Owner.UserName : null) + $" ({personalDirName})"
                                 : source.Directory.Name),
                 OwnerId = source.OwnerId,

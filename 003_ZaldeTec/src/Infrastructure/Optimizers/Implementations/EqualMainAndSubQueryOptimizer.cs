@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.DataHandlers.Abstractions;
 using ZaldeTec.DataHandlers.Implementation;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.QueryBuilders;

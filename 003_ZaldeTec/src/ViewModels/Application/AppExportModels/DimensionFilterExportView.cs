@@ -24,7 +24,7 @@ public sealed class DimensionFilterExportView : IImportable<DimensionFilter>
     [System.ComponentModel.DataAnnotations.Required]
 
     [JsonPropertyName("type")]
-    public FilterType Type { get; set; }
+    public ZaldeTec.Database.Models.Enums.DimensionFilterType Type { get; set; }
 
     /// <summary>
     /// Values is null when the key is absent. Values are kept as strings whatever the field's type.
