@@ -9,15 +9,14 @@ namespace ZaldeTec.Infrastructure.Helpers
         private static readonly int Max = Enum.GetValues(typeof(DataSourceCategory)).Cast<int>().Max();
 
         /// <summary>
-        /// ExportedData always sorts last by taking the highest enum value. Categories above it
-        /// move down by one to close the gap. Example: ExportedData=3, Max=5 gives 4→3, 5→4,
-        /// ExportedData→5.
+        /// Folder (the file-folder category) always sorts last by taking the highest enum value.
+        /// Categories above it move down by one to close the gap.
         /// </summary>
         public static int GetOrder(this DataSourceCategory dataSourceCategory)
         {
-            if (dataSourceCategory == DataSourceCategory.ExportedData)
+            if (dataSourceCategory == DataSourceCategory.Folder)
                 return Max;
-            else if (dataSourceCategory >= DataSourceCategory.ExportedData)
+            else if (dataSourceCategory >= DataSourceCategory.Folder)
                 return (int)(dataSourceCategory) - 1;
             else
                 return (int)(dataSourceCategory);
@@ -25,7 +24,7 @@ namespace ZaldeTec.Infrastructure.Helpers
 
         public static bool IsFileSourceCategory(this DataSourceCategory category)
         {
-            return category == DataSourceCategory.File || category == DataSourceCategory.ExportedData;
+            return category == DataSourceCategory.File || category == DataSourceCategory.Folder;
         }
     }
 }
