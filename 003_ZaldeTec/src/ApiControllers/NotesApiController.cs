@@ -173,7 +173,7 @@ namespace ZaldeTec.ApiControllers
         {
             try
             {
-				var operation = await _notesService.GetUsersHaveReadToAppAsync(dashboardId);
+				var operation = await _notesService.GetUsersHaveReadToAppAsync(dashboardId, new ZaldeTec.ViewModels.Paginator.BasePaginator { SearchText = searchText });
 
 				return ResponseHelper.CreateResponse(operation, () =>
 				{

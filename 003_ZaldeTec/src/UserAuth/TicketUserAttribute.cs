@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.DTOs.ResponseDTOs;
+using ZaldeTec.Core.Responses;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using System;
 using System.IdentityModel.Tokens.Jwt;
@@ -75,11 +75,11 @@ namespace ZaldeTec.UserAuth
 
         private static void SetUnauthorized(AuthorizationFilterContext context)
         {
-            context.Result = new JsonResult(new ResponseDTO<string>("Unauthorized")) { StatusCode = (int)HttpStatusCode.Unauthorized };
+            context.Result = new JsonResult(new ErrorResponse("Unauthorized")) { StatusCode = (int)HttpStatusCode.Unauthorized };
         }
         private static void SetForbidden(AuthorizationFilterContext context)
         {
-            context.Result = new JsonResult(new ResponseDTO<string>("Shared resource needs authorization")) { StatusCode = (int)HttpStatusCode.Forbidden };
+            context.Result = new JsonResult(new ErrorResponse("Shared resource needs authorization")) { StatusCode = (int)HttpStatusCode.Forbidden };
         }
 
     }

@@ -122,7 +122,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
         CancellationToken cancellationToken)
     {
         // Prepare data for audit
-        var operationType = SecurityLoggableAction.IpSecurityRuleChanged;
+        var operationType = SecurityLoggableAction.AdminSecurityRuleEdited;
         var dbInstanceId = id.ToString();
         var nameAddressRuleTypeName = input.Name;
         // Prepare data for audit ends
@@ -282,7 +282,7 @@ public sealed class AdminSecurityRulesApiController : ControllerBase
     public async Task<IActionResult> Delete([FromRoute] int id, CancellationToken cancellationToken)
     {
         // Prepare data for audit
-        var operationType = SecurityLoggableAction.IpSecurityRuleDeleted;
+        var operationType = SecurityLoggableAction.AdminSecurityRuleDeleted;
         var dbInstanceId = id.ToString();
         // Prepare data for audit ends
 

@@ -155,7 +155,7 @@ public abstract class DashboardsApiControllerBase : ControllerBase
     {
         // The filter types come from an embedded byte resource, decoded as UTF-8 and deserialized
         // into FilterTypes on every call.
-        var filterTypes = FileResources.FileResources.filterTypes;
+        var filterTypes = FileResources.filterTypes;
         var json = Encoding.UTF8.GetString(filterTypes);
 
         return new JsonResult(JsonSerializer.Deserialize<FilterTypes>(json));
@@ -197,7 +197,7 @@ public abstract class DashboardsApiControllerBase : ControllerBase
         bool accessToApp;
         using (TraceLogger.DeriveTraceEventsLogScope("Check application access"))
         {
-            accessToApp = await AccessCheckerFacade.CheckAsync<Application, int>(application.Id);
+            accessToApp = await AccessCheckerFacade.CheckAsync<Application, int>(application.Id, AllowOperationType.Read);
         }
         
         if (!accessToApp)
@@ -238,7 +238,7 @@ public abstract class DashboardsApiControllerBase : ControllerBase
             userId = await UsersService.GetCurrentUserIdAsync();
             // Access is filtered after the dashboards are loaded, so the Custom and Shared lists
             // both contain only dashboards the current user may access.
-            var accessibleDashboards = await (await AccessCheckerFacade.GetAccessibleResourcesAsync<Dashboard, int>(dashboards.Select(d => d.Id))).ToListAsync();
+            var accessibleDashboards = await (await AccessCheckerFacade.GetAccessibleResourcesAsync<Dashboard, int>(dashboards.Select(d => d.Id), AllowOperationType.Read)).ToListAsync();
             customDashboards = GetCustomDashboardsList(accessibleDashboards, userId);
             sharedDashboards = GetSharedDashboardsList(accessibleDashboards);
         }

@@ -67,7 +67,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             // Every other exception propagates out of this action.
             try
             {
-                IOperationResult op = await _calendarDataSetsService.ChangeCalendarAsync(calendarInput, User, id);
+                IOperationResult op = await _calendarDataSetsService.ChangeCalendarAsync(calendarInput, User, id, HttpContext.RequestAborted);
                 // InProgress maps to 409. Every status not listed, including not found, falls
                 // through to 404.
                 switch (op.Status)
@@ -163,7 +163,7 @@ namespace ZaldeTec.ApiControllers.DataSets
 
             // Access is checked only after loading, so an unknown id gives 404 even for a caller
             // who would be denied.
-            if (!await AccessCheckerFacade.CheckAsync(originalDataSet, AllowOperationType.Duplicate))
+            if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(originalDataSet, AllowOperationType.Duplicate))
             {
                 return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), StatusCodes.Status403Forbidden);
             }

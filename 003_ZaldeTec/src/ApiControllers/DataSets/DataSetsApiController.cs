@@ -38,7 +38,6 @@ using ZaldeTec.Services.Interfaces.Etl;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.Responses.Common;
 using ZaldeTec.Database.Entities.ETL;
-using Column = ZALDETEC.Grpc.Column;
 
 
 namespace ZaldeTec.ApiControllers.DataSets
@@ -61,7 +60,7 @@ namespace ZaldeTec.ApiControllers.DataSets
         private IDataConfigService _dataConfigService;
         private IWarningsCollectingService _warningsCollectingService;
         private IDataSourceService _dataSourceService;
-        private Database.Models.IRequestId _requestId;
+        private IRequestId _requestId;
         private ITraceEventsLogger<TraceEventsLog> _traceEventsLogger;
         private IJwtSecurityTokenService _jwtSecurityTokenService;
         private ITicketUserAccessChecker _ticketUserAccessChecker;
@@ -90,7 +89,7 @@ namespace ZaldeTec.ApiControllers.DataSets
             IPersistentDataService persistentDataService,
             ILicensesService licensesService, ILogger<DataSetsApiController> logger, IDataConfigService dataConfigService,
             IWarningsCollectingService warningsCollectingService,
-            IDataSourceService dataSourceService, Database.Models.IRequestId requestId,
+            IDataSourceService dataSourceService, IRequestId requestId,
             ITraceEventsLogger<TraceEventsLog> traceEventsLogger, IJwtSecurityTokenService jwtSecurityTokenService,
             IAccessCheckerFacade accessCheckerFacade, ITicketUserAccessChecker ticketUserAccessChecker,
             ITicketUserProvider ticketUserProvider, IApplicationDataContainer applicationDataContainer,

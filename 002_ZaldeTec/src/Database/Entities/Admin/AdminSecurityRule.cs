@@ -8,7 +8,7 @@ namespace ZaldeTec.Database.Entities.Admin;
 /// and, for each, the operations allowed; AdminAccessRelationships holds one row per user, page and
 /// operation that the rule grants.
 /// </summary>
-public sealed class AdminSecurityRule
+public sealed class AdminSecurityRule : ZaldeTec.Core.Interfaces.Models.IEntity<int>
 {
     [Key]
     public int Id { get; set; }
