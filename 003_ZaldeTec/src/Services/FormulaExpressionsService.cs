@@ -50,12 +50,12 @@ public class FormulaExpressionsService : IFormulaExpressionsService
         // DistinctBy keeps the first title for each field id. Without it, a field used in several
         // group-by configs would make ToDictionary throw on the duplicate key.
         var groupBy = dataConfigs.Values
-            .Where(w => w.Type == GraphDataConfigSchemaType.GROUP_BY)
+            .Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
             .SelectMany(s => s.Data)
             .DistinctBy(x => x.Properties.Id)
             .ToDictionary(k => k.Properties.Id, v => v.Properties.Title);
         //обработка данных в Y и Y Measurements
-        foreach (var dataConfig in dataConfigs.Where(w => w.Value.Type == GraphDataConfigSchemaType.SELECT))
+        foreach (var dataConfig in dataConfigs.Where(w => w.Value.Type == GraphDataConfigSchemaType.measures))
         {
             // Only selected values pass false for ignoreMainQuery. Sort, top, conditional format
             // and hint formulas all pass true.
@@ -340,7 +340,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
 
         // Set keeps the dashboard filters, except the blocked ones and those the expression
         // redefines. The expression's own groups are then appended.
-        if (setAnalysisExpressionProperties.Identifier == Identifiers.Set)
+        if (setAnalysisExpressionProperties.Identifier == Identifiers.Dollar)
         {
             if (setAnalysisExpressionProperties.BlockedFilters.Count > 0)
             {
@@ -363,7 +363,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
                         // replaced.
                         if (filterCondition.Properties.Id == filter.Properties.Id
                             && filter.Properties.NotNullSwitch != true
-                            && filterCondition.Properties.FilterType != FilterType.Range)
+                            && filterCondition.Properties.FilterType != FilterType.between)
                         {
                             filter.Properties.IsDeleted = true;
                         }
@@ -381,7 +381,7 @@ public class FormulaExpressionsService : IFormulaExpressionsService
             }
         }
 
-        else if (setAnalysisExpressionProperties.Identifier == Identifiers.Modal)
+        else if (setAnalysisExpressionProperties.Identifier == Identifiers._1)
         {
             foreach (var filter in newFilterGroups.SelectMany(s => s.DataFilters))
             {

@@ -44,7 +44,7 @@ public sealed partial class ImportUserService : IImportUserService
             // with the upper-cased input.
             if (!string.IsNullOrEmpty(userData.Email) && await _userManager.Users.AnyAsync(
                         a => a.NormalizedEmail == userData.Email.ToUpper()
-                            && (existingUserFromAnotherSource is null || existingUserFromAnotherSource.Id != a.Id)))
+                            && (existingUserFromAnotherSource == null || existingUserFromAnotherSource.Id != a.Id)))
             {
                 throw new Exception(_localizer["Email {0} is already taken.", userData.Email]);
             }
@@ -143,7 +143,7 @@ public sealed partial class ImportUserService : IImportUserService
     {
         try
         {
-            return await this.ImportLdapUserCoreAsync(connectorId, cToken);
+            return await this.ImportUsersByTaskAsync(connectorId, cToken);
         }
         catch (OperationCanceledException)
         {
@@ -179,7 +179,7 @@ public sealed partial class ImportUserService : IImportUserService
     {
         try
         {
-            return await this.ImportLdapUserCoreAsync(connectorId, cToken);
+            return await this.ImportUsersByTaskAsync(connectorId, cToken);
         }
         catch (OperationCanceledException)
         {

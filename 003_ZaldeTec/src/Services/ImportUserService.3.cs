@@ -9,16 +9,12 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Database.Entities.Settings;
-using ZaldeTec.DTOs.UserDTOs;
 using ZaldeTec.DTOs.UserGroupDTOs;
-using ZaldeTec.DTOs.UserPropertyDto;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Interfaces;
 using System.Collections.Concurrent;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.SerializationTypes;
-using PropertyType = ZaldeTec.Database.Enums.PropertyType;
 
 namespace ZaldeTec.Services
 {
@@ -129,7 +125,7 @@ namespace ZaldeTec.Services
                         Value = string.Join("; ", x.Select(v => v.Value.operation.Exception.Message))
                     })
                     .ToDictionary(k => k.Key, v => v.Value),
-                duplicateKeyBehavior: DuplicateKeyBehavior.Ignore
+                behavior: DuplicateKeyBehavior.Skip
                 );
 
             importResultData.UserImportErrors.AddRange(
@@ -141,7 +137,7 @@ namespace ZaldeTec.Services
                         Value = string.Join("; ", x.Select(v => v.Value.operation.Exception.Message))
                     })
                     .ToDictionary(k => k.Key, v => v.Value),
-                duplicateKeyBehavior: DuplicateKeyBehavior.Ignore
+                behavior: DuplicateKeyBehavior.Skip
                 );
 
             // Counts and errors are recorded above, so they are kept even when Information logging

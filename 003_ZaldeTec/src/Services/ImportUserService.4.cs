@@ -13,7 +13,6 @@ using ZaldeTec.Core.QueryLogs;
 using ZALDETEC.ExternalUserImport.DTO;
 using ZALDETEC.ExternalUserImport.SerializationTypes;
 
-using ZaldeTec.DTOs.ConnectorDTOs.Processing.ProcessorImplementations;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.DTOs.UserGroupDTOs;
 

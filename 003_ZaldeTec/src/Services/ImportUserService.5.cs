@@ -98,8 +98,7 @@ public sealed partial class ImportUserService : IImportUserService
                 new BasePaginator
                 {
                     Pager = new Pager { CountOnPage = count, CurrentPage = 1 },
-                    SearchText = string.Empty,
-                    TotalCount = 0
+                    SearchText = string.Empty
                 },
                 cToken);
         }

@@ -11,8 +11,6 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database;
-using ZaldeTec.DTOs.GroupUsersMetadataDTOs;
-using ZaldeTec.DTOs.SMTPDTOs;
 using ZaldeTec.DTOs.UserConnectorDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Interfaces;

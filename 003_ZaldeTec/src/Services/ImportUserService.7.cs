@@ -41,7 +41,7 @@ namespace ZaldeTec.Services
 				// they stood before this run. Distinct collapses users with several references.
 				using (_traceEventsLogger.DeriveTraceEventsLogScope("Querying users with connector references"))
 					notTouchedUsers = await _dbContext.Users
-							.Join(_dbContext.UserConnectorReferences.Where(r => r.Connector.Type == ZaldeTecConnectorType.Ldap),
+							.Join(_dbContext.UserConnectorReferences.Where(r => r.Connector.Type == ZaldeTec.Database.Models.Enums.UserConnectorType.Ldap),
 								u => u.Id, r => r.UserId, (u, r) => u.UserName)
 							.Distinct()
 							.ToListAsync(cToken);

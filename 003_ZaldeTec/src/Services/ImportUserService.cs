@@ -15,7 +15,6 @@ using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Resources;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.ViewModels.AdministratorsPageViewModels;
 
 using System;
 using System.Collections.Generic;
@@ -139,7 +138,7 @@ public sealed partial class ImportUserService : IImportUserService
 			result.SetFailures(resultImport.FailedItems);
 		}
 
-		return OperationResult.Return(result);
+		return OperationResult.Success(result);
 	}
 
 	#endregion Public Methods...

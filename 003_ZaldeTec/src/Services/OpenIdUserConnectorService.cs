@@ -294,7 +294,7 @@ public sealed class OpenIdUserConnectorService : IUserConnectorService<OpenIdUse
                 // A user's own directories are queued for removal even when FindByIdAsync finds no
                 // user for the id.
                 var userDirectories = await _dbContext.Directories
-                    .Where(d => d.DirectoryType == (int)DirectoryType.Personal && d.OwnerId == userId)
+                    .Where(d => d.DirectoryType == DirectoryType.Personal && d.OwnerId == userId)
                     .ToListAsync(cToken);
                 if(userDirectories.Count > 0)
                     _dbContext.RemoveRange(userDirectories);

@@ -44,8 +44,7 @@ namespace ZaldeTec.Services.Etl
         {
             ArgumentNullException.ThrowIfNull(dbContext);
             var job = await dbContext.DataTransferJobInfos.FirstOrDefaultAsync(ji =>
-                ji.EtlTableId == loggerContext.DatasetId
-                && ji.Status == DataJobDirectionEnum.Load, cancellationToken);
+                ji.EtlTableId == loggerContext.DatasetId, cancellationToken);
             return new EtlLogger(dbContext, loggerContext, job);
         }
         
@@ -78,7 +77,7 @@ namespace ZaldeTec.Services.Etl
             _dbContext.DataTransferLogs.Add(new DataTransferLog()
                 {
                     TransferId = _reloadingIdString,
-                    ActionType = actionType,
+                    ActionType = actionType.ToString(),
                     User = _loggerContext.RunningUserId,
                     EtlTableId = this._loggerContext.DatasetId,
                     DataTransferJobInfo = _transferJobInfo,
