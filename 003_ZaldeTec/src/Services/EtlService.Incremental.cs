@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Evvivio.Langs.Abstractions;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DataHandlers;
