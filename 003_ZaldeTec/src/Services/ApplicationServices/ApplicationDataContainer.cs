@@ -22,15 +22,8 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.DTOs.ApplicationDTOs;
-using ZaldeTec.DTOs.DatasetDTOs;
 using ZaldeTec.DTOs.DashboardDTOs;
 using ZaldeTec.DTOs.DirectoriesDTOs;
-using ZaldeTec.DTOs.FieldDTOs;
-using ZaldeTec.DTOs.Layout;
-using ZaldeTec.DTOs.ModelRelationshipDTOs;
-using ZaldeTec.DTOs.RelatedFieldDataSourceDTOs;
-using ZaldeTec.DTOs.SectionAccessTableDTOs;
-using ZaldeTec.DTOs.VariableDTOs;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Repositories.Implementation.Applications;
@@ -48,10 +41,8 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.DTOs.CustomerDTOs;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Options;
-using ZaldeTec.DTOs.Formula;
 using ZaldeTec.Services.Interfaces.AppModels;
 
 namespace ZaldeTec.Services.ApplicationServices;
@@ -186,7 +177,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                 return cachedApplication;
             },
             TimeSpan.FromMinutes(expiration),
-            cToken: cToken);
+            token: cToken);
 
         await InitializeInternalAsync(application, expiration, cToken);
     }
@@ -209,7 +200,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                 async (_, token) => await GetApplicationAsync(applicationId, token),
                 TimeSpan.FromMinutes(expiration),
                 tags: [applicationId.ToString()],
-                cToken: cToken);
+                token: cToken);
         }
 
         await InitializeInternalAsync(application, expiration, cToken);
@@ -242,7 +233,7 @@ public sealed class ApplicationDataContainer : IApplicationDataContainer
                 async (_, token) => await BuildCachedDataAsync(application.Value, token),
                 TimeSpan.FromMinutes(expiration),
                 tags: [application.Value.Id.ToString()],
-                cToken: cToken);
+                token: cToken);
         }
 
         ApplyCachedData(data);

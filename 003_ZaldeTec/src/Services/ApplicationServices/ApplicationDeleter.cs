@@ -27,7 +27,6 @@ using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
 using ZaldeTec.Services.RepositoryService;
-using AccessTokenService = ZaldeTec.Services.RepositoryService.Implementation.Common.AccessTokenService;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -190,9 +189,9 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 // Subscribers are told before any rows are touched, so they can still read the
                 // application's related data.
                 await publisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.Application, application.Id,
-                    EventStage.OnRemoveStart), cToken);
+                    EventStage.Started), cToken);
 
-                // Live data sets go first, and any failure stops the rest of the deletion.
+                // Calendar data sets go first, and any failure stops the rest of the deletion.
                 var deleteCalendarsResult = await DeleteCalendarsAsync(application.Id, cToken);
                 if (deleteCalendarsResult.Status != StatusOperation.Success)
                 {
@@ -206,11 +205,11 @@ public sealed class ApplicationDeleter : IApplicationDeleter
                 }
 
                 // This only marks the row. It is written by the SaveChangesAsync below, after
-                // subscribers get OnRemoveEnd.
+                // subscribers get Fixed.
                 _db.Applications.Remove(application);
 
                 await publisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.Application, application.Id,
-                    EventStage.OnRemoveEnd), cToken);
+                    EventStage.Fixed), cToken);
 
                 await _db.SaveChangesAsync(cToken);
                 await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete, "application", application.Name,
@@ -222,7 +221,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
             // This runs only after the transaction block finishes without an early return or an
             // exception.
             await publisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.Application, application.Id,
-                EventStage.OnRemoveCancel), cToken);
+                EventStage.Completed), cToken);
             return OperationResult.Success();
         }
         catch (Exception e)
@@ -238,7 +237,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
     }
 
     /// <summary>
-    /// Only data sets of type Live are deleted. Ids are made distinct because one data set can be
+    /// Only data sets of type Calendar are deleted. Ids are made distinct because one data set can be
     /// linked to several of the given applications, and it must be deleted only once. The loop
     /// stops at the first failure, and data sets deleted before it stay deleted within the
     /// transaction.
@@ -246,7 +245,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
     public async Task<IOperationResult> DeleteCalendarsAsync(int[] applicationId, CancellationToken cToken = default)
     {
         var dataSets = await _db.ApplicationDataSets.Include(x => x.DataSet)
-            .Where(x => applicationId.Contains(x.ApplicationId) && x.DataSet.Type == DataSetType.Live)
+            .Where(x => applicationId.Contains(x.ApplicationId) && x.DataSet.Type == ZaldeTec.Core.Enums.EtlTableType.Calendar)
             .Select(x => x.DataSet.Id)
             .ToListAsync(cToken);
         var distinctedIds = dataSets.Distinct();
@@ -309,9 +308,9 @@ public sealed class ApplicationDeleter : IApplicationDeleter
         {
             case StatusOperation.Success:
             {
-                // OrderBy on a bool puts false first, so Grid11 items are deleted after all other
-                // items. For example, [Grid11, Chart] is deleted as Chart, then Grid11.
-                var greeings = dashboardTreeMaps.Result.OrderBy(p => p.GraphType == GraphType.Grid11);
+                // OrderBy on a bool puts false first, so container items are deleted after all other
+                // items. For example, [container, chart] is deleted as chart, then container.
+                var greeings = dashboardTreeMaps.Result.OrderBy(p => p.GraphType == GraphType.container);
 
                 foreach (var grid in greeings)
                 {
@@ -352,7 +351,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
         await using (var transaction = await _transactionManager.BeginTransactionIfNotExistsAsync(cToken))
         {
             await publisher.NotifySubscribersAsync(new BulkResourcesRemovingMessage(ResourceType.Application, applicationIds,
-                EventStage.OnRemoveStart));
+                EventStage.Started));
 
             // One combined call covers every application, so a data set shared between them is
             // deleted only once.
@@ -375,7 +374,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
             _db.Applications.RemoveRange(dbApplications);
 
             await publisher.NotifySubscribersAsync(new BulkResourcesRemovingMessage(ResourceType.Application, applicationIds,
-                EventStage.OnRemoveEnd));
+                EventStage.Fixed));
 
             // Unlike the single delete, audit records here are added before SaveChangesAsync, with
             // one record per application.
@@ -391,7 +390,7 @@ public sealed class ApplicationDeleter : IApplicationDeleter
         }
 
         await publisher.NotifySubscribersAsync(new BulkResourcesRemovingMessage(ResourceType.Application, applicationIds,
-            EventStage.OnRemoveCancel), cToken);
+            EventStage.Completed), cToken);
         return OperationResult.Success();
     }
 

@@ -184,11 +184,12 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
     private Task LogApplicationNotFoundAsync(Guid applicationId)
     {
         return _auditService.AddEventAuditRecordAsync(
-            LoggableAction.GetById,
+            LoggableAction.Duplicate,
             "application",
-            objectId: applicationId,
-            status: "Failed",
-            description: "Application is not found");
+            operationObjectName: null,
+            operationObjectId: applicationId,
+            operationResult: "Failed",
+            message: "Application is not found");
     }
 
     private async Task LoadRelatedDataAsync(Application sourceApplication, bool isAdminApi)
@@ -218,12 +219,12 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
 
         sourceApplication.ApplicationDataSources = await _appRepo
             .GetApplicationDataAsync<ApplicationDataSource>(
-                filter: x => x.ApplicationId == sourceApplication.Id);
+                predicate: x => x.ApplicationId == sourceApplication.Id);
 
         sourceApplication.Dashboards = await _appRepo
             .GetApplicationDataAsync<Dashboard>(
-                filter: x => x.ApplicationId == sourceApplication.Id,
-                includeInQuery: d => d.Items);
+                predicate: x => x.ApplicationId == sourceApplication.Id,
+                include: d => d.Items);
 
         if (!isAdminApi)
         {
@@ -263,7 +264,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
     {
         var bookmarkMapping = new Dictionary<int, FilterBookmark>();
         (await _appRepo
-            .GetApplicationDataAsync<FilterBookmark>(filter: w => w.ApplicationId == source.Id && w.DashboardId == null && w.Type == FilterBookmarkType.Application))
+            .GetApplicationDataAsync<FilterBookmark>(predicate: w => w.ApplicationId == source.Id && w.DashboardId == null && w.Type == FilterBookmarkType.Application))
             .ForEach(x => CloneBookmarks(x, duplicate, bookmarkMapping));
         return bookmarkMapping;
     }
@@ -446,7 +447,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
                 }
                 bool isAccessCheckRequired = !userInfo.IsAdmin && !await _accessCheckerFacade
                     .WithUser(userId)
-                    .CheckAsync<ModelApplication, int>(duplicatedApplication.Id, AllowOperationType.Changing, cToken);
+                    .CheckAsync<ModelApplication, int>(duplicatedApplication.Id, AllowOperationType.Update, cToken);
 
                 if (!isAccessCheckRequired || duplicatedApplication.Directory.IsAccessibleAsPersonal(userId))
                 {
@@ -488,11 +489,12 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
         await _db.SaveChangesAsync();
 
         await _auditService.AddEventAuditRecordAsync(
-            LoggableAction.GetById,
+            LoggableAction.Duplicate,
             "application",
             source.Name,
             source.ExternalId,
-            "Success");
+            "Success",
+            null);
 
         await _auditService.AddEventAuditRecordAsync(
             LoggableAction.Create,
@@ -561,9 +563,9 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
 
         var navigationActions = (await _db.DashboardItemNavigationActions.AsNoTracking()
                     .Where(a =>
-                        ((a.DashboardItemActionType == DashboardItemActionType.NavigateToDashboard && a.DashboardId.HasValue &&
+                        ((a.DashboardItemActionType == DashboardItemActionType.Navigate && a.DashboardId.HasValue &&
                           origIdToNewDashboardMap.Keys.Contains(a.DashboardId.Value))
-                         || (a.DashboardItemActionType == DashboardItemActionType.ReturnToHome && !a.DashboardId.HasValue))
+                         || (a.DashboardItemActionType == DashboardItemActionType.Navigate && !a.DashboardId.HasValue))
                         && ((a.DashboardItemButtonViewSettingsId.HasValue && origIdToNewButtonSettingsMap.Keys.Contains(
                                 a.DashboardItemButtonViewSettingsId.Value))
                             || (a.DashboardItemImageViewSettingsId.HasValue && origIdToNewImageSettingsMap.Keys.Contains(

@@ -186,7 +186,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
     {
         return _db.Directories
             .AsNoTracking()
-            .Where(d => destinationDirIds.Contains(d.Id) && d.DirectoryType == DirectoryTypeEnum.Personal)
+            .Where(d => destinationDirIds.Contains(d.Id) && d.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Personal)
             .Select(x => x.Id)
             .ToArrayAsync();
     }
@@ -201,9 +201,9 @@ public sealed class ApplicationPublisher : IApplicationPublisher
         using (TraceEventsLoggerExtensions.DeriveTraceEventsLogScope(_traceEventsLogger, "Load application publication graph"))
         {
             application = await _db.Applications.Include(a => a.Directory).FirstOrDefaultAsync(a => a.Id == applicationId);
-            // Only public directories qualify. A personal or other non-public directory is treated
+            // Only shared directories qualify. A personal directory is treated
             // like a missing one.
-            directory = await _db.Directories.FirstOrDefaultAsync(d => d.Id == directoryId && d.DirectoryType == DirectoryTypeEnum.Public);
+            directory = await _db.Directories.FirstOrDefaultAsync(d => d.Id == directoryId && d.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Shared);
             if (application == null || directory == null)
                 return OperationResult.NotFound(application);
 
@@ -250,7 +250,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
 
                 if (needPublish)
                 {
-                    await _auditService.AddEventAuditRecordAsync(LoggableAction.PublishApplication, "application", application.Name, unpublishedApp.ExternalId, "Success", $"Published into: {directory.Name} (ID: {directory.Id}) old (ID: {application.OriginalExternalId}) replaced"); 
+                    await _auditService.AddEventAuditRecordAsync(LoggableAction.Publish, "application", application.Name, unpublishedApp.ExternalId, "Success", $"Published into: {directory.Name} (ID: {directory.Id}) old (ID: {application.OriginalExternalId}) replaced"); 
                 }
 
                 return OperationResult.Success(unpublishedApp);
@@ -276,7 +276,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
                     ? $"Published into: {directory.Name} (ID: {directory.Id}) old (ID: {application.OriginalExternalId}) replaced"
                     : $"Published into: {directory.Name} (ID: {directory.Id})";
 
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.PublishApplication, "application", application.Name, application.ExternalId, "Success", messageHistory); 
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Publish, "application", application.Name, application.ExternalId, "Success", messageHistory); 
             }
         }
         return OperationResult.Success(application);
@@ -562,12 +562,12 @@ public sealed class ApplicationPublisher : IApplicationPublisher
         await _db.DataSets
             .Where(
                 x => x.Name.Contains($"{destId}_calendar_") 
-                && x.Type == (int)return_dataset_type.dynamic)
+                && x.Type == EtlTableType.Calendar)
             .ExecuteDeleteAsync();
 
         var calendars = await _appRepo.GetApplicationDataAsync<DataSet>(
                 x => x.Name.Contains($"{oldId}_calendar_")
-                && x.Type == (int)return_dataset_type.dynamic, null);
+                && x.Type == EtlTableType.Calendar, null);
 
         foreach (var calendar in calendars)
         {

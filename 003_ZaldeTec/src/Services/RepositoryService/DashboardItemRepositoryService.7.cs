@@ -146,10 +146,10 @@ namespace ZaldeTec.Services.RepositoryService
         {
             if (settings is VariableControlViewSettingsRepositoryModel variableControl)
             {
-                // Variable-control settings without a VariableId (0) produce no control at all.
+                // Variable-control settings without a VariableId produce no control at all.
                 if (variableControl.VariableId != default)
                 {
-                    return new VariableControl() { Id =  variableControl.VariableId  };
+                    return new VariableControl() { Id =  variableControl.VariableId.Value  };
                 }
             }
 

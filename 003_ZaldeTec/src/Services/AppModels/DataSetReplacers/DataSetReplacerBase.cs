@@ -264,7 +264,7 @@ public abstract class DataSetReplacerBase : IDataSetReplaceable
             {
                 // The old calendar is deleted before its name is given back to the new one, so the
                 // two never share a name.
-                await _dataSetsService.DeleteDataSetAsync(calendar.Id, force: true, cToken);
+                await _dataSetsService.DeleteDataSetAsync(calendar.Id, needAudit: true, cToken);
                 newCalendar.Name = calendar.Name;
                 _db.Update(newCalendar);
             }
