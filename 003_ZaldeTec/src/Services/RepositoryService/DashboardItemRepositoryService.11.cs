@@ -14,12 +14,7 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using Newtonsoft.Json;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem.ImageGraph;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Drill;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Sort;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.CustomValue;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.DataFilter;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using static ZaldeTec.Repositories.RepositoryModel.DashboardItemModelRepository;
 using static ZaldeTec.Services.Interfaces.IDataFilterService;

@@ -15,16 +15,11 @@ using ZaldeTec.Core.Enums.DataConfigs;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
-using ZaldeTec.Core.SerializationTypes.DataConfig;
-using ZaldeTec.Core.SerializationTypes.DataConfigAdditional;
-using ZaldeTec.Core.SerializationTypes.DataConfigAdditional.Properties;
-using ZaldeTec.Core.SerializationTypes.Dump;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
-using ZaldeTec.Core.SerializationTypes.SerializableAttribute;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.ViewModels.Dashboard.Item;
 

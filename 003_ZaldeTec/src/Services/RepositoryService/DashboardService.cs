@@ -29,9 +29,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.Interfaces.RepositoryService.Filters;
-using ZaldeTec.ViewModels.Applications;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.PageModifiedInfo;
 using DbContext = ZaldeTec.Database.DbContext.ZaldeTecDatabaseContext;
 
 namespace ZaldeTec.Services.RepositoryService;

@@ -32,7 +32,6 @@ using ZaldeTec.ViewModels.Relations;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.DTOs.AccessTableDTOs;
 using ZaldeTec.Core.Configuration;
-using ZaldeTec.Exceptions.Concrete.Applications;
 using ZaldeTec.Services.Access;
 using ApplicationEntity = ZaldeTec.Database.Entities.Application.Application;
 
