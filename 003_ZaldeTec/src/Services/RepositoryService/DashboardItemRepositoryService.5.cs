@@ -424,15 +424,15 @@ public sealed partial class DashboardItemRepositoryService
 
         bool dashboardAccessible = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Dashboard, int>
             (
-                entityId: dashboard.Id,
-                operationType: AllowOperationType.Read,
+                resourceId: dashboard.Id,
+                accessOperation: AllowOperationType.Read,
                 cToken: cToken
             );
 
         bool applicationParentAccessibles = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Application, int>
             (
-                entityId: application.Id,
-                operationType: AllowOperationType.Read,
+                resourceId: application.Id,
+                accessOperation: AllowOperationType.Read,
                 cToken: cToken
             );
 
@@ -482,16 +482,16 @@ public sealed partial class DashboardItemRepositoryService
         {
             AppliedUserFilterHistory = await _userFilterHistoryService.UpdateUserFilterHistoryAsync(
                    userId: userId,
-                   applicationId: dashboard.ApplicationId,
-                   newState: filterUI,
+                   appId: dashboard.ApplicationId,
+                   userFilters: filterUI,
                    cToken: cToken!);
         }
         else
         {
             AppliedUserFilterHistory = await _userFilterHistoryService.GetUserFilterHistoryAsync(
                   userId: userId,
-                  applicationId: dashboard.ApplicationId,
-                  newState: filterUI,
+                  appId: dashboard.ApplicationId,
+                  initialState: filterUI,
                   cToken: cToken!);
         }
 
@@ -514,7 +514,7 @@ public sealed partial class DashboardItemRepositoryService
                 cToken: cToken!);
 
         DashboardViewModel dashboardViewModel = await _commonConverter.ConvertToDashboardViewModelAsync(
-            dashboardRepositoryModel: dashboard!,
+            source: dashboard!,
             cToken: cToken!);
 
 
