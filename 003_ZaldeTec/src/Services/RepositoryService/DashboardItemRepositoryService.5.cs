@@ -116,6 +116,22 @@ public sealed partial class DashboardItemRepositoryService
     }
 
     /// <summary>
+    /// Deletes the item and its descendants, deepest first, so no row is removed while a child
+    /// still points at it. The first failed deletion is thrown; earlier deletions stay in place.
+    /// </summary>
+    private async Task DeleteSubtreeAsync(int dashboardItemId, CancellationToken cToken)
+    {
+        foreach (var subtreeItemId in await GetDashboardItemSubtreeIdsBottomUpAsync(dashboardItemId, cToken))
+        {
+            var result = await DeleteSingleDashboardItemAsync(subtreeItemId, cToken);
+            if (result.Status == StatusOperation.Exception)
+            {
+                throw result.Exception;
+            }
+        }
+    }
+
+    /// <summary>
     /// Removes one item's filters, sorts, fields and custom expressions, then the item itself;
     /// child items are not handled here. The steps stop at the first reported error, and this
     /// method restores nothing already deleted.
@@ -210,7 +226,7 @@ public sealed partial class DashboardItemRepositoryService
         """).ToListAsync(cToken!);
 
         // A null parent is stored as 0, which both walks below treat as having no parent.
-        var parentById = rows.ToDictionary(r => r.Id, r => r.Parent ?? 0);
+        var parentById = rows.ToDictionary(r => r.Id, r => r.ParentItemId ?? 0);
         // Walks up through the fetched rows and returns the id where the walk stops. That is
         // either an id whose parent is 0, or a parent id that is not among the fetched rows. The
         // visited set ends the walk if parent links form a cycle.
@@ -557,7 +573,7 @@ public sealed partial class DashboardItemRepositoryService
             Self = await _accessCheckerFacade.GetAccessOperationsStringAsync<ZaldeTec.Database.Entities.Dashboard, int>(dashboard.Id, cToken),
             Children = new()
             {
-                { "formula",  directory.DirectoryType ==  DirectoryType.User && directory.OwnerId == userId && directory.Locked == false ? "C" : string.Empty},
+                { "formula",  directory.DirectoryType ==  DirectoryType.Personal && directory.OwnerId == userId && directory.Locked == false ? "C" : string.Empty},
             },
         };
 
