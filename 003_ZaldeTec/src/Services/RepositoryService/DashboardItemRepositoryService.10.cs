@@ -101,9 +101,6 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         break;
 
-                    case StatusOperation.Unknown:
-                    case StatusOperation.ItemNotFound:
-                    case StatusOperation.ItemAlreadySet:
                     default:
                         {
                             throw new ArgumentOutOfRangeException(nameof(dashboardItemModelRepositoryResult.Status));
@@ -196,7 +193,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Geo:
+                    case GraphType.geomap:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<GeoViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with

@@ -129,7 +129,7 @@ public sealed partial class DashboardItemRepositoryService
 
                     break;
                 }
-                case GraphType.gantt:
+                case GraphType.geomap:
                 {
                     var viewSettings = _localMapper.Map<GeoViewSettingsRepositoryModel>(dashboardItem)
                     with
