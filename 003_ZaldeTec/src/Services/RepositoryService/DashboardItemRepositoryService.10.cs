@@ -7,21 +7,13 @@ using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.ViewModels.Dashboard;
-using ZaldeTec.ViewModels.Dashboard.FlatDataConfig;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.Extension;
-using ZaldeTec.ViewModels.QueryModelsDto;
-using ZaldeTec.ViewModels.ViewModelsDto;
 using System.Collections.Concurrent;
 using System.Threading;
 using ZaldeTec.Core.Infrastructure;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Extra;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItemDataConfig;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DrillState;
 using ZaldeTec.Repositories.Extension;
-using ZaldeTec.ViewModels.FlatDataConfig;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System.Text.Json;
@@ -29,15 +21,9 @@ using System.Transactions;
 using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Interface;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.MapConfigs;
 using ZaldeTec.Database.Models;
-using ZaldeTec.ViewModels.Dashboard.Item.Values;
-using ZaldeTec.ViewModels.DataConfig;
-using ZaldeTec.ViewModels.EDispatcher;
 using ConditionalDisplayViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ConditionalDisplayViewModel;
 using ConditionalFormatViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ConditionalFormatViewModel;
-using UserProperties = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Extra.UserProperties;
-using ReferenceLine = ZaldeTec.ViewModels.Dashboard.Item.ReferenceLine;
 using ReferenceLineViewModel = ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.ReferenceLineViewModel;
 
 namespace ZaldeTec.Services.RepositoryService
@@ -115,9 +101,6 @@ namespace ZaldeTec.Services.RepositoryService
                     case StatusOperation.Success:
                         break;
 
-                    case StatusOperation.Unknown:
-                    case StatusOperation.ItemNotFound:
-                    case StatusOperation.ItemAlreadySet:
                     default:
                         {
                             throw new ArgumentOutOfRangeException(nameof(dashboardItemModelRepositoryResult.Status));
@@ -210,7 +193,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                             break;
                         }
-                    case GraphType.Geo:
+                    case GraphType.geomap:
                         {
                             var itemViewSettingsViewModel =
                                 ((IMapperBase)_localMapper).Map<GeoViewSettingsRepositoryModel>(dashboardItemsViewModelTyped) with

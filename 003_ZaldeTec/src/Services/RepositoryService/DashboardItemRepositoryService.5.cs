@@ -19,16 +19,11 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Query.Filters;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigAdditional;
-using ZaldeTec.Core.SerializationTypes.DashboardQueryOptions;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.TabularSourceOptions;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Structs;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.DTOs.RepositoriesDTOs.Dashboard;
 using ZaldeTec.DTOs.VariablesDTOs;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Repositories.Implementation.Applications;
@@ -48,17 +43,6 @@ using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.RepositoryService.Filters;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.Dashboard.Item.Chart;
-using ZaldeTec.ViewModels.Dashboard.Item.Creation;
-using ZaldeTec.ViewModels.Dashboard.Item.DataConfig;
-using ZaldeTec.ViewModels.Dashboard.Manage;
-using ZaldeTec.ViewModels.Data;
-using ZaldeTec.ViewModels.Data.DataPreview;
-using ZaldeTec.ViewModels.Filter;
-using ZaldeTec.ViewModels.Labels;
-using ZaldeTec.ViewModels.Manage;
-using ZaldeTec.ViewModels.Scheduler;
-using ZaldeTec.ViewModels.Tableau;
 using ZaldeTec.ViewModels.Variable;
 using System;
 using System.Collections;
@@ -72,12 +56,7 @@ using System.Security.Claims;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.Core.SerializationTypes.DashboardItem.DataConfigAdditional.TabularSourceOptions;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.ColorSchema;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Global;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Limits;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
-using ZaldeTec.Core.SerializationTypes.Tableau.Report;
 using ZaldeTec.Formulas;
 using ZaldeTec.Repositories.Implementation.Applications;
 using ZaldeTec.Repositories.Implementation.Dashboard;
@@ -87,34 +66,14 @@ using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.Dashboard;
-using ZaldeTec.ViewModels.Datasource.Tableau;
-using ZaldeTec.ViewModels.Preview.AnalyticalTables.Druid;
-using ZaldeTec.ViewModels.Tableau;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.GeoOptions;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Components;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display.Axis;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Display.Axis.Increment;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Legend;
-using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.OptionsStructs.Limits.Enum;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.ViewModels.Dashboard.Item.Chart;
-using ZaldeTec.ViewModels.Dashboard.Item.Creation;
-using ZaldeTec.ViewModels.Dashboard.Item.DataConfig;
-using ZaldeTec.ViewModels.Dashboard.Item.Line;
-using ZaldeTec.ViewModels.Dashboard.Manage;
-using ZaldeTec.ViewModels.Manage;
-using ZaldeTec.ViewModels.Preview.AnalyticalTables.Druid;
 using ZaldeTec.ViewModels.Resources;
-using ZaldeTec.ViewModels.Tableau;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization; 
-using ZaldeTec.Core.SerializationTypes.Tableau;
-using ZaldeTec.DTOs.RepositoriesDTOs.Applications;
 
 namespace ZaldeTec.Services.RepositoryService;
 
@@ -154,6 +113,22 @@ public sealed partial class DashboardItemRepositoryService
     {
         await DeleteSubtreeAsync(dashboardItemId, cToken);
         return OperationResult.Success();
+    }
+
+    /// <summary>
+    /// Deletes the item and its descendants, deepest first, so no row is removed while a child
+    /// still points at it. The first failed deletion is thrown; earlier deletions stay in place.
+    /// </summary>
+    private async Task DeleteSubtreeAsync(int dashboardItemId, CancellationToken cToken)
+    {
+        foreach (var subtreeItemId in await GetDashboardItemSubtreeIdsBottomUpAsync(dashboardItemId, cToken))
+        {
+            var result = await DeleteSingleDashboardItemAsync(subtreeItemId, cToken);
+            if (result.Status == StatusOperation.Exception)
+            {
+                throw result.Exception;
+            }
+        }
     }
 
     /// <summary>
@@ -251,7 +226,7 @@ public sealed partial class DashboardItemRepositoryService
         """).ToListAsync(cToken!);
 
         // A null parent is stored as 0, which both walks below treat as having no parent.
-        var parentById = rows.ToDictionary(r => r.Id, r => r.Parent ?? 0);
+        var parentById = rows.ToDictionary(r => r.Id, r => r.ParentItemId ?? 0);
         // Walks up through the fetched rows and returns the id where the walk stops. That is
         // either an id whose parent is 0, or a parent id that is not among the fetched rows. The
         // visited set ends the walk if parent links form a cycle.
@@ -465,15 +440,15 @@ public sealed partial class DashboardItemRepositoryService
 
         bool dashboardAccessible = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Dashboard, int>
             (
-                entityId: dashboard.Id,
-                operationType: AllowOperationType.Read,
+                resourceId: dashboard.Id,
+                accessOperation: AllowOperationType.Read,
                 cToken: cToken
             );
 
         bool applicationParentAccessibles = await _accessCheckerFacade.CheckAsync<ZaldeTec.Database.Entities.Application, int>
             (
-                entityId: application.Id,
-                operationType: AllowOperationType.Read,
+                resourceId: application.Id,
+                accessOperation: AllowOperationType.Read,
                 cToken: cToken
             );
 
@@ -523,16 +498,16 @@ public sealed partial class DashboardItemRepositoryService
         {
             AppliedUserFilterHistory = await _userFilterHistoryService.UpdateUserFilterHistoryAsync(
                    userId: userId,
-                   applicationId: dashboard.ApplicationId,
-                   newState: filterUI,
+                   appId: dashboard.ApplicationId,
+                   userFilters: filterUI,
                    cToken: cToken!);
         }
         else
         {
             AppliedUserFilterHistory = await _userFilterHistoryService.GetUserFilterHistoryAsync(
                   userId: userId,
-                  applicationId: dashboard.ApplicationId,
-                  newState: filterUI,
+                  appId: dashboard.ApplicationId,
+                  initialState: filterUI,
                   cToken: cToken!);
         }
 
@@ -555,7 +530,7 @@ public sealed partial class DashboardItemRepositoryService
                 cToken: cToken!);
 
         DashboardViewModel dashboardViewModel = await _commonConverter.ConvertToDashboardViewModelAsync(
-            dashboardRepositoryModel: dashboard!,
+            source: dashboard!,
             cToken: cToken!);
 
 
@@ -598,7 +573,7 @@ public sealed partial class DashboardItemRepositoryService
             Self = await _accessCheckerFacade.GetAccessOperationsStringAsync<ZaldeTec.Database.Entities.Dashboard, int>(dashboard.Id, cToken),
             Children = new()
             {
-                { "formula",  directory.DirectoryType ==  DirectoryType.User && directory.OwnerId == userId && directory.Locked == false ? "C" : string.Empty},
+                { "formula",  directory.DirectoryType ==  DirectoryType.Personal && directory.OwnerId == userId && directory.Locked == false ? "C" : string.Empty},
             },
         };
 
