@@ -9,6 +9,7 @@ using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.ViewModels.GPT;
 
 namespace ZaldeTec.ApiControllers
 {

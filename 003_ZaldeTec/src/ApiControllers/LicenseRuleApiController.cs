@@ -164,7 +164,7 @@ public sealed class LicenseRuleApiController : ControllerBase
             new() { ParameterName = "Description", Value = input.Description ?? "" },
             new() { ParameterName = "Enable", Value = input.Enable.ToString() },
             new() { ParameterName = "LicenseType", Value = input.LicenseType.GetEnumDescriptionOrName() },
-            new() { ParameterName = "UserFilter", Value = input.UserFilter.SecurityFiltersAsString() },
+            new() { ParameterName = "UserFilter", Value = SecurityFilterHelper.SecurityFiltersAsString(input.UserFilter) },
             new() { ParameterName = "ApplyToNewUserOnly", Value = input.ApplyToNewUserOnly.ToString() }
         };
         var action = SecurityLoggableAction.LicenseRuleCreated;

@@ -8,6 +8,7 @@ using ZaldeTec.Core.Responses;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.ViewModels.UserActiveTabs;
 
 namespace ZaldeTec.ApiControllers;
 /// <summary>

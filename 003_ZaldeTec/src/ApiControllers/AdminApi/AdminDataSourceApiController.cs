@@ -12,6 +12,7 @@ using AutoMapper;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.UserAuth;
+using ZaldeTec.ViewModels.DataSource.AdminPageViewModels;
 
 namespace ZaldeTec.ApiControllers.AdminApi;
 

@@ -259,7 +259,7 @@ public sealed class AdminDirectoryPageApiController : Controller
     [ApiTypeDescription(ApiAccessType.Private)]
     public async Task<IActionResult> UpdateDirectoryMetadataAsync([FromBody] DirectoryViewModel directoryViewModel, [FromRoute] int id)
     {
-        var result = await _directoriesService.UpdateDirectoryAsync(User, id, directoryViewModel.Name, directoryViewModel.Description, SelectedAppCheckIsNotRequired: true);
+        var result = await _directoriesService.UpdateDirectoryAsync(User, id, directoryViewModel.Name, directoryViewModel.Description, isAdminApi: true);
         
         switch (result.Status)
         {

@@ -95,10 +95,8 @@ namespace ZaldeTec.ApiControllers.DataSets
                     text = string.Format(Localizer["DatasetContainsError"].Value, dataSet.Name);
                 }
 
-                var errorDict = new ErrorResponse(text)
-                {
-                    Params = new Dictionary<string, string>() {{"DatasetId", dataSet.Id.ToString()}, { "ErrorDescr", exception.Message } }
-                };
+                var errorDict = new ErrorResponse(text,
+                    new Dictionary<string, string?>() {{"DatasetId", dataSet.Id.ToString()}, { "ErrorDescr", exception.Message } });
                 return BadRequest(errorDict);
             }
 

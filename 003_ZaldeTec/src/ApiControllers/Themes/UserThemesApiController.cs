@@ -103,7 +103,7 @@ public sealed class UserThemesApiController(
             // Access operations are computed from the loaded entity, not from the id, so this step
             // needs the load to have succeeded.
             using (_traceLogger.DeriveTraceEventsLogScope("Load theme access modifiers"))
-                accessModifiersString = await _accessCheckerFacade.GetAccessOperationsStringAsync(theme);
+                accessModifiersString = await _accessCheckerFacade.GetAccessOperationsStringAsync<Theme, int>(theme);
 
             ThemeViewModel themeViewModel;
             using (_traceLogger.DeriveTraceEventsLogScope("Map theme response"))

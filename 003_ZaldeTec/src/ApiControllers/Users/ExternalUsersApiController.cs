@@ -13,6 +13,7 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Users;
 using ZaldeTec.ViewModels.Users.External.PostUsers;
 using ZaldeTec.ViewModels.Users.External.PostUsers.Mappers;
+using ZaldeTec.ViewModels.Paginator;
 
 namespace ZaldeTec.ApiControllers.Users;
 

@@ -109,7 +109,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.Admin
         [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
         [ApiTypeDescription(ApiAccessType.Public)]
         [CommunityAccess]
-        public Task<IActionResult> CreateApplication([FromBody] ApplicationViewModel applicationModel)
+        public Task<IActionResult> CreateApplication([FromBody] AdminCreateApplicationViewModel applicationModel)
         {
             // The base. qualifier is required here and in every action below. This method has the
             // same name and parameters as the base one, so an unqualified call would bind to

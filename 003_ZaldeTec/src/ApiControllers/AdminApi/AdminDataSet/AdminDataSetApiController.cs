@@ -17,6 +17,7 @@ using ZaldeTec.Swagger.Attributes;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.ViewModels.DataSet.AdminPageViewModels;
 
 namespace ZaldeTec.ApiControllers.AdminApi.AdminDataSet
 {
