@@ -6,7 +6,7 @@ using ZaldeTec.Models.Enums;
 using ZaldeTec.Resources;
 using ZaldeTec.Resources.FileResources;
 using ZaldeTec.ViewModels.Export;
-using ZaldeTec.ViewModels.ViewServices;
+using GraphDataConfigSchemaType = ZaldeTec.Database.Models.Enums.GraphDataConfigSchemaType;
 using System.Globalization;
 using System.Text;
 using System.Text.Json;

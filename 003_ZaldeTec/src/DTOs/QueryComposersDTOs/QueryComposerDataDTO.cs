@@ -8,7 +8,6 @@ using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.SerializationTypes.QueryConstruction;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.Core.Interfaces.Common;
 
 namespace ZaldeTec.DTOs.QueryComposersDTOs;
 

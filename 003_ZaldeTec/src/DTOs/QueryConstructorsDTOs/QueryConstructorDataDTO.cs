@@ -7,7 +7,6 @@ using ZaldeTec.DataHandlers.ExpressionBuilder;
 using ZaldeTec.DatabaseQueryHandlers;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Dashboard.Item;
-using ZaldeTec.Core.Interfaces.Common;
 
 namespace ZaldeTec.DTOs.QueryConstructorsDTOs;
 

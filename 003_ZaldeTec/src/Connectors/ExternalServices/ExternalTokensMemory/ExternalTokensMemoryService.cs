@@ -576,7 +576,7 @@ public sealed class ExternalTokensMemoryService : IExternalTokensMemoryService
         var body = await DeserializeRequestBodyAsync<FilterOptionsInputPaginator>();
         if (body?.FilterOptionsInput?.ApplicationId == null) throw BuildUnknownParameterFromRequestBodyException(nameof(body.FilterOptionsInput.ApplicationId));
 
-        return await GetDataSourceIdFromApplicationIdAsync(body.FilterOptionsInput.ApplicationId);
+        return await GetDataSourceIdFromApplicationAsync(await _dbContext.Applications.FirstOrDefaultAsync(x => x.Id == body.FilterOptionsInput.ApplicationId));
     }
 
     private async Task<int> GetDataSourceIdForGetModelTablePreviewAsync()

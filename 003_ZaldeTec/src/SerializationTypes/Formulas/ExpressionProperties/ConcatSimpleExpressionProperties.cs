@@ -12,8 +12,8 @@ namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 public abstract record ConcatSimpleExpressionPropertiesBase : SimpleExpressionPropertiesBase, IDelimiter
 {
     /// <summary>
-    /// Always passes false and STRING_AGG to the base, so every derived record aggregates with
-    /// STRING_AGG; aggregateExpression may be null here.
+    /// Always passes false and Concat (STRING_AGG) to the base, so every derived record aggregates with
+    /// Concat; a null aggregateExpression reaches the base as default.
     /// </summary>
     protected ConcatSimpleExpressionPropertiesBase(
         int level,
@@ -22,7 +22,7 @@ public abstract record ConcatSimpleExpressionPropertiesBase : SimpleExpressionPr
         ulong uId,
         IEnumerable<DataSetFieldDTO> entityFields,
         string delimiter
-    ) : base(level, aliasExpression, false, entityFields, aggregateExpression, uId, AggregateFunctionType.STRING_AGG
+    ) : base(level, aliasExpression, false, entityFields, aggregateExpression ?? default, uId, AggregateFunctionType.Concat
         )
     {
         // Assigned after the base constructor returns, so anything the base constructor reads

@@ -34,7 +34,7 @@ public sealed class DataTransferLogFactory
             DataTransferJobInfoId = _dataTransferJobInfoId,
             EtlTableId = _etlTableId,
             User = _userId,
-            ActionType = actionType,
+            ActionType = actionType.ToString(),
             Log = log
         };
 }

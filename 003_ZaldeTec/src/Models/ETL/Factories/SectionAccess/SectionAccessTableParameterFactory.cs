@@ -1,5 +1,4 @@
 using ZaldeTec.Models.ETL.Factories.Abstract;
-using ZaldeTec.Models.SectionAccess;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.SectionAccess;
 
