@@ -67,7 +67,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
 
                     // Only the first child is read, and it must be a number; the sign is written
                     // as a text prefix, so -5 becomes "-5".
-                    case UnaryNegativeOperatorAstNode { Children: [NumberASTNode numberChild, ..] }:
+                    case UnaryNegativeOperatorAstNode unaryNode when unaryNode.Children.FirstOrDefault() is NumberASTNode numberChild:
                         dataSetFieldFilter.Properties.Values.Add($"-{numberChild.Value.ToString(CultureInfo.InvariantCulture)}");
                         break;
 

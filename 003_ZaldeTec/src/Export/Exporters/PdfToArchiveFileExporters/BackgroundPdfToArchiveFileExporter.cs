@@ -111,7 +111,7 @@ public class BackgroundPdfToArchiveFileExporter : PdfToArchiveFileExporter
 
         if (newBackgroundProcess.Status == StatusOperation.Success)
         {
-            return OperationResult.Success(string.Empty);
+            return OperationResult.Success<string>(string.Empty);
         }
 
         if (newBackgroundProcess.Exception is null)

@@ -3,7 +3,7 @@ using ZaldeTec.Core.DTOs.ExpressionProperties;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
-using ZaldeTec.Core.Interfaces.SerializationTypes.DashboardItem;
+using ZaldeTec.Core.SerializationTypes.DashboardItem;
 
 namespace ZaldeTec.SerializationTypes.Formulas.ExpressionProperties;
 
@@ -15,7 +15,7 @@ public sealed record DistinctConcatSortWeightSetAnalysisAndTotalExpressionProper
     ISortWeightExpressionProperties,
     Core.Interfaces.Formulas.Extension.ISetAnalysisExpression,
     Core.Interfaces.Formulas.Extension.ITotalExpression,
-    Core.Interfaces.Formulas.Extension.IDistinctExpression
+    IDistinctExpression
 {
     public DistinctConcatSortWeightSetAnalysisAndTotalExpressionProperties(
         int level, 
