@@ -1,5 +1,3 @@
-using ZaldeTec.DataHandlers.Enums;
-using ZaldeTec.Models.ETL.LoadScheduler;
 using ZaldeTec.Database.Entities.ETL.LoadScheduler;
 using ZaldeTec.Database.Models.Enums;
 

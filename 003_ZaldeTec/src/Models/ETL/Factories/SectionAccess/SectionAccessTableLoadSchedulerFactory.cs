@@ -1,6 +1,4 @@
-using ZaldeTec.DataHandlers.Enums;
 using ZaldeTec.Models.ETL.Factories.Abstract;
-using ZaldeTec.Models.ETL.LoadScheduler;
 using ZaldeTec.Database.Entities.ETL.LoadScheduler;
 using ZaldeTec.Database.Models.Enums;
 
