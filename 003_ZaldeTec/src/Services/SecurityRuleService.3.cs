@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using ZaldeTec.Models;
-using ZaldeTec.Models.Dto;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Database.Entities;

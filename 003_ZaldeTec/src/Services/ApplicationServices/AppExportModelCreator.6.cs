@@ -7,7 +7,6 @@ using ZaldeTec.ExportExtensions;
 using ZaldeTec.ExportExtensions.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using EvvivioModels.ApiRequestResponseModels;
 
 namespace ZaldeTec.Services.ApplicationServices;
 

@@ -1,6 +1,6 @@
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using ZaldeTec.Core.Infrastructure.Extensions.ArrayExtensions;
+using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Models;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;

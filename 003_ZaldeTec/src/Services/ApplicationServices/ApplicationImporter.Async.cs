@@ -50,7 +50,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 var operationResult = await GetDataSetsByNamesAsync(dataSetNames, cToken);
                 switch (operationResult.Status)
                 {
-                    case StatusOperation.OperationAborted:
+                    case StatusOperation.Aborted:
                         return OperationResult.Abort<ApplicationImportPreviewResponseModel>();
                     case StatusOperation.Exception:
                         return OperationResult.Error<ApplicationImportPreviewResponseModel>(operationResult.Exception);

@@ -101,7 +101,7 @@ namespace ZaldeTec.Services.ApplicationServices
 				return OperationResult.NotFound<Application>();
 			}
 			// Access is checked per admin page for the user, not against the application entity.
-			var IsAccessIApplicationGranted = await _adminAccessService.IsMethodAccessible(AdminPageType.UpdateApplication, AllowOperationType.Update, userId);
+			var IsAccessIApplicationGranted = await _adminAccessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update, userId);
 			if (!IsAccessIApplicationGranted)
 			{
 				return OperationResult.AccessDenied<Application>();

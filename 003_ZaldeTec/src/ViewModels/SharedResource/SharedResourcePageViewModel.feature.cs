@@ -1,7 +1,5 @@
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Core.ViewModels;
-using ZaldeTec.ViewModels.Loaders;
 using System.Linq.Expressions;
 
 namespace ZaldeTec.ViewModels.SharedResource

@@ -12,7 +12,7 @@ internal static class ExternalUserPageResponseMapper
     /// Maps one page of users. ConvertAll keeps the page order with one response per user, and
     /// TotalCount is carried over unchanged.
     /// </summary>
-    internal static ExternalUserPageResponse ToExternalUserPageResponse(this PagedList<User> users) =>
+    internal static ExternalUserPageResponse ToExternalUserPageResponse(this PagedList<Paginator.User> users) =>
         new()
         {
             TotalCount = users.TotalCount,
