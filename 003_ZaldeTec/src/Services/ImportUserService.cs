@@ -106,12 +106,7 @@ public sealed partial class ImportUserService : IImportUserService
 
 		// These names, together with the users imported above, are the only ones the lazy
 		// connectors are asked to refresh.
-		var mainConnectorIds = mainConnectors.Select(x => x.Connector.Id).ToList();
-		var linkedUserNames = await _dbContext.Users
-			.Join(_dbContext.UserConnectorReferences.Where(r => mainConnectorIds.Contains(r.Connector.Id)),
-				u => u.Id, r => r.UserId, (u, r) => u.UserName)
-			.Distinct()
-			.ToListAsync(cToken);
+		var linkedUserNames = await _usersService.GetUserNamesLinkedToConnectorsAsync([.. mainConnectors.Select(x => x.Connector.Id)], cToken);
 
 		var updatedUsers = lazyConnectors.Count > 0
 			? await UpdateUsersByLazyConnectorsAsync(lazyConnectors, importedUsers, linkedUserNames, resultImport, importedGroups, cToken)
@@ -211,12 +206,21 @@ public sealed partial class ImportUserService : IImportUserService
 
 		return imported;
 	}
-	// The pairs carry group SIDs (see ImportAdDataAsync); SynchronizeGroupConnectorReferences
-	// adds and removes the group connector references for them.
-	private Task SyncGroupConnectorReferencesAsync(
+	private async Task SyncGroupConnectorReferencesAsync(
 		IEnumerable<(string Domain, int ConnectorId)> importedGroups,
 		CancellationToken cToken)
-		=> SynchronizeGroupConnectorReferences(importedGroups, cToken);
+	{
+		foreach (var (domain, connId) in importedGroups)
+		{
+			var updatedGroup = await _importGroupAndUsersService.UpdateGroupByDomainPrincipalForConnectorAsync(domain, connId, cToken);
+
+			// Groups that did not resolve, or that have no Id, get no reference.
+			if (updatedGroup?.Id != null)
+			{
+				await _userConnectorService.AddUserGroupConnectorReferenceAsync(updatedGroup.Id, connId);
+			}
+		}
+	}
 	private async Task<IReadOnlyList<UpdatedUserInfo>> UpdateUsersByLazyConnectorsAsync(
 		IReadOnlyList<LdapUserConnector> lazyConnectors,
 		IReadOnlyList<UpdatedUserInfo> importedUsers,
@@ -364,11 +368,21 @@ public sealed partial class ImportUserService : IImportUserService
 		_dbContext.UserConnectorReferences.RemoveRange(linksToDelete);
 		await _dbContext.SaveChangesAsync(cToken);
 	}
-	private Task DeactivateMissingUsersAsync(
+	private async Task DeactivateMissingUsersAsync(
 		IReadOnlyList<UpdatedUserInfo> actualUsers,
 		IEnumerable<string> candidatesForDeactivation,
 		CancellationToken cToken)
-		=> deactivateAbsentUsers(actualUsers, candidatesForDeactivation, cToken);
+	{
+		var usersToDeactivate = await _usersService.GetUsersNotInSidListAsync(
+			candidatesForDeactivation,
+			[.. actualUsers.Select(x => x.UserId)],
+			cToken);
+
+		foreach (var user in usersToDeactivate)
+		{
+			await _usersService.DeactivateUserAsync(user.Id, _localizer["Current_user"], cToken);
+		}
+	}
 	private async Task<IReadOnlyList<UpdatedUserInfo>> ConcatResultsAsync(
 		IReadOnlyList<UpdatedUserInfo> first,
 		IReadOnlyList<UpdatedUserInfo> second,
