@@ -20,9 +20,7 @@ using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.AppModels;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.WidgetViews.DashboardItemBaseModelView;
 using DataSourceEntity = ZaldeTec.Database.Entities.DataSource;
-using ReportFilterForExportView = ZaldeTec.ViewModels.Application.AppExportModels.ReportFilterForExportView;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -67,14 +65,14 @@ namespace ZaldeTec.Services.ApplicationServices
             CancellationToken cToken = default)
         {
             var multiAppExportModelResult = await GetApplicationsExportDataAsync(new[] { applicationId }, needDataSourceExport, needSecurityRulesExport);
-            if (!multiAppExportModelResult.IsSucceed)
+            if (!multiAppExportModelResult.IsSuccess)
             {
                 // Any failure from the multi-application export is reported here as NotFound,
                 // whatever status it actually carried.
                 return ObjectOperationResult<ExportedApplicationDataDto>.Failed(EntityOperationStatusType.NotFound, "Not found.");
             }
 
-            var (exportModel, links) = multiAppExportModelResult.Data;
+            var (exportModel, links) = multiAppExportModelResult.Result;
             // Single throws unless the model holds exactly one application. The lookup above is
             // filtered by this one Guid, so a successful result should contain just that
             // application.
@@ -111,7 +109,7 @@ namespace ZaldeTec.Services.ApplicationServices
                     ? externalUploadRelatedFiles.ToArray()
                     : links.TryAdd(ExportsPathConstants.MainAppExportFilePaths(environmentDto))
                         .Concat(externalUploadRelatedFiles)
-                        .Concat(multiAppExportModelResult.Data.Item2.Select(CreatePortableLogo))
+                        .Concat(multiAppExportModelResult.Result.Item2.Select(CreatePortableLogo))
                         .Concat(exportModel.GetAllDashboardImageChainPath(ExportsPathConstants.SourceFilePath.DashboardImage)
                             .Select(p => new FilePathContainer
                             {
@@ -151,23 +149,23 @@ namespace ZaldeTec.Services.ApplicationServices
         }
 
         /// <summary>
-        /// Starts from Skip and ORs in one flag per condition. Example: (true, false, true) gives
-        /// DataSources | DwhSetting.
+        /// Starts from Default and ORs in one flag per condition. Example: (true, false, true) gives
+        /// NeedDataSourceExport | IsDwhSource.
         /// </summary>
         private static ExportSettingsEnum ResolveExportSettingEnum(bool needDataSourceExport, bool needSecurityRulesExport, bool isDwhSource)
         {
-            var exportSettings = ExportSettingsEnum.Skip;
+            var exportSettings = ExportSettingsEnum.Default;
             if (needDataSourceExport)
             {
-                exportSettings |= ExportSettingsEnum.DataSources;
+                exportSettings |= ExportSettingsEnum.NeedDataSourceExport;
             }
             if (needSecurityRulesExport)
             {
-                exportSettings |= ExportSettingsEnum.SecurityRules;
+                exportSettings |= ExportSettingsEnum.NeedSecurityRulesExport;
             }
             if (isDwhSource)
             {
-                exportSettings |= ExportSettingsEnum.DwhSetting;
+                exportSettings |= ExportSettingsEnum.IsDwhSource;
             }
             return exportSettings;
         }
@@ -245,7 +243,7 @@ namespace ZaldeTec.Services.ApplicationServices
         }
 
         [Obsolete("Метод пока что используется для спец апи. Вместо него использовать новый метод: GetApplicationsExportDataAsync")]
-        public async Task<IOperationResult<(ApplicationsExportViewModel Model, List<string> Links)>> GetApplicationsExportDataAsync(Guid[] appIds, bool needDataSourceExport, bool needSecurityRulesExport, CancellationToken cToken = default)
+        public async Task<IOperationResult<(ApplicationsExportViewModel ExportViewModel, List<string> CopiedFiles)>> GetApplicationsExportDataAsync(Guid[] appIds, bool needDataSourceExport, bool needSecurityRulesExport, CancellationToken cToken = default)
         {
             // Applications are matched by Guid, not by numeric id. The settings loaders are passed
             // as callbacks, and ToExportableAppAsync calls them for the dashboard item fields. A
@@ -356,7 +354,7 @@ namespace ZaldeTec.Services.ApplicationServices
         {
             return _db.DimensionFilterRelationships.AsNoTracking()
                 .Where(x => dashboardItemFilterIds.Contains(x.LeftFilterId) && dashboardItemFilterIds.Contains(x.RightFilterId))
-                .Select(x => x.Export(_mapper, ExportSettingsEnum.Skip))
+                .Select(x => x.Export(_mapper, ExportSettingsEnum.Default))
                 .ToListAsync(cToken);
         }
 

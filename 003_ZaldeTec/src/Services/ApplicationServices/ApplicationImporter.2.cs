@@ -10,7 +10,6 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DTOs.Auditable;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete.View;
@@ -46,7 +45,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
         }
         DataSource newDataSource;
         if (dataSourceView.Category == DataSourceCategory.DWH &&
-            dataSourceView.AccessDataType == AccessDataType.ReadOnly)
+            dataSourceView.AccessDataType == AccessDataType.Read)
         {
             // For a read-only DWH source nothing is saved. The view is rebuilt in memory only to
             // find a matching existing source, and dataset parameters are needed because the match
@@ -427,7 +426,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
                     {
                         ModelRelationshipType = modelRelationshipView.ModelRelationshipType.MapToModelRelationshipRawType()
                     },
-                    RelationshipTypeUsedInModel.ShadowPreview => new ModelRelationshipShadowPreview(),
+                    RelationshipTypeUsedInModel.Shadow => new ModelRelationshipShadowPreview(),
                     RelationshipTypeUsedInModel.None => throw new InvalidOperationException("Imported application contains relationships, but type used relationships set none."),
                     _ => throw new NotSupportedException($"{relationshipType} - it is an unsupported type for creating a model relationship.")
                 };

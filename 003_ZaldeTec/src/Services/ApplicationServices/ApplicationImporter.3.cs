@@ -12,7 +12,6 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.SerializationTypes.Export.ETL;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigs;
@@ -337,13 +336,13 @@ public sealed partial class ApplicationImporter : IApplicationImporter
         };
 
         await _auditService.AddSecurityAuditRecordAsync(
-            action: SecurityLoggableAction.ApplicationImport,
-            level: ImportanceLevel.Info,
-            entityName: "Application",
-            targetEntityTitle: string.Join(", ", dataCollection.NewApplicationNames),
-            targetEntityId: string.Join(", ", dataCollection.NewApplicationIds),
-            parameters: parameters,
-            result: "Success",
+            action: SecurityLoggableAction.ApplicationsImported,
+            importanceLevel: ImportanceLevel.Info,
+            operationObject: "Application",
+            operationObjectName: string.Join(", ", dataCollection.NewApplicationNames),
+            operationObjectAddress: string.Join(", ", dataCollection.NewApplicationIds),
+            changedParametersData: parameters,
+            operationResult: "Success",
             message: "Applications was imported");
 
         if (dataCollection.NewDataSourceIds.Count > 0)
@@ -355,12 +354,12 @@ public sealed partial class ApplicationImporter : IApplicationImporter
 
             await _auditService.AddSecurityAuditRecordAsync(
                 action: SecurityLoggableAction.DataSourcesImported,
-                level: ImportanceLevel.Info,
-                entityName: "DataSource",
-                targetEntityTitle: string.Join(", ", dataCollection.NewDataSourceNames),
-                targetEntityId: string.Join(", ", dataCollection.NewDataSourceIds),
-                parameters: dsParameters,
-                result: "Success",
+                importanceLevel: ImportanceLevel.Info,
+                operationObject: "DataSource",
+                operationObjectName: string.Join(", ", dataCollection.NewDataSourceNames),
+                operationObjectAddress: string.Join(", ", dataCollection.NewDataSourceIds),
+                changedParametersData: dsParameters,
+                operationResult: "Success",
                 message: "Data connections was imported");
         }
 
@@ -373,12 +372,12 @@ public sealed partial class ApplicationImporter : IApplicationImporter
 
             await _auditService.AddSecurityAuditRecordAsync(
                 action: SecurityLoggableAction.DataSetsImported,
-                level: ImportanceLevel.Info,
-                entityName: "DataSet",
-                targetEntityTitle: string.Join(", ", dataCollection.NewDataSetNames),
-                targetEntityId: string.Join(", ", dataCollection.NewDataSetIds),
-                parameters: dsParameters,
-                result: "Success",
+                importanceLevel: ImportanceLevel.Info,
+                operationObject: "DataSet",
+                operationObjectName: string.Join(", ", dataCollection.NewDataSetNames),
+                operationObjectAddress: string.Join(", ", dataCollection.NewDataSetIds),
+                changedParametersData: dsParameters,
+                operationResult: "Success",
                 message: "Datasets was imported");
         }
 

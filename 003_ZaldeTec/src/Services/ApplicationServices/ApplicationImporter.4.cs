@@ -1,4 +1,3 @@
-using CommonServices.Security.Cryptographer;
 using FluentValidation.Results;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -8,15 +7,12 @@ using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
-using ZaldeTec.Exceptions.Abstract;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Import;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.AppGUIEditor;
-using ZaldeTec.ViewModels.Application.JsonConverterModels;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using System.Text.Json.Nodes;
 using ZaldeTec.ViewModels.Application;
@@ -46,12 +42,12 @@ namespace ZaldeTec.Services.ApplicationServices
                 //Условия, что пользователь все таки есть
                 if (await _usersService.GetUserByIdAsync(ownerId) is null)
                 {
-                    return OperationResult.Error(new Exception(_localizer[nameof(UIResource.UserIsNotFound)].ToString()));
+                    return OperationResult.Error(new Exception(_localizer["UserIsNotFound"].ToString()));
                 }
 
                 if (!applicationsExportView.ApplicationViews.Any())
                 {
-                    return OperationResult.NotFound<ApplicationNotFoundException>(new ApplicationNotFoundException(_localizer[nameof(UIResource.ApplicationIsNotFound)].ToString()));
+                    return OperationResult.NotFound<ApplicationNotFoundException>(new ApplicationNotFoundException(_localizer["ApplicationIsNotFound"].ToString()));
                 }
 
                 ApplicationExportView applicationExportView = applicationsExportView.ApplicationViews[0];
@@ -95,7 +91,7 @@ namespace ZaldeTec.Services.ApplicationServices
         {
             if (!applicationsExportView.ApplicationViews.Any())
             {
-                return OperationResult.NotFound<ZaldeTec.ViewModels.Application.AdminPageViewModels.ApplicationImportPreviewResponseModel>(new Exception(_localizer[nameof(UIResource.ApplicationIsNotFound)].ToString()));
+                return OperationResult.NotFound<ZaldeTec.ViewModels.Application.AdminPageViewModels.ApplicationImportPreviewResponseModel>(new Exception(_localizer["ApplicationIsNotFound"].ToString()));
             }
 
             ApplicationExportView applicationExportView = applicationsExportView.ApplicationViews[0];

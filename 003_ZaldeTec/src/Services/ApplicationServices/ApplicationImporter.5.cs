@@ -18,8 +18,6 @@ using ZaldeTec.Resources.Localization;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Configs;
-using ZaldeTec.ViewModels.SqlQuery;
 using FilterBookmark = ZaldeTec.Database.Entities.FilterBookmark;
 using ZaldeTec.ViewModels.Application;
 
@@ -74,7 +72,7 @@ namespace ZaldeTec.Services.ApplicationServices {
                     if (dataCollection.ErrorResponses.Count > 0)
                     {
                         await OnErrorApplicationImport(dataCollection, emptyApps, cToken);
-                        return OperationResult.Error(dataCollection.ErrorResponses.Select(er => new Exception(er.Error)));
+                        return OperationResult.Error(new AggregateException(dataCollection.ErrorResponses.Select(er => new Exception(er.Error))));
                     }
                     await CreateApplicationDataSourcesAsync(applicationsExportView.ApplicationDataSourceViews, dataCollection);
                     await CreateApplicationDataSetsAsync(applicationsExportView.ApplicationDataSetViews, dataCollection);
@@ -135,7 +133,7 @@ namespace ZaldeTec.Services.ApplicationServices {
                 if (dataCollection.ErrorResponses.Count > 0)
                 {
                     await OnErrorApplicationImport(dataCollection, emptyApps, cToken);
-                    return OperationResult.Error(dataCollection.ErrorResponses.Select(er => new Exception(er.Error)));
+                    return OperationResult.Error(new AggregateException(dataCollection.ErrorResponses.Select(er => new Exception(er.Error))));
                 }
                 await transaction.CommitIfNotNullAsync(cToken);
             }

@@ -22,7 +22,6 @@ using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
-using ZaldeTec.Exceptions.Concrete.User;
 using ZaldeTec.Exceptions.Concrete.View;
 using ZaldeTec.Infrastructure.Converters.Interfaces;
 using ZaldeTec.Infrastructure.Extensions;
@@ -36,8 +35,6 @@ using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.MetaInformation;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
-using ZaldeTec.ViewModels.Application.Report;
 using ZaldeTec.ETL.SchemaBrowser.Services;
 using ZaldeTec.ViewModels.Application;
 using LoggableActions = ZaldeTec.Core.Enums.LoggableActions;
@@ -536,7 +533,7 @@ namespace ZaldeTec.Services.ApplicationServices
             {
                 // Both indexers throw KeyNotFoundException when the old dashboard item or field
                 // was not mapped, which fails the whole import.
-                drillState.DashboardItemId = dataCollection.OldDashboardItemIdToNew[drillState.DashboardItemId];
+                drillState.DashboardItemId = dataCollection.OldDashboardItemIdToNew[drillState.DashboardItemId]!.Value;
                 drillState.DashboardItemFieldId = dataCollection.OldItemFieldIdToNew[drillState.DashboardItemFieldId];
                 _db.DashboardItemDrillStates.Add(drillState);
                 await _db.SaveChangesAsync(cToken);
@@ -751,9 +748,9 @@ namespace ZaldeTec.Services.ApplicationServices
             // A data set without a loaded data source leaves the maps unchanged.
             if (dataSource is null)
                 return;
-            // Names of EvvivioEtl sources are not added to DataSourceNames. TryAdd keeps the
+            // Names of DWH sources are not added to DataSourceNames. TryAdd keeps the
             // first mapping when a source is seen again.
-            if (dataSource.Category is not DataSourceCategory.EvvivioEtl)
+            if (dataSource.Category is not DataSourceCategory.DWH)
             {
                 data.DataSourceNames.Add(dataSource.Name);
             }
