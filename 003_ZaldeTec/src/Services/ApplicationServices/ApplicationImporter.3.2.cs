@@ -7,7 +7,6 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Models.DataConfigsAdditional;
-using ZaldeTec.Models.DataConfigsAdditional.FieldDataSettings;
 using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
@@ -61,9 +60,9 @@ namespace ZaldeTec.Services.ApplicationServices
                             {
                                 // Each old-to-new data set name pair is applied in turn to the
                                 // text returned by the previous pass. The factories are passed by
-                                // ref, so whatever xxxImport stores in them carries over to the
-                                // later formulas of this application.
-                                expressionReferenceExpression.FormulaText = xxxImport(pair3, expressionReferenceExpression, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
+                                // ref, so whatever ReplaceDataSetNameInFormula stores in them
+                                // carries over to the later formulas of this application.
+                                expressionReferenceExpression.FormulaText = ReplaceDataSetNameInFormula(pair3.Key, pair3.Value, expressionReferenceExpression, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
                             }
 
                             // An existing matching expression is reused instead of inserting a
@@ -236,7 +235,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
                                     foreach (var pair3 in data.OldDataSetNameToNew)
                                     {
-                                        expressionView.FormulaText = xxxImport(pair3, expressionView, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
+                                        expressionView.FormulaText = ReplaceDataSetNameInFormula(pair3.Key, pair3.Value, expressionView, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
                                     }
 
                                     var expression = expressionView.Import(_mapper);
@@ -299,7 +298,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
                                                 foreach (var pair3 in data.OldDataSetNameToNew)
                                                 {
-                                                    field.DashboardItemMeasure.Expression.FormulaText = xxxImport(pair3, expressionView, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
+                                                    field.DashboardItemMeasure.Expression.FormulaText = ReplaceDataSetNameInFormula(pair3.Key, pair3.Value, expressionView, ref nameReplacerByRegexFactory, ref nameReplacerByTreeFactory);
                                                 }
 
                                                 var expression = field.DashboardItemMeasure.Expression.Import(_mapper);
