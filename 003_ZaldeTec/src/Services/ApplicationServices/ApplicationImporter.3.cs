@@ -520,14 +520,14 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             var isValidExistingDataSet = previewDataSet.IsValidExistingDataSet;
 
             datasets.Add(new ApplicationImportPreviewDatasetModel(
-                DataSetImportedId: dataSet.Id,
-                DataSetImportedName: dataSet.Name,
-                DataSetImportedIsDirect: dataSet.IsDirect,
-                DataSourceImportedId: dataSource.Id,
-                DataSourceImportedName: dataSource.Name,
-                ExistingDataSetId: isValidExistingDataSet ? ds?.Id : null,
-                ExistingDataSetName: isValidExistingDataSet ? ds?.Name : null,
-                IsDataSetIsDirectAreSame: isValidExistingDataSet && ds?.IsDirect == dataSet.IsDirect));
+                Id: dataSet.Id,
+                Name: dataSet.Name,
+                IsDirect: dataSet.IsDirect,
+                DataSourceId: dataSource.Id,
+                DataSourceName: dataSource.Name,
+                ExistentDatasetId: isValidExistingDataSet ? ds?.Id : null,
+                ExistentDatasetName: isValidExistingDataSet ? ds?.Name : null,
+                IsDirectDifferent: isValidExistingDataSet && ds?.IsDirect == dataSet.IsDirect));
         }
 
         return OperationResult.Success(new ApplicationImportPreviewResponseModel(
