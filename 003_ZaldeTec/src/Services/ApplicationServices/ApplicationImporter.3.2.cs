@@ -25,6 +25,7 @@ using System.Security.Claims;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.DataConfigsAdditional;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.FieldDataSettings;
+using ZaldeTec.Database.Entities.DataConfigsAdditional.ConditionalFormattingRules;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 
@@ -217,7 +218,7 @@ namespace ZaldeTec.Services.ApplicationServices
                                     // replaced through the map. This throws if the expression was
                                     // not mapped by the application references or by the custom
                                     // values of an earlier item.
-                                    newSettings.ExpressionId = data.OldExpressionIdToNew[newSettings.ExpressionId];
+                                    newSettings.ExpressionId = data.OldExpressionIdToNew[newSettings.ExpressionId!.Value];
                                     _db.DashboardItemVariableControlViewSettings.Add(newSettings);
                                     await _db.SaveChangesAsync(cToken);
                                 }
@@ -322,7 +323,7 @@ namespace ZaldeTec.Services.ApplicationServices
                                             // A dimension whose data set field has no new id gets
                                             // a null field, so it does not keep an id from the
                                             // exported source.
-                                            if (data.OldFieldIdToNew.TryGetValue(field.DashboardItemDimension.DataSetFieldId, out var newFieldId))
+                                            if (field.DashboardItemDimension.DataSetFieldId is int oldDataSetFieldId && data.OldFieldIdToNew.TryGetValue(oldDataSetFieldId, out var newFieldId))
                                                 newDimension.DataSetFieldId = newFieldId;
                                             else
                                                 newDimension.DataSetFieldId = null;
@@ -659,6 +660,31 @@ namespace ZaldeTec.Services.ApplicationServices
                     _logger.ErrorAppImport(e.ToString());
                     data.ErrorResponses.Add(new ErrorResponse($"Error while import Application {applicationView.Name}:{e.Message}"));
                 }
+            }
+
+            // Records each saved bookmark under its exported id, so that bookmark actions can be
+            // pointed at the new bookmark. The first mapping of an exported id is kept.
+            void Merge(Dictionary<int, FilterBookmark> bookmarksOldToNew)
+            {
+                foreach (var (oldBookmarkId, bookmark) in bookmarksOldToNew)
+                    data.OldBookmarkIdToNew.TryAdd(oldBookmarkId, bookmark.Id);
+            }
+
+            // A formatting rule names item fields of the exporting server; they are replaced by the
+            // imported fields. The indexer throws for a field that was not imported.
+            void HandleFormattingRuleForLine(LineSettingsConditionalFormattingRule rule) =>
+                rule.SourceFieldId = data.OldItemFieldIdToNew[rule.SourceFieldId];
+
+            void HandleFormattingRuleForMark(MarkSettingsConditionalFormattingRule rule) =>
+                rule.SourceFieldId = data.OldItemFieldIdToNew[rule.SourceFieldId];
+
+            void HandleFormattingRuleForItem(DashboardItemConditionalFormattingRule rule)
+            {
+                rule.SourceFieldId = data.OldItemFieldIdToNew[rule.SourceFieldId];
+                if (rule.MinFieldId.HasValue)
+                    rule.MinFieldId = data.OldItemFieldIdToNew[rule.MinFieldId.Value];
+                if (rule.MaxFieldId.HasValue)
+                    rule.MaxFieldId = data.OldItemFieldIdToNew[rule.MaxFieldId.Value];
             }
         }
     }
