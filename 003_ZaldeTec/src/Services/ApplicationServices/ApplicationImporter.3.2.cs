@@ -341,9 +341,11 @@ namespace ZaldeTec.Services.ApplicationServices
 
                                         if (field.Sort != null)
                                         {
-                                            var sort = field.Sort.Import(_mapper);
-                                            sort.DashboardItemFieldId = newField.Id;
-                                            _db.DashboardItemSorts.Add(sort);
+                                            foreach (var sort in field.Sort.Select(s => s.Import(_mapper)))
+                                            {
+                                                sort.DashboardItemFieldId = newField.Id;
+                                                _db.DashboardItemSorts.Add(sort);
+                                            }
                                             await _db.SaveChangesAsync(cToken);
                                         }
 
@@ -371,20 +373,24 @@ namespace ZaldeTec.Services.ApplicationServices
                                         // remapped only after the whole item is done.
                                         if (field.Sort != null)
                                         {
-                                            var sortView = field.Sort.Import(_mapper);
-                                            sortView.DashboardItemFieldId = newField.Id;
-                                            newSorts.Add(sortView);
+                                            foreach (var sortView in field.Sort.Select(s => s.Import(_mapper)))
+                                            {
+                                                sortView.DashboardItemFieldId = newField.Id;
+                                                newSorts.Add(sortView);
+                                            }
                                         }
 
                                         if (field.PivotDataSettings != null)
                                         {
-                                            var newSettings = field.PivotDataSettings.Import(_mapper);
-                                            newSettings.DashboardItemFieldId = newField.Id;
-                                            // The nested sort receives the same field id. It is
-                                            // saved through the same Add together with its
-                                            // settings.
-                                            newSettings.Sort.DashboardItemFieldId = newField.Id;
-                                            _db.DashboardItemPivotDataSettings.Add(newSettings);
+                                            foreach (var newSettings in field.PivotDataSettings.Select(p => p.Import(_mapper)))
+                                            {
+                                                newSettings.DashboardItemFieldId = newField.Id;
+                                                // The nested sort receives the same field id. It is
+                                                // saved through the same Add together with its
+                                                // settings.
+                                                newSettings.Sort.DashboardItemFieldId = newField.Id;
+                                                _db.DashboardItemPivotDataSettings.Add(newSettings);
+                                            }
                                             await _db.SaveChangesAsync(cToken);
                                         }
 
@@ -493,12 +499,10 @@ namespace ZaldeTec.Services.ApplicationServices
 
                                 foreach (var setting in containerItemView.TotalModeDataSettingsExportViews.Select(view =>
                                 {
-                                    var newSetting = view.DashboardItemDataSettings.Import(_mapper);
+                                    var result = view.Import(_mapper);
                                     // The data settings are attached to the result, so both rows
                                     // are inserted by one Add.
-                                    newSetting.DashboardItemId = data.OldDashboardItemIdToNew[view.DashboardItemDataSettings.DashboardItemId].Value;
-                                    var result = view.Import(_mapper);
-                                    result.DashboardItemDataSettings = newSetting;
+                                    result.DashboardItemDataSettings.DashboardItemId = data.OldDashboardItemIdToNew[view.DashboardItemId].Value;
 
                                     if (view.DashboardItemFieldId != null && data.OldFieldIdToNew.TryGetValue(view.DashboardItemFieldId.Value, out var value)) result.DashboardItemFieldId = value;
 
