@@ -523,11 +523,12 @@ namespace ZaldeTec.Services.ApplicationServices
                                     }).ToList();
                                     foreach (var action in ls)
                                     {
-                                        // An action with no target dashboard counts as Reload. A
-                                        // Navigate target that is not in OldDashboardIdToNew is
-                                        // set to null. Every dashboard of this application was
-                                        // added to that map in the first pass.
-                                        var dashboardActionType = action.DashboardId == null ? DashboardItemActionType.Reload : DashboardItemActionType.Navigate;
+                                        // An action with no target dashboard is an external link
+                                        // (ExternalNavigate). A Navigate target that is not in
+                                        // OldDashboardIdToNew is set to null. Every dashboard of
+                                        // this application was added to that map in the first
+                                        // pass.
+                                        var dashboardActionType = action.DashboardId == null ? DashboardItemActionType.ExternalNavigate : DashboardItemActionType.Navigate;
                                         if (dashboardActionType == DashboardItemActionType.Navigate)
                                         {
                                             if (action.DashboardId != null && data.OldDashboardIdToNew.TryGetValue(action.DashboardId.Value, out var value))
