@@ -69,13 +69,12 @@ namespace ZaldeTec.Services.ApplicationServices
 
                 int directoryId = await _db.Directories.Where(e => (int)e.DirectoryType == 1 && e.OwnerId == ownerId).Select(e => e.Id).FirstAsync(cToken);
 
-                return await ProcessImportApplicationsAsync(ownerId,
-                    [new AppImportInfo() { Id = applicationExportView.Id, DirectoryId = directoryId }],
+                return await ImportApplicationsAsync([new AppImportInfo() { Id = applicationExportView.Id, DirectoryId = directoryId }],
                     applicationsExportView,
-                    needDataSourceExport,
-                    applicationsExportView.SecurityRuleExportViews.Any(),
-                    importModel.FileName,
+                    ownerId,
                     importDataCollections,
+                    needDataSourceExport,
+                    importModel.FileName,
                     cToken);
             }
             catch (Exception exception)
@@ -186,7 +185,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
             applicationsExportView.FilterByApplicationIds(applications.Select(s => s.Id));
 
-            return await ProcessImportApplicationsAsync(ownerId, applications, applicationsExportView, needDataSourceExport, exportSecurityRules, filePath, importDataCollections, cToken);
+            return await ImportApplicationsAsync(applications, applicationsExportView, ownerId, importDataCollections, needDataSourceExport, filePath, cToken);
         }
     }
 }
