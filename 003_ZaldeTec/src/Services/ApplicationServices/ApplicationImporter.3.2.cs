@@ -6,8 +6,6 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Database.Entities.DataConfigs;
-using ZaldeTec.Models.DataConfigsAdditional;
-using ZaldeTec.Models.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Services.ApplicationServices.ApplicationImporting;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
