@@ -12,9 +12,9 @@ namespace ZaldeTec.Services.ApplicationServices;
 
 public sealed partial class ApplicationImporter
 {
-	public async Task<IOperationResult<ApplicationImportPreviewResponseModel>> GetPreviewAsync(
-		ApplicationsExportViewModel applicationsExportView,
+	public async Task<IOperationResult<ApplicationImportPreviewResponseModel>> ImportPreviewAsync(
 		string fileName,
+		ApplicationsExportViewModel applicationsExportView,
 		CancellationToken cToken
 	)
 	{
@@ -35,7 +35,7 @@ public sealed partial class ApplicationImporter
 				.ToArray();
 
 			IOperationResult<Dictionary<string, DataSet>> dataSetsResult =
-				await GetDataSetsByNamesAsync(dataSetViews.Select(s => s.dataSet.Name).ToArray(), cToken);
+				await FetchDatasetsByNamesAsync(dataSetViews.Select(s => s.dataSet.Name).ToArray(), cToken);
 
 			switch (dataSetsResult.Status)
 			{
