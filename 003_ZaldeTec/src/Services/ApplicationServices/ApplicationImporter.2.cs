@@ -116,14 +116,13 @@ public sealed partial class ApplicationImporter : IApplicationImporter
 
             newDataSource.OwnerId = ownerId;
 
-            // Scheme parameters from the exporting system are not kept. File and Text sources get
-            // theirs from _databaseSettings below.
+            // Scheme parameters from the exporting system are not kept. File sources get theirs
+            // from _databaseSettings below.
             newDataSource.Parameters = newDataSource.Parameters.Where(p => !string.Equals(p.Name, "DWHSchemeName")
                     && !string.Equals(p.Name, "FileTempTableDWHSchemeName"))
                 .ToList();
 
-            if (newDataSource.Category == DataSourceCategory.File ||
-                newDataSource.Category == DataSourceCategory.Text)
+            if (newDataSource.Category == DataSourceCategory.File)
             {
                 newDataSource.AddDatabaseSchemeParameters(_databaseSettings);
             }
@@ -147,7 +146,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
     {
         //получаем список всех схем из импортируемых наборов данных
         var importSchemasList = dataSets
-            .Where(dataSet => dataSet.Type != EtlTableType.FromFile)
+            .Where(dataSet => dataSet.Type != EtlTableType.Calendar)
             .Select(dataSet => dataSet.Parameters
                 .First(f => f.Name.Equals("SchemaName", StringComparison.OrdinalIgnoreCase)))
             .Select(parameter => parameter.Value)
@@ -168,7 +167,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
             // Intersect returns distinct names and importSchemasList is a set, so equal counts
             // mean every imported schema exists in this view. For example, imported {a, b} matches
             // a view with {a, b, c} (2 == 2) but not one with {a} (1 != 2). Names are compared
-            // case-sensitively. If every imported dataset is FromFile, the set is empty and the
+            // case-sensitively. If every imported dataset is a calendar, the set is empty and the
             // first candidate matches (0 == 0).
             if (dwhSchemes.Intersect(importSchemasList).Count() == importSchemasList.Count)
             {
@@ -202,7 +201,7 @@ public sealed partial class ApplicationImporter : IApplicationImporter
                     // Moves every parameter onto the newly created dataset.
                     dataSetParam.EtlTableId = newDataSetId;
                 }
-                if (dataSetView.Type == EtlTableType.FromFile)
+                if (dataSetView.Type == EtlTableType.Calendar)
                 {
                     DataSetParameter? fieldIdParam = dataSetParams.SingleOrDefault(p => p.Name == "FieldId");
                     int? sourceDataSetId = null;

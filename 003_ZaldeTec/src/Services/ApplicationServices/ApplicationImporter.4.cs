@@ -22,7 +22,7 @@ namespace ZaldeTec.Services.ApplicationServices
     public sealed partial class ApplicationImporter : IApplicationImporter
     {
 
-        public async Task<IOperationResult> ImportApplicationAsync(ApplicationImportRequestModel importModel,
+        public async Task<IOperationResult> ImportApplicationsAsync(ApplicationImportRequestModel importModel,
             ApplicationsExportViewModel applicationsExportView,
             CancellationToken cToken = default)
         {
@@ -153,9 +153,10 @@ namespace ZaldeTec.Services.ApplicationServices
                 .ToListAsync(cToken)).ToDictionary(ds => ds.Name, ds => ds));
         }
 
-        public async Task<IOperationResult> ImportApplicationsAsync(string ownerId, List<AppImportInfo> applications,
+        public async Task<IOperationResult> ImportApplicationsAsync(List<AppImportInfo> applications,
             ApplicationsExportViewModel applicationsExportView,
             bool needDataSourceExport,
+            string ownerId,
             bool exportSecurityRules,
             string filePath,
             CancellationToken cToken = default)

@@ -31,7 +31,7 @@ public sealed partial class ApplicationImporter
 
 			var dataSetViews = applicationsExportView.DataSourceViews
 				.SelectMany(ds => ds.DataSetViews.Select(dataSet => new { dataSource = ds, dataSet }))
-				.Where(d => d.dataSet.Type != EtlTableType.Temporary)
+				.Where(d => d.dataSet.Type != EtlTableType.SubDatasetsRoot)
 				.ToArray();
 
 			IOperationResult<Dictionary<string, DataSet>> dataSetsResult =

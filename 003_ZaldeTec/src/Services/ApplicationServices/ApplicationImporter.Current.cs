@@ -54,13 +54,18 @@ using ZaldeTec.Formulas.Exceptions;
 using ZaldeTec.Formulas.Helpers.NameReplacers;
 using ZaldeTec.Formulas.Helpers.NameReplacers.Interfaces;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
-using ZaldeTec.Exceptions;
+using ZaldeTec.Core.Infrastructure.Helpers;
+using ZaldeTec.Exceptions.Concrete;
+using ZaldeTec.Exceptions.Concrete.Import;
+using ZaldeTec.Services.Interfaces.Users;
 
-// The current ApplicationImporter's constructor, fields and the helpers its current pieces call
-// (.2.cs, .3.2.cs, .4.cs, .5.cs, .6.2.cs), copied as they stand from ApplicationImporter.cs and
-// ApplicationImporter.3.cs: those two files are kept out of the build because they mix these members
-// with another code line's methods (ImportApplicationsAsync on RptReports, Styles, ...; the older
-// UpdateRelatedFieldsAsync, ImportPreviewAsync and ImportApplicationAsync) on tables no part holds.
+// The current ApplicationImporter's constructor, fields, entry methods and the helpers its current
+// pieces call (.2.cs, .3.2.cs, .5.cs, .6.2.cs), copied as they stand from ApplicationImporter.cs,
+// ApplicationImporter.3.cs and ApplicationImporter.4.cs: those files are kept out of the build because
+// they mix these members with another code line's methods on tables and types no part holds
+// (ImportApplicationsAsync of .cs on RptReports, Styles, ...; the older UpdateRelatedFieldsAsync,
+// ImportPreviewAsync and ImportApplicationAsync of .3.cs; GetImportPreviewAsync of .4.cs). The entry
+// methods of .4.cs carry the interface's names and parameter order.
 namespace ZaldeTec.Services.ApplicationServices
 {
     public sealed partial class ApplicationImporter : IApplicationImporter
@@ -117,6 +122,113 @@ namespace ZaldeTec.Services.ApplicationServices
             _schemaBrowserService = schemaBrowserService;
             _dataSetMetaInformationService = dataSetMetaInformationService;
             _dataTransferJobsInfosService = dataTransferJobsInfosService;
+        }
+
+        public async Task<IOperationResult> ImportApplicationAsync(ApplicationImportRequestModel importModel,
+            ApplicationsExportViewModel applicationsExportView,
+            CancellationToken cToken = default)
+        {
+            try
+            {
+                string ownerId;
+
+                if (!string.IsNullOrEmpty(importModel.OwnerId))
+                {
+                    ownerId = importModel.OwnerId;
+                }
+                else
+                {
+                    ownerId = await _usersService.GetCurrentUserIdAsync(cToken);
+                }
+
+                //Условия, что пользователь все таки есть
+                if (await _usersService.GetUserByIdAsync(ownerId) is null)
+                {
+                    return OperationResult.Error(new Exception(_localizer["UserIsNotFound"].ToString()));
+                }
+
+                if (!applicationsExportView.ApplicationViews.Any())
+                {
+                    return OperationResult.NotFound<ApplicationNotFoundException>(new ApplicationNotFoundException(_localizer["ApplicationIsNotFound"].ToString()));
+                }
+
+                ApplicationExportView applicationExportView = applicationsExportView.ApplicationViews[0];
+
+                applicationsExportView.FilterByApplicationIds(applicationExportView.Id.ToArraySingleElement());
+
+                applicationExportView.Name = importModel.Name;
+                applicationExportView.Description = importModel.ImportDescription ? applicationExportView.Description : null;
+                applicationExportView.Icon = importModel.ImportIcon ? applicationExportView.Icon : null;
+
+                bool needDataSourceExport = !applicationsExportView.ApplicationDataSetViews.IsNullOrEmpty();
+
+                ImportDataCollections importDataCollections = await ImportDataCollections.CreateImportDataCollectionsAsync(_db, cToken);
+
+                foreach (var e in importModel.Datasets.Where(e => e.ExistentDatasetId.HasValue))
+                {
+                    importDataCollections.ExistingDatasetIds.TryAdd(e.Id, e.ExistentDatasetId.Value);
+                }
+
+                int directoryId = await _db.Directories.Where(e => (int)e.DirectoryType == 1 && e.OwnerId == ownerId).Select(e => e.Id).FirstAsync(cToken);
+
+                return await ImportApplicationsAsync([new AppImportInfo() { Id = applicationExportView.Id, DirectoryId = directoryId }],
+                    applicationsExportView,
+                    ownerId,
+                    importDataCollections,
+                    needDataSourceExport,
+                    importModel.FileName,
+                    cToken);
+            }
+            catch (Exception exception)
+            {
+                _logger.LogError(exception, "Ошибка при импорте приложения");
+                return OperationResult.Error(exception);
+            }
+        }
+
+        public async Task<IOperationResult<Dictionary<string, DataSet>>> FetchDatasetsByNamesAsync(string[] names, CancellationToken cToken = default)
+        {
+            return names.Length == 0
+                ? OperationResult.Success(new Dictionary<string, DataSet>())
+                : names.Any(string.IsNullOrWhiteSpace)
+                ? OperationResult.Error<Dictionary<string, DataSet>>(new Exception("Имя набора данных не может быть пустым."))
+                : OperationResult.Success((await _db.DataSets
+                .Where(ds => names.Contains(ds.Name))
+                .ToListAsync(cToken)).ToDictionary(ds => ds.Name, ds => ds));
+        }
+
+        public async Task<IOperationResult> ImportApplicationsAsync(string ownerId, List<AppImportInfo> applications,
+            ApplicationsExportViewModel applicationsExportView,
+            bool needDataSourceExport,
+            bool exportSecurityRules,
+            string filePath,
+            CancellationToken cToken = default)
+        {
+            var directoryIds = applications.Select(s => s.DirectoryId).Distinct().ToList();
+
+            var checkExistenceDirectoryIds = await _db.Directories.Where(w => directoryIds.Contains(w.Id)).Select(s => s.Id).ToListAsync(cToken);
+
+            if (checkExistenceDirectoryIds.Count != directoryIds.Count)
+            {
+                var notFoundIds = directoryIds.Where(x => !checkExistenceDirectoryIds.Contains(x)).ToArray();
+                var idsString = string.Join(", ",
+                    Array.ConvertAll(notFoundIds, x => x.ToString())
+                );
+                var ex = new DirectoryDoesNotExistException(_localizer["DirectoryDoesNotExist", idsString].ToString());
+                return OperationResult.Error(ex);
+            }
+
+            if (applicationsExportView.DataSourceViews.Count == 0 & needDataSourceExport == true)
+            {
+                var ex = new DirectoryDoesNotExistException(_localizer["ErrorDataSourceExport"].ToString());
+                return OperationResult.Error(ex);
+            }
+
+            ImportDataCollections importDataCollections = await ImportDataCollections.CreateImportDataCollectionsAsync(_db, cToken);
+
+            applicationsExportView.FilterByApplicationIds(applications.Select(s => s.Id));
+
+            return await ImportApplicationsAsync(applications, applicationsExportView, ownerId, importDataCollections, needDataSourceExport, filePath, cToken);
         }
 
         // Обработака ошибки при создании нового приложения
@@ -243,7 +355,7 @@ namespace ZaldeTec.Services.ApplicationServices
                                 foreach (var fieldView in dataSetView.FieldViews)
                                 {
                                     var view = fieldView;
-                                    // A missing alias throws. The catch at 632 records it, and the
+                                    // A missing alias throws. The catch below records it, and the
                                     // remaining fields of this data set stay unmapped.
                                     var existField = existFields.FirstOrDefault(dsf => dsf.ColumnAlias == view.ColumnAlias && dsf.EtlTableId == existDataSetId)
                                                      ?? throw new NotSupportedException($"Не найден DataSetField по ColumnAlias: {fieldView.ColumnAlias} в DataSetId: {existDataSetId}");
@@ -283,7 +395,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
                                 // SingleOrDefault throws when several application links exist for
                                 // this data set, and the OldAppIdToNew indexer throws when the
-                                // linked application was not mapped. Either way the catch at 632
+                                // linked application was not mapped. Either way the catch below
                                 // records the error.
                                 if (applicationsExportViewModel.ApplicationDataSetViews.SingleOrDefault(v => v.DataSetId == dataSetView.Id)?.ApplicationId is {} appId)
                                 {
@@ -327,7 +439,7 @@ namespace ZaldeTec.Services.ApplicationServices
                             await _db.SaveChangesAsync(cToken);
                             // Fields are paired by position: the k-th export field maps to the
                             // k-th imported field. This holds only because Select keeps the order
-                            // of FieldViews, and the ids are read after the save at 616 assigned
+                            // of FieldViews, and the ids are read after the save above assigned
                             // them.
                             for (int k = 0; k < dataSetView.FieldViews.Count; k++)
                             {
@@ -589,12 +701,14 @@ namespace ZaldeTec.Services.ApplicationServices
             var filterBookmarks = new Dictionary<int, FilterBookmark>();
             // Only filter bookmarks are imported. The result is keyed by old bookmark id, and a
             // repeated id makes Add throw ArgumentException.
-            foreach (var bookmarkView in bookmarksViews.Where(b => b.Type == DirectoryType.Filter))
+            foreach (var bookmarkView in bookmarksViews.Where(b => !b.IsAnalyticalNote))
             {
                 var newAppFilterBookmark = bookmarkView.Import(_mapper);
                 newAppFilterBookmark.OwnerId = ownerId;
                 newAppFilterBookmark.ApplicationId = appId;
-                newAppFilterBookmark.DashboardId = dashboardId;
+                // Every bookmark belongs to a dashboard (FilterBookmark.DashboardId is required), so the
+                // application-level call, which passes no dashboard, finds no bookmark to move.
+                newAppFilterBookmark.DashboardId = dashboardId ?? newAppFilterBookmark.DashboardId;
                 filterBookmarks.Add(bookmarkView.Id, newAppFilterBookmark);
             }
 
