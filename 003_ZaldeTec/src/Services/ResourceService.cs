@@ -36,7 +36,8 @@ public partial class ResourceService : IResourceService
     /// <summary>
     /// This table lists the operations each resource type allows. It is the single source for
     /// GetResourceTypeModifiers and GetModifiersForResources. Visualization has no View, and a type
-    /// missing from the table makes GetModifiersForResources return an error.
+    /// missing from the table makes GetModifiersForResources return an error. The lists are those
+    /// of ResourceServiceProxy.ResourceTypeModifiers, which name the current resource types and operations.
     /// </summary>
     private static readonly IReadOnlyDictionary<ResourceType, IReadOnlyList<AllowOperationType>>
         ResourceTypeModifiers =
@@ -44,56 +45,57 @@ public partial class ResourceService : IResourceService
             {
                 { ResourceType.Directory,
                     new List<AllowOperationType>
-                        { AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete } },
+                        { AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
+                          AllowOperationType.Publish, AllowOperationType.ChangeOwner } },
                 { ResourceType.Application,
                     new List<AllowOperationType>
                     {
-                        AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
-                        AllowOperationType.ImportModel, AllowOperationType.ImportPlugin
+                        AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
+                        AllowOperationType.Publish, AllowOperationType.ChangeOwner, AllowOperationType.Duplicate, AllowOperationType.Export,
+                        AllowOperationType.ExportData
                     } },
                 { ResourceType.Dashboard,
                     new List<AllowOperationType>
                     {
-                        AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
-                        AllowOperationType.ImportModel
+                        AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
+                        AllowOperationType.Duplicate
                     } },
                 { ResourceType.DataSource, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
+                    AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete
                 } },
                 { ResourceType.DataSet, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
-                    AllowOperationType.ImportModel
+                    AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete,
+                    AllowOperationType.Duplicate
                 } },
                 { ResourceType.User, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
+                    AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete
                 } },
-                { ResourceType.System,new List<AllowOperationType>
+                { ResourceType.License, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update
+                    AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete
                 } },
-                { ResourceType.ApplicationHealthCheck,new List<AllowOperationType>
+                { ResourceType.Model, new List<AllowOperationType>
                 {
-                    AllowOperationType.Read, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Update
                 } },
-                { ResourceType.Node, new List<AllowOperationType>
+                { ResourceType.DataSetField, new List<AllowOperationType>
                 {
-                    AllowOperationType.Read, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Update
                 } },
-                { ResourceType.Plugin, new List<AllowOperationType>
+                { ResourceType.DashboardItem, new List<AllowOperationType>
                 {
-                    AllowOperationType.Read, AllowOperationType.Create
+                    AllowOperationType.Read, AllowOperationType.Update
                 } },
                 { ResourceType.Theme, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Read, AllowOperationType.Create, AllowOperationType.Update,
-                    AllowOperationType.ImportModel
+                    AllowOperationType.Create
                 } },
                 { ResourceType.Visualization, new List<AllowOperationType>
                 {
-                    AllowOperationType.Manage, AllowOperationType.Create, AllowOperationType.Update
+                    AllowOperationType.Create, AllowOperationType.Update, AllowOperationType.Delete
                 } }
             };
     #endregion
@@ -123,9 +125,8 @@ public partial class ResourceService : IResourceService
     {
         List<ResourceViewRecord> resources;
 
-        // The int is cast without a range check. Any value with no case here, including System,
-        // Node, Plugin, Visualization and undefined numbers, falls to default and returns an empty
-        // list.
+        // The int is cast without a range check. Any value with no case here, including
+        // Visualization and undefined numbers, falls to default and returns an empty list.
         switch ((ResourceType)id)
         {
             case ResourceType.Directory:
@@ -137,20 +138,10 @@ public partial class ResourceService : IResourceService
                 break;
 
             case ResourceType.Application:
-                // For applications the Value is ExternalId. The health-check case below uses the
-                // database Id for the same rows, so the two types produce different values for the
-                // same application.
+                // For applications the Value is ExternalId.
                 resources = await _db.Applications
                     .Where(x => x.Directory.DirectoryType == DirectoryType.Shared)
                     .OrderBy(o => o.Name).Select(s => new ResourceViewRecord(s.Name, s.ExternalId.ToString(), s.Directory.Name))
-                    .ToListAsync(cToken);
-
-                break;
-
-            case ResourceType.ApplicationHealthCheck:
-                resources = await _db.Applications
-                    .Where(x => x.Directory.DirectoryType == DirectoryType.Shared)
-                    .OrderBy(o => o.Name).Select(s => new ResourceViewRecord(s.Name, s.Id.ToString(), null))
                     .ToListAsync(cToken);
 
                 break;
@@ -179,8 +170,7 @@ public partial class ResourceService : IResourceService
                 break;
 
             case ResourceType.DataSet:
-                // Data sets of type EtlKpi are never listed as resources.
-                resources = await _db.DataSets.Where(x => x.Type != DataSetType.EtlKpi)
+                resources = await _db.DataSets
                     .OrderBy(o => o.Name).Select(s => new ResourceViewRecord(s.Name, s.Id.ToString(), s.DataSource.Name))
                     .ToListAsync(cToken);
 
@@ -369,7 +359,6 @@ public partial class ResourceService : IResourceService
                         break;
 
                     case ResourceType.Application:
-                    case ResourceType.ApplicationHealthCheck:
 
                         # region Application
                         
@@ -557,9 +546,7 @@ public partial class ResourceService : IResourceService
 
                         # region DataSet
 
-                        // EtlKpi data sets are excluded from the Name and Resource.Id lists,
-                        // matching GetResourcesByTypeAsync.
-                        var dataSets = _db.DataSets.Include(x => x.DataSource).Where(x => x.Type != DataSetType.EtlKpi);
+                        var dataSets = _db.DataSets.Include(x => x.DataSource);
                         switch (option.ResourceAttribute)
                         {
                             case ResourceConstants.NAME:
@@ -578,9 +565,7 @@ public partial class ResourceService : IResourceService
                                 var usersDictionaryForDataSets =
                                     await _usersService.GetUserNamesByIdsDictionary(cToken);
 
-                                // This reads all data sets, not the dataSets query above. Owners
-                                // of EtlKpi data sets are therefore offered here, although the
-                                // Name and Resource.Id lists leave those data sets out.
+                                // This reads all data sets, not the dataSets query above.
                                 var ownerIds = await _db.DataSets
                                     .Select(x => x.OwnerId)
                                     .Distinct()
@@ -637,7 +622,7 @@ public partial class ResourceService : IResourceService
                         break;
 
                     default:
-                        // Types with no attribute branch (System, Node, Plugin) return an empty
+                        // Types with no attribute branch return an empty
                         // list here. They never reach the IsDirect and DataSourceType switch
                         // below.
                         return OperationResult.Success(Array.Empty<ResourceAttribute>() as IEnumerable<ResourceAttribute>);
@@ -863,12 +848,11 @@ public partial class ResourceService : IResourceService
 
     public async Task<List<string>> GetResourceNamesByListIdsAsync(ResourceType type, List<string> sourceIds)
     {
-        // Application and ApplicationHealthCheck read the same table. User, System, Node and
-        // Plugin have no source here and throw ArgumentOutOfRangeException.
+        // User and the other types with no table here throw ArgumentOutOfRangeException.
         IQueryable<IResource<int>> source = type switch
         {
             ResourceType.Directory => _db.Directories,
-            ResourceType.Application or ResourceType.ApplicationHealthCheck => _db.Applications,
+            ResourceType.Application => _db.Applications,
             ResourceType.Dashboard => _db.Dashboards,
             ResourceType.DataSource => _db.DataSources,
             ResourceType.DataSet => _db.DataSets,

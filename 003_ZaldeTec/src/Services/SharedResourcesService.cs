@@ -184,46 +184,40 @@ public sealed class SharedResourcesService : ISharedResourcesService
     /// </summary>
     public async Task<PagedList<SharedResourceViewModel>> GetPageAsync(SharedResourcePageRequest request)
     {
-        // The includes load the resource together with its dashboard item, tab, dashboard,
-        // application and directory.
+        // The resource is projected with the names of its dashboard item, dashboard, application
+        // and directory; the request's filters, search text (the name) and sort apply to that
+        // projection.
         var resourceQuery = _db.SharedResources
-            .Include(x => x.DashboardItem.DashboardTab.Dashboard)
-            .Include(x => x.Application.Directory)
-            .AsQueryable();
-
-        // Only null skips the search filter. A match in any of the four names keeps the row.
-        if (request.Search is not null)
-        {
-            resourceQuery = resourceQuery.Where(x =>
-                x.Name.Contains(request.Search) ||
-                x.DashboardItem.Name.Contains(request.Search) ||
-                x.Application.Name.Contains(request.Search) ||
-                x.Application.Directory.Name.Contains(request.Search));
-        }
-
-        // With no order column, pages follow whatever row order the database returns.
-        if (!string.IsNullOrEmpty(request.OrderColumn))
-        {
-            resourceQuery = resourceQuery.OrderByColumn(request.OrderColumn, request.OrderBy);
-        }
-
-        // Paging and projection both run in the database, so only the listed fields of one page
-        // are read.
-        return await resourceQuery
-            .Paginate(request)
             .Select(x => new SharedResourceViewModel
             {
                 Id = x.Id,
                 Name = x.Name,
-                TabName = x.DashboardItem.DashboardTab.Name,
-                DashboardName = x.DashboardItem.DashboardTab.Dashboard.Name,
-                IsDashboardIntoAnApp = x.DashboardItem.DashboardTab.Dashboard.IsIntoApplication,
-                DashboardItemName = x.DashboardItem.Name,
-                ApplicationName = x.Application.Name,
-                DirectoryName = x.Application.Directory.Name,
+                Description = x.Description,
+                OwnerId = x.OwnerId,
+                IsAuthNeeded = x.IsAuthNeeded,
+                IsDateLimited = x.IsDateLimited,
+                DateLimit = x.DateLimit,
                 IsEnabled = x.IsEnabled,
-            })
-            .ToPagedListAsync();
+                ResourceType = x.ResourceType,
+                DateCreated = x.DateCreated,
+                DirectoryId = x.DirectoryId,
+                DirectoryName = _db.Directories.Where(d => d.Id == x.DirectoryId).Select(d => d.Name).FirstOrDefault(),
+                ApplicationId = _db.Applications.Where(a => a.Id == x.ApplicationId).Select(a => a.ExternalId).FirstOrDefault(),
+                ApplicationName = _db.Applications.Where(a => a.Id == x.ApplicationId).Select(a => a.Name).FirstOrDefault(),
+                DashboardId = x.DashboardId,
+                DashboardName = _db.Dashboards.Where(d => d.Id == x.DashboardId).Select(d => d.Name).FirstOrDefault(),
+                DashboardItemId = x.DashboardItemId,
+                DashboardItemName = x.DashboardItem.Title,
+                GraphType = x.DashboardItem.GraphType,
+            });
+
+        // Paging and projection both run in the database, so only the listed fields of one page
+        // are read.
+        return await resourceQuery
+            .ApplyFilter(request)
+            .ApplySearchFilter(request, true)
+            .ApplyOrdering(request)
+            .ToPagedListAsync(request);
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Text.Json;
+using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.ViewSettings;
 using ZaldeTec.Database.Models.DashboardItem;
@@ -12,7 +13,7 @@ namespace ZaldeTec.Database.Entities;
 /// A visual element of a dashboard. Items can nest: ParentItemId points at the containing item and
 /// ChildItems lists the items it contains. The graph and data settings are jsonb documents.
 /// </summary>
-public class DashboardItem
+public class DashboardItem : IEntity<int>
 {
     [Key]
     public int Id { get; set; }

@@ -125,30 +125,54 @@ public sealed partial class DashboardService
 
     public async Task<IOperationResult<List<FavouriteDashboard>>> GetFavouriteDashboards(ClaimsPrincipal user)
     {
-        var userId = user.UserId();
+        var userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
 
         try
         {
-            // Only dashboards the user marked as favourite, and only from applications whose
-            // sharing type is Disabled or View. No tracking because the rows are projected and
-            // never saved.
-            var dashboards = await _db.Dashboards.Include(w => w.Application.User)
-                .Where(w => w.UserFavouriteDashboards.Any(w => w.UserId == userId))
-                .Where(w => w.Application.SharingType == SharingType.Disabled || w.Application.SharingType == SharingType.View)
-                .AsNoTracking()
-                .Select(w => new FavouriteDashboard
+            // The user's most visited dashboards (as DashboardService.8.cs builds them): every
+            // visited dashboard and its application are filtered by read access first, so the ten
+            // are picked from readable dashboards only, the most visited first.
+            var dashboardVisits = _db.DashboardVisits
+                .Include(i => i.Dashboard)
+                .ThenInclude(d => d.Application)
+                .Where(fd => fd.UserId == userId);
+
+            var dashboards = await dashboardVisits.Select(x => x.Dashboard).ToListAsync();
+            var accessibleDashboards = await _accessCheckerFacade.WithTrace("Filter favourite dashboards by access")
+                .AddAccessFilterAsync<Dashboard, int>(dashboards, AllowOperationType.Read);
+
+            var applications = await dashboardVisits.Select(x => x.Dashboard.Application).ToListAsync();
+            var accessibleApplications = await _accessCheckerFacade.WithTrace("Filter favourite dashboard applications by access")
+                .AddAccessFilterAsync<Application, int>(applications, AllowOperationType.Read);
+
+            var accessibleDashboardIds = accessibleDashboards.Select(x => x.Id).ToList();
+            var accessibleApplicationIds = accessibleApplications.Select(x => x.Id).ToList();
+            dashboardVisits = dashboardVisits
+                .Where(x => accessibleDashboardIds.Contains(x.DashboardId) && accessibleApplicationIds.Contains(x.Dashboard.ApplicationId))
+                .OrderByDescending(fd => fd.VisitCount)
+                .Take(10);
+
+            var dashboardsForOperations = await dashboardVisits.Select(x => x.Dashboard).ToListAsync();
+            var operationsDictionary = await _accessCheckerFacade
+                .WithTrace("Calculate favourite dashboard access modifiers")
+                .GetAccessOperationsStringAsync<Dashboard, int>(dashboardsForOperations);
+            var operationsDictionaryLookup = operationsDictionary.ToDictionary(kv => kv.Key.Id, kv => kv.Value);
+
+            var userFavouriteDashboards = _db.FavouriteDashboards.Where(w => w.UserId == userId);
+
+            var visited = await dashboardVisits
+                .Select(d => new
                 {
-                    Id = w.Id,
-                    Name = w.Name,
-                    AccessToEdit = w.Application.UserId == userId || w.Application.IsAdmin(userId),
-                    ApplicationId = w.Application.ExternalId,
-                    ApplicationName = w.Application.Title,
-                    ApplicationOwnerName = w.Application.User.FullName,
-                    ChangedAt = w.ChangedAt == null ? w.CreateAt : w.ChangedAt.Value
+                    d.Dashboard.Id, d.Dashboard.Name, d.Dashboard.Description, d.Dashboard.Icon,
+                    IsFavorite = userFavouriteDashboards.Any(ufd => ufd.DashboardId == d.DashboardId)
                 })
+                .AsNoTracking()
                 .ToListAsync();
 
-            return OperationResult.Success(dashboards);
+            return OperationResult.Success(visited
+                .Select(d => new FavouriteDashboard(d.Id, d.Name, d.Description, d.Icon, d.IsFavorite,
+                    new ViewModels.ResourceModifierViewModel { Self = operationsDictionaryLookup[d.Id] }))
+                .ToList());
         }
         catch (Exception exception)
         {
