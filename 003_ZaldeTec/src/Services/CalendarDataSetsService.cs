@@ -276,9 +276,8 @@ namespace ZaldeTec.Services
             var calendarDataSourceHandler = _dataHandlersService.GetDatabaseHandler(calendarDataset, false);
             var calendarQueryBuilder = new QueryBuilder(calendarDataSourceHandler, queryString);
 
-            // The row limit is overridden so a long date range is not cut short.
-            return _queryDataService.GetDataSourceQueryResultAsync(appDatasource, calendarQueryBuilder, null,
-                                                                  needAliases: true, overrideRowLimit: true);
+            // No row limit (maxRows null) is passed, so a long date range is not cut short.
+            return _queryDataService.GetDataSourceQueryResultAsync(appDatasource, calendarQueryBuilder, null);
         }
 
         public async Task RefreshCalendarsAsync(IEnumerable<int>? dataSetIds = null, bool saveToDb = false, bool ignoreExceptions = false,

@@ -416,9 +416,8 @@ public sealed class DataSourceService : IDataSourceService
         var currentUserId = await _usersService.GetCurrentUserIdAsync(cToken);
 
         IQueryable<DataSource> dataSourceQueryable = await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSource, int>(AllowOperationType.Read, cToken);
-        // Data sets with the Data role and direct data sets are never offered as sourceables.
-        IQueryable<DataSet> queryDataSets = (await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Read, cToken))
-            .Where(ds => ds.Type != ElasticServerRole.Data);
+        // Direct data sets are never offered as sourceables.
+        IQueryable<DataSet> queryDataSets = await _accessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(AllowOperationType.Read, cToken);
         queryDataSets = queryDataSets.Where(ds => !ds.IsDirect);
 
         // A null ModelRestrictions or IsDwh leaves both lists unrestricted. IsDwh true narrows

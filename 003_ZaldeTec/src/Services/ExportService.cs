@@ -218,16 +218,16 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 			{
 				// Table-like graph types drop conditional formatting before formulas and fields
 				// are prepared, so its source fields are not resolved or queried.
-				if (type is GraphType.table or GraphType.pivot_table or GraphType.CrossTable or GraphType.IXC or GraphType.ASTA or GraphType.TimeSeriesAnalyze or GraphType.XmR)
+				if (type is GraphType.table or GraphType.pivot_table)
 				{
 					exportConfig.DataConfigAdditional.ConditionalFormatViewModels = null;
 					exportConfig.DataConfigAdditional.ConditionalFormatSourceFields = null;
 				}
 
-				// ExtraHints becomes an empty hint for every type except ItemControl, which gets
-				// null. The `with` expression assigns a new instance and does not edit the old
-				// one.
-				var clearExtraHints = type != GraphType.ItemControl;
+				// ExtraHints becomes an empty hint for every graph type (the current GraphType has no
+				// ItemControl, the one type that got null). The `with` expression assigns a new
+				// instance and does not edit the old one.
+				var clearExtraHints = true;
 
 				exportConfig.DataConfigAdditional = exportConfig.DataConfigAdditional with
 				{
@@ -482,8 +482,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 				{
 					foreach (var item in exportConfig.DataConfigAdditional.DataSort)
 					{
-						// IsColumnCanBeHidden returns false only for Report-typed items on graphs
-						// other than XmR, so only those sort columns are added here.
+						// IsColumnCanBeHidden returns true for every item of the current config value
+						// types, so no sort column is added here.
 						if (!IsColumnCanBeHidden(item, type))
 						{
 							hiddenColumnsNames.Add(item.Properties.Title);
@@ -515,11 +515,8 @@ public sealed class ExportService : IExportPdfService, IExportDataService<Export
 
 	internal static bool IsColumnCanBeHidden(DataConfigItem item, GraphType graphType)
 	{
-		if (item.Properties.Type is ConfigValueType.Report)
-		{
-			return graphType == GraphType.XmR;
-		}
-
+		// Only Report-typed items on graphs other than XmR could not be hidden; the current
+		// ConfigValueType and GraphType have neither.
 		return true;
 	}
 

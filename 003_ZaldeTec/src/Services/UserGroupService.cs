@@ -20,6 +20,7 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.UserConnector;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.ViewModels.UserGroup;
 
 namespace ZaldeTec.Services;
 
@@ -159,10 +160,12 @@ public sealed class UserGroupService : IUserGroupService<UserGroupDto>
 						}).ToList(),
 					DateCreated = g.DateCreated
 				})
-				.ApplyFilter(request)
+				// The filters and sort come with the user group page request (UserGroupPageRequest);
+				// a request without them leaves the list unfiltered and in the default order.
+				.ApplyFilter((request as IFilterRequest<UserGroupDto, UserGroupDtoFilter>)?.Filters)
 				.ApplySearchFilter(request, true)
 				.OrderByDescending(x => x.DateCreated, OrderMode.Default)
-				.ApplyOrdering(request)
+				.ApplyOrdering((request as IOrderingRequest<UserGroupDto, UserGroupDtoOrdering>)?.Sort)
 				.ToPagedListAsync(request, cToken);
             
 			// The paging task is only awaited here, inside the try, so its failures still become

@@ -22,6 +22,11 @@ public class Group
     /// </summary>
     public string? ActiveDirectorySid { get; set; }
 
+    /// <summary>
+    /// When the group was created (UTC); null for groups created before it was recorded.
+    /// </summary>
+    public DateTime? DateCreated { get; set; }
+
     public List<ZaldeTecUser> Users { get; set; } = [];
 
     public List<ApplicationGroup> ApplicationGroups { get; set; } = [];

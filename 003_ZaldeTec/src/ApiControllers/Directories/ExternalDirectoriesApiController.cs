@@ -16,6 +16,7 @@ using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.Common.External;
 using ZaldeTec.ViewModels.Directory;
 using ZaldeTec.ViewModels.Directory.External.GetDirectories;
+using ZaldeTec.ViewModels.Directory.External.DeleteDirectory;
 using ZaldeTec.ViewModels.Directory.External.GetDirectory;
 using ZaldeTec.ViewModels.Directory.External.PutDirectory;
 

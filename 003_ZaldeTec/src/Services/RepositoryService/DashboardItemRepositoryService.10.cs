@@ -1,4 +1,6 @@
 using AutoMapper;
+using Microsoft.EntityFrameworkCore;
+using ZaldeTec.Repositories.Implementation.Dashboard;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Repositories;
 using ZaldeTec.Core.Infrastructure.Helpers;
@@ -30,6 +32,58 @@ namespace ZaldeTec.Services.RepositoryService
 {
     public sealed partial class DashboardItemRepositoryService
     {
+        /// <summary>
+        /// Creates (Id 0) or updates one item of a dashboard under parentItemId (0: no parent). The
+        /// dashboard's stored items are read back as view models, the item takes the place of its
+        /// stored copy (or is appended), and the list is saved by SaveNewDashboardItemRelatedAsync.
+        /// An item stored in another dashboard is changed only when allowUpdateItemsFromOtherDashboards
+        /// is set. Returns the saved item with its id.
+        /// </summary>
+        public async Task<IOperationResult<DashboardItemViewModelTyped>> CreateOrUpdateDashboardItemAsync(
+            int dashboardId,
+            DashboardItemViewModelTyped dashboardItem,
+            int parentItemId,
+            bool allowUpdateItemsFromOtherDashboards = false,
+            CancellationToken cToken = default)
+        {
+            var dashboard = await _db.Dashboards.AsNoTracking().FirstOrDefaultAsync(d => d.Id == dashboardId, cToken);
+            if (dashboard is null)
+            {
+                return OperationResult.NotFound<DashboardItemViewModelTyped>();
+            }
+
+            if (dashboardItem.Id != 0 && !allowUpdateItemsFromOtherDashboards &&
+                await _db.DashboardItems.AnyAsync(i => i.Id == dashboardItem.Id && i.DashboardId != dashboardId, cToken))
+            {
+                return OperationResult.AccessDenied<DashboardItemViewModelTyped>();
+            }
+
+            var storedItems = await GetAllWhereAsync(new DashboardItemRepositoryFilter
+            {
+                DashboardId = new Core.Query.Filters.PropertyFilter<int> { Equal = dashboardId }
+            }, cToken);
+            if (storedItems.Status == StatusOperation.Exception)
+            {
+                return OperationResult.Error<DashboardItemViewModelTyped>(storedItems.Exception);
+            }
+
+            var storedViews = await GetDashboardItemViewsAsync(storedItems.Result ?? [], null, dashboardId, cToken);
+            if (storedViews.Status == StatusOperation.Exception)
+            {
+                return OperationResult.Error<DashboardItemViewModelTyped>(storedViews.Exception);
+            }
+
+            dashboardItem.ParentId = parentItemId == 0 ? null : parentItemId;
+            var items = (storedViews.Result ?? []).Where(i => dashboardItem.Id == 0 || i.Id != dashboardItem.Id).ToList();
+            items.Add(dashboardItem);
+
+            var saveResult = await SaveNewDashboardItemRelatedAsync(items, dashboardId, dashboard.ApplicationId, cToken);
+
+            return saveResult.Status == StatusOperation.Exception
+                ? OperationResult.Error<DashboardItemViewModelTyped>(saveResult.Exception)
+                : OperationResult.Success(dashboardItem);
+        }
+
         /// <summary>
         /// Deletes and rewrites the dashboard's items in one transaction, item by item in list
         /// order, and stops at the first error.
@@ -501,22 +555,9 @@ namespace ZaldeTec.Services.RepositoryService
                     return OperationResult.Error(saveCustomTimeKeyResult.Exception);
                 }
 
-                // Filters are copied field by field into DataFilterProperties, keeping the
-                // nesting: one inner list per filter group. A missing list becomes empty, so the
-                // filter save still runs.
-                var dataFilters = (dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataFilters)?.Select(x =>
-                        x.Select(y => new DataFilterProperties()
-                        {
-                            GroupId = y.GroupId,
-                            FilterOperator = y.FilterOperator,
-                            FilterValue = y.FilterValue,
-                            FilterType = y.FilterType,
-                            FieldType = y.FieldType,
-                            IsDynamicDateRange = y.IsDynamicDateRange,
-                            IsParameterized = y.IsParameterized,
-                            Name = y.Name,
-                            ParameterId = y.ParameterId,
-                        }).ToList())
+                // Filters keep their nesting: one inner list per filter group. A missing list
+                // becomes empty, so the filter save still runs.
+                var dataFilters = (dashboardItemsViewModelTyped.TypedDataConfigAdditional?.DataFilters)?.Select(x => x.ToList())
                     .ToList() ?? new List<List<DataFilterProperties>>();
 
                 var saveFiltersRes = await _dashboardItemFilterService

@@ -17,7 +17,6 @@ using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditio
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DashboardItem;
 using static ZaldeTec.Repositories.RepositoryModel.DashboardItemModelRepository;
-using static ZaldeTec.Services.Interfaces.IDataFilterService;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Infrastructure.Extensions;
 
@@ -227,9 +226,9 @@ public sealed partial class DashboardItemRepositoryService
                 dashboardItem.TypedDataConfigAdditional?.AppliedDrill);
 
 
-            var mapping = dashboardItem.TypedDataConfig
-                .MapFlatDataConfigToFieldsAsync(operationResult.Result.Id, flatDataConfig,
-                    dashboardItem.TypedDataConfigAdditional?.AppliedDrill, dashboardItem.TypedDataConfigAdditional?.TypedExtraHints, cToken);
+            var mapping = MapToRepositoryModel.MapFlatDataConfigToFields(dashboardItem.TypedDataConfig,
+                    operationResult.Result.Id, flatDataConfig,
+                    dashboardItem.TypedDataConfigAdditional?.AppliedDrill, dashboardItem.TypedDataConfigAdditional?.TypedExtraHints);
 
             // The field mapping is saved here and reused for the drill state, so both come from
             // the same mapping.
@@ -277,9 +276,10 @@ public sealed partial class DashboardItemRepositoryService
             if (drillStateResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(drillStateResult.Exception);
 
-            // Only SortProperties entries are kept. A missing sort list becomes an empty list.
+            // Only SortProperties entries are kept, as their sort properties. A missing sort list
+            // becomes an empty list.
             var dataSortList = dashboardItem.TypedDataConfigAdditional?.DataSortList?.Where(x => x is SortProperties)
-                                   ?.Select(x => (ISortProperties)x)
+                                   ?.Select(x => x.Properties)
                                    .ToList()
                                ?? [];
 
@@ -332,17 +332,8 @@ public sealed partial class DashboardItemRepositoryService
             // CustomValuesConfig is null, null is passed on; the null-forgiving operator only
             // silences the compiler.
             var customValueOperationResult = await _customValueConfigService.SaveAppliedCustomValueAsync(
-                dashboardItem.TypedDataConfigAdditional?.CustomValuesConfig?.Select(c => new CustomValuesConfigsRepositoryModel
-                {
-                    Name = c.Key,
-                    ConditionType = c.Value.ConditionType,
-                    ExpectedValues = c.Value.ExpectedValues,
-                    MinValue = c.Value.MinConditionValue,
-                    MaxValue = c.Value.MaxConditionValue,
-                    TempCustomValue = c.Value.TempCustomValue,
-                    LastCustomValue = c.Value.LastCustomValue,
-                    IsFormula = c.Value.IsFormula
-                }).ToList()!, applicationId, operationResult.Result.Id, cToken);
+                dashboardItem.TypedDataConfigAdditional?.CustomValuesConfig?.Select(c => new CustomValuesConfigsRepositoryModel(c)).ToList()!,
+                applicationId, operationResult.Result.Id, cToken);
 
             if (customValueOperationResult.Status == StatusOperation.Exception)
                 return OperationResult.Error(customValueOperationResult.Exception);

@@ -28,6 +28,21 @@ namespace ZaldeTec.Services.RepositoryService;
 public sealed partial class DashboardItemRepositoryService
 {
     /// <summary>
+    /// The flat config trimmed to the entries the item uses: the flat part of PrepareFlatDataConfig
+    /// (as the kept-out DashboardItemRepositoryService.3.cs gives it); the measure types are dropped.
+    /// </summary>
+    public static Dictionary<string, TypeProperties> ClearFlatDataConfig(
+        Dictionary<string, TypeProperties> flatDataConfigs,
+        Dictionary<string, TypedDataConfig> dataConfigs,
+        List<ConditionalFormatViewModel> conditionalFormatViewModels,
+        ConditionalDisplayViewModel conditionalDisplayViewModels,
+        List<ReferenceLineViewModel> referenceLineViewModels,
+        TypedExtraHints extraHints,
+        IReadOnlyList<DrillStateProperties> appliedDrill = null)
+        => PrepareFlatDataConfig(flatDataConfigs, dataConfigs, conditionalFormatViewModels, conditionalDisplayViewModels,
+            referenceLineViewModels, extraHints, appliedDrill).FlatDataConfigs;
+
+    /// <summary>
     /// Способ формирования FlatDataConfig для запроса данных.
     /// </summary>
     /// <param name="flatDataConfigs">Содержимое FlatDataConfig вьюшки.</param>
@@ -183,7 +198,7 @@ public sealed partial class DashboardItemRepositoryService
             {
                 // найти точное совпадение по всем полям
                 bool TryMatchFull(KeyValuePair<string, TypeProperties> c, AbstractFieldDataConfigItemProperties p) =>
-                   measureFormulaComparer.EqualsSignificant(c.Value.ToMeasureFormulaDataConfigItemProperties(), p as MeasureFormulaDataConfigItemProperties);
+                   measureFormulaComparer.Equals(c.Value.Properties as MeasureFormulaDataConfigItemProperties, p as MeasureFormulaDataConfigItemProperties);
 
                 KeyValuePair<string, TypeProperties>? formulaCandidate = null;
                 KeyValuePair<string, TypeProperties>? formulaCandidateWithoutMeasureType = null;
@@ -233,16 +248,13 @@ public sealed partial class DashboardItemRepositoryService
                     // Unlike formulas, field candidates already added by hints or step 2 are never
                     // matched here.
                     if (!resultFlatDataConfigs.ContainsKey(candidate.Key) && !useKeysFlatDataConfig.Contains(candidate.Key) &&
-                        IsField(candidate.Value) && candidate.Value.ToShortEvvivioProperties().EqualsShortEvvivioProperties(properties))
+                        IsField(candidate.Value) &&
+                        dimensionComparer.Equals(candidate.Value.Properties as DimensionDataConfigItemProperties, properties as DimensionDataConfigItemProperties))
                     {
-                        // приоритет — кандидат без VariableModelFlatDataKey
-                        if (candidate.Value.GetFlatDataModelKey() is not {Length: >0 })
-                        {
-                            flatDataConfig = candidate;
-                            break;
-                        }
-
-                        currentFlatDataConfig ??= candidate;
+                        // приоритет — кандидат без VariableModelFlatDataKey: the current flat entries
+                        // carry no model key, so the first matching candidate is taken.
+                        flatDataConfig = candidate;
+                        break;
                     }
                 }
             }
@@ -258,32 +270,21 @@ public sealed partial class DashboardItemRepositoryService
                 // The indexer overwrites whatever hints or step 2 stored under this key with the
                 // merged properties, so the match wins over a hint.
                 resultFlatDataConfigs[flatDataConfigKey] =
-                    flatDataConfig.Value.Value.MergeTypeProperties(properties);
+                    flatDataConfig.Value.Value with { Properties = properties };
 
                 useKeysFlatDataConfig.Add(flatDataConfigKey);
                 flatDataKeyUsed.Add(flatDataConfigKey);
                 if (properties is MeasureFormulaDataConfigItemProperties && configName is not null)
                 {
                     // The measure type comes from the data-config name that holds the item.
-                    MeasureType measureType = configName.GetMeasureTypeByString();
+                    MeasureType measureType = EnumExtensions.GetMeasureTypeByString(configName);
                     measureFormat[flatDataConfigKey] = measureType;
                     // кладём дополнительно по ключу без префикса, т.к. так устроены LogicalId датаколлекшна: В LogicalId нет префикса DataCollection
                     measureFormat[ConditionalService.GetFlatDataKeyWithoutPrefix(flatDataConfigKey)] = measureType;
                 }
             }
-            else
-            {
-                // 3.1. Добавление для дименшена idKey, nameKey
-                if (properties is DimensionDataConfigItemProperties dimension &&
-                    TryGetIdKeyNameKeyQ(dimension, out string qIdKey, out TypeProperties propsIdKey))
-                {
-                    // TryAdd keeps an existing value if qIdKey was already added. The key is still
-                    // recorded in use order, so it may appear there more than once.
-                    resultFlatDataConfigs.TryAdd(qIdKey, propsIdKey);
-                    useKeysFlatDataConfig.Add(qIdKey);
-                    flatDataKeyUsed.Add(qIdKey);
-                }
-            }
+            // 3.1. (Добавление для дименшена idKey, nameKey: the current flat entries of a dimension
+            // have no separate id and name keys, so an unmatched item adds nothing.)
         }
 
         Dictionary<string, TypeProperties> cleanFlatDataConfig = new ();

@@ -125,7 +125,7 @@ namespace ZaldeTec.Services.RepositoryService
 
                 if (dashboardItems is { Length: > 0 })
                 {
-                    var updatedWidgets = await _dashboardItemRepositoryService.UpdateDashboardItemsAsync(
+                    var updatedWidgets = await _dashboardItemRepositoryService.SaveNewDashboardItemRelatedAsync(
                         dashboardItems.ToList(), entity.Id, entity.ApplicationId, cToken);
 
                     // Ошибку возвращаем, если она произошла при создании одного из новых виджетов

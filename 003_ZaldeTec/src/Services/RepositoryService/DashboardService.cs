@@ -199,7 +199,7 @@ public sealed partial class DashboardService
             await _db.SaveChangesAsync(cToken);
             // Modified info is recorded once the dashboard row exists, whether or not items
             // follow.
-            await _appModifiedInfoService.UpsertModifiedInfoAsync(entity.ApplicationId, accessUserId);
+            await _appModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(entity.ApplicationId, accessUserId, cToken);
             if (dashboardItems is { Length: > 0 })
             {
                 var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId,
@@ -213,7 +213,8 @@ public sealed partial class DashboardService
                 // uploads and prepared data configs.
                 dashboardItems = preparedSafeItems.Result.ToArray();
 
-                var createItemsResult = await _dashboardItemRepositoryService.CreateItemsAsync(entity, dashboardItems, cToken);
+                var createItemsResult = await _dashboardItemRepositoryService.SaveNewDashboardItemRelatedAsync(
+                    dashboardItems.ToList(), entity.Id, entity.ApplicationId, cToken);
                 if (createItemsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(createItemsResult.Exception);
@@ -260,11 +261,12 @@ public sealed partial class DashboardService
 
                     dashboardItems = preparedSafeItems.Result.ToArray();
 
-                    var updateResult = await _dashboardItemRepositoryService.UpdateDashboardItemsAsync(
-                        entity.ApplicationId,
+                    // The items are saved as items of this dashboard (SaveNewDashboardItemRelatedAsync
+                    // sets their DashboardId), so hasAdminAccess does not widen the save.
+                    var updateResult = await _dashboardItemRepositoryService.SaveNewDashboardItemRelatedAsync(
+                        dashboardItems.ToList(),
                         entity.Id,
-                        dashboardItems,
-                        allowUpdateItemsFromOtherDashboards: hasAdminAccess,
+                        entity.ApplicationId,
                         cToken);
 
                     if (updateResult.Status == StatusOperation.Exception)
@@ -417,14 +419,13 @@ public sealed partial class DashboardService
     }
 
     /// <summary>
-    /// Items without a graph type are always kept. Removal happens before recursion, so the
-    /// children of a removed item are never visited.
+    /// Removal happens before recursion, so the children of a removed item are never visited.
     /// </summary>
     private void RecursivelyRemoveItemsByType(List<DashboardItem> items, params GraphType[] itemTypesToDelete)
     {
         if (items is null) return;
 
-        items.RemoveAll(x => x.GraphType.HasValue && itemTypesToDelete.Contains(x.GraphType.Value));
+        items.RemoveAll(x => itemTypesToDelete.Contains(x.GraphType));
 
         foreach (var item in items)
         {
@@ -442,18 +443,17 @@ public sealed partial class DashboardService
             var dashboardItem = _mapper.Map<DashboardItemViewModelTyped>(dashboardItemViewModel);
 
             // Preparation runs on an empty list here, so the passed item itself is not prepared.
-            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, dashboardItem.DashboardId);
+            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, inputDashboardId);
             if (preparedSafeItems.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<DashboardItemViewModelTyped>(preparedSafeItems.Exception);
             }
 
-            // A missing parent is passed as 0, and the item is created in inputDashboardId rather
-            // than in the mapped DashboardId.
+            // A missing parent is passed as 0, and the item is created in inputDashboardId.
             var createDashboardItemsResult = await _dashboardItemRepositoryService.CreateOrUpdateDashboardItemAsync(
                 inputDashboardId,
                 dashboardItem,
-                dashboardItem.ParentItemId ?? 0,
+                dashboardItem.ParentId ?? 0,
                 allowUpdateItemsFromOtherDashboards: hasAdminAccess
             );
 
@@ -562,11 +562,10 @@ public sealed partial class DashboardService
             {
                 Name = name,
                 Description = dashboardToCopy.Description,
-                UserId = userId,
+                OwnerId = userId,
                 ApplicationId = application.Id,
-                Layout = dashboardToCopy.Layout,
-                IsFiltersExpanded = dashboardToCopy.IsFiltersExpanded,
-                DateUse = dashboardToCopy.DateUse
+                Icon = dashboardToCopy.Icon,
+                Type = dashboardToCopy.Type
             };
 
             await _db.Dashboards.AddAsync(dashboardToCreate, cToken);
@@ -667,12 +666,11 @@ public sealed partial class DashboardService
         Dictionary<int, DashboardItemButtonViewSettings> newButtonViewSettingsOrigIds,
         CancellationToken cToken)
     {
-        // Only Button and Image actions whose view settings were duplicated are copied, matched by
-        // original settings id in the two dictionaries.
+        // Only the (non-bookmark) actions of Button and Image items whose view settings were
+        // duplicated are copied, matched by original settings id in the two dictionaries.
         var dashboardItemNavigationActions = await _db.DashboardItemAction
             .Where(action =>
-                (action.DashboardItemActionType == DashboardItemActionTypes.Button ||
-                 action.DashboardItemActionType == DashboardItemActionTypes.Image) &&
+                action.DashboardItemActionType != DashboardItemActionType.Bookmark &&
                 ((action.DashboardItemButtonViewSettingsId.HasValue &&
                   newButtonViewSettingsOrigIds.Keys.Contains(action.DashboardItemButtonViewSettingsId.Value)) ||
                  (action.DashboardItemImageViewSettingsId.HasValue &&

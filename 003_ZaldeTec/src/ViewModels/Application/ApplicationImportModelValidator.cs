@@ -24,7 +24,7 @@ public sealed class AppImportInfoValidator : AbstractValidator<AppImportInfo>
 {
     public AppImportInfoValidator()
     {
-        // NotEmpty on an int rejects 0, so an id of 0 fails.
+        // NotEmpty on a Guid rejects Guid.Empty.
         RuleFor(r => r.Id)
             .NotEmpty();
 

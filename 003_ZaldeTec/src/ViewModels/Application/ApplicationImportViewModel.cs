@@ -26,7 +26,7 @@ public sealed class ApplicationImportViewModel
 public sealed class AppImportInfo
 {
     [JsonPropertyName("id")]
-    public int Id { get; set; }
+    public Guid Id { get; set; }
 
     [JsonPropertyName("directoryId")]
     public int DirectoryId { get; set; }

@@ -18,6 +18,8 @@ public class DataSourceViewModel
     /// </summary>
     public string Type { get; set; } = null!;
 
+    public string? OwnerId { get; set; }
+
     public string OwnerName { get; set; } = null!;
 
     public DateTime CreateDate { get; set; }

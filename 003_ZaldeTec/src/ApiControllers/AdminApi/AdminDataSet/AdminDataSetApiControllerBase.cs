@@ -13,6 +13,7 @@ using ZaldeTec.Services;
 using ZaldeTec.Services.ApplicationServices;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
+using ZaldeTec.ViewModels.DataSet.AdminPageViewModels;
 
 namespace ZaldeTec.ApiControllers.AdminApi.AdminDataSet;
 
