@@ -125,30 +125,54 @@ public sealed partial class DashboardService
 
     public async Task<IOperationResult<List<FavouriteDashboard>>> GetFavouriteDashboards(ClaimsPrincipal user)
     {
-        var userId = user.UserId();
+        var userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
 
         try
         {
-            // Only dashboards the user marked as favourite, and only from applications whose
-            // sharing type is Disabled or View. No tracking because the rows are projected and
-            // never saved.
-            var dashboards = await _db.Dashboards.Include(w => w.Application.User)
-                .Where(w => w.UserFavouriteDashboards.Any(w => w.UserId == userId))
-                .Where(w => w.Application.SharingType == SharingType.Disabled || w.Application.SharingType == SharingType.View)
-                .AsNoTracking()
-                .Select(w => new FavouriteDashboard
+            // The user's most visited dashboards (as DashboardService.8.cs builds them): every
+            // visited dashboard and its application are filtered by read access first, so the ten
+            // are picked from readable dashboards only, the most visited first.
+            var dashboardVisits = _db.DashboardVisits
+                .Include(i => i.Dashboard)
+                .ThenInclude(d => d.Application)
+                .Where(fd => fd.UserId == userId);
+
+            var dashboards = await dashboardVisits.Select(x => x.Dashboard).ToListAsync();
+            var accessibleDashboards = await _accessCheckerFacade.WithTrace("Filter favourite dashboards by access")
+                .AddAccessFilterAsync<Dashboard, int>(dashboards, AllowOperationType.Read);
+
+            var applications = await dashboardVisits.Select(x => x.Dashboard.Application).ToListAsync();
+            var accessibleApplications = await _accessCheckerFacade.WithTrace("Filter favourite dashboard applications by access")
+                .AddAccessFilterAsync<Application, int>(applications, AllowOperationType.Read);
+
+            var accessibleDashboardIds = accessibleDashboards.Select(x => x.Id).ToList();
+            var accessibleApplicationIds = accessibleApplications.Select(x => x.Id).ToList();
+            dashboardVisits = dashboardVisits
+                .Where(x => accessibleDashboardIds.Contains(x.DashboardId) && accessibleApplicationIds.Contains(x.Dashboard.ApplicationId))
+                .OrderByDescending(fd => fd.VisitCount)
+                .Take(10);
+
+            var dashboardsForOperations = await dashboardVisits.Select(x => x.Dashboard).ToListAsync();
+            var operationsDictionary = await _accessCheckerFacade
+                .WithTrace("Calculate favourite dashboard access modifiers")
+                .GetAccessOperationsStringAsync<Dashboard, int>(dashboardsForOperations);
+            var operationsDictionaryLookup = operationsDictionary.ToDictionary(kv => kv.Key.Id, kv => kv.Value);
+
+            var userFavouriteDashboards = _db.FavouriteDashboards.Where(w => w.UserId == userId);
+
+            var visited = await dashboardVisits
+                .Select(d => new
                 {
-                    Id = w.Id,
-                    Name = w.Name,
-                    AccessToEdit = w.Application.UserId == userId || w.Application.IsAdmin(userId),
-                    ApplicationId = w.Application.ExternalId,
-                    ApplicationName = w.Application.Title,
-                    ApplicationOwnerName = w.Application.User.FullName,
-                    ChangedAt = w.ChangedAt == null ? w.CreateAt : w.ChangedAt.Value
+                    d.Dashboard.Id, d.Dashboard.Name, d.Dashboard.Description, d.Dashboard.Icon,
+                    IsFavorite = userFavouriteDashboards.Any(ufd => ufd.DashboardId == d.DashboardId)
                 })
+                .AsNoTracking()
                 .ToListAsync();
 
-            return OperationResult.Success(dashboards);
+            return OperationResult.Success(visited
+                .Select(d => new FavouriteDashboard(d.Id, d.Name, d.Description, d.Icon, d.IsFavorite,
+                    new ViewModels.ResourceModifierViewModel { Self = operationsDictionaryLookup[d.Id] }))
+                .ToList());
         }
         catch (Exception exception)
         {
@@ -175,7 +199,7 @@ public sealed partial class DashboardService
             await _db.SaveChangesAsync(cToken);
             // Modified info is recorded once the dashboard row exists, whether or not items
             // follow.
-            await _appModifiedInfoService.UpsertModifiedInfoAsync(entity.ApplicationId, accessUserId);
+            await _appModifiedInfoService.TryUpdateApplicationModifiedInfoAsync(entity.ApplicationId, accessUserId, cToken);
             if (dashboardItems is { Length: > 0 })
             {
                 var preparedSafeItems = await PrepareDashboardItemsSafeAsync(dashboardItems.ToList(), entity.Application.ExternalId,
@@ -189,7 +213,8 @@ public sealed partial class DashboardService
                 // uploads and prepared data configs.
                 dashboardItems = preparedSafeItems.Result.ToArray();
 
-                var createItemsResult = await _dashboardItemRepositoryService.CreateItemsAsync(entity, dashboardItems, cToken);
+                var createItemsResult = await _dashboardItemRepositoryService.SaveNewDashboardItemRelatedAsync(
+                    dashboardItems.ToList(), entity.Id, entity.ApplicationId, cToken);
                 if (createItemsResult.Status == StatusOperation.Exception)
                 {
                     return OperationResult.Error<Dashboard>(createItemsResult.Exception);
@@ -236,11 +261,12 @@ public sealed partial class DashboardService
 
                     dashboardItems = preparedSafeItems.Result.ToArray();
 
-                    var updateResult = await _dashboardItemRepositoryService.UpdateDashboardItemsAsync(
-                        entity.ApplicationId,
+                    // The items are saved as items of this dashboard (SaveNewDashboardItemRelatedAsync
+                    // sets their DashboardId), so hasAdminAccess does not widen the save.
+                    var updateResult = await _dashboardItemRepositoryService.SaveNewDashboardItemRelatedAsync(
+                        dashboardItems.ToList(),
                         entity.Id,
-                        dashboardItems,
-                        allowUpdateItemsFromOtherDashboards: hasAdminAccess,
+                        entity.ApplicationId,
                         cToken);
 
                     if (updateResult.Status == StatusOperation.Exception)
@@ -393,14 +419,13 @@ public sealed partial class DashboardService
     }
 
     /// <summary>
-    /// Items without a graph type are always kept. Removal happens before recursion, so the
-    /// children of a removed item are never visited.
+    /// Removal happens before recursion, so the children of a removed item are never visited.
     /// </summary>
     private void RecursivelyRemoveItemsByType(List<DashboardItem> items, params GraphType[] itemTypesToDelete)
     {
         if (items is null) return;
 
-        items.RemoveAll(x => x.GraphType.HasValue && itemTypesToDelete.Contains(x.GraphType.Value));
+        items.RemoveAll(x => itemTypesToDelete.Contains(x.GraphType));
 
         foreach (var item in items)
         {
@@ -418,18 +443,17 @@ public sealed partial class DashboardService
             var dashboardItem = _mapper.Map<DashboardItemViewModelTyped>(dashboardItemViewModel);
 
             // Preparation runs on an empty list here, so the passed item itself is not prepared.
-            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, dashboardItem.DashboardId);
+            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, inputDashboardId);
             if (preparedSafeItems.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<DashboardItemViewModelTyped>(preparedSafeItems.Exception);
             }
 
-            // A missing parent is passed as 0, and the item is created in inputDashboardId rather
-            // than in the mapped DashboardId.
+            // A missing parent is passed as 0, and the item is created in inputDashboardId.
             var createDashboardItemsResult = await _dashboardItemRepositoryService.CreateOrUpdateDashboardItemAsync(
                 inputDashboardId,
                 dashboardItem,
-                dashboardItem.ParentItemId ?? 0,
+                dashboardItem.ParentId ?? 0,
                 allowUpdateItemsFromOtherDashboards: hasAdminAccess
             );
 
@@ -538,11 +562,10 @@ public sealed partial class DashboardService
             {
                 Name = name,
                 Description = dashboardToCopy.Description,
-                UserId = userId,
+                OwnerId = userId,
                 ApplicationId = application.Id,
-                Layout = dashboardToCopy.Layout,
-                IsFiltersExpanded = dashboardToCopy.IsFiltersExpanded,
-                DateUse = dashboardToCopy.DateUse
+                Icon = dashboardToCopy.Icon,
+                Type = dashboardToCopy.Type
             };
 
             await _db.Dashboards.AddAsync(dashboardToCreate, cToken);
@@ -643,12 +666,11 @@ public sealed partial class DashboardService
         Dictionary<int, DashboardItemButtonViewSettings> newButtonViewSettingsOrigIds,
         CancellationToken cToken)
     {
-        // Only Button and Image actions whose view settings were duplicated are copied, matched by
-        // original settings id in the two dictionaries.
+        // Only the (non-bookmark) actions of Button and Image items whose view settings were
+        // duplicated are copied, matched by original settings id in the two dictionaries.
         var dashboardItemNavigationActions = await _db.DashboardItemAction
             .Where(action =>
-                (action.DashboardItemActionType == DashboardItemActionTypes.Button ||
-                 action.DashboardItemActionType == DashboardItemActionTypes.Image) &&
+                action.DashboardItemActionType != DashboardItemActionType.Bookmark &&
                 ((action.DashboardItemButtonViewSettingsId.HasValue &&
                   newButtonViewSettingsOrigIds.Keys.Contains(action.DashboardItemButtonViewSettingsId.Value)) ||
                  (action.DashboardItemImageViewSettingsId.HasValue &&
