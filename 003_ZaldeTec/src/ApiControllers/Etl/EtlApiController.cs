@@ -119,7 +119,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 	{
 		switch (dataSource.Category)
 		{
-			case DataSourceCategory.MsExcelOnline:
+			case DataSourceCategory.Folder:
 				try
 				{
 					await DataHandlersService.GetDefaultStorableHandler().LoadFolderDataIntoTempTableAsync(dataSet);
@@ -153,9 +153,9 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 				{
 					return ResponseHelper.ErrorResponse($"{dataSourcesLocalizer["DataLoadErrorOccured"]}: {e.Message}", 500);
 				}
-			// HTTP CSV sources are not reloaded here; they always answer 502 with a file-not-found
+			// File sources are not reloaded here; they always answer 502 with a file-not-found
 			// message.
-			case DataSourceCategory.HttpCsv:
+			case DataSourceCategory.File:
 				return ResponseHelper.ErrorResponse(dataSourcesLocalizer["FileNotFound"], 502);
 			default:
 				// Any other category returns the original error message as 502 without trying to
@@ -231,7 +231,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		try
 		{
 			var etlTable = await Db.EtlTables.FirstOrDefaultAsync(f => f.Id == input.DatasetId, cToken);
-			var dataSourceId = etlTable.GetDataSourceId(true);
+			var dataSourceId = EtlHelper.GetDataSourceId(etlTable, true);
 			etlTable.DataSource = await Db.DataSources.Include(x => x.Parameters).FirstAsync(x => x.Id == dataSourceId, cToken);
 			// InvalidOperationException raised in this block is reported as 409 with the "data is
 			// loading" message.
@@ -292,7 +292,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		
 		// Excel Online data sources read filter values through the folder path. All other
 		// categories use the general filter query.
-		if (dataSource.Category == DataSourceCategory.MsExcelOnline)
+		if (dataSource.Category == DataSourceCategory.Folder)
 			filterResult = await EtlService.GetFolderFilterValuesAsync(dataSet, filterOptionsEtlPaginator, cToken);
 		else
 			filterResult = await EtlService.GetFilterValuesAsync(dataSet, filterOptionsEtlPaginator, cToken);
@@ -487,7 +487,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 				Id = f.Id,
 				Name = f.ColumnAlias,
 				SetId = f.EtlTableId,
-				SetName = f.DataSet.GetDataSetDisplayName()
+				SetName = NamingHelper.GetDataSetDisplayName(f.DataSet)
 			}).ToArrayAsync(cToken)
 		});
 	}
@@ -736,7 +736,7 @@ public sealed class EtlApiController(ZaldeTecDatabaseContext db, IStringLocalize
 		ArgumentNullException.ThrowIfNull(model);
 
 		QueryBuilder? resultQuery = null;
-		var isExcelOnline = dataSet.DataSource.Category == DataSourceCategory.MsExcelOnline;
+		var isExcelOnline = dataSet.DataSource.Category == DataSourceCategory.Folder;
 		List<DataSetFieldViewModel> fields;
 
 		using (var mScopeQueryConstruction = traceEventsLogger.DeriveTraceEventsLogScope("Construct check transformations query"))

@@ -20,7 +20,6 @@ using ZaldeTec.DataHandlers.IncrementalLoad.Validation;
 using ZaldeTec.DTOs.MetaInformationDTOs.ConcreteMetaInformationDTOs;
 using ZaldeTec.Exceptions;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Concrete.Qvd;
 using ZaldeTec.Exceptions.Concrete.SubDataset;
 using ZaldeTec.Exceptions.IncrementalLoading;
 using ZaldeTec.Infrastructure.Helpers;
@@ -137,13 +136,13 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         // Создаёт и при необходимости раскрывает Shadow-таблицы 
         var eventsPublisher = _publisherFactory.CreatePublisher();
         // Subscribers must be attached before the first notification, or they miss
-        // TransferringDataStart.
+        // Started.
         eventsPublisher.AddSubscriber(
             new ShadowRelationshipsActualizerSubscriber(DatabaseContext, dataWarehouse, _logger));
         eventsPublisher.AddSubscriber(new ShadowTablesCleanerSubscriber(DatabaseContext, dataWarehouse, _logger));
 
         await eventsPublisher.NotifySubscribersAsync(
-            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.TransferringDataStart), cToken);
+            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.Started), cToken);
 
         // A fresh id per run; it only keys this run's reload log.
         var transferId = Guid.NewGuid();
@@ -171,7 +170,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
                                                                       StringComparison.OrdinalIgnoreCase))?.Value ==
                        true.ToString();
         // We do not create a temporary table in the case of a dataset whose source is a database-datasource
-        if (isShared && dataSourceHandler.DataSourceCategory is DataSourceCategory.Postgres)
+        if (isShared && dataSourceHandler.DataSourceCategory is DataSourceCategory.DB)
             return;
         // DataSource was null-checked by the caller, so the null-forgiving operator holds here.
         await dataWarehouse.LoadDataIntoTempTableAsync(etlTable.DataSource!, etlLogger, etlTable, startFromCrone, cancellationToken);
@@ -205,7 +204,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         eventsPublisher.AddSubscriber(new ShadowTablesCleanerSubscriber(DatabaseContext, storable, _logger));
 
         await eventsPublisher.NotifySubscribersAsync(
-            new DataSetLoadingMessage(dataSet.Id, DataSetLoadingEventStage.TransferringDataStart), cToken);
+            new DataSetLoadingMessage(dataSet.Id, DataSetLoadingEventStage.Started), cToken);
 
         // Unlike the full load, the job info is prepared with the caller's userId even for
         // cron-started runs.
@@ -266,17 +265,17 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
 
                 foreach (var item in savedRecordsDict)
                 {
-                    // Only when none of the kept records is Pending, and the schedule is enabled,
+                    // Only when none of the kept records is InProgress, and the schedule is enabled,
                     // is the latest success kept as well.
-                    if (item.Value.All(r => r.Status != DataTransferJobStatus.Pending))
+                    if (item.Value.All(r => r.Status != DataTransferJobStatus.InProgress))
                     {
                         if (enabledSchedulers.Any(sch => sch.EtlTableId == item.Key && sch.IsEnabled))
                         {
                             // The status is compared by its numeric value against
-                            // EtlStatus.Success. The latest success by DateStart survives even
+                            // DataTransferJobStatus.Finished. The latest success by DateStart survives even
                             // when it is older than the kept window.
                             var lastRecord = await DatabaseContext.DataTransferJobInfos
-                                .Where(j => j.EtlTableId == item.Key && ((int)j.Status) == (int)EtlStatus.Success)
+                                .Where(j => j.EtlTableId == item.Key && ((int)j.Status) == (int)DataTransferJobStatus.Finished)
                                 .OrderByDescending(j => j.DateStart)
                                 .FirstOrDefaultAsync(cToken);
                             if (lastRecord is not null)
@@ -345,13 +344,13 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             .ToListAsync(cToken);
 
         // Adding dataset query from EtlTable entity to DataTransferJobInfo
-        if (etlTable is DataSet dataSet && dataSet.DataSource?.Category == DataSourceCategory.Qvd)
+        if (etlTable is DataSet dataSet && dataSet.DataSource?.DataSourceType == DataSourceType.QVD)
         {
             // The query text is captured only for Qvd sources. Otherwise DatasetQuery keeps
             // whatever the upsert returned.
             currentTransferJob.DatasetQuery = await DatabaseContext.DataSetParameters
                 .Where(p => p.EtlTableId == dataSet.Id)
-                .Where(p => p.Name == nameof(DataSetParameterName.QueryString))
+                .Where(p => p.Name == "QueryString")
                 .Select(p => p.Value)
                 .FirstOrDefaultAsync(cToken);
         }
@@ -413,15 +412,15 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         catch (DatabaseNotExistException e)
         {
             // The specific exception types must stay above the general catch, because each maps to
-            // its own status. Missing databases and parent datasets become Error, SQL load
-            // failures become Exception, and anything else becomes Warning.
+            // its own status. Missing databases and parent datasets become Failed, SQL load
+            // failures become Failed too, and anything else becomes Crashed.
             await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Failed, e,
                 etlLogger, eventsPublisher, dwhName, null, cToken);
             _logger.LogError(e, "Error while Load Data (Database not exists)");
         }
         catch (SqlLoadException e)
         {
-            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Exception, e,
+            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Failed, e,
                 etlLogger, eventsPublisher, dwhName, null, cToken);
             _logger.LogError(e, "Error while Load Data");
         }
@@ -433,10 +432,10 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         }
         catch (Exception e)
         {
-            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Warning, e,
+            await CatchTransferExceptionAsync(currentDataTransferJobInfo, etlTable, DataTransferJobStatus.Crashed, e,
                 etlLogger, eventsPublisher, dwhName, null, cToken);
             _logger.LogError(e, "An error occurred while executing method: {MethodName}", nameof(HandleTransferAsync));
-            // Cancellation is recorded as Warning and then rethrown. Every other failure is
+            // Cancellation is recorded as Crashed and then rethrown. Every other failure is
             // swallowed here, so the Hangfire job itself ends as succeeded.
             if (e is OperationCanceledException)
             {
@@ -452,9 +451,9 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             await _jobsInfosService.ScheduleNextEtlTransferAsync(etlTable, userId, cToken);
             await DatabaseContext.SaveChangesAsync(cToken);
             // The finish event follows the error event on failure, so listeners always see
-            // TransferringDataFinish last.
+            // Completed last.
             await eventsPublisher.NotifySubscribersAsync(
-                new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.TransferringDataFinish), cToken);
+                new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.Completed), cToken);
         }
     }
 
@@ -468,15 +467,15 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         currentDataTransferJobInfo.Comment = message ?? exception.Message;
         // Only an IncrementalLoadingParametersException carrying an ActionTypeDataTransfer
         // supplies its own code. Every other failure, incremental ones included, is logged as
-        // FullLoadError.
+        // EndError.
         var errorCode = exception is IncrementalLoadingParametersException { ErrorContext: ActionTypeDataTransfer code }
             ? code
-            : ActionTypeDataTransfer.FullLoadError;
+            : ActionTypeDataTransfer.EndError;
         etlLogger.AddLog(errorCode, $"Uploading ended with error to {dwhName}. Error {exception}");
         // A job info without a user is rescheduled with an empty user id.
         await _jobsInfosService.ScheduleNextEtlTransferAsync(etlTable, currentDataTransferJobInfo.UserId ?? string.Empty, cToken);
         await eventsPublisher.NotifySubscribersAsync(
-            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.TransferringDataError), cToken);
+            new DataSetLoadingMessage(etlTable.Id, DataSetLoadingEventStage.Error), cToken);
         await DatabaseContext.SaveChangesAsync(cToken);
     }
 }
