@@ -9,7 +9,6 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Services.Interfaces;
-using static ZaldeTec.Services.Utilities.DatabaseConnectors.DbColumnInfoTypes;
 
 namespace ZaldeTec.Services
 {
@@ -53,7 +52,7 @@ namespace ZaldeTec.Services
                             var changeType = t.TransformationTyped?.NewType switch
                             {
                                 DataSetFieldDataType.Boolean => "Boolean",
-                                DataSetFieldDataType.Text => "String",
+                                DataSetFieldDataType.String => "String",
                                 DataSetFieldDataType.Decimal => "Decimal",
                                 DataSetFieldDataType.DateTime => "DateTime",
                                 DataSetFieldDataType.Date => "Date",
@@ -167,8 +166,8 @@ namespace ZaldeTec.Services
                                 TransformationMode.between => (string?)_dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Between"),
                                 TransformationMode.left => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Left"),
                                 TransformationMode.right => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_Right"),
-                                TransformationMode.BeforeDelimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_BeforeDelimiter"),
-                                TransformationMode.AfterDelimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_AfterDelimiter"),
+                                TransformationMode.before_delimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_BeforeDelimiter"),
+                                TransformationMode.after_delimiter => _dataSetLocalizer.GetString("TextualTransformationGroupExtraction_AfterDelimiter"),
                                 _ => t.TransformationTyped.TransformationMode.ToString()
                             };
 
@@ -183,8 +182,8 @@ namespace ZaldeTec.Services
                         case nameof(EtlTransformType.LETTER_CASE):
 
                             var columnsStrLC = string.Join(", ", t.TransformationTyped?.ColumnNames ?? Array.Empty<string>());
-                            // Any direction other than Lower is described as upper case.
-                            var letterCase = t.TransformationTyped!.TransformationDirection == TransformationDirection.Lower ? _dataSetLocalizer.GetString("TextualTransformationGroupLowerCase") : _dataSetLocalizer.GetString("TextualTransformationGroupUpperCase");
+                            // Any direction other than lowercase is described as upper case.
+                            var letterCase = t.TransformationTyped!.TransformationDirection == TransformationDirection.lowercase ? _dataSetLocalizer.GetString("TextualTransformationGroupLowerCase") : _dataSetLocalizer.GetString("TextualTransformationGroupUpperCase");
 
                             var lcStr = _dataSetLocalizer.GetString("TextualTransformationGroupLetterCase", columnsStrLC, letterCase);
                             returnedData.Add(lcStr);
@@ -253,9 +252,9 @@ namespace ZaldeTec.Services
 
                             String unpivotStr;
 
-                            // Only the Default mode gets its own message; every other mode shares
+                            // Only the unchecked mode gets its own message; every other mode shares
                             // the general one.
-                            if (t.TransformationTyped?.TransformationMode == TransformationMode.Default)
+                            if (t.TransformationTyped?.TransformationMode == TransformationMode.@unchecked)
                             {
                                 unpivotStr = _dataSetLocalizer.GetString("TextualTransformationGroupUnpivotDefault", unpivotValueColumn);
                             }
@@ -290,8 +289,8 @@ namespace ZaldeTec.Services
 
                             var columnsFillStr = columnsStrFill is not null ? string.Join(", ", columnsStrFill) : string.Empty;
 
-                            // Any mode other than FillDown is described as filling up.
-                            var fillDirection = t.TransformationTyped!.TransformationMode == TransformationMode.FillDown ? _dataSetLocalizer.GetString("TextualTransformationGroupFillDown") : _dataSetLocalizer.GetString("TextualTransformationGroupFillUp");
+                            // Any mode other than lag (fill down) is described as filling up.
+                            var fillDirection = t.TransformationTyped!.TransformationMode == TransformationMode.lag ? _dataSetLocalizer.GetString("TextualTransformationGroupFillDown") : _dataSetLocalizer.GetString("TextualTransformationGroupFillUp");
 
                             var fillStr = _dataSetLocalizer.GetString("TextualTransformationGroupFill", columnsFillStr, fillDirection, fillColumnName);
                             returnedData.Add(fillStr);
