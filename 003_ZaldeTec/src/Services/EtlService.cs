@@ -12,39 +12,19 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Models.Helpers.TableScheme.Base2.PersistedTransformator.Models;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
-using ZaldeTec.ExceptionsApp;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.Models.Helpers.Query.Storage;
 using ZaldeTec.QueryBuilders;
-using ZaldeTec.ViewModels.SqlValidator;
-using ZaldeTec.ExceptionsApp.Exceptions;
 using Hangfire.Server;
 using Hangfire.Storage;
-using ZaldeTec.Models.Constants;
-using ZaldeTec.Models.Exceptions;
-using ZaldeTec.Models.Helpers;
-using ZaldeTec.Models.Helpers.Enums;
-using ZaldeTec.Models.Helpers.Providers.SQL;
-using ZaldeTec.Models.Helpers.Query;
-using ZaldeTec.Models.Helpers.Query.Components;
-using ZaldeTec.Models.Helpers.Query.Models;
-using ZaldeTec.Models.Helpers.Query.Models.Components;
-using ZaldeTec.Models.Helpers.TableScheme.Base;
-using ZaldeTec.Models.Helpers.TableScheme.Base2.BaseTableProvider;
-using ZaldeTec.Models.Helpers.TableScheme.Base2.ETLTableProvider;
-using ZaldeTec.Models.Helpers.TableScheme.Base2.PersistedTransformator;
-using ZaldeTec.Models.Helpers.TableScheme.Interfaces;
 using ZaldeTec.ViewModels.Common;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Etl;
 using ZaldeTec.ViewModels.Paginator;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.SerializationTypes;
-using StreamingCsvParser;
 using ZaldeTec.DataHandlers.IncrementalLoad;
 using ZaldeTec.DataHandlers.IncrementalLoad.Interfaces;
 using ZaldeTec.DataHandlers.IncrementalLoad.POCO;
@@ -138,7 +118,7 @@ public sealed partial class EtlService : IEtlService
 
 			cToken.ThrowIfCancellationRequested();
 
-			SerializableIncrementalContext? tmpContext;
+			SerializableIncrementalContext tmpContext;
 			try
 			{
 				tmpContext = JsonSerializer.Deserialize<SerializableIncrementalContext>(context);
@@ -173,9 +153,9 @@ public sealed partial class EtlService : IEtlService
 			IIncrementalContext? contextWorkObject = tmpContext.Type switch
 			{
 #pragma warning disable IL2026
-				"IncrementalContext"                   => JsonSerializer.Deserialize<IncrementalContext>(tmpContext.Context.Value),
-				"IncrementalContextWithField"          => JsonSerializer.Deserialize<IncrementalContextWithField>(tmpContext.Context.Value),
-				"IncrementalContextWithFieldAndOffset" => JsonSerializer.Deserialize<IncrementalContextWithFieldAndOffset>(tmpContext.Context.Value),
+				"IncrementalContext"                   => JsonSerializer.Deserialize<IncrementalContext>((JsonElement)tmpContext.Context),
+				"IncrementalContextWithField"          => JsonSerializer.Deserialize<IncrementalContextWithField>((JsonElement)tmpContext.Context),
+				"IncrementalContextWithFieldAndOffset" => JsonSerializer.Deserialize<IncrementalContextWithFieldAndOffset>((JsonElement)tmpContext.Context),
 				_                                      => throw new ArgumentException("Invalid type of incremental context", nameof(context)),
 #pragma warning restore IL2026
 			};
