@@ -8,7 +8,7 @@ namespace ZaldeTec.Services;
 
 public sealed partial class EtlService : IEtlService
 {
-    public async Task<List<DataSetEtlLoadHistoryViewModel>> GetEtlLoadHistory(int id, CancellationToken cToken)
+    public async Task<List<DataSetEtlLoadHistoryViewModel>> GetDataSetEtlLoadHistory(int id, CancellationToken cToken = default)
     {
         var jobs = _db.DataTransferJobInfos.AsNoTracking()
             .Where(i => i.EtlTableId == id!);

@@ -19,21 +19,21 @@ namespace ZaldeTec.Services
 {
     public sealed partial class EtlService : Interfaces.IEtlService
     {
-        public async Task<IOperationResult<EtlTableSchedulerViewModel>> GetEtlTableSchedulerAsync(int etlTableId, CancellationToken cToken)
+        public async Task<IOperationResult<EtlTableSchedulerViewModel>> GetEtlSchedulerAsync(int etlTableId, CancellationToken cToken = default)
         {
             EtlTable etlTable = await _db.EtlTables.SingleOrDefaultAsync(x => x.Id == etlTableId, cToken);
 
             if (etlTable == null)
             {
-                return OperationResult.NotFound<EtlTableSchedulerViewModel>(null);
+                return OperationResult.NotFound<EtlTableSchedulerViewModel>();
             }
 
             if (etlTable is DataSet)
             {
                 // Dataset tables need both View and Edit on the dataset itself, plus View on
                 // either the parent dataset or the data source.
-                bool datasetAccess = await _accessCheckerFacade.CheckAsync<DataSet, int>(etlTable.Id, AllowOperationType.View, cToken)
-                    && await _accessCheckerFacade.CheckAsync<DataSet, int>(etlTable.Id, AllowOperationType.Edit, cToken);
+                bool datasetAccess = await _accessCheckerFacade.CheckAsync<DataSet, int>(etlTable.Id, AllowOperationType.Read, cToken)
+                    && await _accessCheckerFacade.CheckAsync<DataSet, int>(etlTable.Id, AllowOperationType.Update, cToken);
                 bool relatedAccess;
                 if (etlTable.Type == EtlTableType.SubDataset)
                 {
@@ -44,27 +44,27 @@ namespace ZaldeTec.Services
                     // A sub-dataset with no tree node or no parent node skips the related check,
                     // so only its own View and Edit rights decide.
                     relatedAccess = !parentDatasetId.HasValue
-                        || await _accessCheckerFacade.CheckAsync<DataSet, int>(parentDatasetId.Value, AllowOperationType.View, cToken);
+                        || await _accessCheckerFacade.CheckAsync<DataSet, int>(parentDatasetId.Value, AllowOperationType.Read, cToken);
                 }
                 else
                 {
                     int datasourceId = EtlHelper.GetDataSourceId(etlTable, true);
-                    relatedAccess = await _accessCheckerFacade.CheckAsync<DataSource, int>(datasourceId, AllowOperationType.View, cToken);
+                    relatedAccess = await _accessCheckerFacade.CheckAsync<DataSource, int>(datasourceId, AllowOperationType.Read, cToken);
                 }
 
                 // Both the dataset check and the related check must pass; either failing denies
                 // access.
                 if (!datasetAccess || !relatedAccess)
                 {
-                    return OperationResult.AccessDenied<EtlTableSchedulerViewModel>(null);
+                    return OperationResult.AccessDenied<EtlTableSchedulerViewModel>();
                 }
             }
             else if (etlTable is SectionAccessTable sectionAccessTable)
             {
                 await _usersService.GetCurrentUserIdAsync(cToken);
-                if (!await _accessCheckerFacade.CheckAsync<Application, int>(sectionAccessTable.ApplicationId, AllowOperationType.Edit, cToken))
+                if (!await _accessCheckerFacade.CheckAsync<Application, int>(sectionAccessTable.ApplicationId, AllowOperationType.Update, cToken))
                 {
-                    return OperationResult.AccessDenied<EtlTableSchedulerViewModel>(null);
+                    return OperationResult.AccessDenied<EtlTableSchedulerViewModel>();
                 }
             }
 
@@ -89,18 +89,18 @@ namespace ZaldeTec.Services
                         TimeZone = scheduleInDb.TimeZone,
                         IncrementSettings = dataSetLoadScheduler.IncrementalType switch
                         {
-                            IncrementalTransferMode.All => new ViewModels.Etl.IncrementSettings.SimpleIncrementSettingsViewModel
+                            IncrementalTransferMode.Simple => new ViewModels.Etl.IncrementSettings.SimpleIncrementSettingsViewModel
                             {
-                                Type = IncrementalTransferMode.All,
+                                Type = IncrementalTransferMode.Simple,
                             },
-                            IncrementalTransferMode.CombinedPrimaryKey => new ViewModels.Etl.IncrementSettings.IncrementSettingsWithFieldViewModel
+                            IncrementalTransferMode.ByField => new ViewModels.Etl.IncrementSettings.IncrementSettingsWithFieldViewModel
                             {
-                                Type = IncrementalTransferMode.CombinedPrimaryKey,
+                                Type = IncrementalTransferMode.ByField,
                                 FieldId = dataSetLoadScheduler.IncrementalFieldId.Value,
                             },
-                            IncrementalTransferMode.IncrementalField => new ViewModels.Etl.IncrementSettings.IncrementSettingsWithFieldAndOffsetViewModel
+                            IncrementalTransferMode.ByFieldAndOffset => new ViewModels.Etl.IncrementSettings.IncrementSettingsWithFieldAndOffsetViewModel
                             {
-                                Type = IncrementalTransferMode.IncrementalField,
+                                Type = IncrementalTransferMode.ByFieldAndOffset,
                                 FieldId = dataSetLoadScheduler.IncrementalFieldId.Value,
                                 FieldOffset = dataSetLoadScheduler.IncrementalFieldOffset.Value,
                             },
@@ -114,7 +114,7 @@ namespace ZaldeTec.Services
             }
         }
 
-        public async Task<IOperationResult<EtlFilterViewModel>> GetFilterValuesAsync(DataSet dataset, FilterOptionsEtlPaginator filterOptionsEtlPaginator, CancellationToken cToken)
+        public async Task<IOperationResult<EtlFilterViewModel>> GetFilterValuesAsync(DataSet dataset, FilterOptionsEtlPaginator filterOptionsEtlPaginator, CancellationToken cToken = default)
         {
             // The dataset and its DataSource must both be non-null before the query is built.
             ArgumentNullException.ThrowIfNull(dataset);
@@ -125,7 +125,7 @@ namespace ZaldeTec.Services
             {
                 // Samples at most 100 rows, without DISTINCT, using the query string from the
                 // paginator input.
-                queryResult = await GetQueryResultAsync(dataset, filterOptionsEtlPaginator.FilterOptionsEtlInput.QueryString, 100, withDistinct: false, cToken);
+                queryResult = await GetQueryResultAsync(dataset, filterOptionsEtlPaginator.FilterOptionsEtlInput.QueryString, 100, filterOptionsEtlPaginator.NoCache, cToken);
             }
             catch (Exception ex)
             {
@@ -133,7 +133,7 @@ namespace ZaldeTec.Services
                 return OperationResult.Error<EtlFilterViewModel>(ex);
             }
 
-            return await GetFilterValuesInnerAsync(dataset, queryResult.QueryData, filterOptionsEtlPaginator, cToken);
+            return await GetFilterOptionsEtlAsync(dataset, filterOptionsEtlPaginator, queryResult.QueryData, cToken);
         }
     }
 }

@@ -15,13 +15,11 @@ using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.QueryBuilders;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.Core;
 using ZaldeTec.SerializationTypes.Enums;
-using ZaldeTec.SerializationTypes.ExportSectionSettings;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Etl;
-using ZaldeTec.ViewModels.Tables;
+using ZaldeTec.ViewModels.Paginator;
 
 namespace ZaldeTec.Services
 {
@@ -31,7 +29,7 @@ namespace ZaldeTec.Services
   /// <seealso cref="IEtlService" />
   public sealed partial class EtlService : IEtlService
   {
-    public async Task<IOperationResult<EtlFilterViewModel>> GetFilterOptionsEtlAsync(DataSet dataset, FilterOptionsPaginator<FilterOptionsEtlInput> filterOptionsEtlPaginator, QueryData filterOptionsQueryData, CancellationToken cToken = default)
+    public async Task<IOperationResult<EtlFilterViewModel>> GetFilterOptionsEtlAsync(DataSet dataset, FilterOptionsEtlPaginator filterOptionsEtlPaginator, QueryData filterOptionsQueryData, CancellationToken cToken = default)
 		{
 			// Create data source and apply query
 			ArgumentNullException.ThrowIfNull(dataset, nameof(dataset));
@@ -49,8 +47,7 @@ namespace ZaldeTec.Services
       switch (etlDataSource.Category)
       {
         case DataSourceCategory.Folder:
-        case DataSourceCategory.Excel:
-        case DataSourceCategory.Csv:
+        case DataSourceCategory.File:
 				doLog = true;
           break;
       }
@@ -70,18 +67,18 @@ namespace ZaldeTec.Services
 					}
 					temporaryHeadingId = dataset.Id;
 				}
-				var query = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, temporaryHeadingId, buildTempTableOnUse: false, cToken: cToken);
-				var fullQuery = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, temporaryHeadingId, buildTempTableOnUse: true, cToken: cToken);
+				var query = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, temporaryHeadingId, orderBy: false, cToken: cToken);
+				var fullQuery = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, temporaryHeadingId, orderBy: true, cToken: cToken);
 				var dwhConnectionString = defaultDataWarehouseHandler.GetDataWarehouseConnectionString();
 
 				try
 				{
-					var baseQueryBuilder1 = await defaultDataWarehouseHandler.ConstructQueryByTransformations(fullQuery, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, dwhConnectionString, nonSqlite: true, cToken: cToken);
+					var baseQueryBuilder1 = await defaultDataWarehouseHandler.ConstructQueryByTransformations(fullQuery, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, dwhConnectionString, needCheck: true, cToken: cToken);
 					baseQueryBuilder = baseQueryBuilder1;
 				}
 				catch
 				{
-					baseQueryBuilder = await defaultDataWarehouseHandler.ConstructQueryByTransformations(query, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, dwhConnectionString, nonSqlite: true, cToken: cToken);
+					baseQueryBuilder = await defaultDataWarehouseHandler.ConstructQueryByTransformations(query, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, dwhConnectionString, needCheck: true, cToken: cToken);
 				}
 				
 				var resultOfFilterValues = await _queryDataService.GetQueryResultAsync(dataset, baseQueryBuilder, 100, cToken: cToken);
@@ -101,12 +98,12 @@ namespace ZaldeTec.Services
           var firstDwhJoinUnionIndex = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.IndexOf(joinUnionTransformation);
           var dwhFields = queryResult.Fields.ToList();
           var prereqTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.Take(firstDwhJoinUnionIndex).ToList();
-          var query = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, null, buildTempTableOnUse: true, true, cToken);
+          var query = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, null, orderBy: true, true, cToken);
           var dwhConnectionString = defaultDataWarehouseHandler.GetDataWarehouseConnectionString();
-          await defaultDataWarehouseHandler.ConstructQueryByTransformations(query, etlDataSource, dwhFields, prereqTransformations, dwhConnectionString, nonSqlite: false, cToken: cToken);
-          var fullQuery = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, null, buildTempTableOnUse: true, true, cToken);
+          await defaultDataWarehouseHandler.ConstructQueryByTransformations(query, etlDataSource, dwhFields, prereqTransformations, dwhConnectionString, needCheck: false, cToken: cToken);
+          var fullQuery = await defaultDataWarehouseHandler.GetTempTableQuery(etlDataSource.Id, null, orderBy: true, true, cToken);
           var remainingTransformations = filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.Skip(firstDwhJoinUnionIndex).ToList();
-          var internalEtlBaseQueryBuilder = await defaultDataWarehouseHandler.ConstructQueryByTransformations(fullQuery, etlDataSource, dwhFields, remainingTransformations, dwhConnectionString, nonSqlite: true, cToken: cToken);
+          var internalEtlBaseQueryBuilder = await defaultDataWarehouseHandler.ConstructQueryByTransformations(fullQuery, etlDataSource, dwhFields, remainingTransformations, dwhConnectionString, needCheck: true, cToken: cToken);
           baseQueryBuilder = internalEtlBaseQueryBuilder;
           var dwhResult = await defaultDataWarehouseHandler.GetDataWarehouseQueryResult(baseQueryBuilder, 100, cToken: cToken);
           queryData = dwhResult.QueryData;
@@ -116,7 +113,7 @@ namespace ZaldeTec.Services
         else
         {
           var queryBuilder = new QueryBuilder(dataSource, filterOptionsEtlPaginator.FilterOptionsEtlInput.QueryString);
-          var query1 = await dataSource.ConstructQueryByTransformations(queryBuilder, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, nonSqlite: true, cToken: cToken);
+          var query1 = await dataSource.ConstructQueryByTransformations(queryBuilder, etlDataSource, queryResult.Fields.ToList(), filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations, needCheck: true, cToken: cToken);
           baseQueryBuilder = query1;
           var etlResult = await GetQueryResultAsync(dataset, baseQueryBuilder, 100, cToken: cToken);
           queryData = etlResult.QueryData;
@@ -126,13 +123,13 @@ namespace ZaldeTec.Services
       queryResult = queryData.ToEtlQueryResult();
 
       // Getting column alias
-      var column = queryResult.Fields.FirstOrDefault(w => w.IsSelected && w.DataType != DataSetFieldDataType.BigInt);
+      var column = queryResult.Fields.FirstOrDefault(w => w.ColumnAlias == filterOptionsEtlPaginator.FilterOptionsEtlInput.ColumnAlias);
       var columnName = filterOptionsEtlPaginator.FilterOptionsEtlInput.ColumnAlias;
       if (filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations != null && filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations.Count > 0)
       {
         foreach (var transformation in filterOptionsEtlPaginator.FilterOptionsEtlInput.Transformations)
         {
-          if (transformation.TransformationType is DataSetTransformationType.rename or DataSetTransformationType.TextRename && transformation.TransformationParams.ColumnName == columnName)
+          if (transformation.TransformationType is DataSetTransformationType.rename && transformation.TransformationParams.ColumnName == columnName)
           {
             columnName = transformation.TransformationParams.NewName;
           }
@@ -140,16 +137,16 @@ namespace ZaldeTec.Services
       }
 
       // Receive the filter options
-      var filterOptionsQueryString = dataSource.GetFilterOptionsEtlQueryString(filterOptionsEtlPaginator.Pager.CountOnPage, filterOptionsEtlPaginator.Pager.CountOnPage * (filterOptionsEtlPaginator.Pager.CurrentPage - 1), filterOptionsEtlPaginator.SearchText, columnName, baseQueryBuilder.ToString(), column, doLog: false);
-      var filterOptionsQueryStringLog = dataSource.GetFilterOptionsEtlQueryString(filterOptionsEtlPaginator.Pager.CountOnPage, filterOptionsEtlPaginator.Pager.CountOnPage * (filterOptionsEtlPaginator.Pager.CurrentPage - 1), filterOptionsEtlPaginator.SearchText, columnName, baseQueryBuilder.ToString(), column, doLog: true);
+      var filterOptionsQueryString = dataSource.GetFilterOptionsEtlQueryString(filterOptionsEtlPaginator.Pager.CountOnPage, filterOptionsEtlPaginator.Pager.CountOnPage * (filterOptionsEtlPaginator.Pager.CurrentPage - 1), filterOptionsEtlPaginator.SearchText, columnName, baseQueryBuilder.ToString(), column, countQuery: false);
+      var filterOptionsQueryStringLog = dataSource.GetFilterOptionsEtlQueryString(filterOptionsEtlPaginator.Pager.CountOnPage, filterOptionsEtlPaginator.Pager.CountOnPage * (filterOptionsEtlPaginator.Pager.CurrentPage - 1), filterOptionsEtlPaginator.SearchText, columnName, baseQueryBuilder.ToString(), column, countQuery: true);
       QueryData queryDataCount = null;
       QueryData queryDataOptions;
       if (useDataWarehouseQuery)
 			{
 				// Get queryData with fields
-				var queryOptionsResult = await defaultDataWarehouseHandler.GetDataWarehouseQueryResult(new QueryBuilder(defaultDataWarehouseHandler, filterOptionsQueryString), cToken: cToken);
+				var queryOptionsResult = await defaultDataWarehouseHandler.GetDataWarehouseQueryResult(new QueryBuilder(defaultDataWarehouseHandler, filterOptionsQueryString), null, cToken: cToken);
 				queryDataOptions = queryOptionsResult.QueryData;
-				var queryCountResult = await defaultDataWarehouseHandler.GetDataWarehouseQueryResult(new QueryBuilder(defaultDataWarehouseHandler, filterOptionsQueryStringLog), cToken: cToken);
+				var queryCountResult = await defaultDataWarehouseHandler.GetDataWarehouseQueryResult(new QueryBuilder(defaultDataWarehouseHandler, filterOptionsQueryStringLog), null, cToken: cToken);
 				queryDataCount = queryCountResult.QueryData;
 			}
 			else
@@ -159,7 +156,7 @@ namespace ZaldeTec.Services
 			}
 			
 			// Get all values from first column
-			var columnIndex = etlDataSource.Category == DataSourceCategory.Excel ? queryDataOptions.FieldData.FindIndex(w => w.IsExternalModified) : 0;
+			var columnIndex = etlDataSource.Category == DataSourceCategory.File ? queryDataOptions.FieldData.FindIndex(w => w.ColumnAlias == filterOptionsEtlPaginator.FilterOptionsEtlInput.ColumnAlias) : 0;
 			var resultsList = queryDataOptions.QueryResult.Values.Select(s => s[columnIndex]).ToArray();
 			// when the type is date format it differently
 			if (column.DataType == DataSetFieldDataType.Date)
@@ -169,7 +166,7 @@ namespace ZaldeTec.Services
 			else
 			{
 				// when the type is datetime
-				if (column.DataType is DataSetFieldDataType.DateTime or DataSetFieldDataType.DateTimeOffset)
+				if (column.DataType is DataSetFieldDataType.DateTime)
 				{
 					resultsList = resultsList.Where(s => DateTime.TryParse(s, out _)).Select(s => DateTime.Parse(s)).Select(s => s.ToString("s")).ToArray();
 				}

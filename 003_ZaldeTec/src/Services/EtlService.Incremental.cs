@@ -30,9 +30,12 @@ public sealed partial class EtlService
         if (inputModel.IncrementSettings == null)
             return OperationResult.NotFound<IIncrementalContext?>();
 
-        if (_dataHandlersService.GetDefaultDataWarehouseHandler().Type == DataSourceType.SSAS)
+        // Incremental loads are implemented for the ClickHouse and PostgreSQL warehouses only (the
+        // warehouse types this line has; there is no SSAS warehouse type here).
+        var dwhType = _dataHandlersService.GetDefaultDataWarehouseHandler().Type;
+        if (dwhType is not (DataSourceType.Clickhouse or DataSourceType.PostgreSQL))
             return OperationResult.Error<IIncrementalContext?>(
-                new Exception(string.Format(_localizer["NotImplementedForDwh"].Value, DataSourceType.SSAS)));
+                new Exception(string.Format(_localizer["NotImplementedForDwh"].Value, dwhType)));
 
         // A completed first load is recognised by the parameter "hasLowCardinalityTypes" stored as
         // the string "False". The match is on the exact string.

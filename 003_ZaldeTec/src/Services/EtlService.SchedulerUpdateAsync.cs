@@ -23,7 +23,7 @@ namespace ZaldeTec.Services;
 
 public sealed partial class EtlService
 {
-    async Task<IOperationResult> IEtlService.SchedulerUpdateAsync(SchedulerUpdateInputModel inputModel, CancellationToken cToken)
+    public async Task<IOperationResult> CreateOrChangeEtlSchedulerAsync(DataSetSchedulerViewModel inputModel, CancellationToken cToken = default)
     {
         var etlTable = await _db.EtlTables.FirstOrDefaultAsync(x => x.Id == inputModel.EtlTableId, cToken);
 
@@ -41,11 +41,11 @@ public sealed partial class EtlService
 
         if (etlTable is DataSet)
         {
-            var isAccessAllowed = await _accessCheckerFacade.CheckAsync<DataSet, int>(inputModel.EtlTableId, cToken: cToken);
+            var isAccessAllowed = await _accessCheckerFacade.CheckAsync<DataSet, int>(inputModel.EtlTableId, AllowOperationType.Update, cToken: cToken);
             // The checks are chained with &&, so once one fails the later ones are not awaited.
-            isAccessAllowed = isAccessAllowed && await _accessCheckerFacade.CheckAsync<DataSet, int>(inputModel.EtlTableId, permissionType: AllowOperationType.Read, cToken: cToken);
+            isAccessAllowed = isAccessAllowed && await _accessCheckerFacade.CheckAsync<DataSet, int>(inputModel.EtlTableId, AllowOperationType.Read, cToken: cToken);
 
-            isAccessAllowed = isAccessAllowed && await _accessCheckerFacade.CheckAsync<DataSource, int>(datasource.Id, cToken: cToken);
+            isAccessAllowed = isAccessAllowed && await _accessCheckerFacade.CheckAsync<DataSource, int>(datasource.Id, AllowOperationType.Read, cToken: cToken);
 
             if (!isAccessAllowed)
                 return OperationResult.AccessDenied();
@@ -57,7 +57,7 @@ public sealed partial class EtlService
             // Other table kinds get no access check here.
             var isAccessAllowed = await _accessCheckerFacade
                 .WithUser(userId)
-                .CheckAsync<Application, int>(sectionAccessTable.ApplicationId, permissionType: AllowOperationType.Read, cToken: cToken);
+                .CheckAsync<Application, int>(sectionAccessTable.ApplicationId, AllowOperationType.Read, cToken: cToken);
 
             if (!isAccessAllowed)
                 return OperationResult.AccessDenied();
@@ -71,7 +71,7 @@ public sealed partial class EtlService
 
         IIncrementalContext? incrementalContext = null;
 
-        var increaseContextResult = await ValidateIncrementSettingsViewModelAsync(inputModel, cToken);
+        var increaseContextResult = await ValidateIncrementSettingsAsync(inputModel, cToken);
 
         // Only Success yields a context and only Failed aborts. Any other status leaves the
         // context null, so the plain full-load job is scheduled.
@@ -132,7 +132,7 @@ public sealed partial class EtlService
 
         // Only the newest waiting entry for the table is taken.
         var startedJob = await _db.DataTransferJobInfos
-            .Where(x => x.EtlTableId == inputModel.EtlTableId && x.Status == DataTransferJobStatus.Waiting)
+            .Where(x => x.EtlTableId == inputModel.EtlTableId && x.Status == DataTransferJobStatus.Scheduled)
             .OrderByDescending(x => x.DateStart)
             .FirstOrDefaultAsync(cToken);
 
@@ -160,7 +160,7 @@ public sealed partial class EtlService
                 UserId = userId,
                 UserName = userName,
                 DateStart = date.GetNextOccurrence(DateTime.UtcNow, timeZone)!.Value,
-                Status = DataTransferJobStatus.Waiting,
+                Status = DataTransferJobStatus.Scheduled,
             });
 
             await _db.SaveChangesAsync(cToken);

@@ -1,3 +1,5 @@
+using ZaldeTec.ViewModels.DataSet;
+
 namespace ZaldeTec.ViewModels.Paginator;
 
 /// <summary>
@@ -21,4 +23,19 @@ public class FilterOptionsEtlInput
     public int DataSetId { get; set; }
 
     public int DataSourceId { get; set; }
+
+    /// <summary>
+    /// The data set's query at its data source; its sample gives the fields.
+    /// </summary>
+    public string QueryString { get; set; }
+
+    /// <summary>
+    /// The column whose values are asked for, as named before the transformations.
+    /// </summary>
+    public string ColumnAlias { get; set; }
+
+    /// <summary>
+    /// The data set's transformations, applied before the values are read.
+    /// </summary>
+    public List<DataSetTransformationViewModel> Transformations { get; set; } = new();
 }
