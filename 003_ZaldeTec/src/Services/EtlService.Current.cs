@@ -268,9 +268,9 @@ public sealed partial class EtlService : IEtlService
 	}
 
 	/// <summary>
-	/// One page of data sets (newest first; all of them, or those of request.DataSetIds), each with
-	/// the query that selects its rows and one display line per data-preparation step. Any failure
-	/// drops the whole page and is returned as an error result.
+	/// One page of data sets (newest first; all of them, or those of request.DataSetIds; without a
+	/// page size, every one), each with the query that selects its rows and one display line per
+	/// data-preparation step. Any failure drops the whole page and is returned as an error result.
 	/// </summary>
 	public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<TextualDataSetTransformationsViewModel>>> GetTextualDatasetsTransformationsAsync(TextualDatasetsTransformationsRequest request, CancellationToken cToken = default)
 	{
@@ -287,7 +287,7 @@ public sealed partial class EtlService : IEtlService
 			if (request.DataSetIds is { Length: > 0 })
 				queryable = queryable.Where(ds => request.DataSetIds.Contains(ds.Id));
 
-			var dataSets = await queryable.ToPagedListAsync(request.PageNumber ?? 1, request.PageSize ?? 10, cToken);
+			var dataSets = await queryable.ToPagedListAsync(request, cToken);
 
 			var transformations = dataSets.Data.ToDictionary(ds => ds.Id, GetTextualTransformations);
 			var selects = new Dictionary<int, string>();

@@ -1,9 +1,11 @@
+using ZaldeTec.Core.Query.Interfaces;
+
 namespace ZaldeTec.ViewModels.DataSet;
 
 /// <summary>
 /// Request for a page of data sets with their textual transformations.
 /// </summary>
-public class TextualDatasetsTransformationsRequest
+public class TextualDatasetsTransformationsRequest : IQueryPaging
 {
     public int? PageNumber { get; set; }
 
