@@ -154,10 +154,10 @@ public sealed class ExportApiController : ControllerBase
                             dashboardId,
                             "Failed",
                             $"Access denied for DataSet: {accessDeniedWithExportException.Name} (ID: {accessDeniedWithExportException.Id})");
-                        // Access denied inside the export answers 403 with an
-                        // AccessExceptionResponse body. The NoAccess status below answers 403 with
+                        // Access denied inside the export answers 403 with a
+                        // ForbiddenResponse body. The NoAccess status below answers 403 with
                         // an ErrorResponse body.
-                        return new JsonResult(new AccessExceptionResponse<string>(_localizerShared["AccessDenied"].ToString())) { StatusCode = 403 };
+                        return new JsonResult(new ForbiddenResponse<string>(_localizerShared["AccessDenied"].ToString())) { StatusCode = 403 };
                     case FormulaNotFoundException formulaNotFoundException:
                         await _auditService.AddEventAuditRecordAsync(
                             LoggableAction.ExportData,

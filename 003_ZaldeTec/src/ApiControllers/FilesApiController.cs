@@ -100,7 +100,7 @@ public sealed class FilesApiController : ControllerBase
         DataSourceType dataSourceTypeId)
     {
         var currentUserId = await _usersService.GetCurrentUserIdAsync();
-        var allowed = await _accessCheckerFacade.CheckCreateAsync(new DataSource
+        var allowed = await _accessCheckerFacade.CheckCreateAsync<DataSource, int>(new DataSource
         {
             OwnerId = currentUserId,
             DataSourceType = dataSourceTypeId,
@@ -159,7 +159,7 @@ public sealed class FilesApiController : ControllerBase
         var currentUserId = await _usersService.GetCurrentUserIdAsync();
         if (!datasourceId.HasValue)
         {
-            var allowed = await _accessCheckerFacade.CheckCreateAsync(new DataSource
+            var allowed = await _accessCheckerFacade.CheckCreateAsync<DataSource, int>(new DataSource
             {
                 OwnerId = currentUserId,
                 DataSourceType = datasourceTypeId,
@@ -175,7 +175,7 @@ public sealed class FilesApiController : ControllerBase
         }
         else
         {
-            var allowed = await _accessCheckerFacade.CheckCreateAsync(new DataSet
+            var allowed = await _accessCheckerFacade.CheckCreateAsync<DataSet, int>(new DataSet
             {
                 OwnerId = currentUserId,
             });
@@ -213,7 +213,7 @@ public sealed class FilesApiController : ControllerBase
         }
 
         var fileDataSource = _dataHandlersService.GetFileDataSourceHandler(datasourceTypeId);
-        if (filename.Contains('*') || filename.Contains('#') || datasourceTypeId == DataSourceType.QlikViewFiles)
+        if (filename.Contains('*') || filename.Contains('#') || datasourceTypeId == DataSourceType.QVD)
         {
             var files = Array.Empty<string>();
             try

@@ -16,6 +16,7 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
 using ZaldeTec.ViewModels.GeoServers;
+using ZaldeTec.ViewModels.GeoServers.Layers;
 
 namespace ZaldeTec.ApiControllers;
 

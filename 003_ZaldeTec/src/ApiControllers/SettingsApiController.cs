@@ -199,7 +199,7 @@ public sealed class SettingsApiController : ControllerBase
         switch (op.Status)
         {
             case StatusOperation.Success:
-                return Ok(op.Result.Map(_mapper));
+                return Ok(op.Result.Map(connectors => _mapper.Map<IEnumerable<LdapUserConnectorViewModel>>(connectors)));
             case StatusOperation.Exception:
                 return ResponseHelper.ErrorResponse(op.Exception.Message, 500);
             case StatusOperation.NotFound:
@@ -234,7 +234,7 @@ public sealed class SettingsApiController : ControllerBase
         switch (op.Status)
         {
             case StatusOperation.Success:
-                return new JsonResult(op.Result.Map(_mapper));
+                return new JsonResult(op.Result.Map(connectors => _mapper.Map<IEnumerable<OpenIdUserConnectorViewModel>>(connectors)));
             case StatusOperation.Exception:
                 return ResponseHelper.ErrorResponse(op.Exception.Message, 500);
             case StatusOperation.NotFound:
@@ -568,8 +568,8 @@ public sealed class SettingsApiController : ControllerBase
         if (!await _accessService.IsMethodAccessible(AdminPageType.UserConnector, AllowOperationType.Delete))
         {
             await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.AdminActionAccessDenied,
-                ImportanceLevel.Warn, "UserConnector", entityId: strId, status: "Failed",
-                auditMessage: nameof(OperationResult.AccessDenied));
+                ImportanceLevel.Warn, "UserConnector", operationObjectName: null, operationObjectAddress: strId,
+                changedParametersData: null, operationResult: "Failed", message: nameof(OperationResult.AccessDenied));
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
 

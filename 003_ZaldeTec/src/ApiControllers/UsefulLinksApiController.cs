@@ -16,6 +16,7 @@ using ZaldeTec.Services;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.ViewModels.UsefulLink;
 
 namespace ZaldeTec.ApiControllers;
 /// <summary>

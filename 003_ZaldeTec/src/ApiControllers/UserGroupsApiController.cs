@@ -148,7 +148,7 @@ public sealed class UserGroupsApiController : ControllerBase
             // The scope is disposed at the end of this block, so it covers only the page query.
             using var rootTraceScope = _traceEventsLogger.DeriveTraceEventsLogScope("Load user groups page");
 
-            operation = await _userGroupService.GetUserGroupPageAsync(request.General());
+            operation = await _userGroupService.GetUserGroupPageAsync(request);
         }
 
         using var responseTraceScope = _traceEventsLogger.DeriveTraceEventsLogScope("Map user groups page response");
@@ -313,7 +313,7 @@ public sealed class UserGroupsApiController : ControllerBase
             // Id and ActiveDirectorySid are left out of the audited changes. The id is recorded
             // separately as the audit object id.
             changedParameters = changedGroup.Where(x => x.ParameterName != nameof(UserGroupViewModel.Id)
-                                                        && x.ParameterName != nameof(UserGroupViewModel.ActiveDirectorySid))
+                                                        && x.ParameterName != nameof(UserGroupDto.ActiveDirectorySid))
                 .ToList().Cast<ChangedParameterRecord>().ToList();
 
             operation = await _userGroupService.UpdateUserGroupAsync(id, updatingGroup, cToken);

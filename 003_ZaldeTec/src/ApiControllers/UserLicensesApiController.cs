@@ -448,7 +448,7 @@ public sealed class UserLicensesApiController: ControllerBase
 		{
 			return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), (int)HttpStatusCode.Forbidden);
 		}
-		return new JsonResult(new ResultViewModel<LicenseStatViewModel>(await _licensesService.GetLicenseStatViewModel()));
+		return new JsonResult(new DataResponse<LicenseStatViewModel>(await _licensesService.GetLicenseStatViewModel()));
 	}
 
 	[AcceptVerbs("Post")]
@@ -537,7 +537,7 @@ public sealed class UserLicensesApiController: ControllerBase
 					// Audit records are written only on success, one per licence group. Empty
 					// groups are skipped in AddSecurityAuditRecord.
 					var userNamesByIdsDictionary = await _usersService.GetUserNamesByIdsDictionary();
-					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Analyst, SecurityLoggableAction.LicenseAnalystCollected);
+					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Analyst, SecurityLoggableAction.AnalystLicencesAllocated);
 					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Professional, SecurityLoggableAction.ProLicencesAllocated);
 					await AddSecurityAuditRecord(userNamesByIdsDictionary, operation.Result.Nfr, SecurityLoggableAction.NfrLicencesAllocated);
 					return Ok(new SuccessResponse(_localizer["LicSuccessUnlinked"]));

@@ -16,7 +16,7 @@ public sealed class AdminPagesProfile: Profile
         CreateMap<AdminPage, AdminPage>();
         // The view model holds the modifier as description text, which is matched to
         // AllowOperationType by description rather than member name.
-        CreateMap<ModifierViewModel, ModifierModel>().ForMember(dest => dest.Modifier, opt => opt.MapFrom(src => NamingHelper.GetEnumByDescription<AllowOperationType>(src.Modifier)));
+        CreateMap<ModifierViewModel, AdminPageModifier>().ForMember(dest => dest.Modifier, opt => opt.MapFrom(src => NamingHelper.GetEnumByDescription<AllowOperationType>(src.Modifier)));
         CreateMap<AdminPages, AdminPages>();
     }
 }

@@ -1,8 +1,7 @@
 namespace ZaldeTec.Models;
 
-using Core.Helpers;
+using Interfaces;
 using DatabaseContext;
-using QLicenseCore.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;

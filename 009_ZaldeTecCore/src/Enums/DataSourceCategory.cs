@@ -19,5 +19,10 @@ public enum DataSourceCategory
     
     API,
 
-    Folder
+    Folder,
+
+    /// <summary>
+    /// Connections whose data is computed rather than read; editing one always reloads its data.
+    /// </summary>
+    Expression
 }

@@ -22,6 +22,8 @@ public sealed class TraceEventsLogger : IHttpRequestLogger<TraceEventsLog>, ITra
     private bool _isEnableLogging;
     private Exception _exception;
     private bool _disposed;
+    private readonly ITraceEventsLoggingConfiguration? _loggingSettings;
+    private readonly IFusionCacheStatsProvider? _cacheStatsProvider;
 
     public LogLevel LogLevel { get; set; } = LogLevel.Information;
     
@@ -36,6 +38,21 @@ public sealed class TraceEventsLogger : IHttpRequestLogger<TraceEventsLog>, ITra
         // Timing starts at construction, so Elapsed covers the logger's whole lifetime up to
         // Dispose.
         _totalDurationStopWatch.Start();
+    }
+
+    /// <summary>
+    /// The settings decide per entry whether the trace steps are written; the provider adds the
+    /// cache entry counts to each entry. Either may be null (not registered): then the steps are
+    /// written and no counts are added.
+    /// </summary>
+    public TraceEventsLogger(
+        ILogger<TraceEventsLogger> logger,
+        TraceEventsLoggerOptions options,
+        ITraceEventsLoggingConfiguration? loggingSettings,
+        IFusionCacheStatsProvider? cacheStatsProvider) : this(logger, options)
+    {
+        _loggingSettings = loggingSettings;
+        _cacheStatsProvider = cacheStatsProvider;
     }
 
     public HttpRequestContext RequestInfo { get; set; }
@@ -77,8 +94,9 @@ public sealed class TraceEventsLogger : IHttpRequestLogger<TraceEventsLog>, ITra
             {
                 var traceEventsInfo = new HttpRequestDetailsLogItem()
                 {
-                    TraceEvents = GetTraceEventsStructure(),
-                    RequestInfo = RequestInfo
+                    TraceEvents = _loggingSettings?.ShouldIncludeTraceEvents() == false ? [] : GetTraceEventsStructure(),
+                    RequestInfo = RequestInfo,
+                    CacheStats = _cacheStatsProvider?.GetCacheStats()
                 };
 
                 _logger.Log(

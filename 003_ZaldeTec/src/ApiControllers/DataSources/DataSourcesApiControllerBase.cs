@@ -84,7 +84,7 @@ public abstract class DataSourcesApiControllerBase(
     }
 
     private async Task<List<DataSourceViewModel>> GetDataSources(List<DataSource> dataSources)
-        => (await AccessCheckerFacade.GetAccessOperationsStringAsync(dataSources))
+        => (await AccessCheckerFacade.GetAccessOperationsStringAsync<DataSource, int>(dataSources))
             .Select(kvp => new DataSourceViewModel
             {
                 Id = kvp.Key.Id,
@@ -176,10 +176,10 @@ public abstract class DataSourcesApiControllerBase(
             await SubDatasetsService.RemoveTreeNodesAssociatedDataSourceAsync(targetDataSource.Id);
 
             Db.Remove(targetDataSource);
-            // Subscribers hear ResourceRemoving after Remove but before SaveChanges, so any
-            // changes they track are saved and committed with the removal.
+            // Subscribers hear Started after Remove but before SaveChanges (the rows are still
+            // stored), so any changes they track are saved and committed with the removal.
             await eventsPublisher.NotifySubscribersAsync(new ResourceRemovingMessage(ResourceType.DataSource,
-                datasource_id, EventStage.ResourceRemoving));
+                datasource_id, EventStage.Started));
 
             await Db.SaveChangesAsync();
 
@@ -234,7 +234,7 @@ public abstract class DataSourcesApiControllerBase(
         }
 
         // Unlike the edit and delete paths, a denied view is not audited.
-        if (!await AccessCheckerFacade.CheckAsync(AllowOperationType.Read, targetDataSource, cToken))
+        if (!await AccessCheckerFacade.CheckAsync<DataSource, int>(AllowOperationType.Read, targetDataSource, cToken))
         {
             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
         }
@@ -258,7 +258,7 @@ public abstract class DataSourcesApiControllerBase(
 
         var dataSourceResultViewModel = new ResourceModifierViewModel
         {
-            Self = await AccessCheckerFacade.GetAccessOperationsStringAsync(targetDataSource, cToken)
+            Self = await AccessCheckerFacade.GetAccessOperationsStringAsync<DataSource, int>(targetDataSource, cToken)
         };
 
         return Ok(new GetDataSourceViewModel
@@ -312,7 +312,7 @@ public abstract class DataSourcesApiControllerBase(
         // the connection would have after the edit. The stored type is put back right after, so
         // the tracked entity keeps its current type until the edit block assigns it.
         sourceDataSource.DataSourceType = dataSourceType;
-        var checkAccess = await AccessCheckerFacade.CheckAsync(AllowOperationType.Update, sourceDataSource, cancellationToken);
+        var checkAccess = await AccessCheckerFacade.CheckAsync<DataSource, int>(AllowOperationType.Update, sourceDataSource, cancellationToken);
         sourceDataSource.DataSourceType = sourceDataSourceType;
 
         if (!checkAccess)

@@ -1,8 +1,8 @@
-using ZaldeTec.Database.Models.Admin;
+using ZaldeTec.Database.Entities.Admin;
 
 namespace ZaldeTec.ViewModels.AdminSecurityRules;
 
-public sealed class ModifierViewModel : ModifierModel
+public sealed class ModifierViewModel : AdminPageModifier
 {
     public string Modifier { get; set; }
 }

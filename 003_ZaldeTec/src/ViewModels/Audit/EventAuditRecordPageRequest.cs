@@ -14,7 +14,7 @@ public sealed record EventAuditRecordPageRequest(
     int? PageSize,
     string? SearchText,
     EventAuditRecordOrdering[]? Sort,
-    EventAuditRecordFilter? Filters) : IFullRequest<EventAuditRecord, EventAuditRecordFilter, EventAuditRecordOrdering>, ISearchRequest
+    EventAuditRecordFilter? Filters) : IFullRequest<EventAuditRecord, EventAuditRecordFilter, EventAuditRecordOrdering>, IQuerySearchFilter
 {
     /// <summary>
     /// Properties the search text is applied to.

@@ -16,6 +16,8 @@ public class SharedResourceViewModel
 
     public string? OwnerId { get; set; }
 
+    public string? OwnerName { get; set; }
+
     /// <summary>
     /// The link opens only for signed-in users.
     /// </summary>

@@ -12,7 +12,7 @@ namespace ZaldeTec.ViewModels.UserConnectors
     /// </summary>
     public sealed record OpenIdConnectorPageRequest(int? PageNumber, int? PageSize, string? SearchText,
                                      OpenIdConnectorOrdering[]? Sort, OpenIdConnectorFilter? Filters)
-                                     : IQuerySearchFilter<OpenIdConnectorQueryModel>
+                                     : IQuerySearchFilter<OpenIdConnectorQueryModel>, IQueryPaging
     {
         public IEnumerable<Expression<Func<OpenIdConnectorQueryModel, string>>> GetSearchProperties()
         {

@@ -414,5 +414,10 @@ public enum SecurityLoggableAction
     /// The load window size settings group was changed (SettingsService).
     /// </summary>
     [Description("Load window size settings set")]
-    LoadWindowSizeSettingsSet = 71
+    LoadWindowSizeSettingsSet = 71,
+    /// <summary>
+    /// An admin action was refused for lack of access to its admin page
+    /// </summary>
+    [Description("Admin action access denied")]
+    AdminActionAccessDenied = 72
 }

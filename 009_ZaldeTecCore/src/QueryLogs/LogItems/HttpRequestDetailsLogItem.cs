@@ -12,4 +12,6 @@ public sealed class HttpRequestDetailsLogItem
     public string Status { get; set; } = FINISHED_STATUS;
     public HttpRequestContext? RequestInfo { get; init; }
     public IEnumerable<TraceLogItem> TraceEvents { get; init; } = [];
+    /// <summary>Live entries per tracked cache when the entry was written; null when not tracked.</summary>
+    public Dictionary<string, long>? CacheStats { get; init; }
 }

@@ -27,7 +27,7 @@ public sealed class AdminPage
 /// <summary>
 /// An operation allowed on an admin page.
 /// </summary>
-public sealed class AdminPageModifier
+public class AdminPageModifier
 {
     public AllowOperationType Modifier { get; set; }
 }

@@ -56,5 +56,26 @@ public enum AdminPageType
     /// <summary>
     /// The API documentation page; every admin may read it, whatever the rules.
     /// </summary>
-    View_Documentation = 24
+    View_Documentation = 24,
+
+    /// <summary>
+    /// Information security settings (the current-is-settings page).
+    /// </summary>
+    UserSecuritySettings = 25,
+
+    /// <summary>
+    /// Resource attributes and the modifiers of resources, read by the rule editors.
+    /// </summary>
+    ResourceAttribute = 26,
+    ResourceAttributeModifiers = 27,
+
+    /// <summary>
+    /// The links between applications and the modules available to them.
+    /// </summary>
+    AvailableModuleLinks = 28,
+
+    /// <summary>
+    /// The useful settings (login page, slider, ads).
+    /// </summary>
+    UsefulSettings = 29
 }

@@ -36,4 +36,10 @@ public enum GraphType
     variableControl,
     heatmap,
     boxPlot,
+    /// <summary>
+    /// The two kinds of a visualization (user code, the Visualizations page); the visualization
+    /// request accepts only these. Numbered after boxPlot: 32 and 33.
+    /// </summary>
+    Custom,
+    External,
 }

@@ -160,7 +160,7 @@ public sealed class DimensionFiltersRepository :
         {
             Id = entity.Id,
             DataSetFieldId = entity.DataSetFieldId,
-            FilterType = entity.Type,
+            FilterType = (ZaldeTec.Core.Enums.FilterType)entity.Type,
             FilterTitle = entity.DataSetField?.ColumnAlias,
             Values = entity.Values,
             IsDeleted = entity.IsDeleted,
@@ -176,7 +176,7 @@ public sealed class DimensionFiltersRepository :
         {
             Id = model.Id,
             DataSetFieldId = model.DataSetFieldId,
-            Type = model.FilterType,
+            Type = (ZaldeTec.Database.Models.Enums.DimensionFilterType)model.FilterType,
             Values = model.Values,
         };
     }
@@ -187,7 +187,7 @@ public sealed class DimensionFiltersRepository :
     private static void ApplyModel(DimensionFilter entity, DimensionFilterRepositoryModel model)
     {
         entity.Values = model.Values;
-        entity.Type = model.FilterType;
+        entity.Type = (ZaldeTec.Database.Models.Enums.DimensionFilterType)model.FilterType;
         entity.DataSetFieldId = model.DataSetFieldId;
     }
 }
