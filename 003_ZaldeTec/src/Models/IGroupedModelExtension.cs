@@ -1,7 +1,6 @@
 namespace ZaldeTec.Models;
 
 using Interfaces;
-using DatabaseContext;
 using System;
 using System.Collections.Generic;
 using System.Linq;
