@@ -1,8 +1,6 @@
 namespace ZaldeTec.Models;
 
-using Core.Helpers;
-using DatabaseContext;
-using QLicenseCore.Interfaces;
+using Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
