@@ -30,7 +30,7 @@ namespace ZaldeTec.DataHandlers.Implementation;
 /// <summary>
 /// Handler for working with a data of MS SQL Server type.
 /// </summary>
-public sealed class MSSQLDataHandler : AbstractDataWarehouseHandler
+public sealed partial class MSSQLDataHandler : AbstractDataWarehouseHandler
 {
     #region Fields
 
