@@ -328,6 +328,59 @@ namespace ZaldeTec.DataConnectionHandlers.Implementation
             return new QueryResult(queryData, queryString, FromCacheState.Raw);
         }
 
+        /// <summary>
+        /// Runs the query text as it is: no limit is added to the SQL, and reading stops after
+        /// maxRows rows (null or 0: no limit). Values are turned into strings as in
+        /// CalculateQueryResultAsync, and the query runs outside any ambient transaction.
+        /// </summary>
+        public override async Task<QueryResult> GetQueryResultAsync(string connectionString, string inputQueryString, int? maxRows,
+            bool kerberosFlow = false, string? userName = null, CancellationToken cToken = default)
+        {
+            var queryData = new QueryData();
+            var logger = LoggerFactory.CreateLogger<MSSQLDataConnectionHandler>();
+            using var queryLogger = new QueryLogger(logger, inputQueryString);
+            try
+            {
+                using var scope = new TransactionScope(TransactionScopeOption.Suppress, TransactionScopeAsyncFlowOption.Enabled);
+                await using var conn = new SqlConnection(connectionString);
+                await conn.OpenAsync(cToken);
+                queryLogger.DatabaseName = conn.Database;
+                // Never committed, so anything the statement changed is rolled back.
+                await using var transaction = conn.BeginTransaction();
+                await using var dr = await new SqlCommand(inputQueryString, conn, transaction).ExecuteReaderAsync(cToken);
+
+                queryData.FieldData = await GetReaderFieldsDataAsync(dr, cToken);
+
+                for (var i = 0; (!maxRows.HasValue || maxRows == 0 || i < maxRows) && await dr.ReadAsync(cToken); i++)
+                {
+                    var row = new string[dr.FieldCount];
+                    for (var j = 0; j < dr.FieldCount; j++)
+                    {
+                        var value = dr.GetValue(j);
+                        row[j] = value switch
+                        {
+                            null or DBNull => null,
+                            byte[] bytes => "0x" + Convert.ToHexString(bytes),
+                            _ when queryData.FieldData[j].DataType is DataSetFieldDataType.DateTime or DataSetFieldDataType.Date or DataSetFieldDataType.Time
+                                => QueryDataValueFormatter.FormatDateTimeValue(value, queryData.FieldData[j].DataType),
+                            _ => value.ToString()
+                        };
+                    }
+
+                    queryData.QueryResult.Add(i, row);
+                }
+
+                scope.Complete();
+            }
+            catch (Exception e)
+            {
+                queryLogger.Exception = e;
+                throw;
+            }
+
+            return new QueryResult(queryData, inputQueryString, FromCacheState.Raw);
+        }
+
         private DataSetFieldDataType? ConvertMSSQLColumnDataType(DbColumn columnData)
         {
             DataSetFieldDataType? result = null;

@@ -5,29 +5,21 @@ using System.Runtime.InteropServices;
 using Clickhouse;
 using ClickHouse.Client.ADO;
 using Core.Enums;
-using Core.Interfaces.Base.DataSet;
 using Core.Interfaces.Common;
-using Core.Interfaces.DataListServices;
-using Core.Interfaces.DataTransfer;
-using Core.Interfaces.FilesHandlers;
-using Core.Interfaces.QueryHandling;
 using Core.SerializationTypes;
-using Database.Entities.FilesHandlers;
 using Database.Models;
 using Database.Models.Enums;
-using ETL.DataHandlers;
-using ETL.Exceptions;
 using ETL.Helpers;
 using Exceptions.Concrete.Etl;
-using Exceptions.Concrete.Etl.DataWarehouse;
 using Exceptions.Concrete.Files;
-using ExternalServices.UnifiedQueriesSystem.Services.Builders;
-using Infrastructure.Cancelation;
 using Infrastructure.Extensions;
 using QueryBuilders;
 using Services.Etl;
-using Services.Queries;
 using SerializationTypes;
+using Database.Entities;
+using Models.Enums;
+using Infrastructure.Helpers;
+using Infrastructure.Helpers.Files;
 
 /// <summary>
 /// Обработчик Clickhouse.
@@ -42,9 +34,10 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
     /// <param name="startFromCrone">Если <see langword="true" />, то данные загружаются по CRON времени.</param>
     /// <param name="cToken">Токен отмены.</param>
     /// <exception cref="NotImplementedException">Загрузка во временную таблицу для типа не реализовано.</exception>
-    public async Task UploadDataToTempTableByMask(
-        IDataSource dataSource,
-        DataSourceModifyFilesList modifyFilesList,
+    private async Task PackageLoadFilesAsync(
+        ModifyFilesList modifyFilesList,
+        DataSource dataSource,
+        IEtlReloadingLogger? transferLogger,
         bool startFromCrone,
         CancellationToken cToken)
     {
@@ -65,8 +58,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             {
                 transferLogger?.AddLog(
                     startFromCrone
-                        ? ActionTypeDataTransfer.StartUploadToTempTableByCron
-                        : ActionTypeDataTransfer.StartUploadToTempTableByUser,
+                        ? ActionTypeDataTransfer.StartAutomaticTemp
+                        : ActionTypeDataTransfer.StartManualTemp,
                     $"Started uploading to Clickhouse temp table by {userType}");
 
                 var table = DwhTableNameHelper.GetTempTableName(dataSource.Id);
@@ -90,21 +83,12 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
                 var filesCount = fileDataSourceHandler.GetFilesInfoInPath(
                     dataSource.Parameters.FirstOrDefault(x => x.Name == "file_name")?.Value)!.Keys.Count;
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.StartUploadExcelToTempTableByCron,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.AmountOfFiles,
                     $"Uploading to Clickhouse temp table by mask. Files count: {filesCount}");
 
                 columns = queryFields;
-                columns?.Add(
-                    new QueryFieldData
-                    {
-                        Min = null,
-                        Max = null,
-                        ColumnName = "RowIndex",
-                        ColumnAlias = "RowIndex",
-                        FieldType = DataSetFieldType.Dimension,
-                        DataType = DataSetFieldDataType.Decimal
-                    });
+                columns?.Add(CreateRowIndexFieldData());
 
                 // строка подключения для создания таблицы
                 var builder = new ClickHouseConnectionStringBuilder(databaseConnectionString)
@@ -114,7 +98,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 databaseConnectionString = builder.ConnectionString;
 
                 await using var connection = await this.ClickhouseConnectionFactory.GetConnectionAsync(
-                    databaseConnectionString, ClickhouseConnectionMod.Connecting, cToken: cToken);
+                    databaseConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
 
                 // проверка на наличие базы и возможных ошибок при его создании
                 await this.CheckExistDataBaseAndHandleByStrategyAsync(connection, cTokenSource);
@@ -129,8 +113,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 connection.ConnectionString = tempConnectionString;
 
                 await connection.OpenAsync(cToken);
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.ConnectionDatabase,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.ConnectionToSourceTemp,
                     $"Connection to Clickhouse. Connection string : {GetSafeConnectionString(tempConnectionString)}");
 
                 // удаление таблицы, если она существует
@@ -149,18 +133,18 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                     fileDataSourceHandler
                         .GetFilesInfoInPath(dataSource.Parameters.First(f => f.Name == "file_name").Value)
                         .Keys.ToArray();
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.UploadToTempTableByCron,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.StartUploadToTempDWH,
                     $"Started uploading to Clickhouse. Connection string : {GetSafeConnectionString(tempConnectionString)}");
                 var isFirstRow = true;
                 long rowsCounter = 0;
 
                 var fileHandler = fileDataSourceHandler as AbstractFileHandler;
                 if (fileHandler.Type is DataSourceType.Excel
-                    or DataSourceType.Csv
-                    or DataSourceType.Json
-                    or DataSourceType.Xml
-                    or DataSourceType.Txt)
+                    or DataSourceType.CSV
+                    or DataSourceType.JSON
+                    or DataSourceType.XML
+                    or DataSourceType.QVD)
                 {
                     var hasNoRecords = true;
 
@@ -246,14 +230,14 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 var modifyTableCommand = $"RENAME TABLE \"{table}\" TO \"{attachedDatabase}\"";
                 await this.InitAndExecuteCancellableCommandAsync(cTokenSource, connection, modifyTableCommand);
                 await connection.CloseAsync();
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.UploadSuccess,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.EndSuccessTemp,
                     $"Uploading ended success to Clickhouse. Connection string : {GetSafeConnectionString(tempConnectionString)}");
             }
             catch (Exception exc)
             {
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.UploadError,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.EndError,
                     $"Uploading ended with error to Clickhouse. Error {exc}");
                 throw;
             }
@@ -277,7 +261,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             };
 
             await using var connection = await this.ClickhouseConnectionFactory.GetConnectionAsync(
-                sb.ConnectionString, ClickhouseConnectionMod.Connecting, cToken: cToken);
+                sb.ConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
 
             await connection.OpenAsync(cToken);
 
@@ -316,14 +300,14 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 await connection.OpenAsync(cToken);
 
                 var query = await this.GetTempTableQuery(
-                    dataSource.Id, isAllColumns: true, isForUpload: false, cToken: cToken);
+                    dataSource.Id, null, orderBy: true, cToken: cToken);
                 var queryData = await ClickhouseSessionLockWorkaround.ExecuteWithSessionRefreshAsync(
-                    async ct => await this.GetQueryData(connection, query.ToString(), cToken: ct),
+                    async ct => await this.GetQueryData(connection, query.ToString(), null, ct),
                     async ct => await connection.ReopenWithNewSessionAsync(sb.ConnectionString, ct),
                     async (_, reopenSession, ct) => await this.GetQueryData(
                         connection,
                         query.ToString(),
-                        limit: 1,
+                        maxRows: 1,
                         cToken: ct),
                     cToken);
 
@@ -346,7 +330,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 var rowIdsQueryData = await this.GetQueryData(
                     connection,
                     query.ToString(),
-                    limit: 1,
+                    maxRows: 1,
                     cToken: cToken);
                 long rowIndex =
                     Convert.ToInt64(rowIdsQueryData.QueryResult[0][0]);
@@ -403,8 +387,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             }
             catch (Exception exc)
             {
-                this.transferLogger?.AddLog(
-                    ActionTypeDataTransfer.UploadError,
+                transferLogger?.AddLog(
+                    ActionTypeDataTransfer.EndError,
                     $"Uploading ended with error to Clickhouse. Error {exc}");
                 throw;
             }
@@ -426,7 +410,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 Timeout = TimeSpan.FromSeconds(3600)
             };
             await using var connection = await this.ClickhouseConnectionFactory.GetConnectionAsync(
-                sb.ConnectionString, ClickhouseConnectionMod.Connecting, cToken: cToken);
+                sb.ConnectionString, ClickhouseConnectionMod.Default, cToken: cToken);
 
             await connection.OpenAsync(cToken);
 
@@ -446,8 +430,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             // выполняем проверку свойств таблиц - данных и записываем во временные таблицы
             var query = await this.GetTempTableQuery(
-                dataSource.Id, isAllColumns: true, isForUpload: false, cToken: cToken);
-            var mainQueryData = await this.GetQueryData(connection, query.ToString(), limit: 1, cToken: cToken);
+                dataSource.Id, null, orderBy: true, cToken: cToken);
+            var mainQueryData = await this.GetQueryData(connection, query.ToString(), maxRows: 1, cToken: cToken);
 
             var queryFieldsDict = new Dictionary<string, QueryFieldData>();
             for (var i = 0; i < mainQueryData.FieldData.Count; i++)
@@ -465,7 +449,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             var queryRowId = await this.GetQueryData(
                 connection,
                 query.ToString(),
-                limit: 1,
+                maxRows: 1,
                 cToken: cToken);
             long rowIndex =
                 Convert.ToInt64(queryRowId.QueryResult[0][0]);

@@ -11,12 +11,11 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Concrete.Database;
 using ZaldeTec.Exceptions.Concrete.Files;
-using ZaldeTec.Exceptions.Concrete.ServerManager;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.Services.Etl;
+using ZaldeTec.Models.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -32,13 +31,13 @@ namespace ZaldeTec.DataHandlers.Implementation
     public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler, IStorable
     {
         #region Public Methods
-        public async Task UploadDataToTempTableAsync(DataSource dataSource, IEtlReloadingLogger transferLogger, CancellationToken cToken, bool startFromCrone = false)
+        private async Task SingleLoadFileAsync(DataSource dataSource, IEtlReloadingLogger? transferLogger, bool startFromCrone, CancellationToken cToken)
         {
             var actionStarter = startFromCrone ? "cron" : "user";
             try
             {
-                transferLogger?.AddLog(startFromCrone ? ActionTypeDataTransfer.StartDatasourceTransferByCron :
-                                                        ActionTypeDataTransfer.StartDatasourceTransferByUser,
+                transferLogger?.AddLog(startFromCrone ? ActionTypeDataTransfer.StartAutomaticTemp :
+                                                        ActionTypeDataTransfer.StartManualTemp,
                                                         $"Started uploading to Clickhouse temp table by {actionStarter}");
                 var tableName = DwhTableNameHelper.GetTempTableName(dataSource.Id, false);
                 var tableSchema = await DwhSchemasProvider.GetTempTableSchemaNameAsync(dataSource, cToken);
@@ -48,7 +47,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 #region Информация о датасорсе и его данных
 
                 transferLogger?
-                    .AddLog(ActionTypeDataTransfer.CheckBufferForDataForUploadingToDwh, "Uploading to Clickhouse temp table from file");
+                    .AddLog(ActionTypeDataTransfer.DownloadFromFile, "Uploading to Clickhouse temp table from file");
                 var eqip = DataHandlersService.GetEtlDatasourceHandler(dataSource);
                 var queryResult = await eqip.GetDataSourceQueryResult(dataSource, false, null, null, false, false, null, cToken);
                 var queryData = queryResult.QueryData;
@@ -60,21 +59,13 @@ namespace ZaldeTec.DataHandlers.Implementation
                         return new QueryFieldData(s) { Min = null, Max = null };
                     }).ToList();
                 }
-                queryFieldDatas?.Add(new QueryFieldData()
-                {
-                    Min = null,
-                    Max = null,
-                    ColumnName = "RowIndex",
-                    ColumnAlias = "RowIndex",
-                    FieldType = DataSetFieldType.Measure,
-                    DataType = DataSetFieldDataType.Integer,
-                });
+                queryFieldDatas?.Add(CreateRowIndexFieldData());
                 var connectoinStringBuilder = new ClickHouseConnectionStringBuilder(connectionString) { Timeout = TimeSpan.FromSeconds(3600) };
                 #endregion
 
                 var cancelationToken = CancellationTokenSource.CreateLinkedTokenSource(cToken);
                 connectionString = connectoinStringBuilder.ConnectionString;
-                await using var connection = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString, ClickhouseConnectionMod.Main, default, cToken);
+                await using var connection = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString, ClickhouseConnectionMod.Default, default, cToken);
 
                 await CheckExistDataBaseAndHandleByStrategyAsync(connection, cancelationToken);
 
@@ -87,7 +78,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                 connection.ConnectionString = clicjhouseConnectionString;
 
                 await connection.OpenAsync(cToken);
-                transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToTargetEntityCompletedSuccess, $"Connection to Clickhouse. " +
+                transferLogger?.AddLog(ActionTypeDataTransfer.ConnectionToSourceTemp, $"Connection to Clickhouse. " +
                     $"Connection string : {new ClickHouseConnectionStringBuilder(clicjhouseConnectionString) { Password = string.Empty, Username = string.Empty }}");
                 var dropQueryText = $"DROP TABLE IF EXISTS \"{tableName}\"";
                 await InitAndExecuteCancellableCommandAsync(cancelationToken, connection, dropQueryText);
@@ -99,16 +90,14 @@ namespace ZaldeTec.DataHandlers.Implementation
                 var fileDataSource = DataHandlersService.GetFileDataSourceHandler(dataSource);
                 var fileDataSources = new string[] { fileDataSource.GetFilePath(dataSource.Parameters) };
                 transferLogger?
-                    .AddLog(ActionTypeDataTransfer.StartDataTransfer, $"Started uploading to Clickhouse. " +
+                    .AddLog(ActionTypeDataTransfer.StartUploadToTempDWH, $"Started uploading to Clickhouse. " +
                     $"Connection string : {new ClickHouseConnectionStringBuilder(clicjhouseConnectionString) { Username = string.Empty, Password = string.Empty }}");
                 long globalPackageNumber = 0;
                 var windowLoadSizeSettings = SettingsService.GetSettingsByGroup<LoadWindowSizeSettings>();
                 var blankFileDataSource = fileDataSource as AbstractFileHandler;
                 var blankFileDataSourceType = blankFileDataSource.Type;
 
-                if (blankFileDataSourceType == ZaldeTec.Core.Enums.DataSourceType.File_Csv_Csv || 
-                    blankFileDataSourceType == ZaldeTec.Core.Enums.DataSourceType.File_Csv_Xlsx || 
-                    blankFileDataSourceType == ZaldeTec.Core.Enums.DataSourceType.SQLite)
+                if (blankFileDataSourceType is DataSourceType.CSV or DataSourceType.QVD or DataSourceType.JSON or DataSourceType.XML)
                 {
                     using var queryResultStreaming = await fileDataSource
                         .GetPackageQueryDataStreamedAsync(dataSource.Parameters, cToken);
@@ -126,9 +115,9 @@ namespace ZaldeTec.DataHandlers.Implementation
                         {
                             DestinationTableName = $"{tableSchema}.{tableName}",
                             BatchSize = windowLoadSizeSettings.LoadWindowSize.GetValue<int>(),
-                            MaxDegreeOfParallelism = 1
+                            MaxDegreeOfParallelism = 1,
+                            ColumnNames = dateFixFile.FieldsData.Select(fd => $"`{fd.ColumnName}`").ToArray()
                         };
-                        bc.ColumnNames = dateFixFile.FieldsData.Select(fd => $"`{fd.ColumnName}`").ToArray();
                         await bc.InitAsync();
                         await bc.WriteToServerAsync(dateFixFile.RowsDataStreaming, cToken);
                         sWatch.Stop();
@@ -141,8 +130,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                         throw new SqlLoadException(cEx.Message + (cEx.InnerException == null ? string.Empty : $": {cEx.InnerException.Message}"), cEx);
                     }
                 }
-                else if (blankFileDataSourceType == DataSourceType.Excel ||
-                    blankFileDataSourceType == DataSourceType.Google)
+                else if (blankFileDataSourceType == DataSourceType.Excel)
                 {
                     var hasNoRecords = true;
                     var filePaths = fileDataSources;
@@ -185,14 +173,14 @@ namespace ZaldeTec.DataHandlers.Implementation
 
                 await connection.CloseAsync();
                 transferLogger?
-                    .AddLog(ActionTypeDataTransfer.Success,
+                    .AddLog(ActionTypeDataTransfer.EndSuccessTemp,
                     $"Uploading ended success to Clickhouse. " +
                     $"Connection string : {new ClickHouseConnectionStringBuilder(clicjhouseConnectionString) { Username = string.Empty, Password = string.Empty }}");
                 await connection.CloseAsync();
             }
             catch (Exception dr)
             {
-                transferLogger?.AddLog(ActionTypeDataTransfer.CompletedWithError,
+                transferLogger?.AddLog(ActionTypeDataTransfer.EndError,
                     $"Uploading ended with error to Clickhouse. Error {dr}");
                 throw;
             }

@@ -10,23 +10,19 @@ using ZaldeTec.Clickhouse;
 using ZaldeTec.Clickhouse.Factories;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.Entities.ETL;
-using ZaldeTec.Database.Entities.File;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.Files;
-using ZaldeTec.Exceptions.Concrete.Storage;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.SerializationTypes.Dashboard;
-using ClickhouseConstants = ZaldeTec.Clickhouse.Constants;
 using ZaldeTec.ETL.Helpers;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
 public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler, IStorable
 {
-    public override async Task LoadDataToTempTableAsync(EtlTable etlTable, DataSourceType dataSourceType, CancellationToken cToken)
+    private async Task SingleLoadFileAsync(EtlTable etlTable, DataSourceType dataSourceType, CancellationToken cToken)
     {
-        var tempTableName = etlTable.GetTempTableName(false);
+        var tempTableName = DwhTableNameHelper.GetTempTableName(etlTable, false);
 
         var tempTablesDatabase = await DwhSchemasProvider.GetFolderTempTableSchemaNameAsync(etlTable, cToken);
 
@@ -36,10 +32,10 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 .Where(x => x.EtlTableId == etlTable.Id)
                 .ToListAsync(cToken);
 
-        var sourceQueryResult = await DataHandlersService.GetDataSourceHandler(dataSourceType)
-            .GetQueryResult(etlTableParameters, null, cToken: cToken);
+        var sourceQueryResult = await DataHandlersService.GetFileDataSourceHandler(dataSourceType)
+            .GetQueryResult(etlTableParameters, null, null, cToken: cToken);
         var queryData = sourceQueryResult.QueryData;
-        var dataSourceId = etlTable.GetDataSourceId(true);
+        var dataSourceId = EtlHelper.GetDataSourceId(etlTable, true);
 
         List<QueryFieldData>? newFields = null;
         if(queryData is not null)
@@ -58,8 +54,8 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                         Max = null,
                         ColumnName = "RowIndex",
                         ColumnAlias = "RowIndex",
-                        FieldType = DataSetFieldType.Attribue,
-                        DataType = DataSetFieldDataType.NUMERIC_TYPE
+                        FieldType = DataSetFieldType.Function,
+                        DataType = DataSetFieldDataType.Numeric
                     });
         
         var linkedCTS = CancellationTokenSource.CreateLinkedTokenSource(cToken);
@@ -70,7 +66,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         };
         dwhConnectionString = builder.ConnectionString;
 
-        await using (var connection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.ReadWrite, cToken: cToken))
+        await using (var connection = await ClickhouseConnectionFactory.GetConnectionAsync(dwhConnectionString, ClickhouseConnectionMod.Default, cToken: cToken))
         {
             await CheckExistDataBaseAndHandleByStrategyAsync(connection, linkedCTS);
 
@@ -102,9 +98,10 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             switch (handlerFile.Type)
             {
-                case DataSourceType.FilesAvro:
-                case DataSourceType.FilesParquet:
-                case DataSourceType.FilesOrc:
+                case DataSourceType.CSV:
+                case DataSourceType.QVD:
+                case DataSourceType.JSON:
+                case DataSourceType.XML:
                     {
                         var queryResultStreamed = await fileDataSourceHandler.GetPackageQueryDataStreamedAsync(etlTableParameters, cToken);
                         try
@@ -139,7 +136,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                                     }
                                     catch (ClickHouseBulkCopySerializationException exc)
                                     {
-                                        _logger.LogError(exc);
+                                        ExternalExceptionsHelper.LogError(_logger, exc);
                                         throw new SqlLoadException(exc.Message + (exc.InnerException is null ? string.Empty : ": " + exc.InnerException.Message), exc);
                                     }
                                 }
@@ -160,8 +157,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
                         break;
                     }
-                case DataSourceType.FilesCsvWithHeader:
-                case DataSourceType.FilesCsvWithoutHeader:
+                case DataSourceType.Excel:
                     {
                         var isAllrowsEmpty = true;
 

@@ -218,7 +218,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
         var dataSourceId = EtlHelper.GetDataSourceId(etlTable, true);
         //generate query for folder(add new column like first row with column name)
 
-        var queryForAddFirstRow = await GetTempTableQuery(dataSourceId, etlTable.Id, isAddColumnNames: true, cToken: cToken);
+        var queryForAddFirstRow = await GetTempTableQuery(dataSourceId, etlTable.Id, orderBy: true, cToken: cToken);
 
         // A one-row sample supplies the field metadata, and its row is reused as the header row.
         var sampleQueryResult = await GetQueryData(connection, queryForAddFirstRow.ToString(), 1, cToken);

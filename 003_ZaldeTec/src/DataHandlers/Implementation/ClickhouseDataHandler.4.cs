@@ -272,7 +272,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             var dataSourceType = parameters.GetValue<DataSourceType>("source_type");
             if (SqlKataDataSourceHelper.SupportedDataSourceTypes.Contains(dataSourceType))
             {
-                await base.LoadDatabaseDataIntoTempTable(etlTable, query, isPreliminaryLoad, userName, cToken);
+                await SaveDataFromDataSourceAsync(etlTable, query, userName, isPreliminaryLoad, cToken);
                 return;
             }
             if (ClickhouseDataSourceHelper.SupportedDataSourceTypes.Contains(dataSourceType))
@@ -285,7 +285,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
                 $"{nameof(ClickhouseDataHandler)}:{nameof(LoadDatabaseDataIntoTempTable)} is not implemented for source type {dataSourceType}");
         }
 
-        await base.LoadDatabaseDataIntoTempTable(etlTable, query, isPreliminaryLoad, userName, cToken);
+        await SaveDataFromDataSourceAsync(etlTable, query, userName, isPreliminaryLoad, cToken);
     }
 
     public override async Task<QueryBuilder> GetTempTableQuery(

@@ -6,19 +6,16 @@ using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Helpers.ExceptionHelper;
 using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.ETL;
 using ZaldeTec.Models.ETL.Factories.DataSet;
-using ZaldeTec.ResourcesHelper.Files.ExtensionMethods;
-using ZaldeTec.Services.Settings;
-using ZaldeTec.Settings;
 using ZaldeTec.SerializationTypes;
-using ZaldeTec.Services.ETL.DataSet.Auxiliary;
 using ClickHouse.Client.ADO;
 using ZaldeTec.Clickhouse;
 using System.Diagnostics;
+using ZaldeTec.Database.Entities.ETL;
+using ZaldeTec.QueryBuilders;
 
 namespace ZaldeTec.DataHandlers.Implementation;
 
@@ -55,13 +52,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
 
             // RowIndex goes last. The bulk copy column list follows this same order, so each
             // streamed row must carry its values in this order.
-            fieldsData?.Add(new()
-            {
-                ColumnName = "RowIndex",
-                ColumnAlias = "RowIndex",
-                FieldType = DataSetFieldType.Numeric,
-                DataType = DataSetFieldDataType.Integer
-            });
+            fieldsData?.Add(CreateRowIndexFieldData());
 
             // Allows one hour (3600 s) for long bulk loads.
             connectionString = new ClickHouseConnectionStringBuilder(connectionString)
@@ -70,7 +61,7 @@ public sealed partial class ClickhouseDataHandler : AbstractDataWarehouseHandler
             }.ConnectionString;
 
             await using (ClickHouseConnection connection = await ClickhouseConnectionFactory.GetConnectionAsync(connectionString,
-            ClickhouseConnectionMod.WriteQuery,
+            ClickhouseConnectionMod.Default,
             null,
             cToken))
             {
