@@ -8,17 +8,15 @@ public class DataExportPreparerFactory : IDataExportPreparerFactory
 {
     public IDataExportPreparer Create(GraphType graphType)
     {
-        // Attributes shares the table preparer. Any graph type not listed falls back to the
-        // generic DataExportPreparer, and a new preparer is built on every call.
+        // Any graph type not listed falls back to the generic DataExportPreparer (the box plot's
+        // categories and values are what it reads), and a new preparer is built on every call.
         return graphType switch
                {
                    GraphType.bubble       => new BubbleDataExportPreparer(),
                    GraphType.waterfall    => new WaterfallDataExportPreparer(),
                    GraphType.table        => new TableDataExportPreparer(),
-                   GraphType.Attributes   => new TableDataExportPreparer(),
                    GraphType.pivot_table   => new PivotTableDataExportPreparer(),
                    GraphType.gauge        => new GaugeDataExportPreparer(),
-                   GraphType.boxPlot      => new BoxPlotDataExportPreparer(),
                    GraphType.combo        => new ComboDataExportPreparer(),
                    GraphType.heatmap => new HeatMapDataExportPreparer(),
 

@@ -198,6 +198,35 @@ namespace ZaldeTec.GraphTypeHandlers
         {
             return GetFormats(QueryResult.QueryData.FieldData, row, columnName);
         }
+
+        /// <summary>
+        /// One dictionary per row of the given data (the handler's own result when null), keyed by
+        /// column name: each value with its conditional formats and data type, as
+        /// BaseTableGraphTypeHandler gives table rows. With extra hints configured, the extra-hint
+        /// columns get no cell of their own.
+        /// </summary>
+        protected List<Dictionary<string, GraphResultValue>> GetQueryResultRepresentation(QueryData? queryData = null)
+        {
+            queryData ??= QueryResult.QueryData;
+            var fieldData = queryData.FieldData;
+
+            return queryData.QueryResult.Values
+                .Select(row => fieldData
+                    .Select((field, index) => (Field: field, Value: row[index]))
+                    .Where(cell => DataConfigAdditional.ExtraHints == null
+                                   || !cell.Field.ColumnName.Contains("_ExtraHints_", StringComparison.Ordinal))
+                    .ToDictionary(cell => cell.Field.ColumnName, cell =>
+                    {
+                        var formats = GetFormats(fieldData, row, cell.Field.ColumnName);
+                        return new GraphResultValue
+                        {
+                            Value = cell.Value,
+                            Format = formats.Count > 0 ? formats : null,
+                            DataType = cell.Field.DataType.ToString()
+                        };
+                    }))
+                .ToList();
+        }
         public Dictionary<string, FormatValue> GetFormats(List<QueryFieldData> fieldData, string[] row, string columnName)
         {
             var formats = new Dictionary<string, FormatValue>();

@@ -13,12 +13,12 @@ using ZaldeTec.Helpers;
 namespace ZaldeTec.Export.DataExportPreparers
 {
     /// <summary>
-    /// Flattens a QueryData result into one dictionary per row, keyed by display name. Subclasses
+    /// Flattens a QueryData result into one dictionary per row, keyed by column alias. Subclasses
     /// either change the field-name groups or supply their own rows.
     /// </summary>
     public class DataExportPreparer : IDataExportPreparer
     {
-        public virtual DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] originalMeasuresNames, string[] hiddenColumnsNames)
+        public virtual DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] hiddenColumnsNames)
         {
             // Only QueryData results are accepted; any other Data type makes this cast throw.
             var queryResult = (QueryData)graphResult.Data;
@@ -33,20 +33,20 @@ namespace ZaldeTec.Export.DataExportPreparers
                     // Hidden columns are matched by raw ColumnAlias, before renaming.
                     if (!hiddenColumnsNames.Contains(queryResult.FieldData[i].ColumnAlias))
                     {
-                        // TryAdd keeps the first value when two aliases map to the same display
-                        // name. Every row adds keys in the same order, so rows stay aligned with
+                        // TryAdd keeps the first value when two columns share an alias. Every
+                        // row adds keys in the same order, so rows stay aligned with
                         // Labels.
-                        parsedEntry.TryAdd(ExcelHelper.GetFunctionName(fieldData.ColumnAlias, exportConfig, originalMeasuresNames), ParseIfNotNullOrEmpty(tableRow.Value[i], fieldData.DataType));
+                        parsedEntry.TryAdd(fieldData.ColumnAlias, ParseIfNotNullOrEmpty(tableRow.Value[i], fieldData.DataType));
                     }
                 }
 
                 preparedData.Add(parsedEntry);
             }
 
-            return GetDataForExport(exportConfig, graphResult, preparedData, originalMeasuresNames, hiddenColumnsNames);
+            return GetDataForExport(exportConfig, graphResult, preparedData, hiddenColumnsNames);
         }
 
-        protected DataForExport GetDataForExport(ExportDataConfigViewModelOld exportConfig, BaseGraphResult graphResult, List<Dictionary<string, object>> preparedData, string[] originalMeasuresNames, string[] hiddenColumnsNames)
+        protected DataForExport GetDataForExport(ExportDataConfigViewModelOld exportConfig, BaseGraphResult graphResult, List<Dictionary<string, object>> preparedData, string[] hiddenColumnsNames)
         {
             var fieldNames = GetFieldsNames(exportConfig);
             // Labels come from the first row's keys, so at least one row is required, since
@@ -57,8 +57,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                 DataRows = preparedData.Select(d => d.Values.ToList()).ToList(),
                 FieldsNames = fieldNames,
                 FieldsDataTypes = GetFieldsDataTypes(graphResult, hiddenColumnsNames),
-                StartingCell = GetStartingCell(exportConfig),
-                OriginalMeasuresNames = originalMeasuresNames
+                StartingCell = GetStartingCell(exportConfig)
             };
 
             return excelData;
@@ -90,8 +89,7 @@ namespace ZaldeTec.Export.DataExportPreparers
 
         protected virtual Dictionary<string, DataSetFieldDataType> GetFieldsDataTypes(BaseGraphResult graphResult, string[] hiddenNames)
         {
-            // Keyed by raw ColumnAlias, not the display name used in Labels. Duplicate aliases
-            // make ToDictionary throw.
+            // Keyed by raw ColumnAlias, as Labels are. Duplicate aliases make ToDictionary throw.
             return ((QueryData)graphResult.Data).FieldData
                 .Where(p => !hiddenNames.Contains(p.ColumnAlias))
                 .ToDictionary(field => field.ColumnAlias, field => field.DataType);

@@ -10,9 +10,9 @@ namespace ZaldeTec.Export.DataExportPreparers
 {
     public class HeatMapDataExportPreparer : DataExportPreparer
     {
-        public override DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] originalMeasuresNames, string[] hiddenColumnsNames)
+        public override DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] hiddenColumnsNames)
         {
-            var parsedHeatMapData = base.PrepareData(graphResult, exportConfig, stringLocalizer, originalMeasuresNames, hiddenColumnsNames);
+            var parsedHeatMapData = base.PrepareData(graphResult, exportConfig, stringLocalizer, hiddenColumnsNames);
             // The total row is recognised by a cell equal to the localized "Total" text, compared
             // against the parsed cell values.
             var totalCol = stringLocalizer["Total"].ToString();

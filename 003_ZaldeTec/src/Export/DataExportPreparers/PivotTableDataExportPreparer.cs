@@ -12,7 +12,7 @@ namespace ZaldeTec.Export.DataExportPreparers
 {
     public sealed class PivotTableDataExportPreparer : DataExportPreparer
     {
-        public override DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] originalMeasuresNames, string[] hiddenColumnsNames)
+        public override DataForExport PrepareData(BaseGraphResult graphResult, ExportDataConfigViewModelOld exportConfig, IStringLocalizer<SharedResource> stringLocalizer, string[] hiddenColumnsNames)
         {
             // Pivot results carry their own export rows and data types instead of QueryData, so
             // the base row building is bypassed.
@@ -21,14 +21,13 @@ namespace ZaldeTec.Export.DataExportPreparers
             var fieldsDataTypes = queryResult.DataTypes;
             var fieldNames = GetFieldsNames(exportConfig);
 
-            // Hidden columns are filtered by raw key before renaming. Every remaining key needs an
-            // entry in DataTypes, or the lookup throws. Two keys mapping to the same display name
-            // make ToDictionary throw, unlike the base class's TryAdd.
+            // Hidden columns are filtered by raw key. Every remaining key needs an entry in
+            // DataTypes, or the lookup throws.
             var preparedData = tableData
                 .Select(entry => entry
                     .Where(p => !hiddenColumnsNames.Contains(p.Key))
                 .ToDictionary(
-                    kvp => ExcelHelper.GetFunctionName(kvp.Key, exportConfig, originalMeasuresNames),
+                    kvp => kvp.Key,
                     kvp => ParseIfNotNullOrEmpty(kvp.Value.Value, fieldsDataTypes[kvp.Key])
                 ))
                 .ToList();
@@ -42,8 +41,7 @@ namespace ZaldeTec.Export.DataExportPreparers
                 FieldsNames = fieldNames,
                 FieldsDataTypes = fieldsDataTypes.Where(p => !hiddenColumnsNames.Contains(p.Key))
                 .ToDictionary(p => p.Key, p => p.Value),
-                StartingCell = GetStartingCell(exportConfig),
-                OriginalMeasuresNames = originalMeasuresNames
+                StartingCell = GetStartingCell(exportConfig)
             };
 
             return listsOfListsOfValues;

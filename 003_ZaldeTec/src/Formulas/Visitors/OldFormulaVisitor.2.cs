@@ -48,8 +48,8 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
                 var leftNodeType  = node.LeftAstNode.GetASTNodeType();
                 var rightNodeType = node.RightAstNode.GetASTNodeType();
 
-                var isLeftNodeTypeCorrect  = leftNodeType is ASTNodeType.Int or ASTNodeType.Double or ASTNodeType.FormulaContainer;
-                var isRightNodeTypeCorrect = rightNodeType is ASTNodeType.Int or ASTNodeType.Double or ASTNodeType.FormulaContainer;
+                var isLeftNodeTypeCorrect  = leftNodeType is ASTNodeType.Int or ASTNodeType.Double or ASTNodeType.Void;
+                var isRightNodeTypeCorrect = rightNodeType is ASTNodeType.Int or ASTNodeType.Double or ASTNodeType.Void;
                 
                 var isLeftNodeTypeDate  = leftNodeType  is ASTNodeType.DateTime or ASTNodeType.Date or ASTNodeType.Time;
                 var isRightNodeTypeDate = rightNodeType is ASTNodeType.DateTime or ASTNodeType.Date or ASTNodeType.Time;
@@ -157,7 +157,7 @@ public sealed partial class OldFormulaVisitor : ASTTreeVisitor
     /// </summary>
     private void CheckTypeParametersMathExpression(List<IASTNode> nodes)
     {
-        var nodesWrongType = nodes.Where(astNode => astNode.GetASTNodeType() is not ASTNodeType.Int and not ASTNodeType.FormulaContainer).ToList();
+        var nodesWrongType = nodes.Where(astNode => astNode.GetASTNodeType() is not ASTNodeType.Int and not ASTNodeType.Void).ToList();
 
         if (nodesWrongType is { Count: > 0 })
         {

@@ -45,14 +45,14 @@ namespace ZaldeTec.Formulas.Visitors
                 switch (node.StatementType)
                 {
                     // Verificar si es un campo 
-                    case StatementASTNodeEnum.BoolEntityValue:
+                    case StatementASTNodeEnum.IsNullMainEntity:
                         // A node whose value is not a (string, string) primitive throws here.
                         // Item2 is passed before Item1.
-                        DataSetFieldDTO? field = _formulasService.GetField(((PrimitiveASTNode<(string, string)>)node.EntityASTNode).Value.Item2, ((PrimitiveASTNode<(string, string)>)node.EntityASTNode).Value.Item1, _appId);
+                        DataSetFieldDTO field = _formulasService.GetField(((PrimitiveASTNode<(string, string)>)node.EntityASTNode).Value.Item2, ((PrimitiveASTNode<(string, string)>)node.EntityASTNode).Value.Item1, _appId);
                         _propertiesList.Add(new IsNullExpressionProperties(node.Level, field.Id, field.ColumnAlias));
                         break;
                     // Verificar si son parentesis
-                    case StatementASTNodeEnum.EncapsulatingOperator:
+                    case StatementASTNodeEnum.IsNullStatement:
                         // The start and end markers bracket whatever the inner node adds.
                         _propertiesList.Add(new StartIsNullExpressionProperties(node.Level));
                         node.ASTNode.Access(this);
@@ -435,7 +435,7 @@ namespace ZaldeTec.Formulas.Visitors
         {
             return nodeType switch
             {
-                ASTNodeType.Numeric or ASTNodeType.Decimal or ASTNodeType.PercentageNumber => true,
+                ASTNodeType.Numeric or ASTNodeType.Decimal or ASTNodeType.Int or ASTNodeType.Double => true,
                 _ => false
             };
         }

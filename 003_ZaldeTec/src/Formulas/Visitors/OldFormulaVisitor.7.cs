@@ -93,7 +93,7 @@ namespace ZaldeTec.Formulas.Visitors
                 var formatStringASTNodeType = node.FormatStringASTNodeType;
 
                 // Only a DateTime format or a DateTime tree gets the TryToDateTime wrapper, and
-                // only a Relation format gets ToDate around it. Any other format type leaves the
+                // only a Date format gets ToDate around it. Any other format type leaves the
                 // date parts unwrapped.
                 if (formatStringASTNodeType == ASTNodeType.DateTime || parentNodeType == ASTNodeType.DateTime)
                 {
@@ -104,7 +104,7 @@ namespace ZaldeTec.Formulas.Visitors
                     _propertiesList
                         .Add(new EndTryToDateTimeExpressionProperties());
                 }
-                else if (formatStringASTNodeType == ASTNodeType.Relation)
+                else if (formatStringASTNodeType == ASTNodeType.Date)
                 {
                     _propertiesList
                         .Insert(startIndexAll,
@@ -143,10 +143,10 @@ namespace ZaldeTec.Formulas.Visitors
             var valueType = node.Value.GetASTNodeType();
 
             // True when the value references at least one data set field. Such values get the
-            // TryToDateTime closer, and literal option sets get EndToDateUtc instead.
+            // TryToDateTime closer, and literal strings get EndToDateUtc instead.
             var isNeedTryToConvert = node.Value.GetDataSetFields().Any();
 
-            if (valueType == ASTNodeType.OptionSet)
+            if (valueType == ASTNodeType.String)
             {
                 _propertiesList
                     .Add(new StartTryToDateTimeExpressionProperties());
@@ -199,9 +199,9 @@ namespace ZaldeTec.Formulas.Visitors
                 _propertiesList[_propertiesList.Count - 1] = new NullExpressionProperties();
             }
 
-            // && binds tighter than ||, so OptionSet takes the plain EndDate closer only when the
+            // && binds tighter than ||, so String takes the plain EndDate closer only when the
             // value references data set fields. All other value types close with EndToDateUtc.
-            if (valueType == ASTNodeType.DateTime || valueType == ASTNodeType.Relation || valueType == ASTNodeType.MultiOptionSet || valueType == ASTNodeType.OptionSet && isNeedTryToConvert)
+            if (valueType == ASTNodeType.DateTime || valueType == ASTNodeType.Date || valueType == ASTNodeType.Time || valueType == ASTNodeType.String && isNeedTryToConvert)
             {
                 _propertiesList.Add(new EndDateExpressionProperties());
             }
@@ -221,9 +221,9 @@ namespace ZaldeTec.Formulas.Visitors
                 return;
             }
 
-            // Inside an option set tree, today is wrapped in ToString so it matches the string
+            // Inside a string tree, today is wrapped in ToString so it matches the string
             // operands there.
-            if (node.GetASTTreeType() == ASTNodeType.OptionSet)
+            if (node.GetASTTreeType() == ASTNodeType.String)
             {
                 _propertiesList
                     .Add(new StartToStringFunctionExpressionProperties());
@@ -256,10 +256,10 @@ namespace ZaldeTec.Formulas.Visitors
 
             var startDateType = node.StartDate.GetASTNodeType();
 
-            // The start date is converted according to its type. Option sets get TryToDateTime,
-            // relations get ToDate, DateTime values pass through unchanged, and everything else is
+            // The start date is converted according to its type. Strings get TryToDateTime,
+            // dates get ToDate, DateTime values pass through unchanged, and everything else is
             // wrapped in ToDateTime.
-            if (startDateType == ASTNodeType.OptionSet)
+            if (startDateType == ASTNodeType.String)
             {
                 _propertiesList
                     .Add(new StartTryToDateTimeExpressionProperties());
@@ -269,7 +269,7 @@ namespace ZaldeTec.Formulas.Visitors
                 _propertiesList
                     .Add(new EndTryToDateTimeExpressionProperties());
             }
-            else if (startDateType == ASTNodeType.Relation)
+            else if (startDateType == ASTNodeType.Date)
             {
                 _propertiesList
                     .Add(new StartToDateExpressionProperties());
@@ -340,7 +340,7 @@ namespace ZaldeTec.Formulas.Visitors
             var startDateType = node.StartDate.GetASTNodeType();
 
             // Same conversion rules as AddMonths; only the interval type at the end differs.
-            if (startDateType == ASTNodeType.OptionSet)
+            if (startDateType == ASTNodeType.String)
             {
                 _propertiesList
                     .Add(new StartTryToDateTimeExpressionProperties());
@@ -350,7 +350,7 @@ namespace ZaldeTec.Formulas.Visitors
                 _propertiesList
                     .Add(new EndTryToDateTimeExpressionProperties());
             }
-            else if (startDateType == ASTNodeType.Relation)
+            else if (startDateType == ASTNodeType.Date)
             {
                 _propertiesList
                     .Add(new StartToDateExpressionProperties());

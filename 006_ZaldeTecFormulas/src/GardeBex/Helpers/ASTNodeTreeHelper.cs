@@ -42,6 +42,22 @@ public static class ASTNodeTreeHelper
         return IsParentType<TParent>(node.Parent);
     }
 
+    /// <summary>
+    /// The nearest ancestor of type TParent (subclasses count), or null when there is none.
+    /// </summary>
+    public static TParent? GetParentOfTypeOrDefault<TParent>(this IASTNode node) where TParent : class, IASTNode
+    {
+        for (var parent = node.Parent; parent is not null; parent = parent.Parent)
+        {
+            if (parent is TParent match)
+            {
+                return match;
+            }
+        }
+
+        return null;
+    }
+
     public static bool IsParentTypeInherit<T>(this IASTNode node)
     {
         while (true)

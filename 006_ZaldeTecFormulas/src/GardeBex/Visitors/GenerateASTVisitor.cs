@@ -321,7 +321,9 @@ internal sealed class GenerateASTVisitor : FormulaParserBaseVisitor<BaseASTNode.
     }
 
     public override BaseASTNode.IASTNode VisitAggrOp(AggrOpContext context) =>
-        new AggregateStatementWithOperationsASTNode(VisitChildren(context) as OperationsASTNode,
+        new AggregateStatementWithOperationsASTNode(
+            context.aggrArgs() is { } aggrArgs ? Visit(aggrArgs) as AggregateStatementsASTNode : null,
+            Visit(context.aggrOperation()) as OperationsASTNode,
             context.Start.StartIndex);
 
     public override BaseASTNode.IASTNode VisitAggrGardeBexFunc(AggrGardeBexFuncContext context)

@@ -9,6 +9,7 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Interfaces.FileContents;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.ExportsDTOs;
+using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
 using ZaldeTec.DTOs.FilesDTOs;
 using ZaldeTec.Export.Exporters.Interfaces;
 using ZaldeTec.ExportPDF.Contents;
@@ -72,7 +73,7 @@ namespace ZaldeTec.Export.Exporters.ApplicationsDataToArchiveFileExporters
             }
             catch (OperationCanceledException ex)
             {
-                return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex, default);
+                return new OperationResult<IEnumerable<string>>(StatusOperation.Aborted, ex);
             }
         }
 
@@ -88,7 +89,7 @@ namespace ZaldeTec.Export.Exporters.ApplicationsDataToArchiveFileExporters
         private IOperationResult<IEnumerable<string>> NotSuccessOperationAsync<T>(IOperationResult<T> operationResult)
         {
             // Keeps the failed status, and copies the exception only when one exists.
-            return operationResult.Exception == null ? new OperationResult<IEnumerable<string>>(operationResult.Status, default) : new OperationResult<IEnumerable<string>>(operationResult.Status, operationResult.Exception, default);
+            return operationResult.Exception == null ? new OperationResult<IEnumerable<string>>(operationResult.Status, result: default) : new OperationResult<IEnumerable<string>>(operationResult.Status, operationResult.Exception);
         }
     }
 }

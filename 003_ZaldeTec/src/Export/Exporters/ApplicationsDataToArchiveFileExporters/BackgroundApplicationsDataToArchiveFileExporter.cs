@@ -71,7 +71,7 @@ public class BackgroundApplicationsDataToArchiveFileExporter : ApplicationsDataT
             var appResult = await _applicationsRepository.GetByIdAsync(applicationId, cToken);
             if (appResult.Status != StatusOperation.Success)
             {
-                return appResult.Exception == null ? new OperationResult<IEnumerable<string>>(appResult.Status, default) : new OperationResult<IEnumerable<string>>(appResult.Status, appResult.Exception, default);
+                return appResult.Exception == null ? new OperationResult<IEnumerable<string>>(appResult.Status, result: default) : new OperationResult<IEnumerable<string>>(appResult.Status, appResult.Exception);
             }
 
             applicationsParameters.Add(new ExportDataApplicationBackgroundProcessParametersDto(applicationId, appResult.Result.Name));
@@ -92,7 +92,7 @@ public class BackgroundApplicationsDataToArchiveFileExporter : ApplicationsDataT
             Database.Models.Enums.BackgroundProcess.BackgroundProcessType.ExportApplicationData,
             parameter,
             cToken);
-        return result.Status == StatusOperation.Success ? (OperationResult<IEnumerable<string>>)OperationResult.Success() : (result.Exception == null ? new OperationResult<IEnumerable<string>>(result.Status, default) : new OperationResult<IEnumerable<string>>(result.Status, result.Exception, default));
+        return result.Status == StatusOperation.Success ? (OperationResult<IEnumerable<string>>)OperationResult.Success() : (result.Exception == null ? new OperationResult<IEnumerable<string>>(result.Status, result: default) : new OperationResult<IEnumerable<string>>(result.Status, result.Exception));
     }
 
     /// <summary>

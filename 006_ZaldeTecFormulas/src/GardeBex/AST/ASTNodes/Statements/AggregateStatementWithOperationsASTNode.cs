@@ -12,18 +12,34 @@ namespace ZaldeTec.Formulas.GardeBex.AST.ASTNodes.Statements;
 /// </summary>
 public sealed class AggregateStatementWithOperationsASTNode : AggregateStatementASTNode
 {
-    public AggregateStatementWithOperationsASTNode(OperationsASTNode items, int startPositionSymbol) : base(
+    public AggregateStatementWithOperationsASTNode(OperationsASTNode items, int startPositionSymbol) : this(null, items, startPositionSymbol)
+    {
+    }
+
+    /// <summary>
+    /// An operations aggregate with its optional filter/total statements (aggrArgs), as the
+    /// grammar allows for aggrOp; with statements, they become the first child.
+    /// </summary>
+    public AggregateStatementWithOperationsASTNode(AggregateStatementsASTNode? statements, OperationsASTNode items, int startPositionSymbol) : base(
         StatementASTNodeEnum.AggregateWithOperations, startPositionSymbol)
     {
+        Statements = statements;
         Operations = items;
+        if (statements is not null)
+        {
+            AddChild(statements);
+        }
         AddChild(items);
     }
+
+    public AggregateStatementsASTNode? Statements { get; }
 
     public OperationsASTNode Operations { get; }
 
     public override void Access([NotNull] IASTTreeVisitor visitor)
     {
         visitor.Visit(this);
+        Statements?.Access(visitor);
         Operations.Access(visitor);
     }
 
