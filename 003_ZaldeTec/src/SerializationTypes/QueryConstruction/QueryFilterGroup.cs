@@ -11,11 +11,11 @@ public class QueryFilterGroup
 
 	public QueryFilterGroup(DataFilterGroup dataFilterGroup)
 	{
-		// Drops deleted filters and Range or DateRange filters with null or empty Values. Other
+		// Drops deleted filters and range (between) filters with null or empty Values. Other
 		// filters without values are kept.
 		QueryFilters = dataFilterGroup.DataFilters
 			.Where(w => w.Properties.IsDeleted != true
- 					 && !(w.Properties.FilterType is FilterType.Range or FilterType.DateRange && (w.Properties.Values == null || w.Properties.Values.Count == 0)))
+ 					 && !(w.Properties.FilterType is FilterType.between && (w.Properties.Values == null || w.Properties.Values.Count == 0)))
 			.Select(s => new QueryFilterItem(s))
 			.ToList();
 
