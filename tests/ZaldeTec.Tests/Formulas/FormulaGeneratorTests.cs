@@ -52,6 +52,16 @@ public class FormulaGeneratorTests
     }
 
     [Fact]
+    public void GetTree_OperationsAggregateKeepsItsSetFilter()
+    {
+        var aggregate = Nodes(Tree("Sum({1<'Sales'[Region]={'North'}>} 'Sales'[Amount] * 'Sales'[Price])"))
+            .OfType<AggregateStatementWithOperationsASTNode>().Single();
+
+        Assert.NotNull(aggregate.Statements);
+        Assert.Single(Nodes(aggregate.Statements!).OfType<OneFilterASTNode>());
+    }
+
+    [Fact]
     public void GetTree_IfWithCompareAndElse()
     {
         var ifNode = Assert.IsType<IfFuncASTNode>(Inner(Tree("If('Sales'[Amount] > 100, 'big', 'small')")));
