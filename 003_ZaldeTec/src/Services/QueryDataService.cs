@@ -137,7 +137,7 @@ public sealed class QueryDataService : IQueryDataService
 
         // Firebird sources are exempt from the rule that the query handler type must match the
         // source type.
-        if (query.DbHandler.Type != dataSource.DataSourceType && dataSource.DataSourceType != DataSourceType.Firebird)
+        if (query.DbHandler.Type != dataSource.DataSourceType && dataSource.DataSourceType != DataSourceType.OdbcFirebird)
         {
             throw new ArgumentException("Query must be linked to the same handler.", nameof(query));
         }
@@ -195,12 +195,12 @@ public sealed class QueryDataService : IQueryDataService
             connectionString = dataWarehouseConnectionHandler.GetDataWarehouseConnectionString();
         }
 
-        // For AGGREGATE, CDC, TABLE and non-direct DB sources, validation checks the source's own
+        // For File, API, DWH and non-direct DB sources, validation checks the source's own
         // parameters, not the warehouse parameters the connection uses. For those categories
         // Parameters is assumed loaded.
-        var parametersToCheck = dataSource.Category == DataSourceCategory.AGGREGATE
-                                || dataSource.Category == DataSourceCategory.CDC
-                                || dataSource.Category == DataSourceCategory.TABLE
+        var parametersToCheck = dataSource.Category == DataSourceCategory.File
+                                || dataSource.Category == DataSourceCategory.API
+                                || dataSource.Category == DataSourceCategory.DWH
                                 || (dataSource.Category == DataSourceCategory.DB && !isDirect)
             ? dataSource.Parameters
             : parameters;
@@ -212,9 +212,9 @@ public sealed class QueryDataService : IQueryDataService
         {
             // The authentication type comes from the warehouse when the warehouse path was taken,
             // otherwise from the source.
-            var dataSourceExternalServicesOptions = new DataSourceExternalServicesOptionsDto(dwh ?? dataSource, ProcessType.DataExtraction);
+            var dataSourceExternalServicesOptions = new DataSourceExternalServicesOptionsDto(dwh ?? dataSource, ProcessType.Ordinary);
             var authType = await _dataSourceAuthenticationTypeExtractor.GetAuthenticationType(dataSourceExternalServicesOptions, cToken);
-            var oauthIsUsed = authType is ExternalServiceAuthenticationType.OAuth;
+            var oauthIsUsed = authType is ExternalServiceAuthenticationType.Kerberos;
 
             return await dataSourceConnectionHandler.GetQueryResultAsync(connectionString,
                 query, maxRows, etl, oauthIsUsed, noCache, userName, cToken);
@@ -245,7 +245,7 @@ public sealed class QueryDataService : IQueryDataService
 
             // Shared access is reported only when the warehouse path was taken and that warehouse
             // is Shared. Direct sources always pass false.
-            bool useShared = dwh?.AccessDataType == AccessDataType.Shared;
+            bool useShared = dwh?.AccessDataType == AccessDataType.Read;
 
             throw dataSourceConnectionHandler.GetBusinessException(e, useShared);
         }
@@ -293,7 +293,7 @@ public sealed class QueryDataService : IQueryDataService
         {
             // не требуют ввода логина и пароля
             parameterNames = parameterNames
-                .Where(p => p != nameof(AdoNetConnectionHandlerBase.ConfigurationNames.UserId) && p != nameof(AdoNetConnectionHandlerBase.ConfigurationNames.Password))
+                .Where(p => p != ParameterName.UserId && p != ParameterName.Password)
                 .ToArray();
         }
 
@@ -327,10 +327,10 @@ public sealed class QueryDataService : IQueryDataService
 
         DataSource ds = etlTable.DataSource;
 
-        // For AGGREGATE, CDC and TABLE, a non-empty query runs on the warehouse as given. An empty
-        // query falls back to the stored table query. That is tried first with tableIsSet true,
+        // For File, API and DWH, a non-empty query runs on the warehouse as given. An empty
+        // query falls back to the stored table query. That is tried first with orderBy true,
         // then, after any failure, with false. A second failure propagates.
-        if (ds.Category == DataSourceCategory.AGGREGATE || ds.Category == DataSourceCategory.CDC || ds.Category == DataSourceCategory.TABLE)
+        if (ds.Category == DataSourceCategory.File || ds.Category == DataSourceCategory.API || ds.Category == DataSourceCategory.DWH)
         {
             var dataWarehouseHandler = _dataHandlersService.GetDefaultDataWarehouseHandler();
             if (!string.IsNullOrEmpty(query.ToString()))
@@ -338,17 +338,17 @@ public sealed class QueryDataService : IQueryDataService
                 return await dataWarehouseHandler.GetDataWarehouseQueryResult(query, maxRows, noCache, cToken);
             }
 
-            // The table id is passed only for TABLE sources. The other categories are looked up by
+            // The table id is passed only for DWH sources. The other categories are looked up by
             // source id alone.
-            int? etlTableId = ds.Category == DataSourceCategory.TABLE ? etlTable.Id : null;
+            int? etlTableId = ds.Category == DataSourceCategory.DWH ? etlTable.Id : null;
             try
             {
-                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, tableIsSet: true, temp: false, cToken);
+                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, true, false, cToken);
                 return await dataWarehouseHandler.GetDataWarehouseQueryResult(query, maxRows, noCache, cToken);
             }
             catch
             {
-                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, tableIsSet: false, temp: false, cToken);
+                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, false, false, cToken);
                 return await dataWarehouseHandler.GetDataWarehouseQueryResult(query, maxRows, noCache, cToken);
             }
         }
@@ -384,7 +384,7 @@ public sealed class QueryDataService : IQueryDataService
         AbstractDatabaseHandler dh = etlTable.DataSource.Category switch
         {
             DataSourceCategory.DB => _dataHandlersService.GetDatabaseHandler(etlTable, true),
-            DataSourceCategory.DWH or DataSourceCategory.AGGREGATE or DataSourceCategory.CDC or DataSourceCategory.TABLE 
+            DataSourceCategory.DWH or DataSourceCategory.File or DataSourceCategory.API 
                 => _dataHandlersService.GetDefaultDataWarehouseHandler(),
             _ => throw new ArgumentOutOfRangeException(nameof(etlTable.DataSource), $"Datasource category of dataset '{etlTable.DataSource.Category}' is not supported.")
         };
@@ -412,24 +412,24 @@ public sealed class QueryDataService : IQueryDataService
 
         // This follows the same fallback as GetEtlQueryResultInternalAsync. Here each attempt runs
         // through GetDatabaseQueryResultAsync against the read-write warehouse.
-        if (ds.Category == DataSourceCategory.AGGREGATE || ds.Category == DataSourceCategory.CDC || ds.Category == DataSourceCategory.TABLE)
+        if (ds.Category == DataSourceCategory.File || ds.Category == DataSourceCategory.API || ds.Category == DataSourceCategory.DWH)
         {
             if (!string.IsNullOrEmpty(query.ToString()))
             {
                 return await GetDataWarehouseQueryResultAsync(query, maxRows, noCache, cToken);
             }
 
-            int? etlTableId = ds.Category == DataSourceCategory.TABLE ? etlTable.Id : null;
+            int? etlTableId = ds.Category == DataSourceCategory.DWH ? etlTable.Id : null;
             var dataWarehouseHandler = await _dataConnectionHandlerFactory.CreateDataWarehouseConnectionHandlerAsync();
 
             try
             {
-                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, tableIsSet: true, temp: false, cToken);
+                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, true, false, cToken);
                 return await GetDataWarehouseQueryResultAsync(query, maxRows, noCache, cToken);
             }
             catch
             {
-                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, tableIsSet: false, temp: false, cToken);
+                query = await dataWarehouseHandler.GetTempTableQuery(ds.Id, etlTableId, false, false, cToken);
                 return await GetDataWarehouseQueryResultAsync(query, maxRows, noCache, cToken);
             }
         }
@@ -538,7 +538,7 @@ public sealed class QueryDataService : IQueryDataService
         // The main query runs only when some data or data-reference config has items, or extra
         // hints are present.
         containsMetaFieldForDirectQueryResult = dataConfigs
-                                                    .Where(x => x.Value.Type is GraphDataConfigSchemaType.DataReference or GraphDataConfigSchemaType.Data)
+                                                    .Where(x => x.Value.Type is GraphDataConfigSchemaType.measures or GraphDataConfigSchemaType.dimensions)
                                                     .SelectMany(s => s.Value.Data)
                                                     .Any()
                                                 || dataConfigAdditional.ExtraHints != null;
@@ -721,7 +721,7 @@ public sealed class QueryDataService : IQueryDataService
     {
         using var graphHandlerScope = _traceEventsLogger.DeriveTraceEventsLogScope("Checking dashboard item enabled status (conditional display)");
 
-        var dataConfigForDisplay = new DataConfig(GraphDataConfigSchemaType.DataReference, new()
+        var dataConfigForDisplay = new DataConfig(GraphDataConfigSchemaType.measures, new()
         {
             conditionalDisplayDataConfigItem ?? GetDataConfigItemFromConditionalDisplay(dataConfigAdditional.ConditionalDisplayViewModel, flatDataConfigs)
         });
@@ -755,14 +755,14 @@ public sealed class QueryDataService : IQueryDataService
             {
                 DataFilters = new List<Core.SerializationTypes.DashboardItem.DataConfigItem>
                 {
-                    new(ConfigValueType.Dimension,
+                    new(ConfigValueType.filter,
                         new Core.SerializationTypes.DashboardItem.DataConfigItemProperties()
                         {
                             Id = filterField.Id,
                             FilterType = filterType,
                             Title = filterField.ColumnAlias,
                             Values = values,
-                            FilterCategory = FilterCategory.Dimension
+                            FilterCategory = FilterCategory.DashboardItem
                         })
                 },
                 JoinType = JoinType.AND
@@ -783,7 +783,7 @@ public sealed class QueryDataService : IQueryDataService
 
         foreach (var x in dataConfigForDisplay
             .Data
-            .Where(item => item is { Type: ConfigValueType.Measure, Properties.OriginalFormula: null }))
+            .Where(item => item is { Type: ConfigValueType.formula, Properties.OriginalFormula: null }))
         {
             // HandleFormula receives the caller's dataConfigAdditional, not the trimmed copy.
             _formulasService.HandleFormula(x, dataConfigAdditional, applicationId, false);
@@ -967,7 +967,7 @@ public sealed class QueryDataService : IQueryDataService
                     {
                         {
                             "values",
-                            new DataConfig(GraphDataConfigSchemaType.DataReference, new List<Core.SerializationTypes.DashboardItem.DataConfigItem>
+                            new DataConfig(GraphDataConfigSchemaType.measures, new List<Core.SerializationTypes.DashboardItem.DataConfigItem>
                             {
                                 _formulasService.HandleFormula(CreateAggregateFunctionDataConfigItem("Min"),
                                     boundariesDataConfigAdditional, applicationId, false),
@@ -1029,7 +1029,7 @@ public sealed class QueryDataService : IQueryDataService
                 if (!string.IsNullOrEmpty(searchText))
                 {
                     Core.SerializationTypes.DashboardItem.DataConfigItem searchTextFilterConfigItem =
-                        new(ConfigValueType.Dimension,
+                        new(ConfigValueType.filter,
                             new Core.SerializationTypes.DashboardItem.DataConfigItemProperties()
                             {
                                 Id = field.Id,
@@ -1120,7 +1120,7 @@ public sealed class QueryDataService : IQueryDataService
                     //второй список - остальные фильтры, установленные на ячейки из категории фильтров данных с последующей 
                     //матч оператором
                     var dataFiltersWithoutConditional = dataFilters
-                        .Where(x => x.DataFilters.TrueForAll(a => a.Properties.FilterCategory == FilterCategory.Data))
+                        .Where(x => x.DataFilters.TrueForAll(a => a.Properties.FilterCategory == FilterCategory.Application))
                         .Select(x =>
                             new DataFilterGroup
                             {
@@ -1143,13 +1143,13 @@ public sealed class QueryDataService : IQueryDataService
                         {
                             DataFilters = new List<Core.SerializationTypes.DashboardItem.DataConfigItem>(1)
                             {
-                                new(ConfigValueType.Dimension,
+                                new(ConfigValueType.filter,
                                     new Core.SerializationTypes.DashboardItem.DataConfigItemProperties
                                     {
                                         Id = field.Id,
                                         FilterType = filterType.Value,
                                         Values = checkedValues,
-                                        FilterCategory = FilterCategory.Dimension
+                                        FilterCategory = FilterCategory.DashboardItem
                                     })
                             },
                             JoinType = JoinType.AND
@@ -1278,7 +1278,7 @@ public sealed class QueryDataService : IQueryDataService
             // Example: DataSetName "Sales", ColumnAlias "Amount" and "Min" give
             // MIN('Sales'[Amount]).
             string formula = $@"{aggregateFunction.ToUpper()}('{field.DataSetName}'[{field.ColumnAlias}])";
-            return new Core.SerializationTypes.DashboardItem.DataConfigItem(ConfigValueType.Measure, new()
+            return new Core.SerializationTypes.DashboardItem.DataConfigItem(ConfigValueType.formula, new()
             {
                 Formula = formula,
                 Title = aggregateFunction,
@@ -1556,31 +1556,31 @@ public sealed class QueryDataService : IQueryDataService
         var dataWarehouse = _dataHandlersService.GetDefaultDataWarehouse();
         QueryBuilder query;
         string connectionString;
-        // The first attempt uses the dataset id for TABLE sources and tableIsSet true. The
-        // fallback uses no id and tableIsSet false. One row is read only to get the field list.
+        // The first attempt uses the dataset id for DWH sources and orderBy true. The
+        // fallback uses no id and orderBy false. One row is read only to get the field list.
         try
         {
             query = await dataWarehouse.GetTempTableQuery(ds.Id,
-                                                          ds.Category == DataSourceCategory.TABLE ? dataset.Id : null,
-                                                          tableIsSet: true,
-                                                          temp: false, cToken);
+                                                          ds.Category == DataSourceCategory.DWH ? dataset.Id : null,
+                                                          true,
+                                                          false, cToken);
             connectionString = dataWarehouse.GetDataWarehouseConnectionString();
             var fields = (await dataWarehouse.GetDataWarehouseQueryResult(query, maxRows: 1, cToken: cToken)).QueryData
                 .ToEtlQueryResult(null).Fields.ToList();
             var transformedQuery = await dataWarehouse.ConstructQueryByTransformations(query, ds, fields,
-                                                                                       transformations, connectionString, includeRlsFilters: true,
+                                                                                       transformations, connectionString, needCheck: true,
                                                                                        cToken: cToken);
             // The transformed query runs through GetQueryResultAsync with at most 1000 rows.
             return (await GetQueryResultAsync(dataset, transformedQuery, maxRows: 1000, cToken: cToken)).QueryData;
         }
         catch
         {
-            query = await dataWarehouse.GetTempTableQuery(ds.Id, null, tableIsSet: false, temp: false, cToken);
+            query = await dataWarehouse.GetTempTableQuery(ds.Id, null, false, false, cToken);
             connectionString = dataWarehouse.GetDataWarehouseConnectionString();
             var fields = (await dataWarehouse.GetDataWarehouseQueryResult(query, maxRows: 1, cToken: cToken)).QueryData
                 .ToEtlQueryResult(null).Fields.ToList();
             var transformedQuery = await dataWarehouse.ConstructQueryByTransformations(query, ds, fields,
-                                                                                        transformations, connectionString, includeRlsFilters: true,
+                                                                                        transformations, connectionString, needCheck: true,
                                                                                         cToken: cToken);
             return (await GetQueryResultAsync(dataset, transformedQuery, maxRows: 1000, cToken: cToken)).QueryData;
         }
@@ -1594,8 +1594,7 @@ public sealed class QueryDataService : IQueryDataService
         => type switch
         {
             DataSetFieldDataType.DateTime or DataSetFieldDataType.Date => FilterType.Period,
-            DataSetFieldDataType.Numeric or DataSetFieldDataType.Integer or DataSetFieldDataType.Currency or
-                DataSetFieldDataType.Rate => FilterType.eq,
+            DataSetFieldDataType.Numeric or DataSetFieldDataType.Decimal => FilterType.eq,
             _ => FilterType.MultiSelect
         };
 }

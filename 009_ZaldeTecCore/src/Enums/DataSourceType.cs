@@ -67,5 +67,13 @@ public enum DataSourceType
     OdbcFirebird,
 
     [Description("SAP HANA (ODBC)")]
-    OdbcSapHana
+    OdbcSapHana,
+
+    /// <summary>
+    /// Source types that QueryDataService reads through its own connection path and that need no
+    /// login or password.
+    /// </summary>
+    WebJson,
+    FirebirdLocal,
+    SuperSet
 }

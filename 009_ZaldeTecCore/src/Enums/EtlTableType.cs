@@ -8,5 +8,10 @@ public enum EtlTableType
     Dataset = 0,
     Calendar = 1,
     SubDataset = 2,
-    SubDatasetsRoot = 3
+    SubDatasetsRoot = 3,
+    /// <summary>
+    /// A model table built from a stored QueryString parameter; QueryDataService previews it by
+    /// running that query.
+    /// </summary>
+    Aggregate = 4
 }

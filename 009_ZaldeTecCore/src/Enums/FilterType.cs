@@ -24,5 +24,15 @@ public enum FilterType
     between,
     isowner,
     hasprivileges,
-    notnullstrict
+    notnullstrict,
+    /// <summary>
+    /// Filter widget kinds that QueryDataService reads from the filter options input: a single
+    /// choice from a list, several choices, a date tree, the field's minimum and maximum only, and a
+    /// date period.
+    /// </summary>
+    SelectList,
+    MultiSelect,
+    DateTree,
+    Boundaries,
+    Period
 }

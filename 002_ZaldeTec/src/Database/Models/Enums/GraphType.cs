@@ -36,4 +36,19 @@ public enum GraphType
     variableControl,
     heatmap,
     boxPlot,
+    /// <summary>
+    /// Graph types that QueryDataService treats apart: the tree variants run without a row
+    /// limit; Formula, Pictogram and the trees go through the graph handler even on export;
+    /// Pictogram, ImageNext and Gradient never run the main query; Matrix, Gradient and ImageNext
+    /// keep the FromCache their handler set.
+    /// </summary>
+    Tree,
+    TreeLeaf,
+    TreeNode,
+    TreeLeafNode,
+    Formula,
+    Pictogram,
+    ImageNext,
+    Gradient,
+    Matrix,
 }

@@ -2,7 +2,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Database.Models;
 using ZaldeTec.SerializationTypes.Enums;
-using ZaldeTec.SerializationTypes.Models;
 using ZaldeTec.ViewModels.DataSet.External.Admin.PostDataSet.RequestModels;
 
 namespace ZaldeTec.ViewModels.DataSet.External.Admin.PostDataSet;
