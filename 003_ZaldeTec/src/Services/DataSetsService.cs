@@ -33,9 +33,6 @@ using ZaldeTec.Services.Interfaces.RepositoryService;
 using ZaldeTec.Services.MetaInformation.Implementation;
 using ZaldeTec.Services.WordAdvisors.Interfaces;
 using ZaldeTec.ViewModels.DataSet;
-using ZaldeTec.ViewModels.QueryBlockData;
-using ZaldeTec.ViewModels.QueryDataEditor;
-using ZaldeTec.ViewModels.WordAdvisors;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -265,7 +262,7 @@ namespace ZaldeTec.Services
             catch (Exception ex)
             {
                 await transaction.RollbackAsync(cToken);
-                return OperationResult.Fail<BulkDuplicateDataSetsResult>(ex);
+                return OperationResult.Error<BulkDuplicateDataSetsResult>(ex);
             }
         }
 

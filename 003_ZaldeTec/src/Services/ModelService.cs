@@ -30,8 +30,6 @@ using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Models;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs;
-using ZaldeTec.DTOs.ETL.Async;
-using ZaldeTec.DTOs.ETL.Batches;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
@@ -55,7 +53,6 @@ using ZaldeTec.Services.Interfaces.AppModels.DataSetReplacers;
 using ZaldeTec.ViewModels;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Model;
-using FilterType = ZaldeTec.DataQuerying.FilterType;
 
 #endregion
 
@@ -194,7 +191,7 @@ namespace ZaldeTec.Services {
       ArgumentNullException.ThrowIfNull(dataSet.DataSource);
 
       var databaseSourceHandler = _dataHandlersService.GetDatabaseSourceHandler(dataSet, false);
-      if (dataSet.IsDirect && databaseSourceHandler.DataSourceCategory != DataSourceCategory.DataWarehouse) {
+      if (dataSet.IsDirect && databaseSourceHandler.DataSourceCategory != DataSourceCategory.DWH) {
         var dataSetTransformations = await _etlTransformationsService.GetTransformationsAsync(dataSet.Id, cToken);
         // First throws InvalidOperationException if the data set has no QueryString parameter.
         var queryStringParameter = dataSet.Parameters.First(f => f.Name == "QueryString");
@@ -500,9 +497,9 @@ namespace ZaldeTec.Services {
     }
 
     /// <summary>
-    /// A FieldId parameter that parses as an integer makes the calendar static; one that is missing
-    /// or not an integer makes it dynamic. For example, "12" gives FieldId 12 and Type "static",
-    /// while "abc" gives null and "dynamic". Type is null for non-calendar tables. SingleOrDefault
+    /// A FieldId parameter that parses as an integer makes the calendar a field calendar; one that is missing
+    /// or not an integer makes it manual. For example, "12" gives FieldId 12 and Type "field",
+    /// while "abc" gives null and "manual". Type is null for non-calendar tables. SingleOrDefault
     /// throws if a parameter name occurs more than once. MinDate and MaxDate are passed through as
     /// raw strings.
     /// </summary>
@@ -513,7 +510,7 @@ namespace ZaldeTec.Services {
         MinDate = dsParams?.SingleOrDefault(p => p.Name == "MinDate")?.Value,
         MaxDate = dsParams?.SingleOrDefault(p => p.Name == "MaxDate")?.Value,
         FieldId = unvalidatedFieldId,
-        Type = isCalendar ? (unvalidatedFieldId == null ? CalendarType.Dynamic : CalendarType.Static).ToString().ToLower() : null,
+        Type = isCalendar ? (unvalidatedFieldId == null ? CalendarType.Manual : CalendarType.Field).ToString().ToLower() : null,
       };
     }
 
