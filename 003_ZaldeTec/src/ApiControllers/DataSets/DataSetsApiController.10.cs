@@ -8,12 +8,12 @@ using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.DTOs.DataSetDTOs;
 using ZaldeTec.Infrastructure.Helpers;
-using static ZaldeTec.Resources.Messages.General;
 using System.Threading;
 using ZaldeTec.ViewModels.DataSet.NameSuggestions;
 using ZaldeTec.DTOs.WordResolutionsDTOs;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.Core.Extensions;
+using ZaldeTec.Infrastructure.Extensions.DTOsExtensions.WordResolutions;
 
 namespace ZaldeTec.ApiControllers.DataSets;
 
@@ -28,10 +28,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         // The body is built inside a lambda, so Value is dereferenced only if CreateResponse
         // invokes it.
         var response = ResponseHelper.CreateResponse(resultOperation, () => 
-            new DataSetNameSuggestionsResponse
-            {
-                NameResolution = resultOperation.Value!.Resolution
-            }
+            resultOperation.Value!.MapToDataSetNameSuggestionsResponse()
         );
 
         return response;
