@@ -12,10 +12,8 @@ using Microsoft.AspNetCore.Mvc;
 using ZaldeTec.Infrastructure.Mappers;
 using System.Linq.Expressions;
 using ZaldeTec.Core.Infrastructure.Extensions;
-using SharedResource = ZaldeTec.Localization.Resources.Shared.Translations;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Core.Query;
 using ZaldeTec.Core.QueryLogs;
 using ZaldeTec.DataHandlers;
@@ -24,6 +22,8 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.ModelDTOs;
 using ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs;
+using ModelRelationship = ZaldeTec.DTOs.ModelDTOs.RelationshipsDTOs.ModelRelationship;
+using ModelRelationshipType = ZaldeTec.Core.Enums.ModelRelationshipType;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
@@ -373,19 +373,19 @@ namespace ZaldeTec.ApiControllers.Models
 
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Synchronize dependent model data"))
             {
-                // Each change is announced in three stages with the same id lists. BeforeChanged
-                // comes before anything is staged, Changed comes after the rows are staged but
-                // before SaveChangesAsync, and AfterChanged comes once the save has finished.
+                // Each change is announced in three stages with the same id lists. Started
+                // comes before anything is staged, Fixed comes after the rows are staged but
+                // before SaveChangesAsync, and Completed comes once the save has finished.
                 // Within a stage, Create always goes before Remove, and messages are sent even
                 // when an id list is empty. Both subscribers were built with this Db, so whatever
                 // they stage in the first two stages is persisted by the same SaveChangesAsync
                 // call.
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.BeforeChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.Started),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
                     new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed,
-                        EventStage.BeforeChanged), cToken);
+                        EventStage.Started), cToken);
                 // Field ids are collected before the rows are removed. They come from the DataSet
                 // and Fields navigations loaded by the Include chain, and they pick the filters to
                 // drop at the RemoveFiltersAsync call below.
@@ -411,10 +411,10 @@ namespace ZaldeTec.ApiControllers.Models
                 Db.Applications.Update(application);
                 await _filterService.RemoveFiltersAsync(application.Id, removedAppDataSetIds);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.Changed),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.Fixed),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.Changed),
+                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.Fixed),
                     cToken);
             }
 
@@ -430,10 +430,10 @@ namespace ZaldeTec.ApiControllers.Models
             using (TraceEventsLogger.DeriveTraceEventsLogScope("Finalize model dataset update"))
             {
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.AfterChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, addedDataSetIds, EventChangeType.Added, EventStage.Completed),
                     cToken);
                 await eventsPublisher.NotifySubscribersAsync(
-                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.AfterChanged),
+                    new DataSetsUpdatingInModelMessage(application.Id, removedDataSetIds, EventChangeType.Removed, EventStage.Completed),
                     cToken);
                 // Runs only after the save, so a save that throws leaves the modified info
                 // untouched.
@@ -662,9 +662,9 @@ namespace ZaldeTec.ApiControllers.Models
             string userId = await _usersService.GetCurrentUserIdAsync(cToken);
             bool currentUserIsAdmin = await _usersService.IsUserAdmin(userId);
             // Admins skip the model check; everyone else needs modification rights on the
-            // ModelApplication resource.
+            // Model resource.
             bool accessIsGranted = currentUserIsAdmin ||
-                await _accessCheckerFacade.CheckAsync(applicationId, ResourceType.ModelApplication, AllowOperationType.Update, cToken);
+                await _accessCheckerFacade.CheckAsync(applicationId, ResourceType.Model, AllowOperationType.Update, cToken);
 
             if (!accessIsGranted)
             {
@@ -793,7 +793,7 @@ namespace ZaldeTec.ApiControllers.Models
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 501)]
         [ApiTypeDescription(ApiAccessType.Private)]
-        [BlockIfNotSupportedDwhType(DataSourceType.Exasol)]
+        [BlockIfNotSupportedDwhType(DataSourceType.Clickhouse)]
         public async Task<IActionResult> SwitchToNewQueryBuilderAsync([FromRoute] Guid appId, CancellationToken cToken)
         {
             // Uses the same access rule that sets HasAccessToNewQueryBuilder in

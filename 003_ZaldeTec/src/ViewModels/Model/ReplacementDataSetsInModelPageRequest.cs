@@ -9,6 +9,6 @@ namespace ZaldeTec.ViewModels.Model
 		int? PageNumber,
 		int? PageSize,
 		string SearchText) :
-		IPagingRequest,
-		ISearchRequest;
+		IQueryPaging,
+		IQuerySearchFilter;
 }
