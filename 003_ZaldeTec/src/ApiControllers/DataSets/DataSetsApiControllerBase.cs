@@ -133,12 +133,12 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         // before any access check.
         if (targetDataSet is null)
         {
-            await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
+            await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
                                                            ImportanceLevel.Error,
                                                            "DataSet",
                                                            null,
                                                            null,
-                                                           _: null,
+                                                           changedParametersData: null,
                                                            "Failed",
                                                            "DataSet is not found");
             return ResponseHelper.ErrorResponse(LocalizerShared["DataSetIsNotFound"], 404);
@@ -148,12 +148,12 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         // name and id.
         if (!await AccessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Read, targetDataSet, cToken))
         {
-            await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
+            await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
                                                            ImportanceLevel.Error,
                                                            "DataSet",
                                                            targetDataSet.Name,
                                                            targetDataSet.Id.ToString(),
-                                                           _: null,
+                                                           changedParametersData: null,
                                                            "Failed",
                                                            "AccessDenied");
             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(), 403);
@@ -208,12 +208,12 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         }
         
         // The success record is written only after the whole view has been built.
-        await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetEtlTable,
+        await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
                                                        ImportanceLevel.Info,
                                                        "DataSet",
                                                        dataSetData.Name,
                                                        dataSetData.Id.ToString(),
-                                                       _: null,
+                                                       changedParametersData: null,
                                                        "Success",
                                                        "Dataset was received");
         
@@ -290,7 +290,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         var result = await query.Select(DataSetMapper.ExpressionMapToDataSetViewModel())
                                 .ApplyFilter(input)
                                 .ApplySearchFilter(input)
-                                .OrderByDescending(x => x.CreateDate, OrderMode.Descending)
+                                .OrderByDescending(x => x.CreateDate, OrderMode.Default)
                                 .ApplyOrdering(input)
                                 .ToPagedListAsync(input, cToken);
 
@@ -315,13 +315,13 @@ public abstract class DataSetsApiControllerBase : ControllerBase
         dataSetQuery = dataSetQuery.Where(d => pagedData.Data.Select(x => x.Id).Contains(d.Id));
 
         var datasetModifiers = await AccessCheckerFacade.WithModifiers<DataSet, int>(dataSetQuery, cToken);
-        var dataSetsDict = datasetModifiers.SelectEntityId().ToDictionary(x => x.Entity, b => b.GetAllowedOperationsString());
+        var dataSetsDict = datasetModifiers.SelectEntityId<DataSet, int>().ToDictionary(x => x.Entity, b => b.GetAllowedOperationsString());
 
 
         // Modifiers are fetched once per distinct data source of the page's datasets, not once per
         // dataset.
         var dataSourceQuery = await AccessCheckerFacade.WithModifiers<DataSource, int>(dataSetQuery.Select(x => x.DataSource).Distinct(), cToken);
-        var dataSourceDict = dataSourceQuery.SelectEntityId().ToDictionary(x => x.Entity, b => b.GetAllowedOperationsString());
+        var dataSourceDict = dataSourceQuery.SelectEntityId<DataSource, int>().ToDictionary(x => x.Entity, b => b.GetAllowedOperationsString());
         
         foreach (var dataSetId in dataSetsDict.Keys) 
         {
@@ -334,7 +334,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
                 var parent = await SubDatasetsService.GetParentAsync(dataSetView.Id, cToken);
                 // A child dataset takes its parent rights from its parent dataset. If it has no
                 // parent, its own modifiers are used as the parent value.
-                parentAccessModifiers = parent is null ? dataSetsDict[dataSetId]  : await AccessCheckerFacade.GetAccessOperationsStringAsync(parent, cToken);
+                parentAccessModifiers = parent is null ? dataSetsDict[dataSetId]  : await AccessCheckerFacade.GetAccessOperationsStringAsync<DataSet, int>(parent, cToken);
             }
             else
             {
