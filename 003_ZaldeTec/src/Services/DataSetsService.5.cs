@@ -28,7 +28,7 @@ public sealed partial class DataSetsService : IDataSetsService
         {
             // Nothing was created, so the audit record uses object id 0.
             await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, nameof(dataSet), dataSetInput.Name,
-                oId: 0, status: "Failed", details: "AccessDenied");
+                operationObjectId: 0, operationResult: "Failed", message: "AccessDenied");
             return OperationResult.AccessDenied<CreateDataSetResponse>();
         }
         
@@ -101,7 +101,7 @@ public sealed partial class DataSetsService : IDataSetsService
         if (user == null)
         {
             await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSet", dataSetInput.Name,
-                oId: 0, status: "Failed", details: "User is not found");
+                operationObjectId: 0, operationResult: "Failed", message: "User is not found");
             // Both missing-user cases write the same audit details; only the exception's parameter
             // name tells them apart.
             return OperationResult.Error<CreateDataSetResponse>(new ArgumentException(_localizer["UserIsNotFound"].ToString(), nameof(userId)));
@@ -111,7 +111,7 @@ public sealed partial class DataSetsService : IDataSetsService
         if (targetedUser == null)
         {
             await _auditService.AddEventAuditRecordAsync(LoggableAction.Create, "dataSet", dataSetInput.Name,
-                oId: 0, status: "Failed", details: "User is not found");
+                operationObjectId: 0, operationResult: "Failed", message: "User is not found");
             return OperationResult.Error<CreateDataSetResponse>(new ArgumentException(_localizer["UserIsNotFound"].ToString(), nameof(ownerId)));
         }
 
