@@ -32,7 +32,6 @@ using System.Text.Json;
 using ZaldeTec.Database.Models.Graph;
 using ZaldeTec.Database.Models;
 using ZaldeTec.SerializationTypes.GraphResults;
-using static ZaldeTec.Core.Templates;
 using ClickHouse.Client;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Infrastructure.Helpers;
