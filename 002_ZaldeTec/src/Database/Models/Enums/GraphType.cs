@@ -42,4 +42,19 @@ public enum GraphType
     /// </summary>
     Custom,
     External,
+    /// <summary>
+    /// Graph types that QueryDataService treats apart: the tree variants run without a row
+    /// limit; Formula, Pictogram and the trees go through the graph handler even on export;
+    /// Pictogram, ImageNext and Gradient never run the main query; Matrix, Gradient and ImageNext
+    /// keep the FromCache their handler set. Numbered from 34.
+    /// </summary>
+    Tree,
+    TreeLeaf,
+    TreeNode,
+    TreeLeafNode,
+    Formula,
+    Pictogram,
+    ImageNext,
+    Gradient,
+    Matrix,
 }
