@@ -496,6 +496,43 @@ public sealed class LdapUserConnectorService : IUserConnectorService<LdapUserCon
         }
     }
 
+
+    /// <summary>
+    /// Links a group to a connector unless the link exists; true when a link was added.
+    /// </summary>
+    public async Task<IOperationResult<bool>> AddUserGroupConnectorReferenceAsync(int groupId, int connectorId, CancellationToken cToken = default)
+    {
+        try
+        {
+            if (await _dbContext.GroupConnectorReferences.AnyAsync(x => x.GroupId == groupId && x.UserConnectorId == connectorId, cToken))
+            {
+                return OperationResult.Success(false);
+            }
+
+            if (!await _dbContext.UserConnectors.AnyAsync(x => x.Id == connectorId, cToken))
+            {
+                return OperationResult.Error<bool>(new UserConnectorReferenceNotFoundConnectorException($"Connector with id {connectorId} not found"));
+            }
+
+            await _dbContext.GroupConnectorReferences.AddAsync(new GroupConnectorReference
+            {
+                GroupId = groupId,
+                UserConnectorId = connectorId
+            }, cToken);
+            await _dbContext.SaveChangesAsync(cToken);
+
+            return OperationResult.Success(true);
+        }
+        catch (OperationCanceledException)
+        {
+            return OperationResult.Abort(false);
+        }
+        catch (Exception exception)
+        {
+            return OperationResult.Error<bool>(exception);
+        }
+    }
+
     /// <inheritdoc />
     public async Task<IOperationResult<IEnumerable<LdapUserConnector>>> GetActiveConnectorsAsync(CancellationToken cToken = default)
     {

@@ -374,6 +374,43 @@ public sealed class OpenIdUserConnectorService : IUserConnectorService<OpenIdUse
         
         return OperationResult.Success(true);
     }
+
+    /// <summary>
+    /// Links a group to a connector unless the link exists; true when a link was added.
+    /// </summary>
+    public async Task<IOperationResult<bool>> AddUserGroupConnectorReferenceAsync(int groupId, int connectorId, CancellationToken cToken = default)
+    {
+        try
+        {
+            if (await _dbContext.GroupConnectorReferences.AnyAsync(x => x.GroupId == groupId && x.UserConnectorId == connectorId, cToken))
+            {
+                return OperationResult.Success(false);
+            }
+
+            if (!await _dbContext.UserConnectors.AnyAsync(x => x.Id == connectorId, cToken))
+            {
+                return OperationResult.Error<bool>(new UserConnectorReferenceNotFoundConnectorException($"Connector with id {connectorId} not found"));
+            }
+
+            await _dbContext.GroupConnectorReferences.AddAsync(new GroupConnectorReference
+            {
+                GroupId = groupId,
+                UserConnectorId = connectorId
+            }, cToken);
+            await _dbContext.SaveChangesAsync(cToken);
+
+            return OperationResult.Success(true);
+        }
+        catch (OperationCanceledException)
+        {
+            return OperationResult.Abort(false);
+        }
+        catch (Exception exception)
+        {
+            return OperationResult.Error<bool>(exception);
+        }
+    }
+
    
     public async Task<IOperationResult<ZaldeTec.Core.Query.PagedList<OpenIdUserConnectorDTO>>> GetConnectorsPageAsync(IQueryPaging paging = null, IQueryFilter filter = null,
         IEnumerable<IQueryOrdering> sort = null, IQuerySearchFilter search = null, CancellationToken cToken = default)

@@ -833,6 +833,63 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
     /// </summary>
     public bool IsUserAdmin() => GetCurrentUserName() == "admin";
 
+    /// <summary>
+    /// Names of the users that hold a reference to one of the given connectors, each name once.
+    /// </summary>
+    public async Task<List<string>> GetUserNamesLinkedToConnectorsAsync(IEnumerable<int> connectorIds, CancellationToken cancellationToken = default)
+    {
+        var ids = connectorIds.ToArray();
+
+        return await _dbContext.Users
+            .Join(_dbContext.UserConnectorReferences.Where(r => ids.Contains(r.Connector.Id)),
+                u => u.Id, r => r.UserId, (u, r) => u.UserName)
+            .Distinct()
+            .ToListAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Active LDAP-linked users named in <paramref name="userNames"/> whose id is not in
+    /// <paramref name="userIds"/> (names compare case-insensitively).
+    /// </summary>
+    public async Task<List<AppUser>> GetUsersNotInSidListAsync(IEnumerable<string> userNames, IEnumerable<string> userIds, CancellationToken cancellationToken = default)
+    {
+        var names = (userNames ?? []).Select(n => n.ToLower()).Distinct().ToArray();
+        var ids = (userIds ?? []).Where(id => id is not null).ToArray();
+
+        return await _dbContext.Users
+            .Where(u => names.Contains(u.UserName.ToLower()) && !ids.Contains(u.Id) && u.IsActive &&
+                        _dbContext.UserConnectorReferences.Any(r => r.UserId == u.Id && r.Connector.Type == ZaldeTec.Database.Models.Enums.UserConnectorType.Ldap))
+            .ToListAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Deactivates one user and writes a security audit record naming who deactivated it.
+    /// </summary>
+    public async Task<IOperationResult> DeactivateUserAsync(string userId, string deactivatedBy, CancellationToken cancellationToken = default)
+    {
+        var user = await _dbContext.Users.FirstOrDefaultAsync(u => u.Id == userId, cancellationToken);
+        if (user is null)
+        {
+            return ZaldeTec.Core.Operations.OperationResult.NotFound(_localizer["UserIsNotFound"].ToString());
+        }
+
+        if (!user.IsActive)
+        {
+            return ZaldeTec.Core.Operations.OperationResult.Success();
+        }
+
+        user.IsActive = false;
+        _ = await _userManager.UpdateAsync(user);
+
+        _logger.LogWarning("The user \"{userName}\" was deactivated by {deactivatedBy}.", user.UserName, deactivatedBy);
+        await _auditService.AddSecurityAuditRecordAsync(LoggableAction.UserEdited, ImportanceLevel.Info, "User",
+            operationObjectName: user.UserName, operationObjectAddress: user.Id,
+            [new ChangedParameterRecord { ParameterName = "IsActive", OldValue = $"{true}", NewValue = $"{false}" }],
+            operationResult: "Success", message: $"User was deactivated by {deactivatedBy}");
+
+        return ZaldeTec.Core.Operations.OperationResult.Success();
+    }
+
     public async Task<bool> IsPasswordExpired(AppUser user)
     {
         var passwordPolicy = _settingsService.GetSettingsByGroup<PasswordPolicySettings>();

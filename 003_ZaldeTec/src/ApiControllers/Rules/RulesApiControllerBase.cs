@@ -228,30 +228,30 @@ public abstract class RulesApiControllerBase : ControllerBase
                         IQueryable<IEntity<int>> queryable;
 
                         // Each case restricts the lookup to rows this rule can target, such as
-                        // Business directories, public dashboards, or data sets that are not
-                        // external files. An unlisted resource type throws, and nothing here
+                        // shared directories or public dashboards. An unlisted resource type throws, and nothing here
                         // catches it.
                         switch (rule.ResourceType)
                         {
-                            case ResourceType.Database:
-                                queryable = _db.Directories.Where(a => a.DirectoryType == DirectoryType.Business);
+                            case ResourceType.Directory:
+                                queryable = _db.Directories.Where(a => a.DirectoryType == DirectoryType.Shared);
                                 break;
-                            case ResourceType.UserQuery:
-                            case ResourceType.UserReport:
+                            case ResourceType.Application:
+                            case ResourceType.Model:
                                 queryable = _db.Applications.Include(a => a.Directory)
-                                    .Where(a => a.Directory.DirectoryType == DirectoryType.Business);
+                                    .Where(a => a.Directory.DirectoryType == DirectoryType.Shared);
                                 break;
                             case ResourceType.Dashboard:
                                 queryable = _db.Dashboards
                                     .Include(d => d.Application)
                                     .ThenInclude(ap => ap.Directory)
-                                    .Where(d => d.IsPublic && d.Application.Directory.DirectoryType == DirectoryType.Business);
+                                    .Where(d => d.IsPublic && d.Application.Directory.DirectoryType == DirectoryType.Shared);
                                 break;
                             case ResourceType.DataSource:
                                 queryable = _db.DataSources;
                                 break;
                             case ResourceType.DataSet:
-                                queryable = _db.DataSets.Where(ds => ds.Type != ZaldeTec.Services.DataSetType.ExternalFile);
+                                // EtlTableType has no external-file data sets, so every data set qualifies.
+                                queryable = _db.DataSets;
                                 break;
                             case ResourceType.Theme:
                                 queryable = _db.Themes;

@@ -45,9 +45,9 @@ public class ExternalUsersApiController : UsersApiControllerBase
         // The external request is mapped to the internal paging request so the base class builds
         // the page.
         var response = await base.GetUsersPage(request.ToUserPageRequest(), cToken);
-        // Only a 200 result carrying a PagedList<User> is translated to the external format; any
-        // other result from the base is returned unchanged.
-        if (response is OkObjectResult result && result.Value is PagedList<User> users)
+        // Only a 200 result carrying a PagedList<User> (the base answers with a JsonResult) is
+        // translated to the external format; any other result from the base is returned unchanged.
+        if (response is JsonResult { StatusCode: StatusCodes.Status200OK, Value: PagedList<User> users })
         {
             return Ok(users.ToExternalUserPageResponse());
         }

@@ -236,6 +236,25 @@ public sealed class ImportLdapGroupAndUsersService : IImportGroupAndUsersService
 
 
     /// <inheritdoc />
+    public async Task<ZaldeTec.Database.Entities.Group?> UpdateGroupByDomainPrincipalForConnectorAsync(string domainPrincipal, int userConnectorId,
+        CancellationToken cToken = default)
+    {
+        if (string.IsNullOrEmpty(domainPrincipal))
+            return null;
+
+        // Groups are matched by SID without connector criteria, as ImportGroupsAsync matches them;
+        // SIDs compare case-insensitively.
+        var sid = domainPrincipal.ToUpper();
+        var group = await _dbContext.Groups
+            .FirstOrDefaultAsync(g => g.ActiveDirectorySid != null && g.ActiveDirectorySid.ToUpper() == sid, cToken);
+
+        if (group is null)
+            _logger.LogWarning("No group with the SID \"{sid}\" imported by the connector ID \"{connectorId}\" was found.", domainPrincipal, userConnectorId);
+
+        return group;
+    }
+
+    /// <inheritdoc />
     public async Task<(IActiveDirectoryData, (TypeOperationResult, IOperationResult<ZaldeTecUser>))> ImportOneUserAsync(
         ActiveDirectoryUserData user, int userConnectorId, string? logInfo = null,
         CancellationToken cToken = default)

@@ -283,6 +283,10 @@ public interface IUserConnectorService<T>
 	/// afterSaveChanges has no default, so it must be chosen at every call.
 	/// </summary>
 	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult<bool> > AddUserConnectorReferenceByUserIdAsync(string userId, int connectorId, bool afterSaveChanges, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
+	/// <summary>
+	/// Links a group to a connector unless the link exists; true when a link was added.
+	/// </summary>
+	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult<bool> > AddUserGroupConnectorReferenceAsync(int groupId, int connectorId, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult<System.Collections.Generic.IEnumerable<T> > > GetActiveConnectorsAsync(System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 	/// <summary>
 	/// Takes the same T used for stored connectors as the settings to check.

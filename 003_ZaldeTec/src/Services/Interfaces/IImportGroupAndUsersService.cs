@@ -39,6 +39,16 @@ public interface IImportGroupAndUsersService
 
     #endregion List
 
+    /// <summary>
+    /// The stored group whose SID is <paramref name="domainPrincipal"/>, as imported by the
+    /// connector <paramref name="userConnectorId"/>; null when there is none.
+    /// </summary>
+    Task<ZaldeTec.Database.Entities.Group?> UpdateGroupByDomainPrincipalForConnectorAsync(
+        string domainPrincipal,
+        int userConnectorId,
+        CancellationToken cToken = default
+    );
+
 
     #region Users
 

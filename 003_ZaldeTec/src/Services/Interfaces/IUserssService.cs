@@ -111,6 +111,12 @@ public interface IUsersService : ICurrentUserProvider
      bool isActive,
      CancellationToken cancellationToken = default);
 
+    Task<List<string>> GetUserNamesLinkedToConnectorsAsync(IEnumerable<int> connectorIds, CancellationToken cancellationToken = default);
+
+    Task<List<ZaldeTecUser>> GetUsersNotInSidListAsync(IEnumerable<string> userNames, IEnumerable<string> userIds, CancellationToken cancellationToken = default);
+
+    Task<IOperationResult> DeactivateUserAsync(string userId, string deactivatedBy, CancellationToken cancellationToken = default);
+
     /// <summary>
     /// Synchronous and parameterless, unlike the async IsUserAdmin that takes a user id.
     /// </summary>

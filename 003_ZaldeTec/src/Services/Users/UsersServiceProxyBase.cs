@@ -36,6 +36,21 @@ public abstract class UsersServiceProxyBase : IUsersService, ICurrentUserProvide
 	}
 
 	/// <inheritdoc />
+	public Task<List<string>> GetUserNamesLinkedToConnectorsAsync(IEnumerable<int> connectorIds, CancellationToken cancellationToken = default) {
+		return UsersService.GetUserNamesLinkedToConnectorsAsync(connectorIds, cancellationToken);
+	}
+
+	/// <inheritdoc />
+	public Task<List<ZaldeTecUser>> GetUsersNotInSidListAsync(IEnumerable<string> userNames, IEnumerable<string> userIds, CancellationToken cancellationToken = default) {
+		return UsersService.GetUsersNotInSidListAsync(userNames, userIds, cancellationToken);
+	}
+
+	/// <inheritdoc />
+	public Task<ZaldeTec.Core.Operations.IOperationResult> DeactivateUserAsync(string userId, string deactivatedBy, CancellationToken cancellationToken = default) {
+		return UsersService.DeactivateUserAsync(userId, deactivatedBy, cancellationToken);
+	}
+
+	/// <inheritdoc />
 	public Task ExecuteUpdateUserBlockedUntil(string userId) {
 		return UsersService.ExecuteUpdateUserBlockedUntil(userId);
 	}

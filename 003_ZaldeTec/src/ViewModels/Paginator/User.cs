@@ -9,6 +9,8 @@ namespace ZaldeTec.ViewModels.Paginator
 
         public string UserName { get; set; }
 
+        public string DisplayName { get; set; }
+
         public string Email { get; set; }
 
         public bool IsAd { get; set; }
@@ -23,6 +25,8 @@ namespace ZaldeTec.ViewModels.Paginator
         public List<string> AdminRoles { get; set; }
 
         public bool Inactive { get; set; }
+
+        public bool IsActive { get; set; }
 
         public DateTime? DateCreated { get; set; }
 
@@ -40,5 +44,7 @@ namespace ZaldeTec.ViewModels.Paginator
         public List<PersonalUserConnector> UserConnectors { get; set; }
         
         public bool IsPasswordless { get; set; }
+
+        public DateTime? LastLoginDate { get; set; }
     }
 }
