@@ -13,7 +13,6 @@ using ZaldeTec.Core.DTOs.DataSetFields;
 using ZaldeTec.Core.DTOs.ModelRelationships;
 using ZaldeTec.Core.DTOs.SectionAccessTables;
 using ZaldeTec.Database.DbContext;
-using ZaldeTec.Database.Entities.DataSet;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.SectionAccess;
@@ -33,7 +32,8 @@ using ZaldeTec.SerializationTypes;
 using ZaldeTec.DTOs.AccessTableDTOs;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Services.Access;
-using ApplicationEntity = ZaldeTec.Database.Entities.Application.Application;
+using ZaldeTec.Services.SectionAccess.OperationResults;
+using ApplicationEntity = ZaldeTec.Database.Entities.Application;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -75,7 +75,7 @@ namespace ZaldeTec.Services.SectionAccess
                 return OperationResult.Error<QueryResult>(e);
             }
 
-            using var connectionHandler = await _dataConnectionHandlerFactory.CreateDataWarehouseConnectionHandlerAsync();
+            var connectionHandler = await _dataConnectionHandlerFactory.CreateDataWarehouseConnectionHandlerAsync();
 
             var queryModel = new BuildAccessQueryDto(userContext.UserName,
                 reductionField?.ColumnAlias,
@@ -199,11 +199,12 @@ namespace ZaldeTec.Services.SectionAccess
         {
             var lastUpdateUtc = await _db.SectionAccessTables.AsNoTracking()
                                          .Where(x => x.ApplicationId == applicationId)
-                                         .Select(x => x.LastUpdate)
+                                         .Select(x => (DateTime?)(x.DateModified ?? x.CreateDate))
                                          .FirstOrDefaultAsync(cToken);
 
-            // Gives "none" when the application has no section access table or its LastUpdate is
-            // null. Otherwise an update changes the ticks and so the cache key.
+            // Gives "none" when the application has no section access table. Otherwise the last
+            // modification (the creation while never modified) gives the ticks, so an update
+            // changes the cache key.
             return lastUpdateUtc?.Ticks.ToString() ?? "none";
         }
 
@@ -380,7 +381,41 @@ namespace ZaldeTec.Services.SectionAccess
                                                                    CancellationToken cToken = default
         )
         {
-            return await CurrentUserHasAccessToMetaInformationAsync(sectionAccessTable, cToken);
+            return await CurrentUserHasAccessToMetaInformationAsync(sectionAccessTable, appId, cToken);
+        }
+
+        /// <summary>
+        /// Without a passed-in table the application's table is looked up by appId (none gives
+        /// that lookup's result). The current user then needs full access: a personal application
+        /// or an access row whose ACCESS value is exactly "ADMIN".
+        /// </summary>
+        private async Task<IOperationResult> CurrentUserHasAccessToMetaInformationAsync(
+            SectionAccessTableRepositoryModel? sectionAccessTable,
+            Guid appId,
+            CancellationToken cToken)
+        {
+            if (sectionAccessTable == null)
+            {
+                var application = await _applicationRepository.GetAppAsync(appId, cToken);
+                var tableResult = await GetAsync(application.Id, cToken);
+                if (!tableResult.IsSuccess)
+                {
+                    return tableResult;
+                }
+
+                sectionAccessTable = tableResult.Result;
+            }
+
+            var currentUserId = await _usersService.GetCurrentUserIdAsync(cToken);
+            var snapshotResult = await GetSectionAccessSnapshotForUserAsync(currentUserId, sectionAccessTable.ApplicationId, cToken);
+            if (snapshotResult.Status != SectionAccessResultStatus.Success)
+            {
+                return OperationResult.Error(snapshotResult.Exception);
+            }
+
+            return snapshotResult.Result!.IsFullAccess
+                ? OperationResult.Success()
+                : OperationResult.AccessDenied();
         }
 
         /// <summary>

@@ -39,6 +39,7 @@ using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.SerializationTypes.DashboardItem;
+using ZaldeTec.Exceptions.Concrete.SectionAccessTable;
 
 namespace ZaldeTec.Services.SectionAccess
 {
@@ -179,8 +180,7 @@ namespace ZaldeTec.Services.SectionAccess
                     case StatusOperation.Exception when checkingTablesResult.Exception is CompositeColumnValuesException compositeColumnValuesException:
                         return OperationResult.Error(compositeColumnValuesException);
                     case StatusOperation.Exception when checkingTablesResult.Exception is MissingValueColumnsException missingValueColumnsException:
-                        return OperationResult.Error(missingValueColumnsException.DataSetAlias, messageKeyword: nameof(MissingValueColumnsException),
-                            missingValueColumnsException.Columns);
+                        return OperationResult.Error(missingValueColumnsException);
                     case StatusOperation.Exception when checkingTablesResult.Exception is IsNotValidApplicationForSectionAccessException exception:
                         {
                             var (missingColumns, dataSetAlias) = exception;
@@ -189,19 +189,19 @@ namespace ZaldeTec.Services.SectionAccess
                     case StatusOperation.ImportOperationStarted:
                         return OperationResult.ImportOperationStart(checkingTablesResult.Message);
                     // Any other non-success status, including failures from the repositories,
-                    // becomes a generic error and its message is dropped.
+                    // becomes an error carrying only its exception; its message is dropped.
                     default:
-                        return OperationResult.Error();
+                        return OperationResult.Error(checkingTablesResult.Exception);
                 }
             }
 
             var dataSetModel = checkingTablesResult.Result.DataSet;
-            // Any failure while saving is reported as a bare error; its status and message are not
-            // passed on.
+            // Any failure while saving is reported as an error with its exception; its status and
+            // message are not passed on.
             var savingResult = await CreateOrUpdateSectionAccessAsync(checkingTablesResult.Result);
             if (savingResult.Status != StatusOperation.Success)
             {
-                return OperationResult.Error();
+                return OperationResult.Error(savingResult.Exception);
             }
 
             try
@@ -268,7 +268,7 @@ namespace ZaldeTec.Services.SectionAccess
                 _logger.LogError(ex, "Error while deleting Section Access");
                 errorMessage = ex.Message;
             }
-            return OperationResult.Error(errorMessage);
+            return OperationResult.Error(new Exception(errorMessage));
         }
 
         #endregion
@@ -394,7 +394,8 @@ namespace ZaldeTec.Services.SectionAccess
                 return OperationResult.Success();
             }
 
-            var sectionAccessTableData = await GetAccessTableDataAsync(applicationId, cToken: cToken);
+            var sectionAccessTableData = await GetAccessTableDataAsync(applicationId,
+                await GetSectionAccessUserContextAsync(currentUserId ?? await _usersService.GetCurrentUserIdAsync(cToken), cToken), cToken);
             if (sectionAccessTableData.Status != StatusOperation.Success)
             {
                 return OperationResult.Error(sectionAccessTableData.Exception);
@@ -402,7 +403,7 @@ namespace ZaldeTec.Services.SectionAccess
             //if we can not get QueryResult data then we return Error - insufficient rights to view Transformation
             if (sectionAccessTableData.Result.QueryData?.QueryResult?.Values == null)
             {
-                return OperationResult.Error();
+                return OperationResult.Error(new UnauthorizedAccessException("Insufficient rights to view the transformation."));
             }
             return OperationResult.Success();
         }
@@ -420,7 +421,7 @@ namespace ZaldeTec.Services.SectionAccess
             CancellationToken cToken = default)
         {
             var snapshotResult = await GetSectionAccessSnapshotForUserAsync(userId, applicationId, cToken);
-            if (snapshotResult.Status != StatusOperation.Success)
+            if (snapshotResult.Status != SectionAccessResultStatus.Success)
             {
                 return SectionAccessResult<DashboardRestrictionsSnapshot>.Error(snapshotResult.Exception, snapshotResult.Message);
             }
@@ -501,7 +502,7 @@ namespace ZaldeTec.Services.SectionAccess
             CancellationToken cToken = default)
         {
             var snapshotResult = await GetSectionAccessSnapshotForUserAsync(userId, applicationId, cToken);
-            if (snapshotResult.Status != StatusOperation.Success)
+            if (snapshotResult.Status != SectionAccessResultStatus.Success)
             {
                 return OperationResult.Error<IEnumerable<DataSetFieldDTO>>(snapshotResult.Exception);
             }
@@ -537,7 +538,7 @@ namespace ZaldeTec.Services.SectionAccess
             CancellationToken cToken = default)
         {
             var snapshotResult = await GetSectionAccessSnapshotForUserAsync(userId, applicationId, cToken);
-            if (snapshotResult.Status != StatusOperation.Success)
+            if (snapshotResult.Status != SectionAccessResultStatus.Success)
             {
                 return OperationResult.Error<List<ModelRelationshipDTO>>(snapshotResult.Exception);
             }
@@ -701,7 +702,7 @@ namespace ZaldeTec.Services.SectionAccess
                         new DataConfigItem(ConfigValueType.filter, new()
                         {
                             Values = rlsValues.Distinct().ToList(),
-                            FilterType = FilterType.ListValues,
+                            FilterType = FilterType.@in,
                             Id = relatedFieldId,
                             Title = relatedFieldAlias
                         })

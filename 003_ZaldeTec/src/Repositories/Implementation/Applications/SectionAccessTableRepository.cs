@@ -10,6 +10,8 @@ using ZaldeTec.Database.Models;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.RepositoryModel.Common;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.Relations;
 
 namespace ZaldeTec.Repositories.Implementation.Applications;
 
@@ -200,6 +202,98 @@ public class SectionAccessTableRepository : ISectionAccessTableRepository
             await _db.SaveChangesAsync(cToken);
 
             return OperationResult.Success(_localMapper.Map<SectionAccessTableRepositoryModel>(updateEntity));
+        }
+        catch (Exception e)
+        {
+            return OperationResult.Error(e);
+        }
+    }
+
+    /// <summary>
+    /// The application's section access table (one per application): the first match, NotFound
+    /// when the application has none.
+    /// </summary>
+    public async Task<IOperationResult<SectionAccessTableRepositoryModel>> GetAsync(int applicationId, CancellationToken cToken = default)
+    {
+        var result = await GetAllWhereAsync(new SectionAccessTableRepositoryFilter
+        {
+            ApplicationId = new() { Equal = applicationId }
+        }, cToken);
+
+        return result.Status switch
+        {
+            StatusOperation.Success => OperationResult.Success(result.Result[0]),
+            StatusOperation.NotFound => OperationResult.NotFound<SectionAccessTableRepositoryModel>(),
+            _ => OperationResult.Error<SectionAccessTableRepositoryModel>(result.Exception)
+        };
+    }
+
+    /// <summary>
+    /// Deletes the table's relationship. A table without one gives Success, a missing table
+    /// NotFound.
+    /// </summary>
+    public async Task<IOperationResult> RemoveRelationshipAsync(int tableId, CancellationToken cToken = default)
+    {
+        try
+        {
+            var table = await _db.SectionAccessTables
+                                 .Include(x => x.Relationship)
+                                 .FirstOrDefaultAsync(x => x.Id == tableId, cToken);
+            if (table == null)
+            {
+                return OperationResult.NotFound();
+            }
+
+            if (table.Relationship == null)
+            {
+                return OperationResult.Success();
+            }
+
+            _db.Remove(table.Relationship);
+            await _db.SaveChangesAsync(cToken);
+
+            return OperationResult.Success();
+        }
+        catch (Exception e)
+        {
+            return OperationResult.Error(e);
+        }
+    }
+
+    /// <summary>
+    /// Links the table to a model field. Of the two input ids, the one that is a field of this
+    /// table becomes the reduction field (the left one is tried first) and the other the related
+    /// field; the position says on which side the reduction field stands. An existing relationship
+    /// is updated in place, so a table never holds more than one.
+    /// </summary>
+    public async Task<IOperationResult> CreateOrUpdateRelationshipAsync(int tableId, SectionAccessTableRelationshipViewModel input,
+        CancellationToken cToken = default)
+    {
+        try
+        {
+            var table = await _db.SectionAccessTables
+                                 .Include(x => x.Fields)
+                                 .Include(x => x.Relationship)
+                                 .FirstOrDefaultAsync(x => x.Id == tableId, cToken);
+            if (table == null)
+            {
+                return OperationResult.NotFound();
+            }
+
+            var reductionIsLeft = table.Fields?.Exists(x => x.Id == input.LeftFieldId) == true;
+            var relationship = table.Relationship ?? new SectionAccessTableRelationship { SectionAccessTableId = tableId };
+            relationship.ReductionFieldId = reductionIsLeft ? input.LeftFieldId : input.RightFieldId;
+            relationship.RelatedFieldId = reductionIsLeft ? input.RightFieldId : input.LeftFieldId;
+            relationship.ReductionFieldPosition = reductionIsLeft ? ReductionFieldPosition.Left : ReductionFieldPosition.Right;
+
+            if (table.Relationship == null)
+            {
+                _db.Add(relationship);
+            }
+
+            await _db.SaveChangesAsync(cToken);
+
+            return OperationResult.Success();
         }
         catch (Exception e)
         {

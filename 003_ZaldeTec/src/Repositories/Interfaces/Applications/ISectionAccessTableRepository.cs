@@ -18,4 +18,10 @@ public interface ISectionAccessTableRepository
     Task<OperationResult<SectionAccessTableRepositoryModel>> GetByIdAsync(int id, CancellationToken cToken = default);
 
     Task<OperationResult<SectionAccessTableRepositoryModel>> UpdateAsync(int id, UpdateSectionAccessTableRepositoryModel entity, CancellationToken cToken = default);
+
+    Task<IOperationResult<SectionAccessTableRepositoryModel>> GetAsync(int applicationId, CancellationToken cToken = default);
+
+    Task<IOperationResult> RemoveRelationshipAsync(int tableId, CancellationToken cToken = default);
+
+    Task<IOperationResult> CreateOrUpdateRelationshipAsync(int tableId, ZaldeTec.ViewModels.Relations.SectionAccessTableRelationshipViewModel input, CancellationToken cToken = default);
 }
