@@ -3,10 +3,6 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
 using ZaldeTec.DataWarehouseConnectionHandlers;
 using ZaldeTec.DTOs;
-using ZaldeTec.DTOs.DataWarehouse;
-using ZaldeTec.Models.Mapping.ApplicationModel;
-using ZaldeTec.Models.Options.Applications;
-using ZaldeTec.Models.Options.Models.DataSets;
 using ZaldeTec.Repositories.Implementation.Applications;
 using ZaldeTec.Repositories.Interfaces;
 using ZaldeTec.Repositories.RepositoryModel.DataSet;
@@ -206,7 +202,7 @@ namespace ZaldeTec.Services.SectionAccess
                     x.DateModified,
                     RelatedFieldId = x.Relationship != null ? x.Relationship.RelatedFieldId : (int?)null,
                     ReductionFieldId = x.Relationship != null ? x.Relationship.ReductionFieldId : (int?)null,
-                    ReductionFieldPosition = x.Relationship != null ? x.Relationship.ReductionFieldPosition : (int?)null
+                    ReductionFieldPosition = x.Relationship != null ? (int?)x.Relationship.ReductionFieldPosition : null
                 })
                 .FirstOrDefaultAsync(cToken);
 
