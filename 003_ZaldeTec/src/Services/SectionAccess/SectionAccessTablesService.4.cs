@@ -45,12 +45,7 @@ namespace ZaldeTec.Services.SectionAccess
                 ? parametersResult.Result
                     .Select(x => new SectionAccessTableParameterRepositoryModel()
                     {
-                        Type = x.Type,
-                        LinkedName = x.LinkedName,
-                        LinkedType = x.LinkedType,
                         Name = x.Name,
-                        IsReferenced = x.IsReferenced,
-                        DataConnectionId = x.DataConnectionId,
                         Value = x.Value,
                     }).ToList()
                 : null;
@@ -66,9 +61,12 @@ namespace ZaldeTec.Services.SectionAccess
                 ? transformationsResult.Result
                     .Select(x => new SectionAccessTableTransformationRepositoryModel()
                     {
-                        MinimumVersion = x.MinimumVersion,
-                        MaximumVersion = x.MaximumVersion,
-                        Value = x.Value,
+                        SortOrder = x.SortOrder,
+                        HasError = x.HasError,
+                        TransformType = x.TransformType,
+                        TransformationTyped = x.TransformationTyped,
+                        TimeStamp = DateTime.UtcNow,
+                        OwnerId = currentUserId,
                     }).ToList()
                 : null;
             // Reads happen before this point. Leaving through a return without commit disposes the
