@@ -16,7 +16,6 @@ using ZaldeTec.Services.Access.Checkers.Base.ScopeUserInfo;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Infrastructure.Helpers;
-using static ZaldeTec.Services.Access.AccessRuleService;
 using static ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers;
 using ZaldeTec.Core.QueryLogs;
@@ -67,8 +66,8 @@ public sealed partial class AccessAuditor : IAccessAuditor
         IAccessCheckerFacade localChecker,
         CancellationToken cToken) where T : class, IEntity<int>
     {
-        return (await localChecker.GetChecker<T>()
-            .WithModifiersAsync(resources))
+        return (await localChecker.WithModifiers<T, int>(resources, cToken))
+            .AsEnumerable()
             .Select(m => m.Map(entity => CreateResourceValue(entity)));
     }
 
@@ -104,8 +103,7 @@ public sealed partial class AccessAuditor : IAccessAuditor
 
         // The checker result is materialised once, before labels are built.
         modelResults = (await localChecker
-            .GetChecker<ModelApplication>()
-            .WithModifiersAsync(models))
+            .WithModifiers<ModelApplication, int>(models, cToken))
             .ToArray();
 
 
@@ -241,18 +239,18 @@ public sealed partial class AccessAuditor : IAccessAuditor
                 .Include(a => a.Directory)
                 .OrderBy(d => d.Name)
                 .ThenBy(d => d.Id)
-                .Where(a => a.Directory.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Organizational)
+                .Where(a => a.Directory.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Shared)
                 ), nameFilter, checker as IAccessChecker<Application, int>),
             ResourceType.Model => GetModelsModifiersForUserGroupAsync((_dbContext.Applications
                 .Include(a => a.Directory)
                 .OrderBy(m => m.Name)
                 .ThenBy(d => d.Id)
-                .Where(a => a.Directory.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Organizational)
+                .Where(a => a.Directory.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Shared)
                 ), nameFilter, checker as IAccessChecker<ModelApplication, int>),
             ResourceType.Directory =>  GetResourceModifiersForUserGroupAsync((_dbContext.Directories
                 .OrderBy(d => d.Name)
                 .ThenBy(d => d.Id)
-                .Where(a => a.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Organizational)
+                .Where(a => a.DirectoryType == ZaldeTec.Database.Models.Enums.DirectoryType.Shared)
                 ), nameFilter, checker as IAccessChecker<Directory, int>),
             ResourceType.DataSet => GetResourceModifiersForUserGroupAsync((_dbContext.DataSets
                 .OrderBy(ds => ds.Name)
