@@ -394,8 +394,23 @@ namespace ZaldeTec.Services.SectionAccess
                 return OperationResult.Success();
             }
 
-            var sectionAccessTableData = await GetAccessTableDataAsync(applicationId,
-                await GetSectionAccessUserContextAsync(currentUserId ?? await _usersService.GetCurrentUserIdAsync(cToken), cToken), cToken);
+            if (string.IsNullOrEmpty(currentUserId))
+            {
+                currentUserId = await _usersService.GetCurrentUserIdAsync(cToken);
+            }
+
+            // The rows are read for this user, as the snapshot reads them.
+            SectionAccessUserContext userContext;
+            try
+            {
+                userContext = await GetSectionAccessUserContextAsync(currentUserId, cToken);
+            }
+            catch (Exception ex)
+            {
+                return OperationResult.Error(ex);
+            }
+
+            var sectionAccessTableData = await GetAccessTableDataAsync(applicationId, userContext, cToken);
             if (sectionAccessTableData.Status != StatusOperation.Success)
             {
                 return OperationResult.Error(sectionAccessTableData.Exception);
