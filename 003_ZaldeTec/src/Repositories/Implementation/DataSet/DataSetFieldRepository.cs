@@ -1,5 +1,6 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query.Filters;
@@ -79,6 +80,11 @@ public sealed record DataSetFieldRepositoryFilter() : IQueryFilter<DataSetField>
     /// </summary>
     public PropertyFilter<int> DataSetId { get; init; }
 
+    /// <summary>
+    /// Gets or Init Field Type (column or function).
+    /// </summary>
+    public PropertyFilter<DataSetFieldType> FieldType { get; init; }
+
     public IEnumerable<Expression<Func<DataSetField, bool>>> GetFilters() =>
         this.Bind(bindings =>
         {
@@ -86,5 +92,6 @@ public sealed record DataSetFieldRepositoryFilter() : IQueryFilter<DataSetField>
             // A data set id is compared with EtlTableId, the same column the mapper turns into
             // DataSetId.
             bindings.Add(DataSetId, x => x.EtlTableId);
+            bindings.Add(FieldType, x => x.FieldType);
         });
 }
