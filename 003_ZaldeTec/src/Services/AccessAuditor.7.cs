@@ -4,7 +4,7 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.DatabaseContext;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
+using static ZaldeTec.DTOs.RulesDTOs.RulesAuditDto;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.DTOs.RulesDTOs;
@@ -74,6 +74,6 @@ public sealed partial class AccessAuditor: IAccessAuditor
 		var values = await checker.WithModifiersAsync(query);
 
 		// The values are materialized once, and the mapped result is returned as a fixed array.
-		return values.ToArray().Select(Map<T, TId>).ToArray();
+		return values.ToArray().Select(CreateAccessToValue<T, TId>).ToArray();
 	} 
 }

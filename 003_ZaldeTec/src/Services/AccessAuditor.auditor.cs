@@ -15,7 +15,7 @@ namespace ZaldeTec.Services
 {
     public sealed partial class AccessAuditor : IAccessAuditor
     {
-        async Task<IOperationResult<RulesAuditDto>> IAccessAuditor.QueryRulesInfoAsync(
+        private async Task<IOperationResult<RulesAuditDto>> QueryRulesInfoAsync(
                                         DTOs.RulesDTOs.ParamsAuditDataCollection auditParams, 
                                         CancellationToken cToken)
         {
@@ -55,7 +55,7 @@ namespace ZaldeTec.Services
 
                     // IsAdmin is false and a base licence is set so that neither an admin bypass
                     // nor a licence check hides what the group's rules allow.
-                    var scopeUserInfo = new ScopeUserInfo.UserInfo()
+                    var scopeUserInfo = new Access.Checkers.Base.ScopeUserInfo.UserInfo()
                     {
                         UserId = userEmulated.Id,
                         IsAdmin = false,
@@ -83,19 +83,19 @@ namespace ZaldeTec.Services
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.Models:
+                        case ResourceType.Model:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.ModelApplication, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.Dashboards:
+                        case ResourceType.Dashboard:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.Dashboard, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.ConnectionData:
+                        case ResourceType.DataSource:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.DataSource, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
@@ -107,13 +107,13 @@ namespace ZaldeTec.Services
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.VisualisationTheme:
+                        case ResourceType.Theme:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.Theme, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
                                 break;
                             }
-                        case ResourceType.SingleVisualisation:
+                        case ResourceType.Visualization:
                             {
                                 var accessChecker = CreateAccessCheckerForUserGroup<Database.Entities.Visualization, int>(scopeUserInfo);
                                 modByAccessChecker = await ResourceModifiersForUserGroupsAsync(auditParams.ResourceType, auditParams.ResourcesNameFilter, accessChecker);
