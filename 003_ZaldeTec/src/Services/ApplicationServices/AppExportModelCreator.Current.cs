@@ -190,8 +190,8 @@ namespace ZaldeTec.Services.ApplicationServices
 
         /// <summary>
         /// Fills the application's collections that have no navigation on the entity: application
-        /// and user filters, the links of its bookmarks, and the nested expression references of
-        /// the expressions it references.
+        /// and user filters, the links of its bookmarks, and the field and nested references of the
+        /// expressions it references or its measures use.
         /// </summary>
         private async Task FillApplicationCollectionsAsync(Application application, ApplicationExportView applicationView, ExportSettingsEnum settings, CancellationToken cToken)
         {
@@ -218,7 +218,18 @@ namespace ZaldeTec.Services.ApplicationServices
                 .ToListAsync(cToken);
             applicationView.BookmarkLinks = bookmarkLinks.Select(l => l.Export(_mapper, settings)).ToList();
 
-            var expressionIds = application.ExpressionApplicationReferences?.Select(r => r.ExpressionId).ToArray() ?? [];
+            // The application's expressions: those it references and those of its measures.
+            var expressionIds = (application.ExpressionApplicationReferences?.Select(r => r.ExpressionId) ?? [])
+                .Concat(application.Dashboards.SelectMany(d => d.Items).SelectMany(i => i.DashboardItemFields)
+                    .Where(f => f.DashboardItemMeasure?.ExpressionId != null)
+                    .Select(f => f.DashboardItemMeasure!.ExpressionId!.Value))
+                .Distinct()
+                .ToArray();
+            var fieldReferences = await _db.ExpressionFieldReferences.AsNoTracking()
+                .Where(r => expressionIds.Contains(r.ExpressionId))
+                .ToListAsync(cToken);
+            applicationView.ExpressionFieldReferences = fieldReferences.Select(r => r.Export(_mapper, settings)).ToList();
+
             var nestedReferences = await _db.NestedExpressionReferences.AsNoTracking()
                 .Where(r => expressionIds.Contains(r.ParentId))
                 .ToListAsync(cToken);
@@ -278,12 +289,67 @@ namespace ZaldeTec.Services.ApplicationServices
                     .ToListAsync(cToken))
                 .ToLookup(c => c.DashboardItemId);
 
+            // The sub-settings of each view settings row, and the actions their buttons and images
+            // trigger, hang off the view settings id.
+            var viewSettingsIds = viewSettings.SelectMany(g => g).Select(v => v.Id).ToArray();
+            var containerViewSettings = (await _db.DashboardItemContainerViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+            var imageViewSettings = (await _db.DashboardItemImageViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+            var buttonViewSettings = (await _db.DashboardItemButtonViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+            var pivotViewSettings = (await _db.DashboardItemPivotViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+            var geoAnalViewSettings = (await _db.DashboardItemGeoAnalViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+            var variableControlViewSettings = (await _db.DashboardItemVariableControlViewSettings.AsNoTracking()
+                    .Where(v => viewSettingsIds.Contains(v.DashboardItemBaseViewSettingsId)).ToListAsync(cToken))
+                .ToLookup(v => v.DashboardItemBaseViewSettingsId);
+
+            // A navigation action belongs to the item whose DashboardItemId it holds (the importer
+            // sets it to the new container item); a bookmark action to the item whose button or
+            // image triggers it.
+            var navigationActions = (await _db.DashboardItemNavigationActions.AsNoTracking()
+                    .Where(a => a.DashboardItemId != null && itemIds.Contains(a.DashboardItemId.Value))
+                    .ToListAsync(cToken))
+                .ToLookup(a => a.DashboardItemId!.Value);
+            var bookmarkActions = (await _db.DashboardItemBookmarkActions.AsNoTracking()
+                    .Where(a => itemIds.Contains(a.DashboardItemButtonViewSettings!.DashboardItemBaseViewSettings.DashboardItemId)
+                                || itemIds.Contains(a.DashboardItemImageViewSettings!.DashboardItemBaseViewSettings.DashboardItemId))
+                    .Select(a => new
+                    {
+                        Action = a,
+                        DashboardItemId = a.DashboardItemButtonViewSettings != null
+                            ? a.DashboardItemButtonViewSettings.DashboardItemBaseViewSettings.DashboardItemId
+                            : a.DashboardItemImageViewSettings!.DashboardItemBaseViewSettings.DashboardItemId,
+                    })
+                    .ToListAsync(cToken))
+                .ToLookup(a => a.DashboardItemId, a => a.Action);
+
             foreach (var itemView in itemViews)
             {
                 itemView.Filters = filters[itemView.Id].Select(f => f.Export(_mapper, settings)).ToList();
                 itemView.ConditionalDisplays = conditionalDisplays[itemView.Id].Select(d => d.Export(_mapper, settings)).ToList();
                 itemView.ConditionalFormats = conditionalFormats[itemView.Id].Select(f => f.Export(_mapper, settings)).ToList();
-                itemView.ViewSettings = viewSettings[itemView.Id].FirstOrDefault()?.Export(_mapper, settings);
+                var itemViewSettings = viewSettings[itemView.Id].FirstOrDefault();
+                itemView.ViewSettings = itemViewSettings?.Export(_mapper, settings);
+                if (itemViewSettings is not null && itemView.ViewSettings is not null)
+                {
+                    var id = itemViewSettings.Id;
+                    itemView.ViewSettings.ContainerViewSetting = containerViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                    itemView.ViewSettings.ImageViewSettings = imageViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                    itemView.ViewSettings.ButtonViewSettings = buttonViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                    itemView.ViewSettings.PivotViewSettings = pivotViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                    itemView.ViewSettings.GeoAnalViewSettings = geoAnalViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                    itemView.ViewSettings.VariableControlViewSettings = variableControlViewSettings[id].FirstOrDefault()?.Export(_mapper, settings);
+                }
+                itemView.NavigationActions = navigationActions[itemView.Id].Select(a => a.Export(_mapper, settings)).ToList();
+                itemView.BookmarkActions = bookmarkActions[itemView.Id].Select(a => a.Export(_mapper, settings)).ToList();
                 itemView.DrillStates = drillStates[itemView.Id].Select(d => d.Export(_mapper, settings)).ToList();
                 itemView.ReferenceLineExportViews = referenceLines[itemView.Id].Select(l => l.Export(_mapper, settings)).ToList();
                 itemView.TotalModeDataSettingsExportViews = totalModes[itemView.Id].Select(t => t.Export(_mapper, settings)).ToList();
