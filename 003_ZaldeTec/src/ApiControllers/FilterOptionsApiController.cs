@@ -38,6 +38,7 @@ using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.Swagger.Attributes.Accesses;
 using ZaldeTec.Swagger.Attributes.ApiType;
 using ZaldeTec.UserAuth;
+using ZaldeTec.ViewModels.FilterOptions;
 using ZaldeTec.ViewModels.Paginator;
 using ZaldeTec.SerializationTypes.DashboardItem;
 
@@ -248,7 +249,7 @@ namespace ZaldeTec.ApiControllers
                         }
 
                         rlsFilters = await _restrictionsService.GetApplicationRlsForCurrentUserAsync(
-                            filterOptionsInputPaginator.FilterOptionsInput.ApplicationId, cToken);
+                            application.Value.ExternalId, cToken);
                     }
                 }
 
@@ -429,7 +430,7 @@ namespace ZaldeTec.ApiControllers
                     // Only formula-typed sort items are prepared; each is modified in place on the
                     // request before the query is built.
                     foreach (var sortItem in filterOptionsInputPaginator.FilterOptionsInput.DataSort.Where(w =>
-                                 w.Properties.Type == ConfigValueType.Formula))
+                                 w.Properties.Type == ConfigValueType.formula))
                     {
                         _formulasService.PrepareFormulaDataConfigItem(sortItem, dataConfigAdditional, application.Value.Id);
                     }
@@ -542,8 +543,7 @@ namespace ZaldeTec.ApiControllers
         }
 
         /// <summary>
-        /// Returns true for a dataset the user may read; RLS-type tables count as accessible
-        /// without consulting the access checker.
+        /// Returns true for a dataset the user may read, as the access checker decides.
         /// </summary>
         private async Task<bool> IsDataSetAccessibleAsync(
             int targetDataSetId,
@@ -551,9 +551,9 @@ namespace ZaldeTec.ApiControllers
             string userId,
             CancellationToken cToken)
         {
-            // Fields of RLS-type tables are treated as readable without calling the access
-            // checker.
-            bool isDataSetAccessible = targetEtlTableType is EtlTableType.RLS;
+            // No current EtlTableType marks RLS tables (section access tables are not ETL tables),
+            // so every dataset goes through the access checker.
+            bool isDataSetAccessible = false;
             if (!isDataSetAccessible)
             {
                 isDataSetAccessible = await _accessCheckerFacade

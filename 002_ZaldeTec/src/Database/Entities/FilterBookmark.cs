@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Database.Entities;
 
@@ -24,6 +25,13 @@ public class FilterBookmark
     public string? OwnerId { get; set; }
 
     public bool IsAnalyticalNote { get; set; }
+
+    /// <summary>
+    /// Shared bookmarks are seen by every user of the dashboard, personal ones by their owner only.
+    /// </summary>
+    public DirectoryType Type { get; set; }
+
+    public DateTime DateCreated { get; set; }
 
     public bool IsDeleted { get; set; }
 

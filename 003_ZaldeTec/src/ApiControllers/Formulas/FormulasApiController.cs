@@ -175,7 +175,7 @@ namespace ZaldeTec.ApiControllers.Formulas
         {
             // Without an application id only functions that do not depend on a data source are
             // returned.
-            var dataBaseSupport = DataBaseSupport.None;
+            var dataBaseSupport = DataBaseSupport.All;
             if (applicationId != null)
             {
                 var app = await _applicationRepository.GetAppOrDefaultAsync((Guid)applicationId, cToken);
@@ -189,13 +189,13 @@ namespace ZaldeTec.ApiControllers.Formulas
                 var currentDataSource = _applicationDataContainer.DataSource;
                 if (currentDataSource != null)
                 {
-                    // Only Excel and MSSQL sources add source-specific functions. Any other source
-                    // type, or no source at all, gets the source-independent set.
+                    // Only PostgreSQL and ClickHouse sources add source-specific functions. Any other
+                    // source type, or no source at all, gets the source-independent set.
                     dataBaseSupport = currentDataSource.DataSourceType switch
                     {
-                        DataSourceType.Excel => DataBaseSupport.Excel,
-                        DataSourceType.MSSQL => DataBaseSupport.Mssql,
-                        _ => DataBaseSupport.None
+                        DataSourceType.PostgreSQL => DataBaseSupport.PostgreSql,
+                        DataSourceType.Clickhouse => DataBaseSupport.Clickhouse,
+                        _ => DataBaseSupport.All
                     };
                 }
             }
@@ -205,11 +205,11 @@ namespace ZaldeTec.ApiControllers.Formulas
             {
                 new()
                 {
-                    // Special period functions are removed from the aggregation group before
-                    // mapping.
+                    // Functions whose logic lives in code only (FunctionType.No) are removed from
+                    // the aggregation group before mapping.
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
                         .GetGroupFunctions(FunctionsGroup.Aggregate, dataBaseSupport)
-                        .Where(f => f.FunctionType != FunctionType.SpecialPeriodFunction)),
+                        .Where(f => f.FunctionType != FunctionType.No)),
                     GroupTitle = Localizer["AggregationFunctionsTitle"]
                 },
                 new()
@@ -227,7 +227,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 new()
                 {
                     Functions = Mapper.Map<IEnumerable<FunctionViewModel>>(FunctionsRepository
-                        .GetGroupFunctions(FunctionsGroup.Algoritmics, dataBaseSupport)),
+                        .GetGroupFunctions(FunctionsGroup.NonAggregate, dataBaseSupport)),
                     GroupTitle = Localizer["AdditionalFunctionsTitle"]
                 },
                 new() 
@@ -262,7 +262,7 @@ namespace ZaldeTec.ApiControllers.Formulas
         [TicketUser]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
-        [ProducesResponseType(typeof(IEnumerable<FormulaResponse>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(IEnumerable<FormulaWithIdViewModel>), StatusCodes.Status200OK)]
         [ProducesResponseType(typeof(ZaldeTec.Core.Responses.ErrorResponse), StatusCodes.Status400BadRequest)]
         [ProducesResponseType(typeof(ZaldeTec.Core.Responses.ErrorResponse), StatusCodes.Status403Forbidden)]
         public async Task<IActionResult> GetApplicationFormulas([FromQuery(Name = "application_id")] Guid applicationId)
@@ -295,12 +295,12 @@ namespace ZaldeTec.ApiControllers.Formulas
                     }
                 });
 
-            List<FormulaResponse> formulas;
+            List<FormulaWithIdViewModel> formulas;
             switch (getFormulaResult.Status)
             {
                 // Success and any status not listed below both build the list.
                 default:
-                    formulas = getFormulaResult.Result.Select(s => new FormulaResponse
+                    formulas = getFormulaResult.Result.Select(s => new FormulaWithIdViewModel
                     {
                         Id = s.ExpressionId,
                         Formula = s.FormulaText,
@@ -312,7 +312,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                     return Ok(formulas.OrderBy(x => x.Title));
                 case StatusOperation.NotFound:
                     // An application without formulas yields an empty list, not a 404.
-                    return Ok(new List<FormulaResponse>());
+                    return Ok(new List<FormulaWithIdViewModel>());
                 case StatusOperation.Exception:
                     return BadRequest(new ZaldeTec.Core.Responses.ErrorResponse($"{getFormulaResult.Exception.Message}"));
             }
@@ -409,7 +409,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 var createResult = await _modifyExpressionService.CreatePublicExpressionAsync(new PublicExpressionServiceModel
                 {
                     ApplicationId = application.Id,
-                    IsSqlMode = formulaModel.IsSqlMode ?? false,
+                    IsSqlMode = formulaModel.IsSqlMode,
                     FormulaText = formulaModel.Formula,
                     Title = formulaModel.Title,
                     IsVariable = false
@@ -566,11 +566,12 @@ namespace ZaldeTec.ApiControllers.Formulas
                 var data = await _modifyExpressionService.UpdatePublicExpressionsAsync(new PublicExpressionServiceModel
                 {
                     Title = formulaModel.Title,
-                    IsSqlMode = formulaModel.IsSqlMode ?? false,
+                    IsSqlMode = formulaModel.IsSqlMode,
                     ApplicationId = application.Id,
                     FormulaText = formulaModel.Formula,
                     ExpressionPublicReferenceId = sourceFormula.Id,
-                    ExpressionId = expressionId
+                    ExpressionId = expressionId,
+                    IsVariable = sourceFormula.IsVariable
                 }, new PublicExpressionServiceModel
                 {
                     Title = sourceFormula.Title,
@@ -578,7 +579,8 @@ namespace ZaldeTec.ApiControllers.Formulas
                     ApplicationId = sourceFormula.ApplicationId,
                     FormulaText = sourceFormula.FormulaText,
                     ExpressionPublicReferenceId = sourceFormula.Id,
-                    ExpressionId = sourceFormula.ExpressionId
+                    ExpressionId = sourceFormula.ExpressionId,
+                    IsVariable = sourceFormula.IsVariable
                 });
 
                 if (data.Status == StatusOperation.Exception)
@@ -759,7 +761,7 @@ namespace ZaldeTec.ApiControllers.Formulas
             // The type visitor below resolves field types through this container, so it is
             // initialized first.
             await _applicationDataContainer.InitializeAsync(application.Id, cToken);
-            var generator = new FormulaGenerator(Localizer);
+            var generator = new FormulaGenerator(Localizer, null, null);
             IASTNode node = null;
 
             try
@@ -767,7 +769,7 @@ namespace ZaldeTec.ApiControllers.Formulas
                 // Field data types are resolved against the application's fields. Both
                 // dictionaries start empty.
                 node = generator.GetTree(input,
-                  typeVisitor: new TypeFormulaVisitor((s, d) => _external_formulasService.GetField(s, d, application.Id).DataType,
+                  typeVisitor: new TypeFormulaVisitor((s, d) => (ASTNodeType)_external_formulasService.GetField(s, d, application.Id).DataType,
                       new Dictionary<string, string>(), new Dictionary<string, string>(), null));
             }
             catch (FormulaNotFoundEntityException ex)

@@ -544,7 +544,8 @@ namespace ZaldeTec.ApiControllers.Users
                     operationResult: "Failed",
                     message: "User is not found",
                     cToken: default);
-                return ResponseHelper.ErrorResponse(_localizer["UserIsNotFound"].ToString(), 404);
+                Response.StatusCode = 404;
+                return new JsonResult(new ErrorResponse(_localizer["UserIsNotFound"].ToString()));
             }
 
             // The transaction covers the claim and group update and its save. Returning before

@@ -264,7 +264,7 @@ public sealed class ApplicationDuplicater : IApplicationDuplicater
     {
         var bookmarkMapping = new Dictionary<int, FilterBookmark>();
         (await _appRepo
-            .GetApplicationDataAsync<FilterBookmark>(predicate: w => w.ApplicationId == source.Id && w.DashboardId == null && w.Type == FilterBookmarkType.Application))
+            .GetApplicationDataAsync<FilterBookmark>(predicate: w => w.ApplicationId == source.Id && w.DashboardId == null && w.Type == DirectoryType.Shared))
             .ForEach(x => CloneBookmarks(x, duplicate, bookmarkMapping));
         return bookmarkMapping;
     }

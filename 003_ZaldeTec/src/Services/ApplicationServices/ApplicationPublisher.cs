@@ -225,7 +225,6 @@ public sealed class ApplicationPublisher : IApplicationPublisher
                 // The returned entity is the earlier published application, so it keeps its Id and
                 // ExternalId and only takes over the content.
                 var unpublishedApp = await ReplaceApplicationAsync(application);
-                unpublishedApp.Status = ApplicationStatusEnum.PublishingInDirectory;
 
                 if (needPublish)
                     unpublishedApp.DatePublished = DateTime.UtcNow;
@@ -234,9 +233,10 @@ public sealed class ApplicationPublisher : IApplicationPublisher
                 await _db.SaveChangesAsync();
 
                 // Must run before DeleteApplicationByEntityAsync, while application.Id still names
-                // an existing application. Only InvalidInput aborts; other statuses carry on.
+                // an existing application. Only a failed replace (Exception) aborts; other statuses
+                // carry on.
                 var resultSectionAccessTable = await _sectionAccessTablesService.ReplaceAsync(application.Id, unpublishedApp.Id);
-                if (resultSectionAccessTable.Status == StatusOperation.InvalidInput)
+                if (resultSectionAccessTable.Status == StatusOperation.Exception)
                     throw new ReplaceSectionAccessTableException(resultSectionAccessTable.Exception.Message);
 
                 await _appDeleter.DeleteApplicationByEntityAsync(application);
@@ -262,7 +262,6 @@ public sealed class ApplicationPublisher : IApplicationPublisher
             // A name already used in the target directory is altered through NamingHelper. The
             // names were read before this application was moved.
             application.Name = NamingHelper.GetNameToCopyPreview(application.Name, appsNamesInDirectory);
-            application.Status = ApplicationStatusEnum.PublishingInDirectory;
 
             if (needPublish)
                 application.DatePublished = DateTime.UtcNow;
@@ -293,7 +292,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
         // ExecuteDeleteAsync runs at once against the database, outside the change tracker and
         // before the SaveChangesAsync below.
         await _db.FilterBookmarks
-            .Where(w => w.ApplicationId == application.Id && w.Type == FilterTypeEnum.CopiedFromOriginal)
+            .Where(w => w.ApplicationId == application.Id && w.Type == ZaldeTec.Database.Models.Enums.DirectoryType.Shared)
             .ExecuteDeleteAsync();
 
         // Needs Dashboards loaded by FetchRelatedEntitiesAsync; a null collection would throw

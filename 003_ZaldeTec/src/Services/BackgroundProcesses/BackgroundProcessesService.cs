@@ -114,7 +114,7 @@ public class BackgroundProcessesService : IBackgroundProcessesService
                     .AsQueryable()
                     .ApplyOrdering(request)
                     .ApplyFilter(request)
-                    .ApplySearchFilter(request, byReflectionSearch: true)
+                    .ApplySearchFilter(request)
                     .ToPagedList(request);
             }
 
@@ -146,7 +146,7 @@ public class BackgroundProcessesService : IBackgroundProcessesService
 
             if (result.Status == StatusOperation.Success)
             {
-                await this._backgroundProcessSubscriptionsRepository.UpdateByIdsByNotifiedAsync(result.Result, cToken);
+                await this._backgroundProcessSubscriptionsRepository.UpdateByIdsByNotifiedAsync(result.Result, currentUserId, cToken);
             }
 
             IEnumerable<IBackgroundProcessDto>? dtos = null;

@@ -124,8 +124,8 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         cToken.ThrowIfCancellationRequested();
 
         // Direct datasets hold no warehouse copy and return here with no job info, events or
-        // schedule change. Stored-procedure datasets are loaded even when direct.
-        if (etlTable is DataSet { IsDirect: true } and not { Type: EtlTableType.StoredProcedure })
+        // schedule change.
+        if (etlTable is DataSet { IsDirect: true })
         {
             return;
         }

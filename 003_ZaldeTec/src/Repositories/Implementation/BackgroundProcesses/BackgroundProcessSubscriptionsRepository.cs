@@ -53,6 +53,48 @@ namespace ZaldeTec.Repositories.Implementation.BackgroundProcesses
 			return Task.FromResult(result);
 		}
 
+		public Task<IOperationResult<IQueryable<BackgroundProcessSubscription>>> GetBySubscriberAsync(string userId, CancellationToken cToken = default)
+		{
+			IOperationResult<IQueryable<BackgroundProcessSubscription>> result;
+			try
+			{
+				cToken.ThrowIfCancellationRequested();
+				// Deferred like GetFinishedUnreadAsync: the caller adds its filters before it runs.
+				result = OperationResult.Success(_db.Set<BackgroundProcessSubscription>()
+												.Include(bps => bps.BackgroundProcess)
+												.Where(bps => bps.SubscriberId == userId));
+			}
+			catch (OperationCanceledException e)
+			{
+				_logger.LogInformation(e, $"An cancel occurred while get background process subscriptions");
+				result = OperationResult.Abort<IQueryable<BackgroundProcessSubscription>>(null);
+			}
+			catch (Exception e)
+			{
+				_logger.LogError(e, $"An error occurred while get background processes subscriptions");
+				result = OperationResult.Error<IQueryable<BackgroundProcessSubscription>>(e);
+			}
+
+			return Task.FromResult(result);
+		}
+
+		public async Task<IOperationResult> UpdateByIdsByNotifiedAsync(IEnumerable<int> backgroundProcessIds, string userId,
+			CancellationToken cToken = default)
+		{
+			try
+			{
+				await _db.BackgroundProcessSubscriptions
+					.Where(x => x.SubscriberId == userId && backgroundProcessIds.Contains(x.BackgroundProcessId))
+					.ExecuteUpdateAsync(s => s.SetProperty(x => x.IsNotifiedOfCompletion, true), cToken);
+				return OperationResult.Success();
+			}
+			catch (Exception e)
+			{
+				_logger.LogError(e, $"An error occurred while marking background process subscriptions as notified");
+				return OperationResult.Error(e);
+			}
+		}
+
 		public async Task<OperationResult<BackgroundProcessSubscription>> UpdateAsync(int id,
 																					  BackgroundProcessSubscription entity,
 																					  CancellationToken cToken = default)

@@ -181,6 +181,29 @@ namespace ZaldeTec.Repositories.Implementation.BackgroundProcesses
             return Task.FromResult(result);
         }
 
+        public async Task<IOperationResult<IEnumerable<BackgroundProcess>>> GetByIdsAsync(IEnumerable<int> ids,
+            CancellationToken cToken = default)
+        {
+            try
+            {
+                var processes = await _db.Set<BackgroundProcess>()
+                    .Include(x => x.Subscriptions)
+                    .Where(x => ids.Contains(x.Id))
+                    .ToListAsync(cToken);
+                return OperationResult.Success<IEnumerable<BackgroundProcess>>(processes);
+            }
+            catch (OperationCanceledException ex)
+            {
+                _logger.LogInformation(ex, "An cancel occurred while get background processes by ids");
+                return OperationResult.Abort<IEnumerable<BackgroundProcess>>(null);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "An error occurred while get background processes by ids");
+                return OperationResult.Error<IEnumerable<BackgroundProcess>>(ex);
+            }
+        }
+
         /// <summary>
         /// Records whose Id is not found are logged and skipped, so the returned list may be
         /// shorter than the input. An empty input saves nothing and returns an empty list.

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -13,4 +14,14 @@ public interface IBackgroundProcessSubscriptionsRepository : IUpdateRepository<B
     /// Returns an IQueryable inside the result, so callers can add filters before enumerating it.
     /// </summary>
     Task<IOperationResult<IQueryable<BackgroundProcessSubscription>>> GetFinishedUnreadAsync(string userId, CancellationToken cToken = default);
+
+    /// <summary>
+    /// All subscriptions of the user, as a query the caller narrows further.
+    /// </summary>
+    Task<IOperationResult<IQueryable<BackgroundProcessSubscription>>> GetBySubscriberAsync(string userId, CancellationToken cToken = default);
+
+    /// <summary>
+    /// Marks the user's subscriptions to the given background processes as notified of completion.
+    /// </summary>
+    Task<IOperationResult> UpdateByIdsByNotifiedAsync(IEnumerable<int> backgroundProcessIds, string userId, CancellationToken cToken = default);
 }

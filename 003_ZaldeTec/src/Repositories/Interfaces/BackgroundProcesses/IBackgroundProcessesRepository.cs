@@ -21,6 +21,10 @@ public interface IBackgroundProcessesRepository : IGetByIdRepository<int, Operat
     Task<IOperationResult<IEnumerable<BackgroundProcess>>> GetBySubscriberAsync(string userId, CancellationToken cToken = default);
     Task<IOperationResult<IEnumerable<BackgroundProcess>>> GetUnfinishedAsync(CancellationToken cToken = default);
     /// <summary>
+    /// The processes with the given ids, with their subscriptions; unknown ids are skipped.
+    /// </summary>
+    Task<IOperationResult<IEnumerable<BackgroundProcess>>> GetByIdsAsync(IEnumerable<int> ids, CancellationToken cToken = default);
+    /// <summary>
     /// Updates many processes in one call and returns them in a single result.
     /// </summary>
     Task<IOperationResult<IEnumerable<BackgroundProcess>>> UpdateRangeAsync(IEnumerable<BackgroundProcess> entities, CancellationToken cToken = default);

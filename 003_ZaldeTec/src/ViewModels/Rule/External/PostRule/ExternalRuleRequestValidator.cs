@@ -50,10 +50,9 @@ public sealed class ExternalRuleRequestValidator : AbstractValidator<ExternalRul
 
     private static bool HaveValidResourceFilter(ExternalRuleRequest request)
     {
-        // An empty resource filter is accepted only for Settings rules or when ViewAll is
-        // requested.
-        return request.ResourceType == ExternalResourceType.Settings ||
-               request.Modifiers.Contains(ExternalAllowOperationType.ViewAll) || request.ResourceFilter.Count != 0;
+        // An empty resource filter is not accepted (no current resource type or operation, such as
+        // the former Settings/ViewAll, allows a rule without one).
+        return request.ResourceFilter.Count != 0;
     }
 
     private static bool HaveValidBILicenseTypes(List<ExternalSecurityFilter> filters)
