@@ -2,98 +2,30 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
-using ZaldeTec.Audit.Abstract;
 using ZaldeTec.Core.Constants;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.AccessLevels;
 using ZaldeTec.Core.Enums.LoggableActions;
-using ZaldeTec.Core.Enums.TaskActivity;
-using ZaldeTec.Core.Enums.Workspace;
 using ZaldeTec.Core.Extensions;
-using ZaldeTec.Core.Formulas;
-using ZaldeTec.Core.Formulas.Abstract;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.Query;
-using ZaldeTec.Core.Query.Abstract;
 using ZaldeTec.Core.Query.Interfaces;
-using ZaldeTec.Core.Query.LoadParameters;
 using ZaldeTec.Core.SerializationTypes;
-using ZaldeTec.Core.Utils;
-using ZaldeTec.Core.Workspace;
-using ZaldeTec.Database.DbContexts;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Database.Entities.Advanced;
-using ZaldeTec.Database.Entities.Advanced.Main;
 using ZaldeTec.Database.Entities.ETL;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Entities.SectionAccess;
-using ZaldeTec.Database.Entities.Tasks;
-using ZaldeTec.Database.Entities.Tasks.Sources;
-using ZaldeTec.Database.Entities.UserQueryBuilder.Logic;
-using ZaldeTec.Database.Entities.UserQueryBuilder.Main;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.DataHandlers;
-using ZaldeTec.DataHandlers.Cache;
-using ZaldeTec.DataHandlers.Constants;
-using ZaldeTec.DataHandlers.Cube;
-using ZaldeTec.DataHandlers.Database;
-using ZaldeTec.DataHandlers.InternalQb;
-using ZaldeTec.DataHandlers.Olap;
-using ZaldeTec.DataHandlers.Tabular;
-using ZaldeTec.DataHandlers.Tabular.Resources;
-using ZaldeTec.DataHandlers.UserQbHandler;
-using ZaldeTec.DataHandlers.UserQbHandler.PBQB;
-using ZaldeTec.DataHandlers.Utils;
-using ZaldeTec.DataHandlers.VirtualModels.VTable;
-using ZaldeTec.Exceptions.Abstract;
 using ZaldeTec.Exceptions.AppModels;
 using ZaldeTec.Exceptions.Concrete;
-using ZaldeTec.Exceptions.Json;
-using ZaldeTec.Exceptions.ModelRelationships;
-using ZaldeTec.Exceptions.SectionAccess;
-using ZaldeTec.Extensions;
-using ZaldeTec.Extensions.DataWarehouse;
-using ZaldeTec.Extensions.UserQb.PBQB;
-using ZaldeTec.Formulas.Abstract;
-using ZaldeTec.Formulas.FormulasValidation;
-using ZaldeTec.Formulas.UserQueryModel;
-using ZaldeTec.Hubs.Clients;
-using ZaldeTec.Logger;
-using ZaldeTec.PasswordEncryption;
-using ZaldeTec.Repositories.Abstract.Access.Main;
-using ZaldeTec.Repositories.Abstract.ETL;
-using ZaldeTec.Repositories.Abstract.Logic;
-using ZaldeTec.Repositories.Implementations.DataLake;
-using ZaldeTec.Repositories.RepositoryModel.ExternalUserImport;
-using ZaldeTec.Repositories.RepositoryModel.Identity;
 using ZaldeTec.Repositories.RepositoryModel.SectionAccess;
-using ZaldeTec.Repositories.RepositoryModel.UserQueryBuilder.ETL;
-using ZaldeTec.Repositories.RepositoryModel.UserQueryBuilder.Logic;
-using ZaldeTec.Security.Abstract.AccessChecker;
-using ZaldeTec.Security.Abstract.AppModels.AppModelsAccessChecker;
-using ZaldeTec.Security.Abstract.AppModels.ApplicationDataSourcesAccessChecker;
-using ZaldeTec.Security.AccessChecker.AppModels.AppModelsAccessChecker;
-using ZaldeTec.Security.AccessChecker.AppModels.ApplicationDataSourcesAccessChecker;
-using ZaldeTec.Security.AppModels.AppModelsAccessChecker;
-using ZaldeTec.Security.QueryAccessRightsApplier.AppModels;
 using ZaldeTec.Services.AppModels.StrategiesForGettingDataSets;
 using ZaldeTec.Services.Interfaces.AppModels;
 using ZaldeTec.Services.SectionAccess;
-using ZaldeTec.DTOs.AppModelsDTOs;
-using ZaldeTec.DTOs.AppModelsDTOs.DeleteAppModelDTOs;
 using ZaldeTec.DTOs.ModelDTOs;
-using ZaldeTec.DTOs.ReportUsage;
-using ZaldeTec.DTOs.SectionAccessDTOs;
-using ZaldeTec.Validators;
-using ZaldeTec.ViewModels.Access;
 using ZaldeTec.ViewModels.Model;
-using ZaldeTec.ViewModels.Report;
-using ZaldeTec.ViewModels.Resource;
-using ZaldeTec.ViewModels.SectionAccess;
-using ZaldeTec.ETLWorker.Tasks.Abstract;
-using ZaldeTec.Hubs.Cube;
 
 namespace ZaldeTec.Services;
 
@@ -123,9 +55,9 @@ public sealed partial class ModelService
             {
                 // The name, id and extra fields are left null because no application was found to
                 // describe.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ReceivingDataSetsForReplaceInModel,
-                   ImportanceLevel.High, LoggableObjectConstants.DataSetObjectName, null, null, null,
-                   IAuditService.FailedActionResult, "Application is not found");
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
+                   ImportanceLevel.Warn, "dataSet", null, null, null,
+                   "Failed", "Application is not found");
 
                 return OperationResult.NotFound<PagedList<DataSetForReplace>>(
                     new ApplicationNotFoundException(appId));
@@ -141,9 +73,9 @@ public sealed partial class ModelService
             // rather than NotFound, since the application itself exists.
             if (dataSetsId is { Length: 0 })
             {
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ReceivingDataSetsForReplaceInModel,
-                  ImportanceLevel.High, LoggableObjectConstants.DataSetObjectName, null, null, null,
-                  IAuditService.FailedActionResult, "Application doesn't have data sets for replacement");
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
+                  ImportanceLevel.Warn, "dataSet", null, null, null,
+                  "Failed", "Application doesn't have data sets for replacement");
 
                 return OperationResult.Error<PagedList<DataSetForReplace>>(
                     new ApplicationIsNotLinkedDataSetsException(appId));
@@ -180,7 +112,7 @@ public sealed partial class ModelService
                 // is enough to choose the non-DWH strategy.
                 var directDataSetsExists = await _db.ApplicationDataSets.AnyAsync(x =>
                     x.ApplicationId == appId && x.DataSet.IsDirect
-                    && x.DataSet.DataSource.Category != TaskSourceCategory.Dwh, cToken);
+                    && x.DataSet.DataSource.Category != DataSourceCategory.DWH, cToken);
 
                 strategy = directDataSetsExists
                     ? new StrategyForDataSetsIsNotFromDwh(appId, _db, _accessCheckerFacade, dataSetsId, queryPaging,
@@ -192,9 +124,9 @@ public sealed partial class ModelService
 
             // Only the success record uses Low importance, and it identifies the model by
             // ExternalId rather than the internal id.
-            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ReceivingDataSetsForReplaceInModel,
-                ImportanceLevel.Low, LoggableObjectConstants.DataSetObjectName, app.Name,
-                app.ExternalId.ToString(), null, IAuditService.SuccessActionResult,
+            await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.DataSetReceived,
+                ImportanceLevel.Info, "dataSet", app.Name,
+                app.ExternalId.ToString(), null, "Success",
                 $"Received all datasets for application (appId: {app.ExternalId})");
 
             return OperationResult.Success(result);
@@ -207,8 +139,8 @@ public sealed partial class ModelService
                 "An error occurred when getting data sets for replace in application with id {applicationId}",
                 paramsForGettingDataSets.ApplicationId);
 
-            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.ReceivingDataSetsForReplaceInModel,
-                LoggableObjectConstants.DataSetObjectName, errorMessage: ex.Message);
+            await _auditService.AddSecurityAuditRecordErrorAsync(SecurityLoggableAction.DataSetReceived,
+                "dataSet", null, null, null, ex.Message);
 
             return OperationResult.Error<PagedList<DataSetForReplace>>(ex);
         }

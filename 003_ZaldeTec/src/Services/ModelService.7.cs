@@ -21,9 +21,9 @@ public sealed partial class ModelService
     {
         // Identifiers must be positive. Zero or negative values throw before any transaction is
         // opened.
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, nameof(applicationId), nameof(ReplaceDataSetAsync));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(currentDataSetId, nameof(currentDataSetId), nameof(ReplaceDataSetAsync));
-        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(targetDataSetId, nameof(targetDataSetId), nameof(ReplaceDataSetAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined, nameof(applicationId), nameof(ReplaceDataSetAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(currentDataSetId, IdentifierType.Undefined, nameof(currentDataSetId), nameof(ReplaceDataSetAsync));
+        IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(targetDataSetId, IdentifierType.Undefined, nameof(targetDataSetId), nameof(ReplaceDataSetAsync));
         ArgumentException.ThrowIfNullOrWhiteSpace(userId);
 
         // Serializable isolation covers the existence checks and the swap alike. Every early

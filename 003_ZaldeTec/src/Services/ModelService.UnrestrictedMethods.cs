@@ -12,6 +12,7 @@ using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
+using DataSet = ZaldeTec.Database.Entities.DataSet;
 using ZaldeTec.Database.Entities.ModelRelationships;
 using ZaldeTec.Database.Extensions;
 using ZaldeTec.Exceptions.AppModels;
@@ -26,7 +27,7 @@ public sealed partial class ModelService
 		IDbContextTransaction? transaction = null;
 		try
 		{
-			IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Identifier,"applicationId",$"{nameof(SwitchToNewQueryBuilderAsync)}");
+			IdentifierArgumentCheckHelper.ThrowIfDefaultOrNegativeIdentifier(applicationId, IdentifierType.Undefined,"applicationId",$"{nameof(SwitchToNewQueryBuilderAsync)}");
 			// Null when no new transaction was opened; the IfNotNull helpers then skip commit,
 			// rollback and dispose.
 			transaction = await _transactionManager.BeginTransactionIfNotExistsAsync(IsolationLevel.Serializable, cToken);
@@ -60,7 +61,7 @@ public sealed partial class ModelService
 			_db.ModelRelationshipsRaw.RemoveRange(relationships);
 
 			application.UsedNewQueryBuilder = true;
-			application.ModelState = ModelState.Original;
+			application.ModelState = ModelState.None;
 			_db.Applications.Update(application);
 			// Relationship removal and the flag change are saved together.
 			await _db.SaveChangesAsync(cToken);
