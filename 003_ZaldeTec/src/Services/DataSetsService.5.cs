@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using AutoMapper;
 using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums.LoggableActions;
@@ -14,7 +15,7 @@ namespace ZaldeTec.Services;
 
 public sealed partial class DataSetsService : IDataSetsService
 {
-    public async Task<IOperationResult<CreateDataSetResponse>> CreateDataSetAsync(DataSetViewModel dataSetInput, CancellationToken cToken = default)
+    public async Task<IOperationResult<CreateDataSetResponse>> CreateDataSetAsync(DataSetViewModel dataSetInput, ClaimsPrincipal user, CancellationToken cToken = default)
     {
         var ownerId = await _usersService.GetCurrentUserIdAsync(cToken);
         var dataSet = _mapper.Map<DataSet>(dataSetInput);
@@ -60,9 +61,9 @@ public sealed partial class DataSetsService : IDataSetsService
             {
                 createdDataSubDataset = await _subDatasetsService.CreateSubDatasetAsync(createSubDatasetArgs, cToken);
 
-                // Only DirectModeAvailable maps to GlobalSettings; every other restriction maps to
-                // DataSourceTransferRestrictionSettings.
-                createdDataSubDataset.DatasetCreationRestrictionOrigin = creationRestriction == DatasetCreationRestriction.DirectModeAvailable ? DatasetCreationRestrictionOrigin.GlobalSettings : DatasetCreationRestrictionOrigin.DataSourceTransferRestrictionSettings;
+                // Only an unrestricted source (None) leaves the mode to the user (SelectedByUser);
+                // every other restriction is inherited from the connection.
+                createdDataSubDataset.DatasetCreationRestrictionOrigin = creationRestriction == DatasetCreationRestriction.None ? DatasetCreationRestrictionOrigin.SelectedByUser : DatasetCreationRestrictionOrigin.InheritedFromConnection;
             }
             catch (SubDatasetParentIsDirectException ex)
             {
@@ -82,7 +83,7 @@ public sealed partial class DataSetsService : IDataSetsService
         // Only the plain path sets CreateDate here.
         dataSet.CreateDate = DateTime.UtcNow;
         dataSet.OwnerId = ownerId;
-        dataSet.DatasetCreationRestrictionOrigin = creationRestriction == DatasetCreationRestriction.DirectModeAvailable ? DatasetCreationRestrictionOrigin.GlobalSettings : DatasetCreationRestrictionOrigin.DataSourceTransferRestrictionSettings;
+        dataSet.DatasetCreationRestrictionOrigin = creationRestriction == DatasetCreationRestriction.None ? DatasetCreationRestrictionOrigin.SelectedByUser : DatasetCreationRestrictionOrigin.InheritedFromConnection;
 
         return await CreateDataSetInnerAsync(ownerId, ownerId, dataSet, dataSetInput.Params,
             _mapper.Map<List<DataSetField>>(dataSetInput.Fields),
@@ -120,25 +121,19 @@ public sealed partial class DataSetsService : IDataSetsService
         dataSet.CreateDate = DateTime.UtcNow;
         dataSet.OwnerId = ownerId;
 
-        // Fields and transformations are stamped with the acting user, not the owner.
-        var fields = dataSetInput.Fields.Select(field =>
-        {
-            var fieldEntity = _mapper.Map<DataSetField>(field);
-            fieldEntity.CreateDate = DateTime.UtcNow;
-            fieldEntity.CreateUserId = userId;
-            return fieldEntity;
-        }).ToList();
+        // Transformations are stamped with the acting user, not the owner (fields carry no stamp).
+        var fields = dataSetInput.Fields.Select(field => _mapper.Map<DataSetField>(field)).ToList();
 
         var transformations = dataSetInput.Transformations.Select(transformation =>
         {
             var transformationEntity = _mapper.Map<DataSetTransformation>(transformation);
-            transformationEntity.CreateDate = DateTime.UtcNow;
-            transformationEntity.CreateUserId = userId;
+            transformationEntity.TimeStamp = DateTime.UtcNow;
+            transformationEntity.OwnerId = userId;
             return transformationEntity;
         }).ToList();
 
-        // The acting user goes first and the owner second, matching the CreateUserId stamped
-        // above.
+        // The acting user goes first and the owner second, matching the OwnerId stamped on the
+        // transformations above.
         return await CreateDataSetInnerAsync(userId, ownerId, dataSet, dataSetInput.Params,
             fields, transformations, dataSetInput.EtlTransferStart, dataSetInput.ForceTransferStart, cancellationToken);
     }

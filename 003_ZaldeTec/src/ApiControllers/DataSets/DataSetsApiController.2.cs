@@ -104,7 +104,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             if (dashboard == null)
                 return ResponseHelper.ErrorResponse(LocalizerShared["DashboardIsNotFound"].ToString(), StatusCodes.Status404NotFound);
 
-            isTicketUser = _ticketUserProvider.TryGetUserTicket(out var ticket);
+            isTicketUser = OperationResult.Success(_ticketUserProvider.TryGetUserTicket(out var ticket));
             if (isTicketUser.Status == StatusOperation.Exception)
             {
                 // A failed ticket lookup is only logged and the request goes on. Result then sends
@@ -274,9 +274,9 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         {
             try
             {
-                // Calendars of the hybrid data sets used by the widget are refreshed before the
+                // Calendar data sets used by the widget are refreshed before the
                 // query is built, so the query reads current calendar rows.
-                List<int> dataSetIdWithCalDate = fields.Where(f => f.EtlTableType == EtlTableType.Hybrid)
+                List<int> dataSetIdWithCalDate = fields.Where(f => f.EtlTableType == EtlTableType.Calendar)
                    .Select(f => f.DataSetId).Distinct().ToList();
 
                 using (_traceEventsLogger.DeriveTraceEventsLogScope("Refresh calendars"))
@@ -420,9 +420,9 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         if (string.IsNullOrEmpty(userId))
             return ResponseHelper.ErrorResponse(LocalizerShared["UserIsNotFound"].ToString(), StatusCodes.Status404NotFound);
 
-        // Hybrid data sets are left out of the access check. They are the same data sets whose
+        // Calendar data sets are left out of the access check. They are the same data sets whose
         // calendars are refreshed before the query runs.
-        List<int> dataSetIds = fields.Where(f => f.EtlTableType != EtlTableType.Hybrid).Select(f => f.DataSetId).Distinct().ToList();
+        List<int> dataSetIds = fields.Where(f => f.EtlTableType != EtlTableType.Calendar).Select(f => f.DataSetId).Distinct().ToList();
 
         if (dataSetIds.Count > 0)
         {            

@@ -131,7 +131,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             var dsp = new QueryBuilder(dataSourceHandler as IDatabaseSource, baseQueryString);
 
             // Get result query
-            var queryData = (await QueryDataService.GetQueryResultAsync(dataSet, dsp, dfRowNumber: 1, refreshOnGenerateSql: false, cToken: cToken)).QueryData;
+            var queryData = (await QueryDataService.GetQueryResultAsync(dataSet, dsp, maxRows: 1, noCache: false, cToken: cToken)).QueryData;
             // The base query is run for a single row only to learn its columns. These fields feed
             // every later query construction and are the field metadata returned.
             var fields = queryData.FieldData
@@ -186,7 +186,6 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     dataSource,
                     fields,
                     dsv,
-                    forDfRecognition: true,
                     cToken: cToken);
                 
                 // The prefix result must be loaded into the warehouse temp table before
@@ -205,8 +204,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     dataSource, 
                     fields,
                     remainingTransformations,
-                    attachedDatabaseConnectionString: joinUnionDfrQueryString, 
-                    forDfRecognition: true, 
+                    connectionString: joinUnionDfrQueryString, 
                     cToken: cToken);
 
                 // Construction logging is completed on each branch before execution starts, so the
@@ -220,7 +218,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     mScopeExecute.Log("Limit: 100 rows");
                     // Previews on the database-source path are capped at 100 rows. The
                     // warehouse-only path further down uses 20.
-                    queryResult = await dataWarehouse.GetDataWarehouseQueryResult(joinUnionDfrQuery, dfRowNumber: 100, forDfRecognition: true, cToken: cToken);
+                    queryResult = await dataWarehouse.GetDataWarehouseQueryResult(joinUnionDfrQuery, maxRows: 100, cToken: cToken);
                 }
             }
             else
@@ -230,7 +228,6 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     dataSource,
                     fields,
                     transformations,
-                    forDfRecognition: true,
                     cToken: cToken);
                 
                 mScopeQueryConstruction.Log($"Result query: {query}");
@@ -239,7 +236,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 // Derive scope for query execution logging
                 using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
                 {
-                    queryResult = await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 100, cToken: cToken);
+                    queryResult = await EtlQueryDataService.GetQueryResultAsync(dataSet, query, maxRows: 100, cToken: cToken);
                 }
             }
 
@@ -291,7 +288,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             // transformations can reach other data sets stored there.
             string? baseQueryString = database.GetDataWarehouseConnectionString();
             // A one-row read gives the column list that the transformations are built on.
-            var baseQueryResult = (await database.GetDataWarehouseQueryResult(builder, dfRowNumber: 1, forDfRecognition: true, cToken: cToken)).QueryData.ToEtlQueryResult(null);
+            var baseQueryResult = (await database.GetDataWarehouseQueryResult(builder, maxRows: 1, cToken: cToken)).QueryData.ToEtlQueryResult(null);
             var fields = baseQueryResult.Fields.ToList();
 
             var query = await database.ConstructQueryByTransformations(
@@ -299,8 +296,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 dataSet.DataSource,
                 fields, 
                 transformations,
-                attachedDatabaseConnectionString: baseQueryString, 
-                forDfRecognition: true);
+                connectionString: baseQueryString);
 
             mScopeQueryConstruction.Log($"Result query: {query}");
             mScopeQueryConstruction.Complete();
@@ -309,7 +305,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
                 // The warehouse-only preview returns at most 20 rows.
-                var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
+                var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, maxRows: 20, cToken: cToken)).QueryData;
                 queryResult.FieldData = fields.Select(s => new QueryFieldData()
                 {
                     FieldType = s.FieldType,
@@ -336,7 +332,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                     .GetTempTableQuery(dataSet.DataSource.Id, null, true, false, cToken: cToken) as QueryBuilder;
             }
             var baseQueryString = database.GetDataWarehouseConnectionString();
-            var baseQueryResult = (await database.GetDataWarehouseQueryResult(builder, dfRowNumber: 1, forDfRecognition: true, cToken: cToken)).QueryData.ToEtlQueryResult(null);
+            var baseQueryResult = (await database.GetDataWarehouseQueryResult(builder, maxRows: 1, cToken: cToken)).QueryData.ToEtlQueryResult(null);
             var fields = baseQueryResult.Fields.ToList();
 
             var query = await database.ConstructQueryByTransformations(
@@ -344,8 +340,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                 dataSet.DataSource,
                 fields, 
                 transformations,
-                attachedDatabaseConnectionString: baseQueryString, 
-                forDfRecognition: true);
+                connectionString: baseQueryString);
 
             mScopeQueryConstruction.Log($"Result query: {query}");
             mScopeQueryConstruction.Complete();
@@ -353,7 +348,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             // Derive scope for query execution logging
             using (var mScopeExecute = _traceEventsLogger.DeriveTraceEventsLogScope("Execute get joinable preview data query"))
             {
-                var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, dfRowNumber: 20, cToken: cToken)).QueryData;
+                var queryResult = (await EtlQueryDataService.GetQueryResultAsync(dataSet, query, maxRows: 20, cToken: cToken)).QueryData;
                 queryResult.FieldData = fields.Select(s => new QueryFieldData()
                 {
                     FieldType = s.FieldType,

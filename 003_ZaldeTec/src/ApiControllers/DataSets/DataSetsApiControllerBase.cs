@@ -244,9 +244,9 @@ public abstract class DataSetsApiControllerBase : ControllerBase
 
         relatedIds = relatedIds.Distinct().ToList();
 
-        // Model-type datasets are never listed as related.
+        // Model tables (Aggregate) are never listed as related.
         var fields = await Db.DataSetFields.Include(x => x.DataSet)
-                             .Where(x => relatedIds.Contains(x.Id) && x.DataSet.Type != EtlTableType.Model).AsNoTracking().ToListAsync();
+                             .Where(x => relatedIds.Contains(x.Id) && x.DataSet.Type != EtlTableType.Aggregate).AsNoTracking().ToListAsync();
 
 
         relatedSets = fields.Select(x => new RelatedDataSetViewModel { Id = x.DataSet.Id, Name = x.DataSet.Name }).ToList();
@@ -282,7 +282,7 @@ public abstract class DataSetsApiControllerBase : ControllerBase
                       .Include(d => d.DataTransferJobInfos)
                       .Include(d => d.Owner)
                       .AsNoTracking()
-                      .Where(d => d.Type != EtlTableType.Model);
+                      .Where(d => d.Type != EtlTableType.Aggregate);
         
         // Projects to the view model first, so filtering, search and ordering work on view model
         // properties. CreateDate descending is applied before the request's own ordering, and
