@@ -7,6 +7,7 @@ using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Entities.GraphConfigs;
 using ZaldeTec.Database.Entities.Identity;
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.Interfaces;
 
 namespace ZaldeTec.Database.Entities;
@@ -81,4 +82,6 @@ public class Application : IResourceWithOwner<int>
     public bool UsedNewQueryBuilder { get; set; }
 
     public ModelState ModelState { get; set; }
+
+    public ApplicationStatusEnum Status { get; set; }
 }

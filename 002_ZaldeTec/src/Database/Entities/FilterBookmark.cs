@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using ZaldeTec.Database.Entities.DataConfigsAdditional.Filters;
+using ZaldeTec.Database.Models.Enums;
 
 namespace ZaldeTec.Database.Entities;
 
@@ -26,6 +27,8 @@ public class FilterBookmark
     public bool IsAnalyticalNote { get; set; }
 
     public bool IsDeleted { get; set; }
+
+    public FilterBookmarkType Type { get; set; }
 
     public List<FilterBookmarkLink> Filters { get; set; } = [];
 }

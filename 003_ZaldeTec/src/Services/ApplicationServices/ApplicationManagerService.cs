@@ -14,7 +14,6 @@ using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
-using ZaldeTec.DTOs.ExportsDTOs.ModelExportDTOs;
 using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
@@ -33,7 +32,6 @@ using System.Linq.Expressions;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using ZaldeTec.DTOs.ExportsDTOs.ModelExportDTOs.RolesModelExportDto;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using ZaldeTec.ViewModels.Dashboard;
@@ -104,24 +102,24 @@ namespace ZaldeTec.Services.ApplicationServices
             string userId,
             Guid applicationId,
             ApplicationViewModel applicationViewModel)
-        {
-            var app = _mapper.Map<Application>(applicationViewModel);
-            return  await _applicationService.UpdateApplicationAsync(userId, applicationId, app);
-        }
+            => await UpdateApplicationAsync(applicationId, applicationViewModel, userId);
 
         public async Task<IOperationResult<Application>> UpdateApplicationMetadataAsync(
             string userId, Guid applicationId,
             ApplicationViewModel applicationViewModel) =>
-            await _applicationService.UpdateApplicationAsync(userId, applicationId, applicationViewModel.Name,
-                applicationViewModel.AllowedOperationsDescription, applicationViewModel.AllowEditing,
-                applicationViewModel.UseInResourceExplorer, applicationViewModel.UseInMenu);
+            await UpdateApplicationInformationAsync(applicationId, applicationViewModel, userId);
 
 
         public async Task<IOperationResult<List<ApplicationDto>>> GetApplicationsByDirectoryIdAsync(
             string userId,
             int directoryId,
-            DirectoryApplicationsRequest request = null) =>
-            await _applicationService.GetApplicationsByDirectoryIdAsync(userId, directoryId, request);
+            DirectoryApplicationsRequest request = null)
+        {
+            var directoryResult = await _directoriesService.GetDirectoryByIdAsync(directoryId);
+            return directoryResult.Status != StatusOperation.Success
+                ? new OperationResult<List<ApplicationDto>>(directoryResult.Status, directoryResult.Exception, directoryResult.Message)
+                : await _applicationService.GetApplicationsByDirectoryIdAsync(userId, directoryResult.Result, request);
+        }
 
 
         public async Task<IEnumerable<Directory>> GetApplicationsTreeAsync(ClaimsPrincipal user) =>
@@ -133,11 +131,11 @@ namespace ZaldeTec.Services.ApplicationServices
             string userId,
             CancellationToken cToken = default)
         {
-            var result = await _applicationService.GetApplicationAsync(id, cToken: cToken);
-            return result.Succeeded
+            var result = await _applicationService.GetApplicationByIdAsync(id, cToken);
+            return result.Status == StatusOperation.Success
                 ? new OperationResult<ApplicationInfoExportViewModel>(
-                    await CreateApplicationInfoViewModel(userId, result.Data), NotificationCode.Ok)
-                : new OperationResult<ApplicationInfoExportViewModel>(result.Code, result.MessageCode);
+                    await CreateApplicationInfoViewModel(userId, result.Result))
+                : new OperationResult<ApplicationInfoExportViewModel>(result.Status, result.Exception, result.Message);
         }
 
 
@@ -240,7 +238,7 @@ namespace ZaldeTec.Services.ApplicationServices
         public async Task<IOperationResult<IEnumerable<ExportedApplicationDataDto>>> GetApplicationsExportDataAsync(
             ApplicationsDataExportOptionsDto dto, ExportEnvironmentDto environmentDto = null,
             CancellationToken cToken = default) =>
-            await _applicationService.GetApplicationsExportDataAsync(dto, environmentDto, cToken);
+            await GetApplicationsExportDataAsync(dto, cToken, environmentDto);
 
         [Obsolete(
             "Метод пока что используется для спец апи. Вместо него использовать новый метод: GetApplicationsExportDataAsync")]
@@ -617,7 +615,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 {
                     {
                         "dashboard",
-                        await _accessCheckerFacade.CheckCreateAsync(new Dashboard {ApplicationId = application.Id},
+                        await _accessCheckerFacade.CheckCreateAsync<Dashboard, int>(new Dashboard {ApplicationId = application.Id},
                             cToken) ? "C" : string.Empty
                     },
                     {
@@ -642,13 +640,13 @@ namespace ZaldeTec.Services.ApplicationServices
                     },
                     {
                         "theme",
-                        await _accessCheckerFacade.CheckCreateAsync(new Theme(), cToken)
+                        await _accessCheckerFacade.CheckCreateAsync<Theme, int>(new Theme(), cToken)
                             ? "C"
                             : string.Empty
                     },
                     {
                         "visualization",
-                        await _accessCheckerFacade.CheckCreateAsync(new Visualization(), cToken)
+                        await _accessCheckerFacade.CheckCreateAsync<Visualization, int>(new Visualization(), cToken)
                             ? "C"
                             : string.Empty
                     }

@@ -11,6 +11,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using Directory = ZaldeTec.Database.Entities.Directory;
 using ZaldeTec.Database.Entities.ModelRelationships;
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Exceptions.Concrete.SectionAccessTable;
 using ZaldeTec.Infrastructure.Extensions;
@@ -234,9 +235,9 @@ public sealed class ApplicationPublisher : IApplicationPublisher
                 await _db.SaveChangesAsync();
 
                 // Must run before DeleteApplicationByEntityAsync, while application.Id still names
-                // an existing application. Only InvalidInput aborts; other statuses carry on.
+                // an existing application. Only a failure (Exception) aborts; other statuses carry on.
                 var resultSectionAccessTable = await _sectionAccessTablesService.ReplaceAsync(application.Id, unpublishedApp.Id);
-                if (resultSectionAccessTable.Status == StatusOperation.InvalidInput)
+                if (resultSectionAccessTable.Status == StatusOperation.Exception)
                     throw new ReplaceSectionAccessTableException(resultSectionAccessTable.Exception.Message);
 
                 await _appDeleter.DeleteApplicationByEntityAsync(application);
@@ -293,7 +294,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
         // ExecuteDeleteAsync runs at once against the database, outside the change tracker and
         // before the SaveChangesAsync below.
         await _db.FilterBookmarks
-            .Where(w => w.ApplicationId == application.Id && w.Type == FilterTypeEnum.CopiedFromOriginal)
+            .Where(w => w.ApplicationId == application.Id && w.Type == FilterBookmarkType.CopiedFromOriginal)
             .ExecuteDeleteAsync();
 
         // Needs Dashboards loaded by FetchRelatedEntitiesAsync; a null collection would throw
