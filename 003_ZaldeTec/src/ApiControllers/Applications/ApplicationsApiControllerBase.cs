@@ -244,8 +244,8 @@ namespace ZaldeTec.ApiControllers.Applications
             if (applicationId == Guid.Empty)
             {
                 await AuditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
-                    nameof(ApplicationDataSet), result: "Failed", additionalInformation: "Id is not specified");
+                    SecurityLoggableAction.GetApplicationRelatedData, ImportanceLevel.Info,
+                    nameof(ApplicationDataSet), null, null, null, "Failed", "Id is not specified");
                 return BadRequest(new { message = Localizer["IdIsNotSpecifiedError"].ToString() });
             }
 
@@ -259,9 +259,9 @@ namespace ZaldeTec.ApiControllers.Applications
                 if (application is null)
                 {
                     await AuditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
+                        SecurityLoggableAction.GetApplicationRelatedData, ImportanceLevel.Info,
                         nameof(ApplicationDataSet),
-                        result: "Failed", additionalInformation: "Application is not found");
+                        null, null, null, "Failed", "Application is not found");
                     // JsonResult with no StatusCode of its own leaves the status already set on
                     // Response, so the 404 is kept. The same applies to the 403 below.
                     Response.StatusCode = StatusCodes.Status404NotFound;
@@ -282,9 +282,9 @@ namespace ZaldeTec.ApiControllers.Applications
                 if ((!accessCheck || !isAppInPersonalDirectory) && !userIdAndAdmin.IsAdmin)
                 {
                     await AuditService.AddSecurityAuditRecordAsync(
-                        SecurityLoggableAction.ReceiveApplicationDataSetForUser, ImportanceLevel.Info,
+                        SecurityLoggableAction.GetApplicationRelatedData, ImportanceLevel.Info,
                         nameof(ApplicationDataSet),
-                        result: "Failed", additionalInformation: "AccessDenied");
+                        null, null, null, "Failed", "AccessDenied");
                     Response.StatusCode = StatusCodes.Status403Forbidden;
                     return new JsonResult(new { message = Localizer["AccessDenied"].ToString() });
                 }
@@ -430,10 +430,10 @@ namespace ZaldeTec.ApiControllers.Applications
             {
                 // Written only on success, at Low importance. Every earlier failure path in this
                 // method that writes an entry uses Normal.
-                await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ReceiveApplicationDataSetForUser,
+                await AuditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.GetApplicationRelatedData,
                     ImportanceLevel.Info, nameof(ApplicationDataSet), string.Join(", ", datasets.Select(set => set.name)),
-                    string.Join(", ", datasets.Select(set => set.id)), result: "Success",
-                    additionalInformation: "Application related data received");
+                    string.Join(", ", datasets.Select(set => set.id)), null, "Success",
+                    "Application related data received");
             }
 
             return new JsonResult(response);

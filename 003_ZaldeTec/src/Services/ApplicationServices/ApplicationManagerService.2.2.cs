@@ -21,14 +21,12 @@ using ZaldeTec.Core.Extensions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Models.Massactions;
 using ZaldeTec.Resources.Localization;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.Files;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 
-using Tag = ZaldeTec.Models.Tag;
 using ZaldeTec.Database.Entities;
 
 namespace ZaldeTec.Services.ApplicationServices
@@ -51,7 +49,7 @@ namespace ZaldeTec.Services.ApplicationServices
             var personalApplicationIds = await _db.Applications
                 .AsNoTracking()
                 .Include(a => a.Directory)
-                .Where(x => applicationIds.Contains(x.ExternalId) && x.Directory.DirectoryType == (int)DirectoryType.Personal)
+                .Where(x => applicationIds.Contains(x.ExternalId) && x.Directory.DirectoryType == DirectoryType.Personal)
                 .Select(a => a.Id)
                 .ToArrayAsync();
 
@@ -62,14 +60,14 @@ namespace ZaldeTec.Services.ApplicationServices
                     nameof(applicationIds)));
             }
 
-            // A single destination is passed as a one-item list. forceChange is false, so the
+            // A single destination is passed as a one-item list. overrideApplication is false, so the
             // application service applies its normal move rules.
             var res = await _applicationService.MoveApplicationsAsync(
                 userId,
                 applicationIds.ToList(),
                 new List<int>() { destDirectoryId },
-                forceChange: false,
-                newVersion: false);
+                overrideApplication: false,
+                needPublish: false);
 
             return res;
         }
@@ -81,13 +79,13 @@ namespace ZaldeTec.Services.ApplicationServices
             var application = (await _applicationService.GetApplicationByIdAsync(model.Id, cToken)).Result;
             if (application == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Duplicate, "application", null, model.Id, "Failed", "Application is not found");
                 return OperationResult.NotFound<Application>();
             }
             // Admins skip the duplicate-permission check and only need the application to exist.
             if (!isAdmin)
             {
-                var hasAccessToReadApp = await _accessCheckerFacade.CheckAsync(AllowOperationType.Duplicate, application, userId, cToken);
+                var hasAccessToReadApp = await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(AllowOperationType.Duplicate, application, cToken);
                 if (!hasAccessToReadApp)
                 {
                     return await GetAccessDeniedOperationResultWithAuditAsync("application", application);
@@ -108,7 +106,7 @@ namespace ZaldeTec.Services.ApplicationServices
             var application = await _appRepo.GetAppOrDefaultAsync(model.Id, cToken);
             if (application == null)
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.OpenApp, "application", null, model.Id, nameof(OperationResultStatus.Failed), "Application is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Duplicate, "application", null, model.Id, "Failed", "Application is not found");
                 return OperationResult.NotFound<Application>();
             }
 
@@ -116,7 +114,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // user.
             var userId = model.UserId;
             var dataSets = await _applicationService.GetDataSetsByApplicationAsync(application.Id);
-            var hasAccessToReadAllDataSets = await _accessCheckerFacade.CheckAllAccessResourcesAsync(dataSets, AllowOperationType.Read, userId, cToken);
+            var hasAccessToReadAllDataSets = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSet, int>(dataSets, AllowOperationType.Read, cToken);
             if (!hasAccessToReadAllDataSets)
             {
                 return await GetAccessDeniedOperationResultWithAuditAsync("dataSet", dataSets);
@@ -125,7 +123,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // Datasets can share a data source, so sources are de-duplicated and each one is
             // checked once.
             var dataSources = dataSets.Select(s => s.DataSource).Distinct().ToArray();
-            var hasAccessToReadAllDataSources = await _accessCheckerFacade.CheckAllAccessResourcesAsync(dataSources, AllowOperationType.Read, userId, cToken);
+            var hasAccessToReadAllDataSources = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSource, int>(dataSources, AllowOperationType.Read, cToken);
             if (!hasAccessToReadAllDataSources)
             {
                 return await GetAccessDeniedOperationResultWithAuditAsync("dataSource", dataSources);

@@ -8,7 +8,6 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.Core.Enums;
-using ZaldeTec.Core.Enums.DataSourceType;
 
 namespace ZaldeTec.Services.ApplicationServices;
 
@@ -16,7 +15,7 @@ public sealed partial class ApplicationManagerService
 {
     public async Task<IOperationResult> MoveApplicationsByIdAsync(IEnumerable<Guid> applicationIds, int destDirectoryId)
     {
-        var adminPageType = AdminPageType.Admin;
+        var adminPageType = AdminPageType.Applications;
         var allowOperationType = AllowOperationType.Update;
         var currentUserId = await _usersService.GetCurrentUserIdAsync();
 
@@ -27,7 +26,7 @@ public sealed partial class ApplicationManagerService
         // A single application in a personal directory rejects the whole batch before anything
         // moves. The error lists internal Ids, not the external Guids the caller passed. An empty
         // id list matches nothing and goes on to the move.
-        var personalDirectoryAppIds = await query.Where(a => applicationIds.Contains(a.ExternalId) && a.Directory.DirectoryType == EvvivioDirectoryType.Personal).Select(y => y.Id).ToArrayAsync();
+        var personalDirectoryAppIds = await query.Where(a => applicationIds.Contains(a.ExternalId) && a.Directory.DirectoryType == DirectoryType.Personal).Select(y => y.Id).ToArrayAsync();
         if (personalDirectoryAppIds.Length > 0)
         {
             return OperationResult.AccessDenied(new ArgumentException($"Nobody can force move personal directory apps. This apps are located in personal directories: {String.Join(", ", personalDirectoryAppIds)}", nameof(applicationIds)));
@@ -35,7 +34,7 @@ public sealed partial class ApplicationManagerService
 
         // The move runs without force, and the single destination is wrapped in a one-element
         // list.
-        return await _applicationService.MoveApplicationsAsync(currentUserId, applicationIds.ToList(), new List<int> { destDirectoryId }, force: false);
+        return await _applicationService.MoveApplicationsAsync(currentUserId, applicationIds.ToList(), new List<int> { destDirectoryId }, overrideApplication: false, needPublish: false);
     }
 
     public async Task<IOperationResult<Application>> DuplicateApplicationAsync(DuplicatingApplicationViewModel model, bool isAdmin, string userId, CancellationToken cToken = default)
@@ -45,14 +44,14 @@ public sealed partial class ApplicationManagerService
         var sourceApplication = sourceApplicationResult.Result;
         if (sourceApplication is null)
         {
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Manage, "application", entityId: id, status: "Failed", description: "Application is not found");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Duplicate, "application", null, id, "Failed", "Application is not found");
             return OperationResult.NotFound<Application>();
         }
 
         // Administrators skip the per-user Copy check on the source application.
         if (!isAdmin)
         {
-            var accessResult = await _accessCheckerFacade.WithUser(userId).CheckAsync(AllowOperationType.Copy, sourceApplication, cToken);
+            var accessResult = await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(AllowOperationType.Duplicate, sourceApplication, cToken);
             if (!accessResult)
                 return await GetAccessDeniedOperationResultWithAuditAsync("application", sourceApplication);
         }
@@ -67,7 +66,7 @@ public sealed partial class ApplicationManagerService
 
         if (application is null)
         {
-            await _auditService.AddEventAuditRecordAsync(LoggableAction.Manage, "application", entityId: model.Id, status: "Failed", description: "Application is not found");
+            await _auditService.AddEventAuditRecordAsync(LoggableAction.Duplicate, "application", null, model.Id, "Failed", "Application is not found");
             return OperationResult.NotFound<Application>();
         }
 
@@ -80,7 +79,7 @@ public sealed partial class ApplicationManagerService
         // The Copy check runs only if Read access to all data sets succeeded.
         var hasEditAccessActionType =
             hasAccessToAll
-            && await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSetsToCheck, AllowOperationType.Copy, cToken);
+            && await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSetsToCheck, AllowOperationType.Duplicate, cToken);
         if (!hasEditAccessActionType)
             return await GetAccessDeniedOperationResultWithAuditAsync("dataSet", dataSetsToCheck);
         // Duplicates are removed under default equality, so a source shared by several data sets
@@ -93,7 +92,7 @@ public sealed partial class ApplicationManagerService
         // Any enabled restriction for this user on the application blocks migration, even when
         // every data set and source check passed. The denial is audited against the passed-in
         // source application.
-        var restrictions = await _restrictionsService.GetAllEnabledRestrictionByAppIdAndUserIdAsync(application.Id, userId, cancellationToken: cToken);
+        var restrictions = await _restrictionsService.GetAllEnabledRestrictionByAppIdAndUserIdAsync(application.Id, userId, cToken: cToken);
         if (restrictions.Any())
             return await GetAccessDeniedOperationResultWithAuditAsync("application", sourceApplication);
 

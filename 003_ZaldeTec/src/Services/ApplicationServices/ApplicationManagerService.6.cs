@@ -8,7 +8,6 @@ using NLog;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.SerializationTypes.Enums;
 using ZaldeTec.DTOs;
 using ZaldeTec.DTOs.ExportsDTOs;
 using ZaldeTec.DTOs.ExportsDTOs.DataExportDTOs;
@@ -18,8 +17,6 @@ using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Localizations;
-using ZaldeTec.ViewModels.Services.Application;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,27 +24,17 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using static Microsoft.EntityFrameworkCore.DbLoggerCategory;
-using FilterInputParams = ZaldeTec.DTOs.FilterInputParams;
-using AbstractTableItemInfo = ZaldeTec.Database.Models.Administration.ControlModels.AbstractTableItemInfo;
-using UserApplication = ZaldeTec.Database.Entities.UserApplication;
 using ZaldeTec.Database.Models;
-using ZaldeTec.ViewModels.Pagination;
 using ZaldeTec.ViewModels.DataSet;
 using Hangfire.Common;
 using AutoMapper.Execution;
-using ZaldeTec.ViewModels.AdministrationManagementViewModel.UserManagement;
-using ZaldeTec.ViewModels.Users.UserManagement;
-using ZaldeTec.ViewModels.AdministrationManagementViewModel;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Swashbuckle.AspNetCore.Swagger;
-using ZaldeTec.ViewModels.AdministrationManagementViewModel.Application;
 using System.Security.Policy;
 using System.Net.Http;
-using ZaldeTec.DTOs.MultiUserMode.AppInstance;
 using QLicenseCore;
 using ZaldeTec.Core.Exceptions;
-using ZaldeTec.ViewModels.Licensing;
 using System.Runtime.CompilerServices;
 using static System.Formats.Asn1.AsnWriter;
 using ZaldeTec.Core.SerializationTypes;
@@ -103,7 +90,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 if (accessibleAppIds.Count == 0)
                 {
                     await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.Get,
+                    SecurityLoggableAction.ApplicationsExported,
                     ImportanceLevel.Error,
                     "application",
                     dtoIdString,
@@ -132,8 +119,8 @@ namespace ZaldeTec.Services.ApplicationServices
                 if (applicationExportDto.Status != StatusOperation.Success)
                 {
                     return applicationExportDto.Exception == null
-                        ? new OperationResult<IEnumerable<ExportedApplicationDataDto>>(applicationExportDto.Status, null)
-                        : new OperationResult<IEnumerable<ExportedApplicationDataDto>>(applicationExportDto.Status, applicationExportDto.Exception, null);
+                        ? new OperationResult<IEnumerable<ExportedApplicationDataDto>>(applicationExportDto.Status, (IEnumerable<ExportedApplicationDataDto>)null)
+                        : new OperationResult<IEnumerable<ExportedApplicationDataDto>>(applicationExportDto.Status, applicationExportDto.Exception, (IEnumerable<ExportedApplicationDataDto>)null);
                 }
                 exportedApplicationsData.Add(applicationExportDto.Result);
             }
@@ -175,7 +162,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 {
                     // This record carries no user, server or client address.
                     await _auditService.AddSecurityAuditRecordAsync(
-                    SecurityLoggableAction.Get,
+                    SecurityLoggableAction.ApplicationsExported,
                     ImportanceLevel.Error,
                     "application",
                     dtoIdString,

@@ -228,7 +228,7 @@ namespace ZaldeTec.Services.ApplicationServices
 
 
         public async Task<IOperationResult> BulkMoveApplicationsAsync(IEnumerable<Guid> applicationIds, int destDirectoryId) =>
-            await _applicationService.BulkMoveApplicationsAsync(applicationIds, destDirectoryId);
+            await MoveApplicationsByIdAsync(applicationIds, destDirectoryId);
 
 
         public async Task<IOperationResult> BulkDuplicateApplicationsAsync(List<Guid> applicationIds,
