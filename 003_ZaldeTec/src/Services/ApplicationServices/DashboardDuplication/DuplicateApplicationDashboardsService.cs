@@ -56,8 +56,8 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
         var expressionIdMapping = new Dictionary<int, Expression>();
 
         var sourceApplicationId = context.SourceApplication.Id;
-        var bookMarkOldIds = context.FilterBookmarksPublicMapping.Select(s => s.Key);
-        var duplicateApplicationId = context.NewApplication.Id;
+        var bookMarkOldIds = context.OrigIdToNewBookmarkMap.Select(s => s.Key);
+        var duplicateApplicationId = context.DuplicatedApplication.Id;
 
         var originalDimensionFilterIds = new List<int>();
         var newDimensionFilterOrigIds = new Dictionary<int, DimensionFilter>();
@@ -80,19 +80,19 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
             var newAppDashboard = new Dashboard
             {
                 OwnerId = dashboard.OwnerId,
-                Application = context.NewApplication,
+                Application = context.DuplicatedApplication,
                 IsJSTreeView = dashboard.IsJSTreeView,
                 IsPublic = dashboard.IsPublic,
                 IsDeleted = dashboard.IsDeleted,
                 CreatedDate = dashboard.CreatedDate,
                 Name = dashboard.Name,
-                Order = dashboard.Order,
+                SortOrder = dashboard.SortOrder,
                 IsSystem = dashboard.IsSystem,
                 Type = dashboard.Type,
                 DocumentType = dashboard.DocumentType
             };
 
-            _db.Dashboard.Add(newAppDashboard);
+            _db.Dashboards.Add(newAppDashboard);
             origIdToNewDashboardMap.Add(dashboard.Id, newAppDashboard);
 
             foreach (var item in dashboard.Items)
@@ -486,7 +486,7 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                 }));
         }
 
-        // Public bookmarks from FilterBookmarksPublicMapping and deleted bookmarks are left out.
+        // Public bookmarks from OrigIdToNewBookmarkMap and deleted bookmarks are left out.
         var sourceBookmarks = await _db.Set<FilterBookmark>()
             .Where(x => x.Application.Id == sourceApplicationId && !x.IsDeleted && !bookMarkOldIds.Contains(x.Id))
             .AsNoTracking()
@@ -503,11 +503,11 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
             // alone.
             if (filterBookmark.DashboardId is not null && origIdToNewDashboardMap.TryGetValue(filterBookmark.DashboardId.Value, out var bookmarkDashboard))
             {
-                UpdateBookmarks(newBookmark, context.NewApplication, bookmarkDashboard);
+                UpdateBookmarks(newBookmark, context.DuplicatedApplication, bookmarkDashboard);
             }
             else
             {
-                newBookmark.Application = context.NewApplication;
+                newBookmark.Application = context.DuplicatedApplication;
                 _db.Set<FilterBookmark>().Add(newBookmark);
             }
 
@@ -519,7 +519,7 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
 
         await ReplaceDashboardItemActionsAsync(origIdToNewBookmarkMap, origIdToNewDashboardMap, origIdToNewImageSettingsMap, origIdToNewButtonSettingsMap, cToken);
 
-        await _appRepo.UpdateAsync(context.NewApplication!, context.NewApplication.Id, cToken);
+        await _appRepo.UpdateAsync(context.DuplicatedApplication!, context.DuplicatedApplication.Id, cToken);
     }
 
     private async Task ReplaceDashboardItemActionsAsync(Dictionary<int, FilterBookmark> origIdToNewBookmarkMap, Dictionary<int, Dashboard> origIdToNewDashboardMap, Dictionary<int, DashboardItemImageViewSettings> origIdToNewImageSettingsMap, Dictionary<int, DashboardItemButtonViewSettings> origIdToNewButtonSettingsMap, CancellationToken cToken)
