@@ -12,7 +12,7 @@ public static class ApplicationExtensions
 	{
 		// Personal-library bookmarks are removed before CopyRelations moves this list onto
 		// destApp, so they are never carried over.
-		publishedApp.FilterBookmarks?.RemoveAll(x => x.Type == DirectoryType.MyLibrary);
+		publishedApp.FilterBookmarks?.RemoveAll(x => x.Type == FilterBookmarkType.Personal);
 
 		if (publishedApp.Dashboards != null)
 		{
