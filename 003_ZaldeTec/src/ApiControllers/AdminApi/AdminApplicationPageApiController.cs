@@ -108,7 +108,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> GetPagedAllApplicationsAsync([FromBody] ApplicationPageRequest request, CancellationToken cancellationToken = default)
 	{
 		// TotalCount is passed through unchanged and only Data is mapped to view models.
-		IOperationResult<PagedList<AdminPageApplicationDto>> applicationsResult = await _applicationManagerService.GetPagedApplicationsAsync(request, cancellationToken);
+		IOperationResult<PagedList<AdminPageApplicationDto>> applicationsResult = await _applicationManagerService.GetPagedAllApplicationsAsync(request, cancellationToken);
 
 		return applicationsResult.Status switch
 		{
@@ -144,7 +144,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			// Both a thrown ApplicationNotFoundException and a NotFound status end in the same 404
 			// response.
 			result = await _applicationManagerService
-				.GetApplicationsExportDataOldAsync(userId, exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isFromAdminPanel: true, adminPageType: AdminPageType.Applications, operationType: AllowOperationType.Update);
+				.GetApplicationsExportDataAsync(exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isAdminApi: true, pageType: AdminPageType.Applications, operationType: AllowOperationType.Update, userId: userId);
 		}
 		catch (ApplicationNotFoundException)
 		{
@@ -271,7 +271,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> GetApplicationAsync([FromRoute] Guid id)
 	{
 
-		IOperationResult<AdminApplicationRelatedDto> operationResult = await _applicationManagerService.GetAdminApplicationRelatedModelAsync(id);
+		IOperationResult<AdminApplicationRelatedDto> operationResult = await _applicationManagerService.GetApplicationRelatedAsync(id);
 		switch (operationResult.Status)
 		{
 			case StatusOperation.Success:
@@ -678,7 +678,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> ImportApplicationAsync(
 		[FromBody] ApplicationImportRequestModel importModel, CancellationToken cToken = default)
 	{
-		var importResult = await _applicationManagerService.ImportApplicationAsync(importModel, cToken);
+		var importResult = await _applicationManagerService.ImportApplicationCheckerAsync(importModel, cToken);
 		switch (importResult.Status)
 		{
 			case StatusOperation.Success:

@@ -88,7 +88,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 var hasAccessToReadApp = await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(AllowOperationType.Duplicate, application, cToken);
                 if (!hasAccessToReadApp)
                 {
-                    return await GetAccessDeniedOperationResultWithAuditAsync("application", application);
+                    return await CheckAccessForAuditService(LoggableAction.Duplicate, "application", application);
                 }
             }
             return OperationResult.Success(application);
@@ -117,7 +117,7 @@ namespace ZaldeTec.Services.ApplicationServices
             var hasAccessToReadAllDataSets = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSet, int>(dataSets, AllowOperationType.Read, cToken);
             if (!hasAccessToReadAllDataSets)
             {
-                return await GetAccessDeniedOperationResultWithAuditAsync("dataSet", dataSets);
+                return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSet", dataSets);
             }
 
             // Datasets can share a data source, so sources are de-duplicated and each one is
@@ -126,7 +126,7 @@ namespace ZaldeTec.Services.ApplicationServices
             var hasAccessToReadAllDataSources = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSource, int>(dataSources, AllowOperationType.Read, cToken);
             if (!hasAccessToReadAllDataSources)
             {
-                return await GetAccessDeniedOperationResultWithAuditAsync("dataSource", dataSources);
+                return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSource", dataSources);
             }
 
             // A single enabled restriction for this user on the app is enough to refuse copying.
@@ -135,7 +135,7 @@ namespace ZaldeTec.Services.ApplicationServices
             {
                 // The audit records the caller's source application, not the one re-read by id
                 // above.
-                return await GetAccessDeniedOperationResultWithAuditAsync("application", sourceApplication);
+                return await CheckAccessForAuditService(LoggableAction.Duplicate, "application", sourceApplication);
             }
             return OperationResult.Success();
         }

@@ -1,4 +1,5 @@
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Entities;
 using System;
 using System.IO;
 using System.Threading;
@@ -9,32 +10,17 @@ using System.Text.Json;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
 using ZaldeTec.DTOs;
-using ZaldeTec.DTOs.AccessGroupingRules;
 using ZaldeTec.DTOs.ApplicationDTOs;
-using ZaldeTec.DTOs.CustomizationRuleDTOs;
-using ZaldeTec.DTOs.EventHandlerDTOs;
-using ZaldeTec.DTOs.ManagerDTOs;
-using ZaldeTec.DTOs.RestHandlerDTOs;
-using ZaldeTec.DTOs.ScheduleDTOs;
-using ZaldeTec.DTOs.UserDTOs;
-using ZaldeTec.Docs;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Models.IdentityModel;
-using ZaldeTec.Services.Facades.AccessChecker;
-using ZaldeTec.Services.Interfaces.Applications;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.SerializationTypes.Admin.Related;
-using ZaldeTec.Services.Interfaces.ExternalUserImporter;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Application;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Services.Interfaces.Datasets;
-using ZaldeTec.Services.Interfaces.Managers;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Interfaces.Models;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Services.Interfaces.AccessGroupingRules;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -51,16 +37,16 @@ namespace ZaldeTec.Services.ApplicationServices
             {
                 // The name is null because nothing was loaded, but the record still carries the
                 // requested id.
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Remove, "application", null, applicationId, "Failed", "Application is not found");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete, "application", null, applicationId, "Failed", "Application is not found");
                 return OperationResult.NotFound();
             }
 
             var currentUserId = await _usersService.GetCurrentUserIdAsync();
             // Rights are checked against the loaded entity, so an unknown id gives NotFound rather
             // than AccessDenied.
-            if (!await _accessCheckerFacade.CheckAsync<Application, int>(AllowOperationType.Delete, application, currentUserId))
+            if (!await _accessCheckerFacade.WithUser(currentUserId).CheckAsync<Application, int>(AllowOperationType.Delete, application))
             {
-                await _auditService.AddEventAuditRecordAsync(LoggableAction.Remove, "application", application.Name, applicationId, "Failed", "AccessDenied");
+                await _auditService.AddEventAuditRecordAsync(LoggableAction.Delete, "application", application.Name, applicationId, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied();
             }
 
@@ -75,7 +61,7 @@ namespace ZaldeTec.Services.ApplicationServices
         {
             // A successful check carries the source application, which the data set check below
             // reuses.
-            var operationResult = await CheckAccessToDuplicateApplicationAsync(model, userId, isAdmin, cToken);
+            var operationResult = await DuplicateApplicationAsync(model, isAdmin, userId, cToken);
             if (!operationResult.IsSuccess)
                 return operationResult;
 
@@ -83,7 +69,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // before any copying starts.
             if (model.DuplicateDataSets)
             {
-                var datasetOperationResult = await CheckAccessToDuplicateDatasetAsync(model, operationResult.Result, cToken);
+                var datasetOperationResult = await CanMigrateToDataSetUsing(model, operationResult.Result, cToken);
                 if(!datasetOperationResult.IsSuccess)
                     return (OperationResult<Application>)datasetOperationResult;
             }

@@ -53,7 +53,7 @@ public sealed partial class ApplicationManagerService
         {
             var accessResult = await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(AllowOperationType.Duplicate, sourceApplication, cToken);
             if (!accessResult)
-                return await GetAccessDeniedOperationResultWithAuditAsync("application", sourceApplication);
+                return await CheckAccessForAuditService(LoggableAction.Duplicate, "application", sourceApplication);
         }
         return OperationResult.Success(sourceApplication);
     }
@@ -81,20 +81,20 @@ public sealed partial class ApplicationManagerService
             hasAccessToAll
             && await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSetsToCheck, AllowOperationType.Duplicate, cToken);
         if (!hasEditAccessActionType)
-            return await GetAccessDeniedOperationResultWithAuditAsync("dataSet", dataSetsToCheck);
+            return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSet", dataSetsToCheck);
         // Duplicates are removed under default equality, so a source shared by several data sets
         // is checked once.
         var dataSources = dataSetsToCheck.Select(s => s.DataSource).Distinct().ToArray();
         var hasAccessToDataSource = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSources, AllowOperationType.Read, cToken);
         if (!hasAccessToDataSource)
-            return await GetAccessDeniedOperationResultWithAuditAsync("dataSource", dataSources);
+            return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSource", dataSources);
 
         // Any enabled restriction for this user on the application blocks migration, even when
         // every data set and source check passed. The denial is audited against the passed-in
         // source application.
         var restrictions = await _restrictionsService.GetAllEnabledRestrictionByAppIdAndUserIdAsync(application.Id, userId, cToken: cToken);
         if (restrictions.Any())
-            return await GetAccessDeniedOperationResultWithAuditAsync("application", sourceApplication);
+            return await CheckAccessForAuditService(LoggableAction.Duplicate, "application", sourceApplication);
 
         return OperationResult.Success();
     }

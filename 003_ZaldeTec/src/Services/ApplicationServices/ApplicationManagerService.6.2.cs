@@ -8,30 +8,18 @@ using Microsoft.Extensions.Localization;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.ExternalUserImport;
-using ZaldeTec.Logger;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
-using ZaldeTec.Services.Interfaces.Admin;
 using ZaldeTec.Services.Interfaces.Users;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
-using ZaldeTec.ViewModels.Application.ApplicationPermissionViewModels;
-using ZaldeTec.ViewModels.Application.PublishViewModels;
-using ZaldeTec.ViewModels.Catalog.ReportViews;
-using ZaldeTec.ViewModels.Catalog.SubdirectoriesViewModels;
-using ZaldeTec.ViewModels.FilterViewModels;
-using static ZaldeTec.Core.Common.Filters.FilterCreator;
-using static ZaldeTec.Core.Common.SpecialDirectoryNames;
-using static ZaldeTec.ViewModels.Application.ApplicationImportViewModels.ApplicationExportViewModelBuilder;
-using static ZaldeTec.ViewModels.Application.ApplicationImportViewModels.ApplicationImportRequestUpdateViewModel;
-using static ZaldeTec.ViewModels.Application.ApplicationsXmlFiles;
+using ZaldeTec.ViewModels.Application.AppExportModels;
+using ZaldeTec.Database.Entities;
 #endregion
 
 #region
 
-using List = System.Collections.Generic.List<ZaldeTec.Models.Application>;
+using List = System.Collections.Generic.List<ZaldeTec.Database.Entities.Application>;
 
 #endregion
 
@@ -74,10 +62,9 @@ public sealed partial class ApplicationManagerService {
     }
 
 
-    public async Task<IOperationResult> ImportApplicationsAsync(AdminPageType pageType,
-        AllowOperationType operationType, List<AppImportInfo> applications,
+    public async Task<IOperationResult> ImportApplicationsAsync(List<AppImportInfo> applications,
         ApplicationsExportViewModel applicationsExportView, bool needDataSourceExport, bool exportSecurityRules,
-        string fileName, CancellationToken cToken) {
+        string fileName, AdminPageType pageType, AllowOperationType operationType, CancellationToken cToken) {
         // The current user id is read once and used for both the rights check and the import, so
         // both act on the same user.
         var userId = await _usersService.GetCurrentUserIdAsync();
@@ -87,10 +74,10 @@ public sealed partial class ApplicationManagerService {
             // Every refused attempt leaves a high-importance security audit record before
             // AccessDenied is returned.
             await _auditService.AddSecurityAuditRecordAsync(
-                SecurityLoggableAction.ApplicationDownload,
-                ImportanceLevel.High,
-                "application",
-                errorStatus: nameof(StatusOperation.AccessDenied));
+                SecurityLoggableAction.ApplicationsImported,
+                ImportanceLevel.Error,
+                "application", null, null, null,
+                "Failed", nameof(StatusOperation.AccessDenied));
             return OperationResult.AccessDenied();
         }
 
@@ -115,7 +102,7 @@ public sealed partial class ApplicationManagerService {
         ApplicationsExportViewModel? formFile,
         CancellationToken cToken) {
         if (!await _accessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update))
-            return OperationResult.AccessDenied<ApplicationImportPreviewResponseModel>(null);
+            return OperationResult.AccessDenied<ApplicationImportPreviewResponseModel>();
 
         var operationResult = await _applicationService.ImportPreviewAsync(importPreviewModel, formFile, cToken);
 
@@ -135,10 +122,10 @@ public sealed partial class ApplicationManagerService {
                 // A null result list gives Success with a null application, not an error.
                 return OperationResult.Success(result.Result?[0]);
             case StatusOperation.AccessDenied:
-                return OperationResult.AccessDenied<Application>(default);
+                return OperationResult.AccessDenied<Application>();
             case StatusOperation.NotFound:
-                return OperationResult.NotFound<Application>(default);
-            case StatusOperation.Error:
+                return OperationResult.NotFound<Application>();
+            case StatusOperation.Exception:
                 return OperationResult.Error<Application>(result.Exception);
             // Any status besides the four above throws, so a new batch status must be mapped here.
             default:

@@ -1,23 +1,14 @@
 using Microsoft.EntityFrameworkCore;
-using ZaldeTec.Audit.Consts.ApplicationAuditConsts;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Enums.LoggableActions;
 using ZaldeTec.Core.Operations;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Database.Repository;
-using ZaldeTec.Database.Services.Security.Entities.Admins;
-using ZaldeTec.Services.Interfaces.EntityAccess;
-using ZaldeTec.Services.Interfaces.Filters;
-using ZaldeTec.Services.Interfaces.PixDatasource;
 using ZaldeTec.Services.Interfaces.Users;
-using ZaldeTec.Services.Services.Audit;
-using ZaldeTec.Services.Services.Sync;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.ViewModels.Application.FiltersModels;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.Users;
 using System;
@@ -29,19 +20,6 @@ using System.Threading.Tasks;
 using ZaldeTec.DTOs.ApplicationDTOs;
 using ZaldeTec.Core;
 using ZaldeTec.Core.Query;
-using ZaldeTec.Services.Application.Facades.AccessCheckerFacade;
-using ZaldeTec.Services.Interfaces.Crud;
-using ZaldeTec.Services.Interfaces.Data;
-using ZaldeTec.Services.Interfaces.Security;
-using ZaldeTec.ViewModels.DataRestApiSource;
-using ZaldeTec.ViewModels.DataSet.DataSetOptions;
-using ZaldeTec.ViewModels.Diagrams.Models;
-using ZaldeTec.ViewModels.System;
-using ZaldeTec.ViewModels.UseCase.UseCaseViewModels;
-using ZaldeTec.Database.Entities.Diagrams;
-using ZaldeTec.Services.Services.Import.Common;
-using ApplicationImportViewModels =
-    ZaldeTec.ViewModels.Application.ApplicationImportViewModels;
 
 namespace ZaldeTec.Services.ApplicationServices
 {
@@ -67,7 +45,7 @@ namespace ZaldeTec.Services.ApplicationServices
             }
 
             // Previewing requires Update permission on the data set, not just read access.
-            if (!await _accessCheckerFacade.CheckAsync(AllowOperationType.Update, dataSet, cToken))
+            if (!await _accessCheckerFacade.CheckAsync<DataSet, int>(AllowOperationType.Update, dataSet, cToken))
             {
                 return Core.Operations.OperationResult.AccessDenied<DataSetPreviewResponseModel?>();
             }
@@ -86,7 +64,7 @@ namespace ZaldeTec.Services.ApplicationServices
         public async Task<IOperationResult<DuplicateApplicationOptionsDTO>> GetDuplicateApplicationOptionsAsync(
             DuplicatingApplicationViewModel model, string userId, bool isAdmin, CancellationToken cToken)
         {
-            var applicationResult = await CheckAccessToDuplicateApplicationAsync(model, userId, isAdmin, cToken);
+            var applicationResult = await DuplicateApplicationAsync(model, isAdmin, userId, cToken);
 
             if (!applicationResult.IsSuccess)
             {
@@ -95,14 +73,14 @@ namespace ZaldeTec.Services.ApplicationServices
                 // callers can still tell the cases apart.
                 return applicationResult.Exception != null
                     ? (OperationResult<DuplicateApplicationOptionsDTO>)OperationResult.Error(applicationResult.Exception)
-                    : new OperationResult<DuplicateApplicationOptionsDTO>(applicationResult.Status, null);
+                    : new OperationResult<DuplicateApplicationOptionsDTO>(applicationResult.Status, (DuplicateApplicationOptionsDTO)null);
             }
 
             // A failed data set check does not fail the call. It only sets the flag in the
             // returned options, so the application can still be offered for duplication without
             // its data sets.
             IOperationResult datasetResult =
-                await CheckAccessToDuplicateDatasetAsync(model, applicationResult.Result, cToken);
+                await CanMigrateToDataSetUsing(model, applicationResult.Result, cToken);
 
             return OperationResult.Success(new DuplicateApplicationOptionsDTO(datasetResult.IsSuccess));
         }
@@ -120,9 +98,9 @@ namespace ZaldeTec.Services.ApplicationServices
 
             // Listing applications is gated by the ImportApplications admin page with Update
             // permission, not by a separate listing right.
-            if (!await _adminAccessService.IsMethodAccessible(AdminPageType.ImportApplications, AllowOperationType.Update, currentUserId))
+            if (!await _adminAccessService.IsMethodAccessible(AdminPageType.ImportExport, AllowOperationType.Update, currentUserId))
             {
-                return OperationResult.AccessDenied<PagedList<AdminPageApplicationDto>>(null);
+                return OperationResult.AccessDenied<PagedList<AdminPageApplicationDto>>();
             }
 
             return await _applicationService.GetPagedAllApplicationsAsync(request, cancellationToken);
@@ -134,12 +112,12 @@ namespace ZaldeTec.Services.ApplicationServices
         /// <param name="importModel"></param>
         /// <param name="cToken"></param>
         /// <returns></returns>
-        public async Task<IOperationResult> ImportApplication(ApplicationImportViewModels.ApplicationImportRequestModel importModel,
+        public async Task<IOperationResult> ImportApplication(ApplicationImportRequestModel importModel,
            CancellationToken cToken)
         {
             // The check goes through _accessService with no explicit user id, unlike the methods
             // that pass currentUserId to _adminAccessService.
-            if (!await _accessService.IsMethodAccessible(AdminPageType.ImportApplications, AllowOperationType.Create))
+            if (!await _accessService.IsMethodAccessible(AdminPageType.ImportExport, AllowOperationType.Create))
             {
                 return OperationResult.AccessDenied();
             }
@@ -175,7 +153,7 @@ namespace ZaldeTec.Services.ApplicationServices
         /// <param name="exportSecurityRules"></param>
         /// <param name="filePath"></param>
         /// <returns></returns>
-        public async Task<IOperationResult> ImportApplicationAsync(AdminPageType pageType, AllowOperationType operationType, List<ApplicationImportViewModels.AppImportInfo> applications,
+        public async Task<IOperationResult> ImportApplicationAsync(AdminPageType pageType, AllowOperationType operationType, List<AppImportInfo> applications,
           ApplicationsExportViewModel applicationsExportView, bool needDataSourceExport,
             bool exportSecurityRules, string? filePath, CancellationToken cToken)
         {
@@ -187,7 +165,7 @@ namespace ZaldeTec.Services.ApplicationServices
             {
                 // Only the denial is audited here, before returning. The allowed path writes no
                 // audit record in this method.
-                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ApplicationsBackupFilesProcessing, ImportanceLevel.Moderate, "application", null, null,
+                await _auditService.AddSecurityAuditRecordAsync(SecurityLoggableAction.ApplicationsImported, ImportanceLevel.Warn, "application", null, null,
                    null, "Failed", "AccessDenied");
                 return OperationResult.AccessDenied();
             }

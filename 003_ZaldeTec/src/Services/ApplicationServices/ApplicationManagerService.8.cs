@@ -1,37 +1,15 @@
 using Microsoft.EntityFrameworkCore;
 
-using ZaldeTec.Core.FileManager;
-using ZaldeTec.Core.Formats;
-using ZaldeTec.Core.Managers;
 using ZaldeTec.Core.Operations;
-using ZaldeTec.Core.Options.AppOptions;
-using ZaldeTec.Core.QueryLoggers;
-using ZaldeTec.Database.MainApplication;
-using ZaldeTec.Services.BaseAccess.FolderItem;
-using ZaldeTec.Services.DashboardServices.DashboardManager;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.Database.Entities;
-using ZaldeTec.Core.Hangfire.Jobs;
 using ZaldeTec.Database.Models.Enums;
-using ZaldeTec.Services.AdminPageServices;
-using ZaldeTec.Services.AppExportImport;
 using ZaldeTec.ViewModels.Application.AdminPageViewModels;
 using ZaldeTec.ViewModels.Application.AppExportModels;
-using ZaldeTec.Services.AppUserStuffServices;
-using ZaldeTec.Services.ConnectionsServices;
-using ZaldeTec.Services.WidgetServices.WidgetService;
 using System.Security.Claims;
-using ZaldeTec.Services.AccessServices;
-using ZaldeTec.Services.AccessServices.Models;
-using ZaldeTec.Services.AccessServices.FluidfModels.Checkers;
 using ZaldeTec.Core.QueryLogs;
-using ZaldeTec.Core.Tags;
-using ZaldeTec.Services.EntityAssemblers;
 using ZaldeTec.Exceptions.AppModels;
-using ZaldeTec.Services.WidgetServices.WidgetService.FullTextSearch;
-using ZaldeTec.Core.APIModels;
 using System.Data;
-using ZaldeTec.Services.AccessServices.Services;
 using Directory = ZaldeTec.Database.Entities.Directory;
 
 namespace ZaldeTec.Services.ApplicationServices
@@ -49,9 +27,9 @@ namespace ZaldeTec.Services.ApplicationServices
             // Preview needs Change rights on the applications manager page. A denied result
             // carries null.
             if (!await _accessService.IsMethodAccessible(
-                    AdminPageType.ApplicationsManager,
-                    AllowOperationType.Change
-                )) return OperationResult.AccessDenied<ApplicationImportPreviewResponseModel?>(null);
+                    AdminPageType.Applications,
+                    AllowOperationType.Update
+                )) return OperationResult.AccessDenied<ApplicationImportPreviewResponseModel?>();
 
             var response = await _applicationService.ImportPreviewAsync(importPreviewModel, formFile, cToken);
             return response;
@@ -78,10 +56,10 @@ namespace ZaldeTec.Services.ApplicationServices
             // throws.
             return result.Status switch
             {
-                StatusOperation.Access => OperationResult.AccessDenied<Application>(null),
-                StatusOperation.NotFound => OperationResult.NotFound<Application>(null),
+                StatusOperation.AccessDenied => OperationResult.AccessDenied<Application>(),
+                StatusOperation.NotFound => OperationResult.NotFound<Application>(),
                 StatusOperation.Success => OperationResult.Success<Application>(result.Result?[0]!),
-                StatusOperation.Error => OperationResult.Error<Application>(result.Exception!),
+                StatusOperation.Exception => OperationResult.Error<Application>(result.Exception!),
                 _ => throw new ArgumentException()
             };
         }
@@ -113,7 +91,7 @@ namespace ZaldeTec.Services.ApplicationServices
                     .ToListAsync();
 
                 directories = await _db.Directories
-                    .Where(d => dirrectoryIds.Contains(d.Id) && d.DirectoryType == DirectoryType.Public)
+                    .Where(d => dirrectoryIds.Contains(d.Id) && d.DirectoryType == DirectoryType.Shared)
                     .ToListAsync();
             }
 
@@ -126,7 +104,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 // that exists but is not Public counts as not found. Empty lists pass all these
                 // checks.
                 if (applicationIds.Count != applications.Count || !dirrectoryIds.All(id => directories.Any(d => d.Id == id)))
-                    return OperationResult.NotFound<List<Application>>(null);
+                    return OperationResult.NotFound<List<Application>>();
 
                 // One application that used the new query builder rejects the whole batch, before
                 // any access check.
@@ -138,10 +116,10 @@ namespace ZaldeTec.Services.ApplicationServices
                     // The admin API needs Change rights on the applications manager page. Every
                     // application must also currently sit in a System directory, or the whole
                     // batch is denied.
-                    if (!await _adminAccessService.IsMethodAccessible(AdminPageType.ApplicationsManager,
-                            AllowOperationType.Change, userId) ||
-                        !applications.All(a => a.Directory.DirectoryType == DirectoryType.System))
-                        return OperationResult.AccessDenied<List<Application>>(null);
+                    if (!await _adminAccessService.IsMethodAccessible(AdminPageType.Applications,
+                            AllowOperationType.Update, userId) ||
+                        !applications.All(a => a.Directory.DirectoryType == DirectoryType.Shared))
+                        return OperationResult.AccessDenied<List<Application>>();
                 }
                 else
                 {
@@ -149,19 +127,19 @@ namespace ZaldeTec.Services.ApplicationServices
                     // to every destination directory.
                     if (!await _accessCheckerFacade
                            .WithUser(userId)
-                           .CheckAllAccessResourcesAsync(
+                           .CheckAllAccessResourcesAsync<Application, int>(
                                applications,
                                AllowOperationType.Move
                            ))
-                        return OperationResult.AccessDenied<List<Application>>(null);
+                        return OperationResult.AccessDenied<List<Application>>();
 
                     if (!await _accessCheckerFacade
                            .WithUser(userId)
-                           .CheckAllAccessResourcesAsync(
+                           .CheckAllAccessResourcesAsync<Directory, int>(
                                directories,
                                AllowOperationType.Move
                            ))
-                        return OperationResult.AccessDenied<List<Application>>(null);
+                        return OperationResult.AccessDenied<List<Application>>();
 
                 }
             }
@@ -169,7 +147,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // The original id lists are passed on, not the loaded entities.
             return await _applicationService.MoveApplicationsAsync(
                 userId, applicationIds, dirrectoryIds,
-                overrideApplication, force: true);
+                overrideApplication, needPublish: true);
         }
     }
 }

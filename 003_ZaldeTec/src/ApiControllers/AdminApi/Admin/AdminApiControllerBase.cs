@@ -276,7 +276,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             return ResponseHelper.ErrorResponse(localizerShared["UserIDIsNotSpecifiedError"], 400);
         }
 
-        var operation = await applicationManagerService.DuplicateApplicationAsync(model, model.UserId, isInitiatedForAdmin: true, cToken);
+        var operation = await applicationManagerService.DuplicateApplicationAsync(model, model.UserId, true, cToken);
         switch (operation.Status)
         {
             case StatusOperation.Success:
@@ -516,11 +516,12 @@ public abstract class AdminApiControllerBase : ControllerBase
 
         var userId = await usersService.GetCurrentUserIdAsync();
         
-        var result = await applicationManagerService.GetApplicationsExportDataOldAsync(
-            userId,
+        var result = await applicationManagerService.GetApplicationsExportDataAsync(
             exportModel.AppIds,
             exportModel.NeedDataSourceExport,
-            exportModel.ExportSecurityRules
+            exportModel.ExportSecurityRules,
+            true, AdminPageType.SpecialAPI, AllowOperationType.Create,
+            userId
         );
 
         if (result.Status != StatusOperation.Success)
@@ -575,6 +576,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             importModel.NeedDataSourceExport,
             importModel.ExportSecurityRules,
             importModel.FilePath,
+            AdminPageType.SpecialAPI, AllowOperationType.Create,
             cToken: cToken
         );
 
