@@ -40,10 +40,12 @@ namespace ZaldeTec.Services.ApplicationServices
 {
     // The current members of ApplicationManagerService.cs, copied as they stand: its fields, its constructor and the
     // methods whose bodies fit the current model (delegations to the current IApplicationService and to the current
-    // pieces .3.cs, .6.cs, .10.cs). ApplicationManagerService.cs itself is kept out: it mixes these with bodies of
+    // pieces .6.cs, .10.cs). ApplicationManagerService.cs itself is kept out: it mixes these with bodies of
     // another code line (results with Succeeded/Data/Code, entity members the current model lacks, older duplication
     // and export view models); the current versions of those members are in the numbered pieces. Its bare delegation
     // DeleteApplicationAsync is not copied: ApplicationManagerService.3.2.cs holds the fuller one (audit, access check).
+    // Nor is BulkMoveApplicationsAsync, a bare delegation to MoveApplicationsByIdAsync of ApplicationManagerService.3.cs,
+    // which does not compile yet: this file must not depend on it.
     public sealed partial class ApplicationManagerService
     {
         private readonly IApplicationService _applicationService;
@@ -163,10 +165,6 @@ namespace ZaldeTec.Services.ApplicationServices
 
         public async Task<IOperationResult> BulkDeleteApplicationsAsync(List<Guid> applicationIds) =>
             await _applicationService.BulkDeleteApplicationsAsync(applicationIds);
-
-
-        public async Task<IOperationResult> BulkMoveApplicationsAsync(IEnumerable<Guid> applicationIds, int destDirectoryId) =>
-            await MoveApplicationsByIdAsync(applicationIds, destDirectoryId);
 
 
         public async Task<IOperationResult<IEnumerable<ExportedApplicationDataDto>>> GetApplicationsExportDataAsync(

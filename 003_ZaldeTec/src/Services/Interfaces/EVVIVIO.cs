@@ -75,6 +75,7 @@ public interface IReferenceLineService
 public interface IRelatedEntitiesService
 {
 	System.Threading.Tasks.Task<ZaldeTec.SerializationTypes.Admin.Related.ConnectedResources> GetConnectedResourcesAsync(int resourceId, ZaldeTec.Database.Models.Enums.ResourceType resourceType);
+	System.Threading.Tasks.Task<ZaldeTec.SerializationTypes.Admin.Related.ConnectedRules> GetConnectedRulesAsync(int resourceId, ZaldeTec.Database.Models.Enums.ResourceType resourceType);
 }
 
 public interface IResourceService

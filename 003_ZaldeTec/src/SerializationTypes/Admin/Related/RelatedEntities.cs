@@ -9,6 +9,11 @@ public abstract class RelatedEntities
     /// Resources connected with this one; filled by IRelatedEntitiesService.
     /// </summary>
     public ConnectedResources? ConnectedResources { get; set; }
+
+    /// <summary>
+    /// Security rules connected with this one; filled by IRelatedEntitiesService.
+    /// </summary>
+    public ConnectedRules? ConnectedRules { get; set; }
 }
 
 /// <summary>
