@@ -35,5 +35,6 @@ public class FilterBookmark
 
     public bool IsDeleted { get; set; }
 
+
     public List<FilterBookmarkLink> Filters { get; set; } = [];
 }

@@ -108,7 +108,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> GetPagedAllApplicationsAsync([FromBody] ApplicationPageRequest request, CancellationToken cancellationToken = default)
 	{
 		// TotalCount is passed through unchanged and only Data is mapped to view models.
-		IOperationResult<PagedList<AdminPageApplicationDto>> applicationsResult = await _applicationManagerService.GetPagedApplicationsAsync(request, cancellationToken);
+		IOperationResult<PagedList<AdminPageApplicationDto>> applicationsResult = await _applicationManagerService.GetPagedAllApplicationsAsync(request, cancellationToken);
 
 		return applicationsResult.Status switch
 		{
@@ -144,7 +144,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			// Both a thrown ApplicationNotFoundException and a NotFound status end in the same 404
 			// response.
 			result = await _applicationManagerService
-				.GetApplicationsExportDataOldAsync(userId, exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isAdminApi: true, pageType: AdminPageType.Applications, operationType: AllowOperationType.Update);
+				.GetApplicationsExportDataAsync(exportModel.AppIds, exportModel.NeedDataSourceExport, exportModel.ExportSecurityRules, isAdminApi: true, pageType: AdminPageType.Applications, operationType: AllowOperationType.Update, userId: userId);
 		}
 		catch (ApplicationNotFoundException)
 		{
@@ -271,7 +271,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> GetApplicationAsync([FromRoute] Guid id)
 	{
 
-		IOperationResult<AdminApplicationRelatedDto> operationResult = await _applicationManagerService.GetAdminApplicationRelatedModelAsync(id);
+		IOperationResult<AdminApplicationRelatedDto> operationResult = await _applicationManagerService.GetApplicationRelatedAsync(id);
 		switch (operationResult.Status)
 		{
 			case StatusOperation.Success:
@@ -463,7 +463,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 		}
 		catch (Exception e)
 		{
-			return BadRequest(new ErrorResponse(e.Message));
+			return BadRequest(new ResponsePack<string>(e.Message));
 		}
 		// The file name is passed again with the parsed model, so the service can work with the
 		// stored archive.
@@ -487,10 +487,10 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	
 	/// <summary>
 	/// Resolved on every access rather than cached in the constructor. This controller only ever
-	/// asks for ProcessType.Ordinary (the export runs within the admin's request).
+	/// asks for ProcessType.Admin.
 	/// </summary>
 	private IApplicationsDataToArchiveFileExporter ApplicationDataToArchiveFileExporter => 
-		_selectionStrategyApplicationDataToArchiveFileExporter.Get(ProcessType.Ordinary);
+		_selectionStrategyApplicationDataToArchiveFileExporter.Get(ProcessType.Admin);
 
 	/// <summary>
 	/// Дублирование приложения (xml, датасорс) в панели во вкладке Реестр приложений.
@@ -678,7 +678,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	public async Task<IActionResult> ImportApplicationAsync(
 		[FromBody] ApplicationImportRequestModel importModel, CancellationToken cToken = default)
 	{
-		var importResult = await _applicationManagerService.ImportApplicationAsync(importModel, cToken);
+		var importResult = await _applicationManagerService.ImportApplicationCheckerAsync(importModel, cToken);
 		switch (importResult.Status)
 		{
 			case StatusOperation.Success:
@@ -688,8 +688,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			case StatusOperation.Exception:
 				// The list of exceptions, when present and non-empty, takes priority over the
 				// single Exception.
-				// Several collected errors come as the inner exceptions of an AggregateException.
-				var exceptions = (importResult.Exception as AggregateException)?.InnerExceptions;
+				var exceptions = importResult.Exceptions;
 				// When Exceptions is null, the lifted comparison null > 0 is false, so a null list
 				// and an empty list both fall through to the single Exception. When there is no
 				// list and no Exception, the response carries a null message.

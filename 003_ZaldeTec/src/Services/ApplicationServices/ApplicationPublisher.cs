@@ -225,6 +225,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
                 // The returned entity is the earlier published application, so it keeps its Id and
                 // ExternalId and only takes over the content.
                 var unpublishedApp = await ReplaceApplicationAsync(application);
+                unpublishedApp.Status = ZaldeTec.Database.Models.Enums.ApplicationStatusEnum.PublishingInDirectory;
 
                 if (needPublish)
                     unpublishedApp.DatePublished = DateTime.UtcNow;
@@ -262,6 +263,7 @@ public sealed class ApplicationPublisher : IApplicationPublisher
             // A name already used in the target directory is altered through NamingHelper. The
             // names were read before this application was moved.
             application.Name = NamingHelper.GetNameToCopyPreview(application.Name, appsNamesInDirectory);
+            application.Status = ZaldeTec.Database.Models.Enums.ApplicationStatusEnum.PublishingInDirectory;
 
             if (needPublish)
                 application.DatePublished = DateTime.UtcNow;

@@ -46,7 +46,6 @@ using ZaldeTec.Services.Interfaces.AppModels;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.Services.Users;
 using ZaldeTec.Swagger.Attributes;
-using ZaldeTec.ViewModels.Admin;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -277,7 +276,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             return ResponseHelper.ErrorResponse(localizerShared["UserIDIsNotSpecifiedError"], 400);
         }
 
-        var operation = await applicationManagerService.DuplicateApplicationAsync(model, model.UserId, isAdmin: true, cToken);
+        var operation = await applicationManagerService.DuplicateApplicationAsync(model, model.UserId, true, cToken);
         switch (operation.Status)
         {
             case StatusOperation.Success:
@@ -381,7 +380,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 });
             }
 
-            if (!Enum.IsDefined(typeof(Core.Enums.ModelRelationshipType), relationship.RelationType))
+            if (!Enum.IsDefined(typeof(ModelRelationshipType), relationship.RelationType))
             {
                 return BadRequest(new
                 {
@@ -401,10 +400,10 @@ public abstract class AdminApiControllerBase : ControllerBase
                 }
 
                 var parameters = new ModelRelationshipCreationParams(
-                    LeftFieldId: relationship.LeftFieldId,
-                    RightFieldId: relationship.RightFieldId,
-                    ApplicationId: application.Id,
-                    Type: ModelsApiControllerBase.Map(relationship.RelationType)
+                    leftField: relationship.LeftFieldId,
+                    rightField: relationship.RightFieldId,
+                    applicationId: application.Id,
+                    type: ModelsApiControllerBase.Map(relationship.RelationType)
                 );
 
                 _currentUserProviderProxy.OverrideCurrentUserId(relationship.UserId);
@@ -517,15 +516,12 @@ public abstract class AdminApiControllerBase : ControllerBase
 
         var userId = await usersService.GetCurrentUserIdAsync();
         
-        var result = await applicationManagerService.GetApplicationsExportDataOldAsync(
-            userId,
+        var result = await applicationManagerService.GetApplicationsExportDataAsync(
             exportModel.AppIds,
             exportModel.NeedDataSourceExport,
             exportModel.ExportSecurityRules,
-            isAdminApi: true,
-            pageType: AdminPageType.SpecialAPI,
-            // No operation (0): the security rules of every operation are exported.
-            operationType: default
+            true, AdminPageType.SpecialAPI, AllowOperationType.Create,
+            userId
         );
 
         if (result.Status != StatusOperation.Success)
@@ -580,8 +576,7 @@ public abstract class AdminApiControllerBase : ControllerBase
             importModel.NeedDataSourceExport,
             importModel.ExportSecurityRules,
             importModel.FilePath,
-            pageType: AdminPageType.SpecialAPI,
-            operationType: AllowOperationType.Create,
+            AdminPageType.SpecialAPI, AllowOperationType.Create,
             cToken: cToken
         );
 
@@ -606,10 +601,9 @@ public abstract class AdminApiControllerBase : ControllerBase
     {
         var checkPermissionsForActions = new List<AdminPageType>
         {
-            // The licence expiration alert belongs to the licences page, the table and CEF logs
-            // overflow alerts to the logs page.
-            AdminPageType.Licenses,
-            AdminPageType.Logs
+            AdminPageType.NotificationsManagementLicenseExpirationAlertMethodAccess,
+            AdminPageType.NotificationsManagementTableLogsAlertMethodAccess,
+            AdminPageType.NotificationsManagementCefLogsAlertMethodAccess
         };
         bool permissionToApi = await accessService
             .WithTrace("Check admin notifications permissions")
@@ -751,7 +745,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         var dashboardItemViewModelTypedResult = await dashboardService.CreateDashboardItemInDashboardAsync(
             dashboardItemCreateRequest.DashboardItem,
             dashboardItemCreateRequest.DashboardId,
-            hasAdminAccess: true
+            ignoreOwnerEdit: true
         );
 
         switch (dashboardItemViewModelTypedResult.Status)
@@ -847,7 +841,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     {
         if (string.IsNullOrWhiteSpace(resourceType))
         {
-            parsedResourceType = default;
+            parsedResourceType = ResourceType.NotDefined;
             return false;
         }
 
@@ -859,11 +853,10 @@ public abstract class AdminApiControllerBase : ControllerBase
             "dashboard" => ResourceType.Dashboard,
             "dataset" => ResourceType.DataSet,
             "datasource" => ResourceType.DataSource,
-            _ => default
+            _ => ResourceType.NotDefined
         };
 
-        // ResourceType starts at 1, so the default 0 stands for "not defined".
-        return parsedResourceType != default;
+        return parsedResourceType != ResourceType.NotDefined;
     }
 
     /// <summary>
