@@ -73,19 +73,20 @@ public sealed partial class ApplicationManagerService
 
         var userId = model.UserId;
         var dataSets = await _dataSetsService.GetDataSetsByApplicationAsync(application.Id);
-        // Tombstone data sets are left out of every check below and contribute no data sources.
-        var dataSetsToCheck = dataSets.Where(s => s.Type != EtlTableType.Tombstone).ToList();
-        var hasAccessToAll = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSetsToCheck, AllowOperationType.Read, cToken);
+        // Every data set is checked: EtlTableType of this code line has no tombstone type (its values 0-3 match
+        // ExternalEtlTableType; a sub-datasets root is a real data set with its data source).
+        var dataSetsToCheck = dataSets.ToList();
+        var hasAccessToAll = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSet, int>(dataSetsToCheck, AllowOperationType.Read, cToken);
         // The Copy check runs only if Read access to all data sets succeeded.
         var hasEditAccessActionType =
             hasAccessToAll
-            && await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSetsToCheck, AllowOperationType.Duplicate, cToken);
+            && await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSet, int>(dataSetsToCheck, AllowOperationType.Duplicate, cToken);
         if (!hasEditAccessActionType)
             return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSet", dataSetsToCheck);
         // Duplicates are removed under default equality, so a source shared by several data sets
         // is checked once.
         var dataSources = dataSetsToCheck.Select(s => s.DataSource).Distinct().ToArray();
-        var hasAccessToDataSource = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync(dataSources, AllowOperationType.Read, cToken);
+        var hasAccessToDataSource = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSource, int>(dataSources, AllowOperationType.Read, cToken);
         if (!hasAccessToDataSource)
             return await CheckAccessForAuditService(LoggableAction.Duplicate, "dataSource", dataSources);
 

@@ -44,8 +44,6 @@ namespace ZaldeTec.Services.ApplicationServices
     // another code line (results with Succeeded/Data/Code, entity members the current model lacks, older duplication
     // and export view models); the current versions of those members are in the numbered pieces. Its bare delegation
     // DeleteApplicationAsync is not copied: ApplicationManagerService.3.2.cs holds the fuller one (audit, access check).
-    // Nor is BulkMoveApplicationsAsync, a bare delegation to MoveApplicationsByIdAsync of ApplicationManagerService.3.cs,
-    // which does not compile yet: this file must not depend on it.
     public sealed partial class ApplicationManagerService
     {
         private readonly IApplicationService _applicationService;
@@ -165,6 +163,10 @@ namespace ZaldeTec.Services.ApplicationServices
 
         public async Task<IOperationResult> BulkDeleteApplicationsAsync(List<Guid> applicationIds) =>
             await _applicationService.BulkDeleteApplicationsAsync(applicationIds);
+
+
+        public async Task<IOperationResult> BulkMoveApplicationsAsync(IEnumerable<Guid> applicationIds, int destDirectoryId) =>
+            await MoveApplicationsByIdAsync(applicationIds, destDirectoryId);
 
 
         public async Task<IOperationResult<IEnumerable<ExportedApplicationDataDto>>> GetApplicationsExportDataAsync(
