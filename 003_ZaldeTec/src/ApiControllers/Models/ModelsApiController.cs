@@ -360,13 +360,13 @@ namespace ZaldeTec.ApiControllers.Models
                 // example, loaded [1, 2, 3] and requested [2, 4] give added [4] and candidates [1,
                 // 3].
                 removedDataSetIds = initialAppDataSetIds.Where(w => !requestDataSetIds.Contains(w)).ToArray();
-                // Datasets of type ZaldeTecQbQuery are never unlinked here, even when the request
+                // Query-built model tables (type Aggregate) are never unlinked here, even when the request
                 // leaves them out. Only rows in the loaded collection can be removed, so a
                 // candidate id with no ApplicationDataSet row drops out at this step.
                 removedApplicationDataSets = application.ApplicationDataSets
-                    .Where(w => removedDataSetIds.Contains(w.DataSetId) && w.DataSet.Type != EtlTableType.ZaldeTecQbQuery).ToArray();
+                    .Where(w => removedDataSetIds.Contains(w.DataSetId) && w.DataSet.Type != EtlTableType.Aggregate).ToArray();
                 // Reassigned so that the Remove messages carry only the ids that are really
-                // deleted. For example, if dataset 3 is a ZaldeTecQbQuery, removedDataSetIds
+                // deleted. For example, if dataset 3 is an Aggregate table, removedDataSetIds
                 // becomes [1].
                 removedDataSetIds = removedApplicationDataSets.Select(x => x.DataSetId).ToArray();
             }
