@@ -22,7 +22,9 @@ using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Exceptions.Concrete.Formulas;
 using ZaldeTec.Exceptions.Concrete.ObjectNotFoundExceptions;
+using ZaldeTec.Infrastructure.Extensions;
 using ZaldeTec.Infrastructure.Helpers;
+using ZaldeTec.SerializationTypes.DataSets;
 using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Services;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -85,15 +87,10 @@ namespace ZaldeTec.ApiControllers.DataSets
             
             _formulasService.PrepareDataFlatDataConfig(dashboardItem.FlatDataConfigs, dashboardItem.DataConfigAdditional, dashboard.ApplicationId, true);
 
-            // Excel export and correlation analysis skip the row-limit check. For the other types
-            // a handler without a QueryLimit yields 0 through GetValueOrDefault.
-            if (dashboardItem.GraphType is not (
-                    Database.Models.Enums.GraphType.ExportDataToExcel
-                    or Database.Models.Enums.GraphType.CorrelationAnalisis))
-            {
-                var queryLimit = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(dashboardItem.GraphType).QueryLimit.GetValueOrDefault();
-                dashboardItem.ViewOptions?.CheckValues(queryLimit);
-            }
+            // Every graph type gets the row-limit check; a handler without a QueryLimit yields 0
+            // through GetValueOrDefault.
+            var queryLimit = GraphTypeHandlerHelper.GetGraphTypeHandlerByType(dashboardItem.GraphType).QueryLimit.GetValueOrDefault();
+            dashboardItem.ViewOptions?.CheckValues(queryLimit);
 
             var extraHintsValidationResult = ValidateExtraHint(dashboardItem.DataConfigAdditional?.ExtraHints);
             if (extraHintsValidationResult?.Status == Core.Operations.StatusOperation.Exception)
@@ -263,7 +260,7 @@ namespace ZaldeTec.ApiControllers.DataSets
                 DataSourceType = source.DataSourceType.ToString(),
                 Category = source.Category.ToString(),
                 DataSets = source.DataSets
-                    .Where(s => s.Type != EtlTableType.Table)
+                    .Where(s => s.Type != EtlTableType.Aggregate)
                     .Select(set => new DataSetTree
                     {
                         Id = set.Id,
