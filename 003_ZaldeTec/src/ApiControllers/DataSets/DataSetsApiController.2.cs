@@ -84,7 +84,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
                                                                                                                    dashboardItemTyped.TypedDataConfigAdditional?.AppliedDrill));   
         }
 
-        // This stays empty on the ticket path and is passed as is to ApplyRestrictionsAsync.
+        // This stays empty on the ticket path and is passed as is to CheckIfCurrentUserCanUseDashboardAdditionalConfigsAsync.
         string userId = string.Empty;
 
         // ресурс дашборда, обязательный для получения флага IsAuthNeeded
@@ -239,7 +239,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         {
             // Row and field restrictions are applied before the data set access check. Any other
             // status than the three handled falls through without adding warnings.
-            var insertResult = await ApplyRestrictionsAsync(fields, dashboardItem, dashboard.Application, userId, cToken);
+            var insertResult = await CheckIfCurrentUserCanUseDashboardAdditionalConfigsAsync(dashboardItem, fields, dashboard.Application, userId, cToken);
             switch (insertResult.Status)
             {
                 case StatusOperation.Exception:

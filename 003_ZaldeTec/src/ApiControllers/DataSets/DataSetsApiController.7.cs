@@ -4,6 +4,7 @@ using ZaldeTec.Core.Operations;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.DashboardItem;
 using ZaldeTec.Exceptions.Concrete;
+using ZaldeTec.SerializationTypes.DashboardItem;
 using ZaldeTec.Services.SectionAccess.OperationResults;
 using ZaldeTec.ViewModels.Dashboard.Item;
 
@@ -18,15 +19,15 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
 
         // Includes fields used by formulas so that hidden fields cannot be reached through a
         // formula.
-        List<DataSetFieldDTO> fieldsFromFormula = fields.Union(this.formulaFieldService.GetAllFieldsFromFormulas(dashboardItem, app.Id)).ToList();
+        List<DataSetFieldDTO> fieldsFromFormula = fields.Union(_formulasService.GetAllFieldsFromFormulas(dashboardItem, app.Id)).ToList();
 
         //preveri za restrikcije za sectione
-        if (this.userContext.SectionAccessTables.Any())
+        if (_applicationDataContainer.SectionAccessTables.Any())
         {
             // Only the first section access table is used.
-            SectionAccessTableDTO sectionAccessTableDto = this.userContext.SectionAccessTables.First();
+            SectionAccessTableDTO sectionAccessTableDto = _applicationDataContainer.SectionAccessTables.First();
 
-            var restrictionsResult = await this.sectionAccessService.GetDashboardRestrictionsForUserAsync(sectionAccessTableDto, fieldsFromFormula, userId, app.Id, cToken);
+            var restrictionsResult = await _sectionAccessTablesFacade.GetDashboardRestrictionsForUserAsync(sectionAccessTableDto, fieldsFromFormula, userId, app.Id, cToken);
 
             if (restrictionsResult.Status == SectionAccessResultStatus.AccessDenied)
                 return OperationResult.AccessDenied<List<string>>();
@@ -38,10 +39,10 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
         }
         else
         {
-            if (await this.rowLevelSecurityService.UserHasOmitsOnFieldsAsync(fieldsFromFormula, app.ExternalId, cToken))
+            if (await _restrictionsService.UserHasOmitsOnFieldsAsync(fieldsFromFormula, app.ExternalId, cToken))
                 return OperationResult.AccessDenied<List<string>>();
 
-            dashboardItem.DataConfigAdditional.RlsFilters = await this.rowLevelSecurityService.GetApplicationRlsForCurrentUserAsync(app.ExternalId, cToken);
+            dashboardItem.DataConfigAdditional.RlsFilters = await _restrictionsService.GetApplicationRlsForCurrentUserAsync(app.ExternalId, cToken);
         }
 
         try
@@ -49,7 +50,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             // Runs after RlsFilters is set so that the security filters are checked against the
             // item too. A true result only adds a notice; the specific exception fails the whole
             // call.
-            if (await this.dashboardFilterService.RemoveInapplicableFiltersAsync(dashboardItem.DataConfigAdditional.RlsFilters!, dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, app.Id, true))
+            if (await _dataConfigService.RemoveInapplicableFiltersAsync(dashboardItem.DataConfigAdditional.RlsFilters!, dashboardItem.DataConfigs, dashboardItem.DataConfigAdditional, app.Id, true))
                 restrictionsInformations.Add(specifiedFieldsCouldNotBeConnected);
 
             List<DataFilterGroup>? rlsFilters = dashboardItem.DataConfigAdditional.RlsFilters;
@@ -58,7 +59,7 @@ public sealed partial class DataSetsApiController : DataSetsApiControllerBase
             {
                 // Appends to the caller's fields list the fields used by RLS filters that it does
                 // not already hold, so the caller sees the list grow.
-                IEnumerable<DataSetFieldDTO>? rlsFields = this.userContext.DataSetFields.Where(x => rlsFilters.SelectMany(y => y.DataFilters).Select(y => y.Properties.Id).Except(fields.Select(y => y.Id)).Contains(x.Id));
+                IEnumerable<DataSetFieldDTO>? rlsFields = _applicationDataContainer.DataSetFields.Where(x => rlsFilters.SelectMany(y => y.DataFilters).Select(y => y.Properties.Id).Except(fields.Select(y => y.Id)).Contains(x.Id));
                 fields.AddRange(rlsFields);
             }
         }

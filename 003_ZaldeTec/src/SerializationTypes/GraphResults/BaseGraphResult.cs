@@ -35,4 +35,10 @@ public class BaseGraphResult
     /// Facts about the data, e.g. that series were cut to the limit.
     /// </summary>
     public Metadata? Metadata { get; set; }
+
+    /// <summary>
+    /// Notices for the user, e.g. that filters the item's fields could not be connected to were
+    /// dropped; null when there are none.
+    /// </summary>
+    public List<string>? Warnings { get; set; }
 }
