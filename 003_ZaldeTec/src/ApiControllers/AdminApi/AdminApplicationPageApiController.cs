@@ -463,7 +463,7 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 		}
 		catch (Exception e)
 		{
-			return BadRequest(new ResponsePack<string>(e.Message));
+			return BadRequest(new ErrorResponse(e.Message));
 		}
 		// The file name is passed again with the parsed model, so the service can work with the
 		// stored archive.
@@ -487,10 +487,10 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 	
 	/// <summary>
 	/// Resolved on every access rather than cached in the constructor. This controller only ever
-	/// asks for ProcessType.Admin.
+	/// asks for ProcessType.Ordinary (the export runs within the admin's request).
 	/// </summary>
 	private IApplicationsDataToArchiveFileExporter ApplicationDataToArchiveFileExporter => 
-		_selectionStrategyApplicationDataToArchiveFileExporter.Get(ProcessType.Admin);
+		_selectionStrategyApplicationDataToArchiveFileExporter.Get(ProcessType.Ordinary);
 
 	/// <summary>
 	/// Дублирование приложения (xml, датасорс) в панели во вкладке Реестр приложений.
@@ -688,7 +688,8 @@ public sealed class AdminApplicationPageApiController : ControllerBase
 			case StatusOperation.Exception:
 				// The list of exceptions, when present and non-empty, takes priority over the
 				// single Exception.
-				var exceptions = importResult.Exceptions;
+				// Several collected errors come as the inner exceptions of an AggregateException.
+				var exceptions = (importResult.Exception as AggregateException)?.InnerExceptions;
 				// When Exceptions is null, the lifted comparison null > 0 is false, so a null list
 				// and an empty list both fall through to the single Exception. When there is no
 				// list and no Exception, the response carries a null message.

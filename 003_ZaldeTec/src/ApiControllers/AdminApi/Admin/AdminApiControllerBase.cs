@@ -46,6 +46,7 @@ using ZaldeTec.Services.Interfaces.AppModels;
 using ZaldeTec.Services.RepositoryService;
 using ZaldeTec.Services.Users;
 using ZaldeTec.Swagger.Attributes;
+using ZaldeTec.ViewModels.Admin;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Application.AppExportModels;
 using ZaldeTec.ViewModels.Dashboard.Item;
@@ -380,7 +381,7 @@ public abstract class AdminApiControllerBase : ControllerBase
                 });
             }
 
-            if (!Enum.IsDefined(typeof(ModelRelationshipType), relationship.RelationType))
+            if (!Enum.IsDefined(typeof(Core.Enums.ModelRelationshipType), relationship.RelationType))
             {
                 return BadRequest(new
                 {
@@ -400,10 +401,10 @@ public abstract class AdminApiControllerBase : ControllerBase
                 }
 
                 var parameters = new ModelRelationshipCreationParams(
-                    leftField: relationship.LeftFieldId,
-                    rightField: relationship.RightFieldId,
-                    applicationId: application.Id,
-                    type: ModelsApiControllerBase.Map(relationship.RelationType)
+                    LeftFieldId: relationship.LeftFieldId,
+                    RightFieldId: relationship.RightFieldId,
+                    ApplicationId: application.Id,
+                    Type: ModelsApiControllerBase.Map(relationship.RelationType)
                 );
 
                 _currentUserProviderProxy.OverrideCurrentUserId(relationship.UserId);
@@ -601,9 +602,10 @@ public abstract class AdminApiControllerBase : ControllerBase
     {
         var checkPermissionsForActions = new List<AdminPageType>
         {
-            AdminPageType.NotificationsManagementLicenseExpirationAlertMethodAccess,
-            AdminPageType.NotificationsManagementTableLogsAlertMethodAccess,
-            AdminPageType.NotificationsManagementCefLogsAlertMethodAccess
+            // The licence expiration alert belongs to the licences page, the table and CEF logs
+            // overflow alerts to the logs page.
+            AdminPageType.Licenses,
+            AdminPageType.Logs
         };
         bool permissionToApi = await accessService
             .WithTrace("Check admin notifications permissions")
@@ -745,7 +747,7 @@ public abstract class AdminApiControllerBase : ControllerBase
         var dashboardItemViewModelTypedResult = await dashboardService.CreateDashboardItemInDashboardAsync(
             dashboardItemCreateRequest.DashboardItem,
             dashboardItemCreateRequest.DashboardId,
-            ignoreOwnerEdit: true
+            hasAdminAccess: true
         );
 
         switch (dashboardItemViewModelTypedResult.Status)
@@ -841,7 +843,7 @@ public abstract class AdminApiControllerBase : ControllerBase
     {
         if (string.IsNullOrWhiteSpace(resourceType))
         {
-            parsedResourceType = ResourceType.NotDefined;
+            parsedResourceType = default;
             return false;
         }
 
@@ -853,10 +855,11 @@ public abstract class AdminApiControllerBase : ControllerBase
             "dashboard" => ResourceType.Dashboard,
             "dataset" => ResourceType.DataSet,
             "datasource" => ResourceType.DataSource,
-            _ => ResourceType.NotDefined
+            _ => default
         };
 
-        return parsedResourceType != ResourceType.NotDefined;
+        // ResourceType starts at 1, so the default 0 stands for "not defined".
+        return parsedResourceType != default;
     }
 
     /// <summary>
