@@ -113,7 +113,7 @@ namespace ZaldeTec.Services.ApplicationServices
             // Access is checked for the user named in the model, not for the current request's
             // user.
             var userId = model.UserId;
-            var dataSets = await _applicationService.GetDataSetsByApplicationAsync(application.Id);
+            var dataSets = await _dataSetsService.GetDataSetsByApplicationAsync(application.Id);
             var hasAccessToReadAllDataSets = await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<DataSet, int>(dataSets, AllowOperationType.Read, cToken);
             if (!hasAccessToReadAllDataSets)
             {
