@@ -83,7 +83,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Create)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Create)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>>
             CreateAsync([FromBody] RestrictionRequestViewModel inputData, CancellationToken cToken)
@@ -143,7 +143,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>> UpdateAsync(
             [FromBody] RestrictionRequestViewModel inputData, [FromRoute] int id)
@@ -200,7 +200,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(ErrorResponse), 404)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [CommunityAccess]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionResponseViewModel>> DeleteAsync(
             [FromRoute] int id, CancellationToken cToken = default)
@@ -243,7 +243,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(PagedList<RestrictionExtendedResponseViewModel>), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Update)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Update)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<PagedList<RestrictionExtendedResponseViewModel>>> GetRestrictionPageAsync(
             [FromBody] RestrictionPageRequest request)
@@ -284,7 +284,7 @@ namespace ZaldeTec.ApiControllers
         [ProducesResponseType(typeof(RestrictionExtendedResponseViewModel), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 400)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.RESTRICTIONS, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         public async Task<ActionResult<RestrictionExtendedResponseViewModel>> GetAsync(
             [FromRoute] int id, CancellationToken cToken = default)

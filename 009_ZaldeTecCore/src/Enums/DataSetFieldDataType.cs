@@ -31,4 +31,11 @@ public enum DataSetFieldDataType
 
     [Display(Name = "IndexColumn")]
     IndexColumn,
+
+    /// <summary>
+    /// A geographic (map shape) column; the application related data lists such fields after the
+    /// others. Value 9, after IndexColumn.
+    /// </summary>
+    [Display(Name = "Geography")]
+    Geography = 9,
 }

@@ -34,5 +34,11 @@ public enum FilterType
     MultiSelect,
     DateTree,
     Boundaries,
-    Period
+    Period,
+    /// <summary>
+    /// Restriction filters whose values hold stored ids of a data set or a folder; the restriction
+    /// list turns those ids into readable values.
+    /// </summary>
+    Dataset,
+    Folder
 }

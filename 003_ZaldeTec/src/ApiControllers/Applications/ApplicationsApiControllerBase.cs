@@ -307,12 +307,12 @@ namespace ZaldeTec.ApiControllers.Applications
                 // DataSets list.
                 dataSources = dataSets.Select(set => set.DataSource).Distinct().ToList();
 
-                // Connection-type datasets skip the per-dataset Read check. They are added back
+                // Calendar datasets skip the per-dataset Read check. They are added back
                 // unchanged after the accessible ones, so they always stay in the list.
-                var dss = dataSets.Where(x => x.Type == EtlTableType.Connection).ToList();
+                var dss = dataSets.Where(x => x.Type == EtlTableType.Calendar).ToList();
 
                 var accessibleDataSets = (await AccessCheckerFacade.GetAccessibleResourcesAsync<DataSet, int>(dataSets
-                    .Where(x => x.Type != EtlTableType.Connection).Select(ds => ds.Id), AllowOperationType.Read)).ToList();
+                    .Where(x => x.Type != EtlTableType.Calendar).Select(ds => ds.Id), AllowOperationType.Read)).ToList();
 
                 dataSets = accessibleDataSets.Concat(dss).ToList();
 
