@@ -33,8 +33,8 @@ public enum DataSetFieldDataType
     IndexColumn,
 
     /// <summary>
-    /// A geographic (map shape) column; the application related data lists such fields after the
-    /// others. Value 9, after IndexColumn.
+    /// A geographic data column; the application related data lists such fields after the others.
+    /// Stored as 9, after IndexColumn.
     /// </summary>
     [Display(Name = "Geography")]
     Geography = 9,

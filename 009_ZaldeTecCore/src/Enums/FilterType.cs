@@ -36,8 +36,9 @@ public enum FilterType
     Boundaries,
     Period,
     /// <summary>
-    /// Restriction filters whose values hold stored ids of a data set or a folder; the restriction
-    /// list turns those ids into readable values.
+    /// Restriction filters whose values were picked from a data set or a folder and are stored as
+    /// ids (for omit filters, data set field ids); the restriction list turns them into readable
+    /// values.
     /// </summary>
     Dataset,
     Folder
