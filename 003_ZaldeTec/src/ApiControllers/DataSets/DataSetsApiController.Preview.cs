@@ -18,10 +18,8 @@ using ZaldeTec.Infrastructure.Helpers;
 using ZaldeTec.Models;
 using ZaldeTec.Models.Enums;
 using ZaldeTec.Models.ETL;
-using ZaldeTec.Services.ResourceServices;
 using ZaldeTec.Repositories;
-using static ZaldeTec.Core.Enums.EtlDataTransferJobConstants;
-using static ZaldeTec.Models.SysParameterConstants;
+using ZaldeTec.Services.SectionAccess.OperationResults;
 using System;
 using ZaldeTec.SerializationTypes;
 using ZaldeTec.SerializationTypes.DashboardItem;
@@ -116,7 +114,7 @@ public sealed partial class DataSetsApiController
     /// <response code="422">Authentication error</response>
     /// <response code="500">Internal server error</response>
     [Obsolete]
-    [HttpGet(Constants.Http.MethodName.GetModelTablePreview)]
+    [HttpGet("model-table-preview")]
     [ProducesResponseType(typeof(ModelTablePreviewResultViewModel), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status400BadRequest)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status401Unauthorized)]
@@ -124,10 +122,9 @@ public sealed partial class DataSetsApiController
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status404NotFound)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status422UnprocessableEntity)]
     [ProducesResponseType(typeof(ProblemDetails), StatusCodes.Status500InternalServerError)]
-    [ApiExplorerSettings(GroupName = Constants.ApiVersion.BiApiVersion2p0)]
     public async Task<IActionResult> GetModelTablePreview(
-        [FromQuery(Name = Constants.QueryParameters.ModelTablePreview.DataSetId)] int datasetId,
-        [FromQuery(Name = Constants.QueryParameters.ModelTablePreview.ApplicationId)] Guid applicationId,
+        [FromQuery(Name = "dataset_id")] int datasetId,
+        [FromQuery(Name = "application_id")] Guid applicationId,
         CancellationToken cToken)
     {
         var sectionAccessDataSetExists = false;
@@ -151,7 +148,7 @@ public sealed partial class DataSetsApiController
             EtlTable dataSet;
             bool isSectionAccessTable;
 
-            using (TraceLog.DeriveTraceEventsLogScope("Business checks"))
+            using (_traceEventsLogger.DeriveTraceEventsLogScope("Business checks"))
             {
                 var application = await Db.Applications.AsNoTracking()
                     .Include(a => a.ApplicationDataSets)
@@ -162,11 +159,11 @@ public sealed partial class DataSetsApiController
                     return ResponseHelper.ErrorResponse(LocalizerShared["ApplicationIsNotFound"].ToString(),
                         StatusCodes.Status404NotFound);
 
-                await ApplicationContextService.InitializeAsync(application.Id, cToken);
+                await _applicationDataContainer.InitializeAsync(application.Id, cToken);
 
                 var currentUserId = await UsersService.GetCurrentUserIdAsync(cToken);
 
-                var accessResult = await SectionAccessService.GetAsync(application.Id, cToken);
+                var accessResult = await _sectionAccessTablesService.GetAsync(application.Id, cToken);
 
                 if (accessResult.Status == StatusOperation.Success)
                 {
@@ -176,8 +173,8 @@ public sealed partial class DataSetsApiController
                     // application, not just read rights.
                     if (datasetId == accessResult.Result.Id)
                     {
-                        var haveAppEditAccess = await AccessCheckerFacade.CheckAsync<Application, int>(application.Id,
-                            AllowOperationType.Update, currentUserId, cToken);
+                        var haveAppEditAccess = await AccessCheckerFacade.WithUser(currentUserId).CheckAsync<Application, int>(application.Id,
+                            AllowOperationType.Update, cToken);
 
                         if (!haveAppEditAccess)
                             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
@@ -209,7 +206,7 @@ public sealed partial class DataSetsApiController
 
                 // The application context is initialized a second time here, after the data source
                 // is resolved.
-                await ApplicationContextService.InitializeAsync(application.Id, cToken);
+                await _applicationDataContainer.InitializeAsync(application.Id, cToken);
 
                 dataSet = await Db.EtlTables.AsNoTracking().FirstOrDefaultAsync(x => x.Id == datasetId, cToken);
 
@@ -229,15 +226,15 @@ public sealed partial class DataSetsApiController
                 // user sees.
                 if (!sectionAccessDataSetExists)
                 {
-                    var haveReadAccess = await ResourceService.IsResourceAccessible(currentUserId, ResourceType.App,
-                        application.Id.ToString(), ZaldeTecOperations.Read, cToken);
+                    var haveReadAccess = await AccessCheckerFacade.WithUser(currentUserId).CheckAsync<Application, int>(
+                        application.Id, AllowOperationType.Read, cToken);
 
                     if (!haveReadAccess)
                         return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                             StatusCodes.Status403Forbidden);
 
-                    var resourceAccessChecker = await ResourceService.CheckDataSetAccessibilityAsync(currentUserId,
-                        dataSet.Id, ZaldeTecOperations.Read, dataSet.IsDirect,
+                    var resourceAccessChecker = await DataSetsService.CheckDataSetAccessibilityAsync(new[] { dataSet.Id },
+                        AllowOperationType.Read, currentUserId, _accessSettings.CheckRecursiveDatasetAccess && dataSet is DataSet { IsDirect: true },
                         cToken);
 
                     if (!resourceAccessChecker.Accessible)
@@ -256,7 +253,7 @@ public sealed partial class DataSetsApiController
                         {
                             ColumnAlias = x.ColumnAlias
                         }).ToList();
-                        var omitsResponse = await SectionAccessService.RemoveOmitFieldsForUserAsync(currentUserId,
+                        var omitsResponse = await _sectionAccessTablesService.RemoveOmitFieldsForUserAsync(currentUserId,
                             application.Id, fieldIds, cToken);
 
                         if (omitsResponse.Status != StatusOperation.Success)
@@ -279,8 +276,8 @@ public sealed partial class DataSetsApiController
                                 Dataset = new DataSetPreview
                                 {
                                     Id = dataSet.Id,
-                                    Name = NamingHelper.GetDataSetDisplayName(dataSet),
-                                    Description = dataSet.Description,
+                                    Name = NamingHelper.GetDataSetDisplayName((DataSet)dataSet),
+                                    Description = ((DataSet)dataSet).Description,
                                     DataSourceName = dataSet.DataSource?.Name
                                 }
                             });
@@ -290,27 +287,28 @@ public sealed partial class DataSetsApiController
                         // ones, not the visible ones.
                         fields = fieldIds.Select(x => x.ColumnAlias).Except(dataSetFields.Select(x => x.ColumnAlias))
                             .ToArray();
-                        var rlsResponse = await SectionAccessService.GetApplicationRlsForUserAsync(currentUserId,
-                            application.Id, dataSetFields.Select(x => x.Id), cToken);
+                        var rlsResponse = await _sectionAccessTablesFacade.GetModelPreviewRestrictionsForUserAsync(accessResult.Result,
+                            dataSetFields.Select(x => new DataSetFieldDTO { Id = x.Id, ColumnAlias = x.ColumnAlias }).ToList(),
+                            currentUserId, application.Id, cToken);
 
                         // AccessDenied means no row-level rule lets the user see any rows, so it is
                         // treated as access denied rather than as no filtering.
-                        if (rlsResponse.Status == StatusOperation.AccessDenied)
+                        if (rlsResponse.Status == SectionAccessResultStatus.AccessDenied)
                         {
                             return ResponseHelper.ErrorResponse(LocalizerShared["AccessDenied"].ToString(),
                                 StatusCodes.Status403Forbidden);
                         }
 
-                        if (rlsResponse.Status != StatusOperation.Success)
+                        if (rlsResponse.Status != SectionAccessResultStatus.Success)
                         {
                             return ResponseHelper.ErrorResponse(rlsResponse.Message);
                         }
 
-                        dataFilterGroups = rlsResponse.Result;
+                        dataFilterGroups = rlsResponse.Result.RlsFilters;
                     }
                     else
                     {
-                        var omitFieldIds = await RlsService.GetOmitFieldsIdsAsync(datasetId, application.ExternalId,
+                        var omitFieldIds = await _restrictionsService.GetOmitFieldsIdsAsync(datasetId, application.ExternalId,
                             cToken);
 
                         var fieldAliases = new List<string>(dataSetFields.Select(f => f.ColumnAlias));
@@ -327,8 +325,8 @@ public sealed partial class DataSetsApiController
                                 Dataset = new DataSetPreview
                                 {
                                     Id = dataSet.Id,
-                                    Name = NamingHelper.GetDataSetDisplayName(dataSet),
-                                    Description = dataSet.Description,
+                                    Name = NamingHelper.GetDataSetDisplayName((DataSet)dataSet),
+                                    Description = ((DataSet)dataSet).Description,
                                     DataSourceName = dataSet.DataSource?.Name
                                 }
                             });
@@ -336,7 +334,7 @@ public sealed partial class DataSetsApiController
 
                         fields = fieldsAliasesForExclusion.Except(dataSetFields.Select(x => x.ColumnAlias)).ToArray();
                         dataFilterGroups =
-                            await RlsService.GetApplicationRlsForCurrentUserAsync(application.ExternalId, cToken);
+                            await _restrictionsService.GetApplicationRlsForCurrentUserAsync(application.ExternalId, cToken);
                     }
                 }
             }
@@ -345,7 +343,7 @@ public sealed partial class DataSetsApiController
             // current calendar.
             if (dataSet.Type == EtlTableType.Calendar)
             {
-                await MasterCalendarService.RefreshCalendarAsync(dataSet.Id, cToken: cToken);
+                await _calendarDataSetsService.RefreshCalendarAsync(dataSet.Id, cToken: cToken);
             }
 
             // Row-level filters and excluded field aliases are applied by the query service. For
@@ -377,8 +375,8 @@ public sealed partial class DataSetsApiController
                     Id = dataSet.Id,
                     Name = isSectionAccessTable
                         ? LocalizerShared["SectionAccessTable"]
-                        : NamingHelper.GetDataSetDisplayName(dataSet),
-                    Description = isSectionAccessTable ? string.Empty : dataSet.Description,
+                        : NamingHelper.GetDataSetDisplayName((DataSet)dataSet),
+                    Description = isSectionAccessTable ? string.Empty : ((DataSet)dataSet).Description,
                     DataSourceName = dataSet.DataSource?.Name,
                     LastSuccessReload = lastSuccessfulDateEnd
                 },
@@ -408,9 +406,9 @@ public sealed partial class DataSetsApiController
         {
             return ResponseHelper.ErrorResponse(e.Message, StatusCodes.Status500InternalServerError);
         }
-        catch (TokenMissingException e) when (e.Action is ActionReceiveToken.Redirect)
+        catch (TokenMissingException e) when (e.Action is SerializationTypes.Enums.ActionReceiveToken.Redirect)
         {
-            Logger.LogTrace("Redirect to get TGS for external service.");
+            _logger.LogTrace("Redirect to get TGS for external service.");
 
             // The callback query is nested inside callbackLink, so the ampersand between
             // dataset_id and application_id is written as %26 to stay part of the callback.
@@ -426,7 +424,7 @@ public sealed partial class DataSetsApiController
             // Any other failure is recorded on the trace log and reported as 400 with the
             // exception message. This includes TokenMissingException when its action is not
             // Redirect.
-            TraceLog.Exception = ex;
+            _traceEventsLogger.Exception = ex;
             return ResponseHelper.ErrorResponse(ex.Message, StatusCodes.Status400BadRequest);
         }
     }
