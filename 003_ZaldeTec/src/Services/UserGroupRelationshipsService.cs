@@ -13,6 +13,8 @@ using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Mediators.Interfaces;
 using ZaldeTec.Services.Interfaces;
+using ZaldeTec.UserAuth;
+using ZaldeTec.ViewModels.Users;
 
 namespace ZaldeTec.Services
 {
@@ -107,6 +109,52 @@ namespace ZaldeTec.Services
             {
                 return OperationResult.Error(e);
             }
+        }
+
+        /// <inheritdoc/>
+        public async Task<List<int>> UpdateUserClaimsAsync(ZaldeTecUser user, EditUserViewModel model, CancellationToken cToken = default)
+        {
+            // Read before anything is written, so the caller can compare them with the request.
+            var currentGroups = await GetUserGroupsIdsAsync(user.Id);
+
+            // DisplayName falls back to the login name when it is null or empty, as on creation.
+            user.UserName = model.Name;
+            user.DisplayName = string.IsNullOrEmpty(model.DisplayName) ? model.Name : model.DisplayName;
+            user.Email = model.Email;
+            user.IsActive = model.IsActive;
+            var updateResult = await _userManager.UpdateAsync(user);
+            if (!updateResult.Succeeded)
+                throw new InvalidOperationException(string.Join(", ", updateResult.Errors.Select(s => s.Description)));
+
+            var claimsHelper = new UserClaimsHelper(_userManager, user);
+            await claimsHelper.UpdatePassChangeRequiredClaim(model.ForceChangeOnLogin);
+            await claimsHelper.UpdateActiveDirectoryAuthClaim(model.UseActiveDirectoryAuthentication);
+
+            // The directory login is linked as on creation, unless the user already has it. Other
+            // directory logins are kept, as the directory import keeps them.
+            if (model.UseActiveDirectoryAuthentication && !string.IsNullOrEmpty(model.ActiveDirectoryUserSid))
+            {
+                var userLogins = await _userManager.GetLoginsAsync(user);
+                if (!userLogins.Any(l => l.LoginProvider == "Active Directory" && l.ProviderKey == model.ActiveDirectoryUserSid))
+                {
+                    var addLoginResult = await _userManager.AddLoginAsync(user,
+                        new UserLoginInfo("Active Directory", model.ActiveDirectoryUserSid, model.ActiveDirectoryUserName));
+                    if (!addLoginResult.Succeeded)
+                        throw new InvalidOperationException(string.Join(", ", addLoginResult.Errors.Select(s => s.Description)));
+                }
+            }
+
+            // A null Groups leaves the memberships as they are; an empty array removes them all.
+            if (model.Groups != null)
+            {
+                var groupsResult = await AddOrUpdateGroupToUserAsync(user.Id, model.Groups, cToken);
+                if (groupsResult.Status == StatusOperation.Aborted)
+                    cToken.ThrowIfCancellationRequested();
+                if (groupsResult.Status != StatusOperation.Success)
+                    throw groupsResult.Exception ?? new InvalidOperationException(groupsResult.Status.ToString());
+            }
+
+            return currentGroups;
         }
 
         /// <summary>

@@ -480,6 +480,23 @@ public sealed class UsersService : IUsersService, ICurrentUserProvider
         return new PasswordValidationResult(true, null, null);
     }
 
+    /// <summary>
+    /// Checks an edit of a user against the other users: the name and a non-empty email must not
+    /// belong to another account. Like the password checks, only the first failure is returned;
+    /// the result carries the audit text and the localized error.
+    /// </summary>
+    public PasswordValidationResult ValidateUserParameters(EditUserViewModel model)
+    {
+        // Compared against the normalized columns by upper-casing the input, as user creation does.
+        if (_userManager.Users.Any(u => u.Id != model.Id && u.NormalizedUserName == model.Name.ToUpper()))
+            return new PasswordValidationResult(false, "User name is already used", _userManager.ErrorDescriber.DuplicateUserName(model.Name).Description);
+
+        if (!string.IsNullOrEmpty(model.Email) && _userManager.Users.Any(u => u.Id != model.Id && u.NormalizedEmail == model.Email.ToUpper()))
+            return new PasswordValidationResult(false, "Email is already used", _localizer["EmailIsAlreadyUsedErrorMessage"]);
+
+        return new PasswordValidationResult(true, null, null);
+    }
+
     public async Task ExecuteUpdateUserBlockedUntil(string userId)
     {
         var userLockoutEnd = await GetAllUsers

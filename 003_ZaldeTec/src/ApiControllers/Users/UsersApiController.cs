@@ -44,6 +44,7 @@ using ZaldeTec.Exceptions.Concrete;
 using ZaldeTec.Services.Interfaces;
 using IAuditService = ZaldeTec.Audit.Services.Interfaces.IAuditService;
 using ZaldeTec.ViewModels.Users;
+using ZaldeTec.ViewModels.Paginator;
 using CookieOptions = Microsoft.AspNetCore.Http.CookieOptions;
 
 namespace ZaldeTec.ApiControllers.Users

@@ -373,6 +373,54 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         await dataWarehouse.LoadDataAsync(etlTable, userId, etlLogger, startFromCrone, eventsPublisher, cToken);
     }
 
+    /// <summary>
+    /// QVD data reaches the temp table with hashed column names and the raw names in its first row
+    /// (see QvdDataHandler and the folder loader's is_hashed_titles step). A QVD data set therefore
+    /// needs a header transformation as its first step; one is added, owned by the starting user or
+    /// else by the data set's owner, when the data set has none. Other data sets are left as they are.
+    /// </summary>
+    private async Task ApplyQvdTransformationAsync(DataSet dataSet, string userId, CancellationToken cToken)
+    {
+        // A folder data set names its file type in the file_type parameter.
+        var fileType = await DatabaseContext.DataSetParameters
+            .Where(p => p.EtlTableId == dataSet.Id && p.Name == "file_type")
+            .Select(p => p.Value)
+            .FirstOrDefaultAsync(cToken);
+        var isQvd = dataSet.DataSource?.DataSourceType == DataSourceType.QVD
+                    || (Enum.TryParse<DataSourceType>(fileType, out var parsedFileType) && parsedFileType == DataSourceType.QVD);
+        if (!isQvd)
+        {
+            return;
+        }
+
+        var headerType = SerializationTypes.Enums.DataSetTransformationType.header.ToString();
+        var transformations = await DatabaseContext.DataSetTransformations
+            .Where(t => t.EtlTableId == dataSet.Id)
+            .ToListAsync(cToken);
+        if (transformations.Any(t => t.TransformType == headerType))
+        {
+            return;
+        }
+
+        // The header goes first, so every existing step moves one place down.
+        foreach (var transformation in transformations)
+        {
+            transformation.SortOrder++;
+        }
+
+        DatabaseContext.DataSetTransformations.Add(new DataSetTransformation
+        {
+            EtlTableId = dataSet.Id,
+            OwnerId = userId ?? dataSet.OwnerId,
+            SortOrder = 1,
+            HasError = false,
+            TransformType = headerType,
+            TimeStamp = DateTime.UtcNow,
+            TransformationTyped = new Database.Models.TransformParameters()
+        });
+        await DatabaseContext.SaveChangesAsync(cToken);
+    }
+
     private Task ProceedIncrementalEtlTransferAsync(IIncrementalContext context,
         IncrementalLoadContext incLoadingContext, IEtlReloadingLogger etlLogger,
         IPublisher eventsPublisher, CancellationToken cToken)

@@ -331,6 +331,11 @@ public interface IUserGroupRelationshipsService
 	/// inactive has no default.
 	/// </summary>
 	System.Threading.Tasks.Task<ZaldeTec.Core.Operations.IOperationResult> BulkChangeUsersGroupsAndInactiveFieldAsync(string[] usersIds, int[] groupsIds, bool inactive, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken));
+	/// <summary>
+	/// Writes an edit of the user: account fields, claims, the Active Directory login and the
+	/// groups. Returns the user's group ids as they were before the edit.
+	/// </summary>
+	System.Threading.Tasks.Task<System.Collections.Generic.List<int> > UpdateUserClaimsAsync(ZaldeTec.Database.Entities.Identity.ZaldeTecUser user, ZaldeTec.ViewModels.Users.EditUserViewModel model, System.Threading.CancellationToken cToken = default(System.Threading.CancellationToken));
 }
 
 public interface IUserSessionManager

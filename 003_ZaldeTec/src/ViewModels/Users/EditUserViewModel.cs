@@ -15,5 +15,13 @@ namespace ZaldeTec.ViewModels.Users
         public string ActiveDirectoryUserSid { get; set; }
         public string ActiveDirectoryUserName { get; set; }
         public bool UseActiveDirectoryAuthentication { get; set; }
+        /// <summary>
+        /// Requires a new password at the next login, as on user creation.
+        /// </summary>
+        public bool ForceChangeOnLogin { get; set; }
+        /// <summary>
+        /// Blocks the user's active tokens and clears their session after the edit.
+        /// </summary>
+        public bool LogoutAllSessions { get; set; }
     }
 }

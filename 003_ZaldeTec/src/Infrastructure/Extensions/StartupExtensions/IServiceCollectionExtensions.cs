@@ -491,6 +491,8 @@ public static class IServiceCollectionExtensions
 		services.AddScoped<DashboardItemFilterService>();
 		services.AddScoped<VisualizationService>();
 		services.AddScoped<IUserGroupRelationshipsService, UserGroupRelationshipsService>();
+		services.AddScoped<IPutParticipantsInGroupsJob, PutParticipantsInGroupsJob>();
+		services.AddScoped<ISendUserInfoJob, SendUserInfoJob>();
 		services.AddScoped<IDataConfigService, DataConfigService>();
 		services.AddScoped<ILdapCronSettingsService, LdapCronSettingsService>();
 		services.AddScoped<IUserFailedAccessHandler, UserFailedAccessHandler>();

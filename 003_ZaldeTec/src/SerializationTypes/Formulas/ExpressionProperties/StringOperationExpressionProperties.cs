@@ -1,3 +1,4 @@
+using ZaldeTec.Core.Enums.Function;
 using ZaldeTec.Core.Interfaces.Formulas.Expression;
 using ZaldeTec.Core.Interfaces.Formulas.ExpressionProperties;
 
@@ -11,6 +12,12 @@ public record struct StringOperationExpressionProperties(
     public int Level { get; } = Level;
 
     public string? Expression { get; set; } = Expression;
+
+    /// <summary>
+    /// Unlike the Start* string functions, this generic string operation carries no fixed function,
+    /// so the function type is held as data.
+    /// </summary>
+    public FunctionType FunctionType { get; init; }
 
     /// <summary>
     /// The struct copy is independent, and strings are immutable, so sharing Expression suffices.
