@@ -402,7 +402,9 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
             return;
         }
 
-        // The header goes first, so every existing step moves one place down.
+        // The header takes the place of the first step, and every existing step moves one place
+        // down, whether the steps count from 0 or from 1.
+        var headerSortOrder = transformations.Count == 0 ? 1 : transformations.Min(t => t.SortOrder);
         foreach (var transformation in transformations)
         {
             transformation.SortOrder++;
@@ -412,7 +414,7 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
         {
             EtlTableId = dataSet.Id,
             OwnerId = userId ?? dataSet.OwnerId,
-            SortOrder = 1,
+            SortOrder = headerSortOrder,
             HasError = false,
             TransformType = headerType,
             TimeStamp = DateTime.UtcNow,
