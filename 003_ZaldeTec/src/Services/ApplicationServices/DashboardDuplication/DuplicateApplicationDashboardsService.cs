@@ -73,23 +73,14 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
         {
             cToken.ThrowIfCancellationRequested();
 
-            // The last item's Order becomes lastOrder for each new item, or 0 when the dashboard
-            // has no items.
-            var (lastItem, _) = dashboard.Items.SetOrder();
-
             var newAppDashboard = new Dashboard
             {
                 OwnerId = dashboard.OwnerId,
                 Application = context.DuplicatedApplication,
-                IsJSTreeView = dashboard.IsJSTreeView,
                 IsPublic = dashboard.IsPublic,
-                IsDeleted = dashboard.IsDeleted,
-                CreatedDate = dashboard.CreatedDate,
                 Name = dashboard.Name,
                 SortOrder = dashboard.SortOrder,
-                IsSystem = dashboard.IsSystem,
-                Type = dashboard.Type,
-                DocumentType = dashboard.DocumentType
+                Type = dashboard.Type
             };
 
             _db.Dashboards.Add(newAppDashboard);
@@ -98,6 +89,14 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
             foreach (var item in dashboard.Items)
             {
                 cToken.ThrowIfCancellationRequested();
+
+                // The source items come without their fields; load them with their dimension,
+                // measure and expression.
+                await _db.Entry(item).Collection(x => x.DashboardItemFields).Query()
+                    .Include(x => x.DashboardItemDimension)
+                    .Include(x => x.DashboardItemMeasure)
+                    .ThenInclude(x => x!.Expression)
+                    .LoadAsync(cToken);
 
                 // Keyed by original field id. The copied dimension and measure ids serve only as
                 // lookup keys for the clones attached below.
@@ -152,7 +151,7 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                     cToken.ThrowIfCancellationRequested();
 
                     expressionIdMapping.Add(expression.Key, expression.Value);
-                    context.NewApplicationConfiguration.Expressions.Add(expression.Value);
+                    _db.Set<Expression>().Add(expression.Value);
                 }
 
                 // Replaces the original dimension and measure instances with their clones so that
@@ -170,7 +169,7 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                     if (newField.DashboardItemMeasureId is not null)
                         newField.DashboardItemMeasure = itemCloneMeasures[newField.DashboardItemMeasureId.Value];
 
-                    context.NewApplicationConfiguration.DashboardItemFields.Add(newField);
+                    _db.Set<DashboardItemField>().Add(newField);
 
                     newDashboardItemFieldsWithOrigIds.Add(old, newField);
                 }
@@ -179,26 +178,29 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                 {
                     cToken.ThrowIfCancellationRequested();
 
-                    context.NewApplicationConfiguration.DashboardItemDimensions.Add(c.Value);
+                    _db.Set<DashboardItemDimension>().Add(c.Value);
                 }
 
                 foreach (var c in itemCloneMeasures)
                 {
                     cToken.ThrowIfCancellationRequested();
 
-                    context.NewApplicationConfiguration.DashboardItemMeasures.Add(c.Value);
+                    _db.Set<DashboardItemMeasure>().Add(c.Value);
                 }
 
                 var newRdlItem = item.ToNewDashboardItem(
-                    lastOrder: lastItem?.Order ?? 0,
                     dashboard: newAppDashboard,
                     fieldsMapping: fields,
                     expressionsMapping: expressionIdMapping,
                     publicMeasures: context.ExpressionsPublicMapping);
 
-                context.NewApplicationConfiguration.MeasureExpressions.AddRange(newRdlItem.MeasureExpressions);
-
                 originalToNewDashboardItemMapping.Add(item.Id, newRdlItem);
+            }
+
+            // Each copied child joins its copied parent's ChildItems, read below to set ParentItemId.
+            foreach (var child in dashboard.Items.Where(i => i.ParentItemId.HasValue && originalToNewDashboardItemMapping.ContainsKey(i.ParentItemId.Value)))
+            {
+                originalToNewDashboardItemMapping[child.ParentItemId!.Value].ChildItems.Add(originalToNewDashboardItemMapping[child.Id]);
             }
 
             // New items are added to the context through the new dashboard's Items collection.
@@ -213,25 +215,11 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                 .Where(w => w.DashboardItem.Dashboard.Id == dashboard.Id)
                 .Include(x => x.DashboardItem)
                 .ThenInclude(x => x.Dashboard)
-                .ThenInclude(x => x.Application.Cultures)
-                .Include(x => x.Explorations)
-                .ThenInclude(x => x.ChildItems)
-                .ThenInclude(x => x.Explorations)
-                .ThenInclude(x => x.ChildItems)
-                .ThenInclude(x => x.Explorations)
-                .Include(x => x.Explorations)
-                .ThenInclude(x => x.Exploration)
-                .ThenInclude(x => x.ChildItems)
-                .ThenInclude(x => x.Explorations)
-                .ThenInclude(x => x.ChildItems)
-                .ThenInclude(x => x.Explorations)
-                .Include(x => x.TableViewSettings)
-                .ThenInclude(x => x!.Sorts)
                 .AsSplitQuery()
                 .AsNoTracking()
                 .ToListAsync(cToken);
 
-            // Explorations reuses the instances loaded above; it does not build new ones.
+            // Explorations reuses the document loaded above; it does not build a new one.
             var newBaseSettings = baseSettingsForDup.ToDictionary(s => s.Id, s => new DashboardItemBaseViewSettings()
             {
                 DashboardItemId = originalToNewDashboardItemMapping[s.DashboardItemId].Id,
@@ -303,11 +291,15 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
 
                 _db.Set<DashboardItemButtonViewSettings>().AddRange(buttonSettings.Values);
 
-                if (baseSetting.TableViewSettings is not null)
+                // The sorts of the item's fields.
                 {
                     // The field lookup throws when a sort's field was not copied. A target field
                     // without a mapping keeps its original id.
-                    var sorts = baseSetting.TableViewSettings.Sorts.ToDictionary(x => x.Id, x => new DashboardItemSort()
+                    var sorts = (await _db.Set<DashboardItemSort>()
+                            .Where(x => x.DashboardItemField.DashboardItemId == baseSetting.DashboardItemId)
+                            .AsNoTracking()
+                            .ToListAsync(cToken))
+                        .ToDictionary(x => x.Id, x => new DashboardItemSort()
                     {
                         DashboardItemFieldId = newDashboardItemFieldsWithOrigIds[x.DashboardItemFieldId].Id,
                         SortType = x.SortType,
@@ -404,49 +396,36 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
 
         await _db.SaveChangesAsync(cToken);
 
-        // The rules are changed in place on the source configuration, and that same collection is
-        // then assigned to the new application. A SourceFieldId outside the copied fields makes
-        // the indexer throw KeyNotFoundException.
-        if (context.SourceApplicationConfigurations.ConditionalFormats is not null)
+        // The conditional formats and displays of the copied items are copied onto the new items;
+        // the services rebind the rules' source fields to the new items' fields.
+        if (!originalToNewDashboardItemMapping.IsNullOrEmpty())
         {
-            context.SourceApplicationConfigurations.ConditionalFormats
-                .OfType<LineSettingsConditionalFormat>()
-                .SelectMany(format => format.Rules)
-                .ToList()
-                .ForEach(rule =>
-                {
-                    rule.SourceFieldId = newDashboardItemFieldsWithOrigIds[rule.SourceFieldId].Id;
-                });
-
-            context.SourceApplicationConfigurations.ConditionalFormats
-                .OfType<MarkSettingsConditionalFormat>()
-                .SelectMany(format => format.Rules)
-                .ToList()
-                .ForEach(rule =>
-                {
-                    rule.SourceFieldId = newDashboardItemFieldsWithOrigIds[rule.SourceFieldId].Id;
-                });
-
-            context.NewApplicationConfiguration.ConditionalFormats = context.SourceApplicationConfigurations.ConditionalFormats;
-        }
-
-        if (context.SourceApplicationConfigurations.ConditionalDisplays is not null)
-        {
-            // The source collection instance is assigned as it is, with no copy.
-            context.NewApplicationConfiguration.ConditionalDisplays = context.SourceApplicationConfigurations.ConditionalDisplays;
+            await _conditionalFormatService.DuplicateFormatsAsync(originalToNewDashboardItemMapping, cToken);
+            await _conditionalDisplayService.DuplicateDisplaysAsync(originalToNewDashboardItemMapping, cToken);
         }
 
         // Collects the filter ids used by bookmarks and first-visit filters. Duplicate ids do no
         // harm because they only feed a Contains check.
-        foreach (var filterBookmark in context.SourceApplicationConfigurations.FilterBookmarks)
+        var sourceFilterBookmarks = await _db.Set<FilterBookmark>()
+            .Where(x => x.ApplicationId == sourceApplicationId)
+            .Include(x => x.Filters)
+            .AsNoTracking()
+            .ToListAsync(cToken);
+
+        var sourceFirstVisitUserFilters = await _db.Set<UserFilter>()
+            .Where(x => x.ApplicationId == sourceApplicationId)
+            .AsNoTracking()
+            .ToListAsync(cToken);
+
+        foreach (var filterBookmark in sourceFilterBookmarks)
         {
-            foreach (var userFilter in filterBookmark.UserFilters)
+            foreach (var userFilter in filterBookmark.Filters)
             {
                 originalDimensionFilterIds.Add(userFilter.FilterId);
             }
         }
 
-        foreach (var userFilter in context.SourceApplicationConfigurations.FirstVisitUserFilters)
+        foreach (var userFilter in sourceFirstVisitUserFilters)
         {
             originalDimensionFilterIds.Add(userFilter.FilterId);
         }
@@ -473,11 +452,11 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
         await _db.SaveChangesAsync(cToken);
 
         // First-visit filters whose dimension filter was not found in the database are skipped.
-        if (context.SourceApplicationConfigurations.FirstVisitUserFilters.Count > 0)
+        if (sourceFirstVisitUserFilters.Count > 0)
         {
-            var newFirstVisitUserFilters = context.SourceApplicationConfigurations.FirstVisitUserFilters.Where(f => newDimensionFilterOrigIds.ContainsKey(f.FilterId)).ToList();
+            var newFirstVisitUserFilters = sourceFirstVisitUserFilters.Where(f => newDimensionFilterOrigIds.ContainsKey(f.FilterId)).ToList();
 
-            context.NewApplicationConfiguration.FirstVisitUserFilters.AddRange(newFirstVisitUserFilters
+            _db.Set<UserFilter>().AddRange(newFirstVisitUserFilters
                 .Select(f => new UserFilter()
                 {
                     ApplicationId = duplicateApplicationId,
@@ -501,7 +480,7 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
             // A bookmark joins the new dashboard only when its dashboard was copied. A bookmark
             // with no dashboard, or whose dashboard was not copied, is tied to the application
             // alone.
-            if (filterBookmark.DashboardId is not null && origIdToNewDashboardMap.TryGetValue(filterBookmark.DashboardId.Value, out var bookmarkDashboard))
+            if (origIdToNewDashboardMap.TryGetValue(filterBookmark.DashboardId, out var bookmarkDashboard))
             {
                 UpdateBookmarks(newBookmark, context.DuplicatedApplication, bookmarkDashboard);
             }
@@ -519,37 +498,45 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
 
         await ReplaceDashboardItemActionsAsync(origIdToNewBookmarkMap, origIdToNewDashboardMap, origIdToNewImageSettingsMap, origIdToNewButtonSettingsMap, cToken);
 
-        await _appRepo.UpdateAsync(context.DuplicatedApplication!, context.DuplicatedApplication.Id, cToken);
+        await _db.SaveChangesAsync(cToken);
     }
 
     private async Task ReplaceDashboardItemActionsAsync(Dictionary<int, FilterBookmark> origIdToNewBookmarkMap, Dictionary<int, Dashboard> origIdToNewDashboardMap, Dictionary<int, DashboardItemImageViewSettings> origIdToNewImageSettingsMap, Dictionary<int, DashboardItemButtonViewSettings> origIdToNewButtonSettingsMap, CancellationToken cToken)
     {
         cToken.ThrowIfCancellationRequested();
 
-        // The target dashboard must be one copied in this run; any other id makes the lookup throw
-        // KeyNotFoundException.
-        List<ButtonActionOpenDashboard> existingOpenDashboardActions = await _db.Set<ButtonActionOpenDashboard>()
-            .Where(x => origIdToNewButtonSettingsMap.Keys.Contains(x.DashboardItemButtonViewSettingId))
+        // Only actions of the copied buttons and images are copied. An action that opens a
+        // dashboard not copied in this run is left out.
+        List<NavigationAction> existingOpenDashboardActions = await _db.Set<NavigationAction>()
+            .Where(x => (!x.DashboardId.HasValue || origIdToNewDashboardMap.Keys.Contains(x.DashboardId.Value))
+                        && ((x.DashboardItemButtonViewSettingsId.HasValue && origIdToNewButtonSettingsMap.Keys.Contains(x.DashboardItemButtonViewSettingsId.Value))
+                            || (x.DashboardItemImageViewSettingsId.HasValue && origIdToNewImageSettingsMap.Keys.Contains(x.DashboardItemImageViewSettingsId.Value))))
             .AsNoTracking()
             .ToListAsync(cToken);
 
-        _db.Set<ButtonActionOpenDashboard>().AddRange(existingOpenDashboardActions.Select(actionOpenDashboard => new ButtonActionOpenDashboard()
+        _db.Set<NavigationAction>().AddRange(existingOpenDashboardActions.Select(actionOpenDashboard => new NavigationAction()
         {
-            DashboardItemButtonViewSettingId = origIdToNewButtonSettingsMap[actionOpenDashboard.DashboardItemButtonViewSettingId].Id,
-            DashboardId = origIdToNewDashboardMap[actionOpenDashboard.DashboardId].Id
+            DashboardItemActionType = actionOpenDashboard.DashboardItemActionType,
+            DashboardItemButtonViewSettingsId = actionOpenDashboard.DashboardItemButtonViewSettingsId.HasValue ? origIdToNewButtonSettingsMap[actionOpenDashboard.DashboardItemButtonViewSettingsId.Value].Id : null,
+            DashboardItemImageViewSettingsId = actionOpenDashboard.DashboardItemImageViewSettingsId.HasValue ? origIdToNewImageSettingsMap[actionOpenDashboard.DashboardItemImageViewSettingsId.Value].Id : null,
+            DashboardId = actionOpenDashboard.DashboardId.HasValue ? origIdToNewDashboardMap[actionOpenDashboard.DashboardId.Value].Id : null
         }));
 
-        List<ButtonActionApplyFilterBookmark> existingApplyFilterBookmarkActions = await _db.Set<ButtonActionApplyFilterBookmark>()
-            .Where(x => origIdToNewButtonSettingsMap.Keys.Contains(x.DashboardItemButtonViewSettingId))
+        // The target bookmark must be in origIdToNewBookmarkMap, which holds no public or deleted
+        // bookmarks. An action whose bookmark is outside the map is left out.
+        List<DashboardItemBookmarkAction> existingApplyFilterBookmarkActions = await _db.Set<DashboardItemBookmarkAction>()
+            .Where(x => x.FilterBookmarkId.HasValue && origIdToNewBookmarkMap.Keys.Contains(x.FilterBookmarkId.Value)
+                        && ((x.DashboardItemButtonViewSettingsId.HasValue && origIdToNewButtonSettingsMap.Keys.Contains(x.DashboardItemButtonViewSettingsId.Value))
+                            || (x.DashboardItemImageViewSettingsId.HasValue && origIdToNewImageSettingsMap.Keys.Contains(x.DashboardItemImageViewSettingsId.Value))))
             .AsNoTracking()
             .ToListAsync(cToken);
 
-        // The target bookmark must be in origIdToNewBookmarkMap, which holds no public or deleted
-        // bookmarks. A bookmark outside the map makes the lookup throw.
-        _db.Set<ButtonActionApplyFilterBookmark>().AddRange(existingApplyFilterBookmarkActions.Select(actionApplyBookmark => new ButtonActionApplyFilterBookmark()
+        _db.Set<DashboardItemBookmarkAction>().AddRange(existingApplyFilterBookmarkActions.Select(actionApplyBookmark => new DashboardItemBookmarkAction()
         {
-            DashboardItemButtonViewSettingId = origIdToNewButtonSettingsMap[actionApplyBookmark.DashboardItemButtonViewSettingId].Id,
-            FilterBookmarkId = origIdToNewBookmarkMap[actionApplyBookmark.FilterBookmarkId].Id
+            DashboardItemActionType = actionApplyBookmark.DashboardItemActionType,
+            DashboardItemButtonViewSettingsId = actionApplyBookmark.DashboardItemButtonViewSettingsId.HasValue ? origIdToNewButtonSettingsMap[actionApplyBookmark.DashboardItemButtonViewSettingsId.Value].Id : null,
+            DashboardItemImageViewSettingsId = actionApplyBookmark.DashboardItemImageViewSettingsId.HasValue ? origIdToNewImageSettingsMap[actionApplyBookmark.DashboardItemImageViewSettingsId.Value].Id : null,
+            FilterBookmarkId = origIdToNewBookmarkMap[actionApplyBookmark.FilterBookmarkId!.Value].Id
         }));
 
         await _db.SaveChangesAsync(cToken);
