@@ -79,8 +79,11 @@ public sealed class DuplicateApplicationDashboardsService : IDuplicateApplicatio
                 Application = context.DuplicatedApplication,
                 IsPublic = dashboard.IsPublic,
                 Name = dashboard.Name,
+                Description = dashboard.Description,
+                Icon = dashboard.Icon,
                 SortOrder = dashboard.SortOrder,
-                Type = dashboard.Type
+                Type = dashboard.Type,
+                OriginalId = dashboard.Id
             };
 
             _db.Dashboards.Add(newAppDashboard);
