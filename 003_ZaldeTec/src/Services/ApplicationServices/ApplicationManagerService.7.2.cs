@@ -37,10 +37,10 @@ public sealed partial class ApplicationManagerService
             .Where(a => applicationIds.Contains(a.ExternalId))
             .ToListAsync();
 
-        // Only App-type directories count, so an id of any other directory type gives NotFound.
+        // Only App-type (shared) directories count, so an id of any other directory type gives NotFound.
         var directories = await _db.Directories
             .Where(d => dirrectoryIds.Contains(d.Id) &&
-                        d.DirectoryType == DirectoryType.App)
+                        d.DirectoryType == DirectoryType.Shared)
             .ToListAsync();
 
         //Проверяем найдены ли объекты в базе данных
@@ -58,8 +58,8 @@ public sealed partial class ApplicationManagerService
         // A non-admin may move only applications that all sit in Personal directories, and needs
         // Publish rights on every application or on every target directory.
         if (!isAdmin && !(applications.All(a => a.Directory.DirectoryType == DirectoryType.Personal) &&
-                         (await _accessCheckerFacade.CheckAllAccessResourcesAsync(applications, AllowOperationType.Publish, userId)
-                                       || await _accessCheckerFacade.CheckAllAccessResourcesAsync(directories, AllowOperationType.Publish, userId))))
+                         (await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<Application, int>(applications, AllowOperationType.Publish)
+                                       || await _accessCheckerFacade.WithUser(userId).CheckAllAccessResourcesAsync<Database.Entities.Directory, int>(directories, AllowOperationType.Publish))))
                 return OperationResult.AccessDenied<List<Application>>();
 
 
@@ -68,18 +68,18 @@ public sealed partial class ApplicationManagerService
         return response;
     }
 
-    public async Task<IOperationResult> EditAppRelatedDataAsync(ApplicationRelatedDataViewModel applicationParameters, bool isAdmin, string userId, CancellationToken cToken)
+    public async Task<IOperationResult> SaveApplicationRelatedDataAsync(ApplicationRelatedDataViewModel applicationParameters, string userId, bool isAdmin, CancellationToken cToken = default)
     {
+        // The tracked entity is loaded with the links the related-data save compares and replaces.
         Application? application = await _db.Applications
             .Include(a => a.Directory)
-                .ThenInclude(d => d.ParentDirectory)
-            .Include(a => a.Creater)
-            .ProjectTo<Application>(_mapper.ConfigurationProvider)
-            .SingleOrDefaultAsync(a => a.ExternalId == applicationParameters.ExternalId);
+            .Include(a => a.ApplicationDataSources)
+            .Include(a => a.ApplicationDataSets)
+            .SingleOrDefaultAsync(a => a.ExternalId == applicationParameters.ApplicationId, cToken);
 
-        var isAccessibleAdminEditing = isAdmin && await _adminAccessService.IsResourceAccessibleByAdmin(
-            AdminPageType.Applications, null,
-            AllowOperationType.Update, userId);
+        var isAccessibleAdminEditing = isAdmin && await _adminAccessService.IsMethodAccessible(
+            AdminPageType.Applications,
+            AllowOperationType.Update, userId, cToken);
 
         // An admin without editing rights gets NotFound, not AccessDenied.
         if (application == null || isAdmin && !isAccessibleAdminEditing)
@@ -88,13 +88,10 @@ public sealed partial class ApplicationManagerService
         }
 
         // An admin with editing rights skips the per-application Edit check.
-        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.CheckAccessResourceAsync(application, AllowOperationType.Update, userId, cToken)))
+        if (!isAccessibleAdminEditing && !(await _accessCheckerFacade.WithUser(userId).CheckAsync<Application, int>(application, AllowOperationType.Update, cToken)))
             return OperationResult.AccessDenied();
 
-        (application.Title, application.Description) = (
-            applicationParameters.Title, applicationParameters.Description);
-
-        var response = await _applicationService.EditApplicationRelativeData(application);
+        var response = await _applicationService.SaveApplicationRelatedDataAsync(application, applicationParameters, cToken);
 
         return response;
     }

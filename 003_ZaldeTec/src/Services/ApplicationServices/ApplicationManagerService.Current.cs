@@ -231,5 +231,89 @@ namespace ZaldeTec.Services.ApplicationServices
             using var _ = _traceEventsLogger.DeriveTraceEventsLogScope("Get application resource modifiers");
             return await GetResourceModifierAsync(userId, application, cToken);
         }
+
+        // The admin page's duplication members, copied as they stand from pieces kept out under repeats (they
+        // mix these with members of another code line or repeats of the current pieces, and use fields no
+        // piece declares), under the names the admin page controller calls, mended onto the current members:
+        // from .4.2.cs GetDuplicateAdminApplicationOptionsAsync, from .BulkActions.cs the admin
+        // DuplicateApplicationAsync, from .2.cs BulkDuplicateAsync (there AllowOperationType.Edit, which the
+        // current enum lacks: Update, as the other two checks; StatusOperation.Error/Abort: Exception/Aborted).
+        public async Task<IOperationResult<DuplicateApplicationOptionsDTO>> GetAdminPageDuplicateApplicationsOptionsAsync(
+            AdminDuplicatingApplicationViewModel model, string adminUserId, CancellationToken cToken)
+        {
+            // Duplicate options for administrators require Update permission on the Applications admin
+            // page.
+            var accessable = await _adminAccessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update, adminUserId);
+            if (!accessable) return OperationResult.AccessDenied<DuplicateApplicationOptionsDTO>();
+
+            return await GetDuplicateApplicationOptionsAsync(model, adminUserId, true, cToken);
+        }
+
+        public async Task<IOperationResult<Application>> AdminPageDuplicateApplicationAsync(AdminDuplicatingApplicationViewModel model, string adminUserId, CancellationToken cToken)
+        {
+            return await _adminAccessService.IsMethodAccessible(AdminPageType.Applications, AllowOperationType.Update, adminUserId)
+                    ? await DuplicateApplicationAsync(model, adminUserId, true, cToken)
+                    : (IOperationResult<Application>)OperationResult.AccessDenied<Application>();
+        }
+
+        public async Task<IOperationResult> BulkDuplicateApplicationsAsync(List<Guid> applicationIds, List<string> userIds,
+            bool isAdminApi = false, CancellationToken cToken = default)
+        {
+            // Bulk copying is only available through the admin route.
+            if (!isAdminApi)
+            {
+                return OperationResult.AccessDenied();
+            }
+
+            string? adminUserId = await _usersService.GetCurrentUserIdAsync(cToken);
+
+            if (!await _adminAccessService.IsMethodAccessible(AdminPageType.Applications,
+                    AllowOperationType.Update, adminUserId, cToken: cToken))
+            {
+                return OperationResult.AccessDenied();
+            }
+
+            List<Task<IOperationResult<Application>>> duplicateTasks = new List<Task<IOperationResult<Application>>>();
+            // Distinct on both lists makes one copy per application and user pair, e.g. 2 applications
+            // and 3 users give 6 copies. If either list is empty, nothing is copied and Success is
+            // returned.
+            foreach (var applicationId in applicationIds.Distinct())
+            {
+                foreach (var userId in userIds.Distinct())
+                {
+                    var model = new DuplicatingApplicationViewModel
+                    {
+                        Id = applicationId,
+                        UserId = userId
+                    };
+
+                    Task<IOperationResult<Application>> duplicateTask =
+                        _applicationService.DuplicateApplicationAsync(model, adminUserId, isAdminApi, cToken);
+                    duplicateTasks.Add(duplicateTask);
+                    
+                    // Each copy is awaited before the next one starts, so copies run one at a time.
+                    // The list only keeps the finished tasks so their results can be read afterwards
+                    // without blocking.
+                    await duplicateTask;
+                }
+            }
+            
+            // Every pair is tried even after a failure, and copies already made stay. Only the first
+            // failure, in application-then-user order, decides the result.
+            var notAllowedTask =
+                duplicateTasks.FirstOrDefault(t => t?.Result.Status != StatusOperation.Success);
+            if (notAllowedTask != null)
+            {
+                return notAllowedTask.Result.Status switch
+                {
+                    StatusOperation.AccessDenied => OperationResult.AccessDenied(),
+                    StatusOperation.NotFound => OperationResult.NotFound(),
+                    StatusOperation.Exception => OperationResult.Error(notAllowedTask?.Result.Exception),
+                    StatusOperation.Aborted => OperationResult.Abort(),
+                    _ => throw new ArgumentException()
+                };
+            }
+            return OperationResult.Success();
+        }
     }
 }

@@ -182,7 +182,7 @@ public abstract class AdminDataSetApiControllerBase : ControllerBase
             return ResponseHelper.ErrorResponse(_localizerShared["AccessDenied"].ToString(), 403);
         }
 
-        var oResult = await _applicationManagerService.GetDataSetImportPreviewAsync(id, cToken);
+        var oResult = await _applicationManagerService.GetDataSetPreviewAsync(id, cToken);
 
         // NotFound here returns the localized text as a plain string body, not an ErrorResponse.
         // An unlisted status becomes 400 with the NotSupportedException message.
