@@ -404,7 +404,7 @@ namespace ZaldeTec.ApiControllers.Applications
         [ProducesResponseType(typeof(SuccessResponse), 200)]
         [ProducesResponseType(typeof(ErrorResponse), 403)]
         [ProducesResponseType(typeof(ErrorResponse), 404)]
-        [AccessesDescription(ResourceType.ApplicationDashboardUserFilter, AllowOperationType.Read)]
+        [AccessesDescription(ResourceType.Dashboard, AllowOperationType.Read)]
         [AccessesDescription(ResourceType.Application, AllowOperationType.Read)]
         [ApiTypeDescription(ApiAccessType.Private)]
         [TraceEventsCollecting]
