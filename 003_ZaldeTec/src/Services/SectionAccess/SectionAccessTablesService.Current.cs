@@ -8,7 +8,9 @@
 // and this file holds the class beside .3.cs and .4.cs.
 // The five methods are pointed at the current names: the warehouse handler comes from
 // _dataConnectionHandlerFactory, the access check goes through _accessCheckerFacade.WithUser, and
-// DuplicateAsync's load scheduler needs IEtlService, added as the constructor's last parameter.
+// DuplicateAsync's load scheduler needs IEtlService; EtlService depends on this service through
+// IDataHandlersService, so it is resolved when DuplicateAsync runs, from the service provider that
+// is the constructor's last parameter.
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
@@ -17,6 +19,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -104,7 +107,7 @@ namespace ZaldeTec.Services.SectionAccess
         private readonly IMemoryCache _memoryCache;
         private readonly TimeSpan _snapshotCacheTtl;
         private readonly IAccessCheckerFacade _accessCheckerFacade;
-        private readonly IEtlService _etlService;
+        private readonly IServiceProvider _serviceProvider;
         private const string SECTION_ACCESS_SNAPSHOT_CACHE_KEY_PREFIX = "section-access-snapshot";
         /// <summary>
         /// Positions in each access row returned by the section access query. ACCESS and OMIT sit
@@ -156,7 +159,7 @@ namespace ZaldeTec.Services.SectionAccess
             IMemoryCache memoryCache,
             IOptions<SectionAccessSnapshotCacheSettings> sectionAccessSnapshotCacheSettings,
             IAccessCheckerFacade accessCheckerFacade,
-            IEtlService etlService) : base(db)
+            IServiceProvider serviceProvider) : base(db)
         {
             _usersService = usersService;
             _dataSetRepository = dataSetRepository;
@@ -185,7 +188,7 @@ namespace ZaldeTec.Services.SectionAccess
                 ? sectionAccessSnapshotCacheSettings.Value.AbsoluteExpirationInMinutes
                 : 5);
             _accessCheckerFacade = accessCheckerFacade;
-            _etlService = etlService;
+            _serviceProvider = serviceProvider;
         }
 
         #region Management
@@ -634,7 +637,7 @@ namespace ZaldeTec.Services.SectionAccess
             // duplicate is still returned as Success.
             if (createdTable.LoadScheduler is not null)
             {
-                var schedulerResult = await _etlService.CreateOrChangeEtlSchedulerAsync(new DataSetSchedulerViewModel
+                var schedulerResult = await _serviceProvider.GetRequiredService<IEtlService>().CreateOrChangeEtlSchedulerAsync(new DataSetSchedulerViewModel
                 {
                     EtlTableId = createdTable.Id,
                     CronExpression = createdTable.LoadScheduler.CronExpression,
