@@ -408,7 +408,7 @@ internal sealed class AuditService : IAuditService
 		public void AddUserAuditLogs(object entity, ChangeType changeType)
         {
             EntityEntry entityEntry = _db.Entry(entity);
-            // Null outside a request, so ModifiedBy may be empty.
+            // Null outside a request; ModifiedBy is then empty (the column takes no null).
             string? username = _httpContextAccessor?.HttpContext?.User.Identity?.Name;
 
             UsersAuditLog? logEntry = CreateLog(entityEntry, username, changeType);
@@ -474,7 +474,7 @@ internal sealed class AuditService : IAuditService
                 ActionType = changeType.ToString(),
                 EntityId = EntityId ?? (entry.Properties.First(p => p.Metadata.IsPrimaryKey()).CurrentValue)?.ToString(),
                 EntityName = entry.Metadata.ClrType.Name,
-                ModifiedBy = username,
+                ModifiedBy = username ?? string.Empty,
                 DateModified = DateTime.UtcNow,
                 Changes = changesString.ToString()
             };

@@ -427,6 +427,7 @@ namespace ZaldeTec.DatabaseContext
                     var defaultUser = new ZaldeTecUser
                     {
                         UserName = "admin",
+                        DisplayName = "admin",
                         Email = "admin@admin.ru",
                         EmailConfirmed = true,
                         IsActive = true
