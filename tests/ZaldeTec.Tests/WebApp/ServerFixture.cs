@@ -1,0 +1,73 @@
+using System.Security.Claims;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Xunit;
+using ZaldeTec.Database.Entities.Identity;
+
+namespace ZaldeTec.Tests.WebApp;
+
+/// <summary>
+/// One web server (Program → Startup, environment "Test") on a database created empty for the test run;
+/// the tests of the collection "Server" share it. <see cref="CreateScopeAsync"/> gives a request scope of
+/// the program's services whose HttpContext carries a signed-in user, as the authentication middleware
+/// would leave it.
+/// </summary>
+public sealed class ServerFixture : IDisposable
+{
+    public const string Database = "zaldetec_server_tests";
+    public static readonly string ConnectionString =
+        $"Host=localhost;Port=5432;Database={Database};Username=zaldetec;Password=zaldetec";
+
+    public WebApplicationFactory<Program> Factory { get; }
+    public HttpClient Client { get; }
+
+    public ServerFixture()
+    {
+        using (var connection = new NpgsqlConnection("Host=localhost;Port=5432;Database=postgres;Username=zaldetec;Password=zaldetec"))
+        {
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = $"DROP DATABASE IF EXISTS {Database} WITH (FORCE); CREATE DATABASE {Database};";
+            command.ExecuteNonQuery();
+        }
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+        {
+            builder.UseEnvironment("Test");
+            builder.UseSetting("Db:ConnectionStrings:PostgreSqlConnection", ConnectionString);
+            builder.UseSetting("Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection", ConnectionString);
+            builder.UseSetting("Db:DataWarehouse:PostgreSqlConnection", ConnectionString);
+        });
+        Client = Factory.CreateClient();
+    }
+
+    /// <summary>A request scope signed in as <paramref name="userName"/> (the seeded admin by default).</summary>
+    public async Task<AsyncServiceScope> CreateScopeAsync(string userName = "admin")
+    {
+        var scope = Factory.Services.CreateAsyncScope();
+        var user = await scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().FindByNameAsync(userName)
+                   ?? throw new InvalidOperationException($"no user {userName}");
+        var identity = new ClaimsIdentity(new[]
+        {
+            new Claim(ClaimTypes.Name, user.UserName!),
+            new Claim(ClaimTypes.NameIdentifier, user.Id),
+        }, "Test");
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext =
+            new DefaultHttpContext { User = new ClaimsPrincipal(identity), RequestServices = scope.ServiceProvider };
+        return scope;
+    }
+
+    public void Dispose()
+    {
+        Client.Dispose();
+        Factory.Dispose();
+    }
+}
+
+[CollectionDefinition("Server")]
+public sealed class ServerCollection : ICollectionFixture<ServerFixture>
+{
+}
