@@ -18,7 +18,8 @@ namespace ZaldeTec.Tests.WebApp;
 /// </summary>
 public sealed class ServerFixture : IDisposable
 {
-    public const string Database = "zaldetec_server_tests";
+    /// <summary>ZALDETEC_SERVER_TEST_DB names another database, so that two checkouts can run the tests at once.</summary>
+    public static readonly string Database = Environment.GetEnvironmentVariable("ZALDETEC_SERVER_TEST_DB") ?? "zaldetec_server_tests";
     public static readonly string ConnectionString =
         $"Host=localhost;Port=5432;Database={Database};Username=zaldetec;Password=zaldetec";
 
