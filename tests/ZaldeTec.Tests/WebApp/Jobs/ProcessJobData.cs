@@ -30,7 +30,8 @@ internal static class ProcessJobData
     public static async Task<Dashboard> AddDashboardAsync(AsyncServiceScope scope, string name)
     {
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
-        var ownerId = db.Users.Single(u => u.UserName == scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.User.Identity!.Name).Id;
+        var userName = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.User.Identity!.Name;
+        var ownerId = db.Users.Single(u => u.UserName == userName).Id;
         var dashboard = new Dashboard
         {
             Name = name,

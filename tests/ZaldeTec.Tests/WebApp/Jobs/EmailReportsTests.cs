@@ -1,0 +1,70 @@
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Localization;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZaldeTec.ApiControllers;
+using ZaldeTec.Core.Query;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.EmailReport;
+using ZaldeTec.ViewModels.UserConnectors;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>
+/// E-mail reports (EmailReportsApiController): a report is stored with its Hangfire schedule
+/// email_report_{id} and listed with its application's and dashboard's names.
+/// </summary>
+[Collection("Server")]
+public class EmailReportsTests(ServerFixture server)
+{
+    /// <summary>The request's address and culture, which the report's Hangfire job captures.</summary>
+    private static void SetRequest(AsyncServiceScope scope)
+    {
+        var context = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!;
+        context.Request.Scheme = "http";
+        context.Request.Host = new HostString("localhost");
+        context.Features.Set<IRequestCultureFeature>(new RequestCultureFeature(new RequestCulture("en-US"), null));
+    }
+
+    private static EmailReportRequest Request(string name, Guid applicationId, int? dashboardId) => new()
+    {
+        Name = name,
+        FromEmail = "reports@zaldetec.test",
+        ResourceType = ResourceType.Dashboard,
+        ApplicationId = applicationId,
+        DashboardId = dashboardId,
+        UserFilter = [],
+        MessageSubject = "Weekly",
+        MessageBody = "<p>Report</p>",
+        CronSettings = new CronSettingsRequest { IsEnabled = true, Expression = "0 9 * * 1", TimeZone = "UTC" },
+    };
+
+    [Fact]
+    public async Task A_created_report_is_scheduled_and_listed()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        SetRequest(scope);
+        var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Email j6");
+        var controller = ProcessJobData.Controller<EmailReportsApiController>(scope);
+
+        var created = await controller.Create(Request("Weekly j6", dashboard.Application.ExternalId, dashboard.Id), CancellationToken.None);
+
+        Assert.Equal(200, ProcessJobData.Unwrap(created).Status);
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var stored = await db.EmailReports.SingleAsync(r => r.Name == "Weekly j6");
+        Assert.Equal((dashboard.ApplicationId, "0 9 * * 1"), (stored.ApplicationId, stored.CronExpression));
+        using (var connection = JobStorage.Current.GetConnection())
+        {
+            Assert.Contains(connection.GetRecurringJobs(), j => j.Id == $"email_report_{stored.Id}" && j.Cron == "0 9 * * 1");
+        }
+
+        var listed = await controller.Get(new EmailReportPageRequest(1, 100, "Weekly j6", null, null), CancellationToken.None);
+        var report = Assert.Single(Assert.IsType<PagedList<EmailReportResponse>>(ProcessJobData.Unwrap(listed).Value).Data);
+        Assert.Equal((stored.Id, "Email j6", "Email j6", dashboard.Application.ExternalId),
+            (report.Id, report.ApplicationName, report.DashboardName, report.ApplicationId));
+    }
+}
