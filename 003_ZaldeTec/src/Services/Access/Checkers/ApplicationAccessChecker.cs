@@ -208,7 +208,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
         {
-            BILicenseTypes.Pro,
+            BILicenseTypes.BIPro,
             new HashSet<AllowOperationType>()
             {
                 AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete,

@@ -26,7 +26,7 @@ public class DashboardAccessChecker : AccessCheckerBase<Dashboard, int>
     /// </summary>
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
-        [BILicenseTypes.Pro] = [
+        [BILicenseTypes.BIPro] = [
             AllowOperationType.Create,
             AllowOperationType.Read,
             AllowOperationType.Duplicate,

@@ -17,7 +17,7 @@ public sealed class DataSetAccessChecker : AccessCheckerBase<DataSet, int>
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations =
         new Dictionary<BILicenseTypes, HashSet<AllowOperationType>>
         {
-            [BILicenseTypes.Pro] =
+            [BILicenseTypes.BIPro] =
             [
                 AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete,
                 AllowOperationType.Duplicate

@@ -18,7 +18,7 @@ public class DataSourceAccessChecker : AccessCheckerBase<DataSource, int>
 {
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
-        [BILicenseTypes.Pro] =
+        [BILicenseTypes.BIPro] =
         [
             AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete
         ],

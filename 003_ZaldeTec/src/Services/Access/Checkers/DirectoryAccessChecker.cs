@@ -143,7 +143,7 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
 
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
-        [BILicenseTypes.PIXBIPRORENEWER] = new HashSet<AllowOperationType>
+        [BILicenseTypes.BIPro] = new HashSet<AllowOperationType>
             { AllowOperationType.Create, AllowOperationType.Duplicate, AllowOperationType.Move, AllowOperationType.Publish },
         [BILicenseTypes.Basic] = new() { AllowOperationType.Create },
     };

@@ -21,7 +21,7 @@ public sealed class ModelAccessChecker : AccessCheckerBase<ModelApplication, int
 {
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
-        [BILicenseTypes.PIXBIPRORENEWER] = new() { AllowOperationType.Create, AllowOperationType.Duplicate },
+        [BILicenseTypes.BIPro] = new() { AllowOperationType.Create, AllowOperationType.Duplicate },
         [BILicenseTypes.Basic] = new() { AllowOperationType.Create },
     };
     
