@@ -113,6 +113,8 @@ public sealed class GeoServerSettingsService
 			entity.Server.DateCreated = DateTime.UtcNow;
 			entity.Server.OwnerId = await _usersService.GetCurrentUserIdAsync();
 			entity.Server.OwnerName = await _usersService.GetUserName(entity.Server.OwnerId);
+			// The column takes no null; the creator is the first editor, recorded by name as Update does.
+			entity.Server.ModifiedBy = entity.Server.OwnerName;
 
 			// The server row is created before its settings. If the settings insert does not
 			// succeed, returning without Complete also discards this row.
