@@ -67,4 +67,28 @@ public class EmailReportsTests(ServerFixture server)
         Assert.Equal((stored.Id, "Email j6", "Email j6", dashboard.Application.ExternalId),
             (report.Id, report.ApplicationName, report.DashboardName, report.ApplicationId));
     }
+
+    [Fact]
+    public async Task A_run_of_the_report_job_is_logged_in_the_history()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        SetRequest(scope);
+        var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Email run j6");
+        var controller = ProcessJobData.Controller<EmailReportsApiController>(scope);
+        await controller.Create(Request("Run j6", dashboard.Application.ExternalId, dashboard.Id), CancellationToken.None);
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var report = await db.EmailReports.SingleAsync(r => r.Name == "Run j6");
+        var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
+
+        // What the Hangfire job email_report_{id} runs (SMTP is off in the default settings, so nothing is sent).
+        await scope.ServiceProvider.GetRequiredService<ZaldeTec.Services.Interfaces.IEmailReportsService>()
+            .SendMessageAsync(report.Id, admin.Id, ("http", "localhost"), new System.Globalization.CultureInfo("en-US"));
+
+        var history = await controller.GetHistory(report.Id, CancellationToken.None);
+        var log = Assert.Single(Assert.IsType<EmailReportLogsArrayResponse>(ProcessJobData.Unwrap(history).Value).Data);
+        Assert.Equal((report.Id, "admin", "EmailReport.Success", false), (log.EmailReportId, log.Sender, log.Status, log.HasDetails));
+
+        var unknown = await controller.GetHistoryDetails(report.Id, 987654, CancellationToken.None);
+        Assert.NotEqual(200, ProcessJobData.Unwrap(unknown).Status);
+    }
 }
