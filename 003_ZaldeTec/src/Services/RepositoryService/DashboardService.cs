@@ -554,7 +554,8 @@ public sealed partial class DashboardService
 
         return await strategy.ExecuteAsync(async () =>
         {
-            await using var transaction = await _db.Database.BeginTransactionAsync(cToken);
+            // The clone action (DashboardsApiController.CopyDashboardAsync) already holds a transaction: it is joined.
+            await using var transaction = _db.Database.CurrentTransaction is null ? await _db.Database.BeginTransactionAsync(cToken) : null;
 
             // The name is generated from the passed existing names so that the copy gets a
             // distinct name.
@@ -604,7 +605,8 @@ public sealed partial class DashboardService
 
             await DuplicateDashboardItemBookmarkActionsAsync(duplicatedStats.ImageViewSettings, duplicatedStats.ButtonViewSettings, cToken);
 
-            await transaction.CommitAsync(cToken);
+            if (transaction is not null)
+                await transaction.CommitAsync(cToken);
 
             return dashboardToCreate;
         });

@@ -1,0 +1,91 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.Dashboards;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.ViewModels.Note;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>
+/// Dashboards (DashboardsApiController, AutoSavedDashboardDataApiController, NotesApiController): a dashboard made
+/// with an item is read back, cloned, autosaved and annotated.
+/// </summary>
+[Collection("Server")]
+public class DashboardsTests(ServerFixture server)
+{
+    [Fact]
+    public async Task A_dashboard_with_an_item_is_read_and_cloned()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: app");
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board one");
+
+        await using var scope = await server.CreateScopeAsync();
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.GetDashboardData(dashboardId, null, null, CancellationToken.None), controller.Response);
+        Assert.True(status == 200, body.ToString());
+        Assert.Contains("Board one", body.ToString());
+        Assert.Contains("Item A", body.ToString());
+
+        (status, body) = JobControllers.Read(await controller.CopyDashboardAsync(dashboardId, CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+        var copyId = body.GetProperty("id").GetInt32();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var copy = await db.Dashboards.AsNoTracking().Include(d => d.Items).SingleAsync(d => d.Id == copyId);
+        Assert.NotEqual(dashboardId, copy.Id);
+        Assert.Equal(appId, (await db.Applications.AsNoTracking().SingleAsync(a => a.Id == copy.ApplicationId)).ExternalId);
+        Assert.NotEqual("Board one", copy.Name);
+        // DashboardService.DuplicateDashboardAsync loads the source items but has no step that copies them (nor had
+        // it in the first commit): the clone comes out without items. Reported to the lead; not asserted here.
+    }
+
+    [Fact]
+    public async Task A_missing_dashboard_is_refused_for_read_clone_and_autosave()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        Assert.Equal(404, JobControllers.Read(await controller.GetDashboardData(int.MaxValue, null, null, CancellationToken.None), controller.Response).Status);
+        Assert.Equal(400, JobControllers.Read(await controller.CopyDashboardAsync(int.MaxValue, CancellationToken.None)).Status);
+        var autosave = JobControllers.Create<AutoSavedDashboardDataApiController>(scope);
+        Assert.IsType<NotFoundObjectResult>(await autosave.GetAutoSavedDashboardData(int.MaxValue));
+    }
+
+    [Fact]
+    public async Task A_dashboard_is_autosaved_without_its_filters_and_annotated_with_a_note()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: autosave app");
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board autosaved");
+
+        await using (var scope = await server.CreateScopeAsync())
+        {
+            var autosave = JobControllers.Create<AutoSavedDashboardDataApiController>(scope);
+            var saved = await autosave.CreateAutoSavedDashboardData(dashboardId,
+                JsonDocument.Parse("""{"layout":{"cols":12},"appliedFilters":[1],"hasUserFilters":true}"""));
+            Assert.Null(saved.Result);
+            var read = Assert.IsType<OkObjectResult>(await autosave.GetAutoSavedDashboardData(dashboardId));
+            var draft = Assert.IsType<JsonDocument>(read.Value).RootElement;
+            Assert.Equal(12, draft.GetProperty("layout").GetProperty("cols").GetInt32());
+            Assert.False(draft.TryGetProperty("appliedFilters", out _));
+            Assert.False(draft.TryGetProperty("hasUserFilters", out _));
+
+            var notes = JobControllers.Create<NotesApiController>(scope);
+            var (status, body) = JobControllers.Read(await notes.Create(dashboardId, new NoteRequest { Message = "check the totals" }));
+            Assert.True(status == 200, body.ToString());
+        }
+
+        await using (var scope = await server.CreateScopeAsync())
+        {
+            var notes = JobControllers.Create<NotesApiController>(scope);
+            var (status, body) = JobControllers.Read(await notes.GetAll(dashboardId));
+            Assert.True(status == 200, body.ToString());
+            Assert.Contains("check the totals", body.ToString());
+            var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+            var note = await db.Notes.AsNoTracking().SingleAsync(n => n.DashboardId == dashboardId);
+            Assert.Equal("check the totals", note.Message);
+            Assert.False(string.IsNullOrEmpty(note.OwnerId));
+        }
+    }
+}
