@@ -70,13 +70,15 @@ public class ApplicationsTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task A_missing_application_is_not_found_for_read_and_publish()
+    public async Task A_missing_application_is_not_found_for_read_publish_and_duplicate()
     {
         await using var scope = await server.CreateScopeAsync();
         var controller = JobControllers.Create<ApplicationsApiController>(scope);
         Assert.Equal(404, JobControllers.Read(await controller.GetApplicationData(Guid.NewGuid(), CancellationToken.None)).Status);
         Assert.Equal(404, JobControllers.Read(await controller.PublishApplication(
             new ApplicationPublishViewModel { ApplicationId = Guid.NewGuid(), DirectoryId = 1 }), controller.Response).Status);
+        Assert.Equal(404, JobControllers.Read(await controller.DuplicateApplicationAsync(
+            new DuplicatingApplicationViewModel { Id = Guid.NewGuid() }, CancellationToken.None)).Status);
     }
 
     [Fact]
