@@ -257,5 +257,6 @@ public sealed class BulkUserOperationsService
     /// <returns></returns>
     public Task<IOperationResult> BulkUpdateUsersAsync(string[] userIds, int[] groupsIds, bool isActive,
                         CancellationToken cancellationToken = default)
-        => _userGroupService.BulkChangeUsersGroupsAndInactiveFieldAsync(userIds, groupsIds, isActive, cancellationToken);
+        // The service's flag is "inactive" (the column's former meaning); the request carries "isActive".
+        => _userGroupService.BulkChangeUsersGroupsAndInactiveFieldAsync(userIds, groupsIds, !isActive, cancellationToken);
 }

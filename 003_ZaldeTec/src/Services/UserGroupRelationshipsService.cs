@@ -206,7 +206,9 @@ namespace ZaldeTec.Services
                         CurrentGroupIds = x.Select(xGroup => xGroup.GroupId).ToList()
                     }).ToList();
                 
-                foreach (var user in _dbContext.Users.AsTracking().Where(x => usersIds.Contains(x.Id)))
+                // Read into a list first: the loop queries the same connection, which cannot run a
+                // command while a reader is open.
+                foreach (var user in _dbContext.Users.AsTracking().Where(x => usersIds.Contains(x.Id)).ToList())
                 {
                     if (user == null) continue;
                     users.Add(user);

@@ -143,8 +143,10 @@ public sealed class DirectoryAccessChecker : AccessCheckerBase<Directory, int>
 
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
+        // The full set holds every operation GetFilterAsync handles (IsAllowedOperation reads it); Read, Update
+        // and Delete take the admin-or-licence-and-rules path.
         [BILicenseTypes.PIXBIPRORENEWER] = new HashSet<AllowOperationType>
-            { AllowOperationType.Create, AllowOperationType.Duplicate, AllowOperationType.Move, AllowOperationType.Publish },
+            { AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete, AllowOperationType.Duplicate, AllowOperationType.Move, AllowOperationType.Publish },
         [BILicenseTypes.Basic] = new() { AllowOperationType.Create },
     };
 }
