@@ -11,6 +11,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Users;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -63,6 +64,17 @@ public class UsersTests(ServerFixture server)
         stored = await db.Users.AsNoTracking().SingleAsync(u => u.Id == view.Id);
         Assert.Equal(("users-job-caroline", "Caroline", "caroline@users.job", false), (stored.UserName, stored.DisplayName, stored.Email, stored.IsActive));
         Assert.Equal(new[] { support.Id }, await db.UserGroupRelationships.Where(r => r.UserId == view.Id).Select(r => r.GroupId).ToArrayAsync());
+
+        // The jobs ChangeUser enqueues, run as the Hangfire worker runs them: a scope of their own, no request.
+        Task jobs;
+        using (ExecutionContext.SuppressFlow())
+            jobs = Task.Run(async () =>
+            {
+                await using var jobScope = server.Factory.Services.CreateAsyncScope();
+                await jobScope.ServiceProvider.GetRequiredService<IPutParticipantsInGroupsJob>().ExecuteAsync(view.Id);
+                await jobScope.ServiceProvider.GetRequiredService<ISendUserInfoJob>().ExecuteAsync(view.Id);
+            });
+        await jobs;
     }
 
     [Fact]
