@@ -6,11 +6,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers.AdminApi;
 using ZaldeTec.ApiControllers.Directories;
+using ZaldeTec.Core.Query;
 using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Directory;
+using ZaldeTec.ViewModels.Directory.AdminPageViewModels;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
@@ -44,6 +46,11 @@ public class FoldersTests(ServerFixture server)
 
         var read = Assert.IsType<DirectoryExportViewModel>(Assert.IsType<JsonResult>(await directories.GetDirectoryData(folder.Id)).Value);
         Assert.Equal(("folders-job-reports", "monthly"), (read.Name, read.Description));
+
+        // The folder management page (GET /api/v0/admin/directories) finds it by its name.
+        var page = await Controller<AdminDirectoryPageApiController>(scope).GetPagedAllDirectoriesAsync(20, 1, false, "folders-job-rep");
+        var row = Assert.Single(Assert.IsType<PagedList<AdminPageDirectoryViewModel>>(Assert.IsType<OkObjectResult>(page).Value).Data);
+        Assert.Equal((folder.Id, "admin", false), (row.Id, row.OwnerName, row.IsPersonal));
     }
 
     [Fact]

@@ -33,6 +33,8 @@ public class GroupsTests(ServerFixture server)
         var group = Assert.IsType<SuccessWithDataResponse<UserGroupViewModel>>(Assert.IsType<JsonResult>(created).Value).Data.Value;
         Assert.Equal(("groups-job-analysts", "first"), (group.Name, group.Description));
         Assert.True(await db.Groups.AnyAsync(g => g.Id == group.Id && g.Name == "groups-job-analysts"));
+        var all = Assert.IsAssignableFrom<IEnumerable<UserGroupViewModel>>(Assert.IsType<JsonResult>(await controller.GetAllUserGroupsAsync()).Value);
+        Assert.Contains(all, g => g.Id == group.Id && g.Name == "groups-job-analysts");
 
         var updated = await controller.UpdateUserGroup(group.Id, new InputUserGroupRequest { Name = "groups-job-auditors", Description = "second" });
         Assert.Equal("groups-job-auditors", Assert.IsType<SuccessWithDataResponse<UserGroupViewModel>>(Assert.IsType<JsonResult>(updated).Value).Data.Value.Name);
