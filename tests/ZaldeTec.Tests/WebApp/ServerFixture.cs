@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
@@ -38,18 +39,24 @@ public sealed class ServerFixture : IDisposable
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
         {
             builder.UseEnvironment("Test");
-            builder.UseSetting("Db:ConnectionStrings:PostgreSqlConnection", ConnectionString);
-            builder.UseSetting("Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection", ConnectionString);
-            builder.UseSetting("Db:DataWarehouse:PostgreSqlConnection", ConnectionString);
+            // Added after appsettings.json, so these settings win over its connection strings.
+            builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Db:ConnectionStrings:PostgreSqlConnection"] = ConnectionString,
+                ["Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection"] = ConnectionString,
+                ["Db:DataWarehouse:PostgreSqlConnection"] = ConnectionString,
+            }));
         });
         Client = Factory.CreateClient();
     }
 
     /// <summary>A request scope signed in as <paramref name="userName"/> (the seeded admin by default).</summary>
-    public async Task<AsyncServiceScope> CreateScopeAsync(string userName = "admin")
+    /// <remarks>Not an async method: IHttpContextAccessor keeps the context in an AsyncLocal, and a value set inside
+    /// an async method does not flow back to its caller.</remarks>
+    public Task<AsyncServiceScope> CreateScopeAsync(string userName = "admin")
     {
         var scope = Factory.Services.CreateAsyncScope();
-        var user = await scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().FindByNameAsync(userName)
+        var user = scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().FindByNameAsync(userName).GetAwaiter().GetResult()
                    ?? throw new InvalidOperationException($"no user {userName}");
         var identity = new ClaimsIdentity(new[]
         {
@@ -58,7 +65,7 @@ public sealed class ServerFixture : IDisposable
         }, "Test");
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext =
             new DefaultHttpContext { User = new ClaimsPrincipal(identity), RequestServices = scope.ServiceProvider };
-        return scope;
+        return Task.FromResult(scope);
     }
 
     public void Dispose()

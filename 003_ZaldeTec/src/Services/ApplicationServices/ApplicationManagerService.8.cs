@@ -123,13 +123,13 @@ namespace ZaldeTec.Services.ApplicationServices
                 }
                 else
                 {
-                    // Outside the admin API, the user needs Move access to every application and
-                    // to every destination directory.
+                    // Outside the admin API, the user needs Publish access to every application and
+                    // to every destination directory (the application checker knows no Move).
                     if (!await _accessCheckerFacade
                            .WithUser(userId)
                            .CheckAllAccessResourcesAsync<Application, int>(
                                applications,
-                               AllowOperationType.Move
+                               AllowOperationType.Publish
                            ))
                         return OperationResult.AccessDenied<List<Application>>();
 
@@ -137,7 +137,7 @@ namespace ZaldeTec.Services.ApplicationServices
                            .WithUser(userId)
                            .CheckAllAccessResourcesAsync<Directory, int>(
                                directories,
-                               AllowOperationType.Move
+                               AllowOperationType.Publish
                            ))
                         return OperationResult.AccessDenied<List<Application>>();
 

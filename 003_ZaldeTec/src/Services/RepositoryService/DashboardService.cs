@@ -195,6 +195,11 @@ public sealed partial class DashboardService
     {
         try
         {
+            // The converter attaches a new Application carrying only the request's flat graph configs: the dashboard
+            // is linked to its stored application instead (as the updates do), which takes those configs when sent.
+            var application = await _db.Applications.SingleAsync(a => a.Id == entity.ApplicationId, cToken);
+            application.FlatGraphConfigs = entity.Application?.FlatGraphConfigs ?? application.FlatGraphConfigs;
+            entity.Application = application;
             await _db.Dashboards.AddAsync(entity, cToken);
             await _db.SaveChangesAsync(cToken);
             // Modified info is recorded once the dashboard row exists, whether or not items
@@ -225,7 +230,8 @@ public sealed partial class DashboardService
         }
         catch (Exception exception)
         {
-            var entityPayload = JsonSerializer.Serialize(entity);
+            // The dashboard's Application (loaded by the modified-info update) points back at it: cycles are skipped.
+            var entityPayload = JsonSerializer.Serialize(entity, new JsonSerializerOptions { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles });
             _logger.LogError(exception, "An error occurred while create a new dashboard: {DashboardPayLoad}", entityPayload);
             return OperationResult.Error<Dashboard>(exception);
         }
