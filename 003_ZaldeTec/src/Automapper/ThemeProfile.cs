@@ -40,8 +40,9 @@ public sealed class ThemeProfile : Profile
             .ForMember(dest => dest.IsSystem, opt => opt.Ignore())
             .ReverseMap();
         // Requests reach Theme only through ThemeDTO and its rules.
-        CreateMap<UserThemeRequest, ThemeDTO>();
-        CreateMap<AdminThemeRequest, ThemeDTO>();
+        // flat_configs replaces the obsolete configs; ThemeDTO.Configs is what the services store.
+        CreateMap<UserThemeRequest, ThemeDTO>().ForMember(dest => dest.Configs, opt => opt.MapFrom(src => src.FlatConfigs ?? src.Configs));
+        CreateMap<AdminThemeRequest, ThemeDTO>().ForMember(dest => dest.Configs, opt => opt.MapFrom(src => src.FlatConfigs ?? src.Configs));
 
         // Admin responses resolve IsOwner and OwnerName with admin-specific resolvers.
         CreateMap<Theme, ThemeAdminResponse>()

@@ -127,9 +127,9 @@ namespace ZaldeTec.ApiControllers.Auxiliary
         [ApiTypeDescription(ApiAccessType.Private)]
         public IActionResult GetClusterStatusAsync()
         {
-            // The path is relative to the process working directory; a missing file makes
-            // ReadAllText throw rather than yield 503.
-            var activeString = System.IO.File.ReadAllText("clusteredStatus.config");
+            // The file FileClusterConfigsWatcher writes beside the program at start; a missing file
+            // makes ReadAllText throw rather than yield 503.
+            var activeString = System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "clusteredStatus.config"));
             // && binds tighter than ||: the node is active when the file holds true in any letter
             // case, or the integer 1, whitespace around either allowed. Anything else, including
             // "false" or "0", gives 503.

@@ -1,0 +1,51 @@
+using System.Net;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZaldeTec.ApiControllers;
+using ZaldeTec.Core.Interfaces.Services;
+using ZaldeTec.Core.SerializationTypes;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Core.Enums;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>Settings and auxiliaries: SettingsApiController (POST settings), AuxiliaryApiController (version, cluster/status, set-language).</summary>
+[Collection("Server")]
+public class SettingsTests(ServerFixture server)
+{
+    [Fact]
+    public async Task Changed_settings_are_stored_and_served()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
+        // The page sends back what it was given (GET settings), with one value changed.
+        var sent = JsonSerializer.Deserialize<AllSettings>(JsonSerializer.Serialize(settingsService.GetAllSettings()))!;
+        sent.SecurityLogs.Settings.SecurityLogsLifetime.Value = "45";
+
+        var controller = JobControllers.Create<SettingsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.UpdateSettings(sent), controller.Response);
+        Assert.True(status == 200, body.ToString());
+        Assert.Equal("45", (await db.Settings.AsNoTracking().SingleAsync(s => s.Group == SettingsGroup.securitylogs && s.Key == "SecurityLogsLifetime")).Value);
+        Assert.Equal("45", settingsService.GetAllSettings().SecurityLogs.Settings.SecurityLogsLifetime.Value);
+    }
+
+    [Fact]
+    public async Task The_anonymous_auxiliary_routes_answer()
+    {
+        var client = server.Client;
+        var version = await client.GetAsync("/api/v0/version");
+        Assert.Equal(HttpStatusCode.OK, version.StatusCode);
+        var body = JsonDocument.Parse(await version.Content.ReadAsStringAsync()).RootElement;
+        Assert.False(string.IsNullOrEmpty(body.GetProperty("version").GetString()));
+
+        var cluster = await client.GetAsync("/api/v0/cluster/status");
+        Assert.True(cluster.StatusCode is HttpStatusCode.OK or HttpStatusCode.ServiceUnavailable, cluster.StatusCode.ToString());
+
+        var language = await client.PostAsync("/api/v0/set-language?culture=en-US", new StringContent("", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, language.StatusCode);
+        Assert.Contains(".AspNetCore.Culture=c%3Den-US%7Cuic%3Den-US", string.Join(";", language.Headers.GetValues("Set-Cookie")));
+    }
+}
