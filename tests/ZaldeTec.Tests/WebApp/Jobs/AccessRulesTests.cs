@@ -67,6 +67,33 @@ public class AccessRulesTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_user_without_admin_rights_may_not_create_rules()
+    {
+        await using (var setup = await server.CreateScopeAsync())
+        {
+            var users = setup.ServiceProvider.GetRequiredService<Microsoft.AspNetCore.Identity.UserManager<ZaldeTec.Database.Entities.Identity.ZaldeTecUser>>();
+            if (await users.FindByNameAsync("rules-job-plain") is null)
+                Assert.True((await users.CreateAsync(new ZaldeTec.Database.Entities.Identity.ZaldeTecUser("rules-job-plain")
+                    { DisplayName = "plain", Email = "plain@rules.job", IsActive = true }, "Plain1Password@")).Succeeded);
+        }
+        await using var scope = await server.CreateScopeAsync("rules-job-plain");
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var rules = JobControllers.Create<RulesApiController>(scope);
+        Assert.Equal(403, JobControllers.Read(await rules.AddSecurityRuleAsync(new RuleRequestModel
+        {
+            Name = "Rules job: not mine", ResourceType = ResourceType.Application, IsEnabled = true,
+            ResourceFilter = Everyone(), UserFilter = Everyone(), Modifiers = [AllowOperationType.Read],
+        }), rules.Response).Status);
+        var admin = JobControllers.Create<AdminSecurityRulesApiController>(scope);
+        Assert.Equal(403, JobControllers.Read(await admin.Create(new AdminSecurityRuleRequest
+        {
+            Name = "Rules job: not mine either", UserFilter = Everyone(), Matrix = [],
+        }, CancellationToken.None), admin.Response).Status);
+        Assert.False(await db.SecurityRules.AnyAsync(r => r.Name == "Rules job: not mine"));
+        Assert.False(await db.AdminSecurityRules.AnyAsync(r => r.Name == "Rules job: not mine either"));
+    }
+
+    [Fact]
     public async Task An_admin_access_rule_is_created_with_its_page_matrix()
     {
         await using var scope = await server.CreateScopeAsync();

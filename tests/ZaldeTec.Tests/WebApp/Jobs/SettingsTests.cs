@@ -16,7 +16,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 public class SettingsTests(ServerFixture server)
 {
     [Fact]
-    public async Task Changed_settings_are_stored_and_served()
+    public async Task Changed_settings_are_stored_and_served_and_a_value_below_its_minimum_is_refused()
     {
         await using var scope = await server.CreateScopeAsync();
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
@@ -30,6 +30,12 @@ public class SettingsTests(ServerFixture server)
         Assert.True(status == 200, body.ToString());
         Assert.Equal("45", (await db.Settings.AsNoTracking().SingleAsync(s => s.Group == SettingsGroup.securitylogs && s.Key == "SecurityLogsLifetime")).Value);
         Assert.Equal("45", settingsService.GetAllSettings().SecurityLogs.Settings.SecurityLogsLifetime.Value);
+
+        // Below the setting's minimum (1): refused, nothing stored.
+        sent.SecurityLogs.Settings.SecurityLogsLifetime.Value = "0";
+        controller = JobControllers.Create<SettingsApiController>(scope);
+        Assert.Equal(400, JobControllers.Read(await controller.UpdateSettings(sent), controller.Response).Status);
+        Assert.Equal("45", (await db.Settings.AsNoTracking().SingleAsync(s => s.Group == SettingsGroup.securitylogs && s.Key == "SecurityLogsLifetime")).Value);
     }
 
     [Fact]

@@ -14,7 +14,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 public class ThemesTests(ServerFixture server)
 {
     [Fact]
-    public async Task A_theme_created_on_the_admin_page_is_listed_to_the_user()
+    public async Task A_theme_created_on_the_admin_page_is_listed_to_the_user_and_its_name_is_not_taken_twice()
     {
         await using var scope = await server.CreateScopeAsync();
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
@@ -34,5 +34,9 @@ public class ThemesTests(ServerFixture server)
             new ThemePageRequest(1, 50, "Themes job", [], null), CancellationToken.None), user.Response);
         Assert.True(status == 200, body.ToString());
         Assert.Contains("Themes job: dark", body.ToString());
+
+        admin = JobControllers.Create<AdminThemesPageApiController>(scope);
+        Assert.Equal(400, JobControllers.Read(await admin.CreateTheme(new AdminThemeRequest { Name = "Themes job: dark" }), admin.Response).Status);
+        Assert.Equal(1, await db.Themes.CountAsync(t => t.Name == "Themes job: dark"));
     }
 }
