@@ -65,7 +65,8 @@ public static class ISectionAccessTablesServiceExtensions
         var sectionAccessTableOperationResult = await sectionAccessTablesService.GetAsync(applicationId, cToken);
         return sectionAccessTableOperationResult.Status switch
         {
-            StatusOperation.Success => sectionAccessTableOperationResult.IsSuccess,
+            // NotFound: the application has no section access table (as the older copy, .2.cs, reads it).
+            StatusOperation.Success or StatusOperation.NotFound => sectionAccessTableOperationResult.IsSuccess,
             _ => throw sectionAccessTableOperationResult.Exception ?? new Exception($"Unsuccessful status ({sectionAccessTableOperationResult.Status}), when getting section access table from repository."),
         };
     }

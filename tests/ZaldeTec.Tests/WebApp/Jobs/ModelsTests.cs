@@ -1,0 +1,84 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZaldeTec.ApiControllers.Models;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.ViewModels.Model;
+using ZaldeTec.ViewModels.Relations;
+using static ZaldeTec.Tests.WebApp.Jobs.ModelDataSetup;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>
+/// Models and relationships (Models/ModelsApiController): <c>POST /api/v0/model</c> adds loaded data sets to an
+/// application's model, <c>POST /api/v0/model-relationship</c> links two of its data sets by a field each.
+/// </summary>
+[Collection("Server")]
+public class ModelsTests(ServerFixture server)
+{
+    [Fact]
+    public async Task Data_sets_join_the_model_and_a_relationship_links_them()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var app = await CreateApplicationAsync(scope, "Models app");
+        var sales = await CreateLoadedDataSetAsync(scope, "M_Sales", ("North", 10), ("North", 5), ("South", 7));
+        var targets = await CreateLoadedDataSetAsync(scope, "M_Targets", ("North", 100), ("South", 50));
+
+        await AddToModelAsync(scope, app, sales, targets);
+
+        Assert.Equal(new[] { sales.Id, targets.Id },
+            await db.ApplicationDataSets.Where(x => x.ApplicationId == app.Id).OrderBy(x => x.DataSetId).Select(x => x.DataSetId).ToArrayAsync());
+        Assert.True(await db.ApplicationDataSources.AnyAsync(x => x.ApplicationId == app.Id && x.DataSourceId == sales.DataSourceId));
+
+        var models = Controller<ModelsApiController>(scope);
+        var request = new RelationshipViewModel
+        {
+            ApplicationId = app.ExternalId,
+            LeftDataSetId = sales.Id,
+            LeftFieldId = sales.Fields.Single(f => f.ColumnName == "region").Id,
+            RightDataSetId = targets.Id,
+            RightFieldId = targets.Fields.Single(f => f.ColumnName == "region").Id,
+            RelationType = ModelRelationshipType.ManyToOne,
+        };
+        var created = await models.SaveModelRelationships(request, CancellationToken.None);
+        Assert.True(StatusOf(created) == 200, Json(created));
+        Assert.True(await db.ModelRelationshipsBase.AnyAsync(r => r.ApplicationId == app.Id
+            && r.LeftFieldId == request.LeftFieldId && r.RightFieldId == request.RightFieldId));
+
+        // GET /api/v0/model-relationships lists it.
+        var listed = await models.GetModelRelationships(app.ExternalId, CancellationToken.None);
+        Assert.Contains($"{request.LeftFieldId}", Json((listed as Microsoft.AspNetCore.Mvc.ObjectResult)?.Value ?? (listed as Microsoft.AspNetCore.Mvc.JsonResult)?.Value));
+    }
+
+    [Fact]
+    public async Task A_relationship_is_refused_for_a_repeat_for_one_data_set_and_for_an_unknown_application()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var app = await CreateApplicationAsync(scope, "Models refusals app");
+        var orders = await CreateLoadedDataSetAsync(scope, "M_Orders", ("North", 1));
+        var regions = await CreateLoadedDataSetAsync(scope, "M_Regions", ("North", 2));
+        await AddToModelAsync(scope, app, orders, regions);
+        var models = Controller<ModelsApiController>(scope);
+        RelationshipViewModel Link(int leftField, int rightField) => new()
+        {
+            ApplicationId = app.ExternalId, LeftFieldId = leftField, RightFieldId = rightField, RelationType = ModelRelationshipType.OneToOne,
+        };
+        int ordersRegion = orders.Fields.Single(f => f.ColumnName == "region").Id;
+        int regionsRegion = regions.Fields.Single(f => f.ColumnName == "region").Id;
+
+        Assert.Equal(200, StatusOf(await models.SaveModelRelationships(Link(ordersRegion, regionsRegion), CancellationToken.None)));
+        var repeat = await models.SaveModelRelationships(Link(ordersRegion, regionsRegion), CancellationToken.None);
+        Assert.True(StatusOf(repeat) >= 400, Json(repeat));
+        var sameDataSet = await models.SaveModelRelationships(
+            Link(ordersRegion, orders.Fields.Single(f => f.ColumnName == "amount").Id), CancellationToken.None);
+        Assert.True(StatusOf(sameDataSet) >= 400, Json(sameDataSet));
+        Assert.Equal(1, await db.ModelRelationshipsBase.CountAsync(r => r.ApplicationId == app.Id));
+
+        var unknownApp = Link(ordersRegion, regionsRegion);
+        unknownApp.ApplicationId = Guid.NewGuid();
+        Assert.Equal(404, StatusOf(await models.SaveModelRelationships(unknownApp, CancellationToken.None)));
+    }
+}
