@@ -351,6 +351,13 @@ public class StandardQueryComposer : AbstractFormulasQueryComposer
                         continue;
                     }
                 }
+                // A measure's default sort (GetDefaultSorting) names the measure's output column, which the dimension
+                // subquery does not have: it is ordered by that column of the result.
+                if (DataConfigs.Values.Where(c => c.Type == GraphDataConfigSchemaType.measures).SelectMany(c => c.Data).Any(m => m.Properties.Title == item.Properties.Title))
+                {
+                    listOrderBy.Add(convertExpressionsToQueryPart);
+                    continue;
+                }
                 listOrderBy.Add(DatabaseQueryHandler.QuoteIdentifier(dimensionSubQueryAlias) + "." + convertExpressionsToQueryPart);
             }
             else if (item.Properties.IsSqlMode == true)
