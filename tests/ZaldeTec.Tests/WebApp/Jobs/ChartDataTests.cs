@@ -2,6 +2,8 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.DataSets;
+using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.SerializationTypes.DashboardItem;
 using ZaldeTec.Database.Models.DashboardItem;
@@ -56,10 +58,10 @@ public class ChartDataTests(ServerFixture server)
             dataConfigs, additional, null, app.Id, container.DataSource, GraphType.column, flat, false, CancellationToken.None);
 
         var data = Json(result.Data);
-        Assert.Contains("North", data);
-        Assert.Contains("South", data);
-        Assert.Contains("15", data);
-        Assert.Contains("7", data);
+        // One category per region with the sum of its rows, the larger first (the default sort of the measure).
+        var north = data.IndexOf("\"Name\":\"North\",\"Series\":[{\"Name\":\"Total\",\"Value\":\"15\"", StringComparison.Ordinal);
+        var south = data.IndexOf("\"Name\":\"South\",\"Series\":[{\"Name\":\"Total\",\"Value\":\"7\"", StringComparison.Ordinal);
+        Assert.True(north >= 0 && south > north, data);
     }
 
     [Fact]
@@ -85,5 +87,19 @@ public class ChartDataTests(ServerFixture server)
         var empty = Assert.IsType<FilterResultPaginator>(Assert.IsType<OkObjectResult>(outside).Value);
         Assert.Empty(empty.Options);
         Assert.NotEmpty(empty.Errors!);
+    }
+
+    [Fact]
+    public async Task The_chart_query_of_an_unknown_dashboard_is_answered_404()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var dataSets = Controller<DataSetsApiController>(scope);
+
+        var result = await dataSets.GetDataConfigsQueryResultAsync(new DashboardItemInputViewModelTyped
+        {
+            DashboardId = int.MaxValue, GraphType = GraphType.column, TypedDataConfig = [], FlatDataConfigs = [],
+        }, 0, CancellationToken.None);
+
+        Assert.Equal(404, StatusOf(result));
     }
 }
