@@ -31,7 +31,7 @@ public class ChartDataTests(ServerFixture server)
         var app = await CreateApplicationAsync(scope, "Chart app");
         var sales = await CreateLoadedDataSetAsync(scope, "C_Sales", ("North", 10), ("North", 5), ("South", 7));
         await AddToModelAsync(scope, app, sales);
-        var region = sales.Fields.Single(f => f.ColumnName == "region");
+        var region = sales.Fields.Single(f => f.ColumnName == "Region");
 
         var container = scope.ServiceProvider.GetRequiredService<IApplicationDataContainer>();
         await container.InitializeAsync(app.Id, CancellationToken.None);
@@ -79,12 +79,12 @@ public class ChartDataTests(ServerFixture server)
             FilterOptionsInput = new FilterOptionsInput { ApplicationId = app.Id, FieldId = fieldId },
         };
 
-        var options = await filterOptions.GetFilterOptions(Request(sales.Fields.Single(f => f.ColumnName == "region").Id), 0, CancellationToken.None);
-        var page = Assert.IsType<FilterResultPaginator>(Assert.IsType<JsonResult>(options).Value);
+        var options = await filterOptions.GetFilterOptions(Request(sales.Fields.Single(f => f.ColumnName == "Region").Id), 0, CancellationToken.None);
+        var page = Assert.IsType<FilterResultPaginator>(ValueOf(options));
         Assert.Equal(new[] { "North", "South", "West" }, page.Options.Select(o => o.Value).Order());
 
-        var outside = await filterOptions.GetFilterOptions(Request(other.Fields.Single(f => f.ColumnName == "region").Id), 0, CancellationToken.None);
-        var empty = Assert.IsType<FilterResultPaginator>(Assert.IsType<OkObjectResult>(outside).Value);
+        var outside = await filterOptions.GetFilterOptions(Request(other.Fields.Single(f => f.ColumnName == "Region").Id), 0, CancellationToken.None);
+        var empty = Assert.IsType<FilterResultPaginator>(ValueOf(outside));
         Assert.Empty(empty.Options);
         Assert.NotEmpty(empty.Errors!);
     }
@@ -101,5 +101,12 @@ public class ChartDataTests(ServerFixture server)
         }, 0, CancellationToken.None);
 
         Assert.Equal(404, StatusOf(result));
+    }
+
+    /// <summary>The action answers 200 with its page as a JsonResult or an OkObjectResult, depending on the branch.</summary>
+    private static object? ValueOf(IActionResult result)
+    {
+        Assert.Equal(200, StatusOf(result));
+        return result is JsonResult json ? json.Value : ((ObjectResult)result).Value;
     }
 }

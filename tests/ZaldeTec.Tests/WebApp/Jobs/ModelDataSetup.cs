@@ -27,7 +27,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// <summary>
 /// An application in the admin's personal folder and data sets loaded into the warehouse, made through the program's
 /// services as the data source, data set and application routes make them: a PostgreSQL data source on the test
-/// database, a data set per source table (columns Region text, Amount numeric), its ETL load, the application.
+/// database, a data set per source table (columns "Region" text, "Amount" numeric), its ETL load, the application.
 /// </summary>
 public static class ModelDataSetup
 {
@@ -53,7 +53,7 @@ public static class ModelDataSetup
         {
             await connection.OpenAsync();
             await using var command = connection.CreateCommand();
-            command.CommandText = $"DROP TABLE IF EXISTS {table}; CREATE TABLE {table} (region text, amount numeric);";
+            command.CommandText = $"DROP TABLE IF EXISTS {table}; CREATE TABLE {table} (\"Region\" text, \"Amount\" numeric);";
             await command.ExecuteNonQueryAsync();
             foreach (var (region, amount) in rows)
             {
@@ -85,11 +85,11 @@ public static class ModelDataSetup
         {
             Name = name,
             DataSourceId = source.Result,
-            Params = new() { ["QueryString"] = $"SELECT region, amount FROM {table}", ["SchemaName"] = "public" },
+            Params = new() { ["QueryString"] = $"SELECT \"Region\", \"Amount\" FROM {table}", ["SchemaName"] = "public" },
             Fields =
             [
-                new() { ColumnName = "region", ColumnAlias = "Region", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
-                new() { ColumnName = "amount", ColumnAlias = "Amount", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Numeric },
+                new() { ColumnName = "Region", ColumnAlias = "Region", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
+                new() { ColumnName = "Amount", ColumnAlias = "Amount", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Numeric },
             ],
         }, User(scope), CancellationToken.None);
         Assert.True(created.Status == StatusOperation.Success, created.Exception?.ToString());
@@ -98,21 +98,14 @@ public static class ModelDataSetup
         // What the background job enqueued by the data set route runs.
         await sp.GetRequiredService<IEtlLoadingService>().StartEtlTransferAsync(created.Result.Id, userId, false, true);
 
-        // Where the loader leaves the data set: table dataset_{id} (columns by ColumnAlias) in its storage schema.
+        // The loader leaves the rows in table dataset_{id} of the storage schema it records (DwhSchema, kept quoted).
         var schema = await sp.GetRequiredService<IDwhSchemasProvider>().GetEtlTableStorageSchemaNameAsync(created.Result.Id);
         await using (var connection = new NpgsqlConnection(ServerFixture.ConnectionString))
         {
             await connection.OpenAsync();
             await using var command = connection.CreateCommand();
-            command.CommandText = "SELECT to_regclass(@path) IS NOT NULL";
-            command.Parameters.AddWithValue("path", $"\"{schema}\".dataset_{created.Result.Id}");
-            if (!(bool)(await command.ExecuteScalarAsync())!)
-            {
-                // The load stopped short (the data set load job's own fault, see DataSetsTests): the table is made as it leaves it.
-                command.Parameters.Clear();
-                command.CommandText = $"CREATE SCHEMA IF NOT EXISTS \"{schema}\"; CREATE TABLE \"{schema}\".dataset_{created.Result.Id} AS SELECT region AS \"Region\", amount AS \"Amount\" FROM {table};";
-                await command.ExecuteNonQueryAsync();
-            }
+            command.CommandText = $"SELECT count(*) FROM {schema}.dataset_{created.Result.Id}";
+            Assert.Equal(rows.Length, Convert.ToInt32(await command.ExecuteScalarAsync()));
         }
 
         var db = sp.GetRequiredService<ZaldeTecDatabaseContext>();
