@@ -195,6 +195,11 @@ public sealed partial class DashboardService
     {
         try
         {
+            // The converter attaches a new Application carrying only the request's flat graph configs: the dashboard
+            // is linked to its stored application instead (as the updates do), which takes those configs when sent.
+            var application = await _db.Applications.SingleAsync(a => a.Id == entity.ApplicationId, cToken);
+            application.FlatGraphConfigs = entity.Application?.FlatGraphConfigs ?? application.FlatGraphConfigs;
+            entity.Application = application;
             await _db.Dashboards.AddAsync(entity, cToken);
             await _db.SaveChangesAsync(cToken);
             // Modified info is recorded once the dashboard row exists, whether or not items
@@ -225,7 +230,8 @@ public sealed partial class DashboardService
         }
         catch (Exception exception)
         {
-            var entityPayload = JsonSerializer.Serialize(entity);
+            // The dashboard's Application (loaded by the modified-info update) points back at it: cycles are skipped.
+            var entityPayload = JsonSerializer.Serialize(entity, new JsonSerializerOptions { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles });
             _logger.LogError(exception, "An error occurred while create a new dashboard: {DashboardPayLoad}", entityPayload);
             return OperationResult.Error<Dashboard>(exception);
         }
@@ -548,7 +554,8 @@ public sealed partial class DashboardService
 
         return await strategy.ExecuteAsync(async () =>
         {
-            await using var transaction = await _db.Database.BeginTransactionAsync(cToken);
+            // The clone action (DashboardsApiController.CopyDashboardAsync) already holds a transaction: it is joined.
+            await using var transaction = _db.Database.CurrentTransaction is null ? await _db.Database.BeginTransactionAsync(cToken) : null;
 
             // The name is generated from the passed existing names so that the copy gets a
             // distinct name.
@@ -598,7 +605,8 @@ public sealed partial class DashboardService
 
             await DuplicateDashboardItemBookmarkActionsAsync(duplicatedStats.ImageViewSettings, duplicatedStats.ButtonViewSettings, cToken);
 
-            await transaction.CommitAsync(cToken);
+            if (transaction is not null)
+                await transaction.CommitAsync(cToken);
 
             return dashboardToCreate;
         });

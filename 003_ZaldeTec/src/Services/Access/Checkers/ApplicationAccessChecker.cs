@@ -208,7 +208,7 @@ public sealed class ApplicationAccessChecker : AccessCheckerBase<Application, in
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
         {
-            BILicenseTypes.BIPro,
+            BILicenseTypes.Pro,
             new HashSet<AllowOperationType>()
             {
                 AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Delete,
