@@ -82,9 +82,7 @@ public class FoldersTests(ServerFixture server)
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         var ivy = await db.Users.SingleAsync(u => u.UserName == "folders-job-ivy");
         var adminId = (await db.Users.SingleAsync(u => u.UserName == "admin")).Id;
-        var personal = new ZaldeTec.Database.Entities.Directory { Name = "folders-job-admin-personal", DirectoryType = DirectoryType.Personal, OwnerId = adminId, Locked = true };
-        db.Add(personal);
-        await db.SaveChangesAsync();
+        var personal = await db.Directories.AsNoTracking().SingleAsync(d => d.OwnerId == adminId && d.DirectoryType == DirectoryType.Personal);
 
         var create = await Controller<AdminDirectoryPageApiController>(scope).CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-by-ivy" });
         var rename = await Controller<DirectoriesApiController>(scope).ChangeDirectory(new DirectoryViewModel { Name = "folders-job-renamed" }, personal.Id);
@@ -92,7 +90,7 @@ public class FoldersTests(ServerFixture server)
         Assert.Equal(403, Assert.IsType<JsonResult>(create).StatusCode);
         Assert.False(await db.Directories.AnyAsync(d => d.Name == "folders-job-by-ivy"));
         Assert.Equal(403, Assert.IsType<JsonResult>(rename).StatusCode);
-        Assert.Equal("folders-job-admin-personal", (await db.Directories.AsNoTracking().SingleAsync(d => d.Id == personal.Id)).Name);
+        Assert.Equal(personal.Name, (await db.Directories.AsNoTracking().SingleAsync(d => d.Id == personal.Id)).Name);
     }
 
     private static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
