@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
@@ -38,9 +39,14 @@ public sealed class ServerFixture : IDisposable
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
         {
             builder.UseEnvironment("Test");
-            builder.UseSetting("Db:ConnectionStrings:PostgreSqlConnection", ConnectionString);
-            builder.UseSetting("Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection", ConnectionString);
-            builder.UseSetting("Db:DataWarehouse:PostgreSqlConnection", ConnectionString);
+            // UseSetting goes to the host configuration, which appsettings.json overrides; an in-memory
+            // source added to the app configuration comes after appsettings.json and wins.
+            builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["Db:ConnectionStrings:PostgreSqlConnection"] = ConnectionString,
+                ["Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection"] = ConnectionString,
+                ["Db:DataWarehouse:PostgreSqlConnection"] = ConnectionString,
+            }));
         });
         Client = Factory.CreateClient();
     }
