@@ -264,6 +264,8 @@ public sealed class DataSourceService : IDataSourceService
             Name = dataSourceParameters.Name,
             DataSourceType = (DataSourceType)dataSourceParameters.TypeId,
             Description = dataSourceParameters.Description,
+            // Only the warehouse source may write (check constraint PK_AccessDataType).
+            AccessDataType = ZaldeTec.Models.Enums.AccessDataType.Read,
             Parameters = [],
             DatasetCreationRestrictionType = datasetRestrictionType
         };

@@ -39,9 +39,8 @@ public sealed class ServerFixture : IDisposable
         Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
         {
             builder.UseEnvironment("Test");
-            // UseSetting goes to the host configuration, which appsettings.json overrides; an in-memory
-            // source added to the app configuration comes after appsettings.json and wins.
-            builder.ConfigureAppConfiguration((_, config) => config.AddInMemoryCollection(new Dictionary<string, string?>
+            // Added after appsettings.json, so these settings win over its connection strings.
+            builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
             {
                 ["Db:ConnectionStrings:PostgreSqlConnection"] = ConnectionString,
                 ["Db:ConnectionStrings:PostgreSqlDataProtectionKeysConnection"] = ConnectionString,
@@ -52,10 +51,12 @@ public sealed class ServerFixture : IDisposable
     }
 
     /// <summary>A request scope signed in as <paramref name="userName"/> (the seeded admin by default).</summary>
-    public async Task<AsyncServiceScope> CreateScopeAsync(string userName = "admin")
+    /// <remarks>Not an async method: IHttpContextAccessor keeps the context in an AsyncLocal, and a value set inside
+    /// an async method does not flow back to its caller.</remarks>
+    public Task<AsyncServiceScope> CreateScopeAsync(string userName = "admin")
     {
         var scope = Factory.Services.CreateAsyncScope();
-        var user = await scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().FindByNameAsync(userName)
+        var user = scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().FindByNameAsync(userName).GetAwaiter().GetResult()
                    ?? throw new InvalidOperationException($"no user {userName}");
         var identity = new ClaimsIdentity(new[]
         {
@@ -64,7 +65,7 @@ public sealed class ServerFixture : IDisposable
         }, "Test");
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext =
             new DefaultHttpContext { User = new ClaimsPrincipal(identity), RequestServices = scope.ServiceProvider };
-        return scope;
+        return Task.FromResult(scope);
     }
 
     public void Dispose()

@@ -114,7 +114,9 @@ namespace ZaldeTec.Services.Access.Checkers.Base
         {
             // Only the BIPro set is consulted, so it must hold every supported operation. A table
             // without a BIPro key throws KeyNotFoundException.
-            return AllowedOperations[BILicenseTypes.BIPro].Contains(operation);
+            // The full set is keyed under another licence name in each checker (Pro, PIXBIPRORENEWER, BIPro);
+            // the other sets are subsets of it, so the union is that full set.
+            return AllowedOperations.Values.Any(set => set.Contains(operation));
         }
     }
 }

@@ -1,0 +1,59 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using ZaldeTec.ApiControllers.DataSets;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Responses;
+using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.DataSet;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>
+/// Data sets and loading: <c>POST /api/v0/dataset</c> on a table of a PostgreSQL source, with the load
+/// started; the Hangfire job of the running server loads it into the warehouse (the same database here).
+/// </summary>
+[Collection("Server")]
+public class DataSetsTests(ServerFixture server)
+{
+    [Fact]
+    public async Task A_data_set_on_a_source_table_is_created_and_loaded_into_the_warehouse()
+    {
+        await DataJobs.CreateSourceTableAsync("sales");
+        await using var scope = await server.CreateScopeAsync();
+        var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Sales for data sets");
+
+        var id = await CreateSalesDataSetAsync(scope, sourceId, "Sales", load: true);
+
+        var transfer = await DataJobs.WaitForTransferAsync(server, id);
+        Assert.True(transfer.Status == DataTransferJobStatus.Finished, $"{transfer.Status}: {transfer.Comment}");
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        Assert.Equal(new[] { "amount", "id", "region" },
+            (await db.DataSetFields.Where(f => f.EtlTableId == id).Select(f => f.ColumnAlias).ToListAsync()).Order());
+        var schema = await DataJobs.WarehouseSchemaAsync(id);
+        Assert.Equal(3, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id}"));
+        Assert.Equal(2, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id} WHERE region = 'North'"));
+    }
+
+    internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)
+    {
+        var result = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
+        {
+            Name = name,
+            DataSourceId = sourceId,
+            Params = new() { ["QueryString"] = "SELECT * FROM job_source.sales", ["SchemaName"] = "job_source" },
+            Fields =
+            [
+                new() { ColumnName = "id", ColumnAlias = "id", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Numeric },
+                new() { ColumnName = "region", ColumnAlias = "region", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
+                new() { ColumnName = "amount", ColumnAlias = "amount", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Decimal },
+            ],
+            EtlTransferStart = load,
+        }, default);
+        var ok = Assert.IsType<OkObjectResult>(result);
+        return Assert.IsType<SuccessWithDataResponse<CreateDataSetResponse>>(ok.Value).Data.Value.Id;
+    }
+}
