@@ -35,13 +35,14 @@ public static class DatasourceModelExtensions
         ArgumentNullException.ThrowIfNull(dataSource);
         ArgumentNullException.ThrowIfNull(zaldeTecDbContext);
 
-        // SQL sources can be scheduled only when an "is_shared" parameter is exactly "True". Every
-        // other category is always schedulable.
+        // File sources can be scheduled only when an "is_shared" parameter is exactly "True" (the older
+        // copy .2.cs: CsvViaClickhouse; the message: SchedulingLockForSharedFiles). Every other category
+        // is always schedulable.
         var isShared = await zaldeTecDbContext.DataSourceParameters
             .AnyAsync(x => x.DataSource.Id == dataSource.Id &&
                            x.Name == "is_shared" &&
                            x.Value == "True", cToken);
 
-        return isShared || dataSource.Category != DataSourceCategory.DB;
+        return isShared || dataSource.Category != DataSourceCategory.File;
     }
 }

@@ -170,7 +170,8 @@ public sealed partial class EtlLoadingService : DataSetLoadChecker, IEtlLoadingS
                                                                       StringComparison.OrdinalIgnoreCase))?.Value ==
                        true.ToString();
         // We do not create a temporary table in the case of a dataset whose source is a database-datasource
-        if (isShared && dataSourceHandler.DataSourceCategory is DataSourceCategory.DB)
+        // (unless shared, as the older copy .2.cs has it; LoadDataAsync reads a database source itself)
+        if (!isShared && dataSourceHandler.DataSourceCategory is DataSourceCategory.DB)
             return;
         // DataSource was null-checked by the caller, so the null-forgiving operator holds here.
         await dataWarehouse.LoadDataIntoTempTableAsync(etlTable.DataSource!, etlLogger, etlTable, startFromCrone, cancellationToken);

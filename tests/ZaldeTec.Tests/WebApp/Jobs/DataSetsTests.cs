@@ -36,6 +36,9 @@ public class DataSetsTests(ServerFixture server)
         var schema = await DataJobs.WarehouseSchemaAsync(id);
         Assert.Equal(3, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id}"));
         Assert.Equal(2, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id} WHERE region = 'North'"));
+        // After the load the data set's metadata is read from the warehouse table.
+        var meta = await db.DataSetMetaInformations.Include(m => m.DataSetTableMetaInformation).SingleAsync(m => m.EtlTableId == id);
+        Assert.Equal(3, meta.DataSetTableMetaInformation!.RowCount);
     }
 
     internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)
@@ -53,7 +56,8 @@ public class DataSetsTests(ServerFixture server)
             ],
             EtlTransferStart = load,
         }, default);
-        var ok = Assert.IsType<OkObjectResult>(result);
+        Assert.True(result is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((result as ObjectResult)?.Value));
+        var ok = (OkObjectResult)result;
         return Assert.IsType<SuccessWithDataResponse<CreateDataSetResponse>>(ok.Value).Data.Value.Id;
     }
 }

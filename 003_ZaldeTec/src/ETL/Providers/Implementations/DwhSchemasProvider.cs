@@ -155,14 +155,15 @@ public sealed class DwhSchemasProvider : IDwhSchemasProvider
             .FirstAsync(x => x.Id == etlTableId, cToken);
 
         // Parameters are filtered in memory. "DwhSchema" counts for any table type, "SchemaName"
-        // only for Dataset tables. Whichever matching row comes first in the loaded list wins,
-        // with no preference between the two names.
+        // only for Dataset tables. DwhSchema, the location the last load recorded, wins over the data
+        // set's SchemaName (the metadata step after a load read the data set from SchemaName).
         var schemaName = (await _databaseContext.EtlTableParameters
                 .Where(x => x.EtlTableId == etlTableId)
                 .ToListAsync(cToken))
             .Where(x => string.Equals(x.Name, "DwhSchema", StringComparison.Ordinal) ||
                         etlTable.Type == EtlTableType.Dataset &&
                         string.Equals(x.Name, "SchemaName", StringComparison.Ordinal))
+            .OrderBy(x => !string.Equals(x.Name, "DwhSchema", StringComparison.Ordinal))
             .Select(x => x.Value)
             .FirstOrDefault();
 
