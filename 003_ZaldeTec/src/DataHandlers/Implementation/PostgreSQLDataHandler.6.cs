@@ -189,7 +189,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                             isEmptyFile = false;
 
                                             var sqlFile = commandWithColumn + string.Join(", ",
-                                                queryData.QueryResult.Values.Select(v => $"({string.Join(",", v)})"));
+                                                queryData.QueryResult.Values.Select(v => $"({string.Join(",", ExpressionBuilder.GetPreparedInsertExpressionValues(queryData.FieldData, v))})"));
 
                                             await using var insertCommand = new NpgsqlCommand(sqlFile, conn, pgTransaction);
                                             await insertCommand.ExecuteNonQueryAsync(cToken);
@@ -232,7 +232,7 @@ namespace ZaldeTec.DataHandlers.Implementation
                                     if (packageSize > 0)
                                     {
                                         var sqlFile = commandWithColumn + string.Join(", ",
-                                            queryData.QueryResult.Values.Select(v => $"({string.Join(",", v)})"));
+                                            queryData.QueryResult.Values.Select(v => $"({string.Join(",", ExpressionBuilder.GetPreparedInsertExpressionValues(queryData.FieldData, v))})"));
 
                                         await using var insertCommand = new NpgsqlCommand(sqlFile, conn, pgTransaction);
                                         await insertCommand.ExecuteNonQueryAsync(cToken);

@@ -95,6 +95,14 @@ internal static class DataJobs
         return (string)(await command.ExecuteScalarAsync() ?? throw new InvalidOperationException($"no table dataset_{dataSetId}"));
     }
 
+    public static async Task<string?> ScalarTextAsync(string sql)
+    {
+        await using var connection = new NpgsqlConnection(ServerFixture.ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        return (string?)await command.ExecuteScalarAsync();
+    }
+
     public static async Task<long> ScalarAsync(string sql)
     {
         await using var connection = new NpgsqlConnection(ServerFixture.ConnectionString);

@@ -1,0 +1,65 @@
+using System.Text;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Primitives;
+using Xunit;
+using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.DataSources;
+using ZaldeTec.Core.Enums;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.DTOs.FilesDTOs;
+using ZaldeTec.ETL.Helpers;
+using ZaldeTec.Services;
+using ZaldeTec.ViewModels.DataSource;
+
+namespace ZaldeTec.Tests.WebApp.Jobs;
+
+/// <summary>
+/// Data files: <c>POST /api/v0/upload-datafile</c> of a CSV file (FilesApiController), then a CSV data source on
+/// it, whose creation loads the file into the warehouse's temporary table.
+/// </summary>
+[Collection("Server")]
+public class FilesTests(ServerFixture server)
+{
+    [Fact]
+    public async Task An_uploaded_CSV_file_becomes_a_data_source_loaded_into_the_warehouse()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var files = DataJobs.Create<FilesApiController>(scope);
+        var content = Encoding.UTF8.GetBytes("region,amount\nNorth,10.5\nSouth,20.25\nNorth,5\n");
+        files.Request.Form = new FormCollection(new Dictionary<string, StringValues>(), new FormFileCollection
+        {
+            new FormFile(new MemoryStream(content), 0, content.Length, "file", "sales.csv"),
+        });
+
+        var uploaded = await files.UploadDataFileAsync(DataSourceType.CSV);
+        Assert.True(uploaded is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((uploaded as ObjectResult)?.Value));
+        var fileName = Assert.IsType<UploadDataFileResponseDto>(((OkObjectResult)uploaded).Value).FileName;
+        var path = scope.ServiceProvider.GetRequiredService<FilesService>().GetTempFilePath(fileName);
+        try
+        {
+            Assert.Equal(content, await File.ReadAllBytesAsync(path));
+
+            var created = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
+            {
+                Name = "Sales file",
+                TypeId = (int)DataSourceType.CSV,
+                Params = new() { ["file_name"] = fileName, ["delimiter"] = ",", ["is_shared"] = "False" },
+                // File sources are made for data transfer only.
+                DatasetCreationRestriction = DatasetCreationRestriction.OnlyDataTransfer,
+            });
+            Assert.True(created is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((created as ObjectResult)?.Value));
+            var sourceId = (int)((OkObjectResult)created).Value!;
+
+            // The header row and the three data rows stand in the source's warehouse table.
+            var table = DwhTableNameHelper.GetDwhTableName(sourceId);
+            var schema = await DataJobs.ScalarTextAsync($"SELECT table_schema FROM information_schema.tables WHERE table_name = '{table}'");
+            Assert.Equal(4, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".\"{table}\""));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+}
