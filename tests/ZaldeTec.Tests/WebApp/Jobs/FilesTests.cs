@@ -5,19 +5,22 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 using Xunit;
 using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.DataSets;
 using ZaldeTec.ApiControllers.DataSources;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.DTOs.FilesDTOs;
 using ZaldeTec.ETL.Helpers;
 using ZaldeTec.Services;
+using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.DataSource;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// Data files: <c>POST /api/v0/upload-datafile</c> of a CSV file (FilesApiController), then a CSV data source on
-/// it, whose creation loads the file into the warehouse's temporary table.
+/// it, whose creation loads the file into the warehouse, and a data set on that source loaded by the Hangfire job.
 /// </summary>
 [Collection("Server")]
 public class FilesTests(ServerFixture server)
@@ -56,6 +59,26 @@ public class FilesTests(ServerFixture server)
             var table = DwhTableNameHelper.GetDwhTableName(sourceId);
             var schema = await DataJobs.ScalarTextAsync($"SELECT table_schema FROM information_schema.tables WHERE table_name = '{table}'");
             Assert.Equal(4, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".\"{table}\""));
+
+            // A data set on the file source, loaded into the warehouse as the data set route starts it.
+            var dataSet = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
+            {
+                Name = "Sales from file",
+                DataSourceId = sourceId,
+                Params = new(),
+                Fields =
+                [
+                    new() { ColumnName = "Column1", ColumnAlias = "Column1", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
+                    new() { ColumnName = "Column2", ColumnAlias = "Column2", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
+                ],
+                EtlTransferStart = true,
+            }, default);
+            Assert.True(dataSet is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((dataSet as ObjectResult)?.Value));
+            var dataSetId = Assert.IsType<SuccessWithDataResponse<CreateDataSetResponse>>(((OkObjectResult)dataSet).Value).Data.Value.Id;
+            var transfer = await DataJobs.WaitForTransferAsync(server, dataSetId);
+            Assert.True(transfer.Status == DataTransferJobStatus.Finished, $"{transfer.Status}: {transfer.Comment}");
+            var dataSetSchema = await DataJobs.WarehouseSchemaAsync(dataSetId);
+            Assert.Equal(4, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{dataSetSchema}\".dataset_{dataSetId}"));
         }
         finally
         {
