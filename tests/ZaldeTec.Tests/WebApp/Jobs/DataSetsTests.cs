@@ -8,6 +8,7 @@ using ZaldeTec.Core.Responses;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Services.Etl;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -39,6 +40,32 @@ public class DataSetsTests(ServerFixture server)
         // After the load the data set's metadata is read from the warehouse table.
         var meta = await db.DataSetMetaInformations.Include(m => m.DataSetTableMetaInformation).SingleAsync(m => m.EtlTableId == id);
         Assert.Equal(3, meta.DataSetTableMetaInformation!.RowCount);
+    }
+
+    [Fact]
+    public async Task A_failing_source_query_ends_the_load_as_crashed_and_a_missing_source_is_refused()
+    {
+        await DataJobs.CreateSourceTableAsync("sales");
+        await using var scope = await server.CreateScopeAsync();
+        var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Sales for failing loads");
+        var id = await CreateSalesDataSetAsync(scope, sourceId, "Sales gone", load: false);
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var query = await db.DataSetParameters.SingleAsync(p => p.EtlTableId == id && p.Name == "QueryString");
+        query.Value = "SELECT * FROM job_source.no_such_table";
+        await db.SaveChangesAsync();
+
+        // What the job enqueued by the data set route runs.
+        await scope.ServiceProvider.GetRequiredService<IEtlLoadingService>().StartEtlTransferAsync(id, "ZALDETEC", false, true);
+
+        var transfer = await DataJobs.WaitForTransferAsync(server, id);
+        Assert.Equal(DataTransferJobStatus.Crashed, transfer.Status);
+        Assert.Contains("no_such_table", transfer.Comment);
+        Assert.NotNull(transfer.DateEnd);
+
+        var missing = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(
+            new DataSetViewModel { Name = "Nowhere", DataSourceId = 999999, Params = new(), Fields = [] }, default);
+        Assert.IsType<BadRequestObjectResult>(missing);
+        Assert.False(await db.DataSets.AnyAsync(d => d.Name == "Nowhere"));
     }
 
     internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)

@@ -36,4 +36,32 @@ public class EtlSchedulesTests(ServerFixture server)
         var next = await db.DataTransferJobInfos.SingleAsync(j => j.EtlTableId == dataSetId && j.Status == DataTransferJobStatus.Scheduled);
         Assert.Equal((3, 0), (next.DateStart.Hour, next.DateStart.Minute));
     }
+
+    [Fact]
+    public async Task Disabling_a_schedule_drops_its_waiting_load_and_an_unknown_data_set_is_refused()
+    {
+        await DataJobs.CreateSourceTableAsync("sales");
+        await using var scope = await server.CreateScopeAsync();
+        var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Sales for disabled schedules");
+        var dataSetId = await DataSetsTests.CreateSalesDataSetAsync(scope, sourceId, "Unscheduled sales", load: false);
+        foreach (var enabled in new[] { true, false })
+        {
+            var set = await DataJobs.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
+            {
+                EtlTableId = dataSetId, CronExpression = "0 3 * * *", Enabled = enabled, TimeZone = "UTC",
+            }, default);
+            Assert.IsType<OkObjectResult>(set);
+        }
+
+        var read = await DataJobs.Create<EtlApiController>(scope).GetEtlScheduler(dataSetId, default);
+        Assert.False(Assert.IsType<DataSetSchedulerViewModel>(Assert.IsType<OkObjectResult>(read).Value).Enabled);
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        Assert.False(await db.DataTransferJobInfos.AnyAsync(j => j.EtlTableId == dataSetId && j.Status == DataTransferJobStatus.Scheduled));
+
+        var unknown = await DataJobs.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
+        {
+            EtlTableId = 999999, CronExpression = "0 3 * * *", Enabled = true, TimeZone = "UTC",
+        }, default);
+        Assert.Equal(400, Assert.IsType<JsonResult>(unknown).StatusCode);
+    }
 }
