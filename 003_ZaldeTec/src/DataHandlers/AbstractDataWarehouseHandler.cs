@@ -1084,7 +1084,9 @@ namespace ZaldeTec.DataHandlers
 
         protected string GetDropQuery(string entityType, string entityName, bool checkExistence = false)
         {
-            return $"{SqlPartsConstants.DROP} {entityType}{(checkExistence ? " IF EXISTS" : string.Empty)} {QuoteIdentifier(entityName)}";
+            // Every caller passes a name already quoted as schema.table; quoting it again made one
+            // identifier of the whole text, so the DROP never found the table.
+            return $"{SqlPartsConstants.DROP} {entityType}{(checkExistence ? " IF EXISTS" : string.Empty)} {entityName}";
         }
 
         protected string GetInsertValuesQuery(string tableName, string values)

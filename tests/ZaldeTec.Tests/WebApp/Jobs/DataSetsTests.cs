@@ -15,7 +15,8 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// Data sets and loading: <c>POST /api/v0/dataset</c> on a table of a PostgreSQL source, with the load
-/// started; the Hangfire job of the running server loads it into the warehouse (the same database here).
+/// started; the Hangfire job of the running server loads it into the warehouse (the same database here);
+/// <c>PUT /api/v0/dataset/{id}</c> reloads it.
 /// </summary>
 [Collection("Server")]
 public class DataSetsTests(ServerFixture server)
@@ -40,6 +41,28 @@ public class DataSetsTests(ServerFixture server)
         // After the load the data set's metadata is read from the warehouse table.
         var meta = await db.DataSetMetaInformations.Include(m => m.DataSetTableMetaInformation).SingleAsync(m => m.EtlTableId == id);
         Assert.Equal(3, meta.DataSetTableMetaInformation!.RowCount);
+
+        // PUT /api/v0/dataset/{id} with the load started reloads the data set from the source.
+        await DataJobs.ScalarAsync("INSERT INTO job_source.sales VALUES (4, 'East', 1.00) RETURNING id");
+        var dataSet = await db.DataSets.AsNoTracking().Include(d => d.Fields).Include(d => d.Parameters).SingleAsync(d => d.Id == id);
+        var changed = await DataJobs.Create<DataSetsApiController>(scope).ChangeDataSet(new DataSetViewModel
+        {
+            Id = id,
+            Name = dataSet.Name,
+            DataSourceId = dataSet.DataSourceId,
+            Params = dataSet.Parameters.Where(p => p.Name is "QueryString" or "SchemaName").ToDictionary(p => p.Name, p => p.Value),
+            Fields = dataSet.Fields.Select(f => new DataSetFieldViewModel
+            {
+                Id = f.Id, EtlTableId = id, ColumnName = f.ColumnName, ColumnAlias = f.ColumnAlias, FieldType = f.FieldType, DataType = f.DataType,
+            }).ToArray(),
+            EtlTransferStart = true,
+        }, id, default);
+        Assert.True(changed is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((changed as ObjectResult)?.Value));
+        for (var i = 0; i < 240 && await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id}") != 4; i++)
+        {
+            await Task.Delay(500);
+        }
+        Assert.Equal(4, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{id}"));
     }
 
     [Fact]
