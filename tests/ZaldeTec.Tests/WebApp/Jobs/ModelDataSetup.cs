@@ -118,14 +118,6 @@ public static class ModelDataSetup
         var sp = scope.ServiceProvider;
         var userId = await sp.GetRequiredService<IUsersService>().GetCurrentUserIdAsync();
         var db = sp.GetRequiredService<ZaldeTecDatabaseContext>();
-        // A new application takes the default theme (ApplicationRepository.CreateAsync); the migrations only update the
-        // system theme ("Themes" where IsSystem) and never insert it, so on a fresh database it is put in here as an
-        // installed database holds it.
-        if (!await db.Themes.AnyAsync(t => t.IsDefault))
-        {
-            db.Themes.Add(new Theme { Name = SystemThemeRecord.THEME_NAME, IsSystem = true, IsDefault = true, DateCreated = DateTime.UtcNow });
-            await db.SaveChangesAsync();
-        }
         var folder = await db.Directories.AsNoTracking().SingleAsync(d => d.OwnerId == userId && d.DirectoryType == DirectoryType.Personal);
         var created = await sp.GetRequiredService<ApplicationManagerService>()
             .CreateApplicationAsync(new ApplicationViewModel { DirectoryId = folder.Id, Name = name, Description = name }, userId, userId);
