@@ -25,6 +25,7 @@ using ZaldeTec.Repositories.Interfaces.Applications;
 using ZaldeTec.Repositories.Interfaces.Dashboard;
 using ZaldeTec.Repositories.RepositoryModel;
 using ZaldeTec.Services.Access.Checkers.Base.Interfaces;
+using ZaldeTec.Services.ApplicationServices.DashboardDuplication;
 using ZaldeTec.Services.Interfaces;
 using ZaldeTec.Services.Interfaces.ApplicationServices;
 using ZaldeTec.Services.Interfaces.RepositoryService;
@@ -593,6 +594,30 @@ public sealed partial class DashboardService
             {
                 return dashboardToCreate;
             }
+
+            // The items are copied as DuplicateApplicationDashboardsService copies them, each with copies of its fields,
+            // dimensions and measures (a public expression of the application is shared, any other one copied with its field references).
+            var sourceItems = await _db.DashboardItems.AsNoTracking().Where(i => i.DashboardId == dashboardToCopy.Id).ToListAsync(cToken);
+            newDashboardItemFieldsWithOrigIds = await GetDashboardItemFieldDuplicatesWithOrigIdsAsync(sourceItems, cToken);
+            var newDimensions = GetDashboardItemDimensionDuplicatesWithOrigId(newDashboardItemFieldsWithOrigIds);
+            var publicExpressions = await GetPublicAppExpressionsAsync(application.Id, cToken);
+            var newMeasures = GetDashboardItemMeasuresDuplicatesWithOriginalIds(newDashboardItemFieldsWithOrigIds, publicExpressions);
+            var expressionCopies = newMeasures.Values.Where(m => m.ExpressionId is int id && !publicExpressions.ContainsKey(id) && m.Expression is not null)
+                .DistinctBy(m => m.ExpressionId).ToDictionary(m => m.ExpressionId!.Value, m => m.Expression!);
+            foreach (var field in newDashboardItemFieldsWithOrigIds.Values)
+            {
+                field.DashboardItemDimension = field.DashboardItemDimensionId is int dimensionId ? newDimensions[dimensionId] : null;
+                field.DashboardItemMeasure = field.DashboardItemMeasureId is int measureId ? newMeasures[measureId] : null;
+            }
+
+            foreach (var item in sourceItems)
+                duplicatedStats.DashboardItems[item.Id] = item.ToNewDashboardItem(dashboardToCreate, newDashboardItemFieldsWithOrigIds.Where(f => f.Value.DashboardItemId == item.Id).ToDictionary(),
+                    new Dictionary<int, Expression>(), new Dictionary<int, (Expression, bool)>());
+            foreach (var child in sourceItems.Where(i => i.ParentItemId is int parentId && duplicatedStats.DashboardItems.ContainsKey(parentId)))
+                duplicatedStats.DashboardItems[child.ParentItemId!.Value].ChildItems.Add(duplicatedStats.DashboardItems[child.Id]);
+            await _db.ExpressionFieldReferences.AddRangeAsync((await _db.ExpressionFieldReferences.AsNoTracking().Where(r => expressionCopies.Keys.Contains(r.ExpressionId)).ToListAsync(cToken))
+                .Select(r => new ExpressionFieldReference { Expression = expressionCopies[r.ExpressionId], DataSetFieldId = r.DataSetFieldId }), cToken);
+            await _db.SaveChangesAsync(cToken);
 
             await DuplicateDashboardItemDataSettingsAsync(duplicatedStats.DashboardItems, newDashboardItemFieldsWithOrigIds, cToken);
 

@@ -6,6 +6,7 @@ using Xunit;
 using ZaldeTec.ApiControllers;
 using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.ViewModels.Note;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -23,7 +24,20 @@ public class DashboardsTests(ServerFixture server)
         var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: app");
         var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board one");
 
+        int sourceItemId;
+        await using (var setup = await server.CreateScopeAsync())
+        {
+            // The source item gets a dimension field and a measure field whose formula is the item's own (no application reference).
+            var setupDb = setup.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+            sourceItemId = (await setupDb.DashboardItems.SingleAsync(i => i.DashboardId == dashboardId)).Id;
+            setupDb.DashboardItemFields.AddRange(
+                new DashboardItemField { DashboardItemId = sourceItemId, Title = "Region", Order = 0, DashboardItemDimension = new DashboardItemDimension() },
+                new DashboardItemField { DashboardItemId = sourceItemId, Title = "Total", Order = 1, DashboardItemMeasure = new DashboardItemMeasure { Expression = new Expression { FormulaText = "SUM(1)" } } });
+            await setupDb.SaveChangesAsync();
+        }
+
         await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         var controller = JobControllers.Create<DashboardsApiController>(scope);
         var (status, body) = JobControllers.Read(await controller.GetDashboardData(dashboardId, null, null, CancellationToken.None), controller.Response);
         Assert.True(status == 200, body.ToString());
@@ -33,13 +47,23 @@ public class DashboardsTests(ServerFixture server)
         (status, body) = JobControllers.Read(await controller.CopyDashboardAsync(dashboardId, CancellationToken.None));
         Assert.True(status == 200, body.ToString());
         var copyId = body.GetProperty("id").GetInt32();
-        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         var copy = await db.Dashboards.AsNoTracking().Include(d => d.Items).SingleAsync(d => d.Id == copyId);
         Assert.NotEqual(dashboardId, copy.Id);
         Assert.Equal(appId, (await db.Applications.AsNoTracking().SingleAsync(a => a.Id == copy.ApplicationId)).ExternalId);
         Assert.NotEqual("Board one", copy.Name);
-        // DashboardService.DuplicateDashboardAsync loads the source items but has no step that copies them (nor had
-        // it in the first commit): the clone comes out without items. Reported to the lead; not asserted here.
+        // The clone holds its own copy of the item, with copies of its fields, dimension, measure and private formula.
+        var item = Assert.Single(copy.Items);
+        Assert.NotEqual(sourceItemId, item.Id);
+        Assert.Equal("Item A", item.Title);
+        var fields = await db.DashboardItemFields.AsNoTracking().Include(f => f.DashboardItemMeasure).ThenInclude(m => m!.Expression)
+            .Where(f => f.DashboardItemId == item.Id).OrderBy(f => f.Title).ToListAsync();
+        var sourceFields = await db.DashboardItemFields.AsNoTracking().Include(f => f.DashboardItemMeasure)
+            .Where(f => f.DashboardItemId == sourceItemId).OrderBy(f => f.Title).ToListAsync();
+        Assert.Equal(["Region", "Total"], fields.Select(f => f.Title));
+        Assert.NotEqual(sourceFields[0].DashboardItemDimensionId, Assert.NotNull(fields[0].DashboardItemDimensionId));
+        Assert.NotEqual(sourceFields[1].DashboardItemMeasureId, Assert.NotNull(fields[1].DashboardItemMeasureId));
+        Assert.NotEqual(sourceFields[1].DashboardItemMeasure!.ExpressionId, fields[1].DashboardItemMeasure!.ExpressionId);
+        Assert.Equal("SUM(1)", fields[1].DashboardItemMeasure!.Expression!.FormulaText);
     }
 
     [Fact]
