@@ -16,9 +16,15 @@ public sealed class DataSetTransformationProfile : Profile
             .ForMember(x => x.EtlTableId, opt => opt.Ignore());
 
         CreateMap<DataSetTransformation_ByAdminRequest, DataSetTransformation>()
-            .ForMember(x => x.Id, opt => opt.Ignore());
+            .ForMember(x => x.Id, opt => opt.Ignore())
+            .ForMember(x => x.TransformType, opt => opt.MapFrom(x => x.TransformationType.ToString()))
+            .ForMember(x => x.TransformationTyped, opt => opt.MapFrom(x => x.TransformationParams));
         CreateMap<DataSetTransformationViewModel, DataSetTransformation>()
-            .ForMember(x => x.Id, opt => opt.Ignore());
+            .ForMember(x => x.Id, opt => opt.Ignore())
+            // The entity keeps the type as text and the parameters as TransformationTyped (as the
+            // update path of DataSetsService stores them); by name they matched nothing.
+            .ForMember(x => x.TransformType, opt => opt.MapFrom(x => x.TransformationType.ToString()))
+            .ForMember(x => x.TransformationTyped, opt => opt.MapFrom(x => x.TransformationParams ?? new TransformParameters()));
         CreateMap<TransformParameters_ByAdminRequest, TransformParameters>();
         // Id, EtlTableId and OwnerId stay unset for the importing side to assign.
         CreateMap<DataSetTransformationExportView, DataSetTransformation>()

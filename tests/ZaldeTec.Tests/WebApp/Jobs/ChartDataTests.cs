@@ -31,7 +31,7 @@ public class ChartDataTests(ServerFixture server)
         var app = await CreateApplicationAsync(scope, "Chart app");
         var sales = await CreateLoadedDataSetAsync(scope, "C_Sales", ("North", 10), ("North", 5), ("South", 7));
         await AddToModelAsync(scope, app, sales);
-        var region = sales.Fields.Single(f => f.ColumnName == "Region");
+        var region = sales.Fields.Single(f => f.ColumnAlias == "Region");
 
         var container = scope.ServiceProvider.GetRequiredService<IApplicationDataContainer>();
         await container.InitializeAsync(app.Id, CancellationToken.None);
@@ -79,11 +79,11 @@ public class ChartDataTests(ServerFixture server)
             FilterOptionsInput = new FilterOptionsInput { ApplicationId = app.Id, FieldId = fieldId },
         };
 
-        var options = await filterOptions.GetFilterOptions(Request(sales.Fields.Single(f => f.ColumnName == "Region").Id), 0, CancellationToken.None);
+        var options = await filterOptions.GetFilterOptions(Request(sales.Fields.Single(f => f.ColumnAlias == "Region").Id), 0, CancellationToken.None);
         var page = Assert.IsType<FilterResultPaginator>(ValueOf(options));
         Assert.Equal(new[] { "North", "South", "West" }, page.Options.Select(o => o.Value).Order());
 
-        var outside = await filterOptions.GetFilterOptions(Request(other.Fields.Single(f => f.ColumnName == "Region").Id), 0, CancellationToken.None);
+        var outside = await filterOptions.GetFilterOptions(Request(other.Fields.Single(f => f.ColumnAlias == "Region").Id), 0, CancellationToken.None);
         var empty = Assert.IsType<FilterResultPaginator>(ValueOf(outside));
         Assert.Empty(empty.Options);
         Assert.NotEmpty(empty.Errors!);

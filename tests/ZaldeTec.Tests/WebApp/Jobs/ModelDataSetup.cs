@@ -21,13 +21,16 @@ using ZaldeTec.Services.Interfaces;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.DataSet;
 using ZaldeTec.ViewModels.DataSource;
+using ZaldeTec.SerializationTypes.Enums;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// An application in the admin's personal folder and data sets loaded into the warehouse, made through the program's
 /// services as the data source, data set and application routes make them: a PostgreSQL data source on the test
-/// database, a data set per source table (columns "Region" text, "Amount" numeric), its ETL load, the application.
+/// database, a data set per source table (columns region text, amount numeric, renamed Region and Amount by the data
+/// set's rename transformations, so each field's ColumnName is the source column and its ColumnAlias the warehouse
+/// column, as the data set route receives them), its ETL load, the application.
 /// </summary>
 public static class ModelDataSetup
 {
@@ -53,7 +56,7 @@ public static class ModelDataSetup
         {
             await connection.OpenAsync();
             await using var command = connection.CreateCommand();
-            command.CommandText = $"DROP TABLE IF EXISTS {table}; CREATE TABLE {table} (\"Region\" text, \"Amount\" numeric);";
+            command.CommandText = $"DROP TABLE IF EXISTS {table}; CREATE TABLE {table} (region text, amount numeric);";
             await command.ExecuteNonQueryAsync();
             foreach (var (region, amount) in rows)
             {
@@ -85,11 +88,16 @@ public static class ModelDataSetup
         {
             Name = name,
             DataSourceId = source.Result,
-            Params = new() { ["QueryString"] = $"SELECT \"Region\", \"Amount\" FROM {table}", ["SchemaName"] = "public" },
+            Params = new() { ["QueryString"] = $"SELECT region, amount FROM {table}", ["SchemaName"] = "public" },
             Fields =
             [
-                new() { ColumnName = "Region", ColumnAlias = "Region", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
-                new() { ColumnName = "Amount", ColumnAlias = "Amount", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Numeric },
+                new() { ColumnName = "region", ColumnAlias = "Region", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.String },
+                new() { ColumnName = "amount", ColumnAlias = "Amount", FieldType = DataSetFieldType.Column, DataType = DataSetFieldDataType.Numeric },
+            ],
+            Transformations =
+            [
+                new() { TransformationType = DataSetTransformationType.rename, SortOrder = 1, TransformationParams = new() { ColumnName = "region", ColumnAlias = "region", OldName = "region", NewName = "Region" } },
+                new() { TransformationType = DataSetTransformationType.rename, SortOrder = 2, TransformationParams = new() { ColumnName = "amount", ColumnAlias = "amount", OldName = "amount", NewName = "Amount" } },
             ],
         }, User(scope), CancellationToken.None);
         Assert.True(created.Status == StatusOperation.Success, created.Exception?.ToString());

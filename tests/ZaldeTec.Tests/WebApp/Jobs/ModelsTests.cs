@@ -37,9 +37,9 @@ public class ModelsTests(ServerFixture server)
         {
             ApplicationId = app.ExternalId,
             LeftDataSetId = sales.Id,
-            LeftFieldId = sales.Fields.Single(f => f.ColumnName == "Region").Id,
+            LeftFieldId = sales.Fields.Single(f => f.ColumnAlias == "Region").Id,
             RightDataSetId = targets.Id,
-            RightFieldId = targets.Fields.Single(f => f.ColumnName == "Region").Id,
+            RightFieldId = targets.Fields.Single(f => f.ColumnAlias == "Region").Id,
             RelationType = ModelRelationshipType.ManyToOne,
         };
         var created = await models.SaveModelRelationships(request, CancellationToken.None);
@@ -66,14 +66,14 @@ public class ModelsTests(ServerFixture server)
         {
             ApplicationId = app.ExternalId, LeftFieldId = leftField, RightFieldId = rightField, RelationType = ModelRelationshipType.OneToOne,
         };
-        int ordersRegion = orders.Fields.Single(f => f.ColumnName == "Region").Id;
-        int regionsRegion = regions.Fields.Single(f => f.ColumnName == "Region").Id;
+        int ordersRegion = orders.Fields.Single(f => f.ColumnAlias == "Region").Id;
+        int regionsRegion = regions.Fields.Single(f => f.ColumnAlias == "Region").Id;
 
         Assert.Equal(200, StatusOf(await models.SaveModelRelationships(Link(ordersRegion, regionsRegion), CancellationToken.None)));
         var repeat = await models.SaveModelRelationships(Link(ordersRegion, regionsRegion), CancellationToken.None);
         Assert.True(StatusOf(repeat) >= 400, Json(repeat));
         var sameDataSet = await models.SaveModelRelationships(
-            Link(ordersRegion, orders.Fields.Single(f => f.ColumnName == "Amount").Id), CancellationToken.None);
+            Link(ordersRegion, orders.Fields.Single(f => f.ColumnAlias == "Amount").Id), CancellationToken.None);
         Assert.True(StatusOf(sameDataSet) >= 400, Json(sameDataSet));
         Assert.Equal(1, await db.ModelRelationshipsBase.CountAsync(r => r.ApplicationId == app.Id));
 
