@@ -47,7 +47,7 @@ public static class CommonMapper
         return new Dashboard
         {
             Name = source.Element?.Name,
-            Description = source.Element?.Description,
+            Description = source.Element?.Description ?? string.Empty, // Dashboards.Description is NOT NULL
             Icon = source.Element?.Icon,
             IsPublic = source.Element?.IsPublic ?? false,
             Application = new Database.Entities.Application

@@ -157,7 +157,7 @@ namespace ZaldeTec.Services.ApplicationServices
                 applicationsExportView.FilterByApplicationIds(applicationExportView.Id.ToArraySingleElement());
 
                 applicationExportView.Name = importModel.Name;
-                applicationExportView.Description = importModel.ImportDescription ? applicationExportView.Description : null;
+                applicationExportView.Description = importModel.ImportDescription ? applicationExportView.Description : string.Empty; // Applications.Description is NOT NULL
                 applicationExportView.Icon = importModel.ImportIcon ? applicationExportView.Icon : null;
 
                 bool needDataSourceExport = !applicationsExportView.ApplicationDataSetViews.IsNullOrEmpty();

@@ -212,17 +212,17 @@ public sealed partial class DashboardItemRepositoryService
         // already found, so the given item itself is included.
         var rows = await _db.DashboardItems.FromSqlInterpolated($"""
             WITH RECURSIVE tree AS (
-                SELECT d.id
-                FROM dashboard_items d
-                WHERE d.id = {dashboardItemId}
+                SELECT d."Id" AS id
+                FROM "DashboardItems" d
+                WHERE d."Id" = {dashboardItemId}
                 UNION ALL
-                SELECT d.id
-                FROM dashboard_items d
-                INNER JOIN tree t ON t.id = d.parent
+                SELECT d."Id"
+                FROM "DashboardItems" d
+                INNER JOIN tree t ON t.id = d."ParentItemId"
             )
             SELECT d.*
-            FROM dashboard_items d
-            INNER JOIN tree ON tree.id = d.id
+            FROM "DashboardItems" d
+            INNER JOIN tree ON tree.id = d."Id"
         """).ToListAsync(cToken!);
 
         // A null parent is stored as 0, which both walks below treat as having no parent.

@@ -6,6 +6,8 @@ using Xunit;
 using ZaldeTec.ApiControllers;
 using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.ViewModels.Dashboard;
+using ZaldeTec.ViewModels.Dashboard.Element;
 using ZaldeTec.ViewModels.Note;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -87,5 +89,37 @@ public class DashboardsTests(ServerFixture server)
             Assert.Equal("check the totals", note.Message);
             Assert.False(string.IsNullOrEmpty(note.OwnerId));
         }
+    }
+
+    [Fact]
+    public async Task A_dashboard_is_deleted_by_its_owner()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: delete app");
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board deleted");
+
+        await using var scope = await server.CreateScopeAsync();
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.DeleteDashboardAsync(dashboardId, CancellationToken.None), controller.Response);
+        Assert.True(status == 200, body.ToString());
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        Assert.False(await db.Dashboards.AnyAsync(d => d.Id == dashboardId));
+    }
+
+    [Fact]
+    public async Task A_dashboard_made_without_a_description_is_stored()
+    {
+        // The request's description is optional (string?); Dashboards.Description is NOT NULL.
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: bare app");
+        await using var scope = await server.CreateScopeAsync();
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.CreateDashboard(new CreateOrChangeDashboardViewModel
+        {
+            ApplicationId = appId,
+            Element = new DashboardElementViewModel { Name = "Board bare" },
+            Items = [],
+        }, CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        Assert.True(await db.Dashboards.AnyAsync(d => d.Name == "Board bare" && d.Application.ExternalId == appId));
     }
 }

@@ -4,6 +4,7 @@ using Xunit;
 using ZaldeTec.ApiControllers.Models;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Model;
 using ZaldeTec.ViewModels.Relations;
 using static ZaldeTec.Tests.WebApp.Jobs.ModelDataSetup;
@@ -80,5 +81,23 @@ public class ModelsTests(ServerFixture server)
         var unknownApp = Link(ordersRegion, regionsRegion);
         unknownApp.ApplicationId = Guid.NewGuid();
         Assert.Equal(404, StatusOf(await models.SaveModelRelationships(unknownApp, CancellationToken.None)));
+    }
+
+    [Fact]
+    public async Task The_admin_changes_the_model_of_an_application_in_the_shared_folder()
+    {
+        // Outside a personal folder POST /api/v0/model rests on the model checker's Update alone
+        // (ModelAccessChecker once handled only Create and Duplicate, so this was refused to everyone).
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var app = await CreateApplicationAsync(scope, "Models shared app");
+        var shared = await db.Directories.FirstAsync(d => d.DirectoryType == DirectoryType.Shared);
+        await db.Applications.Where(a => a.Id == app.Id).ExecuteUpdateAsync(u => u.SetProperty(a => a.DirectoryId, shared.Id));
+        db.ChangeTracker.Clear(); // the controller reads the moved row, not the one tracked at creation
+        var stock = await CreateLoadedDataSetAsync(scope, "M_Stock", ("North", 3));
+
+        await AddToModelAsync(scope, app, stock);
+
+        Assert.True(await db.ApplicationDataSets.AnyAsync(x => x.ApplicationId == app.Id && x.DataSetId == stock.Id));
     }
 }

@@ -31,7 +31,8 @@ public class DashboardAccessChecker : AccessCheckerBase<Dashboard, int>
             AllowOperationType.Read,
             AllowOperationType.Duplicate,
             AllowOperationType.Update,
-            AllowOperationType.Publish
+            AllowOperationType.Publish,
+            AllowOperationType.Delete // checked by DELETE dashboard; takes the default branch (personal directory owner)
         ],
         [BILicenseTypes.Base] = [
             AllowOperationType.Read

@@ -21,7 +21,9 @@ public sealed class ModelAccessChecker : AccessCheckerBase<ModelApplication, int
 {
     private static readonly Dictionary<BILicenseTypes, HashSet<AllowOperationType>> allowedOperations = new()
     {
-        [BILicenseTypes.PIXBIPRORENEWER] = new() { AllowOperationType.Create, AllowOperationType.Duplicate },
+        // The full set holds every operation the callers check (IsAllowedOperation reads it); Read and Update
+        // (ModelsApiController, ModelService) take the admin-or-licence-and-rules path within the directory condition.
+        [BILicenseTypes.PIXBIPRORENEWER] = new() { AllowOperationType.Create, AllowOperationType.Read, AllowOperationType.Update, AllowOperationType.Duplicate },
         [BILicenseTypes.Basic] = new() { AllowOperationType.Create },
     };
     
