@@ -175,6 +175,7 @@ namespace ZaldeTec.Services
                 {
                     transformation.EtlTableId = dataSet.Id;
                     transformation.OwnerId ??= userId;
+                    transformation.TimeStamp = DateTime.UtcNow;
                     await _db.DataSetTransformations.AddAsync(transformation, cancellationToken);
                 }
 
