@@ -719,7 +719,7 @@ public sealed partial class FormulasService : IFormulasService
             Main = new Dictionary<string, DataConfig>
             {
                 {
-                    "values", new DataConfig(GraphDataConfigSchemaType.MultiSelect,
+                    "values", new DataConfig(GraphDataConfigSchemaType.measures,
                         [
                             new DataConfigItem(
                                 ConfigValueType.formula,
@@ -784,7 +784,7 @@ public sealed partial class FormulasService : IFormulasService
 
     public IEnumerable<DataSetFieldDTO> GetAllFieldsFromFormulas(DashboardItemInputViewModelOld item, int applicationId)
     {
-        var dataConfigItems = item.DataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.MultiSelect)
+        var dataConfigItems = item.DataConfigs.Values.Where(x => x.Type == GraphDataConfigSchemaType.measures)
             .SelectMany(x => x.Data)
             .Where(x => x.IsFormula())
             .ToList();
@@ -903,9 +903,9 @@ public sealed partial class FormulasService : IFormulasService
             return;
         }
 
-        // Only MultiSelect configs are visited.
+        // Only measures configs are visited.
         foreach (var itemConfig in dataConfigs.Values
-                     .Where(x => x.Type == GraphDataConfigSchemaType.MultiSelect).ToList()
+                     .Where(x => x.Type == GraphDataConfigSchemaType.measures).ToList()
                      .SelectMany(x => x.Data))
         {
             switch (itemConfig.Type)
@@ -950,9 +950,9 @@ public sealed partial class FormulasService : IFormulasService
 
             foreach (var dataSortItem in dataConfigAdditional.DataSort)
             {
-                List<int> includedFieldIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.Casements)
+                List<int> includedFieldIds = dataConfigs.Values.Where(w => w.Type == GraphDataConfigSchemaType.dimensions)
                     .Select(s => s.Data).SelectMany(s => s).Select(s => s.Properties.Id).ToList();
-                // A field sort item is kept only if the same id appears in a Casements config.
+                // A field sort item is kept only if the same id appears in a dimensions config.
                 if (dataSortItem.Properties.Type == ConfigValueType.field &&
                     !includedFieldIds.Contains(dataSortItem.Properties.Id))
                 {
@@ -1019,7 +1019,7 @@ public sealed partial class FormulasService : IFormulasService
         if (dataConfigAdditional.DataTop is not null)
         {
             //remove DataTop config when datatop even exists but no actual period selected
-            if (dataConfigs.Values.All(a => a.Type != GraphDataConfigSchemaType.Casements))
+            if (dataConfigs.Values.All(a => a.Type != GraphDataConfigSchemaType.dimensions))
             {
                 dataConfigAdditional.DataTop = null;
             }

@@ -47,8 +47,11 @@ public class ChartDataTests(ServerFixture server)
         // The preparation of the action's ValidateAndPrepareInputDataAsync.
         var dataConfigService = scope.ServiceProvider.GetRequiredService<IDataConfigService>();
         var formulasService = scope.ServiceProvider.GetRequiredService<IFormulasService>();
-        // The request's flat configs hold every item of the data configs by its key.
-        var flat = dataConfigService.PrepareFlatDataConfigs(new Dictionary<string, DataConfigItem> { ["region"] = regionItem, ["total"] = totalItem });
+        // The request's flat configs hold every item of the data configs by its key (as objects of their own, as the JSON gives them).
+        var flat = dataConfigService.PrepareFlatDataConfigs(new Dictionary<string, DataConfigItem>
+        {
+            ["region"] = new(regionItem.Type, regionItem.Properties.DeepCopy()), ["total"] = new(totalItem.Type, totalItem.Properties.DeepCopy()),
+        });
         dataConfigService.CheckDataConfigFieldsExistence(dataConfigs, additional);
         formulasService.PrepareDataConfigAdditional(dataConfigs, additional, app.Id, GraphType.column);
         formulasService.PrepareFormulasInDataConfig(dataConfigs, additional, app.Id, true, false);

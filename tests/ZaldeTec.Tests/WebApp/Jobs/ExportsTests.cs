@@ -10,21 +10,27 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Export;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfig;
+using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.DataConfigAdditional.Properties;
+using GraphType = ZaldeTec.Database.Models.Enums.GraphType;
+using static ZaldeTec.Tests.WebApp.Jobs.ModelDataSetup;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
-/// Exports (ExportApiController POST /api/v0/export): a dashboard item with no data rows gives a
-/// workbook or a CSV file and an ExportData audit event; an unknown dashboard is refused.
+/// Exports (ExportApiController POST /api/v0/export): a column chart over a data set loaded into the warehouse gives a
+/// workbook or a CSV file of its rows and an ExportData audit event; an unknown dashboard is refused.
 /// </summary>
 [Collection("Server")]
 public class ExportsTests(ServerFixture server)
 {
-    private static ExportDataConfigViewModelNew Request(int dashboardId, ExportFormat format) => new()
+    private static ExportDataConfigViewModelNew Request(int dashboardId, ExportFormat format, Dictionary<string, TypedDataConfig>? dataConfig = null,
+        Dictionary<string, TypeProperties>? flat = null) => new()
     {
-        GraphTypeId = 1,
+        GraphTypeId = (int)GraphType.column,
         DashboardId = dashboardId,
-        DataConfig = new Dictionary<string, TypedDataConfig> { ["columns"] = new(GraphDataConfigSchemaType.dimensions, []) },
+        DataConfig = dataConfig ?? new Dictionary<string, TypedDataConfig> { ["columns"] = new(GraphDataConfigSchemaType.dimensions, []) },
+        FlatDataConfigs = flat ?? [],
         FileOptions = new ExportDataConfigOptions { FileType = format, Title = "ZALDETEC_Sales j6" },
     };
 
@@ -32,27 +38,58 @@ public class ExportsTests(ServerFixture server)
     private static void FromBrowser(AsyncServiceScope scope) =>
         scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.Request.Headers.Referer = "http://localhost/";
 
+    /// <summary>The file of a successful export; an error answer fails with its body.</summary>
+    private static FileContentResult FileOf(IActionResult result) =>
+        result as FileContentResult ?? throw new Xunit.Sdk.XunitException(Json((result as ObjectResult)?.Value ?? result));
+
     [Fact]
-    public async Task An_item_without_rows_exports_as_a_workbook_and_as_csv()
+    public async Task An_item_over_loaded_rows_exports_them_as_a_workbook_and_as_csv()
     {
+        ZaldeTec.Database.Entities.Application app;
+        ZaldeTec.Database.Entities.DataSet sales;
+        await using (var setup = await server.CreateScopeAsync())
+        {
+            app = await CreateApplicationAsync(setup, "Export app");
+            sales = await CreateLoadedDataSetAsync(setup, "E_Sales", ("North", 10), ("North", 5), ("South", 7));
+            await AddToModelAsync(setup, app, sales);
+        }
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, app.ExternalId, "Export board");
+        // Opened after the dashboard's own scope, which takes over the request context of any scope open before it.
         await using var scope = await server.CreateScopeAsync();
         FromBrowser(scope);
-        var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Export j6");
-        var controller = ProcessJobData.Controller<ExportApiController>(scope);
+        var region = sales.Fields.Single(f => f.ColumnName == "Region");
+        // As the client sends a column chart: the region by category, the sum of the amounts as its value.
+        var regionItem = new TypedDataConfigItem(TypePropertiesValue.field, new DimensionDataConfigItemProperties { Id = region.Id, Title = region.ColumnAlias });
+        var totalItem = new TypedDataConfigItem(TypePropertiesValue.formula, new MeasureFormulaDataConfigItemProperties { Id = 0, Title = "Total", Formula = "Sum('E_Sales'[Amount])" });
+        Dictionary<string, TypedDataConfig> DataConfig() => new()
+        {
+            ["categories"] = new(GraphDataConfigSchemaType.dimensions, [regionItem]),
+            ["values"] = new(GraphDataConfigSchemaType.measures, [totalItem]),
+        };
+        Dictionary<string, TypeProperties> Flat() => new()
+        {
+            ["region"] = new(TypePropertiesValue.field, regionItem.Properties),
+            ["total"] = new(TypePropertiesValue.formula, totalItem.Properties),
+        };
+        var controller = Controller<ExportApiController>(scope);
 
-        var xlsx = Assert.IsType<FileContentResult>(await controller.ExportData(Request(dashboard.Id, ExportFormat.Xlsx), CancellationToken.None));
+        var xlsx = FileOf(await controller.ExportData(Request(dashboardId, ExportFormat.Xlsx, DataConfig(), Flat()), CancellationToken.None));
         Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", xlsx.ContentType);
         using (var workbook = new XLWorkbook(new MemoryStream(xlsx.FileContents)))
         {
-            Assert.Single(workbook.Worksheets);
+            var rows = workbook.Worksheets.Single().RowsUsed().Select(r => string.Join("|", r.CellsUsed().Select(c => c.GetFormattedString()))).ToList();
+            // The header of the category and of the value, then the sums by region, the larger first.
+            Assert.Equal(["Region|Total", "North|15.00", "South|7.00"], rows);
         }
         Assert.Equal("False", controller.HttpContext.Response.Headers["X-Rows-Limit-Reached"].ToString());
 
-        var csv = Assert.IsType<FileContentResult>(await controller.ExportData(Request(dashboard.Id, ExportFormat.Csv), CancellationToken.None));
+        var csv = FileOf(await controller.ExportData(Request(dashboardId, ExportFormat.Csv, DataConfig(), Flat()), CancellationToken.None));
         Assert.Equal("text/csv", csv.ContentType);
+        // UTF-8 with a byte order mark (the reader drops it), ';' between the fields.
+        Assert.Equal("Region;Total\nNorth;15\nSouth;7", new StreamReader(new MemoryStream(csv.FileContents)).ReadToEnd());
 
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
-        var id = dashboard.Id.ToString();
+        var id = dashboardId.ToString();
         var events = await db.EventAuditRecords.Where(r => r.OperationObjectId == id && r.OperationObject == "dashboardItem").ToListAsync();
         Assert.Equal(["Format: Csv", "Format: Xlsx"], events.Select(r => r.Message).Order());
         Assert.All(events, r => Assert.Equal(("Sales j6", "Success"), (r.OperationObjectName, r.OperationResult)));

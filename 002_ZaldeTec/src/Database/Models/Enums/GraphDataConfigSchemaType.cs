@@ -7,14 +7,4 @@ public enum GraphDataConfigSchemaType
 {
     measures,
     dimensions,
-
-    /// <summary>
-    /// A shelf of the fields a multi-select filter lists.
-    /// </summary>
-    MultiSelect,
-
-    /// <summary>
-    /// A shelf of the fields whose values a casements (table) item shows.
-    /// </summary>
-    Casements,
 }
