@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Hangfire;
 using Hangfire.Storage;
 using Microsoft.AspNetCore.Http;
@@ -6,8 +7,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers;
+using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Query;
+using ZaldeTec.Core.SerializationTypes;
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.EmailReport;
 using ZaldeTec.ViewModels.UserConnectors;
@@ -16,7 +21,8 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// E-mail reports (EmailReportsApiController): a report is stored with its Hangfire schedule
-/// email_report_{id} and listed with its application's and dashboard's names.
+/// email_report_{id} and listed with its application's and dashboard's names; its job, run with SMTP off and on,
+/// is logged in the history (with SMTP on it stops at the PDF step, which needs Chrome, not installed here).
 /// </summary>
 [Collection("Server")]
 public class EmailReportsTests(ServerFixture server)
@@ -75,7 +81,9 @@ public class EmailReportsTests(ServerFixture server)
         SetRequest(scope);
         var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Email run j6");
         var controller = ProcessJobData.Controller<EmailReportsApiController>(scope);
-        await controller.Create(Request("Run j6", dashboard.Application.ExternalId, dashboard.Id), CancellationToken.None);
+        var request = Request("Run j6", dashboard.Application.ExternalId, dashboard.Id);
+        request.UserFilter = [new SecurityFilter { Attribute = "UserName", FilterType = FilterType.@in, Values = ["admin"] }];
+        await controller.Create(request, CancellationToken.None);
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         var report = await db.EmailReports.SingleAsync(r => r.Name == "Run j6");
         var admin = await db.Users.SingleAsync(u => u.UserName == "admin");
@@ -90,5 +98,35 @@ public class EmailReportsTests(ServerFixture server)
 
         var unknown = await controller.GetHistoryDetails(report.Id, 987654, CancellationToken.None);
         Assert.NotEqual(200, ProcessJobData.Unwrap(unknown).Status);
+
+        // With SMTP on (through the settings page, pointed at a local SMTP sink) the job counts the recipients and then
+        // renders the dashboard's PDF, which needs Chrome (not installed here): that run is logged as an error, and the
+        // mail, sent only after the PDF, never reaches the sink.
+        using var sink = new ZaldeTec.Tests.Mails.SmtpSink();
+        var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
+        var settings = JsonSerializer.Deserialize<AllSettings>(JsonSerializer.Serialize(settingsService.GetAllSettings()))!;
+        var smtp = settings.SMTP.Settings;
+        (smtp.Enabled.Value, smtp.Server.Value, smtp.Port.Value, smtp.From.Value) = ("true", "127.0.0.1", sink.Port.ToString(), "reports@zaldetec.test");
+        var settingsController = JobControllers.Create<SettingsApiController>(scope);
+        var (status, body) = JobControllers.Read(await settingsController.UpdateSettings(settings), settingsController.Response);
+        Assert.True(status == 200, body.ToString());
+        try
+        {
+            await scope.ServiceProvider.GetRequiredService<ZaldeTec.Services.Interfaces.IEmailReportsService>()
+                .SendMessageAsync(report.Id, admin.Id, ("http", "localhost"), new System.Globalization.CultureInfo("en-US"));
+
+            var run = await db.EmailReportLogs.AsNoTracking().Where(l => l.EmailReportId == report.Id).OrderBy(l => l.Id).LastAsync();
+            Assert.Equal("EmailReport.Error", run.Status);
+            // The recipients are counted (the admin, by the report's user filter), then the PDF step fails. PdfService reads
+            // the failed export's missing file, so the logged error is a NullReferenceException rather than the export's own.
+            Assert.Collection(run.Details, d => Assert.Equal("EmailReport.UsersCount", d.Log), d => Assert.StartsWith("EmailReport.Error: ", d.Log));
+            Assert.Empty(sink.Recipients);
+        }
+        finally
+        {
+            smtp.Enabled.Value = "false";
+            settingsController = JobControllers.Create<SettingsApiController>(scope);
+            await settingsController.UpdateSettings(settings);
+        }
     }
 }
