@@ -57,7 +57,7 @@ public class ExportsTests(ServerFixture server)
         // Opened after the dashboard's own scope, which takes over the request context of any scope open before it.
         await using var scope = await server.CreateScopeAsync();
         FromBrowser(scope);
-        var region = sales.Fields.Single(f => f.ColumnName == "Region");
+        var region = sales.Fields.Single(f => f.ColumnAlias == "Region");
         // As the client sends a column chart: the region by category, the sum of the amounts as its value.
         var regionItem = new TypedDataConfigItem(TypePropertiesValue.field, new DimensionDataConfigItemProperties { Id = region.Id, Title = region.ColumnAlias });
         var totalItem = new TypedDataConfigItem(TypePropertiesValue.formula, new MeasureFormulaDataConfigItemProperties { Id = 0, Title = "Total", Formula = "Sum('E_Sales'[Amount])" });
