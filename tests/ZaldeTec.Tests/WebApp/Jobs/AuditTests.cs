@@ -17,12 +17,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 [Collection("Server")]
 public class AuditTests(ServerFixture server)
 {
-    private static AuditApiController Controller(AsyncServiceScope scope)
-    {
-        var controller = ActivatorUtilities.CreateInstance<AuditApiController>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext { HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext! };
-        return controller;
-    }
+    private static AuditApiController Controller(AsyncServiceScope scope) => JobControllers.Create<AuditApiController>(scope);
 
     [Fact]
     public async Task Api_calls_are_recorded_by_the_middleware_and_listed()

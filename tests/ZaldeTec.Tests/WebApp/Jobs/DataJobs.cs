@@ -20,14 +20,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 internal static class DataJobs
 {
     public static T Create<T>(AsyncServiceScope scope) where T : ControllerBase
-    {
-        var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext
-        {
-            HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!,
-        };
-        return controller;
-    }
+        => JobControllers.Create<T>(scope);
 
     /// <summary>The connection form of a PostgreSQL data source on the test database.</summary>
     public static Dictionary<string, string> SourceParams(string password = "zaldetec") => new()

@@ -94,12 +94,5 @@ public class FoldersTests(ServerFixture server)
     }
 
     private static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-    {
-        var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext
-        {
-            HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!
-        };
-        return controller;
-    }
+        => JobControllers.Create<T>(scope);
 }

@@ -92,13 +92,5 @@ public class GroupsTests(ServerFixture server)
         _ => null
     };
 
-    private static UserGroupsApiController Controller(AsyncServiceScope scope)
-    {
-        var controller = ActivatorUtilities.CreateInstance<UserGroupsApiController>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext
-        {
-            HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!
-        };
-        return controller;
-    }
+    private static UserGroupsApiController Controller(AsyncServiceScope scope) => JobControllers.Create<UserGroupsApiController>(scope);
 }

@@ -35,14 +35,7 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 public static class ModelDataSetup
 {
     public static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-    {
-        var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext
-        {
-            HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!,
-        };
-        return controller;
-    }
+        => JobControllers.Create<T>(scope);
 
     public static ClaimsPrincipal User(AsyncServiceScope scope)
         => scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.User;
@@ -68,19 +61,11 @@ public static class ModelDataSetup
             }
         }
 
-        var connectionString = new NpgsqlConnectionStringBuilder(ServerFixture.ConnectionString);
         var source = await sp.GetRequiredService<IDataSourceService>().CreateDataSourceAsync(new CreateDataSourceRequest
         {
             Name = name + " source",
             TypeId = (int)DataSourceType.PostgreSQL,
-            Params = new()
-            {
-                ["UserId"] = connectionString.Username!,
-                ["Password"] = connectionString.Password!,
-                ["Host"] = connectionString.Host!,
-                ["Port"] = connectionString.Port.ToString(),
-                ["Database"] = connectionString.Database!,
-            },
+            Params = DataJobs.SourceParams(),
         }, User(scope));
         Assert.True(source.Status == StatusOperation.Success, source.Exception?.ToString());
 

@@ -12,11 +12,7 @@ internal static class ProcessJobData
 {
     /// <summary>A controller of the scope's services, with the scope's signed-in HttpContext.</summary>
     public static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-    {
-        var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext { HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext! };
-        return controller;
-    }
+        => JobControllers.Create<T>(scope);
 
     /// <summary>The status code and value of a JsonResult or ObjectResult (200 when unset).</summary>
     public static (int Status, object? Value) Unwrap(IActionResult result) => result switch

@@ -154,12 +154,5 @@ public class UsersTests(ServerFixture server)
     private static UsersApiController Controller(AsyncServiceScope scope) => Controller<UsersApiController>(scope);
 
     private static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-    {
-        var controller = ActivatorUtilities.CreateInstance<T>(scope.ServiceProvider);
-        controller.ControllerContext = new ControllerContext
-        {
-            HttpContext = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!
-        };
-        return controller;
-    }
+        => JobControllers.Create<T>(scope);
 }
