@@ -14,7 +14,7 @@ namespace ZaldeTec.Tests.WebApp;
 /// </summary>
 public class FirstStartTests
 {
-    private const string Database = "zaldetec_first_start_tests";
+    private static readonly string Database = ServerFixture.Database + "_first_start";
 
     [Fact]
     public async Task First_start_on_an_empty_database_logs_no_error()
