@@ -4,9 +4,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.Applications;
 using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.DataConfigs;
+using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Element;
 using ZaldeTec.ViewModels.Note;
@@ -116,17 +119,26 @@ public class DashboardsTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task A_dashboard_is_deleted_by_its_owner()
+    public async Task A_dashboard_is_deleted_by_its_owner_and_by_the_admin_once_its_application_is_published()
     {
         var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: delete app");
-        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board deleted");
+        var personalId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board deleted");
+        var publishedId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board deleted when shared");
 
         await using var scope = await server.CreateScopeAsync();
-        var controller = JobControllers.Create<DashboardsApiController>(scope);
-        var (status, body) = JobControllers.Read(await controller.DeleteDashboardAsync(dashboardId, CancellationToken.None), controller.Response);
-        Assert.True(status == 200, body.ToString());
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
-        Assert.False(await db.Dashboards.AnyAsync(d => d.Id == dashboardId));
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.DeleteDashboardAsync(personalId, CancellationToken.None), controller.Response);
+        Assert.True(status == 200, body.ToString());
+        Assert.False(await db.Dashboards.AnyAsync(d => d.Id == personalId));
+
+        var shared = await db.Directories.FirstAsync(d => d.DirectoryType == DirectoryType.Shared);
+        var applications = JobControllers.Create<ApplicationsApiController>(scope);
+        Assert.Equal(200, JobControllers.Read(await applications.PublishApplication(
+            new ApplicationPublishViewModel { ApplicationId = appId, DirectoryId = shared.Id }), applications.Response).Status);
+        (status, body) = JobControllers.Read(await controller.DeleteDashboardAsync(publishedId, CancellationToken.None), controller.Response);
+        Assert.True(status == 200, body.ToString());
+        Assert.False(await db.Dashboards.AnyAsync(d => d.Id == publishedId));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public class DashboardAccessChecker : AccessCheckerBase<Dashboard, int>
             AllowOperationType.Duplicate,
             AllowOperationType.Update,
             AllowOperationType.Publish,
-            AllowOperationType.Delete // checked by DELETE dashboard; takes the default branch (personal directory owner)
+            AllowOperationType.Delete // checked by DELETE dashboard; decided as Create
         ],
         [BILicenseTypes.Base] = [
             AllowOperationType.Read
@@ -124,6 +124,7 @@ public class DashboardAccessChecker : AccessCheckerBase<Dashboard, int>
 
             case AllowOperationType.Create:
             case AllowOperationType.Duplicate:
+            case AllowOperationType.Delete:
                 // & binds tighter than |, so this reads isAdmin | (hasLicense & byRules &
                 // hasAccessByReadApp). The personal-directory branch needs no licence or rules.
                 access |= isSharedDirectory & (isAdmin | hasLicense & byRules & hasAccessByReadApp);
