@@ -13,7 +13,8 @@ namespace ZaldeTec.Tests.WebApp;
 
 /// <summary>
 /// One web server (Program → Startup, environment "Test") on a database created empty for the test run;
-/// the tests of the collection "Server" share it. <see cref="CreateScopeAsync"/> gives a request scope of
+/// the tests of the collection "Server" share it. It listens on a port of the loopback address (Kestrel), so that
+/// a browser started by the program (the PDF export's Chrome) can load its pages. <see cref="CreateScopeAsync"/> gives a request scope of
 /// the program's services whose HttpContext carries a signed-in user, as the authentication middleware
 /// would leave it.
 /// </summary>
@@ -47,6 +48,7 @@ public sealed class ServerFixture : IDisposable
                 ["Db:DataWarehouse:PostgreSqlConnection"] = ConnectionString,
             }));
         });
+        Factory.UseKestrel(0);
         Client = Factory.CreateClient();
     }
 

@@ -22,17 +22,18 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// <summary>
 /// E-mail reports (EmailReportsApiController): a report is stored with its Hangfire schedule
 /// email_report_{id} and listed with its application's and dashboard's names; its job, run with SMTP off and on,
-/// is logged in the history (with SMTP on it stops at the PDF step, which needs Chrome, not installed here).
+/// is logged in the history. With SMTP on, the dashboard is printed to PDF by Chrome (.ci/chromium links Debian's
+/// Chromium) from the server's own address, and the mail carries it to a local SMTP sink.
 /// </summary>
 [Collection("Server")]
 public class EmailReportsTests(ServerFixture server)
 {
-    /// <summary>The request's address and culture, which the report's Hangfire job captures.</summary>
-    private static void SetRequest(AsyncServiceScope scope)
+    /// <summary>The request's address (the running server's) and culture, which the report's Hangfire job captures.</summary>
+    private void SetRequest(AsyncServiceScope scope)
     {
         var context = scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!;
         context.Request.Scheme = "http";
-        context.Request.Host = new HostString("localhost");
+        context.Request.Host = new HostString(server.Client.BaseAddress!.Authority);
         context.Features.Set<IRequestCultureFeature>(new RequestCultureFeature(new RequestCulture("en-US"), null));
     }
 
@@ -90,7 +91,7 @@ public class EmailReportsTests(ServerFixture server)
 
         // What the Hangfire job email_report_{id} runs (SMTP is off in the default settings, so nothing is sent).
         await scope.ServiceProvider.GetRequiredService<ZaldeTec.Services.Interfaces.IEmailReportsService>()
-            .SendMessageAsync(report.Id, admin.Id, ("http", "localhost"), new System.Globalization.CultureInfo("en-US"));
+            .SendMessageAsync(report.Id, admin.Id, ("http", server.Client.BaseAddress!.Authority), new System.Globalization.CultureInfo("en-US"));
 
         var history = await controller.GetHistory(report.Id, CancellationToken.None);
         var log = Assert.Single(Assert.IsType<EmailReportLogsArrayResponse>(ProcessJobData.Unwrap(history).Value).Data);
@@ -99,9 +100,8 @@ public class EmailReportsTests(ServerFixture server)
         var unknown = await controller.GetHistoryDetails(report.Id, 987654, CancellationToken.None);
         Assert.NotEqual(200, ProcessJobData.Unwrap(unknown).Status);
 
-        // With SMTP on (through the settings page, pointed at a local SMTP sink) the job counts the recipients and then
-        // renders the dashboard's PDF, which needs Chrome (not installed here): that run is logged as an error, and the
-        // mail, sent only after the PDF, never reaches the sink.
+        // With SMTP on (through the settings page, pointed at a local SMTP sink) the job counts the recipients, prints the
+        // dashboard's page of the server (no web client here, so an error page) to PDF and mails it to the sink.
         using var sink = new ZaldeTec.Tests.Mails.SmtpSink();
         var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
         var settings = JsonSerializer.Deserialize<AllSettings>(JsonSerializer.Serialize(settingsService.GetAllSettings()))!;
@@ -113,14 +113,18 @@ public class EmailReportsTests(ServerFixture server)
         try
         {
             await scope.ServiceProvider.GetRequiredService<ZaldeTec.Services.Interfaces.IEmailReportsService>()
-                .SendMessageAsync(report.Id, admin.Id, ("http", "localhost"), new System.Globalization.CultureInfo("en-US"));
+                .SendMessageAsync(report.Id, admin.Id, ("http", server.Client.BaseAddress!.Authority), new System.Globalization.CultureInfo("en-US"));
 
             var run = await db.EmailReportLogs.AsNoTracking().Where(l => l.EmailReportId == report.Id).OrderBy(l => l.Id).LastAsync();
-            Assert.Equal("EmailReport.Error", run.Status);
-            // The recipients are counted (the admin, by the report's user filter), then the PDF step fails. PdfService reads
-            // the failed export's missing file, so the logged error is a NullReferenceException rather than the export's own.
-            Assert.Collection(run.Details, d => Assert.Equal("EmailReport.UsersCount", d.Log), d => Assert.StartsWith("EmailReport.Error: ", d.Log));
-            Assert.Empty(sink.Recipients);
+            Assert.True(run.Status == "EmailReport.Success", string.Join(" | ", run.Details.Select(d => d.Log)));
+            // The recipients (the admin, by the report's user filter), the PDF's time, the sending status, the count sent.
+            Assert.Equal(4, run.Details.Count);
+            Assert.Equal(["reports@zaldetec.test", admin.Email], sink.Recipients);
+            var mail = MimeKit.MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(sink.Data)));
+            var pdf = Assert.Single(mail.Attachments.OfType<MimeKit.MimePart>());
+            using var content = new MemoryStream();
+            await pdf.Content.DecodeToAsync(content);
+            Assert.Equal(("application/pdf", "%PDF-"), (pdf.ContentType.MimeType, System.Text.Encoding.ASCII.GetString(content.ToArray(), 0, 5)));
         }
         finally
         {

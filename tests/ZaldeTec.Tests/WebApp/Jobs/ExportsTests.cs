@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using ClosedXML.Excel;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -6,7 +8,12 @@ using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers;
 using ZaldeTec.Core.SerializationTypes.NewDashboardItem.Models.Enums;
+using ZaldeTec.Core.Configuration;
+using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
+using ZaldeTec.DTOs.ExportsDTOs;
+using ZaldeTec.Export.Exporters.Interfaces;
+using ZaldeTec.SelectionStrategies;
 using ZaldeTec.SerializationTypes.Enums;
 using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Export;
@@ -19,7 +26,8 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// Exports (ExportApiController POST /api/v0/export): a column chart over a data set loaded into the warehouse gives a
-/// workbook or a CSV file of its rows and an ExportData audit event; an unknown dashboard is refused.
+/// workbook or a CSV file of its rows and an ExportData audit event; an unknown dashboard is refused. A dashboard's PDF
+/// export prints the server's own page of the dashboard in Chrome (.ci/chromium links Debian's Chromium) into an archive.
 /// </summary>
 [Collection("Server")]
 public class ExportsTests(ServerFixture server)
@@ -106,5 +114,39 @@ public class ExportsTests(ServerFixture server)
         Assert.Equal(400, Assert.IsType<BadRequestObjectResult>(result).StatusCode);
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.Single(await db.EventAuditRecords.Where(r => r.OperationObjectId == "987654" && r.Message == "Dashboard 987654 is not found").ToListAsync());
+    }
+
+    /// <summary>
+    /// What the Hangfire job of StartExportDashboardPdf runs (PdfToArchiveFileExporter.ExportResourceAsync), here as the
+    /// ordinary exporter in the signed-in request: the job itself reads its user from the request's bearer token, which
+    /// only a sign-in gives (refused here by the licence check).
+    /// </summary>
+    [Fact]
+    public async Task A_dashboard_is_printed_to_pdf_into_an_archive_and_audited()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        FromBrowser(scope);
+        var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Pdf board j7");
+        // The page's address, as the controller takes it from the request: the running server's.
+        var context = new ResponseContextDto("http", server.Client.BaseAddress!.Authority, "");
+        var exporter = scope.ServiceProvider.GetRequiredService<ISelectionStrategy<IPdfToArchiveFileExporter, ProcessType>>().Get(ProcessType.Ordinary);
+
+        var archive = await exporter.ExportResourceAsync(new PdfToArchiveFileExportDto(dashboard.Id, ZaldeTec.Database.Models.Enums.ResourceType.Dashboard,
+            context, new PdfExportOptionsDto(Orientation: PdfOrientation.Landscape)), CancellationToken.None);
+
+        Assert.True(archive.Status == ZaldeTec.Core.Operations.StatusOperation.Success, archive.Exception?.ToString());
+        var folder = Path.Combine(scope.ServiceProvider.GetRequiredService<IWebHostEnvironment>().ContentRootPath,
+            scope.ServiceProvider.GetRequiredService<Microsoft.Extensions.Options.IOptions<FoldersSettings>>().Value.BackgroundProcessArtefacts);
+        using (var zip = ZipFile.OpenRead(Path.Combine(folder, archive.Result!)))
+        {
+            var entry = Assert.Single(zip.Entries);
+            Assert.Equal("Pdf board j7.pdf", entry.Name);
+            using var pdf = new StreamReader(entry.Open());
+            Assert.Equal("%PDF-", new string(new char[5].Select(_ => (char)pdf.Read()).ToArray()));
+        }
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var id = dashboard.Id.ToString();
+        var audited = await db.EventAuditRecords.SingleAsync(r => r.OperationObject == "dashboard" && r.OperationObjectId == id);
+        Assert.Equal(("Pdf board j7", "Success", "Format: Pdf"), (audited.OperationObjectName, audited.OperationResult, audited.Message));
     }
 }
