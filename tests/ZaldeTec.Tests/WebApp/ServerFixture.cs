@@ -1,3 +1,4 @@
+using System.Net;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -48,7 +49,7 @@ public sealed class ServerFixture : IDisposable
                 ["Db:DataWarehouse:PostgreSqlConnection"] = ConnectionString,
             }));
         });
-        Factory.UseKestrel(0);
+        Factory.UseKestrel(options => options.Listen(IPAddress.Loopback, 0));
         Client = Factory.CreateClient();
     }
 
