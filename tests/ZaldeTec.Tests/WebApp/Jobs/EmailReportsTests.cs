@@ -22,8 +22,9 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// <summary>
 /// E-mail reports (EmailReportsApiController): a report is stored with its Hangfire schedule
 /// email_report_{id} and listed with its application's and dashboard's names; its job, run with SMTP off and on,
-/// is logged in the history. With SMTP on, the dashboard is printed to PDF by Chrome (.ci/chromium links Debian's
-/// Chromium) from the server's own address, and the mail carries it to a local SMTP sink.
+/// is logged in the history. With SMTP on, the report saved with "send now" is run by the server's Hangfire: the dashboard
+/// is printed to PDF by Chrome (.ci/chromium links Debian's Chromium) from the server's own address, and the mail carries
+/// it to a local SMTP sink.
 /// </summary>
 [Collection("Server")]
 public class EmailReportsTests(ServerFixture server)
@@ -100,8 +101,9 @@ public class EmailReportsTests(ServerFixture server)
         var unknown = await controller.GetHistoryDetails(report.Id, 987654, CancellationToken.None);
         Assert.NotEqual(200, ProcessJobData.Unwrap(unknown).Status);
 
-        // With SMTP on (through the settings page, pointed at a local SMTP sink) the job counts the recipients, prints the
-        // dashboard's page of the server (no web client here, so an error page) to PDF and mails it to the sink.
+        // With SMTP on (through the settings page, pointed at a local SMTP sink), the report saved with "send now" is run by
+        // the server's Hangfire job: it counts the recipients, prints the dashboard's page of the server (its address taken
+        // from the request; no web client here, so an error page) under a report token of the sender, and mails the PDF.
         using var sink = new ZaldeTec.Tests.Mails.SmtpSink();
         var settingsService = scope.ServiceProvider.GetRequiredService<ISettingsService>();
         var settings = JsonSerializer.Deserialize<AllSettings>(JsonSerializer.Serialize(settingsService.GetAllSettings()))!;
@@ -112,10 +114,13 @@ public class EmailReportsTests(ServerFixture server)
         Assert.True(status == 200, body.ToString());
         try
         {
-            await scope.ServiceProvider.GetRequiredService<ZaldeTec.Services.Interfaces.IEmailReportsService>()
-                .SendMessageAsync(report.Id, admin.Id, ("http", server.Client.BaseAddress!.Authority), new System.Globalization.CultureInfo("en-US"));
+            request.NeedSend = true;
+            Assert.Equal(200, ProcessJobData.Unwrap(await controller.Update(report.Id, request, CancellationToken.None)).Status);
 
-            var run = await db.EmailReportLogs.AsNoTracking().Where(l => l.EmailReportId == report.Id).OrderBy(l => l.Id).LastAsync();
+            ZaldeTec.Database.Entities.Reports.Mail.EmailReportLog? run = null;
+            for (var i = 0; i < 120 && run is null; i++, await Task.Delay(500))
+                run = await db.EmailReportLogs.AsNoTracking().Where(l => l.EmailReportId == report.Id).OrderBy(l => l.Id).Skip(1).FirstOrDefaultAsync();
+            Assert.NotNull(run);
             Assert.True(run.Status == "EmailReport.Success", string.Join(" | ", run.Details.Select(d => d.Log)));
             // The recipients (the admin, by the report's user filter), the PDF's time, the sending status, the count sent.
             Assert.Equal(4, run.Details.Count);
