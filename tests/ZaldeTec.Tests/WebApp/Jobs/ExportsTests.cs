@@ -141,8 +141,10 @@ public class ExportsTests(ServerFixture server)
         {
             var entry = Assert.Single(zip.Entries);
             Assert.Equal("Pdf board j7.pdf", entry.Name);
-            using var pdf = new StreamReader(entry.Open());
-            Assert.Equal("%PDF-", new string(new char[5].Select(_ => (char)pdf.Read()).ToArray()));
+            using var pdf = entry.Open();
+            var head = new byte[5];
+            pdf.ReadExactly(head);
+            Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(head));
         }
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         var id = dashboard.Id.ToString();
