@@ -17,7 +17,7 @@ namespace ZaldeTec.Services;
 public sealed partial class ModelService
 {
     public async Task<IOperationResult> ReplaceDataSetAsync
-        (int applicationId, int targetDataSetId, int currentDataSetId, string userId, CancellationToken cToken)
+        (int applicationId, int currentDataSetId, int targetDataSetId, string userId, CancellationToken cToken)
     {
         // Identifiers must be positive. Zero or negative values throw before any transaction is
         // opened.

@@ -35,7 +35,9 @@ public static class UserExplorationMapper
             Id = source.Id,
             DashboardItemId = source.DashboardItemId,
             OwnerId = source.OwnerId,
-            ExplorationConfigs = source.ExplorationConfigs
+            ExplorationConfigs = source.ExplorationConfigs,
+            // The obsolete column is still NOT NULL in the schema; a new row holds it empty.
+            ExplorationTyped = new()
         };
     }
 

@@ -9,16 +9,19 @@ using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.DataConfigs;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.Database.Models.ExplorationConfigs;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Element;
 using ZaldeTec.ViewModels.Note;
+using ZaldeTec.ViewModels.UserExplorations;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
-/// Dashboards (DashboardsApiController, AutoSavedDashboardDataApiController, NotesApiController): a dashboard made
-/// with an item is read back, cloned, autosaved and annotated.
+/// Dashboards (DashboardsApiController, AutoSavedDashboardDataApiController, NotesApiController,
+/// UserExplorationsApiController): a dashboard made with an item is read back, cloned, autosaved and annotated, and
+/// a user's exploration of an item is kept.
 /// </summary>
 [Collection("Server")]
 public class DashboardsTests(ServerFixture server)
@@ -157,5 +160,36 @@ public class DashboardsTests(ServerFixture server)
         Assert.True(status == 200, body.ToString());
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.True(await db.Dashboards.AnyAsync(d => d.Name == "Board bare" && d.Application.ExternalId == appId));
+    }
+
+    [Fact]
+    public async Task A_users_exploration_of_an_item_is_saved_then_updated_and_an_empty_one_is_refused()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: explored app");
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Explored board");
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var itemId = (await db.DashboardItems.SingleAsync(i => i.DashboardId == dashboardId)).Id;
+        UserExplorationViewModel Exploring(string key) => new()
+        {
+            DashboardItemId = itemId,
+            Exploration = new Exploration
+            {
+                Schemes = new() { ["categories"] = new ExplorationConfigItem { Type = GraphDataConfigSchemaType.dimensions, Data = [new ExplorationConfigItemData { DataConfigItemKey = key, IsEnabled = true }] } },
+                PlainExplorationSorting = [key],
+            },
+        };
+        var controller = JobControllers.Create<UserExplorationsApiController>(scope);
+
+        var (status, body) = JobControllers.Read(await controller.CreateOrUpdateExplorationAsync(Exploring("region"), CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+        (status, body) = JobControllers.Read(await controller.CreateOrUpdateExplorationAsync(Exploring("city"), CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+        var stored = Assert.Single(await db.UserExplorations.AsNoTracking().Where(e => e.DashboardItemId == itemId).ToListAsync());
+        Assert.Equal(["city"], stored.ExplorationConfigs.PlainExplorationSorting);
+        Assert.Equal((await db.Users.SingleAsync(u => u.UserName == "admin")).Id, stored.OwnerId);
+
+        Assert.Equal(400, JobControllers.Read(await controller.CreateOrUpdateExplorationAsync(
+            new UserExplorationViewModel { DashboardItemId = itemId, Exploration = new Exploration { Schemes = [] } }, CancellationToken.None)).Status);
     }
 }

@@ -13,7 +13,8 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 
 /// <summary>
 /// Models and relationships (Models/ModelsApiController): <c>POST /api/v0/model</c> adds loaded data sets to an
-/// application's model, <c>POST /api/v0/model-relationship</c> links two of its data sets by a field each.
+/// application's model, <c>POST /api/v0/model-relationship</c> links two of its data sets by a field each,
+/// <c>POST /api/v0/model/{appId}/replace-dataset</c> puts another data set in the place of one of the model.
 /// </summary>
 [Collection("Server")]
 public class ModelsTests(ServerFixture server)
@@ -99,5 +100,37 @@ public class ModelsTests(ServerFixture server)
         await AddToModelAsync(scope, app, stock);
 
         Assert.True(await db.ApplicationDataSets.AnyAsync(x => x.ApplicationId == app.Id && x.DataSetId == stock.Id));
+    }
+
+    [Fact]
+    public async Task A_data_set_of_the_model_is_replaced_by_another_and_one_already_in_the_model_is_refused()
+    {
+        // The route's FromId (the data set in the model) and ToId (its replacement) reach ModelService in that order.
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var app = await CreateApplicationAsync(scope, "Models replace app");
+        var sales = await CreateLoadedDataSetAsync(scope, "M_RSales", ("North", 10));
+        var targets = await CreateLoadedDataSetAsync(scope, "M_RTargets", ("North", 100));
+        var newTargets = await CreateLoadedDataSetAsync(scope, "M_RNewTargets", ("North", 200));
+        await AddToModelAsync(scope, app, sales, targets);
+        var models = Controller<ModelsApiController>(scope);
+        Assert.Equal(200, StatusOf(await models.SaveModelRelationships(new RelationshipViewModel
+        {
+            ApplicationId = app.ExternalId, RelationType = ModelRelationshipType.ManyToOne,
+            LeftFieldId = sales.Fields.Single(f => f.ColumnAlias == "Region").Id, RightFieldId = targets.Fields.Single(f => f.ColumnAlias == "Region").Id,
+        }, CancellationToken.None)));
+
+        var replaced = await models.ReplaceDataSetAsync(new ReplaceDataSetInputViewModel { FromId = targets.Id, ToId = newTargets.Id }, app.ExternalId, CancellationToken.None);
+        Assert.True(StatusOf(replaced) == 200, Json(replaced));
+        db.ChangeTracker.Clear();
+        Assert.Equal(new[] { sales.Id, newTargets.Id },
+            await db.ApplicationDataSets.Where(x => x.ApplicationId == app.Id).OrderBy(x => x.DataSetId).Select(x => x.DataSetId).ToArrayAsync());
+        // The relationship now ends on the replacement's field of the same name.
+        Assert.Equal(newTargets.Fields.Single(f => f.ColumnAlias == "Region").Id,
+            (await db.ModelRelationshipsBase.SingleAsync(r => r.ApplicationId == app.Id)).RightFieldId);
+
+        var intoModel = await models.ReplaceDataSetAsync(new ReplaceDataSetInputViewModel { FromId = newTargets.Id, ToId = sales.Id }, app.ExternalId, CancellationToken.None);
+        Assert.Equal(400, StatusOf(intoModel));
+        Assert.Equal(2, await db.ApplicationDataSets.CountAsync(x => x.ApplicationId == app.Id));
     }
 }
