@@ -137,6 +137,11 @@ namespace ZaldeTec.Services {
     }
 
     public async Task<IOperationResult<ModelStateDTO>> GetModelInfoAsync(Guid applicationId, CancellationToken cToken = default) {
+      // The state is read from the data container, so it is first filled for the requested application.
+      var app = await _appRepo.GetAppOrDefaultAsync(applicationId, cToken);
+      if (app is null)
+        return OperationResult.NotFound<ModelStateDTO>(new ApplicationNotFoundException(applicationId));
+      await _applicationDataContainer.InitializeAsync(app.Id, cToken);
       var modelStateDto = await GetModelStateAsync(cToken);
       return new OperationResult<ModelStateDTO>(modelStateDto);
     }

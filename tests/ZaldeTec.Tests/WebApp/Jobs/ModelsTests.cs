@@ -133,4 +133,23 @@ public class ModelsTests(ServerFixture server)
         Assert.Equal(400, StatusOf(intoModel));
         Assert.Equal(2, await db.ApplicationDataSets.CountAsync(x => x.ApplicationId == app.Id));
     }
+
+    [Fact]
+    public async Task The_model_state_is_read_for_the_requested_application_and_an_unknown_one_is_not_found()
+    {
+        // GET /api/v0/model/{id}/info in a request of its own: the state is that of the application it names.
+        ZaldeTec.Database.Entities.Application app;
+        await using (var setup = await server.CreateScopeAsync())
+        {
+            app = await CreateApplicationAsync(setup, "Models info app");
+            await AddToModelAsync(setup, app, await CreateLoadedDataSetAsync(setup, "M_Info", ("North", 1)));
+        }
+        await using var scope = await server.CreateScopeAsync();
+        var models = Controller<ModelsApiController>(scope);
+
+        var info = await models.GetModelInfo(app.ExternalId, CancellationToken.None);
+        Assert.True(StatusOf(info) == 200, Json(info));
+        Assert.Contains("\"isValid\":true", Json((info as Microsoft.AspNetCore.Mvc.ObjectResult)?.Value));
+        Assert.Equal(404, StatusOf(await models.GetModelInfo(Guid.NewGuid(), CancellationToken.None)));
+    }
 }
