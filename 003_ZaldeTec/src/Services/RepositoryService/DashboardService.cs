@@ -248,12 +248,20 @@ public sealed partial class DashboardService
         try
         {
             // One transaction covers the dashboard row and its items, so a thrown error in either
-            // rolls both back.
-            var updateDashboardTransaction = await _db.Database.BeginTransactionAsync(cToken);
+            // rolls both back. An ambient scope, as the item services open theirs: they join it (EF refuses their scopes
+            // inside a transaction begun on the context).
+            using var updateDashboardTransaction = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
 
             try
             {
-                _db.Dashboards.Update(entity);
+                // The converter leaves Id unset and attaches a new Application holding only the request's flat graph
+                // configs: the dashboard of the route is updated (the copy the request has loaded takes its values),
+                // linked to its stored application, which takes those configs when sent (as on create).
+                entity.Id = id;
+                var application = await _db.Applications.SingleAsync(a => a.Id == entity.ApplicationId, cToken);
+                application.FlatGraphConfigs = entity.Application?.FlatGraphConfigs ?? application.FlatGraphConfigs;
+                entity.Application = application;
+                _db.Entry(await _db.Dashboards.SingleAsync(d => d.Id == id, cToken)).CurrentValues.SetValues(entity);
                 await _db.SaveChangesAsync(cToken);
 
                 if (dashboardItems is { Length: > 0 })
@@ -282,7 +290,7 @@ public sealed partial class DashboardService
                     }
                 }
 
-                await updateDashboardTransaction.CommitAsync(cToken);
+                updateDashboardTransaction.Complete();
 
                 return OperationResult.Success(entity);
             }
@@ -290,9 +298,9 @@ public sealed partial class DashboardService
             {
                 // CancellationToken.None makes the rollback still run when the request token
                 // caused the failure.
-                await updateDashboardTransaction.RollbackAsync(CancellationToken.None);
+                updateDashboardTransaction.Dispose();
 
-                var entityPayload = JsonSerializer.Serialize(entity);
+                var entityPayload = JsonSerializer.Serialize(entity, new JsonSerializerOptions { ReferenceHandler = System.Text.Json.Serialization.ReferenceHandler.IgnoreCycles });
                 // If preparation already ran, this logs the prepared items rather than the
                 // caller's input.
                 var itemsPayload = JsonSerializer.Serialize(dashboardItems);

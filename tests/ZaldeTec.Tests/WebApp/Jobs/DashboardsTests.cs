@@ -12,6 +12,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Element;
+using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Note;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -157,5 +158,28 @@ public class DashboardsTests(ServerFixture server)
         Assert.True(status == 200, body.ToString());
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.True(await db.Dashboards.AnyAsync(d => d.Name == "Board bare" && d.Application.ExternalId == appId));
+    }
+
+    [Fact]
+    public async Task A_dashboard_is_changed_in_place_with_its_item()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: change app");
+        var dashboardId = await ApplicationsTests.CreateDashboardWithItemAsync(server, appId, "Board to change");
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var itemId = (await db.DashboardItems.AsNoTracking().SingleAsync(i => i.DashboardId == dashboardId)).Id;
+
+        var controller = JobControllers.Create<DashboardsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.ChangeDashboardAsync(new CreateOrChangeDashboardViewModel
+        {
+            ApplicationId = appId,
+            Element = new DashboardElementViewModel { Name = "Board changed", Description = "new text" },
+            Items = [new DashboardItemViewModelTyped { Id = itemId, Title = "Item B", GraphTypeId = (int)GraphType.table, Key = "a" }],
+        }, dashboardId, CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+        // The dashboard of the route takes the new values (no new dashboard row) and keeps its item, renamed.
+        var board = await db.Dashboards.AsNoTracking().Include(d => d.Items).SingleAsync(d => d.Application.ExternalId == appId);
+        Assert.Equal((dashboardId, "Board changed", "new text"), (board.Id, board.Name, board.Description));
+        Assert.Equal((itemId, "Item B"), (Assert.Single(board.Items).Id, board.Items[0].Title));
     }
 }
