@@ -425,7 +425,7 @@ public sealed class OpenIdUserConnectorService : IUserConnectorService<OpenIdUse
                 .ProjectTo<OpenIdConnectorQueryModel>(_mapper.ConfigurationProvider)
                 .ApplyFilter(filter as IQueryFilter<OpenIdConnectorQueryModel>)
                 .ApplySearchFilter(search as IQuerySearchFilter<OpenIdConnectorQueryModel>, true)
-                .ApplyOrdering(sort.OfType<IQueryOrdering<OpenIdConnectorQueryModel>>())
+                .ApplyOrdering(sort?.OfType<IQueryOrdering<OpenIdConnectorQueryModel>>())
                 .ToPagedListAsync(paging, cToken);
 
             // Paging runs on the projected query model; only the returned page is mapped to DTOs.

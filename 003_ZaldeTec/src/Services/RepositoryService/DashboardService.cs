@@ -450,7 +450,9 @@ public sealed partial class DashboardService
             var dashboardItem = _mapper.Map<DashboardItemViewModelTyped>(dashboardItemViewModel);
 
             // Preparation runs on an empty list here, so the passed item itself is not prepared.
-            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), Guid.Empty, inputDashboardId);
+            // The application of the dashboard: preparation loads it (a Guid.Empty finds none).
+            var appId = await _db.Dashboards.Where(d => d.Id == inputDashboardId).Select(d => d.Application.ExternalId).FirstOrDefaultAsync();
+            var preparedSafeItems = await PrepareDashboardItemsSafeAsync(new List<DashboardItemViewModelTyped>(), appId, inputDashboardId);
             if (preparedSafeItems.Status == StatusOperation.Exception)
             {
                 return OperationResult.Error<DashboardItemViewModelTyped>(preparedSafeItems.Exception);

@@ -4,6 +4,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZaldeTec.ApiControllers;
+using ZaldeTec.ApiControllers.AdminApi.Admin;
+using ZaldeTec.ApiControllers.AdminApi.AdminDashboard;
 using ZaldeTec.ApiControllers.Applications;
 using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
@@ -12,6 +14,7 @@ using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.Dashboard;
 using ZaldeTec.ViewModels.Dashboard.Element;
+using ZaldeTec.ViewModels.Dashboard.Item;
 using ZaldeTec.ViewModels.Note;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -157,5 +160,33 @@ public class DashboardsTests(ServerFixture server)
         Assert.True(status == 200, body.ToString());
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.True(await db.Dashboards.AnyAsync(d => d.Name == "Board bare" && d.Application.ExternalId == appId));
+    }
+
+    [Fact]
+    public async Task The_special_API_makes_a_dashboard_without_a_description_for_a_user_and_adds_an_item_to_it()
+    {
+        var appId = await ApplicationsTests.CreateApplicationAsync(server, "Dashboards job: special app");
+        await using var scope = await server.CreateScopeAsync();
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var adminId = (await db.Users.SingleAsync(u => u.UserName == "admin")).Id;
+
+        // POST admin/users/{id}/dashboard: the description is optional, Dashboards.Description is NOT NULL.
+        var dashboards = JobControllers.Create<AdminDashboardApiController>(scope);
+        var (status, body) = JobControllers.Read(await dashboards.CreateDashboardAsync(adminId, new CreateDashboardByAdminRequest
+        {
+            ApplicationId = appId, Element = new AdminDashboardElementViewModel { Name = "Board special" },
+        }, CancellationToken.None), dashboards.Response);
+        Assert.True(status == 200, body.ToString());
+        var dashboard = await db.Dashboards.AsNoTracking().SingleAsync(d => d.Name == "Board special" && d.Application.ExternalId == appId);
+        Assert.Equal(("", adminId), (dashboard.Description, dashboard.OwnerId));
+
+        // POST admin/create-item-in-dashboard: the item is stored in that dashboard.
+        var admin = JobControllers.Create<AdminApiController>(scope);
+        (status, body) = JobControllers.Read(await admin.CreateDashboardItemSpecialAsync(new DashboardItemCreateRequest
+        {
+            DashboardId = dashboard.Id, DashboardItem = new DashboardItemViewModelOld { Title = "Special item", GraphTypeId = (int)GraphType.table, Key = "s" },
+        }), admin.Response);
+        Assert.True(status == 200, body.ToString());
+        Assert.Equal("Special item", (await db.DashboardItems.AsNoTracking().SingleAsync(i => i.DashboardId == dashboard.Id)).Title);
     }
 }

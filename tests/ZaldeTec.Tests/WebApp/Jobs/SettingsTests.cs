@@ -8,6 +8,10 @@ using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.SerializationTypes;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Core.Enums;
+using AutoMapper;
+using ZaldeTec.DTOs.UserConnectorDTOs;
+using ZaldeTec.Services.Interfaces;
+using ZaldeTec.ViewModels.UserConnectors;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
@@ -53,5 +57,24 @@ public class SettingsTests(ServerFixture server)
         var language = await client.PostAsync("/api/v0/set-language?culture=en-US", new StringContent("", System.Text.Encoding.UTF8, "application/json"));
         Assert.Equal(HttpStatusCode.OK, language.StatusCode);
         Assert.Contains(".AspNetCore.Culture=c%3Den-US%7Cuic%3Den-US", string.Join(";", language.Headers.GetValues("Set-Cookie")));
+    }
+
+    [Fact]
+    public async Task OpenID_connectors_are_listed_when_the_page_asks_for_no_ordering()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        // Stored through the connector service: the POST route first checks the identity provider, which is not here.
+        var input = new InputUserConnectorViewModel
+        {
+            Name = "settings-job-openid", Type = "OpenId", IsEnabled = true, EntryAttributes = new() { ["email"] = "email" },
+            Settings = new InputConnectorSettingViewModel { Url = "http://127.0.0.1:9/realms/x", ClientId = "cid", ClientSecret = "secret", Key = "settings-job", RedirectUriHost = "http://localhost/", Title = "SSO" },
+        };
+        var connectors = scope.ServiceProvider.GetRequiredService<IUserConnectorService<OpenIdUserConnectorDTO>>();
+        Assert.True((await connectors.CreateConnectorAsync(scope.ServiceProvider.GetRequiredService<IMapper>().Map<OpenIdUserConnectorDTO>(input))).IsSuccess);
+
+        var controller = JobControllers.Create<SettingsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.GetOpenIdUserConnectorsPage(new OpenIdConnectorPageRequest(1, 50, null, null, null)));
+        Assert.True(status == 200, body.ToString());
+        Assert.Contains(body.GetProperty("Data").EnumerateArray(), c => c.GetProperty("Name").GetString() == "settings-job-openid");
     }
 }

@@ -106,7 +106,7 @@ namespace ZaldeTec.ApiControllers.AdminApi.AdminDashboard
             return new Dashboard
             {
                 Name = input.Element?.Name,
-                Description = input.Element?.Description,
+                Description = input.Element?.Description ?? string.Empty, // Dashboards.Description is NOT NULL
                 Icon = input.Element?.IconFileArray,
                 IsPublic = input.Element?.IsPublic ?? false,
                 Application = new Database.Entities.Application
