@@ -261,7 +261,11 @@ public sealed partial class DashboardService
                 var application = await _db.Applications.SingleAsync(a => a.Id == entity.ApplicationId, cToken);
                 application.FlatGraphConfigs = entity.Application?.FlatGraphConfigs ?? application.FlatGraphConfigs;
                 entity.Application = application;
-                _db.Entry(await _db.Dashboards.SingleAsync(d => d.Id == id, cToken)).CurrentValues.SetValues(entity);
+                var stored = await _db.Dashboards.Include(d => d.Application).ThenInclude(a => a.Directory).SingleAsync(d => d.Id == id, cToken);
+                // hasAdminAccess (the admin routes) skips the check; otherwise the user needs Update on the dashboard.
+                if (!hasAdminAccess && !await _accessCheckerFacade.CheckAsync<Dashboard, int>(AllowOperationType.Update, stored, cToken: cToken))
+                    return OperationResult.AccessDenied<Dashboard>(new Exception(_localizerShared["AccessDenied"].ToString()), entity);
+                _db.Entry(stored).CurrentValues.SetValues(entity);
                 await _db.SaveChangesAsync(cToken);
 
                 if (dashboardItems is { Length: > 0 })

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,6 +11,7 @@ using ZaldeTec.ApiControllers.Applications;
 using ZaldeTec.ApiControllers.Dashboards;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities.DataConfigs;
+using ZaldeTec.Database.Entities.Identity;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Database.Models.ExplorationConfigs;
 using ZaldeTec.ViewModels.Application;
@@ -217,6 +219,17 @@ public class DashboardsTests(ServerFixture server)
         var board = await db.Dashboards.AsNoTracking().Include(d => d.Items).SingleAsync(d => d.Application.ExternalId == appId);
         Assert.Equal((dashboardId, "Board changed", "new text"), (board.Id, board.Name, board.Description));
         Assert.Equal((itemId, "Item B"), (Assert.Single(board.Items).Id, board.Items[0].Title));
+
+        // A user with no rights to it (not the owner, no licence) is refused, and the dashboard stays as it was.
+        Assert.True((await scope.ServiceProvider.GetRequiredService<UserManager<ZaldeTecUser>>().CreateAsync(
+            new ZaldeTecUser("dashboards-job-guest") { DisplayName = "Guest", IsActive = true })).Succeeded);
+        await using var guestScope = await server.CreateScopeAsync("dashboards-job-guest");
+        var guest = JobControllers.Create<DashboardsApiController>(guestScope);
+        Assert.Equal(403, JobControllers.Read(await guest.ChangeDashboardAsync(new CreateOrChangeDashboardViewModel
+        {
+            ApplicationId = appId, Element = new DashboardElementViewModel { Name = "Board taken" }, Items = [],
+        }, dashboardId, CancellationToken.None)).Status);
+        Assert.Equal("Board changed", (await db.Dashboards.AsNoTracking().SingleAsync(d => d.Id == dashboardId)).Name);
     }
 
     [Fact]
