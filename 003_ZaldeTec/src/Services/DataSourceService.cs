@@ -120,8 +120,8 @@ public sealed class DataSourceService : IDataSourceService
                     .Include(ds => ds.Owner)
                     .AsNoTracking()
                     .ApplyDefaultDataSourceOrdering(input.SelectedDataSources)
-                    .Where(ds => ds.Name.ToLower().Contains(input.SearchText.ToLower()) ||
-                                 ds.DataSets.Any(d => d.Name.ToLower().Contains(input.SearchText.ToLower())))
+                    .Where(ds => ds.Name.ToLower().Contains((input.SearchText ?? string.Empty).ToLower()) ||
+                                 ds.DataSets.Any(d => d.Name.ToLower().Contains((input.SearchText ?? string.Empty).ToLower())))
                     .Select(s => new DataSourceViewModel
                     {
                         Id = s.Id,
@@ -490,7 +490,7 @@ public sealed class DataSourceService : IDataSourceService
             }).ToArray();
 
             // UpdateStructure rights, not Find rights, decide which types are offered.
-            var allowedDataSources = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSources, AllowOperationType.Update);
+            var allowedDataSources = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSources, AllowOperationType.Create);
             var result = allowedDataSources
                 .Select(s => new DataSourceTypeViewModel()
                 {

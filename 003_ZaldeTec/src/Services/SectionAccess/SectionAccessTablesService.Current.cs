@@ -497,7 +497,7 @@ namespace ZaldeTec.Services.SectionAccess
                     ApplicationId = new() { Equal = applicationId }
                 },
                 cToken);
-            if (relationshipResult.Status != StatusOperation.Success)
+            if (relationshipResult.Status is not (StatusOperation.Success or StatusOperation.NotFound))
             {
                 return relationshipResult.Status switch
                 {

@@ -7,6 +7,7 @@ using ZaldeTec.ApiControllers.DataSources;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Models.Enums;
+using ZaldeTec.ViewModels.DataSource;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
 
@@ -61,5 +62,38 @@ public class DataSourcesTests(ServerFixture server)
         var again = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(
             new ViewModels.DataSource.CreateDataSourceRequest { Name = "Twice", TypeId = (int)DataSourceType.PostgreSQL, Params = DataJobs.SourceParams() });
         Assert.IsType<BadRequestObjectResult>(again);
+    }
+
+    [Fact]
+    public async Task The_create_form_offers_the_source_types_and_the_model_list_needs_no_search_text()
+    {
+        await DataJobs.CreateSourceTableAsync("sales");
+        await using var scope = await server.CreateScopeAsync();
+        var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Listed source");
+        await DataSetsTests.CreateSalesDataSetAsync(scope, sourceId, "Listed sales", load: false);
+
+        // GET /api/v0/datasource-types: the types the admin may create a source of (stubs checked for Create).
+        var (status, types) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope).GetDataSourceTypesAsync());
+        Assert.Equal(200, status);
+        Assert.Contains(types.EnumerateArray(), t => t.GetProperty("Type").GetInt32() == (int)DataSourceType.PostgreSQL);
+
+        // POST /api/v0/data-model/sources/list without a search text lists the sources of readable data sets.
+        var (listStatus, list) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope)
+            .GetPaginatedDataSources(new DataSourcePageRequest(1, 50, null, null, null, [])));
+        Assert.True(listStatus == 200, list.ToString());
+        Assert.Contains(list.GetProperty("Data").EnumerateArray(), s => s.GetProperty("Id").GetInt32() == sourceId);
+    }
+
+    [Fact]
+    public async Task A_source_without_data_sets_is_deleted()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var id = await DataJobs.CreatePostgresSourceAsync(scope, "Source to delete");
+
+        // DELETE /api/v0/datasource?datasource_id=... (its sub-data-set tree nodes are looked up with an enum/entity Contains).
+        var result = await DataJobs.Create<DataSourcesApiController>(scope).DeleteDataSource(id);
+        Assert.True(result.StatusCode is null or 200, JsonSerializer.Serialize(result.Value));
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        Assert.False(await db.DataSources.AnyAsync(s => s.Id == id));
     }
 }
