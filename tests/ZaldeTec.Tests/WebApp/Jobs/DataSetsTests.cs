@@ -91,6 +91,27 @@ public class DataSetsTests(ServerFixture server)
         Assert.False(await db.DataSets.AnyAsync(d => d.Name == "Nowhere"));
     }
 
+    [Fact]
+    public async Task A_loaded_data_set_of_an_application_is_deleted_with_its_records()
+    {
+        await DataJobs.CreateSourceTableAsync("sales");
+        await using var scope = await server.CreateScopeAsync();
+        var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Sales for deletion");
+        var id = await CreateSalesDataSetAsync(scope, sourceId, "Sales to delete", load: true);
+        Assert.Equal(DataTransferJobStatus.Finished, (await DataJobs.WaitForTransferAsync(server, id)).Status);
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var application = await ModelDataSetup.CreateApplicationAsync(scope, "Model losing a data set");
+        await ModelDataSetup.AddToModelAsync(scope, application, await db.DataSets.AsNoTracking().SingleAsync(d => d.Id == id));
+
+        // DELETE /api/v0/dataset?dataset_id=...: its parameters, load records, meta information and model link go with it.
+        await using var request = await server.CreateScopeAsync();
+        var result = await DataJobs.Create<DataSetsApiController>(request).DeleteDataSet(id);
+        Assert.True(result.StatusCode is null or 200, System.Text.Json.JsonSerializer.Serialize(result.Value));
+        Assert.False(await db.DataSets.AnyAsync(d => d.Id == id));
+        Assert.False(await db.DataSetMetaInformations.AnyAsync(m => m.EtlTableId == id));
+        Assert.False(await db.ApplicationDataSets.AnyAsync(a => a.DataSetId == id));
+    }
+
     internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)
     {
         var result = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
