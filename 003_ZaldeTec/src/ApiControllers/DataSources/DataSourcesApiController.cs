@@ -681,7 +681,7 @@ public sealed class DataSourcesApiController : DataSourcesApiControllerBase
 
         var path = dataSources.Result.FirstOrDefault().Value;
         var dwhFilesInfo = this.DataHandlersService
-            .GetFileDataSourceHandler(DataSourceType.Excel)
+            .GetFileDataSourceHandler(DataSourceType.Folder)
             .GetFilesInfoInPath(path)
             .Select(x => x.Key);
 

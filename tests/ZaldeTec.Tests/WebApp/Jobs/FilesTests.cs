@@ -85,4 +85,34 @@ public class FilesTests(ServerFixture server)
             File.Delete(path);
         }
     }
+
+    [Fact]
+    public async Task A_folder_source_lists_its_files_of_the_asked_type()
+    {
+        var folder = Directory.CreateTempSubdirectory("zaldetec_folder_").FullName;
+        try
+        {
+            await File.WriteAllTextAsync(Path.Combine(folder, "north.csv"), "region,amount\nNorth,1\n");
+            await File.WriteAllTextAsync(Path.Combine(folder, "south.csv"), "region,amount\nSouth,2\n");
+            await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "not data");
+            await using var scope = await server.CreateScopeAsync();
+            var created = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
+            {
+                Name = "Sales folder",
+                TypeId = (int)DataSourceType.Folder,
+                Params = new() { ["file_name"] = folder },
+                DatasetCreationRestriction = DatasetCreationRestriction.OnlyDataTransfer,
+            });
+            var sourceId = (int)Assert.IsType<OkObjectResult>(created).Value!;
+
+            // GET /api/v0/datasource/{id}/files?datasourceType=CSV: the CSV files in the source's folder.
+            var (status, body) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope).GetFiles(sourceId, DataSourceType.CSV));
+            Assert.Equal(200, status);
+            Assert.Equal(new[] { "north.csv", "south.csv" }, body.GetProperty("data").EnumerateArray().Select(f => f.GetString()).Order());
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
 }
