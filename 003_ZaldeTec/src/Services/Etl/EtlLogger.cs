@@ -77,6 +77,7 @@ namespace ZaldeTec.Services.Etl
             _dbContext.DataTransferLogs.Add(new DataTransferLog()
                 {
                     TransferId = _reloadingIdString,
+                    TimeStamp = DateTime.UtcNow,
                     ActionType = actionType.ToString(),
                     User = _loggerContext.RunningUserId,
                     EtlTableId = this._loggerContext.DatasetId,

@@ -41,6 +41,11 @@ public class DataSetsTests(ServerFixture server)
         // After the load the data set's metadata is read from the warehouse table.
         var meta = await db.DataSetMetaInformations.Include(m => m.DataSetTableMetaInformation).SingleAsync(m => m.EtlTableId == id);
         Assert.Equal(3, meta.DataSetTableMetaInformation!.RowCount);
+        // GET /api/v0/dataset/transfers/{job id}: the load's log, each line stamped during the load.
+        var log = Assert.IsAssignableFrom<IEnumerable<ViewModels.Etl.DataTransferLogViewModel>>(
+            Assert.IsType<OkObjectResult>(await DataJobs.Create<DataSetsApiController>(scope).GetDataTransferLog(transfer.Id)).Value).ToList();
+        Assert.NotEmpty(log);
+        Assert.All(log, line => Assert.InRange(line.TimeStamp, transfer.DateStart.AddMinutes(-1), DateTime.UtcNow));
 
         // PUT /api/v0/dataset/{id} with the load started reloads the data set from the source.
         await DataJobs.ScalarAsync("INSERT INTO job_source.sales VALUES (4, 'East', 1.00) RETURNING id");
