@@ -489,7 +489,7 @@ public sealed class DataSourceService : IDataSourceService
                 Category = s.DataSourceCategory
             }).ToArray();
 
-            // UpdateStructure rights, not Find rights, decide which types are offered.
+            // Create rights, not Find rights, decide which types are offered.
             var allowedDataSources = await _accessCheckerFacade.AddAccessFilterAsync<DataSource, int>(dataSources, AllowOperationType.Create);
             var result = allowedDataSources
                 .Select(s => new DataSourceTypeViewModel()
