@@ -60,7 +60,7 @@ public class MigrationsTests
     }
 
     /// <summary>
-    /// One line per table, column (type, nullability), primary key, foreign key and unique
+    /// One line per table, column (type, nullability), primary key, foreign key (with its delete rule) and unique
     /// constraint or index of the public schema, read from the catalog. Views (the SQL files'
     /// views) and indexes that SQL creates under other names than EF's IX_ are not the model's.
     /// </summary>
@@ -79,9 +79,11 @@ public class MigrationsTests
                           con.conrelid::regclass,
                           (SELECT string_agg(a.attname, ',' ORDER BY k.n) FROM unnest(con.conkey) WITH ORDINALITY k(att, n)
                            JOIN pg_attribute a ON a.attrelid = con.conrelid AND a.attnum = k.att),
-                          CASE WHEN con.contype = 'f' THEN format(' -> %s(%s)', con.confrelid::regclass,
+                          CASE WHEN con.contype = 'f' THEN format(' -> %s(%s) on delete %s', con.confrelid::regclass,
                               (SELECT string_agg(a.attname, ',' ORDER BY k.n) FROM unnest(con.confkey) WITH ORDINALITY k(att, n)
-                               JOIN pg_attribute a ON a.attrelid = con.confrelid AND a.attnum = k.att)) ELSE '' END)
+                               JOIN pg_attribute a ON a.attrelid = con.confrelid AND a.attnum = k.att),
+                              CASE con.confdeltype WHEN 'a' THEN 'no action' WHEN 'r' THEN 'restrict' WHEN 'c' THEN 'cascade'
+                                  WHEN 'n' THEN 'set null' ELSE 'set default' END) ELSE '' END)
             FROM pg_constraint con
             WHERE con.connamespace = 'public'::regnamespace AND con.contype IN ('p', 'u', 'f')
               AND con.conrelid::regclass::text <> '"__EFMigrationsHistory"'

@@ -11,12 +11,12 @@ namespace ZaldeTec.Database.Configurations
     {
         public void Configure(EntityTypeBuilder<Entities.SharedResource> builder)
         {
-            // The database does not cascade a deleted owner, so deleting a user fails while shared
-            // resources still reference it. OwnerId may be null.
+            // Deleting the owner clears OwnerId, as the migration that added the key made it
+            // (AddOwnerFieldInSharedResourceAndUserLicenseReference). OwnerId may be null.
             builder.HasOne<ZaldeTecUser>(e => e.Owner)
                 .WithMany()
                 .HasForeignKey(e => e.OwnerId)
-                .OnDelete(DeleteBehavior.NoAction);
+                .OnDelete(DeleteBehavior.SetNull);
 
             builder.Property(e => e.OwnerId)
                 .IsRequired(false);
