@@ -466,7 +466,7 @@ public abstract class AbstractDataWarehouseConnectionHandler : IDataWarehouseCon
             cToken: cToken);
     }
 
-    public async Task DuplicateTableAsync(
+    public virtual async Task DuplicateTableAsync(
         string sourceSchemaName,
         string targetSchemaName,
         string originalTableName,

@@ -32,6 +32,33 @@ namespace ZaldeTec.DataWarehouseConnectionHandlers.Implementation
             return $"{Create} {Table}{(checkExistence ? " IF NOT EXISTS" : string.Empty)} {QuoteIdentifier(target)} {As} {Table} {QuoteIdentifier(source)} {WithNoData}";
         }
 
+        /// <summary>
+        /// The base copy creates the target with ClickHouse's CREATE DATABASE; PostgreSQL keeps the
+        /// warehouse tables in schemas of one database, so the target schema is created instead and
+        /// the table copied with CREATE TABLE ... AS TABLE, with or without its rows.
+        /// </summary>
+        public override async Task DuplicateTableAsync(string sourceSchemaName, string targetSchemaName, string originalTableName,
+            string duplicateTableName, bool isDataCopyNeeded = false, CancellationToken cToken = default)
+        {
+            var source = QuoteIdentifier(sourceSchemaName) + "." + QuoteIdentifier(originalTableName);
+            var target = QuoteIdentifier(targetSchemaName) + "." + QuoteIdentifier(duplicateTableName);
+
+            try
+            {
+                await using var dwhConnection = new NpgsqlConnection(GetDataWarehouseConnectionString());
+                await dwhConnection.OpenAsync(cToken);
+
+                await ExecuteNonQueryAsync(dwhConnection, $"{Create} {Schema} {If} NOT {Exists} {QuoteIdentifier(targetSchemaName)}", cToken);
+                await ExecuteNonQueryAsync(dwhConnection, $"{Drop} {Table} {If} {Exists} {target}", cToken);
+                await ExecuteNonQueryAsync(dwhConnection,
+                    $"{Create} {Table} {target} {As} {Table} {source} {(isDataCopyNeeded ? "WITH DATA" : WithNoData)}", cToken);
+            }
+            catch (Exception ex)
+            {
+                throw new SqlLoadException(ex.Message, ex);
+            }
+        }
+
         protected override async Task<bool> CheckAndDeleteEmptyStorageSchemaAsync(string databaseSchema, CancellationToken cToken = default)
         {
             await using var dwhConnection = new NpgsqlConnection(GetDataWarehouseConnectionString());
