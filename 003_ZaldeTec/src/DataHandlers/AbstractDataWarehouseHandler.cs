@@ -416,7 +416,7 @@ namespace ZaldeTec.DataHandlers
         /// source. Rows are copied only when isNeedCopyData is true. Every failure, including the
         /// row count, surfaces as SqlLoadException.
         /// </summary>
-        public async Task DuplicateTableAsync(string sourceSchemaName, string targetSchemaName,
+        public virtual async Task DuplicateTableAsync(string sourceSchemaName, string targetSchemaName,
                                               string originalTableName, string duplicateTableName,
                                               bool isNeedCopyData = false, CancellationToken cToken = default)
         {

@@ -9,6 +9,7 @@ using ZaldeTec.ApiControllers.DataSources;
 using ZaldeTec.Audit.Services.Interfaces;
 using ZaldeTec.Core.Configuration;
 using ZaldeTec.Core.Enums;
+using ZaldeTec.Core.Infrastructure.Extensions;
 using ZaldeTec.Core.Infrastructure.Helpers.Collections;
 using ZaldeTec.Core.Interfaces.Services;
 using ZaldeTec.Core.Operations;
@@ -251,17 +252,18 @@ namespace ZaldeTec.Services
             string ownerId,
             CancellationToken cToken = default)
         {
-            await using var transaction = await _db.Database.BeginTransactionAsync(cToken);
+            // Application duplication calls this inside its own transaction; the copy then joins it.
+            await using var transaction = await _transactionManager.BeginTransactionIfNotExistsAsync(cToken);
 
             try
             {
                 var result = await BulkDuplicateInnerAsync(dataSets, ownerId, cToken);
-                await transaction.CommitAsync(cToken);
+                await transaction.CommitIfNotNullAsync(cToken);
                 return OperationResult.Success(result);
             }
             catch (Exception ex)
             {
-                await transaction.RollbackAsync(cToken);
+                await transaction.RollbackIfNotNullAsync(cToken);
                 return OperationResult.Error<BulkDuplicateDataSetsResult>(ex);
             }
         }

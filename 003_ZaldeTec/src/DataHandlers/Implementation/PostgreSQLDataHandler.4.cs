@@ -621,6 +621,31 @@ public sealed partial class PostgreSQLDataHandler : AbstractDataWarehouseHandler
         $"CREATE TABLE{(checkExistence ? " IF NOT EXISTS" : string.Empty)} {QuoteIdentifier(target)} AS " +
         $"TABLE {QuoteIdentifier(source)} WITH NO DATA";
 
+    /// <summary>
+    /// The base copy creates the target with ClickHouse's CREATE DATABASE; PostgreSQL keeps the
+    /// warehouse tables in schemas of one database, so the target schema is created instead and
+    /// the table copied with CREATE TABLE ... AS TABLE, with or without its rows.
+    /// </summary>
+    public override async Task DuplicateTableAsync(string sourceSchemaName, string targetSchemaName,
+        string originalTableName, string duplicateTableName, bool isNeedCopyData = false, CancellationToken cToken = default)
+    {
+        var source = QuoteIdentifier(sourceSchemaName) + "." + QuoteIdentifier(originalTableName);
+        var target = QuoteIdentifier(targetSchemaName) + "." + QuoteIdentifier(duplicateTableName);
+        try
+        {
+            await using var connection = GetDataWarehouseConnection();
+            await connection.OpenAsync(cToken);
+            await CreateSchemaAsync(connection, targetSchemaName, true);
+            await ExecuteNonQueryAsync(connection, GetDropTableQuery(target, checkExistence: true), cToken);
+            await ExecuteNonQueryAsync(connection,
+                $"CREATE TABLE {target} AS TABLE {source} {(isNeedCopyData ? "WITH DATA" : "WITH NO DATA")}", cToken);
+        }
+        catch (Exception e)
+        {
+            throw new SqlLoadException(e.Message, e);
+        }
+    }
+
     /// <inheritdoc/>
     protected override string GetRenameTableQuery(string oldName, string newName, string schema) =>
         $"ALTER TABLE {QuoteIdentifier(oldName)} RENAME TO {QuoteIdentifier(newName)}";

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using ZaldeTec.ApiControllers.Applications;
 using ZaldeTec.ApiControllers.DataSets;
 using ZaldeTec.Core.Enums;
 using ZaldeTec.Core.Responses;
@@ -9,6 +10,7 @@ using ZaldeTec.Database.DbContext;
 using ZaldeTec.Database.Entities;
 using ZaldeTec.Database.Models.Enums;
 using ZaldeTec.Services.Etl;
+using ZaldeTec.ViewModels.Application;
 using ZaldeTec.ViewModels.DataSet;
 
 namespace ZaldeTec.Tests.WebApp.Jobs;
@@ -115,6 +117,31 @@ public class DataSetsTests(ServerFixture server)
         Assert.False(await db.DataSets.AnyAsync(d => d.Id == id));
         Assert.False(await db.DataSetMetaInformations.AnyAsync(m => m.EtlTableId == id));
         Assert.False(await db.ApplicationDataSets.AnyAsync(a => a.DataSetId == id));
+    }
+
+    [Fact]
+    public async Task Duplicating_an_application_with_its_data_sets_copies_a_loaded_data_set_and_its_warehouse_table()
+    {
+        await using var scope = await server.CreateScopeAsync();
+        var dataSet = await ModelDataSetup.CreateLoadedDataSetAsync(scope, "DupRows", ("North", 1m), ("South", 2m));
+        var application = await ModelDataSetup.CreateApplicationAsync(scope, "Model with a data set to copy");
+        await ModelDataSetup.AddToModelAsync(scope, application, dataSet);
+
+        // POST /api/v0/application/duplicate with duplicateDatasets: the loaded data set's warehouse table is copied with its rows.
+        var controller = JobControllers.Create<ApplicationsApiController>(scope);
+        var (status, body) = JobControllers.Read(await controller.DuplicateApplicationAsync(
+            new DuplicatingApplicationViewModel { Id = application.ExternalId, DuplicateDataSets = true }, CancellationToken.None));
+        Assert.True(status == 200, body.ToString());
+
+        var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
+        var copy = await db.ApplicationDataSets.AsNoTracking().Include(a => a.DataSet).ThenInclude(d => d.Fields)
+            .Where(a => a.Application.OriginalExternalId == application.ExternalId && a.Application.ExternalId != application.ExternalId)
+            .Select(a => a.DataSet).SingleAsync();
+        Assert.NotEqual(dataSet.Id, copy.Id);
+        Assert.Equal(["Amount", "Region"], copy.Fields.Select(f => f.ColumnAlias).Order());
+        var schema = await DataJobs.WarehouseSchemaAsync(dataSet.Id);
+        Assert.Equal(2, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".dataset_{copy.Id}"));
+        Assert.Equal(2, await DataJobs.ScalarAsync($"SELECT sum(\"Amount\") FROM \"{schema}\".dataset_{copy.Id} WHERE \"Region\" = 'South'"));
     }
 
     internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)
