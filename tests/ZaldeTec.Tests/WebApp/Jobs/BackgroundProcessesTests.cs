@@ -29,14 +29,14 @@ public class BackgroundProcessesTests(ServerFixture server)
         context.Request.Headers.Authorization = "Bearer j6-token";
         context.Features.Set<IRequestCultureFeature>(new RequestCultureFeature(new RequestCulture("en-US"), null));
 
-        var started = await ProcessJobData.Controller<ExportApiController>(scope).StartExportDashboardPdf(dashboard.Id, null, null, null, null);
+        var started = await JobControllers.Create<ExportApiController>(scope).StartExportDashboardPdf(dashboard.Id, null, null, null, null);
         Assert.Equal(200, ProcessJobData.Unwrap(started).Status);
 
         var stored = await scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>().BackgroundProcesses
             .Include(p => p.Subscriptions).SingleAsync(p => p.Type == BackgroundProcessType.ExportDashboardPdf);
         Assert.False(string.IsNullOrEmpty(stored.JobId));
 
-        var listed = await ProcessJobData.Controller<BackgroundProcessesApiController>(scope)
+        var listed = await JobControllers.Create<BackgroundProcessesApiController>(scope)
             .Get(new BackgroundProcessPageRequest(1, 100, null, null, null), CancellationToken.None);
         var page = Assert.IsType<PagedList<BackgroundProcessResponse>>(Assert.IsType<JsonResult>(listed).Value);
         var process = Assert.Single(page.Data, p => p.Id == stored.Id);

@@ -75,7 +75,7 @@ public class ChartDataTests(ServerFixture server)
         var sales = await CreateLoadedDataSetAsync(scope, "O_Sales", ("North", 10), ("North", 5), ("South", 7), ("West", 1));
         var other = await CreateLoadedDataSetAsync(scope, "O_Other", ("East", 1));
         await AddToModelAsync(scope, app, sales);
-        var filterOptions = Controller<FilterOptionsApiController>(scope);
+        var filterOptions = JobControllers.Create<FilterOptionsApiController>(scope);
         FilterOptionsInputPaginator Request(int fieldId) => new()
         {
             Pager = new Pager { CurrentPage = 1, CountOnPage = 50 },
@@ -96,7 +96,7 @@ public class ChartDataTests(ServerFixture server)
     public async Task The_chart_query_of_an_unknown_dashboard_is_answered_404()
     {
         await using var scope = await server.CreateScopeAsync();
-        var dataSets = Controller<DataSetsApiController>(scope);
+        var dataSets = JobControllers.Create<DataSetsApiController>(scope);
 
         var result = await dataSets.GetDataConfigsQueryResultAsync(new DashboardItemInputViewModelTyped
         {

@@ -19,9 +19,6 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// </summary>
 internal static class DataJobs
 {
-    public static T Create<T>(AsyncServiceScope scope) where T : ControllerBase
-        => JobControllers.Create<T>(scope);
-
     /// <summary>The connection form of a PostgreSQL data source on the test database.</summary>
     public static Dictionary<string, string> SourceParams(string password = "zaldetec") => new()
     {
@@ -50,7 +47,7 @@ internal static class DataJobs
     /// <summary>Creates a PostgreSQL data source on the test database as <c>POST /api/v0/datasource</c> does; returns its id.</summary>
     public static async Task<int> CreatePostgresSourceAsync(AsyncServiceScope scope, string name)
     {
-        var result = await Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
+        var result = await JobControllers.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
         {
             Name = name,
             TypeId = (int)DataSourceType.PostgreSQL,

@@ -45,14 +45,14 @@ public class DataSetsTests(ServerFixture server)
         Assert.Equal(3, meta.DataSetTableMetaInformation!.RowCount);
         // GET /api/v0/dataset/transfers/{job id}: the load's log, each line stamped during the load.
         var log = Assert.IsAssignableFrom<IEnumerable<ViewModels.Etl.DataTransferLogViewModel>>(
-            Assert.IsType<OkObjectResult>(await DataJobs.Create<DataSetsApiController>(scope).GetDataTransferLog(transfer.Id)).Value).ToList();
+            Assert.IsType<OkObjectResult>(await JobControllers.Create<DataSetsApiController>(scope).GetDataTransferLog(transfer.Id)).Value).ToList();
         Assert.NotEmpty(log);
         Assert.All(log, line => Assert.InRange(line.TimeStamp, transfer.DateStart.AddMinutes(-1), DateTime.UtcNow));
 
         // PUT /api/v0/dataset/{id} with the load started reloads the data set from the source.
         await DataJobs.ScalarAsync("INSERT INTO job_source.sales VALUES (4, 'East', 1.00) RETURNING id");
         var dataSet = await db.DataSets.AsNoTracking().Include(d => d.Fields).Include(d => d.Parameters).SingleAsync(d => d.Id == id);
-        var changed = await DataJobs.Create<DataSetsApiController>(scope).ChangeDataSet(new DataSetViewModel
+        var changed = await JobControllers.Create<DataSetsApiController>(scope).ChangeDataSet(new DataSetViewModel
         {
             Id = id,
             Name = dataSet.Name,
@@ -92,7 +92,7 @@ public class DataSetsTests(ServerFixture server)
         Assert.Contains("no_such_table", transfer.Comment);
         Assert.NotNull(transfer.DateEnd);
 
-        var missing = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(
+        var missing = await JobControllers.Create<DataSetsApiController>(scope).CreateDataSetAsync(
             new DataSetViewModel { Name = "Nowhere", DataSourceId = 999999, Params = new(), Fields = [] }, default);
         Assert.IsType<BadRequestObjectResult>(missing);
         Assert.False(await db.DataSets.AnyAsync(d => d.Name == "Nowhere"));
@@ -112,7 +112,7 @@ public class DataSetsTests(ServerFixture server)
 
         // DELETE /api/v0/dataset?dataset_id=...: its parameters, load records, meta information and model link go with it.
         await using var request = await server.CreateScopeAsync();
-        var result = await DataJobs.Create<DataSetsApiController>(request).DeleteDataSet(id);
+        var result = await JobControllers.Create<DataSetsApiController>(request).DeleteDataSet(id);
         Assert.True(result.StatusCode is null or 200, System.Text.Json.JsonSerializer.Serialize(result.Value));
         Assert.False(await db.DataSets.AnyAsync(d => d.Id == id));
         Assert.False(await db.DataSetMetaInformations.AnyAsync(m => m.EtlTableId == id));
@@ -146,7 +146,7 @@ public class DataSetsTests(ServerFixture server)
 
     internal static async Task<int> CreateSalesDataSetAsync(AsyncServiceScope scope, int sourceId, string name, bool load)
     {
-        var result = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
+        var result = await JobControllers.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
         {
             Name = name,
             DataSourceId = sourceId,

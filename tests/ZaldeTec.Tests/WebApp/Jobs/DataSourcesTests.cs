@@ -19,7 +19,7 @@ public class DataSourcesTests(ServerFixture server)
     public async Task A_PostgreSQL_source_is_created_and_its_connection_checks()
     {
         await using var scope = await server.CreateScopeAsync();
-        var controller = DataJobs.Create<DataSourcesApiController>(scope);
+        var controller = JobControllers.Create<DataSourcesApiController>(scope);
 
         // POST /api/v0/datasource-check with the form of a new source.
         var check = await controller.CheckConnectivity(JsonSerializer.SerializeToElement(new
@@ -41,7 +41,7 @@ public class DataSourcesTests(ServerFixture server)
         Assert.DoesNotContain("zaldetec", stored.Value);
 
         // GET /api/v0/datasource-check-existing reads the stored connection string back.
-        var existing = await DataJobs.Create<DataSourcesApiController>(scope).CheckConnectivity(id);
+        var existing = await JobControllers.Create<DataSourcesApiController>(scope).CheckConnectivity(id);
         Assert.Contains("success", JsonSerializer.Serialize(existing.Value), StringComparison.OrdinalIgnoreCase);
     }
 
@@ -49,7 +49,7 @@ public class DataSourcesTests(ServerFixture server)
     public async Task A_wrong_password_fails_the_check_and_a_duplicate_name_is_refused()
     {
         await using var scope = await server.CreateScopeAsync();
-        var controller = DataJobs.Create<DataSourcesApiController>(scope);
+        var controller = JobControllers.Create<DataSourcesApiController>(scope);
         var check = await controller.CheckConnectivity(JsonSerializer.SerializeToElement(new
         {
             datasource_type_id = (int)DataSourceType.PostgreSQL,
@@ -59,7 +59,7 @@ public class DataSourcesTests(ServerFixture server)
         Assert.Contains("password", JsonSerializer.Serialize(check.Value), StringComparison.OrdinalIgnoreCase);
 
         await DataJobs.CreatePostgresSourceAsync(scope, "Twice");
-        var again = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(
+        var again = await JobControllers.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(
             new ViewModels.DataSource.CreateDataSourceRequest { Name = "Twice", TypeId = (int)DataSourceType.PostgreSQL, Params = DataJobs.SourceParams() });
         Assert.IsType<BadRequestObjectResult>(again);
     }
@@ -73,12 +73,12 @@ public class DataSourcesTests(ServerFixture server)
         await DataSetsTests.CreateSalesDataSetAsync(scope, sourceId, "Listed sales", load: false);
 
         // GET /api/v0/datasource-types: the types the admin may create a source of (stubs checked for Create).
-        var (status, types) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope).GetDataSourceTypesAsync());
+        var (status, types) = JobControllers.Read(await JobControllers.Create<DataSourcesApiController>(scope).GetDataSourceTypesAsync());
         Assert.Equal(200, status);
         Assert.Contains(types.EnumerateArray(), t => t.GetProperty("Type").GetInt32() == (int)DataSourceType.PostgreSQL);
 
         // POST /api/v0/data-model/sources/list without a search text lists the sources of readable data sets.
-        var (listStatus, list) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope)
+        var (listStatus, list) = JobControllers.Read(await JobControllers.Create<DataSourcesApiController>(scope)
             .GetPaginatedDataSources(new DataSourcePageRequest(1, 50, null, null, null, [])));
         Assert.True(listStatus == 200, list.ToString());
         Assert.Contains(list.GetProperty("Data").EnumerateArray(), s => s.GetProperty("Id").GetInt32() == sourceId);
@@ -91,7 +91,7 @@ public class DataSourcesTests(ServerFixture server)
         var id = await DataJobs.CreatePostgresSourceAsync(scope, "Source to delete");
 
         // DELETE /api/v0/datasource?datasource_id=... (its sub-data-set tree nodes are looked up with an enum/entity Contains).
-        var result = await DataJobs.Create<DataSourcesApiController>(scope).DeleteDataSource(id);
+        var result = await JobControllers.Create<DataSourcesApiController>(scope).DeleteDataSource(id);
         Assert.True(result.StatusCode is null or 200, JsonSerializer.Serialize(result.Value));
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.False(await db.DataSources.AnyAsync(s => s.Id == id));

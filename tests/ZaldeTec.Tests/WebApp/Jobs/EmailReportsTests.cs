@@ -57,7 +57,7 @@ public class EmailReportsTests(ServerFixture server)
         await using var scope = await server.CreateScopeAsync();
         SetRequest(scope);
         var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Email j6");
-        var controller = ProcessJobData.Controller<EmailReportsApiController>(scope);
+        var controller = JobControllers.Create<EmailReportsApiController>(scope);
 
         var created = await controller.Create(Request("Weekly j6", dashboard.Application.ExternalId, dashboard.Id), CancellationToken.None);
 
@@ -82,7 +82,7 @@ public class EmailReportsTests(ServerFixture server)
         await using var scope = await server.CreateScopeAsync();
         SetRequest(scope);
         var dashboard = await ProcessJobData.AddDashboardAsync(scope, "Email run j6");
-        var controller = ProcessJobData.Controller<EmailReportsApiController>(scope);
+        var controller = JobControllers.Create<EmailReportsApiController>(scope);
         var request = Request("Run j6", dashboard.Application.ExternalId, dashboard.Id);
         request.UserFilter = [new SecurityFilter { Attribute = "UserName", FilterType = FilterType.@in, Values = ["admin"] }];
         await controller.Create(request, CancellationToken.None);

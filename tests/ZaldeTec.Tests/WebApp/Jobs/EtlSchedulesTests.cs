@@ -21,13 +21,13 @@ public class EtlSchedulesTests(ServerFixture server)
         var sourceId = await DataJobs.CreatePostgresSourceAsync(scope, "Sales for schedules");
         var dataSetId = await DataSetsTests.CreateSalesDataSetAsync(scope, sourceId, "Scheduled sales", load: false);
 
-        var set = await DataJobs.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
+        var set = await JobControllers.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
         {
             EtlTableId = dataSetId, CronExpression = "0 3 * * *", Enabled = true, TimeZone = "UTC",
         }, default);
         Assert.True(set is OkObjectResult, System.Text.Json.JsonSerializer.Serialize((set as ObjectResult)?.Value));
 
-        var read = await DataJobs.Create<EtlApiController>(scope).GetEtlScheduler(dataSetId, default);
+        var read = await JobControllers.Create<EtlApiController>(scope).GetEtlScheduler(dataSetId, default);
         var schedule = Assert.IsType<DataSetSchedulerViewModel>(Assert.IsType<OkObjectResult>(read).Value);
         Assert.Equal((dataSetId, "0 3 * * *", true, "UTC"), (schedule.EtlTableId, schedule.CronExpression, schedule.Enabled, schedule.TimeZone));
 
@@ -46,19 +46,19 @@ public class EtlSchedulesTests(ServerFixture server)
         var dataSetId = await DataSetsTests.CreateSalesDataSetAsync(scope, sourceId, "Unscheduled sales", load: false);
         foreach (var enabled in new[] { true, false })
         {
-            var set = await DataJobs.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
+            var set = await JobControllers.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
             {
                 EtlTableId = dataSetId, CronExpression = "0 3 * * *", Enabled = enabled, TimeZone = "UTC",
             }, default);
             Assert.IsType<OkObjectResult>(set);
         }
 
-        var read = await DataJobs.Create<EtlApiController>(scope).GetEtlScheduler(dataSetId, default);
+        var read = await JobControllers.Create<EtlApiController>(scope).GetEtlScheduler(dataSetId, default);
         Assert.False(Assert.IsType<DataSetSchedulerViewModel>(Assert.IsType<OkObjectResult>(read).Value).Enabled);
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
         Assert.False(await db.DataTransferJobInfos.AnyAsync(j => j.EtlTableId == dataSetId && j.Status == DataTransferJobStatus.Scheduled));
 
-        var unknown = await DataJobs.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
+        var unknown = await JobControllers.Create<EtlApiController>(scope).CreateOrChangeEtlScheduler(new DataSetSchedulerViewModel
         {
             EtlTableId = 999999, CronExpression = "0 3 * * *", Enabled = true, TimeZone = "UTC",
         }, default);

@@ -79,7 +79,7 @@ public class ExportsTests(ServerFixture server)
             ["region"] = new(TypePropertiesValue.field, regionItem.Properties),
             ["total"] = new(TypePropertiesValue.formula, totalItem.Properties),
         };
-        var controller = Controller<ExportApiController>(scope);
+        var controller = JobControllers.Create<ExportApiController>(scope);
 
         var xlsx = FileOf(await controller.ExportData(Request(dashboardId, ExportFormat.Xlsx, DataConfig(), Flat()), CancellationToken.None));
         Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", xlsx.ContentType);
@@ -109,7 +109,7 @@ public class ExportsTests(ServerFixture server)
         await using var scope = await server.CreateScopeAsync();
         FromBrowser(scope);
 
-        var result = await ProcessJobData.Controller<ExportApiController>(scope).ExportData(Request(987654, ExportFormat.Xlsx), CancellationToken.None);
+        var result = await JobControllers.Create<ExportApiController>(scope).ExportData(Request(987654, ExportFormat.Xlsx), CancellationToken.None);
 
         Assert.Equal(400, Assert.IsType<BadRequestObjectResult>(result).StatusCode);
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();

@@ -29,7 +29,7 @@ public class FilesTests(ServerFixture server)
     public async Task An_uploaded_CSV_file_becomes_a_data_source_loaded_into_the_warehouse()
     {
         await using var scope = await server.CreateScopeAsync();
-        var files = DataJobs.Create<FilesApiController>(scope);
+        var files = JobControllers.Create<FilesApiController>(scope);
         var content = Encoding.UTF8.GetBytes("region,amount\nNorth,10.5\nSouth,20.25\nNorth,5\n");
         files.Request.Form = new FormCollection(new Dictionary<string, StringValues>(), new FormFileCollection
         {
@@ -44,7 +44,7 @@ public class FilesTests(ServerFixture server)
         {
             Assert.Equal(content, await File.ReadAllBytesAsync(path));
 
-            var created = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
+            var created = await JobControllers.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
             {
                 Name = "Sales file",
                 TypeId = (int)DataSourceType.CSV,
@@ -61,7 +61,7 @@ public class FilesTests(ServerFixture server)
             Assert.Equal(4, await DataJobs.ScalarAsync($"SELECT count(*) FROM \"{schema}\".\"{table}\""));
 
             // A data set on the file source, loaded into the warehouse as the data set route starts it.
-            var dataSet = await DataJobs.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
+            var dataSet = await JobControllers.Create<DataSetsApiController>(scope).CreateDataSetAsync(new DataSetViewModel
             {
                 Name = "Sales from file",
                 DataSourceId = sourceId,
@@ -96,7 +96,7 @@ public class FilesTests(ServerFixture server)
             await File.WriteAllTextAsync(Path.Combine(folder, "south.csv"), "region,amount\nSouth,2\n");
             await File.WriteAllTextAsync(Path.Combine(folder, "notes.txt"), "not data");
             await using var scope = await server.CreateScopeAsync();
-            var created = await DataJobs.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
+            var created = await JobControllers.Create<DataSourcesApiController>(scope).CreateDataSourceAsync(new CreateDataSourceRequest
             {
                 Name = "Sales folder",
                 TypeId = (int)DataSourceType.Folder,
@@ -106,7 +106,7 @@ public class FilesTests(ServerFixture server)
             var sourceId = (int)Assert.IsType<OkObjectResult>(created).Value!;
 
             // GET /api/v0/datasource/{id}/files?datasourceType=CSV: the CSV files in the source's folder.
-            var (status, body) = JobControllers.Read(await DataJobs.Create<DataSourcesApiController>(scope).GetFiles(sourceId, DataSourceType.CSV));
+            var (status, body) = JobControllers.Read(await JobControllers.Create<DataSourcesApiController>(scope).GetFiles(sourceId, DataSourceType.CSV));
             Assert.Equal(200, status);
             Assert.Equal(new[] { "north.csv", "south.csv" }, body.GetProperty("data").EnumerateArray().Select(f => f.GetString()).Order());
         }

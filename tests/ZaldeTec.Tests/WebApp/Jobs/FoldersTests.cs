@@ -30,7 +30,7 @@ public class FoldersTests(ServerFixture server)
         await using var scope = await server.CreateScopeAsync();
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
 
-        var created = await Controller<AdminDirectoryPageApiController>(scope)
+        var created = await JobControllers.Create<AdminDirectoryPageApiController>(scope)
             .CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-reports", Description = "monthly" });
 
         var folder = Assert.IsType<SuccessWithDataResponse<DirectoryExportViewModel>>(Assert.IsType<OkObjectResult>(created).Value).Data.Value;
@@ -38,7 +38,7 @@ public class FoldersTests(ServerFixture server)
         var adminId = (await db.Users.SingleAsync(u => u.UserName == "admin")).Id;
         Assert.Equal(("folders-job-reports", "monthly", DirectoryType.Shared, adminId), (stored.Name, stored.Description, stored.DirectoryType, stored.OwnerId));
 
-        var directories = Controller<DirectoriesApiController>(scope);
+        var directories = JobControllers.Create<DirectoriesApiController>(scope);
         var listed = Assert.IsAssignableFrom<IEnumerable<DirectoryExportViewModel>>(Assert.IsType<JsonResult>(await directories.GetDirectories()).Value);
         var item = Assert.Single(listed, d => d.Id == folder.Id);
         Assert.Equal(("folders-job-reports", false), (item.Name, item.IsPersonal));
@@ -48,7 +48,7 @@ public class FoldersTests(ServerFixture server)
         Assert.Equal(("folders-job-reports", "monthly"), (read.Name, read.Description));
 
         // The folder management page (GET /api/v0/admin/directories) finds it by its name.
-        var page = await Controller<AdminDirectoryPageApiController>(scope).GetPagedAllDirectoriesAsync(20, 1, false, "folders-job-rep");
+        var page = await JobControllers.Create<AdminDirectoryPageApiController>(scope).GetPagedAllDirectoriesAsync(20, 1, false, "folders-job-rep");
         var row = Assert.Single(Assert.IsType<PagedList<AdminPageDirectoryViewModel>>(Assert.IsType<OkObjectResult>(page).Value).Data);
         Assert.Equal((folder.Id, "admin", false), (row.Id, row.OwnerName, row.IsPersonal));
     }
@@ -58,14 +58,14 @@ public class FoldersTests(ServerFixture server)
     {
         await using var scope = await server.CreateScopeAsync();
         var db = scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>();
-        var admin = Controller<AdminDirectoryPageApiController>(scope);
+        var admin = JobControllers.Create<AdminDirectoryPageApiController>(scope);
         Assert.IsType<OkObjectResult>(await admin.CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-unique" }));
 
         var duplicate = await admin.CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-unique" });
 
         Assert.Equal(400, Assert.IsType<JsonResult>(duplicate).StatusCode);
         Assert.Equal(1, await db.Directories.CountAsync(d => d.Name == "folders-job-unique"));
-        var directories = Controller<DirectoriesApiController>(scope);
+        var directories = JobControllers.Create<DirectoriesApiController>(scope);
         Assert.Equal(404, Assert.IsType<JsonResult>(await directories.GetDirectoryData(int.MaxValue)).StatusCode);
         Assert.Equal(404, (await directories.DeleteDirectory(int.MaxValue)).StatusCode);
     }
@@ -84,15 +84,12 @@ public class FoldersTests(ServerFixture server)
         var adminId = (await db.Users.SingleAsync(u => u.UserName == "admin")).Id;
         var personal = await db.Directories.AsNoTracking().SingleAsync(d => d.OwnerId == adminId && d.DirectoryType == DirectoryType.Personal);
 
-        var create = await Controller<AdminDirectoryPageApiController>(scope).CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-by-ivy" });
-        var rename = await Controller<DirectoriesApiController>(scope).ChangeDirectory(new DirectoryViewModel { Name = "folders-job-renamed" }, personal.Id);
+        var create = await JobControllers.Create<AdminDirectoryPageApiController>(scope).CreateDirectoryAsync(new DirectoryViewModel { Name = "folders-job-by-ivy" });
+        var rename = await JobControllers.Create<DirectoriesApiController>(scope).ChangeDirectory(new DirectoryViewModel { Name = "folders-job-renamed" }, personal.Id);
 
         Assert.Equal(403, Assert.IsType<JsonResult>(create).StatusCode);
         Assert.False(await db.Directories.AnyAsync(d => d.Name == "folders-job-by-ivy"));
         Assert.Equal(403, Assert.IsType<JsonResult>(rename).StatusCode);
         Assert.Equal(personal.Name, (await db.Directories.AsNoTracking().SingleAsync(d => d.Id == personal.Id)).Name);
     }
-
-    private static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-        => JobControllers.Create<T>(scope);
 }

@@ -22,7 +22,7 @@ public class FormulasTests(ServerFixture server)
     public async Task Aggregation_functions_are_listed_and_filtered_by_field_type()
     {
         await using var scope = await server.CreateScopeAsync();
-        var formulas = Controller<FormulasApiController>(scope);
+        var formulas = JobControllers.Create<FormulasApiController>(scope);
 
         var all = Json(((ObjectResult)formulas.GetAggregationFunctions(null)).Value);
         Assert.Contains("Sum", all, StringComparison.OrdinalIgnoreCase);
@@ -41,7 +41,7 @@ public class FormulasTests(ServerFixture server)
         var app = await CreateApplicationAsync(scope, "Formulas app");
         var sales = await CreateLoadedDataSetAsync(scope, "F_Sales", ("North", 10), ("South", 7));
         await AddToModelAsync(scope, app, sales);
-        var formulas = Controller<FormulasApiController>(scope);
+        var formulas = JobControllers.Create<FormulasApiController>(scope);
 
         var created = await formulas.CreateFormula(new FormulaViewModel
         {

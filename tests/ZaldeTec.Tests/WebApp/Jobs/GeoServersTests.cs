@@ -64,13 +64,13 @@ public class GeoServersTests(ServerFixture server)
         using var geo = new OkServer();
         await using var scope = await server.CreateScopeAsync();
 
-        var created = await ProcessJobData.Controller<AdminGeoServersApiController>(scope).Create(Request($"http://127.0.0.1:{geo.Port}/geoserver/"), CancellationToken.None);
+        var created = await JobControllers.Create<AdminGeoServersApiController>(scope).Create(Request($"http://127.0.0.1:{geo.Port}/geoserver/"), CancellationToken.None);
 
         Assert.Equal(200, ProcessJobData.Unwrap(created).Status);
         Assert.True(geo.Requests >= 1);
         var stored = await scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>().GeoServers.SingleAsync(s => s.Name == "Maps j6");
 
-        var listed = await ProcessJobData.Controller<GeoServersApiController>(scope).Get(CancellationToken.None);
+        var listed = await JobControllers.Create<GeoServersApiController>(scope).Get(CancellationToken.None);
         var servers = Assert.IsType<List<GeoServerViewModel<GeoServerSettingViewModel>>>(ProcessJobData.Unwrap(listed).Value);
         var item = Assert.Single(servers, s => s.Id == stored.Id);
         Assert.Equal(($"http://127.0.0.1:{geo.Port}/geoserver/", WebServiceType.Custom), (item.Settings.Url, item.Settings.WebServiceType));
@@ -86,7 +86,7 @@ public class GeoServersTests(ServerFixture server)
         }
         await using var scope = await server.CreateScopeAsync();
 
-        var created = await ProcessJobData.Controller<AdminGeoServersApiController>(scope).Create(Request($"http://127.0.0.1:{port}/"), CancellationToken.None);
+        var created = await JobControllers.Create<AdminGeoServersApiController>(scope).Create(Request($"http://127.0.0.1:{port}/"), CancellationToken.None);
 
         Assert.Equal(400, ProcessJobData.Unwrap(created).Status);
         Assert.False(await scope.ServiceProvider.GetRequiredService<ZaldeTecDatabaseContext>().GeoServerSettings.AnyAsync(s => s.Url == $"http://127.0.0.1:{port}/"));

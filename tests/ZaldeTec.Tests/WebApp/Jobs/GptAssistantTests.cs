@@ -18,10 +18,10 @@ public class GptAssistantTests(ServerFixture server)
     {
         await using var scope = await server.CreateScopeAsync();
 
-        var enabled = ProcessJobData.Controller<SettingsApiController>(scope).IsEnabled();
+        var enabled = JobControllers.Create<SettingsApiController>(scope).IsEnabled();
         Assert.Equal(false, Assert.IsType<OkObjectResult>(enabled.Result).Value);
 
-        var answer = await ProcessJobData.Controller<ChatGptApiController>(scope).SendMessageAsync(new GptRequest { Message = "Sum of sales?" });
+        var answer = await JobControllers.Create<ChatGptApiController>(scope).SendMessageAsync(new GptRequest { Message = "Sum of sales?" });
         var (status, value) = ProcessJobData.Unwrap(answer);
         Assert.Equal(500, status);
         Assert.Contains("UnexpectedExceptionHasOccurred", System.Text.Json.JsonSerializer.Serialize(value));

@@ -34,9 +34,6 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// </summary>
 public static class ModelDataSetup
 {
-    public static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-        => JobControllers.Create<T>(scope);
-
     public static ClaimsPrincipal User(AsyncServiceScope scope)
         => scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext!.User;
 
@@ -121,7 +118,7 @@ public static class ModelDataSetup
     /// <summary>Adds the data sets to the application's model as <c>POST /api/v0/model</c> does.</summary>
     public static async Task AddToModelAsync(AsyncServiceScope scope, Application application, params DataSet[] dataSets)
     {
-        var controller = Controller<ModelsApiController>(scope);
+        var controller = JobControllers.Create<ModelsApiController>(scope);
         var result = await controller.SaveApplicationDataSets(new ApplicationDataSetsViewModel
         {
             ApplicationId = application.ExternalId,

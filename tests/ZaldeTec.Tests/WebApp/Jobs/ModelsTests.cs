@@ -34,7 +34,7 @@ public class ModelsTests(ServerFixture server)
             await db.ApplicationDataSets.Where(x => x.ApplicationId == app.Id).OrderBy(x => x.DataSetId).Select(x => x.DataSetId).ToArrayAsync());
         Assert.True(await db.ApplicationDataSources.AnyAsync(x => x.ApplicationId == app.Id && x.DataSourceId == sales.DataSourceId));
 
-        var models = Controller<ModelsApiController>(scope);
+        var models = JobControllers.Create<ModelsApiController>(scope);
         var request = new RelationshipViewModel
         {
             ApplicationId = app.ExternalId,
@@ -63,7 +63,7 @@ public class ModelsTests(ServerFixture server)
         var orders = await CreateLoadedDataSetAsync(scope, "M_Orders", ("North", 1));
         var regions = await CreateLoadedDataSetAsync(scope, "M_Regions", ("North", 2));
         await AddToModelAsync(scope, app, orders, regions);
-        var models = Controller<ModelsApiController>(scope);
+        var models = JobControllers.Create<ModelsApiController>(scope);
         RelationshipViewModel Link(int leftField, int rightField) => new()
         {
             ApplicationId = app.ExternalId, LeftFieldId = leftField, RightFieldId = rightField, RelationType = ModelRelationshipType.OneToOne,
@@ -113,7 +113,7 @@ public class ModelsTests(ServerFixture server)
         var targets = await CreateLoadedDataSetAsync(scope, "M_RTargets", ("North", 100));
         var newTargets = await CreateLoadedDataSetAsync(scope, "M_RNewTargets", ("North", 200));
         await AddToModelAsync(scope, app, sales, targets);
-        var models = Controller<ModelsApiController>(scope);
+        var models = JobControllers.Create<ModelsApiController>(scope);
         Assert.Equal(200, StatusOf(await models.SaveModelRelationships(new RelationshipViewModel
         {
             ApplicationId = app.ExternalId, RelationType = ModelRelationshipType.ManyToOne,
@@ -145,7 +145,7 @@ public class ModelsTests(ServerFixture server)
             await AddToModelAsync(setup, app, await CreateLoadedDataSetAsync(setup, "M_Info", ("North", 1)));
         }
         await using var scope = await server.CreateScopeAsync();
-        var models = Controller<ModelsApiController>(scope);
+        var models = JobControllers.Create<ModelsApiController>(scope);
 
         var info = await models.GetModelInfo(app.ExternalId, CancellationToken.None);
         Assert.True(StatusOf(info) == 200, Json(info));

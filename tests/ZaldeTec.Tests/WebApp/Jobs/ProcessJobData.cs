@@ -10,10 +10,6 @@ namespace ZaldeTec.Tests.WebApp.Jobs;
 /// <summary>Minimal rows and controllers for the job tests of exports, e-mail reports and background processes.</summary>
 internal static class ProcessJobData
 {
-    /// <summary>A controller of the scope's services, with the scope's signed-in HttpContext.</summary>
-    public static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-        => JobControllers.Create<T>(scope);
-
     /// <summary>The status code and value of a JsonResult or ObjectResult (200 when unset).</summary>
     public static (int Status, object? Value) Unwrap(IActionResult result) => result switch
     {

@@ -30,7 +30,7 @@ public class SectionAccessTablesTests(ServerFixture server)
         await ModelDataSetup.AddToModelAsync(scope, application, dataSet);
 
         // GET /api/v0/model?application_id=...: the model's table offers the "to section access" action.
-        var result = await ModelDataSetup.Controller<ModelsApiController>(scope).GetApplicationDataSets(application.ExternalId);
+        var result = await JobControllers.Create<ModelsApiController>(scope).GetApplicationDataSets(application.ExternalId);
         var model = Assert.IsType<ApplicationModel>(Assert.IsType<OkObjectResult>(result).Value);
         Assert.True(Assert.Single(model.Tables, t => t.Id == dataSet.Id).IsToSacPossible);
     }
@@ -43,7 +43,7 @@ public class SectionAccessTablesTests(ServerFixture server)
         var application = await ModelDataSetup.CreateApplicationAsync(scope, "Model turned to access");
         await ModelDataSetup.AddToModelAsync(scope, application, dataSet);
 
-        var controller = ModelDataSetup.Controller<SectionAccessTablesApiController>(scope);
+        var controller = JobControllers.Create<SectionAccessTablesApiController>(scope);
         var (status, body) = JobControllers.Read(await controller.TransformDataSetToSectionAccessTableAsync(dataSet.Id,
             new TransformDataSetToSectionAccessTableViewModel { ApplicationId = application.ExternalId }, CancellationToken.None), controller.Response);
         Assert.True(status == 200, body.ToString());

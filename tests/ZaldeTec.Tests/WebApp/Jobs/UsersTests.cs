@@ -136,7 +136,7 @@ public class UsersTests(ServerFixture server)
         db.UserGroupRelationships.Add(new UserGroupRelationship { UserId = "users-job-dave", GroupId = oldGroup.Id });
         await db.SaveChangesAsync();
 
-        var result = await Controller<AdminUserApiController>(scope).BulkUpdateUsersAsync(new BulkUpdateUsersRequest
+        var result = await JobControllers.Create<AdminUserApiController>(scope).BulkUpdateUsersAsync(new BulkUpdateUsersRequest
         {
             UsersIds = ["users-job-dave", "users-job-erin"], GroupsIds = [newGroup.Id], IsActive = true
         });
@@ -151,8 +151,5 @@ public class UsersTests(ServerFixture server)
         Assert.Equal([new { UserId = "users-job-dave", GroupId = newGroup.Id }, new { UserId = "users-job-erin", GroupId = newGroup.Id }], memberships);
     }
 
-    private static UsersApiController Controller(AsyncServiceScope scope) => Controller<UsersApiController>(scope);
-
-    private static T Controller<T>(AsyncServiceScope scope) where T : ControllerBase
-        => JobControllers.Create<T>(scope);
+    private static UsersApiController Controller(AsyncServiceScope scope) => JobControllers.Create<UsersApiController>(scope);
 }
